@@ -1,0 +1,623 @@
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Runtime.ExceptionServices;
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Filesystem;
+using RalroRen.Web.Attachments;
+using RalroRen.Web.Database.Providers;
+using RalroRen.Web.Database.Schema;
+using RalroRen.Web.History;
+using RalroRen.Web.Identity;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Programs;
+using RalroRen.Web.Tools;
+using Microsoft.Extensions.Configuration;
+
+namespace RalroRen.Web.Database;
+
+public sealed partial class DatabaseSession : IAsyncDisposable
+{
+    /// <summary>
+    /// Swaps the Galveno marker on one attachment from an expected previous value to a new one, as a
+    /// compare-and-set against the attachment's owning record.
+    /// </summary>
+    private static async Task ChangeGalvenoMarkerAsync(DbConnection c,
+        DbTransaction? tx,
+        ConnectionInfo info,
+        AttachmentItem item,
+        string previous,
+        string next,
+        CancellationToken ct)
+    {
+        // The update only lands when id, owner and the current marker all still match; BINARY
+        // makes the marker comparison case- and byte-exact, and a NULL marker compares as empty
+        // text, so a concurrent change leaves zero rows affected.
+        await using var update = Command(c, tx, $"UPDATE {Qualified(info.Database, GalvenoAttachmentTable)} SET galveno_id=@next WHERE id=@id AND rel_type=@table AND (CASE WHEN IFNULL(idrec,0)>0 THEN idrec ELSE id_rel END)=@owner AND BINARY IFNULL(galveno_id,'')=BINARY @previous");
+        BusinessDb.AddWithValue(update.Parameters, "@id", item.Id);
+        BusinessDb.AddWithValue(update.Parameters, "@table", GalvenoTable);
+        BusinessDb.AddWithValue(update.Parameters, "@owner", item.RecordId);
+        BusinessDb.AddWithValue(update.Parameters, "@previous", previous);
+        BusinessDb.AddWithValue(update.Parameters, "@next", next);
+        // Anything other than exactly one affected row means the attachment moved or its marker
+        // changed since it was read, so the caller gets a 409 instead of a silent overwrite.
+        if (await update.ExecuteNonQueryAsync(ct) != 1) throw GalvenoAttachmentChanged(item.Id);
+    }
+
+    private static ApiException GalvenoAttachmentChanged(string id) => new(409, "galveno_attachment_changed", $"Załącznik nr {id} zmienił się. Odśwież listę dokumentów.");
+
+    /// <summary>
+    /// Gate run before any schema step: write permission, a write licence and a valid application
+    /// lease are required first, then the identity's rights are checked inside a ReadCommitted
+    /// transaction.
+    /// </summary>
+    internal async Task AuthorizeSchemaStepAsync(
+        DbConnection connection,
+        ConnectionInfo info,
+        IConfiguration configuration,
+        CancellationToken ct,
+        ApplicationIdentity? pendingLogin = null,
+        DbTransaction? transaction = null,
+        IReadOnlyCollection<string>? seedTables = null)
+    {
+        ct.ThrowIfCancellationRequested();
+        RequireWritePermission(configuration, info, true);
+        if (_licenses is not null) await _licenses.RequireWriteAsync(ct);
+        // A caller-supplied transaction must belong to this connection and run at ReadCommitted,
+        // since the schema defaults are written inside it.
+        if (transaction != null
+            && (!ReferenceEquals(transaction.Connection, connection)
+                || transaction.IsolationLevel != IsolationLevel.ReadCommitted))
+            throw new InvalidOperationException("Schema defaults require their owning ReadCommitted transaction.");
+        await ValidateApplicationLeaseAsync(connection, transaction, ct);
+        var identity = pendingLogin ?? _applicationSession?.User;
+        // Without a pending or logged-in identity only the generic checks above apply; seeding
+        // tables still demands an authenticated account.
+        if (identity is null)
+        {
+            if (seedTables is not null)
+                throw new ApiException(403, "schema_seed_identity_required", "Inicjalizacja danych wymaga uwierzytelnionego konta.");
+            return;
+        }
+        // With a caller transaction the checks join that transaction so its writes commit or roll
+        // back together with the caller's work.
+        if (transaction is not null)
+        {
+            await AuthorizeAsync(transaction);
+            return;
+        }
+        // Otherwise a private transaction is opened just for the checks and always rolled back, so
+        // any schema writes made while authorizing are discarded.
+        var authorization = await BusinessDb.BeginTransactionAsync(
+            connection,
+            IsolationLevel.ReadCommitted,
+            true,
+            ct);
+        try
+        {
+            // The registration lives only for the life of this transaction and is removed even
+            // when authorization throws.
+            SchemaAuthorizationColumns.Add(authorization, new());
+            try
+            {
+                await AuthorizeAsync(authorization);
+                await authorization.RollbackAsync(ct);
+            }
+            finally { SchemaAuthorizationColumns.Remove(authorization); }
+        }
+        finally { await authorization.DisposeAsync(); }
+
+        async Task AuthorizeAsync(DbTransaction tx)
+        {
+            var columns = await ReadUtilityColumnsAsync(tx, info.Database, identity.UserTable, ct);
+            if (!columns.ContainsKey(LoginRequestColumns.Id))
+                throw new ApiException(500, "legacy_user_table", "Ta baza nie ma kluczowych kolumn tabeli uzytkownikow.");
+            // The user table counts as bound only when the username column for this database type
+            // exists.
+            var bound = LoginRequestColumns.Username(info.Type) is { } username
+                && columns.ContainsKey(username);
+            // The role is resolved only when a role column exists and is Int32-compatible;
+            // otherwise it stays null, which never equals 0, so the role-0 steps below are
+            // skipped.
+            var role = columns.TryGetValue(LoginRequestColumns.Role, out var roleColumn)
+                ? ColumnType.Int32.IsCompatible(roleColumn.TypeName)
+                    ? (await ApplicationSqlDiscipline.ResolveAsync(
+                        connection,
+                        tx,
+                        info.Type,
+                        info.Database,
+                        identity.UserTable,
+                        LoginRequestColumns.Role,
+                        roleColumn!,
+                        ct,
+                        ApplicationSqlDiscipline.JoinPublisher(
+                            configuration,
+                            info,
+                            identity.UserTable,
+                            LoginRequestColumns.Role))).Value
+                    : null
+                : null;
+            // An unbound user table is allowed only when the maintenance policy permits it for
+            // this role and table set.
+            if (bound)
+                await AuthorizeBoundNavigationReadAsync(connection, tx, info, identity, ct);
+            else if (!AppIdentityFormPolicy.AllowsMaintenance(
+                role == 0,
+                [.. IntrinsicNavigationTables.Metadata],
+                [.. SessionSettingsService.RequiredUserTables, .. ProgramSelection.RequiredUserTables],
+                NavigationManager.GtabInAutogen,
+                NavigationManager.IwTetInAutogen))
+                throw new ApiException(403, "application_authorization_unbound", "Autoryzacja listy Pascala wymaga skonfigurowanego uchwytu użytkownika.");
+            if (seedTables is not null)
+                await AuthorizeNavigationEditAsync(connection, tx, info, identity, null, identity, seedTables, ct);
+            await JoinSchemaAuthorization.AuthorizeAsync(tx, info, info.Host, bound, [.. seedTables ?? []]);
+            // Only tables that returned readable columns are handed on; tables with denied
+            // privileges or no columns are left out of the existing map.
+            if (seedTables is { } required)
+            {
+                var existing = new Dictionary<string, Dictionary<string, UtilityColumn>>(StringComparer.Ordinal);
+                foreach (var table in required.Distinct(StringComparer.Ordinal))
+                {
+                    var read = await ReadUtilityColumnsAsync(tx, info.Database, table, ct);
+                    if (read.Count is not (TableRead.PrivilegeDeniedCount or 0))
+                        existing[table] = read;
+                }
+                await MenuCatalog.UpsertAsync(tx, MenuState.EnsureAsync(tx, info, ct));
+                await NavigationManager.EnsureSchemaAsync(tx, info, existing, ct);
+            }
+            // The following schema steps run only for role 0.
+            if (role == 0) await DataTextUpgrader.EnsureSchemaAsync(tx, info);
+            if (role == 0)
+            {
+            #pragma warning disable CS0618
+                await ClosedAttachmentPolicyStore.EnsureSchemaAsync(tx, info, ct);
+            #pragma warning restore CS0618
+                await ConfiguredJoinCatalog.SeedAsync(tx, info.Database, configuration.Get<JoinIntegrityOptions>() ?? new(), ct);
+            }
+            if (role == 0 && LegacyFirebirdAppUsers.IsFirebird(info.Type) && IsSupportedLegacyDatabase(info))
+                await LegacyFirebirdAppUsers.EnsureSchemaAsync(tx, info, ct);
+            // The history catalog is ensured only when the history table's columns allow writing.
+            var history = await ReadUtilityColumnsAsync(tx, info.Database, HistoryService.Table, ct);
+            if (HistoryService.CanWrite(history))
+                await HistoryService.EnsureCatalogAsync(tx, info, history, ct);
+        }
+    }
+    /// <summary>
+    /// Searches candidate values for a relation field within the caller's read scope; with no
+    /// relations it applies the legacy branch and permission rules instead.
+    /// </summary>
+    internal Task<NavigationSearchRelationsResult> SearchRelationsAsync(NavigationItem item, IReadOnlyList<SourceRelationSearch> relations, string field, string? query, string? selected, CancellationToken ct)
+    {
+        // A null query becomes empty; queries longer than 200 characters and a non-integer
+        // selected value are rejected before any database work.
+        query = query?.Trim() ?? "";
+        if (query.Length > 200
+            || (selected is not null && !long.TryParse(selected, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _)))
+            throw new ApiException(400, "search_relation_value", "Niepoprawna wartość filtra relacji.");
+        var table = item.Table;
+        var conditions = NavigationReadRequirements.Conditions(item)
+            .Concat(relations.SelectMany(relation => relation.Conditions))
+            .Distinct()
+            .ToArray();
+        return ReadAsync((connection, transaction, info, ct) => MutationPolicies.WithReadOnlyPolicyRetryAsync(async () =>
+        {
+            await using var tx = await BeginTransactionAsync(connection, transaction, ct);
+            var userTable = _applicationSession!.User.UserTable;
+            var factTable = NavigationItemMetadata.LoginFact.Matches(table);
+            var columns = await WorkspaceSchema(connection, tx, info, table, [field, .. conditions.Select(item => item.Field)],
+                ct, factTable, userTable);
+            ApplicationIdentityMatcher matcher;
+            if (factTable)
+                matcher = ApplicationIdentitySchema.Matcher(userTable,
+                    await WorkspaceSchema(connection, tx, info, userTable, [LoginRequestColumns.Id, LoginRequestColumns.Username(info.Type)!], ct));
+            else if (NavigationItemMetadata.UserCatalog.Matches(table))
+                matcher = ApplicationIdentityMatcher.Record(
+                    ApplicationIdentitySchema.AuthorityColumns(table, columns)!);
+            else
+                matcher = ApplicationIdentityMatcher.Unbound;
+            var ownership = await EnabledReadOwnershipAsync(info, connection, tx, table, ct)
+                ? ApplicationOwnershipMatcher.Column(ApplicationOwnershipPolicyStore.Column)
+                : ApplicationOwnershipMatcher.None;
+            RalroRen.Web.Navigation.NavigationPermissionContext? permissions = null;
+            if (ownership != ApplicationOwnershipMatcher.None)
+            {
+                permissions = await GetNavigationPermissionContextAsync(connection, tx, info, ct, conditions, table);
+                if (!permissions.OwnershipPolicy.Applies)
+                    throw new ApiException(403, "application_owned_data_access",
+                        "Bieżące konto nie ma zakresu odczytu własnych danych.");
+            }
+
+            var relationPredicates = new List<NavigationTermPredicate>();
+            var relationSearch = relations.Count > 0;
+            var index = 0;
+            foreach (var relation in relations)
+            {
+                // Per-relation caps: at most 100 exact identifiers and 3 search terms.
+                if (relation.ExactMatches.Count > 100)
+                    throw new ApiException(400, "relation_search_limit", "Jeden filtr relacji może zawierać maksymalnie 100 listowanych identyfikatorów.");
+                if (relation.Terms.Count > 3)
+                    throw new ApiException(400, "relation_search_terms", "Jeden filtr relacji może zawierać maksymalnie trzy człony wyszukiwania.");
+                var source = relation.Items[0].Item.Table;
+                var sourceConditions = relation.Items[0].Item.Conditions;
+                columns.TryAdd(relation.Field, await ReadUtilityColumnAsync(tx, info.Database, table, relation.Field, ct));
+                var relationTables = relation.Items.Select(item => item.Item.Table);
+                foreach (var condition in sourceConditions)
+                    columns.TryAdd(condition.Field, await ReadUtilityColumnAsync(tx, info.Database, table, condition.Field, ct));
+
+                var catalog = NavigationManager.ReadCatalog(await ReadUtilityColumnsAsync(tx, info.Database,
+                    ItemSelection.CatalogTable, ct));
+                var aliases = NavigationManager.LoadItemAliasCatalog(catalog);
+                foreach (var searchedItem in relation.Items)
+                    NavigationManager.TryReadItemAlias(searchedItem.Item.Alias, info.Type, out _, aliases);
+                var links = relation.Items.Select(item => new Navigation.NavigationItemReference(item.Item.Table, item.Item.Alias)).ToArray();
+                // The web-resource secondary source is used only for a single free-text term with
+                // no match-all and no exact matches.
+                var secondarySource = links.Any(item => NavigationRelationCatalog.IsWebResource(
+                        info.Database, item, NavigationManager.WebResourceTable))
+                    && relation.Terms.Count == 1
+                    && !relation.MatchAll
+                    && relation.ExactMatches.Count == 0
+                    ? ReadColumn(await WorkspaceSchema(connection, tx, info, NavigationManager.WebResourceTable,
+                        [RalroRen.Web.Extensions.Web.NavigationRegularExtensions.WebResourceTitleColumn,
+                            RalroRen.Web.Extensions.Web.NavigationRegularExtensions.WebResourceUrlColumn],
+                        ct, false, null, LegacyReadMode.NameFallback))
+                    : null;
+                TranslatedColumn? relationCode = null;
+                NavigationItemReference relationCodeSource = default;
+                // All linked items needing a primary code must agree on one translation from one
+                // source table; a second, different way of getting the code raises 409.
+                foreach (var searchedItem in links.Where(NavigationRelationCatalog.RequiresPrimaryCode))
+                {
+                    var translated = await AuthorizedPrimaryCodeAsync(Command,
+                        tx, info, table, relation.Field, searchedItem, aliases, ct,
+                        "legacy_relation_code_limit");
+                    if (relationCode is null)
+                    {
+                        relationCode = translated;
+                        relationCodeSource = searchedItem;
+                    }
+                    else if (translated != relationCode
+                        || !string.Equals(relationCodeSource.Table, searchedItem.Table, StringComparison.Ordinal))
+                        throw new ApiException(409, "legacy_relation_code_ambiguous",
+                            "Było więcej niż jeden sposób uzyskania kodu głównej pozycji dla tej relacji.");
+                }
+                // Each term gets a distinct prefix of index 'x' characters plus its term position,
+                // so predicates of different relations cannot clash; for example relation 2, term
+                // 1 starts with "xx1".
+                var termPredicates = await Task.WhenAll(relation.Terms.Select((item, predicateIndex) =>
+                    NavigationManager.SearchPredicate(connection, tx, info, table, relation.Field,
+                        new string('x', index) + predicateIndex.ToString(CultureInfo.InvariantCulture) + item,
+                        columns, false, ct,
+                        NavigationRelationCatalog.RequiresDisplayMetadata(links), links, relation.MatchAll, relationCode,
+                        sourceConditions, relationCodeSource, permissions?.UserId, permissions?.BranchId,
+                        LegacyReadMode.NameFallback, aliases, catalog.Indexes)));
+                NavigationTermPredicate relationPredicate;
+                if (secondarySource != null)
+                {
+                    var secondaryCode = ReadColumn(await WorkspaceSchema(connection, tx, info, NavigationManager.WebResourceTable,
+                        [RalroRen.Web.Extensions.Web.NavigationRegularExtensions.WebResourceCodeColumn],
+                        ct, false, null, LegacyReadMode.NameFallback));
+                    relationPredicate = LowPriorityExtensionOr(table, relation.Field,
+                        ReadLegacy, termPredicates[0].CaseSensitive, false, termPredicates, new NavigationTermPredicate(
+                        table, relation.Field, relation.Field + " IS NOT NULL",
+                        $"EXISTS (SELECT 1 FROM {BusinessDb.Qualified("", links[0].Table)} a WHERE {NavigationRegularExtensions.WebResourceText(secondarySource, table)} = CONCAT('http://','localhost/files/',{NavigationRegularExtensions.WebResourceText(secondaryCode)},'/',{NavigationRegularExtensions.WebResourceText(secondarySource, table)}))"));
+                }
+                else
+                {
+                    // Match-all combines every term predicate; otherwise only the first term's
+                    // predicate is used.
+                    relationPredicate = relation.MatchAll
+                        ? MutationPolicies.MetadataIsolatedPredicate(
+                            [.. termPredicates],
+                            [.. termPredicates.Where(predicate => predicate.RequiresAllPredicates)],
+                            "relation")
+                        : termPredicates[0];
+                }
+                relationPredicates.Add(relationPredicate);
+                index++;
+            }
+
+            if (!relationSearch)
+            {
+                var scope = IntrinsicNavigationTables.Scope(table, info.Database,
+                    3, userTable, "lokal");
+                columns.TryAdd(scope.DepartmentField, await ReadUtilityColumnAsync(tx, info.Database,
+                    scope.DepartmentTable, scope.DepartmentField, ct));
+                columns.TryAdd("lokal", await ReadUtilityColumnAsync(tx, info.Database,
+                    scope.AccessLinkTable, "lokal", ct));
+                permissions ??= await GetNavigationPermissionContextAsync(connection, tx, info, ct, conditions, table);
+                var permission = LegacyPermissionPolicy.Evaluate(permissions.UserStatus.GetValueOrDefault(-1),
+                    NavigationManager.Singular(table, NavigationManager.FullTodoTable), LegacyPermissionOperation.Read,
+                    permissions.BranchId, permissions.Access, permissions.BranchLimits, true,
+                    permissions.OwnershipPolicy.Applies, permissions.OwnershipPolicy.Branch);
+                var scopeRequired = LegacyPermissionPolicy.ScopeRequired(permissions.UserTable!,
+                    permissions.UserStatus.GetValueOrDefault(-1), permissions.BranchLimits);
+                // Read is allowed only when the policy allows it and, where a scope is required, a
+                // branch id is known.
+                var allowsRead = permission.Allows && (!scopeRequired || permissions.BranchId.HasValue);
+                if (allowsRead && !permission.Complete) EnsureBranchAccessColumn(columns);
+                var scopes = LegacyBranchNavigation.ReadScopesFor(table, userTable);
+                var factRead = NavigationItemMetadata.LoginFact.Matches(table);
+                if (info.Database.Equals(LegacyFirebirdAppUsers.Database,
+                        info.Database.Comparison)
+                    && LegacyFirebirdAppUsers.IsFirebird(info.Type)
+                    && NavigationItemMetadata.User.Matches(table)
+                    && !await UserBranchListingProbe.AuthorizedAsync(connection, tx, info,
+                        allowsRead, scopes, scopeRequired, permissions, ct))
+                    allowsRead = false;
+                // A denied read returns an empty result rather than throwing.
+                if (!allowsRead) return new NavigationSearchRelationsResult(NavigationSearchRelationFacts.Empty,
+                    VisibleRead.Denied);
+                if (scopes.Fact == NavigationFactScope.RequesterUserBranch
+                    && info.Database.Equals(LegacyFirebirdAppUsers.Database, StringComparison.Ordinal)
+                    && LegacyFirebirdAppUsers.IsFirebird(info.Type))
+                {
+                    // For this Firebird database the branch comes from the fixed branch code; if
+                    // it does not parse as a non-negative integer the read is denied.
+                    if (int.TryParse(LegacyFirebirdAppUsers.BranchCode,
+                            NumberStyles.None, CultureInfo.InvariantCulture,
+                            out var branch))
+                        ownership.Branch = branch;
+                    else
+                        return new NavigationSearchRelationsResult(
+                            NavigationSearchRelationFacts.Empty, VisibleRead.Denied);
+                }
+                // Branch visibility applies when the permission is complete or either scope needs
+                // branch filtering; a complete permission also needs the branch column to be
+                // present.
+                if ((permission.Complete || BranchAccess.ShouldApply(scopes.Fact,
+                        ownership.Branch ?? permissions.BranchId, ownership.Branch.HasValue, scopeRequired)
+                    || BranchAccess.ShouldApply(scopes.Department,
+                        ownership.Branch ?? permissions.BranchId, ownership.Branch.HasValue, scopeRequired))
+                    && (!permission.Complete || columns.ContainsKey(MutationPolicies.BranchColumn)))
+                {
+                    var branchColumn = columns.ContainsKey(MutationPolicies.BranchColumn)
+                        ? ReadColumn(columns, MutationPolicies.BranchColumn, table)
+                        : new TranslatedColumn(MutationPolicies.BranchColumn,
+                            LegacyFactBranch.Expression(table, MutationPolicies.BranchColumn,
+                                scopes.Fact, ReadLegacy),
+                            false);
+                    BranchAccess.ApplyVisibility(ownership, scopes.Fact, scopes.Department,
+                        branchColumn, userTable);
+                }
+                if (NavigationManager.IsAppUsersCatalog(table, userTable))
+                {
+                    if (ownership.Branch.HasValue)
+                        ownership.LinkedBranches = await LegacyBranchNavigation.LinkedBranchIdsAsync(
+                            Command, tx, info, connection.ConnectionString ?? "", table, userTable,
+                            ownership.Branch.Value, ct);
+                    if (ownership.HasAuthority)
+                        LegacyBranchNavigation.AddUserWritePredicate(ownership, table, userTable,
+                            permissions.UserId!.Value, ReadLegacy);
+                }
+            }
+
+            // The selected value, when given, becomes a field requirement; schema defaults may add
+            // further fields before type checking.
+            var requested = new Dictionary<string, string>(selected is null
+                ? []
+                : [new(field, selected!)], StringComparer.Ordinal);
+            PopulateSchemaDefaults(tx, info, table, requested);
+            var fields = requested.Select(item =>
+            {
+                var type = ColumnType.TryParse(columns[item.Key].TypeName);
+                // Columns with an unparsable type fall back to the legacy name types; a value that
+                // cannot be normalized to the type is rejected with 400.
+                if (type is null) LegacyNameTypes.TryResolve(info.Type, !relationSearch,
+                    columns[item.Key].TypeDisplay, item.Value, out type);
+                return type?.TryNormalize(item.Value, info.Type, out _) == true
+                    ? (item.Key, Value: item.Value, Type: type.Value)
+                    : throw new ApiException(400, "search_relation_value", $"Wartość {item.Key} ma niepoprawny typ.");
+            }).ToArray();
+            var legacyKeys = new Dictionary<string, NavigationName.LogicalKeys?>(StringComparer.Ordinal);
+            var referencedTables = new HashSet<string>(
+                relationPredicates.SelectMany(predicate => predicate.Tables), StringComparer.Ordinal)
+            { table };
+            if (NavigationItemMetadata.Todo.Matches(table))
+                referencedTables.Add(NavigationManager.FullTodoTable);
+            foreach (var referencedTable in referencedTables)
+            {
+                legacyKeys[referencedTable] = MutationPolicies.MaterialIdentity(
+                    await WorkspaceSchema(connection, tx, info, referencedTable,
+                        ["id", "imie", "nazwisko", IdentityCatalog.IdUserColumn, "prototyp",
+                            IdentityCatalog.ExposureColumn], ct));
+            }
+            var nameTables = new HashSet<string>([table], StringComparer.Ordinal);
+            foreach (var type in NavigationName.All)
+            {
+                var resolved = IntrinsicNavigationTables.ResolveStrict(info.Database, type,
+                    info.Username, table, userTable);
+                if (resolved is not null) nameTables.Add(resolved);
+            }
+            var nameSchema = new Dictionary<string, Dictionary<string, (bool Exists, bool Text, bool Limited)>>(
+                StringComparer.Ordinal);
+            foreach (var nameTable in nameTables)
+            {
+                var nameColumns = await WorkspaceSchema(connection, tx, info, nameTable,
+                    NavigationName.Columns, ct);
+                nameSchema.Add(nameTable, NavigationName.All.Where(nameColumns.ContainsKey)
+                    .ToDictionary(type => type, type =>
+                    {
+                        var column = nameColumns[type];
+                        var parsed = ColumnType.TryParse(column.TypeName);
+                        return (true,
+                            NavigationName.CanReadText(type, parsed),
+                            LegacyNameTypes.IsLimited(type, LegacyNameTypes.Resolve(
+                                info.Type, !relationSearch, column.TypeDisplay)));
+                    }));
+            }
+            // The depth argument is 3 for relation searches and the listed user catalogs,
+            // otherwise 2.
+            var result = await NavigationManager.SearchRelationsAsync(connection, tx, info,
+                table, field, relationPredicates, fields, ct, userTable, legacyKeys,
+                scope => nameSchema.GetValueOrDefault(scope),
+                NavigationManager.ReadCatalog(await ReadUtilityColumnsAsync(tx, info.Database,
+                    ItemSelection.CatalogTable, ct)).Indexes,
+                relationSearch || userTable.Equals(NavigationItemMetadata.User.Alias,
+                    StringComparison.Ordinal)
+                    || userTable.Equals(NavigationItemMetadata.LooseUser.Alias, StringComparison.Ordinal)
+                    || userTable.Equals(NavigationItemMetadata.TitleUser.Alias, StringComparison.Ordinal)
+                    ? 3 : 2,
+                relationSearch, ownership);
+            // A result with incomplete identity facts is rejected rather than returned.
+            MutationPolicies.ThrowIfIdentityIncomplete(result.Facts);
+            return result;
+        }), ct);
+    }
+
+    private static ApiException SettingsActionRestricted()
+        => new(403, "settings_action_restricted", "Polecenia ustawień wymagają bieżących uprawnień Administratora i licencji z dostępem do zapisu.");
+
+    internal async Task<SharedDatabaseConnection> SharingConnectionAsync(CancellationToken ct)
+    {
+        // The connection fields are read under the session gate so host, database and password
+        // come from one consistent state.
+        await _gate.WaitAsync(ct);
+        try
+        {
+            DbConnectionRequest? request = null;
+            if (_connectionInfo is { } info && _connectionString is not null)
+            {
+                var builder = new MySqlConnector.MySqlConnectionStringBuilder(_connectionString);
+                request = new DbConnectionRequest(info.Host, info.Port, info.Database, info.Username, builder.Password, info.SslMode);
+            }
+            return new SharedDatabaseConnection(_programs?.SelectedId, request);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// A valid key is exactly 48 ASCII hex digits.
+    /// </summary>
+    private static bool ValidShowTableHeightKey(string key) => key is { Length: 48 } && key.All(char.IsAsciiHexDigit);
+
+    public Task<ShowTableHeightSettings> ShowTableHeightsAsync(CancellationToken ct)
+        => ReadAsync(async (connection, transaction, info, ct) =>
+        {
+            var login = _applicationSession ?? throw new ApiException(
+                401, "application_login_required", "Zaloguj się, aby odczytać wysokości tabel.");
+            var userId = login.User.Id;
+            var context = WorkspaceSettings.Context(info, login, "showtable-heights").Generation;
+            var heights = new Dictionary<string, int>(StringComparer.Ordinal);
+            var columns = await ReadUtilityColumnsAsync(connection, transaction, info.Database, "dk_permopt", ct);
+            // Without the expected access columns the settings are empty rather than an error.
+            if (!HasAccessColumns(columns))
+                return new ShowTableHeightSettings(context, heights);
+            await using var command = Command(connection, transaction,
+                $"SELECT nw_o,nw_i FROM {Qualified(info.Database, "dk_permopt")} " +
+                $"WHERE id_u=@user AND nm_o='showtableheight' LIMIT {ShowTableHeightLimit}");
+            BusinessDb.AddWithValue(command.Parameters, "@user", userId);
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct))
+            {
+                var key = LoginText(reader.GetValue(0));
+                // Rows with malformed keys or heights outside 100 to 1000 are skipped; keys are
+                // upper-cased, so a later row wins over an earlier one with the same key in
+                // another case.
+                if (ValidShowTableHeightKey(key) && int.TryParse(LoginText(reader.GetValue(1)), out var height) && height is >= 100 and <= 1000)
+                    heights[key.ToUpperInvariant()] = height;
+            }
+            return new ShowTableHeightSettings(context, heights);
+        }, ct);
+
+    private static ApiException MissingShowTableHeightStore()
+        => new(422, "showtable_height_store", "Baza nie udostępnia tabeli ustawień użytkownika z obsługą zapisu wysokości.") { IsUserNotice = true };
+
+    /// <summary>
+    /// The schema cache is used only on MySQL, for the session's own connection info, and for a
+    /// role-0 user without branch-limited navigation.
+    /// </summary>
+    private void EnableReadSchemaCache(DbConnection connection, ReadAuthorization authorization, ConnectionInfo info)
+    {
+        if (connection is not MySqlConnector.MySqlConnection
+            || !ReferenceEquals(info, _connectionInfo)
+            || _applicationSession?.User is not { Role: 0 } || _applicationSession.BranchLimitedNavigation) return;
+        var revision = Interlocked.Read(ref _catalogRevision);
+        var now = _variableCacheClock.GetUtcNow();
+        var cache = _readSchema;
+        // The cache is rebuilt when it belongs to other connection info, the catalog revision
+        // moved, or its 30 seconds have passed.
+        if (cache is null || !ReferenceEquals(cache.Connection, info) || cache.Revision != revision || cache.Expires <= now)
+            _readSchema = cache = new(info, revision, now.AddSeconds(30));
+        authorization.Schema = cache;
+    }
+    private void ClearReadSchemaCache() => _readSchema = null;
+
+    private static ReadSchemaCache? SharedReadSchema(DbConnection connection, DbTransaction? transaction, string database)
+        => transaction is not null && ReferenceEquals(transaction.Connection, connection)
+            && ReadAuthorizations.TryGetValue(transaction, out var authorization)
+            && authorization.Schema is { } cache && cache.Connection.Database == database ? cache : null;
+
+    /// <summary>
+    /// Returns primary-key columns per requested table, taking the transaction memo first, then the
+    /// shared cache, and querying only the remaining tables.
+    /// </summary>
+    private static async Task<Dictionary<string, IReadOnlyList<string>>> ReadSchemaKeysAsync(
+        DbConnection connection, DbTransaction transaction, string database,
+        IReadOnlyList<string> requested, ReadSchemaCache? cache, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        Dictionary<(string Database, string Table), IReadOnlyList<string>>? memo =
+            ReadAuthorizations.TryGetValue(transaction, out var authorization)
+                ? authorization.PrimaryKeys
+                : null;
+        var keys = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
+        var missing = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+        foreach (var table in requested.Distinct(StringComparer.Ordinal))
+        {
+            if (memo is not null && memo.TryGetValue((database, table), out var primary))
+                keys.Add(table, primary);
+            else if (cache is not null && ReadSchemaCache.CanCacheTable(table) && cache.PrimaryKeys.TryGetValue(table, out primary))
+            {
+                if (memo is not null) memo[(database, table)] = primary;
+                keys.Add(table, primary);
+            }
+            else missing.Add(table, []);
+        }
+        if (missing.Count == 0)
+        {
+            using var cacheHit = OperationTrace.Measure("database.showtable-keys-cache-hit");
+            return keys;
+        }
+        using var operation = OperationTrace.Measure("database.showtable-keys");
+        var tables = missing.Keys.ToArray();
+        var tableParameters = tables.Select((_, index) => "@table" + index.ToString(
+            CultureInfo.InvariantCulture)).ToArray();
+        // Each table name is matched both normally and with BINARY so the lookup is case-exact
+        // while the plain comparison can still use the index.
+        var tableFilter = string.Join(" OR ", tableParameters.Select(name =>
+            $"(TABLE_NAME={name} AND BINARY TABLE_NAME=BINARY {name})"));
+        await using var command = CreateCommand(connection, transaction,
+            "SELECT TABLE_NAME,COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE " +
+            "WHERE TABLE_SCHEMA=@database AND BINARY TABLE_SCHEMA=BINARY @database " +
+            "AND CONSTRAINT_NAME='PRIMARY' AND (" + tableFilter + ") ORDER BY TABLE_NAME,ORDINAL_POSITION");
+        BusinessDb.AddWithValue(command.Parameters, "@database", database);
+        for (var index = 0; index < tables.Length; index++)
+            BusinessDb.AddWithValue(command.Parameters, tableParameters[index], tables[index]);
+        await using var reader = await command.ExecuteReaderAsync(ct);
+        while (await reader.ReadAsync(ct)) missing[reader.GetString(0)].Add(reader.GetString(1));
+        // Tables without a primary key still get an empty list in the result but are not memoized,
+        // so a later call queries them again.
+        foreach (var (table, columns) in missing)
+        {
+            var readOnly = columns.AsReadOnly();
+            keys.Add(table, readOnly);
+            if (columns.Count > 0 && memo is not null)
+                memo[(database, table)] = readOnly;
+            // The shared cache is filled only for cacheable tables whose columns it already holds,
+            // and holds at most 512 key entries.
+            if (cache is not null && ReadSchemaCache.CanCacheTable(table) && cache.PrimaryKeys.Count < 512
+                && cache.Columns.ContainsKey(table))
+                cache.PrimaryKeys.TryAdd(table, readOnly);
+        }
+        return keys;
+    }
+}

@@ -1,0 +1,5 @@
+namespace RalroRen.Web.Database;
+
+public sealed partial class DatabaseSession : IAsyncDisposable
+{
+}

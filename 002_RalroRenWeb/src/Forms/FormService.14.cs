@@ -1,0 +1,293 @@
+using System.Data;
+using System.Data.Common;
+using System.Text.Json;
+using System.Xml.Linq;
+using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
+using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Pascal;
+
+namespace RalroRen.Web.Forms;
+
+public sealed partial class FormService
+{
+    public async Task<IReadOnlyDictionary<string, LegacyFieldOptions>> FieldOptionsAsync(
+        string module,string key,string id,SessionFieldOptionsRequest request,CancellationToken ct)
+    {
+        // Validates the request shape before any licence or session work: 1 to 64 field names,
+        // each a valid identifier, a non-null value map, and a row limit between 1 and
+        // CallCenterStepLimit.
+        if(request.Fields is null||request.Fields.Count is<1 or>64||
+            request.Fields.Any(name=>!FormCatalog.ValidIdentifier(name))||request.Values is null||
+            request.Limit is<1 or>CallCenterStepLimit)
+            throw new ApiException(400,"field_options_fields","Niepoprawna lista pól formularza.");
+        var license=await RequireLicense(ct);ValidateId(id,true);
+        var scope=FormSessionScope.From(await rao.GetStatusAsync(ct),module,key,id);
+        using var lease=await _sessions.AcquireAsync(request.SessionId,scope,ct);
+        RequireProgramAccess(lease.Plan.Form,license);
+        // Duplicate field names are collapsed so the count check below compares distinct names
+        // against matched options.
+        var names=request.Fields.Distinct(StringComparer.Ordinal).ToArray();
+        var options=lease.Plan.Options.Where(option=>option.Sources.Any(source=>
+            source.Dependencies.Any(name=>names.Contains(name,StringComparer.Ordinal)))).ToArray();
+        // Each requested name must match exactly one option through its source dependencies; a
+        // name matching none, or options matching more than the distinct names, fails with 404.
+        if(options.Length!=names.Length)throw new ApiException(404,"field_options_missing",
+            "Nie znaleziono pola w bieżącej sesji formularza.");
+        var dependencies=options.SelectMany(option=>option.Sources)
+            .SelectMany(source=>source.Dependencies).ToHashSet(StringComparer.Ordinal);
+        // Client values may only set fields that some selected option depends on, so a request
+        // cannot overwrite unrelated session values.
+        if(request.Values.Keys.Any(name=>!dependencies.Contains(name)))
+            throw new ApiException(400,"field_options_context","Wartości nie należą do zależności opcji formularza.");
+        ValidateRequest(lease.Plan.Form,request.Values);
+        if(lease.Plan.NativeHost){ValidateNativePolicy(lease.Plan.Form,lease.Context,request.Values,null,false);
+            ValidateNativeInput(lease.Plan.Form,request.Values);}
+        // Values are applied to a clone, so the session context itself is never changed by an
+        // options query.
+        var context=FormSessions.Clone(lease.Context);
+        // A null value is stored as an empty string so that predicate compilation always sees a
+        // string.
+        foreach(var pair in request.Values)context.Values[pair.Key]=pair.Value??"";
+        return await rao.QueryAsync(async(c,tx,info,token)=>
+        {
+            var resolved=new Dictionary<LegacyFieldOptionsDefinition,LegacyFieldOptions>();
+            foreach(var option in options)
+            {
+                string? error=null;var rows=new List<IReadOnlyList<string>>();
+                foreach(var source in option.Sources)
+                {
+                    // Sources whose activation condition fails against the merged values are
+                    // skipped and add no rows.
+                    if(!source.ActiveIn(context.Values))continue;
+                    await rao.RequireTableAllowedAsync(source.Table,token,source.AllowGlobal);
+                    var sourceSchema=await Columns(c,tx,info.Database,source.Table,token);
+                    using var diagnosticsIdentity=XmlDiagnosticContext.Bind(source.Where,module,null,
+                        option.Field,null,source.Table);
+                    var predicate=NavigationPredicate.Compile(source.Where.Trim(),source.Table,
+                        sourceSchema.Select(column=>column.Name).ToArray(),context.Values,false);
+                    var hasWhere=!string.IsNullOrWhiteSpace(predicate.Sql);
+                    var sql="SELECT "+string.Join(",",source.Values.Select(value=>F(source.Table,value.Field)))
+                        +" FROM "+F(info.Database)+"."+F(source.Table)+(hasWhere?" WHERE "+predicate.Sql:"")
+                        +" LIMIT "+(request.Limit+1);
+                    await using var command=BusinessDb.Command(sql,c,tx);
+                    foreach(var parameter in predicate.Parameters)BusinessDb.AddWithValue(
+                        command.Parameters,parameter.Name,parameter.Value??DBNull.Value);
+                    await using var reader=await command.ExecuteReaderAsync(token);
+                    while(await reader.ReadAsync(token))rows.Add(Enumerable.Range(0,source.Values.Count)
+                        .Select(index=>reader.IsDBNull(index)?string.Empty:reader.GetValue(index)?.ToString()??string.Empty).ToArray());
+                    // On overflow all rows collected so far for this option, including rows from
+                    // earlier sources, are dropped and the remaining sources are not read.
+                    if(rows.Count>request.Limit){rows.Clear();error="Listy źródłowe są puste lub przekraczają limit 500 rekordów.";break;}
+                }
+                var outputs=new Dictionary<string,OptionOutput>(StringComparer.OrdinalIgnoreCase);
+                IReadOnlyList<string>? selected=null;
+                if(error is null)
+                {
+                    // Filters pick the current row from the list; exactly one match sets the
+                    // outputs, none gives "Brak danych.", and several give an ambiguity error.
+                    var filtered=rows.Where(row=>option.Filters.All(filter=>Matches(row[filter.Index],filter.Value)))
+                        .ToArray();
+                    switch(filtered.Length)
+                    {
+                        case>1:error="Warunki pola wskazują wiele wierszy źródłowych.";break;
+                        case 1:
+                            selected=filtered[0];
+                            for(var index=0;index<option.Outputs.Count;index++)
+                            {
+                                // Output columns come after the first source's value columns in
+                                // each row; with 2 values, output 0 reads column 2, output 1 reads
+                                // column 3.
+                                outputs[option.Outputs[index].Field]=new(selected[option.Sources[0].Values.Count+index],true);
+                            }
+                            break;
+                    }
+                    if(error is null&&selected is null)error="Brak danych.";
+                }
+                // The failure flag is only set when the option asks for null on failure and an
+                // error was recorded.
+                resolved[option]=new(rows.Select(row=>row.ToArray()).ToArray(),outputs,
+                    option.NullOnFailure&&error is not null,error,selected);
+            }
+            // Every requested name gets an entry built from all retained options, not only the
+            // option matched to that name.
+            return (IReadOnlyDictionary<string,LegacyFieldOptions>)names.ToDictionary(name=>name,
+                name=>LegacyFieldOptions.Select(options.Where(option=>option.Retained)
+                    .Select(option=>option.Apply(resolved[option])),[name]),StringComparer.Ordinal);
+        },ct);
+    }
+
+    public async Task<FormFieldPickerResult> FieldPickerAsync(string module,string key,string id,
+        FormFieldPickerRequest request,CancellationToken ct)
+    {
+        var picking=new FieldPickerState{Service=this,Request=request,Module=module,Key=key,Id=id};
+        ValidateId(id,true);
+        picking.License=await RequireLicense(ct);
+        // Search up to 200 characters, offset 0 to 5000 and tab 0 to 31 are accepted; a cancel may
+        // not also carry a selection.
+        if(request.Search is null||request.Search.Length>200||request.Offset is<0 or>5000||
+            request.Tab is<0 or>31||request.Cancelled&&request.SelectedId is not null)
+            throw SourceFieldPicker.Unsupported();
+        picking.Scope=FormSessionScope.From(await rao.GetStatusAsync(ct),module,key,id);
+        using var lease=await _sessions.AcquireAsync(request.SessionId,picking.Scope,ct);
+        picking.Lease=lease;
+        using var parentLease=await AcquireRelatedParentAsync(lease.Parent,ct);
+        picking.ParentLease=parentLease;
+        _modalFlows.RequireIdle(lease.Id);
+        RequireProgramAccess(lease.Plan.Form,picking.License);
+        if(!lease.Plan.Supported||!lease.Plan.NativeHost)throw SourceFieldPicker.Unavailable();
+        ValidateRequest(lease.Plan.Form,request.Values);
+        FormLifecyclePlan.NormalizeSourceInput(lease.Plan.Form,request.Values);
+        ValidateNativePolicy(lease.Plan.Form,lease.Context,request.Values,null,false);
+        ValidateNativeInput(lease.Plan.Form,request.Values);
+        SourceControlEnabled.RequireField(lease.Context,request.Field);
+        var config=ran.ReadFormConfig(lease.Plan.Form);
+        picking.Layout=LegacyFormLayoutCatalog.Parse(config,module,lease.Plan.Form.Table,lease.Plan.Form.Variant);
+        var table=config.Descendants("tables").Elements("table").Single(picking.IsSourceTable);
+        // A button-driven picker must arrive with an empty field name.
+        if(request.Button is not null&&request.Field!="")throw SourceFieldPicker.Unavailable();
+        picking.ListConfigs=new Dictionary<string,XDocument>(StringComparer.Ordinal);
+        picking.Picker=picking.Resolve(table,picking.Layout);
+        picking.Loader=picking.Picker.Loader;
+        if(picking.Loader is not null)
+            SourceFormProgramAccess.Require(rap,rau,picking.License,picking.Loader.Module,new[]{picking.Loader.Table});
+        // The picker built from the current config must equal the one built from the session's
+        // plan, so a form changed since it was opened is rejected.
+        if(picking.Picker.Fingerprint!=picking.Resolve(lease.Plan.SourceTable,lease.Plan.Layout).Fingerprint)
+            throw new ApiException(409,"field_picker_changed","Źródłowy formularz zmienił się. Otwórz go ponownie.");
+        if(request.SelectedId is not null&&request.Fingerprint!=picking.Picker.Fingerprint)
+            throw new ApiException(409,"field_picker_changed","Definicja wyboru zmieniła się. Otwórz Szukaj ponownie.");
+        if(request.Tab>=picking.Picker.Tabs.Count)throw SourceFieldPicker.Unavailable();
+        picking.HookBase=(string?)picking.Picker.Object.Attribute("id")??"default";
+        if(!FormCatalog.ValidIdentifier(picking.HookBase))
+            throw new ApiException(422,"field_picker_hook","Niepoprawny identyfikator zdarzeń okna wyboru: "+picking.HookBase);
+        // Hook names derive from the object id: id "abc" gives "fabcbefore" and "fabc".
+        picking.BeforeHook="f"+picking.HookBase+"before";
+        picking.AfterHook="f"+picking.HookBase;
+        // Native before and after hooks only run when the picker has no loader.
+        picking.HasBefore=picking.Loader is null&&lease.Plan.HasNativeFieldHook(picking.BeforeHook);
+        picking.HasAfter=picking.Loader is null&&lease.Plan.HasNativeFieldHook(picking.AfterHook);
+        picking.BeforeScripts=picking.HasBefore?lease.Plan.NativeFieldHook(picking.BeforeHook,0,false)
+            :Array.Empty<FormPreparedScript>();
+        picking.AfterScripts=picking.HasAfter?lease.Plan.NativeFieldHook(picking.AfterHook,0,false)
+            :Array.Empty<FormPreparedScript>();
+        picking.Initial=request.PickerToken is null&&request.SelectedId is null&&!request.Cancelled;
+        picking.Active=lease.ActivePicker;
+        var active=picking.Active;
+        // A continuing call must present the token of the active picker, for the same source,
+        // fingerprint, session version and plan instance.
+        if(request.PickerToken is not null&&(active is null||active.Token!=request.PickerToken||
+            active.Source!=picking.Picker.Object.Name+":"+picking.HookBase+":"+request.Field+":"+request.Button||
+            active.Fingerprint!=picking.Picker.Fingerprint||active.Version!=lease.Version||
+            !ReferenceEquals(active.Plan,lease.Plan)))
+            throw PickerExpired();
+        // Without a token, a cancel, or a selection on a picker with a loader or hooks, cannot be
+        // trusted and is rejected as expired.
+        if(request.PickerToken is null&&(request.Cancelled||request.SelectedId is not null&&
+            (picking.Loader is not null||picking.HasBefore||picking.HasAfter)))
+            throw PickerExpired();
+        if(request.SmsIds is not null&&(active is null||request.PickerToken is null||
+            request.Fingerprint!=picking.Picker.Fingerprint||request.Tab!=active.ActiveTab||
+            request.SelectedId is not null||request.Cancelled))
+            throw PickerExpired();
+        // A new token is only issued on the first call; later calls reuse the client's token.
+        picking.PickerToken=request.PickerToken??(picking.Initial?Guid.NewGuid().ToString("N"):null);
+        picking.Context=FormSessions.Clone(lease.Context);
+        FormLifecyclePlan.ApplyBulk(picking.Context,picking.ApplyValues);
+        picking.Result=null;
+        picking.Version=lease.Version;
+        picking.OriginalValues=new Dictionary<string,string>(picking.Context.Values,StringComparer.OrdinalIgnoreCase);
+        picking.Runs=new List<HookRun>();
+        picking.NextPicker=null;
+        picking.OriginalBuffers=null;
+        picking.StagedBuffers=null;
+        // Plain paging and searching read only; selecting, cancelling, or opening with a before
+        // hook run inside a mutation that can be checked and restored.
+        if(request.SelectedId is null&&!request.Cancelled&&!(picking.Initial&&picking.HasBefore))
+            await rao.QueryAsync<bool>(picking.ReadAsync,ct);
+        else
+            await rao.MutateAsync<bool>(rap,picking.PickAsync,true,ct,IsolationLevel.ReadCommitted,
+                picking.IsCurrent,null,picking.Restore,null);
+        // The session is only committed on open, select or cancel, so paging never bumps its
+        // version.
+        if(picking.Initial||request.SelectedId is not null||request.Cancelled)
+            lease.Commit(picking.Context,null,picking.Version);
+        // Selecting or cancelling closes the picker; otherwise the state prepared by this call
+        // becomes the active picker.
+        lease.ActivePicker=request.SelectedId is not null||request.Cancelled?null:picking.NextPicker;
+        return picking.Result;
+    }
+
+    internal static async Task<List<(string,string[])>> ReadFieldPickerRowsAsync(DatabaseSession database,
+        Microsoft.Extensions.Configuration.IConfiguration configuration,
+        DbConnection c,DbTransaction? tx,ConnectionInfo info,
+        SourceFieldPicker.Query query,SourceFieldPicker.Column[] columns,PascalExecutionContext context,
+        string? id,FormSessionScope scope,FormFieldPickerRequest request,CancellationToken token)
+    {
+        if(query.LocalDictionary)
+        {
+            if(request.SelectedId is {} dictionaryId)ValidateId(dictionaryId,false);
+            return await SourcePickerDictionaries.ReadAsync(configuration,query,columns,request,token);
+        }
+        foreach(var table in query.Tables)
+            await database.RequireTableAllowedAsync(table,token,query.ReadQuery?.PrimaryTables.Contains(table)
+                ??table.Equals(query.Table,StringComparison.OrdinalIgnoreCase));
+        if(query.ReadQuery is not null)
+            return await ReadPickerSourceQuery(c,tx,query,columns,context,id,scope,request,token);
+        var schema=new Dictionary<string,IReadOnlyList<Column>>();
+        foreach(var table in query.Tables)schema[table]=await Columns(c,tx,info.Database,table,token);
+        // Every referenced column and join field must exist in the live schema before any SQL is
+        // built.
+        if(!HasColumn(schema,query.Table,query.Id)||columns.Any(column=>MissingColumn(schema,column))||
+            query.JoinFields.Any(join=>MissingJoinField(schema,join)))
+            throw SourceFieldPicker.Unsupported();
+        var whereSource=(XObject?)query.Source.Attribute("where")??query.Source;
+        using(XmlDiagnosticContext.Bind(whereSource,scope.Module,null,request.Button??request.Field,null,query.Table))
+        {
+            var predicate=NavigationPredicate.Compile((string?)query.Source.Attribute("where")??"",query.Table,
+                schema[query.Table].Select(col=>col.Name).ToArray(),
+                SourceContextRelation.Values(SourceNavigationFormIdentity.SourceId(id,context),
+                    context.Values.ToDictionary(p=>p.Key,p=>p.Value)),false);
+            // An empty predicate becomes "1=1" so that further conditions can always be appended
+            // with AND.
+            var where=predicate.Sql.Length==0?"1=1":predicate.Sql;
+            await using var command=BusinessDb.Command("",c,tx,30);
+            foreach(var parameter in predicate.Parameters)BusinessDb.AddWithValue(
+                command.Parameters,parameter.Name,parameter.Value??DBNull.Value);
+            if(request.SelectedId is {} selectedId)
+            {
+                ValidateId(selectedId,false);
+                where+=" AND "+SourceFieldPicker.Q(query.Table)+"."+SourceFieldPicker.Q(query.Id)+"=@selected";
+                BusinessDb.AddWithValue(command.Parameters,"@selected",selectedId);
+            }
+            else if(request.Search.Trim().Length>0)
+            {
+                var searchColumns=SourceFieldPicker.SearchColumns(columns,query.Table)
+                    .Select(index=>columns[index]).ToArray();
+                where+=searchColumns.Length==0?" AND 1=0":" AND ("+string.Join(" OR ",searchColumns.Select(col=>
+                    "CAST("+SourceFieldPicker.Q(col.Table)+"."+SourceFieldPicker.Q(col.Name)+" AS CHAR) LIKE @search"))+")";
+                // Backslash is escaped first so the escapes added for % and _ are not doubled;
+                // "a_b" becomes "%a\_b%".
+                BusinessDb.AddWithValue(command.Parameters,"@search","%"+request.Search.Trim().Replace("\\","\\\\")
+                    .Replace("%","\\%").Replace("_","\\_")+"%");
+            }
+            command.CommandText="SELECT "+SourceFieldPicker.Q(query.Table)+"."+SourceFieldPicker.Q(query.Id)+","
+                +string.Join(',',columns.Select(col=>SourceFieldPicker.Q(col.Table)+"."+SourceFieldPicker.Q(col.Name)))
+                +" FROM "+SourceFieldPicker.Q(info.Database)+"."+SourceFieldPicker.Q(query.Table)
+                +" AS "+SourceFieldPicker.Q(query.Table)+query.Joins+" WHERE "+where
+                +" ORDER BY "+SourceFieldPicker.Q(query.Table)+"."+SourceFieldPicker.Q(query.Id)
+                +" DESC LIMIT @limit OFFSET @offset";
+            // 51 rows let the caller detect a further page of 50; a selection asks for 2 so that a
+            // duplicate id shows up.
+            BusinessDb.AddWithValue(command.Parameters,"@limit",request.SelectedId is null?51:2);
+            BusinessDb.AddWithValue(command.Parameters,"@offset",request.SelectedId is null?request.Offset:0);
+            var rows=new List<(string,string[])>();
+            await using var reader=await command.ExecuteReaderAsync(token);
+            while(await reader.ReadAsync(token))
+                rows.Add((PickerValue(reader,0),Enumerable.Range(1,columns.Length)
+                    .Select(index=>PickerValue(reader,index)).ToArray()));
+            return rows;
+        }
+    }
+}

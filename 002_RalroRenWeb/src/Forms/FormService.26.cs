@@ -1,0 +1,616 @@
+using System.Collections.Concurrent;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.IO.Compression;
+using System.Net.Mail;
+using System.Net.NetworkInformation;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using AngleSharp;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using RalroRen.Web.Authorization;
+using RalroRen.Web.Back;
+using RalroRen.Web.Database;
+using RalroRen.Web.Emails;
+using RalroRen.Web.Environment;
+using RalroRen.Web.Files;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Legacy;
+using RalroRen.Web.Modules;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Pascal;
+using RalroRen.Web.Tools;
+using MimeKit;
+using Microsoft.Extensions.AI;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace RalroRen.Web.Forms;
+
+public sealed partial class FormService
+{
+    /// <summary>
+    /// True only for an ordinary sale: document type 0, the given kind, and no status, proforma,
+    /// final, correction or advance link. Each of these counts as empty when it is missing, "" or
+    /// "0".
+    /// </summary>
+    private static bool OrdinarySale(IReadOnlyDictionary<string, string> document, string kind)
+    {
+        return document.GetValueOrDefault("id_dt") == "0" &&
+               document.GetValueOrDefault("id_dl") == kind &&
+               Empty(document.GetValueOrDefault("row_status")) &&
+               Empty(document.GetValueOrDefault("proforma")) &&
+               Empty(document.GetValueOrDefault("koncowa")) &&
+               Empty(document.GetValueOrDefault("id_korektyref")) &&
+               Empty(document.GetValueOrDefault("id_faktury_zal"));
+    }
+    private static bool Empty(string? value) => value is null or "" or "0";
+    private static ApiException ReceiptLinkFailure(string detail) => new(422, "receipt_link_state", detail) { IsValidation = true };
+    /// <summary>
+    /// Resolves the record plugins for one event. The selected product takes precedence over the
+    /// licensed one, and there are no plugins when neither is positive or no script root is set.
+    /// </summary>
+    internal IReadOnlyList<SourceRecordPlugin> PrepareRecordPlugins(XmlForm form, LicenseStatus? license, SourceHttpEffects? effects, string eventName = "RecordAfterSave")
+    {
+        var product = rau?.SelectedId ?? license?.Product;
+        var scriptRoot = ran.ScriptRoot;
+        if (product is not > 0 || string.IsNullOrWhiteSpace(scriptRoot)) return [];
+        var effectiveProduct = product.Value;
+        var productRoot = Path.GetFullPath(Path.Combine(scriptRoot, effectiveProduct.ToString(CultureInfo.InvariantCulture)));
+        var pluginDirectory = Path.Combine(productRoot, "plugins");
+        var installedPlugins = new PluginInstallations(rap).Sources(scriptRoot, product);
+        // Plugins are read only when a plugins folder or an installed plugin exists. A "default"
+        // variant is passed as the empty variant.
+        var pluginPlan = Directory.Exists(pluginDirectory) || installedPlugins.Count > 0
+            ? SourceRecordPlugins.ReadEvent(pluginDirectory, productRoot, form.Table, eventName, "record_plugin",
+                InvoiceFormPascalHost.CreateRuntime(raq), form.Variant == "default" ? "" : form.Variant, installedPlugins)
+            : null;
+        if (effects is not null)
+        {
+            // The plugin state is a SHA-256 of the script hashes sorted case-insensitively by key,
+            // so the same scripts give the same state in any order. "absent" marks a product with
+            // no plugins.
+            var pluginState = pluginPlan is null ? "absent" : Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(pluginPlan.Hashes.OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase))));
+            // Records the plugin source per module, form and event so the effects layer can tell
+            // if it changes between runs.
+            effects.RequireRecordPluginSource($"{form.Module}/{form.Key}/{eventName}", $"{productRoot}|{pluginState}");
+        }
+        return pluginPlan?.Plugins ?? [];
+    }
+    /// <summary>
+    /// Runs plugins in order. The first plugin returning "false" (any case) stops the chain with a
+    /// rejection, and runs recorded so far stay in the list.
+    /// </summary>
+    internal static async Task RunRecordPluginsAsync(IReadOnlyList<SourceRecordPlugin> plugins, PascalExecutionContext context, List<HookRun> runs, string eventName = "RecordAfterSave")
+    {
+        foreach (var plugin in plugins)
+        {
+            var signature = plugin.Script.HookSignatures[plugin.Name];
+            // Every hook argument is passed as an empty string, matching the declared argument
+            // count.
+            var execution = await plugin.Script.ExecuteAsync(plugin.Name, context, Enumerable.Repeat<object?>("", signature.ArgumentCount).ToArray());
+            runs.Add(new HookRun(eventName, plugin.Name, execution.Result));
+            if (execution.Result.Equals("false", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ApiException(422, "record_plugin_rejected", $"Wtyczka zapisu odrzuciła operację: {plugin.Name}. Wycofano zmiany.");
+            }
+            // Checked after each plugin, so the next plugin never starts while native database
+            // work is incomplete.
+            RequireCompletedNativeDatabase(context);
+        }
+    }
+    internal async Task<(byte[] Body, string FileName)> ExportRecordXmlAsync(string module, string key, string id, RecordXmlExportRequest request, CancellationToken ct)
+    {
+        ValidateId(id, false);
+        var license = await RequireLicense(ct);
+        var status = await rao.GetStatusAsync(ct);
+        var scope = FormSessionScope.From(status, module, key, id);
+        using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
+        using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
+        _modalFlows.RequireIdle(lease.Id);
+        var form = lease.Plan.Form;
+        RequireProgramAccess(form, license);
+        return await rao.QueryAsync<(byte[] Body, string FileName)>(async (c, tx, info, ct) =>
+        {
+            await RequirePhysicalKeyCurrentAsync(lease.Context, form, c, tx, info, ct);
+            var parent = await PrepareRelatedParentAsync(lease.Parent, lease, form, id, c, tx, info, license, ct);
+            var fields = await LegacyTableDefinitionCatalog.FieldsAsync(c, tx, info, form.Table, ct);
+            var parentContext = form.Source is { Kind: LegacyFormSourceKind.Query } ? lease.Context : (parent ?? lease.Context);
+            var rows = await QueryLegacyFormSource(c, tx, form, fields, parentContext, id, ct);
+            // Rejects before building any files if there are more than 10,000 rows or the
+            // estimated size is over 8 MiB (8,388,608 bytes). Each row counts its UTF-8 value
+            // bytes, plus its name length, plus 96. For example, 1,000 rows of 8,000 value bytes
+            // with 10-character names come to 8,106,000 bytes, which passes.
+            if (rows.Count > 10_000 || rows.Sum(row => row.Values.Sum(value => UTF8Encoding.UTF8.GetByteCount(value ?? "")) + row.Name.Length + 96L) > 8_388_608L)
+            {
+                throw RecordXmlLimit();
+            }
+            // Export pointers are parsed against the fields the form file actually lists, so a
+            // pointer naming an unlisted field cannot reach the export.
+            var available = (await LegacyFormFieldCatalog.Read(ran.Paths, [form], null).ListFields(form.Path, ct)).Select(field => field.Name).ToArray();
+            var exportPointers = LegacyFormFieldCatalog.Parse(LegacyFormFieldCatalog.Serialize(request.Pointers), available).ToArray();
+            // Each pointer becomes one text file named after its field. The files-list pointer
+            // always maps to "pliki.txt", so two files-list pointers count as a duplicate.
+            var names = exportPointers.Select(pointer => pointer.IsFilesList ? "pliki.txt" : pointer.FieldName + ".txt").ToArray();
+            // Allows at most 8 names, compared case-insensitively, because "Cena.txt" and
+            // "cena.txt" would collide in one archive.
+            if (names.Length > 8 || names.Distinct(StringComparer.OrdinalIgnoreCase).Count() != names.Length)
+            {
+                throw new ApiException(422, "record_xml_names_invalid", "Wskaźniki eksportu muszą mieć dokładnie 8 unikalnych nazw plików XML.");
+            }
+            // Preview only returns a loader. The file contents are read later, after the saved
+            // list sources pass validation below.
+            var source = await _files.PreviewList(exportPointers, info.StorageAlias, id, ct);
+            var saved = LegacyFormFieldCatalog.Parse(form.Fields, available);
+            var savedTypes = new Dictionary<string, LegacyChildFieldKind>(StringComparer.OrdinalIgnoreCase);
+            // Validates every saved list source up front, so an unmapped or oversized list fails
+            // before any child rows are read.
+            foreach (var pointer in saved.Where(pointer => pointer.List))
+            {
+                var sourceName = pointer.ChildNavigationTarget?.ListField ?? pointer.ChildListName!;
+                savedTypes[sourceName] = sourceName == "koncepcje_firma" ? LegacyChildFieldKind.Text : fields.TryGetValue(pointer.FieldName, out var definition) ? definition.ChildKind : LegacyChildFieldKind.Unsupported;
+                // The concept list has no child kind of its own. Its limit is the encoded
+                // checkpoint size, which must stay under 9 MiB (9,437,184 bytes). Other lists are
+                // rejected only when their field definition is missing or unsupported.
+                if (sourceName == "koncepcje_firma" ? LegacyChildFieldCheckpointCodec.Encode(sourceName, parentContext, LegacyChildFieldKind.Unsupported, 0, []).Length >= 9 * 1024 * 1024 : savedTypes[sourceName] == LegacyChildFieldKind.Unsupported)
+                {
+                    throw new ApiException(503, "legacy_list_unavailable", "Zapisane źródło listowe nie ma jeszcze jednego mapowania metadata/restore XML.");
+                }
+            }
+            // Starts from the file contents and is then overwritten per pointer, so a pointer
+            // value replaces a same-named file entry.
+            var related = (await source()).ToDictionary(item => item.Name, item => item.Content, StringComparer.OrdinalIgnoreCase);
+            var pending = lease.Context.PendingChildRowsJson is not null;
+            // Produces the text exported for one pointer. Plain fields come from the table
+            // definitions, and list fields become an encoded checkpoint of their child rows.
+            async Task<string> Saved(LegacyFormFieldPointer pointer)
+            {
+                if (!pointer.List)
+                {
+                    return fields.TryGetValue(pointer.FieldName, out var value) ? value : "";
+                }
+                var sourceName = pointer.ChildNavigationTarget?.ListField ?? pointer.ChildListName!;
+                if (sourceName == "koncepcje_firma")
+                {
+                    var checkpoint = LegacyChildFieldCheckpointCodec.Encode(sourceName, parentContext, LegacyChildFieldKind.Unsupported, 0, []);
+                    // An oversized concept checkpoint is still returned when child rows are
+                    // pending in the session, since those rows are not part of the saved size
+                    // check.
+                    return checkpoint.Length < 9 * 1024 * 1024 || lease.Context.PendingChildRowsJson is not null ? checkpoint : throw new ApiException(413, "child_text_too_large", "Lista koncepcji przekracza bezpieczny limit eksportu");
+                }
+                // The list must still exist in the current form layout. A saved record pointing at
+                // a removed table is reported as stale rather than exported empty.
+                var table = form.ShowTables.SingleOrDefault(known => known.SourceIdentity == sourceName)
+                    ?? throw new ApiException(503, "child_list_stale", "Zapisany rekord zawiera źródło listowe, którego nie ma już w XML");
+                var kind = savedTypes[sourceName];
+                // With pending child rows or in add mode, the saved-row cap passed to the codec is
+                // 0 and the read is bounded by the table's own maximum. Otherwise both use the
+                // table maximum or the saved-row default.
+                return kind == LegacyChildFieldKind.Unsupported
+                    ? throw new ApiException(503, "legacy_list_unavailable", "Zapisane źródło listowe nie ma jeszcze jednego mapowania metadata/restore XML.")
+                    : LegacyChildFieldCheckpointCodec.Encode(sourceName, parentContext, kind,
+                        pending || parentContext.Mode == FormState.Add ? 0 : table.MaxRecords ?? LegacyChildFieldLimits.SavedChildRows,
+                        await LegacyChildTableService.ReadChildren(lease.Plan.Form, table, parentContext, c, tx, info, ct, pending || parentContext.Mode == FormState.Add ? table.MaxRecords : LegacyChildFieldLimits.SavedChildRows, childScopeConfirmed: true));
+            }
+            foreach (var pointer in exportPointers)
+            {
+                // List pointers use the checkpoint, host-value pointers read from the session
+                // context, and anything else falls back to the field value or "".
+                related[pointer.Pointer] = pointer.IsList ? await Saved(pointer) : pointer.IsHostValue ? HostValue(lease.Context, pointer.FieldName) : fields.TryGetValue(pointer.FieldName, out var value) ? value : "";
+            }
+            // Rechecks the 8 MiB total after list checkpoints are added, because those can be much
+            // larger than the row estimate above.
+            if (related.Values.Sum(value => UTF8Encoding.UTF8.GetByteCount(value ?? "")) > 8_388_608L)
+            {
+                throw RecordXmlLimit();
+            }
+            // Entries keep pointer order, so file i in the archive always belongs to pointer i.
+            var items = exportPointers
+                .Select((pointer, index) => (FileName: names[index], Content: related[pointer.Pointer]))
+                .ToArray();
+            // The archive name is built from module, key and id, for example
+            // "sales-invoice-15.zip".
+            var fileName = form.Module + "-" + form.Key + "-" + id + ".zip";
+            // Only the first entry is checked: 42 bytes of fixed overhead plus its UTF-8 name and
+            // content must fit in 32 bits. items is non-empty only if at least one pointer was
+            // requested.
+            var first = items[0].FileName; var firstBytes = UTF8Encoding.UTF8.GetBytes(items[0].Content);
+            if (42UL + (ulong)UTF8Encoding.UTF8.GetByteCount(first) + (ulong)firstBytes.LongLength > uint.MaxValue)
+            {
+                throw RecordXmlLimit();
+            }
+            var body = Zip(items);
+            return (body, fileName);
+        }, ct);
+    }
+    private static ApiException RecordXmlLimit() => new(422, "record_xml_export_limit", "Eksport rekordu przekracza limit 10 000 pozycji lub 8 MB danych XML.");
+    public Task<FormEventResult> EventAsync(string module, string key, string id, FormEventRequest request, CancellationToken ct) => EventCoreAsync(module, key, id, request, ct);
+    /// <summary>
+    /// Runs event segments until no reference work remains. Values from all segments are merged,
+    /// with later segments overwriting earlier keys, and URLs are appended.
+    /// </summary>
+    private async Task<FormEventResult> EventCoreAsync(string module, string key, string id, FormEventRequest request, CancellationToken ct, SaveFormRequest? directSave = null)
+    {
+        FormEventResult result;
+        SourceReferenceFormReply? referenceReply = null;
+        SourceModalFlow? active = null;
+        Dictionary<string, string>? values = null;
+        List<SourceBrowserDocument>? urls = null;
+        string? changedRecordId = null;
+        RelatedParentVersion? relatedParent = null;
+        try
+        {
+            while (true)
+            {
+                result = await EventSegmentAsync(module, key, id, request, ct, referenceReply, directSave);
+                // A first segment with no reference work returns as is. Once merging has started,
+                // even the final segment returns the merged values.
+                if (result.ReferenceWork is null && values is null)
+                {
+                    return result;
+                }
+                values ??= new(StringComparer.OrdinalIgnoreCase);
+                urls ??= [];
+                // Keeps the last non-null record id and related parent seen across segments.
+                changedRecordId = result.RecordId ?? changedRecordId;
+                relatedParent = result.RelatedParent ?? relatedParent;
+                foreach (var pair in result.Values)
+                {
+                    values[pair.Key] = pair.Value;
+                }
+                urls.AddRange(result.ExternalUrls);
+                if (result.ReferenceWork is not { } work)
+                {
+                    return result with { Values = values, ExternalUrls = urls, RecordId = changedRecordId, RelatedParent = relatedParent };
+                }
+                active = work.Flow;
+                // The import stops on request cancellation, owner cancellation, flow cancellation
+                // or source continuation cancellation.
+                using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, work.Owner, work.Flow.ExecutionCancellation, rao.SourceContinuationCancellation);
+                // The source is checked both before the import and inside the owned run, so a form
+                // edited mid-import is rejected.
+                if (!ReferenceSourceCurrent(work))
+                {
+                    throw new ApiException(409, "form_reference_source_changed", "Zmieniono źródła lub zamknięto formularz importu kursów.");
+                }
+                Exception? failure = null;
+                try
+                {
+                    await rba!.RunOwnedAsync(work.Scope, () => ReferenceSourceCurrent(work), cancellation.Token, (c, tx, info, innerCancellation) =>
+                        new ReferenceCurrencyImport(c, tx, rao, info.Database, work.Board, work.RequestJson, innerCancellation, work.Platform, work.Host, work.Network, SourceLexer.SearchEnvironmentVariable, work.GenuineProvider,
+                            SourceHttpPasswordState.Capture(work.Flow.Plan.License), UsersService.RequirePasswordCurrentAsync, ordered => ReceiveRelatedValues(work.SourceLease, ordered)).FetchAsync());
+                }
+                catch (ApiException exception) when (exception.Code.StartsWith("reference_data_", StringComparison.Ordinal))
+                {
+                    failure = SourceReferenceListReply.ForSource(exception, work.Flow.Context);
+                }
+                referenceReply = new SourceReferenceFormReply(work.Flow, failure);
+                id = work.Flow.Scope.RecordId;
+                // The next segment continues the same session, carrying only the flow token.
+                request = new FormEventRequest(result.SessionId, new(), null, null, null, null, null, null, null, null, null, null, null, null, work.Flow.Token, false, null, null, null, null, null, 0);
+            }
+        }
+        catch
+        {
+            // Closes any flow this call started so it does not stay open after a failure, then
+            // rethrows.
+            if (active is not null)
+            {
+                _modalFlows.Finish(active, true);
+            }
+            throw;
+        }
+    }
+    /// <summary>
+    /// The source is current only if the form config matches the origin (formatting ignored), the
+    /// script snapshot matches, and each launched script has exactly the same source hashes in the
+    /// same order.
+    /// </summary>
+    private bool ReferenceSourceCurrent(SourceReferenceFormWork work)
+    {
+        var origin = work.Origin;
+        var form = ran.Get(origin.Form.Module, origin.Form.Key);
+        if (ran.ReadFormConfig(form).ToString(SaveOptions.DisableFormatting) != origin.OwnerSource.ToString(SaveOptions.DisableFormatting))
+        {
+            return false;
+        }
+        var result = Prepare(form, null, null, null, false).Plan;
+        if (!origin.SameScriptSnapshot(result) || work.Flow.OriginalRequest is not { } request)
+        {
+            return false;
+        }
+        var launch = work.Flow.Plan.Scripts;
+        // Direct saves compare the whole script set, while events compare the scripts chosen for
+        // the original request.
+        var current = work.Flow.DirectSave is null ? result.Event(request, work.Flow.Context).Scripts : result.Scripts;
+        return launch.Count == current.Count && launch.Zip(current).All(pair =>
+            pair.First.Script.SourceHashes.Count == pair.Second.Script.SourceHashes.Count
+            && pair.First.Script.SourceHashes.All(item => pair.Second.Script.SourceHashes.GetValueOrDefault(item.Key) == item.Value));
+    }
+    public Task<FormRecord> LoadRelatedAsync(string module, string key, string parentId, RelatedFormRequest request, CancellationToken ct, IReadOnlyDictionary<string, string>? sourceDefaults = null) =>
+        _openingDialogs.Begin(job => LoadRelatedCoreAsync(module, key, parentId, request, job.Cancellation, sourceDefaults, job), rao.SourceContinuationCancellation, ct);
+    private async Task<FormRecord> LoadRelatedCoreAsync(string module, string key, string parentId, RelatedFormRequest request, CancellationToken ct, IReadOnlyDictionary<string, string>? sourceDefaults, SourceOpeningDialogs.Job job)
+    {
+        ValidateId(parentId, false);
+        LicenseStatus license;
+        DatabaseStatus status;
+        FormSessionScope requestedScope;
+        FormSessions.Lease lease;
+        // Retries the acquire while the lease belongs to a rejected opening job. The job is
+        // cleaned up first, and the loop fails if a newer job has replaced it.
+        while (true)
+        {
+            license = await RequireLicense(ct);
+            status = await rao.GetStatusAsync(ct);
+            requestedScope = FormSessionScope.From(status, module, key, parentId);
+            lease = await _sessions.AcquireAsync(request.SessionId, requestedScope, ct);
+            var rejectedJob = _openingDialogs.Unwraps(job, lease.Id);
+            if (rejectedJob is null)
+            {
+                break;
+            }
+            lease.Dispose();
+            // Cleanup must not be cut short by this request's cancellation.
+            var cleanedJob = await _openingDialogs.CompleteRejectedOpenAsync(rejectedJob, status, CancellationToken.None);
+            if (cleanedJob.Id != job.Id && _openingDialogs.RunningJobSupersedes(cleanedJob.Id))
+            {
+                throw new ApiException(409, "source_open_job_stale", "Obsługa otwierania dokumentu została zastąpiona nowszą operacją");
+            }
+        }
+        using (lease)
+        {
+            lease.BindReopenContext(_modalFlows.ReopenContextOrOriginal(lease.Id, request.ReopenToken));
+            FormSessions.Lease? relatedParent = await AcquireRelatedParentAsync(lease.Parent, ct);
+            try
+            {
+                _modalFlows.RequireIdle(lease.Id);
+                var child = lease.Plan.Form;
+                if (!child.AllowAdd)
+                {
+                    throw new ApiException(403, "query_add_not_allowed", "Źródłowy skrypt tego formularza nie pozwala dodawać rekordów");
+                }
+                RequireProgramAccess(child, license);
+                // Adding from a source form works only on a new record (id "0") in exactly the
+                // requested form and scope.
+                if (lease.Scope.Form != requestedScope.Form || lease.Scope.Scope != requestedScope.Scope || lease.Scope.RecordId != "0")
+                {
+                    throw new ApiException(403, "query_add_unsupported_target", "Dodawanie z formularza źródłowego jest dostępne tylko dla rekordu nowego");
+                }
+                var values = PrepareRelatedValues(lease, request.Values);
+                // A profit-awaiting document id is produced only when the values create a linked
+                // add.
+                var childDocumentOpenId = LegacyChildService.AddLinked(child, values) ? LegacyChildService.LinkedDocumentAwaitingProfit(child, values) : null;
+                var plan = lease.Plan;
+                var childEnvironment = FormSourceEnvironment.Create(plan.Form, status, license, rap, feesForCalculation: false);
+                async Task<string> LoadChild(IServiceProvider browserServices, CancellationToken cancellation)
+                {
+                    await using var sourceServices = rao.CreateScope();
+                    return await LegacyChildService.LoadLinkedAsync(child, values, id => LoadRecord(sourceServices, child.Module, child.Key, id, null, license), status,
+                        async (language, c, tx, info, lockCurrent, ownerTransaction) => await lease.Services.RequiredInCurrentAsync<ISqlParameterPreparation>(language).PrepareAsync(c, tx, info, lockCurrent, cancellation).ConfigureAwait(false),
+                        c => c.ForScriptContextAsync(plan.Form.Module, plan.Form.Key),
+                        credentials => credentials.UsePurpose(childEnvironment.Credentials, ServerCredentialPurpose.OnlineDocuments),
+                        passwordState => InvoiceFormPascalHost.ApplyLivePasswordStateAsync(passwordState,
+                            () => UsersService.RequirePasswordCurrentAsync(rao, passwordState.Actor, cancellation)),
+                        browserServices,
+                        cancellation,
+                        calculationSynchronizer: sourceServices.GetRequiredService<ISqlCalculationSynchronizer>());
+                }
+                var form = await LoadTargetForm(plan.Form, lease.Scope.RecordId, values, status, lease, null, LoadChild, () => AttachNativeHostForSourceForm(plan, lease.Context, lease.Scope.RecordId, ct, license), ran, new LegacyFormLayoutCatalog(ran), rao, ct);
+                LegacyChildService.ShowLinkedCalculationPicker(lease.Context, plan.Form, values);
+                var relatedBinding = LegacyChildService.BindRelated(lease, child, values, relatedParent, childDocumentOpenId);
+                // The profit question is asked only for a linked document. This expects the lease
+                // to have a parent.
+                var relatedMessages = childDocumentOpenId is not null && LegacyChildService.ShouldAskProfit(lease.Context, plan.Form, lease.Parent!.Context)
+                    ? form.Messages.Append(LegacyChildService.ProfitQuestion()).ToArray()
+                    : form.Messages.ToArray();
+                // When open-event services are requested, the cached initial state is returned and
+                // the owner restore below is skipped.
+                var openingSessionId = request.OpenEventServices is { } eventServices ? _sessions.RegisterReady(lease, request) : null;
+                if (openingSessionId is not null)
+                {
+                    var reopenToken = _modalFlows.ProjectInitialToken(lease);
+                    var cached = await form.WithReopenInitialAsync(openingSessionId, reopenToken, status.Origin + "/api/form-event-services/");
+                    ApplySourceHttpMode(openingSessionId);
+                    return new FormRecord(openingSessionId, cached.Values, relatedMessages, cached.HookRuns, cached.MenuItems, cached.PlanHash, cached.PhysicalKey, cached.PhysicalKeyName, cached.Content, cached.BackImageUrl, cached.WebScriptEvent, cached.WebScriptMethod, cached.CommandActions, cached.ReopenInitial, relatedBinding);
+                }
+                using var ownerMutex = lease.OwnerMutex;
+                await using var sourceScope = rao.CreateScope();
+                var owner = new FormSourceEventOwner(sourceScope.GetRequiredService<ServiceSourceCookies>(), status, lease.Id);
+                await owner.RestoreIfApplicableAsync(ct);
+                // The reopen context is consumed only after the owner state is restored.
+                lease.ConsumeReopenContext();
+                lease.PreserveModalFlow();
+                var ready = form with
+                {
+                    SessionId = _sessions.RegisterReady(lease, request),
+                    Messages = new[] { "Założono nowy rekord powiązany z formularzem źródłowym" }.Concat(relatedMessages).ToArray(),
+                    ExternalUrls = form.ExternalUrls.Concat(owner.External()).ToArray(),
+                    Modal = owner.Modal(),
+                    RelatedRecordBinding = relatedBinding,
+                };
+                var finalized = ready with { ReopenInitial = await _modalFlows.ProjectExplicitInitialAsync(lease.Id, ready, status.Origin + "/api/form-event-services/") };
+                owner.MarkBodyServed(ready);
+                return finalized;
+            }
+            finally
+            {
+                // The related parent lease is released even when opening fails.
+                if (relatedParent is not null)
+                {
+                    relatedParent.Dispose();
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// A null or no-op change still validates but skips the commit. Null values compare and store
+    /// as "".
+    /// </summary>
+    internal static void ReceiveRelatedValues(FormSessions.Lease lease, Dictionary<string, string>? values)
+    {
+        if (values is null) return;
+        ValidateRelatedValues(lease, values);
+        if (values.All(pair => lease.Context.Values.TryGetValue(pair.Key, out var current) && current == (pair.Value ?? "")))
+        {
+            FormSessions.ValidateState(lease.Context);
+            return;
+        }
+        var candidate = CopyRelatedValues(lease, values);
+        // The live context is updated only with the validated candidate values.
+        foreach (var pair in values) lease.Context.Values[pair.Key] = candidate.Values[pair.Key];
+        lease.Commit(candidate);
+    }
+    private static PascalExecutionContext PrepareRelatedValues(FormSessions.Lease lease, Dictionary<string, string> values)
+    {
+        ValidateRelatedValues(lease, values);
+        return CopyRelatedValues(lease, values);
+    }
+    private static void ValidateRelatedValues(FormSessions.Lease lease, Dictionary<string, string> values)
+    {
+        ValidateRequest(lease.Plan.Form, values);
+        // Purchase-correction input gets its extra validation before normalization.
+        if (InvoiceChildService.IsPurchaseCorrection(lease.Context)) ValidateSavedCorrectionInput(lease.Context, values);
+        FormLifecyclePlan.NormalizeSourceInput(lease.Plan.Form, values);
+        ValidateNativePolicy(lease.Plan.Form, lease.Context, values);
+        ValidateNativeInput(lease.Plan.Form, values);
+    }
+    /// <summary>
+    /// Changes go to a clone, so the live context stays untouched if validation throws.
+    /// </summary>
+    private static PascalExecutionContext CopyRelatedValues(FormSessions.Lease lease, Dictionary<string, string> values)
+    {
+        var candidate = FormSessions.Clone(lease.Context);
+        foreach (var pair in values)
+        {
+            candidate.Values[pair.Key] = pair.Value ?? "";
+        }
+        FormSessions.ValidateState(candidate);
+        return candidate;
+    }
+    private static ApiException PurchaseCorrectionPositionFailure() => new(422, "invoice_purchase_correction_position", "Pozycję korekty zakupu edytuj w buforze bieżącej faktury.");
+    private async Task<FormSessions.Lease?> AcquireRelatedParentAsync(RelatedFormBinding? binding, CancellationToken ct)
+    {
+        return binding is null ? null : await _sessions.AcquireAsync(binding.SessionId, binding.Scope, ct);
+    }
+    private async Task<PascalExecutionContext?> PrepareRelatedParentAsync(RelatedFormBinding? binding, FormSessions.Lease? lease, XmlForm child, string childId, DbConnection c, DbTransaction tx, ConnectionInfo info, LicenseStatus license, CancellationToken ct, bool requireMutation = false, bool lockRows = true)
+    {
+        if (binding is null)
+        {
+            return null;
+        }
+        // The parent lease must hold exactly the scope the child was bound to.
+        if (lease is null || lease.Scope != binding.Scope)
+        {
+            throw new ApiException(409, "child_parent_scope", "Nieprawidłowy kontekst zamówienia dla pozycji.");
+        }
+        RequireProgramAccess(lease.Plan.Form, license);
+        // An empty bound mode skips the check. Otherwise the parent's kind and both calculation
+        // types must still match.
+        if (binding.CalculationMode.Length > 0 && RelatedParentCalculationMode(lease.Context) != binding.CalculationMode)
+        {
+            throw new ApiException(409, "child_parent_changed", "Zmieniono typ lub tryb obliczeń zamówienia. Otwórz ponownie pozycję, aby przeliczyć ją w tym trybie.");
+        }
+        await rao.RequireFormScopeAsync(c, tx, info, binding.Scope.Module, binding.Scope.FormKey, binding.Scope.RecordId, binding.Scope, ct);
+        if (binding.RelationId != SourceNavigationFormIdentity.ParentValue(lease.Context))
+        {
+            throw new ApiException(409, "child_parent_changed", "Klucz relacji rodzica zmienił się. Otwórz pozycję ponownie.");
+        }
+        var layout = new LegacyFormLayoutCatalog(ran).Get(binding.Scope.Module, binding.Scope.FormKey);
+        var source = layout.ShowTables.SingleOrDefault(table => table.SourceIdentity == binding.SourceIdentity)
+            ?? throw new ApiException(409, "child_table_missing", "Tabela pozycji nie należy do tego zamówienia.");
+        var link = LegacyChildTableService.ValidateRelation(layout, source);
+        SourceUnsavedChildren.Require(binding.Scope.RecordId, lease.Plan.Form, source);
+        // An unsaved parent with independent children reads its child parent. Otherwise the parent
+        // is read from the session or the database.
+        var parentValues = binding.Scope.RecordId == "0" && SourceUnsavedChildren.Independent(source)
+            ? await ChildParentAsync(lease, source, c, tx, info, ct, lockRows)
+            : await ReadRelatedParentAsync(lease, c, tx, info, lockRows, ct);
+        // Version checks apply only to saved parents, since an unsaved parent has no stored
+        // version.
+        if (binding.Scope.RecordId != "0" && Version(parentValues) != lease.Version)
+        {
+            throw new ApiException(409, "child_parent_changed", "Zamówienie zmieniło się od otwarcia. Otwórz ponownie zamówienie i jego pozycję.");
+        }
+        // Id "0" means adding a child, and anything else means editing one.
+        var childAction = childId == "0" ? "add" : "edit";
+        if (requireMutation && !LegacyChildActions.Allows(source, childAction))
+        {
+            throw new ApiException(403, "child_action_disabled", "Źródłowa deklaracja buttons nie udostępnia zapisu tej pozycji.");
+        }
+        var targetTable = binding.EditTarget?.TargetTable ?? link.ChildTable;
+        // Blocks the child when its table differs from the link target, or when the form, the
+        // control or the table is disabled ("false" or "0").
+        if (targetTable != child.Table || lease.Context.HostValues.GetValueOrDefault("field:$form:Enabled") is "false" or "0" ||
+                !SourceControlEnabled.Allowed(lease.Context, source.SourceIdentity) || lease.Context.HostValues.GetValueOrDefault($"table:{source.SourceIdentity}:Enabled") is "false" or "0")
+        {
+            throw new ApiException(403, "child_form_disabled", "Źródłowy skrypt zablokował tabelę pozycji tego zamówienia.");
+        }
+        if (binding.EditTarget is not null)
+        {
+            SourceObjectLists.RequireAvailable(lease, source);
+            await RequireRelatedEditTargetAsync(binding, source, childId, c, tx, info, lease.Context.Values.ToDictionary(p => p.Key, p => p.Value), ct, lockRows);
+        }
+        // Returns a clone carrying the native host, so the session parent is not changed.
+        var parentContext = FormSessions.Clone(lease.Context);
+        AttachNativeHost(lease.Plan, parentContext, c, tx, info, binding.Scope.RecordId, ct, license);
+        return parentContext;
+    }
+    private static void RequireRelatedChildValues(RelatedFormBinding? binding, PascalExecutionContext context)
+    {
+        // A new user cart position must keep idr equal to minus the user id. For example, user 12
+        // needs "-12", unless an existing position still has idr "0".
+        if (binding?.Scope is { RecordId: "0" } scope && SourceOperationalForms.UserCart(binding.Scope.Module, binding.Scope.FormKey) &&
+            context.TableName == CartPositionTable && context.Values.GetValueOrDefault("idr") != "-" + scope.UserId &&
+            (context.RecordId == "0" || context.Values.GetValueOrDefault("idr") != "0"))
+        {
+            throw new ApiException(422, "child_record_scope", "Pozycja musi pozostać w koszyku bieżącego użytkownika.");
+        }
+        // The relation must be a canonical integer equal to the parent key. For example, "007"
+        // fails against "7".
+        if (binding?.RelationId is not null && binding.AutoRelationField is { } relationField &&
+            context.Values.TryGetValue(relationField, out var relationInput) &&
+            !(long.TryParse(relationInput, out var relation) && relation.ToString(CultureInfo.InvariantCulture) == binding.RelationId))
+        {
+            throw new ApiException(422, "child_record_scope", $"Pozycja musi zachować źródłowy klucz rodzica: {relationField}.");
+        }
+        if (binding?.CalculationMode is { Length: > 0 } &&
+            context.Values.GetValueOrDefault("id_dokumentu") != (binding.RelationId ?? binding.Scope.RecordId))
+        {
+            throw new ApiException(422, "child_record_scope", "Pozycja musi pozostać przypisana do zamówienia, z którego ją otwarto.");
+        }
+    }
+    private async Task<Dictionary<string, string>> ReadRelatedParentAsync(FormSessions.Lease lease, DbConnection c, DbTransaction tx, ConnectionInfo info, bool locked, CancellationToken ct)
+    {
+        await RequirePhysicalKeyCurrentAsync(lease.Context, lease.Plan.Form, c, tx, info, ct);
+        // Row locks are taken only when locking is requested and the form is not read-only.
+        await RequireResourcePlannerContextAsync(lease.Context, lease.Plan.Form, c, tx, info, ct, locked && !IsReadOnlyForm(lease.Context));
+        await RequireNavigationFormContextAsync(lease.Context, lease.Plan.Form, c, tx, info, ct, locked && !IsReadOnlyForm(lease.Context));
+        return lease.Scope.RecordId == "0"
+            ? lease.Context.Values.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase)
+            : await ReadRecord(c, tx, info.Database, lease.Plan.Form.Table, lease.Scope.RecordId, locked, ct, PhysicalKeyName(lease.Context));
+    }
+    /// <summary>
+    /// Joins the kind and both calculation types, with missing fields as "0". For example, kind 1
+    /// with types 0 and 2 gives "1|0|2".
+    /// </summary>
+    private static string RelatedParentCalculationMode(PascalExecutionContext context)
+    {
+        return string.Join('|', new[] { "id_rodzaj", "typ_obliczen_zakup", "typ_obliczen_sprzedaz" }
+            .Select(field => context.Values.GetValueOrDefault(field, "0")));
+    }
+    private static void RequireUnchangedRelatedParent(PascalExecutionContext? current, PascalExecutionContext? original)
+    {
+        // Any added, removed or changed field counts as a change. A key missing from the original
+        // compares as null.
+        if (current is not null && original is not null && (current.Values.Count != original.Values.Count || current.Values.Any(pair => original.Values.GetValueOrDefault(pair.Key) != pair.Value)))
+        {
+            throw new ApiException(422, "child_parent_write_unsupported", "Skrypt pozycji próbował zmienić pola zamówienia. Ta gałąź wymaga adaptera wspólnego zapisu.");
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System.IO.Compression;
+using System.Text.Json;
+using RalroRen.Web.Csv;
+using RalroRen.Web.Database;
+using RalroRen.Web.Dates;
+using RalroRen.Web.Database.Providers;
+using Microsoft.Extensions.Configuration;
+
+namespace RalroRen.Web.Forms;
+using Navigation;
+using Pascal;
+
+public sealed partial class FormService(FormCatalog catalog, DatabaseSession db, IConfiguration configuration, PascalRuntime runtime,
+    Programs.ProgramSelection programs, FormSessions sessions, NativeSelectionSessions selections, Printing.PrintJobStore jobs)
+{
+    private FormCatalog catalog = catalog;
+    private DatabaseSession db = db;
+    private IConfiguration configuration = configuration;
+    private PascalRuntime runtime = runtime;
+    private Programs.ProgramSelection programs = programs;
+    /// <summary>
+    /// Session leases tie each request to the form scope it was opened with; the version checks
+    /// compare against the lease.
+    /// </summary>
+    private readonly FormSessions _sessions = sessions;
+    private readonly NativeSelectionSessions _selections = selections;
+    private readonly Printing.PrintJobStore _printJobs = jobs;
+    /// <summary>
+    /// Script function name of the stock label hook; it is used both for the hook lookup and to
+    /// pick the context-menu action.
+    /// </summary>
+    private const string StockLabelFunction = "drukujEtykiety";
+    /// <summary>
+    /// Label sheets are offered only when the selection's table equals this name.
+    /// </summary>
+    private const string StockLabelTable = "dk_magazyn";
+}

@@ -1,0 +1,183 @@
+using System.Data.Common;
+using System.Text.Json;
+using RalroRen.Web.Database;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Pascal;
+
+namespace RalroRen.Web.Forms;
+
+public sealed partial class FormService
+{
+    private sealed partial class chr
+    {
+        internal async System.Threading.Tasks.Task<NavigationContextResult> atfg(DbConnection c, DbTransaction tx, ConnectionInfo info, System.Threading.CancellationToken token)
+        {
+            // Licence checks come first, so a read-only or unlicensed session never reaches the
+            // database work.
+            LicenseStatus licenseStatus = await atfa.atev.RequireLicense(token);
+            if (licenseStatus == null)
+            {
+                throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
+            }
+
+            if (licenseStatus.ReadOnly)
+            {
+                throw LicenseService.ReadOnlyFailure();
+            }
+
+            atfa.atev.RequireProgramAccess(lease.Plan.Form, licenseStatus);
+            SourceFormProgramAccess.Require(atfa.atev.rap, atfa.atev.rau, licenseStatus, atfa.module, "dk_u_szkolenia");
+            // Both the form table and the training table must support transactions, since the
+            // script writes within this transaction.
+            await RequireTransactionalTable(c, tx, info.Database, lease.Plan.Form.Table, token);
+            await RequireTransactionalTable(c, tx, info.Database, "dk_u_szkolenia", token);
+            await atfa.atev.ChildParentAsync(lease, source, c, tx, info, token, true);
+            before = await NavigationListActionService.TrainingRows(c, tx, info, atfa.request.SelectedIds, token, atfa.parentId);
+
+            PascalPreparedScript script = atfa.atev.raq.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(atfa.atev.ran.ResolveScript(atfa.module, "uczestnicy_list.pas"), [action.Handler]);
+            // When the only diagnostics are missing sources, the action ends with an informational
+            // message instead of failing.
+            if (PascalMissingSource.OnlyMissing(script.Analysis.Diagnostics))
+            {
+                return new NavigationContextResult(true, false, [new PascalMessage("info", PascalMissingSource.Message(script.Analysis.Diagnostics))]);
+            }
+
+            NavigationTrainingDialog.RequireSource(script, action.Handler);
+            hashes = script.SourceHashes;
+            if (pending != null)
+            {
+                // The prepared script set must match the hashes recorded when the dialog was
+                // opened, both in count and per key; any added, removed or edited source makes the
+                // pending context stale.
+                if (pending.Scripts.Count != hashes.Count || hashes.Any(p => pending.Scripts.GetValueOrDefault(p.Key) != p.Value))
+                {
+                    throw new ApiException(409, "child_context_source_changed", "Skrypt tabeli zmienił się. Otwórz opcję ponownie.");
+                }
+            }
+
+            PascalExecutionContext context = new PascalExecutionContext(new Dictionary<string, string>(), "0", "dk_u_szkolenia", "List");
+            context.LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId);
+            context.HostValues["list:developer"] = (licenseStatus.Developer ? "true" : "false");
+            NavigationTrainingDialog dialog = new NavigationTrainingDialog(context, atfa.request.SelectedIds, action.Handler);
+            target = dialog.Target;
+            FormService.ListVirtualResult virtualResult = null;
+            string dialogToken = atfa.request.DialogToken;
+            if (dialogToken != null)
+            {
+                virtualResult = atfa.atev.TakeListVirtualDialog(dialogToken, scope);
+                // The pending entry is dropped before the accepted check, so a declined dialog
+                // also cannot be replayed with the same token.
+                atfa.atev._childTrainingPending.TryRemove(dialogToken, out _);
+                if (!virtualResult.Accepted)
+                {
+                    return new NavigationContextResult(true, false, Array.Empty<PascalMessage>());
+                }
+
+                // Rows are re-read inside this transaction and fingerprinted again, so edits made
+                // by others while the user was choosing abort the action instead of overwriting
+                // them.
+                if (pending.Rows != NavigationListActionService.TrainingFingerprint(before))
+                {
+                    throw new ApiException(409, "child_context_rows_changed", "Zaznaczone rekordy zmieniły się podczas wyboru. Otwórz opcję ponownie.");
+                }
+            }
+
+            NavigationPascalHost host = new NavigationPascalHost(context, c, tx, info, atfa.request.SelectedIds, true, token, null, dialog.ValidateWrite, atfa.atev.rap, licenseStatus);
+            host.Buffers = new SourceRuntimeBuffers();
+            await atfa.atev.BindSpecializedChildCellsAsync(host, lease, source, atfa.request, action, c, tx, info, licenseStatus, token);
+            dialog.Bind(host, virtualResult);
+            context.Host = host;
+
+            long? auditId = null;
+            if (virtualResult != null)
+            {
+                // An audit id is captured only when a dialog result was supplied; otherwise the
+                // audit records below get a null id.
+                auditId = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, token);
+            }
+
+            // The script receives every selected id as one argument joined with ';', while change
+            // reports below are still written per id.
+            script.ForHooks(action.Handler).Execute(action.Handler, context, [string.Join(';', atfa.request.SelectedIds)]);
+            // The script must have consumed the participants dialog; returning without it breaks
+            // the contract between the handler and the dialog flow.
+            if (!dialog.OpenConsumed)
+            {
+                throw new ApiException(422, "training_dialog_contract", "Funkcja nie zakończyła źródłowego okna uczestników.");
+            }
+
+            // A script can request rollback through this host value; throwing lets the surrounding
+            // transaction be discarded rather than committed.
+            if (context.HostValues.GetValueOrDefault("database:rollbackRequired") == "true")
+            {
+                throw PascalDatabaseHost.SourceAbortFailure(context);
+            }
+
+            Dictionary<string, Dictionary<string, string>> after = await NavigationListActionService.TrainingRows(c, tx, info, atfa.request.SelectedIds, token, atfa.parentId);
+            XmlForm form = atfa.atev.ran.Get(atfa.module, "dk_u_szkolenia:uczestnicy");
+            foreach (string id in atfa.request.SelectedIds)
+            {
+                // Before and after are indexed by every selected id, so each id must be present in
+                // both row sets or the lookup throws.
+                string text = LegacyChangeReports.Changes(form, before[id], after[id]);
+                // Participants with no field changes get neither a change report nor an audit
+                // entry.
+                if (text.Length == 0)
+                {
+                    continue;
+                }
+
+                await LegacyChangeReports.AppendAsync(c, tx, info.Database, atfa.atev.rao.AdministrationUser, "dk_u_szkolenia", id, text, "uczestnicy", token);
+                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, auditId, atfa.atev.rao.AdministrationUser, scope.BranchId, "dk_u_szkolenia", id, "uczestnicy", false, true, token);
+            }
+
+            return new NavigationContextResult(true, host.Refresh, context.Messages.ToArray());
+        }
+    }
+
+    private sealed class chs
+    {
+        public FormService atfe;
+
+        public FormSessions.Lease lease;
+
+        public FormSessionScope scope;
+
+        public LegacyFormShowTable source;
+
+        public ChildContextRequest request;
+
+        public NavigationContextAction action;
+    }
+
+    private sealed partial class cht
+    {
+        public FormService atfg;
+
+        public FormSessions.Lease lease;
+
+        public LegacyFormShowTable source;
+
+        public InvoiceDraftSnapshot invoiceDraft;
+
+        public FormSessionScope scope;
+
+        public NavigationContextAction action;
+
+        public ChildContextRequest request;
+
+        public (string Python, SourceNativeXmlUpdate Update)[] statements;
+
+        public bool onlyHide;
+
+        public IReadOnlyList<Dictionary<string, string>> refreshedRows;
+
+        public Func<NavigationContextAction, bool> atfh;
+
+        internal bool atfj(NavigationContextAction entry)
+        {
+            return entry.Key == action.Key;
+        }
+    }
+}

@@ -1,0 +1,375 @@
+using System.Data.Common;
+using System.Globalization;
+using RalroRen.Web.Attachments;
+using RalroRen.Web.Capture;
+using RalroRen.Web.Core;
+using RalroRen.Web.Database;
+using RalroRen.Web.Database.Legacy;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Pascal;
+namespace RalroRen.Web.Forms;
+public sealed partial class FormService
+{
+    private sealed partial class cjs
+    {
+        internal ValueTask<object?> atmp(
+            PascalExecutionContext state,
+            InvoiceFormPascalHost host,
+            string name,
+            IReadOnlyList<object?> arguments,
+            bool saving)
+        {
+            // Host calls are matched by name ignoring case; a name not handled here falls through
+            // to the async host, then to linked-form opening, then to the synchronous host.
+            if (name.Equals(
+                    "RunAddAttachment",
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                // Attachment editing is refused on read-only forms before any other check, so the
+                // read-only failure wins over the save-context and unsaved-record errors.
+                if (atmc.atlw.atlt.atlm.readOnly)
+                {
+                    throw ReadOnlyFormFailure();
+                }
+                // While a source save hook is running the call cannot pause for user input, so the
+                // script must be continued outside the save.
+                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                {
+                    throw SaveInputContinuationRequired(state.ActiveHostCallSite);
+                }
+
+                // Record id "0" marks a record not yet stored; an attachment needs a saved owner
+                // row.
+                if (state.RecordId == "0")
+                {
+                    throw new ApiException(
+                        422,
+                        "attachment_owner_unsaved",
+                        "Najpierw zapisz rekord, aby dodać załącznik.");
+                }
+
+                // When called from the save path, the save flow is told it is about to wait before
+                // any pause for an answer.
+                if (saving)
+                {
+                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                }
+                // The contractor token is taken from host buffer 701 and stored on the editor
+                // together with the parsed arguments.
+                var editor = SourceAttachmentEditor.Read(
+                    arguments,
+                    atmc.atlw.atlt.atlm.lease.Plan.Form.Table) with
+                {
+                    ContractorToken = Convert.ToString(
+                        host.Invoke(
+                            "GetBuffer",
+                            701m),
+                        CultureInfo.InvariantCulture)
+                };
+                // A missing call site is rejected, because the question has to say where the
+                // script resumes.
+                return atmc.atlw.atlt.atlm.flow.WaitQuestion(
+                editor.Question(state.ActiveHostCallSite ?? throw new ApiException(422, "attachment_editor_context", "Brakuje miejsca źródłowego wywołania załącznika.")));
+            }
+            if (name.Equals(
+                    "SaveForm",
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                // A contract-order form saved with no arguments, not disabled and unchanged since
+                // it was stored returns its existing record id instead of saving again.
+                if (!atmc.atlw.atlt.atlm.readOnly
+                    && atmc.atlw.atlt.atlm.eventPlan.ContractOrder
+                    && arguments.Count == 0
+                    && state.HostValues.GetValueOrDefault(
+                           "field:$form:Enabled")
+                       != "false"
+                    && SourceContractOrder.SavedUnchanged(
+                        atmc.atlw.atlt.atlm.lease.Plan.Form,
+                        state))
+                {
+                    // RecordId is parsed with the invariant culture, so it must be a plain integer
+                    // string; the short-cut only applies when the conditions above hold.
+                    return ValueTask.FromResult<object?>(
+                        long.Parse(
+                            state.RecordId,
+                            CultureInfo.InvariantCulture));
+                }
+                return atmn(arguments);
+            }
+            if (name.Equals(
+                    "InsertNewPage",
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                // Inserting a page is refused on read-only forms, like adding attachments.
+                if (atmc.atlw.atlt.atlm.readOnly)
+                {
+                    throw ReadOnlyFormFailure();
+                }
+                return atmc.atlw.atlt.atlm.atkk.InsertLegacyCreatorPage(
+                    atmc.atlw.atlt.atlm.flow,
+                    state,
+                    atmc.atlw.atlt.atlm.lease.Plan,
+                    atmc.atlw.atlt.atlm.eventPlan,
+                    arguments);
+            }
+
+            // Rate import is handled here only when a reference source is configured; otherwise
+            // the name falls through to the other handlers.
+            if (atmc.atlw.atlt.atlm.atkk.rba is not null
+                && name.Equals(
+                    "ImportujKursy",
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                // Import inside a synchronous save hook is rejected instead of waiting.
+                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                {
+                    throw new ApiException(
+                        422,
+                        "reference_import_save_context",
+                        "Import kursów wewnątrz synchronicznego hooka zapisu wymaga osobnego adaptera.");
+                }
+                if (arguments.Count != 0)
+                {
+                    throw new ApiException(
+                        422,
+                        "reference_import_arguments",
+                        "ImportujKursy nie przyjmuje argumentów.");
+                }
+                // Settings are asked of the database before the save flow is notified and the
+                // import scope is stored.
+                host.Database.SettingsQuestion();
+                if (saving)
+                {
+                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                }
+                // The scope is stored on the session before waiting, so the reference import that
+                // resumes the script can read it.
+                atmc.atlw.atlt.atlm.referenceScope =
+                    atmc.atlw.atlt.atlm.atkk.rao.ReferenceImportScope(
+                        atmc.atlw.atlt.info);
+                return atmc.atlw.atlt.atlm.flow.WaitReference();
+            }
+            // An async host gets the next chance to handle any name not matched above; its result
+            // is returned unchanged.
+            if (state.Host is IPascalAsyncHost asynchronous
+                && asynchronous.TryInvokeAsync(
+                       name,
+                       arguments,
+                       out var asyncResult))
+            {
+                return asyncResult;
+            }
+
+            var hostCallSite = state.ActiveHostCallSite;
+            // Linked forms are opened in a separate step when the call has a site and either this
+            // is the save path, a values-returning open, or the call is not the last host
+            // statement of the only hook.
+            if (NativeFormHandoff.IsOpenFunction(name)
+                && hostCallSite is not null
+                && (saving
+                    || NativeFormHandoff.IsValuesFunction(name)
+                    || !atmc.atlw.atlt.atlm.eventPlan.Scripts.Any(
+                        script => atmc.atlw.atlt.atlm.eventPlan.Hooks.Count == 1
+                            && script.Script.IsTerminalHostStatement(
+                                hostCallSite,
+                                atmc.atlw.atlt.atlm.eventPlan.Hooks[0]))))
+            {
+                // Opening a linked form waits for the user, which a running save hook cannot do.
+                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                {
+                    throw SaveInputContinuationRequired(hostCallSite);
+                }
+                if (saving)
+                {
+                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                }
+                // The scope is copied with the current record id so the opened form links to this
+                // record, and open calls without a parent have their arguments rewritten first.
+                return atmc.atlw.atlt.atlm.flow.Wait(atmc.atlw.atlt.atlm.atkk.ResolveSourceOpen(
+                    atmc.atlw.atlt.atlm.lease.Plan.Form,
+                    atmc.atlw.atlt.atlm.lease.Scope with
+                    {
+                        RecordId = state.RecordId
+                    },
+                    state,
+                    atmc.atlw.atlt.atlm.eventPlan,
+                    SourceFormOpenArguments.IsNoParent(name)
+                        ? SourceFormOpenArguments.NoParent(arguments)
+                        : arguments,
+                    atmc.atlw.atlt.c,
+                    atmc.atlw.atlt.tx,
+                    atmc.atlw.atlt.info,
+                    atmc.atlw.atlt.atlm.license,
+                    atmc.atlw.atlt.token,
+                    atmc.atlw.atlt.atlm.flow.Token,
+                    atmc.atlw.atlt.atlm.lease.Id,
+                    NativeFormHandoff.IsValuesFunction(name),
+                    atmc.atlw.documentOutput));
+            }
+
+            // Other names run on the synchronous host; confirmations and selections it throws are
+            // turned into waits only when the filters below match, and otherwise pass on to the
+            // caller.
+            try
+            {
+                return ValueTask.FromResult<object?>(
+                    state.Host.Invoke(name, arguments));
+            }
+            catch (NativeFormConfirmation confirmation)
+                when (atmc.atlw.atlt.atlm.flow.HasCommittedSegment
+                    || confirmation.Question.InputType == "settings")
+            {
+                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                {
+                    throw SaveInputContinuationRequired(confirmation.Question.Site);
+                }
+                if (saving)
+                {
+                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                }
+                return atmc.atlw.atlt.atlm.flow.WaitQuestion(
+                    confirmation.Question);
+            }
+            catch (NativeFormSelection confirmation)
+                when (atmc.atlw.atlt.atlm.flow.HasCommittedSegment
+                    || atmc.atlw.atlt.atlm.flow.NamedDraftOnly)
+            {
+                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                {
+                    // This site is the caller's call site, while the confirmation branch above
+                    // uses the site carried by the question.
+                    throw SaveInputContinuationRequired(hostCallSite);
+                }
+                if (saving)
+                {
+                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                }
+                return atmc.atlw.atlt.atlm.flow.WaitSelection(
+                    confirmation.Selection);
+            }
+        }
+    
+        /// <summary>
+        /// This entry and the next pass the session context and invoice host with saving false.
+        /// </summary>
+        internal ValueTask<object?> atmq(
+            string name,
+            IReadOnlyList<object?> args) =>
+            atmp(
+                atmc.atlw.atlt.atlm.context,
+                invoiceHost,
+                name,
+                args,
+                false);
+    
+        internal ValueTask<object?> atmr(
+            string name,
+            IReadOnlyList<object?> args) =>
+            atmp(
+                atmc.atlw.atlt.atlm.context,
+                invoiceHost,
+                name,
+                args,
+                false);
+    }
+    private sealed class cjt
+    {
+        public PascalHostCallSite site;
+        
+        public cjs atms;
+
+        /// <summary>
+        /// True only when the plan has exactly one hook and the site is the terminal host statement
+        /// of that hook in this script.
+        /// </summary>
+        internal bool atmt(FormPreparedScript script) =>
+            atms.atmc.atlw.atlt.atlm.eventPlan.Hooks.Count == 1
+                    && script.Script.IsTerminalHostStatement(
+                        site,
+                        atms.atmc.atlw.atlt.atlm.eventPlan.Hooks[0]);
+    }
+    private sealed class cju
+    {
+        public PascalExecutionContext state;
+        
+        public cjs atmu;
+
+        /// <summary>
+        /// Save-path entry: uses the given context, casts its host to InvoiceFormPascalHost and
+        /// passes saving true.
+        /// </summary>
+        internal ValueTask<object?> atmv(
+            string name,
+            IReadOnlyList<object?> args) =>
+            atmu.atmp(
+                state,
+                (InvoiceFormPascalHost)state.Host,
+                name,
+                args,
+                true);
+    }
+    private sealed class cjv
+    {
+        public PascalHostCallSite site;
+        
+        public cjs atmw;
+
+        internal bool atmx(FormPreparedScript script) =>
+            atmw.atmc.atlw.atlt.atlm.eventPlan.Hooks.Count == 1
+                    && script.Script.IsTerminalHostStatement(
+                        site,
+                        atmw.atmc.atlw.atlt.atlm.eventPlan.Hooks[0]);
+    }
+    private sealed partial class cjx
+    {
+        public FormService atna;
+        
+        public string module;
+        
+        public string key;
+        
+        public string id;
+        
+        public PhotoListWrite photo;
+        
+        public SaveFormRequest request;
+        
+        public FormSessions.Lease lease;
+        
+        public LicenseStatus license;
+        
+        public FormSessions.Lease parentLease;
+        
+        public SourceCepikReads saveCepikReads;
+        
+        public SourceRegistryReads saveRegistryReads;
+        
+        public SourceHttpEffects saveHttpEffects;
+        
+        public NativeConfirmationSessions.Reply confirmation;
+        
+        public SourceModalFormValues closedModalValues;
+        
+        public FormLifecyclePlan plan;
+        
+        public FormSessionScope scope;
+        
+        public XmlForm form;
+        
+        public Dictionary<string, string> relatedBefore;
+        
+        public PreparedForm prepared;
+        
+        public PascalExecutionContext relatedParentContext;
+        
+        public Dictionary<string, string> relatedAfter;
+
+        public Func<LegacyFieldOptionsDefinition, bool> atnb;
+
+        /// <summary>
+        /// Selects options that are unsupported and not blocked for this plan.
+        /// </summary>
+        internal bool atnc(LegacyFieldOptionsDefinition o) =>
+            !o.Supported && !FormService.BlockedNativeOption(plan, o);
+    }
+}

@@ -1,0 +1,4 @@
+namespace RalroRen.Web.Forms;
+
+// Caller-owned hit snapshot.
+internal sealed record GlobalSearchHits(IReadOnlyList<GlobalSearchHit> Hits, bool Truncated);

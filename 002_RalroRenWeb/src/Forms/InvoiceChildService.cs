@@ -1,0 +1,628 @@
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using RalroRen.Web.Database;
+using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Pascal;
+using RalroRen.Web.Programs;
+using Microsoft.Extensions.Configuration;
+
+namespace RalroRen.Web.Forms;
+
+
+public sealed partial class InvoiceChildService(
+    FormCatalog forms,
+    DatabaseSession database,
+    IConfiguration configuration,
+    PascalRuntime pascal,
+    FormSessions sessions,
+    InvoiceDraftRows drafts,
+    LicenseService? licenses = null,
+    ProgramSelection? programs = null,
+    FormService? sourceForms = null
+)
+{
+    private readonly NativeConfirmationSessions _hintConfirmations = new();
+    private readonly object _gate = new();
+    private readonly Dictionary<string, ChildState> _children = new(StringComparer.Ordinal);
+    private readonly NativeConfirmationSessions _saveQuestions = new();
+    private readonly NativeConfirmationSessions _pickerQuestions = new();
+    private readonly NativeConfirmationSessions _productQuestions = new();
+
+    public async Task<SourceHintChoices> SearchHintsAsync(
+        string module,
+        string key,
+        string parentId,
+        InvoiceChildProductSearchRequest request,
+        CancellationToken ct
+    )
+    {
+        // The trimmed query must be 1 to 100 characters; a null field, missing value maps or a
+        // field name that is not a valid identifier are rejected before any license or session
+        // work is done.
+        if (
+            request.Values is null
+            || request.ParentValues is null
+            || request.Field is null
+            || !FormCatalog.ValidIdentifier(request.Field)
+            || request.Query is null
+            || request.Query.Trim().Length is < 1 or > 100
+        )
+        {
+            throw new ApiException(
+                400,
+                "source_hint_query",
+                "Podaj pole i od 1 do 100 znaków wyszukiwania."
+            );
+        }
+        var license = await RequireLicense(ct);
+        RequireProgramAccess(module, license);
+        var scope = await ParentScope(module, key, parentId, ct);
+        var lease = await sessions.AcquireAsync(request.SessionId, scope, ct);
+        try
+        {
+            var state = State(request.ChildSessionId, request.SessionId, scope);
+            RequireProgramAccess(lease.Plan.Form, state.Plan.Form, license);
+            RequireMutationAllowed(lease.Context, state.SourceIdentity);
+            RequireMutationAllowed(state.Context, null);
+            var parent = Parent(lease, request.ParentValues);
+            var context = FormSessions.Clone(state.Context);
+            Apply(state.Plan.Form, context, request.Values);
+            var prompt = SourceAutoHints.ReadPrompt(state.Plan, context, request.Field);
+            var query = request.Query.Trim();
+            // The query must match the prompt field's current value after the client's values are
+            // applied; a mismatch means the editor moved on since the search was issued, so the
+            // request is treated as stale.
+            if (context.Values.GetValueOrDefault(prompt.Field)?.Trim() != query)
+            {
+                throw ChildHintChanged();
+            }
+            // These identities are captured before the search so that SelectHintAsync can later
+            // detect that either the line or the parent document changed between search and
+            // selection.
+            var values = SourceAutoHints.ValuesIdentity(context);
+            var parentValues = SourceAutoHints.ValuesIdentity(parent);
+            var rows = await HintOperation(
+                lease,
+                state,
+                parent,
+                context,
+                prompt,
+                license,
+                async _ =>
+                {
+                    var result = SourceAutoHints.Search(state.Plan, context, prompt, query);
+                    // The parent's identity is checked again inside the database operation, so a
+                    // parent change made while the search ran also yields the "hint changed"
+                    // conflict.
+                    if (SourceAutoHints.ValuesIdentity(parent) != parentValues)
+                    {
+                        throw ChildHintChanged();
+                    }
+                    return await Task.FromResult(result);
+                },
+                readOnly: true,
+                ct
+            );
+            // State is replaced only after the search succeeded; on any exception the stored
+            // context and the previous selection stay untouched because the search ran against a
+            // clone.
+            state.Context = context;
+            state.HintSelection = new ChildHintSelection(
+                prompt,
+                query,
+                values,
+                parentValues,
+                rows,
+                DateTimeOffset.UtcNow.AddMinutes(5)
+            );
+            lease.Commit(parent);
+            return new SourceHintChoices(
+                [.. rows.Select(row => row.Public)],
+                rows.Count >= 20
+            );
+        }
+        finally
+        {
+            lease.Dispose();
+        }
+    }
+
+    public async Task<InvoiceChildResult> SelectHintAsync(
+        string module,
+        string key,
+        string parentId,
+        SourceChildHintSelectRequest request,
+        CancellationToken ct
+    )
+    {
+        // A choice id must be exactly 48 hex characters, the length of the 24 random bytes used
+        // for ids rendered as hex; anything else is answered like a stale selection rather than as
+        // a bad request.
+        if (
+            request.Values is null
+            || request.ParentValues is null
+            || request.ChoiceId is null
+            || request.ChoiceId.Length != 48
+            || !request.ChoiceId.All(Uri.IsHexDigit)
+        )
+        {
+            throw ChildHintChanged();
+        }
+        var license = await RequireLicense(ct);
+        RequireProgramAccess(module, license);
+        var scope = await ParentScope(module, key, parentId, ct);
+        var lease = await sessions.AcquireAsync(request.SessionId, scope, ct);
+        try
+        {
+            var state = State(request.ChildSessionId, request.SessionId, scope);
+            RequireProgramAccess(lease.Plan.Form, state.Plan.Form, license);
+            RequireMutationAllowed(lease.Context, state.SourceIdentity);
+            RequireMutationAllowed(state.Context, null);
+            var selection = state.HintSelection;
+            if (selection is null || selection.Expires <= DateTimeOffset.UtcNow)
+            {
+                throw ChildHintChanged();
+            }
+            // Only rows that can take focus are selectable; when an ordinal is given it must match
+            // too, and a duplicate or missing match throws instead of picking one.
+            var choice =
+                selection
+                    .Rows.SingleOrDefault(row =>
+                        row.TakesFocusRow
+                        && row.Public.Id == request.ChoiceId
+                        && (request.ChoiceOrdinal is null || row.Ordinal == request.ChoiceOrdinal)
+                    )
+                ?? throw ChildHintChanged();
+            var parent = Parent(lease, request.ParentValues);
+            var context = FormSessions.Clone(state.Context);
+            Apply(state.Plan.Form, context, request.Values);
+            // The prompt, the line values and the parent values must all equal what was recorded
+            // at search time; otherwise the listed rows may no longer fit and the user must search
+            // again.
+            if (
+                SourceAutoHints.ReadPrompt(state.Plan, context, selection.Prompt.Field)
+                    != selection.Prompt
+                || SourceAutoHints.ValuesIdentity(context) != selection.Values
+                || SourceAutoHints.ValuesIdentity(parent) != selection.ParentValues
+            )
+            {
+                throw ChildHintChanged();
+            }
+            var runs = new List<HookRun>();
+            var confirmationRequest = new FormEventRequest(
+                request.SessionId,
+                request.Values,
+                selection.Prompt.Field,
+                ConfirmationToken: request.ConfirmationToken,
+                ConfirmationAnswer: request.ConfirmationAnswer,
+                InputAnswer: request.InputAnswer,
+                InputCancelled: request.InputCancelled,
+                ClientId: $"child-hint:{request.ChildSessionId}:{request.ChoiceId}"
+            );
+            // Take consumes any answer the client sent for an earlier question; the same object is
+            // passed to the script so it can read answered questions instead of asking again.
+            var confirmation = _hintConfirmations.Take(confirmationRequest, lease);
+            try
+            {
+                await HintOperation(
+                    lease,
+                    state,
+                    parent,
+                    context,
+                    selection.Prompt,
+                    license,
+                    async bind =>
+                    {
+                        choice.Bind(bind);
+                        await state.Plan.RunSourceHintAsync(
+                            context,
+                            selection.Prompt,
+                            choice.Values,
+                            new PascalSourceEventOptions(
+                                runs,
+                                ContinueOnError: true,
+                                NativeConfirmations: confirmation
+                            )
+                        );
+                        return true;
+                    },
+                    readOnly: false,
+                    ct
+                );
+            }
+            catch (NativeFormConfirmation native)
+            {
+                return new InvoiceChildResult(
+                    false,
+                    state.RowId,
+                    state.Version,
+                    new Dictionary<string, string>(),
+                    new Dictionary<string, string>(),
+                    [],
+                    []
+                )
+                {
+                    ConfirmationRequested = _hintConfirmations.Issue(
+                        confirmationRequest,
+                        lease,
+                        native.Question,
+                        confirmation
+                    ),
+                };
+            }
+            state.Context = context;
+            // A selection is single-use: clearing it forces a fresh search before the next choice.
+            state.HintSelection = null;
+            lease.Commit(parent);
+            return new InvoiceChildResult(
+                false,
+                state.RowId,
+                state.Version,
+                Values(context),
+                Values(parent),
+                runs,
+                context.Messages.ToArray()
+            )
+            {
+                HostEffects = FormHostEffects.Project(context),
+                ScriptButtons = state.Plan.Buttons(context),
+            };
+        }
+        finally
+        {
+            lease.Dispose();
+        }
+    }
+
+    private async Task<T> HintOperation<T>(
+        FormSessions.Lease lease,
+        ChildState state,
+        PascalExecutionContext parent,
+        PascalExecutionContext context,
+        SourceAutoHints.Prompt prompt,
+        LicenseStatus license,
+        Func<Action<bool>, Task<T>> action,
+        bool readOnly,
+        CancellationToken ct
+    )
+    {
+        // The draft snapshot decides the relation id: a document already saved has no draft
+        // relation, so both contexts get null in that case.
+        var snapshot = drafts.Snapshot(lease.Id, lease.Scope);
+        context.DraftRelationId = snapshot.ExistingDocument ? null : snapshot.RelationId;
+        parent.DraftRelationId = context.DraftRelationId;
+        var result = await database.MutateAsync(
+            configuration,
+            async (connection, transaction, _, _) =>
+            {
+                context.Host = new InvoiceChildPascalHost(
+                    connection,
+                    transaction,
+                    drafts,
+                    snapshot,
+                    context,
+                    "child-hint",
+                    license,
+                    widget => context.CaptureControl(widget),
+                    manager =>
+                    {
+                        // If the picker manager would need a question, the whole transaction is
+                        // rolled back, because a hint operation has no way to ask it.
+                        if (_pickerQuestions.Required(manager))
+                        {
+                            throw new TransactionRollbackException(new ApiException(500, ""));
+                        }
+                    },
+                    result => Child(
+                        connection,
+                        transaction,
+                        lease,
+                        state,
+                        parent,
+                        result,
+                        license,
+                        false
+                    ),
+                    child => Ordered(connection, transaction, child).GetAwaiter().GetResult(),
+                    address => drafts.OpenPaymentSettlement(
+                        connection,
+                        transaction,
+                        snapshot,
+                        address
+                    )
+                );
+                return await action(_ => { });
+            },
+            true,
+            ct,
+            IsolationLevel.ReadCommitted,
+            () => false
+        );
+        // Hosts hold the connection and transaction, so they are cleared once the database
+        // operation returns; the contexts outlive it in the stored child state.
+        context.Host = null;
+        parent.Host = null;
+        // The record id is reset to the edited row id after the scripts ran, so whatever a script
+        // set there does not survive; zero means a new line.
+        context.RecordId = state.RowId.ToString(CultureInfo.InvariantCulture);
+        return result;
+    }
+
+    private static ApiException ChildHintChanged() =>
+        new(
+            409,
+            "source_hint_changed",
+            "Podpowiedzi lub pozycja zmieniły się. Wyszukaj i wybierz ponownie."
+        );
+
+    public async Task KeepAliveAsync(
+        string module,
+        string key,
+        string id,
+        string sessionId,
+        CancellationToken ct
+    )
+    {
+        // Without a connected database and an application session there is no scope to match, so
+        // the keep-alive is silently ignored.
+        var status = await database.GetStatusSnapshotAsync(ct);
+        if (!status.Connected || status.ApplicationSession is null)
+        {
+            return;
+        }
+
+        var scope = FormSessionScope.From(status, module, key, id);
+        lock (_gate)
+        {
+            // Purge runs first so that expired children are removed instead of being refreshed by
+            // this call.
+            Purge();
+
+            // Only children opened from this parent session and the same form scope are refreshed;
+            // other windows keep their own timers.
+            foreach (
+                var child in _children.Values.Where(child =>
+                    child.ParentSession == sessionId && child.Scope == scope
+                )
+            )
+            {
+                child.LastUsed = DateTimeOffset.UtcNow;
+            }
+        }
+    }
+
+    public async Task<InvoiceChildRecord> OpenAsync(
+        string module,
+        string key,
+        string parentId,
+        InvoiceChildOpenRequest request,
+        CancellationToken ct
+    )
+    {
+        var license = await RequireLicense(ct);
+        RequireProgramAccess(module, license);
+        var scope = await ParentScope(module, key, parentId, ct);
+        var lease = await sessions.AcquireAsync(request.SessionId, scope, ct);
+        try
+        {
+            var parent = Parent(lease, request.ParentValues);
+            var definition = Definition(lease.Plan, request.SourceIdentity, parent);
+            // Purchase corrections may be edited only when the source definition explicitly allows
+            // the "edit" action.
+            if (IsPurchaseCorrection(parent) && !LegacyChildActions.Allows(definition, "edit"))
+            {
+                throw new ApiException(
+                    403,
+                    "child_edit_disabled",
+                    "Źródłowy XML nie udostępnia edycji tej pozycji."
+                );
+            }
+            RequireMutationAllowed(lease.Context, definition.SourceIdentity);
+            // The child form is chosen by the definition's idname attribute, falling back to
+            // "default", under the dk_faktury_pr: prefix.
+            var childForm = forms.Get(
+                module,
+                "dk_faktury_pr:"
+                    + definition.QueryAttributes.GetValueOrDefault("idname", "default")
+            );
+            var source = forms.ReadFormConfig(childForm);
+            RequireProgramAccess(lease.Plan.Form, childForm, license);
+            var runtime = InvoiceFormPascalHost.CreateRuntime(pascal);
+            var plan = new FormLifecyclePlan(childForm, source, runtime);
+            if (!plan.Supported)
+            {
+                throw new ApiException(
+                    422,
+                    "pascal_unsupported",
+                    string.Join(" ", plan.Diagnostics.Take(5))
+                );
+            }
+            var snapshot = drafts.Snapshot(request.SessionId, scope);
+            // Adding a new line (row id 0) to an already saved document needs the snapshot's
+            // explicit permission.
+            if (snapshot.ExistingDocument && request.RowId == 0 && !snapshot.AllowSavedAdd)
+            {
+                throw new ApiException(
+                    422,
+                    "invoice_saved_add_unsupported",
+                    "Dodanie pozycji zapisanej korekty wymaga osobnej obsługi powiązania z podstawą."
+                );
+            }
+            if (request.RowId == 0 && !LegacyChildTableService.SourceAllowsAdd(definition))
+            {
+                throw new ApiException(
+                    403,
+                    "child_add_disabled",
+                    "Źródłowy formularz nie pozwala dodawać pozycji."
+                );
+            }
+            parent.DraftRelationId = snapshot.ExistingDocument ? null : snapshot.RelationId;
+            // Row id 0 means a new line; any other id must exist exactly once in the draft
+            // snapshot or the request fails with 404.
+            InvoiceDraftRow? row =
+                request.RowId == 0
+                ? null
+                : snapshot.Rows.SingleOrDefault(item => item.RowId == request.RowId)
+                    ?? throw new ApiException(
+                        404,
+                        "invoice_draft_missing",
+                        "Nie znaleziono tej pozycji w otwartej fakturze."
+                    );
+            var runs = new List<HookRun>();
+            var clearPlugins =
+                sourceForms?.PrepareRecordPlugins(childForm, license, null, "fonClearRecord")
+                ?? [];
+            var childLayout = plan.Layout;
+            string? storedPrintVersion = null;
+            // Loading runs in a transaction that is always rolled back, so scripts run while the
+            // line loads cannot persist database changes.
+            var context = await database.RollbackInvoiceDraftAsync(
+                configuration,
+                async (connection, transaction, _, _) =>
+                {
+                    var context = new PascalExecutionContext(plan.Form)
+                    {
+                        Host = new InvoiceChildPascalHost(
+                            connection,
+                            transaction,
+                            drafts,
+                            snapshot,
+                            null,
+                            "child-load",
+                            license,
+                            null,
+                            default,
+                            _ => { },
+                            (_, _) => true,
+                            _ => { },
+                            (child, _) =>
+                                Ordered(connection, transaction, child).GetAwaiter().GetResult()
+                        )
+                        {
+                            DraftRelationId = snapshot.ExistingDocument
+                                ? null
+                                : snapshot.RelationId,
+                        },
+                    };
+                    // The aggregate rows are every draft row plus the edited or seeded row
+                    // appended at the end, so for an edited row its values appear twice in this
+                    // list.
+                    var rows = snapshot
+                        .Rows.Select(item => item.Values)
+                        .Append(row?.Values ?? Seed(childForm, snapshot))
+                        .ToArray();
+                    context.SetVariable("NR_REL", snapshot.RelationId);
+                    foreach (var plugin in clearPlugins)
+                    {
+                        sourceForms!.InvokeRecordPlugin(context, plugin);
+                    }
+                    InvoiceDraftFields.RefreshComputedLookups(plan.Form, context);
+                    InvoiceDraftFields.ComputeColumnAggregates(plan.Form, context, rows);
+                    plan.BeginRecordLoad(context);
+                    plan.EnsureLoaded(context, runs);
+                    // The defaults block runs only for a line with no record id (null or "0") that
+                    // does not exist yet; writes made to application state there are discarded
+                    // afterwards.
+                    if (context.Host?.RecordId is null or "0" && row?.Exists != true)
+                    {
+                        context.SetVariable("NR_REL", snapshot.RelationId);
+                        InvoiceDraftFields.CopyWriteOnlyDefaults(plan.Form, context);
+                        InvoiceDraftFields.AssignMembers(plan.Form, context);
+                        InvoiceDraftFields.RefreshComputedLookups(plan.Form, context);
+                        plan.Form.Controls[InvoiceDraftFields.ColumnTotalsTable] = rows;
+                        InvoiceDraftFields.ComputeColumnAggregates(plan.Form, context, rows);
+                        context.DiscardApplicationWrites();
+                    }
+                    // The stored print version is exposed only when the loaded values match the
+                    // current version; otherwise it is null.
+                    storedPrintVersion = InvoiceDraftFields.MatchingCurrentVersion(context)
+                        ? snapshot.LastPrintVersion
+                        : null;
+                    InvoiceDraftFields.PublishVersionState(
+                        context,
+                        snapshot.Version,
+                        storedPrintVersion
+                    );
+                    plan.FinishFirstDataLoad(context);
+                    plan.NotifyRecordLoaded(context);
+                    plan.PublishHostState(context);
+                    return context;
+                },
+                ct
+            );
+            context.Host = null;
+            parent.Host = null;
+            // 24 random bytes give a 48-character hex session id, which is the format
+            // SelectHintAsync checks for choice ids too.
+            var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+            var state = new ChildState(
+                request.SessionId,
+                scope,
+                plan,
+                source,
+                context,
+                request.RowId,
+                row?.Version,
+                definition.SourceIdentity
+            )
+            {
+                StoredPrintVersion = storedPrintVersion,
+            };
+            var productSelectionSupported = ProductSelectionAvailable(state, license);
+            lock (_gate)
+            {
+                Purge();
+                // At most 128 child editors are held at once after purging; the 129th open is
+                // refused with 429 until older windows close or expire.
+                if (_children.Count >= 128)
+                {
+                    throw new ApiException(
+                        429,
+                        "invoice_child_limit",
+                        "Zamknij wcześniejsze okna pozycji przed otwarciem następnego."
+                    );
+                }
+                _children.Add(id, state);
+            }
+            // The parent lease is committed only after the child is registered, so a refused open
+            // leaves the parent session unchanged.
+            lease.Commit(parent);
+            var record = new FormRecord(
+                childForm,
+                request.RowId.ToString(CultureInfo.InvariantCulture),
+                Values(context),
+                row?.Version,
+                true,
+                [],
+                [.. plan.Scripts.SelectMany(script => script.Script.Analysis.AvailableHooks).Distinct(StringComparer.OrdinalIgnoreCase)]
+            )
+            {
+                SessionId = id,
+                LifecycleHooks = runs,
+                Messages = context.Messages.ToArray(),
+                HostEffects = FormHostEffects.Project(context),
+                NativeHost = true,
+                ScriptButtons = plan.Buttons(context),
+                EventBindings = plan.Events(context),
+            };
+            return new InvoiceChildRecord(id, record, childLayout, request.RowId, row?.Version)
+            {
+                ProductSelectionSupported = productSelectionSupported,
+                ParentValues = SourcePrivateFields.Project(
+                    lease.Plan.Form,
+                    Values(parent)
+                ),
+            };
+        }
+        finally
+        {
+            lease.Dispose();
+        }
+    }
+
+}

@@ -1,0 +1,852 @@
+using System.Data;
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using RalroRen.Web.Config;
+using RalroRen.Web.Database;
+using RalroRen.Web.Pascal;
+
+namespace RalroRen.Web.Forms;
+
+public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsyncHostObject
+{
+    /// <summary>
+    /// Rewrites draft-relation conditions in script SQL so they point at the real relation id. Only
+    /// comparisons outside quoted literals are touched; a match is accepted only when the next
+    /// token ends the condition (end of text, ")", ",", or a clause or join keyword).
+    /// </summary>
+    internal static string RemapDraftSql(
+        string sql,
+        string userId,
+        long? draftRelationId,
+        string draftTable,
+        string draftField = "id_dokumentu")
+    {
+        // No draft relation means there is nothing to remap, so the SQL comes back unchanged.
+        if (draftRelationId is null) return sql;
+        // A private draft id must be negative and the user id must parse as a positive integer,
+        // because the placeholder in the SQL is the negated owner id.
+        if (draftRelationId is >= 0 ||
+            !long.TryParse(userId, NumberStyles.None, CultureInfo.InvariantCulture, out var ownerId) ||
+            ownerId <= 0)
+        {
+            throw Failure("Niepoprawna tożsamość prywatnego szkicu faktury.");
+        }
+        // References are collected first, so a qualified match can be checked against its alias
+        // and an unqualified one can be refused when the target is ambiguous.
+        var references = DraftSqlReferences(sql, draftTable);
+        if (!references.Tables.Contains(draftTable)) return sql;
+        // Rewriting "id" would change the draft row's own key rather than its link, so only a
+        // separate valid relation column is accepted.
+        if (!FormCatalog.ValidIdentifier(draftField) ||
+            draftField == "id")
+        {
+            throw Failure("Niepoprawna kolumna powiązania prywatnego SQL.");
+        }
+        // The pattern matches "field = -ownerId", allowing leading zeros and an optional table or
+        // alias qualifier, and also "field < 0" and "field <= 0". For owner 42 it matches
+        // "t.id_dokumentu = -042" but not "id_dokumentu = -4201", because the lookahead forbids
+        // further digits or a dot.
+        var pattern = @"(?<![A-Za-z0-9_])" +
+            @"(?:(?<qual>`?[A-Za-z_][A-Za-z0-9_]*`?)\s*\.\s*)?`?" +
+            Regex.Escape(draftField) + @"`?\s*" +
+            $@"(?<op>=\s*-\s*0*{ownerId.ToString(CultureInfo.InvariantCulture)}|<=?\s*0)" +
+            @"(?![0-9.])" +
+            @"(?=\s*(?:$|\)|,|WHERE\b|AND\b|OR\b|GROUP\b|ORDER\b|LIMIT\b|" +
+            @"JOIN\b|STRAIGHT_JOIN\b|LEFT\b|RIGHT\b|INNER\b|CROSS\b|NATURAL\b))";
+        // Every matched comparison becomes "= draftRelationId". A range test such as "< 0" is
+        // narrowed to exact equality as well.
+        var replacement = draftRelationId.Value.ToString(
+            CultureInfo.InvariantCulture);
+        var builder = new StringBuilder();
+        var start = 0;
+        // The loop runs to sql.Length inclusive, so the unquoted tail after the last literal is
+        // still passed through the regex.
+        for (var index = 0; index <= sql.Length; index++)
+        {
+            var quoted = index == sql.Length ||
+                sql[index] == '\'' || sql[index] == '"';
+            // The text before each quote is rewritten; the quoted token itself is then copied
+            // unchanged.
+            if (quoted)
+            {
+                var chunk = sql[start..index];
+                builder.Append(Regex.Replace(chunk, pattern,
+                    match =>
+                    {
+                        var qualifier = match.Groups["qual"]
+                            .Value.Trim('`');
+                        // A qualified match is rewritten only when its alias resolves to the draft
+                        // table. A null alias entry marks an ambiguous mapping and is refused.
+                        if (qualifier.Length > 0)
+                        {
+                            if (!references.Aliases.TryGetValue(
+                                    qualifier, out var value) ||
+                                value is null)
+                            {
+                                throw Failure(
+                                    "Niejednoznaczny kwalifikator pola pozycji szkicu: " +
+                                    qualifier + ". Wymagane jednoznaczne powiązanie tabeli lub projekcji.");
+                            }
+                            if (!value.Value)
+                                return match.Value;
+                        }
+                        else if (references.Tables.Count != 1 ||
+                            references.OwnReferences != 1 ||
+                            references.Aliases.Values.Any(
+                                value => value is null))
+                        {
+                            throw Failure(
+                                "Niejednoznaczny warunek pozycji szkicu dokumentu.");
+                        }
+                        // Text up to the operator is kept, so the qualifier and backticks stay as
+                        // written and only the comparison changes.
+                        var operatorOffset = match.Groups["op"].Index -
+                            match.Index;
+                        return match.Value[..operatorOffset] + "=" +
+                            replacement;
+                    }, RegexOptions.IgnoreCase |
+                       RegexOptions.CultureInvariant));
+                if (index == sql.Length) break;
+                var tokenStart = index;
+                var quote = sql[index++];
+                while (index < sql.Length)
+                {
+                    // A backslash skips the next character, so an escaped quote does not end the
+                    // literal.
+                    if (sql[index] == '\\')
+                    {
+                        index += 2;
+                    }
+                    else if (sql[index++] == quote)
+                    {
+                        // A doubled quote is an escaped quote inside the literal, so scanning
+                        // continues.
+                        if (index >= sql.Length || sql[index] != quote)
+                            break;
+                        index++;
+                    }
+                }
+                // Math.Min guards an unterminated literal, or a trailing backslash that pushed
+                // index past the end.
+                builder.Append(sql[
+                    tokenStart..Math.Min(index, sql.Length)]);
+                start = index;
+                // Decremented because the for loop increments again; the next character is then
+                // examined as the possible start of another quote.
+                index--;
+            }
+        }
+        return builder.ToString();
+    }
+    /// <summary>
+    /// Bindings are cached per state string instance; a reference check skips the rebuild when the
+    /// same state object is passed again.
+    /// </summary>
+    private void LoadTypedDraftBindings(string state)
+    {
+        if (ReferenceEquals(state, _typedDraftState)) return;
+        var draft = SourceFormDraft.Get(tef);
+        _typedDraftState = state;
+        _typedDraftOwner = draft.ParentTable;
+        _typedDraftRelation = draft.RelationId;
+        // Only bindings that keep stored rows are kept as SQL bindings, with duplicate table and
+        // field pairs removed.
+        _typedDraftSqlBindings = draft.Bindings
+            .Where(binding => binding.RetainsStoredRows)
+            .Select(binding => (binding.Table, binding.Field))
+            .Distinct().ToArray();
+        _typedDraftBindings = new(StringComparer.OrdinalIgnoreCase);
+        foreach (var relation in draft.Tables.Concat(
+                     draft.Relations is null ? Array.Empty<SourceDocumentDraft>()
+                         : [draft.Relations]))
+        {
+            var field = relation.NamedRelationField;
+            // Only relations that share the draft's own relation id are mapped, keyed as
+            // "table.field" without regard to case.
+            if (field is not null &&
+                relation.RelationId == draft.RelationId)
+            {
+                _typedDraftBindings[relation.ChildTable + "." + field] =
+                    relation.RelationId;
+            }
+        }
+    }
+    /// <summary>
+    /// Maps a value equal to the negated user id onto the real draft relation id. Any other value
+    /// is returned unchanged.
+    /// </summary>
+    internal string RemapDraftRelation(string table, string field, string value)
+    {
+        if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture,
+                out var actual) && actual < 0 &&
+            long.TryParse(tef.LoginIdentity?.UserId, NumberStyles.None,
+                CultureInfo.InvariantCulture, out var owner) && actual == -owner)
+        {
+            // A private list draft with a matching table and field takes precedence over the typed
+            // and legacy paths.
+            if (_privateListDraft is { } private_ &&
+                private_.Table.Equals(table, StringComparison.OrdinalIgnoreCase) &&
+                private_.Field.Equals(field, StringComparison.OrdinalIgnoreCase))
+            {
+                return private_.Value.ToString(CultureInfo.InvariantCulture);
+            }
+            var state = tef.HostValues.GetValueOrDefault("form-draft:tables");
+            // When typed form-draft state exists, only its bindings apply, and only on a new
+            // record (RecordId "0") of the draft's owner table with the same relation. It never
+            // falls through to the legacy table default.
+            if (state is not null)
+            {
+                LoadTypedDraftBindings(state);
+                if (tef.RecordId == "0" &&
+                    tef.TableName.Equals(_typedDraftOwner,
+                        StringComparison.OrdinalIgnoreCase) &&
+                    tef.DraftRelationId == _typedDraftRelation &&
+                    _typedDraftBindings!.TryGetValue(
+                        table + "." + field, out var typedRelation))
+                {
+                    return typedRelation.ToString(
+                        CultureInfo.InvariantCulture);
+                }
+                return value;
+            }
+            // Legacy path: only the configured draft table's id_dokumentu column is remapped, with
+            // "dk_faktury_pr" as the default table name.
+            if (!table.Equals(tef.HostValues.GetValueOrDefault(
+                        "document-draft:table", "dk_faktury_pr"),
+                    StringComparison.OrdinalIgnoreCase) ||
+                !field.Equals("id_dokumentu",
+                    StringComparison.OrdinalIgnoreCase) ||
+                tef.DraftRelationId is null)
+            {
+                return value;
+            }
+            return tef.DraftRelationId.Value
+                .ToString(CultureInfo.InvariantCulture);
+        }
+        return value;
+    }
+    internal NativeSourceQuestion SettingsQuestion(IReadOnlyList<object?> arguments)
+    {
+        teh.ThrowIfCancellationRequested();
+        // A settings dialog cannot open while script-level source transactions are still open.
+        if (_sourceTransactions.Count != 0)
+        {
+            throw new ApiException(422, "form_modal_transaction",
+                "Okno ustawień wymaga zakończenia źródłowej transakcji.");
+        }
+        // The question is built before the access check, so invalid arguments fail first.
+        var question = SourceSettingsDialog.Question(arguments,
+            tef.ActiveHostCallSite);
+        RequireSettingsAccess();
+        return question;
+    }
+    internal void RequireSchemaRebuildBoundary()
+    {
+        teh.ThrowIfCancellationRequested();
+        if (_sourceTransactions.Count != 0)
+        {
+            throw new ApiException(422, "schema_rebuild_transaction",
+                "Zakończ źródłową transakcję przed odbudową struktury.");
+        }
+    }
+    internal void RequireSettingsAccess()
+    {
+        teh.ThrowIfCancellationRequested();
+        if (!long.TryParse(tef.LoginIdentity?.UserId, NumberStyles.None,
+                CultureInfo.InvariantCulture, out var userId) || userId <= 0)
+        {
+            throw new ApiException(403, "settings_identity",
+                "Brak zalogowanego użytkownika ustawień.");
+        }
+        var status = ReadInfo("dk_users", "status",
+            userId.ToString(CultureInfo.InvariantCulture));
+        // A user status of "0" passes "false" instead of reading the ZabronKonf option.
+        SourceSettingsDialog.RequireAccess(status,
+            status == "0" ? "false" : GetOptions("ZabronKonf", "false"));
+    }
+    /// <summary>
+    /// Returns the fallback when the config table is absent or the stored value is empty. An empty
+    /// cached value is queried again rather than treated as cached.
+    /// </summary>
+    internal string GetOptions(string name, string fallback)
+    {
+        if (!TableExists("dk_configs")) return fallback;
+        var value = _optionsCache.GetValueOrDefault(name) ?? "";
+        if (value.Length == 0)
+        {
+            value = ParameterScalar("SELECT wartosc FROM " + Identifier("dk_configs") +
+                " WHERE nazwa=@name LIMIT 1", "", ("@name", name));
+            // The precision options are clamped to at least 2; a value that is missing or not an
+            // integer parses as -1 and so becomes "2".
+            if ((name is "DokladnoscKwot" or "DokladnoscSztuk") &&
+                Integer(value, -1) < 2)
+            {
+                value = "2";
+            }
+            _optionsCache[name] = value;
+        }
+        return value.Length == 0 ? fallback : value;
+    }
+    internal void SetConfigurationOption(string name, string value)
+    {
+        RequireWrite();
+        // Names must be 1 to 200 characters with no control characters.
+        if (name.Length is < 1 or > 200 ||
+            name.Any(char.IsControl))
+        {
+            throw Failure("Niepoprawna nazwa konfiguracji.");
+        }
+        if (!TableExists("dk_configs"))
+            throw Failure("Zapis konfiguracji wymaga rzeczywistej tabeli dk_configs.");
+        var id = ParameterScalar(
+            "SELECT id FROM dk_configs WHERE nazwa=@name LIMIT 1",
+            "", ("@name", name));
+        // modyf_time is written only when the column exists, so tables without it still accept the
+        // write.
+        var hasStamp = Columns("dk_configs").ContainsKey("modyf_time");
+        var parameters = new List<(string, object?)>
+        {
+            ("@name", name), ("@value", value)
+        };
+        if (hasStamp) parameters.Add(("@stamp", tef.LocalNow()));
+        // No existing row means insert; otherwise the update matches by name, so every row with
+        // that name is updated.
+        if (id.Length == 0)
+        {
+            WriteParameters(
+                "INSERT INTO dk_configs(nazwa,wartosc" +
+                (hasStamp ? ",modyf_time" : "") + ") VALUES(@name,@value" +
+                (hasStamp ? ",@stamp" : "") + ")",
+                parameters.ToArray());
+        }
+        else
+        {
+            WriteParameters(
+                "UPDATE dk_configs SET wartosc=@value" +
+                (hasStamp ? ",modyf_time=@stamp" : "") + " WHERE nazwa=@name",
+                parameters.ToArray());
+        }
+        // The whole cache is cleared, because derived values such as the clamped precision depend
+        // on what is read back.
+        _optionsCache.Clear();
+    }
+    private string SetSourceOption(string name, string value, bool onlyWhenMissing)
+    {
+        // "#NO#" serves as a sentinel for a missing option, so onlyWhenMissing never overwrites a
+        // stored value.
+        if (!onlyWhenMissing || GetOptions(name, "#NO#") == "#NO#")
+            SetConfigurationOption(name, value);
+        return value;
+    }
+    /// <summary>
+    /// Returns true, meaning an update is due, when the table or marker is missing, or when the
+    /// marker is older than |interval| seconds. A marker that cannot be parsed throws rather than
+    /// forcing an update.
+    /// </summary>
+    public bool GetUpdate(string name, int interval)
+    {
+        if (!TableExists("dk_updates")) return true;
+        var value = ParameterScalar("SELECT data FROM " + Identifier("dk_updates") +
+            " WHERE nazwa=@name LIMIT 1", "", ("@name", name));
+        if (value.Length == 0) return true;
+        if (!DateTime.TryParse(value, CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out var marker))
+            throw Failure("Niepoprawna data znacznika dk_updates.");
+        return tef.LocalNow().AddSeconds(-Math.Abs(interval)) > marker;
+    }
+    public string SetUpdate(string name, string value)
+    {
+        if (!TableExists("dk_updates")) return "";
+        // An id of "0" makes the insert object create a new row; an existing id updates that
+        // marker.
+        var id = ParameterScalar("SELECT id FROM " + Identifier("dk_updates") +
+            " WHERE nazwa=@name LIMIT 1", "0", ("@name", name));
+        var insert = new PascalInsertObject(this, "dk_updates", "id");
+        insert.Add("modyf_time", "datetime", "modyf_time", "", false, false);
+        insert.Add("nazwa", "varchar", "varchar", name, false, false);
+        insert.Add("data", "datetime", "datetime", value, false, false);
+        insert.Execute(id);
+        return "";
+    }
+
+    internal Func<string, bool>? StageUpdateMarker { get; set; }
+
+    public string AddToReport(string table, string recordId, string text) =>
+        AddToReportCore(table, recordId, text, null);
+    internal string AddSelectedReport(
+        string table,
+        string recordId,
+        string text,
+        string physicalSource,
+        SourceNavigationFormIdentity plan) => AddToReportCore(table, recordId, text,
+            new SelectedReportOwner(physicalSource, plan));
+
+    private string AddToReportCore(
+        string table,
+        string recordId,
+        string text,
+        SelectedReportOwner? selection) => DatabaseOperation(() =>
+    {
+        // A table-add hook, when present, replaces the plain existence check.
+        if (RequireTableAdd is not null) RequireTableAdd(table);
+        else if (!TableExists(table))
+        {
+            throw new ApiException(422, "table_missing", "Nie istnieje tabela '" + table + "'.");
+        }
+        if (!long.TryParse(recordId, out var id) || id < 0)
+            throw Failure("Niepoprawne ID raportu.");
+        // Id 0 marks a general report: the NieDodajRaportu option can suppress it, and the text is
+        // prefixed with the timestamp.
+        if (id == 0)
+        {
+            if (GetOptions("NieDodajRaportu", "false") == "true")
+                return "-1";
+            if (selection is not null && selection.Plan.Role != "extraction")
+                throw new ApiException(423, "source_record_read_only",
+                    "Raporty dodaje formularz cyklu faktury. Wykonaj zaznaczenie na nim.");
+            // The prefix "yyyy.MM.dd HH:mm - " is exactly 19 characters, so text[20..] below reads
+            // from the second character after the separator.
+            text = tef.LocalNow().ToString("yyyy.MM.dd HH:mm") + " - " + text;
+        }
+        if (tef.RequireId(table, recordId))
+            return "-1";
+        var identity = tef.LoginIdentity ??
+            throw Failure("Raport wymaga autoryzowanego użytkownika.");
+        if (selection is not null)
+            ApiServer.RequireExactFormIdentity(selection.Plan, tef.Form.Module);
+        var moduleId = (selection is not null
+                ? ModuleId(selection)
+                : TableModule(table)) ?? throw new ApiException(422,
+            "report_module", "Brak modułu '" + table + "' w Raporty.");
+        string? sourceFormId = tef.Form.Id;
+        var draftOwner = "dk_faktury_sp";
+        // A positive number in that position is treated as a draft header id and must exist in
+        // dk_faktury_sp before the report is added. Text shorter than 20 characters throws here.
+        if (long.TryParse(text[20..], NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out var draftId) && draftId > 0)
+        {
+            if (!TableExists(draftOwner))
+            {
+                throw new ApiException(409, "header_draft",
+                    "Ta faktura istnieje tylko jako szkic. Wróć do poprzedniego okna, dokończ ją, a potem dodaj raport.");
+            }
+            // The existence check runs through a claimed read connection under the caller's
+            // identity and form, with the core context applied.
+            using var owner = ((ApiServer)tef.Server).ExecuteReadClaimed(
+                identity, sourceFormId, draftOwner, "SELECT 1 FROM " +
+                Identifier(draftOwner) + " WHERE id=" +
+                draftId.ToString(CultureInfo.InvariantCulture) + " LIMIT 1");
+            using var check = owner.CreateCommand();
+            check.CommandTimeout = tef.Timeout;
+            tef.ApplyCoreContext(check);
+            if (check.ExecuteScalar() is null)
+            {
+                throw new ApiException(409, "header_draft",
+                    "Ta faktura istnieje tylko jako szkic. Wróć do poprzedniego okna, dokończ ją, a potem dodaj raport.");
+            }
+        }
+        var fields = Columns(table);
+        long rowId;
+        using (var insert = new PascalInsertObject(this, table))
+        {
+            insert.ReportRecordGrants = selection is null
+                ? null : selection.Plan.RecordGrants;
+            insert.Add("modyf_time", "datetime", "datetime", "",
+                false, false);
+            insert.Add("add_time", "datetime", "datetime", "",
+                false, false);
+            // A missing column type falls back to a default type; the user value is limited to 250
+            // characters.
+            insert.Add("user",
+                fields.TryGetValue("user", out var user) ? user : "varchar",
+                user ??= "varchar",
+                identity.UserId, false, false, 250);
+            if (fields.ContainsKey("kop_id"))
+            {
+                insert.Add(
+                    "kop_id",
+                    fields["kop_id"],
+                    fields["kop_id"],
+                    identity.OperatorId > 0
+                        ? identity.OperatorId.ToString(CultureInfo.InvariantCulture)
+                        : "0",
+                    false,
+                    false);
+            }
+            // Text is cut to 65534 characters to fit a text column.
+            insert.Add("text",
+                fields.TryGetValue("text", out var fieldType) ? fieldType : "text",
+                fieldType ??= "text", text[..Math.Min(text.Length, 65534)]);
+            insert.Add("result",
+                fields.TryGetValue("result", out fieldType) ? fieldType : "tinyint",
+                fieldType ??= "tinyint", "0");
+            if (fields.ContainsKey("dodatkowe0"))
+            {
+                insert.Add(
+                    "dodatkowe0",
+                    fields["dodatkowe0"],
+                    fields["dodatkowe0"],
+                    "zaufane_grafiki=True",
+                    false,
+                    false);
+            }
+            insert.Add("dane0",
+                fields.TryGetValue("dane0", out fieldType) ? fieldType : "longtext",
+                fieldType ??= "longtext", "");
+            void Note(string name, long value) =>
+                insert.Add(name,
+                    fields.TryGetValue(name, out fieldType) ? fieldType : "int",
+                    fieldType ??= "int", value.ToString(CultureInfo.InvariantCulture));
+            Note("id_tabeli_ob", moduleId.TableOrdinal);
+            Note("tabela_ob", selection?.Plan.SourceIndex ?? 0);
+            Note("forms_id", moduleId.FormIndex);
+            // The generated id is read only after the staged insert confirms it; otherwise the
+            // operation fails with a conflict.
+            if (!StageRecordedInsert(insert, 0L, out _))
+                throw new ApiException(409, "report_identity_pending",
+                    "Identyfikator raportu nie został potwierdzony.");
+            rowId = insert.GeneratedId;
+            using var reportLink = GlobalIdLink(table, rowId,
+                "raport " + table + " #" + rowId.ToString(CultureInfo.InvariantCulture));
+        }
+        return table + ":" + rowId.ToString(CultureInfo.InvariantCulture);
+    });
+    /// <summary>
+    /// Copies every column except id; add_time and modyf_time are passed empty so fresh stamps are
+    /// written. Returns 0 when the table or row is missing.
+    /// </summary>
+    private long DuplicateRow(string table, string id)
+    {
+        // A copy hook, when present, replaces the built-in copy completely.
+        if (CopyRecord is not null) return DatabaseOperation(() => CopyRecord(table, id));
+        if (!TableExists(table)) return 0;
+        if (!long.TryParse(id, out var numericId) || numericId <= 0)
+            throw Failure("Niepoprawne ID kopiowanego rekordu.");
+        var row = Query("SELECT * FROM " + Identifier(table) + " WHERE id=" +
+            numericId.ToString(CultureInfo.InvariantCulture), 1, 0);
+        if (row.End) return 0;
+        var insert = new PascalInsertObject(this, table);
+        var columns = Columns(table);
+        for (var index = 0; index < row.Columns.Count; index++)
+        {
+            var column = row.Columns[index];
+            if (!column.Equals("id", StringComparison.OrdinalIgnoreCase))
+            {
+                var type = columns[column];
+                var variant = column is "add_time" or "modyf_time" ? column : type;
+                insert.Add(column, type, variant, column is "add_time" or
+                    "modyf_time" ? "" : row.Cell(index));
+            }
+        }
+        return insert.Execute("0");
+    }
+    internal Func<string, string, long>? CopyRecord { get; set; }
+    private void RequireWrite()
+    {
+        teh.ThrowIfCancellationRequested();
+        if (!teg || ted is null) throw Failure("Skrypt wymaga autoryzowanej transakcji zapisu.");
+    }
+
+    /// <summary>
+    /// Write statements are passed to the write hook first; then each write target is enlisted in
+    /// the transaction.
+    /// </summary>
+    private void Check(string sql, bool write)
+    {
+        if (write) tej?.Invoke(sql);
+        foreach (var table in ValidateStatement(sql, tee.Database, write,
+                     ModuleSqlAccess.Primary)) TransactionalTable(table);
+    }
+
+    public static IReadOnlyList<string> ValidateStatement(
+        string sql, string database, bool write,
+        Action<string>? requirePrimaryTable = null) =>
+        ValidateStatementCore(sql, database, write, requirePrimaryTable,
+            false);
+    internal static void ValidateReadTables(
+        string sql, string database, Action<string> requireTable,
+        bool escapeBackslash = true) => ValidateStatementCore(
+            sql, database, false, requireTable, true, escapeBackslash);
+    internal static void ValidateMySqlReadTables(
+        IReadOnlyList<string> tokens, string database, Action<string> requireTable,
+        IReadOnlySet<string> commonTables) => ValidateStatementTokens(
+            "", tokens, database, false, requireTable, true, commonTables);
+    internal void ValidateReadDependencies(string sql)
+    {
+        ValidateReadTables(sql, tee.Database, ModuleSqlAccess.Primary);
+    }
+    private static IReadOnlyList<string> ValidateStatementCore(
+        string sql, string database, bool write, Action<string>? requirePrimaryTable,
+        bool allReadTables, bool escapeBackslash = true)
+    {
+        // Empty text, text over 200,000 characters, or text containing NUL is refused before
+        // tokenizing.
+        if (sql.Length is 0 or > 200_000 || sql.Contains('\0'))
+            throw Failure("Niepoprawne zapytanie Pascal.");
+        var tokens = Tokens(sql, escapeBackslash);
+        return ValidateStatementTokens(sql, tokens, database, write,
+            requirePrimaryTable, allReadTables);
+    }
+    private static IReadOnlyList<string> ValidateStatementTokens(
+        string sql,
+        IReadOnlyList<string> tokens,
+        string database,
+        bool write,
+        Action<string>? requirePrimaryTable,
+        bool allReadTables,
+        IReadOnlySet<string>? commonTables = null)
+    {
+        // The first token fixes the statement kind: SELECT for reads, UPDATE, INSERT or DELETE for
+        // writes.
+        if (tokens.Count == 0 ||
+            (write
+                ? tokens[0].ToUpperInvariant()
+                    is not ("UPDATE" or "INSERT" or "DELETE")
+                : !tokens[0].Equals("SELECT", StringComparison.OrdinalIgnoreCase)))
+            throw Failure("Skrypt może wykonywać wyłącznie pojedyncze SELECT lub transakcyjne INSERT/UPDATE/DELETE.");
+        var topLevelDelete = tokens[0].Equals("DELETE",
+            StringComparison.OrdinalIgnoreCase);
+        if (tokens.Any(t => ForbiddenSql.Contains(t)))
+            throw Failure("Zapytanie Pascal zawiera nieobsługiwaną operację zewnętrzną lub administracyjną.");
+        // A multi-table DELETE is validated through its derived read, and its own target list is
+        // returned.
+        if (topLevelDelete)
+        {
+            var multiTable = SourceMultiTableDelete.Read(sql, database);
+            if (multiTable is not null)
+            {
+                ValidateStatementCore(multiTable.ValidationRead, database, false,
+                    requirePrimaryTable, true);
+                return multiTable.Targets;
+            }
+        }
+        if (topLevelDelete && (tokens.Count < 3 ||
+                !tokens[1].Equals("FROM", StringComparison.OrdinalIgnoreCase)))
+            throw Failure("Niepoprawny cel DELETE.");
+        var targets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            { database };
+        var depth = 0;
+        var cteDepths = new HashSet<int>();
+        // A single pass tracks parenthesis depth. Depths that opened a table list are recorded, so
+        // the names after a closing ")", such as derived-table aliases, are allowed as qualifiers.
+        for (var index = 0; index < tokens.Count - 1; index++)
+        {
+            var keyword = tokens[index].ToUpperInvariant();
+            switch (keyword)
+            {
+                case "(":
+                    depth++;
+                    continue;
+                case ")":
+                    cteDepths.Remove(depth);
+                    depth--;
+                    var cteAlias = index + 1;
+                    if (cteAlias < tokens.Count &&
+                        tokens[cteAlias].Equals("AS",
+                            StringComparison.OrdinalIgnoreCase))
+                        cteAlias++;
+                    if (cteDepths.Contains(depth) && cteAlias < tokens.Count &&
+                        FormCatalog.ValidIdentifier(tokens[cteAlias]) &&
+                        !SqlKeywords.Contains(tokens[cteAlias]))
+                        allowed.Add(tokens[cteAlias]);
+                    continue;
+                case "SELECT" or "HAVING" or "WHERE" or "GROUP" or "ORDER"
+                    or "LIMIT" or "UNION" or "SET":
+                    cteDepths.Remove(depth);
+                    break;
+            }
+            var cteListItem = keyword == "," &&
+                cteDepths.Contains(depth);
+            // At the top level, a plain DELETE may not join or list extra tables.
+            if (topLevelDelete && depth == 0 && (cteListItem ||
+                    keyword is "JOIN" or "USING"))
+                throw Failure("Wielotabelowe DELETE wymaga oddzielnego adaptera celów zapisu.");
+            if (!cteListItem && keyword is not ("FROM" or "JOIN" or
+                    "STRAIGHT_JOIN" or "UPDATE" or "INTO"))
+                continue;
+            if (keyword != "INTO")
+                cteDepths.Add(depth);
+            var tableIndex = index + 1;
+            // A subquery in place of a table is skipped here; its own FROM is handled later in the
+            // scan. For ExtDB it must start with SELECT.
+            if (tokens[tableIndex] == "(")
+            {
+                if (commonTables is not null &&
+                    (tableIndex + 1 == tokens.Count ||
+                        !tokens[tableIndex + 1].Equals("SELECT",
+                            StringComparison.OrdinalIgnoreCase)))
+                    throw new ApiException(422,
+                        "source_extdb_query_scope",
+                        "Podzapytanie w liście tabel ExtDB musi rozpoczynać się od SELECT.");
+                continue;
+            }
+            if (!FormCatalog.ValidIdentifier(tokens[tableIndex]))
+                throw Failure("Niepoprawna nazwa tabeli w zapytaniu Pascal.");
+            var table = tokens[tableIndex];
+            var qualified = tableIndex + 2 < tokens.Count && tokens[
+                tableIndex + 1] == ".";
+            // A qualified "db.table" must use exactly the current database name (case-sensitive);
+            // the table is the third token.
+            if (qualified)
+            {
+                if (!table.Equals(database, StringComparison.Ordinal))
+                    throw Failure("Skrypt próbuje odwołać się do innej bazy danych.");
+                table = tokens[tableIndex + 2];
+                tableIndex += 2;
+            }
+            allowed.Add(table);
+            // Tables reached by JOIN in a read are only checked when all read tables are required.
+            // Common ExtDB tables are exempt unless qualified.
+            if ((keyword is not ("JOIN" or "STRAIGHT_JOIN") || write ||
+                    allReadTables) &&
+                (qualified || commonTables?.Contains(table) != true))
+                requirePrimaryTable?.Invoke(table);
+            var alias = tableIndex + 1;
+            if (alias < tokens.Count && tokens[alias].Equals("AS",
+                    StringComparison.OrdinalIgnoreCase)) alias++;
+            if (alias < tokens.Count && FormCatalog.ValidIdentifier(tokens[alias]) &&
+                !SqlKeywords.Contains(tokens[alias]))
+            {
+                allowed.Add(tokens[alias]);
+            }
+            // Write targets are INSERT INTO tables, top-level UPDATE tables and DELETE FROM
+            // tables.
+            if (write && (keyword == "INTO" || (tokens[0]
+                        .Equals("UPDATE", StringComparison.OrdinalIgnoreCase) &&
+                        depth == 0) || (tokens[0].Equals("DELETE",
+                            StringComparison.OrdinalIgnoreCase) && depth == 0 &&
+                        keyword == "FROM")))
+                targets.Add(table);
+        }
+        // A second pass refuses three-part names naming another database, and any qualifier that
+        // is neither the database nor a known table or alias.
+        for (var index = 0; index < tokens.Count - 2; index++)
+        {
+            if (index + 4 < tokens.Count && tokens[index + 1] == "." &&
+                tokens[index + 3] == "." &&
+                !tokens[index].Equals(database, StringComparison.Ordinal))
+                throw Failure("Trzyczęściowy kwalifikator SQL próbuje odwołać się do innej bazy danych.");
+            if (tokens[index + 1] == "." &&
+                (char.IsAsciiLetter(tokens[index][0]) || tokens[index][0] == '_') &&
+                !allowed.Contains(tokens[index]))
+                throw Failure("Skrypt używa kwalifikatora spoza wybranej bazy lub tabel źródłowego zapytania.");
+        }
+        // A write with no recognised target is refused rather than run without a transaction
+        // check.
+        if (write && targets.Count == 0)
+            throw Failure("Nie ustalono rzeczywistej tabeli zapisu SQL. Nieobsługiwana składnia wymaga oddzielnego adaptera.");
+        return [..targets];
+    }
+    internal void ValidateWrite(string sql) => Check(sql, true);
+    internal static IReadOnlyList<string> Tokens(
+        string sql, bool escapeBackslash = true) => ScanTokens(
+            sql, false, escapeBackslash);
+    internal static IReadOnlyList<string> ExactTokens(
+        string sql, bool escapeBackslash = true) => ScanTokens(
+            sql, true, escapeBackslash);
+    internal static IReadOnlyList<string> ExactTokens(
+        string sql,
+        List<int> offsets,
+        bool escapeBackslash,
+        bool bracketedIdentifiers = false) => ScanTokens(
+            sql, true, escapeBackslash, offsets, bracketedIdentifiers);
+    private static IReadOnlyList<string> ScanTokens(
+        string sql, bool preserveLiterals, bool escapeBackslash,
+        List<int>? offsets = null, bool bracketedIdentifiers = false)
+    {
+        var tokens = new List<string>();
+        // Literals become "<literal>" unless exact tokens are requested. Backtick identifiers lose
+        // their backticks. Semicolons and comment markers are refused outright.
+        for (var index = 0; index < sql.Length;)
+        {
+            var c = sql[index];
+            if (char.IsWhiteSpace(c))
+            {
+                index++;
+                continue;
+            }
+            offsets?.Add(index);
+            if (c is '\'' or '"')
+            {
+                var start = index;
+                var quote = c;
+                index++;
+                var complete = false;
+                while (index < sql.Length)
+                {
+                    // With escapeBackslash off, a backslash is an ordinary character, as in
+                    // ANSI-quoted modes.
+                    if (escapeBackslash && sql[index] == '\\')
+                        index += 2;
+                    else if (sql[index++] == quote)
+                    {
+                        if (index < sql.Length && sql[index] == quote)
+                            index++;
+                        else
+                        {
+                            complete = true;
+                            break;
+                        }
+                    }
+                }
+                if (!complete)
+                    throw Failure("Niedomknięty literał SQL.");
+                tokens.Add(preserveLiterals
+                    ? sql[start..index] : "<literal>");
+            }
+            else if (c is ';' or '#' || (index + 1 < sql.Length &&
+                         sql[index..(index + 2)] is "--" or "/*"))
+                throw Failure("Komentarze i wiele instrukcji SQL nie są dozwolone.");
+            else if (bracketedIdentifiers && c == '[')
+            {
+                var end = sql.IndexOf(']', index + 1);
+                if (end < 0 || !FormCatalog.ValidIdentifier(
+                        sql[(index + 1)..end]))
+                    throw Failure("Niepoprawny identyfikator SQL w nawiasach.");
+                tokens.Add(sql[index..(end + 1)]);
+                index = end + 1;
+            }
+            else if (c == '`')
+            {
+                var end = sql.IndexOf('`', index + 1);
+                if (end < 0) throw Failure("Niedomknięty identyfikator SQL.");
+                var value = sql[(index + 1)..end];
+                if (!FormCatalog.ValidIdentifier(value))
+                    throw Failure("Niepoprawny identyfikator SQL.");
+                tokens.Add(value);
+                index = end + 1;
+            }
+            else if (char.IsAsciiLetterOrDigit(c) || c == '_')
+            {
+                var start = index++;
+                while (index < sql.Length && (char.IsAsciiLetterOrDigit(sql[index]) ||
+                       sql[index] == '_'))
+                    index++;
+                tokens.Add(sql[start..index]);
+            }
+            else
+            {
+                tokens.Add(c.ToString());
+                index++;
+            }
+        }
+        return tokens;
+    }
+    internal static string Identifier(string name)
+    {
+        if (!FormCatalog.ValidIdentifier(name))
+            throw Failure("Niepoprawny identyfikator adaptera Pascal.");
+        return DatabaseSession.Identifier(name);
+    }
+    /// <summary>
+    /// Adds " WHERE " only when the text does not already start with WHERE; blank text gives an
+    /// empty string.
+    /// </summary>
+    private static string Where(string text) =>
+        string.IsNullOrWhiteSpace(text) ? "" :
+        (text.TrimStart().StartsWith("WHERE", StringComparison.OrdinalIgnoreCase) ? " " : " WHERE ") + text;
+}

@@ -1,0 +1,13 @@
+using System.Net.Mail;
+using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using RalroRen.Web.Clients;
+using RalroRen.Web.Database;
+using RalroRen.Web.Health;
+using RalroRen.Web.Pascal;
+using RalroRen.Web.Rest;
+
+namespace RalroRen.Web.Forms;
+
+/// <summary>Pole eksportu kontaktów: nazwa, etykieta, rodzaj i wartość domyślna.</summary>
+public sealed record SourceContactExportField(string Name, string Caption, string Kind, string DefaultValue);

@@ -1,0 +1,4 @@
+namespace RalroRen.Web.Forms;
+
+// Structured print command.
+public sealed record SourceRecordPrintCommand(FormOpenCommand Form, string? TemplateId);

@@ -1,0 +1,35 @@
+using System.Text.Json;
+using MeteorytDesktop.Errors;
+using MeteorytDesktop.Jobs;
+using MeteorytDesktop.Scripting;
+using MeteorytDesktop.Styling;
+using MeteorytDesktop.Users;
+using RalroRen.Web.Forms;
+
+namespace RalroRen.Web.Navigation;
+
+public sealed partial class NavigationListActionService
+{
+    /// <summary>
+    /// Pending resource planner prompt: the questions still to ask and the answers collected so
+    /// far, kept until Expires so the script can resume with them.
+    /// </summary>
+    private sealed record ResourcePending(
+        string Module,
+        string Menu,
+        string Planner,
+        string Command,
+        string Script,
+        IReadOnlyList<string> Answers,
+        IReadOnlyList<string> Questions,
+        DateTimeOffset Expires);
+
+    private sealed partial record ResourceReply(
+        string Module,
+        string Menu,
+        string Planner,
+        string Command,
+        string Answer,
+        SourceResourcePlannerActionResult Result,
+        DateTimeOffset Expires);
+}

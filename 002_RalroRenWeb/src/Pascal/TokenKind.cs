@@ -1,0 +1,6 @@
+namespace RalroRen.Web.Pascal;
+
+/// <summary>
+/// End marks the end of the token stream.
+/// </summary>
+internal enum TokenKind { Name, Number, Text, Symbol, End }

@@ -1,0 +1,107 @@
+using System.Data.Common;
+using RalroRen.Web.Database;
+using RalroRen.Web.Modules;
+using RalroRen.Web.Schema;
+
+namespace RalroRen.Web.Tools;
+
+public sealed partial class AdministrationTools
+{
+    private sealed partial class oy
+    {
+        internal IEnumerable<(string, string, LoadedModuleViewSource)> ViewSources(string folder) => ModuleFiles.EnumerateXml(Path.Combine(ysa.lcv.MergedRoot, folder)).Where(path => Path.GetFileName(path).Contains("view", StringComparison.OrdinalIgnoreCase)).Select(path => (folder, path, ModuleViewSource.Load(path)));
+        internal bool IsMissingColumnChange(SchemaChange change) => change.Kind == "add_column" && change.Table == repairTable && string.Equals(change.Column, missingColumn, StringComparison.OrdinalIgnoreCase);
+    }
+    private sealed class TableNameFilter
+    {
+        public string tableName = null!;
+        /// <summary>
+        /// Table names are compared case-insensitively.
+        /// </summary>
+        internal bool MatchesTable(SchemaTableDefinition table) => table.Name.Equals(tableName, StringComparison.OrdinalIgnoreCase);
+        /// <summary>
+        /// Issues without a table apply to every table.
+        /// </summary>
+        internal bool AppliesToTable(SchemaIssue issue) => issue.Table == null || issue.Table.Equals(tableName, StringComparison.OrdinalIgnoreCase);
+    }
+    private sealed class MissingTableFilter
+    {
+        public HashSet<string> present = null!;
+        internal bool IsMissing(SchemaTableDefinition table) => !present.Contains(table.Name);
+    }
+    private sealed class ViewModuleFilter
+    {
+        public string key = null!;
+        internal bool MatchesFolderView(AdministrationModule module) => module.Folder == key && module.Kind == "view";
+        internal bool IsFolderView(AdministrationModule module) => module.Folder == key && module.Kind == "view";
+    }
+    private sealed class ValidTableFilter
+    {
+        public HashSet<string> invalid = null!;
+        internal bool IsValid(SchemaExistingTable table) => !invalid.Contains(table.Name);
+    }
+
+    public async Task<object> ApplyAsync(AdministrationApplyRequest request, CancellationToken ct)
+    {
+        return await connectionDb.WithDisposableConnectionAsync(async (connection, info, token) =>
+        {
+            IssuedPlan? issued; lock (_planGate) _plans.TryGetValue(request.Fingerprint, out issued);
+            // A plan is only usable before expiry, on the same connection, and by the same user
+            // within the same login session; otherwise the administrator must prepare it again.
+            if (issued == null || issued.ExpiresAt <= DateTimeOffset.UtcNow || issued.ConnectionId != request.ConnectionId || issued.UserId != lcu.AdministrationUser.Id || issued.LoggedInAt != lcu.AdministrationLoggedInAt) throw new ApiException(409, "administration_plan_expired", "Plan wygasł lub został unieważniony. Przygotuj go ponownie.");
+            if (issued.WarehouseForeignKey)
+            {
+                // Single-purpose plans remove only their own fingerprint once applied, whether the
+                // apply succeeds or throws, so the same fingerprint cannot be replayed.
+                try { return await ApplyWarehouseForeignKeyAsync(connection, info, request.Fingerprint, token); }
+                finally { lock (_planGate) _plans.Remove(request.Fingerprint); }
+            }
+            if (issued.MaintenanceDefaults)
+            {
+                try { return await ApplyMaintenanceDefaultsAsync(connection, info, request.Fingerprint, token); }
+                finally { lock (_planGate) _plans.Remove(request.Fingerprint); }
+            }
+            RequireRebuildAccess(issued.Rebuild);
+            string? maintenanceSource = issued.Rebuild?.MaintenanceSource;
+            if (maintenanceSource is not null) await RequireCurrentMaintenanceTableSourceAsync(maintenanceSource, token);
+            AdministrationPlan plan = await BuildPlanAsync(connection, null, info, token, issued.Rebuild);
+            // The plan is rebuilt from the current XML and database; a different fingerprint means
+            // something changed since review, so nothing is applied.
+            if (!string.Equals(plan.Fingerprint, request.Fingerprint, StringComparison.Ordinal))
+                throw new ApiException(409, "administration_plan_changed", "XML, wersje modułów lub struktura bazy zmieniły się. Przygotuj plan ponownie.");
+            if (!plan.CanApply)
+                throw new ApiException(422, "administration_plan_blocked", "Plan zawiera konflikt lub aktualizacje są wyłączone. Sprawdź raport modułów.");
+            // Runs before each rebuild step, so access and the maintenance table source are
+            // checked again per step rather than once at the start.
+            async Task AuthorizeRebuildStepAsync(CancellationToken cancellation)
+            {
+                RequireRebuildAccess(issued.Rebuild);
+                SourceSchemaRebuild? rebuild = issued.Rebuild;
+                if (rebuild?.MaintenanceSource is string source && rebuild.Table is string table)
+                {
+                    await RequireCurrentMaintenanceTableSourceAsync(source, cancellation);
+                    await lcu.AuthorizeSchemaStepAsync(connection, info, lda, cancellation, null, null, new { table });
+                }
+                else
+                    await lcu.AuthorizeSchemaStepAsync(connection, info, lda, cancellation, null, null, null);
+            }
+            try {
+            // The source index is invalidated before rebuilding so the run reads source files as
+            // they are now.
+            lcy.InvalidateSourceIndex();
+            // SchemaChange instances are looked up by equality, so the rebuild callback can only
+            // match changes equal to those in the freshly rebuilt plan.
+            HashSet<SchemaChange> reviewed = plan.Changes.ToHashSet();
+            // The rebuild may generate its own changes; any change not in the reviewed plan aborts
+            // with 409 before it is applied, because only reviewed changes may run.
+            var result = issued.Rebuild is {} planned ? await lcy.RebuildAsync(connection, info, planned, AuthorizeRebuildStepAsync, null, token, changes => { if (changes.Any(change => !reviewed.Contains(change))) throw new ApiException(409, "administration_plan_changed", "Odbudowa wymaga nowych poleceń. Przygotuj i sprawdź plan ponownie."); }) : await lcy.SynchronizeAsync(connection, info, true, token, AuthorizeRebuildStepAsync, null, null);
+            return new { status = result.Status, result.Changes, result.Modules, diagnostics = result.Diagnostic, catalogRevision = lcu.AdministrationCatalogRevision + 1 };
+        }
+        finally {
+            // Every stored plan is dropped, not just this one, so after any rebuild or synchronize
+            // attempt, successful or not, all issued fingerprints must be prepared again.
+            lock (_planGate) _plans.Clear();
+        }
+        }, ct);
+    }
+}

@@ -1,0 +1,1325 @@
+using RalroRen.Web.Columns;
+using RalroRen.Web.Database;
+using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Tools;
+using RalroRen.Web.Modules;
+using RalroRen.Web.Forms;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Pascal;
+using RalroRen.Web.Printing;
+using System.Security.Cryptography;
+using RalroRen.Web.Programs;
+using RalroRen.Web.Schema;
+using RalroRen.Web.Attachments;
+using RalroRen.Web.Creator;
+using RalroRen.Web.Devices;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Integrations;
+using RalroRen.Web.Interface;
+using RalroRen.Web.Mail;
+using RalroRen.Web.Rag;
+using RalroRen.Web.Sharing;
+using System.Net.Mail;
+
+namespace RalroRen.Web;
+
+public static partial class WebHostFactory
+{
+    private static WebApplication CreateCore(string[] args, string contentRoot, Action<IServiceCollection>? configureServices)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ContentRootPath = contentRoot ?? Directory.GetCurrentDirectory()
+        });
+        var dailyExceptions = DailyExceptionLog.Start(new ErrorJournal(builder.Configuration).DirectoryPath);
+        builder.Configuration["RagSettingsPath"] ??= ProductIdentity.LocalPath("rag-settings.dat");
+        using var _ = dailyExceptions.Bind("web_startup");
+        try
+        {
+
+        ModuleSourcePaths.Configure(builder.Configuration, builder.Environment.ContentRootPath);
+        foreach (var key in new[] { "MergedModulesPath", "LegacyModulesPath", "LegacyScriptFallbackPath",
+                                    "MariaDbToolsDirectory", "ModulesManifestPath", "LegacyProgramIniPath",
+                                    "LegacyProgramDataPath", "LegacyRestrictionsPath",
+                                    "InterfaceLanguageOverridesPath" })
+        {
+            var configured = builder.Configuration[key];
+            if (!string.IsNullOrWhiteSpace(configured) && !Path.IsPathRooted(configured))
+                builder.Configuration[key] = Path.GetFullPath(Path.Combine(builder.Environment.ContentRootPath, configured));
+        }
+
+        if (builder.Configuration.GetValue<bool>("EncryptedModulesRequired"))
+        {
+            var manifest = builder.Configuration["ModulesManifestPath"]
+                ?? Path.Combine(builder.Environment.ContentRootPath, "modules", "manifest.json");
+            ModuleFiles.RequireEncryptedPackage(manifest, new[]
+                {
+                    builder.Configuration["MergedModulesPath"] ?? "",
+                    builder.Configuration["LegacyModulesPath"] ?? "",
+                    builder.Configuration["LegacyScriptFallbackPath"] ?? ""
+                },
+                UtilityTools.Version);
+        }
+
+        var port = builder.Configuration.GetValue<int>("port", 38765);
+        var remoteSession = builder.Configuration.GetValue<bool>("LanRemoteSession");
+        if (port is < 1024 or > 65535 && (!remoteSession || port is not 0))
+            throw new ArgumentException("Port musi być w zakresie 1024–65535.");
+        builder.WebHost.ConfigureKestrel(options => ProductLifetime.ConfigureLocal(options, port, remoteSession));
+        builder.Services.AddSingleton<DatabaseSession>();
+        if (!remoteSession)
+        {
+            builder.Services.AddSingleton<ApplicationLoginSelection>();
+            builder.Services.AddSingleton<DeveloperLogCapture>();
+            builder.Services.AddHostedService(services => services.GetRequiredService<DeveloperLogCapture>());
+        }
+        builder.Services.AddSingleton<DeveloperLogDelivery>();
+        builder.Services.AddSingleton(services => SqlLiveTrace.Start(ProductIdentity.UserData()));
+        builder.Services.AddSingleton<ErrorSqlCapture>();
+        builder.Services.AddSingleton<SqlWorkbench>();
+        builder.Services.AddSingleton<ServiceSqliteRecovery>();
+        builder.Services.AddSingleton<AttachmentFtp>();
+        builder.Services.AddSingleton<RagSettingsStore>();
+        builder.Services.AddSingleton<RagModelClient>();
+        builder.Services.AddSingleton<ManagedAssistantClient>();
+        builder.Services.AddSingleton<RagTextExtractor>();
+        builder.Services.AddSingleton<RagService>();
+        builder.Services.AddSingleton<WorkspaceAssistant>();
+        builder.Services.AddSingleton<LocalMcpService>();
+        builder.Services.AddSingleton<AssistantRecordRead>();
+        McpSdkEndpoint.AddServices(builder.Services);
+        builder.Services.AddSingleton<SourceGalvenoClient>();
+        builder.Services.AddSingleton<ThumbnailCache>();
+        builder.Services.AddSingleton<ErrorJournal>();
+        builder.Services.AddSingleton(services => dailyExceptions);
+        builder.Services.AddSingleton<ErrorSubmissionService>();
+        builder.Services.AddSingleton<LegacyRuntimeMode>();
+        builder.Services.AddSingleton<OperationTimings>();
+        builder.Services.AddHostedService(services => services.GetRequiredService<OperationTimings>());
+        builder.Services.AddSingleton<ILoggerProvider, ErrorJournalLoggerProvider>();
+        builder.Services.AddSingleton<RememberedCredentials>();
+        builder.Services.AddSingleton<ConnectionCredentials>();
+        builder.Services.AddSingleton<DatabaseProfiles>();
+        builder.Services.AddSingleton<LegacyDatabaseProfiles>();
+        builder.Services.AddSingleton<DatabaseBackups>();
+        builder.Services.AddSingleton<DatabaseBackupHistory>();
+        builder.Services.AddHostedService<DatabaseLifecycleShutdown>();
+        builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(options => options.MultipartBodyLengthLimit = 20L * 1024 * 1024 * 1024);
+        builder.Services.AddSingleton<ModuleCatalog>();
+        builder.Services.AddSingleton<PluginInstallations>();
+        builder.Services.AddSingleton<FormCatalog>();
+        builder.Services.AddSingleton<NavigationCatalog>();
+        builder.Services.AddSingleton<NavigationService>();
+        builder.Services.AddSingleton<NavigationListActionService>();
+        builder.Services.AddSingleton<LegacyFormLayoutCatalog>();
+        builder.Services.AddSingleton<LegacyFormLayoutService>();
+        builder.Services.AddSingleton<LegacyChildTableService>();
+        builder.Services.AddSingleton<NbpCurrencyHistory>();
+        builder.Services.AddSingleton<LegacyFieldOptionsService>();
+        builder.Services.AddSingleton<FormSessions>();
+        builder.Services.AddSingleton<InvoiceDraftRows>();
+        builder.Services.AddSingleton<InvoiceChildService>();
+        builder.Services.AddSingleton<InvoiceBuyerService>();
+        builder.Services.AddSingleton<FormService>();
+        builder.Services.AddSingleton<SourceGroupsService>();
+        builder.Services.AddSingleton<SourceCategoriesService>();
+        builder.Services.AddSingleton<PascalSyntaxPersistence>();
+        builder.Services.AddHostedService<DatabaseLifecycle>();
+        builder.Services.AddSingleton(services => new PascalRuntime(
+            services.GetRequiredService<PascalSyntaxPersistence>(),
+            mode: remoteSession ? PascalExecutionMode.RemoteSession : PascalExecutionMode.LocalDesktop,
+            mailSender: confirmation =>
+            {
+                var profile = services.GetRequiredService<DatabaseSession>().Profile;
+                var settings = profile is null
+                    ? MailSendingSettings.NotConfigured
+                    : services.GetRequiredService<DatabaseProfiles>().LoadSettings(profile).Mail;
+                var identity = profile is null ? null : services.GetRequiredService<LocalDesktopPreferences>().Load(profile.Id).Identity;
+                return new MailConfirmationSender(settings, identity);
+            },
+            smsSender: confirmation => new SmsConfirmationSender(services.GetRequiredService<DatabaseSession>().Profile is { } profile
+                ? services.GetRequiredService<DatabaseProfiles>().LoadSettings(profile).Sms
+                : SmsSendingSettings.NotConfigured)));
+        builder.Services.AddSingleton<XmlSchemaPlanner>();
+        builder.Services.AddSingleton<ModuleSchemaSynchronization>();
+        builder.Services.AddSingleton<SchemaCoordinator>();
+        builder.Services.AddSingleton<InvoicePrintService>();
+        builder.Services.AddSingleton<LegacyInvoiceTemplateService>();
+        builder.Services.AddSingleton<InvoiceDocuments>();
+        builder.Services.AddSingleton<PrintJobStore>();
+        builder.Services.AddSingleton<SourceBrowserStore>();
+        builder.Services.AddSingleton<SourceRegistryClient>(services =>
+            new SourceRegistryClient(services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)));
+        builder.Services.AddSingleton<SourceCepikClient>(services =>
+            new SourceCepikClient(services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)));
+        builder.Services.AddSingleton<WorkspaceSettings>();
+        var utilityRuntime = new UtilityRuntime();
+        builder.Services.AddSingleton(utilityRuntime);
+        builder.Services.AddSingleton<UtilityTools>();
+        builder.Services.AddSingleton<ImapWorkspace>();
+        builder.Services.AddSingleton<LocalMailboxStore>();
+        builder.Services.AddSingleton<GoogleCalendarConnection>();
+        builder.Services.AddSingleton<GoogleContactsConnection>();
+        builder.Services.AddSingleton<GoogleContactsSync>();
+        builder.Services.AddSingleton<LocalMailboxClient>();
+        builder.Services.AddSingleton<LocalMailboxDiscovery>();
+        builder.Services.AddSingleton<MailPreviewStore>();
+        builder.Services.AddSingleton<OutboundCommunications>();
+        builder.Services.AddSingleton<SourceMailDelivery>();
+        builder.Services.AddSingleton<SourceTaskReminderDelivery>();
+        builder.Services.AddHostedService(services => services.GetRequiredService<SourceTaskReminderDelivery>());
+        builder.Services.AddSingleton<SourceSmsDelivery>();
+        builder.Services.AddSingleton<SourceSmsAutomatic>();
+        builder.Services.AddHostedService(services => services.GetRequiredService<SourceSmsAutomatic>());
+        builder.Services.AddSingleton<CampaignCommunications>();
+        builder.Services.AddSingleton<CreatorUploads>();
+        builder.Services.AddSingleton<CreatorService>();
+        builder.Services.AddSingleton<AdministrationTools>();
+        builder.Services.AddSingleton<MenuPanelPreferences>();
+        builder.Services.AddSingleton<ModuleAccessCatalog>();
+        builder.Services.AddSingleton<InvoiceTemplateSettings>();
+        builder.Services.AddSingleton<SourceTemplateEditor>();
+        builder.Services.AddSingleton<LocalPreferences>();
+        builder.Services.AddSingleton<ReferenceDataClient>(services =>
+            new ReferenceDataClient(ProductIdentity.UserData(LocalSettings.BioRegistryDirectoryName),
+                services.GetRequiredService<DatabaseSession>().IsConnected
+                    ? services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)
+                    : WorkspaceSettingsSnapshot.NotConfigured));
+        builder.Services.AddSingleton<ReferenceDataStore>();
+        builder.Services.AddSingleton<ReferenceDataImport>();
+        builder.Services.AddSingleton<ReferenceCurrencyImport>();
+        builder.Services.AddSingleton<Func<ReferenceCurrencyImport>>(services => () =>
+            new ReferenceCurrencyImport(new ReferenceDataClient(
+                ProductIdentity.UserData(LocalSettings.BioRegistryDirectoryName),
+                services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!))) { OnProgress = activity => services.GetRequiredService<DatabaseSession>().ReportActivity(activity) });
+        builder.Services.AddSingleton<SettingsCurrencyActions>();
+        builder.Services.AddSingleton<SettingsXmlActions>();
+        builder.Services.AddSingleton<LocalDesktopPreferences>();
+        builder.Services.AddSingleton<SourceArtifactCache>(services => SourceArtifactCache.Create(
+            builder.Configuration,
+            services.GetRequiredService<DatabaseSession>(),
+            services.GetService<ErrorJournal>()));
+        builder.Services.AddSingleton<LanguageCatalog>();
+        builder.Services.AddSingleton<InterfacePreferencesStore>();
+        builder.Services.AddSingleton<DeviceSettings>();
+        builder.Services.AddSingleton<BioSysHostClient>(services => new BioSysHostClient(services.GetRequiredService<DeviceSettings>()));
+        builder.Services.AddSingleton<IFiscalDriverFactory, FiscalDriverFactory>();
+        builder.Services.AddSingleton<FiscalDiagnosticLog>(services => new FiscalDiagnosticLog(ProductIdentity.UserData()));
+        builder.Services.AddSingleton<FiscalService>();
+        builder.Services.AddSingleton<HelpService>();
+        builder.Services.AddSingleton<SupportLaunchService>();
+        builder.Services.AddSingleton<SupportReplyCounter>(services => new SupportReplyCounter(ProductIdentity.UserData("support", "support-replies.json")));
+        builder.Services.AddSingleton<LicenseService>();
+        builder.Services.AddSingleton<DeveloperAccess>();
+        builder.Services.AddSingleton<ApplicationTestService>();
+        builder.Services.AddSingleton<LegacyLicenseImport>();
+        builder.Services.AddSingleton<ModuleReadiness>();
+        builder.Services.AddSingleton<ModuleStartupRuntime>();
+        builder.Services.AddSingleton<FirstRunDatabase>();
+        builder.Services.AddProgramSelection();
+        builder.Services.AddColumnSettings();
+        if (!remoteSession)
+        {
+            builder.Services.AddSingleton<ILanNetworkInterfaces, LanNetworkInterfaces>();
+            builder.Services.AddSingleton<LanSessionFactory>();
+            builder.Services.AddSingleton<LanSharingService>();
+            builder.Services.AddHostedService(services => services.GetRequiredService<LanSharingService>());
+        }
+
+        configureServices?.Invoke(builder.Services);
+        var app = builder.Build();
+        var developerLogs = app.Services.GetService<DeveloperLogCapture>();
+        app.Services.GetRequiredService<DailyExceptionLog>();
+        var preferences = app.Services.GetRequiredService<LocalPreferences>();
+        try { _ = preferences.GetAsync().GetAwaiter().GetResult(); }
+        catch (ApiException) { }
+        var sourceCache = app.Services.GetRequiredService<SourceArtifactCache>();
+        foreach (var directory in new[]
+                 {
+                     builder.Configuration["MergedModulesPath"],
+                     builder.Configuration["LegacyModulesPath"],
+                     builder.Configuration["LegacyScriptFallbackPath"]
+                 }.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase)) ModuleXmlIncludes.ConfigureCache(directory!, sourceCache);
+        preferences.Changed += preference =>
+        {
+            if (preference.Key == LocalPreference.SourceCacheEnabled) sourceCache.Clear();
+            developerLogs?.SetEnabled(!remoteSession
+                && preferences.GetSetting(LocalPreference.DeveloperLogCaptureEnabled)?.ToLowerInvariant() is not ("0" or "false" or "no" or "off" or "nie"));
+        };
+        sourceCache.Cleared += () => preferences.ClearSourceCache();
+        if (remoteSession) app.Services.GetRequiredService<DeveloperAccess>().Deactivate();
+        app.Services.GetRequiredService<DatabaseBackups>();
+        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        var errorJournal = app.Services.GetRequiredService<ErrorJournal>();
+        errorJournal.SetUiContextProvider(app.Services.GetRequiredService<DatabaseSession>().UiErrorContextSnapshot);
+        app.Services.GetRequiredService<DatabaseSession>().RegisterSourceThreadRuntime(app.Services.GetRequiredService<PascalRuntime>());
+        app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
+        app.Services.GetRequiredService<DatabaseSession>().RegisterBioSysHost(app.Services.GetRequiredService<BioSysHostClient>());
+        app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { ErrorJournal.Record("Opróżnienie cache'u po logicznym wylogowaniu", exception); } };
+        app.Use((context, next) =>
+        {
+            var path = context.Request.Path.Value ?? "";
+            if (!HttpMethods.IsGet(context.Request.Method) || !(path.Equals("/index.html", StringComparison.OrdinalIgnoreCase)
+                || path.StartsWith("/assets/", StringComparison.OrdinalIgnoreCase) || path.StartsWith("/js/", StringComparison.OrdinalIgnoreCase)
+                || path.Contains("/js/", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".js", StringComparison.OrdinalIgnoreCase)
+                || path.EndsWith(".css", StringComparison.OrdinalIgnoreCase)))
+                return next(context);
+            context.Response.Headers.CacheControl = "no-store, no-cache, must-revalidate";
+            context.Response.Headers.Pragma = "no-cache";
+            context.Response.Headers.Expires = "0";
+            return next(context);
+        });
+        app.Use((context, next) =>
+        {
+            context.Response.Headers.XContentTypeOptions = "nosniff";
+            context.Response.Headers["Referrer-Policy"] = "no-referrer-when-downgrade";
+            context.Response.Headers["X-Frame-Options"] = "SAMEORIGIN";
+            var isApi = context.Request.Path.StartsWithSegments("/api");
+            if (!isApi
+                && !context.Request.Path.StartsWithSegments("/mail/local/image", StringComparison.OrdinalIgnoreCase)
+                && !context.Request.Path.StartsWithSegments("/mail/local/attachment", StringComparison.OrdinalIgnoreCase)
+                && !context.Request.Path.StartsWithSegments("/mail/local/message", StringComparison.OrdinalIgnoreCase)
+                && !context.Request.Path.StartsWithSegments("/mail/local/document", StringComparison.OrdinalIgnoreCase))
+                context.Response.Headers.CacheControl = "no-store";
+            return next(context);
+        });
+
+        app.UseDefaultFiles();
+        app.UseStaticFiles();
+        app.MapWorkspaceEndpoints();
+        app.MapLocalMailbox();
+        app.MapPost("/api/forms/field-html", LocalMailboxEndpoints.CleanEditorHtml);
+        GoogleCalendarEndpoints.Map(app);
+        GoogleContactsEndpoints.Map(app);
+        app.MapWorkspaceSettings();
+        app.MapCreator();
+        app.MapProgramSelection();
+        app.MapGet("/api/desktop", () => Results.Ok(new { desktop = remoteSession ? "LAN" : "Meteoryt-Bis" })).WithOrder(int.MaxValue);
+        if (!remoteSession)
+        {
+            app.MapGet("/api/sharing", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.PublishCurrentAsync(cancellationToken)));
+            app.MapPut("/api/sharing", async (LanSharingRequest request, LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.ChangeAsync(request.Enabled, request.Password, cancellationToken)));
+            app.MapPost("/api/sharing/refresh", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.RefreshAsync(cancellationToken)));
+            app.MapPost("/api/sharing/pin", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.RegeneratePinAsync(cancellationToken)));
+            app.MapPut("/api/sharing/login", async (LanSharingLoginRequest request, LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.SetRequireLoginAsync(request.RequireLogin, cancellationToken)));
+        }
+        else
+        {
+            app.MapGet("/api/sharing", () => Results.Ok(new { available = false, enabled = false }));
+            app.MapPost("/api/sharing/connect", async (LanConnectionAuthority authority, DatabaseSession session, ProgramSelection programs, CancellationToken cancellationToken) =>
+                (await authority.AttachAsync(session, programs, cancellationToken)).IsSuccess ? Results.Ok(new { connected = true }) : Results.Unauthorized());
+        }
+        app.MapGet("/api/bootstrap", (ModuleCatalog catalog, LicenseService license) =>
+        {
+            var snapshot = catalog.GetCatalog();
+            var state = license.Read();
+            var firstRun = state.ValidatedFirstRun(MsSqlDatabaseConnection.BundledServerInstalled());
+            license.EnsureCatalog(snapshot.Modules, firstRun);
+            state = license.Read();
+            var modules = state.ApplyStoredModules(snapshot.Modules, firstRun, remoteSession);
+            var startupFailures = app.Services.GetRequiredService<ModuleStartupRuntime>().Failures;
+            if (startupFailures.Count > 0)
+                modules = modules.Select(module => startupFailures.TryGetValue(module.Key, out var reason)
+                    ? module with { Availability = ModuleAvailability.StartupFailed, UnavailableReason = reason }
+                    : module).ToArray();
+            return new
+            {
+                version = UtilityTools.Version,
+                active = firstRun ? LicenseService.FirstRunModule : state.Active,
+                modules,
+                backend = new
+                {
+                    port,
+                    token,
+                    remotePort = remoteSession ? port : 38766,
+                    offline = state.Offline,
+                    trialDaysLeft = state.TrialDaysLeft,
+                    legacyMode = app.Services.GetRequiredService<LegacyRuntimeMode>().Enabled,
+                    firstRun,
+                    server = MsSqlDatabaseConnection.BundledServerInstalled() ? "mssql" : ""
+                }
+            };
+        });
+        app.MapGet("/api/source-threads", async (DatabaseSession database, string? module, long? cursor, bool? includeHistory, CancellationToken ct) =>
+            await database.GetSourceThreadStatusesAsync(module, cursor, includeHistory is true, ct));
+        app.MapPost("/api/source-threads/{id}/cancel", async (DatabaseSession database, string id, SourceThreadCancelRequest request, CancellationToken ct) =>
+        {
+            try { return Results.Ok(new { cancelled = await database.CancelSourceThreadAsync(id, request?.ModuleKey, request?.UserLogin, ct) }); }
+            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/status", async (DatabaseSession database, LicenseService license, CancellationToken ct) =>
+        {
+            try
+            {
+                return Results.Ok(await database.GetStatusAsync(ct));
+            }
+            catch (ApiException error)
+            {
+                return Results.Ok(new
+                {
+                    connected = false,
+                    error = error.Message,
+                    activeModule = license.Read().Active
+                });
+            }
+        });
+        app.MapPost("/api/connect", async (DbConnectionRequest request, DatabaseSession database, DatabaseProfiles profiles, ConnectionCredentials credentials, PrintJobStore printJobs, NavigationCatalog navigationCatalog, CancellationToken ct) =>
+        {
+            try
+            {
+                var result = await database.ConnectAsync(request, ct);
+                var profile = profiles.FindByStableKey(request.StableKey ?? "", includeHidden: true) ?? profiles.ReadActive();
+                var keepDeveloperAccess = credentials.Current()?.DeveloperAccess == true;
+                var login = credentials.StoreFromConnection(request, profile, result.DeleteOnWindowClose, ref keepDeveloperAccess);
+                (printJobs.ResolveOutputPath(), printJobs.RetainedDaysValue) = profiles.LoadPrintSettings(password: request.Password);
+                navigationCatalog.ClearForSessionConnection();
+                return Results.Ok(new { result.Status, profileId = profile.Id, login = login with { DeveloperAccess = keepDeveloperAccess } });
+            }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.Unauthorized();
+            }
+            catch (InvalidInput error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+            catch (ApiException error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+        });
+
+        app.MapGet("/api/profiles", async (DatabaseProfiles profiles, CancellationToken ct) =>
+            Results.Ok(new
+            {
+                limit = DatabaseProfiles.Limit,
+                profiles = await profiles.ListAsync(ct)
+            }));
+
+        app.MapPost("/api/profiles/name-preview", (ProfileNamePreviewRequest? request, PascalRuntime runtime, CancellationToken cancellationToken) =>
+        {
+            try { return Results.Ok(new { name = DatabaseProfiles.ResolveDisplayName(request?.Name, request?.Host, request?.ScriptPath, request?.Username, runtime, cancellationToken) }); }
+            catch (ArgumentException exception) { return Results.BadRequest(new { error = exception.Message }); }
+        });
+        app.MapPost("/api/profiles/protocol-preview", (ProfileProtocolPreviewRequest? request, PascalRuntime runtime, CancellationToken cancellationToken) =>
+        {
+            var settings = request?.Settings ?? SourceProtocolSettings.Disabled;
+            var provenance = request?.Provenance ?? SourceProtocolProvenance.None;
+            var script = request?.ScriptPath?.Trim() ?? "";
+            return PascalSourceGate.Authorize(script, settings, provenance).IsError
+                ? Results.BadRequest(new { error = PascalSourceGate.Authorize(script, settings, provenance).FirstError.Description })
+                : Results.Ok(new { protocol = DatabaseProfiles.ResolveProtocolPreview(request?.ProtocolText, request?.Host, request?.ScriptPath, request?.Username, runtime, cancellationToken) });
+        });
+        if (!remoteSession)
+        {
+            app.MapPost("/api/profiles/authorization/import", (ProfileAuthorizationInput? request, PascalRuntime runtime, HttpContext httpContext, CancellationToken cancellationToken) =>
+            {
+                var localPath = request is not null && string.IsNullOrWhiteSpace(request.AuthorizationId) && string.IsNullOrWhiteSpace(request.AuthorizationSignature) && string.IsNullOrWhiteSpace(request.Path)
+                    ? httpContext.Request.Form.TryGetValue("localPath", out var selectedFile) ? selectedFile.ToString() : httpContext.Request.Form.TryGetValue("path", out var browserPath) ? browserPath.ToString() : null
+                    : null;
+                var input = request ?? new ProfileAuthorizationInput(null, null, null, null, localPath, null);
+                return ProfileAuthorizationPortal.Import(input, runtime, cancellationToken, out var imported)
+                    ? Results.Ok(new { authorization = imported })
+                    : Results.NotFound(new { error = "Nie znaleziono pasującego pliku autoryzacji OMAINZ." });
+            });
+            app.MapPost("/api/profiles/authorization/generate", (DatabaseProfileSaveRequest? request, PascalRuntime runtime, HttpContext httpContext, CancellationToken cancellationToken) =>
+            {
+                var hasUpdatedScript = httpContext.Request.Form.TryGetValue("localPath", out var selectedFile) && !string.IsNullOrWhiteSpace(selectedFile)
+                    || httpContext.Request.Form.Files["file"] is { Length: > 0 };
+                var input = request is not null && !hasUpdatedScript ? request : ProfileAuthorizationPortal.ReadForm(httpContext.Request.Form);
+                return ProfileAuthorizationPortal.Generate(input, runtime, cancellationToken, out var generated)
+                    ? Results.Ok(new { authorization = generated })
+                    : Results.NotFound(new { error = "Nie można wygenerować autoryzacji z aktualnych danych." });
+            });
+        }
+        app.MapPost("/api/profiles/prepare-connect", async (DatabaseProfileSaveRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+            Results.Ok(await profiles.PrepareConnectAsync(request, runtime, ct)));
+        app.MapGet("/api/profiles/last-opened", async (DatabaseProfiles profiles, CancellationToken ct) =>
+        {
+            var profile = await profiles.GetLastOpenedAsync(ct);
+            return profile is null
+                ? Results.NotFound(new { error = "Brak ostatnio uruchamianej bazy danych." })
+                : Results.Ok(new { profile });
+        });
+        app.MapGet("/api/profiles/legacy", async (LegacyDatabaseProfiles profiles, CancellationToken ct) => Results.Ok(await profiles.ReadAsync(ct)));
+        app.MapPost("/api/profiles/restore", async (DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+            Results.Ok(new { restored = await profiles.RestoreAsync(ct, runtime: runtime) }));
+        app.MapPost("/api/profiles/hide", async (HideDatabaseProfilesRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+            Results.Ok(new { hidden = await profiles.HideAsync(request.Ids, ct, runtime: runtime) }));
+        app.MapPut("/api/profiles/color", async (ColorDatabaseProfilesRequest request, DatabaseProfiles profiles, CancellationToken ct) =>
+            Results.Ok(new { updated = await profiles.SetColorAsync(request.Ids, request.ColorId, ct) }));
+        app.MapPost("/api/profiles/repair", async (DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+            Results.Ok(new { repaired = await profiles.RestoreAsync(ct, showAll: true, runtime) }));
+        app.MapPost("/api/profiles/{id:int}/duplicate", async (int id, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+        {
+            try { return Results.Ok(new { profile = await profiles.DuplicateAsync(id, runtime, ct) }); }
+            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
+        });
+        app.MapGet("/api/profiles/host-suggestions", async (DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) => Results.Ok(new { hosts = await profiles.HostSuggestions(runtime, ct) }));
+        app.MapPost("/api/profiles/{id:int}/connect", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, DatabaseSession database, PrintJobStore printJobs, NavigationCatalog navigationCatalog, PascalRuntime runtime, CancellationToken ct) =>
+        {
+            if (!id.IsPositive()) return Results.NotFound(new { error = "Nie znaleziono wybranej bazy danych." });
+            if (!string.IsNullOrWhiteSpace(request.NewPassword))
+            {
+                if (string.IsNullOrWhiteSpace(request.OldPassword))
+                    return Results.BadRequest(new { error = "Aby zmienić hasło, podaj poprzednie hasło i nowe hasło dwa razy. Serwer nie umożliwia atrybutu Remember Password na tym połączeniu." });
+                try
+                {
+                    var stored = await profiles.FindAsync(id, ct) ?? throw new ResourceNotFound();
+                    var scriptText = stored.HasScriptPath
+                        ? PascalSourceAssembler.ResolveRoot(stored.ScriptPath, runtime)
+                        : PascalSourceText.DefaultModuleHeader;
+                    var source = PascalSourceAssembler.SplitSh(stored.ScriptPath, scriptText);
+                    if (PascalSourceGate.Authorize(source, stored.SourceProtocol, stored.SourceProtocolProvenance).IsError)
+                        return Results.BadRequest(new { error = "Skrypt profilu ma niezweryfikowaną zawartość." });
+                    if (SourceProtocolContract.TryRead(source.Root, out _) && !SourceAuthorizationVerifier.VerifyImportedCurrent(stored.SourceProtocol, source, AssemblyLicense.ActiveHash()))
+                        return Results.BadRequest(new { error = "Skrypt profilu ma niezweryfikowaną zawartość." });
+                    return Results.Ok(await profiles.ChangePasswordAsync(new DatabasePasswordChangeRequest(id, request.OldPassword, request.NewPassword, request.NewPasswordRepeat), ct, runtime: runtime));
+                }
+                catch (AuthenticationFailedException error)
+                {
+                    return Results.BadRequest(new { error = error.Message });
+                }
+                catch (InvalidInput error)
+                {
+                    return Results.BadRequest(new { error = error.Message });
+                }
+                catch (ApiException error)
+                {
+                    return Results.BadRequest(new { error = error.Message });
+                }
+            }
+
+            try
+            {
+                var settings = profiles.LoadSettingsById(id);
+                var stored = await profiles.FindAsync(id, ct);
+                var databaseScript = stored?.ScriptPath;
+                request = string.IsNullOrWhiteSpace(databaseScript)
+                    ? request
+                    : request with { ScriptPath = databaseScript, AppendInsteadOfReplace = false, ProtocolText = null };
+                var result = await database.ConnectAsync(request, ct);
+                var profile = (await profiles.FindAsync(id, ct)) ?? throw new ResourceNotFound();
+                var keepDeveloperAccess = result is { StartupFailed: false, SavePasswordBlocked: false } && database.HasDeveloperAccessGrant(profile);
+                database.StoreLogin(profile, request.Password, request.RememberDatabaseData, result.DeleteOnWindowClose, runtime, ref keepDeveloperAccess);
+                (printJobs.ResolveOutputPath(), printJobs.RetainedDaysValue) = profiles.LoadPrintSettings(settings: settings, password: request.Password);
+                navigationCatalog.ClearForSessionConnection();
+                return Results.Ok(new
+                {
+                    result.Status,
+                    result.StartupFailed,
+                    result.SavePasswordBlocked,
+                    profile,
+                    constructor = settings.IsConstructorDatabase,
+                    openRemoteModules = DatabaseProfiles.HasOpenRemoteModules(settings.OpenRemoteModules)
+                });
+            }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
+            }
+            catch (SourceProtocolBlockedException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (ApiException error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+        });
+
+        app.MapPost("/api/profiles/{id:int}/databases", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, CancellationToken ct) =>
+        {
+            if (!id.IsPositive()) return Results.NotFound(new { error = "Nie znaleziono wybranej bazy danych." });
+            if (!string.IsNullOrWhiteSpace(request.OldPassword) || !string.IsNullOrWhiteSpace(request.NewPassword))
+                return Results.BadRequest(new { error = "Listę baz SQL można pobrać jedynie z ekranu profilu bez zmiany hasła." });
+            try
+            {
+                return Results.Ok(new { databases = await profiles.BrowseDatabasesAsync(id, request.Password, request.Initial, ct) });
+            }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
+            }
+            catch (InvalidInput error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+            catch (ApiException error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+        });
+
+        app.MapPost("/api/profiles/save", async (DatabaseProfileSaveRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+        {
+            try { return Results.Ok(new { saveResult = await profiles.SaveProfileAsync(request, ct, runtime) }); }
+            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
+        });
+        app.MapPost("/api/profiles", async (DatabaseProfileRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) => Results.Ok(await profiles.AddAsync(request, ct, runtime)));
+        app.MapPut("/api/profiles/{id:int}", async (int id, DatabaseProfileRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+        {
+            try { return request.Id == id && AssemblyLicense.IsRuntimeOwned(request.SourceProtocol, request.SourceProtocolProvenance) ? Results.NotFound() : Results.Ok(new { saveResult = await profiles.SaveAsync(request, ct, runtime) }); }
+            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
+        });
+        app.MapDelete("/api/profiles/{id:int}", async (int id, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await profiles.DeleteAsync(id, ct, runtime)); }
+            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
+        });
+        app.MapPost("/api/databases/browse", async (DbConnectionRequest request, DatabaseSession database, ConnectionCredentials credentials, CancellationToken ct) =>
+        {
+            try
+            {
+                var connectionRequest = request.UseCurrentCredentials ? request with { Host = "", Username = "", Password = null } : request;
+                return Results.Ok(new { databases = await database.BrowseDatabasesAsync(connectionRequest, ct) });
+            }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
+            }
+            catch (InvalidInput error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+            catch (ApiException error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+        });
+        app.MapPost("/api/databases/test", async (DbConnectionRequest request, DatabaseSession database, ConnectionCredentials credentials, CancellationToken ct) =>
+        {
+            try
+            {
+                var usePrintFilenameRule = request.UseCurrentCredentials;
+                var connectionRequest = request.UseCurrentCredentials ? request with { Host = "", Username = "", Password = null } : request;
+                return Results.Ok(new { printFilenameRule = await database.TestAsync(connectionRequest, ct, usePrintFilenameRule) });
+            }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
+            }
+            catch (InvalidInput error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+            catch (ApiException error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+        });
+
+        app.MapPost("/api/databases/create", async (LocalDatabaseCreateRequest request, DatabaseSession database, ConnectionCredentials credentials, LicenseService licenses, CancellationToken ct) =>
+        {
+            try
+            {
+                var createRequest = request with { Connect = false };
+                var result = await database.CreateMariaDbAsync(createRequest, ct, persist: false);
+                var first = !request.Connect;
+                if (first)
+                    return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile = (DatabaseProfile?)null });
+                if (!licenses.TryCreateFirstRunProfile(licenses.CreatedModules, out var completed) || completed is null)
+                    throw new InvalidInput("Najpierw zakończ zgodę MIT i aktywację licencji lub wersji próbnej.");
+                var profile = await database.CompleteMariaDbCreateAsync(createRequest, completed.ActiveModule, ct);
+                return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile });
+            }
+            catch (LocalDatabaseStartupPending error)
+            {
+                return Results.BadRequest(new { error = error.Message, startupPending = true });
+            }
+            catch (DatabaseAlreadyExists error)
+            {
+                return Results.Conflict(new { error = error.Message, exists = true });
+            }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
+            }
+            catch (InvalidInput error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+            catch (ApiException error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+        });
+
+        app.MapPost("/api/disconnect", async (DatabaseSession database, PrintJobStore printJobs, FiscalService fiscal, ErrorJournal errors, CancellationToken ct) =>
+        {
+            _ = await fiscal.DisconnectAsync(ct);
+            _ = printJobs.DisconnectAsync(ct);
+            await database.RequestCleanDisconnectAsync(ct);
+            errors.ClearScreenCapture();
+            return Results.Ok(new { disconnected = true });
+        });
+        app.MapGet("/api/database/preparation/{id}", (string id, DatabaseSession database, LicenseService licenses) =>
+        {
+            var preparation = database.DatabasePreparation(id);
+            var active = preparation?.SourceModule is { Length: > 0 } module && licenses.ActiveModule(module);
+            return preparation is not null && active
+                ? Results.Ok(new { preparation })
+                : Results.NotFound(new { error = "Nie znaleziono przygotowania nowej bazy danych." });
+        });
+        app.MapGet("/api/login/options", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLoginOptionsAsync(ct)));
+        app.MapGet("/api/login/status", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLoginStatusAsync(ct)));
+        app.MapGet("/api/database/lifecycle", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLifecycleAsync(ct)));
+        app.MapPost("/api/login", async (ApplicationLoginRequest request, DatabaseSession database, PrintJobStore printJobs, HttpContext context, CancellationToken ct) =>
+        {
+            try { return await database.LoginWithLifecycleAsync(request, context, printJobs, ct); }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining, passwordStatus = error.PasswordStatus });
+            }
+            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/login/password", async (ApplicationPasswordRenewal request, DatabaseSession database, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await database.RenewPasswordAsync(request, ct)); }
+            catch (AuthenticationFailedException error)
+            {
+                return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining, passwordStatus = error.PasswordStatus });
+            }
+            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        if (!remoteSession)
+        {
+            app.MapPost("/api/login/password/reset", async (ApplicationPasswordReset request, DatabaseSession database, DeveloperAccess developerAccess, HttpContext context, CancellationToken ct) =>
+            {
+                try
+                {
+                    return Results.Ok(await database.ResetOwnPasswordAsync(request, context, ct,
+                        DeveloperAccessIsActive(database, developerAccess, context)));
+                }
+                catch (AuthenticationFailedException error) { return Results.BadRequest(new { error = error.Message }); }
+                catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
+                catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+            });
+        }
+        app.MapPost("/api/logout", async (DatabaseSession database, PrintJobStore printJobs, FiscalService fiscal, ErrorJournal errors, CancellationToken ct) =>
+        {
+            _ = await fiscal.DisconnectAsync(ct);
+            _ = printJobs.DisconnectAsync(ct);
+            await database.RequestCleanDisconnectAsync(ct);
+            errors.ClearScreenCapture();
+            return Results.Ok(new { loggedOut = true });
+        });
+        app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(includeDevelopers: developerAccess.IsActive, ct)));
+        app.MapGet("/api/backup/progress/{id}", async (string id, DatabaseBackups backups, CancellationToken ct) =>
+        {
+            return Results.Ok(new { progress = await backups.GetLifecycleProgressAsync(ct) });
+        });
+
+        app.MapGet("/api/mcp/status", async (LocalMcpService mcp, DeveloperAccess developerAccess, CancellationToken ct) =>
+        {
+            return Results.Ok(await mcp.GetStatusAsync(developerAccess.IsActive, ct));
+        });
+        app.MapGet("/api/mcp/documentation", async (DatabaseSession database, LicenseService licenses, CancellationToken ct) =>
+        {
+            var snapshot = new ModuleCatalog().GetCatalog();
+            var state = licenses.Read().ApplyStoredModules(snapshot.Modules, false, remoteSession);
+            var database2 = database.IsConnected ? ReadSystemDoc() : null;
+            return Results.Ok(new { database = database2, modules = state.ModuleStatuses.ToDictionary(module => module.Key, module => ReadModuleDoc(module.Key, module.Installed)), offline = new { source = "modules/*/purpose.md" } });
+        });
+        app.MapPost("/api/mcp/settings", async (McpSettingsRequest request, LocalMcpService mcp, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await mcp.UpdateSettingsAsync(request, ct)); }
+            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapMcp("/mcp");
+        app.MapGet("/api/profiles/backup-status", async (DatabaseProfiles profiles, DatabaseBackupHistory history, CancellationToken ct) =>
+        {
+            var activity = await history.ReadAsync(20, ct);
+            var latest = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.FullBackup && entry.Success && !string.IsNullOrWhiteSpace(entry.ArchivePath));
+            string? reminder = null;
+            if (latest is null)
+            {
+                try
+                {
+                    var stamp = File.GetLastWriteTime(MsSqlDatabaseConnection.FirstRunCoordinator());
+                    if (TimeSpan.FromTicks(DateTime.Now.Ticks - stamp.Ticks).TotalHours >= BackupAutomation.ReminderWindow.TotalHours)
+                        reminder = "Nie wykonano jeszcze kopii bazy faktur. Wykonaj backup ręcznie lub włącz jego automatyzację.";
+                }
+                catch { }
+            }
+            return Results.Ok(new
+            {
+                profiles = await profiles.ReadHealthAsync(ct),
+                activity = activity.Select(entry => new { started = entry.Started, completed = entry.Completed, kind = entry.Kind.ToString(), success = entry.Success, message = entry.Message, sizeBytes = entry.SizeBytes }),
+                reminder,
+                lifecycle = new
+                {
+                    lastCloseBackupSuccess = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.ShutdownBackup)?.Success,
+                    lastCloseBackupAt = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.ShutdownBackup)?.Completed,
+                    lastScheduledMaintenanceAt = activity.FirstOrDefault(entry => entry.Kind is BackupHistoryKind.ScheduledMaintenance or BackupHistoryKind.FullBackup)?.Completed ?? MsSqlDatabaseConnection.LastMaintenanceRun(),
+                    nextScheduledMaintenanceAt = MsSqlDatabaseConnection.NextScheduledMaintenance(),
+                    lastResult = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.ScheduledMaintenance)?.Message
+                }
+            });
+        });
+        app.MapGet("/api/backup/status", async (DatabaseSession database, DatabaseBackupHistory history, CancellationToken ct) =>
+        {
+            var profile = database.Profile;
+            var activity = await history.ReadAsync(20, ct);
+            var latest = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.FullBackup && entry.Success && !string.IsNullOrWhiteSpace(entry.ArchivePath));
+            string? reminder = null;
+            if (profile is not null && latest is null)
+            {
+                if (TimeSpan.FromTicks(DateTime.Now.Ticks - File.GetLastWriteTime(MsSqlDatabaseConnection.CoordinatorFile(profile.Name)).Ticks).TotalHours >= BackupAutomation.ReminderWindow.TotalHours)
+                    reminder = "Nie wykonano jeszcze kopii bazy faktur. Wykonaj backup ręcznie lub włącz jego automatyzację.";
+            }
+            return Results.Ok(new
+            {
+                profile,
+                automation = profile is null ? BackupProfile.Default with { OutputDirectory = MsSqlDatabaseConnection.FirstRunBackupRoot() } : database.Profiles!.LoadBackupProfile(profile),
+                lastSuccess = latest is null ? null : new { latest.Completed, latest.ArchivePath, latest.SizeBytes },
+                activity = activity.Select(entry => new
+                {
+                    started = entry.Started,
+                    completed = entry.Completed,
+                    kind = entry.Kind.ToString(),
+                    success = entry.Success,
+                    message = entry.Message,
+                    sizeBytes = entry.SizeBytes
+                }),
+                reminder
+            });
+        });
+        app.MapPost("/api/backup", async (DatabaseBackupRequest request, DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) =>
+        {
+            try
+            {
+                var requester = ApplicationLoginSelection.Login;
+                var (operation, jobId) = await backups.StartAsync(request, requester, ct);
+                return MaintenanceResult("Backup", jobId, operation.IsCompleted ? await operation : null);
+            }
+            catch (AuthenticationFailedException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/backup/{jobId}", async (string jobId, DatabaseBackups backups, CancellationToken ct) =>
+        {
+            var job = await backups.ReadAsync(jobId, ct);
+            return job is null
+                ? Results.NotFound(new { completed = false })
+                : Results.Ok(new { completed = job.Completed, success = job.Success, message = job.Message, archivePath = job.ArchivePath, databaseName = job.DatabaseName, sizeBytes = job.SizeBytes, progress = job.Progress, total = job.Total, restorePointId = job.RestorePointId });
+        });
+        app.MapGet("/api/backup/{jobId}/download", async (string jobId, DatabaseBackups backups, CancellationToken ct) =>
+        {
+            var job = await backups.ReadAsync(jobId, ct);
+            return job is null
+                ? Results.NotFound(new { error = "Nie znaleziono kopii bazy faktur." })
+                : job.Success && !string.IsNullOrWhiteSpace(job.ArchivePath) && File.Exists(job.ArchivePath)
+                    ? Results.File(job.ArchivePath, "application/zip", Path.GetFileName(job.ArchivePath))
+                    : job.HasArtifact
+                        ? Results.Ok(new { artifact = job.ArtifactKind, m3 = job.M3Values(), backupResult = job.MariaDbBackupResult })
+                        : Results.BadRequest(new { error = job.Message });
+        });
+        app.MapDelete("/api/backup/{jobId}", async (string jobId, DatabaseBackups backups, CancellationToken ct) =>
+        {
+            var deleted = await backups.DeleteArchiveAsync(jobId, ct);
+            return deleted
+                ? Results.Ok(new { deleted = true })
+                : Results.NotFound(new { error = "Nie znaleziono kopii bazy faktur." });
+        });
+
+        app.MapPost("/api/restore/upload", async (HttpContext context, DatabaseBackups backups, CancellationToken ct) =>
+        {
+            if (!context.Request.HasFormContentType)
+                return Results.BadRequest(new { error = "Wybierz plik kopii bazy faktur (.zip) albo surowy backup MariaDB (.sql/.cb1/.cb)." });
+            var form = await context.Request.ReadFormAsync(ct);
+            var file = form.Files["archive"];
+            if (file is null || file.Length == 0)
+                return Results.BadRequest(new { error = "Wybierz plik kopii bazy faktur (.zip) albo surowy backup MariaDB (.sql/.cb1/.cb)." });
+            var tempDirectory = ProductIdentity.Mkdir(ProductIdentity.UserData(ProductIdentity.LegacyName, "restore-upload"));
+            var safeName = Path.GetFileName(file.FileName);
+            if (!safeName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
+                && !safeName.EndsWith(".sql", StringComparison.OrdinalIgnoreCase)
+                && !safeName.EndsWith(".cb1", StringComparison.OrdinalIgnoreCase)
+                && !safeName.EndsWith(".cb", StringComparison.OrdinalIgnoreCase))
+            {
+                return Results.BadRequest(new { error = "Plik musi być kopią bazy faktur (.zip) albo surowym backupem MariaDB (.sql/.cb1/.cb)." });
+            }
+            var archivePath = Path.Combine(tempDirectory, Guid.NewGuid().ToString("N")[..12] + "-" + safeName);
+            await using (var output = File.Create(archivePath))
+                await file.CopyToAsync(output, ct);
+            try
+            {
+                var envelope = backups.PrepareUpload(archivePath);
+                var envelopePlain = Path.Combine(tempDirectory, string.Format("{0}.manifest.json", Guid.NewGuid().ToString("n")[..12]));
+                RsaProductArchive.OpenEnvelope(backups.UploadDecodePrivatePemPath, envelope, envelopePlain);
+                var manifest = RagBackupArchive.ReadManifest(envelopePlain);
+                if (!string.Equals(manifest.DatabaseName, backups.ProfileDatabase, StringComparison.OrdinalIgnoreCase))
+                    return Results.BadRequest(new { error = $"Ta kopia bazy faktur pochodzi z bazy {manifest.DatabaseName ?? "nieznanej"} i nie nadaje się do przywrócenia do {backups.ProfileDatabase}." });
+                return Results.Ok(new { uploaded = true, databaseName = manifest.DatabaseName, createdAt = manifest.CreatedAt.ToLocalTime() });
+            }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/restore", async (CurrentDatabaseRestoreRequest request, DatabaseBackups backups, CancellationToken ct) =>
+        {
+            try
+            {
+                var (operation, jobId) = await backups.StartRestorePerformAsync(request.ArchiveId, request.CreateBackupBefore, request.Mode, ct);
+                return MaintenanceResult("Przywracanie", jobId, operation.IsCompleted ? await operation : null);
+            }
+            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+
+        app.MapNavigationEndpoints();
+        app.MapFormEndpoints();
+        app.MapPost("/api/schema/{module}/plan", async (string module, SchemaCoordinator schema, LicenseService licenses, CancellationToken ct) =>
+        {
+            if (remoteSession && SchemaIntegrityAddon.IsMachineAddon(module)) return Results.NotFound();
+            if (!licenses.ActiveModule(module)) return Results.BadRequest(new { error = "Modułu źródła nie wygenerowano w bieżącym pliku exe." });
+            return Results.Ok(vertices(await schema.PlanAsync(module, ct)));
+        });
+        app.MapPost("/api/schema/{module}/apply", async (string module, ApplySchemaRequest request, SchemaCoordinator schema, LicenseService licenses, CancellationToken ct) =>
+        {
+            if (SchemaIntegrityAddon.IsMachineAddon(module)) return Results.NotFound();
+            if (remoteSession && SchemaModules.Skeletons(licenses.Read(), remoteSession).Contains(module))
+                return Results.NotFound();
+            if (!licenses.ActiveModule(module))
+                return Results.BadRequest(new { error = "Modułu źródła nie wygenerowano w bieżącym pliku exe." });
+            try { return Results.Ok(vertices(await schema.ApplyAsync(module, request, ct))); }
+            catch (SchemaConfirmationInvalidException) { return Results.Conflict(new { error = "Plan zmian struktury zmienił się. Zostanie sporządzony od nowa — sprawdź go przed zatwierdzeniem." }); }
+        });
+        app.MapPost("/api/print/invoices/{id}", async (string id, FormService forms, PrintJobStore printJobs, InvoiceDocuments invoices, CancellationToken ct) =>
+        {
+            try
+            {
+                var context = await forms.GetRecordAsync(FormCatalog.InvoicesKey, id);
+                return await printJobs.PrintAsync(await invoices.CreateInvoicePdfAsync(context), ct);
+            }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/forms/{module}/{key}/records/{id}/print", async (
+            string module,
+            string key,
+            string id,
+            SourcePrintRequest request,
+            FormService forms,
+            PrintJobStore printJobs,
+            InvoiceDocuments invoices,
+            CancellationToken ct) =>
+        {
+            try
+            {
+                return await printJobs.PrintAsync(await invoices.CreateSourcePdfAsync(
+                    module,
+                    key,
+                    id,
+                    printJobs.ResolveOutputPath(request.OutputPath),
+                    request.CompanyId,
+                    request.TemplateId,
+                    filenameRuleOverride: request.FilenameRuleOverride,
+                    dialogMemoryKey: request.DialogMemoryKey), ct);
+            }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/forms/{module}/{key}/list/print", async (
+            string module,
+            string key,
+            SelectedListPrintRequest request,
+            FormService forms,
+            PrintJobStore printJobs,
+            CancellationToken ct) =>
+        {
+            try
+            {
+                var context = await forms.SelectedListContextAsync(module, key, request, ct);
+                if (context.Records.Count == 0)
+                    return Results.Ok(new { jobs = Array.Empty<object>() });
+                var outputPath = printJobs.ResolveOutputPath(request.OutputPath);
+                return await printJobs.PrintAsync(await SelectedListPrinter.CreatePdfAsync(
+                    context,
+                    outputPath,
+                    Math.Max(0, request.PagesAfterFirst),
+                    context.Records.Count == 1,
+                    request.ColumnOrder,
+                    request.ColumnWidths), ct);
+            }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/tools/uptime", (UtilityRuntime runtime) => Results.Ok(runtime.Uptime()));
+        app.MapGet("/api/tools/logs", (int? limit, UtilityRuntime runtime) => Results.Ok(new { entries = runtime.ReadLog(limit ?? 80) }));
+        app.MapGet("/api/tools/statistics", async (UtilityTools tools, CancellationToken ct) => Results.Ok(vertices(await tools.StatisticsAsync(ct))));
+        app.MapPost("/api/tools/cache/clear", async (AdministrationCacheRequest request, AdministrationTools administration, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await administration.ClearCachedDataAsync(request, ct)); }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/tools/interest", (InterestRequest request) => Results.Ok(InterestCalculator.Calculate(request)));
+        app.MapPost("/api/tools/cashier", (CashierRequest cashierRequest) => Results.Ok(Cashier.Calculate(cashierRequest)));
+        app.MapGet("/api/tools/data/{kind}", async (string kind, int? page, int? pageSize, DatabaseSession database, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await new DatabaseTools(database).ReadJsonAsync(kind, page ?? 0, pageSize ?? 50, ct))); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/tools/templates/invoice", async (InvoiceTemplateSettings settings, CancellationToken ct) => Results.Ok(vertices(await settings.LoadAsync(ct))));
+        app.MapPut("/api/tools/templates/invoice", async (InvoiceTemplateRequest request, InvoiceTemplateSettings settings, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await settings.SaveAsync(request, ct))); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/tools/templates/invoice/preview", async (InvoiceTemplateSettings settings, PrintJobStore printJobs, CancellationToken ct) =>
+        {
+            try { return await printJobs.PrintAsync(await settings.CreatePreviewPdfAsync(ct), ct); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        SourceTemplateEditor.Map(app);
+        app.MapPost("/api/tools/barcode/print", (BarcodePrintRequest request, PrintJobStore printJobs) => Results.Ok(printJobs.PrintBarcode(request)));
+        app.MapPost("/api/tools/barcode/labels", async (BarcodeLabelRequest request, PrintJobStore printJobs, DatabaseSession database, CancellationToken ct) =>
+            Results.Ok(await printJobs.PrintBarcodesAsync(database, request, ct)));
+        app.MapPost("/api/settings/reference-data/import", async (ReferenceCurrencyImportRequest request, ReferenceCurrencyImport import, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await import.DownloadAndImportAsync(request.BankCode, request.Start, request.End, ct))); }
+            catch (ReferenceDataUnavailable error) { return Results.Ok(new { imported = false, results = Array.Empty<object>(), notice = new { message = error.Message, details = error.Message, severity = "error", code = "currency-download-unavailable" } }); }
+            catch (InvalidDataException error) { return Results.Ok(new { imported = false, results = Array.Empty<object>(), notice = new { message = error.Message, details = error.Message, severity = "warning", code = "currency-import-invalid" } }); }
+        });
+        app.MapGet("/api/settings/local", async (LocalPreferences preferences, CancellationToken ct) => Results.Ok(vertices(await preferences.GetAsync(ct))));
+        app.MapGet("/api/settings/local/layout-splits", async (LocalPreferences preferences, CancellationToken ct) => Results.Ok(vertices(await preferences.GetLayoutSplitsAsync(ct))));
+        app.MapPut("/api/settings/local/layout-splits", async (LocalLayoutSplitUpdate request, LocalPreferences preferences, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await preferences.UpdateLayoutSplitAsync(request, ct))); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/settings/local/cache", (SourceArtifactCache cache) => Results.Ok(new { enabled = cache.IsEnabled(), limitMegabytes = SourceArtifactCache.LimitMegabytes }));
+        app.MapGet("/api/settings/local/platform", (LocalDesktopPreferences desktop) => Results.Ok(vertices(desktop.Load())));
+        app.MapPost("/api/settings/local/cache/clear", (SourceArtifactCache cache, FormCatalog forms, NavigationCatalog navigation) =>
+        {
+            var result = Results.Ok(new SourceCacheClearOutcome(cache.Clear(), forms.ClearPreparedCaches(), navigation.ClearBrowserCatalogs()));
+            PascalRuntime.RecordClearSourceCache("os->");
+            return result;
+        });
+        app.MapGet("/api/interface/languages", (bool? all, LanguageCatalog languages) => Results.Ok(new { languages = languages.List(includeDisabled: all is true) }));
+        app.MapGet("/api/interface/languages/{code}", (string code, bool? all, LanguageCatalog languages) => Results.Ok(languages.Read(code, includeDisabled: all is true)));
+        app.MapGet("/api/interface/preferences", async (InterfacePreferencesStore store, CancellationToken ct) => Results.Ok(vertices(await store.ReadAsync(ct))));
+        app.MapPut("/api/interface/preferences", async (PersonalInterfaceRequest request, InterfacePreferencesStore store, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await store.SavePersonalAsync(request, ct))); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPut("/api/interface/global-colors", async (GlobalInterfaceRequest request, InterfacePreferencesStore store, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await store.SaveGlobalColorsAsync(request, ct))); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/settings/devices", async (DeviceSettings devices, CancellationToken ct) => Results.Ok(vertices(await devices.LoadAsync(ct))));
+        app.MapGet("/api/devices/biosys/import", (DatabaseSession database, CancellationToken ct) => database.BioSysHostScan(null, null, ct));
+        app.MapPost("/api/devices/biosys/import", (BioSysManualImportRequest request, DatabaseSession database, CancellationToken ct) =>
+            database.BioSysManualImport(request, ct));
+        SourceBioSysPlugin.Map(app);
+        app.MapPut("/api/settings/devices", async (DevicePreferenceValue value, DeviceSettings devices, FiscalService fiscal, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await devices.UpdateAsync(value, ct))).WithFiscalDisconnect(await devices.RequiresFiscalDisconnectAsync(value, ct), fiscal, ct); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/devices/fiscal/jobs", async (FiscalService fiscal, CancellationToken ct) => Results.Ok(vertices(await fiscal.PendingAsync(ct))));
+        app.MapPost("/api/devices/fiscal/connection", async (FiscalConnectionRequest request, FiscalService fiscal, CancellationToken ct) =>
+            vertices(await fiscal.HandleConnectionRequestAsync(request, ct)));
+        if (!remoteSession)
+        {
+            app.MapGet("/api/settings/devices/com-ports", () => Results.Ok(new { ports = DeviceSettings.DiscoverSerialPorts() }));
+            app.MapPost("/api/devices/fiscal/discover", async (FiscalDiscoveryRequest request, DeviceSettings devices, FiscalService fiscal, CancellationToken ct) =>
+            {
+                try { return Results.Ok(await fiscal.DiscoverTransportAsync(request, await devices.LoadAsync(ct), ct)); }
+                catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+            });
+        }
+        app.MapPost("/api/devices/fiscal/test-receipt", async (FiscalTestRequest request, FiscalService fiscal, CancellationToken ct) =>
+            vertices(await fiscal.QueueAndWaitAsync(request, ct)));
+        app.MapPost("/api/devices/fiscal/jobs/{id:guid}/acknowledge", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await fiscal.AcknowledgeAsync(id, ct))); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/devices/fiscal/disconnect", async (FiscalService fiscal, CancellationToken ct) =>
+            Results.Ok(new { disconnected = await fiscal.DisconnectAsync(ct) }));
+
+        app.MapPut("/api/settings/local", async (LocalPreferenceValue value, LocalPreferences preferences, DatabaseSession database, CancellationToken ct) =>
+        {
+            try
+            {
+                var preference = await preferences.UpdateAsync(value, ct);
+                var printAction = await database.ApplyLocalPreferencesAfterSaveAsync();
+                return Results.Ok(vertices(new { preference, printAction }));
+            }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPut("/api/settings/local/row-height", async (LocalRowHeightUpdate request, LocalPreferences preferences, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await preferences.UpdateRowHeightAsync(request, ct))); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/settings/confirmations/reset", async (LocalPreferences preferences, CancellationToken ct) => Results.Ok(vertices(await preferences.ResetConfirmationsAsync(ct))));
+        app.MapGet("/api/settings/data/currencies/context", async (SettingsCurrencyActions actions, CancellationToken ct) =>
+            Results.Ok(vertices(await actions.ReadContextAsync(ct))));
+        app.MapPost("/api/settings/data/currencies/context", async (string action, NavigationContextRequest request, SettingsCurrencyActions actions, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await actions.ExecuteAsync(action, request.None is not true ? request : null, ct)); }
+            catch (Exception error) when (error is FormatException or ArgumentException or ValidationException) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/settings/data/{kind}/context", async (string kind, SettingsXmlActions actions, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await actions.ReadContextAsync(kind, ct))); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/settings/data/{kind}/context", async (string kind, string action, NavigationContextRequest request, SettingsXmlActions actions, CancellationToken ct) =>
+        {
+            try { return Results.Ok(vertices(await actions.ExecuteAsync(kind, action, request.None is not true ? request : null, ct))); }
+            catch (Exception error) when (error is FormatException or InvalidOperationException) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/settings/data/{kind}", async (string kind, int? page, int? pageSize, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
+        {
+            try { return Results.Ok(forms.Stamp(vertices(await new DatabaseTools(database).ReadSettingsJsonAsync(kind, page ?? 0, pageSize ?? 50, ct)))); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/settings/data/{kind}", async (string kind, int? page, int? pageSize, SettingsCategoryFilter? filter, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
+        {
+            try { return Results.Ok(forms.Stamp(vertices(await new DatabaseTools(database).ReadSettingsJsonAsync(kind, page ?? 0, pageSize ?? 50, ct, filter)))); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/settings/data/{kind}/panels", async (string kind, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
+        {
+            try { return Results.Ok(forms.Stamp(vertices(await new DatabaseTools(database).ReadSettingsJsonWithoutRowsAsync(kind, ct)))); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/settings/source-editors", async (FormService forms, CancellationToken ct) => Results.Ok(SourceTemplateCatalog.Rows(await forms.SearchAsync(FormCatalog.PascalTemplatesKey, ct: ct))));
+        app.MapGet("/api/settings/data/{kind}/records/{id}/editor", async (string kind, string id, FormService forms, CancellationToken ct) =>
+        {
+            if (kind != FormCatalog.PascalTemplatesKey) return Results.BadRequest(new { error = "To pole nie dotyczy kodu szablonu." });
+            try { return Results.Ok(SourceTemplateCatalog.AttachBody(await forms.GetRecordAsync(FormCatalog.PascalTemplatesKey, id), ProductIdentity.OpenFirstExisting(Path.Combine("Resources", "Source", "Sources", "Test.pas")))); }
+            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/settings/source-editors/ceidg", async (HttpRequest request, FirstRunDatabase firstRun, CancellationToken ct) =>
+        {
+            if (!request.HasFormContentType) return Results.BadRequest(new { error = "Wybrano nieprawidłowy formularz CEIDG." });
+            var form = await request.ReadFormAsync(ct);
+            try
+            {
+                var progress = firstRun.UploadCeidg(form);
+                _ = Task.Run(() => firstRun.ContinueCeidg(progress));
+            }
+            catch (ValidationException error)
+            {
+                return Results.BadRequest(new { error = error.Message });
+            }
+            catch (ApiException error)
+            {
+                return Results.Conflict(new { error = error.Message });
+            }
+            return Results.Accepted("/api/first-run/progress", new { active = true });
+        });
+        app.MapGet("/api/addons/data/{kind}", async (string kind, int? page, int? pageSize, DatabaseSession database, CancellationToken ct) =>
+        {
+            try { return Results.Ok(new { connected = true, readOnly = true, items = await new AddonDataAccess(database).ReadPageAsync(kind, page ?? 0, pageSize ?? 200, ct) }); }
+            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/addons/sync/inspect", async (DatabaseSession database, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await new DatabaseSyncAccess(database).InspectAsync(ct)); }
+            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/addons/sync/presta-orders", async (PrestaOrderPageRequest request, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
+        {
+            try
+            {
+                var result = await new DatabaseSyncAccess(database).PrestaOrdersAsync(request, ModuleAssetLoader.ReadSource("orders_load_from_presta_add"), forms, ct);
+                return result.Items.Length == 0 && (int.TryParse(database.GetSetting(FormCatalog.FormsModule, "presta_shop_no") ?? "", out var shop) || shop > 0)
+                    ? Results.BadRequest(new { error = "Nie znaleziono sklepu PrestaShop o numerze settings_shops.shop_no=" + shop + ". Ustaw numer sklepu w kartotece 77 albo po stronie sklepu (administracja produktu В4)." })
+                    : Results.Ok(RowIdentifiers.Normalize(result));
+            }
+            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/addons/drafts/{kind}/preview", (string kind, AddonDraftRequest request) =>
+        {
+            try { return Results.Ok(new AddonDocumentDraft().Preview(kind, request)); }
+            catch (ArgumentException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/addons/delivery/context", async (OutboundCommunications communications, CancellationToken ct) =>
+        {
+            return await communications.ContextAsync(ct);
+        });
+
+        CampaignEndpoints.MapCampaigns(app);
+
+        app.MapPost("/api/addons/delivery/prepare", async (OutboundPrepare request, OutboundCommunications communications, CancellationToken ct) =>
+            await communications.PrepareAsync(request, ct));
+        app.MapPost("/api/addons/delivery/send", async (OutboundSend request, OutboundCommunications communications, CancellationToken ct) =>
+            await communications.SendAsync(request, ct));
+        app.MapGet("/api/addons/delivery/source-mail", async (SourceMailDelivery source, CancellationToken ct) => await source.ReadQueueAsync(ct));
+        app.MapPost("/api/addons/delivery/source-mail", async (SourceMailQueueSend request, SourceMailDelivery source, CancellationToken ct) =>
+            await source.SendPendingAsync(request, ct));
+        app.MapGet("/api/addons/delivery/source-sms", async (SourceSmsAutomatic source, CancellationToken ct) => await source.ReadPageAsync(ct));
+        app.MapPost("/api/addons/delivery/source-sms", async (SourceSmsQueueSend request, SourceSmsDelivery source, CancellationToken ct) =>
+            await source.SendPendingAsync(request, ct));
+        app.MapPost("/api/addons/delivery/source-sms/automatic", async (SourceSmsAutomaticRequest request, SourceSmsAutomatic source, CancellationToken ct) =>
+            await source.SetEnabledAsync(request.Enabled, ct));
+        app.MapPost("/api/addons/eml/import", (AddonEmlRequest request) =>
+        {
+            try { return Results.Ok(new EmlDocumentTools().Preview(request.Content, request.Recipient)); }
+            catch (ArgumentException error) { return Results.BadRequest(new { error = error.Message }); }
+            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/help", (HelpService help) => Results.Ok(help.ReadCatalog()));
+        app.MapGet("/api/help/about", (HelpService help) => Results.Ok(help.ReadAbout()));
+        app.MapGet("/api/help/resources/{id}", (string id, HelpService help) => FileResult(help.ResourcePath(id), "text/html"));
+        app.MapPost("/api/help/logs/send", async (UtilityRuntime utility, FiscalDiagnosticLog fiscal, DeveloperLogDelivery developerLogs, CancellationToken ct) =>
+        {
+            var module = utility.ReadLog(1).FirstOrDefault()?.ModuleKey;
+            var runs = utility.ReadLog(20).Select(row => new NoSiriMaintenanceRun(
+                row.UtcTimestamp,
+                row.ModuleKey.Equals("help", StringComparison.OrdinalIgnoreCase) ? Guid.Empty : Guid.NewGuid(),
+                row.Workflow is "submission" or "authorization-export" or "evidence-export" ? NoSiriMaintenanceWorkflow.ProgrammingTaskHandoff
+                : row.Category == "Postępy procesu A1" ? NoSiriMaintenanceWorkflow.A1ProgressSummary
+                : row.Category.Contains("SMS", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.SmsSendingDiagnosis
+                : row.Category.Contains("Poczta wychodząca", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.EmailSendingDiagnosis
+                : row.Category.Contains("Menedżer źródeł", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.ProgrammingTaskHandoff
+                : row.Category.StartsWith("Formularz ", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.FormDefectDiagnosis : NoSiriMaintenanceWorkflow.ErrorReport,
+                row.ModuleKey.Equals("help", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceResult.Complete : NoSiriMaintenanceResult.CompleteWithManualFollowUp,
+                row.Message)).ToArray();
+            HelpOperation operation;
+            try { operation = await developerLogs.SendPendingAsync(new NoSiriCapabilityGateway().MaintenanceCatalog(), runs, ct); }
+            catch (ApiException api)
+            {
+                try { operation = await developerLogs.SendPendingAsync(new NoSiriCapabilityGateway().MaintenanceCatalog(), runs, ct, forceAlive: true); }
+                catch (ApiException) { throw api; }
+            }
+            return Results.Ok(new { queued = true, message = "Logi operacyjne zostały przygotowane dla AI/Codex. Zwykle usługa wysyła je automatycznie — restart programu nie jest wymagany." });
+        });
+        app.MapPost("/api/help/reports", (HttpContext context, HelpService help) =>
+        {
+            if (!context.Request.HasFormContentType) return Results.BadRequest(new { error = "Wybierz plik PCM/PDF." });
+            try
+            {
+                return Results.Ok(help.CreateReport(context.Request.Form));
+            }
+            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/help/reports/{id}", (string id, HelpService help) => Results.Ok(help.ReadReport(id)));
+        app.MapGet("/api/help/reports/{id}/download", (string id, HelpService help) =>
+        {
+            var path = help.ReportFile(id);
+            return FileResult(path, ProductIdentity.ContentType(path));
+        });
+
+        app.MapGet("/health", () => new
+        {
+            status = "ok",
+            product = ProductIdentity.Readiness.Name,
+            version = UtilityTools.Version,
+            semver = ProductIdentity.Readiness.SemanticVersion
+        });
+        app.MapColumnSettings();
+        app.MapAttachments();
+        app.MapRag();
+        var assistant = app.MapGroup("/api/assistant");
+        assistant.MapGet("/status", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.StatusAsync(ct)));
+        if (!remoteSession)
+        {
+            assistant.MapGet("/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.ModelsAsync(ct)));
+            assistant.MapPost("/preferences", async (AssistantPreferenceRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SavePreferencesAsync(request, ct)));
+            assistant.MapGet("/settings", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SettingsAsync(ct)));
+            assistant.MapPost("/settings", async (AssistantSettingsRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SaveSettingsAsync(request, ct)));
+            assistant.MapGet("/settings/ollama/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SameMachineOllamaModelsAsync(ct)));
+            assistant.MapGet("/settings/av4/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SameMachineAv4ModelsAsync(ct)));
+            assistant.MapPost("/test", async (AssistantProviderTest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.TestAsync(request, ct)));
+        }
+        assistant.MapPost("/chat", async (AssistantQuestion question, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(service.Ask(question)));
+        assistant.MapPost("/form-reply", async (AssistantFormReply request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.AcceptFormReplyAsync(request, ct)));
+        assistant.MapPost("/form-choices", async (AssistantFormSelection request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.ApplyFormSelectionAsync(request, ct)));
+        assistant.MapPost("/source-proposal", async (AssistantSourceProposal request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.ApplySourceProposalAsync(request, ct)));
+        assistant.MapPost("/open", async (AssistantOpenRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.OpenSourceAsync(request, ct)));
+        assistant.MapPost("/positions", async (AssistantPositionsRequest request, WorkspaceAssistant service, InvoiceChildService positions, CancellationToken ct) => Results.Ok(await service.DraftPositionsAsync(request, positions, ct)));
+        assistant.MapPost("/contract", async (AssistantContractOpenRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.OpenContractDraftAsync(request, ct)));
+
+        app.MapErrorJournalEndpoints();
+        if (!remoteSession) app.MapDeveloperLogs();
+        app.MapAdministrationEndpoints();
+        app.MapServiceTools();
+        app.MapApplicationTestEndpoints();
+        app.MapMenuPanelEndpoints();
+
+        app.MapGet("/api/settings/module-access", async (string? module, DatabaseSession database, CancellationToken ct) => await database.ReadModuleAccessAsync(module, ct));
+        app.MapPut("/api/settings/module-access", async (ModuleAccessRequest request, DatabaseSession database, Microsoft.Extensions.Configuration.IConfiguration configuration, CancellationToken ct) =>
+            await database.SaveModuleAccessAsync(request, configuration, ct));
+        app.MapGet("/api/settings/menu-access", async (string? position, DatabaseSession database, CancellationToken ct) => await database.ReadMenuAccessAsync(position, ct));
+        app.MapPut("/api/settings/menu-access", async (MenuAccessRequest request, DatabaseSession database, Microsoft.Extensions.Configuration.IConfiguration configuration, CancellationToken ct) =>
+            await database.SaveMenuAccessAsync(request, configuration, ct));
+        app.MapGet("/api/settings/showtable-heights", async (DatabaseSession database, CancellationToken ct) => await database.ReadShowTableHeightsAsync(ct));
+        app.MapPut("/api/settings/showtable-heights", async (ShowTableHeightRequest request, DatabaseSession database, Microsoft.Extensions.Configuration.IConfiguration configuration, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await database.SaveShowTableHeightsAsync(request, configuration, ct)); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/modules/readiness", (ModuleReadiness readiness, LicenseService license) => Results.Ok(readiness.Get(license.Read())));
+        app.MapGet("/api/modules/catalog", async (FormCatalog forms, LicenseService licenses, ProgramSelection programs, DatabaseSession database, PluginInstallations installations, ErrorJournal errors, CancellationToken ct) => Results.Ok(vertices(PluginModuleStatus.Apply(database, forms.Stamp(new
+        {
+            cacheGeneration = forms.CacheGeneration,
+            modules = licenses.ApplyStoredModules(forms.GetCatalog().Modules, false),
+            versionLawLibraries = VersionControlLawLibrary.ForMenu(database),
+            programs = programs.Read(),
+            plugins = installations.Read().Select(plugin => new { plugin.Id, plugin.Name, plugin.ModuleKey, plugin.Scope, plugin.PascalSource, plugin.SourceNames, plugin.InstalledAt, plugin.Available, plugin.UnavailableReason }),
+            pluginErrors = errors.PluginErrors(database.Profile?.Name, 20)
+        }))
+        .WithCoverageRevisions(database))));
+        app.MapPost("/api/modules/plugins/install", async (PluginInstallRequest request, FormCatalog forms, DatabaseSession database, LicenseService licenses, ProgramSelection programs, PascalRuntime runtime, PluginInstallations installations, CancellationToken ct) =>
+        {
+            try
+            {
+                return Results.Ok(vertices(await new PluginInstaller(database, licenses, forms, PluginSourceInstaller.CreateArchiveValidator(programs.Active, runtime), installations.SaveAsync).InstallAsync(request, ct)));
+            }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapGet("/api/modules/readiness/{module}", (string module, ModuleReadiness readiness, LicenseService license) =>
+        {
+            try { return Results.Ok(readiness.Read(module, license.Read())); }
+            catch (ArgumentException error) { return Results.NotFound(new { error = error.Message }); }
+            catch (InvalidOperationException error) { return Results.Conflict(new { error = error.Message }); }
+        });
+        app.MapGet("/api/license", async (LicenseService licenses, CancellationToken ct) => Results.Ok(vertices(await licenses.StateAsync(ct))));
+        app.MapPost("/api/license/register", async (RegistrationRequest request, LicenseService licenses, DatabaseSession database, FormCatalog forms, NavigationCatalog navigation, ModuleSchemaSynchronization moduleSchema, HttpContext context, CancellationToken ct) =>
+        {
+            if (context.IsCreatorPage() && request.Source is not RegistrationLicenseSource.ProgramVerification) return Results.Forbid();
+            try
+            {
+                if (remoteSession && LegacyLicenseImport.HasUserSelection(request))
+                    return Results.BadRequest(new { error = "Połączenie LAN nie desynchronizuje pamięci licencji hosta." });
+                return Results.Ok(await licenses.RegisterAsync(request, ct, legacyScriptOnly: true, prepareModules: modules => moduleSchema.EnsureAsync(database, modules, ct), afterSynchronized: modules =>
+                {
+                    forms.Activate(licenses.ActiveModule(FormCatalog.InvoicesModule) ? FormCatalog.InvoicesModule : null);
+                    forms.ClearCache();
+                    moduleSchema.ScheduleSilent(database, modules);
+                }, useForeignLicenseSeries: true));
+            }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapPost("/api/license/developer", async (HttpContext context, DeveloperAccess access, LicenseService licenses, CancellationToken ct) =>
+        {
+            try { return Results.Ok(await licenses.VerifyAndApplyDeveloperSeriesAsync(context, access, ct)); }
+            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+        });
+        app.MapDelete("/api/license/developer", async (DeveloperAccess access, LicenseService licenses, CancellationToken ct) => Results.Ok(await licenses.LeaveDeveloperSeriesAsync(access, ct)));
+        app.MapGet("/api/developer/errors", (LicenseService licenses, LegacyRuntimeMode mode) =>
+            licenses.RequireActive("developer") is null ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.Enabled }));
+        app.MapGet("/api/developer/timings", (OperationTimings timings) => Results.Ok(timings.Snapshot()));
+        app.MapPost("/api/developer/timings/client", (ClientOpenTiming timing, OperationTimings timings) => Results.Ok(new { recorded = timings.RecordClientOpen(timing) }));
+        app.Logger.LogInformation("Prototyp: http://127.0.0.1:{Port}", port);
+        return app;
+        }
+        catch
+        {
+            dailyExceptions.Dispose();
+            throw;
+        }
+    }
+}

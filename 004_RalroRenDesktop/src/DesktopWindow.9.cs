@@ -1,0 +1,420 @@
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+using System.Threading;
+using RalroRen.Desktop.Windows;
+using RalroRen.Web;
+using RalroRen.Web.Database;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Modules;
+using RalroRen.Web.Printing;
+using RalroRen.Web.Programs;
+using RalroRen.Web.Tools;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace RalroRen.Desktop;
+
+internal sealed partial class DesktopWindow : Form
+{
+    private async Task StartAsync()
+    {
+        try
+        {
+            _application = WebHostFactory.Create(
+                _options.WebArguments,
+                AppContext.BaseDirectory,
+                ConfigureServices);
+            var configuration = _application.Configuration;
+            // The source database directory is filled only when configuration has not set it. It
+            // uses the same embedded root, or the local MariaDB path, as the primary window below.
+            configuration["SourceDatabaseDirectory"] ??= _options.EmbeddedDataRoot ?? ProductIdentity.LocalPath("MariaDB");
+            var localPreferences = _application.Services.GetRequiredService<LocalPreferences>();
+            RegisterLocalPreferences();
+            // A preferences load error is logged and startup continues. Current preferences are
+            // still read below, so a failure leaves their defaults in effect.
+            try { await localPreferences.GetAsync(_lifetime.Token); }
+            catch (ApiException error) { LogWindowError(error, "desktop_preferences"); }
+            if (_primaryWindow)
+            {
+                var databaseDirectory = _options.EmbeddedDataRoot ?? ProductIdentity.LocalPath("MariaDB");
+                InitializeMariaDbInstallation(databaseDirectory);
+                _embeddedDatabase = NewEmbeddedDatabase(_mariaDbInstaller.BundledRuntime());
+                // The local database runs only when the embedded database is enabled and the user
+                // has not turned it off. A null StartLocalDatabase preference counts as on.
+                var runtimeReady = _options.EmbeddedEnabled && localPreferences.Current.StartLocalDatabase != false;
+                if (runtimeReady && !_windows.SetupUpdateRequired && _mariaDbSettings.AutomaticUpdates)
+                {
+                    // The automatic update is awaited here so the runtime status checked next
+                    // reflects any installation it made.
+                    _mariaDbInstallTask = RunMariaDbInstallationAsync(deferRestart: true);
+                    await _mariaDbInstallTask;
+                }
+                // If the runtime is still not ready, the fallback runtime replaces it. The old
+                // instance is disposed first so two instances never stay open. Any failure is
+                // logged and startup goes on without a running database.
+                if (runtimeReady && !_embeddedDatabase.Status.Ready)
+                {
+                    try
+                    {
+                        var prepared = await _mariaDbInstaller.FallbackAsync(_lifetime.Token);
+                        await _embeddedDatabase.DisposeAsync();
+                        _embeddedDatabase = NewEmbeddedDatabase(prepared);
+                        if (_embeddedDatabase.Available)
+                            await _embeddedDatabase.StartAsync(_lifetime.Token);
+                    }
+                    catch (Exception error) { LogWindowError(error, "mariadb_startup_fallback"); }
+                }
+            }
+            _loading.Text = $"Uruchamianie {ProductIdentity.Brand.DisplayName}…";
+            // This is set after the database block, so it carries the data location of whichever
+            // instance, original or fallback, is current.
+            _application.Configuration["SourceLocalDatabaseDataDirectory"] = _embeddedDatabase.Status.DataLocation;
+            var licenseService = _application.Services.GetRequiredService<LicenseService>();
+            var runtimeProgramId = await licenseService.GetDesktopStartupProgramAsync(_lifetime.Token);
+            // A program from the license service takes precedence over the initial program.
+            // Plugins are initialized only for a licensed program and only in the primary window.
+            if ((runtimeProgramId ?? _initialProgram) is int selectedProgram)
+                _application.Services.GetRequiredService<ProgramSelection>().Select(selectedProgram);
+            if (runtimeProgramId is int launchedProgram && _primaryWindow)
+                ProgramEndpoints.InitializePlugins(
+                    _application.Services, launchedProgram, _lifetime.Token);
+            _application.Services.GetRequiredService<DatabaseSession>()
+                .RegisterLifecycleConfirmation(ConfirmSourceLifecycle);
+            _application.Services.GetRequiredService<DatabaseSession>()
+                .RegisterLifecycleNotification(ShowSourceNotifications);
+            _application.Services.GetRequiredService<DatabaseSession>()
+                .RegisterLifecycleProgress(UpdateSourceProgress);
+            _application.Services.GetRequiredService<DatabaseSession>()
+                .RegisterLifecycleSettings(ShowLifecycleSettingsAsync);
+            // The guard is added before any endpoint is mapped, so it runs ahead of all the routes
+            // below.
+            _application.Use(GuardLocalApi);
+            MapEmbeddedDatabase(_application);
+            MapMariaDbInstallation(_application);
+            MapDatabaseWindows(_application);
+            MapMachineDatabaseProfiles(_application);
+            await InitializeFtpInstallationAsync();
+            MapServiceStatus();
+            MapServiceMonitor(_application);
+            MapDatabaseFileDialogs(_application);
+            MapAddonFileExport(_application);
+            MapHelpActions(_application);
+            MapSourceBrowser(_application);
+            MapNativeFieldActions(_application);
+            MapAppUpdates(_application);
+            MapPrintMail(_application);
+            _application.MapGet("/api/desktop", () => Results.Json(new
+            {
+                fileDialogs = true,
+                addonFileExport = true,
+                serviceMonitor = true,
+                serviceStatus = true,
+                sourceBrowser = true,
+                nativeFieldActions = true,
+                appUpdates = true,
+                popupWindows = true,
+                databaseSelection = true,
+                printMail = true,
+                releaseChannel = "current"
+            }));
+            _application.MapPost("/api/desktop/print", (
+                OpenPrintRequest request,
+                PrintJobStore jobs,
+                ProgramSelection program) =>
+            {
+                if (request is null ||
+                    !Uri.TryCreate(request.PrintUrl, UriKind.Absolute, out var printUri) ||
+                    printUri.Scheme != Uri.UriSchemeHttp ||
+                    !string.Equals(printUri.Host, "127.0.0.1", StringComparison.Ordinal) ||
+                    printUri.Port != _options.Port ||
+                    !string.Equals(printUri.AbsolutePath, "/api/print", StringComparison.Ordinal))
+                    throw new ApiException(400, "invalid_print_url",
+                        "Link drukowania wskazuje niedozwolony adres.");
+                // A title is required, and at most 300 characters are allowed before trimming.
+                if (string.IsNullOrWhiteSpace(request.Title) || request.Title.Length > 300)
+                    throw new ApiException(400, "invalid_print_title",
+                        "Tytuł wydruku jest nieprawidłowy.");
+                var jobId = jobs.Reserve();
+                Invoke(() => PrintOpener(printUri, request.Title.Trim(), jobId, program.Current));
+                return Results.Json(new { ok = true });
+            });
+            _application.MapPost("/api/desktop/print-close", async (OpenPrintRequest request) =>
+            {
+                if (request is null ||
+                    !Uri.TryCreate(request.PrintUrl, UriKind.Absolute, out var printUri) ||
+                    printUri.Scheme != Uri.UriSchemeHttp ||
+                    !string.Equals(printUri.Host, "127.0.0.1", StringComparison.Ordinal) ||
+                    printUri.Port != _options.Port ||
+                    !string.Equals(printUri.AbsolutePath, "/api/print", StringComparison.Ordinal))
+                    throw new ApiException(400, "invalid_print_url",
+                        "Link drukowania wskazuje niedozwolony adres.");
+                await Invoke(() => PrintOpener.CloseManagedPreview(printUri));
+                return Results.Json(new { ok = true });
+            });
+            _application.MapGet("/api/desktop/printers", async (
+                DatabaseSession database, CancellationToken ct) =>
+            {
+                var status = await database.GetStatusAsync(ct);
+                if (status.ApplicationSession is null)
+                    throw new ApiException(401, "form_login_required",
+                        "Zaloguj się przed wyborem drukarki.");
+                var printers = await Task.Run(WindowsPrinterCatalog.Read, ct);
+                return Results.Json(new { printers });
+            });
+            _application.MapPost("/api/desktop/print-direct", async (
+                DirectPrintRequest request,
+                DatabaseSession database,
+                PrintJobStore jobs,
+                CancellationToken ct) =>
+            {
+                // Same rule as for previews, but the path must be exactly /api/print/document. The
+                // PDF is fetched from this server only.
+                if (request is null ||
+                    !Uri.TryCreate(request.DocumentUrl, UriKind.Absolute, out var documentUri) ||
+                    documentUri.Scheme != Uri.UriSchemeHttp ||
+                    !string.Equals(documentUri.Host, "127.0.0.1", StringComparison.Ordinal) ||
+                    documentUri.Port != _options.Port ||
+                    !string.Equals(documentUri.AbsolutePath, "/api/print/document",
+                        StringComparison.Ordinal))
+                    throw new ApiException(400, "invalid_print_url",
+                        "Dokument drukowania wskazuje niedozwolony adres.");
+                if (string.IsNullOrWhiteSpace(request.Title) || request.Title.Length > 300 ||
+                    request.Title.IndexOfAny(['\0', '\r', '\n']) >= 0)
+                    throw new ApiException(400, "invalid_print_title",
+                        "Tytuł wydruku jest nieprawidłowy.");
+                if (string.IsNullOrWhiteSpace(request.Printer) ||
+                    request.Printer.Length > 260 ||
+                    request.Printer.IndexOfAny(['\0', '\r', '\n']) >= 0)
+                    throw new ApiException(400, "invalid_printer_name",
+                        "Wybierz drukarkę Windows.");
+                // Copies must be in the range 1 to 99.
+                if (request.Copies is < 1 or > 99)
+                    throw new ApiException(400, "invalid_print_copies",
+                        "Liczba kopii wydruku jest nieprawidłowa.");
+                if (request.OpenPrintSettings)
+                    throw new ApiException(400, "invalid_print_settings",
+                        "Ustawienia wydruku nie są dostępne dla wydruku bezpośredniego.");
+                // The session is checked after input validation, so malformed requests get 400
+                // even without a login.
+                var status = await database.GetStatusAsync(ct);
+                if (status.ApplicationSession is null)
+                    throw new ApiException(401, "form_login_required",
+                        "Zaloguj się przed drukowaniem.");
+                var printer = request.Printer.Trim();
+                var title = request.Title.Trim();
+                var copies = request.Copies is >= 1 and <= 99 ? request.Copies : 1;
+                var jobId = jobs.Reserve();
+                var installed = await Task.Run(WindowsPrinterCatalog.Read, ct);
+                // The printer name is checked against the installed Windows printers, ignoring
+                // case, before anything is sent. An unknown name gives 404 rather than reaching
+                // the printer call. The job id has already been reserved by this point, so a
+                // failed check still uses one up.
+                if (!installed.Any(item => string.Equals(item.Name, printer,
+                        StringComparison.OrdinalIgnoreCase)))
+                    throw new ApiException(404, "printer_unavailable",
+                        "Wybrana drukarka nie jest dostępna w systemie Windows.");
+                await Task.Run(() => DirectDocumentPrinter.PrintPdf(
+                    documentUri, title, printer, copies, jobId), ct);
+                return Results.Json(new { ok = true });
+            });
+            _application.MapPost("/api/desktop/close", (HttpContext context) =>
+            {
+                var requestedDatabase = context.Request.Query["database"].FirstOrDefault();
+                // The caller must pass the id of the database the page was loaded for. If the
+                // current origin has changed since then, the request gets 409 and nothing is
+                // closed. A missing query value never matches a non-null current id.
+                if (!string.Equals(DatabaseOrigins.CurrentId(), requestedDatabase, StringComparison.Ordinal))
+                    return Results.Conflict(new { error = "database_origin_changed",
+                        message = "Zakładka m8 nie jest już połączona z tą bazą. Ponów operację." });
+                // The close is queued on the UI thread and the reply is sent at once, without
+                // waiting for the window to finish closing.
+                InvokeAsync(CloseProgramWindowAsync);
+                return Results.Json(new { ok = true });
+            });
+            _application.MapPost("/api/desktop/windows/close", (HttpContext context) =>
+            {
+                var requestedDatabase = context.Request.Query["database"].FirstOrDefault();
+                if (!string.Equals(DatabaseOrigins.CurrentId(), requestedDatabase, StringComparison.Ordinal))
+                    return Results.Conflict(new { error = "database_origin_changed",
+                        message = "Sesja techniczna nie jest już połączona z tą bazą. Ponów operację." });
+                InvokeAsync(CloseWindowsSilently);
+                return Results.Json(new { ok = true });
+            });
+            // The server is started only after all routes are mapped. The ready signal is set
+            // after the server starts and before the browser is created.
+            await _application.StartAsync(_lifetime.Token);
+            if (_primaryWindow)
+                _windows.UsageStatistics?.RecordLaunch(
+                    _application.Services.GetRequiredService<LicenseService>(),
+                    _application.Services.GetRequiredService<ProgramSelection>().Current);
+            _hostReady.TrySetResult();
+            _lifetime.Token.ThrowIfCancellationRequested();
+            // Each window gets its own WebView2 user data folder. A primary window opened from a
+            // shortcut uses its program id, and every other window uses its port, so two hosts
+            // never share one folder.
+            var programDataId = _primaryWindow && _options.ShortcutProgramId is int shortcutProgram
+                ? $"Program-{shortcutProgram}"
+                : _options.Port.ToString();
+            var userData = ProductIdentity.LocalPath("WebView2", programDataId);
+            var webEnvironment = await CoreWebView2Environment
+                .CreateAsync(userDataFolder: userData).WaitAsync(_lifetime.Token);
+            _webEnvironment = webEnvironment;
+            var controllerOptions = webEnvironment.CreateCoreWebView2ControllerOptions();
+            // InPrivate mode keeps cookies and storage out of the user data folder between runs.
+            controllerOptions.IsInPrivateModeEnabled = true;
+            await _browser.EnsureCoreWebView2Async(webEnvironment, controllerOptions)
+                .WaitAsync(_lifetime.Token);
+            _lifetime.Token.ThrowIfCancellationRequested();
+            var core = _browser.CoreWebView2;
+            core.DocumentTitleChanged += (_, _) => Invoke(() =>
+            {
+                var title = core.DocumentTitle;
+                var targetFrozen = _programWindowId is not null && HostWindows.IsFrozen(_programWindowId);
+                // The caption is left unchanged while the program window is frozen or the window
+                // is frameless. An empty page title falls back to the brand name.
+                if (targetFrozen || _options.Frameless) return;
+                Text = $"{(string.IsNullOrWhiteSpace(title) ? ProductIdentity.Brand.DisplayName : title)} — {ProductIdentity.Brand.DisplayName}";
+            });
+            // Host objects are disabled, so page script has no direct access to .NET objects.
+            core.Settings.AreHostObjectsAllowed = false;
+            _browserReload = new DesktopBrowserReload(
+                _browser,
+                error => Invoke(() => LogWindowError(error, "desktop_reload")));
+            _browser.KeyDown += DesktopBrowserReload.HandleKeyDown;
+            _contextMenus = new DesktopContextMenus(
+                _browser,
+                () => !IsClaimedApplicationOrigin(_browser.Source),
+                error => Invoke(() => LogWindowError(error, "desktop_context_menu")));
+            _scriptDialogs = new DesktopScriptDialogs(
+                this,
+                _browser,
+                _applicationUri,
+                error => Invoke(() => LogWindowError(error, "desktop_script_dialog")));
+            core.Settings.IsPasswordAutosaveEnabled = false;
+            core.Settings.IsGeneralAutofillEnabled = false;
+            core.Settings.IsStatusBarEnabled = false;
+            core.Settings.IsSwipeNavigationEnabled = false;
+            core.Settings.IsBuiltInErrorPageEnabled = false;
+            core.NavigationStarting += (_, navigation) =>
+            {
+                var target = new Uri(navigation.Uri);
+                var fragment = target.Fragment;
+                // A link that only changes the fragment of the application page counts as a
+                // same-document navigation and stays in the browser. Path and query must match
+                // exactly, and a fragment containing NUL, CR or LF is refused.
+                var sameDocument = target.GetLeftPart(UriPartial.Path) ==
+                                   _applicationUri.GetLeftPart(UriPartial.Path) &&
+                                   string.Equals(target.Query, _applicationUri.Query,
+                                       StringComparison.Ordinal) &&
+                                   !string.IsNullOrEmpty(fragment) &&
+                                   fragment.IndexOfAny(['\0', '\r', '\n']) < 0;
+                if (IsAllowedApplicationUri(target) || target.AbsoluteUri == "about:blank" ||
+                    sameDocument)
+                    return;
+                // Every other target is cancelled here. Only http and https links are then handed
+                // to the system's default handler, so other schemes are dropped.
+                navigation.Cancel = true;
+                if (target.Scheme == Uri.UriSchemeHttps || target.Scheme == Uri.UriSchemeHttp)
+                    Process.Start(new ProcessStartInfo { FileName = target.AbsoluteUri, UseShellExecute = true });
+            };
+            // Prevent WebView2 popups, while target="_blank" still performs an
+            // ordinary, allow-listed same-window navigation.
+            core.NewWindowRequested += (_, request) =>
+            {
+                // Marking the request handled before any branch means WebView2 never creates its
+                // own popup, whichever branch runs or if none does.
+                request.Handled = true;
+                // Only user-initiated requests with an absolute URI are acted on. Branches are
+                // tried in order: export, finalize, download, app windows, then same-window
+                // navigation to an allowed address.
+                if (request.IsUserInitiated && Uri.TryCreate(request.Uri, UriKind.Absolute, out var uri))
+                    if (WindowExport.IsLocalExportUri(uri, _applicationUri))
+                    {
+                        WindowExport.ExportAsync(
+                                webEnvironment,
+                                uri,
+                                _lifetime.Token)
+                            .ContinueWith(task => Invoke(() =>
+                                    LocalInformationWindow.Show(
+                                        this,
+                                        task.Exception?.GetBaseException().Message ??
+                                        "Zapis wydruku został zakończony.",
+                                        "Wydruk",
+                                        task.IsFaulted)),
+                                TaskScheduler.Default);
+                        return;
+                    }
+                    else if (WindowExport.IsLocalFinalizeUri(uri, _applicationUri))
+                    {
+                        WindowExport.FinalizeAsync(
+                                webEnvironment,
+                                uri,
+                                _lifetime.Token)
+                            .ContinueWith(task => Invoke(() =>
+                                    LocalInformationWindow.Show(
+                                        this,
+                                        task.Exception?.GetBaseException().Message ??
+                                        "Zamknięcie zostało zakończone.",
+                                        "Zamknięcie",
+                                        task.IsFaulted)),
+                                TaskScheduler.Default);
+                        return;
+                    }
+                    else if (DesktopUserFiles.IsLocalDownloadUri(uri, _applicationUri))
+                    {
+                        DesktopUserFiles.Download(webEnvironment, uri, this);
+                        return;
+                    }
+                    else if (uri.IsAbsoluteUri && _appWindows.Open(uri))
+                        return;
+                    else if (IsAllowedApplicationUri(uri) || uri.AbsoluteUri == "about:blank")
+                        _browser.Source = uri;
+            };
+            // The flag is set only on the application origin's root path. The origin is
+            // JSON-serialized so it is a valid quoted string in the script.
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(
+                "if (location.origin === " +
+                JsonSerializer.Serialize(_applicationUri.GetLeftPart(UriPartial.Authority)) +
+                " && location.pathname === '/') " +
+                "window.meteorytWindowsVoiceTyping = true;");
+            await DesktopScreenshotShortcut.AttachAsync(
+                core,
+                _applicationUri,
+                _windows.OpenWhenAllowed,
+                () => Invoke(() =>
+                {
+                    Activate();
+                    _browser.Focus();
+                }));
+            core.DownloadStarting += (_, download) => DesktopUserFiles.DownloadStarting(download, this);
+            core.PermissionRequested += (_, permission) =>
+            {
+                // Every permission request (camera, microphone, location and others) is denied
+                // without a prompt.
+                permission.State = CoreWebView2PermissionState.Deny;
+                permission.Handled = true;
+            };
+            core.NavigationCompleted += NavigationCompleted;
+            core.Navigate(_applicationUri.AbsoluteUri);
+            // In self-test mode, a navigation timeout check runs in the background without being
+            // awaited.
+            if (_options.SelfTest)
+                _ = CheckNavigationTimeoutAsync();
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+        {
+            _hostReady.TrySetCanceled();
+        }
+        catch (Exception error)
+        {
+            // Any other failure faults the ready signal before the window is closed, so code
+            // waiting on it sees the error.
+            _hostReady.TrySetException(error);
+            FailAndClose(error, "desktop_window");
+        }
+    }
+}
