@@ -1,3 +1,6 @@
+// The files mean this ConnectionInfo, not Microsoft.AspNetCore.Http.ConnectionInfo of the implicit usings.
+global using ConnectionInfo = RalroRen.Web.Database.ConnectionInfo;
+
 namespace RalroRen.Web.Database;
 
 public sealed record DbConnectionRequest(
