@@ -3,6 +3,7 @@ using System.Text;
 using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Licensing;
+using RalroRen.Web.Tools;
 
 namespace RalroRen.Web.Support;
 
