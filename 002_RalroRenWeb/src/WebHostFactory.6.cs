@@ -161,7 +161,7 @@ public static async Task<IResult> InspectAddonSync(DatabaseSession database, Can
     return Results.Json(result);
 }
 
-public static async Task<IResult> ImportPrestaOrderPage(
+internal static async Task<IResult> ImportPrestaOrderPage(
     PrestaOrderPageRequest request,
     DatabaseSession database,
     FormCatalog catalog,
@@ -185,23 +185,23 @@ public static Task<OutboundPrepared> PrepareOutbound(OutboundPrepare request, Ou
 public static Task<OutboundReceipt> SendOutbound(OutboundSend request, OutboundCommunications send, CancellationToken ct) =>
     send.SendAsync(request, ct);
 
-public static Task<SourceMailQueueView> GetMailQueue(SourceMailDelivery queue, CancellationToken ct) =>
+internal static Task<SourceMailQueueView> GetMailQueue(SourceMailDelivery queue, CancellationToken ct) =>
     queue.ViewAsync(ct);
 
-public static Task<SourceMailQueueResult> SendMailQueue(SourceMailQueueSend request, SourceMailDelivery queue, CancellationToken ct) =>
+internal static Task<SourceMailQueueResult> SendMailQueue(SourceMailQueueSend request, SourceMailDelivery queue, CancellationToken ct) =>
     queue.SendAsync(request, ct);
 
 /// <summary>
 /// Viewing the SMS queue goes through the automatic-sending service, and so does the setter below.
 /// Sending goes through the delivery service instead.
 /// </summary>
-public static Task<SourceSmsQueueView> GetSmsQueue(SourceSmsAutomatic queue, CancellationToken ct) =>
+internal static Task<SourceSmsQueueView> GetSmsQueue(SourceSmsAutomatic queue, CancellationToken ct) =>
     queue.ViewAsync(ct);
 
-public static Task<SourceSmsQueueResult> SendSmsQueue(SourceSmsQueueSend request, SourceSmsDelivery queue, CancellationToken ct) =>
+internal static Task<SourceSmsQueueResult> SendSmsQueue(SourceSmsQueueSend request, SourceSmsDelivery queue, CancellationToken ct) =>
     queue.SendAsync(request, ct);
 
-public static Task<SourceSmsQueueView> SetSmsAutomatic(SourceSmsAutomaticRequest request, SourceSmsAutomatic queue, CancellationToken ct) =>
+internal static Task<SourceSmsQueueView> SetSmsAutomatic(SourceSmsAutomaticRequest request, SourceSmsAutomatic queue, CancellationToken ct) =>
     queue.SetAsync(request, ct);
 
 public static IResult ImportAddonEml(AddonEmlRequest request)
@@ -215,7 +215,7 @@ public static IResult GetHelpCatalog(HelpService help) => Results.Json(help.Cata
 public static IResult GetHelpAbout(HelpService help) => Results.Json(help.About());
 
 public static IResult GetHelpResource(string id, HelpService help) => Results.Json(help.Resource(id));
-public static async Task<IResult> SendDeveloperLogs(
+internal static async Task<IResult> SendDeveloperLogs(
     UtilityRuntime runtime,
     FiscalDiagnosticLog fiscalLogs,
     DeveloperLogDelivery sender,

@@ -2,7 +2,6 @@ using System.Data.Common;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Database.Smart;
 
 namespace RalroRen.Web.Attachments;
 

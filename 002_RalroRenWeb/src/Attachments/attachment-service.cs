@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using FluentFTP;
 using Microsoft.Data.Sqlite;
 using RalroRen.Web.Database;
-using RalroRen.Web.Security;
 using MySqlConnector;
 namespace RalroRen.Web.Attachments;
 

@@ -1,5 +1,4 @@
 using RalroRen.Web.Forms;
-using RalroRen.Web.Model;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;

@@ -7,9 +7,7 @@ using FirebirdSql.Data.FirebirdClient;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Logs;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Themes;
 
 public sealed class DesktopProgramAssignment
 {
