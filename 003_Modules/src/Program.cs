@@ -7,6 +7,35 @@ using RalroRen.Web.Programs;
 
 internal class Program
 {
+    /// <summary>
+    /// Options come as "--name value" pairs. --ai names the program catalogue: the package may hold
+    /// each program's modules and the global ones. --verify checks a package (--installed gives the
+    /// target version for an installed one); otherwise the roots are packed into --output.
+    /// </summary>
+    internal static int Main(string[] args)
+    {
+        var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        for (var i = 0; i + 1 < args.Length; i += 2) options[args[i]] = args[i + 1];
+        try
+        {
+            if (args.Length % 2 != 0 || !options.ContainsKey("--ai") || !options.ContainsKey("--verify") && !options.ContainsKey("--output"))
+                throw new ArgumentException("Użycie: Modules --ai ai.ini (--modules KATALOG | --merged KATALOG --source KATALOG --fallback KATALOG) --output PAKIET\n"
+                    + "       Modules --ai ai.ini --verify PAKIET [--installed WERSJA_DOCELOWA]");
+            var ini = ProgramIni.Read(options["--ai"]);
+            var allowed = ini.Programs.Values.SelectMany(program => program.Modules.Concat(program.GlobalModules ?? ini.GlobalModules)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            if (options.TryGetValue("--verify", out var package))
+                Verify(package, options.TryGetValue("--installed", out var target), target ?? PackageVersion.Current, allowed);
+            else
+                Pack(options, options["--output"], new BuildAssetCache(), allowed);
+            return 0;
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
     internal static string Sha256(ReadOnlySpan<byte> bytes) => Convert.ToHexString(SHA256.HashData(bytes));
 
     internal static void Pack(Dictionary<string, string> options, string output, BuildAssetCache? cache, IReadOnlySet<string> allowed)
@@ -192,7 +221,7 @@ internal class Program
 
     internal static void Verify(string output, bool installed, string targetVersion, IReadOnlySet<string>? allowed)
     {
-        var manifestPath = Path.Combine(output, "manifest.json");
+        var manifestPath = Path.GetFullPath(Path.Combine(output, "manifest.json"));
         var manifest = ModuleManifest.Load(manifestPath);
         if (allowed is not null)
         {

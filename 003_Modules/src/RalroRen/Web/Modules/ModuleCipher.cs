@@ -5,9 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using MeteorytDesktop.Configuration;
-using MeteorytDesktop.Model;
-using MeteorytDesktop.Pascal;
 
 namespace RalroRen.Web.Modules;
 
@@ -91,6 +88,64 @@ public static partial class ModuleCipher
     {
         ValidateKind(kind);
         return DecryptWithKey(cipher, LegacyKey, maxPlainBytes);
+    }
+
+    /// <summary>
+    /// Reverses EncryptWithKey: the nonce is read from the front, then the body is undone the way
+    /// it was made (byte feedback under one block, CBC, and the stolen last two blocks).
+    /// </summary>
+    internal static byte[] DecryptWithKey(ReadOnlySpan<byte> cipher, ReadOnlySpan<byte> key,
+        int maxPlainBytes)
+    {
+        if (cipher.IsEmpty)
+            return [];
+        if (cipher.Length <= NonceSize)
+            throw InvalidFormat();
+        if (cipher.Length - NonceSize > maxPlainBytes)
+            throw new ModuleAssetLimitException(maxPlainBytes);
+        var body = cipher[NonceSize..];
+        var plain = new byte[body.Length];
+
+        Span<byte> iv = stackalloc byte[BlockSize];
+        iv.Clear();
+        cipher[..NonceSize].CopyTo(iv);
+        using var aes = CreateAes(key);
+
+        if (body.Length < BlockSize)
+        {
+            TransformShort(aes, body, plain, iv, false);
+            return plain;
+        }
+
+        int tail = body.Length % BlockSize;
+        int fullLength = tail == 0 ? body.Length : body.Length - tail - BlockSize;
+        if (fullLength > 0)
+        {
+            aes.DecryptCbc(body[..fullLength], iv, plain.AsSpan(0, fullLength), PaddingMode.None);
+            body.Slice(fullLength - BlockSize, BlockSize).CopyTo(iv);
+        }
+        if (tail == 0)
+            return plain;
+
+        Span<byte> block = stackalloc byte[BlockSize];
+        Span<byte> encrypted = stackalloc byte[BlockSize];
+        try
+        {
+            // The last full block holds the short tail and the stolen end of the block before it.
+            aes.DecryptEcb(body.Slice(fullLength, BlockSize), block, PaddingMode.None);
+            Xor(block, iv, block);
+            block[..tail].CopyTo(plain.AsSpan(fullLength + BlockSize));
+            body[(fullLength + BlockSize)..].CopyTo(encrypted);
+            block[tail..].CopyTo(encrypted[tail..]);
+            aes.DecryptEcb(encrypted, block, PaddingMode.None);
+            Xor(block, iv, plain.AsSpan(fullLength, BlockSize));
+            return plain;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(block);
+            CryptographicOperations.ZeroMemory(encrypted);
+        }
     }
 
     private static Aes CreateAes(ReadOnlySpan<byte> key)

@@ -389,6 +389,51 @@ public static partial class ModuleXmlIncludes
         return members;
     }
 
+    /// <summary>
+    /// Reads one XML/MTL source with its includes expanded. An &lt;include&gt; names a file, or a
+    /// file-name mask, relative to the including file; its attributes become :key: parameters of
+    /// the included files, whose root elements take its place in order. An included element with
+    /// the same name and name attribute as one already beside the include is merged into that one
+    /// (it inherits the included fields) instead of being added twice.
+    /// </summary>
+    private static XDocument Load(string path,string root,Dictionary<string,string> parameters,Dictionary<string,string> hashes,Dictionary<string,string[]> globs,HashSet<string> loading,ref long bytes)
+    {
+        ValidatePath(path,root);
+        if(!loading.Add(path))throw new IOException("Cykliczny include: "+path);
+        var source=ModuleFiles.ReadBytes(path,50_000_000);XDocument document;
+        try
+        {
+            hashes[path]=Hash(source);
+            if((bytes+=source.Length)>50_000_000)throw new ModuleAssetLimitException(50_000_000);
+            using var reader=XmlReader.Create(new MemoryStream(source,false),new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=50_000_000});
+            document=XDocument.Load(reader,LoadOptions.SetLineInfo);
+        }
+        finally{CryptographicOperations.ZeroMemory(source);}
+        XmlSourceLocations.Capture(document,path,root);
+        Substitute(document,parameters);
+        foreach(var include in document.Descendants("include").ToArray())
+        {
+            var name=include.Value.Trim().Replace('\\','/');
+            if(name.Length==0)throw Failure(path,include,"Pusty include.");
+            var target=Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path)!,name));
+            string[] members;
+            if(name.IndexOfAny(['*','?'])>=0)globs[target]=members=GlobMembers(target,root);
+            else if(ModuleFiles.Exists(target))members=[target];
+            else throw Failure(path,include,"Brak pliku include: "+name);
+            var arguments=new Dictionary<string,string>(parameters);
+            foreach(var attribute in include.Attributes())arguments[attribute.Name.LocalName]=attribute.Value;
+            foreach(var member in members)
+            {
+                var element=Load(member,root,arguments,hashes,globs,loading,ref bytes).Root!;element.Remove();
+                var existing=(string?)element.Attribute("name") is {Length:>0} named?include.Parent?.Elements(element.Name).FirstOrDefault(node=>(string?)node.Attribute("name")==named):null;
+                if(existing is not null)MergeInherited(existing,element);else include.AddBeforeSelf(element);
+            }
+            include.Remove();
+        }
+        loading.Remove(path);
+        return document;
+    }
+
     private static IOException Failure(string path,XElement include,string message)=>new(path+":"+((IXmlLineInfo)include).LineNumber+": "+message);
 
     private static void MergeInherited(XElement target,XElement source)
