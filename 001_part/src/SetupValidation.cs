@@ -190,7 +190,7 @@ internal static class SetupValidation {
         HashSet<string> directories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (Entry entry in manifest.files) {
             if (entry == null || !AssetPath.IsMatch(entry.path ?? "") || !Sha256Pattern.IsMatch(entry.sha256 ?? "") || entry.size < 0) return Result.UnknownAssets;
-            string relativePath = entry.path.Replace('/', '\\');
+            string relativePath = entry.path.Replace('/', Path.DirectorySeparatorChar);
             // Duplicate paths are rejected, including ones that differ only in case or slash
             // direction.
             if (expected.ContainsKey(relativePath)) return Result.UnknownAssets;
@@ -233,7 +233,7 @@ internal static class SetupValidation {
             // Every segment must be plain, with no "." or "..", so the combined path stays under
             // root.
             if (parts.Any(segment => !Segment.IsMatch(segment) || segment == "." || segment == "..")) return Result.IncompatibleComponents;
-            string file = Path.Combine(root, string.Join("\\", parts));
+            string file = Path.Combine(root, string.Join(Path.DirectorySeparatorChar.ToString(), parts));
             if (!CheckedPath(file) || !File.Exists(file) || !Same(HashFile(file), component.sha256)) return Result.IncompatibleComponents;
         }
         return Result.Ready;
