@@ -43,6 +43,7 @@ public sealed class ModulePackerTests : IDisposable
         Directory.CreateDirectory(Path.Combine(Input, "m1"));
         File.WriteAllText(Path.Combine(Input, "m1", "config.xml"), "<module name=\"m1\"><tables/></module>");
         File.WriteAllText(Path.Combine(Input, "m1", "a.pas"), "begin end.");
+        File.WriteAllText(Path.Combine(Input, "m1", "b.pas"), "begin end.");
         File.WriteAllBytes(Path.Combine(Input, "m1", "icon.png"), [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
         File.WriteAllText(Path.Combine(Input, "m1", "notes.txt"), "not packed");
     }
@@ -55,9 +56,9 @@ public sealed class ModulePackerTests : IDisposable
         Tree();
         var pack = Pack();
         Assert.Equal(0, pack.Code);
-        Assert.Contains("XML 1, Pascal 1, zasoby 1; pominięto pozostałe pliki: 1", pack.Output);
+        Assert.Contains("XML 1, Pascal 2, zasoby 1; pominięto pozostałe pliki: 1", pack.Output);
         var stored = Directory.GetFiles(Output, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Output, f).Replace('\\', '/')).Order();
-        Assert.Equal(new[] { "manifest.json", "source/m1/a.mts", "source/m1/config.mtl", "source/m1/icon.png" }, stored);
+        Assert.Equal(new[] { "manifest.json", "source/m1/a.mts", "source/m1/b.mts", "source/m1/config.mtl", "source/m1/icon.png" }, stored);
 
         using var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(Output, "manifest.json")));
         foreach (var file in manifest.RootElement.GetProperty("files").EnumerateArray())
@@ -69,9 +70,11 @@ public sealed class ModulePackerTests : IDisposable
             // Sources are stored encrypted (8 bytes of nonce longer), resources as they are.
             Assert.Equal(file.GetProperty("kind").GetString() == "resource", plain.SequenceEqual(cipher));
         }
+        // A content packed once is stored with the same ciphertext again.
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Output, "source/m1/a.mts")), File.ReadAllBytes(Path.Combine(Output, "source/m1/b.mts")));
 
         var verify = Run("--ai", Ai, "--verify", Output);
-        Assert.Equal((0, "Weryfikacja pakietu: 3 plików"), (verify.Code, verify.Output[..29]));
+        Assert.Equal((0, "Weryfikacja pakietu: 4 plików"), (verify.Code, verify.Output[..29]));
         Assert.Equal(0, Run("--ai", Ai, "--verify", Output, "--installed", "99.0.0").Code);
     }
 
@@ -126,7 +129,7 @@ public sealed class ModulePackerTests : IDisposable
         Tree(fault == "empty module" ? "m1,m2" : "m1");
         Assert.Equal(0, Pack().Code);
         if (fault == "changed") File.WriteAllBytes(Path.Combine(Output, "source", "m1", "icon.png"), [0x89, 0x50, 0x4E, 0x47, 1, 2, 4]);
-        if (fault == "extra") File.WriteAllText(Path.Combine(Output, "source", "m1", "b.mts"), "");
+        if (fault == "extra") File.WriteAllText(Path.Combine(Output, "source", "m1", "c.mts"), "");
         var verify = fault == "version" ? Run("--ai", Ai, "--verify", Output, "--installed", "0.12.0") : Run("--ai", Ai, "--verify", Output);
         Assert.Equal((1, message + "\n"), verify);
     }
