@@ -32,6 +32,7 @@ public sealed partial class LicenseService
     private long _nextError;
     private readonly string _basePath;
     private Store? _state;
+    private string? _statePath;
     private long _desktopRevision = -1;
     private LicenseStatus? _sharedStatus;
     private const string PreviewMessage = "Możesz przeglądać i drukować zapisane dokumenty. Zarejestruj program, aby dodawać, zapisywać i usuwać rekordy.";
@@ -444,6 +445,107 @@ public sealed partial class LicenseService
             null, range.Key);
     }
 
+    /// <summary>
+    /// Reads the store of the current program (in desktop mode the shared one), merges the trial
+    /// clock kept beside it so that no store restarts the trial, and records the time it was seen.
+    /// Called under the gate. A store that cannot be read counts as an ended trial, never as a new
+    /// one.
+    /// </summary>
+    private async Task<Store> ReadAsync(CancellationToken ct)
+    {
+        if (!DesktopPrograms || _programs?.SelectedId is not null)
+            _loadedProduct = Product;
+        string path = _path;
+        Store? state = _state is not null && _statePath == path
+            && (!DesktopPrograms || _desktopRevision == _desktopAssignment!.Revision) ? _state : null;
+        bool changed = false;
+        DateTimeOffset now = Now;
+        if (state is null)
+        {
+            try
+            {
+                state = File.Exists(path) ? await ReadStoreAsync(path, ct)
+                    : DesktopPrograms ? await MigrateDesktopStoreAsync(ct) : null;
+            }
+            catch (CryptographicException error)
+            {
+                _errorJournal?.RecordException(error, "license", "store/read", "license_store_invalid");
+                state = new Store(1, now.AddDays(-TrialDays), now, null);
+            }
+            changed = state is null || !File.Exists(path);
+            state ??= new Store(1, now, now, null);
+            if (ReadTrialClockBackup() is { } backup)
+                state = MergeClock(state, backup);
+            Directory.CreateDirectory(Path.GetDirectoryName(TrialClockPath)!);
+            using (await RetryStoreSharingAsync(OpenTrialClockLockAsync, ct))
+            {
+                if (File.Exists(TrialClockPath))
+                {
+                    try { state = MergeClock(state, await ReadStoreAsync(TrialClockPath, ct)); }
+                    catch (CryptographicException error)
+                    {
+                        _errorJournal?.RecordException(error, "license", "store/trial-clock", "trial_clock_invalid");
+                    }
+                }
+            }
+            if (DesktopPrograms) _desktopRevision = _desktopAssignment!.Revision;
+        }
+        // The sighting moves forward only; it is written at most every ten minutes, and always
+        // when the store is new, so the trial keeps counting after the clock is set back.
+        if (now > state.LastSeenAt) state = state with { LastSeenAt = now };
+        if (changed || state.LastSeenAt - _lastSavedAt >= TimeSpan.FromMinutes(10))
+        {
+            await SaveAsync(state, ct);
+            using (await RetryStoreSharingAsync(OpenTrialClockLockAsync, ct))
+                await WriteStoreAsync(TrialClockPath, new Store(1, state.StartedAt, state.LastSeenAt, null), ct);
+            SaveTrialClockBackup(state);
+        }
+        _state = state;
+        _statePath = path;
+        return state;
+    }
+
+    /// <summary>
+    /// The trial clock kept in the registry beside the default store (Windows only), or null.
+    /// </summary>
+    private Store? ReadTrialClockBackup()
+    {
+        if (_configuration["LicenseStorePath"] is not null || !OperatingSystem.IsWindows()) return null;
+        try
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                @"Software\Selsalin.pl\" + ProductIdentity.Brand.Name);
+            if (key?.GetValue("TrialClock") is not byte[] protectedPayload) return null;
+            byte[] payload = Tools.LocalSecretProtection.Unprotect(protectedPayload);
+            try { return JsonSerializer.Deserialize<Store>(payload) is { Version: 1 } clock && clock.StartedAt <= clock.LastSeenAt ? clock : null; }
+            finally { CryptographicOperations.ZeroMemory(payload); }
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+            or System.Security.SecurityException or CryptographicException or JsonException)
+        {
+            _errorJournal?.RecordException(error, "license", "store/trial-clock", "trial_clock_backup_unreadable");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Another process (a second window, a virus scanner) may hold the store for a moment: the
+    /// action is tried up to five times, 100 ms apart. Replacing a file may also be refused for a
+    /// moment.
+    /// </summary>
+    private static async Task<T> RetryStoreSharingAsync<T>(Func<Task<T>> action, CancellationToken ct, bool replacement = false)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try { return await action(); }
+            catch (Exception error) when (attempt < 5 && (error is IOException and not FileNotFoundException and not DirectoryNotFoundException
+                || replacement && error is UnauthorizedAccessException))
+            {
+                await Task.Delay(100, ct);
+            }
+        }
+    }
+
     private async Task SaveAsync(Store state, CancellationToken ct)
     {
         await WriteStoreAsync(_path, state, ct);
@@ -484,6 +586,7 @@ public sealed partial class LicenseService
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             byte[] protectedPayload = Tools.LocalSecretProtection.Protect(payload);
             await File.WriteAllBytesAsync(temp, protectedPayload, ct);
             await RetryStoreSharingAsync(() => { if (File.Exists(path)) File.Replace(temp, path, null!);
