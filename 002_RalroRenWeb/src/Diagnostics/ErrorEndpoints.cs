@@ -1,4 +1,3 @@
-using MeteorytDesktop.Api;
 using System.Text.Json.Serialization;
 
 namespace RalroRen.Web.Diagnostics

@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Messages;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Tools;
@@ -665,7 +664,3 @@ public sealed partial class ErrorJournal
     }
 }
 
-public sealed record ErrorTestReportInput(
-    IReadOnlyList<ErrorIncident> Incidents,
-    bool Complete,
-    IReadOnlyList<string> Problems);

@@ -1,5 +1,3 @@
-using static RalroRen.Web.Pascal.BinaryOperator;
-
 // ReSharper disable InconsistentNaming
 namespace RalroRen.Web.Pascal;
 
@@ -9,7 +7,7 @@ internal enum EscapeMode
     Html
 }
 
-internal abstract record Statement(Token At)
+internal abstract partial record Statement
 {
     /// <summary>
     /// Overrides the record-generated ToString so every derived statement prints under the base
@@ -34,20 +32,6 @@ internal abstract record Statement(Token At)
 }
 
 internal sealed record Block(Token At, IReadOnlyList<Statement> Statements) : Statement(At);
-
-/// <summary>
-/// Expressions derive from Statement, so a bare expression can appear anywhere a statement is
-/// expected.
-/// </summary>
-internal abstract record Expression(Token Token) : Statement(Token)
-{
-    /// <summary>
-    /// Shared literal nodes carry a synthetic token at position zero, so diagnostics pointing at
-    /// them have no real source location.
-    /// </summary>
-    public static readonly NumberExpression One = new(new (0, 0, 0, TokenType.Number, "1", 0), 1);
-    public static readonly NumberExpression Zero = new(new (0, 0, 0, TokenType.Number, "0", 0), 0);
-}
 
 internal sealed record Assignment(Token At, string Identifier, Expression Value) : Statement(At);
 

@@ -1,4 +1,3 @@
-using RalroRen.Web.Formats;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Runtime.InteropServices;

@@ -746,27 +746,3 @@ public sealed class PascalPreparedScript
         PascalPreparedScript? Target,
         IReadOnlyList<PascalDiagnostic>? Failure);
 }
-
-public sealed record PascalHookSignature(
-    string Name,
-    string UnitName,
-    string ReturnType,
-    IReadOnlyList<PascalParameterSignature> Parameters)
-{
-    public int Line { get; init; }
-    public string? SourcePath { get; init; }
-}
-
-public sealed record PascalParameterSignature(
-    string Name,
-    string Type,
-    bool ReadOnly,
-    bool ByReference);
-
-public sealed record PascalRoutineDefinition(
-    string Name,
-    string UnitName,
-    string ReturnType,
-    IReadOnlyList<PascalParameterSignature> Parameters,
-    int Line,
-    bool Defined);

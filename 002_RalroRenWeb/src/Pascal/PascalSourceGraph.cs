@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using RalroRen.Web.Data;
 
 namespace RalroRen.Web.Pascal;
 

@@ -9,9 +9,6 @@ using RalroRen.Web.Modules;
 
 namespace RalroRen.Web.Printing;
 
-public sealed record InvoicePrintTotals(decimal Net, decimal Vat, decimal Gross, string Currency, string Source,
-    IReadOnlyList<InvoiceVatTotal> VatRows);
-
 public sealed class InvoicePrintService(FormCatalog catalog)
 {
     private sealed record TemplateSnapshot(byte[] Bytes, string Text);

@@ -1,7 +1,6 @@
 using System.Text.Encodings.Web;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Html;
 using RalroRen.Web.Mail;
 
 namespace RalroRen.Web.Printing;

@@ -7,11 +7,8 @@ using FirebirdSql.Data.FirebirdClient;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Logs;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Modules.Backups;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Themes;
 using MySqlConnector;
 
 /// <summary>An unexecuted proposal emitted by a model or a repair pipeline.</summary>

@@ -1,11 +1,5 @@
 namespace RalroRen.Web.Rag;
 
-/// <summary>
-/// Every request carries this pair, so one call only touches data belonging to a single
-/// organization and environment.
-/// </summary>
-public sealed record RagScope(string Organization, string Environment);
-
 public sealed record RagSttusionData(
     string Id,
     string Source,

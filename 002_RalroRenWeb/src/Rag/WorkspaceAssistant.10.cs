@@ -1,13 +1,8 @@
 using System.Buffers;
 using System.Text.Json;
-using RalroRen.Web.Contracts;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Production;
-using RalroRen.Web.Mcp;
-using RalroRen.Web.Security;
-using RalroRen.Web.Tasks;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using Microsoft.Extensions.AI;

@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using RalroRen.Web.Auth;
 using RalroRen.Web.Database;
-using RalroRen.Web.Features.Crm;
-using RalroRen.Web.Features.Photos;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Pascal;
 

@@ -1,4 +1,3 @@
-using RalroRen.Web.Documents;
 using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using System.Text.Json;

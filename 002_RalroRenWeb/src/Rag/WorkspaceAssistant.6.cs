@@ -11,13 +11,6 @@ namespace RalroRen.Web.Rag;
 public sealed partial class WorkspaceAssistant
 {
     /// <summary>
-    /// Deserializing JSON that carries a property not declared here throws instead of dropping it,
-    /// so a misspelled argument from the model fails loudly rather than being silently ignored.
-    /// </summary>
-    [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-    sealed record SourceRequest(string Module, string Menu, string Item, string? Query, int? Limit, int? Offset, string? RecordId, string? Mode, Dictionary<string, string>? Values, Guid? RequestId, string? Version);
-
-    /// <summary>
     /// Command is fixed at construction; Answer and ExpiresAt are set afterwards.
     /// </summary>
     sealed class TaskSubmission(string command)
