@@ -84,6 +84,14 @@ internal sealed class Routine
     /// or a sentinel whose <see cref="DeclarationCheck.Conflict"/> is
     /// <see langword="null" /> when no conflict exists.
     /// </summary>
+    /// <summary>
+    /// The result of each mode is worked out once and kept, since the declarations never change
+    /// after parsing.
+    /// </summary>
+    internal DeclarationCheck CheckDeclarations(bool nativeShadowing) => nativeShadowing
+        ? _nativeDeclarations ??= FindDeclarationConflict(true)
+        : _strictDeclarations ??= FindDeclarationConflict(false);
+
     private DeclarationCheck FindDeclarationConflict(bool nativeShadowing)
     {
         // In native mode a local that reuses the name of a var parameter is reported before any

@@ -210,6 +210,57 @@ internal static partial class PascalNativeHashes
 	/// The 512-bit compression run from a different starting state, with the digest cut to size
 	/// bytes. Passing 28 selects the first initial state and any other value selects the second.
 	/// </summary>
+	/// <summary>
+	/// SHA-224: the SHA-256 compression with its own initial values, cut to the first 28 bytes.
+	/// </summary>
+	private static byte[] Sha224(byte[] bytes)
+	{
+		uint[] state = [0xc1059ed8, 0x367cd507, 0x3070dd17, 0xf70e5939, 0xffc00b31, 0x68581511, 0x64f98fa7, 0xbefa4fa4];
+		// The message is padded with 0x80, zeros and its bit length to a multiple of 64 bytes.
+		var length = (bytes.Length + 9 + 63) / 64 * 64;
+		var message = new byte[length];
+		bytes.CopyTo(message, 0);
+		message[bytes.Length] = 0x80;
+		System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(message.AsSpan(length - 8), (ulong)bytes.Length * 8);
+		Span<uint> w = stackalloc uint[64];
+		for (var block = 0; block < length; block += 64)
+		{
+			for (var i = 0; i < 16; i++) w[i] = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(message.AsSpan(block + i * 4));
+			for (var i = 16; i < 64; i++)
+			{
+				var s0 = uint.RotateRight(w[i - 15], 7) ^ uint.RotateRight(w[i - 15], 18) ^ (w[i - 15] >> 3);
+				var s1 = uint.RotateRight(w[i - 2], 17) ^ uint.RotateRight(w[i - 2], 19) ^ (w[i - 2] >> 10);
+				w[i] = w[i - 16] + s0 + w[i - 7] + s1;
+			}
+			uint a = state[0], b = state[1], c = state[2], d = state[3], e = state[4], f = state[5], g = state[6], h = state[7];
+			for (var i = 0; i < 64; i++)
+			{
+				var t1 = h + (uint.RotateRight(e, 6) ^ uint.RotateRight(e, 11) ^ uint.RotateRight(e, 25)) + ((e & f) ^ (~e & g)) + K256[i] + w[i];
+				var t2 = (uint.RotateRight(a, 2) ^ uint.RotateRight(a, 13) ^ uint.RotateRight(a, 22)) + ((a & b) ^ (a & c) ^ (b & c));
+				h = g; g = f; f = e; e = d + t1; d = c; c = b; b = a; a = t1 + t2;
+			}
+			state[0] += a; state[1] += b; state[2] += c; state[3] += d; state[4] += e; state[5] += f; state[6] += g; state[7] += h;
+		}
+		var digest = new byte[28];
+		for (var i = 0; i < 7; i++) System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(digest.AsSpan(i * 4), state[i]);
+		return digest;
+	}
+
+	/// <summary>
+	/// Round constants of the 32-bit compression in Sha224.
+	/// </summary>
+	private static readonly uint[] K256 =
+	[
+		0x428a2f98, 0x71374491, 0xb5c0fbcf, 0xe9b5dba5, 0x3956c25b, 0x59f111f1, 0x923f82a4, 0xab1c5ed5,
+		0xd807aa98, 0x12835b01, 0x243185be, 0x550c7dc3, 0x72be5d74, 0x80deb1fe, 0x9bdc06a7, 0xc19bf174,
+		0xe49b69c1, 0xefbe4786, 0x0fc19dc6, 0x240ca1cc, 0x2de92c6f, 0x4a7484aa, 0x5cb0a9dc, 0x76f988da,
+		0x983e5152, 0xa831c66d, 0xb00327c8, 0xbf597fc7, 0xc6e00bf3, 0xd5a79147, 0x06ca6351, 0x14292967,
+		0x27b70a85, 0x2e1b2138, 0x4d2c6dfc, 0x53380d13, 0x650a7354, 0x766a0abb, 0x81c2c92e, 0x92722c85,
+		0xa2bfe8a1, 0xa81a664b, 0xc24b8b70, 0xc76c51a3, 0xd192e819, 0xd6990624, 0xf40e3585, 0x106aa070,
+		0x19a4c116, 0x1e376c08, 0x2748774c, 0x34b0bcb5, 0x391c0cb3, 0x4ed8aa4a, 0x5b9cca4f, 0x682e6ff3,
+		0x748f82ee, 0x78a5636f, 0x84c87814, 0x8cc70208, 0x90befffa, 0xa4506ceb, 0xbef9a3f7, 0xc67178f2,
+	];
+
 	private static byte[] Sha512Truncated(byte[] bytes, int size)
 	{
 		Span<ulong> state = stackalloc ulong[8];

@@ -169,6 +169,23 @@ internal sealed partial class PascalPreparationCache(SourceArtifactCache? disk =
     private sealed class Entry(ParsedProgram program, Dictionary<string, string> hashes, Dictionary<string, bool> candidates, long bytes)
     { internal ParsedProgram Program { get; } = program; internal Dictionary<string, string> Hashes { get; } = hashes; internal Dictionary<string, bool> Candidates { get; } = candidates; internal Dictionary<string, PascalPreparedScript> Prepared { get; } = new(StringComparer.Ordinal); internal long Bytes { get; } = bytes; internal long Access { get; set; } }
 
+    /// <summary>
+    /// An entry stays current while every source it was built from has the same hash and every
+    /// path that was looked for still exists, or still does not.
+    /// </summary>
+    private bool Current(Entry entry)
+    {
+        try
+        {
+            var checkedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            return entry.Hashes.All(pair => Sources.Read(pair.Key, checkedPaths).Hash == pair.Value)
+                && entry.Candidates.All(pair => ModuleFiles.Exists(pair.Key) == pair.Value);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException
+            or CryptographicException)
+        { return false; }
+    }
+
     private void BindSourceCalls(PascalPreparedScript view, string[] roots)
     {
         lock (_gate)

@@ -132,8 +132,8 @@ internal sealed class PascalRecordTypes {
         if (dot >= 0) {
             // A qualified name resolves only if exactly one unit has that name. Two units with the
             // same name give no match instead of an arbitrary pick.
-            var matches = _root.Graph.Units.Where(candidate => candidate.UnitName.Equals(type[..dot], StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
-            return matches.Length == 1 && matches[0].Types.TryGetValue(type[(dot + 1)..], out var qualified) ? _declarations.GetValueOrDefault(qualified) : null;
+            var units = _root.Graph.Units.Where(candidate => candidate.UnitName.Equals(type[..dot], StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
+            return units.Length == 1 && units[0].Types.TryGetValue(type[(dot + 1)..], out var qualified) ? _declarations.GetValueOrDefault(qualified) : null;
         }
         // Lookup order is routine-local type, then the unit's own type, then a unit-less global
         // name. An ambiguous global name resolves only when native global lookup is enabled;
@@ -159,7 +159,7 @@ internal sealed class PascalRecordTypes {
                 while (true) {
                     // Each field group must start with a plain identifier. Variant "case" parts
                     // and methods are rejected here.
-                    if (index >= definition.Count || definition[index].Kind != PascalTokenKind.Identifier
+                    if (index >= definition.Count || definition[index].Kind != TokenKind.Name
                         || definition[index].Is("case") || definition[index].Is("procedure") || definition[index].Is("function"))
                         return Fail(definition[Math.Min(index, definition.Count - 1)], "Pole rekordu wymaga jawnej nazwy i typu; układ wariantowy/metody wymagają osobnego kontraktu.");
                     record.Add(definition[index++]);

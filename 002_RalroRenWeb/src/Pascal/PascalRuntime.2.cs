@@ -342,7 +342,7 @@ public sealed class PascalPreparedScript
         lock (_inspectionGate)
         {
             if (_inspections.TryGetValue(key, out var cached)) return cached;
-            var analyzer = new PascalSupportAnalyzer(_program, _hostCapabilities, includeMayRequirements: true, forceHooks: allBranches, RecordTypes);
+            var analyzer = new PascalSupportAnalyzer(_program, _hostCapabilities, includeDeferredDiagnostics: true, allBranches: allBranches, recordTypes: RecordTypes);
             var diagnostics = analyzer.Analyze(hooks.Select(NormalizeHook)).AsReadOnly();
             var result = (Diagnostics: diagnostics as IReadOnlyList<PascalDiagnostic>,
                 Requirements: analyzer.NativeCalls.Distinct().ToList().AsReadOnly() as IReadOnlyList<PascalHostRequirement>);
@@ -472,158 +472,34 @@ public sealed class PascalPreparedScript
     private PascalExecutionResult ExecuteCore(string hookName, PascalExecutionContext context, object[] arguments,
         string? delegatedRoutine)
         => ExecuteCoreAsync(hookName, context, arguments, delegatedRoutine).GetAwaiter().GetResult();
+    /// <summary>
+    /// A hook that this unit and its uses do not declare gives a result with HookFound false and
+    /// runs nothing. A found hook runs with the given arguments; its result is the returned value
+    /// as text (nil and procedures give ""). Script failures go to the caller as
+    /// PascalRuntimeException, and the resources the run opened are released either way. A
+    /// delegating hook must still be the plain call of its target that it was prepared as.
+    /// </summary>
     private async ValueTask<PascalExecutionResult> ExecuteCoreAsync(string hookName, PascalExecutionContext context, object[] arguments,
         string? delegatedRoutine)
     {
         using var measured = RalroRen.Web.Diagnostics.OperationTrace.Measure("pascal.execute");
         var search = DescribeHookSearch(hookName);
-        HookSignatures.TryGetValue(hookName, out var signature);
-        // The delegated path is used only when the hook is found, has a signature, returns string,
-        // and the named target exists in this unit and also returns string.
-        var matchesDelegatedReturn = string.Equals(search.State, "found", StringComparison.Ordinal) && delegatedRoutine is not null &&
-            signature != null &&
-            signature.ReturnType.Equals("string", StringComparison.OrdinalIgnoreCase) &&
-            _program.Routines.TryGetValue(delegatedRoutine, out var delegatedTarget) &&
-            delegatedTarget.ReturnType.Equals("string", StringComparison.OrdinalIgnoreCase);
-        if (!matchesDelegatedReturn &&
-            (!string.Equals(search.State, "found", StringComparison.Ordinal) ||
-            signature == null ||
-            !string.Equals(signature.ReturnType, "string", StringComparison.OrdinalIgnoreCase)))
-        {
-            context.Messages.Add(new PascalMessage($"{hookName}: search:{search.State};source:{search.SourceUnit}/{search.SourcePath}/{search.SourceHashCount};calls:{string.Join(',', search.CandidateCalls)};diagnostics:{string.Join(';', search.Diagnostics)}", PascalMessageSeverity.Function));
+        if (!string.Equals(search.Status, "found", StringComparison.Ordinal) ||
+            !HookSignatures.TryGetValue(hookName, out var signature))
             return Result(false, "", context);
-        }
-        // The null-forgiving operator holds because the branch above returns early whenever the
-        // signature is null.
-        if (arguments.Length != signature!.Parameters.Count)
+        if (arguments.Length != signature.Parameters.Count)
             throw new ArgumentException("Argument count does not match the unit declaration.", nameof(arguments));
-        for (var index = 0; index < arguments.Length; index++)
-        {
-            var normalized = Normalizer.Normalize(signature.Parameters[index].Type, arguments[index]);
-            // A null from the normalizer when the input was non-null means the conversion failed.
-            // A null input stays null.
-            if (normalized == null && arguments[index] is not null)
-                throw new ArgumentException("Argument type does not match the unit declaration.", nameof(arguments));
-            arguments[index] = normalized;
-        }
-        // The size check comes before the context's transfer bytes are synced, so an oversized
-        // source is rejected before it is recorded.
-        if (_ownSourceBytes > context.SourceTransferLimits.MaxSourceBytes)
-            throw new PascalRuntimeException([
-                new PascalDiagnostic(
-                    "source_limit",
-                    "Źródło przekracza limit serializowanego wyniku.",
-                    0,
-                    0,
-                    _program.UnitName,
-                    Path.GetFileName(_program.SourcePath),
-                    _program.Graph.ExecutionHashes.Keys.Order(StringComparer.Ordinal).FirstOrDefault()),
-            ]);
-        context.SyncSourceTransferBytes(_ownSourceBytes);
-        var limits = context.Limits;
-        var effective = new PascalRuntimeLimits
-        {
-            MaximumSteps = limits.MaximumSteps,
-            MaximumValues = limits.MaximumValues,
-            MaximumValueBytes = limits.MaximumValueBytes,
-            MaximumArrayElements = limits.MaximumArrayElements,
-            MaximumStringCharacters = limits.MaximumStringCharacters,
-            MaximumUnspecifiedStringCharacters = context.IdentifierStringParameters.Count == 0
-                ? limits.MaximumUnspecifiedStringCharacters
-                : 2048,
-            MaximumCallDepth = limits.MaximumCallDepth,
-            MaximumExecutionSeconds = context.Deadline == default
-                ? limits.MaximumExecutionSeconds
-                : Math.Max(0.001, Math.Min(limits.MaximumExecutionSeconds,
-                    (context.Deadline - DateTimeOffset.UtcNow).TotalSeconds)),
-        };
-        // A zero or negative limit, or a NaN time budget, ends the run as not found without
-        // executing anything.
-        if (effective.MaximumSteps <= 0 || effective.MaximumValues <= 0 ||
-            effective.MaximumValueBytes <= 0 || effective.MaximumArrayElements <= 0 ||
-            effective.MaximumStringCharacters <= 0 || effective.MaximumUnspecifiedStringCharacters <= 0 ||
-            effective.MaximumCallDepth <= 0 || double.IsNaN(effective.MaximumExecutionSeconds))
-            return Result(false, "", context);
-        if (HasSourceCallLimit)
-        {
-            context.Messages.Add(new PascalMessage("source_call_limit", PascalMessageSeverity.Error));
-            return Result(false, "", context);
-        }
-        var evaluator = new PascalEvaluator(this, context, effective);
+        if (delegatedRoutine is not null && DirectDelegation(hookName, delegatedRoutine) is null)
+            throw new PascalRuntimeException([new PascalDiagnostic("source_call_routine",
+                $"{hookName}: nie spełnia kontraktu delegacji.", 0, 0, null, _program.UnitName)]);
         var routine = _program.Graph.Routine(_program, NormalizeHook(hookName), out _, _hostCapabilities?.UseNativeRoutineLookup == true)!;
-        using var scope = evaluator.EnterRoutine(routine, arguments);
-        object? value;
+        var evaluator = new PascalEvaluator(_program, context, _hostCapabilities, this);
         try
         {
-            PascalControl control;
-            if (delegatedRoutine is null)
-            {
-                var completion = await evaluator.ExecuteAsync(routine.Body!);
-                control = completion.Control;
-                value = completion.Value;
-            }
-            else
-            {
-                var direct = DirectDelegation(hookName, delegatedRoutine) ??
-                    throw new PascalRuntimeException([new PascalDiagnostic("source_call_routine", $"{hookName}: nie spełnia kontraktu delegacji.", 0, 0, _program.UnitName, _program.SourcePath)]);
-                var target = _program.Routines[delegatedRoutine];
-                // The evaluator's entered routine is checked again: it must still be a
-                // single-statement body that resolves to the same target object. The "Result :=
-                // ''" form accepted by DirectDelegation does not meet this rule and is rejected
-                // here.
-                if (evaluator.Routine is not
-                        { Body: Block { Statements: { Count: 1 } hostBlock } } ||
-                    !ReferenceEquals(target, hostBlock.Statements[0] switch
-                    {
-                        Invocation { Call.Identifier: var identifier } => _program.Graph.Routine(evaluator.Routine.Unit, identifier, out _, _hostCapabilities?.UseNativeRoutineLookup == true),
-                        ExpressionInvocation { Expression: Name name } => _program.Graph.Routine(evaluator.Routine.Unit, name.Identifier, out _, _hostCapabilities?.UseNativeRoutineLookup == true),
-                        _ => null
-                    }))
-                    throw new PascalRuntimeException([new PascalDiagnostic("source_call_routine", $"{delegatedRoutine}: chronione źródło zmieniło kontrakt.", 0, 0, _program.UnitName, _program.SourcePath)]);
-                await evaluator.CallAndAssignAsync(direct, target, [], direct.Locals, _ => { }, allowScopeHooks: false);
-                control = PascalControl.None;
-                value = evaluator.ResultValue;
-            }
-            value = Normalizer.Normalize(signature.ReturnType, value);
-            // On the delegated path, an Exit with no value becomes the string default for the
-            // target's return type.
-            if (control == PascalControl.Exit && value == null && matchesDelegatedReturn)
-            {
-                var target = _program.Routines[delegatedRoutine!];
-                value = Normalizer.Normalize(signature.ReturnType, PascalRuntime.DefaultFor(target.ReturnType));
-            }
-            // The delegated branch always sets control to None, so this always replaces its value
-            // with the target type's default, overriding evaluator.ResultValue.
-            if (control == PascalControl.None && matchesDelegatedReturn)
-            {
-                var target = _program.Routines[delegatedRoutine!];
-                value = Normalizer.Normalize(signature.ReturnType, PascalRuntime.DefaultFor(target.ReturnType));
-            }
-            PascalRuntime.Enforce(value, effective, limits);
-            PascalRuntime.EnforceHookOutputBudget(search.State, value, context.Messages, limits);
-            PascalRuntime.EnforceResult(context.ResultTransferLimits, context.Messages, limits, value);
-            return Result(control == PascalControl.Exit, Normalizer.AsString(value), context);
+            var value = await evaluator.InvokeAsync(routine, arguments);
+            return Result(true, value is null or PascalNil ? "" : PascalEvaluator.Text(value), context);
         }
-        catch (Exception exception) when (exception is not OutOfMemoryException)
-        {
-            if (exception is PascalRuntimeException runtime)
-            {
-                context.Messages.AddRange(runtime.Diagnostics.Select(d => new PascalMessage($"{d.Code}: {d.Message}", PascalMessageSeverity.Error)));
-                // Messages are trimmed to MaximumValues and then a "source_result_limit" marker is
-                // added, so the final count is limit + 1.
-                if (context.Messages.Count > limits.MaximumValues)
-                {
-                    context.Messages.RemoveRange(limits.MaximumValues,
-                        context.Messages.Count - limits.MaximumValues);
-                    context.Messages.Add(new PascalMessage("source_result_limit", PascalMessageSeverity.Error));
-                }
-            }
-            else
-            {
-                context.Messages.Add(new PascalMessage(exception.GetType().Name, PascalMessageSeverity.Error));
-            }
-            return Result(false, "", context);
-        }
+        finally { await evaluator.ReleaseRunResourcesAsync(); }
     }
 
     /// <summary>

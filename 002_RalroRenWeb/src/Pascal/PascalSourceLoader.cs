@@ -35,10 +35,10 @@ internal sealed class PascalSourceLoader
         foreach (var context in contextSources ?? []) Read(context, null, null);
         var program = Read(sourcePath, null, null);
         _graph.Root = program;
-        _graph.SourceHashes = new(new Dictionary<string, string>(ContentHashes, StringComparer.OrdinalIgnoreCase));
+        _graph.SourceHashes = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(new Dictionary<string, string>(ContentHashes, StringComparer.OrdinalIgnoreCase));
         // The inline slot key extends the file's own hash map, so runs that differ only in the
         // inline script get distinct hashes.
-        if (inline is not null) _graph.InlineExecutionHashes = new(new Dictionary<string, string>(ContentHashes, StringComparer.OrdinalIgnoreCase) { [_inlinePath! + "#inline/" + inline.Slot] = inline.Hash });
+        if (inline is not null) _graph.InlineExecutionHashes = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(new Dictionary<string, string>(ContentHashes, StringComparer.OrdinalIgnoreCase) { [_inlinePath! + "#inline/" + inline.Slot] = inline.Hash });
         _graph.Seal();
         return program;
     }
@@ -257,7 +257,7 @@ internal sealed class PascalSourceLoader
         if (parent is not null) parent.Diagnostics.Add(diagnostic); else { unit.Diagnostics.Add(diagnostic); _graph.Units.Add(unit); }
         return unit;
     }
-    private static PascalDiagnostic Diagnostic(string code, string message, SourceImport imported, ParsedProgram unit) => new(code, message, imported.At.Line, imported.At.Column, null, unit.UnitName, imported.At.SourcePath) with { Subject = imported.Name };
+    private static PascalDiagnostic Diagnostic(string code, string message, SourceImport imported, ParsedProgram unit) => new PascalDiagnostic(code, message, imported.At.Line, imported.At.Column, null, unit.UnitName, imported.At.SourcePath) with { Subject = imported.Name };
     /// <summary>
     /// The separator is appended so that a sibling root with a shared prefix (e.g. "lib2" for root
     /// "lib") is not treated as inside. The root itself never counts as inside.
