@@ -406,7 +406,7 @@ public sealed partial class FiscalService : IAsyncDisposable
     }
 
     private Task SaveAsync(FiscalJob job) =>
-        AtomicJson.WriteAsync(Path.Combine(_jobs, $"{job.Id:N}.json"), job);
+        AtomicJson.WriteAsync(Path.Combine(_jobs, $"{job.Id:N}.json"), job, CancellationToken.None);
 
     /// <summary>
     /// Any unreadable, oversized, misnamed or invalid journal file fails the whole read, so

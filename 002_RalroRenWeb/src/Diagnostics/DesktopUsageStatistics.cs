@@ -104,7 +104,7 @@ public sealed class DesktopUsageStatistics : IDisposable
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(3));
-            var status = await license.StatusAsync(timeout.Token, includeRemote: false);
+            var status = await license.StatusAsync(timeout.Token);
             var fingerprint = Fingerprint(await license.ErrorSubmissionSerialAsync(timeout.Token));
             return new UsageLicense(status.Mode, fingerprint);
         }

@@ -258,7 +258,8 @@ public sealed partial class ErrorJournal
         if (PascalMissingSource.OnlyMissing(diagnostics)) return new("", false);
         return Write("pascal", operation, "pascal_preflight", 422, PascalErrorDescription.Summary(diagnostics),
             new[] { new ErrorExceptionDetail("PascalPreflight", PascalErrorDescription.Summary(diagnostics), Array.Empty<string>(), null, null,
-                diagnostics.Take(10).Select(PascalErrorDescription.Diagnostic).ToArray(), null, null) { XmlSource = XmlDiagnosticContext.Current } });
+                diagnostics.Take(10).Select(PascalErrorDescription.Diagnostic).ToArray(), null, null) { XmlSource = XmlDiagnosticContext.Current } },
+            null);
     }
 
     public ErrorReceipt RecordClient(ClientErrorReport report)
@@ -276,6 +277,43 @@ public sealed partial class ErrorJournal
             new ErrorExceptionDetail(report.ErrorType is "Error" or "TypeError" or "ReferenceError" or "SyntaxError" or "RangeError" or "URIError" ? report.ErrorType : "JavaScriptError",
                 message, stack, null, null, null, null, null)
         }, null, uiContext: ErrorUiContext.Clean(report.UiContext));
+    }
+
+    /// <summary>
+    /// The newest incidents of the journal folder, at most limit (1 to 500) of them. Files that
+    /// cannot be read are skipped; a missing folder gives an empty list.
+    /// </summary>
+    public IReadOnlyList<ErrorIncident> List(int limit)
+    {
+        if (limit is < 1 or > 500)
+            throw new ApiException(400, "errors_limit", "Podaj liczbę zgłoszeń od 1 do 500.") { IsValidation = true };
+        lock (_gate)
+        {
+            if (_invalidConfiguration || !Directory.Exists(_directory)) return Array.Empty<ErrorIncident>();
+            RejectLinks(_directory);
+            return Directory.EnumerateFiles(_directory, "*.json", SearchOption.TopDirectoryOnly)
+                .Select(file => ReadFile(file) is { } incident ? incident with { FilePath = file } : null)
+                .OfType<ErrorIncident>()
+                .OrderByDescending(incident => incident.OccurredAt)
+                .Take(limit)
+                .ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Reads one incident file; a file over the incident size limit, unreadable or not an incident
+    /// gives null, so one bad file does not stop a listing.
+    /// </summary>
+    private static ErrorIncident? ReadFile(string path)
+    {
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+            if (stream.Length > MaximumIncidentBytes) return null;
+            return JsonSerializer.Deserialize<ErrorIncident>(stream, Json);
+        }
+        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
+        { return null; }
     }
 
     private ErrorReceipt Write(string source, string operation, string code, int? status, string message, IReadOnlyList<ErrorExceptionDetail> exceptions, string? traceId, string? originPrefix = null, ErrorUiContext? uiContext = null, ErrorPascalInvocation? invocation = null)

@@ -128,7 +128,7 @@ public static class PascalErrorDescription
             "list_hook_arguments" => "Opcja listy wymaga innego sposobu przekazania argumentów; nie wykonano funkcji.",
             "list_script_unsupported" => "Nie można powiązać opcji z jednoznacznym obsługiwanym skryptem i kontekstem listy.",
             "context_menu_invalid" => "Struktura menu jest niejednoznaczna: powtórzona nazwa lub cykl zagnieżdżeń. Sprawdź wskazany element XML.",
-            "source_missing" => RalroRen.Web.Pascal.PascalMissingSource.Message(diagnostic),
+            "source_missing" => RalroRen.Web.Pascal.PascalMissingSource.Message([diagnostic]),
             "unit_not_found" or "source_unavailable" => "Nie znaleziono wymaganego źródła Pascal lub importu.",
             "duplicate_routine" or "duplicate_variable" or "symbol_collision" => "Nazwa ma niejednoznaczną lub powtórzoną deklarację.",
             "unsupported_object" or "unsupported_type" => "Typ, właściwość lub metoda obiektu nie ma adaptera w tym kontekście.",
@@ -212,8 +212,7 @@ public static class PascalErrorDescription
                 search.CheckedSources.Take(64).Select(path => ErrorRedaction.Text(path, 500)).ToArray(),
                 search.ImportProblems.Take(32).Select(problem => ErrorRedaction.Text(problem, 700)).ToArray())
             : null;
-        map.SourceSearch = own;
-        return map;
+        return map with { SourceSearch = own };
     }
     /// <summary>
     /// Only the first 3 diagnostics are described, and the joined text is cut by redaction to 1800

@@ -1142,7 +1142,7 @@ public sealed class LocalMailboxClient : IDisposable
                     // Require optional ESEARCH and cache a result only after the server has bounded it.
                     if (folder.Count > 200_000)
                     {
-                        if (!client.Capabilities.HasFlag(ImapCapabilities.Esearch))
+                        if (!client.Capabilities.HasFlag(ImapCapabilities.ESearch))
                             throw new ApiException(422, "mail_search_capability", "Wyszukiwanie w folderze ponad 200 000 wiadomości wymaga ESEARCH na serwerze IMAP. Zwykłe przeglądanie folderu jest dostępne.");
                         // This SEARCH with only the count option makes the server report how many
                         // messages match without sending them all. Any result above the limit is

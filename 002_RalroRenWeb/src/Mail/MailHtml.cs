@@ -33,6 +33,19 @@ internal static partial class MailHtml
         return document ? parsed.DocumentElement.OuterHtml : parsed.Body?.InnerHtml ?? "";
     }
     /// <summary>
+    /// The sanitizer's default safe tags and attributes, with cid, data and mailto addresses kept
+    /// for the filter in Clean; a whole document may also keep its html, head, body, title and
+    /// style elements.
+    /// </summary>
+    private static HtmlSanitizer Sanitizer(bool document)
+    {
+        var sanitizer = new HtmlSanitizer();
+        foreach (var scheme in new[] { "cid", "data", "mailto" }) sanitizer.AllowedSchemes.Add(scheme);
+        if (document)
+            foreach (var tag in new[] { "html", "head", "body", "title", "style" }) sanitizer.AllowedTags.Add(tag);
+        return sanitizer;
+    }
+    /// <summary>
     /// Accepts cid references, base64 data URIs of four raster types only, and absolute http or
     /// https URLs.
     /// </summary>

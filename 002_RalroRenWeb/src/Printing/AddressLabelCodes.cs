@@ -25,4 +25,23 @@ public static class AddressLabelCodes
             height - 4m < width *0.15m)))
             throw new ApiException(400, "address_barcode_size", "Zwiększ obszar kodu. Kod liniowy: minimum 12 mm wysokości i 15% szerokości dla kresek.");
     }
+
+    /// <summary>
+    /// The code of the value in one of the Formats, sized to its box (millimetres, drawn at four
+    /// points a millimetre), as an SVG data address.
+    /// </summary>
+    public static string Image(string value, string format, decimal width, decimal height)
+    {
+        ValidateBox(format, width, height);
+        var kind = format switch
+        {
+            "code39" => ZXing.BarcodeFormat.CODE_39,
+            "code128a" or "code128b" => ZXing.BarcodeFormat.CODE_128,
+            "code93" => ZXing.BarcodeFormat.CODE_93,
+            "ean13" => ZXing.BarcodeFormat.EAN_13,
+            "ean8" => ZXing.BarcodeFormat.EAN_8,
+            _ => ZXing.BarcodeFormat.QR_CODE,
+        };
+        return UtilityPrinting.SvgDataUri(value, kind, (int)Math.Ceiling(width * 4), (int)Math.Ceiling(height * 4));
+    }
 }

@@ -214,6 +214,39 @@ public static partial class RecordOdtTemplate
 		return date.ToString(netFormat, CultureInfo.GetCultureInfo("pl-PL"));
 	}
 
+	/// <summary>
+	/// The parts of an OpenDocument text package by entry name. The package must be at most
+	/// MaximumBytes, have the text mimetype and a content.xml, hold at most 1000 entries and unpack
+	/// to at most 32 000 000 bytes; names with path escapes are refused.
+	/// </summary>
+	private static Dictionary<string, byte[]> Read(byte[] bytes)
+	{
+		if (bytes.Length is 0 or > MaximumBytes) throw Invalid("Szablon dokumentu musi mieć od 1 bajtu do 8 MiB.");
+		try
+		{
+			using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(bytes), System.IO.Compression.ZipArchiveMode.Read);
+			if (archive.Entries.Count > 1000) throw Invalid("Szablon dokumentu ma zbyt wiele części.");
+			var parts = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+			long total = 0;
+			foreach (var entry in archive.Entries)
+			{
+				if (entry.FullName.Length == 0 || entry.FullName.StartsWith('/') || entry.FullName.Contains('\\')
+					|| entry.FullName.Split('/').Contains(".."))
+					throw Invalid("Szablon dokumentu zawiera niedozwoloną ścieżkę.");
+				total += entry.Length;
+				if (entry.Length > 32_000_000 || total > 32_000_000L) throw Invalid("Rozpakowany szablon dokumentu przekracza limit.");
+				using var stream = entry.Open();
+				using var copy = new MemoryStream();
+				stream.CopyTo(copy);
+				if (!parts.TryAdd(entry.FullName, copy.ToArray())) throw Invalid("Szablon dokumentu zawiera powtórzoną część.");
+			}
+			if (!parts.TryGetValue("mimetype", out var mime) || System.Text.Encoding.ASCII.GetString(mime).Trim() != Mime || !parts.ContainsKey("content.xml"))
+				throw Invalid("Plik nie jest dokumentem OpenDocument Text (.odt).");
+			return parts;
+		}
+		catch (InvalidDataException exception) { throw new ApiException(422, "document_template_file", "Plik szablonu nie jest poprawnym archiwum ODT.", exception); }
+	}
+
 	private static ApiException Invalid(string message) => new(422, "document_template_file", message);
 }
 

@@ -312,9 +312,9 @@ public sealed class LegacyInvoiceTemplateService
                 input.MarginRightCentimeters,
                 input.MarginBottomCentimeters,
                 input.MarginLeftCentimeters
-            }, orientationWithoutPrinter: true, withoutPrintMargins: true,
+            }, native: true, cloud: true,
             (code, message) => new ApiException(422, "invoice_print_" + code, message));
-        return new PrintStyle(style.Name, css, warnings);
+        return new PrintStyle(style.Path, css, warnings);
     }
 
     Asset ReadAsset(string name, bool optional = false, bool rejectAmbiguous = false)

@@ -23,7 +23,7 @@ internal static class LegacyPrintDuplicate
 
     private const string StyleAttribute = "data-selsalin-duplicate";
 
-    internal static (string Html, bool NativeDateControls, bool NativeHeading)
+    internal static (string Html, bool CanPrintDuplicate, bool CanChoosePrintCopy)
         Prepare(string html)
     {
         // A cheap text check skips parsing for templates with neither the duplicate marker nor any

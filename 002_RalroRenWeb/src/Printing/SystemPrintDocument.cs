@@ -35,6 +35,6 @@ internal static class SystemPrintDocument
         // The same margin value is applied to all four page sides.
         const decimal margin = 0.8m;
         return NativePrintStyle.Substitute(LegacyTemplateText.Decode(asset), "Trebuchet MS", 9,
-            new(margin, margin, margin, margin), true, true, null);
+            [margin, margin, margin, margin], true, true, null);
     });
 }
