@@ -3,14 +3,12 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
 
 namespace RalroRen.Web.Printing;
-
-public sealed record InvoicePrintTotals(decimal Net, decimal Vat, decimal Gross, string Currency, string Source,
-    IReadOnlyList<InvoiceVatTotal> VatRows);
 
 public sealed class InvoicePrintService(FormCatalog catalog)
 {
