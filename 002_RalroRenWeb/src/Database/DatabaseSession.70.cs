@@ -10,7 +10,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private async Task<SourceNavigationFormBinding> CreateNavigationFormBindingAsync(
         DbConnection c, DbTransaction tx, ConnectionInfo info,
-        SourceNavigationFormOrigin origin, NavigationItem item, NavigationFormId plan,
+        FormNavigationOrigin origin, NavigationItem item, NavigationFormId plan,
         LicenseStatus license, CancellationToken token)
     {
         // Parametry klikniętego wiersza listy (klucz natywny i wybór z listy).

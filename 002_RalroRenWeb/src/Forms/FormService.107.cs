@@ -38,7 +38,7 @@ public sealed partial class FormService
         SourceFormOpeningDialogHandlers? openingDialog,
         CancellationToken ct,
         SourceMenuVirtualDialogHandlers? virtualDialog,
-        SourceNavigationFormOrigin? origin,
+        FormNavigationOrigin? origin,
         bool variantResolved,
         Action? modalValuesIdName,
         SourceAssistantCreationRequest? assistantCreation,

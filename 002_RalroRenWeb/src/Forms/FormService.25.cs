@@ -97,7 +97,7 @@ public sealed partial class FormService
 		FormSessionScope scope = FormSessionScope.From(status, module, key, id);
 		using FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
 		_modalFlows.RequireIdle(lease.Id);
-		FormDefinition form = lease.Plan.Form;
+		XmlForm form = lease.Plan.Form;
 		RequireProgramAccess(form, license);
 		if (license.ReadOnly || IsReadOnlyForm(lease.Context)) throw ReadOnlyFormFailure();
 		RequireOriginAction(form, lease.Context, "edit", license);

@@ -24,7 +24,7 @@ public sealed partial class InvoiceChildService
         FormLifecyclePlan plan,
         RalroRen.Web.Licensing.LicenseStatus? license,
         PascalExecutionContext parent,
-        FormDefinition childForm,
+        XmlForm childForm,
         InvoiceDraftSnapshot snapshot,
         InvoiceDraftRow? row,
         List<HookRun> runs,
