@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 using RalroRen.Web.Database;
-using RalroRen.Web.McpServer;
 using RalroRen.Web.Pascal;
 
 #endregion

@@ -1,4 +1,3 @@
-using RalroRen.Contracts.CallCenter;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

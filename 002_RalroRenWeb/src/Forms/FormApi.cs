@@ -2,10 +2,7 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Pascal.Parser;
-using RalroRen.Web.Pascal.Runtime;
 using MimeKit;
-using static RalroRen.Web.Forms.FormApi;
 
 namespace RalroRen.Web.Forms;
 

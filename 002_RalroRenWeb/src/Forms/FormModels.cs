@@ -1,6 +1,4 @@
-using RalroRen.Web.Http;
 using RalroRen.Web.Printing;
-using RalroRen.Web.QuantityCatalog;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Threading.Channels;

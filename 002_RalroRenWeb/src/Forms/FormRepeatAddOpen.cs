@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using RalroRen.Web.Database;
-using RalroRen.Web.Http;
 
 namespace RalroRen.Web.Forms;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Reporting;
 namespace RalroRen.Web.Forms;
 
 /// <summary>

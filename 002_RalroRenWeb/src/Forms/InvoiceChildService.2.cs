@@ -14,11 +14,11 @@ public sealed partial class InvoiceChildService
         var license = await RequireLicense(ct);
         RequireProgramAccess(module, license);
         var scope = await ParentScope(module, key, parentId, ct);
-        using var lease = await sgd.AcquireAsync(request.SessionId, scope, ct);
+        using var lease = await sessions.AcquireAsync(request.SessionId, scope, ct);
         var state = State(request.ChildSessionId, request.SessionId, scope);
         // In developer mode the script sources are reloaded on each event, so edits take effect
         // without a new session.
-        if (sgf?.DeveloperEnabled == true)
+        if (licenses?.DeveloperEnabled == true)
         {
             state.ReloadSources();
         }
@@ -27,7 +27,7 @@ public sealed partial class InvoiceChildService
         RequireProgramAccess(lease.Plan.Form, state.Plan.Form, license);
         RequireMutationAllowed(lease.Context, state.SourceIdentity);
         RequireMutationAllowed(state.Context);
-        var snapshot = sge.Snapshot(request.SessionId, scope);
+        var snapshot = drafts.Snapshot(request.SessionId, scope);
         var parent = Parent(lease, request.ParentValues);
         // The event runs on a clone, and state.Context is replaced only after the rolled-back
         // transaction succeeds. A failing script or validation therefore leaves the stored session
@@ -61,23 +61,23 @@ public sealed partial class InvoiceChildService
         var operationCompleted = false;
         try
         {
-            await sga.RollbackInvoiceDraftAsync(sgb, async (connection, transaction, info, token) =>
+            await database.RollbackInvoiceDraftAsync(configuration, async (connection, transaction, info, token) =>
             {
-                await sga.RequireFormScopeAsync(connection, transaction, info, module, key, parentId, scope, token);
+                await database.RequireFormScopeAsync(connection, transaction, info, module, key, parentId, scope, token);
                 // The final true argument is passed only on the event path; removal calls this
                 // without it.
                 await RequireCurrentSavedParentAsync(connection, transaction, info, lease, token, true);
-                if (request.Button is not null && sgf is not null)
+                if (request.Button is not null && licenses is not null)
                 {
-                    var layouts = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(sfz), sga, sgf);
-                    var context = await sga.GetNavigationPermissionContextAsync(connection, transaction, info, token,
+                    var layouts = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(forms), database, licenses);
+                    var context = await database.GetNavigationPermissionContextAsync(connection, transaction, info, token,
                         LegacyFormLayoutService.RequiredConditions(state.Plan.Layout), state.Plan.Form.Table);
                     SourceXmlButtons.RequireAvailable(request.Button, request.ButtonItem,
                         layouts.Resolve(state.Plan.Layout, license, context));
                 }
                 AttachPositionHost(parent, connection, transaction, info, lease.Plan, token, license);
                 var rowMap = await MaterializeSnapshotAsync(connection, transaction, info, state.Plan.Form, snapshot,
-                    scope, token, row => InvoiceSavedDeletion.Run(sfz, sgc, sga, lease.Plan, parent, scope,
+                    scope, token, row => InvoiceSavedDeletion.Run(forms, pascal, database, lease.Plan, parent, scope,
                         connection, transaction, info, row, token));
                 // A RowId of 0 means a new item that has no saved row. Any other id is translated
                 // to the id the snapshot row got when it was materialized in this transaction. If
@@ -92,7 +92,7 @@ public sealed partial class InvoiceChildService
                 {
                     sourceFormHost.OpenSourceForm = arguments =>
                     {
-                        if (sgh is null)
+                        if (sourceForms is null)
                         {
                             throw new ApiException(422, "form_open_host",
                                 "Brak wspólnego serwisu otwierania formularzy.");
@@ -100,7 +100,7 @@ public sealed partial class InvoiceChildService
                         // The open is raised as an exception so the running script stops at that
                         // point. The hook loop below catches it and records it as the single open
                         // request.
-                        throw new NativeFormHandoff(sgh.ResolveSourceOpen(state.Plan.Form, scope, context, eventPlan, arguments,
+                        throw new NativeFormHandoff(sourceForms.ResolveSourceOpen(state.Plan.Form, scope, context, eventPlan, arguments,
                             connection, transaction, info, license, token));
                     };
                 }
@@ -147,7 +147,7 @@ public sealed partial class InvoiceChildService
             // caller in OpenRequested.
             if (!operationCompleted)
             {
-                sgh?.RevokeSourceOpen(openRequested);
+                sourceForms?.RevokeSourceOpen(openRequested);
             }
         }
         // The hosts hold the connection and transaction, which are gone once the callback returns.
@@ -200,7 +200,7 @@ public sealed partial class InvoiceChildService
         var license = await RequireLicense(ct);
         RequireProgramAccess(module, license);
         var scope = await ParentScope(module, key, parentId, ct);
-        using var lease = await sgd.AcquireAsync(sessionId, scope, ct);
+        using var lease = await sessions.AcquireAsync(sessionId, scope, ct);
         var state = State(childSessionId, sessionId, scope);
         RequireProgramAccess(lease.Plan.Form, state.Plan.Form, license);
         lock (_gate)
@@ -216,8 +216,8 @@ public sealed partial class InvoiceChildService
         var license = await RequireLicense(ct);
         RequireProgramAccess(module, license);
         var scope = await ParentScope(module, key, parentId, ct);
-        using var lease = await sgd.AcquireAsync(sessionId, scope, ct);
-        SourceFormProgramAccess.Require(sgb, sgg, license, lease.Plan.Form.Module, [lease.Plan.Form.Table,
+        using var lease = await sessions.AcquireAsync(sessionId, scope, ct);
+        SourceFormProgramAccess.Require(configuration, programs, license, lease.Plan.Form.Module, [lease.Plan.Form.Table,
             "dk_faktury_pr"]);
         RequireMutationAllowed(lease.Context);
         var purchase = IsPurchaseCorrection(lease.Context);
@@ -228,7 +228,7 @@ public sealed partial class InvoiceChildService
             throw new ApiException(403, "child_delete_disabled", "Źródłowa tabela nie pozwala usuwać pozycji.");
         }
         RequireMutationAllowed(lease.Context, tables[0].SourceIdentity);
-        var snapshot = sge.Snapshot(sessionId, scope);
+        var snapshot = drafts.Snapshot(sessionId, scope);
         var row = snapshot.Rows.SingleOrDefault(row => row.Id == rowId);
         // The version must match the one the client saw. Any concurrent change to the row gives
         // 409 instead of deleting a different state.
@@ -239,9 +239,9 @@ public sealed partial class InvoiceChildService
         // Saved rows may be removed only when the snapshot allows it, and never for purchase
         // corrections.
         InvoiceDraftRows.RequireRemovable(row, snapshot.AllowSavedRemove && !purchase);
-        await sga.RollbackInvoiceDraftAsync(sgb, async (connection, transaction, info, token) =>
+        await database.RollbackInvoiceDraftAsync(configuration, async (connection, transaction, info, token) =>
         {
-            await sga.RequireFormScopeAsync(connection, transaction, info, module, key, parentId, scope, token);
+            await database.RequireFormScopeAsync(connection, transaction, info, module, key, parentId, scope, token);
             await RequireCurrentSavedParentAsync(connection, transaction, info, lease, token);
             if (purchase)
             {
@@ -256,7 +256,7 @@ public sealed partial class InvoiceChildService
         }, ct);
         // The database delete above ran inside a transaction that is rolled back. The draft item
         // is dropped from the session snapshot only here, after that transaction completed.
-        sge.Remove(sessionId, scope, rowId, version);
+        drafts.Remove(sessionId, scope, rowId, version);
     }
     private async Task<FormSessionScope> ParentScope(string module, string key, string parentId, CancellationToken ct)
     {
@@ -268,26 +268,26 @@ public sealed partial class InvoiceChildService
         {
             throw new ApiException(422, "invoice_child_scope", "Pozycje robocze wymagają otwartej faktury lub korekty w obsługiwanym wariancie.");
         }
-        var status = await sga.GetStatusAsync(ct);
+        var status = await database.GetStatusAsync(ct);
         return FormSessionScope.From(status, module, key, parentId);
     }
 
     private void RequireProgramAccess(string module, LicenseStatus license) =>
-        SourceFormProgramAccess.Require(sgb, sgg, license, module, ["dk_faktury", "dk_faktury_pr"]);
+        SourceFormProgramAccess.Require(configuration, programs, license, module, ["dk_faktury", "dk_faktury_pr"]);
 
     private void RequireProgramAccess(XmlForm parent, XmlForm child, LicenseStatus license)
     {
-        SourceFormProgramAccess.Require(sgb, sgg, license, parent.Module, [parent.Table]);
-        SourceFormProgramAccess.Require(sgb, sgg, license, child.Module, [child.Table]);
+        SourceFormProgramAccess.Require(configuration, programs, license, parent.Module, [parent.Table]);
+        SourceFormProgramAccess.Require(configuration, programs, license, child.Module, [child.Table]);
     }
     private IPascalHost AttachPositionHost(PascalExecutionContext context, DbConnection c, DbTransaction tx,
         ConnectionInfo info, FormLifecyclePlan plan, CancellationToken ct, LicenseStatus license,
         PascalExecutionContext? parent = null) =>
         plan.NativeRecord
             ? InvoiceFormPascalHost.AttachSource(context, c, tx, info, plan.Form, plan.Source, true, ct,
-                parent, license, sgb)
+                parent, license, configuration)
             : InvoiceFormPascalHost.Attach(context, c, tx, info, plan.Form, plan.Source, true, ct,
-                parent, license, sgb);
+                parent, license, configuration);
 
     private static void RequireMutationAllowed(PascalExecutionContext context,
         string? sourceIdentity = null)
@@ -351,8 +351,8 @@ public sealed partial class InvoiceChildService
     private async Task<LicenseStatus?> RequireLicense(CancellationToken ct)
     {
         // Without a licence service every check runs with a null licence.
-        if (sgf is null) return null;
-        var license = await sgf.StatusAsync(ct);
+        if (licenses is null) return null;
+        var license = await licenses.StatusAsync(ct);
         if (!license.CanUse) throw new ApiException(403, "license_required", "Licencja nie zezwala na pracę.");
         return license;
     }

@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Services;
 
 namespace RalroRen.Web.Forms;
 

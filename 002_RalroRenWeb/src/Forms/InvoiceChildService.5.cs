@@ -31,19 +31,19 @@ public sealed partial class InvoiceChildService
         IReadOnlyList<SourceRecordPlugin> clearPlugins,
         long rowId)
     {
-        await forms.RequireFormScopeAsync(c, tx, info, module, key, parentId, scope, token);
+        await database.RequireFormScopeAsync(c, tx, info, module, key, parentId, scope, token);
         // The parent must still be the current saved document before any layout is applied or any
         // line is written.
         await RequireCurrentSavedParentAsync(c, tx, info, lease, token, true);
 
         LegacyFormLayout? childLayout = null;
-        // Without sourceHttpFull no licensed layout is resolved and the open receives none.
-        if (sourceHttpFull is not null)
+        // Without licenses no licensed layout is resolved and the open receives none.
+        if (licenses is not null)
         {
-            var childLayoutService = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(sources), forms, sourceHttpFull);
+            var childLayoutService = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(forms), database, licenses);
             var parentLayout = plan.Layout;
             var parentLicense = license;
-            var navigationPermissions = await forms.GetNavigationPermissionContextAsync(c, tx, info, token,
+            var navigationPermissions = await database.GetNavigationPermissionContextAsync(c, tx, info, token,
                 LegacyFormLayoutService.RequiredConditions(plan.Layout), plan.Form.Table, null);
             childLayout = childLayoutService.Resolve(parentLayout, parentLicense, navigationPermissions);
         }
@@ -54,7 +54,7 @@ public sealed partial class InvoiceChildService
         // deletion path.
         var relationIds = await MaterializeSnapshotAsync(c, tx, info, childForm, snapshot,
             scope, token,
-            deleted => InvoiceSavedDeletion.Run(sources, documentActions, forms, lease.Plan,
+            deleted => InvoiceSavedDeletion.Run(forms, pascal, database, lease.Plan,
                 parent, scope, c, tx, info, deleted, token), null);
         // relationIds is indexed by draft row id, so a row missing from the materialized snapshot
         // throws here; a new line uses relation id 0 and no stored values.
@@ -85,7 +85,7 @@ public sealed partial class InvoiceChildService
                     ? null : snapshot.RelationId;
                 return AttachPositionHost(native, c, tx, info, plan, token, license, parent);
             },
-            sourceHttpFull is null ? null : childLayout,
+            licenses is null ? null : childLayout,
             false,
             clearRecord);
 

@@ -1,10 +1,8 @@
 using System.Data.Common;
 using RalroRen.Web.Database;
-using RalroRen.Web.Documents;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Products;
 using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Forms;

@@ -1,22 +1,10 @@
 using System.Collections.Immutable;
 using System.Reflection;
 using System.Text.Json;
-using RalroRen.Web.Cms;
-using RalroRen.Web.Commerce;
-using RalroRen.Web.Compiler;
-using RalroRen.Web.Creation;
-using RalroRen.Web.Email;
-using RalroRen.Web.Identity;
-using RalroRen.Web.Ksef;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Marketing;
-using RalroRen.Web.Messaging;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
-using RalroRen.Web.Reservations;
-using RalroRen.Web.Scales;
-using RalroRen.Web.Terminal;
 using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Forms;

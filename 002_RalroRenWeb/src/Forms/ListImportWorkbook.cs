@@ -5,7 +5,6 @@ using ExcelDataReader;
 using RalroRen.Web;
 using RalroRen.Web.Database;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Security;
 using HtmlSanitizer = Ganss.Xss.HtmlSanitizer;
 
 namespace RalroRen.Web.Forms;

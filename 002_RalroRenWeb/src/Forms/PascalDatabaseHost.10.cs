@@ -302,5 +302,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// the map throws KeyNotFoundException instead of keeping the DateTime.
     /// </summary>
     private static object ColumnDateValue(string column, DateTime value, ref ColumnScope scope) => scope.columns[column].Contains("int", StringComparison.OrdinalIgnoreCase) ? new DateTimeOffset(value).ToUnixTimeSeconds() : value;
-    private sealed partial record SelectedReportOwner(string PhysicalSource, SourceNavigationFormIdentity Plan);
+    // The captured state of the helpers above: the script's arguments, a variable read with its
+    // fallback, the context that holds the first failures, and a table's header and column types.
+    private struct ArgumentScope { public IReadOnlyList<object?> args; }
+    private struct VariableScope { public string name; public string fallback; public bool normalize; }
+    private struct FailureScope { public PascalExecutionContext context; }
+    private struct HeaderScope { public IReadOnlyDictionary<string, string> headers; }
+    private struct ColumnScope { public IReadOnlyDictionary<string, string> columns; }
 }

@@ -19,13 +19,13 @@ public sealed partial class PascalDatabaseHost :
     internal void RebindListPolicy(PascalDatabaseHost next)
     {
         var policy = next.ListPolicy;
-        // Rebinding is refused with 409 once tei is set, when the new policy is enabled, or when
-        // it has no store. This keeps tej and tek from being swapped while a list profile is in
+        // Rebinding is refused with 409 once setupAuthorization is set, when the new policy is enabled, or when
+        // it has no store. This keeps writeValidator and readTransform from being swapped while a list profile is in
         // use.
-        if (tei is not null || policy.Enabled || policy.Store is null)
+        if (setupAuthorization is not null || policy.Enabled || policy.Store is null)
             throw new ApiException(409, "list_input_profile_changed", "Zmienił się profil zapisu źródłowej listy.");
-        tej = policy.Store;
-        tek = policy.Normalise;
+        writeValidator = policy.Store;
+        readTransform = policy.Normalise;
     }
 
     public string PascalType => "TDatabase";
@@ -36,11 +36,11 @@ public sealed partial class PascalDatabaseHost :
         // "mysql". "connected" assumes tec is already assigned.
         return name.ToLowerInvariant() switch
         {
-            "protocol" => tee.Protocol == "MSSQL" ? "mssql" : "mysql",
-            "database" => tee.Database,
-            "login" => tee.Username,
-            "connected" => tec!.State == ConnectionState.Open,
-            "serverversion" => tee.ServerVersion,
+            "protocol" => info.Protocol == "MSSQL" ? "mssql" : "mysql",
+            "database" => info.Database,
+            "login" => info.Username,
+            "connected" => connection!.State == ConnectionState.Open,
+            "serverversion" => info.ServerVersion,
             _ => throw Failure("Nieobsługiwana właściwość BinDB: " + name)
         };
     }
@@ -94,13 +94,13 @@ public sealed partial class PascalDatabaseHost :
             "getupdate" => GetUpdate(Optional(args, 0, ""), Integer(args, 1, 0)),
             "setvariable" => SetSourceVariable(Optional(args, 0, ""), Optional(args, 1, "")),
             "createvariable" => CreateSourceVariable(Optional(args, 0, ""), Optional(args, 1, ""), Optional(args, 2, ""), Optional(args, 3, ""), Optional(args, 4, "")),
-            "setupdate" => SetUpdate(Optional(args, 0, ""), tef.LocalNow().ToString(PrestaOrderDateFormat, CultureInfo.InvariantCulture)),
+            "setupdate" => SetUpdate(Optional(args, 0, ""), context.LocalNow().ToString(PrestaOrderDateFormat, CultureInfo.InvariantCulture)),
             "setupdateval" or "setupdatetime" => SetUpdate(Optional(args, 0, ""), Optional(args, 1, "")),
             "getupdateval" => TableExists("dk_updates") ? ParameterScalar("SELECT data FROM " + Identifier("dk_updates") + " WHERE nazwa=@name LIMIT 1", "", ("@name", (object)Optional(args, 0, ""))) : "",
             "starttransaction" => StartSourceTransaction(),
             "committransaction" => CommitSourceTransaction(),
             "rollback" => RollbackSourceTransaction(),
-            "intransaction" => ted is not null,
+            "intransaction" => transaction is not null,
             _ => throw Failure("Nieobsługiwana metoda BinDB: " + name)
         };
     }

@@ -25,7 +25,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // The last argument is true only when the feature is enabled, teg is set, ted is
             // present and both tej and tei are null. The same context test guards
             // RebuildAttachments below.
-            SourceWarehouseForeignKey.Request(tef, args, WarehouseForeignKeyEnabled && teg && ted is not null && tej is null && tei is null);
+            SourceWarehouseForeignKey.Request(context, args, WarehouseForeignKeyEnabled && allowWrite && transaction is not null && writeValidator is null && setupAuthorization is null);
         }
 
         if (name.Equals("RebuildAttachments", StringComparison.OrdinalIgnoreCase))
@@ -33,7 +33,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // Rebuilding is only allowed inside that context, on the dk_konserwacja table, and
             // only when the attachment service exists. Every other case fails with 422 before any
             // argument is read.
-            if (!teg || ted is null || tej is not null || tei is not null || !tef!.TableName.Equals("dk_konserwacja", StringComparison.OrdinalIgnoreCase) || _sourceAttachments is null)
+            if (!allowWrite || transaction is null || writeValidator is not null || setupAuthorization is not null || !context!.TableName.Equals("dk_konserwacja", StringComparison.OrdinalIgnoreCase) || _sourceAttachments is null)
             {
                 throw new ApiException(422, "attachment_rebuild_context", "Odbudowa wymaga aktywnej transakcji konserwacji.");
             }
@@ -45,7 +45,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
             // Blocks on the asynchronous rebuild, because this entry point is synchronous. The
             // cancellation token teh is passed through, so a cancelled script stops the rebuild.
-            _sourceAttachments.Rebuild(Text(args[0]), teh).GetAwaiter().GetResult();
+            _sourceAttachments.Rebuild(Text(args[0]), cancellationToken).GetAwaiter().GetResult();
             value = PascalNil.Instance;
             return true;
         }
@@ -58,24 +58,24 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("GenSerial", StringComparison.OrdinalIgnoreCase))
         {
-            teh.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             // NumberStyles.None rejects signs, whitespace and separators, so only a plain positive
             // digit string counts as the issuer. The user's dk_users status must also read exactly
             // "0". Anything else gives 403.
-            if (!long.TryParse(tef!.LoginIdentity?.UserId, NumberStyles.None, CultureInfo.InvariantCulture, out var issuer)
+            if (!long.TryParse(context!.LoginIdentity?.UserId, NumberStyles.None, CultureInfo.InvariantCulture, out var issuer)
                 || issuer <= 0 || ReadInfo("dk_users", "status", issuer.ToString(CultureInfo.InvariantCulture)) != "0")
             {
                 throw new ApiException(403, "serial_generation_issuer", "Generowanie numerów seryjnych wymaga bieżącej sesji administratora aplikacji.");
             }
-            var call = SourceLegacySerialGenerator.Read(args, teh);
+            var call = SourceLegacySerialGenerator.Read(args, cancellationToken);
             // The serial key is the uppercase hex SHA-256 of the serialized call, always 64
             // characters. Identical arguments give the same key.
             var serial = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(call))));
             // The post-increment uses one HTTP position per call, so the effect sequence depends
             // on call order. The generator runs inside the factory, so HttpEffects decides whether
             // it runs at all.
-            var reply = HttpEffects!.SendExternal("serial-generation", serial, tef!.SourceHttpPosition++, () => Task.FromResult(new SourceHttpClient.Reply(
-                SourceLegacySerialGenerator.Generate(call, teh, null), null)), teh).GetAwaiter().GetResult();
+            var reply = HttpEffects!.SendExternal("serial-generation", serial, context!.SourceHttpPosition++, () => Task.FromResult(new SourceHttpClient.Reply(
+                SourceLegacySerialGenerator.Generate(call, cancellationToken, null), null)), cancellationToken).GetAwaiter().GetResult();
             value = reply.Text;
             return true;
         }
@@ -107,7 +107,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("SerialInfo nie przyjmuje argumentów.");
             }
 
-            value = SourceSerialInfo.Read(_moduleLicense, teh);
+            value = SourceSerialInfo.Read(_moduleLicense, cancellationToken);
             return true;
         }
 
@@ -124,7 +124,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("StartThread", StringComparison.OrdinalIgnoreCase))
         {
-            value = SourceThreadOperation.InvokeNative(_sourceThreads, ThreadCollector, args, RequireThreadCollector, teh);
+            value = SourceThreadOperation.InvokeNative(_sourceThreads, ThreadCollector, args, RequireThreadCollector, cancellationToken);
             return true;
         }
 
@@ -135,7 +135,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("StartBackupThread nie przyjmuje argumentów.");
             }
 
-            teh.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             // Returns false when no backup service is present. Otherwise it returns whatever
             // Request reports.
             value = _sourceBackup?.Request() ?? false;
@@ -155,17 +155,17 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             var inputName = Text(args[0]);
             // Files exported earlier in this run are looked up before the input-file callback. A
             // file that neither source knows gives 409.
-            var bytes = SourceTextExports.Read(tef, inputName) ?? ReadInputFile?.Invoke(inputName)
+            var bytes = SourceTextExports.Read(context, inputName) ?? ReadInputFile?.Invoke(inputName)
                 ?? throw new ApiException(409, "source_file_scope", $"{name}: wybierz plik w bieżącym formularzu lub opcji listy.");
             // The names are compared in lower case, so the switch labels must stay lower case.
             // CSVFromXLSX falls to the default arm.
             var key = name.ToLowerInvariant();
             value = key switch
             {
-                "loadtablefromcsv" => SourceCsvTable.Read(bytes, teh),
-                "loadtablefromxlsx" => SourceWorkbook.Table(bytes, teh),
-                "loadfromxlsx" => new SourceWorkbookDataSet(SourceWorkbook.Table(bytes, teh)),
-                _ => SourceWorkbook.Csv(bytes, teh)
+                "loadtablefromcsv" => SourceCsvTable.Read(bytes, cancellationToken),
+                "loadtablefromxlsx" => SourceWorkbook.Table(bytes, cancellationToken),
+                "loadfromxlsx" => new SourceWorkbookDataSet(SourceWorkbook.Table(bytes, cancellationToken)),
+                _ => SourceWorkbook.Csv(bytes, cancellationToken)
             };
             return true;
         }
@@ -178,7 +178,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("SaveTextToFile", StringComparison.OrdinalIgnoreCase))
         {
-            value = SourceTextExports.Save(tef, args);
+            value = SourceTextExports.Save(context, args);
             return true;
         }
 
@@ -190,7 +190,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
 
             var inputName = Text(args[0]);
-            var bytes = SourceTextExports.Read(tef, inputName) ?? ReadInputFile?.Invoke(inputName)
+            var bytes = SourceTextExports.Read(context, inputName) ?? ReadInputFile?.Invoke(inputName)
                 ?? throw new ApiException(409, "source_file_scope", "LoadString: wybierz plik w bieżącej operacji lub odbierz go przez adapter importu.");
             value = SourceFileInputs.Text(bytes);
             return true;
@@ -203,13 +203,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("FileExists wymaga jednej ścieżki pliku.");
             }
 
-            value = SourceScriptFiles.Exists(tef, Text(args[0]), InputFileExists, teh);
+            value = SourceScriptFiles.Exists(context, Text(args[0]), InputFileExists, cancellationToken);
             return true;
         }
 
         if (name.Equals("GetTempFileName", StringComparison.OrdinalIgnoreCase))
         {
-            value = SourceScriptFiles.TemporaryName(args, teh);
+            value = SourceScriptFiles.TemporaryName(args, cancellationToken);
             return true;
         }
 
@@ -222,7 +222,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
             // The thumbnail is cleaned up only after a successful delete. A failed delete leaves
             // it in place.
-            var deleted = SourceScriptFiles.Delete(tef, Text(args[0]), teh);
+            var deleted = SourceScriptFiles.Delete(context, Text(args[0]), cancellationToken);
             if (deleted)
             {
                 SourceThumbnailFiles.Deleted(NativeThumbnailConfiguration, Text(args[0]));
@@ -245,15 +245,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
 
             var copied = SourceScriptFiles.Copy(
-                tef,
+                context,
                 Text(args[0]),
                 Text(args[1]),
                 args.Count < 3 || Text(args[2]).ToLowerInvariant() == "true",
                 ReadInputFile,
-                teh);
+                cancellationToken);
             // The thumbnail is marked consumed only when the copy succeeded and the source is not
             // one of this run's text exports.
-            if (copied && !SourceTextExports.Known(tef, Text(args[0])))
+            if (copied && !SourceTextExports.Known(context, Text(args[0])))
             {
                 SourceThumbnailFiles.Consumed(NativeThumbnailConfiguration, Text(args[0]));
             }
@@ -268,7 +268,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("ForceDirectories wymaga jednej ścieżki katalogu.");
             }
 
-            value = SourceLocalDirectories.Create(Text(args[0]), teh);
+            value = SourceLocalDirectories.Create(Text(args[0]), cancellationToken);
             return true;
         }
 
@@ -279,7 +279,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("DirectoryExists wymaga jednej ścieżki katalogu.");
             }
 
-            value = SourceLocalDirectories.Exists(Text(args[0]), teh);
+            value = SourceLocalDirectories.Exists(Text(args[0]), cancellationToken);
             return true;
         }
 
@@ -296,7 +296,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("PrepareZPL", StringComparison.OrdinalIgnoreCase))
         {
-            value = SourceZpl.Generate(args, teh);
+            value = SourceZpl.Generate(args, cancellationToken);
             return true;
         }
 
@@ -307,7 +307,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("JSON2HTML wymaga jednego argumentu tekstowego.");
             }
 
-            value = SourceJsonHtml.Render(Text(args[0]), teh);
+            value = SourceJsonHtml.Render(Text(args[0]), cancellationToken);
             return true;
         }
 
@@ -358,7 +358,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("PokazUtworzWiadomosc", StringComparison.OrdinalIgnoreCase))
         {
-            value = SourceMessageOpen.Compose(tef, args);
+            value = SourceMessageOpen.Compose(context, args);
             return true;
         }
 
@@ -375,7 +375,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("GetFieldInfo wymaga dwóch argumentów i bieżącego katalogu XML.");
             }
 
-            value = SourceFieldMetadata.Read(_sourceConfiguration, Text(args[0]), Text(args[1]), SourceModule, teh);
+            value = SourceFieldMetadata.Read(_sourceConfiguration, Text(args[0]), Text(args[1]), SourceModule, cancellationToken);
             return true;
         }
 
@@ -402,7 +402,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (PascalSystemRandom.Functions.ContainsKey(name))
         {
-            value = PascalSystemRandom.Invoke(tef, name, args);
+            value = PascalSystemRandom.Invoke(context, name, args);
             return true;
         }
 
@@ -436,7 +436,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             {
                 // The target id is resolved from the current table, the current record and the
                 // arguments before the write permission is checked.
-                var id = SourceOdtInputs.Target(tef!.TableName, tef!.RecordId, args);
+                var id = SourceOdtInputs.Target(context!.TableName, context!.RecordId, args);
                 RequireWrite();
                 var source = ReadSourceOdt ?? throw Failure("InsertFile wymaga formularza importu ODT i wybranego pliku.");
                 var content = source(Text(args[2]));
@@ -474,7 +474,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw Failure("Log przyjmuje jeden tekst wpisu do lokalnego dziennika Pascal.");
             }
 
-            value = Diagnostics.SourcePascalLog.Append(_sourceConfiguration, tef, Text(args[0]), teh);
+            value = Diagnostics.SourcePascalLog.Append(_sourceConfiguration, context, Text(args[0]), cancellationToken);
             return true;
         }
 
@@ -526,7 +526,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // the FileCopy flag.
             if (value is false && Text(args[3]) == "true")
             {
-                tef!.Messages.Add(new PascalMessage("error", "Brak uprawnień do wybranej operacji w tabeli " + Text(args[1]) + "."));
+                context!.Messages.Add(new PascalMessage("error", "Brak uprawnień do wybranej operacji w tabeli " + Text(args[1]) + "."));
             }
             return true;
         }
@@ -561,7 +561,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("SetConfig", StringComparison.OrdinalIgnoreCase))
         {
-            value = SourceHostConfiguration.Write(_sourceConfiguration, args, teh);
+            value = SourceHostConfiguration.Write(_sourceConfiguration, args, cancellationToken);
             // Any configuration write clears the cached validation flag, whether or not it touched
             // that key.
             _skipNativeValidation = null;
@@ -569,7 +569,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             {
                 // The UI preference is refreshed only for the three-argument form that writes the
                 // required-fields key.
-                tef!.HostValues["ui:RequiredFieldPreference"] = Tools.LocalPreferenceFolders.RequiredFieldsDisabled(_sourceConfiguration) ? "true" : "false";
+                context!.HostValues["ui:RequiredFieldPreference"] = Tools.LocalPreferenceFolders.RequiredFieldsDisabled(_sourceConfiguration) ? "true" : "false";
             }
             return true;
         }
@@ -659,7 +659,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
             // Both names read the same stored start value. A field with no entry gives an empty
             // string.
-            value = tef!.HostValues.GetValueOrDefault("native:startValue:" + Text(args[0]), "");
+            value = context!.HostValues.GetValueOrDefault("native:startValue:" + Text(args[0]), "");
             return true;
         }
 
@@ -701,7 +701,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("GenDate", StringComparison.OrdinalIgnoreCase) || name.Equals("GenDateTime", StringComparison.OrdinalIgnoreCase))
         {
-            value = PascalDates.Generate(name.Equals("GenDateTime", StringComparison.OrdinalIgnoreCase), args, tef!.LocalNow());
+            value = PascalDates.Generate(name.Equals("GenDateTime", StringComparison.OrdinalIgnoreCase), args, context!.LocalNow());
             return true;
         }
 

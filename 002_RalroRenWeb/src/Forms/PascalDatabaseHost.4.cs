@@ -6,7 +6,6 @@ using System.IO.Compression;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Orders;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Schema;
 using Microsoft.Extensions.Configuration;
@@ -26,7 +25,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         // The optional tek transform runs before any validation, so what it produces is still
         // subject to the size, limit and Check rules below.
-        sql=tek?.Invoke(sql)??sql;
+        sql=readTransform?.Invoke(sql)??sql;
         if(OwnedQuerySource is not null)
         {
             var owned=OwnedQuerySource(sql);
@@ -53,15 +52,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // Existence probes against metadata are answered by a parameterized lookup, so the
         // script's own text never reaches information_schema. A table the module may not access
         // reports as absent instead of failing.
-        if(SourceMetadataProbe.TryParse(sql,tee.Database,out var probe))
+        if(SourceMetadataProbe.TryParse(sql,info.Database,out var probe))
         {
             string name="";
             if(ModuleSqlAccess.Allows(probe.Table)
                 && ParameterScalarCore(
                     $"SELECT table_name FROM information_schema.{(probe.Column is null?"tables":"columns")} WHERE table_schema=@db AND table_name=@table{(probe.Column is null?"":" AND column_name=@column")} LIMIT 1","",
                     probe.Column is null
-                        ?[("@db",tee.Database),("@table",probe.Table)]
-                        :[("@db",tee.Database),("@table",probe.Table),("@column",probe.Column)])is string found
+                        ?[("@db",info.Database),("@table",probe.Table)]
+                        :[("@db",info.Database),("@table",probe.Table),("@column",probe.Column)])is string found
                 &&found.Length>0)name=found;
             // A single-row result appears only at offset 0. Any higher offset yields an empty
             // table, which matches paging over a one-row answer.
@@ -69,7 +68,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
         bool prestaProductQuery=false;
         if(OpenDatabaseMigrationEnabled
-            &&SourceSchemaSql.TimestampMetadataTable(tef,sql) is string metadataTable)
+            &&SourceSchemaSql.TimestampMetadataTable(context,sql) is string metadataTable)
         {
             // The WHERE 1=0 query runs Check on the table name and touches the table without
             // reading rows, before the cached column type is returned.
@@ -91,7 +90,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // Cart scoping runs before draft remapping and the adapters, so every later rewrite
             // works on SQL already limited to the current user's cart lines.
             if(UserCartScope)
-                sql=SourceCartQuery.Scope(sql,tef.LoginIdentity.UserId,ActiveCartLinesOnly);
+                sql=SourceCartQuery.Scope(sql,context.LoginIdentity.UserId,ActiveCartLinesOnly);
             sql=RemapContextDraftSql(sql);
             Check(sql,false);
             var dialect=PascalSqlDialect.Adapt(sql);
@@ -100,13 +99,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 sql=dialect;
                 Check(sql,false);
             }
-            var adapted=SourceSqlCompatibility.AdaptRead(tef,sql);
+            var adapted=SourceSqlCompatibility.AdaptRead(context,sql);
             if(adapted!=sql)
             {
                 sql=adapted;
                 Check(sql,false);
             }
-            adapted=SourceSqlCompatibility.AdaptStockCorrectionRead(tef,sql,
+            adapted=SourceSqlCompatibility.AdaptStockCorrectionRead(context,sql,
                 StockCorrectionInvoiceCurrency);
             if(adapted!=sql)
             {
@@ -124,14 +123,14 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // may also narrow limit by reference.
             if(prestaProductQuery=ScopePrestaProductRead(ref sql,ref parameters,ref limit))
                 Check(sql,false);
-            if(OrderProductionLabelQuery.Matches(tef,sql))
+            if(OrderProductionLabelQuery.Matches(context,sql))
             {
                 sql=OrderProductionLabelQuery.Adapt(sql,Columns("dk_produkcja"));
                 Check(sql,false);
             }
-            if(InvoiceKsefPositionQuery.Matches(tef,sql))
+            if(InvoiceKsefPositionQuery.Matches(context,sql))
             {
-                sql=InvoiceKsefPositionQuery.Adapt(tef,sql,
+                sql=InvoiceKsefPositionQuery.Adapt(context,sql,
                     Columns("dk_faktury_pr"),Columns("dk_faktury"));
                 Check(sql,false);
             }
@@ -140,8 +139,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         foreach(var (name,value) in parameters)BusinessDb.AddWithValue(command.Parameters,name,value);
         // The sync-over-async calls block the calling thread. teh is checked again between rows
         // while reading.
-        using var lease=MySqlReadLease.OpenAsync(command,teh,"MariaDB/MySQL").GetAwaiter().GetResult();
-        var result=ReadPascalTableAsync(lease.Reader,sql,limit,offset,binaryOnly,teh)
+        using var lease=MySqlReadLease.OpenAsync(command,cancellationToken,"MariaDB/MySQL").GetAwaiter().GetResult();
+        var result=ReadPascalTableAsync(lease.Reader,sql,limit,offset,binaryOnly,cancellationToken)
             .GetAwaiter().GetResult();
         // A scoped Presta product read must resolve to one link. Several rows mean the shop has
         // ambiguous product or variant mappings.
@@ -208,17 +207,17 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     }
     private string RemapContextDraftSql(string sql)
     {
-        var user=tef.LoginIdentity?.UserId;
+        var user=context.LoginIdentity?.UserId;
         if(_privateListDraft is {} list)
             return RemapDraftSql(sql,user,list.Value,list.Table,list.Field);
-        if(tef.DraftRelationId is not {} relation)return sql;
+        if(context.DraftRelationId is not {} relation)return sql;
         // Typed draft bindings are applied only for a new record (RecordId "0") of the owning
         // table whose relation matches. After that, the document draft remap still runs.
-        if(tef.HostValues.GetValueOrDefault("form-draft:tables") is {} bindings)
+        if(context.HostValues.GetValueOrDefault("form-draft:tables") is {} bindings)
         {
             LoadTypedDraftBindings(bindings);
-            if(tef.RecordId=="0"
-                &&tef.TableName.Equals(_typedDraftOwner,StringComparison.OrdinalIgnoreCase)
+            if(context.RecordId=="0"
+                &&context.TableName.Equals(_typedDraftOwner,StringComparison.OrdinalIgnoreCase)
                 &&relation==_typedDraftRelation)
             foreach(var (scope,field) in _typedDraftSqlBindings!)
             {
@@ -228,7 +227,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
         }
         return RemapDraftSql(sql,user,relation,
-            tef.HostValues.GetValueOrDefault("document-draft:table","dk_faktury_pr"),
+            context.HostValues.GetValueOrDefault("document-draft:table","dk_faktury_pr"),
             "id_dokumentu");
     }
     internal Action<DbConnection,DbTransaction?,ConnectionInfo,CancellationToken,string,
@@ -239,7 +238,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // Effects must already be set, because any observed write would otherwise throw. The
         // observer sees the final SQL before it executes.
         Effects!.MarkWrite();
-        WriteObserver?.Invoke(tec,ted,tee,teh,sql,parameters);
+        WriteObserver?.Invoke(connection,transaction,info,cancellationToken,sql,parameters);
     }
     internal Func<bool>? StagePaymentDefaultsDelete{get;set;}
     internal Action? LegacyDocumentCleanupDeferred{get;set;}
@@ -258,9 +257,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         sql=WriteTransform?.Invoke(sql)??sql;
         // The truncate is deferred only outside tej/tei, and only when it comes from that exact
         // unit and routine. In every other context it takes the normal path.
-        if(LegacyDocumentCleanupDeferred is {} cleanup&&tej is null&&tei is null
+        if(LegacyDocumentCleanupDeferred is {} cleanup&&writeValidator is null&&setupAuthorization is null
             &&sql.Trim().Equals("truncate table dk_dok_xml",StringComparison.OrdinalIgnoreCase)
-            &&tef.ActiveHostCallSite is {} call
+            &&context.ActiveHostCallSite is {} call
             &&call.UnitName.Equals("funkcje4",StringComparison.OrdinalIgnoreCase)
             &&call.Routine.Equals("fNaprawLogi",StringComparison.OrdinalIgnoreCase))
         {
@@ -270,15 +269,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
         // A historical VARCHAR widening is never executed. The column is only checked to be
         // already satisfied, and otherwise the segment is stopped.
-        if(tej is null&&tei is null
-            &&SourceSchemaSql.HistoricalVarcharTarget(tef,sql) is {} widen)
+        if(writeValidator is null&&setupAuthorization is null
+            &&SourceSchemaSql.HistoricalVarcharTarget(context,sql) is {} widen)
         {
             if(!widen.IsSatisfied(ReadHistoricalColumnType(
                 widen.Table,widen.Column)))throw ColumnConversionReview(widen.Table,widen.Column);
             return 0;
         }
-        if(tej is null&&tei is null
-            &&SourceSchemaSql.IsHistoricalReportType(tef,sql))
+        if(writeValidator is null&&setupAuthorization is null
+            &&SourceSchemaSql.IsHistoricalReportType(context,sql))
         {
             if(!OpenDatabaseMigrationEnabled)throw new PascalRuntimeException(
                 [new("schema_column_conversion_scope",
@@ -291,11 +290,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // Each batch statement is scoped on its own, then rejoined with ';'.
         if(UserCartScope)
             sql=string.Join(';',PascalSqlWriteBatch.Split(sql).Select(s=>
-                SourceCartQuery.Scope(s,tef.LoginIdentity.UserId,
+                SourceCartQuery.Scope(s,context.LoginIdentity.UserId,
                     ActiveCartLinesOnly)));
         // When batches are disallowed under tej, or tei is present, the whole text is treated as a
         // single statement. Otherwise statements are split and validated one by one.
-        if(tej is not null&&!AllowWriteBatches||tei is not null)
+        if(writeValidator is not null&&!AllowWriteBatches||setupAuthorization is not null)
         {
             sql=RemapContextDraftSql(sql);
             Check(sql,true);
@@ -333,7 +332,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 Check(localized,!read);
                 var dialect=PascalSqlDialect.Adapt(localized);
                 if(dialect!=localized)Check(dialect,!read);
-                var adapted=read?dialect:SourceSqlCompatibility.AdaptWrite(tef,dialect);
+                var adapted=read?dialect:SourceSqlCompatibility.AdaptWrite(context,dialect);
                 if(adapted!=dialect)
                 {
                     dialect=adapted;
@@ -354,27 +353,27 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         using var command=Command(sql);
         // Cached table presence and user names are cleared even when the statement fails, since a
         // partial batch may already have changed schema or data.
-        try{return command.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();}
+        try{return command.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();}
         finally{_tablePresence.Clear();InvalidateUserNames();}
     }
     private DbCommand Command(string sql)
     {
-        teh.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         // The command must target the form's own database and transaction. A mismatched connection
         // would run script SQL outside the session's transaction.
-        if(!tec.Database.Equals(tee.Database,StringComparison.Ordinal)
-            ||(ted is not null&&ted.Connection!=tec))
+        if(!connection.Database.Equals(info.Database,StringComparison.Ordinal)
+            ||(transaction is not null&&transaction.Connection!=connection))
             throw Failure("Połączenie lub transakcja skryptu nie odpowiada bieżącej bazie formularza.");
         // The per-host statement budget is 32,000 for KSeF work, 12,000 for press import, 6,000
         // for migration and 2,000 otherwise. The counter never resets within this host.
-        var limit=tef.KsefBatch||KsefGatewayWrite?32_000:
-            (tef.PressImport?12_000:OpenDatabaseMigrationEnabled?6_000:2_000);
+        var limit=context.KsefBatch||KsefGatewayWrite?32_000:
+            (context.PressImport?12_000:OpenDatabaseMigrationEnabled?6_000:2_000);
         if(++_operations>limit)
             throw Failure("Operacja Pascal przekroczyła limit zapytań ("+
                 limit.ToString(CultureInfo.InvariantCulture)+").");
         if(SourceSqlQuoting.Applies(sql))
-            SourceSqlQuoting.RequireCompatible(tec,ted,teh,sql);
-        var command=DatabaseSession.Command(tec,ted,sql);
+            SourceSqlQuoting.RequireCompatible(connection,transaction,cancellationToken,sql);
+        var command=DatabaseSession.Command(connection,transaction,sql);
         if(command is MySqlCommand mySql)
             mySql.AllowUserVariables=PascalSqlCommandCompatibility.OnlyDeclaredVariables(
                 sql,_sqlUserVariables);
@@ -389,12 +388,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         try
         {
-            teh.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             if(ImageImport is not null)
                 throw Failure("Wartość SQL TInsert w profilu importu plików wymaga osobnego adaptera wartości.");
-            select=tek?.Invoke(select)??select;
+            select=readTransform?.Invoke(select)??select;
             if(UserCartScope)
-                select=SourceCartQuery.Scope(select,tef.LoginIdentity.UserId,
+                select=SourceCartQuery.Scope(select,context.LoginIdentity.UserId,
                     ActiveCartLinesOnly);
             select=RemapContextDraftSql(select);
             // The "@" prefix is part of the SubQuery.Read input format, and its result is
@@ -403,22 +402,22 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             Check(select,false);
             var dialect=PascalSqlDialect.Adapt(select);
             if(dialect!=select)Check(dialect,false);
-            var adapted=SourceSqlCompatibility.AdaptRead(tef,dialect);
+            var adapted=SourceSqlCompatibility.AdaptRead(context,dialect);
             if(adapted!=dialect)
             {
                 dialect=adapted;
                 Check(dialect,false);
             }
-            if(OrderProductionLabelQuery.Matches(tef,dialect))
+            if(OrderProductionLabelQuery.Matches(context,dialect))
             {
                 dialect=OrderProductionLabelQuery.Adapt(
                     dialect,Columns("dk_produkcja"));
                 Check(dialect,false);
             }
-            if(InvoiceKsefPositionQuery.Matches(tef,dialect))
+            if(InvoiceKsefPositionQuery.Matches(context,dialect))
             {
                 dialect=InvoiceKsefPositionQuery.Adapt(
-                    tef,dialect,Columns("dk_faktury_pr"),Columns("dk_faktury"));
+                    context,dialect,Columns("dk_faktury_pr"),Columns("dk_faktury"));
                 Check(dialect,false);
             }
             // Double wrapping with a huge LIMIT lets MySQL read the value from a derived table,
@@ -433,8 +432,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         using var command=Command(sql);
         foreach(var (name,value) in parameters)BusinessDb.AddWithValue(command.Parameters,name,value);
-        using var reader=command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
-        return reader.ReadAsync(teh).GetAwaiter().GetResult()?Text(reader.GetValue(0)):defaultValue;
+        using var reader=command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
+        return reader.ReadAsync(cancellationToken).GetAwaiter().GetResult()?Text(reader.GetValue(0)):defaultValue;
     }
     internal long WriteParameters(string sql,params (string Name,object? Value)[] parameters)
     {
@@ -464,10 +463,10 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             if(checkResult)
             {
-                using var reader=command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
-                MySqlReadDiagnostics.RequireCompleteAsync(reader,command,teh).GetAwaiter().GetResult();
+                using var reader=command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
+                MySqlReadDiagnostics.RequireCompleteAsync(reader,command,cancellationToken).GetAwaiter().GetResult();
             }
-            else command.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();
+            else command.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
             // InsertedId is read for every statement, including updates.
             return BusinessDb.InsertedId(command);
         }
@@ -477,19 +476,19 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         return DatabaseOperation(()=>
         {
-            teh.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             if(!ModuleSqlAccess.Allows(table))return false;
-            if(!tec.Database.Equals(tee.Database,StringComparison.Ordinal)
-                ||(ted is not null&&ted.Connection!=tec))
+            if(!connection.Database.Equals(info.Database,StringComparison.Ordinal)
+                ||(transaction is not null&&transaction.Connection!=connection))
                 throw Failure("Połączenie lub transakcja skryptu nie odpowiada bieżącej bazie formularza.");
             // A shared existence cache for the session takes priority over the local cache.
-            if(SourceExistenceCache.For(tee,tec,ted) is {} cache)
-                return cache.Read(tec,ted,tee.Database,teh).Tables.Contains(table);
+            if(SourceExistenceCache.For(info,connection,transaction) is {} cache)
+                return cache.Read(connection,transaction,info.Database,cancellationToken).Tables.Contains(table);
             if(_tablePresence.TryGetValue(table,out var present))
                 return present;
             present=ParameterScalarCore(
                 "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema=@db AND table_name=@table",
-                "0",[("@db",tee.Database),("@table",table)])
+                "0",[("@db",info.Database),("@table",table)])
                 !="0";
             // The local cache holds at most 256 entries. Later tables are queried every time.
             if(_tablePresence.Count<256)_tablePresence[table]=present;
@@ -520,7 +519,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // The LIMIT 0 query validates access and touches the table before its engine is checked.
         // The column cache is then cleared so the type is read fresh.
         using(var command=Command("SELECT 1 FROM "+Identifier(table)+" LIMIT 0"))
-            command.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();
+            command.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
         TransactionalTable(table);
         _columns.Remove(table);
         return ColumnsCore(table).GetValueOrDefault(field,"").ToLowerInvariant();
@@ -537,11 +536,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         using var command=Command(
             "SELECT column_name,column_type FROM information_schema.columns "+
             "WHERE table_schema=@db AND table_name=@table ORDER BY ordinal_position");
-        BusinessDb.AddWithValue(command.Parameters,"@db",tee.Database);
+        BusinessDb.AddWithValue(command.Parameters,"@db",info.Database);
         BusinessDb.AddWithValue(command.Parameters,"@table",table);
-        using var reader=command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
+        using var reader=command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
         var fields=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-        while(reader.ReadAsync(teh).GetAwaiter().GetResult())
+        while(reader.ReadAsync(cancellationToken).GetAwaiter().GetResult())
             fields[reader.GetString(0)]=reader.GetString(1);
         _columns[table]=fields;
         return fields;
@@ -557,7 +556,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if(_transactional.Contains(table))return;
         var engine=ParameterScalar(
             "SELECT engine FROM information_schema.tables WHERE table_schema=@db AND table_name=@table","",
-            ("@db",tee.Database),("@table",table));
+            ("@db",info.Database),("@table",table));
         if(!BusinessDb.IsTransactionalTable(engine))
             throw Failure("Tabela "+table+" wymaga silnika InnoDB dla zapisu skryptowego.");
         _transactional.Add(table);
@@ -566,23 +565,23 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         // The shared cache is used only inside a transaction. A new dictionary instance also
         // updates the form's variables.
-        if(ted is not null
-            &&SourceVariableCache.TryGet(tee,ted,out var cache))
+        if(transaction is not null
+            &&SourceVariableCache.TryGet(info,transaction,out var cache))
         {
-            var variables=cache.Read(ted,ReadVariableRows,false);
+            var variables=cache.Read(transaction,ReadVariableRows,false);
             if(!ReferenceEquals(_setupVariables,variables))
             {
                 _setupVariables=variables;
-                tef.RefreshDatabaseVariables(variables);
+                context.RefreshDatabaseVariables(variables);
             }
             return Resolve(variables);
         }
         if(_setupVariables is not null)return Resolve(_setupVariables);
         // The form's variables are trusted only for keys they were read with. For any other key,
         // all variables are reloaded.
-        if(tef.Variables is not null
-            &&(tef.VariablesReadKeys is null||tef.VariablesReadKeys.Contains(name)))
-            return Resolve(tef.Variables);
+        if(context.Variables is not null
+            &&(context.VariablesReadKeys is null||context.VariablesReadKeys.Contains(name)))
+            return Resolve(context.Variables);
         ReloadVariables();return Resolve(_setupVariables!);
 
         string Resolve(IReadOnlyDictionary<string,string> stored)=>stored.TryGetValue(name,out var value)
@@ -590,9 +589,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     }
     internal string ReadCachedVariableOption(string name,string fallback)
     {
-        if(ted is null||!SourceVariableCache.TryGet(tee,ted,out var cache))
+        if(transaction is null||!SourceVariableCache.TryGet(info,transaction,out var cache))
             throw new InvalidOperationException("Variable options require the current DatabaseSession operation.");
-        return cache.Read(ted,ReadVariableRows,false).TryGetValue(name,out var value)
+        return cache.Read(transaction,ReadVariableRows,false).TryGetValue(name,out var value)
             ?NormalizeVariable(value,fallback):fallback;
     }
     /// <summary>

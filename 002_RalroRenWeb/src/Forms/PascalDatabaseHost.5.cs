@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using RalroRen.Web.Config;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
 
@@ -148,7 +147,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     private void LoadTypedDraftBindings(string state)
     {
         if (ReferenceEquals(state, _typedDraftState)) return;
-        var draft = SourceFormDraft.Get(tef);
+        var draft = SourceFormDraft.Get(context);
         _typedDraftState = state;
         _typedDraftOwner = draft.ParentTable;
         _typedDraftRelation = draft.RelationId;
@@ -182,7 +181,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture,
                 out var actual) && actual < 0 &&
-            long.TryParse(tef.LoginIdentity?.UserId, NumberStyles.None,
+            long.TryParse(context.LoginIdentity?.UserId, NumberStyles.None,
                 CultureInfo.InvariantCulture, out var owner) && actual == -owner)
         {
             // A private list draft with a matching table and field takes precedence over the typed
@@ -193,17 +192,17 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             {
                 return private_.Value.ToString(CultureInfo.InvariantCulture);
             }
-            var state = tef.HostValues.GetValueOrDefault("form-draft:tables");
+            var state = context.HostValues.GetValueOrDefault("form-draft:tables");
             // When typed form-draft state exists, only its bindings apply, and only on a new
             // record (RecordId "0") of the draft's owner table with the same relation. It never
             // falls through to the legacy table default.
             if (state is not null)
             {
                 LoadTypedDraftBindings(state);
-                if (tef.RecordId == "0" &&
-                    tef.TableName.Equals(_typedDraftOwner,
+                if (context.RecordId == "0" &&
+                    context.TableName.Equals(_typedDraftOwner,
                         StringComparison.OrdinalIgnoreCase) &&
-                    tef.DraftRelationId == _typedDraftRelation &&
+                    context.DraftRelationId == _typedDraftRelation &&
                     _typedDraftBindings!.TryGetValue(
                         table + "." + field, out var typedRelation))
                 {
@@ -214,23 +213,23 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
             // Legacy path: only the configured draft table's id_dokumentu column is remapped, with
             // "dk_faktury_pr" as the default table name.
-            if (!table.Equals(tef.HostValues.GetValueOrDefault(
+            if (!table.Equals(context.HostValues.GetValueOrDefault(
                         "document-draft:table", "dk_faktury_pr"),
                     StringComparison.OrdinalIgnoreCase) ||
                 !field.Equals("id_dokumentu",
                     StringComparison.OrdinalIgnoreCase) ||
-                tef.DraftRelationId is null)
+                context.DraftRelationId is null)
             {
                 return value;
             }
-            return tef.DraftRelationId.Value
+            return context.DraftRelationId.Value
                 .ToString(CultureInfo.InvariantCulture);
         }
         return value;
     }
     internal NativeSourceQuestion SettingsQuestion(IReadOnlyList<object?> arguments)
     {
-        teh.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         // A settings dialog cannot open while script-level source transactions are still open.
         if (_sourceTransactions.Count != 0)
         {
@@ -239,13 +238,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
         // The question is built before the access check, so invalid arguments fail first.
         var question = SourceSettingsDialog.Question(arguments,
-            tef.ActiveHostCallSite);
+            context.ActiveHostCallSite);
         RequireSettingsAccess();
         return question;
     }
     internal void RequireSchemaRebuildBoundary()
     {
-        teh.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         if (_sourceTransactions.Count != 0)
         {
             throw new ApiException(422, "schema_rebuild_transaction",
@@ -254,8 +253,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     }
     internal void RequireSettingsAccess()
     {
-        teh.ThrowIfCancellationRequested();
-        if (!long.TryParse(tef.LoginIdentity?.UserId, NumberStyles.None,
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!long.TryParse(context.LoginIdentity?.UserId, NumberStyles.None,
                 CultureInfo.InvariantCulture, out var userId) || userId <= 0)
         {
             throw new ApiException(403, "settings_identity",
@@ -311,7 +310,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             ("@name", name), ("@value", value)
         };
-        if (hasStamp) parameters.Add(("@stamp", tef.LocalNow()));
+        if (hasStamp) parameters.Add(("@stamp", context.LocalNow()));
         // No existing row means insert; otherwise the update matches by name, so every row with
         // that name is updated.
         if (id.Length == 0)
@@ -355,7 +354,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if (!DateTime.TryParse(value, CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out var marker))
             throw Failure("Niepoprawna data znacznika dk_updates.");
-        return tef.LocalNow().AddSeconds(-Math.Abs(interval)) > marker;
+        return context.LocalNow().AddSeconds(-Math.Abs(interval)) > marker;
     }
     public string SetUpdate(string name, string value)
     {
@@ -409,19 +408,19 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                     "Raporty dodaje formularz cyklu faktury. Wykonaj zaznaczenie na nim.");
             // The prefix "yyyy.MM.dd HH:mm - " is exactly 19 characters, so text[20..] below reads
             // from the second character after the separator.
-            text = tef.LocalNow().ToString("yyyy.MM.dd HH:mm") + " - " + text;
+            text = context.LocalNow().ToString("yyyy.MM.dd HH:mm") + " - " + text;
         }
-        if (tef.RequireId(table, recordId))
+        if (context.RequireId(table, recordId))
             return "-1";
-        var identity = tef.LoginIdentity ??
+        var identity = context.LoginIdentity ??
             throw Failure("Raport wymaga autoryzowanego użytkownika.");
         if (selection is not null)
-            ApiServer.RequireExactFormIdentity(selection.Plan, tef.Form.Module);
+            ApiServer.RequireExactFormIdentity(selection.Plan, context.Form.Module);
         var moduleId = (selection is not null
                 ? ModuleId(selection)
                 : TableModule(table)) ?? throw new ApiException(422,
             "report_module", "Brak modułu '" + table + "' w Raporty.");
-        string? sourceFormId = tef.Form.Id;
+        string? sourceFormId = context.Form.Id;
         var draftOwner = "dk_faktury_sp";
         // A positive number in that position is treated as a draft header id and must exist in
         // dk_faktury_sp before the report is added. Text shorter than 20 characters throws here.
@@ -435,13 +434,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
             // The existence check runs through a claimed read connection under the caller's
             // identity and form, with the core context applied.
-            using var owner = ((ApiServer)tef.Server).ExecuteReadClaimed(
+            using var owner = ((ApiServer)context.Server).ExecuteReadClaimed(
                 identity, sourceFormId, draftOwner, "SELECT 1 FROM " +
                 Identifier(draftOwner) + " WHERE id=" +
                 draftId.ToString(CultureInfo.InvariantCulture) + " LIMIT 1");
             using var check = owner.CreateCommand();
-            check.CommandTimeout = tef.Timeout;
-            tef.ApplyCoreContext(check);
+            check.CommandTimeout = context.Timeout;
+            context.ApplyCoreContext(check);
             if (check.ExecuteScalar() is null)
             {
                 throw new ApiException(409, "header_draft",
@@ -546,8 +545,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     internal Func<string, string, long>? CopyRecord { get; set; }
     private void RequireWrite()
     {
-        teh.ThrowIfCancellationRequested();
-        if (!teg || ted is null) throw Failure("Skrypt wymaga autoryzowanej transakcji zapisu.");
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!allowWrite || transaction is null) throw Failure("Skrypt wymaga autoryzowanej transakcji zapisu.");
     }
 
     /// <summary>
@@ -556,8 +555,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// </summary>
     private void Check(string sql, bool write)
     {
-        if (write) tej?.Invoke(sql);
-        foreach (var table in ValidateStatement(sql, tee.Database, write,
+        if (write) writeValidator?.Invoke(sql);
+        foreach (var table in ValidateStatement(sql, info.Database, write,
                      ModuleSqlAccess.Primary)) TransactionalTable(table);
     }
 
@@ -576,7 +575,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             "", tokens, database, false, requireTable, true, commonTables);
     internal void ValidateReadDependencies(string sql)
     {
-        ValidateReadTables(sql, tee.Database, ModuleSqlAccess.Primary);
+        ValidateReadTables(sql, info.Database, ModuleSqlAccess.Primary);
     }
     private static IReadOnlyList<string> ValidateStatementCore(
         string sql, string database, bool write, Action<string>? requirePrimaryTable,

@@ -36,8 +36,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 			RequireExternalDatabaseAdministrator();
 			CountExternalDatabaseAttempt();
 			return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await (sqlite
-				? SourceExternalSqliteDatabase.OpenAsync(request.Host, request.Database, request.Username, request.Password, approvedTables, request.Role == "Ksef", cancellationToken: teh)
-				: SourceExternalFirebirdDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, approvedTables, request.Role == "Ksef", cancellationToken: teh)).ConfigureAwait(false), request.Protocol);
+				? SourceExternalSqliteDatabase.OpenAsync(request.Host, request.Database, request.Username, request.Password, approvedTables, request.Role == "Ksef", cancellationToken: cancellationToken)
+				: SourceExternalFirebirdDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, approvedTables, request.Role == "Ksef", cancellationToken: cancellationToken)).ConfigureAwait(false), request.Protocol);
 		}
 		var isSqlServer = request.Protocol == "MSSQL";
 		// A named SQL Server instance with port 0 asks for the port to be taken from the approved
@@ -121,7 +121,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 					throw SourceExternalDatabase.PrestaProductScopeError("Sklep katalogu musi odpowiadać sklepowi zapisu PrestaStock.");
 				productScope = new(catalogShopId ?? writeShopId, writeGroupId);
 				// The write target is kept only when the current operation is a PrestaShop write.
-				if (PrestaWriteOperation.For(ted) is not null && teg)
+				if (PrestaWriteOperation.For(transaction) is not null && allowWrite)
 					prestaWriteProvider = write;
 			}
 		}
@@ -140,7 +140,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 		}
 		CountExternalDatabaseAttempt();
 		if (isSqlServer)
-			return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await SourceExternalSqlServerDatabase.OpenAsync(request.Host, request.SqlServerInstance, request.Port, request.Database, request.Username, request.Password, request.Role, request.SqlServerEncryption, request.SqlServerTrustCertificate, tables, cancellationToken: teh).ConfigureAwait(false), request.Protocol);
+			return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await SourceExternalSqlServerDatabase.OpenAsync(request.Host, request.SqlServerInstance, request.Port, request.Database, request.Username, request.Password, request.Role, request.SqlServerEncryption, request.SqlServerTrustCertificate, tables, cancellationToken: cancellationToken).ConfigureAwait(false), request.Protocol);
 		// TLS settings are validated after the SQL Server branch, which does not use MySQL TLS.
 		request = SourceExternalDatabase.ValidateTls(request);
 		// A probe receives the fully resolved request and opens no connection, but it still counts
@@ -172,19 +172,19 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 			// shop; otherwise 0 is sent.
 			stockTarget = new(request, stockShop, stockGroup, stockShop == 0 || stockShop == stockPriceShop ? stockPriceShop : 0);
 		}
-		var gateway = teg && SourceModule == "04_faktury" && ksefProfile ? KsefGatewayOperation.For(ted) : null;
+		var gateway = allowWrite && SourceModule == "04_faktury" && ksefProfile ? KsefGatewayOperation.For(transaction) : null;
 		// More than one active KSeF profile (ftyp 10) is refused, so SQL data and API calls go to
 		// the same gateway.
 		if (gateway is not null && Scalar("SELECT COUNT(*) FROM dk_extdb WHERE status=1 AND ftyp=10", "0", 0) != "1")
 			throw new ApiException(422, "ksef_gateway_profile_ambiguous", "Pozostaw jeden aktywny profil bramki KSeF, aby dane SQL i API trafiały do tej samej bramki.") { IsUserNotice = true };
-		if (gateway is not null && request.Database.Equals(tee!.Database, StringComparison.OrdinalIgnoreCase) && request.Port == tee.Port
-			&& (request.Host.Equals(tee.Host, StringComparison.OrdinalIgnoreCase) || (IsGatewayLoopback(request.Host) && IsGatewayLoopback(tee.Host))))
+		if (gateway is not null && request.Database.Equals(info!.Database, StringComparison.OrdinalIgnoreCase) && request.Port == info.Port
+			&& (request.Host.Equals(info.Host, StringComparison.OrdinalIgnoreCase) || (IsGatewayLoopback(request.Host) && IsGatewayLoopback(info.Host))))
 			throw new ApiException(422, "ksef_gateway_main_database", "Profil KSeF wskazuje bieżącą bazę programu. Wybierz osobną bazę bramki.") { IsUserNotice = true };
 		return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await (request.Protocol switch
 		{
-			"Firebird" => SourceExternalFirebirdDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, tables, teg && ksefProfile, cancellationToken: teh),
-			"MySQL" or "MariaDB" => SourceExternalMySqlDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, request.MySqlTls!, tables, stockTarget, SourceModule == "09_produkcja_realizacja" && teg, gateway, orderCursor, orderResume: orderResume, cancellationToken: teh),
-			_ => SourceExternalMySqlDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, request.MySqlTls!, tables, stockTarget, SourceModule == "09_produkcja_realizacja" && teg, gateway, orderCursor, orderResume: orderResume, cancellationToken: teh)
+			"Firebird" => SourceExternalFirebirdDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, tables, allowWrite && ksefProfile, cancellationToken: cancellationToken),
+			"MySQL" or "MariaDB" => SourceExternalMySqlDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, request.MySqlTls!, tables, stockTarget, SourceModule == "09_produkcja_realizacja" && allowWrite, gateway, orderCursor, orderResume: orderResume, cancellationToken: cancellationToken),
+			_ => SourceExternalMySqlDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, request.MySqlTls!, tables, stockTarget, SourceModule == "09_produkcja_realizacja" && allowWrite, gateway, orderCursor, orderResume: orderResume, cancellationToken: cancellationToken)
 		}).ConfigureAwait(false), request.Protocol);
 
 		static bool HasSection(IConfigurationSection section, string key) => section.GetSection(key).Exists();
@@ -193,7 +193,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 	/// Presta routines are recognised only through the active host call site, so the same call from
 	/// another unit or module is not treated as a shop import.
 	/// </summary>
-	private bool IsPrestaSource(string routine) => SourceModule == "00_system" && tef.ActiveHostCallSite is { } caller
+	private bool IsPrestaSource(string routine) => SourceModule == "00_system" && context.ActiveHostCallSite is { } caller
 		&& string.Equals(caller.UnitName, "extdb_scripts", StringComparison.OrdinalIgnoreCase) && string.Equals(caller.Routine, routine, StringComparison.OrdinalIgnoreCase);
 	private static bool IsGatewayLoopback(string host) => string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)
 		|| (System.Net.IPAddress.TryParse(host, out var address) && System.Net.IPAddress.IsLoopback(address));
@@ -205,9 +205,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 		// user in another module cannot reuse it inside the current database.
 		var provider = _sourceConfiguration?.GetSection("SourceDbfDirectories").GetChildren().FirstOrDefault(entry => SourceModule is not null
 			&& string.Equals(entry["Module"], SourceModule, StringComparison.Ordinal)
-			&& string.Equals(entry["OwnerHost"], tee.Host, StringComparison.Ordinal)
-			&& entry.GetValue<int>("OwnerPort") == tee.Port
-			&& string.Equals(entry["OwnerDatabase"], tee.Database, StringComparison.Ordinal)
+			&& string.Equals(entry["OwnerHost"], info.Host, StringComparison.Ordinal)
+			&& entry.GetValue<int>("OwnerPort") == info.Port
+			&& string.Equals(entry["OwnerDatabase"], info.Database, StringComparison.Ordinal)
 			&& string.Equals(Path.TrimEndingDirectorySeparator(entry["Directory"] ?? ""), directory, OperatingSystem.IsWindows()
 				? StringComparison.OrdinalIgnoreCase
 				: StringComparison.Ordinal));
@@ -219,14 +219,14 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 		CountExternalDatabaseAttempt();
 		// provider cannot be null here, because a null provider leaves approvedTables empty and
 		// throws above.
-		return new(directory, approvedTables, provider!.GetValue<int?>("CodePage"), teh);
+		return new(directory, approvedTables, provider!.GetValue<int?>("CodePage"), cancellationToken);
 	}
 
 	private void RequireExternalDatabaseAdministrator()
 	{
 		// External credentials are local database state and require an explicitly
 		// authenticated administrator, independently of the current module.
-		var identity = tef.LoginIdentity;
+		var identity = context.LoginIdentity;
 		// Only users whose dk_users status reads exactly "0" count as administrators; a missing
 		// login also fails.
 		if (identity is null || ReadInfo("dk_users", "status", identity.UserId) != "0")
@@ -241,8 +241,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 			throw new ApiException(422, "source_extdb_limit", "Przekroczono limit ośmiu prób połączeń ExtDB w operacji.");
 	}
 
-	private bool IsPressSourceCall(string routine) => SourceModule == "09_produkcja_realizacja" && tef.TableName == "fr_produkcja"
-		&& tef.Mode == "List" && tef.ActiveHostCallSite is { } caller
+	private bool IsPressSourceCall(string routine) => SourceModule == "09_produkcja_realizacja" && context.TableName == "fr_produkcja"
+		&& context.Mode == "List" && context.ActiveHostCallSite is { } caller
 		&& string.Equals(caller.UnitName, "frprodukcja_lista", StringComparison.OrdinalIgnoreCase)
 		&& string.Equals(caller.Routine, routine, StringComparison.OrdinalIgnoreCase);
 
@@ -287,7 +287,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 		var required = new[]{"fhost","fport","fdbase","fusername","fpass"};
 		if (!required.All(columns.ContainsKey) || !columns.ContainsKey("status")) return null;
 		bool macroMutation;
-		if (tef.ActiveHostCallSite is { } caller)
+		if (context.ActiveHostCallSite is { } caller)
 			macroMutation = caller.UnitName.Equals("functions_connect",StringComparison.OrdinalIgnoreCase) && caller.Routine.Equals("DBConnect",StringComparison.OrdinalIgnoreCase);
 		else
 			macroMutation = false;
@@ -338,7 +338,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 		// lowercased before use.
 		if (name.Equals("FieldExists", StringComparison.OrdinalIgnoreCase) && arguments is [string fieldName, string fieldTable]
 			&& fieldName.Equals("add_time2", StringComparison.OrdinalIgnoreCase) && OpenDatabaseMigrationEnabled
-			&& HistoricalRebuildBoundary is { } timestampBoundary && SourceSchemaSql.IsHistoricalTimestampCall(tef, fieldTable))
+			&& HistoricalRebuildBoundary is { } timestampBoundary && SourceSchemaSql.IsHistoricalTimestampCall(context, fieldTable))
 		{
 			result = MigrateHistoricalTimestampsAsync(timestampBoundary, fieldTable.ToLowerInvariant());
 			return true;
@@ -352,12 +352,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 				result = MenuRepairAsync(menuRepair, menuTable, menuColumns);
 				return true;
 			}
-			if ((HistoricalColumnRepairBoundary ?? HistoricalRebuildBoundary) is { } repairBoundary && SourceSchemaSql.TryHistoricalColumnRepair(tef, sql, out var repairTable, out var repairColumns))
+			if ((HistoricalColumnRepairBoundary ?? HistoricalRebuildBoundary) is { } repairBoundary && SourceSchemaSql.TryHistoricalColumnRepair(context, sql, out var repairTable, out var repairColumns))
 			{
 				result = RepairHistoricalColumnsAsync(repairBoundary, repairTable, repairColumns);
 				return true;
 			}
-			if (HistoricalRebuildBoundary is { } widenBoundary && SourceSchemaSql.HistoricalVarcharTarget(tef, sql) is { } sqlTarget)
+			if (HistoricalRebuildBoundary is { } widenBoundary && SourceSchemaSql.HistoricalVarcharTarget(context, sql) is { } sqlTarget)
 			{
 				result = WidenHistoricalVarcharAsync(widenBoundary, sqlTarget, false);
 				return true;

@@ -22,7 +22,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// </summary>
     private bool IsHistoricalSchemaMethod()
     {
-        PascalHostCallSite? site = tef.ActiveHostCallSite;
+        PascalHostCallSite? site = context.ActiveHostCallSite;
         return site is not null &&
             site.UnitName.Equals("databases1", StringComparison.OrdinalIgnoreCase) &&
             (site.Routine.Equals("fbeforeopendatabase", StringComparison.OrdinalIgnoreCase) ||
@@ -55,8 +55,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         SourceHistoricalTimestampMigration.Plan plan = DatabaseOperation(() =>
         {
             RequireWrite();
-            if (tej is not null || tei is not null ||
-                tef.LoginIdentity is null)
+            if (writeValidator is not null || setupAuthorization is not null ||
+                context.LoginIdentity is null)
             {
                 throw new ApiException(403, "schema_column_conversion_scope",
                     "Migracja dat wymaga autoryzowanego otwierania bazy.");
@@ -66,11 +66,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // plan is read.
             using (DbCommand probe = Command("SELECT 1 FROM " + Identifier(table) + " LIMIT 0"))
             {
-                probe.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();
+                probe.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
             }
             SourceHistoricalTimestampMigration.Plan plan =
-                SourceHistoricalTimestampMigration.ReadAsync(tec, ted,
-                    tee, table, teh).GetAwaiter().GetResult();
+                SourceHistoricalTimestampMigration.ReadAsync(connection, transaction,
+                    info, table, cancellationToken).GetAwaiter().GetResult();
             // The rebuild boundary is required only when a migration will actually run, so a no-op
             // check can happen anywhere.
             if (plan.NeedsMigration)
@@ -79,8 +79,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
             if (plan.Legacy)
             {
-                SourceHistoricalTimestampMigration.ValidateLegacyAsync(tec, ted,
-                    tee, table, teh).GetAwaiter().GetResult();
+                SourceHistoricalTimestampMigration.ValidateLegacyAsync(connection, transaction,
+                    info, table, cancellationToken).GetAwaiter().GetResult();
             }
             return plan;
         });
@@ -106,8 +106,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             RequireWrite();
             RequireSchemaRebuildBoundary();
-            if (tej is not null || tei is not null ||
-                tef.LoginIdentity is null)
+            if (writeValidator is not null || setupAuthorization is not null ||
+                context.LoginIdentity is null)
             {
                 throw new ApiException(403, "schema_column_add_scope",
                     "Dodanie kolumny wymaga autoryzowanego otwierania bazy.");
@@ -115,8 +115,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             SourceHistoricalColumnAdd.Column parsed =
                 SourceHistoricalColumnAdd.Parse(table, field, type);
             ModuleSqlAccess.Primary?.Invoke(table);
-            return SourceHistoricalColumnAdd.IsNeededAsync(tec, ted,
-                tee, table, parsed, teh).GetAwaiter().GetResult()
+            return SourceHistoricalColumnAdd.IsNeededAsync(connection, transaction,
+                info, table, parsed, cancellationToken).GetAwaiter().GetResult()
                 ? parsed : null;
         });
         if (column is null)
@@ -140,15 +140,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             RequireWrite();
             RequireSchemaRebuildBoundary();
-            if (tej is not null || tei is not null ||
-                tef.LoginIdentity is null)
+            if (writeValidator is not null || setupAuthorization is not null ||
+                context.LoginIdentity is null)
             {
                 throw new ApiException(403, "schema_column_conversion_scope",
                     "Konwersja wymaga autoryzowanego otwierania bazy.");
             }
             ModuleSqlAccess.Primary?.Invoke(table);
-            return SourceHistoricalColumnRepair.PlanAsync(tec, ted,
-                tee, table, columns, teh).GetAwaiter().GetResult().Count != 0;
+            return SourceHistoricalColumnRepair.PlanAsync(connection, transaction,
+                info, table, columns, cancellationToken).GetAwaiter().GetResult().Count != 0;
         });
         if (needed)
         {
@@ -169,7 +169,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         bool needed = DatabaseOperation(() =>
         {
-            if (tej is not null || tei is not null)
+            if (writeValidator is not null || setupAuthorization is not null)
             {
                 throw new ApiException(403, "schema_column_conversion_scope",
                     "Poszerzenie kolumny wymaga autoryzowanego otwierania bazy.");
@@ -239,7 +239,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         static long Length(string value) =>
             long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out long result)
                 ? result : 0;
-        teh.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         // The message id must be positive and the attachment UID may be 0. NumberStyles.None
         // rejects signs, spaces and separators.
         if (args.Count != 2 ||
@@ -307,7 +307,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 throw SourceLegacyMailAttachment.Size();
             }
             return SourceLegacyMailAttachment.Mime(cursor.BinaryCell(3) ?? [], cursor.Cell(0),
-                teh);
+                cancellationToken);
         }
         finally
         {
@@ -321,7 +321,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         get
         {
-            PascalHostCallSite? site = tef.ActiveHostCallSite;
+            PascalHostCallSite? site = context.ActiveHostCallSite;
             return site is not null &&
                 site.UnitName.Equals("poczta_list", StringComparison.OrdinalIgnoreCase) &&
                 site.Routine.Equals("PrzeniesCzarnaLista", StringComparison.OrdinalIgnoreCase);
@@ -407,7 +407,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 "mailBlackList wymaga polecenia set i adresu e-mail.");
         }
         RequireWrite();
-        if (tei is not null || tef.LoginIdentity is null ||
+        if (setupAuthorization is not null || context.LoginIdentity is null ||
             !_permissionCheck(6, BlacklistTable, "0") || !_permissionCheck(1, BlacklistTable, "0"))
         {
             throw new ApiException(403, "source_mail_blacklist_forbidden",
@@ -439,13 +439,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // chars gives 62 characters, inside MySQL's 64-character lock-name limit. The result
             // is distinct per database name.
             string scope = Convert.ToHexString(SHA256.HashData(
-                Encoding.UTF8.GetBytes(tee.Database)));
+                Encoding.UTF8.GetBytes(info.Database)));
             using DbCommand locking = Command("SELECT GET_LOCK(@lockName,2)");
             BusinessDb.AddWithValue(locking.Parameters, "@lockName",
                 "g5-mail-block-" + scope[..48]);
             // GET_LOCK waits up to 2 seconds and returns 1 only when the lock was obtained.
             // Anything else reports the list as busy.
-            if (Convert.ToInt32(locking.ExecuteScalarAsync(teh).GetAwaiter().GetResult(),
+            if (Convert.ToInt32(locking.ExecuteScalarAsync(cancellationToken).GetAwaiter().GetResult(),
                 CultureInfo.InvariantCulture) != 1)
             {
                 throw new ApiException(409, "source_mail_blacklist_busy",
@@ -459,13 +459,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             "CAST(LOWER(TRIM(email)) AS BINARY)=CAST(@address AS BINARY) LIMIT 1 FOR UPDATE");
         BusinessDb.AddWithValue(existing.Parameters, "@address", address);
         // An address already on the list is not inserted again, but the move below is still armed.
-        if (existing.ExecuteScalarAsync(teh).GetAwaiter().GetResult() is null)
+        if (existing.ExecuteScalarAsync(cancellationToken).GetAwaiter().GetResult() is null)
         {
             using DbCommand insert = Command(BlacklistInsert);
             BusinessDb.AddWithValue(insert.Parameters, "@address", address);
             ObserveWrite(BlacklistInsert,
                 [("@address", (object?)address)]);
-            insert.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();
+            insert.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
             RememberWrittenRecord(BlacklistTable, BusinessDb.InsertedId(insert));
         }
         if (_blacklistSenders is not null)
@@ -520,7 +520,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             BusinessDb.AddWithValue(command.Parameters, "@owner", UserId);
         }
-        moved = command.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();
+        moved = command.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
         // The flag is set even when zero rows moved, because an intercepted statement was handled.
         SourceMailBlacklistChanged = true;
         return true;
@@ -551,7 +551,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         RestrictWrites(sql =>
         {
             IReadOnlyList<string> outputs = ValidateStatement(
-                sql, tee.Database, true);
+                sql, info.Database, true);
             // Reminder templates may write only to the mail queue, its data and attachment tables,
             // and dk_reports.
             if (outputs.Any(table => table is not (MailTable or "dk_maildata" or
@@ -561,10 +561,10 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                     "Szablon przypomnienia próbował zapisać dane poza kolejką i historią.");
             }
         });
-        Func<string, string>? prior = tek;
-        tek = sql =>
+        Func<string, string>? prior = readTransform;
+        readTransform = sql =>
         {
-            PascalHostCallSite? site = tef.ActiveHostCallSite;
+            PascalHostCallSite? site = context.ActiveHostCallSite;
             // For SendMail2, the invoice-report lookup is swapped for a query that returns the
             // same columns and no rows (WHERE 1=0). Other SQL goes through the earlier rewriter,
             // if any.
@@ -632,7 +632,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // user.
         bool owned =
             _permissionCheck(1, MailTable, "0") &&
-            tef.LoginIdentity is not null &&
+            context.LoginIdentity is not null &&
             Convert.ToInt64(Scalar("SELECT COUNT(*) FROM dk_mailbox WHERE id=" +
                 mailbox.ToString(CultureInfo.InvariantCulture) + " AND id_opiekun=@owner",
                 ("@owner", (object?)UserId), 0),
@@ -716,7 +716,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         using (DbCommand command = Command(sql))
         {
             AddParameters(command, values);
-            command.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();
+            command.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
             // For updates the caller's id is the identity; for inserts it is the generated key.
             // Either way it must be positive.
             string identity = prepared ? id : BusinessDb.InsertedId(command);

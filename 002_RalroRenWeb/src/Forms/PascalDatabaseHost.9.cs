@@ -22,7 +22,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     internal IReadOnlyList<SourcePrintTemplateVersion> PrintTemplateVersions(string key, string? defaultName) =>
         DatabaseOperation(() =>
         {
-            if (tec is not MySqlConnection || !TableExists("dk_docstpl")) return Array.Empty<SourcePrintTemplateVersion>();
+            if (connection is not MySqlConnection || !TableExists("dk_docstpl")) return Array.Empty<SourcePrintTemplateVersion>();
             // One row past the 100-version cap is fetched so the count check below can tell an
             // overflow from exactly 100 versions without reading the whole table.
             string sql = "SELECT id,nazwa,SHA2(COALESCE(tresc,''),256) FROM dk_docstpl WHERE identyfikator=@key" +
@@ -31,7 +31,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             using var command = Command(sql);
             BusinessDb.AddWithValue(command.Parameters, "@key", key);
             if (defaultName is not null) BusinessDb.AddWithValue(command.Parameters, "@name", defaultName);
-            using var reader = command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
+            using var reader = command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
             var result = new List<SourcePrintTemplateVersion>();
             while (reader.Read())
                 result.Add(new(reader.GetInt64(0), SqlTextValue.Read(reader, 1), SqlTextValue.Read(reader, 2)));
@@ -53,7 +53,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         BusinessDb.AddWithValue(command.Parameters, "@id", version.Id);
         BusinessDb.AddWithValue(command.Parameters, "@hash", version.Hash);
         BusinessDb.AddWithValue(command.Parameters, "@maximum", 2_000_000);
-        using var reader = command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
+        using var reader = command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
         // No row means the id/hash pair from the listing no longer matches, so the caller must
         // list the versions again.
         if (!reader.Read()) throw new ApiException(409, "print_template_changed", "Szablon zmienił się podczas wyboru. Przygotuj wydruk ponownie.");
@@ -107,7 +107,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // The migration runs only when it is enabled and the active call comes from fopendatabase
         // in databases1, compared case-insensitively. Any other caller gets a diagnostic before
         // anything is written.
-        if (!OpenDatabaseMigrationEnabled || tef.ActiveHostCallSite is not { } call ||
+        if (!OpenDatabaseMigrationEnabled || context.ActiveHostCallSite is not { } call ||
             !call.UnitName.Equals("databases1", StringComparison.OrdinalIgnoreCase) ||
             !call.Routine.Equals("fopendatabase", StringComparison.OrdinalIgnoreCase))
             throw new PascalRuntimeException(
@@ -165,9 +165,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             "WHERE BINARY c.TABLE_SCHEMA=BINARY @database AND c.COLUMN_NAME='row_status'\n" +
             "    AND c.IS_NULLABLE='YES' AND t.TABLE_TYPE='BASE TABLE'\n" +
             "ORDER BY BINARY c.TABLE_NAME LIMIT 1001");
-        BusinessDb.AddWithValue(command.Parameters, "@database", tee!.Database);
-        using var reader = command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
-        while (reader.ReadAsync(teh).GetAwaiter().GetResult())
+        BusinessDb.AddWithValue(command.Parameters, "@database", info!.Database);
+        using var reader = command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
+        while (reader.ReadAsync(cancellationToken).GetAwaiter().GetResult())
             tables.Add(reader.GetString(0), reader.GetString(1));
         if (tables.Count > 1000) throw Failure("ResetRowStatus przekracza limit 1000 tabel w jednej transakcji.");
         return tables;
@@ -184,7 +184,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     private void RunRowStatusBatch(IEnumerable<string> tables, Func<string, string> statement)
     {
         using var command = Command(string.Join(';', tables.Select(statement)));
-        command.ExecuteNonQueryAsync(teh).GetAwaiter().GetResult();
+        command.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
     }
 
     /// <summary>Reads source selected table/column fields through quoted identifiers and a
@@ -224,18 +224,18 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         return string.Join(';', ids.Where(values.ContainsKey).Select(id => values[id]));
     }
 
-    private SetupDatabaseAuthorization? SetupAuthorization => tei;
+    private SetupDatabaseAuthorization? SetupAuthorization => setupAuthorization;
 
     internal void RebindSetupAuthorization(PascalDatabaseHost next)
     {
         var authorization = next.SetupAuthorization;
         // Rebinding is allowed only when profile, user and record are all unchanged. The per-form
         // caches are then dropped so they reload under the new authorization.
-        if (tei is null || authorization is null ||
-            tei.Profile != authorization.Profile || tei.UserId != authorization.UserId ||
-            tei.RecordId != authorization.RecordId)
+        if (setupAuthorization is null || authorization is null ||
+            setupAuthorization.Profile != authorization.Profile || setupAuthorization.UserId != authorization.UserId ||
+            setupAuthorization.RecordId != authorization.RecordId)
             throw new ApiException(409, "setup_form_scope", "Zmienił się zakres konfiguracji formularza.");
-        tei = authorization;
+        setupAuthorization = authorization;
         _setupIdentityChecked = false;
         _setupCompany = null;
         _setupVariables = null;
@@ -259,11 +259,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         using (var existing = Command("SELECT id FROM `dk_configs` WHERE nazwa=@name FOR UPDATE"))
         {
             BusinessDb.AddWithValue(existing.Parameters, "@name", name);
-            using var reader = existing.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
-            exists = reader.ReadAsync(teh).GetAwaiter().GetResult();
+            using var reader = existing.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
+            exists = reader.ReadAsync(cancellationToken).GetAwaiter().GetResult();
         }
 
-        var modified = tef.LocalNow();
+        var modified = context.LocalNow();
         // modyf_time is written only if the table has that column, which keeps older schemas
         // writable.
         bool persistModified = columns.ContainsKey("modyf_time");
@@ -294,8 +294,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         RequireSetup("company", false);
         using var command = Command("SELECT * FROM `dk_company` WHERE `id`=1");
-        using var reader = command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
-        if (!reader.ReadAsync(teh).GetAwaiter().GetResult()) throw SetupFailure("Brakuje źródłowego rekordu firmy 1.");
+        using var reader = command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
+        if (!reader.ReadAsync(cancellationToken).GetAwaiter().GetResult()) throw SetupFailure("Brakuje źródłowego rekordu firmy 1.");
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         for (int index = 0; index < reader.FieldCount; index++)
         {
@@ -324,9 +324,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             values[column] = raw is byte[] ? "" : raw is DBNull && numeric ? "0" : Text(raw).Trim();
         }
         // Exactly one company row with id 1 must exist; a second row counts as ambiguous.
-        if (reader.ReadAsync(teh).GetAwaiter().GetResult()) throw SetupFailure("Niejednoznaczny rekord firmy.");
+        if (reader.ReadAsync(cancellationToken).GetAwaiter().GetResult()) throw SetupFailure("Niejednoznaczny rekord firmy.");
         _setupCompany = values;
-        tef.HostValues["setup:companyRefresh"] = "true";
+        context.HostValues["setup:companyRefresh"] = "true";
         return true;
     });
 
@@ -345,7 +345,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         RequireSetup("ceidg", false);
         ReloadVariables();
-        tef.HostValues["setup:variablesReload"] = "true";
+        context.HostValues["setup:variablesReload"] = "true";
         return true;
     });
 
@@ -353,12 +353,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// dk_variables, choosing the setup or the record reload by the setup profile.</summary>
     internal void RefreshNoModalCaches()
     {
-        if (tef.TableName.Equals("dk_company", StringComparison.OrdinalIgnoreCase) &&
-            tei?.Profile == "company")
+        if (context.TableName.Equals("dk_company", StringComparison.OrdinalIgnoreCase) &&
+            setupAuthorization?.Profile == "company")
             RefreshSetupCompanyInfo();
-        if (tef.TableName.Equals("dk_variables", StringComparison.OrdinalIgnoreCase))
+        if (context.TableName.Equals("dk_variables", StringComparison.OrdinalIgnoreCase))
         {
-            if (tei?.Profile == "ceidg") LoadSetupVariables();
+            if (setupAuthorization?.Profile == "ceidg") LoadSetupVariables();
             else LoadRecordVariables();
         }
     }
@@ -367,7 +367,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     public void LoadRecordVariables() => this.DatabaseOperation(() =>
     {
         // Setup forms reload through LoadSetupVariables, which checks the ceidg profile first.
-        if (tei is not null) throw SetupFailure("Ustawienia wymagają własnego adaptera przeładowania.");
+        if (setupAuthorization is not null) throw SetupFailure("Ustawienia wymagają własnego adaptera przeładowania.");
         if (TableExists("dk_variables")) Check("SELECT nazwa,wartosc FROM `dk_variables`", false);
         ReloadVariables();
         return true;
@@ -375,21 +375,21 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
     private void ReloadVariables()
     {
-        if (ted is not null && SourceVariableCache.TryGet(tee!, ted, out var cache))
+        if (transaction is not null && SourceVariableCache.TryGet(info!, transaction, out var cache))
         {
-            _setupVariables = cache.Read(ted, ReadVariableRows, refreshCurrent: true);
-            tef.RefreshDatabaseVariables(_setupVariables);
+            _setupVariables = cache.Read(transaction, ReadVariableRows, refreshCurrent: true);
+            context.RefreshDatabaseVariables(_setupVariables);
             return;
         }
         // Without the shared cache, database rows are laid over the current map. A variable
         // deleted from the table therefore keeps its old value in memory.
         var fallback = _setupVariables is null
-            ? new Dictionary<string, string>(tef.Variables ?? new Dictionary<string, string>(),
+            ? new Dictionary<string, string>(context.Variables ?? new Dictionary<string, string>(),
                 StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, string>(_setupVariables, StringComparer.OrdinalIgnoreCase);
         foreach (var row in ReadVariableRows()) fallback[row.Key] = row.Value;
         _setupVariables = fallback;
-        tef.RefreshDatabaseVariables(fallback);
+        context.RefreshDatabaseVariables(fallback);
     }
 
     private Dictionary<string, string> ReadVariableRows()
@@ -398,12 +398,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if (!TableExists("dk_variables")) return rows;
         Check("SELECT nazwa,wartosc FROM `dk_variables`", false);
         using var command = Command("SELECT nazwa,wartosc FROM `dk_variables`");
-        using var reader = command.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
+        using var reader = command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
         var memory = 0L;
         var count = 0;
-        while (reader.ReadAsync(teh).GetAwaiter().GetResult())
+        while (reader.ReadAsync(cancellationToken).GetAwaiter().GetResult())
         {
-            teh.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             // Both row count and total characters are capped so a large variables table cannot
             // grow the map without bound. For example, 10,001 rows fail even if they are short.
             if (++count > 10_000) throw SetupFailure("Cache zmiennych przekracza limit obsługiwanej konfiguracji.");
@@ -436,21 +436,21 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             TransactionalTable("dk_variables");
             // Serializable isolation together with FOR UPDATE on every row keeps the set of rows
             // the LIKE matches fixed between this check and the UPDATE.
-            if (ted!.IsolationLevel != IsolationLevel.Serializable)
+            if (transaction!.IsolationLevel != IsolationLevel.Serializable)
                 throw SetupFailure("Źródłowe porządkowanie zmiennych wymaga transakcji Serializable.");
             using var guard = Command("SELECT id,nazwa,wartosc LIKE @nativeValue AS native_match FROM `dk_variables` FOR UPDATE");
             BusinessDb.AddWithValue(guard.Parameters, "@nativeValue", action == "normalize-tak" ? "tak" : "nie");
-            using var reader = guard.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
+            using var reader = guard.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
             int rowsRead = 0;
-            while (reader.ReadAsync(teh).GetAwaiter().GetResult())
+            while (reader.ReadAsync(cancellationToken).GetAwaiter().GetResult())
             {
-                teh.ThrowIfCancellationRequested();
+                cancellationToken.ThrowIfCancellationRequested();
                 if (++rowsRead > 10_000) throw SetupFailure("Zakres zmiennych przekracza limit konfiguracji.");
                 // The UPDATE is allowed only if the one row that would change is the current
                 // record holding the CEIDG setup variable. Any other matching row aborts before
                 // the write.
                 if (!reader.IsDBNull(2) && Convert.ToBoolean(reader.GetValue(2), CultureInfo.InvariantCulture) &&
-                    (Text(reader.GetValue(0)) != tef.RecordId || Text(reader.GetValue(1)) != SetupCeidgVariable))
+                    (Text(reader.GetValue(0)) != context.RecordId || Text(reader.GetValue(1)) != SetupCeidgVariable))
                     throw SetupFailure("Źródłowe porządkowanie tak/nie obejmowałoby inną zmienną; zapis cofnięto.");
             }
         }

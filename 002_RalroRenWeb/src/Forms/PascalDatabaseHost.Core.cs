@@ -94,12 +94,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             message)));
     }
 
-    internal DateTime Now => tef.LocalNow();
+    internal DateTime Now => context.LocalNow();
 
-    internal string UserId => tef.LoginIdentity?.UserId
+    internal string UserId => context.LoginIdentity?.UserId
         ?? throw Failure("Brakuje tożsamości użytkownika.");
 
-    internal string BranchId => tef.LoginIdentity?.BranchId ?? "0";
+    internal string BranchId => context.LoginIdentity?.BranchId ?? "0";
 
     private bool DeleteSourceRow(IReadOnlyList<object> args)
     {
@@ -132,20 +132,20 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             {
                 throw Failure("DeleteRow wymaga pola row_status o całkowitym typie ze znakiem.");
             }
-            PascalLoginIdentity identity = tef.LoginIdentity
+            PascalLoginIdentity identity = context.LoginIdentity
                 ?? throw Failure("DeleteRow wymaga zalogowanego użytkownika.");
             // The before-image is captured before the update; an audit entry is written only when
             // a row changed and a capture id exists.
-            long? beforeDeleteId = LegacyRecordAudit.CaptureAsync(tec, ted, tee.Database, false, teh)
+            long? beforeDeleteId = LegacyRecordAudit.CaptureAsync(connection, transaction, info.Database, false, cancellationToken)
                 .GetAwaiter().GetResult();
             bool updated = ExecuteCore(sql) != 0;
             if (updated && beforeDeleteId is not null)
             {
                 ApplicationIdentity app = new(identity.UserId, ReadInfo("dk_users", "login", identity.UserId));
                 LegacyRecordAudit.RecordAsync(
-                    tec, ted, tee.Database, beforeDeleteId,
+                    connection, transaction, info.Database, beforeDeleteId,
                     app, identity.BranchId, table, id, "",
-                    false, true, teh, 3).GetAwaiter().GetResult();
+                    false, true, cancellationToken, 3).GetAwaiter().GetResult();
             }
             return true;
         });
@@ -596,7 +596,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // For DBConnect in functions_connect of 00_system, a deferred gateway probe takes the call
         // and nothing is opened; it is checked before the prepared-test branch.
         if (SourceModule == "00_system"
-            && tef.ActiveHostCallSite is { } site
+            && context.ActiveHostCallSite is { } site
             && string.Equals(
                 site.UnitName,
                 "functions_connect",
@@ -605,13 +605,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 site.Routine,
                 "DBConnect",
                 StringComparison.OrdinalIgnoreCase)
-            && tef.KsefGatewayProbeDeferred is { } deferred)
+            && context.KsefGatewayProbeDeferred is { } deferred)
         {
             deferred();
             return ValueTask.FromResult<object?>(PascalNil.Instance);
         }
         if (SourceModule == "00_system"
-            && tef.ActiveHostCallSite is { } directSite
+            && context.ActiveHostCallSite is { } directSite
             && string.Equals(
                 directSite.UnitName,
                 "functions_connect",
@@ -620,7 +620,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 directSite.Routine,
                 "DBConnect",
                 StringComparison.OrdinalIgnoreCase)
-            && tef.KsefGatewayTestPrepared is { } prepared)
+            && context.KsefGatewayTestPrepared is { } prepared)
         {
             return OpenSourceExternalDatabaseAsync(
                 SourceExternalDatabase.TimeoutConstructorRequest(args), prepared);
@@ -637,9 +637,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             .FirstOrDefault(entry =>
                 SourceModule is not null
                 && entry["Module"] == SourceModule
-                && entry["OwnerHost"] == tee.Host
-                && entry.GetValue<int>("OwnerPort") == tee.Port
-                && entry["OwnerDatabase"] == tee.Database
+                && entry["OwnerHost"] == info.Host
+                && entry.GetValue<int>("OwnerPort") == info.Port
+                && entry["OwnerDatabase"] == info.Database
                 && string.Equals(entry["File"], file, StringComparison.OrdinalIgnoreCase));
         // Only table names that are valid identifiers are kept; a missing mapping or an empty list
         // refuses the open before the administrator check or the attempt count.
@@ -658,8 +658,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         RequireExternalDatabaseAdministrator();
         CountExternalDatabaseAttempt();
         var opened = await SourceAccessDatabase.OpenAsync(
-            file, approved, teh, tef.PressImport,
-            tef.PressImportRead);
+            file, approved, cancellationToken, context.PressImport,
+            context.PressImportRead);
         if (IsPressSourceCall("fDBconnect"))
         {
             _openedPressAccessPath = sourcePath;

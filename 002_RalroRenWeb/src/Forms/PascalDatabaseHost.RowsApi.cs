@@ -2,7 +2,6 @@ using RalroRen.Web.Attachments;
 using RalroRen.Web.Database;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Sending;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
@@ -24,17 +23,17 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         // Setup operations require an open setup scope whose profile matches the caller; any other
         // profile or no scope at all is rejected before any database read.
-        if (tei == null || tei.Profile != profile)
+        if (setupAuthorization == null || setupAuthorization.Profile != profile)
             throw SetupFailure("Operacja wymaga zamkniętego profilu konfiguracji.");
         // Validation of the scope runs on every call, even after the identity check below has been
         // cached for this host.
-        tei.Validate(tee, tef);
+        setupAuthorization.Validate(info, context);
         if (write)
         {
             RequireWrite();
             // Configuration writes must run inside the outer transaction at Serializable
             // isolation; a weaker isolation level is refused rather than raised.
-            if (ted!.IsolationLevel != System.Data.IsolationLevel.Serializable)
+            if (transaction!.IsolationLevel != System.Data.IsolationLevel.Serializable)
                 throw SetupFailure("Zapis konfiguracji wymaga transakcji Serializable.");
         }
         // The user and record checks below run once per host instance; after the first success
@@ -43,24 +42,24 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // A missing user row returns "-1", so an absent account fails the same way as a
         // non-administrator status.
         if (ParameterScalar("SELECT status FROM `dk_users` WHERE id=@id LIMIT 1",
-            "-1", ("@id", tei.UserId)) != "0")
+            "-1", ("@id", setupAuthorization.UserId)) != "0")
             throw SetupFailure("Bieżący użytkownik nie jest Administratorem konfiguracji.");
         if (profile == "company")
         {
-            if (tei.IsCompanyCreation)
+            if (setupAuthorization.IsCompanyCreation)
             {
                 // A RecordId of "0" means the form has not created its company row yet, so there
                 // is nothing to look up.
-                if (tei.RecordId != "0" && ParameterScalar(
+                if (setupAuthorization.RecordId != "0" && ParameterScalar(
                     "SELECT id FROM `dk_company` WHERE id=@id LIMIT 1", "",
-                    ("@id", tei.RecordId)) != tei.RecordId)
+                    ("@id", setupAuthorization.RecordId)) != setupAuthorization.RecordId)
                     throw SetupFailure("Brakuje rekordu firmy utworzonego przez ten formularz.");
             }
             else if (ParameterScalar("SELECT id FROM `dk_company` WHERE id=1 LIMIT 1", "") != "1")
                 throw SetupFailure("Brakuje źródłowego rekordu firmy.");
         }
         else if (ParameterScalar("SELECT nazwa FROM `dk_variables` WHERE id=@id LIMIT 1",
-            "", ("@id", tei.RecordId)) != SetupCeidgVariable)
+            "", ("@id", setupAuthorization.RecordId)) != SetupCeidgVariable)
             throw SetupFailure("Zmienna nie należy do profilu CEIDG.");
         // The cache flag is set only after every check has passed, so a failed check runs again on
         // the next call.
@@ -131,18 +130,18 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             // The info message is added only if it is not already listed, so repeated reads do not
             // fill the message list with copies.
-            if (!tef.Messages.Any(item => item.Kind == "info"
+            if (!context.Messages.Any(item => item.Kind == "info"
                 && item.Text == "Nie skonfigurowano konta bramki SMS. Szkic można zapisać; wysyłka wymaga konfiguracji konta."))
-                tef.Messages.Add(new PascalMessage("info", "Nie skonfigurowano konta bramki SMS. Szkic można zapisać; wysyłka wymaga konfiguracji konta."));
+                context.Messages.Add(new PascalMessage("info", "Nie skonfigurowano konta bramki SMS. Szkic można zapisać; wysyłka wymaga konfiguracji konta."));
             return "false";
         }
         // This is a blocking wait on an async HTTP call; cancellation comes through teh.
         var result = SourceSmsCredits.ReadAsync(CreditsHttp,
             _sourceConfiguration?["LegacySmsCreditsEndpoint"] ?? "https://sms-gateway.example/smsmaxapi/smsmaxapi.php",
-            login, password, teh).GetAwaiter().GetResult();
-        if (result == "false" && !tef.Messages.Any(item => item.Kind == "error"
+            login, password, cancellationToken).GetAwaiter().GetResult();
+        if (result == "false" && !context.Messages.Any(item => item.Kind == "error"
             && item.Text == "Nie udało się odczytać kredytów SMS. Sprawdź konfigurację konta i połączenie z bramką."))
-            tef.Messages.Add(new PascalMessage("error", "Nie udało się odczytać kredytów SMS. Sprawdź konfigurację konta i połączenie z bramką."));
+            context.Messages.Add(new PascalMessage("error", "Nie udało się odczytać kredytów SMS. Sprawdź konfigurację konta i połączenie z bramką."));
         return result;
     }
 
@@ -194,7 +193,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if (args.Count != 3)
             throw new ApiException(422, "source_thumbnail_arguments",
                 "SaveThumbnail wymaga tabeli, pola i identyfikatora rekordu.");
-        teh.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         var table = Text(args[0]);
         var field = Text(args[1]);
         var recordText = Text(args[2]);
@@ -236,7 +235,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             try
             {
                 return SourceThumbnailFiles.Save(NativeThumbnailConfiguration,
-                    $"{table}_{field}_{idText}.jpg", jpeg, teh);
+                    $"{table}_{field}_{idText}.jpg", jpeg, cancellationToken);
             }
             catch (ApiException error)
             {
@@ -260,7 +259,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // Without an explicit configuration, the cache is built from environment variables alone.
         var configuration = ThumbnailConfiguration
             ?? new ConfigurationBuilder().AddEnvironmentVariables().Build();
-        new ThumbnailCache(configuration).InvalidateDatabase(tee);
+        new ThumbnailCache(configuration).InvalidateDatabase(info);
         return "";
     }
 
@@ -274,7 +273,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         var configuration = ThumbnailConfiguration
             ?? new ConfigurationBuilder().AddEnvironmentVariables().Build();
         new ThumbnailCache(configuration).Invalidate(
-            tee, table, all ? "*" : id.ToString(CultureInfo.InvariantCulture));
+            info, table, all ? "*" : id.ToString(CultureInfo.InvariantCulture));
         return "";
     }
 
@@ -282,7 +281,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         // This applies only to a new dk_sprzedaz record, meaning RecordId "0", that has an open
         // source transaction.
-        if (tef.TableName != "dk_sprzedaz" || tef.RecordId != "0"
+        if (context.TableName != "dk_sprzedaz" || context.RecordId != "0"
             || _sourceTransactions.Count == 0) return;
         if (_sourceTransactions.Count != 1)
             throw Failure("Zagnieżdżona transakcja koszyka nie może przekroczyć granicy okna.");
@@ -303,7 +302,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         string name = $"{_sourceTransactionPrefix}_{(++_sourceTransactionSequence).ToString(CultureInfo.InvariantCulture)}";
         using (var command = Command($"SAVEPOINT {name}")) command.ExecuteNonQuery();
         _sourceTransactions.Push(name);
-        tef.HostValues["database:sourceTransactionDepth"] = _sourceTransactions.Count.ToString(CultureInfo.InvariantCulture);
+        context.HostValues["database:sourceTransactionDepth"] = _sourceTransactions.Count.ToString(CultureInfo.InvariantCulture);
         return true;
     });
 
@@ -312,7 +311,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         RequireWrite();
         // Once any rollback has run, every later commit is refused until the whole write is
         // abandoned.
-        if (tef.HostValues.GetValueOrDefault("database:rollbackRequired") == "true")
+        if (context.HostValues.GetValueOrDefault("database:rollbackRequired") == "true")
             throw Failure("Źródłowa operacja SQL wymaga wycofania całego zapisu.");
         if (_sourceTransactions.Count == 0)
             throw Failure("Brakuje otwartej źródłowej transakcji do zatwierdzenia.");
@@ -321,7 +320,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         using var command = Command($"RELEASE SAVEPOINT {_sourceTransactions.Peek()}");
         command.ExecuteNonQuery();
         _sourceTransactions.Pop();
-        tef.HostValues["database:sourceTransactionDepth"] = _sourceTransactions.Count.ToString(CultureInfo.InvariantCulture);
+        context.HostValues["database:sourceTransactionDepth"] = _sourceTransactions.Count.ToString(CultureInfo.InvariantCulture);
         return true;
     });
 
@@ -330,7 +329,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         RequireWrite();
         // The rollback flag is set even when no savepoint is open, which forces the whole outer
         // write to be abandoned.
-        tef.HostValues["database:rollbackRequired"] = "true";
+        context.HostValues["database:rollbackRequired"] = "true";
         _writtenRecords.Clear();
         if (_sourceTransactions.Count > 0)
         {
@@ -340,7 +339,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // the server's savepoint list.
             using (var command = Command($"RELEASE SAVEPOINT {name}")) command.ExecuteNonQuery();
             _sourceTransactions.Pop();
-            tef.HostValues["database:sourceTransactionDepth"] = _sourceTransactions.Count.ToString(CultureInfo.InvariantCulture);
+            context.HostValues["database:sourceTransactionDepth"] = _sourceTransactions.Count.ToString(CultureInfo.InvariantCulture);
         }
         return true;
     });
@@ -374,10 +373,10 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                         "SELECT id,login," + optional("imie") + "," + optional("nazwisko") +
                         $" FROM `{tee.Database.Replace("`", "``")}`.`dk_users` "
                         + "WHERE status>=0 AND status<10 AND login<>'' ORDER BY id LIMIT 10001");
-                    using var reader = read.ExecuteReaderAsync(teh).GetAwaiter().GetResult();
+                    using var reader = read.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
                     var users = new Dictionary<string, string>(StringComparer.Ordinal);
                     int textLength = 0;
-                    while (reader.ReadAsync(teh).GetAwaiter().GetResult())
+                    while (reader.ReadAsync(cancellationToken).GetAwaiter().GetResult())
                     {
                         string code = reader.GetValue(0)?.ToString() ?? "";
                         string full = $"{reader.GetValue(2)} {reader.GetValue(3)}".Trim();
@@ -423,7 +422,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if (name.Length is < 1 or > 200)
             throw Failure("Niepoprawna nazwa zmiennej źródłowej.");
         // While a setup scope is open, general variable writes are refused.
-        if (tei != null)
+        if (setupAuthorization != null)
             throw SetupFailure("Ten formularz ustawień nie udostępnia ogólnego zapisu zmiennych.");
         if (!TableExists("dk_variables")) throw Failure("Zapis zmiennej wymaga istniejącej tabeli dk_variables.");
         var columns = Columns("dk_variables");
@@ -447,10 +446,10 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 ("@name", name), ("@value", value));
         // The shared cache, the setup copy and the form are each updated, so later reads see the
         // new value without a reload.
-        if (ted != null && SourceVariableCache.TryGet(tee, ted, out var cache))
-            cache.Set(ted, ReadVariableRows, name, value);
+        if (transaction != null && SourceVariableCache.TryGet(info, transaction, out var cache))
+            cache.Set(transaction, ReadVariableRows, name, value);
         if (_setupVariables != null) _setupVariables[name] = value;
-        tef.UpdateDatabaseVariable(name, value);
+        context.UpdateDatabaseVariable(name, value);
         return PascalNil.Instance;
     }
 
@@ -459,8 +458,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         string name = VariableWriteName(source);
         if (_setupVariables == null)
         {
-            if (ted != null && SourceVariableCache.TryGet(tee, ted, out var cache))
-                _setupVariables = cache.Read(ted, ReadVariableRows, false);
+            if (transaction != null && SourceVariableCache.TryGet(info, transaction, out var cache))
+                _setupVariables = cache.Read(transaction, ReadVariableRows, false);
             else
                 ReloadVariables();
         }
@@ -481,7 +480,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         var parameters = new List<(string, object?)>
         {
             ("@name", name), ("@value", value), ("@description", description),
-            ("@stamp", tef.LocalNow()),
+            ("@stamp", context.LocalNow()),
         };
         if (module.Length > 0) { names.Add("modul"); parameters.Add(("@module", module)); }
         if (version.Length > 0) { names.Add("ver"); parameters.Add(("@version", version)); }
@@ -495,9 +494,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if (_setupVariables.Count == 0)
         {
             _setupVariables[name] = value;
-            if (ted != null && SourceVariableCache.TryGet(tee, ted, out var cache))
-                cache.Set(ted, ReadVariableRows, name, value);
-            tef.RefreshDatabaseVariables(_setupVariables);
+            if (transaction != null && SourceVariableCache.TryGet(info, transaction, out var cache))
+                cache.Set(transaction, ReadVariableRows, name, value);
+            context.RefreshDatabaseVariables(_setupVariables);
         }
         return true;
     }
@@ -598,10 +597,10 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         var service = new VatRateService(Http!);
         var effects = HttpEffects!;
         // The HTTP position counter advances on every call so each request gets its own slot.
-        int position = tef.SourceHttpPosition++;
+        int position = context.SourceHttpPosition++;
         var rates = name == "GetVatRejestry"
-            ? (await service.ReadRegistryAsync(country, teh)).Select(row => row.Value)
-            : (await service.ReadAvailableAsync(country, teh)).Select(row => row.ToString());
+            ? (await service.ReadRegistryAsync(country, cancellationToken)).Select(row => row.Value)
+            : (await service.ReadAvailableAsync(country, cancellationToken)).Select(row => row.ToString());
         var list = new PascalStringList();
         list.SetItems(rates);
         return list;
@@ -610,6 +609,6 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         var request = SourceVatStatus.Create(args);
         return await SourceVatStatus.Read(Http!, HttpEffects!,
-            tef.SourceHttpPosition++, request, teh);
+            context.SourceHttpPosition++, request, cancellationToken);
     }
 }

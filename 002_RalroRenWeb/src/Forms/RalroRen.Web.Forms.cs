@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Meteoryt.Desktop.Dll.Forms;
-using Meteoryt.Desktop.Dll.Forms.Branches;
 using RalroRen.Web;
 
 namespace RalroRen.Web.Forms;

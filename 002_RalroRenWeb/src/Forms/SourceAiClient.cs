@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using RalroRen.Web.Database;
 using RalroRen.Web.Rag;
-using RalroRen.Web.Security;
 
 namespace RalroRen.Web.Forms;
 

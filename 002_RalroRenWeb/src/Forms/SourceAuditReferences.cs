@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using RalroRen.Web.Audit;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;

@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Text.Json.Serialization;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Health;
-using RalroRen.Web.Rest;
 
 namespace RalroRen.Web.Forms;
 

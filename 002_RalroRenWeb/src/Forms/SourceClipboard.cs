@@ -7,8 +7,6 @@ using Microsoft.Extensions.Options;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Health;
-using RalroRen.Web.Rest;
 
 namespace RalroRen.Web.Forms;
 

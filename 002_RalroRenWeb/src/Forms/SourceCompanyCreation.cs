@@ -3,8 +3,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Configuration;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Health;
-using RalroRen.Web.Rest;
 
 namespace RalroRen.Web.Forms;
 

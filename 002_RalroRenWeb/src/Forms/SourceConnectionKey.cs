@@ -4,8 +4,6 @@ using System.Text;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Health;
-using RalroRen.Web.Rest;
 
 namespace RalroRen.Web.Forms;
 

@@ -1,11 +1,8 @@
 using System.Net.Mail;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
-using RalroRen.Web.Clients;
 using RalroRen.Web.Database;
-using RalroRen.Web.Health;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Rest;
 
 namespace RalroRen.Web.Forms;
 

@@ -1,5 +1,4 @@
 using System.Data;
-using RalroRen.Web.Config;
 using RalroRen.Web.Database;
 using System.Buffers;
 using System.Globalization;

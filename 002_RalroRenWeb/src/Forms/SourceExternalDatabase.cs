@@ -19,7 +19,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Forms;
 
-internal sealed partial class SourceExternalDatabase(RelationalReadSource source, string database, IReadOnlySet<string> tables, CancellationToken ct, FirebirdSnapshot? snapshot = null, PrestaWriteOperation.Target? stockTarget = null, long prestaProfile = 0, Func<PrestaWriteOperation?>? stockOperation = null, Action<string, PascalTableObject, bool>? orderCursor = null, long? orderShop = null, PascalDatabaseHost.PrestaOrderPosition? orderResume = null, PrestaProductScope? productScope = null, IReadOnlyList<RelationalReadSource.Table>? productCatalog = null) : IPascalHostObject, IPascalAsyncHostObject, IPascalRunResource
+internal sealed partial class SourceExternalDatabase(RelationalReadSource source, string database, IReadOnlySet<string> tables, CancellationToken ct, FirebirdSnapshot? snapshot = null, PrestaWriteOperation.Target? stockTarget = null, long prestaProfile = 0, Func<PrestaWriteOperation?>? stockOperation = null, Action<string, PascalTableObject, bool>? orderCursor = null, long? orderShop = null, PascalDatabaseHost.PrestaOrderPosition? orderResume = null, SourceExternalDatabase.PrestaProductScope? productScope = null, IReadOnlyList<RelationalReadSource.Table>? productCatalog = null) : IPascalHostObject, IPascalAsyncHostObject, IPascalRunResource
 {
     public string PascalType => "TDatabase";
     private bool _closed;

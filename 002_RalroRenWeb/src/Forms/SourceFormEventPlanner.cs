@@ -1,10 +1,8 @@
 using System.Collections.Frozen;
 using System.Runtime.CompilerServices;
 using RalroRen.Web.Database;
-using RalroRen.Web.Intelligence;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.ReportsAi;
 
 namespace RalroRen.Web.Forms;
 

@@ -1,7 +1,6 @@
 namespace RalroRen.Web.Forms;
 
 using RalroRen.Web.Database;
-using RalroRen.Web.Sql;
 
 /// <summary>
 /// Version may be null; Warnings can be non-empty even when Saved is true.

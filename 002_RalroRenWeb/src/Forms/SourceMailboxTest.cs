@@ -6,7 +6,6 @@ using MailKit.Net.Imap;
 using MailKit.Net.Pop3;
 using MailKit.Net.Smtp;
 using MailKit.Security;
-using RalroRen.Web.Communication.Email;
 using RalroRen.Web.Database;
 
 internal static class SourceMailboxTest
