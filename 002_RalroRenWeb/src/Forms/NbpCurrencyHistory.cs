@@ -106,6 +106,7 @@ public sealed partial class NbpCurrencyHistory(HttpClient http, TimeProvider? cl
   string[] warnings=before.Range.Code==PlnCode?["NBP nie publikuje kursu PLN do PLN."]:[];
   return new LegacyChildSnapshot(physicalColumns,new RowPreview("nbp-history",logicalColumns,rows,limit,offset,page.HasMore),new Dictionary<string,IReadOnlyDictionary<string,string>>(),warnings){CanWrite=false,CanPrint=after.CanPrint};
  }
+	public NbpCurrencyHistory():this(new HttpClient{Timeout=TimeSpan.FromSeconds(20)}){}
 	public static NbpCurrencyHistory Shared{get;}=new();public void Dispose(){_cache.Dispose();_http.Dispose();}
 }
 static class OrderProductionLabelQuery{

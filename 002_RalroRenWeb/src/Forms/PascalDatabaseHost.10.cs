@@ -265,6 +265,14 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
     private static int IntegerArgument(int i, int fallback, ref ArgumentScope scope) => i < scope.args.Count ? Integer(scope.args[i]) : fallback;
 
+    /// <summary>
+    /// The i-th script argument as text or as an integer, or the fallback when the script passed
+    /// fewer arguments.
+    /// </summary>
+    private static string Optional(IReadOnlyList<object?> args, int i, string fallback) => i < args.Count ? Text(args[i]) : fallback;
+
+    private static int Integer(IReadOnlyList<object?> args, int i, int fallback) => i < args.Count ? Integer(args[i]) : fallback;
+
     private static string VariableValue(IReadOnlyDictionary<string, string> values, ref VariableScope scope)
     {
         // A missing name and an empty stored value both yield the fallback, so an empty string can

@@ -531,6 +531,6 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
         }
     }
 
-    (bool Authorized, Action<string>? Writes, Func<string, string>? ReadCharge) ListPolicy
+    (bool Enabled, Action<string>? Store, Func<string, string>? Normalise) ListPolicy
         => (setupAuthorization is not null, writeValidator, readTransform);
 }

@@ -10,6 +10,7 @@ public sealed partial class SourceRegistryClient(HttpClient http)
     : IDisposable
 {
     public static SourceRegistryClient Shared { get; } = new();
+    public SourceRegistryClient() : this(new HttpClient { Timeout = Timeout.InfiniteTimeSpan }) { }
     private static readonly Uri Endpoint = new("https://registry-gateway.example/ceidg/index.php");
     /// <summary>Matches one PHP deprecation notice that the gateway may put in front of its response.</summary>
     private static readonly System.Text.RegularExpressions.Regex PhpContextDeprecation = new(

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Xml;
+using RalroRen.Web.Database;
 
 namespace RalroRen.Web.Forms;
 
