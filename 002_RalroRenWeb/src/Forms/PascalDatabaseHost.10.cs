@@ -265,6 +265,14 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
     private static int IntegerArgument(int i, int fallback, ref ArgumentScope scope) => i < scope.args.Count ? Integer(scope.args[i]) : fallback;
 
+    /// <summary>
+    /// The i-th script argument as text or as an integer, or the fallback when the script passed
+    /// fewer arguments.
+    /// </summary>
+    private static string Optional(IReadOnlyList<object?> args, int i, string fallback) => i < args.Count ? Text(args[i]) : fallback;
+
+    private static int Integer(IReadOnlyList<object?> args, int i, int fallback) => i < args.Count ? Integer(args[i]) : fallback;
+
     private static string VariableValue(IReadOnlyDictionary<string, string> values, ref VariableScope scope)
     {
         // A missing name and an empty stored value both yield the fallback, so an empty string can
@@ -302,5 +310,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// the map throws KeyNotFoundException instead of keeping the DateTime.
     /// </summary>
     private static object ColumnDateValue(string column, DateTime value, ref ColumnScope scope) => scope.columns[column].Contains("int", StringComparison.OrdinalIgnoreCase) ? new DateTimeOffset(value).ToUnixTimeSeconds() : value;
-    private sealed partial record SelectedReportOwner(string PhysicalSource, SourceNavigationFormIdentity Plan);
+    // The captured state of the helpers above: the script's arguments, a variable read with its
+    // fallback, the context that holds the first failures, and a table's header and column types.
+    private struct ArgumentScope { public IReadOnlyList<object?> args; }
+    private struct VariableScope { public string name; public string fallback; public bool normalize; }
+    private struct FailureScope { public PascalExecutionContext context; }
+    private struct HeaderScope { public IReadOnlyDictionary<string, string> headers; }
+    private struct ColumnScope { public IReadOnlyDictionary<string, string> columns; }
 }
