@@ -1,5 +1,8 @@
 // The files mean this ConnectionInfo, not Microsoft.AspNetCore.Http.ConnectionInfo of the implicit usings.
 global using ConnectionInfo = RalroRen.Web.Database.ConnectionInfo;
+// DatabaseInfo and DatabaseConnectionInfo are the names some files give the same connection record.
+global using DatabaseInfo = RalroRen.Web.Database.ConnectionInfo;
+global using DatabaseConnectionInfo = RalroRen.Web.Database.ConnectionInfo;
 
 namespace RalroRen.Web.Database;
 

@@ -1,6 +1,3 @@
-using RalroRen.Web.Authentication;
-using RalroRen.Web.Calendar.Domain;
-using RalroRen.Web.ObjectModel.Values;
 using MySqlConnector;
 using System.Text.Json;
 using System.Text.Json.Serialization;

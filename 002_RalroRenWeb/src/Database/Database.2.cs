@@ -8,10 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Invoicing;
-using RalroRen.Web.Pdf;
-using RalroRen.Web.Signatures;
-using RalroRen.Web.Visits;
 using MySqlConnector;
 
 namespace RalroRen.Web.Database;

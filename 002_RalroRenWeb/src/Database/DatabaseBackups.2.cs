@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using MeteorytDesktop.Setup;
 using MySqlConnector;
 
 namespace RalroRen.Web.Database;

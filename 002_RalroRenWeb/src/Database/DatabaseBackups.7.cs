@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using RalroRen.Web.Application;
 using RalroRen.Web.Rag;
 
 namespace RalroRen.Web.Database;

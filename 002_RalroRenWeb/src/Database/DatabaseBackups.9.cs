@@ -36,12 +36,12 @@ public sealed partial class DatabaseBackups : IDisposable
                     "VIEW" => "VIEW",
                     _ => throw new ApiException(422, "backup_object_unsupported", "Nieobsługiwany rodzaj tabeli SQL: " + name)
                 };
-                objects.Add(new SqlObject(type, name));
+                objects.Add(new SqlObject(name, type));
             });
         // Routines and events are never filtered by the table selection.
         await ReadAsync(
             "SELECT routine_name, routine_type FROM information_schema.routines WHERE routine_schema = @database ORDER BY routine_name",
-            reader => objects.Add(new SqlObject(reader.GetString(1), reader.GetString(0))));
+            reader => objects.Add(new SqlObject(reader.GetString(0), reader.GetString(1))));
         await ReadAsync(
             "SELECT trigger_name, event_object_table FROM information_schema.triggers WHERE trigger_schema = @database ORDER BY trigger_name",
             reader =>
@@ -50,11 +50,11 @@ public sealed partial class DatabaseBackups : IDisposable
                 // A trigger follows its table, so it is kept exactly when the table it fires on
                 // would be kept.
                 if (selected?.Contains(name) == true || selected == null && !IsRagTable(name) && !IsExcludedMailTable(name))
-                    objects.Add(new SqlObject("TRIGGER", reader.GetString(0), name));
+                    objects.Add(new SqlObject(reader.GetString(0), "TRIGGER", name));
             });
         await ReadAsync(
             "SELECT event_name FROM information_schema.events WHERE event_schema = @database ORDER BY event_name",
-            reader => objects.Add(new SqlObject("EVENT", reader.GetString(0))));
+            reader => objects.Add(new SqlObject(reader.GetString(0), "EVENT")));
         return objects;
 
         // Every query shares the caller's transaction and the same @database parameter.

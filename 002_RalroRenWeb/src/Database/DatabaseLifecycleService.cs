@@ -1,7 +1,5 @@
-using RalroRen.Web.Helpers;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Setup;
 using Microsoft.AspNetCore.SignalR;
 
 namespace RalroRen.Web.Database;

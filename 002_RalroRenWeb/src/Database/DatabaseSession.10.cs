@@ -10,10 +10,6 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession
 {
-    private ApplicationLoginResult? _applicationSession;
-    private const int CommandTimeoutSeconds = 30;
-    private readonly IConfiguration _schemaConfiguration;
-    private readonly Licensing.LicenseService? _licenses;
     private const string GoogleContactsTable = "dk_firmy";
     private const string GoogleContactsStore = "dk_g5_google_contacts";
     private static readonly string[] GoogleContactsRecordFields =

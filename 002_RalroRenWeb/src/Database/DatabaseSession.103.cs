@@ -10,7 +10,6 @@ using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Program;
 using FirebirdReader = FirebirdSql.Data.FirebirdClient.FbDataReader;
 
 namespace RalroRen.Web.Database;

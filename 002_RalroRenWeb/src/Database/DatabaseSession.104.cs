@@ -12,11 +12,9 @@ using ZXing.Common;
 using ZXing.PDF417.Internal;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Email;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Shopping;
 using MySqlConnector;
 
 namespace RalroRen.Web.Database;

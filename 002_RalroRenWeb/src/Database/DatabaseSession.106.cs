@@ -1,8 +1,6 @@
 using System.Data.Common;
 using System.Text.Json;
-using RalroRen.Web.Concurrency;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.ErrorTracking;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 

@@ -4,15 +4,12 @@ using System.Globalization;
 using System.Collections.Concurrent;
 using Base = RalroRen.Web.Database.Providers.BusinessDb;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Authentication;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Security;
-using RalroRen.Web.Settings;
 using Microsoft.Extensions.Configuration;
 namespace RalroRen.Web.Database;
 

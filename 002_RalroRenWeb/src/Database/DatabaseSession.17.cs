@@ -1,17 +1,13 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Approvals;
-using RalroRen.Web.Contracting;
 using RalroRen.Web.Database.Providers;
 using System.Data;
 using System.Text.Json;
-using RalroRen.Web.Documents;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Schema;
-using RalroRen.Web.Security;
 using Microsoft.Data.Sqlite;
 using System.Data.Odbc;
 using System.Data.Common;

@@ -78,19 +78,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         };
     }
 
-    /// <summary>Explicitly identify the current admin/read-only application user when no remembered silent login exists.</summary>
-    public async Task<ApplicationLoginStatus> GetApplicationLoginStatusAsync(CancellationToken ct = default)
-    {
-        var info = Connection; try
-        {
-            var options = await ReadLoginOptionsAsync(new ApplicationSql(info.Connection, null, info.Database, CommandTimeoutSeconds), info, ct);
-            if (options.AutomaticUserId is null) return new(false, null, null, null);
-            var user = options.Users.FirstOrDefault(item => item.Id == options.AutomaticUserId);
-            return new(true, options.AutomaticUserId, user?.Login, user is null ? null : new ApplicationIdentity(user.Id, user.Login));
-        }
-        catch (ApiException exception) when (!exception.SupportsApplicationLogin || exception.ReconnectApplication) { return new(false, null, null, null); }
-    }
-
     /// <summary>Clear only the final application-login decision. The local connection profile and its saved credentials remain usable.</summary>
     public Task LogoutApplicationAsync(CancellationToken ct = default) => DisconnectAsync(ct);
 

@@ -2,8 +2,6 @@ using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Schema;
-using RalroRen.Web.Security;
-using RalroRen.Web.Workspaces;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Data.Common;
@@ -12,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Xml.Linq;
 using MySqlConnector;
-using RalroRen.Web.Security.Network;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace RalroRen.Web.Database;

@@ -14,7 +14,6 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using RalroRen.Web.Devices;
 using Microsoft.Extensions.Options;
-using RalroRen.Web.Forms.Sections;
 
 namespace RalroRen.Web.Database;
 

@@ -177,11 +177,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             return choices;
         }, ct);
 
-    internal readonly record struct ExceptionOwner(
-        ConnectionInfo Connection,
-        ApplicationLoginResult Application,
-        string? SelectedProgram);
-
     internal ExceptionOwner? CaptureExceptionOwner() =>
         _connectionInfo is { } connection && _applicationSession is { } application
             ? new ExceptionOwner(connection, application, _programs?.SelectedId)
@@ -198,35 +193,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         && _schemaConfiguration is { } configuration
         && configuration.GetValue("ModuleLifecycleEnabled", true)
         && AdministrationWriteAllowed(configuration, info);
-
-    internal async Task<DatabaseLifecycleExecution?> HandleSourceExceptionAsync(
-        ExceptionOwner owner, Exception failure, CancellationToken ct)
-    {
-        if (!ExceptionTargetAllowed(owner.Connection)) return null;
-        var message = SourceExceptionMessage(failure);
-        if (message is null) return null;
-        var record = new DatabasePasExceptionRecord(
-            DateTimeOffset.UtcNow, owner.Connection.Host, owner.Connection.Port,
-            owner.Connection.Database, owner.Connection.TestDatabase,
-            owner.Connection.User, owner.Connection.Type, owner.Application.Login,
-            owner.Application.FullName, owner.Application.Role,
-            owner.SelectedProgram, message);
-        try
-        {
-            await StoreExceptionAsync(record, ct);
-        }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-        {
-            return null;
-        }
-        catch (ApiException)
-        {
-            return null;
-        }
-        // Reached only when ExceptionTargetAllowed was true, which requires _startup to be
-        // non-null.
-        return await _startup!.DatabaseRecordedAsync(record, ct);
-    }
 
     private static string? SourceExceptionMessage(Exception failure)
     {
@@ -266,7 +232,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             : $"Error in unit '{location.UnitName}' on line {location.Line}: {location.Message}";
     }
 
-    internal long CatalogRevision => Interlocked.Read(ref _catalogRevision);
 
     private async Task ReloadSourceExistenceAsync(
         DbConnection connection, ConnectionInfo info, CancellationToken ct)

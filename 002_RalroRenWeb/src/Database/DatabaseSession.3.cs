@@ -10,17 +10,12 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using MySqlConnector;
-using RalroRen.Web.AppStorage;
-using RalroRen.Web.Container;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Engine;
 using RalroRen.Web.Integrations;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Navigation.Gcal;
 using RalroRen.Web.Printing;
-using RalroRen.Web.Settings;
 using RalroRen.Web.Tools;
 namespace RalroRen.Web.Database;
 
@@ -524,75 +519,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         InvalidateRamSessions();
         AdvanceSchemaCatalogRevision(true);
         return signInAgain;
-    }
-
-    public async Task<DatabaseConnectionTestResult> TestConnectionAsync(DbConnectionRequest request, CancellationToken ct = default)
-    {
-        await _gate.WaitAsync(ct);
-        try
-        {
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            // The whole test, connect plus version check, shares a 12-second limit. A timeout is
-            // reported as a failed result, not as an exception.
-            timeout.CancelAfter(TimeSpan.FromSeconds(12));
-            var snapshot = CreateSnapshot();
-            // Testing is refused until connection notes are saved. The first character of the
-            // note, '-' or anything else, decides which validation message is shown.
-            var note = snapshot.Config["db_note"] ?? snapshot.Config["db_note2"];
-            if (string.IsNullOrWhiteSpace(note))
-                throw new ApiException(409, "not_configured", "Uzupełnij notatki połączenia i zapisz je, zanim przetestujesz połączenie.", null) { IsValidation = true };
-            if (!BuildConnectionString(request).EndsWith($"Database={request.Database};", StringComparison.OrdinalIgnoreCase))
-                throw new ApiException(400, note[0] == '-' ? "database_required" : "unsupported_database", note[0] == '-' ? "Wybierz bazę danych." : "Wskazane bazy nie są obsługiwane.", null) { IsValidation = true };
-            if (request.Protocol == "SQLite")
-            {
-                if (!File.Exists(request.Database)) throw new ApiException(404, "database_missing", "Wskazany plik SQLite nie istnieje.", null) { IsValidation = true };
-                await using var connection = new MySqlConnection(BuildConnectionString(request, true));
-                await using (var pool = await ConnectDbAsync(connection, timeout.Token))
-                    _ = await VersionProductAsync(connection, "", timeout.Token);
-                await WarmSchemaCatalogAsync(connection, "__meteorytdesktop_sqlite__", timeout.Token);
-                var database = new ConnectionInfo(connection.Database, connection.DataSource, "", "SQLite", null);
-                if (connection.State == ConnectionState.Closed) await SqlServerEndpoint.OpenBusinessAsync(connection, database, timeout.Token);
-                var current = _connectionInfo;
-                _connectionString = connection.ConnectionString;
-                _connectionInfo = database;
-                // The fingerprint is refreshed only when ConnectedAt matches the previous
-                // connection info.
-                if (current?.ConnectedAt == database.ConnectedAt)
-                    _sourceFingerprint = await SourceFingerprintAsync(_connectionString, timeout.Token);
-                await StorePersistentConnectionAsync(timeout.Token);
-                return new DatabaseConnectionTestResult(true, "Połączenie SQLite działa.", DbConnectionRequest.FromConnectionString(_connectionString) with { SslMode = "Preferred" }, true, _sourceFingerprint);
-            }
-            // The SQL Server driver used here exists only on Windows, so other hosts get a plain
-            // failure result.
-            if (request.Protocol == "MSSQL" && !OperatingSystem.IsWindows())
-                return new DatabaseConnectionTestResult(false, "Sterownik SQL Server jest dostępny wyłącznie na Windows.", null, false, null);
-            DbConnection database_ = request.Protocol == "MSSQL"
-                ? new System.Data.Odbc.OdbcConnection(BuildConnectionString(request))
-                : new MySqlConnection(BuildConnectionString(request));
-            await using (database_)
-            await using (request.Protocol == "MSSQL" ? null : await ConnectDbAsync(database_, timeout.Token))
-            {
-                string? product = request.Protocol == "MSSQL"
-                    ? await SqlServerEndpoint.OpenBusinessAsync(database_, null, timeout.Token)
-                    : await VersionProductAsync(database_, "", timeout.Token);
-                if (!DatabaseBackups.IsSupportedProduct(product))
-                    return new DatabaseConnectionTestResult(false,
-                        "Połączenie działa, ale baza nie jest obsługiwana.", null, false, null);
-            }
-            var current_ = _connectionInfo;
-            _connectionString = database_.ConnectionString;
-            _connectionInfo = new(database_.Database, database_.DataSource, request.Username, request.Protocol, MaxPacketBytes: (database_ as MySqlConnection)?.MaxAllowedPacket);
-            if (current_?.ConnectedAt == _connectionInfo.ConnectedAt)
-                _sourceFingerprint = await SourceFingerprintAsync(_connectionString, timeout.Token);
-            await StorePersistentConnectionAsync(timeout.Token);
-            return new DatabaseConnectionTestResult(true, "Połączenie działa.", request, true, _sourceFingerprint);
-        }
-        catch (DbException error) { return new DatabaseConnectionTestResult(false, ConnectionFailureMessage(error), null, false, null); }
-        catch (OperationCanceledException) { return new DatabaseConnectionTestResult(false, "Czas oczekiwania minął.", null, false, null); }
-        catch (ApiException error) when (error.StatusCode == 422) { throw; }
-        catch (ApiException error) when (error.Code is "login_connection_changed" or "database_required" or "unsupported_database" or "sqlite_required") { throw; }
-        catch (ApiException error) { return new DatabaseConnectionTestResult(false, error.Message, null, false, null); }
-        finally { _gate.Release(); }
     }
 
     public void RegisterOwnedEmbeddedTarget(string host, int port, string database, string username)

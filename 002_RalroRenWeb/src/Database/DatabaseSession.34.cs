@@ -6,7 +6,6 @@ using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Services;
 using RalroRen.Web.Forms;
 using System.Globalization;
 using System.Net;
@@ -26,11 +25,6 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private ApplicationLoginResult? _applicationSession;
-    private readonly IConfiguration _schemaConfiguration;
-    private readonly ProgramSelection _programs;
-    private readonly LicenseService _licenses;
-    private readonly ThumbnailCache _thumbnails;
 
     private const string TaskReminderTemplate = "02_zaplanowane_zadania/tpl/powiadomienie_email.tpl";
 

@@ -5,18 +5,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
-using RalroRen.Web.Administration;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Caching;
-using RalroRen.Web.Api;
-using RalroRen.Web.Application;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Integrations;
-using RalroRen.Web.Resources;
 using RalroRen.Web.Rag;
-using RalroRen.Web.Security;
-using RalroRen.Web.Shared;
 using Microsoft.Extensions.Configuration;
 using MySqlConnector;
 

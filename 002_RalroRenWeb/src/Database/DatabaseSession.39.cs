@@ -2,12 +2,6 @@
 using System.Data.Common;
 using System.Globalization;
 using System.Text;
-using RalroRen.Web.Admin;
-using RalroRen.Web.Backup;
-using RalroRen.Web.Bank;
-using RalroRen.Web.Catalogue;
-using RalroRen.Web.Addons;
-using RalroRen.Web.Gs;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Navigation;
 using MySqlConnector;

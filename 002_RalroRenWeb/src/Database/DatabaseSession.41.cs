@@ -1,4 +1,3 @@
-using RalroRen.Web.Configuration;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Interface;
 using RalroRen.Web.Modules;

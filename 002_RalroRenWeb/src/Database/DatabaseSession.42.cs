@@ -6,8 +6,6 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private sealed record SessionModuleAccess(string Database, string User, string Profile,
-        ModuleAccessCatalog.SourceRevision Source, List<(int Id, string View, string Edit)> Rules, ModuleAccessSnapshot Access);
     internal sealed record RecordTrashTable(FormSessionScope Scope, string Name, string QualifiedTable, string VersionColumns);
     internal sealed record RecordTrashSnapshot(IReadOnlyList<long> Ids, string Fingerprint);
 

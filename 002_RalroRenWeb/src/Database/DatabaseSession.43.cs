@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using RalroRen.Web.Configuration;
 using RalroRen.Web.Forms;
-using RalroRen.Web.LongRunning;
 using RalroRen.Web.Navigation;
 using MySqlConnector;
 
@@ -10,26 +8,6 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private sealed partial record ResourceSnapshot
-    {
-        public string End
-        {
-            get => bkjp;
-            init => bkjp = value;
-        }
-
-        public string Resource
-        {
-            get => bkjq;
-            init => bkjq = value;
-        }
-
-        public string Version
-        {
-            get => bkjr;
-            init => bkjr = value;
-        }
-    }
     /// <summary>
     /// Cached schema for one connection; it applies only while Revision matches and Expires has not
     /// passed.

@@ -8,17 +8,11 @@ using MailKit.Net.Imap;
 using MailKit.Net.Pop3;
 using MailKit.Security;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Backups;
-using RalroRen.Web.Files;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Integrations;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Participants;
-using RalroRen.Web.Reports;
-using RalroRen.Web.Search;
-using RalroRen.Web.Stats;
 using MimeKit;
 using MySqlConnector;
 using ZXing;
@@ -85,7 +79,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     private sealed record MonitorGrant(ConnectionInfo Connection,ApplicationLoginResult Identity,LegacyApplicationLease Lease,string ConnectionString);
 
     private sealed record TaskReminderRule(long Id,int Days,int Direction,string Field);
-    private sealed record GalleryThumbnailSource(ConnectionInfo Connection,AttachmentScope Scope,LegacyMediaObject Options,string Owner,GalleryItem Item,AttachmentSettings Settings);
     private sealed partial record ThumbnailGrant(
         AttachmentScope Scope,
         string Table,

@@ -1,5 +1,4 @@
 using FirebirdSql.Data.FirebirdClient;
-using RalroRen.Web.Recordings;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -9,11 +8,8 @@ using RalroRen.Web.Navigation;
 using RalroRen.Web.Attachments;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RalroRen.Web.Services;
 using System.Net.NetworkInformation;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Authentication;
-using RalroRen.Web.Notifications;
 using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 
@@ -28,12 +24,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         string Key,
         string Extra,
         string? ColumnType = null);
-    private sealed record SettingsPreviewDefinition(
-        string Table,
-        string[] Columns,
-        string[] RequiredIntegers,
-        string[] RequiredTexts,
-        string[] RequiredNumbers);
     private sealed record LocalWriteTarget(
         string Host,
         int Port,

@@ -4,16 +4,10 @@ using System.Globalization;
 using System.Runtime.ExceptionServices;
 using ExcelDataReader;
 using FirebirdSql.Data.FirebirdClient;
-using RalroRen.Web.Context;
-using RalroRen.Web.Database.Descriptors;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Documents;
-using RalroRen.Web.Email;
 using RalroRen.Web.Forms;
-using RalroRen.Web.ModelContextProtocol;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Wms;
 using MySqlConnector;
 using Microsoft.Data.Sqlite;
 

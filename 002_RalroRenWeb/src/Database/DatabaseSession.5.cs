@@ -1,13 +1,9 @@
-using MeteorytDesktop.Core.Security;
-using RalroRen.Web.Admin;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Icons;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Workspace;
 using Microsoft.Extensions.Configuration;
 using System.Buffers;
 using System.Collections.Concurrent;

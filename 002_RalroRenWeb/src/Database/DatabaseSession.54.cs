@@ -5,7 +5,6 @@ using System.Globalization;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Imports;
 
 namespace RalroRen.Web.Database;
 

@@ -5,10 +5,7 @@ using System.Data.Common;
 
 using RalroRen.Web.Columns;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Format;
-using RalroRen.Web.GoldStar.Tables;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Localization;
 using RalroRen.Web.Navigation;
 
 namespace RalroRen.Web.Database;

@@ -2,17 +2,11 @@ using System.Data.Common;
 using System.Globalization;
 using System.Security.Claims;
 using System.Text.Json;
-using RalroRen.Web.BusinessLogic;
-using RalroRen.Web.Common;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.BusinessLogic.Payroll;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Imports;
 using RalroRen.Web.Integrations;
 using RalroRen.Web.Interface;
-using RalroRen.Web.Media;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Reports;
 namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {

@@ -5,7 +5,6 @@ using System.Runtime.ExceptionServices;
 using System.Diagnostics.Contracts;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Interface;
-using RalroRen.Web.Purchasing.SupplierQuery;
 
 namespace RalroRen.Web.Database;
 

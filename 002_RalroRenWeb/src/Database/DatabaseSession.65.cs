@@ -10,7 +10,6 @@ using FirebirdSql.Data.FirebirdClient;
 using ExcelDataReader;
 using Microsoft.Data.Sqlite;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Email;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using MySqlConnector;

@@ -2,13 +2,10 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.Text.Json;
-using RalroRen.Web.Configuration;
-using RalroRen.Web.Contacts;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Products;
 using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Database;

@@ -1,6 +1,4 @@
 using System.Data.Common;
-using RalroRen.Web.AppInitialization;
-using RalroRen.Web.Database.Profiles;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Navigation;

@@ -9,14 +9,13 @@ using Microsoft.AspNetCore.StaticFiles;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Mail;
-using RalroRen.Web.Security;
 using RalroRen.Web.Tools;
 using MySqlCommand = MySqlConnector.MySqlCommand;
 using MySqlDataReader = MySqlConnector.MySqlDataReader;
 
 namespace RalroRen.Web.Database;
 
-public sealed class DatabaseSession : IAsyncDisposable
+public sealed partial class DatabaseSession : IAsyncDisposable
 {
     public async Task<SettingsCurrencyMenu> GetActiveCurrencyMenuAsync(SettingsXmlActions.Source source, LicenseStatus license, CancellationToken token = default)
     {

@@ -1,10 +1,7 @@
 using System.Data;
 using System.Data.Common;
 using System.Text.Json;
-using RalroRen.Web.Identity;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Settings;
-using RalroRen.Web.Monitor;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Tools;
 

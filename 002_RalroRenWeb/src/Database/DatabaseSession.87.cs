@@ -1,15 +1,11 @@
 using System.Data.Common;
 using System.Security.Cryptography;
 using System.Runtime.ExceptionServices;
-using RalroRen.Web.Annexes;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.External;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Security;
-using RalroRen.Web.Settings;
 
 namespace RalroRen.Web.Database;
 

@@ -3,16 +3,10 @@ using System.Data.Common;
 using System.Globalization;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
-using RalroRen.Web.Api;
-using RalroRen.Web.ApplicationConfiguration;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Files;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Learning;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Security;
-using RalroRen.Web.Theming;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 

@@ -7,19 +7,13 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using FirebirdSql.Data.FirebirdClient;
 using MySqlConnector;
-using RalroRen.Web.Asynch;
-using RalroRen.Web.Configuration;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Devices;
-using RalroRen.Web.Devices.Scale;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Integrations;
 using RalroRen.Web.Mail;
-using RalroRen.Web.Messaging;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Runtime;
-using RalroRen.Web.Storage;
 
 namespace RalroRen.Web.Database;
 

@@ -5,16 +5,10 @@ using System.Text.Json;
 using Microsoft.Extensions.AI;
 using Selsalin.Data.Legacy;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Accounting;
-using RalroRen.Web.Commerce;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Notifications;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Print;
-using RalroRen.Web.Results;
-using RalroRen.Web.Security;
 using RalroRen.Web.Tools;
 using MySqlConnector;
 

@@ -84,9 +84,9 @@ namespace RalroRen.Web.Database
             }
         }
 
-        private async Task<DatabaseLifecycleExecution?> HandleSourceExceptionAsync(
-            Exception? failure,
+        internal async Task<DatabaseLifecycleExecution?> HandleSourceExceptionAsync(
             ExceptionOwner owner,
+            Exception? failure,
             CancellationToken ct)
         {
             var message = SourceExceptionMessage(failure);

@@ -7,7 +7,6 @@ using System.Text.Json;
 using MailKit.Net.Smtp;
 using MimeKit;
 using MySqlConnector;
-using RalroRen.Web.Invoices;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;

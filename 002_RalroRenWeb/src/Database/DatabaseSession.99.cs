@@ -5,9 +5,7 @@ using MySqlConnector;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Mdm;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Sql;
 
 namespace RalroRen.Web.Database;
 

@@ -8,14 +8,7 @@ using RalroRen.Web.Attachments;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Documents;
-using RalroRen.Web.Directory;
-using RalroRen.Web.Email;
-using RalroRen.Web.Exports;
-using RalroRen.Web.Import;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Reports;
-using RalroRen.Web.Terminals;
 using Microsoft.Extensions.Configuration;
 using MySqlConnector;
 

@@ -10,13 +10,6 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession
 {
-    /// <summary>
-    /// Upper bound on indexed rows, history lines and directory entries inspected for one record;
-    /// reaching it rejects the whole rebuild with 422 rather than indexing a partial set.
-    /// </summary>
-    private const int AttachmentRebuildLimit = 2000;
-    public const long AttachmentMaximumBytes = 20971520;
-    private const int GlobalSearchPerTable = 20;
     private const string GalvenoAttachmentTable = "dk_attachments";
     private static async Task<HashSet<string>> IndexedAttachmentNames(
         DbConnection c,

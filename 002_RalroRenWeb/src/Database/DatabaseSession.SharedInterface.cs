@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Errorlog;
 using RalroRen.Web.Interface;
 
 namespace RalroRen.Web.Database;

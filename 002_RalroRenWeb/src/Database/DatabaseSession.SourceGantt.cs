@@ -4,12 +4,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RalroRen.Web.Data.Http;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Exceptions;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Sources;
 using MySqlConnector;
 namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable {

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using RalroRen.Web.Crm;
 using RalroRen.Web.Forms;
 using MySqlConnector;
 using Microsoft.Extensions.Configuration;

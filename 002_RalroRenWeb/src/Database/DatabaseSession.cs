@@ -123,25 +123,6 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
     /// <summary>Legacy offline queue, shared by bi_google.cron_offline.</summary>
     private const string GoogleDeleteTable = "dk_offlinebuf";
 
-    /// <summary>Location, name and identifier for Google Contacts synchronisation.</summary>
-    private const string GoogleContactsTable = "dk_firmy";
-
-    /// <summary>Per-user store of linked Google contacts.</summary>
-    private const string GoogleContactsStore = "dk_g5_google_contacts";
-
-    /// <summary>Legacy fields used when selecting and linking a contact.</summary>
-    private static readonly string[] GoogleContactsRecordFields =
-    [
-        "id", "nazwa", "adres", "miasto", "kodpoczt", "email", "osoba", "tel", "tel2", "www"
-    ];
-
-    /// <summary>Stored per-user map; phone identifiers need not be unique in Firms.</summary>
-    private static readonly string[] GoogleContactsStoreFields =
-    [
-        "id", "add_id_users", "id_rel", "google_id", "add_time", "modyf_time"
-    ];
-
-    /// <summary>Desktop LCL design-library owner predicate; not a general visibility filter.</summary>
     private const string LegacyDesignOwner = "(add_id_users=@owner OR own_public=1)";
 
     /// <summary>DK_DESIGN fields used by bi_export document rendering.</summary>

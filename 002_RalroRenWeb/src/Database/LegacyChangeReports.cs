@@ -1,4 +1,3 @@
-using RalroRen.Web.Components;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using System;

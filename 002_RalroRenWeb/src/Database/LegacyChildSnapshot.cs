@@ -1,7 +1,5 @@
 using RalroRen.Web.Forms;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.ObjectModel.Metadata;
-using RalroRen.Web.ObjectModel.Values;
 
 namespace RalroRen.Web.Database;
 

@@ -1,4 +1,3 @@
-using RalroRen.Web.Connections;
 using System.Collections.Generic;
 
 namespace RalroRen.Web.Database;

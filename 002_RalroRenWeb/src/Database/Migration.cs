@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RalroRen.Web.Debug;
 using MySqlConnector;
 
 namespace RalroRen.Web.Database;

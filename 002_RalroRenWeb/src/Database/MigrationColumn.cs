@@ -4,7 +4,6 @@ using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Security;
 namespace RalroRen.Web.Database;
 /// <summary>
 /// PrimaryOrder gives the column's position within the primary key.

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RalroRen.Web.Calendar;
 
 namespace RalroRen.Web.Database;
 

@@ -1,5 +1,3 @@
-using RalroRen.Web.Api;
-using RalroRen.Web.Services;
 using Microsoft.Data.Sqlite;
 
 namespace RalroRen.Web.Database;
