@@ -12,8 +12,8 @@ public sealed partial class DatabaseBackups : IDisposable
     /// itself cannot be confirmed or undone, they are kept for manual recovery.
     /// </summary>
     private async Task<DatabaseRestoreResult> ReplaceDatabase(
-        DatabaseSettings settings,
-        DatabaseSqlBackup sqlBackup,
+        DbConnectionRequest settings,
+        PreparedSqlBackup sqlBackup,
         string scratch,
         Func<MySqlConnection, CancellationToken, Task> populate,
         CancellationToken ct,

@@ -22,6 +22,10 @@ public sealed partial class DatabaseBackups
         internal bool Insertable => !Computed && Type != "timestamp";
     }
 
+    /// <summary>A view read back from the scratch schema: its checked CREATE VIEW statement and
+    /// the collation_connection it was created under.</summary>
+    private sealed record RestoreView(string Name, string Definition, string Collation);
+
     /// <summary>Exact-case set of the selected tables; null selects every table.</summary>
     private static HashSet<string>? SelectedSet(IReadOnlyCollection<string>? tables) =>
         tables?.ToHashSet(StringComparer.Ordinal);

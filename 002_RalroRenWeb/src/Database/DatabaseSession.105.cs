@@ -17,7 +17,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// by the caller propagates.
     /// </summary>
     public async Task<UiActivityReceipt> RecordUiActivityAsync(
-        UiActivityHistoryRequest request,
+        UiActivityRequest request,
         CancellationToken ct)
     {
         // A request carries 1 to 3 clicks. Null and empty lists are rejected the same way as

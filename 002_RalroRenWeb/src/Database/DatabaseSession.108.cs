@@ -7,7 +7,7 @@ using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<string> FormSourcePhotoAsync(NavigationItem list, SourcePhotoPlan plan, SourcePhotoValues values, DbConnection connection, DbTransaction transaction, ConnectionInfo info, LicenseStatus license, CancellationToken ct)
+    internal async Task<string> FormSourcePhotoAsync(NavigationItem list, SourcePhotoPlan plan, SourcePhotoValues values, DbConnection connection, DbTransaction transaction, ConnectionInfo info, LicenseStatus license, CancellationToken ct)
     {
         // The plan must name the list's own table and carry no record id; the record is found only
         // from the photo values.
@@ -24,7 +24,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // The unique match is returned only after the user's access to that record is confirmed.
         await RequireNavigationRecordAsync(connection,transaction,info,list,id,license,ct);return id;
     }
-    public async Task<RecordTrashTable?> TrashTableAsync(NavigationItem list,IConfiguration configuration,ConnectionInfo info,DbConnection c,DbTransaction tx,CancellationToken ct)
+    internal async Task<RecordTrashTable?> TrashTableAsync(NavigationItem list,IConfiguration configuration,ConnectionInfo info,DbConnection c,DbTransaction tx,CancellationToken ct)
     {
         // Only role 0 gets a trash table; any other role, no session or a list without trash
         // support yields null.

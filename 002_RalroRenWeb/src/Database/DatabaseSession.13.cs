@@ -20,7 +20,6 @@ using AngleSharp.Dom;
 using FirebirdSql.Data.FirebirdClient;
 using ZXing;
 using ZXing.Common;
-using PDFiumCore;
 using RalroRen.Web.Database.Providers;
 using System.Security.Cryptography;
 using System.Text.Json;

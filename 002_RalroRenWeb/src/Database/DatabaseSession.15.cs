@@ -21,9 +21,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml.Linq;
 using ExcelDataReader;
-using LegacyRouterExecutor = RalroRen.Web.Modules.LegacyModuleRouterExecutor;
-using LegacyRouterRequest = RalroRen.Web.Modules.LegacyModuleRouterRequest;
-using LegacyRouterStartup = RalroRen.Web.Modules.LegacyModuleRouterStartup;
 
 namespace RalroRen.Web.Database;
 

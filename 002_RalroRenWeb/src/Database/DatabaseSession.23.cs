@@ -14,7 +14,6 @@ using MySqlConnector;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Configuration;
-using RuntimeConfiguration = RalroRen.Web.Runtime.Configuration;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Navigation;

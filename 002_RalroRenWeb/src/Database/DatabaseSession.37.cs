@@ -11,7 +11,6 @@ using global::RalroRen.Web.Forms;
 using global::RalroRen.Web.Licensing;
 using global::RalroRen.Web.Mail;
 using global::RalroRen.Web.Pascal;
-using global::RalroRen.Web.Security;
 
 namespace RalroRen.Web.Database;
 

@@ -202,7 +202,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         string table,
         string nativeIdentity,
         string? ownerColumn,
-        ApplicationUser user,
+        string user,
         DateTimeOffset now,
         ModuleAccessSnapshot permissions)
     {

@@ -16,7 +16,6 @@ using RalroRen.Web.Pascal;
 using MimeKit;
 using MySqlConnector;
 using ZXing;
-using ViewContrast=RalroRen.Web.Backups.ViewContrast;
 using ZXingFormat = ZXing.BarcodeFormat;
 namespace RalroRen.Web.Database;
 

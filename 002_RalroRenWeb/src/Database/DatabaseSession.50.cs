@@ -11,7 +11,7 @@ namespace RalroRen.Web.Database
 {
     public sealed partial class DatabaseSession : IAsyncDisposable
     {
-        public async Task<SourceSmsClaim?> ClaimSourceSmsAsync(long id, CancellationToken token)
+        internal async Task<SourceSmsClaim?> ClaimSourceSmsAsync(long id, CancellationToken token)
         {
             await RequireOutbound(c, tx, info, configuration, scope, token, false);
             Dictionary<string, UtilityColumn> schema = await WorkspaceSchema(c, tx, info, "dk_sms", SourceSmsFields, token, true);

@@ -124,6 +124,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         }
     }
 
+    /// <summary>Per-walk state of a rebuild inspection: the token that stops it.</summary>
+    private struct InspectionState
+    {
+        internal CancellationToken ct;
+    }
+
     private sealed partial class MetadataSnapshotContext
     {
         public DatabaseSession Session;

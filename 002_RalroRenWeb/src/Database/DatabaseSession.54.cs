@@ -10,7 +10,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private async Task<AttachmentMetadataSnapshot> ReplaceAttachmentFile(FormCatalog catalog, RalroRen.Web.Ftp.FtpClientService ftp, string id, string? stored, byte[] bytes, string fileName, AttachmentMetadataRequest request, DbConnection c, DbTransaction? transaction, ConnectionInfo info,
+    private async Task<AttachmentMetadataSnapshot> ReplaceAttachmentFile(FormCatalog catalog, AttachmentFtp ftp, string id, string? stored, byte[] bytes, string fileName, AttachmentMetadataRequest request, DbConnection c, DbTransaction? transaction, ConnectionInfo info,
         CancellationToken token)
     {
         var state = await AttachmentMetadataContext(catalog, id, request.Scope, request.Target, c, transaction, info, true, token);

@@ -15,7 +15,7 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     public async Task<CalendarPreferences> SaveCalendarPreferencesAsync(
-        ConnectionInfo info, CalendarPreferencesRequest request, CancellationToken token)
+        ConnectionInfo info, CalendarSettingsRequest request, CancellationToken token)
     {
         var c = await OpenAsync(info, token);
         DbTransaction? transaction = await c.BeginTransactionAsync(IsolationLevel.ReadCommitted, token);

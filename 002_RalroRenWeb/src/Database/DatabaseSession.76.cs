@@ -17,7 +17,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<SettingsCurrencyMenu> GetActiveCurrencyMenuAsync(SettingsXmlActions.Source source, LicenseStatus license, CancellationToken token = default)
+    internal async Task<SettingsCurrencyMenu> GetActiveCurrencyMenuAsync(SettingsXmlActions.Source source, LicenseStatus license, CancellationToken token = default)
     {
         var info = Connection();
         SettingsXmlActions.ValidateLocalSource(source);
@@ -72,7 +72,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             };
         });
     }
-    public async Task<NavigationSearchRelationsResult> ListNavigationSearchRelationsAsync(
+    internal async Task<NavigationSearchRelationsResult> ListNavigationSearchRelationsAsync(
         NavigationCondition[] conditions,
         string table,
         NavigationItem item,

@@ -15,7 +15,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<SourceCalendarPage> SourceCalendarAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, Func<NavigationItem> current, SourceCalendarRequest request, CancellationToken token)
+    internal async Task<SourceCalendarPage> SourceCalendarAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, Func<NavigationItem> current, SourceCalendarRead request, CancellationToken token)
         {
             // Page size is bounded to 1..200 before any database work.
             if (request.Limit is < 1 or > 200)

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.Extensions.AI;
-using Selsalin.Data.Legacy;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
@@ -16,7 +15,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<DatabaseLifecycleExecution> ExecuteModuleEventAsync(
+    internal async Task<DatabaseLifecycleExecution> ExecuteModuleEventAsync(
         ModuleLifecycleEvent operation,
         ApplicationLoginResult? identity,
         DatabasePreparationJournal.Operation? loginProgress,
@@ -177,7 +176,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// yields pending navigation commits, publishes, refreshes currency rates, then loops. A
     /// failure after a committed stage leaves earlier stages in place.
     /// </summary>
-    public async Task<SourceThreadExecutionResult> RunSourceThreadAsync(
+    internal async Task<SourceThreadExecutionResult> RunSourceThreadAsync(
         SourceThreadCollector collector, Func<bool> currentSources, string module, int? program,
         Action<ModuleLifecycleProgress>? progress, Action<PascalMessage>? notify,
         Func<CancellationToken, Task<ReferenceCurrencyImportResult>> import,

@@ -14,7 +14,7 @@ public sealed partial class DatabaseSession
     /// this user may see unless internal tables are shown or the link kind is handled without that
     /// check.
     /// </summary>
-    public async Task<SourceTableSummary?> ReadJoinedChildrenAsync(
+    internal async Task<SourceTableSummary?> ReadJoinedChildrenAsync(
         ConnectionInfo info,
         LegacyFormShowTable source,
         LegacyParentLink link,
