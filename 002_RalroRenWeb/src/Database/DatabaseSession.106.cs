@@ -53,7 +53,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return (JsonSerializer.Serialize(columnDefinitions), rate.Type, precision, scale);
     }
 
-    public async Task ReleaseAsync()
+    private async Task ReleaseApplicationLeaseAsync()
     {
         try
         {
@@ -65,5 +65,18 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 await leaseToRelease.DisposeAsync();
         }
         catch (Exception exception) { _errors?.RecordException(exception, "login", "session/release", "license_session_cleanup"); }
+    }
+
+    /// <summary>
+    /// Ends the session: its background jobs and backups stop first, then the application lease
+    /// and the connection pool are released.
+    /// </summary>
+    public async ValueTask DisposeAsync()
+    {
+        Interlocked.Exchange(ref _sourceBackupDisposed, 1);
+        InvalidateSourceThreads();
+        InvalidateSourceBackups();
+        await ReleaseApplicationLeaseAsync();
+        await DisposeSessionPoolAsync();
     }
 }

@@ -15,7 +15,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    internal async Task<DatabaseLifecycleExecution> ExecuteModuleEventAsync(
+    private async Task<DatabaseLifecycleExecution> ExecuteModuleEventAsync(
         ModuleLifecycleEvent operation,
         ApplicationLoginResult? identity,
         DatabasePreparationJournal.Operation? loginProgress,

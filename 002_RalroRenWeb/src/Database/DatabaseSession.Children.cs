@@ -17,7 +17,7 @@ public sealed partial class DatabaseSession
         IReadOnlyList<Navigation.NavigationCondition>? conditions = null,
         Licensing.LicenseStatus? license = null, string? module = null, string? formKey = null,
         IReadOnlyList<string>? selectedIds = null, SourceDocumentDraft? documentDraft = null,
-        SourceDocumentSearch? search = null, SourceChildSearch.Options searchOptions = default,
+        string? search = null, SourceChildSearchOptions? searchOptions = null,
         InvoiceDraftSnapshot? invoiceDraft = null,
         IReadOnlyDictionary<string, string>? parentValues = null,
         string? nativeParentId = null,

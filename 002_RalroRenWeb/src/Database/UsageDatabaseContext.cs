@@ -149,3 +149,6 @@ public sealed record FirstRunResult(
     public ModuleSchemaSynchronizationResult? SchemaSynchronization { get; init; }
 }
 public sealed record InvoiceDictionaryPreparation(string Table, int CreatedRows, int SkippedSourceRows);
+/// <summary>Outcome of filling the empty invoice dictionaries: rows created and source rows skipped, per table.</summary>
+public sealed record InvoiceDictionariesPreparationResult(string Database, int CreatedRows, int SkippedSourceRows,
+    IReadOnlyList<InvoiceDictionaryPreparation> Tables, IReadOnlyList<string> Notes);
