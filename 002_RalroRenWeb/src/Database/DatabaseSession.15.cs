@@ -1,11 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Concurrent;
 using System.Data;
-using RalroRen.Web.Database.Models;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Mail;
-using RalroRen.Web.Services.Application;
 using System.ComponentModel.DataAnnotations;
 using System.Data.Common;
 using System.Globalization;
@@ -13,13 +11,8 @@ using System.Net.Security;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Creator;
-using RalroRen.Web.Media;
-using RalroRen.Web.Drawing;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Catalog;
 using RalroRen.Web.Schema;
-using RalroRen.Web.Connections;
-using RalroRen.Web.Stores;
 using Microsoft.Extensions.Configuration;
 using RalroRen.Web.Tools;
 using System.Security.Cryptography;
@@ -28,9 +21,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml.Linq;
 using ExcelDataReader;
-using LegacyRouterExecutor = RalroRen.Web.Modules.LegacyModuleRouterExecutor;
-using LegacyRouterRequest = RalroRen.Web.Modules.LegacyModuleRouterRequest;
-using LegacyRouterStartup = RalroRen.Web.Modules.LegacyModuleRouterStartup;
 
 namespace RalroRen.Web.Database;
 

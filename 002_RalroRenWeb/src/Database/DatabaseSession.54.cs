@@ -5,13 +5,12 @@ using System.Globalization;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Imports;
 
 namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private async Task<AttachmentMetadataSnapshot> ReplaceAttachmentFile(FormCatalog catalog, RalroRen.Web.Ftp.FtpClientService ftp, string id, string? stored, byte[] bytes, string fileName, AttachmentMetadataRequest request, DbConnection c, DbTransaction? transaction, ConnectionInfo info,
+    private async Task<AttachmentMetadataSnapshot> ReplaceAttachmentFile(FormCatalog catalog, AttachmentFtp ftp, string id, string? stored, byte[] bytes, string fileName, AttachmentMetadataRequest request, DbConnection c, DbTransaction? transaction, ConnectionInfo info,
         CancellationToken token)
     {
         var state = await AttachmentMetadataContext(catalog, id, request.Scope, request.Target, c, transaction, info, true, token);

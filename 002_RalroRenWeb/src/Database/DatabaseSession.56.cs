@@ -3,26 +3,11 @@ using System.Data.Common;
 using System.Globalization;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using RalroRen.Web.Assistant;
-using RalroRen.Web.Business;
-using RalroRen.Web.Contracts;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Documents;
-using RalroRen.Web.Domain;
-using RalroRen.Web.Desktop;
-using RalroRen.Web.Calendar;
-using RalroRen.Web.Halls;
-using RalroRen.Web.Imports;
-using RalroRen.Web.Infrastructure;
-using RalroRen.Web.Files;
-using RalroRen.Web.Legacy;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Console;
 using RalroRen.Web.Columns;
-using RalroRen.Web.Stock;
-using RalroRen.Web.Tasks;
 using Excel = ExcelDataReader;
 
 namespace RalroRen.Web.Database;
@@ -30,7 +15,7 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     public async Task<CalendarPreferences> SaveCalendarPreferencesAsync(
-        ConnectionInfo info, CalendarPreferencesRequest request, CancellationToken token)
+        ConnectionInfo info, CalendarSettingsRequest request, CancellationToken token)
     {
         var c = await OpenAsync(info, token);
         DbTransaction? transaction = await c.BeginTransactionAsync(IsolationLevel.ReadCommitted, token);

@@ -9,16 +9,15 @@ using Microsoft.AspNetCore.StaticFiles;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Mail;
-using RalroRen.Web.Security;
 using RalroRen.Web.Tools;
 using MySqlCommand = MySqlConnector.MySqlCommand;
 using MySqlDataReader = MySqlConnector.MySqlDataReader;
 
 namespace RalroRen.Web.Database;
 
-public sealed class DatabaseSession : IAsyncDisposable
+public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<SettingsCurrencyMenu> GetActiveCurrencyMenuAsync(SettingsXmlActions.Source source, LicenseStatus license, CancellationToken token = default)
+    internal async Task<SettingsCurrencyMenu> GetActiveCurrencyMenuAsync(SettingsXmlActions.Source source, LicenseStatus license, CancellationToken token = default)
     {
         var info = Connection();
         SettingsXmlActions.ValidateLocalSource(source);
@@ -73,7 +72,7 @@ public sealed class DatabaseSession : IAsyncDisposable
             };
         });
     }
-    public async Task<NavigationSearchRelationsResult> ListNavigationSearchRelationsAsync(
+    internal async Task<NavigationSearchRelationsResult> ListNavigationSearchRelationsAsync(
         NavigationCondition[] conditions,
         string table,
         NavigationItem item,
