@@ -3,19 +3,12 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using RalroRen.Web.Administration;
-using RalroRen.Web.Branches;
-using RalroRen.Web.Catalog;
-using RalroRen.Web.Common;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Legacy;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Master;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Security;
 
 namespace RalroRen.Web.Forms;
 

@@ -3,19 +3,15 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text.Json;
 using FirebirdSql.Data.FirebirdClient;
-using RalroRen.Web.Auth;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Domain;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;
 using MySqlConnector;
 
 using RalroRen.Web.Attachments;
-using RalroRen.Web.DocumentEvents;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Reports;
 
 namespace RalroRen.Web.Forms;
 

@@ -12,7 +12,7 @@ public sealed partial class FormService
     /// is false, the closing invoice when true. Returns null when the user declines the amount
     /// prompt.
     /// </summary>
-    public async Task<FormOpenCommand> ModifyFinalInvoiceAsync(
+    internal async Task<FormOpenCommand> ModifyFinalInvoiceAsync(
         FormSessions.Lease lease, IReadOnlyDictionary<string, string> source,
         DbConnection connection, DbTransaction transaction, ConnectionInfo info,
         LicenseStatus license, CancellationToken ct, bool final, bool proforma,

@@ -2,12 +2,8 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Statistics;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Legacy;
-using RalroRen.Web.MwQueue;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Script;
 using RalroRen.Web.Tools;
 using System.Data.Common;
 
@@ -20,7 +16,7 @@ public sealed partial class FormService
     /// rules, merged defaults, then a staged load loop. Any check that fails throws an ApiException
     /// before any stage runs.
     /// </summary>
-    public async Task<FormRecord> LoadAsync(
+    internal async Task<FormRecord> LoadAsync(
         string module,
         string key,
         RelatedFormLease? parentLease,

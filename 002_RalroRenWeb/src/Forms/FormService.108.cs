@@ -1,23 +1,15 @@
 using System.Data.Common;
 using System.Text.Json;
-using RalroRen.Web.Catalogs;
 using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Menu;
-using RalroRen.Web.Preferences;
-using RalroRen.Web.Security;
-using RalroRen.Web.Sql;
-using RalroRen.Web.Documents;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Print;
-using RalroRen.Web.Settings;
 
 namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    public async Task<FormRecord> OpenRelatedAsync(RelatedFormRequest request, string module,
+    internal async Task<FormRecord> OpenRelatedAsync(RelatedFormRequest request, string module,
         string key, string parentId, CancellationToken ct, SourceOpeningDialogs.Job job,
         IReadOnlyDictionary<string, string>? sourceDefaults = null)
     {

@@ -8,13 +8,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RalroRen.Web.Database;
-using RalroRen.Web.Hosting;
 using RalroRen.Web.Licensing;
 
 namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService {
-    public async Task<FormRecord> OpenSourceAsync(SourceOpenRequest request, CancellationToken ct, SourceOpeningDialogs.Job job) {
+    internal async Task<FormRecord> OpenSourceAsync(SourceOpenRequest request, CancellationToken ct, SourceOpeningDialogs.Job job) {
         // The pending request is taken by token, and cancellation by its owner cancels the job for
         // as long as this call runs.
         SourceOpenSessions.Pending pending = _sourceOpens.Take(request.Token, await _database.GetStatusAsync(ct));

@@ -8,7 +8,7 @@ public sealed partial class FormService
     /// Opens a blank record after a successful save with repeat-add enabled. It replaces the
     /// current session with the new record's session.
     /// </summary>
-    public async Task<FormRecord> OpenRepeatAddAsync(
+    internal async Task<FormRecord> OpenRepeatAddAsync(
         string module,
         string key,
         string? id,

@@ -1,10 +1,8 @@
 using System.Data.Common;
 using System.Security.Cryptography;
 using RalroRen.Web.Database;
-using RalroRen.Web.Export;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Invoices;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 
@@ -80,7 +78,7 @@ public sealed partial class FormService
         };
     }
 
-    public async Task<FormOpenCommand?> OpenSourcePurchaseAdvanceCorrectionAsync(
+    private async Task<FormOpenCommand?> OpenSourcePurchaseAdvanceCorrectionAsync(
         bool toZero, PurchaseAdvanceCorrectionBasis basis,
         PascalExecutionContext context, FormSessions.Lease lease,
         DbConnection connection, DbTransaction? transaction,

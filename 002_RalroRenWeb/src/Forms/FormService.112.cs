@@ -1,24 +1,11 @@
 using System.Data;
 using System.Data.Common;
-using RalroRen.Web.Authentication;
 using RalroRen.Web.Database;
-using RalroRen.Web.Documents;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Deliveries;
-using RalroRen.Web.Gs1;
-using RalroRen.Web.Invoices;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.MedicalReceipts;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Notifications;
-using RalroRen.Web.Platform;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Receipts;
-using RalroRen.Web.Sql;
-using RalroRen.Web.Utilities;
-using RalroRen.Web.Warehouses;
-using RalroRen.Web.Workflows;
 
 namespace RalroRen.Web.Forms;
 

@@ -97,7 +97,7 @@ public sealed partial class FormService {
         }
     }
 
-    public async Task<SourcePrintDocument> PrintCampaignHistoryAsync(
+    internal async Task<SourcePrintDocument> PrintCampaignHistoryAsync(
         string module,
         string contact,
         CallCenterCampaignRequest request,

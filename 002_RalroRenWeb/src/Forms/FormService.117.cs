@@ -101,7 +101,7 @@ public sealed partial class FormService
         }
     }
 
-    public async Task RequireProductRecordVersionAsync(DbConnection c,
+    internal async Task RequireProductRecordVersionAsync(DbConnection c,
         DbTransaction? tx, ConnectionInfo info, FormSessions.Lease lease,
         LicenseStatus? license, PascalExecutionContext context, SourceAutoHints.Prompt prompt,
         CancellationToken ct)

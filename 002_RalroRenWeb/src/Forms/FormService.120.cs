@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Forms.Data;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
@@ -11,7 +10,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    public async Task<FormEventResult> SubmitChildEventAsync(
+    internal async Task<FormEventResult> SubmitChildEventAsync(
         FormSessions.Lease lease, LegacyFormShowTable source, FormEventRequest request,
         SourceWdbTableSelect? command, NativeSelectionSessions.Reply? reply,
         NativeConfirmationSessions.Reply? confirmation, CancellationToken ct)

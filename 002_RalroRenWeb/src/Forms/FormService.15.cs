@@ -6,8 +6,6 @@ using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Security;
-using RalroRen.Web.Text;
 
 namespace RalroRen.Web.Forms;
 

@@ -6,7 +6,6 @@ using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Reporting;
 
 namespace RalroRen.Web.Forms;
 

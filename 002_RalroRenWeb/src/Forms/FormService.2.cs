@@ -10,8 +10,6 @@ using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Programs;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Platform;
-using RalroRen.Web.Runtime;
 using MySqlConnector;
 
 namespace RalroRen.Web.Forms;

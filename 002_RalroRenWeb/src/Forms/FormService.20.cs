@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using RalroRen.Web;
 using RalroRen.Web.Database;
-using RalroRen.Web.Export;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
@@ -150,49 +149,6 @@ public sealed partial class FormService
 
     private static ApiException MenuSelectionChanged() =>
         new(409, "source_selection_changed", "Wybór wygasł, zmieniło się źródło lub uprawnienia. Otwórz opcję ponownie.");
-    public Task<NativeFieldActionResult> NativeFieldActionAsync(
-        string module, string key, string id, NativeFieldActionRequest request,
-        SourceRegistryClient registry, CancellationToken ct)
-    {
-        ValidateId(id, true); _ = ValidateKey(key);
-        var button = request.Button.Trim().ToLowerInvariant();
-        if (button is not (NativeLinkActions.AddSame or NativeLinkActions.AddDown or NativeLinkActions.AddText
-            or NativeLinkActions.Browse or NativeLinkActions.BrowseText
-            or NativeLinkActions.BrowseSame or NativeLinkActions.BrowseDown
-            or NativeLinkActions.Count or NativeLinkActions.CountText
-            or NativeLinkActions.ListText or NativeLinkActions.ListSame or NativeLinkActions.ListDown
-            or NativeLinkActions.FormSame or NativeLinkActions.FormDown
-            or NativeLinkActions.FormText or NativeLinkActions.Copy))
-            throw new ApiException(422, "form_native_link_invalid",
-                "Przycisk nativeLink jest nieobsługiwany.");
-        var top = ConfiguredTopFormKey();
-        var layout = FormLayoutDefaults.Load(module, top)
-            ?? throw new ApiException(422, "form_layout_missing",
-                "Brak source layoutu XML dla nativeLink.");
-        // Single throws unless exactly one List or InputBoxList35 element matches the item. A
-        // matching element with no FormKey gives the 422 below.
-        var targetKey = System.Linq.Enumerable.Single(layout.Elements, e =>
-                (e.Visual == "List" || e.Visual == "InputBoxList35") && e.Item == request.Item).FormKey
-            ?? throw new ApiException(422, "form_native_link_target_missing",
-                "Pole nativeLink nie ma źródłowego powiązania z formularzem lookup.");
-        // Without a session id the target form opens fresh on record "0", with an origin pointing
-        // back to key/id/element. With a session id the reply is routed into the running modal
-        // flow instead.
-        Task<NativeFieldActionResult> start = request.SessionId is null
-            ? LoadAsync(module, targetKey, "0",
-                new FormNavigationOrigin($"{key}/{id}/{request.Element}", request.FieldLabel ?? key), ct)
-            .ContinueWith(task => new NativeFieldActionResult { Form = task.Result,
-                AvailableMenus = AvailableMenusAsync(ct).GetAwaiter().GetResult() }, ct)
-            : _modalFlows.Begin(request.SessionId, module, key, id, "nativeLink",
-                async (_, done) =>
-                {
-                    _ = await ReplyAsync(module, targetKey, "0",
-                        new FormModalReply(request.Reply?.ToString(), done), ct);
-                    return null;
-                },
-                _ => Task.FromResult(new NativeFieldActionResult()));
-        return start;
-    }
     private NavigationItem CurrentNavigationForm(SourceNavigationFormBinding binding)
     {
         var catalog = ras ?? new NavigationCatalog(rap);

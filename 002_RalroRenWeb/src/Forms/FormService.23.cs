@@ -7,16 +7,11 @@ using System.Text.Json;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
-using Meteoryt;
-using RalroRen.Web.Controllers;
-using RalroRen.Web.Data;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Marshalling;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
-using RalroRen.Web.Xsd;
 
 namespace RalroRen.Web.Forms;
 

@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
-using RalroRen.Web.Csv;
 using RalroRen.Web.Database;
-using RalroRen.Web.Dates;
 using RalroRen.Web.Database.Providers;
 using Microsoft.Extensions.Configuration;
 
@@ -11,7 +9,11 @@ using Navigation;
 using Pascal;
 
 public sealed partial class FormService(FormCatalog catalog, DatabaseSession db, IConfiguration configuration, PascalRuntime runtime,
-    Programs.ProgramSelection programs, FormSessions sessions, NativeSelectionSessions selections, Printing.PrintJobStore jobs)
+    Programs.ProgramSelection programs, FormSessions sessions, Printing.PrintJobStore jobs, Licensing.LicenseService licenses,
+    NavigationCatalog navigation, Diagnostics.ErrorJournal errors, NbpCurrencyHistory currencyHistory, SourceCepikClient cepik,
+    SourceRegistryClient registry, Devices.FiscalService fiscal, Tools.ReferenceCurrencyImport currencyImport,
+    Mail.LocalMailboxClient mailbox, Tools.AdministrationTools administration, InvoiceDraftRows invoiceDrafts,
+    SourceBrowserStore browsers)
 {
     private FormCatalog catalog = catalog;
     private DatabaseSession db = db;
@@ -23,7 +25,7 @@ public sealed partial class FormService(FormCatalog catalog, DatabaseSession db,
     /// compare against the lease.
     /// </summary>
     private readonly FormSessions _sessions = sessions;
-    private readonly NativeSelectionSessions _selections = selections;
+    private readonly NativeSelectionSessions _selections = new();
     private readonly Printing.PrintJobStore _printJobs = jobs;
     /// <summary>
     /// Script function name of the stock label hook; it is used both for the hook lookup and to

@@ -10,7 +10,6 @@ using Microsoft.Extensions.AI;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using MySqlConnector;
-using RalroRen.Web.Data;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;

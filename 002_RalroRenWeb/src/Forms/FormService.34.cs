@@ -1,6 +1,5 @@
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Forms.Support;
 using RalroRen.Web.Pascal;
 using System.Collections.Concurrent;
 namespace RalroRen.Web.Forms;

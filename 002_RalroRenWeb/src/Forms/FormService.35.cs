@@ -3,7 +3,6 @@ using System.Data.Common;
 using System.Text.Json;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Localization;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;

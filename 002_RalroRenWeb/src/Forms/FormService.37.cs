@@ -2,20 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Security.Claims;
 using System.Text.Json;
-using RalroRen.Web.Data;
 using RalroRen.Web.Mail;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Providers;
-using RalroRen.Web.Reports;
 
 namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    internal sealed partial record MaterializedInvoiceSave(
-        InvoiceDraftSnapshot Snapshot,
-        IReadOnlyDictionary<long, long> NativeIds);
-
     /// <summary>
     /// Cached lookup suggestions for one scope, prompt and query; Rows are valid only until
     /// Expires, and ValuesIdentity ties them to the field values they were computed from.

@@ -3,7 +3,7 @@ using RalroRen.Web.Pascal;
 
 namespace RalroRen.Web.Forms;
 
-public sealed partial class FormService(IConfiguration configuration)
+public sealed partial class FormService
 {
     /// <summary>
     /// A child-table read waiting to continue; Expires bounds how long it is kept.

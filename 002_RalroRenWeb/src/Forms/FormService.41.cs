@@ -2,8 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Nodes;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Platform;
-using RalroRen.Web.Sql;
 
 namespace RalroRen.Web.Forms;
 
@@ -138,6 +136,4 @@ public sealed partial class FormService
         DiscountPaymentBaseline Payments,
         DiscountWarehouse Warehouse
     );
-
-    private sealed partial record DiscountCompensation(string Digest, decimal Posted);
 }

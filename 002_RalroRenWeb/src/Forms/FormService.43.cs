@@ -2,8 +2,6 @@ using System.Data.Common;
 using System.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Security;
-using RalroRen.Web.Transfer;
 namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService

@@ -10,13 +10,6 @@ public sealed partial class FormService
         public bool CompanyWithoutPrimaryKey { get; init; }
     }
 
-    private sealed partial record DiscountWarehouse(
-        string[] Header,
-        Dictionary<long, string[]> Positions,
-        FormService.DiscountIssue[] Issues,
-        FormService.DiscountAllocation[] Allocations,
-        decimal Rate);
-
     /// <summary>
     /// Expires and Lifetime bound how long a pending selection stays usable.
     /// </summary>

@@ -3,17 +3,11 @@ using System.Data.Common;
 using System.Text.Json;
 using System.Xml.Linq;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Infrastructure;
-using RalroRen.Web.Jet;
 using RalroRen.Web.Modules;
 using FirebirdSql.Data.FirebirdClient;
 using MySqlConnector;
-using RalroRen.Web.Security;
-using RalroRen.Web.Filters;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Hosting;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Scanning;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace RalroRen.Web.Forms;

@@ -1,9 +1,7 @@
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Metadata;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Permissions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
 using System.Data.Common;
@@ -14,12 +12,6 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed class ChildSourcePending
-    {
-        public long? Source { get; set; }
-        public Dictionary<string, string> Scripts { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    }
-
     private Func<DbConnection, DbTransaction, ConnectionInfo, CancellationToken, Task<AdditionalFieldsState>> AdditionalFieldsStateReader(FormSessions.Lease lease, LicenseStatus? license)
     {
         return async (c, tx, info, token) =>

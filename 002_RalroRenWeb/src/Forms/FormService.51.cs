@@ -5,11 +5,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Files;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Services;
 namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {

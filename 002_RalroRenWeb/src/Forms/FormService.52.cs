@@ -70,10 +70,6 @@ public sealed partial class FormService
         return await RecordChangeHistory.ReadAsync(c, tx, info.Database, reference.Table, sourceId, request.Offset, token);
     }
 
-    private static bool IsFormTable(XElement table, FormSessions.Lease lease)
-        => (string?)table.Attribute("name") == lease.Plan.Form.Table
-            && ((string?)table.Attribute("idname") ?? "default") == lease.Plan.Form.Variant;
-
     private static void ApplyRequestValues(FormChecklistRequest request, PascalExecutionContext context)
     {
         // Null request values are stored as empty strings, overwriting any existing entry of the

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Data.Common;
 using RalroRen.Web.Database;
-using RalroRen.Web.Hooks;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Printing;

@@ -2,15 +2,11 @@ using System.Buffers.Binary;
 using System.Data.Common;
 using System.Globalization;
 using System.Security.Cryptography;
-using RalroRen.Web.Configurations;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Desktop;
-using RalroRen.Web.Goods;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Security;
 using Microsoft.AspNetCore.Http;
 using MySqlConnector;
 

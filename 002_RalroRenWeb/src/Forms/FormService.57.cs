@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Globalization;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
-using RalroRen.Web.Authentication;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Modules;

@@ -9,7 +9,6 @@ using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
-using RalroRen.Web.Update;
 
 namespace RalroRen.Web.Forms;
 

@@ -7,43 +7,23 @@ using System.Text.Json;
 using System.Threading;
 using AngleSharp;
 using MailKit.Net.Smtp;
-using RalroRen.Web.AdHoc;
-using RalroRen.Web.Api;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Configuration;
 using RalroRen.Web.Database;
-using RalroRen.Web.Database.Layout;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Email;
-using RalroRen.Web.Export;
-using RalroRen.Web.Fiscal;
-using RalroRen.Web.GeneratorySql;
-using RalroRen.Web.GeneratorySql.Entities;
-using RalroRen.Web.Import;
-using RalroRen.Web.Identity;
-using RalroRen.Web.Infrastructure;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Mail;
-using RalroRen.Web.Mcp;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Pascal.Native;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Print;
-using RalroRen.Web.Reference;
-using RalroRen.Web.Scripts;
-using RalroRen.Web.Sources;
-using RalroRen.Web.Validation;
 using MySqlConnector;
 using ZXing.Common;
 using ZXing.Datamatrix;
 using ZXing.PDF417;
 using ZXing.QrCode;
 using Connection = MySqlConnector.MySqlConnection;
-using RalroRen.Web.Database.Initialization;
 namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
-    public async Task<NavigationContextResult> RunChildContextAsync(
+    internal async Task<NavigationContextResult> RunChildContextAsync(
         DbConnection c,
         DbTransaction tx,
         ConnectionInfo info,

@@ -3,16 +3,10 @@ using System.Text;
 using System.Text.Json;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
-using RalroRen.Web.Application;
-using RalroRen.Web.ArchiveAccess;
-using RalroRen.Web.EntityNavigation;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Localization;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.RecordFormatting;
-using RalroRen.Web.Update;
 
 namespace RalroRen.Web.Forms;
 

@@ -1,19 +1,15 @@
 namespace RalroRen.Web.Forms;
 
 using System.Data.Common;
-using RalroRen.Web.CallCenter;
 using RalroRen.Web.Creator;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Importer;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Security;
-using RalroRen.Web.Web;
 
 public sealed partial class FormService
 {

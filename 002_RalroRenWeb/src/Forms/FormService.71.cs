@@ -1,10 +1,7 @@
 using System.Data.Common;
 using System.Globalization;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Capture;
-using RalroRen.Web.Core;
 using RalroRen.Web.Database;
-using RalroRen.Web.Database.Legacy;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;
 namespace RalroRen.Web.Forms;

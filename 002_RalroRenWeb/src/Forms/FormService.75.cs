@@ -7,7 +7,6 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Security;
 
 namespace RalroRen.Web.Forms;
 

@@ -5,12 +5,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Xml.XPath;
-using RalroRen.Web.Attributes;
-using RalroRen.Web.Business;
-using RalroRen.Web.Companies;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Integrations.Excel;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 

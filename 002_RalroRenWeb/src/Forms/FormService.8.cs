@@ -10,9 +10,7 @@ using System.Xml;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.HtmlTemplates;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Security;
 
 namespace RalroRen.Web.Forms;
 

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Meteoryt.CalcEngine;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;

@@ -5,9 +5,7 @@ using MySqlConnector;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Mail;
-using RalroRen.Web.Http;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.PhoneLogs;
 using RalroRen.Web.Printing;
 
 namespace RalroRen.Web.Forms;

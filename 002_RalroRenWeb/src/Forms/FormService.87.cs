@@ -8,13 +8,10 @@ using System.Text.Json.Nodes;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Menu;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Reports;
 using RalroRen.Web.Printing;
-using RalroRen.Web.Runtime;
 
 namespace RalroRen.Web.Forms;
 

@@ -7,11 +7,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Navigation.Contexts;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Platform;
 
 namespace RalroRen.Web.Forms;
 

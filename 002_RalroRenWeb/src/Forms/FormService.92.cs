@@ -6,7 +6,6 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Operations;
 using RalroRen.Web.Pascal;
 using MySqlConnector;
 

@@ -6,7 +6,6 @@ using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Mail;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Security;
 
 namespace RalroRen.Web.Forms;
 

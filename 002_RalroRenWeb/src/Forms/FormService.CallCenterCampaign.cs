@@ -1,13 +1,8 @@
 using System.Data;
 using System.Data.Common;
-using RalroRen.Web.Commerce;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Infrastructure;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Messaging;
-using RalroRen.Web.Messaging.Mail;
-using RalroRen.Web.Messaging.Sms;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Printing;
 using System.Security.Cryptography;

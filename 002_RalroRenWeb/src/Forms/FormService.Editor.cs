@@ -9,7 +9,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    public async Task<bool> DeleteCurrentEditorChildDraftAsync(SourceFormDraft draft, SourceModule module, SourceTableDeclaration table, EngineRunLimits runs, Action<string, object[]> callbacks, FormSessionScope scope, FormSessions.Lease lease, FormRequest request, SourceTableDeclaration source, FormViewData parent, RalroRen.Web.Licensing.LicenseStatus license, DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
+    internal async Task<bool> DeleteCurrentEditorChildDraftAsync(SourceFormDraft draft, SourceModule module, SourceTableDeclaration table, EngineRunLimits runs, Action<string, object[]> callbacks, FormSessionScope scope, FormSessions.Lease lease, FormRequest request, SourceTableDeclaration source, FormViewData parent, RalroRen.Web.Licensing.LicenseStatus license, DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
     {
         await RequireDraftSourceAsync(lease, draft, source, parent, c, tx, info, license, token);
         IReadOnlyList<long> existingRows = await MaterializeFormDraftAsync(draft, c, tx, info, license, token);

@@ -9,27 +9,14 @@ using FirebirdSql.Data.FirebirdClient;
 using MySqlConnector;
 using System.Data.Common;
 using Microsoft.AspNetCore.Mvc;
-using RalroRen.Web.Api;
-using RalroRen.Web.Configuration;
-using RalroRen.Web.Content;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
-using RalroRen.Web.Decimals;
-using RalroRen.Web.Documents;
-using RalroRen.Web.Localization;
 using RalroRen.Web.Mail;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Reports;
-using RalroRen.Web.Security;
-using RalroRen.Web.Phone;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Triggers;
-using RalroRen.Web.Updates;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Users;
-using RalroRen.Web.Setup;
 
 namespace RalroRen.Web.Forms;
 

@@ -1,16 +1,11 @@
 using System.Linq;
 using System.Text.Json;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Barcode;
-using RalroRen.Web.Cepik;
 using RalroRen.Web.Database;
-using RalroRen.Web.Files;
-using RalroRen.Web.Files.Addressing;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Providers;
 
 namespace RalroRen.Web.Forms;
 

@@ -5,7 +5,6 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using static RalroRen.Web.Forms.SelectionQuery;
 
 namespace RalroRen.Web.Forms;
 
@@ -15,7 +14,7 @@ public sealed partial class FormService
     /// Owns server-rendered rows, fields and pagination for a selection.
     /// Reads a page of source ids or joined keys first, then the display rows for them.
     /// </summary>
-    public async Task<FormSelectionPage> SelectionPage(
+    private async Task<FormSelectionPage> SelectionPage(
         DbConnection c, DbTransaction tx, ConnectionInfo info,
         FormSelectionRequest request, SelectionDefinition target, FormSessionScope scope,
         PascalExecutionContext context, CancellationToken ct,

@@ -1,4 +1,3 @@
-using RalroRen.Web.Csv;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 

@@ -3,14 +3,12 @@ using System.Data.Common;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RalroRen.Web.Areas;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Periods;
 
 namespace RalroRen.Web.Forms;
 
