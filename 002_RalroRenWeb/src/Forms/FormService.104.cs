@@ -80,7 +80,7 @@ public sealed partial class FormService
         SourceChildPreviewRequest request, FormSessions.Lease lease, RalroRen.Web.Licensing.LicenseStatus? license,
         bool continueWithRead, CancellationToken ct)
     {
-        using var trace = Diagnostics.OperationTrace.Measure("form.child-initialize");
+        using var trace = RalroRen.Web.Diagnostics.OperationTrace.Measure("form.child-initialize");
         var scope = lease.Scope;
         var parentId = scope.RecordId;
         var key = scope.FormKey;
@@ -89,8 +89,8 @@ public sealed partial class FormService
         var source = lease.Plan.Layout.ShowTables
             .SingleOrDefault(table => table.Name.Equals(request.SourceTable, StringComparison.OrdinalIgnoreCase))
             ?? throw new ApiException(404, "child_table_missing", "Nie znaleziono tabeli podrzędnej.");
-        Diagnostics.OperationTrace.Form(module, key);
-        Diagnostics.OperationTrace.Source(source.Name);
+        RalroRen.Web.Diagnostics.OperationTrace.Form(module, key);
+        RalroRen.Web.Diagnostics.OperationTrace.Source(source.Name);
         var hasRelatedSource = source.Adapter == "source-read"
             && parentId == "0"
             && source.ParentLink?.DraftRead != null
@@ -119,7 +119,7 @@ public sealed partial class FormService
             throw new ApiException(422, "child_initialize_script",
                 $"foninitialize wymaga jednego jawnego skryptu src tabeli: {source.Name}");
         }
-        using var read = Diagnostics.OperationTrace.Measure("form.child-initialize-source");
+        using var read = RalroRen.Web.Diagnostics.OperationTrace.Measure("form.child-initialize-source");
         // The form XML is read again and compared with the XML captured in the plan, so a script
         // is never run against a layout that changed on disk after the form was opened.
         if (!XNode.DeepEquals(lease.Plan.Source, _moduleConfig.ReadFormConfig(lease.Plan.Form)))
@@ -176,7 +176,7 @@ public sealed partial class FormService
         PascalExecutionContext? selectionParentContext = null;
         if (prepared.HookSignatures.ContainsKey("foninitialize"))
         {
-            using var hook = Diagnostics.OperationTrace.Measure("form.child-initialize-hook");
+            using var hook = RalroRen.Web.Diagnostics.OperationTrace.Measure("form.child-initialize-hook");
             ChildMenuSource(lease, request.SourceIdentity, true, false, lease.Plan.Layout);
             ReceiveRelatedValues(lease, request.Values);
             // The warehouse document list of 03_magazyn runs under Serializable isolation; all

@@ -305,6 +305,6 @@ public sealed partial class FormService
     /// Only digits are accepted, with no sign or whitespace. The id must be at least 1, or at least
     /// 0 when allowNew permits the new-record id 0.
     /// </summary>
-    private static void ValidateId(string id, bool allowNew) { if (!long.TryParse(id, NumberStyles.None, CultureInfo.InvariantCulture, out long value) || value < (allowNew ? 0 : 1)) throw new ApiException(400, "invalid_id", "Podaj poprawny identyfikator rekordu."); }
+    private static void ValidateId(string id, bool allowNew = false) { if (!long.TryParse(id, NumberStyles.None, CultureInfo.InvariantCulture, out long value) || value < (allowNew ? 0 : 1)) throw new ApiException(400, "invalid_id", "Podaj poprawny identyfikator rekordu."); }
     private static bool ManagedEditor(string editor) => SourceScalarEditors.Managed(editor);
 }

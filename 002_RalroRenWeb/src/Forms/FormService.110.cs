@@ -16,7 +16,7 @@ public sealed partial class FormService
         CancellationToken ct,
         SourceOpeningDialogs.Job job)
     {
-        ValidateId(id, allowTransient: false);
+        ValidateId(id, allowNew: false);
         _modalFlows.RequireIdle(request.SessionId);
         var databaseStatus = await _database.GetStatusAsync(ct).ConfigureAwait(false);
         var scope = FormSessionScope.From(databaseStatus, module, key, id);

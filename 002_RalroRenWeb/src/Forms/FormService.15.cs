@@ -13,7 +13,7 @@ public sealed partial class FormService
 {
     public async Task<object> StageSourceFileAsync(string module, string key, string id, string sessionId, IFormFile? file, CancellationToken ct)
     {
-        ValidateId(id, allowZero: true);
+        ValidateId(id, allowNew: true);
         var license = await RequireLicense(ct);
         var d = await rao.GetStatusAsync(ct);
         var scope = FormSessionScope.From(d, module, key, id);

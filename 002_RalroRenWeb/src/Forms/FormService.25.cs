@@ -1,4 +1,5 @@
 using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;
 using System.Data;
@@ -56,7 +57,7 @@ public sealed partial class FormService
 			+ ".`dk_faktury_pr` WHERE id_dokumentu=@invoice AND IFNULL(typ,0) IN (0,9) AND id IN ("
 			+ string.Join(',', ids.Select(id => id.ToString(CultureInfo.InvariantCulture))) + ") ORDER BY id"))
 		{
-			Providers.BusinessDb.AddWithValue(load.Parameters, "@invoice", after.RecordId);
+			BusinessDb.AddWithValue(load.Parameters, "@invoice", after.RecordId);
 			await using var reader = await load.ExecuteReaderAsync(ct);
 			while (await reader.ReadAsync(ct)) rows.Add(reader.GetInt64(0).ToString(CultureInfo.InvariantCulture));
 		}
@@ -327,7 +328,7 @@ public sealed partial class FormService
 		await using var duplicate = DatabaseSession.Command(connection, transaction,
 			$"SELECT id FROM {table} WHERE id_paragon_fkt=@receipt AND id_dt=0 AND id_dl<>4\n"
 			+ "    AND COALESCE(row_status,0)>=0 LIMIT 1 FOR UPDATE");
-		Providers.BusinessDb.AddWithValue(duplicate.Parameters, "@receipt", id);
+		BusinessDb.AddWithValue(duplicate.Parameters, "@receipt", id);
 		if (await duplicate.ExecuteScalarAsync(ct) is not null)
 			throw new ApiException(422, "receipt_return_invoice_link",
 				"Paragon jest powiązany z fakturą. Rozlicz zwrot na powiązanej fakturze.")
@@ -418,8 +419,8 @@ public sealed partial class FormService
 			"SELECT id FROM " + table + " WHERE id_paragon_fkt=@receipt AND id<>@id\n"
 			+ "    AND id_dt=0 AND id_dl<>4 AND COALESCE(row_status,0)>=0 LIMIT 1 FOR UPDATE"))
 		{
-			Providers.BusinessDb.AddWithValue(duplicate.Parameters, "@receipt", receiptId);
-			Providers.BusinessDb.AddWithValue(duplicate.Parameters, "@id", id);
+			BusinessDb.AddWithValue(duplicate.Parameters, "@receipt", receiptId);
+			BusinessDb.AddWithValue(duplicate.Parameters, "@id", id);
 			if (await duplicate.ExecuteScalarAsync(ct) is not null)
 				throw ReceiptLinkFailure("Do tego paragonu odwołuje się już inny dokument.");
 		}

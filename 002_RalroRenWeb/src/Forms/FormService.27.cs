@@ -484,7 +484,7 @@ public sealed partial class FormService
                     Cancellation = token,
                     SourceScannerTransport = true,
                     EntryFailureObserver =
-                        Diagnostics.ErrorPascalInvocations.Attach
+                        RalroRen.Web.Diagnostics.ErrorPascalInvocations.Attach
                 };
                 SourceNavigationFormIdentity.BindParentValue(
                     context,

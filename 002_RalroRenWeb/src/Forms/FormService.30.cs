@@ -1,6 +1,7 @@
 namespace RalroRen.Web.Forms;
 
 using Database;
+using Database.Providers;
 using RalroRen.Web.Pascal;
 using Navigation;
 using System.Data.Common;
@@ -24,7 +25,7 @@ public sealed partial class FormService
             .Select(DatabaseSession.Identifier).ToArray();
         var bound = compiled.Read.Bind(lease.Scope.RecordId, lease.Context);
         await using var command = DatabaseSession.Command(c,tx,"");
-        foreach(var parameter in bound.Parameters)Providers.BusinessDb.AddWithValue(
+        foreach(var parameter in bound.Parameters)BusinessDb.AddWithValue(
             command.Parameters,parameter.Name,parameter.Value);
         List<string> predicates = [];
         for(int r=0;r<request.SelectedIds.Count;r++){
@@ -39,7 +40,7 @@ public sealed partial class FormService
             for(int i=0;i<keys.Length;i++){
                 string name = $"@label_{r}_{i}";
                 columns[i]=keys[i]+" <=> "+name;
-                Providers.BusinessDb.AddWithValue(command.Parameters,name,
+                BusinessDb.AddWithValue(command.Parameters,name,
                     selectedKey[i]==0?DBNull.Value:selectedKey[i]);
             }
             predicates.Add("("+string.Join(" AND ",columns)+")");
@@ -99,7 +100,7 @@ public sealed partial class FormService
         // LIKE uses '=' as its escape character, so '=' is doubled first and then '%' and '_' are
         // prefixed with '='; for example "a_b%" is bound as "%a=_b=%%", and doing the '='
         // replacement later would double the escapes just added.
-        if(search.Length>0&&compiled.SearchColumns.Count>0)Providers.BusinessDb.AddWithValue(command.Parameters,"@g5_selection_search",
+        if(search.Length>0&&compiled.SearchColumns.Count>0)BusinessDb.AddWithValue(command.Parameters,"@g5_selection_search",
             "%"+search.Replace("=","==")
             .Replace("%","=%")
             .Replace("_","=_")+"%");
@@ -152,13 +153,13 @@ public sealed partial class FormService
         if(requestedKeyCount<1||requestedKeyCount>200)throw SelectionUnsupported();
         string parameters=string.Join(',',ids.Select((_,i)=>"@g5_selection_id"+i));
         HashSet<string> found=new();
-        await using(var command=Providers.BusinessDb.Command("SELECT DISTINCT "+DatabaseSession.Identifier(SelectionIdentity)+
+        await using(var command=BusinessDb.Command("SELECT DISTINCT "+DatabaseSession.Identifier(SelectionIdentity)+
             " FROM ("+bound.Sql+") AS g5_selection_source WHERE "+
             DatabaseSession.Identifier(SelectionIdentity)+" IN ("+parameters+")",c,tx,30))
         {
-            foreach(var parameter in bound.Parameters)Providers.BusinessDb.AddWithValue(
+            foreach(var parameter in bound.Parameters)BusinessDb.AddWithValue(
                 command.Parameters,parameter.Name,parameter.Value);
-            for(int i=0;i<ids.Length;i++)Providers.BusinessDb.AddWithValue(
+            for(int i=0;i<ids.Length;i++)BusinessDb.AddWithValue(
                 command.Parameters,"@g5_selection_id"+i,ids[i]);
             await using var rows=await command.ExecuteReaderAsync(ct);
             while(await rows.ReadAsync(ct))found.Add(RalroRen.Web.Database.SqlTextValue.Value(
@@ -169,14 +170,14 @@ public sealed partial class FormService
         if(found.Count!=ids.Length||ids.Any(id=>!found.Contains(id)))throw new ApiException(404,
             "form_selection_row","Co najmniej jeden rekord nie należy już do źródłowej listy.");
         // Revalidate and lock the selected owner rows inside the transaction.
-        await using var locked=Providers.BusinessDb.Command(
+        await using var locked=BusinessDb.Command(
             "SELECT id FROM "+DatabaseSession.Identifier(info.Database)+"."+DatabaseSession.Identifier(target.Table)+
             " WHERE id IN (SELECT "+DatabaseSession.Identifier(SelectionOwnerIdentity)+
             " FROM ("+bound.Sql+") AS g5_selection_owners WHERE "+
             DatabaseSession.Identifier(SelectionIdentity)+" IN ("+parameters+")) FOR UPDATE",c,tx,30);
-        foreach(var parameter in bound.Parameters)Providers.BusinessDb.AddWithValue(
+        foreach(var parameter in bound.Parameters)BusinessDb.AddWithValue(
             locked.Parameters,parameter.Name,parameter.Value);
-        for(int i=0;i<ids.Length;i++)Providers.BusinessDb.AddWithValue(
+        for(int i=0;i<ids.Length;i++)BusinessDb.AddWithValue(
             locked.Parameters,"@g5_selection_id"+i,ids[i]);
         // Consume the lock cursor completely.
         await using var reader=await locked.ExecuteReaderAsync(ct);

@@ -115,7 +115,7 @@ public sealed partial class FormService
         string id, DbConnection c, DbTransaction tx, ConnectionInfo info, LicenseStatus license,
         CancellationToken ct)
     {
-        ValidateId(id, allowZero: false);
+        ValidateId(id, allowNew: false);
         var key = EffectiveFormKey("dk_firmy:idfirma", license);
         var target = ran.ForModule("02_dane_kontaktowe").SingleOrDefault(form => form.Key == key) ??
             throw new ApiException(422, "form_open_unsupported_target",
@@ -254,7 +254,7 @@ public sealed partial class FormService
     public async Task<FormUsersListState> UsersListAsync(string module, string key, string id,
         FormUsersListRequest request, CancellationToken ct)
     {
-        ValidateId(id, allowZero: true);
+        ValidateId(id, allowNew: true);
         if (request.Values == null || request.Action is not ("read" or "add" or "remove"))
             throw new ApiException(400, "userslist_request", "Nieprawidłowa operacja listy wykonawców.");
         var license = await RequireLicense(ct);

@@ -2,6 +2,7 @@ using System.Data;
 using System.Data.Common;
 using System.Text.Json;
 using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
@@ -125,7 +126,7 @@ public sealed partial class FormService
                 "ORDER BY r.id FOR UPDATE"))
             {
                 for (int index = 0; index < ids.Length; index++)
-                    Providers.BusinessDb.AddWithValue(select.Parameters, parameters[index], ids[index]);
+                    BusinessDb.AddWithValue(select.Parameters, parameters[index], ids[index]);
                 await using var reader = await select.ExecuteReaderAsync(token);
                 while (await reader.ReadAsync(token))
                     contacts.Add(RowId(reader.GetInt64(0)), RowId(reader.GetInt64(1)));
@@ -150,12 +151,12 @@ public sealed partial class FormService
                 "INSERT INTO " + qualified +
                 " (id_kampanii,a_id,id_pracownika,id_opiekun,add_id_users,add_time) " +
                 "VALUES (@campaign,@contact,@employee,@user,@user,CURRENT_TIMESTAMP)");
-            Providers.BusinessDb.AddWithValue(exists.Parameters, "@campaign", scope.RecordId);
-            Providers.BusinessDb.AddWithValue(insert.Parameters, "@campaign", scope.RecordId);
-            Providers.BusinessDb.AddWithValue(insert.Parameters, "@user", scope.UserId);
-            var existing = Providers.BusinessDb.AddWithValue(exists.Parameters, "@contact", "0");
-            var contact = Providers.BusinessDb.AddWithValue(insert.Parameters, "@contact", "0");
-            var person = Providers.BusinessDb.AddWithValue(insert.Parameters, "@employee", "0");
+            BusinessDb.AddWithValue(exists.Parameters, "@campaign", scope.RecordId);
+            BusinessDb.AddWithValue(insert.Parameters, "@campaign", scope.RecordId);
+            BusinessDb.AddWithValue(insert.Parameters, "@user", scope.UserId);
+            var existing = BusinessDb.AddWithValue(exists.Parameters, "@contact", "0");
+            var contact = BusinessDb.AddWithValue(insert.Parameters, "@contact", "0");
+            var person = BusinessDb.AddWithValue(insert.Parameters, "@employee", "0");
             // Several selected rows can resolve to the same contact, for example two employees of
             // one client, so grouping by contact id inserts at most one campaign row per contact.
             // Ordinal key ordering gives a fixed insert order.
@@ -176,7 +177,7 @@ public sealed partial class FormService
                 await insert.ExecuteNonQueryAsync(token);
                 await LegacyRecordAudit.RecordAsync(
                     connection, transaction, info.Database, watermark, rao.AdministrationUser,
-                    scope.BranchId, CampaignClients, RowId(Providers.BusinessDb.InsertedId(insert)),
+                    scope.BranchId, CampaignClients, RowId(BusinessDb.InsertedId(insert)),
                     LegacyChildActions.Variant(source, null),
                     newRecord: true, false, token);
                 count++;
@@ -264,8 +265,8 @@ public sealed partial class FormService
             await using var update = DatabaseSession.Command(connection, transaction,
                 $"UPDATE {DatabaseSession.Identifier(info.Database)}.{DatabaseSession.Identifier(table)} " +
                 $"SET {DatabaseSession.Identifier(relation)}=@owner WHERE id=@row");
-            Providers.BusinessDb.AddWithValue(update.Parameters, "@owner", scope.RecordId);
-            var rowId = Providers.BusinessDb.AddWithValue(update.Parameters, "@row", "0");
+            BusinessDb.AddWithValue(update.Parameters, "@owner", scope.RecordId);
+            var rowId = BusinessDb.AddWithValue(update.Parameters, "@row", "0");
             foreach (string selectedId in selectedIds)
             {
                 // Each row is read again under the current permissions. A row that cannot be read
@@ -308,8 +309,8 @@ public sealed partial class FormService
         string qualified = DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(table);
         await using var update = DatabaseSession.Command(connection, transaction,
             $"UPDATE {qualified} SET {column}=0 WHERE id=@row AND {column}=@owner");
-        Providers.BusinessDb.AddWithValue(update.Parameters, "@owner", scope.RecordId);
-        var rowId = Providers.BusinessDb.AddWithValue(update.Parameters, "@row", "0");
+        BusinessDb.AddWithValue(update.Parameters, "@owner", scope.RecordId);
+        var rowId = BusinessDb.AddWithValue(update.Parameters, "@row", "0");
         foreach (string id in rows.Keys)
         {
             rowId.Value = id;

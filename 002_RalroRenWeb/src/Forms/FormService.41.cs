@@ -9,6 +9,7 @@ public sealed partial class FormService
 {
     private sealed partial record TemplateQuery
     {
+        private IReadOnlyDictionary<string, string> aqdi = Legend;
         public IReadOnlyDictionary<string, string> Legend
         {
             get => aqdi;

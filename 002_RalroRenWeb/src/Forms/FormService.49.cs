@@ -8,6 +8,7 @@ public sealed partial class FormService
 {
     internal sealed partial record ListVirtualWrite
     {
+        private CancellationToken aqlz = Lifetime;
         public CancellationToken Lifetime
         {
             get => aqlz;

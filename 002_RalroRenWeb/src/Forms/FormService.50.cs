@@ -26,7 +26,7 @@ public sealed partial class FormService
             {
                 // A failed write-permission check only turns editing off, so users without write
                 // rights can still read the field state.
-                permissions.RequireWritePermission(permissionContext, info, true);
+                _database.RequireWritePermission(_configuration, info, true);
             }
             catch (ApiException)
             {
@@ -38,7 +38,7 @@ public sealed partial class FormService
             IReadOnlyList<AdditionalFieldPanel> panels = current.SupportsPanelPlacement
                 ? SourceAdditionalFields.PanelChoices(layout, lease.Plan.Layout)
                 : Array.Empty<AdditionalFieldPanel>();
-            state.Panels = panels;
+            state = state with { Panels = panels };
             return state;
         };
     }

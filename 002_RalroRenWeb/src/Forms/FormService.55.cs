@@ -10,7 +10,7 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     private async Task<object> PublishSourceListPrint(
-        FormSessionLease lease,
+        FormSessions.Lease lease,
         string named,
         LegacyFormShowTable source,
         FormSessionScope scope,

@@ -27,7 +27,7 @@ public sealed partial class FormService
         DbConnection c,
         DbTransaction tx,
         ConnectionInfo info,
-        FormSessionLease lease,
+        FormSessions.Lease lease,
         SourceNavigationFormIdentity source,
         SourceNavigationAction action,
         NavigationContextActionRequest request,

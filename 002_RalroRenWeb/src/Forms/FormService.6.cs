@@ -25,7 +25,7 @@ public sealed partial class FormService
         ChildImportRequest request,
         CancellationToken ct)
     {
-        ValidateId(parentId, allowZero: true);
+        ValidateId(parentId, allowNew: true);
         var license = await RequireLicense(ct) ?? throw new ApiException(
             StatusCodes.Status403Forbidden,
             "license_required",
@@ -410,7 +410,7 @@ public sealed partial class FormService
             return new ChildInitialization([], []);
         }
 
-        ValidateId(parentId, allowZero: true);
+        ValidateId(parentId, allowNew: true);
         var license = await RequireLicense(ct) ?? throw new ApiException(
             StatusCodes.Status403Forbidden,
             "license_required",

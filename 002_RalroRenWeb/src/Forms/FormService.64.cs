@@ -16,7 +16,7 @@ public sealed partial class FormService
     /// plan, values and field options from what was committed.
     /// </summary>
     public async ValueTask<AdditionalFieldsApplied> WriteAdditionalFieldsAsync(
-        FormSessionLease lease,
+        FormSessions.Lease lease,
         AdditionalFieldsWriteRequest request, CancellationToken token)
     {
         var license = await RequireAdditionalFieldsAsync(lease.LicenseCode, token);

@@ -20,7 +20,7 @@ public sealed partial class FormService
     private async Task<(NavigationItem Resolved, string? RequestedEditId)> RequireFieldSettingsSessionAsync(
         DbConnection c, DbTransaction? tx, ConnectionInfo info, string module, FormFieldSettingsRequest request,
         IReadOnlyList<LegacyFormLayoutField> currentLayout, IReadOnlyList<LegacyFormLayoutField> originalFields,
-        string source, LicenseStatus license, NavigationCatalog menus, FormSessionLease lease, CancellationToken token)
+        string source, LicenseStatus license, NavigationCatalog menus, FormSessions.Lease lease, CancellationToken token)
     {
         await rao.RequireFormScopeAsync(c, tx, info, module, request.Key, request.Id,
             lease.Scope, token);

@@ -19,7 +19,7 @@ public sealed partial class FormService
     /// Builds one record as an XML download. All access, scope and export checks run before any row
     /// data is read, so a refused request never touches the record.
     /// </summary>
-    private async Task<(byte[] Bytes, string FileName)> SourceRecordXmlAsync(DbConnection connection, DbTransaction? tx, ConnectionInfo info, string module, int? key, int? id, string? scope, FormDefinition form, FormSessionLease lease, FormSessionLease? parentLease, ApplicationStatus status, LicenseGate.Snapshot? license, FormRecordXmlRequest request, CancellationToken token)
+    private async Task<(byte[] Bytes, string FileName)> SourceRecordXmlAsync(DbConnection connection, DbTransaction? tx, ConnectionInfo info, string module, int? key, int? id, string? scope, FormDefinition form, FormSessions.Lease lease, FormSessions.Lease? parentLease, ApplicationStatus status, LicenseGate.Snapshot? license, FormRecordXmlRequest request, CancellationToken token)
     {
         await rao.RequireFormScopeAsync(connection, tx, info, module, key, id, scope, token);
         await RequireSourceViewContextAsync(lease.Context, form, connection, tx, info, token, false);

@@ -12,7 +12,7 @@ public sealed partial class FormService
     {
         // Zero is allowed here because a parent of "0" means an unsaved document whose child list
         // lives in the session draft.
-        ValidateId(parentId, allowZero: true);
+        ValidateId(parentId, allowNew: true);
         // Offsets outside 0 to 5000 are rejected before any licence or session work.
         if (request.Offset is < 0 or > 5000) throw new ApiException(400, "child_page_invalid", "Niepoprawna strona listy.");
         var license = await RequireLicense(ct);
@@ -148,7 +148,7 @@ public sealed partial class FormService
             string, IReadOnlyList<string>, CancellationToken, Task<T>> read, CancellationToken ct)
     {
         // Zero is refused because attachments can only be read for rows of a saved parent.
-        ValidateId(parentId, allowZero: false);
+        ValidateId(parentId, allowNew: false);
         var ids = NavigationAttachmentArchiveRequest.ValidateSelection(request.SelectedIds);
         var license = await RequireLicense(ct);
         // Read-only licences may not download or mail attachments, even though the same licence

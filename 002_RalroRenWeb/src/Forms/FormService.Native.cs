@@ -25,7 +25,7 @@ public sealed partial class FormService
     {
         if (request?.Values is null || !FormCatalog.ValidIdentifier(request.Field))
             throw new ApiException(400, "field_action_request", "Nieprawidłowe żądanie przycisku pola.");
-        ValidateId(id, allowTransient: true);
+        ValidateId(id, allowNew: true);
         LicenseStatus? license = await RequireLicense(ct).ConfigureAwait(false);
         var databaseStatus = await _database.GetStatusAsync(ct).ConfigureAwait(false);
         var scope = FormSessionScope.From(databaseStatus, module, key, id);

@@ -18,7 +18,7 @@ public sealed partial class FormService
         string id,
         System.Threading.CancellationToken ct)
     {
-        using var diagnostic = Diagnostics.XmlDiagnosticContext.Bind(target.PredicateSource);
+        using var diagnostic = RalroRen.Web.Diagnostics.XmlDiagnosticContext.Bind(target.PredicateSource);
         // Access and selection conditions are checked before any row is read, so a rejected
         // selection never reaches the database query.
         var scope = await RequireSelectionAccess(c, tx, info, target, ct);
@@ -226,7 +226,7 @@ public sealed partial class FormService
         var target = SelectionTarget(selection, license, request.Tab, false);
         var action = SelectionLabelAction(target)
             ?? throw new ApiException(422, "form_selection_labels", "Ta zakładka nie udostępnia arkusza etykiet produktów.");
-        using var xml = Diagnostics.XmlDiagnosticContext.Bind(target.List.Element("envelope"), target.ListModule,
+        using var xml = RalroRen.Web.Diagnostics.XmlDiagnosticContext.Bind(target.List.Element("envelope"), target.ListModule,
             null, null, null, target.Table);
         var script = runtime.WithHostCapabilities(Navigation.NavigationPascalHost.Capabilities)
             .Prepare(catalog.ResolveScript(target.ListModule, target.List.Element("script")!.Attribute("src")!.Value), [StockLabelFunction])
@@ -265,7 +265,7 @@ public sealed partial class FormService
             {
                 LoginIdentity = new Pascal.PascalLoginIdentity(scope.UserId, scope.BranchId),
                 Cancellation = token,
-                EntryFailureObserver = Diagnostics.ErrorPascalInvocations.Attach
+                EntryFailureObserver = RalroRen.Web.Diagnostics.ErrorPascalInvocations.Attach
             };
             var printHost = new Printing.SourcePrintHost(catalog, target.Form with { Module = target.ListModule },
                 new Pascal.PascalDatabaseHost(c, tx, info, sharedContext, false, token), sharedContext, configuration);

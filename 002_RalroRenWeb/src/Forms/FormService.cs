@@ -108,6 +108,8 @@ public sealed partial class FormService
     private NbpCurrencyHistory? rav => _currencyHistory;
     private FiscalService? raz => _fiscal;
     private ReferenceCurrencyImport? rba => _currencyImport;
+    private FormCatalog _forms => _catalog;
+    private DatabaseSession _access => _database;
     private static bool rcz(string value, out DateTime result) => TryParseLocalTimestamp(value, out result);
     private readonly InvoiceDraftRows _invoiceDrafts = invoiceDrafts;
     private readonly NativeConfirmationSessions _confirmations = new();

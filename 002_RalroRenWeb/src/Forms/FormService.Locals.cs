@@ -1,0 +1,72 @@
+using System.Data.Common;
+using RalroRen.Web.Navigation;
+
+namespace RalroRen.Web.Forms;
+
+public sealed partial class FormService
+{
+    // Local state that the static helpers of FormService.36.cs and FormService.97.cs take by
+    // reference: each holds only the values its helper reads or fills.
+    private struct cow { public HashSet<string> columns; public DbDataReader reader; }
+    private struct cph { public DbDataReader reader; }
+    private struct crk { public DbDataReader reader; }
+    private struct ceq { public DbDataReader reader; }
+    private struct cer { public DbDataReader reader; }
+    private struct cxa { public DbDataReader reader; }
+    private struct crs { public string db; }
+    private struct ctl { public HashSet<string> sources; }
+    private struct ctm { public string schema; }
+    private struct cua { public IReadOnlyDictionary<string, string> contact; }
+    private struct cgb { public List<NavigationContextAction> result; }
+    private struct cgc { public bool enabled; public bool visible; }
+    private struct chn { public IReadOnlyList<object?> arguments; }
+    private struct ctg { public IReadOnlyList<object?> arguments; }
+    private struct cvx { public IReadOnlyList<object?> arguments; }
+    private struct clv { public Dictionary<string, string?> values; }
+    private struct coy { public Dictionary<string, List<string?>> data; }
+    private struct cro { public Func<string, string?> value; }
+    private struct cxx { public FormRecord record; }
+    private struct cwj { public IReadOnlyDictionary<long, StockCorrectionLine> expected; }
+
+    /// <summary>
+    /// The native database object of a form's script host; a context without a native form host
+    /// has none, and asking for it is refused.
+    /// </summary>
+    internal static PascalDatabaseHost NativeDatabase(Pascal.PascalExecutionContext context) => context.Host switch
+    {
+        InvoiceFormPascalHost invoice => invoice.Database,
+        SetupFormPascalHost setup => setup.Database,
+        NavigationPascalHost navigation => navigation.Database,
+        _ => throw new ApiException(422, "form_native_database", "Formularz nie ma natywnej bazy danych skryptu.")
+    };
+
+    /// <summary>
+    /// Fails when a script left native database work unfinished (a mail blacklist move still
+    /// pending), so the caller rolls back instead of saving or returning a result.
+    /// </summary>
+    internal static void RequireCompletedNativeDatabase(Pascal.PascalExecutionContext context)
+    {
+        if (context.Host is InvoiceFormPascalHost or SetupFormPascalHost or NavigationPascalHost)
+            NativeDatabase(context).RequireCompletedMailBlacklist();
+    }
+
+    /// <summary>
+    /// The form key ("table:variant") a licence edition opens: the selected program's
+    /// change_idname rule may swap the variant. Without a licence or a program the key stays.
+    /// </summary>
+    private string EffectiveFormKey(string key, Licensing.LicenseStatus? license)
+    {
+        var separator = key.IndexOf(':');
+        if (license is null || separator < 0 || _programs?.Restrictions is not { } restrictions)
+            return key;
+        var table = key[..separator];
+        return table + ":" + restrictions.ResolveVariant(table, key[(separator + 1)..], license);
+    }
+
+    /// <summary>
+    /// The lifecycle plan of a form, from the shared preparation cache.
+    /// </summary>
+    private PreparedForm Prepare(XmlForm form, IReadOnlyDictionary<string, string>? defaults = null,
+        FormLifecyclePlan? verifiedSnapshot = null, string? parentRelationId = null, bool defaultsFromSource = false)
+        => _preparation.Prepare(form, defaults, verifiedSnapshot, default, parentRelationId, defaultsFromSource);
+}
