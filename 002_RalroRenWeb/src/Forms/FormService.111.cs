@@ -90,7 +90,7 @@ public sealed partial class FormService
         NativeSourceQuestion question;
         // The saved rows are copied below, so unsaved edits on the advance would be missed. This
         // check comes before the question is asked.
-        if (context.Host.Invoke("GetFormChange") is bool changed && changed)
+        if (context.Host.Invoke("GetFormChange", []) is bool changed && changed)
             throw new ApiException(422, "invoice_purchase_advance_unsaved",
                 "Zapisz zmiany na zaliczce przed wystawieniem korekty.")
             { IsValidation = true };

@@ -89,7 +89,7 @@ public sealed partial class FormService
         string basisId = correctionBasis.StartsWith('-') && correctionBasis != "-1" ? correctionBasis[1..] : correctionBasis;
         if (restore) basisId = existingAdvance;
         if (!SourceListRow.ValidPhysical(basisId)) return ManualCorrectionBasisResult.Unhandled;
-        var basis = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, @lock: true, ct);
+        var basis = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, forUpdate: true, ct);
         if (restore)
         {
             // A restore must find the advance still naming this correction in id_korekty; anything
@@ -161,7 +161,7 @@ public sealed partial class FormService
         string id, bool purchase, DbConnection connection, DbTransaction transaction, ConnectionInfo info, CancellationToken ct)
     {
         if (!SourceListRow.ValidPhysical(id)) return;
-        var basis = await ReadRecord(connection, transaction, info.Database, "dk_faktury", id, @lock: true, ct);
+        var basis = await ReadRecord(connection, transaction, info.Database, "dk_faktury", id, forUpdate: true, ct);
         if (purchase ? IsPurchaseAdvanceBasis(basis) : basis?.GetValueOrDefault("koncowa") == "1")
             throw ManualCorrectionBasisFailure(purchase, purchase
                 ? "Wystaw korektę z formularza wybranej zaliczki zakupu, aby zachować jej rozliczenie."
@@ -224,7 +224,7 @@ public sealed partial class FormService
         // not a physical id, or when the basis is not a final invoice.
         if (correction is null || correction.GetValueOrDefault("id_dl") == "6"
             || correction.GetValueOrDefault("id_korektyref") is not { } basisId || !SourceListRow.ValidPhysical(basisId)) return null;
-        var basis = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, @lock: true, ct);
+        var basis = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, forUpdate: true, ct);
         if (basis?.GetValueOrDefault("koncowa") != "1") return null;
         await RequireNoOtherFinalCorrectionAsync(basisId, context.RecordId, connection, transaction, info, ct);
         await RequireFinalCorrectionLineReferencesAsync(basisId, context.RecordId, connection, transaction, info, ct);
@@ -251,7 +251,7 @@ public sealed partial class FormService
         // pointing at itself is rejected.
         if (target is null || target.Module != "04_faktury" || target.FormKey != "dk_faktury:idsprzedazowa"
             || !SourceListRow.ValidPhysical(target.RecordId) || target.RecordId == basisId) throw FinalCorrectionScope();
-        var correction = await ReadRecord(connection, transaction, info.Database, "dk_faktury", target.RecordId, @lock: true, ct);
+        var correction = await ReadRecord(connection, transaction, info.Database, "dk_faktury", target.RecordId, forUpdate: true, ct);
         // The group is detached before the duplicate and line checks run, the reverse of the order
         // used when preparing a save.
         await SeparateFinalCorrectionGroupAsync(target.RecordId, basisId, basis, correction, connection, transaction, info, ct);
@@ -311,7 +311,7 @@ public sealed partial class FormService
         if (await command.ExecuteNonQueryAsync(ct) != 1) throw FinalCorrectionScope();
         // The row is read back to confirm the basis link survived and the group is now empty ("",
         // "0" or null).
-        var updated = await ReadRecord(connection, transaction, info.Database, "dk_faktury", correctionId, @lock: false, ct);
+        var updated = await ReadRecord(connection, transaction, info.Database, "dk_faktury", correctionId, forUpdate: false, ct);
         RequireFinalCorrectionBasis(basisId, basis, updated);
         if (updated.GetValueOrDefault("id_faktury_zal") is not (null or "" or "0")) throw FinalCorrectionScope();
     }
@@ -343,7 +343,7 @@ public sealed partial class FormService
         CancellationToken ct, bool validateMembership = false)
     {
         var balance = await ReadFinalCorrectionBalanceAsync(basisId, connection, transaction, info, ct);
-        var document = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, @lock: true, ct)
+        var document = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, forUpdate: true, ct)
             ?? throw new ApiException(422, "invoice_final_correction_source", $"Nie znaleziono faktury końcowej ID {basisId}.") { IsValidation = true };
         FinalCorrectionAdvanceGroup group;
         // Any 422 from reading the group is raised again under the advance-scope code, keeping

@@ -200,22 +200,22 @@ public sealed partial class FormService
                         StringComparison.OrdinalIgnoreCase)
                     && context.Messages.Count != 0
                     && arguments.Count == 9
-                    && MiscellaneousPascalFunctions.Text(arguments[0]) == "dk_company"
-                    && MiscellaneousPascalFunctions.Text(arguments[1]) == ""
-                    && MiscellaneousPascalFunctions.Text(arguments[2])
+                    && PascalDatabaseHost.Text(arguments[0]) == "dk_company"
+                    && PascalDatabaseHost.Text(arguments[1]) == ""
+                    && PascalDatabaseHost.Text(arguments[2])
                         == Convert.ToString(
                             host.Invoke(
                                 "FirmaInfo",
                                 ["id"]),
                             System.Globalization.CultureInfo.InvariantCulture)
-                    && MiscellaneousPascalFunctions.Text(arguments[3]) == ""
-                    && MiscellaneousPascalFunctions.Text(arguments[4]) is
+                    && PascalDatabaseHost.Text(arguments[3]) == ""
+                    && PascalDatabaseHost.Text(arguments[4]) is
                         ""
                         or "&force_page_left=rozszerzone"
-                    && MiscellaneousPascalFunctions.Text(arguments[5]) == ""
-                    && MiscellaneousPascalFunctions.Text(arguments[6]) == ""
-                    && MiscellaneousPascalFunctions.Text(arguments[7]) == "900"
-                    && MiscellaneousPascalFunctions.Text(arguments[8]) == "900"))
+                    && PascalDatabaseHost.Text(arguments[5]) == ""
+                    && PascalDatabaseHost.Text(arguments[6]) == ""
+                    && PascalDatabaseHost.Text(arguments[7]) == "900"
+                    && PascalDatabaseHost.Text(arguments[8]) == "900"))
             {
                 throw new ApiException(
                     422,
@@ -240,7 +240,7 @@ public sealed partial class FormService
                 info,
                 license,
                 token);
-            if (MiscellaneousPascalFunctions.Text(arguments[4]).Length != 0)
+            if (PascalDatabaseHost.Text(arguments[4]).Length != 0)
             {
                 opened = opened with { InitialPage = "rozszerzone" };
             }

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using RalroRen.Web.Database;
 using RalroRen.Web.Navigation;
 
 namespace RalroRen.Web.Forms;
