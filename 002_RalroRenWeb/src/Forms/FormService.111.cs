@@ -1,10 +1,8 @@
 using System.Data.Common;
 using System.Security.Cryptography;
 using RalroRen.Web.Database;
-using RalroRen.Web.Export;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Invoices;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 
@@ -80,7 +78,7 @@ public sealed partial class FormService
         };
     }
 
-    public async Task<FormOpenCommand?> OpenSourcePurchaseAdvanceCorrectionAsync(
+    private async Task<FormOpenCommand?> OpenSourcePurchaseAdvanceCorrectionAsync(
         bool toZero, PurchaseAdvanceCorrectionBasis basis,
         PascalExecutionContext context, FormSessions.Lease lease,
         DbConnection connection, DbTransaction? transaction,
@@ -92,7 +90,7 @@ public sealed partial class FormService
         NativeSourceQuestion question;
         // The saved rows are copied below, so unsaved edits on the advance would be missed. This
         // check comes before the question is asked.
-        if (context.Host.Invoke("GetFormChange") is bool changed && changed)
+        if (context.Host.Invoke("GetFormChange", []) is bool changed && changed)
             throw new ApiException(422, "invoice_purchase_advance_unsaved",
                 "Zapisz zmiany na zaliczce przed wystawieniem korekty.")
             { IsValidation = true };

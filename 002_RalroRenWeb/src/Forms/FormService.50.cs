@@ -1,9 +1,7 @@
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Metadata;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Permissions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
 using System.Data.Common;
@@ -14,12 +12,6 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed class ChildSourcePending
-    {
-        public long? Source { get; set; }
-        public Dictionary<string, string> Scripts { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    }
-
     private Func<DbConnection, DbTransaction, ConnectionInfo, CancellationToken, Task<AdditionalFieldsState>> AdditionalFieldsStateReader(FormSessions.Lease lease, LicenseStatus? license)
     {
         return async (c, tx, info, token) =>
@@ -34,7 +26,7 @@ public sealed partial class FormService
             {
                 // A failed write-permission check only turns editing off, so users without write
                 // rights can still read the field state.
-                permissions.RequireWritePermission(permissionContext, info, true);
+                _database.RequireWritePermission(_configuration, info, true);
             }
             catch (ApiException)
             {
@@ -46,7 +38,7 @@ public sealed partial class FormService
             IReadOnlyList<AdditionalFieldPanel> panels = current.SupportsPanelPlacement
                 ? SourceAdditionalFields.PanelChoices(layout, lease.Plan.Layout)
                 : Array.Empty<AdditionalFieldPanel>();
-            state.Panels = panels;
+            state = state with { Panels = panels };
             return state;
         };
     }

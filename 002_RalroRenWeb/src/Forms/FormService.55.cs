@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Data.Common;
 using RalroRen.Web.Database;
-using RalroRen.Web.Hooks;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Printing;
@@ -11,7 +10,7 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     private async Task<object> PublishSourceListPrint(
-        FormSessionLease lease,
+        FormSessions.Lease lease,
         string named,
         LegacyFormShowTable source,
         FormSessionScope scope,

@@ -4,15 +4,8 @@ using System.Security.Claims;
 using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
-using RalroRen.Web.Desktop;
-using RalroRen.Web.Dispatchers;
-using RalroRen.Web.Documents;
-using RalroRen.Web.Documents.Id2pdf;
-using RalroRen.Web.Extensions;
-using RalroRen.Web.Legacy;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.Runtime;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.AI;
@@ -27,7 +20,7 @@ public sealed partial class FormService
     private async Task<(NavigationItem Resolved, string? RequestedEditId)> RequireFieldSettingsSessionAsync(
         DbConnection c, DbTransaction? tx, ConnectionInfo info, string module, FormFieldSettingsRequest request,
         IReadOnlyList<LegacyFormLayoutField> currentLayout, IReadOnlyList<LegacyFormLayoutField> originalFields,
-        string source, LicenseStatus license, NavigationCatalog menus, FormSessionLease lease, CancellationToken token)
+        string source, LicenseStatus license, NavigationCatalog menus, FormSessions.Lease lease, CancellationToken token)
     {
         await rao.RequireFormScopeAsync(c, tx, info, module, request.Key, request.Id,
             lease.Scope, token);
