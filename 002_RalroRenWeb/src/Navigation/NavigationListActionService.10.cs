@@ -24,11 +24,11 @@ public sealed partial class NavigationListActionService
     {
         // Only physical header selections are handled here. Requests that carry client-supplied
         // source rows are rejected.
-        if (ocy is null || request.SourceRows is not null)
+        if (formCatalog is null || request.SourceRows is not null)
             throw RelatedXmlFailure("Brak fizycznego kontekstu nagłówków.");
-        XmlForm parent = ocy.ResolveNavigationForm(list.Module, list.Table, list.Table + ":" + list.Variant, _ => true)
+        XmlForm parent = formCatalog.ResolveNavigationForm(list.Module, list.Table, list.Table + ":" + list.Variant, _ => true)
             ?? throw RelatedXmlFailure("Brak formularza nagłówka.");
-        LegacyFormLayout layout = new LegacyFormLayoutCatalog(ocy).Get(parent.Module, parent.Key);
+        LegacyFormLayout layout = new LegacyFormLayoutCatalog(formCatalog).Get(parent.Module, parent.Key);
         SourceRelatedXmlUpdate[] plans = action.SqlStatements.Select(sql => SourceRelatedXmlUpdate.Read(sql)
             ?? throw RelatedXmlFailure("Niepoprawny plan UPDATE.")).ToArray();
         var grouped = plans.GroupBy(plan => (plan.Table, plan.Relation)).ToArray();
@@ -51,7 +51,7 @@ public sealed partial class NavigationListActionService
             // Bind the actual predicate to permitted ids in the target table before every read
             // and write; non-transactional/admin or unpermitted targets fail atomically.
             await FormService.RequireTransactionalTable(c, tx, info.Database, table, ct);
-            await ocs.RequireTableAllowedAsync(table, ct, true);
+            await database.RequireTableAllowedAsync(table, ct, true);
             Dictionary<string, Dictionary<string, string>> snapshot = await RelatedRowsAsync(table, relation);
             // Edit permission is checked in batches of 200 ids over every row in the snapshot. One
             // denied batch stops the whole action before anything is written.
@@ -63,11 +63,11 @@ public sealed partial class NavigationListActionService
             foreach (KeyValuePair<string, Dictionary<string, string>> owner in snapshot)
             {
                 string variant = LegacyChildActions.Variant(source, owner.Value, false);
-                XmlForm childForm = ocy.ResolveNavigationForm(parent.Module, table, table + ":" + variant,
+                XmlForm childForm = formCatalog.ResolveNavigationForm(parent.Module, table, table + ":" + variant,
                     item => item.Physical && item.Table.Equals(table, StringComparison.OrdinalIgnoreCase)
                         && item.Pascal is not null)
                     ?? throw RelatedXmlFailure("Brak definicji pól pozycji " + table + ":" + variant + ".");
-                SourceFormProgramAccess.Require(oct, ocw, license, childForm.Module, new[] { table });
+                SourceFormProgramAccess.Require(configuration, programs, license, childForm.Module, new[] { table });
                 forms.TryAdd((table, owner.Key), childForm);
                 var childFields = MenuWriteFields(childForm.Fields.Where(field => field.Persist).Select(field => field.Name))
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -80,7 +80,7 @@ public sealed partial class NavigationListActionService
             }
             // An empty snapshot falls back to the default variant's form, so plans are still
             // validated when there are no rows.
-            fields ??= MenuWriteFields((ocy.ResolveNavigationForm(parent.Module, table,
+            fields ??= MenuWriteFields((formCatalog.ResolveNavigationForm(parent.Module, table,
                         table + ":" + LegacyChildActions.Variant(source, null, false),
                         item => item.Physical && item.Table.Equals(table, StringComparison.OrdinalIgnoreCase)
                             && item.Pascal is not null)
@@ -124,7 +124,7 @@ public sealed partial class NavigationListActionService
             foreach (string id in before.Keys)
             {
                 XmlForm childForm = forms[(relation.Table, id)];
-                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, watermark, ocs.AdministrationUser, actor.BranchId,
+                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, watermark, database.AdministrationUser, actor.BranchId,
                     relation.Table, id, childForm.Variant, false, true, ct);
             }
         }
@@ -189,16 +189,16 @@ public sealed partial class NavigationListActionService
                     "Token odpowiedzi został już użyty dla innego polecenia lub wyboru.", null);
             // Authorization is checked again on every replay, so a remembered result cannot
             // outlive the caller's access.
-            await ocs.AuthorizeResourcePlannerActionAsync(() => ResourcePlannerOrigin(module, menu, planner),
+            await database.AuthorizeResourcePlannerActionAsync(() => ResourcePlannerOrigin(module, menu, planner),
                 request.Command.Scope, request.Command.Fingerprint, ct);
             // A remembered success is a completed budget transaction. Repeating
             // it would require no reservation and would bypass concurrent limits.
             if (prior.Result.Result?.Status == "form")
             {
-                if (odb is null) throw SourceResourcePlannerDefinition.Bad("Nie podłączono serwisu formularzy do planera.");
+                if (forms is null) throw SourceResourcePlannerDefinition.Bad("Nie podłączono serwisu formularzy do planera.");
                 // A replayed form result opens a fresh form snapshot instead of reusing the stored
                 // one. The rest of the remembered result is returned as is.
-                FormRecord formSnapshot = await odb.OpenResourcePlannerFormAsync(module, menu, planner,
+                FormRecord formSnapshot = await forms.OpenResourcePlannerFormAsync(module, menu, planner,
                     new SourceResourcePlannerFormRequest(request.Command.Scope, request.Command.Fingerprint,
                         request.Command.Day, "0", request.Command.OperationToken), ct);
                 return prior.Result with { Form = formSnapshot };
@@ -240,13 +240,13 @@ public sealed partial class NavigationListActionService
         });
         try
         {
-            var result = await ocs.WriteResourcePlannerAsync(oct,
+            var result = await database.WriteResourcePlannerAsync(configuration,
                 () => ResourcePlannerOrigin(module, menu, planner), request.Command, db, ct);
             FormRecord? formSnapshot = null;
             if (result.Status == "form")
             {
-                if (odb is null) throw SourceResourcePlannerDefinition.Bad("Nie podłączono serwisu formularzy do planera.");
-                formSnapshot = await odb.OpenResourcePlannerFormAsync(module, menu, planner,
+                if (forms is null) throw SourceResourcePlannerDefinition.Bad("Nie podłączono serwisu formularzy do planera.");
+                formSnapshot = await forms.OpenResourcePlannerFormAsync(module, menu, planner,
                     new SourceResourcePlannerFormRequest(request.Command.Scope, request.Command.Fingerprint,
                         request.Command.Day, "0", request.Command.OperationToken), ct);
             }

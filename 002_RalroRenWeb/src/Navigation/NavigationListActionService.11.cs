@@ -20,7 +20,7 @@ public sealed partial class NavigationListActionService
     {
         // Both the dialog host and the form resolver are needed: the first opens and checks
         // virtual dialogs, the second resolves the source form fields.
-        if (odb == null || ocy == null)
+        if (forms == null || formCatalog == null)
             throw new ApiException(422, "list_dialog_host", "Okno listy wymaga hosta formularzy.");
         // The training path answers only through a dialog token; an input token or a plain answer
         // belongs to another dialog kind and is rejected before any database work.
@@ -33,7 +33,7 @@ public sealed partial class NavigationListActionService
             // alive in this scope, and key, selected ids (ordinal, same order), serialized panels
             // and list source all match the attempt that opened it; any difference means the user
             // is answering a different context.
-            if (!_trainingPending.TryGetValue(token, out pending) || !odb.IsListVirtualDialogAlive(token, scope)
+            if (!_trainingPending.TryGetValue(token, out pending) || !forms.IsListVirtualDialogAlive(token, scope)
                 || pending.Scope != scope || pending.Request.Key != request.Key
                 || !pending.Request.SelectedIds.SequenceEqual(request.SelectedIds, StringComparer.Ordinal)
                 || JsonSerializer.Serialize(pending.Request.Panels) != JsonSerializer.Serialize(request.Panels) || !NavigationCatalog.SameSource(pending.Definition, list))
@@ -44,11 +44,11 @@ public sealed partial class NavigationListActionService
         string? target = null;
         try
         {
-            return await ocs.ListScriptOperationAsync(oct, list, action, request.SelectedIds, request.Panels, scope, async (c, tx, info, scope, ct) =>
+            return await database.ListScriptOperationAsync(configuration, list, action, request.SelectedIds, request.Panels, scope, async (c, tx, info, scope, ct) =>
             {
-                var licenseFeatures = await ocu.StatusAsync(ct);
-                var sourceFieldNames = ocy.ResolveNavigationForm(list.Module, list.Table, (list.Table + ":" + list.Variant),
-                    form => ocw?.AllowsModule(form.Module, licenseFeatures) ?? true)?.Fields.Select(field => field.Name).ToArray()
+                var licenseFeatures = await licenses.StatusAsync(ct);
+                var sourceFieldNames = formCatalog.ResolveNavigationForm(list.Module, list.Table, (list.Table + ":" + list.Variant),
+                    form => programs?.AllowsModule(form.Module, licenseFeatures) ?? true)?.Fields.Select(field => field.Name).ToArray()
                     ?? [];
                 // Permission tables are the action targets plus every editor source table of the
                 // list, deduplicated ordinally, so one Require call covers every table the script
@@ -56,16 +56,16 @@ public sealed partial class NavigationListActionService
                 var tables = action.Targets.Select(target => target.Table)
                     .Concat([.. list.Fields.Where(field => field.EditorSource != null).Select(field => field.EditorSource!.Table)])
                     .Distinct(StringComparer.Ordinal).ToArray();
-                SourceFormProgramAccess.Require(oct, ocw, licenseFeatures, list.Module, tables);
+                SourceFormProgramAccess.Require(configuration, programs, licenseFeatures, list.Module, tables);
                 var operationContext = new PascalExecutionContext([], "0", list.Table, "List")
                 {
                     HostValues = { ["list:developer"] = licenseFeatures.Developer ? "true" : "false" }
                 };
-                ocs.BindSourceListWindow(operationContext, list);
+                database.BindSourceListWindow(operationContext, list);
                 var host = new NavigationPascalHost(operationContext, c, tx, info, [], true, ct,
                     sql => scope.NormalizedSql == null ? sql : scope.NormalizedSql(operationContext, sql), null,
-                    oct, licenseFeatures)
-                { Buffers = ocs.SourceBuffers };
+                    configuration, licenseFeatures)
+                { Buffers = database.SourceBuffers };
                 operationContext.Host = host;
                 ulong? xmlTargetId = null;
                 bool xmlNumeric = false;
@@ -113,7 +113,7 @@ public sealed partial class NavigationListActionService
                     xmlNumeric = xmlTarget.Numeric;
                     target = xmlTarget.Table;
                     host.TargetDialog = target;
-                    _ = await ocs.ColumnMetadataAsync(info.Database, target, "id", ct);
+                    _ = await database.ColumnMetadataAsync(info.Database, target, "id", ct);
                     host.XmlTargetId = xmlTargetId;
                     actionXmlRows(action, xmlTarget.Rows);
                     var xmlRow = xmlTarget.Rows[0].Values;
@@ -248,7 +248,7 @@ public sealed partial class NavigationListActionService
                     && !host.PendingOperationMessages && !action.PendingOperationMessages
                     && meteoryt.Executed && !meteoryt.Cancelled)
                 {
-                    var first = await odb.OpenListVirtualDialogAsync(scope, "__messageInfo", ct);
+                    var first = await forms.OpenListVirtualDialogAsync(scope, "__messageInfo", ct);
                     host.Virtual = new(first.Token, first.Command);
                     ulong first_id = 0;
                     // Each round posts the last command id back to the virtual dialog until it
@@ -262,7 +262,7 @@ public sealed partial class NavigationListActionService
                             ? AccessPolicy.CreateParityFailure(virt)
                             : meteoryt with { Diagnostics = [.. meteoryt.Diagnostics, .. m.Diagnostics] };
                         first_id = first.Command!.Id;
-                        first = await odb.PostListVirtualAsync(scope, first.Token, first.Command.Id, ct);
+                        first = await forms.PostListVirtualAsync(scope, first.Token, first.Command.Id, ct);
                     }
                 }
                 // Only the native list/import is authoritative for a List
@@ -449,7 +449,7 @@ public sealed partial class NavigationListActionService
             // hits the limit by itself.
             if (_trainingPending.Count >= 64)
                 throw new ApiException(429, "list_dialog_limit", "Zamknij wcześniejsze okna listy.");
-            var dialog = await odb.OpenListVirtualDialogAsync(scope, required.Table, ct);
+            var dialog = await forms.OpenListVirtualDialogAsync(scope, required.Table, ct);
             // The buffered attempt stores the request, list, scope, source row hashes and a
             // fingerprint of the rows loaded before the dialog, so the answer can be bound to
             // exactly those rows.
@@ -515,8 +515,8 @@ public sealed partial class NavigationListActionService
                   ? "UPDATE dk_instalacje SET status=1,modyf_time=NOW() WHERE id=:id:" : null : null;
     private IReadOnlySet<string> SelectedMenuFields(NavigationItem list, LicenseStatus license)
     {
-        var menu = ocy?.ResolveNavigationForm(list.Module, list.Table, (list.Table + ":" + list.Variant),
-            form => ocw?.AllowsModule(form.Module, license) ?? true);
+        var menu = formCatalog?.ResolveNavigationForm(list.Module, list.Table, (list.Table + ":" + list.Variant),
+            form => programs?.AllowsModule(form.Module, license) ?? true);
         // Writable fields combine persisted form fields with non-computed physical list columns,
         // minus the excluded identity and login fields.
         return MenuWriteFields([.. menu?.Fields.Where(f => f.Persist).Select(f => f.Name) ?? [], .. list.Fields.Where(f => !f.Computed && f.PhysicalColumn != null).Select(f => f.PhysicalColumn!)]);
@@ -536,14 +536,14 @@ public sealed partial class NavigationListActionService
     {
         if (request.InputToken != null || request.DialogToken != null || request.Answer != null)
             throw new ApiException(400, "list_xml_input", "To polecenie XML nie przyjmuje odpowiedzi okna.");
-        return ocs.ListScriptOperationAsync(oct, list, action, request.SelectedIds, request.Panels, scope, async (c, tx, info, scope, ct) =>
+        return database.ListScriptOperationAsync(configuration, list, action, request.SelectedIds, request.Panels, scope, async (c, tx, info, scope, ct) =>
         {
-            var licenseFeatures = await ocu.StatusAsync(ct);
-            SourceFormProgramAccess.Require(oct, ocw, licenseFeatures, list.Module, [.. list.Sources.SelectMany(source => source.Tables)]);
-            var metadata = await ocs.ColumnMetadataAsync(info.Database, list.Bookmark.Table, "id", ct);
+            var licenseFeatures = await licenses.StatusAsync(ct);
+            SourceFormProgramAccess.Require(configuration, programs, licenseFeatures, list.Module, [.. list.Sources.SelectMany(source => source.Tables)]);
+            var metadata = await database.ColumnMetadataAsync(info.Database, list.Bookmark.Table, "id", ct);
             var host = await NavigationPascalHost.CreateAsync(c, tx, metadata, list, action, scope,
-                ocs.SourceBuffers, oct, c => ocy!.ResolveNavigationForm(list.Module, list.Table, (list.Table + ":" + list.Variant),
-                    form => ocw?.AllowsModule(form.Module, licenseFeatures) ?? true)?.Fields,
+                database.SourceBuffers, configuration, c => formCatalog!.ResolveNavigationForm(list.Module, list.Table, (list.Table + ":" + list.Variant),
+                    form => programs?.AllowsModule(form.Module, licenseFeatures) ?? true)?.Fields,
                 licenseFeatures, sql => scope.NormalizedSql!(sql, info.Database),
                 app => Task.FromResult(ApplyXmlByHost(app, c, tx, ct)), ct);
             host.AppendMeteorytPendingMessageRows = action.PendingOperationMessages || action.Handler.EndsWith("message", StringComparison.OrdinalIgnoreCase);
@@ -564,12 +564,12 @@ public sealed partial class NavigationListActionService
     {
         var column = SourceNativeXmlTarget.DeclaredColumn(list, table) ?? throw new ApiException(422, "list_xml_target_scope",
             "Tabela UPDATE " + table + " nie jest zadeklarowanym tableedit ani tabelą nazwanego złączenia fieldid.");
-        var form = ocy?.ResolveNavigationForm(list.Module, table, table + ":" + list.Variant,
-            f => ocw?.AllowsModule(f.Module, license) ?? true)
+        var form = formCatalog?.ResolveNavigationForm(list.Module, table, table + ":" + list.Variant,
+            f => programs?.AllowsModule(f.Module, license) ?? true)
             ?? throw new ApiException(422, "list_xml_target_definition", "Brak jednoznacznej definicji pól XML dla tabeli docelowej " + table + ".");
-        SourceFormProgramAccess.Require(oct, ocw, license, form.Module, [table]);
+        SourceFormProgramAccess.Require(configuration, programs, license, form.Module, [table]);
         ModuleSqlAccess.Primary?.Invoke(table);
-        await ocs.RequireTableAllowedAsync(table, ct, true);
+        await database.RequireTableAllowedAsync(table, ct, true);
         // The target must exist, use a transactional engine and have exactly one primary key
         // column named id; a second key column or a missing table fails the check.
         await using (var schema = DatabaseSession.Command(c, tx, "SELECT t.ENGINE,k.COLUMN_NAME FROM information_schema.TABLES t LEFT JOIN information_schema.KEY_COLUMN_USAGE k ON k.TABLE_SCHEMA=t.TABLE_SCHEMA AND k.TABLE_NAME=t.TABLE_NAME AND k.CONSTRAINT_NAME='PRIMARY' WHERE t.TABLE_SCHEMA=@db AND t.TABLE_NAME=@table ORDER BY k.ORDINAL_POSITION"))
@@ -617,48 +617,48 @@ public sealed partial class NavigationListActionService
         bool commit = false;
         try
         {
-            return await ocs.ListMaintenanceAsync(oct, definition, async (connection, transaction, info, login, token) =>
+            return await database.ListMaintenanceAsync(configuration, definition, async (connection, transaction, info, login, token) =>
             {
                 // The scope is rebuilt from the live connection and login; any change of
                 // connection, user, branch or login time since the list opened aborts the refresh.
                 if (expected != RefreshSession(definition, info, login))
                     throw new ApiException(409, "list_source_changed", "Połączenie lub użytkownik zmienił się przed odświeżeniem. Otwórz listę ponownie.");
-                var license = await ocu.StatusAsync(token);
-                ocw?.RequireBookmark(definition.Bookmark, license);
-                if (!ProgramSelection.ConfiguredModule(oct, "modules") || ocw?.AllowsModule("modules", license, false) == false
-                    || ocw?.AllowsModule(definition.Module, license, true) == false
-                    || !NavigationCatalog.SameSource(definition, ocr.GetCurrent(definition.Module, definition.Menu, definition.Name)))
+                var license = await licenses.StatusAsync(token);
+                programs?.RequireBookmark(definition.Bookmark, license);
+                if (!ProgramSelection.ConfiguredModule(configuration, "modules") || programs?.AllowsModule("modules", license, false) == false
+                    || programs?.AllowsModule(definition.Module, license, true) == false
+                    || !NavigationCatalog.SameSource(definition, catalog.GetCurrent(definition.Module, definition.Menu, definition.Name)))
                     throw new ApiException(409, "list_source_changed", "Menu lub program zmienił się przed odświeżeniem. Otwórz listę ponownie.");
                 if (policy == RefreshPolicy.Warehouse)
                 {
-                    SourceFormProgramAccess.Require(oct, ocw, license, definition.Module, ["dk_dokumenty", "dk_dokumenty_pr", "dk_dokumenty_prp", "dk_magazyn"]);
-                    SourceFormProgramAccess.Require(oct, ocw, license, "00_system", ["dk_updates", "dk_messages"]);
+                    SourceFormProgramAccess.Require(configuration, programs, license, definition.Module, ["dk_dokumenty", "dk_dokumenty_pr", "dk_dokumenty_prp", "dk_magazyn"]);
+                    SourceFormProgramAccess.Require(configuration, programs, license, "00_system", ["dk_updates", "dk_messages"]);
                     // The invoice family is required only when the connected
                     // schema exposes it.
                     await using var invoiceTable = BusinessDb.Command("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema=DATABASE() AND table_name='dk_faktury'", connection, transaction);
                     // The invoice tables are required only when dk_faktury exists in the current
                     // schema.
                     if (Convert.ToInt32(await invoiceTable.ExecuteScalarAsync(token)) != 0)
-                        SourceFormProgramAccess.Require(oct, ocw, license, "04_faktury", ["dk_faktury", "dk_faktury_pr"]);
+                        SourceFormProgramAccess.Require(configuration, programs, license, "04_faktury", ["dk_faktury", "dk_faktury_pr"]);
                 }
                 else if (policy == RefreshPolicy.Planner)
                 {
-                    SourceFormProgramAccess.Require(oct, ocw, license, definition.Module, ["dk_planner", "dk_planner_pr"]);
+                    SourceFormProgramAccess.Require(configuration, programs, license, definition.Module, ["dk_planner", "dk_planner_pr"]);
                 }
                 else
                 {
-                    SourceFormProgramAccess.Require(oct, ocw, license, definition.Module, ["dk_rejestr_umow", "dk_aneksy", "dk_umowy_pr"]);
-                    SourceFormProgramAccess.Require(oct, ocw, license, "00_system", ["dk_updates", "dk_attachments"]);
+                    SourceFormProgramAccess.Require(configuration, programs, license, definition.Module, ["dk_rejestr_umow", "dk_aneksy", "dk_umowy_pr"]);
+                    SourceFormProgramAccess.Require(configuration, programs, license, "00_system", ["dk_updates", "dk_attachments"]);
                 }
                 var context = new PascalExecutionContext([], "0", definition.Table, "List") { LoginIdentity = new(login.User.Id, login.Branch?.Id) };
-                ocs.BindSourceListWindow(context, definition, threadWindow);
+                database.BindSourceListWindow(context, definition, threadWindow);
                 context.HostValues["list:developer"] = license.Developer ? "true" : "false";
                 var pascalHost = new NavigationPascalHost(context, connection, transaction, info, [], true, token, null,
-                    sql => scope.validate(context, sql), oct, license, policy == RefreshPolicy.Contracts ? sql => ContractListRefresh.Read(sql, info.Database) : null)
-                { Buffers = ocs.SourceBuffers };
+                    sql => scope.validate(context, sql), configuration, license, policy == RefreshPolicy.Contracts ? sql => ContractListRefresh.Read(sql, info.Database) : null)
+                { Buffers = database.SourceBuffers };
                 if (policy == RefreshPolicy.Contracts) pascalHost.Database.WriteTransform = sql => ContractListRefresh.ResetMarker(context, sql);
                 context.Host = pascalHost;
-                var recalculated = ocv.Execute(ModuleLifecycleEvent.ButtonRefresh, context, NavigationPascalHost.Capabilities, definition.Table);
+                var recalculated = startup.Execute(ModuleLifecycleEvent.ButtonRefresh, context, NavigationPascalHost.Capabilities, definition.Table);
                 if (context.HostValues.GetValueOrDefault("database:rollbackRequired") == "true")
                 {
                     var abort = PascalDatabaseHost.SourceAbortFailure(context);

@@ -9,19 +9,12 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.FileProviders;
 using RalroRen.Web.Database;
-using RalroRen.Web.Documents;
-using RalroRen.Web.Email;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Forms.ConfiguratorDefinitions;
-using RalroRen.Web.Layout;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Programs;
-using RalroRen.Web.Security;
-using RalroRen.Web.Storage;
-using RalroRen.Web.Transfer;
 using SourceAutoHints = global::RalroRen.Web.Forms.SourceAutoHints;
 using LicenseStatus = global::RalroRen.Web.Licensing.LicenseStatus;
 
@@ -42,7 +35,7 @@ public sealed partial class NavigationListActionService
     {
         // The editor works on exactly one physical row and cannot resume a pending input, answer
         // or dialog step; any such state is rejected as a bad selection.
-        if (odb is null || request.SelectedIds is not { Count: 1 } || !SourceListRow.ValidPhysical(request.SelectedIds[0]) ||
+        if (forms is null || request.SelectedIds is not { Count: 1 } || !SourceListRow.ValidPhysical(request.SelectedIds[0]) ||
             request.InputToken is not null || request.Answer is not null || request.DialogToken is not null)
         {
             throw new ApiException(400, "scenario_editor_selection", "Wybierz jeden scenariusz do edycji.");
@@ -52,11 +45,11 @@ public sealed partial class NavigationListActionService
         if (!definition.Actions.Contains("edit", StringComparer.Ordinal))
             throw new ApiException(403, "scenario_editor_restricted", "Źródłowa lista wyłącza edycję scenariusza.");
         string id = request.SelectedIds[0];
-        return ocs!.ListScriptOperationAsync(oct!, definition, action, request.SelectedIds,
+        return database!.ListScriptOperationAsync(configuration!, definition, action, request.SelectedIds,
             request.Panels, scope, async (connection, transaction, info, current, token) =>
             {
-                LicenseStatus licence = await ocu!.StatusAsync(token);
-                NavigationItem fresh = ocr!.GetCurrent(definition.Module, definition.Menu, definition.Name);
+                LicenseStatus licence = await licenses!.StatusAsync(token);
+                NavigationItem fresh = catalog!.GetCurrent(definition.Module, definition.Menu, definition.Name);
                 // Both the menu definition and the prepared script are re-read inside the
                 // transaction; if either changed since the request was built, the caller must
                 // reopen the option rather than edit a stale scenario.
@@ -69,7 +62,7 @@ public sealed partial class NavigationListActionService
                 // so a changed source reports 409 before a rights failure.
                 if (!PascalPermissionScope.Check(2, definition.Table, id))
                     throw new ApiException(403, "scenario_editor_restricted", "Bieżące konto nie może edytować tego scenariusza.");
-                FormOpenCommand command = await odb.IssueScenarioEditorAsync(current, id, connection,
+                FormOpenCommand command = await forms.IssueScenarioEditorAsync(current, id, connection,
                     transaction, info, licence, owner, token);
                 return new NavigationContextResult(true, false, Array.Empty<PascalMessage>()) { OpenRequested = command };
             }, ct);
@@ -85,17 +78,17 @@ public sealed partial class NavigationListActionService
         ModuleLifecycleResult? result = null;
         try
         {
-            return await ocs!.WarehouseMaintenanceAsync(oct!, definition, async (connection, transaction,
+            return await database!.WarehouseMaintenanceAsync(configuration!, definition, async (connection, transaction,
                 info, application, token) =>
             {
-                LicenseStatus licence = await ocu!.StatusAsync(token);
-                SourceFormProgramAccess.Require(oct!, ocw, licence, definition.Module,
+                LicenseStatus licence = await licenses!.StatusAsync(token);
+                SourceFormProgramAccess.Require(configuration!, programs, licence, definition.Module,
                     definition.Table, "dk_magazyn_lista", "dk_magazyn_lista_kat_rel");
-                SourceFormProgramAccess.Require(oct!, ocw, licence, "00_system", "dk_updates");
+                SourceFormProgramAccess.Require(configuration!, programs, licence, "00_system", "dk_updates");
                 // A module that the licence check explicitly refuses is treated like a changed
                 // source; an absent checker (null) does not block.
-                if (ocw?.AllowsModule(definition.Module, licence, true) == false ||
-                    !NavigationCatalog.SameSource(definition, ocr!.GetCurrent(definition.Module, definition.Menu, definition.Name)))
+                if (programs?.AllowsModule(definition.Module, licence, true) == false ||
+                    !NavigationCatalog.SameSource(definition, catalog!.GetCurrent(definition.Module, definition.Menu, definition.Name)))
                 {
                     throw new ApiException(409, "list_source_changed", "Menu lub program zmienił się przed uruchomieniem listy. Otwórz ją ponownie.");
                 }
@@ -105,13 +98,13 @@ public sealed partial class NavigationListActionService
                 {
                     LoginIdentity = new PascalLoginIdentity(application.User.Id, application.Branch?.Id)
                 };
-                ocs.BindSourceListWindow(context, definition, threadWindow);
+                database.BindSourceListWindow(context, definition, threadWindow);
                 context.HostValues["list:developer"] = licence.Developer ? "true" : "false";
                 // Every SQL write the script issues passes through WarehouseListWrites.Validate
                 // before it runs.
                 context.Host = new NavigationPascalHost(context, connection, transaction, info, Array.Empty<string>(),
-                    true, token, null, sql => WarehouseListWrites.Validate(context, sql), oct, licence,
-                    null, null, null, null, 200) { Buffers = ocs.SourceBuffers };
+                    true, token, null, sql => WarehouseListWrites.Validate(context, sql), configuration, licence,
+                    null, null, null, null, 200) { Buffers = database.SourceBuffers };
                 try
                 {
                     PascalPreparedScript script = PrepareScript(definition, "foninitialize", licence);
@@ -202,8 +195,6 @@ public sealed partial class NavigationListActionService
     {
         "GetTable", "GetValue", "GetValue2", "GetValue3", "GetValueTSL", "FieldExists", "TableExists"
     };
-    private sealed record UpdateInitialization(ModuleLifecycleResult Report, PascalExecutionContext Context, FormSessionScope Scope,
-        string? ReminderMailScope = null, CancellationToken ReminderSession = default);
     private sealed record PhotoLinkedValue(string Field, string Anchor, string Value);
     private sealed partial record PhotoChoiceSet(string Field, string Kind, int? KeyCode,
         IReadOnlyDictionary<string, string> Input, IReadOnlyList<global::RalroRen.Web.Forms.SourceAutoHints.Row> Rows);

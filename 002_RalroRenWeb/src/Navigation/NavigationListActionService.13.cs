@@ -4,14 +4,6 @@ namespace RalroRen.Web.Navigation;
 
 public sealed partial class NavigationListActionService
 {
-    private sealed record PhotoChoiceSet
-    {
-        public string Field { get; init; } = "";
-        public string Kind { get; init; } = "picker";
-        public int? KeyCode { get; init; }
-        public IReadOnlyDictionary<string, string>? Input { get; init; }
-        public IReadOnlyList<SourceAutoHints.Row> Rows { get; init; } = [];
-    }
     /// <summary>
     /// Review ticket for a photo list; Expires bounds how long it may be redeemed, and Linked and
     /// Choices carry picker state alongside the review.
@@ -44,7 +36,7 @@ public sealed partial class NavigationListActionService
     /// State of a multi-step list input kept between requests; Answers holds the replies collected
     /// so far and Expires bounds how long it stays valid.
     /// </summary>
-    private sealed record Pending(
+    private sealed partial record Pending(
         NavigationContextRequest Request,
         NavigationItem Definition,
         FormSessionScope Scope,

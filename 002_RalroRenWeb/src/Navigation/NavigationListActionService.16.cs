@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Xml.Linq;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database;
-using RalroRen.Web.Documents;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;

@@ -4,7 +4,6 @@ using System.Text;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Attachments;
-using RalroRen.Web.Pdf;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Mail;

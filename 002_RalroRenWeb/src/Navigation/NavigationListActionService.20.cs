@@ -19,8 +19,8 @@ public sealed partial class NavigationListActionService
         var current = readCurrent();
         if (!NavigationCatalog.SameSource(pending.Definition, current))
             throw new ApiException(409, "menu_schema_source", "Definicja menu zmieniła się od zatwierdzenia migracji.", null);
-        var license = await ocu.StatusAsync(token);
-        await ocs.RequireMenuSchemaAccessAsync(c, tx, info, table, token);
+        var license = await licenses.StatusAsync(token);
+        await database.RequireMenuSchemaAccessAsync(c, tx, info, table, token);
         var currentAction = SourceCellActions.Find(current, pending.Request.Key)
             ?? throw new ApiException(409, "menu_schema_source", "Usunięto polecenie migracji.", null);
         var prepared = PrepareScript(current, currentAction.Handler, license);
@@ -32,14 +32,14 @@ public sealed partial class NavigationListActionService
         // The access checks run inside the authorized script probe with executeAction false, so
         // they use the probe connection and transaction and the script action itself is not run
         // here.
-        await ocs.AuthorizedListScriptAsync(c, tx, info, current, currentAction, pending.Request.SelectedIds, pending.Request.Panels, pending.Scope, async (probeC, probeTx, probeInfo, _, probeToken) =>
+        await database.AuthorizedListScriptAsync(c, tx, info, current, currentAction, pending.Request.SelectedIds, pending.Request.Panels, pending.Scope, async (probeC, probeTx, probeInfo, _, probeToken) =>
         {
-            var access = await ocs.GetNavigationPermissionContextAsync(probeC, probeTx, probeInfo, probeToken, [], table, null);
+            var access = await database.GetNavigationPermissionContextAsync(probeC, probeTx, probeInfo, probeToken, [], table, null);
             // Admin rights require UserStatus 0 and a licence that is not read-only.
             if (license.ReadOnly || access.UserStatus != 0)
                 throw new ApiException(403, "menu_schema_access", "Brak bieżącego prawa administratora do migracji tabeli.", null);
-            SourceFormProgramAccess.Require(oct, ocw, license, module, [table]);
-            await ocs.RequireTableAllowedAsync(table, probeToken, true);
+            SourceFormProgramAccess.Require(configuration, programs, license, module, [table]);
+            await database.RequireTableAllowedAsync(table, probeToken, true);
             return true;
         }, token, executeAction: false);
     }

@@ -2,7 +2,6 @@ using System.Data.Common;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
-using RalroRen.Web.UI;
 
 namespace RalroRen.Web.Navigation;
 

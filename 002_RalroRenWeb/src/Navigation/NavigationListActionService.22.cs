@@ -102,7 +102,7 @@ public sealed partial class NavigationListActionService
             {
                 // Cleanup errors of these types are swallowed so that the original delete failure
                 // is what gets rethrown.
-                await odh.ClearUncommittedDeletionsAsync(scope!, grant, markers, ct);
+                await googleCalendar.ClearUncommittedDeletionsAsync(scope!, grant, markers, ct);
             }
             catch (Exception ex) when (ex is ApiException or IOException or UnauthorizedAccessException or OperationCanceledException)
             {
@@ -169,7 +169,7 @@ public sealed partial class NavigationListActionService
             // A source-record delete grant is only created on MySQL. Its presence later enables
             // cleanup of uncommitted deletions.
             if (plugin.Plan is not null && info.Provider == DatabaseProvider.MySql)
-                grant = await odh.CreateSourceRecordDeleteGrantAsync(scope, plugin.Plan, cancellation);
+                grant = await googleCalendar.CreateSourceRecordDeleteGrantAsync(scope, plugin.Plan, cancellation);
             var result = await data.ExecuteProcedureAsync(procedure + "\n" + validation + "\n" + optionalUploadValidation,
                 p => BindSecureMacros(p, cp, baseState, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 { ["raid"] = status.Raid, ["module"] = module, ["item"] = item, ["ida"] = SharedModuleId(), ["h_desktop_process"] = "true", ["id"] = ApiValues.FirstStringValue(cp, "id"), ["attachment_rows"] = attachmentRowsJson }),
@@ -185,7 +185,7 @@ public sealed partial class NavigationListActionService
                     CaptureWritableFields(list, columns);
                     // The id from the protected macro instances is preferred over the id sent in
                     // the request body.
-                    pending = odh.SnapshotForDelete(scope, plugin.Plan, plugin.Protected?.MacroInstances is { } instances && instances.ContainsKey("id") ? instances["id"] : ApiValues.FirstStringValue(cp, "id"), result.PluginEvents);
+                    pending = googleCalendar.SnapshotForDelete(scope, plugin.Plan, plugin.Protected?.MacroInstances is { } instances && instances.ContainsKey("id") ? instances["id"] : ApiValues.FirstStringValue(cp, "id"), result.PluginEvents);
                 }
 
                 else grant = null;
@@ -197,7 +197,7 @@ public sealed partial class NavigationListActionService
         {
             // Any failure inside the delegated scope first clears uncommitted deletions, then
             // rethrows unchanged.
-            result = await odh.ExecuteInDelegatedScopeAsync(DeleteCoreAsync, request.CallerAccessToken, ct: ct);
+            result = await googleCalendar.ExecuteInDelegatedScopeAsync(DeleteCoreAsync, request.CallerAccessToken, ct: ct);
         }
         catch
         {
@@ -209,12 +209,12 @@ public sealed partial class NavigationListActionService
         if (pending is not null && list is not null)
         {
             var resolved = list.Actions.FirstOrDefault(action => action.Type == "loop" && action.LoopType == "delete") ?? list.Actions.Single(action => action.Type == "del");
-            var info = await odh.LoadConnectionInfoAsync(request.Account, ct);
+            var info = await googleCalendar.LoadConnectionInfoAsync(request.Account, ct);
             // The plugin is resolved again here, this time with the grant created during the
             // scoped call.
             var plugin = await PluginContracts.ResolveAsync(resolved.PluginScript, module, item, resolved.EventName, grant, markers, ct);
             if (plugin.Plan is not null)
-                await odh.ApplyPluginDeleteAsync(result.ScopeId, plugin.Plan, pending, result.AffectedRows,
+                await googleCalendar.ApplyPluginDeleteAsync(result.ScopeId, plugin.Plan, pending, result.AffectedRows,
                     info, result.Connection!, result.Transaction, request.CallerAccessToken, ownerColumn, writableFields, ct);
         }
         return result;

@@ -2,7 +2,6 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Git;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;
 using System.Collections.Concurrent;

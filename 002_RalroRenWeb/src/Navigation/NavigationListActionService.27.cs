@@ -5,7 +5,7 @@ public sealed partial class NavigationListActionService
  public async Task<NavigationContextResult> ActionAsync(NavigationListBindings list, LegacyActionMetadata action, ListActionRequest request,CurrentUser current,DbConnection c,DbTransaction? tx,DatabaseValue info,Action? requireConfirmation,CancellationToken token)
  {
   requireConfirmation?.Invoke();
-  var status=await ocu.StatusAsync(token); SourceFormProgramAccess.Require(oct,ocw,status,list.Module,[list.Table]);
+  var status=await licenses.StatusAsync(token); SourceFormProgramAccess.Require(configuration,programs,status,list.Module,[list.Table]);
   if(action.SqlStatements.Any(sql=>SourceNativeXmlUpdate.Target(sql) is {} target && !target.Equals(list.Table,StringComparison.OrdinalIgnoreCase)) && list.SourceProjection?.NativeIdentity==null && !SourceNavigationFormIdentity.Read(list).ExplicitTarget && action.SqlStatements.All(sql=>SourceRelatedXmlUpdate.Read(sql)!=null))
   {
    return await RelatedXmlContextAsync(list,action,request,current,c,tx,info,status,token);
@@ -34,7 +34,7 @@ public sealed partial class NavigationListActionService
      var values=nativeIdentity.ReadSelected(host,pascalContext,request.SelectedIds);
      rows=request.SelectedIds.Select(id=>new SourceListRow(id,values[id])).ToArray();
     }
-    parser=await ocs.RequireSourceListRowsAsync(c,tx,info,list,rows,request.Panels,status,token);
+    parser=await database.RequireSourceListRowsAsync(c,tx,info,list,rows,request.Panels,status,token);
    }
    var rawPlans=action.SqlStatements.Select(SourceNativeXmlUpdate.Read).ToArray();
    var xmlPlans=rawPlans.Where(plan=>plan.Table.Equals(list.Table,StringComparison.OrdinalIgnoreCase)).ToArray();
@@ -62,9 +62,9 @@ public sealed partial class NavigationListActionService
    if(xmlPlans.Length>0)
    {
     if(nativeIdentity is not null) nativeIdentity.RequireBindings(host,pascalContext,rows,parser);
-    foreach(var id in request.SelectedIds) await LegacyRecordAudit.RecordAsync(c,tx,info.Database,recordAudit,ocs.AdministrationUser,current.BranchId,list.Table,id,list.Variant,false,true,token);
+    foreach(var id in request.SelectedIds) await LegacyRecordAudit.RecordAsync(c,tx,info.Database,recordAudit,database.AdministrationUser,current.BranchId,list.Table,id,list.Variant,false,true,token);
    }
-   foreach(var target in targets.Values) foreach(var id in target.Rows.Select(row=>row.PhysicalId).Distinct(StringComparer.Ordinal)) await LegacyRecordAudit.RecordAsync(c,tx,info.Database,recordAudit,ocs.AdministrationUser,current.BranchId,target.Table,id,target.Form.Variant,false,true,token);
+   foreach(var target in targets.Values) foreach(var id in target.Rows.Select(row=>row.PhysicalId).Distinct(StringComparer.Ordinal)) await LegacyRecordAudit.RecordAsync(c,tx,info.Database,recordAudit,database.AdministrationUser,current.BranchId,target.Table,id,target.Form.Variant,false,true,token);
    return new NavigationContextResult(true,true,[],null,null);
   }
   if(request.SourceRows!=null) throw new ApiException(422,"list_xml_identity","Lista nie ma źródłowej definicji fieldid dla przesłanych wierszy.");
@@ -80,7 +80,7 @@ public sealed partial class NavigationListActionService
      var command=sql.Replace(":id:",id,StringComparison.Ordinal);
      fieldGuard.Validate(command);host.Execute(command);changed=true;
     }
-   await LegacyRecordAudit.RecordAsync(c,tx,info.Database,recordAudit,ocs.AdministrationUser,current.BranchId,list.Table,id,list.Variant,false,changed,token);
+   await LegacyRecordAudit.RecordAsync(c,tx,info.Database,recordAudit,database.AdministrationUser,current.BranchId,list.Table,id,list.Variant,false,changed,token);
   }
   return new NavigationContextResult(true,true,[],null,null);
  }

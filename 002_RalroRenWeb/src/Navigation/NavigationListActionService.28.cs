@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RalroRen.Web.Files;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Reports;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Modules;

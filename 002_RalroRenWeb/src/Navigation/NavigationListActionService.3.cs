@@ -31,13 +31,13 @@ public sealed partial class NavigationListActionService
             || request.Value?.Length > 32768
             || (request.Version is not null && !Regex.IsMatch(request.Version, "^[A-F0-9]{64}$")))
             throw new ApiException(400, "inline_input", "Niepoprawne dane edycji komórki.");
-        ModuleSourcePaths.Configure(oct);
-        var sourceFile = Path.Combine(oct["MergedModulesPath"]!, module, "menu.xml");
+        ModuleSourcePaths.Configure(configuration);
+        var sourceFile = Path.Combine(configuration["MergedModulesPath"]!, module, "menu.xml");
         // The source is fingerprinted before and after the list definition is read. If the file
         // changed in between, the request fails with 409 rather than editing with a field set that
         // no longer matches menu.xml.
         var sourceHash = ModuleXmlIncludes.Fingerprint(sourceFile);
-        var list = ocr.GetCurrent(module, menu, item);
+        var list = catalog.GetCurrent(module, menu, item);
         if (ModuleXmlIncludes.Fingerprint(sourceFile) != sourceHash)
             throw new ApiException(409, "inline_source_changed", "Źródło listy zmieniło się podczas odczytu.");
         var field = list.Fields.SingleOrDefault(value => string.Equals(value.Name, request.Field, StringComparison.Ordinal));
@@ -46,14 +46,14 @@ public sealed partial class NavigationListActionService
             || !list.Actions.Contains("edit", StringComparer.Ordinal) || field is null || !SourceInlinePolicy.Editable(field))
             throw new ApiException(403, "inline_disabled", "Źródłowy XML nie udostępnia edycji tej komórki.");
         NavigationLicense.Require(module);
-        var actionLicense = await ocu.StatusAsync(ct);
-        SourceFormProgramAccess.Require(oct, ocw, actionLicense, module, list.Table);
-        var current = FormSessionScope.From(await ocs.GetStatusAsync(ct), module, menu + "/" + item, "List");
+        var actionLicense = await licenses.StatusAsync(ct);
+        SourceFormProgramAccess.Require(configuration, programs, actionLicense, module, list.Table);
+        var current = FormSessionScope.From(await database.GetStatusAsync(ct), module, menu + "/" + item, "List");
         // This synthetic "$inline" action carries the field's own conditions, so the shared list
         // operation applies them to the edited row.
         var action = new NavigationContextAction("$inline", "Edycja komórki", null, true, true, null, field.Conditions);
-        return await ocs.ListScriptOperationAsync(oct, list, action, new[] { request.RecordId },
-            request.Panels, current, (connection, transaction, info, scope, token) => odb.InlineEditAsync(key, field,
+        return await database.ListScriptOperationAsync(configuration, list, action, new[] { request.RecordId },
+            request.Panels, current, (connection, transaction, info, scope, token) => forms.InlineEditAsync(key, field,
                 request.Value, request.Reason, request.Version, connection, transaction, info, scope, token),
             ct, false, true,
             field.FieldRules.Unique ? System.Data.IsolationLevel.Serializable : System.Data.IsolationLevel.ReadCommitted);
@@ -91,19 +91,19 @@ public sealed partial class NavigationListActionService
         if (request.SelectedIds.Count is < 1 or > 5)
             throw new ApiException(422, code + "_selection",
                 "Wybierz od 1 do 5 dokumentów tego samego rozliczenia.") { IsValidation = true };
-        if (odb is null)
+        if (forms is null)
             throw new ApiException(422, code + "_source", "Brakuje obsługi formularzy rozliczenia zaliczek.");
         using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(
-            ct, window?.Collector.Cancellation ?? ocs.SourceContinuationCancellation);
-        var changed = await ocs.ListScriptOperationAsync(oct, list, action,
+            ct, window?.Collector.Cancellation ?? database.SourceContinuationCancellation);
+        var changed = await database.ListScriptOperationAsync(configuration, list, action,
             request.SelectedIds, request.Panels, scope, async (connection, transaction, info, current, token) =>
             {
-                ocs.RequireCurrentSourceListWindow(list, window);
+                database.RequireCurrentSourceListWindow(list, window);
                 // The source list and its script signature are re-checked inside the transaction.
                 // A definition that changed after confirmation invalidates it.
                 if (!NavigationCatalog.SameSource(list, readCurrent()))
                     throw InvalidConfirmation();
-                var license = await ocu.StatusAsync(token);
+                var license = await licenses.StatusAsync(token);
                 var plan = PrepareScript(list, action.Handler, license);
                 RequireConfirmationSources(confirmed, plan.SourceHashes);
                 // The handler must come from dk_faktury_list in faktury_list.pas and take exactly
@@ -113,11 +113,11 @@ public sealed partial class NavigationListActionService
                     || !string.Equals(Path.GetFileName(signature.SourcePath), "faktury_list.pas", StringComparison.OrdinalIgnoreCase))
                     throw new ApiException(422, code + "_source",
                         "Definicja ręcznej zmiany grupy zaliczek wymaga ponownego sprawdzenia.");
-                await ocs.RequireAdministrationIdentityAsync(connection, transaction, info, token, true);
+                await database.RequireAdministrationIdentityAsync(connection, transaction, info, token, true);
                 if (request.SourceRows is not null)
-                    await ocs.RequireSourceListRowsAsync(connection, transaction, info, list, request.SourceRows,
+                    await database.RequireSourceListRowsAsync(connection, transaction, info, list, request.SourceRows,
                         request.Panels, license, token);
-                return await odb!.ChangeAdvanceGroupAsync(request.SelectedIds, link, connection, transaction,
+                return await forms!.ChangeAdvanceGroupAsync(request.SelectedIds, link, connection, transaction,
                     info, current, license, token);
             }, lifetime.Token, isolation: IsolationLevel.ReadCommitted);
         // A count of 0 is reported as info, meaning the documents were already in the requested
@@ -147,8 +147,8 @@ public sealed partial class NavigationListActionService
         PascalPreparedScript plan, Func<NavigationItem> readCurrent, SourceThreadListWindow? window,
         CancellationToken ct)
     {
-        var license = await ocu.StatusAsync(ct);
-        SourceFormProgramAccess.Require(oct, ocw, license, list.Module, "dk_faktury");
+        var license = await licenses.StatusAsync(ct);
+        SourceFormProgramAccess.Require(configuration, programs, license, list.Module, "dk_faktury");
         Pending? upload = null;
         if (request.InputToken is { } inputId)
         {
@@ -173,10 +173,10 @@ public sealed partial class NavigationListActionService
             if (upload is not null && request.Answer is null)
                 return new(true, false, Array.Empty<PascalMessage>()) { Cancelled = true };
             using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(
-                ct, window?.Collector.Cancellation ?? ocs.SourceContinuationCancellation);
-            var imported = await ocs.ListScriptOperationAsync(oct, list, action,
+                ct, window?.Collector.Cancellation ?? database.SourceContinuationCancellation);
+            var imported = await database.ListScriptOperationAsync(configuration, list, action,
                 request.SelectedIds, request.Panels, scope, (connection, transaction, info, current, token)
-                    => odb!.RestoreInvoiceXmlAsync(
+                    => forms!.RestoreInvoiceXmlAsync(
                         request.Answer ?? throw InvalidConfirmation(), connection, transaction, info,
                         current, license, token),
                 lifetime.Token, isolation: IsolationLevel.ReadCommitted);
@@ -208,7 +208,7 @@ public sealed partial class NavigationListActionService
             "printing.labels" + (request?.Format is "dedicated" ? ",printing.dedicated" : "")));
         return SourcePrintRunner.RunAsync(this, module, menu, item, request, ct, async () =>
         {
-            var list = ocr.GetCurrent(module, menu, item);
+            var list = catalog.GetCurrent(module, menu, item);
             // A dk_magazyn list is always built-in. A dk_magazynlabel list is built-in only when
             // its label template XML is readable.
             SourcePrintCapability supported = list.Table == "dk_magazyn" ? SourcePrintCapability.SupportedBuiltIn
@@ -340,8 +340,8 @@ public sealed partial class NavigationListActionService
             // Every table referenced by the compiled address query must be allowed and readable
             // before any row is fetched. The check runs synchronously because this method is not
             // async.
-            ocs.RequireTableAllowedAsync(referencedTable, sql.Cancellation, true).GetAwaiter().GetResult();
-            ocs.RequireTableReadAccess(referencedTable);
+            database.RequireTableAllowedAsync(referencedTable, sql.Cancellation, true).GetAwaiter().GetResult();
+            database.RequireTableReadAccess(referencedTable);
         }
         var rows = new List<Dictionary<string, string>>();
         foreach (var email in ids)

@@ -5,15 +5,12 @@ using System.Net.Mail;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RalroRen.Web.Archive;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Integrations;
-using RalroRen.Web.Jobs;
 using ModelContextProtocol.Server;
 using System.Data;
 using RalroRen.Web.Licensing;
-using RalroRen.Web.Panels;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 
@@ -151,7 +148,7 @@ public sealed partial class NavigationListActionService
         return result with { PrintDocument = printDocument };
     }
 
-    public async Task<NavigationContextResult> ExecuteActionAsync(NavigationContextAction action,
+    internal async Task<NavigationContextResult> ExecuteActionAsync(NavigationContextAction action,
         NavigationItem list, Func<NavigationItem> current, string module, FormCatalog forms,
         SourceThreadListWindow? window, NavigationContextRequest request, FormSessionScope scope,
         CancellationToken ct)
@@ -217,7 +214,7 @@ public sealed partial class NavigationListActionService
                 $"Kontakty Google. Dodano {result.Added}, zaktualizowano lokalnie {result.Updated}, wysłano {result.Exported}, potwierdzono {result.Confirmed}, konflikty {result.Conflicts}, odłączono {result.Disconnected}.") });
     }
 
-    public async Task<NavigationContextResult> PrepareListDialogAsync(
+    private async Task<NavigationContextResult> PrepareListDialogAsync(
         Pending pending, IReadOnlyList<string> arguments,
         SourceRuntimeBuffers? initialBuffers, CancellationToken ct)
     {

@@ -25,29 +25,8 @@ using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Navigation;
 
-public sealed partial class NavigationListActionService(
-    NavigationCatalog catalog,
-    DatabaseSession database,
-    IConfiguration configuration,
-    LicenseService licenses,
-    ModuleStartupRuntime startup,
-    ProgramSelection? programs = null,
-    ErrorJournal? errors = null,
-    FormCatalog? formCatalog = null,
-    PrintJobStore? printJobs = null,
-    SourceBrowserStore? sourceBrowsers = null,
-    FormService? forms = null,
-    ColumnSettings? columns = null,
-    SourceArtifactCache? artifacts = null,
-    ReferenceCurrencyImport? referenceCurrencies = null,
-    SourceZplPrinter? rawLabels = null,
-    ColumnCatalog? columnCatalog = null,
-    GoogleCalendarConnection? googleCalendar = null,
-    GoogleContactsSync? googleContacts = null,
-    SourceGalvenoClient? galveno = null,
-    RalroRen.Web.Attachments.AttachmentFtp? attachmentStorage = null,
-    SourceTaskReminderDelivery? taskReminderDelivery = null
-) {
+public sealed partial class NavigationListActionService
+{
     /// <summary>
     /// Non-sortable items drop any stored sort column and direction but keep the rest of the
     /// layout; a null layout stays null.

@@ -18,7 +18,7 @@ public sealed partial class NavigationListActionService
         SourcePhotoListMethodRequest request,
         CancellationToken ct)
     {
-        if (this.odb == null) throw PhotoListExpired();
+        if (forms == null) throw PhotoListExpired();
         CheckPhotoFields(request.Fields);
         SourceAutoHints.Row selected = null;
         if (!FormCatalog.ValidIdentifier(request.Field)
@@ -51,7 +51,7 @@ public sealed partial class NavigationListActionService
         // cancelled.
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
             ct, ticket.Review.Window.Collector.Cancellation);
-        var result = await this.odb.RunPhotoListMethodAsync(
+        var result = await forms.RunPhotoListMethodAsync(
             ticket.Review, request.Fields,
             linked.ToDictionary(pair => pair.Key, pair => pair.Value.Value),
             request.Field, request.Kind, request.KeyCode, selected,
@@ -144,7 +144,7 @@ public sealed partial class NavigationListActionService
         AttachmentFtp storage,
         CancellationToken ct)
     {
-        if (this.odb == null) throw PhotoListExpired();
+        if (forms == null) throw PhotoListExpired();
         PhotoListTicket ticket = await GetPhotoListAsync(
             module, menu, item, request.Token, request.ThreadWindow,
             reviewed: true, ct);
@@ -155,14 +155,14 @@ public sealed partial class NavigationListActionService
         SourcePhotoListReview review = ticket.Review;
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
             ct, review.Window.Collector.Cancellation);
-        var editor = await this.odb.LoadPhotoListEditorAsync(
+        var editor = await forms.LoadPhotoListEditorAsync(
             review, cancellation.Token);
         // Owner is the record id used to close the editor if the save throws before returning its
         // own record id.
         var editorId = review.Owner;
         try
         {
-            var result = await this.odb.SavePhotoListAsync(
+            var result = await forms.SavePhotoListAsync(
                 review, editor, storage, photos, cancellation.Token);
             editorId = result.Save.RecordId;
             return new
@@ -182,7 +182,7 @@ public sealed partial class NavigationListActionService
             if (editorSession != null)
                 try
                 {
-                    await this.odb.CloseAsync(review.Form.Module,
+                    await forms.CloseAsync(review.Form.Module,
                         review.Form.Key, editorId, editorSession,
                         CancellationToken.None);
                 }
@@ -246,15 +246,15 @@ public sealed partial class NavigationListActionService
             throw PhotoListExpired();
         // Kopii można użyć tylko, gdy to nadal aktywne okno wyszukiwania tego wiersza.
         var review = ticket.Review;
-        var status = await this.ocs.GetStatusAsync(ct);
+        var status = await database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(
             status, module, menu + "/" + item, "List");
         // The ticket must still belong to the same session scope and list definition, and its
         // window must still be the exact window instance the list service returns for this token.
         if (scope != review.ListScope) throw PhotoListExpired();
-        var definition = this.ocr.GetCurrent(module, menu, item);
+        var definition = catalog.GetCurrent(module, menu, item);
         if (!NavigationCatalog.SameSource(definition, review.List)
-            || !ReferenceEquals(review.Window, await this.ocs.SourceListWindowAsync(
+            || !ReferenceEquals(review.Window, await database.SourceListWindowAsync(
                     definition, window, ct: ct)))
             throw PhotoListExpired();
         return ticket;
@@ -287,7 +287,7 @@ public sealed partial class NavigationListActionService
         PascalPreparedScript prepared,
         SourceThreadListWindow window)
     {
-        var results = print?.PublishList(this.ocz)
+        var results = print?.PublishList(printJobs)
                       ?? Array.Empty<SourcePrintDocument>();
         if (prepared == null || window == null || !results.Any(document =>
                 document.PreviewCalls.Count > 0))
@@ -310,7 +310,7 @@ public sealed partial class NavigationListActionService
         // A document whose actions could not be bound is still returned, but without actions.
         return results.Select(document =>
             document.PreviewCalls.Count == 0
-            || this.ocz.BindListActions(document.JobId, new(
+            || printJobs.BindListActions(document.JobId, new(
                 owner, document.PreviewCalls))
                 ? document
                 : document with { Actions = null })
@@ -324,9 +324,9 @@ public sealed partial class NavigationListActionService
         SourceListPreviewRequest request,
         CancellationToken ct = default)
     {
-        var status = await this.ocs.GetStatusAsync(ct);
+        var status = await database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, menu + "/" + item, "List");
-        var bindings = this.ocz?.Get(request.JobId).ListActions
+        var bindings = printJobs?.Get(request.JobId).ListActions
                        ?? throw SourcePreviewBinding<ListPreviewOwner>.Expired();
         // Take consumes the binding; it is accepted only for the same scope and window token while
         // the window's lifetime is not cancelled.
@@ -385,7 +385,7 @@ public sealed partial class NavigationListActionService
         SourceScannerReply reply,
         CancellationToken ct = default)
     {
-        var status = await this.ocs.GetStatusAsync(ct);
+        var status = await database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(
             status, module, menu + "/" + item, "List");
         // The scanner token is consumed even when the reply is a cancel, so one reply ends it.

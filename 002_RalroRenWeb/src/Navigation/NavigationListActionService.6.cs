@@ -61,7 +61,7 @@ public sealed partial class NavigationListActionService
     public Task<NavigationContextResult> ContextAsync(string module, string menu, string item,
         NavigationContextRequest request, CancellationToken ct = default)
     {
-        return ContextResolvedAsync(module, menu, item, request, ct, () => ocr.GetCurrent(module, menu, item), true);
+        return ContextResolvedAsync(module, menu, item, request, ct, () => catalog.GetCurrent(module, menu, item), true);
     }
 
     internal Task<NavigationContextResult> SettingsContextAsync(Func<NavigationItem> source,
@@ -122,7 +122,7 @@ public sealed partial class NavigationListActionService
                 }
             }
             if (first.ReferenceWork is not { } work) return first;
-            if (ode is null)
+            if (currencyImport is null)
             {
                 DiscardReferenceWork(work.Token);
                 throw new ApiException(422, "reference_import_context", "Brak adaptera importu kursów w tym hoście listy.");
@@ -140,12 +140,12 @@ public sealed partial class NavigationListActionService
                     // cancelled.
                     using var nativeCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct,
                         pending.Flow!.Context.Cancellation);
-                    var license = await ocu.StatusAsync(nativeCancellation.Token, false);
+                    var license = await licenses.StatusAsync(nativeCancellation.Token, false);
                     // The first callback runs before the import and reports whether the list
                     // definition and every script source hash still equal those captured when the
                     // action was opened. Any drift is reported as false instead of running a
                     // different script.
-                    var result = await ode.RunOwnedAsync(work.Scope, () =>
+                    var result = await currencyImport.RunOwnedAsync(work.Scope, () =>
                     {
                         var current = readCurrent();
                         if (!NavigationCatalog.SameSource(pending.Definition, current)) return false;
@@ -157,9 +157,9 @@ public sealed partial class NavigationListActionService
                     {
                         // Program access is checked again with a fresh licence status inside the
                         // transaction, because the licence may have changed since the outer check.
-                        SourceFormProgramAccess.Require(oct, ocw,
-                            await ocu.StatusAsync(token, false), module, pending.Definition.Table);
-                        await ocs.AuthorizedListScriptAsync<bool>(connection, transaction, info, pending.Definition,
+                        SourceFormProgramAccess.Require(configuration, programs,
+                            await licenses.StatusAsync(token, false), module, pending.Definition.Table);
+                        await database.AuthorizedListScriptAsync<bool>(connection, transaction, info, pending.Definition,
                             SourceCellActions.Find(pending.Definition, pending.Request.Key), pending.Request.SelectedIds,
                             pending.Request.Panels, pending.Scope,
                             (_, _, _, _, _) => Task.FromResult(true), token);
@@ -241,8 +241,8 @@ public sealed partial class NavigationListActionService
             return null;
         return new(string.Join(',', request.SelectedIds), async (connection, transaction, source, ct) =>
         {
-            var license = await ocu.StatusAsync(ct, false);
-            var current = ocr.GetCurrent(list.Module, list.Menu, list.Name);
+            var license = await licenses.StatusAsync(ct, false);
+            var current = catalog.GetCurrent(list.Module, list.Menu, list.Name);
             var currentAction = SourceCellActions.Find(current, request.Key);
             // The write may run long after the window opened, so the definition, handler and
             // script hashes are compared again inside the transaction. Any change aborts with 409
@@ -253,15 +253,15 @@ public sealed partial class NavigationListActionService
             if (script.SourceHashes.Count != pending.Sources.Count || script.SourceHashes
                 .Any(p => pending.Sources.GetValueOrDefault(p.Key) != p.Value))
                 throw new ApiException(409, "list_source_changed", "Skrypt listy umów zmienił się od otwarcia okna.");
-            SourceFormProgramAccess.Require(oct, ocw, license, list.Module, list.Table, "dk_umowy_pr");
-            await ocs.RequireTableAllowedAsync("dk_umowy_pr", ct, true);
+            SourceFormProgramAccess.Require(configuration, programs, license, list.Module, list.Table, "dk_umowy_pr");
+            await database.RequireTableAllowedAsync("dk_umowy_pr", ct, true);
             await FormService.RequireTransactionalTable(connection, transaction, source.Database, "dk_umowy_pr", ct);
-            await ocs.AuthorizedListScriptAsync<bool>(connection, transaction, source, current, currentAction,
+            await database.AuthorizedListScriptAsync<bool>(connection, transaction, source, current, currentAction,
                 request.SelectedIds, request.Panels, pending.Scope, async (c, tx, db, _, token) =>
                 {
                     // Source rows are checked only when the request carries them; otherwise the
                     // selected ids alone drive the script.
-                    if (request.SourceRows is { } rows) await ocs.RequireSourceListRowsAsync(c, tx, db, current,
+                    if (request.SourceRows is { } rows) await database.RequireSourceListRowsAsync(c, tx, db, current,
                         rows, request.Panels, license, token);
                     return true;
                 }, ct);
@@ -280,7 +280,7 @@ public sealed partial class NavigationListActionService
                 _recordDialogSlots.Release();
                 dialog.Pending.Flow?.Dispose();
                 _listFiles.Release(dialog.Pending.FileSession);
-                odb?.RevokeListRecordDialog(pair.Key, dialog.Command);
+                forms?.RevokeListRecordDialog(pair.Key, dialog.Command);
             }
         }
         foreach (var pair in _pending.Where(p => p.Value.Expires < DateTimeOffset.UtcNow ||
@@ -301,7 +301,7 @@ public sealed partial class NavigationListActionService
         // recorded as an exception.
         if (PascalMissingSource.OnlyMissing(error.Diagnostics)) return new(422, "pascal_file_missing",
             PascalMissingSource.Message(error.Diagnostics));
-        ocx?.RecordException(error, "list-pascal", $"{definition.Module}/{definition.Menu}/{definition.Name}/{action.Key}",
+        errors?.RecordException(error, "list-pascal", $"{definition.Module}/{definition.Menu}/{definition.Name}/{action.Key}",
             error.Diagnostics.FirstOrDefault()?.Code, 422);
         var diagnostic = error.Diagnostics.FirstOrDefault();
         var clientMessage = diagnostic is not null && PascalErrorDescription.IsRetiredAllegroCall(diagnostic)
@@ -326,12 +326,12 @@ public sealed partial class NavigationListActionService
         var script = definition.ListScripts[0];
         // Both the configured program modules and the licence must allow the script's module. A
         // missing licence gate allows it.
-        if (!ProgramSelection.ConfiguredModule(oct, script.Module) ||
-            ocw?.AllowsModule(script.Module, license) == false)
+        if (!ProgramSelection.ConfiguredModule(configuration, script.Module) ||
+            programs?.AllowsModule(script.Module, license) == false)
             throw new ApiException(403, "list_script_restricted", "Program nie udostępnia modułu skryptu listy.");
-        var prepared = ocv.PrepareList(script.Module, script.File,
+        var prepared = startup.PrepareList(script.Module, script.File,
             capabilities ?? NavigationPascalHost.Capabilities, hook);
-        return SourceServiceHistorySms.UseSibling(definition, hook, prepared, ocv, capabilities);
+        return SourceServiceHistorySms.UseSibling(definition, hook, prepared, startup, capabilities);
     }
     private static bool IsKsefBatch(NavigationItem? definition, string hook)
     {
@@ -360,40 +360,40 @@ public sealed partial class NavigationListActionService
     public async Task<NavigationCounterResult> RefreshTaskCounterAsync(
         NavigationCounterRequest request, CancellationToken ct)
     {
-        var source = ocr.GetCurrent("02_zaplanowane_zadania", "menu1", "item1");
+        var source = catalog.GetCurrent("02_zaplanowane_zadania", "menu1", "item1");
         if (!source.Supported || source.NavigateOnly || source.ViewKind != "list" ||
             source.Table != "dk_planner")
             throw new ApiException(422, "navigation_counter_list", "Lista Wszystkie w Zadaniach nie udostępnia licznika rekordów.");
         var status = await RequireCounterAccessAsync(source, ct);
-        return await ocs.RefreshTaskCounterAsync(oct, source, request, status, ct);
+        return await database.RefreshTaskCounterAsync(configuration, source, request, status, ct);
     }
 
     public async Task<NavigationCounterResult> ClearCounterAsync(string module, string menu, string item,
         NavigationCounterRequest request, PascalRuntime runtime, CancellationToken ct)
     {
-        var source = ocr.GetCurrent(module, menu, item);
+        var source = catalog.GetCurrent(module, menu, item);
         if (!source.Supported || source.NavigateOnly || source.ViewKind != "list" || source.Table is null ||
             !SourceMenuCounter.ValidKey(SourceMenuCounter.Key(source)))
             throw new ApiException(422, "navigation_counter_list", "Ta pozycja nie udostępnia licznika rekordów.");
         var status = await RequireCounterAccessAsync(source, ct);
-        var root = oct["LegacyModulesPath"];
+        var root = configuration["LegacyModulesPath"];
         if (string.IsNullOrWhiteSpace(root))
             throw new ApiException(422, "navigation_counter_source", "Brak katalogu wspólnych skryptów.");
         var sourcePath = Path.Combine(root, "modules", "functions_liczniki.pas");
         if (!ModuleFiles.Exists(sourcePath))
             throw new ApiException(422, "navigation_counter_source", "Brak skryptu functions_liczniki.pas.");
-        return await ocs.ClearNavigationCounterAsync(oct, source, request, status, runtime,
+        return await database.ClearNavigationCounterAsync(configuration, source, request, status, runtime,
             sourcePath, ct);
     }
 
     private async Task<LicenseStatus> RequireCounterAccessAsync(NavigationItem source, CancellationToken ct)
     {
-        var status = await ocu.StatusAsync(ct, false);
-        ocw?.RequireBookmark(source.Bookmark, status);
-        SourceFormProgramAccess.Require(oct, ocw, status, source.Module, source.Table);
+        var status = await licenses.StatusAsync(ct, false);
+        programs?.RequireBookmark(source.Bookmark, status);
+        SourceFormProgramAccess.Require(configuration, programs, status, source.Module, source.Table);
         // A read-only licence or a module not allowed for counters is refused even after the
         // bookmark and program checks pass.
-        if (!status.CanUse || status.ReadOnly || ocw?.AllowsModule(source.Module, status, true) == false)
+        if (!status.CanUse || status.ReadOnly || programs?.AllowsModule(source.Module, status, true) == false)
             throw new ApiException(403, "navigation_counter_access", "Bieżąca lista nie udostępnia licznika.");
         return status;
     }

@@ -32,8 +32,8 @@ public sealed partial class NavigationListActionService
             throw new ApiException(409, "list_input_expired", "Wybór plików wygasł. Otwórz opcję ponownie.");
         try
         {
-        var definition = ocr.GetCurrent(module, menu, item);
-        var status = await ocs.GetStatusAsync(ct);
+        var definition = catalog.GetCurrent(module, menu, item);
+        var status = await database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, menu + "/" + item, "List");
         // The upload must match the scope, definition and input kind the token was issued for. A
         // "file" input accepts exactly one file, a "files" input up to 32, counting files already
@@ -74,10 +74,10 @@ public sealed partial class NavigationListActionService
             throw new ApiException(409, "list_action_missing", "Definicja przycisku zmieniła się.");
         // Re-run only exact same enabled button with same rows/panels. OnFile
         // reads these staged copies and no repainting/follow-up search happens.
-        var (stagedFiles, answer) = await ocs.ListScriptOperationAsync(oct, definition, action,
+        var (stagedFiles, answer) = await database.ListScriptOperationAsync(configuration, definition, action,
             pending.Request.SelectedIds, pending.Request.Panels, scope, async (connection, transaction, info, operationScope, cancellation) =>
             {
-                return await odd.RunScriptAsync(definition, SourceArtifactCache.Scope(module, scope), info, connection, transaction,
+                return await cache.RunScriptAsync(definition, SourceArtifactCache.Scope(module, scope), info, connection, transaction,
                     true, operationScope, cancellation);
             }, ct);
         // A new token is issued carrying the staged answer and the union of earlier and newly
@@ -100,21 +100,21 @@ public sealed partial class NavigationListActionService
     {
         // Only one warm-up runs at a time. The flag is taken with CompareExchange and always
         // cleared in finally, so overlapping calls return immediately instead of queuing.
-        if (odd?.Enabled==false || Interlocked.CompareExchange(ref _warming,1,0)!=0) return;
+        if (cache?.Enabled==false || Interlocked.CompareExchange(ref _warming,1,0)!=0) return;
         try
         {
-            var observedLicense=await ocu.StatusAsync(ct,false);
+            var observedLicense=await licenses.StatusAsync(ct,false);
             await Task.Run(()=>
             {
                 ct.ThrowIfCancellationRequested();
-                var d=ocr.Get(module,menu,item);
+                var d=catalog.Get(module,menu,item);
                 // Warming only applies to supported, non-navigation lists with a table, no
                 // lifecycle diagnostics and exactly one list script. Anything else is skipped
                 // silently.
                 if(!d.Supported||d.NavigateOnly||d.Table is null||d.ListLifecycleDiagnostics.Count!=0||d.ListScripts.Count!=1) return;
-                ocw?.RequireBookmark(d.Bookmark,observedLicense);
-                SourceFormProgramAccess.Require(oct,ocw,observedLicense,module,[d.Table]);
-                if(ocw?.AllowsModule(module,observedLicense,allowGeneratedTable:true)==false) return;
+                programs?.RequireBookmark(d.Bookmark,observedLicense);
+                SourceFormProgramAccess.Require(configuration,programs,observedLicense,module,[d.Table]);
+                if(programs?.AllowsModule(module,observedLicense,allowGeneratedTable:true)==false) return;
                 // Cancellation is checked between the two preparations so a cancelled warm-up does
                 // not start the second script.
                 PrepareScript(d,"foninitialize",observedLicense); ct.ThrowIfCancellationRequested();
@@ -138,7 +138,7 @@ public sealed partial class NavigationListActionService
         }
         catch(PascalRuntimeException exception)
         {
-            var list=ocr.GetCurrent(module,menu,item);
+            var list=catalog.GetCurrent(module,menu,item);
             var template=list.PrintTemplates.FirstOrDefault(p=>p.Id==request?.TemplateId)?.Caption??"Drukuj listę";
             throw ListPascalFailure(list,new NavigationContextAction("$print",template,null,true,true,null,[]),exception);
         }
@@ -158,25 +158,25 @@ public sealed partial class NavigationListActionService
                        request.Columns?.Count!=request.Columns?.Distinct(StringComparer.OrdinalIgnoreCase).Count())
             throw new ApiException(400,"list_print_selection","Wybierz poprawne rekordy i kolumny wydruku (maksymalnie 5000 rekordów).");
         request=SourceListPrintRows.Freeze(request);
-        var list=ocr.GetCurrent(module,menu,item);
+        var list=catalog.GetCurrent(module,menu,item);
         using var xmlContext=XmlDiagnosticContext.Bind(list.XmlSource);OperationTrace.Form(module,menu+"/"+item);
         if(!list.Supported||list.NavigateOnly||list.Table is null||!list.Actions.Contains("print")) throw new ApiException(403,"list_print_disabled","Źródłowa lista nie udostępnia drukowania.");
-        if(ocy is null || ocz is null) throw new ApiException(422,"list_print_host","Brak hosta wydruku listy.");
-        var status=await ocs.GetStatusAsync(ct);
+        if(formCatalog is null || printJobs is null) throw new ApiException(422,"list_print_host","Brak hosta wydruku listy.");
+        var status=await database.GetStatusAsync(ct);
         var scope=FormSessionScope.From(status,module,menu+"/"+item,"List");
         var identity=PrintDefinition(list);IDocumentTemplate? template=null;FormSource? printForm=null;
         var denied=new HashSet<string>(StringComparer.OrdinalIgnoreCase);string? permissionIdentity=null;IReadOnlyList<string>? callbackPermissions=null;
         // Field access, template, print form and database permissions are loaded in one query.
         // Fields denied to the current user are collected by suffix and dropped from the printed
         // values later.
-        await ocs.QueryAsync(async (connection,transaction,_,cancellation)=>
+        await database.QueryAsync(async (connection,transaction,_,cancellation)=>
         {
-            var access=await ModuleFieldAccess.LoadAsync(oct,connection,transaction,module,scope,ocw?.Current);
+            var access=await ModuleFieldAccess.LoadAsync(configuration,connection,transaction,module,scope,programs?.Current);
             template=await documents!.LoadDefinition(identity,connection,transaction,cancellation);
             if(template.Source!="dirfin") throw new ApiException(422,"print_source_kind","Wydruk źródłowej listy wymaga dirfin.");
             printForm=await source!.LoadAsync(connection,transaction,template.Dirfin!,cancellation);
             denied=printForm.Fields.Where(f=>access.Denied(f.Table,f.Name)).Select(f=>f.Suffix).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            (permissionIdentity,var databaseOperator)=await oct!.RequireDatabaseAccessAsync(connection,transaction,scope,cancellation);
+            (permissionIdentity,var databaseOperator)=await configuration!.RequireDatabaseAccessAsync(connection,transaction,scope,cancellation);
             // A non-operator database identity only gets "write" callback permission during
             // rendering.
             callbackPermissions=databaseOperator?null:new[] {"write"};
@@ -217,9 +217,9 @@ public sealed partial class NavigationListActionService
                 foreach(var candidate in pageFields) byName.TryAdd(PrintColumnName(candidate),candidate);
                 // Requested columns absent from the grid fields are resolved from the saved column
                 // layout, loaded at most once. Only visible layout columns qualify.
-                if(layoutFields is null && odc is not null && requestedColumns.Any(name=>!byName.ContainsKey(name)))
+                if(layoutFields is null && columns is not null && requestedColumns.Any(name=>!byName.ContainsKey(name)))
                 {
-                    var layout=await odc.GetAsync(list.Table!,list.LegacyKey,ct,new ColumnNavigationOrigin(module,menu,item));
+                    var layout=await columns.GetAsync(list.Table!,list.LegacyKey,ct,new ColumnNavigationOrigin(module,menu,item));
                     layoutFields=layout.Columns.Where(column=>column.Visible).ToDictionary(column=>column.Name,StringComparer.OrdinalIgnoreCase);
                 }
                 selectedFields=requestedColumns.Select(name=>byName.TryGetValue(name,out var better)?better
@@ -284,12 +284,12 @@ public sealed partial class NavigationListActionService
         if(wanted is not null && !found.SetEquals(wanted)) throw new ApiException(409,"list_print_selection_changed","Nie wszystkie zaznaczone rekordy należą do bieżącej listy i filtrów.");
         if(values.Count==0) throw new ApiException(422,"list_print_empty","Brak rekordów do wydruku dla bieżącego zaznaczenia i filtrów.");
         var ownerColumn=scannedOwnerColumn??"id";SourcePrintHost? print=null;IPascalContext? context=null;bool cancelled=false;PrintListLayout? printLayout=null;
-        await ocs.QueryAsync(async (connection,transaction,_,cancellation)=>
+        await database.QueryAsync(async (connection,transaction,_,cancellation)=>
         {
             var forceIntervention = request?.ForceIntervention ?? false;
             var (selected,effectivePrinter)=await PrintTemplateSelection.SelectAsync(connection,transaction,module,identity,template!,request?.TemplateId,cancellation, forceIntervention);
             var ask=selected.Ask;
-            var printHost=new SourcePrintHost(connection,transaction,oct,status,values,template!,printForm!,
+            var printHost=new SourcePrintHost(connection,transaction,configuration,status,values,template!,printForm!,
                 definition=>source!.RenderCurrentAsync(definition,connection,transaction,0,cancellation,module,identity,[templatesDirectory.Directory],permissionIdentity,callbackPermissions),
                 cancellation);
             print=printHost;context=printHost.Context;
@@ -300,7 +300,7 @@ public sealed partial class NavigationListActionService
             if(!cancelled) printLayout=new PrintListLayout(list.Table,list.LegacyKey,fields!,actualRows,snapshotRows,cells);
             return true;
         },ct);
-        var document=cancelled?null:print!.Publish(ocz,layout:printLayout);
+        var document=cancelled?null:print!.Publish(printJobs,layout:printLayout);
         return new NavigationPrintResult(document,cancelled,values.Count,context!.Messages.ToArray());
     }
     private static string PrintColumnName(NavigationField field)=>field.DataColumn ?? field.PhysicalColumn ?? field.Name;

@@ -35,10 +35,10 @@ public sealed partial class NavigationListActionService
             throw new ApiException(409, "menu_schema_scope", "Plan nie należy do tej operacji.");
         // Either the caller's token or the cancellation of the pending flow stops the migration.
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, pending.Flow.Context.Cancellation);
-        await work.Schema.ApplyAsync(ocs, oct, async (c, tx, current, database, _) =>
+        await work.Schema.ApplyAsync(database, configuration, async (c, tx, current, database, _) =>
         {
             var actual = readCurrent();
-            var sourcePath = ModuleXmlIncludes.AssertSupported(oct["MergedModulesPath"]!, module, "menu.xml");
+            var sourcePath = ModuleXmlIncludes.AssertSupported(configuration["MergedModulesPath"]!, module, "menu.xml");
             // The source file fingerprint and both definition hashes are compared again inside the
             // transaction, so a menu edited after the plan was generated is rejected instead of
             // migrated.
@@ -72,7 +72,7 @@ public sealed partial class NavigationListActionService
     }
 
     public Task<NativeListOptions> NativeOptionsAsync(string module, string menu, string item, CancellationToken ct = default)
-        => ocs.NativeListOptionsAsync(oct, ocr.GetCurrent(module, menu, item), ct);
+        => database.NativeListOptionsAsync(configuration, catalog.GetCurrent(module, menu, item), ct);
 
     public async Task<NativeListResult> NativeAsync(string module, string menu, string item, NativeListRequest request, SourceGroupsService groups, CancellationToken ct = default)
     {
@@ -80,27 +80,27 @@ public sealed partial class NavigationListActionService
         // operations; duplicates are rejected instead of being collapsed.
         if (request.Operation is not ("mark" or "group-add" or "group-move" or "group-remove" or "recipients-mail" or "recipients-sms" or "notify" or "map") || !FormCatalog.ValidIdentifier(module) || request.SelectedIds is not { Count: >= 1 and <= 200 } || request.SelectedIds.Distinct(StringComparer.Ordinal).Count() != request.SelectedIds.Count || request.SelectedIds.Any(id => !SourceGroups.ValidId(id)))
             throw new ApiException(400, "list_selection_invalid", "Zaznacz od 1 do 200 konkretnych rekordów.");
-        ModuleSourcePaths.Configure(oct);
-        var sourceFile = Path.Combine(oct["MergedModulesPath"]!, module, "menu.xml");
+        ModuleSourcePaths.Configure(configuration);
+        var sourceFile = Path.Combine(configuration["MergedModulesPath"]!, module, "menu.xml");
         // Only map records a source fingerprint and reads the current definition, because it is
         // the only operation that later checks the files for changes.
         var sourceHash = request.Operation == "map" ? ModuleXmlIncludes.Fingerprint(sourceFile) : null;
-        var list = request.Operation == "map" ? ocr.GetCurrent(module, menu, item) : ocr.Get(module, menu, item);
+        var list = request.Operation == "map" ? catalog.GetCurrent(module, menu, item) : catalog.Get(module, menu, item);
         var timestampedConversion = Equals(list.EditDialog, "wizytowkaodebrana");
         if (!list.Supported || list.Table == null || list.NavigateOnly) throw new ApiException(422, "list_action_unsupported", "Nieobsługiwane źródło listy.");
-        var scope = FormSessionScope.From(await ocs.GetStatusAsync(ct), module, $"{menu}/{item}", nameof(FormSourceKind.List));
+        var scope = FormSessionScope.From(await database.GetStatusAsync(ct), module, $"{menu}/{item}", nameof(FormSourceKind.List));
         var marker = new NavigationContextAction("$native", request.Operation, null, true, true, null, []);
-        return await ocs.ListScriptOperationAsync(oct, list, marker, request.SelectedIds, request.Panels, scope, async (c, tx, current, scope, token) =>
+        return await database.ListScriptOperationAsync(configuration, list, marker, request.SelectedIds, request.Panels, scope, async (c, tx, current, scope, token) =>
         {
             var selected = request.SelectedIds;
-            ModuleSourcePaths.Configure(oct);
+            ModuleSourcePaths.Configure(configuration);
             if (request.Operation == "map")
             {
                 // The fingerprint is checked again inside the transaction, so files edited between
                 // planning and execution abort the map.
                 if (ModuleXmlIncludes.Fingerprint(sourceFile) != sourceHash)
                     throw new ApiException(409, "native_list_source_changed", "Pliki zostały zmienione. Odśwież listę i spróbuj ponownie.");
-                if (ModuleXmlIncludes.Fingerprint(sourceFile) != sourceHash || PrintDefinition(ocr.GetCurrent(module, menu, item)) != PrintDefinition(list) || DeleteDefinition(ocr.GetCurrent(module, menu, item)) != DeleteDefinition(list))
+                if (ModuleXmlIncludes.Fingerprint(sourceFile) != sourceHash || PrintDefinition(catalog.GetCurrent(module, menu, item)) != PrintDefinition(list) || DeleteDefinition(catalog.GetCurrent(module, menu, item)) != DeleteDefinition(list))
                     throw new ApiException(409, "native_list_source_changed", "Parametry, bazowe pliki lub definicja listy zostały zmienione. Odśwież listę i zaplanuj operację ponownie.");
             }
             string? serial = null;
@@ -111,15 +111,15 @@ public sealed partial class NavigationListActionService
                 // For this edit dialog a non-GUID id must be a plain unsigned integer; a sign,
                 // spaces or other text make int.Parse throw.
                 object[] keyArguments = timestampedConversion && !Guid.TryParse(id, out _) ? [int.Parse(id, NumberStyles.None, CultureInfo.InvariantCulture)] : [id];
-                if (string.IsNullOrWhiteSpace(list.EditDialog)) await ocs.LoadAsync(c, tx, list.Table!, keyArguments);
-                else await ocs.LoadSectionedAsync(c, tx, list.Table!, keyArguments, sections: editSections, lockRows: timestampedConversion);
+                if (string.IsNullOrWhiteSpace(list.EditDialog)) await database.LoadAsync(c, tx, list.Table!, keyArguments);
+                else await database.LoadSectionedAsync(c, tx, list.Table!, keyArguments, sections: editSections, lockRows: timestampedConversion);
             }
             if (panels != null)
                 foreach (var id in selected)
                 {
                     // The key value is passed only for a single selection; with several ids each
                     // panel load is limited by keyFilter alone.
-                    var source = await ocs.AssembleJointPanelsForSaveAsync(list.Table!, keyValue: selected.Count == 1 ? id : null, keyFilter: id, ct: ct, connection: c, transaction: tx, lockRows: true);
+                    var source = await database.AssembleJointPanelsForSaveAsync(list.Table!, keyValue: selected.Count == 1 ? id : null, keyFilter: id, ct: ct, connection: c, transaction: tx, lockRows: true);
                     // The JSON round trip turns each panel section into a string-to-string
                     // dictionary; a later id overwrites an earlier id's section of the same key.
                     foreach (var section in source) panels[section.Key] = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(System.Text.Json.JsonSerializer.Serialize(section.Value))!;
@@ -132,7 +132,7 @@ public sealed partial class NavigationListActionService
                 // For operator scope with no operator id, the first value is null instead of the
                 // module id.
                 values = selected.Select(id => (IReadOnlyList<object?>)new object?[] { request.GroupScope == "operator" && scope.OperatorId is null ? null : scope.ModuleId, serial, id }).ToArray();
-                await ocs.NativeListGroupChangeAsync(c, tx, request.Operation, request.GroupName ?? "", selected, values, request.GroupScope ?? "global", scope.OperatorId, scope.ModuleId, serial, (int?)null, ct);
+                await database.NativeListGroupChangeAsync(c, tx, request.Operation, request.GroupName ?? "", selected, values, request.GroupScope ?? "global", scope.OperatorId, scope.ModuleId, serial, (int?)null, ct);
             }
             object? recipients = null;
             if (request.Operation is "recipients-mail" or "recipients-sms")
@@ -143,13 +143,13 @@ public sealed partial class NavigationListActionService
                 // operator, with surrounding spaces ignored; any other group must match the
                 // requested scope and must not be requested as operator.
                 if (existing.Scope == "operator" ? request.GroupScope != "operator" || scope.OperatorId?.Trim() != request.OperatorId?.Trim() : existing.Scope != request.GroupScope || request.GroupScope == "operator") throw new ApiException(409, "source_group_scope_required", "Zakres grupy nie zgadza się.");
-                var skipped = 0; EditSession? gateway = null; if (Equals(list.EditDialog, "wizytowkaodebrana")) foreach (var id in selected) { object[] gatewayKeys = Guid.TryParse(id, out _) ? [id] : [int.Parse(id, NumberStyles.None, CultureInfo.InvariantCulture)]; await ocs.LoadAsync(c, tx, list.Table!, gatewayKeys); if (await gateway.ProcessReceivedCardRecipientAsync(c, tx, list.ListScripts.FirstOrDefault(script => FormCatalog.ValidIdentifier(script.Before ?? "") && script.Before!.StartsWith("baza.", StringComparison.Ordinal)), request.Operation == "recipients-mail" ? CommunicationService.RecipientKind.Mail : CommunicationService.RecipientKind.Sms, selected.Count > 1)) skipped++; }
-                await ocs.ReplaceSourceGroupMembersAsync(c, tx, existing, selected, ct); recipients = new { outcome = "recipient_group_replaced", skipped };
+                var skipped = 0; EditSession? gateway = null; if (Equals(list.EditDialog, "wizytowkaodebrana")) foreach (var id in selected) { object[] gatewayKeys = Guid.TryParse(id, out _) ? [id] : [int.Parse(id, NumberStyles.None, CultureInfo.InvariantCulture)]; await database.LoadAsync(c, tx, list.Table!, gatewayKeys); if (await gateway.ProcessReceivedCardRecipientAsync(c, tx, list.ListScripts.FirstOrDefault(script => FormCatalog.ValidIdentifier(script.Before ?? "") && script.Before!.StartsWith("baza.", StringComparison.Ordinal)), request.Operation == "recipients-mail" ? CommunicationService.RecipientKind.Mail : CommunicationService.RecipientKind.Sms, selected.Count > 1)) skipped++; }
+                await database.ReplaceSourceGroupMembersAsync(c, tx, existing, selected, ct); recipients = new { outcome = "recipient_group_replaced", skipped };
             }
             // The map target is the default native target only when no current record exists;
             // otherwise it is the list script whose Before is "$map-target".
-            if (request.Operation is "notify" or "map") await ocs.ApplyListTargetAsync(c, tx, request.Operation, selected, request.ManagerName, request.NotificationColor, sourceFile, request.Records, request.DicOwner, request.TargetFile, current != null && PrintDefinition(ocr.GetCurrent(module, menu, item)) == PrintDefinition(list), current == null ? (object)new NavigationContextAction("$native", "$native-default-map-target", null, true, false, null, []) : list.ListScripts.FirstOrDefault(script => script.Before == "$map-target"), panels, ct);
-            return new NativeListResult("native_list_completed", selected.Count, values.FirstOrDefault(), map: request.Operation == "map", list: server => ocr.GetCurrent(module, menu, item).Compile(server), recipients: recipients);
+            if (request.Operation is "notify" or "map") await database.ApplyListTargetAsync(c, tx, request.Operation, selected, request.ManagerName, request.NotificationColor, sourceFile, request.Records, request.DicOwner, request.TargetFile, current != null && PrintDefinition(catalog.GetCurrent(module, menu, item)) == PrintDefinition(list), current == null ? (object)new NavigationContextAction("$native", "$native-default-map-target", null, true, false, null, []) : list.ListScripts.FirstOrDefault(script => script.Before == "$map-target"), panels, ct);
+            return new NativeListResult("native_list_completed", selected.Count, values.FirstOrDefault(), map: request.Operation == "map", list: server => catalog.GetCurrent(module, menu, item).Compile(server), recipients: recipients);
         }, ct, false, true, IsolationLevel.Serializable);
     }
 

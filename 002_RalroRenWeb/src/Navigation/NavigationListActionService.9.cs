@@ -75,11 +75,11 @@ public sealed partial class NavigationListActionService
 
  public async Task<bool> HasRecordTrashAsync(string module, string menu, string item, CancellationToken ct)
  {
-  NavigationItem list = ocr.Get(module, menu, item);
+  NavigationItem list = catalog.Get(module, menu, item);
   if (!SupportsRecordTrash(list)) return false;
-  return await ocs.QueryAsync(async (c, tx, info, token) =>
+  return await database.QueryAsync(async (c, tx, info, token) =>
   {
-   DatabaseSession.RecordTrashTable? trash = await ocs.ResolveRecordTrashAsync(oct, c, tx, info, list, token);
+   DatabaseSession.RecordTrashTable? trash = await database.ResolveRecordTrashAsync(configuration, c, tx, info, list, token);
    if (trash is null) return false;
    await using DbCommand query = DatabaseSession.Command(c, tx,
     $"SELECT 1 FROM {trash.QualifiedTable} WHERE row_status=-2 AND id>0 LIMIT 1");
@@ -95,7 +95,7 @@ public async Task<NavigationTrashResult> EmptyRecordTrashAsync(
   CancellationToken ct
  )
  {
-  NavigationItem list = ocr.GetCurrent(module, menu, item);
+  NavigationItem list = catalog.GetCurrent(module, menu, item);
   if (!SupportsRecordTrash(list))
    throw TrashUnavailable();
 
@@ -104,9 +104,9 @@ public async Task<NavigationTrashResult> EmptyRecordTrashAsync(
  // changing anything.
  if (request.ConfirmationToken is null && !request.Cancel)
  {
-  (FormSessionScope scope, var snap) = await ocs.QueryAsync(async (c, tx, info, token) =>
+  (FormSessionScope scope, var snap) = await database.QueryAsync(async (c, tx, info, token) =>
   {
-   DatabaseSession.RecordTrashTable trash = await ocs.ResolveRecordTrashAsync(oct, c, tx, info, list, token)
+   DatabaseSession.RecordTrashTable trash = await database.ResolveRecordTrashAsync(configuration, c, tx, info, list, token)
     ?? throw TrashUnavailable();
    return (trash.Scope, await DatabaseSession.ReadTrashSnapshotAsync(c, tx, trash, false, token));
   }, ct);
@@ -125,7 +125,7 @@ public async Task<NavigationTrashResult> EmptyRecordTrashAsync(
   return new(snap.Ids.Count, token);
  }
 
- FormSessionScope defaultScope = FormSessionScope.From(await ocs.GetStatusAsync(ct), module, menu + "/" + item, "List");
+ FormSessionScope defaultScope = FormSessionScope.From(await database.GetStatusAsync(ct), module, menu + "/" + item, "List");
  // TryRemove makes the token single-use. A cancel also consumes a valid token.
  if (request.ConfirmationToken is null
  || !_trashPending.TryGetValue(request.ConfirmationToken, out PendingTrash? pending)
@@ -133,21 +133,21 @@ public async Task<NavigationTrashResult> EmptyRecordTrashAsync(
  || !_trashPending.TryRemove(new KeyValuePair<string, PendingTrash>(request.ConfirmationToken, pending)))
   throw TrashChanged("Potwierdzenie wygasło lub zmieniła się lista. Otwórz kosz ponownie.");
   if (request.Cancel) return new(0, null);
-  return await ocs.MutateAsync<NavigationTrashResult>(oct, async (c, t, info, token) =>
+  return await database.MutateAsync<NavigationTrashResult>(configuration, async (c, t, info, token) =>
  {
-  DatabaseSession.RecordTrashTable trash = await ocs.ResolveRecordTrashAsync(oct, c, t, info, list, token)
+  DatabaseSession.RecordTrashTable trash = await database.ResolveRecordTrashAsync(configuration, c, t, info, list, token)
    ?? throw TrashUnavailable();
 
   // These checks run again inside the write transaction because the session or list definition may
   // have changed since the token was issued.
-  if (trash.Scope != pending.Scope || NavigationListActionService.DeleteDefinition(ocr.GetCurrent(module, menu, item)) != definition)
+  if (trash.Scope != pending.Scope || NavigationListActionService.DeleteDefinition(catalog.GetCurrent(module, menu, item)) != definition)
    throw TrashChanged("Zmieniła się sesja lub definicja listy. Otwórz kosz ponownie.");
   // This read is the locking variant, and the fingerprint must match, so only the records that
   // were confirmed get purged.
   DatabaseSession.RecordTrashSnapshot current = await DatabaseSession.ReadTrashSnapshotAsync(c, t, trash, true, token);
   if (current.Fingerprint != pending.Fingerprint)
    throw TrashChanged("Zawartość kosza się zmieniła. Otwórz kosz ponownie, żeby sprawdzić aktualną liczbę rekordów.");
-  await ocs.PurgeRecordTrashAsync(c, t, info, trash, current.Ids, token);
+  await database.PurgeRecordTrashAsync(c, t, info, trash, current.Ids, token);
   return new NavigationTrashResult(current.Ids.Count, null);
  }, true, ct);
  }

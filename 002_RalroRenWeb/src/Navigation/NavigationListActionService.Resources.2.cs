@@ -16,7 +16,7 @@ public sealed partial class NavigationListActionService
     /// carrying the same input token gets back the recorded result and the script does not run
     /// again.
     /// </summary>
-    public async Task<SourceResourcePlannerActionResult> ExecuteSourceActionAsync(
+    internal async Task<SourceResourcePlannerActionResult> ExecuteSourceActionAsync(
         ConnectionInfo info,
         int userId,
         int sessionNumber,

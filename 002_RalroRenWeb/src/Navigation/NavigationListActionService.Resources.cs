@@ -1,9 +1,4 @@
 using System.Text.Json;
-using MeteorytDesktop.Errors;
-using MeteorytDesktop.Jobs;
-using MeteorytDesktop.Scripting;
-using MeteorytDesktop.Styling;
-using MeteorytDesktop.Users;
 using RalroRen.Web.Forms;
 
 namespace RalroRen.Web.Navigation;
@@ -24,6 +19,10 @@ public sealed partial class NavigationListActionService
         IReadOnlyList<string> Questions,
         DateTimeOffset Expires);
 
+    /// <summary>
+    /// Pending resource planner reply, kept with its module, menu and command until Expires has
+    /// passed.
+    /// </summary>
     private sealed partial record ResourceReply(
         string Module,
         string Menu,

@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using System.Xml.Linq;
-using RalroRen.Web.Core;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;

@@ -1,6 +1,5 @@
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Sources;
 using RalroRen.Web.Programs;
 using MySqlConnector;
 using RalroRen.Web.Database;

@@ -4,9 +4,7 @@ using System.Security.Cryptography;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Security;
 using ExcelDataReader;
-using static RalroRen.Web.Navigation.SourceResourcesSaveJournal;
 
 namespace RalroRen.Web.Navigation
 {

@@ -9,17 +9,8 @@ using Microsoft.AspNetCore.StaticFiles;
 using RalroRen.Web.Columns;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Faktury;
-using RalroRen.Web.AiHub;
-using RalroRen.Web.GoogleContacts;
-using RalroRen.Web.GoogleMaps;
-using RalroRen.Web.Magazyn;
-using RalroRen.Web.Messages;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Operations;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Scripts;
-using RalroRen.Web.Sources;
 
 namespace RalroRen.Web.Navigation;
 

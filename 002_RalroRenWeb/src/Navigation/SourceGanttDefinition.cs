@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Modules.Calendars;
 using RalroRen.Web.Pascal;
 namespace RalroRen.Web.Navigation
 {

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Workflows;
 
 namespace RalroRen.Web.Navigation;
 

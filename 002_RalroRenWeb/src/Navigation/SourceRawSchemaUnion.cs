@@ -127,7 +127,7 @@ internal sealed class SourceRawSchemaUnion : SourceRawNavigation
       return ResolveSchema(names).ForSchema(names);
    }
 
-   internal override (string Guard, IReadOnlyList<string> Columns) RawColumns(
+   internal override (string Sql, IReadOnlyList<string> Names) RawColumns(
       IReadOnlyList<string> names) =>
       ResolveSchema(names).RawColumns(names);
 

@@ -3,7 +3,6 @@ using FirebirdSql.Data.FirebirdClient;
 using RalroRen.Web.Database;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
-using RalroRen.Web.Output;
 
 namespace RalroRen.Web.Navigation
 {

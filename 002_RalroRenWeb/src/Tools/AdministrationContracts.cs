@@ -3,7 +3,6 @@ using RalroRen.Web.Licensing;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Schema;
-using RalroRen.Web.Security;
 
 namespace RalroRen.Web.Tools;
 

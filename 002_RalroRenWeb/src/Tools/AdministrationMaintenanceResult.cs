@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using MeteorytDesktop.Core;
 
 namespace RalroRen.Web.Tools;
 

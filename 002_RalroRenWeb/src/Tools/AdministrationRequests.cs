@@ -7,7 +7,8 @@ namespace RalroRen.Web.Tools;
 /// Bodies with any field not in this record fail deserialization instead of being silently ignored.
 /// </summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-public sealed record AdministrationApplyRequest(string ConnectionId, string Fingerprint);
+public sealed record AdministrationApplyRequest(string ConnectionId, string Fingerprint,
+    string? IssuedSessionId = null, DateTimeOffset? IssuedLoggedInAt = null);
 
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record AdministrationCacheRequest(string ConnectionId);

@@ -1,3 +1,7 @@
+using RalroRen.Web.Database;
+using RalroRen.Web.Forms;
+using RalroRen.Web.Schema;
+
 namespace RalroRen.Web.Tools;
 
 public sealed partial class AdministrationTools
@@ -29,4 +33,28 @@ public sealed partial class AdministrationTools
         string TargetColumn,
         string DeleteRule,
         string UpdateRule);
+
+    /// <summary>
+    /// A plan handed to the administrator, remembered by fingerprint until ExpiresAt for the
+    /// connection, user and login that asked for it; the flags say which apply path it takes.
+    /// </summary>
+    private sealed record IssuedPlan(
+        string ConnectionId,
+        string? IssuedSessionId,
+        DateTimeOffset? LoggedInAt,
+        DateTimeOffset ExpiresAt,
+        SourceSchemaRebuild? Rebuild,
+        bool WarehouseForeignKey,
+        bool MaintenanceDefaults);
+
+    /// <summary>
+    /// What a maintenance-defaults plan was built from: the dictionary rows each target table held
+    /// (ExistingRows, by target) and the module and table names the plan was authorized for.
+    /// </summary>
+    private sealed record DefaultsReview(
+        AdministrationPlan Plan,
+        SourceMaintenanceTableRebuild.DefaultsOption Source,
+        ModuleSchemaSynchronization.DefaultsResetTarget[] Targets,
+        string[][] ExistingRows,
+        string[] AuthorizedTables);
 }

@@ -7,11 +7,6 @@ namespace RalroRen.Web.Tools;
 
 public sealed partial class AdministrationTools
 {
-    private sealed partial class oy
-    {
-        internal IEnumerable<(string, string, LoadedModuleViewSource)> ViewSources(string folder) => ModuleFiles.EnumerateXml(Path.Combine(ysa.lcv.MergedRoot, folder)).Where(path => Path.GetFileName(path).Contains("view", StringComparison.OrdinalIgnoreCase)).Select(path => (folder, path, ModuleViewSource.Load(path)));
-        internal bool IsMissingColumnChange(SchemaChange change) => change.Kind == "add_column" && change.Table == repairTable && string.Equals(change.Column, missingColumn, StringComparison.OrdinalIgnoreCase);
-    }
     private sealed class TableNameFilter
     {
         public string tableName = null!;
@@ -41,33 +36,27 @@ public sealed partial class AdministrationTools
         internal bool IsValid(SchemaExistingTable table) => !invalid.Contains(table.Name);
     }
 
-    public async Task<object> ApplyAsync(AdministrationApplyRequest request, CancellationToken ct)
+    /// <summary>
+    /// Applies a plan that ApplyAsync has matched to its session: maintenance defaults, or the
+    /// module synchronisation or rebuild, re-planned and compared with the reviewed fingerprint.
+    /// </summary>
+    private async Task<object> ApplyPlanAsync(DbConnection connection, ConnectionInfo info, string fingerprint,
+        SourceSchemaRebuild? rebuild, bool maintenanceDefaults, CancellationToken token)
     {
-        return await connectionDb.WithDisposableConnectionAsync(async (connection, info, token) =>
-        {
-            IssuedPlan? issued; lock (_planGate) _plans.TryGetValue(request.Fingerprint, out issued);
-            // A plan is only usable before expiry, on the same connection, and by the same user
-            // within the same login session; otherwise the administrator must prepare it again.
-            if (issued == null || issued.ExpiresAt <= DateTimeOffset.UtcNow || issued.ConnectionId != request.ConnectionId || issued.UserId != lcu.AdministrationUser.Id || issued.LoggedInAt != lcu.AdministrationLoggedInAt) throw new ApiException(409, "administration_plan_expired", "Plan wygasł lub został unieważniony. Przygotuj go ponownie.");
-            if (issued.WarehouseForeignKey)
+            if (maintenanceDefaults)
             {
                 // Single-purpose plans remove only their own fingerprint once applied, whether the
                 // apply succeeds or throws, so the same fingerprint cannot be replayed.
-                try { return await ApplyWarehouseForeignKeyAsync(connection, info, request.Fingerprint, token); }
-                finally { lock (_planGate) _plans.Remove(request.Fingerprint); }
+                try { return await ApplyMaintenanceDefaultsAsync(connection, info, fingerprint, token); }
+                finally { lock (_planGate) _plans.Remove(fingerprint); }
             }
-            if (issued.MaintenanceDefaults)
-            {
-                try { return await ApplyMaintenanceDefaultsAsync(connection, info, request.Fingerprint, token); }
-                finally { lock (_planGate) _plans.Remove(request.Fingerprint); }
-            }
-            RequireRebuildAccess(issued.Rebuild);
-            string? maintenanceSource = issued.Rebuild?.MaintenanceSource;
+            RequireRebuildAccess(rebuild);
+            string? maintenanceSource = rebuild?.MaintenanceSource;
             if (maintenanceSource is not null) await RequireCurrentMaintenanceTableSourceAsync(maintenanceSource, token);
-            AdministrationPlan plan = await BuildPlanAsync(connection, null, info, token, issued.Rebuild);
+            AdministrationPlan plan = await BuildPlanAsync(connection, null, info, token, rebuild);
             // The plan is rebuilt from the current XML and database; a different fingerprint means
             // something changed since review, so nothing is applied.
-            if (!string.Equals(plan.Fingerprint, request.Fingerprint, StringComparison.Ordinal))
+            if (!string.Equals(plan.Fingerprint, fingerprint, StringComparison.Ordinal))
                 throw new ApiException(409, "administration_plan_changed", "XML, wersje modułów lub struktura bazy zmieniły się. Przygotuj plan ponownie.");
             if (!plan.CanApply)
                 throw new ApiException(422, "administration_plan_blocked", "Plan zawiera konflikt lub aktualizacje są wyłączone. Sprawdź raport modułów.");
@@ -75,33 +64,31 @@ public sealed partial class AdministrationTools
             // checked again per step rather than once at the start.
             async Task AuthorizeRebuildStepAsync(CancellationToken cancellation)
             {
-                RequireRebuildAccess(issued.Rebuild);
-                SourceSchemaRebuild? rebuild = issued.Rebuild;
+                RequireRebuildAccess(rebuild);
                 if (rebuild?.MaintenanceSource is string source && rebuild.Table is string table)
                 {
                     await RequireCurrentMaintenanceTableSourceAsync(source, cancellation);
-                    await lcu.AuthorizeSchemaStepAsync(connection, info, lda, cancellation, null, null, new { table });
+                    await database.AuthorizeSchemaStepAsync(connection, info, configuration, cancellation, null, null, new { table });
                 }
                 else
-                    await lcu.AuthorizeSchemaStepAsync(connection, info, lda, cancellation, null, null, null);
+                    await database.AuthorizeSchemaStepAsync(connection, info, configuration, cancellation, null, null, null);
             }
             try {
             // The source index is invalidated before rebuilding so the run reads source files as
             // they are now.
-            lcy.InvalidateSourceIndex();
+            synchronization.InvalidateSourceIndex();
             // SchemaChange instances are looked up by equality, so the rebuild callback can only
             // match changes equal to those in the freshly rebuilt plan.
             HashSet<SchemaChange> reviewed = plan.Changes.ToHashSet();
             // The rebuild may generate its own changes; any change not in the reviewed plan aborts
             // with 409 before it is applied, because only reviewed changes may run.
-            var result = issued.Rebuild is {} planned ? await lcy.RebuildAsync(connection, info, planned, AuthorizeRebuildStepAsync, null, token, changes => { if (changes.Any(change => !reviewed.Contains(change))) throw new ApiException(409, "administration_plan_changed", "Odbudowa wymaga nowych poleceń. Przygotuj i sprawdź plan ponownie."); }) : await lcy.SynchronizeAsync(connection, info, true, token, AuthorizeRebuildStepAsync, null, null);
-            return new { status = result.Status, result.Changes, result.Modules, diagnostics = result.Diagnostic, catalogRevision = lcu.AdministrationCatalogRevision + 1 };
+            var result = rebuild is {} planned ? await synchronization.RebuildAsync(connection, info, planned, AuthorizeRebuildStepAsync, null, token, changes => { if (changes.Any(change => !reviewed.Contains(change))) throw new ApiException(409, "administration_plan_changed", "Odbudowa wymaga nowych poleceń. Przygotuj i sprawdź plan ponownie."); }) : await synchronization.SynchronizeAsync(connection, info, true, token, AuthorizeRebuildStepAsync, null, null);
+            return new { status = result.Status, result.Changes, result.Modules, diagnostics = result.Diagnostic, catalogRevision = database.AdministrationCatalogRevision + 1 };
         }
         finally {
             // Every stored plan is dropped, not just this one, so after any rebuild or synchronize
             // attempt, successful or not, all issued fingerprints must be prepared again.
             lock (_planGate) _plans.Clear();
         }
-        }, ct);
     }
 }

@@ -10,7 +10,7 @@ namespace RalroRen.Web.Tools;
 
 public sealed partial class AdministrationTools
 {
-    public async Task<AdministrationPlan> PlanAsync(
+    private async Task<AdministrationPlan> PlanAsync(
         MySqlConnection connection,
         MySqlTransaction? transaction,
         DatabaseConnectionInfo info,

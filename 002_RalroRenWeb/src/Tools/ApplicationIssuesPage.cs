@@ -1,4 +1,3 @@
-using MeteorytDesktop.Service;
 
 namespace RalroRen.Web.Tools;
 

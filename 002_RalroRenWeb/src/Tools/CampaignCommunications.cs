@@ -1,10 +1,7 @@
 using System.Net;
 using System.Security.Claims;
 using System.Text.Json;
-using RalroRen.Web.ApiModels;
-using RalroRen.Web.Authentication;
 using RalroRen.Web.Database;
-using RalroRen.Web.Dictionaries;
 using RalroRen.Web.Mail;
 
 namespace RalroRen.Web.Tools;

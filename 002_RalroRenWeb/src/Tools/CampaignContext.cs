@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using RalroRen.Web.Help;
 using Microsoft.Extensions.Caching.Memory;
 
 namespace RalroRen.Web.Tools;

@@ -1,4 +1,3 @@
-using RalroRen.Web.Assistant;
 using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Licensing;

@@ -1,9 +1,6 @@
 namespace RalroRen.Web.Tools;
 
-using RalroRen.Web.Auth;
 using RalroRen.Web.Database;
-using RalroRen.Web.DesktopOperations;
-using RalroRen.Web.Host;
 using System.Diagnostics;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -52,3 +49,6 @@ public sealed record CashierRequest(decimal Due, decimal Paid);
 public sealed record EngineStatistics(string Name, int Tables);
 public sealed record DatabaseStatistics(string Database, int Tables, int Views, decimal EstimatedRows, decimal DataBytes, decimal IndexBytes, decimal TotalBytes, bool CountsAreEstimates, IReadOnlyList<EngineStatistics> Engines);
 public sealed record MaintenanceCheck(string Name, string Status, string Message);
+
+/// <summary>One API request the runtime log keeps: Level is "info" or "warning", Code names the outcome.</summary>
+public sealed record UtilityLogEntry(long Sequence, DateTimeOffset Timestamp, string Level, string Code, string Method, string Route, int Status);
