@@ -7,18 +7,12 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using RalroRen.Web.Branches;
-using RalroRen.Web.Clipboard;
 using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
-using RalroRen.Web.Imports;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
-using RalroRen.Web.ProductIdentity;
-using RalroRen.Web.Settings;
 using RalroRen.Web.Tools;
-using RalroRen.Web.Users;
 
 namespace RalroRen.Desktop;
 
@@ -297,7 +291,7 @@ internal sealed partial class DesktopWindow : Form
         // finish first.
         if (IsHandleCreated && !IsDisposed) BeginInvoke(Close);
     }
-    private void RequestActivation()
+    internal void RequestActivation()
     {
         try
         {

@@ -333,5 +333,4 @@ internal sealed partial class DesktopWindow : Form
         public Task? Cancellation { get; set; }
     }
 
-    private sealed partial record SaveDatabaseFileRequest(string JobId);
 }
