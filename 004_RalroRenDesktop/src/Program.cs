@@ -27,7 +27,7 @@ internal static class Program
                     DesktopErrors.Log(error, "desktop_unhandled");
                     return;
                 }
-                try { DesktopErrors.Show(error, phase: "desktop_unhandled"); }
+                try { DesktopErrors.Show(error, operation: "desktop_unhandled"); }
                 catch { DesktopErrors.Log(error, "desktop_unhandled"); }
             }
         };
@@ -132,7 +132,7 @@ internal static class Program
             if (args.Contains("--self-test", StringComparer.Ordinal))
                 DesktopErrors.Log(error, "desktop_startup");
             else
-                DesktopErrors.Show(error, phase: "desktop_startup");
+                DesktopErrors.Show(error, operation: "desktop_startup");
             return 1;
         }
     }
