@@ -83,9 +83,9 @@ internal sealed partial class DesktopWindow : Form
                 ProgramEndpoints.InitializePlugins(
                     _application.Services, launchedProgram, _lifetime.Token);
             _application.Services.GetRequiredService<DatabaseSession>()
-                .RegisterLifecycleConfirmation(ConfirmSourceLifecycle);
+                .RegisterLifecycleConfirmation(ShowDialog);
             _application.Services.GetRequiredService<DatabaseSession>()
-                .RegisterLifecycleNotification(ShowSourceNotifications);
+                .RegisterLifecycleNotification(ShowMessage);
             _application.Services.GetRequiredService<DatabaseSession>()
                 .RegisterLifecycleProgress(UpdateSourceProgress);
             _application.Services.GetRequiredService<DatabaseSession>()
