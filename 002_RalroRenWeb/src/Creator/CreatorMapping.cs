@@ -27,7 +27,7 @@ public static class CreatorMapping
             var b = CreatorFiles.Address(parts[^1]);
             // This rejects any merge overlapping the rectangle from the header row to the last
             // row. A single-address merge uses the same cell for both corners.
-            if (a.Row <= s.LastRow && b.Row >= s.HeaderRow && a.Col <= s.LastColumn && b.Col >= s.FirstColumn)
+            if (a.Row <= s.LastRow && b.Row >= s.HeaderRow && a.Column <= s.LastColumn && b.Column >= s.FirstColumn)
                 throw Bad("W wybranym zakresie są scalone komórki (" + m + "). Wskaż zakres bez scaleń lub rozdziel komórki w pliku.");
         }
         return sheet;

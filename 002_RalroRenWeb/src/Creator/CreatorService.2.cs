@@ -43,7 +43,7 @@ public sealed partial class CreatorService
             {   var current=old.Fields.SingleOrDefault(v=>v.Id==f.Id);
                 // A new field with a default value fills the existing records that have no value yet.
                 if(current==null&&f.Default!=null)
-                {CreatorMapping.TryValue(new(f.Default,"text",null,false),f,new(""),out var encoded,out _);
+                {CreatorMapping.TryValue(new(f.Default,"text",null,false),f,new("",0,0,0,0,0),out var encoded,out _);
                     await CreatorSchema.Exec(c,tx,"UPDATE "+CreatorSchema.Data(i,module)+" SET "+CreatorSchema.Column(f.Id)+
                         "=@v,row_version=row_version+1,modified_at=CURRENT_TIMESTAMP(6) WHERE "+
                         CreatorSchema.Column(f.Id)+" IS NULL",t,("@v",encoded));}
@@ -150,7 +150,7 @@ public sealed partial class CreatorService
                         throw new ApiException(400,"creator_filter","Operator nie pasuje do typu pola.");
                     // The filter value is encoded as a required value of the field's type, so an
                     // empty filter value fails unless the operator is "empty".
-                    if(!CreatorMapping.TryValue(new(filterValue,"text",null,false),f with{Required=true},new(""),out var encoded,out var message))
+                    if(!CreatorMapping.TryValue(new(filterValue,"text",null,false),f with{Required=true},new("",0,0,0,0,0),out var encoded,out var message))
                         throw new ApiException(422,"creator_filter",message);
                     where+=" AND "+CreatorSchema.Column(f.Id)+" "+op+" @f"+(op=="LIKE"?" ESCAPE '='":"");
                     args.Add(("@f",op=="LIKE"?"%"+encoded!.Replace("=","==").Replace("%","=%").Replace("_","=_")+"%":encoded));
@@ -220,7 +220,7 @@ public sealed partial class CreatorService
         // Missing keys take the field default on insert and null on edit, so an edit clears every
         // field it omits.
         foreach(var f in fields){var raw=values.TryGetValue(f.Id,out var v)?v:isNew?f.Default:null;
-            if(!CreatorMapping.TryValue(new(raw,"text",null,false),f,new(""),out var encoded,out var error))throw
+            if(!CreatorMapping.TryValue(new(raw,"text",null,false),f,new("",0,0,0,0,0),out var encoded,out var error))throw
                 new ApiException(422,"creator_values",f.Label+": "+error);safe[f.Id]=encoded;}
         return safe;
     }

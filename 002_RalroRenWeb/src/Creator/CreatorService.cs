@@ -70,13 +70,13 @@ public sealed partial class CreatorService
     public Task<CreatorMenu> Menu(CancellationToken ct)=>database.CreatorCatalogReadAsync(async(c,tx,info,identity,token)=>
     {
         var custom=await ReadModulesAsync(c,tx,identity,token);
-        var legacy=await database.LegacyCreatorListsAsync(info.Scope,token);
+        var legacy=await database.ReadLegacyCreatorListsAsync(c,tx!,info,identity,token);
         // The version string is the JSON of the visible menu shape, so it changes whenever a
         // module, its order or a field attribute changes; it is null when there are no custom
         // modules.
         var version=custom.Length==0?null:CreatorJson.Write(custom.Select(d=>(object)new{
             d.Id,d.Version,d.Name,d.Description,d.Icon,d.MenuOrder,fields=d.Fields.Select(f=>(object)new{
-                f.Id,f.Label,f.Type,f.LabelName,f.Included,f.Archived,f.Order}).ToArray()}).ToArray());
+                f.Id,f.Label,f.Type,f.Included,f.Archived,f.Order}).ToArray()}).ToArray());
         return new CreatorMenu(custom,legacy,version);
     },ct);
     private static async Task<CreatorDefinition[]> ReadModulesAsync(DbConnection c,DbTransaction? tx,

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Configuration;
 
-public record CreatorMenu(CreatorDefinition[] Modules, IReadOnlyList<LegacyCreatorList> LegacyLists);
+public record CreatorMenu(CreatorDefinition[] Modules, IReadOnlyList<LegacyCreatorList> LegacyLists, string? Version = null);
 
 /// <summary>
 /// Holds short-lived file analyses in memory, keyed by upload id; each entry belongs to one scope

@@ -224,7 +224,7 @@ public sealed class ModuleLifecycleDatabaseHost : IPascalHost, IPascalAsyncHost
             UseNativeNilConversions=true,UseNativeVariantParameters=true, UseNativeGlobalLookup=true,
             UseNativeLocalParameterShadowing=true, UseOleVariantOperators=true,
             UseTypedExceptionHandlers = true,
-            Functions = functions, Objects = objects, Globals = new(StringComparer.OrdinalIgnoreCase)
+            Functions = functions, Objects = objects, Globals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             { ["BinDB"] = "TDatabase", ["MB_YESNO"] = "integer", ["MB_ICONQUESTION"] = "integer" } };
     }
     /// <summary>

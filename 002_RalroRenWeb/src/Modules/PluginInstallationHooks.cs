@@ -100,7 +100,7 @@ internal sealed class PluginInstallationHooks(PascalRuntime runtime, ErrorJourna
         foreach (var (source, eventName, script) in prepared) {
             ct.ThrowIfCancellationRequested();
             // A fresh context per step, sharing the cancellation token and the install-only host.
-            var context = new PascalExecutionContext([], "0", "", initialize ? "plugin-initialize" : "plugin-install") { Cancellation = ct, Host = Host };
+            var context = new PascalExecutionContext(new Dictionary<string, string>(), "0", "", initialize ? "plugin-initialize" : "plugin-install") { Cancellation = ct, Host = Host };
             var result = script.Execute(eventName, context, []);
             // A missing hook or a "false" result, compared case-insensitively, rejects the whole
             // add-on.
@@ -163,7 +163,7 @@ internal sealed class PluginInstallationHooks(PascalRuntime runtime, ErrorJourna
     /// </summary>
     private static readonly PascalHostCapabilities Capabilities = new() {
         Objects = PascalStringList.ObjectContracts,
-        Functions = new(StringComparer.OrdinalIgnoreCase) {
+        Functions = new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase) {
             ["Copy"] = new("string", 3, 3, true), ["Explode"] = new("TStringList", 2, 3, true), ["TStringList.Create"] = new("TStringList", 0, 0, true)
         },
         UseNativeRoutineLookup = true

@@ -19,7 +19,7 @@ internal sealed class SourceBioSysPlugin(BioSysPluginForm form, PascalPreparedSc
     /// </summary>
     private static readonly PascalHostCapabilities Capabilities = new()
     {
-        Functions = new(StringComparer.OrdinalIgnoreCase)
+        Functions = new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase)
         {
             ["BioSYS_IO"] = new("string", 0, 0, true),
             ["sm"] = new("string", 1, 1, true)

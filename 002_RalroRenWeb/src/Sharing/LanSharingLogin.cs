@@ -30,7 +30,7 @@ public sealed partial class LanSharingLogin
         var username = request.Username?.Trim() ?? "";
         if (!ValidUsername(username))
             throw new InvalidOperationException("Podaj login bez spacji i znaków sterujących, maksymalnie 64 znaki.");
-        if (request.Disable)
+        if (!request.Enabled)
         {
             if (File.Exists(_path)) File.Delete(_path);
             _document = null; _stamp = default; Warning = null;
@@ -71,6 +71,33 @@ public sealed partial class LanSharingLogin
                 & string.Equals(username.Trim(), account.Username, StringComparison.OrdinalIgnoreCase);
         }
         catch (System.Text.EncoderFallbackException) { return false; }
+    }
+
+    /// <summary>
+    /// Rereads the stored login when the file changed since the last read. A missing file means no
+    /// login; an unreadable one means no login too, with a warning for the sharing window.
+    /// </summary>
+    public void Reload()
+    {
+        var stamp = File.Exists(_path) ? File.GetLastWriteTimeUtc(_path) : default;
+        if (stamp == _stamp) return;
+        _stamp = stamp;
+        _document = null;
+        Warning = null;
+        if (stamp == default) return;
+        try
+        {
+            var document = JsonSerializer.Deserialize<Document>(File.ReadAllBytes(_path), Json);
+            if (document is { Version: 1 } && ValidUsername(document.Username)
+                && Convert.FromBase64String(document.Salt).Length == 32 && Convert.FromBase64String(document.Hash).Length == 32)
+                _document = document;
+            else
+                Warning = "Zapisany login udostępniania jest niepoprawny. Ustaw login i hasło ponownie.";
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or FormatException)
+        {
+            Warning = "Nie można odczytać loginu udostępniania. Ustaw login i hasło ponownie.";
+        }
     }
 
     private static bool ValidUsername(string username) =>

@@ -135,6 +135,62 @@ public sealed partial class LanSharingService:IHostedService,IAsyncDisposable
     // together with the PIN means each new gateway invalidates all earlier links.
     _access=Convert.ToHexString(RandomNumberGenerator.GetBytes(32));_pairing.Rotate();_addresses=addresses;_networks=networks;_gateway=gateway;
     }
+    /// <summary>
+    /// Every request to the gateway: the entry page and its files, the join, and then a joined
+    /// phone's requests, passed on to its own session host as far as AllowsRemote lets them.
+    /// Without a live session cookie an /api request gets 401 and any other path the entry page.
+    /// </summary>
+    private async Task HandleAsync(HttpContext context)
+    {
+    var path=context.Request.Path;var method=context.Request.Method;
+    if(path=="/share/join"){if(HttpMethods.IsPost(method))await JoinAsync(context);else await Failure(context,405,"sharing_join","Niepoprawne żądanie dołączenia.");return;}
+    if(path=="/share-entry.css"&&HttpMethods.IsGet(method)){context.Response.ContentType="text/css; charset=utf-8";await context.Response.WriteAsync(EntryCss,context.RequestAborted);return;}
+    if(path=="/share-entry.js"&&HttpMethods.IsGet(method)){context.Response.ContentType="text/javascript; charset=utf-8";await context.Response.WriteAsync(EntryScript,context.RequestAborted);return;}
+    LanClientSession? session=null;
+    await _gate.WaitAsync(context.RequestAborted);
+    try
+    {
+    if(context.Request.Cookies.TryGetValue(Cookie,out var id)&&_sessions.TryGetValue(id,out var found)&&!Expired(found))
+    {session=found;Interlocked.Increment(ref session.ActiveRequests);session.LastUsed=Now;}
+    }
+    finally{_gate.Release();}
+    if(session==null)
+    {
+    if(path.StartsWithSegments("/api")){await Failure(context,401,"sharing_session","Sesja telefonu wygasła. Dołącz ponownie kodem QR lub PIN-em.");return;}
+    context.Response.ContentType="text/html; charset=utf-8";context.Response.Headers.CacheControl="no-store";
+    await context.Response.WriteAsync(EntryHtml.Replace("{{loginHidden}}",_login.Enabled?"":"hidden",StringComparison.Ordinal)
+        .Replace("{{idle}}",((int)Idle.TotalMinutes).ToString(System.Globalization.CultureInfo.InvariantCulture),StringComparison.Ordinal),context.RequestAborted);
+    return;
+    }
+    try
+    {
+    if(!AllowsRemote(path,method)){await Failure(context,403,"sharing_forbidden","Ta funkcja jest dostępna tylko na komputerze, który udostępnia aplikację.");return;}
+    if(RequiresLogin(path)&&session.Services.GetRequiredService<DatabaseSession>().AdministrationUser==null){await Failure(context,401,"sharing_login","Zaloguj się na swoje konto.");return;}
+    using var cancellation=CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted,session.Shutdown.Token);
+    using var forward=new HttpRequestMessage(new HttpMethod(method),new Uri(session.Address,path.ToUriComponent()+context.Request.QueryString.ToUriComponent()));
+    if(context.Request.ContentLength>0||context.Request.Headers.TransferEncoding.Count>0)forward.Content=new StreamContent(context.Request.Body);
+    foreach(var (name,values) in context.Request.Headers)
+    {
+    // The gateway's own cookie and the hop-by-hop headers stay here; the session host sees the
+    // phone's other headers as they came.
+    if(name is "Host" or "Connection" or "Keep-Alive" or "Transfer-Encoding" or "Upgrade" or "Proxy-Connection")continue;
+    if(name=="Cookie"){var others=context.Request.Cookies.Where(c=>c.Key!=Cookie).Select(c=>c.Key+"="+c.Value).ToArray();if(others.Length>0)forward.Headers.TryAddWithoutValidation("Cookie",string.Join("; ",others));continue;}
+    if(!forward.Headers.TryAddWithoutValidation(name,(IEnumerable<string?>)values))forward.Content?.Headers.TryAddWithoutValidation(name,(IEnumerable<string?>)values);
+    }
+    using var response=await _http.SendAsync(forward,HttpCompletionOption.ResponseHeadersRead,cancellation.Token);
+    context.Response.StatusCode=(int)response.StatusCode;
+    foreach(var (name,values) in response.Headers.Concat(response.Content.Headers))
+    if(name is not ("Transfer-Encoding" or "Connection" or "Keep-Alive"))context.Response.Headers[name]=values.ToArray();
+    await using var body=await response.Content.ReadAsStreamAsync(cancellation.Token);
+    await body.CopyToAsync(context.Response.Body,cancellation.Token);
+    }
+    catch(HttpRequestException error)
+    {
+    _errors.RecordException(error,"web","sharing/forward",code:"sharing_forward");
+    if(!context.Response.HasStarted)await Failure(context,502,"sharing_forward","Sesja telefonu nie odpowiada. Dołącz ponownie.");
+    }
+    finally{Interlocked.Decrement(ref session.ActiveRequests);session.LastUsed=Now;}
+    }
     private async Task JoinAsync(HttpContext context)
     {
     // This lowers the 100 MB server-wide body limit to 2048 bytes for join requests only, so a
