@@ -298,17 +298,20 @@ public static partial class WebHostFactory
         app.MapGet("/api/desktop", () => Results.Ok(new { desktop = remoteSession ? "LAN" : "Meteoryt-Bis" })).WithOrder(int.MaxValue);
         if (!remoteSession)
         {
-            app.MapGet("/api/sharing", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.PublishCurrentAsync(cancellationToken)));
-            app.MapPut("/api/sharing", async (LanSharingRequest request, LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.ChangeAsync(request.Enabled, request.Password, cancellationToken)));
+            app.MapGet("/api/sharing", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.StatusAsync(cancellationToken)));
+            app.MapPut("/api/sharing", async (LanSharingRequest request, LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.SetEnabledAsync(request.Enabled, cancellationToken)));
             app.MapPost("/api/sharing/refresh", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.RefreshAsync(cancellationToken)));
-            app.MapPost("/api/sharing/pin", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.RegeneratePinAsync(cancellationToken)));
-            app.MapPut("/api/sharing/login", async (LanSharingLoginRequest request, LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.SetRequireLoginAsync(request.RequireLogin, cancellationToken)));
+            app.MapPost("/api/sharing/pin", async (LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.RefreshPinAsync(cancellationToken)));
+            app.MapPut("/api/sharing/login", async (LanSharingLoginRequest request, LanSharingService sharing, CancellationToken cancellationToken) => Results.Ok(await sharing.ConfigureLoginAsync(request, cancellationToken)));
         }
         else
         {
             app.MapGet("/api/sharing", () => Results.Ok(new { available = false, enabled = false }));
             app.MapPost("/api/sharing/connect", async (LanConnectionAuthority authority, DatabaseSession session, ProgramSelection programs, CancellationToken cancellationToken) =>
-                (await authority.AttachAsync(session, programs, cancellationToken)).IsSuccess ? Results.Ok(new { connected = true }) : Results.Unauthorized());
+            {
+                await authority.ConnectAsync(session, programs, cancellationToken);
+                return Results.Ok(new { connected = true });
+            });
         }
         app.MapGet("/api/bootstrap", (ModuleCatalog catalog, LicenseService license) =>
         {

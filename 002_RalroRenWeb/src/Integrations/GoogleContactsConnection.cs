@@ -49,7 +49,7 @@ public sealed class GoogleContactsConnection : IDisposable
         consent.ConfigureAsync(credentials, ct);
 
     internal Task<string> BeginAsync(int port, FormSessionScope scope, CancellationToken ct) =>
-        consent.BeginAsync(port, ct, contactScope: scope);
+        consent.BeginAsync(port, ct, expected: scope);
 
     internal Task<bool> CompleteAsync(string state, string code, bool denied, int port, CancellationToken ct) =>
         consent.CompleteAsync(state, code, denied, port, ct);
@@ -65,7 +65,7 @@ public sealed class GoogleContactsConnection : IDisposable
             var batch = await people.ReadAsync(access,
                 cursor?.AccountKey == key ? cursor.SyncToken : null, token);
             return new GoogleContactsRead(batch, key);
-        }, true, ct: ct);
+        }, true, requiredAccount: null, ct: ct);
 
     /// <summary>
     /// Writes pass false where reads pass true, and both are bound to the given account key and
@@ -76,13 +76,13 @@ public sealed class GoogleContactsConnection : IDisposable
         FormSessionScope scope, string grantStamp, CancellationToken ct) =>
         consent.UseContactsAsync(scope, grantStamp,
             (people, access, _, token) => people.UpdateAsync(access, contact, mergedFields, token),
-            false, accountKey: accountKey, ct: ct);
+            false, requiredAccount: accountKey, ct: ct);
 
     internal Task<GooglePerson> GetAsync(string accountKey, string resourceName,
         FormSessionScope scope, string grantStamp, CancellationToken ct) =>
         consent.UseContactsAsync(scope, grantStamp,
             (people, access, _, token) => people.GetAsync(access, resourceName, token),
-            true, accountKey: accountKey, ct: ct);
+            true, requiredAccount: accountKey, ct: ct);
 
     /// <summary>
     /// Runs an arbitrary operation only while the given account and stamp still match the current

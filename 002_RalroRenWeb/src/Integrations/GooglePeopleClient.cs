@@ -15,7 +15,7 @@ internal sealed class GooglePeopleClient(HttpClient client)
 {
 	private const string Endpoint = "https://people.googleapis.com/v1/";
 	private const string ContactSource = "READ_SOURCE_TYPE_CONTACT";
-	private const string Fields = "metadata,names,emailAddresses,phoneNumbers,addresses,biographies,birthdays";
+	private const string Fields = "metadata,names,emailAddresses,phoneNumbers,addresses,urls,biographies,birthdays";
 	/// <summary>
 	/// Page sizing and caps are coupled: at most 50 requests per read, and the 5000-contact cap is
 	/// reached before the page cap only if Google fills pages of 100.
