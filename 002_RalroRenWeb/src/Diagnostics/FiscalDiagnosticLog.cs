@@ -157,6 +157,27 @@ public sealed class FiscalDiagnosticLog
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
         }
     }
+    /// <summary>
+    /// The fiscal events of the last windowMs milliseconds (and not before from), finished and
+    /// still running traces alike, as developer log lines in time order; at most count of them,
+    /// the newest kept.
+    /// </summary>
+    internal DeveloperLogEntry[] SupportEntries(DateTimeOffset now, int windowMs, int count, DateTimeOffset from)
+    {
+        var start = now.AddMilliseconds(-windowMs) > from ? now.AddMilliseconds(-windowMs) : from;
+        Trace[] active;
+        List<TraceRecord> records;
+        lock (_gate) { records = [.. _recent]; active = [.. _active]; }
+        records.AddRange(active.Select(trace => trace.Snapshot(inProgress: true)));
+        return records
+            .SelectMany(record => record.Entries.Select(entry => (At: record.Started.AddMilliseconds(entry.Ms), Record: record, Entry: entry)))
+            .Where(item => item.At >= start && item.At <= now)
+            .OrderBy(item => item.At)
+            .TakeLast(count)
+            .Select((item, index) => new DeveloperLogEntry(index, item.At, "fiscal", item.Record.Operation,
+                $"trace={item.Record.Id:N}; {item.Entry.Event}: {item.Entry.Detail}"))
+            .ToArray();
+    }
     private IEnumerable<FileInfo> Files() => new DirectoryInfo(_directory).EnumerateFiles("*.json")
         .Where(file => file.Name.Length == 57 && file.Name[19] == '-' && !file.Attributes.HasFlag(FileAttributes.ReparsePoint))
         .OrderByDescending(file => file.Name, StringComparer.Ordinal);
