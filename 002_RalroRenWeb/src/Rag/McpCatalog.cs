@@ -168,7 +168,7 @@ public static class McpCatalog
                 name => name == "recordId"
                     ? (object)new { type = "string", pattern = "^[1-9][0-9]{0,18}$" }
                     : new { type = "string", minLength = 1, maxLength = MaxLength(name) });
-            return Describe(
+            return McpCatalog.Describe(
                 Name, Description, new
                 {
                     type = "object",

@@ -123,3 +123,11 @@ public static class McpDocumentation
     /// </summary>
     private static object Example(string title, string json) => new { title, json };
 }
+
+/// <summary>
+/// MCP protocol revisions that the documentation names beside the one this server speaks.
+/// </summary>
+internal static class McpProtocol
+{
+    internal const string Version20260728 = "2026-07-28";
+}

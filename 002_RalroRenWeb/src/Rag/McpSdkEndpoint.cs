@@ -39,7 +39,7 @@ internal sealed class McpSdkEndpoint
             })
             .WithHttpTransport(options =>
             {
-                options.SessionMode = HttpServerSessionMode.AlwaysNew;
+                options.SessionMode = HttpServerSessionMode.Stateful;
                 options.IdleTimeout = TimeSpan.FromMinutes(30);
                 options.MaxIdleSessionCount = 64;
                 options.ConfigureSessionOptions = (context, server, _) =>
