@@ -53,6 +53,25 @@ public sealed partial class RagService : IDisposable
 		if (recover && status.SchemaReady && status.WritesAllowed) await Recover(status, settings, ct);
 		return status;
 	}
+	/// <summary>
+	/// A run of this scope that the database still shows as running while no work of this service
+	/// holds it (the program closed during indexing) is taken up again. A run that another window
+	/// or workstation holds stays with it.
+	/// </summary>
+	private async Task Recover(RagStatus status, RagSettings settings, CancellationToken ct)
+	{
+		lock (_gate) if (_work is { IsCompleted: false }) return;
+		await _configurationGate.WaitAsync(ct);
+		try
+		{
+			lock (_gate) if (_work is { IsCompleted: false }) return;
+			var run = await _db.RagLoadRunAsync(status.Scope, RagSettingsStore.Profile(settings), ct, false);
+			if (run?.Job.State != "running") return;
+			try { await ResumeCore(status.Scope, settings, false, ct); }
+			catch (ApiException exception) when (exception.Code is "rag_job_leased" or "rag_job_changed" or "rag_job_running" or "rag_job_profile") { }
+		}
+		finally { _configurationGate.Release(); }
+	}
 	private async Task Checkpoint(CancellationToken ct)
 	{
 		Dictionary<string, string> changes;
