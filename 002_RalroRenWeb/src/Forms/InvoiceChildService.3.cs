@@ -415,6 +415,20 @@ public sealed partial class InvoiceChildService
     }
 
     /// <summary>
+    /// A saved invoice: a dk_faktury record with a positive id (no sign allowed). Its lines are
+    /// edited on the stored document rather than in a new document's draft.
+    /// </summary>
+    internal static bool SupportsSavedDocument(PascalExecutionContext context) =>
+        context.TableName == "dk_faktury"
+        && long.TryParse(context.RecordId, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0;
+
+    internal static void RequireSavedDocument(PascalExecutionContext context)
+    {
+        if (!SupportsSavedDocument(context))
+            throw new ApiException(422, "invoice_saved_document", "Ta operacja wymaga zapisanej faktury. Zapisz dokument i spróbuj ponownie.");
+    }
+
+    /// <summary>
     /// Applies only to a saved dk_faktury record (positive id, no sign allowed) that references a
     /// positive source correction in id_korektyref.
     /// </summary>

@@ -14,26 +14,26 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             if (member.Equals("Components", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("ComponentCount", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjb != "$form" || bbjc is null)
+                if (name != "$form" || owner is null)
                     throw Unsupported("Components owner");
-                var components = bbjc.SourceComponents();
+                var components = owner.SourceComponents();
                 return member.Equals("Components", StringComparison.OrdinalIgnoreCase)
                     ? new SourceFormComponents(components)
                     : (long)components.Count;
             }
             if (member.Equals("Handle", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjb != "$form")
+                if (name != "$form")
                     throw Unsupported("Handle owner");
                 // The handle is returned as decimal, the script's numeric type.
-                return (decimal)bbja.FormHandle;
+                return (decimal)context.FormHandle;
             }
             // This form-only Caption branch must stay ahead of the button and label Caption
             // branches below, because those test other owners and would not match the form.
             if (member.Equals("Caption", StringComparison.OrdinalIgnoreCase)
-                && bbjb == "$form")
-                return bbjc?.FormCaption()
-                    ?? bbja.HostValues.GetValueOrDefault(Key("Caption"), "");
+                && name == "$form")
+                return owner?.FormCaption()
+                    ?? context.HostValues.GetValueOrDefault(Key("Caption"), "");
             if (member.Equals("Columns", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("LabelPosition", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("LabelTransparent", StringComparison.OrdinalIgnoreCase))
@@ -41,12 +41,12 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             // A stored caption override wins over the field's own caption, and "" is used when
             // neither exists.
             if (member.Equals("LabelCaption", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.GetValueOrDefault(Key("Caption"),
-                    bbjc?._form.Fields.SingleOrDefault(
-                        field => field.Name == bbjb)?.Caption ?? "");
+                return context.HostValues.GetValueOrDefault(Key("Caption"),
+                    owner?._form.Fields.SingleOrDefault(
+                        field => field.Name == name)?.Caption ?? "");
             if (member.Equals("ItemIndex", StringComparison.OrdinalIgnoreCase))
             {
-                string value = bbja.Values.GetValueOrDefault(bbjb, "");
+                string value = context.Values.GetValueOrDefault(name, "");
                 var field = Field;
                 // Radio fields map the stored value to an option position, returning -1 when
                 // nothing matches. Other editors use their column choices.
@@ -67,8 +67,8 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 // Assumes a layout object exists and has exactly one field with this name. Single
                 // throws otherwise. The layout attribute default is "true", so only an explicit
                 // "false" disables the editor.
-                return bbja.HostValues.GetValueOrDefault(Key("EditorEnabled"), bbjc!._layout.Fields
-                    .Single(field => field.Name == bbjb)
+                return context.HostValues.GetValueOrDefault(Key("EditorEnabled"), owner!._layout.Fields
+                    .Single(field => field.Name == name)
                     .Attributes.GetValueOrDefault("editorenabled", "true")) != "false";
             }
             if (member.Equals("Position", StringComparison.OrdinalIgnoreCase))
@@ -76,64 +76,64 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 if (!Progress)
                     throw Unsupported("Position component scope");
                 // A progress field with no stored value reads as 0.
-                return Number(bbja.Values.GetValueOrDefault(bbjb, "0"));
+                return Number(context.Values.GetValueOrDefault(name, "0"));
             }
             if (member.Equals("Checked", StringComparison.OrdinalIgnoreCase))
             {
                 // Date fields with a check box answer before the checkbox test: they are checked
                 // unless their normalized value equals the literal "1900-12-30".
-                if (bbjc?.DateCheck(bbjb) == true)
+                if (owner?.DateCheck(name) == true)
                     return FormLifecyclePlan.NativeDateCheckValue(
-                        bbja.Values.GetValueOrDefault(bbjb)) != "1900-12-30";
+                        context.Values.GetValueOrDefault(name)) != "1900-12-30";
                 if (!Checkbox)
                     throw Unsupported("Checked component scope");
                 // Any stored value other than "", "0", "2" or "-1" reads as checked, so "1",
                 // "true" or a stray text all count as checked.
-                return bbja.Values.GetValueOrDefault(bbjb, "") is not ("" or "0" or "2" or "-1");
+                return context.Values.GetValueOrDefault(name, "") is not ("" or "0" or "2" or "-1");
             }
             if (member.Equals("Appearance", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("Font", StringComparison.OrdinalIgnoreCase))
             {
                 // "$button:" is 8 characters, so the slice is the button name. The same offset is
                 // used wherever buttons are matched.
-                if (bbjb.StartsWith("$button:", StringComparison.Ordinal))
-                    return new ButtonColors(bbja, bbjb[8..],
+                if (name.StartsWith("$button:", StringComparison.Ordinal))
+                    return new ButtonColors(context, name[8..],
                         member.Equals("Font", StringComparison.OrdinalIgnoreCase));
                 if (member.Equals("Font", StringComparison.OrdinalIgnoreCase))
-                    return new PascalControlFont(bbja, bbjb,
-                        bbjc?._layout.Fields.SingleOrDefault(@field => @field.Name == bbjb)
+                    return new PascalControlFont(context, name,
+                        owner?._layout.Fields.SingleOrDefault(@field => @field.Name == name)
                             ?.Attributes.GetValueOrDefault("fontcolor", "clBlack") ?? "clBlack");
                 throw Unsupported("Appearance/Font component scope");
             }
             // Without a stored colour the window colour constant is returned.
             if (member.Equals("Color", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.TryGetValue("native:color:" + bbjb, out var color)
+                return context.HostValues.TryGetValue("native:color:" + name, out var color)
                     ? int.Parse(color, CultureInfo.InvariantCulture)
                     : PascalNativeColors.GetColorConstant("clWindow");
             if (member.Equals("BorderColor", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.TryGetValue("native:bordercolor:" + bbjb, out var borderColor)
+                return context.HostValues.TryGetValue("native:bordercolor:" + name, out var borderColor)
                     ? int.Parse(borderColor, CultureInfo.InvariantCulture)
                     : throw Unsupported("BorderColor initial state");
             if (member.Equals("Caption", StringComparison.OrdinalIgnoreCase)
-                && bbjb.StartsWith("$button:", StringComparison.Ordinal))
-                return bbja.Buttons.Single(
-                    button => button.Name == bbjb[8..]).Caption;
+                && name.StartsWith("$button:", StringComparison.Ordinal))
+                return context.Buttons.Single(
+                    button => button.Name == name[8..]).Caption;
             if (member.Equals("Caption", StringComparison.OrdinalIgnoreCase)
                 && Label)
-                return bbja.HostValues.GetValueOrDefault(Key(member),
-                    bbjc!._form.Fields.Single(field => field.Name == bbjb).Caption);
+                return context.HostValues.GetValueOrDefault(Key(member),
+                    owner!._form.Fields.Single(field => field.Name == name).Caption);
             if (member.Equals("ActivePageIndex", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("PageCount", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjc is null || !bbjb.StartsWith("$section:", StringComparison.Ordinal))
+                if (owner is null || !name.StartsWith("$section:", StringComparison.Ordinal))
                     throw Unsupported(member + " pager scope");
                 // "$section:" is 9 characters. Single throws if the section name is not in the
                 // layout.
-                var section = bbjc._layout.Sections.Single(item => item.Name == bbjb[9..]);
+                var section = owner._layout.Sections.Single(item => item.Name == name[9..]);
                 if (member.Equals("PageCount", StringComparison.OrdinalIgnoreCase))
                     return (long)section.Pages.Count;
                 // Reads the same key that ActivePage uses, so both members report one selection.
-                string selected = bbja.HostValues.GetValueOrDefault(
+                string selected = context.HostValues.GetValueOrDefault(
                     Key("ActivePage"), section.Pages.FirstOrDefault(page => !page.Hidden)?.Name ?? "");
                 // Returns -1 when the stored active page name is not in this section. With no
                 // stored value it falls back to the first page that is not hidden, or "" when all
@@ -142,25 +142,25 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             }
             if (member.Equals("PageIndex", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjc is null || !bbjb.StartsWith("$page:", StringComparison.Ordinal))
+                if (owner is null || !name.StartsWith("$page:", StringComparison.Ordinal))
                     throw Unsupported("PageIndex page scope");
                 // The owning section is found by the page name, which must occur in exactly one
                 // section.
-                var section = bbjc._layout.Sections.Single(item =>
-                    item.Pages.Any(page => page.Name == bbjb[6..]));
-                return (long)section.Pages.ToList().FindIndex(page => page.Name == bbjb[6..]);
+                var section = owner._layout.Sections.Single(item =>
+                    item.Pages.Any(page => page.Name == name[6..]));
+                return (long)section.Pages.ToList().FindIndex(page => page.Name == name[6..]);
             }
             if (member.Equals("TabSettings", StringComparison.OrdinalIgnoreCase))
             {
-                if (!bbjb.StartsWith("$section:", StringComparison.Ordinal))
+                if (!name.StartsWith("$section:", StringComparison.Ordinal))
                     throw Unsupported("TabSettings owner");
-                return new FormTabSettings(bbja, bbjb[9..]);
+                return new FormTabSettings(context, name[9..]);
             }
             if (member.Equals("TabPosition", StringComparison.OrdinalIgnoreCase))
             {
                 // TabPosition reads fail until a value has been stored for that section.
-                if (!bbjb.StartsWith("$section:", StringComparison.Ordinal)
-                    || !bbja.HostValues.TryGetValue("section:" + bbjb[9..] + ":TabPosition", out var position))
+                if (!name.StartsWith("$section:", StringComparison.Ordinal)
+                    || !context.HostValues.TryGetValue("section:" + name[9..] + ":TabPosition", out var position))
                     throw Unsupported("TabPosition initial state");
                 return long.Parse(position, CultureInfo.InvariantCulture);
             }
@@ -168,71 +168,71 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             // "$panel:Totals" becomes "cpTotals", "$section:X" becomes "sctX", and page and button
             // keys lose their prefix.
             if (member.Equals("Name", StringComparison.OrdinalIgnoreCase))
-                return Label ? "lb" + bbjb : bbjb.StartsWith("$panel:", StringComparison.Ordinal)
-                    ? "cp" + bbjb[7..] : bbjb.StartsWith("$page:", StringComparison.Ordinal)
-                    ? bbjb[6..] : bbjb.StartsWith("$section:", StringComparison.Ordinal)
-                    ? "sct" + bbjb[9..] : bbjb.StartsWith("$button:", StringComparison.Ordinal)
-                    ? bbjb[8..] : bbjb;
+                return Label ? "lb" + name : name.StartsWith("$panel:", StringComparison.Ordinal)
+                    ? "cp" + name[7..] : name.StartsWith("$page:", StringComparison.Ordinal)
+                    ? name[6..] : name.StartsWith("$section:", StringComparison.Ordinal)
+                    ? "sct" + name[9..] : name.StartsWith("$button:", StringComparison.Ordinal)
+                    ? name[8..] : name;
             if (member.Equals("Parent", StringComparison.OrdinalIgnoreCase))
-                return bbjc?.ComponentParent(bbjb) ?? throw Unsupported("Control.Parent");
+                return owner?.ComponentParent(name) ?? throw Unsupported("Control.Parent");
             // With no active page stored the result is nil. If a name is stored but no component
             // matches it, the read throws instead of returning nil.
             if (member.Equals("ActivePage", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.TryGetValue(Key(member), out string? highlight)
-                    ? bbjc?.FindComponent(highlight) ?? throw Unsupported("ActivePage")
+                return context.HostValues.TryGetValue(Key(member), out string? highlight)
+                    ? owner?.FindComponent(highlight) ?? throw Unsupported("ActivePage")
                     : PascalNil.Instance;
             if (member.Equals("ActiveControl", StringComparison.OrdinalIgnoreCase))
             {
-                if (!bbja.HostValues.TryGetValue("focus", out string? focus))
+                if (!context.HostValues.TryGetValue("focus", out string? focus))
                     return PascalNil.Instance;
                 // Focus is returned as a new wrapper around the stored control key each time, not
                 // a cached instance.
-                return new FormControl(bbja, focus, bbjc);
+                return new FormControl(context, focus, owner);
             }
             if (member.Equals("Text", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("Value", StringComparison.OrdinalIgnoreCase))
             {
-                string value = bbja.Values.GetValueOrDefault(bbjb, "");
-                FormField? field = bbjc?._form.Fields.FirstOrDefault(field =>
-                    field.Name.Equals(bbjb, StringComparison.OrdinalIgnoreCase));
+                string value = context.Values.GetValueOrDefault(name, "");
+                FormField? field = owner?._form.Fields.FirstOrDefault(field =>
+                    field.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
                 // When a matching form field exists, its stored value is converted for reading;
                 // otherwise the raw string is returned.
                 return field is null ? value : SourceBinaryFields.NativeRead(field, value);
             }
             if (member.Equals("Visible", StringComparison.OrdinalIgnoreCase)
-                && bbjb.StartsWith("$panel:", StringComparison.Ordinal))
-                return bbja.HostValues.GetValueOrDefault(Key(member),
-                    bbjc!._layout.Panels.Single(panel => panel.Name == bbjb[7..]).Hidden ? "false" : "true") != "false";
+                && name.StartsWith("$panel:", StringComparison.Ordinal))
+                return context.HostValues.GetValueOrDefault(Key(member),
+                    owner!._layout.Panels.Single(panel => panel.Name == name[7..]).Hidden ? "false" : "true") != "false";
             // A control's own enabled state, when SourceControlEnabled reports one, takes
             // precedence over the generic host-value lookup below.
             if (member.Equals("Enabled", StringComparison.OrdinalIgnoreCase)
-                && SourceControlEnabled.OwnEnabled(bbja, bbjb) is { } ownEnabled)
+                && SourceControlEnabled.OwnEnabled(context, name) is { } ownEnabled)
                 return ownEnabled;
             // Missing entries default to true, so only an explicit "false" hides or disables a
             // control.
             if (member.Equals("Visible", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("Enabled", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("TabVisible", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.GetValueOrDefault(Key(member), "true") != "false";
+                return context.HostValues.GetValueOrDefault(Key(member), "true") != "false";
             if (member.Equals("ReadOnly", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.GetValueOrDefault(Key(member), "false") == "true";
+                return context.HostValues.GetValueOrDefault(Key(member), "false") == "true";
             if (member.Equals("DroppedDown", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.GetValueOrDefault(Key("DroppedDown"), "false") == "true";
+                return context.HostValues.GetValueOrDefault(Key("DroppedDown"), "false") == "true";
             if (member.Equals("AutoComplete", StringComparison.OrdinalIgnoreCase))
-                return bbja.HostValues.GetValueOrDefault(Key("AutoComplete"), "true") != "false";
+                return context.HostValues.GetValueOrDefault(Key("AutoComplete"), "true") != "false";
             // The caret position defaults to 0 when none has been stored.
             if (member.Equals("SelStart", StringComparison.OrdinalIgnoreCase))
-                return long.Parse(bbja.HostValues.GetValueOrDefault(
-                    "native:caret:" + bbjb, "0"), CultureInfo.InvariantCulture);
+                return long.Parse(context.HostValues.GetValueOrDefault(
+                    "native:caret:" + name, "0"), CultureInfo.InvariantCulture);
             if (member.Equals("Tag", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("Left", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("Top", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("Width", StringComparison.OrdinalIgnoreCase)
                 || member.Equals("Height", StringComparison.OrdinalIgnoreCase))
-                return long.Parse(bbja.HostValues.GetValueOrDefault(Key(member), "0"),
+                return long.Parse(context.HostValues.GetValueOrDefault(Key(member), "0"),
                     CultureInfo.InvariantCulture);
             // Any other member reads its stored host value, or "" when none exists.
-            return bbja.HostValues.GetValueOrDefault(Key(member), "");
+            return context.HostValues.GetValueOrDefault(Key(member), "");
         }
 
         public void SetMember(string member, object value)
@@ -241,12 +241,12 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 || member.Equals("LabelTransparent", StringComparison.OrdinalIgnoreCase))
                 throw Unsupported(member + " requires a source-created dynamic editor");
             if (member.Equals("LabelCaption", StringComparison.OrdinalIgnoreCase))
-                bbja.HostValues[Key("Caption")] = Text(value);
+                context.HostValues[Key("Caption")] = Text(value);
             else if (member.Equals("ActivePageIndex", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjc is null || !bbjb.StartsWith("$section:", StringComparison.Ordinal))
+                if (owner is null || !name.StartsWith("$section:", StringComparison.Ordinal))
                     throw Unsupported("ActivePageIndex pager scope");
-                var section = bbjc._layout.Sections.Single(item => item.Name == bbjb[9..]);
+                var section = owner._layout.Sections.Single(item => item.Name == name[9..]);
                 decimal selected = Number(value);
                 // The index must be a whole number inside the page list and must not point at a
                 // hidden page. For example 1.5, -1 or Count are all rejected before any state
@@ -254,7 +254,7 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 if (selected != decimal.Truncate(selected) || selected < 0
                     || selected >= section.Pages.Count || section.Pages[(int)selected].Hidden)
                     throw Unsupported("ActivePageIndex page unavailable");
-                InvoiceFormPascalHost.SetActivePage(bbja,
+                InvoiceFormPascalHost.SetActivePage(context,
                     section.Name, section.Pages.Select(page => page.Name),
                     section.Pages[(int)selected].Name);
             }
@@ -269,16 +269,16 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                             CultureInfo.InvariantCulture, out int option)
                         || option < -1 || option >= field.Options.Count)
                         throw Unsupported("Radio ItemIndex selection");
-                    bbja.Values[bbjb] = option == -1 ? "" : field.Options[option].Value;
+                    context.Values[name] = option == -1 ? "" : field.Options[option].Value;
                 }
-                else bbja.Values[bbjb] = ColumnChoices().ValueAt(value);
+                else context.Values[name] = ColumnChoices().ValueAt(value);
             }
             else if (member.Equals("EditorEnabled", StringComparison.OrdinalIgnoreCase))
             {
                 // Only a real boolean is accepted; a number or string is rejected.
                 if (!TextEditor || value is not bool enabled)
                     throw Unsupported("EditorEnabled component scope");
-                bbja.HostValues[Key("EditorEnabled")] = enabled ? "true" : "false";
+                context.HostValues[Key("EditorEnabled")] = enabled ? "true" : "false";
             }
             else if (member.Equals("Position", StringComparison.OrdinalIgnoreCase))
             {
@@ -286,27 +286,27 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                     throw Unsupported("Position component scope");
                 // Position is clamped to 0..100 and rounded half to even, so 50.5 stores "50",
                 // 51.5 stores "52" and 150 stores "100".
-                bbja.Values[bbjb] = decimal.Round(
+                context.Values[name] = decimal.Round(
                     Math.Clamp(Number(value), 0m, 100m),
                     0, MidpointRounding.ToEven).ToString(CultureInfo.InvariantCulture);
             }
             else if (member.Equals("SelStart", StringComparison.OrdinalIgnoreCase))
             {
                 // A caret can be set only on a control that already has a value entry.
-                if (!bbja.Values.ContainsKey(bbjb))
+                if (!context.Values.ContainsKey(name))
                     throw Unsupported("SelStart control scope");
-                NativeSelectEditLists.SetCaret(bbja, bbjb, value);
+                NativeSelectEditLists.SetCaret(context, name, value);
             }
             else if (member.Equals("DroppedDown", StringComparison.OrdinalIgnoreCase)
                     || member.Equals("AutoComplete", StringComparison.OrdinalIgnoreCase))
             {
-                var combo = bbjc?._form.Fields.SingleOrDefault(field =>
-                    field.Name.Equals(bbjb, StringComparison.OrdinalIgnoreCase));
+                var combo = owner?._form.Fields.SingleOrDefault(field =>
+                    field.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
                 // DroppedDown and AutoComplete apply only to combo-style fields. Anything but
                 // boolean true is stored as "false".
                 if (combo is null || !NativeSelectEditLists.IsCombo(combo))
                     throw Unsupported(member + " selectedit control scope");
-                bbja.HostValues["field:" + combo.Name + ":" + (member.Equals(
+                context.HostValues["field:" + combo.Name + ":" + (member.Equals(
                         "DroppedDown", StringComparison.OrdinalIgnoreCase)
                     ? "DroppedDown" : "AutoComplete")] = value is true ? "true" : "false";
                 if (member.Equals("DroppedDown", StringComparison.OrdinalIgnoreCase))
@@ -315,66 +315,66 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                     // The revision goes up on every DroppedDown write, even when the flag does not
                     // change, so each assignment is seen as a new request. The checked addition
                     // throws OverflowException rather than wrapping at long.MaxValue.
-                    bbja.HostValues[revision] = (checked(long.Parse(bbja.HostValues.GetValueOrDefault(
+                    context.HostValues[revision] = (checked(long.Parse(context.HostValues.GetValueOrDefault(
                         revision, "0"), CultureInfo.InvariantCulture) + 1))
                         .ToString(CultureInfo.InvariantCulture);
                 }
             }
             else if (member.Equals("Checked", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjc is null || value is not bool flag)
+                if (owner is null || value is not bool flag)
                     throw Unsupported("Checked component scope");
                 // Non-checkbox controls are passed to the date-check setter, which decides whether
                 // the control is valid for it.
-                if (Checkbox) bbja.Values[bbjb] = flag ? "1" : "0";
-                else bbjc.SetDateChecked(bbjb, flag);
+                if (Checkbox) context.Values[name] = flag ? "1" : "0";
+                else owner.SetDateChecked(name, flag);
             }
             else if (member.Equals("Color", StringComparison.OrdinalIgnoreCase))
             {
                 // Color is kept twice: as an integer for reads back through Color, and as CSS for
                 // display. The getter parses the integer form, so the two writes must stay
                 // together.
-                bbja.HostValues["native:color:" + bbjb] =
+                context.HostValues["native:color:" + name] =
                     ((int)Number(value)).ToString(CultureInfo.InvariantCulture);
                 string css = PascalNativeColors.ToCss(value);
-                bbja.HostValues[Key("Color")] = css;
-                InvoiceFieldBlink.RecordColor(bbja, bbjb, css);
+                context.HostValues[Key("Color")] = css;
+                InvoiceFieldBlink.RecordColor(context, name, css);
             }
             else if (member.Equals("BorderColor", StringComparison.OrdinalIgnoreCase))
             {
                 string css = PascalNativeColors.ToCss(value);
                 // Stored as an integer so that reading BorderColor works only after a write;
                 // before one the getter throws.
-                bbja.HostValues["native:bordercolor:" + bbjb] =
+                context.HostValues["native:bordercolor:" + name] =
                     ((int)Number(value)).ToString(CultureInfo.InvariantCulture);
-                bbja.HostValues[Key("BorderColor")] = css;
+                context.HostValues[Key("BorderColor")] = css;
             }
             else if (member.Equals("Caption", StringComparison.OrdinalIgnoreCase)
-                     && bbjb.StartsWith("$button:", StringComparison.Ordinal))
+                     && name.StartsWith("$button:", StringComparison.Ordinal))
             {
-                int index = bbja.Buttons.FindIndex(
-                    button => button.Name == bbjb[8..]);
+                int index = context.Buttons.FindIndex(
+                    button => button.Name == name[8..]);
                 // Buttons are records, so the caption is replaced with a copy. The host value is
                 // also set so both paths report the new caption.
-                bbja.Buttons[index] = bbja.Buttons[index] with { Caption = Text(value) };
-                bbja.HostValues[Key("Caption")] = Text(value);
+                context.Buttons[index] = context.Buttons[index] with { Caption = Text(value) };
+                context.HostValues[Key("Caption")] = Text(value);
             }
             else if (member.Equals("TabPosition", StringComparison.OrdinalIgnoreCase))
             {
-                if (!bbjb.StartsWith("$section:", StringComparison.Ordinal))
+                if (!name.StartsWith("$section:", StringComparison.Ordinal))
                     throw Unsupported("TabPosition owner");
                 int position = unchecked((int)Number(value));
                 // Only the four positions 0 through 3 are accepted.
                 if (position is < 0 or > 3)
                     throw Unsupported("TabPosition value");
-                bbja.HostValues["section:" + bbjb[9..] + ":TabPosition"] =
+                context.HostValues["section:" + name[9..] + ":TabPosition"] =
                     position.ToString(CultureInfo.InvariantCulture);
             }
             else if (member.Equals("ActivePage", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjc is null || value is not FormControl page)
+                if (owner is null || value is not FormControl page)
                     throw Unsupported("ActivePage");
-                bbjc.ActivatePage(bbjb, page);
+                owner.ActivatePage(name, page);
             }
             else if (member.Equals("Name", StringComparison.OrdinalIgnoreCase)
                      || member.Equals("Parent", StringComparison.OrdinalIgnoreCase)
@@ -382,8 +382,8 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 throw Unsupported("Control structural assignment");
             else if (member.Equals("ActiveControl", StringComparison.OrdinalIgnoreCase))
             {
-                if (value is FormControl focused) InvoiceFormPascalHost.RequestFocus(bbja, focused.Name);
-                else if (value is PascalNil) InvoiceFormPascalHost.RequestFocus(bbja, null);
+                if (value is FormControl focused) InvoiceFormPascalHost.RequestFocus(context, focused.Name);
+                else if (value is PascalNil) InvoiceFormPascalHost.RequestFocus(context, null);
                 else throw Unsupported("ActiveControl");
             }
             else if ((member.Equals("Text", StringComparison.OrdinalIgnoreCase)
@@ -391,17 +391,17 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             {
                 // Writing Text or Value never creates a new value entry; the control must already
                 // have one.
-                if (!bbja.Values.ContainsKey(bbjb)) throw Unsupported("Control.Value");
+                if (!context.Values.ContainsKey(name)) throw Unsupported("Control.Value");
                 string nativeValue = Text(value);
-                FormField? field = bbjc?._form.Fields.FirstOrDefault(field =>
-                    field.Name.Equals(bbjb, StringComparison.OrdinalIgnoreCase));
-                bbja.Values[bbjb] = field is null ? nativeValue
+                FormField? field = owner?._form.Fields.FirstOrDefault(field =>
+                    field.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                context.Values[name] = field is null ? nativeValue
                     : SourceBinaryFields.NativeWrite(field, nativeValue);
                 // Runs after the value is stored, so date rules see the new value.
-                if (bbjc is not null)
-                    SourceSpecificDates.Apply(bbjc._form, bbja, bbjb);
+                if (owner is not null)
+                    SourceSpecificDates.Apply(owner._form, context, name);
             }
-            else bbja.HostValues[Key(member)] = value switch { bool b => b ? "true" : "false", _ => Text(value) };
+            else context.HostValues[Key(member)] = value switch { bool b => b ? "true" : "false", _ => Text(value) };
         }
 
         public bool TryInvokeMemberAsync(string member, IReadOnlyList<object?> arguments,
@@ -412,8 +412,8 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             if (!member.Equals("Close", StringComparison.OrdinalIgnoreCase)) return false;
             // Close is allowed only on the form owner, with no arguments, and only while this
             // control still belongs to the live context and a close callback exists.
-            if (arguments.Count != 0 || bbjb != "$form" || bbjc is not {} form
-                || !ReferenceEquals(form._context, bbja) || form.CloseCurrentForm is null)
+            if (arguments.Count != 0 || name != "$form" || owner is not {} form
+                || !ReferenceEquals(form._context, context) || form.CloseCurrentForm is null)
                 throw Unsupported("Close requires the current live form operation");
             // The task is handed back unawaited for the caller to await.
             result = form.CloseCurrentForm();

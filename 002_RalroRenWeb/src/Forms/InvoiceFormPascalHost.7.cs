@@ -14,18 +14,18 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
         {
             if (member.Equals("FindComponent", StringComparison.OrdinalIgnoreCase))
             {
-                if (bbjb == "$form" && bbjc != null)
-                    return bbjc.FindComponent(Text(arguments[0]));
+                if (name == "$form" && owner != null)
+                    return owner.FindComponent(Text(arguments[0]));
 
-                if (bbjb.StartsWith("$table:", StringComparison.Ordinal) && bbjc != null &&
-                    bbjc._layout.ShowTables.Any(t =>
-                        t.SourceIdentity == bbjb[7..]))
+                if (name.StartsWith("$table:", StringComparison.Ordinal) && owner != null &&
+                    owner._layout.ShowTables.Any(t =>
+                        t.SourceIdentity == name[7..]))
                 {
                     return Text(arguments[0]).Equals(
                         "labelSuma",
                         StringComparison.OrdinalIgnoreCase)
-                        ? bbjc.Control("$table-summary:" +
-                        bbjb[7..])
+                        ? owner.Control("$table-summary:" +
+                        name[7..])
                           : PascalNil.Instance;
                 }
 
@@ -34,15 +34,15 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
 
             if (member.Equals("SetFocus", StringComparison.OrdinalIgnoreCase))
             {
-                RequestFocus(bbja, bbjb);
+                RequestFocus(context, name);
                 return "";
             }
 
             if (member.Equals("Refresh", StringComparison.OrdinalIgnoreCase) ||
                 member.Equals("UpdateHeight", StringComparison.OrdinalIgnoreCase))
             {
-                bbja.HostValues[Key("Revision")] =
-                    (long.Parse(bbja.HostValues.GetValueOrDefault(
+                context.HostValues[Key("Revision")] =
+                    (long.Parse(context.HostValues.GetValueOrDefault(
                         Key("Revision"), "0")) + 1)
                     .ToString(CultureInfo.InvariantCulture);
                 return "";

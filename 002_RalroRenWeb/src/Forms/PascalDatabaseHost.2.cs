@@ -33,7 +33,7 @@ public sealed partial class PascalDatabaseHost :
     public object? GetMember(string name)
     {
         // Property names match case-insensitively. Any protocol other than "MSSQL" is reported as
-        // "mysql". "connected" assumes tec is already assigned.
+        // "mysql". "connected" assumes connection is already assigned.
         return name.ToLowerInvariant() switch
         {
             "protocol" => info.Protocol == "MSSQL" ? "mssql" : "mysql",

@@ -22,8 +22,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // it.
         if (name.Equals("CreateForeignKey", StringComparison.OrdinalIgnoreCase))
         {
-            // The last argument is true only when the feature is enabled, teg is set, ted is
-            // present and both tej and tei are null. The same context test guards
+            // The last argument is true only when the feature is enabled, allowWrite is set, transaction is
+            // present and both writeValidator and setupAuthorization are null. The same context test guards
             // RebuildAttachments below.
             SourceWarehouseForeignKey.Request(context, args, WarehouseForeignKeyEnabled && allowWrite && transaction is not null && writeValidator is null && setupAuthorization is null);
         }
@@ -44,7 +44,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
 
             // Blocks on the asynchronous rebuild, because this entry point is synchronous. The
-            // cancellation token teh is passed through, so a cancelled script stops the rebuild.
+            // cancellation token cancellationToken is passed through, so a cancelled script stops the rebuild.
             _sourceAttachments.Rebuild(Text(args[0]), cancellationToken).GetAwaiter().GetResult();
             value = PascalNil.Instance;
             return true;

@@ -23,7 +23,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     private PascalTableObject QueryCoreRead(string sql,int limit,int offset,
         (string Name,object? Value)[] parameters,bool binaryOnly)
     {
-        // The optional tek transform runs before any validation, so what it produces is still
+        // The optional readTransform transform runs before any validation, so what it produces is still
         // subject to the size, limit and Check rules below.
         sql=readTransform?.Invoke(sql)??sql;
         if(OwnedQuerySource is not null)
@@ -137,7 +137,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
         using var command=Command(sql);
         foreach(var (name,value) in parameters)BusinessDb.AddWithValue(command.Parameters,name,value);
-        // The sync-over-async calls block the calling thread. teh is checked again between rows
+        // The sync-over-async calls block the calling thread. cancellationToken is checked again between rows
         // while reading.
         using var lease=MySqlReadLease.OpenAsync(command,cancellationToken,"MariaDB/MySQL").GetAwaiter().GetResult();
         var result=ReadPascalTableAsync(lease.Reader,sql,limit,offset,binaryOnly,cancellationToken)
@@ -255,7 +255,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if(TryMoveBlacklistedMail(sql,out var moved))
             return moved;
         sql=WriteTransform?.Invoke(sql)??sql;
-        // The truncate is deferred only outside tej/tei, and only when it comes from that exact
+        // The truncate is deferred only outside writeValidator/setupAuthorization, and only when it comes from that exact
         // unit and routine. In every other context it takes the normal path.
         if(LegacyDocumentCleanupDeferred is {} cleanup&&writeValidator is null&&setupAuthorization is null
             &&sql.Trim().Equals("truncate table dk_dok_xml",StringComparison.OrdinalIgnoreCase)
@@ -292,7 +292,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             sql=string.Join(';',PascalSqlWriteBatch.Split(sql).Select(s=>
                 SourceCartQuery.Scope(s,context.LoginIdentity.UserId,
                     ActiveCartLinesOnly)));
-        // When batches are disallowed under tej, or tei is present, the whole text is treated as a
+        // When batches are disallowed under writeValidator, or setupAuthorization is present, the whole text is treated as a
         // single statement. Otherwise statements are split and validated one by one.
         if(writeValidator is not null&&!AllowWriteBatches||setupAuthorization is not null)
         {

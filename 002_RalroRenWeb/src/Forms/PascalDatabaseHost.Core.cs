@@ -173,7 +173,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         // Outside a writable source transaction only incomplete-result guards
         // and quoting-mode refusals require a rollback.
-        bool explicitTransactionBoundary = this.teg && this.ted is not null;
+        bool explicitTransactionBoundary = allowWrite && transaction is not null;
         string? observedCode = diagnostic?.Code;
         if (!explicitTransactionBoundary
             && !SourceGroupConcatRead.RefusesIncompleteResult(observedCode)
@@ -184,47 +184,47 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         // The rollback flag is set on every qualifying failure, but the details below are written
         // only once, so the first failure is the one reported.
-        this.tef.HostValues["database:rollbackRequired"] = "true";
-        if (this.tef.HostValues.ContainsKey("database:firstFailure:Code"))
+        context.HostValues["database:rollbackRequired"] = "true";
+        if (context.HostValues.ContainsKey("database:firstFailure:Code"))
         {
             return;
         }
 
-        PascalHostCallSite? site = this.tef.ActiveHostCallSite;
+        PascalHostCallSite? site = context.ActiveHostCallSite;
         // Codes are cut to ASCII letters, digits and underscore of at most 100 characters;
         // anything else is reported as host_database.
-        this.tef.HostValues["database:firstFailure:Code"] =
+        context.HostValues["database:firstFailure:Code"] =
             SafeName(diagnostic?.Code, 100) ?? "host_database";
         if (sqlCode is > 0)
         {
-            this.tef.HostValues["database:firstFailure:SqlCode"] =
+            context.HostValues["database:firstFailure:SqlCode"] =
                 sqlCode.Value.ToString(CultureInfo.InvariantCulture);
         }
         if (sqlState is { Length: 5 } && sqlState.All(char.IsAsciiLetterOrDigit))
         {
-            this.tef.HostValues["database:firstFailure:SqlState"] = sqlState;
+            context.HostValues["database:firstFailure:SqlState"] = sqlState;
         }
         string? unit = SafeName(diagnostic?.UnitName ?? site?.UnitName, 150);
         if (unit is not null)
         {
-            this.tef.HostValues["database:firstFailure:Unit"] = unit;
+            context.HostValues["database:firstFailure:Unit"] = unit;
         }
         string? routine = SafeName(diagnostic?.Routine ?? site?.Routine, 100);
         if (routine is not null)
         {
-            this.tef.HostValues["database:firstFailure:Routine"] = routine;
+            context.HostValues["database:firstFailure:Routine"] = routine;
         }
         if (diagnostic is { Code: "schema_column_conversion_review" or "schema_column_add" }
             && SafeColumn(diagnostic.Subject) is { } subject)
         {
-            this.tef.HostValues["database:firstFailure:ColumnSubject"] = subject;
+            context.HostValues["database:firstFailure:ColumnSubject"] = subject;
         }
         // Position falls back to the active host call site when the diagnostic has no positive
         // line or column, and to 0 when neither is known.
-        this.tef.HostValues["database:firstFailure:Line"] =
+        context.HostValues["database:firstFailure:Line"] =
             (diagnostic?.Line > 0 ? diagnostic.Line : site?.Line ?? 0)
             .ToString(CultureInfo.InvariantCulture);
-        this.tef.HostValues["database:firstFailure:Column"] =
+        context.HostValues["database:firstFailure:Column"] =
             (diagnostic?.Column > 0 ? diagnostic.Column : site?.Column ?? 0)
             .ToString(CultureInfo.InvariantCulture);
     }

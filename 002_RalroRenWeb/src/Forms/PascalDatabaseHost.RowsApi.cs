@@ -135,7 +135,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 context.Messages.Add(new PascalMessage("info", "Nie skonfigurowano konta bramki SMS. Szkic można zapisać; wysyłka wymaga konfiguracji konta."));
             return "false";
         }
-        // This is a blocking wait on an async HTTP call; cancellation comes through teh.
+        // This is a blocking wait on an async HTTP call; cancellation comes through cancellationToken.
         var result = SourceSmsCredits.ReadAsync(CreditsHttp,
             _sourceConfiguration?["LegacySmsCreditsEndpoint"] ?? "https://sms-gateway.example/smsmaxapi/smsmaxapi.php",
             login, password, cancellationToken).GetAwaiter().GetResult();
@@ -371,7 +371,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                         ? $"`{name}`" : "''";
                     using var read = Command(
                         "SELECT id,login," + optional("imie") + "," + optional("nazwisko") +
-                        $" FROM `{tee.Database.Replace("`", "``")}`.`dk_users` "
+                        $" FROM `{info.Database.Replace("`", "``")}`.`dk_users` "
                         + "WHERE status>=0 AND status<10 AND login<>'' ORDER BY id LIMIT 10001");
                     using var reader = read.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
                     var users = new Dictionary<string, string>(StringComparer.Ordinal);

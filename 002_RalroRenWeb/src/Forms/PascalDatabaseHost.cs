@@ -329,6 +329,16 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
         return false;
     }
 
+    /// <summary>
+    /// Starts an external call with the script's cancellation token; the script gets its result
+    /// when the call ends.
+    /// </summary>
+    private ValueTask<object?> Async<T>(Func<CancellationToken, Task<T>> operation)
+    {
+        return Run();
+        async ValueTask<object?> Run() => await operation(cancellationToken);
+    }
+
     internal const string CmsPromotionQueueHook = "fnc_insert_dk_sklepy_crn";
     /// <summary>
     /// Matches only the default dk_sklepy_cod form of the 09_cms module.
