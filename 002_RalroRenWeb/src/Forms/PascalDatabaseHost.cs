@@ -147,7 +147,7 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
         }
         if (name.Equals("ExtDB", StringComparison.OrdinalIgnoreCase))
         {
-            result = OpenSourceExternalDatabaseAsync(args);
+            result = OpenSourceExternalDatabaseAsync(SourceExternalDatabase.Request(args));
             return true;
         }
         if (name.Equals("RunDelAttachment", StringComparison.OrdinalIgnoreCase))
@@ -176,8 +176,32 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
                 throw new ApiException(403, "attachment_delete_forbidden", "Bieżące konto nie ma prawa usuwania lokalnego pliku tego załącznika.");
             result = Async(async cancellationToken =>
             {
-                await operation.DeleteAsync(long.Parse(id, CultureInfo.InvariantCulture), cancellationToken);
-                return Success();
+                cancellationToken.ThrowIfCancellationRequested();
+                // A negative number names no attachment: nothing is deleted.
+                if (number < 0) return "";
+                var plan = await operation.ReadLocal(id, cancellationToken);
+                operation.RequireDeleteActive();
+                // When a local record exists, the account also needs right 3 on its table and
+                // owner.
+                if (plan != null && !_permissionCheck(3, plan.Table, plan.Owner))
+                    throw new ApiException(403, "attachment_delete_owner_forbidden", "Bieżące konto nie ma prawa usuwania danych właściciela załącznika.");
+                // The fingerprint covers the id and the local plan, so a recorded effect for this
+                // position matches only the same deletion.
+                var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+                    System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { id, plan }))));
+                var position = context.SourceHttpPosition++;
+                var reply = await HttpEffects.SendExternal("attachment-delete", fingerprint, position, () =>
+                {
+                    // Checked inside the effect, so an operation that stopped meanwhile deletes
+                    // nothing.
+                    operation.RequireDeleteActive();
+                    cancellationToken.ThrowIfCancellationRequested();
+                    var failed = plan?.Path is { } path && !RalroRen.Web.Attachments.AttachmentLocal.TryDeleteFile(path, cancellationToken);
+                    return Task.FromResult(new SourceHttpClient.Reply("", failed
+                        ? "Nie usunięto pliku załącznika. Sprawdź dostęp do katalogu, uprawnienia i blokadę pliku." : null));
+                }, cancellationToken);
+                if (reply.Warning is { } warning) context.Messages.Add(new PascalMessage("warning", warning));
+                return "";
             });
             return true;
         }
@@ -188,7 +212,36 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
             operation.RequireActive();
             if (!_permissionCheck(5, context.TableName, context.RecordId))
                 throw new ApiException(403, "attachment_copy_forbidden", "Bieżące konto nie ma prawa eksportu załącznika.");
-            result = Async(async cancellationToken => await operation.CopyAsync(call, cancellationToken));
+            result = Async(async cancellationToken =>
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                // Ids starting with '-' or equal to "0" name no attachment: a warning is added and
+                // 0 is returned without reading anything.
+                if (call.Id.StartsWith('-') || call.Id == "0")
+                {
+                    context.Messages.Add(new PascalMessage("warning", "Brak załącznika o wskazanym identyfikatorze."));
+                    return 0m;
+                }
+                RalroRen.Web.Attachments.AttachmentDownload file;
+                try { file = await operation.Read(call.Id, cancellationToken); }
+                catch (ApiException error) when (error.Code == "attachment_missing")
+                {
+                    context.Messages.Add(new PascalMessage("warning", "Brak dostępnego załącznika o wskazanym identyfikatorze."));
+                    return 0m;
+                }
+                // Checked again after the read, since the operation may have stopped meanwhile.
+                operation.RequireActive();
+                if (file.Bytes.Length > 20 * 1024 * 1024)
+                    throw new ApiException(413, "attachment_size", "Załącznik przekracza limit 20 MB.");
+                var target = SourceAttachmentCopy.Destination(call.Directory, file.FileName, cancellationToken);
+                var position = context.SourceHttpPosition++;
+                await HttpEffects.SendExternal("attachment-copy", SourceAttachmentCopy.Fingerprint(call.Id, target, file), position, () =>
+                    SourceLocalFileCopy.WriteBytes(file.Bytes, target, cancellationToken, operation.RequireActive)
+                        ? Task.FromResult(new SourceHttpClient.Reply(""))
+                        : throw new ApiException(422, "attachment_copy_failed", "Nie można skopiować załącznika do wybranego katalogu. Sprawdź uprawnienia i blokadę pliku."),
+                    cancellationToken);
+                return 0m;
+            });
             return true;
         }
         if (name.Equals("ImportFromErida", StringComparison.OrdinalIgnoreCase))
@@ -226,15 +279,22 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
             if (!_permissionCheck(5, context.TableName, context.RecordId))
                 throw new ApiException(403, "source_ftp_forbidden", "SendToFTP: bieżące konto nie ma prawa eksportu danych.");
             var position = context.SourceHttpPosition++;
-            result = Async(async cancellationToken => await Ftp.SendAsync(
-                call,
-                SourceHttpInput.FileExists,
-                File.ReadAllBytesAsync,
-                this,
-                "pascal:form-ftp:" + position,
-                "ftp",
-                Now,
-                cancellationToken, fireAndForget: _httpEffects.RealTimeMessages));
+            result = Async(async cancellationToken =>
+            {
+                using var input = SourceFtpClient.Input(context, call.File, ReadInputFile, cancellationToken)();
+                // A file of exactly 256 MB passes; one byte more is refused before any hashing or
+                // network work.
+                if (input.Length > 256L * 1024 * 1024)
+                    throw SourceFtpClient.Failure("size", "SendToFTP: plik przekracza limit 256 MB.");
+                // The content digest joins the call's fingerprint, so the same call with other file
+                // bytes is another effect.
+                var digest = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(input, cancellationToken));
+                input.Position = 0;
+                var reply = await HttpEffects.SendExternal("ftp", call.Fingerprint + ":" + digest, position,
+                    () => Ftp.Send(call, () => input, cancellationToken), cancellationToken);
+                // Only the exact reply "true" counts as sent.
+                return reply.Text == "true";
+            });
             return true;
         }
         if (name.Equals("GetVatStatus", StringComparison.OrdinalIgnoreCase))
@@ -253,24 +313,24 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
                 throw new ApiException(403, "source_cek_forbidden", "Brak prawa odczytu danych tego dokumentu.");
             var call = SourceDriverLicenseClient.Prepare(_sourceConfiguration, args);
             var position = context.SourceHttpPosition++;
-            result = Async(async cancellationToken => await SourceDriverLicenseClient.Shared.ReadAsync(
-                call,
-                this,
-                position,
-                now: Now,
-                ReadCapture(),
-                cancellationToken));
+            result = Async(async cancellationToken => (await HttpEffects.SendExternal("driver-license", call.Fingerprint, position,
+                // The reply is parsed inside the effect, so the recorded effect holds the parsed
+                // text, not the raw body.
+                async () => new SourceHttpClient.Reply(SourceDriverLicenseClient.Read(await Http.Send(call, cancellationToken))),
+                cancellationToken)).Text);
             return true;
         }
         if (name.Equals("AskAI", StringComparison.OrdinalIgnoreCase))
         {
             var position = context.SourceHttpPosition++;
-            result = Async(async cancellationToken => await SourceAiClient.Shared.AskAsync(
-                args,
-                this,
-                position,
-                now: Now,
-                cancellationToken));
+            result = Async(async cancellationToken =>
+            {
+                var request = await SourceAiClient.PrepareAsync(_sourceConfiguration, args, cancellationToken);
+                // AI requests get a 120-second timeout.
+                var reply = await HttpEffects.SendExternal("ask-ai", request.Fingerprint, position,
+                    () => Http.Send(request.Call, cancellationToken, TimeSpan.FromSeconds(120)), cancellationToken);
+                return SourceAiClient.Read(reply, request.Streaming, request.Protocol);
+            });
             return true;
         }
         if (name.Equals("GetURLContent", StringComparison.OrdinalIgnoreCase) || name.Equals("sendPost", StringComparison.OrdinalIgnoreCase))
@@ -283,14 +343,17 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
             if ((SourceModule == "04_faktury"
                  && routine is "getendpoint2" or "wypchnieciedoksef"
                  && context.ActiveHostCallSite?.UnitName.Equals("functions_ksef_desktop", StringComparison.OrdinalIgnoreCase) == true)
-                && KsefGatewayOperation.For(transaction)?.Defer(call, cancellationToken => Http.RequestAsync(
-                    call,
-                    this,
-                    "pascal:form-http:" + context.ActiveHostCallSite.Position,
-                    ReadCapture(),
-                    HttpEffects,
-                    Now,
-                    cancellationToken)) == true)
+                && KsefGatewayOperation.For(transaction)?.Defer(call, async cancellationToken =>
+                {
+                    var reply = await Http.Send(call, cancellationToken);
+                    // A warning means the data reached the gateway but the request was not
+                    // confirmed.
+                    if (reply.Warning is { } warning)
+                        throw new ApiException(502, "ksef_gateway_notification_unconfirmed", $"Dane zapisano w bramce KSeF. API nie potwierdziło zlecenia. {warning}") { IsUserNotice = true };
+                    // Either marker means the gateway refused the program version.
+                    if (reply.Text.Contains("(0x83)", StringComparison.OrdinalIgnoreCase) || reply.Text.Contains("(0x86)", StringComparison.OrdinalIgnoreCase))
+                        throw new ApiException(409, "ksef_gateway_notification_unconfirmed", "Dane zapisano w bramce KSeF. Bramka odrzuciła wersję programu. Zaktualizuj program i sprawdź status faktury.") { IsUserNotice = true };
+                }) == true)
             {
                 result = ValueTask.FromResult<object?>("Zlecenie zostanie przekazane po zapisaniu danych w bramce KSeF.");
                 return true;
@@ -298,14 +361,14 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
             // Requests that are not deferred, or that the gateway refuses, fall through to an
             // immediate request.
             var position = context.SourceHttpPosition++;
-            result = Async(async cancellationToken => await Http.RequestAsync(
-                call,
-                this,
-                "pascal:form-http:" + position,
-                ReadCapture(),
-                HttpEffects,
-                Now,
-                cancellationToken));
+            result = Async(async cancellationToken =>
+            {
+                var reply = await HttpEffects.Send(Http, call, position, cancellationToken);
+                // A warning does not fail the call: it joins the script's messages, named by the
+                // function, and the reply text is still returned.
+                if (reply.Warning is { } warning) context.Messages.Add(new PascalMessage("warning", $"{name}: {warning}"));
+                return reply.Text;
+            });
             return true;
         }
         if (name.Equals("GetCEIDG", StringComparison.OrdinalIgnoreCase))

@@ -92,6 +92,59 @@ internal sealed class SourceFtpClient
 
     internal static SourceFtpClient Shared { get; } = new();
 
+    /// <summary>
+    /// Uploads the file under its own name into the remote directory. The reply is "true" when the
+    /// server confirmed the write, otherwise "false" with the reason as its warning; the upload is
+    /// never repeated, since a repeat could duplicate a partial file.
+    /// </summary>
+    internal async Task<SourceHttpClient.Reply> Send(Call call, Func<Stream> input, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        // In loopback-only mode the host must be a literal loopback IP address.
+        if (LoopbackOnly && (!System.Net.IPAddress.TryParse(call.Host, out var ip) || !System.Net.IPAddress.IsLoopback(ip)))
+            throw Failure("test_scope", "SendToFTP: test wymaga serwera loopback.");
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(TimeSpan.FromSeconds(40));
+        var name = Path.GetFileName(call.File.Replace('\\', '/'));
+        var phase = "plik";
+        static SourceHttpClient.Reply Failed(string reason) => new("false", "SendToFTP: " + reason);
+        try
+        {
+            using var source = input();
+            if (!source.CanRead || name.Length == 0) return Failed("plik źródłowy jest niedostępny.");
+            using var client = ClientFactory?.Invoke(call) ?? new FluentFtp.AsyncFtpClient(call.Host, call.User, call.Password, call.Port);
+            client.Config.ConnectTimeout = 10000; client.Config.ReadTimeout = 15000;
+            client.Config.DataConnectionConnectTimeout = 10000; client.Config.DataConnectionReadTimeout = 15000;
+            client.Config.DataConnectionWriteTimeout = 15000; client.Config.RetryAttempts = 0;
+            client.Config.DataConnectionType = FluentFtp.FtpDataConnectionType.PASV;
+            client.Config.UploadDataType = FluentFtp.FtpDataType.Binary;
+            phase = "połączenie"; await client.Connect(deadline.Token);
+            phase = "katalog"; await client.SetWorkingDirectory(call.Directory, deadline.Token);
+            phase = "zapis";
+            var status = await client.UploadStream(source, name, FluentFtp.FtpRemoteExists.Overwrite, false, null, deadline.Token);
+            if (status != FluentFtp.FtpStatus.Success) return Failed("serwer nie potwierdził zapisu pliku. Wysyłania nie ponowiono.");
+            try { await client.Disconnect(deadline.Token); }
+            catch (Exception ex) when (ex is FluentFtp.Exceptions.FtpException or IOException or OperationCanceledException) { }
+            ct.ThrowIfCancellationRequested();
+            return new("true");
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            return Failed("przekroczono limit 40 sekund. Wynik zapisu może być nieznany; wysyłania nie ponowiono.");
+        }
+        catch (FluentFtp.Exceptions.FtpAuthenticationException) { return Failed("serwer odrzucił login lub hasło FTP."); }
+        catch (Exception ex) when (ex is FluentFtp.Exceptions.FtpException or IOException or System.Net.Sockets.SocketException or UnauthorizedAccessException)
+        {
+            return Failed(phase switch
+            {
+                "plik" => "nie można odczytać pliku źródłowego.",
+                "katalog" => "nie można wejść do wskazanego katalogu FTP. Katalog nie został utworzony automatycznie.",
+                "zapis" => "nie udało się zapisać pliku na serwerze; wysyłania nie ponowiono.",
+                _ => "nie można nawiązać połączenia FTP. Sprawdź serwer i port."
+            });
+        }
+    }
+
     internal sealed record Call(string File, string Directory, string Host,
         string User, string Password, int Port)
     {
