@@ -250,27 +250,40 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
                 throw new ApiException(403, "source_erida_import_forbidden", "Import Erida wymaga bieżącego prawa importu danych.");
             // Each outbound call takes the next position before the task starts, so positions
             // follow call order even when the tasks finish in another order.
+            var call = SourceEridaImportClient.Arguments(args);
+            // The received file's name is reserved before the call, so the script may read it
+            // right after the call returns.
+            HttpEffects.ReceivedFiles.Reserve(context, call.File);
             var position = context.SourceHttpPosition++;
-            result = Async(async cancellationToken => await EridaImport.ImportAsync(
-                StringArguments(args, "ImportFromErida"),
-                this,
-                "03_srodki",
-                position,
-                cancellationToken));
+            result = Async(async cancellationToken =>
+            {
+                var reply = await HttpEffects.SendExternal("erida-import", call.Fingerprint, position, () =>
+                {
+                    // A file received earlier under this name is dropped before the new receive.
+                    HttpEffects.ReceivedFiles.Delete(context, call.File);
+                    return EridaImport.Receive(call, cancellationToken);
+                }, cancellationToken);
+                if (reply.Warning is { } warning) context.Messages.Add(new PascalMessage("warning", warning));
+                if (reply.ReceivedBytes is { } bytes) HttpEffects.ReceivedFiles.Publish(context, call.File, bytes);
+                return reply.Text == "true";
+            });
             return true;
         }
         if (name.Equals("ExportToErida", StringComparison.OrdinalIgnoreCase))
         {
             if (!_permissionCheck(5, context.TableName, context.RecordId))
                 throw new ApiException(403, "source_erida_forbidden", "Eksport Erida wymaga bieżącego prawa eksportu danych.");
+            var call = SourceEridaFtpClient.Arguments(args);
             var position = context.SourceHttpPosition++;
-            result = Async(async cancellationToken => await EridaFtp.ExportAsync(
-                ReadEridaArguments(args, cancellationToken),
-                ReadEridaSection,
-                this,
-                "03_srodki",
-                position,
-                cancellationToken));
+            result = Async(async cancellationToken =>
+            {
+                var input = SourceFtpClient.Input(context, call.File, ReadInputFile, cancellationToken);
+                var reply = await HttpEffects.SendExternal("ftp", call.Fingerprint, position,
+                    () => EridaFtp.Send(call, input, cancellationToken), cancellationToken);
+                if (reply.Warning is { } warning) context.Messages.Add(new PascalMessage("warning", warning));
+                // Only the exact reply "true" counts as sent.
+                return reply.Text == "true";
+            });
             return true;
         }
         if (name.Equals("SendToFTP", StringComparison.OrdinalIgnoreCase))
