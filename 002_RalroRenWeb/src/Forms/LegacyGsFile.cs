@@ -209,6 +209,28 @@ sealed partial record LegacyGsFile(
             return (data[5] & 0x80) is 0 ? value : -value;
         }
 
+        /// <summary>
+        /// Reads a Turbo Pascal string[length]: a length byte and then length bytes, of which the
+        /// first length-byte count hold the text. A length byte above the field's size is a
+        /// FormatException. Text is Windows-1250; in a legacy key the Mazovia bytes of the Polish
+        /// uppercase letters are read as those letters.
+        /// </summary>
+        internal string Text(int length, bool legacyKey)
+        {
+            var used = Take(1)[0];
+            var field = Take(length);
+            if (used > length) throw new FormatException("GS string field longer than its size.");
+            var text = field[..used];
+            if (!legacyKey) return WindowsPolish.GetString(text);
+            var builder = new StringBuilder(text.Length);
+            foreach (var b in text)
+            {
+                var index = MazoviaBytes.IndexOf((char)b);
+                builder.Append(index >= 0 ? MazoviaLetters[index] : WindowsPolish.GetString([b]));
+            }
+            return builder.ToString();
+        }
+
         /// <summary>Returns the next bytes and advances the cursor.</summary>
         private ReadOnlySpan<byte> Take(int count)
         {
