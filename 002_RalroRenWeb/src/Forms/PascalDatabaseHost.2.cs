@@ -52,7 +52,7 @@ public sealed partial class PascalDatabaseHost :
     public object? GetIndex(IReadOnlyList<object?> indexes) => throw Failure("BinDB nie ma indeksatora.");
     public void SetIndex(IReadOnlyList<object?> indexes, object? value) => throw Failure("BinDB nie ma indeksatora.");
 
-    public object? InvokeMember(string name, IReadOnlyList<object?> args)
+    public object? InvokeMember(string name, params IReadOnlyList<object?> args)
     {
         // The trace name is lower-cased so that differently cased calls to one method share a
         // single trace.

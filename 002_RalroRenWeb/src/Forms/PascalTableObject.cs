@@ -129,7 +129,7 @@ public sealed class PascalTableObject : IPascalHostObject
         if (next < 0 || next > _rows.Count) throw PascalDatabaseHost.Failure("Niepoprawna pozycja TTable.");
         _position = next;
     }
-    public object? InvokeMember(string name, IReadOnlyList<object?> args)
+    public object? InvokeMember(string name, params IReadOnlyList<object?> args)
     {
         Check();
         switch (name.ToLowerInvariant())
