@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Globalization;
+using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;

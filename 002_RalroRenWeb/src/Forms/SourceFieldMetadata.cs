@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
 using Microsoft.Extensions.Configuration;
