@@ -18,14 +18,14 @@ internal static class SourceChildSearch {
         && field.Editor is not "image" and not "b64image" and not "attachment"
         && SourceDateProgress.Parse(field) is null && Scalar(field.Type);
     internal static IEnumerable<Column> Columns(LegacyFormShowTable source,Func<LegacyFormShowTableColumn,Column> owner,Func<string,string,Column> dependency) {
-        foreach (var field in source.Fields) yield return owner(field);
+        foreach (var field in source.Columns) yield return owner(field);
         var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        string view=source.TableName;
+        string view=source.ParentLink?.ChildTable??"";
         string Logical(string name)=>name.StartsWith(view+".",StringComparison.OrdinalIgnoreCase)?name[(view.Length+1)..]:name;
         // For this view the column is seeded as already seen, so a non-native field with that
         // logical name does not get a dependency column.
         foreach (var definition in view switch {"g5_3_adzialanie_nowe_spolki"=>new[]{new Column("spolka_nazwa",Quote(view)+"."+Quote("spolka_nazwa"),"varchar(255)")},_=>Array.Empty<Column>()}) seen.Add(Logical(definition.Name));
-        foreach (var field in source.Fields) {
+        foreach (var field in source.Columns) {
             var logical=Logical(field.Name);
             // Native fields and repeated logical names get no extra column.
             if (field.NativePresent || !seen.Add(logical)) continue;
@@ -40,11 +40,11 @@ internal static class SourceChildSearch {
     internal static ReadFilter ApplyRead(string sql,LegacyFormShowTable source,string search,string table,SourceChildSearchOptions? options=null) {
         if (!Active(search,options)) return new(sql,new("1=1",Array.Empty<(string,object)>()));
         var top=SourceReadTableQuery.TopLevel(sql);
-        var select=top.First(part=>part.Kind=="SELECT");
-        var from=top.First(part=>part.Kind=="FROM");
-        // `select.Offset+6` skips the keyword SELECT. The projection is the text between SELECT
+        var select=top.First(part=>part.Text=="SELECT");
+        var from=top.First(part=>part.Text=="FROM");
+        // `select.Position+6` skips the keyword SELECT. The projection is the text between SELECT
         // and FROM, with a leading DISTINCT removed so it is not read as part of the first item.
-        var projection=sql[(select.Offset+6)..from.Offset].Trim();
+        var projection=sql[(select.Position+6)..from.Position].Trim();
         projection=Regex.Replace(projection, @"\ADISTINCT\s+", "", RegexOptions.IgnoreCase);
         var projectedLabels=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
         bool projectedStar=false;
@@ -86,14 +86,14 @@ internal static class SourceChildSearch {
         // expressions for callers that filter the source query directly.
         var predicate=Compile(search,Columns(source,field=>OuterColumn(field.Name,field.Type),OuterColumn),options);
         var readCriteria=Compile(search,Columns(source,field=>DefinedColumn(field.Name,field.Type),DefinedColumn),options);
-        var order=top.LastOrDefault(part=>part.Kind=="ORDER");
-        var limit=top.LastOrDefault(part=>part.Kind=="LIMIT");
+        var order=top.LastOrDefault(part=>part.Text=="ORDER");
+        var limit=top.LastOrDefault(part=>part.Text=="LIMIT");
         string outerOrder="";
-        if (order.Kind!=null) {
-            int end=limit.Kind==null?sql.Length:limit.Offset;
-            // `order.Offset+5` skips the keyword ORDER, and the regex then removes BY. The ORDER
+        if (order.Text!=null) {
+            int end=limit.Text==null?sql.Length:limit.Position;
+            // `order.Position+5` skips the keyword ORDER, and the regex then removes BY. The ORDER
             // BY text runs up to the LIMIT, or to the end of the SQL when there is none.
-            string[] parts=[.. SourceReadTableQuery.SplitProjection(Regex.Replace(sql[(order.Offset+5)..end].Trim(),@"\ABY\s+","",RegexOptions.IgnoreCase))];
+            string[] parts=[.. SourceReadTableQuery.SplitProjection(Regex.Replace(sql[(order.Position+5)..end].Trim(),@"\ABY\s+","",RegexOptions.IgnoreCase))];
             for (int index=0;index<parts.Length;index++) {
                 string item=parts[index];
                 var match=Regex.Match(item.Trim(),@"\A(?<value>.*?)(?<direction>\s+(?:ASC|DESC))?\z",RegexOptions.IgnoreCase);
@@ -118,7 +118,7 @@ internal static class SourceChildSearch {
         // Without a LIMIT the source ORDER BY is dropped from the derived table and reapplied
         // outside it. With a LIMIT it stays inside, so the same rows are limited before filtering
         // and the outer ORDER BY then restores their order.
-        string inner=order.Kind!=null&&limit.Kind==null?sql[..order.Offset].TrimEnd():sql;
+        string inner=order.Text!=null&&limit.Text==null?sql[..order.Position].TrimEnd():sql;
         return new($"SELECT * FROM ({inner}) AS `g5_child_search` WHERE {predicate.Sql}{outerOrder}",readCriteria);
     }
     private static string Quote(string name) {

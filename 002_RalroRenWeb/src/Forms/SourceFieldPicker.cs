@@ -368,12 +368,12 @@ public static partial class SourceFieldPicker
     private static string BindBranchPickerProjection(XElement tab,
         IReadOnlyDictionary<string, string> attributes, string sql)
     {
-        var from = SourceReadTableQuery.TopLevel(sql).FirstOrDefault(word => word.Word == "FROM");
+        var from = SourceReadTableQuery.TopLevel(sql).FirstOrDefault(word => word.Text == "FROM");
         // The check for "SELECT " guarantees the slice from index 6 starts right after the
         // keyword.
-        if (from.Word is null || !sql.StartsWith("SELECT ", StringComparison.OrdinalIgnoreCase))
+        if (from.Text is null || !sql.StartsWith("SELECT ", StringComparison.OrdinalIgnoreCase))
             throw Unsupported();
-        string[] source = SourceReadTableQuery.SplitProjection(sql[6..from.Index])
+        string[] source = SourceReadTableQuery.SplitProjection(sql[6..from.Position])
             .ToArray();
         var fields = tab.Elements("field").ToArray();
         string table = attributes["table"];
@@ -385,10 +385,10 @@ public static partial class SourceFieldPicker
         {
             string name = (string?)field.Attribute("name") ?? "";
             string item = sourceIndex < source.Length ? source[sourceIndex] : "";
-            var alias = SourceReadTableQuery.TopLevel(item).LastOrDefault(word => word.Word == "AS");
-            string expression = alias.Word is null ? item : item[..alias.Index].Trim();
+            var alias = SourceReadTableQuery.TopLevel(item).LastOrDefault(word => word.Text == "AS");
+            string expression = alias.Text is null ? item : item[..alias.Position].Trim();
             // Index + 2 skips the two letters of AS; backticks around the alias are dropped.
-            string suppliedAlias = alias.Word is null ? "" : item[(alias.Index + 2)..].Trim().Trim('`');
+            string suppliedAlias = alias.Text is null ? "" : item[(alias.Position + 2)..].Trim().Trim('`');
             string declared = (string?)field.Attribute("sql") ?? name;
             // A field matches the current SELECT item by bare expression, by table-qualified
             // expression, or by alias when the field name is unqualified.
@@ -404,7 +404,7 @@ public static partial class SourceFieldPicker
         }
         // SELECT items left over after the last field are kept after the bound ones.
         projection.AddRange(source.Skip(sourceIndex));
-        return $"SELECT {string.Join(", ", projection)} {sql[from.Index..]}";
+        return $"SELECT {string.Join(", ", projection)} {sql[from.Position..]}";
     }
 
     // listsql.php/showgrid(): a static <query table="..."> with static <field name="tab.f">
@@ -445,7 +445,7 @@ public static partial class SourceFieldPicker
             string column = parts.Length == 1 ? table : parts.Length == 2 ? parts[0] : "";
             string name = parts[^1];
             if (column != table || !FormCatalog.ValidIdentifier(name)) throw Unsupported();
-            columns.Add(new(column, name, (string?)field.Attribute("caption") ?? name, VisibleColumn(field), field));
+            columns.Add(new(column, name, (string?)field.Attribute("caption") ?? name, SourceColumnPolicy.DefaultVisible(field), field));
         }
         if (columns.Count > 128 || columns.Count == 0) throw Unsupported();
         // Some sources select only a caption and rely on :related.id: in show=. Fetch that
@@ -482,7 +482,7 @@ public static partial class SourceFieldPicker
             // A field name has one or two parts, and every part must be a valid identifier.
             if (parts.Length is < 1 or > 2 || parts.Any(part => !FormCatalog.ValidIdentifier(part))) throw Unsupported();
             return new Column(parts.Length == 1 ? table : parts[0], parts[^1],
-                (string?)field.Attribute("caption") ?? parts[^1], VisibleColumn(field), field);
+                (string?)field.Attribute("caption") ?? parts[^1], SourceColumnPolicy.DefaultVisible(field), field);
         })];
         if (columns.Length is > 128 or 0) throw Unsupported();
         // Expressions from getfields are passed on so that hidden main-table dependencies can use
