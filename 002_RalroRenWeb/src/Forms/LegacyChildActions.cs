@@ -91,7 +91,7 @@ public static class LegacyChildActions
     {
         // An explicit buttons attribute overrides the query element's button defaults.
         var actions = source.QueryAttributes.TryGetValue("buttons", out var buttons)
-            ? SourceButtonPolicy.Tokens(buttons)
+            ? SourceButtonPolicy.Tokens(buttons, [])
             : SourceButtonPolicy.Read(source.Source?.Element("query"),
                 ["add", "edit", "del", "print"]);
         return SourceButtonPolicy.Allows(actions, action);

@@ -31,7 +31,7 @@ public sealed record LegacyParentLink(
     string ChildTable,
     string ChildField,
     string ParentToken,
-    string DefaultToken)
+    string? DefaultToken = null)
 {
     public SourceJoinedRelation? Query { get; init; }
 

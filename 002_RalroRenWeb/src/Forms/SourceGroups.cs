@@ -60,7 +60,7 @@ public static class SourceGroups {
         // selectionOnly lets a caller receive the validated state through the selection callback
         // without adding any predicate.
         if(selectionOnly)return new("",[],[]);
-        var host=new PascalDatabaseHost(c,tx,info,new(new Dictionary<string,string>(),"0",table,"List"),ct:ct);
+        var host=new PascalDatabaseHost(c,tx,info,new(new Dictionary<string,string>(),"0",table,"List"),false,ct);
         var hideMarked=host.InvokeMember("FieldExists","id_rec","dk_groups") is bool has&&has?" AND COALESCE(_g.id_rec,0)=0":"";
         // The tree filter uses only bound parameters; the source table name goes through
         // DatabaseSession.Identifier because an identifier cannot be bound. Link rows whose tabela
@@ -78,7 +78,7 @@ public static class SourceGroups {
     internal static async Task<string> CategoryAsync(System.Data.Common.DbConnection c,System.Data.Common.DbTransaction tx,ConnectionInfo info,string mode,string table,CancellationToken ct){
         if(mode=="false")throw new ApiException(422,"groups_disabled","Źródłowy XML wyłącza grupy.");
         if(!SupportedMode(mode,table))throw new ApiException(422,"groups_mode_adapter","Współdzielone źródło grup wskazujące inną tabelę wymaga adaptera relacji.");
-        var host=new PascalDatabaseHost(c,tx,info,new(new Dictionary<string,string>(),"0",table,"List"),ct:ct);
+        var host=new PascalDatabaseHost(c,tx,info,new(new Dictionary<string,string>(),"0",table,"List"),false,ct);
         // "@groups@" or the WspolneGrupy option "1" gives a shared category. Otherwise "true" maps
         // to the list table, and a dk_ mode names its own category table.
         return mode is "@groups@" || host.GetOptions("WspolneGrupy","0")=="1"?"@groups@" : mode is "true"?table:mode;
@@ -86,7 +86,7 @@ public static class SourceGroups {
     internal static async Task<SourceGroupState> ReadAsync(System.Data.Common.DbConnection c,System.Data.Common.DbTransaction tx,ConnectionInfo info,DatabaseSession database,string mode,string table,string? id,Dictionary<string,string?>? record,CancellationToken ct){
         await database.RequireTableAllowedAsync("dk_groups",ct,true);await database.RequireTableAllowedAsync("dk_groups_pr",ct,true);
         var category=await CategoryAsync(c,tx,info,mode,table,ct);await RequireCategoryTableAsync(c,tx,info,database,category,table,ct);
-        var host=new PascalDatabaseHost(c,tx,info,new(new Dictionary<string,string>(),"0",table,"List"),ct:ct);
+        var host=new PascalDatabaseHost(c,tx,info,new(new Dictionary<string,string>(),"0",table,"List"),false,ct);
         // Links with an empty tabela count only for list reads (id null), when the category is the
         // table itself, or when the kat_old variable is "1".
         var includeBlank=id==null||category==table||Convert.ToString(host.InvokeMember("GetVariable","kat_old","0"),System.Globalization.CultureInfo.InvariantCulture)=="1";
@@ -106,7 +106,7 @@ public static class SourceGroups {
         // links, so any change to these between read and write gives a different version.
         var normalized=JsonSerializer.Serialize(new{category,includeBlank,groups,links});
         var version=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
-        return new(category,groups,[.. links.Select(x=>x.GroupId).Distinct()],version,record==null?null:FormService.StoredVersion(record)){IncludeBlankLinks=includeBlank};
+        return new(category,groups,[.. links.Select(x=>x.GroupId).Distinct()],version,record==null?null:FormService.StoredVersion(record),false){IncludeBlankLinks=includeBlank};
     }
     internal static async Task RequireCategoryTableAsync(System.Data.Common.DbConnection c,System.Data.Common.DbTransaction tx,ConnectionInfo info,DatabaseSession database,string category,string table,CancellationToken ct){
         // A shared or same-table category needs no extra check. Any other category must be an
