@@ -33,7 +33,7 @@ public sealed partial class PascalDatabaseHost :
     public object? GetMember(string name)
     {
         // Property names match case-insensitively. Any protocol other than "MSSQL" is reported as
-        // "mysql". "connected" assumes tec is already assigned.
+        // "mysql". "connected" assumes connection is already assigned.
         return name.ToLowerInvariant() switch
         {
             "protocol" => info.Protocol == "MSSQL" ? "mssql" : "mysql",
@@ -52,7 +52,7 @@ public sealed partial class PascalDatabaseHost :
     public object? GetIndex(IReadOnlyList<object?> indexes) => throw Failure("BinDB nie ma indeksatora.");
     public void SetIndex(IReadOnlyList<object?> indexes, object? value) => throw Failure("BinDB nie ma indeksatora.");
 
-    public object? InvokeMember(string name, IReadOnlyList<object?> args)
+    public object? InvokeMember(string name, params IReadOnlyList<object?> args)
     {
         // The trace name is lower-cased so that differently cased calls to one method share a
         // single trace.
