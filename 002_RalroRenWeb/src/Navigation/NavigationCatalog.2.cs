@@ -582,7 +582,7 @@ public sealed class NavigationCatalog
                 DateFormat = (string?)field.Attribute("format"),
                 ShowTemplate = (string?)field.Attribute("show"),
                 CellButton = SourceCellActions.Presentation(field),
-                FixedWidth = width.exact, MaxWidth = width.maximum, MinWidth = ColumnSizing.ReadMinimum(field),
+                FixedWidth = width.FixedWidth, MaxWidth = width.MaxWidth, MinWidth = ColumnSizing.ReadMinimum(field),
                 InlineEditor = (string?)field.Attribute("inlineeditor") == "true" && SourceInlinePolicy.WritableColumn(column),
                 InlineRefreshAll = (string?)field.Attribute("inlineeditor_refresh") == "true",
                 ReadOnly = (string?)field.Attribute("readonly") == "true",
@@ -619,7 +619,7 @@ public sealed class NavigationCatalog
             if (SourceFormDefaults.NeedsAdapter(expression)) unsupportedDefaults = true;
             defaults[fieldName] = expression;
         }
-        FilterQuery? filterQuery = null;
+        SourceReadTableQuery? filterQuery = null;
         // An item with children but no query and no dashboard is treated as a grouping node. It is
         // not checked for a table or filter.
         var bootstrapFilter = query is null && children.Length != 0 && dashboard is null;

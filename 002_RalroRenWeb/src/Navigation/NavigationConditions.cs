@@ -17,6 +17,28 @@ public static partial class NavigationConditions
 
     public static bool PermissionOptionEnabled(string value) => value == "1";
 
+    /// <summary>
+    /// A condition has an adapter when Rejection evaluates its name and its value has the form
+    /// that name reads, e.g. "ifseries" needs a number and "iftableexists" 1 to 32 table names.
+    /// </summary>
+    public static bool Known(NavigationCondition condition) => condition.Name switch
+    {
+        "iflicense" or "iflicens" or "iflicenseonly" or "ifallegrolicense" => Edition(condition.Value) is not null,
+        "ifshoplicense" => condition.Value == "cms" || Edition(condition.Value) is not null,
+        "ifseries" => int.TryParse(condition.Value, NumberStyles.None, CultureInfo.InvariantCulture, out _),
+        "iftableexists" or "iftableexist" or "iffieldexists" => TableAlternatives(condition.Value) is not null,
+        "iftablenotexist" or "iftablenotexists" => FormCatalog.ValidIdentifier(condition.Value),
+        "ifuserstatus" => Statuses(condition.Value) is not null,
+        "ifprogramid" or "ifnotprogramid" => ProgramIds(condition.Value) is not null,
+        "ifpermvalue" => OptionComparison(condition.Value) is not null,
+        "ifperm" => OptionName(condition.Value),
+        "ifdebug" or "ifdevelopermode" or "ifwieleoddzialow" or "ifcloudid" or "ifcloud" or "ifnotcloud"
+            or "ifvisiblemobile" or "ifemailonly" or "ifintegrationsms" or "ifintegrationscanye" or "ifczk"
+            or "ifuseropc_tsr" or "iffileexists" or "iffilenotexists" or "ifmoduleexists" or "ifmodulenameexists"
+            or "ifmodule" or "ifmeteoryt" or "ifoddzialy" or "ifgetvariable" or "ifidexist" or "ifeditor" => true,
+        _ => false
+    };
+
     public static NavigationItem ResolveFields(
         NavigationItem item, LicenseStatus license, NavigationPermissionContext context)
     {

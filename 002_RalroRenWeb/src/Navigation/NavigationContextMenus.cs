@@ -139,8 +139,8 @@ public static class NavigationContextMenus
                 XmlSource = RalroRen.Web.Diagnostics.XmlDiagnosticContext.Describe(node)
             };
             // The source position is a zero-based offset among the siblings sharing the same parent.
-            entry.Position = int.TryParse((string?)node.Attribute("position"), out int position) && position >= 0
-                ? position : null;
+            entry = entry with { Position = int.TryParse((string?)node.Attribute("position"), out int position) && position >= 0
+                ? position : null };
             int siblingCount = result.Where(e => e.Parent == entry.Parent).ToArray().Length;
             // A position of zero or one at or beyond the current sibling count appends; otherwise
             // the entry goes before the sibling already at that index. Example: with siblings A,

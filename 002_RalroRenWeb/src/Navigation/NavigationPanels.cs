@@ -383,12 +383,12 @@ public static class NavigationPanels
             if (id == "$native/fscolor")
             {
                 if (!schema!.Contains("fscolor") || value == null || value.Own || value.From != null || value.To != null || value.Selected?.Count != 1) throw Invalid();
-                string selected = value.Selected[0];
+                string mark = value.Selected[0];
                 string column = item.Table + ".fscolor";
-                if (selected == "marked") predicates.Add(column + "<>0");
-                else if (selected == "unmarked") predicates.Add("(" + column + " IS NULL OR " + column + "=0)");
-                else if (int.TryParse(selected, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out int colour) &&
-                    colour.ToString(System.Globalization.CultureInfo.InvariantCulture) == selected && colour <= 0xFFFFFF) predicates.Add(column + "=" + selected);
+                if (mark == "marked") predicates.Add(column + "<>0");
+                else if (mark == "unmarked") predicates.Add("(" + column + " IS NULL OR " + column + "=0)");
+                else if (int.TryParse(mark, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out int colour) &&
+                    colour.ToString(System.Globalization.CultureInfo.InvariantCulture) == mark && colour <= 0xFFFFFF) predicates.Add(column + "=" + mark);
                 else throw Invalid();
                 continue;
             }

@@ -9,12 +9,12 @@ using ExcelDataReader;
 namespace RalroRen.Web.Navigation
 {
     /// <summary>
-    /// Operand of a navigation rule; Field and Literal are required, while Constant and NullDefault
-    /// may be left null.
+    /// Operand of a navigation rule: a field, a literal or a special value (now_date,
+    /// now_datetime); NullDefault is what a NULL field compares as.
     /// </summary>
     public sealed record NavigationRuleOperand(
-        string Field,
-        string Literal,
-        string? Constant = null,
+        string? Field = null,
+        string? Literal = null,
+        string? Special = null,
         string? NullDefault = null);
 }

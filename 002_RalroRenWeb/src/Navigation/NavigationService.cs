@@ -74,7 +74,7 @@ public sealed class NavigationService(NavigationCatalog catalog, DatabaseSession
     {
         using var access = RalroRen.Web.Diagnostics.OperationTrace.Measure("navigation.menus-total");
         // Statistics are not refreshed for navigation reads, so each call avoids that extra work.
-        var license = await licenses.StatusAsync(ct, refreshStatistics: false);
+        var license = await licenses.StatusAsync(ct, false);
         var catalogued = catalog.Menus();
         var tables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in NavigationCatalog.Descendants(catalogued.SelectMany(menu => menu.Items)))
@@ -200,11 +200,10 @@ public sealed class NavigationService(NavigationCatalog catalog, DatabaseSession
         // A dashboard with no visible metric cell is returned as is, without querying metrics.
         if (!selected.Dashboard.Rows.SelectMany(row => row.Cells).Any(cell => cell.Visible && cell.Metric is not null))
             return selected;
-        var license = await licenses.StatusAsync(ct, refreshStatistics: false);
+        var license = await licenses.StatusAsync(ct, false);
         // The with-expression copies the item before Dashboard is replaced. The instance produced
         // by MenusAsync is therefore not modified.
-        var source = selected with { };
-        source.Dashboard = await database.DashboardMetricsAsync(selected, license, ct);
+        var source = selected with { Dashboard = await database.DashboardMetricsAsync(selected, license, ct) };
         return source;
     }
 
@@ -212,7 +211,7 @@ public sealed class NavigationService(NavigationCatalog catalog, DatabaseSession
         CancellationToken ct = default)
     {
         var definition = catalog.Get(module, menu, item);
-        var license = await licenses.StatusAsync(ct, refreshStatistics: false);
+        var license = await licenses.StatusAsync(ct, false);
         programs?.RequireBookmark(definition.Bookmark, license);
         // Licence and support are checked before the edition checks. An item the catalogue already
         // marks unsupported reports its own reason.
@@ -228,7 +227,7 @@ public sealed class NavigationService(NavigationCatalog catalog, DatabaseSession
         CancellationToken ct)
     {
         var definition = catalog.GetCurrent(module, menu, item);
-        var license = await licenses.StatusAsync(ct, refreshStatistics: false);
+        var license = await licenses.StatusAsync(ct, false);
         programs?.RequireBookmark(definition.Bookmark, license);
         if (!license.CanUse || !definition.Supported || definition.NavigateOnly ||
             definition.Table is null || programs?.AllowsModule(module, license) == false)
@@ -245,7 +244,7 @@ public sealed class NavigationService(NavigationCatalog catalog, DatabaseSession
         int limit = 50, int offset = 0, string? sortColumn = null, bool descending = false, CancellationToken ct = default)
     {
         var definition = catalog.Get(module, menu, item);
-        var license = await licenses.StatusAsync(ct, refreshStatistics: false);
+        var license = await licenses.StatusAsync(ct, false);
         programs?.RequireBookmark(definition.Bookmark, license);
         if (!license.CanUse) throw new Database.ApiException(403, "license_required", "Licencja nie zezwala na pracę.");
         // This permission context is loaded only for the item's own read requirements and table,
@@ -272,7 +271,7 @@ public sealed class NavigationService(NavigationCatalog catalog, DatabaseSession
     public async Task<IReadOnlyList<SourceGlobalShortcut>> GlobalShortcutsAsync(CancellationToken ct = default)
     {
         var definitions = catalog.GlobalShortcuts();
-        var license = await licenses.StatusAsync(ct, refreshStatistics: false);
+        var license = await licenses.StatusAsync(ct, false);
         // Conditions are deduplicated so each one is evaluated once across all shortcuts.
         var permissions = await database.GetNavigationPermissionContextAsync(ct,
             definitions.SelectMany(item => item.Conditions).Distinct().ToArray());
@@ -284,7 +283,7 @@ public sealed class NavigationService(NavigationCatalog catalog, DatabaseSession
         GlobalShortcutRequest request, CancellationToken ct = default)
     {
         var definition = catalog.CurrentGlobalShortcut(request?.Key);
-        var license = await licenses.StatusAsync(ct, refreshStatistics: false);
+        var license = await licenses.StatusAsync(ct, false);
         var permissions = await database.GetNavigationPermissionContextAsync(ct, definition.Conditions);
         var resolved = SourceGlobalShortcuts.Resolve([definition], license, permissions,
             module => programs?.AllowsModule(module, license) ?? true);

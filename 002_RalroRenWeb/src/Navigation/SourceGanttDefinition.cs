@@ -62,7 +62,7 @@ namespace RalroRen.Web.Navigation
                    // spellings reach the same bound range.
                    eventSql = eventSql.Replace(":date_from_name:", ":gantt_range_start:", StringComparison.Ordinal).Replace(":date_to_name:", ":gantt_range_end:", StringComparison.Ordinal);
                    string rawResourceSql = Attr("items_rel_listsql").Trim(); if (rawResourceSql.Length is 0 or > 65536) throw Bad("items_rel_listsql jest pusty albo przekracza 65536 znaków.");
-                   var eventQuery = Query("events_sql", eventSql, table), resourceQuery = Query("items_rel_listsql", rawResourceSql, resourceTable);
+                   var eventQuery = Query("events_sql", eventSql, table); var resourceQuery = Query("items_rel_listsql", rawResourceSql, resourceTable);
                    var form = SourceGanttFormTemplate.Read(source, "new_event_fields", table, false);
                    var childForm = SourceGanttFormTemplate.Read(source, "new_event_fields_pr", null, true);
                    // The fingerprint hashes the unformatted XML text, so any change to attributes,

@@ -77,11 +77,11 @@ internal sealed record SourceListIdentity(string Table, string Field, SourceRead
             .Where(pair => Regex.IsMatch(pair.Key, @"^(?:dynamic)?leftjoin[0-9]*$")
                 && !string.IsNullOrWhiteSpace(pair.Value))
             .Select(pair => SourceReadTableQuery.ReadJoin(pair.Key, pair.Value))
-            .Where(join => join.SourceTable.Equals(parts[0], StringComparison.OrdinalIgnoreCase))
+            .Where(join => join.Alias.Equals(parts[0], StringComparison.OrdinalIgnoreCase))
             .ToArray();
         // Every left join from that source table must lead to the same lookup table, and the query
         // must read it. Otherwise the target is ambiguous and null is returned.
-        return joins.Length > 0 && joins.All(join => join.LookupTable.Equals(target, StringComparison.OrdinalIgnoreCase))
+        return joins.Length > 0 && joins.All(join => join.Table.Equals(target, StringComparison.OrdinalIgnoreCase))
             && Query.Tables.Contains(target, StringComparer.OrdinalIgnoreCase)
             ? (target, parts[1])
             : null;

@@ -48,7 +48,7 @@ internal static class SourceMenuCounter
         var context = new PascalExecutionContext(new Dictionary<string, string>(), "0", item.Table, "list-counter")
         {
             Host = host,
-            LoginIdentity = new PascalLoginIdentity(user),
+            LoginIdentity = new PascalLoginIdentity(user, null),
             Cancellation = ct
         };
         var result = prepared.Execute("fClearCounterUI", context, key);

@@ -82,7 +82,7 @@ internal sealed record SourceNativeXmlUpdate(string Table, string Key, string Se
         // A text fieldid needs ':id:' quoted in the source, since an unquoted text literal would
         // break the statement.
         if (!numeric && !Quoted) throw Unsupported("Tekstowy fieldid wymaga w XML warunku z ':id:' w apostrofach.");
-        return SourceListIdentity.SqlLiteral(value, numeric && !Quoted);
+        return SourceListIdentity.SqlLiteral(value, numeric && !Quoted, "list_xml_identity");
     }
     private static string Q(string name) => DatabaseSession.Identifier(name);
     /// <summary>Applies the guard and SET clause to one validated physical row.</summary>
@@ -133,7 +133,7 @@ internal sealed record SourceNativeXmlUpdate(string Table, string Key, string Se
         // Here the literal follows only the numeric flag and not the source quoting, unlike
         // Literal.
         Dictionary<string, HashSet<string>> matches = await ReadMatches(c, tx, database, table, key,
-            values, value => SourceListIdentity.SqlLiteral(value, numeric), values.Length + 1, ct);
+            values, value => SourceListIdentity.SqlLiteral(value, numeric, "list_xml_identity"), values.Length + 1, ct);
         // Each selected value must match exactly one target row.
         if (values.Any(value => matches[value].Count != 1))
             throw new ApiException(422, "list_xml_target_ambiguous",

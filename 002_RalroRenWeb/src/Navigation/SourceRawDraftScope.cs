@@ -16,14 +16,14 @@ internal static class SourceRawDraftScope
         foreach (var leaf in unit)
         {
             var words = SourceReadTableQuery.TopLevel(leaf);
-            var where = words.FirstOrDefault(word => word.Word == "WHERE");
+            var where = words.FirstOrDefault(word => word.Text == "WHERE");
             // A branch without WHERE cannot prove its scope.
-            if (where.Word is null) throw Bad(field);
+            if (where.Text is null) throw Bad(field);
             // The first GROUP, HAVING, ORDER or LIMIT after WHERE ends the condition; a default
             // match has position 0, so the condition then runs to the end of the branch.
             int end = words.FirstOrDefault(word =>
                 word.Position > where.Position
-                && word.Word is "GROUP" or "HAVING" or "ORDER" or "LIMIT").Position;
+                && word.Text is "GROUP" or "HAVING" or "ORDER" or "LIMIT").Position;
             if (end == 0) end = leaf.Length;
             var owner = SourceRawOwnerAlias.Normalize(leaf, table);
             // The owner alias is rewritten to the table name so the scope check sees one naming.

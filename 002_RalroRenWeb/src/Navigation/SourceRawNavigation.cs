@@ -39,7 +39,7 @@ internal class SourceRawNavigation
     internal string SqlOwner => ownerAlias;
     internal IReadOnlyDictionary<string, string> RelationTables =>
         SourceRawOwnerAlias.BindingTables(sql);
-    internal (string Table, string Column)? JoinBinding(
+    internal (string Role, string Condition)? JoinBinding(
         string alias) =>
         SourceRawOwnerAlias.JoinBinding(sql, alias);
     internal string? NativeStorageReference
@@ -114,8 +114,8 @@ internal class SourceRawNavigation
                 : explicitOutputs[outputIndex++].Name)];
         // Only top-level words count, so a LIMIT inside a subquery is ignored.
         var limit = SourceReadTableQuery.TopLevel(sql).FirstOrDefault(
-            part => part.Word == "LIMIT");
-        this.limitOffset = limit.Word == null ? -1 : limit.Offset;
+            part => part.Text == "LIMIT");
+        this.limitOffset = limit.Text == null ? -1 : limit.Position;
         ReadQuery = Create(sql);
     }
 
@@ -158,7 +158,7 @@ internal class SourceRawNavigation
                 .StartsWith('(') ||
             SourceReadTableQuery.TopLevel(
                 attributes.GetValueOrDefault("query", "")).Any(
-                    word => word.Word == "UNION")
+                    word => word.Text == "UNION")
             ? SourceRawUnion.Compose(table, field, attributes)
             : ReadSingle(table, field, attributes);
     }
@@ -191,21 +191,21 @@ internal class SourceRawNavigation
         }, []);
 
         var parts = SourceReadTableQuery.TopLevel(original.Sql);
-        if (parts.FirstOrDefault().Word != "SELECT" ||
-            parts.Any(part => part.Word == "UNION"))
+        if (parts.FirstOrDefault().Text != "SELECT" ||
+            parts.Any(part => part.Text == "UNION"))
             throw Bad("Tożsamość wyniku wymaga pojedynczego SELECT bez UNION.");
-        var from = parts.FirstOrDefault(part => part.Word == "FROM");
-        if (from.Word == null) throw Bad("Brak FROM w źródłowym SELECT.");
-        var end = parts.FirstOrDefault(part => part.Word is "WHERE" or
-            "GROUP" or "HAVING" or "ORDER" or "LIMIT").Offset;
+        var from = parts.FirstOrDefault(part => part.Text == "FROM");
+        if (from.Text == null) throw Bad("Brak FROM w źródłowym SELECT.");
+        var end = parts.FirstOrDefault(part => part.Text is "WHERE" or
+            "GROUP" or "HAVING" or "ORDER" or "LIMIT").Position;
         // The default part has Offset 0, so 0 means none of those clauses exist. FROM can never
         // sit at 0 because SELECT comes first.
         if (end == 0) end = original.Sql.Length;
         // 4 skips the word FROM. This text runs from FROM up to the first WHERE, GROUP, HAVING,
         // ORDER or LIMIT.
-        var fromSql = original.Sql[(from.Offset + 4)..end].Trim();
+        var fromSql = original.Sql[(from.Position + 4)..end].Trim();
         // 6 is the length of "SELECT", and the list runs up to FROM.
-        var selectList = original.Sql[6..from.Offset].Trim();
+        var selectList = original.Sql[6..from.Position].Trim();
         var distinct = Regex.IsMatch(selectList, @"\ADISTINCT\b",
             RegexOptions.IgnoreCase);
         // 8 is the length of "DISTINCT". The flag is kept so the wildcard rewrite can repeat it.
@@ -222,7 +222,7 @@ internal class SourceRawNavigation
                 // A bare * alongside a JOIN would also pull in the joined tables' columns, so only
                 // owner.* is allowed there. A second wildcard of either form is rejected.
                 if (ownerWildcard || item == "*" && SourceReadTableQuery
-                    .TopLevel(fromSql).Any(word => word.Word == "JOIN"))
+                    .TopLevel(fromSql).Any(word => word.Text == "JOIN"))
                     throw Bad("Niejednoznaczna gwiazdka SELECT: przy złączeniach " +
                         "wskaż alias.* właściciela i jawne kolumny pozostałych tabel.");
                 ownerWildcard = true;
@@ -297,15 +297,15 @@ internal class SourceRawNavigation
                 "źródłowej, bez agregatu ani wyrażenia: " + field + ".");
         var nativeKey = CanonicalReference(native[0].Expression)!;
 
-        var group = parts.FirstOrDefault(part => part.Word == "GROUP");
-        if (group.Word != null)
+        var group = parts.FirstOrDefault(part => part.Text == "GROUP");
+        if (group.Text != null)
         {
-            var groupEnd = parts.FirstOrDefault(part => part.Offset > group.Offset &&
-                part.Word is "HAVING" or "ORDER" or "LIMIT").Offset;
+            var groupEnd = parts.FirstOrDefault(part => part.Position > group.Position &&
+                part.Text is "HAVING" or "ORDER" or "LIMIT").Position;
             if (groupEnd == 0) groupEnd = original.Sql.Length;
             // 5 is the length of "GROUP". The leading BY is removed by the regex.
             var groupList = Regex.Replace(
-                original.Sql[(group.Offset + 5)..groupEnd],
+                original.Sql[(group.Position + 5)..groupEnd],
                 @"\A\s*BY\s+", "", RegexOptions.IgnoreCase);
             // A GROUP BY item may name an output alias. It is mapped to that output's expression
             // before canonicalising, so "GROUP BY name" and "GROUP BY o.name" give the same key.
@@ -324,14 +324,14 @@ internal class SourceRawNavigation
                     "jako jawne klucze GROUP BY. Nie wybrano przypadkowego " +
                     "właściciela agregatu.");
         }
-        else if (parts.Any(part => part.Word == "HAVING"))
+        else if (parts.Any(part => part.Text == "HAVING"))
             throw Bad("HAVING z fieldid wymaga jawnego GROUP BY właściciela i klucza wiersza.");
 
         // The native column is added as the last item before FROM, under the reserved name
         // __g5_native_row_key. Filter and Augment join and select on that name.
-        var tagged = original.Sql[..from.Offset] + "," +
+        var tagged = original.Sql[..from.Position] + "," +
             native[0].Expression + " AS `__g5_native_row_key` " +
-            original.Sql[from.Offset..];
+            original.Sql[from.Position..];
         var nativeReference = Reference(native[0].Expression)!;
         if (!nativeReference.Contains('.'))
             nativeReference = owner.SqlAlias + "." + nativeReference;
@@ -352,7 +352,7 @@ internal class SourceRawNavigation
                 StringComparer.OrdinalIgnoreCase)],
             nativeKey, native[0].Name,
             owner.SqlAlias, owner.OriginalAlias, outputList, projection,
-            original.Sql[from.Offset..], distinct, ownerWildcard,
+            original.Sql[from.Position..], distinct, ownerWildcard,
             physicalOutput: id!.Name);
 
         // CanonicalReference rewrites a reference through the owner's aliases to the table name.

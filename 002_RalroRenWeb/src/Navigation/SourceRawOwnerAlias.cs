@@ -12,7 +12,7 @@ internal static class SourceRawOwnerAlias
         // A query that opens with a parenthesis or has a top-level UNION is handled leaf by leaf.
         // A single SELECT is rewritten directly.
         if (sql.TrimStart().StartsWith("(", StringComparison.Ordinal) ||
-            SqlForms.TopLevel(sql).Any(word => word.Word == "UNION"))
+            SqlForms.TopLevel(sql).Any(word => word.Text == "UNION"))
         {
             return SourceRawSchemaUnion.RewriteBoundLeaves(sql, table, leaf => ReplaceOwnerLeaf(leaf, table, memorySource));
         }
@@ -21,7 +21,7 @@ internal static class SourceRawOwnerAlias
 
     private static string ReplaceOwnerLeaf(string sql, string table, string memorySource)
     {
-        var offsets = SqlForms.TopLevel(sql).Where(word => word.Word == "FROM").Select(word => word.Start).Reverse();
+        var offsets = SqlForms.TopLevel(sql).Where(word => word.Text == "FROM").Select(word => word.Position).Reverse();
         foreach (var from in offsets)
         {
             var position = from + 4;
@@ -55,9 +55,9 @@ internal static class SourceRawOwnerAlias
 
     internal static Owner Normalize(string sql, string table)
     {
-        var from = SqlForms.TopLevel(sql).FirstOrDefault(part => part.Word == "FROM");
-        if (from.Word is null) throw Bad("Brak FROM właściciela listy.");
-        var owner = ReadRelation(sql, from.Start + 4);
+        var from = SqlForms.TopLevel(sql).FirstOrDefault(part => part.Text == "FROM");
+        if (from.Text is null) throw Bad("Brak FROM właściciela listy.");
+        var owner = ReadRelation(sql, from.Position + 4);
         if (owner is null || !owner.Table.Equals(table, StringComparison.OrdinalIgnoreCase)) throw Bad("Pierwszy FROM musi wskazywać fizyczną tabelę właściciela z XML.");
         // If the owner is unaliased or aliased as the table name, the SQL is returned unchanged
         // and both alias fields hold the table name.
@@ -149,9 +149,9 @@ internal static class SourceRawOwnerAlias
     internal static IReadOnlyDictionary<string, string> BindingTables(string sql)
     {
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var part in SqlForms.TopLevel(sql).Where(word => word.Word is "FROM" or "JOIN"))
+        foreach (var part in SqlForms.TopLevel(sql).Where(word => word.Text is "FROM" or "JOIN"))
         {
-            var relation = ReadRelation(sql, part.Start + part.Word.Length);
+            var relation = ReadRelation(sql, part.Position + part.Text.Length);
             if (relation is not null && !result.TryAdd(relation.Alias, relation.Table))
                 throw Bad("Powtórzony alias źródłowego SELECT: " + relation.Alias + ".");
         }
@@ -164,24 +164,24 @@ internal static class SourceRawOwnerAlias
         var parts = SqlForms.TopLevel(sql);
         for (var index = 0; index < parts.Count; index++)
         {
-            if (parts[index].Word != "JOIN") continue;
-            var relation = ReadRelation(sql, parts[index].Start + 4);
+            if (parts[index].Text != "JOIN") continue;
+            var relation = ReadRelation(sql, parts[index].Position + 4);
             if (relation is null || !relation.Alias.Equals(alias, StringComparison.OrdinalIgnoreCase)) continue;
             var start = index;
-            while (start > 0 && parts[start - 1].Word is "LEFT" or "RIGHT" or "INNER" or "OUTER" or "CROSS") start--;
-            var join = string.Join(' ', parts.Skip(start).Take(index - start).Select(part => part.Word));
+            while (start > 0 && parts[start - 1].Text is "LEFT" or "RIGHT" or "INNER" or "OUTER" or "CROSS") start--;
+            var join = string.Join(' ', parts.Skip(start).Take(index - start).Select(part => part.Text));
             var end = sql.Length;
-            for (int later = index + 1; later < parts.Count; later++) if (parts[later].Word is "JOIN" or "WHERE" or "GROUP" or "HAVING" or "ORDER" or "LIMIT")
+            for (int later = index + 1; later < parts.Count; later++) if (parts[later].Text is "JOIN" or "WHERE" or "GROUP" or "HAVING" or "ORDER" or "LIMIT")
                 {
                     var boundary = later;
                     // When the ON condition ends at the next JOIN, that JOIN's own modifier words
                     // are also left out of the condition.
-                    if (parts[later].Word == "JOIN") while (boundary > index && parts[boundary - 1].Word is "LEFT" or "RIGHT" or "INNER" or "OUTER" or "CROSS") boundary--;
-                    end = parts[boundary].Start; break;
+                    if (parts[later].Text == "JOIN") while (boundary > index && parts[boundary - 1].Text is "LEFT" or "RIGHT" or "INNER" or "OUTER" or "CROSS") boundary--;
+                    end = parts[boundary].Position; break;
                 }
-            var on = parts.Skip(index + 1).FirstOrDefault(part => part.Word == "ON" && part.Start < end);
+            var on = parts.Skip(index + 1).FirstOrDefault(part => part.Text == "ON" && part.Position < end);
             // A JOIN with no ON before the boundary, such as a CROSS JOIN, gives null.
-            return on.Word is null ? null : (join, sql[(on.Start + 2)..end].Trim());
+            return on.Text is null ? null : (join, sql[(on.Position + 2)..end].Trim());
         }
         return null;
     }
@@ -189,9 +189,9 @@ internal static class SourceRawOwnerAlias
     private static List<string> Bindings(string sql)
     {
         var result = new List<string>();
-        foreach (var part in SqlForms.TopLevel(sql).Where(word => word.Word is "FROM" or "JOIN"))
+        foreach (var part in SqlForms.TopLevel(sql).Where(word => word.Text is "FROM" or "JOIN"))
         {
-            var position = part.Start + part.Word.Length;
+            var position = part.Position + part.Text.Length;
             while (position < sql.Length && char.IsWhiteSpace(sql[position])) position++;
             // A derived table in parentheses has no table name. Only its alias is recorded, so it
             // still counts in the collision checks.

@@ -153,7 +153,7 @@ internal sealed class SourceRawSchemaUnion : SourceRawNavigation
 
       sql = sql.Trim();
       var top = Forms.SourceReadTableQuery.TopLevel(sql);
-      var unions = top.Where(word => word.Word == "UNION").ToArray();
+      var unions = top.Where(word => word.Text == "UNION").ToArray();
       // Fifteen UNION keywords at one level allow at most sixteen branches there; depth is capped
       // separately at 16.
       if (unions.Length > 15)
@@ -186,7 +186,7 @@ internal sealed class SourceRawSchemaUnion : SourceRawNavigation
          }
 
          if (operand && top.Any(word =>
-                word.Word is "ORDER" or "LIMIT"))
+                word.Text is "ORDER" or "LIMIT"))
          {
             throw Bad("ORDER/LIMIT pojedynczej gałęzi UNION wymaga jej jawnego ujęcia w nawiasy.");
          }
@@ -214,8 +214,8 @@ internal sealed class SourceRawSchemaUnion : SourceRawNavigation
             }, []);
          var ownership = SourceRawOwnerAlias.Normalize(leaf.Sql, table);
          var from = Forms.SourceReadTableQuery.TopLevel(leaf.Sql)
-            .FirstOrDefault(word => word.Word == "FROM");
-         if (from.Word == null)
+            .FirstOrDefault(word => word.Text == "FROM");
+         if (from.Text == null)
          {
             throw Bad("Brak FROM właściciela listy.");
          }
@@ -248,7 +248,7 @@ internal sealed class SourceRawSchemaUnion : SourceRawNavigation
       // Only an ORDER or LIMIT after the last UNION belongs to the whole set; earlier ones sit
       // inside a branch and must stay with that branch.
       var cut = top.FirstOrDefault(word =>
-            word.Item2 > unions[^1].Item2 && word.Word is "ORDER" or "LIMIT").Item2;
+            word.Item2 > unions[^1].Item2 && word.Text is "ORDER" or "LIMIT").Item2;
       // A zero offset means no trailing ORDER or LIMIT was found, so the final branch runs to the
       // end of the text.
       if (cut == 0)

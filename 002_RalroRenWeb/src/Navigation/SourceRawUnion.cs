@@ -48,7 +48,7 @@ internal sealed class SourceRawUnion : SourceRawNavigation
             // top-level tail contains LIMIT is appended, so each leaf carries every enclosing
             // LIMIT from the outside in.
             var nested = root || !SourceReadTableQuery.TopLevel(union.tail)
-                .Any(part => part.Word == "LIMIT")
+                .Any(part => part.Text == "LIMIT")
                 ? caps
                 : caps.Append(node).ToArray();
             foreach (var branch in union.branches) PrintLeaf(branch, nested);
@@ -101,7 +101,7 @@ internal sealed class SourceRawUnion : SourceRawNavigation
             {
                 // Only the first word of the clause is checked, e.g. "ORDER" for ORDER BY, against
                 // the top-level words of the query.
-                if (SourceReadTableQuery.TopLevel(sql).Any(part => part.Word == clause.Split(' ')[0]))
+                if (SourceReadTableQuery.TopLevel(sql).Any(part => part.Text == clause.Split(' ')[0]))
                     throw Bad("Klauzula " + attr + " została podana jednocześnie w query i atrybucie XML.");
                 sql += " " + clause + " " + value;
             }
@@ -120,7 +120,7 @@ internal sealed class SourceRawUnion : SourceRawNavigation
         if (depth > 16) throw Bad("Zagnieżdżenie źródłowego UNION przekracza 16 poziomów.");
         sql = sql.Trim();
         var words = SourceReadTableQuery.TopLevel(sql);
-        var unions = words.Where(word => word.Word == "UNION").ToArray();
+        var unions = words.Where(word => word.Text == "UNION").ToArray();
         if (unions.Length > 15)
             throw Bad("Źródłowy UNION wymaga najwyżej 16 gałęzi SELECT łącznie z zagnieżdżonymi zbiorami.");
 
@@ -144,7 +144,7 @@ internal sealed class SourceRawUnion : SourceRawNavigation
                 // clause wraps it rather than being applied by the server before it.
                 return trailing.Length == 0 ? inner : new SourceRawUnion(table, new[] { inner }, Array.Empty<string>(), trailing);
             }
-            if (unionOperand && words.Any(word => word.Word is "ORDER" or "LIMIT"))
+            if (unionOperand && words.Any(word => word.Text is "ORDER" or "LIMIT"))
                 throw Bad("ORDER/LIMIT pojedynczej gałęzi UNION wymaga jej jawnego ujęcia w nawiasy.");
             // The leaf budget is shared across all recursion, so the limit of 16 counts leaves in
             // nested sets as well; the check on UNION words above only covers the current level.
@@ -161,8 +161,8 @@ internal sealed class SourceRawUnion : SourceRawNavigation
         }
 
         // Ogon zbioru zaczyna się od pierwszego ORDER/LIMIT po ostatnim UNION.
-        var start = words.FirstOrDefault(word => word.Offset > unions[^1].Offset &&
-            word.Word is "ORDER" or "LIMIT").Offset;
+        var start = words.FirstOrDefault(word => word.Position > unions[^1].Position &&
+            word.Text is "ORDER" or "LIMIT").Position;
         if (start == 0) start = sql.Length;
         var tail = sql[start..];
         var queries = new List<string>();
@@ -170,10 +170,10 @@ internal sealed class SourceRawUnion : SourceRawNavigation
         var begin = 0;
         foreach (var union in unions)
         {
-            queries.Add(sql[begin..union.Offset]);
+            queries.Add(sql[begin..union.Position]);
             // Skips the five letters of "UNION"; an ALL or DISTINCT word that follows is consumed
             // too, so the next branch starts after the operator.
-            begin = union.Offset + 5;
+            begin = union.Position + 5;
             var operatorValue = Regex.Match(sql[begin..], @"\A\s*(ALL|DISTINCT)\b",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             operators.Add(operatorValue.Success ? "UNION " + operatorValue.Groups[1].Value.ToUpperInvariant() : "UNION");

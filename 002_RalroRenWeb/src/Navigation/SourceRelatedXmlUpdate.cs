@@ -19,12 +19,12 @@ internal sealed record SourceRelatedXmlUpdate(
             if (sql.Split(":id:", System.StringSplitOptions.None).Length != 2)
                 return null;
             var terms = SourceReadTableQuery.TopLevel(sql);
-            var wheres = terms.Where(word => word.Term == "WHERE").ToArray();
+            var wheres = terms.Where(word => word.Text == "WHERE").ToArray();
             // Only a single top-level WHERE is accepted, so the header and predicate split at one
             // known offset.
             if (wheres.Length != 1) return null;
             var header = System.Text.RegularExpressions.Regex.Match(
-                sql[..wheres[0].Offset],
+                sql[..wheres[0].Position],
                 @"\A\s*UPDATE\s+`?(?<table>[a-z_][a-z0-9_]*)`?\s+SET\s+(?<set>[\s\S]+?)\s*\z",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase |
                     System.Text.RegularExpressions.RegexOptions.CultureInvariant |
@@ -33,19 +33,19 @@ internal sealed record SourceRelatedXmlUpdate(
             var table = header.Groups["table"].Value;
             var set = header.Groups["set"].Value;
             // The predicate is everything after WHERE, with a trailing semicolon removed.
-            var predicate = sql[(wheres[0].Offset + "WHERE".Length)..]
+            var predicate = sql[(wheres[0].Position + "WHERE".Length)..]
                 .Trim().TrimEnd(';').Trim();
             var parts = SourceReadTableQuery.TopLevel(predicate);
             // Any top-level OR rejects the statement, so every AND-joined fragment must hold for
             // the row.
-            if (parts.Any(term => term.Term == "OR")) return null;
+            if (parts.Any(term => term.Text == "OR")) return null;
             int first = 0; var fragments = new List<string>();
-            foreach (var and in parts.Where(term => term.Term == "AND"))
+            foreach (var and in parts.Where(term => term.Text == "AND"))
             {
-                fragments.Add(predicate[first..and.Offset]);
+                fragments.Add(predicate[first..and.Position]);
                 // Skip the three letters of "AND"; the fragment regex tolerates the surrounding
                 // whitespace.
-                first = and.Offset + 3;
+                first = and.Position + 3;
             }
             fragments.Add(predicate[first..]);
             // Fragments of the form [table.]column = :id: are kept only if unqualified or
@@ -73,7 +73,7 @@ internal sealed record SourceRelatedXmlUpdate(
             assigned = assigned.Where(field => !field.Equals(relation,
                 System.StringComparison.OrdinalIgnoreCase))
                 .ToHashSet(System.StringComparer.OrdinalIgnoreCase);
-            new SourceNativeXmlUpdate(table, "id", set).Validate(table, assigned);
+            new SourceNativeXmlUpdate(table, "id", set, false).Validate(table, assigned);
             // ":id:" is replaced with 1 only so the predicate and full statement can be compiled
             // and checked.
             NavigationPredicate.Compile(predicate.Replace(":id:", "1",

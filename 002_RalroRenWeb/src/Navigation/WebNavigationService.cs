@@ -44,10 +44,10 @@ internal sealed class NavigationInputRequired : Exception
 internal sealed class NavigationOpenRequired : Exception
 {
     /// <summary>
-    /// Defaults is a required string, not nullable; the other open settings are set only through
-    /// init.
+    /// Defaults is never null: a form opened without defaults gets the empty string. The other
+    /// open settings are set only through init.
     /// </summary>
-    public NavigationOpenRequired(string table, string defaults)
+    public NavigationOpenRequired(string table, string defaults = "")
     {
         Table = table;
         Defaults = defaults;
