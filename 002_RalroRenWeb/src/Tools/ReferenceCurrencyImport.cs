@@ -66,7 +66,7 @@ public sealed class ReferenceCurrencyImport(
             // Only an explicit false counts as an opt-out; a null setting still downloads.
             if (setting.ReferenceDataUpdates == false)
                 return new ReferenceCurrencyDownload(true, false, null);
-            var imported = await importer.RunAsync(clearCache: true, ct);
+            var imported = await importer.RunAsync(enabled: true, ct);
             // Checked again after the download because the login stage can change while the
             // importer runs; the downloaded snapshot is discarded with a 409 rather than returned
             // against a changed session.
@@ -98,7 +98,7 @@ public sealed class ReferenceCurrencyImport(
             var setting = await preferences.GetAsync(ct);
             if (setting.ReferenceDataUpdates == false)
                 return new ReferenceCurrencyImportResult(true, false, null);
-            var imported = await importer.RunAsync(clearCache: true, ct);
+            var imported = await importer.RunAsync(enabled: true, ct);
             var applied = await database.ApplyReferenceCurrenciesAsync(
                 configuration, plan, imported.Snapshot, ct, sourceCurrent, authorizeOrigin);
             return new ReferenceCurrencyImportResult(false, imported.Changed, applied);

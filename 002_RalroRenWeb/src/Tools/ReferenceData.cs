@@ -67,5 +67,45 @@ internal static class ReferenceDataParser
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     }
+    /// <summary>
+    /// Builds one snapshot from the two downloads: the NBP A tables (JSON: table number,
+    /// effectiveDate and mid rates per code) and the interest feed (XML: one element per rate with
+    /// kind 0 or 1, date and rate attributes, in the encoding its declaration names). Anything
+    /// else in either document makes the whole snapshot invalid.
+    /// </summary>
+    internal static ReferenceDataSnapshot Parse(byte[] currencies, byte[] interest, DateTimeOffset downloadedAt, DateOnly today)
+    {
+        var rates = ImmutableArray.CreateBuilder<ReferenceCurrencyRate>();
+        var interestRates = ImmutableArray.CreateBuilder<ReferenceInterestRate>();
+        try
+        {
+            using var document = JsonDocument.Parse(currencies, new JsonDocumentOptions { MaxDepth = 8 });
+            if (document.RootElement.ValueKind != JsonValueKind.Array) throw ReferenceDataSnapshot.Invalid();
+            foreach (var table in document.RootElement.EnumerateArray())
+            {
+                Unique(table);
+                var number = table.GetProperty("no").GetString();
+                var date = DateOnly.ParseExact(table.GetProperty("effectiveDate").GetString() ?? "", "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                foreach (var rate in table.GetProperty("rates").EnumerateArray())
+                {
+                    Unique(rate);
+                    rates.Add(new ReferenceCurrencyRate(rate.GetProperty("code").GetString()!, rate.GetProperty("currency").GetString()!,
+                        date, number!, rate.GetProperty("mid").GetDecimal()));
+                }
+            }
+            var feed = System.Xml.Linq.XDocument.Load(new MemoryStream(interest), System.Xml.Linq.LoadOptions.None);
+            foreach (var element in feed.Descendants().Where(element => element.Attribute("kind") is not null))
+                interestRates.Add(new ReferenceInterestRate(
+                    int.Parse((string)element.Attribute("kind")!, NumberStyles.None, CultureInfo.InvariantCulture),
+                    DateOnly.ParseExact((string?)element.Attribute("date") ?? "", "yyyy-MM-dd", CultureInfo.InvariantCulture),
+                    decimal.Parse((string?)element.Attribute("rate") ?? "", NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture)));
+        }
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException
+            or FormatException or OverflowException or System.Xml.XmlException or ArgumentException)
+        {
+            throw ReferenceDataSnapshot.Invalid();
+        }
+        return new ReferenceDataSnapshot(new ReferenceDataDocument(1, downloadedAt, rates.ToImmutable(), interestRates.ToImmutable()), today);
+    }
     private static void Unique(JsonElement element) { if (element.ValueKind != JsonValueKind.Object) throw ReferenceDataSnapshot.Invalid(); var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase); foreach (var p in element.EnumerateObject()) if (!names.Add(p.Name)) throw ReferenceDataSnapshot.Invalid(); }
 }

@@ -55,4 +55,4 @@ public sealed class ReferenceDataClient : IDisposable
     public void Dispose() => _http.Dispose();
 }
 
-public sealed record ReferenceDataImportResult(bool Skipped, bool Changed, ReferenceDataSnapshot Snapshot) { public bool Reused { get; init; } }
+public sealed record ReferenceDataImportResult(bool Skipped, bool Changed, ReferenceDataSnapshot? Snapshot = null) { public bool Reused { get; init; } }

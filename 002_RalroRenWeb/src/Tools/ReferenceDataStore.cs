@@ -207,4 +207,28 @@ public sealed partial class ReferenceDataStore
             attempt++;
         }
     }
+
+    /// <summary>
+    /// Reads the published file as of today's local date; null when it is absent, larger than
+    /// MaximumFileBytes or no longer a valid document, so a damaged file is replaced by the next
+    /// download instead of blocking it.
+    /// </summary>
+    private async Task<ReferenceDataSnapshot?> ReadFileAsync(CancellationToken ct)
+    {
+        try
+        {
+            var info = new FileInfo(_path);
+            if (!info.Exists || info.Length > MaximumFileBytes) return null;
+            await using var stream = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.Read,
+                64 * 1024, FileOptions.Asynchronous);
+            var document = await JsonSerializer.DeserializeAsync<ReferenceDataDocument>(stream, Json, ct);
+            return document is null ? null
+                : new ReferenceDataSnapshot(document, DateOnly.FromDateTime(_clock.GetLocalNow().DateTime));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or JsonException or ApiException or NullReferenceException)
+        {
+            return null;
+        }
+    }
 }
