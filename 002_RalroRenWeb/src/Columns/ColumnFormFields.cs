@@ -90,7 +90,7 @@ internal static class ColumnFormFields
         return new(
             (string?)table.Attribute("caption") ?? table.Attribute("name")!.Value,
             fields.GroupBy(f => f.Attribute("name")!.Value, StringComparer.OrdinalIgnoreCase)
-                .Select(g => g.Select(field =>
+                .ToDictionary(g => g.Key, g => g.Select(field =>
                 {
                     // Only pages directly under a form section count, so a page nested elsewhere
                     // is not taken as the owner.

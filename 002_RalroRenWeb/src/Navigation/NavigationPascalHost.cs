@@ -433,7 +433,7 @@ public sealed class NavigationPascalHost : IPascalHost, IPascalAsyncHost
                 if (args.Count != 0) throw Unsupported("ImportujKursy arguments");
                 // The settings question is asked first, then the reference-data dialog. Both go
                 // through Answer in this order, so replayed answers must follow it.
-                _database.SettingsQuestion();
+                _database.SettingsQuestion(args);
                 Answer(new("Import kursów", "", "", []) { Kind = "reference-data" });
                 return "";
             }
@@ -726,7 +726,7 @@ public sealed class NavigationPascalHost : IPascalHost, IPascalAsyncHost
             case "updateapplication":
                 return SourceApplicationUpdates.Download(_context, args[0]);
             case "getactiveselectwindowpager":
-                return _context.ActiveSelectWindowPager ?? PascalNil.Instance;
+                return (object?)_context.ActiveSelectWindowPager ?? PascalNil.Instance;
             case "showmessagewindow":
                 SourceMessageOpen.Emit(_context, String());
                 return PascalNil.Instance;
@@ -1221,10 +1221,11 @@ public sealed class NavigationPascalHost : IPascalHost, IPascalAsyncHost
         // Without a source and a parent link there is nothing to bind, and the earlier projection
         // stays in place.
         if (source.Source is null || source.ParentLink is null) return;
-        LegacyFormShowTable executed = LegacyChildActions.Variant(source, null, false);
+        string executed = LegacyChildActions.Variant(source, null, false);
         var element = new XElement(source.Source);
-        var descriptor = new NavigationItem(module, "", "", source.Caption, source.ParentLink.ChildTable, executed,
-            Fields: source.Columns.Select(column => SourceChildListCells.Field(column)).ToArray())
+        var descriptor = new NavigationItem(module, "", "", source.Caption, source.ParentLink.ChildTable, executed, null,
+            false, true, null, source.Columns.Select(column => SourceChildListCells.Field(column)).ToArray(),
+            new Dictionary<string, string>(), [], [], [])
         {
             FilterAttributes = source.QueryAttributes,
             SourceProjection = SourceNavigationProjection.Read(element, module)

@@ -12,5 +12,5 @@ internal static class WarehouseRefreshWrites{
    ("functions_napraw","fnc_popraw_dokumenty_magazynowe") when table=="dk_magazyn" => new[]{ "kodykreskowe","waluta_kod","typ","stawka_vat","k_stawka_vat","cena_brutto","k_cena_brutto"},
    _ => Array.Empty<string>()};var index=3;var expectingField=true;var depth=0;var assignments=0;for(;index<tokens.Count;index++){if(expectingField){if(!allowed.Contains(tokens[index],StringComparer.OrdinalIgnoreCase)||++index>=tokens.Count||tokens[index]!="="){throw ScopeFailure();}expectingField=false;assignments++;continue;}if(tokens[index]=="("){depth++;continue;}if(tokens[index]==")"){depth--;continue;}if(depth==0&&tokens[index]==","){expectingField=true;continue;}if(depth==0&&tokens[index].Equals("where",StringComparison.OrdinalIgnoreCase)){if(assignments>0)return;break;}}throw ScopeFailure();
  }
- private static RalroRen.Web.Pascal.PascalRuntimeException ScopeFailure()=>new(new(new RalroRen.Web.Pascal.PascalDiagnostic("warehouse_refresh_write_scope","Odświeżanie dokumentów nie ma adaptera dla tej zmiany. Transakcja została wycofana.")));
+ private static RalroRen.Web.Pascal.PascalRuntimeException ScopeFailure()=>new([new RalroRen.Web.Pascal.PascalDiagnostic("warehouse_refresh_write_scope","Odświeżanie dokumentów nie ma adaptera dla tej zmiany. Transakcja została wycofana.")]);
 }

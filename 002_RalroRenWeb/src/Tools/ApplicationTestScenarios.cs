@@ -47,5 +47,5 @@ public static class ApplicationTestScenarios
     /// <summary>
     /// Every JSON number becomes a decimal.
     /// </summary>
-    public static object?[] Arguments(ApplicationScenarioCase sample) => sample.Arguments.Select(a => a.ValueKind switch { JsonValueKind.String => a.GetString(), JsonValueKind.Number => a.GetDecimal(), JsonValueKind.True => true, JsonValueKind.False => false, _ => throw new InvalidOperationException("Niedozwolony argument scenariusza.") }).ToArray();
+    public static object?[] Arguments(ApplicationScenarioCase sample) => sample.Arguments.Select(a => a.ValueKind switch { JsonValueKind.String => (object?)a.GetString(), JsonValueKind.Number => a.GetDecimal(), JsonValueKind.True => true, JsonValueKind.False => false, _ => throw new InvalidOperationException("Niedozwolony argument scenariusza.") }).ToArray();
 }
