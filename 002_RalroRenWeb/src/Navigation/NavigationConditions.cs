@@ -89,6 +89,9 @@ public static partial class NavigationConditions
             existingTables, multipleBranches) { UserStatus = userStatus });
     public static string? Rejection(IReadOnlyList<NavigationCondition> conditions, LicenseStatus license,
         NavigationPermissionContext context) => Rejection(conditions, license, context, out _);
+    /// <summary>True when no condition rejects the entry in this context.</summary>
+    public static bool Matches(IReadOnlyList<NavigationCondition> conditions, LicenseStatus license,
+        NavigationPermissionContext context) => Rejection(conditions, license, context) is null;
     internal static bool ExcludesDesktop(NavigationCondition condition)
         => condition.Name is "ifcloud" or "ifnotcloud" or "ifcloudid"
         && !CloudCondition(condition, NavigationPermissionContext.Unbound);

@@ -305,6 +305,17 @@ internal sealed record SourceListIdentity(string Table, string Field, SourceRead
         return value;
     }
 
+    /// <summary>The physical id of a read row as text; NULL reads as empty and fails ValidPhysical.</summary>
+    internal static string PhysicalText(object? value) =>
+        value is null or DBNull ? "" : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
+
+    /// <summary>
+    /// The native key of a read row as text. A NULL key reads as nullText: "0" for a numeric key
+    /// column, empty for any other.
+    /// </summary>
+    internal static string NativeText(object? value, string nullText) =>
+        value is null or DBNull ? nullText : Convert.ToString(value, CultureInfo.InvariantCulture) ?? nullText;
+
     private static ApiException Bad(string message) =>
         new(422, "list_identity_definition", message);
 

@@ -56,6 +56,9 @@ public sealed class SourceNavigationProjection
     /// </summary>
     internal IReadOnlyDictionary<string, string>? GroupedFilterAttributes { get; private init; }
 
+    /// <summary>The show templates of the fields and the hidden columns they read.</summary>
+    internal SourceShowProjection? ShowProjection => show;
+
     internal static SourceNavigationProjection? Read(XElement item) => Read(item, "");
 
     internal static SourceNavigationProjection? Read(XElement item, string module)
