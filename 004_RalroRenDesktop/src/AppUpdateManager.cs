@@ -8,8 +8,11 @@ namespace RalroRen.Desktop;
 /// The local update store (store.json in the updates folder): the versions installed side by side
 /// and the one the user selected. The selected version runs in place of this copy unless it is this
 /// copy, a revoked version or a folder that no longer holds the program.
+/// With a catalog address, the manager also reads the publisher's catalog: manifest.json (the
+/// releases and revoked versions), each release's zip named in the manifest, setup/RalroRen-VERSION.exe,
+/// publisher/update.json and publisher/announcements.json, all relative to the catalog address.
 /// </summary>
-internal sealed class AppUpdateManager : IDisposable
+internal sealed partial class AppUpdateManager : IDisposable
 {
     internal const int StoreSchema = 1;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -17,9 +20,13 @@ internal sealed class AppUpdateManager : IDisposable
     private readonly string _currentDirectory;
     private readonly string _executableName;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly string _root;
+    private readonly Uri? _catalog;
 
-    internal AppUpdateManager(string root, string currentDirectory, string executableName)
+    internal AppUpdateManager(string root, string currentDirectory, string executableName, Uri? catalog = null)
     {
+        _root = Path.GetFullPath(root);
+        _catalog = catalog;
         _storePath = Path.Combine(Path.GetFullPath(root), "store.json");
         _currentDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(currentDirectory));
         _executableName = executableName;
