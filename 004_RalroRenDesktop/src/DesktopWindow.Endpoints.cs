@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -80,5 +81,18 @@ internal sealed partial class DesktopWindow : Form
             CancellationToken ct) => OpenDatabaseFileAsync(request, backups, database, ct));
         app.MapPost("/api/desktop/navigation/{module}/{menu}/{item}/save", SaveNavigationCsvAsync);
         app.MapPost("/api/desktop/source-export", SaveSourceExportAsync);
+    }
+
+    /// <summary>
+    /// A backup or migration file is opened only into the connection the page names: this session
+    /// must still be connected, and to the same connection (its id is the moment it connected).
+    /// </summary>
+    private static async Task RequireFileConnectionAsync(DatabaseSession database, string connectionId, CancellationToken ct)
+    {
+        var status = await database.GetStatusAsync(ct);
+        if (status.Connection is not { } connection)
+            throw new ApiException(409, "database_not_connected", "Połącz się z bazą przed otwarciem pliku kopii.");
+        if (connection.ConnectedAt.ToString("O", CultureInfo.InvariantCulture) != connectionId)
+            throw new ApiException(409, "connection_changed", "Połączenie z bazą zmieniło się. Odśwież stronę i spróbuj ponownie.");
     }
 }
