@@ -13,6 +13,7 @@ using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Tools;
+using static RalroRen.Web.ProductIdentity;
 
 namespace RalroRen.Desktop;
 
