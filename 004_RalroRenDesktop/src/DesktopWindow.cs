@@ -13,6 +13,7 @@ using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Programs;
+using RalroRen.Web.Support;
 using RalroRen.Web.Tools;
 using RalroRen.Desktop.Ftp;
 using Microsoft.AspNetCore.Builder;
