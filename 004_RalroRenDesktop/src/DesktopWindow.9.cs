@@ -121,40 +121,9 @@ internal sealed partial class DesktopWindow : Form
                 printMail = true,
                 releaseChannel = "current"
             }));
-            _application.MapPost("/api/desktop/print", (
-                OpenPrintRequest request,
-                PrintJobStore jobs,
-                ProgramSelection program) =>
-            {
-                if (request is null ||
-                    !Uri.TryCreate(request.PrintUrl, UriKind.Absolute, out var printUri) ||
-                    printUri.Scheme != Uri.UriSchemeHttp ||
-                    !string.Equals(printUri.Host, "127.0.0.1", StringComparison.Ordinal) ||
-                    printUri.Port != _options.Port ||
-                    !string.Equals(printUri.AbsolutePath, "/api/print", StringComparison.Ordinal))
-                    throw new ApiException(400, "invalid_print_url",
-                        "Link drukowania wskazuje niedozwolony adres.");
-                // A title is required, and at most 300 characters are allowed before trimming.
-                if (string.IsNullOrWhiteSpace(request.Title) || request.Title.Length > 300)
-                    throw new ApiException(400, "invalid_print_title",
-                        "Tytuł wydruku jest nieprawidłowy.");
-                var jobId = jobs.Reserve();
-                Invoke(() => PrintOpener(printUri, request.Title.Trim(), jobId, program.Current));
-                return Results.Json(new { ok = true });
-            });
-            _application.MapPost("/api/desktop/print-close", async (OpenPrintRequest request) =>
-            {
-                if (request is null ||
-                    !Uri.TryCreate(request.PrintUrl, UriKind.Absolute, out var printUri) ||
-                    printUri.Scheme != Uri.UriSchemeHttp ||
-                    !string.Equals(printUri.Host, "127.0.0.1", StringComparison.Ordinal) ||
-                    printUri.Port != _options.Port ||
-                    !string.Equals(printUri.AbsolutePath, "/api/print", StringComparison.Ordinal))
-                    throw new ApiException(400, "invalid_print_url",
-                        "Link drukowania wskazuje niedozwolony adres.");
-                await Invoke(() => PrintOpener.CloseManagedPreview(printUri));
-                return Results.Json(new { ok = true });
-            });
+            // The print job's preview opens in a window of its own; the page names the job only.
+            _application.MapPost("/api/desktop/print", OpenPrintPreview);
+            _application.MapPost("/api/desktop/print-close", ClosePrintPreviewAsync);
             _application.MapGet("/api/desktop/printers", async (
                 DatabaseSession database, CancellationToken ct) =>
             {
@@ -165,62 +134,7 @@ internal sealed partial class DesktopWindow : Form
                 var printers = await Task.Run(WindowsPrinterCatalog.Read, ct);
                 return Results.Json(new { printers });
             });
-            _application.MapPost("/api/desktop/print-direct", async (
-                DirectPrintRequest request,
-                DatabaseSession database,
-                PrintJobStore jobs,
-                CancellationToken ct) =>
-            {
-                // Same rule as for previews, but the path must be exactly /api/print/document. The
-                // PDF is fetched from this server only.
-                if (request is null ||
-                    !Uri.TryCreate(request.DocumentUrl, UriKind.Absolute, out var documentUri) ||
-                    documentUri.Scheme != Uri.UriSchemeHttp ||
-                    !string.Equals(documentUri.Host, "127.0.0.1", StringComparison.Ordinal) ||
-                    documentUri.Port != _options.Port ||
-                    !string.Equals(documentUri.AbsolutePath, "/api/print/document",
-                        StringComparison.Ordinal))
-                    throw new ApiException(400, "invalid_print_url",
-                        "Dokument drukowania wskazuje niedozwolony adres.");
-                if (string.IsNullOrWhiteSpace(request.Title) || request.Title.Length > 300 ||
-                    request.Title.IndexOfAny(['\0', '\r', '\n']) >= 0)
-                    throw new ApiException(400, "invalid_print_title",
-                        "Tytuł wydruku jest nieprawidłowy.");
-                if (string.IsNullOrWhiteSpace(request.Printer) ||
-                    request.Printer.Length > 260 ||
-                    request.Printer.IndexOfAny(['\0', '\r', '\n']) >= 0)
-                    throw new ApiException(400, "invalid_printer_name",
-                        "Wybierz drukarkę Windows.");
-                // Copies must be in the range 1 to 99.
-                if (request.Copies is < 1 or > 99)
-                    throw new ApiException(400, "invalid_print_copies",
-                        "Liczba kopii wydruku jest nieprawidłowa.");
-                if (request.OpenPrintSettings)
-                    throw new ApiException(400, "invalid_print_settings",
-                        "Ustawienia wydruku nie są dostępne dla wydruku bezpośredniego.");
-                // The session is checked after input validation, so malformed requests get 400
-                // even without a login.
-                var status = await database.GetStatusAsync(ct);
-                if (status.ApplicationSession is null)
-                    throw new ApiException(401, "form_login_required",
-                        "Zaloguj się przed drukowaniem.");
-                var printer = request.Printer.Trim();
-                var title = request.Title.Trim();
-                var copies = request.Copies is >= 1 and <= 99 ? request.Copies : 1;
-                var jobId = jobs.Reserve();
-                var installed = await Task.Run(WindowsPrinterCatalog.Read, ct);
-                // The printer name is checked against the installed Windows printers, ignoring
-                // case, before anything is sent. An unknown name gives 404 rather than reaching
-                // the printer call. The job id has already been reserved by this point, so a
-                // failed check still uses one up.
-                if (!installed.Any(item => string.Equals(item.Name, printer,
-                        StringComparison.OrdinalIgnoreCase)))
-                    throw new ApiException(404, "printer_unavailable",
-                        "Wybrana drukarka nie jest dostępna w systemie Windows.");
-                await Task.Run(() => DirectDocumentPrinter.PrintPdf(
-                    documentUri, title, printer, copies, jobId), ct);
-                return Results.Json(new { ok = true });
-            });
+            _application.MapPost("/api/desktop/print-direct", PrintDirectJobAsync);
             _application.MapPost("/api/desktop/close", (HttpContext context) =>
             {
                 var requestedDatabase = context.Request.Query["database"].FirstOrDefault();

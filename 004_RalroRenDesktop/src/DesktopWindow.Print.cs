@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using RalroRen.Web.Database;
 using RalroRen.Web.Printing;
+using RalroRen.Web.Tools;
 
 namespace RalroRen.Desktop;
 
@@ -74,4 +75,63 @@ internal sealed partial class DesktopWindow : Form
         });
         return true;
     }
+
+    /// <summary>
+    /// Prints a job on the named Windows printer without a dialog, through a hidden preview; the
+    /// session authorises the print once the page is loaded. A printer fault is answered with its
+    /// reason rather than as an error.
+    /// </summary>
+    private async Task<IResult> PrintDirectJobAsync(DirectPrintRequest request, DatabaseSession database, PrintJobStore jobs, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(request.PrinterName) || request.PrinterName.Length > 260 ||
+            request.PrinterName.IndexOfAny(['\0', '\r', '\n']) >= 0)
+            throw new ApiException(400, "invalid_printer_name", "Wybierz drukarkę Windows.");
+        var print = new DirectPrintJob
+        {
+            request = request,
+            job = jobs.GetPrintable(request.JobId),
+            database = database,
+            ct = ct,
+            jobs = jobs,
+            completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously),
+            owner = this
+        };
+        if (!await Task.Run(print.PrinterExists, ct))
+            throw new ApiException(404, "printer_unavailable", "Wybrana drukarka nie jest dostępna w systemie Windows.");
+        if (_webEnvironment is null || _shutdownInProgress || IsDisposed)
+            throw new ApiException(409, "desktop_not_ready", "Poczekaj na uruchomienie okna aplikacji.");
+        BeginInvoke(print.Print);
+        try { await print.completion.Task; }
+        catch (InvalidOperationException error) { return Results.Json(new { ok = false, reason = error.Message }); }
+        return Results.Json(new { ok = true });
+    }
+
+    /// <summary>
+    /// A mail or text draft of an add-on saved to a file the user chooses: the message (eml) or its
+    /// preview text (txt).
+    /// </summary>
+    private void MapAddonFileExport(WebApplication app) => app.MapPost("/api/desktop/addons/export",
+        async (HttpContext context, ExportAddonRequest request, CancellationToken ct) =>
+        {
+            RejectHelpQuery(context);
+            AddonDraftPreview preview = AddonDrafts.Preview(request.Kind, request.Draft);
+            var (content, extension) = request.Format switch
+            {
+                "eml" when preview.Eml is not null => (preview.Eml, "eml"),
+                "txt" => (preview.PreviewText, "txt"),
+                _ => throw new ApiException(400, "addon_export_format", "Ten format eksportu nie jest dostępny.")
+            };
+            var name = string.Concat((preview.Title.Length > 0 ? preview.Title : "szablon")
+                .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            var destination = await ChooseDatabaseFileAsync(true, name + "." + extension, ct, extension, "Eksportuj szablon");
+            if (destination is null) return Results.Json(new { cancelled = true, saved = false });
+            var bytes = System.Text.Encoding.UTF8.GetBytes(content);
+            await using var source = new MemoryStream(bytes, writable: false);
+            try { await BackupFileWriter.SaveAsync(source, destination, ct); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                throw new ApiException(422, "addon_export_write", "Nie udało się zapisać szablonu. Sprawdź dostęp do folderu.");
+            }
+            return Results.Json(new { cancelled = false, saved = true, fileName = Path.GetFileName(destination), bytes = bytes.Length });
+        });
 }

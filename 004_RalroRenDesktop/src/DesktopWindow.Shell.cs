@@ -37,9 +37,9 @@ internal sealed partial class DesktopWindow : Form
         target.AbsolutePath == "/";
 
     /// <summary>Whether a page address belongs to this window's host.</summary>
-    private bool IsClaimedApplicationOrigin(string? source) =>
-        Uri.TryCreate(source, UriKind.Absolute, out var address) &&
-        address.GetLeftPart(UriPartial.Authority) == _applicationUri.GetLeftPart(UriPartial.Authority);
+    private bool IsClaimedApplicationOrigin(Uri? source) =>
+        source is { IsAbsoluteUri: true } &&
+        source.GetLeftPart(UriPartial.Authority) == _applicationUri.GetLeftPart(UriPartial.Authority);
 
     /// <summary>
     /// The desktop's own endpoints answer only this window's page: a loopback caller that names this
