@@ -93,6 +93,7 @@ internal sealed partial class DesktopWindow : Form
             // The guard is added before any endpoint is mapped, so it runs ahead of all the routes
             // below.
             _application.Use(GuardLocalApi);
+            _application.Use(InspectContextAsync);
             MapEmbeddedDatabase(_application);
             MapMariaDbInstallation(_application);
             MapDatabaseWindows(_application);
@@ -107,6 +108,7 @@ internal sealed partial class DesktopWindow : Form
             MapNativeFieldActions(_application);
             MapAppUpdates(_application);
             MapPrintMail(_application);
+            _application.MapPost("/api/desktop/shutdown", ShutdownApplication);
             _application.MapGet("/api/desktop", () => Results.Json(new
             {
                 fileDialogs = true,
