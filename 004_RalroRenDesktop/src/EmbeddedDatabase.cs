@@ -153,11 +153,14 @@ internal sealed class EmbeddedDatabase : IAsyncDisposable
             }
             var process = Process.Start(start)
                 ?? throw new ApiException(503, "embedded_start_failed", "Windows nie uruchomił prywatnego serwera MariaDB.");
+            // The switch of processes is over; while the server comes up, its status reads as not
+            // ready.
             lock (_gate)
             {
                 _process = process;
                 _recoveryPipe = pipe;
                 _ready = false;
+                _changing = false;
             }
             progress?.Invoke("Uruchamianie MariaDB…", null);
             // The server is ready once it answers a query; it gets 60 seconds, and a process that
