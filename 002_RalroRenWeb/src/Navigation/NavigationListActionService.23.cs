@@ -2,6 +2,7 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
+using RalroRen.Web.Integrations;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;
 using System.Collections.Concurrent;
@@ -16,33 +17,79 @@ namespace RalroRen.Web.Navigation;
 public sealed partial class NavigationListActionService
 {
     /// <summary>
+    /// Deletes the selected list records in two steps: a request without a token gets a
+    /// confirmation token bound to the records' versions; the request that sends it back deletes
+    /// them in one transaction. A cancel consumes the token.
+    /// </summary>
+    public async Task<NavigationDeleteResult> DeleteAsync(string module, string menu, string item, NavigationDeleteRequest request, CancellationToken ct)
+    {
+        if (request?.SelectedIds is not { Count: >= 1 and <= 200 } || request.SelectedIds.Distinct(StringComparer.Ordinal).Count() != request.SelectedIds.Count || request.SelectedIds.Any(id => !SourceGroups.ValidId(id)))
+            throw new ApiException(400, "list_selection_invalid", "Zaznacz od 1 do 200 konkretnych rekordów.");
+        var list = catalog.GetCurrent(module, menu, item);
+        if (!list.Supported || list.Table == null || list.NavigateOnly || !list.Actions.Contains("delete", StringComparer.Ordinal) || list.DeleteUnsupportedReason is not null)
+            throw new ApiException(422, "list_delete_unsupported", list.DeleteUnsupportedReason ?? "Ta lista nie pozwala usuwać rekordów.");
+        var definition = DeleteDefinition(list);
+        var scope = FormSessionScope.From(await database.GetStatusAsync(ct), module, $"{menu}/{item}", "List");
+        PendingDelete? pending = null;
+        if (request.ConfirmationToken is not null)
+        {
+            // The token is single-use and binds the session scope, the definition and the
+            // selection it was issued for.
+            if (!_deletePending.TryRemove(request.ConfirmationToken, out pending) || pending.Expires < DateTimeOffset.UtcNow
+                || pending.Scope != scope || pending.Definition != definition || !pending.Request.SelectedIds.SequenceEqual(request.SelectedIds, StringComparer.Ordinal))
+                throw new ApiException(409, "list_delete_expired", "Potwierdzenie usuwania wygasło lub zmieniła się lista. Wybierz Usuń ponownie.");
+        }
+        if (request.Cancel) return new(false, 0, null, [], []);
+        // Linked planner tasks are removed from Google only with a grant taken before the
+        // transaction; the markers it stages are cleared when the transaction fails.
+        var grant = pending is { GoogleLinked: > 0 } && SourcePlannerGoogleDeletion.Matches(list) ? await googleCalendar.DeletionGrantAsync(scope, ct) : null;
+        var markers = new List<string>();
+        IReadOnlySet<string> writable = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var owner = "id";
+        var action = new NavigationContextAction("$delete", "delete", "", true, true, null, []);
+        try
+        {
+            return await database.ListScriptOperationAsync(configuration, list, action, request.SelectedIds, request.Panels ?? new Dictionary<string, NavigationPanelValue>(), scope,
+                (c, tx, info, current, token) => DeleteConfirmedAsync(module, menu, item, list, definition, pending, owner, request, writable, grant, markers, current, c, tx, info, token),
+                ct, deletion: true,
+                cellColumns: (resolved, columns) => writable = resolved.Fields.Where(field => field.NativePresent && !field.ReadOnly && field.PhysicalColumn is not null && columns.Contains(field.PhysicalColumn)).Select(field => field.PhysicalColumn!).ToHashSet(StringComparer.OrdinalIgnoreCase),
+                deleteOwner: column => owner = column);
+        }
+        catch when (grant is not null && markers.Count > 0)
+        {
+            await googleCalendar.ClearUncommittedDeletionsAsync(scope, grant, markers, CancellationToken.None);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Wydaje żeton potwierdzenia albo usuwa potwierdzone rekordy listy w bieżącej transakcji.
     /// </summary>
     private async Task<NavigationDeleteResult> DeleteConfirmedAsync(
         string module,
         string menu,
         string item,
-        NavigationListDefinition list,
+        NavigationItem list,
         string definition,
         PendingDelete? pending,
         string ownerColumn,
         NavigationDeleteRequest request,
-        IReadOnlyCollection<string> writableFields,
-        SourceGoogleDeletionGrant? grant,
+        IReadOnlySet<string> writableFields,
+        GoogleCalendarDeleteGrant? grant,
         ICollection<string> markers,
         FormSessionScope current,
         DbConnection c,
         DbTransaction tx,
-        DatabaseInfo info,
+        ConnectionInfo info,
         CancellationToken cancellation)
     {
-        var session = await _licenses.StatusAsync(cancellation, false);
-        SourceFormProgramAccess.Require(_webRoot, _programs, session, module, [list.Table]);
-        if (_programs?.AllowsModule(module, session, true) == false)
+        var session = await licenses.StatusAsync(cancellation, false);
+        SourceFormProgramAccess.Require(configuration, programs, session, module, list.Table);
+        if (programs?.AllowsModule(module, session, true) == false)
             throw new ApiException(409, "list_delete_source_changed", "Program lub źródło listy zmieniło się. Otwórz ją ponownie.");
         // The current list definition must equal the one the caller opened. Otherwise the
         // confirmation refers to a different source.
-        if (DeleteDefinition(_lists.GetCurrent(module, menu, item)) != definition) throw new ApiException(409, "list_delete_source_changed", "Program lub źródło listy zmieniło się. Otwórz ją ponownie.");
+        if (DeleteDefinition(catalog.GetCurrent(module, menu, item)) != definition) throw new ApiException(409, "list_delete_source_changed", "Program lub źródło listy zmieniło się. Otwórz ją ponownie.");
         if (pending is not null && pending.OwnerColumn != ownerColumn)
             throw new ApiException(409, "list_delete_source_changed", "Klucz listy zmienił się po potwierdzeniu. Wybierz Usuń ponownie.");
         var targets = new Dictionary<string, Dictionary<string, string>>();
@@ -63,7 +110,7 @@ public sealed partial class NavigationListActionService
         scriptTrace.Dispose();
         if (script is not null && !script.Analysis.IsSupported) throw new PascalRuntimeException(script.Analysis.Diagnostics);
         var pluginTrace = OperationTrace.Measure("navigation.delete-plugins");
-        var plugins = _plugins.PrepareDeletePlugins(_webRoot["MergedModulesPath"], list.Table);
+        var plugins = startup.PrepareDeletePlugins(configuration["MergedModulesPath"]!, list.Table);
         pluginTrace.Dispose();
         // The comparison is case-insensitive on source names. A plugin hash overwrites a script
         // hash under the same name.
@@ -101,12 +148,16 @@ public sealed partial class NavigationListActionService
         };
         context.HostValues["list:developer"] = session.Developer ? "true" : "false";
         var alternateWrite = ownerColumn == "id" ? null : new SourceSelectedRowsWritePolicy(list.Table, request.SelectedIds, writableFields, ownerColumn, true, false);
-        var host = new NavigationPascalHost(context, c, tx, info, request.SelectedIds, true, cancellation, onDebug: message => RunHook("fondeletebugpage", [message]), webRoot: _webRoot, session: session) { Buffers = _runtime.SourceBuffers };
+        var runs = new List<HookRun>();
+        string RunHook(string name, params string[] args) => RunDeleteHook(script, context, runs, list, name, args);
+        // Every statement a hook writes passes the alternate-key policy and the table checks, and
+        // only transactional tables may be touched.
+        var host = new NavigationPascalHost(context, c, tx, info, request.SelectedIds, true, cancellation,
+            writeValidator: sql => ExecuteDeleteStatements(sql, info, c, tx, alternateWrite, cancellation), configuration: configuration, license: session) { Buffers = database.SourceBuffers };
         if (alternateWrite is not null) host.BindAlternateDeletionSelection(ownerColumn, targets);
         context.Host = host;
         // The key column is quoted as an identifier, and the id is always bound as @id.
         var where = $" WHERE {DatabaseSession.Identifier(ownerColumn)}=@id";
-        var runs = new List<HookRun>();
         // Jeden identyfikator audytu dotyczy wszystkich usuniętych rekordów tego żądania.
         long? deleteAuditId = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, cancellation);
         RunHook("fondeletebefore", []);
@@ -131,20 +182,10 @@ public sealed partial class NavigationListActionService
         {
             context.RecordId = id;
             var row = targets[id];
-            SourceGoogleDeletionTarget? googleTarget = null;
-            if (google)
-            {
-                host.DeleteGoogleCalendarItem = _ =>
-                {
-                    // Only a successful claim captures the row's Google fields. Without it,
-                    // googleTarget stays null and a linked row fails below.
-                    if (!SourcePlannerGoogleCallback.TryClaim(out _)) return false;
-                    googleTarget = new SourceGoogleDeletionTarget(
-                        row.GetValueOrDefault("$czas_kod"), row.GetValueOrDefault("$czas_stop"),
-                        row.GetValueOrDefault("$idGoogle"), row.GetValueOrDefault("$powiazanie"));
-                    return true;
-                };
-            }
+            GoogleCalendarDeleteTarget? googleTarget = null;
+            // Only the script's own call for this row captures its Google event. Without it,
+            // googleTarget stays null and a linked row fails below.
+            if (google) host.DeleteGoogleCalendarItem = arguments => CaptureGoogleTarget(context, arguments, row, ref googleTarget);
             // Marking needs the column in the read row. The check happens before any hook for this
             // record runs.
             if (mutableSettlementTables && !row.ContainsKey("row_status"))
@@ -154,13 +195,12 @@ public sealed partial class NavigationListActionService
             var pluginDeleted = false;
             // Read-mode plugins always run. Delete-write plugins run only when the list key is not
             // "id", because only then is there a selected-rows write policy to bind.
-            foreach (var plugin in plugins.Plugins.Where(item => item.Script.HookSignatures.TryGetValue(item.Name, out var signature)
-                && (signature.Mode == PascalHookMode.Read || alternateWrite is not null && IsDeleteWriteHook(signature))))
+            foreach (var plugin in plugins.Plugins.Where(item => MatchesRecord(item, id)))
             {
                 var signature = plugin.Script.HookSignatures[plugin.Name];
-                // Plugins get one empty-string argument per declared parameter, so any signature
-                // arity can be called without row data.
-                var result = plugin.Script.Execute(plugin.Name, context, Enumerable.Repeat<object>("", signature.ArgumentCount).ToArray()).Result;
+                // Plugins get the native Param1/Param2 (the id and the row), padded or cut to the
+                // declared arity.
+                var result = plugin.Script.Execute(plugin.Name, context, SourceDeleteHookArguments.Resolve(plugin.Script, signature, id, rowText)).Result;
                 runs.Add(new(plugin.Name, "plugin", result));
                 // The first plugin returning "false" stops the remaining plugins, and the
                 // fondelete hook is then skipped for this record.
@@ -194,7 +234,7 @@ public sealed partial class NavigationListActionService
                         settlementBoundaryFailed = FormService.StoredVersion(before) != versions[id];
                     }
                     await LegacyRecordAudit.RecordAsync(
-                        c, tx, info.Database, deleteAuditId, _runtime.AdministrationUser, current.BranchId, list.Table, id, list.Variant,
+                        c, tx, info.Database, deleteAuditId, database.AdministrationUser, current.BranchId, list.Table, id, list.Variant,
                         false, settlementBoundaryFailed, cancellation, exists ? 1 : 3);
                 }
                 continue;
@@ -212,13 +252,13 @@ public sealed partial class NavigationListActionService
                 // exception stops the batch before the calendar removal is queued.
                 if (googleTarget is null || grant is null)
                     throw new ApiException(422, "google_calendar_delete_source", "Źródłowe usuwanie zadania nie potwierdziło identyfikatora powiązanego zdarzenia Google.");
-                var marker = await _googleCalendar.StageDeletionAsync(grant, googleTarget, cancellation);
+                var marker = await googleCalendar.StageDeletionAsync(grant, googleTarget, cancellation);
                 markers.Add(marker);
-                await _runtime.QueueGoogleDeletionAsync(c, tx, info, grant.QueueOwner, marker, cancellation);
+                await database.QueueGoogleDeletionAsync(c, tx, info, grant.QueueOwner, marker, cancellation);
             }
             deleted++;
             RunHook("fondeleteafter", [id]);
-            await LegacyRecordAudit.RecordAsync(c, tx, info.Database, deleteAuditId, _runtime.AdministrationUser, current.BranchId, list.Table, id, list.Variant, false, true, cancellation, 3);
+            await LegacyRecordAudit.RecordAsync(c, tx, info.Database, deleteAuditId, database.AdministrationUser, current.BranchId, list.Table, id, list.Variant, false, true, cancellation, 3);
         }
         RunHook("fondeleteend", [""]);
         return new(true, targets.Count, null, context.Messages.ToArray(), runs) { Deleted = deleted, Handled = handled };

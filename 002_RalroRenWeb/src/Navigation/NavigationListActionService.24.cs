@@ -24,7 +24,7 @@ public sealed partial class NavigationListActionService
             // access and passed to the delete engine; anything else aborts the operation.
             if (targets.Count != 1) throw new ApiException(422, "list_delete_sql", "Hook usuwania wymaga adaptera tej operacji SQL; zmiany wycofano.");
             string target = targets[0];
-            tableAccess.RequireTableAllowedAsync(target, ct, true).GetAwaiter().GetResult();
+            database.RequireTableAllowedAsync(target, ct, true).GetAwaiter().GetResult();
             DeleteEngine(connection, transaction, info.Database, target, ct).GetAwaiter().GetResult();
         }
     }
@@ -89,14 +89,14 @@ public sealed partial class NavigationListActionService
     }
 
     /// <summary>
-    /// With no module access service every module is allowed.
+    /// With no program selection every module is allowed.
     /// </summary>
-    private bool ModuleAllowed(XmlForm form, LicenseStatus license) => moduleAccess?.AllowsModule(form.Module, license, false) ?? true;
+    private bool ModuleAllowed(XmlForm form, LicenseStatus license) => programs?.AllowsModule(form.Module, license, false) ?? true;
 
     private void RequireModuleTable(string name, CancellationToken ct)
     {
         ModuleSqlAccess.Primary?.Invoke(name);
-        tableAccess.RequireTableAllowedAsync(name, ct, true).GetAwaiter().GetResult();
+        database.RequireTableAllowedAsync(name, ct, true).GetAwaiter().GetResult();
     }
 
     private static async Task<Dictionary<string, Dictionary<string, string>>> LoadRelatedRowsAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, NavigationContextRequest request, string table, string relation, CancellationToken ct)

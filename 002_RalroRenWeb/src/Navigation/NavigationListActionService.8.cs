@@ -88,7 +88,7 @@ public sealed partial class NavigationListActionService
         var list = request.Operation == "map" ? catalog.GetCurrent(module, menu, item) : catalog.Get(module, menu, item);
         var timestampedConversion = Equals(list.EditDialog, "wizytowkaodebrana");
         if (!list.Supported || list.Table == null || list.NavigateOnly) throw new ApiException(422, "list_action_unsupported", "Nieobsługiwane źródło listy.");
-        var scope = FormSessionScope.From(await database.GetStatusAsync(ct), module, $"{menu}/{item}", nameof(FormSourceKind.List));
+        var scope = FormSessionScope.From(await database.GetStatusAsync(ct), module, $"{menu}/{item}", "List");
         var marker = new NavigationContextAction("$native", request.Operation, null, true, true, null, []);
         return await database.ListScriptOperationAsync(configuration, list, marker, request.SelectedIds, request.Panels, scope, async (c, tx, current, scope, token) =>
         {

@@ -30,4 +30,12 @@ public sealed record AdministrationPlan(
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<AdministrationDefaultsReset>? DefaultsResets { get; init; }
+
+    /// <summary>
+    /// The administration session the plan was issued for; the apply request sends both back and
+    /// is refused when the session changed since.
+    /// </summary>
+    public string? IssuedSessionId { get; init; }
+
+    public DateTimeOffset? IssuedLoggedInAt { get; init; }
 }

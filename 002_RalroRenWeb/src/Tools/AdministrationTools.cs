@@ -48,8 +48,7 @@ public sealed partial class AdministrationTools(
 		return database.AdministrationQueryAsync(request.ConnectionId, async (connection, transaction, info, token) =>
 		{
 			DefaultsReview review = await BuildMaintenanceDefaultsReviewAsync(connection, transaction, info, false, token);
-			RememberPlan(review.Plan, null, false, true);
-			return review.Plan;
+			return RememberPlan(review.Plan, null, false, true);
 		}, ct);
 	}
 
@@ -269,8 +268,7 @@ public sealed partial class AdministrationTools(
 				SourceCaption = source.Caption + " · " + scoped.Table,
 				SourceLocation = source.Location
 			};
-			RememberPlan(plan, scoped, false, false);
-			return plan;
+			return RememberPlan(plan, scoped, false, false);
 		}, ct);
 	}
 
