@@ -59,6 +59,25 @@ public sealed partial class NavigationListActionService
   if (await command.ExecuteScalarAsync(ct) is not null) throw LinkedReceiptDeletion();
  }
 
+ /// <summary>
+ /// Adds one term per document: a live invoice row other than the document that points at it
+ /// through id_paragon_fkt and meets the condition. Parameters are numbered on from those already
+ /// added.
+ /// </summary>
+ private static void AddReceiptLinkGuardTerms(
+  IReadOnlyList<KeyValuePair<string, Dictionary<string, string>>> documents,
+  string condition,
+  List<string> terms,
+  List<(string Name, string Value)> parameters)
+ {
+  foreach (KeyValuePair<string, Dictionary<string, string>> document in documents)
+  {
+   string name = "@receipt" + parameters.Count.ToString(CultureInfo.InvariantCulture);
+   parameters.Add((name, document.Key));
+   terms.Add($"(id_paragon_fkt={name} AND id<>{name} AND {condition})");
+  }
+ }
+
  private static ApiException LinkedReceiptDeletion() => new(422, "receipt_link_delete",
   "Dokument jest powiązany z fakturą lub paragonem. Ręczne powiązanie usuń w formularzu przed usuwaniem dokumentu. Faktura wystawiona z paragonu wymaga osobnego rozliczenia.", null)
  {IsValidation = true};

@@ -565,7 +565,7 @@ public static class NavigationPanels
             .Select((p, index) => (Source: p.Name, Target: parameters[index].Name))
             .ToDictionary(p => p.Source, p => p.Target, StringComparer.Ordinal);
         string sql = NavigationSqlText.Rewrite(bound.Sql,
-            name => names.GetValueOrDefault(name, name), diagnosticTokens: false);
+            name => names.GetValueOrDefault(name, name));
         string ownerPredicate = ownerColumn == "id" ? "id" : global::RalroRen.Web.Forms.PascalDatabaseHost.Identifier(ownerColumn);
         // Native rows are matched through the projection's identity expression. Otherwise the
         // row's owner column must appear in the filtered subquery.

@@ -694,7 +694,7 @@ public sealed class NavigationPascalHost : IPascalHost, IPascalAsyncHost
                 if (ParentControls is InvoiceFormPascalHost parentForm)
                     SourceNoModalRefresh.Emit(_context, parentForm.RefreshNoModal());
                 else if (ParentControls is null)
-                    SourceNoModalRefresh.Emit(_context);
+                    SourceNoModalRefresh.Emit(_context, table: null);
                 else throw Unsupported("RefreshAllTablesNoModal bound form context");
                 return PascalNil.Instance;
             case "runviewattachment":

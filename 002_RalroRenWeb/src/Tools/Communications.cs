@@ -21,7 +21,7 @@ public sealed partial class CampaignCommunications(DatabaseSession database,
     /// Current mailing/brand/SMS data for one campaign window or page.
     public async Task<CampaignContext> ContextAsync(CancellationToken ct)
     {
-        (string scope, CampaignBrand brand, string binding) = await database.CampaignIdentityAsync(configuration, ct: ct);
+        (string scope, CampaignBrand brand, string binding) = await database.CampaignIdentityAsync(configuration, null, ct);
         OutboundContext sms = await database.OutboundContextAsync(configuration, ct);
         // The campaign scope and the SMS context are read separately; if they differ the
         // connection changed in between, so the caller must reopen instead of mixing two
@@ -53,9 +53,8 @@ public sealed partial class CampaignCommunications(DatabaseSession database,
         CampaignPreview result = new(draft, html, request.Kind is "mail" or "mailing" ? null : CampaignContent.MeasureSms(plan.Draft.Body)) { Excluded = plan.Excluded };
         MailAccountView? account = plan.Account;
         // A preview link exists only when a mailbox account was resolved; it is tied to that
-        // account's revision.
-        result.Url = account is null ? null : previews.Create(account.Id, account.Revision, plan.Html);
-        return result;
+        // account's revision and shows the campaign's own images.
+        return result with { Url = account is null ? null : previews.Create(account.Id, account.Revision, plan.Html, true) };
     }
 
     /// Prepare the confirmation token and store the campaign checkpoint.
