@@ -78,7 +78,7 @@ public sealed partial class AdministrationTools
                 // A server error marks only this object as failed; the loop continues with the
                 // next object.
                 status = "error"; code = exception.Number;
-                errorJournal.RecordException(exception, "administration", $"maintenance/{table.Name}", "maintenance_database_error", 422);
+                errors.RecordException(exception, "administration", $"maintenance/{table.Name}", "maintenance_database_error", 422);
             }
             message = table.Kind == "VIEW"
                 ? status == "ok" ? "Serwer zweryfikował widok przez SELECT LIMIT 0." : "Serwer odrzucił odczyt widoku; sprawdź zależności i uprawnienia."
@@ -86,7 +86,7 @@ public sealed partial class AdministrationTools
             checks.Add(new AdministrationMaintenanceCheck(table.Name, table.Kind, status, message, code));
             // Objects with a database error code were already journaled in the catch block, so
             // only non-ok results without a code are recorded here.
-            if (status != "ok" && code == null) errorJournal.RecordDiagnostic("administration", "maintenance", $"maintenance_{status}", "Obiekt " + table.Name + ": " + message + (code == null ? "" : " Kod bazy: " + code + "."), 422);
+            if (status != "ok" && code == null) errors.RecordDiagnostic("administration", "maintenance", $"maintenance_{status}", "Obiekt " + table.Name + ": " + message + (code == null ? "" : " Kod bazy: " + code + "."), 422);
         }
         int ok = checks.Count(check => check.Status == "ok"), failed = checks.Count(check => check.Status == "error");
         string[] warnings = [
@@ -103,8 +103,8 @@ public sealed partial class AdministrationTools
     {
         Dictionary<string, ModuleSchemaSynchronization.StoredVersion> versions = await ModuleSchemaSynchronization.ReadVersionsAsync(connection, transaction, info.Database, ct);
         AdministrationStatus status = DescribeStatus(info, []);
-        LicenseStatus license = await licenseService.StatusAsync(ct, false);
-        return (status, versions, schemaSynchronization.SelectedModules(license, versions));
+        LicenseStatus license = await licenses.StatusAsync(ct, false);
+        return (status, versions, synchronization.SelectedModules(license, versions));
     }
 
     private void AddModule(string location, string path, bool isView, Dictionary<string, ModuleSchemaSynchronization.StoredVersion> versions, List<AdministrationModule> modules, CancellationToken ct)
@@ -144,7 +144,7 @@ public sealed partial class AdministrationTools
 
     private bool TableAllowed(SchemaTableDefinition table, LicenseStatus license)
     {
-        // With no license gate configured, every table is allowed.
-        return licenseGate?.AllowsTable(table.Name, license) ?? true;
+        // With no program selection configured, every table is allowed.
+        return programs?.AllowsTable(table.Name, license) ?? true;
     }
 }

@@ -1,21 +1,21 @@
+using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text.Json;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Schema;
 using Microsoft.Extensions.Configuration;
-using MySqlConnector;
 
 namespace RalroRen.Web.Tools;
 
 public sealed partial class AdministrationTools
 {
-    private async Task<AdministrationPlan> PlanAsync(
-        MySqlConnection connection,
-        MySqlTransaction? transaction,
-        DatabaseConnectionInfo info,
-        SourceSchemaRebuild? rebuild,
-        CancellationToken ct)
+    private async Task<AdministrationPlan> BuildPlanAsync(
+        DbConnection connection,
+        DbTransaction? transaction,
+        ConnectionInfo info,
+        CancellationToken ct,
+        SourceSchemaRebuild? rebuild = null)
     {
         // `snapshot` stays the live state and is used for the fingerprint, view existence and the
         // broken-view plan. `current` advances as changes are projected.
@@ -25,8 +25,8 @@ public sealed partial class AdministrationTools
             await ModuleSchemaSynchronization.ReadVersionsAsync(connection, snapshot, ct, transaction);
         Dictionary<string, SchemaSourceJournal.Stamp> journal = await SchemaSourceJournal.ReadInstalledAsync(connection, transaction, info.Database,
             snapshot.Tables.SingleOrDefault(table => table.Name.Equals("g5_schema_sources", StringComparison.OrdinalIgnoreCase)), ct);
-        LicenseStatus license = await _license.StatusAsync(ct, false);
-        string[] selected = _moduleCatalog.SelectedModules(license, versions);
+        LicenseStatus license = await licenses.StatusAsync(ct, false);
+        string[] selected = synchronization.SelectedModules(license, versions);
         List<AdministrationModule> modules = [];
         List<SchemaChange> changes = [];
         bool blocked = false;
@@ -39,21 +39,21 @@ public sealed partial class AdministrationTools
             ct.ThrowIfCancellationRequested();
             try
             {
-                SchemaDefinition loaded = rebuild is null ? _schemas.Load(folder) : _schemas.LoadPhysical(folder, tableSchemas);
+                SchemaDefinition loaded = rebuild is null ? planner.Load(folder) : planner.LoadPhysical(folder, tableSchemas);
                 // Views are removed from the table plan. They are planned later by the view loop,
                 // which reads its own sources.
                 SchemaDefinition schema = loaded with { Views = [] };
                 // Tables with a column tagged InvoiceNumber or SettlementNumber are never planned
                 // here. The matching invoice and settlement view issues are dropped next, so they
                 // do not block the module.
-                schema.Tables = ModuleSchemaSynchronization.LicensedTables(loaded.Tables, license)
+                schema = schema with { Tables = ModuleSchemaSynchronization.LicensedTables(loaded.Tables, license)
                     .Where(table => !table.Columns.Any(column => column.Tags.Contains("InvoiceNumber", StringComparer.OrdinalIgnoreCase))
                         && !table.Columns.Any(column => column.Tags.Contains("SettlementNumber", StringComparer.OrdinalIgnoreCase)))
-                    .ToArray();
-                schema.Issues = loaded.Issues
+                    .ToArray() };
+                schema = schema with { Issues = loaded.Issues
                     .Where(issue => !issue.Code.StartsWith("invoice_view_", StringComparison.Ordinal)
                         && !issue.Code.StartsWith("settlement_view_", StringComparison.Ordinal))
-                    .ToArray();
+                    .ToArray() };
                 // In a single-table repair, modules without that table are skipped.
                 // `repairedTables` counts matches across all modules and must end at exactly 1.
                 if (rebuild?.Table is string repairTable)
@@ -63,7 +63,7 @@ public sealed partial class AdministrationTools
                     repairedTables += tables.Length;
                     schema = schema with { Tables = tables, Issues = schema.Issues.Where(issue => issue.Table is null || issue.Table.Equals(repairTable, StringComparison.OrdinalIgnoreCase)).ToArray() };
                 }
-                LegacyModuleVersion desired = LegacyModuleVersion.Read(loaded.SourceDocument ?? _config.ReadConfig(folder));
+                LegacyModuleVersion desired = LegacyModuleVersion.Read(loaded.SourceDocument ?? forms.ReadConfig(folder));
                 long? stored = versions.GetValueOrDefault(desired.Name)?.Number;
                 // A single-table repair never counts as an upgrade or a recompile. This also keeps
                 // it out of `pending`.
@@ -96,11 +96,11 @@ public sealed partial class AdministrationTools
                 changes.AddRange(modulePlan.Changes); current = modulePlan.ProjectedSnapshot ?? current;
             }
             catch (Exception exception) when (exception is System.Xml.XmlException or IOException or UnauthorizedAccessException or ApiException)
-            { SchemaIssue issue = new("error", "module_source_invalid", null, null, "Nie można odczytać wersjonowanego XML modułu."); modules.Add(new(folder, folder, "", null, true, 0, 0, SourceDigest(Path.Combine(_config.MergedRoot, folder, "config.xml")), "blocked", [issue], 0, "config")); }
+            { SchemaIssue issue = new("error", "module_source_invalid", null, null, "Nie można odczytać wersjonowanego XML modułu."); modules.Add(new(folder, folder, "", null, true, 0, 0, SourceDigest(Path.Combine(forms.MergedRoot, folder, "config.xml")), "blocked", [issue], 0, "config")); }
         }
         if (rebuild?.BrokenView is string targetView)
         {
-            SourceViewRepair repair = await _moduleCatalog.PlanBrokenViewAsync(connection, transaction, targetView, selected, snapshot, ct);
+            SourceViewRepair repair = await synchronization.PlanBrokenViewAsync(connection, transaction, targetView, selected, snapshot, ct);
             LoadedModuleViewSource? source = repair.Source;
             modules.Add(new(repair.Folder, source?.Name ?? targetView, source?.Version ?? "", null, false, 0, 1,
                 source?.SourceHash ?? "", repair.Plan.Complete ? "repair" : "blocked", repair.Plan.Issues, repair.Plan.Changes.Count, "view"));
@@ -109,7 +109,7 @@ public sealed partial class AdministrationTools
         // Files are ordered by RelativeFile using ordinal comparison. This keeps the view order
         // and the digest the same for the same sources.
         var viewSources = (rebuild?.Mode == SchemaRebuildMode.Tables || rebuild?.BrokenView is not null ? [] : selected)
-            .SelectMany(folder => _views.Load(folder)).OrderBy(item => item.RelativeFile, StringComparer.Ordinal).ToList();
+            .SelectMany(folder => synchronization.LoadViews(folder)).OrderBy(item => item.RelativeFile, StringComparer.Ordinal).ToList();
         HashSet<string> installedViews = new(StringComparer.Ordinal); Dictionary<string, string?> viewTopologies = new(StringComparer.Ordinal);
         // Views are planned in repeated passes. A view that depends on another view can compile in
         // a later pass, once that view has been projected into `current`. The loop ends when a
@@ -139,10 +139,10 @@ public sealed partial class AdministrationTools
                 long? recorded = versions.GetValueOrDefault(SchemaCompilerRevision.Marker(desired.Name, true))?.Number;
                 // The journal is keyed by a hash of the path relative to MergedRoot, with `/`
                 // separators, so the key does not depend on the platform.
-                string relativeKey = SchemaSourceJournal.Hash(Path.GetRelativePath(_config.MergedRoot, relativeFile).Replace('\\', '/'));
+                string relativeKey = SchemaSourceJournal.Hash(Path.GetRelativePath(forms.MergedRoot, relativeFile).Replace('\\', '/'));
                 SchemaSourceJournal.Stamp? journalStamp = journal.GetValueOrDefault(relativeKey);
                 bool source = !dependentReady && (SchemaCompilerRevision.NeedsRecompile(desired, stored, recorded)
-                    || stored == desired.Number + 1 && SchemaSourceJournal.ViewSource(xmlView, _licenses?.SelectedId) != journalStamp?.Source);
+                    || stored == desired.Number + 1 && SchemaSourceJournal.ViewSource(xmlView, programs?.SelectedId) != journalStamp?.Source);
                 SchemaSnapshot candidateSnapshot = current;
                 var view = ModuleViewSource.Compile(xmlView, candidateSnapshot, true);
                 string? shape = view.EffectiveShape;
@@ -178,7 +178,7 @@ public sealed partial class AdministrationTools
             if (changes.Count == progress || changes.Count > 1000) break;
         }
         var moduleKeys = modules.OrderBy(module => module.Folder, StringComparer.Ordinal).Select(module => new { module.Folder, module.Name, module.XmlVersion, module.SourceHash }).ToArray();
-        bool synchronize = _configuration.GetValue("SchemaSynchronizationEnabled", true);
+        bool synchronize = configuration.GetValue("SchemaSynchronizationEnabled", true);
         string fingerprint = XmlSchemaPlanner.Fingerprint("administration", snapshot, info.Database);
         // The digest covers every input that shapes the plan, so any change to one of them gives a
         // new digest. The change list is part of it only for rebuilds.
@@ -219,7 +219,7 @@ public sealed partial class AdministrationTools
             }
         }
         foreach (AdministrationModule module in modules.Where(module => module.Status is "blocked"))
-            _diagnostics.RecordDiagnostic("administration", "schema_plan/" + module.Name,
+            errors.RecordDiagnostic("administration", "schema_plan/" + module.Name,
                 module.Issues.FirstOrDefault(issue => issue.Severity == "error")?.Code ?? "module_source_pending",
                 "Nie ukończono analizy definicji XML modułu " + module.Name + ". Sprawdź raport źródła w panelu administracyjnym.", 422);
         // The 1000-change cap matches the limit that stops the view passes early. A plan that
@@ -228,7 +228,7 @@ public sealed partial class AdministrationTools
         // Writing is allowed only when the plan is not blocked, synchronization is enabled and
         // licensing permits it. The plan expires 10 minutes after it is generated.
         return new(info.Database, DatabaseSession.AdministrationConnectionId(info), digest, changes, modules, issues,
-            !blocked && synchronize && _licensing.AdministrationWriteAllowed(_configuration, info),
+            !blocked && synchronize && database.AdministrationWriteAllowed(configuration, info),
             generated, generated.AddMinutes(10), pending);
     }
 }

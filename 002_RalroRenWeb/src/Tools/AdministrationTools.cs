@@ -275,6 +275,36 @@ public sealed partial class AdministrationTools(
 	private async Task<SourceMaintenanceTableRebuild?> MaintenanceTableSourceAsync(CancellationToken ct) =>
 		await MaintenanceFormAsync(ct) is { } form ? SourceMaintenanceTableRebuild.Read(form) : null;
 
+	/// <summary>
+	/// Adds the maintenance form's options to the first batch of a report: the quick maintenance
+	/// caption, the table rebuild option and the defaults reset caption. They are offered only in
+	/// developer mode with schema synchronization on; a form whose rebuild source can't be read
+	/// adds its message to the warnings instead.
+	/// </summary>
+	private async Task<AdministrationMaintenanceResult> WithMaintenanceOptionsAsync(AdministrationMaintenanceResult report, CancellationToken ct)
+	{
+		if (report.Offset != 0 || !licenses.DeveloperEnabled || !configuration.GetValue("SchemaSynchronizationEnabled", true)) return report;
+		try
+		{
+			if (await MaintenanceFormAsync(ct) is not { } form) return report;
+			report = report with { QuickMaintenanceCaption = SourceMaintenanceTableRebuild.QuickCaption(form) };
+			try
+			{
+				SourceMaintenanceTableRebuild table = SourceMaintenanceTableRebuild.Read(form);
+				report = report with { TableRebuild = new AdministrationMaintenanceTableOption(table.Caption, table.DefaultTable, table.Location) };
+			}
+			catch (ApiException exception) when (exception.Code == "schema_rebuild_maintenance_source")
+			{
+				report = report with { Warnings = [.. report.Warnings, exception.Message] };
+			}
+			return report with { DefaultsResetCaption = SourceMaintenanceTableRebuild.ReadDefaults(form).Caption };
+		}
+		catch (ApiException exception) when (exception.Code == "schema_rebuild_maintenance_source")
+		{
+			return report with { Warnings = [.. report.Warnings, exception.Message] };
+		}
+	}
+
 	private async Task<XmlForm?> MaintenanceFormAsync(CancellationToken ct)
 	{
 		Licensing.LicenseStatus license = await licenses.StatusAsync(ct);
