@@ -34,6 +34,10 @@ public sealed partial class NavigationListActionService
         var grouped = plans.GroupBy(plan => (plan.Table, plan.Relation)).ToArray();
         var snapshots = new Dictionary<(string Table, string Relation), Dictionary<string, Dictionary<string, string>>>();
         var forms = new Dictionary<(string Table, string Id), XmlForm>();
+        // Rows of the target table that point at the selected headers, read and locked in this
+        // transaction.
+        Task<Dictionary<string, Dictionary<string, string>>> RelatedRowsAsync(string table, string relation)
+            => LoadRelatedRowsAsync(c, tx!, info, request, table, relation, ct);
         foreach (var group in grouped)
         {
             var table = group.Key.Table;
@@ -189,7 +193,7 @@ public sealed partial class NavigationListActionService
                     "Token odpowiedzi został już użyty dla innego polecenia lub wyboru.", null);
             // Authorization is checked again on every replay, so a remembered result cannot
             // outlive the caller's access.
-            await database.AuthorizeResourcePlannerActionAsync(() => ResourcePlannerOrigin(module, menu, planner),
+            await database.AuthorizeResourcePlannerActionAsync(() => SourceResourcePlannerOrigin.Current(catalog, module, menu, planner),
                 request.Command.Scope, request.Command.Fingerprint, ct);
             // A remembered success is a completed budget transaction. Repeating
             // it would require no reservation and would bypass concurrent limits.
@@ -221,27 +225,22 @@ public sealed partial class NavigationListActionService
         else if (request.Answer is not null)
             throw new ApiException(400, "resource_planner_input", "Odpowiedź wymaga aktualnego pytania planera.", null);
 
-        var observedQuestions = new List<string>();
-        string? scriptHash = null;
-        var db = new ResourcePlannerAddCallback((prompt, values) =>
+        // The callback replays the answers given so far; the questions it asks and the script hash
+        // it ran are kept for a new pending question.
+        var callback = new ResourcePlannerCallback(licenses, startup, configuration, programs, database, answers, pending);
+        var db = new ResourcePlannerAddCallback(callback.ExecuteAsync);
+        // A result reached with an answer token is kept under that token for five minutes, so a
+        // retried answer replays it instead of running the planner again.
+        SourceResourcePlannerActionResult Remember(SourceResourcePlannerActionResult result)
         {
-            // With answers ["a"], a prompt offered values ["x","y"] (length 2) is still open, so
-            // it is recorded as a question and gets null. A prompt with an empty values list is
-            // answered by answers[0].
-            if (answers.Count < values.Length || answers.Take(values.Length).SequenceEqual(values, StringComparer.Ordinal))
-            {
-                observedQuestions.Add(prompt.Length <= 160 ? prompt : prompt[..160]);
-                return null;
-            }
-            // The hash covers the values of the first prompt that consumes a stored answer. It
-            // stays null when no stored answer was used.
-            scriptHash ??= ResourceDigest(values);
-            return answers[values.Length];
-        });
+            if (request.InputToken is not null)
+                _resourceReplies[request.InputToken] = new(module, menu, planner, commandHash, request.Answer!, result, DateTimeOffset.UtcNow.AddMinutes(5));
+            return result;
+        }
         try
         {
             var result = await database.WriteResourcePlannerAsync(configuration,
-                () => ResourcePlannerOrigin(module, menu, planner), request.Command, db, ct);
+                () => SourceResourcePlannerOrigin.Current(catalog, module, menu, planner), request.Command, db, ct);
             FormRecord? formSnapshot = null;
             if (result.Status == "form")
             {
@@ -256,7 +255,7 @@ public sealed partial class NavigationListActionService
         {
             // Only a prompt actually reached by the script is paired with a
             // new answer token; anything else is rethrown unchanged.
-            if (scriptHash is null || observedQuestions.Count != answers.Count + 1) throw;
+            if (callback.scriptHash is null || callback.observedQuestions.Count != answers.Count + 1) throw;
             foreach (string expired in _resourcePending.Where(pair => pair.Value.Expires < DateTimeOffset.UtcNow)
                 .Select(pair => pair.Key).ToArray()) _resourcePending.TryRemove(expired, out _);
             // Up to 128 open questions are allowed after expired ones are cleared. Beyond that the
@@ -266,8 +265,8 @@ public sealed partial class NavigationListActionService
             string token = Guid.NewGuid().ToString("N");
             // A pending question lives for five minutes. It keeps the answers so far and the
             // prompts observed in this run.
-            _resourcePending[token] = new ResourcePending(module, menu, planner, commandHash, scriptHash,
-                answers.ToArray(), observedQuestions.ToArray(), DateTimeOffset.UtcNow.AddMinutes(5));
+            _resourcePending[token] = new ResourcePending(module, menu, planner, commandHash, callback.scriptHash,
+                answers.ToArray(), callback.observedQuestions.ToArray(), DateTimeOffset.UtcNow.AddMinutes(5));
             return Remember(new SourceResourcePlannerActionResult(null, required.Input, token, null));
         }
     }
@@ -276,4 +275,107 @@ public sealed partial class NavigationListActionService
         => list is { Module: "04_dokumenty_ks", Menu: "menu1", Name: "item1" or "item2" or "item3", Table: "dk_dokumenty_ks" }
             && action is { Key: "menu1/mny10", Kind: "pascal", Supported: true, Toolbar: false }
                 && action.Handler.Equals("wyslijZalacznikiGalveno", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Runs the planner's Pascal callback for one action: the answers given so far are replayed in
+    /// order, and the questions it asks and the script hash are kept for a new pending question.
+    /// </summary>
+    private sealed partial class ResourcePlannerCallback(Licensing.LicenseService licenses, RalroRen.Web.Modules.ModuleStartupRuntime startup,
+        Microsoft.Extensions.Configuration.IConfiguration configuration, Programs.ProgramSelection? programs, DatabaseSession database,
+        List<string> answers, ResourcePending? pending)
+    {
+        internal readonly List<string> observedQuestions = [];
+        internal string? scriptHash;
+
+        internal async Task<SourceResourcePlannerHookResult> ExecuteAsync(
+            DbConnection connection,
+            DbTransaction transaction,
+            ConnectionInfo info,
+            SourceResourcePlannerDefinition source,
+            SourceResourcePlannerSelection selection,
+            PascalLoginIdentity identity,
+            CancellationToken token)
+        {
+            var license = await licenses.StatusAsync(token);
+            var plan = SourceResourcePlannerHook.Prepare(source, startup, scriptModule =>
+            {
+                // Each module the script pulls in is checked; a null rights object skips only the
+                // rights check, while the program module configuration is always required.
+                if (!Programs.ProgramSelection.ConfiguredModule(configuration, scriptModule) || programs?.AllowsModule(scriptModule, license) == false)
+                {
+                    throw new ApiException(403, "resource_planner_script_access", "Bieżący program nie udostępnia modułu skryptu planera: " + scriptModule + ".", null);
+                }
+            });
+            // No plan means there is nothing to run; but if a question is pending, the callback
+            // existed when it was asked, so its disappearance is a conflict, not success.
+            if (plan == null)
+            {
+                if (pending != null)
+                {
+                    throw new ApiException(409, "resource_planner_script_changed", "Callback planera zmienił się podczas pytania.", null);
+                }
+                return new SourceResourcePlannerHookResult(true, []);
+            }
+            var script = NavigationCatalog.ReadListScript(source.Module, source.Script);
+            // The form scope check uses the module of the list script read from the catalog, which
+            // may differ from the source module.
+            await database.RequireFormScopeAsync(connection, transaction, info, script.Module, source.Table + ":resource_planner_script", "List", null, token);
+            // Hashes are sorted by key with ordinal comparison so the digest does not depend on
+            // dictionary order or culture; the same script and uses always give the same value.
+            scriptHash = ResourceDigest(plan.SourceHashes.OrderBy(item => item.Key, StringComparer.Ordinal).ToArray());
+            // A resumed run must see exactly the script that produced the earlier questions,
+            // otherwise answers could be applied to different code.
+            if (pending != null && pending.Script != scriptHash)
+            {
+                throw new ApiException(409, "resource_planner_script_changed", "Skrypt lub jego uses zmienił się podczas pytania. Uruchom operację ponownie.", null);
+            }
+            var execution = new PascalExecutionContext(new Dictionary<string, string>(), "0", source.Table, "planner")
+            {
+                LoginIdentity = identity
+            };
+            var host = new NavigationPascalHost(
+                execution, connection, transaction, info, [], false, token, answers,
+                null, configuration, license,
+                sql => database.ResourcePlannerCallbackReadAsync(connection, transaction, info, sql, token).GetAwaiter().GetResult(),
+                null, null, null, 200)
+            {
+                AllowsSourceFunction = name => ResourceCallbackFunctions.Contains(name),
+                AllowsDatabaseMember = (name, _) => ResourceCallbackDatabase.Contains(name),
+                ObserveInput = (input, index) =>
+                {
+                    // The index is zero-based, so at most 16 questions (indexes 0 to 15) are
+                    // allowed per callback run.
+                    if (index >= 16)
+                    {
+                        throw new ApiException(422, "resource_planner_input_limit", "Callback przekroczył 16 pytań.", null);
+                    }
+                    var fingerprint = ResourceDigest(input);
+                    // Questions are compared by position with the fingerprints recorded when the
+                    // user was first asked; a question beyond the recorded count is new and is
+                    // only recorded, not compared.
+                    if (pending != null && index < pending.Questions.Count && pending.Questions[index] != fingerprint)
+                    {
+                        throw new ApiException(409, "resource_planner_input_changed", "Treść pytania lub proponowane dane zmieniły się. Uruchom operację ponownie.", null);
+                    }
+                    observedQuestions.Add(fingerprint);
+                }
+            };
+            execution.Host = host;
+            // Database variables are loaded only when the plan reads them, either by known keys or
+            // dynamically.
+            if (plan.DatabaseVariableKeys.Count > 0 || plan.RequiresDynamicDatabaseVariables)
+            {
+                host.PopulateSourceVariables();
+            }
+            var resolved = SourceResourcePlannerHook.Execute(plan, execution, selection.Start, selection.End, selection.Resource);
+            // Every stored answer must have been consumed by a question; leftover answers mean the
+            // callback now asks fewer questions than when the answers were given, so the run is
+            // rejected rather than applied with stale input.
+            if (observedQuestions.Count != answers.Count)
+            {
+                throw new ApiException(409, "resource_planner_input_changed", "Callback nie wykorzystał wcześniej udzielonych odpowiedzi. Uruchom go ponownie.", null);
+            }
+            return new SourceResourcePlannerHookResult(resolved, execution.Messages.ToArray());
+        }
+    }
 }

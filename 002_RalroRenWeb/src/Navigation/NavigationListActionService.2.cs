@@ -95,7 +95,7 @@ public sealed partial class NavigationListActionService
             || !list.Supported || list.NavigateOnly || list.Table is null || list.SourceProjection?.NativeIdentity is not null)
             throw new ApiException(422, "attachment_archive_list", "Ta lista nie udostępnia pobierania załączników według klucza rekordu.");
         var status = await database.GetStatusAsync(ct);
-        var selectionLicense = await license.StatusAsync(ct);
+        var selectionLicense = await licenses.StatusAsync(ct);
         // The licence and program access are checked before any attachment query runs.
         SourceFormProgramAccess.Require(configuration, programs, selectionLicense, module, list.Table);
         return await database.NavigationAttachmentSelectionAsync(
@@ -114,7 +114,7 @@ public sealed partial class NavigationListActionService
         // The request is validated before any catalog, licence or database work.
         NavigationCsv.Validate(request);
         var definition = catalog.Get(module, menu, item);
-        var launchLicense = await license.StatusAsync(ct);
+        var launchLicense = await licenses.StatusAsync(ct);
         programs?.RequireBookmark(definition.Bookmark, launchLicense);
         if (!definition.Supported || definition.Table is null)
         {
@@ -322,7 +322,7 @@ public sealed partial class NavigationListActionService
         AddressPrintLayout? appliedLayout = null;
         await database.LabelReadAsync(list, action, request.SelectedIds, sourceRows, request.Panels, scope, async (connection, transaction, info, current, token) =>
         {
-            var launchLicense = await license.StatusAsync(token);
+            var launchLicense = await licenses.StatusAsync(token);
             SourceFormProgramAccess.Require(configuration, programs, launchLicense, module, list.Table!);
             var context = new PascalExecutionContext(new(), "0", list.Table, "List")
             {
@@ -360,7 +360,7 @@ public sealed partial class NavigationListActionService
             foreach (var values in ReadEnvelopeRows(sql, envelope, list.Table!, request.SelectedIds))
             {
                 var rowContext = new PascalExecutionContext(values, "0", list.Table, "List");
-                var result = SourceObjectCommands.Envelope(envelope.Template, [], rowContext, request.Format, request.Country, request.Marking, request.Sender);
+                var result = SourceObjectCommands.Envelope(envelope.Template, new Dictionary<string, string>(), rowContext, request.Format, request.Country, request.Marking, request.Sender);
                 // The first row's document supplies the head and style for the whole printout.
                 // Only each row's body content is appended.
                 style ??= result.Item1;
@@ -383,6 +383,6 @@ public sealed partial class NavigationListActionService
         // A printer stored with the applied layout becomes the job's preferred printer.
         if (document2 is not null && appliedLayout is not null)
             jobs.SetPreferredPrinter(document2.JobId, appliedLayout.PrinterName);
-        return new(false, document2) { Design = design };
+        return new(false, document2, []) { Design = design };
     }
 }

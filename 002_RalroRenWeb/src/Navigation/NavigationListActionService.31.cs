@@ -24,7 +24,7 @@ public sealed partial class NavigationListActionService
         string menu, string item, PrintJobStore jobs, CancellationToken ct)
     {
         ValidateLabels(request); var sourceRows = request.SourceRows == null ? null : SourceListRow.Copy(request.SourceRows, request.SelectedIds, 200);
-        var list = _lists.GetCurrent(module, menu, item);
+        var list = catalog.GetCurrent(module, menu, item);
         var action = list.ContextMenu.SingleOrDefault(x => x.LabelBranch && x.Visible)
             ?? throw new ApiException(404, "labels_missing", "Lista nie definiuje wydruku etykiet.");
         if (action.LabelSourcePreview && (request.Design || request.Layout != null))
@@ -32,10 +32,10 @@ public sealed partial class NavigationListActionService
                 "Źródłowy skrypt przygotowuje własny wydruk etykiet. Otwórz jego podgląd z menu listy.");
         if (!list.Supported || list.Table == null || list.NavigateOnly)
             throw new ApiException(422, "labels_list", list.UnsupportedReason ?? "Wybierz obsługiwaną listę.");
-        var scope = FormSessionScope.From(await _source.GetStatusAsync(ct), module, $"{menu}/{item}", "List");
+        var scope = FormSessionScope.From(await database.GetStatusAsync(ct), module, $"{menu}/{item}", "List");
         SourcePrintHost? print = null;
         PrintJobDefinition? appliedLayout = null;
-        var result = await _source.LabelReadAsync(list, action, request.SelectedIds, sourceRows, request.Panels, scope, (c, t, _, actor, _) =>
+        var result = await database.LabelReadAsync(list, action, request.SelectedIds, sourceRows, request.Panels, scope, (c, t, _, actor, _) =>
         {
             var schema = list.LabelSourcePreview ? DelphiPascalScriptCatalog.EffectiveSchema(list.LabelSourceScript) : null;
             string? table = null;
@@ -153,11 +153,11 @@ public sealed partial class NavigationListActionService
         SourceThreadListWindow? window, NavigationContextRequest request, FormSessionScope scope,
         CancellationToken ct)
     {
-        if (_googleContacts == null) throw GoogleContactsListHost.Invalid();
+        if (googleContacts == null) throw GoogleContactsListHost.Invalid();
         // Either the caller or the thread window can cancel the sync. Without a window, source
         // continuation cancellation is used instead.
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, window?.Collector.Cancellation
-            ?? _source.SourceContinuationCancellation);
+            ?? database.SourceContinuationCancellation);
         var operationCt = cancellation.Token;
         Pending? confirmed = null;
         if (request.InputToken is string token)
@@ -174,10 +174,10 @@ public sealed partial class NavigationListActionService
             { Cancelled = true };
         }
         else if (request.Answer != null) throw InvalidConfirmation();
-        var license = await _licenses.StatusAsync(operationCt);
-        SourceFormProgramAccess.Require(_scripts, _sourceForms, license, list.Module, [list.Table!]);
+        var license = await licenses.StatusAsync(operationCt);
+        SourceFormProgramAccess.Require(configuration, programs, license, list.Module, [list.Table!]);
         var source = list.ListScripts[0];
-        PascalPreparedScript prepareScript() => _sourceControls.Prepare(source);
+        PascalPreparedScript prepareScript() => startup.PrepareList(source.Module, source.File);
         var plan = prepareScript();
         if (!plan.Analysis.IsSupported) throw new PascalRuntimeException(plan.Analysis.Diagnostics);
         // The script hashes must match those recorded when confirmation was requested, so a script
@@ -185,7 +185,7 @@ public sealed partial class NavigationListActionService
         RequireConfirmationSources(confirmed, plan.SourceHashes);
         // This probes the sync table for the profile before anything is issued, so a missing table
         // fails before the user is asked to confirm.
-        await _source.AdministrationQueryAsync(null, async (c, t, _, _) =>
+        await database.AdministrationQueryAsync(null, async (c, t, _, _) =>
         {
             await using var query = c.CreateCommand();
             query.Transaction = t;
@@ -206,7 +206,7 @@ public sealed partial class NavigationListActionService
         // The command input is cleared before the run and is also passed as a callback, so it is
         // cleared whether or not the run gets that far.
         confirmed.ClearCommandInput();
-        var result = await _googleContacts.RunAsync(scope, operationCt, confirmed.ClearCommandInput);
+        var result = await googleContacts.RunAsync(scope, operationCt, confirmed.ClearCommandInput);
         // The result is only marked as changed when records were added or updated locally.
         // Exported or confirmed contacts alone do not count as a change.
         return new(true, result.Added + result.Updated > 0,
@@ -218,7 +218,7 @@ public sealed partial class NavigationListActionService
         Pending pending, IReadOnlyList<string> arguments,
         SourceRuntimeBuffers? initialBuffers, CancellationToken ct)
     {
-        if (_databases == null) throw new ApiException(422,"list_dialog_host","Okno listy wymaga hosta formularzy.");
+        if (forms == null) throw new ApiException(422,"list_dialog_host","Okno listy wymaga hosta formularzy.");
         // Each pending flow may hold at most 8 dialogs, and a shared semaphore takes a slot
         // without waiting. Either limit being reached returns 429.
         if (pending.Dialogs.Count >= 8 || !_recordDialogSlots.Wait(0)) throw new ApiException(
@@ -228,11 +228,11 @@ public sealed partial class NavigationListActionService
         try
         {
             pending.Flow?.Context.Cancellation.ThrowIfCancellationRequested();
-            var operation = pending.Flow?.Context.Cancellation ?? _source.SourceContinuationCancellation;
+            var operation = pending.Flow?.Context.Cancellation ?? database.SourceContinuationCancellation;
             // Only the dk_zmiana_opiekun dialog gets a contract owner writer. Every other first
             // argument gets none.
             var contractWrite = arguments.FirstOrDefault() == "dk_zmiana_opiekun" ? ContractOwnerWrite(pending, operation) : null;
-            dialog = await _databases.OpenListRecordDialogAsync(pending.Scope, arguments, initialBuffers,
+            dialog = await forms.OpenListRecordDialogAsync(pending.Scope, arguments, initialBuffers,
                 ct,operation,contractWrite);
             // Cancellation is checked again after the dialog opens, so a flow cancelled while the
             // dialog was opening does not register it.
@@ -250,7 +250,7 @@ public sealed partial class NavigationListActionService
             // registered dialog keeps its slot until it closes.
             if (!inserted)
             {
-                if (dialog!=null) _databases.RevokeListRecordDialog(dialog.Token,dialog.Command);
+                if (dialog!=null) forms.RevokeListRecordDialog(dialog.Token,dialog.Command);
                 _recordDialogSlots.Release();
             }
         }

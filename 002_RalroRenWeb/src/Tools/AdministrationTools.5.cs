@@ -68,7 +68,7 @@ public sealed partial class AdministrationTools
                 if (rebuild?.MaintenanceSource is string source && rebuild.Table is string table)
                 {
                     await RequireCurrentMaintenanceTableSourceAsync(source, cancellation);
-                    await database.AuthorizeSchemaStepAsync(connection, info, configuration, cancellation, null, null, new { table });
+                    await database.AuthorizeSchemaStepAsync(connection, info, configuration, cancellation, null, null, [table]);
                 }
                 else
                     await database.AuthorizeSchemaStepAsync(connection, info, configuration, cancellation, null, null, null);

@@ -114,11 +114,11 @@ public sealed partial class AdministrationTools(
 		ModuleSchemaSynchronization.DefaultsResetTarget[] targets = await synchronization.ReadDefaultsResetTargetsAsync(
 			connection, transaction, info, source.Targets, ct);
 		// Only source pairs whose table resolved to a target are kept, so the scope check never
-		// asks about tables that will not be touched. Each pair adds both its module and its table
+		// asks about tables that will not be touched. Each pair adds both its owner and its table
 		// name.
 		string[] scopes = source.Targets
 			.Where(pair => targets.Any(target => target.Table == pair.Table))
-			.SelectMany(pair => new[] { pair.Module, pair.Table })
+			.SelectMany(pair => new[] { pair.Owner, pair.Table })
 			.Distinct(StringComparer.Ordinal).ToArray();
 		await database.RequireAdministrationPlanTablesAsync(connection, transaction, info, scopes, ct);
 		string[][] existing = new string[targets.Length][];
