@@ -42,6 +42,80 @@ public sealed partial class CampaignCommunications(DatabaseSession database,
         IReadOnlyList<string> Excluded,
         string SmsHash);
 
+    /// <summary>
+    /// The campaign as it will go out: the draft without the recipients on the blacklist, the
+    /// branded HTML, the mailbox account it is sent from and the fingerprint a confirmation token
+    /// binds. Mail always needs its account; SMS settings are read only when the plan must be
+    /// sendable, and their hash joins the fingerprint.
+    /// </summary>
+    private async Task<Plan> ReadPlan(CampaignDraft request, CancellationToken ct, bool requireTransport = true)
+    {
+        if (request is null || string.IsNullOrEmpty(request.Scope)) throw new ApiException(409, "workspace_changed", "Otwórz okno ponownie.");
+        (string scope, CampaignBrand brand, string binding) = await database.CampaignIdentityAsync(configuration, request.Scope, ct);
+        bool mail = request.Kind is "mail" or "mailing";
+        MailAccountView? account = null;
+        if (mail)
+            account = (await store.ListAsync(ct)).FirstOrDefault(a => a.Id == request.AccountId)
+                ?? throw new ApiException(422, "campaign_account", "Wybierz konto poczty, z którego wyjdzie kampania.");
+        AddonDraftRequest Draft(string recipients) => new(account?.Email ?? "", recipients, mail ? request.Subject : "", request.Body);
+        AddonDraftPreview draft = AddonDrafts.Preview(request.Kind, Draft(request.Recipients));
+        // Blacklisted addresses are left out of the send and listed for the preview.
+        IReadOnlyList<string> excluded = await database.CampaignBlacklistAsync(configuration, scope, draft.Recipients, ct);
+        if (excluded.Count > 0)
+        {
+            var blocked = excluded.ToHashSet(StringComparer.OrdinalIgnoreCase);
+            draft = AddonDrafts.Preview(request.Kind, Draft(string.Join('\n', draft.Recipients.Where(r => !blocked.Contains(r)))));
+        }
+        string html = mail ? CampaignContent.Render(request.Template, request.Html, request.Subject, brand) : "";
+        string smsHash = !mail && requireTransport
+            ? SmsHash((await database.OutboundPlanAsync(configuration, scope, request.Kind, 0, draft, ct)).Sms)
+            : "";
+        string fingerprint = OutboundJournal.Fingerprint(new
+        {
+            request.Kind, account = account?.Id, account?.Revision, draft.Sender, draft.Subject, draft.Body, draft.Recipients,
+            html, request.DelaySeconds, request.DailyLimit, files = request.Files, smsHash
+        });
+        return new(draft, html, account, fingerprint, binding, excluded, smsHash);
+    }
+
+    /// <summary>
+    /// Sends a prepared campaign, recipient by recipient, through the journal its token opened;
+    /// a later call with the same token resumes where it stopped. Mail goes out from the chosen
+    /// mailbox with a request id per recipient, so a retry is never delivered twice; SMS settings
+    /// are read again for each message and must be the ones the plan was confirmed with.
+    /// </summary>
+    public async Task<OutboundReceipt> SendAsync(CampaignSend request, CancellationToken ct)
+    {
+        Plan plan = await ReadPlan(request.Draft, ct);
+        AddonDraftPreview draft = plan.Draft;
+        bool mail = plan.Account is not null;
+        OutboundReceipt receipt = await journal.Send(request.Token, plan.Binding, plan.Fingerprint,
+            async (index, beforeTransmit, token) =>
+            {
+                if (index > 0 && request.Draft.DelaySeconds > 0) await Task.Delay(TimeSpan.FromSeconds(request.Draft.DelaySeconds), token);
+                if (mail)
+                {
+                    Guid requestId = new(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(request.Token + "\n" + index))[..16]);
+                    MailDelivery delivery = await client.SendCampaignAsync(plan.Account!.Id, new MailDraft(requestId, plan.Account.Revision,
+                        draft.Recipients[index], "", "", draft.Subject, draft.Body, "", request.Draft.Files ?? [], plan.Html), beforeTransmit, token);
+                    // A message whose copy could not be kept in the Sent folder carries the copy
+                    // marker, which the journal counts against the day's limit.
+                    return delivery.Warning.Length == 0 ? delivery.MessageId : delivery.MessageId + "\tmail_sent_copy";
+                }
+                OutboundSms sms = (await database.OutboundPlanAsync(configuration, request.Draft.Scope, request.Draft.Kind, 0, draft, token)).Sms;
+                if (SmsHash(sms) != plan.SmsHash)
+                    throw new ApiException(409, "delivery_changed", "Konfiguracja wysyłki zmieniła się. Przygotuj podgląd ponownie.");
+                return await smsTransport.SmsAsync(sms, draft, draft.Recipients[index], beforeTransmit, token);
+            },
+            (index, sent, token) => mail ? Task.CompletedTask
+                : database.RecordOutboundAsync(configuration, request.Draft.Scope, request.Draft.Kind, 0, draft, index, request.Token, sent, token),
+            ct, dailyLimit: request.Draft.DailyLimit);
+        // The saved campaign keeps its progress, so the list shows how many recipients got it.
+        if (request.CampaignId is Guid id)
+            await saved.Save(plan.Binding, new(id, request.Draft, request.Token, DateTimeOffset.UtcNow, receipt.Sent, receipt.Total), ct);
+        return receipt;
+    }
+
     /// Exact companion preview and confirmation-bound outbound preparation.
     public async Task<CampaignPreview> PreviewAsync(CampaignDraft request, CancellationToken ct)
     {
