@@ -154,7 +154,7 @@ public static class NavigationEndpoints
                 new Dictionary<string, string>(),
                 ct,
                 selected);
-            return Results.Json(new { fields = result.Fields, warning = result.Warning });
+            return Results.Json(new { fields = result.First, warning = result.Message });
         });
         app.MapGet("/api/navigation/{module}/{menu}/{item}/plugin-text/{plugin}/options", async (
             string module,
@@ -731,8 +731,9 @@ public static class NavigationEndpoints
             DatabaseSession database,
             CancellationToken ct) =>
         {
-            // With no paging values, the first 50 rows are returned, starting from offset 0.
-            var preview = await database.PreviewAsync(table, limit ?? 50, offset ?? 0, ct);
+            // With no paging values, the first 50 rows are returned, starting from offset 0, in
+            // table order.
+            var preview = await database.PreviewAsync(table, limit ?? 50, offset ?? 0, null, false);
             return Results.Json(preview);
         });
 

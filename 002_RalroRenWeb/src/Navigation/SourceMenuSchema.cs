@@ -61,6 +61,7 @@ internal sealed class SourceMenuSchema
         var request = _ready ?? throw new ApiException(409, "menu_schema_expired", "Brak zatwierdzonego planu migracji.");
         try
         {
+        // The repair opens its own transactions, so the call itself runs without one.
         await database.MutateAsync(configuration, async (c, _, info, token) =>
         {
             var result = await SourceHistoricalColumnRepair.ApplyAsync(c, info, request.Table, request.Columns, async cancel =>
@@ -82,7 +83,7 @@ internal sealed class SourceMenuSchema
                 finally { await tx.DisposeAsync(); }
             }, token);
             return result;
-        }, ct: ct);
+        }, false, ct);
         }
         catch (Exception failure) when (failure is not OperationCanceledException)
         {

@@ -11,6 +11,22 @@ internal sealed record SourceReferenceListEntry(IReadOnlyDictionary<string, stri
     /// not matter.
     /// </summary>
     internal bool Same(SourceReferenceListEntry? other) => other is not null && Sources.Count == other.Sources.Count && Sources.All(p => other.Sources.GetValueOrDefault(p.Key) == p.Value);
+
+    /// <summary>
+    /// A list action whose handler reaches ImportujKursy on any branch works on the reference list
+    /// itself: its entry holds the hashes of the script sources, so a later check can tell whether
+    /// they changed. Any other handler, or a list without exactly one script, gives null.
+    /// </summary>
+    internal static SourceReferenceListEntry? Resolve(NavigationItem definition, NavigationContextAction action, Modules.ModuleStartupRuntime startup)
+    {
+        if (definition.ListScripts.Count != 1 || action.Handler.Length == 0) return null;
+        var source = definition.ListScripts[0];
+        var script = startup.PrepareList(source.Module, source.File, action.Handler);
+        if (!script.Analysis.IsSupported) throw new PascalRuntimeException(script.Analysis.Diagnostics);
+        return script.InspectAllBranchNativeCalls(action.Handler).Any(call => call.Name.Equals("ImportujKursy", StringComparison.OrdinalIgnoreCase))
+            ? new(script.SourceHashes)
+            : null;
+    }
 }
 
 internal sealed record SourceReferenceListWork(string Scope, string Token);

@@ -96,7 +96,9 @@ public sealed class HelpService(UtilityRuntime runtime, IConfiguration? configur
     {
         var now = DateTimeOffset.UtcNow;
         var logs = runtime.SupportLogs(now);
-        var fiscal = fiscalLogs?.SupportEntries(now) ?? Array.Empty<DeveloperLogEntry>();
+        // The fiscal entries of the last 24 hours, as the scope line says; at most 475 of them, the
+        // same cap as the developer log snapshot.
+        var fiscal = fiscalLogs?.SupportEntries(now, 86_400_000, 475, DateTimeOffset.MinValue) ?? Array.Empty<DeveloperLogEntry>();
         // The fiscal scope line is listed only when fiscal entries exist, so the stated scope
         // matches the content.
         var scope = fiscal.Length == 0 ? ReportScope : [.. ReportScope, FiscalScope];

@@ -49,7 +49,7 @@ public sealed class MenuPanelPreferences
         }
         return this.database.AdministrationQueryAsync(request.ConnectionId,
             async (_, _, info, token) => await ReadOrSave(info, request.Hidden, token),
-            ct, serializeWrite: false);
+            ct);
     }
 
     public Task<MenuPanelState> SaveOrderAsync(MenuOrderRequest request, CancellationToken ct)
