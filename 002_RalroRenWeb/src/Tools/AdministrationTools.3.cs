@@ -9,6 +9,15 @@ public sealed partial class AdministrationTools
     private sealed partial record ForeignKeyColumn
     {
         /// <summary>
+        /// One table of the warehouse relation as the catalog shows it: its engine and table type,
+        /// and the type of its key column (empty when the column is missing).
+        /// </summary>
+        public required string Table { get; init; }
+        public required string Engine { get; init; }
+        public required string Type { get; init; }
+        public required string ColumnType { get; init; }
+
+        /// <summary>
         /// Hand-written deconstructor so the record can be unpacked positionally into four values,
         /// in the order table, engine, type, column type.
         /// </summary>
