@@ -255,7 +255,7 @@ public sealed partial class NavigationListActionService
         var definition = catalog.GetCurrent(module, menu, item);
         if (!NavigationCatalog.SameSource(definition, review.List)
             || !ReferenceEquals(review.Window, await database.SourceListWindowAsync(
-                    definition, window, ct: ct)))
+                    definition, window, null, false, ct)))
             throw PhotoListExpired();
         return ticket;
     }

@@ -321,8 +321,8 @@ public sealed partial class NavigationListActionService
     {
         // Exactly one list script with no lifecycle diagnostics is required; zero or several
         // scripts are rejected as ambiguous.
-        if (definition.ListLifecycleDiagnostics.Count != 0 || definition.ListScripts.Count != 1) throw new PascalRuntimeException(new([
-            new("list_script_unsupported", "Lista nie zawiera jednoznacznego źródła Pascala.", 0, 0)]));
+        if (definition.ListLifecycleDiagnostics.Count != 0 || definition.ListScripts.Count != 1) throw new PascalRuntimeException([
+            new PascalDiagnostic("list_script_unsupported", "Lista nie zawiera jednoznacznego źródła Pascala.", 0, 0)]);
         var script = definition.ListScripts[0];
         // Both the configured program modules and the licence must allow the script's module. A
         // missing licence gate allows it.
