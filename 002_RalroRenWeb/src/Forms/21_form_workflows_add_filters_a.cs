@@ -4,7 +4,7 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Navigation;
 namespace RalroRen.Web.Forms;
 
-internal sealed record SourceChildLookupStep(LegacyFieldChoice? Constant, LegacyFieldOptionsDefinition? Dictionary, string? Diagnostic = null);
+internal sealed record SourceChildLookupStep(LegacyFieldChoice? Constant, LegacyFieldOptionsDefinition? Dictionary = null, string? Diagnostic = null);
 internal static class SourceChildLookupPlans
 {
     static bool Users(string name,string editor)=>editor is "usersname" or "username" or "add_idusers" or "modyf_idusers" || new[]{"add_id_users","modyf_id_users","id_opiekun"}.Contains(name.Split('.').Last());

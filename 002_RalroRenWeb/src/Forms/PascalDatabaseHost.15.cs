@@ -74,6 +74,6 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         var query = SourceVatQueries.Create(name, args, ProgramInfo.Program?.Series ?? _moduleLicense?.Series ?? 0);
         // The shared position counter is incremented per call so each lookup gets its own slot in
         // the HTTP effect sequence.
-        return await SourceVatQueries.Read(Http, HttpEffects, _runtimeState.SourceHttpPosition++, query, _cancellationToken);
+        return await SourceVatQueries.Read(Http, HttpEffects, context.SourceHttpPosition++, query, cancellationToken);
     }
 }

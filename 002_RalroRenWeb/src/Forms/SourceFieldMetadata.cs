@@ -79,7 +79,7 @@ public static class SourceFieldMetadata
                 throw PascalDatabaseHost.Failure("GetFieldInfo: metadane pola przekraczają limit.");
             foreach (var attribute in attributes)
             {
-                result.InvokeMember("Add", attribute.Name.LocalName + "=" + attribute.Value.Trim());
+                result.InvokeMember("Add", [attribute.Name.LocalName + "=" + attribute.Value.Trim()]);
             }
             return result;
         }

@@ -53,7 +53,7 @@ internal static class SourceSerialInfo
         var result = new PascalStringList();
         foreach ((string key, string value) in values)
         {
-            result.InvokeMember("Add", key + "=" + value);
+            result.InvokeMember("Add", [key + "=" + value]);
         }
 
         return result;

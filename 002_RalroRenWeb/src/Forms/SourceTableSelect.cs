@@ -26,7 +26,8 @@ public static class SourceTableSelect
    {
     // An explicit onselect script wins; without one, select is supported only when the target is a
     // valid identifier, and the generated callback is "ftbl" plus the target plus "_Select".
-    var select=(table.QueryAttributes.GetValueOrDefault("onselect")??"").Trim(),supported=select.Length==0
+    var select=(table.QueryAttributes.GetValueOrDefault("onselect")??"").Trim();
+    var supported=select.Length==0
      &&FormCatalog.ValidIdentifier(target)||SourceWdbTableSelect.Read(select)?.Matches(table)==true;
     yield return Action("select","Wybierz",select.Length==0&&supported?"ftbl"+target+"_Select":select,supported);
    }
