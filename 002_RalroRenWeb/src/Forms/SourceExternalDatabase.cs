@@ -222,6 +222,23 @@ internal sealed partial class SourceExternalDatabase(RelationalReadSource source
         { Protocol = "Access" };
     }
 
+    /// <summary>
+    /// A local SQLite file named by its full path; the login fields are kept, since the approved
+    /// profile of the file is matched on them.
+    /// </summary>
+    private static DbConnectionRequest SqliteRequest(string[] fields, MySqlTlsFiles? tls)
+    {
+        string host = ConnectionHost(fields[1]);
+        bool local = host.Length == 0 || IPAddress.TryParse(host, out IPAddress? address)
+            && IPAddress.IsLoopback(address);
+        string database = fields[3];
+        if (!local || fields[2].Trim() is not ("" or "0") || tls is not null ||
+            database.Length is 0 or > 1000 || !Path.IsPathFullyQualified(database))
+            throw new ApiException(422, "source_sqlite_arguments",
+                "SQLite wymaga pełnej ścieżki lokalnego pliku bazy, bez zdalnego adresu, portu i TLS.");
+        return new(host, 0, database, fields[4], fields[5], "None") { Protocol = "SQLite" };
+    }
+
     private static DbConnectionRequest FirebirdRequest(string[] fields, MySqlTlsFiles? tls)
     {
         string host = ConnectionHost(fields[1]);

@@ -49,7 +49,7 @@ internal sealed class SourceHttpClient
             int count = (int)((decimal)header.GetMember("Count")!); if (count > 100) throw Failure("headers", "HTTP przekracza limit 100 nagłówków.");
             for (int i = 0; i < count; i++)
             {
-                string line = PascalDatabaseHost.Text(header.GetIndex(new NamedCall<object>((decimal)i)));
+                string line = PascalDatabaseHost.Text(header.GetIndex([(decimal)i]));
                 // The name ends at whichever of '=' or ':' comes first. "a:b=c" gives name "a" and
                 // value "b=c", and a line starting with a separator is rejected.
                 int split = line.IndexOf('='); int colon = line.IndexOf(':'); if (colon >= 0 && (split < 0 || colon < split)) split = colon;

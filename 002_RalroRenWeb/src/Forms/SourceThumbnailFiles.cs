@@ -265,6 +265,10 @@ internal static partial class SourceThumbnailFiles
         /// </summary>
         private static bool ValidName(string name) => name.Length is > 4 and <= 200 && name.EndsWith(".jpg", StringComparison.Ordinal) && name[..^4].All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
         private static void ValidateName(string name) { if (!ValidName(name)) throw new ApiException(422, "source_thumbnail_name", "Nieprawidłowa nazwa tymczasowego JPEG."); }
+        /// <summary>
+        /// Only a whole JPEG is stored: it starts with the SOI marker and ends with the EOI marker.
+        /// </summary>
+        private static void ValidateJpeg(byte[] bytes) { if (bytes is not [0xFF, 0xD8, 0xFF, .., 0xFF, 0xD9]) throw new ApiException(422, "source_thumbnail_format", "Plik nie jest kompletnym obrazem JPEG."); }
         private static ApiException Capacity() => new(429, "source_thumbnail_capacity", "Przekroczono limit tymczasowych zdjęć JPEG. Wykorzystaj lub usuń wcześniejsze pliki i ponów operację.");
     }
 }
