@@ -19,10 +19,9 @@ sealed record FormRepeatAddOpen(FormNavigationOrigin Origin,IReadOnlyDictionary<
   // not reach the seed; null gives an empty map.
   var values=new ReadOnlyDictionary<string,string>(new Dictionary<string,string>(defaults??
    new Dictionary<string,string>(),StringComparer.OrdinalIgnoreCase));
-  var copiedCalendar=calendar is null?null:calendar with{}; if(copiedCalendar is not null){
-   // Zero ids and cleared expected times make the copied calendar binding describe a new event,
-   // not the captured one.
-   copiedCalendar.RecordId="0"; copiedCalendar.EventId="0"; copiedCalendar.ExpectedStart=null; copiedCalendar.ExpectedEnd=null;}
+  // Zero ids and cleared expected times make the copied calendar binding describe a new event,
+  // not the captured one.
+  var copiedCalendar=calendar is null?null:calendar with{RecordId="0",EventId="0",ExpectedStart=null,ExpectedEnd=null};
   // The resource-planner binding is copied with a zero record id and no operation token, and is
   // marked as a repeat.
   return new FormRepeatAddOpen(copiedOrigin,values,copiedCalendar,virtualDialog){ResourcePlanner=resourcePlanner is null?null:resourcePlanner with{RecordId="0",OperationToken=null,Repeat=true}};}

@@ -136,16 +136,18 @@ public sealed class LegacyFormLayoutService
             PrintTemplates = LegacyFormPrintTemplates.Resolve(layout, license, permissions)
         };
         var optionsButton = layout.OptionsButton;
-        resolved.OptionsButton = optionsButton is null ? null : optionsButton with { Hidden = Hidden(optionsButton.Hidden, optionsButton.Conditions) || optionsButton.Conditions.Any(condition => !Known(condition)) };
-        resolved.StandardButtons = [.. layout.StandardButtons.Select(button =>
+        return resolved with
         {
-            var hidden = Hidden(button.Hidden, button.Conditions)
-                || permissions.UserStatus == 9 && button.Name is "save" or "delete" or "print";
-            return button with
+            OptionsButton = optionsButton is null ? null : optionsButton with { Hidden = Hidden(optionsButton.Hidden, optionsButton.Conditions) || optionsButton.Conditions.Any(condition => !Known(condition)) },
+            StandardButtons = [.. layout.StandardButtons.Select(button =>
             {
-                Hidden = hidden || button.Conditions.Any(condition => !Known(condition))
-            };
-        })];
-        return resolved;
+                var hidden = Hidden(button.Hidden, button.Conditions)
+                    || permissions.UserStatus == 9 && button.Name is "save" or "delete" or "print";
+                return button with
+                {
+                    Hidden = hidden || button.Conditions.Any(condition => !Known(condition))
+                };
+            })]
+        };
     }
 }
