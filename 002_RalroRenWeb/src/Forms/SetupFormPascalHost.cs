@@ -201,6 +201,5 @@ public sealed class SetupFormPascalHost : IPascalHost, IPascalAsyncHost
     }
 
     static PascalRuntimeException Failure(string detail) => new([new PascalDiagnostic(
-        "unsupported_setup_host", "Nieobsługiwany efekt konfiguracji: " + detail, 0, 0,
-        component: "setup")], null);
+        "unsupported_setup_host", "Nieobsługiwany efekt konfiguracji: " + detail)], null);
 }

@@ -97,8 +97,7 @@ internal sealed record SourceContactSave(
                 .SequenceEqual(new[] { "string", "string", "boolean", "string" }) ? null :
             new FormLifecycleEvent(
                 new[] { new FormPreparedScript(signature.UnitName, shared) },
-                new[] { Helper }, Prefix, Link, false,
-                "forcesave") { ContactSave = this };
+                new[] { Helper }, new object?[] { Prefix, Link, false, "forcesave" }) { ContactSave = this };
 
     internal static void RequireInsert(string sql)
     {

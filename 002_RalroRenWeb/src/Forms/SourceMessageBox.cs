@@ -30,6 +30,22 @@ internal static class SourceMessageBox {
     };
 
     /// <summary>
+    /// The flags of MyMessageBox(text, caption, flags): a whole number whose button part is OK,
+    /// OK/Cancel or Yes/No and whose icon part is none or one of the four icons; any other bit is
+    /// refused.
+    /// </summary>
+    internal static int Flags(IReadOnlyList<object?> arguments) {
+        if (arguments.Count != 3) throw Invalid();
+        decimal value;
+        try { value = Convert.ToDecimal(arguments[2], System.Globalization.CultureInfo.InvariantCulture); }
+        catch (Exception error) when (error is FormatException or InvalidCastException or OverflowException) { throw Invalid(); }
+        if (value != decimal.Truncate(value) || value is < 0 or > 0x7F) throw Invalid();
+        var flags = (int)value;
+        if ((flags & 15) is not (0 or 1 or 4) || (flags & 0x70) is not (0 or 16 or 32 or 48 or 64)) throw Invalid();
+        return flags;
+    }
+
+    /// <summary>
     /// Builds the 422 response with code "message_box_flags" raised for flag combinations outside
     /// the supported buttons and icons.
     /// </summary>
