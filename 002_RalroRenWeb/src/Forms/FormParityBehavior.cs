@@ -86,7 +86,7 @@ internal static class SourceChildLabels
         }
         // The key is swapped for the one allowed parameter before validation; for FieldId "id",
         // "WHERE x = :id:" becomes "WHERE x = @labelKey".
-        return SourceSummarySql.Validate(effective.Replace(key, Parameter, StringComparison.OrdinalIgnoreCase), new(StringComparer.Ordinal) { Parameter }, null, true, false);
+        return SourceSummarySql.Validate(effective.Replace(key, Parameter, StringComparison.OrdinalIgnoreCase), new HashSet<string>(StringComparer.Ordinal) { Parameter }, null, true, false);
     }
 }
 

@@ -60,7 +60,7 @@ internal sealed class SourceGsImport(
             throw new ApiException(404, "gs_source_missing", "Ta funkcja jest już niedostępna.") { IsUserNotice = true };
         }
         var prepared = runtime.Prepare(path, [hook]).ForHostCapabilities(Capabilities);
-        var execution = new PascalExecutionContext(new(), "", "", "gs-import") { Cancellation = ct };
+        var execution = new PascalExecutionContext(new Dictionary<string, string>(), "", "", "gs-import") { Cancellation = ct };
         // Only voucher mode lets SelectFile answer, and it returns the single uploaded file under
         // the selection root, e.g. GS:\dok.txt.
         var host = new SourceGsImport(files, mode is "voucher", execution);

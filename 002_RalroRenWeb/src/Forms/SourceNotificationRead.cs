@@ -12,7 +12,7 @@ internal sealed class SourceNotificationRead : IPascalHost
     private static readonly PascalHostCapabilities Capabilities = new()
     {
         InstructionLimit = 1000,
-        Functions = new(StringComparer.OrdinalIgnoreCase)
+        Functions = new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase)
         {
             ["BinDB.ExecSQL"] = new("void", 1, 1, Database: true),
             ["NotificationsRefresh"] = new("string", 0, 0, Database: true),

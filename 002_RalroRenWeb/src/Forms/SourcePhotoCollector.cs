@@ -126,13 +126,13 @@ internal sealed class SourcePhotoCollector(string table, string owner, Func<IRea
     }
     internal static readonly PascalHostCapabilities Capabilities = new()
     {
-        Functions = new(StringComparer.OrdinalIgnoreCase)
+        Functions = new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase)
         {
             ["CloudMultiAddPhotoRecord"] = new("void", 2, 3, true), ["GetFormID"] = new("integer", 0, 0, true),
             ["SetGetFormChange"] = new("void", 1, 1, true), ["CloudInfo"] = new("string", 1, 1, true),
             ["Lang"] = new("string", 2, 2, true), ["LangParam"] = new("string", 2, 2, true),
             ["GetSymbolNext"] = new("string", 1, 3, true), ["LangJSONValue"] = new("string", 1, 1, true)
         },
-        Globals = new(StringComparer.OrdinalIgnoreCase) { ["ActiveHomeTableName"] = "string" }
+        Globals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["ActiveHomeTableName"] = "string" }
     };
 }

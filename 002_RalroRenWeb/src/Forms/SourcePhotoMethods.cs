@@ -147,7 +147,7 @@ internal static class SourcePhotoMethods
         {
             Functions = imported.Functions.Where(pair => allowed.Contains(pair.Key)).ToDictionary(),
             Objects = objects,
-            Globals = new(StringComparer.OrdinalIgnoreCase) { ["BinDB"] = "TDatabase" },
+            Globals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["BinDB"] = "TDatabase" },
             ValueTypeAliases = PascalNativeTypes.ValueAliases,
             UseOleVariantOperators = true,
             UseNativeNilConversions = true,

@@ -82,7 +82,7 @@ internal sealed class SourcePluginExportOptions(IReadOnlyList<string[]> users, s
     {
         PascalPreparedScript prepared = runtime.WithHostCapabilities(
             smsPath == null ? ContactCapabilities : SmsCapabilities).Prepare(script, [Hook]);
-        PascalExecutionContext context = new([], "0", "dk_firmy", "Export")
+        PascalExecutionContext context = new(new Dictionary<string, string>(), "0", "dk_firmy", "Export")
         {
             Host = this,
             Cancellation = ct

@@ -81,7 +81,7 @@ internal sealed record SourceRecordXmlExport(
         SourceSummarySql query;
         try
         {
-            query = SourceSummarySql.Validate(sql, [RecordParameter], null, false, false);
+            query = SourceSummarySql.Validate(sql, new HashSet<string> { RecordParameter }, null, false, false);
         }
         catch (Database.ApiException exception)
         {
