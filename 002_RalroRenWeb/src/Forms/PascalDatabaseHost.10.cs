@@ -310,6 +310,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// the map throws KeyNotFoundException instead of keeping the DateTime.
     /// </summary>
     private static object ColumnDateValue(string column, DateTime value, ref ColumnScope scope) => scope.columns[column].Contains("int", StringComparison.OrdinalIgnoreCase) ? new DateTimeOffset(value).ToUnixTimeSeconds() : value;
+    /// <summary>
+    /// A date for a column of the table: a column whose type contains "int" (a Unix time column)
+    /// receives Unix seconds, any other column, or one the table lacks, the DateTime.
+    /// </summary>
+    private static object TableValue(IReadOnlyDictionary<string, string> columns, string column, DateTime value) => columns.GetValueOrDefault(column, "").Contains("int", StringComparison.OrdinalIgnoreCase) ? new DateTimeOffset(value).ToUnixTimeSeconds() : value;
+
     // The captured state of the helpers above: the script's arguments, a variable read with its
     // fallback, the context that holds the first failures, and a table's header and column types.
     private struct ArgumentScope { public IReadOnlyList<object?> args; }

@@ -802,7 +802,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
     internal Func<string, (string, IReadOnlyList<(string Name, object? Value)>)>? OwnedQuerySource { get; set; }
 
-    internal PascalTableObject QueryParameters(string sql, int limit, int offset, IReadOnlyList<(string Name, object? Value)> parameters)
+    internal PascalTableObject QueryParameters(string sql, int limit, int offset, params IReadOnlyList<(string Name, object? Value)> parameters)
         => DatabaseOperation(() => QueryCore(sql, limit, offset, parameters.ToArray()));
 
     internal PascalTableObject QueryBinaryParameters(string sql, int limit, int offset, IReadOnlyList<(string Name, object? Value)> parameters)

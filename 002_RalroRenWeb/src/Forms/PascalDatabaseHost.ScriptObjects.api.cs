@@ -29,7 +29,7 @@ public sealed partial class PascalDatabaseHost
         RequireWrite();
         // NumberStyles.None rejects signs and spaces, so only a plain positive digit string passes
         // as the user id.
-        if (configurationProfile is not null || !long.TryParse(UserId, NumberStyles.None, CultureInfo.InvariantCulture, out var user)
+        if (setupAuthorization is not null || !long.TryParse(UserId, NumberStyles.None, CultureInfo.InvariantCulture, out var user)
             || user <= 0)
             throw Failure("SendMail wymaga zalogowanego użytkownika i transakcji biznesowej.");
         string Arg(int index)
@@ -50,8 +50,8 @@ public sealed partial class PascalDatabaseHost
             byte[]? bytes = null;
             // Bytes come only from current-operation exports or from the form's source-input area;
             // any other path yields null and is refused below.
-            if (SourceTextExports.Known(scriptContext, path))
-                bytes = SourceTextExports.Read(scriptContext, path);
+            if (SourceTextExports.Known(context, path))
+                bytes = SourceTextExports.Read(context, path);
             else if (normalized.StartsWith("source-input/", StringComparison.OrdinalIgnoreCase))
                 bytes = ReadInputFile?.Invoke(path);
             if (bytes is null)
@@ -98,7 +98,7 @@ public sealed partial class PascalDatabaseHost
         // explicit id that is missing is refused as 403 below.
         if (mailboxCursor.End && selectedMailbox == 0)
         {
-            scriptContext.Messages.Add(new PascalMessage("info", "SendMail: skonfiguruj dostępną skrzynkę, aby zakolejkować wiadomość."));
+            context.Messages.Add(new PascalMessage("info", "SendMail: skonfiguruj dostępną skrzynkę, aby zakolejkować wiadomość."));
             return "";
         }
         if (mailboxCursor.End || !_permissionCheck(6, "dk_mailbox", mailboxCursor.Cell(0)))
@@ -140,7 +140,7 @@ public sealed partial class PascalDatabaseHost
             var source = image.GetAttribute("src")!;
             // Images pointing elsewhere, such as external URLs, are left untouched and are not
             // embedded.
-            if (!SourceTextExports.Known(scriptContext, source)
+            if (!SourceTextExports.Known(context, source)
                 && !source.Replace('\\', '/').StartsWith("source-input/", StringComparison.OrdinalIgnoreCase)) continue;
             // The same source used several times is embedded once and shares one Content-ID.
             if (embedded.TryGetValue(source, out var contentId) is false)
@@ -223,7 +223,7 @@ public sealed partial class PascalDatabaseHost
     {
         if (arguments.Length < 2) throw Failure("SendMessage wymaga odbiorcy i treści; opcjonalnie tabeli, wariantu, ID oraz grupy.");
         RequireWrite();
-        if (configurationProfile is not null) throw Failure("Profil konfiguracji nie udostępnia wysyłania wiadomości.");
+        if (setupAuthorization is not null) throw Failure("Profil konfiguracji nie udostępnia wysyłania wiadomości.");
         if (!long.TryParse(UserId, NumberStyles.None, CultureInfo.InvariantCulture, out var sender) || sender <= 0)
             throw Failure("SendMessage wymaga zalogowanego nadawcy.");
         string Arg(int index)
@@ -232,8 +232,8 @@ public sealed partial class PascalDatabaseHost
         {
             const string notice = "Nie wysłano wiadomości komunikatora. Wybierz aktywnego odbiorcę i podaj treść.";
             // This is checked first so repeated failures in one script add the notice only once.
-            if (!scriptContext.Messages.Any(item => item.Kind == "error" && item.Text == notice))
-                scriptContext.Messages.Add(new PascalMessage("error", notice));
+            if (!context.Messages.Any(item => item.Kind == "error" && item.Text == notice))
+                context.Messages.Add(new PascalMessage("error", notice));
             return PascalNil.Instance;
         }
         if (!long.TryParse(Arg(0), NumberStyles.Integer, CultureInfo.InvariantCulture, out var recipient))
