@@ -800,16 +800,16 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         return DatabaseOperation(() => QueryCore(sql, limit, offset));
     }
 
-    internal Func<string, (string, IReadOnlyList<(string Name, object? Value)>)>? OwnedQuerySource { get; set; }
+    internal Func<string, (string Sql, IReadOnlyList<(string Name, object? Value)> Parameters)>? OwnedQuerySource { get; set; }
 
     internal PascalTableObject QueryParameters(string sql, int limit, int offset, params IReadOnlyList<(string Name, object? Value)> parameters)
         => DatabaseOperation(() => QueryCore(sql, limit, offset, parameters.ToArray()));
 
     internal PascalTableObject QueryBinaryParameters(string sql, int limit, int offset, IReadOnlyList<(string Name, object? Value)> parameters)
-      => DatabaseOperation(() => QueryCoreRead(sql, limit, offset, parameters.ToArray(), binary: true));
+      => DatabaseOperation(() => QueryCoreRead(sql, limit, offset, parameters.ToArray(), binaryOnly: true));
 
     internal void PopulateSourceVariables() => DatabaseOperation(() => { ReloadVariables(); return true; });
 
     private PascalTableObject QueryCore(string sql, int limit, int offset, params (string Name, object? Value)[] parameters)
-        => QueryCoreRead(sql, limit, offset, parameters, binary: false);
+        => QueryCoreRead(sql, limit, offset, parameters, binaryOnly: false);
 }

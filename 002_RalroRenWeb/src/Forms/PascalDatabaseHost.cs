@@ -52,7 +52,7 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
     SourceThreadCollector? _threadCollector;
     SourceHttpEffects _httpEffects = new();
     bool? _skipNativeValidation;
-    (string Subdocument, string Owner, long Relation)? _privateListDraft;
+    (string Table, string Field, long Value)? _privateListDraft;
     readonly HashSet<string> _sqlUserVariables = new(StringComparer.OrdinalIgnoreCase);
     string? _typedDraftState, _typedDraftOwner;
     long _typedDraftRelation;
