@@ -1,10 +1,12 @@
 using System.Data;
+using System.Data.Common;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Pascal;
 
 namespace RalroRen.Web.Forms;
@@ -389,129 +391,121 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         string text,
         SelectedReportOwner? selection) => DatabaseOperation(() =>
     {
-        // A table-add hook, when present, replaces the plain existence check.
-        if (RequireTableAdd is not null) RequireTableAdd(table);
-        else if (!TableExists(table))
-        {
-            throw new ApiException(422, "table_missing", "Nie istnieje tabela '" + table + "'.");
-        }
-        if (!long.TryParse(recordId, out var id) || id < 0)
-            throw Failure("Niepoprawne ID raportu.");
-        // Id 0 marks a general report: the NieDodajRaportu option can suppress it, and the text is
-        // prefixed with the timestamp.
-        if (id == 0)
-        {
-            if (GetOptions("NieDodajRaportu", "false") == "true")
-                return "-1";
-            if (selection is not null && selection.Plan.Role != "extraction")
-                throw new ApiException(423, "source_record_read_only",
-                    "Raporty dodaje formularz cyklu faktury. Wykonaj zaznaczenie na nim.");
-            // The prefix "yyyy.MM.dd HH:mm - " is exactly 19 characters, so text[20..] below reads
-            // from the second character after the separator.
-            text = context.LocalNow().ToString("yyyy.MM.dd HH:mm") + " - " + text;
-        }
-        if (context.RequireId(table, recordId))
-            return "-1";
-        var identity = context.LoginIdentity ??
-            throw Failure("Raport wymaga autoryzowanego użytkownika.");
-        if (selection is not null)
-            ApiServer.RequireExactFormIdentity(selection.Plan, context.Form.Module);
-        var moduleId = (selection is not null
-                ? ModuleId(selection)
-                : TableModule(table)) ?? throw new ApiException(422,
-            "report_module", "Brak modułu '" + table + "' w Raporty.");
-        string? sourceFormId = context.Form.Id;
-        var draftOwner = "dk_faktury_sp";
-        // A positive number in that position is treated as a draft header id and must exist in
-        // dk_faktury_sp before the report is added. Text shorter than 20 characters throws here.
-        if (long.TryParse(text[20..], NumberStyles.Integer,
-                CultureInfo.InvariantCulture, out var draftId) && draftId > 0)
-        {
-            if (!TableExists(draftOwner))
-            {
-                throw new ApiException(409, "header_draft",
-                    "Ta faktura istnieje tylko jako szkic. Wróć do poprzedniego okna, dokończ ją, a potem dodaj raport.");
-            }
-            // The existence check runs through a claimed read connection under the caller's
-            // identity and form, with the core context applied.
-            using var owner = ((ApiServer)context.Server).ExecuteReadClaimed(
-                identity, sourceFormId, draftOwner, "SELECT 1 FROM " +
-                Identifier(draftOwner) + " WHERE id=" +
-                draftId.ToString(CultureInfo.InvariantCulture) + " LIMIT 1");
-            using var check = owner.CreateCommand();
-            check.CommandTimeout = context.Timeout;
-            context.ApplyCoreContext(check);
-            if (check.ExecuteScalar() is null)
-            {
-                throw new ApiException(409, "header_draft",
-                    "Ta faktura istnieje tylko jako szkic. Wróć do poprzedniego okna, dokończ ją, a potem dodaj raport.");
+        long sessionUser;
+        // Pending reports are recorded only for an unsaved invoice form in Add mode (RecordId
+        // "0") whose table is the form's own table; in every other case control falls through
+        // to the saved-record path below.
+        if (context.Host is InvoiceFormPascalHost && context.RecordId == "0" && context.Mode == "Add" && FormCatalog.ValidIdentifier(table) && table.Equals(context.TableName, StringComparison.OrdinalIgnoreCase)) {
+            if (long.TryParse(context.LoginIdentity?.UserId, NumberStyles.None, CultureInfo.InvariantCulture, out sessionUser) && sessionUser > 0) {
+                // The script must pass the form's own temporary invoice id, which is negative
+                // while unsaved; a non-negative or different id is sent to the saved-record
+                // path instead.
+                if (recordId == InvoiceFormPascalHost.RecordId(context).ToString(CultureInfo.InvariantCulture) && InvoiceFormPascalHost.RecordId(context) < 0m) {
+                    RequireWrite();
+                    ModuleSqlAccess.Primary?.Invoke(table);
+                    ModuleSqlAccess.Primary?.Invoke("dk_reports");
+                    // Unsaved history is capped at 64 entries and 128,000 characters in total.
+                    // The sum is taken in long, so many long texts cannot overflow an int. For
+                    // example, 63 entries of 2,000 chars plus a new 2,001-char text is
+                    // 128,001, which is rejected.
+                    if (context.PendingReports.Count >= 64 || context.PendingReports.Sum(report => (long)report.Text.Length) + text.Length > 128_000)
+                        throw Failure("Przekroczono limit historii niezapisanego formularza.");
+                    context.PendingReports.Add(new PascalPendingReport(table, text));
+                    return "";
+                }
             }
         }
-        var fields = Columns(table);
-        long rowId;
-        using (var insert = new PascalInsertObject(this, table))
-        {
-            insert.ReportRecordGrants = selection is null
-                ? null : selection.Plan.RecordGrants;
-            insert.Add("modyf_time", "datetime", "datetime", "",
-                false, false);
-            insert.Add("add_time", "datetime", "datetime", "",
-                false, false);
-            // A missing column type falls back to a default type; the user value is limited to 250
-            // characters.
-            insert.Add("user",
-                fields.TryGetValue("user", out var user) ? user : "varchar",
-                user ??= "varchar",
-                identity.UserId, false, false, 250);
-            if (fields.ContainsKey("kop_id"))
-            {
-                insert.Add(
-                    "kop_id",
-                    fields["kop_id"],
-                    fields["kop_id"],
-                    identity.OperatorId > 0
-                        ? identity.OperatorId.ToString(CultureInfo.InvariantCulture)
-                        : "0",
-                    false,
-                    false);
+        long nativeId;
+        if (!FormCatalog.ValidIdentifier(table) || !long.TryParse(recordId, NumberStyles.None, CultureInfo.InvariantCulture, out nativeId) || nativeId <= 0)
+            throw Failure("AddToReport wymaga bieżącej dodatniej tożsamości zapisanego rekordu.");
+        SourceNavigationFormBinding binding = SourceNavigationFormIdentity.Get(context);
+        // The id is compared with the source row's native id only when the navigation binding
+        // still describes this saved form row; a draft or stale binding falls back to the
+        // form's RecordId.
+        string currentNativeId = binding is not null && !binding.Draft && binding.RecordId == context.RecordId && binding.Plan.Table == context.TableName ? binding.Row.NativeId : context.RecordId;
+        bool ownRecord = table.Equals(context.TableName, StringComparison.OrdinalIgnoreCase) && long.TryParse(context.RecordId, NumberStyles.None, CultureInfo.InvariantCulture, out long formId) && formId > 0 && long.TryParse(currentNativeId, NumberStyles.None, CultureInfo.InvariantCulture, out long currentId) && currentId == nativeId;
+        // For the form's own record the report is keyed by the form id, not the native id,
+        // because the two can differ when the form is bound to a source row.
+        long reportedId = ownRecord ? long.Parse(context.RecordId, CultureInfo.InvariantCulture) : nativeId;
+        bool keyResolved = false;
+        if (selection is not null) {
+            bool sameTable = table.Equals(context.TableName, StringComparison.OrdinalIgnoreCase);
+            SourceNavigationFormIdentity plan = selection.Plan is { } selectedPlan && selectedPlan.Table.Equals(table, StringComparison.OrdinalIgnoreCase) ? selectedPlan : null;
+            // With a selection, the form must still show the selected physical row. A
+            // different table is allowed only through a declared plan for that table. On
+            // success reportedId becomes the selected physical id.
+            if (context.RecordId != selection.PhysicalSource || !long.TryParse(selection.PhysicalSource, NumberStyles.None, CultureInfo.InvariantCulture, out reportedId) || reportedId <= 0 || !sameTable && plan is null)
+                throw Failure("AddToReport nie odpowiada zaznaczonemu rekordowi ani zadeklarowanemu tableedit.");
+            RequireWrite();
+            ModuleSqlAccess.Primary?.Invoke(table);
+            if (!long.TryParse(context.LoginIdentity?.UserId, NumberStyles.None, CultureInfo.InvariantCulture, out long loginId) || loginId <= 0)
+                throw Failure("AddToReport wymaga zalogowanego użytkownika.");
+            if (plan is not null) {
+                using DbCommand command = DatabaseSession.Command(connection, transaction, $"SELECT id FROM {Identifier(table)} WHERE {Identifier(plan.Column)}=@native LIMIT 2 FOR UPDATE");
+                BusinessDb.AddWithValue(command.Parameters, "@native", nativeId);
+                using DbDataReader reader = command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
+                if (!reader.Read())
+                    throw Failure("AddToReport: nie znaleziono rekordu dla źródłowego fieldid.");
+                long resolvedId = Convert.ToInt64(reader.GetValue(0), CultureInfo.InvariantCulture);
+                if (resolvedId <= 0 || reader.Read())
+                    throw Failure("AddToReport: fieldid wskazuje niejednoznaczny rekord raportu.");
+                // On the form's own table, the row the plan resolves to must be the selected
+                // one, not just any row with that native key.
+                if (sameTable && resolvedId != reportedId)
+                    throw Failure("AddToReport: klucz raportu wskazuje inny rekord niż zaznaczony.");
+                reportedId = resolvedId;
+                keyResolved = true;
             }
-            // Text is cut to 65534 characters to fit a text column.
-            insert.Add("text",
-                fields.TryGetValue("text", out var fieldType) ? fieldType : "text",
-                fieldType ??= "text", text[..Math.Min(text.Length, 65534)]);
-            insert.Add("result",
-                fields.TryGetValue("result", out fieldType) ? fieldType : "tinyint",
-                fieldType ??= "tinyint", "0");
-            if (fields.ContainsKey("dodatkowe0"))
-            {
-                insert.Add(
-                    "dodatkowe0",
-                    fields["dodatkowe0"],
-                    fields["dodatkowe0"],
-                    "zaufane_grafiki=True",
-                    false,
-                    false);
-            }
-            insert.Add("dane0",
-                fields.TryGetValue("dane0", out fieldType) ? fieldType : "longtext",
-                fieldType ??= "longtext", "");
-            void Note(string name, long value) =>
-                insert.Add(name,
-                    fields.TryGetValue(name, out fieldType) ? fieldType : "int",
-                    fieldType ??= "int", value.ToString(CultureInfo.InvariantCulture));
-            Note("id_tabeli_ob", moduleId.TableOrdinal);
-            Note("tabela_ob", selection?.Plan.SourceIndex ?? 0);
-            Note("forms_id", moduleId.FormIndex);
-            // The generated id is read only after the staged insert confirms it; otherwise the
-            // operation fails with a conflict.
-            if (!StageRecordedInsert(insert, 0L, out _))
-                throw new ApiException(409, "report_identity_pending",
-                    "Identyfikator raportu nie został potwierdzony.");
-            rowId = insert.GeneratedId;
-            using var reportLink = GlobalIdLink(table, rowId,
-                "raport " + table + " #" + rowId.ToString(CultureInfo.InvariantCulture));
+            // Writing to another table's history needs change permission (level 2) on that
+            // specific target row.
+            if (!sameTable && !_permissionCheck(2, table, reportedId.ToString(CultureInfo.InvariantCulture)))
+                throw Failure("AddToReport wymaga prawa zmiany źródłowego rekordu tableedit.");
+            // A selection that passes these checks counts as the current record, which skips
+            // the written-records check below.
+            ownRecord = true;
         }
-        return table + ":" + rowId.ToString(CultureInfo.InvariantCulture);
+        // A foreign record is accepted only if this script wrote it in the current transaction
+        // and the user may change it. Both the table name and the id must match, and the table
+        // name is compared in lower case.
+        if (!ownRecord && (!_writtenRecords.Contains((table.ToLowerInvariant(), nativeId)) || !_permissionCheck(2, table, recordId)))
+            throw Failure("AddToReport wymaga bieżącego rekordu albo rekordu faktycznie zapisanego przez ten skrypt w tej transakcji.");
+        if (!long.TryParse(context.LoginIdentity?.UserId, NumberStyles.None, CultureInfo.InvariantCulture, out long userId) || userId <= 0)
+            throw Failure("AddToReport wymaga zalogowanego użytkownika.");
+        RequireWrite();
+        // The form's own record may use a non-"id" primary key. Selection and plan paths
+        // always resolve to the id column.
+        string keyColumn = ownRecord && selection is null ? OwnRecordPrimaryKey : "id";
+        if (!FormCatalog.ValidIdentifier(keyColumn))
+            throw Failure("Brakuje poprawnego fizycznego klucza raportowanego rekordu.");
+        // The plan path has already confirmed the row exists, so it is not checked a second
+        // time.
+        if (!keyResolved) {
+            string existing = ParameterScalar($"SELECT {Identifier(keyColumn)} FROM {Identifier(table)} WHERE {Identifier(keyColumn)}=@id LIMIT 1", "", ("@id", reportedId));
+            if (existing != reportedId.ToString(CultureInfo.InvariantCulture))
+                throw Failure("AddToReport wskazuje nieistniejący rekord.");
+        }
+        // userId is a parsed positive long, so inlining it into the SQL text cannot inject
+        // anything.
+        PascalTableObject users = Query($"SELECT imie,nazwisko,login FROM {Identifier("dk_users")} WHERE id={userId.ToString(CultureInfo.InvariantCulture)}", 1);
+        if (users.End)
+            throw Failure("Brakuje bieżącego użytkownika raportu zmian.");
+        // The first and last name are used when present; otherwise the login is used, for
+        // example " " trimmed to "" falls back to the login.
+        string userName = $"{users.Cell(0)} {users.Cell(1)}".Trim();
+        if (userName.Length == 0)
+            userName = users.Cell(2);
+        // The one-row cursor is freed before the append so it is not left open during the
+        // write.
+        users.InvokeMember("Free", []);
+        try {
+            // The recordId text the script passed is stored as given, not reportedId. The text
+            // is prefixed with "     ::".
+            LegacyChangeReports.AppendAsync(connection, transaction, info.Database, new ApplicationIdentity(userId.ToString(CultureInfo.InvariantCulture), userName), table, recordId, "     ::" + text, "", cancellationToken).GetAwaiter().GetResult();
+        } catch (ApiException ex) {
+            // API errors are rethrown as script runtime errors that keep the code and message.
+            throw new PascalRuntimeException([new(ex.Code, ex.Message)], ex);
+        }
+        return "";
     });
     /// <summary>
     /// Copies every column except id; add_time and modyf_time are passed empty so fresh stamps are
@@ -527,7 +521,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         var row = Query("SELECT * FROM " + Identifier(table) + " WHERE id=" +
             numericId.ToString(CultureInfo.InvariantCulture), 1, 0);
         if (row.End) return 0;
-        var insert = new PascalInsertObject(this, table);
+        var insert = new PascalInsertObject(this, table, "id");
         var columns = Columns(table);
         for (var index = 0; index < row.Columns.Count; index++)
         {
