@@ -131,7 +131,7 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 // with the "fp" prefix is tried. Example: "doData" falls back to "fpData".
                 var field = _form.Fields.FirstOrDefault(x => x.Name == name0)
                     ?? (name0.StartsWith("do", StringComparison.OrdinalIgnoreCase) ? _form.Fields.FirstOrDefault(x => x.Name == "fp" + name0[2..]) : null);
-                ((field == null ? FindComponent(arguments[0].ToString()) : Control(field.Name)) as IPascalHostObject)?.InvokeMember("SetFocus");
+                ((field == null ? FindComponent(arguments[0].ToString()) : Control(field.Name)) as IPascalHostObject)?.InvokeMember("SetFocus", []);
                 return PascalNil.Instance;
             }
             case "getsetcaption":
@@ -350,7 +350,7 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                     CultureInfo.InvariantCulture, out var requestedDelay) ? requestedDelay : 4000;
                 _context.HostValues["native:lastHint"] = hintText;
                 _context.HostValues["native:lastHintTime"] = now.ToString("O", CultureInfo.InvariantCulture);
-                _context.Messages.Add(new PascalMessage("toast", (hintText + "\r\n" + body).Trim(), DurationMilliseconds: delay));
+                _context.Messages.Add(new PascalMessage("toast", (hintText + "\r\n" + body).Trim(), DurationMs: delay));
                 return "";
             }
             case "addtoreport":
@@ -468,7 +468,7 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             case "updateapplication":
                 return SourceApplicationUpdates.Download(_context, arguments[0]);
             case "getactiveselectwindowpager":
-                return _context.ActiveSelectWindowPager ?? PascalNil.Instance;
+                return (object?)_context.ActiveSelectWindowPager ?? PascalNil.Instance;
             case "showmessagewindow":
                 SourceMessageOpen.Emit(_context, Text(arguments[0]));
                 return PascalNil.Instance;

@@ -120,7 +120,7 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             var value = text[start..next].Trim();
             if (value.Length > 0 || keepEmpty)
             {
-                result.InvokeMember("Add", value.Replace("&quot", "\"", StringComparison.Ordinal));
+                result.InvokeMember("Add", [value.Replace("&quot", "\"", StringComparison.Ordinal)]);
             }
             start = next + separator.Length;
         }
@@ -128,7 +128,7 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
         // empty, as in "a; ".
         if (start < text.Length)
         {
-            result.InvokeMember("Add", text[start..].Trim().Replace("&quot", "\"", StringComparison.Ordinal));
+            result.InvokeMember("Add", [text[start..].Trim().Replace("&quot", "\"", StringComparison.Ordinal)]);
         }
         return result;
     }
@@ -164,7 +164,7 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             .Where(part => part.Length > 0));
     }
 
-    private string Info(string table, string field, string id) => _database.ReadInfo(table, field, id);
+    private string Info(string table, string field, string? id = null) => _database.ReadInfo(table, field, id);
 
     private object? Find(string name)
     {
