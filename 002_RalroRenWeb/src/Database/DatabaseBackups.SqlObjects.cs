@@ -16,7 +16,7 @@ public sealed partial class DatabaseBackups
     /// A SQL Server column with its T-SQL declaration. Computed columns and rowversion columns
     /// are filled by the server, so they are left out of INSERT statements.
     /// </summary>
-    private sealed record SqlServerColumn(string Name, string Type, string Declaration, string? IdentityLastValue,
+    private sealed record SqlServerColumn(string Name, string Type, string Declaration, string? IdentityLast,
         string? IdentityIncrement, bool Computed)
     {
         internal bool Insertable => !Computed && Type != "timestamp";

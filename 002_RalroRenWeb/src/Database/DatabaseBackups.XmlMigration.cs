@@ -336,4 +336,8 @@ public sealed partial class DatabaseBackups
             item.NativeError is 229 or 262 or 4060 or 18456),
         _ => false
     };
+
+    /// <summary>One simple element of the migration XML: &lt;name&gt;value&lt;/name&gt;.</summary>
+    private static Task WriteXmlElement(XmlWriter xml, string name, string value)
+        => xml.WriteElementStringAsync(null, name, null, value);
 }

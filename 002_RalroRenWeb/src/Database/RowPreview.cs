@@ -55,6 +55,12 @@ public sealed record RowPreview(
     /// <summary>Rows that are new since the counter's last visit.</summary>
     public NavigationCounterRows? CounterRows { get; init; }
 
+    /// <summary>Relations the list can be searched through; each has one local key or a foreign column.</summary>
+    public IReadOnlyList<NavigationSearchRelation>? SearchRelations { get; init; }
+
+    /// <summary>Whether the numeric search box is cleared after a search (kursor_szukaj).</summary>
+    public bool ClearNumericSearch { get; init; }
+
     /// <summary>Category panel of a settings list.</summary>
     internal SettingsListCategories? SettingsCategories { get; init; }
 }

@@ -7,7 +7,7 @@ namespace RalroRen.Web.Database;
 /// Groups the background jobs that one source list window or one script run starts with
 /// StartThread. Jobs admitted for a collector stop when it is closed.
 /// </summary>
-internal sealed class SourceThreadCollector(SourceThreadOwner owner, string module)
+internal sealed class SourceThreadCollector(SourceThreadOwner owner, string module) : IPascalThreadCollector
 {
     private readonly CancellationTokenSource _closed = new();
 
@@ -21,7 +21,7 @@ internal sealed class SourceThreadCollector(SourceThreadOwner owner, string modu
     internal CancellationToken Cancellation => _closed.Token;
 
     /// <summary>Cancels every job of the collector; a second close does nothing.</summary>
-    internal void Close()
+    public void Close()
     {
         try { _closed.Cancel(); }
         catch (ObjectDisposedException) { }
