@@ -67,7 +67,7 @@ public sealed partial class DatabaseSession
     private string _cronState = "stopped";
     private CancellationTokenSource? _cronCancellation;
     private Task? _cronTask;
-    private readonly Queue<(DateTimeOffset Expires, SourceCronToast Toast)> _cronToasts = new();
+    private readonly Queue<(long Expires, SourceCronToast Toast)> _cronToasts = new();
     private long _cronToastId;
 
     // Module access checks collected during one operation and the targets this program created.
@@ -87,6 +87,27 @@ public sealed partial class DatabaseSession
     /// <summary>Per-session keys of review and collector fingerprints; never leave the process.</summary>
     private readonly byte[] _gsReviewKey = RandomNumberGenerator.GetBytes(32);
     private readonly byte[] _collectorKey = RandomNumberGenerator.GetBytes(32);
+
+    /// <summary>
+    /// The connection, the signed-in application user and what the window shows beside them,
+    /// read together under the session gate.
+    /// </summary>
+    public async Task<DatabaseStatus> GetStatusAsync(CancellationToken ct = default)
+    {
+        await _gate.WaitAsync(ct);
+        try
+        {
+            var connection = _connectionInfo;
+            return new DatabaseStatus(connection is not null, connection, CatalogRevision, _applicationSession)
+            {
+                Recovery = RecoveryStatus(),
+                LicenseSessionNotice = _licenseSessionNotice,
+                LifecycleListRefresh = _lifecycleListRefresh,
+                CronToasts = SnapshotCronToasts()
+            };
+        }
+        finally { _gate.Release(); }
+    }
 
     /// <summary>MySQL identifiers go in backquotes; a backquote inside the name is doubled.</summary>
     internal static string QuoteIdentifier(string name) => "`" + name.Replace("`", "``") + "`";
