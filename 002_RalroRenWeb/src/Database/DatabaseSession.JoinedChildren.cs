@@ -1,6 +1,7 @@
 using System.Data.Common;
 using System.Globalization;
 using RalroRen.Web.Columns;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using System.Xml;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
