@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Data.Common;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
@@ -83,6 +84,11 @@ public sealed partial class DatabaseSession
     private bool _recoveryWriteUnconfirmed;
     private DateTimeOffset _recoveryNextAttempt;
     private bool _ownsApplicationLease = true;
+
+    // What a read transaction may see, and the column memos kept for it; both end with the transaction.
+    private static readonly ConditionalWeakTable<DbTransaction, ReadAuthorization> ReadAuthorizations = new();
+    private static readonly ConditionalWeakTable<DbTransaction, Dictionary<(string Database, string Table), Dictionary<string, UtilityColumn>>> ReadPermissionColumns = new();
+    private static readonly ConditionalWeakTable<DbTransaction, Dictionary<(string Database, string Table), Dictionary<string, UtilityColumn>>> SchemaAuthorizationColumns = new();
 
     /// <summary>Per-session keys of review and collector fingerprints; never leave the process.</summary>
     private readonly byte[] _gsReviewKey = RandomNumberGenerator.GetBytes(32);
