@@ -236,6 +236,14 @@ internal static class PascalNumbers
     }
 
     internal static decimal StrToFloat(string text) => decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// A numeric argument of a native function: numbers and dates as the evaluator reads them,
+    /// text as an invariant number that may use a decimal comma, so "2,5" gives 2.5.
+    /// </summary>
+    internal static decimal NativeArgument(object? value) => value is string text
+        ? decimal.Parse(text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture)
+        : PascalEvaluator.Number(value);
 }
 
 [SupportedOSPlatform("windows")]
