@@ -9,7 +9,7 @@ public interface IPascalAsyncHost
     /// </summary>
     bool TryInvokeAsync(string name,
         IReadOnlyList<object?> arguments,
-        [NotNullWhen(true)] out ValueTask<object?>? result);
+        [NotNullWhen(true)] out ValueTask<object?> result);
 }
 
 public interface IPascalAsyncHostObject
@@ -19,5 +19,5 @@ public interface IPascalAsyncHostObject
     /// </summary>
     bool TryInvokeMemberAsync(string name,
         IReadOnlyList<object?> arguments,
-        [NotNullWhen(true)] out ValueTask<object?>? result);
+        [NotNullWhen(true)] out ValueTask<object?> result);
 }

@@ -854,7 +854,7 @@ internal sealed partial class PascalEvaluator
                     value = await context.AsyncInvoke(name, arguments);
                 else if (context.Host is IPascalAsyncHost asyncHost &&
                     asyncHost.TryInvokeAsync(name, arguments, out var pending))
-                    value = await pending.Value;
+                    value = await pending;
                 else value = HostEffect<object?>(() => context.Host!.Invoke(name, arguments),
                     at, frame.Routine, name);
                 var result = coverage.Success(TrackRunResource(value));
@@ -1032,7 +1032,7 @@ internal sealed partial class PascalEvaluator
         try
         {
             var result = asyncHost.TryInvokeMemberAsync(member, arguments, out var pending)
-                ? await pending.Value : CallMember(target, member, arguments, at, frame);
+                ? await pending : CallMember(target, member, arguments, at, frame);
             timing?.Complete();
             return result;
         }
