@@ -5,8 +5,6 @@ using Microsoft.Extensions.Hosting;
 
 namespace RalroRen.Web.Diagnostics;
 
-public sealed record TimingStage(string Name, int Count, double TotalMs, double MaximumMs);
-
 public sealed partial class OperationTimings : BackgroundService, IOperationTimingSink
 {
     public bool Enabled => _configured && (_preferences?.Current.LogToFile ?? true);

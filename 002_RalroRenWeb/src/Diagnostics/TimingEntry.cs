@@ -5,6 +5,8 @@ using System.Text.Json.Serialization;
 
 namespace RalroRen.Web.Diagnostics;
 
+public sealed record TimingStage(string Name, int Count, double TotalMs, double MaximumMs);
+
 /// <summary>
 /// One completed timing run: when it happened, what it was, how long it took
 /// and how long each named sub-stage took.
