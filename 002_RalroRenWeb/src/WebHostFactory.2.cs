@@ -718,532 +718,127 @@ public static partial class WebHostFactory
         {
             return Results.Ok(await mcp.GetStatusAsync(developerAccess.IsActive, ct));
         });
-        app.MapGet("/api/mcp/documentation", async (DatabaseSession database, LicenseService licenses, CancellationToken ct) =>
-        {
-            var snapshot = new ModuleCatalog().GetCatalog();
-            var state = licenses.Read().ApplyStoredModules(snapshot.Modules, false, remoteSession);
-            var database2 = database.IsConnected ? ReadSystemDoc() : null;
-            return Results.Ok(new { database = database2, modules = state.ModuleStatuses.ToDictionary(module => module.Key, module => ReadModuleDoc(module.Key, module.Installed)), offline = new { source = "modules/*/purpose.md" } });
-        });
-        app.MapPost("/api/mcp/settings", async (McpSettingsRequest request, LocalMcpService mcp, CancellationToken ct) =>
-        {
-            try { return Results.Ok(await mcp.UpdateSettingsAsync(request, ct)); }
-            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
+        app.MapGet("/api/mcp/documentation", GetMcpDocumentation);
+        app.MapPost("/api/mcp/settings", ConfigureMcp);
         app.MapMcp("/mcp");
-        app.MapGet("/api/profiles/backup-status", async (DatabaseProfiles profiles, DatabaseBackupHistory history, CancellationToken ct) =>
-        {
-            var activity = await history.ReadAsync(20, ct);
-            var latest = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.FullBackup && entry.Success && !string.IsNullOrWhiteSpace(entry.ArchivePath));
-            string? reminder = null;
-            if (latest is null)
-            {
-                try
-                {
-                    var stamp = File.GetLastWriteTime(MsSqlDatabaseConnection.FirstRunCoordinator());
-                    if (TimeSpan.FromTicks(DateTime.Now.Ticks - stamp.Ticks).TotalHours >= BackupAutomation.ReminderWindow.TotalHours)
-                        reminder = "Nie wykonano jeszcze kopii bazy faktur. Wykonaj backup ręcznie lub włącz jego automatyzację.";
-                }
-                catch { }
-            }
-            return Results.Ok(new
-            {
-                profiles = await profiles.ReadHealthAsync(ct),
-                activity = activity.Select(entry => new { started = entry.Started, completed = entry.Completed, kind = entry.Kind.ToString(), success = entry.Success, message = entry.Message, sizeBytes = entry.SizeBytes }),
-                reminder,
-                lifecycle = new
-                {
-                    lastCloseBackupSuccess = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.ShutdownBackup)?.Success,
-                    lastCloseBackupAt = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.ShutdownBackup)?.Completed,
-                    lastScheduledMaintenanceAt = activity.FirstOrDefault(entry => entry.Kind is BackupHistoryKind.ScheduledMaintenance or BackupHistoryKind.FullBackup)?.Completed ?? MsSqlDatabaseConnection.LastMaintenanceRun(),
-                    nextScheduledMaintenanceAt = MsSqlDatabaseConnection.NextScheduledMaintenance(),
-                    lastResult = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.ScheduledMaintenance)?.Message
-                }
-            });
-        });
-        app.MapGet("/api/backup/status", async (DatabaseSession database, DatabaseBackupHistory history, CancellationToken ct) =>
-        {
-            var profile = database.Profile;
-            var activity = await history.ReadAsync(20, ct);
-            var latest = activity.FirstOrDefault(entry => entry.Kind == BackupHistoryKind.FullBackup && entry.Success && !string.IsNullOrWhiteSpace(entry.ArchivePath));
-            string? reminder = null;
-            if (profile is not null && latest is null)
-            {
-                if (TimeSpan.FromTicks(DateTime.Now.Ticks - File.GetLastWriteTime(MsSqlDatabaseConnection.CoordinatorFile(profile.Name)).Ticks).TotalHours >= BackupAutomation.ReminderWindow.TotalHours)
-                    reminder = "Nie wykonano jeszcze kopii bazy faktur. Wykonaj backup ręcznie lub włącz jego automatyzację.";
-            }
-            return Results.Ok(new
-            {
-                profile,
-                automation = profile is null ? BackupProfile.Default with { OutputDirectory = MsSqlDatabaseConnection.FirstRunBackupRoot() } : database.Profiles!.LoadBackupProfile(profile),
-                lastSuccess = latest is null ? null : new { latest.Completed, latest.ArchivePath, latest.SizeBytes },
-                activity = activity.Select(entry => new
-                {
-                    started = entry.Started,
-                    completed = entry.Completed,
-                    kind = entry.Kind.ToString(),
-                    success = entry.Success,
-                    message = entry.Message,
-                    sizeBytes = entry.SizeBytes
-                }),
-                reminder
-            });
-        });
-        app.MapPost("/api/backup", async (DatabaseBackupRequest request, DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) =>
-        {
-            try
-            {
-                var requester = ApplicationLoginSelection.Login;
-                var (operation, jobId) = await backups.StartAsync(request, requester, ct);
-                return MaintenanceResult("Backup", jobId, operation.IsCompleted ? await operation : null);
-            }
-            catch (AuthenticationFailedException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/backup/{jobId}", async (string jobId, DatabaseBackups backups, CancellationToken ct) =>
-        {
-            var job = await backups.ReadAsync(jobId, ct);
-            return job is null
-                ? Results.NotFound(new { completed = false })
-                : Results.Ok(new { completed = job.Completed, success = job.Success, message = job.Message, archivePath = job.ArchivePath, databaseName = job.DatabaseName, sizeBytes = job.SizeBytes, progress = job.Progress, total = job.Total, restorePointId = job.RestorePointId });
-        });
-        app.MapGet("/api/backup/{jobId}/download", async (string jobId, DatabaseBackups backups, CancellationToken ct) =>
-        {
-            var job = await backups.ReadAsync(jobId, ct);
-            return job is null
-                ? Results.NotFound(new { error = "Nie znaleziono kopii bazy faktur." })
-                : job.Success && !string.IsNullOrWhiteSpace(job.ArchivePath) && File.Exists(job.ArchivePath)
-                    ? Results.File(job.ArchivePath, "application/zip", Path.GetFileName(job.ArchivePath))
-                    : job.HasArtifact
-                        ? Results.Ok(new { artifact = job.ArtifactKind, m3 = job.M3Values(), backupResult = job.MariaDbBackupResult })
-                        : Results.BadRequest(new { error = job.Message });
-        });
-        app.MapDelete("/api/backup/{jobId}", async (string jobId, DatabaseBackups backups, CancellationToken ct) =>
-        {
-            var deleted = await backups.DeleteArchiveAsync(jobId, ct);
-            return deleted
-                ? Results.Ok(new { deleted = true })
-                : Results.NotFound(new { error = "Nie znaleziono kopii bazy faktur." });
-        });
+        app.MapGet("/api/profiles/backup-status", GetProfileBackupStatuses);
+        app.MapGet("/api/backup/status", GetCurrentBackupStatus);
+        app.MapPost("/api/backup", CreateBackupJob);
+        app.MapGet("/api/backup/{jobId}", GetBackupJob);
+        app.MapGet("/api/backup/{jobId}/download", DownloadBackupJob);
+        app.MapDelete("/api/backup/{jobId}", DeleteBackupJob);
 
-        app.MapPost("/api/restore/upload", async (HttpContext context, DatabaseBackups backups, CancellationToken ct) =>
-        {
-            if (!context.Request.HasFormContentType)
-                return Results.BadRequest(new { error = "Wybierz plik kopii bazy faktur (.zip) albo surowy backup MariaDB (.sql/.cb1/.cb)." });
-            var form = await context.Request.ReadFormAsync(ct);
-            var file = form.Files["archive"];
-            if (file is null || file.Length == 0)
-                return Results.BadRequest(new { error = "Wybierz plik kopii bazy faktur (.zip) albo surowy backup MariaDB (.sql/.cb1/.cb)." });
-            var tempDirectory = ProductIdentity.Mkdir(ProductIdentity.UserData(ProductIdentity.LegacyName, "restore-upload"));
-            var safeName = Path.GetFileName(file.FileName);
-            if (!safeName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
-                && !safeName.EndsWith(".sql", StringComparison.OrdinalIgnoreCase)
-                && !safeName.EndsWith(".cb1", StringComparison.OrdinalIgnoreCase)
-                && !safeName.EndsWith(".cb", StringComparison.OrdinalIgnoreCase))
-            {
-                return Results.BadRequest(new { error = "Plik musi być kopią bazy faktur (.zip) albo surowym backupem MariaDB (.sql/.cb1/.cb)." });
-            }
-            var archivePath = Path.Combine(tempDirectory, Guid.NewGuid().ToString("N")[..12] + "-" + safeName);
-            await using (var output = File.Create(archivePath))
-                await file.CopyToAsync(output, ct);
-            try
-            {
-                var envelope = backups.PrepareUpload(archivePath);
-                var envelopePlain = Path.Combine(tempDirectory, string.Format("{0}.manifest.json", Guid.NewGuid().ToString("n")[..12]));
-                RsaProductArchive.OpenEnvelope(backups.UploadDecodePrivatePemPath, envelope, envelopePlain);
-                var manifest = RagBackupArchive.ReadManifest(envelopePlain);
-                if (!string.Equals(manifest.DatabaseName, backups.ProfileDatabase, StringComparison.OrdinalIgnoreCase))
-                    return Results.BadRequest(new { error = $"Ta kopia bazy faktur pochodzi z bazy {manifest.DatabaseName ?? "nieznanej"} i nie nadaje się do przywrócenia do {backups.ProfileDatabase}." });
-                return Results.Ok(new { uploaded = true, databaseName = manifest.DatabaseName, createdAt = manifest.CreatedAt.ToLocalTime() });
-            }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/restore", async (CurrentDatabaseRestoreRequest request, DatabaseBackups backups, CancellationToken ct) =>
-        {
-            try
-            {
-                var (operation, jobId) = await backups.StartRestorePerformAsync(request.ArchiveId, request.CreateBackupBefore, request.Mode, ct);
-                return MaintenanceResult("Przywracanie", jobId, operation.IsCompleted ? await operation : null);
-            }
-            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
+        app.MapPost("/api/restore/upload", ImportBackupJob);
+        app.MapPost("/api/restore", RestoreCurrentDatabase);
 
         app.MapNavigationEndpoints();
         app.MapFormEndpoints();
-        app.MapPost("/api/schema/{module}/plan", async (string module, SchemaCoordinator schema, LicenseService licenses, CancellationToken ct) =>
-        {
-            if (remoteSession && SchemaIntegrityAddon.IsMachineAddon(module)) return Results.NotFound();
-            if (!licenses.ActiveModule(module)) return Results.BadRequest(new { error = "Modułu źródła nie wygenerowano w bieżącym pliku exe." });
-            return Results.Ok(vertices(await schema.PlanAsync(module, ct)));
-        });
-        app.MapPost("/api/schema/{module}/apply", async (string module, ApplySchemaRequest request, SchemaCoordinator schema, LicenseService licenses, CancellationToken ct) =>
-        {
-            if (SchemaIntegrityAddon.IsMachineAddon(module)) return Results.NotFound();
-            if (remoteSession && SchemaModules.Skeletons(licenses.Read(), remoteSession).Contains(module))
-                return Results.NotFound();
-            if (!licenses.ActiveModule(module))
-                return Results.BadRequest(new { error = "Modułu źródła nie wygenerowano w bieżącym pliku exe." });
-            try { return Results.Ok(vertices(await schema.ApplyAsync(module, request, ct))); }
-            catch (SchemaConfirmationInvalidException) { return Results.Conflict(new { error = "Plan zmian struktury zmienił się. Zostanie sporządzony od nowa — sprawdź go przed zatwierdzeniem." }); }
-        });
-        app.MapPost("/api/print/invoices/{id}", async (string id, FormService forms, PrintJobStore printJobs, InvoiceDocuments invoices, CancellationToken ct) =>
-        {
-            try
-            {
-                var context = await forms.GetRecordAsync(FormCatalog.InvoicesKey, id);
-                return await printJobs.PrintAsync(await invoices.CreateInvoicePdfAsync(context), ct);
-            }
-            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/forms/{module}/{key}/records/{id}/print", async (
-            string module,
-            string key,
-            string id,
-            SourcePrintRequest request,
-            FormService forms,
-            PrintJobStore printJobs,
-            InvoiceDocuments invoices,
-            CancellationToken ct) =>
-        {
-            try
-            {
-                return await printJobs.PrintAsync(await invoices.CreateSourcePdfAsync(
-                    module,
-                    key,
-                    id,
-                    printJobs.ResolveOutputPath(request.OutputPath),
-                    request.CompanyId,
-                    request.TemplateId,
-                    filenameRuleOverride: request.FilenameRuleOverride,
-                    dialogMemoryKey: request.DialogMemoryKey), ct);
-            }
-            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/forms/{module}/{key}/list/print", async (
-            string module,
-            string key,
-            SelectedListPrintRequest request,
-            FormService forms,
-            PrintJobStore printJobs,
-            CancellationToken ct) =>
-        {
-            try
-            {
-                var context = await forms.SelectedListContextAsync(module, key, request, ct);
-                if (context.Records.Count == 0)
-                    return Results.Ok(new { jobs = Array.Empty<object>() });
-                var outputPath = printJobs.ResolveOutputPath(request.OutputPath);
-                return await printJobs.PrintAsync(await SelectedListPrinter.CreatePdfAsync(
-                    context,
-                    outputPath,
-                    Math.Max(0, request.PagesAfterFirst),
-                    context.Records.Count == 1,
-                    request.ColumnOrder,
-                    request.ColumnWidths), ct);
-            }
-            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/tools/uptime", (UtilityRuntime runtime) => Results.Ok(runtime.Uptime()));
-        app.MapGet("/api/tools/logs", (int? limit, UtilityRuntime runtime) => Results.Ok(new { entries = runtime.ReadLog(limit ?? 80) }));
-        app.MapGet("/api/tools/statistics", async (UtilityTools tools, CancellationToken ct) => Results.Ok(vertices(await tools.StatisticsAsync(ct))));
-        app.MapPost("/api/tools/cache/clear", async (AdministrationCacheRequest request, AdministrationTools administration, CancellationToken ct) =>
-        {
-            try { return Results.Ok(await administration.ClearCachedDataAsync(request, ct)); }
-            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/tools/interest", (InterestRequest request) => Results.Ok(InterestCalculator.Calculate(request)));
-        app.MapPost("/api/tools/cashier", (CashierRequest cashierRequest) => Results.Ok(Cashier.Calculate(cashierRequest)));
-        app.MapGet("/api/tools/data/{kind}", async (string kind, int? page, int? pageSize, DatabaseSession database, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await new DatabaseTools(database).ReadJsonAsync(kind, page ?? 0, pageSize ?? 50, ct))); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/tools/templates/invoice", async (InvoiceTemplateSettings settings, CancellationToken ct) => Results.Ok(vertices(await settings.LoadAsync(ct))));
-        app.MapPut("/api/tools/templates/invoice", async (InvoiceTemplateRequest request, InvoiceTemplateSettings settings, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await settings.SaveAsync(request, ct))); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/tools/templates/invoice/preview", async (InvoiceTemplateSettings settings, PrintJobStore printJobs, CancellationToken ct) =>
-        {
-            try { return await printJobs.PrintAsync(await settings.CreatePreviewPdfAsync(ct), ct); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
+        app.MapPost("/api/schema/{module}/plan", PlanSchema);
+        app.MapPost("/api/schema/{module}/apply", ApplySchema);
+        app.MapPost("/api/print/invoices/{id}", PrepareInvoicePrint);
+        app.MapPost("/api/forms/{module}/{key}/records/{id}/print", PrepareSourcePrint);
+        app.MapPost("/api/forms/{module}/{key}/list/print", PrepareSelectedListPrint);
+        app.MapGet("/api/tools/uptime", GetUptime);
+        app.MapGet("/api/tools/logs", GetLogs);
+        app.MapGet("/api/tools/statistics", GetStatistics);
+        app.MapPost("/api/tools/cache/clear", ClearCaches);
+        app.MapPost("/api/tools/interest", CalculateInterest);
+        app.MapPost("/api/tools/cashier", CalculateCashier);
+        app.MapGet("/api/tools/data/{kind}", PreviewUtility);
+        app.MapGet("/api/tools/templates/invoice", GetInvoiceTemplate);
+        app.MapPut("/api/tools/templates/invoice", SaveInvoiceTemplate);
+        app.MapPost("/api/tools/templates/invoice/preview", PreviewInvoiceTemplate);
         SourceTemplateEditor.Map(app);
-        app.MapPost("/api/tools/barcode/print", (BarcodePrintRequest request, PrintJobStore printJobs) => Results.Ok(printJobs.PrintBarcode(request)));
-        app.MapPost("/api/tools/barcode/labels", async (BarcodeLabelRequest request, PrintJobStore printJobs, DatabaseSession database, CancellationToken ct) =>
-            Results.Ok(await printJobs.PrintBarcodesAsync(database, request, ct)));
-        app.MapPost("/api/settings/reference-data/import", async (ReferenceCurrencyImportRequest request, ReferenceCurrencyImport import, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await import.DownloadAndImportAsync(request.BankCode, request.Start, request.End, ct))); }
-            catch (ReferenceDataUnavailable error) { return Results.Ok(new { imported = false, results = Array.Empty<object>(), notice = new { message = error.Message, details = error.Message, severity = "error", code = "currency-download-unavailable" } }); }
-            catch (InvalidDataException error) { return Results.Ok(new { imported = false, results = Array.Empty<object>(), notice = new { message = error.Message, details = error.Message, severity = "warning", code = "currency-import-invalid" } }); }
-        });
-        app.MapGet("/api/settings/local", async (LocalPreferences preferences, CancellationToken ct) => Results.Ok(vertices(await preferences.GetAsync(ct))));
-        app.MapGet("/api/settings/local/layout-splits", async (LocalPreferences preferences, CancellationToken ct) => Results.Ok(vertices(await preferences.GetLayoutSplitsAsync(ct))));
-        app.MapPut("/api/settings/local/layout-splits", async (LocalLayoutSplitUpdate request, LocalPreferences preferences, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await preferences.UpdateLayoutSplitAsync(request, ct))); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/settings/local/cache", (SourceArtifactCache cache) => Results.Ok(new { enabled = cache.IsEnabled(), limitMegabytes = SourceArtifactCache.LimitMegabytes }));
-        app.MapGet("/api/settings/local/platform", (LocalDesktopPreferences desktop) => Results.Ok(vertices(desktop.Load())));
-        app.MapPost("/api/settings/local/cache/clear", (SourceArtifactCache cache, FormCatalog forms, NavigationCatalog navigation) =>
-        {
-            var result = Results.Ok(new SourceCacheClearOutcome(cache.Clear(), forms.ClearPreparedCaches(), navigation.ClearBrowserCatalogs()));
-            PascalRuntime.RecordClearSourceCache("os->");
-            return result;
-        });
-        app.MapGet("/api/interface/languages", (bool? all, LanguageCatalog languages) => Results.Ok(new { languages = languages.List(includeDisabled: all is true) }));
-        app.MapGet("/api/interface/languages/{code}", (string code, bool? all, LanguageCatalog languages) => Results.Ok(languages.Read(code, includeDisabled: all is true)));
-        app.MapGet("/api/interface/preferences", async (InterfacePreferencesStore store, CancellationToken ct) => Results.Ok(vertices(await store.ReadAsync(ct))));
-        app.MapPut("/api/interface/preferences", async (PersonalInterfaceRequest request, InterfacePreferencesStore store, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await store.SavePersonalAsync(request, ct))); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPut("/api/interface/global-colors", async (GlobalInterfaceRequest request, InterfacePreferencesStore store, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await store.SaveGlobalColorsAsync(request, ct))); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/settings/devices", async (DeviceSettings devices, CancellationToken ct) => Results.Ok(vertices(await devices.LoadAsync(ct))));
-        app.MapGet("/api/devices/biosys/import", (DatabaseSession database, CancellationToken ct) => database.BioSysHostScan(null, null, ct));
-        app.MapPost("/api/devices/biosys/import", (BioSysManualImportRequest request, DatabaseSession database, CancellationToken ct) =>
-            database.BioSysManualImport(request, ct));
+        app.MapPost("/api/tools/barcode/print", PrintBarcode);
+        app.MapPost("/api/tools/barcode/labels", PrepareBarcodeLabel);
+        app.MapPost("/api/settings/reference-data/import", ImportReferenceCurrencies);
+        app.MapGet("/api/settings/local", GetLocalPreferences);
+        app.MapGet("/api/settings/local/layout-splits", GetLayoutSplits);
+        app.MapPut("/api/settings/local/layout-splits", SetLayoutSplit);
+        app.MapGet("/api/settings/local/cache", GetSourceCacheStatus);
+        app.MapGet("/api/settings/local/platform", GetDesktopAvailability);
+        app.MapPost("/api/settings/local/cache/clear", ClearSourceCache);
+        app.MapGet("/api/interface/languages", GetLanguages);
+        app.MapGet("/api/interface/languages/{code}", GetLanguageBundle);
+        app.MapGet("/api/interface/preferences", GetInterfacePreferences);
+        app.MapPut("/api/interface/preferences", SavePersonalInterface);
+        app.MapPut("/api/interface/global-colors", SaveGlobalInterface);
+        app.MapGet("/api/settings/devices", GetDeviceSettings);
+        app.MapGet("/api/devices/biosys/import", GetBioSysImportOptions);
+        app.MapPost("/api/devices/biosys/import", ImportBioSysManually);
         SourceBioSysPlugin.Map(app);
-        app.MapPut("/api/settings/devices", async (DevicePreferenceValue value, DeviceSettings devices, FiscalService fiscal, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await devices.UpdateAsync(value, ct))).WithFiscalDisconnect(await devices.RequiresFiscalDisconnectAsync(value, ct), fiscal, ct); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/devices/fiscal/jobs", async (FiscalService fiscal, CancellationToken ct) => Results.Ok(vertices(await fiscal.PendingAsync(ct))));
-        app.MapPost("/api/devices/fiscal/connection", async (FiscalConnectionRequest request, FiscalService fiscal, CancellationToken ct) =>
-            vertices(await fiscal.HandleConnectionRequestAsync(request, ct)));
+        app.MapPut("/api/settings/devices", SaveDeviceSettings);
+        app.MapGet("/api/devices/fiscal/jobs", GetPendingFiscalJobs);
+        app.MapPost("/api/devices/fiscal/connection", TestFiscalConnection);
         if (!remoteSession)
         {
-            app.MapGet("/api/settings/devices/com-ports", () => Results.Ok(new { ports = DeviceSettings.DiscoverSerialPorts() }));
-            app.MapPost("/api/devices/fiscal/discover", async (FiscalDiscoveryRequest request, DeviceSettings devices, FiscalService fiscal, CancellationToken ct) =>
-            {
-                try { return Results.Ok(await fiscal.DiscoverTransportAsync(request, await devices.LoadAsync(ct), ct)); }
-                catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-            });
+            app.MapGet("/api/settings/devices/com-ports", GetSerialPorts);
+            app.MapPost("/api/devices/fiscal/discover", DiscoverFiscalDevices);
         }
-        app.MapPost("/api/devices/fiscal/test-receipt", async (FiscalTestRequest request, FiscalService fiscal, CancellationToken ct) =>
-            vertices(await fiscal.QueueAndWaitAsync(request, ct)));
-        app.MapPost("/api/devices/fiscal/jobs/{id:guid}/acknowledge", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await fiscal.AcknowledgeAsync(id, ct))); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/devices/fiscal/disconnect", async (FiscalService fiscal, CancellationToken ct) =>
-            Results.Ok(new { disconnected = await fiscal.DisconnectAsync(ct) }));
+        app.MapPost("/api/devices/fiscal/test-receipt", PrintFiscalTest);
+        app.MapPost("/api/devices/fiscal/jobs/{id:guid}/acknowledge", AcknowledgeFiscalJob);
+        app.MapPost("/api/devices/fiscal/disconnect", (FiscalService fiscal, CancellationToken ct) => DisconnectFiscal(fiscal, ct));
 
-        app.MapPut("/api/settings/local", async (LocalPreferenceValue value, LocalPreferences preferences, DatabaseSession database, CancellationToken ct) =>
-        {
-            try
-            {
-                var preference = await preferences.UpdateAsync(value, ct);
-                var printAction = await database.ApplyLocalPreferencesAfterSaveAsync();
-                return Results.Ok(vertices(new { preference, printAction }));
-            }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPut("/api/settings/local/row-height", async (LocalRowHeightUpdate request, LocalPreferences preferences, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await preferences.UpdateRowHeightAsync(request, ct))); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/settings/confirmations/reset", async (LocalPreferences preferences, CancellationToken ct) => Results.Ok(vertices(await preferences.ResetConfirmationsAsync(ct))));
-        app.MapGet("/api/settings/data/currencies/context", async (SettingsCurrencyActions actions, CancellationToken ct) =>
-            Results.Ok(vertices(await actions.ReadContextAsync(ct))));
-        app.MapPost("/api/settings/data/currencies/context", async (string action, NavigationContextRequest request, SettingsCurrencyActions actions, CancellationToken ct) =>
-        {
-            try { return Results.Ok(await actions.ExecuteAsync(action, request.None is not true ? request : null, ct)); }
-            catch (Exception error) when (error is FormatException or ArgumentException or ValidationException) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/settings/data/{kind}/context", async (string kind, SettingsXmlActions actions, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await actions.ReadContextAsync(kind, ct))); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/settings/data/{kind}/context", async (string kind, string action, NavigationContextRequest request, SettingsXmlActions actions, CancellationToken ct) =>
-        {
-            try { return Results.Ok(vertices(await actions.ExecuteAsync(kind, action, request.None is not true ? request : null, ct))); }
-            catch (Exception error) when (error is FormatException or InvalidOperationException) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/settings/data/{kind}", async (string kind, int? page, int? pageSize, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
-        {
-            try { return Results.Ok(forms.Stamp(vertices(await new DatabaseTools(database).ReadSettingsJsonAsync(kind, page ?? 0, pageSize ?? 50, ct)))); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/settings/data/{kind}", async (string kind, int? page, int? pageSize, SettingsCategoryFilter? filter, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
-        {
-            try { return Results.Ok(forms.Stamp(vertices(await new DatabaseTools(database).ReadSettingsJsonAsync(kind, page ?? 0, pageSize ?? 50, ct, filter)))); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/settings/data/{kind}/panels", async (string kind, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
-        {
-            try { return Results.Ok(forms.Stamp(vertices(await new DatabaseTools(database).ReadSettingsJsonWithoutRowsAsync(kind, ct)))); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/settings/source-editors", async (FormService forms, CancellationToken ct) => Results.Ok(SourceTemplateCatalog.Rows(await forms.SearchAsync(FormCatalog.PascalTemplatesKey, ct: ct))));
-        app.MapGet("/api/settings/data/{kind}/records/{id}/editor", async (string kind, string id, FormService forms, CancellationToken ct) =>
-        {
-            if (kind != FormCatalog.PascalTemplatesKey) return Results.BadRequest(new { error = "To pole nie dotyczy kodu szablonu." });
-            try { return Results.Ok(SourceTemplateCatalog.AttachBody(await forms.GetRecordAsync(FormCatalog.PascalTemplatesKey, id), ProductIdentity.OpenFirstExisting(Path.Combine("Resources", "Source", "Sources", "Test.pas")))); }
-            catch (ApiException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/settings/source-editors/ceidg", async (HttpRequest request, FirstRunDatabase firstRun, CancellationToken ct) =>
-        {
-            if (!request.HasFormContentType) return Results.BadRequest(new { error = "Wybrano nieprawidłowy formularz CEIDG." });
-            var form = await request.ReadFormAsync(ct);
-            try
-            {
-                var progress = firstRun.UploadCeidg(form);
-                _ = Task.Run(() => firstRun.ContinueCeidg(progress));
-            }
-            catch (ValidationException error)
-            {
-                return Results.BadRequest(new { error = error.Message });
-            }
-            catch (ApiException error)
-            {
-                return Results.Conflict(new { error = error.Message });
-            }
-            return Results.Accepted("/api/first-run/progress", new { active = true });
-        });
-        app.MapGet("/api/addons/data/{kind}", async (string kind, int? page, int? pageSize, DatabaseSession database, CancellationToken ct) =>
-        {
-            try { return Results.Ok(new { connected = true, readOnly = true, items = await new AddonDataAccess(database).ReadPageAsync(kind, page ?? 0, pageSize ?? 200, ct) }); }
-            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/addons/sync/inspect", async (DatabaseSession database, CancellationToken ct) =>
-        {
-            try { return Results.Ok(await new DatabaseSyncAccess(database).InspectAsync(ct)); }
-            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/addons/sync/presta-orders", async (PrestaOrderPageRequest request, DatabaseSession database, FormCatalog forms, CancellationToken ct) =>
-        {
-            try
-            {
-                var result = await new DatabaseSyncAccess(database).PrestaOrdersAsync(request, ModuleAssetLoader.ReadSource("orders_load_from_presta_add"), forms, ct);
-                return result.Items.Length == 0 && (int.TryParse(database.GetSetting(FormCatalog.FormsModule, "presta_shop_no") ?? "", out var shop) || shop > 0)
-                    ? Results.BadRequest(new { error = "Nie znaleziono sklepu PrestaShop o numerze settings_shops.shop_no=" + shop + ". Ustaw numer sklepu w kartotece 77 albo po stronie sklepu (administracja produktu В4)." })
-                    : Results.Ok(RowIdentifiers.Normalize(result));
-            }
-            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapPost("/api/addons/drafts/{kind}/preview", (string kind, AddonDraftRequest request) =>
-        {
-            try { return Results.Ok(new AddonDocumentDraft().Preview(kind, request)); }
-            catch (ArgumentException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidOperationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/addons/delivery/context", async (OutboundCommunications communications, CancellationToken ct) =>
-        {
-            return await communications.ContextAsync(ct);
-        });
+        app.MapPut("/api/settings/local", SaveLocalPreference);
+        app.MapPut("/api/settings/local/row-height", SetLocalRowHeight);
+        app.MapPost("/api/settings/confirmations/reset", ResetLocalConfirmations);
+        app.MapGet("/api/settings/data/currencies/context", GetCurrencyMenu);
+        app.MapPost("/api/settings/data/currencies/context", ExecuteCurrencyAction);
+        app.MapGet("/api/settings/data/{kind}/context", GetXmlMenu);
+        app.MapPost("/api/settings/data/{kind}/context", ExecuteXmlAction);
+        app.MapGet("/api/settings/data/{kind}", PreviewSettings);
+        app.MapPost("/api/settings/data/{kind}", PreviewFilteredSettings);
+        app.MapGet("/api/settings/data/{kind}/panels", GetSettingsCategories);
+        app.MapGet("/api/settings/source-editors", GetSourceSetupEditors);
+        app.MapGet("/api/settings/data/{kind}/records/{id}/editor", GetSettingsEditor);
+        app.MapPost("/api/settings/source-editors/ceidg", PrepareSourceOption);
+        app.MapGet("/api/addons/data/{kind}", PreviewAddons);
+        app.MapGet("/api/addons/sync/inspect", InspectAddonSync);
+        app.MapPost("/api/addons/sync/presta-orders", ImportPrestaOrderPage);
+        app.MapPost("/api/addons/drafts/{kind}/preview", PreviewAddonDraft);
+        app.MapGet("/api/addons/delivery/context", GetOutboundContext);
 
         CampaignEndpoints.MapCampaigns(app);
 
-        app.MapPost("/api/addons/delivery/prepare", async (OutboundPrepare request, OutboundCommunications communications, CancellationToken ct) =>
-            await communications.PrepareAsync(request, ct));
-        app.MapPost("/api/addons/delivery/send", async (OutboundSend request, OutboundCommunications communications, CancellationToken ct) =>
-            await communications.SendAsync(request, ct));
-        app.MapGet("/api/addons/delivery/source-mail", async (SourceMailDelivery source, CancellationToken ct) => await source.ReadQueueAsync(ct));
-        app.MapPost("/api/addons/delivery/source-mail", async (SourceMailQueueSend request, SourceMailDelivery source, CancellationToken ct) =>
-            await source.SendPendingAsync(request, ct));
-        app.MapGet("/api/addons/delivery/source-sms", async (SourceSmsAutomatic source, CancellationToken ct) => await source.ReadPageAsync(ct));
-        app.MapPost("/api/addons/delivery/source-sms", async (SourceSmsQueueSend request, SourceSmsDelivery source, CancellationToken ct) =>
-            await source.SendPendingAsync(request, ct));
-        app.MapPost("/api/addons/delivery/source-sms/automatic", async (SourceSmsAutomaticRequest request, SourceSmsAutomatic source, CancellationToken ct) =>
-            await source.SetEnabledAsync(request.Enabled, ct));
-        app.MapPost("/api/addons/eml/import", (AddonEmlRequest request) =>
-        {
-            try { return Results.Ok(new EmlDocumentTools().Preview(request.Content, request.Recipient)); }
-            catch (ArgumentException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (FormatException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/help", (HelpService help) => Results.Ok(help.ReadCatalog()));
-        app.MapGet("/api/help/about", (HelpService help) => Results.Ok(help.ReadAbout()));
-        app.MapGet("/api/help/resources/{id}", (string id, HelpService help) => FileResult(help.ResourcePath(id), "text/html"));
-        app.MapPost("/api/help/logs/send", async (UtilityRuntime utility, FiscalDiagnosticLog fiscal, DeveloperLogDelivery developerLogs, CancellationToken ct) =>
-        {
-            var module = utility.ReadLog(1).FirstOrDefault()?.ModuleKey;
-            var runs = utility.ReadLog(20).Select(row => new NoSiriMaintenanceRun(
-                row.UtcTimestamp,
-                row.ModuleKey.Equals("help", StringComparison.OrdinalIgnoreCase) ? Guid.Empty : Guid.NewGuid(),
-                row.Workflow is "submission" or "authorization-export" or "evidence-export" ? NoSiriMaintenanceWorkflow.ProgrammingTaskHandoff
-                : row.Category == "Postępy procesu A1" ? NoSiriMaintenanceWorkflow.A1ProgressSummary
-                : row.Category.Contains("SMS", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.SmsSendingDiagnosis
-                : row.Category.Contains("Poczta wychodząca", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.EmailSendingDiagnosis
-                : row.Category.Contains("Menedżer źródeł", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.ProgrammingTaskHandoff
-                : row.Category.StartsWith("Formularz ", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceWorkflow.FormDefectDiagnosis : NoSiriMaintenanceWorkflow.ErrorReport,
-                row.ModuleKey.Equals("help", StringComparison.OrdinalIgnoreCase) ? NoSiriMaintenanceResult.Complete : NoSiriMaintenanceResult.CompleteWithManualFollowUp,
-                row.Message)).ToArray();
-            HelpOperation operation;
-            try { operation = await developerLogs.SendPendingAsync(new NoSiriCapabilityGateway().MaintenanceCatalog(), runs, ct); }
-            catch (ApiException api)
-            {
-                try { operation = await developerLogs.SendPendingAsync(new NoSiriCapabilityGateway().MaintenanceCatalog(), runs, ct, forceAlive: true); }
-                catch (ApiException) { throw api; }
-            }
-            return Results.Ok(new { queued = true, message = "Logi operacyjne zostały przygotowane dla AI/Codex. Zwykle usługa wysyła je automatycznie — restart programu nie jest wymagany." });
-        });
-        app.MapPost("/api/help/reports", (HttpContext context, HelpService help) =>
-        {
-            if (!context.Request.HasFormContentType) return Results.BadRequest(new { error = "Wybierz plik PCM/PDF." });
-            try
-            {
-                return Results.Ok(help.CreateReport(context.Request.Form));
-            }
-            catch (InvalidDataException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/help/reports/{id}", (string id, HelpService help) => Results.Ok(help.ReadReport(id)));
-        app.MapGet("/api/help/reports/{id}/download", (string id, HelpService help) =>
-        {
-            var path = help.ReportFile(id);
-            return FileResult(path, ProductIdentity.ContentType(path));
-        });
+        app.MapPost("/api/addons/delivery/prepare", PrepareOutbound);
+        app.MapPost("/api/addons/delivery/send", SendOutbound);
+        app.MapGet("/api/addons/delivery/source-mail", GetMailQueue);
+        app.MapPost("/api/addons/delivery/source-mail", SendMailQueue);
+        app.MapGet("/api/addons/delivery/source-sms", GetSmsQueue);
+        app.MapPost("/api/addons/delivery/source-sms", SendSmsQueue);
+        app.MapPost("/api/addons/delivery/source-sms/automatic", SetSmsAutomatic);
+        app.MapPost("/api/addons/eml/import", ImportAddonEml);
+        app.MapGet("/api/help", GetHelpCatalog);
+        app.MapGet("/api/help/about", GetHelpAbout);
+        app.MapGet("/api/help/resources/{id}", GetHelpResource);
+        app.MapPost("/api/help/logs/send", SendDeveloperLogs);
+        app.MapPost("/api/help/reports", CreateHelpReport);
+        app.MapGet("/api/help/reports/{id}", GetHelpReport);
+        app.MapGet("/api/help/reports/{id}/download", DownloadHelpReport);
 
-        app.MapGet("/health", () => new
-        {
-            status = "ok",
-            product = ProductIdentity.Readiness.Name,
-            version = UtilityTools.Version,
-            semver = ProductIdentity.Readiness.SemanticVersion
-        });
+        app.MapGet("/health", GetHealth);
         app.MapColumnSettings();
         app.MapAttachments();
         app.MapRag();
         var assistant = app.MapGroup("/api/assistant");
-        assistant.MapGet("/status", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.StatusAsync(ct)));
+        assistant.MapGet("/status", GetAssistantStatus);
         if (!remoteSession)
         {
-            assistant.MapGet("/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.ModelsAsync(ct)));
-            assistant.MapPost("/preferences", async (AssistantPreferenceRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SavePreferencesAsync(request, ct)));
-            assistant.MapGet("/settings", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SettingsAsync(ct)));
-            assistant.MapPost("/settings", async (AssistantSettingsRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SaveSettingsAsync(request, ct)));
-            assistant.MapGet("/settings/ollama/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SameMachineOllamaModelsAsync(ct)));
+            assistant.MapGet("/models", GetAssistantLocalModels);
+            assistant.MapPost("/preferences", SaveAssistantPreference);
+            assistant.MapGet("/settings", GetAssistantSettings);
+            assistant.MapPost("/settings", SaveAssistantSettings);
+            assistant.MapGet("/settings/ollama/models", GetRemoteOllamaModels);
             assistant.MapGet("/settings/av4/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SameMachineAv4ModelsAsync(ct)));
-            assistant.MapPost("/test", async (AssistantProviderTest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.TestAsync(request, ct)));
+            assistant.MapPost("/test", TestAssistantProvider);
         }
-        assistant.MapPost("/chat", async (AssistantQuestion question, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(service.Ask(question)));
-        assistant.MapPost("/form-reply", async (AssistantFormReply request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.AcceptFormReplyAsync(request, ct)));
-        assistant.MapPost("/form-choices", async (AssistantFormSelection request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.ApplyFormSelectionAsync(request, ct)));
-        assistant.MapPost("/source-proposal", async (AssistantSourceProposal request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.ApplySourceProposalAsync(request, ct)));
-        assistant.MapPost("/open", async (AssistantOpenRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.OpenSourceAsync(request, ct)));
-        assistant.MapPost("/positions", async (AssistantPositionsRequest request, WorkspaceAssistant service, InvoiceChildService positions, CancellationToken ct) => Results.Ok(await service.DraftPositionsAsync(request, positions, ct)));
-        assistant.MapPost("/contract", async (AssistantContractOpenRequest request, WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.OpenContractDraftAsync(request, ct)));
+        assistant.MapPost("/chat", AskAssistant);
+        assistant.MapPost("/form-reply", ReplyAssistantForm);
+        assistant.MapPost("/form-choices", GetAssistantFormChoices);
+        assistant.MapPost("/source-proposal", ApplyAssistantSourceProposal);
+        assistant.MapPost("/open", OpenAssistantTarget);
+        assistant.MapPost("/positions", StageAssistantPositions);
+        assistant.MapPost("/contract", OpenAssistantContract);
 
         app.MapErrorJournalEndpoints();
         if (!remoteSession) app.MapDeveloperLogs();
@@ -1252,19 +847,13 @@ public static partial class WebHostFactory
         app.MapApplicationTestEndpoints();
         app.MapMenuPanelEndpoints();
 
-        app.MapGet("/api/settings/module-access", async (string? module, DatabaseSession database, CancellationToken ct) => await database.ReadModuleAccessAsync(module, ct));
-        app.MapPut("/api/settings/module-access", async (ModuleAccessRequest request, DatabaseSession database, Microsoft.Extensions.Configuration.IConfiguration configuration, CancellationToken ct) =>
-            await database.SaveModuleAccessAsync(request, configuration, ct));
-        app.MapGet("/api/settings/menu-access", async (string? position, DatabaseSession database, CancellationToken ct) => await database.ReadMenuAccessAsync(position, ct));
-        app.MapPut("/api/settings/menu-access", async (MenuAccessRequest request, DatabaseSession database, Microsoft.Extensions.Configuration.IConfiguration configuration, CancellationToken ct) =>
-            await database.SaveMenuAccessAsync(request, configuration, ct));
-        app.MapGet("/api/settings/showtable-heights", async (DatabaseSession database, CancellationToken ct) => await database.ReadShowTableHeightsAsync(ct));
-        app.MapPut("/api/settings/showtable-heights", async (ShowTableHeightRequest request, DatabaseSession database, Microsoft.Extensions.Configuration.IConfiguration configuration, CancellationToken ct) =>
-        {
-            try { return Results.Ok(await database.SaveShowTableHeightsAsync(request, configuration, ct)); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
-        });
-        app.MapGet("/api/modules/readiness", (ModuleReadiness readiness, LicenseService license) => Results.Ok(readiness.Get(license.Read())));
+        app.MapGet("/api/settings/module-access", GetModuleAccess);
+        app.MapPut("/api/settings/module-access", SaveModuleAccess);
+        app.MapGet("/api/settings/menu-access", GetMenuAccess);
+        app.MapPut("/api/settings/menu-access", SaveMenuAccess);
+        app.MapGet("/api/settings/showtable-heights", GetShowTableHeights);
+        app.MapPut("/api/settings/showtable-heights", SaveShowTableHeight);
+        app.MapGet("/api/modules/readiness", GetModuleReadiness);
         app.MapGet("/api/modules/catalog", async (FormCatalog forms, LicenseService licenses, ProgramSelection programs, DatabaseSession database, PluginInstallations installations, ErrorJournal errors, CancellationToken ct) => Results.Ok(vertices(PluginModuleStatus.Apply(database, forms.Stamp(new
         {
             cacheGeneration = forms.CacheGeneration,

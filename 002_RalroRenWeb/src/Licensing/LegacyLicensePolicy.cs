@@ -42,3 +42,16 @@ public static class LegacyLicensePolicy
     /// </summary>
     public static int EffectiveSeats(LicenseStatus status) => status.Developer ? 999 : status.CanUse ? status.Seats ?? 1 : 0;
 }
+
+/// <summary>
+/// The edition numbers of LegacyLicensePolicy, named for the places that switch on them.
+/// </summary>
+public static class GemsEditions
+{
+    public const int Gratis = 0;
+    public const int Start = 1;
+    public const int Pro = 2;
+    public const int Biznes = 3;
+    public const int Max = 4;
+    public const int Ultra = 5;
+}
