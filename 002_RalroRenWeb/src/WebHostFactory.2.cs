@@ -66,7 +66,9 @@ public static partial class WebHostFactory
         var remoteSession = builder.Configuration.GetValue<bool>("LanRemoteSession");
         if (port is < 1024 or > 65535 && (!remoteSession || port is not 0))
             throw new ArgumentException("Port musi być w zakresie 1024–65535.");
-        builder.WebHost.ConfigureKestrel(options => ProductLifetime.ConfigureLocal(options, port, remoteSession));
+        // The host state that the endpoints share: Kestrel listens on loopback only.
+        var host = new HostContext { port = port, remoteSession = remoteSession };
+        builder.WebHost.ConfigureKestrel(host.ConfigureKestrel);
         builder.Services.AddSingleton<DatabaseSession>();
         if (!remoteSession)
         {
@@ -252,6 +254,7 @@ public static partial class WebHostFactory
         app.Services.GetRequiredService<DatabaseBackups>();
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         var errorJournal = app.Services.GetRequiredService<ErrorJournal>();
+        (host.app, host.token, host.errorJournal, host.developerLogs, host.sourceCache) = (app, token, errorJournal, developerLogs, sourceCache);
         errorJournal.SetUiContextProvider(app.Services.GetRequiredService<DatabaseSession>().UiErrorContextSnapshot);
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourceThreadRuntime(app.Services.GetRequiredService<PascalRuntime>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
@@ -400,44 +403,16 @@ public static partial class WebHostFactory
                 profiles = await profiles.ListAsync(ct)
             }));
 
-        app.MapPost("/api/profiles/name-preview", (ProfileNamePreviewRequest? request, PascalRuntime runtime, CancellationToken cancellationToken) =>
-        {
-            try { return Results.Ok(new { name = DatabaseProfiles.ResolveDisplayName(request?.Name, request?.Host, request?.ScriptPath, request?.Username, runtime, cancellationToken) }); }
-            catch (ArgumentException exception) { return Results.BadRequest(new { error = exception.Message }); }
-        });
-        app.MapPost("/api/profiles/protocol-preview", (ProfileProtocolPreviewRequest? request, PascalRuntime runtime, CancellationToken cancellationToken) =>
-        {
-            var settings = request?.Settings ?? SourceProtocolSettings.Disabled;
-            var provenance = request?.Provenance ?? SourceProtocolProvenance.None;
-            var script = request?.ScriptPath?.Trim() ?? "";
-            return PascalSourceGate.Authorize(script, settings, provenance).IsError
-                ? Results.BadRequest(new { error = PascalSourceGate.Authorize(script, settings, provenance).FirstError.Description })
-                : Results.Ok(new { protocol = DatabaseProfiles.ResolveProtocolPreview(request?.ProtocolText, request?.Host, request?.ScriptPath, request?.Username, runtime, cancellationToken) });
-        });
+        // The profile endpoints run the profile scripts with the modules folder of this host.
+        var databaseRoutes = new DatabaseEndpoints(builder);
+        app.MapPost("/api/profiles/name-preview", databaseRoutes.PreviewProfileName);
+        app.MapPost("/api/profiles/protocol-preview", databaseRoutes.PreviewProtocolChange);
         if (!remoteSession)
         {
-            app.MapPost("/api/profiles/authorization/import", (ProfileAuthorizationInput? request, PascalRuntime runtime, HttpContext httpContext, CancellationToken cancellationToken) =>
-            {
-                var localPath = request is not null && string.IsNullOrWhiteSpace(request.AuthorizationId) && string.IsNullOrWhiteSpace(request.AuthorizationSignature) && string.IsNullOrWhiteSpace(request.Path)
-                    ? httpContext.Request.Form.TryGetValue("localPath", out var selectedFile) ? selectedFile.ToString() : httpContext.Request.Form.TryGetValue("path", out var browserPath) ? browserPath.ToString() : null
-                    : null;
-                var input = request ?? new ProfileAuthorizationInput(null, null, null, null, localPath, null);
-                return ProfileAuthorizationPortal.Import(input, runtime, cancellationToken, out var imported)
-                    ? Results.Ok(new { authorization = imported })
-                    : Results.NotFound(new { error = "Nie znaleziono pasującego pliku autoryzacji OMAINZ." });
-            });
-            app.MapPost("/api/profiles/authorization/generate", (DatabaseProfileSaveRequest? request, PascalRuntime runtime, HttpContext httpContext, CancellationToken cancellationToken) =>
-            {
-                var hasUpdatedScript = httpContext.Request.Form.TryGetValue("localPath", out var selectedFile) && !string.IsNullOrWhiteSpace(selectedFile)
-                    || httpContext.Request.Form.Files["file"] is { Length: > 0 };
-                var input = request is not null && !hasUpdatedScript ? request : ProfileAuthorizationPortal.ReadForm(httpContext.Request.Form);
-                return ProfileAuthorizationPortal.Generate(input, runtime, cancellationToken, out var generated)
-                    ? Results.Ok(new { authorization = generated })
-                    : Results.NotFound(new { error = "Nie można wygenerować autoryzacji z aktualnych danych." });
-            });
+            app.MapPost("/api/profiles/authorization/import", databaseRoutes.ImportAuthorization);
+            app.MapPost("/api/profiles/authorization/generate", databaseRoutes.GenerateAuthorization);
         }
-        app.MapPost("/api/profiles/prepare-connect", async (DatabaseProfileSaveRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-            Results.Ok(await profiles.PrepareConnectAsync(request, runtime, ct)));
+        app.MapPost("/api/profiles/prepare-connect", databaseRoutes.SaveProfileClearingPassword);
         app.MapGet("/api/profiles/last-opened", async (DatabaseProfiles profiles, CancellationToken ct) =>
         {
             var profile = await profiles.GetLastOpenedAsync(ct);
@@ -446,20 +421,13 @@ public static partial class WebHostFactory
                 : Results.Ok(new { profile });
         });
         app.MapGet("/api/profiles/legacy", async (LegacyDatabaseProfiles profiles, CancellationToken ct) => Results.Ok(await profiles.ReadAsync(ct)));
-        app.MapPost("/api/profiles/restore", async (DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-            Results.Ok(new { restored = await profiles.RestoreAsync(ct, runtime: runtime) }));
-        app.MapPost("/api/profiles/hide", async (HideDatabaseProfilesRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-            Results.Ok(new { hidden = await profiles.HideAsync(request.Ids, ct, runtime: runtime) }));
+        app.MapPost("/api/profiles/restore", databaseRoutes.RestoreProfiles);
+        app.MapPost("/api/profiles/hide", databaseRoutes.HideProfiles);
         app.MapPut("/api/profiles/color", async (ColorDatabaseProfilesRequest request, DatabaseProfiles profiles, CancellationToken ct) =>
             Results.Ok(new { updated = await profiles.SetColorAsync(request.Ids, request.ColorId, ct) }));
-        app.MapPost("/api/profiles/repair", async (DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-            Results.Ok(new { repaired = await profiles.RestoreAsync(ct, showAll: true, runtime) }));
-        app.MapPost("/api/profiles/{id:int}/duplicate", async (int id, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-        {
-            try { return Results.Ok(new { profile = await profiles.DuplicateAsync(id, runtime, ct) }); }
-            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
-        });
-        app.MapGet("/api/profiles/host-suggestions", async (DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) => Results.Ok(new { hosts = await profiles.HostSuggestions(runtime, ct) }));
+        app.MapPost("/api/profiles/repair", databaseRoutes.RepairProfiles);
+        app.MapPost("/api/profiles/{id:int}/duplicate", databaseRoutes.DuplicateProfile);
+        app.MapGet("/api/profiles/host-suggestions", databaseRoutes.GetHostSuggestions);
         app.MapPost("/api/profiles/{id:int}/connect", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, DatabaseSession database, PrintJobStore printJobs, NavigationCatalog navigationCatalog, PascalRuntime runtime, CancellationToken ct) =>
         {
             if (!id.IsPositive()) return Results.NotFound(new { error = "Nie znaleziono wybranej bazy danych." });
@@ -553,22 +521,10 @@ public static partial class WebHostFactory
             }
         });
 
-        app.MapPost("/api/profiles/save", async (DatabaseProfileSaveRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-        {
-            try { return Results.Ok(new { saveResult = await profiles.SaveProfileAsync(request, ct, runtime) }); }
-            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
-        });
-        app.MapPost("/api/profiles", async (DatabaseProfileRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) => Results.Ok(await profiles.AddAsync(request, ct, runtime)));
-        app.MapPut("/api/profiles/{id:int}", async (int id, DatabaseProfileRequest request, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-        {
-            try { return request.Id == id && AssemblyLicense.IsRuntimeOwned(request.SourceProtocol, request.SourceProtocolProvenance) ? Results.NotFound() : Results.Ok(new { saveResult = await profiles.SaveAsync(request, ct, runtime) }); }
-            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
-        });
-        app.MapDelete("/api/profiles/{id:int}", async (int id, DatabaseProfiles profiles, PascalRuntime runtime, CancellationToken ct) =>
-        {
-            try { return Results.Ok(await profiles.DeleteAsync(id, ct, runtime)); }
-            catch (ResourceNotFound error) { return Results.NotFound(new { error = error.Message }); }
-        });
+        app.MapPost("/api/profiles/save", databaseRoutes.SaveProfileKeepingPassword);
+        app.MapPost("/api/profiles", databaseRoutes.CreateProfile);
+        app.MapPut("/api/profiles/{id:int}", databaseRoutes.UpdateProfile);
+        app.MapDelete("/api/profiles/{id:int}", databaseRoutes.DeleteProfile);
         app.MapPost("/api/databases/browse", async (DbConnectionRequest request, DatabaseSession database, ConnectionCredentials credentials, CancellationToken ct) =>
         {
             try
@@ -900,7 +856,7 @@ public static partial class WebHostFactory
             try { return Results.Ok(await licenses.VerifyAndApplyDeveloperSeriesAsync(context, access, ct)); }
             catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
         });
-        app.MapDelete("/api/license/developer", async (DeveloperAccess access, LicenseService licenses, CancellationToken ct) => Results.Ok(await licenses.LeaveDeveloperSeriesAsync(access, ct)));
+        app.MapDelete("/api/license/developer", host.DeactivateDeveloperAccess);
         app.MapGet("/api/developer/errors", (LicenseService licenses, LegacyRuntimeMode mode) =>
             licenses.RequireActive("developer") is null ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.Enabled }));
         app.MapGet("/api/developer/timings", (OperationTimings timings) => Results.Ok(timings.Snapshot()));

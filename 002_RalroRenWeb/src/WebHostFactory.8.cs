@@ -20,7 +20,7 @@ namespace RalroRen.Web;
 
 public static partial class WebHostFactory
 {
-    private sealed partial class DatabaseEndpoints
+    private sealed partial class DatabaseEndpoints(WebApplicationBuilder builder)
     {
         /// <summary>
         /// Rejects a null or oversized profile name (over 120 characters) or database name (over
