@@ -20,6 +20,7 @@ using RalroRen.Web.Mail;
 using RalroRen.Web.Rag;
 using RalroRen.Web.Sharing;
 using System.Net.Mail;
+using System.ComponentModel.DataAnnotations;
 
 namespace RalroRen.Web;
 

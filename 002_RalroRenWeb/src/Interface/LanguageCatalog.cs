@@ -36,6 +36,36 @@ public sealed class LanguageCatalog(IConfiguration configuration, IWebHostEnviro
     /// limited to that code.
     /// </summary>
     public void RequireLanguage(string? code){lock(_gate)if(!ValidCode(code)||code!="pl"&&Scan(false,code).Length==0)throw new ApiException(400,"interface_language_unknown","Wybierz język dostępny w modułach.");}
+    /// <summary>
+    /// The texts of one language: the desktop's own and the startup dictionaries' under Common, each
+    /// module's under its name. A .lng file with a "def" counterpart maps the default text to the
+    /// translation; otherwise its keys are taken as they are. Where two files give one key, the
+    /// root of lower priority (the overrides first) wins. Kept until a rescan.
+    /// </summary>
+    public InterfaceLanguageBundle Bundle(string code,bool refresh=false)
+    {
+      lock(_gate)
+      {
+        RequireLanguage(code);
+        var entries=Scan(refresh,code);
+        if(_cache.TryGetValue(code,out var cached))return cached;
+        var checkedPaths=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var common=new Dictionary<string,string>(StringComparer.Ordinal);
+        var modules=new SortedDictionary<string,Dictionary<string,string>>(StringComparer.Ordinal);
+        var shared=new HashSet<string>(_startupDictionaries.Value.Append("g5_desktop"),StringComparer.OrdinalIgnoreCase);
+        foreach(var entry in entries.OrderBy(e=>e.Priority).ThenBy(e=>e.Module,StringComparer.Ordinal).ThenBy(e=>e.Relative,StringComparer.Ordinal))
+        {
+          Dictionary<string,string> values;
+          try{values=IsJson(entry)?Json(Text(entry.Path,checkedPaths)):Lng(Text(entry.Path,checkedPaths));}
+          catch(JsonException){throw new ApiException(422,"interface_language_file","Plik językowy "+entry.Relative+" modułu "+entry.Module+" ma niepoprawny format.");}
+          var defaults=DefaultPath(entry) is {} path&&File.Exists(path)?Lng(Text(path,checkedPaths)):null;
+          var target=shared.Contains(entry.Module)?common:modules.TryGetValue(entry.Module,out var existing)?existing:modules[entry.Module]=new(StringComparer.Ordinal);
+          foreach(var (key,value) in values)target.TryAdd(defaults is not null&&defaults.TryGetValue(key,out var source)?source:key,value);
+        }
+        var revision=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{common,modules})))[..16];
+        return _cache[code]=new InterfaceLanguageBundle(code,revision,common,modules);
+      }
+    }
     Entry[] Scan(bool refresh,string? selectedCode=null)
     {
       string? programId=_configuration["SelectedProgramId"];
