@@ -317,37 +317,7 @@ public static partial class WebHostFactory
                 return Results.Ok(new { connected = true });
             });
         }
-        app.MapGet("/api/bootstrap", (ModuleCatalog catalog, LicenseService license) =>
-        {
-            var snapshot = catalog.GetCatalog();
-            var state = license.Read();
-            var firstRun = state.ValidatedFirstRun(MsSqlDatabaseConnection.BundledServerInstalled());
-            license.EnsureCatalog(snapshot.Modules, firstRun);
-            state = license.Read();
-            var modules = state.ApplyStoredModules(snapshot.Modules, firstRun, remoteSession);
-            var startupFailures = app.Services.GetRequiredService<ModuleStartupRuntime>().Failures;
-            if (startupFailures.Count > 0)
-                modules = modules.Select(module => startupFailures.TryGetValue(module.Key, out var reason)
-                    ? module with { Availability = ModuleAvailability.StartupFailed, UnavailableReason = reason }
-                    : module).ToArray();
-            return new
-            {
-                version = UtilityTools.Version,
-                active = firstRun ? LicenseService.FirstRunModule : state.Active,
-                modules,
-                backend = new
-                {
-                    port,
-                    token,
-                    remotePort = remoteSession ? port : 38766,
-                    offline = state.Offline,
-                    trialDaysLeft = state.TrialDaysLeft,
-                    legacyMode = app.Services.GetRequiredService<LegacyRuntimeMode>().Enabled,
-                    firstRun,
-                    server = MsSqlDatabaseConnection.BundledServerInstalled() ? "mssql" : ""
-                }
-            };
-        });
+        app.MapGet("/api/bootstrap", host.BuildStatus);
         app.MapGet("/api/source-threads", async (DatabaseSession database, string? module, long? cursor, bool? includeHistory, CancellationToken ct) =>
             await database.GetSourceThreadStatusesAsync(module, cursor, includeHistory is true, ct));
         app.MapPost("/api/source-threads/{id}/cancel", async (DatabaseSession database, string id, SourceThreadCancelRequest request, CancellationToken ct) =>

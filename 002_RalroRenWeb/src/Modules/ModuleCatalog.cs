@@ -12,7 +12,10 @@ public sealed record ModuleCatalogSnapshot(IReadOnlyList<XmlModule> Modules);
 /// </summary>
 public sealed class ModuleCatalog(FormCatalog? forms = null)
 {
-    public ModuleCatalogSnapshot GetCatalog() => new(forms?.Modules() ?? []);
+    public ModuleCatalogSnapshot GetCatalog() => new(Module);
+
+    /// <summary>The installed modules, as the start screen lists them.</summary>
+    public IReadOnlyList<XmlModule> Module => forms?.Modules() ?? [];
 
     /// <summary>
     /// Table name to caption, case-insensitive; where two modules name one table, the module that
