@@ -19,6 +19,7 @@ using RalroRen.Web.Interface;
 using RalroRen.Web.Mail;
 using RalroRen.Web.Rag;
 using RalroRen.Web.Sharing;
+using RalroRen.Web.Support;
 using System.Net.Mail;
 using System.ComponentModel.DataAnnotations;
 
