@@ -806,27 +806,35 @@ public static partial class WebHostFactory
             catch (ArgumentException error) { return Results.NotFound(new { error = error.Message }); }
             catch (InvalidOperationException error) { return Results.Conflict(new { error = error.Message }); }
         });
-        app.MapGet("/api/license", async (LicenseService licenses, CancellationToken ct) => Results.Ok(vertices(await licenses.StateAsync(ct))));
-        app.MapPost("/api/license/register", async (RegistrationRequest request, LicenseService licenses, DatabaseSession database, FormCatalog forms, NavigationCatalog navigation, ModuleSchemaSynchronization moduleSchema, HttpContext context, CancellationToken ct) =>
+        app.MapGet("/api/license", async (LicenseService licenses, CancellationToken ct) => Results.Ok(await licenses.StatusAsync(ct)));
+        app.MapPost("/api/license/register", async (RegistrationRequest request, LicenseService licenses, DatabaseSession database, FormCatalog forms, NavigationCatalog navigation, CancellationToken ct) =>
         {
-            if (context.IsCreatorPage() && request.Source is not RegistrationLicenseSource.ProgramVerification) return Results.Forbid();
-            try
+            // A serial that keeps the program is registered in place. One for another program
+            // switches it, so it runs with the database disconnected and the catalogues of the
+            // previous program are dropped before anything reads them.
+            if (!await licenses.RegistrationMayChangeProgramAsync(request, ct))
+                return Results.Ok(await licenses.RegisterAsync(request, ct));
+            var status = await database.WhileDisconnectedAsync(async token =>
             {
-                if (remoteSession && LegacyLicenseImport.HasUserSelection(request))
-                    return Results.BadRequest(new { error = "Połączenie LAN nie desynchronizuje pamięci licencji hosta." });
-                return Results.Ok(await licenses.RegisterAsync(request, ct, legacyScriptOnly: true, prepareModules: modules => moduleSchema.EnsureAsync(database, modules, ct), afterSynchronized: modules =>
-                {
-                    forms.Activate(licenses.ActiveModule(FormCatalog.InvoicesModule) ? FormCatalog.InvoicesModule : null);
-                    forms.ClearCache();
-                    moduleSchema.ScheduleSilent(database, modules);
-                }, useForeignLicenseSeries: true));
-            }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+                var current = await licenses.RegisterAsync(request, token, true);
+                forms.Invalidate();
+                navigation.Invalidate();
+                return current;
+            }, ct, true);
+            return Results.Ok(status);
         });
         app.MapPost("/api/license/developer", async (HttpContext context, DeveloperAccess access, LicenseService licenses, CancellationToken ct) =>
         {
-            try { return Results.Ok(await licenses.VerifyAndApplyDeveloperSeriesAsync(context, access, ct)); }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+            // The login body is capped at 1024 bytes, by its declared length and by the server's
+            // body limit where that can still be lowered.
+            if (context.Request.ContentLength is > 1024)
+                throw new ApiException(StatusCodes.Status413PayloadTooLarge, "request_size", "Żądanie przekracza dozwolony limit rozmiaru.");
+            if (context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } size)
+                size.MaxRequestBodySize = 1024;
+            var request = await context.Request.ReadFromJsonAsync<DeveloperLoginRequest>(ct)
+                ?? throw new ApiException(StatusCodes.Status400BadRequest, "developer_request", "Brakuje danych logowania serwisowego.");
+            access.Activate(request);
+            return Results.Ok(await licenses.StatusAsync(ct));
         });
         app.MapDelete("/api/license/developer", host.DeactivateDeveloperAccess);
         app.MapGet("/api/developer/errors", (LicenseService licenses, LegacyRuntimeMode mode) =>
