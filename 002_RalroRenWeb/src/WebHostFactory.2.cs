@@ -36,7 +36,7 @@ public static partial class WebHostFactory
         });
         var dailyExceptions = DailyExceptionLog.Start(new ErrorJournal(builder.Configuration).DirectoryPath);
         builder.Configuration["RagSettingsPath"] ??= ProductIdentity.LocalPath("rag-settings.dat");
-        using var _ = dailyExceptions.Bind("web_startup");
+        using var startupScope = dailyExceptions.Bind("web_startup");
         try
         {
 
@@ -155,8 +155,7 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<SourceBrowserStore>();
         builder.Services.AddSingleton<SourceRegistryClient>(services =>
             new SourceRegistryClient(services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)));
-        builder.Services.AddSingleton<SourceCepikClient>(services =>
-            new SourceCepikClient(services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)));
+        builder.Services.AddSingleton<SourceCepikClient>(_ => new SourceCepikClient());
         builder.Services.AddSingleton<WorkspaceSettings>();
         var utilityRuntime = new UtilityRuntime();
         builder.Services.AddSingleton(utilityRuntime);
@@ -236,7 +235,7 @@ public static partial class WebHostFactory
         var developerLogs = app.Services.GetService<DeveloperLogCapture>();
         app.Services.GetRequiredService<DailyExceptionLog>();
         var preferences = app.Services.GetRequiredService<LocalPreferences>();
-        try { _ = preferences.GetAsync().GetAwaiter().GetResult(); }
+        try { _ = preferences.GetAsync(CancellationToken.None).GetAwaiter().GetResult(); }
         catch (ApiException) { }
         var sourceCache = app.Services.GetRequiredService<SourceArtifactCache>();
         foreach (var directory in new[]
@@ -577,7 +576,8 @@ public static partial class WebHostFactory
 
         app.MapPost("/api/disconnect", async (DatabaseSession database, PrintJobStore printJobs, FiscalService fiscal, ErrorJournal errors, CancellationToken ct) =>
         {
-            _ = await fiscal.DisconnectAsync(ct);
+            // A fiscal device that fails to disconnect is journaled and the session still ends.
+            await DisconnectFiscal(fiscal, errors, ct);
             _ = printJobs.DisconnectAsync(ct);
             await database.RequestCleanDisconnectAsync(ct);
             errors.ClearScreenCapture();
@@ -630,7 +630,8 @@ public static partial class WebHostFactory
         }
         app.MapPost("/api/logout", async (DatabaseSession database, PrintJobStore printJobs, FiscalService fiscal, ErrorJournal errors, CancellationToken ct) =>
         {
-            _ = await fiscal.DisconnectAsync(ct);
+            // A fiscal device that fails to disconnect is journaled and the session still ends.
+            await DisconnectFiscal(fiscal, errors, ct);
             _ = printJobs.DisconnectAsync(ct);
             await database.RequestCleanDisconnectAsync(ct);
             errors.ClearScreenCapture();
