@@ -1261,7 +1261,7 @@ internal sealed partial class PascalEvaluator
             routine.Name, routine.Unit.UnitName, at.SourcePath)
         {
             // When no subject is given, the offending token's text is used for name tokens.
-            Subject = subject ?? (at.Kind == TokenKind.Name ? at.Text : null),
+            Subject = subject ?? (at.Kind == TokenKind.Identifier ? at.Text : null),
             MinimumArguments = minimum,
             MaximumArguments = maximum,
             ActualArguments = actual

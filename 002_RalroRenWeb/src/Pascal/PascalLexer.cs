@@ -56,7 +56,7 @@ internal static class PascalLexer
             if (char.IsLetter(c) || c == '_')
             {
                 while (char.IsLetterOrDigit(At()) || At() == '_') Advance();
-                tokens.Add(new Token(TokenKind.Name, source[start..position], l, k, sourcePath));
+                tokens.Add(new Token(TokenKind.Identifier, source[start..position], l, k, sourcePath));
             }
             else if (char.IsDigit(c) || c == '$')
             {

@@ -14,7 +14,7 @@ internal sealed class PascalParser(List<Token> tokens)
     private Token Take() => _tokens[_position++];
     private bool Match(string text) { if (!Current.Is(text)) return false; _position++; return true; }
     private Token Expect(string text) => Current.Is(text) ? Take() : throw Failure("syntax", "Oczekiwano elementu składni: " + text + ".");
-    private Token Identifier() => Current.Kind == TokenKind.Name ? Take() : throw Failure("syntax", "Oczekiwano nazwy identyfikatora.");
+    private Token Identifier() => Current.Kind == TokenKind.Identifier ? Take() : throw Failure("syntax", "Oczekiwano nazwy identyfikatora.");
     /// <summary>
     /// Every diagnostic is placed at the current token, not at the start of the construct being
     /// parsed, and carries the routine being parsed at that moment.
@@ -42,7 +42,7 @@ internal sealed class PascalParser(List<Token> tokens)
                 {
                     do
                     {
-                        if (Current.Kind != TokenKind.Name && Current.Kind != TokenKind.Text) throw Failure("syntax_import", "Oczekiwano nazwy jednostki lub względnej ścieżki uses.");
+                        if (Current.Kind != TokenKind.Identifier && Current.Kind != TokenKind.Text) throw Failure("syntax_import", "Oczekiwano nazwy jednostki lub względnej ścieżki uses.");
                         var unit = Take(); program.Imports.Add(new SourceImport(unit, unit.Text, unit.Kind == TokenKind.Text));
                         // An import is recorded before "in" is rejected, so a partial import list
                         // may remain in the model next to the failure diagnostic.
@@ -68,7 +68,7 @@ internal sealed class PascalParser(List<Token> tokens)
                 {
                     // DeclarationBoundary is needed because keywords such as "begin" or "function"
                     // are lexed as identifiers. Without it they would be read as variable names.
-                    while (Current.Kind == TokenKind.Name && !DeclarationBoundary(Current))
+                    while (Current.Kind == TokenKind.Identifier && !DeclarationBoundary(Current))
                     {
                         var names = new List<Token> { Identifier() };
                         while (Match(",")) names.Add(Identifier());
@@ -104,7 +104,7 @@ internal sealed class PascalParser(List<Token> tokens)
     /// </summary>
     private void ReadTypeDeclarations(Dictionary<string, SourceTypeDeclaration> target)
     {
-        while (Current.Kind == TokenKind.Name && !DeclarationBoundary(Current))
+        while (Current.Kind == TokenKind.Identifier && !DeclarationBoundary(Current))
         {
             var name = Identifier(); Expect("=");
             var tokens = new List<Token>();
@@ -171,7 +171,7 @@ internal sealed class PascalParser(List<Token> tokens)
     /// </summary>
     private void ReadConstants(Routine? routine, ParsedProgram program)
     {
-        while (Current.Kind == TokenKind.Name && !DeclarationBoundary(Current))
+        while (Current.Kind == TokenKind.Identifier && !DeclarationBoundary(Current))
         {
             var name = Identifier(); Expect("=");
             var start = _position;
@@ -491,7 +491,7 @@ internal sealed class PascalParser(List<Token> tokens)
                         var mask = ParseExpression(8);
                         if (mask is not Literal { Value: decimal }) throw Failure("syntax_set", "Oczekiwano maski liczbowej zbioru Pascal.");
                         elements.Add(new SetElement(mask, true));
-                    } else if (Current.Kind == TokenKind.Name) {
+                    } else if (Current.Kind == TokenKind.Identifier) {
                         var item = QualifiedIdentifier();
                         elements.Add(new SetElement(Current.Is("(") ? ReadCall(item) : new Name(item, item.Text), false));
                     } else throw Failure("syntax_set", "Zbiór Pascal obsługuje maski liczbowe i nazwane pozycje bitów.");
@@ -506,7 +506,7 @@ internal sealed class PascalParser(List<Token> tokens)
         var valueCount = 0;
         // Word operators such as "div" and "and" arrive as identifiers, and symbols such as "+"
         // arrive as symbols. Priority 0 ends the loop.
-        while ((Current.Kind == TokenKind.Name || Current.Kind == TokenKind.Symbol) && Priority(Current.Text) is var priority && priority >= minimumPriority)
+        while ((Current.Kind == TokenKind.Identifier || Current.Kind == TokenKind.Symbol) && Priority(Current.Text) is var priority && priority >= minimumPriority)
         {
             // Caps one expression level at 512 binary operators.
             if (++valueCount > 512) throw Failure("nesting_limit", "Przekroczono limit długości pojedynczego wyrażenia Pascal.");

@@ -159,7 +159,7 @@ internal sealed class PascalRecordTypes {
                 while (true) {
                     // Each field group must start with a plain identifier. Variant "case" parts
                     // and methods are rejected here.
-                    if (index >= definition.Count || definition[index].Kind != TokenKind.Name
+                    if (index >= definition.Count || definition[index].Kind != TokenKind.Identifier
                         || definition[index].Is("case") || definition[index].Is("procedure") || definition[index].Is("function"))
                         return Fail(definition[Math.Min(index, definition.Count - 1)], "Pole rekordu wymaga jawnej nazwy i typu; układ wariantowy/metody wymagają osobnego kontraktu.");
                     record.Add(definition[index++]);

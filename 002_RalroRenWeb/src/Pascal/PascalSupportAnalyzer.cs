@@ -555,6 +555,6 @@ internal sealed class PascalSupportAnalyzer
         // codes are dropped. Every other code is always recorded. The same switch also controls
         // which inherited routine diagnostics are copied in VisitRoutine.
         if (!includeDeferredDiagnostics && (hostCapabilities?.DeferUnsupportedHostCalls ?? false) && code is "unsupported_host_call" or "unsupported_object" or "unsupported_type" or "unknown_variable" or "duplicate_variable" or "unsupported_native_shadow_reference") return;
-        _diagnostics.Add(new(code, message, at.Line, at.Column, routine.Name, routine.Unit.UnitName, at.SourcePath) { Subject = subject ?? (at.Kind == TokenKind.Name ? at.Text : null), ValueType = valueType, MinimumArguments = minimum, MaximumArguments = maximum, ActualArguments = actual });
+        _diagnostics.Add(new(code, message, at.Line, at.Column, routine.Name, routine.Unit.UnitName, at.SourcePath) { Subject = subject ?? (at.Kind == TokenKind.Identifier ? at.Text : null), ValueType = valueType, MinimumArguments = minimum, MaximumArguments = maximum, ActualArguments = actual });
     }
 }

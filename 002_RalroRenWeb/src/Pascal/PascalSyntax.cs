@@ -12,7 +12,7 @@ internal sealed record Token(
 )
 {
 	// Pascal keywords and symbols are case-insensitive.
-	internal bool Is(string value) => (Kind is TokenKind.Name or TokenKind.Symbol) && Text.Equals(value, StringComparison.OrdinalIgnoreCase);
+	internal bool Is(string value) => (Kind is TokenKind.Identifier or TokenKind.Symbol) && Text.Equals(value, StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>

@@ -3,4 +3,4 @@ namespace RalroRen.Web.Pascal;
 /// <summary>
 /// End marks the end of the token stream.
 /// </summary>
-internal enum TokenKind { Name, Number, Text, Symbol, End }
+internal enum TokenKind { Identifier, Number, Text, Symbol, End }
