@@ -97,6 +97,19 @@ public sealed class PascalStringList : IPascalHostObject
 	}
 
 	/// <summary>
+	/// Replaces the items with the given texts, under the same limits as Add.
+	/// </summary>
+	internal void SetItems(IEnumerable<string> items)
+	{
+		EnsureLive();
+		var values = items.ToList();
+		foreach (var value in values) CheckText(value);
+		if (values.Count > ItemLimit) throw new ArgumentException("Przekroczono limit TStringList.");
+		_items.Clear();
+		_items.AddRange(values);
+	}
+
+	/// <summary>
 	/// Raw item access, equivalent to Strings[i].
 	/// </summary>
 	public object GetIndex(IReadOnlyList<object?> indexes) { EnsureLive(); OneIndex(indexes); return _items[Index(indexes[0])]; }
