@@ -783,29 +783,36 @@ public static partial class WebHostFactory
         app.MapGet("/api/settings/showtable-heights", GetShowTableHeights);
         app.MapPut("/api/settings/showtable-heights", SaveShowTableHeight);
         app.MapGet("/api/modules/readiness", GetModuleReadiness);
-        app.MapGet("/api/modules/catalog", async (FormCatalog forms, LicenseService licenses, ProgramSelection programs, DatabaseSession database, PluginInstallations installations, ErrorJournal errors, CancellationToken ct) => Results.Ok(vertices(PluginModuleStatus.Apply(database, forms.Stamp(new
+        app.MapGet("/api/modules/catalog", async (FormCatalog catalog, ProgramSelection programs, LicenseService license, ErrorJournal journal, PluginInstallations installations, DatabaseSession database, CancellationToken ct) =>
         {
-            cacheGeneration = forms.CacheGeneration,
-            modules = licenses.ApplyStoredModules(forms.GetCatalog().Modules, false),
-            versionLawLibraries = VersionControlLawLibrary.ForMenu(database),
-            programs = programs.Read(),
-            plugins = installations.Read().Select(plugin => new { plugin.Id, plugin.Name, plugin.ModuleKey, plugin.Scope, plugin.PascalSource, plugin.SourceNames, plugin.InstalledAt, plugin.Available, plugin.UnavailableReason }),
-            pluginErrors = errors.PluginErrors(database.Profile?.Name, 20)
-        }))
-        .WithCoverageRevisions(database))));
-        app.MapPost("/api/modules/plugins/install", async (PluginInstallRequest request, FormCatalog forms, DatabaseSession database, LicenseService licenses, ProgramSelection programs, PascalRuntime runtime, PluginInstallations installations, CancellationToken ct) =>
-        {
-            try
-            {
-                return Results.Ok(vertices(await new PluginInstaller(database, licenses, forms, PluginSourceInstaller.CreateArchiveValidator(programs.Active, runtime), installations.SaveAsync).InstallAsync(request, ct)));
-            }
-            catch (ValidationException error) { return Results.BadRequest(new { error = error.Message }); }
+            // The catalogue needs developer mode; the check is repeated after the awaits, so a mode
+            // switched off meanwhile returns nothing.
+            if (!license.DeveloperEnabled)
+                throw new ApiException(StatusCodes.Status403Forbidden, "modules_developer_only", "Katalog wtyczek jest dostępny tylko w trybie developera.");
+            var status = await license.StatusAsync(ct);
+            var productId = programs.SelectedId ?? status.Product;
+            var modules = catalog.Modules();
+            var plugins = PluginManifestCatalog.Read(catalog.ScriptRoot, productId, ct,
+                installations.Sources(catalog.ScriptRoot, productId), journal);
+            var databaseStatus = await database.GetStatusAsync(ct);
+            if (!license.DeveloperEnabled)
+                throw new ApiException(StatusCodes.Status403Forbidden, "modules_developer_only", "Katalog wtyczek jest dostępny tylko w trybie developera.");
+            // Plugins can be installed only for a usable, writable program, by an administrator
+            // (role 0 or none) of an open connection; otherwise the scope is null.
+            var scope = productId > 0 && status.CanUse && !status.ReadOnly &&
+                databaseStatus.ApplicationSession?.User.Role is null or 0 &&
+                databaseStatus.Connection is { } connection
+                ? new { Program = productId, State = DatabaseSession.AdministrationConnectionId(connection), Thread = databaseStatus.SourceThreadScope }
+                : null;
+            return Results.Json(new { modules, plugins, scope });
         });
-        app.MapGet("/api/modules/readiness/{module}", (string module, ModuleReadiness readiness, LicenseService license) =>
+        app.MapPost("/api/modules/plugins/install", async (PluginInstallRequest request, FormCatalog catalog, DatabaseSession database, LicenseService license, ProgramSelection programs, PascalRuntime runtime, PluginInstallations installations, CancellationToken ct) =>
+            Results.Json(await installations.InstallAsync(request, catalog, database, license, programs, runtime, ct)));
+        app.MapGet("/api/modules/readiness/{module}", (string module, ModuleReadiness modules, LicenseService license) =>
         {
-            try { return Results.Ok(readiness.Read(module, license.Read())); }
-            catch (ArgumentException error) { return Results.NotFound(new { error = error.Message }); }
-            catch (InvalidOperationException error) { return Results.Conflict(new { error = error.Message }); }
+            if (!license.DeveloperEnabled)
+                throw new ApiException(StatusCodes.Status403Forbidden, "modules_developer_only", "Sprawdzanie spójności modułów jest dostępne tylko w trybie developera.");
+            return Results.Json(modules.Check(module));
         });
         app.MapGet("/api/license", async (LicenseService licenses, CancellationToken ct) => Results.Ok(await licenses.StatusAsync(ct)));
         app.MapPost("/api/license/register", async (RegistrationRequest request, LicenseService licenses, DatabaseSession database, FormCatalog forms, NavigationCatalog navigation, CancellationToken ct) =>
