@@ -45,7 +45,7 @@ internal static class PluginManifestCatalog
                 {
                     var (source, index) = item;
                     var folder = Path.GetFileName(source);
-                    if (!ModuleFiles.Single(folder))
+                    if (!PluginInstallations.ValidFolder(folder))
                     {
                         return;
                     }
@@ -60,7 +60,7 @@ internal static class PluginManifestCatalog
                     // A folder with no installed source leaves registeredHash null, which later
                     // keeps Installed false.
                     registered.TryGetValue(folder, out var registeredHash);
-                    foreach (var manifest in ModuleFiles.Direct(source).Where(path => Path.GetFileName(path).Equals("plugin.xml", StringComparison.OrdinalIgnoreCase)))
+                    foreach (var manifest in Directory.EnumerateFiles(source).Where(path => Path.GetFileName(path).Equals("plugin.xml", StringComparison.OrdinalIgnoreCase)))
                     {
                         string name = folder, version = "?", author = "", problem = "";
                         try
@@ -72,7 +72,7 @@ internal static class PluginManifestCatalog
                                 throw new InvalidDataException("plugin_file_invalid");
                             }
                             XDocument document;
-                            using (var stream = ModuleFiles.OpenForRead(manifest, ModuleInstaller.ManifestLimit))
+                            using (var stream = ModuleFiles.OpenRead(manifest, ModuleInstaller.ManifestLimit))
                             {
                                 document = XDocument.Load(stream);
                             }
@@ -88,8 +88,7 @@ internal static class PluginManifestCatalog
                         }
                         catch (Exception exception) when (exception is not OperationCanceledException)
                         {
-                            journal?.Record(Diagnostics.DiagnosticCategory.Filesystem, exception, "modules.catalog.failed", errorCode: "module_catalog_failed",
-                                identifiers: new { folder, file = Path.GetFileName(manifest) });
+                            journal?.RecordException(exception, "modules", "catalog", "module_catalog_failed");
                             // Problem codes keep the exception message only for our own "plugin_"
                             // codes and access denials; other invalid data collapses to
                             // plugin_manifest_invalid, and unexpected failures expose only the
@@ -118,8 +117,7 @@ internal static class PluginManifestCatalog
                         }
                         catch (ArgumentException exception)
                         {
-                            journal?.Record(Diagnostics.DiagnosticCategory.Filesystem, exception, "modules.path.failed", errorCode: "module_path_failed",
-                                identifiers: new { folder, file = Path.GetFileName(manifest) });
+                            journal?.RecordException(exception, "modules", "path", "module_path_failed");
                         }
                         if (plugin == "")
                         {
@@ -133,7 +131,7 @@ internal static class PluginManifestCatalog
                             try
                             {
                                 var file = new FileInfo(manifest);
-                                using var stream = ModuleFiles.OpenForRead(manifest, ModuleInstaller.ManifestLimit);
+                                using var stream = ModuleFiles.OpenRead(manifest, ModuleInstaller.ManifestLimit);
                                 var data = new byte[128];
                                 var filled = 0;
                                 // Reads until 128 bytes or end of file, since a single Read may
@@ -150,13 +148,12 @@ internal static class PluginManifestCatalog
                                 // The fingerprint combines write time in hex ticks, length, bytes
                                 // sampled and a hash of up to the first 128 bytes, so a change
                                 // past byte 128 at the same length and time goes unnoticed.
-                                hash = $"{file.LastWriteTimeUtc.Ticks:x16}:{file.Length}:{filled}:{BioSysRegistry.Hash(data.AsSpan(0, filled))}";
+                                hash = $"{file.LastWriteTimeUtc.Ticks:x16}:{file.Length}:{filled}:{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data.AsSpan(0, filled)))}";
                             }
                             catch (OperationCanceledException) { throw; }
                             catch (Exception exception)
                             {
-                                journal?.Record(Diagnostics.DiagnosticCategory.Filesystem, exception, "modules.hash.failed", errorCode: "module_hash_failed",
-                                    identifiers: new { folder, file = Path.GetFileName(manifest) });
+                                journal?.RecordException(exception, "modules", "hash", "module_hash_failed");
                                 problem = exception is UnauthorizedAccessException or InvalidDataException ? exception.Message : "plugin_hash_failed";
                             }
                         }
