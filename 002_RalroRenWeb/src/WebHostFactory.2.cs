@@ -184,31 +184,38 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<InvoiceTemplateSettings>();
         builder.Services.AddSingleton<SourceTemplateEditor>();
         builder.Services.AddSingleton<LocalPreferences>();
-        builder.Services.AddSingleton<ReferenceDataClient>(services =>
-            new ReferenceDataClient(ProductIdentity.UserData(LocalSettings.BioRegistryDirectoryName),
-                services.GetRequiredService<DatabaseSession>().IsConnected
-                    ? services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)
-                    : WorkspaceSettingsSnapshot.NotConfigured));
+        builder.Services.AddSingleton(_ => new ReferenceDataClient(new HttpClient()));
         builder.Services.AddSingleton<ReferenceDataStore>();
         builder.Services.AddSingleton<ReferenceDataImport>();
         builder.Services.AddSingleton<ReferenceCurrencyImport>();
-        builder.Services.AddSingleton<Func<ReferenceCurrencyImport>>(services => () =>
-            new ReferenceCurrencyImport(new ReferenceDataClient(
-                ProductIdentity.UserData(LocalSettings.BioRegistryDirectoryName),
-                services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!))) { OnProgress = activity => services.GetRequiredService<DatabaseSession>().ReportActivity(activity) });
+        // The factory resolves the import on each call rather than when the delegate is made.
+        builder.Services.AddSingleton<Func<ReferenceCurrencyImport>>(services => () => services.GetRequiredService<ReferenceCurrencyImport>());
         builder.Services.AddSingleton<SettingsCurrencyActions>();
         builder.Services.AddSingleton<SettingsXmlActions>();
         builder.Services.AddSingleton<LocalDesktopPreferences>();
-        builder.Services.AddSingleton<SourceArtifactCache>(services => SourceArtifactCache.Create(
-            builder.Configuration,
-            services.GetRequiredService<DatabaseSession>(),
-            services.GetService<ErrorJournal>()));
+        builder.Services.AddSingleton(services =>
+        {
+            var localPreferences = services.GetRequiredService<LocalPreferences>();
+            // Only a missing SourceCachePath takes the default beside the local settings; an empty
+            // one is passed on as it is.
+            var cachePath = builder.Configuration["SourceCachePath"];
+            if (cachePath is null)
+            {
+                var applicationSettings = builder.Configuration["LocalSettingsPath"];
+                cachePath = applicationSettings is { Length: > 0 }
+                    ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(applicationSettings))!, "source-cache")
+                    : ProductIdentity.LocalPath("source-cache");
+            }
+            // The key joins the version with the assembly's module id, so a rebuilt assembly of one
+            // version still gets its own entries.
+            return new SourceArtifactCache(cachePath, () => localPreferences.Current.BufferWindows, UtilityTools.Version + ":" + typeof(SourceArtifactCache).Assembly.ManifestModule.ModuleVersionId, LocalSecretProtection.Protect, LocalSecretProtection.Unprotect);
+        });
         builder.Services.AddSingleton<LanguageCatalog>();
         builder.Services.AddSingleton<InterfacePreferencesStore>();
         builder.Services.AddSingleton<DeviceSettings>();
         builder.Services.AddSingleton<BioSysHostClient>(services => new BioSysHostClient(services.GetRequiredService<DeviceSettings>()));
         builder.Services.AddSingleton<IFiscalDriverFactory, FiscalDriverFactory>();
-        builder.Services.AddSingleton<FiscalDiagnosticLog>(services => new FiscalDiagnosticLog(ProductIdentity.UserData()));
+        builder.Services.AddSingleton<FiscalDiagnosticLog>();
         builder.Services.AddSingleton<FiscalService>();
         builder.Services.AddSingleton<HelpService>();
         builder.Services.AddSingleton<SupportLaunchService>();
