@@ -215,7 +215,11 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<DeviceSettings>();
         builder.Services.AddSingleton<BioSysHostClient>(services => new BioSysHostClient(services.GetRequiredService<DeviceSettings>()));
         builder.Services.AddSingleton<IFiscalDriverFactory, FiscalDriverFactory>();
-        builder.Services.AddSingleton<FiscalDiagnosticLog>();
+        // The fiscal log also feeds the developer's live log capture when one runs.
+        builder.Services.AddSingleton(services => new FiscalDiagnosticLog(services.GetRequiredService<IConfiguration>())
+        {
+            LiveCapture = services.GetService<DeveloperLogCapture>()
+        });
         builder.Services.AddSingleton<FiscalService>();
         builder.Services.AddSingleton<HelpService>();
         builder.Services.AddSingleton<SupportLaunchService>();
