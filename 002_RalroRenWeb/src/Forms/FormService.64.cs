@@ -17,9 +17,9 @@ public sealed partial class FormService
     /// </summary>
     public async ValueTask<AdditionalFieldsApplied> WriteAdditionalFieldsAsync(
         FormSessions.Lease lease,
-        AdditionalFieldsWriteRequest request, CancellationToken token)
+        AdditionalFieldsRequest request, CancellationToken token)
     {
-        var license = await RequireAdditionalFieldsAsync(lease.LicenseCode, token);
+        var license = await RequireLicense(token);
         var info = Connection(license);
         await using var connection = DatabaseSession.Create(Database(license));
         await connection.OpenAsync(token);
@@ -27,7 +27,7 @@ public sealed partial class FormService
         // bytes (48 hex characters). This keeps the name short however long the database and table
         // names are. Every writer for the same table gets the same name.
         var lockName = "g5-addons-" + Convert.ToHexString(
-            SHA256.HashData(Encoding.UTF8.GetBytes(info.Database + "/" + lease.Table))[..24]);
+            SHA256.HashData(Encoding.UTF8.GetBytes(info.Database + "/" + lease.Plan.Form.Table))[..24]);
         await using (var locker = DatabaseSession.Command(connection, null, "SELECT GET_LOCK(@lock,10)"))
         {
             BusinessDb.AddWithValue(locker.Parameters, "@lock", lockName);
@@ -50,7 +50,7 @@ public sealed partial class FormService
                 // is written.
                 await read.RollbackAsync(token);
             }
-            var snapshot = await AdditionalFieldDefinitions.ReadAsync(connection, null, info, lease.Table, token);
+            var snapshot = await AdditionalFieldDefinitions.ReadAsync(connection, null, info, lease.Plan.Form.Table, token);
             // The client's Version must match what it last saw. This keeps one administrator from
             // silently overwriting another's definitions.
             if (snapshot.State.Version != request.Version)
@@ -68,9 +68,9 @@ public sealed partial class FormService
                     "Większa liczba pól dodatkowych wymaga wersji ULTRA, jak w starym desktopie.");
             await RequireAdditionalTransactionAsync(connection, null, info, "dk_addons", token);
             Dictionary<string, string>? before = null;
-            if (request.Id != "0")
+            if (lease.Scope.RecordId != "0")
             {
-                before = await ReadRecord(connection, null, info.Database, lease.Table, request.Id, false, token,
+                before = await ReadRecord(connection, null, info.Database, lease.Plan.Form.Table, lease.Scope.RecordId, false, token,
                     PhysicalKeyName(lease.Context));
             }
             // The record must still be at the version the lease opened it with. Otherwise the
@@ -85,7 +85,7 @@ public sealed partial class FormService
             if (missing.Length > 0)
             {
                 await using var alter = DatabaseSession.Command(connection, null,
-                    "ALTER TABLE " + DatabaseSession.Identifier(lease.Table) + " " +
+                    "ALTER TABLE " + DatabaseSession.Identifier(lease.Plan.Form.Table) + " " +
                     string.Join(',', missing.Select(d => "ADD COLUMN " +
                         DatabaseSession.Identifier(d.Column) + " " + AdditionalFieldDefinitions.SqlType(d.Type) +
                         " NULL")));
@@ -105,7 +105,7 @@ public sealed partial class FormService
                     await using var delete = DatabaseSession.Command(connection, write,
                         "DELETE FROM dk_addons WHERE id=@id AND tabela=@table");
                     BusinessDb.AddWithValue(delete.Parameters, "@id", field.Id);
-                    BusinessDb.AddWithValue(delete.Parameters, "@table", lease.Table);
+                    BusinessDb.AddWithValue(delete.Parameters, "@table", lease.Plan.Form.Table);
                     await delete.ExecuteNonQueryAsync(token);
                     await LegacyRecordAudit.RecordAsync(connection, write, info.Database, memberAudit,
                         administration.AdministrationUser,
@@ -134,7 +134,7 @@ public sealed partial class FormService
                     BusinessDb.AddWithValue(save.Parameters, "@column", field.Column);
                     BusinessDb.AddWithValue(save.Parameters, "@type", field.Type);
                     BusinessDb.AddWithValue(save.Parameters, "@default", field.Default);
-                    BusinessDb.AddWithValue(save.Parameters, "@table", lease.Table);
+                    BusinessDb.AddWithValue(save.Parameters, "@table", lease.Plan.Form.Table);
                     BusinessDb.AddWithValue(save.Parameters, "@order", field.Order);
                     BusinessDb.AddWithValue(save.Parameters, "@height", field.Height);
                     BusinessDb.AddWithValue(save.Parameters, "@required", field.Required ? 1 : 0);
@@ -147,7 +147,7 @@ public sealed partial class FormService
                     // An existing definition whose column was just created gets its data migrated
                     // into that column inside the same transaction.
                     if (field.Id != "0" && !field.ColumnExists)
-                        await MigrateAdditionalFieldAsync(connection, write, info, lease.Table, field,
+                        await MigrateAdditionalFieldAsync(connection, write, info, lease.Plan.Form.Table, field,
                             PhysicalKeyName(lease.Context), token);
                     await LegacyRecordAudit.RecordAsync(connection, write, info.Database, memberAudit,
                         administration.AdministrationUser,
@@ -166,8 +166,8 @@ public sealed partial class FormService
             await using (var write = await BusinessDb.BeginTransactionAsync(connection,
                 IsolationLevel.RepeatableRead, true, token))
             {
-                arguments = request.Id == "0" ? null
-                    : await ReadRecord(connection, write, info.Database, lease.Table, request.Id, false, token,
+                arguments = lease.Scope.RecordId == "0" ? null
+                    : await ReadRecord(connection, write, info.Database, lease.Plan.Form.Table, lease.Scope.RecordId, false, token,
                         PhysicalKeyName(lease.Context));
                 // Only the keys present before are compared. This way the newly added columns do
                 // not count as a change to the record by themselves.
@@ -212,7 +212,7 @@ public sealed partial class FormService
                         administration, views).Resolve(regeneratedPlan.Plan.Layout, license,
                         await administration.GetNavigationPermissionContextAsync(connection, write, info, token,
                             LegacyFormLayoutService.RequiredConditions(regeneratedPlan.Plan.Layout),
-                            lease.Table) with { FieldValues = context.Values });
+                            lease.Plan.Form.Table) with { FieldValues = context.Values });
                 // Regenerated extra fields are blocked and disabled in this session, and are set
                 // after the layout has been resolved.
                 foreach (var field in expanded.Fields.Where(f => regenerated.Contains(f.Name)))
@@ -223,7 +223,7 @@ public sealed partial class FormService
                 // For a new record (Id "0") arguments is null, so recordVersion stays null even
                 // though it is passed on with the ! operator.
                 var recordVersion = arguments is null ? null : FormService.Version(arguments);
-                var after = await AdditionalFieldDefinitions.ReadAsync(connection, write, info, lease.Table, token);
+                var after = await AdditionalFieldDefinitions.ReadAsync(connection, write, info, lease.Plan.Form.Table, token);
                 // This transaction only read data, so it is rolled back before the lease is
                 // updated.
                 await write.RollbackAsync(token);

@@ -11,6 +11,66 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     /// <summary>
+    /// Binds the script host's confirmations and input prompts of a save to the reply the user
+    /// gave earlier; a question with no recorded answer is raised to the client.
+    /// </summary>
+    internal static void BindSaveQuestions(PascalExecutionContext context, NativeConfirmationSessions.Reply? confirmation)
+    {
+        var answers = new SaveQuestionAnswers { context = context, confirmation = confirmation };
+        switch (context.Host)
+        {
+            case InvoiceFormPascalHost invoice:
+                invoice.ConfirmSourceAction = answers.Answer;
+                invoice.BindSourceInputs(answers.AnswerInput);
+                break;
+            case SetupFormPascalHost setup:
+                setup.BindSettings(answers.AnswerInput);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Copies the script state of one context of a form into another: values, globals, host
+    /// values, buttons, pending reports and the positions of the recorded external calls. With
+    /// <paramref name="recordId"/> the record id follows too, as after a save that assigned one.
+    /// </summary>
+    internal static void CopySourceState(PascalExecutionContext source, PascalExecutionContext target, bool recordId = false)
+    {
+        if (ReferenceEquals(source, target)) return;
+        source.FlushDynamicControls?.Invoke();
+        Replace(target.Values, source.Values);
+        Replace(target.HostValues, source.HostValues);
+        target.Globals.Clear();
+        foreach (var item in PascalValueState.Snapshot(source.Globals)) target.Globals.Add(item.Key, item.Value);
+        target.Buttons.Clear();
+        target.Buttons.AddRange(source.Buttons);
+        target.PendingReports.Clear();
+        target.PendingReports.AddRange(source.PendingReports);
+        target.SourceHttpPosition = source.SourceHttpPosition;
+        target.SourceClockPosition = source.SourceClockPosition;
+        SourceCompanyCreation.Copy(source, target);
+        SourceControlEnabled.Copy(source, target);
+        if (recordId) target.RecordId = source.RecordId;
+
+        static void Replace(Dictionary<string, string> into, Dictionary<string, string> from)
+        {
+            into.Clear();
+            foreach (var item in from) into[item.Key] = item.Value;
+        }
+    }
+
+    /// <summary>
+    /// A script asked for user input (a question, a selection or a window) where the save cannot
+    /// pause for it; the failure names the script call that asked.
+    /// </summary>
+    internal static ApiException SaveInputContinuationRequired(PascalHostCallSite? site) =>
+        new(422, "form_save_input_continuation",
+            "Skrypt zapisu wymaga odpowiedzi użytkownika, której nie można udzielić w trakcie zapisu. Dokończ działanie skryptu przed zapisem.")
+        {
+            PascalFunction = site?.Routine
+        };
+
+    /// <summary>
     /// Answers script prompts raised during a save from the reply the user gave earlier.
     /// </summary>
     sealed class SaveQuestionAnswers

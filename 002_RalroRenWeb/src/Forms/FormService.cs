@@ -23,20 +23,12 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private static readonly GlobalSearchTable AssistantCompany = new("dk_firmy", "nazwa", ["nazwa", "idn", "nazwa_s", "miejscowosc", "telefon"]);
-    private static readonly GlobalSearchTable AssistantContract = new(
-        "dk_umowy",
-        "identyfikator",
-        ["identyfikator", "numer", "opis"],
-        new Dictionary<int, string>
-        {
-            [0] = "Dostawca",
-            [1] = "Nabywca",
-            [2] = "Serwis",
-            [3] = "Pracownik"
-        });
+    // The assistant searches the global search catalogue's own panels: contacts, the contract
+    // register and the product index.
+    private static readonly GlobalSearchTable AssistantCompany = GlobalSearchTable.All.Single(table => table.Table == "dk_firmy");
+    private static readonly GlobalSearchTable AssistantContract = GlobalSearchTable.All.Single(table => table.Table == "dk_rejestr_umow");
     private static readonly string[] AssistantContactFields = ["imie", "nazwisko", "email", "telefon", "tel_kom", "umowa", "polecajacy"];
-    private static readonly GlobalSearchTable AssistantProducts = new("dk_towary", "nazwa", ["nazwa", "kod_kreskowy", "kod_producenta", "kategoria"]);
+    private static readonly GlobalSearchTable AssistantProducts = GlobalSearchTable.All.Single(table => table.Table == "dk_magazyn");
     private readonly ConcurrentDictionary<string, HintSelection> _hintSelections = new(StringComparer.Ordinal);
     private const string CampaignClients = "dk_klient_kampanii";
     private const string CampaignHistory = "dk_historia";
@@ -61,7 +53,7 @@ public sealed partial class FormService
     };
     private const string ChildImportSequence = "native:child-import-sequence";
     private readonly ConcurrentDictionary<string, byte> _warmChildInitializers = new(StringComparer.Ordinal);
-    private readonly PascalRuntime _childPascal = new(1024 * 1024);
+    private readonly PascalRuntime _childPascal = new();
     private const string ChildInlineHook = "fEndEditInline";
     private static readonly HashSet<string> ChildPrintFunctions = new([
         GeneratedFormCatalog.ButtonProcedure(ChildInlineHook, "1"),
@@ -199,152 +191,27 @@ public sealed partial class FormService
         var license = await RequireLicense(ct);
         var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(sessionId, scope, ct);
-        return await _database.QueryAsync(async (c, tx, info, c2) =>
-        {
-            var form = lease.Plan.Form;
-            var layout = await RequireAdditionalFieldsAsync(lease, license, c, tx, info, c2);
-            var limit = AdditionalFieldsLimit(license);
-            FormService.PhysicalKey key;
-            // The AdministrationAdditionalFields module edits arbitrary tables, so its target
-            // table is checked against the allow-list before its columns are read. Other forms
-            // read their own table directly.
-            if (form.Module == Programs.AdministrationAdditionalFields.Module)
-            {
-                await _database.RequireTableAllowedAsync(form.Table, c2, true);
-                var columns = await Columns(c, tx, info.Database, form.Table, c2);
-                key = FormPhysicalKey(form, columns, null);
-            }
-            else
-            {
-                var columns = await Columns(c, tx, info.Database, form.Table, c2);
-                key = FormPhysicalKey(form, columns, null);
-            }
-            var identifier = AdditionalFieldDefinition.Atom(form.Key);
-            var values = lease.Context.Values;
-            var primaryValue = values.GetValueOrDefault(key.Name);
-            var fields = await AdditionalFieldsService.ListAsync(c, tx, info.Database, identifier, layout.Fields, c2);
-            var resolved = primaryValue == null ? AdditionalFieldDefinition.NewResolved() : AdditionalFieldDefinition.Resolve(primaryValue, key.Name);
-            // When the record is unsaved but already holds non-default values, the warning tells
-            // the user to save first instead of using the set's own warning, because choosing
-            // fields now would detach those values.
-            var warning = primaryValue == null && values.Values.Any(AdditionalFieldDefinition.HasNonDefaultValue)
-                ? "Zapisz rekord przed wyborem pól. Lokalne wartości oraz wartości zależne nie zostaną utracone."
-                : resolved.Warning;
-            return new AdditionalFieldsState(fields, resolved.SetId, primaryValue != null, fields.Count, limit - fields.Count, warning);
-        }, ct);
+        return await _database.QueryAsync(AdditionalFieldsStateReader(lease, license), ct);
     }
 
     public async Task<AdditionalFieldsApplied> SaveAdditionalFieldsAsync(string module, string key, string id, AdditionalFieldsRequest request, CancellationToken ct)
     {
-        var license = await RequireLicense(ct);
         var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         // A pending modal flow on the same session would otherwise see the field layout change
         // underneath it.
         _modalFlows.RequireIdle(request.SessionId);
-        // Field management is limited to a top-level, editable form. Child forms, read-only forms
-        // and forms whose script disabled $form (via "false" or "0") are all rejected before any
-        // transaction opens.
-        if (IsReadOnlyForm(lease.Context) || lease.Parent != null || lease.Context.HostValues.GetValueOrDefault("field:$form:Enabled")
-            is "false" or "0")
-        {
-            throw new ApiException(403, "additional_fields_readonly", "Zarządzanie polami wymaga samodzielnego formularza otwartego do edycji przez Administratora.");
-        }
-        var table = lease.Plan.Form.Table;
-        return await _database.MutateAsync(_configuration, async (c, tx, info, c2) =>
-        {
-            var layout = await RequireAdditionalFieldsAsync(lease, license, c, tx, info, c2);
-            var context = lease.Context;
-            const PhysicalKeyPlacement cataloguePlacement =
-                PhysicalKeyPlacement.RegisterAssignedColumn;
-            var manager = new AdditionalFieldsService(form =>
-                TableMutationLeases.Physical(
-                    form.Table,
-                    cataloguePlacement == PhysicalKeyPlacement.RegisterAssignedColumn));
-            await manager.EnsureCatalogAsync(c, tx, info.Database, c2);
-            var storage = lease.Plan.Form.Table;
-            var storageKey = FormPhysicalKey(lease.Plan.Form, await Columns(c, tx, info.Database, storage, c2), null);
-            var identifier = AdditionalFieldDefinition.Atom(lease.Plan.Form.Key);
-            var fields = await AdditionalFieldsService.ListAsync(c, tx, info.Database, identifier, layout.Fields, c2);
-            var operation = new NativeAdditionalFieldsOperation(request.Operation,
-                AdditionalFieldsLimit(license), AdditionalFieldDefinition.Atom(lease.Plan.Form.Key),
-                AdditionalFieldDefinition.Atom(table), storageKey.Name, request.Expected,
-                request.Field, request.Label, _dataTemplates.SecurePassword, request.PopulateFromForm);
-            var sizes = await manager.NativeSizesAsync(operation.Operation, fields, c2);
-            // Before and Confirm bracket the mutation with the same size snapshot, so a change to
-            // the catalogue between them can be detected inside the transaction.
-            await NativeTransaction.BeforeAdditionalFieldsAsync(lease.Plan.Form.Key, request.SessionId, sizes, c, tx, c2);
-            // List, Active and Context only read the catalogue. Every other operation persists,
-            // which takes the table and row mutation leases and triggers the default, orphan and
-            // copy-back steps below.
-            var persist = operation.Operation is not (NativeAdditionalFieldsKind.List or NativeAdditionalFieldsKind.Active or NativeAdditionalFieldsKind.Context);
-            var revision = persist ? lease.Scope.Revision : lease.Scope.Revision;
-            await _database.RequireCurrentFormScopeAsync(c, tx, info, lease.Scope with { Revision = revision }, c2,
-                persist ? TableMutationLeases.Physical(table, true) : TableMutationLeases.None,
-                persist && !string.IsNullOrWhiteSpace(id) ? TableMutationLeases.Row(table, storageKey.Name, id) : TableMutationLeases.None);
-            // A record that has no id yet cannot own a field set. The values the user has already
-            // entered are captured before ApplyAsync runs, so they can be moved onto the set it
-            // creates.
-            var orphan = persist && string.IsNullOrWhiteSpace(id)
-                ? NativeAdditionalFieldsOrphan.FromContext(context, layout.PositionColumns)
-                : null;
-            AdditionalFieldsApplied result;
-            try
-            {
-                result = await manager.ApplyAsync(c, tx, info, identifier,
-                    operation, layout.Fields, id ?? "", c2, c2, context.SourceHttpEffects);
-            }
-            catch (AdditionalFieldsException error)
-            {
-                throw new ApiException(error.StatusCode, error.Code, error.Message);
-            }
-            if (persist)
-            {
-                // An unsaved record gets the host's new-record marker as its set id instead of
-                // whatever ApplyAsync returned.
-                if (string.IsNullOrWhiteSpace(id))
-                {
-                    result = result with { SetId = Host.NewRecordId };
-                }
-                ApplyAdditionalFieldDefaults(context, fields, result.Set);
-                if (orphan != null)
-                {
-                    await manager.MigrateOrphanAsync(c, tx, info, identifier, operation,
-                        layout.Fields, result.SetId, orphan, c2, c2);
-                }
-                else if (!string.IsNullOrWhiteSpace(id) && operation.Operation == NativeAdditionalFieldsKind.Save &&
-                    context.Values.TryGetValue(storageKey.Name, out var value) &&
-                    AdditionalFieldDefinition.NormalizedSetId(value) == result.SetId)
-                {
-                    // The storage key column is excluded so the UPDATE never overwrites the row's
-                    // own identifier.
-                    var settings = layout.Fields.Where(item => item.Column != storageKey.Name).ToArray();
-                    var names = settings.Select(item => AdditionalFieldDefinition.Atom(item.Column)).ToArray();
-                    var read = string.Join(", ", names.Select(DatabaseSession.SqlType));
-                    var write = string.Join(", ", names.Select(name => $"n.{DatabaseSession.SqlType(name)}"));
-                    // A row-value assignment copies every setting column from the single dk_addons
-                    // row with id = SetId onto the record matched by its raw key value. If no such
-                    // row exists, the subquery yields no row.
-                    await using var update = DatabaseSession.Command(c, tx,
-                        $"UPDATE {DatabaseSession.Identifier(storage)} SET ({read})=(SELECT {write} FROM {DatabaseSession.Identifier(AdditionalFieldDefinition.Table)} n WHERE n.id=@id) WHERE {DatabaseSession.Identifier(storageKey.Name)}=@token");
-                    update.Parameters.AddWithValue("@id", result.SetId);
-                    update.Parameters.AddWithValue("@token", value);
-                    await update.ExecuteNonQueryAsync(c2);
-                }
-            }
-            await NativeTransaction.ConfirmAdditionalFieldsAsync(lease.Plan.Form.Key, request.SessionId, sizes, c, tx, c2);
-            return result;
-        }, false, ct);
+        return await WriteAdditionalFieldsAsync(lease, request, ct);
     }
 
     /// <summary>
-    /// Standard editions below BusinessProduction get at most 49 additional fields per form; higher
+    /// Editions below BIZNES (3) get at most 49 additional fields per form; higher
     /// editions and a null license get 100. The free count reported to the client is this limit
     /// minus the fields already listed, so it can go negative if fields were created under a higher
     /// edition.
     /// </summary>
     private static int AdditionalFieldsLimit(LicenseStatus license) =>
-        license is { EffectiveEdition: < NativeLicenseEdition.BusinessProduction } ? 49 : 100;
+        license is { EffectiveEdition: < 3 } ? 49 : 100;
 
     private async Task<LegacyFormLayout> RequireAdditionalFieldsAsync(
         FormSessions.Lease lease, LicenseStatus license,
@@ -379,7 +246,7 @@ public sealed partial class FormService
         var layout = _licenses == null
             ? current
             : new LegacyFormLayoutService(layouts, _database, _licenses).Resolve(current, license, permissions with { FieldValues = lease.Context.Values });
-        if (!SupportsAdditionalFields(lease.Plan.Layout) || !SupportsAdditionalFields(layout))
+        if (!HasSingleAddonsAction(lease.Plan.Layout) || !HasSingleAddonsAction(layout))
         {
             throw new ApiException(403, "additional_fields_unavailable", "Ten formularz nie udostępnia zarządzania polami dodatkowymi.");
         }
