@@ -6,7 +6,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private async Task RequireOwnerManageAsync(LicenseStatus? license, CancellationToken ct)
+    private async Task RequireImportAccessAsync(LicenseStatus? license, CancellationToken ct)
     {
         programSelection?.RequireSelected();
         var status = await database.GetStatusAsync(ct);

@@ -95,6 +95,10 @@ public sealed partial class FormService
         // CanCreate is set only when the editor was opened for a new row, id "0".
         return new SourceSettingsEditor(true, kind, table, form.Module, form.Key, id)
             { CanCreate = id == "0" };
+
+        // A view-only editor that tells the user why the row cannot be edited.
+        SourceSettingsEditor Limited(string reason) =>
+            new(false, kind, table, form?.Module ?? "", form?.Key ?? "", id, reason);
     }
 
     /// <summary>
@@ -227,7 +231,7 @@ public sealed partial class FormService
             }
             if (!ended)
             {
-                data.InvokeMember("Next");
+                data.InvokeMember("Next", []);
                 // After one row is read, the cursor must be at the end; a second row is rejected
                 // rather than silently ignored.
                 if (!data.End)
@@ -240,7 +244,7 @@ public sealed partial class FormService
         finally
         {
             // The table object is freed even when a check above throws.
-            data.InvokeMember("Free");
+            data.InvokeMember("Free", []);
         }
     }
 

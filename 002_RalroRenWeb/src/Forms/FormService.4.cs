@@ -17,7 +17,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private static void RequireSaveButton(FormLifecyclePlan plan, PascalExecutionContext context, bool closeAfterSave)
+    private static void RequireSaveButton(FormLifecyclePlan plan, PascalExecutionContext context, bool closeAfterSave = false)
     {
         if (!SaveButtonAvailable(plan, context, closeAfterSave))
             throw new ApiException(403, "form_save_disabled", "Źródłowa deklaracja przycisków nie udostępnia tej akcji zapisu.");

@@ -11,6 +11,21 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     /// <summary>
+    /// Closes a form session without saving: a virtual dialog or modal flow waiting on it learns
+    /// that it was cancelled, and its ODT and file inputs are released. A session of another scope
+    /// or one already closed is left as it is.
+    /// </summary>
+    public async Task CloseAsync(string module, string key, string id, string sessionId, CancellationToken ct = default)
+    {
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
+        _virtualDialogs.Closed(sessionId, scope, false);
+        _modalFlows.Closed(sessionId, scope, id);
+        _sessions.Close(sessionId, scope);
+        _sourceOdtInputs.Release(sessionId);
+        _sourceFileInputs.Release(sessionId);
+    }
+
+    /// <summary>
     /// Binds the script host's confirmations and input prompts of a save to the reply the user
     /// gave earlier; a question with no recorded answer is raised to the client.
     /// </summary>

@@ -152,7 +152,7 @@ public sealed partial class FormService
             throw DetachedCorrectionFailure(purchase);
     }
 
-    private static Database.ApiException DetachedCorrectionFailure(bool purchase)
+    private static Database.ApiException DetachedCorrectionFailure(bool purchase = false)
         => purchase
             ? PurchaseAdvanceRestoreFailure()
             : new(

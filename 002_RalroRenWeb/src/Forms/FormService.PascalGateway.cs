@@ -86,7 +86,7 @@ public sealed partial class FormService
 
     private async Task RequireSourceViewContextAsync(PascalExecutionContext context,
         XmlForm form, DbConnection c, DbTransaction tx, ConnectionInfo info,
-        CancellationToken ct, bool write)
+        CancellationToken ct, bool write = false)
     {
         // The order of checks follows from the shared transaction. Any failure throws before the
         // caller commits.

@@ -45,7 +45,7 @@ public sealed partial class FormService
         if (state.Version != request.Version)
             throw new ApiException(409, "source_draft_row_changed", "Wersja nie odpowiada otwartemu oknu pozycji.");
         // Hooks run on a copy, so a thrown failure or question leaves state.Context untouched.
-        var child = FormSessions.Clone(state.Context, ct: ct);
+        var child = FormSessions.Clone(state.Context, cancellation: ct);
         ValidateRequest(state.Plan.Form, request.Values);
         FormLifecyclePlan.NormalizeSourceInput(state.Plan.Form, request.Values);
         if (IsReadOnlyForm(child)) throw ReadOnlyFormFailure();
@@ -82,7 +82,7 @@ public sealed partial class FormService
         ReceiveRelatedValues(lease, request.ParentValues);
         // The parent is also a copy; it replaces the lease context only through lease.Commit after
         // success.
-        var parent = FormSessions.Clone(lease.Context, ct: ct);
+        var parent = FormSessions.Clone(lease.Context, cancellation: ct);
         string? parentSave = null;
         try
         {
@@ -173,7 +173,7 @@ public sealed partial class FormService
                         {
                             // The lease is committed inside the transaction callback, and "" is
                             // returned as the lifecycle value on this path.
-                            state.Context = FormSessions.Clone(child, ct: default);
+                            state.Context = FormSessions.Clone(child, cancellation: default);
                             state.Used = DateTimeOffset.UtcNow;
                             lease.Commit(parent, state.Plan);
                             return "";
@@ -273,7 +273,7 @@ public sealed partial class FormService
         var table = draft.Table(source);
         using var sourceTrace = XmlDiagnosticContext.Bind(source.Source, module, null, null, source.Caption, table.ChildTable);
         RequireDraftRow(table, state.RowId, state.Version);
-        var child = FormSessions.Clone(state.Context, ct: ct);
+        var child = FormSessions.Clone(state.Context, cancellation: ct);
         ValidateRequest(state.Plan.Form, request.Values);
         FormLifecyclePlan.NormalizeSourceInput(state.Plan.Form, request.Values);
         ValidateNativePolicy(state.Plan.Form, child, request.Values, null, false);
@@ -320,7 +320,7 @@ public sealed partial class FormService
         var reply = _confirmations.Take(questionRequest, lease);
         var effects = reply?.HttpEffects ?? new SourceHttpEffects();
         ReceiveRelatedValues(lease, request.ParentValues);
-        var parent = FormSessions.Clone(lease.Context, ct: ct);
+        var parent = FormSessions.Clone(lease.Context, cancellation: ct);
         try
         {
             // The hooks run with database access through RollbackInvoiceDraftAsync; afterwards
@@ -374,7 +374,7 @@ public sealed partial class FormService
             // the saved context does not point at the materialised native row.
             child.Host = null;
             child.RecordId = RowId(state.RowId);
-            state.Context = FormSessions.Clone(child, ct: default);
+            state.Context = FormSessions.Clone(child, cancellation: default);
             state.Used = DateTimeOffset.UtcNow;
             lease.Commit(parent);
             return new InvoiceChildResult(false, state.RowId, state.Version,
@@ -417,7 +417,7 @@ public sealed partial class FormService
         if (request.RowId >= 0)
             throw new ApiException(400, "source_draft_row_invalid", "Podaj logiczny numer pozycji szkicu.");
         RequireDraftRow(table, request.RowId, request.Version);
-        var parent = FormSessions.Clone(lease.Context, ct: default);
+        var parent = FormSessions.Clone(lease.Context, cancellation: default);
         var runs = new List<HookRun>();
         await rao.RollbackInvoiceDraftAsync(rap, async (connection, transaction, info, token) =>
         {

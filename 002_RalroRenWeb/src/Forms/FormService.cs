@@ -102,6 +102,8 @@ public sealed partial class FormService
     private ReferenceCurrencyImport? rba => _currencyImport;
     private FormCatalog _forms => _catalog;
     private DatabaseSession _access => _database;
+    private DatabaseSession database => _database;
+    private ProgramSelection? programSelection => _programs;
     private static bool rcz(string value, out DateTime result) => TryParseLocalTimestamp(value, out result);
     private readonly InvoiceDraftRows _invoiceDrafts = invoiceDrafts;
     private readonly NativeConfirmationSessions _confirmations = new();
