@@ -28,7 +28,7 @@ public sealed partial class FormService
             using (var registration = lease.SourceContinuationCancellation.Register(job.Cancel))
             {
                 ct.ThrowIfCancellationRequested();
-                var source = _sources.Get(module, key);
+                var source = _catalog.Get(module, key);
                 var repeatAdd = lease.RepeatAddOpen;
                 if (!lease.RepeatAddReady || repeatAdd is null || !source.NewRecordAfterAdd)
                     throw new ApiException(409, "form_repeat_add_unavailable", "Nowy rekord można otworzyć po poprawnym zapisie formularza z włączonym ponownym dodawaniem.");

@@ -59,6 +59,23 @@ public sealed partial class FormService
         internal bool IsProgramAllowed(XmlForm form) => service.ProgramAllows(form.Module, form.Table, license);
     }
 
+    /// <summary>
+    /// Opens the password dialog for a source password field of an open form session.
+    /// </summary>
+    public async Task<FormOpenCommand> PasswordFieldAsync(string module, string key, string id,
+        PasswordFieldRequest request, CancellationToken ct)
+    {
+        var license = await RequireLicense(ct);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
+        using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
+        var issue = new PasswordDialogIssue
+        {
+            service = this, module = module, key = key, id = id, scope = scope, lease = lease,
+            license = license!, request = request
+        };
+        return await _database.QueryAsync(issue.IssueAsync, ct);
+    }
+
     private sealed class PasswordDialogIssue
     {
         public FormService service;

@@ -26,6 +26,23 @@ public sealed partial class FormService
     }
 
     /// <summary>
+    /// Keeps an open form session from expiring, and with it the forms it was opened from. False
+    /// when the session is gone or belongs to another scope, or when no database session is
+    /// connected.
+    /// </summary>
+    public async Task<bool> KeepAliveAsync(string module, string key, string id, string sessionId, CancellationToken ct)
+    {
+        var status = await _database.GetStatusAsync(ct);
+        if (!status.Connected || status.ApplicationSession is null) return false;
+        if (!_sessions.TryKeepAlive(sessionId, FormSessionScope.From(status, module, key, id), out var parent))
+            return false;
+        while (parent is not null && _sessions.TryKeepAlive(parent.SessionId, parent.Scope, out parent))
+        {
+        }
+        return true;
+    }
+
+    /// <summary>
     /// Binds the script host's confirmations and input prompts of a save to the reply the user
     /// gave earlier; a question with no recorded answer is raised to the client.
     /// </summary>

@@ -52,6 +52,12 @@ public sealed partial class FormService
     }
 
     /// <summary>
+    /// A script call's argument as text: a missing argument reads as empty.
+    /// </summary>
+    private static string Raw(IReadOnlyList<object?> arguments, int index) =>
+        arguments.Count > index ? Convert.ToString(arguments[index], System.Globalization.CultureInfo.InvariantCulture) ?? "" : "";
+
+    /// <summary>
     /// The form key ("table:variant") a licence edition opens: the selected program's
     /// change_idname rule may swap the variant. Without a licence or a program the key stays.
     /// </summary>

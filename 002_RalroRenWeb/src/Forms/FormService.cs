@@ -104,6 +104,7 @@ public sealed partial class FormService
     private DatabaseSession _access => _database;
     private DatabaseSession database => _database;
     private ProgramSelection? programSelection => _programs;
+    private PascalRuntime pascalRuntime => _pascal;
     private static bool rcz(string value, out DateTime result) => TryParseLocalTimestamp(value, out result);
     private readonly InvoiceDraftRows _invoiceDrafts = invoiceDrafts;
     private readonly NativeConfirmationSessions _confirmations = new();
