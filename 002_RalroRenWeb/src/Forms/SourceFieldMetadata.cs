@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Pascal;
 using Microsoft.Extensions.Configuration;
@@ -78,7 +79,7 @@ public static class SourceFieldMetadata
                 throw PascalDatabaseHost.Failure("GetFieldInfo: metadane pola przekraczają limit.");
             foreach (var attribute in attributes)
             {
-                result.InvokeMember("Add", attribute.Name.LocalName + "=" + attribute.Value.Trim());
+                result.InvokeMember("Add", [attribute.Name.LocalName + "=" + attribute.Value.Trim()]);
             }
             return result;
         }

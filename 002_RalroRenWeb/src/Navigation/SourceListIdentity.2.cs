@@ -77,11 +77,11 @@ internal sealed record SourceListIdentity(string Table, string Field, SourceRead
             .Where(pair => Regex.IsMatch(pair.Key, @"^(?:dynamic)?leftjoin[0-9]*$")
                 && !string.IsNullOrWhiteSpace(pair.Value))
             .Select(pair => SourceReadTableQuery.ReadJoin(pair.Key, pair.Value))
-            .Where(join => join.SourceTable.Equals(parts[0], StringComparison.OrdinalIgnoreCase))
+            .Where(join => join.Alias.Equals(parts[0], StringComparison.OrdinalIgnoreCase))
             .ToArray();
         // Every left join from that source table must lead to the same lookup table, and the query
         // must read it. Otherwise the target is ambiguous and null is returned.
-        return joins.Length > 0 && joins.All(join => join.LookupTable.Equals(target, StringComparison.OrdinalIgnoreCase))
+        return joins.Length > 0 && joins.All(join => join.Table.Equals(target, StringComparison.OrdinalIgnoreCase))
             && Query.Tables.Contains(target, StringComparer.OrdinalIgnoreCase)
             ? (target, parts[1])
             : null;
@@ -304,6 +304,17 @@ internal sealed record SourceListIdentity(string Table, string Field, SourceRead
         // SQL number.
         return value;
     }
+
+    /// <summary>The physical id of a read row as text; NULL reads as empty and fails ValidPhysical.</summary>
+    internal static string PhysicalText(object? value) =>
+        value is null or DBNull ? "" : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
+
+    /// <summary>
+    /// The native key of a read row as text. A NULL key reads as nullText: "0" for a numeric key
+    /// column, empty for any other.
+    /// </summary>
+    internal static string NativeText(object? value, string nullText) =>
+        value is null or DBNull ? nullText : Convert.ToString(value, CultureInfo.InvariantCulture) ?? nullText;
 
     private static ApiException Bad(string message) =>
         new(422, "list_identity_definition", message);
