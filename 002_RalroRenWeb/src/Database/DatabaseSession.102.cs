@@ -30,7 +30,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             connection,
             transaction,
             database,
-            userId,
+            userId.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ct,
             false);
         DatabaseSession.ReadAuthorization? authorization =

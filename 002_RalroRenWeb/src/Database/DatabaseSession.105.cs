@@ -111,7 +111,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 await ValidateApplicationLeaseAsync(connection, tx, timeoutToken);
                 await RequireBusinessReadIdentityAsync(
                     connection, tx, _connectionInfo.Database, memory.Actor.UserId,
-                    timeoutToken, requireLogging: false);
+                    timeoutToken, false);
 
                 var columns = await ReadUtilityColumnsAsync(
                     connection, tx, _connectionInfo.Database, "dk_logs", timeoutToken);

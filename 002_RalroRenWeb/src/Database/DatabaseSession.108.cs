@@ -36,6 +36,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // The trash needs an integer "id" as the sole primary key, an integer row_status and a
         // transactional table. Each optional audit column that exists adds a hex column, with '-'
         // shown for NULL.
-        await RequireTableAllowedAsync(table,ct,allowInternal:true);var schema=await ReadUtilityColumnsAsync(c,tx,info.Database,table,ct);if(schema.TryGetValue("id",out var id)&&id.Key=="PRI"&&IsInteger(id)&&schema.Values.Count(column=>column.Key=="PRI")==1&&schema.TryGetValue("row_status",out var status)&&IsInteger(status)&&await TransactionalTrashTableAsync(c,tx,info.Database,table,ct))return new(scope,table,Qualified(info.Database,table),string.Concat(new[]{"guid","add_time","modyf_time","deleted_time"}.Where(schema.ContainsKey).Select(name=>", COALESCE(HEX(CAST("+Identifier(name)+" AS BINARY)), '-')")));return null;
+        await RequireTableAllowedAsync(table,ct,verified: true);var schema=await ReadUtilityColumnsAsync(c,tx,info.Database,table,ct);if(schema.TryGetValue("id",out var id)&&id.Key=="PRI"&&IsInteger(id)&&schema.Values.Count(column=>column.Key=="PRI")==1&&schema.TryGetValue("row_status",out var status)&&IsInteger(status)&&await TransactionalTrashTableAsync(c,tx,info.Database,table,ct))return new(scope,table,Qualified(info.Database,table),string.Concat(new[]{"guid","add_time","modyf_time","deleted_time"}.Where(schema.ContainsKey).Select(name=>", COALESCE(HEX(CAST("+Identifier(name)+" AS BINARY)), '-')")));return null;
     }
 }

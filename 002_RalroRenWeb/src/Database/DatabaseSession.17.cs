@@ -55,7 +55,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // checked and access is refused.
             if(_licenses is null)throw new ApiException(422,"media_conditions","Nie można zweryfikować warunków galerii.");
             var requirements=action.Conditions.Select(j=>new NavigationCondition(j.Attribute,j.Value)).ToArray();
-            var tables=await ReadChildCatalogAsync(c,tx,info.Database,requirements,new(layout.Table),ct);
+            var tables=await ReadChildCatalogAsync(c,tx,info.Database,requirements,[layout.Table],ct);
             var permissions=await ReadNavigationPermissionContextAsync(c,tx,info.Database,tables,_applicationSession!.User.Id,ct,requirements);
             var rejection=NavigationConditions.Rejection(requirements,await _licenses.StatusAsync(ct),permissions);
             if(rejection is not null)throw new ApiException(403,"media_conditions",rejection);

@@ -186,7 +186,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
             _programs?.AllowsTable(table, effectiveLicense) == false) {
             throw new ApiException(403, "form_navigation_conditions", conditionRejection ?? "Źródłowa lista nie jest dostępna w bieżącym programie.");
         }
-        await RequireTableAllowedAsync(table, ct, requireLicenseGuard: true);
+        await RequireTableAllowedAsync(table, ct, verified: true);
         RequireTableReadAccess(table);
         var schema = await ReadUtilityColumnsAsync(c, tx, info.Database, table, ct); RequireLegacyNavigationOwner(schema);
         if (!schema.ContainsKey("id")) { throw new ApiException(422, "form_navigation_identity", "Źródłowa lista nie ma klucza ID."); }
@@ -227,7 +227,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
         if (conditionRejection is not null) {
             throw new ApiException(403, "form_navigation_conditions", conditionRejection);
         }
-        await RequireTableAllowedAsync(item.Table, token, requireLicenseGuard: true);
+        await RequireTableAllowedAsync(item.Table, token, verified: true);
         RequireTableReadAccess(item.Table);
         var selector = item.VariantSelector;
         // A new record has no stored selector value, so the variant comes from the selector's
@@ -256,8 +256,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
             if (joined == item.Table || (parts.Length == 2 && selectorTable != joined)) {
                 throw new ApiException(422, "form_variant_join", "Niejednoznaczne źródło wariantu formularza.");
             }
-            // The joined table is checked without the licence guard, unlike the list table itself.
-            await RequireTableAllowedAsync(joined, token, requireLicenseGuard: false);
+            // The joined table is checked without being remembered for the check before commit, unlike the list table itself.
+            await RequireTableAllowedAsync(joined, token, verified: false);
             var other = await ReadUtilityColumnsAsync(c, tx, info.Database, joined, token);
             var leftTable = joinMatch.Groups[2].Value; var leftColumn = joinMatch.Groups[3].Value;
             var rightTable = joinMatch.Groups[4].Value; var rightColumn = joinMatch.Groups[5].Value;

@@ -45,7 +45,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             if (authorizeParent is not null)
                 await authorizeParent(connection, transaction, info, token);
             RequireTableReadAccess("dk_waluty");
-            await RequireTableAllowedAsync("dk_waluty", token, allowCurrent: true);
+            await RequireTableAllowedAsync("dk_waluty", token, verified: true);
             // Record id "0" denotes an unsaved record, so there is no stored row to load or
             // version-check. Any other id must parse as a long.
             if (scope.RecordId != "0")

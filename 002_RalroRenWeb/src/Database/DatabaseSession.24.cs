@@ -199,7 +199,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var d = await ReadChildCatalogAsync(c, tx, info.Database, conditions, dependencies, ct);
         var permissions = await ReadNavigationPermissionContextAsync(
             c, tx, info.Database, d, session.User.Id, ct,
-            conditions, source.Table, verified: false);
+            conditions, source.Table);
         var rejection = NavigationConditions.Rejection(item.Conditions, license, permissions);
         if (!license.CanUse || rejection is not null || _programs?.AllowsModule(item.Module, license, true) == false
             || permissions.ModuleAccess.HiddenModules.Contains(item.Module)

@@ -57,12 +57,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 							 || !item.Actions.Contains(writeAction, StringComparer.Ordinal)))
 			throw new ApiException(403, "calendar_readonly",
 							 "Brak prawa wykonania tej akcji kalendarza.");
-		await RequireTableAllowedAsync(calendar.Table, token, allowSourceTable: true);
+		await RequireTableAllowedAsync(calendar.Table, token, verified: true);
 		RequireTableReadAccess(calendar.Table);
 		var parent = item.Table;
 		if (parent is not null)
 		{
-			await RequireTableAllowedAsync(parent, token, allowSourceTable: true);
+			await RequireTableAllowedAsync(parent, token, verified: true);
 			RequireTableReadAccess(parent);
 		}
 
@@ -213,7 +213,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 				throw new ApiException(409, "calendar_source_changed",
 									 "Definicja kalendarza zmieniła się podczas otwierania.");
 			return target;
-		}, ct, requireWrite: false);
+		}, ct);
 
 	internal async Task RequireSourceCalendarFormAsync(System.Data.Common.DbConnection c,
 							System.Data.Common.DbTransaction? tx, ConnectionInfo info, Func<SourceCalendarOrigin> current,

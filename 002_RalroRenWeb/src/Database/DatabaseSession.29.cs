@@ -307,7 +307,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     throw new ApiException(403, "export_table",
                         "Tabela nie jest dostępna w wybranym eksporcie: " + name);
                 RequireTableReadAccess(name);
-                await RequireTableAllowedAsync(name, token, physicalBusiness: true);
+                await RequireTableAllowedAsync(name, token, verified: true);
             }
             var required = definition.Tables.Where(t => t.Name != "*")
                 .Select(t => t.Name).ToArray();

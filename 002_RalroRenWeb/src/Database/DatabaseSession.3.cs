@@ -270,7 +270,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     {
         await RequireOutbound(c, tx, info, configuration, scope, token);
         // A database without a dk_blacklist table blocks no one, so an empty list is returned.
-        if ((await ReadChildCatalogAsync(c, tx, info.Database, [], new { TableName = "dk_blacklist" }, token)).Count == 0)
+        if ((await ReadChildCatalogAsync(c, tx, info.Database, [], ["dk_blacklist"], token)).Count == 0)
             return (IReadOnlyList<string>)[];
         await WorkspaceSchema(c, tx, info, "dk_blacklist", ["id", "email"], token);
         // Each recipient becomes its own parameter, @e0, @e1 and so on, so addresses never become

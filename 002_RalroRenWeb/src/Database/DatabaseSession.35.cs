@@ -74,7 +74,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             await RequireCurrentUtilityAdministratorAsync(
                 connection, transaction, info.Database, catalog, application.User.Id, token);
             RequireUtilityTable(catalog, definition.Table);
-            await RequireTableAllowedAsync(definition.Table, token, allowUnderscore: true);
+            await RequireTableAllowedAsync(definition.Table, token, verified: true);
             var schema = await ReadUtilityColumnsAsync(
                 connection, transaction, info.Database, definition.Table, token);
             // Every listed field must exist with a compatible type before any row is read.

@@ -173,7 +173,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // dereferenced without a null check.
         await RefreshModuleAccess(connection, transaction, info.Database, AdministrationUser!.Id, ct, userTableOnly: true);
         foreach (var table in tables)
-            await RequireTableAllowedAsync(table, ct, userTableOnly: true);
+            await RequireTableAllowedAsync(table, ct, verified: true);
     }
     internal async Task RequireAdministrationIdentityAsync(DbConnection connection, DbTransaction? transaction,
         ConnectionInfo info, CancellationToken ct, bool userTableOnly = false)

@@ -43,7 +43,7 @@ public sealed partial class DatabaseSession
             }
             // Table access is checked against the table named on the row itself, which can differ
             // from the form table.
-            await RequireTableAllowedAsync(item.Table, token, requireRead: true);
+            await RequireTableAllowedAsync(item.Table, token, verified: true);
             return new AttachmentViewMetadata(scope, item);
         }, ct);
     }

@@ -101,7 +101,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 throw new ApiException(403, "search_relation_list", "Lista jest niedostępna w bieżącym kontekście.");
             }
             RequireTableReadAccess(table);
-            await RequireTableAllowedAsync(table, token, allowSystemTables: true);
+            await RequireTableAllowedAsync(table, token, verified: true);
             var physical = await ReadUtilityColumnsAsync(connection, transaction, info.Database, table, token);
             var sources = relations
                 .Where(relation => SourceRelationSearch.Available(relation, item, license, permissions) &&
@@ -120,7 +120,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var relation = sources.SingleOrDefault(relation => relation.Field.Name == field) ??
                 throw new ApiException(403, "search_relation_field", "To pole nie udostępnia słownika wyszukiwania.");
             RequireTableReadAccess(relation.Table);
-            await RequireTableAllowedAsync(relation.Table, token, allowSystemTables: true);
+            await RequireTableAllowedAsync(relation.Table, token, verified: true);
             // The base table's schema is reused when the relation points back at it, saving a
             // second read.
             var schema = relation.Table == table

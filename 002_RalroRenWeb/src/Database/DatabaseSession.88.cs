@@ -22,7 +22,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var childCatalog = await ReadChildCatalogAsync(connection, transaction, info.Database, requirements, (list.FilterQuery?.Tables ?? Array.Empty<string>()).Append(list.Table), token);
         // CurrentTable is cleared so list conditions are judged without a table context. The
         // inline-editing check below sets it explicitly.
-        var baseContext = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database, childCatalog, full.User.Id, token, requirements, list.Table, captureCatalog: false) with { CurrentTable = null };
+        var baseContext = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database, childCatalog, full.User.Id, token, requirements, list.Table) with { CurrentTable = null };
         // Without a licence service the request is refused outright rather than treated as
         // unlicensed.
         var license = _licenses is null ? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.", null) : await _licenses.StatusAsync(token, false);

@@ -34,7 +34,7 @@ public sealed partial class DatabaseSession
                     "thumbnail_expired",
                     "Odśwież listę, aby ponownie wczytać miniaturę.");
             await GalleryContext(connection, transaction, info, grant.Scope, token);
-            await RequireTableAllowedAsync(grant.Table, token, write: true);
+            await RequireTableAllowedAsync(grant.Table, token, verified: true);
             // Conditions stored with the grant at issue time are evaluated against the current
             // licence status and permissions, so a licence or permission change takes effect
             // before the ticket expires.
@@ -55,7 +55,7 @@ public sealed partial class DatabaseSession
                     _applicationSession!.User.Id,
                     token,
                     grant.Conditions,
-                    table: grant.Table);
+                    currentTable: grant.Table);
                 var rejection = NavigationConditions.Rejection(
                     grant.Conditions,
                     await _licenses.StatusAsync(token),
@@ -133,7 +133,7 @@ public sealed partial class DatabaseSession
         var schema = await ReadUtilityColumnsAsync(connection, transaction, info.Database, "dk_gallery", ct);
         foreach (var group in images.GroupBy(image => image.Table))
         {
-            await RequireTableAllowedAsync(group.Key, ct, write: true);
+            await RequireTableAllowedAsync(group.Key, ct, verified: true);
             var references = group.SelectMany(image => data.Rows.Select(
                 (row, index) =>
                 {
@@ -161,7 +161,7 @@ public sealed partial class DatabaseSession
                 // returned without a ticket.
                 if (requiredColumns.All(schema.ContainsKey))
                 {
-                    await RequireTableAllowedAsync("dk_gallery", ct, write: true);
+                    await RequireTableAllowedAsync("dk_gallery", ct, verified: true);
                     await using var command = Command(connection, transaction,
                         $"SELECT id,idr,IFNULL(folder,0) FROM {Qualified(info.Database, "dk_gallery")} WHERE tabela=@table AND status=0 AND idr IN ({string.Join(',', owners.Select((_, i) => "@i" + i))}) ORDER BY id LIMIT 201");
                     BusinessDb.AddWithValue(command.Parameters, "@table", group.Key);

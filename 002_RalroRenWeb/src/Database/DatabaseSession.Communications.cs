@@ -410,7 +410,7 @@ public sealed partial class DatabaseSession
             await RequireTableAllowedAsync(
                 preview.Table,
                 token,
-                requiredForSource: true);
+                verified: true);
             var categories = SettingsCategories(
                 forms,
                 kind,
@@ -555,7 +555,7 @@ public sealed partial class DatabaseSession
             await RequireTableAllowedAsync(
                 preview.Table,
                 token,
-                requiredForSource: true);
+                verified: true);
             var panel = SettingsCategories(forms, kind, preview.Table);
             // A kind without a category panel gets an empty list, not an error.
             if (panel is null)

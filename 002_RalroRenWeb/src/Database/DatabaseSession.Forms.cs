@@ -67,7 +67,7 @@ public sealed partial class DatabaseSession
             parentValues,
             targetNativeId: nativeParentId);
         query = await RequireJoinedSchemaAsync(c, tx, info, query, ct);
-        await RequireTableAllowedAsync(target.Table, ct, physical: true);
+        await RequireTableAllowedAsync(target.Table, ct, verified: true);
         // A query without FROM scopes is treated as a single scope named after its own table.
         IReadOnlyDictionary<string, string> scopes = query.FromScopes.Count > 0
             ? query.FromScopes
@@ -207,7 +207,7 @@ public sealed partial class DatabaseSession
                         .SelectMany(s => s.ReadQuery?.Tables ?? [s.Table])
                         .Distinct(StringComparer.OrdinalIgnoreCase))
                     {
-                        await RequireTableAllowedAsync(table, ct, physical: true);
+                        await RequireTableAllowedAsync(table, ct, verified: true);
                         RequireTableReadAccess(table);
                     }
                     LegacyFieldOptionSnapshot definite = await MaterializeLegacyFieldOptionsAsync(

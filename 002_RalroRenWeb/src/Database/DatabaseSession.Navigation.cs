@@ -37,7 +37,7 @@ var tableNames = (current.InvoiceList?.RequiredTables ?? [])
 var tables = await ReadChildCatalogAsync(connection, transaction, info.Database, requirements,
 tableNames, token);
 var permissions = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database,
-tables, application.User.Id, token, requirements, current.Table, table: current.Table);
+tables, application.User.Id, token, requirements, current.Table);
 var currentLicense = _licenses is null
 ? license
 : await _licenses.StatusAsync(token, refreshOnlineIfDue: false);

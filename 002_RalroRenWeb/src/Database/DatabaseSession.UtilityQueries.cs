@@ -65,7 +65,7 @@ public sealed partial class DatabaseSession
                 Configuration = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             };
             return action(context, token);
-        }, ct, writer: false);
+        }, ct);
 
     internal static DbConnectionRequest ValidateConnectionSettings(DbConnectionRequest request) => Validate(request);
 

@@ -162,7 +162,7 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
             RequireUtilityTable(catalog, definition.Table);
             // Administrator visibility is bypassed here, but the table must still pass the
             // allow-list check.
-            await RequireTableAllowedAsync(definition.Table, token, ignoreVisibilityForAdministrator: true);
+            await RequireTableAllowedAsync(definition.Table, token, verified: true);
             var schema = await ReadUtilityColumnsAsync(connection, transaction, info.Database, definition.Table, token);
             // Required integer and text columns must exist with the expected types before any SQL
             // is built; otherwise the read stops with a 422 instead of returning a partial or
@@ -238,7 +238,7 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
             // Once the table is known to exist it still goes through the same utility-table and
             // allow-list checks as the previews.
             RequireUtilityTable(catalog, "dk_extdb");
-            await RequireTableAllowedAsync("dk_extdb", token, ignoreVisibilityForAdministrator: true);
+            await RequireTableAllowedAsync("dk_extdb", token, verified: true);
             var schema = await ReadUtilityColumnsAsync(connection, transaction, info.Database, "dk_extdb", token);
             // The integrations preview definition doubles as the schema contract for this check,
             // so status is guaranteed to be an integer column before it is used in the WHERE
