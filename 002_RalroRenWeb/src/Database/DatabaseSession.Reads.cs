@@ -118,4 +118,44 @@ public sealed partial class DatabaseSession
         return await CreatePermissionContextAsync(connection, transaction!, database, id, tables, requiredConditions,
             currentTable, sourceColumnTables, includeMenuPresentation, includeCatalogViews, menuColumnTables, ct);
     }
+
+    /// <summary>
+    /// Columns of several MySQL tables in one query, keyed by table and then by column name (case
+    /// ignored). Tables already in the memo are not read again; with trackColumns the sets read
+    /// here are kept in it. A table without columns is missing from the result.
+    /// </summary>
+    static async Task<Dictionary<string, Dictionary<string, UtilityColumn>>> ReadMySqlUtilityColumnSetsAsync(
+        DbConnection connection, DbTransaction? transaction, string database, IReadOnlyList<string> tables,
+        CancellationToken ct, Dictionary<(string Database, string Table), Dictionary<string, UtilityColumn>>? memo,
+        bool trackColumns = true)
+    {
+        ct.ThrowIfCancellationRequested();
+        var result = new Dictionary<string, Dictionary<string, UtilityColumn>>(StringComparer.Ordinal);
+        var missing = new List<string>();
+        foreach (var table in tables.Distinct(StringComparer.Ordinal))
+            if (memo is not null && memo.TryGetValue((database, table), out var cached)) result[table] = new(cached, StringComparer.OrdinalIgnoreCase);
+            else missing.Add(table);
+        if (missing.Count == 0) return result;
+        await using var command = CreateCommand(connection, transaction,
+            "SELECT TABLE_NAME,COLUMN_NAME,DATA_TYPE,IS_NULLABLE,COLUMN_KEY,EXTRA,COLUMN_TYPE FROM INFORMATION_SCHEMA.COLUMNS " +
+            "WHERE TABLE_SCHEMA=@database AND BINARY TABLE_SCHEMA=BINARY @database AND TABLE_NAME IN (" +
+            string.Join(",", missing.Select((_, index) => "@t" + index)) + ") ORDER BY TABLE_NAME,ORDINAL_POSITION");
+        BusinessDb.AddWithValue(command.Parameters, "@database", database);
+        for (var index = 0; index < missing.Count; index++) BusinessDb.AddWithValue(command.Parameters, "@t" + index, missing[index]);
+        await using (var reader = await command.ExecuteReaderAsync(ct))
+            while (await reader.ReadAsync(ct))
+            {
+                // TABLE_NAME IN follows the collation; only the exact names asked for count.
+                var table = reader.GetString(0);
+                if (!missing.Contains(table, StringComparer.Ordinal)) continue;
+                if (!result.TryGetValue(table, out var columns)) result[table] = columns = new(StringComparer.OrdinalIgnoreCase);
+                var name = reader.GetString(1);
+                columns[name] = new(name, reader.GetString(2), reader.GetString(3) == "YES", reader.GetString(4), reader.GetString(5), reader.GetString(6));
+            }
+        // As in ReadUtilityColumnsAsync, an empty set is never kept, so a missing table is read again next time.
+        if (trackColumns && memo is not null)
+            foreach (var table in missing)
+                if (result.TryGetValue(table, out var columns)) memo[(database, table)] = new(columns, StringComparer.OrdinalIgnoreCase);
+        return result;
+    }
 }
