@@ -39,7 +39,7 @@ using System.Drawing.Imaging;
 
 namespace RalroRen.Web.Database;
 
-public sealed partial class DatabaseSession(RememberedCredentials? rememberedCredentials = null, ApplicationLoginSelection? applicationLoginSelection = null, Microsoft.Extensions.Configuration.IConfiguration? schemaConfiguration = null, ProgramSelection? programs = null, LicenseService? licenses = null, ErrorJournal? errors = null, ModuleStartupRuntime? startup = null, SqlLiveTrace? sqlTrace = null, ThumbnailCache? thumbnails = null) : IAsyncDisposable
+public sealed partial class DatabaseSession(RememberedCredentials? rememberedCredentials = null, ApplicationLoginSelection? applicationLoginSelection = null, Microsoft.Extensions.Configuration.IConfiguration? schemaConfiguration = null, ProgramSelection? programs = null, LicenseService? licenses = null, ErrorJournal? errors = null, ModuleStartupRuntime? startup = null, SqlLiveTrace? sqlTrace = null, ThumbnailCache? thumbnails = null, TimeProvider? clock = null, ModuleAccessCatalog? moduleAccessCatalog = null) : IAsyncDisposable
 {
     /// <summary>
     /// Upper bound on users and branches offered in the login window.
@@ -64,8 +64,10 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
     /// <summary>Session-scoped variable cache. Keys include account, separate source, and version signature.</summary>
     private SourceVariableCache? _sourceVariables;
     /// <summary>Process-wide source and table graph; Admin and ordinary users share the same complementary base.</summary>
-    private readonly SourceExistenceCache _sourceExistence;
-    private readonly TimeProvider _variableCacheClock;
+    private readonly SourceExistenceCache _sourceExistence = new(schemaConfiguration);
+    private readonly TimeProvider _variableCacheClock = clock ?? TimeProvider.System;
+    /// <summary>Modules, menus and main tables that the access profiles hide; absent, no profile hides anything.</summary>
+    private readonly ModuleAccessCatalog? _moduleAccessCatalog = moduleAccessCatalog;
     private DbConnectionRequest? _sqlServerSettings;
     private const int CommandTimeoutSeconds = 30;
 
@@ -79,8 +81,7 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
     private string? _connectionString;
     private ConnectionInfo? _connectionInfo;
     private readonly RememberedCredentials? _rememberedCredentials = rememberedCredentials;
-    private readonly ApplicationLoginSelection? _applicationLoginSelection =
-        applicationLoginSelection ?? new ApplicationLoginSelection();
+    private readonly ApplicationLoginSelection? _applicationLoginSelection = applicationLoginSelection;
     private readonly ModuleSchemaSynchronization _moduleSchemaSynchronization =
         new(schemaConfiguration ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
     private readonly Microsoft.Extensions.Configuration.IConfiguration? _schemaConfiguration = schemaConfiguration;
