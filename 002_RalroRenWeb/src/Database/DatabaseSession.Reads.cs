@@ -158,4 +158,19 @@ public sealed partial class DatabaseSession
                 if (result.TryGetValue(table, out var columns)) memo[(database, table)] = new(columns, StringComparer.OrdinalIgnoreCase);
         return result;
     }
+
+    /// <summary>
+    /// A preview cell: dates become invariant "yyyy-MM-dd HH:mm:ss" text and invalid MySQL dates
+    /// (zero dates) null, as the assistant's reads give them; other values pass unchanged.
+    /// </summary>
+    private static object? FormatCell(object value) => value switch
+    {
+        DateTime date => date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+        MySqlConnector.MySqlDateTime date when date.IsValidDateTime => date.GetDateTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+        MySqlConnector.MySqlDateTime => null,
+        _ => value
+    };
+
+    /// <summary>A text column read strictly as UTF-8; NULL gives an empty text.</summary>
+    private static string StringOrEmpty(object? value) => SqlTextValue.Value(value);
 }
