@@ -1387,6 +1387,111 @@ public sealed partial class FormLifecyclePlan
         Event(request, context, false);
 
     /// <summary>
+    /// The form-event dispatcher: maps a request (a print, a field event, a page change, a button
+    /// or menu item, or a window event) to the hooks it runs and their arguments. With inspect set
+    /// it is the dry run of the event and button lists, which only asks whether the event can run.
+    /// </summary>
+    private FormLifecycleEvent Event(FormEventRequest request, PascalExecutionContext context, bool inspect)
+    {
+        if (request.Print)
+            return PrintEvent(request.Button ?? "print", request.PrintTemplateId
+                ?? throw new ApiException(400, "form_event_print", "Wydruk wymaga wskazania szablonu."));
+        if (request.Field is { } name)
+        {
+            var field = Form.Fields.FirstOrDefault(field => field.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ApiException(400, "form_event_field", "Pole zdarzenia nie istnieje w źródłowym formularzu.");
+            var hooks = FieldHooks(field.Name, request.EventKind!, request.KeyCode);
+            // The preparation of a field's hooks is cached per field and event kind.
+            var preflight = _fieldPreflights.GetOrAdd(field.Name + "|" + (request.EventKind ?? ""),
+                _ => new Lazy<FieldPreflight>(() => InspectField(field.Name, hooks))).Value;
+            if (preflight.Code is { } code)
+                throw new ApiException(422, code, preflight.Diagnostic ?? "Zdarzenie pola nie jest obsługiwane.");
+            RequireSupported(preflight.Scripts);
+            return new FormLifecycleEvent(preflight.Scripts, hooks,
+                request.KeyCode is { } key ? [(decimal)key] : [])
+            { NativeKeyCode = request.KeyCode };
+        }
+        if (request.Page is not null || request.Section is not null)
+        {
+            var section = Layout.Sections.FirstOrDefault(section => section.Name == request.Section);
+            if (section is null || !section.Pages.Any(page => page.Name == request.Page))
+                throw new ApiException(400, "form_event_page", "Zakładka zdarzenia nie istnieje w źródłowym formularzu.");
+            return Prepared(["fonchange_sct" + section.Name], []);
+        }
+        if (request.Button is { } buttonName)
+        {
+            var button = context.Buttons.FirstOrDefault(button => button.Name == buttonName)
+                ?? throw new ApiException(400, "form_event_button", "Przycisk nie istnieje w formularzu.");
+            var handler = (request.ButtonItem is { } index
+                ? (button.Items.FirstOrDefault(item => item.Index == index)
+                    ?? throw new ApiException(400, "form_event_button", "Pozycja menu przycisku nie istnieje.")).Handler
+                : button.Handler).Trim();
+            if (!FormCatalog.ValidIdentifier(handler))
+                throw new ApiException(422, "form_event_unsupported", "Przycisk nie ma obsługiwanej akcji skryptu.");
+            var source = SourceXmlButtons.ObjectSource(button.Name, request.ButtonItem, Layout);
+            // Fixed source actions run through their own prepared helpers.
+            if (SourceContactSave.Match(Form, source, handler)?.Prepare(ContactSaveSource()) is { } contact)
+                return contact;
+            if (SourceContractInvoice.Matches(Form, source, handler) && SourceContractInvoice.Prepare(_runtime) is { } invoice)
+                return invoice;
+            if (SourceContractOrder.Matches(Form, source, handler) && SourceContractOrder.Prepare(_runtime) is { } order)
+                return order;
+            if (!AvailableScripts.Any(script => script.Script.ContainsHookDeclaration(handler)))
+                throw new ApiException(422, "form_event_handler_missing", "Skrypt formularza nie zawiera procedury przycisku: " + handler + ".");
+            var selection = SourceButtonSelection.Prepare(Layout, request);
+            return Prepared([handler], []) with
+            {
+                ButtonSelection = selection,
+                ContractLineCopy = SourceContractLineCopy.Matches(Form, source, handler),
+                EmptyNativeArguments = NativeHost,
+            };
+        }
+        string[] window = request.Lifecycle switch
+        {
+            "show" => ["fonshow"],
+            "activate" => ["fonactivate"],
+            "click" => ["fonclick"],
+            "keydown" when request.KeyCode is >= 0 and <= 65535 => ["fonkeydown"],
+            "canclose" => ["foncanclose"],
+            "cancel" => ["foncancel"],
+            // The XML onclose handler runs after the form's own close hook.
+            "close" => _autoClose is { } auto ? ["fonclose", auto] : ["fonclose"],
+            _ => throw new ApiException(400, "form_event_kind", "Nieobsługiwany rodzaj zdarzenia formularza.")
+        };
+        return Prepared(window, request.KeyCode is { } windowKey ? [(decimal)windowKey] : []) with
+        {
+            Lifecycle = request.Lifecycle,
+            NativeKeyCode = request.Lifecycle == "keydown" ? request.KeyCode : null,
+        };
+    }
+
+    private FormLifecycleEvent Prepared(string[] hooks, object?[] arguments)
+    {
+        var scripts = Array.AsReadOnly(AvailableScripts.Select(script => new FormPreparedScript(
+            script.Name, script.Script.ForHooks(hooks))).ToArray());
+        RequireSupported(scripts);
+        return new FormLifecycleEvent(scripts, hooks, arguments);
+    }
+
+    /// <summary>
+    /// A missing script file and an unsupported hook are refused with their diagnostics, before
+    /// anything runs.
+    /// </summary>
+    private static void RequireSupported(IReadOnlyList<FormPreparedScript> scripts)
+    {
+        var missing = scripts.Where(script => RalroRen.Web.Pascal.PascalMissingSource.OnlyMissing(
+            script.Script.Analysis.Diagnostics)).ToArray();
+        if (missing.Length > 0)
+            throw new ApiException(422, "pascal_file_missing",
+                RalroRen.Web.Pascal.PascalMissingSource.Message(missing[0].Script.Analysis.Diagnostics));
+        var failures = scripts.Where(script => !script.Script.Analysis.IsSupported)
+            .SelectMany(script => script.Script.Analysis.Diagnostics).ToArray();
+        if (failures.Length > 0)
+            throw new ApiException(422, "form_event_unsupported", string.Join(" ", failures.Take(3)
+                .Select(failure => failure.Message)));
+    }
+
+    /// <summary>
     /// Prepares a field's hooks for inspection. Calls to ShowAutoHint need the auto-hint callbacks,
     /// and when they are unavailable the field is refused with a code instead of an exception.
     /// </summary>
