@@ -124,6 +124,11 @@ internal static partial class SourceImageDimensions
         if ((long)result.Item1 * result.Item2 > MaximumPixels) throw new ArgumentOutOfRangeException(nameof(width));
         return result;
     }
+    /// <summary>
+    /// A field is resized only when its XML sets a storage size (img_width or img_height).
+    /// </summary>
+    internal static bool Configured(FormField field) =>
+        field.ImageStorageWidth is not null || field.ImageStorageHeight is not null;
     internal static byte[] Normalize(FormField field, byte[] bytes)
     {
         // An empty value or a field without an image size setting is stored unchanged.

@@ -38,6 +38,76 @@ internal static partial class SourceWorkbook {
         return text.ToString();
     }
 
+    private const long MaximumPartCharacters = 50_000_000;
+    private const int MaximumRows = 100_000, MaximumColumns = 1_000;
+    private static readonly System.Xml.Linq.XNamespace Sheet = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    private static readonly System.Xml.Linq.XNamespace Relationships = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    private static readonly System.Xml.Linq.XNamespace PackageRelationships = "http://schemas.openxmlformats.org/package/2006/relationships";
+
+    /// <summary>
+    /// The first sheet's cells as text rows, each as wide as the widest row; gaps left by empty
+    /// cells are empty texts. Shared, inline and formula strings are read as text, numbers and
+    /// booleans as they are stored.
+    /// </summary>
+    private static List<string[]> Read(byte[] bytes, CancellationToken ct) {
+        if (bytes.Length < 4 || BinaryPrimitives.ReadUInt32LittleEndian(bytes) != 0x04034B50)
+            throw Failure("Plik nie jest skoroszytem XLSX.");
+        try {
+            using var zip = new ZipArchive(new MemoryStream(bytes, false), ZipArchiveMode.Read);
+            var workbook = Part(zip, "xl/workbook.xml") ?? throw Failure("Skoroszyt nie zawiera arkuszy.");
+            var first = workbook.Descendants(Sheet + "sheet").FirstOrDefault() ?? throw Failure("Skoroszyt nie zawiera arkuszy.");
+            var relation = (string?)first.Attribute(Relationships + "id");
+            var target = Part(zip, "xl/_rels/workbook.xml.rels")?.Descendants(PackageRelationships + "Relationship")
+                .FirstOrDefault(item => (string?)item.Attribute("Id") == relation)?.Attribute("Target")?.Value ?? "worksheets/sheet1.xml";
+            var path = target.StartsWith('/') ? target.TrimStart('/') : "xl/" + target;
+            var sheet = Part(zip, path) ?? throw Failure("Nie znaleziono pierwszego arkusza skoroszytu.");
+            var shared = Part(zip, "xl/sharedStrings.xml")?.Root?.Elements(Sheet + "si")
+                .Select(item => string.Concat(item.Descendants(Sheet + "t").Select(text => text.Value))).ToArray() ?? [];
+            var rows = new List<string[]>();
+            foreach (var row in sheet.Descendants(Sheet + "row")) {
+                ct.ThrowIfCancellationRequested();
+                var index = int.TryParse((string?)row.Attribute("r"), out var number) ? number - 1 : rows.Count;
+                if (index < rows.Count || index >= MaximumRows) throw Failure("Arkusz przekracza limit 100 000 wierszy lub ma nieprawidłową kolejność wierszy.");
+                while (rows.Count < index) rows.Add([]);
+                var cells = new List<string>();
+                foreach (var cell in row.Elements(Sheet + "c")) {
+                    var column = Column((string?)cell.Attribute("r")) ?? cells.Count;
+                    if (column < cells.Count || column >= MaximumColumns) throw Failure("Arkusz przekracza limit 1000 kolumn lub ma nieprawidłową kolejność komórek.");
+                    while (cells.Count < column) cells.Add("");
+                    var value = (string?)cell.Element(Sheet + "v") ?? "";
+                    cells.Add((string?)cell.Attribute("t") switch {
+                        "s" => int.TryParse(value, out var item) && item >= 0 && item < shared.Length ? shared[item] : throw Failure("Komórka wskazuje nieistniejący tekst skoroszytu."),
+                        "inlineStr" => string.Concat(cell.Descendants(Sheet + "t").Select(text => text.Value)),
+                        _ => value,
+                    });
+                }
+                rows.Add(cells.ToArray());
+            }
+            var width = rows.Count == 0 ? 0 : rows.Max(row => row.Length);
+            return rows.Select(row => row.Length == width ? row : [.. row, .. Enumerable.Repeat("", width - row.Length)]).ToList();
+        }
+        catch (Exception error) when (error is InvalidDataException or System.Xml.XmlException) {
+            throw Failure("Skoroszyt XLSX jest uszkodzony.");
+        }
+    }
+
+    private static System.Xml.Linq.XDocument? Part(ZipArchive zip, string path) {
+        var entry = zip.GetEntry(path);
+        if (entry is null) return null;
+        if (entry.Length > MaximumPartCharacters) throw Failure("Arkusz skoroszytu przekracza limit rozmiaru.");
+        using var stream = entry.Open();
+        return System.Xml.Linq.XDocument.Load(stream);
+    }
+
+    /// <summary>The zero-based column of a cell reference: "A1" is 0, "AB7" is 27.</summary>
+    private static int? Column(string? reference) {
+        if (reference is null) return null;
+        var column = 0;
+        foreach (var character in reference.TakeWhile(char.IsAsciiLetter))
+            column = column * 26 + char.ToUpperInvariant(character) - 'A' + 1;
+        return column == 0 ? null : column - 1;
+    }
+
     private static ApiException Failure(string message)
         => new(422, "source_workbook", message, null);
 }
