@@ -156,7 +156,7 @@ internal static class SourceFiscalDrawer
     internal static object? Queue(PascalExecutionContext context, Devices.DevicePreferenceValue settings, bool idleConfirmed)
     {
         if (context.HostValues.ContainsKey(Key)) throw new ApiException(422, "fiscal_drawer_multiple", "Jedna akcja może otworzyć szufladę tylko raz.");
-        settings.Validate(requireFiscal: true);
+        settings.Validate(requirePrinter: true);
         context.HostValues[Key] = System.Text.Json.JsonSerializer.Serialize(new Devices.FiscalDrawerRequest(Guid.NewGuid(), settings, idleConfirmed));
         return PascalNil.Instance;
     }

@@ -216,6 +216,15 @@ public sealed partial class InvoiceBuyerService
         && value("lock_row") is null or "" or "0"
         && value("row_status") is null or "" or "0" && value("ksieguj") is null or "" or "0";
 
+    /// <summary>
+    /// The header discount reprices the lines only on the sales invoice form, and only while the
+    /// invoice stands alone: no linked documents, corrections, advances, receipt, KSeF number or
+    /// lock (new invoices are judged by the same values).
+    /// </summary>
+    internal static bool CanEditDraftDiscount(XmlForm? form, PascalExecutionContext context) =>
+        form is { Module: "04_faktury", Key: "dk_faktury:idsprzedazowa" }
+        && IsIndependentSavedInvoice(key => context.Values.GetValueOrDefault(key));
+
     internal static bool ChangedDraftDiscount(XmlForm form, PascalExecutionContext context,
         IReadOnlyDictionary<string, string> values) => CanEditDraftDiscount(form, context)
         && values.Any(pair => pair.Key.Equals("rabat", StringComparison.OrdinalIgnoreCase)

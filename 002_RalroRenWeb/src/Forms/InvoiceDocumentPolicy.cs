@@ -11,6 +11,25 @@ public static class InvoiceDocumentPolicy
         RequireSale(values, ordinaryOnly, false);
     }
 
+    /// <summary>
+    /// The sale the current values describe: an advance or a final invoice by their own rules,
+    /// otherwise a sale of its kind (domestic or a dedicated kind, foreign currency allowed), a
+    /// correction with the correction messages.
+    /// </summary>
+    internal static void RequireSalesWorkflow(IReadOnlyDictionary<string, string> values,
+        bool correction = false, bool advance = false)
+    {
+        var kind = values.GetValueOrDefault("id_dl") ?? "0";
+        var proforma = values.GetValueOrDefault("proforma") == "1";
+        if (advance || kind == "6")
+            RequireAdvance(values, proforma);
+        else if (values.GetValueOrDefault("koncowa") == "1")
+            RequireFinal(values, proforma);
+        else
+            RequireSale(values, false, true, kind == "0" || HasDedicatedSalesKind(kind) ? kind : "0",
+                false, correction);
+    }
+
     internal static void RequireAdvance(
         IReadOnlyDictionary<string, string> values,
         bool proforma = false, bool allowOffer = false)

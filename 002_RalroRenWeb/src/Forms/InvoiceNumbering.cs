@@ -80,7 +80,7 @@ public static class InvoiceNumbering
     }
 
     public static void RequireOrdinaryDomestic(IReadOnlyDictionary<string,string> values)
-        => InvoiceDocumentPolicy.RequireStandardSale(values,allowDomestic:true);
+        => InvoiceDocumentPolicy.RequireStandardSale(values,ordinaryOnly:true);
 
     internal static bool IsPurchaseRrBuffer(
         PascalExecutionContext? context,string name)
@@ -243,7 +243,7 @@ public static class InvoiceNumbering
         // The clock defaults to the document time. The full timestamp is substituted before the
         // #UNIX_TIMESTAMPn# form, which keeps the last n digits. Example: 1700000000 with n 4
         // gives "0000".
-        var unix=PascalDates.ToUnix(clock ?? at,roundToSecond:true).ToString(Invariant);
+        var unix=PascalDates.ToUnix(clock ?? at).ToString(Invariant);
         result=result.Replace("#UNIX_TIMESTAMP#",unix,StringComparison.Ordinal);
         // Only the first sized timestamp token is processed. Later ones stay in the text and, for
         // non-native formats, are rejected by the token check at the end.

@@ -245,7 +245,7 @@ public sealed class LegacyFieldOptionsService(FormCatalog forms, LegacyFormLayou
             // In checklist mode the query check is told the field is not readable. A query source
             // skips every later check for this option, and a failure to build it becomes a
             // diagnostic instead of an exception.
-            if (!own && SourceFieldOptionQuery.HasQuery(option, readable: !checklist))
+            if (!own && SourceFieldOptionQuery.HasQuery(option, !checklist))
             { try { sources.Add(SourceFieldOptionQuery.Create(option, source, definition)); } catch (ApiException exception) { diagnostics.Add(exception.Message); } continue; }
             // Attributes such as sql, groupby, addtoquery or any join are allowed only on options
             // already rewritten as own suggestions above; nested elements are never allowed.

@@ -96,7 +96,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
             // Round and Trunc are caught here, before the generic PascalSystemMath table further
             // down. Trunc sets the truncate flag, and Round leaves it false.
-            value = PascalNativeRounding.Invoke(args[0], name.Equals("Trunc", StringComparison.OrdinalIgnoreCase), checkedResult: true, nativeRound: true);
+            value = PascalNativeRounding.Invoke(args[0], name.Equals("Trunc", StringComparison.OrdinalIgnoreCase), nativeVariant: true, nativeEmpty: true);
             return true;
         }
 

@@ -99,8 +99,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         int series = ProgramInfo!.Program?.Series ?? _moduleLicense?.Series ?? 0;
         if (series < 2016)
             throw new ApiException(422, "registry_program_series", "GetCEIDG wymaga bieżącej serii programu od 2016.");
-        return ReadRegistryAsync(nip);
+        return ReadRegistryAsync(nip, series);
     }
+
+    /// <summary>
+    /// Reads through the action's registry cache, so a CAPTCHA answer replays the cached step.
+    /// </summary>
+    private async ValueTask<object?> ReadRegistryAsync(string nip, int series) =>
+        await (RegistryReads ??= new()).Read(Registry ?? SourceRegistryClient.Shared, nip, series,
+            RegistryCaptcha, cancellationToken);
 
     private object ResetRowStatus() => DatabaseOperation(() =>
     {

@@ -524,7 +524,7 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
     internal SourceFtpClient Ftp { get; set; } = SourceFtpClient.Shared;
     internal SourceEridaFtpClient EridaFtp { get; set; } = SourceEridaFtpClient.Shared;
     internal SourceEridaImportClient EridaImport { get; set; } = SourceEridaImportClient.Shared;
-    public RalroRen.Web.Programs.PascalProgramInfo ProgramInfo { get; set; } = PascalProgramInfo.FromConfiguration(null, null);
+    public RalroRen.Web.Programs.PascalProgramInfo ProgramInfo { get; set; } = PascalProgramInfo.FromConfiguration(null!);
     /// <summary>
     /// Batched inserts need either press import or no write validator and no setup authorization,
     /// since batching would skip the per-statement checks.

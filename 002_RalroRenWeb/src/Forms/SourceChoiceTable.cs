@@ -38,7 +38,7 @@ public sealed record SourceChoiceTable(
         {
             // Each list line is one row; cells are separated by ';' and each cell may carry
             // "value#width#colour", read only from the first row.
-            var line = (string)table.GetIndex(rowIndex);
+            var line = (string)table.GetIndex([rowIndex]);
             characters += line.Length;
             // The running total counts characters across all rows, so many short rows still hit
             // the 120 000 limit.

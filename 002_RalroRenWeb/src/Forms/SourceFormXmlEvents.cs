@@ -84,7 +84,7 @@ public static class SourceFormXmlEvents
                 {
                     // Binding uses "1" as a sample record id so the statement can be checked
                     // against the inspection database without a real record.
-                    var bound = SourceSqlValueTemplate.Bind(sql, fieldNames, "1", allowSystemValues: true);
+                    var bound = SourceSqlValueTemplate.Bind(sql, fieldNames, "1", null, inspect: true);
                     PascalDatabaseHost.ValidateStatement(bound.Sql, InspectionDatabase, true);
                     // The raw template is stored, not the bound SQL, because it is bound again
                     // with the real record id and context at run time.

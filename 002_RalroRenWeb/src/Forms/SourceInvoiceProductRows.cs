@@ -37,8 +37,8 @@ internal static class SourceInvoiceProductRows
 				== "../04_faktury/faktury_list.pas"
 				|| module == InvoiceModule
 				&& SourceChildMenuActions.Script(source) == "faktury_list.pas")
-			&& source.ParentLink?.Query?.Projections.Any(column => column.ExportName
-				== PositionColumn && column.SqlExpression.Replace("`", "", StringComparison.Ordinal)
+			&& source.ParentLink?.Query?.Projections.Any(column => column.Alias
+				== PositionColumn && column.Sql.Replace("`", "", StringComparison.Ordinal)
 				.Equals("dk_faktury_pr.id", StringComparison.OrdinalIgnoreCase)) == true;
 	}
 

@@ -332,7 +332,7 @@ internal sealed class SourceOpeningReference : IDisposable
                 };
                 // Runs before the boundary checks, so an import that is not allowed still goes
                 // through the settings question first.
-                next.SettingsQuestion();
+                next.SettingsQuestion(args);
                 if (!allowBoundary) throw new ApiException(422, "form_open_reference_draft", "Import kursów podczas materializacji prywatnego szkicu wymaga osobnego adaptera. Zapis wycofano.");
                 if (Pending || _disposed)
                     throw new ApiException(409, "form_open_reference_state", "Import otwieranego formularza jest już w toku.");

@@ -217,7 +217,7 @@ public static class SourceXmlButtons
         if (candidates.Length != 1 || !candidates[0].Supported)
         {
             var candidate = candidates.Length == 1 ? candidates[0] : null;
-            using var _ = candidate?.Source is { } source ? XmlDiagnosticContext.Bind(source, resolved.Module, name: candidate.Name, caption: candidate.Caption, table: resolved.Table) : null;
+            using var _ = candidate?.Source is { } source ? XmlDiagnosticContext.Bind(source, resolved.Module, item: candidate.Name, caption: candidate.Caption, table: resolved.Table) : null;
             throw new ApiException(422, "xml_button_unavailable", candidate?.CommandDiagnostic ?? "Przycisk XML nie jest dostępny w bieżącym kontekście.");
         }
         if (item is not null)
