@@ -1033,6 +1033,7 @@ public sealed class FormCatalog : IDisposable
         {
             Rules = SourceFieldRules.Read(f),
             BindingId = SourceFieldBindings.Relation(f),
+            NativePanel = (string?)f.Ancestors("panel").FirstOrDefault()?.Attribute("name"),
             BinaryButtons = type is "image" or "b64image"
                 ? (string?)f.Attribute("buttons") ?? "add;del" : null,
             ImagePreviewWidth = type is "image" or "b64image"

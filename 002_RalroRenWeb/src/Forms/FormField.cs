@@ -35,4 +35,8 @@ public sealed record FormField(string Name, string Caption, string Type, string 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public int? ImageStorageWidth { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public int? ImageStorageHeight { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public FormChecklist? Checklist { get; init; }
+    /// <summary>
+    /// Name of the XML panel that holds the field, for the native host only; never sent.
+    /// </summary>
+    [JsonIgnore] public string? NativePanel { get; init; }
 }

@@ -174,7 +174,7 @@ public sealed partial class InvoiceBuyerService
             context.Values.Where(pair => !previous.TryGetValue(pair.Key, out var old) || old != pair.Value)
                 .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase),
             context.Messages.ToArray(), runs, lease.Plan.Buttons(context))
-        { HostEffects = FormHostEffects.Project(context, materialized: true) };
+        { HostEffects = FormHostEffects.Project(context, true) };
     }
 
     /// <summary>

@@ -62,7 +62,9 @@ public sealed partial class InvoiceChildService
         // version differs aborts the whole save.
         if (originals.Select(row => row.Id).Distinct().Count() != originals.Length ||
             current.Count != originals.Length ||
-            current.Any(row => !Cloud.InvoiceRowVersions.Equals(row, InvoiceDraftRow.NativeKey(c, info.Database.Vendor))))
+            current.Any(row => !originals.Any(original =>
+                original.Id.ToString(CultureInfo.InvariantCulture) == row.GetValueOrDefault("id")
+                && original.StoredVersion == InvoiceDraftRows.Digest(row))))
             throw new ApiException(409, "invoice_rows_changed", "Pozycje dokumentu zmieniły się od otwarcia. Otwórz fakturę ponownie przed zapisem.");
         // Maps each snapshot row id to its stored id: new rows get the id returned by
         // MaterializeAsync, existing rows map to themselves. A repeated row id makes Add throw.

@@ -210,6 +210,18 @@ public static class InvoiceDocumentPolicy
             throw ReceiptUnavailable();
     }
 
+    /// <summary>
+    /// A receipt keeps its kind between the stored row and the session, and stays editable only
+    /// while it is open (no fiscal status, description, return, linked invoice or correction).
+    /// </summary>
+    internal static void RequireEditable(Pascal.PascalExecutionContext context,
+        IReadOnlyDictionary<string, string?> stored)
+    {
+        if (stored.GetValueOrDefault("id_dl") != "4" || context.Values.GetValueOrDefault("id_dl") != "4"
+            || !HasOpenReceiptState(name => stored.GetValueOrDefault(name)))
+            throw ReceiptUnavailable();
+    }
+
     internal static ApiException ReceiptUnavailable()
     {
         // This error has no IsValidation flag, unlike the other errors here.

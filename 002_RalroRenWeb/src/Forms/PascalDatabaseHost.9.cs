@@ -65,6 +65,89 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     private object RegisterSourceCron(IReadOnlyList<object?> args) =>
         DatabaseOperation(() => RegisterSourceCron(args, writeAllowed: false));
 
+    /// <summary>
+    /// RegisterCron of the planner's cron.pas: schedules or updates one reminder job (cycle -11)
+    /// in dk_cron under a per-database lock. writeAllowed skips the host's own write check for a
+    /// caller that made it already.
+    /// </summary>
+    private object? RegisterSourceCron(IReadOnlyList<object?> args, bool writeAllowed)
+    {
+        // Missing arguments read as empty, so optional positions count as absent.
+        string Argument(int index) => index < args.Count ? Text(args[index]).Trim() : "";
+        var job = SourcePlannerCronJob.Resolve("crnm" + Argument(0), Argument(3));
+        // Only 5 to 7 arguments are accepted, the name plus the fourth argument must resolve to a
+        // known job, and the third argument must be the cycle -11.
+        if (args.Count is < 5 or > 7 || job == null || Argument(2) != (-11).ToString(CultureInfo.InvariantCulture))
+            throw new ApiException(422, "source_cron_contract", "RegisterCron obsługuje zadania przypomnień co 10 minut z dostarczonego cron.pas.");
+        var dueDate = ParseSourceDeliveryDate(Argument(1), DateTime.MinValue);
+        if (dueDate == DateTime.MinValue || !TryCronFlag(Argument(4), out var enabled)
+            || Argument(5).Length != 0 && !TryCronFlag(Argument(5), out _)
+            || Argument(6).Length != 0 && !TryCronFlag(Argument(6), out _))
+            throw new ApiException(422, "source_cron_arguments", "RegisterCron wymaga poprawnego terminu i flag true albo false.");
+        if (!writeAllowed) RequireWrite();
+        // A setup host or a missing login is rejected before any schedule access.
+        if (setupAuthorization != null || context.LoginIdentity == null || !_permissionCheck(6, "dk_cron", "0"))
+            throw new ApiException(403, "source_cron_access", "Brak dostępu do harmonogramu przypomnień.");
+        ModuleSqlAccess.Primary?.Invoke("dk_cron");
+        TransactionalTable("dk_cron");
+        var columns = Columns("dk_cron");
+        if (!new[] { "id", "idu", "nazwa", "typ", "typ_cyklu", "data_zadania", "query", "zalegle", "blokada" }.All(columns.ContainsKey))
+            throw new ApiException(422, "source_cron_schema", "Tabela harmonogramu nie ma pól wymaganych przez RegisterCron.");
+        if (!_plannerCronLockHeld)
+        {
+            // The lock name comes from the database name, so sessions of one database share one
+            // guard; GET_LOCK waits at most 2 seconds. The host asks for it once.
+            var databaseHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(info.Database)));
+            using var lockCommand = Command("SELECT GET_LOCK(@guard,2)");
+            BusinessDb.AddWithValue(lockCommand.Parameters, "@guard", "planner-cron-" + databaseHash[..48]);
+            if (Convert.ToInt32(lockCommand.ExecuteScalarAsync(cancellationToken).GetAwaiter().GetResult(), CultureInfo.InvariantCulture) != 1)
+                throw new ApiException(409, "source_cron_busy", "Inna sesja zapisuje harmonogram. Ponów zapis zadania.");
+            _plannerCronLockHeld = true;
+        }
+        string? jobId = null;
+        var unchanged = false;
+        // zalegle is 1 only when a sixth argument was given and the enabled flag is false.
+        var missed = Argument(5).Length != 0 && !enabled ? 1 : 0;
+        using (var command = Command("SELECT id,typ,idu,`query`,typ_cyklu,zalegle FROM dk_cron WHERE nazwa=@jobName LIMIT 2 FOR UPDATE"))
+        {
+            BusinessDb.AddWithValue(command.Parameters, "@jobName", job.Name);
+            using var reader = command.ExecuteReaderAsync(cancellationToken).GetAwaiter().GetResult();
+            if (reader.ReadAsync(cancellationToken).GetAwaiter().GetResult())
+            {
+                jobId = Text(reader[0]);
+                // An existing row is this job only with typ 10, idu 0 and a query resolving to the
+                // same job; anything else, or a second row, is a name conflict.
+                var ownJob = Integer(reader[1], 0) == 10 && Integer(reader[2], 0) == 0
+                    && SourcePlannerCronJob.Resolve(job.Name, Text(reader[3])) == job;
+                unchanged = Integer(reader[4], 0) == -11 && Integer(reader[5], 0) == missed;
+                if (!ownJob || reader.ReadAsync(cancellationToken).GetAwaiter().GetResult())
+                    throw new ApiException(409, "source_cron_name_conflict", "Nazwa przypomnienia jest już zajęta przez inną pozycję harmonogramu.");
+            }
+        }
+        // Nothing is written for an unchanged row, or when a seventh argument was given and the
+        // sixth is false.
+        if (jobId != null && (unchanged || Argument(6).Length != 0 && TryCronFlag(Argument(5), out var keep) && !keep))
+            return PascalNil.Instance;
+        // An integer data_zadania column takes Unix seconds, any other the date itself.
+        object due = columns["data_zadania"].Contains("int", StringComparison.OrdinalIgnoreCase)
+            ? new DateTimeOffset(dueDate).ToUnixTimeSeconds() : dueDate;
+        if (jobId == null)
+        {
+            if (!_permissionCheck(1, "dk_cron", "0")) throw CronWriteDenied();
+            var id = WriteParameters("INSERT INTO dk_cron(nazwa,typ,idu,typ_cyklu,zalegle,blokada,data_zadania,`query`)\nVALUES(@jobName,10,0,@cycle,@missed,0,@due,@callback)",
+                ("@jobName", job.Name), ("@cycle", -11), ("@missed", missed), ("@due", due), ("@callback", job.Reference));
+            if (id <= 0) throw Failure("RegisterCron: nie potwierdzono zapisu harmonogramu.");
+            RememberWrittenRecord("dk_cron", id);
+        }
+        else
+        {
+            if (!_permissionCheck(2, "dk_cron", jobId)) throw CronWriteDenied();
+            WriteParameters("UPDATE dk_cron SET typ_cyklu=@cycle,zalegle=@missed,data_zadania=@due WHERE id=@jobId",
+                ("@cycle", -11), ("@missed", missed), ("@due", due), ("@jobId", jobId));
+        }
+        return PascalNil.Instance;
+    }
+
     private static bool TryCronFlag(string? text, out bool value)
     {
         // "0" and "1" are accepted next to the case-insensitive true/false that bool.TryParse

@@ -122,3 +122,19 @@ internal static class SourceNotificationRefresh
     internal static string? Read(Pascal.PascalExecutionContext context) =>
         context.HostValues.GetValueOrDefault(Effect);
 }
+
+/// <summary>
+/// Unread-mail refresh effect (RefreshNewMessages of the scripts), stored like the notifications
+/// refresh as a fresh token in the context's host values.
+/// </summary>
+internal static class SourceMailUnreadRefresh
+{
+    internal const string Effect = "ui:MailUnreadRefresh";
+    internal static string Emit(Pascal.PascalExecutionContext context)
+    {
+        context.HostValues[Effect] = Guid.NewGuid().ToString("N");
+        return "";
+    }
+    internal static string? Read(Pascal.PascalExecutionContext context) =>
+        context.HostValues.GetValueOrDefault(Effect);
+}
