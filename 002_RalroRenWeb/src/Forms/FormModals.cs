@@ -380,7 +380,7 @@ internal sealed class SourceModalFormValues
     {
         var result = new PascalStringList();
         var values = (IPascalHostObject)result.GetMember("Values");
-        foreach (var pair in _values) values.SetIndex(new PascalString(pair.Key), pair.Value);
+        foreach (var pair in _values) values.SetIndex([pair.Key], pair.Value);
         return result;
     }
     private static ApiException Failure(string text)

@@ -114,7 +114,7 @@ public sealed class LegacyChildTableService(FormCatalog forms, LegacyFormLayoutC
             return new LegacyChildTablePreview(module, key, parentId,
                 terminal with { Columns = columns },
                 snapshot.PhysicalColumns.Where(column => names.Contains(column.Name)).ToArray(),
-                projected, false, snapshot.Diagnostics)
+                projected, false, snapshot.Diagnostics, Array.Empty<PascalDiagnostic>())
             {
                 Search = search,
                 SearchOptions = request.SearchOptions
@@ -209,7 +209,7 @@ public sealed class LegacyChildTableService(FormCatalog forms, LegacyFormLayoutC
         if (!LegacyChildActions.Allows(definition, "add")) return false;
         // Add is reported only when no table edit definition exists. That edit definition is read
         // with disabled add allowed. A definition that cannot be read refuses add.
-        try { return SourceTableEdit.Read(definition, allowDisabledAdd: true) is null; }
+        try { return SourceTableEdit.Read(definition, adding: true) is null; }
         catch (ApiException) { return false; }
     }
 

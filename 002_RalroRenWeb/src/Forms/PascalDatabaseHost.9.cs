@@ -20,7 +20,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             : exception;
     }
     internal IReadOnlyList<SourcePrintTemplateVersion> PrintTemplateVersions(string key, string? defaultName) =>
-        DatabaseOperation(() =>
+        DatabaseOperation<IReadOnlyList<SourcePrintTemplateVersion>>(() =>
         {
             if (connection is not MySqlConnection || !TableExists("dk_docstpl")) return Array.Empty<SourcePrintTemplateVersion>();
             // One row past the 100-version cap is fetched so the count check below can tell an

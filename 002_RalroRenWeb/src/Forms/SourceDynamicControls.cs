@@ -30,9 +30,9 @@ internal sealed class SourceDynamicControls
                 new Dictionary<string, PascalHostMemberSignature>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["Count"] = new("integer", 0, 0),
-                    ["Add"] = new("TComboColumnItem", 0, 0, Action: true),
-                    ["Clear"] = new("void", 0, 0, Action: true),
-                    ["Delete"] = new("void", 1, 1, Action: true)
+                    ["Add"] = new("TComboColumnItem", 0, 0, Callable: true),
+                    ["Clear"] = new("void", 0, 0, Callable: true),
+                    ["Delete"] = new("void", 1, 1, Callable: true)
                 },
                 "TComboColumnItem"),
             ["TComboColumnItem"] = new(
@@ -40,7 +40,7 @@ internal sealed class SourceDynamicControls
                 {
                     ["Width"] = new("integer", 0, 0, true, true),
                     ["Index"] = new("integer", 0, 0),
-                    ["Free"] = new("void", 0, 0, Action: true)
+                    ["Free"] = new("void", 0, 0, Callable: true)
                 })
         };
 

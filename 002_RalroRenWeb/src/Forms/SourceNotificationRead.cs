@@ -14,9 +14,9 @@ internal sealed class SourceNotificationRead : IPascalHost
         InstructionLimit = 1000,
         Functions = new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase)
         {
-            ["BinDB.ExecSQL"] = new("void", 1, 1, Database: true),
-            ["NotificationsRefresh"] = new("string", 0, 0, Database: true),
-            ["ExecuteJS"] = new("string", 2, 2, Database: true)
+            ["BinDB.ExecSQL"] = new("void", 1, 1) { Effects = PascalNativeEffect.DatabaseRead | PascalNativeEffect.DatabaseWrite },
+            ["NotificationsRefresh"] = new("string", 0, 0) { Effects = PascalNativeEffect.DatabaseRead | PascalNativeEffect.DatabaseWrite },
+            ["ExecuteJS"] = new("string", 2, 2) { Effects = PascalNativeEffect.DatabaseRead | PascalNativeEffect.DatabaseWrite }
         }
     };
 

@@ -35,7 +35,7 @@ internal sealed class SourcePluginExportOptions(IReadOnlyList<string[]> users, s
         UseNativeRoutineLookup = true,
         Functions = new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase)
         {
-            ["ActiveHomeTableName"] = new("string"),
+            ["ActiveHomeTableName"] = new("string", 0, 0),
             ["SetValue"] = new("string", 2, 2)
         },
         Globals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
@@ -49,8 +49,8 @@ internal sealed class SourcePluginExportOptions(IReadOnlyList<string[]> users, s
         {
             ["TContactOptionsDatabase"] = new(new Dictionary<string, PascalHostMemberSignature>(StringComparer.OrdinalIgnoreCase)
             {
-                [sms ? "GetValue" : "GetTable"] = sms ? new("string", 2, 2, true, EmptyIsNull: true)
-                    : new("TTable", 3, 3, true, EmptyIsNull: true)
+                [sms ? "GetValue" : "GetTable"] = sms ? new("string", 2, 2, true, false, true)
+                    : new("TTable", 3, 3, true, false, true)
             }),
             ["TContactOption"] = new(new Dictionary<string, PascalHostMemberSignature>()),
             ["TTable"] = PascalTableObject.Signature,
