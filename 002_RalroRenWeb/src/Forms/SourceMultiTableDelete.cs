@@ -17,7 +17,7 @@ internal sealed record SourceMultiTableDelete(
     /// </summary>
     internal static SourceMultiTableDelete? Read(string sql, string database)
     {
-        var tokens = PascalDatabaseHost.ExactTokens(sql, directIdentifiers: true);
+        var tokens = PascalDatabaseHost.ExactTokens(sql);
         if (tokens.Count < 3 || !Eq(tokens[0], "DELETE")) return null;
         // "DELETE FROM t USING src" puts targets before USING; "DELETE t FROM src" puts them
         // before FROM.
