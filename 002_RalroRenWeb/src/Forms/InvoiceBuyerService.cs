@@ -174,7 +174,7 @@ public sealed partial class InvoiceBuyerService
             context.Values.Where(pair => !previous.TryGetValue(pair.Key, out var old) || old != pair.Value)
                 .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase),
             context.Messages.ToArray(), runs, lease.Plan.Buttons(context))
-        { HostEffects = FormHostEffects.Project(context, materialized: true) };
+        { HostEffects = FormHostEffects.Project(context, true) };
     }
 
     /// <summary>
@@ -215,6 +215,15 @@ public sealed partial class InvoiceBuyerService
         && value("invoice_ksef_number") is null or "" or "0"
         && value("lock_row") is null or "" or "0"
         && value("row_status") is null or "" or "0" && value("ksieguj") is null or "" or "0";
+
+    /// <summary>
+    /// The header discount reprices the lines only on the sales invoice form, and only while the
+    /// invoice stands alone: no linked documents, corrections, advances, receipt, KSeF number or
+    /// lock (new invoices are judged by the same values).
+    /// </summary>
+    internal static bool CanEditDraftDiscount(XmlForm? form, PascalExecutionContext context) =>
+        form is { Module: "04_faktury", Key: "dk_faktury:idsprzedazowa" }
+        && IsIndependentSavedInvoice(key => context.Values.GetValueOrDefault(key));
 
     internal static bool ChangedDraftDiscount(XmlForm form, PascalExecutionContext context,
         IReadOnlyDictionary<string, string> values) => CanEditDraftDiscount(form, context)

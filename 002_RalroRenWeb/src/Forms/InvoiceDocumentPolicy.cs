@@ -11,6 +11,25 @@ public static class InvoiceDocumentPolicy
         RequireSale(values, ordinaryOnly, false);
     }
 
+    /// <summary>
+    /// The sale the current values describe: an advance or a final invoice by their own rules,
+    /// otherwise a sale of its kind (domestic or a dedicated kind, foreign currency allowed), a
+    /// correction with the correction messages.
+    /// </summary>
+    internal static void RequireSalesWorkflow(IReadOnlyDictionary<string, string> values,
+        bool correction = false, bool advance = false)
+    {
+        var kind = values.GetValueOrDefault("id_dl") ?? "0";
+        var proforma = values.GetValueOrDefault("proforma") == "1";
+        if (advance || kind == "6")
+            RequireAdvance(values, proforma);
+        else if (values.GetValueOrDefault("koncowa") == "1")
+            RequireFinal(values, proforma);
+        else
+            RequireSale(values, false, true, kind == "0" || HasDedicatedSalesKind(kind) ? kind : "0",
+                false, correction);
+    }
+
     internal static void RequireAdvance(
         IReadOnlyDictionary<string, string> values,
         bool proforma = false, bool allowOffer = false)
@@ -188,6 +207,18 @@ public static class InvoiceDocumentPolicy
         // A stored receipt (kind "4") is editable only while it has no fiscal status, description,
         // return, linked invoice or correction reference.
         if (stored.GetValueOrDefault("id_dl") != "4" || !HasOpenReceiptState(name => stored.GetValueOrDefault(name)))
+            throw ReceiptUnavailable();
+    }
+
+    /// <summary>
+    /// A receipt keeps its kind between the stored row and the session, and stays editable only
+    /// while it is open (no fiscal status, description, return, linked invoice or correction).
+    /// </summary>
+    internal static void RequireEditable(Pascal.PascalExecutionContext context,
+        IReadOnlyDictionary<string, string?> stored)
+    {
+        if (stored.GetValueOrDefault("id_dl") != "4" || context.Values.GetValueOrDefault("id_dl") != "4"
+            || !HasOpenReceiptState(name => stored.GetValueOrDefault(name)))
             throw ReceiptUnavailable();
     }
 

@@ -14,9 +14,9 @@ internal sealed class SourceNotificationRead : IPascalHost
         InstructionLimit = 1000,
         Functions = new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase)
         {
-            ["BinDB.ExecSQL"] = new("void", 1, 1, Database: true),
-            ["NotificationsRefresh"] = new("string", 0, 0, Database: true),
-            ["ExecuteJS"] = new("string", 2, 2, Database: true)
+            ["BinDB.ExecSQL"] = new("void", 1, 1) { Effects = PascalNativeEffect.DatabaseRead | PascalNativeEffect.DatabaseWrite },
+            ["NotificationsRefresh"] = new("string", 0, 0) { Effects = PascalNativeEffect.DatabaseRead | PascalNativeEffect.DatabaseWrite },
+            ["ExecuteJS"] = new("string", 2, 2) { Effects = PascalNativeEffect.DatabaseRead | PascalNativeEffect.DatabaseWrite }
         }
     };
 
@@ -116,6 +116,22 @@ internal static class SourceNotificationRefresh
     {
         // A new token on each call lets the browser tell repeated refreshes apart; the empty
         // return serves as the script-visible result.
+        context.HostValues[Effect] = Guid.NewGuid().ToString("N");
+        return "";
+    }
+    internal static string? Read(Pascal.PascalExecutionContext context) =>
+        context.HostValues.GetValueOrDefault(Effect);
+}
+
+/// <summary>
+/// Unread-mail refresh effect (RefreshNewMessages of the scripts), stored like the notifications
+/// refresh as a fresh token in the context's host values.
+/// </summary>
+internal static class SourceMailUnreadRefresh
+{
+    internal const string Effect = "ui:MailUnreadRefresh";
+    internal static string Emit(Pascal.PascalExecutionContext context)
+    {
         context.HostValues[Effect] = Guid.NewGuid().ToString("N");
         return "";
     }
