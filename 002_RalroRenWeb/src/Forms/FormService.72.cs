@@ -15,7 +15,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class ckd
+    private sealed partial class SourceSaveStep
     {
         /// <summary>
         /// Reads choice lists for either the loader fields or the other fields, never both in one
@@ -27,41 +27,41 @@ public sealed partial class FormService
             using IDisposable _trace = OperationTrace.Measure("form.save-read-choices");
             if (!loaderFields)
                 choices.Clear();
-            LegacyFieldOptionsDefinition[] options = (from option in atno.prepared.Options where option != cashDietCountry && loaders.Contains(option.Field) == loaderFields
+            LegacyFieldOptionsDefinition[] options = (from option in saveScope.prepared.Options where option != cashDietCountry && loaders.Contains(option.Field) == loaderFields
                           select option).ToArray();
             // Options that may share the form option catalog are read together in a single query.
             // Under a native host, options whose inactive-options policy is "true" are left out,
             // and so are select editors that have closed native choices. Those options are still
             // loaded below, each on its own, with a null catalog.
             HashSet<LegacyFieldOptionsDefinition> shareable = (from option in options.Where(DatabaseSession.CanShareFormOptionCatalog)
-                          where !plan.NativeHost || atno.context.HostValues.GetValueOrDefault("policy:inactive-options:" + option.Field) != "true"
-                              && (option.Editor != "select" || NativeSelectEditLists.ClosedChoices(form, atno.context, option.Field) == null)
+                          where !plan.NativeHost || saveScope.context.HostValues.GetValueOrDefault("policy:inactive-options:" + option.Field) != "true"
+                              && (option.Editor != "select" || NativeSelectEditLists.ClosedChoices(form, saveScope.context, option.Field) == null)
                           select option).ToHashSet();
-            IReadOnlyList<TableInfo> sharedCatalog = await DatabaseSession.ReadFormOptionCatalogAsync(atno.c, atno.tx, atno.info.Database, shareable, atno.token);
+            IReadOnlyList<TableInfo> sharedCatalog = await DatabaseSession.ReadFormOptionCatalogAsync(saveScope.c, saveScope.tx, saveScope.info.Database, shareable, saveScope.token);
             foreach (LegacyFieldOptionsDefinition option in options)
-                await atnq(option, loaderFields, shareable.Contains(option) ? sharedCatalog : null);
+                await LoadChoices(option, loaderFields, shareable.Contains(option) ? sharedCatalog : null);
         }
 
         internal Task atnt()
         {
-            return LegacyTableLimits.RequireInsertAsync(atno.c, atno.tx, atno.info.Database, documentPositions.ChildTable, restrictions, atno.license, atno.token, true);
+            return LegacyTableLimits.RequireInsertAsync(saveScope.c, saveScope.tx, saveScope.info.Database, documentPositions.ChildTable, restrictions, saveScope.license, saveScope.token, true);
         }
         internal async Task atnu(InvoiceDraftRow row)
         {
-            IReadOnlyList<HookRun> deletionRuns = await InvoiceSavedDeletion.Run(atno.atnl.ran, atno.atnl.raq, atno.atnl.rao, plan, atno.context, atno.currentScope, atno.c, atno.tx, atno.info, row, atno.token);
+            IReadOnlyList<HookRun> deletionRuns = await InvoiceSavedDeletion.Run(saveScope.service.ran, saveScope.service.raq, saveScope.service.rao, plan, saveScope.context, saveScope.currentScope, saveScope.c, saveScope.tx, saveScope.info, row, saveScope.token);
             runs.AddRange(deletionRuns);
         }
         internal Task atnv()
         {
-            return FormLifecyclePlan.RunAsync(plan.Scripts, "fonsavebefore", atno.context, runs);
+            return FormLifecyclePlan.RunAsync(plan.Scripts, "fonsavebefore", saveScope.context, runs);
         }
         internal Task atnw()
         {
-            return SourceSaveClose.CloseAsync(plan, atno.context, runs);
+            return SourceSaveClose.CloseAsync(plan, saveScope.context, runs);
         }
         internal Task atnx()
         {
-            return plan.RunXmlEventAsync("onsavebefore", atno.context, FormService.NativeDatabase(atno.context), runs).AsTask();
+            return plan.RunXmlEventAsync("onsavebefore", saveScope.context, FormService.NativeDatabase(saveScope.context), runs).AsTask();
         }
         /// <summary>
         /// A field is written only when it persists and is present in the posted values. The
@@ -75,11 +75,11 @@ public sealed partial class FormService
             return f.Persist 
                 && (physicalKey.Name.Equals("id", StringComparison.OrdinalIgnoreCase) || !f.Name.Equals(physicalKey.Name, StringComparison.OrdinalIgnoreCase)) 
                 && !FormService.ManagedEditor(f.Editor) 
-                && atno.context.Values.ContainsKey(f.Name) 
+                && saveScope.context.Values.ContainsKey(f.Name) 
                 && (settledAdvance is null || !FormService.IsSettledAdvanceField(f.Name)) 
                 && (!plan.NativeSetup
-                    ? (id == "0" && plan.NativeRecord) || !f.ReadOnly || atno.context.Values[f.Name] != original.GetValueOrDefault(f.Name)
-                    : SourceSetupForms.Persist(form, f, atno.stored, atno.context));
+                    ? (id == "0" && plan.NativeRecord) || !f.ReadOnly || saveScope.context.Values[f.Name] != original.GetValueOrDefault(f.Name)
+                    : SourceSetupForms.Persist(form, f, saveScope.stored, saveScope.context));
         }
         /// <summary>
         /// True when the prepared write differs from the stored value. A missing stored record or
@@ -89,7 +89,7 @@ public sealed partial class FormService
         {
             FormField f = @field;
             object? value = writes[@field.Name];
-            Dictionary<string, string>? stored = atno.stored;
+            Dictionary<string, string>? stored = saveScope.stored;
             return !FormService.StoredWriteEquals(f, value, stored?.GetValueOrDefault<string, string>(@field.Name));
         }
         internal void atoa()
@@ -110,16 +110,16 @@ public sealed partial class FormService
             }
             try
             {
-                FormSessions.Lease relatedParentLease = this.atno.relatedParentLease;
-                PascalExecutionContext nativeParent = this.atno.nativeParent;
-                RelatedFormBinding parentBinding = this.atno.parentBinding;
+                FormSessions.Lease relatedParentLease = this.saveScope.relatedParentLease;
+                PascalExecutionContext nativeParent = this.saveScope.nativeParent;
+                RelatedFormBinding parentBinding = this.saveScope.parentBinding;
                 FormService.RequireCompletedNativeDatabase(this.after);
                 // A parent record id of "0" means it is still unsaved, so the origin action
                 // checked is add; any other id is checked as edit.
-                this.atno.atnl.RequireOriginAction(relatedParentLease.Plan.Form, nativeParent, (nativeParent.RecordId == "0") ? "add" : "edit", this.atno.license);
+                this.saveScope.service.RequireOriginAction(relatedParentLease.Plan.Form, nativeParent, (nativeParent.RecordId == "0") ? "add" : "edit", this.saveScope.license);
                 FormService.RequireSaveButton(relatedParentLease.Plan, nativeParent, false);
-                FormService.RequireBoundParentState(relatedParentLease, nativeParent, this.atno.relatedParentDraft);
-                LegacyFormShowTable parentSource = await this.atno.atnl.ValidateRelatedSaveAsync(parentBinding, this.savedId, this.id == "0", this.atno.c, this.atno.tx, this.atno.info, this.restrictions, this.atno.license, this.atno.token, nativeParent);
+                FormService.RequireBoundParentState(relatedParentLease, nativeParent, this.saveScope.relatedParentDraft);
+                LegacyFormShowTable parentSource = await this.saveScope.service.ValidateRelatedSaveAsync(parentBinding, this.savedId, this.id == "0", this.saveScope.c, this.saveScope.tx, this.saveScope.info, this.restrictions, this.saveScope.license, this.saveScope.token, nativeParent);
                 this.earlyParentSource = parentSource;
                 // With no related source table the child is not bound to the current parent form,
                 // so ParentSave is refused with 422.
@@ -135,7 +135,7 @@ public sealed partial class FormService
                 {
                     throw new ApiException(422, "parent_save_afteradd", "ParentSave wraz z oddzielnym skryptem onafteradd wymaga obsługi kolejności obu zdarzeń.");
                 }
-                FormService.AfterAddParentSave relation = await this.atno.atnl.SaveAfterAddParentAsync(relatedParentLease, nativeParent, this.atno.c, this.atno.tx, this.atno.info, this.atno.license, this.atno.token, this.atno.relatedParentDraft, this.atno.materializedDraftIds, this.atno.confirmation, this.after, null, false);
+                FormService.AfterAddParentSave relation = await this.saveScope.service.SaveAfterAddParentAsync(relatedParentLease, nativeParent, this.saveScope.c, this.saveScope.tx, this.saveScope.info, this.saveScope.license, this.saveScope.token, this.saveScope.relatedParentDraft, this.saveScope.materializedDraftIds, this.saveScope.confirmation, this.after, null, false);
                 this.earlyParentSave = relation;
                 // Only a newly inserted parent gets a fresh id. The draft relation is dropped and
                 // the auto-relation field, when the binding defines one, is pointed at that id so
@@ -173,11 +173,11 @@ public sealed partial class FormService
         }
         internal Task atof()
         {
-            return FormService.CompletePurchaseDraftStockAsync(plan, after, formPositions, atno.c, atno.tx, atno.info, runs, atno.token);
+            return FormService.CompletePurchaseDraftStockAsync(plan, after, formPositions, saveScope.c, saveScope.tx, saveScope.info, runs, saveScope.token);
         }
         internal Task atog()
         {
-            return FormService.RunAfterSaveWithPrivatePurchaseStockAsync(plan, after, atno.nativeParent, atno.relatedParentDraft, runs);
+            return FormService.RunAfterSaveWithPrivatePurchaseStockAsync(plan, after, saveScope.nativeParent, saveScope.relatedParentDraft, runs);
         }
         internal Task atoh()
         {
@@ -189,7 +189,7 @@ public sealed partial class FormService
         }
         internal Task atoj()
         {
-            return plan.ReloadAsync(after, savedId, FormService.WireValues(form, atno.columns, storedAfter), runs, true, false);
+            return plan.ReloadAsync(after, savedId, FormService.WireValues(form, saveScope.columns, storedAfter), runs, true, false);
         }
         internal Task atok()
         {
@@ -225,7 +225,7 @@ public sealed partial class FormService
         /// </summary>
         internal bool aton(string @field)
         {
-            return !FormService.SameDiscountWarehouseHeader(@field, this.atno.stored.GetValueOrDefault<string, string>(@field), this.storedAfter.GetValueOrDefault<string, string>(@field));
+            return !FormService.SameDiscountWarehouseHeader(@field, this.saveScope.stored.GetValueOrDefault<string, string>(@field), this.storedAfter.GetValueOrDefault<string, string>(@field));
         }
     }
 
@@ -252,7 +252,7 @@ public sealed partial class FormService
     {
         public Func<string, string?> previous;
         public DateTime openedAt;
-        public FormService.ckd ator;
+        public FormService.SourceSaveStep ator;
 
         /// <summary>
         /// Posted values take precedence. Only names missing from them fall back to the previous
@@ -261,7 +261,7 @@ public sealed partial class FormService
         internal string atos(string @field)
         {
             string value;
-            return this.ator.atno.context.Values.TryGetValue(@field, out value) ? value : this.atot(@field);
+            return this.ator.saveScope.context.Values.TryGetValue(@field, out value) ? value : this.atot(@field);
         }
         internal string? atot(string name)
         {
@@ -285,12 +285,12 @@ public sealed partial class FormService
         public XmlForm childForm;
         public IReadOnlyDictionary<long, long> childIds;
         public bool applyDiscount;
-        public FormService.ckd atoy;
+        public FormService.SourceSaveStep atoy;
         public Func<InvoiceDraftRow, bool> atoz;
 
         internal Task atpa()
         {
-            return LegacyTableLimits.RequireInsertAsync(atoy.atno.c, atoy.atno.tx, atoy.atno.info.Database, childForm.Table, atoy.restrictions, atoy.atno.license, atoy.atno.token, true);
+            return LegacyTableLimits.RequireInsertAsync(atoy.saveScope.c, atoy.saveScope.tx, atoy.saveScope.info.Database, childForm.Table, atoy.restrictions, atoy.saveScope.license, atoy.saveScope.token, true);
         }
         internal XmlForm atpb()
         {
@@ -317,18 +317,18 @@ public sealed partial class FormService
 
         internal Task atpf()
         {
-            return FormService.CompletePurchaseStockRowsAsync(atpe.atoy.plan, atpe.atoy.atno.context, added, atpe.atoy.atno.c, atpe.atoy.atno.tx, atpe.atoy.atno.info, atpe.atoy.runs, atpe.atoy.atno.token);
+            return FormService.CompletePurchaseStockRowsAsync(atpe.atoy.plan, atpe.atoy.saveScope.context, added, atpe.atoy.saveScope.c, atpe.atoy.saveScope.tx, atpe.atoy.saveScope.info, atpe.atoy.runs, atpe.atoy.saveScope.token);
         }
     }
     private sealed class ckn
     {
         public NativeSourceQuestion question;
         public int? answer;
-        public FormService.ckd atpg;
+        public FormService.SourceSaveStep atpg;
 
         internal async Task atph()
         {
-            object? value = await atpg.atno.continuation.Ask(question);
+            object? value = await atpg.saveScope.continuation.Ask(question);
             // The answer is converted with the invariant culture; a null answer becomes 0.
             answer = new int?(Convert.ToInt32(value, CultureInfo.InvariantCulture));
         }

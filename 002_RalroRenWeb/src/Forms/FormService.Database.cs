@@ -114,7 +114,7 @@ public sealed partial class FormService
             RequireRelatedChildValues(lease?.Parent, context);
             SaveTransactionResult result = await service.SaveInTransactionAsync(
                 prepared, context, request, formScope, lease, c, tx, info, license,
-                original, columns, token, parentContext, lease?.Parent, savedId: null,
+                original, columns, token, parentContext, lease?.Parent, materializedIds: null,
                 confirmation, parentLease?.Plan, null, parentLease, null, null, null);
             if (lease is not null && (result.CloseRequested || request.CloseAfterSave))
                 closedModalValues = service._modalFlows.PrepareClosedForm(

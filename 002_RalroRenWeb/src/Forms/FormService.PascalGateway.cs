@@ -335,7 +335,7 @@ public sealed partial class FormService
             initial.Connection, initial.Transaction, initial.Info, initial.License,
             stored is null ? null : new Dictionary<string, string>(stored), columns,
             initial.Cancellation, parentForm: initial.Parent,
-            parentFormSession: initial.Lease.Parent, materialized: materialized,
+            parentFormSession: initial.Lease.Parent, materializedIds: materialized,
             confirmation: confirmation, parentPlan: initial.ParentPlan, allowUnsafe: save,
             parentLease: initial.ParentLease,
             invoiceLineTimesBeforeClose: invoiceLineTimesBeforeClose);

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
@@ -85,5 +86,142 @@ public sealed partial class FormService
             if (!option.AllowsCustomValue)
                 choices[option.Field] = snapshot.Options;
         }
+    }
+}
+
+public sealed partial class FormService
+{
+    /// <summary>
+    /// Saves one record inside the caller's transaction: the before-save hooks run first, then the
+    /// values are validated against the form's choice lists and checklists, the row is written and
+    /// audited, and the after-save hooks, record plugins and the related parent's after-add run
+    /// before the stored row is read back into the context.
+    /// </summary>
+    private async Task<SaveTransactionResult> SaveInTransactionAsync(
+        PreparedForm prepared, PascalExecutionContext context, SaveFormRequest request,
+        FormSessionScope scope, FormSessions.Lease? lease,
+        System.Data.Common.DbConnection c, System.Data.Common.DbTransaction tx,
+        ConnectionInfo info, LicenseStatus? license, Dictionary<string, string>? stored,
+        IReadOnlyList<Column> columns, CancellationToken token,
+        PascalExecutionContext? parentForm = null, RelatedFormBinding? parentFormSession = null,
+        IReadOnlyList<long>? materializedIds = null, NativeConfirmationSessions.Reply? confirmation = null,
+        FormLifecyclePlan? parentPlan = null, SourceSaveContinuation? allowUnsafe = null,
+        FormSessions.Lease? parentLease = null, SourceFormDraft? relatedParentDraft = null,
+        MaterializedInvoiceSave? invoice = null,
+        IReadOnlyDictionary<string, string>? invoiceLineTimesBeforeClose = null)
+    {
+        var plan = prepared.Plan;
+        var form = plan.Form;
+        if (license?.ReadOnly == true || IsReadOnlyForm(context)) throw ReadOnlyFormFailure();
+        ValidateRequest(form, request.Values!);
+        var save = new SourceSaveScope
+        {
+            continuation = allowUnsafe, c = c, tx = tx, lease = lease, nativeParent = parentForm,
+            relatedParentPlan = parentPlan!, relatedParentLease = parentLease, info = info,
+            license = license, token = token, currentScope = scope, context = context, service = this,
+            prepared = prepared, stored = stored, columns = columns, parentBinding = parentFormSession!,
+            relatedParentDraft = relatedParentDraft, materializedDraftIds = materializedIds,
+            confirmation = confirmation
+        };
+        var step = new SourceSaveStep
+        {
+            saveScope = save, plan = plan, form = form, id = context.RecordId, after = context,
+            choices = new(StringComparer.OrdinalIgnoreCase), loaders = new(StringComparer.OrdinalIgnoreCase),
+            runs = [], writes = new(StringComparer.OrdinalIgnoreCase), original = stored ?? [],
+            physicalKey = FormPhysicalKey(form, columns, context.RecordId),
+            restrictions = programSelection?.Restrictions ?? (license is null ? null! :
+                LegacyRestrictions.ForConfiguration(configuration, license.Product, null)),
+            recordAfterSave = PrepareRecordPlugins(form, license, null)
+        };
+        var insert = step.id == "0";
+        // A child bound to its parent form may ask for the parent's save from its scripts; the
+        // parent is then saved at most once, before or after the child's row.
+        if (context.Host is InvoiceFormPascalHost host && parentLease is not null && parentFormSession is not null)
+        {
+            host.RequestParentSave = step.atoa;
+            host.SaveParent = step.atob;
+        }
+        await save.Run(context, async () =>
+        {
+            await step.atnv();
+            if (plan.NativeHost) await step.atnx();
+        });
+        // A before-save script that answers "falseclose" closes the form without writing the row;
+        // "trueclose" closes it once the save is done.
+        var closedBefore = SourceSaveClose.Requested(context);
+        if (closedBefore)
+        {
+            await step.atnw();
+            if (!SourceSaveClose.Accepted(context))
+                return new SaveTransactionResult(context, stored ?? [], step.runs, context.Messages.ToArray(), [],
+                    false, true, (context.Host as InvoiceFormPascalHost)?.Printing, step.id);
+        }
+        // Loader fields are read first, then the other choice lists; the posted values must match
+        // the lists as they stand after the before-save scripts.
+        await step.atnr(true);
+        await step.atnr();
+        ValidateFields(form with { Fields = form.Fields.Select(step.atom).ToArray() }, context.Values!);
+        ValidateNativePolicy(form, context, context.Values!);
+        await ValidateChecklists(plan, context, stored, c, tx, info, token);
+        foreach (var field in form.Fields.Where(step.atny))
+            step.writes[field.Name] = ConvertValue(field, context.Values[field.Name])!;
+        // Unchanged values of an existing row are not written again.
+        if (!insert)
+            foreach (var field in form.Fields.Where(f => step.writes.ContainsKey(f.Name) && !step.atnz(f)))
+                step.writes.Remove(field.Name);
+        AddManagedValues(step.writes!, form, columns, context.Values!, scope, insert);
+        if (insert)
+            await LegacyTableLimits.RequireInsertAsync(c, tx, info.Database, form.Table, step.restrictions, license!, token, true);
+        var audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, token);
+        var table = DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(form.Table);
+        var names = step.writes.Keys.ToArray();
+        if (insert || names.Length > 0)
+        {
+            await using var command = DatabaseSession.Command(c, tx, insert
+                ? $"INSERT INTO {table} ({string.Join(',', names.Select(DatabaseSession.Identifier))}) VALUES ({string.Join(',', names.Select((_, i) => "@v" + i))})"
+                : $"UPDATE {table} SET {string.Join(',', names.Select((name, i) => DatabaseSession.Identifier(name) + "=@v" + i))} WHERE {DatabaseSession.Identifier(step.physicalKey.Name)}=@id");
+            for (var i = 0; i < names.Length; i++)
+                BusinessDb.AddWithValue(command.Parameters, "@v" + i, step.writes[names[i]] ?? DBNull.Value);
+            BusinessDb.AddWithValue(command.Parameters, "@id", step.id);
+            // An update that changes no row means the record was deleted since it was read.
+            if (await command.ExecuteNonQueryAsync(token) == 0 && !insert)
+                throw new ApiException(409, "record_changed", "Rekord zmienił się od otwarcia formularza. Otwórz go ponownie przed zapisem.");
+        }
+        if (insert)
+        {
+            // A key the form writes itself is the new id; otherwise the table numbered the row.
+            step.writes.TryGetValue(step.physicalKey.Name, out var key);
+            await using var last = DatabaseSession.Command(c, tx, "SELECT LAST_INSERT_ID()");
+            step.savedId = key is not null and not "" and not "0"
+                ? Convert.ToString(key, System.Globalization.CultureInfo.InvariantCulture)
+                : Convert.ToString(await last.ExecuteScalarAsync(token), System.Globalization.CultureInfo.InvariantCulture);
+        }
+        else step.savedId = step.id;
+        await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit,
+            rao.AdministrationUser ?? throw ReadOnlyFormFailure(), scope.BranchId, form.Table,
+            step.savedId!, form.Variant, insert, true, token);
+        context.RecordId = step.savedId!;
+        await save.Run(context, async () =>
+        {
+            await step.atoe();
+            if (plan.NativeHost) await step.atoh();
+            await step.atoc();
+        });
+        var related = parentFormSession is null ? null : await RunRelatedAfterAddAsync(
+            step.earlyParentSave, parentFormSession, step.savedId!, c, tx, info, step.restrictions,
+            license, token, parentForm, parentLease, step.runs, step.earlyParentSource!, insert,
+            parentPlan, step.requestedParentSave, relatedParentDraft, confirmation, materializedIds, context);
+        step.storedAfter = await ReadRecord(c, tx, info.Database, form.Table, step.savedId!, false, token, step.physicalKey.Name)
+            ?? throw new ApiException(409, "record_changed", "Zapisany rekord nie jest już dostępny.");
+        if (!closedBefore && SourceSaveClose.Requested(context)) await step.atoi();
+        var closeRequested = request.CloseAfterSave || SourceSaveClose.Requested(context);
+        // A form that stays open shows the row as stored, with the load hooks run again.
+        if (!closeRequested) await step.atoj();
+        return new SaveTransactionResult(context, step.storedAfter, step.runs, context.Messages.ToArray(), [],
+            true, closeRequested, (context.Host as InvoiceFormPascalHost)?.Printing)
+        {
+            RelatedChildList = related,
+            SavedRecordId = step.savedId
+        };
     }
 }
