@@ -239,6 +239,41 @@ public sealed partial class FormService
         return text.Length == 0 ? "Źródłowa walidacja odrzuciła hasło." : text[..Math.Min(text.Length, 2000)];
     }
 
+    public async Task<PasswordChangeResult> ChangePasswordAsync(string token, PasswordChangeRequest request, CancellationToken ct)
+    {
+        PasswordDialog pending = PasswordPending(token);
+        LicenseStatus license = await RequireLicense(ct);
+        using FormSessions.Lease lease = await _sessions.AcquireAsync(pending.SessionId, pending.Scope, ct);
+        var source = PasswordSource();
+        if (source.Fingerprint != pending.Fingerprint) throw new ApiException(409, "password_source_changed",
+            "Źródło zmiany hasła zmieniło się. Otwórz okno ponownie.");
+        RequireProgramAccess(source.Form, license);
+        // The script sees the five dialog fields as entered; none of them is a table column.
+        var save = new PasswordChangeSave
+        {
+            request = request, service = this, pending = pending, source = (source.Form, source.Script, source.Form.Module),
+            context = new PascalExecutionContext(new Dictionary<string, string>
+            {
+                ["stare"] = request.CurrentPassword, ["nowe"] = request.NewPassword, ["nowep"] = request.RepeatPassword,
+                ["data_wazn"] = request.Expiry, ["data_wazn_sel"] = request.Period
+            }, "0", source.Form.Table, "new")
+        };
+        // Only a validity period that the source form offers may be chosen.
+        if (request.Period != "0" && !PasswordPeriods(source.Form).Any(save.IsRequestedPeriod))
+            throw new ApiException(422, "password_period", "Wybierz okres ważności hasła z listy.") { IsValidation = true };
+        try
+        {
+            await _database.MutateAsync(_configuration, save.SaveAsync, true, ct);
+        }
+        catch (SourcePasswordScript.EmptyConfirmation)
+        {
+            // An empty password is stored only after the user confirms it; the dialog stays open.
+            return new PasswordChangeResult(false, RequiresEmptyConfirmation: true);
+        }
+        await new PasswordDialogClose { service = this, ct = ct, pending = pending, token = token }.CloseAsync();
+        return new PasswordChangeResult(true, SessionId: pending.SessionId, Version: save.version);
+    }
+
     public Task CancelPasswordDialogAsync(string token, CancellationToken ct)
     {
         PasswordDialog pending = PasswordPending(token);

@@ -92,6 +92,24 @@ public sealed partial class FormService
 public sealed partial class FormService
 {
     /// <summary>
+    /// A prepared write equals the stored value when the stored text converts to the same value;
+    /// a missing stored value equals only a null write.
+    /// </summary>
+    private static bool StoredWriteEquals(FormField field, object? value, string? stored)
+    {
+        if (stored is null) return value is null or DBNull;
+        if (value is string text || SourceBinaryFields.Blob(field.Type)) return Equals(value, stored);
+        try
+        {
+            return Equals(ConvertValue(field, stored), value);
+        }
+        catch (ApiException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Saves one record inside the caller's transaction: the before-save hooks run first, then the
     /// values are validated against the form's choice lists and checklists, the row is written and
     /// audited, and the after-save hooks, record plugins and the related parent's after-add run
