@@ -12,7 +12,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class cgh
+    private sealed partial class ChildInlineScope
     {
         /// <summary>
         /// Reads the current value when request.Version is null; otherwise applies request.Value to
@@ -20,20 +20,20 @@ public sealed partial class FormService
         /// audit entry for every touched row. Any thrown ApiException ends the call before the
         /// parent is saved.
         /// </summary>
-        internal async System.Threading.Tasks.Task<ChildInlineResult> SaveInlineCellAsync(System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction? transaction, DatabaseInfo info, System.Threading.CancellationToken token)
+        internal async System.Threading.Tasks.Task<ChildInlineResult> SaveInlineCellAsync(System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction? transaction, ConnectionInfo info, System.Threading.CancellationToken token)
         {
-            var cell = new cgi();
-            cell.aszv = this;
+            var cell = new ChildInlineCell();
+            cell.owner = this;
             // Parent values from parentContext override the freshly loaded parent row, so later
             // row checks and the write policy see the values the form currently holds.
-            cell.parent = await aszo.ChildParentAsync(lease, source, connection, transaction, info, token, request.Version is not null, null, false, null);
+            cell.parent = await service.ChildParentAsync(lease, source, connection, transaction, info, token, request.Version is not null, null, false, null);
             foreach (var pair in parentContext.Values)
             {
                 cell.parent[pair.Key] = pair.Value;
             }
             string childTable = source.ParentLink.ChildTable;
-            SourceFormProgramAccess.Require(aszo.rap, aszo.rau, license, module, new string[] { childTable });
-            NavigationPermissionContext permissions = await aszo.rao.GetNavigationPermissionContextAsync(connection, transaction, info, token, SourceChildListCells.Requirements(source), childTable, null);
+            SourceFormProgramAccess.Require(service.rap, service.rau, license, module, new string[] { childTable });
+            NavigationPermissionContext permissions = await service.rao.GetNavigationPermissionContextAsync(connection, transaction, info, token, SourceChildListCells.Requirements(source), childTable, null);
             // Any nonzero user status makes the whole form read-only, both for a plain read and
             // for a write.
             if (permissions.UserStatus != 0)
@@ -48,8 +48,8 @@ public sealed partial class FormService
                 throw SourceChildInline.Disabled();
             }
             cell.fieldName = SourceChildListCells.Name(source, cell.visible);
-            XmlForm? form = aszo.ran.ResolveNavigationForm(module, childTable, childTable + ":" + LegacyChildActions.Variant(source), aszu);
-            FormField? field = form?.Fields.SingleOrDefault(cell.aszw);
+            XmlForm? form = service.ran.ResolveNavigationForm(module, childTable, childTable + ":" + LegacyChildActions.Variant(source), allowsForm);
+            FormField? field = form?.Fields.SingleOrDefault(cell.MatchesField);
             // Only free-typed, persisted, enabled fields can be edited inline. Fields with fixed
             // options, unique rules or choice editors are refused, because a bare numeric cell
             // cannot enforce those.
@@ -59,7 +59,7 @@ public sealed partial class FormService
                 throw SourceChildInline.Disabled();
             }
             IReadOnlyList<FormService.Column> columns = await FormService.Columns(connection, transaction, info.Database, childTable, token);
-            FormService.Column? column = columns.SingleOrDefault(cell.aszx);
+            FormService.Column? column = columns.SingleOrDefault(cell.MatchesColumn);
             // A key column other than a plain non-unique index, a generated column or a
             // non-numeric type rules out an inline edit.
             if (column is null || column.Key.Length != 0 && column.Key != "MUL" || column.Extra.Contains("GENERATED", StringComparison.OrdinalIgnoreCase) || !SourceChildInline.Numeric(column.Type))
@@ -73,18 +73,18 @@ public sealed partial class FormService
             var parentValue = SourceNavigationFormIdentity.ParentValue(parentContext);
             // Confirms the row belongs to this parent before anything is read or written, so a row
             // id taken from another document is refused.
-            await aszo.RequireChildRowAsync(source, parentId, cell.id, cell.parent, connection, transaction, info, token, parentValue);
+            await service.RequireChildRowAsync(source, parentId, cell.id, cell.parent, connection, transaction, info, token, parentValue);
             Dictionary<string, string> record = await FormService.ReadRecord(connection, transaction, info.Database, childTable, cell.id, request.Version is not null, token);
-            RalroRen.Web.Pascal.PascalPreparedScript? childScript = aszo.PrepareChildInlineList(module, source);
+            RalroRen.Web.Pascal.PascalPreparedScript? childScript = service.PrepareChildInlineList(module, source);
             cell.parentHook = "f" + source.Name + "_EndEditInline";
-            PascalPreparedScript[] parentScripts = lease.Plan.Scripts.Select(cell.aszy).ToArray();
+            PascalPreparedScript[] parentScripts = lease.Plan.Scripts.Select(cell.ParentHookScript).ToArray();
             var childList = lease.ChildList(source.SourceIdentity);
             cell.sourceVersion = SourceChildListCells.Identity(module, key, source, null).Hash;
             IEnumerable<PascalPreparedScript> allScripts = childScript is not null ? parentScripts.Append(childScript) : parentScripts;
             // Script hashes are de-duplicated and sorted ordinally, so the same set of scripts
             // always gives the same version no matter which order they were loaded in.
             cell.scripts = allScripts.SelectMany(script => script.SourceHashes).Distinct().OrderBy(pair => pair.Key, StringComparer.Ordinal).ToArray();
-            string version = cell.aszz(record);
+            string version = cell.Version(record);
             string? current = record.GetValueOrDefault(editable.Name);
             ChildInlineResult result;
             if (request.Version is null)
@@ -102,7 +102,7 @@ public sealed partial class FormService
                 }
                 // A null value is treated as an empty string before it is normalised.
                 string normalized = SourceFieldRules.NormalizeValue(editable, request.Value ?? "");
-                if (!SourceFieldRules.ExpressionValidationDisabled(aszo.rap))
+                if (!SourceFieldRules.ExpressionValidationDisabled(service.rap))
                 {
                     if (!SourceFieldRules.Valid(cell.visible.Attributes.GetValueOrDefault("valid", ""), normalized) || !SourceFieldRules.Valid(editable.Rules.Validation, normalized))
                     {
@@ -153,8 +153,8 @@ public sealed partial class FormService
                     // rows listed here once the hooks have run.
                     var originals = new Dictionary<string, Dictionary<string, string>>();
                     originals[cell.id] = record;
-                    var parentControls = aszo.AttachNativeHost(lease.Plan, parentContext, connection, transaction, info, parentId, token, license, null, null, false, null);
-                    Action<string> writePolicy = await aszo.ChildWritePolicy(lease, source, connection, transaction, info, license, cell.parent, originals, token, null, null, true, false, null);
+                    var parentControls = service.AttachNativeHost(lease.Plan, parentContext, connection, transaction, info, parentId, token, license, null, null, false, null);
+                    Action<string> writePolicy = await service.ChildWritePolicy(lease, source, connection, transaction, info, license, cell.parent, originals, token, null, null, true, false, null);
                     // From here on, any write made through the parent's native database goes
                     // through the child write policy.
                     FormService.NativeDatabase(parentContext).RestrictWrites(writePolicy);
@@ -167,12 +167,14 @@ public sealed partial class FormService
                     }
                     else
                     {
-                        context = new PascalExecutionContext(new Dictionary<string, string>(), parentId, childTable, "List");
-                        context.LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId);
-                        context.Cancellation = token;
+                        context = new PascalExecutionContext(new Dictionary<string, string>(), parentId, childTable, "List")
+                        {
+                            LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId),
+                            Cancellation = token
+                        };
                     }
                     SourceNavigationFormIdentity.BindParentValue(context, parentContext);
-                    NavigationPascalHost host = new NavigationPascalHost(context, connection, transaction, info, new nc<string>(cell.id), true, token, null, writePolicy, aszo.rap, license, null, null, null, null, 200)
+                    NavigationPascalHost host = new NavigationPascalHost(context, connection, transaction, info, new nc<string>(cell.id), true, token, null, writePolicy, service.rap, license, null, null, null, null, 200)
                     {
                         ParentControls = parentControls
                     };
@@ -201,28 +203,28 @@ public sealed partial class FormService
                     // the parent is saved.
                     FormService.RequireCompletedNativeDatabase(context);
                     FormService.RequireCompletedNativeDatabase(parentContext);
-                    FormService.AfterAddParentSave parentSave = await aszo.SaveAfterAddParentAsync(lease, parentContext, connection, transaction, info, license, token);
+                    FormService.AfterAddParentSave parentSave = await service.SaveAfterAddParentAsync(lease, parentContext, connection, transaction, info, license, token);
                     savedParent = parentSave;
                     foreach (var original in originals)
                     {
                         string rowId = original.Key;
                         Dictionary<string, string> before = original.Value;
-                        await aszo.RequireChildRowAsync(source, parentId, rowId, cell.parent, connection, transaction, info, token, parentValue);
+                        await service.RequireChildRowAsync(source, parentId, rowId, cell.parent, connection, transaction, info, token, parentValue);
                         Dictionary<string, string> after = await FormService.ReadRecord(connection, transaction, info.Database, childTable, rowId, false, token);
                         // An audit entry is written only when the before and after images differ,
                         // so rows that ended up unchanged leave no trail.
                         string changes = LegacyChangeReports.Changes(form!, before, after);
                         if (changes.Length != 0)
                         {
-                            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, aszo.rao.AdministrationUser, scope.BranchId, childTable, rowId, form!.Variant, false, true, token);
-                            await LegacyChangeReports.AppendAsync(connection, transaction, info.Database, aszo.rao.AdministrationUser, childTable, rowId, " (Modyfikacja inline)\r\n" + changes, form!.Variant, token);
+                            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, service.rao.AdministrationUser, scope.BranchId, childTable, rowId, form!.Variant, false, true, token);
+                            await LegacyChangeReports.AppendAsync(connection, transaction, info.Database, service.rao.AdministrationUser, childTable, rowId, " (Modyfikacja inline)\r\n" + changes, form!.Variant, token);
                         }
                     }
                     Dictionary<string, string> saved = await FormService.ReadRecord(connection, transaction, info.Database, childTable, cell.id, false, token);
                     // The value and version are read back after the save, so the client gets what
                     // the hooks and triggers finally stored. A refresh is asked for when the
                     // column attribute is the string "true" or when the host flagged it.
-                    result = new ChildInlineResult(saved.GetValueOrDefault(editable.Name), cell.aszz(saved), editable.Type, cell.visible.Editor, cell.visible.Attributes.GetValueOrDefault("inline_refresh_aftersave") == "true" || host.Refresh, null, context.Messages.Concat(parentContext.Messages).ToArray());
+                    result = new ChildInlineResult(saved.GetValueOrDefault(editable.Name), cell.Version(saved), editable.Type, cell.visible.Editor, cell.visible.Attributes.GetValueOrDefault("inline_refresh_aftersave") == "true" || host.Refresh, null, context.Messages.Concat(parentContext.Messages).ToArray());
                 }
             }
             return result;

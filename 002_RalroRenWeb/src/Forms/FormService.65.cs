@@ -223,6 +223,28 @@ public sealed partial class FormService
     private bool VisibleFormAllowed(XmlForm form, LicenseStatus license) =>
         !form.Hidden && ProgramAllows(form.Module, form.Table, license);
 
+    /// <summary>
+    /// Describes the forms of a table that the licence and program allow. With a module and key
+    /// only that form is described, or null when it is not available; without them every visible
+    /// form of the table (of the module, when one is given) is listed.
+    /// </summary>
+    internal async Task<object?> AvailableAsync(string table, CancellationToken ct,
+        string? module = null, string? key = null, bool inspect = true)
+    {
+        var license = await RequireLicense(ct);
+        var status = await _database.GetStatusAsync(ct);
+        bool canWrite = !license.ReadOnly && status.Connection is { } info && WriteAllowed(info);
+        var forms = _catalog.ForTable(table).Where(form => module is null || form.Module == module);
+        if (key is not null)
+        {
+            string effective = EffectiveFormKey(key, license);
+            XmlForm? form = forms.FirstOrDefault(form => form.Key == effective && FormAllowed(form, license));
+            return form is null ? null : DescribeNavigationForm(form, status, inspect, canWrite);
+        }
+        return forms.Where(form => VisibleFormAllowed(form, license))
+            .Select(form => DescribeNavigationForm(form, status, inspect, canWrite)).ToArray();
+    }
+
     private object DescribeNavigationForm(XmlForm form, DatabaseStatus status, bool inspect, bool canWrite)
     {
         List<string> diagnostics = inspect ? Diagnostics(form) : [];

@@ -436,6 +436,72 @@ public sealed partial class FormService
         }
     }
 
+    /// <summary>
+    /// Edits one numeric cell of a saved child row inline: without a version it reads the cell and
+    /// its version; with one it writes the value, runs the table's and the parent's inline hooks,
+    /// saves the parent and commits the child list and the parent to the session.
+    /// </summary>
+    internal async Task<ChildInlineResult> ChildInlineAsync(string module, string key, string id,
+        ChildInlineRequest request, CancellationToken ct)
+    {
+        ValidateId(id);
+        ValidateId(request.RecordId);
+        var license = await RequireLicense(ct);
+        var status = await _database.GetStatusAsync(ct);
+        var scope = FormSessionScope.From(status, module, key, id);
+        using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
+        RequireProgramAccess(lease.Plan.Form, license);
+        if (request.Version is not null && (license.ReadOnly || IsReadOnlyForm(lease.Context)))
+            throw ReadOnlyFormFailure();
+        var inline = new ChildInlineScope
+        {
+            request = request, service = this, lease = lease, license = license, module = module, key = key,
+            parentId = id, scope = scope, parentContext = FormSessions.Clone(lease.Context),
+            source = lease.Plan.Layout.ShowTables.SingleOrDefault(table => table.SourceIdentity == request.SourceIdentity)
+                ?? throw new ApiException(404, "child_source_missing", "Nie znaleziono tabeli pozycji formularza.")
+        };
+        inline.matchesField = inline.MatchesField;
+        inline.allowsForm = inline.AllowsForm;
+        inline.declared = inline.source.Columns.SingleOrDefault(inline.matchesField) ?? throw SourceChildInline.Disabled();
+        if (request.Version is null)
+            return await _database.QueryAsync(inline.SaveInlineCellAsync, ct);
+        var result = await _database.MutateAsync(_configuration, inline.SaveInlineCellAsync, true, ct);
+        // The child list and the saved parent reach the session only after the commit.
+        if (inline.savedList is not null) lease.CommitChildList(inline.source.SourceIdentity, inline.savedList);
+        return inline.savedParent is null ? result
+            : result with { Parent = CommitAfterAddParent(lease, inline.parentContext, inline.savedParent) };
+    }
+
+    /// <summary>The cell that one inline edit reads and writes.</summary>
+    private sealed class ChildInlineCell
+    {
+        public ChildInlineScope owner = null!;
+        public Dictionary<string, string> parent = null!;
+        public LegacyFormShowTableColumn visible = null!;
+        public string fieldName = "";
+        public string id = "";
+        public string parentHook = "";
+        public KeyValuePair<string, string>[] scripts = [];
+        public string sourceVersion = "";
+
+        internal bool MatchesField(FormField field) => field.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase);
+
+        internal bool MatchesColumn(Column column) => column.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase);
+
+        internal PascalPreparedScript ParentHookScript(FormPreparedScript script) => script.Script.ForHooks(parentHook);
+
+        /// <summary>
+        /// The row's version covers the row, the table's source declaration and the scripts' hashes,
+        /// so a change to any of them sends the client back to reopen the editor.
+        /// </summary>
+        internal string Version(Dictionary<string, string> record) =>
+            StoredVersion(new Dictionary<string, string?>(record!, StringComparer.OrdinalIgnoreCase)
+            {
+                ["$source"] = sourceVersion,
+                ["$scripts"] = System.Text.Json.JsonSerializer.Serialize(scripts)
+            });
+    }
+
     private sealed partial class ChildInlineScope
     {
         public ChildInlineRequest request;

@@ -327,8 +327,8 @@ public sealed partial class FormService
     private async Task<AfterAddParentSave> SaveAfterAddParentAsync(
         FormSessions.Lease lease, PascalExecutionContext context, DbConnection c,
         DbTransaction? tx, ConnectionInfo info, LicenseStatus license, CancellationToken ct,
-        SourceFormDraft? draft, IReadOnlyList<long>? materializedIds,
-        NativeConfirmationSessions.Reply? confirmation, PascalExecutionContext? caller,
+        SourceFormDraft? draft = null, IReadOnlyList<long>? materializedIds = null,
+        NativeConfirmationSessions.Reply? confirmation = null, PascalExecutionContext? caller = null,
         MaterializedInvoiceSave? invoice = null, bool closeAfterSave = false)
     {
         RequireProgramAccess(lease.Plan.Form, license);
