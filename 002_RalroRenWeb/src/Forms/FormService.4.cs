@@ -22,7 +22,7 @@ public sealed partial class FormService
         if (!SaveButtonAvailable(plan, context, closeAfterSave))
             throw new ApiException(403, "form_save_disabled", "Źródłowa deklaracja przycisków nie udostępnia tej akcji zapisu.");
     }
-    private static bool SaveButtonAvailable(FormLifecyclePlan plan, PascalExecutionContext context, bool closeAfterSave)
+    private static bool SaveButtonAvailable(FormLifecyclePlan plan, PascalExecutionContext context, bool closeAfterSave = false)
     {
         // Single throws when the layout lacks the "ok" or "save" button, so every form plan must
         // declare both.

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text.Json;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database;
@@ -91,6 +92,28 @@ public sealed partial class FormService
 
 public sealed partial class FormService
 {
+    /// <summary>
+    /// Checks a saved child row against the parent form it was opened from: returns the parent's
+    /// table of positions that the binding names (null when the binding names none), after the row
+    /// is confirmed to belong to that parent and an added row to fit the program's row limits.
+    /// </summary>
+    private async Task<LegacyFormShowTable?> ValidateRelatedSaveAsync(RelatedFormBinding binding,
+        string childId, bool added, DbConnection c, DbTransaction? tx, ConnectionInfo info,
+        LegacyRestrictions? restrictions, LicenseStatus license, CancellationToken ct,
+        PascalExecutionContext parentContext)
+    {
+        var source = new LegacyFormLayoutCatalog(ran).Get(binding.Scope.Module, binding.Scope.FormKey)
+            .ShowTables.SingleOrDefault(table => table.SourceIdentity == binding.SourceIdentity);
+        if (source is null) return null;
+        await RequireChildRowAsync(source, binding.Scope.RecordId, childId,
+            new Dictionary<string, string>(parentContext.Values), c, tx!, info, ct,
+            SourceNavigationFormIdentity.ParentValue(parentContext));
+        if (added && restrictions is not null)
+            await LegacyTableLimits.RequireStoredCountAsync(c, tx, info.Database, source.ParentLink.ChildTable,
+                restrictions, license, ct);
+        return source;
+    }
+
     /// <summary>
     /// A prepared write equals the stored value when the stored text converts to the same value;
     /// a missing stored value equals only a null write.
