@@ -6,6 +6,10 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>The document templates of the Legacy schema, kept by identifier, name and content.</summary>
+    private const string SourceTemplatesTable = "dk_templates";
+    private static readonly string[] SourceTemplateFields = ["id", "identyfikator", "nazwa", "tresc"];
+
     private async Task UpdateSourcePlannerEmailContractAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, long taskId, DateTime now, CancellationToken ct)
     {
         await WorkspaceSchema(c, tx, info, "dk_planner_pr", ["idz", "idr", "tabela"], ct);
@@ -208,7 +212,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         MySqlConnector.MySqlTransaction tx, ConnectionInfo info, CancellationToken ct)
     {
         var matches = await ReadChildCatalogAsync(connection, tx, info.Database, [],
-            table: new(SourceTemplatesTable), ct);
+            [SourceTemplatesTable], ct);
         // The catalog lookup may match loosely, so the exact name is checked before the schema is
         // validated.
         if (!matches.Any(table => table.Name.Equals(SourceTemplatesTable, StringComparison.OrdinalIgnoreCase)))
