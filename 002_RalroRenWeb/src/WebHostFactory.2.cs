@@ -79,7 +79,8 @@ public static partial class WebHostFactory
             builder.Services.AddHostedService(services => services.GetRequiredService<DeveloperLogCapture>());
         }
         builder.Services.AddSingleton<DeveloperLogDelivery>();
-        builder.Services.AddSingleton(services => SqlLiveTrace.Start(ProductIdentity.UserData()));
+        builder.Services.AddSingleton(services => new SqlLiveTrace(services.GetRequiredService<IConfiguration>(),
+            services.GetService<DeveloperLogCapture>()));
         builder.Services.AddSingleton<ErrorSqlCapture>();
         builder.Services.AddSingleton<SqlWorkbench>();
         builder.Services.AddSingleton<ServiceSqliteRecovery>();
@@ -129,22 +130,14 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<SourceGroupsService>();
         builder.Services.AddSingleton<SourceCategoriesService>();
         builder.Services.AddSingleton<PascalSyntaxPersistence>();
-        builder.Services.AddHostedService<DatabaseLifecycle>();
-        builder.Services.AddSingleton(services => new PascalRuntime(
-            services.GetRequiredService<PascalSyntaxPersistence>(),
-            mode: remoteSession ? PascalExecutionMode.RemoteSession : PascalExecutionMode.LocalDesktop,
-            mailSender: confirmation =>
-            {
-                var profile = services.GetRequiredService<DatabaseSession>().Profile;
-                var settings = profile is null
-                    ? MailSendingSettings.NotConfigured
-                    : services.GetRequiredService<DatabaseProfiles>().LoadSettings(profile).Mail;
-                var identity = profile is null ? null : services.GetRequiredService<LocalDesktopPreferences>().Load(profile.Id).Identity;
-                return new MailConfirmationSender(settings, identity);
-            },
-            smsSender: confirmation => new SmsConfirmationSender(services.GetRequiredService<DatabaseSession>().Profile is { } profile
-                ? services.GetRequiredService<DatabaseProfiles>().LoadSettings(profile).Sms
-                : SmsSendingSettings.NotConfigured)));
+        builder.Services.AddHostedService<PascalSyntaxWorker>();
+        builder.Services.AddSingleton(services => new PascalRuntime(new()
+        {
+            ModuleRoots = new[] { builder.Configuration["MergedModulesPath"], builder.Configuration["LegacyModulesPath"], builder.Configuration["LegacyScriptFallbackPath"] }
+                .Where(path => !string.IsNullOrWhiteSpace(path)).Cast<string>().ToArray(),
+            SourceCache = services.GetRequiredService<SourceArtifactCache>(),
+            SyntaxPersistence = services.GetRequiredService<PascalSyntaxPersistence>()
+        }));
         builder.Services.AddSingleton<XmlSchemaPlanner>();
         builder.Services.AddSingleton<ModuleSchemaSynchronization>();
         builder.Services.AddSingleton<SchemaCoordinator>();
@@ -271,7 +264,7 @@ public static partial class WebHostFactory
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourceThreadRuntime(app.Services.GetRequiredService<PascalRuntime>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterBioSysHost(app.Services.GetRequiredService<BioSysHostClient>());
-        app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { ErrorJournal.Record("Opróżnienie cache'u po logicznym wylogowaniu", exception); } };
+        app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { errorJournal.RecordException(exception, "web", "Opróżnienie cache'u po logicznym wylogowaniu"); } };
         app.Use((context, next) =>
         {
             var path = context.Request.Path.Value ?? "";
@@ -348,7 +341,7 @@ public static partial class WebHostFactory
                 {
                     connected = false,
                     error = error.Message,
-                    activeModule = license.Read().Active
+                    activeModule = (await license.StatusAsync(ct)).Product
                 });
             }
         });
@@ -402,100 +395,49 @@ public static partial class WebHostFactory
                 ? Results.NotFound(new { error = "Brak ostatnio uruchamianej bazy danych." })
                 : Results.Ok(new { profile });
         });
-        app.MapGet("/api/profiles/legacy", async (LegacyDatabaseProfiles profiles, CancellationToken ct) => Results.Ok(await profiles.ReadAsync(ct)));
+        app.MapGet("/api/profiles/legacy", async (LegacyDatabaseProfiles profiles, CancellationToken ct) => Results.Ok(await profiles.GetDiscoveryAsync(ct)));
         app.MapPost("/api/profiles/restore", databaseRoutes.RestoreProfiles);
         app.MapPost("/api/profiles/hide", databaseRoutes.HideProfiles);
         app.MapPut("/api/profiles/color", async (ColorDatabaseProfilesRequest request, DatabaseProfiles profiles, CancellationToken ct) =>
-            Results.Ok(new { updated = await profiles.SetColorAsync(request.Ids, request.ColorId, ct) }));
+            Results.Ok(new { updated = await profiles.SetRowColorAsync(request.ProfileIds, request.Color, ct) }));
         app.MapPost("/api/profiles/repair", databaseRoutes.RepairProfiles);
         app.MapPost("/api/profiles/{id:int}/duplicate", databaseRoutes.DuplicateProfile);
         app.MapGet("/api/profiles/host-suggestions", databaseRoutes.GetHostSuggestions);
         app.MapPost("/api/profiles/{id:int}/connect", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, DatabaseSession database, PrintJobStore printJobs, NavigationCatalog navigationCatalog, PascalRuntime runtime, CancellationToken ct) =>
         {
-            if (!id.IsPositive()) return Results.NotFound(new { error = "Nie znaleziono wybranej bazy danych." });
-            if (!string.IsNullOrWhiteSpace(request.NewPassword))
-            {
-                if (string.IsNullOrWhiteSpace(request.OldPassword))
-                    return Results.BadRequest(new { error = "Aby zmienić hasło, podaj poprzednie hasło i nowe hasło dwa razy. Serwer nie umożliwia atrybutu Remember Password na tym połączeniu." });
-                try
-                {
-                    var stored = await profiles.FindAsync(id, ct) ?? throw new ResourceNotFound();
-                    var scriptText = stored.HasScriptPath
-                        ? PascalSourceAssembler.ResolveRoot(stored.ScriptPath, runtime)
-                        : PascalSourceText.DefaultModuleHeader;
-                    var source = PascalSourceAssembler.SplitSh(stored.ScriptPath, scriptText);
-                    if (PascalSourceGate.Authorize(source, stored.SourceProtocol, stored.SourceProtocolProvenance).IsError)
-                        return Results.BadRequest(new { error = "Skrypt profilu ma niezweryfikowaną zawartość." });
-                    if (SourceProtocolContract.TryRead(source.Root, out _) && !SourceAuthorizationVerifier.VerifyImportedCurrent(stored.SourceProtocol, source, AssemblyLicense.ActiveHash()))
-                        return Results.BadRequest(new { error = "Skrypt profilu ma niezweryfikowaną zawartość." });
-                    return Results.Ok(await profiles.ChangePasswordAsync(new DatabasePasswordChangeRequest(id, request.OldPassword, request.NewPassword, request.NewPasswordRepeat), ct, runtime: runtime));
-                }
-                catch (AuthenticationFailedException error)
-                {
-                    return Results.BadRequest(new { error = error.Message });
-                }
-                catch (InvalidInput error)
-                {
-                    return Results.BadRequest(new { error = error.Message });
-                }
-                catch (ApiException error)
-                {
-                    return Results.BadRequest(new { error = error.Message });
-                }
-            }
-
+            _ = navigationCatalog.PrepareAsync();
             try
             {
-                var settings = profiles.LoadSettingsById(id);
-                var stored = await profiles.FindAsync(id, ct);
-                var databaseScript = stored?.ScriptPath;
-                request = string.IsNullOrWhiteSpace(databaseScript)
-                    ? request
-                    : request with { ScriptPath = databaseScript, AppendInsteadOfReplace = false, ProtocolText = null };
-                var result = await database.ConnectAsync(request, ct);
-                var profile = (await profiles.FindAsync(id, ct)) ?? throw new ResourceNotFound();
-                var keepDeveloperAccess = result is { StartupFailed: false, SavePasswordBlocked: false } && database.HasDeveloperAccessGrant(profile);
-                database.StoreLogin(profile, request.Password, request.RememberDatabaseData, result.DeleteOnWindowClose, runtime, ref keepDeveloperAccess);
-                (printJobs.ResolveOutputPath(), printJobs.RetainedDaysValue) = profiles.LoadPrintSettings(settings: settings, password: request.Password);
-                navigationCatalog.ClearForSessionConnection();
-                return Results.Ok(new
-                {
-                    result.Status,
-                    result.StartupFailed,
-                    result.SavePasswordBlocked,
-                    profile,
-                    constructor = settings.IsConstructorDatabase,
-                    openRemoteModules = DatabaseProfiles.HasOpenRemoteModules(settings.OpenRemoteModules)
-                });
+                var (connection, target) = await profiles.ConnectSelectedAsync(id, request, runtime, ct);
+                // A target means the profile leads elsewhere instead of connecting; the print
+                // jobs stay as they are.
+                if (target is not null) return Results.Ok(new { target });
+                printJobs.Clear();
+                return Results.Ok(connection);
             }
             catch (AuthenticationFailedException error)
             {
+                printJobs.Clear();
+                await database.DisconnectAsync(CancellationToken.None);
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
             }
-            catch (SourceProtocolBlockedException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
             catch (ApiException error)
             {
+                printJobs.Clear();
+                await database.DisconnectAsync(CancellationToken.None);
                 return Results.BadRequest(new { error = error.Message });
             }
         });
 
         app.MapPost("/api/profiles/{id:int}/databases", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, CancellationToken ct) =>
         {
-            if (!id.IsPositive()) return Results.NotFound(new { error = "Nie znaleziono wybranej bazy danych." });
-            if (!string.IsNullOrWhiteSpace(request.OldPassword) || !string.IsNullOrWhiteSpace(request.NewPassword))
-                return Results.BadRequest(new { error = "Listę baz SQL można pobrać jedynie z ekranu profilu bez zmiany hasła." });
             try
             {
-                return Results.Ok(new { databases = await profiles.BrowseDatabasesAsync(id, request.Password, request.Initial, ct) });
+                return Results.Ok(new { databases = await profiles.BrowseAsync(id, request, ct) });
             }
             catch (AuthenticationFailedException error)
             {
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
-            }
-            catch (InvalidInput error)
-            {
-                return Results.BadRequest(new { error = error.Message });
             }
             catch (ApiException error)
             {
@@ -558,9 +500,10 @@ public static partial class WebHostFactory
                 var first = !request.Connect;
                 if (first)
                     return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile = (DatabaseProfile?)null });
-                if (!licenses.TryCreateFirstRunProfile(licenses.CreatedModules, out var completed) || completed is null)
+                var license = await licenses.StatusAsync(ct);
+                if (!license.CanUse)
                     throw new InvalidInput("Najpierw zakończ zgodę MIT i aktywację licencji lub wersji próbnej.");
-                var profile = await database.CompleteMariaDbCreateAsync(createRequest, completed.ActiveModule, ct);
+                var profile = await database.CompleteMariaDbCreateAsync(createRequest, license.Product, ct);
                 return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile });
             }
             catch (LocalDatabaseStartupPending error)
@@ -594,10 +537,11 @@ public static partial class WebHostFactory
             errors.ClearScreenCapture();
             return Results.Ok(new { disconnected = true });
         });
-        app.MapGet("/api/database/preparation/{id}", (string id, DatabaseSession database, LicenseService licenses) =>
+        app.MapGet("/api/database/preparation/{id}", async (string id, DatabaseSession database, LicenseService licenses, ProgramSelection programs, CancellationToken ct) =>
         {
             var preparation = database.DatabasePreparation(id);
-            var active = preparation?.SourceModule is { Length: > 0 } module && licenses.ActiveModule(module);
+            var license = await licenses.StatusAsync(ct);
+            var active = preparation?.SourceModule is { Length: > 0 } module && license.CanUse && programs.AllowsModule(module, license);
             return preparation is not null && active
                 ? Results.Ok(new { preparation })
                 : Results.NotFound(new { error = "Nie znaleziono przygotowania nowej bazy danych." });
@@ -632,7 +576,7 @@ public static partial class WebHostFactory
                 try
                 {
                     return Results.Ok(await database.ResetOwnPasswordAsync(request, context, ct,
-                        DeveloperAccessIsActive(database, developerAccess, context)));
+                        developerAccess.Current.Enabled));
                 }
                 catch (AuthenticationFailedException error) { return Results.BadRequest(new { error = error.Message }); }
                 catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
@@ -648,7 +592,7 @@ public static partial class WebHostFactory
             errors.ClearScreenCapture();
             return Results.Ok(new { loggedOut = true });
         });
-        app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(includeDevelopers: developerAccess.IsActive, ct)));
+        app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(includeDevelopers: developerAccess.Current.Enabled, ct)));
         app.MapGet("/api/backup/progress/{id}", async (string id, DatabaseBackups backups, CancellationToken ct) =>
         {
             return Results.Ok(new { progress = await backups.GetLifecycleProgressAsync(ct) });
@@ -656,7 +600,7 @@ public static partial class WebHostFactory
 
         app.MapGet("/api/mcp/status", async (LocalMcpService mcp, DeveloperAccess developerAccess, CancellationToken ct) =>
         {
-            return Results.Ok(await mcp.GetStatusAsync(developerAccess.IsActive, ct));
+            return Results.Ok(await mcp.GetStatusAsync(developerAccess.Current.Enabled, ct));
         });
         app.MapGet("/api/mcp/documentation", GetMcpDocumentation);
         app.MapPost("/api/mcp/settings", ConfigureMcp);
@@ -857,7 +801,7 @@ public static partial class WebHostFactory
         });
         app.MapDelete("/api/license/developer", host.DeactivateDeveloperAccess);
         app.MapGet("/api/developer/errors", (LicenseService licenses, LegacyRuntimeMode mode) =>
-            licenses.RequireActive("developer") is null ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.Enabled }));
+            !licenses.DeveloperEnabled ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.Enabled }));
         app.MapGet("/api/developer/timings", (OperationTimings timings) => Results.Ok(timings.Snapshot()));
         app.MapPost("/api/developer/timings/client", (ClientOpenTiming timing, OperationTimings timings) => Results.Ok(new { recorded = timings.RecordClientOpen(timing) }));
         app.Logger.LogInformation("Prototyp: http://127.0.0.1:{Port}", port);

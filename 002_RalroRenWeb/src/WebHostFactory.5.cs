@@ -54,7 +54,7 @@ public static partial class WebHostFactory
     /// Callers that already have access pass null, so the token in the request body is ignored for
     /// them.
     /// </summary>
-    static async Task<IResult> CreateBackupJob(DatabaseBackupRequest request, DatabaseBackups backups, DeveloperAccess access, CancellationToken ct) => Results.Json(await backups.CreateJobAsync(request, ct, developerToken: access.Has ? null : request.DeveloperToken));
+    static async Task<IResult> CreateBackupJob(DatabaseBackupRequest request, DatabaseBackups backups, DeveloperAccess access, CancellationToken ct) => Results.Json(await backups.CreateJobAsync(request, ct, developerToken: access.Current.Enabled ? null : request.DeveloperToken));
     static async Task<IResult> GetBackupJob(string jobId, DatabaseBackups backups, CancellationToken ct) => Results.Json(await backups.GetJobAsync(jobId, ct));
     static async Task<IResult> DownloadBackupJob(string jobId, DatabaseBackups backups, CancellationToken ct)
     {
