@@ -322,11 +322,15 @@ public static partial class WebHostFactory
             });
         }
         app.MapGet("/api/bootstrap", host.BuildStatus);
-        app.MapGet("/api/source-threads", async (DatabaseSession database, string? module, long? cursor, bool? includeHistory, CancellationToken ct) =>
-            await database.GetSourceThreadStatusesAsync(module, cursor, includeHistory is true, ct));
+        app.MapGet("/api/source-threads", async (DatabaseSession database, string scope, long? after, bool? wait, CancellationToken ct) =>
+            await database.SourceThreadsStatusAsync(scope, after ?? 0, wait is true, ct));
         app.MapPost("/api/source-threads/{id}/cancel", async (DatabaseSession database, string id, SourceThreadCancelRequest request, CancellationToken ct) =>
         {
-            try { return Results.Ok(new { cancelled = await database.CancelSourceThreadAsync(id, request?.ModuleKey, request?.UserLogin, ct) }); }
+            try
+            {
+                await database.CancelSourceThreadAsync(id, request.Scope, ct);
+                return Results.Ok(new { cancelled = true });
+            }
             catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
         });
         app.MapGet("/api/status", async (DatabaseSession database, LicenseService license, CancellationToken ct) =>
@@ -347,18 +351,21 @@ public static partial class WebHostFactory
         });
         app.MapPost("/api/connect", async (DbConnectionRequest request, DatabaseSession database, DatabaseProfiles profiles, ConnectionCredentials credentials, PrintJobStore printJobs, NavigationCatalog navigationCatalog, CancellationToken ct) =>
         {
+            // The navigation is prepared while the connection opens; print jobs of the previous
+            // database are cleared first.
+            _ = navigationCatalog.PrepareAsync();
+            printJobs.Clear();
             try
             {
-                var result = await database.ConnectAsync(request, ct);
-                var profile = profiles.FindByStableKey(request.StableKey ?? "", includeHidden: true) ?? profiles.ReadActive();
-                var keepDeveloperAccess = credentials.Current()?.DeveloperAccess == true;
-                var login = credentials.StoreFromConnection(request, profile, result.DeleteOnWindowClose, ref keepDeveloperAccess);
-                (printJobs.ResolveOutputPath(), printJobs.RetainedDaysValue) = profiles.LoadPrintSettings(password: request.Password);
-                navigationCatalog.ClearForSessionConnection();
-                return Results.Ok(new { result.Status, profileId = profile.Id, login = login with { DeveloperAccess = keepDeveloperAccess } });
+                var details = await credentials.ResolveAsync(request, ct);
+                var connection = await database.ConnectAsync(details, ct);
+                await credentials.RememberAcceptedAsync(details, connection, request.RememberPassword, ct);
+                await profiles.MarkOpenedAsync(connection, ct, details.Database);
+                return Results.Ok(connection);
             }
-            catch (AuthenticationFailedException error)
+            catch (AuthenticationFailedException)
             {
+                await database.DisconnectAsync(CancellationToken.None);
                 return Results.Unauthorized();
             }
             catch (InvalidInput error)
@@ -375,7 +382,7 @@ public static partial class WebHostFactory
             Results.Ok(new
             {
                 limit = DatabaseProfiles.Limit,
-                profiles = await profiles.ListAsync(ct)
+                profiles = await profiles.GetAsync(ct)
             }));
 
         // The profile endpoints run the profile scripts with the modules folder of this host.
@@ -473,9 +480,7 @@ public static partial class WebHostFactory
         {
             try
             {
-                var usePrintFilenameRule = request.UseCurrentCredentials;
-                var connectionRequest = request.UseCurrentCredentials ? request with { Host = "", Username = "", Password = null } : request;
-                return Results.Ok(new { printFilenameRule = await database.TestAsync(connectionRequest, ct, usePrintFilenameRule) });
+                return Results.Ok(await database.TestConnectionAsync(await credentials.ResolveAsync(request, ct), ct));
             }
             catch (AuthenticationFailedException error)
             {
@@ -495,16 +500,13 @@ public static partial class WebHostFactory
         {
             try
             {
-                var createRequest = request with { Connect = false };
-                var result = await database.CreateMariaDbAsync(createRequest, ct, persist: false);
-                var first = !request.Connect;
-                if (first)
-                    return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile = (DatabaseProfile?)null });
                 var license = await licenses.StatusAsync(ct);
                 if (!license.CanUse)
                     throw new InvalidInput("Najpierw zakończ zgodę MIT i aktywację licencji lub wersji próbnej.");
-                var profile = await database.CompleteMariaDbCreateAsync(createRequest, license.Product, ct);
-                return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile });
+                // The create call starts from a server-level connection, not from a database.
+                var resolved = await credentials.ResolveAsync(request.Connection, ct) with { Database = null };
+                var result = await database.CreateLocalDatabaseAsync(request with { Connection = resolved }, ct);
+                return Results.Ok(new { created = result.Created, databaseName = result.Database });
             }
             catch (LocalDatabaseStartupPending error)
             {
@@ -537,21 +539,24 @@ public static partial class WebHostFactory
             errors.ClearScreenCapture();
             return Results.Ok(new { disconnected = true });
         });
-        app.MapGet("/api/database/preparation/{id}", async (string id, DatabaseSession database, LicenseService licenses, ProgramSelection programs, CancellationToken ct) =>
+        app.MapGet("/api/database/preparation/{id}", (string id, DatabaseSession database, LicenseService licenses) =>
         {
-            var preparation = database.DatabasePreparation(id);
-            var license = await licenses.StatusAsync(ct);
-            var active = preparation?.SourceModule is { Length: > 0 } module && license.CanUse && programs.AllowsModule(module, license);
-            return preparation is not null && active
-                ? Results.Ok(new { preparation })
+            var preparation = database.GetPreparationProgress(id);
+            // The detail of a step is for the developer only.
+            return preparation is not null
+                ? Results.Ok(new { preparation = licenses.DeveloperEnabled ? preparation : preparation with { Detail = null } })
                 : Results.NotFound(new { error = "Nie znaleziono przygotowania nowej bazy danych." });
         });
         app.MapGet("/api/login/options", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLoginOptionsAsync(ct)));
-        app.MapGet("/api/login/status", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLoginStatusAsync(ct)));
-        app.MapGet("/api/database/lifecycle", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLifecycleAsync(ct)));
+        app.MapGet("/api/login/status", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetApplicationLoginStatusAsync(ct)));
+        app.MapGet("/api/database/lifecycle", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLifecycleStatusAsync(ct)));
         app.MapPost("/api/login", async (ApplicationLoginRequest request, DatabaseSession database, PrintJobStore printJobs, HttpContext context, CancellationToken ct) =>
         {
-            try { return await database.LoginWithLifecycleAsync(request, context, printJobs, ct); }
+            try
+            {
+                printJobs.Clear();
+                return Results.Ok(await database.LoginApplicationAsync(request, ct));
+            }
             catch (AuthenticationFailedException error)
             {
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining, passwordStatus = error.PasswordStatus });
@@ -561,7 +566,7 @@ public static partial class WebHostFactory
         });
         app.MapPost("/api/login/password", async (ApplicationPasswordRenewal request, DatabaseSession database, CancellationToken ct) =>
         {
-            try { return Results.Ok(await database.RenewPasswordAsync(request, ct)); }
+            try { return Results.Ok(new { authenticated = true, savedTransferFile = await database.RenewExpiredPasswordAsync(request, ct) }); }
             catch (AuthenticationFailedException error)
             {
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining, passwordStatus = error.PasswordStatus });
@@ -575,8 +580,9 @@ public static partial class WebHostFactory
             {
                 try
                 {
-                    return Results.Ok(await database.ResetOwnPasswordAsync(request, context, ct,
-                        developerAccess.Current.Enabled));
+                    // Reset results are never cached.
+                    context.Response.Headers.CacheControl = "no-store";
+                    return Results.Ok(await database.ResetApplicationPasswordAsync(request, developerAccess, ct));
                 }
                 catch (AuthenticationFailedException error) { return Results.BadRequest(new { error = error.Message }); }
                 catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
