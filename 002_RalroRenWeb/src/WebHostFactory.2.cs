@@ -534,8 +534,8 @@ public static partial class WebHostFactory
         {
             // A fiscal device that fails to disconnect is journaled and the session still ends.
             await DisconnectFiscal(fiscal, errors, ct);
-            _ = printJobs.DisconnectAsync(ct);
-            await database.RequestCleanDisconnectAsync(ct);
+            printJobs.Clear();
+            await database.DisconnectAsync(ct);
             errors.ClearScreenCapture();
             return Results.Ok(new { disconnected = true });
         });
@@ -593,20 +593,20 @@ public static partial class WebHostFactory
         {
             // A fiscal device that fails to disconnect is journaled and the session still ends.
             await DisconnectFiscal(fiscal, errors, ct);
-            _ = printJobs.DisconnectAsync(ct);
-            await database.RequestCleanDisconnectAsync(ct);
+            printJobs.Clear();
+            await database.DisconnectAsync(ct);
             errors.ClearScreenCapture();
             return Results.Ok(new { loggedOut = true });
         });
-        app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(includeDevelopers: developerAccess.Current.Enabled, ct)));
+        app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(ct, developerAccess.Current.Enabled)));
         app.MapGet("/api/backup/progress/{id}", async (string id, DatabaseBackups backups, CancellationToken ct) =>
         {
-            return Results.Ok(new { progress = await backups.GetLifecycleProgressAsync(ct) });
+            return Results.Ok(new { progress = await backups.ProgressAsync(id, ct) });
         });
 
         app.MapGet("/api/mcp/status", async (LocalMcpService mcp, DeveloperAccess developerAccess, CancellationToken ct) =>
         {
-            return Results.Ok(await mcp.GetStatusAsync(developerAccess.Current.Enabled, ct));
+            return Results.Ok(await mcp.Status(ct, developerAccess.Current.Enabled));
         });
         app.MapGet("/api/mcp/documentation", GetMcpDocumentation);
         app.MapPost("/api/mcp/settings", ConfigureMcp);
@@ -807,8 +807,8 @@ public static partial class WebHostFactory
         });
         app.MapDelete("/api/license/developer", host.DeactivateDeveloperAccess);
         app.MapGet("/api/developer/errors", (LicenseService licenses, LegacyRuntimeMode mode) =>
-            !licenses.DeveloperEnabled ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.Enabled }));
-        app.MapGet("/api/developer/timings", (OperationTimings timings) => Results.Ok(timings.Snapshot()));
+            !licenses.DeveloperEnabled ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.DebugMode }));
+        app.MapGet("/api/developer/timings", (OperationTimings timings) => Results.Ok(timings.Status()));
         app.MapPost("/api/developer/timings/client", (ClientOpenTiming timing, OperationTimings timings) => Results.Ok(new { recorded = timings.RecordClientOpen(timing) }));
         app.Logger.LogInformation("Prototyp: http://127.0.0.1:{Port}", port);
         return app;
