@@ -50,11 +50,9 @@ public static partial class WebHostFactory
     static async Task<IResult> GetProfileBackupStatuses(DatabaseProfiles profiles, DatabaseBackupHistory history, CancellationToken ct) => Results.Json(await history.ForProfilesAsync(await profiles.GetAsync(ct), ct));
     static async Task<IResult> GetCurrentBackupStatus(DatabaseSession database, DatabaseBackupHistory history, CancellationToken ct) => Results.Json(await database.GetBackupStatusAsync(history, ct));
     /// <summary>
-    /// An explicit developer token is forwarded only when the caller lacks developer access.
-    /// Callers that already have access pass null, so the token in the request body is ignored for
-    /// them.
+    /// Without developer access the backup leaves out the RAG tables, whatever the request asked.
     /// </summary>
-    static async Task<IResult> CreateBackupJob(DatabaseBackupRequest request, DatabaseBackups backups, DeveloperAccess access, CancellationToken ct) => Results.Json(await backups.CreateJobAsync(request, ct, developerToken: access.Current.Enabled ? null : request.DeveloperToken));
+    static async Task<IResult> CreateBackupJob(DatabaseBackupRequest request, DatabaseBackups backups, DeveloperAccess access, CancellationToken ct) => Results.Json(await backups.ExportAsync(access.Current.Enabled ? request : request with { ExcludeRagTables = true }, ct));
     static async Task<IResult> GetBackupJob(string jobId, DatabaseBackups backups, CancellationToken ct) => Results.Json(await backups.GetJobAsync(jobId, ct));
     static async Task<IResult> DownloadBackupJob(string jobId, DatabaseBackups backups, CancellationToken ct)
     {
@@ -253,7 +251,7 @@ public static partial class WebHostFactory
     static async Task<IResult> SaveDeviceSettings(DevicePreferenceValue value, DeviceSettings settings,
         FiscalService fiscal, CancellationToken ct)
     {
-        value.Validate(allowWebmasterPassword: false);
+        value.Validate();
         await fiscal.DisconnectAsync(ct);
         return Results.Json(await settings.SaveAsync(value, ct));
     }

@@ -226,7 +226,7 @@ internal static async Task<IResult> SendDeveloperLogs(
     // budget. TakeLast keeps the newest HTTP entries. The fiscal count is capped at 500 by the
     // call, so at least 100 HTTP slots always remain. For example, 500 fiscal entries leave room
     // for 100 HTTP entries, and 120 fiscal entries leave room for 480.
-    var fiscal = fiscalLogs.SupportEntries(now, 240000, 500, null);
+    var fiscal = fiscalLogs.SupportEntries(now, 240000, 500, DateTimeOffset.MinValue);
     // HTTP entries are mapped to the shared log shape and merged with the fiscal ones. The merged
     // list is then sorted by timestamp, so the two sources end up interleaved rather than grouped
     // by source.
