@@ -146,8 +146,7 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<InvoiceDocuments>();
         builder.Services.AddSingleton<PrintJobStore>();
         builder.Services.AddSingleton<SourceBrowserStore>();
-        builder.Services.AddSingleton<SourceRegistryClient>(services =>
-            new SourceRegistryClient(services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)));
+        builder.Services.AddSingleton(_ => new SourceRegistryClient());
         builder.Services.AddSingleton<SourceCepikClient>(_ => new SourceCepikClient());
         builder.Services.AddSingleton<WorkspaceSettings>();
         var utilityRuntime = new UtilityRuntime();
@@ -460,8 +459,8 @@ public static partial class WebHostFactory
         {
             try
             {
-                var connectionRequest = request.UseCurrentCredentials ? request with { Host = "", Username = "", Password = null } : request;
-                return Results.Ok(new { databases = await database.BrowseDatabasesAsync(connectionRequest, ct) });
+                // A saved password comes from the remembered credentials when the request asks for it.
+                return Results.Ok(new { databases = await database.BrowseDatabasesAsync(await credentials.ResolveServerAsync(request, ct), ct) });
             }
             catch (AuthenticationFailedException error)
             {
