@@ -247,13 +247,14 @@ public static partial class WebHostFactory
                      builder.Configuration["LegacyModulesPath"],
                      builder.Configuration["LegacyScriptFallbackPath"]
                  }.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase)) ModuleXmlIncludes.ConfigureCache(directory!, sourceCache);
+        // The source cache follows the window-buffer setting: a change of it empties the cache.
+        // The developer log capture is switched per request by its own endpoints.
+        var bufferWindows = preferences.Current.BufferWindows;
         preferences.Changed += preference =>
         {
-            if (preference.Key == LocalPreference.SourceCacheEnabled) sourceCache.Clear();
-            developerLogs?.SetEnabled(!remoteSession
-                && preferences.GetSetting(LocalPreference.DeveloperLogCaptureEnabled)?.ToLowerInvariant() is not ("0" or "false" or "no" or "off" or "nie"));
+            if (preference.BufferWindows != bufferWindows) sourceCache.Clear();
+            bufferWindows = preference.BufferWindows;
         };
-        sourceCache.Cleared += () => preferences.ClearSourceCache();
         if (remoteSession) app.Services.GetRequiredService<DeveloperAccess>().Deactivate();
         app.Services.GetRequiredService<DatabaseBackups>();
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));

@@ -33,7 +33,7 @@ public sealed class SupportLaunchService(HelpService help, DatabaseSession datab
             && await HasCurrentSerialAsync(cached.Launch, ct))
             return cached.Launch;
         var launch = await PrepareAsync(help.Resource("support"), readHardwareId, ct);
-        var after = await database.GetStatusSnapshotAsync(ct);
+        var after = await database.GetStatusAsync(ct);
         // If the database or user changed while the launch was being prepared, nothing is cached
         // or returned.
         if (!SameSession(session, after)) return null;
