@@ -79,7 +79,8 @@ public static partial class WebHostFactory
             builder.Services.AddHostedService(services => services.GetRequiredService<DeveloperLogCapture>());
         }
         builder.Services.AddSingleton<DeveloperLogDelivery>();
-        builder.Services.AddSingleton(services => SqlLiveTrace.Start(ProductIdentity.UserData()));
+        builder.Services.AddSingleton(services => new SqlLiveTrace(services.GetRequiredService<IConfiguration>(),
+            services.GetService<DeveloperLogCapture>()));
         builder.Services.AddSingleton<ErrorSqlCapture>();
         builder.Services.AddSingleton<SqlWorkbench>();
         builder.Services.AddSingleton<ServiceSqliteRecovery>();
@@ -129,22 +130,14 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<SourceGroupsService>();
         builder.Services.AddSingleton<SourceCategoriesService>();
         builder.Services.AddSingleton<PascalSyntaxPersistence>();
-        builder.Services.AddHostedService<DatabaseLifecycle>();
-        builder.Services.AddSingleton(services => new PascalRuntime(
-            services.GetRequiredService<PascalSyntaxPersistence>(),
-            mode: remoteSession ? PascalExecutionMode.RemoteSession : PascalExecutionMode.LocalDesktop,
-            mailSender: confirmation =>
-            {
-                var profile = services.GetRequiredService<DatabaseSession>().Profile;
-                var settings = profile is null
-                    ? MailSendingSettings.NotConfigured
-                    : services.GetRequiredService<DatabaseProfiles>().LoadSettings(profile).Mail;
-                var identity = profile is null ? null : services.GetRequiredService<LocalDesktopPreferences>().Load(profile.Id).Identity;
-                return new MailConfirmationSender(settings, identity);
-            },
-            smsSender: confirmation => new SmsConfirmationSender(services.GetRequiredService<DatabaseSession>().Profile is { } profile
-                ? services.GetRequiredService<DatabaseProfiles>().LoadSettings(profile).Sms
-                : SmsSendingSettings.NotConfigured)));
+        builder.Services.AddHostedService<PascalSyntaxWorker>();
+        builder.Services.AddSingleton(services => new PascalRuntime(new()
+        {
+            ModuleRoots = new[] { builder.Configuration["MergedModulesPath"], builder.Configuration["LegacyModulesPath"], builder.Configuration["LegacyScriptFallbackPath"] }
+                .Where(path => !string.IsNullOrWhiteSpace(path)).Cast<string>().ToArray(),
+            SourceCache = services.GetRequiredService<SourceArtifactCache>(),
+            SyntaxPersistence = services.GetRequiredService<PascalSyntaxPersistence>()
+        }));
         builder.Services.AddSingleton<XmlSchemaPlanner>();
         builder.Services.AddSingleton<ModuleSchemaSynchronization>();
         builder.Services.AddSingleton<SchemaCoordinator>();
@@ -153,8 +146,7 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<InvoiceDocuments>();
         builder.Services.AddSingleton<PrintJobStore>();
         builder.Services.AddSingleton<SourceBrowserStore>();
-        builder.Services.AddSingleton<SourceRegistryClient>(services =>
-            new SourceRegistryClient(services.GetRequiredService<DatabaseProfiles>().LoadSettings(services.GetRequiredService<DatabaseSession>().Profile!)));
+        builder.Services.AddSingleton(_ => new SourceRegistryClient());
         builder.Services.AddSingleton<SourceCepikClient>(_ => new SourceCepikClient());
         builder.Services.AddSingleton<WorkspaceSettings>();
         var utilityRuntime = new UtilityRuntime();
@@ -255,13 +247,14 @@ public static partial class WebHostFactory
                      builder.Configuration["LegacyModulesPath"],
                      builder.Configuration["LegacyScriptFallbackPath"]
                  }.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase)) ModuleXmlIncludes.ConfigureCache(directory!, sourceCache);
+        // The source cache follows the window-buffer setting: a change of it empties the cache.
+        // The developer log capture is switched per request by its own endpoints.
+        var bufferWindows = preferences.Current.BufferWindows;
         preferences.Changed += preference =>
         {
-            if (preference.Key == LocalPreference.SourceCacheEnabled) sourceCache.Clear();
-            developerLogs?.SetEnabled(!remoteSession
-                && preferences.GetSetting(LocalPreference.DeveloperLogCaptureEnabled)?.ToLowerInvariant() is not ("0" or "false" or "no" or "off" or "nie"));
+            if (preference.BufferWindows != bufferWindows) sourceCache.Clear();
+            bufferWindows = preference.BufferWindows;
         };
-        sourceCache.Cleared += () => preferences.ClearSourceCache();
         if (remoteSession) app.Services.GetRequiredService<DeveloperAccess>().Deactivate();
         app.Services.GetRequiredService<DatabaseBackups>();
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
@@ -271,7 +264,7 @@ public static partial class WebHostFactory
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourceThreadRuntime(app.Services.GetRequiredService<PascalRuntime>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterBioSysHost(app.Services.GetRequiredService<BioSysHostClient>());
-        app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { ErrorJournal.Record("Opróżnienie cache'u po logicznym wylogowaniu", exception); } };
+        app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { errorJournal.RecordException(exception, "web", "Opróżnienie cache'u po logicznym wylogowaniu"); } };
         app.Use((context, next) =>
         {
             var path = context.Request.Path.Value ?? "";
@@ -329,11 +322,15 @@ public static partial class WebHostFactory
             });
         }
         app.MapGet("/api/bootstrap", host.BuildStatus);
-        app.MapGet("/api/source-threads", async (DatabaseSession database, string? module, long? cursor, bool? includeHistory, CancellationToken ct) =>
-            await database.GetSourceThreadStatusesAsync(module, cursor, includeHistory is true, ct));
+        app.MapGet("/api/source-threads", async (DatabaseSession database, string scope, long? after, bool? wait, CancellationToken ct) =>
+            await database.SourceThreadsStatusAsync(scope, after ?? 0, wait is true, ct));
         app.MapPost("/api/source-threads/{id}/cancel", async (DatabaseSession database, string id, SourceThreadCancelRequest request, CancellationToken ct) =>
         {
-            try { return Results.Ok(new { cancelled = await database.CancelSourceThreadAsync(id, request?.ModuleKey, request?.UserLogin, ct) }); }
+            try
+            {
+                await database.CancelSourceThreadAsync(id, request.Scope, ct);
+                return Results.Ok(new { cancelled = true });
+            }
             catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
         });
         app.MapGet("/api/status", async (DatabaseSession database, LicenseService license, CancellationToken ct) =>
@@ -348,24 +345,27 @@ public static partial class WebHostFactory
                 {
                     connected = false,
                     error = error.Message,
-                    activeModule = license.Read().Active
+                    activeModule = (await license.StatusAsync(ct)).Product
                 });
             }
         });
         app.MapPost("/api/connect", async (DbConnectionRequest request, DatabaseSession database, DatabaseProfiles profiles, ConnectionCredentials credentials, PrintJobStore printJobs, NavigationCatalog navigationCatalog, CancellationToken ct) =>
         {
+            // The navigation is prepared while the connection opens; print jobs of the previous
+            // database are cleared first.
+            _ = navigationCatalog.PrepareAsync();
+            printJobs.Clear();
             try
             {
-                var result = await database.ConnectAsync(request, ct);
-                var profile = profiles.FindByStableKey(request.StableKey ?? "", includeHidden: true) ?? profiles.ReadActive();
-                var keepDeveloperAccess = credentials.Current()?.DeveloperAccess == true;
-                var login = credentials.StoreFromConnection(request, profile, result.DeleteOnWindowClose, ref keepDeveloperAccess);
-                (printJobs.ResolveOutputPath(), printJobs.RetainedDaysValue) = profiles.LoadPrintSettings(password: request.Password);
-                navigationCatalog.ClearForSessionConnection();
-                return Results.Ok(new { result.Status, profileId = profile.Id, login = login with { DeveloperAccess = keepDeveloperAccess } });
+                var details = await credentials.ResolveAsync(request, ct);
+                var connection = await database.ConnectAsync(details, ct);
+                await credentials.RememberAcceptedAsync(details, connection, request.RememberPassword, ct);
+                await profiles.MarkOpenedAsync(connection, ct, details.Database);
+                return Results.Ok(connection);
             }
-            catch (AuthenticationFailedException error)
+            catch (AuthenticationFailedException)
             {
+                await database.DisconnectAsync(CancellationToken.None);
                 return Results.Unauthorized();
             }
             catch (InvalidInput error)
@@ -382,7 +382,7 @@ public static partial class WebHostFactory
             Results.Ok(new
             {
                 limit = DatabaseProfiles.Limit,
-                profiles = await profiles.ListAsync(ct)
+                profiles = await profiles.GetAsync(ct)
             }));
 
         // The profile endpoints run the profile scripts with the modules folder of this host.
@@ -402,100 +402,49 @@ public static partial class WebHostFactory
                 ? Results.NotFound(new { error = "Brak ostatnio uruchamianej bazy danych." })
                 : Results.Ok(new { profile });
         });
-        app.MapGet("/api/profiles/legacy", async (LegacyDatabaseProfiles profiles, CancellationToken ct) => Results.Ok(await profiles.ReadAsync(ct)));
+        app.MapGet("/api/profiles/legacy", async (LegacyDatabaseProfiles profiles, CancellationToken ct) => Results.Ok(await profiles.GetDiscoveryAsync(ct)));
         app.MapPost("/api/profiles/restore", databaseRoutes.RestoreProfiles);
         app.MapPost("/api/profiles/hide", databaseRoutes.HideProfiles);
         app.MapPut("/api/profiles/color", async (ColorDatabaseProfilesRequest request, DatabaseProfiles profiles, CancellationToken ct) =>
-            Results.Ok(new { updated = await profiles.SetColorAsync(request.Ids, request.ColorId, ct) }));
+            Results.Ok(new { updated = await profiles.SetRowColorAsync(request.ProfileIds, request.Color, ct) }));
         app.MapPost("/api/profiles/repair", databaseRoutes.RepairProfiles);
         app.MapPost("/api/profiles/{id:int}/duplicate", databaseRoutes.DuplicateProfile);
         app.MapGet("/api/profiles/host-suggestions", databaseRoutes.GetHostSuggestions);
         app.MapPost("/api/profiles/{id:int}/connect", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, DatabaseSession database, PrintJobStore printJobs, NavigationCatalog navigationCatalog, PascalRuntime runtime, CancellationToken ct) =>
         {
-            if (!id.IsPositive()) return Results.NotFound(new { error = "Nie znaleziono wybranej bazy danych." });
-            if (!string.IsNullOrWhiteSpace(request.NewPassword))
-            {
-                if (string.IsNullOrWhiteSpace(request.OldPassword))
-                    return Results.BadRequest(new { error = "Aby zmienić hasło, podaj poprzednie hasło i nowe hasło dwa razy. Serwer nie umożliwia atrybutu Remember Password na tym połączeniu." });
-                try
-                {
-                    var stored = await profiles.FindAsync(id, ct) ?? throw new ResourceNotFound();
-                    var scriptText = stored.HasScriptPath
-                        ? PascalSourceAssembler.ResolveRoot(stored.ScriptPath, runtime)
-                        : PascalSourceText.DefaultModuleHeader;
-                    var source = PascalSourceAssembler.SplitSh(stored.ScriptPath, scriptText);
-                    if (PascalSourceGate.Authorize(source, stored.SourceProtocol, stored.SourceProtocolProvenance).IsError)
-                        return Results.BadRequest(new { error = "Skrypt profilu ma niezweryfikowaną zawartość." });
-                    if (SourceProtocolContract.TryRead(source.Root, out _) && !SourceAuthorizationVerifier.VerifyImportedCurrent(stored.SourceProtocol, source, AssemblyLicense.ActiveHash()))
-                        return Results.BadRequest(new { error = "Skrypt profilu ma niezweryfikowaną zawartość." });
-                    return Results.Ok(await profiles.ChangePasswordAsync(new DatabasePasswordChangeRequest(id, request.OldPassword, request.NewPassword, request.NewPasswordRepeat), ct, runtime: runtime));
-                }
-                catch (AuthenticationFailedException error)
-                {
-                    return Results.BadRequest(new { error = error.Message });
-                }
-                catch (InvalidInput error)
-                {
-                    return Results.BadRequest(new { error = error.Message });
-                }
-                catch (ApiException error)
-                {
-                    return Results.BadRequest(new { error = error.Message });
-                }
-            }
-
+            _ = navigationCatalog.PrepareAsync();
             try
             {
-                var settings = profiles.LoadSettingsById(id);
-                var stored = await profiles.FindAsync(id, ct);
-                var databaseScript = stored?.ScriptPath;
-                request = string.IsNullOrWhiteSpace(databaseScript)
-                    ? request
-                    : request with { ScriptPath = databaseScript, AppendInsteadOfReplace = false, ProtocolText = null };
-                var result = await database.ConnectAsync(request, ct);
-                var profile = (await profiles.FindAsync(id, ct)) ?? throw new ResourceNotFound();
-                var keepDeveloperAccess = result is { StartupFailed: false, SavePasswordBlocked: false } && database.HasDeveloperAccessGrant(profile);
-                database.StoreLogin(profile, request.Password, request.RememberDatabaseData, result.DeleteOnWindowClose, runtime, ref keepDeveloperAccess);
-                (printJobs.ResolveOutputPath(), printJobs.RetainedDaysValue) = profiles.LoadPrintSettings(settings: settings, password: request.Password);
-                navigationCatalog.ClearForSessionConnection();
-                return Results.Ok(new
-                {
-                    result.Status,
-                    result.StartupFailed,
-                    result.SavePasswordBlocked,
-                    profile,
-                    constructor = settings.IsConstructorDatabase,
-                    openRemoteModules = DatabaseProfiles.HasOpenRemoteModules(settings.OpenRemoteModules)
-                });
+                var (connection, target) = await profiles.ConnectSelectedAsync(id, request, runtime, ct);
+                // A target means the profile leads elsewhere instead of connecting; the print
+                // jobs stay as they are.
+                if (target is not null) return Results.Ok(new { target });
+                printJobs.Clear();
+                return Results.Ok(connection);
             }
             catch (AuthenticationFailedException error)
             {
+                printJobs.Clear();
+                await database.DisconnectAsync(CancellationToken.None);
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
             }
-            catch (SourceProtocolBlockedException error) { return Results.BadRequest(new { error = error.Message }); }
-            catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
             catch (ApiException error)
             {
+                printJobs.Clear();
+                await database.DisconnectAsync(CancellationToken.None);
                 return Results.BadRequest(new { error = error.Message });
             }
         });
 
         app.MapPost("/api/profiles/{id:int}/databases", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, CancellationToken ct) =>
         {
-            if (!id.IsPositive()) return Results.NotFound(new { error = "Nie znaleziono wybranej bazy danych." });
-            if (!string.IsNullOrWhiteSpace(request.OldPassword) || !string.IsNullOrWhiteSpace(request.NewPassword))
-                return Results.BadRequest(new { error = "Listę baz SQL można pobrać jedynie z ekranu profilu bez zmiany hasła." });
             try
             {
-                return Results.Ok(new { databases = await profiles.BrowseDatabasesAsync(id, request.Password, request.Initial, ct) });
+                return Results.Ok(new { databases = await profiles.BrowseAsync(id, request, ct) });
             }
             catch (AuthenticationFailedException error)
             {
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining });
-            }
-            catch (InvalidInput error)
-            {
-                return Results.BadRequest(new { error = error.Message });
             }
             catch (ApiException error)
             {
@@ -511,8 +460,8 @@ public static partial class WebHostFactory
         {
             try
             {
-                var connectionRequest = request.UseCurrentCredentials ? request with { Host = "", Username = "", Password = null } : request;
-                return Results.Ok(new { databases = await database.BrowseDatabasesAsync(connectionRequest, ct) });
+                // A saved password comes from the remembered credentials when the request asks for it.
+                return Results.Ok(new { databases = await database.BrowseDatabasesAsync(await credentials.ResolveServerAsync(request, ct), ct) });
             }
             catch (AuthenticationFailedException error)
             {
@@ -531,9 +480,7 @@ public static partial class WebHostFactory
         {
             try
             {
-                var usePrintFilenameRule = request.UseCurrentCredentials;
-                var connectionRequest = request.UseCurrentCredentials ? request with { Host = "", Username = "", Password = null } : request;
-                return Results.Ok(new { printFilenameRule = await database.TestAsync(connectionRequest, ct, usePrintFilenameRule) });
+                return Results.Ok(await database.TestConnectionAsync(await credentials.ResolveAsync(request, ct), ct));
             }
             catch (AuthenticationFailedException error)
             {
@@ -553,15 +500,13 @@ public static partial class WebHostFactory
         {
             try
             {
-                var createRequest = request with { Connect = false };
-                var result = await database.CreateMariaDbAsync(createRequest, ct, persist: false);
-                var first = !request.Connect;
-                if (first)
-                    return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile = (DatabaseProfile?)null });
-                if (!licenses.TryCreateFirstRunProfile(licenses.CreatedModules, out var completed) || completed is null)
+                var license = await licenses.StatusAsync(ct);
+                if (!license.CanUse)
                     throw new InvalidInput("Najpierw zakończ zgodę MIT i aktywację licencji lub wersji próbnej.");
-                var profile = await database.CompleteMariaDbCreateAsync(createRequest, completed.ActiveModule, ct);
-                return Results.Ok(new { created = result.Created, databaseName = result.DatabaseName, profile });
+                // The create call starts from a server-level connection, not from a database.
+                var resolved = await credentials.ResolveAsync(request.Connection, ct) with { Database = null };
+                var result = await database.CreateLocalDatabaseAsync(request with { Connection = resolved }, ct);
+                return Results.Ok(new { created = result.Created, databaseName = result.Database });
             }
             catch (LocalDatabaseStartupPending error)
             {
@@ -589,25 +534,29 @@ public static partial class WebHostFactory
         {
             // A fiscal device that fails to disconnect is journaled and the session still ends.
             await DisconnectFiscal(fiscal, errors, ct);
-            _ = printJobs.DisconnectAsync(ct);
-            await database.RequestCleanDisconnectAsync(ct);
+            printJobs.Clear();
+            await database.DisconnectAsync(ct);
             errors.ClearScreenCapture();
             return Results.Ok(new { disconnected = true });
         });
         app.MapGet("/api/database/preparation/{id}", (string id, DatabaseSession database, LicenseService licenses) =>
         {
-            var preparation = database.DatabasePreparation(id);
-            var active = preparation?.SourceModule is { Length: > 0 } module && licenses.ActiveModule(module);
-            return preparation is not null && active
-                ? Results.Ok(new { preparation })
+            var preparation = database.GetPreparationProgress(id);
+            // The detail of a step is for the developer only.
+            return preparation is not null
+                ? Results.Ok(new { preparation = licenses.DeveloperEnabled ? preparation : preparation with { Detail = null } })
                 : Results.NotFound(new { error = "Nie znaleziono przygotowania nowej bazy danych." });
         });
         app.MapGet("/api/login/options", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLoginOptionsAsync(ct)));
-        app.MapGet("/api/login/status", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLoginStatusAsync(ct)));
-        app.MapGet("/api/database/lifecycle", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLifecycleAsync(ct)));
+        app.MapGet("/api/login/status", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetApplicationLoginStatusAsync(ct)));
+        app.MapGet("/api/database/lifecycle", async (DatabaseSession database, CancellationToken ct) => Results.Ok(await database.GetLifecycleStatusAsync(ct)));
         app.MapPost("/api/login", async (ApplicationLoginRequest request, DatabaseSession database, PrintJobStore printJobs, HttpContext context, CancellationToken ct) =>
         {
-            try { return await database.LoginWithLifecycleAsync(request, context, printJobs, ct); }
+            try
+            {
+                printJobs.Clear();
+                return Results.Ok(await database.LoginApplicationAsync(request, ct));
+            }
             catch (AuthenticationFailedException error)
             {
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining, passwordStatus = error.PasswordStatus });
@@ -617,7 +566,7 @@ public static partial class WebHostFactory
         });
         app.MapPost("/api/login/password", async (ApplicationPasswordRenewal request, DatabaseSession database, CancellationToken ct) =>
         {
-            try { return Results.Ok(await database.RenewPasswordAsync(request, ct)); }
+            try { return Results.Ok(new { authenticated = true, savedTransferFile = await database.RenewExpiredPasswordAsync(request, ct) }); }
             catch (AuthenticationFailedException error)
             {
                 return Results.BadRequest(new { error = error.Message, authenticationCode = error.Code, attemptsRemaining = error.AttemptsRemaining, passwordStatus = error.PasswordStatus });
@@ -631,8 +580,9 @@ public static partial class WebHostFactory
             {
                 try
                 {
-                    return Results.Ok(await database.ResetOwnPasswordAsync(request, context, ct,
-                        DeveloperAccessIsActive(database, developerAccess, context)));
+                    // Reset results are never cached.
+                    context.Response.Headers.CacheControl = "no-store";
+                    return Results.Ok(await database.ResetApplicationPasswordAsync(request, developerAccess, ct));
                 }
                 catch (AuthenticationFailedException error) { return Results.BadRequest(new { error = error.Message }); }
                 catch (InvalidInput error) { return Results.BadRequest(new { error = error.Message }); }
@@ -643,20 +593,20 @@ public static partial class WebHostFactory
         {
             // A fiscal device that fails to disconnect is journaled and the session still ends.
             await DisconnectFiscal(fiscal, errors, ct);
-            _ = printJobs.DisconnectAsync(ct);
-            await database.RequestCleanDisconnectAsync(ct);
+            printJobs.Clear();
+            await database.DisconnectAsync(ct);
             errors.ClearScreenCapture();
             return Results.Ok(new { loggedOut = true });
         });
-        app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(includeDevelopers: developerAccess.IsActive, ct)));
+        app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(ct, developerAccess.Current.Enabled)));
         app.MapGet("/api/backup/progress/{id}", async (string id, DatabaseBackups backups, CancellationToken ct) =>
         {
-            return Results.Ok(new { progress = await backups.GetLifecycleProgressAsync(ct) });
+            return Results.Ok(new { progress = await backups.ProgressAsync(id, ct) });
         });
 
         app.MapGet("/api/mcp/status", async (LocalMcpService mcp, DeveloperAccess developerAccess, CancellationToken ct) =>
         {
-            return Results.Ok(await mcp.GetStatusAsync(developerAccess.IsActive, ct));
+            return Results.Ok(await mcp.Status(ct, developerAccess.Current.Enabled));
         });
         app.MapGet("/api/mcp/documentation", GetMcpDocumentation);
         app.MapPost("/api/mcp/settings", ConfigureMcp);
@@ -857,8 +807,8 @@ public static partial class WebHostFactory
         });
         app.MapDelete("/api/license/developer", host.DeactivateDeveloperAccess);
         app.MapGet("/api/developer/errors", (LicenseService licenses, LegacyRuntimeMode mode) =>
-            licenses.RequireActive("developer") is null ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.Enabled }));
-        app.MapGet("/api/developer/timings", (OperationTimings timings) => Results.Ok(timings.Snapshot()));
+            !licenses.DeveloperEnabled ? Results.NotFound(new { error = "Brak dostępu deweloperskiego." }) : Results.Ok(new { legacyMode = mode.DebugMode }));
+        app.MapGet("/api/developer/timings", (OperationTimings timings) => Results.Ok(timings.Status()));
         app.MapPost("/api/developer/timings/client", (ClientOpenTiming timing, OperationTimings timings) => Results.Ok(new { recorded = timings.RecordClientOpen(timing) }));
         app.Logger.LogInformation("Prototyp: http://127.0.0.1:{Port}", port);
         return app;
