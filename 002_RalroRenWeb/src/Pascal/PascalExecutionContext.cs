@@ -73,6 +73,15 @@ public sealed class PascalExecutionContext
         Mode = mode;
     }
 
+    /// <summary>Lets callers start from a new, empty value set: <c>new(new(), ...)</c>.</summary>
+    public PascalExecutionContext(
+        Dictionary<string, string> values,
+        string? recordId,
+        string tableName,
+        string mode) : this((IDictionary<string, string>)values, recordId, tableName, mode)
+    {
+    }
+
     public Dictionary<string, string> Values { get; }
     public string? RecordId { get; set; }
     public string TableName { get; }

@@ -4,9 +4,13 @@ using System.Linq;
 
 namespace RalroRen.Web.Pascal;
 
+/// <summary>
+/// PropagatesHostNull marks a navigation function whose host may answer nil (no list, node or
+/// selection), which the script then sees as nil rather than as the return type's default.
+/// </summary>
 public sealed record PascalHostFunctionSignature(
     string ReturnType, int MinimumArguments, int MaximumArguments,
-    bool NativeFirst = true)
+    bool NativeFirst = true, bool PropagatesHostNull = false)
 {
     public PascalNativeEffect Effects { get; init; }
 }
@@ -38,9 +42,9 @@ public sealed class PascalHostCapabilities
     public bool UseNativeRoutineLookup { get; init; }
     public bool UseNativeLiteralSourceReferences { get; init; }
     public bool UseNativeDesktopBranches { get; init; }
-    public IReadOnlyDictionary<string, PascalHostFunctionSignature> Functions { get; init; } =
+    public Dictionary<string, PascalHostFunctionSignature> Functions { get; init; } =
         new Dictionary<string, PascalHostFunctionSignature>(StringComparer.OrdinalIgnoreCase);
-    public IReadOnlyDictionary<string, string> Globals { get; init; } =
+    public Dictionary<string, string> Globals { get; init; } =
         new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     public IReadOnlyDictionary<string, PascalHostObjectSignature> Objects { get; init; } =
         new Dictionary<string, PascalHostObjectSignature>(StringComparer.OrdinalIgnoreCase);
@@ -137,9 +141,13 @@ public sealed class PascalHostCapabilities
         foreach (var member in Objects.Values.SelectMany(definition => definition.Members.Values))
             if (member.MinimumArguments < 0 || member.MaximumArguments < member.MinimumArguments)
                 throw new ArgumentException("Niepoprawna sygnatura metody hosta Pascal.");
-        // The copy freezes every map, including each object's member map, with an ordinal
+        // The copy takes every map, including each object's member map (frozen), with an ordinal
         // case-insensitive comparer, so later changes to the source dictionaries never reach a
         // running script.
+        // An additional function replaces a host function of the same name.
+        var functions = new Dictionary<string, PascalHostFunctionSignature>(Functions, StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in additionalFunctions ?? new Dictionary<string, PascalHostFunctionSignature>())
+            functions[pair.Key] = pair.Value;
         return new()
         {
             InstructionLimit = InstructionLimit,
@@ -155,11 +163,8 @@ public sealed class PascalHostCapabilities
             UseNativeRoutineLookup = UseNativeRoutineLookup,
             UseNativeLiteralSourceReferences = UseNativeLiteralSourceReferences,
             UseNativeDesktopBranches = UseNativeDesktopBranches,
-            Functions = Functions.Concat(additionalFunctions ??
-                new Dictionary<string, PascalHostFunctionSignature>()).ToFrozenDictionary(
-                    static pair => pair.Key, static pair => pair.Value,
-                    StringComparer.OrdinalIgnoreCase),
-            Globals = Globals.ToFrozenDictionary(StringComparer.OrdinalIgnoreCase),
+            Functions = functions,
+            Globals = new(Globals, StringComparer.OrdinalIgnoreCase),
             ValueTypeAliases = ValueTypeAliases.ToFrozenDictionary(
                 StringComparer.OrdinalIgnoreCase),
             Objects = Objects.ToFrozenDictionary(

@@ -124,6 +124,13 @@ public sealed class PrintJobStore
 
     public void Clear() => _jobs.Clear();
 
+    /// <summary>A disconnected session leaves no print preview behind for the next one.</summary>
+    public Task DisconnectAsync(CancellationToken ct)
+    {
+        Clear();
+        return Task.CompletedTask;
+    }
+
     public PrintJob GetPrintable(string id)
     {
         var job = Get(id);
