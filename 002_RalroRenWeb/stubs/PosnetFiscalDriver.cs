@@ -1,7 +1,8 @@
 // Stand-in for the POSNET fiscal printer driver (the protocol of a fiscal device, which cannot be
 // had here). It is not the protocol: it holds only the members the fiscal code calls and reports
 // the device unavailable on every call, so a POSNET setting fails with a clear message instead of
-// talking to a printer. The web project compiles this file.
+// talking to a printer. It sits in the web project so that it compiles with the fiscal files it
+// serves (Excluded.props can leave it out with them).
 using RalroRen.Web.Database;
 
 namespace RalroRen.Web.Devices;
