@@ -31,6 +31,10 @@ internal static partial class SourceLegacySerialGenerator {
         int checkSum = (body.Where(c => c != '-').Sum(c => (int)c) ^ year) % 100;
         return checkSum.ToString("D2", CultureInfo.InvariantCulture) + "-" + body;
     }
+    // Licence serials are not made by this program: the script's call is refused before any
+    // argument is read, so Generate is never reached through it.
+    internal static Call Read(IReadOnlyList<object?> args, CancellationToken ct = default) =>
+        throw Failure("Generowanie numerów seryjnych licencji jest niedostępne.");
     private static ApiException Failure(string message) => new(422, "serial_generation_arguments", message);
 
     private static int Bounded(int low, int high, CancellationToken ct, Func<int, int, int> random) {
