@@ -42,7 +42,7 @@ public sealed partial class FormService
                         .ConfigureAwait(false);
                 else
                     candidate = await LoadCoreAsync(module, key, "0", repeatAdd.Origin, repeatAdd.Defaults, ct, recordScope: scope with { RecordId = "0" }, job: job,
-                        switches: _modalFlows.ValuesMode(lease.Id, lease.Scope),
+                        modalValuesIdName: _modalFlows.ValuesMode(lease.Id, lease.Scope),
                         virtualDialog: repeatAdd.VirtualDialog, calendar: repeatAdd.Calendar,
                         resourcePlanner: repeatAdd.ResourcePlanner).ConfigureAwait(false);
                 // If the modal or virtual-dialog state cannot be moved to the new record, the

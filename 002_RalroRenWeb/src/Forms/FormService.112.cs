@@ -22,7 +22,7 @@ public sealed partial class FormService
         // only to obtain one.
         if (license?.ReadOnly == true && sourceSession == null)
         {
-            var record = await LoadCoreAsync(module, key, id, null, null, ct, loadFamily: false, loadCapabilities: false);
+            var record = await LoadCoreAsync(module, key, id, null, null, ct, executeFormActions: false, keepAlive: false);
             sourceSession = record.SessionId ?? throw new ApiException(422, "print_form_session", "Otwórz formularz przed wydrukiem.");
         }
         FormSessions.Lease? lease = sourceSession == null ? null
@@ -70,7 +70,7 @@ public sealed partial class FormService
                 lease?.Dispose();
                 if (sourceSession == null)
                 {
-                    var source = await LoadCoreAsync(module, key, id, null, null, ct, loadFamily: false, loadCapabilities: false);
+                    var source = await LoadCoreAsync(module, key, id, null, null, ct, executeFormActions: false, keepAlive: false);
                     sourceSession = source.SessionId
                         ?? throw new ApiException(422, "print_form_session",
                             "Otwórz źródłowy formularz przed wydrukiem: "

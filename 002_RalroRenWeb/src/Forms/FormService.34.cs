@@ -181,11 +181,7 @@ public sealed partial class FormService
                     recordId,
                     null,
                     null,
-                    job.Cancellation,
-                    onFormOwner: true,
-                    forceInitializeWhenRecordFound: true,
-                    criticalErrorTarget: "calendar",
-                    openingJob: job);
+                    job.Cancellation, job: job);
                 var normalized = SourceWorkspaceWindows.Normalize(scope);
                 var members = await rao!.WorkspaceWindowMembersAsync(normalized, job.Cancellation);
                 if (members.Count == 0)
@@ -347,11 +343,7 @@ public sealed partial class FormService
                 ["data_od"] = start.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                 ["data_do"] = end.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
             },
-            ct,
-            onFormOwner: null,
-            forceInitializeWhenRecordFound: false,
-            criticalErrorTarget: null,
-            openingJob: job);
+            ct, job: job);
         try
         {
             await revalidate(ct);

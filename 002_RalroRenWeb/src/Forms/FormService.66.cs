@@ -15,7 +15,7 @@ public sealed partial class FormService
 {
 	private sealed partial class cix
 	{
-		async Task<FormRecord?> atin(CancellationToken token, DbConnection c, DbTransaction? tx, DatabaseInfo info)
+		internal async Task<FormRecord?> atin(CancellationToken token, DbConnection c, DbTransaction? tx, DatabaseInfo info)
 		{
 			IDisposable act = OperationTrace.Measure("form.database-and-lifecycle");
 			try
@@ -101,7 +101,7 @@ public sealed partial class FormService
 						throw new ApiException(409, "creator_legacy_schema",
 							"Najpierw zastosuj aktualną strukturę tabeli projektu.");
 					}
-					PhysicalFormKey? physicalKey = null;
+					PhysicalKey? physicalKey = null;
 					string? physicalKeyError = null;
 					try
 					{

@@ -119,7 +119,7 @@ public sealed partial class FormService {
   // Between 1 and 200 mapped values are accepted. Each value must be non-null and at most 65,535
   // characters, and each key must name a field that the import definition exposes.
   if (request.Values is not { Count:>=1 and <=200 } || request.Values.Any(p => p.Value is null || p.Value.Length>65535 || definition.Fields.All(f => f.Name!=p.Key))) throw new ApiException(400,"import_fields","Mapuj tylko dostępne pola źródłowego formularza.");
-  return await LoadCoreAsync(definition.Module,definition.FormKey,"0",new(menu,item,module),request.Values,ct,selectionJob:job);
+  return await LoadCoreAsync(definition.Module,definition.FormKey,"0",new(menu,item,module),request.Values,ct,job:job);
  }
  internal string ChooseListRow(XmlForm origin,Pascal.PascalHostCallSite site,IReadOnlyList<object?> arguments,System.Data.Common.DbConnection c,System.Data.Common.DbTransaction? tx,ConnectionInfo info,Licensing.LicenseStatus? license,Func<Navigation.NavigationInput,string?> answer,CancellationToken ct) { var source=NativeSourceSelection.Read(origin,arguments,site); var target=SelectionTarget(source,license,0,false); if(target.Projected||target.Tabs.Count>1) throw SelectionUnsupported("To okno wymaga wyboru złożonych wierszy."); RequireSelectionAccess(c,tx,info,target,ct).GetAwaiter().GetResult();db.RequireTableReadAccess(target.Table);
   // The caption is the first visible, shown field whose name, with any dotted prefix removed,
