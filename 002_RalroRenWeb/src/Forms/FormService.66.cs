@@ -159,7 +159,7 @@ public sealed partial class FormService
 					IReadOnlySet<string>? unavailablePages = null;
 					if ((prepared.Plan.NativeHost || branchScope) && atia.rar != null)
 					{
-						using var _ = OperationTrace.Measure("form.layout-conditions");
+						using var layoutMeasure = OperationTrace.Measure("form.layout-conditions");
 						// Child tables for layout conditions are collected only for a brand new
 						// named draft that has no incoming draft and no branch scope. In every
 						// other case the list is empty.
@@ -275,7 +275,7 @@ public sealed partial class FormService
 					HashSet<string> inactiveOptions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 					foreach (LegacyFieldOptionsDefinition definition in prepared.Options)
 					{
-						using var _ = OperationTrace.Measure($"form.dictionary.{definition.Field}");
+						using var dictionaryMeasure = OperationTrace.Measure($"form.dictionary.{definition.Field}");
 						var placed = (resolvedLayout ?? prepared.Plan.Layout).Fields.Where(field => field.Name.Equals(definition.Field, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
 						// A field placed exactly once stays inactive when it is hidden behind
 						// conditions, or when its page depends on a missing table and its vertical
@@ -796,7 +796,7 @@ public sealed partial class FormService
 								openingPrint = openingPreview;
 							}
 							atia.RequireSourceViewRevision(context, form);
-							_ = SourceCompanyCreation.CaptureInitial(context);
+							SourceCompanyCreation.CaptureInitial(context);
 							if (openingFormDraft != null)
 							{
 								await atik(context, c, tx, info, token, false);
