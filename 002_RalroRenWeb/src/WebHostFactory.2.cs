@@ -461,7 +461,7 @@ public static partial class WebHostFactory
             try
             {
                 // A saved password comes from the remembered credentials when the request asks for it.
-                return Results.Ok(new { databases = await database.BrowseDatabasesAsync(await credentials.ResolveServerAsync(request, ct), ct) });
+                return Results.Ok(new { databases = await database.ListServerDatabasesAsync(await credentials.ResolveServerAsync(request, ct), ct) });
             }
             catch (AuthenticationFailedException error)
             {

@@ -389,7 +389,7 @@ public static partial class WebHostFactory
         app.MapPost("/data/connection/databases", async (DbConnectionRequest request, DatabaseSession database,
             ConnectionCredentials credentials, CancellationToken ct) =>
         {
-            var databases = await database.BrowseDatabasesAsync(await credentials.ResolveServerAsync(request, ct), ct);
+            var databases = await database.ListServerDatabasesAsync(await credentials.ResolveServerAsync(request, ct), ct);
             return Results.Json(databases);
         });
         app.MapPost("/data/connection/test", async (DbConnectionRequest request, DatabaseSession database,

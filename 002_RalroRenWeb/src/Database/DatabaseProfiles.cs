@@ -6,7 +6,7 @@ namespace RalroRen.Web.Database;
 /// The database profiles saved on this computer, kept as a JSON list in DatabaseProfilesPath.
 /// Profiles hold no passwords: those stay with the remembered credentials.
 /// </summary>
-public sealed class DatabaseProfiles(Microsoft.Extensions.Configuration.IConfiguration configuration)
+public sealed partial class DatabaseProfiles(Microsoft.Extensions.Configuration.IConfiguration configuration)
 {
     /// <summary>Most profiles one installation keeps, as many as the legacy discovery reads.</summary>
     public const int Limit = 1000;

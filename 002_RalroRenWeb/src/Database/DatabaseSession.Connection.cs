@@ -1,0 +1,73 @@
+namespace RalroRen.Web.Database;
+
+public sealed partial class DatabaseSession : IAsyncDisposable
+{
+    /// <summary>
+    /// Opens the session on the given database. The connection test proves the login, the
+    /// database and the licence first, so a failed attempt leaves the current connection in place.
+    /// </summary>
+    public async Task<ConnectionInfo> ConnectAsync(DbConnectionRequest request, CancellationToken ct)
+    {
+        var checkedRequest = SqlConnectionPassword.Require(Validate(request));
+        var test = await TestConnectionAsync(checkedRequest, ct);
+        await _gate.WaitAsync(ct);
+        try
+        {
+            await CloseConnectionAsync();
+            using (var connection = ServerConnection(checkedRequest with { Database = test.Database }, true))
+                _connectionString = connection.ConnectionString;
+            _sqlServerSettings = checkedRequest.Protocol == "MSSQL" ? checkedRequest : null;
+            _connectionInfo = new ConnectionInfo(checkedRequest.Host, checkedRequest.Port, test.Database,
+                checkedRequest.Username, checkedRequest.SslMode, test.ServerVersion, DateTimeOffset.UtcNow)
+                { Protocol = checkedRequest.Protocol };
+            if (!RelationalReadSource.IsExternal(checkedRequest.Protocol)) CreateSessionPool(_connectionString);
+            return _connectionInfo;
+        }
+        finally { _gate.Release(); }
+    }
+
+    public async Task DisconnectAsync(CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        try { await CloseConnectionAsync(); }
+        finally { _gate.Release(); }
+    }
+
+    /// <summary>Runs the action with no connection open; nothing is reconnected afterwards.</summary>
+    public Task<bool> WhileDisconnectedAsync(Func<bool> action, CancellationToken ct) =>
+        WhileDisconnectedAsync(_ => Task.FromResult(action()), ct, false);
+
+    /// <summary>
+    /// Runs the operation with no connection open. With reconnect the previous connection is
+    /// opened again afterwards, whether the operation succeeded or not.
+    /// </summary>
+    public async Task<T> WhileDisconnectedAsync<T>(Func<CancellationToken, Task<T>> operation, CancellationToken ct, bool reconnect)
+    {
+        var previous = (await SharingConnectionAsync(ct)).Connection;
+        var protocol = _connectionInfo?.Protocol ?? "MariaDB";
+        await DisconnectAsync(ct);
+        try { return await operation(ct); }
+        finally
+        {
+            if (reconnect && previous is not null) await ConnectAsync(previous with { Protocol = protocol }, ct);
+        }
+    }
+
+    /// <summary>
+    /// Drops the connection; the caller holds the gate. Background work stops
+    /// before the lease and the connection fields go, as in a restore.
+    /// </summary>
+    private async Task CloseConnectionAsync()
+    {
+        StopSourceCron();
+        _lifecycleReady = false;
+        _lifecycleValues.Clear();
+        await ReleaseApplicationLeaseAsync();
+        await DisposeSessionPoolAsync();
+        _connectionString = null;
+        _connectionInfo = null;
+        _sqlServerSettings = null;
+        _applicationSession = null;
+        AdvanceSchemaCatalogRevision(true);
+    }
+}
