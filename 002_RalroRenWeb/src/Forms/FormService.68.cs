@@ -19,6 +19,26 @@ public sealed partial class FormService
 {
     private sealed partial class cjc
     {
+        public cix atjh;
+
+        public IReadOnlyList<Column> columns;
+
+        public PhysicalKey physicalKey;
+
+        public System.Data.Common.DbConnection c;
+
+        public System.Data.Common.DbTransaction tx;
+
+        public RalroRen.Web.Database.ConnectionInfo info;
+
+        public System.Threading.CancellationToken token;
+
+        public bool useNamedDraft;
+
+        public LegacyFormLayout draftLayout;
+
+        public RalroRen.Web.Pascal.PascalExecutionContext nativeParent;
+
         internal RalroRen.Web.Pascal.IPascalHost BindOpeningHost(RalroRen.Web.Pascal.PascalExecutionContext state)
         {
             if (atjh.companyCreation is not null)
@@ -117,7 +137,7 @@ public sealed partial class FormService
                 // Program access and table write permission for the child table are checked before
                 // the draft is bound or written, so a refused draft leaves no rows behind.
                 SourceFormProgramAccess.Require(atjh.atia.rap, atjh.atia.rau, atjh.license, atjh.module, atjh.form.Table, atjh.documentDraft.ChildTable);
-                atjh.atia.rao.RequireTableAllowedAsync(atjh.documentDraft.ChildTable, token, write: true).GetAwaiter().GetResult();
+                atjh.atia.rao.RequireTableAllowedAsync(atjh.documentDraft.ChildTable, token, true).GetAwaiter().GetResult();
                 atjh.documentDraft.Bind(state);
                 atjh.documentDraft.MaterializeAsync(c, tx, info, token, null, null, null, null).GetAwaiter().GetResult();
             }
@@ -127,7 +147,7 @@ public sealed partial class FormService
                 {
                     // A new named draft gets a negative key between -int.MaxValue+1 and -1000001,
                     // which cannot collide with positive stored record ids.
-                    atjh.openingFormDraft = atjh.sourceFormDraft ?? SourceFormDraft.Create(draftLayout, -System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000001, int.MaxValue), requested: false);
+                    atjh.openingFormDraft = atjh.sourceFormDraft ?? SourceFormDraft.Create(draftLayout, -System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000001, int.MaxValue), false);
                     // Retaining rows returns a replacement draft, so the result must be reassigned
                     // before it is bound to the state.
                     atjh.openingFormDraft = atjh.atia.RetainOpeningDraftRowsAsync(atjh.openingFormDraft, draftLayout, c, tx, info, atjh.license, token).GetAwaiter().GetResult();
@@ -499,7 +519,7 @@ public sealed partial class FormService
 
             // A separate close event is built from the lease plan so its hooks and arguments come
             // from the form's close lifecycle, not the event being handled.
-            FormLifecycleEvent close = lease.Plan.Event(new FormEventRequest("", new Dictionary<string, string>(), null, null, null, null, null, null, null, null, null, null, null, null, null, silent: false, null, null, "close", null), context);
+            FormLifecycleEvent close = lease.Plan.Event(new FormEventRequest("", new Dictionary<string, string>(), null, null, null, null, null, null, null, null, null, null, null, null, null, Print: false, null, null, "close", null), context);
             if (flow != null)
             {
                 // CloseRunning is set before the hooks run and cleared in finally, so a hook that
@@ -742,7 +762,7 @@ public sealed partial class FormService
         {
             // Handing off always throws; NativeFormHandoff carries the resolved open to the caller
             // instead of returning, and this variant scopes the open to the current record.
-            throw new NativeFormHandoff(run.service.ResolveSourceOpen(run.lease.Plan.Form, run.lease.Scope with { RecordId = run.context.RecordId }, run.context, run.eventPlan, arguments, c, tx, info, run.license, token, null, run.lease.Id, standalone: false, null));
+            throw new NativeFormHandoff(run.service.ResolveSourceOpen(run.lease.Plan.Form, run.lease.Scope with { RecordId = run.context.RecordId }, run.context, run.eventPlan, arguments, c, tx, info, run.license, token, null, run.lease.Id, returnValues: false, null));
         }
 
         internal string PrintFiscalSale(string documentId)
@@ -795,12 +815,12 @@ public sealed partial class FormService
         {
             // Unlike the record variant below, this open keeps the lease scope without a record
             // id; both pass the document output along.
-            throw new NativeFormHandoff(connection.run.service.ResolveSourceOpen(connection.run.lease.Plan.Form, connection.run.lease.Scope, connection.run.context, connection.run.eventPlan, arguments, connection.c, connection.tx, connection.info, connection.run.license, connection.token, null, connection.run.lease.Id, standalone: false, documentOutput));
+            throw new NativeFormHandoff(connection.run.service.ResolveSourceOpen(connection.run.lease.Plan.Form, connection.run.lease.Scope, connection.run.context, connection.run.eventPlan, arguments, connection.c, connection.tx, connection.info, connection.run.license, connection.token, null, connection.run.lease.Id, returnValues: false, documentOutput));
         }
 
         internal void HandOffRecordOpen(System.Collections.Generic.IReadOnlyList<object> arguments)
         {
-            throw new NativeFormHandoff(connection.run.service.ResolveSourceOpen(connection.run.lease.Plan.Form, connection.run.lease.Scope with { RecordId = connection.run.context.RecordId }, connection.run.context, connection.run.eventPlan, arguments, connection.c, connection.tx, connection.info, connection.run.license, connection.token, null, connection.run.lease.Id, standalone: false, documentOutput));
+            throw new NativeFormHandoff(connection.run.service.ResolveSourceOpen(connection.run.lease.Plan.Form, connection.run.lease.Scope with { RecordId = connection.run.context.RecordId }, connection.run.context, connection.run.eventPlan, arguments, connection.c, connection.tx, connection.info, connection.run.license, connection.token, null, connection.run.lease.Id, returnValues: false, documentOutput));
         }
     }
 

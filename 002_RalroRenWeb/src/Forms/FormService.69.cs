@@ -26,13 +26,13 @@ public sealed partial class FormService
         /// </summary>
         internal async Task RunPreparedEventAsync()
         {
-            var run = atlw.atlt;
-            var form = run.atlm;
-            FormService service = form.atkk;
+            var run = output.connection;
+            var form = run.run;
+            FormService service = form.service;
             // This is created up front because the name-swap branch and the XML save event at the
             // end both refer to it.
-            var saveEvent = new cjm();
-            saveEvent.atlp = this;
+            var saveEvent = new SqlActionMatch();
+            saveEvent.parent = this;
 
             if (form.eventPlan.NativeHandler == RestoreFinalCorrectionHandler)
             {
@@ -78,12 +78,12 @@ public sealed partial class FormService
 
             if (form.eventPlan.SwapReservationName)
             {
-                var swap = new cjn();
-                swap.atlr = saveEvent;
+                var swap = new ContactNameSwap();
+                swap.action = saveEvent;
                 // Missing name fields are treated as empty strings so the swap never sees null.
                 swap.first = form.context.Values.GetValueOrDefault("a_imie") ?? "";
                 swap.last = form.context.Values.GetValueOrDefault("a_nazwisko") ?? "";
-                FormLifecyclePlan.ApplyBulk(form.context, swap.atls);
+                FormLifecyclePlan.ApplyBulk(form.context, swap.SwapNames);
                 form.runs.Add(new HookRun("zamienImiezNazwiskiem", "native", ""));
                 return;
             }
@@ -350,7 +350,7 @@ public sealed partial class FormService
                             if (form.advanceDraftExists) continue;
                             // The flag passed here reports whether any drafts were already
                             // materialized earlier in this run.
-                            var prepared = InvoiceAdvanceDraft.Prepare(form.context, atlw.materializedDraftIds.Count != 0,
+                            var prepared = InvoiceAdvanceDraft.Prepare(form.context, output.materializedDraftIds.Count != 0,
                                 question => form.confirmation?.AnswerInput(question) ?? throw new NativeFormConfirmation(question));
                             // A declined or empty preparation puts id_dl back to its previous
                             // value, and no draft is created.
@@ -369,7 +369,7 @@ public sealed partial class FormService
                             // another draft, and this fails with 409.
                             if (form.selectedDraftRows.Count != 1 || form.selectedDraftRows[0].GetValueOrDefault("id") != created.ToString(CultureInfo.InvariantCulture))
                                 throw new ApiException(409, "invoice_draft_scope", "Relacja szkicu zaliczki jest zajęta.");
-                            ((InvoiceFormPascalHost)(object)form.context.Host).Invoke("RefreshAllTables");
+                            ((InvoiceFormPascalHost)(object)form.context.Host).Invoke("RefreshAllTables", []);
                             continue;
                         }
                         // For native invoices whose stored id_dl is "6", a correction hook
@@ -411,7 +411,7 @@ public sealed partial class FormService
             if (form.lease.Plan.NativeHost)
             {
                 saveEvent.xmlAction = form.lease.Plan.XmlAction(form.request);
-                if (saveEvent.xmlAction is not null && form.lease.Plan.XmlSaveEvents.Events.Any(saveEvent.atlq))
+                if (saveEvent.xmlAction is not null && form.lease.Plan.XmlSaveEvents.Events.Any(saveEvent.MatchesAction))
                     form.lease.Plan.RunXmlEvent(saveEvent.xmlAction, form.context, NativeDatabase(form.context), form.runs);
             }
         }

@@ -7,9 +7,9 @@ using RalroRen.Web.Pascal;
 namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
-    private sealed partial class cjs
+    private sealed partial class SourceHostCallbacks
     {
-        internal ValueTask<object?> atmp(
+        internal ValueTask<object?> DispatchHostAsync(
             PascalExecutionContext state,
             InvoiceFormPascalHost host,
             string name,
@@ -24,13 +24,13 @@ public sealed partial class FormService
             {
                 // Attachment editing is refused on read-only forms before any other check, so the
                 // read-only failure wins over the save-context and unsaved-record errors.
-                if (atmc.atlw.atlt.atlm.readOnly)
+                if (owner.output.connection.run.readOnly)
                 {
                     throw ReadOnlyFormFailure();
                 }
                 // While a source save hook is running the call cannot pause for user input, so the
                 // script must be continued outside the save.
-                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                if (owner.output.connection.run.sourceSaveActive)
                 {
                     throw SaveInputContinuationRequired(state.ActiveHostCallSite);
                 }
@@ -49,23 +49,23 @@ public sealed partial class FormService
                 // any pause for an answer.
                 if (saving)
                 {
-                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                    owner.output.connection.run.flow.Save.BeforeWait();
                 }
                 // The contractor token is taken from host buffer 701 and stored on the editor
                 // together with the parsed arguments.
                 var editor = SourceAttachmentEditor.Read(
                     arguments,
-                    atmc.atlw.atlt.atlm.lease.Plan.Form.Table) with
+                    owner.output.connection.run.lease.Plan.Form.Table) with
                 {
                     ContractorToken = Convert.ToString(
                         host.Invoke(
                             "GetBuffer",
-                            701m),
+                            [701m]),
                         CultureInfo.InvariantCulture)
                 };
                 // A missing call site is rejected, because the question has to say where the
                 // script resumes.
-                return atmc.atlw.atlt.atlm.flow.WaitQuestion(
+                return owner.output.connection.run.flow.WaitQuestion(
                 editor.Question(state.ActiveHostCallSite ?? throw new ApiException(422, "attachment_editor_context", "Brakuje miejsca źródłowego wywołania załącznika.")));
             }
             if (name.Equals(
@@ -74,14 +74,14 @@ public sealed partial class FormService
             {
                 // A contract-order form saved with no arguments, not disabled and unchanged since
                 // it was stored returns its existing record id instead of saving again.
-                if (!atmc.atlw.atlt.atlm.readOnly
-                    && atmc.atlw.atlt.atlm.eventPlan.ContractOrder
+                if (!owner.output.connection.run.readOnly
+                    && owner.output.connection.run.eventPlan.ContractOrder
                     && arguments.Count == 0
                     && state.HostValues.GetValueOrDefault(
                            "field:$form:Enabled")
                        != "false"
                     && SourceContractOrder.SavedUnchanged(
-                        atmc.atlw.atlt.atlm.lease.Plan.Form,
+                        owner.output.connection.run.lease.Plan.Form,
                         state))
                 {
                     // RecordId is parsed with the invariant culture, so it must be a plain integer
@@ -91,34 +91,34 @@ public sealed partial class FormService
                             state.RecordId,
                             CultureInfo.InvariantCulture));
                 }
-                return atmn(arguments);
+                return RunSourceSave(arguments);
             }
             if (name.Equals(
                     "InsertNewPage",
                     StringComparison.OrdinalIgnoreCase))
             {
                 // Inserting a page is refused on read-only forms, like adding attachments.
-                if (atmc.atlw.atlt.atlm.readOnly)
+                if (owner.output.connection.run.readOnly)
                 {
                     throw ReadOnlyFormFailure();
                 }
-                return atmc.atlw.atlt.atlm.atkk.InsertLegacyCreatorPage(
-                    atmc.atlw.atlt.atlm.flow,
+                return owner.output.connection.run.service.InsertLegacyCreatorPage(
+                    owner.output.connection.run.flow,
                     state,
-                    atmc.atlw.atlt.atlm.lease.Plan,
-                    atmc.atlw.atlt.atlm.eventPlan,
+                    owner.output.connection.run.lease.Plan,
+                    owner.output.connection.run.eventPlan,
                     arguments);
             }
 
             // Rate import is handled here only when a reference source is configured; otherwise
             // the name falls through to the other handlers.
-            if (atmc.atlw.atlt.atlm.atkk.rba is not null
+            if (owner.output.connection.run.service.rba is not null
                 && name.Equals(
                     "ImportujKursy",
                     StringComparison.OrdinalIgnoreCase))
             {
                 // Import inside a synchronous save hook is rejected instead of waiting.
-                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                if (owner.output.connection.run.sourceSaveActive)
                 {
                     throw new ApiException(
                         422,
@@ -134,17 +134,17 @@ public sealed partial class FormService
                 }
                 // Settings are asked of the database before the save flow is notified and the
                 // import scope is stored.
-                host.Database.SettingsQuestion();
+                host.Database.SettingsQuestion(arguments);
                 if (saving)
                 {
-                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                    owner.output.connection.run.flow.Save.BeforeWait();
                 }
                 // The scope is stored on the session before waiting, so the reference import that
                 // resumes the script can read it.
-                atmc.atlw.atlt.atlm.referenceScope =
-                    atmc.atlw.atlt.atlm.atkk.rao.ReferenceImportScope(
-                        atmc.atlw.atlt.info);
-                return atmc.atlw.atlt.atlm.flow.WaitReference();
+                owner.output.connection.run.referenceScope =
+                    owner.output.connection.run.service.rao.ReferenceImportScope(
+                        owner.output.connection.info);
+                return owner.output.connection.run.flow.WaitReference();
             }
             // An async host gets the next chance to handle any name not matched above; its result
             // is returned unchanged.
@@ -165,43 +165,43 @@ public sealed partial class FormService
                 && hostCallSite is not null
                 && (saving
                     || NativeFormHandoff.IsValuesFunction(name)
-                    || !atmc.atlw.atlt.atlm.eventPlan.Scripts.Any(
-                        script => atmc.atlw.atlt.atlm.eventPlan.Hooks.Count == 1
+                    || !owner.output.connection.run.eventPlan.Scripts.Any(
+                        script => owner.output.connection.run.eventPlan.Hooks.Count == 1
                             && script.Script.IsTerminalHostStatement(
                                 hostCallSite,
-                                atmc.atlw.atlt.atlm.eventPlan.Hooks[0]))))
+                                owner.output.connection.run.eventPlan.Hooks[0]))))
             {
                 // Opening a linked form waits for the user, which a running save hook cannot do.
-                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                if (owner.output.connection.run.sourceSaveActive)
                 {
                     throw SaveInputContinuationRequired(hostCallSite);
                 }
                 if (saving)
                 {
-                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                    owner.output.connection.run.flow.Save.BeforeWait();
                 }
                 // The scope is copied with the current record id so the opened form links to this
                 // record, and open calls without a parent have their arguments rewritten first.
-                return atmc.atlw.atlt.atlm.flow.Wait(atmc.atlw.atlt.atlm.atkk.ResolveSourceOpen(
-                    atmc.atlw.atlt.atlm.lease.Plan.Form,
-                    atmc.atlw.atlt.atlm.lease.Scope with
+                return owner.output.connection.run.flow.Wait(owner.output.connection.run.service.ResolveSourceOpen(
+                    owner.output.connection.run.lease.Plan.Form,
+                    owner.output.connection.run.lease.Scope with
                     {
                         RecordId = state.RecordId
                     },
                     state,
-                    atmc.atlw.atlt.atlm.eventPlan,
+                    owner.output.connection.run.eventPlan,
                     SourceFormOpenArguments.IsNoParent(name)
                         ? SourceFormOpenArguments.NoParent(arguments)
                         : arguments,
-                    atmc.atlw.atlt.c,
-                    atmc.atlw.atlt.tx,
-                    atmc.atlw.atlt.info,
-                    atmc.atlw.atlt.atlm.license,
-                    atmc.atlw.atlt.token,
-                    atmc.atlw.atlt.atlm.flow.Token,
-                    atmc.atlw.atlt.atlm.lease.Id,
+                    owner.output.connection.c,
+                    owner.output.connection.tx,
+                    owner.output.connection.info,
+                    owner.output.connection.run.license,
+                    owner.output.connection.token,
+                    owner.output.connection.run.flow.Token,
+                    owner.output.connection.run.lease.Id,
                     NativeFormHandoff.IsValuesFunction(name),
-                    atmc.atlw.documentOutput));
+                    owner.output.documentOutput));
             }
 
             // Other names run on the synchronous host; confirmations and selections it throws are
@@ -213,25 +213,25 @@ public sealed partial class FormService
                     state.Host.Invoke(name, arguments));
             }
             catch (NativeFormConfirmation confirmation)
-                when (atmc.atlw.atlt.atlm.flow.HasCommittedSegment
+                when (owner.output.connection.run.flow.HasCommittedSegment
                     || confirmation.Question.InputType == "settings")
             {
-                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                if (owner.output.connection.run.sourceSaveActive)
                 {
                     throw SaveInputContinuationRequired(confirmation.Question.Site);
                 }
                 if (saving)
                 {
-                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                    owner.output.connection.run.flow.Save.BeforeWait();
                 }
-                return atmc.atlw.atlt.atlm.flow.WaitQuestion(
+                return owner.output.connection.run.flow.WaitQuestion(
                     confirmation.Question);
             }
             catch (NativeFormSelection confirmation)
-                when (atmc.atlw.atlt.atlm.flow.HasCommittedSegment
-                    || atmc.atlw.atlt.atlm.flow.NamedDraftOnly)
+                when (owner.output.connection.run.flow.HasCommittedSegment
+                    || owner.output.connection.run.flow.NamedDraftOnly)
             {
-                if (atmc.atlw.atlt.atlm.sourceSaveActive)
+                if (owner.output.connection.run.sourceSaveActive)
                 {
                     // This site is the caller's call site, while the confirmation branch above
                     // uses the site carried by the question.
@@ -239,9 +239,9 @@ public sealed partial class FormService
                 }
                 if (saving)
                 {
-                    atmc.atlw.atlt.atlm.flow.Save.BeforeWait();
+                    owner.output.connection.run.flow.Save.BeforeWait();
                 }
-                return atmc.atlw.atlt.atlm.flow.WaitSelection(
+                return owner.output.connection.run.flow.WaitSelection(
                     confirmation.Selection);
             }
         }
@@ -252,8 +252,8 @@ public sealed partial class FormService
         internal ValueTask<object?> atmq(
             string name,
             IReadOnlyList<object?> args) =>
-            atmp(
-                atmc.atlw.atlt.atlm.context,
+            DispatchHostAsync(
+                owner.output.connection.run.context,
                 invoiceHost,
                 name,
                 args,
@@ -262,8 +262,8 @@ public sealed partial class FormService
         internal ValueTask<object?> atmr(
             string name,
             IReadOnlyList<object?> args) =>
-            atmp(
-                atmc.atlw.atlt.atlm.context,
+            DispatchHostAsync(
+                owner.output.connection.run.context,
                 invoiceHost,
                 name,
                 args,
@@ -273,23 +273,23 @@ public sealed partial class FormService
     {
         public PascalHostCallSite site;
         
-        public cjs atms;
+        public SourceHostCallbacks atms;
 
         /// <summary>
         /// True only when the plan has exactly one hook and the site is the terminal host statement
         /// of that hook in this script.
         /// </summary>
         internal bool atmt(FormPreparedScript script) =>
-            atms.atmc.atlw.atlt.atlm.eventPlan.Hooks.Count == 1
+            atms.owner.output.connection.run.eventPlan.Hooks.Count == 1
                     && script.Script.IsTerminalHostStatement(
                         site,
-                        atms.atmc.atlw.atlt.atlm.eventPlan.Hooks[0]);
+                        atms.owner.output.connection.run.eventPlan.Hooks[0]);
     }
     private sealed class cju
     {
         public PascalExecutionContext state;
         
-        public cjs atmu;
+        public SourceHostCallbacks atmu;
 
         /// <summary>
         /// Save-path entry: uses the given context, casts its host to InvoiceFormPascalHost and
@@ -298,7 +298,7 @@ public sealed partial class FormService
         internal ValueTask<object?> atmv(
             string name,
             IReadOnlyList<object?> args) =>
-            atmu.atmp(
+            atmu.DispatchHostAsync(
                 state,
                 (InvoiceFormPascalHost)state.Host,
                 name,
@@ -309,13 +309,13 @@ public sealed partial class FormService
     {
         public PascalHostCallSite site;
         
-        public cjs atmw;
+        public SourceHostCallbacks atmw;
 
         internal bool atmx(FormPreparedScript script) =>
-            atmw.atmc.atlw.atlt.atlm.eventPlan.Hooks.Count == 1
+            atmw.owner.output.connection.run.eventPlan.Hooks.Count == 1
                     && script.Script.IsTerminalHostStatement(
                         site,
-                        atmw.atmc.atlw.atlt.atlm.eventPlan.Hooks[0]);
+                        atmw.owner.output.connection.run.eventPlan.Hooks[0]);
     }
     private sealed partial class cjx
     {

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using RalroRen.Web.Database;
+using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 using Microsoft.AspNetCore.Http;
@@ -17,6 +18,85 @@ public sealed partial class FormService
 {
     private sealed partial class cmd
     {
+        public FormService attk;
+
+        public string module, key, id, hookBase, beforeHook, afterHook;
+
+        public string? pickerToken, version;
+
+        public FormFieldPickerRequest request;
+
+        public FormSessionScope scope;
+
+        public FormSessions.Lease lease;
+
+        public FormSessions.Lease? parentLease;
+
+        public LicenseStatus? license;
+
+        public LegacyFormLayout layout;
+
+        public SourceFieldPicker.Definition picker;
+
+        public SourceListLoader? loader;
+
+        public PascalExecutionContext context;
+
+        public bool initial, hasBefore, hasAfter;
+
+        public IReadOnlyList<FormPreparedScript> beforeScripts, afterScripts;
+
+        public List<HookRun> runs;
+
+        public FieldPickerState? active, nextPicker;
+
+        public FormFieldPickerResult? result;
+
+        public SourceRuntimeBuffers? originalBuffers, stagedBuffers;
+
+        // The tab states the last check worked out; the pager's pages read their availability here.
+        public FormFieldPickerTab[]? tabs;
+
+        /// <summary>
+        /// One state per picker tab: a tab is supported when it compiles and both the tab and its
+        /// query source are available; a tab that fails to compile carries the error as its
+        /// diagnostic.
+        /// </summary>
+        internal FormFieldPickerTab[] adh(NavigationPermissionContext permissions)
+        {
+            return tabs = picker.Tabs.Select((tab, index) =>
+            {
+                string caption = (string?)tab.Attribute("caption") ?? "Lista";
+                try
+                {
+                    SourceFieldPicker.Query query = SourceFieldPicker.Compile(tab);
+                    bool available = SourceFieldPicker.Available(tab, license, permissions) &&
+                        SourceFieldPicker.Available(query.Source, license, permissions with { CurrentTable = query.Table });
+                    return new FormFieldPickerTab(index, caption, available, available ? null : "Zakładka niedostępna według warunków XML.");
+                }
+                catch (ApiException error)
+                {
+                    return new FormFieldPickerTab(index, caption, false, error.Message);
+                }
+            }).ToArray();
+        }
+
+        internal SourcePickerPager.Page PageFor(int index)
+        {
+            var tab = picker.Tabs[index];
+            return new SourcePickerPager.Page((string?)tab.Attribute("name") ?? "tab" + index,
+                (string?)tab.Attribute("caption") ?? "Lista", () => tabs?[index].Supported ?? false);
+        }
+
+        /// <summary>The form state after the picker's scripts ran, as an event result.</summary>
+        internal FormEventResult attp()
+        {
+            return new FormEventResult(lease.Id, context.Values.Where(
+                pair => !string.Equals(pair.Key, "id", StringComparison.OrdinalIgnoreCase)).ToDictionary(
+                pair => pair.Key, pair => pair.Value), context.Messages.ToArray(), runs,
+                lease.Plan.Buttons(context)) { Version = version, HostEffects = FormHostEffects.Project(context, true) };
+        }
+
         internal async Task<bool> ifa(DbConnection c, DbTransaction tx, DatabaseInfo info, CancellationToken token)
         {
             await attk.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
@@ -160,14 +240,14 @@ public sealed partial class FormService
                 };
                 return true;
             }
-            var projected = query.Columns.Where(c => SourceFieldPicker.Permits(c.View, permissions)).ToArray();
+            var projected = query.Columns.Where(c => SourceFieldPicker.Available(c.Source, license, permissions)).ToArray();
             var rowKeyIndex = loader?.KeyIndex(query, projected);
             var identity = SourceQueryIdentity.Qualify(query.ImportIdField, query.Table);
             // Every column must be either projected or denied by permission. Since projected is a
             // filter of exactly this predicate, any permitted column left over would mean the
             // filter and the check disagree.
             if (query.Columns.Except(projected).Any(c =>
-                SourceFieldPicker.Permits(c.View, permissions)))
+                SourceFieldPicker.Available(c.Source, license, permissions)))
                 throw SourceFieldPicker.Unavailable();
             if (projected.Length == 0) throw SourceFieldPicker.Unsupported();
             var rows = await ReadFieldPickerRowsAsync(attk.rao, attk.rap, c, tx, info,
@@ -223,14 +303,14 @@ public sealed partial class FormService
                             $"Wartość ze słownika przekracza limit {limit} znaków w polu „{field.Caption}”.")
                         { IsValidation = true };
             }
-            foreach (var pair in imported) context.Host.Invoke("SetValue", pair.Key, pair.Value);
+            foreach (var pair in imported) context.Host.Invoke("SetValue", [pair.Key, pair.Value]);
             // Source defaults apply only to plain pickers. A loader passes an empty default
             // expression, so no relation defaults are derived from it.
             var defaults = SourceContextRelation.Defaults(loader == null ?
                 (string?)query.Source.Attribute("default") ?? "" : "", id, new Dictionary<string, string?>(context.Values));
             foreach (var pair in defaults)
                 if (pair.Key != "id" && lease.Plan.Form.Fields.Any(f => f.Name == pair.Key))
-                    context.Host.Invoke("SetValue", pair.Key, pair.Value);
+                    context.Host.Invoke("SetValue", [pair.Key, pair.Value]);
             // Change events fire once per distinct imported or defaulted field, in import order
             // then default order. Hidden or read-only fields are skipped, matching what a user
             // could have edited by hand.

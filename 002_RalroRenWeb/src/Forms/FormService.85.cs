@@ -6,14 +6,53 @@ using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Mail;
 using RalroRen.Web.Navigation;
+using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 
 namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class CampaignCallScope
+    private sealed partial class CampaignCall
     {
+        public FormService owner;
+
+        public string module, key, id, scenarioId;
+
+        public CallCenterCampaignRequest request;
+
+        public LicenseStatus? license;
+
+        public FormSessionScope scope;
+
+        public FormSessions.Lease lease;
+
+        public XmlForm form;
+
+        public bool finish, switchClient, write;
+
+        public CampaignConversation? currentState, nextState;
+
+        public CampaignInvoiceOpening? invoice;
+
+        public IReadOnlyDictionary<string, string>? documentDefaults;
+
+        public string? historyContact;
+
+        public PascalExecutionContext? preparedContext;
+
+        /// <summary>
+        /// A copy of the form context carrying the given conversation state, or none when the
+        /// state is null; the lease commits it as the call's next state.
+        /// </summary>
+        internal PascalExecutionContext PrepareContext(CampaignConversation? state)
+        {
+            var context = FormSessions.Clone(lease.Context);
+            if (state is null) context.HostValues.Remove(SourceCallCenterEditor.CampaignConversation);
+            else context.HostValues[SourceCallCenterEditor.CampaignConversation] = JsonSerializer.Serialize(state);
+            return context;
+        }
+
         internal async Task<CallCenterCampaignResult> RunAsync(
             DbConnection connection,
             DbTransaction? transaction,
@@ -22,9 +61,9 @@ public sealed partial class FormService
         {
             var db = info.Database;
             string Db(string table) => $"`{db}`.`{table}`";
-            await service.campaignService.RequireFormScopeAsync(connection, transaction, info, module, key, id, scope, token);
-            await service.RequireSourceViewContextAsync(lease.Context, form, connection, transaction, info, token, write);
-            var liveTable = service.formConfigs.ReadFormConfig(form).Descendants("tables").Elements("table")
+            await owner.rao.RequireFormScopeAsync(connection, transaction, info, module, key, id, scope, token);
+            await owner.RequireSourceViewContextAsync(lease.Context, form, connection, transaction, info, token, write);
+            var liveTable = owner.ran.ReadFormConfig(form).Descendants("tables").Elements("table")
                 .SingleOrDefault(table =>
                     (string?)table.Attribute("name") == form.Table &&
                     ((string?)table.Attribute("idname") ?? "default") == form.Variant);
@@ -36,7 +75,7 @@ public sealed partial class FormService
                     "Definicja kampanii zmieniła się. Otwórz formularz ponownie.");
             if (license is not null)
             {
-                var page = await service.campaignService.GetNavigationPermissionContextAsync(
+                var page = await owner.rao.GetNavigationPermissionContextAsync(
                     connection, transaction, info, token,
                     LegacyFormLayoutService.RequiredConditions(lease.Plan.Layout), form.Table, null);
                 SourceXmlButtons.RequireAvailable("button_glowna2", null,
@@ -50,8 +89,8 @@ public sealed partial class FormService
             };
             foreach (var campaignTable in campaignTables)
             {
-                await service.campaignService.RequireTableAllowedAsync(campaignTable, token, true);
-                service.campaignService.RequireTableReadAccess(campaignTable);
+                await owner.rao.RequireTableAllowedAsync(campaignTable, token, true);
+                owner.rao.RequireTableReadAccess(campaignTable);
             }
             // Writes lock the form table and every campaign table in the same order inside the
             // transaction, so the reads below see rows that cannot change before the state is
@@ -105,7 +144,7 @@ public sealed partial class FormService
                 Db(CampaignContact), clientContact, write, token);
             var clientVersion = Version(client);
             var scenarioVersion = Version(scenario);
-            var steps = await ReadCallCenterSteps(connection, transaction,
+            var steps = await owner.Steps(connection, transaction,
                 Db(CallCenterSteps), scenarioId, write, token);
             var treeVersion = CallCenterTreeVersion(steps);
             if (request.Operation != "start")
@@ -119,19 +158,19 @@ public sealed partial class FormService
             }
             if (request.Operation == "history")
             {
-                return await service.ReadCampaignHistory(connection, transaction, info,
-                    module, opening, clientContact, request, token);
+                return await owner.LoadCampaignHistoryEntry(module, request, connection, transaction, info,
+                    opening, clientContact, token);
             }
             if (request.Operation == "print-history")
             {
                 return new CallCenterCampaignResult(opening, null, null, null, null, null,
                     null, null, null, null, null, null, null, null,
-                    false, null, false, false, false, false, null, await service.PrintCampaignHistory(
-                        connection, transaction, info, form, scope, module, clientContact, request, token));
+                    false, null, false, false, false, false, null, await owner.PrintCampaignHistoryAsync(
+                        module, clientContact, request, connection, transaction, info, form, scope, token));
             }
             if (request.Operation == "prepare-history-delete")
             {
-                var prepared = await service.PrepareCampaignHistoryDeletion(
+                var prepared = await owner.PrepareCampaignHistoryDeletion(
                     connection, transaction, info, module, clientContact, request.HistoryEntry, token);
                 nextState = currentState! with { PendingHistoryDelete = prepared.Item1 };
                 return new CallCenterCampaignResult(opening, null, null, null, null, null,
@@ -148,7 +187,7 @@ public sealed partial class FormService
                     pending.Token != request.HistoryDeleteToken || pending.Expires <= DateTimeOffset.UtcNow)
                     throw CampaignHistoryChanged();
                 if (request.Operation == "delete-history")
-                    await service.DeleteCampaignHistory(
+                    await owner.DeleteCampaignHistory(
                         connection, transaction, info, scope, module, clientContact, pending, token);
                 nextState = currentState! with { PendingHistoryDelete = null };
                 return new CallCenterCampaignResult(opening, null, null, null, null, null,
@@ -156,7 +195,7 @@ public sealed partial class FormService
             }
             if (request.Operation is "add-history" or "edit-history")
             {
-                var prepared = await service.PrepareCampaignHistoryForm(
+                var prepared = await owner.PrepareCampaignHistoryForm(
                     connection, transaction, info, license, module, clientContact,
                     contact, request.HistoryEntry, token);
                 documentDefaults = prepared.Item2;
@@ -167,18 +206,18 @@ public sealed partial class FormService
             }
             if (request.Operation is "products" or "product" or "open-product")
             {
-                return await service.ReadCampaignProducts(connection, transaction, info,
-                    license, opening, request, token);
+                return await owner.LoadCampaignCatalogCoreAsync(license, request, info,
+                    opening, connection, transaction, token);
             }
             if (request.Operation is "customer" or "open-contact")
             {
-                return await service.ReadCampaignCustomer(connection, transaction, info,
+                return await owner.ReadCampaignCustomer(connection, transaction, info,
                     license, opening, clientContact, contact,
                     client.GetValueOrDefault("status"), request, token);
             }
             if (request.Operation is "open-order" or "open-task")
             {
-                var opened = await service.PrepareCampaignContactForm(connection, transaction,
+                var opened = await owner.PrepareCampaignContactForm(connection, transaction,
                     info, license, scope, clientContact, contact, request.Operation, token);
                 documentDefaults = opened.Item2;
                 return new CallCenterCampaignResult(opening, null, null, null, null, null, null,
@@ -188,24 +227,24 @@ public sealed partial class FormService
             {
                 return new CallCenterCampaignResult(opening, null, null, null, null, null,
                     null, null, null, null, null, null, null,
-                    await service.PrepareCampaignMail(connection, transaction, info,
+                    await owner.PrepareCampaignMail(connection, transaction, info,
                         scope, currentState!.Token, clientContact, contact, token));
             }
             if (request.Operation == "operator-profile")
             {
                 return new CallCenterCampaignResult(opening, null, null, null, null, null, null, null, null, null, null, null, null, null, false, null, false, false, false, false, null, null,
-                    await service.ReadCampaignOperator(connection, transaction, info, scope, token));
+                    await owner.ReadCampaignOperator(connection, transaction, info, scope, token));
             }
             if (request.Operation == "invoice")
             {
                 // Invoicing and finishing need a started call that has moved past the
                 // introduction, meaning the trail holds at least the intro frame and one answer.
                 if (currentState!.Trail.Length < 2 || currentState.Started is null) throw CampaignCallChanged();
-                invoice = await service.PrepareCampaignInvoice(connection, transaction, info, license,
+                invoice = await owner.PrepareCampaignInvoice(connection, transaction, info, license,
                     scope, opening, currentState, contact, request.Basket, token);
-                service.RequireSourceViewRevision(lease.Context, form);
+                owner.RequireSourceViewRevision(lease.Context, form);
                 nextState = currentState with { HistoryAnchor = invoice.History };
-                preparedContext = Prepared(nextState);
+                preparedContext = PrepareContext(nextState);
                 FormSessions.ValidateState(preparedContext);
                 return new CallCenterCampaignResult(opening, null, null, null, null, null, null, null, null, null,
                     null, invoice.Command);
@@ -215,13 +254,13 @@ public sealed partial class FormService
                 // Same precondition as invoicing: the intro and at least one answered step, with a
                 // start time set.
                 if (currentState!.Trail.Length < 2 || currentState.Started is null) throw CampaignCallChanged();
-                var job = await service.SaveCampaignConversation(connection, transaction, info, license, scope,
+                var job = await owner.SaveCampaignConversation(connection, transaction, info, license, scope,
                     id, opening, currentState, contact, request.Status!.Value, token);
                 // The source view revision is checked again after the save, so a change made
                 // during the save fails this request instead of storing state for a stale form.
-                service.RequireSourceViewRevision(lease.Context, form);
+                owner.RequireSourceViewRevision(lease.Context, form);
                 nextState = currentState with { History = job, Outcome = request.Status, PendingOpenToken = null };
-                preparedContext = Prepared(nextState);
+                preparedContext = PrepareContext(nextState);
                 FormSessions.ValidateState(preparedContext);
                 return new CallCenterCampaignResult(opening, null, null, null, null, null, job, null, null, null);
             }

@@ -11,7 +11,7 @@ public sealed partial class FormService
 	// The form-open state: LoadCoreAsync fills it and cix.atin (FormService.66.cs) runs the open.
 	private sealed partial class cix(FormService atia, CancellationToken ct)
 	{
-		readonly FormService atia = atia;
+		internal readonly FormService atia = atia;
 		readonly CancellationToken ct = ct;
 		internal string module = "", key = "", id = "";
 		internal string? originPhysicalId, campaignHistoryContact, virtualDialog, modalValuesIdName;
