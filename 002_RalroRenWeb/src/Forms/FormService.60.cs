@@ -22,6 +22,20 @@ public sealed partial class FormService
 {
     private sealed partial class cgu
     {
+        public chj atbt;
+
+        public RalroRen.Web.Navigation.NavigationPascalHost host;
+
+        public RalroRen.Web.Pascal.PascalExecutionContext context;
+
+        public DbConnection c;
+
+        public DbTransaction tx;
+
+        public ConnectionInfo info;
+
+        public CancellationToken token;
+
         /// <summary>
         /// Runs a script host call. The host's async path is tried first. Otherwise the call runs
         /// synchronously and may be retried once after the user answers an input request.
@@ -53,7 +67,7 @@ public sealed partial class FormService
         /// Selected ids are passed as one ';'-joined string followed by an empty second argument.
         /// For example, ids 4 and 9 become "4;9".
         /// </summary>
-        internal Task<string> ExecuteSelectionAsync() => RalroRen.Web.Navigation.SourceListInvocation.ExecuteAsync(atbt.prepared, atbt.action.Handler, context, [String.Join(';', atbt.request.SelectedIds), ""]).AsTask();
+        internal Task<string> ExecuteSelectionAsync() => RalroRen.Web.Navigation.SourceListInvocation.ExecuteAsync(atbt.prepared, atbt.action.Handler, context, [String.Join(';', atbt.outer.request.SelectedIds), ""]).AsTask();
 
     }
 
@@ -101,7 +115,7 @@ public sealed partial class FormService
         /// This blocks on the async check, so it must not run on a context that the awaited work
         /// needs in order to resume.
         /// </summary>
-        internal void RequireChildRow(string id) => outer.atbt.atbl.RequireChildRowAsync(outer.atbt.source, outer.atbt.scope.RecordId, id, parent, outer.c, outer.tx, outer.info, outer.token, SourceNavigationFormIdentity.ParentValue(outer.atbt.lease.Context)).GetAwaiter().GetResult();
+        internal void RequireChildRow(string id) => outer.atbt.outer.service.RequireChildRowAsync(outer.atbt.outer.source, outer.atbt.outer.scope.RecordId, id, parent, outer.c, outer.tx, outer.info, outer.token, SourceNavigationFormIdentity.ParentValue(outer.atbt.outer.lease.Context)).GetAwaiter().GetResult();
     }
 
     private sealed class ChildContextScope
@@ -303,6 +317,8 @@ public sealed partial class FormService
 
         public FormService service;
 
+        internal FormService Service => service;
+
         public FormSessions.Lease lease;
 
         public LegacyFormShowTable source;
@@ -391,6 +407,8 @@ public sealed partial class FormService
         public bool retainFlow;
 
         public FormService.ChildActionScope outer;
+
+        internal FormService.ChildActionScope OpenState => outer;
 
         public Func<NavigationContextAction, bool> matchesAction;
 

@@ -18,7 +18,7 @@ public sealed partial class FormService
         public DbTransaction? Transaction;
         public ConnectionInfo info = null!;
         public CancellationToken token;
-        public ContextResultAsync ContextResult = null!;
+        public chj ContextResult = null!;
         public Action? RequirePrintAction;
 
         internal void RequirePrint()
@@ -56,6 +56,10 @@ public sealed partial class FormService
         public IReadOnlyList<string> nativeSelection = null!;
         public PrintCheck PrintGuard = null!;
 
+        // The argument at index as invariant text; a missing or null argument reads as "".
+        private static string ArgumentText(IReadOnlyList<object> arguments, int index) =>
+            arguments.Count > index ? Convert.ToString(arguments[index], CultureInfo.InvariantCulture) ?? "" : "";
+
         internal void StoreParentBefore(IReadOnlyDictionary<string, string> stored)
         {
             // A case-insensitive copy is taken, so later changes to the caller's map do not leak
@@ -84,14 +88,14 @@ public sealed partial class FormService
             // source table disables "add", or when the form's ok button is hidden or disabled.
             if (childForm is null || childForm.Module != open.scope.Module || !LegacyChildActions.Allows(open.source, "add") || childForm.StandardButtons.Any(button => button.Name == "ok" && (button.Hidden || !button.Enabled)))
                 throw new ApiException(403, "child_duplicate_disabled", "Źródłowa tabela lub formularz wyłącza dodawanie pozycji.");
-            SourceRecordForms.RequireSource(childForm, open.Service.catalog.ReadConfig(childForm.Module));
+            SourceRecordForms.RequireSource(childForm, open.Service._catalog.ReadConfig(childForm.Module));
             await open.Service.database.RequireImageImportAsync(PrintGuard.Connection, PrintGuard.Transaction, PrintGuard.info, childForm, PrintGuard.token);
             return new NavigationRecordCopies(PrintGuard.Connection, PrintGuard.Transaction, PrintGuard.info, childForm, open.request.SelectedIds, policy, () =>
             {
                 // This callback is passed to the copier and checks the table insert limit each
                 // time it runs. Program restrictions take priority, with configuration
                 // restrictions used as the fallback.
-                LegacyTableLimits.RequireInsertAsync(PrintGuard.Connection, PrintGuard.Transaction, PrintGuard.info.Database, table, open.Service.programSelection?.Restrictions ?? LegacyRestrictions.ForConfiguration(open.Service.configuration, license.Product, null), license, PrintGuard.token, true).GetAwaiter().GetResult();
+                LegacyTableLimits.RequireInsertAsync(PrintGuard.Connection, PrintGuard.Transaction, PrintGuard.info.Database, table, open.Service.programSelection?.Restrictions ?? LegacyRestrictions.ForConfiguration(open.Service._configuration, license.Product, null), license, PrintGuard.token, true).GetAwaiter().GetResult();
             }, PrintGuard.token, true);
         }
 
@@ -135,7 +139,7 @@ public sealed partial class FormService
             if (license.ReadOnly || permissions.UserStatus != 0 || !PascalPermissionScope.Check(context, 2, target, "0"))
                 throw new ApiException(403, "menu_schema_access", "Migracja wymaga administratora i prawa zmiany docelowej tabeli.");
             var open = PrintGuard.ContextResult.OpenState;
-            SourceFormProgramAccess.Require(open.Service.configuration, open.Service.programSelection, license, open.scope.Module, new[] { target });
+            SourceFormProgramAccess.Require(open.Service._configuration, open.Service.programSelection, license, open.scope.Module, new[] { target });
             await open.Service.database.RequireTableAllowedAsync(target, PrintGuard.token, true);
         }
 

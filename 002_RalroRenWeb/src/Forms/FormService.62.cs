@@ -11,6 +11,24 @@ public sealed partial class FormService
 {
     private sealed partial class chr
     {
+        public chq atfa;
+
+        public FormSessions.Lease lease;
+
+        public FormSessionScope scope;
+
+        public LegacyFormShowTable source;
+
+        public NavigationContextAction action;
+
+        public ChildTrainingPending? pending;
+
+        public Dictionary<string, Dictionary<string, string>> before;
+
+        public IReadOnlyDictionary<string, string> hashes;
+
+        public string target;
+
         internal async System.Threading.Tasks.Task<NavigationContextResult> atfg(DbConnection c, DbTransaction tx, ConnectionInfo info, System.Threading.CancellationToken token)
         {
             // Licence checks come first, so a read-only or unlicensed session never reaches the
@@ -56,8 +74,8 @@ public sealed partial class FormService
                 }
             }
 
-            PascalExecutionContext context = new PascalExecutionContext(new Dictionary<string, string>(), "0", "dk_u_szkolenia", "List");
-            context.LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId);
+            PascalExecutionContext context = new PascalExecutionContext(new Dictionary<string, string>(), "0", "dk_u_szkolenia", "List")
+                { LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId) };
             context.HostValues["list:developer"] = (licenseStatus.Developer ? "true" : "false");
             NavigationTrainingDialog dialog = new NavigationTrainingDialog(context, atfa.request.SelectedIds, action.Handler);
             target = dialog.Target;
@@ -134,6 +152,19 @@ public sealed partial class FormService
 
             return new NavigationContextResult(true, host.Refresh, context.Messages.ToArray());
         }
+    }
+
+    // The training participants' action as chr runs it: the service, the module, the request and
+    // the training the participants belong to.
+    private sealed class chq
+    {
+        public FormService atev;
+
+        public string module;
+
+        public ChildContextRequest request;
+
+        public string parentId;
     }
 
     private sealed class chs

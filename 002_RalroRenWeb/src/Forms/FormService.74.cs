@@ -16,10 +16,10 @@ public sealed partial class FormService
     private async Task<object> DataTemplate(DbConnection c, DbTransaction? tx, ConnectionInfo info, string module, string key, string id, string operation, FormRequest request, FormSessions.Lease lease, RalroRen.Web.Licensing.LicenseStatus? license, CancellationToken token)
     {
         RequireDataTemplateDeveloperAccess();
-        var scope = await _navigation.RequireFormScopeAsync(c,tx,info,module,key,id,lease.Scope,token);
+        var scope = await _database.RequireFormScopeAsync(c,tx,info,module,key,id,lease.Scope,token);
         var canWrite=WriteAllowed(info);
         if(canWrite) {
-            var permission = await _navigation.GetNavigationPermissionContextAsync(c,tx,info,token);
+            var permission = await _database.GetNavigationPermissionContextAsync(c,tx,info,token);
             canWrite = permission.UserStatus == 0;
         }
         // Listing stays open to read-only users so they can still see and apply nothing; every
@@ -31,10 +31,10 @@ public sealed partial class FormService
         var layout=lease.Plan.Layout;
         // The layout is re-resolved against the session's current field values, so a field hidden
         // by a layout condition right now is excluded from the template fields too.
-        if(license!=null && _layoutRules!=null) {
+        if(license!=null && _licenses!=null) {
             var catalog=new LegacyFormLayoutCatalog(_forms);
-            var layoutService=new LegacyFormLayoutService(catalog,_navigation,_layoutRules);
-            var enriched=await _navigation.GetNavigationPermissionContextAsync(c,tx,info,token,LegacyFormLayoutService.RequiredConditions(layout),form.Table);
+            var layoutService=new LegacyFormLayoutService(catalog,_database,_licenses);
+            var enriched=await _database.GetNavigationPermissionContextAsync(c,tx,info,token,LegacyFormLayoutService.RequiredConditions(layout),form.Table);
             enriched=enriched with {FieldValues=context.Values};
             layout=layoutService.Resolve(layout,license,enriched);
         }

@@ -20,18 +20,18 @@ public sealed partial class FormService
         string module,
         string key,
         string id,
-        FormScopeKind scope,
+        FormSessionScope scope,
         string sourceIdentity,
         Func<string, bool> hasVisibilityOverride,
         ConnectionInfo info,
         CancellationToken ct,
-        RelatedFormBinding? parentLease = null)
+        FormSessions.Lease? parentLease = null)
     {
         var form = lease.Plan.Form;
         // Access is checked in order: program, form scope, source view, then the related parent,
         // all before the record is read.
         RequireProgramAccess(form, license);
-        await recordAccess.RequireFormScopeAsync(
+        await rao.RequireFormScopeAsync(
             connection, transaction, info, module, key,
             id, scope, ct);
         await RequireSourceViewContextAsync(
@@ -54,7 +54,7 @@ public sealed partial class FormService
         // parent's record under this relation before it is read.
         if (related is not null && related.EditTarget is null)
         {
-            var relatedLayout = new LegacyFormLayoutCatalog(config)
+            var relatedLayout = new LegacyFormLayoutCatalog(ran)
                 .Get(related.Scope.Module, related.Scope.FormKey);
             var show = relatedLayout.ShowTables.SingleOrDefault(
                 table => table.SourceIdentity == related.SourceIdentity)
@@ -86,11 +86,11 @@ public sealed partial class FormService
         // the two cases apart.
         if (row is null) throw SourceDirectoryPreview.Unavailable();
         var layout = LegacyFormLayoutCatalog.Parse(
-            config.ReadFormConfig(form),
+            ran.ReadFormConfig(form),
             module,
             form.Table,
             form.Variant);
-        var permission = await recordAccess.GetNavigationPermissionContextAsync(
+        var permission = await rao.GetNavigationPermissionContextAsync(
                 connection, transaction, info, ct,
                 LegacyFormLayoutService.RequiredConditions(layout),
                 form.Table)

@@ -277,9 +277,9 @@ public sealed partial class FormService
             // ambiguous. Both cases fail with 404.
             if (rows.Count != 1) throw new ApiException(404, "field_picker_row", "Wybrany rekord nie jest już dostępny na tej liście.");
             var selectedImport = loader == null
-                ? SourceFieldPicker.Import(query, projected, rows[0].Values, lease.Plan.Form, context.Values)
+                ? SourceFieldPicker.Import(query, projected, rows[0].Item2, lease.Plan.Form, context.Values)
                 : new Dictionary<string, string?>
-                { [loader.Field] = rows[0].Values[rowKeyIndex!.Value] ?? "" };
+                { [loader.Field] = rows[0].Item2[rowKeyIndex!.Value] ?? "" };
             var imported = selectedImport;
             if (loader != null && !SourceListRow.ValidPhysical(imported[loader.Field]))
                 throw SourceListLoader.Unavailable();

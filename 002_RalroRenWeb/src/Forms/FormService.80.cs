@@ -9,7 +9,7 @@ using RalroRen.Web.Licensing;
 namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
-    public async Task<FormFieldPickerResult> ReadFormFieldPickerAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, string module, string key, string id, string table, string fieldName, string formTable, FormFieldPickerRequest request, LegacyFormLayout? layout, LicenseStatus license, CancellationToken token)
+    public async Task<FormFieldPickerResult> ReadFormFieldPickerAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, string module, string key, string id, XElement table, string fieldName, string formTable, BranchFieldPickerRequest request, LegacyFormLayout? layout, LicenseStatus license, CancellationToken token)
     {
         BranchFormRead parent = await RequireBranchFormAsync(connection, transaction, info, module, key, id,
             request.Origin, layout, license, token);
@@ -21,7 +21,7 @@ public sealed partial class FormService
         SourceFieldPicker.Definition picker = request.Button == null
             ? !parent.Form.Fields.Any(field => field.Name == fieldName && field.Visible && SourcePrivateFields.Expose(parent.Form, field.Name))
                 ? throw SourceFieldPicker.Unavailable()
-                : SourceFieldPicker.Read(table, parent.Layout, fieldName, runtime.ReadConfig)
+                : SourceFieldPicker.Read(table, parent.Layout, fieldName, ran.ReadConfig)
             : action != null
                 ? SourceFieldPicker.ReadButton(table, parent.Layout, request.Button)
                 : throw SourceFieldPicker.Unavailable();
@@ -29,7 +29,7 @@ public sealed partial class FormService
         // so an out-of-range tab fails as unavailable instead of throwing when it is indexed
         // below.
         if (request.Tab >= picker.Tabs.Count) throw SourceFieldPicker.Unavailable();
-        if (picker.Loader != null) SourceFormProgramAccess.Require(programs, handlers, license, picker.Loader.Module, [picker.Loader.Table]);
+        if (picker.Loader != null) SourceFormProgramAccess.Require(rap, rau, license, picker.Loader.Module, [picker.Loader.Table]);
         // Conditions from the picker, from every element of every tab and from the loader are
         // gathered and deduplicated, so the permission context is built once for all of them.
         NavigationCondition[] conditions = SourceFieldPicker.Conditions(picker.Object)
@@ -37,7 +37,7 @@ public sealed partial class FormService
             .Concat(picker.Loader?.Conditions ?? [])
             .Distinct()
             .ToArray();
-        NavigationPermissionContext permissions = await navigation.GetNavigationPermissionContextAsync(connection,
+        NavigationPermissionContext permissions = await rao.GetNavigationPermissionContextAsync(connection,
             transaction, info, token, conditions, formTable) with { FieldValues = parent.Values };
         // The loader is checked separately from the picker itself: a hidden module, a rejected
         // condition on the loader's own table or an unavailable option source each make the picker
@@ -67,8 +67,8 @@ public sealed partial class FormService
 
         // A branch column filter applies only when the table restricts the current branch and
         // really has a branch column.
-        bool restrictedBranch = navigation.RestrictsCurrentBranch(transaction, selectedTable);
-        bool scopedBranch = restrictedBranch && await navigation.HasBranchColumnAsync(connection, transaction,
+        bool restrictedBranch = rao.RestrictsCurrentBranch(transaction, selectedTable);
+        bool scopedBranch = restrictedBranch && await rao.HasBranchColumnAsync(connection, transaction,
             info, selectedTable, token);
         SourceFieldPicker.Query query = SourceFieldPicker.CompileBranchPreview(selectedTabElement, restrictedBranch,
             scopedBranch);
@@ -76,8 +76,8 @@ public sealed partial class FormService
         // whether the table is a primary table of the query.
         foreach (string accessedTable in query.Tables)
         {
-            navigation.RequireTableReadAccess(accessedTable);
-            await navigation.RequireTableAllowedAsync(accessedTable, token, query.ReadQuery.PrimaryTables.Contains(accessedTable));
+            rao.RequireTableReadAccess(accessedTable);
+            await rao.RequireTableAllowedAsync(accessedTable, token, query.ReadQuery.PrimaryTables.Contains(accessedTable));
         }
         // A column is kept only when its source is licensed and permitted for the selected table,
         // and its editor is not one of md5, image, b64image or attachment.
@@ -127,13 +127,13 @@ public sealed partial class FormService
         // to the default tab's fingerprint.
         if (request.Tab != 0) selectedTab = SelectionTarget(native with { TargetFingerprint = selectedTab.Fingerprint }, license, request.Tab, false);
         using var predicateDiagnostics = XmlDiagnosticContext.Bind(selectedTab.PredicateSource);
-        navigation.RequireTableReadAccess(selectedTab.Table);
-        await navigation.RequireTableAllowedAsync(selectedTab.Table, token, true);
+        rao.RequireTableReadAccess(selectedTab.Table);
+        await rao.RequireTableAllowedAsync(selectedTab.Table, token, true);
         await RequireSelectionConditions(connection, transaction, info, selectedTab, token);
         PascalExecutionContext context = new(parent.Values, id, parent.Form.Table, "BranchSelection")
         { LoginIdentity = new(parent.Scope.UserId, parent.Scope.BranchId) };
-        var page = await ReadProjectedSelection(connection, transaction, info, selectedTab, context, parent.Scope,
-            new("", "", request.Search, request.Offset, request.Tab),
+        var page = await SelectionPage(connection, transaction, info,
+            new("", "", request.Search, request.Offset, request.Tab), selectedTab, parent.Scope, context,
             token, true, true, false, false);
         return page with
         {
@@ -150,7 +150,7 @@ public sealed partial class FormService
         // of being written empty.
         Dictionary<string, string> line = fields.Where(source.ContainsKey)
             .ToDictionary(field => field, field => source[field]);
-        line["id_dokumentu"] = InvariantId(orderId);
+        line["id_dokumentu"] = orderId.ToString(System.Globalization.CultureInfo.InvariantCulture);
         return line;
     }
     static long InsertAdvanceOrderRow(PascalExecutionContext invoice, FormSessionScope scope, string table,

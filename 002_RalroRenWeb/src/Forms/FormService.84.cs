@@ -91,13 +91,13 @@ public sealed partial class FormService
         internal async Task<FormOpenCommand> IssueAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
         {
             await service._database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
-            XDocument document = service._formConfig.ReadFormConfig(lease.Plan.Form);
+            XDocument document = service._catalog.ReadFormConfig(lease.Plan.Form);
             LegacyFormLayout layout = LegacyFormLayoutCatalog.Parse(document, module, lease.Plan.Form.Table, lease.Plan.Form.Variant);
             NavigationPermissionContext permissions = await service._database.GetNavigationPermissionContextAsync(c, tx, info, token, LegacyFormLayoutService.RequiredConditions(layout), lease.Plan.Form.Table);
             // Permissions are evaluated against the lease's current field values, not the values
             // stored in the database, so conditions reflect what the user is editing.
             permissions = permissions with { FieldValues = lease.Context.Values };
-            LegacyFormLayout resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service._formConfig), service._database, service._developerOptions).Resolve(layout, license, permissions);
+            LegacyFormLayout resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service._catalog), service._database, service._licenses).Resolve(layout, license, permissions);
             // The ??= keeps a matcher that was assigned before the call and only falls back to a
             // name comparison when none was set. SingleOrDefault throws if two resolved fields
             // share the requested name.
@@ -260,7 +260,7 @@ public sealed partial class FormService
             // Sample rendering uses an empty value set with record id "0", so the template is
             // filled with sample data rather than the current record.
             PascalExecutionContext pascalExecutionContext = new(new Dictionary<string, string>(), "0", form.Table, form.Variant);
-            SourcePrintHost sourcePrintHost = new(service._formConfig, form, new PascalDatabaseHost(connection, transaction, info, pascalExecutionContext, false, token), pascalExecutionContext, service._navigation);
+            SourcePrintHost sourcePrintHost = new(service._catalog, form, new PascalDatabaseHost(connection, transaction, info, pascalExecutionContext, false, token), pascalExecutionContext, service._navigation);
             sourcePrintHost.PreparePdfSample(command.JavaScript, selected.Caption);
             sourcePrintHost.PreparePreview();
             token.ThrowIfCancellationRequested();
@@ -271,7 +271,7 @@ public sealed partial class FormService
 
         internal void RequireDeveloperMode()
         {
-            if (service._developerOptions?.DeveloperEnabled != true)
+            if (service._licenses?.DeveloperEnabled != true)
             {
                 throw new ApiException(403, "print_pdf_sample_developer", "Podgląd próbny szablonu PDF wymaga trybu developera.");
             }
