@@ -234,11 +234,10 @@ public sealed partial class FormService
             service.rao.RequireTableReadAccess(CampaignContact);
             // The row-level select check runs on the specific contact id, after the table-level
             // checks.
-            if (!PascalPermissionScope.Check((int)PascalSecurityAction.SelectValue, CampaignContact, physical))
+            if (!PascalPermissionScope.Check(6, CampaignContact, physical))
                 throw new RalroRen.Web.Database.ApiException(403, "sms_contact_access", "Bieżące konto nie może odczytać kontaktu odbiorcy SMS.");
-            NavigationContextResult result = new(true, false, Array.Empty<PascalMessage>(), null, null);
-            result.OpenRequested = await service.OpenTrainingContactAsync(lease.Scope, physical, c, tx, info, license, token);
-            return result;
+            return new NavigationContextResult(true, false, Array.Empty<PascalMessage>(), null, null)
+                { OpenRequested = await service.OpenTrainingContactAsync(lease.Scope, physical, c, tx, info, license, token) };
         }
 
         internal bool MatchesAction(RalroRen.Web.Navigation.NavigationContextAction item) => item.Key == action.Key;
@@ -434,7 +433,7 @@ public sealed partial class FormService
         /// A script whose key is missing from the pending set compares as null and so counts as
         /// changed.
         /// </summary>
-        internal bool ChangedFromPending(System.Collections.Generic.KeyValuePair<string, string> p) => System.Collections.Generic.CollectionExtensions.GetValueOrDefault<string, string>(this.pending.Scripts, p.Key) != p.Value;
+        internal bool ChangedFromPending(System.Collections.Generic.KeyValuePair<string, string> p) => this.pending.Scripts.GetValueOrDefault(p.Key) != p.Value;
 
         internal bool HasReceiptSave() => receiptParentSave is not null;
 

@@ -229,6 +229,11 @@ public sealed partial class FormService
         }
     }
 
+    // The purchase stock option is set apart from the header compare, as when the warehouse is
+    // read; every other header field is the same only with the same stored text.
+    private static bool SameDiscountWarehouseHeader(string field, string? before, string? after) =>
+        field == PurchaseStockOption || before == after;
+
     private sealed class cke
     {
         public SourceDocumentDraft table;
@@ -369,7 +374,7 @@ public sealed partial class FormService
             if (host is SetupFormPascalHost setupHost)
             {
                 setupHost.Buffers = buffers;
-                setupHost.Database.Registry = this.atpj.ray ?? SourceRegistryClient.Shared;
+                setupHost.Database.Registry = this.atpj._registry ?? SourceRegistryClient.Shared;
             }
             if (host is InvoiceFormPascalHost invoiceHost)
             {
@@ -377,7 +382,7 @@ public sealed partial class FormService
                 // the delegate is never set.
                 if (this.allowWrite && this.tx != null && SourceCruWithdrawal.Matches(this.plan.Form))
                 {
-                    invoiceHost.StageCruWithdrawal = (agreement) => this.atpj.StageCruWithdrawalAsync(this.context, agreement, this.c, this.tx, this.info, this.license, this.token, false).GetAwaiter().GetResult();
+                    invoiceHost.StageCruWithdrawal = (agreement) => this.atpj.StageCruWithdrawalAsync(agreement, this.license, this.context, this.c, this.tx, this.info, this.token, false).GetAwaiter().GetResult();
                 }
                 if (this.allowWrite && this.tx != null && FormService.IsLegacyCreator(this.plan))
                 {
@@ -397,8 +402,8 @@ public sealed partial class FormService
                     };
                 }
                 invoiceHost.Database.OwnRecordPrimaryKey = FormService.PhysicalKeyName(this.context);
-                invoiceHost.Database.Cepik = this.atpj.rax ?? SourceCepikClient.Shared;
-                invoiceHost.Database.Registry = this.atpj.ray ?? SourceRegistryClient.Shared;
+                invoiceHost.Database.Cepik = this.atpj._cepik ?? SourceCepikClient.Shared;
+                invoiceHost.Database.Registry = this.atpj._registry ?? SourceRegistryClient.Shared;
                 invoiceHost.Buffers = buffers;
                 FormSessionScope inputScope = this.atpj.rao.SourceFileScope(this.plan.Form.Module, this.plan.Form.Key, this.id!);
                 // An absent session id becomes an empty string, and both file delegates use this
@@ -434,28 +439,18 @@ public sealed partial class FormService
                         throw new ApiException(422, "source_column_combo", "Lista wyboru wymaga pełnego zakresu i obsługi źródłowych warunków.");
                     return comboChoices[name] = materialized.Options;
                 };
-                invoiceHost.Printing = new SourcePrintHost(this.atpj.ran, this.plan.Form, invoiceHost.Database, this.context, this.atpj.rap, this.atpj.rbb);
+                invoiceHost.Printing = new SourcePrintHost(this.atpj.ran, this.plan.Form, invoiceHost.Database, this.context, this.atpj.rap, null);
                 // Print state carries over from the previous host so consecutive script runs keep
                 // one printing sequence.
                 invoiceHost.Printing.ContinueFrom(this.previousPrinting);
                 invoiceHost.Printing.RequirePrint = () => this.atpj.rao.RequireApplicationPrintAsync(this.c, this.tx, this.info, this.token).GetAwaiter().GetResult();
-                invoiceHost.Printing.PrepareDefaultSnapshot = async (expectedVersion) =>
+                // The default print snapshot is read for this record through the general print
+                // request, against the version the script expects.
+                invoiceHost.Printing.PrepareDefaultSnapshot = async (expectedVersion) => await new DefaultPrintRequest
                 {
-                    SourceDefaultPrintSnapshot? snapshot = await this.atpj.rao.PrepareSourceDefaultPrintSnapshotAsync(this.c, this.tx ?? throw new ApiException(409, "source_default_print", "Brakuje transakcji bieżącej operacji wydruku."), this.info, this.plan, this.context, this.token, expectedVersion);
-                    if (snapshot is not null)
-                    {
-                        LegacyFormLayoutService layouts = new();
-                        // The runtime layout is saved first, and the snapshot then takes the saved
-                        // layout's version, not the expected one.
-                        LegacyFormLayout layout = await layouts.SaveRuntimeAsync(this.c, this.tx ?? throw new ApiException(409, "source_form_layout", "Brakuje transakcji bieżącej operacji układu."), this.info, this.license, this.plan.Form.Module!, this.plan.Form.Key!, this.context.UserId, this.context.LicenseId, this.context.LicensePermissions, snapshot.FormLayout, this.token);
-                        snapshot = snapshot with { Version = layout.Version };
-                    }
-                    NavigationPermissionContext scope = await this.atpj.rao.RequireNavigationPermissionAsync(this.context.UserId, this.context.LicenseId, this.context.LicensePermissions, this.token);
-                    // Report visibility is checked even when no snapshot was prepared. Allowed
-                    // reports are keyed as module/report, ignoring case.
-                    await SourceReportPermissions.RequireVisibleAsync(this.c, this.tx, this.info, snapshot?.Reports.Select((printed) => printed.Report), new HashSet<string>(scope.Report.Entries.Select((entry) => plan.Form.Module + "/" + entry.Report), StringComparer.OrdinalIgnoreCase), this.token);
-                    return snapshot;
-                };
+                    service = this.atpj, id = this.id!, context = this.context, plan = this.plan, license = this.license,
+                    c = this.c, tx = this.tx, info = this.info, token = this.token
+                }.ReadAsync(expectedVersion?.ToString(CultureInfo.InvariantCulture)!);
                 invoiceHost.InvokeSourcePlugin = (name) =>
                 {
                     string path = this.atpj.ran.ResolveScript("plugins", "00_fncpl/fncpl_functions.pas");

@@ -10,6 +10,16 @@ public sealed partial class FormService
 {
     private sealed partial class DefaultPrintRequest
     {
+        public FormService service;
+        public string id;
+        public PascalExecutionContext context;
+        public FormLifecyclePlan plan;
+        public LicenseStatus? license;
+        public DbConnection c;
+        public DbTransaction? tx;
+        public ConnectionInfo info;
+        public CancellationToken token;
+
         /// <summary>
         /// Builds a snapshot of the default document for one saved record; expectedVersion is
         /// passed on so the read is checked against the version the caller last saw.
@@ -26,9 +36,9 @@ public sealed partial class FormService
 
             LegacyFormLayout layout = plan.Layout;
             // Without a license or a layout store the plan's own layout is printed unchanged.
-            if (license is not null && service._layoutStore != null)
+            if (license is not null && service._licenses != null)
             {
-                var layouts = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service._forms), service._access, service._layoutStore);
+                var layouts = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service._forms), service._access, service._licenses);
                 // Only the conditions the layout declares are requested, scoped to the form's
                 // table.
                 var permissions = await service._access.GetNavigationPermissionContextAsync(c, tx, info, token, LegacyFormLayoutService.RequiredConditions(layout), plan.Form.Table, null);
@@ -43,7 +53,7 @@ public sealed partial class FormService
                 context.Values.ToDictionary(p => p.Key, p => p.Value), expectedVersion, token, null);
             // A warning is recorded after every successful general print; it runs only when
             // diagnostics are configured.
-            service._printDiagnostics?.RecordGeneralPrintWarning(plan.Form.Module, plan.Form.Key, plan.Form.Table);
+            service._errors?.RecordGeneralPrintWarning(plan.Form.Module, plan.Form.Key, plan.Form.Table);
             return snapshot;
         }
     }
@@ -148,7 +158,7 @@ public sealed partial class FormService
         {
             // Access to the sales invoice program is required before its form is loaded for
             // repricing.
-            SourceFormProgramAccess.Require(service._programCatalog, service._programPermissions, license, module, new[] { "dk_faktury_pr" });
+            SourceFormProgramAccess.Require(service.rap, service.rau, license, module, new[] { "dk_faktury_pr" });
             return service._forms.Get(module, "dk_faktury_pr:sprzedaz");
         }
     }

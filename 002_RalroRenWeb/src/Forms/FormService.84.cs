@@ -260,7 +260,7 @@ public sealed partial class FormService
             // Sample rendering uses an empty value set with record id "0", so the template is
             // filled with sample data rather than the current record.
             PascalExecutionContext pascalExecutionContext = new(new Dictionary<string, string>(), "0", form.Table, form.Variant);
-            SourcePrintHost sourcePrintHost = new(service._catalog, form, new PascalDatabaseHost(connection, transaction, info, pascalExecutionContext, false, token), pascalExecutionContext, service._navigation);
+            SourcePrintHost sourcePrintHost = new(service._catalog, form, new PascalDatabaseHost(connection, transaction, info, pascalExecutionContext, false, token), pascalExecutionContext, service._configuration);
             sourcePrintHost.PreparePdfSample(command.JavaScript, selected.Caption);
             sourcePrintHost.PreparePreview();
             token.ThrowIfCancellationRequested();
