@@ -15,6 +15,19 @@ public sealed partial class FormService
 {
 	private sealed partial class cix
 	{
+		// The fingerprint of schema, record, layout and parent that a paused opening compares on
+		// resume.
+		internal Task<string> atim(DbConnection c, DbTransaction? tx, DatabaseInfo info, CancellationToken token) =>
+			atia.OpeningSnapshot(form, key, module, id, opening, parentBinding, parentLease, generated, originItem,
+				openingFormDraft, sourceCalendar, sourceGantt, sourceResourcePlanner, readOnly, c, tx!, info, token);
+
+		// A failed opening gives back the relation id it allocated for a new invoice.
+		internal void atij() => atia.ReleaseAllocatedRelation(ref allocatedRelation);
+
+		// The form, its scripts and the navigation item the opening started from are unchanged.
+		internal bool OpeningSourcesUnchanged() =>
+			atia.OpeningStillCurrent(opening, parentLease, generated, form, module, key, originItem);
+
 		internal async Task<FormRecord?> atin(CancellationToken token, DbConnection c, DbTransaction? tx, DatabaseInfo info)
 		{
 			IDisposable act = OperationTrace.Measure("form.database-and-lifecycle");
@@ -82,7 +95,7 @@ public sealed partial class FormService
 						}
 					}
 					var nativeParent = await atia.PrepareRelatedParentAsync(
-						parentBinding, parentLease, form, id, c, tx, info, license, token, requireReadable: false, promoteParentWrite: true);
+						parentBinding, parentLease, form, id, c, tx, info, license, token);
 					string? reportSourceField =
 						prepared.Plan.Layout.Actions.Any(action => action.Kind == "addons" && action.Supported)
 							? "dk_addons"
@@ -96,7 +109,9 @@ public sealed partial class FormService
 					{
 						columns = await FormService.Columns(c, tx, info.Database, form.Table, token, reportSourceField);
 					}
-					if (generated != null && form.Fields.Any(field => FormCreatorWizard.Field(field, out _)))
+					// A generated form whose fields the table does not hold yet needs its structure applied first.
+					if (generated != null && form.Fields.Any(field => field.Persist &&
+						!columns.Any(column => column.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase))))
 					{
 						throw new ApiException(409, "creator_legacy_schema",
 							"Najpierw zastosuj aktualną strukturę tabeli projektu.");
@@ -188,20 +203,14 @@ public sealed partial class FormService
 						}
 						draftLayout = resolvedLayout;
 						IReadOnlySet<string>? availableViews = permissions.CatalogViews;
-						// When the catalog lists any views, lookup fields bound to an unavailable
-						// view are removed from the draft layout. Empty views and protected pseudo
-						// views are always kept.
+						// When the catalog lists any views, child tables whose rows live in a view
+						// are hidden from the draft layout, since a view takes no draft rows.
 						if (availableViews is { Count: > 0 })
 						{
-							bool viewAvailable(string? view) =>
-								string.IsNullOrWhiteSpace(view) || FormLookup.ProtectedPseudoViews.Contains(view) ||
-								availableViews.Contains(view);
 							draftLayout = resolvedLayout with
 							{
-								ShowTables = resolvedLayout.ShowTables.Select(table => table with
-								{
-									Fields = table.Fields.Where(field => viewAvailable(field.LookupView)).ToArray()
-								}).ToArray()
+								ShowTables = resolvedLayout.ShowTables
+									.Select(new ViewChildHiding { views = availableViews }.HideViewChild).ToArray()
 							};
 						}
 					}
@@ -247,9 +256,7 @@ public sealed partial class FormService
 							{
 								Fields = branchLayout.Fields.Where(item => !item.Hidden).ToArray(),
 								ShowTables = branchLayout.ShowTables.Where(item =>
-									!string.IsNullOrWhiteSpace(item.Table) &&
-									form.Fields.Any(field => branchNames.Contains(field.Name) &&
-										LookupEntity.Related(item.Table, field.Lookup?.Table))).ToArray(),
+									FormService.BranchChildVisible(branchLayout, item)).ToArray(),
 								Actions = branchButtons,
 								StandardButtons = [],
 								OptionsButton = null,
@@ -287,7 +294,7 @@ public sealed partial class FormService
 							unavailablePages != null && unavailablePages.Count > 0 &&
 							only.PageIdentity is { } pageIdentity && unavailablePages.Contains(pageIdentity) &&
 							(resolvedLayout.Vertical?.Bindings.FirstOrDefault(item =>
-								string.Equals(item.Field, definition.Field, StringComparison.OrdinalIgnoreCase))?.PageIdentity is not { } virtualIdentity ||
+								item.SourceIdentity == only.SourceIdentity)?.PageIdentity is not { } virtualIdentity ||
 								unavailablePages.Contains(virtualIdentity))))
 						{
 							inactiveOptions.Add(definition.Field);
@@ -487,11 +494,11 @@ public sealed partial class FormService
 								using (OperationTrace.Measure("form.lifecycle-open"))
 								{
 									var run = prepared.Plan.OpenAsync(id, wireStored, hooks,
-										login: new PascalLoginIdentity(scope.UserId, scope.BranchId),
+										loginIdentity: new PascalLoginIdentity(scope.UserId, scope.BranchId),
 										hostFactory: prepared.Plan.NativeHost
 											? hostContext => atia.AttachNativeHost(prepared.Plan, hostContext,
 												c, tx, info, id, token, license, nativeParent)
-											: null, source: resolvedLayout, autoPrepare: true);
+											: null, contextualLayout: resolvedLayout, deferLoadAfter: true);
 									if (opening == null)
 									{
 										context = await run;
@@ -510,7 +517,7 @@ public sealed partial class FormService
 								// later.
 								if (await opening.AtBoundary(opening.Opening!))
 								{
-									await atik(opening.Context!, c, tx, info, token, true);
+									await CaptureOpeningDraftAsync(c, tx, info, opening.Context!, true, token);
 									// The snapshot saved here is compared against a fresh one when
 									// the opening resumes. If the schema, record, layout or parent
 									// changed in between, the resumed open fails with
@@ -626,7 +633,7 @@ public sealed partial class FormService
 								bound.Completing ??= prepared.Plan.CompleteLoadAsync(context, hooks);
 								if (await bound.AtBoundary(bound.Completing))
 								{
-									await atik(context, c, tx, info, token, true);
+									await CaptureOpeningDraftAsync(c, tx, info, context, true, token);
 									opening.Snapshot = await atim(c, tx, info, token);
 									return null;
 								}
@@ -681,7 +688,7 @@ public sealed partial class FormService
 									}
 									if (!fieldBlocked && !eventBindings.Any(item =>
 										item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase) &&
-										item.Supportable && !item.Supported))
+										item.Kind == "field" && !item.Supported))
 									{
 										continue;
 									}
@@ -695,7 +702,7 @@ public sealed partial class FormService
 										!eventBindings.Any(item => field.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase)) &&
 										(resolvedLayout?.Actions.Any(action => action.Kind == "gallery") ?? false);
 									if (photoCollector?.Source.Plan.Fields.Any(item =>
-										item.Field.Equals(field.Name, StringComparison.OrdinalIgnoreCase)) == true &&
+										item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase)) == true &&
 										resolvedLayout != null &&
 										!eventBindings.Any(item => field.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase)))
 									{
@@ -799,7 +806,7 @@ public sealed partial class FormService
 							SourceCompanyCreation.CaptureInitial(context);
 							if (openingFormDraft != null)
 							{
-								await atik(context, c, tx, info, token, false);
+								await CaptureOpeningDraftAsync(c, tx, info, context, false, token);
 								if (openingFormDraft.PurchaseAdvanceCorrection != null)
 								{
 									context.Values[PurchaseStockOption] = "0";

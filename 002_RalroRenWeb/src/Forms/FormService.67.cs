@@ -12,16 +12,19 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     private async Task<string> OpeningSnapshot(
-        RelativePath form,
+        XmlForm form,
         string key,
         string module,
         string id,
         SourceOpeningReference? opening,
-        SourceAggregateViewBinding? parentBinding,
+        RelatedFormBinding? parentBinding,
+        FormSessions.Lease? parentLease,
+        LegacyCreatorRecordSource? generated,
+        NavigationItem? originItem,
         SourceFormDraft? openingFormDraft,
-        SourcePlannerOrigin? sourceCalendar,
-        SourceGanttOrigin? sourceGantt,
-        SourceResourcePlannerOrigin? sourceResourcePlanner,
+        SourceCalendarFormBinding? sourceCalendar,
+        SourceGanttFormBinding? sourceGantt,
+        SourceResourcePlannerFormBinding? sourceResourcePlanner,
         bool readOnly,
         DbConnection connection,
         DbTransaction transaction,
@@ -35,7 +38,7 @@ public sealed partial class FormService
             throw new ApiException(409, "form_open_reference_state", "Brakuje kontekstu otwierania.");
         // The reference must still be current for this module and key; a changed source or closed
         // parent makes it stale.
-        if (!await opening.IsCurrentAsync(module, key, token))
+        if (!OpeningStillCurrent(opening, parentLease, generated, form, module, key, originItem))
             throw new ApiException(
                 409,
                 "form_open_reference_source",
@@ -63,39 +66,39 @@ public sealed partial class FormService
                 connection,
                 transaction,
                 info,
-                () => opening.CalendarOrigin,
+                () => CurrentSourceCalendar(sourceCalendar),
                 sourceCalendar,
                 form.Table,
                 id,
                 token,
-                requireEvent: true,
-                allowCreateWithoutEvent: !readOnly
+                true,
+                !readOnly
             );
         if (sourceGantt is not null)
             await rao.RequireSourceGanttFormAsync(
                 connection,
                 transaction,
                 info,
-                () => opening.GanttOrigin,
+                () => CurrentSourceGantt(sourceGantt),
                 sourceGantt,
                 form.Table,
                 id,
                 token,
-                requireRecord: true,
-                allowCreateWithoutRecord: !readOnly
+                true,
+                !readOnly
             );
         if (sourceResourcePlanner is not null)
             await rao.RequireResourcePlannerFormAsync(
                 connection,
                 transaction,
                 info,
-                () => opening.ResourcePlannerOrigin,
+                () => CurrentResourcePlanner(sourceResourcePlanner),
                 sourceResourcePlanner,
                 form.Table,
                 id,
                 token,
-                requireScheduled: !readOnly,
-                requireRole: true
+                !readOnly,
+                true
             );
         await SourceAdditionalFields.VerifyAsync(
             opening.Plan.Form,
@@ -148,7 +151,7 @@ public sealed partial class FormService
             transaction,
             info,
             token,
-            ignoreSortReferences: !readOnly
+            !readOnly
         );
         IReadOnlyList<Column> columns = await Columns(
             connection,
@@ -159,7 +162,7 @@ public sealed partial class FormService
         );
         PascalExecutionContext? nativeParent = await PrepareRelatedParentAsync(
             parentBinding,
-            opening.ParentLease,
+            parentLease,
             opening.Plan.Form,
             id,
             connection,
