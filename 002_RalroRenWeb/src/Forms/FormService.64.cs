@@ -178,7 +178,7 @@ public sealed partial class FormService
                         "Definicje zapisano, ale rekord zmienił się w międzyczasie. Otwórz go ponownie; " +
                         "nie zapisano wartości formularza.");
                 var expanded = await SourceAdditionalFields.ExpandAsync(catalog, lease.Plan.Form, connection,
-                    write, info, token, lease.Plan.Source, rules);
+                    write, info, token, lease.Plan.Source, _errors);
                 // The plan is rebuilt from the expanded form. If it is unsupported, the
                 // definitions stay saved but the user is told to reopen the form.
                 var regeneratedPlan = Prepare(expanded, null, lease.Plan, null, false);
@@ -207,9 +207,9 @@ public sealed partial class FormService
                 foreach (var field in expanded.Fields.Where(f =>
                     f.Type is not ("PAGE" or "TAB" or "GROUP" or "PANEL" or "SPLIT" or "CARDS")))
                     context.Values[field.Name] = arguments?.GetValueOrDefault(field.Name) ?? field.Default ?? "";
-                var layout = views is null ? regeneratedPlan.Plan.Layout
+                var layout = rar is null ? regeneratedPlan.Plan.Layout
                     : new LegacyFormLayoutService(new LegacyFormLayoutCatalog(catalog),
-                        administration, views).Resolve(regeneratedPlan.Plan.Layout, license,
+                        administration, rar).Resolve(regeneratedPlan.Plan.Layout, license,
                         await administration.GetNavigationPermissionContextAsync(connection, write, info, token,
                             LegacyFormLayoutService.RequiredConditions(regeneratedPlan.Plan.Layout),
                             lease.Plan.Form.Table) with { FieldValues = context.Values });
@@ -236,12 +236,13 @@ public sealed partial class FormService
                         : Array.Empty<AdditionalFieldPanel>()
                 }, expanded, SourcePrivateFields.Project(expanded,
                         DtoValues(context, arguments)), recordVersion!, layout,
-                    layout.Fields.Where(f => f.Visible).Select(f => f.Name).ToArray(),
+                    layout.Fields.Where(f => !f.Hidden).Select(f => f.Name).ToArray(),
                     regeneratedPlan.Plan.Events(context))
                 {
                     HostEffects = FormHostEffects.Project(context, true),
                     FieldOptions = regeneratedPlan.Options
-                        .ToDictionary(o => o.Field, LegacyFieldOptions.From)
+                        .ToDictionary(o => o.Field, o => new LegacyFieldOptions(o.Module, o.FormKey, o.Field, o.Editor,
+                            o.Supported, o.Supported && o.AllowsCustomValue, false, o.ValueSemantics, [], o.Sources, o.Diagnostics))
                 };
             }
         }

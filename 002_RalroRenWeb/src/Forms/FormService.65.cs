@@ -330,7 +330,7 @@ public sealed partial class FormService
         if (originItem is not null)
             return NavigationCatalog.SameSource(
                 originItem,
-                (_navigation ?? new NavigationCatalog(_catalogSource, null, null)).GetCurrent(originItem.Module, originItem.Menu, originItem.Name));
+                (_navigation ?? new NavigationCatalog(_configuration, null, null)).GetCurrent(originItem.Module, originItem.Menu, originItem.Name));
         return true;
     }
 }

@@ -215,9 +215,9 @@ public sealed partial class FormService
                 // The zero-correction variant is chosen by whether the plan's hooks include
                 // fWystawKorekteDoZera, compared case-insensitively.
                 bool zeroHook = form.eventPlan.Hooks.Contains("fWystawKorekteDoZera", StringComparer.OrdinalIgnoreCase);
-                form.openRequested = await service.OpenPurchaseAdvanceCorrectionDraftAsync(
-                    form.lease, form.context, purchaseAdvanceIssue, zeroHook, form.confirmation,
-                    run.c, run.tx, run.info, form.license, run.token);
+                form.openRequested = await service.OpenSourcePurchaseAdvanceCorrectionAsync(
+                    zeroHook, purchaseAdvanceIssue, form.context, form.lease,
+                    run.c, run.tx, run.info, form.license, run.token, form.confirmation);
                 if (form.flow is not null) form.flow.TerminalOpen = form.openRequested;
                 if (form.openRequested is not null)
                     form.runs.Add(new HookRun(zeroHook ? "fWystawKorekteDoZera" : "fWystawKorekte", "native", "open_requested"));
