@@ -50,7 +50,7 @@ public sealed partial class FormService
 
             SourceDefaultPrintSnapshot snapshot = await service.ReadDefaultPrintSnapshotAsync(
                 plan.Form, layout, plan.Form.Module, plan.Form.Key, id, c, tx, info, license, context.HostValues,
-                context.Values.ToDictionary(p => p.Key, p => p.Value), expectedVersion, token, null);
+                context.Values.ToDictionary(p => p.Key, p => p.Value), expectedVersion, token);
             // A warning is recorded after every successful general print; it runs only when
             // diagnostics are configured.
             service._errors?.RecordGeneralPrintWarning(plan.Form.Module, plan.Form.Key, plan.Form.Table);
