@@ -277,8 +277,7 @@ public sealed partial class FormService
                 try
                 {
                     await rba!.RunOwnedAsync(work.Scope, () => ReferenceSourceCurrent(work), cancellation.Token, (c, tx, info, innerCancellation) =>
-                        new ReferenceCurrencyImport(c, tx, rao, info.Database, work.Board, work.RequestJson, innerCancellation, work.Platform, work.Host, work.Network, SourceLexer.SearchEnvironmentVariable, work.GenuineProvider,
-                            SourceHttpPasswordState.Capture(work.Flow.Plan.License), UsersService.RequirePasswordCurrentAsync, ordered => ReceiveRelatedValues(work.SourceLease, ordered)).FetchAsync());
+                        rao.RequireFormScopeAsync(c, tx, info, work.Flow.Scope.Module, work.Flow.Scope.FormKey, work.Flow.Scope.RecordId, work.Flow.Scope, innerCancellation));
                 }
                 catch (ApiException exception) when (exception.Code.StartsWith("reference_data_", StringComparison.Ordinal))
                 {
