@@ -49,6 +49,10 @@ public sealed partial class FormService
         {
             _modalFlows.RequireIdle(lease.Id);
             run = PrepareEventRun(module, key, id, request, lease, parentLease, license, directSave);
+            // A quick receipt from the user cart is printed with the device settings read before
+            // the event.
+            if (IsCartReceiptAction(lease.Scope, run.eventPlan))
+                run.cartFiscalSettings = await new Devices.DeviceSettings(rap).GetAsync(ct);
         }
         try
         {
@@ -85,6 +89,9 @@ public sealed partial class FormService
             _modalFlows.Finish(run.flow, run.flow.HasCommittedSegment);
             throw;
         }
+        // The receipt prepared by the cart script is printed after its commit.
+        if (run.flow.Execution.IsCompleted && run.preparedCartReceipt is { } receipt)
+            await CompleteCartReceiptAsync(lease.Scope, receipt, run.cartFiscalSettings, run.context, ct, run.cartElzabIdleConfirmed);
         return CompleteEventSegment(run);
     }
 
@@ -119,7 +126,17 @@ public sealed partial class FormService
             virtualEventBuffers = new SourceRuntimeBuffers(),
         };
         run.ApplyRequestValues();
-        run.eventPlan = lease.Plan.Event(request, context);
+        // A preview button runs its one handler, a direct save the form's own SaveForm over all its
+        // scripts; any other event runs the hooks its request names.
+        if (run.previewEntry is { } preview)
+        {
+            RequireFormPreviewAction(preview, lease, parentLease, request.PreviewEntry is null);
+            run.eventPlan = PreviewActionEvent(lease.Plan, preview.Call);
+        }
+        else run.eventPlan = directSave is null
+            ? lease.Plan.Event(request, context)
+            : new FormLifecycleEvent(lease.Plan.Scripts, [], []) { NativeHandler = "SaveForm", Lifecycle = request.Lifecycle };
+        run.manualInvoiceCorrectionBasis = request.Button is { } button ? ManualInvoiceCorrectionBasisHook(lease.Plan, run.eventPlan, button)! : null!;
         run.contactSave = run.eventPlan.ContactSave!;
         run.receiptLink = run.eventPlan.NativeHandler is SourceReceiptLink.Link or SourceReceiptLink.Unlink;
         run.flow = new SourceModalFlow(lease.Scope, lease.Id, context, run.eventPlan, run.runs)
@@ -154,21 +171,25 @@ public sealed partial class FormService
             if (flow.ReferencePending)
                 return waiting with { ReferenceWork = new SourceReferenceFormWork(run.referenceScope, flow, lease.Plan, lease.SourceContinuationCancellation) };
             if (flow.Question is not null)
-                return waiting with { ConfirmationRequested = flow.Question.Command(flow.Token) };
+                return waiting with { ConfirmationRequested = flow.Question.Command(flow.Token) with { ResumeToken = flow.Token } };
             if (flow.Selection is not null)
-                return waiting with { SelectionRequested = flow.Selection.Command(flow.Token, lease.Scope.Module) };
+                return waiting with { SelectionRequested = flow.Selection.Command(flow.Token, lease.Scope.Module) with { ResumeToken = flow.Token } };
             var open = flow.Next.Task.Result;
             return waiting with { OpenRequested = open is null ? null : open with { ContinuationToken = flow.Token } };
         }
         PausedEventRuns.Remove(flow);
         _modalFlows.Finish(flow);
         var closing = run.closeRequested || flow.CloseRequested;
+        // Scanner calls leave the context before it is stored; their windows are bound to the
+        // stored revision.
+        run.scanners = SourceScannerCalls.Take(context);
         lease.Commit(context, context.RecordId, run.eventVersion);
         var result = EventResult(run) with
         {
             CloseRequested = closing,
             OpenRequested = run.openRequested ?? flow.TerminalOpen,
-            PrintDocument = run.printing?.Publish(_printJobs),
+            PrintDocument = PublishFormPreview(run.printing, lease, run.parentLease),
+            Scanners = IssueEventScanners(run),
         };
         if (run.directSave is null) return result;
         var saved = DirectSaveOutcome(lease, context, flow, result);
@@ -202,6 +223,16 @@ public sealed partial class FormService
             RecordId = run.context.RecordId,
             ExternalUrls = TakeExternalUrls(run),
         };
+    }
+
+    /// <summary>
+    /// Scanner windows the scripts asked for, each bound to this session; null when there are none.
+    /// </summary>
+    private IReadOnlyList<SourceScannerCommand>? IssueEventScanners(FormEventRun run)
+    {
+        if (run.scanners.Count == 0) return null;
+        foreach (var call in run.scanners) SourceScannerCalls.RequireCallbackRoute(call);
+        return IssueFormScanners(run.scanners, run.lease, run.parentLease);
     }
 
     /// <summary>
@@ -239,12 +270,16 @@ public sealed partial class FormService
                 var output = new FormEventDocumentOutput { connection = connection, materializedDraftIds = [] };
                 var owner = new cjp { output = output };
                 // A saved record is read as stored before the event, locked for the transaction.
-                if (id != "0" && lease.Plan.NativeHost)
+                if (id != "0" && (string?)lease.Plan.SourceTable.Attribute("maintable") != "virtual")
                     owner.storedBefore = (await ReadRecord(c, tx, info.Database, lease.Plan.Form.Table, id, !readOnly, token, PhysicalKeyName(context)))!;
                 eventRelatedParent = owner.nativeParent = (await service.PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id, c, tx, info, license, token, false, !readOnly))!;
                 if (eventRelatedParent is not null)
                     eventParentBefore = new Dictionary<string, string>(eventRelatedParent.Values, StringComparer.OrdinalIgnoreCase);
                 callbacks = new SourceHostCallbacks { owner = owner };
+                // Rows ticked in a table before its button was pressed are checked and handed to
+                // the script.
+                if (eventPlan.ButtonSelection is { } buttonSelection)
+                    await service.BindButtonSelectionAsync(lease, context, buttonSelection, c, tx, info, license, token);
                 AttachHost(c, tx, info, token);
                 flow.Execution = owner.RunPreparedEventAsync();
             }
@@ -262,7 +297,7 @@ public sealed partial class FormService
                 return false;
             }
             await flow.Execution;
-            if (lease.Plan.NativeHost) RequireCompletedNativeDatabase(context);
+            RequireCompletedNativeDatabase(context);
             if (eventRelatedParent is not null)
                 eventParentAfter = new Dictionary<string, string>(eventRelatedParent.Values, StringComparer.OrdinalIgnoreCase);
             RequireUnchangedRelatedParent(eventRelatedParent, parentLease?.Context);
@@ -276,10 +311,8 @@ public sealed partial class FormService
         private void AttachHost(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
             var previousHost = context.Host as InvoiceFormPascalHost;
-            var host = lease.Plan.NativeHost
-                ? service.AttachNativeHost(lease.Plan, context, c, tx, info, context.RecordId, token, license, callbacks.owner.nativeParent,
-                    previousHost?.Printing, readOnly, virtualEventBuffers)
-                : context.Host;
+            var host = service.AttachNativeHost(lease.Plan, context, c, tx, info, context.RecordId, token, license, callbacks.owner.nativeParent,
+                previousHost?.Printing, readOnly, virtualEventBuffers);
             if (previousHost is not null && host is InvoiceFormPascalHost next && !ReferenceEquals(previousHost, next))
             {
                 // A paused script keeps the host it started with; it now works on this transaction.
@@ -305,6 +338,10 @@ public sealed partial class FormService
                 invoice.QueueFiscalDrawer = callbacks.OpenFiscalDrawer;
                 invoice.FiscalizeDocument = connection.PrintFiscalSale;
                 printing = invoice.Printing!;
+                if (cartFiscalSettings is not null)
+                    service.BindCartReceipt(invoice, context, scope, cartFiscalSettings);
+                if (request.ActiveTable is { } table && SourceOperationalForms.UserCart(lease.Plan.Form))
+                    service.BindCartTableFocus(invoice, lease, context, table, c, tx, info, license, token);
                 context.AsyncInvoke = callbacks.DispatchInvoiceHostAsync;
             }
             else if (host is SetupFormPascalHost setup)
