@@ -81,12 +81,16 @@ public sealed partial class FormService
                 }
                 : unchanged with { SelectionRequested = _selections.Issue(request, lease, ((NativeFormSelection)error).Selection) };
         }
-        catch
+        catch (Exception error)
         {
             // A failed segment leaves no flow behind; a flow that committed earlier segments
             // marks the session interrupted.
             PausedEventRuns.Remove(run.flow);
-            _modalFlows.Finish(run.flow, run.flow.HasCommittedSegment);
+            var committed = run.flow.HasCommittedSegment;
+            var saving = run.flow.Save is not null;
+            _modalFlows.Finish(run.flow, committed);
+            // A save that fails after earlier segments were committed says so.
+            if (committed && saving) throw SourceSavePartialFailure(error);
             throw;
         }
         // The receipt prepared by the cart script is printed after its commit.
@@ -136,6 +140,8 @@ public sealed partial class FormService
         else run.eventPlan = directSave is null
             ? lease.Plan.Event(request, context)
             : new FormLifecycleEvent(lease.Plan.Scripts, [], []) { NativeHandler = "SaveForm", Lifecycle = request.Lifecycle };
+        // GetKSeFByKsefNumber answers only a button of the purchase invoice form.
+        run.ksefPurchaseAction = request.Button is not null && form is { Module: "04_faktury", Key: "dk_faktury:idzakupowa" };
         run.manualInvoiceCorrectionBasis = request.Button is { } button ? ManualInvoiceCorrectionBasisHook(lease.Plan, run.eventPlan, button)! : null!;
         run.contactSave = run.eventPlan.ContactSave!;
         run.receiptLink = run.eventPlan.NativeHandler is SourceReceiptLink.Link or SourceReceiptLink.Unlink;
@@ -184,8 +190,12 @@ public sealed partial class FormService
         // stored revision.
         run.scanners = SourceScannerCalls.Take(context);
         lease.Commit(context, context.RecordId, run.eventVersion);
+        // The parent form opened under this one takes what the event changed in it.
+        if (run.eventRelatedParent is not null) run.eventRelatedParent.Host = null;
+        var relatedParent = CommitRelatedParent(run.parentLease, run.eventRelatedParent, run.eventParentBefore, run.eventParentAfter);
         var result = EventResult(run) with
         {
+            RelatedParent = relatedParent,
             CloseRequested = closing,
             OpenRequested = run.openRequested ?? flow.TerminalOpen,
             PrintDocument = PublishFormPreview(run.printing, lease, run.parentLease),
@@ -273,8 +283,10 @@ public sealed partial class FormService
                 if (id != "0" && (string?)lease.Plan.SourceTable.Attribute("maintable") != "virtual")
                     owner.storedBefore = (await ReadRecord(c, tx, info.Database, lease.Plan.Form.Table, id, !readOnly, token, PhysicalKeyName(context)))!;
                 eventRelatedParent = owner.nativeParent = (await service.PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id, c, tx, info, license, token, false, !readOnly))!;
+                // The parent's stored row before and after the event tells whether only its audit
+                // columns moved, so the parent session can take the new version.
                 if (eventRelatedParent is not null)
-                    eventParentBefore = new Dictionary<string, string>(eventRelatedParent.Values, StringComparer.OrdinalIgnoreCase);
+                    eventParentBefore = await service.ReadRelatedParentAsync(parentLease!, c, tx, info, false, token);
                 callbacks = new SourceHostCallbacks { owner = owner };
                 // Rows ticked in a table before its button was pressed are checked and handed to
                 // the script.
@@ -299,8 +311,7 @@ public sealed partial class FormService
             await flow.Execution;
             RequireCompletedNativeDatabase(context);
             if (eventRelatedParent is not null)
-                eventParentAfter = new Dictionary<string, string>(eventRelatedParent.Values, StringComparer.OrdinalIgnoreCase);
-            RequireUnchangedRelatedParent(eventRelatedParent, parentLease?.Context);
+                eventParentAfter = await service.ReadRelatedParentAsync(parentLease!, c, tx, info, false, token);
             return true;
         }
 
@@ -338,6 +349,9 @@ public sealed partial class FormService
                 invoice.QueueFiscalDrawer = callbacks.OpenFiscalDrawer;
                 invoice.FiscalizeDocument = connection.PrintFiscalSale;
                 printing = invoice.Printing!;
+                if (ksefPurchaseAction)
+                    invoice.ImportKsefPurchase = async () => ksefPurchaseImported = await service.ImportKsefPurchaseAsync(lease.Plan, scope, context, invoice,
+                        ReadInputAnswer, connection.c, connection.tx, connection.info, connection.token);
                 if (cartFiscalSettings is not null)
                     service.BindCartReceipt(invoice, context, scope, cartFiscalSettings);
                 if (request.ActiveTable is { } table && SourceOperationalForms.UserCart(lease.Plan.Form))
