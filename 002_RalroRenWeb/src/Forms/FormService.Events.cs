@@ -140,6 +140,11 @@ public sealed partial class FormService
         else run.eventPlan = directSave is null
             ? lease.Plan.Event(request, context)
             : new FormLifecycleEvent(lease.Plan.Scripts, [], []) { NativeHandler = "SaveForm", Lifecycle = request.Lifecycle };
+        // A sales invoice switched to the advance kind (id_dl 6) prepares its advance draft, once.
+        run.invoiceAdvanceTypeChange = InvoiceAdvanceDraft.Applies(lease.Plan, run.eventPlan, request);
+        run.newAdvanceKind = request.Field == "id_dl" && context.Values.GetValueOrDefault("id_dl") == "6"
+            && run.previous.GetValueOrDefault("id_dl") != "6";
+        run.advanceDraftExists = InvoiceAdvanceDraft.Exists(context);
         // GetKSeFByKsefNumber answers only a button of the purchase invoice form.
         run.ksefPurchaseAction = request.Button is not null && form is { Module: "04_faktury", Key: "dk_faktury:idzakupowa" };
         run.manualInvoiceCorrectionBasis = request.Button is { } button ? ManualInvoiceCorrectionBasisHook(lease.Plan, run.eventPlan, button)! : null!;
@@ -321,14 +326,19 @@ public sealed partial class FormService
         /// </summary>
         private void AttachHost(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
-            var previousHost = context.Host as InvoiceFormPascalHost;
+            var previousHost = context.Host;
             var host = service.AttachNativeHost(lease.Plan, context, c, tx, info, context.RecordId, token, license, callbacks.owner.nativeParent,
-                previousHost?.Printing, readOnly, virtualEventBuffers);
-            if (previousHost is not null && host is InvoiceFormPascalHost next && !ReferenceEquals(previousHost, next))
+                (previousHost as InvoiceFormPascalHost)?.Printing, readOnly, virtualEventBuffers);
+            // A paused script keeps the host it started with; it now works on this transaction.
+            if (previousHost is InvoiceFormPascalHost previousInvoice && host is InvoiceFormPascalHost nextInvoice && !ReferenceEquals(previousInvoice, nextInvoice))
             {
-                // A paused script keeps the host it started with; it now works on this transaction.
-                previousHost.Rebind(next);
-                context.Host = host = previousHost;
+                previousInvoice.Rebind(nextInvoice);
+                context.Host = host = previousInvoice;
+            }
+            else if (previousHost is SetupFormPascalHost previousSetup && host is SetupFormPascalHost nextSetup && !ReferenceEquals(previousSetup, nextSetup))
+            {
+                previousSetup.Rebind(nextSetup);
+                context.Host = host = previousSetup;
             }
             if (host is InvoiceFormPascalHost invoice)
             {
