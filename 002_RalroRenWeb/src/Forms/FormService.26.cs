@@ -276,8 +276,8 @@ public sealed partial class FormService
                 Exception? failure = null;
                 try
                 {
-                    await rba!.RunOwnedAsync(work.Scope, () => ReferenceSourceCurrent(work), cancellation.Token, (c, tx, info, innerCancellation) =>
-                        rao.RequireFormScopeAsync(c, tx, info, work.Flow.Scope.Module, work.Flow.Scope.FormKey, work.Flow.Scope.RecordId, work.Flow.Scope, innerCancellation));
+                    await rba!.RunOwnedAsync(work.Scope, () => ReferenceWorkCurrent(work), cancellation.Token, (c, tx, info, innerCancellation) =>
+                        RequireReferenceSourceAsync(work, work.Flow.Scope.Module, work.Flow.Scope.FormKey, c, tx, info, innerCancellation));
                 }
                 catch (ApiException exception) when (exception.Code.StartsWith("reference_data_", StringComparison.Ordinal))
                 {

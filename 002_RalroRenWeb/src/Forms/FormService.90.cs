@@ -83,7 +83,7 @@ public sealed partial class FormService
         // from the database.
         var license = await RequireLicense(cancel);
         RequireProgramAccess(work.Origin.Form, license);
-        await sessions.RequireFormScopeAsync(c, tx, info, module, key, work.Flow.Scope.RecordId, work.Flow.Scope, cancel);
+        await rao.RequireFormScopeAsync(c, tx, info, module, key, work.Flow.Scope.RecordId, work.Flow.Scope, cancel);
         if (work.Origin.NativeSetup)
         {
             var creation = SourceCompanyCreation.Get(work.Flow.Context);

@@ -213,7 +213,8 @@ public sealed partial class FormService
         if (saved.Saved && saved.CloseRequested)
         {
             _virtualDialogs.ClosedRecord(lease.Id, lease.Scope, false, saved.RecordId);
-            _modalFlows.ClosedForm(lease.Id, lease.Scope, saved.RecordId, _modalFlows.PrepareClosedForm(lease.Id, lease.Scope, lease.Plan.Form, context));
+            run.closedModalValues = _modalFlows.PrepareClosedForm(lease.Id, lease.Scope, lease.Plan.Form, context)!;
+            _modalFlows.ClosedForm(lease.Id, lease.Scope, saved.RecordId, run.closedModalValues);
             _sessions.Close(lease.Id, lease.Scope);
             _sourceOdtInputs.Release(lease.Id);
             _sourceFileInputs.Release(lease.Id);
@@ -315,6 +316,7 @@ public sealed partial class FormService
             }
             await flow.Execution;
             RequireCompletedNativeDatabase(context);
+            RequireUnchangedInactiveOptions(context, previous);
             if (eventRelatedParent is not null)
                 eventParentAfter = await service.ReadRelatedParentAsync(parentLease!, c, tx, info, false, token);
             return true;
