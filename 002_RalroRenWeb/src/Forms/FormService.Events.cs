@@ -130,6 +130,7 @@ public sealed partial class FormService
             virtualEventBuffers = new SourceRuntimeBuffers(),
         };
         run.ApplyRequestValues();
+        SourceDynamicControls.Receive(context, request.DynamicValues, !run.readOnly);
         // A preview button runs its one handler, a direct save the form's own SaveForm over all its
         // scripts; any other event runs the hooks its request names.
         if (run.previewEntry is { } preview)
