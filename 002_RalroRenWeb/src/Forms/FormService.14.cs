@@ -118,24 +118,38 @@ public sealed partial class FormService
         },ct);
     }
 
+    private sealed partial class cmd
+    {
+        // Owner configs read while resolving list loaders, and the form values before the pick.
+        internal Dictionary<string,XDocument> listConfigs=null!;
+        internal Dictionary<string,string> originalValues=null!;
+        internal bool IsSourceTable(XElement table)=>IsFormTable(table,lease);
+        internal SourceFieldPicker.Definition Resolve(XElement table,LegacyFormLayout view)=>attk.ReadPicker(request,listConfigs,table,view);
+        internal void ApplyValues()=>ApplyPickerValues(request,context);
+        // The pick commits only while this picker is still the session's active one; after it
+        // commits, the staged buffers replace the originals.
+        internal bool IsCurrent()=>ReferenceEquals(lease.ActivePicker,active);
+        internal void Restore()=>CommitStagedBuffers(originalBuffers,stagedBuffers);
+    }
+
     public async Task<FormFieldPickerResult> FieldPickerAsync(string module,string key,string id,
         FormFieldPickerRequest request,CancellationToken ct)
     {
-        var picking=new FieldPickerState{Service=this,Request=request,Module=module,Key=key,Id=id};
+        var picking=new cmd{attk=this,request=request,module=module,key=key,id=id};
         ValidateId(id,true);
-        picking.License=await RequireLicense(ct);
+        picking.license=await RequireLicense(ct);
         // Search up to 200 characters, offset 0 to 5000 and tab 0 to 31 are accepted; a cancel may
         // not also carry a selection.
         if(request.Search is null||request.Search.Length>200||request.Offset is<0 or>5000||
             request.Tab is<0 or>31||request.Cancelled&&request.SelectedId is not null)
             throw SourceFieldPicker.Unsupported();
-        picking.Scope=FormSessionScope.From(await rao.GetStatusAsync(ct),module,key,id);
-        using var lease=await _sessions.AcquireAsync(request.SessionId,picking.Scope,ct);
-        picking.Lease=lease;
+        picking.scope=FormSessionScope.From(await rao.GetStatusAsync(ct),module,key,id);
+        using var lease=await _sessions.AcquireAsync(request.SessionId,picking.scope,ct);
+        picking.lease=lease;
         using var parentLease=await AcquireRelatedParentAsync(lease.Parent,ct);
-        picking.ParentLease=parentLease;
+        picking.parentLease=parentLease;
         _modalFlows.RequireIdle(lease.Id);
-        RequireProgramAccess(lease.Plan.Form,picking.License);
+        RequireProgramAccess(lease.Plan.Form,picking.license);
         if(!lease.Plan.Supported||!lease.Plan.NativeHost)throw SourceFieldPicker.Unavailable();
         ValidateRequest(lease.Plan.Form,request.Values);
         FormLifecyclePlan.NormalizeSourceInput(lease.Plan.Form,request.Values);
@@ -143,80 +157,80 @@ public sealed partial class FormService
         ValidateNativeInput(lease.Plan.Form,request.Values);
         SourceControlEnabled.RequireField(lease.Context,request.Field);
         var config=ran.ReadFormConfig(lease.Plan.Form);
-        picking.Layout=LegacyFormLayoutCatalog.Parse(config,module,lease.Plan.Form.Table,lease.Plan.Form.Variant);
+        picking.layout=LegacyFormLayoutCatalog.Parse(config,module,lease.Plan.Form.Table,lease.Plan.Form.Variant);
         var table=config.Descendants("tables").Elements("table").Single(picking.IsSourceTable);
         // A button-driven picker must arrive with an empty field name.
         if(request.Button is not null&&request.Field!="")throw SourceFieldPicker.Unavailable();
-        picking.ListConfigs=new Dictionary<string,XDocument>(StringComparer.Ordinal);
-        picking.Picker=picking.Resolve(table,picking.Layout);
-        picking.Loader=picking.Picker.Loader;
-        if(picking.Loader is not null)
-            SourceFormProgramAccess.Require(rap,rau,picking.License,picking.Loader.Module,new[]{picking.Loader.Table});
+        picking.listConfigs=new Dictionary<string,XDocument>(StringComparer.Ordinal);
+        picking.picker=picking.Resolve(table,picking.layout);
+        picking.loader=picking.picker.Loader;
+        if(picking.loader is not null)
+            SourceFormProgramAccess.Require(rap,rau,picking.license,picking.loader.Module,new[]{picking.loader.Table});
         // The picker built from the current config must equal the one built from the session's
         // plan, so a form changed since it was opened is rejected.
-        if(picking.Picker.Fingerprint!=picking.Resolve(lease.Plan.SourceTable,lease.Plan.Layout).Fingerprint)
+        if(picking.picker.Fingerprint!=picking.Resolve(lease.Plan.SourceTable,lease.Plan.Layout).Fingerprint)
             throw new ApiException(409,"field_picker_changed","Źródłowy formularz zmienił się. Otwórz go ponownie.");
-        if(request.SelectedId is not null&&request.Fingerprint!=picking.Picker.Fingerprint)
+        if(request.SelectedId is not null&&request.Fingerprint!=picking.picker.Fingerprint)
             throw new ApiException(409,"field_picker_changed","Definicja wyboru zmieniła się. Otwórz Szukaj ponownie.");
-        if(request.Tab>=picking.Picker.Tabs.Count)throw SourceFieldPicker.Unavailable();
-        picking.HookBase=(string?)picking.Picker.Object.Attribute("id")??"default";
-        if(!FormCatalog.ValidIdentifier(picking.HookBase))
-            throw new ApiException(422,"field_picker_hook","Niepoprawny identyfikator zdarzeń okna wyboru: "+picking.HookBase);
+        if(request.Tab>=picking.picker.Tabs.Count)throw SourceFieldPicker.Unavailable();
+        picking.hookBase=(string?)picking.picker.Object.Attribute("id")??"default";
+        if(!FormCatalog.ValidIdentifier(picking.hookBase))
+            throw new ApiException(422,"field_picker_hook","Niepoprawny identyfikator zdarzeń okna wyboru: "+picking.hookBase);
         // Hook names derive from the object id: id "abc" gives "fabcbefore" and "fabc".
-        picking.BeforeHook="f"+picking.HookBase+"before";
-        picking.AfterHook="f"+picking.HookBase;
+        picking.beforeHook="f"+picking.hookBase+"before";
+        picking.afterHook="f"+picking.hookBase;
         // Native before and after hooks only run when the picker has no loader.
-        picking.HasBefore=picking.Loader is null&&lease.Plan.HasNativeFieldHook(picking.BeforeHook);
-        picking.HasAfter=picking.Loader is null&&lease.Plan.HasNativeFieldHook(picking.AfterHook);
-        picking.BeforeScripts=picking.HasBefore?lease.Plan.NativeFieldHook(picking.BeforeHook,0,false)
+        picking.hasBefore=picking.loader is null&&lease.Plan.HasNativeFieldHook(picking.beforeHook);
+        picking.hasAfter=picking.loader is null&&lease.Plan.HasNativeFieldHook(picking.afterHook);
+        picking.beforeScripts=picking.hasBefore?lease.Plan.NativeFieldHook(picking.beforeHook,0,false)
             :Array.Empty<FormPreparedScript>();
-        picking.AfterScripts=picking.HasAfter?lease.Plan.NativeFieldHook(picking.AfterHook,0,false)
+        picking.afterScripts=picking.hasAfter?lease.Plan.NativeFieldHook(picking.afterHook,0,false)
             :Array.Empty<FormPreparedScript>();
-        picking.Initial=request.PickerToken is null&&request.SelectedId is null&&!request.Cancelled;
-        picking.Active=lease.ActivePicker;
-        var active=picking.Active;
+        picking.initial=request.PickerToken is null&&request.SelectedId is null&&!request.Cancelled;
+        picking.active=lease.ActivePicker;
+        var active=picking.active;
         // A continuing call must present the token of the active picker, for the same source,
         // fingerprint, session version and plan instance.
         if(request.PickerToken is not null&&(active is null||active.Token!=request.PickerToken||
-            active.Source!=picking.Picker.Object.Name+":"+picking.HookBase+":"+request.Field+":"+request.Button||
-            active.Fingerprint!=picking.Picker.Fingerprint||active.Version!=lease.Version||
+            active.Source!=picking.picker.Object.Name+":"+picking.hookBase+":"+request.Field+":"+request.Button||
+            active.Fingerprint!=picking.picker.Fingerprint||active.Version!=lease.Version||
             !ReferenceEquals(active.Plan,lease.Plan)))
             throw PickerExpired();
         // Without a token, a cancel, or a selection on a picker with a loader or hooks, cannot be
         // trusted and is rejected as expired.
         if(request.PickerToken is null&&(request.Cancelled||request.SelectedId is not null&&
-            (picking.Loader is not null||picking.HasBefore||picking.HasAfter)))
+            (picking.loader is not null||picking.hasBefore||picking.hasAfter)))
             throw PickerExpired();
         if(request.SmsIds is not null&&(active is null||request.PickerToken is null||
-            request.Fingerprint!=picking.Picker.Fingerprint||request.Tab!=active.ActiveTab||
+            request.Fingerprint!=picking.picker.Fingerprint||request.Tab!=active.ActiveTab||
             request.SelectedId is not null||request.Cancelled))
             throw PickerExpired();
         // A new token is only issued on the first call; later calls reuse the client's token.
-        picking.PickerToken=request.PickerToken??(picking.Initial?Guid.NewGuid().ToString("N"):null);
-        picking.Context=FormSessions.Clone(lease.Context);
-        FormLifecyclePlan.ApplyBulk(picking.Context,picking.ApplyValues);
-        picking.Result=null;
-        picking.Version=lease.Version;
-        picking.OriginalValues=new Dictionary<string,string>(picking.Context.Values,StringComparer.OrdinalIgnoreCase);
-        picking.Runs=new List<HookRun>();
-        picking.NextPicker=null;
-        picking.OriginalBuffers=null;
-        picking.StagedBuffers=null;
+        picking.pickerToken=request.PickerToken??(picking.initial?Guid.NewGuid().ToString("N"):null);
+        picking.context=FormSessions.Clone(lease.Context);
+        FormLifecyclePlan.ApplyBulk(picking.context,picking.ApplyValues);
+        picking.result=null;
+        picking.version=lease.Version;
+        picking.originalValues=new Dictionary<string,string>(picking.context.Values,StringComparer.OrdinalIgnoreCase);
+        picking.runs=new List<HookRun>();
+        picking.nextPicker=null;
+        picking.originalBuffers=null;
+        picking.stagedBuffers=null;
         // Plain paging and searching read only; selecting, cancelling, or opening with a before
         // hook run inside a mutation that can be checked and restored.
-        if(request.SelectedId is null&&!request.Cancelled&&!(picking.Initial&&picking.HasBefore))
-            await rao.QueryAsync<bool>(picking.ReadAsync,ct);
+        if(request.SelectedId is null&&!request.Cancelled&&!(picking.initial&&picking.hasBefore))
+            await rao.QueryAsync<bool>((c,tx,info,token)=>picking.ifa(c,tx!,info,token),ct);
         else
-            await rao.MutateAsync<bool>(rap,picking.PickAsync,true,ct,IsolationLevel.ReadCommitted,
+            await rao.MutateAsync<bool>(rap,(c,tx,info,token)=>picking.ifa(c,tx!,info,token),true,ct,IsolationLevel.ReadCommitted,
                 picking.IsCurrent,null,picking.Restore,null);
         // The session is only committed on open, select or cancel, so paging never bumps its
         // version.
-        if(picking.Initial||request.SelectedId is not null||request.Cancelled)
-            lease.Commit(picking.Context,null,picking.Version);
+        if(picking.initial||request.SelectedId is not null||request.Cancelled)
+            lease.Commit(picking.context,null,picking.version);
         // Selecting or cancelling closes the picker; otherwise the state prepared by this call
         // becomes the active picker.
-        lease.ActivePicker=request.SelectedId is not null||request.Cancelled?null:picking.NextPicker;
-        return picking.Result;
+        lease.ActivePicker=request.SelectedId is not null||request.Cancelled?null:picking.nextPicker;
+        return picking.result;
     }
 
     internal static async Task<List<(string,string[])>> ReadFieldPickerRowsAsync(DatabaseSession database,

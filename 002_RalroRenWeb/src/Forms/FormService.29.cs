@@ -20,6 +20,9 @@ public sealed partial class FormService(FormCatalog catalog, DatabaseSession db,
     private IConfiguration configuration = configuration;
     private PascalRuntime runtime = runtime;
     private Programs.ProgramSelection programs = programs;
+    // The administration session is the database session; the legacy program is the selected one.
+    private DatabaseSession administration => _database;
+    private Programs.ProgramSelection? legacyProgram => _programs;
     /// <summary>
     /// Session leases tie each request to the form scope it was opened with; the version checks
     /// compare against the lease.

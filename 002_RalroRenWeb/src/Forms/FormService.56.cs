@@ -16,13 +16,33 @@ public sealed partial class FormService
 {
     private sealed partial class ChildTableImport
     {
+        // The import state: ChildImportAsync (FormService.6.cs) fills it and runs this import.
+        internal FormService owner = null!;
+        internal FormSessions.Lease lease = null!;
+        internal LegacyFormShowTable source = null!;
+        internal SourceTableImport import = null!;
+        internal PascalExecutionContext context = null!;
+        internal Licensing.LicenseStatus license = null!;
+        internal FormSessionScope scope = null!;
+        internal XmlForm childForm = null!;
+        internal IReadOnlyList<Dictionary<string,string>>? rows;
+        internal SourceFormDraft? namedDraft;
+        internal SourceDocumentDraft? draftTable;
+        internal InvoiceDraftSnapshot? invoiceDraft, savedInvoice;
+        internal string parentId = "", relationId = "", revision = "";
+        internal string? invoiceKind;
+        internal bool isDraft;
+        internal (string Name, FormPreparedScript? Script)[] hooks = [];
+        internal Dictionary<long,long> originalInvoiceIds = [];
+        internal IReadOnlyList<Dictionary<string,string>>? capturedInvoiceRows, savedInvoiceRows;
+
         /// <summary>
         /// Validates a child-table import against the open document and, when rows is null, returns
         /// only the mappable fields; otherwise inserts every row in the caller's transaction and
         /// returns the outcome. Any thrown error leaves the transaction for the caller to roll
         /// back.
         /// </summary>
-        internal async Task<object> ValidateSourceTableImportAsync(DbConnection connection, DbTransaction transaction, ConfigurationDbInformations info, CancellationToken token)
+        internal async Task<object> ValidateSourceTableImportAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, CancellationToken token)
         {
             await owner.administration.RequireAdministrationIdentityAsync(connection,transaction,info,token,true);
             Dictionary<string,string> parent;
@@ -245,6 +265,15 @@ public sealed partial class FormService
             context.HostValues[ChildImportSequence]=Guid.NewGuid().ToString("N");
             FormSessions.ValidateState(context);
             return new{Imported=identifiers.Count,Draft=isDraft,Messages=context.Messages.ToArray(),Runs=runs,Values=context.Values.ToDictionary(pair=>pair.Key,pair=>pair.Value),Effects=FormHostEffects.Project(context,true)};
+            // Runs one import hook (0 before, 1 per row with the row text, 2 after); a hook that no
+            // script exposes is skipped.
+            void Hook(int index,string? row=null)
+            {
+                if(hooks[index].Script is { } script)
+                    ChildHook(script.Script,hooks[index].Name,context,runs,row is null?[]:[row]);
+            }
+            // Every written row must still belong to the open document's child table.
+            Task CaptureAsync(string id)=>owner.RequireChildRowAsync(source,parentId,id,parent,connection,transaction,info,token,relationId);
         }
     }
 }

@@ -198,9 +198,15 @@ public sealed partial class FormService
                 "child_import_batch",
                 "Import wygasł, został już zapisany albo przekracza limit 200 wierszy i 2 MB. Sprawdź listę przed ponowieniem.");
         }
-        List<Dictionary<string, string>>? capturedInvoiceRows = null;
-        List<Dictionary<string, string>>? savedInvoiceRows = null;
-        Dictionary<long, long> originalInvoiceIds = [];
+        var work = new ChildTableImport
+        {
+            owner = this, lease = lease, source = source, import = import, context = context, license = license,
+            scope = scope, childForm = childForm, rows = rows, namedDraft = namedDraft, draftTable = draftTable,
+            invoiceDraft = invoiceDraft, savedInvoice = savedInvoice, parentId = parentId, relationId = relationId,
+            revision = revision, invoiceKind = invoiceKind, isDraft = isDraft, hooks = hooks,
+        };
+        Func<DbConnection, DbTransaction?, ConnectionInfo, CancellationToken, Task<object>> ChildImportRowsAsync =
+            (c, tx, info, token) => work.ValidateSourceTableImportAsync(c, tx!, info, token);
         // Without rows the call is a read-only preview through QueryAsync. The same
         // ChildImportRowsAsync body is later run inside a transaction once the client sends rows
         // back with the revision.
@@ -231,6 +237,8 @@ public sealed partial class FormService
         }
         // Invoice buffers are replaced only after the database step finished without throwing.
         // This keeps the in-memory draft and the saved rows from diverging.
+        var (capturedInvoiceRows, savedInvoiceRows, originalInvoiceIds) =
+            (work.capturedInvoiceRows, work.savedInvoiceRows, work.originalInvoiceIds);
         if (capturedInvoiceRows is not null)
         {
             _invoiceDrafts.ReplaceSourceRows(
