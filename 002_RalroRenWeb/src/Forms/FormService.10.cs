@@ -118,7 +118,7 @@ public sealed partial class FormService
             // row set skips this check.
             if (rows.Rows.Count > 0
                 && !PascalPermissionScope.CheckMany(
-                    PascalPermission.View, "dk_sklepy_cod_pr",
+                    (int)LegacyPermissionOperation.View, "dk_sklepy_cod_pr",
                     rows.NativeIds.Select(id => id.ToString(CultureInfo.InvariantCulture)).ToArray()))
             {
                 throw new ApiException(
@@ -177,7 +177,7 @@ public sealed partial class FormService
             rap, rau, license, lease.Scope.Module,
             ["dk_rezer_poz_pr"]);
         await ChildParentAsync(lease, show, connection, transaction, info,
-            ct, writeAccessRequired: true, context);
+            ct, forUpdate: true, context);
         await RequireTransactionalTable(
             connection, transaction, info.Database, "dk_rezer_poz_pr", ct);
         string table = DatabaseSession.Identifier(info.Database) + ".`dk_rezer_poz_pr`";
@@ -224,7 +224,7 @@ public sealed partial class FormService
             return;
         }
         if (!PascalPermissionScope.CheckMany(
-            PascalPermission.Edit, "dk_rezer_poz_pr", ids))
+            (int)LegacyPermissionOperation.Edit, "dk_rezer_poz_pr", ids))
         {
             throw new ApiException(
                 403, "consignment_barcode_scope",
@@ -334,7 +334,7 @@ public sealed partial class FormService
             ?? throw DetachedCorrectionFailure();
         if (correction!.GetValueOrDefault("id_oddzial")
                 != scope.BranchId
-            || !PascalPermissionScope.Check(PascalPermission.Edit,
+            || !PascalPermissionScope.Check((int)LegacyPermissionOperation.Edit,
                 "dk_faktury", scope.RecordId))
         {
             throw ReadOnlyFormFailure();
@@ -356,7 +356,7 @@ public sealed partial class FormService
             Tabbed = selected.Tabs.Count > 1
         };
         RequirePhysicalSelectionIdentity(
-            selected, "dk_faktury", allowNew: false);
+            selected, "dk_faktury", false);
         // The first call only asks the user to confirm through a selection dialog and leaves by
         // throwing; the restore runs on the second call, which carries the reply.
         if (reply is null)

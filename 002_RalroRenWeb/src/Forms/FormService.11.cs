@@ -20,6 +20,10 @@ public sealed partial class FormService
     {
         // Either the form policy or the caller's flag is enough to make the host read-only.
         bool allowWrite = !IsReadOnlyForm(context) && !readOnly;
+        // ckp (FormService.72.cs) wires buffers, printing and file inputs into the attached host.
+        var attachment = new ckp { atpj = this, plan = plan, context = context, allowWrite = allowWrite, c = c, tx = tx, info = info,
+            license = license, token = token, id = id, previousPrinting = previousPrinting, virtualBuffers = virtualBuffers };
+        IPascalHost Attach(IPascalHost host) => attachment.atpk(host)!;
         // The virtual result dialog is checked before the record and setup plans, so it wins even
         // when those flags are also set.
         if (context.HostValues.ContainsKey("native:virtual-result-dialog")) return Attach(InvoiceFormPascalHost.AttachVirtualResult(context, c, tx, info, plan.Form, plan.Source, token, license, rap));
@@ -162,6 +166,16 @@ public sealed partial class FormService
                 ceidg = SetupEditor(variables.Key, currentValid && variableValid, currentValid ? rows[0].Id : null, resetVariable, variableReason)
             };
         }, ct);
+        // One editor entry: the form key, whether it can be opened, the record it opens, whether a
+        // missing setting may be created, and why it is unavailable.
+        static object SetupEditor(string key, bool available, string? recordId, bool reset, string? reason) =>
+            new { key, available, recordId, reset, reason };
+        // Both editors unavailable for the same reason.
+        static object Result(string reason) => new
+        {
+            company = SetupEditor("dk_company:default", false, null, false, reason),
+            ceidg = SetupEditor("dk_variables:default", false, null, false, reason)
+        };
     }
 
     private static IReadOnlyList<LegacyFieldOptionsDefinition> SelectorDefinitions(FormLifecyclePlan plan) => plan.Options;

@@ -138,8 +138,10 @@ public sealed partial class FormService
         string table, string id, bool forUpdate, CancellationToken ct) => ReadRecord(c, tx, db, table, id, forUpdate, ct, "id");
 
     internal static async Task<Dictionary<string, string?>> ReadRecord(DbConnection c, DbTransaction tx, string db,
-        string table, string id, bool forUpdate, CancellationToken ct, string primaryKey)
+        string table, string id, bool forUpdate = false, CancellationToken token = default, string? physicalKeyName = null)
     {
+        string primaryKey = physicalKeyName ?? "id";
+        var ct = token;
         // The identifiers come from the caller and are quoted by Identifier; only the id is bound
         // as a parameter. FOR UPDATE locks the row for the rest of the transaction.
         await using var cmd = DatabaseSession.Command(c, tx, $"SELECT * FROM {DatabaseSession.Identifier(db)}.{DatabaseSession.Identifier(table)} WHERE {DatabaseSession.Identifier(primaryKey)}=@id{(forUpdate ? " FOR UPDATE" : "")}");

@@ -117,7 +117,7 @@ public sealed partial class FormService
         };
         var selected = SelectionTarget(choice, license);
         choice = choice with { TargetFingerprint = selected.Fingerprint, PageName = selected.PageName, Tabbed = selected.Tabs.Count > 1 };
-        RequirePhysicalSelectionIdentity(selected, "dk_faktury");
+        RequirePhysicalSelectionIdentity(selected, "dk_faktury", false);
         // The first pass checks access, then throws to ask the client for a choice; the same call
         // comes back with a reply.
         if (reply is null)

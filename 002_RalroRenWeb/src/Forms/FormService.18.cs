@@ -108,7 +108,7 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
                     throw InvoiceListDraftFailure();
                 // Scope is checked a second time for the new record ("0"), because the draft is
                 // created as a new invoice and not as an edit of the source.
-                await rao.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa","0",token:token);
+                await rao.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa","0",null,token);
                 if(!PascalPermissionScope.Check(1,"dk_faktury","0")
                     || !PascalPermissionScope.Check(1,"dk_faktury_pr","0"))
                     throw ReadOnlyFormFailure();
@@ -164,7 +164,7 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
         var form = ran.Get("04_faktury", "dk_faktury:" + variant);
         RequireProgramAccess(form, license);
         await rao.RequireFormScopeAsync(c, tx, info, form.Module,
-            form.Key, id, token: ct);
+            form.Key, id, null, ct);
         await rao.RequireApplicationPrintAsync(c, tx, info, ct);
         // Only the three reminder handlers map to templates. mndrukujdokument gives null and uses
         // the layout's default print.

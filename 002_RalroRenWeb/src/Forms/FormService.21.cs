@@ -52,7 +52,7 @@ public sealed partial class FormService
                 scratch?.OwnerModule ?? origin.Module, file => !IsDialogFile(file), requireUniqueShared: false);
         if (form == null) throw new ApiException(422, "form_open_unsupported_target", $"Źródłowy cel otwarcia nie ma formularza w module ani jednoznacznej definicji wspólnej: {target}:{requestedVariant}.");
         RequireProgramAccess(form, license);
-        rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, cancel: token).GetAwaiter().GetResult();
+        rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, token: token).GetAwaiter().GetResult();
         SourceCompanyCreation? creation = null;
         // Record id "0" on a company setup form means creating a new company, which needs write
         // permission and an administrative identity before anything is read.
@@ -72,7 +72,7 @@ public sealed partial class FormService
         Dictionary<string, string>? targetRow = null;
         if (recordId != "0")
         {
-            targetRow = ReadRecord(connection, transaction, info.Database, form.Table, recordId, cancel: token)
+            targetRow = ReadRecord(connection, transaction, info.Database, form.Table, recordId, token: token)
                 .GetAwaiter().GetResult() ?? throw new ApiException(404, "record_missing", "Powiązany rekord już nie istnieje.");
             if (SourceSetupForms.Supports(form))
             {
@@ -174,7 +174,7 @@ public sealed partial class FormService
         if (relation.Count != 1 || relation.GetValueOrDefault("id") != scope.RecordId) throw SourcePasswordScript.Refused();
         rao.RequireAdministrationIdentityAsync(c, tx, info, ct, false).GetAwaiter().GetResult();
         rao.RequireTableAllowedAsync("dk_users", ct, true).GetAwaiter().GetResult();
-        var row = ReadRecord(c, tx, info.Database, "dk_users", scope.RecordId, cancel: ct)
+        var row = ReadRecord(c, tx, info.Database, "dk_users", scope.RecordId, token: ct)
             .GetAwaiter().GetResult();
         var source = PasswordSource();
         RequireProgramAccess(source.Form, license);
@@ -212,7 +212,7 @@ public sealed partial class FormService
             await rao.RequireFormScopeAsync(c, t, info, pending.Scope.Module, pending.Scope.FormKey, pending.Scope.RecordId, pending.Scope, cancel);
             await rao.RequireAdministrationIdentityAsync(c, t, info, cancel, false);
             await rao.RequireTableAllowedAsync("dk_users", cancel, true);
-            var row = await ReadRecord(c, t, info.Database, "dk_users", pending.AccountId, cancel: cancel);
+            var row = await ReadRecord(c, t, info.Database, "dk_users", pending.AccountId, token: cancel);
             // Falls back to the account id when the row has no login value.
             return new PasswordDialogView(source.Form.Caption, row.GetValueOrDefault("login") ?? pending.AccountId,
                 source.Form.Fields.Where(f => f.Name is "stare" or "nowe" or "nowep" or "data_wazn" or "data_wazn_sel")
@@ -291,8 +291,8 @@ public sealed partial class FormService
                 rao.RequireWritePermission(rap, info, false);
                 // Locks held for the session are cleared before the dialog entry is dropped; if
                 // clearing fails, the token stays valid until it expires.
-                await rao.ClearSessionLocksAsync(info, xaOnly: true, cancel: cancel);
-                await rao.ClearPasswordHeldLocksAsync(info, cancel: cancel);
+                await rao.ClearSessionLocksAsync(info, xaOnly: true, token: cancel);
+                await rao.ClearPasswordHeldLocksAsync(info, token: cancel);
             }, ct);
             lock (_passwordGate) _passwordDialogs.Remove(token);
         }

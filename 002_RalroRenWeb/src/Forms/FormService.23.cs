@@ -417,7 +417,7 @@ public sealed partial class FormService
         // No id is reserved here, so reading a print version never allocates a new key.
         var loaded = await ReadRecord(
             connection, transaction, databaseName, table, id,
-            reserveIdForNew: false, ct);
+            false, ct);
         return Version(loaded);
     }
 

@@ -347,8 +347,7 @@ public sealed partial class FormService
         {
             var source = ChildMenuSource(
                 lease,
-                origin.SourceIdentity,
-                requireEnabled: true);
+                origin.SourceIdentity);
             var action = ChildActions(lease, source)
                 .SingleOrDefault(item => item.Key == origin.Key);
             if (action is not { Supported: true, Visible: true }
@@ -705,8 +704,7 @@ public sealed partial class FormService
     {
         var source = ChildMenuSource(
             lease,
-            origin.SourceIdentity,
-            requireEnabled: true);
+            origin.SourceIdentity);
         if (origin.DraftRelation.HasValue)
         {
             await RequireDraftScannerChildAsync(
@@ -740,8 +738,7 @@ public sealed partial class FormService
             connection,
             transaction,
             info,
-            ct,
-            requireEnabled: true);
+            ct);
         await RequireScannerChildActionAsync(
             origin,
             lease,

@@ -161,7 +161,7 @@ public sealed partial class FormService
             await RequireTransactionalTable(connection, transaction, info.Database, "dk_u_szkolenia", token);
             // Locks the parent and the selected rows before reading, so the before/after snapshots
             // used for change reports cannot interleave with other writers.
-            await ChildParentAsync(lease, source, connection, transaction, info, token, locked: true);
+            await ChildParentAsync(lease, source, connection, transaction, info, token, forUpdate: true);
             var before = await NavigationListActionService.TrainingRows(connection, transaction,
                 info, request.SelectedIds, token, scope.RecordId, locked: true);
             // Either ledger table may be absent; only the ones present in this schema are summed,

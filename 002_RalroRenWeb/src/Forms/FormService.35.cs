@@ -71,7 +71,7 @@ public sealed partial class FormService
         // Tab numbers above 0 switch to that tab's table, and the identity check below runs
         // against that table.
         if (selected is { Tab: > 0 }) target = SelectionTarget(selection, license, selected.Tab, false);
-        RequirePhysicalSelectionIdentity(target, target.Table, allowBranchId: false);
+        RequirePhysicalSelectionIdentity(target, target.Table, false);
 
         return await rao.MutateAsync(rap, async (connection, transaction, info, token) =>
         {
@@ -241,7 +241,7 @@ public sealed partial class FormService
             Cancelled = true
         };
         if (selected is { Tab: > 0 }) target = SelectionTarget(selection, license, selected.Tab, false);
-        RequirePhysicalSelectionIdentity(target, table, allowBranchId: false);
+        RequirePhysicalSelectionIdentity(target, table, false);
 
         return await rao.MutateAsync(rap, async (connection, transaction, info, token) =>
         {

@@ -261,7 +261,7 @@ public sealed partial class FormService
     internal static long ReadInt64OrZero(DbDataReader reader, int index) => reader.IsDBNull(index) ? 0 : reader.GetInt64(index);
     internal static string? ReadDiscountCompensationText(DbDataReader reader, int index) => reader.IsDBNull(index) ? null
         : SqlTextValue.Read(reader, index, nameof(FormService) + ".InvoiceDiscountCompensation.cs",
-            nameof(ReadDiscountCompensationAsync), 103);
+            "ReadDiscountCompensationAsync", 103);
 
     private static string GsSelection(string key, ref coy a)
     {

@@ -77,7 +77,7 @@ public sealed partial class FormService
                 || context.HostValues.GetValueOrDefault("table:" + source.SourceIdentity + ":Visible") is "false" or "0")
             throw new ApiException(403, "button_selection_disabled", "Źródłowy skrypt zablokował tabelę zaznaczenia.");
         SourceFormProgramAccess.Require(_configuration, _programs, license, lease.Scope.Module, source.ParentLink.ChildTable);
-        var parent = await ChildParentAsync(lease, source, c, tx, info, ct, preferPending: true, context: context);
+        var parent = await ChildParentAsync(lease, source, c, tx, info, ct, currentContext: context);
         // Unsaved form values override the stored parent row before the selected rows are checked,
         // and "id" is then forced back to the leased record.
         foreach (KeyValuePair<string, string> value in context.Values)
@@ -96,7 +96,7 @@ public sealed partial class FormService
     private async Task<CallCenterOperator> ReadCampaignOperator(DbConnection c, DbTransaction tx, ConnectionInfo info,
         FormSessionScope scope, CancellationToken ct)
     {
-        await _database.RequireTableAllowedAsync("dk_users", ct, transactional: true);
+        await _database.RequireTableAllowedAsync("dk_users", ct, true);
         _database.RequireTableReadAccess("dk_users");
         var columns = (await Columns(c, tx, info.Database, "dk_users", ct)).Select(column => column.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Uses whichever of the two alternative schedule column names the table has; if neither
@@ -131,7 +131,7 @@ public sealed partial class FormService
         if (_database.IsBranchLimitedRead(tx) || !PascalPermissionScope.Check(1, target.Table, "0")
                 || !PascalPermissionScope.Check(6, CampaignContact, contactId))
             throw new ApiException(403, "campaign_contact_action_scope", "Bieżące konto nie może dodać tego dokumentu dla klienta kampanii.");
-        await _database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, "0", cancellationToken: ct);
+        await _database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, "0", null, ct);
         string value = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["id_oddzial"] = scope.BranchId ?? "0", ["data_dokumentu"] = value };
         if (task)
@@ -171,8 +171,8 @@ public sealed partial class FormService
         if (email.Length is < 3 or > 254 || email.Any(char.IsControl)
                 || !MimeKit.MailboxAddress.TryParse(email, out var parsed) || parsed.Address != email || !email.Contains('@'))
             throw new ApiException(422, "campaign_mail_recipient", "Kontakt kampanii nie ma poprawnego pojedynczego adresu e-mail.");
-        await _database.RequireTableAllowedAsync("dk_users", ct, transactional: true);
-        await _database.RequireTableAllowedAsync("dk_company", ct, transactional: true);
+        await _database.RequireTableAllowedAsync("dk_users", ct, true);
+        await _database.RequireTableAllowedAsync("dk_company", ct, true);
         string database = DatabaseSession.Identifier(info.Database);
         // Signatures over 240000 bytes are returned as NULL while their byte length is still read,
         // so the size check below can reject them without loading the text.

@@ -34,7 +34,7 @@ public sealed partial class FormService
         RequireProgramAccess(target, license);
         SourceFormProgramAccess.Require(rap, rau, license, target.Module, "dk_faktury_pr");
         SourceFormProgramAccess.Require(rap, rau, license, "03_magazyn", StockLabelTable);
-        await rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, "0", ct: ct);
+        await rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, "0", null, ct);
         await rao.RequireTableAllowedAsync(StockLabelTable, ct, true);
         rao.RequireTableReadAccess(StockLabelTable);
         if (rao.IsBranchLimitedRead(tx)

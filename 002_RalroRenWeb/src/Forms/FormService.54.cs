@@ -22,7 +22,7 @@ public sealed partial class FormService
 
         internal void ValidateHookSql(string sql)
         {
-            if(requiredUnlinkSql is not null&&sql!=requiredUnlinkSql)throw new PascalRuntimeException(new PositionList<PascalDiagnostic>(new PascalDiagnostic("child_delete_xml_event","Hook usuwania powiązania wskazuje inną operację niż deklaracja XML.",0,0,null,null,null)),null);
+            if(requiredUnlinkSql is not null&&sql!=requiredUnlinkSql)throw new PascalRuntimeException([new PascalDiagnostic("child_delete_xml_event","Hook usuwania powiązania wskazuje inną operację niż deklaracja XML.",0,0,null,null,null)],null);
             foreach(var statement in NavigationPascalHost.SplitStatements(sql)){
                 var match=Regex.Match(statement,@"^\s*(?:UPDATE\s+|DELETE\s+FROM\s+|INSERT\s+INTO\s+)`?(?<table>[a-zA-Z0-9_]+)`?(?=\s|\()",RegexOptions.IgnoreCase);
                 if(!match.Success)throw new ApiException(422,"child_hook_sql","Nieobsługiwana operacja SQL hooka usuwania.",null);
@@ -64,7 +64,7 @@ public sealed partial class FormService
 
         internal string ValidateDeleteHook(string statement)
         {
-            if(!relation.context2.host.relatedDelete.MatchesPascalDelete(statement,relation.context2.table,relation.nativeId,relation.ownerId))throw new PascalRuntimeException(new PositionList<PascalDiagnostic>(new PascalDiagnostic("child_delete_xml_event","Hook usuwania powiązania wskazuje inną operację niż deklaracja XML.",0,0,null,null,null)),null);
+            if(!relation.context2.host.relatedDelete.MatchesPascalDelete(statement,relation.context2.table,relation.nativeId,relation.ownerId))throw new PascalRuntimeException([new PascalDiagnostic("child_delete_xml_event","Hook usuwania powiązania wskazuje inną operację niż deklaracja XML.",0,0,null,null,null)],null);
             relation.hookAttempted=true;
             return scopedSql;
         }

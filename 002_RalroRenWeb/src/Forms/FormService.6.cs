@@ -469,7 +469,7 @@ public sealed partial class FormService
             var search = script.DescribeHookSearch(hook);
             if (search is not null && search.ImportProblems is { Count: > 0 })
             {
-                throw new PascalRuntimeException(new PositionList<PascalDiagnostic>(
+                throw new PascalRuntimeException([
                     new PascalDiagnostic(
                         "child_inline_source",
                         $"Nie można potwierdzić funkcji {hook} w grafie uses.",
@@ -480,7 +480,7 @@ public sealed partial class FormService
                         search.RootSource)
                     {
                         SourceSearch = search,
-                    }));
+                    }]);
             }
             return;
         }

@@ -258,7 +258,7 @@ public sealed partial class FormService
                         else
                         {
                             var parent = await ChildParentAsync(lease, source, connection, transaction,
-                                info, databaseToken, readStatus: false);
+                                info, databaseToken);
                             await RequireChildRowAsync(source, lease.Scope.RecordId, request.RowId,
                                 parent, connection, transaction, info, databaseToken);
                         }
@@ -380,7 +380,7 @@ public sealed partial class FormService
         }
         else
         {
-            var parent = await ChildParentAsync(lease, source, connection, transaction, info, ct, readStatus: false);
+            var parent = await ChildParentAsync(lease, source, connection, transaction, info, ct);
             var prepared = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
                 .Prepare(ran.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)), [action.Handler])
                 .ForHooks([action.Handler]);
