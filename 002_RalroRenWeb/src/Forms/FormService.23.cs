@@ -177,13 +177,12 @@ public sealed partial class FormService
                 ct.ThrowIfCancellationRequested();
                 var form = ran.Get(module, key);
                 RequireProgramAccess(form, license);
-                // Only buffer-window forms are prepared here, with strict validation off, so
-                // warming does not reject forms that opening would report anyway.
+                // Only buffer-window forms are prepared here, with no defaults and no prior plan.
                 if (form.BufferWindow)
                 {
                     _preparation.Prepare(
-                        form, parentInput: null, priorLifecycle: null,
-                        ct, strictValidation: false);
+                        form, defaults: null, verifiedSnapshot: null,
+                        ct);
                 }
                 ct.ThrowIfCancellationRequested();
                 ran.WarmPreviewEditorIndex();

@@ -161,10 +161,10 @@ public sealed partial class FormService
             }
             // The write policy is built after the existing draft rows are registered in inserted,
             // so hooks may touch both those rows and the new ones.
-            Action<string> writePolicy=await owner.ChildWritePolicy(lease,source,connection,transaction,info,license,parent,
-                    inserted,token,namedDraft,context,
-                    false,true,isDraft?relationId:null);
-            LegacyAfterAddHost parentHost=owner.AttachNativeHost(lease.Plan,context,connection,transaction,info,parentId,token,license);
+            Action<string> writePolicy=await owner.PrepareChildCallbackAsync(license,info,token,lease,context,connection,transaction,
+                    isDraft?relationId:null,inserted,namedDraft,source,parent,
+                    true,false);
+            IPascalHost parentHost=owner.AttachNativeHost(lease.Plan,context,connection,transaction,info,parentId,token,license);
             PascalDatabaseHost nativeChildren=NativeDatabase(context);
             // Native scripts run during the import may only write where the policy allows.
             nativeChildren.RestrictWrites(writePolicy);

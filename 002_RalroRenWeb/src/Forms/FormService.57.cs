@@ -148,13 +148,13 @@ public sealed partial class FormService
                         BusinessDb.AddWithValue(command.Parameters, "@id", cell.id);
                         await command.ExecuteNonQueryAsync(token);
                     }
-                    // Starts out holding only the edited row. ChildWritePolicy takes this map, and
+                    // Starts out holding only the edited row. PrepareChildCallbackAsync takes this map, and
                     // every entry in it is audited after the parent save, so the audit covers the
                     // rows listed here once the hooks have run.
                     var originals = new Dictionary<string, Dictionary<string, string>>();
                     originals[cell.id] = record;
                     var parentControls = service.AttachNativeHost(lease.Plan, parentContext, connection, transaction, info, parentId, token, license, null, null, false, null);
-                    Action<string> writePolicy = await service.ChildWritePolicy(lease, source, connection, transaction, info, license, cell.parent, originals, token, null, null, true, false, null);
+                    Action<string> writePolicy = await service.PrepareChildCallbackAsync(license, info, token, lease, null, connection, transaction, null, originals, null, source, cell.parent, false, true);
                     // From here on, any write made through the parent's native database goes
                     // through the child write policy.
                     FormService.NativeDatabase(parentContext).RestrictWrites(writePolicy);
@@ -174,7 +174,7 @@ public sealed partial class FormService
                         };
                     }
                     SourceNavigationFormIdentity.BindParentValue(context, parentContext);
-                    NavigationPascalHost host = new NavigationPascalHost(context, connection, transaction, info, new nc<string>(cell.id), true, token, null, writePolicy, service.rap, license, null, null, null, null, 200)
+                    NavigationPascalHost host = new NavigationPascalHost(context, connection, transaction, info, [cell.id], true, token, null, writePolicy, service.rap, license, null, null, null, null, 200)
                     {
                         ParentControls = parentControls
                     };

@@ -16,6 +16,21 @@ public sealed partial class FormService
 {
     private sealed partial class ChildLabelsPrint
     {
+        // The label print state: ChildLabelsAsync (FormService.7.cs) fills it and runs PrintAsync.
+        internal FormService ataa = null!;
+        internal FormSessions.Lease lease = null!;
+        internal LegacyFormShowTable source = null!;
+        internal NavigationContextAction action = null!;
+        internal ChildContextRequest request = null!;
+        internal Licensing.LicenseStatus license = null!;
+        internal FormSessionScope scope = null!;
+        internal string table = "";
+        internal NavigationEnvelope envelope = null!;
+        internal ChildLabelOptions options = null!;
+        internal SourceSummarySql? query;
+        internal string[] dependencies = [];
+        internal PascalPreparedScript? previewScript;
+
         /// <summary>
         /// Returns the prepared print host, whether the script produced no sheet preview
         /// (Fallback), and the script messages. Access checks run before any label data is read or
@@ -254,13 +269,44 @@ public sealed partial class FormService
 
             // Each section fills one page. The last section has no page break after it, so no
             // blank trailing page is printed.
-            host.Invoke("PrintPreview", new na<object>(new object[]
+            host.Invoke("PrintPreview", new object[]
             {
                 "<style>@page{size:68mm 38mm;margin:0}body{margin:0}section{box-sizing:border-box;width:68mm;height:38mm;padding:2mm;white-space:pre-wrap;overflow:hidden;break-after:page}section:last-child{break-after:auto}</style>" + string.Concat(sections),
                 source.Caption + " — etykiety"
-            }));
+            });
             host.PreparePreview();
             return (host, false, context.Messages.ToArray());
+
+            // The company table joins the tables the label script may read.
+            static void AllowTable(HashSet<string> allowed, string name) => allowed.Add(name);
+            // Draft rows without stored keys get synthetic negative ids: -1, -2, -3 ...
+            SourceChildMemoryRow DraftMemoryRow(Dictionary<string, string> row, int index) =>
+                new(draft.RowKeys?[index] ?? -(index + 1), row);
+            static string ReaderValue(DbDataReader reader, int index) => StoredValue(reader, index) ?? "";
+            // A label script may read one selected row of this table (and the tables it is allowed).
+            // Rows held in memory are read from their values instead of the table.
+            (string Sql, IReadOnlyList<(string Name, object? Value)> Parameters) OwnedQuery(string sql, HashSet<string> allowed,
+                HashSet<string> selected, (string Name, string Type)[]? physical,
+                Dictionary<string, SourceChildMemoryRow>? rowsByKey)
+            {
+                string key = SourceChildLabels.PreviewKey(sql, table, selected, name =>
+                {
+                    if (!allowed.Contains(name))
+                        throw new ApiException(403, "child_labels_read_scope", "Skrypt etykiety nie może czytać tabeli " + name + ".");
+                });
+                if (rowsByKey is null || physical is null) return (sql, []);
+                var row = rowsByKey.GetValueOrDefault(key)
+                    ?? throw new ApiException(404, "child_labels_row", "Nie znaleziono pozycji etykiety " + key + ".");
+                var memory = SourceChildMemoryTable.Read(table, draft?.RelationId ?? invoice?.RelationId ?? 0, [row], physical,
+                    "id_dokumentu", "@label_");
+                // The memory subquery takes the table's place under the same alias.
+                string rewritten = System.Text.RegularExpressions.Regex.Replace(sql,
+                    @"\bFROM\s+" + System.Text.RegularExpressions.Regex.Escape(table) + @"\b(?:\s+m\b)?",
+                    match => "FROM " + memory.Scalar[..memory.Scalar.LastIndexOf(" AS ", StringComparison.Ordinal)]
+                        + (match.Value.TrimEnd().EndsWith(" m", StringComparison.OrdinalIgnoreCase) ? " AS m" : " AS " + DatabaseSession.Identifier(table)),
+                    System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                return (rewritten, memory.Values);
+            }
         }
     }
 }

@@ -42,12 +42,12 @@ public sealed partial class FormService
         FormSessionScope scope = lease.Scope;
         LegacyParentLink link = source.ParentLink;
         string childTable = link.ChildTable;
-        SourceChildLabelEnvelope envelope = action.Envelope!;
+        NavigationEnvelope envelope = action.Envelope!;
         bool sheet = action.PrintFormat == "sheet";
         ChildLabelOptions options = request.LabelOptions ?? new(defaultWidth, defaultHeight, 1, 0);
         if (sheet)
             NavigationListActionService.ValidateLabelDimensions(new(request.SelectedIds, options.Width, options.Height, options.Columns, options.Skip, 1, "sheet", null, null, false, null));
-        SourceChildLabelQuery? query = sheet ? null : SourceChildLabels.Query(envelope);
+        SourceSummarySql? query = sheet ? null : SourceChildLabels.Query(envelope);
         // The child table is always required, together with any tables the label query reads,
         // compared case-insensitively.
         string[] dependencies = [.. (query?.Tables ?? []).Append(childTable).Distinct(StringComparer.OrdinalIgnoreCase)];
@@ -74,9 +74,13 @@ public sealed partial class FormService
             else if (prepared.HookSignatures.ContainsKey(hook) || prepared.DescribeHookSearch(hook).ImportProblems.Count > 0)
                 throw new ApiException(422, "child_labels_hook", "Ten wydruk wymaga obsługi źródłowego hooka fOnBeforeLabel lub jego uses.");
         }
+        var print = new ChildLabelsPrint
+        {
+            ataa = this, lease = lease, source = source, action = action, request = request, license = license, scope = scope,
+            table = childTable, envelope = envelope, options = options, query = query, dependencies = dependencies, previewScript = printHook,
+        };
         var (printHost, cancelled, messages) = await _database.QueryAsync((connection, transaction, info, token) =>
-            PrintChildLabelsAsync(lease, source, action, request, license, scope, link, childTable, envelope, options, query, dependencies, printHook,
-                connection, transaction, info, token), ct);
+            print.PrintAsync(connection, transaction!, info, token), ct);
         return new NavigationContextResult(true, false, messages)
         {
             Cancelled = cancelled,
