@@ -118,7 +118,7 @@ public sealed partial class FormService
             // row set skips this check.
             if (rows.Rows.Count > 0
                 && !PascalPermissionScope.CheckMany(
-                    (int)LegacyPermissionOperation.View, "dk_sklepy_cod_pr",
+                    6, "dk_sklepy_cod_pr",
                     rows.NativeIds.Select(id => id.ToString(CultureInfo.InvariantCulture)).ToArray()))
             {
                 throw new ApiException(
@@ -224,7 +224,7 @@ public sealed partial class FormService
             return;
         }
         if (!PascalPermissionScope.CheckMany(
-            (int)LegacyPermissionOperation.Edit, "dk_rezer_poz_pr", ids))
+            2, "dk_rezer_poz_pr", ids))
         {
             throw new ApiException(
                 403, "consignment_barcode_scope",
@@ -334,7 +334,7 @@ public sealed partial class FormService
             ?? throw DetachedCorrectionFailure();
         if (correction!.GetValueOrDefault("id_oddzial")
                 != scope.BranchId
-            || !PascalPermissionScope.Check((int)LegacyPermissionOperation.Edit,
+            || !PascalPermissionScope.Check(2,
                 "dk_faktury", scope.RecordId))
         {
             throw ReadOnlyFormFailure();

@@ -660,7 +660,7 @@ public sealed partial class FormService
                 source,
                 license,
                 ct,
-                context: context);
+                currentContext: context);
             var idColumn = snapshot.Data.Columns.ToList()
                 .FindIndex(column => column.Equals("id",
                     StringComparison.OrdinalIgnoreCase));

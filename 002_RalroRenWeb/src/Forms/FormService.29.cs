@@ -23,6 +23,10 @@ public sealed partial class FormService(FormCatalog catalog, DatabaseSession db,
     // The administration session is the database session; the legacy program is the selected one.
     private DatabaseSession administration => _database;
     private Programs.ProgramSelection? legacyProgram => _programs;
+    private DatabaseSession navigationAccess => _database;
+    private DatabaseSession _navigationAccess => _database;
+    private FormCatalog layoutDefinitions => _catalog;
+    private Licensing.LicenseService layoutOptions => _licenses;
     /// <summary>
     /// Session leases tie each request to the form scope it was opened with; the version checks
     /// compare against the lease.

@@ -6,6 +6,16 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
+// An invoice line drawn from a warehouse is a stock position: its magazyn holds a warehouse id.
+private static bool IsDiscountStockPosition(IReadOnlyDictionary<string, string> values) =>
+values.GetValueOrDefault("magazyn") is { Length: > 0 } and not "0";
+
+/// <summary>The stock positions of invoice rows, keyed by row id.</summary>
+private static Dictionary<long, IReadOnlyDictionary<string, string>> DiscountStockPositions(
+IEnumerable<Dictionary<string, string>> rows) =>
+rows.Where(IsDiscountStockPosition).ToDictionary(row => long.Parse(row["id"], System.Globalization.CultureInfo.InvariantCulture),
+row => (IReadOnlyDictionary<string, string>)row);
+
 private sealed record DiscountAllocation(long Id, long Issue, long Receipt, long Product, long Warehouse,
 decimal Quantity, long? IssueDocument, long? ReceiptDocument, long? ReceiptWarehouse);
 

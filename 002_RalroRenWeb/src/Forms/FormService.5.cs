@@ -106,7 +106,7 @@ public sealed partial class FormService
         draft.Bind(new PascalExecutionContext([], "0", "dk_faktury", "new"));
         // The history entry is written only after the rights, buyer and stock checks have all
         // passed.
-        var historyId = await WriteCampaignHistory(c, tx, info, scope, title, state, contact, corrected: false, ct);
+        var historyId = await WriteCampaignHistory(c, tx, info, scope, title, state, contact, false, ct);
         var opener = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["tabela"] = CampaignHistory, ["id_dokumentu"] = historyId, ["a_id"] = state.Contact, ["b_id"] = state.Contact
@@ -245,14 +245,8 @@ public sealed partial class FormService
         if (IsReadOnlyForm(lease.Context)) throw ReadOnlyFormFailure();
         // Grouping runs in a Serializable transaction.
         return rao.MutateAsync(rap, (c, tx, info, tct) =>
-        {
-            var target = lease.Plan.Form;
-            var marker = ProtectionField(tx);
-            marker?.Require(target);
-            return ExecuteChildAsync(
-                new(target, lease.Stack, target.Caption, null, info, scope.FormKey, scope.RecordId, null, marker?.Name, null,
-                    acceptedLocalClassificationAuthority: marker is not null), info, tct, c, tx);
-        }, true, ct, IsolationLevel.Serializable);
+            ApplySourceChildCartGroupAsync(c, tx, info, tct, lease, scope, source, request, action, xml, script, pending),
+            true, ct, IsolationLevel.Serializable);
     }
 
     private static Dictionary<string, decimal> CartGroupValues(Dictionary<string, object?> row, decimal qty,
@@ -315,14 +309,7 @@ public sealed partial class FormService
         var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
-        return await rao.QueryAsync(async (c, tx, info, tct) =>
-        {
-            var log = await rao.RecordChangeLogAsync(c, tx, info, license, rap, rau, scope);
-            var page = await log.ChangeReportAsync(request.Offset, tct);
-            // The result is null when either session lease could not be acquired.
-            return lease == null || parentLease == null ? null
-                : await rao.ReadRecordChangeReportGuardAsync(
-                    c, tx, info, this, lease, parentLease, page, tct);
-        }, ct);
+        return await rao.QueryAsync((c, tx, info, tct) =>
+            ReadChangeReportPageAsync(lease, parentLease, license!, module, key, id, scope, request, c, tx, info, tct), ct);
     }
 }

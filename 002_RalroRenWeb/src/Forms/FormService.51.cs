@@ -12,8 +12,8 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     private async Task<NavigationContextResult> ApplySourceChildCartGroupAsync(DbConnection c, DbTransaction? tx,
-        DatabaseConnectionInfo info, CancellationToken token, ResolvedFormLease lease, FormSessionScope scope,
-        SourceFormGroupContext source, NavigationContextActionRequest request, NavigationContextAction action,
+        DatabaseConnectionInfo info, CancellationToken token, FormSessions.Lease lease, FormSessionScope scope,
+        LegacyFormShowTable source, ChildContextRequest request, NavigationContextAction action,
         string xml, PascalPreparedScript script, ChildSourcePending? pending)
     {
         var licence = await RequireLicense(token) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
@@ -25,8 +25,8 @@ public sealed partial class FormService
         if (ChildTrainingXml(groupSource) != xml) throw CartGroupChanged();
         var currentScript = SourceChildMenuActions.Script(groupSource);
         if (currentScript is null) throw CartGroupChanged();
-        var prepared = _pascalScripts.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(
-            _scriptResolver.ResolveScript(scope.Module, currentScript),
+        var prepared = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(
+            _catalog.ResolveScript(scope.Module, currentScript),
             [action.Handler]);
         if (prepared.SourceHashes.Count != script.SourceHashes.Count
             || prepared.SourceHashes.Any(pair => script.SourceHashes.GetValueOrDefault(pair.Key) != pair.Value))
@@ -42,7 +42,7 @@ public sealed partial class FormService
                 or "0")) throw new ApiException(409, "cart_group_closed", "Pozycje zamkniętej lub wydrukowanej sprzedaży są zablokowane.");
         }
         RequireOriginAction(lease.Plan.Form, lease.Context, "edit", licence);
-        SourceFormProgramAccess.Require(_programCatalog, _userRights, licence, scope.Module, [CartPositionTable, CartComponents]);
+        SourceFormProgramAccess.Require(_configuration, _programs, licence, scope.Module, [CartPositionTable, CartComponents]);
         var permissions = await _navigationAccess.GetNavigationPermissionContextAsync(c, tx, info, token, action.Conditions, CartPositionTable);
         var context = NavigationContextMenus.Context([action],
             licence, permissions).Single();
@@ -97,7 +97,7 @@ public sealed partial class FormService
         // the confirmed pass the code goes on to the state check, so changed data is reported as a
         // change and not as "nothing to merge".
         if (candidates.Length == 0 && pending is null)
-            return new NavigationContextResult(Executed: true, ContextChanged: false,
+            return new NavigationContextResult(Completed: true, Refresh: false,
                 [new PascalMessage("info", "Brak jednakowych pozycji do zgrupowania.")],
                 null);
         await _navigationAccess.RequireTableAllowedAsync(CartComponents, token);
@@ -128,14 +128,14 @@ public sealed partial class FormService
         if (pending is not null && pending.Rows != cartState) throw CartGroupChanged();
         var duplicates = candidates.Sum(group => group.Length - 1);
         if (duplicates == 0)
-            return new NavigationContextResult(Executed: true, ContextChanged: false,
+            return new NavigationContextResult(Completed: true, Refresh: false,
                 [new PascalMessage("info", "Brak jednakowych pozycji do zgrupowania.")],
                 null);
         // The kept lines need edit rights (2) and the removed lines need delete rights (3). Ids
         // are checked in batches of 200.
-        var changedBatches = candidates.Select(group => CartRowId(group[0]))
+        var changedBatches = candidates.Select(group => RowIdentity(group[0]))
             .Chunk(200);
-        var deletedBatches = candidates.SelectMany(group => group.Skip(1).Select(CartRowId)).Chunk(200);
+        var deletedBatches = candidates.SelectMany(group => group.Skip(1).Select(RowIdentity)).Chunk(200);
         if (changedBatches.Any(batch => !PascalPermissionScope.CheckMany(2, CartPositionTable, batch))
             || deletedBatches.Any(batch => !PascalPermissionScope.CheckMany(3, CartPositionTable, batch)))
             throw new ApiException(403, "cart_group_disabled", "Brak prawa zmiany wszystkich pozycji przeznaczonych do zgrupowania.");
@@ -150,7 +150,7 @@ public sealed partial class FormService
                 action.Key, request.SelectedIds.ToArray(), lease.Version, xml, script.SourceHashes, cartState,
                 Array.Empty<string>(), new SourceHttpEffects(), DateTimeOffset.UtcNow.AddMinutes(5))
             { InputKind = CartGroupQuestion });
-            return new NavigationContextResult(Executed: false, ContextChanged: false, [],
+            return new NavigationContextResult(Completed: false, Refresh: false, [],
                 new NavigationInput(action.Caption, $"Scalić {duplicates} powtarzających się pozycji tego koszyka?",
                     "", [new("6", "Tak"), new("7", "Nie")])
                 { Kind = "messagebox", MessageIcon = "question", CloseValue = "7" }, confirmationRequest);
@@ -172,13 +172,13 @@ public sealed partial class FormService
             BusinessDb.AddWithValue(update.Parameters, "@actor", scope.UserId);
             BusinessDb.AddWithValue(update.Parameters, "@draft", draft);
             BusinessDb.AddWithValue(update.Parameters, "@parent", scope.RecordId);
-            BusinessDb.AddWithValue(update.Parameters, "@line", CartRowId(first));
+            BusinessDb.AddWithValue(update.Parameters, "@line", RowIdentity(first));
             for (var i = 0; i < values.Length; i++) BusinessDb.AddWithValue(update.Parameters, "@v" + i, values[i].Value);
             // The WHERE repeats the cart scope, so a line that moved or was already removed
             // affects 0 rows. That throws and leaves the whole group change unapplied in the
             // transaction.
             if (await update.ExecuteNonQueryAsync(token) != 1) throw CartGroupChanged();
-            await LegacyRecordAudit.RecordAsync(c, tx, info.Database, changes, _navigationAccess.AdministrationUser, scope.BranchId, CartPositionTable, CartRowId(first), "default", false, true, token);
+            await LegacyRecordAudit.RecordAsync(c, tx, info.Database, changes, _navigationAccess.AdministrationUser, scope.BranchId, CartPositionTable, RowIdentity(first), "default", false, true, token);
             foreach (var extra in group.Skip(1))
             {
                 // Duplicates are deleted only after the kept line holds the summed quantity, for
@@ -187,12 +187,12 @@ public sealed partial class FormService
                 BusinessDb.AddWithValue(delete.Parameters, "@actor", scope.UserId);
                 BusinessDb.AddWithValue(delete.Parameters, "@draft", draft);
                 BusinessDb.AddWithValue(delete.Parameters, "@parent", scope.RecordId);
-                BusinessDb.AddWithValue(delete.Parameters, "@line", CartRowId(extra));
+                BusinessDb.AddWithValue(delete.Parameters, "@line", RowIdentity(extra));
                 if (await delete.ExecuteNonQueryAsync(token) != 1) throw CartGroupChanged();
-                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, changes, _navigationAccess.AdministrationUser, scope.BranchId, CartPositionTable, CartRowId(extra), "default", false, true, token, 3);
+                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, changes, _navigationAccess.AdministrationUser, scope.BranchId, CartPositionTable, RowIdentity(extra), "default", false, true, token, 3);
             }
         }
-        return new NavigationContextResult(Executed: true, ContextChanged: true,
+        return new NavigationContextResult(Completed: true, Refresh: true,
             [new PascalMessage("success", $"Zgrupowano {duplicates} powtarzających się pozycji.")],
             null);
     }

@@ -9,6 +9,10 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
+    // A row's id as invariant text.
+    private static string RowIdentity(Dictionary<string, object?> row)
+        => Convert.ToString(row.GetValueOrDefault("id"), CultureInfo.InvariantCulture) ?? "";
+
     private static bool IsUnreferencedId(List<Dictionary<string, object?>> rows, string id)
         => !rows.Any(row => RowIdentity(row) == id);
 
