@@ -50,72 +50,9 @@ public sealed partial class FormService
         // A null value is stored as an empty string so that predicate compilation always sees a
         // string.
         foreach(var pair in request.Values)context.Values[pair.Key]=pair.Value??"";
-        return await rao.QueryAsync(async(c,tx,info,token)=>
-        {
-            var resolved=new Dictionary<LegacyFieldOptionsDefinition,LegacyFieldOptions>();
-            foreach(var option in options)
-            {
-                string? error=null;var rows=new List<IReadOnlyList<string>>();
-                foreach(var source in option.Sources)
-                {
-                    // Sources whose activation condition fails against the merged values are
-                    // skipped and add no rows.
-                    if(!source.ActiveIn(context.Values))continue;
-                    await rao.RequireTableAllowedAsync(source.Table,token,source.AllowGlobal);
-                    var sourceSchema=await Columns(c,tx,info.Database,source.Table,token);
-                    using var diagnosticsIdentity=XmlDiagnosticContext.Bind(source.Where,module,null,
-                        option.Field,null,source.Table);
-                    var predicate=NavigationPredicate.Compile(source.Where.Trim(),source.Table,
-                        sourceSchema.Select(column=>column.Name).ToArray(),context.Values,false);
-                    var hasWhere=!string.IsNullOrWhiteSpace(predicate.Sql);
-                    var sql="SELECT "+string.Join(",",source.Values.Select(value=>F(source.Table,value.Field)))
-                        +" FROM "+F(info.Database)+"."+F(source.Table)+(hasWhere?" WHERE "+predicate.Sql:"")
-                        +" LIMIT "+(request.Limit+1);
-                    await using var command=BusinessDb.Command(sql,c,tx);
-                    foreach(var parameter in predicate.Parameters)BusinessDb.AddWithValue(
-                        command.Parameters,parameter.Name,parameter.Value??DBNull.Value);
-                    await using var reader=await command.ExecuteReaderAsync(token);
-                    while(await reader.ReadAsync(token))rows.Add(Enumerable.Range(0,source.Values.Count)
-                        .Select(index=>reader.IsDBNull(index)?string.Empty:reader.GetValue(index)?.ToString()??string.Empty).ToArray());
-                    // On overflow all rows collected so far for this option, including rows from
-                    // earlier sources, are dropped and the remaining sources are not read.
-                    if(rows.Count>request.Limit){rows.Clear();error="Listy źródłowe są puste lub przekraczają limit 500 rekordów.";break;}
-                }
-                var outputs=new Dictionary<string,OptionOutput>(StringComparer.OrdinalIgnoreCase);
-                IReadOnlyList<string>? selected=null;
-                if(error is null)
-                {
-                    // Filters pick the current row from the list; exactly one match sets the
-                    // outputs, none gives "Brak danych.", and several give an ambiguity error.
-                    var filtered=rows.Where(row=>option.Filters.All(filter=>Matches(row[filter.Index],filter.Value)))
-                        .ToArray();
-                    switch(filtered.Length)
-                    {
-                        case>1:error="Warunki pola wskazują wiele wierszy źródłowych.";break;
-                        case 1:
-                            selected=filtered[0];
-                            for(var index=0;index<option.Outputs.Count;index++)
-                            {
-                                // Output columns come after the first source's value columns in
-                                // each row; with 2 values, output 0 reads column 2, output 1 reads
-                                // column 3.
-                                outputs[option.Outputs[index].Field]=new(selected[option.Sources[0].Values.Count+index],true);
-                            }
-                            break;
-                    }
-                    if(error is null&&selected is null)error="Brak danych.";
-                }
-                // The failure flag is only set when the option asks for null on failure and an
-                // error was recorded.
-                resolved[option]=new(rows.Select(row=>row.ToArray()).ToArray(),outputs,
-                    option.NullOnFailure&&error is not null,error,selected);
-            }
-            // Every requested name gets an entry built from all retained options, not only the
-            // option matched to that name.
-            return (IReadOnlyDictionary<string,LegacyFieldOptions>)names.ToDictionary(name=>name,
-                name=>LegacyFieldOptions.Select(options.Where(option=>option.Retained)
-                    .Select(option=>option.Apply(resolved[option])),[name]),StringComparer.Ordinal);
-        },ct);
+        // LoadFieldOptionsAsync (FormService.76.cs) reads and resolves the options in one query.
+        return await rao.QueryAsync((c,tx,info,token)=>LoadFieldOptionsAsync(c,tx,info,lease,context,license!,request,options,
+            module,key,id,scope,token),ct);
     }
 
     private sealed partial class cmd
@@ -304,4 +241,17 @@ public sealed partial class FormService
             return rows;
         }
     }
+
+    // A column of a table read into the picker schema, matched without regard to case.
+    private static bool HasColumn(Dictionary<string,IReadOnlyList<Column>> schema,string table,string name)
+        =>schema.TryGetValue(table,out var columns)&&columns.Any(column=>column.Name.Equals(name,StringComparison.OrdinalIgnoreCase));
+
+    private static bool MissingColumn(Dictionary<string,IReadOnlyList<Column>> schema,SourceFieldPicker.Column column)
+        =>!HasColumn(schema,column.Table,column.Name);
+
+    private static bool MissingJoinField(Dictionary<string,IReadOnlyList<Column>> schema,(string Table,string Field) join)
+        =>!HasColumn(schema,join.Table,join.Field);
+
+    // A picker cell as text; NULL reads as an empty string.
+    private static string PickerValue(DbDataReader reader,int index)=>StoredValue(reader,index)??"";
 }
