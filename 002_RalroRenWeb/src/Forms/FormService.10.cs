@@ -143,7 +143,7 @@ public sealed partial class FormService
         {
             OpenToken = _sourceOpens.Issue(
                 lease.Scope, command, defaults, null, null, null,
-                lease.SourceContinuationCancellation, SourceDraft: draft)
+                lease.SourceContinuationCancellation, formDraft: draft)
         };
     }
 
@@ -497,11 +497,11 @@ public sealed partial class FormService
             "IN (@basis,@correction) ORDER BY p.id",
             reader =>
             {
-                movements.Add(FormSourceLink.PhysicalId(reader.GetValue(
+                movements.Add(Convert.ToInt64(reader.GetValue(
                     reader.GetOrdinal("id"))));
-                products.Add((FormSourceLink.PhysicalId(reader.GetValue(
+                products.Add((Convert.ToInt64(reader.GetValue(
                     reader.GetOrdinal("id_kat"))),
-                    FormSourceLink.PhysicalId(reader.GetValue(
+                    Convert.ToInt64(reader.GetValue(
                         reader.GetOrdinal("id_m")))));
             });
         if (movements.Count > 0)

@@ -108,10 +108,10 @@ public sealed partial class FormService
         // The correction, its basis and the session must share one branch, and the user needs edit
         // rights on this record; otherwise the form is treated as read-only.
         if (correction.GetValueOrDefault("id_oddzial") != scope.BranchId || basis.GetValueOrDefault("id_oddzial") != scope.BranchId
-            || !PascalPermissionScope.Check(PascalAccess.Edit, "dk_faktury", scope.RecordId)) throw ReadOnlyFormFailure();
+            || !PascalPermissionScope.Check(2, "dk_faktury", scope.RecordId)) throw ReadOnlyFormFailure();
         var choice = new NativeSourceSelection("dk_faktury", purchase ? "list_dk_faktury_zakup" : "list_dk_faktury_sprzedaz",
             restore ? "Przywróć powiązanie z zaliczką zakupu" : purchase ? "Zaliczka zakupu powiązana z korektą" : "Faktura końcowa powiązana z korektą", "",
-            new PascalHostCallSite("dk_faktury", SelectCorrectionBasisHook))
+            new PascalHostCallSite("dk_faktury", SelectCorrectionBasisHook, 0, 0))
         {
             OriginModule = scope.Module, ListModule = scope.Module, Where = "id=" + basisId
         };
@@ -314,6 +314,16 @@ public sealed partial class FormService
         var updated = await ReadRecord(connection, transaction, info.Database, "dk_faktury", correctionId, forUpdate: false, ct);
         RequireFinalCorrectionBasis(basisId, basis, updated);
         if (updated.GetValueOrDefault("id_faktury_zal") is not (null or "" or "0")) throw FinalCorrectionScope();
+    }
+
+    // The basis must be a final invoice, and the correction must still name it as its basis and
+    // belong to the same order.
+    private static void RequireFinalCorrectionBasis(string basisId, IReadOnlyDictionary<string, string> basis,
+        IReadOnlyDictionary<string, string> correction)
+    {
+        if (basis.GetValueOrDefault("koncowa") != "1" || correction.GetValueOrDefault("id_korektyref") != basisId
+            || correction.GetValueOrDefault("id_zamowienia") != basis.GetValueOrDefault("id_zamowienia"))
+            throw FinalCorrectionScope();
     }
 
     private static ApiException FinalCorrectionScope()

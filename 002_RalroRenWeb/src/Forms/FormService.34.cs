@@ -134,7 +134,7 @@ public sealed partial class FormService
     private (NativeSourceSelection Source, SelectionDefinition Target) WdbSelectionTarget(string module, LegacyFormShowTable source, SourceWdbTableSelect command, Licensing.LicenseStatus license)
     {
         var selection = new NativeSourceSelection(command.Table, command.List, command.Caption, "",
-            new PascalHostCallSite("XML", source.SourceIdentity)) { Multiple = true, Where = command.Where, OriginModule = module };
+            new PascalHostCallSite("XML", source.SourceIdentity, 0, 0)) { Multiple = true, Where = command.Where, OriginModule = module };
         var config = ran!.ReadConfig(module);
         var named = NamedSelectionLists(config, command.List);
         // Named lists in the caller's module take priority; the generic target lookup and the

@@ -51,7 +51,7 @@ public sealed partial class FormService
         // A parent id of "0" means an unsaved document, so the add permission is required;
         // otherwise the edit permission is required.
         RequireOriginAction(lease.Plan.Form, lease.Context, parentId == "0" ? "add" : "edit", license);
-        RequireSaveButton(lease.Plan, lease.Context, requireImport: false);
+        RequireSaveButton(lease.Plan, lease.Context, false);
         ReceiveRelatedValues(lease, request.Values);
         var source = ChildMenuSource(lease, request.SourceIdentity);
         var import = source.ImportSupport;
@@ -132,7 +132,7 @@ public sealed partial class FormService
             module,
             import.Table,
             import.Table + ":" + LegacyChildActions.Variant(source, null),
-            IsSourceExpansion)
+            candidate => ProgramAllows(candidate.Module, candidate.Table, license))
             ?? throw import.Invalid("child_import_form", "Brak definicji pól formularza tabeli " + import.Table + ".");
         // Without an explicit ondone the default hook is optional. A declared one, after any
         // leading '%' is removed, must exist and be a valid identifier.
@@ -180,7 +180,8 @@ public sealed partial class FormService
                 lease.Context.HostValues.GetValueOrDefault(ChildImportSequence),
                 hooks.Select(hook => new[]
                 {
-                    new KeyValuePair<string, string>(hook.Item1, hook.Item2?.Script.Analysis.Fingerprint ?? ""),
+                    new KeyValuePair<string, string>(hook.Item1, hook.Item2 is { } prepared ? string.Join('|', prepared.Script.SourceHashes
+                        .OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value)) : ""),
                 })))));
         var rows = request.Rows;
         // Rows are only accepted with a matching revision and within limits: 1 to 200 rows, at
@@ -317,6 +318,10 @@ public sealed partial class FormService
             ? throw import.Invalid("child_import_pascal_missing", $"Brak funkcji {name} w skryptach formularza i ich uses.")
             : null);
     }
+
+    // The values a child import revision hashes, in a fixed order.
+    private sealed record RevisionPayload<T1, T2, T3, T4, T5, T6, T7, T8>(
+        T1 Session, T2 Version, T3 Source, T4 Fields, T5 Values, T6 Draft, T7 Sequence, T8 Hooks);
 
     private static object? ChildImportDefault(
         SourceTableImport import,

@@ -186,9 +186,9 @@ public sealed partial class FormService
         // If the form's own scripts declare a print routine named after this subtable, the print
         // belongs to the form and is refused at this level. The form scripts are reloaded first so
         // the check sees the current sources.
-        var parent = reloadedScripts.Where(script => parentHooks.Any(script.Analysis.DeclaredRoutines.Contains)).ToArray();
+        var parent = reloadedScripts.Where(script => parentHooks.Any(hook => Declares(script, hook))).ToArray();
         if (parent.Length > 0)
-            return Reject("child_print_parent_hook", "Podtabela „" + source.Caption + "” wymaga zdarzenia wydruku formularza: " + string.Join(", ", parent.SelectMany(script => parentHooks.Where(script.Analysis.DeclaredRoutines.Contains))) + ".");
+            return Reject("child_print_parent_hook", "Podtabela „" + source.Caption + "” wymaga zdarzenia wydruku formularza: " + string.Join(", ", parent.SelectMany(script => parentHooks.Where(hook => Declares(script, hook)))) + ".");
 
         var hooks = new List<(string Name, PascalPreparedScript Script)>();
         foreach (string name in listHooks)
@@ -222,7 +222,7 @@ public sealed partial class FormService
         var context = new PascalExecutionContext(new Dictionary<string, string>(), lease.Scope.RecordId, childTable, "List")
         { LoginIdentity = new PascalLoginIdentity(lease.Scope.UserId, lease.Scope.BranchId), EntryFailureObserver = ErrorPascalInvocations.Attach, Cancellation = token };
         var print = new SourcePrintHost(_forms, lease.Plan.Form, new PascalDatabaseHost(connection, transaction, info, context, false, token), context, _configuration);
-        var host = new NavigationPascalHost(context, connection, transaction, info, selected, false, token, program: _configuration, license: license, maximumRows: 200)
+        var host = new NavigationPascalHost(context, connection, transaction, info, selected, false, token, configuration: _configuration, license: license, maximumSourceRows: 200)
         {
             Printing = print,
             SourceDatabaseAllowed = false,
@@ -285,6 +285,10 @@ public sealed partial class FormService
         print.PreparePreview();
         return (false, print, null);
 
+        static bool Declares(FormPreparedScript script, string routine) =>
+            script.Script.DeclaredRoutines.Any(declared => declared.Name.Equals(routine, StringComparison.OrdinalIgnoreCase));
+        // Print events are the XML actions and attributes whose name starts with "onprint".
+        static bool IsXmlPrintAction(string? name) => (name ?? "").StartsWith("onprint", StringComparison.OrdinalIgnoreCase);
         (bool Cancelled, SourcePrintHost? SourcePrintHost, string? Html) Reject(string reason, string diagnostic)
         {
             ErrorJournal.SetOperationEvidence(reason);
