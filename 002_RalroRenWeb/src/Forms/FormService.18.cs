@@ -144,8 +144,8 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
                 // saved.
                 foreach(var child in children) { child["id_dokumentu"]=(-1000001L).ToString(CultureInfo.InvariantCulture); if(child.ContainsKey("status")) child["status"]="0"; }
                 var draft=new SourceDocumentDraft("dk_faktury","dk_faktury_pr",-1000001L,children){Variant="idsprzedazowa"};
-                var open=new FormOpenCommand(list.Module,"dk_faktury:idsprzedazowa","0",lease.Plan.Form.Caption); return open with{OpenToken=_sourceOpens.Issue(caller,open,header,sourceDocument:draft)};
-            },ct,allowStaleRead:false,logicalNoOp:false,readIsolation:IsolationLevel.ReadCommitted);
+                var open=new FormOpenCommand(list.Module,"dk_faktury:idsprzedazowa","0",lease.Plan.Form.Caption); return open with{OpenToken=_sourceOpens.Issue(caller,open,header,documentDraft:draft)};
+            },ct,isolationLevel:IsolationLevel.ReadCommitted);
             return new(true, false, [], null, null) { OpenRequested = opened };
         } finally { await CloseAsync(list.Module,"dk_faktury:idsprzedazowa",id,record.SessionId,CancellationToken.None); }
     }

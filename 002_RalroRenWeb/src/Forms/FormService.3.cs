@@ -4,6 +4,7 @@ using System.Data.Common;
 using System.IO.Compression;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Xml.Linq;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
@@ -494,11 +495,12 @@ public sealed partial class FormService
         var config = ran.ReadFormConfig(form);
         var layout = LegacyFormLayoutCatalog.Parse(config, module, form.Table, form.Variant);
         var table = config.Descendants("tables").Elements("table")
-            .Single(element => SourceFormTable.Identity(element) == layout.SourceIdentity);
+            .Single(element => (string?)element.Attribute("name") == form.Table
+                && ((string?)element.Attribute("idname") ?? "default") == form.Variant);
         return await rao.QueryNavigationFormAsync(
-            (connection, transaction, info, token) => BranchFieldPickerLocked(
-                connection, transaction, info, module, key, id, request,
-                license, form, layout, token), ct);
+            (connection, transaction, info, token) => ReadFormFieldPickerAsync(
+                connection, transaction!, info, module, key, id, table, fieldName, form.Table, request,
+                layout, license, token), ct);
     }
 
     public async Task<FormSelectionPage> BranchSelectionAsync(
@@ -517,8 +519,8 @@ public sealed partial class FormService
             throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
         var layout = new LegacyFormLayoutCatalog(ran).Get(module, key);
         return await rao.QueryNavigationFormAsync(
-            (connection, transaction, info, token) => BranchSelectionLocked(
-                connection, transaction, info, module, key, id, request,
-                license, layout, token), ct);
+            (connection, transaction, info, token) => ReadChildSelectionAsync(
+                connection, transaction!, info, module, key, id, request,
+                license, token, layout), ct);
     }
 }
