@@ -213,7 +213,7 @@ public sealed partial class FormService
         rao.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, "0", null, ct)
             .GetAwaiter().GetResult();
         // The defaults are built for a new record, id "0".
-        var values = SourceContextRelation.Defaults(defaults, "0", new(), false);
+        var values = SourceContextRelation.Defaults(defaults, "0", new Dictionary<string, string?>(), false);
         var command = new FormOpenCommand(form.Module, form.Key, "0", form.Caption);
         return command with
         {

@@ -221,7 +221,7 @@ WHERE p.id_dokumentu=@id");
     private static ApiException SettledAdvanceChanged(string? field = null) => new(422,
         "invoice_advance_settled", "Zaliczka jest rozliczona fakturą końcową. Możesz zmienić uwagi. Pola rozliczenia, pozycje i kwoty muszą pozostać zgodne z fakturą końcową.")
     { IsValidation = true, FieldErrors = field == null ? null
-        : new() { [field] = "Zachowaj wartość rozliczonej zaliczki." } };
+        : new Dictionary<string, string> { [field] = "Zachowaj wartość rozliczonej zaliczki." } };
 
     private static ApiException AdvanceOrderError(string message) => new(422, "invoice_advance_order", message)
         { IsValidation = true };

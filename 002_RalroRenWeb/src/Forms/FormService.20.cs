@@ -230,7 +230,7 @@ public sealed partial class FormService
         {
             throw new ApiException(422, "form_native_key_required",
                 $"Zapis wycofano: kolumna {form.Table}.{binding.Plan.Column} nie zwróciła dodatniego klucza rekordu. Uzupełnij to pole albo jego wartość domyślną w źródłowej definicji formularza.")
-            { IsValidation = true, FieldErrors = new() { [binding.Plan.Column] = "Podaj dodatni, jednoznaczny klucz rekordu." } };
+            { IsValidation = true, FieldErrors = new Dictionary<string, string> { [binding.Plan.Column] = "Podaj dodatni, jednoznaczny klucz rekordu." } };
         }
         // Promotion turns the draft binding into a created one tied to the saved record id and
         // native key. The target check then runs with write access before the binding is replaced.

@@ -49,10 +49,10 @@ public sealed partial class FormService
         // document's owner module, then the origin module, and excludes dialog files.
         XmlForm? form = candidates.Length == 1 && candidates[0].Module == "03_magazyn" ? candidates[0]
             : ran.ResolveTableForm(target, requestedVariant.Length == 0 ? "default" : requestedVariant,
-                scratch?.OwnerModule ?? origin.Module, file => !IsDialogFile(file), requireUniqueShared: false);
+                scratch?.OwnerModule ?? origin.Module, file => !IsDialogFile(file));
         if (form == null) throw new ApiException(422, "form_open_unsupported_target", $"Źródłowy cel otwarcia nie ma formularza w module ani jednoznacznej definicji wspólnej: {target}:{requestedVariant}.");
         RequireProgramAccess(form, license);
-        rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, token: token).GetAwaiter().GetResult();
+        rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, null, token).GetAwaiter().GetResult();
         SourceCompanyCreation? creation = null;
         // Record id "0" on a company setup form means creating a new company, which needs write
         // permission and an administrative identity before anything is read.
@@ -83,7 +83,7 @@ public sealed partial class FormService
         // Defaults come from the script's parameter string evaluated against the calling form's
         // values, matched case-insensitively.
         IReadOnlyDictionary<string, string> values = SourceContextRelation.Defaults(Argument(3), context.RecordId,
-            context.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase), detailPair: false);
+            context.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase), false);
         var prepared = Prepare(form, values);
         var plan = prepared.Plan;
         if (!plan.Supported) throw new ApiException(422, "form_open_defaults", string.Join(" ", plan.Diagnostics.Take(5)));
@@ -102,10 +102,12 @@ public sealed partial class FormService
         if (recordId != "0" && values.Count == 0 && continuationToken == null) return result;
         // The copy gets the open token so the caller's result object stays without one; only the
         // issued copy is handed out.
-        var issued = result with { };
-        issued.OpenToken = _sourceOpens.Issue(scope, result, values,
-            cancellation: parentSessionId == null ? CancellationToken.None : _sessions.SourceCancellation(parentSessionId, scope),
-            documentContext: document);
+        var issued = result with
+        {
+            OpenToken = _sourceOpens.Issue(scope, result, values,
+                ownerCancellation: parentSessionId == null ? CancellationToken.None : _sessions.SourceCancellation(parentSessionId, scope),
+                documentDraft: document)
+        };
         return issued;
     }
 
@@ -168,7 +170,7 @@ public sealed partial class FormService
             throw SourcePasswordScript.Refused();
         if (scope.RecordId == "0") throw new ApiException(422, "password_user_unsaved",
             "Najpierw zapisz użytkownika, a potem ustaw jego hasło.") { IsValidation = true };
-        var relation = SourceContextRelation.Defaults(parameters, scope.RecordId, new(), false);
+        var relation = SourceContextRelation.Defaults(parameters, scope.RecordId, new Dictionary<string, string?>(), false);
         // The parameters must resolve to exactly one relation, id equal to the user being edited,
         // so the dialog cannot target another account.
         if (relation.Count != 1 || relation.GetValueOrDefault("id") != scope.RecordId) throw SourcePasswordScript.Refused();

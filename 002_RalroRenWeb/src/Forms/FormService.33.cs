@@ -163,7 +163,7 @@ public sealed partial class FormService
             // used for change reports cannot interleave with other writers.
             await ChildParentAsync(lease, source, connection, transaction, info, token, forUpdate: true);
             var before = await NavigationListActionService.TrainingRows(connection, transaction,
-                info, request.SelectedIds, token, scope.RecordId, locked: true);
+                info, request.SelectedIds, token, scope.RecordId, finance: true);
             // Either ledger table may be absent; only the ones present in this schema are summed,
             // and with none the recalculation is refused.
             var ledgers = new List<string>(2);
@@ -193,7 +193,7 @@ public sealed partial class FormService
             // The audit watermark is captured before the update so the audit entries written below
             // fall after it.
             var watermark = await LegacyRecordAudit.CaptureAsync(connection, transaction, info.Database,
-                ignoreRetention: false, token);
+                false, token);
             var names = request.SelectedIds.Select((_, index) => "@row" + index).ToArray();
             // The SET expression references @relation once per ledger subquery; MySqlConnector
             // binds every occurrence from this single parameter.
@@ -206,7 +206,7 @@ public sealed partial class FormService
                 update.Parameters.AddWithValue(names[index], request.SelectedIds[index]);
             await update.ExecuteNonQueryAsync(token);
             var after = await NavigationListActionService.TrainingRows(connection, transaction,
-                info, request.SelectedIds, token, scope.RecordId, locked: true);
+                info, request.SelectedIds, token, scope.RecordId, finance: true);
             var form = ran.Get(scope.Module, "dk_u_szkolenia:uczestnicy");
             foreach (var id in request.SelectedIds)
             {
@@ -341,7 +341,7 @@ public sealed partial class FormService
             command = command with { ContinuationToken = pending.Token };
             command = command with
             {
-                OpenToken = _sourceOpens.Issue(caller, command, new(), pending.Token)
+                OpenToken = _sourceOpens.Issue(caller, command, new Dictionary<string, string>(), pending.Token)
             };
             return new ListVirtualDialog(pending.Token, command);
         }

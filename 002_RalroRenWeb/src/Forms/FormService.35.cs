@@ -179,7 +179,7 @@ public sealed partial class FormService
                     connection, transaction, info.Database, watermark, rao.AdministrationUser,
                     scope.BranchId, CampaignClients, RowId(BusinessDb.InsertedId(insert)),
                     LegacyChildActions.Variant(source, null),
-                    newRecord: true, false, token);
+                    added: true, false, token);
                 count++;
             }
             string message = count == 0
