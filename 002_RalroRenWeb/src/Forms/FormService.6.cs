@@ -360,6 +360,14 @@ public sealed partial class FormService
             ChildTrainingXml(source) + string.Join('|', script.SourceHashes
             .OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value)))));
 
+    // One toolbar entry of an initialized child list: a button (no parent) or one of its items. A
+    // disabled entry stays listed but cannot be run.
+    private static void AddAction(string key, string caption, string handler, string? parent,
+        List<NavigationContextAction> result, bool visible, bool enabled)
+        => result.Add(new NavigationContextAction(key, caption, parent ?? "", visible, enabled,
+            enabled ? null : "Przycisk jest wyłączony.", [])
+        { Handler = handler, Toolbar = true });
+
     private static IReadOnlyList<NavigationContextAction> InitializedButtons(
         FormSessions.Lease lease,
         LegacyFormShowTable source)
@@ -378,10 +386,10 @@ public sealed partial class FormService
             var enabled = lease.Scope.RecordId != "0"
                 && state.Context.HostValues.GetValueOrDefault($"button:{button.Name}:Enabled") != "false";
             var parent = "$init/" + button.Name;
-            NavigationContextMenus.AddAction(parent, button.Caption, button.Handler, null, result, visible, enabled);
+            AddAction(parent, button.Caption, button.Handler, null, result, visible, enabled);
             foreach (var item in button.Items.Where(item => item.Visible))
             {
-                NavigationContextMenus.AddAction(
+                AddAction(
                     $"{parent}/{item.Index}",
                     item.Caption,
                     item.Handler,
