@@ -20,7 +20,7 @@ public sealed partial class FormService
         SourceFormProgramAccess.Require(rap, rau, license, "05_zamowienia", "dk_zamowienia", "dk_zamowienia_pr");
         SourceFormProgramAccess.Require(rap, rau, license, "04_faktury", "dk_faktury", "dk_faktury_pr");
         await rao.RequireFormScopeAsync(connection, transaction, info, "05_zamowienia", "dk_zamowienia:default", orderId, null, ct);
-        await rao.RequireTableAllowedAsync("dk_zamowienia_pr", ct, writable: true);
+        await rao.RequireTableAllowedAsync("dk_zamowienia_pr", ct, true);
         await RequireTransactionalTable(connection, transaction, info.Database, "dk_zamowienia", ct);
         var row = await ReadRecord(connection, transaction, info.Database, "dk_zamowienia", orderId, true, ct);
         // The order must belong to the session branch, be active (row_status empty, 0 or 1), have
@@ -233,7 +233,7 @@ WHERE p.id_dokumentu=@id");
     {
         SourceFormProgramAccess.Require(rap, rau, license, "05_zamowienia", "dk_zamowienia", "dk_zamowienia_pr");
         await rao.RequireFormScopeAsync(connection, transaction, info, "05_zamowienia", "dk_zamowienia:default", "0", null, ct);
-        await rao.RequireTableAllowedAsync("dk_zamowienia_pr", ct, writable: true);
+        await rao.RequireTableAllowedAsync("dk_zamowienia_pr", ct, true);
         // Insert limits are checked only when a license is present, and they lock the tables for
         // the rest of the transaction.
         if (license is not null)
@@ -241,9 +241,9 @@ WHERE p.id_dokumentu=@id");
             var restrictions = rau?.Restrictions
                 ?? LegacyRestrictions.ForConfiguration(rap, license.Product);
             await LegacyTableLimits.RequireInsertAsync(connection, transaction, info.Database, "dk_zamowienia",
-                restrictions, license, ct, locked: true);
+                restrictions, license, ct, lockForInsert: true);
             await LegacyTableLimits.RequireInsertAsync(connection, transaction, info.Database, "dk_zamowienia_pr",
-                restrictions, license, ct, locked: true);
+                restrictions, license, ct, lockForInsert: true);
         }
         var orderValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {

@@ -113,7 +113,7 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
                     || !PascalPermissionScope.Check(1,"dk_faktury_pr","0"))
                     throw ReadOnlyFormFailure();
                 SourceFormProgramAccess.Require(rap,rau,license,list.Module,["dk_faktury_pr"]);
-                await rao.RequireTableAllowedAsync("dk_faktury_pr",token,reject:true);
+                await rao.RequireTableAllowedAsync("dk_faktury_pr",token,true);
                 var rows=await InvoiceChildService.ReadSavedRowsAsync(c,tx,info,id,true,token);
                 // An invoice with no lines is rejected, as is one where any single line fails
                 // permission check 6.

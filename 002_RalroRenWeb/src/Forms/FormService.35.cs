@@ -39,7 +39,7 @@ public sealed partial class FormService
         {
             if (request.SelectionToken is not null || request.SelectedId is not null)
                 throw new ApiException(409, "child_context_changed", "Skrypt zmienił się. Otwórz opcję ponownie.");
-            return await ChildSourceContextAsync(lease, source, request, scope, ct, null);
+            return await RunChildContextAsync(request, lease, source, scope, null, ct);
         }
         if (!handler.HookSignatures.ContainsKey("fdodaj_klientow"))
             throw new ApiException(422, "campaign_recipient_source", "Brakuje wspólnej funkcji dodawania klientów do kampanii.");
@@ -73,7 +73,7 @@ public sealed partial class FormService
         if (selected is { Tab: > 0 }) target = SelectionTarget(selection, license, selected.Tab, false);
         RequirePhysicalSelectionIdentity(target, target.Table, false);
 
-        return await rao.MutateAsync(rap, async (connection, transaction, info, token) =>
+        return await rao.MutateAsync<NavigationContextResult>(rap, async (connection, transaction, info, token) =>
         {
             // License, read-only state and permissions are checked again inside the transaction
             // because they may have changed while the picker was open.
@@ -173,7 +173,7 @@ public sealed partial class FormService
                 // The table-size limit is checked before every single insert, so a batch stops at
                 // the row that would cross the limit and rolls back with the transaction.
                 await LegacyTableLimits.RequireInsertAsync(
-                    connection, transaction, info.Database, CampaignClients, restrictions, currentLicense, token, allowLicensedFull: true);
+                    connection, transaction, info.Database, CampaignClients, restrictions, currentLicense, token);
                 await insert.ExecuteNonQueryAsync(token);
                 await LegacyRecordAudit.RecordAsync(
                     connection, transaction, info.Database, watermark, rao.AdministrationUser,
@@ -215,7 +215,7 @@ public sealed partial class FormService
         {
             if (request.SelectionToken is not null || request.SelectedId is not null || request.SelectedTab != 0)
                 throw new ApiException(409, "child_context_changed", "Skrypt zmienił się. Otwórz opcję ponownie.");
-            return await ChildSourceContextAsync(lease, source, request, scope, ct, null);
+            return await RunChildContextAsync(request, lease, source, scope, null, ct);
         }
         if (profile.AlternateHook is not null && !handler.HookSignatures.ContainsKey(profile.AlternateHook))
             throw new ApiException(422, "child_relation_source", "Brakuje źródłowej funkcji wiązania pojazdu.");
@@ -243,7 +243,7 @@ public sealed partial class FormService
         if (selected is { Tab: > 0 }) target = SelectionTarget(selection, license, selected.Tab, false);
         RequirePhysicalSelectionIdentity(target, table, false);
 
-        return await rao.MutateAsync(rap, async (connection, transaction, info, token) =>
+        return await rao.MutateAsync<NavigationContextResult>(rap, async (connection, transaction, info, token) =>
         {
             var currentLicense = await RequireLicense(token) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             if (currentLicense.ReadOnly) throw ReadOnlyFormFailure();

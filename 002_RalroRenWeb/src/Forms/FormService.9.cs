@@ -251,14 +251,14 @@ public sealed partial class FormService
             return scanner;
         if(parentId=="0"&&request.PreviewEntry==null&&!license.ReadOnly&&!IsReadOnlyForm(lease.Context)
            &&SourcePurchaseReceipt.Matches(scope,source,action))
-            return await ChildSourceContextAsync(lease,source,request,scope,ct,referenceReply);
+            return await RunChildContextAsync(request,lease,source,scope,referenceReply,ct);
         if(parentId=="0"&&!SourceUnsavedChildren.Independent(source)
             ||(IsReadOnlyForm(lease.Context)||license.ReadOnly)
                && !RalroRen.Web.Navigation.SourceTrainingContact.Matches(module,"dk_u_szkolenia",action))
             return await ChildReadOnlyContextAsync(lease,source,request,scope,action,ct,referenceReply);
         if(!SourceChildTrainingActions.Matches(module,lease.Plan.Form.Table,source)
             ||!SourceChildTrainingActions.Supports(action)&&!RalroRen.Web.Navigation.SourceTrainingContact.Matches(module,"dk_u_szkolenia",action))
-            return await ChildSourceContextAsync(lease,source,request,scope,ct,referenceReply);
+            return await RunChildContextAsync(request,lease,source,scope,referenceReply,ct);
         if(RalroRen.Web.Navigation.SourceTrainingContact.Matches(module,"dk_u_szkolenia",action)&&action.Visible)
             return await ChildTrainingContactAsync(lease,source,action,request,scope,ct);
         // The licence is checked before the form, so a read-only licence reports the licence
@@ -278,7 +278,7 @@ public sealed partial class FormService
             if(pascalRuntime.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(
                catalog.ResolveScript(module,"uczestnicy_list.pas"),[action.Handler]).DescribeHookSearch(action.Handler).Status=="missing-in-uses")
                 return await RebuildTrainingFinanceAsync(lease,source,request,license,ct);
-            return await ChildSourceContextAsync(lease,source,request,scope,ct,null);
+            return await RunChildContextAsync(request,lease,source,scope,null,ct);
         }
         string xml=ChildTrainingXml(source);
         if(request.DialogToken is {} token)

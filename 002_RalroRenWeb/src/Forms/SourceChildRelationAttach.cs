@@ -12,6 +12,9 @@ internal sealed record SourceChildRelationAttach(
     string Relation,
     string? AlternateHook = null)
 {
+    // Shown after the selected records were linked to the open record.
+    internal string SuccessMessage => "Powiązano zaznaczone rekordy z bieżącym rekordem.";
+
     internal static SourceChildRelationAttach? Match(
         string module,
         string parent,
