@@ -279,8 +279,7 @@ public sealed partial class FormService
         // The media action must resolve to exactly one visible, supported section. A page whose
         // TabVisible or Visible host flag is "false" or "0" also hides the media.
         if (action is null || layout.Sections.Any(section =>
-                section.SourceIdentity == action.SectionIdentity &&
-                (!section.Supported || !section.Visible)) ||
+                section.SourceIdentity == action.SectionIdentity && section.Hidden) ||
             (action.PageName is not null && (PageHidden("field:$page:" + action.PageName +
                 ":TabVisible") || PageHidden("field:$page:" + action.PageName +
                 ":Visible"))))

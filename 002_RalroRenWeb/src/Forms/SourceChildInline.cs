@@ -1,3 +1,5 @@
+using RalroRen.Web.Database;
+
 namespace RalroRen.Web.Forms;
 
 /// <summary>
