@@ -213,7 +213,7 @@ public sealed partial class FormService
                 var token = cancellation.Token;
                 var source = ChildMenuSource(lease, request.SourceIdentity);
                 var action = ChildActions(lease, source)
-                    .SingleOrDefault(candidate => candidate.Key == request.ActionKey)
+                    .SingleOrDefault(candidate => candidate.Key == request.Key)
                     ?? throw new ApiException(409, "child_reference_changed", "Zmieniono źródłową opcję importu kursów.");
                 var pending = work.ReadOnly
                     ? _childReadPending.GetValueOrDefault(work.Token)
@@ -234,7 +234,7 @@ public sealed partial class FormService
                 {
                     var liveSource = ChildMenuSource(lease, request.SourceIdentity);
                     var liveAction = ChildActions(lease, liveSource)
-                        .SingleOrDefault(candidate => candidate.Key == request.ActionKey);
+                        .SingleOrDefault(candidate => candidate.Key == request.Key);
                     return liveAction is not null
                         && ChildTrainingXml(liveSource) == expectedXml
                         && SourceListInputFlow.HasExpectedSources(
@@ -250,7 +250,7 @@ public sealed partial class FormService
                     {
                         var source = ChildMenuSource(lease, request.SourceIdentity);
                         var action = ChildActions(lease, source)
-                            .SingleOrDefault(candidate => candidate.Key == request.ActionKey)
+                            .SingleOrDefault(candidate => candidate.Key == request.Key)
                             ?? throw new ApiException(409, "child_reference_changed", "Zmieniono źródłową opcję importu kursów.");
                         if (work.ReadOnly) await AuthorizeChildReferenceAsync(
                             lease, source, request, action, true, expectedRows,
@@ -259,7 +259,7 @@ public sealed partial class FormService
                         {
                             var parent = await ChildParentAsync(lease, source, connection, transaction,
                                 info, databaseToken);
-                            await RequireChildRowAsync(source, lease.Scope.RecordId, request.RowId,
+                            await RequireChildRowAsync(source, lease.Scope.RecordId, request.SelectedId!,
                                 parent, connection, transaction, info, databaseToken);
                         }
                     });
