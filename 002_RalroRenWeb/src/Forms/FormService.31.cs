@@ -132,7 +132,7 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	var table = draft.Table(source);
 	using var sourceTrace = XmlDiagnosticContext.Bind(source.Source, module, null, null, source.Caption, table.ChildTable);
 	var selectedIndex = request.RowId == 0 ? -1 : SourceDraftRowIndex(table, request.RowId); if (request.RowId != 0 && selectedIndex < 0) throw new ApiException(409, "source_draft_row_changed", "Nie znaleziono pozycji w tym szkicu.");
-	var variant = LegacyChildActions.Variant(source, null, inline: false);
+	var variant = LegacyChildActions.Variant(source, null, false);
 	// A variant keyed on a row field is resolved from the selected row's value, using the last
 	// dotted segment as the field name; a new row resolves with no value.
 	var selectedVariant = SourceFormVariant.Parse(variant); if (selectedVariant != null) variant = selectedVariant.Resolve(selectedIndex < 0 ? null : table.Rows[selectedIndex].GetValueOrDefault(selectedVariant.Field.Split('.').Last()), selectedIndex < 0);
