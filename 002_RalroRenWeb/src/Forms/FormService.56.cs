@@ -272,8 +272,11 @@ public sealed partial class FormService
                 if(hooks[index].Script is { } script)
                     ChildHook(script.Script,hooks[index].Name,context,runs,row is null?[]:[row]);
             }
-            // Every written row must still belong to the open document's child table.
-            Task CaptureAsync(string id)=>owner.RequireChildRowAsync(source,parentId,id,parent,connection,transaction,info,token,relationId);
+            // Every written row must still belong to the open document's child table. Rows of a draft
+            // table linked through its own relation field are bound by that field instead.
+            Task CaptureAsync(string id)=>relation.Equals(source.ParentLink.ChildField,StringComparison.OrdinalIgnoreCase)
+                ?owner.RequireChildRowAsync(source,parentId,id,parent,connection,transaction,info,token,relationId)
+                :Task.CompletedTask;
         }
     }
 }
