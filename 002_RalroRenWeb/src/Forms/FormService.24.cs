@@ -258,7 +258,7 @@ public sealed partial class FormService
         RequireProductSource(lease, selection.Field);
         RequireProgramAccess(lease.Plan.Form, license);
         SourceFormProgramAccess.Require(rap, rau, license, module, [StockLabelTable, "dk_magazyn_lista"]);
-        var choice = selection.Rows.SingleOrDefault(row => row.Public.ChoiceId == request.ChoiceId) ??
+        var choice = selection.Rows.SingleOrDefault(row => row.Public.Id == request.ChoiceId) ??
             throw new ApiException(409, "record_product_choice", "Produkt nie należy do podpowiedzi tego okna.");
         var context = ProductContext(lease, request.Values);
         // The field must still hold the exact trimmed query that produced the stored rows.
@@ -272,7 +272,7 @@ public sealed partial class FormService
         var hook = cart ? "fonautohintrun" : "fonautohintrunext";
         var scripts = InvoiceChildService.ProductScripts(lease.Plan, [hook], 3);
         var confirmationRequest = new FormEventRequest(request.SessionId,
-            request.Values, selection.Field, Hook: $"product-choice:{request.ChoiceId}",
+            request.Values, selection.Field, EventKind: $"product-choice:{request.ChoiceId}",
             ConfirmationToken: request.ConfirmationToken,
             ConfirmationAnswer: request.ConfirmationAnswer,
             InputAnswer: request.InputAnswer, InputCancelled: request.InputCancelled);
