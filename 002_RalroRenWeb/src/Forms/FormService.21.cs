@@ -49,10 +49,10 @@ public sealed partial class FormService
         // document's owner module, then the origin module, and excludes dialog files.
         XmlForm? form = candidates.Length == 1 && candidates[0].Module == "03_magazyn" ? candidates[0]
             : ran.ResolveTableForm(target, requestedVariant.Length == 0 ? "default" : requestedVariant,
-                scratch?.OwnerModule ?? origin.Module, file => !IsDialogFile(file), requireUniqueShared: false);
+                scratch?.OwnerModule ?? origin.Module, file => !IsDialogFile(file));
         if (form == null) throw new ApiException(422, "form_open_unsupported_target", $"Źródłowy cel otwarcia nie ma formularza w module ani jednoznacznej definicji wspólnej: {target}:{requestedVariant}.");
         RequireProgramAccess(form, license);
-        rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, cancel: token).GetAwaiter().GetResult();
+        rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, null, token).GetAwaiter().GetResult();
         SourceCompanyCreation? creation = null;
         // Record id "0" on a company setup form means creating a new company, which needs write
         // permission and an administrative identity before anything is read.
@@ -72,7 +72,7 @@ public sealed partial class FormService
         Dictionary<string, string>? targetRow = null;
         if (recordId != "0")
         {
-            targetRow = ReadRecord(connection, transaction, info.Database, form.Table, recordId, cancel: token)
+            targetRow = ReadRecord(connection, transaction, info.Database, form.Table, recordId, token: token)
                 .GetAwaiter().GetResult() ?? throw new ApiException(404, "record_missing", "Powiązany rekord już nie istnieje.");
             if (SourceSetupForms.Supports(form))
             {
@@ -83,7 +83,7 @@ public sealed partial class FormService
         // Defaults come from the script's parameter string evaluated against the calling form's
         // values, matched case-insensitively.
         IReadOnlyDictionary<string, string> values = SourceContextRelation.Defaults(Argument(3), context.RecordId,
-            context.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase), detailPair: false);
+            context.Values.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase), false);
         var prepared = Prepare(form, values);
         var plan = prepared.Plan;
         if (!plan.Supported) throw new ApiException(422, "form_open_defaults", string.Join(" ", plan.Diagnostics.Take(5)));
@@ -102,10 +102,12 @@ public sealed partial class FormService
         if (recordId != "0" && values.Count == 0 && continuationToken == null) return result;
         // The copy gets the open token so the caller's result object stays without one; only the
         // issued copy is handed out.
-        var issued = result with { };
-        issued.OpenToken = _sourceOpens.Issue(scope, result, values,
-            cancellation: parentSessionId == null ? CancellationToken.None : _sessions.SourceCancellation(parentSessionId, scope),
-            documentContext: document);
+        var issued = result with
+        {
+            OpenToken = _sourceOpens.Issue(scope, result, values,
+                ownerCancellation: parentSessionId == null ? CancellationToken.None : _sessions.SourceCancellation(parentSessionId, scope),
+                documentDraft: document)
+        };
         return issued;
     }
 
@@ -168,13 +170,13 @@ public sealed partial class FormService
             throw SourcePasswordScript.Refused();
         if (scope.RecordId == "0") throw new ApiException(422, "password_user_unsaved",
             "Najpierw zapisz użytkownika, a potem ustaw jego hasło.") { IsValidation = true };
-        var relation = SourceContextRelation.Defaults(parameters, scope.RecordId, new(), false);
+        var relation = SourceContextRelation.Defaults(parameters, scope.RecordId, new Dictionary<string, string?>(), false);
         // The parameters must resolve to exactly one relation, id equal to the user being edited,
         // so the dialog cannot target another account.
         if (relation.Count != 1 || relation.GetValueOrDefault("id") != scope.RecordId) throw SourcePasswordScript.Refused();
         rao.RequireAdministrationIdentityAsync(c, tx, info, ct, false).GetAwaiter().GetResult();
         rao.RequireTableAllowedAsync("dk_users", ct, true).GetAwaiter().GetResult();
-        var row = ReadRecord(c, tx, info.Database, "dk_users", scope.RecordId, cancel: ct)
+        var row = ReadRecord(c, tx, info.Database, "dk_users", scope.RecordId, token: ct)
             .GetAwaiter().GetResult();
         var source = PasswordSource();
         RequireProgramAccess(source.Form, license);
@@ -212,7 +214,7 @@ public sealed partial class FormService
             await rao.RequireFormScopeAsync(c, t, info, pending.Scope.Module, pending.Scope.FormKey, pending.Scope.RecordId, pending.Scope, cancel);
             await rao.RequireAdministrationIdentityAsync(c, t, info, cancel, false);
             await rao.RequireTableAllowedAsync("dk_users", cancel, true);
-            var row = await ReadRecord(c, t, info.Database, "dk_users", pending.AccountId, cancel: cancel);
+            var row = await ReadRecord(c, t, info.Database, "dk_users", pending.AccountId, token: cancel);
             // Falls back to the account id when the row has no login value.
             return new PasswordDialogView(source.Form.Caption, row.GetValueOrDefault("login") ?? pending.AccountId,
                 source.Form.Fields.Where(f => f.Name is "stare" or "nowe" or "nowep" or "data_wazn" or "data_wazn_sel")
@@ -291,8 +293,8 @@ public sealed partial class FormService
                 rao.RequireWritePermission(rap, info, false);
                 // Locks held for the session are cleared before the dialog entry is dropped; if
                 // clearing fails, the token stays valid until it expires.
-                await rao.ClearSessionLocksAsync(info, xaOnly: true, cancel: cancel);
-                await rao.ClearPasswordHeldLocksAsync(info, cancel: cancel);
+                await rao.ClearSessionLocksAsync(info, xaOnly: true, token: cancel);
+                await rao.ClearPasswordHeldLocksAsync(info, token: cancel);
             }, ct);
             lock (_passwordGate) _passwordDialogs.Remove(token);
         }

@@ -177,13 +177,12 @@ public sealed partial class FormService
                 ct.ThrowIfCancellationRequested();
                 var form = ran.Get(module, key);
                 RequireProgramAccess(form, license);
-                // Only buffer-window forms are prepared here, with strict validation off, so
-                // warming does not reject forms that opening would report anyway.
+                // Only buffer-window forms are prepared here, with no defaults and no prior plan.
                 if (form.BufferWindow)
                 {
                     _preparation.Prepare(
-                        form, parentInput: null, priorLifecycle: null,
-                        ct, strictValidation: false);
+                        form, defaults: null, verifiedSnapshot: null,
+                        ct);
                 }
                 ct.ThrowIfCancellationRequested();
                 ran.WarmPreviewEditorIndex();
@@ -417,7 +416,7 @@ public sealed partial class FormService
         // No id is reserved here, so reading a print version never allocates a new key.
         var loaded = await ReadRecord(
             connection, transaction, databaseName, table, id,
-            reserveIdForNew: false, ct);
+            false, ct);
         return Version(loaded);
     }
 
