@@ -36,7 +36,7 @@ public sealed partial class FormService {
             RequireVirtualDialogFingerprint(dialog);
             hasInitialBuffers = dialog.InitialBuffers != null;
         }
-        FormRecord record = await LoadCoreAsync(pending.Command.Module, pending.Command.FormKey, pending.Command.RecordId, null, pending.Defaults, ct, null, null, false, false, pending.VirtualDialog, pending.DocumentDraft, null, null, null, null, null, pending.Command.ModalValuesIdName, job, pending.Command.CompanyCreation, hasInitialBuffers, pending.InvoiceAdvance, pending.InvoiceFinal, null, pending.CampaignHistoryContact, pending.FormDraft, null, false);
+        FormRecord record = await LoadCoreAsync(pending.Command.Module, pending.Command.FormKey, pending.Command.RecordId, null, new(pending.Defaults), ct, null, null, false, false, pending.VirtualDialog, pending.DocumentDraft, null, null, null, null, null, pending.Command.ModalValuesIdName, job, pending.Command.CompanyCreation, hasInitialBuffers, pending.InvoiceAdvance, pending.InvoiceFinal, null, pending.CampaignHistoryContact, pending.FormDraft, null, false);
         // If any later step throws, the session opened by the load is closed before rethrowing, so
         // a failed open never leaves a live session behind.
         try {

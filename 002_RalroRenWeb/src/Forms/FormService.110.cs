@@ -41,7 +41,7 @@ public sealed partial class FormService
                         new RelatedFormRequest(parent.SourceIdentity, "0", parent.SessionId), ct, repeatAdd.Defaults, job)
                         .ConfigureAwait(false);
                 else
-                    candidate = await LoadCoreAsync(module, key, "0", repeatAdd.Origin, repeatAdd.Defaults, ct, recordScope: scope with { RecordId = "0" }, job: job,
+                    candidate = await LoadCoreAsync(module, key, "0", repeatAdd.Origin, new(repeatAdd.Defaults), ct, recordScope: scope with { RecordId = "0" }, job: job,
                         modalValuesIdName: _modalFlows.ValuesMode(lease.Id, lease.Scope),
                         virtualDialog: repeatAdd.VirtualDialog, calendar: repeatAdd.Calendar,
                         resourcePlanner: repeatAdd.ResourcePlanner).ConfigureAwait(false);

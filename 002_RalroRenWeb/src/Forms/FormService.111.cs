@@ -155,7 +155,7 @@ public sealed partial class FormService
                 (field.Name.Length > 2 && field.Name[1] == '_' &&
                     field.Name[0] is 'a' or 'b' or 'o' or 'w')))
             .ToDictionary(static field => field.Name, field =>
-                field.Name == "korekta" ? "1" : field.DefaultValue ?? "",
+                field.Name == "korekta" ? "1" : field.Default ?? "",
                 StringComparer.OrdinalIgnoreCase);
         // These keys are removed, so they are left out of the values passed to the form.
         foreach (var key in new[] { "data_sprzedazy", "osoba_wystawiajaca",

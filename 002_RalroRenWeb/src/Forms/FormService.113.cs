@@ -57,7 +57,7 @@ public sealed partial class FormService {
                 var childValues = child.Record.Form.Fields.Where(field =>
                         !field.ReadOnly && !field.Name.Contains(':', StringComparison.Ordinal) &&
                         !parent.ContainsKey(field.Name))
-                    .ToDictionary(field => field.Name, field => field.Value);
+                    .ToDictionary(field => field.Name, field => child.Record.Values.GetValueOrDefault(field.Name) ?? "");
                 InvoiceChildResult result = await children.SaveAsync(
                     form.Form.Module,
                     form.Form.Key,
@@ -116,7 +116,7 @@ public sealed partial class FormService {
             !PascalPermissionScope.Check(6, CampaignHistory, request.HistoryEntry ?? "0"))
             throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie może wydrukować historii kontaktu.");
         await rao.RequireApplicationPrintAsync(c, tx, info, ct);
-        await rao.RequireTableAllowedAsync("dk_users", ct, write: true);
+        await rao.RequireTableAllowedAsync("dk_users", ct, true);
         Dictionary<string, int> fields = new(StringComparer.OrdinalIgnoreCase) {
             ["data_kontaktu"] = 1, ["add_id_users"] = 2, ["opis"] = 3, ["tytul"] = 4
         };
@@ -187,7 +187,8 @@ public sealed partial class FormService {
             layout
         );
         return new SourcePrintDocument(
-            job.Id, job.Title, job.Html, "source-campaign-history", rendered.Warnings
+            job.Id, job.Title, job.Html, "source-campaign-history", rendered.Warnings,
+            Array.Empty<LegacyTemplateSourceInfo>()
         );
     }
 }

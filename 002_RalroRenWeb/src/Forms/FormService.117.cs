@@ -95,7 +95,7 @@ public sealed partial class FormService
                 if (children.Count >= 200)
                     throw new ApiException(422, "child_afteradd_limit", "Pytanie o czas obejmuje więcej niż 200 wcześniejszych kart pracy.");
                 children.Add(Enumerable.Range(0, reader.FieldCount)
-                    .Select(i => Text(reader.GetValue(i), "dk_karta_pracy." + reader.GetName(i))).ToArray());
+                    .Select(i => SqlTextValue.Value(reader.GetValue(i), "dk_karta_pracy." + reader.GetName(i))).ToArray());
             }
             return children;
         }
@@ -119,7 +119,8 @@ public sealed partial class FormService
         // change to that table's definition since the lease was taken ends the session with 409.
         if (!XNode.DeepEquals(
             form.Descendants("tables").Elements("table")
-                .Single(e => CanonicalStore.TableKeyName(e) == lease.Plan.Form.Table),
+                .Single(e => (string?)e.Attribute("name") == lease.Plan.Form.Table &&
+                    ((string?)e.Attribute("idname") ?? "default") == lease.Plan.Form.Variant),
             lease.Plan.SourceTable))
             throw new ApiException(409, "source_hint_definition_changed",
                 "Formularz zmienił się. Otwórz go ponownie.");

@@ -10,6 +10,40 @@ public sealed partial class FormService
 {
     private sealed partial class ShowOpenState
     {
+        public FormService service;
+
+        public string module;
+
+        public string key;
+
+        public string parentId;
+
+        public FormSessionScope scope;
+
+        public FormSessions.Lease lease;
+
+        public RelatedFormRequest request;
+
+        public SourceTableEdit? editTarget;
+
+        public LegacyFormShowTable source;
+
+        public XmlForm parent;
+
+        public LegacyParentLink link;
+
+        public string relationId;
+
+        public string? nativeParentId;
+
+        public SourceFormVariant? selector;
+
+        public string targetTable;
+
+        public string targetId;
+
+        public string variant;
+
         /// <summary>
         /// Checks form scope, merges context, confirms the chosen child record belongs to the
         /// document, then reads the variant selector. A RecordId of "0" means a new record, so the
@@ -40,7 +74,7 @@ public sealed partial class FormService
                     // is not allowed in that predicate.
                     var columns = await Columns(connection, transaction, info.Database, link.ChildTable, token);
                     var predicate = NavigationPredicate.Compile(source.QueryAttributes.GetValueOrDefault("where", ""), link.ChildTable,
-                        columns.Select(column => column.Name).ToArray(), SourceContextRelation.Values(relationId, context), allowRequestContext: false);
+                        columns.Select(column => column.Name).ToArray(), SourceContextRelation.Values(relationId, context));
                     await using var command = DatabaseSession.Command(connection, transaction, $"SELECT `id` FROM {DatabaseSession.Identifier(info.Database)}.{DatabaseSession.Identifier(link.ChildTable)} WHERE ({predicate.Sql}) AND `id`=@child LIMIT 1");
                     foreach (var value in predicate.Parameters)
                         BusinessDb.AddWithValue(command.Parameters, value.Name, value.Value);

@@ -15,20 +15,27 @@ public sealed partial class FormService
 {
     private sealed partial class ReservationDocumentOpening
     {
+        public FormService service;
+        public FormSessions.Lease lease;
+        public LegacyFormShowTable source;
+        public NavigationContextAction action;
+        public LicenseStatus license;
+        public string id;
+        public (string Owner, string Module, string Parent, string Value, long Id) destination;
         internal async Task<NavigationContextResult> OpenDocumentAsync(DbConnection connection, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
         {
             await service.ChildParentAsync(lease, source, connection, tx, info, token, false, null, false, null);
-            SourceFormProgramAccess.Require(service._programCatalog, service._sourceAccess, license, lease.Scope.Module, new[] { "view_tmp_rezerwacje" });
-            var permissions = await service._engine.GetNavigationPermissionContextAsync(connection, tx, info, token, action.Conditions, "view_tmp_rezerwacje", (IReadOnlyList<string>?)null);
+            SourceFormProgramAccess.Require(service.rap, service.rau, license, lease.Scope.Module, new[] { "view_tmp_rezerwacje" });
+            var permissions = await service.rao.GetNavigationPermissionContextAsync(connection, tx, info, token, action.Conditions, "view_tmp_rezerwacje", (IReadOnlyList<string>?)null);
             var actions = NavigationContextMenus.Context(FormService.ChildActions(lease, source), license, permissions);
             // Single throws if the action key is absent or duplicated among the context actions,
             // so a request for an action the menu does not offer fails before any data is read.
             var selected = actions.Single(item => item.Key == action.Key);
             // Branch-limited reads are refused outright, even when the action itself is visible
             // and supported.
-            if (!selected.Visible || !selected.Supported || service._engine.IsBranchLimitedRead(tx)) throw new ApiException(403, "reservation_document_access", "Bieżąca sesja nie udostępnia dokumentów tej listy rezerwacji.");
-            service._engine.RequireTableReadAccess("view_tmp_rezerwacje");
-            await service._engine.RequireJoinedSchemaAsync(connection, tx, info, source.ParentLink!.Query, token);
+            if (!selected.Visible || !selected.Supported || service.rao.IsBranchLimitedRead(tx)) throw new ApiException(403, "reservation_document_access", "Bieżąca sesja nie udostępnia dokumentów tej listy rezerwacji.");
+            service.rao.RequireTableReadAccess("view_tmp_rezerwacje");
+            await service.rao.RequireJoinedSchemaAsync(connection, tx, info, source.ParentLink!.Query, token);
             // The row is re-selected by every value the user saw (product, document table,
             // document id, warehouse), so any change since the list was shown returns no row and
             // yields the 404 below.
@@ -38,24 +45,29 @@ public sealed partial class FormService
             BusinessDb.AddWithValue(command.Parameters, "@id", id); BusinessDb.AddWithValue(command.Parameters, "@product", SourceNavigationFormIdentity.ParentValue(lease.Context) ?? lease.Scope.RecordId);
             // A null branch id is passed as a null parameter; with "=" such a row never matches,
             // so reservations without a warehouse always report as changed.
-            BusinessDb.AddWithValue(command.Parameters, "@type", destination.TargetTable); BusinessDb.AddWithValue(command.Parameters, "@document", destination.RecordId); BusinessDb.AddWithValue(command.Parameters, "@warehouse", (object?)destination.BranchId);
+            BusinessDb.AddWithValue(command.Parameters, "@type", destination.Owner); BusinessDb.AddWithValue(command.Parameters, "@document", destination.Value); BusinessDb.AddWithValue(command.Parameters, "@warehouse", destination.Id);
             var found = await command.ExecuteScalarAsync(token); if (found is null) throw new ApiException(404, "reservation_document_changed", "Ta pozycja rezerwacji uległa zmianie. Odśwież listę.");
             // The document always opens in its default variant, whatever variant the reservation
             // list came from.
-            var target = service._definitions.Get(destination.Module, destination.Key + ":default"); service.RequireProgramAccess(target, license);
-            await service._engine.RequireFormScopeAsync(connection, tx, info, target.Module, target.Key, destination.RecordId, null, token);
-            await service._engine.RequireTableAllowedAsync(target.Table, token, true); service._engine.RequireTableReadAccess(target.Table);
-            if (!PascalPermissionScope.Check(6, target.Table, destination.RecordId)) throw new ApiException(403, "reservation_document_access", "Bieżące konto nie może odczytać wskazanego dokumentu.");
+            var target = service.ran.Get(destination.Module, destination.Parent + ":default"); service.RequireProgramAccess(target, license);
+            await service.rao.RequireFormScopeAsync(connection, tx, info, target.Module, target.Key, destination.Value, null, token);
+            await service.rao.RequireTableAllowedAsync(target.Table, token, true); service.rao.RequireTableReadAccess(target.Table);
+            if (!PascalPermissionScope.Check(6, target.Table, destination.Value)) throw new ApiException(403, "reservation_document_access", "Bieżące konto nie może odczytać wskazanego dokumentu.");
             // The read only confirms the document still exists; its content is discarded.
-            _ = await FormService.ReadRecord(connection, tx, info.Database, target.Table, destination.RecordId, false, token) ?? throw new ApiException(404, "record_missing", "Dokument rezerwacji już nie istnieje.");
-            var open = new FormOpenCommand(target.Module, target.Key, destination.RecordId, target.Caption);
-            var result = new NavigationContextResult(true, false, Array.Empty<PascalMessage>(), null, null);
+            _ = await FormService.ReadRecord(connection, tx, info.Database, target.Table, destination.Value, false, token) ?? throw new ApiException(404, "record_missing", "Dokument rezerwacji już nie istnieje.");
+            var open = new FormOpenCommand(target.Module, target.Key, destination.Value, target.Caption);
             // The open token is bound to the lease scope and its continuation cancellation, so the
             // client can open only this target from this context.
-            result.OpenRequested = open with { OpenToken = service._sourceOpens.Issue(lease.Scope, open, new Dictionary<string, string>(), null, null, null, lease.SourceContinuationCancellation) };
-            return result;
+            return new NavigationContextResult(true, false, Array.Empty<PascalMessage>(), null, null)
+            {
+                OpenRequested = open with { OpenToken = service._sourceOpens.Issue(lease.Scope, open, new Dictionary<string, string>(), null, null, null, lease.SourceContinuationCancellation) }
+            };
         }
     }
+
+    /// <summary>An opening whose job failed or was cancelled by its owner; the form must be opened again.</summary>
+    internal static ApiException OpeningAborted() =>
+        new(409, "form_open_aborted", "Otwieranie formularza zostało przerwane. Otwórz go ponownie.");
 
     private sealed class ResourcePlannerOpening
     {
@@ -85,7 +97,7 @@ public sealed partial class FormService
 
         internal async Task<FormRecord> LoadDraftAsync(SourceOpeningDialogs.Job job, ResourceDraft draft, IReadOnlyDictionary<string, string> defaults)
         {
-            var record=await service.LoadCoreAsync(form.Module,form.Key,"0",null,defaults,job.Cancellation,null,null,false,false,null,null,null,null,null,null,binding,null,job);
+            var record=await service.LoadCoreAsync(form.Module,form.Key,"0",null,new(defaults),job.Cancellation,null,null,false,false,null,null,null,null,null,null,binding,null,job);
             try
             {
                 await service._resourceDraftGate.WaitAsync(job.Cancellation);
@@ -159,7 +171,7 @@ public sealed partial class FormService
         internal (XmlForm Form, XElement[] Lists)ResolveGroup(IGrouping<string,XmlForm>group)
         {
             var mainVariant=new MainVariantFilter();
-            var doc=service._definitions.ReadConfig(group.Key);var lists=NamedSelectionLists(doc,selection.List);
+            var doc=service.ran.ReadConfig(group.Key);var lists=NamedSelectionLists(doc,selection.List);
             // The variant filter is created once and reused across groups.
             var candidates=group.Where(variantFilter??(variantFilter=MatchesVariant)).ToArray();
             // Falls back to the main-table variant only when nothing matched, no list module was

@@ -10,6 +10,21 @@ public sealed partial class FormService
 {
     private sealed partial class SourceDraftChildOpen
     {
+        public FormService service = null!;
+        public FormSessions.Lease lease = null!;
+        public SourceFormDraft draft = null!;
+        public LegacyFormShowTable source = null!;
+        public PascalExecutionContext parent = null!;
+        public LicenseStatus? license;
+        public SourceDocumentDraft table = null!;
+        public InvoiceChildOpenRequest request = null!;
+        public XmlForm form = null!;
+        public FormSessionScope scope = null!;
+        public LegacyFormLayout layout = null!;
+        public PreparedForm prepared = null!;
+        public List<HookRun> runs = null!;
+        public Dictionary<string, LegacyFieldOptions> options = null!;
+
         internal async Task<PascalExecutionContext> OpenAsync(DbConnection c, DbTransaction tx, ConnectionInfo info,
             CancellationToken token)
         {
@@ -33,17 +48,16 @@ public sealed partial class FormService
             Dictionary<string, string>? record = nativeId == 0
                 ? null
                 : await ReadRecord(c, tx, info.Database, form.Table, RowId(nativeId), false, token);
-            if (service.layouts is not null && license is not null)
+            if (service.rar is not null && license is not null)
             {
-                LegacyFormLayoutService layoutService = new(new LegacyFormLayoutCatalog(service.layoutDefinitions),
-                    service.database, service.layouts);
+                LegacyFormLayoutService layoutService = new(new LegacyFormLayoutCatalog(service.ran),
+                    service.database, service.rar);
                 NavigationPermissionContext permissionContext = await service.database.GetNavigationPermissionContextAsync(
                     c, tx, info, token, LegacyFormLayoutService.RequiredConditions(layout), form.Table,
                     (IReadOnlyList<string>?)null);
                 // The copy lets CurrentTable be set for layout resolution without changing the
                 // context returned by the database call.
-                NavigationPermissionContext permissionContextForLayout = permissionContext with { };
-                permissionContextForLayout.CurrentTable = form.Table;
+                NavigationPermissionContext permissionContextForLayout = permissionContext with { CurrentTable = form.Table };
                 layout = layoutService.Resolve(layout, license, permissionContextForLayout);
             }
 

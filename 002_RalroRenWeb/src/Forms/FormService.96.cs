@@ -3,6 +3,7 @@ using System.Globalization;
 using RalroRen.Web.Database;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Pascal;
 
@@ -12,19 +13,28 @@ public sealed partial class FormService
 {
     private sealed partial class ExportRun
     {
+        public FormService owner = null!;
+        public SourceExportRequest request = null!;
+        public SourceExportDefinition definition = null!;
+        public PascalPreparedScript prepared = null!;
+        public LicenseStatus? license;
+        public SourceRuntimeBuffers staged = null!;
+        public FormOpenCommand? command;
+        public IReadOnlyDictionary<string, string>? defaults;
+
         internal async Task<bool> RunAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info,
             CancellationToken token)
         {
             PascalExecutionContext context = new(new Dictionary<string, string>(), "0",
-                request.Tables[0], "Export")
+                request.Tables![0], "Export")
             {
-                LoginIdentity = new(request.Scope.UserId, request.Scope.BranchId),
+                LoginIdentity = new(request.Scope!.UserId, request.Scope.BranchId),
                 Cancellation = token,
                 EntryFailureObserver = ErrorPascalInvocations.Attach
             };
             // The script works on a forked copy of the source buffers, so its SetBuffer calls land
             // in staged rather than in the shared buffers.
-            staged = owner.access.SourceBuffers.Fork();
+            staged = owner.rao.SourceBuffers.Fork();
             // Only these source functions are callable from an export script, and names match
             // without regard to case.
             HashSet<string> exportSource = new(new[]
@@ -35,7 +45,7 @@ public sealed partial class FormService
                 "LoginUserStatus"
             }, StringComparer.OrdinalIgnoreCase);
             NavigationPascalHost host = new(context, c, tx, info, Array.Empty<string>(),
-                false, token, null, null, owner.rawSql, license)
+                false, token, null, null, owner.rap, license)
             {
                 Buffers = staged,
                 AllowsSourceFunction = exportSource.Contains
@@ -44,7 +54,7 @@ public sealed partial class FormService
             context.Host = host;
             if (prepared.DatabaseVariableKeys.Count > 0 || prepared.RequiresDynamicDatabaseVariables)
                 host.PopulateSourceVariables();
-            string records = string.Join("\r\n", request.Tables) + "\r\n";
+            string records = string.Join("\r\n", request.Tables!) + "\r\n";
             string raw = "eksport-" + DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (prepared.ContainsHookDeclaration("fbeforerun"))
                 raw = prepared.ForHooks("fbeforerun").Execute("fbeforerun", context, "", records)
@@ -83,14 +93,14 @@ public sealed partial class FormService
                     layout = Raw(arguments, 1) == "" ? "default" : Raw(arguments, 1);
                 string record = SourceFormOpenArguments.NormalizeRecordId(Raw(arguments, 2));
                 ValidateId(record, true);
-                XmlForm target = owner.catalog.ResolveTableForm(table, layout, "exports",
+                XmlForm target = owner.ran.ResolveTableForm(table, layout, "exports",
                     form => form.Type != "ac") ??
                     throw new ApiException(422, "export_open_target",
                         "Brak formularza " + table + ":" + layout + " wskazanego przez " + definition.Script + ".");
                 owner.RequireProgramAccess(target, license);
                 // OpenForm is called synchronously from the script, so the async scope check is
                 // blocked on here rather than awaited.
-                owner.access.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, record, null, token)
+                owner.rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, record, null, token)
                     .GetAwaiter().GetResult();
                 defaults = SourceContextRelation.Defaults(Raw(arguments, 3), "0", new Dictionary<string, string>(), false);
                 command = new(target.Module, target.Key, record, target.Caption);
@@ -103,10 +113,10 @@ public sealed partial class FormService
         DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
     {
         XmlForm form = lease.Plan.Form;
-        await access.RequireFormScopeAsync(c, tx, info, scope.Module, scope.FormKey, scope.RecordId,
+        await _access.RequireFormScopeAsync(c, tx, info, scope.Module, scope.FormKey, scope.RecordId,
             scope, token);
         await RequireSourceViewContextAsync(lease.Context, form, c, tx, info, token);
-        access.RequireTableReadAccess(form.Table);
+        _access.RequireTableReadAccess(form.Table);
         Dictionary<string, string> masterValues = await ReadRecord(c, tx, info.Database, form.Table,
             scope.RecordId, false, token, PhysicalKeyName(lease.Context)) ??
             throw new ApiException(404, "record_missing", "Rekord już nie istnieje.");
@@ -165,7 +175,7 @@ public sealed partial class FormService
         // own. Otherwise day stays null.
         DateOnly? day = SourceFiscalCopy.TryFiscalNumber(number, out int fiscalNumber, out _,
             out DateOnly? fiscalDate) && !fiscalDate.HasValue
-            ? await ReadSourceFiscalHistoryDayAsync(c, tx, info.Database, receiptId, fiscalNumber, token)
+            ? await EligibleSourceFiscalDayAsync(c, tx, info.Database, receiptId, fiscalNumber, token)
             : null;
         return SourceFiscalCopy.Message(number, text, day);
     }

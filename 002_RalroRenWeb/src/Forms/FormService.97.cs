@@ -126,7 +126,7 @@ public sealed partial class FormService
                     string v = Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture)!;
                     // The caption is built from the last two columns when the fourth is non-empty,
                     // otherwise the login is used.
-                    string caption = Text(reader, 3) is { Length: > 0 } first ? $"{first} {Text(reader, 2)}".Trim() : Text(reader, 1);
+                    string caption = SqlTextValue.Read(reader, 3) is { Length: > 0 } first ? $"{first} {SqlTextValue.Read(reader, 2)}".Trim() : SqlTextValue.Read(reader, 1);
                     users.Add(new FormOption(v, caption));
                 }
             if (request.Action != "read")

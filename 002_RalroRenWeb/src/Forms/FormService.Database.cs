@@ -11,8 +11,10 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    sealed partial class TransactionalSave
+    sealed partial class cjx
     {
+        private FormService service => atna;
+
         /// <summary>
         /// Runs the whole save on the caller's connection and transaction, so any exception thrown
         /// here rolls back the record, the related parent and the stored photos together.
@@ -34,7 +36,7 @@ public sealed partial class FormService
             // The related parent is read before the save so it can be compared with the state read
             // again after the save.
             if (parentLease is not null)
-                relatedBefore = await service.ReadRelatedParentAsync(parentLease, c, tx, info, cancellation: token);
+                relatedBefore = await service.ReadRelatedParentAsync(parentLease, c, tx, info, false, token);
             await RequireTransactionalTable(c, tx, info.Database, form.Table, token);
             await SourceAdditionalFields.VerifyAsync(form, c, tx, info, token);
             IReadOnlyList<Column> columns = await Columns(c, tx, info.Database, form.Table, token);
@@ -65,8 +67,7 @@ public sealed partial class FormService
             PascalExecutionContext context = lease is null
                 ? plan.Open(
                     "0", null, [], null,
-                    new PascalLoginIdentity(formScope.UserId, formScope.BranchId),
-                    newRecordFlow: false)
+                    new PascalLoginIdentity(formScope.UserId, formScope.BranchId))
                 : FormSessions.Clone(lease.Context, id,
                     id == "0" ? "Add" : "Edit");
             RequirePhysicalKeyValue(context);
@@ -76,18 +77,18 @@ public sealed partial class FormService
             // read-only.
             SourceDynamicControls.Receive(
                 context, request.DynamicValues,
-                enabled: !IsReadOnlyForm(context) && license?.ReadOnly != true);
+                canEdit: !IsReadOnlyForm(context) && license?.ReadOnly != true);
             BindStorageTypes(form, columns, context);
             if (plan.NativeHost)
             {
                 service.AttachNativeHost(
                     plan, context, c, tx, info, id, token, license, parentContext, null,
-                    recordOpen: false, null);
+                    readOnly: false, null);
                 // The warehouse foreign key is enabled only for a leased top-level form with
                 // developer mode and the extra service present.
                 NativeDatabase(context).WarehouseForeignKeyEnabled =
                     lease is not null && parentLease is null && SourceWarehouseForeignKey.Form(form) &&
-                    service.rar?.DeveloperEnabled == true && service.rbd is not null;
+                    service.rar?.DeveloperEnabled == true && service._administration is not null;
                 NativeDatabase(context).CepikReads = saveCepikReads;
                 NativeDatabase(context).RegistryReads = saveRegistryReads;
                 NativeDatabase(context).HttpEffects = saveHttpEffects;
@@ -130,7 +131,7 @@ public sealed partial class FormService
             relatedParentContext = parentContext;
             if (parentLease is not null)
                 relatedAfter = await service.ReadRelatedParentAsync(
-                    parentLease, c, tx, info, cancellation: token);
+                    parentLease, c, tx, info, false, token);
             if (photo is not null)
             {
                 // Photos are stored only after the form has actually saved the record.

@@ -95,8 +95,8 @@ public sealed partial class FormService
                 "Zaznacz jedną pozycję rezerwacji zapisanego produktu.");
         var id = request.SelectedIds[0];
         var destination = SourceReservationDocument.Target(request.SourceRow, id);
-        return await rao.QueryAsync((c, tx, info, token) => OpenReservationDocumentChildAsync(
-            lease, source, action, license, id, destination, c, tx, info, token), ct);
+        return await rao.QueryAsync(new ReservationDocumentOpening { service = this, lease = lease, source = source,
+            action = action, license = license, id = id, destination = destination }.OpenDocumentAsync, ct);
     }
 
     private async Task<SourcePrintDocument?> ReservationPrintAfterCommitAsync(

@@ -15,7 +15,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class CreateFormScope
+    private sealed partial class cix
     {
         internal SourceCalendarOrigin OpeningSourceCalendar() => atia.CurrentSourceCalendar(sourceCalendar);
 
