@@ -55,9 +55,9 @@ public sealed partial class FormService {
                 // Child values drop read-only fields, prefixed header fields and any name already
                 // sent as a parent value, so a position never overwrites header data.
                 var childValues = child.Record.Form.Fields.Where(field =>
-                        !field.ReadOnly && !field.Name.Contains(':', StringComparison.Ordinal) &&
+                        CartLineField(line, field) && !field.Name.Contains(':', StringComparison.Ordinal) &&
                         !parent.ContainsKey(field.Name))
-                    .ToDictionary(field => field.Name, field => child.Record.Values.GetValueOrDefault(field.Name) ?? "");
+                    .ToDictionary(field => field.Name, field => CartLineValue(line, field));
                 InvoiceChildResult result = await children.SaveAsync(
                     form.Form.Module,
                     form.Form.Key,

@@ -61,12 +61,12 @@ namespace RalroRen.Web.Forms;
         {
             // The access check runs before either branch, so neither a single entry nor the list
             // is read without view rights.
-            var definition = CampaignHistoryQuery(module); if (!PascalPermissionScope.Check(PascalAction.View, CampaignHistory, "0") || rao.IsBranchLimitedRead(tx)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie ma dostępu do historii tego kontaktu."); var database = DatabaseSession.Identifier(info.Database); var table = database + ".dk_historia";
+            var definition = CampaignHistoryQuery(module); if (!PascalPermissionScope.Check(6, CampaignHistory, "0") || rao.IsBranchLimitedRead(tx)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie ma dostępu do historii tego kontaktu."); var database = DatabaseSession.Identifier(info.Database); var table = database + ".dk_historia";
             var entry = request.HistoryEntry; if (entry is not null)
             {
                 // Edit and delete rights are checked against this particular entry, and also
                 // require the action to be enabled in the definition.
-                var canEdit = CampaignHistoryAction(definition, "edit") && PascalPermissionScope.Check(PascalAction.Edit, CampaignHistory, entry); var canDelete = CampaignHistoryAction(definition, "delete") && PascalPermissionScope.Check(PascalAction.Delete, CampaignHistory, entry);
+                var canEdit = CampaignHistoryAction(definition, "edit") && PascalPermissionScope.Check(2, CampaignHistory, entry); var canDelete = CampaignHistoryAction(definition, "delete") && PascalPermissionScope.Check(3, CampaignHistory, entry);
                 // The text is sent back as NULL once it is over 240 000 bytes, so an oversized
                 // text never leaves the database. Its byte length still comes back so the size can
                 // be rejected. The contact filter makes sure the entry belongs to this contact and

@@ -13,6 +13,13 @@ public sealed partial class FormService
 {
     private sealed partial class ReceiptInvoiceQuery
     {
+        public DbConnection c = null!;
+        public DbTransaction tx = null!;
+        public CancellationToken ct;
+        public string id = null!;
+        // The qualified name of a table of the business database.
+        public Func<string, string> augn = null!;
+
         internal async Task<string> LinkedLinesFingerprint(bool activeOnly, string documentId)
         {
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);

@@ -19,7 +19,7 @@ public sealed partial class FormService
     /// Builds one record as an XML download. All access, scope and export checks run before any row
     /// data is read, so a refused request never touches the record.
     /// </summary>
-    private async Task<(byte[] Bytes, string FileName)> SourceRecordXmlAsync(DbConnection connection, DbTransaction? tx, ConnectionInfo info, string module, int? key, int? id, string? scope, XmlForm form, FormSessions.Lease lease, FormSessions.Lease? parentLease, ApplicationStatus status, LicenseGate.Snapshot? license, FormRecordXmlRequest request, CancellationToken token)
+    private async Task<(byte[] Bytes, string FileName)> SourceRecordXmlAsync(DbConnection connection, DbTransaction? tx, ConnectionInfo info, string module, string key, string id, FormSessionScope scope, XmlForm form, FormSessions.Lease lease, FormSessions.Lease? parentLease, DatabaseStatus status, LicenseStatus license, RecordXmlExportRequest request, CancellationToken token)
     {
         await rao.RequireFormScopeAsync(connection, tx, info, module, key, id, scope, token);
         await RequireSourceViewContextAsync(lease.Context, form, connection, tx, info, token, false);
@@ -41,6 +41,7 @@ public sealed partial class FormService
         {
             form = form,
             request = request,
+            id = id,
             connection = connection,
             tx = tx,
             info = info,
@@ -137,7 +138,9 @@ public sealed partial class FormService
 
         public XmlForm form;
 
-        public FormRecordXmlRequest request;
+        public RecordXmlExportRequest request;
+
+        public string id;
 
         internal bool Exportable(string name)
         {

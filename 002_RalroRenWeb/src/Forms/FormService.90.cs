@@ -15,8 +15,12 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private async Task WriteSource(DbConnection connection, DbTransaction? transaction, ConnectionInfo info, SourceRecordXmlExport definition, CancellationToken token)
+    private sealed partial class SourceRecordXml
     {
+    /// <summary>Writes the rows of the form's declared export query as one more table of the record.</summary>
+    internal async Task WriteQueryAsync(SourceRecordXmlExport definition)
+    {
+        var transaction = tx;
         var columns = await Columns(connection, transaction, info.Database, definition.ChildTable, token);
         var byName = columns.ToDictionary(c => c.Name, StringComparer.OrdinalIgnoreCase);
         if (!byName.ContainsKey(definition.Relation))
@@ -32,7 +36,7 @@ public sealed partial class FormService
         // The query asks for one row more than it needs, so the row check below can tell a full
         // export from one that went over the limit and fail instead of cutting rows off quietly.
         await using var command = DatabaseSession.Command(connection, transaction, definition.Query.Sql + " LIMIT " + 10001.ToString(CultureInfo.InvariantCulture));
-        BusinessDb.AddWithValue(command.Parameters, "@export_record_id", record.id);
+        BusinessDb.AddWithValue(command.Parameters, "@export_record_id", id);
         await using var lease = await MySqlReadLease.OpenAsync(command, token);
         var reader = lease.Reader;
         var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
@@ -47,12 +51,12 @@ public sealed partial class FormService
             // Every row must carry this record's id in the link column, compared ordinally. A
             // query that returns rows of another document stops the whole export, and the rows
             // already written are not kept.
-            if (!string.Equals(StoredValue(reader, relation), record.id, StringComparison.Ordinal))
+            if (!string.Equals(StoredValue(reader, relation), id, StringComparison.Ordinal))
                 throw new ApiException(422, "record_xml_export_relation", "Pozycja z zapytania eksportu należy do innego dokumentu.");
             xml.WriteStartElement("row");
-            // A column is written only if it is projected and its type is known from one of the
+            // A column is written only if it may be exported and its type is known from one of the
             // query's tables. Other columns are skipped without an error.
-            for (var i = 0; i < names.Length; i++) if (projected.Contains(names[i]) && byName.TryGetValue(names[i], out var column))
+            for (var i = 0; i < names.Length; i++) if (Exportable(names[i]) && byName.TryGetValue(names[i], out var column))
             {
                 string value;
                 if (!reader.IsDBNull(i) && reader.GetFieldType(i) == typeof(byte[]))
@@ -63,11 +67,12 @@ public sealed partial class FormService
                     value = "%binary%" + Convert.ToHexString((byte[])reader.GetValue(i));
                 }
                 else value = StoredValue(reader, i);
-                WriteProjectedXmlValue(names[i], column.Type, value);
+                WriteField(names[i], column.Type, value);
             }
             xml.WriteEndElement();
         }
         xml.WriteEndElement();
+    }
     }
 
     private bool ReferenceWorkCurrent(SourceReferenceFormWork work)
@@ -83,7 +88,7 @@ public sealed partial class FormService
         // from the database.
         var license = await RequireLicense(cancel);
         RequireProgramAccess(work.Origin.Form, license);
-        await sessions.RequireFormScopeAsync(c, tx, info, module, key, work.Flow.Scope.RecordId, work.Flow.Scope, cancel);
+        await rao.RequireFormScopeAsync(c, tx, info, module, key, work.Flow.Scope.RecordId, work.Flow.Scope, cancel);
         if (work.Origin.NativeSetup)
         {
             var creation = SourceCompanyCreation.Get(work.Flow.Context);

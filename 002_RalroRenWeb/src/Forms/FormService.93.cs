@@ -11,8 +11,9 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private async Task<FormSelectionPage> SelectionPageAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, SelectionDefinition target, FormIdentityLease lease, FormListRequest request, FormSelectionRequest selection, string module, string key, string id, FormScopeLease? scope, OperationLicense? license, CancellationToken token)
+    private async Task<FormSelectionPage> SelectionPageAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, FormSelectionRequest request, Licensing.LicenseStatus? license, FormSessions.Lease lease, NativeSourceSelection selection, SelectionDefinition target, CancellationToken token)
     {
+        var (module, key, id, scope) = (lease.Scope.Module, lease.Scope.FormKey, lease.Scope.RecordId, lease.Scope);
         await rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
         var baseline = id == "0" ? null : await ReadRelatedParentAsync(lease, c, tx, info, false, token);
         // An open record (id other than "0") must still exist and carry the version leased when it

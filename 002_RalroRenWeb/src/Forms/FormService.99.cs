@@ -89,7 +89,7 @@ public sealed partial class FormService
         SourceOpeningDialogs.Job job)
     {
         Task Revalidate(CancellationToken token) =>
-            repository.RequireWorkspaceCalendarTaskAsync(scope, number, token);
+            rao.RequireWorkspaceCalendarTaskAsync(scope, number, token);
 
         await Revalidate(job.Cancellation);
         await SourceWorkspaceCalendarTask.VerifyAsync(runtime, modules, recordId, job.Cancellation);
@@ -123,7 +123,7 @@ public sealed partial class FormService
     private async Task VerifyWorkspaceCalendarCreateAsync(
         CalendarOpenRequest request, CancellationToken token)
     {
-        CalendarPreferences preferences = await repository.WorkspaceCalendarPreferencesAsync(request.Scope, token);
+        CalendarPreferences preferences = await rao.WorkspaceCalendarPreferencesAsync(request.Scope, token);
         if (!preferences.CanCreate)
         {
             throw new ApiException(403, "calendar_readonly", "Brak prawa dodawania zadań.", null);
@@ -146,7 +146,7 @@ public sealed partial class FormService
         LicenseStatus license, PascalExecutionContext context, FormTableFocusView view, CancellationToken ct)
     {
         LegacyFormLayout layout = lease.Plan.Layout;
-        NavigationPermissionContext permissions = await repository.GetNavigationPermissionContextAsync(
+        NavigationPermissionContext permissions = await rao.GetNavigationPermissionContextAsync(
             connection, transaction, info, ct, LegacyFormLayoutService.RequiredConditions(layout), layout.Table, null);
         LegacyFormLayout resolved = LegacyFormLayoutService.ResolveContext(
             layout, license, permissions with { FieldValues = context.Values });
@@ -168,8 +168,8 @@ public sealed partial class FormService
             throw SourceFormTableFocus.Unavailable();
         }
         // table cannot be null here, because a null table already threw above.
-        await repository.RequireTableAllowedAsync(table!.ParentLink.ChildTable, ct, true);
-        string? firstRow = repository.ReadCartFocusFirstRow(lease, table, view.FirstCellPage);
+        await rao.RequireTableAllowedAsync(table!.ParentLink.ChildTable, ct, true);
+        string? firstRow = rao.ReadCartFocusFirstRow(lease, table, view.FirstCellPage);
         // When the page has no first row, the focus has no row and no child check is made.
         if (firstRow is not null)
         {
@@ -185,7 +185,7 @@ public sealed partial class FormService
 
     private static bool CartLineField(CartLine line, FormField field)
     {
-        if (!field.ReadOnly && line.Values.ContainsKey(ValueKey(field.Name)))
+        if (!field.ReadOnly && line.Values.ContainsKey(field.Name))
         {
             // System and audit columns are never taken from a cart line, even when the line
             // carries them.
@@ -195,14 +195,14 @@ public sealed partial class FormService
     }
 
     private static string CartLineValue(CartLine line, FormField field) =>
-        line.Values[ValueKey(field.Name)];
+        line.Values[field.Name];
 
     private async Task<FormRecord> LoadWorkspaceNoteAsync(
         string scope, string id, SourceOpeningDialogs.Job job)
     {
         async Task VerifyAsync(CancellationToken token)
         {
-            if (!await repository.WorkspaceNoteAccessAsync(scope, id, token))
+            if (!await rao.WorkspaceNoteAccessAsync(scope, id, token))
             {
                 throw new ApiException(403, "note_read_only", "To konto może tylko przeglądać notatki.", null);
             }

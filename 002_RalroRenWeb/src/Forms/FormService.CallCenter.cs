@@ -89,7 +89,7 @@ public sealed partial class FormService
     /// An action is only permitted when no custom on-handler is attached, and the button policy of
     /// the list also allows it. Delete maps to the "ondel" attribute.
     /// </summary>
-    private static bool CampaignHistoryAction(XElement query, string action) => string.IsNullOrWhiteSpace((string?)query.Attribute(action == "delete" ? "ondel" : $"on{action}")) && SourceButtonPolicy.Allows(SourceButtonPolicy.Read(query, "add", "edit", "del", "print"), action);
+    private static bool CampaignHistoryAction(XElement query, string action) => string.IsNullOrWhiteSpace((string?)query.Attribute(action == "delete" ? "ondel" : $"on{action}")) && SourceButtonPolicy.Allows(SourceButtonPolicy.Read(query, ["add", "edit", "del", "print"]), action);
     private async Task<(FormOpenCommand Command, IReadOnlyDictionary<string, string> Values)> PrepareCampaignHistoryForm(DbConnection c, DbTransaction tx, ConnectionInfo info, Licensing.LicenseStatus license, string module, string contact, IReadOnlyDictionary<string, string> contactValues, string? entry, CancellationToken ct)
     {
         var query = CampaignHistoryQuery(module);

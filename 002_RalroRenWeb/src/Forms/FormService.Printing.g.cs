@@ -16,11 +16,11 @@ public sealed partial class FormService
         LegacyFormShowTable source,
         PrintJobStore jobs,
         NavigationField[] fields,
-        SourceRecordPrintSelection print,
+        SelectedListPrintRequest print,
         LegacyChildPhysicalColumn[] columns,
         CancellationToken cancellationToken)
     {
-        return DatabaseConnector.FormAsync(
+        return rao.QueryAsync(
             async (c, tx, info, token) =>
             {
                 await rao.RequireFormScopeAsync(

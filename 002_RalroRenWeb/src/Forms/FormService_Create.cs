@@ -83,7 +83,7 @@ public sealed partial class FormService
             {
                 await using (var lastInsert = DatabaseSession.Command(c, tx, "SELECT LAST_INSERT_ID()"))
                 {
-                    openingLastInsertId = await lastInsert.ExecuteScalarAsync(token);
+                    openingLastInsertId = Convert.ToInt32(await lastInsert.ExecuteScalarAsync(token), System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
 
