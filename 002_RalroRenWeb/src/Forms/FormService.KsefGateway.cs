@@ -67,8 +67,7 @@ public sealed partial class FormService
                 token,
                 license,
                 null,
-                null,
-                autoCommit: true);
+                null);
             DbConnectionRequest? request = null;
             string? configurationIssue = null;
             // DBConnect reports its connection request through this callback instead of
@@ -162,7 +161,7 @@ public sealed partial class FormService
             : sqlSuccess ? "Połączenie z bazą bramki KSeF działa."
             : "Test KSeF. Brak danych do połączenia z bazą bramki. Sprawdź aktywny profil i zapisany klucz.";
         var success = apiConfigured ? api is null : sqlSuccess;
-        preparation.Messages.Add(new PascalMessage("toast", warning, Type: success ? "green" : "red", VisibleMilliseconds: 12000));
+        preparation.Messages.Add(new PascalMessage("toast", warning, Color: success ? "green" : "red", DurationMs: 12000));
         if (apiConfigured && sql is not null)
         {
             // A missing TLS capability on the SQL server gets its own explanation, since the API
@@ -175,7 +174,7 @@ public sealed partial class FormService
 
         // The session and connection are re-read after the awaits; if the user or connection
         // changed meanwhile, the result is discarded rather than written into a foreign session.
-        var latest = await rao.GetStatusSnapshotAsync(ct);
+        var latest = await rao.GetStatusAsync(ct);
         if (latest.ApplicationSession is null || latest.Connection is null
             || FormSessionScope.From(latest, scope.Module, scope.FormKey, scope.RecordId) != scope)
         {
@@ -240,7 +239,7 @@ public sealed partial class FormService
     {
         try
         {
-            var reply = await client.Send(call, ct, forced: false);
+            var reply = await client.Send(call, ct);
             // The check passes only if there is no transport warning and the body contains "ok" in
             // quotes, matched case-insensitively.
             return reply.Warning

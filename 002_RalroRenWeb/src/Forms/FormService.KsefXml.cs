@@ -165,11 +165,11 @@ public sealed partial class FormService
             number,
             bytes,
             ct);
-        host.Invoke("RefreshActiveTable");
+        host.Invoke("RefreshActiveTable", []);
         context.Messages.Add(new PascalMessage(
             "toast",
             "Zaimportowano fakturę zakupu z KSeF.",
-            Type: "green"));
+            Color: "green"));
         return true;
     }
 
@@ -289,7 +289,7 @@ public sealed partial class FormService
         var nip = await ReadKsefCompanyNipAsync(c, tx, false, ct);
         var call = SourceKsefPurchaseClient.Request(rap, nip, number);
         reply = await host.HttpEffects.SendExternal("ksef-read", call.Fingerprint, context.SourceHttpPosition++,
-            () => host.Http.Send(call, ct, forced: true), ct);
+            () => host.Http.Send(call, ct), ct);
         SourceKsefPurchaseClient.Read(reply, nip, number, documentNumber, purchase);
         bytes = reply.ReceivedBytes;
         var updatedDigest = SourceKsefPurchaseClient.Digest(bytes);

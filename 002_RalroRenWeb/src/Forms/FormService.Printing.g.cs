@@ -53,7 +53,8 @@ public sealed partial class FormService
                         tx,
                         info,
                         lease.Context,
-                        cancellationToken: token))
+                        false,
+                        token))
                     : 2;
                 var rendered = SelectedListPrint.RenderSource(
                     source.Caption,
@@ -72,7 +73,7 @@ public sealed partial class FormService
                     rendered.Title,
                     rendered.Html,
                     rendered.Landscape,
-                    layout: layout);
+                    listLayout: layout);
                 var result = new
                 {
                     jobId = job.Id,
