@@ -1,4 +1,7 @@
+using System.Data.Common;
 using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
+using RalroRen.Web.Licensing;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Programs;
 
@@ -11,11 +14,12 @@ public sealed partial class FormService
     /// returns a command that opens the new invoice. It returns null when the user declines the
     /// confirmation.
     /// </summary>
-    async Task<FormOpenCommand> OpenReceiptInvoiceAsync(FormSessionScope lease, PascalExecutionContext context, IReadOnlyDictionary<string, string> receipt, NativeFormConfirmation? confirmation, MySqlConnector.MySqlConnection c, MySqlConnector.MySqlTransaction tx, DatabaseInfo info, ProgramLicense? license, CancellationToken ct)
+    async Task<FormOpenCommand> IssueInvoiceFromReceiptAsync(FormSessions.Lease lease, PascalExecutionContext context, IReadOnlyDictionary<string, string> receipt, NativeConfirmationSessions.Reply? confirmation, DbConnection c, DbTransaction? tx, ConnectionInfo info, LicenseStatus? license, CancellationToken ct)
     {
         string id = context.RecordId;
+        var query = new ReceiptInvoiceQuery { c = c, tx = tx!, ct = ct, id = id, augn = TableName };
         string branch = receipt.GetValueOrDefault("id_oddzial");
-        UserFormLayout form = lease.Plan.Form;
+        XmlForm form = lease.Plan.Form;
         // Only a live, non-proforma PLN receipt from the session's own branch qualifies. Any other
         // value of id_dl, id_dt, proforma, row_status, currency or branch is rejected before
         // anything is read or written.
@@ -35,7 +39,7 @@ public sealed partial class FormService
         // With no confirmation yet, throwing NativeFormConfirmation asks the question and ends
         // this call. Any answer other than 6 stops here, before any row is locked or written.
         if ((confirmation ?? throw new NativeFormConfirmation(question)).Answer(question) != 6) return null!;
-        SourceFormProgramAccess.Require(_configuration, _programContext, license, form.Module, ["dk_faktury_pr"]);
+        SourceFormProgramAccess.Require(_configuration, rau, license, form.Module, ["dk_faktury_pr"]);
         await _access.RequireTableAllowedAsync("dk_faktury_pr", ct, true);
         await RequireTransactionalTable(c, tx, info.Database, "dk_faktury_pr", ct);
         string[] linesColumns = ["id", "id_produktu", "id_magazynu", "typ", "sztuk", "s_cena_netto", "s_cena_brutto", "stawka_vat", "s_stawka_vat_dec", "k_cena_netto", "k_cena_brutto"];
@@ -45,13 +49,13 @@ public sealed partial class FormService
         // A receipt with no lines cannot become an invoice. Every line must also pass the
         // permission check.
         if (sourcePositions.Count == 0 || !PascalPermissionScope.CheckMany(6, "dk_faktury_pr", [.. sourcePositions.Select(row => row[0])])) throw ReceiptInvoiceUnavailable();
-        sourceLines = sourcePositions.Select(row => row[0]).ToHashSet(StringComparer.Ordinal);
+        HashSet<string> sourceLines = sourcePositions.Select(row => row[0]).ToHashSet(StringComparer.Ordinal);
         var sourceRows = await ReadSourceRows("dk_dokumenty", "id,id_oddzial,id_dl,row_status,id1,nrdok,data_dokumentu,waluta_kod,waluta_kurs");
         if (Enumerable.Any(sourceRows, IsUnavailableDocument)) throw ReceiptInvoiceUnavailable();
         var documentAttachments = new List<string[]>();
         if (sourceRows.Count > 0)
         {
-            SourceFormProgramAccess.Require(_configuration, _programContext, license, "03_magazyn", ["dk_dokumenty", "dk_dokumenty_pr"]);
+            SourceFormProgramAccess.Require(_configuration, rau, license, "03_magazyn", ["dk_dokumenty", "dk_dokumenty_pr"]);
             await _access.RequireTableAllowedAsync("dk_dokumenty_pr", ct, true);
             await RequireTransactionalTable(c, tx, info.Database, "dk_dokumenty_pr", ct);
             documentAttachments = await ReadDocumentLines(id, true);
@@ -63,8 +67,8 @@ public sealed partial class FormService
         // present, so it can be compared after relinking.
         bool customPricing = documentAttachments.Count > 0 && NativeDatabase(context).TableExists("dk_dokumenty_prp");
         string? customPricingTable = customPricing ? await ReadCustomPricing(id, true) : null;
-        auditUser = _access.AdministrationUser ?? throw ReadOnlyFormFailure();
-        audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, ct);
+        ApplicationIdentity auditUser = _access.AdministrationUser ?? throw ReadOnlyFormFailure();
+        long? audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, ct);
         var now = context.LocalNow().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         var source = FormSessions.Clone(context);
         // The number series is chosen from a clone set to a standard invoice dated now, not from
@@ -77,7 +81,7 @@ public sealed partial class FormService
         InvoiceSymbolReservation reservation = await InvoiceNumbering.ReserveAsync(c, tx, info, selection, source, ((InvoiceFormPascalHost)context.Host).NumberIdentity(), ct);
         var values = await Columns(c, tx, info.Database, "dk_faktury", ct);
         var lineColumns = await Columns(c, tx, info.Database, "dk_faktury_pr", ct);
-        restrictions = license is null ? null : _programContext?.Restrictions ?? LegacyRestrictions.ForConfiguration(_configuration, license.Product);
+        LegacyRestrictions? restrictions = license is null ? null : rau?.Restrictions ?? LegacyRestrictions.ForConfiguration(_configuration, license.Product);
         // The header copies the listed columns plus any column with a one-letter prefix and an
         // underscore, such as a_..., b_..., o_... or w_.... The overrides below reset the state
         // and link the copy back to the receipt.
@@ -101,7 +105,7 @@ public sealed partial class FormService
             ["koncowa"] = "0",
             [PurchaseStockOption] = sourceRows.Count == 0 ? "0" : "1"
         });
-        copies = new(StringComparer.Ordinal);
+        Dictionary<string, string> copies = new(StringComparer.Ordinal);
         // copies maps each receipt line id to its new invoice line id. Stock issue lines use it
         // next, so this loop must run before the relinking.
         foreach (var row in sourcePositions) copies.Add(row[0], await CopyRecord("dk_faktury_pr", row[0], lineColumns, column => !ReceiptLineRelations.Contains(column), new() { ["id_dokumentu"] = invoice }));
@@ -148,5 +152,63 @@ public sealed partial class FormService
         // Access is checked against the new invoice id before an open token is issued for it.
         await _access.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, invoice, null, ct);
         return command with { OpenToken = _sourceOpens.Issue(lease.Scope, command, new Dictionary<string, string>(), null, null, null, lease.SourceContinuationCancellation) };
+
+        string TableName(string table) => DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(table);
+        // Rows of the receipt or the invoice, read as text; @source defaults to the receipt.
+        Task<List<string[]>> QueryRows(string sql, string? documentId = null) => query.ReadRows(sql, documentId);
+        // Stock documents or cash entries linked to a document through id_faktury. The receipt's
+        // own rows are locked, as they are relinked to the invoice below.
+        Task<List<string[]>> ReadLinkedRows(string table, string columns, string documentId, bool activeOnly, bool locked) =>
+            query.ReadRows($"SELECT {columns} FROM {TableName(table)} WHERE id_faktury=@source"
+                + (activeOnly ? " AND COALESCE(row_status,0)=0" : "") + " ORDER BY id LIMIT 201" + (locked ? " FOR UPDATE" : ""), documentId);
+        Task<List<string[]>> ReadSourceRows(string table, string columns) => ReadLinkedRows(table, columns, id, false, true);
+        // Lines of the stock documents linked to a document: the line, the invoice line it issues
+        // and its document.
+        Task<List<string[]>> ReadDocumentLines(string documentId, bool locked) =>
+            query.ReadRows($"SELECT p.id,p.id_faktury_pr,p.id_dokumentu FROM {TableName("dk_dokumenty_pr")} p JOIN {TableName("dk_dokumenty")} d ON d.id=p.id_dokumentu WHERE d.id_faktury=@source ORDER BY p.id LIMIT 201"
+                + (locked ? " FOR UPDATE" : ""), documentId);
+        // The FIFO allocations of those lines, as one fingerprint.
+        Task<string> ReadCustomPricing(string documentId, bool activeOnly) => query.LinkedLinesFingerprint(activeOnly, documentId);
+        // A linked stock document or cash entry can move with the receipt only when it is live and
+        // in the receipt's branch; a stock line must issue one of the receipt's own lines.
+        bool IsUnavailableDocument(string[] row) => row[1] != branch || row[3] is not ("" or "0");
+        bool IsUnavailableCashEntry(string[] row) => row[1] != branch || row[2] is not ("" or "0");
+        bool IsUnavailableDocumentLine(string[] row) => !sourceLines.Contains(row[1]);
+        // Two row sets match when they hold the same rows in the same order.
+        static bool RecordSetIdentity(List<string[]> expected, List<string[]> actual, Func<string[], string[], bool>? same = null) =>
+            expected.Count == actual.Count && expected.Zip(actual).All(pair => same?.Invoke(pair.First, pair.Second) ?? pair.First.SequenceEqual(pair.Second));
+        // An invoice line is the copy of its receipt line, with every other column unchanged.
+        bool SameInvoiceLine(string[] receiptLine, string[] invoiceLine) =>
+            copies.GetValueOrDefault(receiptLine[0]) == invoiceLine[0] && receiptLine.Skip(1).SequenceEqual(invoiceLine.Skip(1));
+        // A stock line stays the same line and now issues the copy of the receipt line it issued.
+        bool SameDocumentLine(string[] before, string[] after) =>
+            before[0] == after[0] && copies.GetValueOrDefault(before[1]) == after[1] && before[2] == after[2];
+        // Inserts a copy of one row: the chosen columns are copied as stored and the overrides are
+        // written as parameters. The insert limits of the licence are checked first.
+        async Task<string> CopyRecord(string table, string sourceId, IReadOnlyList<Column> columns, Func<string, bool> copied, Dictionary<string, string?> overrides)
+        {
+            if (restrictions is not null)
+                await LegacyTableLimits.RequireInsertAsync(c, tx, info.Database, table, restrictions, license!, ct);
+            var names = columns.Select(column => column.Name).Where(name => name != "id" && (overrides.ContainsKey(name) || copied(name))).ToArray();
+            await using var insert = DatabaseSession.Command(c, tx,
+                $"INSERT INTO {TableName(table)}({string.Join(',', names.Select(DatabaseSession.Identifier))}) SELECT "
+                + string.Join(',', names.Select((name, index) => overrides.ContainsKey(name) ? "@value" + index : "source." + DatabaseSession.Identifier(name)))
+                + $" FROM {TableName(table)} source WHERE source.id=@source");
+            BusinessDb.AddWithValue(insert.Parameters, "@source", sourceId);
+            for (var index = 0; index < names.Length; index++)
+                if (overrides.TryGetValue(names[index], out var value)) BusinessDb.AddWithValue(insert.Parameters, "@value" + index, value);
+            if (await insert.ExecuteNonQueryAsync(ct) != 1) throw LinkedReceiptInvoiceChanged("Nie udało się skopiować rekordu " + table);
+            var copy = BusinessDb.InsertedId(insert).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, auditUser, branch, table, copy, "default", true, true, ct);
+            return copy;
+        }
+        // Points one linked row at the invoice; the row must still exist.
+        async Task UpdateLink(string table, string rowId, string assignment, string value)
+        {
+            await using var update = DatabaseSession.Command(c, tx, $"UPDATE {TableName(table)} SET {assignment} WHERE id=@id");
+            BusinessDb.AddWithValue(update.Parameters, "@value", value);
+            BusinessDb.AddWithValue(update.Parameters, "@id", rowId);
+            if (await update.ExecuteNonQueryAsync(ct) != 1) throw LinkedReceiptInvoiceChanged("Powiązany rekord " + table + " zmienił się");
+        }
     }
 }

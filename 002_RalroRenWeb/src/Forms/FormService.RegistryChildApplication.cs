@@ -9,6 +9,16 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     /// <summary>
+    /// SQL text for the statements built here from document ids: a quoted literal, with quotes and
+    /// backslashes escaped so a value can never end the literal early.
+    /// </summary>
+    private static class LegacySql
+    {
+        internal static string String(string value) =>
+            "'" + value.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("'", "''", StringComparison.Ordinal) + "'";
+    }
+
+    /// <summary>
     /// Builds a SHA-256 fingerprint of the stock rows a correction touches and folds it to 64 bits.
     /// Equal results mean the same rows in the same order with the same values, so callers can
     /// compare captures taken at two points in time.

@@ -108,7 +108,7 @@ public sealed partial class FormService
         // The chosen row is looked up again with the stored query, so a record that no longer
         // matches or is no longer allowed gives no open command.
         var batch = await rao.SearchGlobalRecordsAsync(owner, query,
-            (source, variant) => ResolveGlobalSearchForm(source, variant, license), ct, selected: row);
+            (source, variant) => ResolveGlobalSearchForm(source, variant, license), ct, expected: row);
         // Exactly one row must come back for the selected hit; zero means it vanished, and more is
         // not accepted either.
         if (batch.Rows.Count != 1) throw new ApiException(404, "global_search_result_missing",
@@ -348,7 +348,7 @@ public sealed partial class FormService
             // runnable before any table or script check.
             if (definition.Status is "source-error" or "source-missing" or "condition-review-required")
                 return new { canRun = false, message = definition.Detail + " XML: " + definition.XmlFile, definition };
-            await rao.RequireTableAllowedAsync(definition.Table, token, write: true);
+            await rao.RequireTableAllowedAsync(definition.Table, token, true);
             var script = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
                 .Prepare(ran.ResolveScript("imports", definition.Script), ["frun"]);
             var signature = script.ForHooks(["frun"]).HookSignatures.GetValueOrDefault("frun");
