@@ -29,10 +29,10 @@ public sealed partial class FormService
         // created for.
         if (context.RecordId != "0" || context.DraftRelationId != draft.RelationId)
             throw SourceFormDraft.Failure("Bufor nie odpowiada bieżącej sesji formularza.");
-        if (licenseService is null || license is null) throw SourceFormDraft.Failure("Brak bieżącego kontekstu licencji.");
+        if (rar is null || license is null) throw SourceFormDraft.Failure("Brak bieżącego kontekstu licencji.");
         var conditions = await database.GetNavigationPermissionContextAsync(c, tx, info, ct,
             LegacyFormLayoutService.RequiredConditions(layout), plan.Form.Table);
-        var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(catalog), database, licenseService).Resolve(layout,
+        var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(catalog), database, rar).Resolve(layout,
             license, conditions with {CurrentTable = plan.Form.Table, FieldValues = context.Values});
         foreach (var binding in draft.Bindings)
         {
@@ -237,7 +237,7 @@ public sealed partial class FormService
     {
         // The mailbox test runs only in the local app with a mail service. Accounts opened under a
         // parent form are refused.
-        if (configuration.GetValue<bool>("LanRemoteSession") || mail is null)
+        if (configuration.GetValue<bool>("LanRemoteSession") || _mailbox is null)
             throw new ApiException(403, "mail_local_only",
                 "Test konta pocztowego jest dostępny w lokalnej aplikacji.");
         if (lease.Parent is not null)
@@ -258,7 +258,7 @@ public sealed partial class FormService
             var values = new Dictionary<string, string?>(lease.Context.Values,
                 StringComparer.OrdinalIgnoreCase);
             foreach (var (key, value) in request.Values) values[key] = value ?? "";
-            if (licenseService is not null)
+            if (rar is not null)
             {
                 var conditions = await database.GetNavigationPermissionContextAsync(
                     connection, transaction, info, token,
@@ -292,7 +292,7 @@ public sealed partial class FormService
         }, ct);
         // The connection test runs outside the query. Afterwards the session scope is compared
         // again, because the connection or user may have changed while it ran.
-        await mail.TestByEmailAsync(address, ct);
+        await _mailbox.TestByEmailAsync(address, ct);
         var current = FormSessionScope.From(
             await database.GetStatusAsync(ct), scope.Module, scope.FormKey, scope.RecordId);
         if (current != scope) throw new ApiException(409, "form_session_scope",

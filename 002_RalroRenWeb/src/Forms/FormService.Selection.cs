@@ -5,9 +5,6 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    // Open source selection lists, each tied to the form session that issued it.
-    private readonly NativeSelectionSessions _selections = new();
-
     /// <summary>
     /// Checks that every id in a semicolon-separated list names a row of the target table that
     /// passes the list's "where" predicate, and locks those rows FOR UPDATE for the rest of the
