@@ -22,15 +22,15 @@ public sealed partial class FormService
     /// contract, all inside the caller's transaction. Each stage can stop with a selection or
     /// confirmation request, and the method is re-entered with the user's reply.
     /// </summary>
-    private async Task CopyContractItemsAsync(
-        DbConnection connection,
-        DbTransaction transaction,
+    private async Task CopySourceContractLinesAsync(
         FormSessions.Lease lease,
         PascalExecutionContext context,
-        LicenseStatus license,
         NativeSelectionSessions.Reply? selection,
-        ConnectionInfo info,
         NativeConfirmationSessions.Reply? confirmation,
+        DbConnection connection,
+        DbTransaction transaction,
+        ConnectionInfo info,
+        LicenseStatus license,
         CancellationToken ct)
     {
         FormSessionScope scope = lease.Scope;
@@ -56,16 +56,16 @@ public sealed partial class FormService
             throw new ApiException(422, "contract_copy_source", "Formularz nie udostępnia wymiany pozycji tej umowy.");
         }
         RequireOriginAction(lease.Plan.Form, context, "edit", license);
-        SourceFormProgramAccess.Require(configuration, compatibilityProgram, license, scope.Module, "dk_umowy_pr");
-        await documentAccess.RequireTableAllowedAsync("dk_umowy_pr", ct, throughCompatibilityProgram: true);
-        documentAccess.RequireTableReadAccess("dk_umowy_pr");
+        SourceFormProgramAccess.Require(configuration, rau, license, scope.Module, "dk_umowy_pr");
+        await rao.RequireTableAllowedAsync("dk_umowy_pr", ct, true);
+        rao.RequireTableReadAccess("dk_umowy_pr");
         // A branch-limited reader could see only part of the items, so the copy would not be
         // complete.
-        if (documentAccess.IsBranchLimitedRead(transaction) || !PascalPermissionScope.Check(1, "dk_umowy_pr", "0"))
+        if (rao.IsBranchLimitedRead(transaction) || !PascalPermissionScope.Check(1, "dk_umowy_pr", "0"))
         {
             throw new ApiException(403, "contract_copy_access", "Bieżące konto nie może wczytać pozycji tej umowy.");
         }
-        var callSite = new PascalHostCallSite("XML", "WczytajPozycjeUmowy");
+        var callSite = new PascalHostCallSite("XML", "WczytajPozycjeUmowy", 0, 0);
         // The current contract is excluded from the list, and it is also rejected after selection.
         var source = new NativeSourceSelection("dk_rejestr_umow", "list_dk_rejestr_umow", "Wybierz umowę źródłową", "", callSite)
         {
@@ -74,7 +74,7 @@ public sealed partial class FormService
             Where = "dk_rejestr_umow.id<>" + scope.RecordId
         };
         SelectionDefinition target = SelectionTarget(source, license);
-        RequirePhysicalSelectionIdentity(target, "dk_rejestr_umow");
+        RequirePhysicalSelectionIdentity(target, "dk_rejestr_umow", false);
         // The fingerprint and page of the resolved list are attached so the reply can be matched
         // to this exact list.
         source = source with
@@ -118,7 +118,8 @@ public sealed partial class FormService
         // One SHA-256 per column, with 'NULL' for nulls, gives each row a value signature without
         // loading its raw data.
         string fingerprint = string.Join(',', quoted.Select(name => "IFNULL(SHA2(CAST(" + name + " AS BINARY),256),'NULL')"));
-        List<(string RecordId, string Values)> sourceRows = await ReadContractRowsAsync(connection, transaction, qualified, fingerprint, selected, ct);
+        var contractRows = new RowFingerprintReader { connection = connection, transaction = transaction, ct = ct, fingerprint = fingerprint, qualified = qualified };
+        List<(string RecordId, string Values)> sourceRows = await contractRows.ReadFingerprints(selected);
         if (sourceRows.Count == 0)
         {
             throw new ApiException(422, "contract_copy_empty", "Wybrana umowa nie ma pozycji do wczytania.")
@@ -126,7 +127,7 @@ public sealed partial class FormService
                 IsValidation = true
             };
         }
-        List<(string RecordId, string Values)> targetRows = await ReadContractRowsAsync(connection, transaction, qualified, fingerprint, scope.RecordId, ct);
+        List<(string RecordId, string Values)> targetRows = await contractRows.ReadFingerprints(scope.RecordId);
         // Source rows need read rights. Existing target rows need the right that allows replacing
         // them, which is checked only when there are any.
         if (!PascalPermissionScope.CheckMany(6, "dk_umowy_pr", sourceRows.Select(row => row.RecordId).ToArray())
@@ -170,7 +171,7 @@ public sealed partial class FormService
         }
         foreach ((string RecordId, string Values) row in targetRows)
         {
-            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, documentAccess.AdministrationUser, scope.BranchId, "dk_umowy_pr", row.RecordId, variant, false, true, ct, 3);
+            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, rao.AdministrationUser, scope.BranchId, "dk_umowy_pr", row.RecordId, variant, false, true, ct, 3);
         }
         // In the select list, id_dokumentu is replaced by @owner, so each copy points to the
         // current contract while every other column comes from the source row.
@@ -180,7 +181,7 @@ public sealed partial class FormService
         BusinessDb.AddWithValue(insert.Parameters, "@owner", scope.RecordId);
         BusinessDb.AddWithValue(insert.Parameters, "@source", selected);
         DbParameter id = BusinessDb.AddWithValue(insert.Parameters, "@id", "0");
-        LegacyRestrictions restrictions = compatibilityProgram?.Restrictions ?? LegacyRestrictions.ForConfiguration(configuration, license.Product);
+        LegacyRestrictions restrictions = rau?.Restrictions ?? LegacyRestrictions.ForConfiguration(configuration, license.Product);
         foreach ((string RecordId, string Values) row in sourceRows)
         {
             id.Value = row.RecordId;
@@ -192,7 +193,7 @@ public sealed partial class FormService
             {
                 throw new ApiException(409, "contract_copy_changed", "Pozycja źródłowa zmieniła się. Wycofano wymianę pozycji.");
             }
-            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, documentAccess.AdministrationUser, scope.BranchId, "dk_umowy_pr", RowId(BusinessDb.InsertedId(insert)), variant, true, false, ct);
+            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, rao.AdministrationUser, scope.BranchId, "dk_umowy_pr", RowId(BusinessDb.InsertedId(insert)), variant, true, false, ct);
         }
         SourceNamedListRefresh.Emit(context, "dk_umowy_pr");
         context.Messages.Add(new PascalMessage("success", "Wczytano pozycje z wybranej umowy.", null, null, null));

@@ -79,7 +79,7 @@ public sealed partial class FormService
 
     public Task<FormRecord> NewAfterSaveAsync(string module, string key, string id, FormKeepAliveRequest request,
         CancellationToken ct) =>
-        _openingDialogs.Begin(job => NewAfterSaveCoreAsync(module, key, id, request, job, job.Cancellation),
+        _openingDialogs.Begin(job => OpenRepeatAddAsync(module, key, id, request, job.Cancellation, job),
             rao.SourceContinuationCancellation, ct);
 
     private async Task<NavigationContextResult> OpenReservationDocumentAsync(
@@ -199,7 +199,7 @@ public sealed partial class FormService
         // context. Each one returns early when its marker is absent.
         await RequirePhysicalKeyCurrentAsync(lease.Context, lease.Plan.Form, c, tx, info, ct);
         await RequireResourcePlannerContextAsync(lease.Context, lease.Plan.Form, c, tx, info, ct, false);
-        await RequireNavigationFormContextAsync(lease.Context, lease.Plan.Form, c, tx, info, ct);
+        await RequireNavigationFormContextAsync(lease.Context, lease.Plan.Form, c, tx, info, ct, false);
     }
 
     private SourceResourcePlannerOrigin CurrentResourcePlanner(SourceResourcePlannerFormBinding binding) =>
@@ -239,7 +239,7 @@ public sealed partial class FormService
     private static Dictionary<string, string> ResourcePlannerDefaults(SourceResourcePlannerFormIntent intent,
         SourceResourcePlannerDefinition source, XmlForm form)
     {
-        var defaults = new Dictionary<string, string>(SourceContextRelation.Defaults(intent.Defaults, "0", new(), false),
+        var defaults = new Dictionary<string, string>(SourceContextRelation.Defaults(intent.Defaults, "0", new Dictionary<string, string?>(), false),
             StringComparer.OrdinalIgnoreCase);
         foreach (var name in new[] { source.StartField, source.EndField })
         {
@@ -277,21 +277,24 @@ public sealed partial class FormService
         // An empty planner variant maps to the "default" form source.
         var source = definition.Variant.Length == 0 ? "default" : definition.Variant;
         var form = ran.ResolveNavigationForm(module, definition.Table,
-            EffectiveFormKey(definition.Table + ":" + source, license), f => f.Module == module && f.Source == source)
+            EffectiveFormKey(definition.Table + ":" + source, license), f => f.Module == module && f.Variant == source)
             ?? throw SourceResourcePlannerDefinition.Bad("Brak formularza " + definition.Table + ":" + source +
                                                          " dla zdarzenia planera.");
         // The read-only flag comes from the prepared target, not from the client request.
         var binding = provisional with { ReadOnly = target.ReadOnly };
+        var opening = new ResourcePlannerOpening
+        {
+            service = this, provisional = provisional, license = license, form = form, request = request,
+            binding = binding, ct = ct
+        };
         if (request.Id != "0")
-            return await _openingDialogs.Begin(job => OpenResourcePlannerFormCoreAsync(
-                module, definition.Variant, binding, target.Intent, form, request.ExpectedVersion, license, job.Cancellation),
-                rao.SourceContinuationCancellation, ct);
+            return await _openingDialogs.Begin(opening.LoadExisting, rao.SourceContinuationCancellation, ct);
 
         // One scope-bound client operation has exactly one resumable draft.
-        var cacheKey = request.Scope + "/" + request.OperationToken;
-        var status = await rao.GetStatusSnapshotAsync(ct);
-        var owner = FormSessionScope.From(status, form.Module, form.Key, "0");
-        Task<FormRecord> opening;
+        var cacheKey = opening.cacheKey = request.Scope + "/" + request.OperationToken;
+        var status = await rao.GetStatusAsync(ct);
+        var owner = opening.owner = FormSessionScope.From(status, form.Module, form.Key, "0");
+        Task<FormRecord> result;
         // The gate covers only the draft table. The opening task is awaited after the gate is
         // released, so concurrent requests with the same key join one opening.
         await _resourceDraftGate.WaitAsync(ct);
@@ -319,7 +322,7 @@ public sealed partial class FormService
                             "Ten szkic został już zapisany lub zamknięty. Użyj istniejącego okna albo zaznacz nowy termin.");
                     return record;
                 }
-                opening = JoinResourceDraftAsync(existing.Opening ?? throw MissingResourceDraftOpening());
+                result = opening.ObserveAsync(existing.Opening ?? throw MissingResourceDraftOpening());
             }
             else
             {
@@ -333,14 +336,18 @@ public sealed partial class FormService
                 // The entry is registered before the opening starts, so a repeated request finds
                 // it and joins it instead of opening a second draft.
                 _resourceDrafts.Add(cacheKey, draft);
-                opening = _openingDialogs.Begin(job => OpenResourcePlannerFormCoreAsync(module, definition.Variant,
-                    binding, target.Intent with { Defaults = defaults }, form, null, license, job.Cancellation, cacheKey, draft),
+                result = _openingDialogs.Begin(
+                    new ResourcePlannerDraftOpening { draft = draft, defaults = defaults, opening = opening }.OpenDraft,
                     rao.SourceContinuationCancellation, ct);
             }
         } finally
         {
             _resourceDraftGate.Release();
         }
-        return await opening;
+        return await result;
     }
+
+    // A resumable planner draft whose opening was never recorded cannot be joined.
+    private static ApiException MissingResourceDraftOpening() => new(409, "resource_planner_draft_opening",
+        "Otwieranie tego szkicu planera zostało przerwane. Zaznacz termin ponownie.");
 }
