@@ -23,7 +23,7 @@ public sealed partial class FormService
         // Invoice product rows resolve their child form from the invoice module whatever module
         // the session scope names.
         string source_module = SourceInvoiceProductRows.List(lease.Scope.Module,source) ? "04_faktury" : lease.Scope.Module;
-        XmlForm? child = formCatalog.ResolveNavigationForm(source_module, table, table + ":" + LegacyChildActions.Variant(source,null,false), f =>
+        XmlForm? child = ran.ResolveNavigationForm(source_module, table, table + ":" + LegacyChildActions.Variant(source,null,false), f =>
         {
             var po=f.Attr("parent_other_table"); return string.Equals(f.Table,source.ParentLink.ChildTable,StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(po)||string.Equals(po,source.SourceTable,StringComparison.OrdinalIgnoreCase));
         });
@@ -49,7 +49,9 @@ public sealed partial class FormService
         }
         // Everything is resolved once here, so each returned callback invocation reuses the same
         // connection, transaction and session lease.
-        return selection => RunChildCallback(selection,license,info,ct,lease,draftContext,c,tx,importDraftRelation,before,draft,source,parent,table,event_name,code,rollback,correspondenceAttachments,relationField,allowed,scopePredicate);
+        return new SourceUpdateGuard{service=this,code=code,eventName=event_name,table=table,relationField=relationField,info=info,ct=ct,
+            correspondenceAttachments=correspondenceAttachments,lease=lease,draftContext=draftContext,c=c,tx=tx,allowed=allowed,rollback=rollback,
+            importDraftRelation=importDraftRelation,before=before??new(),scopePredicate=scopePredicate,draft=draft,source=source,parent=parent}.RequireSourceUpdate;
     }
 
     private static async Task CompleteInvoicePurchaseStockAsync(FormLifecyclePlan plan, SourceFormDraft? draft, PascalExecutionContext after, DbConnection connection, DbTransaction? transaction, ConnectionInfo info, List<HookRun> runs, CancellationToken ct)

@@ -76,9 +76,9 @@ public sealed partial class FormService
     /// Runs the foninitialize hook of a child table once per lease; later calls return the stored
     /// buttons, provided the script fingerprint still matches.
     /// </summary>
-    private async Task<ChildInitialization> InitializeChildAsync(
-        SourceChildPreviewRequest request, FormSessions.Lease lease, RalroRen.Web.Licensing.LicenseStatus? license,
-        bool continueWithRead, CancellationToken ct)
+    internal async Task<ChildInitialization> InitializeChildAsync(
+        FormSessions.Lease lease, RalroRen.Web.Licensing.LicenseStatus? license, SourceChildPreviewRequest request,
+        CancellationToken ct, bool continueWithRead = false)
     {
         using var trace = RalroRen.Web.Diagnostics.OperationTrace.Measure("form.child-initialize");
         var scope = lease.Scope;
@@ -87,7 +87,7 @@ public sealed partial class FormService
         var module = scope.Module;
         RequireProgramAccess(lease.Plan.Form, license);
         var source = lease.Plan.Layout.ShowTables
-            .SingleOrDefault(table => table.Name.Equals(request.SourceTable, StringComparison.OrdinalIgnoreCase))
+            .SingleOrDefault(table => table.SourceIdentity == request.SourceIdentity)
             ?? throw new ApiException(404, "child_table_missing", "Nie znaleziono tabeli podrzędnej.");
         RalroRen.Web.Diagnostics.OperationTrace.Form(module, key);
         RalroRen.Web.Diagnostics.OperationTrace.Source(source.Name);
@@ -122,12 +122,12 @@ public sealed partial class FormService
         using var read = RalroRen.Web.Diagnostics.OperationTrace.Measure("form.child-initialize-source");
         // The form XML is read again and compared with the XML captured in the plan, so a script
         // is never run against a layout that changed on disk after the form was opened.
-        if (!XNode.DeepEquals(lease.Plan.Source, _moduleConfig.ReadFormConfig(lease.Plan.Form)))
+        if (!XNode.DeepEquals(lease.Plan.Source, ran.ReadFormConfig(lease.Plan.Form)))
         {
             throw new ApiException(409, "child_initialize_changed",
                 "XML otwartego formularza zmienił się. Otwórz formularz ponownie.");
         }
-        var path = _moduleConfig.ResolveScript(module, file);
+        var path = ran.ResolveScript(module, file);
         if (!ModuleFiles.Exists(path))
         {
             return NoSource($"Tabela {source.Name}: nie znaleziono skryptu „{file}” (moduł {module}). Sprawdź ścieżkę src w XML.");
@@ -221,4 +221,8 @@ public sealed partial class FormService
         }
         return new(InitializedButtons(lease, source), [.. context.Messages]);
     }
+
+    // A child table whose script sources are missing initializes to nothing and tells the user why.
+    private static ChildInitialization NoSource(string message) =>
+        new([], [new Pascal.PascalMessage("warning", message)]);
 }

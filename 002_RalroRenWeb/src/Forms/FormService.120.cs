@@ -235,8 +235,8 @@ public sealed partial class FormService
 
         ChildListState? changedChildState = null;
         var childTable = source.ParentLink.ChildTable;
-        var writePolicy = await ChildWritePolicy(lease, source, c, tx, info, license, parent, before,
-            ct, draft, context, false, false, null);
+        var writePolicy = await PrepareChildCallbackAsync(license, info, ct, lease, context, c, tx, null, before,
+            draft, source, parent, false, false);
         var parentHost = AttachNativeHost(lease.Plan, context, c, tx, info, lease.Scope.RecordId,
             ct, license, null, null, false, null);
         var parentDatabase = NativeDatabase(context);

@@ -429,9 +429,9 @@ public sealed partial class FormService
             // The policy is built lazily on the first write and reused for later writes in the
             // same run. It is awaited synchronously because the write hook is synchronous.
             policy ??= run.initialization.service.
-                ChildWritePolicy(
-                    run.initialization.lease, run.initialization.source,
-                    c, tx, info, run.initialization.license, parent, before, token).GetAwaiter().GetResult();
+                PrepareChildCallbackAsync(
+                    run.initialization.license, info, token, run.initialization.lease, null!,
+                    c, tx, null, before, null, run.initialization.source, parent, false, false).GetAwaiter().GetResult();
             policy(sql);
         }
     }

@@ -174,7 +174,7 @@ public sealed partial class FormService
 
         // The session and connection are re-read after the awaits; if the user or connection
         // changed meanwhile, the result is discarded rather than written into a foreign session.
-        var latest = await rao.GetStatusAsync(ct);
+        var latest = await rao.GetStatusSnapshotAsync(ct);
         if (latest.ApplicationSession is null || latest.Connection is null
             || FormSessionScope.From(latest, scope.Module, scope.FormKey, scope.RecordId) != scope)
         {

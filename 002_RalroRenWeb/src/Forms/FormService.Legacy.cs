@@ -63,11 +63,11 @@ public sealed partial class FormService
                 || original.GetValueOrDefault("id_korekty_prf") != row["id"]))
             throw DetachedCorrectionFailure(purchase);
         if (!Database.PascalPermissionScope.CheckMany(
-                Database.PascalPermissionOperations.UpdateOwn,
+                2,
                 "dk_faktury_pr",
                 originalRows.Select(row => row["id"]).ToArray())
             || !Database.PascalPermissionScope.CheckMany(
-                Database.PascalPermissionOperations.UpdateOwn,
+                2,
                 "dk_faktury_pr",
                 correctionRows.Select(row => row["id"]).ToArray()))
             throw ReadOnlyFormFailure();

@@ -292,7 +292,7 @@ public sealed partial class FormService
 
         // One scope-bound client operation has exactly one resumable draft.
         var cacheKey = opening.cacheKey = request.Scope + "/" + request.OperationToken;
-        var status = await rao.GetStatusAsync(ct);
+        var status = await rao.GetStatusSnapshotAsync(ct);
         var owner = opening.owner = FormSessionScope.From(status, form.Module, form.Key, "0");
         Task<FormRecord> result;
         // The gate covers only the draft table. The opening task is awaited after the gate is

@@ -14,10 +14,10 @@ public sealed partial class FormService
     /// Owns server-rendered rows, fields and pagination for a selection.
     /// Reads a page of source ids or joined keys first, then the display rows for them.
     /// </summary>
-    private async Task<FormSelectionPage> SelectionPage(
+    private async Task<FormSelectionPage> ReadProjectedSelection(
         DbConnection c, DbTransaction tx, ConnectionInfo info,
-        FormSelectionRequest request, SelectionDefinition target, FormSessionScope scope,
-        PascalExecutionContext context, CancellationToken ct,
+        SelectionDefinition target, PascalExecutionContext context, FormSessionScope scope,
+        FormSelectionRequest request, CancellationToken ct,
         bool branchPreview = false, bool joinedRows = false, bool ownerRows = false, bool boundContext = false)
     {
         var compiled = await SelectionProjection(c, tx, info, target, ct, branchPreview, joinedRows, ownerRows,
