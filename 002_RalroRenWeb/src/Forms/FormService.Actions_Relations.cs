@@ -13,6 +13,20 @@ public sealed partial class FormService
 {
     private sealed partial class ChildLinkWorkflow
     {
+        public FormService Service = null!;
+        public FormSessions.Lease lease = null!;
+        public FormSessionScope scope = null!;
+        public LegacyFormShowTable source = null!;
+        public NavigationContextAction action = null!;
+        // The child table, its column that points at the parent, and the list to pick rows from.
+        public string table = null!;
+        public string relation = null!;
+        public SelectionDefinition target = null!;
+        public NativeSourceSelection selection = null!;
+        public FormEventRequest selectionRequest = null!;
+        // The picked row ids, separated by semicolons; null until the user has chosen.
+        public string? selected;
+
         internal async Task<NavigationContextResult> LinkAsync(DbConnection connection,
             DbTransaction transaction, ConnectionInfo info, CancellationToken token)
         {
@@ -20,7 +34,7 @@ public sealed partial class FormService
             if (license is null) throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             if (license.ReadOnly) throw ReadOnlyFormFailure();
             Service.RequireProgramAccess(lease.Plan.Form, license);
-            SourceFormProgramAccess.Require(Service.configuration, Service.programSelection, license,
+            SourceFormProgramAccess.Require(Service.rap, Service.programSelection, license,
                 scope.Module, [table]);
             IReadOnlyList<NavigationContextAction> actions = ChildActions(lease, source);
             NavigationPermissionContext permissions = await Service.database.GetNavigationPermissionContextAsync(
@@ -48,7 +62,7 @@ public sealed partial class FormService
             // Selected ids are semicolon separated; the permission check and the update loop both
             // use this same split.
             string[] rows = selected.Split(';');
-            if (!PascalPermissionScope.CheckMany(PascalPermissionScope.Operation.Write, table, rows))
+            if (!PascalPermissionScope.CheckMany(2, table, rows))
             {
                 throw new ApiException(403, "child_relation_scope",
                     "Brak uprawnień do zmiany zaznaczonych rekordów.");
