@@ -15,12 +15,12 @@ public sealed partial class FormService
     /// failed check throws before anything is written.
     /// </summary>
     public async Task<bool> StageCruWithdrawalAsync(
-        string agreement,
-        LicenseStatus license,
         PascalExecutionContext context,
+        string agreement,
         DbConnection c,
         DbTransaction tx,
         ConnectionInfo info,
+        LicenseStatus license,
         CancellationToken ct,
         bool reviewedCloudHook = false)
     {
