@@ -61,7 +61,7 @@ public sealed partial class FormService
     {
         // The audit snapshot is taken before any write so RecordAsync can compare the campaign
         // client row against its earlier state.
-        string db = info.Database; long? audit = await LegacyRecordAudit.CaptureAsync(c, tx, db, ct: ct); ApplicationIdentity user = database.AdministrationUser ?? throw CampaignCallChanged();
+        string db = info.Database; long? audit = await LegacyRecordAudit.CaptureAsync(c, tx, db, token: ct); ApplicationIdentity user = database.AdministrationUser ?? throw CampaignCallChanged();
         // The history row is written first because its id is needed to link and total the sales
         // made during this call.
         string history = await WriteCampaignHistory(c, tx, info, scope, title, state, contact, true, ct);
@@ -83,7 +83,7 @@ public sealed partial class FormService
         try { BusinessDb.AddWithValue(update.Parameters, "@status", status); BusinessDb.AddWithValue(update.Parameters, "@user", scope.UserId); BusinessDb.AddWithValue(update.Parameters, "@client", state.Client);
             BusinessDb.AddWithValue(update.Parameters, "@campaign", campaign); BusinessDb.AddWithValue(update.Parameters, "@contact", state.Contact); await update.ExecuteNonQueryAsync(ct);
             DbCommand touch = DatabaseSession.Command(c, tx, $"UPDATE {DatabaseSession.Identifier(CampaignContact)} SET data_ost_kon=NOW() WHERE id=@contact"); try { BusinessDb.AddWithValue(touch.Parameters, "@contact", state.Contact); await touch.ExecuteNonQueryAsync(ct); } finally { if (touch is not null) await touch.DisposeAsync(); }
-            await LegacyRecordAudit.RecordAsync(c, tx, db, audit, user, scope.BranchId, CampaignClients, state.Client, ct: ct); return history; } finally { if (update is not null) await update.DisposeAsync(); }
+            await LegacyRecordAudit.RecordAsync(c, tx, db, audit, user, scope.BranchId, CampaignClients, state.Client, token: ct); return history; } finally { if (update is not null) await update.DisposeAsync(); }
     }
 
     private static ApiException CampaignCallChanged() => new(409, "campaign_call_changed", "Rozmowa, jej klient lub scenariusz zmienił się. Otwórz bieżącą rozmowę ponownie.");
@@ -93,7 +93,7 @@ public sealed partial class FormService
         HashSet<string> sources = new(StringComparer.OrdinalIgnoreCase);
         // Any missing program or permission returns an empty set, and callers then treat sales as
         // unavailable instead of failing the whole request.
-        if (database.IsBranchLimitedRead(tx) || !ProgramAllows("04_faktury", "dk_faktury", license) || !ProgramAllows("04_faktury", "dk_faktury_pr", license) || !PascalPermissionScope.Check(BusinessModuleAccess.Sales, "dk_faktury", "0") || !PascalPermissionScope.Check(BusinessModuleAccess.Sales, "dk_faktury_pr", "0")) return sources;
+        if (database.IsBranchLimitedRead(tx) || !ProgramAllows("04_faktury", "dk_faktury", license) || !ProgramAllows("04_faktury", "dk_faktury_pr", license) || !PascalPermissionScope.Check(6, "dk_faktury", "0") || !PascalPermissionScope.Check(6, "dk_faktury_pr", "0")) return sources;
         await database.RequireTableAllowedAsync("dk_faktury", ct, true); await database.RequireTableAllowedAsync("dk_faktury_pr", ct, true);
         database.RequireTableReadAccess("dk_faktury"); database.RequireTableReadAccess("dk_faktury_pr");
         // Only sources that actually exist in this schema are reported; ReadCampaignAmounts and
@@ -113,6 +113,8 @@ public sealed partial class FormService
         // f.tabela/f.id_dokumentu; with a null history the total covers every live invoice of the
         // contact.
         var schema = DatabaseSession.Identifier(info.Database); var filter = history is null ? "" : " AND f.tabela='dk_historia' AND f.id_dokumentu=@history";
+        // The gross of one invoice as its own settlement view reports it.
+        string Grand(string view) => $"(SELECT COALESCE(SUM(v.s_wartosc_brutto),0) FROM {schema}.{DatabaseSession.Identifier(view)} v WHERE v.id_dokumentu=f.id)";
         // Each invoice contributes one gross value: corrections and final invoices take their
         // amount from their own views, otherwise the lines are summed. With typ_obliczen_sprzedaz
         // 0 the net line is rounded before VAT is applied, e.g. 3 × 10.005 = 30.015 → 30.02, times
@@ -149,12 +151,12 @@ public sealed partial class FormService
     private async Task<CallCenterCampaignResult> ReadCampaignCustomer(DbConnection c, DbTransaction? tx, ConnectionInfo info, LicenseStatus license, string title, string id, IReadOnlyDictionary<string, string?> contact, string? status, CallCenterCampaignRequest request, CancellationToken ct)
     {
         string Field(string name) => contact.GetValueOrDefault(name) ?? "";
-        if (!PascalPermissionScope.Check(BusinessModuleAccess.Sales, CampaignContact, id) || database.IsBranchLimitedRead(tx)) throw new ApiException(403, "campaign_customer_scope", "Bieżące konto nie ma dostępu do karty tego klienta.");
+        if (!PascalPermissionScope.Check(6, CampaignContact, id) || database.IsBranchLimitedRead(tx)) throw new ApiException(403, "campaign_customer_scope", "Bieżące konto nie ma dostępu do karty tego klienta.");
         if (request.Operation == "open-contact")
         {
             XmlForm target = catalog.Get("02_dane_kontaktowe", "dk_firmy:idfirma");
             RequireProgramAccess(target, license);
-            await database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, id, ct: ct);
+            await database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, id, null, ct);
             return new(title, null, null, null, null, null, null, null, null, null, null, new FormOpenCommand(target.Module, target.Key, id, target.Caption));
         }
         HashSet<string> sources = await AvailableCampaignSales(c, tx, info, license, ct);
@@ -204,7 +206,7 @@ public sealed partial class FormService
     {
         XmlForm form = catalog.Get("06_call_center", "dk_scenariusze:default");
         RequireProgramAccess(form, license);
-        await database.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, id, ct: ct);
+        await database.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, id, null, ct);
         FormOpenCommand command = new(form.Module, form.Key, id, form.Caption){ InitialScenarioEditor = true };
         // The open token binds this editor command to the originating session and is tied to the
         // owner cancellation token.
