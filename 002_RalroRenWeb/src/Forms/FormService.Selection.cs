@@ -236,7 +236,7 @@ public sealed partial class FormService
         if (!script.HookSignatures.TryGetValue(StockLabelFunction, out var signature)
             || !signature.UnitName.Equals("indexmaterialow_fnc", StringComparison.OrdinalIgnoreCase))
             throw new ApiException(422, "form_selection_labels_hook", "Skrypt listy nie udostępnia funkcji drukujEtykiety indeksu produktów.");
-        Navigation.NavigationListActionService.RequireLabelHookArguments(signature);
+        Navigation.NavigationListActionService.RequireLabelHookArguments(signature, false);
         if (!script.Analysis.IsSupported)
             throw new Pascal.PascalRuntimeException(script.Analysis.Diagnostics);
         // Program access covers both the list table and the barcode table that the label hook
@@ -268,7 +268,7 @@ public sealed partial class FormService
                 EntryFailureObserver = RalroRen.Web.Diagnostics.ErrorPascalInvocations.Attach
             };
             var printHost = new Printing.SourcePrintHost(catalog, target.Form with { Module = target.ListModule },
-                new Pascal.PascalDatabaseHost(c, tx, info, sharedContext, false, token), sharedContext, configuration);
+                new PascalDatabaseHost(c, tx, info, sharedContext, false, token), sharedContext, configuration);
             // The hook's SQL reads are filtered through StockLabelRead against only the owner ids
             // resolved from the selection.
             HashSet<string> selected = owners.ToHashSet(StringComparer.Ordinal);

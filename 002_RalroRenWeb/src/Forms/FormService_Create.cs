@@ -58,10 +58,10 @@ public sealed partial class FormService
         }
 
         internal Task<FormRecord> CreateInTransaction(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
-            => CreateRecordAsync(c, tx, info, token);
+            => atin(token, c, tx, info)!;
 
         internal Task<FormRecord> CreateInNextTransaction(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
-            => CreateRecordAsync(c, tx, info, token);
+            => atin(token, c, tx, info)!;
 
         internal async Task CaptureOpeningDraftAsync(
             DbConnection c,
