@@ -109,7 +109,7 @@ public sealed partial class FormService
                 more);
             RowPreview withTickets = await database.WithThumbnailsAsync(c, tx, info, preview, tickets, token, SourceFieldPicker.Conditions(query.Source));
             // Only cells that received a ticket are returned.
-            return page with { ImageCells = withTickets.ImageCells.Where(cell => cell.Ticket != null).ToArray() };
+            return page with { ImageCells = withTickets.ImageCells.Where(cell => cell.Ticket != null).Select(cell => new ThumbnailCell(cell.Row, cell.Column, cell.Ticket)).ToArray() };
         }
         return page;
     }
@@ -165,7 +165,7 @@ public sealed partial class FormService
         bool paged = serverSearch || search.Length == 0;
         // A source query that already has a top-level LIMIT is wrapped in a subquery, because a
         // second LIMIT cannot be appended to it directly.
-        string sql = serverSearchSql ?? (SourceReadTableQuery.TopLevel(bound.Sql).Any(part => part.Kind == "LIMIT")
+        string sql = serverSearchSql ?? (SourceReadTableQuery.TopLevel(bound.Sql).Any(part => part.Text == "LIMIT")
             ? "SELECT * FROM (" + bound.Sql + ") AS g5_picker_source"
             : bound.Sql);
         if (paged && selectedDigest is null)
@@ -350,7 +350,7 @@ public sealed partial class FormService
         foreach (int index in indices)
         {
             string value = projections[index];
-            (string Kind, int Index) alias = SourceReadTableQuery.TopLevel(value).LastOrDefault(part => part.Kind == "AS");
+            (string Kind, int Index) alias = SourceReadTableQuery.TopLevel(value).LastOrDefault(part => part.Text == "AS");
             if (alias.Kind != null)
             {
                 value = value[..alias.Index].Trim();
