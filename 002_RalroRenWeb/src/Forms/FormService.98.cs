@@ -125,6 +125,9 @@ else service.RequireChildRowAsync(source,importDraftRelation??lease!.Scope.Recor
 foreach(var row in rows)before.TryAdd(row.Key,row.Value);
 }
 
+// Without the child form's fields there is no allowed set to check an UPDATE against.
+private ApiException Missing()=>new(422,code+"fields",eventName+" nie może zmieniać tabeli "+table+" bez definicji pól jej formularza. "+rollback);
+
 internal bool IsOutsideImportDraft(KeyValuePair<string,Dictionary<string,string>> row)=>!before.ContainsKey(row.Key)||row.Value.GetValueOrDefault(relationField)!=importDraftRelation;
 }
 private sealed class SourceAssigneeScope
@@ -236,4 +239,24 @@ internal bool KeepsValue(KeyValuePair<string,string> pair)=>command.Insert||!pai
 /// </summary>
 internal bool ParentSaveReady()=>draft is null||parentSave is not null;
 }
+
+    /// <summary>
+    /// The correspondence after-add script may only call PrzypiszZalacznikiDoWiadomosci for the open
+    /// message: a single call (optionally CALL or SELECT) whose first argument is the message's own
+    /// id, on a message that still exists.
+    /// </summary>
+    private void RequireCorrespondenceAttachmentWrite(Match attachment, string recordId, PascalExecutionContext context,
+        DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken ct)
+    {
+        string sql = attachment.Result("$_");
+        string rest = sql[(attachment.Index + attachment.Length)..];
+        int close = rest.LastIndexOf(')');
+        string first = close < 0 ? "" : rest[..close].Split(',')[0].Trim().Trim('\'', '"');
+        if (sql[..attachment.Index].Trim().ToUpperInvariant() is not ("" or "CALL" or "SELECT")
+            || close < 0 || rest[(close + 1)..].Trim().TrimEnd(';').Length != 0
+            || first != recordId || !SourceListRow.ValidPhysical(recordId)
+            || ReadRecord(c, tx, info.Database, "dk_ks_koresp", recordId, true, ct).GetAwaiter().GetResult() is null)
+            throw new ApiException(422, "child_afteradd_attachments",
+                "Skrypt może przypisać załączniki tylko do bieżącej wiadomości. Wycofano wybór.");
+    }
 }

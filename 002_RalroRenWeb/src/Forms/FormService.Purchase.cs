@@ -228,6 +228,43 @@ FROM {schema}.`view_faktury_pr_k` WHERE id_dokumentu IN (@id,@basis)");
             transaction,info,ct);
         await RequireSavedPurchaseAdvanceCorrectionAsync(basis,id,connection,transaction,info,ct);
     }
+    /// <summary>
+    /// A correction header belongs to its basis advance: a purchase advance (id_dt 1, id_dl 6) of the
+    /// basis's own group, branch and contractor that refers to the basis, is neither proforma nor
+    /// final, and is live.
+    /// </summary>
+    private static void RequirePurchaseAdvanceCorrectionHeader(PurchaseAdvanceCorrectionBasis basis,Func<string,string?> value)
+    {
+        bool Zero(string key) => value(key) is null or "" or "0";
+        if(value("id_dt")!="1"||value("id_dl")!="6"||value("id_korektyref")!=basis.Id||value("id_faktury_zal")!=basis.Id||
+           !Zero("proforma")||!Zero("koncowa")||!Zero("row_status")||
+           value("id_oddzial")!=basis.Header.GetValueOrDefault("id_oddzial")||
+           (value("a_id")??"")!=(basis.Header.GetValueOrDefault("a_id")??""))
+            throw PurchaseAdvanceCorrectionInvalid();
+    }
+    /// <summary>
+    /// The stored correction still meets the header rules, the basis points at it, each of its lines
+    /// is linked both ways with a basis line, and the basis has no other correction.
+    /// </summary>
+    private static async Task RequireSavedPurchaseAdvanceCorrectionAsync(PurchaseAdvanceCorrectionBasis basis,string id,DbConnection connection,DbTransaction transaction,ConnectionInfo info,CancellationToken ct)
+    {
+        var stored=await ReadRecord(connection,transaction,info.Database,"dk_faktury",id,true,ct)??throw PurchaseAdvanceCorrectionInvalid();
+        RequirePurchaseAdvanceCorrectionHeader(basis,name=>stored.GetValueOrDefault(name));
+        var current=await ReadRecord(connection,transaction,info.Database,"dk_faktury",basis.Id,true,ct);
+        if(current?.GetValueOrDefault("id_korekty")!=id)throw PurchaseAdvanceCorrectionInvalid();
+        string db=DatabaseSession.Identifier(info.Database);
+        DbCommand unlinked=DatabaseSession.Command(connection,transaction,
+            $@"SELECT 1 FROM {db}.`dk_faktury_pr` p LEFT JOIN {db}.`dk_faktury_pr` b
+    ON b.id=p.id_korekty_pr AND b.id_dokumentu=@basis AND b.id_korekty_prf=p.id
+WHERE p.id_dokumentu=@id AND b.id IS NULL LIMIT 1");
+        await using(unlinked)
+        {
+            BusinessDb.AddWithValue(unlinked.Parameters,"@id",id);
+            BusinessDb.AddWithValue(unlinked.Parameters,"@basis",basis.Id);
+            if(await unlinked.ExecuteScalarAsync(ct)!=null)throw PurchaseAdvanceCorrectionInvalid();
+        }
+        await RequireSinglePurchaseAdvanceCorrectionAsync(basis.Id,id,connection,transaction,info,ct);
+    }
     private static ApiException PurchaseAdvanceRestoreFailure()=>new(422,
         "invoice_purchase_advance_restore","Nie można potwierdzić pierwotnej podstawy korekty zaliczki zakupu. "+
         "Sprawdź grupę, nagłówki i powiązania pozycji. Zmiany wycofano."){IsValidation=true};
