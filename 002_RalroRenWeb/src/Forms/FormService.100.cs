@@ -64,4 +64,12 @@ return new(DiscountWarehouseHeaderFields.Select(field=>stored.GetValueOrDefault(
 stock.ToDictionary(pair=>pair.Key,pair=>DiscountWarehousePositionFields.Select(field=>pair.Value.GetValueOrDefault(field)).ToArray()),
 issues,allocations,warehouseCurrencyExchange);
 }
+/// <summary>
+/// A warehouse header field is unchanged when its stored and current values match, a missing value
+/// counting as empty and numbers compared by value, so "1.50" and "1.5" are the same.
+/// </summary>
+private static bool SameDiscountWarehouseHeader(string field,string? stored,string? current)=>
+(stored??"")==(current??"")||
+decimal.TryParse(stored,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var left)&&
+decimal.TryParse(current,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var right)&&left==right;
 }
