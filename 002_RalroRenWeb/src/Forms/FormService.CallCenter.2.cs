@@ -18,34 +18,36 @@ public sealed partial class FormService
         string module,
         string key,
         string id,
-        SecuritySettings scope,
+        FormSessions.Lease lease,
+        LicenseStatus? license,
         CallCenterEditorRequest request,
+        string button,
         bool delete,
-        CallCenterEditRequest? edit,
+        CallCenterStepEdit? edit,
         CancellationToken token)
     {
-        FormSessionScope lease = await rao.RequireFormScopeAsync(
+        FormSessionScope scope = await rao.RequireFormScopeAsync(
             c,
             transaction,
             info,
             module,
             key,
             id,
-            scope,
+            lease.Scope,
             token);
         // Delete or edit needs write access; a plain read or preview does not.
         bool write = delete || edit is not null;
         await RequireSourceViewContextAsync(
             lease.Context,
-            lease.Form,
+            lease.Plan.Form,
             c,
             transaction,
             info,
             token,
             write);
-        await rao.RequireTableAllowedAsync(CallCenterSteps, token, readOnly: true);
+        await rao.RequireTableAllowedAsync(CallCenterSteps, token, true);
         rao.RequireTableReadAccess(CallCenterSteps);
-        if (lease.License is not null)
+        if (license is not null)
         {
             NavigationPermissionContext permissions = await rao
                 .GetNavigationPermissionContextAsync(
@@ -55,20 +57,20 @@ public sealed partial class FormService
                     token,
                     LegacyFormLayoutService.RequiredConditions(
                         lease.Plan!.Layout),
-                    lease.Form.Table,
+                    lease.Plan.Form.Table,
                     null);
             SourceXmlButtons.RequireAvailable(
-                button: null,
-                operation: null,
+                button,
+                null,
                 LegacyFormLayoutService.ResolveContext(
                     lease.Plan.Layout,
-                    lease.License,
+                    license,
                     permissions with { FieldValues = lease.Context.Values }));
         }
-        XDocument file = ran.ReadFormConfig(lease.Form);
+        XDocument file = ran.ReadFormConfig(lease.Plan.Form);
         XElement? current = file.Descendants("tables").Elements("table").SingleOrDefault(
-            table => (string?)table.Attribute("name") == lease.Form.Table
-                && ((string?)table.Attribute("idname") ?? "default") == lease.Form
+            table => (string?)table.Attribute("name") == lease.Plan.Form.Table
+                && ((string?)table.Attribute("idname") ?? "default") == lease.Plan.Form
                     .Variant);
         // The form's table definition in the config file must be identical to the one the session
         // plan was built from, so steps are never edited against a changed scenario definition.
@@ -84,13 +86,13 @@ public sealed partial class FormService
         if (write)
         {
             await RequireTransactionalTable(c, transaction, info.Database,
-                lease.Form.Table, token);
+                lease.Plan.Form.Table, token);
             await RequireTransactionalTable(c, transaction, info.Database,
                 CallCenterSteps, token);
         }
 
         Dictionary<string, string> record = await ReadRecord(
-            c, transaction, info.Database, lease.Form.Table, id, write, token);
+            c, transaction, info.Database, lease.Plan.Form.Table, id, write, token);
         // The stored record version must still match the one captured when the form was opened;
         // any change since then rejects preview and edits alike with 409.
         if (lease.Version != Version(record))
@@ -125,7 +127,7 @@ public sealed partial class FormService
             // Without a selected step the question comes from the scenario record itself;
             // otherwise it comes from the step row.
             string questionTable = selected is null
-                ? $"{DatabaseSession.Identifier(info.Database)}.{lease.Form.Table}"
+                ? $"{DatabaseSession.Identifier(info.Database)}.{lease.Plan.Form.Table}"
                 : step;
             string preview = await ReadCallCenterQuestion(
                 c,
@@ -185,7 +187,7 @@ public sealed partial class FormService
             steps.Remove(selected!);
             // The source view revision is checked after the change, so a concurrent change to the
             // view makes the operation fail.
-            RequireSourceViewRevision(lease.Context, lease.Form);
+            RequireSourceViewRevision(lease.Context, lease.Plan.Form);
             return new CallCenterEditorResult(
                 title,
                 OrderedSteps(steps.Values),
@@ -302,7 +304,7 @@ public sealed partial class FormService
                         selected!,
                         true,
                         token);
-                    RequireSourceViewRevision(lease.Context, lease.Form);
+                    RequireSourceViewRevision(lease.Context, lease.Plan.Form);
                     // The tree version is recomputed from the updated steps so the client's next
                     // edit or delete matches.
                     treeVersion = CallCenterTreeVersion(steps);
@@ -315,6 +317,30 @@ public sealed partial class FormService
             treeVersion,
             selected,
             currentStep);
+    }
+
+    /// <summary>
+    /// The steps of one scenario by id. A scenario holds at most 500 steps; a 501st row refuses the
+    /// editor rather than showing part of the tree.
+    /// </summary>
+    private static async Task<Dictionary<string, CallCenterStep>> ReadCallCenterSteps(DbConnection c,
+        DbTransaction? transaction, string table, string scenario, bool lockRows, CancellationToken token)
+    {
+        await using DbCommand command = DatabaseSession.Command(c, transaction,
+            $"SELECT id,parent,kolejnosc,tytul FROM {table} WHERE id_scen=@scenario ORDER BY id LIMIT 501{(lockRows ? " FOR UPDATE" : "")}");
+        BusinessDb.AddWithValue(command.Parameters, "@scenario", scenario);
+        Dictionary<string, CallCenterStep> steps = new(StringComparer.Ordinal);
+        await using DbDataReader reader = await command.ExecuteReaderAsync(token);
+        while (await reader.ReadAsync(token))
+        {
+            if (steps.Count == CallCenterStepLimit)
+                throw new ApiException(422, "scenario_step_limit", "Scenariusz może mieć najwyżej 500 kroków.");
+            string step = SqlTextValue.Read(reader, 0);
+            steps[step] = new(step, SqlTextValue.Read(reader, 1) is { Length: > 0 } parent ? parent : "0",
+                reader.IsDBNull(2) ? 0 : Convert.ToInt32(reader.GetValue(2), CultureInfo.InvariantCulture),
+                SqlTextValue.Read(reader, 3));
+        }
+        return steps;
     }
 
     private bool SourceFormAllowed(XmlForm form, LicenseStatus license)

@@ -210,7 +210,7 @@ public sealed partial class FormService
         FormOpenCommand command = new(form.Module, form.Key, id, form.Caption){ InitialScenarioEditor = true };
         // The open token binds this editor command to the originating session and is tied to the
         // owner cancellation token.
-        return command with { OpenToken = _sourceOpens.Issue(origin, command, new(StringComparer.Ordinal), owner: owner) };
+        return command with { OpenToken = _sourceOpens.Issue(origin, command, new Dictionary<string, string>(StringComparer.Ordinal), ownerCancellation: owner) };
     }
 
     internal async Task<CallCenterEditorResult> CallCenterEditorAsync(string module, string key, string id, CallCenterEditorRequest request, CancellationToken ct)
@@ -243,11 +243,11 @@ public sealed partial class FormService
         {
             throw new ApiException(422, "scenario_step_value", "Podaj tytuł, poprawny krok nadrzędny i kolejność od 0 do 100 000.");
         }
-        if (license is not null) SourceFormProgramAccess.Require(configuration, selection, license, module, CallCenterSteps);
+        if (license is not null) SourceFormProgramAccess.Require(configuration, rau, license, module, CallCenterSteps);
         // Writes run serializable so concurrent step edits against the same tree version cannot
         // both succeed.
         return write
-            ? await database.MutateAsync(configuration, (c, tx, info, ct) => WriteCallCenterEditor(c, tx, info, license, scope, module, key, id, request.Step, button, edit, request.DeleteVersion, request.TreeVersion, ct), serializable: true, ct: ct)
-            : await database.QueryAsync((c, tx, info, ct) => ReadCallCenterEditor(c, tx, info, license, scope, module, key, id, request.Step, button, request.TreeVersion, ct), ct);
+            ? await database.MutateAsync(configuration, (c, tx, info, ct) => CallCenterEditorCoreAsync(c, tx, info, module, key, id, lease, license, request, button, delete, edit, ct), true, ct, System.Data.IsolationLevel.Serializable)
+            : await database.QueryAsync((c, tx, info, ct) => CallCenterEditorCoreAsync(c, tx, info, module, key, id, lease, license, request, button, false, null, ct), ct);
     }
 }
