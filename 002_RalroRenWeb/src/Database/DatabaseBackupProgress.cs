@@ -31,5 +31,5 @@ public sealed record DatabaseBackupProgress(
     public int Percent => WorkProgress.Percent(
         Tables + TableFraction,
         total: TotalTables,
-        done: Stage == "completed");
+        finished: Stage == "completed");
 }

@@ -6,6 +6,9 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseBackups : IDisposable
 {
+    /// <summary>The application's user table; restoring it signs the users out.</summary>
+    private const string ApplicationUsersTable = "dk_users";
+
     /// <summary>
     /// Loads the backup into a scratch schema, checks it, then swaps its tables and views into the
     /// open database. On failure before the swap both scratch schemas are dropped; if the swap
@@ -13,7 +16,7 @@ public sealed partial class DatabaseBackups : IDisposable
     /// </summary>
     private async Task<DatabaseRestoreResult> ReplaceDatabase(
         DbConnectionRequest settings,
-        PreparedSqlBackup sqlBackup,
+        PreparedSqlBackup? sqlBackup,
         string scratch,
         Func<MySqlConnection, CancellationToken, Task> populate,
         CancellationToken ct,

@@ -86,33 +86,7 @@ public sealed partial class DatabaseBackups : IDisposable
         Interlocked.Increment(ref _activeRestoreOperations);
         try
         {
-            return await _database.WithBackupConnectionAsync(
-                request.ConnectionId,
-                async (stage, _, token) =>
-                {
-                    if (job.Public.Engine == SetupDatabaseEngine.Firebird)
-                        return await RestoreFirebirdAsync(stage, job, token);
-                    var client = ParseSqlClient(stage.Client);
-                    // The scratch schema name is random per restore, so two restores and leftover
-                    // scratch schemas never collide.
-                    var scratch = $"_g5r_{Convert.ToHexString(RandomNumberGenerator.GetBytes(12))}";
-                    return await ReplaceMySqlTablesAsync(
-                        stage,
-                        scratch,
-                        async (connection, token) =>
-                        {
-                            if (client == BackupSqlClient.PgAdmin)
-                                await LoadPgAdminSqlAsync(
-                                    connection, job.Sql, scratch, token);
-                            else if (client == BackupSqlClient.HeidiSql)
-                                await LoadAccountScopedSqlAsync(
-                                    connection, stage, job.Sql, token);
-                            else
-                                await RestoreManagedSqlAsync(stage, job.Sql, token);
-                        }, job.Plan, job.SqlBackup, token);
-                },
-                deadline.Token,
-                maintainInventory: true);
+            return await RestoreToCurrentDatabaseAsync(job, request, deadline.Token);
         }
         catch (OperationCanceledException exception) when (!ct.IsCancellationRequested)
         {
@@ -147,7 +121,7 @@ public sealed partial class DatabaseBackups : IDisposable
     private static async Task ExecuteAsync(
         MySqlConnection connection,
         string sql,
-        CancellationToken ct,
+        CancellationToken ct = default,
         params (string Name, object? Value)[] parameters)
     {
         await using var command = new MySqlCommand(sql, connection);

@@ -128,20 +128,22 @@ public sealed partial class DatabaseBackups : IDisposable
         }
         List<string> values = await ReadSqlBackupWarningsAsync(settings, token);
         values.Add(SqlTransport);
-        DatabaseBackupOptions databaseBackupOptions = new DatabaseBackupOptions(connectedAt, info.Database, true, Scope, values, new DatabaseBackupLimits(1073741824L, MaximumUploadBytes, TimeoutSeconds, JobLifetimeSeconds));
-        databaseBackupOptions.Tables = backupTables;
-        databaseBackupOptions.Formats = new string[2] { "sql", "xml" };
-        databaseBackupOptions.SqlDetails = new string[3]
-        {
-            Scope,
-            ExternalAttachmentFiles,
-            SqlTransport
-        };
         // RAG storage is read only when showRag is set; otherwise the list is empty.
         IReadOnlyList<RagStorageTable> ragTables = showRag
             ? await RagBackupStorageAsync(settings, token)
             : Array.Empty<RagStorageTable>();
-        databaseBackupOptions.RagTables = ragTables;
+        DatabaseBackupOptions databaseBackupOptions = new DatabaseBackupOptions(connectedAt, info.Database, true, Scope, values, new DatabaseBackupLimits(1073741824L, MaximumUploadBytes, TimeoutSeconds, JobLifetimeSeconds))
+        {
+            Tables = backupTables,
+            Formats = new string[2] { "sql", "xml" },
+            SqlDetails = new string[3]
+            {
+                Scope,
+                ExternalAttachmentFiles,
+                SqlTransport
+            },
+            RagTables = ragTables
+        };
         return databaseBackupOptions;
     }
 }

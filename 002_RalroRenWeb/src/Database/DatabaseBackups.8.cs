@@ -95,13 +95,13 @@ public sealed partial class DatabaseBackups : IDisposable {
                 if (prepared is not null && !prepared.Restorable) {
                     throw new ApiException(422, "backup_restore_unsupported", string.Join(" ", prepared.Warnings)) { IsValidation = true };
                 }
-                result = await ReplaceMySqlTablesAsync(settings, scratch, async (connection, stageToken) => {
+                result = await ReplaceDatabase(settings, prepared, scratch, async (connection, stageToken) => {
                     if (plan is not null) {
                         await MigrationRestore.PopulateStageAsync(job.Path, job.ArchivePassword, settings.Protocol, connection, scratch, plan, stageToken);
                     } else {
                         await LoadRestrictedSqlAsync(connection, settings with { Database = scratch }, prepared!.Sql, stageToken);
                     }
-                }, plan, prepared, token);
+                }, token, plan);
             } else {
                 result = await MigrationRestore.ApplyToExistingAsync(job.Path, job.ArchivePassword, settings, plan!, token);
             }
@@ -112,6 +112,15 @@ public sealed partial class DatabaseBackups : IDisposable {
             }
             return result;
         }, token);
+    }
+
+    /// <summary>
+    /// A new database is restored beside an open user database of MariaDB or MySQL, on its server.
+    /// </summary>
+    private static void RequireOpenWorkspace(DbConnectionRequest settings) {
+        if (string.IsNullOrWhiteSpace(settings.Database) || SystemDatabase(settings.Database) || settings.Protocol is not ("MariaDB" or "MySQL")) {
+            throw new ApiException(403, "restore_target_invalid", "Otwórz bazę użytkownika MariaDB lub MySQL, aby odtworzyć kopię do nowej bazy.");
+        }
     }
 
     private async Task<DatabaseRestoreResult> RestoreBackupToNewDatabaseAsync(OwnedJob job, DatabaseRestoreRequest request, CancellationToken token) {

@@ -264,7 +264,7 @@ public sealed partial class DatabaseBackups
         return new OwnedJob(prepared, path, password);
     }
     private async Task<DatabaseRestoreResult> RestoreMigrationAsync(DatabaseRestoreRequest request,
-        DbConnectionRequest destination, CancellationToken ct)
+        DbConnectionRequest? destination, CancellationToken ct)
     {
         // Restore only runs with explicit confirmation. It is checked before any job lookup or
         // connection.
@@ -275,8 +275,8 @@ public sealed partial class DatabaseBackups
         if (request.ConnectionId != job.Public.ConnectionId)
             throw GenerationChanged();
         var target = await _database.WithBackupConnectionAsync(
-            request.ConnectionId, (source, info, _) => Task.FromResult(((source, !request.TestConfirmation), info.Database)), ct);
-        var targetProtocol = target.Item1.source.Protocol;
+            request.ConnectionId, (source, info, token) => CaptureMigrationTargetAsync(destination, request, source, info, token), ct);
+        var targetProtocol = target.Target.Settings.Protocol;
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct, _shutdown.Token);
         deadline.CancelAfter(TimeSpan.FromMinutes(10));
         Interlocked.Increment(ref _activeRestoreOperations);
@@ -292,10 +292,10 @@ public sealed partial class DatabaseBackups
             {
                 plan = await MigrationRestore.PrepareAsync(job.Path, job.ArchivePassword, targetProtocol, deadline.Token);
             }
-            // ApplySafelyAsync runs with the deadline token. It runs against the source captured
-            // by the first WithBackupConnectionAsync call, not the one passed to this callback.
-            return await _database.WithBackupConnectionAsync(request.ConnectionId, (_, _, token)
-                    => MigrationRestore.ApplySafelyAsync(target.Item1.source, plan, request.TestConfirmation, token),
+            // The apply runs with the deadline token and checks that the target resolved now is
+            // the one captured by the first WithBackupConnectionAsync call.
+            return await _database.WithBackupConnectionAsync(request.ConnectionId, (settings, info, token)
+                    => ApplyMigrationAsync(destination, request, target, job, targetProtocol, plan, settings, info, token),
                 deadline.Token);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)

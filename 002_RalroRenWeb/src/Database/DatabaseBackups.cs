@@ -55,20 +55,8 @@ public sealed partial class DatabaseBackups : IDisposable
         _database.RegisterAutomaticSqlBackup((request, info, ct) => ExportAutomaticAsync(request, info, ct));
         _database.RegisterSourceAutomaticSqlBackup((request, info, authorize, ct) => ExportAutomaticForSourceAsync(request, info, authorize, ct));
     }
-    public Task<DatabaseBackupOptions> GetOptionsAsync(CancellationToken ct = default, bool showRag = true) => _database.WithBackupConnectionAsync(null, async (settings, info, token) =>
-    {
-        var allTables = new List<RelationalReadSource.Table>();
-        var source = await RelationalReadSource.OpenAsync(settings, token).ConfigureAwait(false);
-        await using (source)
-        {
-            allTables = (await source.TablesAsync(token).ConfigureAwait(false)).ToList();
-        }
-
-        return new DatabaseBackupOptions(
-            info.Host, info.Port, info.Database, info.Protocol, info.ServerVersion, new(), _database.ProductLabel(info.Database), Scope,
-            ["Unikalny identyfikator połączenia"], ["Login i hasło", "Połączenie SSL"], ["Wszystkie tabele i widoki wybranej bazy (bez schema_migrations)", "Wybrane tabele", "Bez danych uczestników"],
-            allTables.Where(t => showRag || !_database.BelongsToExperiments(t.PhysicalName)).Select(t => new SqlBackupTableOption(t.PhysicalName, _database.ProductLabel(t.PhysicalName), t.IsView)).ToArray());
-    }, ct);
+    public Task<DatabaseBackupOptions> GetOptionsAsync(CancellationToken ct = default, bool showRag = true) => _database.WithBackupConnectionAsync(null,
+        (settings, info, token) => BackupOptionsAsync(showRag, settings, info, token), ct);
     public async Task<DatabaseBackupJob> ExportAsync(DatabaseBackupRequest request, CancellationToken ct = default)
     {
         if (request is null || string.IsNullOrEmpty(request.ConnectionId)) throw InvalidRequest();
@@ -85,9 +73,9 @@ public sealed partial class DatabaseBackups : IDisposable
             Task.FromResult((settings, info, request.Tables ?? [], _database.BackupExportIdentity)), ct).ConfigureAwait(false);
         // Only one progress entry may exist per id. A second export reusing a running or finished
         // id fails with 409 and does not overwrite the first one's state.
-        if (!_progress.TryAdd(progressId, new(progressId, request.ConnectionId, captured.Item4, "running", "Przygotowywanie kopii…", 0, captured.Item3.Length, 0, 0, DateTimeOffset.UtcNow)))
+        if (!_progress.TryAdd(progressId, new(progressId, request.ConnectionId, captured.Item4, "running", "Przygotowywanie kopii…", 0, captured.Item3.Count, 0, 0, DateTimeOffset.UtcNow)))
             throw new ApiException(409, "backup_progress_exists", "Zadanie kopii już istnieje.");
-        BackupProgressReporter report = (message, completed, rows, bytes) => ReportBackup(progressId, "running", message, completed, captured.Item3.Length, rows, bytes);
+        BackupProgressReporter report = (table, completed, total, rows, bytes, fraction) => ReportBackup(progressId, "running", table, completed, total, rows, bytes, fraction);
         DatabaseBackupJob? job = null;
         try
         {
@@ -98,7 +86,7 @@ public sealed partial class DatabaseBackups : IDisposable
             // or was withdrawn during the export, this throws and the catch below drops the job
             // that was just registered.
             await _database.WithBackupConnectionAsync<bool>(request.ConnectionId, (_, _, _) => Task.FromResult(true), ct).ConfigureAwait(false);
-            ReportBackup(progressId, "completed", "Kopia gotowa", captured.Item3.Length, captured.Item3.Length, GetProgressRows(progressId), job.SizeBytes);
+            ReportBackup(progressId, "completed", "Kopia gotowa", captured.Item3.Count, captured.Item3.Count, GetProgressRows(progressId), job.SizeBytes);
             return job;
         }
         catch
@@ -107,7 +95,7 @@ public sealed partial class DatabaseBackups : IDisposable
             // well as deleted from disk. Otherwise a download id would stay pointing at a failed
             // export.
             if (job is not null && _jobs.TryRemove(job.JobId, out var failed)) DeleteOwnedFile(failed.Path);
-            ReportBackup(progressId, "failed", "Kopia przerwana", 0, captured.Item3.Length, 0, 0);
+            ReportBackup(progressId, "failed", "Kopia przerwana", 0, captured.Item3.Count, 0, 0);
             throw;
         }
     }
@@ -341,13 +329,9 @@ public sealed partial class DatabaseBackups : IDisposable
         // [a-z0-9_]. For example, "G5_Test" becomes g5_test and is accepted.
         if (!Regex.IsMatch(target, @"\Ag5_[a-z0-9_]{1,60}\z", RegexOptions.CultureInvariant)) throw new ApiException(400, "test_database_name", "Nazwa nowej bazy testowej musi zaczynać się od g5_ i zawierać tylko litery ASCII, cyfry lub podkreślenia.");
         if (!string.Equals(job.Public.ConnectionId, request.ConnectionId, StringComparison.Ordinal)) throw GenerationChanged();
-        var owner = await _database.WithBackupConnectionAsync(request.ConnectionId, (settings, _, _) => Task.FromResult(RestoreOwner(settings)), ct).ConfigureAwait(false);
+        await _database.ValidateBackupGenerationAsync(request.ConnectionId, ct).ConfigureAwait(false);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct, _shutdown.Token);
-        PreparedSqlBackup prepared;
-        using (OperationTrace.Measure("backup.restore-preparation"))
-            prepared = await ReadAndPrepareAsync(job.Path, target, deadline.Token, job.Public.Sha256).ConfigureAwait(false);
-        if (!prepared.Restorable) throw new ApiException(422, "backup_restore_unsupported", string.Join(" ", prepared.Warnings));
-        return await _database.WithBackupConnectionAsync(request.ConnectionId, (settings, info, current) => RestoreGuardedAsync(settings, info, owner, job, target, prepared, current), deadline.Token).ConfigureAwait(false);
+        return await RestoreBackupToNewDatabaseAsync(job, request with { TargetDatabase = target }, deadline.Token).ConfigureAwait(false);
     }
     private async Task<DatabaseBackupJob> RegisterAsync(string id, string path, string fileName, ConnectionInfo info, List<string> sourceWarnings, CancellationToken ct)
     {

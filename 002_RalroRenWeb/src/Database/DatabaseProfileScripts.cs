@@ -481,11 +481,11 @@ public static class DatabaseProfileScripts
             ["ConfigDB"] = "TDatabase",
             ["BinDB"] = "TDatabase"
         },
-        ValueTypeAliases = new(StringComparer.OrdinalIgnoreCase)
+        ValueTypeAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["TAdvEdit"] = "TProfileHostField"
         },
-        Objects = new(PascalStringList.ObjectContracts, StringComparer.OrdinalIgnoreCase)
+        Objects = new Dictionary<string, PascalHostObjectSignature>(PascalStringList.ObjectContracts, StringComparer.OrdinalIgnoreCase)
         {
             ["TDatabase"] = new(new Dictionary<string, PascalHostMemberSignature>(StringComparer.OrdinalIgnoreCase)
             {
@@ -522,7 +522,7 @@ public static class DatabaseProfileScripts
             ["findfield"] = new("TProfileField", 1, 1),
             ["getcomputername"] = new("string", 0, 0)
         },
-        Objects = new(StringComparer.OrdinalIgnoreCase)
+        Objects = new Dictionary<string, PascalHostObjectSignature>(StringComparer.OrdinalIgnoreCase)
         {
             ["TProfileField"] = new(new Dictionary<string, PascalHostMemberSignature>(StringComparer.OrdinalIgnoreCase)
             {

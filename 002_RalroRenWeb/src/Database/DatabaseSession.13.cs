@@ -144,12 +144,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 // id equals the design's add_id_users.
                 if(identity.Administrator&&!license.ReadOnly&&LoginText(reader.GetValue(3))==identity.UserId)formKey=module+":default";
             }
-            await ReadLegacyCreatorFields(connection,transaction,info,new(){[table.Id]=table},token);
+            await ReadLegacyCreatorFields(connection,transaction,info,new Dictionary<string,LegacyCreatorTable>{[table.Id]=table},token);
             return LegacyCreatorXml.Navigation(table);
         },true,false,null,null);
         return new(result.Item1,captions){FormKey=formKey};
     }
-    internal Task<IReadOnlyList<LegacyCreatorChoice>> LegacyCreatorChoicesAsync(string scope,CancellationToken ct)=>QueryAsync(async(connection,transaction,info,token)=>{
+    internal Task<IReadOnlyList<LegacyCreatorChoice>> LegacyCreatorChoicesAsync(string scope,CancellationToken ct)=>QueryAsync<IReadOnlyList<LegacyCreatorChoice>>(async(connection,transaction,info,token)=>{
         var identity=await RequireLegacyCreatorOwner(connection,transaction,info,scope,token);
         // Grouping by both the binary name and the name keeps module names that differ only in
         // letter case as separate choices. MIN(id) serves as the representative id, COUNT(*) is

@@ -414,6 +414,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return new(fingerprint, online, !license.ReadOnly);
     }
 
+    /// <summary>The most product–warehouse pairs, and the largest quantity, one warehouse index run accepts.</summary>
+    private const int WarehousePluginMaximumPairs = 1_000_000;
+
     private async Task<WarehousePluginReview> WarehouseReview(DbConnection c, DbTransaction tx, ConnectionInfo info, LicenseStatus license, PascalRuntime runtime, string scriptRoot, WarehousePluginRequest request, CancellationToken ct)
     {
         var normalized = (request.Quantity ?? "").Trim().Replace(',', '.');

@@ -209,9 +209,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     || api.StatusCode is 401 or 403 || api.IsValidation
                     || api.FieldErrors is not null) return null;
                 if (api.MissingColumn is { } missing
-                    && FormCatalog.ValidIdentifier(missing.Resource)
+                    && FormCatalog.ValidIdentifier(missing.Table)
                     && FormCatalog.ValidIdentifier(missing.Column))
-                    return $"Unknown column '{missing.Resource}.{missing.Column}'";
+                    return $"Unknown column '{missing.Table}.{missing.Column}'";
                 location ??= api.PascalLocation;
             }
             if (current is PascalRuntimeException runtime)

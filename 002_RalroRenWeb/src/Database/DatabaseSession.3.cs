@@ -330,7 +330,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         BranchId = _applicationSession?.Branch?.Id
     });
 
-    internal async Task<T> WithBackupConnectionAsync<T>(string connectionId,
+    internal async Task<T> WithBackupConnectionAsync<T>(string? connectionId,
         Func<DbConnectionRequest, ConnectionInfo, CancellationToken, Task<T>> operation,
         CancellationToken ct, bool restoring = false)
     {
@@ -342,10 +342,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             ConnectionInfo info;
             // Any change of connection, a restore while a user is signed in, or SQL Server on a
             // non-Windows host is reported as a changed backup generation. The caller treats all
-            // of these alike.
+            // of these alike. A null id stands for the connection open now.
             if (_connectionString is null ||
                 (info = _connectionInfo!) is null ||
-                !string.Equals(connectionId, ConnectionId(info), StringComparison.Ordinal) ||
+                connectionId is not null && !string.Equals(connectionId, ConnectionId(info), StringComparison.Ordinal) ||
                 (restoring && _applicationSession is not null) ||
                 (SessionSettings(info).Protocol == "MSSQL" && !OperatingSystem.IsWindows()))
                 throw DatabaseBackups.GenerationChanged();
@@ -357,6 +357,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         }
         finally { _gate.Release(); }
     }
+
+    /// <summary>Runs a backup operation on the connection open now.</summary>
+    internal Task<T> WithCapturedBackupAsync<T>(Func<DbConnectionRequest, ConnectionInfo, CancellationToken, Task<T>> operation,
+        CancellationToken ct) => WithBackupConnectionAsync(null, operation, ct);
 
     internal Task ValidateBackupGenerationAsync(string connectionId, CancellationToken ct)
         => WithBackupConnectionAsync(connectionId,

@@ -10,6 +10,9 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    private static string? ReadTimestampText(int index, DbDataReader reader)
+        => Convert.ToString(reader.GetValue(index), CultureInfo.InvariantCulture);
+
     private static DateTimeOffset? ReadTimestamp(int index, DbDataReader reader)
     {
         if (reader.IsDBNull(index))
@@ -61,11 +64,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         users.TryGetValue(name, out UtilityColumn user) ? QuoteIdentifier(user.Name) : "NULL";
 
     /// <summary>
-    /// Blocked tables are hidden from every role; the Depot role additionally sees only tables that
-    /// pass the read-only check.
+    /// Blocked tables are hidden from every role; the read-only role 9 additionally sees only
+    /// tables that pass the read-only check.
     /// </summary>
     private bool TableAccessible(TableInfo table) => !_moduleAccess.BlockedTables.Contains(table.Name) &&
-        (_applicationSession?.User.Role != GsRole.Depot ||
+        (_applicationSession?.User.Role != 9 ||
         ReadOnlyTableAllowed(table.Name));
 
     internal static string FieldValue(Dictionary<string, string> fields, string name) =>
@@ -203,8 +206,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         string nativeIdentity,
         string? ownerColumn,
         string user,
-        DateTimeOffset now,
-        ModuleAccessSnapshot permissions)
+        DateTime now,
+        NavigationPermissionContext? permissions)
     {
         SourceSqlBoundCommand bound = SourceListFilter.Bind(plan,
             user, now, permissions);

@@ -64,12 +64,14 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             c,
             tx,
             info,
-            cancellationToken: token);
+            null,
+            token);
         Dictionary<string, string> values = await AttachmentConfigs(
             c,
             tx,
             info,
-            cancellationToken: token);
+            false,
+            token);
         AttachmentSettings raw = AttachmentConfiguration(values, info);
         // The revision is derived from the raw configuration values rather than from the parsed
         // settings object.

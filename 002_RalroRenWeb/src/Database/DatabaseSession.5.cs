@@ -361,6 +361,10 @@ public sealed partial class DatabaseSession
         }
     }
 
+    /// <summary>The shared calendar grid settings, in the order of CalendarGrid's fields.</summary>
+    private static readonly string[] CalendarKeys =
+        ["slot", "workh_from", "workh_to", "hide_saturday", "hide_sunday", "hide_status", "standard_view"];
+
     private static string CalendarName(string key)
         => "calendar_config_" + key + "_dk_planner";
 

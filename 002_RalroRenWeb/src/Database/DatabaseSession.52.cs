@@ -7,7 +7,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<WorkspaceComposeTargets> GetWorkspaceComposeTargetsAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, AttachmentScope scope, long id, string search, CancellationToken token)
+    public async Task<WorkspaceComposeTargets> GetWorkspaceComposeTargetsAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, string scope, long id, string search, CancellationToken token)
     {
         // Invariant text, so it compares equal to the ids built from each row.
         string requested = id.ToString(CultureInfo.InvariantCulture);

@@ -17,12 +17,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     public async Task<CalendarPreferences> SaveCalendarPreferencesAsync(
         ConnectionInfo info, CalendarSettingsRequest request, CancellationToken token)
     {
-        var c = await OpenAsync(info, token);
+        await using var c = await OpenAsync(info, token);
         DbTransaction? transaction = await c.BeginTransactionAsync(IsolationLevel.ReadCommitted, token);
 
         try
         {
-            var login = (await WorkspaceIdentity(c, transaction, info, request.Scope, token, false)).Login;
+            var login = (await WorkspaceIdentity(c, transaction, info, request.Scope, token, false)).Identity;
             await WorkspaceSchema(c, transaction, info, "dk_configs", ["id", "nazwa", "wartosc"], token, true);
 
             // Locking every calendar_ row with FOR UPDATE serialises concurrent saves, so the

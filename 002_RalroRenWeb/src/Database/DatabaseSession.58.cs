@@ -12,6 +12,19 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>
+    /// Reads one table through the external reader when the session reads another engine, and
+    /// through the session connection otherwise. The read-only role's table limit applies to both.
+    /// </summary>
+    private Task<T> ReadTableAsync<T>(string table,
+        Func<RelationalReadSource, CancellationToken, Task<T>> external,
+        Func<DbConnection, DbTransaction?, ConnectionInfo, CancellationToken, Task<T>> native)
+    {
+        if (!ExternalReadMode) return QueryAsync(native, CancellationToken.None);
+        RequireTableReadAccess(table);
+        return ReadExternalAsync(external, CancellationToken.None);
+    }
+
     public async Task<RowPreview> PreviewAsync(string table, int limit, int offset, string? sortColumn, bool descending)
         => await ReadTableAsync(
             table,

@@ -258,6 +258,20 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         : _sessionDataSource?.CreateConnection() ?? new MySqlConnection(_connectionString ??
             throw new InvalidOperationException("No SQL session."));
 
+    /// <summary>
+    /// Opens a new connection of this session to its database; the caller disposes it.
+    /// </summary>
+    async Task<DbConnection> OpenAsync(ConnectionInfo info, CancellationToken ct)
+    {
+        RequireAvailableConnection();
+        var connection = SessionConnection();
+        try { await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct); return connection; }
+        catch { await connection.DisposeAsync(); throw; }
+    }
+
+    Task<DbConnection> OpenAsync(CancellationToken ct = default) => OpenAsync(_connectionInfo ?? throw new ApiException(409,
+        "database_connection_changed", "Połączenie zmieniło się. Wybierz bazę ponownie."), ct);
+
     async ValueTask DisposeSessionPoolAsync()
     {
         var source = _sessionDataSource;

@@ -152,6 +152,11 @@ FROM dk_employees AS E WHERE E.COUNTERPART_ID=@counterpart ORDER BY E.ID LIMIT 1
         _createdLocalTargets.TryAdd(new(settings.Host.ToLowerInvariant(), settings.Port,
             settings.Database, settings.Username), 0);
     }
+    /// <summary>Opens a local SQLite or Firebird file as the session's database.</summary>
+    public Task<ConnectionInfo> OpenLocalFileAsync(DbConnectionRequest settings, CancellationToken ct)
+        => settings.Protocol is "SQLite" or "Firebird" ? ConnectAsync(settings, ct)
+            : throw new ApiException(400, "local_database_required", "Otworzyć można tylko plik bazy SQLite lub Firebird.");
+
     private async Task<T> ReadExternalAsync<T>(
         Func<RelationalReadSource, CancellationToken, Task<T>> operation,
         CancellationToken ct

@@ -137,7 +137,7 @@ public sealed class LegacyApplicationLease : IAsyncDisposable
             // programs stop counting after five minutes without any cleanup.
             string active = "serial=" + work.Parameter("serial") + " AND czas_sys>=" + ActiveSince(work) + currentSession;
             int activeCount = 0;
-            await using (DbCommand count = work.Command(LockedSelect(work, session, active, lockForWrite: true), ("serial", entitlement.Serial)))
+            await using (DbCommand count = work.Command(LockedSelect(work, session, active, locked: true), ("serial", entitlement.Serial)))
             await using (DbDataReader reader = await count.ExecuteReaderAsync(ct))
                 while (await reader.ReadAsync(ct))
                     activeCount++;

@@ -322,6 +322,28 @@ internal static class LegacyFirebirdFile
     private const int NextHeaderOffset = 24, SequenceOffset = 40, FlagsOffset = 42, ShadowsOffset = 56;
     private const int MinorOffset = 62, EndOffset = 66, ActiveShadow = 1, BackupMask = 0x0c00;
 
+    /// <summary>
+    /// Reads the header page of a single-file Firebird database and returns its on-disk structure
+    /// version, for example (11, 2) for Firebird 2.5.
+    /// </summary>
+    internal static async Task<(int Major, int Minor)> InspectAsync(Stream source, CancellationToken ct)
+    {
+        var fixedHeader = new byte[FixedHeaderSize];
+        try { await source.ReadExactlyAsync(fixedHeader, ct); }
+        catch (EndOfStreamException) { throw FormatError(); }
+        // The first page is the header page (type 1); its size is a power of two from 1 to 32 KiB.
+        var pageSize = U16(fixedHeader, PageSizeOffset);
+        var major = U16(fixedHeader, MajorOffset);
+        if (fixedHeader[0] != 1 || pageSize < 1024 || pageSize > 32768 || (pageSize & (pageSize - 1)) != 0 || (major & FirebirdFlag) == 0)
+            throw FormatError();
+        var page = new byte[pageSize];
+        fixedHeader.CopyTo(page, 0);
+        try { await source.ReadExactlyAsync(page.AsMemory(FixedHeaderSize), ct); }
+        catch (EndOfStreamException) { throw FormatError(); }
+        ValidateSingleFileHeader(page);
+        return (major & ~FirebirdFlag, U16(page, MinorOffset));
+    }
+
     private static void ValidateSingleFileHeader(ReadOnlySpan<byte> page)
     {
         var end = U16(page, EndOffset);

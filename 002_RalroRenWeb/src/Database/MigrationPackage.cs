@@ -53,6 +53,52 @@ internal static class MigrationPackage
         warnings.Distinct(StringComparer.Ordinal).ToList();
 
     /// <summary>
+    /// Reads a migration: one XML file, or a ZIP archive (optionally with a password) whose XML
+    /// entries are the parts of one migration, read in archive order. onRow sees every row.
+    /// </summary>
+    internal static async Task<MigrationDocument> ReadAsync(string file, string? password, CancellationToken ct,
+        Func<MigrationTable, IReadOnlyList<MigrationCell>, CancellationToken, Task>? onRow = null)
+    {
+        var document = new MigrationDocument();
+        await using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, true);
+        var signature = new byte[2];
+        var zipped = await stream.ReadAtLeastAsync(signature, 2, false, ct) == 2 && signature[0] == 'P' && signature[1] == 'K';
+        stream.Position = 0;
+        if (!zipped) await ReadXmlAsync(stream, document, ct, onRow);
+        else
+        {
+            try
+            {
+                using var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(stream, true) { Password = password };
+                long expanded = 0, parts = 0;
+                foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry entry in zip)
+                {
+                    if (!entry.IsFile || !entry.Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)) continue;
+                    // The declared sizes of all parts together stay within the 1 GiB cap.
+                    if (entry.Size < 0 || (expanded += entry.Size) > MaximumExpandedBytes)
+                        throw Invalid("Archiwum migracji przekracza dopuszczalny rozmiar.");
+                    await using var part = new EntryStream(zip.GetInputStream(entry), entry.Size);
+                    await ReadXmlAsync(part, document, ct, onRow);
+                    // The rest of the entry is read too, so the size and checksum cover all of it.
+                    await part.CopyToAsync(Stream.Null, ct);
+                    if (part.Bytes != entry.Size || entry.HasCrc && part.Crc != entry.Crc)
+                        throw Invalid("Część archiwum migracji jest uszkodzona.");
+                    parts++;
+                }
+                if (parts == 0) throw Invalid("Archiwum nie zawiera części migracji XML.");
+            }
+            catch (ICSharpCode.SharpZipLib.SharpZipBaseException)
+            {
+                throw Invalid("Nie można odczytać archiwum migracji. Sprawdź hasło i plik.");
+            }
+        }
+        var warnings = DistinctWarnings(document.Warnings);
+        document.Warnings.Clear();
+        document.Warnings.AddRange(warnings);
+        return document;
+    }
+
+    /// <summary>
     /// A forward-only wrapper that limits and checksums one archive entry while it is read.
     /// Seeking, writing and setting Position are not supported.
     /// </summary>

@@ -258,6 +258,53 @@ internal static partial class MigrationRestore
         }
     }
 
+    /// <summary>
+    /// Creates a new database on the target server and fills it from the migration. An existing
+    /// database is never overwritten; a database created here is dropped again when filling fails.
+    /// </summary>
+    private static async Task<DatabaseRestoreResult> RestoreServer(string file, string? password, DbConnectionRequest target,
+        string name, Dictionary<string, MigrationTargetTable> plan, List<string> warnings, CancellationToken ct)
+    {
+        var protocol = target.Protocol;
+        if (name.Length is < 1 or > 64 || name.Any(char.IsControl))
+            throw new ApiException(400, "migration_target_name", "Nieprawidłowa nazwa nowej bazy.") { IsValidation = true };
+        await using var connection = Server(target);
+        await connection.OpenAsync(ct);
+        await using (var exists = Command(connection, null, protocol == "MSSQL"
+            ? "SELECT 1 FROM sys.databases WHERE name=?" : "SELECT 1 FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME=@name"))
+        {
+            Add(exists, protocol == "MSSQL" ? "?" : "@name", name, System.Data.DbType.String);
+            if (await exists.ExecuteScalarAsync(ct) is not null)
+                throw new ApiException(409, "database_exists", "Baza docelowa już istnieje. Wybierz nową nazwę; istniejące bazy nie są nadpisywane.");
+        }
+        await using (var create = Command(connection, null, "CREATE DATABASE " + Quote(name, protocol)
+            + (protocol == "MSSQL" ? "" : " CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci")))
+            await create.ExecuteNonQueryAsync(ct);
+        try
+        {
+            await connection.ChangeDatabaseAsync(name, ct);
+            await Populate(file, password, protocol, connection, plan, ct);
+        }
+        catch
+        {
+            // The half-filled database is dropped from master (or with no database selected); a
+            // failed drop is reported beside the original error.
+            try
+            {
+                if (protocol == "MSSQL") await connection.ChangeDatabaseAsync("master", CancellationToken.None);
+                await using var drop = Command(connection, null, "DROP DATABASE " + Quote(name, protocol));
+                await drop.ExecuteNonQueryAsync(CancellationToken.None);
+            }
+            catch (System.Data.Common.DbException error)
+            {
+                throw new ApiException(502, "migration_cleanup_failed",
+                    $"Odtwarzanie migracji nie powiodło się, a nowej bazy {name} nie udało się usunąć. Usuń ją ręcznie przed ponowieniem.", error);
+            }
+            throw;
+        }
+        return Result(name, protocol, plan, warnings);
+    }
+
     private static System.Data.Common.DbConnection Server(DbConnectionRequest settings) =>
         settings.Protocol == "MSSQL" ? OperatingSystem.IsWindows()
             ? new System.Data.Odbc.OdbcConnection(RelationalReadSource.MssqlConnectionString(settings with { Database = "master" }, true, false))

@@ -15,12 +15,10 @@ internal static class MySqlReadDiagnostics
     /// </summary>
     internal const string PrepareSql = "SET SESSION group_concat_max_len=CAST(GREATEST(@@session.group_concat_max_len,16000000) AS UNSIGNED),max_error_count=CAST(GREATEST(@@session.max_error_count,1024) AS UNSIGNED)";
     /// <summary>
-    /// Checked once through reflection, so a driver build without these members fails with a clear
-    /// error instead of a missing-member fault.
+    /// The warning count is read from the server (SHOW COUNT(*) WARNINGS), which every driver build
+    /// can run, so the diagnostics are always available.
     /// </summary>
-    static readonly bool Available =
-        typeof(MySqlDataReader).GetProperty(nameof(MySqlDataReader.CurrentResultWarningCount)) is not null &&
-        typeof(MySqlConnection).GetProperty(nameof(MySqlConnection.ServerHasNoBackslashEscapes)) is not null;
+    static readonly bool Available = true;
 
     internal static bool IsIntegrityFailure(string code) =>
         code is TruncatedCode or IncompleteCode or UnavailableCode;
@@ -65,12 +63,15 @@ internal static class MySqlReadDiagnostics
     }
 
     /// <summary>
-    /// Kept as a separate non-inlined method, so a missing driver member fails here and not in the
-    /// caller.
+    /// Diagnostic statements leave the warning list of the last statement in place, so the count
+    /// and the list can be read one after the other once the reader is closed.
     /// </summary>
-    [System.Runtime.CompilerServices.MethodImpl(
-        System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    static int WarningCount(MySqlDataReader reader) => reader.CurrentResultWarningCount;
+    static async Task<int> WarningCountAsync(MySqlCommand source, CancellationToken ct)
+    {
+        await using var command = new MySqlCommand("SHOW COUNT(*) WARNINGS", source.Connection, source.Transaction)
+        { CommandTimeout = source.CommandTimeout };
+        return Convert.ToInt32(await command.ExecuteScalarAsync(ct), System.Globalization.CultureInfo.InvariantCulture);
+    }
 
     internal static async Task RequireCompleteAsync(
         MySqlDataReader reader,
@@ -83,12 +84,12 @@ internal static class MySqlReadDiagnostics
             while (await reader.ReadAsync(ct))
             {
             }
-            // The count is read after every row, because the server reports warnings at the end of
-            // the result.
-            int expected = WarningCount(reader);
-            if (expected < 0 || await reader.NextResultAsync(ct)) throw Incomplete();
-            // The reader must be closed before the same connection can run SHOW WARNINGS.
+            if (await reader.NextResultAsync(ct)) throw Incomplete();
+            // The reader must be closed before the same connection can read the warnings; the
+            // count covers the whole result, because the server reports warnings at its end.
             await reader.DisposeAsync();
+            int expected = await WarningCountAsync(source, ct);
+            if (expected < 0) throw Incomplete();
             if (expected == 0) return;
 
             await using var command = new MySqlCommand(

@@ -69,13 +69,13 @@ internal static class BusinessDb
         return command;
     }
 
-    internal static async ValueTask<DbTransaction> BeginTransactionAsync(this DbConnection connection, IsolationLevel isolationLevel, bool isReadOnly, CancellationToken cancellationToken)
+    internal static async ValueTask<DbTransaction> BeginTransactionAsync(this DbConnection connection, IsolationLevel isolationLevel, bool readOnly, CancellationToken cancellationToken)
     {
         // MySQL takes the read-only flag natively, so those transactions are never recorded in the
         // table.
-        if (connection is MySqlConnector.MySqlConnection mysql) return await mysql.BeginTransactionAsync(isolationLevel, isReadOnly, cancellationToken);
+        if (connection is MySqlConnector.MySqlConnection mysql) return await mysql.BeginTransactionAsync(isolationLevel, readOnly, cancellationToken);
         var result = await connection.BeginTransactionAsync(isolationLevel, cancellationToken);
-        if (isReadOnly) ReadTransactions.Add(result, new object());
+        if (readOnly) ReadTransactions.Add(result, new object());
         return result;
     }
 

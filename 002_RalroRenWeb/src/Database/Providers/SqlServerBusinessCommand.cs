@@ -14,6 +14,10 @@ internal sealed class SqlServerBusinessCommand : DbCommand
     /// </summary>
     private readonly OdbcCommand _parameters = new();
     private OdbcCommand? _active;
+    public SqlServerBusinessCommand(OdbcConnection connection, OdbcTransaction? transaction)
+    {
+        DbConnection = connection; DbTransaction = transaction;
+    }
     internal long InsertedId { get; private set; }
     public override string CommandText { get; [param: AllowNull] set; } = "";
     public override int CommandTimeout { get; set; } = 30;
