@@ -191,6 +191,20 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     }
 
     /// <summary>
+    /// Forgets the password remembered on this computer for the user whose password was reset;
+    /// false when none was remembered or the store cannot be reached.
+    /// </summary>
+    private async Task<bool> ForgetChangedApplicationPasswordAsync(ConnectionInfo info, string userId, CancellationToken ct)
+    {
+        if (_rememberedCredentials is null) return false;
+        try { return await _rememberedCredentials.ForgetAsync(CredentialKey.ForApplication(info, userId), ct); }
+        catch (ApiException error) when (RememberedCredentials.IsUnavailable(error)) { return false; }
+    }
+
+    private static ApiException UninitializedCatalog() => new(503, "catalog_uninitialized",
+        "Program nie zakończył przygotowania połączenia. Ponów operację za chwilę.");
+
+    /// <summary>
     /// Builds a dedicated connection under the SQL account that was entered, not the session
     /// account. Pooling is off for MySQL so this login's credentials are never reused from a pool.
     /// </summary>
@@ -389,122 +403,53 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         await transaction.RollbackAsync(ct);
     }
 
+    /// <summary>
+    /// Creates the new database on the open connection's server and lets import fill it, with the
+    /// name the server gave it. A database that already exists is never used; one created here is
+    /// dropped again when the import fails. The open session stays on its own database.
+    /// </summary>
     internal async Task<RestoredBackupTarget> RestoreBackupTargetAsync(
         DbConnectionRequest settings, string target,
         Func<DbConnectionRequest, string, CancellationToken, Task> import,
         CancellationToken ct)
     {
-        await _gate.WaitAsync(ct);
+        await using var server = ServerConnection(settings);
+        await server.OpenAsync(ct);
         try
         {
-            // A restore replaces dk_users, so it is refused while a user is signed in; their
-            // session would refer to data that no longer exists.
-            if (_applicationSession is not null)
-                throw DatabaseBackups.Failure("restore_login",
-                    "Wyloguj się w programie przed przywróceniem danych lub ustawieniami połączenia, które wymagają ponownego logowania.");
-            if (string.Equals(target, "SQLite", StringComparison.OrdinalIgnoreCase))
-            {
-                // SQLite is imported first and the session is switched only after the import
-                // returns. A failed import leaves the current connection in place.
-                await import(settings, target, ct);
-                StopSourceCron();
-                RelationalReadSource.InvalidateAll();
-                _lifecycleReady = false;
-                _lifecycleValues.Clear();
-                await ReleaseApplicationLeaseAsync();
-                _connectionString = null;
-                _connectionInfo = null;
-                _applicationSession = null;
-                InvalidateRamSessions();
-                AdvanceSchemaCatalogRevision(true);
-                ConnectionInfo sqlite = BackupSettings.ConnectionInfo(settings, target);
-                _connectionString = sqlite.ConnectionString;
-                _connectionInfo = sqlite;
-                _ = CacheConnectionAsync(_connectionString);
-                ProductionSqlApplicationService.SignalBackgroundProcessing();
-                await _licenses.RefreshAsync(ct);
-                return new(sqlite, false);
-            }
-            // The server import runs without a selected database, since the target database may
-            // not exist until the import creates it.
-            await import(settings with { Database = null }, target, ct);
-            string connectionString;
+            await using (var create = Command(server, null, "CREATE DATABASE " + Identifier(target) + " CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci"))
+                await create.ExecuteNonQueryAsync(ct);
+        }
+        catch (MySqlException error) when (error.Number == 1007)
+        {
+            throw new ApiException(409, "database_exists", "Baza o tej nazwie już istnieje. Wybierz inną nazwę.", error);
+        }
+        // The server may store the name in another letter case; the import and the result use its name.
+        await server.ChangeDatabaseAsync(target, ct);
+        string canonical;
+        await using (var selected = Command(server, null, "SELECT DATABASE()"))
+            canonical = Convert.ToString(await selected.ExecuteScalarAsync(ct), CultureInfo.InvariantCulture) ?? target;
+        try
+        {
+            await import(settings with { Database = canonical }, canonical, ct);
+            await using var count = Command(server, null,
+                "SELECT COALESCE(SUM(TABLE_TYPE='BASE TABLE'),0),COALESCE(SUM(TABLE_TYPE='VIEW'),0) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_SCHEMA=@db");
+            BusinessDb.AddWithValue(count.Parameters, "@db", canonical);
+            await using var reader = await count.ExecuteReaderAsync(ct);
+            await reader.ReadAsync(ct);
+            return new RestoredBackupTarget(canonical, Convert.ToInt32(reader.GetValue(0), CultureInfo.InvariantCulture),
+                Convert.ToInt32(reader.GetValue(1), CultureInfo.InvariantCulture));
+        }
+        catch
+        {
             try
             {
-                // The first probe uses the settings without a database. The second opens the named
-                // database and proves it exists and accepts the login before the live session is
-                // switched.
-                await using var probe = target switch
-                {
-                    "MariaDB" or "MySQL" => new MySqlConnection(BackupSettings.Connection(settings, target)) as DbConnection,
-                    "MSSQL" when OperatingSystem.IsWindows() => new System.Data.Odbc.OdbcConnection(BackupSettings.Connection(settings, target)),
-                    _ => null
-                } ?? throw new ApiException(422, "restore_target_missing",
-                    "Utworzono kopię zapasową, ale docelowa baza nie istnieje lub nie zezwala fabrycznemu użytkownikowi na logowanie.", null)
-                    { IsValidation = true };
-                await SqlServerEndpoint.OpenBusinessAsync(probe,
-                    BackupSettings.ConnectionInfo(settings, target), ct);
-                connectionString = BackupSettings.Connection(
-                    settings with { Database = settings.Database }, target);
-                await using var target_ = target switch
-                {
-                    "MariaDB" or "MySQL" => new MySqlConnection(connectionString) as DbConnection,
-                    _ => new System.Data.Odbc.OdbcConnection(connectionString)
-                };
-                await SqlServerEndpoint.OpenBusinessAsync(target_,
-                    BackupSettings.ConnectionInfo(settings, target), ct);
+                await using var drop = Command(server, null, "DROP DATABASE " + Identifier(canonical));
+                await drop.ExecuteNonQueryAsync(CancellationToken.None);
             }
-            catch (DbException)
-            {
-                throw new ApiException(422, "restore_target_missing",
-                    "Utworzono kopię zapasową, ale docelowa baza nie istnieje lub nie zezwala fabrycznemu użytkownikowi na logowanie.", null)
-                    { IsValidation = true };
-            }
-
-            // Teardown order matters. Background work is stopped and caches cleared before the
-            // lease is released and the connection fields are cleared. Nothing may run against the
-            // old database once the new one is set.
-            StopSourceCron();
-            RelationalReadSource.InvalidateAll();
-            _lifecycleReady = false;
-            _lifecycleValues.Clear();
-            await ReleaseApplicationLeaseAsync();
-            _connectionString = null;
-            _connectionInfo = null;
-            _applicationSession = null;
-            InvalidateRamSessions();
-            AdvanceSchemaCatalogRevision(true);
-            var info = BackupSettings.ConnectionInfo(settings, target);
-            _connectionString = connectionString;
-            _connectionInfo = info;
-            _ = CacheConnectionAsync(connectionString);
-            // A separate connection inspects the restored schema. Columns that only a restored
-            // dk_users carries show whether users came with the backup.
-            await using var prepared = target switch
-            {
-                "MariaDB" or "MySQL" => new MySqlConnection(connectionString) as DbConnection,
-                _ => new System.Data.Odbc.OdbcConnection(connectionString)
-            };
-            await SqlServerEndpoint.OpenBusinessAsync(
-                prepared, BackupSettings.ConnectionInfo(settings, target), ct);
-            await GetUserSchemaAsync(prepared, info.Database, ct);
-            var columns = await WorkspaceSchema(prepared, null, info, "dk_users",
-                ["ilogowan", "ustawienia"], ct);
-            bool usersRestored = columns.ContainsKey("ilogowan") || columns.ContainsKey("ustawienia");
-            string? product = await VersionProductAsync(prepared, info.Database, ct);
-            // Databases that the backup rules do not recognise get the protection structure added.
-            // For SQL Server with no user name, integrated login is used for this.
-            if (!DatabaseBackups.IsSupportedProduct(product))
-                _ = await PrepareMissingProtectionStructureAsync(connectionString,
-                    target, info.Username is null && info.Protocol == "MSSQL", ct);
-            // This cache call is awaited, unlike the earlier fire-and-forget one, so the
-            // connection is cached before the result is returned.
-            _ = await CacheConnectionAsync(connectionString);
-            ProductionSqlApplicationService.SignalBackgroundProcessing();
-            await _licenses.RefreshAsync(ct);
-            return new(info, await RefreshAfterRestoreAsync(usersRestored));
+            catch (DbException) { }
+            throw;
         }
-        finally { _gate.Release(); }
     }
 
     internal async Task<bool> RefreshAfterRestoreAsync(bool usersRestored)
@@ -520,7 +465,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             _lifecycleValues.Clear();
             await ReleaseApplicationLeaseAsync();
         }
-        InvalidateRamSessions();
+        ClearReadSchemaCache();
         AdvanceSchemaCatalogRevision(true);
         return signInAgain;
     }
@@ -553,183 +498,69 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             // A read-only licence blocks every write before the connection opens.
-            if (_licenses.ReadOnly) throw LicenseService.ReadOnlyFailure(_licenses.LastError);
+            if (_licenses?.ReadOnly == true) throw LicenseService.ReadOnlyFailure(null);
             var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
             RequireWritePermission(configuration, info);
             if (operation is null) throw UninitializedCatalog();
             await using var connection = SessionConnection();
-            var journal = RestorePointJournalConfiguration.FromConfiguration(configuration)?
-                .Enabled == true
-                ? (RestorePointJournalConfiguration?)null
-                : RestorePointJournalConfiguration.FromConfiguration(configuration);
-            bool protection = MutationProtection(configuration, info);
-            const string Point = "meteorytdesktop.protection.v2";
-            const string Ready = "meteorytdesktop.point.ready";
-            int? originalPacket = null;
             await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
-            if (protection && journal is null) await PrepareProtectionStructureAsync(connection, info, ct);
-            await using var call = await ConnectDbAsync(connection, ct);
-            CancellationToken sqlCommandToken = ct;
-            // Session variables carry the acting user into server-side triggers and procedures.
-            // They are cleared on every exit path, so a pooled connection does not keep one user's
-            // identity for the next caller.
-            using (var context = Command(connection, null,
-                "SET @__user=?, @__host=?, @__database=?, @__ip=?, @__mgr=0, @__mac=NULL, @__nasgelocal=?, @__maincancel=0",
-                new Dictionary<string, object?> { ["@__nasgelocal"] = _applicationSession?.LocalClock == true ? 1 : 0 }))
+            for (int attempt = 0; ; attempt++)
             {
-                BusinessDb.AddWithValue(context.Parameters, "@__user", null);
-                BusinessDb.AddWithValue(context.Parameters, "@__host", null);
-                BusinessDb.AddWithValue(context.Parameters, "@__database", null);
-                BusinessDb.AddWithValue(context.Parameters, "@__ip", null);
-                await context.ExecuteNonQueryAsync(sqlCommandToken);
-            }
-            const string ApplicationPointReference = "usrid";
-            const string ApplicationPointDatabaseReference = "current_database";
-            using (var context = Command(connection, null, $"SET @__user=?, @__host=?, @__database={ApplicationPointDatabaseReference}",
-                new Dictionary<string, object?>
-                {
-                    ["@__user"] = ApplicationPointReference,
-                    ["@__host"] = "host:" + _applicationSession!.User.Id + ":" + call.ServerThread
-                }))
-                await context.ExecuteNonQueryAsync(sqlCommandToken);
-            string? restorePoint = null;
-            if (protection)
-            {
+                // Each attempt has its own transaction and commit preparation, so a deadlock
+                // victim (nothing of it committed) runs again, up to 5 times, after 100, 200 ... ms.
+                DbTransaction? transaction = transactional ? await connection.BeginTransactionAsync(isolationLevel, ct) : null;
                 try
                 {
-                // Creates the server-side restore point before the data changes. Servers without
-                // the procedure (error 1305 or a message naming it) skip protection with a startup
-                // note and do not fail.
-                await using var point = Command(connection, null,
-                    "CALL meteorytdesktop.utworz_punkt_przywracania(?,?,?,?)",
-                    new Dictionary<string, object?>
-                    {
-                        ["@p0"] = isolationLevel == IsolationLevel.ReadUncommitted ? "READ_UNCOMMITTED"
-                            : isolationLevel == IsolationLevel.RepeatableRead ? "REPEATABLE_READ"
-                            : isolationLevel == IsolationLevel.Serializable ? "SERIALIZABLE"
-                            : "READ_COMMITTED",
-                        ["@p1"] = transactional ? 1 : 0,
-                        ["@p2"] = Point,
-                        ["@p3"] = ApplicationPointReference
-                    });
-                restorePoint = Convert.ToString(await point.ExecuteScalarAsync(ct), CultureInfo.InvariantCulture);
-                }
-                catch (MySqlException error) when (error.Number == 1305 || error.Message.Contains("punkt_przywracania", StringComparison.OrdinalIgnoreCase))
-                {
-                    WriteStartupNote(AppDirectory, "Informacja: zabezpieczenie operacji SQL zostało pominięte, ponieważ serwer nie udostępnia punktów przywracania.");
-                }
-            }
-            DbTransaction? transaction = null;
-            bool committed = false, successCompleted = false;
-            if (transactional) transaction = await connection.BeginTransactionAsync(isolationLevel, ct);
-            string? restorePointStatus = null;
-            try
-            {
-                for (int attempt = 0; ; attempt++)
-                {
-                    // Disposed at the end of each attempt, so a retried attempt gets its own
-                    // commit preparation.
                     using var precommit = transactional ? prepareCommit?.Invoke() : null;
-                    try
-                    {
-                        var result = await operation(connection, transaction, info, sqlCommandToken);
-                        bool save = commitWhen?.Invoke() ?? true;
-                        if (save && protection)
-                        {
-                            (originalPacket, string packet) = await WriteProtectionEnvelopeAsync(
-                                connection, info, Point, ct);
-                            await using var ready = CommentCommand(connection, null, Ready, packet);
-                            // A metadata-lock timeout on the ready marker is retried up to 5 times
-                            // with a delay of 250 << attempt: 250, 500, 1000, 2000 and 4000 ms.
-                            try { await ready.ExecuteNonQueryAsync(sqlCommandToken); }
-                            catch (MySqlException error) when (IsMetadataLockTimeout(error))
-                            {
-                                if (!ct.IsCancellationRequested && attempt < 5)
-                                { await Task.Delay(250 << attempt, sqlCommandToken); continue; }
-                                throw;
-                            }
-                        }
-                        if (transaction is not null) await transaction.CommitAsync(ct);
-                        // afterCommit runs only when something was actually saved. afterSuccess
-                        // runs even when commitWhen chose not to save.
-                        if (save) committed = true;
-                        if (save) afterCommit?.Invoke();
-                        successCompleted = true;
-                        afterSuccess?.Invoke();
-                        await using (var clear = Command(connection, null,
-                            "SET @__user=NULL, @__host=NULL"))
-                            await clear.ExecuteNonQueryAsync(ct);
-                        await committedTask(connection.State == ConnectionState.Closed ? null : connection);
-                        if (save && protection && journal is not null &&
-                            _original!.Protocol is not ("MariaDB" or "MySQL"))
-                            try { restorePointStatus = await CreateMaterializedRestorePointAsync(journal, info, connection, isolationLevel, transactional, ApplicationPointReference, ct) + " PR-:"; }
-                            catch (OperationCanceledException) { restorePointStatus = "Błędny punkt przywracania PR-"; }
-                            catch { restorePointStatus = "Błędny punkt przywracania PR-"; }
-                        if (protection && journal is not null) ProtectionOutbox.Enqueue(journal, Point);
-                        return result;
-                    }
-                    catch (OperationCanceledException) when (attempt < 5 && !committed)
-                    { continue; }
-                    catch (DbException error) when (attempt < 5 && !committed && (
-                        error is MySqlException driver && IsTransientDeadlock(driver) ||
-                        error.GetType().FullName == "Microsoft.Data.SqlClient.SqlException" &&
-                        ((error as dynamic).Number == 1205)))
-                    {
-                        await committedTask(connection.State == ConnectionState.Closed ? null : connection);
-                        await Task.Delay(100 * (attempt + 1), ct);
-                        continue;
-                    }
-                    catch
-                    {
-                        await using var clear = Command(connection, null,
-                            "SET @__user=NULL, @__host=NULL");
-                    await clear.ExecuteNonQueryAsync(ct);
-                    await committedTask(connection.State == ConnectionState.Closed ? null : connection);
-                        throw;
-                    }
+                    var result = await operation(connection, transaction, info, ct);
+                    bool save = commitWhen?.Invoke() ?? true;
+                    if (transaction is not null) await transaction.CommitAsync(ct);
+                    // afterCommit runs only when something was actually saved. afterSuccess runs
+                    // even when commitWhen chose not to save.
+                    if (save) afterCommit?.Invoke();
+                    afterSuccess?.Invoke();
+                    return result;
                 }
-            }
-            catch (MySqlException error) when (successCompleted && ((DbException)error).SqlState == "45000")
-            {
-                WriteStartupNote(AppDirectory, "Informacja: zmiana zapisała się, ale odczyt ponownego ustawienia okna nie powiódł się.");
-                return default!;
-            }
-            catch (MySqlException error) when (protection &&
-                IsDataValidationFailure(error))
-            {
-                try { await using var cleanup = transaction is null ? null : connection.CreateCommand(); if (cleanup is not null) { cleanup.Transaction = transaction; cleanup.CommandText = "ROLLBACK"; await cleanup.ExecuteNonQueryAsync(ct); } } catch { }
-                throw new ApiException(409, "protected_validation_failed", "Zmiana wymaga poprawnych, wcześniejszych wskazań. Operacja została zatrzymana, a zabezpieczony punkt odtwarzania nie został utworzony.", null) { IsValidation = true };
-            }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-            {
-                string message = "Operacja została przerwana przez program";
-                if (!string.IsNullOrWhiteSpace(restorePoint)) message += "; punkt odtwarzania " + restorePoint;
-                throw new ApiException(500, "protected_write_failed", message, null);
-            }
-            finally
-            {
-                await committedTask(connection.State == ConnectionState.Closed ? null : connection);
+                catch (MySqlException error) when (transactional && attempt < 5 && error.Number == 1213)
+                {
+                    await Task.Delay(100 * (attempt + 1), ct);
+                }
+                finally
+                {
+                    if (transaction is not null) await transaction.DisposeAsync();
+                }
             }
         }
         finally
         {
             _gate.Release();
         }
-        // Clearing is best effort. A closed or broken connection must not hide the original
-        // exception.
-        static async Task committedTask(DbConnection? connection)
+    }
+
+    /// <summary>
+    /// Runs an administration operation of the signed-in Administrator on the expected connection,
+    /// outside a transaction, since schema changes commit on their own. An operation that changes
+    /// the database (changesLog) needs write permission; any other checks its own target.
+    /// </summary>
+    internal async Task<T> AdministrationOperationAsync<T>(IConfiguration configuration, string? expectedConnectionId,
+        bool changesLog, Func<DbConnection, ConnectionInfo, CancellationToken, Task<T>> operation, CancellationToken ct)
+    {
+        async Task<T> Run(DbConnection connection, DbTransaction? transaction, ConnectionInfo info, CancellationToken token)
         {
-            try
-            {
-                if (connection is not null)
-                    await using (var clear = connection.CreateCommand())
-                    {
-                        clear.CommandText = "SET @__user=NULL, @__host=NULL";
-                        await clear.ExecuteNonQueryAsync();
-                    }
-            }
-            catch { }
+            RequireAdministrationGeneration(info, expectedConnectionId);
+            await RequireAdministrationIdentityAsync(connection, transaction, info, token);
+            return await operation(connection, info, token);
         }
+        if (changesLog) return await MutateAsync(configuration, Run, false, ct);
+        await _gate.WaitAsync(ct);
+        try
+        {
+            var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
+            await using var connection = SessionConnection();
+            await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
+            return await Run(connection, null, info, ct);
+        }
+        finally { _gate.Release(); }
     }
 
     // Ujawnia tylko odpowiedź walidacji tej samej przyczyny SQL, która polecenie zatrzymuje podczas użytkowania; błędy infrastruktury i brak połączenia nie są komunikatami użytkownika.
@@ -774,7 +605,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     internal static string Identifier(string name) => QuoteIdentifier(name);
     public DatabasePreparationStatus GetPreparationProgress(string id) => _preparationProgress.Read(id);
     internal DatabasePreparationJournal.Operation BeginPreparation(
-        string id, bool login = false)
+        string? id, bool login = false)
     {
         return _preparationProgress.Begin(id, login);
     }

@@ -242,6 +242,22 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         }
     }
 
+    /// <summary>The dk_mails columns that the outbound queue reads and writes.</summary>
+    private static readonly string[] SourceMailFields =
+        ["id", "id_folder", "add_id_users", "add_to", "subject", "body_text", "body_html", "bodytype", "atach", "data_w", "data_start", "msgid"];
+
+    /// <summary>Queue rows of the signed-in user (@uid).</summary>
+    private const string SourceMailOwned = "add_id_users=@uid";
+
+    /// <summary>Pending rows (@pending) whose send time (data_w) is empty or has come (@due).</summary>
+    private const string SourceMailDue = "id_folder=@pending AND (data_w IS NULL OR data_w<=@due)";
+
+    /// <summary>The dk_sms columns that the outbound queue reads and writes.</summary>
+    private static readonly string[] SourceSmsFields = ["id", "status", "tel", "wiadomosc", "data_w", "data_s"];
+
+    /// <summary>Rows whose send time (data_w, @due) and planned time (data_s, @planned) are empty or have come.</summary>
+    private const string SmsDue = "(data_w IS NULL OR data_w<=@due) AND (data_s IS NULL OR data_s<=@planned)";
+
     private void BindSourceMailQueue(
         DbCommand command, IReadOnlyDictionary<string, UtilityColumn> schema)
     {

@@ -16,6 +16,12 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>The dk_messages columns that notifications read and write.</summary>
+    private static readonly string[] NotificationFields = ["id", "id_o", "notify", "st_o", "tytul", "tresc", "dt_n"];
+
+    /// <summary>The dk_notes columns that personal notes read and write.</summary>
+    private static readonly string[] NoteFields = ["id", "tytul", "tresc", "add_id_users", "modyf_time"];
+
     public Task<WorkspaceMessageWindow> WorkspaceMessageAsync(string scope, long id, CancellationToken ct)
     {
         if (id <= 0) throw new ApiException(400, "workspace_message_id", "Podaj dodatni identyfikator wiadomości.");
@@ -184,7 +190,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var (unread, readThrough) = await ReadNotificationBadgeAsync(c, tx, info.Database, identity.User.Id, t);
             // Badge-only requests skip the list query and return just the unread count and the
             // highest unread id.
-            if (!list) return new WorkspaceNotificationPage(unread, Array.Empty<WorkspaceNotification>(), false) { ReadThrough = readThrough };
+            if (!list) return new WorkspaceNotificationPage(unread, Array.Empty<WorkspaceNotification>(), false, null!) { ReadThrough = readThrough };
             // Paging runs by descending id, with the cursor meaning "older than this id". The list
             // shows unread only (st_o=0) by default, or every notification not deleted (st_o<5)
             // when all is set.
@@ -286,7 +292,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             {
                 // A permission failure only turns editing off; the schedule is still returned
                 // read-only instead of failing the request.
-                try { RequireWritePermission(_schemaConfiguration, info, readOnly: true); }
+                try { RequireWritePermission(_schemaConfiguration, info, true); }
                 catch (ApiException) { canSave = false; }
             }
             return await ReadSchedule(c, tx, info, year, identity.User.Id, canSave, false, t);

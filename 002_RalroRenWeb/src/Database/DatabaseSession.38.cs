@@ -17,6 +17,13 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>
+    /// Company days off (typ 1), working days (typ 2) and each user's leave (typ 3, by uid); the
+    /// program's scripts count its dates as holidays.
+    /// </summary>
+    private const string ScheduleTable = "dk_harmonogram";
+    private static readonly string[] ScheduleFields = ["id", "data", "typ", "uid", "opis"];
+
     internal Task<WorkScheduleYear> SaveWorkspaceScheduleAsync(
         IConfiguration configuration,
         WorkScheduleSave request,
@@ -49,7 +56,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                         "Zmiana dni firmowych wymaga uprawnień administratora.");
                 await WorkspaceSchema(
                     c, tx, info, ScheduleTable, ScheduleFields,
-                    token, lockRows: true);
+                    token, write: true);
                 var current = await ReadSchedule(
                     c, tx, info, request.Year, identity.User.Id, true, true, token);
                 // This is an optimistic concurrency check. The rows are already locked, so no
@@ -126,11 +133,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var (identity, role) = await WorkspaceIdentity(
                 c, tx, info, scope, token);
             await WorkspaceSchema(
-                c, tx, info, ScheduleTable, ScheduleFields, token, lockRows: false);
+                c, tx, info, ScheduleTable, ScheduleFields, token, write: false);
             var users = await WorkspaceSchema(
                 c, tx, info, "dk_users",
                 new[] { "id", "ida", "login", "imie", "nazwisko", "status", "visdel" },
-                token, lockRows: false);
+                token, write: false);
             // The end-date filter is added only when the column exists. The value 1900-12-30 is
             // treated as having no end date.
             string active = users.ContainsKey("data_koniec")

@@ -418,7 +418,7 @@ public sealed partial class DatabaseSession
         var writable = role == 0;
         try
         {
-            RequireWritePermission(_schemaConfiguration, info, allowMissingLicense: true);
+            RequireWritePermission(_schemaConfiguration, info, true);
         }
         catch (ApiException)
         {

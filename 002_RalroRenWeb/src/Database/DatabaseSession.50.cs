@@ -11,7 +11,7 @@ namespace RalroRen.Web.Database
 {
     public sealed partial class DatabaseSession : IAsyncDisposable
     {
-        internal async Task<SourceSmsClaim?> ClaimSourceSmsAsync(long id, CancellationToken token)
+        internal async Task<SourceSmsClaim?> ClaimSourceSmsAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, IConfiguration configuration, string? scope, long id, CancellationToken token)
         {
             await RequireOutbound(c, tx, info, configuration, scope, token, false);
             Dictionary<string, UtilityColumn> schema = await WorkspaceSchema(c, tx, info, "dk_sms", SourceSmsFields, token, true);
@@ -37,7 +37,7 @@ namespace RalroRen.Web.Database
             {
                 throw new ApiException(422, "sms_queue_record", "W kolejce jest nieprawidłowy SMS. Sprawdź numer, nadawcę i treść w historii.");
             }
-            await using DbCommand move = Command(this.c, tx, $"UPDATE {qualified} SET status=@sending WHERE id=@id AND status=@queued");
+            await using DbCommand move = Command(c, tx, $"UPDATE {qualified} SET status=@sending WHERE id=@id AND status=@queued");
             move.Parameters.AddWithValue("@id", id);
             move.Parameters.AddWithValue("@queued", "md:queued");
             move.Parameters.AddWithValue("@sending", "md:sending");
@@ -47,10 +47,9 @@ namespace RalroRen.Web.Database
             return await move.ExecuteNonQueryAsync(token) == 1 ? new SourceSmsClaim(id, telephone, message, meta with {Sender = sender, Type = type is >= 0 and <= 2 ? type : sender.Length > 0 ? 1 : 0}) : null;
         }
 
-        public async Task<bool> ApplyCartEditAsync(CartEditRequest request, long id, bool delete, CancellationToken token)
+        public async Task<bool> ApplyCartEditAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, CartEditRequest request, long id, bool delete, CancellationToken token)
         {
             DatabaseSession self = this;
-            ConnectionInfo info = this.info;
             (ApplicationLoginResult context, _) = await self.WorkspaceIdentity(c, tx, info, request.Scope, token, false);
             CartSnapshot snapshot = await self.ReadWorkspaceCart(c, tx, info, context.User.Id, true, token);
             CartLine? line = snapshot.Lines.SingleOrDefault(line => line.Id == id);

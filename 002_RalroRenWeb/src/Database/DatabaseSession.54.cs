@@ -10,7 +10,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private async Task<AttachmentMetadataSnapshot> ReplaceAttachmentFile(FormCatalog catalog, AttachmentFtp ftp, string id, string? stored, byte[] bytes, string fileName, AttachmentMetadataRequest request, DbConnection c, DbTransaction? transaction, ConnectionInfo info,
+    private async Task<AttachmentMetadataSnapshot> ReplaceAttachmentFile(FormCatalog catalog, AttachmentFtp ftp, string id, string? stored, byte[] bytes, string fileName, AttachmentMetadataEditRequest request, DbConnection c, DbTransaction? transaction, ConnectionInfo info,
         CancellationToken token)
     {
         var state = await AttachmentMetadataContext(catalog, id, request.Scope, request.Target, c, transaction, info, true, token);
@@ -36,9 +36,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // The history clause is added only when the table has a "historia" column; COALESCE
             // lets the first entry append to a NULL value.
             var history = state.Schema.ContainsKey("historia") ? ",historia=CONCAT(COALESCE(historia,''),@history)" : "";
-            await using (var update = Command(c, transaction, $"UPDATE {Qualified(info.Database, GalvenoAttachmentTable)} SET adres=@file,wielkosc=@size,dane=@data,modyf_id_users=@uid,modyf_time=@time{string.Concat(changes.Select((change, i) => "," + Identifier(change.column) + "=@v" + i))}{history} WHERE id=@id AND deleted_time IS NULL"))
+            await using (var update = Command(c, transaction, $"UPDATE {Qualified(info.Database, GalvenoAttachmentTable)} SET adres=@file,wielkosc=@size,dane=@data,modyf_id_users=@uid,modyf_time=@time{string.Concat(changes.Select((change, i) => "," + Identifier(change.Column) + "=@v" + i))}{history} WHERE id=@id AND deleted_time IS NULL"))
             {
-                for (var i = 0; i < changes.Count; i++) BusinessDb.AddWithValue(update.Parameters, "@v" + i, changes[i].value);
+                for (var i = 0; i < changes.Count; i++) BusinessDb.AddWithValue(update.Parameters, "@v" + i, changes[i].Value);
                 BusinessDb.AddWithValue(update.Parameters, "@id", id);
                 BusinessDb.AddWithValue(update.Parameters, "@file", stored);
                 BusinessDb.AddWithValue(update.Parameters, "@size", bytes.LongLength);

@@ -3,13 +3,15 @@ using System.Globalization;
 using RalroRen.Web.Attachments;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Forms;
 
 namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private async Task<AttachmentListing> AttachmentsSafeAsync(System.Data.Common.DbConnection c,
-        System.Data.Common.DbTransaction? tx, ConnectionInfo info, CancellationToken token)
+    private async Task<AttachmentListing> ListAttachmentsAsync(System.Data.Common.DbConnection c,
+        System.Data.Common.DbTransaction? tx, ConnectionInfo info, FormCatalog catalog, AttachmentListRequest request,
+        XmlForm? form, CancellationToken token)
     {
         using var trace = OperationTrace.Measure("attachments.list");
         var scope = await AttachmentContext(c, tx, info, request.Scope, token);

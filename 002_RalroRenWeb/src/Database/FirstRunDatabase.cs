@@ -172,12 +172,12 @@ public sealed class FirstRunDatabase {
             }
             // Progress is completed only after initialization succeeds; an exception leaves it
             // incomplete when it is disposed.
-            using var progress = database.BeginPreparation(progressId, changesLog: false);
+            using var progress = database.BeginPreparation(progressId, login: false);
             var prepared = Prepare(planner, catalog, programs);
             var result = await database.InitializePreparedDatabaseAsync(prepared, c, info, progress, token).ConfigureAwait(false);
             progress.Complete();
             return result;
-        }, changesLog: false, ct);
+        }, false, ct);
 
     internal sealed record Prepared(
         IReadOnlyList<SchemaDefinition> Definitions,
