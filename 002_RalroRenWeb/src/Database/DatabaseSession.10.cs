@@ -20,7 +20,7 @@ public sealed partial class DatabaseSession
         AdministrationQueryAsync<GoogleContactsCursor?>(null, async (c, tx, info, token) =>
         {
             RequireContactsSession(info, scope);
-            await WorkspaceSchema(c, tx, info, GoogleContactsStore, GoogleContactsStoreFields, token, create: false);
+            await WorkspaceSchema(c, tx, info, GoogleContactsStore, GoogleContactsStoreFields, token, write: false);
             var token0 = await ContactsCursorAsync(c, tx, info, ContactsPartition(account, scope), token);
             return token0 is null ? null : new GoogleContactsCursor(account, token0);
         }, ct);
@@ -35,7 +35,7 @@ public sealed partial class DatabaseSession
     {
         RequireContactsSession(info, scope);
         var schema = await ContactsRecordSchemaAsync(c, tx, info, ct);
-        await WorkspaceSchema(c, tx, info, GoogleContactsStore, GoogleContactsStoreFields, ct, create: true);
+        await WorkspaceSchema(c, tx, info, GoogleContactsStore, GoogleContactsStoreFields, ct, write: true);
         var storePrimary = await ReadPrimaryKeyAsync(c, tx, info.Database, GoogleContactsStore, ct);
         // Both keys are checked before anything is written. The link upserts use ON DUPLICATE KEY
         // on (account_key, contact_key), and record updates match rows by id alone, so either
@@ -59,7 +59,7 @@ public sealed partial class DatabaseSession
         if (expected is not null && expected.AccountKey != read.AccountKey ||
             await ContactsCursorAsync(c, tx, info, partition, ct) != expected?.SyncToken)
             throw new ApiException(409, "google_contacts_cursor_changed", "Stan synchronizacji zmienił się. Pobierz bieżącą partię kontaktów.");
-        var links = await ContactsLinksAsync(c, tx, info, scope, partition, ct, true);
+        var links = await Links(c, tx, info, null, true, partition, scope, ct);
         var resources = links.ToLookup(
             link => link.Value.Resource,
             StringComparer.Ordinal);
@@ -237,7 +237,7 @@ public sealed partial class DatabaseSession
     {
         // Every field the import writes must exist in the table. All missing names are reported
         // together.
-        var schema = await WorkspaceSchema(c, tx, info, GoogleContactsTable, [], ct, create: true);
+        var schema = await WorkspaceSchema(c, tx, info, GoogleContactsTable, [], ct, write: true);
         var missing = GoogleContactsRecordFields.Where(field => !schema.ContainsKey(field)).ToArray();
         if (missing.Length > 0)
             throw new ApiException(422, "google_contacts_schema", "Brak wymaganych pól dk_firmy: " + string.Join(", ", missing) + ".");
@@ -257,8 +257,8 @@ public sealed partial class DatabaseSession
         {
             RequireContactsSession(info, scope);
             await ContactsRecordSchemaAsync(c, tx, info, token);
-            await WorkspaceSchema(c, tx, info, GoogleContactsStore, GoogleContactsStoreFields, token, create: false);
-            var links = await ContactsLinksAsync(c, tx, info, scope, ContactsPartition(account, scope), token, false);
+            await WorkspaceSchema(c, tx, info, GoogleContactsStore, GoogleContactsStoreFields, token, write: false);
+            var links = await Links(c, tx, info, null, false, ContactsPartition(account, scope), scope, token);
             // An export candidate is a live link whose current local hash differs from its stored
             // baseline.
             return links.Where(pair => pair.Value is {Removed:false, CurrentFields:not null} && pair.Value.CurrentHash != pair.Value.LocalHash)
@@ -278,7 +278,7 @@ public sealed partial class DatabaseSession
             if (_licenses is not null) await _licenses.RequireWriteAsync(token);
             RequireWritePermission(configuration, info, true);
             await RequireTableAllowedAsync(GoogleContactsTable, token);
-            var links = await ContactsLinksAsync(c, tx, info, scope, ContactsPartition(account, scope), token, false, export.Key);
+            var links = await Links(c, tx, info, export.Key, false, ContactsPartition(account, scope), scope, token);
             var link = links.GetValueOrDefault(export.Key);
             // The baseline must be unchanged, and the local record must still hash to the exported
             // value.
@@ -292,7 +292,7 @@ public sealed partial class DatabaseSession
             RequireContactsSession(info, scope);
             await RequireTableAllowedAsync(GoogleContactsTable, token);
             var partition = ContactsPartition(account, scope);
-            var links = await ContactsLinksAsync(c, tx, info, scope, partition, token, true, export.Key);
+            var links = await Links(c, tx, info, export.Key, true, partition, scope, token);
             var link = links.GetValueOrDefault(export.Key);
             // This returns false if the link changed since the export was listed, so a stale
             // export is never confirmed.

@@ -123,7 +123,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // When the bound query already has a top-level LIMIT, it is wrapped in a subquery so the
         // outer limit applies without rewriting the published SQL, including UNION/INTERSECT
         // forms.
-        var sql = SourceReadTableQuery.TopLevel(bound.Sql).Any(part => part.Clause == "LIMIT")
+        var sql = SourceReadTableQuery.TopLevel(bound.Sql).Any(part => part.Text == "LIMIT")
             // Podzapytanie pozwala obsłużyć opublikowane UNION/INTERSECT bez
             // przepisywania składni. Dodatkowy wiersz wykrywa ucięcie słownika.
             ? $"SELECT * FROM ({bound.Sql}) AS g5_options LIMIT @g5_options_limit"

@@ -244,6 +244,23 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return code is null ? TranslateFailure(error, false) : new ApiException(502, code, message!, error);
     }
 
+    /// <summary>The physical columns of a mixed draft's child table, read once per transaction.</summary>
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DbTransaction, Dictionary<string, string[]>> MixedDraftColumns = new();
+
+    /// <summary>
+    /// Signs the application session out: background work stops and the licence seat is released;
+    /// the database connection stays open for a new sign-in.
+    /// </summary>
+    private async Task ClearSessionAsync()
+    {
+        StopSourceCron();
+        _lifecycleReady = false;
+        _lifecycleValues.Clear();
+        await ReleaseApplicationLeaseAsync();
+        _applicationSession = null;
+        AdvanceSchemaCatalogRevision(true);
+    }
+
     static bool IsSchemaFailure(MySqlException error) => error.Number is 1054 or 1146 or 1356;
 
     // Stable codes are branched by the client; the names remain actionable and prevent absent-object guesswork.
@@ -296,7 +313,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // instead of failing.
         if (allowMissing && !await ReferenceCurrencyTableExists(c, tx, info, ct))
             return new(info, _applicationSession!.LoggedInAt, _applicationSession.User.Id, _applicationSession.Branch?.Id, "", [], true);
-        var (table, codeColumn, usersColumn, branchColumn) = await ReferenceCurrencySchema(c, tx, info, ct);
+        var (table, codeColumn, usersColumn, branchColumn) = await ReadCurrencySchemaAsync(c, tx, info, ct);
         var before = await ReferenceCurrencyRows(c, tx, info, false, ct);
         // The plan records the login time, user and branch, so that apply can presumably detect a
         // changed session.

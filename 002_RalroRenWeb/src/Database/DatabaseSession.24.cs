@@ -31,7 +31,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             throw new ApiException(409, "reference_currency_source_changed", "Zmieniono źródłową opcję importu podczas pobierania. Kursów w bazie nie zapisano.");
         if (authorizeOrigin is not null)
             await authorizeOrigin(c, tx, info, token);
-        await RequireAdministrationIdentityAsync(c, tx, info, token, requireVerified: false);
+        await RequireAdministrationIdentityAsync(c, tx, info, token, false);
         await RequireTableAllowedAsync("dk_waluty", token, verified: true);
         ImmutableArray<ReferenceCurrencyBefore> rows;
         if (plan.MissingTable)
@@ -42,7 +42,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 throw new ApiException(409, "reference_currency_schema_changed", "Tabela walut powstała podczas pobierania. Nie zapisano do niej niezatwierdzonego zestawu danych.");
             return new ReferenceCurrencyApplied(0, 0, Array.Empty<string>(), Array.Empty<string>());
         }
-        var (schemaSignature, schemaType, precision, scale) = await ReferenceCurrencySchema(c, tx, info, token);
+        var (schemaSignature, schemaType, precision, scale) = await ReadCurrencySchemaAsync(c, tx, info, token);
         // Precision, scale and type drive rounding below, so any schema change since planning
         // invalidates the plan.
         if (schemaSignature != plan.Schema)
@@ -258,11 +258,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     private static string ResourceReference(string sql, string table)
     {
         List<string> references = [];
-        foreach (var part in SourceReadTableQuery.TopLevel(sql).Where(part => part.Word is "FROM" or "JOIN"))
+        foreach (var part in SourceReadTableQuery.TopLevel(sql).Where(part => part.Text is "FROM" or "JOIN"))
         {
             // Matches the table name, backquoted or bare, right after a top-level FROM/JOIN, with
             // an optional alias; the 100 ms timeout limits backtracking on long SQL.
-            var match = Regex.Match(sql[(part.Start + part.Word.Length)..], @"\A\s*(?:`" + Regex.Escape(table) + @"`|" + Regex.Escape(table) + @")(?=\s|$)(?:\s+(?:AS\s+)?(?<alias>`?[A-Za-z_][A-Za-z0-9_]*`?))?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+            var match = Regex.Match(sql[(part.Position + part.Text.Length)..], @"\A\s*(?:`" + Regex.Escape(table) + @"`|" + Regex.Escape(table) + @")(?=\s|$)(?:\s+(?:AS\s+)?(?<alias>`?[A-Za-z_][A-Za-z0-9_]*`?))?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
             if (match.Success)
             {
                 string alias = match.Groups["alias"].Value.Trim('`');

@@ -169,7 +169,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 			if(current().Revision!=access.Origin.Revision)throw ChangedResourcePlanner();
 			// The form opens read-only unless the caller is an Administrator on a writable
 			// license, which is the same rule RequireResourceWrite applies.
-			return new SourceResourcePlannerFormTarget(access.Origin,binding.RecordId,access.Role!=UserRole.Administrator||access.License.ReadOnly,intent);
+			return new SourceResourcePlannerFormTarget(access.Origin,binding.RecordId,access.Role!=0||access.License.ReadOnly,intent);
 		},ct);
 
 	internal async Task RequireResourcePlannerFormAsync(
@@ -226,7 +226,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 		},ct);
 
 	private static void RequireResourceWrite(DatabaseSession.AuthorizedResourcePlanner access){
-		if(access.Role!=UserRole.Administrator||access.License.ReadOnly)
+		if(access.Role!=0||access.License.ReadOnly)
 			throw new ApiException(403,"resource_planner_readonly","Brak prawa zapisu w planerze zasobów.");
 		if(ResourcePlannerEmpty(access.Origin.Definition) is{}empty)throw SourceResourcePlannerDefinition.Bad(empty);
 	}

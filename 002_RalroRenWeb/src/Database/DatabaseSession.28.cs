@@ -53,7 +53,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 		// Writing needs the administrator role, a licence that is not read-only and the named
 		// action on the menu item; reading needs none of these.
 		if (writeAction is not null
-							 && (role != UserRole.Administrator || license.ReadOnly
+							 && (role != 0 || license.ReadOnly
 							 || !item.Actions.Contains(writeAction, StringComparer.Ordinal)))
 			throw new ApiException(403, "calendar_readonly",
 							 "Brak prawa wykonania tej akcji kalendarza.");
@@ -138,6 +138,13 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 	/// Only the listed formats, parsed with the invariant culture, are accepted; anything else is a
 	/// 400.
 	/// </summary>
+	/// <summary>The date and time forms a calendar form sends, the same that stored dates are read in.</summary>
+	private static readonly string[] CalendarDateFormats = ["yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd HH:mm:ss.FFFFFF"];
+
+	/// <summary>A stored calendar date in the column's storage form (date and time, or Unix seconds).</summary>
+	private static DateTime? ReadCalendarDate(RalroRen.Web.Navigation.SourceCalendarDateStorage storage, System.Data.Common.DbDataReader reader, int index)
+		=> reader.IsDBNull(index) ? null : RalroRen.Web.Navigation.SourceCalendarQuery.DateValue(RalroRen.Web.Navigation.SourceCalendarQuery.Text(reader.GetValue(index)), storage);
+
 	internal static DateTime CalendarFormDate(string text)
 	{
 		if (!DateTime.TryParseExact(text,
@@ -162,7 +169,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 		var cbase = access.Physical(source.IdField);
 		var query = access.RestrictRows(
 							 RalroRen.Web.Navigation.SourceCalendarQuery.Events(source, access.Schema.Keys,
-							 new nc<string>("id")).Bind("0", access.State));
+							 ["id"]).Bind("0", access.State));
 		// LIMIT 2 is enough to tell one match from several without reading the whole result.
 		var sql = SourceReadTableQuery.AddWhere(query.Sql,
 							 $"{Identifier(source.Table)}.{Identifier(cbase)}=@calendarEventId") + " LIMIT 2";
@@ -205,7 +212,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 							 : await SourceCalendarRecordAsync(c, tx, access, eventId, token);
 			var target = new SourceCalendarTarget(access.Origin, recordId, access.Physical(source.StartField),
 									 access.Physical(source.EndField), access.Storage(source.StartField),
-									 access.Storage(source.EndField), access.Role == UserRole.Administrator
+									 access.Storage(source.EndField), access.Role == 0
 									 && !access.License.ReadOnly && access.Origin.Item.Actions.Contains("edit", StringComparer.Ordinal));
 			// The definition is read again after all database work; a change during the request
 			// rejects the result instead of returning a target built from the older definition.
@@ -281,8 +288,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 			// Compares parsed values, not text, so the same instant in another accepted format
 			// still matches; any change to either end since the client read the entry rejects the
 			// write with 409.
-			if (access.Storage(first).Read(reader, 0) != CalendarFormDate(binding.ExpectedStart!)
-								 || access.Storage(last).Read(reader, 1)
+			if (ReadCalendarDate(access.Storage(first), reader, 0) != CalendarFormDate(binding.ExpectedStart!)
+								 || ReadCalendarDate(access.Storage(last), reader, 1)
 								 != CalendarFormDate(binding.ExpectedEnd!))
 				throw new ApiException(409, "calendar_task_changed",
 								 "Termin pozycji zmienił się. Odśwież kalendarz i spróbuj ponownie.");
@@ -307,9 +314,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 			access.Physical(source.IdField);
 			access.Storage(source.StartField);
 			access.Storage(source.EndField);
-			var allowAdd = access.Role == UserRole.Administrator && !access.License.ReadOnly
+			var allowAdd = access.Role == 0 && !access.License.ReadOnly
 							 && access.Origin.Item.Actions.Contains("add");
-			var allowEdit = access.Role == UserRole.Administrator && !access.License.ReadOnly
+			var allowEdit = access.Role == 0 && !access.License.ReadOnly
 							 && access.Origin.Item.Actions.Contains("edit");
 			// Zero means no default page is set, and then no view message is returned.
 			var notYet = source.DefaultPage == 0;
@@ -325,7 +332,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 								 source.Resource is null ? null
 									 : source.Resource.Caption.Length > 0 ? source.Resource.Caption : "Zasób",
 								 notYet, notYet ? null
-									 : source.DefaultPage == RalroRen.Web.Navigation.SourceCalendarPage.Day
+									 : source.DefaultPage == 1
 									 ? "Widok Plan dzienny wymaga jeszcze obsługi odrębnej siatki dni."
 									 : "Widok Planowanie wymaga jeszcze odrębnego planera dziennego z zasobami.")
 			{ Kind = source.Kind, Variants = access.Origin.Variants };

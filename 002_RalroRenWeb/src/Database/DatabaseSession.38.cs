@@ -104,7 +104,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             },
             transactional: true,
             ct,
-            isolation: IsolationLevel.Serializable);
+            isolationLevel: IsolationLevel.Serializable);
     }
 
     internal Task<WorkScheduleDetail> WorkspaceScheduleDetailAsync(

@@ -10,6 +10,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     internal sealed partial record RestoredBackupTarget
     {
+        private string bkgc = Database;
+        private int bkgd = Tables;
+        private int bkge = Views;
+
         public string Database
         {
             get => bkgc;

@@ -15,13 +15,13 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     {
         using var trace = OperationTrace.Measure("attachments.list");
         var scope = await AttachmentContext(c, tx, info, request.Scope, token);
-        var media = await MediaObjectAccess(c, tx, info, catalog, request.Target, "attachment", token: token);
+        var media = await MediaObjectAccess(c, tx, info, catalog, request.Target, "attachment", false, token);
         if (form is not null)
-            await AttachmentOwner(c, tx, info, form, request.Target.RecordId, token: token);
+            await AttachmentOwner(c, tx, info, form, request.Target.RecordId, false, token);
         media = await BindAttachmentReadScope(c, tx, info, media, form, request.Target, token);
 
         var attachmentColumns = await ReadUtilityColumnsAsync(c, tx, info.Database,
-            GalvenoAttachmentTable, token: token);
+            GalvenoAttachmentTable, token);
         var categories = new List<string>();
         await using (var distinct = AttachmentQuery(c, tx, info, request.Target, form,
                               null, false, media, null, true, true))
@@ -77,7 +77,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         await using (var reader = await command.ExecuteReaderAsync(token))
             while (await reader.ReadAsync(token)) rows.Add(AttachmentRow(reader));
         var modifierNames = await ReadClosureUserNamesAsync(c, tx, info.Database,
-            new nc<string>("id_user"), rows.Select(item => new object[] { item.ModifiedBy })
+            ["id_user"], rows.Select(item => new object[] { item.ModifiedBy })
                 .ToArray(), token);
         // Only the first 100 rows are returned. The flag is true only when the extra 101st row
         // arrived.

@@ -135,11 +135,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 $"SELECT * FROM {Qualified(info.Database, table)} LIMIT @limit OFFSET @offset");
             BusinessDb.AddWithValue(command.Parameters, "@limit", limit + 1);
             BusinessDb.AddWithValue(command.Parameters, "@offset", offset);
-            // The lease is taken only on the MySQL GoldStar connection. Other providers read
-            // without it.
-            MySqlReadLease? lease = _provider.UsesMySqlGoldStarConnection
-                ? await _provider.AcquireBusinessReadAsync(connection, transaction, BusinessReadLock.Write, token).AsTask()
-                : null;
+            // No separate read lease is taken here; the reader below runs in the read transaction.
+            MySqlReadLease? lease = null;
             try
             {
                 // The reader is declared inside the try, so it is disposed before the finally
