@@ -244,6 +244,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 			return await save();
 		},ct,false);
 	}
+	/// <summary>The quoted column when the table has it, otherwise SQL NULL.</summary>
+	private static string OptionalColumnSql(Dictionary<string,UtilityColumn> schema,string name)=>schema.TryGetValue(name,out var column)?QuoteIdentifier(column.Name):"NULL";
 	internal Task<IReadOnlyList<MailContactChoice>> FindMailContactsAsync(XmlForm form,FormSessionScope scope,string email,CancellationToken ct,string? id=null)=>QueryAsync<IReadOnlyList<MailContactChoice>>(
 		async(c,tx,info,token)=>
 		{

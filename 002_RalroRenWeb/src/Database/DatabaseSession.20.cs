@@ -202,6 +202,50 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return new(choices, more);
     }
 
+    /// <summary>
+    /// The permission check that scripts and writes ask for (1 add, 2 edit, 3 delete, 4 import,
+    /// 5 export, 6 read) on one table, for the signed-in user: the user's role and the
+    /// dk_permisions rows of the table decide, as LegacyPermissionPolicy says. Without a session
+    /// nothing is allowed; an unknown operation is refused.
+    /// </summary>
+    private async Task<bool> CheckPascalPermissionsAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info,
+        int operation, string? table, IReadOnlyList<string> ids, CancellationToken ct)
+    {
+        if (_applicationSession is not { } session || ids.Count == 0) return false;
+        LegacyPermissionOperation? kind = operation switch
+        {
+            1 or 4 => LegacyPermissionOperation.Add,
+            2 => LegacyPermissionOperation.Edit,
+            3 => LegacyPermissionOperation.Delete,
+            5 => LegacyPermissionOperation.Export,
+            6 => LegacyPermissionOperation.Read,
+            _ => null
+        };
+        if (kind is null) return false;
+        var role = await RequireBusinessReadIdentityAsync(c, tx, info.Database, session.User.Id, ct);
+        if (table is null) return LegacyPermissionPolicy.Allows(role, "", kind.Value, false, []);
+        if (!FormCatalog.ValidIdentifier(table)) return false;
+        var rows = new List<LegacyTablePermission>();
+        var columns = await ReadUtilityColumnsAsync(c, tx, info.Database, "dk_permisions", ct);
+        string[] rights = ["tabela", "zapisywanie", "modyfikowane", "usuwanie", "drukowanie", "eksportowanie", "czytanie", "widok"];
+        // Without a complete permission table there are no rows, and the role alone decides.
+        if (!rights.All(columns.ContainsKey) || !columns.ContainsKey("idu") || !columns.ContainsKey("id"))
+            return LegacyPermissionPolicy.Allows(role, table, kind.Value, true, rows);
+        var optional = columns.ContainsKey("podglad") && columns.ContainsKey("oddzial") ? ",podglad,oddzial" : ",'1','0'";
+        await using (var command = Command(c, tx, $"SELECT {string.Join(',', rights)}{optional} FROM {Qualified(info.Database, "dk_permisions")} " +
+            "WHERE idu=@uid AND tabela=@table ORDER BY id LIMIT 1001"))
+        {
+            BusinessDb.AddWithValue(command.Parameters, "@uid", session.User.Id);
+            BusinessDb.AddWithValue(command.Parameters, "@table", table);
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            static bool Flag(DbDataReader reader, int index) => !reader.IsDBNull(index) && LoginText(reader.GetValue(index)) is "1" or "true";
+            while (await reader.ReadAsync(ct))
+                rows.Add(new(LoginText(reader.GetValue(0)), Flag(reader, 1), Flag(reader, 2), Flag(reader, 3), Flag(reader, 4),
+                    Flag(reader, 5), Flag(reader, 6), Flag(reader, 7), Flag(reader, 8), Flag(reader, 9)));
+        }
+        return LegacyPermissionPolicy.Allows(role, table, kind.Value, true, rows);
+    }
+
     private Task<bool> CheckPascalPermissionAsync(
         DbConnection c,
         DbTransaction? tx,

@@ -14,6 +14,11 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+	/// <summary>The one-use operation tokens of the resource planner, per session.</summary>
+	private readonly SourceResourcePlannerOperations _resourcePlannerOperations = new();
+	/// <summary>The row key under which a planner event's physical version is read.</summary>
+	private const string ResourceVersionColumn = "ResourcePlannerVersion";
+
 	internal Task<SourceResourcePlannerPage> ReadResourcePlannerAsync(
 		Func<SourceResourcePlannerOrigin> current,SourceResourcePlannerRead request,CancellationToken ct)=>ReadAsync(async(c,tx,info,token)=>{
 			// Page sizes are limited to 1..200 and offsets to 0..100000. The year range 1901..9998

@@ -46,7 +46,7 @@ public sealed partial class DatabaseSession
             await using var reader = await query.ExecuteReaderAsync(token);
             while (await reader.ReadAsync(token)) items.Add(GalleryRow(reader));
             return new GalleryListing(scope, items.Take(60).ToArray(), items.Count > 60,
-                AttachmentMaximumBytes, options.ReadOnly) { Collector = collector };
+                AttachmentMaximumBytes, options.ReadOnly, options.PhotoField ?? "") { Collector = collector };
         }, ct);
     }
 
@@ -63,7 +63,7 @@ public sealed partial class DatabaseSession
         var result = await MutateAsync(config, async (c, tx, info, token) =>
             await AddGalleryBatchInTransactionAsync(
                 c, tx, info, forms, ftp, request.Scope, request.Target, form, new[] { part }, token),
-            readOnly: true, ct);
+            true, ct);
         return result[0];
     }
 
@@ -117,7 +117,7 @@ public sealed partial class DatabaseSession
         await GalleryContext(c, tx, info, scope, ct);
         await AttachmentEngine(c, tx, info, "dk_gallery", ct);
         var options = await MediaObjectAccess(c, tx, info, forms, target, "gallery",
-                locked: true, ct);
+                write: true, ct);
         await AttachmentOwner(c, tx, info, form, target.RecordId, true, ct);
         var settings = AttachmentConfiguration(await AttachmentConfigs(c, tx, info, true, ct), info);
         AttachmentSupportedStorage(settings);
@@ -128,9 +128,9 @@ public sealed partial class DatabaseSession
         try
         {
             foreach (var part in parts)
-                results.Add(await AddGalleryPart(
-                    c, tx, info, ftp, scope, target.RecordId, options, settings,
-                    part, uploaded, ct, maximumSide));
+                results.Add(await SaveGalleryPartAsync(
+                    c, tx, info, settings, ftp, options, target.RecordId,
+                    part, maximumSide, uploaded, ct, scope));
             // After success cleanup is only staged on the operation, so it runs if the surrounding
             // transaction later fails.
             if (uploaded.Count > 0) operation.StageCleanup(FtpCleanup);
@@ -146,7 +146,7 @@ public sealed partial class DatabaseSession
         async Task FtpCleanup()
         {
             foreach (var path in uploaded)
-                KnownPhysicalFtpCleanup(ftp, settings, scope.Connected, path);
+                await DeleteMediaUploaded(settings, ftp, path, CancellationToken.None);
         }
     }
 
@@ -262,7 +262,7 @@ public sealed partial class DatabaseSession
             {
                 if (requested != original) changes.Add((column, requested));
             }
-        }, readOnly: true, ct);
+        }, true, ct);
     }
 
     /// <summary>Deletes only the gallery reference; the physical file is preserved for rollback/audit.</summary>
@@ -295,7 +295,7 @@ public sealed partial class DatabaseSession
                 "Usunięto powiązanie zdjęcia " + item.FileName,
                 false, true, token);
             return true;
-        }, readOnly: true, ct);
+        }, true, ct);
     }
 
 }

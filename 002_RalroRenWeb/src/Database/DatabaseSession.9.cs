@@ -124,7 +124,7 @@ namespace RalroRen.Web.Database
                     "Zadania wymagają klucza ID oraz zgodnych pól dat utworzenia i modyfikacji.");
             }
 
-            LegacyAccountUser actor = _applicationSession!.User;
+            ApplicationIdentity actor = _applicationSession!.User;
             string table = Qualified(info.Database, GooglePlanner);
             string branch = scope.BranchId ?? "0";
             // Locking the user row serializes concurrent imports for the same user. Without it,
@@ -203,6 +203,9 @@ namespace RalroRen.Web.Database
             int updated = 0;
             int conflicts = 0;
             long? audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, ct);
+            // A date column gets the local date and time, an integer column Unix seconds.
+            object BoundDate(string column, DateTime local, long unix) =>
+                schema[column].Type.Contains("int", StringComparison.OrdinalIgnoreCase) ? unix : local;
             foreach (GoogleCalendarEvent item in events)
             {
                 // Google's update time is converted to local time and then cut to whole seconds.
