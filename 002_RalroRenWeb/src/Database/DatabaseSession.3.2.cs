@@ -202,7 +202,7 @@ public sealed partial class DatabaseSession
             await GalleryContext(c, tx, info, request.Scope, token);
             await AttachmentEngine(c, tx, info, "dk_gallery", token);
             var options = await MediaObjectAccess(c, tx, info, forms, request.Target, "gallery",
-                locked: true, token);
+                write: true, token);
             await AttachmentOwner(c, tx, info, form, request.Target.RecordId, true, token);
             // The row is locked before the revision check so no concurrent edit can slip in
             // between the check and the update.
@@ -279,7 +279,7 @@ public sealed partial class DatabaseSession
             await GalleryContext(c, tx, info, request.Scope, token);
             await AttachmentEngine(c, tx, info, "dk_gallery", token);
             var options = await MediaObjectAccess(c, tx, info, forms, request.Target, "gallery",
-                locked: true, token);
+                write: true, token);
             await AttachmentOwner(c, tx, info, form, request.Target.RecordId, true, token);
             var item = await GalleryGet(c, tx, info, options, request.Target.RecordId, id, token, true);
             // Deletion requires the revision the client saw, so a photo changed since listing is

@@ -19,6 +19,11 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private sealed partial class StatisticsContext {
+        public DatabaseSession bmgb = null!;
+        public RalroRen.Web.Navigation.NavigationMenu menu = null!;
+        public string kind = "";
+        public string? search;
+
         internal async Task<StatisticsChoices> LoadChoicesAsync(System.Data.Common.DbConnection c, System.Data.Common.DbTransaction tx, ConnectionInfo info, System.Threading.CancellationToken token) {
             IReadOnlyList<RalroRen.Web.Navigation.SourceStatistic> statistics = await this.bmgb.CurrentStatisticsAsync(c, tx, info, this.menu, token);
             // The filter kind must be a visible field of at least one supported statistic in the

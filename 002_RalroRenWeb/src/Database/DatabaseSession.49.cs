@@ -10,6 +10,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private sealed partial class fjg
     {
+        public DatabaseSession bmif = null!;
+        public IConfiguration? configuration;
+        public string? scope;
+        public long id;
+        public bool plannerOnly;
+
         internal async Task<SourceMailClaim?> ClaimSourceMailAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
             await bmif.RequireSourceMailDeliveryAsync(c, tx, info, configuration, scope, token, false);

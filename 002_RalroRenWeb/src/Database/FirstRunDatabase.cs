@@ -213,6 +213,75 @@ public sealed class FirstRunDatabase {
     }
 
     /// <summary>
+    /// Builds the starter program in an empty database: each starter module's tables and views
+    /// from its XML, then the dictionaries' starting rows and the first Administrator (id 1, role 0,
+    /// empty password). A database that holds anything is refused before the first statement, and
+    /// authorize runs before every write.
+    /// </summary>
+    internal static async Task<FirstRunResult> InitializeEmptyAsync(Prepared prepared, DbConnection connection,
+        ConnectionInfo info, Func<CancellationToken, Task> authorize, CancellationToken ct,
+        Action<DatabasePreparationStep> progress) {
+        if (!await IsEmptyAsync(connection, info.Database, ct)) {
+            throw new ApiException(409, "first_run_not_empty", "Baza nie jest pusta. Pierwsze uruchomienie przygotowuje wyłącznie pustą bazę.");
+        }
+        var modules = new List<FirstRunModuleResult>();
+        var total = prepared.Definitions.Count + 1;
+        for (var index = 0; index < prepared.Definitions.Count; index++) {
+            var definition = prepared.Definitions[index];
+            progress(new DatabasePreparationStep("structure", index, total, definition.Module));
+            // Each module is planned against the structure the modules before it created.
+            var snapshot = await SchemaCoordinator.SnapshotAsync(connection, null, info.Database, ct);
+            var plan = XmlSchemaPlanner.BuildPlan(definition, snapshot, info.Database);
+            if (plan.Issues.Any(issue => issue.Severity == "error")) {
+                throw new ApiException(422, "first_run_xml", "Zestaw startowych XML zawiera konflikt. Sprawdź katalog modułów.");
+            }
+            foreach (var change in plan.Changes) {
+                await authorize(ct);
+                await using var command = SqlServerSchemaDdl.ChangeCommand(connection, change);
+                command.CommandTimeout = 120;
+                await command.ExecuteNonQueryAsync(ct);
+            }
+            modules.Add(new FirstRunModuleResult(definition.Module, plan.Changes.Count, plan.Issues));
+        }
+        progress(new DatabasePreparationStep("defaults", prepared.Definitions.Count, total));
+        await authorize(ct);
+        await using var transaction = await connection.BeginTransactionAsync(ct);
+        foreach (var row in prepared.Defaults) {
+            await InsertAsync(row.Table, row.Values.ToDictionary(pair => pair.Key, pair => (object)pair.Value));
+        }
+        var users = await UserColumnsAsync();
+        var administrator = new Dictionary<string, object> { ["id"] = 1, ["login"] = "Administrator", ["haslo"] = "", ["status"] = 0 };
+        if (users.Contains("imie")) administrator["imie"] = "Administrator";
+        await InsertAsync("dk_users", administrator.Where(pair => users.Contains(pair.Key)).ToDictionary());
+        await transaction.CommitAsync(ct);
+        progress(new DatabasePreparationStep("completed", total, total));
+        return new FirstRunResult(info.Database, modules, "Administrator", null, []);
+
+        async Task InsertAsync(string table, IReadOnlyDictionary<string, object> values) {
+            var names = values.Keys.ToArray();
+            await using var insert = DatabaseSession.Command(connection, transaction,
+                $"INSERT INTO {DatabaseSession.Identifier(info.Database)}.{DatabaseSession.Identifier(table)} " +
+                $"({string.Join(',', names.Select(DatabaseSession.Identifier))}) VALUES ({string.Join(',', names.Select((_, i) => "@v" + i))})");
+            for (var i = 0; i < names.Length; i++) BusinessDb.AddWithValue(insert.Parameters, "@v" + i, values[names[i]]);
+            await insert.ExecuteNonQueryAsync(ct);
+        }
+
+        async Task<HashSet<string>> UserColumnsAsync() {
+            await using var columns = DatabaseSession.Command(connection, transaction,
+                "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA=@db AND TABLE_NAME='dk_users'");
+            BusinessDb.AddWithValue(columns.Parameters, "@db", info.Database);
+            await using var reader = await columns.ExecuteReaderAsync(ct);
+            var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            while (await reader.ReadAsync(ct)) result.Add(reader.GetString(0));
+            // The first sign-in needs the login, password and group columns of dk_users.
+            if (!new[] { "id", "login", "haslo", "status" }.All(result.Contains)) {
+                throw new ApiException(422, "first_run_system_missing", "Moduł systemowy nie utworzył tabeli dk_users z polami logowania.");
+            }
+            return result;
+        }
+    }
+
+    /// <summary>
     /// Returns true only when the target holds no user objects. On ODBC (SQL Server) it also
     /// returns false when VIEW DEFINITION is missing, so a database that cannot be inspected counts
     /// as non-empty. Elsewhere tables, routines and events are all counted, so a schema holding
