@@ -110,77 +110,14 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
         async Task AuthorizeAsync(DbTransaction tx)
         {
-            var columns = await ReadUtilityColumnsAsync(tx, info.Database, identity.UserTable, ct);
-            if (!columns.ContainsKey(LoginRequestColumns.Id))
-                throw new ApiException(500, "legacy_user_table", "Ta baza nie ma kluczowych kolumn tabeli uzytkownikow.");
-            // The user table counts as bound only when the username column for this database type
-            // exists.
-            var bound = LoginRequestColumns.Username(info.Type) is { } username
-                && columns.ContainsKey(username);
-            // The role is resolved only when a role column exists and is Int32-compatible;
-            // otherwise it stays null, which never equals 0, so the role-0 steps below are
-            // skipped.
-            var role = columns.TryGetValue(LoginRequestColumns.Role, out var roleColumn)
-                ? ColumnType.Int32.IsCompatible(roleColumn.TypeName)
-                    ? (await ApplicationSqlDiscipline.ResolveAsync(
-                        connection,
-                        tx,
-                        info.Type,
-                        info.Database,
-                        identity.UserTable,
-                        LoginRequestColumns.Role,
-                        roleColumn!,
-                        ct,
-                        ApplicationSqlDiscipline.JoinPublisher(
-                            configuration,
-                            info,
-                            identity.UserTable,
-                            LoginRequestColumns.Role))).Value
-                    : null
-                : null;
-            // An unbound user table is allowed only when the maintenance policy permits it for
-            // this role and table set.
-            if (bound)
-                await AuthorizeBoundNavigationReadAsync(connection, tx, info, identity, ct);
-            else if (!AppIdentityFormPolicy.AllowsMaintenance(
-                role == 0,
-                [.. IntrinsicNavigationTables.Metadata],
-                [.. SessionSettingsService.RequiredUserTables, .. ProgramSelection.RequiredUserTables],
-                NavigationManager.GtabInAutogen,
-                NavigationManager.IwTetInAutogen))
-                throw new ApiException(403, "application_authorization_unbound", "Autoryzacja listy Pascala wymaga skonfigurowanego uchwytu użytkownika.");
-            if (seedTables is not null)
-                await AuthorizeNavigationEditAsync(connection, tx, info, identity, null, identity, seedTables, ct);
-            await JoinSchemaAuthorization.AuthorizeAsync(tx, info, info.Host, bound, [.. seedTables ?? []]);
-            // Only tables that returned readable columns are handed on; tables with denied
-            // privileges or no columns are left out of the existing map.
-            if (seedTables is { } required)
-            {
-                var existing = new Dictionary<string, Dictionary<string, UtilityColumn>>(StringComparer.Ordinal);
-                foreach (var table in required.Distinct(StringComparer.Ordinal))
-                {
-                    var read = await ReadUtilityColumnsAsync(tx, info.Database, table, ct);
-                    if (read.Count is not (TableRead.PrivilegeDeniedCount or 0))
-                        existing[table] = read;
-                }
-                await MenuCatalog.UpsertAsync(tx, MenuState.EnsureAsync(tx, info, ct));
-                await NavigationManager.EnsureSchemaAsync(tx, info, existing, ct);
-            }
-            // The following schema steps run only for role 0.
-            if (role == 0) await DataTextUpgrader.EnsureSchemaAsync(tx, info);
-            if (role == 0)
-            {
-            #pragma warning disable CS0618
-                await ClosedAttachmentPolicyStore.EnsureSchemaAsync(tx, info, ct);
-            #pragma warning restore CS0618
-                await ConfiguredJoinCatalog.SeedAsync(tx, info.Database, configuration.Get<JoinIntegrityOptions>() ?? new(), ct);
-            }
-            if (role == 0 && LegacyFirebirdAppUsers.IsFirebird(info.Type) && IsSupportedLegacyDatabase(info))
-                await LegacyFirebirdAppUsers.EnsureSchemaAsync(tx, info, ct);
-            // The history catalog is ensured only when the history table's columns allow writing.
-            var history = await ReadUtilityColumnsAsync(tx, info.Database, HistoryService.Table, ct);
-            if (HistoryService.CanWrite(history))
-                await HistoryService.EnsureCatalogAsync(tx, info, history, ct);
+            // Schema steps are an administrator's work: the identity must still be a role-0 user
+            // of this database, read again before the step, and every table to seed must be open
+            // to it.
+            var role = await RequireBusinessReadIdentityAsync(connection, tx, info.Database, identity.Id, ct, true);
+            if (role != 0)
+                throw new ApiException(403, "schema_administrator_required", "Zmiany struktury bazy wymagają konta Administratora.");
+            foreach (var table in seedTables ?? [])
+                await RequireTableAllowedAsync(table, ct);
         }
     }
     /// <summary>
