@@ -62,7 +62,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         {
             var definition = await ReadLegacyCreatorStructure(c, tx, info, planner, scope, id, token);
             var snapshot = await SchemaCoordinator.SnapshotForPlanAsync(c, info.Database, definition, token, tx);
-            return XmlSchemaPlanner.BuildPlan(definition, snapshot, info.Database, false, useSchemaHistory: true, allowDestructive: false);
+            return XmlSchemaPlanner.BuildPlan(definition, snapshot, info.Database, false);
         }, ct);
     internal Task<LegacyCreatorStructureResult> ApplyLegacyCreatorStructureAsync(
         IConfiguration configuration, XmlSchemaPlanner planner, string id, LegacyCreatorStructureRequest request, CancellationToken ct)
@@ -72,24 +72,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // The fingerprint must be exactly 64 uppercase hex characters, the length and case
         // Convert.ToHexString gives for a SHA-256 value. This is checked before any database work.
         var fingerprint = request.Fingerprint; if (fingerprint == null || fingerprint.Length != 64 || !request.Fingerprint.All(char.IsAsciiHexDigitUpper)) throw new ApiException(400, "schema_fingerprint", "Najpierw przygotuj i przejrzyj plan struktury projektu.");
-        return MutateAsync(configuration, async (c, tx, info, token) =>
-        {
-            // The design is read with lockDesign so it cannot change between the fingerprint check
-            // and applying the plan.
-            var def = await ReadLegacyCreatorStructure(c, tx, info, planner, request.Scope, id, token, lockDesign: true);
-            if (StructureFingerprintValue(def) != request.Fingerprint) throw new ApiException(409, "schema_plan", "Struktura projektu zmieniła się. Sprawdź zmiany ponownie.");
-            var plan = await SchemaCoordinator.AcquirePlanAsync(c, tx, info.Database, def, ct: token, useSchemaHistory: true);
-            var files = SchemaMigrationArtifactWriter.WriteDesktopShardStepFiles(configuration, session: null, info.Database, plan.Steps, "99_creator", plan.sourceHashes, SchemaVersion.Revision);
-            // Only shard files may run here; a "current" diagnostic script would indicate a plan
-            // that must not be executed.
-            if (files.Current != null) throw new ApiException(500, "creator_migration", "Diagnostyczny skrypt SQL nie może być wykonany jako rezultat.");
-            foreach (var file in files.Shards) await BusinessDb.ExecuteSqlPlanAsync(c, tx, file.Sql, ct: token);
-            // After the shards run, history rows named by the plan's cleanup list are deleted,
-            // limited to the current schema revision.
-            foreach (var cleanup in plan.Cleanup)
-                await BusinessDb.ExecuteSqlPlanAsync(c, tx, $"DELETE FROM {SchemaStatements.Identifier(info.Database)}.{SchemaStatements.Identifier(XmlSchemaPlanner.SchemaHistoryTableName)} WHERE id=@id AND revision=@revision", new Dictionary<string, object?> { ["id"] = cleanup.ChangeId, ["revision"] = SchemaVersion.Revision }, token);
-            return new LegacyCreatorStructureResult(project.ToString(CultureInfo.InvariantCulture), def.Name);
-        }, false, ct, IsolationLevel.ReadCommitted);
+        // The structure is applied outside a transaction, since schema changes commit on their own;
+        // the checkpointed apply rereads the design and refuses one that changed.
+        return MutateAsync(configuration, (c, _, info, token) =>
+            InitializeLegacyCreatorStructureAsync(request, c, info, token, planner, id, project, configuration),
+            false, ct, IsolationLevel.ReadCommitted);
     }
     private async Task<SchemaDefinition> ReadLegacyCreatorStructure(DbConnection c, DbTransaction? tx, ConnectionInfo info, XmlSchemaPlanner planner, string scope, string id, CancellationToken ct, bool lockDesign = false)
     {
