@@ -127,6 +127,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 [.. group.SelectMany(file => file.File.Rows.FirstOrDefault()?.Keys ?? []).Append("plik").Distinct(StringComparer.Ordinal)], ct, true), group.Key);
     }
 
+    private static ApiException GsSchemaChanged(string table) => new(422, "gs_import_schema",
+        $"Tabela {table} nie ma struktury wymaganej przez import GS. Nie zaimportowano plików.");
+
     private static async Task<List<GsFileState>> GsState(DbConnection c, DbTransaction? tx, ConnectionInfo info, IReadOnlyList<GsImportUpload> files, CancellationToken ct)
     {
         var state = new List<GsFileState>();

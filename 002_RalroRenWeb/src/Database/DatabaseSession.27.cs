@@ -48,7 +48,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var file = AttachmentTextValue(reader, 2, 241);
             if (!FormCatalog.ValidIdentifier(table) || !long.TryParse(owner, NumberStyles.None, CultureInfo.InvariantCulture, out var record) || record <= 0) throw new ApiException(422, "attachment_delete_owner", "Załącznik nie ma poprawnej tabeli lub identyfikatora właściciela.");
             await RequireTableAllowedAsync(table, ct, true);
-            var configs = await AttachmentConfigs(c, tx, info, writable: false, ct);
+            var configs = await AttachmentConfigs(c, tx, info, locked: false, ct);
             var configuration = AttachmentConfiguration(configs, info);
             AttachmentSupportedStorage(configuration);
             // Only modes 0 and 3 store local files; other modes return the owner without a path.

@@ -20,7 +20,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
         // caller.
         try {
             foreach (var (key, columns) in tables)
-                await WorkspaceSchema(c, tx, info, key, columns, token, required:false);
+                await WorkspaceSchema(c, tx, info, key, columns, token);
             return true;
         }
         catch (ApiException ex) when (ex.Code is "workspace_schema" or "program_table_restricted" or "module_access_denied")

@@ -9,6 +9,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private sealed partial class CompatibilityPageLoader
     {
+        public DatabaseSession bmlt = null!;
+        public RalroRen.Web.Attachments.AttachmentCompatibilityRequest request = null!;
+        public bool copy;
+        public long after;
+        public RalroRen.Web.Attachments.AttachmentFtp ftp = null!;
+
         internal async Task<RalroRen.Web.Attachments.AttachmentCompatibilityPage> LoadAsync(
             DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
         {
@@ -95,7 +101,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // unconditionally.
             if (expected is not null)
             {
-                var revisions = await Session.AttachmentDeleteVersionsCore(c, tx, info, new PositionList<string>(id), ct);
+                var revisions = await Session.AttachmentDeleteVersionsCore(c, tx, info, [id], ct);
                 // A missing entry yields null, which never equals a non-null expected value, so a
                 // vanished attachment is also reported as changed.
                 if (revisions.GetValueOrDefault(id) != expected)

@@ -43,9 +43,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var createdIsTemporal = attachmentColumns["add_time"].Type is
                 "datetime" or "timestamp" or "date";
             AttachmentSearch.Apply(command, request.Search, searchOptions,
-                downloadedOnly: attachmentColumns.ContainsKey("pobran"),
-                modifiedIsTemporal: modifiedIsTemporal,
-                createdIsTemporal: createdIsTemporal);
+                downloads: attachmentColumns.ContainsKey("pobran"),
+                modifiedDate: modifiedIsTemporal,
+                createdDate: createdIsTemporal);
         }
         else if (!string.IsNullOrEmpty(request.Search))
         {

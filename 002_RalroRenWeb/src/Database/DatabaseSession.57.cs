@@ -78,7 +78,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         Navigation.NavigationPermissionContext? permissions = null;
         if(_applicationSession is not null && _licenses is not null)
         {
-            license = await _licenses.StatusAsync(token, ensureLocalCredential: false);
+            license = await _licenses.StatusAsync(token);
             permissions = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database, schema, _applicationSession.User.Id, token, conditions, table, updateVisitedPage: false);
             views = views.Select(view => view with
             {
