@@ -63,6 +63,10 @@ public sealed record DatabaseStatus(
     }
 }
 
-public sealed record TableInfo(string Name, string Kind);
+public sealed record TableInfo(string Name, string Kind)
+{
+    /// <summary>The table a data preview opens when none is named: the users table every program database has.</summary>
+    public const string DefaultTableFirst = "dk_users";
+}
 
 public sealed record CompanyIdentity(string Nip, string? Regon);

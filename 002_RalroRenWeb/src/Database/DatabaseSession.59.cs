@@ -106,6 +106,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         }
     }
 
+    /// <summary>A read-only repeatable-read transaction, so the catalogue and the rows are read at one point in time.</summary>
+    private static async Task<DbTransaction> BeginMetadataTransactionAsync(DbConnection connection, CancellationToken ct)
+        => await BusinessDb.BeginTransactionAsync(connection, System.Data.IsolationLevel.RepeatableRead, true, ct);
+
     private async Task<SettingsCurrencyMenu> ReadSettingsCurrencyMenuAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, string? expected, NavigationItem definition, LicenseStatus license, CancellationToken token)
     {
         await WorkspaceIdentity(connection, transaction, info, expected, token, expected == null);
