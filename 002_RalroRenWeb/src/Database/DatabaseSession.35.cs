@@ -244,7 +244,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
     /// <summary>The dk_mails columns that the outbound queue reads and writes.</summary>
     private static readonly string[] SourceMailFields =
-        ["id", "id_folder", "add_id_users", "add_to", "subject", "body_text", "body_html", "bodytype", "atach", "data_w", "data_start", "msgid"];
+        ["id", "id_folder", "add_id_users", "idm", "msgid", "od_email", "data_w"];
 
     /// <summary>Queue rows of the signed-in user (@uid).</summary>
     private const string SourceMailOwned = "add_id_users=@uid";
@@ -253,7 +253,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     private const string SourceMailDue = "id_folder=@pending AND (data_w IS NULL OR data_w<=@due)";
 
     /// <summary>The dk_sms columns that the outbound queue reads and writes.</summary>
-    private static readonly string[] SourceSmsFields = ["id", "status", "tel", "wiadomosc", "data_w", "data_s"];
+    private static readonly string[] SourceSmsFields = ["id", "status", "telefon", "tresc", "nadawca", "typ", "data_w", "data_s"];
 
     /// <summary>Rows whose send time (data_w, @due) and planned time (data_s, @planned) are empty or have come.</summary>
     private const string SmsDue = "(data_w IS NULL OR data_w<=@due) AND (data_s IS NULL OR data_s<=@planned)";
@@ -329,84 +329,15 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return ids.ToArray();
     }, ct);
 
-    internal Task<SourceMailClaim> ClaimSourceMailAsync(
+    /// <summary>
+    /// Claims one due queue row of the signed-in user for sending: its MIME body and sending account
+    /// are read and the row moves to the sending folder, or null when another sender was first.
+    /// </summary>
+    internal Task<SourceMailClaim?> ClaimSourceMailAsync(
         IConfiguration configuration, string scope, long id, CancellationToken ct,
-        bool plannerOnly = false) => MutateAsync(configuration, async (c, tx, info, token) =>
-    {
-        await RequireSourceMailDeliveryAsync(c, tx, info, configuration, scope, token);
-        var schema = await WorkspaceSchema(
-            c, tx, info, "dk_mails", SourceMailFields, token, false);
-        var table = Qualified(info.Database, "dk_mails");
-        var root = WorkspaceWhere(info);
-        var providerReminder = plannerOnly ? " AND msgid LIKE @reminder" : "";
-        // FOR SHARE keeps the row stable while its content is read. The UPDATE below repeats
-        // exactly the same WHERE, so a row that another sender claimed or changed in between
-        // matches zero rows and fails with 409. Any condition added here must be added to the
-        // UPDATE too.
-        await using var locked = Command(c, tx, $"""
-            SELECT add_to,subject,body_text,body_html,bodytype,atach,data_w,data_start,id_folder
-            FROM {table}
-            WHERE id=@id AND {SourceMailOwned} AND {SourceMailDue}{providerReminder} AND {root}
-            FOR SHARE
-            """);
-        BusinessDb.AddWithValue(locked.Parameters, "@id", id);
-        BindSourceMailQueue(locked, schema);
-        // The workspace filter adds its own positional parameter only when it is non-empty. Bind
-        // it only under the same condition, or the parameter count will not match the SQL.
-        if (root.Length > 0) BusinessDb.AddWithValue(locked.Parameters, info.Database);
-        if (plannerOnly)
-        {
-            BusinessDb.AddWithValue(locked.Parameters, "@reminder",
-                "%@planner-reminder.desktop.selsalin.invalid");
-        }
-        await using var row = await locked.ExecuteReaderAsync(token);
-        if (!await row.ReadAsync(token)) throw new ApiException(409, "source_mail_queue_changed",
-            "Wpis kolejki zmienił się przed pobraniem treści.");
-        // A claimable row must have a recipient (0) and a folder (8), and must not have data_start
-        // set (7). A row with data_start is treated as already taken or started, even if it still
-        // matches the due filter.
-        if (await row.IsDBNullAsync(0, token)
-            || await row.IsDBNullAsync(8, token)
-            || !await row.IsDBNullAsync(7, token))
-            throw new ApiException(409, "source_mail_queue_changed",
-                "Wpis kolejki nie jest dostępną roboczą wiadomością.");
-        var recipient = await row.GetFieldValueAsync<string>(0, token);
-        var subject = await row.IsDBNullAsync(1, token) ? "" : await row.GetFieldValueAsync<string>(1, token);
-        var plain = await row.IsDBNullAsync(2, token) ? "" : await row.GetFieldValueAsync<string>(2, token);
-        var html = await row.IsDBNullAsync(3, token) ? "" : await row.GetFieldValueAsync<string>(3, token);
-        var type = await row.IsDBNullAsync(4, token) ? 0 : ToLong(row.GetValue(4));
-        var path = await row.IsDBNullAsync(5, token) ? "" : await row.GetFieldValueAsync<string>(5, token);
-        var status = ToLong(row.GetValue(8));
-        // The reader must be closed before the next command runs on the same connection, because
-        // MySQL allows only one open reader per connection.
-        await row.CloseAsync();
-        var text = await WorkspaceTextReadAsync(c, tx, info, token);
-        await using var update = Command(c, tx, $"""
-            UPDATE {table} SET id_folder=@sending WHERE id=@id AND {SourceMailOwned} AND {SourceMailDue}{providerReminder} AND {root}
-            """);
-        BusinessDb.AddWithValue(update.Parameters, "@id", id);
-        BindSourceMailQueue(update, schema);
-        if (root.Length > 0) BusinessDb.AddWithValue(update.Parameters, info.Database);
-        if (plannerOnly)
-        {
-            BusinessDb.AddWithValue(update.Parameters, "@reminder",
-                "%@planner-reminder.desktop.selsalin.invalid");
-        }
-        // Exactly one row must move to the sending folder. Zero means the entry changed since the
-        // read, and the transaction is abandoned rather than sending twice.
-        if (await update.ExecuteNonQueryAsync(token) != 1)
-            throw new ApiException(409, "source_mail_queue_changed",
-                "Wpis kolejki zmienił się przed przejęciem dostawy.");
-        // A status of -200 or lower means the attachment column holds a deferred tag. Any higher
-        // status means it holds a list of saved paths. For example, -95 reads as paths and -250
-        // reads as a tag.
-        return new SourceMailClaim(
-            scope, text.Codec, id, recipient, subject, plain, html, type,
-            status <= -200
-                ? SourceMailAttachmentKind.DeferredTag
-                : SourceMailAttachmentKind.SavedPathList,
-            Path: path);
-    }, true, ct);
+        bool plannerOnly = false) => MutateAsync(configuration,
+        new fjg { bmif = this, configuration = configuration, scope = scope, id = id, plannerOnly = plannerOnly }.ClaimSourceMailAsync,
+        true, ct);
 
     internal static MimeKit.MimeMessage LoadSourceMime(Stream stream, CancellationToken ct)
     {
@@ -508,38 +439,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return ids.ToArray();
     }, ct);
 
-    internal Task<SourceSmsClaim> ClaimSourceSmsAsync(
+    /// <summary>Claims one due SMS of the queue for sending, or null when another sender was first.</summary>
+    internal Task<SourceSmsClaim?> ClaimSourceSmsAsync(
         IConfiguration configuration, string scope, long id, CancellationToken ct)
-        => MutateAsync(configuration, async (c, tx, info, token) =>
-    {
-        await RequireOutbound(c, tx, info, configuration, scope, token);
-        var schema = await WorkspaceSchema(
-            c, tx, info, "dk_sms", SourceSmsFields, token, false);
-        var table = Qualified(info.Database, "dk_sms");
-        var root = WorkspaceWhere(info);
-        await using var locked = Command(c, tx, $"SELECT tel,wiadomosc,data_w,data_s FROM {table} WHERE id=@id AND status=@queued AND {SmsDue}{(root.Length > 0 ? " AND " + root : "")} FOR SHARE");
-        BusinessDb.AddWithValue(locked.Parameters, "@id", id);
-        BusinessDb.AddWithValue(locked.Parameters, "@queued", "md:queued");
-        SourceSmsClock(locked, schema);
-        if (root.Length > 0) BusinessDb.AddWithValue(locked.Parameters, info.Database);
-        await using var row = await locked.ExecuteReaderAsync(token);
-        // A missing row means the entry is no longer queued and due, or has left the workspace.
-        if (!await row.ReadAsync(token)) throw new ApiException(409, "sms_queue_changed", "Wpis kolejki zmienił się przed pobraniem.");
-        if (await row.IsDBNullAsync(0, token) || await row.IsDBNullAsync(1, token)) throw new ApiException(409,"sms_queue_changed","Wpis SMS nie jest dostępny.");
-        var recipient = row.GetValue(0);
-        var text = row.GetValue(1);
-        row.Close();
-        // This repeats the locking SELECT's conditions, so an entry already taken or no longer due
-        // updates zero rows and fails.
-        await using var update = Command(c, tx, $"UPDATE {table} SET status=@status WHERE id=@id AND status=@queued AND {SmsDue}{(root.Length > 0 ? " AND " + root : "")}");
-        BusinessDb.AddWithValue(update.Parameters, "@id", id);
-        BusinessDb.AddWithValue(update.Parameters, "@queued", "md:queued");
-        BusinessDb.AddWithValue(update.Parameters, "@status", "md:sending");
-        SourceSmsClock(update, schema);
-        if (root.Length > 0) BusinessDb.AddWithValue(update.Parameters, info.Database);
-        if (await update.ExecuteNonQueryAsync(token) != 1) throw new ApiException(409, "sms_queue_changed", "Wpis kolejki zmienił się przed przejęciem.");
-        return new SourceSmsClaim(scope, id, recipient, text);
-    }, true, ct);
+        => MutateAsync(configuration, (c, tx, info, token) => ClaimSourceSmsAsync(c, tx, info, configuration, scope, id, token), true, ct);
 
     internal Task CompleteSourceSmsAsync(
         IConfiguration configuration, string scope, long id, string status, string providerId,
