@@ -114,7 +114,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 }
                 return definition.Table;
             }
-            string Field(string name) => Delimited(info.Engine, name);
+            string Field(string name) => Identifier(name);
             // The row must match both the id and the list's visibility predicate. A record that
             // exists but is hidden from this list is reported as missing.
             var command = CreateCommand(connection, transaction, $"""
@@ -161,6 +161,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     private sealed record SettingsPreviewDefinition(
         string Table, string[] Columns, string[] RequiredIntegers,
         string[] RequiredTexts, string[] RequiredNumbers);
+
+    /// <summary>The dk_users columns the users settings show.</summary>
+    private static readonly string[] SettingsUserColumns = ["id", "login", "imie", "nazwisko", "email", "telefon", "status"];
 
     /// <summary>
     /// An unknown kind fails with 400 here, before any connection is used.
