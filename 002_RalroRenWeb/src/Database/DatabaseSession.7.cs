@@ -77,14 +77,14 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
         // The fingerprint covers the scope, table, plugin, list source, plugin result and
         // candidate columns. A later apply can detect that any of them changed since this preview.
         string fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new {
-            scope, table, plugin, list.SourceFingerprint, values.Error, fallback,
-            conventional = values.Conventional, regulated = values.Regulated,
+            scope, table, plugin, list.SourceFingerprint, values.Fingerprint, fallback,
+            conventional = values.First, regulated = values.Second,
         })));
         DuplicateColumnOption[] Options(IReadOnlyList<LegacyFieldChoice> choices) => choices
-            .Select(choice => new DuplicateColumnOption(choice.Database, choice.Control)).ToArray();
+            .Select(choice => new DuplicateColumnOption(choice.Value, choice.Caption)).ToArray();
         return new DuplicatePreviewOptions(table, list.Caption, fingerprint,
-            Options(values.Conventional), Options(values.Regulated)) {
-            CanApply = plugin != ColumnPlugin.None && !license.ReadOnly && list.Actions.Contains("edit", StringComparer.Ordinal),
+            Options(values.First), Options(values.Second)) {
+            CanApply = !license.ReadOnly && list.Actions.Contains("edit", StringComparer.Ordinal),
         };
     }
     public Task<ErrorSubmissionContact> ErrorSubmissionContactAsync(
@@ -94,51 +94,16 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
     public Task<ErrorSubmissionContact> SupportContactAsync(
         CancellationToken ct
     ) => ReadSupportContactAsync(null, ct);
-    private async Task<ErrorSubmissionContact> ReadSupportContactAsync(
+    private Task<ErrorSubmissionContact> ReadSupportContactAsync(
         Diagnostics.UiActor? actor,
         CancellationToken ct
     ) {
         // Without an application login every field is empty, and the database is not touched.
         if (_applicationSession is null) {
-            return new ErrorSubmissionContact("", "", "", "", "", "");
+            return Task.FromResult(new ErrorSubmissionContact("", "", "", "", "", ""));
         }
-        return await ReadAsync(async (connection, transaction, info, token) => {
-            ApplicationLoginResult session = _applicationSession!;
-            // A user name is taken only when the actor's source matches and its id parses as a
-            // long. Otherwise that field is left empty.
-            string? directUser = actor is not null
-                && actor.Source.Equals("direct", StringComparison.Ordinal)
-                && long.TryParse(actor.Id, out long id) ? actor.Username : null;
-            string? cardUser = actor is not null
-                && actor.Source.Equals("kartoteka", StringComparison.Ordinal)
-                && long.TryParse(actor.Id, out id) ? actor.Username : null;
-            // With neutral authentication there is no SQL user, and the neutral user falls back to
-            // the session's own login name.
-            string? sqlUser = NeutralAccess.UsesNeutralAuthentication(session)
-                ? null : cardUser;
-            string? neutralUser = NeutralAccess.UsesNeutralAuthentication(session)
-                ? cardUser ?? session.Username : null;
-            await using (DbCommand resolve = Command(connection, transaction, @"SELECT E.ID,E.imie,E.nazwisko,
-    COALESCE((SELECT contact FROM dk_employeecontacts WHERE emp_id=E.ID AND active<>0 LIMIT 1),''),
-    COALESCE((SELECT USERNAME FROM DK_USERS WHERE EMPLOYEEID=E.ID ORDER BY USERID LIMIT 1),''),
-    COALESCE((SELECT S.email FROM DK_USERS AS U JOIN dk_users_smtpserver AS S ON S.USERID=U.USERID AND S.status=1 WHERE U.EMPLOYEEID=E.ID ORDER BY U.USERID LIMIT 1),'')
-FROM dk_employees AS E WHERE E.COUNTERPART_ID=@counterpart ORDER BY E.ID LIMIT 1"))
-            {
-                resolve.Parameters.Add(Parameter("@counterpart", session.CounterpartId));
-                await using DbDataReader row = await resolve.ExecuteReaderAsync(ct);
-                if (await row.ReadAsync(ct)) {
-                    // An explicit card user from the actor takes precedence. Otherwise the first
-                    // user linked to the counterpart's first employee is used, which may be an
-                    // empty string.
-                    if (cardUser is null) {
-                        cardUser = row.GetString(4);
-                    }
-                }
-            }
-            string host = Environment.GetEnvironmentVariable("COMPUTERNAME") ?? Environment.MachineName;
-            return new ErrorSubmissionContact(directUser ?? "", cardUser ?? "", sqlUser ?? "",
-                neutralUser ?? "", host, session.Server);
-        }, ct, false);
+        return ReadAsync((connection, transaction, info, token) =>
+            ReadErrorSubmissionContactAsync(connection, transaction, info, actor, token), ct);
     }
     private async Task<FirebirdSnapshot?> PrepareFirebirdCopyAsync(DbConnectionRequest settings, CancellationToken ct) {
         return settings.Protocol == "Firebird"
