@@ -21,6 +21,9 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    private static ApiException ChangedException() => new(409, "list_rows_changed",
+        "Zaznaczone wiersze listy zmieniły się. Odśwież listę i wybierz je ponownie.");
+
     internal async Task<bool> RequireSourceListRowsAsync(
         DbConnection c,
         DbTransaction tx,
@@ -42,7 +45,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var schema = await ReadChildCatalogAsync(c, tx, info.Database, requirements,
             source.Query.Tables.Append(list.Table), ct);
         var permissions = await ReadNavigationPermissionContextAsync(c, tx, info.Database, schema, app.User.Id, ct,
-            requirements, list.Table, false, null, false, [list.Table]);
+            requirements, list.Table, false, null, false, new HashSet<string> { list.Table });
         var denied = list.Fields.Where(field =>
             NavigationConditions.Rejection(field.Conditions, license,
                 permissions with { CurrentTable = list.Table }) != null)
