@@ -81,55 +81,70 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// <summary>Clear only the final application-login decision. The local connection profile and its saved credentials remain usable.</summary>
     public Task LogoutApplicationAsync(CancellationToken ct = default) => DisconnectAsync(ct);
 
-    /// <summary>Authenticate against meteoryt's real user table without trusting any JSON user copy.</summary>
+    /// <summary>
+    /// Signs a user of the open database in: the password (typed or remembered on this computer)
+    /// is checked against dk_users, the user takes a licence seat, and the session starts for the
+    /// chosen branch. An expired password is refused until it is renewed.
+    /// </summary>
     public async Task<ApplicationLoginResult> LoginApplicationAsync(ApplicationLoginRequest request, CancellationToken ct = default)
     {
         ValidateLoginRequest(request);
-        var info = Connection;
-        if (request.ConnectionId != ConnectionId(info))
-            throw new ApiException(409, "invalid_login_request", "Połączenie zostało zmienione. Otwórz okno logowania ponownie.");
-        var savedCredential = request.AutomaticLogin || request.UseSavedPassword
-            ? await (_rememberedCredentials?.FindAsync(CredentialKey.ForApplication(info, request.UserId), ct) ?? Task.FromResult<RememberedCredential?>(null)) : null;
-        if (savedCredential is null && request.AutomaticLogin)
-            throw new ApiException(409, "automatic_login_unavailable", "Brak ważnego zapamiętanego hasła. Zaloguj się ręcznie.");
-        var automaticBranchId = (request.AutomaticLogin || request.UseSavedPassword) && !string.IsNullOrEmpty(request.BranchId) ? request.BranchId : savedCredential?.BranchId;
-        if (request.UseSavedPassword && savedCredential?.BranchId is not null && savedCredential.BranchId != request.BranchId)
-            throw LoginFailed();
-        string password;
-        try { password = request.UseSavedPassword ? savedCredential?.Password ?? throw LoginFailed() : request.Password; }
-        catch (ApiException error) when (_rememberedCredentials is not null && RememberedCredentials.IsUnavailable(error))
-        { throw new ApiException(409, "saved_password_unavailable", "Zapamiętane hasło nie jest już dostępne. Podaj hasło ręcznie.", null); }
+        await _gate.WaitAsync(ct);
         try
         {
-        await using var db = new ApplicationSql(info.Connection, null, info.Database, CommandTimeoutSeconds);
-        var schema = await ReadLoginSchemaAsync(db, info.Database, ct);
-        if (schema.Diagnostic is not null)
-            throw new ApiException(422, "login_unsupported", schema.Diagnostic);
-        var branches = await ReadLoginBranchesAsync(db, schema, ct);
-        var user = await ReadLoginUserAsync(schema, request.UserId, true, ct);
-        if (automaticBranchId is not null && automaticBranchId != request.BranchId && user is not null)
-        {
-            if (_rememberedCredentials is not null)
-                await _rememberedCredentials.RemoveAsync(CredentialKey.ForApplication(info, request.UserId), ct);
-            throw new ApiException(409, "automatic_login_unavailable", "Zapamiętany oddział nie jest już dostępny. Powtórz logowanie ręczne.");
+            var info = _connectionInfo ?? throw new ApiException(401, "not_connected", "Najpierw połącz się z bazą danych.");
+            if (request.ConnectionId != ConnectionId(info))
+                throw new ApiException(409, "invalid_login_request", "Połączenie zostało zmienione. Otwórz okno logowania ponownie.");
+            RequireAvailableConnection();
+            var key = CredentialKey.ForApplication(info, request.UserId);
+            string? saved = null;
+            if (request.AutomaticLogin || request.UseSavedPassword)
+            {
+                try { saved = _rememberedCredentials is null ? null : await _rememberedCredentials.ReadAsync(key, ct); }
+                catch (ApiException error) when (RememberedCredentials.IsUnavailable(error))
+                { throw new ApiException(409, "saved_password_unavailable", "Zapamiętane hasło nie jest już dostępne. Podaj hasło ręcznie.", null); }
+                if (saved is null)
+                    throw request.AutomaticLogin
+                        ? new ApiException(409, "automatic_login_unavailable", "Brak ważnego zapamiętanego hasła. Zaloguj się ręcznie.")
+                        : LoginFailed();
+            }
+            var password = saved ?? request.Password;
+            await using var connection = SessionConnection();
+            await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
+            var db = new ApplicationSql(connection, null, info.Database, CommandTimeoutSeconds);
+            var schema = await ReadLoginSchemaAsync(db, info.Database, ct);
+            if (schema.Diagnostic is not null)
+                throw new ApiException(422, "login_unsupported", schema.Diagnostic);
+            var branches = await ReadLoginBranchesAsync(db, schema, ct);
+            var user = await ReadLoginUserAsync(schema, request.UserId, true, ct);
+            if (request.AutomaticLogin) await RequireAutomaticLoginAsync(schema, request.UserId, ct);
+            if (user is null || user.Status is not (0 or 9))
+                throw LoginFailed();
+            var branch = SelectLoginBranch(request.BranchId, user, branches);
+            VerifyLegacyWorkstation(user);
+            VerifyLegacyPassword(password, user.Password.Trim());
+            if (IsLegacyPasswordExpired(user))
+                throw new ApiException(403, "password_expired", "Hasło wygasło. Ustaw nowe hasło, aby się zalogować.");
+            var identity = new ApplicationIdentity(user.Id, user.Name) { Role = user.Status };
+            // The seat is taken before the session starts; a developer licence needs none.
+            LegacyApplicationLease? lease = null;
+            if (_licenses is not null)
+                lease = await LegacyApplicationLease.AcquireAsync(_connectionString!, info, await _licenses.SessionEntitlementAsync(ct),
+                    identity, branch?.Id ?? "0", request.ReclaimLicenseSeats, _errors, ct);
+            StopSourceCron();
+            await ReleaseApplicationLeaseAsync();
+            _applicationLease = lease;
+            _ownsApplicationLease = true;
+            _applicationSession = new ApplicationLoginResult(true, info.Database, identity, branch ?? new ApplicationIdentity("0", ""),
+                DateTimeOffset.UtcNow);
+            AdvanceSchemaCatalogRevision(true);
+            if (request.RememberPassword && _rememberedCredentials is not null)
+                try { await _rememberedCredentials.SaveAsync(key, password, ct); }
+                catch (ApiException error) when (RememberedCredentials.IsUnavailable(error)) { }
+            return _applicationSession;
         }
-        var selectedBranch = user is null ? null : SelectLoginBranch(request.BranchId, user, branches);
-        if (request.AutomaticLogin) await RequireAutomaticLoginAsync(schema, request.UserId, ct);
-        if (user is null || user.Status is not (0 or 9))
-            throw LoginFailed();
-        VerifyLegacyWorkstation(user);
-        VerifyLegacyPassword(password, user.PasswordHash is null ? "" : user.PasswordHash.Trim());
-        var currentSerial = await db.ScalarAsync("SELECT "+db.Top("nr_seryjny", 1) + " FROM dk_ustawienia", ct)
-            ?? throw new ApiException(422, "config_unreadable", "Nie można odczytać numeru seryjnego, wymaganego przez zgodną rejestrację mFiles.");
-        ApplicationIdentity? authenticated = new ApplicationIdentity(user.Id, user.Login), branch = selectedBranch;
-        var changePassword = user.Status == 0 && user.ForcePasswordChange;
-        var expiredPassword = user.Status == 0 && IsLegacyPasswordExpired(user);
-        var canMaintainLicences = user.Status == 0 && !changePassword && !expiredPassword;
-        return new ApplicationLoginResult(true, info.Database, authenticated, branch, ConnectionId(info), changePassword, user.Status == 9, new(password, LoginText(currentSerial).Trim(), user.WorkstationSerial), expiredPassword, canMaintainLicences);
-        }
-        finally { CryptographicOperations.ZeroMemory(Encoding.UTF8.GetBytes(password)); }
+        finally { _gate.Release(); }
     }
-
 
     private static void ValidateLoginRequest(ApplicationLoginRequest request)
     {
@@ -353,27 +368,31 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// <summary>Change an expired active application account password without revealing account existence.</summary>
     public async Task<bool> RenewExpiredPasswordAsync(ApplicationPasswordRenewal request, CancellationToken ct)
     {
-        var info = Connection;
+        var info = _connectionInfo ?? throw new ApiException(401, "not_connected", "Najpierw połącz się z bazą danych.");
         var connectionId = ConnectionId(info);
         // Validate the posted connection before looking up the account; otherwise the response timing can reveal whether a login exists in another session.
         if (request is null || request.ConnectionId != connectionId || !IsLoginId(request.UserId)
-            || request.Password is null || request.NewPassword is null || request.Password.Length > 4096 || request.NewPassword.Length > 4096)
+            || request.CurrentPassword is null || request.NewPassword is null || request.CurrentPassword.Length > 4096 || request.NewPassword.Length > 4096)
             throw RenewalNotice("invalid_login_request", "Podaj poprawne dane użytkownika i bieżącego połączenia.");
         if (request.NewPassword.Length is < 4 or > 16 || request.NewPassword.Any(value => value < 0x20 || value > 0x7E))
             throw RenewalNotice("password_required", "Hasło zawiera niedozwolone znaki.");
-        await using var transaction = await info.Connection.BeginTransactionAsync(ct);
-        var db = new ApplicationSql(info.Connection, transaction, info.Database, CommandTimeoutSeconds);
+        if (request.NewPassword != request.RepeatPassword)
+            throw RenewalNotice("password_repeat", "Powtórzone hasło różni się od nowego hasła.");
+        await using var connection = SessionConnection();
+        await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
+        await using var transaction = await connection.BeginTransactionAsync(ct);
+        var db = new ApplicationSql(connection, transaction, info.Database, CommandTimeoutSeconds);
         var schema = await ReadLoginSchemaAsync(db, info.Database, ct);
         if (schema.Diagnostic is not null) throw RenewalNotice("login_unsupported", schema.Diagnostic);
         var user = await ReadLoginUserAsync(schema, request.UserId, true, ct);
-        if (user is null || user.Status != 0 || string.IsNullOrWhiteSpace(user.PasswordHash))
+        if (user is null || user.Status != 0 || string.IsNullOrWhiteSpace(user.Password))
             throw RenewalNotice("password_renewal_invalid", "Niepoprawny użytkownik lub hasło.");
-        try { VerifyLegacyPassword(request.Password, user.PasswordHash.Trim()); }
+        try { VerifyLegacyPassword(request.CurrentPassword, user.Password.Trim()); }
         catch (ApiException) { throw RenewalNotice("password_renewal_invalid", "Niepoprawny użytkownik lub hasło."); }
         var hash = HashNewApplicationPassword(request.NewPassword);
         // Only the row whose password was just verified is changed; a concurrent change leaves it untouched.
         var update = $"UPDATE {db.Table("dk_users")} SET {schema.User("haslo", "NULL")}={db.Parameter("new")} WHERE {schema.User("id", "NULL")}={db.Parameter("id")} AND {schema.User("haslo", "NULL")}={db.Parameter("old")} AND {ActiveUsers(schema)}";
-        await using (var command = db.Command(update, ("id", request.UserId), ("new", hash), ("old", user.PasswordHash)))
+        await using (var command = db.Command(update, ("id", (object?)request.UserId), ("new", hash), ("old", user.Password)))
         {
             if (await command.ExecuteNonQueryAsync(ct) != 1)
             {
@@ -382,15 +401,15 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             }
         }
         await transaction.CommitAsync(ct);
+        // A password remembered on this computer follows the change; a failed update of it must not fail the renewal.
+        var key = CredentialKey.ForApplication(info, request.UserId);
         try
         {
-            if (!string.IsNullOrEmpty(request.RememberedPassword) && _rememberedCredentials is not null)
-            {
-                await _rememberedCredentials.UpdatePasswordAfterVerifiedChangeAsync(CredentialKey.ForApplication(info, request.UserId), request.RememberedPassword, request.Password, request.NewPassword, ct);
-            }
+            if (_rememberedCredentials is not null && await _rememberedCredentials.HasAsync(key, ct))
+                return await _rememberedCredentials.SaveAsync(key, request.NewPassword, ct);
         }
-        catch { /* The account was successfully renewed; a failed optional saved-password update must not fail the renewal. */ }
-        return true;
+        catch (ApiException error) when (RememberedCredentials.IsUnavailable(error)) { }
+        return false;
     }
 
     private static string HashNewApplicationPassword(string password)
