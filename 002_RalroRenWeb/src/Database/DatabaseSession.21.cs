@@ -5,6 +5,7 @@ using RalroRen.Web.Schema;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Data.Common;
+using RalroRen.Web.Database.Providers;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -166,7 +167,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // fingerprint the user saw. Any change to rows, field, search text or plugin options
             // since the preview aborts with 409. A preview that was truncated (More) is never
             // applied.
-            if (review.Fingerprint != request.Review || review.More)
+            if (review.Fingerprint != request.Review || review.HasMore)
             {
                 throw PluginTextChanged();
             }
@@ -191,7 +192,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 await using (DbDataReader current = await select.ExecuteReaderAsync(token))
                 {
                     if (!await current.ReadAsync(token)
-                        || !string.Equals(current.IsDBNull(0) ? null : SqlTextValue.Read(current, 0), change.Current, StringComparison.Ordinal)
+                        || !string.Equals(current.IsDBNull(0) ? null : SqlTextValue.Read(current, 0), change.Before, StringComparison.Ordinal)
                         || await current.ReadAsync(token))
                     {
                         throw PluginTextChanged();
@@ -203,10 +204,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     c,
                     tx,
                     $"UPDATE {table} SET {field}=@v,modyfikowal_nazwa=@n,modyfikowal_id=@i WHERE id={id} AND {field}=@c");
-                AddParameter(update, info.Kind, "@v", replaced);
-                AddParameter(update, info.Kind, "@c", change.Current);
-                AddParameter(update, info.Kind, "@n", stamp.UserName);
-                AddParameter(update, info.Kind, "@i", stamp.UserId);
+                BusinessDb.AddWithValue(update.Parameters, "@v", replaced);
+                BusinessDb.AddWithValue(update.Parameters, "@c", change.Before);
+                BusinessDb.AddWithValue(update.Parameters, "@n", stamp.UserName);
+                BusinessDb.AddWithValue(update.Parameters, "@i", stamp.UserId);
                 int affected = await update.ExecuteNonQueryAsync(token);
                 if (affected != 1)
                 {
@@ -343,7 +344,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return MutateAsync(configuration, async (c, tx, info, token) =>
         {
             var review = await WarehouseReview(c, tx, info, license, runtime, scriptRoot, request, token);
-            if (review.Fingerprint != request.Review || review.More)
+            if (review.Fingerprint != request.Review || review.HasMore)
             {
                 throw WarehousePluginChanged();
             }
@@ -364,7 +365,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     + $" AND EXISTS(SELECT 1 FROM {warehouses} WHERE id={warehouse} AND COALESCE(row_status,0)>=0)"
                     + $" AND EXISTS(SELECT 1 FROM {products} WHERE id={product} AND COALESCE(row_status,0)>=0 AND COALESCE(archiwum,0)<>10"
                     + " AND COALESCE(online_stan,'')=COALESCE(@o,''))");
-                AddParameter(current, info.Kind, "@o", pair.CurrentOnline);
+                BusinessDb.AddWithValue(current.Parameters, "@o", pair.Online);
                 // The database drivers return the boolean as bool or as an integer of varying
                 // width, so all three forms count as true. This re-checks, per pair, that the
                 // stock row is still missing, that both rows are still active, and that the
@@ -376,10 +377,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 using DbCommand insert = Command(c, tx,
                     $"INSERT INTO {stocks} (idp,idm,sztuk,przyjety,rezerwacja,przyjeto_id,przyjeto_nazwa,"
                     + "data_przyjecia,data_modyfikacji"
-                    + ") VALUES (" + product + "," + warehouse + ",@q,1,'nie',@id,@n," + (info.Kind == DatabaseKind.FirebirdSql ? "CURRENT_TIMESTAMP,CURRENT_TIMESTAMP" : "NOW(),NOW()") + ")");
-                AddParameter(insert, info.Kind, "@q", review.Quantity);
-                AddParameter(insert, info.Kind, "@id", stamp.UserId);
-                AddParameter(insert, info.Kind, "@n", stamp.UserName);
+                    + ") VALUES (" + product + "," + warehouse + ",@q,1,'nie',@id,@n," + (info.Protocol == "Firebird" ? "CURRENT_TIMESTAMP,CURRENT_TIMESTAMP" : "NOW(),NOW()") + ")");
+                BusinessDb.AddWithValue(insert.Parameters, "@q", review.Quantity);
+                BusinessDb.AddWithValue(insert.Parameters, "@id", stamp.UserId);
+                BusinessDb.AddWithValue(insert.Parameters, "@n", stamp.UserName);
                 rows += await insert.ExecuteNonQueryAsync(token);
             }
             return rows;
@@ -412,6 +413,25 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         string fingerprint = Convert.ToHexString(SHA256.HashData(
             JsonSerializer.SerializeToUtf8Bytes(new { Scope = WorkspaceScope(info), Script = path })));
         return new(fingerprint, online, !license.ReadOnly);
+    }
+
+    /// <summary>The longest text value, before and after the change, that a text plugin handles.</summary>
+    private const int PluginTextValueLimit = 2048;
+
+    /// <summary>Characters the phone cleanup removes from a number.</summary>
+    private static readonly char[] PhoneFormatting = [' ', '-', '.', '(', ')', '/'];
+
+    /// <summary>
+    /// A plugin writes into business tables for the signed-in Administrator only, read again in the
+    /// write transaction; its id and name stamp the changed rows.
+    /// </summary>
+    private async Task<(string UserId, string UserName)> AuthorizeMydataAuxiliaryWriteAsync(DbConnection c, DbTransaction? tx,
+        ConnectionInfo info, CancellationToken ct)
+    {
+        var session = _applicationSession ?? throw new ApiException(401, "application_login_required", "Zaloguj się do aplikacji.");
+        if (await RequireBusinessReadIdentityAsync(c, tx, info.Database, session.User.Id, ct, true) != 0)
+            throw new ApiException(403, "plugin_write_forbidden", "Zmiany wtyczki wymagają konta Administratora.");
+        return (session.User.Id, session.User.Name);
     }
 
     /// <summary>The most product–warehouse pairs, and the largest quantity, one warehouse index run accepts.</summary>
