@@ -14,6 +14,11 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+	/// <summary>The one-use operation tokens of the resource planner, per session.</summary>
+	private readonly SourceResourcePlannerOperations _resourcePlannerOperations = new();
+	/// <summary>The row key under which a planner event's physical version is read.</summary>
+	private const string ResourceVersionColumn = "ResourcePlannerVersion";
+
 	internal Task<SourceResourcePlannerPage> ReadResourcePlannerAsync(
 		Func<SourceResourcePlannerOrigin> current,SourceResourcePlannerRead request,CancellationToken ct)=>ReadAsync(async(c,tx,info,token)=>{
 			// Page sizes are limited to 1..200 and offsets to 0..100000. The year range 1901..9998
@@ -169,7 +174,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 			if(current().Revision!=access.Origin.Revision)throw ChangedResourcePlanner();
 			// The form opens read-only unless the caller is an Administrator on a writable
 			// license, which is the same rule RequireResourceWrite applies.
-			return new SourceResourcePlannerFormTarget(access.Origin,binding.RecordId,access.Role!=UserRole.Administrator||access.License.ReadOnly,intent);
+			return new SourceResourcePlannerFormTarget(access.Origin,binding.RecordId,access.Role!=0||access.License.ReadOnly,intent);
 		},ct);
 
 	internal async Task RequireResourcePlannerFormAsync(
@@ -226,7 +231,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 		},ct);
 
 	private static void RequireResourceWrite(DatabaseSession.AuthorizedResourcePlanner access){
-		if(access.Role!=UserRole.Administrator||access.License.ReadOnly)
+		if(access.Role!=0||access.License.ReadOnly)
 			throw new ApiException(403,"resource_planner_readonly","Brak prawa zapisu w planerze zasobów.");
 		if(ResourcePlannerEmpty(access.Origin.Definition) is{}empty)throw SourceResourcePlannerDefinition.Bad(empty);
 	}
