@@ -63,7 +63,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return invoices.Count;
     }
 
-    private async Task RunSourceBackupAsync(BackupOwner owner, CancellationToken epoch, SourceAutomaticBackupWriter writer)
+    private async Task RunSourceBackupAsync(BackupOwner owner, SourceAutomaticBackupWriter writer, CancellationToken epoch)
     {
         using CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(_sourceBackupShutdown.Token, epoch);
         linkedTokenSource.CancelAfter(TimeSpan.FromMinutes(5));
@@ -97,7 +97,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 // The gate is released before the slow write so other session work is not blocked
                 // for up to five minutes; ownership is re-checked through the callback instead of
                 // by holding the lock.
-                string path = await writer(settings, info, checkToken => RequireBackupOwnerAsync(owner, checkToken), token);
+                string path = await writer(settings, info, checkToken => AuthorizeSourceBackupAsync(owner, checkToken), token);
                 RecordSourceBackup(new SourceBackupReceipt("completed", path, null));
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)

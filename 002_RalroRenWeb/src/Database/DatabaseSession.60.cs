@@ -9,8 +9,18 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+	/// <summary>
+	/// Reads every metric and feed cell of the item's dashboard in one read transaction.
+	/// </summary>
+	internal Task<NavigationDashboard> DashboardMetricsAsync(NavigationItem item, LicenseStatus license, CancellationToken ct) =>
+		ReadAsync(new DashboardReadScope { session = this, item = item, license = license }.ReadAsync, ct);
+
 	private sealed partial class DashboardReadScope
 	{
+		public DatabaseSession session;
+		public NavigationItem item;
+		public LicenseStatus license;
+
 		internal async Task<NavigationDashboard> ReadAsync(DbConnection connection, DbTransaction? transaction, ConnectionInfo info, CancellationToken token)
 		{
 			NavigationDashboard dashboard = item.Dashboard;
@@ -72,7 +82,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 								checkedTables.Add(table);
 							}
 						}
-						cells.Add(await ReadDashboardCellAsync(connection, transaction, cell, metric, command, token));
+						cells.Add(await BoundDashboardCell(connection, transaction, command, token, metric, cell));
 					}
 					catch (ApiException failure)
 					{

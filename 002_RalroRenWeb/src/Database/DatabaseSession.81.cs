@@ -16,7 +16,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// </summary>
     public Task<SourceExportOptions> ExportOptionsAsync(CancellationToken token = default)
     {
-        return useSession(async (c, tx, info, token) =>
+        return QueryAsync(async (c, tx, info, token) =>
         {
             // Without an application login the call fails with 401 before any catalog or
             // permission reads.

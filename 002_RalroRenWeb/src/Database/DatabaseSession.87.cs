@@ -10,7 +10,9 @@ using RalroRen.Web.Navigation;
 namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable {
-	private async Task<AttachmentMetadataSnapshot> AttachmentSnapshotAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, AttachmentScope scope, AttachmentTarget target, XmlForm form, string id, bool locked, LegacyMediaObject? media, Dictionary<string, DatabaseSession.UtilityColumn> schema, CancellationToken ct) {
+	/// <summary>A text column of the attachment table read up to limit characters.</summary>
+	static string TextReadExpression(DbConnection c, string column, int limit) => BusinessDb.TextPrefix(c, GalvenoAttachmentTable, column, limit);
+	private async Task<AttachmentMetadataSnapshot> AttachmentMetadataSnapshotRow(DbConnection c, DbTransaction? tx, ConnectionInfo info, AttachmentScope scope, XmlForm form, LegacyMediaObject? media, AttachmentTarget target, string id, Dictionary<string, DatabaseSession.UtilityColumn> schema, bool locked, CancellationToken ct) {
 		AttachmentItem row;
 		await using (var query = AttachmentQuery(c, tx, info, target, form, id, locked, media, schema.ContainsKey("pobran"), false, true)) {
 			await using var reader = await query.ExecuteReaderAsync(ct);

@@ -135,13 +135,15 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             return lease.WithSourceCells<RowPreview>(
                 source.SourceIdentity,
                 _sourceListCells.RemoveOwner,
-                owner => StoreSourceChildCells(
-                    owner,
-                    identity,
-                    presented,
-                    snapshot,
-                    failure,
-                    retain));
+                new RetainedChildPreview
+                {
+                    session = this,
+                    identity = identity,
+                    presented = presented,
+                    snapshot = snapshot,
+                    failure = failure,
+                    retain = retain
+                }.Publish);
         }
         finally { _gate.Release(); }
     }

@@ -11,6 +11,28 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>Longest text a dashboard value, feed field or dictionary label may hold.</summary>
+    internal const int ShowTableHeightLimit = 1024;
+
+    /// <summary>
+    /// Reads up to limit feed rows. Columns are found by name (text, detail, time, tone, icon);
+    /// text is required, a missing other column leaves that part of the entry empty.
+    /// </summary>
+    static async Task<IReadOnlyList<NavigationDashboardFeedEntry>> DashboardFeedAsync(
+        DbDataReader reader, int limit, CancellationToken ct)
+    {
+        var fields = new FeedFieldReader { reader = reader, fields = new(StringComparer.OrdinalIgnoreCase) };
+        for (var i = 0; i < reader.FieldCount; i++)
+            fields.fields.TryAdd(reader.GetName(i), i);
+        if (fields.IsMissing("text"))
+            throw new ApiException(422, "dashboard_feed_columns", "Kanał musi zwracać kolumnę text.");
+        string Field(string name) => fields.IsMissing(name) ? "" : fields.ReadValue(name) ?? "";
+        var entries = new List<NavigationDashboardFeedEntry>();
+        while (entries.Count < limit && await reader.ReadAsync(ct))
+            entries.Add(new(Field("text"), Field("detail"), Field("time"), Field("tone"), Field("icon")));
+        return entries;
+    }
+
     /// <summary>
     /// Builds one dashboard tile from a bound query: a feed when the metric sets a feed limit,
     /// otherwise a single row whose columns pair one-to-one with the metric's captions.

@@ -64,7 +64,7 @@ public sealed partial class DatabaseSession
             // A null field leaves the column alone. A stored null is compared as "", so submitting
             // "" over a null is not a change.
             if (submitted is not null && submitted != (current ?? ""))
-                changes.Add((column, AttachmentDisplayValue(state.Form, state.Schema, state.Media, display, submitted)));
+                changes.Add((display, AttachmentDisplayValue(state.Form, state.Schema, state.Media, display, submitted)));
         }
         Set("name", "nazwa", request.Name, snapshot.Item.Name);
         Set("category", "kategoria", request.Category, snapshot.Item.Category);
@@ -73,6 +73,16 @@ public sealed partial class DatabaseSession
             changes.Add(("publiczny", value ? 1 : 0));
         return changes;
     }
+
+    /// <summary>
+    /// The value stored in an edited text column: a binary column (old schemas) takes the UTF-8
+    /// bytes, a text column the text itself.
+    /// </summary>
+    private static object AttachmentDisplayValue(XmlForm? form, Dictionary<string, UtilityColumn> schema,
+        LegacyMediaObject? media, string column, string value) =>
+        schema.TryGetValue(column, out var field) && (field.Type.Contains("blob", StringComparison.OrdinalIgnoreCase)
+            || field.Type.Contains("binary", StringComparison.OrdinalIgnoreCase))
+            ? System.Text.Encoding.UTF8.GetBytes(value) : value;
 
     private async Task<AttachmentMetadataState> AttachmentMetadataContext(
         Forms.FormCatalog catalog, string id, AttachmentScope expected, AttachmentTarget target,

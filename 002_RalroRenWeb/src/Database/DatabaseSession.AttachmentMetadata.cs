@@ -29,7 +29,7 @@ public sealed partial class DatabaseSession
         if (extension.Length > GlobalSearchPerTable || extension.Any(ch => !char.IsAsciiLetterOrDigit(ch) && ch != '.')) extension = "";
         // A fresh GUID name means the replacement never overwrites an existing stored file.
         var stored = Guid.NewGuid().ToString("N") + extension;
-        return MutateAsync(configuration, (c, tx, info, ct) => ReplaceAttachmentAsync(c, tx, info, catalog,
-            ftp, id, request, fileName, bytes, stored, ct), true, ct, IsolationLevel.ReadCommitted);
+        return MutateAsync(configuration, (c, tx, info, ct) => ReplaceAttachmentFile(catalog,
+            ftp, id, stored, bytes, fileName, request, c, tx, info, ct), true, ct, IsolationLevel.ReadCommitted);
     }
 }

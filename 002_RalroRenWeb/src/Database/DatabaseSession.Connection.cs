@@ -70,4 +70,34 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         _applicationSession = null;
         AdvanceSchemaCatalogRevision(true);
     }
+
+    /// <summary>
+    /// The licence must allow the target before any connection is opened: a non-developer licence
+    /// below edition 3 reaches only this program's own local databases or the hosts that the
+    /// modules' CanOpenDatabase accepts.
+    /// </summary>
+    private async Task RequireConnectionLicenseAsync(DbConnectionRequest settings, CancellationToken ct)
+    {
+        var licenses = _licenses ?? throw new ApiException(403, "license_required", "Licencja nie zezwala na połączenie z bazą.");
+        LegacyConnectionLicense.Require(settings, await licenses.StatusAsync(ct),
+            IsCreatedLocalTarget(settings.Host, settings.Port, settings.Database, settings.Username), _startup);
+    }
+
+    /// <summary>Driver, network, TLS and timeout failures; the program's own errors pass through.</summary>
+    private static bool IsProviderFailure(Exception error) =>
+        error is System.Data.Common.DbException or System.Net.Sockets.SocketException
+            or System.Security.Authentication.AuthenticationException or TimeoutException or IOException;
+
+    /// <summary>
+    /// While connecting, the failure is explained as a connection problem. Inside an open session
+    /// a rejected statement (MySQL 1064) is a failed request; anything else means the connection
+    /// was lost.
+    /// </summary>
+    private static ApiException TranslateFailure(Exception error, bool connecting)
+    {
+        if (connecting) return DatabaseConnectionErrors.Translate(error, "MySQL");
+        if (error is MySqlConnector.MySqlException { Number: 1064 })
+            return new ApiException(422, "database_query_rejected", "Serwer odrzucił składnię polecenia SQL. Sprawdź szczegóły diagnostyczne błędu.", error);
+        return new ApiException(502, "database_connection_lost", "Połączenie z bazą zostało przerwane. Połącz się ponownie.", error);
+    }
 }

@@ -740,6 +740,10 @@ public sealed partial class DatabaseSession
 			source.Parameters.Concat(panels.Parameters.Select(p=>p with{Name=names[p.Name]})).ToArray(),
 			source.Columns.Concat(panels.Columns).Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
 	}
+	/// <summary>Plain menu counters only: no type and no parent record.</summary>
+	const string CounterType="IFNULL(typ,0)=0 AND IFNULL(idr,0)=0";
+	/// <summary>The caller's counter row for one menu key and table, bound by BindCounterOwner.</summary>
+	const string CounterOwnerFilter="add_id_users=@user AND BINARY xmlid=BINARY @key AND BINARY tabela=BINARY @table AND "+CounterType;
 	static void BindCounterOwner(DbCommand command,NavigationItem item,string user)
 	{
 		BusinessDb.AddWithValue(command.Parameters,"@user",user);

@@ -63,6 +63,7 @@ public sealed partial class DatabaseSession
     private Action<PascalMessage>? _lifecycleNotify;
     private Func<IReadOnlyList<object>, int>? _lifecycleConfirm;
     private Func<string, CancellationToken, Task>? _lifecycleSettings;
+    private bool _lifecycleSettingsPending;
     private PascalRuntime? _statisticsRuntime;
     private FormCatalog? _sourcePlannerCronCatalog;
     private string _cronState = "stopped";

@@ -51,7 +51,7 @@ public sealed partial class DatabaseSession
         await using var command = db.Command(
             db.Select(
                 $"{Column("nazwa")},{Column("nip")}",
-                $"{db.Table("dk_company")} WHERE {db.Quote("id")}=1"),
+                $"{db.Table("dk_company")} WHERE {db.Quote("id")}=1", 1),
             []);
         await using var reader = await command.ExecuteReaderAsync(ct);
 

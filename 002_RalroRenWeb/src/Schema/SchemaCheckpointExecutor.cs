@@ -129,7 +129,7 @@ internal static class SchemaCheckpointExecutor
         // The lock is per scope, so two runs for the same scope cannot apply or record steps
         // concurrently.
         await using var migrationLock = await SchemaMigrationLock.AcquireAsync(
-            connection, database, "schema:" + scope, ct);
+            connection, database, ct);
 
         if (!await JournalExists(connection, ct)) await CreateJournal(connection, ct);
 
@@ -155,7 +155,7 @@ internal static class SchemaCheckpointExecutor
             await new SchemaSnapshotter(connection, database).ValidateSafetyPreflightAsync(ct);
             var warnings = Warnings(plan);
             var newPayload = new Payload(plan.Changes.ToArray(), warnings,
-                SchemaCompiler.CurrentRevision);
+                SchemaCompilerRevision.Revision);
             var serialized = JsonSerializer.Serialize(newPayload);
             // Oversized plans are rejected before anything is written, so no row is left behind.
             if (Encoding.UTF8.GetByteCount(serialized) > MaximumPayload)
@@ -188,7 +188,7 @@ internal static class SchemaCheckpointExecutor
             status = "prepared";
             rawPlan = serialized;
             payload = new Payload(plan.Changes.ToArray(), warnings,
-                SchemaCompiler.CurrentRevision);
+                SchemaCompilerRevision.Revision);
         }
 
         if (status is "failed") throw Failure("schema_checkpoint_failed",
@@ -286,9 +286,8 @@ internal static class SchemaCheckpointExecutor
                 var refreshed = await refreshChangedTable(name, ct);
                 // After applying, each altered table that exists is re-planned; any remaining
                 // non-error change for it means the structure moved during execution.
-                if (SchemaApproval.Hash(refreshed.Changes.Where(c =>
-                        c.Table.Equals(name, StringComparison.OrdinalIgnoreCase)
-                        && c.Severity is not ("error" or "unsupported"))) != "EMPTY")
+                if (refreshed.Changes.Any(c =>
+                        c.Table.Equals(name, StringComparison.OrdinalIgnoreCase)))
                     throw Failure("schema_plan_changed", "Struktura bazy zmieniła się w trakcie wykonania. Sprawdź plan ponownie.");
             }
         }
@@ -482,7 +481,7 @@ internal static class SchemaCheckpointExecutor
         DbTransaction? transaction = null, SchemaExistingTable? table = null)
     {
         table ??= (await SchemaCoordinator.SnapshotForTablesAsync(c, transaction,
-            database, ct, Journal)).Tables.FirstOrDefault(t => t.Name == Journal);
+            database, ct, [Journal])).Tables.FirstOrDefault(t => t.Name == Journal);
         if (table is null) throw Failure("schema_checkpoint_missing",
             "Sprawdzanie struktury bazy przerwano, ponieważ nie udało się odczytać metadanych dziennika migracji g5_schema_migrations. " +
             "Administrator powinien sprawdzić, czy tabela istnieje i jest widoczna dla konta SQL.");
@@ -552,4 +551,7 @@ internal static class SchemaCheckpointExecutor
     }
 
     static ApiException Failure(string code, string message) => new(409, code, message);
+
+    static DbCommand Command(this DbConnection c, DbTransaction? transaction, string sql)
+        => DatabaseSession.Command(c, transaction, sql);
 }

@@ -55,8 +55,8 @@ public sealed class SchemaCoordinator(DatabaseSession database, XmlSchemaPlanner
                 },
                 cancellation => database.AuthorizeSchemaStepAsync(c, info, configuration, cancellation),
                 token,
-                allowedChanges: 1000,
-                partialChanges: false);
+                maximumChanges: 1000,
+                combineTableAdditions: false);
             var applied = physical.Applied;
             try {
                 // Reload only after the table DDL has committed, so view changes are
@@ -87,7 +87,7 @@ public sealed class SchemaCoordinator(DatabaseSession database, XmlSchemaPlanner
                 throw new ApiException(StatusCodes.Status502BadGateway, "schema_partial", $"Wykonano {applied} z {plan.Changes.Count} zmian. DDL nie można automatycznie wycofać. Sprawdź strukturę ponownie przed wznowieniem.", error);
             }
             return (object)new { applied, database = info.Database, module, fingerprint = definition.SourceHash, checkpoint = physical.Checkpoint, confirmedTableStatements = physical.Confirmed, resumed = physical.Resumed };
-        }, requireWrite: false, ct: ct);
+        }, transactional: false, ct: ct);
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public sealed class SchemaCoordinator(DatabaseSession database, XmlSchemaPlanner
         // The extended plan carries the derived hash in place of the XML hash, so its checkpoints
         // stay apart from ones keyed by the plain source hash.
         if (extend) definition = definition with { SourceHash = SharedOptionsHash(definition) };
-        return XmlSchemaPlanner.BuildPlan(definition, snapshot, database, sqlite: false, sqlServer: true, extendReviewedConversions: extend);
+        return XmlSchemaPlanner.BuildPlan(definition, snapshot, database, extendSharedPrintOptions: extend);
     }
 
     private static string SharedOptionsHash(SchemaDefinition definition)

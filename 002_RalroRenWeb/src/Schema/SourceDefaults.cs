@@ -43,7 +43,7 @@ static class SchemaSourceJournal
         return XmlSchemaPlanner.Fingerprint("source-state", snapshot with
         {
             Tables = snapshot.Tables.Where(table => names.Contains(table.Name)).ToArray()
-        });
+        }, "");
     }
     /// <summary>
     /// Any change to these fields, including the assembly version or the LegacyProgramVersion
@@ -87,7 +87,7 @@ static class SchemaSourceJournal
             await create.ExecuteNonQueryAsync(ct);
             // The table is snapshotted again after creation, so it goes through the same shape
             // check as one that already existed.
-            var created = await SchemaCoordinator.SnapshotForTablesAsync(c, null, database, ct, Table);
+            var created = await SchemaCoordinator.SnapshotForTablesAsync(c, null, database, ct, [Table]);
             journal = created.Tables.Single(t => t.Name == Table);
         }
         return await ReadInstalledAsync(c, null, database, journal, ct);

@@ -23,7 +23,7 @@ internal static class SourceDefaultsJournal {
       // A pending row under another hash means an interrupted run against different sources; it is
       // refused rather than overwritten, so neither journal nor data changes.
       await using DbCommand stale = DatabaseSession.Command(connection,
-        transaction: null,
+        null,
         "SELECT COUNT(*) FROM `g5_source_defaults` WHERE module_name=@module AND source_hash<>@hash AND state='pending'");
       BusinessDb.AddWithValue(stale.Parameters, "@module", module);
       BusinessDb.AddWithValue(stale.Parameters, "@hash", hash);
@@ -36,7 +36,7 @@ internal static class SourceDefaultsJournal {
     // With completedOnly the stale-pending check is skipped and pending rows for this hash are
     // ignored.
     string state = completedOnly ? " AND state='complete'" : "";
-    await using DbCommand command = DatabaseSession.Command(connection, transaction: null,
+    await using DbCommand command = DatabaseSession.Command(connection, null,
       $"SELECT scope_id,module_name,table_name,source_hash,selection_json,state FROM `{Table}` WHERE module_name=@module AND source_hash=@hash{state} LIMIT 1001");
     BusinessDb.AddWithValue(command.Parameters, "@module", module);
     BusinessDb.AddWithValue(command.Parameters, "@hash", hash);
@@ -55,7 +55,7 @@ internal static class SourceDefaultsJournal {
       DbConnection connection, string module, CancellationToken ct) {
     HashSet<string> owners = new(StringComparer.OrdinalIgnoreCase);
     int rows = 0;
-    await using DbCommand command = DatabaseSession.Command(connection, transaction: null,
+    await using DbCommand command = DatabaseSession.Command(connection, null,
       "SELECT scope_id,table_name,source_hash,selection_json FROM `g5_source_defaults` WHERE module_name=@module AND state='complete' LIMIT 10001");
     BusinessDb.AddWithValue(command.Parameters, "@module", module);
     await using DbDataReader reader = await command.ExecuteReaderAsync(ct);
@@ -151,7 +151,7 @@ internal static class SourceDefaultsJournal {
     }
     // Re-preparing an existing ID resets it to pending with the new selection, even if it was
     // complete.
-    await using DbCommand command = DatabaseSession.Command(connection, transaction: null,
+    await using DbCommand command = DatabaseSession.Command(connection, null,
       "INSERT INTO `g5_source_defaults` (scope_id,module_name,table_name,source_hash,selection_json,state,updated_utc) VALUES(@id,@module,@owner,@hash,@selection,'pending',@now) ON DUPLICATE KEY UPDATE selection_json=@selection,state='pending',updated_utc=@now");
     Bind(command, row);
     await command.ExecuteNonQueryAsync(ct);
@@ -194,7 +194,7 @@ internal static class SourceDefaultsJournal {
     Dictionary<string, HashSet<string>> result = new(StringComparer.Ordinal);
     int count = 0;
     await using DbCommand command = DatabaseSession.Command(connection,
-      transaction: null,
+      null,
       "SELECT module_name,source_hash FROM `g5_source_defaults` WHERE state='pending' LIMIT 10001");
     await using DbDataReader reader = await command.ExecuteReaderAsync(ct);
     while (await reader.ReadAsync(ct)) {
@@ -232,7 +232,7 @@ internal static class SourceDefaultsJournal {
       return;
     }
     await using DbCommand command = DatabaseSession.Command(connection,
-      transaction: null,
+      null,
       "INSERT INTO `g5_source_defaults` (scope_id,module_name,table_name,source_hash,selection_json,state,updated_utc) SELECT @id,module_name,table_name,@hash,selection_json,'complete',updated_utc FROM `g5_source_defaults` WHERE scope_id=@old AND source_hash=@source AND state='complete' ON DUPLICATE KEY UPDATE scope_id=@id");
     BusinessDb.AddWithValue(command.Parameters, "@id", Id(old.Module, old.Owner, hash));
     BusinessDb.AddWithValue(command.Parameters, "@hash", hash);
@@ -280,7 +280,7 @@ internal static class SourceDefaultsJournal {
       SchemaExistingTable? table = null) {
     // A caller-supplied snapshot with no columns is treated as absent and re-read.
     if (table == null || table.Columns.Count == 0) {
-      SchemaDatabaseSnapshot snapshot = await SchemaCoordinator.SnapshotForTablesAsync(
+      SchemaSnapshot snapshot = await SchemaCoordinator.SnapshotForTablesAsync(
         connection, null, database, ct, new[] { Table });
       table = snapshot.Tables.SingleOrDefault(item => item.Name.Equals(
         Table, StringComparison.OrdinalIgnoreCase));

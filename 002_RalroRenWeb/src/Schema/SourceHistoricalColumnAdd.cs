@@ -49,7 +49,7 @@ internal static partial class SourceHistoricalColumnAdd
             connection, info.Database, ct);
         await authorize(ct);
         if (!await IsNeededCoreAsync(connection, null, info, table, column,
-            allowMissingTable: false, ct)) return new("current", 0);
+            allowMissingTable: false, ct)) return new("current", 0, []);
         bool added = true;
         await using (var alter = DatabaseSession.Command(connection, null,
             "ALTER TABLE " + Qualified(info, table) + " ADD COLUMN " +
@@ -68,7 +68,7 @@ internal static partial class SourceHistoricalColumnAdd
             allowMissingTable: false, ct))
             throw Invalid(table, column.Name,
                 "Baza nie potwierdziła dodania kolumny.");
-        return added ? new("updated", 1) : new("current", 0);
+        return added ? new("updated", 1, []) : new("current", 0, []);
     }
 
     private static async Task<bool> IsNeededCoreAsync(DbConnection connection,

@@ -63,7 +63,7 @@ internal static class SourceHistoricalVarcharWiden
         bool escapes;
         await using (var engine = DatabaseSession.Command(
                          connection,
-                         queryText:
+                         null,
                          "SELECT ENGINE,@@SESSION.sql_mode FROM INFORMATION_SCHEMA.TABLES\n"
                          + "WHERE TABLE_SCHEMA=@database AND TABLE_NAME=@table AND TABLE_TYPE='BASE TABLE'"))
         {
@@ -101,7 +101,7 @@ internal static class SourceHistoricalVarcharWiden
         await authorize(ct);
         await using (var alter = DatabaseSession.Command(
                          connection,
-                         queryText: $"ALTER TABLE {qualified} MODIFY COLUMN "
+                         null, $"ALTER TABLE {qualified} MODIFY COLUMN "
                                     + $"{DatabaseSession.Identifier(target.Column)} VARCHAR("
                                     + $"{target.Width.ToString(CultureInfo.InvariantCulture)}){before.Tail}"))
         {
@@ -125,7 +125,7 @@ internal static class SourceHistoricalVarcharWiden
         Target target,
         CancellationToken ct)
     {
-        await using var command = DatabaseSession.Command(connection, queryText: $"SHOW CREATE TABLE {qualified}");
+        await using var command = DatabaseSession.Command(connection, null, $"SHOW CREATE TABLE {qualified}");
         await using var reader = await command.ExecuteReaderAsync(ct);
         if (!await reader.ReadAsync(ct))
         {

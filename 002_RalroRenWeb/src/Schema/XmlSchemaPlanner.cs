@@ -247,9 +247,9 @@ public sealed class XmlSchemaPlanner
     var plan = new SchemaPlan(definition.Module, database, definition.SourceHash, fingerprint, changes, issues){ProjectedSnapshot=snapshot with{Tables=existing.Values.OrderBy(t=>t.Name,StringComparer.Ordinal).ToArray()},SelectedVariants=[.. selectedVariants]};
     // When some VARCHARs were moved to overflow storage, a second plan is built as if that storage
     // were unavailable, so both outcomes can be compared.
-    plan.Compiler2Plan = snapshot.MySqlOverflowStorage && issues.Any(issue => issue.Code == "varchar_overflow_storage")
+    plan = plan with { Compiler2Plan = snapshot.MySqlOverflowStorage && issues.Any(issue => issue.Code == "varchar_overflow_storage")
       ? BuildPlan(definition, snapshot with { MySqlOverflowStorage = false }, database, refreshViews, analyzeExistingTables, extendSharedPrintOptions)
-      : null;
+      : null };
     return plan;
   }
   internal static bool HasSharedPrintOptions(SchemaDefinition definition)
