@@ -38,7 +38,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var memory = UiActivityMemorySnapshot();
         if (memory is null || request.Scope != memory.Scope)
             throw new ApiException(StatusCodes.Status409Conflict, "ui_activity_session", "Sesja aktywności zmieniła się.");
-        if (clicks.Any(context => context.Actor != memory.Actor))
+        if (clicks.Any(new UiClickFilter { memory = memory }.IsUnattributedClick))
             throw new ApiException(StatusCodes.Status409Conflict, "ui_activity_session", "Kliknięcia pochodzą z innej sesji.");
 
         // The memory update happens under _uiActivityGate before the connection gate is tried. A

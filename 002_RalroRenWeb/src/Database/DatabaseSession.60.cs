@@ -78,7 +78,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 							{
 								await session.RequireTableAllowedAsync(table, token, true);
 								// A missing user status is passed as -1 to the legacy policy.
-								if (!LegacyPermissionPolicy.Allows(context.UserStatus ?? -1, table.ToLowerInvariant(), LegacyPermissionOperation.Read, true)) throw new ApiException(403, "dashboard_metric_scope", $"Brak dostępu do źródłowej tabeli {table}.");
+								if (!LegacyPermissionPolicy.Allows(context.UserStatus ?? -1, table.ToLowerInvariant(), LegacyPermissionOperation.Read, true, [])) throw new ApiException(403, "dashboard_metric_scope", $"Brak dostępu do źródłowej tabeli {table}.");
 								checkedTables.Add(table);
 							}
 						}

@@ -10,8 +10,9 @@ using RalroRen.Web.Database.Providers;
 namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession:IAsyncDisposable
 {
-    public async Task<Dictionary<string,string>> FeatureRecordAsync(string table,string id,string[] allowed)
+    public Task<Dictionary<string,string>> FeatureRecordAsync(string table,string id,string[] allowed,CancellationToken ct=default)=>QueryAsync(async(connection,transaction,info,token)=>
     {
+        var catalog=await ReadCatalogAsync(connection,transaction,info.Database,token);var provider=this;
         Dictionary<string,string> empty=new(StringComparer.OrdinalIgnoreCase);
         // Unknown tables return an empty map before the provider check runs; the name match
         // ignores case.
@@ -30,7 +31,7 @@ public sealed partial class DatabaseSession:IAsyncDisposable
         // empty string.
         if(await r.ReadAsync(token))for(var i=0;i<fields.Length;i++)if(!r.IsDBNull(i))empty[fields[i]]=Convert.ToString(r.GetValue(i))??"";
         return empty;
-    }
+    },ct);
     /// <summary>
     /// The novitus-xml protocol gets its own unconfirmed error; other protocols return 409 naming
     /// the marker so staff can find the receipt instead of printing a second one.

@@ -8,7 +8,8 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private async Task<LegacyCreatorStructureResult> InitializeLegacyCreatorStructureAsync(
-        LegacyCreatorStructureRequest request, DbConnection c, ConnectionInfo info, CancellationToken token)
+        LegacyCreatorStructureRequest request, DbConnection c, ConnectionInfo info, CancellationToken token,
+        XmlSchemaPlanner planner, string id, long project, Microsoft.Extensions.Configuration.IConfiguration configuration)
     {
         var database = await SchemaMigrationLock.AcquireAsync(c, info.Database, token);
         try

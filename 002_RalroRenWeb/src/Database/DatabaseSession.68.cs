@@ -11,17 +11,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// Builds the action set a list screen may offer for one table; throws ApiException when the
     /// list itself cannot be used, but degrades single features to off instead.
     /// </summary>
-    public async Task<NativeListOptions> GetNativeListOptionsAsync(
+    public Task<NativeListOptions> GetNativeListOptionsAsync(
         IConfiguration configuration,
-        ConnectionInfo info,
-        NativeListOptionsRequest list,
-        CancellationToken cancellationToken)
+        NavigationItem list,
+        CancellationToken ct) => QueryAsync(async (connection, transaction, info, cancellationToken) =>
     {
-        await using var connection = Provider is ProviderKind.MySql
-            ? await CreateMySqlConnectionAsync(info, cancellationToken)
-            : await CreateConnectionAsync(info, cancellationToken);
-        await connection.OpenAsync(cancellationToken);
-        await using var transaction = await BeginReadTransactionAsync(connection, cancellationToken);
         // Lists without a table, unsupported ones and navigate-only entries have nothing to act
         // on, so they are rejected before any permission reads.
         if (!list.Supported || list.Table == null || list.NavigateOnly)
@@ -29,7 +23,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             throw new ApiException(422, "list_action_unsupported", "Nieobsługiwane źródło listy.");
         }
         await RequireFormScopeAsync(
-            connection, transaction, info, list.Module, $"{list.Menu}/{list.Name}", "List", def: null, cancellationToken: cancellationToken);
+            connection, transaction, info, list.Module, $"{list.Menu}/{list.Name}", "List", null, cancellationToken);
         var license = await _licenses.StatusAsync(cancellationToken);
         var navigationContext = await GetNavigationPermissionContextAsync(
             connection, transaction, info, cancellationToken,
@@ -50,7 +44,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var canEdit = navigationContext.UserStatus == 0;
         try
         {
-            RequireWritePermission(configuration, info, adminOnly: true);
+            RequireWritePermission(configuration, info, true);
         }
         catch (ApiException)
         {
@@ -109,14 +103,14 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             (await ReadCatalogAsync(connection, transaction, info.Database, cancellationToken)).Any(t => t.Name == "dk_messages"),
             canOpenMap)
         {
-            MapUnsupportedReason = mapUnsupportedReason
+            MapUnsupportedReason = mapUnsupportedReason,
+            // Folder import needs edit rights, a licence, a definition for the list, and both its
+            // path and title fields in the table.
+            CanImportDirectories = canEdit && SourceDirectoryImport.Allowed(license)
+                && SourceDirectoryImport.Read(list) is { } importDefinition
+                && catalog.ContainsKey(importDefinition.PathField)
+                && catalog.ContainsKey(importDefinition.TitleField)
         };
-        // Folder import needs edit rights, a licence, a definition for the list, and both its path
-        // and title fields in the table.
-        options.CanImportDirectories = canEdit && SourceDirectoryImport.Allowed(license)
-            && SourceDirectoryImport.Read(list) is { } importDefinition
-            && catalog.ContainsKey(importDefinition.PathField)
-            && catalog.ContainsKey(importDefinition.TitleField);
         return options;
-    }
+    }, ct);
 }

@@ -255,6 +255,66 @@ public sealed partial class DatabaseSession
         return new { scope = memory?.Scope, actor = memory?.Actor, active = memory is not null };
     }
 
+    /// <summary>
+    /// Reads one gallery image. A preview (thumbnail or banner) is scaled to the given width and
+    /// kept in the thumbnail cache under the row's revision and the cache's refresh marks.
+    /// </summary>
+    async Task<byte[]> ReadGalleryImageAsync(GalleryThumbnailSource source, AttachmentFtp ftp, bool preview,
+        CancellationToken ct, int width = 400)
+    {
+        var main = source.Options.GalleryPath(source.Owner, source.Item.FileName);
+        if (!preview) return await ReadMedia(source.Settings, ftp, main, main, -1L, ct);
+        var context = new GalleryPreviewContext { source = source, ftp = ftp, main = main, previewWidth = width };
+        // Without readable refresh marks a cached copy could be stale, so the image is scaled anew.
+        if (_thumbnails?.Revision(source.Info, source.Options.Table, source.Owner) is not { } marks)
+            return await context.LoadPreviewBytesAsync(ct);
+        var identity = string.Join('|', source.Info.Host, source.Info.Port.ToString(CultureInfo.InvariantCulture),
+            source.Info.Database, source.Options.Table, source.Owner, source.Item.Id, source.Item.Revision, main,
+            width.ToString(CultureInfo.InvariantCulture), marks);
+        return await _thumbnails.GetAsync(identity, context.LoadPreviewBytesAsync, ct);
+    }
+
+    /// <summary>UI activity rows are stored with web (camelCase) property names.</summary>
+    static readonly JsonSerializerOptions UiActivityJson = new(JsonSerializerDefaults.Web);
+
+    static ApiException TrackingTargetError() => new(409, "ui_activity_target",
+        "Zapis aktywności UI nie jest dozwolony dla bieżącej bazy.");
+
+    /// <summary>
+    /// With a dedicated tracking target configured, activity is written only while the session is
+    /// connected to that target: every configured host, port and database must match.
+    /// </summary>
+    void RequireSessionTrackingTarget(ConnectionInfo info)
+    {
+        var host = _schemaConfiguration!["SessionTrackingHost"];
+        var port = _schemaConfiguration["SessionTrackingPort"];
+        var database = _schemaConfiguration["SessionTrackingDatabase"];
+        if (!string.IsNullOrWhiteSpace(host) && !string.Equals(host.Trim(), info.Host, StringComparison.OrdinalIgnoreCase)
+            || !string.IsNullOrWhiteSpace(port) && port.Trim() != info.Port.ToString(CultureInfo.InvariantCulture)
+            || !string.IsNullOrWhiteSpace(database) && !string.Equals(database.Trim(), info.Database, StringComparison.Ordinal))
+            throw TrackingTargetError();
+    }
+
+    /// <summary>
+    /// A signed-in session holds a licence lease; an ended or taken-over lease fails the
+    /// operation. Without a lease there is nothing to check.
+    /// </summary>
+    Task ValidateApplicationLeaseAsync(DbConnection connection, DbTransaction? transaction, CancellationToken ct)
+        => _applicationLease is { } lease ? lease.ValidateAsync(connection, transaction, ct) : Task.CompletedTask;
+
+    /// <summary>
+    /// Called under the session gate: a lease that ended in the background signs the user out,
+    /// keeps its notice for the status and is released.
+    /// </summary>
+    async Task CheckApplicationLeaseStatusAsync(CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (_applicationLease is not { Ended: true } lease) return;
+        _licenseSessionNotice = lease.EndNotice;
+        _applicationSession = null;
+        await ReleaseApplicationLeaseAsync();
+    }
+
     void RequireUiActivityTarget(ConnectionInfo info)
     {
         if (_schemaConfiguration is null)

@@ -78,7 +78,7 @@ public sealed partial class DatabaseSession
     /// The value stored in an edited text column: a binary column (old schemas) takes the UTF-8
     /// bytes, a text column the text itself.
     /// </summary>
-    private static object AttachmentDisplayValue(XmlForm? form, Dictionary<string, UtilityColumn> schema,
+    private static object AttachmentDisplayValue(Forms.XmlForm? form, Dictionary<string, UtilityColumn> schema,
         LegacyMediaObject? media, string column, string value) =>
         schema.TryGetValue(column, out var field) && (field.Type.Contains("blob", StringComparison.OrdinalIgnoreCase)
             || field.Type.Contains("binary", StringComparison.OrdinalIgnoreCase))

@@ -16,6 +16,9 @@ public sealed partial class DatabaseSession
             // The lease is checked first so an expired application session is not reported as
             // logged in.
             await CheckApplicationLeaseStatusAsync(ct);
+            // The field is read once into a local so the null check and the id come from the same
+            // object.
+            ConnectionInfo? info = _connectionInfo;
             ApplicationLoginStatus status = new(
                 _applicationSession is not null,
                 _connectionInfo?.Database,
@@ -26,14 +29,11 @@ public sealed partial class DatabaseSession
             {
                 SourceThreadScope = DatabaseStatus.ThreadScopeFor(
                     _connectionInfo,
-                    _applicationSession)
+                    _applicationSession),
+                BranchLimitedNavigation =
+                    _applicationSession?.BranchLimitedNavigation ?? false,
+                ConnectionId = info is null ? null : ConnectionId(info)
             };
-            status.BranchLimitedNavigation =
-                _applicationSession?.BranchLimitedNavigation ?? false;
-            // The field is read once into a local so the null check and the id come from the same
-            // object.
-            ConnectionInfo? info = _connectionInfo;
-            status.ConnectionId = info is null ? null : ConnectionId(info);
             return status;
         }
         finally

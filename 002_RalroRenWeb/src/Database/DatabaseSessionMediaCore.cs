@@ -19,7 +19,7 @@ public sealed partial class DatabaseSession
             : Guid.NewGuid().ToString("N") + ".jpg";
         if (part.UploadId is not null)
         {
-            await using DbCommand existing = GalleryQuery(c, tx, info, options, owner);
+            await using DbCommand existing = GalleryQuery(c, tx, info, options, owner, null);
             // FOR UPDATE locks the matching row within the transaction, so a concurrent retry of
             // the same upload waits for this one to finish.
             existing.CommandText += " AND nazwa=@uploadName FOR UPDATE";
@@ -59,7 +59,7 @@ public sealed partial class DatabaseSession
         // disposed.
         long newId = BusinessDb.InsertedId(insert);
         string galleryId = newId.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        await RecordMediaChange(c, tx, info, options.Table, owner, "dk_gallery", galleryId, "Dodano zdjęcie " + part.FileName, true, ct: ct);
+        await RecordMediaChange(c, tx, info, options.Table, owner, "dk_gallery", galleryId, "Dodano zdjęcie " + part.FileName, true, false, ct);
         return await GalleryGet(c, tx, info, options, owner, galleryId, ct);
     }
 
