@@ -409,7 +409,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 && tableNames.Contains("dk_liczniki_mod")
                 && !_moduleAccess.BlockedTables.Contains("dk_liczniki_mod")
                 ? ReadNavigationCountersAsync(
-                    connection, transaction, database, userId, ct)
+                    connection, transaction, database, userId.ToString(System.Globalization.CultureInfo.InvariantCulture), ct)
                 : Task.FromResult<IReadOnlyDictionary<string,
                     Navigation.SourceMenuCount>?>(null);
             var counters = await counterTask;
@@ -420,47 +420,47 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 tableNames,
                 hasOtherBranches)
             {
-                UserStatus = userStatus
+                UserStatus = userStatus,
+                BranchId = _applicationSession?.Branch?.Id,
+                UserOptions = options,
+                Columns = columnsByTable,
+                EnabledModules = enabledModuleIds,
+                Variables = variables,
+                CurrentTable = currentTable,
+                // Without branch access data nothing is branch-restricted. The profile still counts as
+                // branch-limited when the application session asks for it.
+                BranchRestricted = branchAccess?.Restricts(currentTable)
+                    ?? false,
+                BranchLimitedProfile = branchAccess is not null
+                    || _applicationSession?.BranchLimitedNavigation == true,
+                StartupMenuId = startupMenu,
+                MenuCounters = counters,
+                MenuTableKinds = includeMenuPresentation
+                    ? tables.ToDictionary(
+                        table => table.Name,
+                        table => table.Kind,
+                        StringComparer.Ordinal)
+                    : null,
+                CatalogViews = includeCatalogViews
+                    ? tables.Where(table => table.Kind == "VIEW")
+                        .Select(table => table.Name)
+                        .ToFrozenSet(StringComparer.OrdinalIgnoreCase)
+                    : null,
+                ModuleAccess = moduleAccess,
+                // The delegate is set only when registry conditions apply, and it answers false for
+                // every table when no registry could be read.
+                TableRegisteredInVisibleModule = hasTableRegistryCondition
+                    ? new Func<string, bool>(table => moduleRegistry is not null
+                        && moduleRegistry.HasVisibleDeclaration(table, module => !moduleAccess.HiddenModules.Contains(module)))
+                    : null,
+                MeteorytInstalled = meteorytAvailable,
+                OnlyMail = _schemaConfiguration?
+                    .GetValue("LegacyProgramOnlyMail", false) ?? false,
+                // The application directory is used when no legacy application path is configured.
+                ApplicationPath =
+                    _schemaConfiguration?["LegacyApplicationPath"]
+                        ?? AppContext.BaseDirectory
             };
-            context.BranchId = _applicationSession?.Branch?.Id;
-            context.UserOptions = options;
-            context.Columns = columnsByTable;
-            context.EnabledModules = enabledModuleIds;
-            context.Variables = variables;
-            context.CurrentTable = currentTable;
-            // Without branch access data nothing is branch-restricted. The profile still counts as
-            // branch-limited when the application session asks for it.
-            context.BranchRestricted = branchAccess?.Restricts(currentTable)
-                ?? false;
-            context.BranchLimitedProfile = branchAccess is not null
-                || _applicationSession?.BranchLimitedNavigation == true;
-            context.StartupMenuId = startupMenu;
-            context.MenuCounters = counters;
-            context.MenuTableKinds = includeMenuPresentation
-                ? tables.ToDictionary(
-                    table => table.Name,
-                    table => table.Kind,
-                    StringComparer.Ordinal)
-                : null;
-            context.CatalogViews = includeCatalogViews
-                ? tables.Where(table => table.Kind == "VIEW")
-                    .Select(table => table.Name)
-                    .ToFrozenSet(StringComparer.OrdinalIgnoreCase)
-                : null;
-            context.ModuleAccess = moduleAccess;
-            // The delegate is set only when registry conditions apply, and it answers false for
-            // every table when no registry could be read.
-            context.TableRegisteredInVisibleModule = hasTableRegistryCondition
-                ? new Func<string, bool>(table => moduleRegistry is not null
-                    && moduleRegistry.VisibleTable(table))
-                : null;
-            context.MeteorytInstalled = meteorytAvailable;
-            context.OnlyMail = _schemaConfiguration?
-                .GetValue("LegacyProgramOnlyMail", false) ?? false;
-            // The application directory is used when no legacy application path is configured.
-            context.ApplicationPath =
-                _schemaConfiguration?["LegacyApplicationPath"]
-                    ?? AppContext.BaseDirectory;
         }
         return context;
 

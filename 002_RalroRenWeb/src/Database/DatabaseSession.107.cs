@@ -55,10 +55,19 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // Rows are rejected unless read, view and preview-others are all granted; an
             // unrestricted row passes only with branch navigation on and a real podglad column.
             // More than MaximumLoginChoices rows fail as unsupported.
-            var rows = 0; while (await reader.ReadAsync(ct)) { if (!policy || ++rows > MaximumLoginChoices) throw ReadProfileUnsupported(); var table = LoginText(reader.GetValue(0)); if (!FormCatalog.ValidIdentifier(table)) throw ReadProfileUnsupported(); var valueReader = new LegacyTablePermission(table, reader.GetValue(1), reader.GetValue(2), reader.GetValue(3), reader.GetValue(4), reader.GetValue(5), reader.GetValue(6), reader.GetValue(7), reader.GetValue(8), reader.GetValue(9)); if (!valueReader.Read || !valueReader.View || !valueReader.PreviewOthers || (!valueReader.RestrictBranch && (!branchNavigation || !permissions.ContainsKey("podglad")))) throw ReadProfileUnsupported(); if (order.Length == 0 && cache.TryGetValue(table, out var seen) && seen != valueReader.RestrictBranch) throw ReadProfileUnsupported(); cache[table] = valueReader.RestrictBranch; }
+            var rows = 0; while (await reader.ReadAsync(ct)) { if (!policy || ++rows > MaximumLoginChoices) throw ReadProfileUnsupported(); var table = LoginText(reader.GetValue(0)); if (!FormCatalog.ValidIdentifier(table)) throw ReadProfileUnsupported(); var valueReader = new LegacyTablePermission(table, Granted(reader.GetValue(1)), Granted(reader.GetValue(2)), Granted(reader.GetValue(3)), Granted(reader.GetValue(4)), Granted(reader.GetValue(5)), Granted(reader.GetValue(6)), Granted(reader.GetValue(7)), Granted(reader.GetValue(8)), Granted(reader.GetValue(9))); if (!valueReader.Read || !valueReader.View || !valueReader.PreviewOthers || (!valueReader.RestrictBranch && (!branchNavigation || !permissions.ContainsKey("podglad")))) throw ReadProfileUnsupported(); if (order.Length == 0 && cache.TryGetValue(table, out var seen) && seen != valueReader.RestrictBranch) throw ReadProfileUnsupported(); cache[table] = valueReader.RestrictBranch; }
         }
         // Null means no branch limit applies: no branch flag was set and every table listed is
         // branch-restricted.
         return branch || cache.Values.Contains(false) ? new ReadOnlyBranchAccess(branch, cache) : null;
     }
+
+    /// <summary>A permission flag is granted by a non-zero number (1, '1') or true; NULL denies.</summary>
+    private static bool Granted(object value) => value switch
+    {
+        bool flag => flag,
+        null or DBNull => false,
+        _ => decimal.TryParse(LoginText(value), NumberStyles.Number,
+            CultureInfo.InvariantCulture, out var number) && number != 0
+    };
 }

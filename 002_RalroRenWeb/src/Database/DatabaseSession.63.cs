@@ -10,8 +10,31 @@ using RalroRen.Web.Navigation;
 namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>
+    /// Searches the global-search tables for one phrase; a form whose module is hidden for this
+    /// session is not searched.
+    /// </summary>
+    private Task<GlobalSearchBatch> SearchGlobalCoreAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info,
+        string owner, string query, Func<GlobalSearchTable, string, XmlForm> resolve, CancellationToken token,
+        GlobalSearchRow? expected, GlobalSearchTable? only, string? selectedId, NavigationItem? origin) =>
+        new fox
+        {
+            bmtd = this, owner = owner, query = query, resolve = resolve, expected = expected, only = only,
+            selectedId = selectedId, origin = origin, bmtf = module => !_moduleAccess.HiddenModules.Contains(module)
+        }.SearchAsync(c, tx!, info, token);
+
     private sealed partial class fox
     {
+        public DatabaseSession bmtd;
+        public Func<string, bool> bmtf;
+        public string owner;
+        public string query;
+        public Func<GlobalSearchTable, string, XmlForm> resolve;
+        public GlobalSearchRow? expected;
+        public GlobalSearchTable? only;
+        public string? selectedId;
+        public NavigationItem? origin;
+
         internal async Task<GlobalSearchBatch> SearchAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
             ApplicationLoginResult login = bmtd._applicationSession;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RalroRen.Web.Forms;
+using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 
 namespace RalroRen.Web.Database;
@@ -14,7 +15,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// Lists the export definitions and tables the signed-in user may use; the table list is sorted
     /// by caption in the current culture, ignoring case.
     /// </summary>
-    public Task<SourceExportOptions> ExportOptionsAsync(CancellationToken token = default)
+    public Task<SourceExportOptions> SourceExportsAsync(IReadOnlyList<SourceExportDefinition> definitions,
+        LicenseStatus? license, IReadOnlyDictionary<string, string> captions, CancellationToken token = default)
     {
         return QueryAsync(async (c, tx, info, token) =>
         {
@@ -43,7 +45,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 .OrderBy(t => t.Caption, StringComparer.CurrentCultureIgnoreCase)
                 .ToArray();
             return new SourceExportOptions(
-                FormSessionScope.From(new DatabaseStatus(true, info, 0, application), "exports", "export:default"),
+                FormSessionScope.From(new DatabaseStatus(true, info, 0, application), "exports", "export:default", "0"),
                 accessible,
                 expanded);
         }, token);

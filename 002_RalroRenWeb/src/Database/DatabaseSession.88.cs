@@ -14,7 +14,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private async Task<T> RunListActionAsync<T>(NavigationItem list, NavigationContextAction action, DbConnection connection, DbTransaction transaction, ConnectionInfo info, IReadOnlyDictionary<string, RalroRen.Web.Navigation.NavigationPanelValue>? panels, string? expected, bool deletion, bool inlineEditing, bool groupSelection, IReadOnlyList<string> ids, bool nativeReferenceEntry, Action<IReadOnlyList<NavigationField>, IReadOnlySet<string>>? cellColumns, Action<Func<string, Task>>? firstRowAuthorization, Action<string>? deleteOwner, Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<T>> execute, CancellationToken token)
+    internal async Task<T> AuthorizedListScriptAsync<T>(DbConnection connection, DbTransaction transaction, ConnectionInfo info, NavigationItem list, NavigationContextAction action, IReadOnlyList<string> ids, IReadOnlyDictionary<string, RalroRen.Web.Navigation.NavigationPanelValue>? panels, FormSessionScope? expected, Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<T>> execute, CancellationToken token, bool deletion = false, bool inlineEditing = false, Action<SourceGroupState, IReadOnlyList<string>>? groupSelection = null, Action<NavigationItem, IReadOnlySet<string>>? cellColumns = null, bool nativeReferenceEntry = false, Action<Func<string, Task>>? firstRowAuthorization = null, Action<string>? deleteOwner = null)
     {
         var session = await RequireFormScopeAsync(connection, transaction, info, list.Module, $"{list.Menu}/{list.Name}", "List", expected, token);
         var full = _applicationSession!;
@@ -71,9 +71,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             await RequireAlternateJoinedKeyAsync(connection, transaction, info, list, identityColumn, utilityColumns, token);
             // Only visible key, bookmark or key fields whose own conditions pass count as exposed.
             // A row key the user cannot see is never used for deletion.
-            var allowed = list.Fields.Where(field => !field.Hidden && (field.RecordKey ||
-                    (!string.IsNullOrEmpty(list.BookmarkField) && string.Equals(field.Name, list.BookmarkField, StringComparison.OrdinalIgnoreCase)) ||
-                    (!string.IsNullOrEmpty(list.KeyField) && string.Equals(field.Name, list.KeyField, StringComparison.OrdinalIgnoreCase))) && FieldCondition(list, field, _applicationSession!, license, action, branch: baseContext) == null)
+            var allowed = list.Fields.Where(field => field.Visible && NavigationConditions.Matches(field.Conditions, license, baseContext))
                 .Select(field => field.DataColumn ?? field.PhysicalColumn ?? field.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
             if (!list.SourceProjection!.NativeIdentity.Exposed(list, allowed, identityColumn))
             {
@@ -96,8 +94,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var predicatePanels = panels?.Where(p => p.Key != "source-groups/group").ToDictionary(p => p.Key, p => p.Value);
         // The current time is read once and shared by both predicate builders, so date-relative
         // filters agree on the same instant.
-        NavigationPredicatePlan predicate = await SourceListPredicateAsync(connection, transaction, info, list, full.User.Id, environmentNow, utilityColumns.Keys.ToArray(), token, permissionContext: baseContext, rowKeyIsAlternate: identityColumn != "id", ignoredEmptyPanelKey: identityColumn);
-        NavigationPredicatePlan panelPredicate = await SourcePanelPredicateAsync(list, predicatePanels, utilityColumns.Keys.ToArray(), full.User.Id, license, baseContext, environmentNow.Date, token, rowKeyIsAlternate: identityColumn != "id", omitPanelTable: false, identityColumn: identityColumn);
+        NavigationPredicatePlan predicate = await SourceListPredicateAsync(connection, transaction, info, list, full.User.Id, environmentNow, utilityColumns.Keys.ToArray(), token, baseContext, identityColumn != "id", identityColumn);
+        NavigationPredicatePlan panelPredicate = await SourcePanelPredicateAsync(list, predicatePanels, utilityColumns.Keys.ToArray(), full.User.Id, license, baseContext, environmentNow.Date, token, identityColumn != "id", false, identityColumn);
         predicate = DatabaseSession.CombineNavigationPredicates(predicate, panelPredicate);
         var groupPlan = await SourceGroups.FilterAsync(connection, transaction, info, this, list, panels, token, groupSelection, false);
         if (groupPlan.Sql.Length != 0)
@@ -164,5 +162,15 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // The callback gets the same connection and transaction, so its writes commit or roll back
         // together with the row locks taken above.
         return await execute(connection, transaction, info, session, token);
+    }
+
+    /// <summary>
+    /// What a first-row authorization may ask for: a plain column name of an allowed list table.
+    /// </summary>
+    private async Task ValueAsync(string database, string table, string attribute, CancellationToken ct)
+    {
+        await RequireTableAllowedAsync(table, ct, true);
+        if (!FormCatalog.ValidIdentifier(attribute) || database.Length == 0)
+            throw new ApiException(422, "list_action_attribute", "Akcja listy odwołuje się do niepoprawnego pola.", null);
     }
 }

@@ -15,13 +15,13 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private async Task<DatabaseLifecycleExecution> ExecuteModuleEventAsync(
+    private async Task<DatabaseLifecycleExecution> ExecuteLifecycleCoreAsync(
         ModuleLifecycleEvent operation,
         ApplicationLoginResult? identity,
-        DatabasePreparationJournal.Operation? loginProgress,
-        MaintenanceSaveSource? maintenanceSave,
         CancellationToken ct,
-        params object?[] args)
+        object?[] args,
+        MaintenanceSaveSource? maintenanceSave,
+        DatabasePreparationJournal.Operation? loginProgress)
     {
         ConnectionInfo? info = _connectionInfo;
         // Only a tracked login journal receives progress; an untracked one falls back to the

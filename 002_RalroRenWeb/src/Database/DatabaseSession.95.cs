@@ -8,6 +8,8 @@ using System.Text.Json;
 using System.Xml.Linq;
 using FirebirdSql.Data.FirebirdClient;
 using RalroRen.Web.Database.Providers;
+using RalroRen.Web.Forms;
+using Microsoft.Extensions.Configuration;
 using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 using MySqlConnector;
@@ -16,11 +18,21 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<string?> RunWorkspaceTaskReminderEmailsAsync(
+    /// <summary>
+    /// Planner columns a reminder reads for its subject, dates and template record; id comes
+    /// first and is always present.
+    /// </summary>
+    private static readonly string[] TaskReminderFields =
+        ["id", "nrdok", "tytul", "opis", "status", "data_od", "data_do", "termin_start", "termin_koniec"];
+
+    public async Task<string?> QueueTaskListRemindersAsync(
         DbConnection connection,
         DbTransaction transaction,
         DatabaseConnectionInfo info,
+        ApplicationLoginResult application,
+        PascalDatabaseHost host,
         PascalExecutionContext context,
+        IConfiguration configuration,
         CancellationToken ct)
     {
         // Branch-limited sessions never send reminders.
@@ -93,7 +105,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var scope = WorkspaceScope(info);
         var enqueued = 0;
         long reminderMailboxId = 0;
-        string? template = null;
+        LegacyTemplateSource? template = null;
         IReadOnlyDictionary<string, string>? companyValues = null;
         Dictionary<string, UtilityColumn>? historyColumns = null;
         string? companyEmail = null;

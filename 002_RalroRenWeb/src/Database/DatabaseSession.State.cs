@@ -45,6 +45,7 @@ public sealed partial class DatabaseSession
     private readonly List<SourceBackupReceipt> _sourceBackupReceipts = [];
     private int _sourceBackupDisposed;
     private Func<ValueTask>? _sourceBackupParentAdmission;
+    private SourceAutomaticBackupWriter? _sourceAutomaticBackup;
     private Func<DbConnectionRequest, ConnectionInfo, CancellationToken, Task<string>>? _automaticBackup;
 
     // Click history of the open window and gallery thumbnails handed to the lists.
