@@ -7,7 +7,7 @@ using RalroRen.Web.Forms;
 using RalroRen.Web.Licensing;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    internal async Task<string> FormSourcePhotoAsync(NavigationItem list, SourcePhotoPlan plan, SourcePhotoValues values, DbConnection connection, DbTransaction transaction, ConnectionInfo info, LicenseStatus license, CancellationToken ct)
+    internal async Task<string> ResolvePhotoListOwnerAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, NavigationItem list, SourcePhotoPlan plan, SourcePhotoValues values, LicenseStatus license, CancellationToken ct)
     {
         // The plan must name the list's own table and carry no record id; the record is found only
         // from the photo values.
@@ -24,18 +24,18 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // The unique match is returned only after the user's access to that record is confirmed.
         await RequireNavigationRecordAsync(connection,transaction,info,list,id,license,ct);return id;
     }
-    internal async Task<RecordTrashTable?> TrashTableAsync(NavigationItem list,IConfiguration configuration,ConnectionInfo info,DbConnection c,DbTransaction tx,CancellationToken ct)
+    internal async Task<RecordTrashTable?> ResolveRecordTrashAsync(IConfiguration configuration,DbConnection c,DbTransaction tx,ConnectionInfo info,NavigationItem list,CancellationToken ct)
     {
         // Only role 0 gets a trash table; any other role, no session or a list without trash
         // support yields null.
         if (_applicationSession?.User.Role != 0 || !NavigationListActionService.SupportsRecordTrash(list)) return null;
         // A missing write permission yields null instead of an error; other ApiException codes
         // still propagate.
-        var license=await _licenses.StatusAsync(ct); if(!license.CanUse||license.ReadOnly)return null; try{RequireWritePermission(configuration,info,requireRecords:true);}catch(ApiException error)when(error.Code is "write_not_authorized"){return null;}
-        var table=list.Table;var context=await GetNavigationPermissionContextAsync(c,tx,info,ct,NavigationReadRequirements.Conditions(list),table);if(context.UserStatus!=0||context.BranchRestricted||context.BranchLimitedProfile||context.ModuleAccess.HiddenModules.Contains(list.Module)||context.ModuleAccess.HiddenMenuEntries.Contains(ModuleAccessCatalog.MenuKey(list.Module,list.Menu))||context.ModuleAccess.HiddenMenuEntries.Contains(ModuleAccessCatalog.MenuKey(list.Module,list.Menu,list.Name))||_programs?.AllowsModule(list.Module,license,admin:true)==false||NavigationConditions.Rejection(list.Conditions,license,context)is not null)return null;_programs?.RequireBookmark(list.Bookmark,license);SourceFormProgramAccess.Require(configuration,_programs,license,list.Module,new[]{table});var scope=await RequireFormScopeAsync(c,tx,info,list.Module,list.Menu+"/"+list.Name,"List",ct:ct);
+        var license=await _licenses.StatusAsync(ct); if(!license.CanUse||license.ReadOnly)return null; try{RequireWritePermission(configuration,info,true);}catch(ApiException error)when(error.Code is "write_not_authorized"){return null;}
+        var table=list.Table;var context=await GetNavigationPermissionContextAsync(c,tx,info,ct,NavigationReadRequirements.Conditions(list),table);if(context.UserStatus!=0||context.BranchRestricted||context.BranchLimitedProfile||context.ModuleAccess.HiddenModules.Contains(list.Module)||context.ModuleAccess.HiddenMenuEntries.Contains(ModuleAccessCatalog.MenuKey(list.Module,list.Menu))||context.ModuleAccess.HiddenMenuEntries.Contains(ModuleAccessCatalog.MenuKey(list.Module,list.Menu,list.Name))||_programs?.AllowsModule(list.Module,license)==false||NavigationConditions.Rejection(list.Conditions,license,context)is not null)return null;_programs?.RequireBookmark(list.Bookmark,license);SourceFormProgramAccess.Require(configuration,_programs,license,list.Module,new[]{table});var scope=await RequireFormScopeAsync(c,tx,info,list.Module,list.Menu+"/"+list.Name,"List",null,ct);
         // The trash needs an integer "id" as the sole primary key, an integer row_status and a
         // transactional table. Each optional audit column that exists adds a hex column, with '-'
         // shown for NULL.
-        await RequireTableAllowedAsync(table,ct,verified: true);var schema=await ReadUtilityColumnsAsync(c,tx,info.Database,table,ct);if(schema.TryGetValue("id",out var id)&&id.Key=="PRI"&&IsInteger(id)&&schema.Values.Count(column=>column.Key=="PRI")==1&&schema.TryGetValue("row_status",out var status)&&IsInteger(status)&&await TransactionalTrashTableAsync(c,tx,info.Database,table,ct))return new(scope,table,Qualified(info.Database,table),string.Concat(new[]{"guid","add_time","modyf_time","deleted_time"}.Where(schema.ContainsKey).Select(name=>", COALESCE(HEX(CAST("+Identifier(name)+" AS BINARY)), '-')")));return null;
+        await RequireTableAllowedAsync(table,ct,verified: true);var schema=await ReadUtilityColumnsAsync(c,tx,info.Database,table,ct);if(schema.TryGetValue("id",out var id)&&id.Key=="PRI"&&IntegerType(id.Type)&&schema.Values.Count(column=>column.Key=="PRI")==1&&schema.TryGetValue("row_status",out var status)&&IntegerType(status.Type)&&await TransactionalTrashTableAsync(c,tx,info.Database,table,ct))return new(scope,table,Qualified(info.Database,table),string.Concat(new[]{"guid","add_time","modyf_time","deleted_time"}.Where(schema.ContainsKey).Select(name=>", COALESCE(HEX(CAST("+Identifier(name)+" AS BINARY)), '-')")));return null;
     }
 }

@@ -14,7 +14,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<DuplicatePreviewResult> PreviewDuplicatesAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, string list, string license, string runtime, string scriptRoot, DuplicatePreviewRequest request, CancellationToken token)
+    public async Task<DuplicatePreviewResult> PreviewDuplicatesAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, NavigationItem list, Licensing.LicenseStatus license, Pascal.PascalRuntime runtime, string scriptRoot, DuplicatePreviewRequest request, CancellationToken token)
     {
         var options = await ReadPluginColumnOptionsAsync(c, tx, info, list, license, runtime, scriptRoot, ColumnPlugin.Duplicates, token);
         // The fingerprint ties the request to the column options the client was shown; any change
@@ -68,7 +68,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             if (!catalog.Any(candidate => candidate.Name == table)) return new();
             // A dk_company "nazwa" column is requested even when the catalog lacks it; any other
             // column must exist in the catalog.
-            var columns = allowed.Where(name => catalog.First(candidate => candidate.Name == table).Columns.Any(column => column.Name == name)
+            var schema = await ReadUtilityColumnsAsync(connection, transaction, info.Database, table, token);
+            var columns = allowed.Where(name => schema.ContainsKey(name)
                 || (table == "dk_company" && name == "nazwa")).ToArray();
             if (columns.Length == 0) return new();
             if (table == "dk_users") {

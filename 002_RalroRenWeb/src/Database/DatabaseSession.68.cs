@@ -72,7 +72,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         {
             var groupsState = await SourceGroups.ReadAsync(
                 connection, transaction, info, this, list.GroupsSupport, list.Table,
-                cancellationToken: cancellationToken);
+                null, null, cancellationToken);
             groups = groupsState.Groups;
         }
 

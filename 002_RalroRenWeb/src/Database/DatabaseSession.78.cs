@@ -11,9 +11,19 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>
+    /// Runs one settings action of the given kind in a write transaction; the definition is
+    /// rebuilt inside it, so only the changes it allows at that moment can be applied.
+    /// </summary>
+    internal Task<NavigationContextResult> SettingsXmlUpdateAsync(Microsoft.Extensions.Configuration.IConfiguration configuration,
+        string kind, Func<SettingsXmlActions.Source> definition, LicenseStatus license, string scope,
+        NavigationContextRequest request, CancellationToken ct) =>
+        MutateAsync(configuration, (c, transaction, info, token) => RunSettingsProcedureAsync(c, transaction, info,
+            request, kind, definition, license, scope, token), true, ct);
+
     private async Task<NavigationContextResult> RunSettingsProcedureAsync(DbConnection c,
-        DbTransaction? transaction, ConnectionInfo info, SettingsRequest request, string kind,
-        Func<SettingsXmlActions.Source> definition, LicenseStatus license, FormSessionScope scope,
+        DbTransaction? transaction, ConnectionInfo info, NavigationContextRequest request, string kind,
+        Func<SettingsXmlActions.Source> definition, LicenseStatus license, string scope,
         CancellationToken token)
     {
         (ApplicationLoginResult login, int status) = await WorkspaceIdentity(c, transaction, info,

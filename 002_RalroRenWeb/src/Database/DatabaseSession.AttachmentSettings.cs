@@ -12,11 +12,11 @@ public sealed partial class DatabaseSession
         => QueryAsync(async (c, tx, info, ct) =>
         {
             // Admin permission is checked before any configuration is returned.
-            RequireLegacyAdmin(await ReadCurrentUserProfile(c, tx, info, ct));
+            var scope = await AttachmentContext(c, tx, info, null!, ct);
             var values = await AttachmentConfigs(c, tx, info, false, ct);
             var settings = AttachmentConfiguration(values, info);
             return new(
-                AttachmentScopeFromConnection(info),
+                scope,
                 AttachmentRevision(values),
                 settings with { Password = null },
                 !string.IsNullOrEmpty(settings.Password),
@@ -31,7 +31,7 @@ public sealed partial class DatabaseSession
         if (request.Settings is null)
             throw new ApiException(400, "attachment_settings", "Brakuje ustawień załączników.");
         // Validation runs before a transaction is opened.
-        request.Settings.Validate(allowPassword: true);
+        request.Settings.Validate(editing: true);
         return MutateAsync(configuration, async (c, transaction, info, ct) =>
         {
             var tx = transaction;
@@ -108,7 +108,7 @@ public sealed partial class DatabaseSession
         AttachmentExpected(request.Scope);
         if (request.Settings is null)
             throw new ApiException(400, "attachment_settings", "Brakuje ustawień FTP.");
-        request.Settings.Validate(allowPassword: true);
+        request.Settings.Validate(editing: true);
         // Only FTP mode can be tested; the revision check ensures the stored password, if reused,
         // belongs to the settings the user opened.
         if (request.Settings.Mode != "2")

@@ -1,14 +1,20 @@
+using System.Data.Common;
 using RalroRen.Web.Database.Providers;
 
 namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession
 {
-    public async Task<CalendarMonth> CalendarMonthAsync(ConnectionInfo info, CalendarRequest scope, CancellationToken token)
+    /// <summary>
+    /// The workspace calendar: a running count of active tasks for every grid day and one page of
+    /// up to 200 tasks of the listed range. Role 0 sees every task unless only its own are asked
+    /// for.
+    /// </summary>
+    private async Task<CalendarMonth> WorkspaceCalendarQueryAsync(DbConnection connection, DbTransaction? transaction,
+        ConnectionInfo info, string scope, bool mine, int offset, string? search, int? status, DateTime rangeStart,
+        DateTime rangeEnd, DateTime gridStart, DateTime gridEnd, CancellationToken token)
     {
-        await using var connection = await ConnectAsync(info, token);
-        await using var transaction = await connection.BeginTransactionAsync(token);
-        var (identity, personId) = await WorkspaceIdentity(connection, transaction, info, scope.scope, token);
+        var (identity, personId) = await WorkspaceIdentity(connection, transaction, info, scope, token);
         var columns = await WorkspaceSchema(connection, transaction, info, GooglePlanner,
             ["id", "tytul", "status", "data_od", "data_do", "termin_start", "termin_koniec", "id_opiekun", "wykonawcy"], token);
         // Status names are optional. If the status table is missing or restricted, the list stays
@@ -30,10 +36,10 @@ public sealed partial class DatabaseSession
         var starts = CoalesceColumns("data_od", "termin_start");
         // A task with no end date ends on its start date, so it still counts for that one day.
         var ends = $"COALESCE({CoalesceColumns("data_do", "termin_koniec")},{starts})";
-        var owner = !scope.mine && personId == 0 ? "" : CalendarTaskOwner(columns, personId == 0);
+        var owner = !mine && personId == 0 ? "" : CalendarTaskOwner(columns, personId == 0);
         var active = CalendarTaskLive(columns);
-        var text = (string.IsNullOrWhiteSpace(scope.search) ? "" : " AND LOCATE(@search,tytul)>0") +
-            (scope.status.HasValue ? " AND status=@status" : "");
+        var text = (string.IsNullOrWhiteSpace(search) ? "" : " AND LOCATE(@search,tytul)>0") +
+            (status.HasValue ? " AND status=@status" : "");
         var progress = columns.ContainsKey("postep") ? "postep" : "NULL";
         // GREATEST keeps the end from falling before the start, so every task adds at least one
         // active day.
@@ -45,9 +51,9 @@ public sealed partial class DatabaseSession
         await using var delta = Command(connection, transaction,
             $"SELECT DATE(GREATEST(starts,@gridStart)) d,COUNT(*) n FROM ({task}) p WHERE starts<@gridEnd AND ends>=@gridStart GROUP BY d " +
             $"UNION ALL SELECT DATE_ADD(DATE(LEAST(ends,DATE_SUB(@gridEnd,INTERVAL 1 DAY))),INTERVAL 1 DAY) d,-COUNT(*) n FROM ({task}) p WHERE starts<@gridEnd AND ends>=@gridStart GROUP BY d");
-        BusinessDb.Bind(delta, identity);
-        BusinessDb.AddWithValue(delta.Parameters, "@gridStart", scope.gridStart);
-        BusinessDb.AddWithValue(delta.Parameters, "@gridEnd", scope.gridEnd);
+        Bind(delta);
+        BusinessDb.AddWithValue(delta.Parameters, "@gridStart", gridStart);
+        BusinessDb.AddWithValue(delta.Parameters, "@gridEnd", gridEnd);
         var changes = new Dictionary<DateTime, long>();
         await using (var reader = await delta.ExecuteReaderAsync(token))
             while (await reader.ReadAsync(token)) changes[reader.GetDateTime(0)] = changes.GetValueOrDefault(reader.GetDateTime(0)) + Convert.ToInt64(reader.GetValue(1));
@@ -56,19 +62,19 @@ public sealed partial class DatabaseSession
         // The running sum over the grid turns the deltas into active tasks per day. Days with no
         // change keep the previous total. This relies on the returned DATE values matching
         // gridStart plus whole days.
-        for (var day = scope.gridStart; day < scope.gridEnd; day = day.AddDays(1))
+        for (var day = gridStart; day < gridEnd; day = day.AddDays(1))
         {
             busy += changes.GetValueOrDefault(day);
             days.Add(new CalendarDay(day.ToString("yyyy-MM-dd"), busy));
         }
         await using var count = Command(connection, transaction, $"SELECT COUNT(*) FROM ({task}) p WHERE starts<@end AND ends>=@start");
-        BusinessDb.Bind(count, identity);
+        Bind(count);
         var total = Convert.ToInt64(await count.ExecuteScalarAsync(token));
         // One row beyond the page of 200 is read only to tell whether more entries exist.
         await using var command = Command(connection, transaction,
             $"SELECT id,tytul,starts,ends,status,progress FROM ({task}) p WHERE starts<@end AND ends>=@start ORDER BY starts,id LIMIT 201 OFFSET @offset");
-        BusinessDb.Bind(command, identity);
-        BusinessDb.AddWithValue(command.Parameters, "@offset", scope.offset);
+        Bind(command);
+        BusinessDb.AddWithValue(command.Parameters, "@offset", offset);
         var tasks = new List<CalendarTask>();
         await using (var reader = await command.ExecuteReaderAsync(token))
             while (await reader.ReadAsync(token))
@@ -80,6 +86,21 @@ public sealed partial class DatabaseSession
                     reader.IsDBNull(5) ? null : Math.Clamp(Convert.ToInt32(reader.GetValue(5)), 0, 100)));
             }
         // Total counts every matching task in the range, not just the page returned.
-        return new CalendarMonth(days, tasks.Take(200).ToArray(), tasks.Count > 200) { Total = total, Offset = scope.offset, Statuses = statuses };
+        return new CalendarMonth(days, tasks.Take(200).ToArray(), tasks.Count > 200) { Total = total, Offset = offset, Statuses = statuses };
+
+        // A date column is read unless it is empty or a placeholder before 1902; then the legacy
+        // Unix-seconds column stands in.
+        static string CoalesceColumns(string current, string legacy) =>
+            $"(CASE WHEN {current} IS NULL OR {current}<='1901-12-30' THEN FROM_UNIXTIME(NULLIF({legacy},0)) ELSE {current} END)";
+
+        void Bind(DbCommand command)
+        {
+            BusinessDb.AddWithValue(command.Parameters, "@uid", identity.User.Id);
+            BusinessDb.AddWithValue(command.Parameters, "@executor", "%;" + identity.User.Id + ";%");
+            BusinessDb.AddWithValue(command.Parameters, "@search", search ?? "");
+            BusinessDb.AddWithValue(command.Parameters, "@status", status);
+            BusinessDb.AddWithValue(command.Parameters, "@start", rangeStart);
+            BusinessDb.AddWithValue(command.Parameters, "@end", rangeEnd);
+        }
     }
 }

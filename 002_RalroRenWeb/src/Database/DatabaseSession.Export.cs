@@ -71,7 +71,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var refs = new List<string>();
         foreach (var part in SourceReadTableQuery.TopLevel(sql).Where(part => part.Text is "FROM" or "JOIN"))
         {
-            var tail = sql[(part.Offset + part.Text.Length)..];
+            var tail = sql[(part.Position + part.Text.Length)..];
             // Matches the table name, either back-quoted or bare, directly after a top-level FROM
             // or JOIN, followed by an optional alias. The 100 ms timeout bounds regex time on long
             // SQL.
@@ -196,7 +196,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // sql[6..] skips the leading "SELECT" keyword, which is six characters long, so the text
         // up to the top-level FROM is the projection list; a leading DISTINCT or ALL is then
         // dropped so it is not read as part of the first column.
-        var values = Regex.Replace(sql[6..from.Offset].Trim(), @"\A(?:DISTINCT|ALL)\s+", "", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        var values = Regex.Replace(sql[6..from.Position].Trim(), @"\A(?:DISTINCT|ALL)\s+", "", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         var quotedTable = GanttTableReference(sql, table);
         string? result = null;
         // Later projections overwrite earlier matches, so when several pieces yield the same field
@@ -210,9 +210,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var outer = SourceReadTableQuery.TopLevel(raw).LastOrDefault(token => token.Text == "AS");
             if (outer.Text != null)
             {
-                if (raw[(outer.Offset + 2)..].Trim().Trim('`').Equals(field, StringComparison.OrdinalIgnoreCase))
+                if (raw[(outer.Position + 2)..].Trim().Trim('`').Equals(field, StringComparison.OrdinalIgnoreCase))
                 {
-                    result = raw[..outer.Offset].Trim();
+                    result = raw[..outer.Position].Trim();
                 }
                 continue;
             }

@@ -216,6 +216,44 @@ public sealed partial class DatabaseSession
         }, ct);
 
     /// <summary>
+    /// Builds the choices of one field: a year list, a native catalog or category tree, or the
+    /// constants followed by each source's rows. Constants and sources whose conditions fail are
+    /// left out, and the list stops at limit with HasMore set.
+    /// </summary>
+    private async Task<LegacyFieldOptionSnapshot> MaterializeLegacyFieldOptionsAsync(
+        DbConnection connection, DbTransaction transaction, ConnectionInfo info,
+        LegacyFieldOptionsDefinition definition, int limit, CancellationToken token,
+        IReadOnlyList<string>? requestedValues = null, NavigationPermissionContext? permissions = null)
+    {
+        if (!definition.Supported)
+            throw new ApiException(422, "field_options_unsupported", "Słownik tego pola wymaga osobnego adaptera.");
+        if (definition.AutoYears is { } years)
+            return new(years.Choices(DateTime.Now.Year), false);
+        if (definition.NativeCatalog is not null)
+            return await MaterializeNativeTableNamesAsync(connection, transaction, info, definition, token);
+        if (definition.NativeCatalogTable is not null)
+            return await MaterializeNativeCategoriesAsync(connection, transaction, info, definition, token);
+        if (definition.DynamicCategoryTree)
+            return await MaterializeDynamicCategoriesAsync(connection, transaction, info, definition, token);
+        var license = permissions is null || _licenses is null ? null : await _licenses.StatusAsync(token);
+        // A conditional constant or source needs a licence and a permission context to pass.
+        bool Allowed(IReadOnlyList<NavigationCondition> conditions) => conditions.Count == 0
+            || license is not null && NavigationConditions.Matches(conditions, license, permissions!);
+        var choices = definition.Constants.Where(choice => Allowed(choice.Conditions)).ToList();
+        var more = choices.Count > limit;
+        foreach (var source in definition.Sources)
+        {
+            if (choices.Count >= limit) { more = true; break; }
+            if (!Allowed(source.Conditions)) continue;
+            var read = await ReadSourceFieldOptionsAsync(connection, transaction, info, definition, source,
+                limit - choices.Count, false, token, null, requestedValues);
+            choices.AddRange(read.Options);
+            more |= read.HasMore;
+        }
+        return new(choices.Take(limit).ToArray(), more);
+    }
+
+    /// <summary>
     /// Only definitions whose result does not depend on the user, conditions, year list or a native
     /// catalog can share one table catalog.
     /// </summary>
@@ -282,14 +320,14 @@ public sealed partial class DatabaseSession
         if (declared.Length > 1000)
             throw new ApiException(422, "field_options_catalog_limit", "Katalog tabel przekracza limit 1000 opcji.");
         if (declared.Length == 0)
-            return new([]);
+            return new([], false);
         var tables = await ReadChildCatalogAsync(connection, transaction, info.Database,
             [], declared.Select(table => table.Name), token);
         var names = tables.Select(table => table.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Only tables that the catalog read actually returned are offered, in the ordinal order of
         // the declared list, shown as "name — caption".
         return new(declared.Where(table => names.Contains(table.Name)).Select(table =>
-            new LegacyFieldChoice(table.Name, table.Name + " — " + table.Caption)).ToArray());
+            new LegacyFieldChoice(table.Name, table.Name + " — " + table.Caption)).ToArray(), false);
     }
 
     private async Task<LegacyFieldOptionSnapshot> MaterializeNativeCategoriesAsync(
@@ -325,7 +363,7 @@ public sealed partial class DatabaseSession
             nodes.Add(new(Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture) ?? "",
                 reader.IsDBNull(1) ? "0" : Convert.ToString(reader.GetValue(1), CultureInfo.InvariantCulture) ?? "0",
                 reader.IsDBNull(2) ? "" : reader.GetString(2)));
-        return new(SourceCategoryOptions.Build(nodes, false));
+        return new(SourceCategoryOptions.Build(nodes, false), false);
     }
 
     private async Task<LegacyFieldOptionSnapshot> MaterializeDynamicCategoriesAsync(
@@ -359,6 +397,6 @@ public sealed partial class DatabaseSession
             nodes.Add(new(Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture) ?? "",
                 Convert.ToString(reader.GetValue(1), CultureInfo.InvariantCulture) ?? "",
                 reader.IsDBNull(2) ? "" : SqlTextValue.Read(reader, 2)));
-        return new(SourceCategoryOptions.Build(nodes, true));
+        return new(SourceCategoryOptions.Build(nodes, true), false);
     }
 }

@@ -45,12 +45,12 @@ public sealed partial class DatabaseSession
 			else
 			{
 				bool editorGrant=await CheckPascalPermissionAsync(c,tx,info,
-					RalroRen.Web.Pascal.PascalRuntime.AttachmentStatement,
+					1,
 					GalvenoAttachmentTable,"0",token);
 				// The owner-row check is evaluated only when the attachment grant already passed,
 				// so a caller without it costs one permission query instead of two.
 				bool ownerGrant=editorGrant&&await CheckPascalPermissionAsync(c,tx,info,
-					RalroRen.Web.Pascal.PascalRuntime.UpdateStatement,
+					2,
 					owner.Table,target.RecordId,token);
 				if(!editorGrant||!ownerGrant)
 					throw new ApiException(403,"attachment_editor_forbidden","Nie masz prawa dodania załącznika do tego rekordu.",null);
@@ -92,8 +92,8 @@ public sealed partial class DatabaseSession
 		// Only the message table may be created here; the users table must already exist, because
 		// only its columns are checked.
 		Dictionary<string,UtilityColumn> schema=await WorkspaceSchema(c,tx,info,"dk_messages",
-			["id","typ","id_n","id_o","st_n","st_o","tytul","tresc","dt_n","pwtabela","pwidname","pwid"],ct,CreateOnly:true);
-		await WorkspaceSchema(c,tx,info,"dk_users",["id","status","visdel"],ct,CreateOnly:false);
+			["id","typ","id_n","id_o","st_n","st_o","tytul","tresc","dt_n","pwtabela","pwidname","pwid"],ct,write:true);
+		await WorkspaceSchema(c,tx,info,"dk_users",["id","status","visdel"],ct,write:false);
 		// FOR UPDATE locks the recipient row for the rest of the transaction, so the recipient
 		// cannot be disabled or deleted between this check and the insert. Only status 0 to 9 that
 		// is not marked deleted counts as available.
@@ -414,5 +414,5 @@ public sealed partial class DatabaseSession
 				"Bieżący stan licznika nie pozostał jednoznaczny.",null);
 			return new(updated==1?SourceMenuCounter.ResetValue:"0",
 				ApplicationLoginWasUsed:true);
-		},logOperation:true,ct);
+		},true,ct);
 }

@@ -160,4 +160,23 @@ public sealed partial class DatabaseSession
  if(search.Length>100||search.Any(char.IsControl))throw new ApiException(400,"workspace_search","Wpisz szukaną nazwę do 100 znaków.");
  return QueryAsync((c,tx,info,token)=>WorkspaceComposeQueryAsync(c,tx,info,scope,recipient,id,search,token),ct);
  }
+ /// <summary>
+ /// Recipients are active users (status 0 to 9, not marked deleted). With a recipient id the
+ /// result names that user only; otherwise up to 100 users whose login or name contains the
+ /// search text, ordered by login.
+ /// </summary>
+ private async Task<WorkspaceComposeTargets> WorkspaceComposeQueryAsync(DbConnection c,DbTransaction? tx,ConnectionInfo info,string scope,string recipient,long id,string search,CancellationToken ct)
+ {
+  await WorkspaceIdentity(c,tx,info,scope,ct);
+  var schema=await WorkspaceSchema(c,tx,info,"dk_users",["id","login","status"],ct);
+  string Text(string column)=>schema.ContainsKey(column)?"COALESCE("+Identifier(column)+",'')":"''";
+  var deleted=schema.ContainsKey("visdel")?" AND COALESCE(visdel,0)=0":"";
+  var filter=id>0?" AND id=@id":search.Length==0?"":" AND (LOCATE(@search,login)>0 OR LOCATE(@search,CONCAT("+Text("imie")+",' ',"+Text("nazwisko")+"))>0)";
+  await using var command=Command(c,tx,$"SELECT id,login,{Text("imie")},{Text("nazwisko")} FROM {Qualified(info.Database,"dk_users")} WHERE status>=0 AND status<10{deleted}{filter} ORDER BY login,id LIMIT 101");
+  BusinessDb.AddWithValue(command.Parameters,"@id",id);BusinessDb.AddWithValue(command.Parameters,"@search",search);
+  var people=new List<WorkspaceComposePerson>();
+  await using(var reader=await command.ExecuteReaderAsync(ct))while(await reader.ReadAsync(ct)){var name=(LoginText(reader.GetValue(2))+" "+LoginText(reader.GetValue(3))).Trim();var login=LoginText(reader.GetValue(1));people.Add(new(reader.GetInt64(0).ToString(CultureInfo.InvariantCulture),name.Length==0?login:name+" ("+login+")"));}
+  var selected=id>0?people.FirstOrDefault()?.Name??"":"";
+  return new WorkspaceComposeTargets(selected,people.Take(100).ToArray(),people.Count>100);
+ }
 }
