@@ -176,12 +176,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// yields pending navigation commits, publishes, refreshes currency rates, then loops. A
     /// failure after a committed stage leaves earlier stages in place.
     /// </summary>
-    internal async Task<SourceThreadExecutionResult> RunSourceThreadAsync(
-        SourceThreadCollector collector, Func<bool> currentSources, string module, int? program,
-        Action<ModuleLifecycleProgress>? progress, Action<PascalMessage>? notify,
-        Func<CancellationToken, Task<ReferenceCurrencyImportResult>> import,
-        PascalBackgroundCall plan, string[] parameters,
-        Action<PascalRoutineExecution>? observer, Action? committed, CancellationToken ct)
+    internal async Task<SourceThreadExecutionResult> ExecuteSourceThreadSegmentsAsync(
+        PascalBackgroundCall plan, string[] parameters, string module, int? program, CancellationToken ct,
+        Func<bool> currentSources, Func<CancellationToken, Task<ReferenceCurrencyImportResult>>? import,
+        Action? committed, Action<PascalRoutineExecution>? observer, SourceThreadCollector? collector,
+        Action<ModuleLifecycleProgress>? progress, Action<PascalMessage>? notify)
     {
         var identity = _applicationSession;
         using var flow = new SourceListInputFlow(ct, _ => CreateExecutionContext());
@@ -218,8 +217,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 {
                     // The currency refresh commits separately from the stages, so a later failure
                     // does not undo it.
-                    ReferenceCurrencyImportResult currency = await import(cancellation).ConfigureAwait(false);
-                    committedCurrency |= (currency.Currencies?.Updated ?? 0) > 0;
+                    ReferenceCurrencyImportResult? currency = import is null ? null : await import(cancellation).ConfigureAwait(false);
+                    committedCurrency |= (currency?.Currencies?.Updated ?? 0) > 0;
                 }
                 catch (ApiException exception) when (exception.Code.StartsWith("reference_data_", StringComparison.Ordinal))
                 {

@@ -220,10 +220,12 @@ public sealed partial class DatabaseSession
     /// constants followed by each source's rows. Constants and sources whose conditions fail are
     /// left out, and the list stops at limit with HasMore set.
     /// </summary>
-    private async Task<LegacyFieldOptionSnapshot> MaterializeLegacyFieldOptionsAsync(
+    internal async Task<LegacyFieldOptionSnapshot> MaterializeLegacyFieldOptionsAsync(
         DbConnection connection, DbTransaction transaction, ConnectionInfo info,
         LegacyFieldOptionsDefinition definition, int limit, CancellationToken token,
-        IReadOnlyList<string>? requestedValues = null, NavigationPermissionContext? permissions = null)
+        bool validateOnly = false, PascalExecutionContext? parent = null,
+        IReadOnlyList<string>? requestedValues = null, NavigationPermissionContext? permissions = null,
+        LicenseStatus? license = null)
     {
         if (!definition.Supported)
             throw new ApiException(422, "field_options_unsupported", "Słownik tego pola wymaga osobnego adaptera.");
@@ -235,7 +237,7 @@ public sealed partial class DatabaseSession
             return await MaterializeNativeCategoriesAsync(connection, transaction, info, definition, token);
         if (definition.DynamicCategoryTree)
             return await MaterializeDynamicCategoriesAsync(connection, transaction, info, definition, token);
-        var license = permissions is null || _licenses is null ? null : await _licenses.StatusAsync(token);
+        license ??= permissions is null || _licenses is null ? null : await _licenses.StatusAsync(token);
         // A conditional constant or source needs a licence and a permission context to pass.
         bool Allowed(IReadOnlyList<NavigationCondition> conditions) => conditions.Count == 0
             || license is not null && NavigationConditions.Matches(conditions, license, permissions!);
@@ -246,7 +248,7 @@ public sealed partial class DatabaseSession
             if (choices.Count >= limit) { more = true; break; }
             if (!Allowed(source.Conditions)) continue;
             var read = await ReadSourceFieldOptionsAsync(connection, transaction, info, definition, source,
-                limit - choices.Count, false, token, null, requestedValues);
+                limit - choices.Count, validateOnly, token, parent, requestedValues);
             choices.AddRange(read.Options);
             more |= read.HasMore;
         }
