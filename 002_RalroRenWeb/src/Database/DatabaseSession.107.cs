@@ -7,7 +7,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private static async Task<ReadOnlyBranchAccess?> ReadReadOnlyBranchAccessAsync(DbConnection c, DbTransaction tx, string db, string userId, bool branchNavigation, CancellationToken ct)
+    private static async Task<ReadOnlyBranchAccess?> RequireReadOnlyProfileAsync(DbConnection c, DbTransaction tx, string db, string userId, CancellationToken ct, bool branchNavigation)
     {
         var users = await ReadUtilityColumnsAsync(c, tx, db, "dk_users", ct);
         // Without opc_odz, any branch table makes the profile unsupported.

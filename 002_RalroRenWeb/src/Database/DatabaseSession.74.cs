@@ -16,12 +16,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // External users and this operator role must still match the role cached in the
             // signed-in session for the same user id; any mismatch forces a new sign-in with 403
             // rather than running under the old role.
-            if ((role == (int)ApplicationUserRole.External || role == (int)ApplicationUserRole.OperatorCyrivo) &&
+            if ((role == (int)ApplicationUserRole.External || role == (int)ApplicationUserRole.ReadOnlyOperator) &&
                 (bnkk._applicationSession is not { } session || session.User.Id != userId ||
                  session.User.Role is not { } expected || expected != role))
                 throw new ApiException(403, "application_role_changed",
                     "Grupa bieżącego użytkownika zmieniła się. Zaloguj się ponownie.");
-            if (role == (int)ApplicationUserRole.OperatorCyrivo)
+            if (role == (int)ApplicationUserRole.ReadOnlyOperator)
             {
                 // Only this operator role is bound to a read-only branch profile; branch
                 // navigation is requested only when the caller passes an authorization that asks

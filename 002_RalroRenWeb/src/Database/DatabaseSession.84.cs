@@ -63,6 +63,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             .ToArray();
     }
 
+    /// <summary>One report of a menu as the catalogue lists it; developer-only when a condition needs it.</summary>
+    private static StatisticsCatalogueReport StatisticsCatalogueReportFor(NavigationMenu menu, SourceStatistic report) =>
+        new(menu.Name, report.Id, report.Caption, report.Supported, report.UnsupportedReason,
+            report.Conditions.Any(static item => NavigationConditions.RequiresDeveloper(item)));
+
     private sealed class ModuleLifecycleRun
     {
         public ApplicationLoginResult Identity = null!;
@@ -115,7 +120,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 Program ?? license?.Product ?? 63,
                 license?.EffectiveEdition ?? 0,
                 license?.Developer ?? false,
-                Session._schemaConfiguration?["LegacyProgramVersion"] ?? LifecycleBuildVersion,
+                Session._schemaConfiguration?["LegacyProgramVersion"] ?? RalroRen.Web.Programs.PascalProgramInfo.BuildVersion,
                 operationToken,
                 null,
                 false,

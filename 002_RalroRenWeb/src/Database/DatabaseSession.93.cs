@@ -8,15 +8,15 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private async Task<TaskCounterPreview> ReadTaskCounterPreviewAsync(
+    private async Task<TaskCounterPreview> PreviewTaskCounterAsync(
         DbConnection connection,
         DbTransaction transaction,
         ConnectionInfo info,
         NavigationItem item,
         NavigationCounterRequest request,
         LicenseStatus license,
-        CancellationToken token,
-        bool forUpdate = false)
+        bool forUpdate,
+        CancellationToken token)
     {
         var login = await RequireNavigationCounterAccessAsync(connection, transaction, info, item, request, license, token);
         var key = SourceMenuCounter.Key(item);

@@ -43,7 +43,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // The check builds a connection description of the target with an empty field and the
             // current time, used only for the permission test.
             var target = new ConnectionInfo(settings.Host, settings.Port, settings.Database, settings.Username, settings.SslMode, "", DateTimeOffset.UtcNow) { Protocol = settings.Protocol };
-            RequireWritePermission(_schemaConfiguration, target, logicalUnit: true);
+            RequireWritePermission(_schemaConfiguration, target, true);
         }
     }
 
@@ -132,6 +132,14 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// SaveModuleAccessAsync requires.
     /// </summary>
     private static string ModuleAccessRevision(IEnumerable<(string Kind, string Name)> rows) => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(rows.Select(row => new[] { row.Kind, row.Name }).OrderBy(row => row[0], StringComparer.Ordinal).ThenBy(row => row[1], StringComparer.Ordinal))));
+
+    /// <summary>
+    /// The access rules last resolved for this session, kept with everything they were resolved
+    /// from, so an unchanged rule set is not resolved again.
+    /// </summary>
+    private sealed record SessionModuleAccess(string Database, string User, string Profile,
+        ModuleAccessCatalog.SourceRevision Source, List<(int Kind, string Name, string State)> Rules,
+        ModuleAccessSnapshot Access);
 
     private async Task<ModuleAccessSnapshot> ReadSessionModuleAccess(DbConnection c, DbTransaction? tx, string db, string user, string profile, ModuleAccessCatalog catalog, CancellationToken ct)
     {
@@ -303,7 +311,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // revision.
             var result = await ModuleAccessSettings(c, tx, info, request.UserId, token).ConfigureAwait(false);
             return result;
-        }, writeGate: true, ct, IsolationLevel.ReadCommitted);
+        }, true, ct, IsolationLevel.ReadCommitted);
     }
 
     private void ValidateNativeAttachment(AttachmentTarget target, ConnectionInfo info)

@@ -121,7 +121,7 @@ public sealed partial class DatabaseSession
                     "dk_sms",
                     ["id", "telefon", "tresc", "status", "uid", "data_s"],
                     token,
-                    required: true);
+                    write: true);
                 var sms = await OutboundSmsSettings(connection, transaction, info, token);
                 return new OutboundPlan(null, sms);
             }
@@ -135,7 +135,7 @@ public sealed partial class DatabaseSession
                 ["id", "idm", "msgid", "temat", "rawbody",
                     "do_email", "od_email", "data_w"],
                 token,
-                required: true);
+                write: true);
             var account = await ReadOutboundMailAccountAsync(connection, transaction, info, mailbox, draft.Sender, token);
             return new OutboundPlan(account, null);
         }, ct);
@@ -186,6 +186,7 @@ public sealed partial class DatabaseSession
         await using var reader = await command.ExecuteReaderAsync(token);
         if (!await reader.ReadAsync(token))
             throw new ApiException(404, "delivery_mailbox", "Skrzynka jest niedostępna dla bieżącego użytkownika.");
+        string ValueText(string column) => LoginText(reader[column]);
         var address = ValueText("email");
         // The From address is compared without regard to case, so a sender typed in different
         // letter case still matches its mailbox.
@@ -333,7 +334,7 @@ public sealed partial class DatabaseSession
                         "do_email", "od_email", "data_w"]
                      : ["id", "uid", "telefon", "tresc", "status", "data_s"],
                 cancel,
-                required: true);
+                write: true);
             // The worker may be replayed; an already recorded message is not inserted twice.
             await using var existing = Command(
                 connection,

@@ -239,8 +239,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 // base is the copied revision, not the version the client sent.
                 return FinishRagAppend(current with { Version = current.Version + 1 }, forms);
             },
-            commit: true,
-            ct: ct,
+            true,
+            ct,
             IsolationLevel.ReadCommitted);
 
     /// <summary>
@@ -285,7 +285,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             BusinessDb.AddWithValue(query.Parameters, "@title", request.Title!);
             await query.ExecuteNonQueryAsync(token);
             return true;
-        }, commit: true, ct: ct, IsolationLevel.ReadCommitted);
+        }, true, ct, IsolationLevel.ReadCommitted);
     }
 
     /// <summary>

@@ -313,106 +313,14 @@ public sealed partial class DatabaseSession
 		return counters;
 	}
 
-	internal Task<NavigationCounterResult?> ClearNavigationCounterAsync(
+	/// <summary>
+	/// Clears a menu counter: the entry's script runs and the user's counter is reset in one write
+	/// transaction (DatabaseSession.69).
+	/// </summary>
+	internal Task<NavigationCounterResult> ClearNavigationCounterAsync(
 		Microsoft.Extensions.Configuration.IConfiguration configuration,
 		NavigationItem item,NavigationCounterRequest request,LicenseStatus license,PascalRuntime runtime,
 		string script,CancellationToken ct)=>
-		MutateAsync<NavigationCounterResult?>(configuration,async(connection,transaction,info,token)=>{
-			// Returns null when the counter table is blocked, lacks columns or has no row for this
-			// owner.
-			bool unavailable=_moduleAccess.BlockedTables.Contains(SourceMenuCounter.TableName);
-			if(unavailable)return null;
-			Dictionary<string,UtilityColumn> schema=await ReadUtilityColumnsAsync(
-				connection,transaction,info.Database,SourceMenuCounter.TableName,token);
-			if(!SourceMenuCounter.RequiredColumns.All(schema.ContainsKey))return null;
-			string table=Qualified(info.Database,SourceMenuCounter.TableName);
-			await using DbCommand command=CreateCommand(connection,transaction,
-				$"SELECT check_time FROM {table} WHERE "+CounterOwnerFilter+" "+
-				"LIMIT 2 FOR UPDATE");
-			BindCounterOwner(command,item,request.User);
-			await using(DbDataReader reader=await command.ExecuteReaderAsync(token))
-			{
-				if(!await reader.ReadAsync(token))return null;
-				if(await reader.ReadAsync(token))throw new ApiException(409,
-					"display_counter_ambiguous","Wykryto kilka liczników dla tego menu. Wyczyszczenie wymaga oczyszczenia duplikatów z MariaDB.",null);
-			}
-			List<object?> values=[],comparators=[];
-			foreach(string column in SourceMenuCounter.CheckpointColumns)
-			{
-				// Checkpoint entries take precedence over request values and comparators with the
-				// same key, because they come first in the concatenation.
-				values.Add(request.Checkpoint.Concat(request.Values).FirstOrDefault(p=>p.Key==column).Value);
-				comparators.Add(request.Checkpoint.Concat(request.Comparators).FirstOrDefault(p=>p.Key==column).Value);
-			}
-			string updateTable=Qualified(info.Database,item.Table);
-			(string predicate,List<NavigationParameter> parameters)=NavigationSqlFilter.Resolve(
-				item.DokWhere,NavigationSqlFilter.ParameterPrefix);
-			using DbCommand existing=CreateCommand(connection,transaction,
-				"SELECT 1 FROM "+updateTable+" AS n WHERE n.id=CONVERT(@navigationListIdentifier USING "+
-				"utf8mb4) AND ("+NavigationSqlFilter.FilterSql(predicate)+") LIMIT 1");
-			BusinessDb.AddWithValue(existing.Parameters,"@navigationListIdentifier",request.Identifier);
-			NavigationSqlFilter.BindParameters(existing,new(predicate,parameters,[]));
-			// A record outside the list's filter yields "0" without running rules, and reports
-			// that no application login was used.
-			if(await existing.ExecuteScalarAsync(token)is null)
-				return new NavigationCounterResult("0",ApplicationLoginWasUsed: false);
-			string counter=$"SELECT c.`{SourceMenuCounter.CounterName}` "+
-				$"FROM {updateTable} AS c WHERE BINARY c.id=CONVERT(@navigationListIdentifier USING utf8mb4) AND "+
-				$"BINARY c.`{SourceMenuCounter.CounterName}`=CONVERT({NavigationCounterView.SqlParameter} USING "+
-				"utf8mb4) AND ("+NavigationCounterView.UpdatePredicateSql(item.Table)+")";
-			string update=$"UPDATE {updateTable} AS c SET c.`{SourceMenuCounter.CounterName}`={NavigationCounterView.SqlParameter} "+
-				$"WHERE BINARY c.id=CONVERT(@navigationListIdentifier USING utf8mb4) AND "+
-				$"BINARY c.`{SourceMenuCounter.CounterName}`=CONVERT({NavigationCounterView.SqlParameter} USING "+
-				"utf8mb4) AND ("+NavigationCounterView.UpdatePredicateSql(item.Table)+")";
-			using DbCommand rule=CreateCommand(connection,transaction,
-				string.Join(";",item.DokRules.Select(p=>p.Expression+";"+NavigationCounterView.Condition)));
-			await NavigationCounterView.RunAsync(configuration,this,connection,transaction,info,rule,
-				script,license,runtime,"XML.Logika("+QuotedLiteral(item.DokFormName??item.Caption)+")",request.Login,token);
-			if(NavigationCounterView.ClearSql(item.Table) is {} sourceClear)
-			{
-				using DbCommand clear=CreateCommand(connection,transaction,sourceClear);
-				await NavigationCounterView.RunAsync(configuration,this,connection,transaction,info,clear,
-					script,license,runtime,"XML.Eval("+QuotedLiteral("CounterClearCode")+")",request.Login,token);
-			}
-			await using DbCommand currentCommand=CreateCommand(connection,transaction,counter);
-			BusinessDb.AddWithValue(currentCommand.Parameters,"@navigationListIdentifier",request.Identifier);
-			NavigationCounterView.BindComparisonParameters(currentCommand,request.Login,request.User,
-				request.GuardCode,request.OriginalGuardCode);
-			for(int index=0;index<values.Count;index++)
-				NavigationCounterView.BindValue(currentCommand,index,values[index],
-					string.Compare(comparators[index]?.ToString(),">",StringComparison.Ordinal)>0);
-			await using DbDataReader current=await currentCommand.ExecuteReaderAsync(token);
-			if(!await current.ReadAsync(token))
-				return new NavigationCounterResult("0",ApplicationLoginWasUsed: true);
-			if(await current.ReadAsync(token))throw new ApiException(500,
-				"display_counter_ambiguous","Bieżący stan licznika nie pozostał jednoznaczny.",null);
-			string identity=SourceMenuCounter.CheckpointIdentity(updateTable,item.Table,request.Identifier,
-				request.User,ReadValues());
-			string currentIdentity=SourceMenuCounter.CheckpointIdentity(updateTable,item.Table,
-				LoginText(current.GetValue(0)),LoginText(current.GetValue(1)),ReadValues());
-			List<object?> ReadValues()
-			{
-				List<object?> result=[];
-				for(int index=0;index<SourceMenuCounter.CheckpointColumns.Length;index++)
-					result.Add(current.GetValue(index+2));
-				return result;
-			}
-			// If the stored payload no longer matches the request's checkpoint, nothing is updated
-			// and null is returned.
-			if(!SourceMenuCounter.PayloadsEqual(SourceMenuCounter.PayloadFields(identity),
-					SourceMenuCounter.PayloadFields(currentIdentity)))return null;
-			// The reader must be closed before the UPDATE runs on the same connection.
-			await current.DisposeAsync();
-			await using DbCommand updateCommand=CreateCommand(connection,transaction,update);
-			BusinessDb.AddWithValue(updateCommand.Parameters,NavigationCounterView.SqlParameter,
-				SourceMenuCounter.ResetValue);
-			BusinessDb.AddWithValue(updateCommand.Parameters,"@navigationListIdentifier",request.Identifier);
-			int updated=await updateCommand.ExecuteNonQueryAsync(token);
-			// More than one updated row raises an error; exactly one returns the reset value, and
-			// none returns "0".
-			if(updated>1)throw new ApiException(500,"display_counter_ambiguous",
-				"Bieżący stan licznika nie pozostał jednoznaczny.",null);
-			return new(updated==1?SourceMenuCounter.ResetValue:"0",
-				ApplicationLoginWasUsed:true);
-		},true,ct);
+		MutateAsync(configuration,(connection,transaction,info,token)=>
+			UpdateMenuCounterAsync(connection,transaction!,info,item,request,license,runtime,script,token),true,ct);
 }

@@ -76,6 +76,18 @@ public sealed partial class DatabaseSession
             if (identifiers.Any(restricted.Contains) || (wildcard && outputs.Any(restricted.Contains))) throw new ApiException(403, "resource_planner_private_field", "Zapytanie planera odwołuje się do prywatnego pola tabeli " + policy.Table + ". Wybierz publiczne dane etykiety zasobu.");
         }
     }
+    /// <summary>Result column that carries a row's version beside the planner's own columns.</summary>
+    internal const string ResourceVersionColumn = "ResourcePlannerVersion";
+
+    /// <summary>
+    /// Settings tables a planner query may name only through the columns their settings screens
+    /// show; every other column of them counts as private.
+    /// </summary>
+    private static readonly string[] ResourceSettingsKinds =
+        ["users", "company", "numbering", "defaults", "message-choices", "notifications",
+         "notifications-recurring", "document-locks", "currencies", "branches", "positions", "reminders",
+         "registered"];
+
     private static string ResourceOutput(string name)
     {
         // Backticks are doubled so the name stays a single quoted identifier.
@@ -102,11 +114,11 @@ public sealed partial class DatabaseSession
         if (selected.Any(name => name.Equals("ResourcePlannerOversizedValue", StringComparison.OrdinalIgnoreCase) || name.Equals(ResourceVersionColumn, StringComparison.OrdinalIgnoreCase))) throw SourceResourcePlannerDefinition.Bad("Kolumna źródłowa koliduje z metadanymi odczytu planera.");
         // The CASE returns the 1-based index of the first column over 64000 bytes. For columns a,
         // b with only b too long it yields 2, so selected[1] is reported.
-        var branches = "CASE " + string.Join(' ', selected.Select((name, index) => "WHEN OCTET_LENGTH(" + QuotedColumn(name) + ")>64000 THEN " + (index + 1))) + " ELSE 0 END";
+        var branches = "CASE " + string.Join(' ', selected.Select((name, index) => "WHEN OCTET_LENGTH(" + ReportDataColumn(name) + ")>64000 THEN " + (index + 1))) + " ELSE 0 END";
         // Oversized values are replaced by NULL in SQL so they never reach the client; the marker
         // column above says which one was cut.
-        var outputs = selected.Select(name => "CASE WHEN OCTET_LENGTH(" + QuotedColumn(name) + ")<=64000 THEN " + QuotedColumn(name) + " ELSE NULL END AS " + ResourceOutput(name));
-        var sql = "SELECT " + string.Join(',', outputs) + "," + branches + " AS " + ResourceOutput("ResourcePlannerOversizedValue") + (versionSql == null ? "" : "," + versionSql + " AS " + ResourceOutput(ResourceVersionColumn)) + " FROM (" + bound.Sql + ") AS rp_data" + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where) + (orderByIdentity ? " ORDER BY " + QuotedColumn(selected[0]) : "") + " LIMIT @rpLimit OFFSET @rpOffset";
+        var outputs = selected.Select(name => "CASE WHEN OCTET_LENGTH(" + ReportDataColumn(name) + ")<=64000 THEN " + ReportDataColumn(name) + " ELSE NULL END AS " + ResourceOutput(name));
+        var sql = "SELECT " + string.Join(',', outputs) + "," + branches + " AS " + ResourceOutput("ResourcePlannerOversizedValue") + (versionSql == null ? "" : "," + versionSql + " AS " + ResourceOutput(ResourceVersionColumn)) + " FROM (" + bound.Sql + ") AS rp_data" + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where) + (orderByIdentity ? " ORDER BY " + ReportDataColumn(selected[0]) : "") + " LIMIT @rpLimit OFFSET @rpOffset";
         await using var command = CreateCommand(c, tx, sql);
         foreach (var binding in bound.Parameters.Concat(filters)) BusinessDb.AddWithValue(command.Parameters, binding.Name, binding.Value);
         BusinessDb.AddWithValue(command.Parameters, "@rpLimit", limit + 1); BusinessDb.AddWithValue(command.Parameters, "@rpOffset", offset);

@@ -75,6 +75,13 @@ public sealed partial class DatabaseSession
 
     // Module access checks collected during one operation and the targets this program created.
     private ModuleAccessSnapshot _moduleAccess = ModuleAccessSnapshot.Empty;
+    private SessionModuleAccess? _sessionModuleAccess;
+
+    // One-use operation tokens of resource planner writes and Gantt record creation, so a retried
+    // request replays its stored result instead of writing twice.
+    private readonly SourceResourcePlannerOperations _resourcePlannerOperations = new();
+    private readonly SourceResourcePlannerOperations _ganttCreateOperations = new();
+    private readonly ConditionalWeakTable<DbTransaction, ModuleAccessReadSnapshot> _moduleAccessSnapshots = new();
     private readonly HashSet<string> _moduleTablesChecked = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _moduleNamesChecked = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<LocalWriteTarget, byte> _createdLocalTargets = new();

@@ -26,7 +26,7 @@ public sealed partial class DatabaseSession
             // commit decision run.
             var application = await RequireWarehouseListAccessAsync(connection, transaction, info, definition, token);
             return await operation(connection, transaction, info, application, token);
-        }, write: true, ct, commitWhen: commitWhen);
+        }, true, ct, commitWhen: commitWhen);
     }
 
     internal async Task<ApplicationLoginResult> RequireWarehouseListAccessAsync(
@@ -45,27 +45,8 @@ public sealed partial class DatabaseSession
 
     internal Task<T> WithWorkspaceAsync<T>(IConfiguration? configuration, string? expected,
         Func<WorkspaceContext, CancellationToken, Task<T>> action, CancellationToken ct)
-        => ReadAsync((connection, transaction, info, token) =>
-        {
-            RequireExpectedWorkspace(configuration, expected, info);
-            // A bare context that is not logged in and not admin, with empty table sets, so
-            // actions see no module tables or configuration.
-            var context = new WorkspaceContext(connection, transaction, info)
-            {
-                Logged = false,
-                First = "1",
-                IsAdmin = false,
-                AdminInvalid = false,
-                AdminMessage = null,
-                Workplace = new ActiveModuleIdentity(),
-                Tables = [],
-                AllTables = [],
-                HiddenTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase),
-                ChildDefinitions = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase),
-                Configuration = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-            };
-            return action(context, token);
-        }, ct);
+        => ReadAsync(new WorkspaceAction<T> { Owner = this, configuration = configuration!, expected = expected!, action = action }
+            .RunInWorkspaceAsync, ct);
 
     internal static DbConnectionRequest ValidateConnectionSettings(DbConnectionRequest request) => Validate(request);
 
@@ -76,6 +57,9 @@ public sealed partial class DatabaseSession
     internal bool IsCreatedLocalTarget(string host, int port, string database, string username) =>
         _createdLocalTargets.ContainsKey(
             new LocalWriteTarget(host.ToLowerInvariant(), port, database, username));
+
+    /// <summary>Connection settings hold a validated mode name (None ... VerifyFull).</summary>
+    private static MySqlSslMode ParseSslMode(string? mode) => Enum.Parse<MySqlSslMode>(mode ?? "Preferred", true);
 
     private static MySqlConnection ServerConnection(
         DbConnectionRequest settings, bool selectDatabase = false) => new(new MySqlConnectionStringBuilder
@@ -102,7 +86,7 @@ public sealed partial class DatabaseSession
         bool discover = false)
     {
         var (_, role) = await WorkspaceIdentity(c, tx, info, scope, ct, discover);
-        RequireWritePermission(configuration, info, requireMutation: true);
+        RequireWritePermission(configuration, info, true);
         // A write permission alone is not enough; only role 0 may send.
         if (role is not 0) throw new ApiException(403, "delivery_readonly", "To konto nie ma prawa wysyłania wiadomości.");
     }
