@@ -73,7 +73,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         };
     }
 
-    private static async Task<string> SaveAddressLayoutAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, FormSessionScope scope, string kind, string format, AddressPrintLayout layout, string revision, CancellationToken token)
+    internal static async Task<string> WriteAddressLayoutAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, FormSessionScope scope, string kind, string format, AddressPrintLayout layout, string revision, CancellationToken token)
     {
         layout.Validate();
         // GET_LOCK and the revision check only protect the write if the table takes part in the

@@ -133,14 +133,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// </summary>
     private static string ModuleAccessRevision(IEnumerable<(string Kind, string Name)> rows) => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(rows.Select(row => new[] { row.Kind, row.Name }).OrderBy(row => row[0], StringComparer.Ordinal).ThenBy(row => row[1], StringComparer.Ordinal))));
 
-    /// <summary>
-    /// The access rules last resolved for this session, kept with everything they were resolved
-    /// from, so an unchanged rule set is not resolved again.
-    /// </summary>
-    private sealed record SessionModuleAccess(string Database, string User, string Profile,
-        ModuleAccessCatalog.SourceRevision Source, List<(int Kind, string Name, string State)> Rules,
-        ModuleAccessSnapshot Access);
-
     private async Task<ModuleAccessSnapshot> ReadSessionModuleAccess(DbConnection c, DbTransaction? tx, string db, string user, string profile, ModuleAccessCatalog catalog, CancellationToken ct)
     {
         var schema = await ReadUtilityColumnsAsync(c, tx, db, "dk_permopt", ct).ConfigureAwait(false);

@@ -12,6 +12,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private sealed partial class AddressLayoutWritePlan
     {
+        public DatabaseSession owner = null!;
+        public NavigationItem list = null!;
+        public NavigationContextAction action = null!;
+        public Printing.AddressLayoutSaveRequest request = null!;
+        public Func<CancellationToken, Task> requireProgram = null!;
+
         public async Task<string> ExecuteAsync(
             DbConnection c,
             DbTransaction? transaction,
