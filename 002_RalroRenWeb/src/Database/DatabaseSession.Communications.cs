@@ -436,8 +436,9 @@ public sealed partial class DatabaseSession
             }
             // Optional columns missing from the schema are dropped quietly; only the required ones
             // are enforced above.
-            var selected = preview.Columns.Where(schema.ContainsKey).Select(Selection).ToArray();
-            var predicate = SettingsPredicate(kind, Qualified);
+            var columnNames = new QuotedColumnResolver { schema = schema };
+            var selected = preview.Columns.Where(schema.ContainsKey).Select(column => schema[column].Name).ToArray();
+            var predicate = SettingsPredicate(kind, columnNames.ResolveQuoted);
             var groupFilter = groups is { Count: > 0 }
                 ? await RalroRen.Web.Forms.SourceGroups.FilterAsync(
                     connection,
@@ -459,7 +460,7 @@ public sealed partial class DatabaseSession
                 predicate = $"({predicate}) AND ({groupFilter.Sql})";
             var sql = $"SELECT {string.Join(",", selected.Select(QuoteIdentifier))} " +
                 $"FROM {Qualified(info.Database, preview.Table)} " +
-                $"WHERE {predicate} ORDER BY {Qualified("id")} DESC LIMIT @limit OFFSET @offset";
+                $"WHERE {predicate} ORDER BY {columnNames.ResolveQuoted("id")} DESC LIMIT @limit OFFSET @offset";
             await using var command = CreateCommand(connection, transaction, sql);
             if (groupFilter is not null)
             {
