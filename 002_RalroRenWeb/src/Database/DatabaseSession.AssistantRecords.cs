@@ -12,22 +12,32 @@ public sealed partial class DatabaseSession
     /// gross totals when a metric is set. Every user value reaches SQL only as a parameter, and
     /// only resolved column expressions are spliced into the text.
     /// </summary>
+    /// <summary>
+    /// A resolved column expression for the assistant's SQL. With a label the column is required:
+    /// a list that does not expose it refuses the question, naming the field. Without a label the
+    /// value is read as text, for text functions such as TRIM, LOWER or LEFT.
+    /// </summary>
+    private static string QuoteValue(string? expression, string? label = null) =>
+        expression is null
+            ? throw AssistantRecordRead.Invalid("Wybrana lista nie udostępnia pola: " + (label ?? "wartość") + ".")
+            : label is null ? $"CAST({expression} AS CHAR)" : expression;
+
     private static async Task<RowPreview> ReadAssistantSelectionAsync(
         DbConnection connection,
         DbTransaction? transaction,
-        Func<DbCommand, CancellationToken, Task<MySqlReadLease>> open,
-        BusinessDefinition definition,
-        AssistantSelection selection,
+        AssistantRecordRead.Selection selection,
+        NavigationItem definition,
         string from,
-        string ownerColumn,
         string listPredicate,
         IEnumerable<NavigationParameter> listParameters,
-        IReadOnlySet<string> denied,
-        IReadOnlySet<string> unavailable,
-        NativeRecordQuery.Query? nativeQuery,
-        IReadOnlySet<string>? projected,
+        Forms.SourceSqlBoundCommand? nativeQuery,
         IReadOnlyDictionary<string, UtilityColumn> schema,
-        IReadOnlySet<string> sourceNames,
+        IReadOnlyDictionary<string, string>? projected,
+        IReadOnlyList<string>? sourceNames,
+        IReadOnlySet<string> denied,
+        IReadOnlyDictionary<string, string> unavailable,
+        string ownerColumn,
+        Func<DbCommand, CancellationToken, Task<MySqlReadLease>> open,
         CancellationToken ct)
     {
         var source = selection.Source;
@@ -57,7 +67,7 @@ public sealed partial class DatabaseSession
         string? contactFirst = contactPrefix is null ? null : expression(contactPrefix + "imie");
         string? contactLast = contactPrefix is null ? null : expression(contactPrefix + "nazwisko");
         var readFields = source.Fields
-            .Select(field => projected is not null && !projected.Contains(field.Name)
+            .Select(field => projected is not null && !projected.ContainsKey(field.Name)
                 ? (field, (string?)null)
                 : (field, expression(NavigationColumnIdentity.Output(table, field.Name))))
             .Where(item => item.Item2 is not null)

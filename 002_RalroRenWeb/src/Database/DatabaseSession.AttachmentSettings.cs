@@ -9,7 +9,7 @@ public sealed partial class DatabaseSession
 {
     public Task<AttachmentSettingsSnapshot> GetAttachmentSettingsAsync(
         CancellationToken ct = default)
-        => QueryAsync(async (c, tx, info, ct) =>
+        => QueryAsync<AttachmentSettingsSnapshot>(async (c, tx, info, ct) =>
         {
             // Admin permission is checked before any configuration is returned.
             var scope = await AttachmentContext(c, tx, info, null!, ct);

@@ -40,7 +40,7 @@ var permissions = await ReadNavigationPermissionContextAsync(connection, transac
 tables, application.User.Id, token, requirements, current.Table);
 var currentLicense = _licenses is null
 ? license
-: await _licenses.StatusAsync(token, refreshOnlineIfDue: false);
+: await _licenses.StatusAsync(token);
 _programs?.RequireBookmark(current.Bookmark, currentLicense);
 // Count and assistant reads bypass the menu, so hidden modules, hidden menus and an unusable
 // licence are checked here explicitly.
@@ -139,7 +139,7 @@ if (sortColumn is not null && denied.Contains(sortColumn))
 throw new ApiException(403, "navigation_sort_hidden",
 "Nie można sortować po kolumnie niedostępnej w bieżącym kontekście.");
 }
-var searchRelations = current.SearchRelationSources.Where(IsSearchRelationSource)
+var searchRelations = current.SearchRelationSources.Where(relation => NavigationConditions.Matches(relation.Conditions, currentLicense, permissions))
 .Select(static relation => relation.Field).ToArray();
 var declaredRelations = searchRelations.Select(static field => field.Name).ToHashSet(
 StringComparer.OrdinalIgnoreCase);
@@ -158,8 +158,8 @@ nativeIdentity is not null, ownerColumn)
 var panelPredicate = await SourcePanelPredicateAsync(current,
 panels?.Where(p => p.Key != "source-groups/group").ToDictionary(p => p.Key, p => p.Value),
 [.. schema.Keys], application.User.Id, currentLicense, permissions, readStarted.Date,
-token, sensitiveColumnsAreProtected: nativeIdentity is not null,
-flat: flatNavigation is not null, ownerColumn: ownerColumn);
+token, nativeRows: nativeIdentity is not null,
+flatRows: flatNavigation is not null, ownerColumn: ownerColumn);
 var where = CombineNavigationPredicates(listPredicate, panelPredicate);
 var group = await SourceGroups.FilterAsync(connection, transaction, info, this, current, panels,
 token);
@@ -508,7 +508,7 @@ throw new ApiException(422, "list_identity_projection",
 "Nie można powiązać fizycznego i natywnego klucza wiersza listy.");
 if (nativeIdentity.Exposed(current, denied, ownerColumn))
 {
-sourceRows = [.. rows.Select(row => new SourceListRow(row[keyIndex],
+sourceRows = [.. rows.Select(row => new SourceListRow(
 SourceListIdentity.PhysicalText(row[physicalIndex]),
 SourceListIdentity.NativeText(row[keyIndex], nativeNull)))];
 if (sourceRows.Any(row => !SourceListRow.ValidPhysical(row.PhysicalId)

@@ -35,9 +35,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
 			parameters.Add(("@ganttTitleSearch", GanttSearch(request.Search)));
 		}
 		string pageSql = SourceReadTableQuery.AddWhere(bound.Sql, where);
-		if (!SourceReadTableQuery.TopLevel(pageSql).Any(part => part.Keyword == "ORDER")) {
-			var order = SourceReadTableQuery.TopLevel(pageSql).FirstOrDefault(part => part.Keyword == "LIMIT");
-			int insert = order.Keyword is null ? pageSql.Length : order.Start;
+		if (!SourceReadTableQuery.TopLevel(pageSql).Any(part => part.Text == "ORDER")) {
+			var order = SourceReadTableQuery.TopLevel(pageSql).FirstOrDefault(part => part.Text == "LIMIT");
+			int insert = order.Text is null ? pageSql.Length : order.Position;
 			// When the source SQL has no top-level ORDER BY, one is spliced in before any
 			// top-level LIMIT, or at the end, so that offset paging stays stable: start time
 			// first, then `id` as a tie-break, then the resource expression when it is known.
@@ -81,11 +81,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
 		var source = access.Origin.Definition;
 		var resourceSql = source.ResourceQuery.Bind("0", access.State);
 		if (request.Search.Length > 0) {
-			var limit = SourceReadTableQuery.TopLevel(resourceSql.Sql).FirstOrDefault(part => part.Keyword == "LIMIT");
+			var limit = SourceReadTableQuery.TopLevel(resourceSql.Sql).FirstOrDefault(part => part.Text == "LIMIT");
 			// This probe runs the resource query with any top-level LIMIT stripped and LIMIT 0
 			// appended, only to learn its output column names, so that search concatenates only
 			// columns that really exist.
-			var probe = CreateCommand(c, tx, (limit.Keyword is null ? resourceSql.Sql : resourceSql.Sql[..limit.Start]) + " LIMIT 0");
+			var probe = CreateCommand(c, tx, (limit.Text is null ? resourceSql.Sql : resourceSql.Sql[..limit.Position]) + " LIMIT 0");
 			try {
 				foreach (var param in resourceSql.Parameters) BusinessDb.AddWithValue(probe.Parameters, param.Name, (object?)param.Value ?? DBNull.Value);
 				var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -97,16 +97,16 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
 				var parts = SourceReadTableQuery.TopLevel(resourceSql.Sql); string wrapped;
 				// A query with a top-level LIMIT or UNION cannot take a HAVING clause directly, so
 				// it is wrapped as a derived table and filtered with WHERE.
-				if (parts.Any(part => part.Keyword is "LIMIT" or "UNION")) wrapped = $"SELECT * FROM ({resourceSql.Sql}) AS g5_gantt_resources WHERE {condition} ORDER BY {QuoteIdentifier(source.ResourceId)}";
+				if (parts.Any(part => part.Text is "LIMIT" or "UNION")) wrapped = $"SELECT * FROM ({resourceSql.Sql}) AS g5_gantt_resources WHERE {condition} ORDER BY {QuoteIdentifier(source.ResourceId)}";
 				else {
-					var having = parts.FirstOrDefault(part => part.Keyword == "HAVING");
-					var order = parts.FirstOrDefault(part => part.Keyword == "ORDER");
-					int insert = order.Keyword is null ? resourceSql.Sql.Length : order.Start;
+					var having = parts.FirstOrDefault(part => part.Text == "HAVING");
+					var order = parts.FirstOrDefault(part => part.Text == "ORDER");
+					int insert = order.Text is null ? resourceSql.Sql.Length : order.Position;
 					// Without HAVING, the condition goes in just before ORDER BY or at the end.
 					// With HAVING, the text after the 6-character keyword is parenthesised and
 					// ANDed with the search condition, so the original HAVING keeps its grouping.
-					wrapped = having.Keyword is null ? resourceSql.Sql[..insert] + $" HAVING {condition} " + resourceSql.Sql[insert..]
-						: resourceSql.Sql[..(having.Start + 6)] + $" ({resourceSql.Sql[(having.Start + 6)..insert]}) AND ({condition}) " + resourceSql.Sql[insert..];
+					wrapped = having.Text is null ? resourceSql.Sql[..insert] + $" HAVING {condition} " + resourceSql.Sql[insert..]
+						: resourceSql.Sql[..(having.Position + 6)] + $" ({resourceSql.Sql[(having.Position + 6)..insert]}) AND ({condition}) " + resourceSql.Sql[insert..];
 				}
 				resourceSql = new(wrapped, resourceSql.Parameters.Concat([("@ganttResourceSearch", GanttSearch(request.Search))]).ToArray());
 			} finally { await probe.DisposeAsync(); }
@@ -117,7 +117,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
 		GanttUnchanged(current, access);
 		return new(access.Origin.Revision, resources, request.Offset + Math.Min(rows.Count, request.Limit), rows.Count > request.Limit);
 	}, ct, false);
-	private static bool GanttCanCreate(AuthorizedGantt access) => access.Role == SourceUserRole.Administrator && !access.License.ReadOnly && access.Origin.Definition.Form.Inline && access.Origin.Item.Actions.Contains("add", StringComparer.Ordinal);
+	private static bool GanttCanCreate(AuthorizedGantt access) => access.Role == (int)ApplicationUserRole.Administrator && !access.License.ReadOnly && access.Origin.Definition.Form.Inline && access.Origin.Item.Actions.Contains("add", StringComparer.Ordinal);
 	private static string GanttCreateOrigin(AuthorizedGantt access) => $"{access.Origin.Item.Module}/{access.Origin.Item.Menu}/{access.Origin.Item.Name}/{access.Origin.Revision}";
 	private async Task<Dictionary<string, UtilityColumn>?> RequireGanttCreateAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, AuthorizedGantt access, CancellationToken ct) {
 		if (!GanttCanCreate(access)) throw new ApiException(403, "gantt_create_forbidden", "Ten harmonogram nie udostępnia dodawania przez formularz rezerwacji.");
@@ -166,7 +166,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
 			}
 		return [.. fields];
 	}
-	internal Task<SourceGanttCreateOptions> PrepareGanttCreateAsync(Func<SourceGanttOrigin> current, string scope, string? fingerprint, CancellationToken ct) => ReadAsync(async (c, tx, info, token) => {
+	internal Task<SourceGanttCreateOptions> PrepareGanttCreateAsync(Func<SourceGanttOrigin> current, string scope, string? fingerprint, CancellationToken ct) => ReadAsync<SourceGanttCreateOptions>(async (c, tx, info, token) => {
 		var access = await AuthorizeSourceGanttAsync(c, tx, info, current, scope, fingerprint, token);
 		var childSchema = await RequireGanttCreateAsync(c, tx, info, access, token);
 		var fields = GanttCreateFields(access, childSchema);

@@ -52,6 +52,9 @@ public sealed record RowPreview(
     /// <summary>Ticket of the cell snapshot published for this page of a source list.</summary>
     public string? SourceCellPage { get; init; }
 
+    /// <summary>Mark colours (fscolor) of the page's rows.</summary>
+    public IReadOnlyList<NavigationRowColor>? RowColors { get; init; }
+
     /// <summary>Rows that are new since the counter's last visit.</summary>
     public NavigationCounterRows? CounterRows { get; init; }
 
