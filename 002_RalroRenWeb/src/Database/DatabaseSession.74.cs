@@ -153,7 +153,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         internal string ReadText(int i) => reader!.IsDBNull(i) ? "" : SqlTextValue.Value(reader.GetValue(i),
             "wartość tekstowa SQL", "database_text_encoding");
     }
-    private sealed partial class fwz
+    private sealed partial class ResourcePlannerWriteScope
     {
         public DatabaseSession session;
 
@@ -171,7 +171,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
         public SourceResourcePlannerSelection? selection;
 
-        public ValueTuple<long, long> day;
+        public (long From, long To) day;
 
         public ResourcePlannerAddCallback callback;
 

@@ -51,13 +51,13 @@ public sealed partial class DatabaseSession
             if (selection is not null)
                 await session.RequireResourceChoice(
                     c, transaction, info, authorization, selection.Resource,
-                    day.FirstId, day.LastId, token);
+                    day.From, day.To, token);
             ResourceSnapshot? before = null;
             if (!adding)
             {
                 before = await ResourceSnapshotAsync(c, transaction, info, authorization, request.Id!, token, true);
                 await session.RequireResourceEvent(
-                    c, transaction, info, authorization, request.Id!, day.FirstId, day.LastId, token);
+                    c, transaction, info, authorization, request.Id!, day.From, day.To, token);
                 // The version comparison ignores case. Any difference means the event changed
                 // since it was read, and the write is refused with 409.
                 if (!before.Version.Equals(request.ExpectedVersion, StringComparison.OrdinalIgnoreCase))
@@ -79,18 +79,11 @@ public sealed partial class DatabaseSession
                     new PascalLoginIdentity(
                         authorization.Identity.User.Id,
                         authorization.Identity.Branch?.Id), token);
-                    // The callback messages are capped at 64, and each value must be a scalar or a
-                    // PascalLongString. Their estimated size must stay within 64000 bytes,
-                    // counting StringBytes for each long string and 8 for anything else. For
-                    // example, ten numeric messages count as 80 bytes.
+                    // The callback messages are capped at 64, and their texts together at 64000
+                    // bytes of UTF-8.
                     if (hook.Messages.Count > 64
-                        || hook.Messages.Any(static message => message.FiftyTwo
-                            is not (true or false or byte or char or short or int or long
-                            or double or decimal or PascalLongString))
-                        || hook.Messages.Sum(static message => message.FiftyTwo is PascalLongString
-                            ? RalroRen.Web.Database.Providers.SqlClient
-                                .LegacyPascalParameterLimits.StringBytes
-                            : 8L) > 64000L)
+                        || hook.Messages.Sum(static message =>
+                            (long)System.Text.Encoding.UTF8.GetByteCount(message.Text)) > 64000L)
                         throw SourceResourcePlannerDefinition.Bad(
                             "Komunikaty callbacka przekraczają limit planera.");
                     // The messages are copied once, so later changes to the callback's list do not

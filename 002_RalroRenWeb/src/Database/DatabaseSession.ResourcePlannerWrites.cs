@@ -236,7 +236,7 @@ public sealed partial class DatabaseSession
         if (!adding && (request.ExpectedVersion is null || request.ExpectedVersion.Length != 64 ||
                         !request.ExpectedVersion.All(Uri.IsHexDigit)))
             throw SourceResourcePlannerDefinition.Bad("Brakuje poprawnej wersji zdarzenia.");
-        DateOnly day = ResourceDay(request.Day);
+        var day = ResourceDay(request.Day);
         SourceResourcePlannerSelection? selection = null;
         if (request.Action is "add" or "move" or "resize")
         {
@@ -264,214 +264,24 @@ public sealed partial class DatabaseSession
         // request field gives a different payload.
         string payload = Convert.ToHexString(SHA256.HashData(
             JsonSerializer.SerializeToUtf8Bytes(request with { OperationToken = "" })));
-        // began records that the mutation delegate actually ran, and handedOffForCommit records
-        // that Complete was reached. Both are passed to Failed so it can tell a failure before the
-        // operation began from one during or after its completion.
-        bool began = false, handedOffForCommit = false;
-        SourceResourcePlannerWriteResult? result = null;
+        // The write runs in ResourcePlannerWriteScope (DatabaseSession.PlannerResources). The scope
+        // records whether the transaction delegate began and whether Complete was reached, so
+        // Failed can tell a failure before the operation began from one during its completion.
+        var scope = new ResourcePlannerWriteScope
+        {
+            session = this, current = current!, request = request, payload = payload, adding = adding,
+            selection = selection, day = day, callback = callback, configuration = configuration
+        };
         try
         {
-            return await MutateAsync(configuration, async (c, tx, info, token) =>
-            {
-                began = true;
-                AuthorizedResourcePlanner access = await AuthorizedReadOnlyAsync(c, tx, info, current(), token);
-                PascalPermissionScope.CheckTable(2, access.Origin.Definition.Table,
-                    "Brak uprawnienia do zapisu wybranego zdarzenia planera.");
-                if (access.Origin.Fingerprint != request.Fingerprint)
-                    throw new ApiException(409, "resource_planner_changed",
-                        "Otwarty kontekst planera zmienił się po zatwierdzeniu akcji. Odśwież widok.");
-                // The operation token is registered inside the same transaction as the write,
-                // after the fingerprint check. A fingerprint conflict therefore never records the
-                // token.
-                await _resourcePlannerOperations.Begin(c, tx, info,
-                    request.OperationToken, request.Scope, payload, token);
-                await ResourceEngine(c, tx, info, access.Origin.Definition.Table, adding, token);
-                if (selection is not null)
-                {
-                    // The result is discarded. The call is kept only for any checks
-                    // ResourcePlannerRows makes on the events query bound to the new interval.
-                    _ = ResourcePlannerRows(access, new SourceSqlBoundCommand(
-                        access.Origin.Definition.Events.Source.Sql,
-                        access.Origin.Definition.Events.Bind(
-                            selection.StartTimestamp, selection.EndTimestamp)));
-                    if (selection.Resource is not null)
-                        await RequireResourceChoice(c, tx, info, access, selection.Resource!,
-                            selection.StartTimestamp, selection.EndTimestamp, token);
-                }
-                string? operation;
-                if (request.Action == "delete")
-                {
-                    // The event currently open as a new record in the add callback cannot be
-                    // deleted through the planner. Deletion also needs a real id, never "0".
-                    if (adding || request.Id == callback.EventId)
-                        throw SourceResourcePlannerDefinition.Bad(
-                            "Obecnie otwartego nowego zdarzenia nie usuwa akcja planera.");
-                    // The bounds 0 and 1 are passed as the event query range. Deletion needs only
-                    // the event to still be returned by the planner's event source, not an
-                    // interval check.
-                    await RequireResourceEvent(c, tx, info, access, request.Id, 0, 1, token);
-                    operation = "delete";
-                }
-                else
-                {
-                    string table = BusinessDb.QualifyExistingTable(
-                        c, tx, info, info.Database, access.Origin.Definition.Table, "Planer zasobów");
-                    string q = Identifier(table);
-                    string id = Identifier(access.Origin.Definition.IdField);
-                    string start = Identifier(access.Origin.Definition.StartField);
-                    string end = Identifier(access.Origin.Definition.EndField);
-                    object? description = request.Action is "add" or "text" && request.Description is not null
-                        ? ResourceDescription(access, request.Description) : null;
-                    if (adding)
-                    {
-                        // The callback state is captured before the insert so that Apply receives
-                        // the state that existed before the new row.
-                        SourceHookSnapshot old = callback.Snapshot();
-                        // The form intent is rebuilt from the same selection and compared with the
-                        // callback's intent. Any difference in defaults, module, table or variant
-                        // since confirmation aborts the add with a 409.
-                        if (ResourceFormIntent(access.Origin.Definition, selection!) !=
-                            callback.Intent())
-                            throw new ApiException(409, "resource_planner_context_changed",
-                                "Formularz zmienił się po potwierdzeniu planera. Odśwież widok.");
-                        string? resourceField = access.Origin.Definition.ParentField.Length == 0
-                            ? null : Identifier(access.Origin.Definition.ParentField);
-                        string columns = start + "," + end;
-                        string values = "@start,@end";
-                        if (resourceField is not null)
-                        {
-                            columns += "," + resourceField;
-                            values += ",@resource";
-                        }
-                        if (description is not null)
-                        {
-                            columns += "," + Identifier(access.Origin.Definition.DescriptionField);
-                            values += ",@description";
-                        }
-                        long startTimestamp = selection!.StartTimestamp, endTimestamp = selection.EndTimestamp;
-                        string resource = selection.Resource!;
-                        DbCommand insert = CreateCommand(c, tx,
-                            "INSERT INTO " + q + "(" + columns + ") VALUES (" + values + ")");
-                        try
-                        {
-                            BusinessDb.AddWithValue(insert.Parameters, "@start", startTimestamp);
-                            BusinessDb.AddWithValue(insert.Parameters, "@end", endTimestamp);
-                            if (resourceField is not null)
-                                BusinessDb.AddWithValue(insert.Parameters, "@resource", resource);
-                            if (description is not null)
-                                BusinessDb.AddWithValue(insert.Parameters, "@description", description);
-                            if (await insert.ExecuteNonQueryAsync(token) != 1)
-                                throw new ApiException(571, "resource_planner_write_count",
-                                    "Zapisanie nowego zdarzenia planera nie dotknęło dokładnie jednego wiersza.");
-                            object? generated = await CreateCommand(
-                                c, tx, "SELECT LAST_INSERT_ID()").ExecuteScalarAsync(token);
-                            // LAST_INSERT_ID() can arrive as different numeric CLR types, so each
-                            // is accepted only when positive. A decimal must also be whole and fit
-                            // in a long, for example 42m becomes "42". Zero or any other type
-                            // fails.
-                            string newId = generated is decimal dec &&
-                                decimal.Round(dec, 0) == dec && dec is > 0 and <= 9_223_372_036_854_775_807m
-                                ? ((long)dec).ToString(CultureInfo.InvariantCulture)
-                                : generated is sbyte bsb && bsb > 0 ? bsb.ToString(CultureInfo.InvariantCulture)
-                                : generated is byte bb && bb > 0 ? bb.ToString(CultureInfo.InvariantCulture)
-                                : generated is short bsh && bsh > 0 ? bsh.ToString(CultureInfo.InvariantCulture)
-                                : generated is ushort bush && bush > 0 ? bush.ToString(CultureInfo.InvariantCulture)
-                                : generated is int bi && bi > 0 ? bi.ToString(CultureInfo.InvariantCulture)
-                                : generated is uint bui && bui > 0 ? bui.ToString(CultureInfo.InvariantCulture)
-                                : generated is long bl && bl > 0 ? bl.ToString(CultureInfo.InvariantCulture)
-                                : generated is ulong bul && bul > 0
-                                    ? bul.ToString(CultureInfo.InvariantCulture)
-                                    : throw SourceResourcePlannerDefinition.Bad(
-                                        "Nowe zdarzenie nie dostarczyło liczbowego LAST_INSERT_ID().");
-                            ResourceIdentity(newId);
-                            await callback.Apply(c, tx, info, newId, day, old, token);
-                            result = new SourceResourcePlannerWriteResult(newId, null);
-                        }
-                        finally
-                        {
-                            await insert.DisposeAsync();
-                        }
-                        operation = "add";
-                    }
-                    else
-                    {
-                        ResourceSnapshot snapshot = await ResourceSnapshotAsync(
-                            c, tx, info, access, request.Id, token);
-                        // This is an optimistic concurrency check. The row is locked FOR UPDATE by
-                        // the snapshot, and its version hash must equal the one the client loaded.
-                        if (snapshot.Version != request.ExpectedVersion)
-                            throw new ApiException(409, "resource_planner_conflict",
-                                "Zdarzenie zmieniło się po pobraniu planera. Odśwież widok.");
-                        // The stored start, end and parent are validated before overwriting, so
-                        // rows with values the planner cannot represent are rejected rather than
-                        // silently replaced.
-                        ResourceTime(snapshot.Start);
-                        ResourceTime(snapshot.End);
-                        ResourceIdentity(snapshot.Parent);
-                        string fields = request.Action == "text"
-                            ? Identifier(access.Origin.Definition.DescriptionField) + "=@description" :
-                            start + "=@start," + end + "=@end" + (
-                                access.Origin.Definition.ParentField.Length == 0 ? "" :
-                                "," + Identifier(access.Origin.Definition.ParentField) + "=@resource");
-                        DbCommand update = CreateCommand(c, tx,
-                            "UPDATE " + q + " SET " + fields + " WHERE " + id + "=@id");
-                        try
-                        {
-                            if (request.Action != "text")
-                            {
-                                BusinessDb.AddWithValue(update.Parameters, "@start", selection!.StartTimestamp);
-                                BusinessDb.AddWithValue(update.Parameters, "@end", selection.EndTimestamp);
-                                if (access.Origin.Definition.ParentField.Length != 0)
-                                    BusinessDb.AddWithValue(
-                                        update.Parameters, "@resource", selection.Resource!);
-                            }
-                            else
-                            {
-                                BusinessDb.AddWithValue(update.Parameters,
-                                    "@description", description!);
-                            }
-                            BusinessDb.AddWithValue(update.Parameters, "@id", request.Id);
-                            int changed = await update.ExecuteNonQueryAsync(token);
-                            // The row is re-read without a lock after the update. The new version
-                            // must differ from the expected one, and the stored start, end and
-                            // resource must match the request. Otherwise the write is treated as
-                            // having touched other data.
-                            ResourceSnapshot changedRecord = await ResourceSnapshotAsync(
-                                c, tx, info, access, request.Id, token, false);
-                            if (changedRecord.Id != request.Id ||
-                                changedRecord.Version == request.ExpectedVersion ||
-                                (request.Action != "text" &&
-                                    (changedRecord.Start != selection!.StartTimestamp.ToString(CultureInfo.InvariantCulture) ||
-                                     changedRecord.End != selection.EndTimestamp.ToString(CultureInfo.InvariantCulture))) ||
-                                (request.Action == "move" &&
-                                    access.Origin.Definition.ParentField.Length > 0 &&
-                                    changedRecord.Parent != selection!.Resource))
-                                throw new ApiException(571, "resource_planner_write_count",
-                                    "Zmiana planera zmodyfikowała inne dane lub pozostawiła starą wersję.");
-                            result = new SourceResourcePlannerWriteResult(null, changed);
-                        }
-                        finally
-                        {
-                            await update.DisposeAsync();
-                        }
-                        operation = request.Action;
-                    }
-                }
-                if (operation is null)
-                    throw SourceResourcePlannerDefinition.Bad("Niepoprawna akcja planera.");
-                // This is set before Complete, so a failure inside Complete itself is reported to
-                // Failed as having been handed off.
-                handedOffForCommit = true;
-                await _resourcePlannerOperations.Complete(c, tx, info,
-                    request.OperationToken, operation, token);
-                return result!;
-            }, true, ct, IsolationLevel.Serializable);
+            return await MutateAsync(configuration, scope.ExecuteResourcePlannerWriteAsync, true, ct,
+                IsolationLevel.Serializable, commitWhen: scope.ChangedData, afterCommit: scope.CompleteOperation);
         }
         catch
         {
             // The exception is always rethrown. Failed is only told about operations whose
             // transaction delegate started.
-            if (began) _resourcePlannerOperations.Failed(request.OperationToken, handedOffForCommit);
+            if (scope.began) _resourcePlannerOperations.Failed(request.OperationToken, scope.handedOffForCommit);
             throw;
         }
     }
