@@ -65,7 +65,7 @@ public sealed partial class DatabaseSession
             parentId,
             ct,
             parentValues,
-            targetNativeId: nativeParentId);
+            nativeParentId: nativeParentId);
         query = await RequireJoinedSchemaAsync(c, tx, info, query, ct);
         await RequireTableAllowedAsync(target.Table, ct, verified: true);
         // A query without FROM scopes is treated as a single scope named after its own table.
@@ -358,8 +358,8 @@ public sealed partial class DatabaseSession
         IReadOnlyList<NavigationCondition>? presentationConditions = null)
     {
         using IDisposable xmlContext = RalroRen.Web.Diagnostics.XmlDiagnosticContext.Bind(
-            definition.Source, module, componentId: definition.Name,
-            componentName: definition.Caption, logicalTable: link.ChildTable);
+            definition.Source, module, item: definition.Name,
+            caption: definition.Caption, table: link.ChildTable);
         try
         {
             // Called for its check that the native parent key is numeric, before it reaches any
@@ -368,8 +368,8 @@ public sealed partial class DatabaseSession
                 SourceNavigationFormIdentity.Numeric(nativeParentId);
             LegacyChildSnapshot unfiltered = await ReadLegacyChildrenCoreAsync(connection,
                 transaction, info, definition, link, parentId, limit, offset, token,
-                conditions, license, module, formKey, selectedIds, parentValues,
-                documentDraft, search, searchOptions, invoiceDraft, nativeParentId,
+                conditions, license, module, formKey, selectedIds, documentDraft,
+                search, searchOptions, invoiceDraft, parentValues, nativeParentId,
                 presentationConditions);
             // Without a license the definition is rendered unchanged. With one, columns are
             // resolved against the license and the summary permissions.
@@ -420,11 +420,14 @@ public sealed partial class DatabaseSession
                 canWrite = false;
             }
         }
-        LegacyChildSnapshot result = snapshot with { CanWrite = canWrite };
         // Printing needs user status 0 and the user option opc_zdruk_listy not set to "1". A
         // missing option table allows printing.
-        result.CanPrint = permissions.UserStatus == 0
-            && permissions.UserOptions?.GetValueOrDefault("opc_zdruk_listy") != "1";
+        LegacyChildSnapshot result = snapshot with
+        {
+            CanWrite = canWrite,
+            CanPrint = permissions.UserStatus == 0
+                && permissions.UserOptions?.GetValueOrDefault("opc_zdruk_listy") != "1"
+        };
         return result;
     }
 }
