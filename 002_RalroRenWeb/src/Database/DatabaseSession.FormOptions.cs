@@ -223,10 +223,13 @@ public sealed partial class DatabaseSession
     internal async Task<LegacyFieldOptionSnapshot> MaterializeLegacyFieldOptionsAsync(
         DbConnection connection, DbTransaction transaction, ConnectionInfo info,
         LegacyFieldOptionsDefinition definition, int limit, CancellationToken token,
-        bool validateOnly = false, PascalExecutionContext? parent = null,
+        bool validateOnly = false, PascalExecutionContext? context = null,
         IReadOnlyList<string>? requestedValues = null, NavigationPermissionContext? permissions = null,
-        LicenseStatus? license = null)
+        LicenseStatus? license = null, bool includeBlank = true, string[]? filterParentValues = null)
     {
+        // A list-loader field reads only the choices of its parent values; both callers' names for
+        // them mean the same list.
+        requestedValues ??= filterParentValues;
         if (!definition.Supported)
             throw new ApiException(422, "field_options_unsupported", "Słownik tego pola wymaga osobnego adaptera.");
         if (definition.AutoYears is { } years)
@@ -248,11 +251,12 @@ public sealed partial class DatabaseSession
             if (choices.Count >= limit) { more = true; break; }
             if (!Allowed(source.Conditions)) continue;
             var read = await ReadSourceFieldOptionsAsync(connection, transaction, info, definition, source,
-                limit - choices.Count, validateOnly, token, parent, requestedValues);
+                limit - choices.Count, validateOnly, token, context, requestedValues);
             choices.AddRange(read.Options);
             more |= read.HasMore;
         }
-        return new(choices.Take(limit).ToArray(), more);
+        // Without includeBlank the empty choice is left out.
+        return new(choices.Where(choice => includeBlank || choice.Value.Length > 0).Take(limit).ToArray(), more);
     }
 
     /// <summary>

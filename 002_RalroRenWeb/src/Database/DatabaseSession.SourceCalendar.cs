@@ -76,9 +76,6 @@ public sealed partial class DatabaseSession
             if (identifiers.Any(restricted.Contains) || (wildcard && outputs.Any(restricted.Contains))) throw new ApiException(403, "resource_planner_private_field", "Zapytanie planera odwołuje się do prywatnego pola tabeli " + policy.Table + ". Wybierz publiczne dane etykiety zasobu.");
         }
     }
-    /// <summary>Result column that carries a row's version beside the planner's own columns.</summary>
-    internal const string ResourceVersionColumn = "ResourcePlannerVersion";
-
     /// <summary>
     /// Settings tables a planner query may name only through the columns their settings screens
     /// show; every other column of them counts as private.

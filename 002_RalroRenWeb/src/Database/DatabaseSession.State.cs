@@ -77,9 +77,8 @@ public sealed partial class DatabaseSession
     private ModuleAccessSnapshot _moduleAccess = ModuleAccessSnapshot.Empty;
     private SessionModuleAccess? _sessionModuleAccess;
 
-    // One-use operation tokens of resource planner writes and Gantt record creation, so a retried
-    // request replays its stored result instead of writing twice.
-    private readonly SourceResourcePlannerOperations _resourcePlannerOperations = new();
+    // One-use operation tokens of Gantt record creation, so a retried request replays its stored
+    // result instead of writing twice.
     private readonly SourceResourcePlannerOperations _ganttCreateOperations = new();
     private readonly ConditionalWeakTable<DbTransaction, ModuleAccessReadSnapshot> _moduleAccessSnapshots = new();
     private readonly HashSet<string> _moduleTablesChecked = new(StringComparer.OrdinalIgnoreCase);

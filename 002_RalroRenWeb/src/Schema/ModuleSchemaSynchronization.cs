@@ -159,6 +159,76 @@ public sealed class ModuleSchemaSynchronization(IConfiguration configuration) : 
         finally { Interlocked.Decrement(ref running); }
     }
 
+    /// <summary>
+    /// Rebuilds the structure a RebuildStructure call asks for. The one-table repairs of historical
+    /// schemas run their own checked migrations. Otherwise every module is planned first (tables,
+    /// views or both, optionally one table, view or missing column); review sees all the changes
+    /// before any of them runs, and each statement is authorized before it runs.
+    /// </summary>
+    internal async Task<ModuleSchemaSynchronizationResult> RebuildAsync(DbConnection connection, ConnectionInfo info,
+        SourceSchemaRebuild rebuild, Func<CancellationToken, Task> authorize,
+        Func<DbTransaction?, IReadOnlyCollection<string>, CancellationToken, Task>? authorizeStep, CancellationToken ct,
+        Action<IReadOnlyList<SchemaChange>> review)
+    {
+        if (rebuild.HistoricalVarchar is { } varchar)
+            return await SourceHistoricalVarcharWiden.ApplyAsync(connection, info, varchar, authorize, ct);
+        if (rebuild.Table is { } historical)
+        {
+            if (rebuild.HistoricalAddedColumn is { } added)
+                return await SourceHistoricalColumnAdd.ApplyAsync(connection, info, historical, added, authorize, ct);
+            if (rebuild.HistoricalColumns is { } columns)
+                return await SourceHistoricalColumnRepair.ApplyAsync(connection, info, historical, columns, authorize, ct);
+            if (rebuild.HistoricalTimestamps)
+                return await SourceHistoricalTimestampMigration.ApplyAsync(connection, info, historical, authorize, ct);
+        }
+        await authorize(ct);
+        Interlocked.Increment(ref running);
+        try
+        {
+            await using var gate = await SchemaMigrationLock.AcquireAsync(connection, info.Database, ct);
+            var planned = new List<(string Folder, SchemaDefinition Definition, SchemaPlan Plan, IReadOnlyList<SchemaChange> Changes)>();
+            var modules = new List<ModuleSchemaResult>();
+            foreach (string folder in Folders())
+            {
+                SchemaDefinition definition = Planner.Load(folder);
+                // A tables rebuild leaves views alone, and a views rebuild leaves tables alone.
+                if (rebuild.Mode == SchemaRebuildMode.Tables || rebuild.Table is not null)
+                    definition = definition with { Views = [] };
+                else if (rebuild.Mode == SchemaRebuildMode.Views)
+                    definition = definition with { Tables = [] };
+                SchemaSnapshot snapshot = await SchemaCoordinator.SnapshotAsync(connection, null, info.Database, ct);
+                SchemaPlan plan = XmlSchemaPlanner.BuildPlan(definition, snapshot, info.Database,
+                    refreshViews: rebuild.Mode != SchemaRebuildMode.Tables && rebuild.Table is null);
+                if (plan.Issues.Any(issue => issue.Severity == "error"))
+                {
+                    modules.Add(new(folder, definition.SourceHash, "blocked", plan.Changes.Count, plan.Issues));
+                    continue;
+                }
+                string? target = rebuild.BrokenView ?? rebuild.Table;
+                IReadOnlyList<SchemaChange> changes = [.. plan.Changes.Where(change =>
+                    (target is null || change.Table.Equals(target, StringComparison.OrdinalIgnoreCase))
+                    && (rebuild.MissingColumn is null || string.Equals(change.Column, rebuild.MissingColumn, StringComparison.OrdinalIgnoreCase)))];
+                planned.Add((folder, definition, plan, changes));
+            }
+            review([.. planned.SelectMany(module => module.Changes)]);
+            foreach (var (folder, definition, plan, changes) in planned)
+            {
+                foreach (SchemaChange change in changes)
+                {
+                    if (authorizeStep is not null) await authorizeStep(null, [change.Table], ct);
+                    else await authorize(ct);
+                    await using DbCommand command = DatabaseSession.Command(connection, null, change.Sql!);
+                    await command.ExecuteNonQueryAsync(ct);
+                }
+                modules.Add(new(folder, definition.SourceHash, changes.Count == 0 ? "current" : "updated", changes.Count, plan.Issues));
+            }
+            string status = modules.Any(module => module.Status == "blocked") ? "blocked"
+                : modules.Any(module => module.Status == "updated") ? "updated" : "current";
+            return new ModuleSchemaSynchronizationResult(status, modules.Sum(module => module.Status == "updated" ? module.Changes : 0), modules);
+        }
+        finally { Interlocked.Decrement(ref running); }
+    }
+
     /// <summary>Source default rows for each (owner, table) pair whose table exists, with its live columns.</summary>
     internal async Task<DefaultsResetTarget[]> ReadDefaultsResetTargetsAsync(DbConnection connection, DbTransaction? transaction, ConnectionInfo info,
         IReadOnlyList<(string Owner, string Table)> pairs, CancellationToken ct)
