@@ -26,9 +26,10 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
     {
-private async Task<AttachmentItem> AddAttachment(DbConnection connection, DbTransaction transaction, ConnectionInfo info,
-            ApiRequest request, string fileName, byte[] bytes, string? photoReplayKey, XmlForm? form, bool sourceCollector,
-            bool allowReadOnlyViewer, IReadOnlyList<LegacyMediaObject> catalog, AsyncFtpClient? ftp, CancellationToken token)
+private async Task<AttachmentItem> AddAttachmentInTransactionAsync(DbConnection connection, DbTransaction? transaction,
+            ConnectionInfo info, FormCatalog catalog, AttachmentFtp ftp, AttachmentUploadRequest request, XmlForm? form,
+            string fileName, byte[] bytes, CancellationToken token, bool sourceCollector = false,
+            bool allowReadOnlyViewer = false, string? photoReplayKey = null)
         {
         using var addDiagnostic = OperationTrace.Measure("attachments.add");
             // Uploads run only inside a mutation scope, which holds the staged cleanup.
@@ -169,4 +170,17 @@ private async Task<AttachmentItem> AddAttachment(DbConnection connection, DbTran
                 throw;
             }
         }
+
+    /// <summary>
+    /// An upload written to storage before its row: on failure, or when the mutation that owns it
+    /// does not commit, the file is removed again.
+    /// </summary>
+    private sealed class Session
+    {
+        public AttachmentFtp ftp = null!;
+        public string remote = "";
+        public AttachmentSettings settings = null!;
+
+        internal Task PurgeIncompleteUpload() => DeleteMediaUploaded(settings, ftp, remote, CancellationToken.None);
     }
+}

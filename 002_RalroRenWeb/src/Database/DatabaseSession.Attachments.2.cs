@@ -14,64 +14,6 @@ public sealed partial class DatabaseSession
 {
     public Task<AttachmentItem> AddUnassignedAttachmentAsync(IConfiguration configuration,FormCatalog catalog,AttachmentFtp ftp,UnassignedAttachmentUploadRequest request,string fileName,byte[] bytes,CancellationToken ct=default)=>UploadAttachmentAsync(configuration,catalog,ftp,new(request.Scope,null,request.Name,request.Category,request.Description),null,fileName,bytes,ct);
     private Task<AttachmentItem> UploadAttachmentAsync(IConfiguration configuration,FormCatalog catalog,AttachmentFtp ftp,AttachmentUploadRequest request,XmlForm? form,string fileName,byte[] bytes,CancellationToken ct)=>MutateAsync(configuration,(c,transaction,info,token)=>AddAttachmentInTransactionAsync(c,transaction,info,catalog,ftp,request,form,fileName,bytes,token),true,ct);
-    private async Task<AttachmentItem> AddAttachmentInTransactionAsync(DbConnection c,DbTransaction? tx,ConnectionInfo info,FormCatalog catalog,AttachmentFtp ftp,AttachmentUploadRequest request,XmlForm? form,string fileName,byte[] bytes,CancellationToken token,bool sourceCollector=false,bool allowReadOnlyViewer=false,string?photoReplayKey=null){
-        AttachmentExpected(request.Scope);AttachmentText(request.Name,256);AttachmentText(request.Category,128);AttachmentText(request.Description,512);
-        // The owner record is locked only when a form is given. Unassigned uploads have no owner
-        // to check.
-        await AttachmentContext(c,tx,info,request.Scope,token);if(form!=null)await AttachmentOwner(c,tx,info,form,request.Target.RecordId,true,token);
-        // The size limit is checked before any settings are read or storage is touched.
-        if(bytes.Length>AttachmentMaximumBytes)throw new ApiException(413,"attachment_size","Załącznik przekracza limit 20 MB.");
-        // Field lengths are checked against the real column sizes before anything is written. The
-        // file name is checked against adres because it is limited by the same column.
-        var settings=AttachmentConfiguration(await AttachmentConfigs(c,tx,info,false,token),info);AttachmentSupportedStorage(settings);var media=AttachmentMediaMode(settings);await RequireFieldLengthsAsync(c,tx,info.Database,GalvenoAttachmentTable,new KeyValuePair<string,string?>("nazwa",request.Name),new("kategoria",request.Category),new("opis",request.Description),new("adres",fileName));
-        string address;string path="";
-        if(request.Target?.NativeEditor!=null)
-        {
-            // The dated collector folder is used only for source collector uploads. The target
-            // field and the form's collector title must also both equal the virtual gallery field.
-            var virtualCollector=sourceCollector&&string.Equals(request.Target.Field,DocFlowSourceGallery.VirtualField,StringComparison.Ordinal)&&form!=null&&MasterDocumentFieldResolver.AttachmentCollectorTitle(form)==DocFlowSourceGallery.VirtualField;
-            var nativeFolder=virtualCollector?MasterDocumentFieldResolver.AttachmentFolder(DateTime.Now):request.Target.FormKey+"/"+request.Target.Field;
-            // Mode "1" keeps the bytes in the database, so it gets no folder prefix. Any other
-            // mode puts the file under the form/field folder, or under the dated collector folder.
-            address=media.Mode=="1"?Guid.NewGuid().ToString("N")+Path.GetExtension(fileName):nativeFolder+"/"+Guid.NewGuid().ToString("N")+Path.GetExtension(fileName);
-        }
-        else if(media.Mode=="0"){var now=DateTime.Now;path=now.ToString("yyyyMMdd")+"/"+now.ToString("hhmmss");address=path+"/doc-"+Guid.NewGuid().ToString("N")+Path.GetExtension(fileName);}
-        else if(media.Mode=="1")address=Guid.NewGuid().ToString("N")+Path.GetExtension(fileName);
-        else address=Guid.NewGuid().ToString("N")+Path.GetExtension(fileName);
-        address=AttachmentPaths.File(address);
-        // This check runs on the value returned by AttachmentPaths.File. Because it rejects '/',
-        // '\\' and ':', the stored address can only be a single file-name part of at most 260
-        // characters.
-        if(address.Length==0||address.Length>260||address.Any(ch=>char.IsControl(ch)||Array.IndexOf(new[]{'<','>',':','"','/','\\','|','?','*'},ch)>=0))throw new ApiException(422,"attachment_path","Utwórz i otwórz dostępny katalog staromodule zamiast przekazywać własną nazwę pliku.");
-        // The file is written to storage before the row is inserted, so the catch below can remove
-        // it if the insert fails. The row is never left pointing at a file that was not written.
-        var stored=await WriteMedia(media,ftp,address,bytes,token);
-        try{
-            // Only inserts that are not from a native editor go through the photo storage barrier
-            // and the photo count limit. Native editor inserts skip both.
-            if(request.Target?.NativeEditor==null)await WithAttachmentPhotoStorageBarrierAsync(c,tx,info,photoReplayKey,async()=>
-            {
-                await EnforcePhotoCountLimitAsync(c,tx,info,catalog,request.Target,false,request.Scope.UserId,token);
-                var query=Command(c,tx,"INSERT INTO `"+info.Database+"`.`"+GalvenoAttachmentTable+"`(rel_type,id_rel,idrec,nazwa,adres,wielkosc,kategoria,opis,dane,deleted_time,add_id_users,add_time,modyf_id_users,modyf_time,publiczny,podkatalog) VALUES(@type,@relation,0,@name,@address,@size,@category,@description,@data,NULL,@user,@now,@user,@now,@public,@folder)");
-                // The bytes go into dane only in mode "1". Every other mode stores NULL there and
-                // keeps the file in the folder or on FTP. NumberStyles.None makes a record id with
-                // a sign or spaces fail to parse.
-                BusinessDb.AddWithValue(query.Parameters,"@type",form!=null?form.Table:request.Target?.Table??"notable");BusinessDb.AddWithValue(query.Parameters,"@relation",long.Parse(form!=null?request.Target.RecordId:"0",NumberStyles.None,CultureInfo.InvariantCulture));BusinessDb.AddWithValue(query.Parameters,"@name",request.Name);BusinessDb.AddWithValue(query.Parameters,"@address",address);BusinessDb.AddWithValue(query.Parameters,"@size",(long)bytes.Length);BusinessDb.AddWithValue(query.Parameters,"@category",request.Category);BusinessDb.AddWithValue(query.Parameters,"@description",request.Description);BusinessDb.AddWithValue(query.Parameters,"@data",media.Mode=="1"?bytes:DBNull.Value);BusinessDb.AddWithValue(query.Parameters,"@user",request.Scope.UserId);BusinessDb.AddWithValue(query.Parameters,"@now",DateTime.UtcNow);BusinessDb.AddWithValue(query.Parameters,"@public",(request.Public??false)?1:0);BusinessDb.AddWithValue(query.Parameters,"@folder",path);query.CommandTimeout=120;if(await query.ExecuteNonQueryAsync(token)!=1)throw new ApiException(500,"attachment_insert","Nie udało się zapisać załącznika.");
-            }
-            ,token);
-            else{
-                // This is INSERT IGNORE, so a clashing row is skipped and no error is raised. The
-                // skip then shows up as zero affected rows and is turned into the
-                // attachment_insert error.
-                using var query=Command(c,tx,"INSERT IGNORE INTO `"+info.Database+"`.`"+GalvenoAttachmentTable+"`(rel_type,id_rel,idrec,nazwa,adres,wielkosc,kategoria,opis,dane,deleted_time,add_id_users,add_time,modyf_id_users,modyf_time,publiczny,podkatalog) VALUES(@type,@relation,0,@name,@address,@size,@category,@description,@data,NULL,@user,@now,@user,@now,@public,@folder)");
-                BusinessDb.AddWithValue(query.Parameters,"@type",form!=null?form.Table:request.Target?.Table??"notable");BusinessDb.AddWithValue(query.Parameters,"@relation",long.Parse(form!=null?request.Target.RecordId:"0",NumberStyles.None,CultureInfo.InvariantCulture));BusinessDb.AddWithValue(query.Parameters,"@name",request.Name);BusinessDb.AddWithValue(query.Parameters,"@address",address);BusinessDb.AddWithValue(query.Parameters,"@size",(long)bytes.Length);BusinessDb.AddWithValue(query.Parameters,"@category",request.Category);BusinessDb.AddWithValue(query.Parameters,"@description",request.Description);BusinessDb.AddWithValue(query.Parameters,"@data",media.Mode=="1"?bytes:DBNull.Value);BusinessDb.AddWithValue(query.Parameters,"@user",request.Scope.UserId);BusinessDb.AddWithValue(query.Parameters,"@now",DateTime.UtcNow);BusinessDb.AddWithValue(query.Parameters,"@public",(request.Public??false)?1:0);BusinessDb.AddWithValue(query.Parameters,"@folder",path);query.CommandTimeout=120;if(await query.ExecuteNonQueryAsync(token)!=1)throw new ApiException(500,"attachment_insert","Nie udało się zapisać załącznika.");
-            }
-        }catch{await DeleteMedia(settings,ftp,address);throw;}if(stored.Item1)await NotifyAttachmentFallbackAsync(c,tx,info,token);
-        // LAST_INSERT_ID is read on the same connection right after the insert, so no other
-        // statement may run between them. An unassigned item is reported as table "notable" with
-        // record "0".
-        return new AttachmentItem(Convert.ToInt64(await Command(c,tx,"SELECT LAST_INSERT_ID()").ExecuteScalarAsync(token),CultureInfo.InvariantCulture),form==null?request.Target?.Table??"notable":form.Table,form==null?"0":request.Target.RecordId,request.Name,address,bytes.Length,request.Category,request.Description??"",request.Public??false,path,DateTime.UtcNow.ToString("o"),request.Scope.UserId,DateTime.UtcNow.ToString("o"),request.Scope.UserId);
-    }
     internal Task<AttachmentItem> AddKsefXmlAsync(DbConnection c,DbTransaction tx,ConnectionInfo info,FormCatalog forms,AttachmentFtp ftp,AttachmentScope scope,XmlForm form,string ownerId,string number,byte[] bytes,CancellationToken ct){
         var name=ownerId+"-"+number+".xml";
         // The stored name is the owner id and the number joined by a dash, for example owner 12
@@ -104,7 +46,7 @@ public sealed partial class DatabaseSession
         if(form!=null)await AttachmentOwner(c,tx,info,form,request.Target!.RecordId,false,token);
         // Bind the read scope to the supplied source row before loading any attachment bytes.
         if(request.Target?.NativeEditor==null)media=await BindAttachmentReadScope(c,tx,info,media,form,request.Target,token);
-        using var query=AttachmentQuery(c,tx,info,request.Target!,form,id,false,media,includeData:true);
+        using var query=AttachmentQuery(c,tx,info,request.Target!,form,id,false,media);
         AttachmentItem item;using(var reader=await query.ExecuteReaderAsync(token)){if(!await reader.ReadAsync(token))throw AttachmentMissing();item=AttachmentRow(reader);}
         // Unassigned attachments have no owner table, so the table permission check is skipped for
         // them.
