@@ -43,7 +43,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // The check builds a connection description of the target with an empty field and the
             // current time, used only for the permission test.
             var target = new ConnectionInfo(settings.Host, settings.Port, settings.Database, settings.Username, settings.SslMode, "", DateTimeOffset.UtcNow) { Protocol = settings.Protocol };
-            RequireWritePermission(_schemaConfiguration, target, logicalUnit: true);
+            RequireWritePermission(_schemaConfiguration, target, true);
         }
     }
 
@@ -303,7 +303,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // revision.
             var result = await ModuleAccessSettings(c, tx, info, request.UserId, token).ConfigureAwait(false);
             return result;
-        }, writeGate: true, ct, IsolationLevel.ReadCommitted);
+        }, true, ct, IsolationLevel.ReadCommitted);
     }
 
     private void ValidateNativeAttachment(AttachmentTarget target, ConnectionInfo info)
