@@ -43,8 +43,7 @@ public sealed partial class NavigationListActionService
             var table = group.Key.Table;
             var relation = group.Key.Relation;
             LegacyFormShowTable[] sources = layout.ShowTables
-                .Where(show => show.Role != "R" && show.Relation == relation
-                    && show.Table.Equals(table, StringComparison.OrdinalIgnoreCase)).ToArray();
+                .Where(show => EditableChildSource(show, list, table, relation)).ToArray();
             // Each (table, relation) group must match exactly one non-read-only show table in the
             // header layout. If none or several match, the group is ambiguous and the request
             // fails.
@@ -60,7 +59,7 @@ public sealed partial class NavigationListActionService
             // Edit permission is checked in batches of 200 ids over every row in the snapshot. One
             // denied batch stops the whole action before anything is written.
             foreach (string[] chunk in snapshot.Keys.Chunk(200))
-                if (!PascalPermissionScope.CheckMany(PascalPermissionScope.Edit, table, chunk))
+                if (!PascalPermissionScope.CheckMany(2, table, chunk))
                     throw new ApiException(403, "list_xml_related_permission",
                         "Brak prawa edycji pozycji wybranego dokumentu.", null);
             IReadOnlySet<string>? fields = null;
@@ -68,8 +67,7 @@ public sealed partial class NavigationListActionService
             {
                 string variant = LegacyChildActions.Variant(source, owner.Value, false);
                 XmlForm childForm = formCatalog.ResolveNavigationForm(parent.Module, table, table + ":" + variant,
-                    item => item.Physical && item.Table.Equals(table, StringComparison.OrdinalIgnoreCase)
-                        && item.Pascal is not null)
+                    item => item.Table.Equals(table, StringComparison.OrdinalIgnoreCase))
                     ?? throw RelatedXmlFailure("Brak definicji pól pozycji " + table + ":" + variant + ".");
                 SourceFormProgramAccess.Require(configuration, programs, license, childForm.Module, new[] { table });
                 forms.TryAdd((table, owner.Key), childForm);
@@ -86,8 +84,7 @@ public sealed partial class NavigationListActionService
             // validated when there are no rows.
             fields ??= MenuWriteFields((formCatalog.ResolveNavigationForm(parent.Module, table,
                         table + ":" + LegacyChildActions.Variant(source, null, false),
-                        item => item.Physical && item.Table.Equals(table, StringComparison.OrdinalIgnoreCase)
-                            && item.Pascal is not null)
+                        item => item.Table.Equals(table, StringComparison.OrdinalIgnoreCase))
                     ?? throw RelatedXmlFailure("Brak formularza pozycji.")).Fields
                 .Where(field => field.Persist && !field.Name.Equals(relation, StringComparison.OrdinalIgnoreCase))
                 .Select(field => field.Name));

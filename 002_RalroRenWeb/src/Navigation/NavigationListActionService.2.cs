@@ -156,7 +156,7 @@ public sealed partial class NavigationListActionService
         var status = await database.GetStatusAsync(ct);
         void Authentication()
         {
-            if (status.Connection!.ExpiresAtUtc <= DateTimeOffset.UtcNow || status.ApplicationSession!.PasscodeExpiresAtUtc <= DateTimeOffset.UtcNow)
+            if (status.Connection is null || status.ApplicationSession is not { Authenticated: true })
                 throw new ApiException(401, "navigation_login_required", "Zaloguj się przed eksportem.");
         }
         Authentication();
@@ -328,7 +328,7 @@ public sealed partial class NavigationListActionService
             {
                 LoginIdentity = new PascalLoginIdentity(current.UserId, current.BranchId)
             };
-            var sql = new PascalDatabaseHost(connection, transaction, info, context, token: token);
+            var sql = new PascalDatabaseHost(connection, transaction, info, context, false, token);
             var descriptor = new XmlForm("envelopes", module, list.Table, "List", list.Caption + " — koperty " + request.Format, [], [], [], []);
             print = new SourcePrintHost(forms, descriptor, sql, context, configuration);
             var envelope = action.Envelope!;

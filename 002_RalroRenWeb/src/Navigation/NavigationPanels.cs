@@ -185,7 +185,7 @@ public static class NavigationPanels
                         if (!string.IsNullOrWhiteSpace(optionsQuery))
                         {
                             SourceSummarySql query = SourceSummarySql.Validate(
-                                optionsQuery, null, null, needsJoinedContext: true, allowTemporalFunctions: false);
+                                optionsQuery, null, null, tableQuery: true, dashboardMetric: false);
                             // The projection must read only the dictionary table. The where
                             // attribute must also be empty, because the projection carries its own
                             // condition.

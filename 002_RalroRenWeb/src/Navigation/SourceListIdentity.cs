@@ -23,7 +23,7 @@ internal sealed record SourceNativeXmlTarget(string Table, string Column, RalroR
     {
         // Duplicate physical ids are checked once; one row without write rights fails the whole
         // batch with a 403.
-        if (!RalroRen.Web.Database.PascalPermissionScope.CheckMany(RalroRen.Web.Database.PascalPermissionScope.Write,
+        if (!RalroRen.Web.Database.PascalPermissionScope.CheckMany(2,
             table, rows.Select(row => row.PhysicalId).Distinct(StringComparer.Ordinal).ToArray()))
         {
             throw new RalroRen.Web.Database.ApiException(403, "list_xml_target_permission",

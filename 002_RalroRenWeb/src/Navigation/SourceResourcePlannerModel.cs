@@ -237,7 +237,7 @@ internal sealed record SourceResourcePlannerQuery(SourceSummarySql Source,
         }
 
         var validated = SourceSummarySql.Validate(builder.ToString(), parameters,
-            allow_primary_without_plan: true);
+            tableQuery: true);
         var reads = validated.Tables.Select(name => reverse.GetValueOrDefault(name, name))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         if (reads.Any(table => input_system_tables.Contains(table, StringComparer.OrdinalIgnoreCase)))

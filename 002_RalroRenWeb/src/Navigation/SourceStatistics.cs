@@ -92,7 +92,7 @@ public static class SourceStatistics
                             !Regex.IsMatch(filter[1], @"\A[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)?\z"))
                             throw Bad("Filtr " + key + " wymaga etykiety, pola i zapytania SELECT.");
                         var source = SourceSummarySql.Validate(filter[2].TrimEnd(';').TrimEnd(),
-                            null, null, readOnly: true, requireParameters: false);
+                            null, null, tableQuery: true, dashboardMetric: false);
                         // The choice list starts with only "Wszystkie" (-1); the validated SELECT
                         // in ChoiceSource supplies the rest.
                         combos.Add(new StatisticsCombo(key, filter[0], filter[1], new[] { new StatisticsChoice("-1", "Wszystkie") })
@@ -341,8 +341,8 @@ public static class SourceStatistics
         // The final text is checked again as read-only SQL against the exact set of parameter
         // names bound above; any failure is reported as needing an extension of the compiler.
         try { return new StatisticsCommand(SourceSummarySql.Validate(sql.ToString(),
-            parameters.Select(p => p.Name).ToHashSet(StringComparer.Ordinal), null, readOnly: true,
-            requireParameters: false), parameters); }
+            parameters.Select(p => p.Name).ToHashSet(StringComparer.Ordinal), null, tableQuery: true,
+            dashboardMetric: false), parameters); }
         catch (ApiException ex) { throw Bad("Zapytanie raportu wymaga rozszerzenia kompilatora odczytu: " + ex.Message); }
     }
 

@@ -43,12 +43,12 @@ public sealed partial class AdministrationTools
                 // Views are removed from the table plan. They are planned later by the view loop,
                 // which reads its own sources.
                 SchemaDefinition schema = loaded with { Views = [] };
-                // Tables with a column tagged InvoiceNumber or SettlementNumber are never planned
+                // Tables with a column of XML type InvoiceNumber or SettlementNumber are never planned
                 // here. The matching invoice and settlement view issues are dropped next, so they
                 // do not block the module.
                 schema = schema with { Tables = ModuleSchemaSynchronization.LicensedTables(loaded.Tables, license)
-                    .Where(table => !table.Columns.Any(column => column.Tags.Contains("InvoiceNumber", StringComparer.OrdinalIgnoreCase))
-                        && !table.Columns.Any(column => column.Tags.Contains("SettlementNumber", StringComparer.OrdinalIgnoreCase)))
+                    .Where(table => !table.Columns.Any(column => column.XmlType.Equals("InvoiceNumber", StringComparison.OrdinalIgnoreCase))
+                        && !table.Columns.Any(column => column.XmlType.Equals("SettlementNumber", StringComparison.OrdinalIgnoreCase)))
                     .ToArray() };
                 schema = schema with { Issues = loaded.Issues
                     .Where(issue => !issue.Code.StartsWith("invoice_view_", StringComparison.Ordinal)
@@ -207,9 +207,8 @@ public sealed partial class AdministrationTools
                 // column to the named table. Otherwise the changes are discarded.
                 if (missingColumn is not null && !changes.Any(change =>
                         change.Table.Equals(repairTable, StringComparison.OrdinalIgnoreCase) &&
-                        change.Type is "add_column" or "dynamic_add_column" &&
-                        change.Definition?.Columns.Any(column => column.Name.Equals(missingColumn, StringComparison.OrdinalIgnoreCase)) == true &&
-                        change.After?.Contains(missingColumn + " ", StringComparison.OrdinalIgnoreCase) == true))
+                        change.Kind is "add_column" or "dynamic_add_column" &&
+                        missingColumn.Equals(change.Column, StringComparison.OrdinalIgnoreCase)))
                 {
                     blocked = true;
                     changes.Clear();

@@ -411,8 +411,8 @@ public sealed partial class AdministrationTools(
 							reader.IsDBNull(1) ? null : reader.GetString(1), Convert.ToInt64(reader.GetValue(2))));
 				if (rows.Count > 5000) throw new ApiException(422, "administration_module_catalog_limit",
 					"Katalog konfiguracji modułów przekracza limit 5000 modułów.");
-				return (await DescribeStatusAsync(connection, transaction, info, [], token), rows,
-					await database.ConfiguredModulesAsync(transaction, info.Database, token));
+				return (DescribeStatus(info, []), rows,
+					synchronization.SelectedModules(await licenses.StatusAsync(token, false), rows));
 			}, ct, true);
 		var modules = new List<AdministrationModule>();
 		foreach (string physical in moduleNames)
@@ -432,18 +432,7 @@ public sealed partial class AdministrationTools(
 			ModuleInventoryOnly = true,
 			Warnings = Warnings(status.LocalWriteAllowed, modules)
 		};
-		// Modules with no stored version fall back to a null version that is not present. Version
-		// and existence are reported only for view files.
-		void AddXmlFile(string relative, string path, bool moduleView)
-		{
-			hashes.TryGetValue(path, out string? synchronizedHash);
-			string[] sources = sourcesByFile.TryGetValue(path, out string[]? values) ? values : [];
-			ModuleSchemaSynchronization.StoredVersion module = versions.GetValueOrDefault(path,
-				new ModuleSchemaSynchronization.StoredVersion(null, 0));
-			modules.Add(new AdministrationModule(path, relative, hashes.ContainsKey(path), sources.Length != 0,
-				synchronizedHash is not null, synchronizedHash is not null && !moduleView,
-				fingerprints.GetValueOrDefault(path), sources, moduleView, moduleView ? module.Version : null,
-				moduleView ? module.Exists : false));
-		}
+		// Each XML file is read for its module name and version, compared with the stored version.
+		void AddXmlFile(string relative, string path, bool moduleView) => AddModule(relative, path, moduleView, versions, modules, ct);
 	}
 }

@@ -285,7 +285,7 @@ public sealed class ApplicationTestService : IDisposable
                 if (u >= 0 && u + 1 < tokens.Count) unit = tokens[u + 1].Text;
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i + 1 < tokens.Count; i++)
-                    if ((tokens[i].Is("function") || tokens[i].Is("procedure")) && tokens[i + 1].Kind == TokenKind.Name && names.Add(tokens[i + 1].Text))
+                    if ((tokens[i].Is("function") || tokens[i].Is("procedure")) && tokens[i + 1].Kind == TokenKind.Identifier && names.Add(tokens[i + 1].Text))
                         found.Add(new(relative, unit + "." + tokens[i + 1].Text, tokens[i + 1].Line, "Podpis wymaga analizy", "needs-test", "Wykryto deklarację. Nie wykonano testu; użyj Start.", 0, 0, [], [], null) { SourceVersion = version });
                 if (names.Count == 0) found.Add(new(relative, "(plik)", 0, "", "needs-test", "Plik oczekuje na analizę. Nie wykonano testu.", 0, 0, [], [], null) { SourceVersion = version });
             }
@@ -436,10 +436,10 @@ public sealed class ApplicationTestService : IDisposable
             {
                 var tokens = PascalLexer.Read(ModuleFiles.ReadText(path, 2_000_000), path, (_, _) => []);
                 var unit = Path.GetFileNameWithoutExtension(path);
-                for (int i = 0; i + 1 < tokens.Count; i++) if (tokens[i].Is("unit") && tokens[i + 1].Kind == TokenKind.Name) { unit = tokens[i + 1].Text; break; }
+                for (int i = 0; i + 1 < tokens.Count; i++) if (tokens[i].Is("unit") && tokens[i + 1].Kind == TokenKind.Identifier) { unit = tokens[i + 1].Text; break; }
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i + 1 < tokens.Count; i++)
-                    if ((tokens[i].Is("function") || tokens[i].Is("procedure")) && tokens[i + 1].Kind == TokenKind.Name && names.Add(tokens[i + 1].Text))
+                    if ((tokens[i].Is("function") || tokens[i].Is("procedure")) && tokens[i + 1].Kind == TokenKind.Identifier && names.Add(tokens[i + 1].Text))
                         Add(new(Relative(path), unit + "." + tokens[i + 1].Text, tokens[i + 1].Line, "Podpis zostanie przeanalizowany", "queued", "Oczekuje na analizę. Nie wykonano.", 0, 0, [], [], null));
                 if (names.Count == 0) Add(new(Relative(path), "(plik)", 0, "", "queued", "Oczekuje na analizę pliku.", 0, 0, [], [], null));
             }
@@ -526,11 +526,11 @@ public sealed class ApplicationTestService : IDisposable
                 // A file that opens with a declaration keyword instead of "unit" is treated as an
                 // include fragment. Its names are prefixed with the file name, and it is never
                 // executed on its own.
-                if (tokens[0].Kind == TokenKind.Name && new[] { "var", "const", "type", "function", "procedure", "begin", "implementation" }.Any(tokens[0].Is))
+                if (tokens[0].Kind == TokenKind.Identifier && new[] { "var", "const", "type", "function", "procedure", "begin", "implementation" }.Any(tokens[0].Is))
                 {
                     var unitlessNames = new List<(string Name, int Line)>();
                     for (int i = 0; i + 1 < tokens.Count; i++)
-                        if ((tokens[i].Is("function") || tokens[i].Is("procedure")) && tokens[i + 1].Kind == TokenKind.Name)
+                        if ((tokens[i].Is("function") || tokens[i].Is("procedure")) && tokens[i + 1].Kind == TokenKind.Identifier)
                             unitlessNames.Add((Path.GetFileNameWithoutExtension(path) + "." + tokens[i + 1].Text, tokens[i + 1].Line));
                     if (unitlessNames.Count == 0) unitlessNames.Add(("(plik)", 0));
                     foreach (var name in unitlessNames.DistinctBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
@@ -687,7 +687,7 @@ public sealed class ApplicationTestService : IDisposable
             int u = lexed.FindIndex(t => t.Is("unit"));
             var unit = u >= 0 && u + 1 < lexed.Count ? lexed[u + 1].Text : Path.GetFileNameWithoutExtension(source);
             for (int i = 0; i + 1 < lexed.Count; i++)
-                if ((lexed[i].Is("function") || lexed[i].Is("procedure")) && lexed[i + 1].Kind == TokenKind.Name)
+                if ((lexed[i].Is("function") || lexed[i].Is("procedure")) && lexed[i + 1].Kind == TokenKind.Identifier)
                     found.Add((unit + "." + lexed[i + 1].Text, lexed[i + 1].Line));
         }
         catch { }
