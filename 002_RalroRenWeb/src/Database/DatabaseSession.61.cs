@@ -14,7 +14,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    public async Task<DuplicatePreviewResult> PreviewDuplicatesAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, string list, string license, string runtime, string scriptRoot, DuplicatePreviewRequest request, CancellationToken token)
+    public async Task<DuplicatePreviewResult> PreviewDuplicatesAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, NavigationItem list, Licensing.LicenseStatus license, Pascal.PascalRuntime runtime, string scriptRoot, DuplicatePreviewRequest request, CancellationToken token)
     {
         var options = await ReadPluginColumnOptionsAsync(c, tx, info, list, license, runtime, scriptRoot, ColumnPlugin.Duplicates, token);
         // The fingerprint ties the request to the column options the client was shown; any change

@@ -237,11 +237,12 @@ public static class NavigationEndpoints
             FormCatalog forms,
             CancellationToken ct) =>
         {
-            var options = await database.DuplicateOptionsAsync(
+            var options = await database.PluginTextOptionsAsync(
                 catalog.GetCurrent(module, menu, item),
                 await licenses.StatusAsync(ct),
                 runtime,
                 forms.ScriptRoot,
+                ColumnPlugin.Duplicates,
                 ct);
             return Results.Json(options);
         });

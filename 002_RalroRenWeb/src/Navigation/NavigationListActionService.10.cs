@@ -375,4 +375,13 @@ public sealed partial class NavigationListActionService
             return new SourceResourcePlannerHookResult(resolved, execution.Messages.ToArray());
         }
     }
+        private static IReadOnlySet<string> MenuWriteFields(IEnumerable<string> fields)
+        {
+                var names = fields.ToHashSet(StringComparer.OrdinalIgnoreCase);
+                // These generated/state fields must not overwrite a selected user
+                // or insert a duplicate source menu row. Ordinary Pascal writes
+                // still update them deliberately.
+                names.ExceptWith(["id", "id_oddzial", "add_id_users", "add_time", "haslo", "login"]);
+                return names;
+        }
 }

@@ -461,43 +461,6 @@ public sealed partial class NavigationListActionService
             throw ListPascalFailure(list, action, exception);
         }
     }
-    // The widened target and these participants form one attempt. This
-    // fingerprint is intentionally not an authorization token; it binds a
-    // buffered attempt to rows loaded earlier in the Pascal callback.
-    internal static string TrainingFingerprint(Dictionary<string, Dictionary<string, string>> rows)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(rows))));
-    internal static async Task<Dictionary<string, Dictionary<string, string>>> TrainingRows(DbConnection c, DbTransaction? tx, ConnectionInfo info, IReadOnlyList<string> ids, CancellationToken ct, string? trainingParent = null, bool finance = false)
-    {
-        // The finance read returns only id and value; otherwise trainer, diploma number and test
-        // result are read, and this field list becomes each row's key set.
-        string[] fields = finance ? ["id", "wartosc_finanse"] : ["id", "trener", "nrdyplomu", "wynik_testu"];
-        var sql = "SELECT " + string.Join(',', fields.Select(DatabaseSession.Identifier)) + " FROM " + DatabaseSession.Identifier(info.Database)
-            + ".`dk_u_szkolenia` WHERE id IN (" + string.Join(',', ids.Select((_, i) => "@id" + i)) + ")"
-            + (trainingParent == null ? "" : " AND id_szkolenia=@trainingParent AND IFNULL(ucz_pro,0)=0")
-            + " ORDER BY id FOR UPDATE";
-        await using var command = DatabaseSession.Command(c, tx, sql);
-        for (var i = 0; i < ids.Count; i++) BusinessDb.AddWithValue(command.Parameters, "@id" + i, ids[i]);
-        if (trainingParent != null)
-            BusinessDb.AddWithValue(command.Parameters, "@trainingParent", trainingParent);
-        var result = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
-        await using var reader = await command.ExecuteReaderAsync(ct);
-        while (await reader.ReadAsync(ct))
-        {
-            var row = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // NULL is stored as a null string, so the fingerprint tells a NULL apart from an empty
-            // value.
-            for (var i = 0; i < fields.Length; i++) row[fields[i]] = reader.IsDBNull(i) ? null! : Convert.ToString(reader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture)!;
-            // Duplicate ids in the input match one row, so the count check below fails instead of
-            // accepting them.
-            result.Add(row["id"], row);
-        }
-        // A missing row means it changed since selection (409), or, with a parent given, that it
-        // is not a participant of that training or is marked ucz_pro (404).
-        if (result.Count != ids.Count) throw trainingParent == null
-            ? new ApiException(409, "list_dialog_records_changed", "Zaznaczone rekordy nie są już dostępne.")
-            : new ApiException(404, "child_record_scope", "Rekord nie należy do uczestników tego szkolenia.");
-        return result;
-    }
     /// <summary>
     /// Only the two fixed installation menu actions on this exact list and script map to a status
     /// statement; status 0 is set for mnUstawZaplanowane and 1 for mnUstawZrealizowane, and
@@ -521,15 +484,6 @@ public sealed partial class NavigationListActionService
         // minus the excluded identity and login fields.
         return MenuWriteFields([.. menu?.Fields.Where(f => f.Persist).Select(f => f.Name) ?? [], .. list.Fields.Where(f => !f.Computed && f.PhysicalColumn != null).Select(f => f.PhysicalColumn!)]);
     }
-        private static IReadOnlySet<string> MenuWriteFields(IEnumerable<string> fields)
-        {
-                var names = fields.ToHashSet(StringComparer.OrdinalIgnoreCase);
-                // These generated/state fields must not overwrite a selected user
-                // or insert a duplicate source menu row. Ordinary Pascal writes
-                // still update them deliberately.
-                names.ExceptWith(["id", "id_oddzial", "add_id_users", "add_time", "haslo", "login"]);
-                return names;
-        }
     private Task<NavigationContextResult> XmlContextAsync(
         NavigationItem list, NavigationContextAction action, NavigationContextRequest request,
         FormSessionScope scope, CancellationToken ct, Action? requireConfirmation = null)
@@ -684,4 +638,124 @@ public sealed partial class NavigationListActionService
     }
     private static ModuleLifecycleResult RefreshFailure(string code, string message) =>
         RefreshFailure([new PascalDiagnostic(code, message, 0, 0)]);
+
+    sealed record UpdateInitialization(
+        PascalCompatibilityClass Compatibility,
+        IReadOnlyList<string> VisibleFields,
+        string HookResult,
+        IReadOnlyList<PascalDiagnostic> Diagnostics,
+        string? ReminderMailScope,
+        ReminderMailSession? ReminderSession);
+
+    /// <summary>
+    /// Runs a list's foninitialize hook. It returns null when the list has lifecycle diagnostics,
+    /// does not have exactly one script, has no such hook, or the user lacks write rights.
+    /// </summary>
+    private async Task<UpdateInitialization?> InitializeUpdateMarkersAsync(NavigationItem definition,
+        CancellationToken ct, SourceThreadListWindow? threadWindow = null)
+    {
+        if (definition.ListLifecycleDiagnostics.Count != 0 || definition.ListScripts.Count != 1)
+            return null;
+        var license = await licenses.StatusAsync(ct);
+        var source = definition.ListScripts[0];
+        // Only the task planner list gets the reminder capabilities, and each of its module, table
+        // and file must match.
+        var taskList = definition.Module == "02_zaplanowane_zadania"
+            && definition.Table == "dk_planner" && source.Module == "02_zaplanowane_zadania"
+            && source.File == "zadania_list.pas";
+        var script = PrepareScript(definition, "foninitialize", license, taskList ? TaskReminderCapabilities : null);
+        if (!script.ForHooks(["foninitialize"]).HookSignatures.ContainsKey("foninitialize")) return null;
+        try
+        {
+            var initialization = await database.ListMaintenanceAsync(configuration, definition,
+                async (connection, transaction, info, application, token) =>
+                {
+                    var context = new PascalExecutionContext(new(), "0", definition.Table, "List")
+                    {
+                        LoginIdentity = new(application.User.Id, application.Branch?.Id),
+                        WindowAllocator = instance => new(database, application.User.Id ?? 0, info.Database, instance)
+                    };
+                    SourceScriptChainHost.DefineScripts(context, script);
+                    var host = new NavigationPascalHost(context, connection, transaction, info, [script],
+                        application.User.Administrator, token, threadWindow is null ? null : () => threadWindow, null,
+                        configuration, license)
+                    {
+                        Buffers = database.SourceBuffers,
+                        SourceModule = definition.Module
+                    };
+                    // Called on every host, so even lists without reminder capabilities go through
+                    // the isolation step.
+                    TaskReminderCapabilities.Isolate(host);
+                    context.Host = host;
+                    var result = await script.ExecuteAsync("foninitialize", context);
+                    var diagnostics = result.Diagnostics.Concat(context.Messages
+                        .Where(message => message.Type == PascalMessageType.Diagnostic)
+                        .SelectMany(message => message.Diagnostics))
+                        .ToArray();
+                    // Source windows are opened only when the hook ran in a compatibility class
+                    // other than UnsupportedPartial.
+                    if (result.Compatibility != PascalCompatibilityClass.UnsupportedPartial)
+                        host.GetOrCreateSourceWindows().Each(configuration, context, connection, transaction);
+                    return new UpdateInitialization(result.Compatibility, context.VisibleFields,
+                        result.Result, diagnostics, host.ActiveReminderMailScope,
+                        host.ActiveReminderSession);
+                }, () => false, ct, false);
+            // Reminder delivery starts only after the transaction callback has returned. It is
+            // skipped when no delivery service is registered.
+            if (initialization.ReminderMailScope is { } scope) reminderDelivery?.Activate(scope, initialization.ReminderSession);
+            return initialization;
+        }
+        catch (ApiException ex) when (ex.Code is "write_not_authorized" or "application_write_role") { return null; }
+    }
+
+    private Task<NavigationContextResult> PrepareAllegroDraftsAsync(NavigationItem list,
+        NavigationContextAction action, NavigationContextRequest request, FormSessionScope scope,
+        Func<NavigationItem> readCurrent, SourceThreadListWindow? window, CancellationToken ct)
+    {
+        // When the database name is unknown, the script is null and the action runs without a
+        // Pascal host.
+        return database.ListScriptOperationAsync(configuration, list, action, request.SelectedIds, request.Panels, scope,
+            async (connection, transaction, info, loadedScope, token) =>
+            {
+                var application = loadedScope.Application;
+                var script = info.Database is null
+                    ? null
+                    : await ResolveConfiguredScriptAsync(connection, action, application.User.LicenseView,
+                        info.Database, token);
+                // The list is read again from readCurrent, so the caption and context reflect the
+                // current definition and not the one passed in.
+                OverrideReportedCaption(script, ReportCallerCaption(readCurrent().Title));
+                var context = RemoteExecutionContext(readCurrent(), request.SelectedIds, request.Panels,
+                    application.User.Id, application.User.Administrator);
+                if (script is not null && database is not null)
+                    SourceScriptChainHost.DefineScripts(context, script);
+                if (script is not null)
+                {
+                    var host = new NavigationPascalHost(context, connection, transaction, info,
+                        [script],
+                        application.User.Administrator,
+                        token,
+                        window is null ? null : () => window,
+                        null,
+                        configuration,
+                        application.User.LicenseView,
+                        null,
+                        databaseSession: database,
+                        explicitHookName: "przeniesdoprzygotowanych")
+                    {
+                        ExplicitHookRequest = true,
+                        Buffers = database!.SourceBuffers,
+                        SourceModule = list.Module
+                    };
+                    // The panel snapshot uses the same connection and transaction as the action,
+                    // so panel reads see writes that have not been committed yet.
+                    var snapshot = new PanelSqlSnapshot(connection, transaction, loadedScope);
+                    host.ConfigureSnapshot(snapshot, () => loadedScope);
+                    context.Host = host;
+                }
+                return await RunListActionAsync(connection, transaction, info, list, context, action,
+                    application.User.LicenseView, application.User.Id, application.User.Administrator, loadedScope,
+                    window, token, script);
+            }, ct);
+    }
 }

@@ -119,7 +119,7 @@ public sealed partial class NavigationListActionService
                         request.Panels, license, token);
                 return await forms!.ChangeAdvanceGroupAsync(request.SelectedIds, link, connection, transaction,
                     info, current, license, token);
-            }, lifetime.Token, isolation: IsolationLevel.ReadCommitted);
+            }, lifetime.Token, isolationLevel: IsolationLevel.ReadCommitted);
         // A count of 0 is reported as info, meaning the documents were already in the requested
         // state, not as an error.
         return link
@@ -179,7 +179,7 @@ public sealed partial class NavigationListActionService
                     => forms!.RestoreInvoiceXmlAsync(
                         request.Answer ?? throw InvalidConfirmation(), connection, transaction, info,
                         current, license, token),
-                lifetime.Token, isolation: IsolationLevel.ReadCommitted);
+                lifetime.Token, isolationLevel: IsolationLevel.ReadCommitted);
             if (upload is not null)
                 return new(true, true, new[] { new PascalMessage("info",
                     $"Zaimportowano faktury zakupu: {imported}.") });
@@ -261,7 +261,7 @@ public sealed partial class NavigationListActionService
         var values = position.Element("row")!.Elements().ToDictionary(e => e.Name.LocalName, e => WebUtility.HtmlDecode(e.Value),
             StringComparer.OrdinalIgnoreCase);
         return "<div style='white-space:pre-wrap'>" + WebUtility.HtmlEncode(SourceObjectCommands.EnvelopeAddress(
-            envelope.Template, new(values, "0", table, "List"), true)) + "</div>";
+            envelope.Template, new(values, "0", table, "List"), true, false)) + "</div>";
     }
 
     public static void ValidateLabels(NavigationLabelsRequest request)
@@ -334,7 +334,7 @@ public sealed partial class NavigationListActionService
     private IReadOnlyList<Dictionary<string, string>> ReadEnvelopeRows(PascalDatabaseHost sql, NavigationEnvelope envelope,
         string table, IReadOnlyList<string> ids)
     {
-        var select = SourceEnvelopeQuery.Compile(envelope, table); sql.ValidateReadDependencies(select.Sql);
+        var select = SourceChildLabels.Query(envelope); sql.ValidateReadDependencies(select.Sql);
         foreach (var referencedTable in select.Tables)
         {
             // Every table referenced by the compiled address query must be allowed and readable
@@ -369,7 +369,7 @@ public sealed partial class NavigationListActionService
                     throw new ApiException(422, "labels_fieldid", "Pole fieldid nie zawiera poprawnego identyfikatora powiązanego adresu.");
                 value = related.ToString(CultureInfo.InvariantCulture);
             }
-            var row = sql.QueryParameters(select.Sql, 201, 0, ("@labelKey", long.Parse(value, CultureInfo.InvariantCulture)));
+            var row = sql.QueryParameters(select.Sql, 201, 0, ("@labelKey", (object?)long.Parse(value, CultureInfo.InvariantCulture)));
             try
             {
                 if (row.End) throw new ApiException(409, "labels_record_missing", "Nie znaleziono adresu zaznaczonego rekordu.");

@@ -31,7 +31,7 @@ public sealed partial class NavigationListActionService
     /// Non-sortable items drop any stored sort column and direction but keep the rest of the
     /// layout; a null layout stays null.
     /// </summary>
-    internal static ColumnLayout? SortableLayout(NavigationItem definition, ColumnLayout? layout) => definition.Sortable ? layout : layout is null ? null : layout.Value with { SortColumn = null, SortDescending = false };
+    internal static ColumnLayout? SortableLayout(NavigationItem definition, ColumnLayout? layout) => definition.Sortable ? layout : layout is null ? null : layout with { SortColumn = null, SortDescending = false };
 
     public async Task<long> CountSelectionAsync(
         string module,
@@ -339,7 +339,7 @@ public sealed partial class NavigationListActionService
         CheckPhotoFields(request.Fields);
         // Uses the token's own review action, window and reference time, so the new review
         // continues the one the token was issued for.
-        var current = await GetPhotoListAsync(module, menu, item, request.Token, request.ThreadWindow, ct: ct);
+        var current = await GetPhotoListAsync(module, menu, item, request.Token, request.ThreadWindow, null, ct);
         var linked = ActivePhotoLinks(current, request.Fields);
         var review = await forms.ReviewPhotoListAsync(
             module,

@@ -114,7 +114,7 @@ public sealed partial class NavigationListActionService
                 if(!d.Supported||d.NavigateOnly||d.Table is null||d.ListLifecycleDiagnostics.Count!=0||d.ListScripts.Count!=1) return;
                 programs?.RequireBookmark(d.Bookmark,observedLicense);
                 SourceFormProgramAccess.Require(configuration,programs,observedLicense,module,[d.Table]);
-                if(programs?.AllowsModule(module,observedLicense,allowGeneratedTable:true)==false) return;
+                if(programs?.AllowsModule(module,observedLicense)==false) return;
                 // Cancellation is checked between the two preparations so a cancelled warm-up does
                 // not start the second script.
                 PrepareScript(d,"foninitialize",observedLicense); ct.ThrowIfCancellationRequested();

@@ -203,75 +203,6 @@ public sealed partial class NavigationListActionService(
         return false;
     }
 
-    sealed record UpdateInitialization(
-        PascalCompatibilityClass Compatibility,
-        IReadOnlyList<string> VisibleFields,
-        string HookResult,
-        IReadOnlyList<PascalDiagnostic> Diagnostics,
-        string? ReminderMailScope,
-        ReminderMailSession? ReminderSession);
-
-    /// <summary>
-    /// Runs a list's foninitialize hook. It returns null when the list has lifecycle diagnostics,
-    /// does not have exactly one script, has no such hook, or the user lacks write rights.
-    /// </summary>
-    private async Task<UpdateInitialization?> InitializeUpdateMarkersAsync(NavigationItem definition,
-        CancellationToken ct, SourceThreadListWindow? threadWindow = null)
-    {
-        if (definition.ListLifecycleDiagnostics.Count != 0 || definition.ListScripts.Count != 1)
-            return null;
-        var license = await licenses.StatusAsync(ct);
-        var source = definition.ListScripts[0];
-        // Only the task planner list gets the reminder capabilities, and each of its module, table
-        // and file must match.
-        var taskList = definition.Module == "02_zaplanowane_zadania"
-            && definition.Table == "dk_planner" && source.Module == "02_zaplanowane_zadania"
-            && source.File == "zadania_list.pas";
-        var script = PrepareScript(definition, "foninitialize", license, taskList ? TaskReminderCapabilities : null);
-        if (!script.ForHooks(["foninitialize"]).HookSignatures.ContainsKey("foninitialize")) return null;
-        try
-        {
-            var initialization = await database.ListMaintenanceAsync(configuration, definition,
-                async (connection, transaction, info, application, token) =>
-                {
-                    var context = new PascalExecutionContext(new(), "0", definition.Table, "List")
-                    {
-                        LoginIdentity = new(application.User.Id, application.Branch?.Id),
-                        WindowAllocator = instance => new(database, application.User.Id ?? 0, info.Database, instance)
-                    };
-                    SourceScriptChainHost.DefineScripts(context, script);
-                    var host = new NavigationPascalHost(context, connection, transaction, info, [script],
-                        application.User.Administrator, token, threadWindow is null ? null : () => threadWindow, null,
-                        configuration, license)
-                    {
-                        Buffers = database.SourceBuffers,
-                        SourceModule = definition.Module
-                    };
-                    // Called on every host, so even lists without reminder capabilities go through
-                    // the isolation step.
-                    TaskReminderCapabilities.Isolate(host);
-                    context.Host = host;
-                    var result = await script.ExecuteAsync("foninitialize", context);
-                    var diagnostics = result.Diagnostics.Concat(context.Messages
-                        .Where(message => message.Type == PascalMessageType.Diagnostic)
-                        .SelectMany(message => message.Diagnostics))
-                        .ToArray();
-                    // Source windows are opened only when the hook ran in a compatibility class
-                    // other than UnsupportedPartial.
-                    if (result.Compatibility != PascalCompatibilityClass.UnsupportedPartial)
-                        host.GetOrCreateSourceWindows().Each(configuration, context, connection, transaction);
-                    return new UpdateInitialization(result.Compatibility, context.VisibleFields,
-                        result.Result, diagnostics, host.ActiveReminderMailScope,
-                        host.ActiveReminderSession);
-                }, () => false, ct, false);
-            // Reminder delivery starts only after the transaction callback has returned. It is
-            // skipped when no delivery service is registered.
-            if (initialization.ReminderMailScope is { } scope) reminderDelivery?.Activate(scope, initialization.ReminderSession);
-            return initialization;
-        }
-        catch (ApiException ex) when (ex.Code is "write_not_authorized" or "application_write_role") { return null; }
-    }
-
     /// <summary>Zapisuje jawnie wybrany układ koperty lub nalepek do kontekstu użytkownika i formatu.</summary>
     public async Task<object> SaveAddressLayoutAsync(string module, string menu, string item,
         RalroRen.Web.Printing.AddressLayoutSaveRequest? request, CancellationToken ct = default)
@@ -287,7 +218,7 @@ public sealed partial class NavigationListActionService(
         {
             if (!SourceObjectCommands.Envelopes.TryGetValue(request.Format, out var size))
                 throw new ApiException(400, "envelope_options", "Niepoprawny format koperty.");
-            request.Layout.Validate(size.Width, size.Height);
+            request.Layout.Validate(size.W, size.H);
         }
         else ValidateLabels(new(["1"], request.Layout.Width, request.Layout.Height, 1, 0, 1, request.Format));
         var list = catalog.GetCurrent(module, menu, item);
@@ -360,7 +291,7 @@ public sealed partial class NavigationListActionService(
         layout.Validate(design && kind == "labels" ? null : width, design && kind == "labels" ? null : height);
         if (!design) return (layout, null);
         // Design mode previews the first row, so readRows must return at least one row.
-        return (layout, RalroRen.Web.Printing.AddressPrintLayout.Design(layout, readRows()[0], profile.Message, scope));
+        return (layout, RalroRen.Web.Printing.AddressPrintLayout.Design(layout, readRows()[0], profile.Revision, scope));
     }
 
     /// <summary>
@@ -384,57 +315,6 @@ public sealed partial class NavigationListActionService(
     /// </summary>
     internal static bool AllegroDraftFallback(NavigationContextAction action, PascalPreparedScript plan) =>
         plan.DescribeHookSearch(action.Handler).Status == "missing-in-uses";
-
-    private Task<NavigationContextResult> PrepareAllegroDraftsAsync(NavigationItem list,
-        NavigationContextAction action, NavigationContextRequest request, FormSessionScope scope,
-        Func<NavigationItem> readCurrent, SourceThreadListWindow? window, CancellationToken ct)
-    {
-        // When the database name is unknown, the script is null and the action runs without a
-        // Pascal host.
-        return database.ListScriptOperationAsync(configuration, list, action, request.SelectedIds, request.Panels, scope,
-            async (connection, transaction, info, loadedScope, token) =>
-            {
-                var application = loadedScope.Application;
-                var script = info.Database is null
-                    ? null
-                    : await ResolveConfiguredScriptAsync(connection, action, application.User.LicenseView,
-                        info.Database, token);
-                // The list is read again from readCurrent, so the caption and context reflect the
-                // current definition and not the one passed in.
-                OverrideReportedCaption(script, ReportCallerCaption(readCurrent().Title));
-                var context = RemoteExecutionContext(readCurrent(), request.SelectedIds, request.Panels,
-                    application.User.Id, application.User.Administrator);
-                if (script is not null && database is not null)
-                    SourceScriptChainHost.DefineScripts(context, script);
-                if (script is not null)
-                {
-                    var host = new NavigationPascalHost(context, connection, transaction, info,
-                        [script],
-                        application.User.Administrator,
-                        token,
-                        window is null ? null : () => window,
-                        null,
-                        configuration,
-                        application.User.LicenseView,
-                        null,
-                        databaseSession: database,
-                        explicitHookName: "przeniesdoprzygotowanych")
-                    {
-                        ExplicitHookRequest = true,
-                        Buffers = database!.SourceBuffers,
-                        SourceModule = list.Module
-                    };
-                    // The panel snapshot uses the same connection and transaction as the action,
-                    // so panel reads see writes that have not been committed yet.
-                    var snapshot = new PanelSqlSnapshot(connection, transaction, loadedScope);
-                    host.ConfigureSnapshot(snapshot, () => loadedScope);
-                    context.Host = host;
-                }
-                return await RunListActionAsync(connection, transaction, info, list, context, action,
-                    application.User.LicenseView, application.User.Id, application.User.Administrator, loadedScope,
-                    window, token, script);
-            }, ct);
-    }
 
     private static ApiException AllegroDraftAccess()
     {

@@ -82,7 +82,8 @@ public sealed partial class AdministrationTools
             HashSet<SchemaChange> reviewed = plan.Changes.ToHashSet();
             // The rebuild may generate its own changes; any change not in the reviewed plan aborts
             // with 409 before it is applied, because only reviewed changes may run.
-            var result = rebuild is {} planned ? await synchronization.RebuildAsync(connection, info, planned, AuthorizeRebuildStepAsync, null, token, changes => { if (changes.Any(change => !reviewed.Contains(change))) throw new ApiException(409, "administration_plan_changed", "Odbudowa wymaga nowych poleceń. Przygotuj i sprawdź plan ponownie."); }) : await synchronization.SynchronizeAsync(connection, info, true, token, AuthorizeRebuildStepAsync, null, null);
+            var result = rebuild is {} planned ? await synchronization.RebuildAsync(connection, info, planned, AuthorizeRebuildStepAsync, null, token, changes => { if (changes.Any(change => !reviewed.Contains(change))) throw new ApiException(409, "administration_plan_changed", "Odbudowa wymaga nowych poleceń. Przygotuj i sprawdź plan ponownie."); }) : await synchronization.SynchronizeAsync(connection, info, true, token, AuthorizeRebuildStepAsync,
+                (transaction, tables, cancellation) => database.AuthorizeSchemaStepAsync(connection, info, configuration, cancellation, null, transaction, tables), _ => { });
             return new { status = result.Status, result.Changes, result.Modules, diagnostics = result.Diagnostic, catalogRevision = database.AdministrationCatalogRevision + 1 };
         }
         finally {

@@ -139,7 +139,7 @@ public static class WorkspaceEndpoints
         //!? picked cart lines.
         app.MapPost("/api/workspace/cart/invoice",
             (CartCheckoutRequest request, FormService forms, InvoiceChildService children, CancellationToken ct) =>
-                forms.PrepareWorkspaceCartInvoiceAsync(request, children, ct));
+                forms.CreateInvoiceFromCartAsync(request, children, ct));
 
         //!? messaging: people, inbox or sent pages, one message, sending.
         app.MapGet("/api/workspace/people",
