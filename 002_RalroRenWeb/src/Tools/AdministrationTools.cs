@@ -359,31 +359,8 @@ public sealed partial class AdministrationTools(
 				string.IsNullOrEmpty(name) || name.Length > 64 || name.Any(char.IsControl)))))
 			throw new ApiException(400, "administration_maintenance_invalid",
 				"Wybierz najwyżej 64 obiekty lub partię 1–64 obiektów z katalogu bazy.");
-		return database.AdministrationOperationAsync(configuration, request.ConnectionId, false, async (connection, info, token) =>
-		{
-			// Explicit table names are de-duplicated. When no names are given, a batch is taken
-			// from the catalog at Offset/Limit instead.
-			string[] selected = request.Tables?.Distinct().ToArray()
-				?? (await LoadMaintenanceTablesAsync(connection, info, request.Offset, request.Limit, token)).Tables;
-			IReadOnlyList<AdministrationMaintenanceCheck> checks = await CheckMaintenanceAsync(connection, info, selected, token);
-			// Authorization is repeated between the check, optimize and analyze steps, so
-			// permission lost partway through stops the remaining steps.
-			await database.AuthorizeAdministrationStepAsync(connection, info, configuration, token);
-			IReadOnlyList<AdministrationMaintenanceCheck> optimized = await OptimizeMaintenanceAsync(connection, info, selected, token);
-			await database.AuthorizeAdministrationStepAsync(connection, info, configuration, token);
-			IReadOnlyList<string> innodb = await AnalyzeInnodbAsync(connection, info, selected, token);
-			int attachments = 0;
-			// The attachment index is rebuilt only when a selected table is an attachment line
-			// table.
-			if (selected.Any(AttachmentMeasurements.IsAttachmentLineTable))
-				attachments = await new FormService((MySqlConnection)connection, new AttachmentResolver(configuration))
-					.RebuildAttachmentIndex(info.Database, token);
-			(int total, int offset, int limit) = selected.Length == 0
-				? await GetMaintenanceWindowAsync(connection, info, token) : (0, request.Offset, request.Limit);
-			return await WithMaintenanceOptionsAsync(new AdministrationMaintenanceResult(info.Database,
-				DatabaseSession.AdministrationConnectionId(info), DateTimeOffset.UtcNow, false,
-				checks, optimized.Count(item => item.Level == "ok"), innodb.Count, attachments, innodb, offset, limit, total, false), token);
-		}, ct);
+		return database.AdministrationOperationAsync(configuration, request.ConnectionId, false,
+			(connection, info, token) => RunMaintenanceChecksAsync(request, connection, info, token), ct);
 	}
 
 	private static void RequireMaintenanceCatalogSize(int count)
