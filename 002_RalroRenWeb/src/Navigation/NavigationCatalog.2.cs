@@ -25,6 +25,8 @@ public sealed class NavigationCatalog
     private const string MassSmsMenu = "mass_sms";
     private const string MassSmsList = "list_dk_massms";
     private const string MassSmsCaption = "Masowa Korespondencja - SMS";
+    /// <summary>Transport of fields declared with a blob type: their bytes are read back as text.</summary>
+    internal const string BinaryTransport = "binary";
     private readonly object _gate = new();
     private string? _programId;
     private IReadOnlyList<NavigationMenu>? _menus;

@@ -19,6 +19,13 @@ public sealed record NavigationField(
     public string? DataColumn { get; init; }
 
     /// <summary>
+    /// Binary for a field whose XML type is blob or longblob (a text kept in a blob column), text
+    /// for every other field.
+    /// </summary>
+    [JsonIgnore]
+    public string TransportType => Type.ToLowerInvariant() is "blob" or "longblob" ? NavigationCatalog.BinaryTransport : "text";
+
+    /// <summary>
     /// Defaults to true, so a field counts as present unless a builder clears it.
     /// </summary>
     [JsonIgnore]
