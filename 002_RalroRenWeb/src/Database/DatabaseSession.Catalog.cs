@@ -36,6 +36,10 @@ public sealed partial class DatabaseSession
         return tables;
     }
 
+    /// <summary>Tables and views of the connected database, read in a read transaction.</summary>
+    public Task<IReadOnlyList<TableInfo>> GetTablesAsync(CancellationToken ct = default)
+        => ReadAsync((connection, transaction, info, token) => ReadCatalogAsync(connection, transaction, info.Database, token), ct);
+
     /// <summary>Primary key columns of the table in key order; empty when it has none.</summary>
     internal static async Task<IReadOnlyList<string>> ReadPrimaryKeyAsync(DbConnection connection, DbTransaction? transaction,
         string database, string table, CancellationToken ct)

@@ -56,6 +56,28 @@ public sealed partial class DatabaseSession
     }
 
     /// <summary>
+    /// Runs the operation in a writable transaction of its own that is always rolled back: the
+    /// rows of an unsaved invoice are written there so that its scripts and recalculations see
+    /// them, and nothing of it stays in the database.
+    /// </summary>
+    internal async Task<T> RollbackInvoiceDraftAsync<T>(Microsoft.Extensions.Configuration.IConfiguration configuration,
+        Func<DbConnection, DbTransaction, ConnectionInfo, CancellationToken, Task<T>> operation, CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        try
+        {
+            var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
+            RequireWritePermission(configuration, info);
+            await using var connection = SessionConnection();
+            await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
+            await using var transaction = await connection.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);
+            try { return await operation(connection, transaction, info, ct); }
+            finally { await transaction.RollbackAsync(CancellationToken.None); }
+        }
+        finally { _gate.Release(); }
+    }
+
+    /// <summary>
     /// The signed-in user must still exist with a valid role; the role is returned. Inside a read
     /// transaction the first check is shared by every later one for the same database and user; a
     /// check before commit (lockForCommit) always reads again.

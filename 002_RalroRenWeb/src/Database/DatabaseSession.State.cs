@@ -95,6 +95,12 @@ public sealed partial class DatabaseSession
     private readonly byte[] _collectorKey = RandomNumberGenerator.GetBytes(32);
 
     /// <summary>
+    /// The script buffers of this session, shared by every script it runs; a source thread's
+    /// worker session borrows a view of its parent's.
+    /// </summary>
+    internal SourceRuntimeBuffers SourceBuffers { get; private init; } = new();
+
+    /// <summary>
     /// The connection, the signed-in application user and what the window shows beside them,
     /// read together under the session gate.
     /// </summary>
@@ -114,6 +120,9 @@ public sealed partial class DatabaseSession
         }
         finally { _gate.Release(); }
     }
+
+    /// <summary>The same status read for checks of a form's scope; it changes nothing.</summary>
+    public Task<DatabaseStatus> GetStatusSnapshotAsync(CancellationToken ct = default) => GetStatusAsync(ct);
 
     /// <summary>MySQL identifiers go in backquotes; a backquote inside the name is doubled.</summary>
     internal static string QuoteIdentifier(string name) => "`" + name.Replace("`", "``") + "`";

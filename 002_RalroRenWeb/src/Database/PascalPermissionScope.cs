@@ -3,6 +3,8 @@ namespace RalroRen.Web.Database;
 internal static class PascalPermissionScope
 {
     private static readonly AsyncLocal<Operation?> Active = new();
+    // Operation codes of the import and export rights, as the script host checks them.
+    internal const int Import = 4, Export = 5;
 
     private sealed class Operation(
         Func<int, string, string, bool> check,
