@@ -456,7 +456,7 @@ public sealed partial class InvoiceBuyerService
             || values.Keys.Any(key => !lease.Plan.Form.Fields.Any(field =>
                 field.Name.Equals(key, StringComparison.OrdinalIgnoreCase) && !field.ReadOnly)))
             throw new ApiException(400, "unknown_field", "Żądanie zawiera pole spoza edytowalnego formularza.");
-        FormService.ValidateNativePolicy(lease.Plan.Form, lease.Context, values, ignoreProtectedFields: false);
+        FormService.ValidateNativePolicy(lease.Plan.Form, lease.Context, values);
         FormService.ValidateNativeInput(lease.Plan.Form, values);
     }
 

@@ -126,6 +126,99 @@ public sealed class LegacyChildTableService(FormCatalog forms, LegacyFormLayoutC
         }, ct);
     }
 
+    /// <summary>
+    /// One page of a form's child table. A saved parent reads its rows from the database; an
+    /// unsaved parent (id 0) shows the private rows its open session holds. With a session the
+    /// layout resolved for that session decides what is shown and which actions are offered.
+    /// </summary>
+    public async Task<LegacyChildTablePreview> PreviewAsync(string module, string key, string parentId,
+        string sourceIdentity, int limit, int offset, CancellationToken ct, string? sessionId = null,
+        IReadOnlyList<string>? selectedIds = null, Dictionary<string, string>? values = null,
+        string? search = null, SourceChildSearchOptions? searchOptions = null,
+        string? appliedRevision = null, IReadOnlyDictionary<string, string>? retainCellPages = null,
+        Func<FormSessions.Lease, LicenseStatus, CancellationToken, Task<ChildInitialization>>? initializeAsync = null,
+        Action<LegacyFormShowTable>? warmAsync = null, bool deferEditor = false)
+    {
+        var id = ValidateParentId(parentId);
+        if (limit is < 1 or > 200 || offset is < 0 or > 5000)
+            throw new ApiException(400, "child_page_invalid", "Niepoprawny zakres pozycji dokumentu.");
+        // Unsaved values and an unsaved parent exist only in an open form session.
+        if (sessionId is null && (id == 0 || values?.Count > 0))
+            throw new ApiException(403, "child_session_required", "Podgląd niezapisanych pozycji wymaga otwartego formularza.");
+        var license = await licenses.StatusAsync(ct);
+        using var lease = sessionId is null ? null : await (sessions ?? throw new ApiException(409,
+            "form_session_expired", "Sesja formularza wygasła. Otwórz formularz ponownie.")).AcquireAsync(sessionId,
+            FormSessionScope.From(await PreviewStatusAsync(ct), module, key, parentId), ct);
+        var layout = lease?.Plan.Layout ?? layouts.Get(module, key);
+        var definition = layout.ShowTables.SingleOrDefault(candidate => candidate.SourceIdentity == sourceIdentity);
+        if (definition is null || definition.Hidden)
+            throw new ApiException(404, "child_table_missing", "Ta tabela podrzędna nie jest dostępna w formularzu.");
+        var link = ValidateRelation(layout, definition);
+        warmAsync?.Invoke(definition);
+        var initialization = lease is not null && initializeAsync is not null
+            ? await initializeAsync(lease, license, ct) : null;
+        var normalized = SourceChildSearch.Normalize(search);
+        var writable = lease is not null && !license.ReadOnly && definition.Adapter is not "nbp-history";
+        var editor = ResolveRelatedAvailability(definition, sessionId, license, module, new(), false, id == 0, deferEditor);
+        LegacyChildTablePreview preview;
+        if (id == 0)
+        {
+            // The private rows of the unsaved document: the draft of a multi-table form or the
+            // single-table document draft of this child table.
+            var draft = lease is null ? null : SourceFormDraft.Get(lease.Context)?.Table(definition)
+                ?? (SourceDocumentDraft.Get(lease.Context) is { } single && single.ChildTable == link.ChildTable ? single : null);
+            var rows = draft?.Rows ?? [];
+            var keys = draft?.RowKeys ?? rows.Select((_, index) => -(long)(index + 1)).ToArray();
+            var columns = new[] { "id" }.Concat(rows.SelectMany(row => row.Keys)
+                .Where(name => !name.Equals("id", StringComparison.OrdinalIgnoreCase))
+                .Distinct(StringComparer.OrdinalIgnoreCase)).ToArray();
+            var page = rows.Select((row, index) => (IReadOnlyList<object?>)columns.Select(column => column == "id"
+                ? keys[index].ToString(CultureInfo.InvariantCulture) : (object?)row.GetValueOrDefault(column)).ToArray())
+                .Skip(offset).Take(limit).ToArray();
+            var data = new RowPreview(link.ChildTable, columns, page, limit, offset, rows.Count > offset + limit);
+            preview = new LegacyChildTablePreview(module, key, parentId, definition, [], data, writable,
+                Array.Empty<string>(), Array.Empty<PascalDiagnostic>())
+            {
+                DraftVersions = draft is null ? new Dictionary<string, string>() : keys.ToDictionary(
+                    rowKey => rowKey.ToString(CultureInfo.InvariantCulture), rowKey => SourceFormDraft.RowVersion(draft, rowKey)),
+                RemovableDraftIds = writable && draft is not null && LegacyChildActions.Allows(definition, "delete")
+                    ? keys.Select(rowKey => rowKey.ToString(CultureInfo.InvariantCulture)).ToArray() : null
+            };
+        }
+        else
+        {
+            preview = await database.QueryNavigationFormAsync(async (connection, transaction, info, token) =>
+            {
+                var snapshot = await database.ReadExactChildPreviewAsync(connection, transaction, info, definition,
+                    link, id, limit, offset, module, key, license, normalized, searchOptions, selectedIds, token);
+                var terminal = SourceChildListCells.Resolve(definition, license, snapshot.SummaryPermissions);
+                var display = SourceChildListCells.Present(terminal, snapshot.Data, snapshot.DisplayValues, DateTime.Now, token);
+                return new LegacyChildTablePreview(module, key, parentId, terminal, snapshot.PhysicalColumns, display,
+                    writable, snapshot.Diagnostics, Array.Empty<PascalDiagnostic>(), snapshot.DisplayValues)
+                {
+                    LastModifiedSelection = snapshot.LastModifiedId is { } last && appliedRevision is not null
+                        ? new SourceChildSelection(appliedRevision, last, snapshot.LastModifiedDiagnostic) : null
+                };
+            }, ct);
+        }
+        return preview with
+        {
+            Search = normalized,
+            SearchOptions = searchOptions ?? new SourceChildSearchOptions(true, true, true, null, null, null),
+            CanAdd = writable && (SourceAllowsAdd(definition) || editor != false && LegacyChildActions.Allows(definition, "add")),
+            CanEdit = writable && editor == true && LegacyChildActions.Allows(definition, "edit"),
+            CanRemove = writable && LegacyChildActions.Allows(definition, "delete"),
+            CanOpenForm = editor == true,
+            CanDoubleClick = editor == true && LegacyChildActions.AllowsDoubleClick(definition),
+            CanPrint = LegacyChildActions.Allows(definition, "print"),
+            CanSelect = writable && LegacyChildActions.Allows(definition, "select"),
+            CanBrowseSelection = SourceTableSelect.Browse(definition) is not null,
+            Actions = LegacyChildActions.Defined(definition),
+            ScriptButtons = initialization?.Buttons ?? [],
+            InitializationMessages = initialization?.Messages ?? []
+        };
+    }
+
     private bool? ResolveRelatedAvailability(LegacyFormShowTable definition, string? sessionId,
         LicenseStatus license, string module,
         Dictionary<(string, string, bool), bool?> resolvedTargets, bool doubleClick = false,

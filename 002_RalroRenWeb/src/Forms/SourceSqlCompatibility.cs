@@ -243,7 +243,7 @@ internal static class SourceSqlQuoting
         MySqlReadDiagnostics.RequireProvider();
         // Proceeds only when the server confirms NO_BACKSLASH_ESCAPES is off; true or unknown
         // (null) both fall through to the failure below.
-        if (connection is MySqlConnection table && ServerMode(table) == false) return;
+        if (connection is MySqlConnection table && ServerMode(table, transaction) == false) return;
         // The rejected SQL is recorded before throwing so the diagnostic shows the statement that
         // was stopped; server settings are left unchanged.
         ErrorSqlCapture.Plan("MariaDB/MySQL", sql, "Zapytanie niewykonane: niezgodny lub nieznany tryb cytowania sesji.");
@@ -251,5 +251,11 @@ internal static class SourceSqlQuoting
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private static bool? ServerMode(MySqlConnection connection) => connection.ServerHasNoBackslashEscapes;
+    private static bool? ServerMode(MySqlConnection connection, System.Data.Common.DbTransaction? transaction)
+    {
+        // The session's sql_mode tells whether NO_BACKSLASH_ESCAPES is on; no answer is unknown.
+        using var command = new MySqlCommand("SELECT @@SESSION.sql_mode", connection, transaction as MySqlTransaction);
+        return command.ExecuteScalar() is string mode
+            ? mode.Split(',').Contains("NO_BACKSLASH_ESCAPES", StringComparer.OrdinalIgnoreCase) : null;
+    }
 }
