@@ -398,13 +398,13 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                     throw Unsupported("GetFormChange change report");
                 // Change is reported only while the form is not auto-changed, is enabled, has
                 // reportFirst set to "false" and its row is not locked. It then also needs pending
-                // reports, or a difference from the original in any field outside pnl_head.
+                // reports, or a difference from the captured baseline in any field outside pnl_head.
                 return !_context.AutoChangeForm
                     && _context.HostValues.GetValueOrDefault("field:$form:Enabled") != "false"
                     && _context.HostValues.GetValueOrDefault("native:reportFirst") == "false"
                     && _context.Values.GetValueOrDefault("lock_row") != "1"
                     && (_context.PendingReports.Count > 0
-                        || _form.Fields.Where(x => x.NativePanel != "pnl_head").Any(x => _context.Values.GetValueOrDefault(x.Name) != _context.OriginalValues.GetValueOrDefault(x.Name)));
+                        || _form.Fields.Where(x => x.NativePanel != "pnl_head").Any(x => _context.Values.GetValueOrDefault(x.Name, "") != _context.HostValues.GetValueOrDefault("native:baseline:" + x.Name)));
             case "panelhide":
             case "panelshow":
             {

@@ -16,7 +16,7 @@ public sealed partial class PascalDatabaseHost
     /// </summary>
     private Func<string, string> DerivePlannerCronColumns(bool plannerReminder)
     {
-        var prior = context.SourceQueryTransform;
+        var prior = readTransform;
         var schema = Columns("dktanstep");
         var aliases = new List<string>();
         void Add(string date, string unix)
