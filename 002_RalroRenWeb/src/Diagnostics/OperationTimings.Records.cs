@@ -26,6 +26,35 @@ public sealed partial class OperationTimings
         if (entry.TotalMs > ThresholdMs) Enqueue(new Queued(entry.AtUtc, "operations", entry));
     }
 
+    /// <summary>
+    /// Records a client-side timing sample. Every value must be finite and within 0 to 300000 ms
+    /// (five minutes), the operation one of the client operations, and the identity fields at
+    /// most 240 characters without control characters; anything else is refused with 400. Each
+    /// operation keeps only the stages it measures. Returns whether timings are being recorded.
+    /// </summary>
+    public bool RecordClientOpen(ClientOpenTiming timing)
+    {
+        var values = new[] { timing.TotalMs, timing.FetchMs, timing.DictionariesMs, timing.RenderMs, timing.ShowMs, timing.StartupMs, timing.QueueMs, timing.PageEventMs, timing.ValidationMs, timing.PreparationMs, timing.CloseMs, timing.ShowEventMs };
+        if (values.Any(value => !double.IsFinite(value) || value is < 0 or > 300000) ||
+            timing.Operation is not ("form.open-client" or "form.page-client" or "form.save-client" or "list.load-client" or "form.child-client" or "list.refresh-after-save" or "ui.long-task"))
+            throw new Database.ApiException(400, "timing_invalid", "Niepoprawny pomiar czasu.");
+        if (new[] { timing.Module, timing.FormKey, timing.Source }.Any(value => value is not null && (value.Length > 240 || value.Any(char.IsControl))))
+            throw new Database.ApiException(400, "timing_invalid", "Niepoprawna tożsamość pomiaru formularza.");
+        TimingStage Stage(string name, double milliseconds, int count = 1) => new(name, count, milliseconds, milliseconds);
+        TimingStage[] stages = timing.Operation switch
+        {
+            "form.child-client" => [Stage("queue", timing.QueueMs), Stage("fetch", timing.FetchMs), Stage("render", timing.RenderMs)],
+            "form.page-client" => [Stage("page-event", timing.PageEventMs), Stage("render", timing.RenderMs)],
+            "form.save-client" => [Stage("validation", timing.ValidationMs), Stage("preparation", timing.PreparationMs), Stage("api", timing.FetchMs), Stage("close-event", timing.CloseMs)],
+            "list.refresh-after-save" => [Stage("fetch", timing.FetchMs), Stage("render", timing.RenderMs)],
+            _ => [Stage("fetch", timing.FetchMs), Stage("dictionaries", timing.DictionariesMs), Stage("render", timing.RenderMs), Stage("show", timing.ShowMs), Stage("show-event", timing.ShowEventMs, timing.ShowEventMs > 0 ? 1 : 0), Stage("startup", timing.StartupMs)]
+        };
+        // A failed client operation is stored with status 422, a successful one with 200.
+        Record(new(DateTimeOffset.UtcNow, timing.Operation, timing.Succeeded ? 200 : 422, timing.TotalMs, stages)
+        { Module = timing.Module, FormKey = timing.FormKey, Source = timing.Source });
+        return Enabled;
+    }
+
     private static void Count(long[] counts, double milliseconds)
     {
         var slot = 0;

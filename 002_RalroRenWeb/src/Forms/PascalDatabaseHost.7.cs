@@ -126,7 +126,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         await rebuild(new SourceSchemaRebuild(
             SchemaRebuildMode.Tables,
             table,
-            ColumnAdd: column));
+            HistoricalAddedColumn: column));
         return true;
     }
 
@@ -155,7 +155,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             await rebuild(new SourceSchemaRebuild(
                 SchemaRebuildMode.Tables,
                 table,
-                ColumnTargets: columns));
+                HistoricalColumns: columns));
         }
         // Callers of the repair path get 0 whether or not a rebuild ran.
         return 0L;
@@ -200,7 +200,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             await rebuild(new SourceSchemaRebuild(
                 SchemaRebuildMode.Tables,
                 target.Table,
-                ColumnWiden: target));
+                HistoricalVarchar: target));
         }
         // returnSuccess picks between the two result conventions callers expect: true or 0.
         return returnSuccess ? true : 0L;
@@ -633,9 +633,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         bool owned =
             _permissionCheck(1, MailTable, "0") &&
             context.LoginIdentity is not null &&
-            Convert.ToInt64(Scalar("SELECT COUNT(*) FROM dk_mailbox WHERE id=" +
-                mailbox.ToString(CultureInfo.InvariantCulture) + " AND id_opiekun=@owner",
-                ("@owner", (object?)UserId), 0),
+            Convert.ToInt64(ParameterScalar("SELECT COUNT(*) FROM dk_mailbox WHERE id=" +
+                mailbox.ToString(CultureInfo.InvariantCulture) + " AND id_opiekun=@owner", "0",
+                ("@owner", (object?)UserId)),
                 CultureInfo.InvariantCulture) != 0;
         if (!owned)
         {
@@ -684,7 +684,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             sql = "UPDATE " + Identifier(MailTable) +
             " SET idm=@mailbox,email_to=@recipient,tytul=@subject,bmsg=@body,wysylka=@sendAt," +
             "wyslano=NULL,status_wyslania=0,blad_wyslania=NULL WHERE id=@id AND idm=@mailbox AND " +
-            "(status_wyslania=0 OR " + _plannerReminders.PendingCondition() +
+            "(status_wyslania=0 OR id_folder=" + SourceMailPendingFolder.ToString(CultureInfo.InvariantCulture) +
             ") AND IFNULL(wyslano,0)=0";
             values =
             [
@@ -719,13 +719,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             command.ExecuteNonQueryAsync(cancellationToken).GetAwaiter().GetResult();
             // For updates the caller's id is the identity; for inserts it is the generated key.
             // Either way it must be positive.
-            string identity = prepared ? id : BusinessDb.InsertedId(command);
+            string identity = prepared ? id : BusinessDb.InsertedId(command).ToString(CultureInfo.InvariantCulture);
             long queuedId = Integer(identity, 0);
             if (queuedId <= 0)
             {
                 throw Failure("SendMail: nie udało się zapisać wiadomości w kolejce.");
             }
-            RememberWrittenRecord(MailTable, identity);
+            RememberWrittenRecord(MailTable, queuedId);
             LastQueuedSourceMailId = queuedId;
             if (prepared)
             {

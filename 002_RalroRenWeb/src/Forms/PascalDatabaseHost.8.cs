@@ -30,10 +30,10 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 {
     private string SourceMainTables()
     {
-        CancellationToken.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         if (_sourceConfiguration is null ||
             !(_moduleLicense?.CanUse == true) ||
-            !long.TryParse(_execution.LoginIdentity?.UserId, out long legacyOwner) ||
+            !long.TryParse(context.LoginIdentity?.UserId, out long legacyOwner) ||
             legacyOwner <= 0L)
         {
             throw new ApiException(
@@ -46,16 +46,16 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             InvoiceModuleAvailability.RegistrySnapshot? registry =
                 SourceExistenceCache.For(
-                    CurrentTenant,
-                    _tenants,
-                    Database)
-                    ?.Read(_tenants, Database, CurrentTenant!.Database!, CancellationToken)
+                    info,
+                    connection,
+                    transaction)
+                    ?.Read(connection, transaction, info.Database, cancellationToken)
                     .Registry;
             if (registry?.Matches(_sourceConfiguration) != true)
             {
                 registry = InvoiceModuleAvailability.ReadRegistry(
                     _sourceConfiguration,
-                    CancellationToken);
+                    cancellationToken);
             }
             LegacyRestrictions programs = LegacyRestrictions.ForConfiguration(
                 _sourceConfiguration,
@@ -64,7 +64,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             foreach (InvoiceModuleAvailability.MainTableEntry entry in
                 registry.MainTables(_sourceConfiguration))
             {
-                CancellationToken.ThrowIfCancellationRequested();
+                cancellationToken.ThrowIfCancellationRequested();
                 if (ModuleSqlAccess.Allows(entry.Name) &&
                     programs.Allows("module", entry.Module, _moduleLicense) &&
                     programs.Allows("table", entry.Name, _moduleLicense))
@@ -113,9 +113,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             string to = Text(arguments[0]).Trim();
             string subject = Text(arguments[1]).Trim();
             string body = Text(arguments[2]);
-            bool html = Number(arguments[3]) == 1;
-            long? profile = arguments.Count == 5 && Number(arguments[4]) > 0
-                ? Number(arguments[4])
+            bool html = Integer(arguments[3]) == 1;
+            long? profile = arguments.Count == 5 && Integer(arguments[4]) > 0
+                ? Integer(arguments[4])
                 : null;
             if (to.Length == 0 || to.Length > 1000 || to.Any(character =>
                 char.IsControl(character) || ",;<>()".Contains(character)))
@@ -194,19 +194,19 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                     owned.host,
                     owned.port,
                     owned.ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable,
-                    CancellationToken)
+                    cancellationToken)
                 .GetAwaiter()
                 .GetResult();
             if (!string.IsNullOrEmpty(owned.userName))
             {
                 client.AuthenticateAsync(
                         new NetworkCredential(owned.userName, Encoding.UTF8.GetString(secret)),
-                        CancellationToken)
+                        cancellationToken)
                     .GetAwaiter()
                     .GetResult();
                 Array.Clear(secret);
             }
-            client.SendAsync(message, CancellationToken).GetAwaiter().GetResult();
+            client.SendAsync(message, cancellationToken).GetAwaiter().GetResult();
             if (message.Sender is not null)
             {
                 profile ??= SourceEmailProfiles.OwnedProfileId(1, message.Sender.Address);
@@ -261,15 +261,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
         bool exists = TableExists(table);
         SourceExistenceCache? request = SourceExistenceCache.For(
-            CurrentTenant,
-            _tenants,
-            Database);
+            info,
+            connection,
+            transaction);
         InvoiceModuleAvailability.RegistrySnapshot? registry = request
             ?.Read(
-                _tenants,
-                Database,
-                CurrentTenant!.Database!,
-                CancellationToken)
+                connection,
+                transaction,
+                info.Database,
+                cancellationToken)
             .Registry;
         return InvoiceModuleAvailability.Evaluate(
             table,
@@ -302,17 +302,24 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             " FROM " + table +
             " WHERE " + column + " LIKE @period " + extraCondition +
             " ORDER BY " + column,
-            account: 0,
-            keyColumn: 0,
+            0,
+            0,
             ("@period", period + "%"));
         try
         {
-            return SourceNumberGaps.Render(PascalEngine.CloneTable(rows));
+            return SourceNumberGaps.Render(FirstColumn(rows));
         }
         finally
         {
             rows.InvokeMember("Free", Array.Empty<object?>());
         }
+    }
+
+    // The first column of every row, read from the first row on.
+    private static IEnumerable<string> FirstColumn(PascalTableObject table)
+    {
+        for (table.InvokeMember("MoveFirst"); !table.End; table.InvokeMember("Next"))
+            yield return table.Cell(0);
     }
 
     private static IReadOnlyDictionary<string, PascalHostFunctionSignature> NumberFunctions =>
@@ -441,14 +448,14 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// </summary>
     internal void BindPlannerCronDates()
     {
-        Dictionary<string, FormCatalog.ColumnInfo> schema = Columns("dk_planner");
+        Dictionary<string, string> schema = Columns("dk_planner");
         var aliases = new List<string>();
         void Bind(string alias, string column)
         {
             if (!schema.ContainsKey(alias))
             {
-                aliases.Add(PascalSqlExpressions.Identifier(column, "Wykrona planer") +
-                    " AS " + PascalSqlExpressions.Identifier(alias, "Wykrona planer"));
+                aliases.Add(Identifier(column) +
+                    " AS " + Identifier(alias));
             }
         }
         Bind("data_od", "termin_start");
@@ -457,12 +464,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             return;
         }
-        Func<string, string> prior = _exactTableAdapter;
+        Func<string, string>? prior = readTransform;
         string derived = "(SELECT dk_planner.*," + string.Join(',', aliases) +
             " FROM dk_planner) AS dk_planner";
-        _exactTableAdapter = Sql => prior(
-            FormCatalog.BindScalarCron(Sql, "dk_planner", "DataPlanera", "...")
-                .Replace("dk_planner", derived, StringComparison.Ordinal));
+        readTransform = sql => PlannerCronFrom.Replace(prior?.Invoke(sql) ?? sql,
+            match => match.Groups["select"].Value + derived, 1);
     }
 
     internal (int PageRows, bool More) PrestaOrderPage =>
@@ -479,7 +485,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     {
         // Compare the exact token sequence against the catalogued authored
         // query without regard to letter case.
-        IReadOnlyList<string> tokens = ExactTokens(sql, preserveCase: true);
+        IReadOnlyList<string> tokens = ExactTokens(sql, true);
         if (!MatchesPrestaOrderRead(tokens))
         {
             return null;
@@ -538,7 +544,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         {
             return;
         }
-        IReadOnlyList<string> tokens = ExactTokens(sql, preserveCase: true);
+        IReadOnlyList<string> tokens = ExactTokens(sql, true);
         if (MatchesPrestaOrderRead(tokens))
         {
             _prestaOrders = table;
@@ -558,7 +564,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
             if (more)
             {
-                _execution.Messages.Add(new PascalMessage(
+                context.Messages.Add(new PascalMessage(
                     "info",
                     FormattableString.Invariant(
                         $"PrestaShop #{_prestaProfile}. Ta synchronizacja obejmuje {PrestaOrderPageSize} zamówień. Następna podejmie import od zapisanej pozycji.")));
@@ -587,7 +593,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// Claim the source profile being imported before native execution and
     /// establish its per-shop checkpoint.
     /// </summary>
-    private long? LockPrestaOrderProfile(long profile, long? shop)
+    private PrestaOrderPosition? LockPrestaOrderProfile(long profile, long? shop)
     {
         RequireWrite();
         _prestaOrderShop = shop;
@@ -603,8 +609,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (QueryParameters(
             "SELECT id FROM dk_extdb WHERE id=@profile FOR UPDATE",
-            account: 1,
-            keyColumn: 0,
+            1,
+            0,
             ("@profile", profile)).End)
         {
             throw OrderFailure("Profil PrestaShop zniknął przed importem zamówień.");
@@ -743,8 +749,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         ValidateReadDependencies(lookup);
         PascalTableObject existing = QueryParameters(
             lookup,
-            account: 2,
-            keyColumn: 0,
+            2,
+            0,
             ("@profile", profile),
             ("@external", external));
         if (!existing.End)
@@ -765,7 +771,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             "AND NOT EXISTS (SELECT 1 FROM dk_extdb_prp p " +
             "WHERE p.id_loc=z.id AND p.table_loc='dk_zamowienia' AND p.table_ext='ps_orders') LIMIT 1";
         ValidateReadDependencies(conflict);
-        PascalTableObject local = QueryParameters(conflict, account: 1, keyColumn: 0,
+        PascalTableObject local = QueryParameters(conflict, 1, 0,
             ("@reference", reference),
             ("@number", order.Number));
         if (!local.End)
@@ -798,8 +804,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         return !QueryParameters(
             "SELECT id FROM dk_zamowienia WHERE id=@id AND status=@status " +
             "AND status_platn_onl=@online AND status_platnosci>'1900-12-30' FOR UPDATE",
-            account: 1,
-            keyColumn: 0,
+            1,
+            0,
             ("@id", localId),
             ("@status", status),
             ("@online", onlineStatus)).End;
@@ -826,8 +832,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 "Nie można potwierdzić adresu nabywcy bieżącego zamówienia.");
         }
         var values = PrestaCustomerFields.Select(field => (
-            field.Expression,
-            Value: address.Named(field.PascalField)))
+            Expression: field.Local,
+            Value: address.Named(field.Remote)))
             .Where(field => field.Value.Length > 0).ToArray();
         string inner = LegacyCustomerLookup +
             (values.LastOrDefault().Expression is null
@@ -845,7 +851,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             return "0";
         }
 
-        Dictionary<string, FormCatalog.ColumnInfo> columns = Columns("dk_firmy");
+        Dictionary<string, string> columns = Columns("dk_firmy");
         string active = columns.ContainsKey("row_status") ? " AND COALESCE(row_status,0)>=0" : "";
         var exact = values.Where(field => columns.ContainsKey(field.Expression)).ToArray();
         string lookup = JoinLookup(exact, " OR ");
@@ -881,7 +887,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             IsValidation = true
         };
         return _prestaProfile is long profile
-            ? PrestaWriteOperation.WithProfiles(failure, profile)
+            ? PrestaWriteOperation.WithProfiles(failure, [profile])
             : failure;
     }
 
@@ -894,7 +900,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         field.Value.Length == 0 ||
         field.Value.StartsWith(' ') || field.Value.EndsWith(' ')
             ? "0"
-            : PascalSqlExpressions.Identifier(field.Column, "Lookup") +
+            : Identifier(field.Column) +
                 "='" + field.Value.Replace("'", "''", StringComparison.Ordinal) + "'"));
 
     internal PrestaOrder? PreparePrestaOrderInsert(string table, string number)

@@ -85,6 +85,14 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
     Dictionary<string, string>? _setupCompany;
     bool _setupIdentityChecked;
     Dictionary<string, string>? _sourceUserNames;
+    // Script ids and counters are plain non-negative integers; send times begin with an integer.
+    static readonly Regex NON_NEGATIVE_TEXT_VALUE = new(@"\A[0-9]+\z", RegexOptions.CultureInvariant);
+    static readonly Regex INTEGER_TEXT_VALUE = new(@"\A-?[0-9]+", RegexOptions.CultureInvariant);
+
+    static void AddParameters(DbCommand command, IEnumerable<(string Name, object? Value)> parameters)
+    {
+        foreach (var (name, value) in parameters) Database.Providers.BusinessDb.AddWithValue(command.Parameters, name, value);
+    }
 
     /// <summary>
     /// Returns the weekend-day count plus matching schedule dates as a decimal, the numeric type
