@@ -50,6 +50,9 @@ public sealed record DbConnectionRequest(
 
     internal string? SqlServerInstance { get; init; }
 
+    /// <summary>The role of an external database login, matched against the approved profiles.</summary>
+    internal string? Role { get; init; }
+
     /// <summary>
     /// Overridden so logging or interpolating a request never prints the password or other
     /// connection fields that the generated record ToString would include.

@@ -36,8 +36,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 			RequireExternalDatabaseAdministrator();
 			CountExternalDatabaseAttempt();
 			return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await (sqlite
-				? SourceExternalSqliteDatabase.OpenAsync(request.Host, request.Database, request.Username, request.Password, approvedTables, request.Role == "Ksef", cancellationToken: cancellationToken)
-				: SourceExternalFirebirdDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, approvedTables, request.Role == "Ksef", cancellationToken: cancellationToken)).ConfigureAwait(false), request.Protocol);
+				? SourceExternalDatabase.OpenSqliteAsync(request, approvedTables, cancellationToken)
+				: SourceExternalDatabase.OpenFirebirdAsync(request, approvedTables, _sourceConfiguration!, cancellationToken)).ConfigureAwait(false), request.Protocol);
 		}
 		var isSqlServer = request.Protocol == "MSSQL";
 		// A named SQL Server instance with port 0 asks for the port to be taken from the approved
@@ -69,8 +69,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 		// empty.
 		var entries = providers.Where(entry => entry["Username"] == request.Username && (entry["Password"] ?? "") == request.Password && entry["Role"] == request.Role
 			&& (isSqlServer ? string.Equals(entry["Instance"] ?? "", request.SqlServerInstance ?? "", StringComparison.OrdinalIgnoreCase)
-				: entry["Protocol"] == request.Protocol && (entry["SslMode"] ?? "") == (request.MySqlTls?.Mode ?? "") && (entry["Ca"] ?? "") == (request.MySqlTls?.Ca ?? "")
-					&& (entry["Cert"] ?? "") == (request.MySqlTls?.Cert ?? "") && (entry["Key"] ?? "") == (request.MySqlTls?.Key ?? ""))).ToArray();
+				: entry["Protocol"] == request.Protocol && (entry["SslMode"] ?? "") == (request.MySqlTls is null ? "" : request.SslMode) && (entry["Ca"] ?? "") == (request.MySqlTls?.CaFile ?? "")
+					&& (entry["Cert"] ?? "") == (request.MySqlTls?.CertificateFile ?? "") && (entry["Key"] ?? "") == (request.MySqlTls?.KeyFile ?? ""))).ToArray();
 		var provider = entries.FirstOrDefault();
 		var orderShop = default(long?);
 		// Order capture applies only to the import_presta routine of extdb_scripts in 00_system,
@@ -82,8 +82,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 			if (orderProviders.Length != 0)
 			{
 				var orderProvider = orderProviders.Where(entry => entry["Username"] == request.Username && (entry["Password"] ?? "") == request.Password && entry["Role"] == request.Role
-					&& entry["Protocol"] == request.Protocol && (entry["SslMode"] ?? "") == (request.MySqlTls?.Mode ?? "") && (entry["Ca"] ?? "") == (request.MySqlTls?.Ca ?? "")
-					&& (entry["Cert"] ?? "") == (request.MySqlTls?.Cert ?? "") && (entry["Key"] ?? "") == (request.MySqlTls?.Key ?? "")).ToArray();
+					&& entry["Protocol"] == request.Protocol && (entry["SslMode"] ?? "") == (request.MySqlTls is null ? "" : request.SslMode) && (entry["Ca"] ?? "") == (request.MySqlTls?.CaFile ?? "")
+					&& (entry["Cert"] ?? "") == (request.MySqlTls?.CertificateFile ?? "") && (entry["Key"] ?? "") == (request.MySqlTls?.KeyFile ?? "")).ToArray();
 				// Exactly one order-scoped profile must match, and its ShopId must be a plain
 				// positive integer; NumberStyles.None rejects signs, spaces and separators.
 				if (orderProvider.Length != 1 || !long.TryParse(orderProvider[0]["PrestaOrders:ShopId"], NumberStyles.None, CultureInfo.InvariantCulture, out var configuredOrderShop) || configuredOrderShop <= 0)
@@ -140,7 +140,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 		}
 		CountExternalDatabaseAttempt();
 		if (isSqlServer)
-			return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await SourceExternalSqlServerDatabase.OpenAsync(request.Host, request.SqlServerInstance, request.Port, request.Database, request.Username, request.Password, request.Role, request.SqlServerEncryption, request.SqlServerTrustCertificate, tables, cancellationToken: cancellationToken).ConfigureAwait(false), request.Protocol);
+			return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await SourceExternalDatabase.OpenSqlServerAsync(request, tables, cancellationToken).ConfigureAwait(false), request.Protocol);
 		// TLS settings are validated after the SQL Server branch, which does not use MySQL TLS.
 		request = SourceExternalDatabase.ValidateTls(request);
 		// A probe receives the fully resolved request and opens no connection, but it still counts
@@ -182,9 +182,10 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 			throw new ApiException(422, "ksef_gateway_main_database", "Profil KSeF wskazuje bieżącą bazę programu. Wybierz osobną bazę bramki.") { IsUserNotice = true };
 		return await SourceExternalDatabase.WithTransportBoundaryAsync(async () => await (request.Protocol switch
 		{
-			"Firebird" => SourceExternalFirebirdDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, tables, allowWrite && ksefProfile, cancellationToken: cancellationToken),
-			"MySQL" or "MariaDB" => SourceExternalMySqlDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, request.MySqlTls!, tables, stockTarget, SourceModule == "09_produkcja_realizacja" && allowWrite, gateway, orderCursor, orderResume: orderResume, cancellationToken: cancellationToken),
-			_ => SourceExternalMySqlDatabase.OpenAsync(request.Host, request.Port, request.Database, request.Username, request.Password, request.Role, request.MySqlTls!, tables, stockTarget, SourceModule == "09_produkcja_realizacja" && allowWrite, gateway, orderCursor, orderResume: orderResume, cancellationToken: cancellationToken)
+			"Firebird" => SourceExternalDatabase.OpenFirebirdAsync(request, tables!, _sourceConfiguration!, cancellationToken),
+			_ => SourceExternalDatabase.OpenAsync(request, tables!, cancellationToken, stockTarget, _prestaProfile ?? 0,
+				stockTarget is null ? null : () => IsPrestaSource("sync_stock") ? PrestaWriteOperation.For(transaction) : null,
+				orderCursor, orderShop, orderResume, productScope, gateway, context)
 		}).ConfigureAwait(false), request.Protocol);
 
 		static bool HasSection(IConfigurationSection section, string key) => section.GetSection(key).Exists();

@@ -64,7 +64,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 diagnostic,
                 error.Code == "sql_result_truncated" ? 1260 : null);
             throw new PascalRuntimeException(
-                new PascalLocatedException<PascalDiagnostic>(diagnostic), error);
+                diagnostic, error);
         }
         catch (MySqlConnector.MySqlException error)
         {
@@ -78,20 +78,20 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 ? error.SqlState
                 : "unknown";
             throw new PascalRuntimeException(
-                new PascalLocatedException<PascalDiagnostic>(new PascalDiagnostic(
+                new PascalDiagnostic(
                     "host_database",
                     "Błąd źródłowej operacji SQL: kod "
                     + error.Number.ToString(CultureInfo.InvariantCulture)
-                    + ", SQLSTATE " + sqlState + ".")),
+                    + ", SQLSTATE " + sqlState + "."),
                 error);
         }
     }
 
     internal static PascalRuntimeException Failure(string message)
     {
-        return new PascalRuntimeException(new PascalLocatedException<PascalDiagnostic>(new PascalDiagnostic(
+        return new PascalRuntimeException(new PascalDiagnostic(
             "host_database",
-            message)));
+            message));
     }
 
     internal DateTime Now => context.LocalNow();
@@ -294,7 +294,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         // The inner exception carries the SQL code and state only when a positive SQL code was
         // recorded.
         return new PascalRuntimeException(
-            new PascalLocatedException<PascalDiagnostic>(diagnostic),
+            diagnostic,
             sqlCode > 0
                 ? new PascalDatabaseAbortException(sqlCode, sqlState)
                 : null);
@@ -441,7 +441,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 List<string> subquery = tokens.Skip(start + 1).Take(end - start - 1).ToList();
                 if (subquery.Count > 0)
                 {
-                    var nested = DraftSqlReferences(PascalSql.Untokenize(subquery), draftTable);
+                    var nested = DraftSqlReferences(string.Join(' ', subquery), draftTable);
                     tables.UnionWith(nested.Tables);
                     foreach (var entry in nested.Aliases)
                     {
