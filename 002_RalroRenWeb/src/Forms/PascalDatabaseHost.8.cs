@@ -149,83 +149,30 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 Text = body
             };
 
-            RalroRen.Web.Integrations.SourceEmailProfile owned;
-            byte[] secret;
-            PrestaWriteOperation.Context? repairContext =
-                PrestaWriteOperation.Current;
-            if (profile is null)
+            // The sending mailbox: the given profile (a dk_mailbox id) or else the user's own
+            // first active mailbox with an SMTP server. The plain password column is read when
+            // the table has one.
+            string password = Columns("dk_mailbox").ContainsKey("haslo") ? "haslo" : "''";
+            PascalTableObject mailbox = QueryParameters(
+                "SELECT id,email,podpis,smtp,smtp_port,smtp_ssl,smtp_auth,login," + password +
+                " FROM dk_mailbox WHERE aktywne=1 AND TRIM(smtp)<>'' AND (COALESCE(id_opiekun,0)=0 OR id_opiekun=@owner)" +
+                (profile is null ? " AND id_opiekun=@owner" : " AND id=@id") + " ORDER BY id",
+                1, 0, ("@owner", UserId), ("@id", profile ?? 0L));
+            if (mailbox.End || !_permissionCheck(6, "dk_mailbox", mailbox.Cell(0)))
             {
-                ReadOnlySpan<char> url = _installation.DatabaseUrl;
-                int password = url.LastIndexOf(':');
-                int host = url.LastIndexOf('@');
-                if (!url.StartsWith("mysql://".AsSpan(), StringComparison.OrdinalIgnoreCase) ||
-                    password <= 8 || host <= password)
-                {
-                    throw new ApiException(
-                        422,
-                        "source_message_owned_database",
-                        "Rodzinna baza nie zawiera poprawnych danych SMTP.");
-                }
-                owned = new RalroRen.Web.Integrations.SourceEmailProfile(
-                    Uri.UnescapeDataString(url[(password + 1)..host].ToString()),
-                    587,
-                    Uri.UnescapeDataString(url[8..password].ToString()),
-                    false,
-                    Uri.UnescapeDataString(Text(_installation.Key).Trim()),
-                    false,
-                    "");
-                secret = RalroRen.Web.Integrations.SourceEmailProfiles.OwnedSecret(
-                    _installation,
-                    _tenants,
-                    CurrentExecutionPrincipal);
+                throw new ApiException(
+                    422,
+                    "source_message_mailbox",
+                    "Brak dostępnej skrzynki z serwerem SMTP do wysłania wiadomości.");
             }
-            else
-            {
-                owned = records.Profile(profile.Value);
-                secret = owned.encoding switch
-                {
-                    1 => Convert.FromBase64String(Text(_installation.Key)),
-                    2 => Convert.FromBase64String(records.Decrypt(Text(_installation.Key))),
-                    _ => Array.Empty<byte>()
-                };
-            }
-            using var client = new SmtpClient();
-            client.ConnectAsync(
-                    owned.host,
-                    owned.port,
-                    owned.ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable,
-                    cancellationToken)
+            var account = new RalroRen.Web.Tools.OutboundAccount(mailbox.Cell(3), Integer(mailbox.Cell(4)),
+                Integer(mailbox.Cell(5)), Integer(mailbox.Cell(6)), mailbox.Cell(7), mailbox.Cell(8),
+                mailbox.Cell(1), mailbox.Cell(2), "");
+            message.From.Add(new MailboxAddress(account.Name, account.Email));
+            new RalroRen.Web.Tools.OutboundTransport(_sourceConfiguration!)
+                .SendMimeAsync(account, message, () => Task.CompletedTask, cancellationToken)
                 .GetAwaiter()
                 .GetResult();
-            if (!string.IsNullOrEmpty(owned.userName))
-            {
-                client.AuthenticateAsync(
-                        new NetworkCredential(owned.userName, Encoding.UTF8.GetString(secret)),
-                        cancellationToken)
-                    .GetAwaiter()
-                    .GetResult();
-                Array.Clear(secret);
-            }
-            client.SendAsync(message, cancellationToken).GetAwaiter().GetResult();
-            if (message.Sender is not null)
-            {
-                profile ??= SourceEmailProfiles.OwnedProfileId(1, message.Sender.Address);
-                mailMessages.Save(
-                    profile.Value,
-                    0,
-                    RalroRen.Web.Integrations.SourceEmailArchive.Outgoing,
-                    null,
-                    null,
-                    message,
-                    null);
-                if (repairContext is not null)
-                {
-                    PrestaWriteOperation.RecordMessage(
-                        repairContext.ProfileId,
-                        profile.Value,
-                        to);
-                }
-            }
             return true;
         });
 

@@ -325,7 +325,7 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
         }
         if (name.Equals("CheckVAT", StringComparison.OrdinalIgnoreCase) || name.Equals("CheckVIES", StringComparison.OrdinalIgnoreCase))
         {
-            result = ReadVatAsync(name, args);
+            result = VatQuery(name, args);
             return true;
         }
         if (name.Equals("GetDriversLicense", StringComparison.OrdinalIgnoreCase))
