@@ -222,7 +222,7 @@ public sealed partial class InvoiceChildService
         RequireMutationAllowed(lease.Context);
         var purchase = IsPurchaseCorrection(lease.Context);
         var tables = lease.Plan.Layout.ShowTables
-            .Where(table => !SourceIdentifiers.EqualsOrdinal(table.Adapter, "disabled") && table.Function is 1009 or 1019).ToArray();
+            .Where(table => !string.Equals(table.Adapter, "disabled", StringComparison.OrdinalIgnoreCase) && table.Function is 1009 or 1019).ToArray();
         if (tables.Length != 1 || tables[0].Hidden || !LegacyChildActions.Allows(tables[0], "delete"))
         {
             throw new ApiException(403, "child_delete_disabled", "Źródłowa tabela nie pozwala usuwać pozycji.");
@@ -371,7 +371,7 @@ public sealed partial class InvoiceChildService
         {
             // Single is expected to match because every key has already passed the
             // assignable-field check.
-            var field = form.Fields.Single(field => SourceIdentifiers.EqualsOrdinal(field.Name, pair.Key));
+            var field = form.Fields.Single(field => string.Equals(field.Name, pair.Key, StringComparison.OrdinalIgnoreCase));
             normalized[pair.Key] = CanonicalSelection(form, field, pair.Value);
         }
         // Correction links on purchase items can never be edited. On a sales invoice that supports
@@ -392,6 +392,25 @@ public sealed partial class InvoiceChildService
         // A null value is stored as an empty string, so context values never hold null.
         foreach (var pair in normalized) context.Values[pair.Key] = pair.Value ?? "";
     }
+    /// <summary>
+    /// The parent document's values as the browser holds them, checked and applied to a copy of
+    /// the parent session's context; the session itself changes only when the caller commits.
+    /// </summary>
+    private static PascalExecutionContext Parent(FormSessions.Lease lease, Dictionary<string, string>? values)
+    {
+        var parent = FormSessions.Clone(lease.Context);
+        Apply(lease.Plan.Form, parent, values);
+        return parent;
+    }
+    // The bytes a request value counts against the limit: its name and its text in UTF-8.
+    private static long MutableBytes(KeyValuePair<string, string> pair) =>
+        System.Text.Encoding.UTF8.GetByteCount(pair.Key) + System.Text.Encoding.UTF8.GetByteCount(pair.Value ?? "");
+    // The fields a request may set: every field of the form that is not read-only.
+    private static IReadOnlySet<string> AssignableFields(XmlForm form) =>
+        form.Fields.Where(field => !field.ReadOnly).Select(field => field.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+    // The links of a correction line to the line it corrects.
+    private static bool LinkedCorrectionField(string name) =>
+        name.Equals("id_korekty_pr", StringComparison.OrdinalIgnoreCase) || name.Equals("id_korekty_prf", StringComparison.OrdinalIgnoreCase);
     private static void RequireCompletedSourceOperation(params PascalExecutionContext[] contexts)
     {
         // A rollback request is reported before the open-transaction check, so an aborted script

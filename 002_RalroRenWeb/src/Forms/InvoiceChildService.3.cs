@@ -59,10 +59,10 @@ public sealed partial class InvoiceChildService
         var rows = await database.RollbackInvoiceDraftAsync(configuration, async (c, tx, info, token) =>
         {
             await database.RequireFormScopeAsync(c, tx, info, module, key, parentId, scope, token);
-            await RequireCurrentSavedParentAsync(c, tx, info, lease, token, savedForm: true);
+            await RequireCurrentSavedParentAsync(c, tx, info, lease, token, forUpdate: true);
             AttachPositionHost(parent, c, tx, info, lease.Plan, token, license);
             var nativeIds = await MaterializeSnapshotAsync(c, tx, info, state.Plan.Form, snapshot, scope, token,
-                row => InvoiceSavedDeletion.Run(metadata, runtime, database, lease.Plan, parent, scope,
+                row => InvoiceSavedDeletion.Run(forms, pascal, database, lease.Plan, parent, scope,
                     c, tx, info, row, token));
             // The session row id is mapped to the id the row received inside this transaction, so
             // scripts see the materialised record. A new row (RowId 0) runs with record id 0.
@@ -108,7 +108,7 @@ public sealed partial class InvoiceChildService
         RequireProductField(state, state.ProductField);
         // The choice must come from the list stored by the last search in this child session. Any
         // other id, or an id after the list was cleared, is a 409.
-        var choice = state.ProductChoices.SingleOrDefault(item => item.Public.ChoiceId == request.ChoiceId)
+        var choice = state.ProductChoices.SingleOrDefault(item => item.Public.Id == request.ChoiceId)
             ?? throw new ApiException(409, "invoice_product_choice", "Odśwież wyszukiwanie i wybierz produkt z aktualnej listy.");
         var parent = Parent(lease, request.ParentValues);
         var context = FormSessions.Clone(state.Context);
@@ -121,7 +121,7 @@ public sealed partial class InvoiceChildService
         [
             .. ProductScripts(state.Plan, ["fonautohintrunext", "fonautohintrun"], 3)
         ];
-        NativeConfirmationSessions.Confirmation? confirmation = null;
+        NativeConfirmationSessions.Reply? confirmation = null;
         var questionRequest = new FormEventRequest(
             request.SessionId,
             request.Values,
@@ -138,7 +138,7 @@ public sealed partial class InvoiceChildService
         // below issues a new confirmation and returns without committing the lease or changing the
         // state.
         confirmation = _productQuestions.Take(questionRequest, lease);
-        NativeSavedEditState? selectionState = null;
+        string? selectionState = null;
         try
         {
             await database.RollbackInvoiceDraftAsync(configuration,
@@ -169,7 +169,7 @@ public sealed partial class InvoiceChildService
         return new InvoiceChildResult(false, state.RowId, state.Version,
             Values(context), Values(parent), runs, [.. context.Messages])
         {
-            HostEffects = FormHostEffects.Project(context, evaluateBranches: true),
+            HostEffects = FormHostEffects.Project(context, true),
             ScriptButtons = state.Plan.Buttons(context)
         };
     }
@@ -218,6 +218,15 @@ public sealed partial class InvoiceChildService
                 "Pozycję usunięto od otwarcia. Odśwież listę pozycji.");
         }
         return nativeId;
+    }
+
+    // Product selection is offered when the product field is open for it, as the selection
+    // itself requires.
+    private static bool ProductSelectionAvailable(ChildState state, LicenseStatus? license)
+    {
+        if (license is null || license.ReadOnly) return false;
+        try { RequireProductField(state); return true; }
+        catch (ApiException) { return false; }
     }
 
     private static void RequireProductField(ChildState state, string name = "nazwa",
@@ -389,7 +398,7 @@ public sealed partial class InvoiceChildService
             await database.RequireFormScopeAsync(
                 c, tx, info, module, key, parentId, scope, token);
             await RequireCurrentSavedParentAsync(
-                c, tx, info, lease, token, savedForm: false);
+                c, tx, info, lease, token, forUpdate: false);
             return true;
         }, ct);
         var childScope = scope with

@@ -467,7 +467,7 @@ public sealed partial class InvoiceChildService(
             InvoiceDraftRow? row =
                 request.RowId == 0
                 ? null
-                : snapshot.Rows.SingleOrDefault(item => item.RowId == request.RowId)
+                : snapshot.Rows.SingleOrDefault(item => item.Id == request.RowId)
                     ?? throw new ApiException(
                         404,
                         "invoice_draft_missing",
@@ -478,81 +478,13 @@ public sealed partial class InvoiceChildService(
                 sourceForms?.PrepareRecordPlugins(childForm, license, null, "fonClearRecord")
                 ?? [];
             var childLayout = plan.Layout;
-            string? storedPrintVersion = null;
             // Loading runs in a transaction that is always rolled back, so scripts run while the
             // line loads cannot persist database changes.
-            var context = await database.RollbackInvoiceDraftAsync(
+            var (context, storedPrintVersion) = await database.RollbackInvoiceDraftAsync(
                 configuration,
-                async (connection, transaction, _, _) =>
-                {
-                    var context = new PascalExecutionContext(plan.Form)
-                    {
-                        Host = new InvoiceChildPascalHost(
-                            connection,
-                            transaction,
-                            drafts,
-                            snapshot,
-                            null,
-                            "child-load",
-                            license,
-                            null,
-                            default,
-                            _ => { },
-                            (_, _) => true,
-                            _ => { },
-                            (child, _) =>
-                                Ordered(connection, transaction, child).GetAwaiter().GetResult()
-                        )
-                        {
-                            DraftRelationId = snapshot.ExistingDocument
-                                ? null
-                                : snapshot.RelationId,
-                        },
-                    };
-                    // The aggregate rows are every draft row plus the edited or seeded row
-                    // appended at the end, so for an edited row its values appear twice in this
-                    // list.
-                    var rows = snapshot
-                        .Rows.Select(item => item.Values)
-                        .Append(row?.Values ?? Seed(childForm, snapshot))
-                        .ToArray();
-                    context.SetVariable("NR_REL", snapshot.RelationId);
-                    foreach (var plugin in clearPlugins)
-                    {
-                        sourceForms!.InvokeRecordPlugin(context, plugin);
-                    }
-                    InvoiceDraftFields.RefreshComputedLookups(plan.Form, context);
-                    InvoiceDraftFields.ComputeColumnAggregates(plan.Form, context, rows);
-                    plan.BeginRecordLoad(context);
-                    plan.EnsureLoaded(context, runs);
-                    // The defaults block runs only for a line with no record id (null or "0") that
-                    // does not exist yet; writes made to application state there are discarded
-                    // afterwards.
-                    if (context.Host?.RecordId is null or "0" && row?.Exists != true)
-                    {
-                        context.SetVariable("NR_REL", snapshot.RelationId);
-                        InvoiceDraftFields.CopyWriteOnlyDefaults(plan.Form, context);
-                        InvoiceDraftFields.AssignMembers(plan.Form, context);
-                        InvoiceDraftFields.RefreshComputedLookups(plan.Form, context);
-                        plan.Form.Controls[InvoiceDraftFields.ColumnTotalsTable] = rows;
-                        InvoiceDraftFields.ComputeColumnAggregates(plan.Form, context, rows);
-                        context.DiscardApplicationWrites();
-                    }
-                    // The stored print version is exposed only when the loaded values match the
-                    // current version; otherwise it is null.
-                    storedPrintVersion = InvoiceDraftFields.MatchingCurrentVersion(context)
-                        ? snapshot.LastPrintVersion
-                        : null;
-                    InvoiceDraftFields.PublishVersionState(
-                        context,
-                        snapshot.Version,
-                        storedPrintVersion
-                    );
-                    plan.FinishFirstDataLoad(context);
-                    plan.NotifyRecordLoaded(context);
-                    plan.PublishHostState(context);
-                    return context;
-                },
+                (connection, transaction, info, token) => OpenChildContextAsync(connection, transaction,
+                    info, token, module, key, parentId, scope, lease, plan, license, parent, childForm,
+                    snapshot, row, runs, clearPlugins, request.RowId),
                 ct
             );
             context.Host = null;
