@@ -57,7 +57,7 @@ public sealed partial class InvoiceChildService
         var eventPlan = state.Plan.Event(new FormEventRequest(request.ChildSessionId, request.Values, request.Field,
             null, null, request.Button, request.ButtonItem, request.EventKind, request.KeyCode), context);
         var runs = new List<HookRun>();
-        NativeFormHandoff? openRequested = null;
+        FormOpenCommand? openRequested = null;
         var operationCompleted = false;
         try
         {
@@ -115,7 +115,7 @@ public sealed partial class InvoiceChildService
                         var hookArguments = signature.ArgumentCount == 0 ? Array.Empty<object>() : eventPlan.Arguments;
                         try
                         {
-                            FormLifecyclePlan.Run(script, hook, context, runs, hookArguments);
+                            FormLifecyclePlan.Run([script], hook, context, runs, hookArguments);
                         }
                         catch (NativeFormHandoff handoff)
                         {
@@ -222,7 +222,7 @@ public sealed partial class InvoiceChildService
         RequireMutationAllowed(lease.Context);
         var purchase = IsPurchaseCorrection(lease.Context);
         var tables = lease.Plan.Layout.ShowTables
-            .Where(table => !string.Equals(table.Adapter, "disabled", StringComparison.OrdinalIgnoreCase) && table.Function is 1009 or 1019).ToArray();
+            .Where(table => !string.Equals(table.Adapter, "disabled", StringComparison.OrdinalIgnoreCase) && table.Attributes.GetValueOrDefault("function") is "1009" or "1019").ToArray();
         if (tables.Length != 1 || tables[0].Hidden || !LegacyChildActions.Allows(tables[0], "delete"))
         {
             throw new ApiException(403, "child_delete_disabled", "Źródłowa tabela nie pozwala usuwać pozycji.");

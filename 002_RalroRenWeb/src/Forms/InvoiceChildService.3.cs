@@ -67,7 +67,7 @@ public sealed partial class InvoiceChildService
             // The session row id is mapped to the id the row received inside this transaction, so
             // scripts see the materialised record. A new row (RowId 0) runs with record id 0.
             context.RecordId = NativeProductRecordId(state, nativeIds).ToString(CultureInfo.InvariantCulture);
-            AttachPositionHost(context, c, tx, info, state.Plan, token, license, fallbackParent: parent);
+            AttachPositionHost(context, c, tx, info, state.Plan, token, license, parent: parent);
             var result = SourceProductRows(state.Plan, context, query, request.Field);
             RequireCompletedSourceOperation(context, parent);
             return result;
