@@ -374,11 +374,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         if(SourceSqlQuoting.Applies(sql))
             SourceSqlQuoting.RequireCompatible(connection,transaction,cancellationToken,sql);
         var command=DatabaseSession.Command(connection,transaction,sql);
+        // User variables are allowed for this one command only when every @name in it is a
+        // variable the script declared; MySqlConnector keeps that switch off its public surface.
         if(command is MySqlCommand mySql)
-            mySql.AllowUserVariables=PascalSqlCommandCompatibility.OnlyDeclaredVariables(
-                sql,_sqlUserVariables);
+            CommandUserVariables?.SetValue(mySql,PascalSqlCommandCompatibility.OnlyDeclaredVariables(
+                sql,_sqlUserVariables));
         return command;
     }
+    private static readonly System.Reflection.PropertyInfo? CommandUserVariables=typeof(MySqlCommand).GetProperty(
+        "AllowUserVariables",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic);
     internal string ParameterScalar(string sql,string defaultValue,
         params (string Name,object? Value)[] parameters)
     {

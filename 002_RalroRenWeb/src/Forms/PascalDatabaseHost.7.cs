@@ -613,6 +613,13 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
     }
 
+    /// <summary>A planner reminder queued by the cron needs a subject and a text that are not blank.</summary>
+    private void ValidateCronMail(string subject, string body)
+    {
+        if (IsQueuingPlannerReminder && (string.IsNullOrWhiteSpace(subject) || string.IsNullOrWhiteSpace(body)))
+            throw Failure("SendMail: przypomnienie planera wymaga tematu i treści.");
+    }
+
     private string QueueSourceMail(IReadOnlyList<object?> args, bool plannerReminder = false) => DatabaseOperation(() =>
     {
         RequireWrite();

@@ -79,11 +79,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             RequireWrite();
             // A single scalar order id becomes a one-element array, so scalar and array arguments
             // share the same checks below.
-            var orderIds = args[0] is PascalArrayValue orders ? orders.Items.Select(v => v?.ToString()).ToArray() : new[] { args[0]?.ToString() };
+            var orderIds = Items(args[0]) is { } orders ? orders.Select(v => v?.ToString()).ToArray() : new[] { args[0]?.ToString() };
             // With five arguments, args[1] holds phones and args[2] holds messages; with fewer,
             // there is no phone argument and args[1] is the message.
-            var phoneValues = args.Count == 5 && args[1] is PascalArrayValue p ? p.Items.Select(v => v?.ToString()).ToArray() : new[] { args.Count == 5 ? args[1]?.ToString() : "" };
-            var messageValues = args.Count == 5 && args[2] is PascalArrayValue m ? m.Items.Select(v => v?.ToString()).ToArray() : new[] { args.Count == 5 ? args[2]?.ToString() : args[1]?.ToString() };
+            var phoneValues = args.Count == 5 && Items(args[1]) is { } p ? p.Select(v => v?.ToString()).ToArray() : new[] { args.Count == 5 ? args[1]?.ToString() : "" };
+            var messageValues = args.Count == 5 && Items(args[2]) is { } m ? m.Select(v => v?.ToString()).ToArray() : new[] { args.Count == 5 ? args[2]?.ToString() : args[1]?.ToString() };
             var signatureValue = args.Count == 5 ? args[3] : args[2];
             // The signature is prepended to each message before the length checks, so its length
             // counts toward the per-message limit.
@@ -104,7 +104,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // to local digits with empty numbers dropped, and joined with the gateway separator.
             // In the shorter form the raw values pass through BinaryResult.
             var phones = args.Count == 5
-                ? phoneValues.Select(value => string.Join(MassAlphaSmsSender.PhoneSeparator,
+                ? phoneValues.Select(value => string.Join(RalroRen.Web.Sending.MassAlphaSmsSender.PhoneSeparator,
                     RalroRen.Web.Sending.SourceSmsNumbers.Input(value).Split(
                         RalroRen.Web.Sending.SourceSmsNumbers.Delimiter,
                         StringSplitOptions.RemoveEmptyEntries)
@@ -113,6 +113,52 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                 : phoneValues.Select(BinaryResult).ToArray();
             return QueueData(orderIds, phones, bodies);
         });
+
+    // The cells of a script array or open array argument; null for a single value.
+    private static IReadOnlyList<object?>? Items(object? value) => value switch
+    {
+        PascalArray array => array.Values,
+        PascalOpenArray open => open.Values,
+        _ => null
+    };
+
+    // A phone value handed on as the script gave it, in plain text.
+    private static string BinaryResult(string? value) => PascalBinaryText.Decode(value ?? "").Trim();
+
+    /// <summary>
+    /// Queues the messages for the SMS delivery: one dk_sms row per number, due now. A shorter
+    /// list repeats its last value, and a row keeps its record (idr) and table when the queue
+    /// table has those columns. Returns the id of the last row.
+    /// </summary>
+    private string QueueData(IReadOnlyList<string?> orderIds, IReadOnlyList<string> phones, IReadOnlyList<string> bodies)
+    {
+        var columns = Columns("dk_sms");
+        if (!new[] { "tel", "wiadomosc", "data_w", "data_s", "status" }.All(columns.ContainsKey))
+            throw Failure("SendSMS: struktura tabeli dk_sms nie zawiera pól kolejki.");
+        var now = Now;
+        object Clock(string column) => columns[column].Contains("int", StringComparison.OrdinalIgnoreCase)
+            ? new DateTimeOffset(now).ToUnixTimeSeconds() : now;
+        var related = columns.ContainsKey("idr") && columns.ContainsKey("tabela");
+        long id = 0;
+        for (var index = 0; index < Math.Max(orderIds.Count, Math.Max(phones.Count, bodies.Count)); index++)
+        {
+            T At<T>(IReadOnlyList<T> values) => values[Math.Min(index, values.Count - 1)];
+            var record = long.TryParse(At(orderIds), NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0L;
+            foreach (var number in At(phones).Split(RalroRen.Web.Sending.MassAlphaSmsSender.PhoneSeparator,
+                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                if (number.Length is < 3 or > 15 || !number.All(char.IsAsciiDigit))
+                    throw Failure("SendSMS: niepoprawny numer telefonu odbiorcy.");
+                id = WriteParameters("INSERT INTO dk_sms(tel,wiadomosc,data_w,data_s,status" + (related ? ",tabela,idr" : "") +
+                    ") VALUES(@number,@body,@written,@due,@status" + (related ? ",@table,@record" : "") + ")",
+                    ("@number", number), ("@body", At(bodies)), ("@written", Clock("data_w")), ("@due", Clock("data_s")),
+                    ("@status", "md:queued"), ("@table", context.TableName), ("@record", record));
+                if (id <= 0) throw Failure("SendSMS: nie potwierdzono zapisu do kolejki.");
+                RememberWrittenRecord("dk_sms", id);
+            }
+        }
+        return id.ToString(CultureInfo.InvariantCulture);
+    }
 
     private static DateTime ParseSourceDeliveryDate(string value, DateTime fallback)
         => DateTime.TryParseExact(value,
@@ -590,21 +636,6 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
     }
 
-    private async ValueTask<object?> ReadVatAsync(string name, IReadOnlyList<object?> args)
-    {
-        var (country, _, _, _, _, _) = SourceVatPublishDates.Arguments(
-            DateTime.Today, name, args);
-        var service = new VatRateService(Http!);
-        var effects = HttpEffects!;
-        // The HTTP position counter advances on every call so each request gets its own slot.
-        int position = context.SourceHttpPosition++;
-        var rates = name == "GetVatRejestry"
-            ? (await service.ReadRegistryAsync(country, cancellationToken)).Select(row => row.Value)
-            : (await service.ReadAvailableAsync(country, cancellationToken)).Select(row => row.ToString());
-        var list = new PascalStringList();
-        list.SetItems(rates);
-        return list;
-    }
     private async ValueTask<object?> ReadVatStatusAsync(IReadOnlyList<object?> args)
     {
         var request = SourceVatStatus.Create(args);

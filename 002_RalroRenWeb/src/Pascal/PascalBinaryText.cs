@@ -54,6 +54,13 @@ public static class PascalBinaryText
     }
 
     /// <summary>
+    /// Joins a prefix (such as an SMS signature) and a text, each plain or %binary%, into plain
+    /// text.
+    /// </summary>
+    public static string Concat(object? prefix, string? text) =>
+        Decode(Convert.ToString(prefix, System.Globalization.CultureInfo.InvariantCulture) ?? "") + Decode(text ?? "");
+
+    /// <summary>
     /// No BOM on encode, and invalid bytes throw rather than being replaced.
     /// </summary>
     private static readonly UTF8Encoding Utf8 = new(false, true);
