@@ -206,7 +206,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         return returnSuccess ? true : 0L;
     }
 
-    internal string ReadInfo(string table, string field, string? id)
+    internal string ReadInfo(string table, string field, string? id = null)
     {
         // Fields of dk_company and dk_users can be read; dk_oddzialy only allows nazwa and skrot,
         // and only with an id.
