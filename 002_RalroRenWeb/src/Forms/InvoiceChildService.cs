@@ -168,15 +168,11 @@ public sealed partial class InvoiceChildService(
             {
                 throw ChildHintChanged();
             }
-            // Only rows that can take focus are selectable; when an ordinal is given it must match
-            // too, and a duplicate or missing match throws instead of picking one.
+            // The choice must be one of the rows of the last search; a duplicate or missing match
+            // throws instead of picking one.
             var choice =
                 selection
-                    .Rows.SingleOrDefault(row =>
-                        row.TakesFocusRow
-                        && row.Public.Id == request.ChoiceId
-                        && (request.ChoiceOrdinal is null || row.Ordinal == request.ChoiceOrdinal)
-                    )
+                    .Rows.SingleOrDefault(row => row.Public.Id == request.ChoiceId)
                 ?? throw ChildHintChanged();
             var parent = Parent(lease, request.ParentValues);
             var context = FormSessions.Clone(state.Context);
@@ -202,7 +198,7 @@ public sealed partial class InvoiceChildService(
                 ConfirmationAnswer: request.ConfirmationAnswer,
                 InputAnswer: request.InputAnswer,
                 InputCancelled: request.InputCancelled,
-                ClientId: $"child-hint:{request.ChildSessionId}:{request.ChoiceId}"
+                EventKind: $"child-hint:{request.ChildSessionId}:{request.ChoiceId}"
             );
             // Take consumes any answer the client sent for an earlier question; the same object is
             // passed to the script so it can read answered questions instead of asking again.
@@ -216,23 +212,14 @@ public sealed partial class InvoiceChildService(
                     context,
                     selection.Prompt,
                     license,
-                    async bind =>
+                    _ =>
                     {
-                        choice.Bind(bind);
-                        await state.Plan.RunSourceHintAsync(
-                            context,
-                            selection.Prompt,
-                            choice.Values,
-                            new PascalSourceEventOptions(
-                                runs,
-                                ContinueOnError: true,
-                                NativeConfirmations: confirmation
-                            )
-                        );
-                        return true;
+                        SourceAutoHints.Select(state.Plan, context, selection.Prompt, choice, runs);
+                        return Task.FromResult(true);
                     },
                     readOnly: false,
-                    ct
+                    ct,
+                    confirmation
                 );
             }
             catch (NativeFormConfirmation native)
@@ -288,7 +275,8 @@ public sealed partial class InvoiceChildService(
         LicenseStatus license,
         Func<Action<bool>, Task<T>> action,
         bool readOnly,
-        CancellationToken ct
+        CancellationToken ct,
+        NativeConfirmationSessions.Reply? confirmation = null
     )
     {
         // The draft snapshot decides the relation id: a document already saved has no draft
@@ -296,52 +284,40 @@ public sealed partial class InvoiceChildService(
         var snapshot = drafts.Snapshot(lease.Id, lease.Scope);
         context.DraftRelationId = snapshot.ExistingDocument ? null : snapshot.RelationId;
         parent.DraftRelationId = context.DraftRelationId;
-        var result = await database.MutateAsync(
+        // The scripts run against the document's lines written in a transaction that is always
+        // rolled back, as for the line's other events; the row id maps to the written line.
+        var result = await database.RollbackInvoiceDraftAsync(
             configuration,
-            async (connection, transaction, _, _) =>
+            async (connection, transaction, info, token) =>
             {
-                context.Host = new InvoiceChildPascalHost(
-                    connection,
-                    transaction,
-                    drafts,
-                    snapshot,
-                    context,
-                    "child-hint",
-                    license,
-                    widget => context.CaptureControl(widget),
-                    manager =>
+                await database.RequireFormScopeAsync(connection, transaction, info, lease.Scope.Module,
+                    lease.Scope.FormKey, lease.Scope.RecordId, lease.Scope, token);
+                await RequireCurrentSavedParentAsync(connection, transaction, info, lease, token, !readOnly);
+                AttachPositionHost(parent, connection, transaction, info, lease.Plan, token, license);
+                var rowMap = await MaterializeSnapshotAsync(connection, transaction, info, state.Plan.Form,
+                    snapshot, lease.Scope, token, row => InvoiceSavedDeletion.Run(forms, pascal, database,
+                        lease.Plan, parent, lease.Scope, connection, transaction, info, row, token));
+                var rowId = state.RowId == 0 ? 0L : rowMap.TryGetValue(state.RowId, out var mapped) ? mapped
+                    : throw ChildHintChanged();
+                context.RecordId = rowId.ToString(CultureInfo.InvariantCulture);
+                if (AttachPositionHost(context, connection, transaction, info, state.Plan, token, license, parent)
+                    is InvoiceFormPascalHost host)
+                {
+                    // A question asked by the hint scripts is answered from the client's reply, or
+                    // raised to the client when there is none yet.
+                    host.ConfirmSourceAction = arguments =>
                     {
-                        // If the picker manager would need a question, the whole transaction is
-                        // rolled back, because a hint operation has no way to ask it.
-                        if (_pickerQuestions.Required(manager))
-                        {
-                            throw new TransactionRollbackException(new ApiException(500, ""));
-                        }
-                    },
-                    result => Child(
-                        connection,
-                        transaction,
-                        lease,
-                        state,
-                        parent,
-                        result,
-                        license,
-                        false
-                    ),
-                    child => Ordered(connection, transaction, child).GetAwaiter().GetResult(),
-                    address => drafts.OpenPaymentSettlement(
-                        connection,
-                        transaction,
-                        snapshot,
-                        address
-                    )
-                );
-                return await action(_ => { });
+                        var question = NativeSourceQuestion.Read(arguments, context.ActiveHostCallSite);
+                        return (confirmation ?? throw new NativeFormConfirmation(question)).Answer(question);
+                    };
+                    host.BindSourceInputs(question =>
+                        (confirmation ?? throw new NativeFormConfirmation(question)).AnswerInput(question));
+                }
+                var value = await action(_ => { });
+                RequireCompletedSourceOperation(context, parent);
+                return value;
             },
-            true,
-            ct,
-            IsolationLevel.ReadCommitted,
-            () => false
+            ct
         );
         // Hosts hold the connection and transaction, so they are cleared once the database
         // operation returns; the contexts outlive it in the stored child state.
