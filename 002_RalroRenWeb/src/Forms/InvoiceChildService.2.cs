@@ -411,6 +411,42 @@ public sealed partial class InvoiceChildService
     // The links of a correction line to the line it corrects.
     private static bool LinkedCorrectionField(string name) =>
         name.Equals("id_korekty_pr", StringComparison.OrdinalIgnoreCase) || name.Equals("id_korekty_prf", StringComparison.OrdinalIgnoreCase);
+    // Runs one statement with the properties of an anonymous object as its named parameters.
+    private static async Task<int> ExecuteAsync(DbConnection c, DbTransaction tx, string sql, object values, CancellationToken ct)
+    {
+        await using var command = DatabaseSession.Command(c, tx, sql);
+        foreach (var property in values.GetType().GetProperties())
+            RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(command.Parameters, "@" + property.Name, property.GetValue(values));
+        return await command.ExecuteNonQueryAsync(ct);
+    }
+    private static Task<int> ExecutePurchaseCorrectionSqlAsync(DbTransaction tx, ConnectionInfo info, string sql, object values, CancellationToken ct) =>
+        ExecuteAsync(tx.Connection!, tx, sql, values, ct);
+    private static Task<int> ExecuteQueryboxAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, string sql, object values) =>
+        ExecuteAsync(c, tx, sql, values, CancellationToken.None);
+
+    private static class PurchaseCorrections
+    {
+        /// <summary>
+        /// Whether another purchase-correction line points at this saved line (id_korekty_pr), read
+        /// under lock; null for a line that is not saved yet or a table without the link column.
+        /// </summary>
+        internal static async Task<bool?> RowReferencedAsync(DbConnection c, DbTransaction tx, ConnectionInfo info,
+            InvoiceDraftRow row, CancellationToken ct)
+        {
+            if (row.Id <= 0) return null;
+            await using (var column = DatabaseSession.Command(c, tx, "SELECT COUNT(*) FROM information_schema.columns "
+                + "WHERE table_schema=@db AND table_name='dk_faktury_pr' AND column_name='id_korekty_pr'"))
+            {
+                RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(column.Parameters, "@db", info.Database);
+                if (Convert.ToInt64(await column.ExecuteScalarAsync(ct), CultureInfo.InvariantCulture) == 0) return null;
+            }
+            await using var command = DatabaseSession.Command(c, tx, "SELECT id FROM " + DatabaseSession.Identifier(info.Database)
+                + ".`dk_faktury_pr` WHERE id_korekty_pr=@row AND id<>@row LIMIT 1 FOR UPDATE");
+            RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(command.Parameters, "@row", row.Id);
+            return await command.ExecuteScalarAsync(ct) is not null;
+        }
+    }
+
     private static void RequireCompletedSourceOperation(params PascalExecutionContext[] contexts)
     {
         // A rollback request is reported before the open-transaction check, so an aborted script
