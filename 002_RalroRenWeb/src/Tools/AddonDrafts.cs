@@ -55,6 +55,35 @@ public static class AddonDrafts
         return new(kind, title, sender, subject, body, recipients, recipients.Count, raw.Length - recipients.Count, characterCount, preview.ToString(), email ? BuildEml(sender, recipients, subject, body) : null, false);
     }
 
+    /// <summary>
+    /// Reads a plain-text EML draft, such as the one BuildEml writes, back into a mail draft: one
+    /// sender, the To recipients, the subject and a UTF-8 or ASCII text body sent as base64, 7bit
+    /// or 8bit. More than one recipient makes it an eMailing. The draft is then checked like a
+    /// typed one.
+    /// </summary>
+    public static AddonDraftPreview ImportEml(AddonEmlRequest request)
+    {
+        if (request?.Content is not { Length: > 0 and <= 131072 } content) throw InvalidEml();
+        MimeKit.MimeMessage message;
+        try { message = MimeKit.MimeMessage.Load(new MemoryStream(StrictUtf8.GetBytes(content))); }
+        catch (Exception exception) when (exception is FormatException or EncoderFallbackException) { throw InvalidEml(); }
+        using (message)
+        {
+            var charset = message.Body?.ContentType.Charset;
+            if (message.Body is not MimeKit.TextPart { IsPlain: true } text
+                || charset is not null && !charset.Equals("utf-8", StringComparison.OrdinalIgnoreCase) && !charset.Equals("us-ascii", StringComparison.OrdinalIgnoreCase)
+                || text.ContentTransferEncoding is not (MimeKit.ContentEncoding.Default or MimeKit.ContentEncoding.Base64
+                    or MimeKit.ContentEncoding.SevenBit or MimeKit.ContentEncoding.EightBit)
+                || message.Cc.Count > 0 || message.Bcc.Count > 0)
+                throw UnsupportedEml();
+            var senders = message.From.Mailboxes.ToArray();
+            var recipients = message.To.Mailboxes.Select(mailbox => mailbox.Address).ToArray();
+            if (senders.Length != 1 || recipients.Length == 0) throw InvalidEml();
+            return Preview(recipients.Length > 1 ? "mailing" : "mail",
+                new AddonDraftRequest(senders[0].Address, string.Join("\n", recipients), message.Subject ?? "", text.Text ?? ""));
+        }
+    }
+
     static string Email(string text)
     {
         // The round-trip equality rejects anything MailAddress would rewrite, such as quoted or
