@@ -14,7 +14,7 @@ public sealed partial class FormService
         if (request.SessionId is null || request.Offset != 0 || source.Source?.Elements("script").Any() != true) return;
         var file = SourceChildMenuActions.Script(source);
         if (string.IsNullOrEmpty(file)) return;
-        var path = _moduleConfig.ResolveScript(module, file);
+        var path = catalog.ResolveScript(module, file);
         if (ModuleFiles.Exists(path)) _childPascal.Prepare(path, ["foninitialize"]);
     }
 }
