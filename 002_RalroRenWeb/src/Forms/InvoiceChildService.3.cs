@@ -427,6 +427,32 @@ public sealed partial class InvoiceChildService
     /// A saved invoice: a dk_faktury record with a positive id (no sign allowed). Its lines are
     /// edited on the stored document rather than in a new document's draft.
     /// </summary>
+    /// <summary>
+    /// An object button (an address print, an envelope ...) of an open invoice line: the line's
+    /// values as the browser holds them go into a copy of its context, and the object runs as on
+    /// any form, owned by the line's table, under the invoice's session scope.
+    /// </summary>
+    public async Task<FormObjectResult> ObjectAsync(string module, string key, string parentId,
+        InvoiceChildObjectRequest request, SourceBrowserStore browsers, CancellationToken ct)
+    {
+        var owner = sourceForms ?? throw new ApiException(422, "form_open_host",
+            "Brak wspólnego serwisu otwierania formularzy.");
+        var license = await RequireLicense(ct);
+        RequireProgramAccess(module, license);
+        var scope = await ParentScope(module, key, parentId, ct);
+        using var lease = await sessions.AcquireAsync(request.SessionId, scope, ct);
+        var state = State(request.ChildSessionId, request.SessionId, scope);
+        RequireProgramAccess(lease.Plan.Form, state.Plan.Form, license);
+        Parent(lease, request.ParentValues);
+        var context = FormSessions.Clone(state.Context);
+        Apply(state.Plan.Form, context, request.Values);
+        return await owner.ObjectForContextAsync(state.Plan, context, state.Scope,
+            new FormObjectRequest(request.SessionId, request.Button, request.Values, request.Format, request.Country,
+                request.Marking, request.Sender ?? "", request.Layout, request.Design, request.SaveLayout,
+                request.LayoutRevision, request.ButtonItem),
+            browsers, state.Plan.Form.Table, ct, state.StoredPrintVersion);
+    }
+
     internal static bool SupportsSavedDocument(PascalExecutionContext context) =>
         context.TableName == "dk_faktury"
         && long.TryParse(context.RecordId, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0;
