@@ -536,7 +536,6 @@ public static partial class WebHostFactory
             await DisconnectFiscal(fiscal, errors, ct);
             printJobs.Clear();
             await database.DisconnectAsync(ct);
-            errors.ClearScreenCapture();
             return Results.Ok(new { disconnected = true });
         });
         app.MapGet("/api/database/preparation/{id}", (string id, DatabaseSession database, LicenseService licenses) =>
@@ -595,7 +594,6 @@ public static partial class WebHostFactory
             await DisconnectFiscal(fiscal, errors, ct);
             printJobs.Clear();
             await database.DisconnectAsync(ct);
-            errors.ClearScreenCapture();
             return Results.Ok(new { loggedOut = true });
         });
         app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(ct, developerAccess.Current.Enabled)));
