@@ -168,15 +168,11 @@ public sealed partial class InvoiceChildService(
             {
                 throw ChildHintChanged();
             }
-            // Only rows that can take focus are selectable; when an ordinal is given it must match
-            // too, and a duplicate or missing match throws instead of picking one.
+            // The choice must be one of the rows of the last search; a duplicate or missing match
+            // throws instead of picking one.
             var choice =
                 selection
-                    .Rows.SingleOrDefault(row =>
-                        row.TakesFocusRow
-                        && row.Public.Id == request.ChoiceId
-                        && (request.ChoiceOrdinal is null || row.Ordinal == request.ChoiceOrdinal)
-                    )
+                    .Rows.SingleOrDefault(row => row.Public.Id == request.ChoiceId)
                 ?? throw ChildHintChanged();
             var parent = Parent(lease, request.ParentValues);
             var context = FormSessions.Clone(state.Context);
@@ -202,7 +198,7 @@ public sealed partial class InvoiceChildService(
                 ConfirmationAnswer: request.ConfirmationAnswer,
                 InputAnswer: request.InputAnswer,
                 InputCancelled: request.InputCancelled,
-                ClientId: $"child-hint:{request.ChildSessionId}:{request.ChoiceId}"
+                EventKind: $"child-hint:{request.ChildSessionId}:{request.ChoiceId}"
             );
             // Take consumes any answer the client sent for an earlier question; the same object is
             // passed to the script so it can read answered questions instead of asking again.
@@ -216,23 +212,14 @@ public sealed partial class InvoiceChildService(
                     context,
                     selection.Prompt,
                     license,
-                    async bind =>
+                    _ =>
                     {
-                        choice.Bind(bind);
-                        await state.Plan.RunSourceHintAsync(
-                            context,
-                            selection.Prompt,
-                            choice.Values,
-                            new PascalSourceEventOptions(
-                                runs,
-                                ContinueOnError: true,
-                                NativeConfirmations: confirmation
-                            )
-                        );
-                        return true;
+                        SourceAutoHints.Select(state.Plan, context, selection.Prompt, choice, runs);
+                        return Task.FromResult(true);
                     },
                     readOnly: false,
-                    ct
+                    ct,
+                    confirmation
                 );
             }
             catch (NativeFormConfirmation native)
@@ -288,7 +275,8 @@ public sealed partial class InvoiceChildService(
         LicenseStatus license,
         Func<Action<bool>, Task<T>> action,
         bool readOnly,
-        CancellationToken ct
+        CancellationToken ct,
+        NativeConfirmationSessions.Reply? confirmation = null
     )
     {
         // The draft snapshot decides the relation id: a document already saved has no draft
@@ -296,52 +284,40 @@ public sealed partial class InvoiceChildService(
         var snapshot = drafts.Snapshot(lease.Id, lease.Scope);
         context.DraftRelationId = snapshot.ExistingDocument ? null : snapshot.RelationId;
         parent.DraftRelationId = context.DraftRelationId;
-        var result = await database.MutateAsync(
+        // The scripts run against the document's lines written in a transaction that is always
+        // rolled back, as for the line's other events; the row id maps to the written line.
+        var result = await database.RollbackInvoiceDraftAsync(
             configuration,
-            async (connection, transaction, _, _) =>
+            async (connection, transaction, info, token) =>
             {
-                context.Host = new InvoiceChildPascalHost(
-                    connection,
-                    transaction,
-                    drafts,
-                    snapshot,
-                    context,
-                    "child-hint",
-                    license,
-                    widget => context.CaptureControl(widget),
-                    manager =>
+                await database.RequireFormScopeAsync(connection, transaction, info, lease.Scope.Module,
+                    lease.Scope.FormKey, lease.Scope.RecordId, lease.Scope, token);
+                await RequireCurrentSavedParentAsync(connection, transaction, info, lease, token, !readOnly);
+                AttachPositionHost(parent, connection, transaction, info, lease.Plan, token, license);
+                var rowMap = await MaterializeSnapshotAsync(connection, transaction, info, state.Plan.Form,
+                    snapshot, lease.Scope, token, row => InvoiceSavedDeletion.Run(forms, pascal, database,
+                        lease.Plan, parent, lease.Scope, connection, transaction, info, row, token));
+                var rowId = state.RowId == 0 ? 0L : rowMap.TryGetValue(state.RowId, out var mapped) ? mapped
+                    : throw ChildHintChanged();
+                context.RecordId = rowId.ToString(CultureInfo.InvariantCulture);
+                if (AttachPositionHost(context, connection, transaction, info, state.Plan, token, license, parent)
+                    is InvoiceFormPascalHost host)
+                {
+                    // A question asked by the hint scripts is answered from the client's reply, or
+                    // raised to the client when there is none yet.
+                    host.ConfirmSourceAction = arguments =>
                     {
-                        // If the picker manager would need a question, the whole transaction is
-                        // rolled back, because a hint operation has no way to ask it.
-                        if (_pickerQuestions.Required(manager))
-                        {
-                            throw new TransactionRollbackException(new ApiException(500, ""));
-                        }
-                    },
-                    result => Child(
-                        connection,
-                        transaction,
-                        lease,
-                        state,
-                        parent,
-                        result,
-                        license,
-                        false
-                    ),
-                    child => Ordered(connection, transaction, child).GetAwaiter().GetResult(),
-                    address => drafts.OpenPaymentSettlement(
-                        connection,
-                        transaction,
-                        snapshot,
-                        address
-                    )
-                );
-                return await action(_ => { });
+                        var question = NativeSourceQuestion.Read(arguments, context.ActiveHostCallSite);
+                        return (confirmation ?? throw new NativeFormConfirmation(question)).Answer(question);
+                    };
+                    host.BindSourceInputs(question =>
+                        (confirmation ?? throw new NativeFormConfirmation(question)).AnswerInput(question));
+                }
+                var value = await action(_ => { });
+                RequireCompletedSourceOperation(context, parent);
+                return value;
             },
-            true,
-            ct,
-            IsolationLevel.ReadCommitted,
-            () => false
+            ct
         );
         // Hosts hold the connection and transaction, so they are cleared once the database
         // operation returns; the contexts outlive it in the stored child state.
@@ -467,7 +443,7 @@ public sealed partial class InvoiceChildService(
             InvoiceDraftRow? row =
                 request.RowId == 0
                 ? null
-                : snapshot.Rows.SingleOrDefault(item => item.RowId == request.RowId)
+                : snapshot.Rows.SingleOrDefault(item => item.Id == request.RowId)
                     ?? throw new ApiException(
                         404,
                         "invoice_draft_missing",
@@ -478,81 +454,13 @@ public sealed partial class InvoiceChildService(
                 sourceForms?.PrepareRecordPlugins(childForm, license, null, "fonClearRecord")
                 ?? [];
             var childLayout = plan.Layout;
-            string? storedPrintVersion = null;
             // Loading runs in a transaction that is always rolled back, so scripts run while the
             // line loads cannot persist database changes.
-            var context = await database.RollbackInvoiceDraftAsync(
+            var (context, storedPrintVersion) = await database.RollbackInvoiceDraftAsync(
                 configuration,
-                async (connection, transaction, _, _) =>
-                {
-                    var context = new PascalExecutionContext(plan.Form)
-                    {
-                        Host = new InvoiceChildPascalHost(
-                            connection,
-                            transaction,
-                            drafts,
-                            snapshot,
-                            null,
-                            "child-load",
-                            license,
-                            null,
-                            default,
-                            _ => { },
-                            (_, _) => true,
-                            _ => { },
-                            (child, _) =>
-                                Ordered(connection, transaction, child).GetAwaiter().GetResult()
-                        )
-                        {
-                            DraftRelationId = snapshot.ExistingDocument
-                                ? null
-                                : snapshot.RelationId,
-                        },
-                    };
-                    // The aggregate rows are every draft row plus the edited or seeded row
-                    // appended at the end, so for an edited row its values appear twice in this
-                    // list.
-                    var rows = snapshot
-                        .Rows.Select(item => item.Values)
-                        .Append(row?.Values ?? Seed(childForm, snapshot))
-                        .ToArray();
-                    context.SetVariable("NR_REL", snapshot.RelationId);
-                    foreach (var plugin in clearPlugins)
-                    {
-                        sourceForms!.InvokeRecordPlugin(context, plugin);
-                    }
-                    InvoiceDraftFields.RefreshComputedLookups(plan.Form, context);
-                    InvoiceDraftFields.ComputeColumnAggregates(plan.Form, context, rows);
-                    plan.BeginRecordLoad(context);
-                    plan.EnsureLoaded(context, runs);
-                    // The defaults block runs only for a line with no record id (null or "0") that
-                    // does not exist yet; writes made to application state there are discarded
-                    // afterwards.
-                    if (context.Host?.RecordId is null or "0" && row?.Exists != true)
-                    {
-                        context.SetVariable("NR_REL", snapshot.RelationId);
-                        InvoiceDraftFields.CopyWriteOnlyDefaults(plan.Form, context);
-                        InvoiceDraftFields.AssignMembers(plan.Form, context);
-                        InvoiceDraftFields.RefreshComputedLookups(plan.Form, context);
-                        plan.Form.Controls[InvoiceDraftFields.ColumnTotalsTable] = rows;
-                        InvoiceDraftFields.ComputeColumnAggregates(plan.Form, context, rows);
-                        context.DiscardApplicationWrites();
-                    }
-                    // The stored print version is exposed only when the loaded values match the
-                    // current version; otherwise it is null.
-                    storedPrintVersion = InvoiceDraftFields.MatchingCurrentVersion(context)
-                        ? snapshot.LastPrintVersion
-                        : null;
-                    InvoiceDraftFields.PublishVersionState(
-                        context,
-                        snapshot.Version,
-                        storedPrintVersion
-                    );
-                    plan.FinishFirstDataLoad(context);
-                    plan.NotifyRecordLoaded(context);
-                    plan.PublishHostState(context);
-                    return context;
-                },
+                (connection, transaction, info, token) => OpenChildContextAsync(connection, transaction,
+                    info, token, module, key, parentId, scope, lease, plan, license, parent, childForm,
+                    snapshot, row, runs, clearPlugins, request.RowId),
                 ct
             );
             context.Host = null;
