@@ -719,7 +719,7 @@ public static partial class WebHostFactory
             assistant.MapGet("/settings", GetAssistantSettings);
             assistant.MapPost("/settings", SaveAssistantSettings);
             assistant.MapGet("/settings/ollama/models", GetRemoteOllamaModels);
-            assistant.MapGet("/settings/av4/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SameMachineAv4ModelsAsync(ct)));
+            assistant.MapGet("/settings/av4/models", GetAv4Models);
             assistant.MapPost("/test", TestAssistantProvider);
         }
         assistant.MapPost("/chat", AskAssistant);

@@ -32,8 +32,8 @@ public static class LocalMailboxEndpoints
         });
         group.MapGet("/accounts", async (LocalMailboxStore store, CancellationToken ct) => await store.ListAsync(ct));
         group.MapPost("/discover", async (MailDiscoveryRequest request, [FromServices] LocalMailboxDiscovery discovery, CancellationToken ct) => await discovery.DiscoverAsync(request, ct));
-        group.MapPost("/contacts/lookup", async (ContactSearch request, [FromServices] FormService forms, CancellationToken ct) => await forms.MailContactsAsync(request.Email, ct));
-        group.MapPost("/contacts/open", async (MailContactOpen request, [FromServices] FormService forms, CancellationToken ct) => await forms.OpenMailContactAsync(request, ct));
+        group.MapPost("/contacts/lookup", async (ContactSearch request, [FromServices] FormService forms, CancellationToken ct) => await forms.LookupMailContactAsync(request.Email, ct));
+        group.MapPost("/contacts/open", async (MailContactOpen request, [FromServices] FormService forms, CancellationToken ct) => await forms.OpenSourceMailContactAsync(request, ct));
         group.MapPost("/html", (CleanHtml request) => CleanEditorHtml(request));
         // Saving passes the client's revision along with the settings so the store can compare it
         // with the stored one.

@@ -29,7 +29,7 @@ public sealed class InvoiceDocuments(DatabaseSession database, InvoicePrintServi
 			// concurrent edit/delete cannot print stale or deleted data.
 			if (expectedVersion is not null)
 			{
-				var current = await FormService.ReadRecord(c, tx, info.Database, "dk_faktury", id, token: token);
+				var current = await FormService.ReadRecord(c, tx, info.Database, "dk_faktury", id, false, token);
 				// A missing record gives a version that differs from the expected one, so a
 				// deleted row also ends in 409.
 				if (FormService.StoredVersion(current) != expectedVersion)
@@ -39,7 +39,7 @@ public sealed class InvoiceDocuments(DatabaseSession database, InvoicePrintServi
 			if (configuration is not null)
 				input = input with
 				{
-					BarcodeType = SourceHostConfiguration.Read(configuration, "Drukowanie", "KodKreskowy", "code39"),
+					BarcodeType = SourceHostConfiguration.Read(configuration, ["Drukowanie", "KodKreskowy", "code39"]),
 					MarginTopCentimeters = Margin("PrintMTop"),
 					MarginRightCentimeters = Margin("PrintMRight"),
 					MarginBottomCentimeters = Margin("PrintMBottom"),
@@ -47,7 +47,7 @@ public sealed class InvoiceDocuments(DatabaseSession database, InvoicePrintServi
 				};
 			// Each margin falls back to 0.8 when it is not configured; the key is passed on,
 			// likely to identify which setting failed.
-			decimal Margin(string key) => NativePrintStyle.Margin(SourceHostConfiguration.Read(configuration, "Ustawienia", key, "0.8"), key);
+			decimal Margin(string key) => NativePrintStyle.Margin(SourceHostConfiguration.Read(configuration, ["Ustawienia", key, "0.8"]), key);
 			var render = renderer.RenderLegacy(input with { TemplateFile = templateFile }, token);
 			var caption = (input.Data.Header.GetValueOrDefault("proforma") == "1" ? "Proforma " : "Faktura ") + input.Data.Header.GetValueOrDefault("nrdok");
 			if (templateCaption is not null) caption += " — " + templateCaption;

@@ -1,6 +1,7 @@
 using System.Data.Common;
 using System.Globalization;
 using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
 
 namespace RalroRen.Web.Printing;
 
@@ -271,7 +272,8 @@ internal static class LegacyInvoiceDatabaseAdapter {
     /// </summary>
     private static async Task<List<IReadOnlyDictionary<string, object?>>> Read(DbConnection c, DbTransaction? tx, string sql, Dictionary<string, object?> parameters, int limit, CancellationToken ct) {
         var maxBytes = limit > 1 ? 4 * 1024 * 1024 : 128 * 1024;
-        await using var command = DatabaseSession.Command(c, sql, 5, parameters, tx);
+        await using var command = BusinessDb.Command(sql, c, tx, 5);
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
         await using var reader = await command.ExecuteReaderAsync(ct);
         // limit only sizes the initial capacity; the SQL's own LIMIT is what bounds the row count.
         var result = new List<IReadOnlyDictionary<string, object?>>(Math.Min(limit, 128));
@@ -280,12 +282,20 @@ internal static class LegacyInvoiceDatabaseAdapter {
             // Counting each row as one byte keeps a flood of empty rows from slipping past the
             // limit when the column values add nothing.
             if (++bytes > maxBytes) throw new ApiException(413, "response_too_large", "Snapshot źródłowego wydruku przekracza limit.");
-            var row = DatabaseSession.FormatRow(reader);
+            var row = FormatRow(reader);
             foreach (var value in row.Values) if (value is string s) bytes += System.Text.Encoding.UTF8.GetByteCount(s); else if (value is byte[] b) bytes += b.LongLength;
             if (bytes > maxBytes) throw new ApiException(413, "response_too_large", "Snapshot źródłowego wydruku przekracza limit.");
             result.Add(row);
         }
         return result;
+    }
+    /// <summary>
+    /// One row keyed by column name; SQL NULL becomes null.
+    /// </summary>
+    private static Dictionary<string, object?> FormatRow(DbDataReader reader) {
+        var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+        for (var i = 0; i < reader.FieldCount; i++) row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+        return row;
     }
     /// <summary>
     /// Binary columns are dropped and dates use a fixed invariant format so templates get

@@ -8,6 +8,7 @@ using RalroRen.Web.Programs;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Tools;
+using RalroRen.Web.Licensing;
 using Microsoft.Extensions.Primitives;
 using ModelContextProtocol.Protocol;
 
@@ -102,4 +103,37 @@ public sealed class LocalMcpService
             default:throw new ArgumentOutOfRangeException(nameof(contract));}
     }
     static CallToolResult Failure(string message)=>new(){Content=[new TextContentBlock{Text=message}],IsError=true};
+    /// <summary>Arguments of reply_to_form and read_form_choices, as the catalog describes them.</summary>
+    sealed record FormReplyArguments(string Token,int? Choice=null,string? Text=null,bool? Confirm=null,string? RequestId=null,int? Version=null);
+    sealed record FormChoicesArguments(string Token,string? RequestId=null,int? Offset=null,int? Limit=null);
+    /// <summary>
+    /// Runs one tool for an authorized MCP client. Only tools listed for the caller's level run,
+    /// at most two at a time. Refusals and invalid arguments come back as tool errors the client
+    /// can show; the session's pending form questions belong to the client's subject.
+    /// </summary>
+    internal async Task<CallToolResult> CallToolAsync(HttpContext context,Authorization authorization,string name,JsonElement arguments,CancellationToken ct)
+    {
+        var developer=context.RequestServices.GetRequiredService<DeveloperAccess>().Current.Enabled;
+        if(!(developer?McpCatalog.Names:McpCatalog.StandardNames).Contains(name))return Failure("Nieznane narzędzie MCP.");
+        using var lifetime=CancellationTokenSource.CreateLinkedTokenSource(ct,authorization.Revoked);
+        var token=lifetime.Token;
+        await _toolSlots.WaitAsync(token);
+        try
+        {
+            var scope=authorization.Scope;var owner="mcp:"+authorization.Subject;
+            var assistant=context.RequestServices.GetRequiredService<WorkspaceAssistant>();
+            object? value;
+            if(McpCatalog.Find(name) is {} contract){value=await RunRagToolAsync(contract,scope,arguments,token);RecordCall(scope,name);}
+            else if(name==McpCatalog.PrepareDocument.Name){await mst.WithMcpAuthorizationAsync(scope,_=>Task.FromResult(true),token);value=PrepareDocument(scope,arguments);}
+            else if(AssistantRecordRead.IsTool(name))value=await ReadRecords(name,scope,arguments,token);
+            else if(name==McpCatalog.SaveProductionOrder.Name){value=await assistant.SaveProductionFromMcpAsync(scope,arguments,token,owner);RecordCall(scope,name);}
+            else if(name==McpCatalog.ReplyToForm){var reply=ReadFormArguments<FormReplyArguments>(arguments);value=await assistant.ReplyForm(new AssistantFormReply(scope,reply.Token,reply.Choice,reply.Text,reply.Confirm==false?true:null,reply.Text),owner,token);RecordCall(scope,name);}
+            else if(name==McpCatalog.ReadFormChoices){var choices=ReadFormArguments<FormChoicesArguments>(arguments);value=await assistant.FormChoices(new AssistantFormSelection(scope,choices.Token,"",choices.Offset??0),owner,token);RecordCall(scope,name);}
+            else{value=await assistant.ExecuteSource(name,scope,owner,arguments,token);RecordCall(scope,name);}
+            return new(){Content=[new TextContentBlock{Text=JsonSerializer.Serialize(value,ToolJson)}]};
+        }
+        catch(ApiException error) when(error.StatusCode is >=400 and <500){return Failure(error.Message);}
+        catch(Exception error) when(error is JsonException or ArgumentException){return Failure("Nieprawidłowe argumenty narzędzia MCP.");}
+        finally{_toolSlots.Release();}
+    }
 }

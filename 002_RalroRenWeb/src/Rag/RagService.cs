@@ -119,7 +119,7 @@ public sealed partial class RagService : IDisposable
 	{
 		await WaitForFinalCheckpoint(ct);
 		lock (_gate) { if (_work is not null && !_work.IsCompleted) throw new ApiException(409, "rag_job_running", "Zadanie już trwa."); }
-		var run = await _db.RagLoadRunAsync(scope, RagSettingsStore.Profile(settings), ct, writeLease: true)
+		var run = await _db.RagLoadRunAsync(scope, RagSettingsStore.Profile(settings), ct, includeProcessed: true)
 			?? throw new ApiException(409, "rag_job_profile", "Brak zapisanego zadania dla aktualnego profilu.");
 		var observed = run;
 		var job = run.Job;

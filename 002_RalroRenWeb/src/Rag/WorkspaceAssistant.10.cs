@@ -20,7 +20,7 @@ namespace RalroRen.Web.Rag
             if (question.Provider is not null || question.LocalModel is not null) RequireDeveloperSettings();
             var provider = SelectedProvider(question);
             var turn = provider == DefaultProvider
-                ? await managedAssistant.Begin(await ManagedSerial(ct), ct)
+                ? await _managed.Begin(await ManagedSerial(ct), ct)
                 : null;
             if (turn is not null)
             {
@@ -35,10 +35,10 @@ namespace RalroRen.Web.Rag
             RagSettings? settings;
             // Settings are read only on the non-managed path; for a local model chosen explicitly,
             // unreadable settings are tolerated and the model name from the question is used.
-            try { settings = turn is null ? await settingsStore.ReadAsync(ct) : null; }
+            try { settings = turn is null ? await _settings.ReadAsync(ct) : null; }
             catch (ApiException ex) when (provider == "local" && question.LocalModel is not null && ex.Code == "rag_settings_unreadable") { settings = null; }
             var selected = turn is null
-                ? provider == "local" ? LocalOllamaModels.Profile(localSettings) with { OllamaModel = question.LocalModel ?? settings?.Assistant.LocalModel ?? "" } : Profile(settings, provider)
+                ? provider == "local" ? LocalOllamaModels.Profile(_configuration) with { OllamaModel = question.LocalModel ?? settings?.Assistant.LocalModel ?? "" } : Profile(settings, provider)
                 : new RagSettings
                 {
                     ChatProvider = turn.Provider == "openai" ? "openai" : "ollama",
@@ -49,7 +49,7 @@ namespace RalroRen.Web.Rag
             // For providers other than "local", tools are always offered; a local model gets tools
             // only if RequireLocalChat reports it can use them, otherwise the chat-only
             // instruction below is used.
-            var localMcp = provider != "local" || await LocalOllamaModels.RequireLocalChat(httpClients, selected, selected.OllamaModel, ct);
+            var localMcp = provider != "local" || await LocalOllamaModels.RequireLocalChat(_model, selected, selected.OllamaModel, ct);
             if (turn is null) RequireReady(provider, selected);
             string instruction;
             if (localMcp)
@@ -78,76 +78,16 @@ namespace RalroRen.Web.Rag
             // role strings.
             messages.AddRange(question.Messages.Select(entry => new ChatMessage(
                 entry.Role == "user" ? ChatRole.User : ChatRole.Assistant, entry.Content)));
-            var drafts = new List<AssistantDocuments.Draft>();
-            var sourceProposals = new List<SourceRequest>();
-            var recordReads = 0;
-            var limitReached = false;
-            var needsTaskContact = false;
-            async ValueTask<object> ExecuteAssistantTool(
-                JsonElement arguments,
-                CancellationToken token)
-            {
-                // The counter is shared by every record tool in this request, so with a limit of
-                // 10 the eleventh read fails with 429 and the flag turns the reply into a "split
-                // the question" notice instead of a partial answer.
-                if (++recordReads > MaximumRecordReads)
-                {
-                    limitReached = true;
-                    throw new ApiException(429, "assistant_limit", "Zapytanie wymaga podziału." +
-                        " Podaj bardziej szczegółowe kryterium.", null) { IsUserNotice = true };
-                }
-                await Authorize(scope, token);
-                if (turn is null) RequireDeveloperSettings();
-                return await AssistantRecordRead.Execute(arguments, httpClients, selected, token);
-            }
-            async Task<JsonDocument> ExecuteManagedTool(object arguments, CancellationToken token) =>
-                JsonSerializer.SerializeToDocument(
-                    await ExecuteAssistantTool(JsonSerializer.SerializeToElement(arguments), token));
-            async ValueTask<object> ExecuteSourceTool(JsonElement arguments, CancellationToken token)
-            {
-                await Authorize(scope, token);
-                var proposal = JsonSerializer.Deserialize
-                    <SourceRequest>(arguments.GetRawText(), McpSource.Options)
-                    ?? throw new ApiException(400, "mcp_arguments", "Nieprawidłowe dane.", null);
-                ParseSourceProposal(proposal);
-                var duplicate = sourceProposals.Any(existing =>
-                    existing.Fingerprint == proposal.Fingerprint);
-                // A plain save proposal is moved to the front unless a different save is already
-                // queued; a repeat with the same fingerprint is inserted again, and the list is
-                // then trimmed from the front, so the newest entries survive.
-                if (proposal.Action == "save" && proposal.ApproveProductionStart is not true &&
-                    !sourceProposals.Any(existing =>
-                        existing.Action == "save" && existing.Fingerprint != proposal.Fingerprint))
-                    sourceProposals.Insert(0, proposal);
-                else if (!duplicate) sourceProposals.Add(proposal);
-                // TakeLast keeps the most recent MaximumSourceProposals entries; with a limit of 3
-                // and four proposals, the first one inserted or added is dropped.
-                sourceProposals = sourceProposals.TakeLast(MaximumSourceProposals).ToList();
-                return new
-                {
-                    status = "waiting_for_user_approval",
-                    users_visible_data_is_ready_above = true,
-                    proposal.Module,
-                    proposal.State,
-                    proposal.SourceId
-                };
-            }
-            async ValueTask<object> ExecuteDocumentTools(
-                JsonElement arguments,
-                CancellationToken token)
-            {
-                await Authorize(scope, token);
-                if (turn is null) RequireDeveloperSettings();
-                return await PrepareDocumentTool(
-                    arguments, selected, token, scope, drafts,
-                    () => limitReached = true);
-            }
+            // The turn's tool handlers hold the drafts, proposals and counters of this request.
+            var tools = new TurnTools(this, scope);
+            var drafts = tools.drafts;
+            var sourceProposals = tools.sourceProposals;
             // Zero consecutive errors allowed and no concurrent invocation mean a failing tool
             // ends the request, and tool calls run one at a time so the shared counters and lists
             // are not raced.
             var chat = new FunctionInvokingChatClient(new RagChatClient(
-                httpClients, selected, turn is null ? RequireDeveloperSettings : null,
-                turn is null ? null : ExecuteManagedTool))
+                _model, selected, turn is null ? RequireDeveloperSettings : null,
+                turn is null ? null : (body, token) => _managed.Chat(turn, body, token)))
             {
                 MaximumIterationsPerRequest = 5,
                 MaximumConsecutiveErrorsPerRequest = 0,
@@ -165,17 +105,17 @@ namespace RalroRen.Web.Rag
                             ?
                             [
                                 new AssistantChatTool(McpCatalog.PrepareDocument,
-                                    ExecuteDocumentTools),
+                                    tools.PrepareDocument),
                                 new AssistantChatTool(McpCatalog.SearchRecords,
-                                    ExecuteAssistantTool),
+                                    tools.Handler(McpCatalog.SearchRecords)),
                                 new AssistantChatTool(McpCatalog.AnalyzeRecords,
-                                    ExecuteAssistantTool),
+                                    tools.Handler(McpCatalog.AnalyzeRecords)),
                                 new AssistantChatTool(
-                                    McpCatalog.ReadDocumentItems, ExecuteAssistantTool),
-                                new AssistantChatTool(DescribeSourceProposal(), ExecuteSourceTool),
+                                    McpCatalog.ReadDocumentItems, tools.Handler(McpCatalog.ReadDocumentItems)),
+                                new AssistantChatTool(DescribeSourceProposal(), tools.ProposeSource),
                                 .. McpCatalog.ModuleSources.Where(tool =>
                                         tool.Name != SaveSourceTool)
-                                    .Select(tool => new AssistantChatTool(tool, ExecuteSourceTool))
+                                    .Select(tool => new AssistantChatTool(tool, tools.Handler(tool)))
                             ]
                             : null
                     }, ct);
@@ -198,7 +138,7 @@ namespace RalroRen.Web.Rag
                     throw new ApiException(502, "assistant_tool", "Model zwrócił nieobsługiwane wywołanie narzędzia.", null);
                 // Calls still present in the final message mean the model stopped mid-plan, so the
                 // result is handled the same way as a hit on the record-read cap.
-                limitReached = limitReached || calls.Length > 0;
+                var limitReached = tools.limitReached || calls.Length > 0;
                 // Direct saving happens only when every draft matches the requested write kind; a
                 // mix of kinds falls through to returning drafts for manual saving.
                 if (writeKind is not null && drafts.Count > 0 &&
@@ -220,7 +160,7 @@ namespace RalroRen.Web.Rag
                     // contact; the rest keep their values.
                     if (drafts.Any(draft => draft.Contact is null && !string.IsNullOrEmpty(draft.Party)))
                     {
-                        var database = await ContractStatus(scope, ct);
+                        var database = await CurrentScopeAsync(scope, ct);
                         for (var index = 0; index < drafts.Count; index++)
                         {
                             var draft = drafts[index];
@@ -235,9 +175,8 @@ namespace RalroRen.Web.Rag
                     }
                     return new { answer, drafts, draft = drafts.Count == 1 ? drafts[0] : null };
                 }
-                // needsTaskContact is never set in this method, so this branch is reached only if
-                // the flag changes elsewhere.
-                if (needsTaskContact)
+                // A task draft refused for a missing customer name asks the user to name the customer.
+                if (tools.needsTaskContact)
                     return new { answer = "Podaj imię i nazwisko klienta albo nazwę firmy, której dotyczy zadanie." };
                 if (cutOff)
                     throw new ApiException(502, "assistant_incomplete", "Model nie ukończył odpowiedzi. Skróć polecenie lub wybierz inny model.", null) { IsUserNotice = true };

@@ -93,11 +93,11 @@ public sealed partial class WorkspaceAssistant
         // The session is queried only when there is a live session and no local option matches.
         // The lookup is capped at 500 entries.
         if (record.SessionId is { } sessionId
-            && !options.Any(option => MatchesFormChoice(option, input, acceptCode)))
+            && !options.Any(option => ChoiceMatches(option, input, acceptCode)))
         {
             try
             {
-                var optionsPage = await mzu.FieldOptionsAsync(
+                var optionsPage = await _forms.FieldOptionsAsync(
                     record.Form.Module,
                     record.Form.Key,
                     record.RecordId,
@@ -115,7 +115,7 @@ public sealed partial class WorkspaceAssistant
         }
 
         var matches = options
-            .Where(option => MatchesFormChoice(option, input, acceptCode))
+            .Where(option => ChoiceMatches(option, input, acceptCode))
             .Select(option => option.Value)
             .Distinct(StringComparer.Ordinal)
             .Take(2)
@@ -198,6 +198,89 @@ public sealed partial class WorkspaceAssistant
     public Task<FormSelectionPage> FormChoices(AssistantFormSelection request, CancellationToken ct)
         => FormChoices(request, ChatFormOwner, ct);
 
+    /// <summary>
+    /// The first reply to a token resumes the pending form; a repeated identical reply gets the
+    /// same result, and a different one is refused. The entry stays until it expires, so a retry
+    /// after a lost response is answered without running the form again.
+    /// </summary>
+    internal async Task<object> ReplyForm(
+        AssistantFormReply request,
+        string owner,
+        CancellationToken ct)
+    {
+        var scope = await Authorize(request.Scope, ct);
+        PendingFormReply pending;
+        TaskCompletionSource<DocumentWrite> result;
+        var first = false;
+        lock (_formReplyGate)
+        {
+            pending = RequireFormReply(scope, owner, request.Token);
+            if (pending.Result is null)
+            {
+                pending.Answer = request;
+                pending.Result = result = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                first = true;
+            }
+            else if (pending.Answer != request)
+            {
+                throw InvalidFormReply();
+            }
+            else
+            {
+                result = pending.Result;
+            }
+        }
+        if (first)
+        {
+            try
+            {
+                result.SetResult(await pending.Resume(request));
+            }
+            catch (Exception exception)
+            {
+                result.SetException(exception);
+            }
+        }
+        return WriteResponse(await result.Task.WaitAsync(ct), pending.Table);
+    }
+
+    /// <summary>
+    /// Saves an assistant form. A question or chooser raised by the save is handed to the user, and
+    /// the answer resumes the same save; any other result goes to completed.
+    /// </summary>
+    async Task<WorkspaceAssistant.DocumentWrite> SaveAssistantForm(
+        RagScope scope,
+        string owner,
+        FormRecord record,
+        SaveFormRequest request,
+        Func<FormSaveResult, WorkspaceAssistant.DocumentWrite> completed,
+        CancellationToken ct)
+    {
+        await Authorize(scope, ct);
+        var result = await _forms.SaveAsync(record.Form.Module, record.Form.Key, record.RecordId, request, ct);
+        if (result.ConfirmationRequested is null && result.SelectionRequested is null)
+        {
+            return completed(result);
+        }
+        var current = record with { Version = result.Version, SessionId = result.SessionId };
+        return AskForm(
+            scope,
+            owner,
+            current,
+            record.Form.Table,
+            result.ConfirmationRequested,
+            result.SelectionRequested,
+            reply => ResumeAssistantSave(
+                scope,
+                owner,
+                current,
+                request,
+                result.ConfirmationRequested,
+                result.SelectionRequested,
+                completed,
+                reply));
+    }
+
     internal async Task<FormSelectionPage> FormChoices(
         AssistantFormSelection request,
         string owner,
@@ -220,7 +303,7 @@ public sealed partial class WorkspaceAssistant
         {
             throw InvalidFormReply();
         }
-        return await mzu.SelectionAsync(
+        return await _forms.SelectionAsync(
             pending.Record.Form.Module,
             pending.Record.Form.Key,
             pending.Record.RecordId,
@@ -277,7 +360,7 @@ public sealed partial class WorkspaceAssistant
                     // CancellationToken.None keeps a client disconnect from leaving the legacy
                     // opening half-answered.
                     await Authorize(scope, CancellationToken.None);
-                    var next = await mzu.ResumeOpeningAsync(
+                    var next = await _forms.ResumeOpeningAsync(
                         record.Form.Module,
                         record.Form.Key,
                         record.RecordId,
@@ -295,7 +378,7 @@ public sealed partial class WorkspaceAssistant
         }
         catch
         {
-            await mzu.CancelOpeningAsync(
+            await _forms.CancelOpeningAsync(
                 record.Form.Module,
                 record.Form.Key,
                 record.RecordId,
@@ -313,7 +396,7 @@ public sealed partial class WorkspaceAssistant
         }
         try
         {
-            await mzu.CloseAsync(
+            await _forms.CloseAsync(
                 record.Form.Module,
                 record.Form.Key,
                 record.RecordId,
@@ -323,7 +406,7 @@ public sealed partial class WorkspaceAssistant
         catch (Exception exception)
         {
             // A failed close is only logged, so cleanup never masks the result already produced.
-            naa.LogDebug(exception, "Assistant form session could not be closed");
+            _logger.LogDebug(exception, "Assistant form session could not be closed");
         }
     }
 

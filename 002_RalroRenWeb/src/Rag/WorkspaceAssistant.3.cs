@@ -7,6 +7,40 @@ namespace RalroRen.Web.Rag;
 
 public sealed partial class WorkspaceAssistant
 {
+    /// <summary>
+    /// Adds the positions of a prepared draft to the document form open in the session. An invoice
+    /// uses the invoice line editor, other documents the source position form. Each position opens
+    /// against the parent values the previous save returned, and the first failure stops the rest.
+    /// </summary>
+    public async Task<object> StagePositions(
+        AssistantPositionsRequest request,
+        InvoiceChildService invoice,
+        CancellationToken ct)
+    {
+        var scope = await Authorize(request.Scope, ct);
+        var kind = AssistantDocuments.Get(request.Kind);
+        var items = AssistantDocuments.ReadPositions(kind, request.Items)
+            ?? throw PositionFailure("Podaj pozycje dokumentu.");
+        var status = await CurrentScopeAsync(scope, ct);
+        var invoiceEditor = kind.Name == "faktura";
+        var table = _layouts.Get(request.Module, request.FormKey).ShowTables
+            .FirstOrDefault(table => !table.Hidden &&
+                table.QueryAttributes.GetValueOrDefault("table") == kind.ProductTable &&
+                (!invoiceEditor || table.QueryAttributes.GetValueOrDefault("idname") == "sprzedaz"))
+            ?? throw PositionFailure("Formularz nie udostępnia tabeli pozycji tego dokumentu.");
+        var parent = new Dictionary<string, string>(request.Values);
+        var saved = new List<InvoiceChildResult>();
+        foreach (var item in items)
+        {
+            var result = await StagePosition(request, kind, status, item, table.SourceIdentity,
+                invoiceEditor, invoice, parent, ct);
+            saved.Add(result);
+            parent = new Dictionary<string, string>(result.ParentValues);
+        }
+        await Authorize(scope, ct);
+        return new { positions = saved, parentValues = parent };
+    }
+
     private async Task<InvoiceChildResult> StagePosition(
         AssistantPositionsRequest request,
         AssistantDocuments.Kind kind,
@@ -23,7 +57,7 @@ public sealed partial class WorkspaceAssistant
         var module = request.Module;
         IReadOnlyDictionary<string, string>? selected = item.ProductCode is null
             ? null
-            : await WorkspaceAi.AssistantProduct(status, item.ProductCode, ct);
+            : await _forms.AssistantProduct(status, item.ProductCode, ct);
         // Stock documents require a catalogue product. Other kinds may instead give a VAT rate and
         // a net or gross price.
         if (selected is null && kind.Name == "dokument_magazynowy")
@@ -44,7 +78,7 @@ public sealed partial class WorkspaceAssistant
             .ToDictionary(pair => pair.Key, pair => pair.Value!);
         var child = invoiceEditor
             ? await invoice.OpenAsync(module, key, "0", request0, ct)
-            : await WorkspaceAi.OpenSourceDraftChildAsync(
+            : await _forms.OpenSourceDraftChildAsync(
                 module,
                 key,
                 "0",
@@ -102,6 +136,17 @@ public sealed partial class WorkspaceAssistant
                 .Where(field => field.Visible && field.Persist && !field.ReadOnly)
                 .ToDictionary(field => field.Name, StringComparer.OrdinalIgnoreCase);
             var basic = new Dictionary<string, string>();
+            // Inputs collect in basic and reach the child form with the next event or the save.
+            var basics = new InvoiceChildBasics { basic = basic, fields = fields, childSession = childSession };
+            Task Input(string name, string? value) => basics.SetAsync(name, value);
+            Task<string> Choice(string name, string value) => basics.ConvertAsync(name, value);
+            async Task Event(string name, string eventKind, Dictionary<string, string> values, int? keyCode = null)
+            {
+                var change = new InvoiceChildEventRequest(session, childSession, parent, new(values), name, eventKind, keyCode);
+                CheckPositionResult(invoiceEditor
+                    ? await invoice.EventAsync(module, key, "0", change, ct)
+                    : await _forms.EventSourceDraftChildAsync(module, key, "0", change, ct));
+            }
             // Without a catalogue product, the type field is switched to the option captioned
             // "Usługa" when such an option exists.
             if (selected is null && fields.TryGetValue("typ", out var kindField))
@@ -215,7 +260,7 @@ public sealed partial class WorkspaceAssistant
                 child.Version);
             var result = invoiceEditor
                 ? await invoice.SaveAsync(module, key, "0", save, ct, true)
-                : await WorkspaceAi.SaveSourceDraftChildAsync(
+                : await _forms.SaveSourceDraftChildAsync(
                     module,
                     key,
                     "0",
@@ -251,7 +296,7 @@ public sealed partial class WorkspaceAssistant
                 }
                 else
                 {
-                    await WorkspaceAi.CloseSourceDraftChildAsync(
+                    await _forms.CloseSourceDraftChildAsync(
                         module,
                         key,
                         "0",
@@ -344,8 +389,8 @@ public sealed partial class WorkspaceAssistant
     /// <summary>
     /// Configuration is refused in a LAN remote session even when developer mode is on.
     /// </summary>
-    private bool CanConfigure => DeveloperMode.Current.Enabled &&
-                                 !Configuration.GetValue<bool>("LanRemoteSession");
+    private bool CanConfigure => _developer.Current.Enabled &&
+                                 !_configuration.GetValue<bool>("LanRemoteSession");
 
     private void RequireDeveloperSettings()
     {
@@ -364,8 +409,8 @@ public sealed partial class WorkspaceAssistant
         // Developer configuration reads the serial from the error-submission source. Otherwise the
         // serial comes from the session entitlement.
         var raw = CanConfigure
-            ? await LicenseRegistry.ErrorSubmissionSerialAsync(ct)
-            : (await LicenseRegistry.SessionEntitlementAsync(ct)).Serial;
+            ? await _licenseService.ErrorSubmissionSerialAsync(ct)
+            : (await _licenseService.SessionEntitlementAsync(ct)).Serial;
         var serial = LegacySerial.Normalize(raw);
         // A serial that is empty after normalization means the program is unregistered, which
         // gives 403.
@@ -408,8 +453,8 @@ public sealed partial class WorkspaceAssistant
         if (request.Provider == "local" && !string.IsNullOrEmpty(request.LocalModel))
         {
             await LocalOllamaModels.RequireLocalChat(
-                HttpClients,
-                LocalOllamaModels.Profile(Configuration),
+                _model,
+                LocalOllamaModels.Profile(_configuration),
                 request.LocalModel,
                 ct);
         }
@@ -417,7 +462,7 @@ public sealed partial class WorkspaceAssistant
         // happens only if both still hold.
         await Authorize(scope, ct);
         RequireDeveloperSettings();
-        await RagSettingsStore.UpdateAssistant(previous => previous with
+        await _settings.UpdateAssistant(previous => previous with
         {
             Provider = request.Provider,
             LocalModel = request.Provider == "local" && request.LocalModel is not null
@@ -431,7 +476,7 @@ public sealed partial class WorkspaceAssistant
     {
         RequireDeveloperSettings();
         var scope = await Authorize(null, ct);
-        var profile = (await RagSettingsStore.ReadAsync(ct)).Assistant;
+        var profile = (await _settings.ReadAsync(ct)).Assistant;
         await Authorize(scope, ct);
         RequireDeveloperSettings();
         return SettingsView(profile);
@@ -484,7 +529,7 @@ public sealed partial class WorkspaceAssistant
         var scope = await Authorize(request.Scope, ct);
         RequireDeveloperSettings();
         var remoteUrl = OllamaBaseUrl(remote.AbsoluteUri);
-        var result = await RagSettingsStore.UpdateAssistant(previous => previous with
+        var result = await _settings.UpdateAssistant(previous => previous with
         {
             OllamaUrl = remoteUrl,
             OllamaModel = request.OllamaModel,

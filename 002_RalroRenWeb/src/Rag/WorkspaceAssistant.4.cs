@@ -14,7 +14,7 @@ public sealed partial class WorkspaceAssistant
     {
         RequireDeveloperSettings();
         var scope = await Authorize(null, ct);
-        var settings = await mzv.ReadAsync(ct);
+        var settings = await _settings.ReadAsync(ct);
         // Remote processing is enabled only on this copy of the profile, not in stored settings.
         var profile = Profile(settings, provider) with { AllowRemoteProcessing = true };
         if (provider == "av4" && string.IsNullOrEmpty(profile.Av4Secret))
@@ -32,7 +32,7 @@ public sealed partial class WorkspaceAssistant
         deadline.CancelAfter(TimeSpan.FromSeconds(10));
         try
         {
-            var (response, _) = await mzw.Send(profile, profile.OllamaUrl, "/api/tags", null, profile.OllamaKey,
+            var (response, _) = await _model.Send(profile, profile.OllamaUrl, "/api/tags", null, profile.OllamaKey,
                 deadline.Token, profile.Av4Secret);
             using (response)
             {
@@ -64,13 +64,13 @@ public sealed partial class WorkspaceAssistant
             throw new ApiException(400, "assistant_provider", "Wybierz zdalnego dostawcę do sprawdzenia.")
             { IsValidation = true };
         var scope = await Authorize(request.Scope, ct);
-        var persisted = await mzv.ReadAsync(ct);
+        var persisted = await _settings.ReadAsync(ct);
         var provider = Profile(persisted, request.Provider);
         // Remote processing is forced on here as well, so a provider can be tested before remote
         // use is enabled in settings.
         provider = RequireReady(request.Provider, provider with { AllowRemoteProcessing = true });
         RequireDeveloperSettings();
-        using var chat = mzw.CreateChatClient(provider, RequireDeveloperSettings);
+        using var chat = _model.CreateChatClient(provider, RequireDeveloperSettings);
         // The output token budget is larger than a one-word reply needs. Any non-blank text counts
         // as a pass.
         var response = await chat.GetResponseAsync([new(ChatRole.User, "Odpowiedz jednym słowem: OK.")],
@@ -144,71 +144,13 @@ public sealed partial class WorkspaceAssistant
         return await ExecuteSource(SaveSourceTool, scope, ChatFormOwner, request.Arguments, ct);
     }
 
-    internal async Task<object> ExecuteSource(
-        string tool, RagScope scope, string owner, JsonElement arguments, CancellationToken ct)
-    {
-        var request = JsonSerializer.Deserialize<SourceRequest>(arguments, Api.DefaultJson)
-            ?? throw InvalidSource("Parametry operacji są puste.");
-        var item = await mzu.ResolveAssistantSourceAsync(request.Module, request.Menu, request.Item, ct);
-        if (tool == DescribeSourceTool)
-        {
-            // A new record opens with id "0". The form is writable only if the menu item allows
-            // the matching add or edit action.
-            var record = await mzu.OpenAssistantRecordAsync(item, ct, writable: item.Actions.Contains(request.RecordId is null ? "add" : "edit", StringComparer.Ordinal), includeData: false, id: request.RecordId ?? "0");
-            var openHandle = await mzs.CreateScopedRecordHandleAsync(item.Table, record.WorkspaceId, record.Id, scope.OwnerKey, scope.IssuedAt, ct);
-            var openWrite = await ContinueOpening(scope, owner, record, item.Table, read => Task.FromResult(new DocumentWrite(null, null, false, openHandle)));
-            // The tool is reported as "form" when opening raised an interaction that must be shown
-            // before editing.
-            return new
-            {
-                tool = openWrite.Interaction is not null ? "form" : request.RecordId is null ? "add" : "edit",
-                source = new { request.Module, request.Menu, request.Item },
-                recordId = record.Id,
-                version = record.Version,
-                formId = record.FormId,
-                sqlFormId = record.SqlFormId,
-                caption = record.Form.Caption,
-                tableName = record.Form.TableName,
-                fields = record.Form.Fields.Where(field => VisibleRecordField(record, field)).Select(field => new
-                {
-                    field.Name,
-                    field.Caption,
-                    field.DisplayType,
-                    field.Editor,
-                    field.MaxLength,
-                    field.Nullable,
-                    field.Numerical,
-                    field.ReadOnly,
-                    enabled = field.Rules.Enabled && record.HostEffects.GetValueOrDefault($"field:{field.Name}:Enabled") != "false",
-                    currentReadOnly = record.ReadOnly || record.HostEffects.GetValueOrDefault($"field:{field.Name}:ReadOnly") == "true",
-                    policyBlocked = record.HostEffects.GetValueOrDefault($"field:{field.Name}:PolicyBlocked") == "true",
-                    field.Rules.LookupFormId,
-                    field.Rules.LookupTable,
-                    field.Rules.LookupField,
-                    field.Rules.RequiredLevel,
-                    field.Rules.MinValue,
-                    field.Rules.MaxValue
-                }),
-                interaction = openWrite.Interaction
-            };
-        }
-        // A non-save tool without requestId arrives here with Guid.Empty and is sent to the native
-        // path. It gets a fresh resume id instead of going through the duplicate guard.
-        var nativeWrite = tool != SaveSourceTool && request.RequestId == Guid.Empty;
-        if (tool == SaveSourceTool || nativeWrite)
-        {
-            Guid? stateResumeId = nativeWrite ? Guid.NewGuid() : null;
-            // Only the proposal tool has its arguments rebuilt to carry the new resume id. Other
-            // tools forward the caller's JSON unchanged.
-            var nativeArguments = tool == ProposeSourceTool
-                ? JsonSerializer.SerializeToElement(
-                    new SourceRequest(request.Module, request.Menu, request.Item, request.RecordId, request.Version,
-                        request.Values, stateResumeId), Api.DefaultJson)
-                : arguments;
-            return await mzu.ExecuteAssistantSourceAsync(item, scope.Mode, owner, nativeArguments, ct, stateResumeId);
-        }
-        return await SaveSource(scope, owner, item, request, ct);
-    }
+    /// <summary>
+    /// Every source tool runs through assistSourceAsync, which checks access, binds the arguments
+    /// and reads, describes or saves the source.
+    /// </summary>
+    internal Task<object> ExecuteSource(
+        string tool, RagScope scope, string owner, JsonElement arguments, CancellationToken ct) =>
+        assistSourceAsync(tool, arguments, scope, owner, ct);
 
     private async Task<object> SaveSource(
         RagScope scope, string owner, NavigationItem item, SourceRequest request, CancellationToken ct)
@@ -229,7 +171,7 @@ public sealed partial class WorkspaceAssistant
         // restricts edits to records the user could read.
         if (!add)
             await RequireSourceRow(item, scope, long.Parse(request.RecordId!, System.Globalization.CultureInfo.InvariantCulture), ct);
-        var opened = await mzu.OpenAssistantRecordAsync(item, ct,
+        var opened = await _forms.OpenAssistantRecordAsync(item, ct,
             id: request.RecordId ?? "0");
         var written = await ContinueOpening(scope, owner, opened, item.Table, async record =>
         {
@@ -303,9 +245,9 @@ public sealed partial class WorkspaceAssistant
         var fields = item.Fields.Where(AssistantListField)
             .Select(field => new AssistantRecordRead.ReadField(
                 field.Name, field.DataColumn ?? field.PhysicalColumn ?? field.Name, field.Searchable)).Take(40).ToArray();
-        var source = new AssistantRecordRead.Source("", null) { Fields = fields };
+        var source = new AssistantRecordRead.Source("", null, "") { Fields = fields };
         // Count mode always starts at offset 0.
-        return await mzs.ReadAssistantNavigationAsync(item, await nac.StatusAsync(ct), new(
+        return await _database.ReadAssistantNavigationAsync(item, await _licenseService.StatusAsync(ct), new(
             scope, source,
             "module_source", null, "", string.IsNullOrEmpty(query) ? null : query, null, null, null, null, null,
             null, limit, count ? 0 : offset,

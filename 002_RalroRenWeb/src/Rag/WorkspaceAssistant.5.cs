@@ -130,17 +130,48 @@ public sealed partial class WorkspaceAssistant
         CancellationToken ct,
         string owner = "chat")
     {
-        // With all organizations in scope there is no target company, so nothing is written and
-        // only a preview message is returned.
-        if (scope.Organization == OrganizationContext.All)
-        {
-            return DocumentWrite.Preview.Because(
-                "Wybierz firmę docelową. Gotowy dokument pokażę do weryfikacji, zanim zapiszę go w bazie.");
-        }
+        var kind = AssistantDocuments.Get(draft.Kind);
+        var opening = await OpenDraft(scope, draft, null, ct);
+        // A form that asks a question while opening waits for the user's answer; the draft is
+        // copied into the form once it has opened, and the document is then created from it.
+        return await ContinueOpening(scope, owner, opening.Record, kind.Table, async record =>
+            await CreateSimpleDocument(
+                scope,
+                owner,
+                opening.CompleteOpening is null ? opening : await opening.CompleteOpening(record, CancellationToken.None),
+                kind,
+                CancellationToken.None));
+    }
 
-        var opening = await BeginSimpleDocumentDraft(scope, draft, ct);
-        // A null continuation means the opening already produced the final result. Otherwise the
-        // document is created from the opened draft.
-        return opening.CompleteOpening is null ? opening.Write : await CreateSimpleDocument(scope, opening, ct);
+    /// <summary>
+    /// A draft whose values the form did not accept is not saved, so nothing the user asked for is
+    /// silently dropped; the form session is closed instead.
+    /// </summary>
+    private async Task<DocumentWrite> CreateSimpleDocument(
+        RagScope scope,
+        string owner,
+        DraftOpening opening,
+        AssistantDocuments.Kind kind,
+        CancellationToken ct)
+    {
+        var record = opening.Record;
+        if (opening.Rejected.Count > 0 || !record.CanSave || record.ReadOnly || record.SessionId is null)
+        {
+            await CloseAssistantForm(record);
+            return new DocumentWrite(null, opening.Rejected.Count > 0
+                ? $"Nie zapisano dokumentu „{kind.Caption}”. Formularz nie przyjął: {string.Join(", ", opening.Rejected)}."
+                : $"Nie zapisano: formularz „{kind.Caption}” jest zablokowany.");
+        }
+        return await SaveAssistantForm(scope, owner, record,
+            new(opening.Values, record.Version, record.SessionId, true) { CompleteClose = true },
+            result => result is { Saved: true, Committed: true } && result.RecordId != "0"
+                ? new DocumentWrite(result.RecordId, $"Zapisano: {kind.Caption} {result.RecordId}.",
+                    false, null, null, result.Messages)
+                : result.RecordId != "0"
+                    ? new DocumentWrite(null, "Wynik zapisu jest niepewny. Sprawdź listę przed ponowieniem.",
+                        true, null, null, result.Messages)
+                    : new DocumentWrite(null, $"Formularz „{kind.Caption}” odmówił zapisu.",
+                        false, null, null, result.Messages),
+            ct);
     }
 }

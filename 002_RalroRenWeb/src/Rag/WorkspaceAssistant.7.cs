@@ -10,13 +10,25 @@ namespace RalroRen.Web.Rag;
 public sealed partial class WorkspaceAssistant {
 	// Tool handlers bound to a single assistant turn; each kind of work is capped per turn.
 	private sealed partial class TurnTools {
+		internal readonly WorkspaceAssistant assistant;
+		internal readonly RagScope scope;
+		internal readonly List<AssistantDocuments.Draft> drafts = [];
+		internal readonly List<SourceRequest> sourceProposals = [];
+		internal int recordReads;
+		internal bool limitReached, needsTaskContact;
+
+		internal TurnTools(WorkspaceAssistant assistant, RagScope scope) {
+			this.assistant = assistant;
+			this.scope = scope;
+		}
+
 		internal async ValueTask<object> PrepareDocument(JsonElement arguments, CancellationToken token) {
 			if (drafts.Count >= 5) {
 				limitReached = true;
 				return new { prepared = false, error = "Osiągnięto limit dokumentów w tym poleceniu." };
 			}
 			await assistant.Authorize(scope, token);
-			var draft = assistant.documents.PrepareDocument(scope, arguments);
+			var draft = assistant._mcp.PrepareDocument(scope, arguments);
 			// A task with a customer name needs a person or company name in the contact, so the
 			// draft is refused and the model is asked to split the data.
 			if (draft.Kind == "zadanie" && draft.Party is { Length: > 0 } &&
@@ -60,7 +72,7 @@ public sealed partial class WorkspaceAssistant {
 			await assistant.Authorize(scope, token);
 			try {
 				var result = AssistantRecordRead.IsTool(name)
-					? await assistant.documents.ReadRecords(name, scope, arguments, token)
+					? await assistant._mcp.ReadRecords(name, scope, arguments, token)
 					: await assistant.ExecuteSource(name, scope, ChatFormOwner, arguments, token);
 				// Authorization is checked again after the read so a result is not returned if the
 				// scope lost access while the tool ran.
@@ -95,7 +107,7 @@ public sealed partial class WorkspaceAssistant {
 			// Any failure, including the type mismatch, closes the form session so it is not left
 			// open; the close ignores the caller's cancellation.
 			if (record.SessionId is { } session)
-				await forms.CloseAsync(record.Form.Module, record.Form.Key, record.RecordId, session, CancellationToken.None);
+				await _forms.CloseAsync(record.Form.Module, record.Form.Key, record.RecordId, session, CancellationToken.None);
 			throw;
 		}
 		var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -187,6 +199,16 @@ public sealed partial class WorkspaceAssistant {
 		internal async Task SetAsync(string name, string? value) {
 			if (!string.IsNullOrEmpty(value))
 				basic[name] = await ConvertAsync(name, value);
+		}
+
+		// A choice field takes the option whose value or caption matches; other fields take the
+		// text as given.
+		internal Task<string> ConvertAsync(string name, string value) {
+			if (!fields.TryGetValue(name, out var field) || field.Options.Count == 0)
+				return Task.FromResult(value);
+			var option = field.Options.FirstOrDefault(option => option.Value == value || OptionMatches(option.Caption, value))
+				?? throw PositionFailure("Pole pozycji „" + name + "” nie ma wartości „" + value + "”.");
+			return Task.FromResult(option.Value);
 		}
 	}
 }

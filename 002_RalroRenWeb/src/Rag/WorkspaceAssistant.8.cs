@@ -11,7 +11,7 @@ public sealed partial class WorkspaceAssistant
     /// </summary>
     public async Task<DatabaseStatus> CurrentScopeAsync(RagScope scope, CancellationToken ct)
     {
-        var status = await databases.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         // The connection time is compared as a round-trip "O" string. A missing connection,
         // missing session, different user or newer login all count as a change.
         if (status.Connection?.ConnectedAt.ToString("O", CultureInfo.InvariantCulture) != scope.ConnectionId || status.ApplicationSession is null || status.ApplicationSession.User.Id != scope.UserId || status.ApplicationSession.LoggedInAt != scope.LoggedInAt)

@@ -33,7 +33,7 @@ public sealed partial class WorkspaceAssistant
         {
             throw InvalidSource("Podaj prawidłowe źródło modułu i parametry operacji.");
         }
-        var menus = await _navigation.AssistantMenusAsync(ct);
+        var menus = await _navigationService.AssistantMenusAsync(ct);
         // NavigateOnly items are menu entries without data, so they never count as sources.
         var sources = NavigationCatalog.Descendants(menus.SelectMany(menu => menu.Items)).Where(item => !item.NavigateOnly).ToArray();
         if (tool == ListSourcesTool)
@@ -60,16 +60,16 @@ public sealed partial class WorkspaceAssistant
         // Module, menu and name together must identify a single item; SingleOrDefault throws if
         // two match.
         var source = sources.SingleOrDefault(candidate =>
-            candidate.Module == request.Module && candidate.Menu == request.Menu && candidate.Name == request.Name);
+            candidate.Module == request.Module && candidate.Menu == request.Menu && candidate.Name == request.Item);
         if (source is null || !source.Supported || source.Table is null || source.ViewKind != "list")
             throw InvalidSource(source?.UnsupportedReason ?? "Źródłowa lista jest niedostępna w bieżącym programie lub profilu.");
         // Rejects a source whose definition changed since the menus were read, so a client works
         // only against the current description.
-        if (!NavigationCatalog.SameSource(source, navigationApplication.GetCurrent(source.Module, source.Menu, source.Name)))
+        if (!NavigationCatalog.SameSource(source, _navigation.GetCurrent(source.Module, source.Menu, source.Name)))
             throw InvalidSource("Źródło listy zostało zmienione. Pobierz jej opis ponownie.");
         if (tool == DescribeSourceTool)
         {
-            var summary = await databaseExplorer.DescribeAssistantRecordAsync(source, ct);
+            var summary = await _forms.DescribeAssistantRecordAsync(source, ct);
             await Authorize(scope, ct);
             return new
             {
@@ -105,7 +105,7 @@ public sealed partial class WorkspaceAssistant
             // The row must be reachable through the list under this scope before the form is
             // opened.
             await RequireSourceRow(source, scope, id.Value, ct);
-            var record = await databaseExplorer.OpenAssistantRecordAsync(source, ct, null, null, request.RecordId);
+            var record = await _forms.OpenAssistantRecordAsync(source, ct, null, null, request.RecordId);
             object? preview = null;
             var previewReady = false;
             try
@@ -115,7 +115,7 @@ public sealed partial class WorkspaceAssistant
                 // aborted.
                 if (record.OpeningRequested is { } requested)
                 {
-                    await databaseExplorer.CancelOpeningAsync(record.Form.Module, record.Form.Key,
+                    await _forms.CancelOpeningAsync(record.Form.Module, record.Form.Key,
                         record.RecordId, requested.Token, CancellationToken.None);
                     throw InvalidSource("Otwarcie tego rekordu wymaga decyzji w formularzu. Zwykła lista udostępnia jego podgląd.");
                 }
@@ -126,13 +126,13 @@ public sealed partial class WorkspaceAssistant
                     recordId = record.RecordId,
                     version = record.Version,
                     canSave = record.CanSave,
-                    fields = record.Form.Fields.Where(AssistantPreviewField)
+                    fields = record.Form.Fields.Where(field => VisibleRecordField(record, field))
                         .Select(field => new
                         {
                             field.Name,
                             field.Caption,
                             field.Type,
-                            value = assistantValues.Read(field)
+                            value = record.Values.GetValueOrDefault(field.Name)
                         }).ToArray()
                 };
                 previewReady = true;

@@ -22,6 +22,7 @@ public sealed partial class WorkspaceAssistant
     private NavigationService _navigationService;
     private LicenseService _licenseService;
     private ManagedAssistantClient _managed;
+    private LegacyFormLayoutCatalog _layouts;
     private const string Instruction = """
         Jesteś Asystentem Meteoryta. Odpowiadaj krótko po polsku.
         Gdy bieżące polecenie dotyczy dodania dokumentów, wywołaj prepare_document osobno dla każdego żądanego dokumentu.
@@ -75,7 +76,8 @@ public sealed partial class WorkspaceAssistant
         ILogger<WorkspaceAssistant> logger,
         NavigationService navigationService,
         LicenseService licenseService,
-        ManagedAssistantClient managed)
+        ManagedAssistantClient managed,
+        LegacyFormLayoutCatalog layouts)
     {
         _database = database;
         _navigation = navigation;
@@ -89,6 +91,7 @@ public sealed partial class WorkspaceAssistant
         _navigationService = navigationService;
         _licenseService = licenseService;
         _managed = managed;
+        _layouts = layouts;
     }
 
     private async Task<object> HandleContractCommand(
@@ -107,7 +110,7 @@ public sealed partial class WorkspaceAssistant
                     : "Podaj nazwę kontrahenta, imię i nazwisko lub NIP. Możesz też dopisać przedmiot umowy."
             };
         }
-        var status = await ContractStatus(scope, ct);
+        var status = await CurrentScopeAsync(scope, ct);
         if (command.Search)
         {
             var source = AssistantDocuments.Source(
@@ -195,7 +198,7 @@ public sealed partial class WorkspaceAssistant
             };
         }
         var scope = await Authorize(request.Scope, ct);
-        var status = await ContractStatus(scope, ct);
+        var status = await CurrentScopeAsync(scope, ct);
         var source = AssistantDocuments.Source(
             _navigation,
             AssistantDocuments.Get("umowa"),
@@ -224,8 +227,8 @@ public sealed partial class WorkspaceAssistant
         var record = await _forms.OpenAssistantRecordAsync(
             source,
             ct,
-            status: status,
-            recordId: exact.Rows[0].Id);
+            expected: status,
+            id: exact.Rows[0].Id);
         try
         {
             // If the session changed while the form was opening, the form session opened here is
@@ -415,11 +418,11 @@ public sealed partial class WorkspaceAssistant
             RagSettingsStore.RequireModelConsent(
                 profile,
                 profile.OllamaModel,
-                withholds: false);
+                explicitCloud: false);
         }
         RagModelClient.Address(profile, openAi
             ? "https://api.openai.com"
-            : profile.OllamaUrl);
+            : profile.OllamaUrl, "");
     }
 
     private static string ModelName(RagSettings profile) =>
@@ -511,7 +514,7 @@ public sealed partial class WorkspaceAssistant
                 "Asystent odpowiada na inne polecenia. Spróbuj za chwilę.") { IsUserNotice = true };
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(TimeSpan.FromSeconds(120));
-        try { return await GetAnswer(scope, request, writeKind, deadline.Token); }
+        try { return await AskAsync(request, scope, deadline.Token, writeKind); }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             throw new ApiException(504, "assistant_timeout",
@@ -542,7 +545,7 @@ public sealed partial class WorkspaceAssistant
     {
         var kind = AssistantDocuments.Get(draft.Kind);
         var source = AssistantDocuments.Source(_navigation, kind, "add", draft.Fields);
-        var status = await ContractStatus(scope, ct);
+        var status = await CurrentScopeAsync(scope, ct);
         var direct = AssistantDocuments.DirectContact(kind, draft);
         var defaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // A selected contact id is honoured only together with a non-empty party text, since the
@@ -613,6 +616,6 @@ public sealed partial class WorkspaceAssistant
             ct,
             defaults.Count == 0 ? null : defaults,
             status);
-        return await CreateResult(record, ct);
+        return await OpenDraftAsync(scope, kind, draft, direct, defaults, record, ct);
     }
 }
