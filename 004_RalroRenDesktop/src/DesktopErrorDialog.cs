@@ -85,7 +85,7 @@ internal sealed class DesktopErrorDialog : Form
                 // A sender is built only when none was passed in, and only that one is disposed in
                 // finally.
                 var service = sender ?? (owned = DesktopErrors.CreateSender(journal));
-                var result = await service.SubmitAsync(receipt.Id);
+                var result = await service.SubmitAsync(receipt.Id, CancellationToken.None);
                 // The dialog may be closed while awaiting; touching disposed controls would throw.
                 if (IsDisposed) return;
                 id.Text = result.Message;

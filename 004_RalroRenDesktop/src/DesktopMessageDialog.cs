@@ -9,7 +9,7 @@ internal static class DesktopMessageDialog
 	/// </summary>
 	private const string CopyCaption = "⧉ Kopiuj";
 	internal static DialogResult Show(IWin32Window owner, string message, string title, bool question = false,
-		bool error = false, bool developerOnly = false)
+		bool error = false, bool developerOnly = false, bool showCancel = false)
 	{
 		// AllowCancel is off for questions so closing the dialog can't return a result other than
 		// Yes or No.
@@ -18,6 +18,8 @@ internal static class DesktopMessageDialog
 			Icon = error ? TaskDialogIcon.Error : TaskDialogIcon.Information, AllowCancel = !question };
 		var ok = page.Buttons.Add(question ? "Tak" : "OK", true, true);
 		page.DefaultButton = question ? page.Buttons.Add("Nie") : ok;
+		// A cancel button closes the dialog with Cancel, as closing it does.
+		if (showCancel && !question) page.Buttons.Add("Anuluj");
 		// The footnote is created with a blank so the status text can appear later without the
 		// layout jumping.
 		if (!question && !string.IsNullOrEmpty(message))

@@ -412,13 +412,13 @@ internal sealed partial class DesktopWindow : Form
         await forms.SourceExportColumnsAsync(request, ct);
         SourceExportOptions formats = await forms.SourceExportsAsync(new Dictionary<string, string>(), ct);
         // Single assumes exactly one format matches the requested kind and throws otherwise.
-        SourceExportDefinition format = formats.Formats.Single(item => item.Kind == request.Format);
+        SourceExportDefinition format = formats.Formats.Single(item => item.Id == request.Id);
         // SMS formats are saved as a folder of files under a chosen parent folder, not as a single
         // file.
         if (format.SmsForm is not null)
         {
             SmsExportOptions options = await forms.SmsExportOptionsAsync(request, ct, true);
-            string? parent = await ChooseLocalPathAsync(() => "Eksport SMS " + UtilityTools.Today().ToString("yyyy-MM-dd"), ct);
+            string? parent = await ChooseLocalPathAsync(() => "Eksport SMS " + DateTime.Today.ToString("yyyy-MM-dd"), ct);
             if (parent is null) return Results.Json(new { cancelled = true, saved = false });
             using var batch = await forms.PrepareSourceExportAsync(request, ct);
             try

@@ -266,47 +266,6 @@ internal sealed partial class DesktopWindow : Form
 
     private void OnScreenshotAccelerator() => QueueScreenshot();
 
-    private void OnBrowserDownloadStarting(object? sender, CoreWebView2DownloadStartingEventArgs download)
-    {
-        DesktopBlobDownload.Handle(
-            this,
-            download,
-            _applicationUri,
-            name =>
-            {
-                using var dialog = new SaveFileDialog
-                {
-                    Title = "Zapisz plik",
-                    FileName = name,
-                    Filter = "Wszystkie pliki (*.*)|*.*",
-                    AddExtension = false,
-                    OverwritePrompt = true,
-                    CheckPathExists = true,
-                };
-                return dialog.ShowDialog(this) == DialogResult.OK
-                    ? dialog.FileName
-                    : null;
-            },
-            OnDownloadSaveFailed);
-    }
-
-    private void OnDownloadSaveFailed(Exception error)
-    {
-        // Errors arriving during shutdown are ignored.
-        if (_shutdownInProgress || IsDisposed) return;
-        // A known blob download failure goes to the error journal with its reason, or is dropped
-        // when the application is not running; other errors go to the window log.
-        if (error is DesktopBlobDownloadFailure failure)
-        {
-            if (_application is not null)
-                _application.Services.GetRequiredService<Web.Diagnostics.ErrorJournal>()
-                    .RecordDiagnostic("desktop", "export/file-save", "export_file_save",
-                        $"Nie udało się zapisać pliku eksportu. Przyczyna: {failure.Reason}.");
-            return;
-        }
-        LogWindowError(error, "export_file_save");
-    }
-
     private void BringToFromSecondInstance()
     {
         if (_shutdownInProgress) return;

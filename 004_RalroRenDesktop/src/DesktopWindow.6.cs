@@ -163,7 +163,7 @@ internal sealed partial class DesktopWindow : Form
         try
         {
             await _embeddedDatabase.VerifyServerAsync(ct);
-            var names = await database.BrowseDatabasesAsync(_embeddedDatabase.Connection("g5_catalog"), ct);
+            var names = await database.ListServerDatabasesAsync(_embeddedDatabase.Connection("g5_catalog"), ct);
             // Only names with the ordinal, case-sensitive "g5_" prefix are returned, for example
             // "g5_main" but not "G5_main".
             return Results.Json(names.Where(n => n.StartsWith("g5_", StringComparison.Ordinal)).ToArray());

@@ -264,7 +264,7 @@ internal sealed partial class DesktopWindow : Form
                     {
                         // The database disconnect runs while the host's services still exist,
                         // before StopAsync and DisposeAsync release them.
-                        await _application.Services.GetRequiredService<DatabaseSession>().DisconnectAsync();
+                        await _application.Services.GetRequiredService<DatabaseSession>().DisconnectAsync(CancellationToken.None);
                     }
                     _printPreview?.Close();
                     _contextMenus?.Dispose();

@@ -137,13 +137,13 @@ internal sealed partial class DesktopWindow : Form
                 return Results.Json(new { printers });
             });
             _application.MapPost("/api/desktop/print-direct", PrintDirectJobAsync);
-            _application.MapPost("/api/desktop/close", (HttpContext context) =>
+            _application.MapPost("/api/desktop/close", async (HttpContext context, DatabaseSession database, CancellationToken ct) =>
             {
                 var requestedDatabase = context.Request.Query["database"].FirstOrDefault();
-                // The caller must pass the id of the database the page was loaded for. If the
-                // current origin has changed since then, the request gets 409 and nothing is
+                // The caller must pass the id of the database connection the page was loaded for.
+                // If the connection has changed since then, the request gets 409 and nothing is
                 // closed. A missing query value never matches a non-null current id.
-                if (!string.Equals(DatabaseOrigins.CurrentId(), requestedDatabase, StringComparison.Ordinal))
+                if (!string.Equals((await database.GetApplicationLoginStatusAsync(ct)).ConnectionId, requestedDatabase, StringComparison.Ordinal))
                     return Results.Conflict(new { error = "database_origin_changed",
                         message = "Zakładka m8 nie jest już połączona z tą bazą. Ponów operację." });
                 // The close is queued on the UI thread and the reply is sent at once, without
@@ -151,10 +151,10 @@ internal sealed partial class DesktopWindow : Form
                 InvokeAsync(CloseProgramWindowAsync);
                 return Results.Json(new { ok = true });
             });
-            _application.MapPost("/api/desktop/windows/close", (HttpContext context) =>
+            _application.MapPost("/api/desktop/windows/close", async (HttpContext context, DatabaseSession database, CancellationToken ct) =>
             {
                 var requestedDatabase = context.Request.Query["database"].FirstOrDefault();
-                if (!string.Equals(DatabaseOrigins.CurrentId(), requestedDatabase, StringComparison.Ordinal))
+                if (!string.Equals((await database.GetApplicationLoginStatusAsync(ct)).ConnectionId, requestedDatabase, StringComparison.Ordinal))
                     return Results.Conflict(new { error = "database_origin_changed",
                         message = "Sesja techniczna nie jest już połączona z tą bazą. Ponów operację." });
                 InvokeAsync(CloseWindowsSilently);
@@ -189,10 +189,9 @@ internal sealed partial class DesktopWindow : Form
             core.DocumentTitleChanged += (_, _) => Invoke(() =>
             {
                 var title = core.DocumentTitle;
-                var targetFrozen = _programWindowId is not null && HostWindows.IsFrozen(_programWindowId);
-                // The caption is left unchanged while the program window is frozen or the window
-                // is frameless. An empty page title falls back to the brand name.
-                if (targetFrozen || _options.Frameless) return;
+                // The caption is left unchanged while the window is frameless. An empty page title
+                // falls back to the brand name.
+                if (_options.Frameless) return;
                 Text = $"{(string.IsNullOrWhiteSpace(title) ? ProductIdentity.Brand.DisplayName : title)} — {ProductIdentity.Brand.DisplayName}";
             });
             // Host objects are disabled, so page script has no direct access to .NET objects.
@@ -245,48 +244,13 @@ internal sealed partial class DesktopWindow : Form
                 // own popup, whichever branch runs or if none does.
                 request.Handled = true;
                 // Only user-initiated requests with an absolute URI are acted on. Branches are
-                // tried in order: export, finalize, download, app windows, then same-window
-                // navigation to an allowed address.
+                // tried in order: download, then same-window navigation to an allowed address.
                 if (request.IsUserInitiated && Uri.TryCreate(request.Uri, UriKind.Absolute, out var uri))
-                    if (WindowExport.IsLocalExportUri(uri, _applicationUri))
-                    {
-                        WindowExport.ExportAsync(
-                                webEnvironment,
-                                uri,
-                                _lifetime.Token)
-                            .ContinueWith(task => Invoke(() =>
-                                    LocalInformationWindow.Show(
-                                        this,
-                                        task.Exception?.GetBaseException().Message ??
-                                        "Zapis wydruku został zakończony.",
-                                        "Wydruk",
-                                        task.IsFaulted)),
-                                TaskScheduler.Default);
-                        return;
-                    }
-                    else if (WindowExport.IsLocalFinalizeUri(uri, _applicationUri))
-                    {
-                        WindowExport.FinalizeAsync(
-                                webEnvironment,
-                                uri,
-                                _lifetime.Token)
-                            .ContinueWith(task => Invoke(() =>
-                                    LocalInformationWindow.Show(
-                                        this,
-                                        task.Exception?.GetBaseException().Message ??
-                                        "Zamknięcie zostało zakończone.",
-                                        "Zamknięcie",
-                                        task.IsFaulted)),
-                                TaskScheduler.Default);
-                        return;
-                    }
-                    else if (DesktopUserFiles.IsLocalDownloadUri(uri, _applicationUri))
+                    if (DesktopUserFiles.IsLocalDownloadUri(uri, _applicationUri))
                     {
                         DesktopUserFiles.Download(webEnvironment, uri, this);
                         return;
                     }
-                    else if (uri.IsAbsoluteUri && _appWindows.Open(uri))
-                        return;
                     else if (IsAllowedApplicationUri(uri) || uri.AbsoluteUri == "about:blank")
                         _browser.Source = uri;
             };

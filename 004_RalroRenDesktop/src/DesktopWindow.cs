@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using RalroRen.Web;
 using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Modules;
@@ -287,19 +288,19 @@ internal sealed partial class DesktopWindow : Form
         {
             RejectHelpQuery(context);
             // Without a live connection the page gets an all-empty snapshot instead of an error.
-            if (database.ConnectionState != DatabaseConnectionState.Connected) return Results.Json(new { earliestAt = (DateTimeOffset?)null, knownAt = (DateTimeOffset?)null, visibleCount = 0, hiddenCount = 0, imported = false });
+            if ((await database.GetStatusAsync(ct)).Connection is null) return Results.Json(new { earliestAt = (DateTimeOffset?)null, knownAt = (DateTimeOffset?)null, visibleCount = 0, hiddenCount = 0, imported = false });
             string hardware = await SupportHardwareId.ReadAsync(ct);
-            DateTimeOffset? latest = await database.ReadAsync(async (connection, lease, token) =>
+            DateTimeOffset? latest = await database.ReadAsync(async (connection, transaction, info, token) =>
             {
-                await using var tables = lease.PrepareCommand("""
+                await using var tables = DatabaseSession.Command(connection, transaction, """
                     SELECT 1
                     FROM information_schema.tables
                     WHERE table_schema=DATABASE() AND table_name='support_replies' LIMIT 1
-                    """, connection);
+                    """);
                 // The table may not exist in a given database. A missing table gives no latest
                 // reply rather than a query error.
                 if (await tables.ExecuteScalarAsync(token) is null) return null;
-                await using var command = lease.PrepareCommand("SELECT MAX(ready_at) FROM support_replies WHERE hardware_id=@hardware", connection);
+                await using var command = DatabaseSession.Command(connection, transaction, "SELECT MAX(ready_at) FROM support_replies WHERE hardware_id=@hardware");
                 command.Parameters.AddWithValue("@hardware", hardware);
                 // ready_at is read as UTC; a NULL maximum, when no replies exist for this hardware
                 // id, gives no value.
