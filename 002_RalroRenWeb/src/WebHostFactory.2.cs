@@ -292,6 +292,9 @@ public static partial class WebHostFactory
                 context.Response.Headers.CacheControl = "no-store";
             return next(context);
         });
+        // MCP requests pass the local token check before the SDK reads them.
+        app.UseWhen(context => context.Request.Path.StartsWithSegments(McpSdkEndpoint.Route),
+            branch => branch.Use((context, next) => context.RequestServices.GetRequiredService<McpSdkEndpoint>().InvokeAsync(context, next)));
 
         app.UseDefaultFiles();
         app.UseStaticFiles();
