@@ -229,11 +229,6 @@ public sealed partial class FormService
         }
     }
 
-    // The purchase stock option is set apart from the header compare, as when the warehouse is
-    // read; every other header field is the same only with the same stored text.
-    private static bool SameDiscountWarehouseHeader(string field, string? before, string? after) =>
-        field == PurchaseStockOption || before == after;
-
     private sealed class cke
     {
         public SourceDocumentDraft table;
