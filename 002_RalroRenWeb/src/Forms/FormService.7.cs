@@ -42,12 +42,12 @@ public sealed partial class FormService
         FormSessionScope scope = lease.Scope;
         LegacyParentLink link = source.ParentLink;
         string childTable = link.ChildTable;
-        SourceChildLabelEnvelope envelope = action.Envelope!;
+        NavigationEnvelope envelope = action.Envelope!;
         bool sheet = action.PrintFormat == "sheet";
         ChildLabelOptions options = request.LabelOptions ?? new(defaultWidth, defaultHeight, 1, 0);
         if (sheet)
             NavigationListActionService.ValidateLabelDimensions(new(request.SelectedIds, options.Width, options.Height, options.Columns, options.Skip, 1, "sheet", null, null, false, null));
-        SourceChildLabelQuery? query = sheet ? null : SourceChildLabels.Query(envelope);
+        SourceSummarySql? query = sheet ? null : SourceChildLabels.Query(envelope);
         // The child table is always required, together with any tables the label query reads,
         // compared case-insensitively.
         string[] dependencies = [.. (query?.Tables ?? []).Append(childTable).Distinct(StringComparer.OrdinalIgnoreCase)];
@@ -74,9 +74,13 @@ public sealed partial class FormService
             else if (prepared.HookSignatures.ContainsKey(hook) || prepared.DescribeHookSearch(hook).ImportProblems.Count > 0)
                 throw new ApiException(422, "child_labels_hook", "Ten wydruk wymaga obsługi źródłowego hooka fOnBeforeLabel lub jego uses.");
         }
+        var print = new ChildLabelsPrint
+        {
+            ataa = this, lease = lease, source = source, action = action, request = request, license = license, scope = scope,
+            table = childTable, envelope = envelope, options = options, query = query, dependencies = dependencies, previewScript = printHook,
+        };
         var (printHost, cancelled, messages) = await _database.QueryAsync((connection, transaction, info, token) =>
-            PrintChildLabelsAsync(lease, source, action, request, license, scope, link, childTable, envelope, options, query, dependencies, printHook,
-                connection, transaction, info, token), ct);
+            print.PrintAsync(connection, transaction!, info, token), ct);
         return new NavigationContextResult(true, false, messages)
         {
             Cancelled = cancelled,
@@ -182,9 +186,9 @@ public sealed partial class FormService
         // If the form's own scripts declare a print routine named after this subtable, the print
         // belongs to the form and is refused at this level. The form scripts are reloaded first so
         // the check sees the current sources.
-        var parent = reloadedScripts.Where(script => parentHooks.Any(script.Analysis.DeclaredRoutines.Contains)).ToArray();
+        var parent = reloadedScripts.Where(script => parentHooks.Any(hook => Declares(script, hook))).ToArray();
         if (parent.Length > 0)
-            return Reject("child_print_parent_hook", "Podtabela „" + source.Caption + "” wymaga zdarzenia wydruku formularza: " + string.Join(", ", parent.SelectMany(script => parentHooks.Where(script.Analysis.DeclaredRoutines.Contains))) + ".");
+            return Reject("child_print_parent_hook", "Podtabela „" + source.Caption + "” wymaga zdarzenia wydruku formularza: " + string.Join(", ", parent.SelectMany(script => parentHooks.Where(hook => Declares(script, hook)))) + ".");
 
         var hooks = new List<(string Name, PascalPreparedScript Script)>();
         foreach (string name in listHooks)
@@ -218,7 +222,7 @@ public sealed partial class FormService
         var context = new PascalExecutionContext(new Dictionary<string, string>(), lease.Scope.RecordId, childTable, "List")
         { LoginIdentity = new PascalLoginIdentity(lease.Scope.UserId, lease.Scope.BranchId), EntryFailureObserver = ErrorPascalInvocations.Attach, Cancellation = token };
         var print = new SourcePrintHost(_forms, lease.Plan.Form, new PascalDatabaseHost(connection, transaction, info, context, false, token), context, _configuration);
-        var host = new NavigationPascalHost(context, connection, transaction, info, selected, false, token, program: _configuration, license: license, maximumRows: 200)
+        var host = new NavigationPascalHost(context, connection, transaction, info, selected, false, token, configuration: _configuration, license: license, maximumSourceRows: 200)
         {
             Printing = print,
             SourceDatabaseAllowed = false,
@@ -281,6 +285,10 @@ public sealed partial class FormService
         print.PreparePreview();
         return (false, print, null);
 
+        static bool Declares(FormPreparedScript script, string routine) =>
+            script.Script.DeclaredRoutines.Any(declared => declared.Name.Equals(routine, StringComparison.OrdinalIgnoreCase));
+        // Print events are the XML actions and attributes whose name starts with "onprint".
+        static bool IsXmlPrintAction(string? name) => (name ?? "").StartsWith("onprint", StringComparison.OrdinalIgnoreCase);
         (bool Cancelled, SourcePrintHost? SourcePrintHost, string? Html) Reject(string reason, string diagnostic)
         {
             ErrorJournal.SetOperationEvidence(reason);

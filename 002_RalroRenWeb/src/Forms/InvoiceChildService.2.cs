@@ -57,7 +57,7 @@ public sealed partial class InvoiceChildService
         var eventPlan = state.Plan.Event(new FormEventRequest(request.ChildSessionId, request.Values, request.Field,
             null, null, request.Button, request.ButtonItem, request.EventKind, request.KeyCode), context);
         var runs = new List<HookRun>();
-        NativeFormHandoff? openRequested = null;
+        FormOpenCommand? openRequested = null;
         var operationCompleted = false;
         try
         {
@@ -115,7 +115,7 @@ public sealed partial class InvoiceChildService
                         var hookArguments = signature.ArgumentCount == 0 ? Array.Empty<object>() : eventPlan.Arguments;
                         try
                         {
-                            FormLifecyclePlan.Run(script, hook, context, runs, hookArguments);
+                            FormLifecyclePlan.Run([script], hook, context, runs, hookArguments);
                         }
                         catch (NativeFormHandoff handoff)
                         {
@@ -222,7 +222,7 @@ public sealed partial class InvoiceChildService
         RequireMutationAllowed(lease.Context);
         var purchase = IsPurchaseCorrection(lease.Context);
         var tables = lease.Plan.Layout.ShowTables
-            .Where(table => !SourceIdentifiers.EqualsOrdinal(table.Adapter, "disabled") && table.Function is 1009 or 1019).ToArray();
+            .Where(table => !string.Equals(table.Adapter, "disabled", StringComparison.OrdinalIgnoreCase) && table.Attributes.GetValueOrDefault("function") is "1009" or "1019").ToArray();
         if (tables.Length != 1 || tables[0].Hidden || !LegacyChildActions.Allows(tables[0], "delete"))
         {
             throw new ApiException(403, "child_delete_disabled", "Źródłowa tabela nie pozwala usuwać pozycji.");
@@ -371,7 +371,7 @@ public sealed partial class InvoiceChildService
         {
             // Single is expected to match because every key has already passed the
             // assignable-field check.
-            var field = form.Fields.Single(field => SourceIdentifiers.EqualsOrdinal(field.Name, pair.Key));
+            var field = form.Fields.Single(field => string.Equals(field.Name, pair.Key, StringComparison.OrdinalIgnoreCase));
             normalized[pair.Key] = CanonicalSelection(form, field, pair.Value);
         }
         // Correction links on purchase items can never be edited. On a sales invoice that supports
@@ -392,6 +392,61 @@ public sealed partial class InvoiceChildService
         // A null value is stored as an empty string, so context values never hold null.
         foreach (var pair in normalized) context.Values[pair.Key] = pair.Value ?? "";
     }
+    /// <summary>
+    /// The parent document's values as the browser holds them, checked and applied to a copy of
+    /// the parent session's context; the session itself changes only when the caller commits.
+    /// </summary>
+    private static PascalExecutionContext Parent(FormSessions.Lease lease, Dictionary<string, string>? values)
+    {
+        var parent = FormSessions.Clone(lease.Context);
+        Apply(lease.Plan.Form, parent, values);
+        return parent;
+    }
+    // The bytes a request value counts against the limit: its name and its text in UTF-8.
+    private static long MutableBytes(KeyValuePair<string, string> pair) =>
+        System.Text.Encoding.UTF8.GetByteCount(pair.Key) + System.Text.Encoding.UTF8.GetByteCount(pair.Value ?? "");
+    // The fields a request may set: every field of the form that is not read-only.
+    private static IReadOnlySet<string> AssignableFields(XmlForm form) =>
+        form.Fields.Where(field => !field.ReadOnly).Select(field => field.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+    // The links of a correction line to the line it corrects.
+    private static bool LinkedCorrectionField(string name) =>
+        name.Equals("id_korekty_pr", StringComparison.OrdinalIgnoreCase) || name.Equals("id_korekty_prf", StringComparison.OrdinalIgnoreCase);
+    // Runs one statement with the properties of an anonymous object as its named parameters.
+    private static async Task<int> ExecuteAsync(DbConnection c, DbTransaction tx, string sql, object values, CancellationToken ct)
+    {
+        await using var command = DatabaseSession.Command(c, tx, sql);
+        foreach (var property in values.GetType().GetProperties())
+            RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(command.Parameters, "@" + property.Name, property.GetValue(values));
+        return await command.ExecuteNonQueryAsync(ct);
+    }
+    private static Task<int> ExecutePurchaseCorrectionSqlAsync(DbTransaction tx, ConnectionInfo info, string sql, object values, CancellationToken ct) =>
+        ExecuteAsync(tx.Connection!, tx, sql, values, ct);
+    private static Task<int> ExecuteQueryboxAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, string sql, object values) =>
+        ExecuteAsync(c, tx, sql, values, CancellationToken.None);
+
+    private static class PurchaseCorrections
+    {
+        /// <summary>
+        /// Whether another purchase-correction line points at this saved line (id_korekty_pr), read
+        /// under lock; null for a line that is not saved yet or a table without the link column.
+        /// </summary>
+        internal static async Task<bool?> RowReferencedAsync(DbConnection c, DbTransaction tx, ConnectionInfo info,
+            InvoiceDraftRow row, CancellationToken ct)
+        {
+            if (row.Id <= 0) return null;
+            await using (var column = DatabaseSession.Command(c, tx, "SELECT COUNT(*) FROM information_schema.columns "
+                + "WHERE table_schema=@db AND table_name='dk_faktury_pr' AND column_name='id_korekty_pr'"))
+            {
+                RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(column.Parameters, "@db", info.Database);
+                if (Convert.ToInt64(await column.ExecuteScalarAsync(ct), CultureInfo.InvariantCulture) == 0) return null;
+            }
+            await using var command = DatabaseSession.Command(c, tx, "SELECT id FROM " + DatabaseSession.Identifier(info.Database)
+                + ".`dk_faktury_pr` WHERE id_korekty_pr=@row AND id<>@row LIMIT 1 FOR UPDATE");
+            RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(command.Parameters, "@row", row.Id);
+            return await command.ExecuteScalarAsync(ct) is not null;
+        }
+    }
+
     private static void RequireCompletedSourceOperation(params PascalExecutionContext[] contexts)
     {
         // A rollback request is reported before the open-transaction check, so an aborted script
