@@ -228,7 +228,7 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
         return rao.MutateAsync(rap, async (c, tx, info, token) =>
         {
             return await UpdateCollectionAsync(lease, source, action, rows,
-                ct, license, change);
+                c, tx, info, token, license, change);
         }, true, ct, IsolationLevel.ReadCommitted);
     }
 }

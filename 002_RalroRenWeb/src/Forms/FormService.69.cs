@@ -315,10 +315,10 @@ public sealed partial class FormService
                         if (form.request.Button is not null && AdvanceIssueHook(form.lease.Plan.Form, script, hook))
                         {
                             if (storedBefore is null) throw new ApiException(422, "invoice_advance_unsaved", "Zapisz dokument przed wystawieniem zaliczki.") { IsValidation = true };
-                            FormOpenCommand? advanceOpen = await service.IssueLinkedAdvanceAsync(
-                                form.lease, storedBefore, run.c, run.tx, run.info, form.license,
-                                question => form.confirmation?.AnswerInput(question) ?? throw new NativeFormConfirmation(question), run.token,
-                                hook.StartsWith("fWystawKoncowa", StringComparison.OrdinalIgnoreCase), hook.EndsWith("Proforma", StringComparison.OrdinalIgnoreCase));
+                            FormOpenCommand? advanceOpen = await service.ModifyFinalInvoiceAsync(
+                                form.lease, storedBefore, run.c, run.tx, run.info, form.license, run.token,
+                                hook.StartsWith("fWystawKoncowa", StringComparison.OrdinalIgnoreCase), hook.EndsWith("Proforma", StringComparison.OrdinalIgnoreCase),
+                                question => form.confirmation?.AnswerInput(question) ?? throw new NativeFormConfirmation(question));
                             // The open is raised as a handoff so the catch below records it the
                             // same way as handoffs thrown by scripts, including the one-open
                             // limit.
