@@ -25,14 +25,16 @@ public sealed partial class FormService
         RequireProgramAccess(form, license);
         // The menu the pro-forma was opened from must allow adding a document.
         RequireOriginAction(form, context, "add", license!);
-        // Only a live pro-forma of the session's branch, with no correction, final-invoice,
-        // receipt or advance-group link, can be issued. A receipt also needs PLN.
+        // Only a live pro-forma of the session's branch, with no correction, final-invoice or
+        // receipt link, can be issued. An advance pro-forma (kind 6, in an order's advance group)
+        // issues only an advance; a receipt needs a plain PLN pro-forma.
         string? kind = source?.GetValueOrDefault("id_dl");
         if (source is null || form.Table != "dk_faktury" || source.GetValueOrDefault("proforma") != "1"
             || source.GetValueOrDefault("id_dt") != "0" || source.GetValueOrDefault("row_status") is not (null or "" or "0")
             || source.GetValueOrDefault("id_oddzial") != lease.Scope.BranchId
-            || new[] { "id_korektyref", "koncowa", "id_paragon_fkt", "id_faktury_zal" }.Any(field => source.GetValueOrDefault(field) is not (null or "" or "0"))
-            || kind is "4" or "6" || paragon && (advance || kind != "0" || source.GetValueOrDefault("waluta_kod") != "PLN"))
+            || new[] { "id_korektyref", "koncowa", "id_paragon_fkt" }.Any(field => source.GetValueOrDefault(field) is not (null or "" or "0"))
+            || (advance ? kind is not ("0" or "6") : kind is "4" or "6" || source.GetValueOrDefault("id_faktury_zal") is not (null or "" or "0"))
+            || paragon && (advance || kind != "0" || source.GetValueOrDefault("waluta_kod") != "PLN"))
             throw SourceProformaIssue.Changed();
         string issuedKind = advance ? "6" : paragon ? "4" : kind ?? "0";
         string offer = source.GetValueOrDefault("id_oferty") is { Length: > 0 } linkedOffer ? linkedOffer : "0";
@@ -74,10 +76,14 @@ public sealed partial class FormService
             if (source.GetValueOrDefault("id_zamowienia") is not (null or "" or "0") and { } order)
             {
                 var current = await ReadAdvanceOrderAsync(order, c, tx, info, lease.Scope, license, ct);
-                if (current.Origin.Currency != currency || gross > current.Open) throw SourceProformaIssue.Changed();
+                // A pro-forma already in the order's advance group must be in its active group.
+                if (current.Origin.Currency != currency || gross > current.Open
+                    || source.GetValueOrDefault("id_faktury_zal") is not (null or "" or "0") and var group && group != current.Origin.FirstId)
+                    throw SourceProformaIssue.Changed();
                 (advanceOrigin, orderGross) = (current.Origin, current.Gross);
                 header["a_id"] = current.Origin.BuyerId;
             }
+            else if (source.GetValueOrDefault("id_faktury_zal") is not (null or "" or "0")) throw SourceProformaIssue.Changed();
             header["id_zamowienia"] = advanceOrigin?.OrderId ?? "0";
             header["id_faktury_zal"] = advanceOrigin?.FirstId ?? "0";
             header["waluta_kod"] = currency;
