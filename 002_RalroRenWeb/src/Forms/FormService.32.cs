@@ -116,11 +116,11 @@ public sealed partial class FormService
                         && candidate.Visible))
                     throw new ApiException(403, "field_options_unavailable",
                         "Słownik pola nie jest dostępny w tym formularzu.");
-                // captureSources is false, so only the snapshot's options and HasMore are used.
-                // Sources and diagnostics come from the static definition.
+                // Only the snapshot's options and HasMore are used. Sources and diagnostics come
+                // from the static definition.
                 var snapshot = await rao.MaterializeLegacyFieldOptionsAsync(
                     connection, transaction, info, option, request.Limit, token,
-                    captureSources: false, context: child);
+                    context: child);
                 result[field] = new LegacyFieldOptions(
                     option.Module, option.FormKey, option.Field, option.Editor, true,
                     option.AllowsCustomValue, snapshot.HasMore,
@@ -485,14 +485,8 @@ partial class FormService
             {
                 IsValidation = true
             };
-        PascalMessage copy = await rao.QueryAsync(async (connection,
-            transaction, info, token) =>
-        {
-            string copies = await rao.NextSourceFiscalCopyNumberAsync(connection,
-                transaction, info, scope.RecordId, token);
-            return new PascalMessage(PascalMessageKind.Information,
-                "Numer kolejnej kopii paragonu: " + copies);
-        }, ct);
+        PascalMessage copy = await rao.QueryAsync((connection, transaction, info, token) =>
+            ReadSourceFiscalCopy(lease, scope, connection, transaction, info, token), ct);
         // The result keeps the session id, version and record id, and carries only the information
         // message.
         return new FormEventResult(lease.Id, new Dictionary<string, string>(),
@@ -513,13 +507,13 @@ partial class FormService
         // Stored selections are checked only when no prepared ids exist for this draft and
         // transaction.
         if (SourceDraftRelations.PreparedIds(draft, tx) is null)
-            await RequireStoredDraftSelectionsAsync(draft, c, tx, info, license, ct);
+            await ApplyDraftRowsAsync(draft, license, c, tx, info, ct);
         return await draft.MaterializeAsync(
             c, tx, info, ct,
             license is null ? null : table => LegacyTableLimits.RequireInsertAsync(
                 c, tx, info.Database, table.ChildTable,
-                restrictions!, license, ct, selectedProgramVerified: true),
-            reservedIds, () => rao.RequireDraftRelationsAsync(c, tx, info, ct));
+                restrictions!, license, ct),
+            reservedIds, () => rao.RequireTableAllowedAsync(SourceDraftRelations.Table, ct, true));
     }
     /// <summary>
     /// Capture shares the relation check with materialization, so both validate draft relations in
@@ -529,5 +523,5 @@ partial class FormService
         DbConnection c, DbTransaction tx, ConnectionInfo info,
         CancellationToken ct, IReadOnlyList<long>? ids = null,
         Action<string, long, long>? capturedRow = null) => draft.CaptureAsync(
-            c, tx, info, ct, ids, capturedRow, () => rao.RequireDraftRelationsAsync(c, tx, info, ct));
+            c, tx, info, ct, ids, capturedRow, () => rao.RequireTableAllowedAsync(SourceDraftRelations.Table, ct, true));
 }

@@ -13,7 +13,7 @@ public sealed partial class FormService
     /// Handles list, delete, rename, apply and save of data templates for one form. Any other
     /// operation name runs the save path's validation and then fails unless CurrentValues is sent.
     /// </summary>
-    private async Task<object> DataTemplate(DbConnection c, DbTransaction? tx, ConnectionInfo info, string module, string key, string id, string operation, FormRequest request, FormSessions.Lease lease, RalroRen.Web.Licensing.LicenseStatus? license, CancellationToken token)
+    private async Task<object> DataTemplate(DbConnection c, DbTransaction? tx, ConnectionInfo info, string module, string key, string id, string operation, FormDataTemplateRequest request, FormSessions.Lease lease, RalroRen.Web.Licensing.LicenseStatus? license, CancellationToken token)
     {
         RequireDataTemplateDeveloperAccess();
         var scope = await _database.RequireFormScopeAsync(c,tx,info,module,key,id,lease.Scope,token);

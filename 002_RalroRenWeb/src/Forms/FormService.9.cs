@@ -184,7 +184,7 @@ public sealed partial class FormService
         // once toolbar and "$init/" actions are known.
         if(request.SelectedIds==null||request.SelectedIds.Count>200||
             request.SelectedIds.Distinct(StringComparer.Ordinal).Count()!=request.SelectedIds.Count||
-            request.SelectedIds.Any(id=>!SourceRecordVisibility.HasSqlInteger(id)))
+            request.SelectedIds.Any(id=>!SourceListRow.ValidPhysical(id)))
             throw new ApiException(400,"child_selection_invalid","Zaznacz od 1 do 200 rekordów tej tabeli.");
         SourceListCellReferences.ValidateFirstPage(request.FirstCellPage);
         // The selection and cell pages are copied, so a later comparison against a pending dialog

@@ -16,7 +16,7 @@ public sealed record DirectoryPreviewRequest(
 public sealed record DirectoryPreviewEntry(string Name, bool Directory);
 public sealed record DirectoryPreviewPage(IReadOnlyList<DirectoryPreviewEntry> Entries, bool HasMore);
 
-internal static class SourceDirectoryPreview
+internal static partial class SourceDirectoryPreview
 {
     internal const string DefinitionCode = "directory_preview_definition";
     /// <summary>
