@@ -268,7 +268,8 @@ public sealed partial class FormService
         return await _openingDialogs.Begin(job => LoadCoreAsync(
             form.Module, form.Key, id, origin, null, job.Cancellation,
             null, null, false, false, null, null, null, null, scope, null, null, null,
-            job, null, false, null, null, null, null, null, assistantDefaults, id == "0"),
+            job, null, false, null, null, null, null, null,
+            assistantDefaults is null ? null : new(assistantDefaults), id == "0"),
             rao.SourceContinuationCancellation, ct);
     }
 
