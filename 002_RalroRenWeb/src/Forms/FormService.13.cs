@@ -577,8 +577,7 @@ public sealed partial class FormService
                 tx,
                 info,
                 license,
-                token,
-                recordExists: false);
+                token);
             AttachNativeHost(lease.Plan, context, c, tx, info, id, token, license, parent);
             var before = new Dictionary<string, string>(context.Values, StringComparer.OrdinalIgnoreCase);
             // Fields are cleared through the host's SetValue, so host-side handling runs as for a
@@ -587,7 +586,7 @@ public sealed partial class FormService
             {
                 foreach (var field in targets) context.Host.Invoke(
                     "SetValue",
-                    new NativeArgs<object?>(field.Name, SourceFieldBindings.Empty(field)));
+                    [field.Name, SourceFieldBindings.Empty(field)]);
             });
             // Change events fire only for targets that are writable, visible in the resolved
             // layout and actually changed by the clear.
