@@ -91,7 +91,7 @@ public sealed partial class FormService
             if (!ReferenceEquals(tx, Transaction))
                 throw StockCorrectionFailure("Transakcja korekty magazynowej zmieniła się. Ponów zapis.");
             var actual = await ReadCorrectionMovementsAsync(c, tx, info, invoice,
-                DocumentKind, Lines, ct, WarehouseCurrency, foreignPrice: false);
+                DocumentKind, Lines, ct, WarehouseCurrency);
             // Each line's summed movement must equal its quantity exactly. A line with no
             // movements counts as zero.
             if (Lines.Values.Any(line => TotalMovement(actual, line.Id) != line.Quantity))
@@ -114,9 +114,8 @@ public sealed partial class FormService
             var beforeSource = ProtectedSourceFingerprint;
             if (beforeSource is not null)
             {
-                var after = await SavedFinalFingerprintAsync(Basis, true, c, tx, info, ct,
-                    includeWarehouse: !ReceiptBasis, basisCash: BasisCash,
-                    allowWarehouseFifoChange: false, allowLinkedReceiptChange: !ReceiptBasis);
+                var after = await SavedFinalFingerprintAsync(Basis, !ReceiptBasis, c, tx, info, ct,
+                    final: true, cash: BasisCash);
                 if (after.Document != beforeSource.Document
                     || (FifoBeforeFlush is null && after.WarehouseFifo != beforeSource.WarehouseFifo))
                 {
