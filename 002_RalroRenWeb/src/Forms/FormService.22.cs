@@ -297,22 +297,20 @@ public sealed partial class FormService
     {
         var scriptPath = PhotoListScriptPath(list, form, license);
         var identity = new PascalLoginIdentity(scope.UserId, scope.BranchId);
-        DataTable? numberReader = null;
+        PascalDatabaseHost? numberReader = null;
         PascalLoginIdentity? numberIdentity = null;
         var options = await SourcePhotoCollector.ResolveListAsync(raq, scriptPath,
             action.Handler, form, identity, ct, referenceTime, (context, arguments) => {
-                var table = arguments[0].ToString() ?? "";
-                var field = arguments.ElementAtOrDefault(1)?.ToString() ?? "";
-                // The number table is built lazily and rebuilt only when the login identity
-                // changes. The previous one is disposed before it is replaced.
+                // The number reader is built lazily and rebuilt only when the login identity
+                // changes. The list only previews the next symbol: nothing is locked or stored.
                 if (numberReader is null || numberIdentity != context.LoginIdentity)
                 {
-                    numberReader?.Dispose();
-                    numberReader = CommonController.ListNumbers(connection, transaction,
-                        info, form, ran.ReadFormConfig(form), context.LoginIdentity);
+                    numberReader = new PascalDatabaseHost(connection, transaction, info, context, false, ct);
                     numberIdentity = context.LoginIdentity;
                 }
-                return CommonController.FunctionForTable(numberReader, table, field);
+                var reader = numberReader;
+                return LegacyPascalSymbols.Peek(reader, context,
+                    () => InvoiceFormPascalHost.ReadNumberIdentity(reader, context.LoginIdentity!), arguments, rao.SourceBuffers);
             });
         // The gallery destination allows no output format. A non-empty Output is valid only for
         // attachments.

@@ -90,6 +90,13 @@ public sealed partial class FormService
         return owners[^1];
     }
 
+    // A physical candidate is one whose form is not declared under a virtual table.
+    private static bool IsPhysicalForm((XmlForm Form, XElement[] Variants) entry)
+        => entry.Variants[0].Parent?.Attribute("maintable")?.Value != "virtual";
+
+    private static ApiException NamedSelectionUnavailable()
+        => new(422, "form_selection_list", "Źródłowa lista nie jest dostępna w bieżącym programie.") { IsUserNotice = true };
+
     private SelectionDefinition SelectionTarget(
         NativeSourceSelection selection, LicenseStatus? license, int tab = 0,
         bool allowNamedFallback = false)
@@ -167,7 +174,7 @@ public sealed partial class FormService
                 .Where(form => form.Module != "galeon")
                 .GroupBy(form => form.Module, StringComparer.Ordinal)
                 .Select(group => (Form: group.OrderBy(f => f.Table is null ? 0 : 1)
-                    .ThenBy(f => f.Id, StringComparer.Ordinal).First(),
+                    .ThenBy(f => f.Key, StringComparer.Ordinal).First(),
                     Variants: ran.ReadConfig(group.Key)
                         .Descendants("form").Where(item => (string?)item.Attribute("name") == resolved.Table).ToArray()))
                 .Where(entry => entry.Form is not null && entry.Variants is [_])
@@ -307,8 +314,9 @@ public sealed partial class FormService
                 || f.Attributes().Any(a => a.Name.LocalName.StartsWith("if", StringComparison.Ordinal)))
             || !string.IsNullOrEmpty((string?)query.Attribute("getfields"));
         var tabs = elementTabs.Select((element, index) => new FormSelectionTab(
-            index + 1, (string?)element.Attribute("name") ?? "", selection.List.Length == 0
-                ? selection.Caption : selection.List + ": " + ((string?)element.Attribute("name") ?? "(" + (index + 1) + ")"))).ToArray();
+            index + 1, selection.List.Length == 0
+                ? selection.Caption : selection.List + ": " + ((string?)element.Attribute("name") ?? "(" + (index + 1) + ")"),
+            element.Elements("query").Count() == 1)).ToArray();
         return new SelectionDefinition(fastForeign, selectionModule, new XElement(active),
             sql, fingerprint, [.. SourceFieldPicker.Conditions(list)
                 .Concat(SourceFieldPicker.Conditions(active)).Concat(SourceFieldPicker.Conditions(query)).Distinct()],

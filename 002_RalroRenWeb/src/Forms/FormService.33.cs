@@ -90,7 +90,7 @@ public sealed partial class FormService
         IReadOnlyDictionary<string, string> values, CancellationToken ct, bool locked = true)
     {
         var target = binding.EditTarget;
-        var table = SourceTableEdit.Read(source, target.DoubleClick, ignoreKeys: false);
+        var table = SourceTableEdit.Read(source, target.DoubleClick, adding: false);
         // The edit target was captured when the dialog opened; a changed source fingerprint or
         // target table means the binding is stale and must be reopened.
         if (table == null || SourceTableEdit.Fingerprint(source) != target.SourceFingerprint ||
@@ -122,7 +122,7 @@ public sealed partial class FormService
                 "Program nie udostępnia formularza kontaktu.");
         RequireProgramAccess(target, license);
         await rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, id,
-            (RelatedFormBinding?)null, ct);
+            (FormSessionScope?)null, ct);
         if (await ReadRecord(c, tx, info.Database, target.Table, id, false, ct) == null)
             throw new ApiException(404, "record_missing", "Powiązany kontakt już nie istnieje.");
         var command = new FormOpenCommand(target.Module, target.Key, id, target.Caption);
@@ -280,26 +280,13 @@ public sealed partial class FormService
         var context = FormSessions.Clone(lease.Context);
         foreach (var value in request.Values)
             context.Values[value.Key] = value.Value ?? "";
-        var state = await rao.QueryAsync(async (c, tx, info, token) =>
+        // The rights, the user list and the change itself are worked out in one read.
+        var run = new UsersListScope
         {
-            var native = lease.Plan.ExecuteOpen_WithPascal(c, tx, info.Database, context, MyDb,
-                _ => info.Driver, cancellationToken: token);
-            // UWP_SEL must be "0" or "1" after the open script runs; any other value means no task
-            // is selected for add or remove.
-            if (request.Action is "add" or "remove" &&
-                native.Controls.GetValueOrDefault("UWP_SEL") is not ("0" or "1"))
-                throw new ApiException(409, "userslist_selection_missing",
-                    "Wybierz zadanie przed zmianą wykonawcy.");
-            if (request.Action == "add" && native.Controls.GetValueOrDefault("NRUWP") == "")
-                throw new ApiException(409, "userslist_worker_missing",
-                    "Wybierz osobę z listy.");
-            if (request.Action == "remove")
-            {
-                return new FormUsersListState(true, Clear: false, "");
-            }
-            var cleared = request.Action == "add" ? native.Controls.GetValueOrDefault("NRUWP") : "";
-            return new FormUsersListState(true, ShouldReloadFormAfterChange(native), cleared);
-        }, ct);
+            lease = lease, service = this, module = module, key = key, id = id, scope = scope,
+            current = current, context = context, license = license, request = request, table = table,
+        };
+        var state = await rao.QueryAsync(run.RunUsersListAsync, ct);
         // A read never commits, so it cannot alter the session state.
         if (request.Action != "read")
             lease.Commit(context, null);

@@ -291,9 +291,6 @@ public sealed partial class FormService
         static bool IsXmlPrintAction(string? name) => (name ?? "").StartsWith("onprint", StringComparison.OrdinalIgnoreCase);
         (bool Cancelled, SourcePrintHost? SourcePrintHost, string? Html) Reject(string reason, string diagnostic)
         {
-            ErrorJournal.SetOperationEvidence(reason);
-            ErrorJournal.PrepareForClientResponse(RalroRen.Web.Platform.RequestContext.Current,
-                new ApiException(422, reason, diagnostic));
             throw new ApiException(422, reason, diagnostic);
         }
     }
