@@ -257,13 +257,16 @@ public sealed partial class FormService
         var row = matches.Rows[0];
         return await database.QueryAsync(async (c, t, info, _) =>
         {
-            var table = AssistantProducts.Resolve(info.Database);
-            if (table is null) throw new ApiException(409, "assistant_product_scope", "Profil źródłowy nie udostępnia produktów.");
-            var owner = FormSessionScope.From(status, table.Target.Module, table.Target.Key, "0");
-            var identifier = decimal.Floor(row.Id) == row.Id ? decimal.ToInt64(row.Id) : row.Id;
-            var product = await ReadRecord(c, t, info.Database, table.Target.Table, identifier, false, ct,
-                table.Identifier, null, owner) ?? throw new ApiException(409, "assistant_product_missing",
+            Dictionary<string, string?> product;
+            try
+            {
+                product = await ReadRecord(c, t, info.Database, row.Form.Table, row.Id, false, ct);
+            }
+            catch (ApiException error) when (error.Code == "record_not_found")
+            {
+                throw new ApiException(409, "assistant_product_missing",
                     "Produkt został zmieniony lub usunięty. Wyszukaj symbol ponownie.");
+            }
             return (IReadOnlyDictionary<string, string>)product.ToDictionary(pair => pair.Key,
                 pair => pair.Value ?? "", StringComparer.OrdinalIgnoreCase);
         }, ct);

@@ -287,11 +287,11 @@ public sealed partial class FormService
         {
             caption = form.Caption, variant = form.Variant,
             fields = form.Fields.Where(RalroRen.Web.Rag.WorkspaceAssistant.AssistantFormField).Select(field =>
-                new { name = field.Name, caption = string.Concat(field.Prompt.Where(ch =>
+                new { name = field.Name, caption = string.Concat(field.Caption.Where(ch =>
                     ch is not ('&' or ':' or '?' or '!')).SkipWhile(ch => ch is ' ' or '-').TakeWhile(ch =>
-                    ch is not ('/'))).Trim(), kind = field.Kind, requiredAlternative = field.RequiredAlternative,
-                    readOnly = field.ReadOnly, hidden = field.Hidden,
-                    options = field.Options.Where(option => option.Condition is null || Matches(option.Condition, "=", option.Value)).Select(option => option with { Condition = null })}).ToArray()
+                    ch is not ('/'))).Trim(), kind = field.Type, required = field.Required,
+                    readOnly = field.ReadOnly, hidden = !field.Visible,
+                    options = field.Options }).ToArray()
         };
     }
     public async Task<FormObjectResult> ObjectAsync(string module, string key, string id,

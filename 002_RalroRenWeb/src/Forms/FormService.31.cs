@@ -25,7 +25,7 @@ internal async Task<SourceCalendarMoveResult> MoveSourceCalendarAsync(string mod
 		// used in this method.
 		DatabaseSession.CalendarFormDate(request.ExpectedStart);
 		DatabaseSession.CalendarFormDate(request.ExpectedEnd);
-		var record = await OpenSourceCalendarCoreAsync(module, menu, item, request, ct, calendar);
+		var record = await OpenSourceCalendarAsync(module, menu, item, request, ct, calendar);
 		try
 		{
 			if (!record.CanSave || record.SessionId == null) throw new ApiException(403, "calendar_readonly", "Pozycja jest dostępna tylko do odczytu. Otwórz formularz, aby zobaczyć szczegóły.");
@@ -33,7 +33,7 @@ internal async Task<SourceCalendarMoveResult> MoveSourceCalendarAsync(string mod
 			// The binding is provisional: the record id is known but the form target is not yet
 			// resolved.
 			var target = await rao.PrepareSourceCalendarFormAsync(() => CurrentSourceCalendar(provisional), request.Scope, request.Fingerprint, request.Id, true, ct);
-			var values = SourceCalendarDefaults(target, record.Form, start, end);
+			var values = SourceCalendarDefaults(target, record.Form, start, end, null, false);
 			var saved = await SaveAsync(record.Form.Module, record.Form.Key, record.RecordId, new SaveFormRequest(new()
 			{
 				[target.StartField] = values[target.StartField],

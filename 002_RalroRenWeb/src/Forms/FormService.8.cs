@@ -85,7 +85,7 @@ public sealed partial class FormService
         else if (request.Answer is not null)
             throw new ApiException(400, "child_context_answer", "Odpowiedź wymaga tokenu pytania.");
         string fingerprint = null;
-        bool? changedState = null;
+        ChildListState? changedState = null;
         var flow = pending?.Flow;
         var retainFlow = false;
         string issuedFlowToken = null;
