@@ -7,7 +7,7 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     /// <summary>Saves a form record posted by the client.</summary>
-    public Task<object> SaveAsync(string module, string key, string id, SaveFormRequest request, CancellationToken ct) =>
+    public Task<FormSaveResult> SaveAsync(string module, string key, string id, SaveFormRequest request, CancellationToken ct) =>
         SaveCoreAsync(module, key, id, request, null, ct);
 
     /// <summary>
@@ -16,7 +16,7 @@ public sealed partial class FormService
     /// takes the saved state only after the commit. A question asked by the save scripts is
     /// returned as a confirmation request and the transaction is rolled back.
     /// </summary>
-    private async Task<object> SaveCoreAsync(string module, string key, string id, SaveFormRequest request,
+    private async Task<FormSaveResult> SaveCoreAsync(string module, string key, string id, SaveFormRequest request,
         PhotoListWrite? photo, CancellationToken ct)
     {
         if (request?.Values is null)
