@@ -184,25 +184,21 @@ public sealed partial class FormService
             var warehouse = source.ParentLink.ChildTable == "dk_dokumenty"
                 && NavigationCatalog.ReadListScript(module, file) is
                     { Module: "03_magazyn", File: "lista_dok.pas" };
-            await _database.MutateAsync<bool>(_mutationScope, async (c, tx, info, ct) =>
+            // The script runs once inside one transaction; every write it makes is checked and
+            // audited there (ChildInitializationRun).
+            var run = new ChildInitializationRun
             {
-                await _childPascal.ExecuteReadAsync(prepared, _moduleConfig.ScriptRoot,
-                    new ChildPascalExecution(c, tx, info, context, _mail, _printing,
-                        _devices, _media, _volumes, _symbols, _invoiceInsertSymbols,
-                        lease.Plan, state, _licensedModuleCache,
-                        null, SourceNavigationFormIdentity.Note(lease.Context))
-                    {
-                        Imports = _childImports,
-                        SourceCache = _childSource
-                    }, ct: ct);
-                // The working context is committed inside the transaction and cloned there, so the
-                // snapshot matches what the hook wrote before the commit.
-                lease.Commit(context, null, null);
-                selectionParentContext = lease.Context.Clone();
-                return false;
-            }, autoCommit: true, ct: ct, isolation: warehouse
-                ? IsolationLevel.Serializable
-                : IsolationLevel.ReadCommitted);
+                warehouse = warehouse,
+                initialization = new ChildInitializationScope
+                {
+                    request = request, lease = lease, source = source, service = this, module = module, key = key,
+                    file = file, license = license!, parentId = parentId, scope = scope, context = context,
+                    script = prepared, state = state
+                }
+            };
+            await rao.MutateAsync(rap, run.InitializeAsync, true, ct,
+                warehouse ? IsolationLevel.Serializable : IsolationLevel.ReadCommitted);
+            selectionParentContext = run.initialization.selectionParentContext;
         }
         // The child list is stored even when the hook is absent, so later calls take the
         // fingerprint path.

@@ -327,7 +327,8 @@ public sealed partial class FormService
                         info.Database,
                         initialization.source.ParentLink.ChildTable,
                         entry.Key,
-                        token: token) ?? throw new ApiException(
+                        false,
+                        token) ?? throw new ApiException(
                         409,
                         "child_initialize_row",
                         "Pozycja zniknęła podczas inicjalizacji.");
