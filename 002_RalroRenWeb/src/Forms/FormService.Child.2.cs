@@ -106,6 +106,30 @@ public sealed partial class FormService
         internal string NormalizeValue(KeyValuePair<string, string> pair) => SourceFieldRules.NormalizeValue(fields[pair.Key], pair.Value);
     }
 
+    // One import batch: its table, parent or draft, session context and the before, row and done
+    // hooks (script null when the form has none).
+    private sealed class ChildImportScope
+    {
+        public FormService service = null!;
+        public FormSessions.Lease lease = null!;
+        public LegacyFormShowTable source = null!;
+        public SourceTableImport import = null!;
+        public PascalExecutionContext context = null!;
+        public bool isDraft;
+        public string parentId = null!;
+        public string relationId = null!;
+        public SourceFormDraft? namedDraft;
+        public (string, FormPreparedScript?)[] hooks = null!;
+    }
+
+    // The connection an import batch runs on.
+    private struct ChildImportConnection
+    {
+        public DbConnection connection;
+        public ConnectionInfo info;
+        public CancellationToken token;
+    }
+
     private sealed class ChildInitializationScope
     {
         public SourceChildPreviewRequest request;
