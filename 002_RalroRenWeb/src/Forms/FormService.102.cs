@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Xml.Linq;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
@@ -25,14 +26,14 @@ public sealed partial class FormService
         string source_module = SourceInvoiceProductRows.List(lease.Scope.Module,source) ? "04_faktury" : lease.Scope.Module;
         XmlForm? child = ran.ResolveNavigationForm(source_module, table, table + ":" + LegacyChildActions.Variant(source,null,false), f =>
         {
-            var po=f.Attr("parent_other_table"); return string.Equals(f.Table,source.ParentLink.ChildTable,StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(po)||string.Equals(po,source.SourceTable,StringComparison.OrdinalIgnoreCase));
+            var po=FormTableAttribute(f,"parent_other_table"); return string.Equals(f.Table,source.ParentLink.ChildTable,StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(po)||string.Equals(po,source.ParentLink.ParentTable,StringComparison.OrdinalIgnoreCase));
         });
         if(child is null && !correspondenceAttachments) throw new ApiException(422,"child_schema_invalid","Rejestr docelowy pozycji listy podrzędnej nie zawiera pól źródła.");
         string relationField=draft?.Table(source)?.RelationField??source.ParentLink.ChildField;
         // When the child form marks parent_other_table as "1", only the relation field may be
         // written. Otherwise every field except id_dok, prefix and nr_dok may be written. Without
         // a child form, no allowed set is built.
-        HashSet<string>? allowed=child==null?null:child.Fields.Where(field=>child.Attr("parent_other_table")=="1"?field.ElementName==relationField:!string.Equals(field.Name,"id_dok",StringComparison.OrdinalIgnoreCase)&&!string.Equals(field.Name,"prefix",StringComparison.OrdinalIgnoreCase)&&!string.Equals(field.Name,"nr_dok",StringComparison.OrdinalIgnoreCase)).Select(field=>field.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        HashSet<string>? allowed=child==null?null:child.Fields.Where(field=>FormTableAttribute(child,"parent_other_table")=="1"?field.Name==relationField:!string.Equals(field.Name,"id_dok",StringComparison.OrdinalIgnoreCase)&&!string.Equals(field.Name,"prefix",StringComparison.OrdinalIgnoreCase)&&!string.Equals(field.Name,"nr_dok",StringComparison.OrdinalIgnoreCase)).Select(field=>field.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // An import relation takes precedence. A draft uses its own relation id, and otherwise the
         // id comes from the saved record.
         string relationId=importDraftRelation ?? (draft==null?SourceNavigationFormIdentity.SourceId(lease.Scope.RecordId,lease.Context):RowId(draft.RelationId));
@@ -43,9 +44,9 @@ public sealed partial class FormService
         if(child!=null&&source.ParentLink.Query==null&&source.ParentLink.ReadQuery==null)
         {
             string where=source.QueryAttributes.GetValueOrDefault("where",""); string childTable=table;
-            var childColumns = await Columns(c,tx,info.Database,table,ct,restrictions:null);
+            var childColumns = await Columns(c,tx,info.Database,table,ct);
             scopePredicate = NavigationPredicate.Compile(where,childTable,childColumns.Select(column=>column.Name).ToArray(),
-                SourceContextRelation.Values(relationId,parent),requireResolved:false);
+                SourceContextRelation.Values(relationId,parent));
         }
         // Everything is resolved once here, so each returned callback invocation reuses the same
         // connection, transaction and session lease.
@@ -115,7 +116,7 @@ public sealed partial class FormService
         if (host)
         {
             var plan = WdbAfterAddScripts(parentLease,child); var prior = new Dictionary<string,Dictionary<string,string>>();
-            outcome = await WdbAfterAddAsync(parentLease,child,parentContext,plan,c,tx,info,license,parentContext.Values.ToDictionary(p=>p.Key,p=>p.Value),prior,runs,ct,parentDraft,confirmation,materializedIds,caller);
+            outcome = await RunWdbAfterAddAsync(parentLease,child,plan,parentContext,parentDraft,confirmation,c,tx,info,license,materializedIds,caller,parentContext.Values.ToDictionary(p=>p.Key,p=>p.Value),prior,false,runs,ct);
         }
         bool barcodeRun = productLabel && await RunProductBarcodeAfterAddAsync(parentLease,parentContext,childId,c,tx,info,license,runs,ct);
         AfterAddParentSave? parentSave = outcome?.SavedParent;
@@ -131,4 +132,10 @@ public sealed partial class FormService
             runs.AddRange(parentSave.Saved.Runs);
         return new RelatedChildListUpdate(child.SourceIdentity,outcome?.State,FormSessions.Clone(parentContext),parentSave,barcodeRun);
     }
+
+    // An attribute of the form's own table element in its XML definition.
+    private string? FormTableAttribute(XmlForm form, string name) =>
+        (string?)ran.ReadFormConfig(form).Descendants("tables").Elements("table").FirstOrDefault(table =>
+            (string?)table.Attribute("name") == form.Table && ((string?)table.Attribute("idname") ?? "default") == form.Variant)
+            ?.Attribute(name);
 }

@@ -212,6 +212,33 @@ public sealed partial class FormService
         return result;
     }
 
+    /// <summary>
+    /// The onafteradd declaration of a child table: SaveForm() saves the parent; a function name
+    /// runs in every parent script that declares it and in the table's own script when that
+    /// declares it. No declaration runs nothing.
+    /// </summary>
+    private WdbAfterAddPlan WdbAfterAddScripts(FormSessions.Lease lease, LegacyFormShowTable source)
+    {
+        var hook = source.QueryAttributes.GetValueOrDefault("onafteradd", "").Trim();
+        if (hook.Length == 0) return new([], null);
+        if (SourceTableActions.SavesParent(hook)) return new([], null, true);
+        var name = hook.TrimStart('%');
+        if (!FormCatalog.ValidIdentifier(name))
+            throw new ApiException(422, "child_afteradd_unsupported", "Deklaracja onafteradd wymaga obsługi źródłowej komendy lub sygnatury.");
+        FormPreparedScript[] parents = [.. lease.Plan.Scripts
+            .Select(script => script with { Script = script.Script.ForHooks([name]) })
+            .Where(script => script.Script.HookSignatures.ContainsKey(name))];
+        FormPreparedScript? child = null;
+        if (SourceChildMenuActions.Script(source) is { Length: > 0 } file)
+        {
+            var prepared = _childPascal.Prepare(ran.ResolveScript(lease.Plan.Form.Module, file), [name]);
+            if (prepared.HookSignatures.ContainsKey(name)) child = new(file, prepared);
+        }
+        if (parents.Length == 0 && child is null)
+            throw new ApiException(422, "child_afteradd_missing", "Nie znaleziono źródłowej funkcji onafteradd: " + name);
+        return new(parents, child);
+    }
+
     private async Task<WdbAfterAddOutcome?> RunWdbAfterAddAsync(
         FormSessions.Lease lease, LegacyFormShowTable source, WdbAfterAddPlan scripts,
         PascalExecutionContext context, SourceFormDraft? draft,
