@@ -199,4 +199,23 @@ public sealed partial class FormService
       return value == null || value == "" || value == "0";
     }
   }
+
+  // A cash payment's compensation group must be a positive id.
+  private static ApiException InvalidDiscountCompensation() =>
+    FormService.SavedInvoiceDiscountBlocked("Grupa kompensaty płatności ma nieprawidłowy identyfikator.");
+
+  /// <summary>
+  /// The PLN rate of a cash payment: 1 for PLN, otherwise its own stored rate, which must be
+  /// positive. The payment kind does not change the rate.
+  /// </summary>
+  private static decimal DiscountCashRateToPln(string currency, string rate, string kind) =>
+    currency == "PLN" ? Decimal.One
+      : InvoiceDocumentPolicy.TryRate(rate, out decimal value) && value > Decimal.Zero ? value
+      : throw FormService.SavedInvoiceDiscountBlocked("Wpłata w walucie wymaga dodatniego kursu do PLN.");
+
+  /// <summary>The day of a payment; an empty date gives none.</summary>
+  private static DateOnly? DiscountPaymentDate(string value) =>
+    string.IsNullOrEmpty(value) ? null
+      : DateOnly.TryParseExact(value.Length > 10 ? value[..10] : value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateOnly day) ? day
+      : throw FormService.SavedInvoiceDiscountBlocked("Data płatności ma nieobsługiwany format.");
 }
