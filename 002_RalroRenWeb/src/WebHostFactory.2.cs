@@ -292,6 +292,9 @@ public static partial class WebHostFactory
                 context.Response.Headers.CacheControl = "no-store";
             return next(context);
         });
+        // MCP requests pass the local token check before the SDK reads them.
+        app.UseWhen(context => context.Request.Path.StartsWithSegments(McpSdkEndpoint.Route),
+            branch => branch.Use((context, next) => context.RequestServices.GetRequiredService<McpSdkEndpoint>().InvokeAsync(context, next)));
 
         app.UseDefaultFiles();
         app.UseStaticFiles();
@@ -536,7 +539,6 @@ public static partial class WebHostFactory
             await DisconnectFiscal(fiscal, errors, ct);
             printJobs.Clear();
             await database.DisconnectAsync(ct);
-            errors.ClearScreenCapture();
             return Results.Ok(new { disconnected = true });
         });
         app.MapGet("/api/database/preparation/{id}", (string id, DatabaseSession database, LicenseService licenses) =>
@@ -595,7 +597,6 @@ public static partial class WebHostFactory
             await DisconnectFiscal(fiscal, errors, ct);
             printJobs.Clear();
             await database.DisconnectAsync(ct);
-            errors.ClearScreenCapture();
             return Results.Ok(new { loggedOut = true });
         });
         app.MapGet("/api/backup/options", async (DatabaseBackups backups, DeveloperAccess developerAccess, CancellationToken ct) => Results.Ok(await backups.GetOptionsAsync(ct, developerAccess.Current.Enabled)));
@@ -719,7 +720,7 @@ public static partial class WebHostFactory
             assistant.MapGet("/settings", GetAssistantSettings);
             assistant.MapPost("/settings", SaveAssistantSettings);
             assistant.MapGet("/settings/ollama/models", GetRemoteOllamaModels);
-            assistant.MapGet("/settings/av4/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SameMachineAv4ModelsAsync(ct)));
+            assistant.MapGet("/settings/av4/models", GetAv4Models);
             assistant.MapPost("/test", TestAssistantProvider);
         }
         assistant.MapPost("/chat", AskAssistant);

@@ -45,6 +45,7 @@ public sealed partial class DatabaseSession
     private readonly List<SourceBackupReceipt> _sourceBackupReceipts = [];
     private int _sourceBackupDisposed;
     private Func<ValueTask>? _sourceBackupParentAdmission;
+    private SourceAutomaticBackupWriter? _sourceAutomaticBackup;
     private Func<DbConnectionRequest, ConnectionInfo, CancellationToken, Task<string>>? _automaticBackup;
 
     // Click history of the open window and gallery thumbnails handed to the lists.
@@ -63,6 +64,7 @@ public sealed partial class DatabaseSession
     private Action<PascalMessage>? _lifecycleNotify;
     private Func<IReadOnlyList<object>, int>? _lifecycleConfirm;
     private Func<string, CancellationToken, Task>? _lifecycleSettings;
+    private bool _lifecycleSettingsPending;
     private PascalRuntime? _statisticsRuntime;
     private FormCatalog? _sourcePlannerCronCatalog;
     private string _cronState = "stopped";
@@ -73,6 +75,12 @@ public sealed partial class DatabaseSession
 
     // Module access checks collected during one operation and the targets this program created.
     private ModuleAccessSnapshot _moduleAccess = ModuleAccessSnapshot.Empty;
+    private SessionModuleAccess? _sessionModuleAccess;
+
+    // One-use operation tokens of Gantt record creation, so a retried request replays its stored
+    // result instead of writing twice.
+    private readonly SourceResourcePlannerOperations _ganttCreateOperations = new();
+    private readonly ConditionalWeakTable<DbTransaction, ModuleAccessReadSnapshot> _moduleAccessSnapshots = new();
     private readonly HashSet<string> _moduleTablesChecked = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _moduleNamesChecked = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<LocalWriteTarget, byte> _createdLocalTargets = new();
@@ -95,6 +103,12 @@ public sealed partial class DatabaseSession
     private readonly byte[] _collectorKey = RandomNumberGenerator.GetBytes(32);
 
     /// <summary>
+    /// The script buffers of this session, shared by every script it runs; a source thread's
+    /// worker session borrows a view of its parent's.
+    /// </summary>
+    internal SourceRuntimeBuffers SourceBuffers { get; private init; } = new();
+
+    /// <summary>
     /// The connection, the signed-in application user and what the window shows beside them,
     /// read together under the session gate.
     /// </summary>
@@ -114,6 +128,9 @@ public sealed partial class DatabaseSession
         }
         finally { _gate.Release(); }
     }
+
+    /// <summary>The same status read for checks of a form's scope; it changes nothing.</summary>
+    public Task<DatabaseStatus> GetStatusSnapshotAsync(CancellationToken ct = default) => GetStatusAsync(ct);
 
     /// <summary>MySQL identifiers go in backquotes; a backquote inside the name is doubled.</summary>
     internal static string QuoteIdentifier(string name) => "`" + name.Replace("`", "``") + "`";

@@ -59,15 +59,15 @@ public sealed partial class InvoiceChildService
         var rows = await database.RollbackInvoiceDraftAsync(configuration, async (c, tx, info, token) =>
         {
             await database.RequireFormScopeAsync(c, tx, info, module, key, parentId, scope, token);
-            await RequireCurrentSavedParentAsync(c, tx, info, lease, token, savedForm: true);
+            await RequireCurrentSavedParentAsync(c, tx, info, lease, token, forUpdate: true);
             AttachPositionHost(parent, c, tx, info, lease.Plan, token, license);
             var nativeIds = await MaterializeSnapshotAsync(c, tx, info, state.Plan.Form, snapshot, scope, token,
-                row => InvoiceSavedDeletion.Run(metadata, runtime, database, lease.Plan, parent, scope,
+                row => InvoiceSavedDeletion.Run(forms, pascal, database, lease.Plan, parent, scope,
                     c, tx, info, row, token));
             // The session row id is mapped to the id the row received inside this transaction, so
             // scripts see the materialised record. A new row (RowId 0) runs with record id 0.
             context.RecordId = NativeProductRecordId(state, nativeIds).ToString(CultureInfo.InvariantCulture);
-            AttachPositionHost(context, c, tx, info, state.Plan, token, license, fallbackParent: parent);
+            AttachPositionHost(context, c, tx, info, state.Plan, token, license, parent: parent);
             var result = SourceProductRows(state.Plan, context, query, request.Field);
             RequireCompletedSourceOperation(context, parent);
             return result;
@@ -108,7 +108,7 @@ public sealed partial class InvoiceChildService
         RequireProductField(state, state.ProductField);
         // The choice must come from the list stored by the last search in this child session. Any
         // other id, or an id after the list was cleared, is a 409.
-        var choice = state.ProductChoices.SingleOrDefault(item => item.Public.ChoiceId == request.ChoiceId)
+        var choice = state.ProductChoices.SingleOrDefault(item => item.Public.Id == request.ChoiceId)
             ?? throw new ApiException(409, "invoice_product_choice", "Odśwież wyszukiwanie i wybierz produkt z aktualnej listy.");
         var parent = Parent(lease, request.ParentValues);
         var context = FormSessions.Clone(state.Context);
@@ -121,7 +121,7 @@ public sealed partial class InvoiceChildService
         [
             .. ProductScripts(state.Plan, ["fonautohintrunext", "fonautohintrun"], 3)
         ];
-        NativeConfirmationSessions.Confirmation? confirmation = null;
+        NativeConfirmationSessions.Reply? confirmation = null;
         var questionRequest = new FormEventRequest(
             request.SessionId,
             request.Values,
@@ -138,7 +138,7 @@ public sealed partial class InvoiceChildService
         // below issues a new confirmation and returns without committing the lease or changing the
         // state.
         confirmation = _productQuestions.Take(questionRequest, lease);
-        NativeSavedEditState? selectionState = null;
+        string? selectionState = null;
         try
         {
             await database.RollbackInvoiceDraftAsync(configuration,
@@ -169,7 +169,7 @@ public sealed partial class InvoiceChildService
         return new InvoiceChildResult(false, state.RowId, state.Version,
             Values(context), Values(parent), runs, [.. context.Messages])
         {
-            HostEffects = FormHostEffects.Project(context, evaluateBranches: true),
+            HostEffects = FormHostEffects.Project(context, true),
             ScriptButtons = state.Plan.Buttons(context)
         };
     }
@@ -218,6 +218,15 @@ public sealed partial class InvoiceChildService
                 "Pozycję usunięto od otwarcia. Odśwież listę pozycji.");
         }
         return nativeId;
+    }
+
+    // Product selection is offered when the product field is open for it, as the selection
+    // itself requires.
+    private static bool ProductSelectionAvailable(ChildState state, LicenseStatus? license)
+    {
+        if (license is null || license.ReadOnly) return false;
+        try { RequireProductField(state); return true; }
+        catch (ApiException) { return false; }
     }
 
     private static void RequireProductField(ChildState state, string name = "nazwa",
@@ -389,7 +398,7 @@ public sealed partial class InvoiceChildService
             await database.RequireFormScopeAsync(
                 c, tx, info, module, key, parentId, scope, token);
             await RequireCurrentSavedParentAsync(
-                c, tx, info, lease, token, savedForm: false);
+                c, tx, info, lease, token, forUpdate: false);
             return true;
         }, ct);
         var childScope = scope with
@@ -418,6 +427,32 @@ public sealed partial class InvoiceChildService
     /// A saved invoice: a dk_faktury record with a positive id (no sign allowed). Its lines are
     /// edited on the stored document rather than in a new document's draft.
     /// </summary>
+    /// <summary>
+    /// An object button (an address print, an envelope ...) of an open invoice line: the line's
+    /// values as the browser holds them go into a copy of its context, and the object runs as on
+    /// any form, owned by the line's table, under the invoice's session scope.
+    /// </summary>
+    public async Task<FormObjectResult> ObjectAsync(string module, string key, string parentId,
+        InvoiceChildObjectRequest request, SourceBrowserStore browsers, CancellationToken ct)
+    {
+        var owner = sourceForms ?? throw new ApiException(422, "form_open_host",
+            "Brak wspólnego serwisu otwierania formularzy.");
+        var license = await RequireLicense(ct);
+        RequireProgramAccess(module, license);
+        var scope = await ParentScope(module, key, parentId, ct);
+        using var lease = await sessions.AcquireAsync(request.SessionId, scope, ct);
+        var state = State(request.ChildSessionId, request.SessionId, scope);
+        RequireProgramAccess(lease.Plan.Form, state.Plan.Form, license);
+        Parent(lease, request.ParentValues);
+        var context = FormSessions.Clone(state.Context);
+        Apply(state.Plan.Form, context, request.Values);
+        return await owner.ObjectForContextAsync(state.Plan, context, state.Scope,
+            new FormObjectRequest(request.SessionId, request.Button, request.Values, request.Format, request.Country,
+                request.Marking, request.Sender ?? "", request.Layout, request.Design, request.SaveLayout,
+                request.LayoutRevision, request.ButtonItem),
+            browsers, state.Plan.Form.Table, ct, state.StoredPrintVersion);
+    }
+
     internal static bool SupportsSavedDocument(PascalExecutionContext context) =>
         context.TableName == "dk_faktury"
         && long.TryParse(context.RecordId, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id > 0;
