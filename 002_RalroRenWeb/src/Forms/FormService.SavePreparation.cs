@@ -77,7 +77,7 @@ public sealed partial class FormService
                 : null;
             LegacyFieldOptionSnapshot snapshot = await saveScope.service.rao.MaterializeLegacyFieldOptionsAsync(
                 saveScope.c, saveScope.tx, saveScope.info, option, CallCenterStepLimit, saveScope.token,
-                option.AllowsCustomValue, saveScope.context, selected, null, sharedCatalog);
+                option.AllowsCustomValue, saveScope.context, selected, null);
             // A fixed list that exceeds the step limit cannot be checked fully, so the save is
             // refused instead of checking against a partial list.
             if (!option.AllowsCustomValue && snapshot.HasMore)
