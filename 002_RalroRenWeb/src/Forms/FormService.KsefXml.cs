@@ -28,7 +28,7 @@ public sealed partial class FormService
                 422,
                 "source_ksef_context",
                 "Brak bieżącej akcji importu KSeF.");
-        await rao.RequireAdministrationIdentityAsync(c, tx, info, ct, requireLockable: true);
+        await rao.RequireAdministrationIdentityAsync(c, tx, info, ct);
         // All three add rights are checked up front because the import inserts an invoice, a KSeF
         // metadata row and an attachment.
         if (!PascalPermissionScope.Check(context, 1, "dk_faktury", "0")
@@ -62,7 +62,7 @@ public sealed partial class FormService
         // The HTTP call goes through the effect journal, keyed by fingerprint and an increasing
         // position, so a replayed run reuses the recorded reply.
         var reply = await host.Database.HttpEffects.SendExternal("ksef-read", call.Fingerprint, context.SourceHttpPosition++,
-            () => host.Http.Send(call, ct), ct);
+            () => host.Database.Http.Send(call, ct), ct);
         var xml = SourceKsefPurchaseClient.Read(reply, nip, number, null, true);
         var bytes = reply.ReceivedBytes;
 
@@ -171,6 +171,21 @@ public sealed partial class FormService
             "Zaimportowano fakturę zakupu z KSeF.",
             Color: "green"));
         return true;
+    }
+
+    /// <summary>
+    /// The tables the purchase import writes (the invoice, its lines, the KSeF metadata and the
+    /// attachment) must be open to the session and transactional, so a failed import rolls back
+    /// as a whole.
+    /// </summary>
+    private async Task PrepareKsefPurchaseTablesAsync(InvoiceFormPascalHost host, DbConnection c, DbTransaction tx,
+        CancellationToken ct)
+    {
+        foreach (var table in new[] { "dk_faktury", "dk_faktury_pr", "dk_faktury_ksef", "dk_attachments" })
+        {
+            await rao.RequireTableAllowedAsync(table, ct, true);
+            host.Database.TransactionalTable(table);
+        }
     }
 
     private static async Task<string> ReadKsefCompanyNipAsync(
