@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using RalroRen.Web.Database;
+using RalroRen.Web.Licensing;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Pascal;
+
+namespace RalroRen.Web.Forms;
+
+public sealed partial class FormService
+{
+    public async Task<object> ImportWizardOptionsAsync(IReadOnlyDictionary<string, string> captions, CancellationToken ct)
+    {
+        var license = await RequireLicense(ct);
+        await RequireImportAccessAsync(license, ct);
+        var owner = FormSessionScope.From(await rao.GetStatusAsync(ct), "imports", "import:default", "0");
+        var tables = await rao.GetTablesAsync(ct);
+        var definitions = SourceImportCatalog.Read(rap);
+        return await rao.ImportWizardOperationAsync(owner, async (connection, transaction, info, scope, token) =>
+        {
+            var store = ImportSchemeStore();
+            // Saved schemes are kept per connection and user.
+            var schemes = (await store.ReadAsync(ImportWizardSchemes.Scope(info, scope.UserId), token))
+                .Select(ImportWizardSchemes.Read);
+            var legacy = await rao.LegacyImportSchemesAsync(scope, captions, rap, token);
+            return new
+            {
+                legacy,
+                wizard = new
+                {
+                    schemes,
+                    fields = dm.dqf.Select(field => new { name = field, caption = dm.dqg[field] }),
+                    activeFields = ImportWizardSchemes.ActiveFields,
+                    errorFields = ImportWizardSchemes.ErrorFields,
+                    tableCreators = new
+                    {
+                        firebird = dm.dqh.Select(entry => new { name = entry.Key, script = entry.Value }),
+                        mysql = dm.dqi.Select(entry => new { name = entry.Key, script = entry.Value })
+                    }
+                },
+                source = new
+                {
+                    definitions = definitions.Select(SourceImportCatalog.ToApi).ToArray(),
+                    tables = tables.Select(table =>
+                    {
+                        // A table with no caption entry gets a null caption and is sorted by its
+                        // name instead.
+                        captions.TryGetValue("TableCaption_" + table.Name, out var caption);
+                        return new { name = table.Name, caption, hidden = table.Hidden };
+                    }).Where(table => !table.hidden).OrderBy(table => table.caption ?? table.name, StringComparer.OrdinalIgnoreCase)
+                        .Select(table => new { table.name, table.caption }).ToArray()
+                }
+            };
+        }, ct);
+    }
+}
