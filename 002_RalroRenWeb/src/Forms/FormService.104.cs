@@ -12,67 +12,6 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     /// <summary>
-    /// Opens a shop file when Text and Revision are both null, and writes it when both are set; a
-    /// request with only one of the two is rejected.
-    /// </summary>
-    public async Task<ShopFileSnapshot> EditShopFileAsync(string module, string key, string parentId,
-        ShopFileEditRequest request, AttachmentFtp ftp, CancellationToken ct)
-    {
-        ValidateId(parentId, false);
-        ValidateId(request.RecordId, false);
-        // The revision read at open time must come back with the text so the file server can spot
-        // a file that changed in between; a write without it is refused.
-        if ((request.Text == null) != (request.Revision == null))
-        {
-            throw new ApiException(400, "shop_file_request", "Otwórz ponownie plik sklepu przed zapisem.");
-        }
-        var write = request.Text != null;
-        var license = await RequireLicense(ct);
-        var status = await _database.GetStatusSnapshotAsync(ct);
-        var scope = FormSessionScope.From(status, module, key, parentId);
-        using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
-        RequireProgramAccess(lease.Plan.Form, license);
-        // Even a read needs a writable form and a user whose role is 0, so the editor is never
-        // opened from a read-only context.
-        if (license?.ReadOnly == true
-            || IsReadOnlyForm(lease.Context)
-            || status.ApplicationSession?.User.Role != 0)
-        {
-            throw ReadOnlyFormFailure();
-        }
-        var source = ChildMenuSource(lease, request.SourceIdentity, false, false, null);
-        if (!SourceTableEdit.ShopFile(module, source, request.DoubleClick))
-        {
-            throw new ApiException(403, "shop_file_source", "Ta pozycja XML nie otwiera edytora pliku sklepu.");
-        }
-        // The linked token also stops the operation when the session's source continuation is
-        // cancelled, not just when the request is aborted.
-        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation);
-        var token = cancellation.Token;
-        if (write)
-        {
-            // Writes are serialized through one semaphore while reads skip it; the finally block
-            // releases only when this call acquired it, so the count stays balanced if the wait
-            // throws.
-            await _shopFileWrite.WaitAsync(token);
-        }
-        try
-        {
-            var (path, settings) = await _database.QueryAsync<(string, AttachmentSettings)>(
-                (c, tx, info, queryCt) => ReadShopFileTargetAsync(c, tx, info, lease, source, parentId, request, queryCt),
-                token);
-            return await ftp.EditShopFileAsync(settings, path, request.Revision, request.Text, token);
-        }
-        finally
-        {
-            if (write)
-            {
-                _shopFileWrite.Release();
-            }
-        }
-    }
-
-    /// <summary>
     /// Runs the foninitialize hook of a child table once per lease; later calls return the stored
     /// buttons, provided the script fingerprint still matches.
     /// </summary>
@@ -184,25 +123,21 @@ public sealed partial class FormService
             var warehouse = source.ParentLink.ChildTable == "dk_dokumenty"
                 && NavigationCatalog.ReadListScript(module, file) is
                     { Module: "03_magazyn", File: "lista_dok.pas" };
-            await _database.MutateAsync<bool>(_mutationScope, async (c, tx, info, ct) =>
+            // The script runs once inside one transaction; every write it makes is checked and
+            // audited there (ChildInitializationRun).
+            var run = new ChildInitializationRun
             {
-                await _childPascal.ExecuteReadAsync(prepared, _moduleConfig.ScriptRoot,
-                    new ChildPascalExecution(c, tx, info, context, _mail, _printing,
-                        _devices, _media, _volumes, _symbols, _invoiceInsertSymbols,
-                        lease.Plan, state, _licensedModuleCache,
-                        null, SourceNavigationFormIdentity.Note(lease.Context))
-                    {
-                        Imports = _childImports,
-                        SourceCache = _childSource
-                    }, ct: ct);
-                // The working context is committed inside the transaction and cloned there, so the
-                // snapshot matches what the hook wrote before the commit.
-                lease.Commit(context, null, null);
-                selectionParentContext = lease.Context.Clone();
-                return false;
-            }, autoCommit: true, ct: ct, isolation: warehouse
-                ? IsolationLevel.Serializable
-                : IsolationLevel.ReadCommitted);
+                warehouse = warehouse,
+                initialization = new ChildInitializationScope
+                {
+                    request = request, lease = lease, source = source, service = this, module = module, key = key,
+                    file = file, license = license!, parentId = parentId, scope = scope, context = context,
+                    script = prepared, state = state
+                }
+            };
+            await rao.MutateAsync(rap, run.InitializeAsync, true, ct,
+                warehouse ? IsolationLevel.Serializable : IsolationLevel.ReadCommitted);
+            selectionParentContext = run.initialization.selectionParentContext;
         }
         // The child list is stored even when the hook is absent, so later calls take the
         // fingerprint path.
