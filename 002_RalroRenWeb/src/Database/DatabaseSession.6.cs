@@ -227,7 +227,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// </summary>
     DbConnectionRequest SessionSettings(ConnectionInfo info) => _sqlServerSettings ?? new(
         info.Host, info.Port, info.Database, info.Username,
-        new MySqlConnectionStringBuilder(_connectionString!).Password, info.SslMode, info.Protocol);
+        new MySqlConnectionStringBuilder(_connectionString!).Password, info.SslMode) { Protocol = info.Protocol };
 
     void CreateSessionPool(string connectionString)
     {
