@@ -171,7 +171,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     {
         // The caller must already have passed the identity check, because AdministrationUser is
         // dereferenced without a null check.
-        await RefreshModuleAccess(connection, transaction, info.Database, AdministrationUser!.Id, ct, userTableOnly: true);
+        await RefreshModuleAccess(connection, transaction, info.Database, AdministrationUser!.Id, ct);
         foreach (var table in tables)
             await RequireTableAllowedAsync(table, ct, verified: true);
     }
@@ -202,7 +202,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var (_, _, _, result) = await PreviewNavigationCoreAsync(source, license, selection.Limit, 0, null, true,
-                null, null, null, null, ct, assistantSelection: selection, assistantRead: read);
+                null, null, null, null, ct, null, assistant: selection, assistantItems: read);
             return result!;
         }
         catch (Exception error) when (DatabaseCommandTimeout.Is(error))
@@ -217,7 +217,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var (preview, _, _, _) = await PreviewNavigationCoreAsync(source, license, selection.Limit,
-                selection.Offset, null, true, null, null, null, null, ct, assistantSelection: selection);
+                selection.Offset, null, true, null, null, null, null, ct, null, assistant: selection);
             return preview;
         }
         catch (Exception error) when (DatabaseCommandTimeout.Is(error))
