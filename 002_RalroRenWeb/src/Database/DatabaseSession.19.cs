@@ -182,7 +182,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
         // module and table checks fail only on an explicit false, so a null _programs does not
         // block.
         if (effectiveLicense?.CanUse != true || conditionRejection is not null ||
-            _programs?.AllowsModule(item.Module, effectiveLicense, requireInstalled: true) == false ||
+            _programs?.AllowsModule(item.Module, effectiveLicense, true) == false ||
             _programs?.AllowsTable(table, effectiveLicense) == false) {
             throw new ApiException(403, "form_navigation_conditions", conditionRejection ?? "Źródłowa lista nie jest dostępna w bieżącym programie.");
         }
