@@ -214,24 +214,9 @@ public sealed partial class DatabaseSession
         };
     }
 
-    public async Task<DatabaseBackupStatus> GetBackupStatusAsync(DatabaseBackupHistory history, CancellationToken ct = default)
-    {
-        var status = await QueryAsync((connection, _, info, token) => BusinessDb.BackupStatusAsync(connection, info, token), ct);
-        var events = new List<DatabaseBackupEvent>(status.Events);
-        // The legacy schedule is shown as one extra event, stamped with the current time, after
-        // the reported events.
-        if (status.LegacyScheduleEnabled && status.LegacySchedule is not null)
-        {
-            var days = new[] { Name(status.LegacySchedule.Sunday), Name(status.LegacySchedule.Monday), Name(status.LegacySchedule.Tuesday), Name(status.LegacySchedule.Wednesday), Name(status.LegacySchedule.Thursday), Name(status.LegacySchedule.Friday), Name(status.LegacySchedule.Saturday) };
-            events.Add(new("legacy-backup-schedule", "legacy", "Zadania GS Serwis", "Wykonuj w " + string.Join(", ", days), DateTimeOffset.UtcNow, false, null, null));
-            // Days are numbered 1 for Sunday through 7 for Saturday; any other value shows as
-            // undetermined.
-            static string Name(int day) => day switch { 1 => "niedziela", 2 => "poniedziałek", 3 => "wtorek", 4 => "środa", 5 => "czwartek", 6 => "piątek", 7 => "sobota", _ => "nieokreślony" };
-        }
-        // At most 25 events are returned, with the reported events first, so the legacy schedule
-        // can be cut off.
-        return status with { Events = events.Take(25).ToArray(), History = history.Read() };
-    }
+    /// <summary>The last completed backup recorded on this computer for the open database.</summary>
+    public Task<DatabaseBackupStatus> GetBackupStatusAsync(DatabaseBackupHistory history, CancellationToken ct = default)
+        => history.GetAsync(_connectionInfo ?? throw new ApiException(401, "not_connected", "Najpierw połącz się z bazą danych."), ct);
 
     /// <summary>
     /// Reads the legacy child rows of one parent record through its joined relation.
