@@ -108,12 +108,12 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
                     throw InvoiceListDraftFailure();
                 // Scope is checked a second time for the new record ("0"), because the draft is
                 // created as a new invoice and not as an edit of the source.
-                await rao.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa","0",token:token);
+                await rao.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa","0",null,token);
                 if(!PascalPermissionScope.Check(1,"dk_faktury","0")
                     || !PascalPermissionScope.Check(1,"dk_faktury_pr","0"))
                     throw ReadOnlyFormFailure();
                 SourceFormProgramAccess.Require(rap,rau,license,list.Module,["dk_faktury_pr"]);
-                await rao.RequireTableAllowedAsync("dk_faktury_pr",token,reject:true);
+                await rao.RequireTableAllowedAsync("dk_faktury_pr",token,true);
                 var rows=await InvoiceChildService.ReadSavedRowsAsync(c,tx,info,id,true,token);
                 // An invoice with no lines is rejected, as is one where any single line fails
                 // permission check 6.
@@ -144,8 +144,8 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
                 // saved.
                 foreach(var child in children) { child["id_dokumentu"]=(-1000001L).ToString(CultureInfo.InvariantCulture); if(child.ContainsKey("status")) child["status"]="0"; }
                 var draft=new SourceDocumentDraft("dk_faktury","dk_faktury_pr",-1000001L,children){Variant="idsprzedazowa"};
-                var open=new FormOpenCommand(list.Module,"dk_faktury:idsprzedazowa","0",lease.Plan.Form.Caption); return open with{OpenToken=_sourceOpens.Issue(caller,open,header,sourceDocument:draft)};
-            },ct,allowStaleRead:false,logicalNoOp:false,readIsolation:IsolationLevel.ReadCommitted);
+                var open=new FormOpenCommand(list.Module,"dk_faktury:idsprzedazowa","0",lease.Plan.Form.Caption); return open with{OpenToken=_sourceOpens.Issue(caller,open,header,documentDraft:draft)};
+            },ct,isolationLevel:IsolationLevel.ReadCommitted);
             return new(true, false, [], null, null) { OpenRequested = opened };
         } finally { await CloseAsync(list.Module,"dk_faktury:idsprzedazowa",id,record.SessionId,CancellationToken.None); }
     }
@@ -164,7 +164,7 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
         var form = ran.Get("04_faktury", "dk_faktury:" + variant);
         RequireProgramAccess(form, license);
         await rao.RequireFormScopeAsync(c, tx, info, form.Module,
-            form.Key, id, token: ct);
+            form.Key, id, null, ct);
         await rao.RequireApplicationPrintAsync(c, tx, info, ct);
         // Only the three reminder handlers map to templates. mndrukujdokument gives null and uses
         // the layout's default print.
