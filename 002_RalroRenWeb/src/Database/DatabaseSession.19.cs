@@ -52,7 +52,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
                 .Where(value => value.Length <= AttachmentRebuildLimit).Distinct(StringComparer.Ordinal).ToArray();
             if (values.Length == 0) { fields.Add(field); continue; }
             try {
-                var materialized = await MaterializeLegacyFieldOptionsAsync(connection, transaction, info, lookup, Math.Max(500, values.Length), ct, selectedValues: values);
+                var materialized = await MaterializeLegacyFieldOptionsAsync(connection, transaction, info, lookup, Math.Max(500, values.Length), ct, requestedValues: values);
                 // HasMore means the dictionary returned more captions than the requested limit,
                 // which is at least 500 or the number of distinct values. Captions are then
                 // incomplete or ambiguous, so the field keeps no options and gets a warning
@@ -104,63 +104,45 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
     }
     private static RowPreview NavigationDateProgress(RowPreview data, SourceNavigationProjection? source) {
         if (source is null || source.DateProgress.Count == 0) { return data; }
-        // Column names map to positions ignoring case; duplicate names differing only in case
-        // would make ToDictionary throw.
-        var indices = data.Columns.Select((name, index) => (name, index)).ToDictionary(item => item.name, item => item.index, StringComparer.OrdinalIgnoreCase);
-        var resolved = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        var plans = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);
+        var indices = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (column, index) in data.Columns.Select((column, index) => (column, index))) { indices.TryAdd(column, index); }
         var warnings = new Dictionary<string, string>(data.ColumnWarnings, StringComparer.OrdinalIgnoreCase);
-        var rows = data.Rows.Select(row => {
-            var branchAmounts = new Dictionary<string, decimal?>(StringComparer.OrdinalIgnoreCase);
-            var result = new object?[row.Count];
-            for (var index = 0; index < row.Count; index++) {
-                var name = data.Columns[index];
-                var value = row[index];
-                if (RecordDateProgress.IsPotential(name)) {
-                    try {
-                        var date = RecordDateProgress.ValidatedDateText(value, $"Kolumna „{name}”", RecordDateProgress.ResolveDateFormat(data.DateFormats, name), data.DateFormatErrors);
-                        var branch = RecordDateProgress.BranchWithoutDate(value, $"Oddział/tabela „{name}”");
-                        result[index] = RecordDateProgress.DateWithTime(value, $"Kolumna „{name}”");
-                        if (branch is not null) {
-                            // A cell cannot carry both a branch and a collective date format at
-                            // once.
-                            if (date is not null) { throw RecordDateProgress.Invalid($"Kolumna „{name}”", "data rozdziałowa ma inny format niż data zbiorcza."); }
-                            // The target column for a branch column is resolved once per column
-                            // name and cached across rows; plans keeps the map only when the
-                            // branch date column differs from the plain target.
-                            if (!resolved.TryGetValue(name, out var target)) {
-                                var plan = RecordDateProgress.ResolvedMap(data, indices, name);
-                                target = RecordDateProgress.BranchTarget(plan.Target, name);
-                                var branchTarget = RecordDateProgress.BranchDateColumn(data, indices, plan.Map, target);
-                                resolved[name] = branchTarget;
-                                if (branchTarget != target) { plans[name] = new Dictionary<string, int>(plan.Map, StringComparer.OrdinalIgnoreCase); }
-                                warnings.Remove(plan.Target);
-                            }
-                            if (!indices.TryGetValue(resolved[name], out var dateIndex)) { throw RecordDateProgress.Invalid($"Kolumna „{name}”", "brak odpowiadającej daty zbiorczej."); }
-                            var located = RecordDateProgress.BranchMap(data, indices, row, plans.GetValueOrDefault(name), branch);
-                            // One branch may appear in several columns of a row; the same amount
-                            // is accepted again, but differing amounts for the same branch are
-                            // rejected. The Add below cannot throw on a duplicate key because an
-                            // equal existing amount means the key is still present only when the
-                            // amounts match, so this check must stay before Add.
-                            if (branchAmounts.TryGetValue(branch, out var existing) && existing != located.Amount) {
-                                throw RecordDateProgress.Invalid($"Kolumna „{name}”", "odpowiadającą dzienną wartość jednego oddziału podano ze sprzecznymi kwotami.");
-                            }
-                            branchAmounts.Add(branch, located.Amount);
-                            var branchDate = RecordDateProgress.ValidatedDateText(located.Value, $"Oddział/tabela „{name}”", RecordDateProgress.ResolveDateFormat(data.DateFormats, resolved[name]), data.DateFormatErrors)
-                                ?? throw RecordDateProgress.Invalid($"Kolumna „{name}”", "oddział ma pustą datę wyniku.");
-                            // Each branch date gets a small time offset that shrinks toward the
-                            // last column: with 10 columns, column 3 gets (10-1-3)*0.2 = 1.2 ms.
-                            // The offset depends only on column position, so dates written into
-                            // the same target from different columns never collide.
-                            result[dateIndex] = RecordDateProgress.DateWithTime(located.Value, $"Oddział/tabela „{name}”", TimeSpan.FromMilliseconds((row.Count - 1 - index) * 0.2));
-                        } else if (date is not null && !resolved.ContainsKey(name)) {
-                            var plan = RecordDateProgress.ResolvedMap(data, indices, name);
-                            var target = RecordDateProgress.BranchTarget(plan.Target, name);
-                            if (target != name) { resolved[name] = target; plans[name] = new Dictionary<string, int>(plan.Map, StringComparer.OrdinalIgnoreCase); warnings.Remove(plan.Target); }
-                        }
-                    } catch (ApiException error) { warnings[$"Kolumna „{name}”"] = error.Message; }
+        // Each progress column reads its start, end and completion dates from the page's own
+        // columns: by the show= alias, the full name or its last dotted segment. A missing or
+        // ambiguous date column, or one that carries a warning, leaves the column empty with a
+        // warning.
+        var plans = new List<(int Target, SourceDateProgress Progress, Dictionary<string, int> Inputs)>();
+        foreach (var (name, progress) in source.DateProgress) {
+            if (!indices.TryGetValue(name, out var target) || data.ColumnWarnings.ContainsKey(name)) { continue; }
+            var inputs = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (var reference in progress.Dependencies) {
+                var column = source.Aliases.TryGetValue(reference, out var canonical) ? canonical : reference;
+                if (!indices.TryGetValue(column, out var found) && !indices.TryGetValue(column.Split('.')[^1], out found)) {
+                    var native = source.Aliases
+                        .Where(pair => !source.DateProgress.ContainsKey(pair.Value) && indices.ContainsKey(pair.Value) &&
+                            pair.Key.Split('.')[^1].Equals(reference, StringComparison.OrdinalIgnoreCase))
+                        .Select(pair => indices[pair.Value]).Distinct().ToArray();
+                    if (native.Length != 1) {
+                        warnings[name] = native.Length > 1 ? $"Postęp czasu {progress.Name}: niejednoznaczne pole {reference}." : $"Postęp czasu {progress.Name}: brakuje pola {reference}.";
+                        inputs = null;
+                        break;
+                    }
+                    found = native[0];
                 }
+                inputs[reference] = found;
+            }
+            if (inputs is null) { continue; }
+            if (inputs.Values.Any(index => data.ColumnWarnings.ContainsKey(data.Columns[index]))) {
+                warnings[name] = $"Postęp czasu {progress.Name}: niedostępne pole daty. Sprawdź ostrzeżenia kolumn źródłowych.";
+                inputs = null;
+            }
+            plans.Add((target, progress, inputs!));
+        }
+        var today = DateTime.Today;
+        var rows = data.Rows.Select(row => {
+            var result = row.ToArray();
+            foreach (var (target, progress, inputs) in plans) {
+                result[target] = inputs is null ? null : progress.Evaluate(reference => row[inputs[reference]], today).ToString(CultureInfo.InvariantCulture);
             }
             return (IReadOnlyList<object?>)result;
         }).ToArray();

@@ -416,6 +416,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     }
 
     /// <summary>The longest text value, before and after the change, that a text plugin handles.</summary>
+    /// <summary>The PrestaShop order import runs in the system module's integration form (dk_extdb).</summary>
+    private const string PrestaModule = "00_system", PrestaForm = "dk_extdb:default";
     private const int PluginTextValueLimit = 2048;
 
     /// <summary>Characters the phone cleanup removes from a number.</summary>

@@ -19,6 +19,9 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>Owner table of the attachments sent to Galveno: the cash documents list.</summary>
+    private const string GalvenoTable = "dk_dokumenty_ks";
+
     /// <summary>
     /// Swaps the Galveno marker on one attachment from an expected previous value to a new one, as a
     /// compare-and-set against the attachment's owning record.

@@ -17,6 +17,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             using (var connection = ServerConnection(checkedRequest with { Database = test.Database }, true))
                 _connectionString = connection.ConnectionString;
             _sqlServerSettings = checkedRequest.Protocol == "MSSQL" ? checkedRequest : null;
+            // SQLite, SQL Server and Firebird databases are read through RelationalReadSource.
+            _externalSettings = RelationalReadSource.IsExternal(checkedRequest.Protocol) ? checkedRequest with { Database = test.Database } : null;
             _connectionInfo = new ConnectionInfo(checkedRequest.Host, checkedRequest.Port, test.Database,
                 checkedRequest.Username, checkedRequest.SslMode, test.ServerVersion, DateTimeOffset.UtcNow)
                 { Protocol = checkedRequest.Protocol };
@@ -67,6 +69,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         _connectionString = null;
         _connectionInfo = null;
         _sqlServerSettings = null;
+        _externalSettings = null;
         _applicationSession = null;
         AdvanceSchemaCatalogRevision(true);
     }
