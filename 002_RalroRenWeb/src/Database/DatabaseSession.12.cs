@@ -22,7 +22,7 @@ internal async Task<SourceJoinedRelation> RequireJoinedSchemaAsync(DbConnection 
     foreach (var table in query.Tables) await RequireTableAllowedAsync(table, ct, table.Equals(query.Table, StringComparison.OrdinalIgnoreCase)); await PrimeSourceColumnsAsync(c, tx, info.Database, query.Tables, ct);
     foreach (var table in query.Tables)
     {
-        var columns = await ReadUtilityColumnsAsync(c, tx, info.Database, table, ct); schemas[table] = columns; var referenced = query.Fields.Where(f => f.Table == table && !columns.ContainsKey(f.Field)).Select(f => f.Field).Distinct().ToArray();
+        var columns = await ReadUtilityColumnsAsync(c, tx, info.Database, table, ct); schemas[table] = columns; var referenced = query.Fields.Where(f => f.Item1 == table && !columns.ContainsKey(f.Item2)).Select(f => f.Item2).Distinct().ToArray();
         // An empty column map means the table is absent. Either case stops before any SQL is built
         // on a schema that cannot hold the query.
         if (columns.Count == 0 || referenced.Length > 0) throw new ApiException(422, "child_schema_unsupported", columns.Count == 0 ? "Brakuje tabeli wymaganej przez powiązanie XML: " + table : "Brakuje pól wymaganych przez powiązanie XML: " + string.Join(", ", referenced.Select(f => table + "." + f)));
@@ -158,6 +158,6 @@ internal Task<ModuleLifecycleResult> RefreshInvoiceStatusesAsync(IConfiguration 
     }, true, ct, IsolationLevel.ReadCommitted, commitWhen, null, null, null);
 }
 
-    internal Task<T> LabelReadAsync<T>(NavigationItem list, NavigationContextAction action, IReadOnlyList<string> ids, IReadOnlyList<SourceListRow>? sourceRows, IReadOnlyDictionary<string, NavigationPanelValue>? panels, FormSessionScope expected, Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<T>> execute, CancellationToken ct) => ReadAsync(async (c, tx, info, token) =>
-    { AssertContext(expected, panels); var resolved = await ResolveNavigationActionRowsAsync(c, tx, list, action, ids, sourceRows, token); return await execute(c, tx, info, new(list.Key, list.AppPath, resolved), token); }, ct, false);
+    internal Task<T> LabelReadAsync<T>(NavigationItem list, NavigationContextAction action, IReadOnlyList<string> ids, IReadOnlyList<SourceListRow>? sourceRows, IReadOnlyDictionary<string, NavigationPanelValue>? panels, FormSessionScope expected, Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<T>> execute, CancellationToken ct) => ReadAsync((c, tx, info, token) =>
+        AuthorizedListScriptAsync(c, tx!, info, list, action, ids, panels, expected, execute, token), ct, false);
 }

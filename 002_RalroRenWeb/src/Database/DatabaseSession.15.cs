@@ -127,6 +127,15 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 [.. group.SelectMany(file => file.File.Rows.FirstOrDefault()?.Keys ?? []).Append("plik").Distinct(StringComparer.Ordinal)], ct, true), group.Key);
     }
 
+    /// <summary>
+    /// An imported GS file is replaced by its name: plik is written and matched as text, so the
+    /// column must hold text in the journal and in every target table.
+    /// </summary>
+    private static void RequireLegacyTextWriteAccess(IReadOnlyDictionary<string, UtilityColumn> schema, string table)
+    {
+        if (!schema.TryGetValue("plik", out var file) || !TextType(file.Type)) throw GsSchemaChanged(table);
+    }
+
     private static ApiException GsSchemaChanged(string table) => new(422, "gs_import_schema",
         $"Tabela {table} nie ma struktury wymaganej przez import GS. Nie zaimportowano plików.");
 

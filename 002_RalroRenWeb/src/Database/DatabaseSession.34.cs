@@ -63,10 +63,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var context = new PascalExecutionContext(
             new Dictionary<string, string>(), "0", listTable, "Statistics")
             { LoginIdentity = new PascalLoginIdentity(login.User.Id, login.Branch?.Id) };
-        var database = new PascalDatabaseHost(c, tx, info, context, ct: ct);
+        var database = new PascalDatabaseHost(c, tx, info, context, false, ct);
         database.BindModuleAvailability(_schemaConfiguration, await _licenses.StatusAsync(ct));
         context.Host = new StatisticsPascalHost(
-            new NavigationPascalHost(context, c, tx, info, Array.Empty<string>(), ct: ct, configuration: _schemaConfiguration,
+            new NavigationPascalHost(context, c, tx, info, Array.Empty<string>(), false, ct, configuration: _schemaConfiguration,
                 license: await _licenses.StatusAsync(ct))
             { Buffers = SourceBuffers },
             database, context, report, input);
@@ -112,7 +112,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var referenceTail = text.IndexOf("@@@@", StringComparison.Ordinal);
         if (referenceTail >= 0)
         {
-            reference = SourceStatistics.Numeric(text[..referenceTail], required: true);
+            reference = SourceStatistics.Numeric(text[..referenceTail]);
             text = text[(referenceTail + 4)..];
         }
         var pairs = text.Split("!@#", StringSplitOptions.RemoveEmptyEntries);
@@ -129,7 +129,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var split = pairs[i].Split('=', 2);
             if (split.Length != 2 || split[0].Length > 4096)
                 throw new ApiException(422, "statistics_script_shape", "Skrypt raportu musi zwracać pary nazwa=wartość rozdzielone !@#.");
-            rows.Add(new[] { split[0], SourceStatistics.Numeric(split[1], required: true) });
+            rows.Add(new[] { split[0], SourceStatistics.Numeric(split[1]) });
         }
         var columns = new[] { "Nazwa", "Wartość" };
         return new StatisticsResult(
@@ -138,7 +138,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             columns,
             rows,
             truncated) { ReferenceTotal = reference, Messages = context.Messages.ToArray(),
-                HostEffects = FormHostEffects.Project(context, includeRefresh: true) };
+                HostEffects = FormHostEffects.Project(context) };
     }
 
     private static string TaskReminderDateFilter(Dictionary<string, UtilityColumn> schema, string current, string legacy)

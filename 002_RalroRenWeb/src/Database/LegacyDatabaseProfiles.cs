@@ -179,6 +179,69 @@ public sealed partial class LegacyDatabaseProfiles
             .OrderByDescending(p => p.Year).ThenBy(p => p.Path, StringComparer.OrdinalIgnoreCase).Select(p => p.Path).ToArray();
     }
 
+    /// <summary>
+    /// Reads the saved connections (db_connections) of one family's config.baz, opened read-only.
+    /// Rows with a negative row_status are left out; a profile without a port uses the local
+    /// server's port from prog_settings. A row that fails validation becomes a warning.
+    /// </summary>
+    private static async Task ReadRegistryAsync(string path, string label, List<DatabaseProfile> profiles,
+        Dictionary<int, string> passwords, HashSet<int> ids, List<string> warnings, CancellationToken ct)
+    {
+        if (IsLink(path) || new FileInfo(path).Length > MaximumRegistryBytes)
+        {
+            warnings.Add("Pominięto zbyt duży lub dowiązany plik starej listy baz.");
+            return;
+        }
+        var builder = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false };
+        await using var connection = new SqliteConnection(builder.ConnectionString);
+        await connection.OpenAsync(ct);
+        var localPort = await ReadLocalPortAsync(connection, ct);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT id,name,protocol,host,port,database,login,pass,last_open FROM db_connections WHERE ifnull(row_status,0)>=0 ORDER BY id";
+        await using var reader = await command.ExecuteReaderAsync(ct);
+        while (await reader.ReadAsync(ct))
+        {
+            ct.ThrowIfCancellationRequested();
+            if (profiles.Count >= MaximumProfiles)
+            {
+                warnings.Add("Stara lista została ograniczona do 1000 profili.");
+                break;
+            }
+            string Text(int index) => reader.IsDBNull(index) ? "" : Convert.ToString(reader.GetValue(index), System.Globalization.CultureInfo.InvariantCulture) ?? "";
+            try
+            {
+                var caption = Clean(Text(1), 255);
+                var protocol = Clean(Text(2), 32, false) switch
+                {
+                    var name when name.Equals("mysql", StringComparison.OrdinalIgnoreCase) => "MySQL",
+                    var name when name.Equals("sqlite", StringComparison.OrdinalIgnoreCase) => "SQLite",
+                    var name when name.Equals("firebird", StringComparison.OrdinalIgnoreCase) => "Firebird",
+                    var name when name.Equals("mssql", StringComparison.OrdinalIgnoreCase) => "MSSQL",
+                    _ => "MariaDB"
+                };
+                var file = protocol is "SQLite" or "Firebird";
+                var host = Clean(Text(3), 255, !file);
+                var port = int.TryParse(Text(4), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var value) && value is > 0 and <= 65535
+                    ? value : file ? 0 : localPort;
+                var database = Clean(Text(5), file ? 4096 : 64);
+                var username = Clean(Text(6), 128, false);
+                var password = Text(7);
+                DateTimeOffset? lastOpened = DateTimeOffset.TryParse(Text(8), System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AssumeLocal, out var opened) ? opened : null;
+                var id = StableId(path + "#" + Text(0), ids);
+                var canConnect = protocol != "Firebird";
+                profiles.Add(new(id, caption, protocol, file && host.Length == 0 ? "localhost" : host, port, database,
+                    protocol == "SQLite" ? "SQLite" : username, file ? "None" : "Preferred", lastOpened, false, true, canConnect, label + " · config",
+                    password.Length > 0, canConnect ? null : "Adapter Firebird wymaga dalszej migracji."));
+                if (password.Length > 0) passwords[id] = password;
+            }
+            catch (FormatException)
+            {
+                warnings.Add("Pominięto nieprawidłowy profil starej listy baz.");
+            }
+        }
+    }
+
     private static async Task<int> ReadLocalPortAsync(SqliteConnection connection, CancellationToken ct)
     {
         try
