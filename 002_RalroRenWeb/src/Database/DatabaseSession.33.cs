@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using RalroRen.Web.Database.Providers;
@@ -307,70 +308,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                ModuleAccessCatalog.MenuKey(menu.Module, menu.Name));
 
     internal Task<IReadOnlyList<StatisticsCatalogueGroup>> StatisticsCatalogueAsync(
-        IReadOnlyList<NavigationMenu> menus, CancellationToken ct) => QueryAsync(async (connection, transaction, info, token) =>
-    {
-        // Modules are de-duplicated case-insensitively before permissions are loaded.
-        var menuModules = menus.Select(m => m.Module).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var permissions = await GetNavigationPermissionContextAsync(
-            connection, transaction, info, token, menuModules: menuModules).ConfigureAwait(false);
-        // A connector's task may schedule a service method before its visible consumer
-        // starts (for example the symbol-candidate service). The task token is unpredictable,
-        // member-scoped and does not widen read-only service access.
-        permissions = permissions with
-        {
-            CanUseArbitraryTable = permissions.CanUseArbitraryTable || !string.IsNullOrEmpty(StatisticsTaskToken),
-            ModuleAccess = ModuleAccessCatalog.WithStatisticsServiceTaskMembers(permissions.ModuleAccess)
-        };
-        var license = _licenses is null ? LicenseStatus.Denied("Brakuje licencji.")
-            : await _licenses.StatusAsync(token).ConfigureAwait(false);
-        var result = new List<StatisticsCatalogueGroup>();
-        foreach (var menu in menus)
-        {
-            // Menus without statistics, hidden by module access or not licensed are left out of
-            // the catalogue entirely.
-            if (menu.SourceStatistics.Count == 0 || !StatisticsMenuVisible(menu, permissions)
-                || !AllowsModule(menu.Module, license))
-            {
-                continue;
-            }
-            IReadOnlyList<SourceStatistic> reports;
-            try { reports = await CurrentStatisticsAsync(connection, transaction, info, menu, token).ConfigureAwait(false); }
-            catch (ApiException ex) when (ex.StatusCode is 403 or 422) { continue; }
-            var items = new List<StatisticsCatalogueItem>();
-            foreach (var report in reports)
-            {
-                string? unsupported = report.Supported ? null : report.UnsupportedReason;
-                if (report.Supported && report.Function.Length == 0)
-                {
-                    try
-                    {
-                        // This probe request uses the current year and a limit of 1000. It is only
-                        // compiled so that table access can be checked, and is never executed.
-                        var request = new StatisticsRequest(report.Id, report.Fingerprint, DateTime.Now.Year, 0,
-                            null, null, "0", "0", "0", "", "", 1000, null);
-                        // Only the first period is compiled for the check.
-                        var plan = SourceStatistics.Compile(report, request, SourceStatistics.Periods(report, request)[0], "@stat");
-                        foreach (var table in plan.Source.Tables)
-                        {
-                            // A denied table turns the report into an unsupported item carrying
-                            // the error message instead of failing the listing.
-                            await RequireTableAllowedAsync(table, token, plan.Source.PrimaryTables.Contains(table)).ConfigureAwait(false);
-                        }
-                    }
-                    catch (ApiException ex) when (ex.StatusCode is 403 or 422)
-                    {
-                        unsupported = ex.Message;
-                    }
-                }
-                items.Add(new StatisticsCatalogueItem(menu.Module, menu.Name, menu.Bookmark, report.Id,
-                    report.Title, report.Fingerprint,
-                    report.ColumnFields.Count + report.RowFields.Count + report.DataFields.Count + report.FilterFields.Count,
-                    report.Supported && unsupported is null, unsupported));
-            }
-            result.Add(new StatisticsCatalogueGroup(menu.Module, menu.Name, menu.Bookmark, items));
-        }
-        return (IReadOnlyList<StatisticsCatalogueGroup>)result;
-    }, ct);
+        IReadOnlyList<NavigationMenu> menus, CancellationToken ct)
+        => QueryAsync((connection, transaction, info, token) =>
+            LoadStatisticsCatalogueAsync(menus, connection, transaction!, info, token), ct);
 
     private async Task<IReadOnlyList<SourceStatistic>> CurrentStatisticsAsync(
         DbConnection c, DbTransaction tx, ConnectionInfo info, NavigationMenu menu, CancellationToken ct)
@@ -386,7 +326,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         }
         _programs?.RequireBookmark(menu.Bookmark, license);
         var permissions = await GetNavigationPermissionContextAsync(c, tx, info, ct,
-            conditions: [.. menu.SourceStatistics.SelectMany(r => r.Conditions)]);
+            requiredConditions: [.. menu.SourceStatistics.SelectMany(r => r.Conditions)]);
         if (!StatisticsMenuVisible(menu, permissions)) throw new ApiException(403, "statistics_module", "Menu raportu zostało ukryte dla tego konta.");
         return BindStatisticsScripts(menu, [.. menu.SourceStatistics
             .Where(report => NavigationConditions.Rejection(report.Conditions, license, permissions) is null)]);
@@ -426,160 +366,43 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     }, ct);
 
     internal Task<StatisticsResult> GenerateStatisticsAsync(NavigationMenu menu,
-        StatisticsRequest request, CancellationToken ct) => QueryAsync(async (connection, transaction, info, token) =>
-    {
-        var reports = await CurrentStatisticsAsync(connection, transaction, info, menu, token).ConfigureAwait(false);
-        var report = reports.FirstOrDefault(r => r.Id == request.ReportId)
-            ?? throw new ApiException(404, "statistics_report", "Nie znaleziono raportu.");
-        var plan = SourceStatistics.CompileBuild(report, request, "@stat");
-        // When the state does not contain the plan's table, the build is compiled again with
-        // Recreate set.
-        if (!plan.State.Tables.ContainsKey(plan.State.Table))
-            plan = SourceStatistics.CompileBuild(report, request with { Recreate = true }, "@stat");
-        var elaborationStart = Stopwatch.GetTimestamp();
-        var preparationSource = report.PreparationIsolated
-            ? CreateIsolatedStatisticsPreparationSource(info, StatisticsTaskToken)
-            : null;
-        // Report preparation and the request-scoped database read share a session that
-        // already owns this transaction. The preparation token deliberately has no HTTP
-        // permissions, so grant only the internal, member-scoped current-database access.
-        var taskPermissions = await GetTaskNavigationPermissionContextAsync(connection, transaction, info, token).ConfigureAwait(false);
-        // Read access granted here is always revoked in the finally block, even when preparation
-        // or the query fails.
-        preparationSource?.AuthorizeTaskRead(info);
-        try
-        {
-        var highway = new PascalHighway(connection, transaction, info, taskPermissions, this, StatisticsTaskToken!,
-            currentDatabaseRead: true) { ApplicationLogin = _applicationSession };
-        var preparation = await PrepareSourceStatisticAsync(menu, report, request, highway,
-            preparationSource, token).ConfigureAwait(false);
-        // The fingerprint after preparation includes the script dependency hashes. Any change
-        // since the client opened the report is a 409.
-        if (preparation.Fingerprint != request.ReportFingerprint)
-        {
-            throw new ApiException(409, "statistics_stale",
-                "Raport zmienił się po otwarciu. Odśwież listę raportów.");
-        }
-        report = preparation.Report;
-        // The plan is rebuilt because preparation may have replaced the report.
-        plan = SourceStatistics.CompileBuild(report, request, "@stat");
-        if (!plan.State.Tables.ContainsKey(plan.State.Table))
-            plan = SourceStatistics.CompileBuild(report, request with { Recreate = true }, "@stat");
-        var periodKey = SourceStatistics.PeriodKey(plan.Request, plan.Request.Periods[plan.Index], plan.Period);
-        var compatibility = SourceStatistics.ResultGroup(plan.State, periodKey).Compatibility;
-        var table = new System.Data.DataTable();
-        BusinessDb.CommandTimeoutSeconds = (int)_connectionInfo!.CommandTimeout.TotalSeconds;
-        await using var cmd = connection.CreateCommand();
-        cmd.Transaction = transaction;
-        cmd.CommandText = plan.Sql;
-        SourceStatistics.AddParameters(cmd, plan);
-        SourceStatistics.AddSourceParameters(cmd, preparation.State);
-        SourceStatistics.AddSourceParameters(cmd, plan.State);
-        await ApplyDatabaseDiagnosticIdentityAsync(cmd, info, _applicationSession, token).ConfigureAwait(false);
-        await ApplyStatisticsCommunicationLimitAsync(connection, transaction, token).ConfigureAwait(false);
-        BusinessDb.CommandTimeoutSeconds = (int)info.CommandTimeout.TotalSeconds;
-        var queryStart = Stopwatch.GetTimestamp();
-        await using (var reader = await cmd.ExecuteReaderAsync(token).ConfigureAwait(false))
-        {
-            if (await reader.ReadAsync(token).ConfigureAwait(false)
-                && await reader.ReadAsync(token).ConfigureAwait(false))
-            {
-                table.Load(reader);
-            }
-        }
-        var queryMilliseconds = ElapsedMilliseconds(queryStart);
-        var groups = SourceStatistics.ResultGroups(plan.State, SourceStatistics.PeriodKey(plan.Request, plan.Request.Periods[plan.Index], plan.Request.Periods[plan.Index]));
-        groups.Add(plan.State.Pivot.Rows.Count == 0 && plan.State.Groups.Count > 0 ? plan.State.Groups[0]
-            : new SourceStatisticResultGroup(plan.PeriodKey, new(plan.Period.Key, plan.Period.Label, table), compatibility, null));
-        return new StatisticsResult(report.Id, plan.PeriodKey, plan.Period.Label,
-            SourceStatistics.Periods(report, plan.Request), plan.Period.Table, table, [.. plan.State.Conditions.Select(c => c.Message)], compatibility,
-            plan.State.ExtendedSearchFields.ToArray(),
-            report.Timing.Metrics with
-            {
-                ScheduleMilliseconds = report.Arguments.ScheduleMilliseconds,
-                ElaborationMilliseconds = ElapsedMilliseconds(elaborationStart),
-                QueryMilliseconds = queryMilliseconds
-            }, plan.State.RecreatedTableNames.ToArray(),
-            [.. groups], [.. plan.State.ChartConfigurations], report,
-            preparation.State, preparation.DatabaseWrites);
-        }
-        finally { preparationSource?.RevokeTaskReadAuthorization(info); }
-    }, ct);
-
-    private async Task<SourceStatistic> ResolveStatisticsCombosAsync(DbConnection connection,
-        DbTransaction transaction, SourceStatistic report, StatisticsRequest? request, CancellationToken token)
-    {
-        var clock = Stopwatch.GetTimestamp();
-        var editors = new EditorCollection(Key.Statistics(report.Id));
-        // Warehouse parameter values from the request apply only to reports with neither a script
-        // nor a function. Names match case-insensitively.
-        var values = request is not null && report.Script.Length == 0 && report.Function.Length == 0
-            ? request.WarehouseParameters.ToDictionary(i => i.Name, StringComparer.OrdinalIgnoreCase)
-            : null;
-        var errors = editors.ApplyRows(report.Parameters, request?.Periods ?? [], values);
-        foreach (var field in report.FilterFields)
-        {
-            if (field.HasChoices) continue;
-            // Single assumes exactly one editor per field id.
-            var editor = editors.Single(EditorKey.Property(field.Id));
-            errors += editor.Resolve(field.Choices, null, null);
-            if (editor.LazySqlChoicesAreValid)
-            {
-                errors += editor.ResolveLazySelection(field.Choices, null, null);
-            }
-        }
-        var lazySelections = editors.Select(editor => new PreparedLazySqlSelection(editor.Key,
-            editor.Id, editor.LazySqlChoice.Sql, editor.LazySqlChoice.Parameters,
-            editor.LazySqlChoicesAreValid ? editor.LazySqlChoices
-                : [.. editor.GetDisplayOptions("").Select(option => new SvcToDXSelectListItem(option.Id, option.Text))], PrepareValue(editor.LazySqlValue),
-            editor.LazySqlChoicesAreValid)).ToArray();
-        // Lazy source states are read before the cached choices are cleared below.
-        var lazySourceStates = await editors.SourceStatesAsync(connection, transaction, token);
-        editors.ClearLazySqlChoices();
-        var fields = report.Parameters.Cast<StatisticsFieldDefinition>().Concat(report.FilterFields).Select(field => new SourceStatisticField(
-            field.Id, field.ArgumentName, field.Label, field.Placeholder,
-            field.HasConfiguredCondition, field.ConditionStaticValues, field.ConditionStaticRef,
-            field.FilterConfiguration, field.OwnerIndex, field.LookupId, field.ChoicesPresent,
-            editors.Single(EditorKey.Property(field.Id)).GetDisplayOptions(""), field.Defaults,
-            editors.Single(EditorKey.Property(field.Id)).Value, field.ShowDatesFilter, field.ShowValuesFilter,
-            field.ShowInputFilter, field.FirstReference,
-            editors.Single(EditorKey.Property(field.Id)).TextValue, field.Choices,
-            null, editors.Single(EditorKey.Property(field.Id)).SearchParameter, field.Placeholder,
-            field.ChoiceMinimumSearchLength));
-        var prepared = report with
-        {
-            Parameters = fields.Take(report.Parameters.Count).ToArray(),
-            FilterFields = fields.Skip(report.Parameters.Count).ToArray(),
-            LazySqlSelections = [.. (report.LazySqlSelections ?? []).Concat(lazySelections)],
-            LazySourceStates = [.. (report.LazySourceStates ?? []).Concat(lazySourceStates)],
-            Errors = [.. (report.Errors ?? []).Concat(errors)]
-        };
-        return prepared with { Timing = prepared.Timing with { ComboMilliseconds = ElapsedMilliseconds(clock) } };
-    }
+        StatisticsRequest request, CancellationToken ct) => RunStatisticsAsync(menu, request, ct);
 
     internal Task<StatisticsChoices> StatisticsChoicesAsync(NavigationMenu menu,
-        string kind, string? search, CancellationToken ct) => QueryAsync(async (connection, transaction, info, token) =>
+        string kind, string? search, CancellationToken ct) => QueryAsync((connection, transaction, info, token) =>
+            new StatisticsContext { bmgb = this, menu = menu, kind = kind, search = search }
+                .LoadChoicesAsync(connection, transaction!, info, token), ct);
+
+    /// <summary>
+    /// Fills the choices of the report's SQL filters (comboSQL1..6) from their validated SELECT:
+    /// "Wszystkie" (-1) first, then the first column of each row as the value and the second as
+    /// its caption. The filter's tables must be allowed for this account.
+    /// </summary>
+    private async Task<SourceStatistic> ResolveStatisticsCombosAsync(DbConnection connection,
+        DbTransaction? transaction, SourceStatistic report, StatisticsRequest? request, CancellationToken token)
     {
-        // The kinds "warehouses" and "warehouse" select the warehouse report. Any other kind
-        // selects the summary report.
-        var request = new StatisticsRequest(kind is "warehouses"
-            or "warehouse"
-            ? "WhsWarehousesReport" : "WhsWarehouseSummaryReport", "",
-            DateTime.Now.Year, 0, null, null, "0", "0", "0", "", "", 1000);
-        var report = (await CurrentStatisticsAsync(connection, transaction, info, menu, token).ConfigureAwait(false))
-            .FirstOrDefault(i => i.Id == request.ReportId)?? throw new ApiException(404, "statistics_report", "Brak raportu.");
-        var plan = SourceStatistics.CompileChoices(report, request, kind, search);
-        BusinessDb.CommandTimeoutSeconds = (int)info.CommandTimeout.TotalSeconds;
-        var cmd = connection.CreateCommand();
-        cmd.Transaction = transaction; cmd.CommandText = plan.Sql;
-        SourceStatistics.AddParameters(cmd, plan);
-        await ApplyStatisticsCommunicationLimitAsync(connection, transaction, token).ConfigureAwait(false);
-        var values = new List<LookupOption>();
-        await using (var reader = await cmd.ExecuteReaderAsync(token).ConfigureAwait(false))
+        if (report.Combos.All(combo => combo.ChoiceSource is null)) return report;
+        var combos = new List<StatisticsCombo>();
+        foreach (var combo in report.Combos)
+        {
+            if (combo.ChoiceSource is not { } source) { combos.Add(combo); continue; }
+            foreach (var table in source.Tables)
+                await RequireTableAllowedAsync(table, token, source.PrimaryTables.Contains(table)).ConfigureAwait(false);
+            var choices = new List<StatisticsChoice> { combo.Choices[0] };
+            await using var command = Command(connection, transaction, source.Sql);
+            await using var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false);
             while (await reader.ReadAsync(token).ConfigureAwait(false))
-                values.Add(new(ReadText(reader, 0)?.Trim() ?? "", ReadText(reader, 1)?.Trim() ?? ""));
-        return new StatisticsChoices(kind, search, values);
-    }, ct);
+            {
+                if (choices.Count > 1000)
+                    throw new ApiException(422, "statistics_combo", "Filtr raportu " + combo.Caption + " ma zbyt wiele wartości.");
+                var value = Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture) ?? "";
+                var caption = reader.FieldCount > 1 ? Convert.ToString(reader.GetValue(1), CultureInfo.InvariantCulture) ?? value : value;
+                if (value.Length > 0 && choices.All(choice => choice.Value != value)) choices.Add(new(value, caption));
+            }
+            combos.Add(combo with { Choices = choices });
+        }
+        return report with { Combos = combos };
+    }
 
     private IReadOnlyList<SourceStatistic> BindStatisticsScripts(
         NavigationMenu menu, IReadOnlyList<SourceStatistic> reports)

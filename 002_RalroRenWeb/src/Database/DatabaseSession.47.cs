@@ -20,11 +20,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// skips the SQL path and is answered by its script. Otherwise it compiles one query per
     /// period, or one for the row step.
     /// </summary>
-    public async Task<StatisticsResult> RunStatisticsAsync(
+    public async Task<StatisticsResult> RunStatisticsAsync(NavigationMenu menu,
         StatisticsRequest request, CancellationToken token)
     {
-        var menu = store.Menu;
-        return await Confirmed(async (c, tx, info, token) =>
+        return await QueryAsync(async (c, tx, info, token) =>
         {
             var result = await CurrentStatisticsAsync(c, tx, info, menu, token);
             var report = result.SingleOrDefault(r => r.Id == request.Id)
@@ -140,66 +139,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 HostEffects = script != null ? FormHostEffects.Project(script, true)
                     : new Dictionary<string, string>()
             };
-        }, token);
-    }
-
-    /// <summary>
-    /// Supplies search results for the account or currency filter of the current report. The kind
-    /// must be one of the two literal values, and it is also used as the VisibleFields key.
-    /// </summary>
-    public async Task<StatisticsChoices> GetStatisticsChoicesAsync(
-        string kind, string? search, CancellationToken token)
-    {
-        if (kind is not ("account" or "currency"))
-            throw new ApiException(404, "statistics_choices", "Nie znaleziono listy luźnych wyborów raportu.");
-        var menu = store.Menu;
-        return await Confirmed(async (c, tx, info, token) =>
-        {
-            var result = await CurrentStatisticsAsync(c, tx, info, menu, token);
-            // SingleOrDefault throws if more than one supported report shows this field.
-            var report = result.SingleOrDefault(r =>
-                    r.Supported && r.VisibleFields.Contains(kind))
-                ?? throw new ApiException(404, "statistics_choices", "Bieżący raport nie używa tej listy.");
-            search = search?.Trim();
-            // An empty search, or one over 100 characters, returns an empty list without querying.
-            if (string.IsNullOrEmpty(search) || search.Length > 100)
-                return new StatisticsChoices { Items = Array.Empty<StatisticsChoice>() };
-
-            // Both branches are gated by the idkontr permission on the primary table, including
-            // the currency lookup.
-            await RequireColumnAllowedAsync(report.PrimaryTable, "idkontr", token);
-            // The table name is placed into the SQL text. The search text goes only through the
-            // @search parameter.
-            var table = report.PrimaryTable.ToLowerInvariant();
-            var command = kind == "account"
-                ? "SELECT DISTINCT CAST(idkontr AS CHAR) AS value, TRIM(kontrahent) AS label " +
-                  $"FROM {table} WHERE idkontr IS NOT NULL AND TRIM(IFNULL(kontrahent,'')) <> '' " +
-                  "AND (TRIM(kontrahent) LIKE @search OR CAST(idkontr AS CHAR) LIKE @search) " +
-                  "ORDER BY TRIM(kontrahent), idkontr LIMIT 25"
-                : "SELECT DISTINCT TRIM(currency) AS value, TRIM(currency) AS label " +
-                  $"FROM {table} WHERE TRIM(IFNULL(currency,'')) <> '' AND TRIM(currency) LIKE @search " +
-                  "ORDER BY TRIM(currency) LIMIT 25";
-            await using var cmd = Command(c, tx, command);
-            // The search is wrapped in % for a substring match. Any % or _ typed by the user still
-            // acts as a wildcard.
-            BusinessDb.AddWithValue(cmd.Parameters, "@search", "%" + search + "%");
-            await using var lease = await MySqlReadLease.OpenAsync(cmd, token);
-            var reader = lease.Reader;
-            var items = new List<StatisticsChoice>();
-            while (await reader.ReadAsync(token))
-            {
-                var value = Convert.ToString(reader["value"], CultureInfo.InvariantCulture)!;
-                var label = Convert.ToString(reader["label"], CultureInfo.InvariantCulture)!;
-                // Currency labels are translated when the catalog has an entry. Otherwise the
-                // trimmed code is shown.
-                if (kind == "currency")
-                    label = LanguageContext.CurrentCatalog?.Text(
-                        "Raporty.Waluty.Nazwa." + BusinessDb.IdentifierSegment(label)) ?? label;
-                items.Add(new StatisticsChoice(value, label, value));
-            }
-            // The Type tells the client how to treat the value: account ids are integers, and
-            // currency codes are strings.
-            return new StatisticsChoices { Items = items, Type = kind == "account" ? "integer" : "string" };
         }, token);
     }
 }
