@@ -324,8 +324,8 @@ namespace RalroRen.Web.Database
             if (keys.Count == 0 || keys.Any(key => !IntegerType(key.Type))) return false;
             var bound = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var start = 0;
-            var words = SourceReadTableQuery.TopLevel(join.On).Where(word => word.Word == "AND")
-                .Select(word => word.Index).Append(join.On.Length);
+            var words = SourceReadTableQuery.TopLevel(join.On).Where(word => word.Text == "AND")
+                .Select(word => word.Position).Append(join.On.Length);
             foreach (var end in words)
             {
                 var match = JoinEquality.Match(join.On[start..end].Trim());
@@ -354,6 +354,11 @@ namespace RalroRen.Web.Database
                 value.Length == 2 && aliases.TryGetValue(value[0], out var valueColumns) &&
                 valueColumns.ContainsKey(value[1].Trim('`'));
         }
+
+        /// <summary>One top-level conjunct of a join condition: a column equality "a.x = b.y".</summary>
+        private static readonly System.Text.RegularExpressions.Regex JoinEquality = new(
+            @"\A(?<left>`?\w+`?\s*\.\s*`?\w+`?)\s*=\s*(?<right>`?\w+`?\s*\.\s*`?\w+`?)\z",
+            System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
         private static void RequireLegacyNavigationOwner(
             IReadOnlyDictionary<string, UtilityColumn> schema)

@@ -85,10 +85,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         Func<CancellationToken, Task> requireProgram, CancellationToken ct) =>
         MutateAsync(configuration, async (c, tx, info, t) =>
         {
+            // The layout belongs to the list scope the client opened the print from.
             var scope = await RequireFormScopeAsync(c, tx, info, list.Module, list.Menu + "/" + list.Name, "List",
-                null, t);
-            var card = await RequireFormScopeAsync(c, tx, info, scope.Module, action.TargetId, "Card", list, t,
-                scope.RecordContextKey);
+                request.Scope, t);
             await requireProgram(t);
             if (_licenses is null) throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             var license = await _licenses.StatusAsync(t);
@@ -107,21 +106,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 throw new ApiException(403, "address_layout_forbidden",
                     "Lista nie jest dostępna w bieżącym programie.");
             RequireTableReadAccess(list.Table);
-            MenuProvider.NavDefinition(list, false).ApplyContext(context);
-            var (layout, saved) = await ReadAddressLayoutAsync(c, tx, info, scope, request.Kind,
-                request.Format, t);
-            // The requested outcome must already exist in the saved layout, so a save never
-            // happens without an earlier stored layout.
-            if (layout is null || layout.Target(context.PermissionPayload, request.Outcome) is null)
-                throw new ApiException(422, "address_layout_target",
-                    "Wybrany wynik nie istnieje w zapisanym układzie.");
-            // Optimistic concurrency: the layout is saved only when the stored revision still
-            // equals the one the client started from. Otherwise the request gets 409.
-            if (!string.Equals(saved, request.InitialRevision, StringComparison.Ordinal))
-                throw new ApiException(409, "address_layout_changed",
-                    "Zapisany układ zmienił się. Odśwież listę i spróbuj ponownie.");
+            // WriteAddressLayoutAsync saves only while the stored revision still equals the one the
+            // client started from; otherwise the request gets 409.
             var after = await WriteAddressLayoutAsync(c, tx, info, scope, request.Kind, request.Format,
-                request.Layout, saved, t);
+                request.Layout, request.Revision, t);
             return after;
         }, true, ct);
     public async Task RequireAdministratorAsync(CancellationToken ct = default) =>
@@ -202,7 +190,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var (_, _, _, result) = await PreviewNavigationCoreAsync(source, license, selection.Limit, 0, null, true,
-                null, null, null, null, ct, null, assistant: selection, assistantItems: read);
+                null, null, null, null, ct, null, assistantSelection: selection, assistantRead: read);
             return result!;
         }
         catch (Exception error) when (DatabaseCommandTimeout.Is(error))
@@ -217,7 +205,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var (preview, _, _, _) = await PreviewNavigationCoreAsync(source, license, selection.Limit,
-                selection.Offset, null, true, null, null, null, null, ct, null, assistant: selection);
+                selection.Offset, null, true, null, null, null, null, ct, null, assistantSelection: selection);
             return preview;
         }
         catch (Exception error) when (DatabaseCommandTimeout.Is(error))
@@ -290,7 +278,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // files per record before SelectKsefArchiveFiles narrows them. For example, 200 files
         // allow 600 candidates.
         var candidateLimit = ksef ? maximumFiles * 3 : maximumFiles;
-        await using (var command = AttachmentQuery(c, tx, info, null, null, null, pendingGalveno: pendingGalveno ? false : null, readOnly: true))
+        await using (var command = AttachmentQuery(c, tx, info, null, null!, null, false, details: pendingGalveno ? false : null))
         {
             // Each parameter name is built from its index, so no record id is ever spliced into
             // the SQL text.
