@@ -183,7 +183,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         bool descending, CancellationToken ct)
     {
         if (ExternalReadMode)
-            return ReadExternalAsync((source, ct) => source.PreviewTableAsync(table, limit, offset, sortColumn,
+            return ReadExternalAsync((source, ct) => source.PreviewAsync(table, limit, offset, sortColumn,
                 descending, ct), ct);
         if (string.IsNullOrEmpty(table) || table.Length > 64 ||
             table.Any(char.IsControl) ||
