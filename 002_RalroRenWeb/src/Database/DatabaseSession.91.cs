@@ -182,36 +182,34 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         Action? committed, Action<PascalRoutineExecution>? observer, SourceThreadCollector? collector,
         Action<ModuleLifecycleProgress>? progress, Action<PascalMessage>? notify)
     {
-        var identity = _applicationSession;
-        using var flow = new SourceListInputFlow(ct, _ => CreateExecutionContext());
+        var identity = _applicationSession
+            ?? throw new ApiException(401, "thread_login_required", "Zaloguj się do aplikacji, aby uruchomić zadanie.");
+        // Each stage runs one segment of the script (DatabaseSession.84, ModuleLifecycleRun).
+        var run = new ModuleLifecycleRun
+        {
+            Identity = identity, Observer = observer, Collector = collector, CurrentSources = currentSources,
+            Session = this, Module = module, Program = program, Progress = progress, Notify = notify,
+            Import = import, Plan = plan, Parameters = parameters
+        };
+        using var flow = new SourceListInputFlow(ct, run.CreateContext);
+        run.Flow = flow;
         CancellationToken cancellation = flow.Context.Cancellation;
-        ModuleLifecycleDatabaseHost? host = null;
-        PascalRoutineExecution? execution = null;
-        SourceRuntimeBuffers? resultBuffers = null;
-        SourceReferenceListReply? referenceFailure = null;
         var committedSegments = 0;
         var committedCurrency = false;
         try
         {
             for (;;)
             {
-                // In read-only form preview a stage only queries, and the navigation service gets
-                // no module resolver; otherwise each stage commits under ReadCommitted.
+                // In read-only form preview a stage only queries; otherwise each stage commits
+                // under ReadCommitted.
                 NavigationInput? pendingNavigation = ReadOnlyFormPreview
-                    ? await QueryAsync(async (c, tx, _, _) =>
-                        (await new NavigationService(_sourceSessionScope!, cancellation: cancellation)
-                            .ExecutePageInputAsync(c, tx, flow.Context.ControlTicket).ConfigureAwait(false)).PendingNavigation,
-                        cancellation).ConfigureAwait(false)
-                    : await MutateAsync(_schemaConfiguration!, async (c, tx, _, _) =>
-                    {
-                        var navigation = new NavigationService(_sourceSessionScope!,
-                            moduleName => ResolveModuleScript(_schemaConfiguration!, moduleName), cancellation);
-                        return (await navigation.ExecutePageInputAsync(c, tx, flow.Context.ControlTicket).ConfigureAwait(false)).PendingNavigation;
-                    }, true, cancellation, IsolationLevel.ReadCommitted, committed: committed).ConfigureAwait(false);
+                    ? await QueryAsync((c, tx, info, token) => run.RunStepAsync(c, tx!, info, token), cancellation).ConfigureAwait(false)
+                    : await MutateAsync(_schemaConfiguration!, (c, tx, info, token) => run.RunStepAsync(c, tx!, info, token),
+                        true, cancellation, IsolationLevel.ReadCommitted, afterCommit: committed).ConfigureAwait(false);
                 // Counts stages whose transaction returned, used in the partial-commit warning;
                 // for example, a failure in the third stage reports 2.
                 committedSegments++;
-                if (pendingNavigation is null) { execution = flow.LastExecution; resultBuffers = flow.ResultBuffers; break; }
+                if (pendingNavigation is null) break;
                 flow.Publish();
                 try
                 {
@@ -222,7 +220,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 }
                 catch (ApiException exception) when (exception.Code.StartsWith("reference_data_", StringComparison.Ordinal))
                 {
-                    referenceFailure = SourceReferenceListReply.ForSource(exception, flow.Context);
+                    // The next segment hands the failure to the waiting script.
+                    run.ReferenceFailure = exception;
                 }
             }
         }
@@ -256,7 +255,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // A finished loop without a recorded execution is reported as a server error rather than
         // an empty result.
         return new SourceThreadExecutionResult(
-            execution ?? throw new ApiException(500, "thread_execution_missing", "Brak wyniku wykonanego zadania."),
-            resultBuffers);
+            run.Execution ?? throw new ApiException(500, "thread_execution_missing", "Brak wyniku wykonanego zadania."),
+            run.ResultBuffers!);
     }
 }
