@@ -10,7 +10,7 @@ using RalroRen.Web.Navigation;
 using MySqlConnector;
 namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable {
-	internal Task<SourceGanttPage> ReadSourceGanttAsync(Func<SourceGanttOrigin> current, SourceGanttRead request, CancellationToken ct) => ReadAsync(async (c, tx, info, token) => {
+	internal Task<SourceGanttPage> ReadSourceGanttAsync(Func<SourceGanttOrigin> current, SourceGanttRead request, CancellationToken ct) => ReadAsync<SourceGanttPage>(async (c, tx, info, token) => {
 		// Paging and search are validated before any database work, and event pages are capped at
 		// 200 here against 100 for resources.
 		GanttPage(request.Offset, request.Limit, request.Search, 200);
@@ -75,7 +75,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
 		// 40, limit 20 and 21 rows fetched gives 60 and more = true.
 		return new(access.Origin.Revision, events, request.Offset + Math.Min(rows.Count, request.Limit), rows.Count > request.Limit);
 	}, ct, false);
-	internal Task<SourceGanttResources> ReadSourceGanttResourcesAsync(Func<SourceGanttOrigin> current, SourceGanttResourceRead request, CancellationToken ct) => ReadAsync(async (c, tx, info, token) => {
+	internal Task<SourceGanttResources> ReadSourceGanttResourcesAsync(Func<SourceGanttOrigin> current, SourceGanttResourceRead request, CancellationToken ct) => ReadAsync<SourceGanttResources>(async (c, tx, info, token) => {
 		GanttPage(request.Offset, request.Limit, request.Search, 100);
 		var access = await AuthorizeSourceGanttAsync(c, tx, info, current, request.Scope, request.Fingerprint, token);
 		var source = access.Origin.Definition;
