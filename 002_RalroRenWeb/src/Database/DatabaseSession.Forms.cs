@@ -173,7 +173,7 @@ public sealed partial class DatabaseSession
             string name = data.Columns[index];
             // Only distinct, non-empty values of at most AttachmentRebuildLimit characters are
             // looked up. Longer keys are reported per row further down.
-            string[] wanted = [.. data.Rows.Select(row => FormService.StoredValue(row[index]))
+            string[] wanted = [.. data.Rows.Select(row => SqlTextValue.Value(row[index]))
                 .Where(v => v.Length > 0 && v.Length <= AttachmentRebuildLimit)
                 .Distinct(StringComparer.Ordinal)];
             HashSet<string> wantedSet = [.. wanted];
@@ -249,7 +249,7 @@ public sealed partial class DatabaseSession
             displays[name] = labels;
             for (int row = 0; row < data.Rows.Count; row++)
             {
-                string key = FormService.StoredValue(data.Rows[row][index]);
+                string key = SqlTextValue.Value(data.Rows[row][index]);
                 string? message = key.Length > AttachmentRebuildLimit
                     ? "Klucz słownika kolumny „" + column.Caption + "” przekracza 2000 znaków."
                     : unavailable.GetValueOrDefault(key);

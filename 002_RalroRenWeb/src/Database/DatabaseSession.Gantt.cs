@@ -121,7 +121,7 @@ public sealed partial class DatabaseSession
             {
                 var value = GanttVisible(field)
                     ? request.Values.GetValueOrDefault(field.Name, "")
-                    : await GanttCreateValue(c, tx, info, access, field, resource, now, token);
+                    : await GanttCreateValue(field, access, now, c, tx, info, resource, token);
                 // An empty value is left out for numeric columns, so the column default applies
                 // rather than a failed parse. Text columns store the empty string.
                 if (value.Length > 0 || !GanttNumber(access.Schema[field.Name].Type))
@@ -140,7 +140,7 @@ public sealed partial class DatabaseSession
                     // other value is computed the same way as a hidden parent field.
                     var text = value.StartsWith(CopyGanttInput, StringComparison.Ordinal)
                         ? request.Values.GetValueOrDefault(value[CopyGanttInput.Length..], "")
-                        : await GanttCreateValue(c, tx, info, access, field, resource, now, token);
+                        : await GanttCreateValue(field, access, now, c, tx, info, resource, token);
                     if (text.Length > 0 || !GanttNumber(child![field.Name].Type))
                         row.Add(field.Name, GanttStorage(child![field.Name], text));
                 }

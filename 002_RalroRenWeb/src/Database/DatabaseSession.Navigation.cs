@@ -577,9 +577,9 @@ if (searchRelations.Length > 0)
 {
 rendered = rendered with
 {
-SearchRelations = searchRelations.Where(field =>
-field.ResolvedLocalKeys(ownerColumn).Count == 1
-|| field.ForeignColumn is not null).ToArray()
+// Every relation search that passed its conditions is offered: the catalog only declares
+// them on int/bigint key fields (SourceRelationSearch.Read).
+SearchRelations = searchRelations
 };
 }
 projection?.ShowProjection?.Validate(table,
@@ -652,8 +652,9 @@ Summary = summary?.Where(pair => !denied.Contains(pair.Key))
 if (!alternateOwnerRead)
 rendered = await WithThumbnailsAsync(connection, transaction, info, rendered,
 binaryColumns.Where(field => !denied.Contains(field.PhysicalColumn!))
-.Select(static field => (field.PhysicalColumn!, field.ThumbnailMaximumWidth,
-field.ThumbnailMaximumHeight))
+// Image cells are read as NULL; the thumbnail is the row's own gallery entry, found by
+// the row id in the list's table.
+.Select(field => (field.PhysicalColumn!, current.Table, "id"))
 .Distinct()
 .ToArray(),
 token, [.. current.Conditions.Concat(binaryColumns

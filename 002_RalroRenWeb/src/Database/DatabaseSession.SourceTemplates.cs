@@ -30,7 +30,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // refused outright rather than partly updated.
         if (ids.Count > 100 || !await CheckPascalPermissionsAsync(c, tx, info, 2, "dk_rejestr_umow", ids, ct))
             throw new ApiException(403, "source_cron_contract_access", "Brak prawa zmiany powiązanych umów przypomnienia.");
-        var columns = await WorkspaceSchema(c, tx, info, "dk_rejestr_umow", ["id", "status_email"], ct, createMissing: true);
+        var columns = await WorkspaceSchema(c, tx, info, "dk_rejestr_umow", ["id", "status_email"], ct, write: true);
         await using var update = Command(c, tx,
             $"UPDATE {Qualified(info.Database, "dk_rejestr_umow")} SET status_email=@stamp WHERE id IN ({string.Join(',', ids.Select((_, index) => "@contract" + index))})");
         // The stamp type follows the column: integer columns receive Unix seconds, others the
@@ -120,7 +120,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         {
             var (db, tx) = TemplateConnection(connection, transaction);
             await RequireSourceTemplateAdministrator(db, tx, info, change.Scope, token);
-            await WorkspaceSchema(db, tx, info, SourceTemplatesTable, SourceTemplateFields, token, createMissing: true);
+            await WorkspaceSchema(db, tx, info, SourceTemplatesTable, SourceTemplateFields, token, write: true);
             var source = asset();
             // Rows are locked before the version check and the write, and the count limit and name
             // uniqueness are checked against this locked set.
@@ -130,7 +130,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // The client must echo the version it last received; any change to the original file
             // hash or to any stored row's id, key, name or content hash since then rejects the
             // whole change with 409.
-            if (change.Version != SourceTemplateFamilyVersion(baseline.Hash, rows))
+            if (change.Version != SourceTemplateFamilyVersion(baseline.Version, rows))
                 throw new ApiException(409, "template_editor_changed", "Wersje szablonu zmieniły się podczas edycji. Otwórz szablon ponownie.");
             var table = Qualified(info.Database, SourceTemplatesTable);
             long? nextId = null;
@@ -177,7 +177,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             if (change.Action == "delete")
                 nextId = remaining.FirstOrDefault(row => row.Name.Equals(source.File, StringComparison.OrdinalIgnoreCase))?.Id;
             return await SourceTemplateDocumentAsync(db, tx, info, source, remaining, nextId, token);
-        }, audit: true, cancellationToken: ct);
+        }, true, ct);
     }
 
     internal Task OpenSourceTemplateFileAsync(string scope, Action open, CancellationToken ct)
@@ -279,7 +279,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 throw new ApiException(422, "template_editor_size", "Zapisany szablon przekracza 2 MB.");
             content = SqlTextValue.Read(reader, 1);
         }
-        var familyVersion = SourceTemplateFamilyVersion(original.Hash, rows);
+        var familyVersion = SourceTemplateFamilyVersion(original.Version, rows);
         return new(source.Entry(selected?.Id, selected?.Name), content,
             familyVersion, selected is not null);
     }
@@ -316,12 +316,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         foreach (var expired in _sourceListWindowClosed.Where(pair => now - pair.Value >= SourceThreadListWindow.CloseTimeout).ToArray())
             _sourceListWindowClosed.Remove(expired.Key);
         foreach (var window in _sourceListWindows.Values.Where(window =>
-                     now - window.Heartbeat >= SourceThreadListWindow.HeartbeatTimeout).ToArray())
+                     now - window.Used >= SourceThreadListWindow.HeartbeatTimeout).ToArray())
         {
             bool busy;
             // A window past its heartbeat timeout is kept while any queued item still references
             // it, so queued work never loses its window.
-            lock (_sourceThreadQueueGate) busy = _sourceThreadQueue.Any(item => ReferenceEquals(item.ListWindow, window));
+            lock (_sourceThreadQueueGate) busy = _sourceThreadQueue.Any(item => ReferenceEquals(item.Collector, window.Collector));
             if (!busy)
                 RemoveSourceListWindow(window);
         }
