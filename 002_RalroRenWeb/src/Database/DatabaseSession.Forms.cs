@@ -19,27 +19,23 @@ public sealed partial class DatabaseSession
         CancellationToken ct)
     {
         // Reject the request before any transaction opens. It must carry a grid or a view, and any
-        // view must be a known one. The slot must be 1–60 minutes, and working hours 0–23 with
+        // view must be a calendar view name (1-64 ASCII letters, like the stored default
+        // "agendaWeek"; the tree lists no closed set of names). The slot must be 1–60 minutes, and working hours 0–23 with
         // from strictly before to. For example, from 8 to 16 passes, while from 16 to 16 fails.
         if ((request.Grid == null && request.View == null)
-            || (request.View != null && !CalendarViews.Contains(request.View))
+            || (request.View != null && (request.View.Length is 0 or > 64 || !request.View.All(char.IsAsciiLetter)))
             || (request.Grid is { } grid
                 && (grid.Slot is < 1 or > 60
                     || grid.WorkhFrom is < 0 or > 23
                     || grid.WorkhTo is < 0 or > 23
                     || grid.WorkhFrom >= grid.WorkhTo)))
             throw new ApiException(400, "calendar_config", "Sprawdź krok czasu (1–60 minut) i godziny pracy (0–23, od < do).");
-        // Serializable isolation keeps concurrent saves of the same workspace preferences from
-        // interleaving their reads and writes.
-        return MutateAsync(configuration, (c, tx, info, token) =>
-        {
-            token.ThrowIfCancellationRequested();
-            // With only a view given, the grid is left alone and only the view is saved through
-            // WriteOrRead. With a grid given, the grid overload is used.
-            return request.Grid == null
-                ? WriteOrRead(tx, () => SaveCalendarPreferences(c, tx, info.Database, request.View!))
-                : SaveCalendarPreferences(c, tx, info.Database, request.Grid);
-        }, true, ct, IsolationLevel.Serializable);
+        // The save itself is .56 SaveCalendarPreferencesAsync, run in this write transaction: it
+        // locks the calendar_ rows FOR UPDATE before its revision check, so concurrent saves of
+        // the same workspace preferences do not interleave.
+        return MutateAsync(configuration,
+            (c, tx, info, token) => SaveCalendarPreferencesAsync(c, tx!, info, request, token),
+            true, ct);
     }
 
     internal async Task<string> ResolveChildEditTargetAsync(

@@ -342,7 +342,7 @@ public sealed partial class DatabaseSession
     }
 
     private static bool GanttCanEdit(AuthorizedGantt access) =>
-        access.Role == FormSessionRole.Owner
+        access.Role == (int)ApplicationUserRole.Administrator
         && !access.License.ReadOnly
         && access.Origin.Item.Actions.Contains("edit", StringComparer.Ordinal);
 
@@ -375,9 +375,17 @@ public sealed partial class DatabaseSession
         var reader = lease.Reader;
         if (!await reader.ReadAsync(ct))
             throw new ApiException(404, "gantt_record_missing", "Pozycja nie istnieje albo nie jest dostępna w bieżącym oddziale lub zakresie własnych rekordów.", null);
-        return (StringOrEmpty(reader[0]).ParseLooseDate(access.Origin.Definition.StartField, SourceCalendarDateStorage.DateTime),
-            StringOrEmpty(reader[1]).ParseLooseDate(access.Origin.Definition.EndField, SourceCalendarDateStorage.DateTime));
+        return (GanttRecordDate(StringOrEmpty(reader[0]), access.Origin.Definition.StartField),
+            GanttRecordDate(StringOrEmpty(reader[1]), access.Origin.Definition.EndField));
     }
+
+    /// <summary>
+    /// Reads a stored start or end the way the chart page reads them (SourceCalendarQuery.DateValue);
+    /// an empty date is refused as the page refuses it.
+    /// </summary>
+    private static DateTime GanttRecordDate(string value, string field) =>
+        SourceCalendarQuery.DateValue(value, SourceCalendarDateStorage.DateTime)
+        ?? throw SourceGanttDefinition.Bad($"Pole terminu {field} jest puste.");
 
     private async Task GanttProjectedRecord(
         DbConnection c,
