@@ -118,7 +118,7 @@ public sealed partial class FormService
             // row set skips this check.
             if (rows.Rows.Count > 0
                 && !PascalPermissionScope.CheckMany(
-                    PascalPermission.View, "dk_sklepy_cod_pr",
+                    6, "dk_sklepy_cod_pr",
                     rows.NativeIds.Select(id => id.ToString(CultureInfo.InvariantCulture)).ToArray()))
             {
                 throw new ApiException(
@@ -143,7 +143,7 @@ public sealed partial class FormService
         {
             OpenToken = _sourceOpens.Issue(
                 lease.Scope, command, defaults, null, null, null,
-                lease.SourceContinuationCancellation, SourceDraft: draft)
+                lease.SourceContinuationCancellation, formDraft: draft)
         };
     }
 
@@ -177,7 +177,7 @@ public sealed partial class FormService
             rap, rau, license, lease.Scope.Module,
             ["dk_rezer_poz_pr"]);
         await ChildParentAsync(lease, show, connection, transaction, info,
-            ct, writeAccessRequired: true, context);
+            ct, forUpdate: true, context);
         await RequireTransactionalTable(
             connection, transaction, info.Database, "dk_rezer_poz_pr", ct);
         string table = DatabaseSession.Identifier(info.Database) + ".`dk_rezer_poz_pr`";
@@ -224,7 +224,7 @@ public sealed partial class FormService
             return;
         }
         if (!PascalPermissionScope.CheckMany(
-            PascalPermission.Edit, "dk_rezer_poz_pr", ids))
+            2, "dk_rezer_poz_pr", ids))
         {
             throw new ApiException(
                 403, "consignment_barcode_scope",
@@ -334,7 +334,7 @@ public sealed partial class FormService
             ?? throw DetachedCorrectionFailure();
         if (correction!.GetValueOrDefault("id_oddzial")
                 != scope.BranchId
-            || !PascalPermissionScope.Check(PascalPermission.Edit,
+            || !PascalPermissionScope.Check(2,
                 "dk_faktury", scope.RecordId))
         {
             throw ReadOnlyFormFailure();
@@ -356,7 +356,7 @@ public sealed partial class FormService
             Tabbed = selected.Tabs.Count > 1
         };
         RequirePhysicalSelectionIdentity(
-            selected, "dk_faktury", allowNew: false);
+            selected, "dk_faktury", false);
         // The first call only asks the user to confirm through a selection dialog and leaves by
         // throwing; the restore runs on the second call, which carries the reply.
         if (reply is null)
@@ -497,11 +497,11 @@ public sealed partial class FormService
             "IN (@basis,@correction) ORDER BY p.id",
             reader =>
             {
-                movements.Add(FormSourceLink.PhysicalId(reader.GetValue(
+                movements.Add(Convert.ToInt64(reader.GetValue(
                     reader.GetOrdinal("id"))));
-                products.Add((FormSourceLink.PhysicalId(reader.GetValue(
+                products.Add((Convert.ToInt64(reader.GetValue(
                     reader.GetOrdinal("id_kat"))),
-                    FormSourceLink.PhysicalId(reader.GetValue(
+                    Convert.ToInt64(reader.GetValue(
                         reader.GetOrdinal("id_m")))));
             });
         if (movements.Count > 0)

@@ -15,7 +15,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class CreateFormScope
+    private sealed partial class cix
     {
         internal SourceCalendarOrigin OpeningSourceCalendar() => atia.CurrentSourceCalendar(sourceCalendar);
 
@@ -58,10 +58,10 @@ public sealed partial class FormService
         }
 
         internal Task<FormRecord> CreateInTransaction(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
-            => CreateRecordAsync(c, tx, info, token);
+            => atin(token, c, tx, info)!;
 
         internal Task<FormRecord> CreateInNextTransaction(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
-            => CreateRecordAsync(c, tx, info, token);
+            => atin(token, c, tx, info)!;
 
         internal async Task CaptureOpeningDraftAsync(
             DbConnection c,
@@ -83,7 +83,7 @@ public sealed partial class FormService
             {
                 await using (var lastInsert = DatabaseSession.Command(c, tx, "SELECT LAST_INSERT_ID()"))
                 {
-                    openingLastInsertId = await lastInsert.ExecuteScalarAsync(token);
+                    openingLastInsertId = Convert.ToInt32(await lastInsert.ExecuteScalarAsync(token), System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
 
