@@ -20,6 +20,12 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession
 {
+    /// <summary>
+    /// Value prefix of a booking-line field that copies a field of the create form: "#input#name"
+    /// stores the value typed into the form field called name.
+    /// </summary>
+    private const string CopyGanttInput = "#input#";
+
     internal async Task<SourceResourcePlannerWriteResult> CreateGanttAsync(
         IConfiguration configuration,
         Func<SourceGanttOrigin> current,
