@@ -392,4 +392,143 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             };
         }, ct);
     }
+
+    /// <summary>
+    /// Gathers the details every template export can name, {date}, {time}, {datetime}, {program},
+    /// {version}, {database}, {user} and {table_count} among them, read once so the whole file
+    /// shows one moment, and hands them to the file writer; returns the rows it wrote.
+    /// </summary>
+    private Task<long> WriteSourceExportDetails(DbConnection c, DbTransaction tx, ConnectionInfo info,
+        SourceExportDefinition definition, SourceExportRequest request,
+        Func<Dictionary<string, string>, Task<long>> write, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        var now = DateTime.Now;
+        var details = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["empty"] = "",
+            ["nl"] = "\r\n",
+            ["table_count"] = (request.Tables?.Count ?? 0).ToString(CultureInfo.InvariantCulture),
+            ["date"] = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            ["time"] = now.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
+            ["datetime"] = now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+            ["version"] = _schemaConfiguration?["LegacyProgramVersion"] ?? RalroRen.Web.Tools.UtilityTools.Version,
+            ["program"] = ProductIdentity.Brand.Name,
+            ["fullname"] = ProductIdentity.Brand.Name,
+            ["database"] = info.Database,
+            ["user"] = _applicationSession?.User.Name ?? "",
+            ["export"] = definition.Caption
+        };
+        return write(details);
+    }
+
+    /// <summary>
+    /// Writes the export file at path (created new, never overwritten) and returns the number of
+    /// data rows: contact and SMS forms use their own writers, xlsx a one-sheet workbook of the one
+    /// chosen table, and every other format the definition's template, whose
+    /// {repeat_table}...{/repeat_table} block is written once per table, {repeat_rows}...{/repeat_rows}
+    /// once per row and {repeat_fields}...{/repeat_fields} once per column, with {table_name},
+    /// {row_count}, {lp}, {field_name}, {field_type}, {field_value} and {field_valuecode} filled.
+    /// </summary>
+    private async Task<long> WriteSourceExportFile(string path, SourceExportDefinition definition, SourceExportRequest request,
+        DbConnection c, DbTransaction tx, ConnectionInfo info, IConfiguration configuration, PascalRuntime pascal,
+        Dictionary<string, string> values, CancellationToken token)
+    {
+        await using var output = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 65536, FileOptions.Asynchronous);
+        var export = new ExportWriter { token = token, output = output, values = values };
+        if (definition.ContactForm is not null)
+            return await WriteContactExportAsync(c, tx, info, request, output, export.ThrowIfExceedsExportLimit, token);
+        if (definition.SmsForm is not null)
+            return await WriteSmsExportAsync(c, tx, info, definition, request, pascal, output, export.ThrowIfExceedsExportLimit, token);
+        var tables = request.Tables ?? [];
+        if (definition.Extension == "xlsx")
+            return await WriteSourceExportWorkbookAsync(c, tx, info, definition, request, tables.Single(), export, token);
+        await using var writer = new StreamWriter(output, new System.Text.UTF8Encoding(true), 65536, leaveOpen: true);
+        export.writer = writer;
+        var (header, tableBlock, footer) = ExportBlock(definition.Template, "repeat_table");
+        var (tableHead, rowBlock, tableFoot) = ExportBlock(tableBlock, "repeat_rows");
+        var (rowHead, fieldBlock, rowFoot) = ExportBlock(rowBlock, "repeat_fields");
+        long rows = 0;
+        await export.Write(export.Expand(header));
+        foreach (var table in tables)
+        {
+            var fields = await ExportColumns(c, tx, info, definition, request, table, token);
+            var schema = await ReadUtilityColumnsAsync(c, tx, info.Database, table, token);
+            await using (var count = Command(c, tx, "SELECT COUNT(*) FROM " + Qualified(info.Database, table)))
+                values["row_count"] = Convert.ToString(await count.ExecuteScalarAsync(token), CultureInfo.InvariantCulture) ?? "0";
+            values["table_name"] = values["table_desc"] = values["table_caption"] = table;
+            await export.Write(export.Expand(tableHead));
+            await using var select = Command(c, tx, "SELECT " + string.Join(',', fields.Select(QuoteIdentifier)) + " FROM " + Qualified(info.Database, table));
+            await using var reader = await select.ExecuteReaderAsync(token);
+            long position = 0;
+            while (await reader.ReadAsync(token))
+            {
+                values["lp"] = (++position).ToString(CultureInfo.InvariantCulture);
+                await export.Write(export.Expand(rowHead));
+                for (var index = 0; index < fields.Length; index++)
+                {
+                    var value = reader.IsDBNull(index) ? "" : Convert.ToString(FormatCell(reader.GetValue(index)), CultureInfo.InvariantCulture) ?? "";
+                    values["field_name"] = fields[index];
+                    values["field_type"] = schema[fields[index]].Type;
+                    values["field_value"] = value;
+                    values["field_valuecode"] = definition.Extension == "xml"
+                        ? System.Security.SecurityElement.Escape(value) : SourceExportTemplate.Csv(value);
+                    await export.Write(export.Expand(fieldBlock));
+                }
+                await export.Write(export.Expand(rowFoot));
+                rows++;
+            }
+            await export.Write(export.Expand(tableFoot));
+        }
+        await export.Write(export.Expand(footer));
+        await writer.FlushAsync(token);
+        export.ThrowIfExceedsExportLimit();
+        return rows;
+    }
+
+    /// <summary>Splits a template at {name}...{/name}; without the block the whole text is the head.</summary>
+    private static (string Before, string Body, string After) ExportBlock(string text, string name)
+    {
+        var open = text.IndexOf("{" + name + "}", StringComparison.Ordinal);
+        var close = open < 0 ? -1 : text.IndexOf("{/" + name + "}", open, StringComparison.Ordinal);
+        if (close < 0) return (text, "", "");
+        var body = open + name.Length + 2;
+        return (text[..open], text[body..close], text[(close + name.Length + 3)..]);
+    }
+
+    /// <summary>
+    /// Writes one table as a one-sheet xlsx workbook: a header row of the column names, then one
+    /// row of inline text cells per record.
+    /// </summary>
+    private async Task<long> WriteSourceExportWorkbookAsync(DbConnection c, DbTransaction tx, ConnectionInfo info,
+        SourceExportDefinition definition, SourceExportRequest request, string table, ExportWriter export, CancellationToken token)
+    {
+        var fields = await ExportColumns(c, tx, info, definition, request, table, token);
+        await using var select = Command(c, tx, "SELECT " + string.Join(',', fields.Select(QuoteIdentifier)) + " FROM " + Qualified(info.Database, table));
+        await using var reader = await select.ExecuteReaderAsync(token);
+        using var zip = new System.IO.Compression.ZipArchive(export.output, System.IO.Compression.ZipArchiveMode.Create, true);
+        async Task Part(string name, string xml)
+        {
+            await using var part = new StreamWriter(zip.CreateEntry(name).Open(), new System.Text.UTF8Encoding(false));
+            await part.WriteAsync(xml);
+        }
+        await Part("[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>");
+        await Part("_rels/.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
+        await Part("xl/workbook.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"" + System.Security.SecurityElement.Escape(table.Length > 31 ? table[..31] : table) + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
+        await Part("xl/_rels/workbook.xml.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
+        await using var sheet = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open(), new System.Text.UTF8Encoding(false));
+        static string Row(IEnumerable<string> cells) => "<row>" + string.Concat(cells.Select(cell =>
+            "<c t=\"inlineStr\"><is><t xml:space=\"preserve\">" + System.Security.SecurityElement.Escape(cell) + "</t></is></c>")) + "</row>";
+        await sheet.WriteAsync("<?xml version=\"1.0\" encoding=\"UTF-8\"?><worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>" + Row(fields));
+        long rows = 0;
+        while (await reader.ReadAsync(token))
+        {
+            await sheet.WriteAsync(Row(Enumerable.Range(0, fields.Length).Select(index => reader.IsDBNull(index)
+                ? "" : Convert.ToString(FormatCell(reader.GetValue(index)), CultureInfo.InvariantCulture) ?? "")));
+            rows++;
+            export.ThrowIfExceedsExportLimit();
+        }
+        await sheet.WriteAsync("</sheetData></worksheet>");
+        return rows;
+    }
 }

@@ -11,378 +11,116 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession
 {
     /// <summary>
-    /// Reads child rows of a parent record, first working out which columns of the linked table
-    /// this user may see unless internal tables are shown or the link kind is handled without that
-    /// check.
+    /// Reads one page of the child rows a joined relation (link.Query, already bound to the parent)
+    /// gives: the relation table's columns (only readColumns when given) and its projections, under
+    /// the relation's predicate and the child search, newest id first. An unsaved document's or
+    /// invoice's draft rows stand in for the stored table. One row past the page tells whether a
+    /// next page exists.
     /// </summary>
-    internal async Task<SourceTableSummary?> ReadJoinedChildrenAsync(
-        ConnectionInfo info,
-        LegacyFormShowTable source,
-        LegacyParentLink link,
-        long parentId,
-        string? nativeParentId,
-        SourceJoinedRelation? join,
-        string? filter,
-        IReadOnlyList<string> exactFields,
-        NavigationPermissionContext permissions,
-        SourceChildSearch.Filter? advanced,
-        string? module,
-        string? formKey,
-        LicenseStatus? license,
-        CancellationToken ct,
-        bool includeXml = false,
-        IReadOnlyList<string>? selectedIds = null,
-        SourceDocumentDraft? documentDraft = null,
-        InvoiceDraftSnapshot? invoiceDraft = null,
-        IReadOnlyDictionary<string, string>? parentValues = null,
-        bool branchPreview = false
-    )
-    {
-        await using var connection = await CreateConnectionAsync(info, ct);
-        IReadOnlySet<string>? readColumns = null;
-        IReadOnlySet<string> deniedShowOwners = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (
-            !info.ShowsInternalTables
-            && link.Kind is not ("invoice_document" or "source_document_invoices" or "string_key_same_id")
-        )
-        {
-            IReadOnlySet<TableInfo> database = await _gateway.ReadTablesAsync(connection, null, ct);
-            // Full column metadata is read only when the link table is the source table itself and
-            // exists as a base table; otherwise only names are read and every column has empty
-            // attributes.
-            bool something = _gateway.IdentifierComparer.Equals(link.Table, source.Table)
-                && database.Any(table => table.Name == link.Table && table.Kind == "BASE TABLE");
-            const string sql = """
-            SELECT COLUMN_NAME%META
-            FROM information_schema.COLUMNS
-            WHERE TABLE_SCHEMA=DATABASE() AND TABLE_NAME=@table
-            """;
-            await using DbCommand command = Command(
-                connection,
-                null,
-                sql.Replace("%META", something ? ", COLUMN_COMMENT, IS_GENERATED" : "", StringComparison.Ordinal)
-            );
-            BusinessDb.AddWithValue(command.Parameters, "@table", link.Table);
-            var owned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            await using DbDataReader reader = await command.ExecuteReaderAsync(ct);
-            while (await reader.ReadAsync(ct))
-            {
-                string name = reader.GetString(0);
-                Dictionary<string, string?> value = something
-                    ? await ReadComputedMetadataAsync(
-                        reader,
-                        name,
-                        2,
-                        1,
-                        Convert.ToString(reader.GetValue(2))?.Equals("ALWAYS", StringComparison.OrdinalIgnoreCase)
-                            == true,
-                        ct
-                    )
-                    : new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
-                AttributeMap attributes = AttributeMap.Parse(value.GetValueOrDefault(FormAttributeSource.Key));
-                // A column is readable when its owner attribute names this source, or when cell
-                // security does not deny it for the caller's moderator access.
-                if (
-                    string.Equals(
-                        attributes.Get(RalroRen.Web.Authorization.SourceOwner.Key),
-                        source.Id,
-                        StringComparison.OrdinalIgnoreCase
-                    )
-                    || !SourceCellSecurity.Denied(attributes, permissions.ModeratorAccess)
-                )
-                {
-                    owned.Add(name);
-                }
-                else
-                {
-                    // The denied set is rebuilt on each addition because it is held as a read-only
-                    // set.
-                    deniedShowOwners = new HashSet<string>(deniedShowOwners, StringComparer.OrdinalIgnoreCase) { name };
-                }
-            }
-
-            readColumns = owned;
-        }
-
-        return await ReadJoinedChildrenAsync(
-            connection,
-            null,
-            info,
-            source,
-            link,
-            parentId,
-            nativeParentId,
-            join,
-            filter,
-            exactFields,
-            readColumns,
-            deniedShowOwners,
-            permissions,
-            advanced,
-            includeXml,
-            "z",
-            ct,
-            selectedIds,
-            documentDraft,
-            invoiceDraft,
-            module,
-            formKey,
-            license,
-            parentValues,
-            branchPreview
-        );
-    }
-
-    /// <summary>
-    /// Builds the row source and parent predicate for the link kind, then reads the summary with
-    /// all parameters combined; "1=0" yields no rows when a relation cannot be confirmed.
-    /// </summary>
-    private async Task<SourceTableSummary?> ReadJoinedChildrenAsync(
+    internal async Task<LegacyChildSnapshot> ReadJoinedChildrenAsync(
         DbConnection connection,
-        DbTransaction? transaction,
+        DbTransaction transaction,
         ConnectionInfo info,
-        LegacyFormShowTable source,
+        LegacyFormShowTable definition,
         LegacyParentLink link,
         long parentId,
-        string? nativeParentId,
-        SourceJoinedRelation? join,
-        string? filter,
-        IReadOnlyList<string> exactFields,
-        IReadOnlySet<string>? readColumns,
-        IReadOnlySet<string> deniedShowOwners,
-        NavigationPermissionContext permissions,
-        SourceChildSearch.Filter? advanced,
-        bool includeXml,
-        string blockPrefix,
-        CancellationToken ct,
-        IReadOnlyList<string>? selectedIds = null,
-        SourceDocumentDraft? documentDraft = null,
-        InvoiceDraftSnapshot? invoiceDraft = null,
+        int limit,
+        int offset,
+        CancellationToken token,
+        IReadOnlyList<NavigationCondition>? conditions = null,
+        LicenseStatus? license = null,
         string? module = null,
         string? formKey = null,
-        LicenseStatus? license = null,
+        IReadOnlyList<string>? selectedIds = null,
+        SourceDocumentDraft? documentDraft = null,
+        string? searchText = null,
+        SourceChildSearchOptions? searchOptions = null,
+        InvoiceDraftSnapshot? invoiceDraft = null,
         IReadOnlyDictionary<string, string>? parentValues = null,
-        bool branchPreview = false
-    )
+        string? nativeParentId = null,
+        IReadOnlyList<NavigationCondition>? presentationConditions = null,
+        IReadOnlySet<string>? readColumns = null)
     {
-        var query = join ?? new SourceJoinedRelation(link.Table);
-        string predicate;
-        string rowSource;
-        switch (link.Kind)
+        var query = link.Query ?? throw new ApiException(422, "child_relation_missing", "Tabela podrzędna nie ma powiązania z rekordem nadrzędnym.");
+        var application = _applicationSession ?? throw new ApiException(401, "child_login_required", "Zaloguj się do aplikacji.");
+        // Caller, cell and presentation conditions are merged so the catalog and permissions are
+        // read once for all of them.
+        var readConditions = (conditions ?? []).Concat(SourceChildListCells.Requirements(definition))
+            .Concat(presentationConditions ?? []).Distinct().ToArray();
+        var catalog = await ReadChildCatalogAsync(connection, transaction, info.Database, readConditions, query.Tables, token);
+        var permissions = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database, catalog,
+            application.User.Id, token, readConditions, query.Table);
+        query = await RequireJoinedSchemaAsync(connection, transaction, info, query, token);
+        foreach (var table in query.Tables) RequireTableReadAccess(table);
+        var columns = await ReadUtilityColumnsAsync(connection, transaction, info.Database, query.Table, token);
+        if (!columns.TryGetValue("id", out var idColumn) || !ChildRelationNumberType(idColumn.Type))
+            throw new ApiException(422, "child_schema_unsupported", "Tabela podrzędna wymaga liczbowej kolumny id.");
+        if (license is not null) definition = SourceChildListCells.Resolve(definition, license, permissions);
+        if (conditions is not null)
         {
-            case "invoice_document":
+            LegacyChildTableService.ValidateSchemaConditions(conditions, catalog.Select(static table => table.Name).ToArray());
+            if (license is not null && NavigationConditions.Rejection(conditions, license, permissions) is { } reason)
+                throw new ApiException(422, "child_condition_unsupported", reason);
+        }
+        var read = columns.Values.Where(column => readColumns is null || column.Name == "id" || readColumns.Contains(column.Name)).ToArray();
+        var projections = query.Projections.Where(projection => !columns.ContainsKey(projection.Alias)).ToArray();
+        var physical = read.Select(column => new LegacyChildPhysicalColumn(column.Name, column.Type,
+                definition.Columns.FirstOrDefault(field => field.Name == column.Name)?.Caption ?? column.Name,
+                definition.Columns.FirstOrDefault(field => field.Name == column.Name) is not { } field || SourceColumnPolicy.DefaultVisible(field.Attributes)))
+            .Concat(projections.Select(projection => new LegacyChildPhysicalColumn(projection.Alias, "longtext", projection.Alias, true)))
+            .ToArray();
+        // An unsaved document or invoice lists its draft rows in place of the stored table, with
+        // the same predicate and order.
+        var schema = columns.Values.Select(static column => (column.Name, column.Type));
+        (string Source, IReadOnlyList<(string Name, object? Value)> Parameters)? draft = invoiceDraft is not null
+            ? SourceChildReadOnly.InvoiceSource(invoiceDraft, schema)
+            : parentId == 0 && documentDraft is not null ? documentDraft.ReadSource(schema) : null;
+        var rowSource = draft?.Source ?? Qualified(info.Database, query.Table);
+        var search = SourceChildSearch.Compile(searchText ?? "", SourceChildSearch.Columns(definition,
+            field => new SourceChildSearch.Column(field.Name, Identifier(query.Table) + "." + QuoteIdentifier(field.Name), field.Type),
+            (name, type) => new SourceChildSearch.Column(name, Identifier(query.Table) + "." + QuoteIdentifier(name), type)), searchOptions);
+        // The relation predicate is parenthesised so an OR inside it cannot absorb the search.
+        var predicate = "(" + query.Predicate + ")" + (SourceChildSearch.Active(searchText ?? "", searchOptions) ? " AND " + search.Sql : "");
+        var select = string.Join(',', read.Select(column => Identifier(query.Table) + "." + QuoteIdentifier(column.Name))
+            .Concat(projections.Select(projection => projection.Sql + " AS " + QuoteIdentifier(projection.Alias))));
+        await using var command = Command(connection, transaction,
+            $"SELECT DISTINCT {select} FROM {rowSource}{query.Joins} WHERE {predicate} ORDER BY {Identifier(query.Table)}.`id` DESC LIMIT @limit OFFSET @offset");
+        BusinessDb.AddWithValue(command.Parameters, "@parent", nativeParentId is null
+            ? parentId : long.Parse(SourceNavigationFormIdentity.Numeric(nativeParentId), CultureInfo.InvariantCulture));
+        BusinessDb.AddWithValue(command.Parameters, "@limit", limit + 1);
+        BusinessDb.AddWithValue(command.Parameters, "@offset", offset);
+        foreach (var parameter in query.Parameters) BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value);
+        foreach (var parameter in draft?.Parameters ?? []) BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value ?? DBNull.Value);
+        foreach (var parameter in search.Parameters) BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value ?? DBNull.Value);
+        var rows = new List<IReadOnlyList<object?>>(limit);
+        var versions = new Dictionary<string, string>(StringComparer.Ordinal);
+        var more = false;
+        string[] names;
+        await using (var lease = await MySqlReadLease.OpenAsync(command, token))
+        {
+            var reader = lease.Reader;
+            names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
+            while (await reader.ReadAsync(token))
             {
-                predicate = link.Table + ".`id_z` IS NOT NULL";
-                rowSource = _gateway.Datasets.QuoteIdentifier(link.Table);
-                // Only an invoice draft whose source id matches this source keeps the predicate; a
-                // missing draft or other source gives no rows.
-                if (!invoiceDraft?.SourceId.Equals(source.Id, StringComparison.Ordinal) != false)
+                if (rows.Count == limit) { more = true; break; }
+                var row = new object?[reader.FieldCount];
+                var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                for (var index = 0; index < row.Length; index++)
                 {
-                    predicate = "1=0";
+                    row[index] = reader.IsDBNull(index) ? null
+                        : reader.GetFieldType(index) == typeof(byte[]) ? SqlTextValue.Read(reader, index)
+                        : reader.GetFieldType(index) == typeof(decimal) ? BusinessDb.DecimalText(reader, index)
+                        : FormatCell(reader.GetValue(index));
+                    // Only physical columns enter the version, so projections never change it.
+                    if (columns.ContainsKey(names[index])) values[names[index]] = FormService.StoredValue(reader, index)!;
                 }
-
-                break;
-            }
-            case "source_document_invoices":
-            {
-                predicate = link.Table + ".`id_dokumentu` IS NOT NULL AND " + link.Table + ".`id_z` IS NOT NULL";
-                rowSource = _gateway.Datasets.QuoteIdentifier(link.Table);
-                await using DbCommand invoices = Command(
-                    connection,
-                    transaction,
-                    """
-                    SELECT source_table, source_id, source_name
-                    FROM g5_orders_source
-                    WHERE invoice_table=@table AND invoice_id=@id
-                      AND (source_table=@source OR source_name=@source OR source_id=@source)
-                    ORDER BY id LIMIT 2
-                    """
-                );
-                BusinessDb.AddWithValue(invoices.Parameters, "@table", link.Table);
-                BusinessDb.AddWithValue(invoices.Parameters, "@id", Invariant(parentId));
-                BusinessDb.AddWithValue(invoices.Parameters, "@source", source.Table);
-                var sourceRows = new List<(string Table, string Id)>();
-                await using (DbDataReader reader = await invoices.ExecuteReaderAsync(ct))
-                {
-                    while (await reader.ReadAsync(ct))
-                    {
-                        sourceRows.Add(
-                            (
-                                Convert.ToString(reader.GetValue(0)) ?? "",
-                                Convert.ToString(reader.GetValue(1)) ?? ""
-                            )
-                        );
-                    }
-
-                    // LIMIT 2 with a further read after the loop means more than one match, or
-                    // none, is treated as ambiguous and yields no rows.
-                    if (await reader.ReadAsync(ct) || sourceRows.Count == 0)
-                    {
-                        predicate = "1=0";
-                    }
-                    else
-                    {
-                        (string sourceTable, string sourceId) = sourceRows[0];
-                        // The single mapping must point to an asset-backed table and its source id
-                        // must equal the link's parent field.
-                        if (
-                            !SourceCatalog.AssetBacked(sourceTable)
-                            || !sourceId.Equals(link.ParentField, StringComparison.Ordinal)
-                        )
-                        {
-                            predicate = "1=0";
-                        }
-                    }
-                }
-
-                break;
-            }
-            case "string_key_same_id":
-            {
-                string parentSql = "CAST(" + link.Table + "." + Identifier(link.ParentField) + " AS CHAR CHARACTER SET UTF8MB4)";
-                predicate = parentSql
-                          + " = @parent";
-                rowSource = _gateway.Datasets.QuoteIdentifier(link.Table);
-                // A string-keyed link compares against the source's native id, looked up only when
-                // the caller did not pass one.
-                nativeParentId ??= await ReadSourceNativeIdAsync(
-                    connection,
-                    transaction,
-                    source.Vendor,
-                    source.Id,
-                    source.Table,
-                    parentId,
-                    ct
-                );
-                break;
-            }
-            case "invoice_product":
-            case "invoice_document_product":
-            {
-                string parentSql = link.Kind == "invoice_document_product"
-                                            ? link.ParentField
-                                            : link.Table + ".`id_z`";
-                predicate = parentSql
-                          + " = @parent";
-                // Document products join the dokumenty header as d, so header columns are
-                // available beside the product columns.
-                rowSource = link.Kind == "invoice_document_product"
-                                            ? "SELECT d.*, " + link.Table + ".* FROM " + _gateway.Datasets.QuoteIdentifier(link.Table) + " JOIN `dokumenty` d ON d.`id`="
-                                              + link.Table + ".`id_dokumentu`"
-                                            : _gateway.Datasets.QuoteIdentifier(link.Table);
-                break;
-            }
-            case "source_document":
-            {
-                predicate = link.Table + ".`id_dokumentu`=@parent";
-                rowSource = _gateway.Datasets.QuoteIdentifier(link.Table);
-                await using DbCommand sourceDocument = Command(
-                    connection,
-                    transaction,
-                    """
-                    SELECT source_id
-                    FROM g5_orders_source
-                    WHERE invoice_table='dokumenty' AND invoice_id=@parent
-                      AND (source_table=@table OR source_name=@table OR source_id=@parent OR CAST(source_id AS CHAR)=@parent)
-                      AND CAST(source_id AS CHAR)=@parent
-                    ORDER BY id LIMIT 2
-                    """
-                );
-                BusinessDb.AddWithValue(sourceDocument.Parameters, "@parent", Invariant(parentId));
-                BusinessDb.AddWithValue(sourceDocument.Parameters, "@table", link.Table);
-                await using (DbDataReader reader = await sourceDocument.ExecuteReaderAsync(ct))
-                {
-                    int count = 0;
-                    while (await reader.ReadAsync(ct))
-                    {
-                        count++;
-                        if (
-                            Convert.ToString(reader.GetValue(0)) is not { } sourceId
-                            || !sourceId.Equals(link.ParentField, StringComparison.OrdinalIgnoreCase)
-                        )
-                        {
-                            predicate = "1=0";
-                            break;
-                        }
-                    }
-
-                    // Exactly one matching mapping row is required; zero or several rows yield no
-                    // rows.
-                    if (count != 1)
-                    {
-                        predicate = "1=0";
-                    }
-                }
-
-                break;
-            }
-            default:
-            {
-                // When the source vendor and gateway vendor compare identities the same way, the
-                // parent column is wrapped in the identity expression on the query alias.
-                string parentSql = BusinessDb.IdentityComparison(source.Vendor, _gateway.Vendor)
-                                            ? BusinessDb.IdentityExpression(
-                                                query.Alias
-                                                    + "."
-                                                    + Identifier(link.ParentField)
-                                            )
-                                            : link.Table + "." + Identifier(link.ParentField);
-                predicate = parentSql
-                          + " = @parent";
-                rowSource = _gateway.Datasets.QuoteIdentifier(link.Table);
-                break;
+                rows.Add(row);
+                if (values.GetValueOrDefault("id") is { } id) versions[id] = LegacyChildActions.Version(definition, values);
             }
         }
-
-        // Draft header values become named parameters so draft-bound SQL can refer to them before
-        // the draft is saved.
-        List<(string Name, object? Value)> draftParameters =
-        [
-            ..documentDraft?.HeaderParameters.Select(p => ("@" + GWhere.SafeKey(p.Execute), p.Value as object)) ?? []
-        ];
-        if (invoiceDraft is not null)
-        {
-            if (invoiceDraft.Header is not null)
-            {
-                draftParameters.AddRange(
-                    [
-                        ("@nr_z_nr_z", invoiceDraft.Number),
-                        ("@nr_z_paragon", invoiceDraft.Paragon),
-                        ("@rabat_z_rabat_z", invoiceDraft.Discount1),
-                        ("@rabat_z_rabat_2_z", invoiceDraft.Discount2),
-                        ("@rabat_z_rabat_3_z", invoiceDraft.Discount3)
-                    ]
-                );
-            }
-        }
-
-        SourceChildSearch.Filter searchFilter = advanced ?? SourceChildSearch.Filter.Empty;
-
-        return await ReadTableSummaryAsync(
-            connection,
-            transaction,
-            info,
-            source,
-            link,
-            parentId,
-            rowSource + query.Joins,
-            predicate,
-            query.Parameters.Select(p => (p.Item1, p.Item2))
-                .Concat(draftParameters)
-                .Concat(searchFilter.Parameters.Select(p => (p.Item1, p.Item2)))
-                .Append(("@parent", (object?)(nativeParentId ?? parentId.ToString(CultureInfo.InvariantCulture))))
-                .ToArray(),
-            permissions,
-            license,
-            ct,
-            selectedIds,
-            documentDraft is not null
-                || invoiceDraft is not null
-                || SourceOperationalForms.UserCart(module, formKey),
-            invoiceDraft is not null ? invoiceDraft.RelationId : documentDraft?.RelationId,
-            invoiceDraft is not null || documentDraft is not null ? parentValues : null,
-            nativeParentId,
-            branchPreview
-        );
+        var page = new RowPreview(query.Table, names, rows, limit, offset, more);
+        if (definition.ShowProjection is not null) page = page with { ColumnAliases = definition.ShowProjection.Aliases };
+        return ChildCapabilities(new LegacyChildSnapshot(physical, page, new Dictionary<string, IReadOnlyDictionary<string, string>>(), [])
+            { RecordVersions = versions, SummaryPermissions = permissions }, permissions, info);
     }
 }
