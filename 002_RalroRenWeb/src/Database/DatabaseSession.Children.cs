@@ -5,6 +5,7 @@ using RalroRen.Web.Licensing;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Navigation;
+using RalroRen.Web.Columns;
 using RalroRen.Web.Database.Providers;
 
 namespace RalroRen.Web.Database;
@@ -72,7 +73,8 @@ public sealed partial class DatabaseSession
         var tables = await ReadChildCatalogAsync(connection, transaction, info.Database, schemaConditions,
             new[] { link.ParentTable, link.ChildTable }, token);
         var permissions = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database, tables,
-            applicationSession.User.Id, token, schemaConditions, link.ChildTable, false, null, false, [link.ParentTable, link.ChildTable]);
+            applicationSession.User.Id, token, schemaConditions, link.ChildTable, false, null, false,
+            new HashSet<string>(StringComparer.OrdinalIgnoreCase) { link.ParentTable, link.ChildTable });
         if (license is not null)
             definition = SourceChildListCells.Resolve(definition, license, permissions);
         // Columns denied by permissions are excluded from readable binary text. Without a show
@@ -146,7 +148,7 @@ public sealed partial class DatabaseSession
                 throw new ApiException(404, "child_parent_missing",
                     "Wybrany dokument nie istnieje w bieżącej bazie.");
         }
-        var columns = child.Values.Select(definition.ReadPolicy).ToArray();
+        var columns = child.Values.Select(column => ChildPhysicalColumn(definition, column.Name, column.Type)).ToArray();
         var versions = new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal);
         var documentDraftSource = parentId == 0 && documentDraft?.ParentTable == link.ParentTable &&
                                   documentDraft.ChildTable == link.ChildTable
@@ -242,12 +244,9 @@ public sealed partial class DatabaseSession
         if (conditionWhere is not null) schemaWhereSql = conditionWhere.Sql;
         // Search terms filter both the page query and the summary before LIMIT/OFFSET.
         var childSearch = SourceChildSearch.Compile(search,
-            SourceChildSearch.Columns(definition, field => new SourceChildSearch.Column(
-                    Name: field.Name,
-                    Caption: string.IsNullOrWhiteSpace(field.Caption) ? field.Name : field.Caption,
-                    Qualified: QuoteIdentifier(field.Name), Searchable: field.BrowserSearchable),
-                (source, target) => new SourceChildSearch.Column(target, target,
-                    QuoteIdentifier(source) + "=" + QuoteIdentifier(target))), searchOptions);
+            SourceChildSearch.Columns(definition,
+                field => new SourceChildSearch.Column(field.Name, QuoteIdentifier(field.Name), field.Type),
+                (name, type) => new SourceChildSearch.Column(name, QuoteIdentifier(name), type)), searchOptions);
         // The base predicate is parenthesised so any OR inside it cannot absorb the search clause.
         if (SourceChildSearch.Active(search, searchOptions)) schemaWhereSql = $"({schemaWhereSql}) AND {childSearch.Sql}";
         // Document and invoice drafts replace the child table with a read-only source expression.
@@ -256,7 +255,7 @@ public sealed partial class DatabaseSession
             : SourceChildReadOnly.InvoiceSource(invoiceDraft, child.Values.Select(static column => (column.Name, column.Type)));
         // Draft expressions stand in for the physical table, so unsaved line items are listed with
         // the same WHERE and ORDER as stored ones.
-        var childFrom = childFilterSource?.Expression ?? Qualified(info.Database, link.ChildTable);
+        var childFrom = childFilterSource?.Item1 ?? Qualified(info.Database, link.ChildTable);
         string sql =
             $"SELECT {columnList} FROM {childFrom} WHERE {schemaWhereSql} ORDER BY {QuoteIdentifier(childPrimary.Name)} LIMIT @limit OFFSET @offset";
         await using var command = CreateCommand(connection, transaction, sql);
@@ -273,7 +272,7 @@ public sealed partial class DatabaseSession
         command.Parameters.AddWithValue("@limit", limit + 1);
         command.Parameters.AddWithValue("@offset", offset);
         if (childFilterSource is not null)
-            foreach (var parameter in childFilterSource.Value.Parameters)
+            foreach (var parameter in childFilterSource.Value.Item2)
                 command.Parameters.AddWithValue(parameter.Name, parameter.Value ?? DBNull.Value);
         foreach (var parameter in childSearch.Parameters) command.Parameters.AddWithValue(parameter.Name, parameter.Value);
         if (conditionWhere is not null)
@@ -324,11 +323,10 @@ public sealed partial class DatabaseSession
                 }
             }
         }
-        // User names are resolved only when a readable column uses a keyed template input.
-        // Otherwise closure rows keep raw user ids without a note.
+        // User names are resolved only when the list shows the user column. Otherwise closure rows
+        // keep raw user ids without a note.
         if (assignments && definition.Columns.Any(column =>
-                column.BrowserReadable &&
-                SourceNavigationIdentityInput.KeyedTemplateInput(column.Ant?.ToString() ?? "") is not null))
+                column.Name == "id_user" && SourceColumnPolicy.DefaultVisible(column.Attributes)))
         {
             var closureUsers = await ReadClosureUserNamesAsync(connection, transaction, info.Database,
                 columnNames, renderedRows, token);
@@ -346,8 +344,9 @@ public sealed partial class DatabaseSession
         var page = await WithThumbnailsAsync(
             connection, transaction, info, new RowPreview(link.ChildTable, columnNames, renderedRows,
                 limit, offset, hasNextPage),
-            definition.Columns.Where(definition.Visible)
-                .Select(column => (column.Name, column.Action, column.Ant?.ToString())).ToArray(), token, conditions);
+            // An image cell shows the row's own gallery entry, found by the row id in the child table.
+            definition.Columns.Where(column => column.Editor is "image" && SourceColumnPolicy.DefaultVisible(column.Attributes))
+                .Select(column => (column.Name, link.ChildTable, "id")).ToArray(), token, conditions);
         if (definition.ShowProjection is not null) page = page with { ColumnAliases = definition.ShowProjection.Aliases };
         page = page with
         {

@@ -64,9 +64,7 @@ public sealed partial class DatabaseSession
         }
         var read = columns.Values.Where(column => readColumns is null || column.Name == "id" || readColumns.Contains(column.Name)).ToArray();
         var projections = query.Projections.Where(projection => !columns.ContainsKey(projection.Alias)).ToArray();
-        var physical = read.Select(column => new LegacyChildPhysicalColumn(column.Name, column.Type,
-                definition.Columns.FirstOrDefault(field => field.Name == column.Name)?.Caption ?? column.Name,
-                definition.Columns.FirstOrDefault(field => field.Name == column.Name) is not { } field || SourceColumnPolicy.DefaultVisible(field.Attributes)))
+        var physical = read.Select(column => ChildPhysicalColumn(definition, column.Name, column.Type))
             .Concat(projections.Select(projection => new LegacyChildPhysicalColumn(projection.Alias, "longtext", projection.Alias, true)))
             .ToArray();
         // An unsaved document or invoice lists its draft rows in place of the stored table, with
