@@ -20,6 +20,12 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession
 {
+    /// <summary>
+    /// Value prefix of a booking-line field that copies a field of the create form: "#input#name"
+    /// stores the value typed into the form field called name.
+    /// </summary>
+    private const string CopyGanttInput = "#input#";
+
     internal async Task<SourceResourcePlannerWriteResult> CreateGanttAsync(
         IConfiguration configuration,
         Func<SourceGanttOrigin> current,
@@ -121,7 +127,7 @@ public sealed partial class DatabaseSession
             {
                 var value = GanttVisible(field)
                     ? request.Values.GetValueOrDefault(field.Name, "")
-                    : await GanttCreateValue(c, tx, info, access, field, resource, now, token);
+                    : await GanttCreateValue(field, access, now, c, tx, info, resource, token);
                 // An empty value is left out for numeric columns, so the column default applies
                 // rather than a failed parse. Text columns store the empty string.
                 if (value.Length > 0 || !GanttNumber(access.Schema[field.Name].Type))
@@ -140,7 +146,7 @@ public sealed partial class DatabaseSession
                     // other value is computed the same way as a hidden parent field.
                     var text = value.StartsWith(CopyGanttInput, StringComparison.Ordinal)
                         ? request.Values.GetValueOrDefault(value[CopyGanttInput.Length..], "")
-                        : await GanttCreateValue(c, tx, info, access, field, resource, now, token);
+                        : await GanttCreateValue(field, access, now, c, tx, info, resource, token);
                     if (text.Length > 0 || !GanttNumber(child![field.Name].Type))
                         row.Add(field.Name, GanttStorage(child![field.Name], text));
                 }
@@ -342,7 +348,7 @@ public sealed partial class DatabaseSession
     }
 
     private static bool GanttCanEdit(AuthorizedGantt access) =>
-        access.Role == FormSessionRole.Owner
+        access.Role == (int)ApplicationUserRole.Administrator
         && !access.License.ReadOnly
         && access.Origin.Item.Actions.Contains("edit", StringComparer.Ordinal);
 
@@ -375,9 +381,17 @@ public sealed partial class DatabaseSession
         var reader = lease.Reader;
         if (!await reader.ReadAsync(ct))
             throw new ApiException(404, "gantt_record_missing", "Pozycja nie istnieje albo nie jest dostępna w bieżącym oddziale lub zakresie własnych rekordów.", null);
-        return (StringOrEmpty(reader[0]).ParseLooseDate(access.Origin.Definition.StartField, SourceCalendarDateStorage.DateTime),
-            StringOrEmpty(reader[1]).ParseLooseDate(access.Origin.Definition.EndField, SourceCalendarDateStorage.DateTime));
+        return (GanttRecordDate(StringOrEmpty(reader[0]), access.Origin.Definition.StartField),
+            GanttRecordDate(StringOrEmpty(reader[1]), access.Origin.Definition.EndField));
     }
+
+    /// <summary>
+    /// Reads a stored start or end the way the chart page reads them (SourceCalendarQuery.DateValue);
+    /// an empty date is refused as the page refuses it.
+    /// </summary>
+    private static DateTime GanttRecordDate(string value, string field) =>
+        SourceCalendarQuery.DateValue(value, SourceCalendarDateStorage.DateTime)
+        ?? throw SourceGanttDefinition.Bad($"Pole terminu {field} jest puste.");
 
     private async Task GanttProjectedRecord(
         DbConnection c,
