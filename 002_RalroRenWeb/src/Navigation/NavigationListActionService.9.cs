@@ -98,7 +98,7 @@ public sealed partial class NavigationListActionService
   if (!SupportsRecordTrash(list)) return false;
   return await database.QueryAsync(async (c, tx, info, token) =>
   {
-   DatabaseSession.RecordTrashTable? trash = await database.TrashTableAsync(list, configuration, info, c, tx, token);
+   DatabaseSession.RecordTrashTable? trash = await database.ResolveRecordTrashAsync(configuration, c, tx, info, list, token);
    if (trash is null) return false;
    await using DbCommand query = DatabaseSession.Command(c, tx,
     $"SELECT 1 FROM {trash.QualifiedTable} WHERE row_status=-2 AND id>0 LIMIT 1");
@@ -125,7 +125,7 @@ public async Task<NavigationTrashResult> EmptyRecordTrashAsync(
  {
   (FormSessionScope scope, var snap) = await database.QueryAsync(async (c, tx, info, token) =>
   {
-   DatabaseSession.RecordTrashTable trash = await database.TrashTableAsync(list, configuration, info, c, tx, token)
+   DatabaseSession.RecordTrashTable trash = await database.ResolveRecordTrashAsync(configuration, c, tx, info, list, token)
     ?? throw TrashUnavailable();
    return (trash.Scope, await DatabaseSession.ReadTrashSnapshotAsync(c, tx, trash, false, token));
   }, ct);
@@ -154,7 +154,7 @@ public async Task<NavigationTrashResult> EmptyRecordTrashAsync(
   if (request.Cancel) return new(0, null);
   return await database.MutateAsync<NavigationTrashResult>(configuration, async (c, t, info, token) =>
  {
-  DatabaseSession.RecordTrashTable trash = await database.TrashTableAsync(list, configuration, info, c, t, token)
+  DatabaseSession.RecordTrashTable trash = await database.ResolveRecordTrashAsync(configuration, c, t, info, list, token)
    ?? throw TrashUnavailable();
 
   // These checks run again inside the write transaction because the session or list definition may
