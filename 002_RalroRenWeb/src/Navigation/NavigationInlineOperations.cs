@@ -14,7 +14,8 @@ public sealed record NavigationInlineRequest(
     string Field,
     string? Version = null,
     string? Value = null,
-    IReadOnlyDictionary<string, NavigationPanelValue>? Panels = null);
+    IReadOnlyDictionary<string, NavigationPanelValue>? Panels = null,
+    string? Reason = null);
 
 /// <summary>
 /// Omitted properties take these defaults: C6 format, no country line, marking on, empty sender.

@@ -45,7 +45,7 @@ public sealed partial class NavigationListActionService
             || list.Table.StartsWith("view_", StringComparison.OrdinalIgnoreCase)
             || !list.Actions.Contains("edit", StringComparer.Ordinal) || field is null || !SourceInlinePolicy.Editable(field))
             throw new ApiException(403, "inline_disabled", "Źródłowy XML nie udostępnia edycji tej komórki.");
-        NavigationLicense.Require(module);
+        await licenses.RequireWriteAsync(ct);
         var actionLicense = await licenses.StatusAsync(ct);
         SourceFormProgramAccess.Require(configuration, programs, actionLicense, module, list.Table);
         var current = FormSessionScope.From(await database.GetStatusAsync(ct), module, menu + "/" + item, "List");
