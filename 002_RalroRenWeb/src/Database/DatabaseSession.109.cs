@@ -6,7 +6,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private static async Task<int> RestoreInvoiceXmlAsync(byte[] bytes, DbConnection connection, DbTransaction? transaction, string schema, CancellationToken ct)
+    internal static async Task<int> RestoreInvoiceXmlAsync(byte[] bytes, DbConnection connection, DbTransaction? transaction, string schema, CancellationToken ct)
     {
         IReadOnlyDictionary<string, List<Dictionary<string, string>>> data = ReadInvoiceRestore(bytes);
         // Only purchase invoices (id_dt=1) are accepted; an empty or mixed file is rejected before

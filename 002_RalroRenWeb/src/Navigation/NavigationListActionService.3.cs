@@ -176,9 +176,9 @@ public sealed partial class NavigationListActionService
                 ct, window?.Collector.Cancellation ?? database.SourceContinuationCancellation);
             var imported = await database.ListScriptOperationAsync(configuration, list, action,
                 request.SelectedIds, request.Panels, scope, (connection, transaction, info, current, token)
-                    => forms!.RestoreInvoiceXmlAsync(
-                        request.Answer ?? throw InvalidConfirmation(), connection, transaction, info,
-                        current, license, token),
+                    => upload is null ? Task.FromResult(0) : DatabaseSession.RestoreInvoiceXmlAsync(
+                        _listFiles.Read(upload.FileSession, scope, request.Answer ?? throw InvalidConfirmation()),
+                        connection, transaction, info.Database, token),
                 lifetime.Token, isolationLevel: IsolationLevel.ReadCommitted);
             if (upload is not null)
                 return new(true, true, new[] { new PascalMessage("info",

@@ -68,8 +68,8 @@ public sealed partial class NavigationListActionService
         var definition = currentDefinition ?? catalog.GetCurrent(module, menu, item);
         var license = await licenses.StatusAsync(ct);
         programs?.RequireBookmark(definition.Bookmark, license);
-        // Unlike the count check, navigate-only items pass here so the info bar toggle can reach
-        // them; they are filtered later by action key.
+        // Unlike the count check, navigate-only items pass here; the read refuses them with the
+        // group message.
         if (
             !definition.Supported
             || definition.Table is null
@@ -82,53 +82,9 @@ public sealed partial class NavigationListActionService
                 definition.UnsupportedReason ?? "Ta pozycja nie zawiera obsługiwanej listy."
             );
         SourceFormProgramAccess.Require(configuration, programs, license, module, definition.Table);
-        if (string.IsNullOrWhiteSpace(request.ActionKey))
+        if (string.IsNullOrWhiteSpace(request.Action))
             throw new ApiException(400, "navigation_action_required", "Nie podano czynności listy.");
-        var queue = request.ThreadWindow is null ? null : database.BeginSourceListActionQueue(request.ThreadWindow);
-        System.Threading.CancellationTokenSource? queuedCancellation = null;
-        var queuedCt = ct;
-        if (queue is not null) {
-            // Linking the caller token with the queue's own cancellation lets either a dropped
-            // request or the queue itself abort the wait and the action that follows.
-            queuedCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, queue.Cancellation);
-            queuedCt = queuedCancellation.Token;
-        }
-        // The queue is disposed only after the action finishes, so the caller's turn in the thread
-        // window is held for the whole action, including cancellation paths.
-        try {
-            // Personalisation is applied only after this caller's turn arrives, so queued actions
-            // for one thread window never apply it concurrently.
-            if (queue is not null) await queue.WaitForTurnAsync(queuedCt);
-            await database.QueryAsync(
-                (connection, transaction, _) => PersonalisationSource.ApplyAsync(connection, transaction, licenses.Credentials),
-                queuedCt
-            );
-        // The info bar toggle is the only action that runs for navigate-only items; it returns
-        // before the client request cancellation is created, so it cannot be cancelled by page id.
-        if (definition.NavigateOnly
-            && string.Equals(request.ActionKey?.Trim(), "showpasek", StringComparison.OrdinalIgnoreCase)) {
-            var visible = await SourceInfoBar.SetVisibleAsync(database, configuration, licenses, request.ThreadWindow, request.Value, queuedCt);
-            return new NavigationListActionResult(
-                [new PascalMessage("info", visible ? "Pokazano pasek informacyjny." : "Ukryto pasek informacyjny.")],
-                null,
-                [],
-                null,
-                null
-            );
-        }
-
-        // The page cancellation is disposed right after the action, so its token must not be kept
-        // past the call by anything it is passed to.
-        var pageCancel = database.ClientRequestCancellation(request.ClientRequestId);
-        try {
-            return await ActionWithDatabaseCancellationAsync(module, menu, item, definition, request, license, queuedCt, database.RegisterSourceScreenCancellation(request.SourceScreenID, pageCancel.Token), pageCancel.Token);
-        } finally {
-            pageCancel.Dispose();
-        }
-        } finally {
-            queuedCancellation?.Dispose();
-            queue?.Dispose();
-        }
+        return await ActionWithDatabaseCancellationAsync(module, menu, item, definition, request, license, ct);
     }
 
     private static NavigationListScriptWarning? DescribeScriptWarning(ModuleLifecycleResult report)
@@ -212,10 +168,20 @@ public sealed partial class NavigationListActionService
         // Confirmation is tied to the script source hashes, so a changed list script invalidates a
         // confirmation given earlier.
         RequireConfirmationSources(confirmed, script.SourceHashes);
-        await database.QueryAsync(
-            (connection, transaction, _) => PersonalisationSource.ApplyAsync(connection, transaction, licenses.Credentials),
-            token
-        );
+        // The list definition and its window must be unchanged after the script ran; a stale list
+        // is refused like a stale confirmation.
+        void RequireFreshList()
+        {
+            if (!NavigationCatalog.SameSource(list, current())) throw InvalidConfirmation();
+            database.RequireCurrentSourceListWindow(list, window);
+        }
+        // A question or a login step is a pending entry bound to this list, selection, window and
+        // script; the login kinds are what RequireGoogleListLoginAsync accepts.
+        string ConfirmationToken(string kind, string? stamp) => IssueInput(new Pending(request, list, scope,
+            script.SourceHashes, [], DateTimeOffset.UtcNow.AddMinutes(5))
+        { InputKind = kind, GoogleConnectionStamp = stamp, ThreadWindowBinding = window?.Token });
+        NavigationContextResult ConfirmationRequired(string kind) => new(false, false, [], null, ConfirmationToken(kind, null))
+        { OpenGoogleCalendarSync = true, ConnectGoogleCalendarOnly = kind == GoogleListToggleLogin };
         var status0 = await googleCalendar.StatusAsync(token, scope, googleLoginToken);
         // A login token is accepted only once the provider reports the list login as ready.
         if (googleLoginToken is not null && !status0.ListLoginReady) throw InvalidGoogleListLogin();
@@ -262,7 +228,14 @@ public sealed partial class NavigationListActionService
         if (selected.Length != 1)
             throw new ApiException(502, "google_calendar_provider", "Google nie zwrócił jednego głównego kalendarza do synchronizacji.");
         var batch = await googleCalendar.ReadEventsAsync(selected[0].Id, range.From, range.Until, scope, status, token);
-        var imported = await googleCalendar.WithEventGrantAsync(batch, scope, token => database.ImportGoogleCalendarEventsAsync(scope, batch, token), token);
+        var imported = await googleCalendar.WithEventGrantAsync(batch, scope, token => database.MutateAsync(configuration, async (c, tx, info, cancel) =>
+        {
+            // The import runs in its own transaction with the licence and program access read
+            // again, so the rows it writes commit or roll back together.
+            var importLicense = await licenses.StatusAsync(cancel, false);
+            SourceFormProgramAccess.Require(configuration, programs, importLicense, list.Module, list.Table);
+            return await database.ImportGoogleCalendarAsync(c, tx, info, scope, importLicense, batch.Events, cancel);
+        }, true, token), token);
         var firstDay = range.From.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // The range end is exclusive, so one second is subtracted to show the last included day;
         // an until of 2024-03-01 00:00 shows 2024-02-29.
@@ -290,20 +263,18 @@ public sealed partial class NavigationListActionService
         var license = await licenses.StatusAsync(token);
         SourceFormProgramAccess.Require(configuration, programs, license, list.Module, list.Table);
         var source = list.ListScripts[0];
-        var script = startup.PrepareList(source.Module, source.File, SourceGoogleContactsHost.Capabilities, [action.Handler]);
-        await database.QueryAsync(
-            (connection, transaction, _) => PersonalisationSource.ApplyAsync(connection, transaction, licenses.Credentials),
-            token
-        );
+        var script = startup.PrepareList(source.Module, source.File, GoogleContactsListHost.Capabilities, [action.Handler]);
         var state = new PascalExecutionContext(new Dictionary<string, string>(), "0", list.Table, "List") {
             LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId),
             Cancellation = token,
         };
-        var host = new SourceGoogleContactsHost(state, googleContacts, scope, new GoogleContactsDialogDelegate(googleContacts, scope));
+        var host = new GoogleContactsListHost();
         state.Host = host;
-        script.Execute(action.Handler, state, [""]);
-        RequireFreshList();
-        return new(host.Refresh, host.Refresh, state.Messages);
+        // The script only asks for the contacts sync; the client opens it when the host was asked.
+        if (!script.Execute(action.Handler, state, [""]).HookFound || !host.Requested) throw GoogleContactsListHost.Invalid();
+        if (!NavigationCatalog.SameSource(list, current())) throw InvalidConfirmation();
+        database.RequireCurrentSourceListWindow(list, window);
+        return new(true, false, state.Messages.ToArray()) { OpenGoogleContactsSync = true };
     }
 
     private async Task<SourcePhotoListCommand> BeginPhotoListAsync(NavigationItem definition, NavigationContextAction action, SourceThreadListWindow? window, CancellationToken ct)

@@ -77,8 +77,18 @@ public sealed partial class NavigationListActionService
         var (stagedFiles, answer) = await database.ListScriptOperationAsync(configuration, definition, action,
             pending.Request.SelectedIds, pending.Request.Panels, scope, async (connection, transaction, info, operationScope, cancellation) =>
             {
-                return await cache.RunScriptAsync(definition, SourceArtifactCache.Scope(module, scope), info, connection, transaction,
-                    true, operationScope, cancellation);
+                var license = await licenses.StatusAsync(cancellation, false);
+                SourceFormProgramAccess.Require(configuration, programs, license, module, definition.Table);
+                // Files are staged only when the script's source hashes match the pending set
+                // exactly; a differing count or any changed hash gives 409 before any file is stored.
+                var script = PrepareScript(definition, action.Handler, license);
+                if (script.SourceHashes.Count != pending.Sources.Count ||
+                    script.SourceHashes.Any(p => pending.Sources.GetValueOrDefault(p.Key) != p.Value))
+                    throw new ApiException(409, "list_source_changed", "Skrypt zmienił się. Otwórz opcję ponownie.");
+                var values = data.Select(file => _listFiles.Stage(pending.FileSession, scope, file.Name, file.Content)).ToArray();
+                // For single-file input the staged value is returned as is; otherwise all staged
+                // values go back as a JSON array, for example ["a","b"].
+                return (values, pending.InputKind == "file" ? values[0] : System.Text.Json.JsonSerializer.Serialize(values));
             }, ct);
         // A new token is issued carrying the staged answer and the union of earlier and newly
         // staged file names. The old token was consumed above.

@@ -35,39 +35,19 @@ public sealed partial class NavigationListActionService
             throw new ApiException(409, "menu_schema_scope", "Plan nie należy do tej operacji.");
         // Either the caller's token or the cancellation of the pending flow stops the migration.
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, pending.Flow.Context.Cancellation);
-        await work.Schema.ApplyAsync(database, configuration, async (c, tx, current, database, _) =>
+        await work.Schema.ApplyAsync(database, configuration, async (c, tx, current, table, token) =>
         {
             var actual = readCurrent();
-            var sourcePath = ModuleXmlIncludes.AssertSupported(configuration["MergedModulesPath"]!, module, "menu.xml");
-            // The source file fingerprint and both definition hashes are compared again inside the
-            // transaction, so a menu edited after the plan was generated is rejected instead of
-            // migrated.
-            if (ModuleXmlIncludes.Fingerprint(sourcePath) != work.SourceHash || PrintDefinition(actual) != PrintDefinition(work.Source) || DeleteDefinition(actual) != DeleteDefinition(work.Source))
+            // The list definition is compared again inside the authorising transaction, so a menu
+            // edited after the plan was confirmed is rejected instead of migrated.
+            if (!NavigationCatalog.SameSource(pending.Definition, actual) || PrintDefinition(actual) != PrintDefinition(pending.Definition)
+                || DeleteDefinition(actual) != DeleteDefinition(pending.Definition))
                 throw new ApiException(409, "menu_source_changed", "Menu lub jego definicja źródłowa zostały zmienione. Wygeneruj plan ponownie.");
-            var table = actual.Table!;
-            // The primary key must name a field in either the current or the planned definition; a
-            // null key fails before any schema change.
-            if (actual.PrimaryKey == null || !actual.Fields.Concat(work.Source.Fields).Any(v => string.Equals(v.Name, actual.PrimaryKey, StringComparison.Ordinal))) throw new ApiException(422, "menu_schema_primary_key", "Lista musi wskazywać istniejący klucz podstawowy.");
-            // Only table-backed fields without NoSum are compared, sorted by ordinal name, so
-            // field order in the XML does not count as a change.
-            var actualFields = actual.Fields.Where(v => actual.Fields.Any(i => i.Source == NavigationFieldSource.Table && !i.NoSum && string.Equals(i.Name, v.Name, StringComparison.Ordinal))).OrderBy(v => v.Name, StringComparer.Ordinal);
-            var sourceFields = work.Source.Fields.Where(v => work.Source.Fields.Any(i => i.Source == NavigationFieldSource.Table && !i.NoSum && string.Equals(i.Name, v.Name, StringComparison.Ordinal))).OrderBy(v => v.Name, StringComparer.Ordinal);
-            // Every identity of the plan (token, revision, flow, schema object, input kind and
-            // both input steps) and every list property that shapes the query must still match, or
-            // the plan is treated as belonging to another operation.
-            if (work.Token != pending.Token || work.InputSequence != pending.Revision
-                || !ReferenceEquals(work.Flow, pending.Flow) || !ReferenceEquals(work.Schema, pending.Schema) || work.InputKind != pending.InputKind
-                || pending.Flow.CanProceed != true || pending.Flow.Input?.Current == null || pending.Flow.Input.Current.Value != work.Flow.Input?.Current?.Value
-                || pending.Flow.Input.Next == null || pending.Flow.Input.Next.Value != work.Flow.Input?.Next?.Value || !work.Schema.Consents.Any(consent => consent.Kind == SourceMenuSchemaConsentKind.SchemaRebuild)
-                || actual.Table != work.Source.Table || actual.PrimaryKey != work.Source.PrimaryKey || !actualFields.Select(v => v.Name).SequenceEqual(sourceFields.Select(v => v.Name), StringComparer.Ordinal)
-                || actual.Where != work.Source.Where || actual.ForeignKey != work.Source.ForeignKey || actual.DecimalPlaces != work.Source.DecimalPlaces || actual.Distinct != work.Source.Distinct || actual.NavigateOnly != work.Source.NavigateOnly)
+            // Only the list's own table is repaired here.
+            if (!string.Equals(actual.Table, table, StringComparison.OrdinalIgnoreCase))
                 throw new ApiException(409, "menu_schema_scope", "Plan nie należy do tej operacji.");
-            var columns = await this.ExistingColumnsAsync(c, tx, database, table, ct);
-            // Each field's presence in the live table must agree with the column snapshot stored
-            // in the plan; a column added or dropped since planning aborts the migration.
-            foreach (var field in actual.Fields.Concat(work.Source.Fields))
-                if (columns.Contains(field.Name) != (pending.Schema.Columns?.Contains(field.Name) == true))
-                    throw new ApiException(409, "menu_schema_scope", "Plan nie należy do tej operacji.");
+            var license = await licenses.StatusAsync(token, false);
+            SourceFormProgramAccess.Require(configuration, programs, license, module, table);
         }, cancellation.Token);
     }
 
@@ -86,71 +66,19 @@ public sealed partial class NavigationListActionService
         // the only operation that later checks the files for changes.
         var sourceHash = request.Operation == "map" ? ModuleXmlIncludes.Fingerprint(sourceFile) : null;
         var list = request.Operation == "map" ? catalog.GetCurrent(module, menu, item) : catalog.Get(module, menu, item);
-        var timestampedConversion = Equals(list.EditDialog, "wizytowkaodebrana");
         if (!list.Supported || list.Table == null || list.NavigateOnly) throw new ApiException(422, "list_action_unsupported", "Nieobsługiwane źródło listy.");
         var scope = FormSessionScope.From(await database.GetStatusAsync(ct), module, $"{menu}/{item}", "List");
         var marker = new NavigationContextAction("$native", request.Operation, null, true, true, null, []);
-        return await database.ListScriptOperationAsync(configuration, list, marker, request.SelectedIds, request.Panels, scope, async (c, tx, current, scope, token) =>
-        {
-            var selected = request.SelectedIds;
-            ModuleSourcePaths.Configure(configuration);
-            if (request.Operation == "map")
+        return await database.ListScriptOperationAsync(configuration, list, marker, request.SelectedIds,
+            request.Panels ?? new Dictionary<string, NavigationPanelValue>(), scope, (c, tx, current, actor, token) =>
+            NativeAsync(c, tx, current, module, list, request, groups, menu, item, () =>
             {
-                // The fingerprint is checked again inside the transaction, so files edited between
-                // planning and execution abort the map.
-                if (ModuleXmlIncludes.Fingerprint(sourceFile) != sourceHash)
-                    throw new ApiException(409, "native_list_source_changed", "Pliki zostały zmienione. Odśwież listę i spróbuj ponownie.");
+                // The fingerprint and the definition are checked again inside the transaction, so
+                // files edited between planning and execution abort the map.
+                if (request.Operation != "map") return;
                 if (ModuleXmlIncludes.Fingerprint(sourceFile) != sourceHash || PrintDefinition(catalog.GetCurrent(module, menu, item)) != PrintDefinition(list) || DeleteDefinition(catalog.GetCurrent(module, menu, item)) != DeleteDefinition(list))
                     throw new ApiException(409, "native_list_source_changed", "Parametry, bazowe pliki lub definicja listy zostały zmienione. Odśwież listę i zaplanuj operację ponownie.");
-            }
-            string? serial = null;
-            List<ExternalSection>? editSections = null;
-            var panels = timestampedConversion && request.Panels != null ? new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal) : null;
-            foreach (var id in selected)
-            {
-                // For this edit dialog a non-GUID id must be a plain unsigned integer; a sign,
-                // spaces or other text make int.Parse throw.
-                object[] keyArguments = timestampedConversion && !Guid.TryParse(id, out _) ? [int.Parse(id, NumberStyles.None, CultureInfo.InvariantCulture)] : [id];
-                if (string.IsNullOrWhiteSpace(list.EditDialog)) await database.LoadAsync(c, tx, list.Table!, keyArguments);
-                else await database.LoadSectionedAsync(c, tx, list.Table!, keyArguments, sections: editSections, lockRows: timestampedConversion);
-            }
-            if (panels != null)
-                foreach (var id in selected)
-                {
-                    // The key value is passed only for a single selection; with several ids each
-                    // panel load is limited by keyFilter alone.
-                    var source = await database.AssembleJointPanelsForSaveAsync(list.Table!, keyValue: selected.Count == 1 ? id : null, keyFilter: id, ct: ct, connection: c, transaction: tx, lockRows: true);
-                    // The JSON round trip turns each panel section into a string-to-string
-                    // dictionary; a later id overwrites an earlier id's section of the same key.
-                    foreach (var section in source) panels[section.Key] = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(System.Text.Json.JsonSerializer.Serialize(section.Value))!;
-                }
-            IReadOnlyList<object?>[] values = [];
-            if (request.Operation is "group-add" or "group-move" or "group-remove")
-            {
-                serial = list.Table;
-                if (selected.Count > 200) throw new ApiException(422, "list_action_unsupported", "Nieobsługiwane źródło listy.");
-                // For operator scope with no operator id, the first value is null instead of the
-                // module id.
-                values = selected.Select(id => (IReadOnlyList<object?>)new object?[] { request.GroupScope == "operator" && scope.OperatorId is null ? null : scope.ModuleId, serial, id }).ToArray();
-                await database.NativeListGroupChangeAsync(c, tx, request.Operation, request.GroupName ?? "", selected, values, request.GroupScope ?? "global", scope.OperatorId, scope.ModuleId, serial, (int?)null, ct);
-            }
-            object? recipients = null;
-            if (request.Operation is "recipients-mail" or "recipients-sms")
-            {
-                var channel = request.Operation == "recipients-mail" ? "mail" : "sms";
-                var items = await groups.ListRecipientGroupsAsync(module, channel, ct); var existing = items.FirstOrDefault(v => v.Name == (request.GroupName ?? "")) ?? throw new ApiException(409, "source_group_changed", "Grupa odbiorców zmieniła się.");
-                // An operator-scoped group needs an operator-scoped request from the same
-                // operator, with surrounding spaces ignored; any other group must match the
-                // requested scope and must not be requested as operator.
-                if (existing.Scope == "operator" ? request.GroupScope != "operator" || scope.OperatorId?.Trim() != request.OperatorId?.Trim() : existing.Scope != request.GroupScope || request.GroupScope == "operator") throw new ApiException(409, "source_group_scope_required", "Zakres grupy nie zgadza się.");
-                var skipped = 0; EditSession? gateway = null; if (Equals(list.EditDialog, "wizytowkaodebrana")) foreach (var id in selected) { object[] gatewayKeys = Guid.TryParse(id, out _) ? [id] : [int.Parse(id, NumberStyles.None, CultureInfo.InvariantCulture)]; await database.LoadAsync(c, tx, list.Table!, gatewayKeys); if (await gateway.ProcessReceivedCardRecipientAsync(c, tx, list.ListScripts.FirstOrDefault(script => FormCatalog.ValidIdentifier(script.Before ?? "") && script.Before!.StartsWith("baza.", StringComparison.Ordinal)), request.Operation == "recipients-mail" ? CommunicationService.RecipientKind.Mail : CommunicationService.RecipientKind.Sms, selected.Count > 1)) skipped++; }
-                await database.ReplaceSourceGroupMembersAsync(c, tx, existing, selected, ct); recipients = new { outcome = "recipient_group_replaced", skipped };
-            }
-            // The map target is the default native target only when no current record exists;
-            // otherwise it is the list script whose Before is "$map-target".
-            if (request.Operation is "notify" or "map") await database.ApplyListTargetAsync(c, tx, request.Operation, selected, request.ManagerName, request.NotificationColor, sourceFile, request.Records, request.DicOwner, request.TargetFile, current != null && PrintDefinition(catalog.GetCurrent(module, menu, item)) == PrintDefinition(list), current == null ? (object)new NavigationContextAction("$native", "$native-default-map-target", null, true, false, null, []) : list.ListScripts.FirstOrDefault(script => script.Before == "$map-target"), panels, ct);
-            return new NativeListResult("native_list_completed", selected.Count, values.FirstOrDefault(), map: request.Operation == "map", list: server => catalog.GetCurrent(module, menu, item).Compile(server), recipients: recipients);
-        }, ct, false, true, IsolationLevel.Serializable);
+            }, actor, token), ct, false, true, IsolationLevel.Serializable);
     }
 
     /// <summary>
@@ -187,6 +115,11 @@ public sealed partial class NavigationListActionService
         var schema = DatabaseSession.Identifier(database);
         var parameters = new Dictionary<string, long>(StringComparer.Ordinal);
         string predicate;
+        // Ids are bound as @settlementN parameters; a detached correction of a basis document
+        // aborts the deletion and is locked until the transaction ends.
+        string Placeholders(IEnumerable<long> values) => SettlementParameters(parameters, values);
+        Task LockMovements(IEnumerable<long> ids, string rows, string caption) =>
+            RequireNoDetachedCorrectionAsync(connection, transaction, parameters, ids, rows, caption, ct);
         string message;
         if (table == "dk_zamowienia")
         {
@@ -199,7 +132,7 @@ SELECT COUNT(*) FROM information_schema.columns WHERE table_schema=@db AND table
             // is missing, deletion of orders is not blocked here.
             if (Convert.ToInt32(await catalog.ExecuteScalarAsync(ct), CultureInfo.InvariantCulture) != 5)
                 return;
-            predicate = "COALESCE(id_dt,0)=0 AND koncowa=1 AND id_zamowienia IN " + Placeholders(records.Keys.Select(ParseId));
+            predicate = "COALESCE(id_dt,0)=0 AND koncowa=1 AND id_zamowienia IN " + Placeholders(records.Keys.Select(ParseHandle));
             message = "Zamówienie jest powiązane z aktywną fakturą końcową. Usuwanie przerwano.";
         }
         else
@@ -212,20 +145,20 @@ SELECT COUNT(*) FROM information_schema.columns WHERE table_schema=@db AND table
                 pair.Value.GetValueOrDefault("proforma") is null or "" or "0" &&
                 pair.Value.GetValueOrDefault("row_status") is null or "" or "0" or "1").ToArray();
             await RequireReceiptLinksBeforeDeletionAsync(documents, connection, transaction, schema, ct);
-            var groups = documents.Where(pair => pair.Value.GetValueOrDefault("id_dl") == "6").Select(pair => ParseId(pair.Value.GetValueOrDefault("id_faktury_zal"))).Where(id => id > 0).ToArray();
+            var groups = documents.Where(pair => pair.Value.GetValueOrDefault("id_dl") == "6").Select(pair => ParseHandle(pair.Value.GetValueOrDefault("id_faktury_zal"))).Where(id => id > 0).ToArray();
             // A final invoice with id above 1 contributes both its id and its negation to the set
             // matched against id_korektyref; for example id 42 yields 42 and -42, while id 1 or
             // lower yields only itself.
-            var finals = documents.Where(pair => pair.Value.GetValueOrDefault("koncowa") == "1").SelectMany(pair => { var current = ParseId(pair.Key); return current <= 1 ? [current] : new long[] { current, -current }; }).ToArray();
+            var finals = documents.Where(pair => pair.Value.GetValueOrDefault("koncowa") == "1").SelectMany(pair => { var current = ParseHandle(pair.Key); return current <= 1 ? [current] : new long[] { current, -current }; }).ToArray();
             // A purchase advance is a record with id_dt 1 and id_dl 6 that is not itself a
             // correction, meaning id_korektyref is empty or 0; ids that parse to 0 or below are
             // dropped.
-            var purchaseAdvances = records.Where(pair => pair.Value.GetValueOrDefault("id_dt") == "1" && pair.Value.GetValueOrDefault("id_dl") == "6" && pair.Value.GetValueOrDefault("id_korektyref") is null or "" or "0").Select(pair => ParseId(pair.Key)).Where(id => id > 0).ToArray();
+            var purchaseAdvances = records.Where(pair => pair.Value.GetValueOrDefault("id_dt") == "1" && pair.Value.GetValueOrDefault("id_dl") == "6" && pair.Value.GetValueOrDefault("id_korektyref") is null or "" or "0").Select(pair => ParseHandle(pair.Key)).Where(id => id > 0).ToArray();
             // When no selected invoice is an advance in a group, a final invoice or a purchase
             // advance, nothing later can settle it and the check ends without querying.
             if (groups.Length == 0 && finals.Length == 0 && purchaseAdvances.Length == 0)
                 return;
-            var orders = documents.Select(pair => ParseId(pair.Value.GetValueOrDefault("id_zamowienia"))).Where(id => id > 0).ToArray();
+            var orders = documents.Select(pair => ParseHandle(pair.Value.GetValueOrDefault("id_zamowienia"))).Where(id => id > 0).ToArray();
             if (orders.Length > 0)
             {
                 await using var catalog = DatabaseSession.Command(connection, transaction, "SELECT 1 FROM information_schema.tables WHERE table_schema=@db AND table_name='dk_zamowienia'");

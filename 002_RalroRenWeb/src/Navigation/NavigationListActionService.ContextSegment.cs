@@ -52,7 +52,9 @@ public sealed partial class NavigationListActionService
         if (request.InputToken is { } token)
         {
             if (!_pending.TryGetValue(token, out pending)) throw InvalidConfirmation();
-            if (pending.InputKind == DeclaredConfirmation)
+            // A declared confirmation and the Google calendar connect question are answered
+            // with "6" or "7" and hand the confirmed entry to the option.
+            if (pending.InputKind is DeclaredConfirmation or GoogleListToggle)
             {
                 pending = TakeActionConfirmation(token, pending, definition, request, scope, window?.Token);
                 // "7" and a closed box decline the option; nothing runs.
@@ -66,7 +68,7 @@ public sealed partial class NavigationListActionService
         else if (request.Answer is not null)
             throw new ApiException(400, "list_input_invalid", "Odpowiedź wymaga aktualnego pytania opcji.");
 
-        var confirmed = pending?.InputKind == DeclaredConfirmation ? pending : null;
+        var confirmed = pending?.InputKind is DeclaredConfirmation or GoogleListToggle ? pending : null;
         if (confirmed is null && pending is null && action.Confirmation.Length != 0)
         {
             // A declared confirmation is asked first; "6" runs the option and "7" or closing the

@@ -7,10 +7,10 @@ namespace RalroRen.Web.Navigation;
 
 public sealed partial class NavigationListActionService
 {
-    async Task<NativeListResult> NativeAsync(DbConnection cn, DbTransaction tx, ConnectionInfo info, string module, NavigationItem list, NavigationListActionRequest request, SourceGroupService groups, string menu, string item, Action requireCurrent, SessionUser current, CancellationToken token)
+    async Task<NativeListResult> NativeAsync(DbConnection cn, DbTransaction tx, ConnectionInfo info, string module, NavigationItem list, NativeListRequest request, SourceGroupsService groups, string menu, string item, Action requireCurrent, FormSessionScope current, CancellationToken token)
     {
         var status = await licenses.StatusAsync(token, false);
-        SourceFormProgramAccess.Require(options, programs, status, module, [list.Table]);
+        SourceFormProgramAccess.Require(configuration, programs, status, module, [list.Table]);
         var columns = await database.NativeListColumnsAsync(cn, tx, info, list.Table, token);
         // Recipient and Text belong only to notify; any other operation that carries them is
         // rejected before branching.
@@ -73,20 +73,20 @@ public sealed partial class NavigationListActionService
             // requireCurrent is called again after each database round trip, so the session is
             // rechecked before the URL is issued.
             requireCurrent();
-            if (browser is null) throw new ApiException(422, "list_map", "Podgląd map nie jest dostępny.");
+            if (browsers is null) throw new ApiException(422, "list_map", "Podgląd map nie jest dostępny.");
             if (list.SourceMaps.Count > 0)
             {
                 var maps = await database.SourceMapAddressesAsync(cn, tx, info, list, request.SelectedIds, token, false);
                 requireCurrent();
                 await database.RequireFormScopeAsync(cn, tx, info, module, menu + "/" + item, "List", current, token);
                 var mapUrl = SourceNavigationMaps.Url(maps);
-                return new NativeListResult(request.SelectedIds.Count) { ExternalUrls = [browser.AddExternal(mapUrl, current)] };
+                return new NativeListResult(request.SelectedIds.Count) { ExternalUrls = [browsers.AddExternal(mapUrl, current)] };
             }
             // Order and invoice tables keep their address in columns prefixed "a_", for example
             // a_ulica instead of ulica.
             var prefix = list.Table is "dk_zamowienia" or "dk_faktury" ? "a_" : "";
             var columnsForAddress = new[] { "kraj", "kod_pocztowy", "miejscowosc", "ulica", "numer_budynku" }.Select(c => prefix + c).ToArray();
-            if (list.Table is not ("dk_firmy" or "dk_zamowienia" or "dk_faktury" or "dk_ks_koresp") || columnsForAddress.Any(c => !columns.ContainsKey(c)) || browser is null) throw new ApiException(422, "list_map", "Lista nie udostępnia adresów mapy.");
+            if (list.Table is not ("dk_firmy" or "dk_zamowienia" or "dk_faktury" or "dk_ks_koresp") || columnsForAddress.Any(c => !columns.ContainsKey(c)) || browsers is null) throw new ApiException(422, "list_map", "Lista nie udostępnia adresów mapy.");
             await using var cmd = DatabaseSession.Command(cn, tx, "SELECT " + string.Join(',', columnsForAddress.Select(DatabaseSession.Identifier)) + " FROM " + DatabaseSession.Identifier(list.Table) + " WHERE id IN (" + string.Join(',', request.SelectedIds.Select((_, i) => "@id" + i)) + ") ORDER BY id");
             for (var i = 0; i < request.SelectedIds.Count; i++) BusinessDb.AddWithValue(cmd.Parameters, "@id" + i, request.SelectedIds[i]);
             var addresses = new List<string>();
@@ -101,7 +101,7 @@ public sealed partial class NavigationListActionService
             if (addresses.Count == 0) throw new ApiException(422, "list_map", "Zaznaczone rekordy nie zawierają adresów.");
             requireCurrent();
             var legacyMapUrl = SourceNavigationMaps.Url(addresses);
-            return new NativeListResult(request.SelectedIds.Count) { ExternalUrls = [browser.AddExternal(legacyMapUrl, current)] };
+            return new NativeListResult(request.SelectedIds.Count) { ExternalUrls = [browsers.AddExternal(legacyMapUrl, current)] };
         }
         else
         {
