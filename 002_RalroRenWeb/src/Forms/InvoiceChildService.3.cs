@@ -143,7 +143,7 @@ public sealed partial class InvoiceChildService
         {
             await database.RollbackInvoiceDraftAsync(configuration,
                 (c, tx, info, token) => Task.FromResult(ApplyProductRow(
-                    c, info, state, lease, context, parent, module, key, parentId, scope, snapshot,
+                    c, tx, info, token, state, lease, context, parent, module, key, parentId, scope, snapshot,
                     license, choice, scripts, runs, triggerCallback: true, ref confirmation, ref selectionState)),
                 ct);
         }
@@ -172,6 +172,47 @@ public sealed partial class InvoiceChildService
             HostEffects = FormHostEffects.Project(context, true),
             ScriptButtons = state.Plan.Buttons(context)
         };
+    }
+
+    /// <summary>
+    /// Applies a product chosen from the line's last search inside the rolled-back draft: the
+    /// document's lines are written, the line's scripts run the product callbacks (fonautohintrunext
+    /// with the row's cells, then fonautohintrun with its source id) and a margin document's line
+    /// is recalculated. A script's question is answered from the client's reply or raised to it.
+    /// </summary>
+    private bool ApplyProductRow(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token,
+        ChildState state, FormSessions.Lease lease, PascalExecutionContext context, PascalExecutionContext parent,
+        string module, string key, string? parentId, FormSessionScope scope, InvoiceDraftSnapshot snapshot,
+        LicenseStatus? license, SourceProductChoice choice, IReadOnlyList<FormPreparedScript> scripts,
+        List<HookRun> runs, bool triggerCallback, ref NativeConfirmationSessions.Reply? confirmation,
+        ref string? selectionState)
+    {
+        database.RequireFormScopeAsync(c, tx, info, module, key, parentId, scope, token).GetAwaiter().GetResult();
+        RequireCurrentSavedParentAsync(c, tx, info, lease, token, true).GetAwaiter().GetResult();
+        AttachPositionHost(parent, c, tx, info, lease.Plan, token, license);
+        var nativeIds = MaterializeSnapshotAsync(c, tx, info, state.Plan.Form, snapshot, scope, token,
+            row => InvoiceSavedDeletion.Run(forms, pascal, database, lease.Plan, parent, scope,
+                c, tx, info, row, token)).GetAwaiter().GetResult();
+        context.RecordId = NativeProductRecordId(state, nativeIds).ToString(CultureInfo.InvariantCulture);
+        var reply = confirmation;
+        if (AttachPositionHost(context, c, tx, info, state.Plan, token, license, parent) is InvoiceFormPascalHost host)
+        {
+            host.ConfirmSourceAction = arguments =>
+            {
+                var question = NativeSourceQuestion.Read(arguments, context.ActiveHostCallSite);
+                return (reply ?? throw new NativeFormConfirmation(question)).Answer(question);
+            };
+            host.BindSourceInputs(question => (reply ?? throw new NativeFormConfirmation(question)).AnswerInput(question));
+        }
+        if (triggerCallback)
+        {
+            FormLifecyclePlan.Run(scripts, "fonautohintrunext", context, runs, ["dk_magazyn", state.ProductField, choice.Csv]);
+            FormLifecyclePlan.Run(scripts, "fonautohintrun", context, runs, ["dk_magazyn", state.ProductField, choice.SourceId]);
+        }
+        NormalizeMarginProduct(state.Plan, parent, context, runs);
+        state.Plan.ValidateFields(context);
+        RequireCompletedSourceOperation(context, parent);
+        return true;
     }
 
     internal static void NormalizeMarginProduct(FormLifecyclePlan plan,
