@@ -292,6 +292,9 @@ public static partial class WebHostFactory
                 context.Response.Headers.CacheControl = "no-store";
             return next(context);
         });
+        // MCP requests pass the local token check before the SDK reads them.
+        app.UseWhen(context => context.Request.Path.StartsWithSegments(McpSdkEndpoint.Route),
+            branch => branch.Use((context, next) => context.RequestServices.GetRequiredService<McpSdkEndpoint>().InvokeAsync(context, next)));
 
         app.UseDefaultFiles();
         app.UseStaticFiles();
@@ -717,7 +720,7 @@ public static partial class WebHostFactory
             assistant.MapGet("/settings", GetAssistantSettings);
             assistant.MapPost("/settings", SaveAssistantSettings);
             assistant.MapGet("/settings/ollama/models", GetRemoteOllamaModels);
-            assistant.MapGet("/settings/av4/models", async (WorkspaceAssistant service, CancellationToken ct) => Results.Ok(await service.SameMachineAv4ModelsAsync(ct)));
+            assistant.MapGet("/settings/av4/models", GetAv4Models);
             assistant.MapPost("/test", TestAssistantProvider);
         }
         assistant.MapPost("/chat", AskAssistant);

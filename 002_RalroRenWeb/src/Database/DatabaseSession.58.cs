@@ -12,6 +12,19 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>
+    /// Reads one table through the external reader when the session reads another engine, and
+    /// through the session connection otherwise. The read-only role's table limit applies to both.
+    /// </summary>
+    private Task<T> ReadTableAsync<T>(string table,
+        Func<RelationalReadSource, CancellationToken, Task<T>> external,
+        Func<DbConnection, DbTransaction?, ConnectionInfo, CancellationToken, Task<T>> native)
+    {
+        if (!ExternalReadMode) return QueryAsync(native, CancellationToken.None);
+        RequireTableReadAccess(table);
+        return ReadExternalAsync(external, CancellationToken.None);
+    }
+
     public async Task<RowPreview> PreviewAsync(string table, int limit, int offset, string? sortColumn, bool descending)
         => await ReadTableAsync(
             table,
@@ -122,11 +135,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 $"SELECT * FROM {Qualified(info.Database, table)} LIMIT @limit OFFSET @offset");
             BusinessDb.AddWithValue(command.Parameters, "@limit", limit + 1);
             BusinessDb.AddWithValue(command.Parameters, "@offset", offset);
-            // The lease is taken only on the MySQL GoldStar connection. Other providers read
-            // without it.
-            MySqlReadLease? lease = _provider.UsesMySqlGoldStarConnection
-                ? await _provider.AcquireBusinessReadAsync(connection, transaction, BusinessReadLock.Write, token).AsTask()
-                : null;
+            // No separate read lease is taken here; the reader below runs in the read transaction.
+            MySqlReadLease? lease = null;
             try
             {
                 // The reader is declared inside the try, so it is disposed before the finally

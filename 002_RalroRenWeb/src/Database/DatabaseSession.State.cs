@@ -45,6 +45,7 @@ public sealed partial class DatabaseSession
     private readonly List<SourceBackupReceipt> _sourceBackupReceipts = [];
     private int _sourceBackupDisposed;
     private Func<ValueTask>? _sourceBackupParentAdmission;
+    private SourceAutomaticBackupWriter? _sourceAutomaticBackup;
     private Func<DbConnectionRequest, ConnectionInfo, CancellationToken, Task<string>>? _automaticBackup;
 
     // Click history of the open window and gallery thumbnails handed to the lists.
@@ -63,6 +64,7 @@ public sealed partial class DatabaseSession
     private Action<PascalMessage>? _lifecycleNotify;
     private Func<IReadOnlyList<object>, int>? _lifecycleConfirm;
     private Func<string, CancellationToken, Task>? _lifecycleSettings;
+    private bool _lifecycleSettingsPending;
     private PascalRuntime? _statisticsRuntime;
     private FormCatalog? _sourcePlannerCronCatalog;
     private string _cronState = "stopped";
@@ -73,6 +75,12 @@ public sealed partial class DatabaseSession
 
     // Module access checks collected during one operation and the targets this program created.
     private ModuleAccessSnapshot _moduleAccess = ModuleAccessSnapshot.Empty;
+    private SessionModuleAccess? _sessionModuleAccess;
+
+    // One-use operation tokens of Gantt record creation, so a retried request replays its stored
+    // result instead of writing twice.
+    private readonly SourceResourcePlannerOperations _ganttCreateOperations = new();
+    private readonly ConditionalWeakTable<DbTransaction, ModuleAccessReadSnapshot> _moduleAccessSnapshots = new();
     private readonly HashSet<string> _moduleTablesChecked = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _moduleNamesChecked = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<LocalWriteTarget, byte> _createdLocalTargets = new();

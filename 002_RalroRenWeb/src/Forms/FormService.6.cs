@@ -51,7 +51,7 @@ public sealed partial class FormService
         // A parent id of "0" means an unsaved document, so the add permission is required;
         // otherwise the edit permission is required.
         RequireOriginAction(lease.Plan.Form, lease.Context, parentId == "0" ? "add" : "edit", license);
-        RequireSaveButton(lease.Plan, lease.Context, requireImport: false);
+        RequireSaveButton(lease.Plan, lease.Context, false);
         ReceiveRelatedValues(lease, request.Values);
         var source = ChildMenuSource(lease, request.SourceIdentity);
         var import = source.ImportSupport;
@@ -132,7 +132,7 @@ public sealed partial class FormService
             module,
             import.Table,
             import.Table + ":" + LegacyChildActions.Variant(source, null),
-            IsSourceExpansion)
+            candidate => ProgramAllows(candidate.Module, candidate.Table, license))
             ?? throw import.Invalid("child_import_form", "Brak definicji pól formularza tabeli " + import.Table + ".");
         // Without an explicit ondone the default hook is optional. A declared one, after any
         // leading '%' is removed, must exist and be a valid identifier.
@@ -180,7 +180,8 @@ public sealed partial class FormService
                 lease.Context.HostValues.GetValueOrDefault(ChildImportSequence),
                 hooks.Select(hook => new[]
                 {
-                    new KeyValuePair<string, string>(hook.Item1, hook.Item2?.Script.Analysis.Fingerprint ?? ""),
+                    new KeyValuePair<string, string>(hook.Item1, hook.Item2 is { } prepared ? string.Join('|', prepared.Script.SourceHashes
+                        .OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value)) : ""),
                 })))));
         var rows = request.Rows;
         // Rows are only accepted with a matching revision and within limits: 1 to 200 rows, at
@@ -198,9 +199,15 @@ public sealed partial class FormService
                 "child_import_batch",
                 "Import wygasł, został już zapisany albo przekracza limit 200 wierszy i 2 MB. Sprawdź listę przed ponowieniem.");
         }
-        List<Dictionary<string, string>>? capturedInvoiceRows = null;
-        List<Dictionary<string, string>>? savedInvoiceRows = null;
-        Dictionary<long, long> originalInvoiceIds = [];
+        var work = new ChildTableImport
+        {
+            owner = this, lease = lease, source = source, import = import, context = context, license = license,
+            scope = scope, childForm = childForm, rows = rows, namedDraft = namedDraft, draftTable = draftTable,
+            invoiceDraft = invoiceDraft, savedInvoice = savedInvoice, parentId = parentId, relationId = relationId,
+            revision = revision, invoiceKind = invoiceKind, isDraft = isDraft, hooks = hooks,
+        };
+        Func<DbConnection, DbTransaction?, ConnectionInfo, CancellationToken, Task<object>> ChildImportRowsAsync =
+            (c, tx, info, token) => work.ValidateSourceTableImportAsync(c, tx!, info, token);
         // Without rows the call is a read-only preview through QueryAsync. The same
         // ChildImportRowsAsync body is later run inside a transaction once the client sends rows
         // back with the revision.
@@ -231,6 +238,8 @@ public sealed partial class FormService
         }
         // Invoice buffers are replaced only after the database step finished without throwing.
         // This keeps the in-memory draft and the saved rows from diverging.
+        var (capturedInvoiceRows, savedInvoiceRows, originalInvoiceIds) =
+            (work.capturedInvoiceRows, work.savedInvoiceRows, work.originalInvoiceIds);
         if (capturedInvoiceRows is not null)
         {
             _invoiceDrafts.ReplaceSourceRows(
@@ -310,6 +319,10 @@ public sealed partial class FormService
             : null);
     }
 
+    // The values a child import revision hashes, in a fixed order.
+    private sealed record RevisionPayload<T1, T2, T3, T4, T5, T6, T7, T8>(
+        T1 Session, T2 Version, T3 Source, T4 Fields, T5 Values, T6 Draft, T7 Sequence, T8 Hooks);
+
     private static object? ChildImportDefault(
         SourceTableImport import,
         SourceTableImportField field,
@@ -347,6 +360,14 @@ public sealed partial class FormService
             ChildTrainingXml(source) + string.Join('|', script.SourceHashes
             .OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value)))));
 
+    // One toolbar entry of an initialized child list: a button (no parent) or one of its items. A
+    // disabled entry stays listed but cannot be run.
+    private static void AddAction(string key, string caption, string handler, string? parent,
+        List<NavigationContextAction> result, bool visible, bool enabled)
+        => result.Add(new NavigationContextAction(key, caption, parent ?? "", visible, enabled,
+            enabled ? null : "Przycisk jest wyłączony.", [])
+        { Handler = handler, Toolbar = true });
+
     private static IReadOnlyList<NavigationContextAction> InitializedButtons(
         FormSessions.Lease lease,
         LegacyFormShowTable source)
@@ -365,10 +386,10 @@ public sealed partial class FormService
             var enabled = lease.Scope.RecordId != "0"
                 && state.Context.HostValues.GetValueOrDefault($"button:{button.Name}:Enabled") != "false";
             var parent = "$init/" + button.Name;
-            NavigationContextMenus.AddAction(parent, button.Caption, button.Handler, null, result, visible, enabled);
+            AddAction(parent, button.Caption, button.Handler, null, result, visible, enabled);
             foreach (var item in button.Items.Where(item => item.Visible))
             {
-                NavigationContextMenus.AddAction(
+                AddAction(
                     $"{parent}/{item.Index}",
                     item.Caption,
                     item.Handler,
@@ -461,7 +482,7 @@ public sealed partial class FormService
             var search = script.DescribeHookSearch(hook);
             if (search is not null && search.ImportProblems is { Count: > 0 })
             {
-                throw new PascalRuntimeException(new PositionList<PascalDiagnostic>(
+                throw new PascalRuntimeException([
                     new PascalDiagnostic(
                         "child_inline_source",
                         $"Nie można potwierdzić funkcji {hook} w grafie uses.",
@@ -472,7 +493,7 @@ public sealed partial class FormService
                         search.RootSource)
                     {
                         SourceSearch = search,
-                    }));
+                    }]);
             }
             return;
         }

@@ -359,31 +359,8 @@ public sealed partial class AdministrationTools(
 				string.IsNullOrEmpty(name) || name.Length > 64 || name.Any(char.IsControl)))))
 			throw new ApiException(400, "administration_maintenance_invalid",
 				"Wybierz najwyżej 64 obiekty lub partię 1–64 obiektów z katalogu bazy.");
-		return database.AdministrationOperationAsync(configuration, request.ConnectionId, false, async (connection, info, token) =>
-		{
-			// Explicit table names are de-duplicated. When no names are given, a batch is taken
-			// from the catalog at Offset/Limit instead.
-			string[] selected = request.Tables?.Distinct().ToArray()
-				?? (await LoadMaintenanceTablesAsync(connection, info, request.Offset, request.Limit, token)).Tables;
-			IReadOnlyList<AdministrationMaintenanceCheck> checks = await CheckMaintenanceAsync(connection, info, selected, token);
-			// Authorization is repeated between the check, optimize and analyze steps, so
-			// permission lost partway through stops the remaining steps.
-			await database.AuthorizeAdministrationStepAsync(connection, info, configuration, token);
-			IReadOnlyList<AdministrationMaintenanceCheck> optimized = await OptimizeMaintenanceAsync(connection, info, selected, token);
-			await database.AuthorizeAdministrationStepAsync(connection, info, configuration, token);
-			IReadOnlyList<string> innodb = await AnalyzeInnodbAsync(connection, info, selected, token);
-			int attachments = 0;
-			// The attachment index is rebuilt only when a selected table is an attachment line
-			// table.
-			if (selected.Any(AttachmentMeasurements.IsAttachmentLineTable))
-				attachments = await new FormService((MySqlConnection)connection, new AttachmentResolver(configuration))
-					.RebuildAttachmentIndex(info.Database, token);
-			(int total, int offset, int limit) = selected.Length == 0
-				? await GetMaintenanceWindowAsync(connection, info, token) : (0, request.Offset, request.Limit);
-			return await WithMaintenanceOptionsAsync(new AdministrationMaintenanceResult(info.Database,
-				DatabaseSession.AdministrationConnectionId(info), DateTimeOffset.UtcNow, false,
-				checks, optimized.Count(item => item.Level == "ok"), innodb.Count, attachments, innodb, offset, limit, total, false), token);
-		}, ct);
+		return database.AdministrationOperationAsync(configuration, request.ConnectionId, false,
+			(connection, info, token) => RunMaintenanceChecksAsync(request, connection, info, token), ct);
 	}
 
 	private static void RequireMaintenanceCatalogSize(int count)
@@ -411,8 +388,8 @@ public sealed partial class AdministrationTools(
 							reader.IsDBNull(1) ? null : reader.GetString(1), Convert.ToInt64(reader.GetValue(2))));
 				if (rows.Count > 5000) throw new ApiException(422, "administration_module_catalog_limit",
 					"Katalog konfiguracji modułów przekracza limit 5000 modułów.");
-				return (await DescribeStatusAsync(connection, transaction, info, [], token), rows,
-					await database.ConfiguredModulesAsync(transaction, info.Database, token));
+				return (DescribeStatus(info, []), rows,
+					synchronization.SelectedModules(await licenses.StatusAsync(token, false), rows));
 			}, ct, true);
 		var modules = new List<AdministrationModule>();
 		foreach (string physical in moduleNames)
@@ -432,18 +409,7 @@ public sealed partial class AdministrationTools(
 			ModuleInventoryOnly = true,
 			Warnings = Warnings(status.LocalWriteAllowed, modules)
 		};
-		// Modules with no stored version fall back to a null version that is not present. Version
-		// and existence are reported only for view files.
-		void AddXmlFile(string relative, string path, bool moduleView)
-		{
-			hashes.TryGetValue(path, out string? synchronizedHash);
-			string[] sources = sourcesByFile.TryGetValue(path, out string[]? values) ? values : [];
-			ModuleSchemaSynchronization.StoredVersion module = versions.GetValueOrDefault(path,
-				new ModuleSchemaSynchronization.StoredVersion(null, 0));
-			modules.Add(new AdministrationModule(path, relative, hashes.ContainsKey(path), sources.Length != 0,
-				synchronizedHash is not null, synchronizedHash is not null && !moduleView,
-				fingerprints.GetValueOrDefault(path), sources, moduleView, moduleView ? module.Version : null,
-				moduleView ? module.Exists : false));
-		}
+		// Each XML file is read for its module name and version, compared with the stored version.
+		void AddXmlFile(string relative, string path, bool moduleView) => AddModule(relative, path, moduleView, versions, modules, ct);
 	}
 }
