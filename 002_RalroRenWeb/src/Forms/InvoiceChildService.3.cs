@@ -215,6 +215,31 @@ public sealed partial class InvoiceChildService
         return true;
     }
 
+    /// <summary>
+    /// Applies a product chosen on a form of its own (a cart, an order ...): with a host on the
+    /// caller's transaction the form's product callbacks run against its context, first
+    /// fonautohintrunext with the row's cells and then fonautohintrun with its source id, each
+    /// when the form's scripts define it. The field is the one the last product prompt named.
+    /// </summary>
+    internal static Task SelectSourceProductAsync(FormLifecyclePlan plan, PascalExecutionContext context,
+        SourceProductChoice choice, DbConnection c, DbTransaction tx, ConnectionInfo info, LicenseStatus? license,
+        LicenseService? licenses, IConfiguration configuration, FormSessionScope scope, ProgramSelection? programs,
+        CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var field = context.HostValues.GetValueOrDefault("native:autohint:Field") is { Length: > 0 } named ? named : "nazwa";
+        if (plan.NativeRecord)
+            InvoiceFormPascalHost.AttachSource(context, c, tx, info, plan.Form, plan.Source, true, ct, null, license, configuration);
+        else
+            InvoiceFormPascalHost.Attach(context, c, tx, info, plan.Form, plan.Source, true, ct, null, license, configuration);
+        var runs = new List<HookRun>();
+        foreach (var (hook, argument) in new[] { ("fonautohintrunext", choice.Csv), ("fonautohintrun", choice.SourceId) })
+            if (plan.Scripts.Any(script => script.Script.HookSignatures.ContainsKey(hook)))
+                FormLifecyclePlan.Run(ProductScripts(plan, [hook], 3), hook, context, runs, ["dk_magazyn", field, argument]);
+        RequireCompletedSourceOperation(context);
+        return Task.CompletedTask;
+    }
+
     internal static void NormalizeMarginProduct(FormLifecyclePlan plan,
         PascalExecutionContext parent, PascalExecutionContext context, List<HookRun> runs)
     {
