@@ -355,6 +355,8 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 options.FirstOrDefault(option => option.Field == field.Name))).Select(field => field.Name).ToArray();
 
     internal PascalDatabaseHost Database => _database;
+    // The host's HTTP channel is the one of its database host, with the same effect journal.
+    internal SourceHttpClient Http => _database.Http;
     internal Action<IReadOnlyList<object?>>? OpenSourceForm { get; set; }
     internal Action<string>? OpenSourceUrl { get; set; }
     internal Func<ValueTask<object?>>? ImportKsefPurchase { get; set; }
