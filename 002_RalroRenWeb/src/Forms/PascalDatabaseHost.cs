@@ -509,6 +509,8 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
     internal Func<string, bool>? InputFileExists { get; set; }
     internal Func<string, byte[]?>? ReadInputFile { get; set; }
     internal Func<NativeSourceQuestion, string>? SettingsAnswer { get; set; }
+    /// <summary>Save questions already answered in this save, so a repeated pass goes past them.</summary>
+    internal HashSet<NativeSourceQuestion> AnsweredSaveQuestions { get; } = [];
     internal string? SourceModule { get; set; }
     internal string OwnRecordPrimaryKey { get; set; } = "id";
     internal SourceHttpClient Http { get; set; } = SourceHttpClient.Shared;
