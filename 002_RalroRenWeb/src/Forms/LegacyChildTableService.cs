@@ -179,9 +179,10 @@ public sealed class LegacyChildTableService(FormCatalog forms, LegacyFormLayoutC
             preview = new LegacyChildTablePreview(module, key, parentId, definition, [], data, writable,
                 Array.Empty<string>(), Array.Empty<PascalDiagnostic>())
             {
-                DraftVersions = draft is null ? new Dictionary<string, string>() : keys.ToDictionary(
+                // Versions exist only for rows with their own keys, as the draft's edits compare them.
+                DraftVersions = draft?.RowKeys is null ? new Dictionary<string, string>() : keys.ToDictionary(
                     rowKey => rowKey.ToString(CultureInfo.InvariantCulture), rowKey => SourceFormDraft.RowVersion(draft, rowKey)),
-                RemovableDraftIds = writable && draft is not null && LegacyChildActions.Allows(definition, "delete")
+                RemovableDraftIds = writable && draft?.RowKeys is not null && LegacyChildActions.Allows(definition, "delete")
                     ? keys.Select(rowKey => rowKey.ToString(CultureInfo.InvariantCulture)).ToArray() : null
             };
         }
