@@ -34,4 +34,8 @@ public sealed class ConnectionCredentials(RememberedCredentials credentials)
         [CredentialKey.ForDatabase(details), CredentialKey.ForDatabase(connection)],
         remember ? details.Password : null,
         ct);
+
+    /// <summary>Keeps the password of a saved profile's target, or drops it when remember is false.</summary>
+    public Task RememberProfileAsync(DbConnectionRequest details, bool remember, CancellationToken ct = default) =>
+        credentials.SetAfterAuthenticationAsync([CredentialKey.ForDatabase(details)], remember ? details.Password : null, ct);
 }

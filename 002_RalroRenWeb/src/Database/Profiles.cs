@@ -44,6 +44,10 @@ public sealed record DatabaseProfile(
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? RowColor { get; init; }
+
+    /// <summary>Hidden from the list by a delete; a restore brings it back.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool Hidden { get; init; }
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Runtime.ExceptionServices;
 using System.Globalization;
 using RalroRen.Web.Database;
 using RalroRen.Web.Navigation;
@@ -13,11 +14,11 @@ public sealed partial class InvoiceChildService {
         /// field values; the committed result is set only when the invoice header was saved during
         /// this call.
         /// </summary>
-        private async Task<Dictionary<string, string>> SaveAsync(DbConnection connection, DbTransaction transaction, DatabaseConnectionInfo info, CancellationToken token)
+        internal async Task<Dictionary<string, string?>> SaveAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, CancellationToken token)
         {
             // The form scope and the saved parent are checked before anything is written, so a
             // stale or foreign scope fails without touching the temporary rows.
-            await owner.forms.RequireFormScopeAsync(
+            await database.RequireFormScopeAsync(
                 connection,
                 transaction,
                 info,
@@ -49,7 +50,7 @@ public sealed partial class InvoiceChildService {
                     throw new ApiException(403, "child_add_disabled", "Źródłowy formularz nie pozwala dodawać pozycji.");
                 }
 
-                await owner.forms.RequireTableAllowedAsync(state.Plan.Form.Table, token, true);
+                await database.RequireTableAllowedAsync(state.Plan.Form.Table, token, true);
             }
 
             owner.AttachPositionHost(
@@ -61,34 +62,22 @@ public sealed partial class InvoiceChildService {
                 token,
                 license,
                 null);
-            // Stays null without plugins; when set, it rebuilds the snapshot with purchase prices
-            // so plugins see repriced lines.
+            // Stays null without plugins; when set, it checks the licence's line limit before each
+            // line is written, since a plugin save commits the lines.
             Func<Task>? repriceForPlugins = null;
             if (plugins.Count != 0)
             {
                 await FormService.RequireTransactionalTable(connection, transaction, info.Database, "dk_faktury_pr", token);
-                var restrictions = owner.configuration?.Restrictions ??
-                    LegacyRestrictions.ForConfiguration(owner.settings, license.Product);
-                repriceForPlugins = () => MaterializeSnapshotAsync(
+                var restrictions = programs?.Restrictions ??
+                    LegacyRestrictions.ForConfiguration(settings, license.Product);
+                repriceForPlugins = () => LegacyTableLimits.RequireInsertAsync(
                     connection,
                     transaction,
-                    info,
-                    state.Plan.Form,
-                    snapshot,
-                    scope,
-                    token,
-                    draft => ApplyPurchaseInvoicePriceAsync(
-                        connection,
-                        transaction,
-                        info,
-                        state.Plan.Form,
-                        snapshot,
-                        draft,
-                        scope,
-                        parent,
-                        restrictions,
-                        token),
-                    null);
+                    info.Database,
+                    "dk_faktury_pr",
+                    restrictions,
+                    license,
+                    token);
             }
             // Rebuilds the temporary rows from the snapshot and maps each logical line id to the
             // row id actually written, which is what later lookups and the final line-set
@@ -101,7 +90,13 @@ public sealed partial class InvoiceChildService {
                 snapshot,
                 scope,
                 token,
-                draft => ApplyDraftRowAsync(
+                draft => InvoiceSavedDeletion.Run(
+                    catalog,
+                    pascal,
+                    database,
+                    lease.Plan,
+                    parent,
+                    scope,
                     connection,
                     transaction,
                     info,
@@ -157,15 +152,15 @@ public sealed partial class InvoiceChildService {
             var layout = state.Plan.Layout;
             // The layout is resolved against licence and permissions only when some field is
             // required, since only the required-field check uses it.
-            if (license is not null && owner.layouts is not null && state.Plan.Form.Fields.Any(field => field.Required))
+            if (license is not null && layouts is not null && state.Plan.Form.Fields.Any(field => field.Required))
             {
                 var task = new LegacyFormLayoutService(
-                    new LegacyFormLayoutCatalog(owner.catalog),
-                    owner.forms,
-                    owner.layouts);
+                    new LegacyFormLayoutCatalog(catalog),
+                    database,
+                    layouts);
                 var source = state.Plan.Layout;
                 var restrictedChild = license;
-                var permissions = await owner.forms.GetNavigationPermissionContextAsync(
+                var permissions = await database.GetNavigationPermissionContextAsync(
                     connection,
                     transaction,
                     info,
@@ -184,8 +179,8 @@ public sealed partial class InvoiceChildService {
                 state.Plan.Form,
                 layout,
                 context,
-                LocalPreferenceFolders.RequiredFieldsDisabled(owner.settings),
-                owner.settings);
+                LocalPreferenceFolders.RequiredFieldsDisabled(settings),
+                settings);
             foreach (var option in state.Plan.Options)
             {
                 // Single throws if an option names a field the form does not define exactly once,
@@ -237,7 +232,7 @@ public sealed partial class InvoiceChildService {
                 {
                     // At most 500 options are read; if more exist, the value is rejected even when
                     // it might match, because a full match cannot be confirmed.
-                    var optionSnapshot = await owner.forms.MaterializeLegacyFieldOptionsAsync(
+                    var optionSnapshot = await database.MaterializeLegacyFieldOptionsAsync(
                         connection,
                         transaction,
                         info,
@@ -325,7 +320,7 @@ public sealed partial class InvoiceChildService {
             {
                 actualRowIds[logicalId] = temporaryId;
             }
-            FormSaveException? parentSaveFailure = null;
+            ExceptionDispatchInfo? parentSaveFailure = null;
 
             // A parent-save failure is both remembered and rethrown, because a plugin may catch
             // the exception; it is rethrown after the plugins and again after the after-save
@@ -334,20 +329,18 @@ public sealed partial class InvoiceChildService {
             {
                 try
                 {
-                    return await owner.SaveInvoiceParentFromPluginAsync(
+                    return await SaveParentFromPluginAsync(
                         connection,
                         transaction,
-                        context,
                         info,
-                        parent,
-                        parentTable,
-                        module,
-                        scope,
+                        temporaryId,
+                        logicalId,
+                        actualRowIds!,
                         token);
                 }
-                catch (FormSaveException exception)
+                catch (Exception exception)
                 {
-                    parentSaveFailure = exception;
+                    parentSaveFailure = ExceptionDispatchInfo.Capture(exception);
                     throw;
                 }
             }
