@@ -257,7 +257,7 @@ public sealed partial class WorkspaceAssistant
         CancellationToken ct)
     {
         await Authorize(scope, ct);
-        var result = await _forms.SaveAsync(record.Form.Module, record.Form.Key, record.RecordId, request, ct);
+        var result = (FormSaveResult)await _forms.SaveAsync(record.Form.Module, record.Form.Key, record.RecordId, request, ct);
         if (result.ConfirmationRequested is null && result.SelectionRequested is null)
         {
             return completed(result);
