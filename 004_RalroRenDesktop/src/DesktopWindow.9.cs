@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using System.Threading;
-using RalroRen.Desktop.Windows;
 using RalroRen.Web;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
