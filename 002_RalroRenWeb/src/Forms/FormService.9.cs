@@ -296,39 +296,15 @@ public sealed partial class FormService
             if(pending.Xml!=xml||pending.ParentVersion!=lease.Version)
                 throw new ApiException(409,"child_context_changed","Rodzic lub źródło tabeli zmieniło się. Otwórz opcję ponownie.");
         }
-        IReadOnlyDictionary<string,string?>? hashes=null,before=null;
-        string? target=null;
+        // The participants' action runs in one transaction (chr); the rows it read, the script
+        // hashes and the dialog target stay on it for the dialog a script may ask for.
+        chr training=new(){atfa=new(){atev=this,module=module,request=request,parentId=parentId},
+            lease=lease,scope=scope,source=source,action=action,pending=pending};
         try
         {
-        return await database.MutateAsync(configuration,async(c,tx,info,ct)=>
-            {
-                ConnectionInfo session=pending==null?info:pending.ConnectionInfo;
-                IReadOnlyDictionary<string,string?>? values=pending?.Values;
-                NavigationContextResult result=pending==null
-                    ?await OpenContextAsync(lease,source,action,
-                        request with{ConnectionInfo=session},license,c,tx,session,ct,referenceReply)
-                    :await FinishContextAsync(lease,action,new LegacyContextResult(false,[],null,"context"),c,tx,session,ct:ct);
-                if(result.TransactionNeeded)
-                {
-                    result=await FinishContextAsync(lease,action,await SaveContextAsync(
-                        lease,source,action,pending?.TrainingSnapshot??request.TrainingSnapshot,values,c,tx,session,ct),c,tx,session,ct:ct);
-                    if(result.HasChanges)
-                        Training.PublishSaved(action.Target??action.ListModule??module,
-                            action.ListTable??lease.Record.GetValueOrDefault("id_dokumentu"));
-                }
-                // A first request returns its result directly. A reply to a pending dialog must
-                // also prove that the training fingerprint and row hashes are unchanged, otherwise
-                // the whole transaction is rolled back with 409.
-                if(pending is null)return result;
-                if(result.Input!=null
-                    ||!String.Equals(After(c,tx,session,action,ct)??"",ChildXmlUpdateScripts.TrainingFingerprint(before??ChildXmlUpdateScripts.Empty),StringComparison.Ordinal)
-                    ||hashes!=null&&!HashesMatch(HashRows(result.Buffers,after=>result.VirtualAfterUpdate==true&&String.Equals(after.Document,target,StringComparison.OrdinalIgnoreCase)),hashes))
-                    throw new ApiException(409,
-                    "child_context_changed","Źródłowa tabela zmieniła się. Otwórz opcję ponownie.");
-                return result;
-            },true,ct)
-        ;}
-        catch(NavigationOpenRequired ask)when(ask.Virtual&&request.DialogToken==null&&ask.Table==target&&before!=null&&hashes!=null)
+            return await database.MutateAsync(configuration,training.atfg,true,ct);
+        }
+        catch(NavigationOpenRequired ask)when(ask.Virtual&&request.DialogToken==null&&ask.Table==training.target&&training.before!=null&&training.hashes!=null)
         {
             // Dead dialogs are purged before the 64-entry limit is checked, so closed windows do
             // not count against it.
@@ -337,8 +313,8 @@ public sealed partial class FormService
             if(_childTrainingPending.Count>=64)throw new ApiException(429,"child_context_limit","Zamknij wcześniejsze okna tej tabeli.");
             ListVirtualDialog dialog=await OpenListVirtualDialogAsync(scope,ask.Table,ct);
             _childTrainingPending[dialog.Token]=new ChildTrainingPending(lease.Id,scope,source.SourceIdentity,request.Key,
-                request.SelectedIds.ToArray(),lease.Version,xml,hashes,
-                RalroRen.Web.Navigation.NavigationListActionService.TrainingFingerprint(before)){CellPages=request.CellPages};
+                request.SelectedIds.ToArray(),lease.Version,xml,training.hashes,
+                RalroRen.Web.Navigation.NavigationListActionService.TrainingFingerprint(training.before)){CellPages=request.CellPages};
             return new NavigationContextResult(false,false,[]){DialogToken=dialog.Token,OpenRequested=dialog.Command};
         }
     }
@@ -354,63 +330,23 @@ public sealed partial class FormService
             throw new ApiException(400,"training_contact_request","Odczyt kontaktu nie przyjmuje wartości ani zwrotu innego okna.");
         // Refused while another modal flow of this lease is still pending.
         _modalFlows.RequireIdle(lease.Id);
-        return await database.QueryAsync(async(c,tx,_,ct)=>
+        // The handler must be the source handoff to the participant's contact (uczestnicy_list's
+        // otworzFirma delegating with dk_firmy, dk_u_szkolenia, a_id); the contact is then opened
+        // here rather than by the script.
+        SourceTrainingContact.RequireSource(pascalRuntime.WithHostCapabilities(NavigationPascalHost.Capabilities)
+            .Prepare(catalog.ResolveScript(scope.Module,"uczestnicy_list.pas"),[action.Handler]),action.Handler);
+        return await database.QueryAsync(async(c,tx,info,token)=>
         {
-            NavigationPascalHost host=pascalRuntime.WithHostCapabilities(NavigationPascalHost.Capabilities);
-            host.WriteString("Form1","QFUd","TDBGridEh","","LinkTable",lease.Plan.Form.Table);
-            Dictionary<string,string> indexes=new(StringComparer.Ordinal);
-            long cells=0;
-            foreach(NavigationGridColumn column in source.Grid.Columns)
-                if(SqlKeysetPager.PhysicalColumn(lease.Plan.Reads,column.Name) is {} physical)
-                {
-                    indexes[column.Name]=physical;
-                    // The cell counter is compared against half the page material limit. Since the
-                    // counter is not increased here, only the column setup returning null can fail
-                    // this check.
-                    if(host.SetupGridIndex(column.Name,1,physical,lease.Plan.Form.Table,column.Width,column.Title)
-                           .SetupGridIndex(column.Name,2,column.Name,SqlKeysetPager.LogicalField(lease.Plan.Form.Table,column.Name),
-                               column.Width,column.Title)
-                       ==null||cells>=SourceListCellReferences.MaximumPageMaterial/2)
-                        throw new ApiException(409,"source_grid_column_invalid",
-                            "Źródło nie udostępnia jednoznacznej kolumny "+ column.Name+
-                            " albo odczyt przekroczył współczesny limit strony.");
-                }
-            Dictionary<string,string> physicalIndexes=source.PhysicalIndexes(lease.Plan.Reads,indexes);
-            SourceColumnWidthPlan widthPlan=source.SourceWidthPlan(lease.Plan.Reads,physicalIndexes);
-            widthPlan.Populate(host,"Form1","QFUd");
-            ChildSpecializedPlan plan=ChildSpecializedPlan.Compile(lease.Plan,lease.Context,action,
-                host,"Form1","QFUd","Table",physicalIndexes,lease.Current,request.Values,request.ConnectionInfo.Backend);
-            // The contact plan must not need bound parameters. A plan that does is refused as
-            // read-only.
-            if(plan.Rows.Parameters.Count!=0||plan.Values.Parameters.Count!=0)
-                throw ReadOnlyFormFailure();
-            using(DbCommand command=BusinessDb.Command(plan.Rows.Sql,c,tx,30))
-            {
-                BusinessDb.AddWithValue(command.Parameters,"@document_id",lease.Record.GetValueOrDefault(lease.Plan.Form.RequiredKey!,"0"));
-                await using(DbDataReader reader=await command.ExecuteReaderAsync(ct))
-                {
-                    // The parent row must exist and its second column must be null; otherwise the
-                    // contact is treated as read-only.
-                    if(!await reader.ReadAsync(ct)||!await reader.IsDBNullAsync(1,ct))
-                        throw ReadOnlyFormFailure();
-                }
-            }
-            NavigationBuffers? inputs=null;
-            try
-            {
-                inputs=plan.Inputs.Accepts(request.ConnectionInfo.Backend)
-                    ?await childContactInputs.FillAsync(c,tx,request.ConnectionInfo.Backend,plan.Inputs,
-                        plan.Inputs.Query.Parameters.Keys,"",1,plan.Inputs.Column=="dk_trainee_d_kon"?2:0,"",ct)
-                    :throw ReadOnlyFormFailure();
-                // Exactly one input row is expected. When it carries DVDZ, only the value "-1"
-                // lets the preview open.
-                if(inputs.Count!=1||inputs[0].TryGetValue("DVDZ","0",out object? visible)&&
-                    !String.Equals(Convert.ToString(visible,CultureInfo.InvariantCulture),"-1",StringComparison.Ordinal))
-                    throw ReadOnlyFormFailure();
-                return await OpenSpecializedPreviewAsync(lease,action,plan.View,plan.Values,
-                    plan.Values.Query.Parameters.Keys,"",request.ConnectionInfo,request.ViewHandle,request.DialogToken,ct);
-            }
-            finally{if(inputs!=null)await inputs.DisposeAsync();}
+            LicenseStatus license=await RequireLicense(token)??throw new ApiException(403,"license_required","Nie można potwierdzić licencji.");
+            string participant=request.SelectedIds[0];
+            // The participant must still belong to this training before its contact link is read.
+            Dictionary<string,string> parent=await ChildParentAsync(lease,source,c,tx,info,token);
+            await RequireChildRowAsync(source,scope.RecordId,participant,parent,c,tx,info,token);
+            string contact=await SourceTrainingContact.ContactId(c,tx,participant,token);
+            if(!SourceListRow.ValidPhysical(contact))
+                return new NavigationContextResult(true,false,[new PascalMessage("info","Uczestnik nie ma powiązanego kontaktu.")]);
+            return new NavigationContextResult(true,false,[])
+                {OpenRequested=await OpenTrainingContactAsync(scope,contact,c,tx,info,license,token)};
         },ct);
     }
 
