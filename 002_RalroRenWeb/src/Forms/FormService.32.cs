@@ -361,114 +361,18 @@ public sealed partial class FormService
         if (definition.Standard || definition.Script is null)
             throw new ApiException(400, "export_configuration",
                 "Ten format zapisuje się bezpośrednio w kreatorze.");
-        PreparedPascalScript prepared = raq
+        PascalPreparedScript prepared = raq
             .WithHostCapabilities(NavigationPascalHost.Capabilities)
             .Prepare(ran.ResolveScript("exports", definition.Script), ["fbeforerun", "frun"]);
-        FormOpenCommand? command = null;
-        NavigationPascalHost.SourceMutation? defaults = null;
-        NavigationPascalHost.SourceMutation? staged = null;
-        await rao.SourceExportOperationAsync(definition, request, license,
-            async (connection, transaction, info, token) =>
+        // The script runs on a fork of the source buffers (96 ExportRun); the configuration form it
+        // opens gets the staged buffers and its defaults only once the run has passed.
+        var run = new ExportRun
         {
-            NavigationPascalHost host = new(license);
-            // Mutations reported by the script accumulate in staged until the next source commit.
-            host.SourceMutationBoundary += (_, mutation)
-                => staged = NavigationPascalHost.SourceMutation.Append(staged, mutation);
-            host.SourceCommit.Add((mutations, _, _) =>
-            {
-                // A commit with no program selection, appends or replaces is not written. Its
-                // staged mutations become the defaults, replacing earlier defaults, and are
-                // applied in the second operation below.
-                if (mutations.ProgramSelection is null
-                    && mutations.SourceAppend.Count == 0 && mutations.SourceReplace.Count == 0)
-                {
-                    defaults = staged;
-                    staged = null;
-                    return Task.CompletedTask;
-                }
-                // A real commit merges staged mutations into the defaults and writes immediately
-                // with hooks disabled.
-                defaults = NavigationPascalHost.SourceMutation.Append(defaults, staged);
-                staged = null;
-                return SourceExportExecution.CommitSource(
-                    rao, raq, connection, transaction, info, license,
-                    rao.LicenseStatusProvider, mutations, definition, runHooks: false, token);
-            });
-            IReadOnlyDictionary<string, string> selected = await SharedSelection(
-                definition, definition.Source, connection, transaction, info, license, token, mutateLinked: false);
-            NavigationCsvFile source = await rao.PrepareSourceExportAsync(
-                definition, request, license, rap, raq, token);
-            SourceExportExecution.ExposeSource(host.Context, definition, request,
-                source, selected);
-            NavigationPascalHost.ExposeDefinition(host.Context, rap,
-                definition.Directory);
-            // The database name is read by casting the connection to MySqlConnection; any other
-            // connection type throws here.
-            host.Context.Values["NAZWABAZY"] = ((MySqlConnection)connection)
-                .Database;
-            host.Context.Values["WERSJABAZY"] = (await rao.QueryAsync(
-                (_, _, value, _) => Task.FromResult(value.Version),
-                token)).ToString();
-            // The script and MCP completion ignore request cancellation and run to their end once
-            // started.
-            await prepared.RunAsync(host, CancellationToken.None);
-            PascalHostToolRegistry registry = await ran.PascalToolRegistryAsync(
-                prepared.Document, definition.Imports,
-                rap, await rao.LoadAppSettingsAsync(connection, transaction, token));
-            await using PascalHostMcpTools mcp = new(registry, NavigationPascalHost.Capabilities,
-                raq.DefaultTimeoutMilliseconds);
-            host.Mcp = mcp;
-            _sessions.Register(prepared.Document);
-            // The session uses an empty XmlForm and only grants access to the two prepared entry
-            // points of the script document.
-            command = host.ToCommand(_sessions.Create(new FormSessionScope(
-                definition.Module, "export#" + definition.Id,
-                host.Context.RecordId, string.Empty), new FormLifecyclePlan(
-                    new XmlForm(), [], [], raq.DocumentAccess(
-                        prepared.Document, "fbeforerun", "frun")), host.Context));
-            // The export wizard may not open a separate editor dialog; such a command fails with
-            // 422.
-            if (command.Dialog is not null)
-                throw new ApiException(422, "export_dialog",
-                    "Kreator eksportu nie może otwierać osobnego okna edytora.");
-            await host.CompleteMcpAsync(CancellationToken.None);
-            // The callback's result reports whether the committed state has no cross-source
-            // mutation.
-            return !host.Commit(mcp).State.HasCrossSourceMutation();
-        }, ct);
-        // A second operation consumes what the first captured: the command and the deferred
-        // defaults.
-        return await rao.SourceExportOperationAsync(definition, request, license,
-            async (connection, transaction, info, token) =>
-        {
-            // SingleOrDefault throws if the script produced more than one export print link.
-            ExportLink? link = command?.Print?.SingleOrDefault(item => item.Kind == PrintKind.Export);
-            NavigationCsvFile? file = link is null ? null
-                : await rao.PrepareSourceExportLinkAsync(definition, request, info, rap,
-                    raq, link, token);
-            // Cross-source defaults are committed here against the source options from the
-            // request. If none resolve, they are not written.
-            if (defaults?.HasCrossSourceMutation() is true)
-            {
-                var source = ExportSourceOptions(request, definition.Source);
-                if (source is not null)
-                    await SourceExportExecution.CommitSource(rao, raq,
-                        connection, transaction, source.Value.Info,
-                        source.Value.License, source.Value.Licenses,
-                        defaults, definition, runHooks: false, token);
-            }
-            // Print is cleared because the export link has already been turned into CsvExport.
-            // Without a command, an empty command is returned.
-            return command is null ? new FormOpenCommand() : command with
-            {
-                Print = null,
-                CsvExport = file is null ? null : new(file.Filename, file.Content, file.CharacterCount),
-                CsvExportDefinition = file is null
-                    ? null
-                    : new(definition.Id, ExportSourceFingerprint(definition), ExportTargets(request), request.Scope),
-                CsvExportDictionaries = [.. definition.Captions]
-            };
-        }, ct);
+            owner = this, request = request, definition = definition, prepared = prepared, license = license
+        };
+        await rao.SourceExportOperationAsync(definition, request, license, run.RunAsync, ct);
+        return await CommitSourceOpenAsync(request, run.staged, run.command!,
+            run.defaults ?? new Dictionary<string, string>());
     }
 }
 partial class FormService
