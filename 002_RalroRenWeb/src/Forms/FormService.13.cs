@@ -311,7 +311,7 @@ public sealed partial class FormService
                 await rao.RequireFormScopeAsync(
                     c, tx, info, module, key, id, lease.Scope, token);
                 await RequireResourcePlannerContextAsync(
-                    lease.Context, lease.Plan.Form, c, tx, info, token);
+                    lease.Context, lease.Plan.Form, c, tx, info, token, true);
                 var source = ran.ReadFormConfig(lease.Plan.Form);
                 var sourceTable = source.Descendants("tables").Elements("table").Single(t =>
                     (string?)t.Attribute("name") == lease.Plan.Form.Table &&

@@ -430,7 +430,7 @@ public sealed partial class FormService
             try
             {
                 var definition = SourceFieldPicker.Read(sourceTable, layout, field.Name,
-                    name => ReadSourceConfiguration(name, configs));
+                    name => ReadListConfig(configs, name));
                 // A field is listed only when at least one of its picker tabs allows branch
                 // preview.
                 if (definition.Tabs.Any(SourceFieldPicker.BranchPreviewTab))

@@ -71,7 +71,7 @@ public sealed partial class FormService
     {
         // The projection list is taken between the leading keyword and the first top-level FROM;
         // the slice from index 6 assumes the read text starts with a six-letter SELECT.
-        var fromIndex = SourceReadTableQuery.TopLevel(projected.Read.Sql).First(word => word.Word == "FROM").Start;
+        var fromIndex = SourceReadTableQuery.TopLevel(projected.Read.Sql).First(word => word.Text == "FROM").Position;
         var output = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var part in SourceReadTableQuery.SplitProjection(projected.Read.Sql[6..fromIndex]))
         {
@@ -265,6 +265,9 @@ public sealed partial class FormService
                 throw new ApiException(409, "calendar_task_changed",
                     "Termin zadania zmienił się. Odśwież kalendarz i spróbuj ponownie.");
             }
+            // A stored date that is missing or does not parse never matches the expected one.
+            DateTime? ReadDateTime(string field) =>
+                rcz(record.Values.GetValueOrDefault(field) ?? "", out var stored) ? stored : null;
             // Permission is checked again after loading, because it may have been revoked while
             // the record was being opened.
             var preferences = await rao.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
