@@ -292,7 +292,7 @@ public sealed partial class FormService
 		Dictionary<string, string> current;
 		try
 		{
-			current = await ReadRecord(c, tx, info.Database, "dk_faktury", basis.InvoiceId, true, ct);
+			current = await ReadRecord(c, tx, info.Database, "dk_faktury", basis.Id, true, ct);
 		}
 		catch (ApiException loadFailure) when (loadFailure.Code == "record_not_found")
 		{
