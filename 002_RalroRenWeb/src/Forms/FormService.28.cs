@@ -249,8 +249,8 @@ public sealed partial class FormService
         var attachmentDelete = SourceSelectionAttachmentDelete.Supported(active, query);
         var flatRead = SourceFlatNavigation.Requested(query.Attributes()
             .ToDictionary(a => a.Name.LocalName, a => a.Value));
-        var unsupported = query.Attributes().FirstOrDefault(a => QueryAttributes.Unsupported(
-            active, query, a));
+        // A raw <query sql> is refused here as on every other source read path.
+        var unsupported = query.Attributes().FirstOrDefault(a => a.Name.LocalName == "sql");
         if (unsupported != null)
             throw SelectionUnsupported(
                 "Nieobsługiwany atrybut query/" + unsupported.Name.LocalName +
