@@ -20,15 +20,15 @@ public sealed partial class FormService
     private async Task<NavigationContextResult> RunChildContextAsync(ChildContextRequest request, FormSessions.Lease lease,
         LegacyFormShowTable source, FormSessionScope scope, SourceReferenceChildReply referenceReply, CancellationToken ct)
     {
-        ChildContextArguments args = new ChildContextArguments();
+        ChildActionScope args = new ChildActionScope();
         args.request = request;
         args.service = this;
         args.lease = lease;
         args.source = source;
         args.scope = scope;
         args.referenceReply = referenceReply;
-        ChildContextState state = new ChildContextState();
-        state.arguments = args;
+        chj state = new chj();
+        state.outer = args;
         // Tables without a single script and a physical parent relation are rejected before the
         // action list is built.
         if (!SourceChildMenuActions.Supports(args.source))
@@ -40,7 +40,7 @@ public sealed partial class FormService
         state.actions = FormService.ChildActions(args.lease, args.source);
         // The key must match exactly one action; SingleOrDefault throws if two actions match, so a
         // duplicate key fails rather than choosing one.
-        state.action = state.actions.SingleOrDefault(args.MatchesKey)
+        state.action = state.actions.SingleOrDefault(args.MatchesRequest)
             ?? throw new ApiException(404, "child_context_missing", "Nie znaleziono tej opcji w źródłowym menu tabeli.");
         // Some actions are listed but have no adapter; invoice item rows get a message of their
         // own because their fields are written only through the document save.
@@ -265,7 +265,7 @@ public sealed partial class FormService
             {
                 // The handler runs in one ReadCommitted transaction; KeepConnection and
                 // ReleaseConnection let a suspended flow keep its connection past this call.
-                NavigationContextResult result = await _database.MutateAsync<NavigationContextResult>(_connectionInfo,
+                NavigationContextResult result = await _database.MutateAsync<NavigationContextResult>(_configuration,
                     state.RunHandlerAsync, true, ct, IsolationLevel.ReadCommitted, state.KeepConnection, state.ReleaseConnection, null, null);
                 // Parent changes are committed to the lease only after the transaction has
                 // returned.
@@ -282,7 +282,7 @@ public sealed partial class FormService
                             args.scope.FormKey, args.scope.RecordId, args.lease.Version ?? "")
                         {
                             Values = SourcePrivateFields.Project(args.lease.Plan.Form,
-                                SourceSetupForms.PublicValues(args.lease.Plan.Form, FormService.DtoValues(state.boundParentContext))),
+                                SourceSetupForms.PublicValues(args.lease.Plan.Form, FormService.DtoValues(state.boundParentContext, null))),
                             HostEffects = FormHostEffects.Project(state.boundParentContext, true)
                         }
                     };
@@ -344,8 +344,8 @@ public sealed partial class FormService
                     PrintDocument = documents.Count == 1 ? documents[0] : null,
                     PrintDocuments = documents.Count <= 1 ? Array.Empty<SourcePrintDocument>() : documents
                 };
-                navigationContextResult.Scanners = state.scanners.Count == 0 ? null : IssueFormScanners(state.scanners, args.lease, parentLease,
-                    new ScannerChildOrigin(args.source.SourceIdentity, state.action.Key, state.xml!, args.request.SelectedIds, state.prepared!.SourceHashes));
+                navigationContextResult = navigationContextResult with { Scanners = state.scanners.Count == 0 ? null : IssueFormScanners(state.scanners, args.lease, parentLease,
+                    new ScannerChildOrigin(args.source.SourceIdentity, state.action.Key, state.xml!, args.request.SelectedIds, state.prepared!.SourceHashes)) };
                 return navigationContextResult;
             }
             catch (SourceMenuInputCancelled)

@@ -51,5 +51,12 @@ public sealed partial class FormService
         int? Outcome = null,
         string PendingOpenToken = null,
         string HistoryAnchor = null,
-        CampaignHistoryDeletion PendingHistoryDelete = null);
+        CampaignHistoryDeletion PendingHistoryDelete = null,
+        string Campaign = null,
+        DateOnly? FollowDate = null,
+        TimeOnly? FollowTime = null)
+    {
+        /// <summary>The titles of the steps walked so far, one a line: the call's history notes.</summary>
+        public string Notes => string.Join("\n", Trail.Select(frame => frame.Title));
+    }
 }

@@ -320,7 +320,7 @@ public sealed partial class FormService
             // the first step after the intro and kept from then on.
             nextState = restart
                 ? new(Guid.NewGuid().ToString("N"), clientPath, clientVersion, clientContact, scenarioVersion, treeVersion,
-                      null, trail)
+                      null, trail) { Campaign = id }
                 : currentState! with { Trail = trail, Started = currentState.Started ?? DateTimeOffset.UtcNow };
             var mobile = contact.GetValueOrDefault("komorka");
             // The mobile number wins when it has non-blank text; otherwise the landline is used,

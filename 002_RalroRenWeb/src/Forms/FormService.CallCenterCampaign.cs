@@ -46,16 +46,23 @@ public sealed partial class FormService
 
     private async Task<string> WriteCampaignHistory(DbConnection c, DbTransaction? tx, ConnectionInfo info, FormSessionScope scope, string title, CampaignConversation state, IReadOnlyDictionary<string, string?> contact, bool complete, CancellationToken ct)
     {
-        string id = IdGenerator.Generate();
-        DbCommand insert = DatabaseSession.Command(c, tx, $"INSERT INTO {CampaignHistory}(id,typ,data_oper,firma,imie,nazwisko,telefon,komorka,email,ulica,numer_budynku,kod_pocztowy,miejscowosc,kraj,nip,opis,id_klienta,id_kampanii,zaplanowano_dzien,zaplanowano_godz,user_add,id_branch) VALUES(@id,2,CURDATE(),@name,@first,@last,@phone,@mobile,@email,@street,@building,@postal,@city,@country,@nip,@notes,@client,@campaign,@follow,@time,@user,@branch)");
-        try { BusinessDb.AddWithValue(insert.Parameters, "@id", id); BusinessDb.AddWithValue(insert.Parameters, "@name", contact["nazwa"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@first", contact["imie"] ?? "");
+        DbCommand insert = DatabaseSession.Command(c, tx, $"INSERT INTO {CampaignHistory}(id,typ,data_oper,firma,imie,nazwisko,telefon,komorka,email,ulica,numer_budynku,kod_pocztowy,miejscowosc,kraj,nip,opis,id_klienta,id_kampanii,zaplanowano_dzien,zaplanowano_godz,user_add,id_branch) VALUES(NULL,2,CURDATE(),@name,@first,@last,@phone,@mobile,@email,@street,@building,@postal,@city,@country,@nip,@notes,@client,@campaign,@follow,@time,@user,@branch)");
+        try { BusinessDb.AddWithValue(insert.Parameters, "@name", contact["nazwa"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@first", contact["imie"] ?? "");
             BusinessDb.AddWithValue(insert.Parameters, "@last", contact["nazwisko"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@phone", contact["telefon"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@mobile", contact["komorka"] ?? "");
             BusinessDb.AddWithValue(insert.Parameters, "@email", contact["email"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@street", contact["ulica"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@building", contact["numer_budynku"] ?? "");
             BusinessDb.AddWithValue(insert.Parameters, "@postal", contact["kod_pocztowy"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@city", contact["miejscowosc"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@country", contact["kraj"] ?? "");
             BusinessDb.AddWithValue(insert.Parameters, "@nip", contact["nip"] ?? ""); BusinessDb.AddWithValue(insert.Parameters, "@notes", ScenarioNotes(state.Notes, complete)); BusinessDb.AddWithValue(insert.Parameters, "@client", state.Client);
             BusinessDb.AddWithValue(insert.Parameters, "@campaign", state.Campaign); BusinessDb.AddWithValue(insert.Parameters, "@follow", state.FollowDate); BusinessDb.AddWithValue(insert.Parameters, "@time", state.FollowTime);
-            BusinessDb.AddWithValue(insert.Parameters, "@user", scope.UserId); BusinessDb.AddWithValue(insert.Parameters, "@branch", scope.BranchId); await insert.ExecuteNonQueryAsync(ct); return id; } finally { if (insert is not null) await insert.DisposeAsync(); }
+            BusinessDb.AddWithValue(insert.Parameters, "@user", scope.UserId); BusinessDb.AddWithValue(insert.Parameters, "@branch", scope.BranchId); await insert.ExecuteNonQueryAsync(ct);
+            // The history id is the auto-increment value the insert just took.
+            await using var last = DatabaseSession.Command(c, tx, "SELECT LAST_INSERT_ID()"); return Convert.ToString(await last.ExecuteScalarAsync(ct), System.Globalization.CultureInfo.InvariantCulture)!; } finally { if (insert is not null) await insert.DisposeAsync(); }
     }
+
+    /// <summary>
+    /// The history notes of a call: the steps walked, marked as still open when the entry is
+    /// written before the call is finished (an invoice issued during the call).
+    /// </summary>
+    private static string ScenarioNotes(string notes, bool complete) => complete ? notes : notes + "\n(rozmowa w toku)";
 
     private async Task<string> SaveCampaignConversation(DbConnection c, DbTransaction? tx, ConnectionInfo info, LicenseStatus license, FormSessionScope scope, string campaign, string title, CampaignConversation state, IReadOnlyDictionary<string, string?> contact, int status, CancellationToken ct)
     {
