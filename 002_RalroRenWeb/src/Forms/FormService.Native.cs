@@ -34,7 +34,7 @@ public sealed partial class FormService
         {
             using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct).ConfigureAwait(false);
             _modalFlows.RequireIdle(request.SessionId);
-            if (_values?.DeveloperEnabled == true)
+            if (_licenses?.DeveloperEnabled == true)
                 lease.ReloadSources();
             RequireProgramAccess(lease.Plan.Form, license);
             if (!lease.Plan.NativeHost || !lease.Plan.Supported || IsReadOnlyForm(lease.Context) || license?.ReadOnly == true)
@@ -53,7 +53,7 @@ public sealed partial class FormService
                 || request.CaptchaToken is not null || request.CaptchaText is not null))
                 throw SourceNativeFieldActions.Unavailable();
 
-            var context = lease.Context.Clone();
+            var context = FormSessions.Clone(lease.Context);
             // Snapshot of the values before the bulk change, so ChangedLiteral can compare old and
             // new values case-insensitively.
             var previous = new Dictionary<string, string>(lease.Context.Values, StringComparer.OrdinalIgnoreCase);
@@ -67,7 +67,7 @@ public sealed partial class FormService
             // number. Any other kind carrying it is rejected.
             if (kind is not ("nip" or "regon" or "krs") && (request.CaptchaToken is not null || request.CaptchaText is not null))
                 throw SourceNativeFieldActions.Unavailable();
-            var importScripts = Array.Empty<FormPreparedScript>();
+            IReadOnlyList<FormPreparedScript> importScripts = [];
             bool veto = false;
 
             await _database.MutateAsync(_configuration, async (conn, transaction, connectionInfo, token) =>
