@@ -17,7 +17,7 @@ public sealed partial class FormService
     {
         using var bound = XmlDiagnosticContext.Bind(source.Source is null ? null :
             XmlDiagnosticContext.Describe(source.Source, lease.Scope.Module,
-                fragment: lease.Plan.Form.Table));
+                table: lease.Plan.Form.Table));
         var action = SourceTableSelect.Action(lease.Plan.Layout, request.Button);
         var hookName = action?.Attributes.GetValueOrDefault("$table-action") == "add"
             ? "onadd" : "onselect";
@@ -141,7 +141,7 @@ public sealed partial class FormService
 
         ChildListState? changedChildState = null;
         AfterAddParentSave? parentSave = null;
-        TypedFormState? adapterState = null;
+        string? adapterState = null;
         try
         {
             await rao.MutateAsync(rap, async (c, tx, info, mutateCt) =>
@@ -154,8 +154,8 @@ public sealed partial class FormService
                 var outcome = await RunWdbAfterAddAsync(lease, source, afterAdd, context, draft,
                     confirmation, c, tx, info, license, selected.MaterializedIds, null,
                     selected.Parent, selected.Before, workCardInput, runs, mutateCt);
-                if (outcome?.ChildList is not null) changedChildState = outcome.ChildList;
-                parentSave = outcome?.ParentSave;
+                if (outcome?.State is not null) changedChildState = outcome.State;
+                parentSave = outcome?.SavedParent;
                 // The transaction runs at ReadCommitted, and both the selection and the after-add
                 // scripts share one connection and transaction, so a throw from either leaves
                 // neither applied. The closing lambda passed to MutateAsync reports whether any
@@ -182,7 +182,7 @@ public sealed partial class FormService
             throw new ApiException(409, "form_confirmation_changed",
                 "Przebieg zapisu rodzica zmienił się.");
         }
-        RecordIdResult? saved = null;
+        RelatedParentVersion? saved = null;
         if (parentSave is not null)
             saved = CommitAfterAddParent(lease, context, parentSave);
         var result = new FormEventResult(lease.Id,
@@ -238,6 +238,30 @@ public sealed partial class FormService
             throw new ApiException(422, "child_afteradd_missing", "Nie znaleziono źródłowej funkcji onafteradd: " + name);
         return new(parents, child);
     }
+
+    /// <summary>
+    /// The after-add natives of one selection: fafteradd's assignee writes are scoped to this
+    /// parent on the given host (SourceAssigneeScope of FormService.98).
+    /// </summary>
+    private static void BindAfterAddNatives(FormSessions.Lease lease, LegacyFormShowTable source,
+        SourceFormDraft? draft, PascalExecutionContext context, NativeConfirmationSessions.Reply? confirmation,
+        string parentTable, PascalExecutionContext callerContext, PascalDatabaseHost database)
+        => AfterAddScope(lease, source, draft, context, confirmation, parentTable)
+            .ScopeAssigneeWrites(callerContext, database);
+
+    /// <summary>
+    /// The work card's InputBox from fafteradd: answered from the confirmation replay, or handed
+    /// to the client as a question.
+    /// </summary>
+    private static string WorkCardInputBox(FormSessions.Lease lease, LegacyFormShowTable source,
+        SourceFormDraft? draft, PascalExecutionContext context, NativeConfirmationSessions.Reply? confirmation,
+        string parentTable, IReadOnlyList<object> args)
+        => AfterAddScope(lease, source, draft, context, confirmation, parentTable).AnswerInputBox(args);
+
+    private static SourceAssigneeScope AfterAddScope(FormSessions.Lease lease, LegacyFormShowTable source,
+        SourceFormDraft? draft, PascalExecutionContext context, NativeConfirmationSessions.Reply? confirmation,
+        string parentTable)
+        => new() { lease = lease, source = source, draft = draft, context = context, confirmation = confirmation, parentTable = parentTable };
 
     private async Task<WdbAfterAddOutcome?> RunWdbAfterAddAsync(
         FormSessions.Lease lease, LegacyFormShowTable source, WdbAfterAddPlan scripts,
