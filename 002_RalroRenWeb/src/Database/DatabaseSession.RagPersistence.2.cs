@@ -3,13 +3,14 @@ using System.Text.Json;
 using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Rag;
+using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession
 {
-    public Task<RagConversationView> RagReadConversationAsync(RagRequest request, FormCatalog forms, string id, CancellationToken ct) =>
-        ReadAsync(async (c, tx, info, token) =>
+    public Task<RagConversationView> RagReadConversationAsync(FormCatalog forms, RagRequest request, string id, CancellationToken ct) =>
+        AdministrationQueryAsync(request.Scope.ConnectionId, async (c, tx, info, token) =>
         {
             RagExpected(info, request.Scope);
             var files = await RagFiles(c, tx, info, forms, request.Target, token);
@@ -41,9 +42,9 @@ public sealed partial class DatabaseSession
             return new RagConversationView(conversation, messages);
         }, ct);
 
-    public Task<RagConversation> RagCreateChatAsync(RagRequest request, FormCatalog forms, string id,
-        long version, IReadOnlyList<RagFile> sources, RagAnswer answer, string question, CancellationToken ct) =>
-        MutationAsync(async (c, transaction, info, token) =>
+    public Task<RagConversation> RagAppendConversationAsync(IConfiguration configuration, FormCatalog forms, RagRequest request,
+        string id, long version, string question, RagAnswer answer, IReadOnlyList<RagFile> sources, CancellationToken ct) =>
+        MutateAsync(configuration, async (c, transaction, info, token) =>
         {
             await RequireAdministrationIdentityAsync(c, transaction, info, token);
             RagExpected(info, request.Scope);
@@ -83,5 +84,24 @@ public sealed partial class DatabaseSession
             // The returned version matches the database increment, so the caller can pass it to
             // the next save.
             return conversation with { Version = version + 1, Title = title, UpdatedAt = DateTime.UtcNow };
-        }, ct);
+        }, true, ct);
+
+    /// <summary>
+    /// The tables of the indexing jobs and the assistant's conversations, each written as its bare
+    /// name, a space and its columns (UpgradeRagAsync adds the database prefix).
+    /// </summary>
+    private static readonly string[] RagPersistenceDefinitions =
+    [
+        "g5_rag_jobs (id VARCHAR(64) NOT NULL,user_id VARCHAR(64) NOT NULL,profile CHAR(64) CHARACTER SET ascii NOT NULL,"
+            + "payload LONGTEXT NOT NULL,worker VARCHAR(64) NULL,lease_until DATETIME(6) NULL,updated_at DATETIME(6) NOT NULL,"
+            + "PRIMARY KEY(id),KEY rag_job_user(user_id,profile,updated_at)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4",
+        "g5_rag_job_files (job_id VARCHAR(64) NOT NULL,source_key VARCHAR(255) NOT NULL,entry_value TEXT NOT NULL,"
+            + "PRIMARY KEY(job_id,source_key)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4",
+        "g5_ai_conversations (id CHAR(32) CHARACTER SET ascii NOT NULL,user_id VARCHAR(64) NOT NULL,module_key VARCHAR(64) NOT NULL,"
+            + "owner_id BIGINT NOT NULL,title VARCHAR(240) NOT NULL,version BIGINT NOT NULL DEFAULT 0,updated_at DATETIME(6) NOT NULL,"
+            + "PRIMARY KEY(id),KEY ai_conversation_owner(user_id,module_key,owner_id,updated_at)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4",
+        "g5_ai_messages (id BIGINT UNSIGNED NOT NULL AUTO_INCREMENT,conversation_id CHAR(32) CHARACTER SET ascii NOT NULL,"
+            + "role VARCHAR(16) NOT NULL,content MEDIUMTEXT NOT NULL,sources MEDIUMTEXT NOT NULL,source_versions TEXT NOT NULL,"
+            + "created_at DATETIME(6) NOT NULL,PRIMARY KEY(id),KEY ai_message_conversation(conversation_id,id)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4"
+    ];
 }
