@@ -58,7 +58,7 @@ private async Task<Dictionary<string,KsefArchiveFiles>> ReadKsefArchiveFilesAsyn
 await RequireTableAllowedAsync("dk_faktury_ksef",ct,true);var columns=await ReadUtilityColumnsAsync(c,tx,info.Database,"dk_faktury_ksef",ct);if(!new[]{"id","invoice_id","status"}.All(columns.ContainsKey)||(!columns.ContainsKey("invoice_ksef_number")&&!columns.ContainsKey("invoice_reference_number")))throw new ApiException(422,"attachment_ksef_schema","Brakuje lokalnych metadanych KSeF dla faktur.");
 // Only the newest metadata row per invoice (highest id) is used, and only if its status is 30 or
 // 38.
-var table=Qualified(info.Database,"dk_faktury_ksef");var positions=ids.Select((_,i)=>"@invoice"+i.ToString()).ToArray();var query=Command(c,tx,$"SELECT k.invoice_id,{CompatibilityTextColumn(columns,"invoice_ksef_number")},{CompatibilityTextColumn(columns,"invoice_reference_number")},{CompatibilityTextColumn(columns,"xml_sha256_digest")},k.status FROM {table} AS k INNER JOIN (SELECT MAX(id) AS id FROM {table} WHERE invoice_id IN ({string.Join(',',positions)}) GROUP BY invoice_id) AS latest ON latest.id=k.id WHERE k.status IN (30,38)");
+var table=Qualified(info.Database,"dk_faktury_ksef");var positions=ids.Select((_,i)=>"@invoice"+i.ToString()).ToArray();var query=Command(c,tx,$"SELECT k.invoice_id,{KsefTextColumn(columns,"invoice_ksef_number")},{KsefTextColumn(columns,"invoice_reference_number")},{KsefTextColumn(columns,"xml_sha256_digest")},k.status FROM {table} AS k INNER JOIN (SELECT MAX(id) AS id FROM {table} WHERE invoice_id IN ({string.Join(',',positions)}) GROUP BY invoice_id) AS latest ON latest.id=k.id WHERE k.status IN (30,38)");
 try{for(var i=0;i<ids.Count;i++)RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(query.Parameters,positions[i],ids[i]);var result=new Dictionary<string,KsefArchiveFiles>(StringComparer.Ordinal);await using var reader=await query.ExecuteReaderAsync(ct);
 // A row is kept only if it has a number or a reference. For status 38 with a digest, the archive
 // name is the number with the invoice id and one separator character cut from its start, e.g. id
@@ -68,6 +68,8 @@ while(await reader.ReadAsync(ct)){var id=AttachmentTextValue(reader,0);var numbe
 // request.
 var missing=ids.FirstOrDefault(id=>!result.ContainsKey(id));if(missing!=null)throw MissingKsefAttachment(missing);return result;}finally{if(query!=null) await query.DisposeAsync();}}
 
+/// <summary>A column of the KSeF metadata row (alias k), or NULL where this database lacks it.</summary>
+private static string KsefTextColumn(Dictionary<string,UtilityColumn> columns,string name)=>columns.ContainsKey(name)?"k."+QuoteIdentifier(name):"NULL";
 private static ApiException MissingKsefAttachment(string id)=>new(422,"attachment_ksef_missing","Brakuje zapisanego XML KSeF dla faktury ID "+id+".");
 
 /// <summary>Komunikat nie zawiera nazwy pliku ani danych rekordu.</summary>
@@ -84,27 +86,10 @@ private static string? CompatibilityRevision(string revision,AttachmentSettings 
 internal Task<AttachmentCompatibilityPage> CopyAttachmentCompatibilityAsync(IConfiguration configuration,AttachmentCompatibilityRequest request,AttachmentFtp ftp,bool copy,CancellationToken ct)
 {
 AttachmentExpected(request.Scope);if(!long.TryParse(request.AfterId,NumberStyles.None,CultureInfo.InvariantCulture,out var after))throw new ApiException(400,"attachment_compatibility_page","Nieprawidłowy numer strony wykazu plików.");
-if(!copy)return QueryAsync((c,tx,info,token)=>ReadAttachmentCompatibilityAsync(c,tx,info,token),ct);
-// The caller's revision must match the current listing, hashed together with the source
-// directories when CompatibilityRevision applies, otherwise the copy is refused with 409 so no
-// file is imported from a listing the user has not seen.
-return MutateAsync(configuration,async(c,tx,info,token)=>{AttachmentExpected(request.Scope);var expected=await ReadAttachmentCompatibilityAsync(c,tx,info,token);if((CompatibilityRevision(expected.Revision,expected.Settings)??expected.Revision)!=request.ExpectedRevision)throw new ApiException(409,"attachment_compatibility_changed","Wykaz plików się zmienił. Sprawdź go ponownie przed rozpoczęciem.");if(expected.CandidateCount>AttachmentCompatibilityCopyLimit)throw new ApiException(413,"attachment_compatibility_limit","Wykaz przekracza limit tej rodziny. Wykonaj import w dostępnych etapach.");var records=new List<(string Kind,string Table,string Owner,AttachmentCompatibilityFile File)>(AttachmentCompatibilityBatch);
-// FTP files are queued ahead of table rows; the count check runs per group, not per file, so one
-// large group can push the list past AttachmentCompatibilityBatch.
-foreach(var group in expected.Ftp.Groups)if(records.Count<=AttachmentCompatibilityBatch)foreach(var file in group.Files)records.Add(("ftp","","",file));
-// Reads one past the space left so the loop can tell a further row exists; with no FTP records it
-// takes a single row and still moves the cursor by one. When the batch fills, the page cursor
-// becomes the id of the last row kept, so the next call resumes after it. Rows rejected by
-// CompatibilityFile are skipped but still count toward the limit.
-await using var list=Command(c,tx,"SELECT id,rel_type,CASE WHEN id_rel=0 THEN id ELSE id_rel END FROM dk_attachments WHERE deleted_time IS NULL AND id>@after ORDER BY id LIMIT @take");RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(list.Parameters,"@after",after);RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(list.Parameters,"@take",records.Count==0?1:AttachmentCompatibilityBatch-records.Count+1);await using var reader=await list.ExecuteReaderAsync(token);while(await reader.ReadAsync(token)){var kind=SqlTextValue.Read(reader,1);var owner=Convert.ToString(reader.GetValue(0),CultureInfo.InvariantCulture)!;var extra=Convert.ToString(reader.GetValue(2),CultureInfo.InvariantCulture)!;var file=CompatibilityFile(kind=="notable_gallery",owner,SqlTextValue.Read(reader,2),extra,SqlTextValue.Read(reader,3));if(records.Count==0)after=checked(after+1);if(file==null)continue;records.Add((kind=="notable_gallery"?"gallery":"table",SqlTextValue.Read(reader,VersionColumn),owner,file));if(records.Count==AttachmentCompatibilityBatch){after=long.Parse(owner,CultureInfo.InvariantCulture);break;}}
-// A failure on one file is recorded as "failed" and the loop continues, so one bad file does not
-// stop the rest of the batch; rows whose table no longer exists are dropped without a status.
-var successful=new List<AttachmentCompatibilityStatus>(records.Count);foreach(var record in records){try{AttachmentDownload file;if(record.Kind=="ftp"){file=await ReadAttachmentCompatibilityFtpAsync(c,tx,info,ftp,expected.Ftp.Root,record.File,token);}else{if(!await TableExistsAsync(c,tx,info,ApplicationDomainContentText,record.Table,true,token))continue;file=await ReadAttachmentCompatibilityDatabaseAsync(c,tx,info,record.Kind,record.Table,record.Owner,record.File.LocalRelativePath,record.File.Size,token);}if(file.Bytes.LongLength>AttachmentMaximumBytes)throw new ApiException(413,"attachment_size","Załącznik przekracza limit 20 MB.");successful.Add(new("copied",record.Kind,record.Table,record.Owner,record.File.Key,record.File.LocalRelativePath,file.Bytes.LongLength,await InsertAttachmentCompatibilityAsync(c,tx,info,expected,record.Kind,record.Table,record.Owner,record.File,file,token),null));}catch(Exception exception){successful.Add(new("failed",record.Kind,record.Table,record.Owner,record.File.Key,record.File.LocalRelativePath,0,null,AttachmentCompatibilityFailure(exception)));}}
-AttachmentCompatibilityPage page;
-// A preview-limit error here arrives after files were already inserted, so the message tells the
-// user to continue from the newest listing rather than retry the same page.
-try{page=await ReadAttachmentCompatibilityAsync(c,tx,info,token,successful);}catch(ApiException error)when(error.Code=="attachment_compatibility_preview_limit"){throw new ApiException(413,error.Code,"Część rekordów została zaimportowana. Kontynuuj od najnowszego wykazu rekordów źródłowych.");}
-return page with{Summary=new(records.Count,successful.Count(status=>status.Result=="copied"),successful.Count(status=>status.Result=="failed"))};},true,ct,System.Data.IsolationLevel.ReadCommitted);
+// One page of the listing (DatabaseSession.53 CompatibilityPageLoader): a preview reads it, a copy
+// imports its files in the write transaction.
+var loader=new CompatibilityPageLoader{bmlt=this,request=request,copy=copy,after=after,ftp=ftp};
+return copy?MutateAsync(configuration,loader.LoadAsync,true,ct):QueryAsync(loader.LoadAsync,ct);
 }
 
 /// <summary>
@@ -140,7 +125,7 @@ internal async Task<bool> UnlinkAttachmentInTransactionAsync(FormCatalog catalog
 AttachmentExpected(request.Scope);AttachmentId(id);var form=AttachmentForm(catalog,request.Target);var expected=request.ExpectedRevision;if(expected!=null&&!System.Text.RegularExpressions.Regex.IsMatch(expected,"\\A[A-F0-9]{64}\\z",System.Text.RegularExpressions.RegexOptions.CultureInvariant|System.Text.RegularExpressions.RegexOptions.NonBacktracking))throw new ApiException(400,"attachment_revision","Odśwież listę załączników przed zmianą.");await AttachmentContext(c,tx,info,request.Scope,ct);await AttachmentEngine(c,tx,info,GalvenoAttachmentTable,ct);var media=await MediaObjectAccess(c,tx,info,catalog,request.Target,"attachment",true,ct);if(form!=null)await AttachmentOwner(c,tx,info,form,request.Target.RecordId,true,ct);
 // The attachment is verified again after the caller's callback, because that callback may have
 // changed state within the same transaction.
-AttachmentItem item;await using(var query=AttachmentQuery(c,tx,info,request.Target,form,id,true,media,null,false,true)){await using var reader=await query.ExecuteReaderAsync(ct);if(!await reader.ReadAsync(ct))throw AttachmentMissing();item=AttachmentRow(reader);}var unassigned=IsUnassignedAttachment(item.Table,item.RecordId);if(!unassigned)await RequireTableAllowedAsync(item.Table,ct,true);await VerifyAttachment(c,tx,info,request.Target,form,media,expected,ct);if(before!=null){await before();await VerifyAttachment(c,tx,info,request.Target,form,media,expected,ct);}
+AttachmentItem item;await using(var query=AttachmentQuery(c,tx,info,request.Target,form,id,true,media,null,false,true)){await using var reader=await query.ExecuteReaderAsync(ct);if(!await reader.ReadAsync(ct))throw AttachmentMissing();item=AttachmentRow(reader);}var unassigned=IsUnassignedAttachment(item.Table,item.RecordId);if(!unassigned)await RequireTableAllowedAsync(item.Table,ct,true);var revision=new RevisionCheckContext{request=request,Session=this,c=c,tx=tx,info=info,id=id,ct=ct};await revision.CheckRevisionAsync();if(before!=null){await before();await revision.CheckRevisionAsync();}
 await using var update=Command(c,tx,"UPDATE "+Qualified(info.Database,GalvenoAttachmentTable)+" SET deleted_time=UTC_TIMESTAMP(),modyf_id_users=@uid,modyf_time=@time WHERE id=@id AND deleted_time IS NULL");
 RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(update.Parameters,"@id",id);RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(update.Parameters,"@uid",request.Scope.UserId);var columns=await ReadUtilityColumnsAsync(c,tx,info.Database,GalvenoAttachmentTable,ct);RalroRen.Web.Database.Providers.BusinessDb.AddWithValue(update.Parameters,"@time",AttachmentTime(columns,"modyf_time"));
 // Exactly one row must be updated; zero means it was deleted concurrently. The change is logged
