@@ -183,7 +183,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         bool descending, CancellationToken ct)
     {
         if (ExternalReadMode)
-            return ReadExternalAsync((source, ct) => source.PreviewTableAsync(table, limit, offset, sortColumn,
+            return ReadExternalAsync((source, ct) => source.PreviewAsync(table, limit, offset, sortColumn,
                 descending, ct), ct);
         if (string.IsNullOrEmpty(table) || table.Length > 64 ||
             table.Any(char.IsControl) ||
@@ -227,7 +227,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// </summary>
     DbConnectionRequest SessionSettings(ConnectionInfo info) => _sqlServerSettings ?? new(
         info.Host, info.Port, info.Database, info.Username,
-        new MySqlConnectionStringBuilder(_connectionString!).Password, info.SslMode, info.Protocol);
+        new MySqlConnectionStringBuilder(_connectionString!).Password, info.SslMode) { Protocol = info.Protocol };
 
     void CreateSessionPool(string connectionString)
     {

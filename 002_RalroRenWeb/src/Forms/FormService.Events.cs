@@ -49,6 +49,10 @@ public sealed partial class FormService
         {
             _modalFlows.RequireIdle(lease.Id);
             run = PrepareEventRun(module, key, id, request, lease, parentLease, license, directSave);
+            // A quick receipt from the user cart is printed with the device settings read before
+            // the event.
+            if (IsCartReceiptAction(lease.Scope, run.eventPlan))
+                run.cartFiscalSettings = await new Devices.DeviceSettings(rap).GetAsync(ct);
         }
         try
         {
@@ -77,14 +81,21 @@ public sealed partial class FormService
                 }
                 : unchanged with { SelectionRequested = _selections.Issue(request, lease, ((NativeFormSelection)error).Selection) };
         }
-        catch
+        catch (Exception error)
         {
             // A failed segment leaves no flow behind; a flow that committed earlier segments
             // marks the session interrupted.
             PausedEventRuns.Remove(run.flow);
-            _modalFlows.Finish(run.flow, run.flow.HasCommittedSegment);
+            var committed = run.flow.HasCommittedSegment;
+            var saving = run.flow.Save is not null;
+            _modalFlows.Finish(run.flow, committed);
+            // A save that fails after earlier segments were committed says so.
+            if (committed && saving) throw SourceSavePartialFailure(error);
             throw;
         }
+        // The receipt prepared by the cart script is printed after its commit.
+        if (run.flow.Execution.IsCompleted && run.preparedCartReceipt is { } receipt)
+            await CompleteCartReceiptAsync(lease.Scope, receipt, run.cartFiscalSettings, run.context, ct, run.cartElzabIdleConfirmed);
         return CompleteEventSegment(run);
     }
 
@@ -119,7 +130,25 @@ public sealed partial class FormService
             virtualEventBuffers = new SourceRuntimeBuffers(),
         };
         run.ApplyRequestValues();
-        run.eventPlan = lease.Plan.Event(request, context);
+        SourceDynamicControls.Receive(context, request.DynamicValues, !run.readOnly);
+        // A preview button runs its one handler, a direct save the form's own SaveForm over all its
+        // scripts; any other event runs the hooks its request names.
+        if (run.previewEntry is { } preview)
+        {
+            RequireFormPreviewAction(preview, lease, parentLease, request.PreviewEntry is null);
+            run.eventPlan = PreviewActionEvent(lease.Plan, preview.Call);
+        }
+        else run.eventPlan = directSave is null
+            ? lease.Plan.Event(request, context)
+            : new FormLifecycleEvent(lease.Plan.Scripts, [], []) { NativeHandler = "SaveForm", Lifecycle = request.Lifecycle };
+        // A sales invoice switched to the advance kind (id_dl 6) prepares its advance draft, once.
+        run.invoiceAdvanceTypeChange = InvoiceAdvanceDraft.Applies(lease.Plan, run.eventPlan, request);
+        run.newAdvanceKind = request.Field == "id_dl" && context.Values.GetValueOrDefault("id_dl") == "6"
+            && run.previous.GetValueOrDefault("id_dl") != "6";
+        run.advanceDraftExists = InvoiceAdvanceDraft.Exists(context);
+        // GetKSeFByKsefNumber answers only a button of the purchase invoice form.
+        run.ksefPurchaseAction = request.Button is not null && form is { Module: "04_faktury", Key: "dk_faktury:idzakupowa" };
+        run.manualInvoiceCorrectionBasis = request.Button is { } button ? ManualInvoiceCorrectionBasisHook(lease.Plan, run.eventPlan, button)! : null!;
         run.contactSave = run.eventPlan.ContactSave!;
         run.receiptLink = run.eventPlan.NativeHandler is SourceReceiptLink.Link or SourceReceiptLink.Unlink;
         run.flow = new SourceModalFlow(lease.Scope, lease.Id, context, run.eventPlan, run.runs)
@@ -154,21 +183,29 @@ public sealed partial class FormService
             if (flow.ReferencePending)
                 return waiting with { ReferenceWork = new SourceReferenceFormWork(run.referenceScope, flow, lease.Plan, lease.SourceContinuationCancellation) };
             if (flow.Question is not null)
-                return waiting with { ConfirmationRequested = flow.Question.Command(flow.Token) };
+                return waiting with { ConfirmationRequested = flow.Question.Command(flow.Token) with { ResumeToken = flow.Token } };
             if (flow.Selection is not null)
-                return waiting with { SelectionRequested = flow.Selection.Command(flow.Token, lease.Scope.Module) };
+                return waiting with { SelectionRequested = flow.Selection.Command(flow.Token, lease.Scope.Module) with { ResumeToken = flow.Token } };
             var open = flow.Next.Task.Result;
             return waiting with { OpenRequested = open is null ? null : open with { ContinuationToken = flow.Token } };
         }
         PausedEventRuns.Remove(flow);
         _modalFlows.Finish(flow);
         var closing = run.closeRequested || flow.CloseRequested;
+        // Scanner calls leave the context before it is stored; their windows are bound to the
+        // stored revision.
+        run.scanners = SourceScannerCalls.Take(context);
         lease.Commit(context, context.RecordId, run.eventVersion);
+        // The parent form opened under this one takes what the event changed in it.
+        if (run.eventRelatedParent is not null) run.eventRelatedParent.Host = null;
+        var relatedParent = CommitRelatedParent(run.parentLease, run.eventRelatedParent, run.eventParentBefore, run.eventParentAfter);
         var result = EventResult(run) with
         {
+            RelatedParent = relatedParent,
             CloseRequested = closing,
             OpenRequested = run.openRequested ?? flow.TerminalOpen,
-            PrintDocument = run.printing?.Publish(_printJobs),
+            PrintDocument = PublishFormPreview(run.printing, lease, run.parentLease),
+            Scanners = IssueEventScanners(run),
         };
         if (run.directSave is null) return result;
         var saved = DirectSaveOutcome(lease, context, flow, result);
@@ -177,7 +214,8 @@ public sealed partial class FormService
         if (saved.Saved && saved.CloseRequested)
         {
             _virtualDialogs.ClosedRecord(lease.Id, lease.Scope, false, saved.RecordId);
-            _modalFlows.ClosedForm(lease.Id, lease.Scope, saved.RecordId, _modalFlows.PrepareClosedForm(lease.Id, lease.Scope, lease.Plan.Form, context));
+            run.closedModalValues = _modalFlows.PrepareClosedForm(lease.Id, lease.Scope, lease.Plan.Form, context)!;
+            _modalFlows.ClosedForm(lease.Id, lease.Scope, saved.RecordId, run.closedModalValues);
             _sessions.Close(lease.Id, lease.Scope);
             _sourceOdtInputs.Release(lease.Id);
             _sourceFileInputs.Release(lease.Id);
@@ -202,6 +240,16 @@ public sealed partial class FormService
             RecordId = run.context.RecordId,
             ExternalUrls = TakeExternalUrls(run),
         };
+    }
+
+    /// <summary>
+    /// Scanner windows the scripts asked for, each bound to this session; null when there are none.
+    /// </summary>
+    private IReadOnlyList<SourceScannerCommand>? IssueEventScanners(FormEventRun run)
+    {
+        if (run.scanners.Count == 0) return null;
+        foreach (var call in run.scanners) SourceScannerCalls.RequireCallbackRoute(call);
+        return IssueFormScanners(run.scanners, run.lease, run.parentLease);
     }
 
     /// <summary>
@@ -239,12 +287,18 @@ public sealed partial class FormService
                 var output = new FormEventDocumentOutput { connection = connection, materializedDraftIds = [] };
                 var owner = new cjp { output = output };
                 // A saved record is read as stored before the event, locked for the transaction.
-                if (id != "0" && lease.Plan.NativeHost)
+                if (id != "0" && (string?)lease.Plan.SourceTable.Attribute("maintable") != "virtual")
                     owner.storedBefore = (await ReadRecord(c, tx, info.Database, lease.Plan.Form.Table, id, !readOnly, token, PhysicalKeyName(context)))!;
                 eventRelatedParent = owner.nativeParent = (await service.PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id, c, tx, info, license, token, false, !readOnly))!;
+                // The parent's stored row before and after the event tells whether only its audit
+                // columns moved, so the parent session can take the new version.
                 if (eventRelatedParent is not null)
-                    eventParentBefore = new Dictionary<string, string>(eventRelatedParent.Values, StringComparer.OrdinalIgnoreCase);
+                    eventParentBefore = await service.ReadRelatedParentAsync(parentLease!, c, tx, info, false, token);
                 callbacks = new SourceHostCallbacks { owner = owner };
+                // Rows ticked in a table before its button was pressed are checked and handed to
+                // the script.
+                if (eventPlan.ButtonSelection is { } buttonSelection)
+                    await service.BindButtonSelectionAsync(lease, context, buttonSelection, c, tx, info, license, token);
                 AttachHost(c, tx, info, token);
                 flow.Execution = owner.RunPreparedEventAsync();
             }
@@ -262,10 +316,10 @@ public sealed partial class FormService
                 return false;
             }
             await flow.Execution;
-            if (lease.Plan.NativeHost) RequireCompletedNativeDatabase(context);
+            RequireCompletedNativeDatabase(context);
+            RequireUnchangedInactiveOptions(context, previous);
             if (eventRelatedParent is not null)
-                eventParentAfter = new Dictionary<string, string>(eventRelatedParent.Values, StringComparer.OrdinalIgnoreCase);
-            RequireUnchangedRelatedParent(eventRelatedParent, parentLease?.Context);
+                eventParentAfter = await service.ReadRelatedParentAsync(parentLease!, c, tx, info, false, token);
             return true;
         }
 
@@ -275,16 +329,19 @@ public sealed partial class FormService
         /// </summary>
         private void AttachHost(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
-            var previousHost = context.Host as InvoiceFormPascalHost;
-            var host = lease.Plan.NativeHost
-                ? service.AttachNativeHost(lease.Plan, context, c, tx, info, context.RecordId, token, license, callbacks.owner.nativeParent,
-                    previousHost?.Printing, readOnly, virtualEventBuffers)
-                : context.Host;
-            if (previousHost is not null && host is InvoiceFormPascalHost next && !ReferenceEquals(previousHost, next))
+            var previousHost = context.Host;
+            var host = service.AttachNativeHost(lease.Plan, context, c, tx, info, context.RecordId, token, license, callbacks.owner.nativeParent,
+                (previousHost as InvoiceFormPascalHost)?.Printing, readOnly, virtualEventBuffers);
+            // A paused script keeps the host it started with; it now works on this transaction.
+            if (previousHost is InvoiceFormPascalHost previousInvoice && host is InvoiceFormPascalHost nextInvoice && !ReferenceEquals(previousInvoice, nextInvoice))
             {
-                // A paused script keeps the host it started with; it now works on this transaction.
-                previousHost.Rebind(next);
-                context.Host = host = previousHost;
+                previousInvoice.Rebind(nextInvoice);
+                context.Host = host = previousInvoice;
+            }
+            else if (previousHost is SetupFormPascalHost previousSetup && host is SetupFormPascalHost nextSetup && !ReferenceEquals(previousSetup, nextSetup))
+            {
+                previousSetup.Rebind(nextSetup);
+                context.Host = host = previousSetup;
             }
             if (host is InvoiceFormPascalHost invoice)
             {
@@ -305,6 +362,13 @@ public sealed partial class FormService
                 invoice.QueueFiscalDrawer = callbacks.OpenFiscalDrawer;
                 invoice.FiscalizeDocument = connection.PrintFiscalSale;
                 printing = invoice.Printing!;
+                if (ksefPurchaseAction)
+                    invoice.ImportKsefPurchase = async () => ksefPurchaseImported = await service.ImportKsefPurchaseAsync(lease.Plan, scope, context, invoice,
+                        ReadInputAnswer, connection.c, connection.tx, connection.info, connection.token);
+                if (cartFiscalSettings is not null)
+                    service.BindCartReceipt(invoice, context, scope, cartFiscalSettings);
+                if (request.ActiveTable is { } table && SourceOperationalForms.UserCart(lease.Plan.Form))
+                    service.BindCartTableFocus(invoice, lease, context, table, c, tx, info, license, token);
                 context.AsyncInvoke = callbacks.DispatchInvoiceHostAsync;
             }
             else if (host is SetupFormPascalHost setup)
