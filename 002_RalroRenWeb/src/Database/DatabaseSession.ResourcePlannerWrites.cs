@@ -336,6 +336,12 @@ public sealed partial class DatabaseSession
             states.Values.Count(state => state == "-1" || state.StartsWith(GalvenoMarkerPrefix, StringComparison.Ordinal)));
     }
 
+    /// <summary>
+    /// Start of the galveno_id value that marks an attachment claimed by a running send, before the
+    /// provider's id replaces it (a random suffix tells the claims apart).
+    /// </summary>
+    private const string GalvenoMarkerPrefix = "sending:";
+
     private static async Task<string> ReadGalvenoKeyAsync(
         DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken ct)
     {
