@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Collections.Concurrent;
 using System.Net;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -196,48 +197,118 @@ public sealed partial class NavigationListActionService
         finally { if (upload is not null) _listFiles.Release(upload.FileSession); }
     }
 
-    public Task<NavigationLabelsResult> LabelsAsync(string module, string menu, string item, NavigationLabelsRequest request,
+    /// <summary>
+    /// Prints address labels for the selected rows: a sheet drawn by the list script's label
+    /// function, or labels built from the envelope query, one per page on a label printer or in
+    /// columns on an A4 sheet.
+    /// </summary>
+    public async Task<NavigationLabelsResult> LabelsAsync(string module, string menu, string item, NavigationLabelsRequest request,
         FormCatalog forms, PrintJobStore jobs, CancellationToken ct = default)
     {
-        // A null request passes this point and the license check. It is rejected later by
-        // ValidateLabels with labels_selection.
+        // A null request passes this point and is rejected by ValidateLabels with labels_selection.
         if (request is not null && request.Format is not "sheet" and not "dedicated")
             throw new ApiException(400, "labels_format", "Niepoprawny format etykiet.");
-        SourcePrintLicense.Require(new SourcePrintLicenseRequirement(module, "dk_magazyn"
-            + (request?.Format is "dedicated" ? "|dk_magazynlabel" : ""),
-            "printing.labels" + (request?.Format is "dedicated" ? ",printing.dedicated" : "")));
-        return SourcePrintRunner.RunAsync(this, module, menu, item, request, ct, async () =>
+        ValidateLabels(request!);
+        SourceListRow[]? sourceRows = request.SourceRows is null ? null : SourceListRow.Copy(request.SourceRows, request.SelectedIds, 200);
+        var list = catalog.GetCurrent(module, menu, item);
+        if (!list.Supported || list.NavigateOnly || !FormCatalog.ValidIdentifier(list.Table)
+            || list.Table.StartsWith("view_", StringComparison.OrdinalIgnoreCase))
+            throw new ApiException(403, "labels_disabled", "To źródło nie obsługuje tego formatu etykiet.");
+        var action = list.ContextMenu.SingleOrDefault(a => a.Kind == "labels" && a.PrintFormat == request.Format)
+            ?? throw new ApiException(404, "labels_missing", "Lista nie definiuje tego wydruku etykiet.");
+        if (!action.Supported) throw new ApiException(403, "labels_disabled", action.UnsupportedReason ?? "To źródło nie obsługuje tego formatu etykiet.");
+        if (action.LabelSourcePreview && (request.Design || request.Layout is not null))
+            throw new ApiException(422, "address_layout_source_hook", "Źródłowy skrypt przygotowuje własny wydruk etykiet. Otwórz jego podgląd z menu listy.");
+        var scope = FormSessionScope.From(await database.GetStatusAsync(ct), module, menu + "/" + item, "List");
+        bool dedicated = request.Format == "dedicated";
+        SourcePrintHost? print = null;
+        AddressPrintDesign? design = null;
+        AddressPrintLayout? appliedLayout = null;
+        PascalMessage[] messages = [];
+        bool cancelled = false;
+        await database.LabelReadAsync(list, action, request.SelectedIds, sourceRows, request.Panels, scope, async (connection, transaction, info, current, token) =>
         {
-            var list = catalog.GetCurrent(module, menu, item);
-            // A dk_magazyn list is always built-in. A dk_magazynlabel list is built-in only when
-            // its label template XML is readable.
-            SourcePrintCapability supported = list.Table == "dk_magazyn" ? SourcePrintCapability.SupportedBuiltIn
-                : list.Table == "dk_magazynlabel" && SourceLabelTemplate.CanRead(list.Module) ? SourcePrintCapability.SupportedBuiltIn
-                : !SourceLabelTemplate.CanRead(list.Module) ? SourcePrintCapability.UnsupportedMissingXml
-                : SourcePrintCapability.UnsupportedMissingXmlAndScript;
-            var runMode = SourcePrintScripts.RequestModeStrict(request?.PrintScript);
-            if (runMode is not (SourcePrintScriptMode.Available or SourcePrintScriptMode.Force))
-                supported = SourcePrintScripts.Phase3WithoutScriptCapability(supported, list);
-            if (!list.Supported || list.NavigateOnly || !FormCatalog.ValidIdentifier(list.Table)
-                || list.Table.StartsWith("view_", StringComparison.OrdinalIgnoreCase) || list.SourceRoot != null
-                || supported == SourcePrintCapability.UnsupportedMissingXmlAndScript)
-                throw new ApiException(403, "labels_disabled", "To źródło nie obsługuje tego formatu etykiet.");
-            // This maps the script mode requested by the client to the one used for the actual
-            // run. Available and Force both run without the script, Exclude becomes Require, and
-            // any other mode passes through unchanged.
-            request = request! with { PrintScript = runMode switch
+            var license = await licenses.StatusAsync(token);
+            SourceFormProgramAccess.Require(configuration, programs, license, module, list.Table!);
+            var context = new PascalExecutionContext(new(), "0", list.Table, "List")
             {
-                SourcePrintScriptMode.Available => SourcePrintScriptMode.Exclude,
-                SourcePrintScriptMode.Exclude => SourcePrintScriptMode.Require,
-                SourcePrintScriptMode.Force => SourcePrintScriptMode.Exclude,
-                var value => value,
-            }, PhaseTwoOnly = false, Phase3OptionsResolved = true };
-            ValidateLabels(request);
-            return await RunPreviewPrintAsync(module, menu, item, new NavigationPreviewPrintRequest(new NavigationPreviewRequest(
-                NavigationPreviewModes.Table, request.Panels, request.SelectedIds, Array.Empty<string>(),
-                    Array.Empty<NavigationFormFilter>(), null),
-                true, request.Copies), forms, jobs, ct);
-        }).WrapLabelApiErrorAsync();
+                LoginIdentity = new PascalLoginIdentity(current.UserId, current.BranchId),
+                Cancellation = token
+            };
+            var sql = new PascalDatabaseHost(connection, transaction, info, context, false, token);
+            var descriptor = new XmlForm("labels", module, list.Table!, "List", list.Caption + " — etykiety", [], [], [], []);
+            print = new SourcePrintHost(forms, descriptor, sql, context, configuration);
+            var envelope = action.Envelope!;
+            if (action.LabelSourcePreview)
+            {
+                // The list script draws the sheet itself. Width and height each get 4 added, and
+                // skip and columns are joined as "skip:columns", as the label function expects.
+                var script = PrepareScript(list, envelope.Function, license);
+                if (!script.HookSignatures.TryGetValue(envelope.Function, out var signature) || signature is null)
+                    throw new ApiException(422, "labels_hook", "Skrypt listy nie udostępnia funkcji etykiet " + envelope.Function + ".");
+                RequireLabelHookArguments(signature, false);
+                RequireLabelCallbackSelection(signature, sourceRows);
+                context.Host = new NavigationPascalHost(context, connection, transaction, info, request.SelectedIds, false, token,
+                    configuration: configuration, license: license, sourceRows: sourceRows) { Printing = print, Buffers = database.SourceBuffers };
+                var result = ExecuteHook(script, envelope.Function, context,
+                    (request.Width + 4).ToString(CultureInfo.InvariantCulture), (request.Height + 4).ToString(CultureInfo.InvariantCulture),
+                    "0", FormattableString.Invariant($"{request.Skip}:{request.Columns}"));
+                // A script may decline the sheet only by returning "false".
+                if (!print.HasPreview && !string.Equals(result, "false", StringComparison.OrdinalIgnoreCase))
+                    throw new ApiException(422, "labels_preview", "Skrypt nie przygotował podglądu arkusza etykiet.");
+                cancelled = !print.HasPreview;
+                messages = context.Messages.ToArray();
+                print.PreparePreview();
+                return true;
+            }
+            if (envelope.Query.Length == 0) throw new ApiException(422, "labels_query", "XML nie definiuje zapytania etykiet.");
+            Lazy<IReadOnlyList<Dictionary<string, string>>> rows = new(() => ReadEnvelopeRows(sql, envelope, list.Table!, request.SelectedIds));
+            var (layout, prepared) = await PrepareAddressLayoutAsync(connection, transaction, info, current, "labels",
+                request.Format, request.Width, request.Height, request.Layout, request.Design, () => rows.Value, token);
+            // Design mode returns the prepared design without building a preview.
+            if (request.Design)
+            {
+                design = prepared;
+                return true;
+            }
+            if (layout is not null)
+            {
+                appliedLayout = layout;
+                print.Invoke("PrintPreview", [AddressPrintLayout.Render(layout, rows.Value), descriptor.Caption]);
+                print.PreparePreview();
+                return true;
+            }
+            // Skipped places come first and stay empty; each row then prints Copies times.
+            var sections = new StringBuilder();
+            int index = 0;
+            for (int skip = 0; skip < request.Skip; skip++)
+                sections.Append("<section>").Append(Label(LabelPosition(++index, request.Width, request.Height, request.Columns, true), null)).Append("</section>");
+            foreach (var values in rows.Value)
+                for (int copy = 0; copy < request.Copies; copy++)
+                {
+                    var position = LabelPosition(++index, request.Width, request.Height, request.Columns);
+                    position.Add(new XElement("row", values.Select(pair => new XElement(pair.Key.ToLowerInvariant(), WebUtility.HtmlEncode(pair.Value)))));
+                    sections.Append("<section>").Append(Label(position, envelope)).Append("</section>");
+                }
+            string size = FormattableString.Invariant($"width:{request.Width}mm;height:{request.Height}mm");
+            // A label printer takes one label a page; an A4 sheet places the labels in rows of
+            // the requested number of columns.
+            string style = dedicated
+                ? FormattableString.Invariant($"<style>@page{{size:{request.Width}mm {request.Height}mm;margin:0}}body{{margin:0}}section{{box-sizing:border-box;{size};padding:2mm;white-space:pre-wrap;overflow:hidden;break-after:page}}section:last-child{{break-after:auto}}</style>")
+                : FormattableString.Invariant($"<style>@page{{size:A4;margin:10mm}}body{{margin:0;display:grid;grid-template-columns:repeat({request.Columns},{request.Width}mm)}}section{{box-sizing:border-box;{size};padding:2mm;white-space:pre-wrap;overflow:hidden;break-inside:avoid}}</style>");
+            print.Invoke("PrintPreview", [style + sections, descriptor.Caption]);
+            print.PreparePreview();
+            return true;
+
+            string Label(XElement position, NavigationEnvelope? source) =>
+                source is null ? "" : DedicatedLabelContent(print!, source, position, list.Table!);
+        }, ct);
+        if (design is not null) return new(false, null, messages) { Design = design };
+        var document = cancelled ? null : dedicated ? print!.Publish(jobs, request.Width, request.Height) : print!.Publish(jobs);
+        // A printer stored with the applied layout becomes the job's preferred printer.
+        if (document is not null && appliedLayout is not null)
+            jobs.SetPreferredPrinter(document.JobId, appliedLayout.PrinterName);
+        return new(cancelled, document, messages);
     }
 
     /// <summary>
