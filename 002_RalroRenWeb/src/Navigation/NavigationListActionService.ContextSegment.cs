@@ -73,7 +73,9 @@ public sealed partial class NavigationListActionService
         {
             // A declared confirmation is asked first; "6" runs the option and "7" or closing the
             // box declines it.
-            var sources = PrepareScript(definition, action.Handler, license).SourceHashes;
+            // An "xml-update" action has no script, so it binds no source hashes.
+            IReadOnlyDictionary<string, string> sources = action.Kind == "xml-update" ? new Dictionary<string, string>()
+                : PrepareScript(definition, action.Handler, license).SourceHashes;
             var issued = IssueInput(new Pending(request, definition, scope, sources, [],
                 DateTimeOffset.UtcNow.AddMinutes(5)) { InputKind = DeclaredConfirmation, ThreadWindowBinding = window?.Token });
             return new(false, false, [], new NavigationInput(action.Caption, action.Confirmation, "",
