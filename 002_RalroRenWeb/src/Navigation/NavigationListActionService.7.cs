@@ -174,24 +174,18 @@ public sealed partial class NavigationListActionService
         if(formCatalog is null || printJobs is null) throw new ApiException(422,"list_print_host","Brak hosta wydruku listy.");
         var status=await database.GetStatusAsync(ct);
         var scope=FormSessionScope.From(status,module,menu+"/"+item,"List");
-        var identity=PrintDefinition(list);IDocumentTemplate? template=null;FormSource? printForm=null;
-        var denied=new HashSet<string>(StringComparer.OrdinalIgnoreCase);string? permissionIdentity=null;IReadOnlyList<string>? callbackPermissions=null;
-        // Field access, template, print form and database permissions are loaded in one query.
-        // Fields denied to the current user are collected by suffix and dropped from the printed
-        // values later.
-        await database.QueryAsync(async (connection,transaction,_,cancellation)=>
-        {
-            var access=await ModuleFieldAccess.LoadAsync(configuration,connection,transaction,module,scope,programs?.Current);
-            template=await documents!.LoadDefinition(identity,connection,transaction,cancellation);
-            if(template.Source!="dirfin") throw new ApiException(422,"print_source_kind","Wydruk źródłowej listy wymaga dirfin.");
-            printForm=await source!.LoadAsync(connection,transaction,template.Dirfin!,cancellation);
-            denied=printForm.Fields.Where(f=>access.Denied(f.Table,f.Name)).Select(f=>f.Suffix).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            (permissionIdentity,var databaseOperator)=await configuration!.RequireDatabaseAccessAsync(connection,transaction,scope,cancellation);
-            // A non-operator database identity only gets "write" callback permission during
-            // rendering.
-            callbackPermissions=databaseOperator?null:new[] {"write"};
-            return true;
-        },ct);
+        // The template and the columns the user may print are resolved from the licence and the
+        // navigation permissions; a column whose conditions reject the user, or shown as a
+        // password or md5, is denied and never copied into the printed values.
+        var license=await licenses.StatusAsync(ct,false);
+        SourceFormProgramAccess.Require(configuration,programs,license,module,list.Table);
+        var permissions=await database.GetNavigationPermissionContextAsync(ct,
+            list.PrintTemplates.SelectMany(p=>p.Conditions).Concat(list.Fields.SelectMany(f=>f.Conditions)).Distinct().ToArray(),list.Table);
+        var template=NavigationPrintTemplates.Select(NavigationPrintTemplates.Resolve(list,license,permissions),request.TemplateId);
+        if(!template.File.Equals("#SYSTEM#",StringComparison.OrdinalIgnoreCase)&&template.File.Length!=0)
+            throw new ApiException(422,"list_print_template","Ten szablon wydruku listy wymaga osobnego adaptera. Wybierz wydruk systemowy.");
+        var denied=list.Fields.Where(f=>NavigationConditions.Rejection(f.Conditions,license,permissions with{CurrentTable=list.Table})!=null
+            ||f.DisplayFormat is "password" or "md5").Select(PrintColumnName).ToHashSet(StringComparer.OrdinalIgnoreCase);
         bool nativeRequest=request?.SourceRows is not null || request?.ExcludedSourceRows is not null;
         var wanted=request?.SourceRows?.Select(row=>row.Key).ToHashSet(StringComparer.Ordinal) ??
             request?.SelectedIds?.ToHashSet(StringComparer.Ordinal);
@@ -219,7 +213,7 @@ public sealed partial class NavigationListActionService
             if(nativeRows.HasValue && nativeRows!=nativePage || !nativePage && (nativeRequest || data.RecordIdColumn is not null))
                 throw new ApiException(409,"list_print_identity_changed","Klucz źródłowych wierszy zmienił się podczas przygotowania wydruku.");
             nativeRows=nativePage;
-            var pageFields=page.Item.Fields.Where(f=>!f.Hidden && f.UiHeight==0 && f.GridVisible && !f.IsBinary && f.Kind is not "button" and not "screen").ToArray();
+            var pageFields=page.Item.Fields.Where(f=>f.Visible && f.CellButton is null && !denied.Contains(PrintColumnName(f)) && !data.BinaryColumns.Contains(PrintColumnName(f)) && data.Columns.Contains(PrintColumnName(f),StringComparer.OrdinalIgnoreCase)).ToArray();
             var selectedFields=pageFields;
             if(request?.Columns is {} requestedColumns)
             {
@@ -230,10 +224,12 @@ public sealed partial class NavigationListActionService
                 if(layoutFields is null && columns is not null && requestedColumns.Any(name=>!byName.ContainsKey(name)))
                 {
                     var layout=await columns.GetAsync(list.Table!,list.LegacyKey,ct,new ColumnNavigationOrigin(module,menu,item));
-                    layoutFields=layout.Columns.Where(column=>column.Visible).ToDictionary(column=>column.Name,StringComparer.OrdinalIgnoreCase);
+                    layoutFields=layout.Columns.Where(column=>column.Visible && !denied.Contains(column.Name) && !column.Name.Contains("password",StringComparison.OrdinalIgnoreCase)
+                        && !data.BinaryColumns.Contains(column.Name) && data.Columns.Contains(column.Name,StringComparer.OrdinalIgnoreCase))
+                        .ToDictionary(column=>column.Name,column=>new NavigationField(column.Name,column.Caption??column.Name,"text",true,false,column.Name),StringComparer.OrdinalIgnoreCase);
                 }
                 selectedFields=requestedColumns.Select(name=>byName.TryGetValue(name,out var better)?better
-                    : layoutFields?.TryGetValue(name,out var saved)==true ? NavigationCsv.VirtualColumnField(list.Table!,saved)
+                    : layoutFields?.TryGetValue(name,out var saved)==true ? saved
                     : throw new ApiException(400,"list_print_column","Kolumna nie należy do źródłowej listy.")).ToArray();
             }
             // The first page fixes the column set, and later pages must produce the same fields.
@@ -274,14 +270,14 @@ public sealed partial class NavigationListActionService
                 // cell.
                 if(nativePage) one["field0"]=native.NativeId;
                 if(bytes>8_000_000) throw new ApiException(422,"list_print_size","Dane przekraczają limit 8 MB. Zaznacz mniej rekordów.");
-                values.Add(one);snapshotRows.Add(new(snapshotKey,fields!.Select(field=>field.Name).ToArray()));
+                values.Add(one);snapshotRows.Add(new(snapshotKey,fields!.Select(field=>one.GetValueOrDefault(PrintColumnName(field))??"").ToArray()));
             }
             if(keys.Count>0)
             {
                 // Cell snapshots are captured once per page and kept only for that page's printed
                 // keys. Every key on the page shares the same page snapshot object.
                 var pageCells=SourceListCellSnapshot.Capture(data,SourceListCellPages.Columns(page.Item,data),ct,
-                    genericImages:nativePage).Keep(keys);
+                    nativeRows:nativePage).Keep(keys);
                 cellCharacters+=pageCells.Characters;if(cellCharacters>8_000_000) throw new ApiException(422,"list_print_size","Komórki wydruku przekraczają limit pamięci.");
                 foreach(var key in keys) cells.Add(key,pageCells);
             }
@@ -293,25 +289,25 @@ public sealed partial class NavigationListActionService
         // filters, so the whole print is refused.
         if(wanted is not null && !found.SetEquals(wanted)) throw new ApiException(409,"list_print_selection_changed","Nie wszystkie zaznaczone rekordy należą do bieżącej listy i filtrów.");
         if(values.Count==0) throw new ApiException(422,"list_print_empty","Brak rekordów do wydruku dla bieżącego zaznaczenia i filtrów.");
-        var ownerColumn=scannedOwnerColumn??"id";SourcePrintHost? print=null;IPascalContext? context=null;bool cancelled=false;PrintListLayout? printLayout=null;
-        await database.QueryAsync(async (connection,transaction,_,cancellation)=>
+        SourcePrintHost? print=null;PascalExecutionContext? context=null;
+        await database.QueryAsync(async (connection,transaction,info,cancellation)=>
         {
-            var forceIntervention = request?.ForceIntervention ?? false;
-            var (selected,effectivePrinter)=await PrintTemplateSelection.SelectAsync(connection,transaction,module,identity,template!,request?.TemplateId,cancellation, forceIntervention);
-            var ask=selected.Ask;
-            var printHost=new SourcePrintHost(connection,transaction,configuration,status,values,template!,printForm!,
-                definition=>source!.RenderCurrentAsync(definition,connection,transaction,0,cancellation,module,identity,[templatesDirectory.Directory],permissionIdentity,callbackPermissions),
-                cancellation);
-            print=printHost;context=printHost.Context;
-            cancelled=await SourceArtifactCache.RunTemporaryAsync(()=>printHost.PrepareAndPrintAsync(selected,ask,effectivePrinter?.Name,
-                documentSink,printOutput,effectivePrinter is null?null:async (_,_)=>{var p=await effectivePrinter.RequireCurrentAsync(connection);return new System.Text.Encodings.Web.JavaScriptEncoder[] {new RawPrintEncoder(p.Command,p.NameLimit,p.LineWidth,p.Sequences,p.DotWidth)};},[templatesDirectory.Directory],cancellation),ct);
-            // A layout is built only when printing was not cancelled, so a cancelled job is never
-            // published.
-            if(!cancelled) printLayout=new PrintListLayout(list.Table,list.LegacyKey,fields!,actualRows,snapshotRows,cells);
+            await database.RequireApplicationPrintAsync(connection,transaction!,info,cancellation);
+            context=new PascalExecutionContext(new(),"0",list.Table,"List"){LoginIdentity=new(scope.UserId,scope.BranchId),Cancellation=cancellation};
+            var host=new PascalDatabaseHost(connection,transaction,info,context,false,cancellation);
+            var descriptor=new XmlForm("list-print",module,list.Table,"List",list.Caption,[],[],[],[]);
+            print=new SourcePrintHost(formCatalog,descriptor,host,context,configuration);
+            // The system print is the standard list layout of the printed columns, with totals
+            // for the eligible columns; HTML columns are kept as markup.
+            int quantityPrecision=fields!.Any(field=>SourceListPrintTotals.Eligible(field)&&SourceListPrintTotals.Quantity(field))?SourceListPrintTotals.QuantityPrecision(host):2;
+            var rendered=SelectedListPrint.RenderSource(list.Caption,new(fields.Select(f=>f.Caption).ToArray(),snapshotRows),
+                fields.Select((field,index)=>(field,index)).Where(value=>value.field.HtmlCode).Select(value=>value.index).ToHashSet(),fields,quantityPrecision);
+            print.Invoke("PrintPreview",[rendered.Html,template.Caption.Length==0?list.Caption:template.Caption]);
+            print.PreparePreview();
             return true;
         },ct);
-        var document=cancelled?null:print!.Publish(printJobs,layout:printLayout);
-        return new NavigationPrintResult(document,cancelled,values.Count,context!.Messages.ToArray());
+        var document=print!.Publish(printJobs);
+        return new NavigationPrintResult(document!,false,values.Count,context!.Messages.ToArray());
     }
     private static string PrintColumnName(NavigationField field)=>field.DataColumn ?? field.PhysicalColumn ?? field.Name;
 }
