@@ -8,10 +8,31 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService
 {
     /// <summary>
+    /// The state of one child-table SQL update (ChildXmlUpdateAsync): the session lease, the
+    /// source table, the chosen action and the SQL statements that RegistryChildApplicationAsync
+    /// runs in the caller's transaction, and the saved invoice lines it reloads.
+    /// </summary>
+    private sealed class ChildXmlUpdateClosure
+    {
+        public FormService _this = null!;
+        public FormSessions.Lease _lease = null!;
+        public LegacyFormShowTable _source = null!;
+        public FormSessionScope _scope = null!;
+        public ChildContextRequest _request = null!;
+        public NavigationContextAction _action = null!;
+        public (string Sql, SourceNativeXmlUpdate XmlUpdate)[] _statements = [];
+        public bool _onlyHide;
+        public DatabaseSession _permissions = null!;
+        public IConfiguration _accountPermissions = null!;
+        public Programs.ProgramSelection? _licenses;
+        public InvoiceDraftSnapshot? _invoiceDraft;
+        public IReadOnlyList<Dictionary<string, string>>? _refreshedRows;
+
+    /// <summary>
     /// Runs the configured SQL statements on each selected child row inside the caller's
     /// transaction. Any failed check throws, so the caller can roll back the whole transaction.
     /// </summary>
-    private async Task<NavigationContextResult> RegistryChildApplicationAsync(
+    internal async Task<NavigationContextResult> RegistryChildApplicationAsync(
         DbConnection connection,
         DbTransaction? transaction,
         ConnectionInfo info,
@@ -36,17 +57,17 @@ public sealed partial class FormService
         PascalExecutionContext pascal;
         PascalDatabaseHost host;
         HashSet<string> childMutated;
-        var license = await RequireLicense(token)
+        var license = await _this.RequireLicense(token)
             ?? throw new ApiException(403, "license_required",
                 "Nie można potwierdzić licencji.");
         if (license.ReadOnly)
         {
             throw ReadOnlyFormFailure();
         }
-        RequireProgramAccess(_lease.Plan.Form, license);
-        RequireOriginAction(_lease.Plan.Form, _lease.Context, "edit", license);
+        _this.RequireProgramAccess(_lease.Plan.Form, license);
+        _this.RequireOriginAction(_lease.Plan.Form, _lease.Context, "edit", license);
         RequireSaveButton(_lease.Plan, _lease.Context, false);
-        child = ChildMenuSource(_lease, _source.SourceIdentity,
+        child = _this.ChildMenuSource(_lease, _source.SourceIdentity,
             false, false);
         // Compares the child source as it is now with the one the option was opened on. A mismatch
         // means the menu is out of date, and running it would act on a different table definition.
@@ -55,7 +76,7 @@ public sealed partial class FormService
             throw new ApiException(409, "child_context_source_changed",
                 "Źródło tabeli zmieniło się. Otwórz opcję ponownie.");
         }
-        parent = await _scope.ChildParentAsync(
+        parent = await _this.ChildParentAsync(
             _lease,
             child,
             connection,
@@ -71,7 +92,7 @@ public sealed partial class FormService
         if (childTable == "dk_faktury_pr" &&
             InvoiceChildService.SupportsSavedDocument(_lease.Context))
         {
-            _invoiceDraft = _invoiceDrafts.Snapshot(_lease.Id, _lease.Scope);
+            _invoiceDraft = _this._invoiceDrafts.Snapshot(_lease.Id, _lease.Scope);
             if (_invoiceDraft.HasChanges)
             {
                 throw new ApiException(409, "source_menu_draft_changed",
@@ -131,7 +152,7 @@ public sealed partial class FormService
             }
             // Confirms that each selected row belongs to this parent record before any statement
             // runs.
-            await _scope.RequireChildRowAsync(
+            await _this.RequireChildRowAsync(
                 child,
                 _scope.RecordId!,
                 selected,
@@ -143,7 +164,7 @@ public sealed partial class FormService
                 parentValue);
             childSources.Add(selected, childSource);
         }
-        childForms = _scope.ChildRecordForms(_scope.Module, child,
+        childForms = _this.ChildRecordForms(_scope.Module, child,
             childSources, license);
         // The fields the statements may write are the ones common to all item forms plus the
         // unlink fields. The write policy rejects writes to any table or field outside this set.
@@ -161,7 +182,7 @@ public sealed partial class FormService
         }
         // Validation runs before any statement executes, so a statement that is out of scope fails
         // before anything has been written.
-        foreach ((_, SourceNativeXmlUpdate nativeUpdate) in _statements)
+        foreach ((string _, SourceNativeXmlUpdate nativeUpdate) in _statements)
         {
             nativeUpdate.Validate(
                 childTable,
@@ -176,7 +197,7 @@ public sealed partial class FormService
             connection,
             transaction,
             info.Database,
-            cancellationToken: token);
+            token: token);
         pascal = new PascalExecutionContext(
             new Dictionary<string, string>(),
             _scope.RecordId!,
@@ -194,7 +215,7 @@ public sealed partial class FormService
             pascal,
             true,
             token,
-            tableValidator: tracking.Validate);
+            writeValidator: tracking.Validate);
         childMutated = new HashSet<string>(StringComparer.Ordinal);
         foreach (var selected in _request.SelectedIds)
         {
@@ -252,7 +273,7 @@ public sealed partial class FormService
             }
             else if (unlink.Count == 0)
             {
-                await _scope.RequireChildRowAsync(
+                await _this.RequireChildRowAsync(
                     child,
                     _scope.RecordId!,
                     selected,
@@ -280,7 +301,7 @@ public sealed partial class FormService
                         false),
                     false,
                     childMutated.Contains(selected),
-                    cancellationToken: token);
+                    token: token);
         }
         // Unlink fields must end up NULL, empty or "0". Every other column must keep its original
         // value.
@@ -322,5 +343,6 @@ public sealed partial class FormService
             true,
             true,
             Array.Empty<PascalMessage>());
+    }
     }
 }
