@@ -103,7 +103,7 @@ public sealed partial class FormService
 
             NavigationPascalHost host = new NavigationPascalHost(context, c, tx, info, atfa.request.SelectedIds, true, token, null, dialog.ValidateWrite, atfa.atev.rap, licenseStatus);
             host.Buffers = new SourceRuntimeBuffers();
-            await atfa.atev.BindSpecializedChildCellsAsync(host, lease, source, atfa.request, action, c, tx, info, licenseStatus, token);
+            await atfa.atev.ApplyChildSourceOptionsAsync(c, tx, info, atfa.request, source, lease, host, action, licenseStatus, token);
             dialog.Bind(host, virtualResult);
             context.Host = host;
 

@@ -22,10 +22,95 @@ using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Forms;
 
-// Another version's child SQL update, moved whole from FormService.9.cs: this version runs
-// ChildXmlUpdateAsync over ChildXmlUpdateClosure (FormService.Child.3.cs). It stays out of the build.
+// Another version's child SQL update and data-module cell binding, moved whole from
+// FormService.9.cs: this version runs ChildXmlUpdateAsync over ChildXmlUpdateClosure
+// (FormService.Child.3.cs) and binds child cells with ApplyChildSourceOptionsAsync
+// (FormService.100.cs). It stays out of the build.
 public sealed partial class FormService
 {
+    private async Task BindSpecializedChildCellsAsync(
+        NavigationPascalHost host,FormSessions.Lease lease,LegacyFormShowTable source,ChildContextRequest request,
+        NavigationContextAction action,DbConnection c,DbTransaction tx,ConnectionInfo info,LicenseStatus license,CancellationToken ct)
+    {
+        SourceDataModuleCalls scan=SourceDataModuleCalls.ChildContextOpen(action);
+        foreach(string call in scan.Calls)
+        {
+            DataModuleBindings? bindings=host.DataModuleBindings(call);
+            ChildLegacyRelatedPlan? catalog=ChildLegacyRelatedOpen.Plan(source,lease.Plan.Form.Table,bindings);
+            // Report actions of TraningBonusPayRER on the Uczestnicy form use a keyed training
+            // plan instead of the generic related plan.
+            if(call.Equals("TraningBonusPayRER",StringComparison.OrdinalIgnoreCase)&&lease.Plan.Form.Table.Equals("Uczestnicy",StringComparison.OrdinalIgnoreCase)
+               &&(action.Caption??"").Contains("Raport",StringComparison.OrdinalIgnoreCase))
+                catalog=lease.Plan.Reads.KeyedTraining("dk_trainee_d_bon","dk_id")
+                    ?.PositionPlan(DelphiCode.NormalizeSql(action.Caption+" "+action.Handler));
+            string root=lease.Plan.Reads.SchemaTable??lease.Plan.Form.Table;
+            string unique=lease.Plan.Reads.SchemaUniqueColumn??"id";
+            RalroRen.Web.Navigation.SourceQueryExampleParser.ReadOrder parentOrder=SourceQueryExampleParser.ReadOrder.From(
+                RalroRen.Web.Navigation.SourceQueryExampleParser.GenericQuery.Order(
+                    lease.Plan.Reads.Parent,lease.Plan.Form.Table),bindings);
+            SqlPlan? catalogPlan=null;
+            // Without data module bindings a catalog query is built only when the host has IBT
+            // bound. The visibility trigger is compiled when present, otherwise the plain
+            // visibility filter is qualified against the schema table.
+            if(bindings==null)
+            {
+                if(host.IsBound("IBT"))
+                {
+                    DelphiTrigger generic=DelphiTrigger.Compile(lease.Plan.Form.Table,action.Visibility);
+                    SqlPlan preVisibility=generic.Triggers.Count==0
+                        ?RalroRen.Web.Navigation.SourceQueryExampleParser.QueryFor(lease.Plan.Form.Table,
+                            RalroRen.Web.Navigation.UiRelationPaths.QualifyFilterTables(action.Visibility,root,lease.Plan.Aliases),
+                            parentOrder.Expression,unique)
+                        :BoundFormTrigger(host,action.Visibility,lease.Plan.Form.Table,true);
+                    catalogPlan=ChildSpecializedPlan.CatalogQuery(
+                        lease.Plan.Form.Table,preVisibility.With,preVisibility.Where,preVisibility.Parameters,
+                        lease.Plan.Reads,unique);
+                    catalog=new ChildLegacyRelatedPlan(catalogPlan.With,catalogPlan.Sql,catalogPlan.Parameters);
+                }
+            }
+            if(catalog!=null)
+            {
+                // The training id is bound only when exactly one row is selected. With several
+                // rows or none it stays null.
+                string? trainingId=request.SelectedIds.Count==1?request.SelectedIds[0]:null;
+                // IBT is reset before each call, so a flag left by a previous call does not leak
+                // into this one.
+                host.ResetBool("IBT",call,bindings?.Boolean("IBT",false)??false);
+                using DbCommand ci=BusinessDb.Command(catalog.Sql,c,tx,30);
+                foreach(KeyValuePair<string,object?> p in catalog.Parameters)
+                    if(p.Key=="@tid")ci.Parameters.Add(BusinessDb.TypedParameter(ci,p.Key,trainingId,host.RawInfo(call,"dk_tid")));
+                    else BusinessDb.AddWithValue(ci.Parameters,p.Key,p.Value);
+                using DbDataReader ri=await ci.ExecuteReaderAsync(ct);
+                // No row, or an empty normalised key, means the record is not found and no values
+                // are written.
+                string key=(await ri.ReadAsync(ct))?SourceUnsavedChildren.Normalize(StoredValue(ri,0)):"";
+                bool found=key.Length>0;
+                if(found)
+                {
+                    host.WriteString("IBT",call,"IDV",key);
+                    host.WriteString("IBT",call,"AWEWE",StoredValue(ri,1));
+                    bool guardedVisibility=call.Equals("TraningBonusPayRER",StringComparison.OrdinalIgnoreCase)&&lease.Plan.Form.Table.Equals("dk_u_szkolenia",StringComparison.OrdinalIgnoreCase);
+                    await host.DispatchAsync(call,"OnFilterRecord",true,ct);
+                    // When the script's last adapter decision was a trigger, selection or join,
+                    // the script's own w_filtrze result decides visibility. Otherwise the catalog
+                    // WHERE is matched against the request values, except for the guarded
+                    // TraningBonusPayRER case.
+                    if(host.LastAdapterDecision(call)?.Operation=="trigger"||host.LastAdapterDecision(call)?.Operation=="selection"||host.LastAdapterDecision(call)?.Operation=="join")
+                        found=host.Read("IBT",call,"w_filtrze").Boolean;
+                    else if(!guardedVisibility&&catalogPlan!=null)
+                        found=SourceRecordVisibility.MatchesAll(request.Values,
+                            new SqlPlan("",lease.Plan.Form.Table,catalogPlan.Where,catalogPlan.Parameters),
+                            null,info.Backend,StoredValue);
+                }
+                if(found)
+                foreach(KeyValuePair<string,string?> b in scan.InitialValues(catalog.RelatedTable,String.IsNullOrEmpty(trainingId)))
+                    host.WriteString("IBT",call,b.Key.Replace("\0",""),b.Key.Contains("\0")?
+                        source.FirstField(lease.Plan.Form.Table,lease.Plan.Reads,unique,bindings,call)?.Single?.InitialValue
+                        :b.Value);
+            }
+        }
+    }
+
     private async Task<NavigationContextResult> ChildXmlUpdateAsync(
         FormSessions.Lease lease,LegacyFormShowTable source,NavigationContextAction action,ChildContextRequest request,
         FormSessionScope scope,CancellationToken ct)
