@@ -248,9 +248,9 @@ public sealed partial class FormService
 		// Returns null, meaning this is not a receipt correction, for anything other than a type-9
 		// ordinary sale with a non-zero total, no group and a correction reference.
 		if (!OrdinarySale(correction, "9")
-			|| !InvoiceDocumentPolicy.TryMoney(correction.GetValueOrDefault("total_us"), out var sign)
+			|| !InvoiceDocumentPolicy.TryRate(correction.GetValueOrDefault("total_us"), out var sign)
 			|| sign == 0
-			|| SourceRecordPolicy.Has(correction, "grupa")
+			|| !Empty(correction.GetValueOrDefault("grupa"))
 			|| Empty(correction.GetValueOrDefault("id_korektyref")))
 			return null;
 		if (!Empty(correction.GetValueOrDefault("id_faktury_zal")))
@@ -444,4 +444,23 @@ public sealed partial class FormService
 		await PublishReceiptLinkChangeAsync(connection, transaction, info, receiptId, receipt, "paragon_zwrot", receiptMarker, ct);
 		return true;
 	}
+
+	// The receipt-link steps of ChangeReceiptLinkAsync run through the ReceiptLinkUpdate and
+	// ReceiptLinkWrite closures: amounts must match before linking, each field write must hit one
+	// row, and the saved row must differ from the one read before only in the written field.
+	private static Task PrepareReceiptLinkAsync(DbConnection connection, DbTransaction transaction,
+		ConnectionInfo info, string table, string id, string receiptId, CancellationToken ct)
+		=> new ReceiptLinkUpdate { id = id, receiptId = receiptId, table = table,
+			link = new() { info = info, connection = connection, transaction = transaction, ct = ct } }.EnsureMatchingAmounts();
+
+	private static Task UpdateReceiptLinkFieldAsync(DbConnection connection, DbTransaction transaction,
+		string table, string key, string field, string value, CancellationToken ct)
+		=> new ReceiptLinkUpdate { table = table,
+			link = new() { connection = connection, transaction = transaction, ct = ct } }.UpdateField(key, field, value);
+
+	private static Task PublishReceiptLinkChangeAsync(DbConnection connection, DbTransaction transaction,
+		ConnectionInfo info, string key, IReadOnlyDictionary<string, string> before, string field, string value,
+		CancellationToken ct)
+		=> new ReceiptLinkWrite { info = info, connection = connection, transaction = transaction, ct = ct }
+			.VerifySavedLink(key, before, field, value);
 }

@@ -224,6 +224,21 @@ public sealed partial class FormService
         }, ct);
     }
     private static ApiException RecordXmlLimit() => new(422, "record_xml_export_limit", "Eksport rekordu przekracza limit 10 000 pozycji lub 8 MB danych XML.");
+    // Packs the exported XML files, in the given order, into one ZIP archive; each entry holds
+    // its content as UTF-8 without a byte order mark.
+    private static byte[] Zip(IEnumerable<(string FileName, string Content)> items)
+    {
+        using var output = new MemoryStream();
+        using (var archive = new ZipArchive(output, ZipArchiveMode.Create, true))
+        {
+            foreach (var (fileName, content) in items)
+            {
+                using var entry = archive.CreateEntry(fileName).Open();
+                entry.Write(new UTF8Encoding(false).GetBytes(content));
+            }
+        }
+        return output.ToArray();
+    }
     public Task<FormEventResult> EventAsync(string module, string key, string id, FormEventRequest request, CancellationToken ct) => EventCoreAsync(module, key, id, request, ct);
     /// <summary>
     /// Runs event segments until no reference work remains. Values from all segments are merged,
@@ -371,7 +386,7 @@ public sealed partial class FormService
                 RequireProgramAccess(child, license);
                 // Adding from a source form works only on a new record (id "0") in exactly the
                 // requested form and scope.
-                if (lease.Scope.Form != requestedScope.Form || lease.Scope.Scope != requestedScope.Scope || lease.Scope.RecordId != "0")
+                if (lease.Scope.FormKey != requestedScope.FormKey || lease.Scope.Module != requestedScope.Module || lease.Scope.RecordId != "0")
                 {
                     throw new ApiException(403, "query_add_unsupported_target", "Dodawanie z formularza źródłowego jest dostępne tylko dla rekordu nowego");
                 }
