@@ -83,7 +83,7 @@ public sealed partial class FormService
         // The parent is also a copy; it replaces the lease context only through lease.Commit after
         // success.
         var parent = FormSessions.Clone(lease.Context, cancellation: ct);
-        string? parentSave = null;
+        AfterAddParentSave? parentSave = null;
         try
         {
             var result = await rao.MutateAsync<(SaveTransactionResult Saved, SourceFormDraft? Draft, long RowId)>(
@@ -127,7 +127,7 @@ public sealed partial class FormService
                     }
                     // BeforePost runs before the parent is written, so the hooks can still change
                     // the child values that get saved.
-                    await FormLifecyclePlan.RunAsync(state.Plan.Before, "BeforePost", child, null, []);
+                    await FormLifecyclePlan.RunAsync(state.Plan.Scripts, "BeforePost", child, [], []);
                     // With keepParentDraft the parent stays a draft and only the source draft
                     // state, tagged with this fingerprint, is applied; otherwise the whole parent
                     // form is saved.
@@ -186,7 +186,7 @@ public sealed partial class FormService
                         // already held, so at most one extra pass follows a newly taken reply.
                         while (true)
                         {
-                            await FormLifecyclePlan.RunAsync(state.Plan.Before, "AfterPost", child);
+                            await FormLifecyclePlan.RunAsync(state.Plan.Scripts, "AfterPost", child, []);
                             state.Plan.ValidateFields(child);
                             await rao.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope, token);
                             question = await SaveTail(

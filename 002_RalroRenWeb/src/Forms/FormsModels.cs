@@ -26,6 +26,10 @@ public sealed record InvoiceChildSaveRequest(
 
     /// <summary>Indicates whether a child JavaScript input dialog was cancelled.</summary>
     public bool? InputCancelled { get; init; }
+
+    /// <summary>Optional XML button of the child form that started this save, and its menu item.</summary>
+    public string? Button { get; init; }
+    public int? ButtonItem { get; init; }
 }
 
 /// <summary>Loaded child form snapshot for dynamic remote rendering.</summary>
