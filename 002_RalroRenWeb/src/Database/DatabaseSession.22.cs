@@ -126,7 +126,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var context = new PascalExecutionContext(new(), id, form.Table, "Edit")
         { LoginIdentity = identity, Cancellation = ct };
         var host = (InvoiceFormPascalHost)InvoiceFormPascalHost.AttachSource(context, connection, transaction,
-            info, form, xml, cancellation: ct, license: license, configuration: configuration);
+            info, form, xml, true, ct, license: license, configuration: configuration);
         await script.ExecuteAsync(PrestaImport, context, id);
         // Runs after the hook so that a script that left native database work unfinished fails
         // here and never returns counts.
@@ -134,6 +134,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var (added, visible) = host.Database.PrestaOrderPage;
         return new(added, visible);
     }
+
+    // The extdb_scripts hook that imports one page of shop orders.
+    private const string PrestaImport = "import_presta";
 
     private static ApiException PrestaImportUnavailable() =>
         new(409, "source_extdb_presta_import_scope",
@@ -294,12 +297,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                         "Użytkownik RAG nie istnieje.");
             }
             var profile = RagSettingsStore.Profile(settings);
-            var dimension = settings.Dimension;
+            var dimension = settings.Dimensions;
             // The vector column dimension comes from the settings. Preparation stops when the
             // status dimension differs, so the table is never created with a dimension the status
             // does not report.
             if ((await RagStatusAsync(new FormCatalog(_schemaConfiguration ?? configuration), settings,
-                    token)).Dimension != dimension)
+                    token)).Settings?.Dimensions != dimension)
                 throw new ApiException(409, "rag_status_changed",
                     "Nie udało się przywrócić oczekiwanego stanu diagnostyki RAG.");
             // ON DUPLICATE KEY UPDATE profile=profile is a no-op update. Existing settings for the
@@ -310,12 +313,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                              "@profile,@ep,@enc,@m,@dim,@top,@th,@max,@timeout) ON DUPLICATE KEY UPDATE profile=profile"))
             {
                 defaults.Parameters.AddWithValue("@profile", profile);
-                defaults.Parameters.AddWithValue("@ep", RagSettingsStore.Endpoint(settings));
+                defaults.Parameters.AddWithValue("@ep", RagSettingsStore.Endpoint(settings.EmbeddingUrl).AbsoluteUri);
                 // The API key is stored as Base64 of its UTF-8 bytes. This is an encoding, not
                 // encryption.
-                defaults.Parameters.AddWithValue("@enc", Convert.ToBase64String(Encoding.UTF8.GetBytes(RagSettingsStore.ApiKey(settings))));
-                defaults.Parameters.AddWithValue("@m", RagSettingsStore.Model(settings));
-                defaults.Parameters.AddWithValue("@dim", RagSettingsStore.Dimension(settings));
+                defaults.Parameters.AddWithValue("@enc", Convert.ToBase64String(Encoding.UTF8.GetBytes(settings.EmbeddingKey ?? "")));
+                defaults.Parameters.AddWithValue("@m", settings.EmbeddingModel);
+                defaults.Parameters.AddWithValue("@dim", settings.Dimensions);
                 defaults.Parameters.AddWithValue("@top", RagSettingsStore.TopK(settings));
                 defaults.Parameters.AddWithValue("@th", RagSettingsStore.Threshold(settings));
                 defaults.Parameters.AddWithValue("@max", RagSettingsStore.MaximumCharacters(settings));
@@ -602,7 +605,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     insertError.Parameters.AddWithValue("@source", file.Id);
                     insertError.Parameters.AddWithValue("@revision", file.Revision);
                     insertError.Parameters.AddWithValue("@created", file.CreatedAt.UtcDateTime);
-                    insertError.Parameters.AddWithValue("@name", file.DisplayName);
+                    insertError.Parameters.AddWithValue("@name", file.Name);
                     insertError.Parameters.AddWithValue("@hash", hash);
                     insertError.Parameters.AddWithValue("@error", error);
                     await insertError.ExecuteNonQueryAsync(token);
@@ -628,7 +631,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 insertChunks.Parameters.AddWithValue("@source", file.Id);
                 insertChunks.Parameters.AddWithValue("@revision", file.Revision);
                 insertChunks.Parameters.AddWithValue("@fileId", file.Locator);
-                insertChunks.Parameters.AddWithValue("@name", file.DisplayName);
+                insertChunks.Parameters.AddWithValue("@name", file.Name);
                 insertChunks.Parameters.AddWithValue("@ext", file.Extension);
                 insertChunks.Parameters.AddWithValue("@created", file.CreatedAt.UtcDateTime);
                 // The per-chunk parameters are created once and reassigned inside the loop. The
@@ -650,7 +653,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     // On the first vector of the wrong length, rows for this revision are deleted
                     // and the document is marked failed with the number of chunks already written
                     // (i). The method then returns false, so no 'ready' row is written.
-                    if (vectors[i].Length != settings.Dimension)
+                    if (vectors[i].Length != settings.Dimensions)
                     {
                         await using var reject = Command(c, tx,
                             "DELETE FROM " + Qualified(info.Database, vectorTable) + " WHERE profile=@profile AND module_key=@module AND owner_id=@owner AND owner_table=@ownerTable AND source_table=@sourceTable AND source_id=@source AND source_revision=@revision LIMIT 128");
@@ -666,20 +669,20 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                         incomplete.Parameters.AddWithValue("@source", file.Id);
                         incomplete.Parameters.AddWithValue("@revision", file.Revision);
                         incomplete.Parameters.AddWithValue("@created", file.CreatedAt.UtcDateTime);
-                        incomplete.Parameters.AddWithValue("@name", file.DisplayName);
+                        incomplete.Parameters.AddWithValue("@name", file.Name);
                         incomplete.Parameters.AddWithValue("@count", i);
                         incomplete.Parameters.AddWithValue("@hash", hash);
                         incomplete.Parameters.AddWithValue("@error",
-                            new EmbeddingResponse(vectors, settings.Dimension).Validate("wektor"));
+                            new EmbeddingResponse(vectors, settings.Dimensions).Validate("wektor"));
                         await incomplete.ExecuteNonQueryAsync(token);
                         return false;
                     }
                     // Fields are joined with \0 so that adjacent values cannot merge into the same
                     // hash input.
                     id.Value = Sha256(Encoding.UTF8.GetBytes(file.Revision + "\0" + (int)file.Target.Area +
-                        "\0" + file.Target.Module + "\0" + file.Target.RecordId + "\0" + file.DisplayName +
+                        "\0" + file.Target.Module + "\0" + file.Target.RecordId + "\0" + file.Name +
                         "\0" + chunks[i].Content));
-                    index.Value = chunks[i].Index;
+                    index.Value = chunks[i].Ordinal;
                     content.Value = chunks[i].Content;
                     chunkHash.Value = Sha256(Encoding.UTF8.GetBytes(chunks[i].Content));
                     vector.Value = "[" + string.Join(",", vectors[i].Select(x => x.ToString(CultureInfo.InvariantCulture))) + "]";
@@ -694,7 +697,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             insert.Parameters.AddWithValue("@source", file.Id);
             insert.Parameters.AddWithValue("@revision", file.Revision);
             insert.Parameters.AddWithValue("@created", file.CreatedAt.UtcDateTime);
-            insert.Parameters.AddWithValue("@name", file.DisplayName);
+            insert.Parameters.AddWithValue("@name", file.Name);
             insert.Parameters.AddWithValue("@chunks", chunks.Count);
             insert.Parameters.AddWithValue("@hash", hash);
             await insert.ExecuteNonQueryAsync(token);

@@ -154,6 +154,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         lock (_sourceBackupReceiptGate) return _sourceBackupReceipts.ToArray();
     }
 
+    private BioSysHostClient? _bioSysHost;
+    // One BioSys import at a time; a manual run finding it taken reports busy, a cron tick skips.
+    private readonly SemaphoreSlim _bioSysImport = new(1, 1);
+
     internal void RegisterBioSysHost(BioSysHostClient host) => _bioSysHost = host;
 
     private bool BioSysProgramEnabled()
@@ -224,7 +228,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     {
         var preparation = await QueryAsync(async (c, tx, info, innerToken) =>
         {
-            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.FormId, owner.Pane, owner.TabId);
+            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.Module, owner.FormKey, owner.RecordId);
             // Null means the duplicate-check intent for this scope is gone, so the run is
             // abandoned before touching the reader.
             if (!info.ReadOnly && ManualBioSysProfile(info) is not null && await LoadRawAsync(c, tx, configuration, FormBackendData.DuplicateCheckKey, scope, innerToken) is null) return (false, false, (BioSysCheckpoint?)null);
@@ -247,13 +251,13 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var snapshot = await _bioSysHost!.ReadAsync(profile.SdkDirectory, profile.Reader, profile.Serial, ct);
         if (preparation.Item2) await MutateAsync(configuration, async (c, tx, info, innerToken) =>
         {
-            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.FormId, owner.Pane, owner.TabId);
+            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.Module, owner.FormKey, owner.RecordId);
             var identity = JsonSerializer.Deserialize<BioSysTransportIdentity>(await LoadRawAsync(c, tx, configuration, BioSysPersistence.TransportIdentityKey, scope, innerToken)!);
             return identity?.Connection == BioSysPersistence.ConnectionIdentity(NormalizeBioSysSdkDirectory(profile.SdkDirectory), profile.Reader, profile.Serial) && BioSysPersistence.ResumeAfter(identity, snapshot);
         }, false, ct);
         var count = await MutateAsync(configuration, async (c, tx, info, innerToken) =>
         {
-            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.FormId, owner.Pane, owner.TabId);
+            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.Module, owner.FormKey, owner.RecordId);
             var ownerIntent = await LoadRawAsync(c, tx, configuration, FormBackendData.DuplicateCheckKey, owner, innerToken);
             if (!info.ReadOnly && ManualBioSysProfile(info) is not null && ownerIntent is null) throw new ApiException(409, "biosys_owner_intent_changed", "Kontrolka źródłowa wygasła bez skutku w bazie.") { IsValidation = sourceCron is false };
             var text = await LoadRawAsync(c, tx, configuration, FormBackendData.DuplicateCheckKey, scope, innerToken);
