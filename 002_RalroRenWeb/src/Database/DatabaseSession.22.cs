@@ -86,8 +86,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 throw PrestaImportUnavailable();
             var source = await _startup.CurrentAsync(token);
             var runtime = BuildRuntime(source);
-            var xml = catalog.Load(request.Module, request.FormKey);
-            var form = new XmlForm(xml);
+            var form = catalog.Get(PrestaModule, PrestaForm);
+            var xml = catalog.ReadFormConfig(form);
             // The script may run only against a prepared snapshot. Any result other than Prepared:
             // true aborts before execution.
             if (runtime.PrepareSnapshot(connection, transaction, info, source,
@@ -96,7 +96,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var script = runtime.CommittedScript;
             if (script == null) throw PrestaImportUnavailable();
             var result = await RunPrestaOrderPageAsync(script, form, xml, connection, transaction,
-                info, configuration, new(), request.Id, runtime.License, token);
+                info, configuration, new(_applicationSession!.User.Id, _applicationSession.Branch?.Id), request.ProfileId.ToString(CultureInfo.InvariantCulture), runtime.License, token);
             // The snapshot is rolled back only after the script succeeds. If the script throws,
             // this line is skipped and the mutation's own failure handling applies.
             await runtime.RollbackSnapshotAsync(connection, transaction, info);
@@ -137,6 +137,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
     // The extdb_scripts hook that imports one page of shop orders.
     private const string PrestaImport = "import_presta";
+
+    // Lower-case hex SHA-256, the form the chunk id and content_hash columns hold.
+    private static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
     private static ApiException PrestaImportUnavailable() =>
         new(409, "source_extdb_presta_import_scope",
