@@ -58,6 +58,41 @@ internal static class SourceContactExport
             ["waluta_kod"] = "waluta_kod"
         };
 
+    /// <summary>
+    /// Reads the contact export plugin's manifest (the program's own plugin.xml first, as
+    /// SourceExportCatalog.PluginManifest picks it): its first root/forms/form is the contact form,
+    /// the named controls in it are the fields and its button's handler is the submit hook. Null
+    /// when the manifest or the form is missing.
+    /// </summary>
+    internal static SourceExportDefinition? Read(string root, string? program)
+    {
+        if (string.IsNullOrWhiteSpace(root))
+            return null;
+        string manifest = SourceExportCatalog.PluginManifest(root, program ?? "", "eksport_dane_kontaktowe");
+        string path = Path.Combine(root, manifest);
+        if (!RalroRen.Web.Modules.ModuleFiles.Exists(path))
+            return null;
+        var export = new Export { form = XDocument.Load(path).Root?.Elements("forms").Elements("form").FirstOrDefault()! };
+        if (export.form is null)
+            return null;
+        var fields = export.form.Descendants()
+            .Where(control => control.Name.LocalName is not ("button" or "script" or "label")
+                && !string.IsNullOrEmpty((string?)control.Attribute("name")))
+            .Select(control => new SourceContactExportField((string)control.Attribute("name")!,
+                (string?)control.Attribute("caption") ?? "", control.Name.LocalName, (string?)control.Attribute("value") ?? ""))
+            .ToList();
+        var form = new SourceContactExportForm((string?)export.form.Attribute("caption") ?? "",
+            (string?)export.form.Attribute("description") ?? "", (string?)export.form.Attribute("name") ?? "",
+            (string?)export.form.Descendants("button").FirstOrDefault()?.Attribute("onclick") ?? "",
+            Number("width", ref export), Number("height", ref export),
+            (string?)export.form.Attribute("maximized") == "true", fields);
+        return new SourceExportDefinition(Id, form.Title, [new SourceExportTable(Table, "", true)], "csv", "",
+            manifest, Path.ChangeExtension(manifest, ".pas"), RalroRen.Web.Modules.PluginInstallationHooks.Fingerprint(path), "")
+        {
+            ContactForm = form
+        };
+    }
+
     private static int? Number(string name, ref Export export)
     {
         var value = (string?)export.form.Attribute(name);
