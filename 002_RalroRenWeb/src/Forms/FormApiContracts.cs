@@ -18,7 +18,23 @@ public sealed record RecordDocumentTemplateRequest(
     string? FileName = null,
     string? ContentBase64 = null,
     int Offset = 0,
-    string Search = "");
+    string Search = "")
+{
+    // The print node of the form; empty means the one parent table that refers to the form's table.
+    public string? Node { get; init; }
+    // The rules that pick a template for a record by a field's value range.
+    public IReadOnlyList<RecordDocumentTemplateTerm> Terms { get; init; } = [];
+    // The template used when no rule matches.
+    public long? DefaultTemplateId { get; init; }
+}
+
+/// <summary>One rule of a print node: records whose Field lies between From and To use TemplateId.</summary>
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+public sealed record RecordDocumentTemplateTerm(
+    string Field,
+    string? From = null,
+    string? To = null,
+    long? TemplateId = null);
 
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record FormBindingsClearRequest(

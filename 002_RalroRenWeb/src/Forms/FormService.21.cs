@@ -318,7 +318,7 @@ public sealed partial class FormService
             // The template id must be 1 to 100 characters and name exactly one PDF template of the
             // leased form's layout.
             if (request.TemplateId is not { Length: > 0 and <= 100 }
-                || lease.Plan.Layout.PrintTemplates.SingleOrDefault(t => t.TemplateId == request.TemplateId)
+                || lease.Plan.Layout.PrintTemplates.SingleOrDefault(t => t.Id == request.TemplateId)
                     is not { IsPdf: true })
                 throw new ApiException(422, "print_pdf_sample_template", "Wybierz szablon PDF bieżącego formularza.");
             Printing.SourcePrintDocument document = await rao.QueryAsync(async (c, t, info, cancel) =>
