@@ -31,7 +31,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return lease.WithSourceCells(source.SourceIdentity,
             _sourceListCells.RemoveOwner,
             owner => _sourceListCells.FirstKey(owner, identity, page,
-                _variableCacheClock.GetUtcNow(), ["id"]));
+                _variableCacheClock.GetUtcNow(), ["id"], new HashSet<string> { "id" }));
     }
 
     /// <summary>
@@ -65,9 +65,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     .Where(p => p.Key.StartsWith("if", StringComparison.Ordinal))
                     .Select(p => new NavigationCondition(p.Key, p.Value)))
                 .ToArray(), license, lease.Scope.Module, lease.Scope.FormKey,
-            null, (currentContext ?? lease.Context).Values.ToDictionary(
+            null, parentValues: (currentContext ?? lease.Context).Values.ToDictionary(
                 p => p.Key, p => p.Value),
-            SourceChildReadOnly.Draft(lease, source),
+            documentDraft: SourceChildReadOnly.Draft(lease, source),
             invoiceDraft: invoiceDraft);
         // Columns are narrowed to what the license and the read's summary permissions allow.
         return SourceChildListCells.Filter(raw, SourceChildListCells.Resolve(

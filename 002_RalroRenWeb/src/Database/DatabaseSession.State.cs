@@ -33,6 +33,8 @@ public sealed partial class DatabaseSession
     private long _sourceThreadRevision;
     private int _sourceThreadStatusWaiters;
     private int _sourceThreadWorkers;
+    /// <summary>Running places of the queued jobs: a job waits here before its worker session runs.</summary>
+    private readonly SemaphoreSlim _sourceThreadSlots = new(4, 4);
     private PascalRuntime? _sourceThreadRuntime;
     /// <summary>Set on a worker session: its jobs are admitted to the parent session's queue.</summary>
     private Func<SourceThreadCollector, SourceThreadRequest, SourceThreadAdmission?>? _sourceThreadParentAdmission;
@@ -44,6 +46,8 @@ public sealed partial class DatabaseSession
     private readonly object _sourceBackupReceiptGate = new();
     private readonly List<SourceBackupReceipt> _sourceBackupReceipts = [];
     private int _sourceBackupDisposed;
+    /// <summary>Serialises the backups that worker sessions start through the parent's admission.</summary>
+    private readonly object _sourceBackupGate = new();
     private Func<ValueTask>? _sourceBackupParentAdmission;
     private SourceAutomaticBackupWriter? _sourceAutomaticBackup;
     private Func<DbConnectionRequest, ConnectionInfo, CancellationToken, Task<string>>? _automaticBackup;
