@@ -295,11 +295,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             // A capture failure is kept as a message and published in place of a snapshot, so
-            // readers see why cells are missing instead of stale ones. Truncation only throws when
+            // readers see why cells are missing instead of stale ones. Rows are read as native rows when
             // the page carries SourceRows.
             snapshot = SourceListCellSnapshot.Capture(page,
                 SourceListCellPages.Columns(presented, page),
-                ct, throwOnTruncation: !(page.SourceRows is null));
+                ct, nativeRows: !(page.SourceRows is null));
         }
         catch (ApiException ex)
         {
@@ -311,7 +311,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var current = SourceListWindow(source, window.Token,
-                window.Key.Instance);
+                window.Key.Instance, false);
             // The window may have been replaced while the snapshot was being captured. Publishing
             // into the new window would mix cells from two reads, so a replaced window fails with
             // 409 instead.

@@ -255,7 +255,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             {
                 // Messages are published only after the mutation completes, then cleared so a
                 // later run does not send them again.
-                foreach (var message in messages) OnMessage?.Invoke(message);
+                PublishCronToasts(messages, true);
                 messages.Clear();
             });
     }
@@ -328,7 +328,7 @@ ORDER BY ({effective}),id LIMIT 10 FOR UPDATE
         foreach (var task in tasks)
         {
             var id = task.Id.ToString(CultureInfo.InvariantCulture);
-            if (!await CheckPascalPermissionAsync(c, tx, info, PascalPermission.Update,
+            if (!await CheckPascalPermissionAsync(c, tx, info, 2,
                     GooglePlanner, id, ct))
             {
                 throw new ApiException(403, "source_cron_access",
