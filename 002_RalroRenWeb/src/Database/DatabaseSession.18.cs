@@ -112,7 +112,7 @@ namespace RalroRen.Web.Database
                 if (draft)
                 {
                     if (rows.Length != 0 || origin.NativeId != null || origin.PhysicalTargetKey != null ||
-                        origin.Panels.Length != 0)
+                        origin.Panels.Count != 0)
                         throw SourceNavigationFormIdentity.Bad("Pusty flow dodawania nie jest poprawny.");
                     ArgumentNullException.ThrowIfNull(id);
                     selected = SourceListRow.Form(id, id);
