@@ -118,18 +118,18 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                         row => ids.Contains(SqlValue.ToText(row[0])));
                     if (sourceRow is not null)
                     {
-                        var ordered = candidate with
+                        var exactRow = candidate with
                         {
                             Rows = [sourceRow],
                             SourceRows = null,
                             TotalCount = 1,
                             TotalCountIsExact = true
                         };
-                        validated = ordered;
+                        validated = exactRow;
                         // The caller authorizes against the schema of the filtered page before the
                         // row is returned.
                         authorizeFirst(SourceChildListCells.ColumnSchema(candidate));
-                        return new SourceListSelectionTree.FirstRow(ordered,
+                        return new SourceListSelectionTree.FirstRow(exactRow,
                             exact.AttachedCellsFor(0));
                     }
                 }
