@@ -237,7 +237,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                                 page.Snapshot.Columns))
                         : page.Snapshot.ReadExact(
                             SourceListCellPages.Columns(
-                                source with { Columns = [] }, page.Rows)), allowed);
+                                source with { Fields = [] }, page.Rows)), allowed);
                 var ordered = read with
                 {
                     Rows = read.SourceRows!.Where(
