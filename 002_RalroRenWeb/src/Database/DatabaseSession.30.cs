@@ -115,7 +115,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     var candidate = SourceChildListCells.Filter(
                         exact.AsPreview(_ => null), allowedColumns);
                     var sourceRow = candidate.SourceRows?.FirstOrDefault(
-                        row => ids.Contains(SqlValue.ToText(row[0])));
+                        row => ids.Contains(RelationalReadSource.Text(row[0])));
                     if (sourceRow is not null)
                     {
                         var exactRow = candidate with
@@ -149,7 +149,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 var ordered = read with
                 {
                     Rows = read.SourceRows!.Where(
-                        row => ids.Contains(SqlValue.ToText(row[0]))).ToArray(),
+                        row => ids.Contains(RelationalReadSource.Text(row[0]))).ToArray(),
                     SourceRows = null,
                     TotalCount = read.Rows.Count,
                     TotalCountIsExact = true
@@ -241,7 +241,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 var ordered = read with
                 {
                     Rows = read.SourceRows!.Where(
-                        row => ids.Contains(SqlValue.ToText(row[0]))).ToArray(),
+                        row => ids.Contains(RelationalReadSource.Text(row[0]))).ToArray(),
                     SourceRows = null,
                     TotalCount = read.Rows.Count,
                     TotalCountIsExact = true
