@@ -31,7 +31,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         return lease.WithSourceCells(source.SourceIdentity,
             _sourceListCells.RemoveOwner,
             owner => _sourceListCells.FirstKey(owner, identity, page,
-                _variableCacheClock.GetUtcNow(), ["id"]));
+                _variableCacheClock.GetUtcNow(), ["id"], new HashSet<string> { "id" }));
     }
 
     /// <summary>
@@ -65,9 +65,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     .Where(p => p.Key.StartsWith("if", StringComparison.Ordinal))
                     .Select(p => new NavigationCondition(p.Key, p.Value)))
                 .ToArray(), license, lease.Scope.Module, lease.Scope.FormKey,
-            null, (currentContext ?? lease.Context).Values.ToDictionary(
+            null, parentValues: (currentContext ?? lease.Context).Values.ToDictionary(
                 p => p.Key, p => p.Value),
-            SourceChildReadOnly.Draft(lease, source),
+            documentDraft: SourceChildReadOnly.Draft(lease, source),
             invoiceDraft: invoiceDraft);
         // Columns are narrowed to what the license and the read's summary permissions allow.
         return SourceChildListCells.Filter(raw, SourceChildListCells.Resolve(
@@ -115,21 +115,21 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     var candidate = SourceChildListCells.Filter(
                         exact.AsPreview(_ => null), allowedColumns);
                     var sourceRow = candidate.SourceRows?.FirstOrDefault(
-                        row => ids.Contains(SqlValue.ToText(row[0])));
+                        row => ids.Contains(RelationalReadSource.Text(row[0])));
                     if (sourceRow is not null)
                     {
-                        var ordered = candidate with
+                        var exactRow = candidate with
                         {
                             Rows = [sourceRow],
                             SourceRows = null,
                             TotalCount = 1,
                             TotalCountIsExact = true
                         };
-                        validated = ordered;
+                        validated = exactRow;
                         // The caller authorizes against the schema of the filtered page before the
                         // row is returned.
                         authorizeFirst(SourceChildListCells.ColumnSchema(candidate));
-                        return new SourceListSelectionTree.FirstRow(ordered,
+                        return new SourceListSelectionTree.FirstRow(exactRow,
                             exact.AttachedCellsFor(0));
                     }
                 }
@@ -149,7 +149,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 var ordered = read with
                 {
                     Rows = read.SourceRows!.Where(
-                        row => ids.Contains(SqlValue.ToText(row[0]))).ToArray(),
+                        row => ids.Contains(RelationalReadSource.Text(row[0]))).ToArray(),
                     SourceRows = null,
                     TotalCount = read.Rows.Count,
                     TotalCountIsExact = true
@@ -237,11 +237,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                                 page.Snapshot.Columns))
                         : page.Snapshot.ReadExact(
                             SourceListCellPages.Columns(
-                                source with { Columns = [] }, page.Rows)), allowed);
+                                source with { Fields = [] }, page.Rows)), allowed);
                 var ordered = read with
                 {
                     Rows = read.SourceRows!.Where(
-                        row => ids.Contains(SqlValue.ToText(row[0]))).ToArray(),
+                        row => ids.Contains(RelationalReadSource.Text(row[0]))).ToArray(),
                     SourceRows = null,
                     TotalCount = read.Rows.Count,
                     TotalCountIsExact = true
@@ -295,11 +295,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             // A capture failure is kept as a message and published in place of a snapshot, so
-            // readers see why cells are missing instead of stale ones. Truncation only throws when
+            // readers see why cells are missing instead of stale ones. Rows are read as native rows when
             // the page carries SourceRows.
             snapshot = SourceListCellSnapshot.Capture(page,
                 SourceListCellPages.Columns(presented, page),
-                ct, throwOnTruncation: !(page.SourceRows is null));
+                ct, nativeRows: !(page.SourceRows is null));
         }
         catch (ApiException ex)
         {
@@ -311,7 +311,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var current = SourceListWindow(source, window.Token,
-                window.Key.Instance);
+                window.Key.Instance, false);
             // The window may have been replaced while the snapshot was being captured. Publishing
             // into the new window would mix cells from two reads, so a replaced window fails with
             // 409 instead.
