@@ -42,235 +42,118 @@ public sealed partial class FormService
             throw new ApiException(422,"child_delete_unsupported","Ta tabela używa odrębnego mechanizmu szkicu lub zamknięć.");
         }
         var replacement=SourceChildDeleteCommand.Read(source);
-        var xmlEvents=SourceChildDeleteEvents.Declarations(source);
-        var relatedDelete=SourceChildDeleteEvents.ReadRelatedDelete(source,xmlEvents);
+        // XML delete events and ondelete attributes have no runner in this version, so they are
+        // refused before anything is written instead of being skipped.
+        if(source.Source?.Elements("events").Any(events=>events.Elements().Any())==true || source.Source?.Elements("event").Any()==true ||
+            source.QueryAttributes.Keys.Any(name=>name.StartsWith("ondelete",StringComparison.Ordinal)))
+        {
+            throw new ApiException(422,"child_delete_xml_event","Źródłowe zdarzenie XML usuwania wymaga adaptera; usunięcie wycofano.");
+        }
         var sourceSoftDelete=SourceShowTableRelation.SoftDelete(source.QueryAttributes);
+        // The table's own script gets the fondelete hooks; a table without one script runs none.
+        var deleteScript=SourceChildMenuActions.Script(source) is { } scriptPath
+            ?_pascal.WithHostCapabilities(Navigation.NavigationPascalHost.Capabilities).Prepare(
+                _catalog.ResolveScript(module,scriptPath),["fondeletebefore","fondelete","fondeleteafter"])
+            :null;
         var hooks=new List<HookRun>();var parentContext=FormSessions.Clone(lease.Context);
         var messages=await rao.MutateAsync(rap,
             async(c,tx,info,token)=>
         {
             // The parent is read for update, which locks it for the transaction and also rechecks
             // the session's version.
-            var parent=await ChildParentAsync(lease,source,c,tx,info,token,true);
-            if(parent["FormEnabled"]==IntegerBoolean.False ||
-                parent["FormLocked"]==IntegerBoolean.True ||
-                lease.Plan.Form.Access.ModificationForbidden)
+            var parent=await ChildParentAsync(lease,source,c,tx!,info,token,true);
+            var table=source.ParentLink.ChildTable;
+            await RequireTransactionalTable(c,tx,info.Database,table,token);
+            if(invoiceProducts)
             {
-                throw new ApiException(403,"form_readonly","Formularz jest tylko do odczytu w bieżącym kontekście.");
+                await rao.RequireJoinedChildAsync(c,tx!,info,source.ParentLink.Query!,parentId,request.RecordId,token,
+                    source.ParentLink.ParentTable,parent,invoicePosition:request.SourceRow!.NativeId);
             }
-            await RequireChildRowAsync(source,parentId,request.RecordId,parent,c,tx,info,token);
-            var layout=new LegacyFormLayoutCatalog(ran).Get(module,key);
-            var parentTable=layout.Table with{Conditions=layout.Table.Conditions};
-            var table=layout.ShowTables.Single(t=>t.SourceIdentity==source.SourceIdentity);
-            var parentPermissionContext=await rao.GetNavigationPermissionContextAsync(
-                c,tx,info,token,null,null);
-            var childPermissionContext=await rao.GetNavigationPermissionContextAsync(
-                c,tx,info,token,
-                conditions:table.Conditions.Where(condition=>condition.Attribute.StartsWith("if",StringComparison.Ordinal))
-                    .Select(condition=>new Navigation.NavigationCondition(condition.Attribute,condition.Value)).Distinct().ToArray(),
-                parentTable.Access.OwnershipTable);
-            if(LegacyFormLayoutService.IsHidden(
-                    parentTable.Hidden,parentTable.Conditions,
-                    await rar!.StatusAsync(token,true,c,tx,info),
-                    LegacyFormLayoutService.LayoutPermissions(parentTable,parentPermissionContext) with
-                    {FieldValues=lease.Context.Values}) ||
-                LegacyFormLayoutService.IsHidden(
-                    table.Hidden,table.Conditions,
-                    await rar.StatusAsync(token,true,c,tx,info),childPermissionContext) ||
-                lease.Context.HostValues.GetValueOrDefault("field:$form:Enabled") is "false" or "0" or null ||
-                lease.Context.HostValues.GetValueOrDefault("table:" + table.SourceIdentity + ":Enabled") is "false" or "0" or null)
+            else
             {
-                throw new ApiException(403,"child_action_forbidden","Źródłowe reguły bieżącego kontekstu blokują usunięcie.");
+                await RequireChildRowAsync(source,parentId,request.RecordId,parent,c,tx!,info,token);
             }
-            var authority=SourceGeneratedParentAuthorities.Declare(module,lease.Plan.Form,parent,
-                SourceGeneratedParentAuthorities.FromHost(lease.Context));
-            var columns=await Columns(
-                c,tx,info.Database,source.ParentLink.ChildTable,CancellationToken.None);
-            var rows=replacement?.Source.Presentation!.Rows;
+            var before=await ReadRecord(c,tx,info.Database,table,request.RecordId,true,token)
+                ?? throw new ApiException(404,"child_record_missing","Rekord został już usunięty przez inną sesję.");
+            // The row must still be the one the client listed, under the same table definition.
+            if(LegacyChildActions.Version(source,before)!=request.Version)
+            {
+                throw new ApiException(409,"record_changed","Rekord lub definicja tabeli zmieniły się od wczytania. Odśwież listę.");
+            }
+            var audit=await LegacyRecordAudit.CaptureAsync(c,tx,info.Database,false,token);
+            AttachNativeHost(lease.Plan,parentContext,c,tx,info,parentId,token,license);
+            var deleteContext=new PascalExecutionContext(new Dictionary<string,string>(),request.RecordId,table,"List")
+            { LoginIdentity=new PascalLoginIdentity(scope.UserId,scope.BranchId) };
+            // Script writes must each be a single-table statement on an allowed, transactional
+            // table, so the rollback undoes them together with the delete.
+            deleteContext.Host=new Navigation.NavigationPascalHost(deleteContext,c,tx!,info,[request.RecordId],true,token,null,sql=>
+            {
+                foreach(var statement in Navigation.NavigationPascalHost.SplitStatements(sql))
+                {
+                    var write=Regex.Match(statement,@"^\s*(?:UPDATE\s+|DELETE\s+FROM\s+|INSERT\s+INTO\s+)`?(?<table>[a-zA-Z0-9_]+)`?(?=\s|\()",RegexOptions.IgnoreCase);
+                    if(!write.Success || Regex.IsMatch(statement,@"\b(?:UPDATE\s+\S+\s+JOIN|DELETE\s+\S+\s+FROM)\b",RegexOptions.IgnoreCase))
+                    {
+                        throw new ApiException(422,"child_delete_sql","Hook usuwania pozycji wymaga transakcyjnej operacji na jednej tabeli.");
+                    }
+                    rao.RequireTableAllowedAsync(write.Groups["table"].Value,token).GetAwaiter().GetResult();
+                    RequireTransactionalTable(c,tx,info.Database,write.Groups["table"].Value,token).GetAwaiter().GetResult();
+                }
+            },rap,license,null,null,null,null,200){ Buffers=rao.SourceBuffers };
+            var rowContent=SourceDeleteHookArguments.RowCsv(before);
+            // The before hooks may refuse the delete; a "false" result rolls the transaction back.
+            RunChildHooks(lease,parentContext,hooks,"fondeletebefore_"+source.Name);
+            if(deleteScript!=null)
+            {
+                ChildHook(deleteScript,"fondeletebefore",deleteContext,hooks);
+                ChildHook(deleteScript,"fondelete",deleteContext,hooks,request.RecordId,rowContent);
+            }
+            RunChildHooks(lease,parentContext,hooks,"fondelete_"+source.Name,request.RecordId,rowContent);
+            // Hooks may have changed the parent or removed the row, so both are checked again
+            // right before writing.
+            RequireUnchangedRelatedParent(parentContext,lease.Context);
+            var current=await ReadRecord(c,tx,info.Database,table,request.RecordId,true,token)
+                ?? throw new ApiException(409,"record_missing","Pozycja usuwania już nie istnieje.");
+            var values=replacement?.Bind(parentId,scope.UserId,scope.BranchId,DateTime.Now,parent,current);
             if(replacement!=null)
             {
-                await rao.ReplacementSourceBeforeWriteAsync(
-                    parentId,await ValidReplacementCommandAsync(
-                        replacement,rows!.Select(row=>row.Id),c,tx,info,token),module,key,
-                    c.ConnectionTimeout,async(connection,transaction,commandToken)=>
+                var columns=await Columns(c,tx,info.Database,table,token);
+                // The ondel command may only name existing columns of this table, and never id.
+                if(!replacement.Matches(source) || values!.Keys.Any(name=>string.Equals(name,"id",StringComparison.OrdinalIgnoreCase) ||
+                    !columns.Any(column=>column.Name.Equals(name,StringComparison.OrdinalIgnoreCase))))
                 {
-                    await DatabaseSession.RefreshLoginAsync(connection,transaction,commandToken);
-                });
-            }
-            // Only keys where01 to where99 count. They are ordered numerically from the suffix
-            // after "where", so where10 follows where9 rather than where1.
-            var attributes=source.QueryAttributes.Where(item=>Regex.IsMatch(item.Key,@"^where(0[1-9]|[1-9][0-9]?)$"))
-                .OrderBy(item=>int.Parse(item.Key.Substring(5),System.Globalization.CultureInfo.InvariantCulture))
-                .Select(item=>item.Value).ToArray();
-            var rule=SourceChildDeleteRule.Compile(source.ParentLink.ChildTable,attributes,
-                source.QueryAttributes.GetValueOrDefault("hook","but"),default,
-                new SourceDataset(source.SourceIdentity,table.Page,table.Title,source.ParentLink.ChildTable,
-                    Array.Empty<SourceDatasetParameter>(), columns.Select(column=>column.Name).ToArray(),
-                    source.RelativePath,Array.Empty<SourceDatasetWhere>(),source.RequiredPredicateValues),columns,parentId,
-                SourceContextRelation.Values(parentId,parent),otherWhere:predicate=>
-                SourceRecordWindow.Expand(table.Conditions,columns.Where(
-                    column=>column.TypeName.Contains("int") || column.TypeName.Contains("decimal"))
-                    .Select(column=>column.Name).ToHashSet(StringComparer.Ordinal),predicate,parent,
-                    lease.Context.Values,lease.Context.InitialValues));
-            // Only the "if" and "but" hooks exist, and any other value means no hook runs.
-            var hook=NormalizeHook(source.QueryAttributes.GetValueOrDefault("hook")) is "if" or "but"
-                ?NormalizeHook(source.QueryAttributes.GetValueOrDefault("hook")) : null;
-            var scriptIdentity=SourceIdentities.ChildEventCarrier(table.SourceIdentity,
-                string.Equals(DatabaseSession.NormalizeTableName(module),"faktury",StringComparison.OrdinalIgnoreCase)?
-                SourceShowTableRelation.Tables(source.QueryAttributes).ToArray():Array.Empty<string>());
-            // With no hook and a trivially true rule, no script is prepared. Every later use of
-            // preparedEvent and childEvent is guarded by that.
-            var preparedEvent=hook==null && rule.Sql=="true"?null:_pascal.Prepare(
-                rao.ReadScript("tables",table.SourceIdentity),
-                new PascalScriptOptions(PascalDatabaseSource.FromStatus(status),module,key,parentId,
-                    RequestIdentity(HttpContext,status.Login??"system"),null,DeleteEvents:xmlEvents.Where(name=>name=="delete").ToArray(),BeforeHookName:preparedName=>
-                        PascalChildDeleteInputs.UsesOnBeforeInput(preparedName,xmlEvents)),
-                scriptIdentity);
-            var childRunner=new AtomicPascalExecution(c,tx,rap,ct,16);
-            var orderedParent=await childRunner.Complete(token,async()=>
-                await rao.ReadOrderedParentAsync(c,tx,info,parentId,parent,token));
-            var childEvent=preparedEvent==null?null:SourceChildDeleteEvents.Context(source,request.Values,
-                BulkArguments.CopyHostFieldSnapshots(parentContext,lease.Context),authority,default,null,
-                BulkArguments.AdaptSource(lease.Context.SourceInformation!,lease.Plan.Form)with{ChildEvent=true},
-                null,orderedParent);var deleted=0;
-            // The ledger context is reset before related events run so replacement writes start
-            // from a fresh native state.
-            if(replacement!=null)await ResetNativeLedgerContext(parentContext,c,tx,rao,rar!,token);
-            // Related deletes run twice, once before the DELETE hook and cascades and again after,
-            // so each pass sees the rows as they stand at that point.
-            foreach(var relatedContext in relatedDelete==null||childEvent==null?Array.Empty<PascalExecutionContext>():
-                SourceChildDeleteEvents.RelatedDeleteContexts(childEvent,xmlEvents))
-            {
-                ReadonlyPascalEvaluation related;
-                try
-                {
-                    related=_pascal.EvaluateReadonly(preparedEvent!.QueryIdentity(),preparedEvent.Script,relatedDelete,relatedContext);
-                }
-                catch(PascalFeatureUnavailabilityException)
-                {
-                    SourceNativeEventUnavailable.Throw();throw;
-                }
-                await SourceChildDeleteEvents.ExecuteRelatedNonQueriesAsync(related,c,tx,info,
-                    replacement,replacement==null?Array.Empty<string>():rows!.Select(row=>row.Id),token);
-            }
-            if(hook!=null)
-            {
-                // The before hook uses ChildHook, so a "false" result aborts the whole transaction
-                // before any cascade delete.
-                ChildHook(preparedEvent!,"on"+hook+"DELETE",childEvent!,hooks,SourceChildDeleteHookArguments.Argument(
-                    SourceChildDeleteHookArguments.Resolve(_pascal.Prepare(table.Script),
-                    _pascal.Prepare(table.Script).DescribeHook("onifDELETE")??
-                    _pascal.Prepare(table.Script).DescribeHook("onbutDELETE"),
-                    SourceChildDeleteHookArguments.RawTable(columns,0,""),"onifDELETE"),
-                    "on"+hook+"DELETE","",null,columns,"",parentId,authority));
-            }
-            foreach(var cascade in SourceChildDeleteCascade.List(
-                Path.GetDirectoryName(ran.FormPath(lease.Plan.Form)??"")))
-            {
-                // Cascades cannot be combined with replacement commands or table-matched deletes,
-                // so these are refused instead of partly applied.
-                if(replacement!=null || cascade.DeleteMatchesTable!=null)
-                {
-                    throw NativeCascadeRefused();
-                }
-                var cascadeColumns=await rao.ReadTableColumnsAsync(c,tx,cascade.Table,info.Database);
-                JoinedLegacyTable? cascadeJoin=null;
-                if(cascade.JoinedTable!=null)
-                {
-                    cascadeJoin=SourceJoinedRelation.LegacyTable(rao.Connection.Provider,cascade.Table,cascade.JoinedTable,
-                        SourceJoinedRelation.LegacyBindings(cascade.MatchColumn,cascade.JoinedMatchColumn,cascade.JoinedKeyColumn),0);
-                }
-                else if(await rao.RelatedParentRowExistsAsync(
-                    c,tx,cascade.Table,cascade.MatchColumn,cascade.ParentColumn,parentId,token))
-                {
-                    throw await rao.ChildDeletionBlockedAsync(c,tx,cascade.Table,parent,token);
-                }
-                var cascadePredicate=cascadeJoin is null
-                    ?Navigation.NavigationPredicate.Compile(
-                    cascade.Where,cascade.Table,cascadeColumns.Select(column=>column.Name).ToArray(),
-                    SourceContextRelation.Values(parentId,parent))
-                    :Navigation.NavigationPredicate.Compile(cascade.Where,
-                        SourceJoinedRelation.PredicateColumns(cascade.Table,cascade.JoinedTable,"jn")!.Value.Table,
-                        SourceJoinedRelation.ColumnNames(cascadeColumns),
-                        SourceContextRelation.Values(parentId,parent),cascadeJoin.Source);
-                var cascadeAncestors=cascadeJoin is null ?null:await rao.ReadJoinedRelationAncestorsAsync(c,tx,
-                    info.Database,cascadeJoin.Source,token,new[]{parentId});
-                if(cascadeAncestors is not null)
-                {
-                    // Parameters are the parent id followed by each ancestor id under the given
-                    // name, one pair per ancestor.
-                    object?[]?[] parameters(string identifier)=>cascadeAncestors
-                        .Select(ancestor=>new object?[]{identifier,ancestor})
-                        .Prepend(new object?[]{SourceJoinedRelation.ParameterPrefix+"parent",parentId}).ToArray();
-                    await rao.RequireJoinedMutationTargetAuthorizedAsync(c,tx,info,cascade.Table,
-                        SourceJoinedRelation.LegacyBindings(cascade.MatchColumn,cascade.JoinedMatchColumn,cascade.JoinedKeyColumn),
-                        SourceJoinedRelation.LegacyTarget(cascadeJoin!.Source),0,parameters,
-                        SourceJoinedRelation.BuildMutationDeleteSource(cascadeJoin.Source,0,
-                            this.CurrentServerTime(),predicate=>Navigation.NavigationPredicate.Compile(predicate,
-                                SourceJoinedRelation.PredicateColumns(cascade.Table,cascade.JoinedTable,"jn")!.Value.Table,
-                                SourceJoinedRelation.ColumnNames(cascadeColumns),SourceContextRelation.Values(parentId,parent),cascadeJoin.Source)));
-                }
-                // deleted is overwritten on each pass, so it holds the last cascade's row count
-                // only.
-                deleted=await rao.ExecuteAsync($"DELETE FROM {DatabaseSession.Identifier(info.Database)}.{
-                    DatabaseSession.Identifier(cascade.Table)} WHERE ({cascadePredicate.Sql})",c,tx,
-                    cascadePredicate.Parameters.Select(parameter=>
-                        new KeyValuePair<string,object?>(parameter.Name,parameter.Value)),token,
-                    SourceJoinedRelation.ParameterValues(cascadeAncestors,parentId));
-            }
-            if(relatedDelete!=null)
-            {
-                foreach(var relatedContext in SourceChildDeleteEvents.RelatedDeleteContexts(childEvent!,xmlEvents))
-                {
-                    ReadonlyPascalEvaluation related;
-                    try
-                    {
-                        related=_pascal.EvaluateReadonly(preparedEvent!.QueryIdentity(),preparedEvent.Script,relatedDelete,relatedContext);
-                    }
-                    catch(PascalFeatureUnavailabilityException)
-                    {
-                        SourceNativeEventUnavailable.Throw();throw;
-                    }
-                    await SourceChildDeleteEvents.ExecuteRelatedNonQueriesAsync(related,c,tx,info,
-                        replacement,replacement==null?Array.Empty<string>():rows!.Select(row=>row.Id),token);
+                    throw new ApiException(422,"child_delete_command","Polecenie ondel wskazuje inną tabelę lub brakującą kolumnę. Nie wykonano zmian.");
                 }
             }
-            await Pomniki.NativeFiles.ClientFileDocumentRefreshes.FormDelete(
-                c,tx,info,source,request.RecordId,request.Values,token);
-            var authorized=!SourceChildPredicateWindow.VerifyNative(rules=>
-                SourceDeleteMatches.Count(c,tx,info,source.Table,rules)==1,source.SelectedRowRule);
-            // Removing a row from the first document of a series renumbers it, but only when
-            // pel_numer is exactly "1".
-            if(parent.TryGetValue("ds",out var documentSeries) && string.Equals(parent["pel_numer"],"1",StringComparison.Ordinal))
+            else if(sourceSoftDelete && !current.ContainsKey("row_status"))
             {
-                await rao.NormalizeFirstDocumentNumberAsync(c,tx,info,parentId,documentSeries,token);
+                throw new ApiException(422,"child_trash_schema","Tabela kosza wymaga pola row_status.");
             }
-            // A zero count by itself is not a failure, since deleted only reflects the last
-            // cascade table and stays 0 when no cascade exists. The record is treated as missing
-            // only when the selected-row rule also disagrees.
-            if(deleted==0 && !authorized)
+            // An ondel command updates the row, a soft-delete table marks it with the trash value
+            // -2, and any other table deletes it.
+            var target=$"{DatabaseSession.Identifier(info.Database)}.{DatabaseSession.Identifier(table)}";
+            await using(var command=DatabaseSession.Command(c,tx,values!=null
+                ?$"UPDATE {target} SET {string.Join(',',values.Keys.Select((name,index)=>$"{DatabaseSession.Identifier(name)}=@d{index}"))} WHERE id=@id"
+                :sourceSoftDelete?$"UPDATE {target} SET row_status=-2 WHERE id=@id":$"DELETE FROM {target} WHERE id=@id"))
             {
-                // A soft-delete table reports the race through the no-mutation message rather than
-                // a 404, because its row still exists with a deleted mark.
-                throw sourceSoftDelete
-                    ?ApiUserMessages.NoMutationFailure("Rekord został już usunięty przez inną sesję.")
-                    :new ApiException(404,"child_record_missing","Rekord został już usunięty przez inną sesję.");
+                var index=0;
+                foreach(var value in values?.Values ?? Enumerable.Empty<string?>())
+                {
+                    BusinessDb.AddWithValue(command.Parameters,"@d"+index++,value);
+                }
+                BusinessDb.AddWithValue(command.Parameters,"@id",request.RecordId);
+                await command.ExecuteNonQueryAsync(token);
             }
-            // The after hook runs through RunChildHook, so its result is recorded but cannot roll
-            // back the delete.
-            if(hook!=null && childEvent!=null)
+            if(deleteScript!=null)
             {
-                RunChildHook(preparedEvent!,"on"+hook+"DELETE",childEvent,hooks,SourceChildDeleteHookArguments.Argument(
-                    SourceChildDeleteHookArguments.Resolve(_pascal.Prepare(table.Script),
-                    _pascal.Prepare(table.Script).DescribeHook("onifDELETE")??
-                    _pascal.Prepare(table.Script).DescribeHook("onbutDELETE"),
-                    SourceChildDeleteHookArguments.RawTable(columns,0,""),"onifDELETE"),
-                    "on"+hook+"DELETE","",null,columns,"",parentId,authority));
+                ChildHook(deleteScript,"fondeleteafter",deleteContext,hooks,request.RecordId);
             }
+            RequireUnchangedRelatedParent(parentContext,lease.Context);
+            await LegacyRecordAudit.RecordAsync(c,tx,info.Database,audit,rao.AdministrationUser,scope.BranchId,table,
+                request.RecordId,LegacyChildActions.Variant(source,null,false),false,true,token,values==null?3:null);
             // Cancellation is checked last, so a request cancelled during the hooks rolls back
             // before commit.
             token.ThrowIfCancellationRequested();
-            return childEvent?.Messages.ToArray()??Array.Empty<PascalMessage>();
+            return parentContext.Messages.Concat(deleteContext.Messages).ToArray();
         },true,ct,IsolationLevel.ReadCommitted);
         // Session changes from the hooks are committed only after the transaction succeeded.
         lease.Commit(parentContext);

@@ -39,30 +39,27 @@ public sealed partial class FormService
             throw new ApiException(400, "source_draft_row_invalid", "Podaj logiczny numer pozycji szkicu.");
         RequireDraftRow(table, request.RowId, request.Version);
         var parent = FormSessions.Clone(lease.Context, cancellation: default);
-        var runs = new List<HookRun>();
-        await rao.RollbackInvoiceDraftAsync(rap, async (connection, transaction, info, token) =>
+        // The private rows are materialized in a transaction that is always rolled back: the row
+        // is deleted there and the draft is captured back without it, so only the session changes.
+        var remaining = await rao.RollbackInvoiceDraftAsync(rap, async (connection, transaction, info, token) =>
         {
             await RequireDraftSourceAsync(lease, draft, source, parent, connection, transaction, info, license, token);
-            // The version column is built here so the draft state can carry the client's version
-            // for the row being removed.
-            var versionColumn = new SourceColumn("versionAttr", "Version", "", "i8", true, true, false, false, false, [], [], "", "", "", false, false);
-            object?[] drafts =
-            [
-                new SourceDraftState(draft.Draft(
-                    table,
-                    table.FromRowId(request.RowId),
-                    null,
-                    versionColumn,
-                    request.Version,
-                    draft.ParentPolicy == SourceDraftPolicy.DeclaredAuto ? SourceDraftPolicy.None : draft.ParentPolicy,
-                    SourceDraftState(request.ChildSessionId, lease).Identity))
-            ];
-            var sourceResult = await rao.ExportDatabaseAsync(table.ChildTable ?? "", table.Where(parent), parent,
-                new XmlDocument(source.Source.Document!), connection, transaction, info, rap, token, drafts);
-            // Single throws unless exactly one run belongs to this source.
-            runs.Add(sourceResult.Runs.Single(run => run.Module == source.SourceIdentity));
-            return true;
+            var ids = await MaterializeFormDraftAsync(draft, connection, transaction, info, license, token);
+            var native = RowId(SourceDraftNativeId(draft, table, request.RowId, ids));
+            await RequireSourceDraftRowAsync(source, native, parent, draft, connection, transaction, info, token);
+            await using (var delete = DatabaseSession.Command(connection, transaction,
+                "DELETE FROM " + DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(table.ChildTable) + " WHERE id=@id"))
+            {
+                Database.Providers.BusinessDb.AddWithValue(delete.Parameters, "@id", native);
+                await delete.ExecuteNonQueryAsync(token);
+            }
+            var captured = await CaptureFormDraftAsync(draft, connection, transaction, info, token, ids);
+            // Exactly the removed row must be gone; any other difference is a concurrent change.
+            if (captured.RowCount != draft.RowCount - 1)
+                throw SourceFormDraft.Failure("Zestaw pozycji szkicu zmienił się podczas usuwania.");
+            return captured;
         }, ct);
+        remaining.Bind(parent);
         // The parent context is replaced only after the removal transaction returned without
         // throwing.
         lease.Commit(parent);
