@@ -145,6 +145,7 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<LegacyInvoiceTemplateService>();
         builder.Services.AddSingleton<InvoiceDocuments>();
         builder.Services.AddSingleton<PrintJobStore>();
+        builder.Services.AddSingleton(_ => SourceZplPrinter.Shared);
         builder.Services.AddSingleton<SourceBrowserStore>();
         builder.Services.AddSingleton(_ => new SourceRegistryClient());
         builder.Services.AddSingleton<SourceCepikClient>(_ => new SourceCepikClient());
