@@ -35,7 +35,7 @@ public sealed partial class FormService
 		CancellationToken ct)
 	{
 		await CompletePurchaseStockRowsAsync(plan, after,
-			draft.PositiveIntegers(after.Source, "dk_faktury_pr", [0, 9]), connection,
+			draft.Tables.SingleOrDefault(table => table.ChildTable == "dk_faktury_pr")?.NativeIds ?? [], connection,
 			transaction, info, runs, ct);
 	}
 
@@ -95,15 +95,17 @@ public sealed partial class FormService
 		LicenseStatus? license = await RequireLicense(ct);
 		if (license is null) throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
 		var status = await database.GetStatusAsync(ct);
-		FormSessionScope scope = FormSessionScope.From(status, module, key, id);
-		using FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
+		QuickTextEdit edit = new() { service = this, request = request, module = module, key = key, id = id, license = license };
+		edit.scope = FormSessionScope.From(status, module, key, id);
+		using FormSessions.Lease lease = edit.lease = await _sessions.AcquireAsync(request.SessionId, edit.scope, ct);
 		_modalFlows.RequireIdle(lease.Id);
-		XmlForm form = lease.Plan.Form;
+		edit.plan = lease.Plan;
+		XmlForm form = edit.form = lease.Plan.Form;
 		RequireProgramAccess(form, license);
 		if (license.ReadOnly || IsReadOnlyForm(lease.Context)) throw ReadOnlyFormFailure();
 		RequireOriginAction(form, lease.Context, "edit", license);
 		RequireSaveButton(lease.Plan, lease.Context, false);
-		FormField? field = form.Fields.SingleOrDefault(item => SourceFormDraft.Storage(item).Equals(request.Field, StringComparison.OrdinalIgnoreCase));
+		FormField? field = edit.field = form.Fields.SingleOrDefault(edit.IsRequestedField);
 		// Only a plain persisted, visible, editable free-text field with no options, repeater or
 		// binding qualifies, and only while both the field and the form are enabled.
 		if (!DirectSaveEligible(lease, false) || !lease.Plan.Supported || field is null
@@ -112,58 +114,72 @@ public sealed partial class FormService
 			|| SourceFieldRules.InputDisabled(lease.Context, field.Name)
 			|| lease.Context.HostValues.GetValueOrDefault("field:$form:Enabled") is "false" or "0")
 			throw QuickTextUnavailable();
-		// Hooks run on a clone, so a failed transaction leaves the lease context untouched. The
-		// lease is committed only after the mutation succeeds.
-		PascalExecutionContext context = FormSessions.Clone(lease.Context);
+		// The write works on a clone, so a failed transaction leaves the lease context untouched.
+		// The lease is committed only after the mutation succeeds.
+		PascalExecutionContext context = edit.context = FormSessions.Clone(lease.Context);
 		Dictionary<string, string> supplied = new() { [field.Name] = request.Value! };
 		ValidateRequest(form, supplied);
 		ValidateNativePolicy(form, context, supplied);
 		ValidateNativeInput(form, supplied);
 		SourceControlEnabled.RequireField(context, field.Name);
-		string value = SourceFieldRules.NormalizeValue(field, request.Value ?? "");
-		QuickTextResult result = await database.MutateAsync(configuration,
-			async (connection, transaction, info, ct) => {
-				var view = await ReadRecord(connection, transaction, info.Database, scope.ResourceId, scope.RecordId ?? "", true, ct);
-				// Without a dense id, an unchanged value is also treated as stale, because no
-				// later check would notice a concurrent edit.
-				if (view["" + scope.VersionField] != version || (!scope.HasDenseId && view[field.Name] == value))
-					throw new ApiException(409, "stale_form", "Formularz albo tekst został zmieniony inaczej. Odśwież stronę bez tracenia pozostałych danych.");
-				await ApplyStoredViewPolicyAsync(scope, lease.PolicyParameters, view, connection, transaction, info, ct);
-				SourceFormDraft quickDraft = new(lease.Plan, view, null) {
-					Id = scope.RecordId,
-					Sink = connection,
-					SinkTransaction = transaction
-				};
-				quickDraft.Clone(context);
-				await quickDraft.AddInternalValidationAsync("$quick_text", "1", ct);
-				await _modalFlows.ApplyPendingAsync(lease.Id, context, quickDraft, ct);
-				await ConfirmCoupledQuantityAdjustmentAsync(connection, transaction, info, lease.Plan, scope, scope.RecordId ?? "", context, true, license, ct);
-				VerifyDelphiForm46Effects(connection, transaction, info, scope, lease.Plan, context, null);
-				// Validation errors abort the save only for dense-id scopes. Otherwise they stay
-				// in the context.
-				if (scope.HasDenseId && context.Errors.Count > 0) throw new ApiException(422, "source_validation", string.Join(Environment.NewLine, context.Errors));
-				string objectName = await ResolveRecordObjectName(scope, info, connection, transaction, ct, false);
-				CancellationToken quickToken = SourceRunGuard.Begin(context);
-				Task<DataResult> save = context.RunForm<DataResult>(lease.Plan.Scripts, "dsaveafter",
-					() => SaveFormAsync(scope, lease.Plan, objectName, view, null, context, connection, transaction,
-						scope.HasDenseId ? SourceDataActionExecutor.Context(connection, transaction, configuration, nap, systemStatus, RalroRen.Web.Navigation.BuiltInModuleNames.IsStockUpdateOriginModule(scope.Module)) : null,
-						license, null, Ct: ct, QuickApiToken: quickToken));
-				// The overlay is refinished after the save task starts but before it is awaited,
-				// so it runs alongside the source save.
-				RefinishAppendOverlayAfterSource(lease.Plan, context, scope);
-				DataResult saved = await SourceRunGuard.Await(save, ct);
-				await context.RunForm(lease.Plan.Scripts, "fonsaveafter", ct);
-				SourceSaveClose.ThrowIfRequested(context);
-				await quickDraft.ProcessHtmlQueueAsync(ct);
-				await Services.SourceGridSink.ProcessDirtyAsync(context, connection, transaction, info, ct);
-				await SynchronizeUserAssistantSinkAsync(connection, transaction, info, context, ct);
-				// For dense-id scopes the stored value is returned, since hooks may have rewritten
-				// it. Otherwise the normalized input is echoed back.
-				return new QuickTextResult(ResultVersion(saved),
-					scope.HasDenseId ? saved.Record?[quickDraft.Storage(field)] ?? value : value);
-			}, true, ct, IsolationLevel.ReadCommitted);
+		edit.value = SourceFieldRules.NormalizeValue(field, request.Value ?? "");
+		edit.columnMatch = edit.IsFieldColumn;
+		QuickTextResult result = await database.MutateAsync(configuration, edit.SaveAsync, true, ct, IsolationLevel.ReadCommitted);
 		lease.Commit(context, null, result.Version);
 		return result;
+	}
+
+	private sealed partial class QuickTextEdit
+	{
+		/// <summary>
+		/// Writes the one field under a row lock: the stored row must still carry the version the
+		/// browser and the session opened, and the column must be a plain text or blob column.
+		/// </summary>
+		internal async Task<QuickTextResult> SaveAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
+		{
+			RequireUnchangedSource();
+			await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+			await RequireTransactionalTable(c, tx!, info.Database, form.Table, token);
+			var columns = await Columns(c, tx!, info.Database, form.Table, token);
+			var primaryKey = FormPhysicalKey(form, columns, id).Name;
+			// Only existing, non-key columns of a text or blob type can be saved this way.
+			if (columns.SingleOrDefault(columnMatch) is not { } column
+				|| primaryKey.Equals(field.Name, StringComparison.OrdinalIgnoreCase)
+				|| !(SourceBinaryFields.Blob(column.Type) || column.Type is "text" or "mediumtext" or "longtext" or "varchar" or "tinytext"))
+				throw QuickTextUnavailable();
+			var current = await ReadRecord(c, tx!, info.Database, form.Table, id!, true, token, primaryKey);
+			var baseline = Version(current);
+			if (baseline != request.Version || baseline != lease.Version)
+				throw new ApiException(409, "stale_form", "Formularz albo tekst został zmieniony inaczej. Odśwież stronę bez tracenia pozostałych danych.");
+			context.Values[field.Name] = value;
+			await SourceFieldRules.RequireUniqueAsync(form, context, c, tx, info.Database,
+				new HashSet<string>(StringComparer.OrdinalIgnoreCase) { field.Name }, token,
+				new Dictionary<string, string> { [field.Name] = column.Type }, primaryKey);
+			// A value equal to the stored one returns the current version without a write.
+			var stored = SourceBinaryFields.WireValue(field, column.Type, current[field.Name]);
+			if (value == (stored ?? "")) return new(value, baseline);
+			var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase)
+			{
+				[field.Name] = SourceBinaryFields.Storage(field, column.Type, value, current[field.Name], true)
+			};
+			AddManagedValues(values, form, columns, context.Values!, scope, false);
+			var audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, token);
+			var sets = values.Keys.Select((name, index) => DatabaseSession.Identifier(name) + "=@v" + index.ToString(CultureInfo.InvariantCulture));
+			await using (var save = DatabaseSession.Command(c, tx,
+				$"UPDATE {DatabaseSession.Identifier(info.Database)}.{DatabaseSession.Identifier(form.Table)} SET {string.Join(',', sets)} WHERE {DatabaseSession.Identifier(primaryKey)}=@id"))
+			{
+				var n = 0;
+				foreach (var parameter in values.Values) BusinessDb.AddWithValue(save.Parameters, "@v" + n++.ToString(CultureInfo.InvariantCulture), parameter);
+				BusinessDb.AddWithValue(save.Parameters, "@id", id);
+				await save.ExecuteNonQueryAsync(token);
+			}
+			// The row is read again so the result carries what the database stored.
+			var saved = await ReadRecord(c, tx!, info.Database, form.Table, id!, false, token, primaryKey);
+			await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, service.rao.AdministrationUser, scope.BranchId, form.Table, id!, form.Variant, false, true, token);
+			var text = SourceBinaryFields.WireValue(field, column.Type, saved[field.Name]) ?? "";
+			context.Values[field.Name] = text;
+			return new(text, Version(saved));
+		}
 	}
 
 	private static ApiException QuickTextUnavailable()

@@ -102,32 +102,24 @@ public sealed partial class FormService
                     ["menu_fun_token"] = "",
                     ["menu_sel_records_ids"] = "",
                 };
-                var execution = flow is null
-                    ? await ExecuteSourceListCellsAsync(source, scope, action.Handler,
-                        request.SelectedIds, connection, transaction, info, token,
-                        draft ?? invoiceDraft, null, values, pending?.Answers, flow, lease.Context,
-                        cells: request.CellPages)
-                    : await SourceListExecution.ResumeAsAsync(flow, request.SelectedIds,
-                        lease.Context.GridInstanceId, connection, transaction, info, token, null);
-                string issued = null;
-                if (execution.Input is FileInput file)
-                    throw new ApiException(422, file.Multiple ? "child_context_files_input" : "child_context_file_input", "Odczyt komórek nie otwiera plików.");
-                if (execution.Input is not null and not FileInput)
+                // The handler runs once a request with the answers given so far replayed; a
+                // question surfaces as NavigationInputRequired and is issued below.
+                var license = await rar.StatusAsync(token, false);
+                var context = new PascalExecutionContext(values, scope.RecordId ?? "0", source.ParentLink.ChildTable, "List")
+                    { LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId), Cancellation = token };
+                context.HostValues["list:developer"] = license.Developer ? "true" : "false";
+                // Database members are always refused and source functions are limited to the
+                // read-only set.
+                var host = new NavigationPascalHost(context, connection, transaction, info, request.SelectedIds, false, token, answers)
                 {
-                    // This caps a chain at eight answered questions. Each issued token records
-                    // every answer so far, so without the cap a script could prompt forever and
-                    // the stored answer list would keep growing.
-                    if (answers.Count >= 8 || execution.Fingerprint is null)
-                        throw new ApiException(429, "child_context_limit", "Zamknij wcześniejsze pytania tabeli.");
-                    issued = IssueChildReadInput(new(lease.Id, scope, ChildTrainingXml(source), action.Key,
-                        request.SelectedIds.ToArray(), execution.Fingerprint, prepared.SourceHashes,
-                        request.CellPages, answers.ToArray(), DateTimeOffset.UtcNow.AddMinutes(5)) {
-                        InputKind = execution.Input.Kind,
-                        FirstCellPage = request.FirstCellPage,
-                    });
-                }
-                return new NavigationContextResult(false, false, [],
-                    execution.Input, issued);
+                    AllowsSourceFunction = SourceChildReadOnly.Function,
+                    AllowsDatabaseMember = (member, target) => false
+                };
+                await ApplyChildSourceOptionsAsync(connection, transaction, info, request, source, lease, host, action, license, token);
+                context.Host = host;
+                fingerprint = ChildScriptFingerprint(source, prepared);
+                SourceListInvocation.Execute(prepared, action.Handler, context, string.Join(';', request.SelectedIds), "");
+                return new NavigationContextResult(true, host.Refresh, context.Messages.ToArray());
             }, ct);
             if (issuedFlowToken is not null)
             {
@@ -237,8 +229,11 @@ public sealed partial class FormService
                         .SingleOrDefault(candidate => candidate.Key == request.Key);
                     return liveAction is not null
                         && ChildTrainingXml(liveSource) == expectedXml
-                        && SourceListInputFlow.HasExpectedSources(
-                            work.Flow.Context.Sources, expectedScripts);
+                        && raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
+                            .Prepare(ran.ResolveScript(module, SourceChildMenuActions.Script(liveSource)), [liveAction.Handler])
+                            .ForHooks([liveAction.Handler]).SourceHashes is var hashes
+                        && hashes.Count == expectedScripts.Count
+                        && expectedScripts.All(p => hashes.GetValueOrDefault(p.Key) == p.Value);
                 }
                 if (!CurrentSources())
                     throw new ApiException(409, "child_reference_source_changed", "Zmieniono źródła lub zamknięto formularz importu kursów.");
@@ -433,62 +428,8 @@ public sealed partial class FormService
         // Only one modal flow may run per session at a time.
         _modalFlows.RequireIdle(lease.Id);
         using var diagnostic = RalroRen.Web.Diagnostics.XmlDiagnosticContext.Bind(action.XmlSource);
-        return await rao.QueryAsync(async (connection, transaction, info, ct) =>
-        {
-            var plan = lease.Plan;
-            var scope = lease.Scope;
-            var frozen = plan.Form.Fields;
-            var rbSMSEmail = frozen.Single(f => f.Component == "rbSMSEmail");
-            var eSMS = frozen.Single(f => f.Component == "eSMS");
-            var eEMAIL = frozen.Single(f => f.Component == "eEMAIL");
-            var dkMassmsContact = frozen.Single(f => f.Component == "dkMassmsContact");
-            // Campaign fields come from the stored record when it can be read. Otherwise the
-            // values already shown on the page are used.
-            var baseLoaded = await rao.SelectRecordFieldsAsync(connection, transaction, info,
-                    plan.Form, scope.RecordId, [rbSMSEmail, eSMS, eEMAIL]) is { Success: true } row
-                ? row.Values : lease.PageContext.Values;
-            var campaignRow = await rao.ResolveReferenceAsync(connection, transaction, info,
-                rbSMSEmail, baseLoaded, lease.PageContext.MeteorytSchemaVersion, ct);
-            var campaign = DkMassmsRecipientForms.CampaignContext(
-                DkMassmsRecipientForms.Kind.SMS, campaignRow);
-            var childRows = await SourceChildRecordFields.SelectAsync(rao, connection,
-                transaction, info, action, scope, id, [dkMassmsContact], ct);
-            var values = DkMassmsRecipientForms.Values(childRows,
-                DkMassmsRecipientForms.Kind.SMS, campaign);
-            // The request is refused unless the recipient values form a single one-off contact.
-            DkMassmsRecipientForms.RequireOneOff(values);
-            var agent = DkUserAgentContext.ForRelation(
-                await DkUserAgentContext.LoadAsync(rao, connection, transaction, info,
-                    lease.AuthenticatedUser, ct),
-                scope.Module, "dk_massms_pr", lease.AuthenticatedUser);
-            var environment = new Dictionary<string, object?>(OrdinaryContactRecount.Environment(agent), StringComparer.OrdinalIgnoreCase);
-            // Campaign snapshot keys become upper-cased F_ names. For example, "title" becomes
-            // "F_TITLE", and "isEmail" is mapped to "F_DKMASSMS_IS_EMAIL".
-            var jobData = campaign.Snapshot("dkMassms").Values.ToDictionary(
-                p => p.Key == "isEmail" ? "F_DKMASSMS_IS_EMAIL" : $"F_{p.Key.ToUpperInvariant()}",
-                p => (object?)p.Value, StringComparer.OrdinalIgnoreCase);
-            jobData["F_IDENTYFIKATOR"] = agent.ReferenceId; jobData["F_IDENTYFIKATOR_IDENT"] = agent.Display;
-            environment["job_data"] = jobData;
-            // The script receives a one-element contact list: the recipient values paired with an
-            // empty extra-value map.
-            environment["contacts"] = new[] { (values, (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase)) };
-            environment["statusy"] = await SourceListExecution.ReadStatusesAsync(rao, connection,
-                transaction, info, ct);
-            environment["PobierzDaneighoForm"] = new MeteorytHost.PobierzDaneighoFormFunction();
-            environment["OrdinaryContactRecount"] = new OrdinaryContactRecount(rao, connection, transaction, info, ct);
-            var current = Value.Object(new("api", new RecordObject(new(values, StringComparer.OrdinalIgnoreCase),
-                scope.Module == "02_smsy" ? "dk_massms_pr" : "dk_massms_pr_email")));
-            var prepared = raq.WithHostCapabilities(NavigationPascalHost.Capabilities, environment)
-                .Prepare(ran.ResolveScript(scope.Module, "menu1/mn6-D4E64E794369.pas"), ["mnInfoKontrahent"])
-                .ForHooks(["mnInfoKontrahent"]);
-            var result = await prepared.ExecuteHookAsync("mnInfoKontrahent", current, ct);
-            // Script errors are rethrown unchanged so the caller reports them as they are.
-            if (result.HasError) throw result.Error!;
-            if (result.NeedsInput) return new NavigationContextResult(false, false, result.Messages,
-                result.Input, null, result.RefreshRequested, null, null,
-                await PrepareSourceMenuInputAsync(result.Input, ct), SourceActionWork: false);
-            return new(false, false, result.Messages, null, null, result.RefreshRequested);
-        }, ct);
+        return await rao.QueryAsync(new SmsContactScope { service = this, license = license, lease = lease,
+            source = source, action = action, id = id }.OpenContactAsync, ct);
     }
 
     private string IssueChildSourceInput(ChildSourcePending pending)

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using System.Xml.Linq;
 
 using RalroRen.Web.Attachments;
@@ -70,5 +71,23 @@ public sealed partial class FormService
                 _shopFileWrite.Release();
             }
         }
+    }
+
+    /// <summary>
+    /// Reads the file that one row of the shop file list names, after checking that the row still
+    /// belongs to this parent record. The list shows each file by its path under the shop's FTP
+    /// folder in its first column, so that column's stored value is the path.
+    /// </summary>
+    private async Task<(string, AttachmentSettings)> ReadShopFileTargetAsync(DbConnection c, DbTransaction? tx,
+        ConnectionInfo info, FormSessions.Lease lease, LegacyFormShowTable source, string parentId,
+        ShopFileEditRequest request, CancellationToken ct)
+    {
+        var parent = await ChildParentAsync(lease, source, c, tx, info, ct);
+        await RequireChildRowAsync(source, parentId, request.RecordId, parent, c, tx, info, ct);
+        var column = source.Columns.OrderBy(item => item.Order).FirstOrDefault()?.Name;
+        var row = await ReadRecord(c, tx, info.Database, source.ParentLink.ChildTable, request.RecordId, false, ct);
+        if (column is null || row.GetValueOrDefault(column) is not { Length: > 0 } path)
+            throw new ApiException(422, "shop_file_path", "Ta pozycja nie wskazuje pliku sklepu.");
+        return (path.Replace('\\', '/').TrimStart('/'), await _database.ReadShopFileFtpAsync(c, tx, info, ct));
     }
 }
