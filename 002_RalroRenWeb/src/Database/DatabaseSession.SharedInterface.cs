@@ -16,15 +16,13 @@ public sealed partial class DatabaseSession
     /// read.
     /// </summary>
     public async Task<SharedInterfaceValue> SaveSharedInterfaceAsync(
+        DbConnection connection,
+        DbTransaction transaction,
         ConnectionInfo info,
-        InterfaceColorsSaveRequest request,
+        GlobalInterfaceRequest request,
         CancellationToken ct
     )
     {
-        await using var connection = await CreateConnectionAsync(info, ct);
-        #pragma warning disable CA1859 // DbTransaction is intentionally passed through the provider-neutral session helpers.
-        await using DbTransaction? transaction = await _gateway.BeginTransactionAsync(connection, ct);
-        #pragma warning restore CA1859
         // The appearance is shared by every client, so all instances must agree on
         // administrator authorization and the predecessor value they replace.
         var lockName = "g5.interface."
