@@ -57,6 +57,13 @@ internal sealed class SourceThreadListWindow(
     /// updated in place without replacing the window.
     /// </summary>
     internal DateTimeOffset Used = used;
+
+    /// <summary>
+    /// A window unused this long is purged, like the cell pages it published; a closed window's
+    /// key stays refused as long, so a late request cannot reopen it.
+    /// </summary>
+    internal static readonly TimeSpan HeartbeatTimeout = TimeSpan.FromMinutes(30);
+    internal static readonly TimeSpan CloseTimeout = HeartbeatTimeout;
 }
 
 internal sealed record SourceThreadReceipt(string Name, string State, string ErrorCode, string ErrorId);

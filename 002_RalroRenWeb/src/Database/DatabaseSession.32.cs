@@ -179,7 +179,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
     private static ApiException ListWindowExpired() => new(409, "thread_window_expired", "Okno listy zostało zamknięte lub sesja się zmieniła. Otwórz listę ponownie.");
 
-    internal void RegisterSourceThreadRuntime(PascalRuntime runtime) => _sourceThreadRuntime = runtime.WithHostCapabilities(SourceThreadRuntime.Capabilities);
+    internal void RegisterSourceThreadRuntime(PascalRuntime runtime) => _sourceThreadRuntime = runtime.WithHostCapabilities(ModuleLifecycleDatabaseHost.Capabilities);
 
     private SourceThreadOwner? CurrentSourceThreadOwner() =>
         _connectionInfo is { } connection && _applicationSession is { } app
@@ -426,8 +426,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                                 {
                                     // The backup stops when either the backup epoch or this
                                     // worker's lifetime is cancelled, whichever comes first.
-                                    Task task = writer!.RestoreAndCreateForOperationAsync(backupOwner, () => backupEpoch.IsCancellationRequested || workerToken.IsCancellationRequested);
-                                    _ = DisposeBackupWorkAsync(task, default);
+                                    _ = StartBackupThread(backupOwner, writer!, backupEpoch, workerToken);
                                 }
                                 catch { throw new ApiException(409, "thread_backup_owner_changed", "Sesja kopii zmieniła się przed rozpoczęciem potomnego zadania."); }
                             }

@@ -15,11 +15,10 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     public async Task<CalendarPreferences> SaveCalendarPreferencesAsync(
-        ConnectionInfo info, CalendarSettingsRequest request, CancellationToken token)
+        DbConnection c, DbTransaction transaction, ConnectionInfo info, CalendarSettingsRequest request,
+        CancellationToken token)
     {
-        await using var c = await OpenAsync(info, token);
-        DbTransaction? transaction = await c.BeginTransactionAsync(IsolationLevel.ReadCommitted, token);
-
+        // The caller's write transaction (DatabaseSession.Forms, MutateAsync) commits the save.
         try
         {
             var login = (await WorkspaceIdentity(c, transaction, info, request.Scope, token, false)).Identity;
@@ -66,7 +65,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // Settings are read again inside the transaction so the caller gets the revision and
             // values just written.
             CalendarPreferences value = await ReadCalendarPreferences(c, transaction, info, request.Scope, token);
-            await transaction.CommitAsync(token);
             return value;
         }
         catch
