@@ -34,13 +34,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 		if(_schemaConfiguration?.GetValue<bool>("ModuleCronEnabled",true)==false)return;
 		var connection=_connectionInfo;
 		var legacyReady=_lifecycleReady && connection is not null && LifecycleTargetAllowed(connection,null);
-		var connectionGeneration=_connectionInfo?.ConnectedAt;
-		// The planner owner exists only for role 0 with a legacy-ready connection; it pins the
-		// connection generation captured now, so a reconnect during the loop does not silently
-		// adopt the new connection.
-		var plannerOwner=legacyReady && connectionGeneration is {} ownerGeneration && identity.User.Role==0 && SourcePlannerCronAvailable()
-			? new FormSessionScope(ownerGeneration,identity.User.Id,identity.Branch?.Id,identity.LoggedInAt,"02_zaplanowane_zadania_valvonia","dk_planner:default","0")
-			: null;
 		var bioSysOwner=connection is not null && identity.User.Role==0 && BioSysProgramEnabled() && ConfiguredBioSys()?.Matches(connection) is true
 			? new FormSessionScope(connection.ConnectedAt,identity.User.Id,identity.Branch?.Id,identity.LoggedInAt,BioSysModule,BioSysForm,"0")
 			: null;
@@ -52,32 +45,25 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 		{
 			while(!cancellation.IsCancellationRequested)
 			{
-				// Cancellation during the one-minute wait ends the loop; cancellation inside a
-				// running tick is left to the handlers below and the loop condition.
 				try{await Task.Delay(TimeSpan.FromMinutes(1),cancellation.Token);}
 				catch(TaskCanceledException){return;}
 				try
 				{
-					// Without a legacy-ready connection the tick yields an empty committed result,
-					// so only the BioSys ownership path can still act through the loop.
-					var result=legacyReady? await _startup.ExecuteCronAsync(async fileName=>
+					// cron.pas runs as the Cron lifecycle event under the session gate and publishes
+					// its own toasts; without a legacy-ready connection only the BioSys read runs,
+					// marked as source-requested when the cron script asked for it.
+					var requested=false;
+					if(legacyReady)
 					{
-						var read=await ReadAuthoritativeEventCodeAsync($"dk_eventcode_programowanie_zadan:{Path.GetFileNameWithoutExtension(fileName)}",cancellation.Token);
-						// The cron body is accepted only when its UTF-8 SHA-256, as lowercase hex,
-						// equals the hash stored with it; a null text or any mismatch fails the
-						// tick with 409 instead of running stale or partial source.
-						var text=read.Text;if(text is null||read.ContentSha256!=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant())throw new ApiException(409,"source_cron_read_failed","Nie można odczytać aktualnego źródła bazy.");
-						return text;
-					},connectionGeneration,cancellation.Token,identity.User.Role,identity.User.Id,identity.Branch?.Id,move=>_applicationSession.CurrentMoveNumber()==move.ToString(CultureInfo.InvariantCulture),plannerOwner,owner=>bioSysOwner!=null&&owner.Equals(_connectionInfo?.ConnectedAt),_=>_fiscalVerification?.RegisterRemainingDays()is int remaining&&remaining>=0?new LicenseQuota(remaining,false):null, _cronToastId):new ModuleCronResult(true,0,0,0,[]);
-					PublishCronToasts(result.Messages,result.Committed);
+						await _gate.WaitAsync(cancellation.Token);
+						try{requested=(await ExecuteLifecycleAsync(ModuleLifecycleEvent.Cron,identity,cancellation.Token)).BioSysRequested;}
+						finally{_gate.Release();}
+					}
+					if(bioSysOwner is not null)await TryRunSourceBioSysCronTickAsync(bioSysOwner,cancellation,requested);
 					_cronState="completed";
 				}
-				catch(ModuleLifecycleException l)when(l.Code=="source_cron_busy"){_cronState="waiting";}
-				catch(ApiException e)when(e.ErrorId!=null){_cronState="failed";}
-				catch(PascalException p){_cronState="failed";PublishCronToasts(p.Messages,false);}
-				catch(Exception e)when(e is InvalidOperationException or IOException or MySqlConnector.MySqlException or OdbcException or FbException or System.Xml.XmlException or FormatException or ArgumentException or UnauthorizedAccessException){_cronState="failed";}
-				catch(System.Security.Cryptography.CryptographicException){_cronState="failed";}
-				finally{ModuleLifecycle.ClearDatabase();}
+				catch(OperationCanceledException)when(cancellation.IsCancellationRequested){return;}
+				catch(Exception e)when(e is ApiException or PascalRuntimeException or InvalidOperationException or IOException or MySqlConnector.MySqlException or OdbcException or FbException){_cronState="failed";}
 			}
 		});
 	}

@@ -163,6 +163,65 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
         bool confirmElzabIdle = false
     ) => fiscal.TraceSaleAsync(settings, () => PrintFiscalSaleCoreAsync(connection, transaction, info,
         formRecordId, documentId, settings, fiscal, ct, confirmedStatus, confirmElzabIdle));
+    /// <summary>
+    /// Prints the sale of a saved document once and returns its fiscal number. The attempt is
+    /// journalled on a connection of its own before the printer receives the sale, so it survives
+    /// a rollback: a later attempt for the same document only reads the printer's confirmation of
+    /// that sale, and other sales on the printer wait until it is checked.
+    /// </summary>
+    private async Task<string?> PrintFiscalSaleCoreAsync(DbConnection connection, DbTransaction transaction,
+        ConnectionInfo info, string formRecordId, string documentId, Devices.DevicePreferenceValue settings,
+        Devices.FiscalService fiscal, CancellationToken ct, int confirmedStatus, bool confirmElzabIdle)
+    {
+        if (!FiscalId(formRecordId, out long formId) || !FiscalId(documentId, out long targetId))
+            throw new ApiException(422, "source_fiscal_document", "Zapisz dokument sprzedaży przed wydrukiem paragonu.");
+        var (sale, origin) = await ReadFiscalSaleAsync(connection, transaction, formId, targetId, ct);
+        ValidateFiscalSaleProtocol(settings, sale);
+        string printerKey = FiscalPrinterKey(settings);
+        string fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            JsonSerializer.SerializeToUtf8Bytes(sale))).ToLowerInvariant();
+        await using DbConnection journal = await OpenAsync(info, ct);
+        var attempt = await ReadFiscalAttemptAsync(journal, origin, ct);
+        string marker;
+        string? number;
+        if (attempt.Marker is { } earlier)
+        {
+            // A changed sale or printer is never printed over an unchecked attempt; a stored
+            // number is reused, otherwise the printer is asked for that same sale.
+            if (attempt.Fingerprint != fingerprint || attempt.PrinterKey != printerKey)
+                throw FiscalPendingHold(settings, earlier);
+            marker = earlier;
+            number = attempt.FiscalNumber ?? await fiscal.TransmitSaleAsync(settings, sale, marker, true,
+                () => Task.CompletedTask, ct, confirmElzabIdle);
+        }
+        else
+        {
+            await RequireNoPendingFiscalSaleAsync(connection, transaction, printerKey, ct);
+            marker = Guid.NewGuid().ToString("N")[..24];
+            bool reserved = false;
+            try
+            {
+                number = await fiscal.TransmitSaleAsync(settings, sale, marker, false,
+                    () => ReserveFiscalSaleAsync(journal, origin, fingerprint, marker, printerKey, () => reserved = true, ct),
+                    ct, confirmElzabIdle);
+            }
+            catch (Exception error) when (reserved && error is not OperationCanceledException)
+            {
+                // Once reserved, the printer may have printed the sale, so it must be checked.
+                throw FiscalPendingHold(settings, marker, error);
+            }
+        }
+        if (number is null || !ValidFiscalNumber(number)) throw FiscalPendingHold(settings, marker);
+        await using (DbCommand confirmed = FiscalCommand(journal, null,
+            "UPDATE " + FiscalSaleJournal + " SET fiscal_number=@number WHERE document_id=@id AND marker=@marker",
+            ("@number", number), ("@id", origin), ("@marker", marker)))
+            await confirmed.ExecuteNonQueryAsync(CancellationToken.None);
+        await using (DbCommand document = FiscalCommand(connection, transaction,
+            "UPDATE dk_faktury SET paragon_opis=@number,paragon_status=@status WHERE id=@id",
+            ("@number", number), ("@status", confirmedStatus), ("@id", targetId)))
+            await document.ExecuteNonQueryAsync(ct);
+        return number;
+    }
     private static void ValidateFiscalSaleProtocol(Devices.DevicePreferenceValue settings,
         Devices.FiscalSale sale) {
         if (settings.Protocol == "thermal") {
