@@ -360,5 +360,59 @@ namespace RalroRen.Web.Database
             string? currentTable = null, bool includeMenuPresentation = false,
             IReadOnlySet<string>? menuColumnTables = null) => GetNavigationPermissionContextAsync(
                 ct, requiredConditions, currentTable, true, includeMenuPresentation, menuColumnTables);
+
+        /// <summary>
+        /// The filter panels of a list as the signed-in user may use them, with the options of
+        /// dictionary panels read from their tables.
+        /// </summary>
+        internal Task<IReadOnlyList<NavigationPanelField>> NavigationPanelsAsync(
+            NavigationItem definition, LicenseStatus license, CancellationToken ct) => ReadAsync<IReadOnlyList<NavigationPanelField>>(
+            async (connection, transaction, info, token) =>
+            {
+                if (_applicationSession is null) throw new ApiException(401,
+                    "navigation_login_required", "Zaloguj się do aplikacji.");
+                CheckModuleName(definition.Module);
+                var permission = await GetNavigationPermissionContextAsync(connection, transaction, info, token,
+                    requiredConditions: NavigationReadRequirements.Conditions(definition));
+                if (NavigationConditions.Rejection(definition.Conditions, license, permission) is { } reason)
+                    throw new ApiException(403, "navigation_conditions", reason);
+                var panels = new List<NavigationPanelField>();
+                foreach (var panel in NavigationPanels.Context(definition.Panels, license, permission))
+                {
+                    if (panel.UsesConfiguredServers)
+                        panels.Add(panel with { Options = NavigationConfiguredServers.Read(_schemaConfiguration) });
+                    else if (panel.Supported && panel.Visible && panel.OptionsTable is { } table)
+                        panels.Add(panel with { Options = await ReadNavigationPanelOptionsAsync(connection, transaction, info, panel, table, token) });
+                    else panels.Add(panel);
+                }
+                return panels;
+            }, ct);
+
+        /// <summary>
+        /// Reads up to 1000 options of a dictionary panel: the key column (the caption itself when
+        /// the panel names no key) and the caption, one option per caption for grouped panels.
+        /// </summary>
+        private async Task<IReadOnlyList<NavigationPanelOption>> ReadNavigationPanelOptionsAsync(
+            DbConnection connection, DbTransaction? transaction, ConnectionInfo info,
+            NavigationPanelField panel, string table, CancellationToken ct)
+        {
+            await RequireTableAllowedAsync(table, ct);
+            var where = NavigationPredicate.Compile(panel.OptionsWhere, table);
+            string caption = QuoteIdentifier(panel.OptionsCaptionColumn);
+            string key = panel.OptionsValueColumn is { } column ? QuoteIdentifier(column) : caption;
+            await using var command = Command(connection, transaction,
+                "SELECT " + (panel.GroupOptions ? "MIN(" + key + ")" : key) + "," + caption + " FROM "
+                + (panel.OptionsQuery is { } query ? "(" + query + ") AS " + QuoteIdentifier(table) : Qualified(info.Database, table))
+                + (where.Sql.Length == 0 ? "" : " WHERE " + where.Sql)
+                + (panel.GroupOptions ? " GROUP BY " + caption : "") + " ORDER BY " + caption + " LIMIT 1000");
+            foreach (var parameter in where.Parameters)
+                BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value);
+            var options = new List<NavigationPanelOption>();
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct))
+                options.Add(new(Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture) ?? "",
+                    Convert.ToString(reader.GetValue(1), CultureInfo.InvariantCulture) ?? ""));
+            return options;
+        }
     }
 }
