@@ -97,52 +97,9 @@ namespace RalroRen.Web.Database
 
         internal Task<SourceNavigationFormBinding> PrepareNavigationFormAsync(
             NavigationItem item, SourceNavigationFormIdentity plan, FormNavigationOrigin origin,
-            string? id, LicenseStatus license, CancellationToken ct)
-        {
-            return ReadAsync(async (connection, transaction, info, token) =>
-            {
-                var rows = await RequireFormSourceRowsAsync(
-                    connection, transaction, info, item, id, license, token);
-                var rowsById = rows.ToDictionary(row => row.NativeId, StringComparer.Ordinal);
-                var created = id == null;
-                // An "add" origin must arrive with an empty row set and no native key, target key
-                // or panels, and the new record id stands in as both native and physical id.
-                var draft = origin.Action == "add";
-                SourceListRow selected;
-                if (draft)
-                {
-                    if (rows.Length != 0 || origin.NativeId != null || origin.PhysicalTargetKey != null ||
-                        origin.Panels.Count != 0)
-                        throw SourceNavigationFormIdentity.Bad("Pusty flow dodawania nie jest poprawny.");
-                    ArgumentNullException.ThrowIfNull(id);
-                    selected = SourceListRow.Form(id, id);
-                }
-                else if (created)
-                {
-                    if (rows.Length != 0) throw SourceNavigationFormIdentity.Bad(
-                        "Trwały flow przyrostowy może wskazywać wyłącznie utworzony rekord.");
-                    selected = SourceListRow.Form(origin.NativeId, origin.PhysicalTargetKey);
-                }
-                else
-                {
-                    // An edit must name a row that the current list query still returns, using
-                    // ordinal id comparison.
-                    if (!rowsById.TryGetValue(id, out var chosen))
-                        throw SourceNavigationFormIdentity.Bad("Identyfikator formularza jest poza listą.");
-                    selected = chosen;
-                }
-                var binding = new SourceNavigationFormBinding(
-                    plan, [..rows], selected, draft, created,
-                    info.ConnectedAt, _applicationSession?.User.Id ??
-                        throw new ApiException(401, "form_login_required", "Zaloguj się do aplikacji."),
-                    _applicationSession?.Branch?.Id,
-                    _applicationSession!.LoggedInAt,
-                    SourceNavigationFormIdentity.Fingerprint(item), null,
-                    origin.PhysicalTargetKey, origin.NativeId, origin.Panels);
-                return await RequireNavigationFormIdentityAsync(connection, transaction, info, item, binding,
-                    license, token);
-            }, ct);
-        }
+            string? id, LicenseStatus license, CancellationToken ct) =>
+            ReadAsync((connection, transaction, info, token) => CreateNavigationFormBindingAsync(
+                connection, transaction!, info, origin, item, plan, id ?? "0", license, token), ct);
 
         internal async Task<SourceNavigationFormBinding> RequireNavigationFormIdentityAsync(
             DbConnection c, DbTransaction tx, ConnectionInfo info, NavigationItem item,
@@ -404,25 +361,58 @@ namespace RalroRen.Web.Database
             IReadOnlySet<string>? menuColumnTables = null) => GetNavigationPermissionContextAsync(
                 ct, requiredConditions, currentTable, true, includeMenuPresentation, menuColumnTables);
 
+        /// <summary>
+        /// The filter panels of a list as the signed-in user may use them, with the options of
+        /// dictionary panels read from their tables.
+        /// </summary>
         internal Task<IReadOnlyList<NavigationPanelField>> NavigationPanelsAsync(
-            NavigationItem definition, LicenseStatus license, CancellationToken ct) => ReadAsync(
+            NavigationItem definition, LicenseStatus license, CancellationToken ct) => ReadAsync<IReadOnlyList<NavigationPanelField>>(
             async (connection, transaction, info, token) =>
             {
                 if (_applicationSession is null) throw new ApiException(401,
                     "navigation_login_required", "Zaloguj się do aplikacji.");
-                SourceValueQuery.CheckModuleName(definition.Module);
-                // Definitions without a bookmark have no panels, so an empty list is returned
-                // before the program context is needed.
-                if (definition.Bookmark is not { } binding) return [];
-                if (_programs is null) throw new ApiException(400, "program_context_missing", "Podaj książkę.");
-                var bookmark = await _programs.RequireBookmarkAsync(binding, license, token);
-                _programs.RequireAccess(bookmark, license);
+                CheckModuleName(definition.Module);
                 var permission = await GetNavigationPermissionContextAsync(connection, transaction, info, token,
                     requiredConditions: NavigationReadRequirements.Conditions(definition));
                 if (NavigationConditions.Rejection(definition.Conditions, license, permission) is { } reason)
                     throw new ApiException(403, "navigation_conditions", reason);
-                return await NavigationPanelService.ReadAsync(connection, transaction, info.Database, bookmark,
-                    _applicationSession.User.Id, token);
+                var panels = new List<NavigationPanelField>();
+                foreach (var panel in NavigationPanels.Context(definition.Panels, license, permission))
+                {
+                    if (panel.UsesConfiguredServers)
+                        panels.Add(panel with { Options = NavigationConfiguredServers.Read(_schemaConfiguration) });
+                    else if (panel.Supported && panel.Visible && panel.OptionsTable is { } table)
+                        panels.Add(panel with { Options = await ReadNavigationPanelOptionsAsync(connection, transaction, info, panel, table, token) });
+                    else panels.Add(panel);
+                }
+                return panels;
             }, ct);
+
+        /// <summary>
+        /// Reads up to 1000 options of a dictionary panel: the key column (the caption itself when
+        /// the panel names no key) and the caption, one option per caption for grouped panels.
+        /// </summary>
+        private async Task<IReadOnlyList<NavigationPanelOption>> ReadNavigationPanelOptionsAsync(
+            DbConnection connection, DbTransaction? transaction, ConnectionInfo info,
+            NavigationPanelField panel, string table, CancellationToken ct)
+        {
+            await RequireTableAllowedAsync(table, ct);
+            var where = NavigationPredicate.Compile(panel.OptionsWhere, table);
+            string caption = QuoteIdentifier(panel.OptionsCaptionColumn);
+            string key = panel.OptionsValueColumn is { } column ? QuoteIdentifier(column) : caption;
+            await using var command = Command(connection, transaction,
+                "SELECT " + (panel.GroupOptions ? "MIN(" + key + ")" : key) + "," + caption + " FROM "
+                + (panel.OptionsQuery is { } query ? "(" + query + ") AS " + QuoteIdentifier(table) : Qualified(info.Database, table))
+                + (where.Sql.Length == 0 ? "" : " WHERE " + where.Sql)
+                + (panel.GroupOptions ? " GROUP BY " + caption : "") + " ORDER BY " + caption + " LIMIT 1000");
+            foreach (var parameter in where.Parameters)
+                BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value);
+            var options = new List<NavigationPanelOption>();
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct))
+                options.Add(new(Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture) ?? "",
+                    Convert.ToString(reader.GetValue(1), CultureInfo.InvariantCulture) ?? ""));
+            return options;
+        }
     }
 }
