@@ -348,27 +348,26 @@ public sealed partial class FormService
         return new FinalCorrectionBalance(basisId, reader.GetDecimal(0), reader.GetDecimal(1), reader.GetDecimal(2));
     }
 
-    private static async Task<FinalCorrectionSettlement> ReadFinalCorrectionSettlementAsync(
+    private static Task<FinalCorrectionSettlement> ReadFinalCorrectionSettlementAsync(
         string basisId, DbConnection connection, DbTransaction transaction, ConnectionInfo info,
-        CancellationToken ct, bool validateMembership = false)
+        CancellationToken ct, bool validateMembership = false) =>
+        GetFinalCorrectionSettlementAsync(basisId, connection, transaction, info, ct, validateMembership);
+
+    /// <summary>
+    /// Reads a saved purchase advance as the basis of the correction: its header (locked when
+    /// asked) and the fingerprint of its saved lines. An advance that is not its own group head, or
+    /// that already names a correction other than this one, is not a valid basis.
+    /// </summary>
+    private static async Task<PurchaseAdvanceCorrectionBasis> ReadPurchaseAdvanceCorrectionBasisAsync(
+        string basisId, string correctionId, DbConnection connection, DbTransaction transaction,
+        ConnectionInfo info, CancellationToken ct, bool @lock = false)
     {
-        var balance = await ReadFinalCorrectionBalanceAsync(basisId, connection, transaction, info, ct);
-        var document = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, forUpdate: true, ct)
-            ?? throw new ApiException(422, "invoice_final_correction_source", $"Nie znaleziono faktury końcowej ID {basisId}.") { IsValidation = true };
-        FinalCorrectionAdvanceGroup group;
-        // Any 422 from reading the group is raised again under the advance-scope code, keeping
-        // status, details, code and flags.
-        try { group = await ReadAdvanceCorrectionGroupAsync(connection, transaction, info.Database, document, ct); }
-        catch (ApiException ex) when (ex.Status == 422)
-        {
-            throw new ApiException(ex.Status, "invoice_final_correction_advance_scope", ex.GraphError, ex.Details,
-                "Nie naliczono ponownie salda i nie przypisano korekty do tych zaliczek. Popraw dokumenty źródłowe zaliczki i zapisz korektę ponownie.", ex.Action)
-            { Code = ex.Code, IsValidation = ex.IsValidation, GraphError = ex.GraphError };
-        }
-        var settlement = new FinalCorrectionSettlement(balance, group);
-        if (validateMembership)
-            await RequireFinalCorrectionGroupMembersDeclaredAsync(settlement, connection, transaction, info, ct);
-        return settlement;
+        var header = await ReadRecord(connection, transaction, info.Database, "dk_faktury", basisId, @lock, ct);
+        if (header is null || !IsPurchaseAdvanceBasis(header) || header.GetValueOrDefault("id_faktury_zal") != basisId
+            || header.GetValueOrDefault("id_korekty") is { } linked && !Empty(linked) && linked != correctionId)
+            throw PurchaseAdvanceCorrectionInvalid();
+        var positions = await SavedFinalFingerprintAsync(basisId, false, connection, transaction, info, ct, final: false, purchase: true);
+        return new PurchaseAdvanceCorrectionBasis(basisId, header.ToDictionary(pair => pair.Key, pair => pair.Value ?? "", StringComparer.OrdinalIgnoreCase), positions);
     }
 
     private static async Task RequireUnchangedFinalCorrectionSettlementAsync(

@@ -12,9 +12,9 @@ public sealed partial class FormService
     /// parent document in a single transaction and captures the draft that remains.</summary>
     private async Task<(SaveTransactionResult Saved, SourceFormDraft? Draft, long LogicalId)>
         SavePositionRelatedParentAsync(
-            FormSessions.Lease lease, SourceFormDraft draft, LegacyFormShowTable source,
-            PascalExecutionContext parent, PascalExecutionContext child, SaveFormRequest request,
-            SourceDocumentDraft table, FormSessionScope scope, NativeMutationRuns effects,
+            FormSessions.Lease lease, SourceDraftChild state, SourceFormDraft draft, LegacyFormShowTable source,
+            PascalExecutionContext parent, PascalExecutionContext child, InvoiceChildSaveRequest request,
+            SourceDocumentDraft table, FormSessionScope scope, SourceHttpEffects effects,
             NativeConfirmationSessions.Reply? reply,
             DbConnection c, DbTransaction? tx,
             ConnectionInfo info, bool keepParentDraft, LicenseStatus license,
@@ -24,48 +24,48 @@ public sealed partial class FormService
         // front.
         ArgumentNullException.ThrowIfNull(tx);
         await RequireDraftSourceAsync(lease, draft, source, parent, c, tx, info, license, token);
-        RequireProgramAccess(lease.State.Plan.Form, license);
+        RequireProgramAccess(state.Plan.Form, license);
         var relatedRows = await MaterializeFormDraftAsync(
             draft, c, tx, info, license, token, null);
-        long logicalId = SourceDraftNativeId(draft, table, lease.State.RowId, relatedRows);
+        long logicalId = SourceDraftNativeId(draft, table, state.RowId, relatedRows);
         if (logicalId != 0)
             await RequireSourceDraftRowAsync(
                 source, RowId(logicalId), parent, draft, c, tx, info, token);
         var columns = await Columns(
-            c, tx, info.Database, lease.State.Plan.Form.Table, token);
+            c, tx, info.Database, state.Plan.Form.Table, token);
         // A zero logical id means a new position, so there is no existing row; otherwise the row
         // is read with a lock for the rest of the transaction.
         var selectedRow = logicalId == 0
             ? null
             : await ReadRecord(
                 c, tx, info.Database,
-                lease.State.Plan.Form.Table, RowId(logicalId), forUpdate: true, token: token);
+                state.Plan.Form.Table, RowId(logicalId), forUpdate: true, token: token);
         var childScope = scope with
         {
-            Module = lease.State.Plan.Form.Module,
-            FormKey = lease.State.Plan.Form.Key,
+            Module = state.Plan.Form.Module,
+            FormKey = state.Plan.Form.Key,
             RecordId = RowId(logicalId)
         };
         await rao.RequireFormScopeAsync(
-            c, tx, info, lease.State.Plan.Form.Module, lease.State.Plan.Form.Key,
+            c, tx, info, state.Plan.Form.Module, state.Plan.Form.Key,
             RowId(logicalId), childScope, token);
         await SourceAdditionalFields.VerifyAsync(
-            lease.State.Plan.Form, c, tx, info, token);
-        if (lease.State.Plan.NativeSetup)
+            state.Plan.Form, c, tx, info, token);
+        if (state.Plan.NativeSetup)
         {
             await RequireSetupFormTargetAsync(
-                lease.State.Plan.Form, c, tx, info, token);
+                state.Plan.Form, c, tx, info, token);
             SourceSetupForms.ValidateRow(
-                lease.State.Plan.Form, RowId(logicalId), selectedRow);
+                state.Plan.Form, RowId(logicalId), selectedRow);
         }
         child.RecordId = RowId(logicalId);
         BindPhysicalKey(
-            child, FormPhysicalKey(lease.State.Plan.Form, columns));
-        BindStorageTypes(lease.State.Plan.Form, columns, child);
+            child, FormPhysicalKey(state.Plan.Form, columns));
+        BindStorageTypes(state.Plan.Form, columns, child);
         SourceDynamicControls.Receive(child, request.DynamicValues, !IsReadOnlyForm(child));
-        ValidateRequest(lease.State.Plan.Form, request.Values);
-        ValidateNativePolicy(lease.State.Plan.Form, child, request.Values);
-        ValidateNativeInput(lease.State.Plan.Form, request.Values);
+        ValidateRequest(state.Plan.Form, request.Values);
+        ValidateNativePolicy(state.Plan.Form, child, request.Values);
+        ValidateNativeInput(state.Plan.Form, request.Values);
         // Null request values are stored as empty strings, then the relation field is overwritten
         // so the request cannot point the position at another parent.
         foreach (var pair in request.Values) child.Values[pair.Key] = pair.Value ?? "";
@@ -74,7 +74,7 @@ public sealed partial class FormService
         // parent as its host.
         AttachNativeHost(lease.Plan, parent, c, tx, info, "0", token, license);
         AttachNativeHost(
-            lease.State.Plan, child, c, tx, info, RowId(logicalId), token, license,
+            state.Plan, child, c, tx, info, RowId(logicalId), token, license,
             parent: parent);
         NativeDatabase(child).HttpEffects = effects;
         BindSaveQuestions(child, reply);
@@ -85,7 +85,7 @@ public sealed partial class FormService
             AutoRelationField = table.RelationField
         };
         var saved = await SaveInTransactionAsync(
-            new PreparedForm(lease.State.Plan, SelectorDefinitions(lease.State.Plan)), child,
+            new PreparedForm(state.Plan, SelectorDefinitions(state.Plan)), child,
             new SaveFormRequest(
                 request.Values, selectedRow == null ? null : Version(selectedRow),
                 request.ChildSessionId, true)

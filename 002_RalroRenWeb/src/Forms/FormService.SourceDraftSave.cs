@@ -90,31 +90,6 @@ public sealed partial class FormService
                 rap,
                 async (connection, transaction, info, token) =>
                 {
-                    string? question = null;
-                    await LoadFormValuesAsync(source, parent, connection, transaction, info, license, token, table.ParentPolicy);
-                    await RequireDraftSourceAsync(lease, draft, source, parent, connection, transaction, info, license, token);
-                    RequireProgramAccess(state.Plan.Form, license);
-                    var nativeIds = await MaterializeFormDraftAsync(draft, connection, transaction, info, license, token);
-                    var native = SourceDraftNativeId(draft, table, state.RowId, nativeIds);
-                    // A native id of 0 means the row has no physical record yet, so there is
-                    // nothing to check in the database.
-                    if (native != 0) await RequireSourceDraftRowAsync(source, RowId(native), parent, draft, connection, transaction, info, token);
-                    child.RecordId = RowId(native);
-                    var columns = await Columns(connection, transaction, info.Database, state.Plan.Form.Table, token);
-                    BindPhysicalKey(child, FormPhysicalKey(state.Plan.Form, columns));
-                    BindStorageTypes(state.Plan.Form, columns, child);
-                    await rao.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope with
-                    {
-                        Module = state.Plan.Form.Module,
-                        FormKey = state.Plan.Form.Key,
-                        RecordId = RowId(native)
-                    }, token);
-                    // The parent host is attached with record id "0"; the child gets the resolved
-                    // native id and the parent as its host.
-                    AttachNativeHost(lease.Plan, parent, connection, transaction, info, "0", token, license);
-                    AttachNativeHost(state.Plan, child, connection, transaction, info, RowId(native), token, license, parent);
-                    NativeDatabase(child).HttpEffects = effects;
-                    BindSaveQuestions(child, reply);
                     // Button availability is only checked when a licence and rar are both present;
                     // without them the button is not resolved against the layout.
                     if (request.Button is { } sourceButton && license is not null && rar is not null)
@@ -125,98 +100,10 @@ public sealed partial class FormService
                             .Resolve(state.Plan.Layout, license, context with { CurrentTable = state.Plan.Form.Table, FieldValues = child.Values });
                         SourceXmlButtons.RequireAvailable(sourceButton, request.ButtonItem, layout);
                     }
-                    // BeforePost runs before the parent is written, so the hooks can still change
-                    // the child values that get saved.
-                    await FormLifecyclePlan.RunAsync(state.Plan.Scripts, "BeforePost", child, [], []);
-                    // With keepParentDraft the parent stays a draft and only the source draft
-                    // state, tagged with this fingerprint, is applied; otherwise the whole parent
-                    // form is saved.
-                    if (keepParentDraft)
-                    {
-                        await ApplySourceAsync(source, draft.SetSourceDraftState(RowId(state.RowId), fingerprint), parent, false,
-                            connection, transaction, info, license, token, table.ParentPolicy);
-                    }
-                    else
-                    {
-                        await SaveDatabaseAsync(lease.Plan, parent, connection, transaction, info, license, token, documentDraft: draft);
-                    }
-                    // A missing host database, or one that differs from the parent form's
-                    // database, fails with 409 after the hooks ran.
-                    if (string.IsNullOrWhiteSpace(child.Host?.Database) || child.Host.Database != lease.Plan.Form.Database)
-                        throw new ApiException(409, "form_host_database", $"Okno FW nie zgłosiło aktywnej bazy obsługiwanej przez formularz {lease.Plan.Form.Key}.xml.");
-                    state.Plan.ValidateFields(child);
-                    // Related values are only enforced when the parent stays a draft.
-                    if (keepParentDraft)
-                        state.Plan.RequireRelatedValues(child, lease.Plan.Form, RowId(draft.RelationId));
-                    if (reply is not null)
-                    {
-                        await RunAfterSaveConfirmationAsync(reply, state.Plan, lease.Plan, child, parent, RowId(native), 0L,
-                            license, info, question, null, connection, transaction, token);
-                        if (keepParentDraft)
-                        {
-                            // The host is cleared and the record id reset to the logical draft row
-                            // before the host transaction is kept, so the stored context refers to
-                            // the draft row, not the native one.
-                            child.Host = null;
-                            child.RecordId = RowId(state.RowId);
-                            (child.Host, _) = await rao.KeepHostTransactionAfterSuccessAsync(
-                                connection, transaction, info, child.Host, token, null);
-                            await rao.RequireFormScopeAsync(connection, transaction, info,
-                                state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope, token);
-                        }
-                        // An answer that was not consumed means the hooks no longer asked the same
-                        // question; the save fails with 409 instead of applying an answer to a
-                        // different prompt.
-                        if (!reply.Used)
-                            throw new ApiException(409, "form_confirmation_changed", "Przebieg pytania zmienił się.");
-                        if (keepParentDraft)
-                        {
-                            // The lease is committed inside the transaction callback, and "" is
-                            // returned as the lifecycle value on this path.
-                            state.Context = FormSessions.Clone(child, cancellation: default);
-                            state.Used = DateTimeOffset.UtcNow;
-                            lease.Commit(parent, state.Plan);
-                            return "";
-                        }
-                    }
-                    else
-                    {
-                        // Each pass re-runs AfterPost, validation, the scope check and the tail
-                        // saves. The loop ends when no question is raised, or once a reply is
-                        // already held, so at most one extra pass follows a newly taken reply.
-                        while (true)
-                        {
-                            await FormLifecyclePlan.RunAsync(state.Plan.Scripts, "AfterPost", child, []);
-                            state.Plan.ValidateFields(child);
-                            await rao.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope, token);
-                            question = await SaveTail(
-                                Tail(lease.Plan, parent, "ArchiveParent", license, table.ParentPolicy),
-                                Tail(state.Plan, child, "ArchiveChild", license, table.ChildPolicy),
-                                child, connection, transaction, info, license, token);
-                            if (question is null) break;
-                            if (reply is not null) break;
-                            reply = _confirmations.Take(ConfirmationRequest(request.ChildSessionId, question), lease);
-                            // Recording the question as answered lets the next pass get past it.
-                            NativeDatabase(child).AnsweredSaveQuestions.Add(question);
-                        }
-                    }
-                    var runs = await rao.ExportedSourceDraftsAsync(connection, transaction, info, new XmlDocument(source.Source.Document!), rap, token);
-                    // Single throws unless exactly one exported run belongs to this source.
-                    var sourceResult = runs.Single(run => run.Module == source.SourceIdentity);
-                    if (keepParentDraft)
-                    {
-                        // A lifecycle value wrapped as a dictionary is unwrapped to its "data"
-                        // entry before linked drafts are saved.
-                        object? saved = sourceResult.Lifecycle.Value is Dictionary<string, object?> wrapper
-                            ? wrapper["data"]
-                            : sourceResult.Lifecycle.Value;
-                        foreach (var related in await SaveLinkedDraftsAsync(source, lease, parent,
-                            sourceResult.Changes, saved, connection, transaction, info, license,
-                            request.ConfirmationToken, request.ConfirmationAnswer,
-                            request.InputAnswer, request.InputCancelled, token))
-                            runs.Add(related);
-                    }
-                    return sourceResult.Lifecycle.Value;
+                    // The position and its logical parent are saved in this transaction by the
+                    // related-parent save, which also captures the draft that remains.
+                    return await SavePositionRelatedParentAsync(lease, state, draft, source, parent, child, request,
+                        table, scope, effects, reply, connection, transaction, info, keepParentDraft, license, token);
                 }, true, ct, IsolationLevel.ReadCommitted);
             var relatedChildList = result.Saved.RelatedChildList;
             var parentResult = parentSave is null ? null : CommitAfterAddParent(lease, parent, parentSave);
