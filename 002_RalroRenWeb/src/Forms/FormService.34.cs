@@ -157,6 +157,19 @@ public sealed partial class FormService
             return SelectionOwner(selection, command.List, command.Table, NamedSelectionLists(ran!.ReadConfig(otherModule), command.List), false, license, otherModule);
         }
     }
+    /// <summary>
+    /// Resolves a table-select list from the named lists of the module that holds it: the
+    /// caller's own module, or the module that registers the list. Two lists of one name leave the
+    /// command ambiguous.
+    /// </summary>
+    private (NativeSourceSelection Source, SelectionDefinition Target) SelectionOwner(NativeSourceSelection selection, string list, string table,
+        System.Xml.Linq.XElement[] named, bool own, Licensing.LicenseStatus license, string? ownerModule = null)
+    {
+        if (named.Length != 1)
+            throw SelectionUnsupported("Lista „" + list + "” tabeli " + table + " występuje w module kilka razy.");
+        var owned = selection with { ListModule = own ? selection.OriginModule : ownerModule };
+        return (owned, SelectionTarget(owned, license, 0, true));
+    }
     internal Task<FormRecord> OpenWorkspaceExistingTaskAsync(
         PascalRuntime runtime,
         string modules,
@@ -175,51 +188,18 @@ public sealed partial class FormService
         return _openingDialogs.Begin(
             async job =>
             {
-                var opened = await LoadCoreAsync(
+                // As when a new task opens, the calendar of the scope is read before the record
+                // loads, and the same check is kept on the job so it can be repeated.
+                Func<CancellationToken, Task> revalidate = async token => _ = await rao!.WorkspaceCalendarPreferencesAsync(scope, token);
+                await revalidate(job.Cancellation);
+                job.Revalidate = revalidate;
+                return await LoadCoreAsync(
                     "02_zaplanowane_zadania",
                     "dk_planner:default",
                     recordId,
                     null,
                     null,
                     job.Cancellation, job: job);
-                var normalized = SourceWorkspaceWindows.Normalize(scope);
-                var members = await rao!.WorkspaceWindowMembersAsync(normalized, job.Cancellation);
-                if (members.Count == 0)
-                {
-                    throw new ApiException(409, "calendar_workspace_changed",
-                        "Okno kalendarza zmieniło składników. Odśwież kalendarz, a następnie otwórz zadanie ponownie.");
-                }
-                // The first member's scope is the live target used when the note target check
-                // applies to the runtime and modules.
-                var liveScope = members[0].ServerScope;
-                // If the request qualifies as a note target, only the live scope is used and only
-                // if it still qualifies; otherwise every member window of the workspace is a
-                // target.
-                var targets = SourceWorkspaceWindows.ValidNoteTarget(runtime, modules)
-                    ? SourceWorkspaceWindows.ValidNoteTarget(liveScope, runtime, modules)
-                        ? [liveScope]
-                        : []
-                    : members.Select(member => member.ServerScope).ToArray();
-                if (targets.Length == 0)
-                {
-                    throw new ApiException(409, "calendar_workspace_changed",
-                        "Okno wskazane po kliknięciu nie należy już do aktualnego kalendarza. Odśwież kalendarz i wybierz zadanie ponownie.");
-                }
-                job.Cancellation.ThrowIfCancellationRequested();
-                for (var i = 0; i < targets.Length; i++)
-                {
-                    job.Cancellation.ThrowIfCancellationRequested();
-                    // Shared values are copied only when null or accepted as note values, for each
-                    // target window in order.
-                    await _runtimeState!.AddSharedValuesAsync(runtime, targets[i], opened.SessionId,
-                        value => value == null || SourceWorkspaceWindows.NoteValue(value), job.Cancellation);
-                }
-                job.Cancellation.ThrowIfCancellationRequested();
-                // The primary selection is set only after all shared values were added, so windows
-                // never point at the task before its values are present.
-                await _runtimeState!.SetWorkspacePrimarySelectionsAsync(runtime, targets,
-                    opened.SessionId, "Task", recordId, job.Cancellation);
-                return opened;
             },
             rao!.SourceContinuationCancellation,
             ct);
@@ -455,42 +435,6 @@ public sealed partial class FormService
                 ? context.ReadString("ptPlatKarta")
                 : context.ReadString("bPlatnoscKartaa")).Trim(), context.ReadString("ptPlatPrzelew").Trim(), connection, transaction, info, license, token), ct);
     }
-    internal Task<FormRecord> OpenWorkspaceNoteAsync(string scope, string id, CancellationToken ct) => _openingDialogs.Begin(job => rao!.MutateAsync(rap!, async (c, tx, info, token) =>
-    {
-        var normalized = SourceWorkspaceWindows.Normalize(scope);
-        await rao!.RequireWorkspaceNoteAsync(c, tx, info, normalized, id, token);
-        job.Revalidate = async t => await rao!.RequireWorkspaceNoteAsync(c, tx, info, normalized, id, t);
-        var form = "03_sprzedaz_faktury";
-        var key = "dk_sprzedaz_faktury:default";
-        var owner = await ProcessFormEventAsync(form, key, id, "Copy",
-            new(), token, true,
-            null, null, null, false, null, rap, rao, null, null, null, false, job);
-        // Without a session the Copy result is returned as is, because there is no owner session
-        // to load into.
-        if (string.IsNullOrWhiteSpace(owner.SessionId))
-        {
-            return owner;
-        }
-        try
-        {
-            var load = await ProcessFormEventAsync(form, key, id, "Load",
-                new(), token, job: job);
-            // The Load result keeps the Copy session, version and save right, and appends its
-            // events and actions after the Load ones.
-            return load with
-            {
-                SessionId = owner.SessionId,
-                Version = owner.Version,
-                CanSave = owner.CanSave,
-                Events = load.Events.Concat(owner.Events).ToArray(),
-                Actions = (load.Actions ?? []).Concat(owner.Actions ?? []).ToArray()
-            };
-        }
-        catch
-        {
-            // If Load fails, the session opened by Copy is closed before rethrowing.
-            await CloseAsync(form, key, id, owner.SessionId);
-            throw;
-        }
-    }), rao!.SourceContinuationCancellation, ct);
+    internal Task<FormRecord> OpenWorkspaceNoteAsync(string scope, string id, CancellationToken ct) =>
+        _openingDialogs.Begin(job => LoadWorkspaceNoteAsync(scope, id, job), rao!.SourceContinuationCancellation, ct);
 }
