@@ -227,7 +227,7 @@ public sealed partial class FormService
         // SingleOrDefault throws if two rows share an id, and the ?? turns a missing choice into a
         // 409.
         var choice = selection.Rows.SingleOrDefault(row =>
-                         row.Id(selection.Prompt.Field) == request.ChoiceId)
+                         row.Public.Id == request.ChoiceId)
                      ?? throw HintChanged();
         // The choice is modelled as a form event named "hint-choice:" plus the id, so the
         // confirmation and input prompts of ordinary events apply to it.
@@ -238,7 +238,7 @@ public sealed partial class FormService
             null, null, request.InputAnswer, request.InputCancelled);
         var confirmation = _confirmations.Take(confirmationRequest, lease);
         var runs = new List<HookRun>();
-        InvoiceDraftRows.Repricing? repriced = null;
+        InvoiceBuyerService.RepricedRows? repriced = null;
         try
         {
             // Choosing a hint repeats the context checks inside the transaction before the
@@ -246,27 +246,16 @@ public sealed partial class FormService
             await rao.MutateAsync<bool>(rap, async (c, tx, info, token) =>
                 {
                     await RequireHintContext(lease, context, selection.Prompt, c, tx, info, license, token);
-                    SourceConfirmationWrites.Require(lease.Plan.Form.Type,
-                        confirmationRequest.Event, confirmationRequest.Value, c, tx, confirmation,
-                        token);
                     var parentBefore = await PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id,
                         c, tx, info, license, token);
                     RequireRelatedChildValues(lease.Parent, context);
                     AttachNativeHost(lease.Plan, context, c, tx, info, id, token, license,
                         parentBefore, null, true);
-                    await SourceAutoHints.SelectAsync(context, confirmationRequest.Event,
-                        selection.Prompt, choice, token);
+                    // Questions asked by the hint scripts are answered from the client's reply.
+                    BindSaveQuestions(context, confirmation);
+                    SourceAutoHints.Select(lease.Plan, context, selection.Prompt, choice, runs);
                     RequireCompletedNativeDatabase(context);
                     RequireUnchangedRelatedParent(parentBefore, parentLease?.Context);
-                    var hook = await RunEventHookAsync(lease, context, confirmationRequest.Event,
-                        confirmationRequest.Index, c, tx, info, license, token, true,
-                        confirmationRequest.Value);
-                    if (hook is not null)
-                        runs.Add(hook);
-                    // repriced is never assigned in this method, so this verification is skipped
-                    // here.
-                    if (repriced is not null)
-                        await repriced.VerifyAsync(context, id, c, tx, token);
                     FormSessions.ValidateState(context);
                     return true;
                 },
@@ -302,21 +291,17 @@ public sealed partial class FormService
         };
     }
 
-    private async Task RequireHintContext(FormSessions.Lease lease,
+    private static Task RequireHintContext(FormSessions.Lease lease,
         PascalExecutionContext context, SourceAutoHints.Prompt prompt,
         DbConnection c, DbTransaction tx, ConnectionInfo info,
         LicenseStatus? license, CancellationToken ct)
     {
-        // The prompt is rebuilt from a fresh context, and the preference revision and the related
-        // parent revisions are compared, so edits made since the search surface as a 409.
+        // The prompt is rebuilt from a fresh context, so edits made since the search surface as a
+        // 409; the related parent is compared by the callers around the host.
         var fresh = ProductContext(lease, context.Values);
-        if (SourceAutoHints.ReadPrompt(lease.Plan, fresh, prompt.Field) != prompt ||
-            await PreferenceRevision(info.Database, c, tx,
-                SourceAutoHints.PreferenceKeys(lease.Plan, prompt.Field), ct) !=
-            context.Preferences.Revision ||
-            !RelatedParentRevisionsMatch(lease, lease.Parent, c, tx, info,
-                license, ct))
+        if (SourceAutoHints.ReadPrompt(lease.Plan, fresh, prompt.Field) != prompt)
             throw HintChanged();
+        return Task.CompletedTask;
     }
 
     private static ApiException HintChanged() => new(409, "source_hint_changed",
