@@ -6,7 +6,8 @@ namespace RalroRen.Web.Forms;
 // Another version's workspace task and note openers (SourceWorkspaceWindows, WorkspaceWindowMembersAsync,
 // the runtime state's shared values, RequireWorkspaceNoteAsync and ProcessFormEventAsync exist nowhere).
 // Kept out of the build; this version opens the task with LoadCoreAsync in FormService.34 and the note
-// with FormService.99 LoadWorkspaceNoteAsync.
+// with FormService.99 LoadWorkspaceNoteAsync. Its cart table focus (Lease.LookupAsync, FormTableFocusView.Tree)
+// is another version's too; this version binds FormService.99 TableFocusProvider.
 public sealed partial class FormService
 {
     internal Task<FormRecord> OpenWorkspaceExistingTaskAsync(
@@ -114,4 +115,12 @@ public sealed partial class FormService
             throw;
         }
     }), rao!.SourceContinuationCancellation, ct);
+    private void BindCartTableFocus(InvoiceFormPascalHost host, FormSessions.Lease lease, PascalExecutionContext context, FormTableFocusView view, System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction?transaction, ConnectionInfo info, Licensing.LicenseStatus license, CancellationToken ct)
+    {
+        object?tree = null;
+        host.ActiveTableTree = () => lease.LookupAsync(async token =>
+            tree ??= await view.Tree((context.ReadString("bPlatnoscKartaa").Length == 0
+                ? context.ReadString("ptPlatKarta")
+                : context.ReadString("bPlatnoscKartaa")).Trim(), context.ReadString("ptPlatPrzelew").Trim(), connection, transaction, info, license, token), ct);
+    }
 }

@@ -429,11 +429,9 @@ public sealed partial class FormService
     }
     private void BindCartTableFocus(InvoiceFormPascalHost host, FormSessions.Lease lease, PascalExecutionContext context, FormTableFocusView view, System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction?transaction, ConnectionInfo info, Licensing.LicenseStatus license, CancellationToken ct)
     {
-        object?tree = null;
-        host.ActiveTableTree = () => lease.LookupAsync(async token =>
-            tree ??= await view.Tree((context.ReadString("bPlatnoscKartaa").Length == 0
-                ? context.ReadString("ptPlatKarta")
-                : context.ReadString("bPlatnoscKartaa")).Trim(), context.ReadString("ptPlatPrzelew").Trim(), connection, transaction, info, license, token), ct);
+        // The cart's table tree is read on the script's first call through FormService.99's
+        // table focus provider and then kept.
+        host.ActiveTableTree = TableFocusProvider(lease, connection, transaction!, info, license, context, view, ct);
     }
     internal Task<FormRecord> OpenWorkspaceNoteAsync(string scope, string id, CancellationToken ct) =>
         _openingDialogs.Begin(job => LoadWorkspaceNoteAsync(scope, id, job), rao!.SourceContinuationCancellation, ct);
