@@ -7,7 +7,10 @@ namespace RalroRen.Web.Forms;
 
 // Another version's hint-context check (PreferenceRevision, SourceAutoHints.PreferenceKeys, the
 // context's preference revision and RelatedParentRevisionsMatch exist nowhere). Kept out of the build;
-// this version's RequireHintContext in FormService.3 compares the prompt.
+// this version's RequireHintContext in FormService.3 compares the prompt. Below it, the hint choice's
+// transaction body from SelectHintAsync (SourceConfirmationWrites, SourceAutoHints.SelectAsync,
+// RunEventHookAsync, InvoiceDraftRows.Repricing exist nowhere); this version runs FormService.73
+// HintChoice.ApplyAsync.
 public sealed partial class FormService
 {
     private async Task RequireHintContext(FormSessions.Lease lease,
@@ -26,4 +29,34 @@ public sealed partial class FormService
                 license, ct))
             throw HintChanged();
     }
+    // SelectHintAsync, MutateAsync body:
+    /*
+            await rao.MutateAsync<bool>(rap, async (c, tx, info, token) =>
+                {
+                    await RequireHintContext(lease, context, selection.Prompt, c, tx, info, license, token);
+                    SourceConfirmationWrites.Require(lease.Plan.Form.Type,
+                        confirmationRequest.Event, confirmationRequest.Value, c, tx, confirmation,
+                        token);
+                    var parentBefore = await PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id,
+                        c, tx, info, license, token);
+                    RequireRelatedChildValues(lease.Parent, context);
+                    AttachNativeHost(lease.Plan, context, c, tx, info, id, token, license,
+                        parentBefore, null, true);
+                    await SourceAutoHints.SelectAsync(context, confirmationRequest.Event,
+                        selection.Prompt, choice, token);
+                    RequireCompletedNativeDatabase(context);
+                    RequireUnchangedRelatedParent(parentBefore, parentLease?.Context);
+                    var hook = await RunEventHookAsync(lease, context, confirmationRequest.Event,
+                        confirmationRequest.Index, c, tx, info, license, token, true,
+                        confirmationRequest.Value);
+                    if (hook is not null)
+                        runs.Add(hook);
+                    // repriced is never assigned in this method, so this verification is skipped
+                    // here.
+                    if (repriced is not null)
+                        await repriced.VerifyAsync(context, id, c, tx, token);
+                    FormSessions.ValidateState(context);
+                    return true;
+                },
+    */
 }

@@ -238,27 +238,19 @@ public sealed partial class FormService
             null, null, request.InputAnswer, request.InputCancelled);
         var confirmation = _confirmations.Take(confirmationRequest, lease);
         var runs = new List<HookRun>();
-        InvoiceBuyerService.RepricedRows? repriced = null;
+        // The choice is applied inside the transaction by FormService.73's HintChoice, which also
+        // reprices the sales rows it changes.
+        var hint = new HintChoice
+        {
+            request = request, service = this, lease = lease, context = context, selection = selection,
+            license = license!, parentLease = parentLease, id = id, choice = choice,
+            confirmation = confirmation, runs = runs, module = module
+        };
         try
         {
             // Choosing a hint repeats the context checks inside the transaction before the
             // selection is applied and the field event hook runs.
-            await rao.MutateAsync<bool>(rap, async (c, tx, info, token) =>
-                {
-                    await RequireHintContext(lease, context, selection.Prompt, c, tx, info, license, token);
-                    var parentBefore = await PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id,
-                        c, tx, info, license, token);
-                    RequireRelatedChildValues(lease.Parent, context);
-                    AttachNativeHost(lease.Plan, context, c, tx, info, id, token, license,
-                        parentBefore, null, true);
-                    // Questions asked by the hint scripts are answered from the client's reply.
-                    BindSaveQuestions(context, confirmation);
-                    SourceAutoHints.Select(lease.Plan, context, selection.Prompt, choice, runs);
-                    RequireCompletedNativeDatabase(context);
-                    RequireUnchangedRelatedParent(parentBefore, parentLease?.Context);
-                    FormSessions.ValidateState(context);
-                    return true;
-                },
+            await rao.MutateAsync<bool>(rap, hint.ApplyAsync,
                 true, ct, IsolationLevel.ReadCommitted, () => false);
         }
         catch (NativeFormConfirmation requested)
@@ -276,7 +268,7 @@ public sealed partial class FormService
             };
         }
         context.Host = null;
-        repriced?.Publish(_invoiceDrafts, lease);
+        hint.repriced?.Publish(_invoiceDrafts, lease);
         lease.Commit(context);
         // The selection is removed only after a successful commit, so a choice can be applied
         // once.
@@ -291,7 +283,7 @@ public sealed partial class FormService
         };
     }
 
-    private static Task RequireHintContext(FormSessions.Lease lease,
+    private Task RequireHintContext(FormSessions.Lease lease,
         PascalExecutionContext context, SourceAutoHints.Prompt prompt,
         DbConnection c, DbTransaction tx, ConnectionInfo info,
         LicenseStatus? license, CancellationToken ct)
