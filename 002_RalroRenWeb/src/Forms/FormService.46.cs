@@ -27,7 +27,11 @@ public sealed partial class FormService
         string Caption,
         string SourceName,
         string Show,
-        XElement? Source);
+        XElement? Source)
+    {
+        /// <summary>An integer column shows 0 for an empty cell.</summary>
+        internal SelectionKeyKind Kind { get; init; }
+    }
 
     private sealed class SourceDraftChild(
         string owner, FormSessionScope scope, string identity, FormLifecyclePlan plan,

@@ -140,7 +140,7 @@ public sealed partial class FormService
                     }
                 }
             }
-            var displayData = new RowPreview(target.Table, compiled.ReadColumns, Array.Empty<IReadOnlyList<object?>>())
+            var displayData = new RowPreview(target.Table, compiled.ReadColumns, Array.Empty<IReadOnlyList<object?>>(), 0, 0)
             {
                 ColumnAliases = compiled.Aliases
             };
@@ -150,9 +150,10 @@ public sealed partial class FormService
             var fields = new Dictionary<SelectionDisplayColumn, NavigationField>();
             foreach (var column in displayColumns)
             {
-                var format = SourceFieldPicker.Editor(column.column.Source);
+                // The identity column has no <field> and so no editor or lookup.
+                var format = column.column.Source is null ? "text" : SourceFieldPicker.Editor(column.column.Source);
                 var template = column.column.Show;
-                var steps = SourceChildLookupPlans.ReadField(target.ListModule, target.Table,
+                var steps = column.column.Source is null ? [] : SourceChildLookupPlans.ReadField(target.ListModule, target.Table,
                     column.column.SourceName,
                     column.column.Source.Attribute("type")?.Value ?? "text", format, column.column.Source, compiled.License, compiled.Permissions);
                 // In branch preview only lookup steps with a constant are kept, so labels come
@@ -161,7 +162,7 @@ public sealed partial class FormService
                 IReadOnlyDictionary<string, string> options = steps.Count == 0 ? new Dictionary<string, string>() :
                     await rao.PickerLabelsAsync(c, tx, info, column.column.SourceName, steps,
                         fromSourceInstanceRows.Values.Select(row =>
-                            RelationFieldPicker.Canonical(DisplayFormat.Convert(row[column.index]))).ToArray(),
+                            Convert.ToString(row[column.index], CultureInfo.InvariantCulture) ?? "").ToArray(),
                         context, ct);
                 fields[column.column] = new NavigationField(column.column.SourceName, column.column.Caption, "text",
                     true, false, column.column.Name)
@@ -174,12 +175,10 @@ public sealed partial class FormService
             foreach (var item in fromSourceInstanceRows)
             {
                 var cells = displayColumns.Select(column =>
-                    MonetaryCellPresentation.Text(column.column.Source,
                         item.Value[column.index] is null
                             ? (column.column.Kind == SelectionKeyKind.Int ? "0" : "")
-                            : displayData.Value(item.Value[column.index] ?? "", column.column.Name,
-                                fields[column.column]),
-                        displayData.Aliases)).ToArray();
+                            : SourceListDisplay.Text(fields[column.column], item.Value[column.index], displayData,
+                                item.Value)).ToArray();
                 results[item.Key] = new FormSelectionRow(item.Key, cells)
                 {
                     DisplayId = joinedKeys ? SqlTextValue.Value(item.Value[idIndex], "wartość tekstowa SQL",
@@ -199,10 +198,8 @@ public sealed partial class FormService
                 SearchEnabled = compiled.SearchColumns.Count > 0,
                 JoinedRows = joinedKeys,
                 ColumnFields = compiled.Columns.Skip(hideIdentity ? 1 : 0).Select(column =>
-                    new FormSelectionColumn(column.Caption, false,
-                        SelectionSortExpression(compiled, search.Length == 0 ? 0 : 1, column,
-                            "g5_selection_sort_parameter"),
-                        null, column.ReferencesSourceRow)).ToArray()
+                    FormSelectionColumn.FromSource(column.SourceName, column.Source,
+                        compiled.SearchColumns.Contains(column.SourceName))).ToArray()
             }.WithSourceSize(target.Query);
 
         void AddPageParameters(DbCommand command)
@@ -217,13 +214,9 @@ public sealed partial class FormService
         {
             foreach (var parameter in bound.Parameters)
             {
-                BusinessDb.AddWithValue(command.Parameters,
-                    BusinessDb.ParameterName(parameter.Key.TrimStart('@', ':')), parameter.Value);
+                BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value);
             }
-            if (search.Length > 0)
-            {
-                BusinessDb.AddWithValue(command.Parameters, "@g5_selection_search", search);
-            }
+            BindSelectionSearch(command, compiled, search);
         }
     }
 }
