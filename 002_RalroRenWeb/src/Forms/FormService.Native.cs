@@ -54,11 +54,14 @@ public sealed partial class FormService
                 throw SourceNativeFieldActions.Unavailable();
 
             var context = FormSessions.Clone(lease.Context);
-            // Snapshot of the values before the bulk change, so ChangedLiteral can compare old and
-            // new values case-insensitively.
+            // Snapshot of the values before the bulk change, so only the values the client changed
+            // are written; field names compare case-insensitively.
             var previous = new Dictionary<string, string>(lease.Context.Values, StringComparer.OrdinalIgnoreCase);
-            FormLifecyclePlan.ApplyBulk(context, () => SourceNativeFieldActions.ChangedLiteral(
-                lease.Plan.Form, request.Field, previous, context.Values));
+            FormLifecyclePlan.ApplyBulk(context, () =>
+            {
+                foreach (var pair in request.Values)
+                    if (previous.GetValueOrDefault(pair.Key) != pair.Value) context.Values[pair.Key] = pair.Value ?? "";
+            });
             var runs = new List<HookRun>();
             string searchHook = "fonsearch_do" + request.Field;
             var searchScripts = lease.Plan.NativeFieldHook(searchHook, 0);
@@ -72,21 +75,13 @@ public sealed partial class FormService
 
             await _database.MutateAsync(_configuration, async (conn, transaction, connectionInfo, token) =>
             {
-                var writer = new TransactionalAppDatabaseWriter(conn, transaction, connectionInfo, _database);
-                var hooks = new LegacyHookExecutor(context, sources: null, db: writer, captcha: null);
-                string savedScope = context.ValueReadScope;
-                // The search hook reads values in definition scope. The saved scope is restored in
-                // finally even if the hook throws.
-                context.ValueReadScope = LegacyFormResult.DefinitionScope;
-                bool continue_;
-                try
-                {
-                    continue_ = await hooks.RunScriptsAsync(searchScripts, runs, searchHook, token).ConfigureAwait(false);
-                }
-                finally
-                {
-                    context.ValueReadScope = savedScope;
-                }
+                var parent = await PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id ?? "0",
+                    conn, transaction, connectionInfo, license!, token).ConfigureAwait(false);
+                AttachNativeHost(lease.Plan, context, conn, transaction, connectionInfo, id, token, license, parent);
+                await FormLifecyclePlan.RunAsync(searchScripts, searchHook, context, runs).ConfigureAwait(false);
+                // The search hook vetoes the action by returning false.
+                bool continue_ = !runs.Any(run => run.Hook == searchHook &&
+                    run.Result.Trim().Equals("false", StringComparison.OrdinalIgnoreCase));
                 string value = SourceNativeFieldActions.Value(definition.Kind, context.Values.GetValueOrDefault(request.Field, ""));
                 // A hook returning false vetoes the action. An empty field value also vetoes it,
                 // except for file and directory fields, which may act without a value.
@@ -127,14 +122,15 @@ public sealed partial class FormService
                 var csv = reply.Csv;
                 if (csv is not null)
                 {
-                    // Registry dictionary rows are appended in their own transaction.
-                    // manageTransaction is false because MutateAsync owns the commit.
+                    // The registry report is handed to the form's fonget_ceidg hook with the field's
+                    // prefix, in its own transaction that MutateAsync commits.
                     await _database.MutateAsync(_configuration, async (conn, transaction, connectionInfo, token) =>
                     {
-                        var writer = new TransactionalAppDatabaseWriter(conn, transaction, connectionInfo, _database);
-                        await LegacyRemoteDictionaries.AppendAsync(conn, transaction, csv,
-                            writer.PhysicalTableName, (table, column) => writer.Quote(table) + "." + writer.Quote(column),
-                            token, manageTransaction: false).ConfigureAwait(false);
+                        var parent = await PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id ?? "0",
+                            conn, transaction, connectionInfo, license!, token).ConfigureAwait(false);
+                        AttachNativeHost(lease.Plan, context, conn, transaction, connectionInfo, id, token, license, parent);
+                        await FormLifecyclePlan.RunAsync(importScripts, "fonget_ceidg", context, runs, csv,
+                            definition.Prefix).ConfigureAwait(false);
                         return false;
                     }, true, ct, IsolationLevel.ReadCommitted, () => false).ConfigureAwait(false);
                 }
@@ -156,9 +152,9 @@ public sealed partial class FormService
             // Commit is the only point where the cloned context replaces the session's context.
             lease.Commit(context, null, null);
             // Only values that map to a source field are returned to the client.
-            var result = new FormEventResult(lease.Id, context.Values.Where(pair => Source(lease.Plan.Form, pair.Key) is not null)
+            var result = new FormEventResult(lease.Id, context.Values.Where(pair => SourcePrivateFields.Expose(lease.Plan.Form, pair.Key))
                 .ToDictionary(pair => pair.Key, pair => pair.Value),
-                context.Messages.ToArray(), runs, lease.Plan.Buttons(context)) { Version = lease.Version, HostEffects = FormHostEffects.Project(context, native: true) };
+                context.Messages.ToArray(), runs, lease.Plan.Buttons(context)) { Version = lease.Version, HostEffects = FormHostEffects.Project(context) };
             return new NativeFieldActionResult(outcome, targetKind, url, result) { Challenge = challenge, UploadKind = odtOpening ? "odt" : null };
         }
         finally
