@@ -27,32 +27,21 @@ public sealed partial class FormService
             var store = ImportSchemeStore();
             // Saved schemes are kept per connection and user.
             var schemes = (await store.ReadAsync(ImportWizardSchemes.Scope(info, scope.UserId), token))
-                .Select(ImportWizardSchemes.Read);
-            var legacy = await rao.LegacyImportSchemesAsync(scope, captions, rap, token);
+                .Select(saved => new ImportWizardScheme(saved.Id, saved.Name, saved.Revision, saved.Values));
+            var legacy = await rao.ReadLegacyImportSchemesAsync(connection, transaction, info, token);
             return new
             {
                 legacy,
-                wizard = new
-                {
-                    schemes,
-                    fields = dm.dqf.Select(field => new { name = field, caption = dm.dqg[field] }),
-                    activeFields = ImportWizardSchemes.ActiveFields,
-                    errorFields = ImportWizardSchemes.ErrorFields,
-                    tableCreators = new
-                    {
-                        firebird = dm.dqh.Select(entry => new { name = entry.Key, script = entry.Value }),
-                        mysql = dm.dqi.Select(entry => new { name = entry.Key, script = entry.Value })
-                    }
-                },
+                wizard = new { schemes },
                 source = new
                 {
-                    definitions = definitions.Select(SourceImportCatalog.ToApi).ToArray(),
+                    definitions,
                     tables = tables.Select(table =>
                     {
                         // A table with no caption entry gets a null caption and is sorted by its
                         // name instead.
                         captions.TryGetValue("TableCaption_" + table.Name, out var caption);
-                        return new { name = table.Name, caption, hidden = table.Hidden };
+                        return new { name = table.Name, caption, hidden = !SourceExportCatalog.TableVisible(table.Name, table.Kind) };
                     }).Where(table => !table.hidden).OrderBy(table => table.caption ?? table.name, StringComparer.OrdinalIgnoreCase)
                         .Select(table => new { table.name, table.caption }).ToArray()
                 }
