@@ -974,6 +974,7 @@ public sealed class FormCatalog : IDisposable
                 // Compatibility decisions belong to the caller that owns the source definition.
                 StandardButtons = LegacyFormLayoutCatalog.StandardButtons(table, module),
                 NewRecordAfterAdd = (string?)form.Attribute("newrecord_after_add") == "true",
+                Type = (string?)form.Attribute("type"),
                 BufferWindow = (string?)table.Attribute("buffers") != "false",
                 Hidden = new[] { table, form }.Any(element =>
                     string.Equals((string?)element.Attribute("visible"), "false",

@@ -17,7 +17,7 @@ public sealed partial class FormService
         var parent = ran.Get(module, key); ValidateId(parentId);
         ValidateId(request.RecordId);
         var layout = new LegacyFormLayoutCatalog(this.ran).Get(module, key);
-        var source = layout.ShowTables.SingleOrDefault(row => row.TableName == request.SourceTable)
+        var source = layout.ShowTables.SingleOrDefault(row => SameSourceIdentity(row, request))
             ?? throw new ApiException(404, "child_table_missing", "Nie znaleziono źródłowej tabeli podrzędnej.");
         var link = LegacyChildTableService.ValidateRelation(layout, source);
         var invoiceChild = SourceInvoiceProductRows.List(module, source);
@@ -47,7 +47,7 @@ public sealed partial class FormService
             .GetAsync(module, key, ct, layout);
         // The layout is reloaded with licence and session context, which can hide a table that the
         // raw layout still lists.
-        var popupSource = effectiveLayout.ShowTables.Single(row => row.TableName == request.SourceTable);
+        var popupSource = effectiveLayout.ShowTables.Single(row => SameSourceIdentity(row, request));
         if (popupSource.Hidden)
             throw new ApiException(403, "child_table_hidden", popupSource.UnavailableReason
                 ?? "Tabela podrzędna jest ukryta dla tej sesji.");
@@ -91,9 +91,16 @@ public sealed partial class FormService
                     "Źródłowy skrypt zablokował tę tabelę lub dokument.");
             // The parent id is passed to the query only when the parent form is the one held by
             // the session; otherwise the query runs without it.
-            var values = await rao.QueryAsync((connection, tx, _, token) =>
-                QueryAsync(connection, tx, parent.Module == lease.Scope.Module
-                    && parent.Key == lease.Scope.Key ? parentId : null, token), ct);
+            var open = new ShowOpenState
+            {
+                service = this, module = module, key = key, scope = scope, lease = lease, request = request,
+                editTarget = editTarget, source = source, parent = parent, link = link, relationId = relationId,
+                nativeParentId = nativeParentId, selector = selector, targetTable = targetTable, targetId = targetId,
+                variant = variant, parentId = parent.Module == lease.Scope.Module
+                    && parent.Key == lease.Scope.FormKey ? parentId : null!
+            };
+            var values = await rao.QueryAsync(open.ResolveShowOpenContextAsync, ct);
+            (targetId, variant) = (open.targetId, open.variant);
             // Session context values overwrite database values with the same key, so unsaved edits
             // in the parent form win over the stored row.
             foreach (var pair in lease.Context.Values) values[pair.Key] = pair.Value;
@@ -102,8 +109,8 @@ public sealed partial class FormService
             var targetGroup = EffectiveFormKey(targetTable + ":" + variant, license).Split(':')[1];
             var target = SourcePlanner.Target(ran, source, invoiceChild ? "04_faktury" : module,
                 targetGroup,
-                form => !license.IsAvailable(form.License),
-                targetTable, license: license)
+                form => ProgramAllowsForm(form, license!),
+                targetTable, false, license)
                 ?? throw new ApiException(422, "child_form_ambiguous",
                     targetId == "0" ? LegacyChildActions.MissingEditorReason(source, ran)
                         ?? "Nie znaleziono formularza wskazanego przez XML w module ani wspólnej definicji systemowej."
@@ -145,8 +152,7 @@ public sealed partial class FormService
             var childSeedValues = relatedDefaults;
             if (relationField != null
                 && request.RecordId == "0"
-                && target.Fields.Any(field => SourceCaptionName.Match(
-                    relationField, field.Field)))
+                && target.Fields.Any(field => IsRelationField(field, relationField)))
             {
                 var seeded = new Dictionary<string, string>(relatedDefaults ?? new Dictionary<string, string>(),
                     StringComparer.OrdinalIgnoreCase);
@@ -161,7 +167,7 @@ public sealed partial class FormService
             if (childSeedValues != null)
                 childSeedValues = childSeedValues
                         .Where(pair => pair.Value.Trim().Length > 0
-                            && FormFieldNames.Valid(pair.Key))
+                            && TargetHasField(target, pair))
                         .ToDictionary(pair => pair.Key, pair => pair.Value,
                             StringComparer.OrdinalIgnoreCase);
             // Modal calculations are passed only for the order header with its own order line form
@@ -181,7 +187,8 @@ public sealed partial class FormService
             // Source child rows place calculations and enabled state in merged
             // scripting; promoted source-records rows carry modal calculations
             // when both tables are the admitted order header and detail form.
-            return await LoadCoreAsync(target.Module, target.Key, targetId, null, childSeedValues,
+            return await LoadCoreAsync(target.Module, target.Key, targetId, null,
+                childSeedValues is null ? null : new(childSeedValues, StringComparer.OrdinalIgnoreCase),
                 ct, binding, lease, executeFormActions: true, keepAlive: false,
                 sourceDefaults: sourceDefaults, job: job);
         }

@@ -484,6 +484,89 @@ public sealed partial class FormService
     }
 
     /// <summary>
+    /// The read operations of the record's document templates, the dk_templates rows of the form's
+    /// table: "list" pages them 50 at a time (one row more tells whether another page exists),
+    /// "download" returns the chosen ODT file and "generate" fills it with the record's stored
+    /// values under the session's current ones. The revision the client holds must still match.
+    /// </summary>
+    private async Task<object> ReadDocumentTemplatesAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info,
+        CancellationToken token, string module, string key, string id, string operation,
+        RecordDocumentTemplateRequest request, PascalExecutionContext context, string table)
+    {
+        await rao.RequireTableAllowedAsync("dk_templates", token, true);
+        var templates = DatabaseSession.Identifier(info.Database) + ".`dk_templates`";
+        if (operation == "list")
+        {
+            var rows = await rao.QueryAsync(c, tx, info,
+                $"SELECT CAST(id AS CHAR),COALESCE(nazwa,''),COALESCE(kategoria,''),COALESCE(identyfikator,''),{TemplateRevision} " +
+                $"FROM {templates} WHERE tabela=@table AND (@search='' OR nazwa LIKE @pattern OR identyfikator LIKE @pattern) " +
+                "ORDER BY id DESC LIMIT 51 OFFSET @offset",
+                new Dictionary<string, object?>
+                {
+                    ["table"] = table, ["search"] = request.Search, ["pattern"] = "%" + request.Search + "%",
+                    ["offset"] = request.Offset
+                }, token);
+            return new
+            {
+                templates = rows.Take(50).Select(row => new
+                {
+                    id = Convert.ToString(row[0], CultureInfo.InvariantCulture),
+                    name = Convert.ToString(row[1], CultureInfo.InvariantCulture),
+                    category = Convert.ToString(row[2], CultureInfo.InvariantCulture),
+                    identifier = Convert.ToString(row[3], CultureInfo.InvariantCulture),
+                    revision = Convert.ToString(row[4], CultureInfo.InvariantCulture)
+                }).ToArray(),
+                more = rows.Count > 50
+            };
+        }
+        if (request.TemplateId is null)
+            throw new ApiException(400, "document_template_id", "Wybierz szablon dokumentu.");
+        ValidateId(request.TemplateId, false);
+        await rao.RequireApplicationPrintAsync(c, tx, info, token);
+        var found = await rao.QueryAsync(c, tx, info,
+            $"SELECT COALESCE(nazwa,''),COALESCE(identyfikator,''),tresc,{TemplateRevision} FROM {templates} WHERE id=@id AND tabela=@table",
+            new Dictionary<string, object?> { ["id"] = request.TemplateId, ["table"] = table }, token);
+        if (found.Count == 0)
+            throw new ApiException(404, "document_template_missing", "Nie znaleziono szablonu tego formularza.");
+        var template = found[0];
+        if (Convert.ToString(template[3], CultureInfo.InvariantCulture) != request.Revision)
+            throw new ApiException(409, "document_template_changed",
+                "Szablon zmienił się. Odśwież listę przed wykonaniem operacji.");
+        // The body is stored base64-encoded, as text or as bytes of that text.
+        byte[] source;
+        try
+        {
+            source = Convert.FromBase64String(template[2] is byte[] stored
+                ? System.Text.Encoding.UTF8.GetString(stored)
+                : Convert.ToString(template[2], CultureInfo.InvariantCulture) ?? "");
+        }
+        catch (FormatException)
+        {
+            throw new ApiException(422, "document_template_file", "Szablon nie zawiera pliku ODT.");
+        }
+        if (source.Length == 0 || source.Length > Printing.RecordOdtTemplate.MaximumBytes)
+            throw new ApiException(422, "document_template_file", "Szablon nie zawiera pliku ODT lub przekracza limit 8 MiB.");
+        Printing.RecordOdtTemplate.Validate(source);
+        if (operation == "generate")
+        {
+            var values = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+            if (id != "0" && await ReadRecord(c, tx!, info.Database, table, id, false, token) is { } record)
+                foreach (var pair in record) values[pair.Key] = pair.Value;
+            foreach (var pair in context.Values) values[pair.Key] = pair.Value;
+            // Secret columns never reach a generated document.
+            foreach (var secret in values.Keys.Where(name => SecretTemplateField.IsMatch(name)).ToArray()) values.Remove(secret);
+            source = Printing.RecordOdtTemplate.Generate(source, values, DateTime.Now);
+        }
+        var name = Convert.ToString(template[0], CultureInfo.InvariantCulture);
+        return new
+        {
+            file_name = SafeDocumentName(string.IsNullOrEmpty(name) ? Convert.ToString(template[1], CultureInfo.InvariantCulture) ?? "Dokument" : name),
+            content_base64 = Convert.ToBase64String(source),
+            mime_type = "application/vnd.oasis.opendocument.text"
+        };
+    }
+
+    /// <summary>
     /// Path, wildcard and control characters become '_'. The name is cut to 120 characters and
     /// always ends in ".odt". For example, "a/b.odt" becomes "a_b.odt".
     /// </summary>

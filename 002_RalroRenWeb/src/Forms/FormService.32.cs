@@ -420,6 +420,22 @@ partial class FormService
             reservedIds, () => rao.RequireTableAllowedAsync(SourceDraftRelations.Table, ct, true));
     }
     /// <summary>
+    /// Stored rows of a draft are written only for the form they were taken from: a licence is
+    /// needed, the layout must be the one the draft was opened with and every stored row's table
+    /// must still be allowed. Their contents are checked against the originals as the draft
+    /// materializes.
+    /// </summary>
+    private async Task ApplyDraftRowsAsync(SourceFormDraft draft, LicenseStatus? license, DbConnection c,
+        DbTransaction tx, ConnectionInfo info, CancellationToken ct)
+    {
+        if (draft.StoredRows.Count == 0) return;
+        if (license is null)
+            throw SourceFormDraft.Failure("Brak bieżącej licencji powiązania istniejących rekordów.");
+        draft.RequireCurrent(new LegacyFormLayoutCatalog(ran).Get(draft.Module, draft.FormKey));
+        foreach (var table in draft.StoredRows.Select(row => row.Table).Distinct(StringComparer.OrdinalIgnoreCase))
+            await rao.RequireTableAllowedAsync(table, ct, true);
+    }
+    /// <summary>
     /// Capture shares the relation check with materialization, so both validate draft relations in
     /// the same transaction.
     /// </summary>

@@ -13,7 +13,7 @@ public bool MultiSelect=>Tables.All(t=>t.MultiSelect); public bool Standard=>Ext
 /// "12/plugins/x/plugin.xml", while "0", "-3" or "abc" fall back to the shared
 /// "plugins/&lt;folder&gt;/plugin.xml".
 /// </summary>
-public static class SourceExportCatalog{internal static string PluginManifest(string root,string program,string folder){string modern="plugins/"+folder+"/plugin.xml";string? native=int.TryParse(program,NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out int id)&&id>0?(id.ToString(System.Globalization.CultureInfo.InvariantCulture)+"/"+modern):null;
+public static partial class SourceExportCatalog{internal static string PluginManifest(string root,string program,string folder){string modern="plugins/"+folder+"/plugin.xml";string? native=int.TryParse(program,NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out int id)&&id>0?(id.ToString(System.Globalization.CultureInfo.InvariantCulture)+"/"+modern):null;
 return native!=null&&RalroRen.Web.Modules.ModuleFiles.Exists(Path.Combine(root,native))?native:modern;}
 /// <summary>
 /// Returns the first file that is absent: the manifest itself (also when root is blank), then the

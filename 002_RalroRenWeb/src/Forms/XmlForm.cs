@@ -20,6 +20,9 @@ public sealed record XmlForm(
 {
     public bool Hidden { get; init; }
 
+    /// <summary>The form element's own type attribute, if it has one.</summary>
+    public string? Type { get; init; }
+
     public bool NewRecordAfterAdd { get; init; }
 
     /// <summary>
