@@ -37,16 +37,16 @@ public static partial class SourceExportCatalog
         var fingerprint = PluginInstallationHooks.Fingerprint(path);
         SourceExportDefinition Broken(string problem) =>
             new("export:" + name, name, [], "", "", file, null!, fingerprint, problem) { Directory = directory };
-        XElement export;
+        XElement? export;
         try
         {
-            export = ModuleFiles.ReadXml(path).Root!;
+            export = ModuleFiles.ReadXml(path).Root;
         }
-        catch (Exception error) when (error is XmlException or IOException or NullReferenceException)
+        catch (Exception error) when (error is XmlException or IOException or InvalidDataException)
         {
             return Broken("Nie można odczytać definicji eksportu.");
         }
-        if (export.Name.LocalName != "export") return Broken("Plik nie zawiera elementu export.");
+        if (export?.Name.LocalName != "export") return Broken("Plik nie zawiera elementu export.");
         var multiSelect = (string?)export.Attribute("multiselect") != "false";
         SourceExportTable[] tables = [.. export.Elements("table").Select(table => new SourceExportTable(
             (string?)table.Attribute("name") ?? "*", (string?)table.Attribute("columns") ?? "*", multiSelect))];
