@@ -87,7 +87,7 @@ internal static class SourceContactExport
             Number("width", ref export), Number("height", ref export),
             (string?)export.form.Attribute("maximized") == "true", fields);
         return new SourceExportDefinition(Id, form.Title, [new SourceExportTable(Table, "", true)], "csv", "",
-            manifest, Path.ChangeExtension(manifest, ".pas"), RalroRen.Web.Modules.PluginInstallationHooks.Fingerprint(path), "")
+            manifest, Path.ChangeExtension(manifest, ".pas"), RalroRen.Web.Modules.PluginInstallationHooks.Fingerprint(path), null!)
         {
             ContactForm = form
         };
