@@ -80,38 +80,11 @@ public sealed partial class FormService
     }
     internal Task<IReadOnlyDictionary<string, string>> AssistantContactDefaults(DatabaseStatus status,
         GlobalSearchRow contact, string prefix, string? link, CancellationToken ct) =>
-        database.QueryAsync<IReadOnlyDictionary<string, string>>(async (c, t, info, _) =>
+        database.QueryAsync<IReadOnlyDictionary<string, string>>(new AssistantContactScope
         {
-            var table = AssistantCompany.Resolve(info.Database);
-            if (table is null) throw MissingAssistantContact();
-            var owner = FormSessionScope.From(status, table.Target.Module, table.Target.Key, "0");
-            // A whole-number id is passed as long and a fractional one as decimal, so 42.0 is read
-            // as 42L.
-            object id = decimal.Floor(contact.Id) == contact.Id
-                ? decimal.ToInt64(contact.Id) : contact.Id;
-            var row = await ReadRecord(c, t, info.Database, table.Target.Table, id, false, ct, table.Identifier, null, owner);
-            if (row is null) throw MissingAssistantContact();
-            // The contact must also fall inside the source program's document scope. Otherwise the
-            // request fails with 409 even though the record exists.
-            var (document, scoped) = await database.ResolveQzzRecordScopeAsync(
-                c, t, info, AssistantQzzScope(AssistantCompany), row[table.Identifier], ct);
-            if (document is null)
-                throw new ApiException(409, "assistant_contact_scope", "Kontrahent nie należy do dokumentu z programu źródłowego.")
-                { IsUserNotice = true };
-            var values = AssistantContactFieldValues(document, "license", link, false,
-                prefix == "p-" ? "payers" : null);
-            // The address keys are added after the copied values, so they overwrite any entries
-            // with the same prefixed names.
-            return new Dictionary<string, string>(values, StringComparer.OrdinalIgnoreCase)
-            {
-                [prefix + "nazwa"] = document.CheckTo,
-                [prefix + "ulica"] = document.ToStreet,
-                [prefix + "kod"] = document.ToZip,
-                [prefix + "miasto"] = document.ToCity,
-                [prefix + "kraj"] = document.ToCountry,
-                [prefix + "id_kontrahenta"] = row[table.Identifier]
-            };
-        }, ct);
+            contact = contact, status = status, service = this, prefix = prefix,
+            link = link ?? prefix + "id_kontrahenta",
+        }.ReadContactAsync, ct);
     static ApiException MissingAssistantContact() =>
         new(404, "assistant_contact_missing", "Kontrahent jest już niedostępny. Wyszukaj go ponownie.")
         { IsUserNotice = true };

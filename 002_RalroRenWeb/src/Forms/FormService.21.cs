@@ -16,10 +16,10 @@ public sealed partial class FormService
         var site = context.ActiveHostCallSite
             ?? throw new ApiException(422, "form_open_unsupported_continuation", "Otwarcie wymaga nieobsługiwanej kontynuacji Pascala po zamknięciu okna.");
         // Without a continuation token the open is accepted only when the event has exactly one
-        // hook and a supported script maps it to afteropenform; any other follow-up Pascal code
-        // after the window closes cannot be resumed.
-        if (continuationToken == null && (action.Hooks.Count != 1 || !action.Scripts.Any(script => script.IsSupported
-            && script.Hooks.Any(hook => action.Hooks.TryGetValue(hook, out string? called) && called.Equals("afteropenform", StringComparison.OrdinalIgnoreCase)))))
+        // hook and the open is its last statement; any other follow-up Pascal code after the
+        // window closes cannot be resumed.
+        if (continuationToken == null && (action.Hooks.Count != 1 || !action.Scripts.Any(script =>
+            script.Script.IsTerminalHostStatement(site, action.Hooks[0]))))
             throw new ApiException(422, "form_open_unsupported_continuation", "Otwarcie wymaga nieobsługiwanej kontynuacji Pascala po zamknięciu okna.");
         ApiException UnsupportedOptions() => new(422, "form_open_unsupported_options", "Funkcja specjalna, zamknięcie rodzica lub plik formularza wymagają osobnego adaptera.");
         string Argument(int index) => arguments[index]?.ToString() ?? "";
@@ -46,10 +46,10 @@ public sealed partial class FormService
             target == StockLabelTable && requestedVariant.Length == 0 && recordId == context.Values.GetValueOrDefault("id_produktu"))
             candidates = candidates.Where(f => f.Module == "03_magazyn").ToArray();
         // A single warehouse candidate wins outright; otherwise resolution prefers the scratch
-        // document's owner module, then the origin module, and excludes dialog files.
+        // document's owner module, then the origin module, and skips forms outside the selected programs.
         XmlForm? form = candidates.Length == 1 && candidates[0].Module == "03_magazyn" ? candidates[0]
             : ran.ResolveTableForm(target, requestedVariant.Length == 0 ? "default" : requestedVariant,
-                scratch?.OwnerModule ?? origin.Module, file => !IsDialogFile(file));
+                scratch?.OwnerModule ?? origin.Module, file => ProgramAllows(file.Module, file.Table, license));
         if (form == null) throw new ApiException(422, "form_open_unsupported_target", $"Źródłowy cel otwarcia nie ma formularza w module ani jednoznacznej definicji wspólnej: {target}:{requestedVariant}.");
         RequireProgramAccess(form, license);
         rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, null, token).GetAwaiter().GetResult();
@@ -281,55 +281,29 @@ public sealed partial class FormService
         PasswordDialog pending = PasswordPending(token);
         // Token validation runs synchronously, so an unknown or expired token throws before any
         // task is created.
-        return Load();
-        async Task Load()
-        {
-            using FormSessions.Lease lease = await _sessions.AcquireAsync(pending.SessionId, pending.Scope, ct);
-            await rao.QueryAsync(async (c, t, info, cancel) =>
-            {
-                await rao.RequireFormScopeAsync(c, t, info, pending.Scope.Module, pending.Scope.FormKey,
-                    pending.Scope.RecordId, pending.Scope, cancel);
-                await rao.RequireAdministrationIdentityAsync(c, t, info, cancel, false);
-                rao.RequireWritePermission(rap, info, false);
-                // Locks held for the session are cleared before the dialog entry is dropped; if
-                // clearing fails, the token stays valid until it expires.
-                await rao.ClearSessionLocksAsync(info, xaOnly: true, token: cancel);
-                await rao.ClearPasswordHeldLocksAsync(info, token: cancel);
-            }, ct);
-            lock (_passwordGate) _passwordDialogs.Remove(token);
-        }
+        return new PasswordDialogClose { service = this, ct = ct, pending = pending, token = token }.CloseAsync();
     }
 
     // Builds an unsaved sample of the current form for a chosen PDF template.
-    internal Task<Printing.SourcePrintDocument> PreparePdfTemplateSampleAsync(string module, string key,
+    internal async Task<Printing.SourcePrintDocument> PreparePdfTemplateSampleAsync(string module, string key,
         string id, PdfTemplateSampleRequest? request, CancellationToken ct)
     {
-        return Load();
-        async Task<Printing.SourcePrintDocument> Load()
-        {
-            if (request == null) throw new ApiException(400, "print_pdf_sample_request", "Brak żądania próbnego PDF.");
-            LicenseStatus license = await RequireLicense(ct);
-            ValidateId(id, false);
-            DatabaseStatus status = await rao.GetStatusAsync(ct);
-            FormSessionScope scope = FormSessionScope.From(status, module, key, id);
-            using FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
-            XmlForm form = lease.Plan.Form;
-            RequireProgramAccess(form, license);
-            // The template id must be 1 to 100 characters and name exactly one PDF template of the
-            // leased form's layout.
-            if (request.TemplateId is not { Length: > 0 and <= 100 }
-                || lease.Plan.Layout.PrintTemplates.SingleOrDefault(t => t.Id == request.TemplateId)
-                    is not { IsPdf: true })
-                throw new ApiException(422, "print_pdf_sample_template", "Wybierz szablon PDF bieżącego formularza.");
-            Printing.SourcePrintDocument document = await rao.QueryAsync(async (c, t, info, cancel) =>
-            {
-                await PrepareSelectionsAsync(lease.Plan.Form, lease.Context, c, t, info, cancel);
-                // The sample is built from the leased plan and context and is never saved, so it
-                // has no stored document or occurrence.
-                return new Printing.SourcePrintDocument(sourcePrint.BuildTemplateSampleDocument(lease.Plan, lease.Context),
-                    Document: null, Occurrence: null);
-            }, ct);
-            return document;
-        }
+        if (request == null) throw new ApiException(400, "print_pdf_sample_request", "Brak żądania próbnego PDF.");
+        var sample = new PdfTemplateSample { request = request, service = this, module = module, key = key, id = id };
+        sample.RequireDeveloperMode();
+        sample.license = await RequireLicense(ct);
+        ValidateId(id, false);
+        sample.scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        using FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, sample.scope, ct);
+        sample.lease = lease;
+        sample.form = lease.Plan.Form;
+        RequireProgramAccess(sample.form, sample.license);
+        // The template id must be 1 to 100 characters and name exactly one PDF template of the
+        // leased form's layout.
+        sample.selected = request.TemplateId is { Length: > 0 and <= 100 }
+            && lease.Plan.Layout.PrintTemplates.SingleOrDefault(sample.IsRequestedTemplate) is { IsPdf: true } template
+            ? template
+            : throw new ApiException(422, "print_pdf_sample_template", "Wybierz szablon PDF bieżącego formularza.");
+        return await rao.QueryAsync(sample.RenderAsync, ct);
     }
 }

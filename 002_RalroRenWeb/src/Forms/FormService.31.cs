@@ -151,14 +151,9 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	var options = new Dictionary<string, LegacyFieldOptions>(StringComparer.OrdinalIgnoreCase);
 	// Checks and the form runtime run inside a transaction that is rolled back, so opening a draft
 	// row writes nothing to the database.
-	var context = await rao.RollbackInvoiceDraftAsync(rap, async (c, tx, info, token) => {
-		await RequireDraftSourceAsync(lease, draft, source, parentContext, c, tx, info, license, token);
-		var current = draft.FindSourceRelation(source, parentContext.RecordId); if (current == null) throw new ApiException(409, "source_draft_relation_changed", "Nie odnaleziono aktualnej relacji szkicu.");
-		await RequireSourceDraftRowAsync(source, RowId(request.RowId), parentContext, draft, c, tx, info, token);
-		// The same source check is passed to the runtime so later database calls from scripts are
-		// checked again.
-		await RequireSourceLookupsAsync(prepared.Plan.SourceTable, prepared.Values, c, tx, info, token); return FormRuntime(lease.Plan.OwnerSource, prepared.Plan.Layout, options, (pc, ptx, pinfo, token) => RequireDraftSourceAsync(lease, draft, source, parentContext, pc, ptx, pinfo, license, token), token, HostSessionState.Create(parentContext), [source]);
-	}, ct);
+	var open = new SourceDraftChildOpen { service = this, lease = lease, draft = draft, source = source, parent = parentContext, license = license, table = table, request = request, form = form, scope = scope, layout = layout, prepared = prepared, runs = runs, options = options };
+	var context = await rao.RollbackInvoiceDraftAsync(rap, open.OpenAsync, ct);
+	layout = open.layout;
 	context.Host = null; context.RecordId = RowId(request.RowId);
 	// At most 128 child windows stay open after stale ones are purged; beyond that the caller must
 	// close older windows.

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -20,9 +21,16 @@ public sealed partial class FormService
         AdditionalFieldsRequest request, CancellationToken token)
     {
         var license = await RequireLicense(token);
-        var info = Connection(license);
-        await using var connection = DatabaseSession.Create(Database(license));
-        await connection.OpenAsync(token);
+        // The writes run on the session's own connection without an outer transaction, because
+        // the definitions need their own read and write transactions around the ALTER TABLE.
+        return await rao.MutateAsync(rap, (connection, _, info, ct) =>
+            WriteAdditionalFieldsAsync(lease, request, license, connection, info, ct), false, token);
+    }
+
+    private async Task<AdditionalFieldsApplied> WriteAdditionalFieldsAsync(FormSessions.Lease lease,
+        AdditionalFieldsRequest request, Licensing.LicenseStatus? license, DbConnection connection, ConnectionInfo info,
+        CancellationToken token)
+    {
         // The lock name is built from a SHA-256 hash of database and table, cut to its first 24
         // bytes (48 hex characters). This keeps the name short however long the database and table
         // names are. Every writer for the same table gets the same name.

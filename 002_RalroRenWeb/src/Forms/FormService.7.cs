@@ -148,7 +148,10 @@ public sealed partial class FormService
             using var lease = await _sessions.AcquireAsync(pending.Session, pending.Scope, cancellation.Token);
             await work.Schema.ApplyAsync(_database, _configuration, async (connection, transaction, info, objectName, token) =>
             {
-                await ReceiveSourceQueriesAsync(pending.Flow, connection, transaction, info, lease.Scope.RecordId, false, true, token, ["/" + objectName, Path.GetFileNameWithoutExtension(lease.Scope.Module), "/sql", "/migracje"]);
+                // The child table is repaired only for the open form's scope and its selected programs.
+                await _database.RequireFormScopeAsync(connection, transaction, info, lease.Scope.Module, lease.Scope.FormKey,
+                    lease.Scope.RecordId, lease.Scope, token);
+                SourceFormProgramAccess.Require(rap, rau, await RequireLicense(token), lease.Scope.Module ?? "", objectName);
             }, cancellation.Token);
             return;
         }

@@ -377,7 +377,7 @@ public sealed partial class FormService
                 // the delegate is never set.
                 if (this.allowWrite && this.tx != null && SourceCruWithdrawal.Matches(this.plan.Form))
                 {
-                    invoiceHost.StageCruWithdrawal = (agreement) => this.atpj.StageCruWithdrawalAsync(agreement, this.license, this.context, this.c, this.tx, this.info, this.token, false).GetAwaiter().GetResult();
+                    invoiceHost.StageCruWithdrawal = (agreement) => this.atpj.StageCruWithdrawalAsync(this.context, agreement, this.c, this.tx, this.info, this.license, this.token, false).GetAwaiter().GetResult();
                 }
                 if (this.allowWrite && this.tx != null && FormService.IsLegacyCreator(this.plan))
                 {

@@ -132,9 +132,8 @@ public sealed partial class FormService
         await RequireSelectionConditions(connection, transaction, info, selectedTab, token);
         PascalExecutionContext context = new(parent.Values, id, parent.Form.Table, "BranchSelection")
         { LoginIdentity = new(parent.Scope.UserId, parent.Scope.BranchId) };
-        var page = await SelectionPage(connection, transaction, info,
-            new("", "", request.Search, request.Offset, request.Tab), selectedTab, parent.Scope, context,
-            token, true, true, false, false);
+        var page = await ReadProjectedSelection(connection, transaction, info, selectedTab, context, parent.Scope,
+            new("", "", request.Search, request.Offset, request.Tab), token, true, true, false, false);
         return page with
         {
             Tabs = selectedTab.Tabs,

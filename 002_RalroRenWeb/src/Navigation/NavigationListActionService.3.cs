@@ -54,7 +54,7 @@ public sealed partial class NavigationListActionService
         // operation applies them to the edited row.
         var action = new NavigationContextAction("$inline", "Edycja komórki", null, true, true, null, field.Conditions);
         return await database.ListScriptOperationAsync(configuration, list, action, new[] { request.RecordId },
-            request.Panels, current, (connection, transaction, info, scope, token) => forms.InlineEditAsync(key, field,
+            request.Panels, current, (connection, transaction, info, scope, token) => forms.InlineEditAsync(list, key, field,
                 request.Value, request.Reason, request.Version, connection, transaction, info, scope, token),
             ct, false, true,
             field.FieldRules.Unique ? System.Data.IsolationLevel.Serializable : System.Data.IsolationLevel.ReadCommitted);
