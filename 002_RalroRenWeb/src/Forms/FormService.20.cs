@@ -348,29 +348,12 @@ public sealed partial class FormService
             || context.HostValues.GetValueOrDefault($"button:{button.Name}:Enabled") == "false")
             throw new ApiException(422, "form_button_unavailable",
                 "Przycisk został ukryty lub wyłączony.");
-        // A layout save writes the override, then applies any browser state snapshot under the
-        // same operation id. Both happen inside a single mutation, after write and capability
-        // checks.
-        if (request.SaveLayout)
-            return await rao.MutateAsync(rap, async (c, tx, info, token) =>
-            {
-                await ownerTable.ToLowerInvariant().AssertSafeObjectWriteAccess(module, c, tx, info, license, token);
-                var table = SourceXmlButtons.ObjectTable(handler, context, ownerTable);
-                foreach (var capability in BrowserCapabilityPlanner
-                    .PlanPersistent(context.BrowserStates.Values, table))
-                    await rap.RequireCapability(capability, module, license, c, tx, info, token);
-                var transition = await rao.SaveLayoutOverrideAsync(c, tx, info, token);
-                browsers.SetPendingOperation(transition.OperationId, scope);
-                var result = FormLayoutCommands.ToResult(plan, transition, context);
-                var snapshot = BrowserStateSnapshot.FromContext(context);
-                Task? change = snapshot is null ? null : browsers.ApplyStateAsync(transition.OperationId, snapshot, module, license, c, tx, info, token);
-                if (change is not null) await change;
-                return result;
-            }, true, ct);
-        // Client notifications remain read-only. Any LayoutEditSave write is
-        // reachable only through the validated Object pipeline branch above.
-        return await rao.QueryAsync((c, tx, info, token) => BrowserNotificationHandler.ProcessAsync(
-            plan, context, button, handler, scope, browsers, module, license, c, tx, info, token), ct);
+        // A layout save of an envelope writes, so it runs in a write transaction; every other
+        // command only reads.
+        Func<DbConnection, DbTransaction?, ConnectionInfo, CancellationToken, Task<FormObjectResult>> run =
+            (c, tx, info, token) => ObjectCommandAsync(handler, request, button, scope, plan, context, printVersion,
+                parentPrintVersion, module, ownerTable, license, browsers, c, tx, info, token);
+        return request.SaveLayout ? await rao.MutateAsync(rap, run, true, ct) : await rao.QueryAsync(run, ct);
     }
 
     public async Task<FormRecord> ResumeOpeningAsync(string module, string key, string id,
