@@ -62,7 +62,7 @@ public sealed class SourcePrintHost
     internal string Command { get; set; } = "";
     /// <summary>Checks the print permission before a preview reaches the user.</summary>
     internal Action? RequirePrint { get; set; }
-    internal Func<long?, Task<SourceDefaultPrintSnapshot?>>? PrepareDefaultSnapshot { get; set; }
+    internal Func<string?, Task<SourceDefaultPrintSnapshot?>>? PrepareDefaultSnapshot { get; set; }
     /// <summary>List prints keep every preview as its own page instead of the last one only.</summary>
     internal bool CollectListPreviews { get; init; }
     /// <summary>An interactive list preview hands its action buttons back to the list.</summary>
@@ -137,6 +137,75 @@ public sealed class SourcePrintHost
         static LegacyTemplateSource Read(string file, string name) =>
             new(name, LegacyTemplateText.Decode(ModuleFiles.ReadBytes(file, 2_000_000)));
     }
+
+    /// <summary>
+    /// Ends a form's print event after its fonprint hooks: a print the script handled itself adds
+    /// nothing; the system markers print the record's general print at the given version; any
+    /// other template is rendered with the record's values and the fonprint variables (a PDF
+    /// template gets them as its fields) and becomes the current preview.
+    /// </summary>
+    internal async Task CompleteAsync(LegacyPrintPreparation preparation, string? version)
+    {
+        if (preparation.HandledByScript) return;
+        if (preparation.Template is "" or "#SYSTEM#" or "#standard#")
+        {
+            var snapshot = (PrepareDefaultSnapshot is null ? null : await PrepareDefaultSnapshot(version))
+                ?? throw new ApiException(422, "print_default_unavailable", "Ten formularz nie ma wydruku ogólnego.");
+            Invoke("printpreview", [snapshot.Rendered.Html, snapshot.Rendered.Title]);
+            return;
+        }
+        var values = new Dictionary<string, string>(Context.Values, StringComparer.OrdinalIgnoreCase);
+        foreach (var (name, value) in preparation.Variables) values[name] = value;
+        var path = TemplatePath(preparation.Template);
+        string html;
+        if (path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
+            html = LegacyPdfTemplate.Render(ModuleFiles.ReadBytes(path, 20_000_000), PdfLayout(path)!,
+                preparation.Template, values).Html;
+        else
+        {
+            var folder = Path.GetDirectoryName(preparation.Template) ?? "";
+            var result = new LegacyTemplateRenderer().Render(ReadTemplate(path, Path.GetFileName(preparation.Template)),
+                new LegacyTemplateContext
+                {
+                    Data = new XElement("data", new XElement("rekord", LegacyTemplateContext.RecordValues(Context.Values))),
+                    Variables = values,
+                    ResolveInclude = name => ReadTemplate(_catalog.ResolveScript(_form.Module, Path.Combine(folder, name)), name),
+                    DecodeBinary = PascalBinaryText.DecodeTemplate
+                }, Context.Cancellation);
+            _sources.AddRange(result.Sources);
+            _missing.AddRange(result.MissingValuePaths);
+            html = result.Html;
+        }
+        Invoke("printpreview", [html, _form.Caption]);
+    }
+
+    /// <summary>
+    /// A PDF template's sample: its pages with the layout's test values become the current
+    /// preview.
+    /// </summary>
+    internal void PreparePdfSample(string template, string caption)
+    {
+        var path = TemplatePath(template);
+        var preview = LegacyPdfTemplate.RenderSample(ModuleFiles.ReadBytes(path, 20_000_000), PdfLayout(path)!, template);
+        Invoke("printpreview", [preview.Html, caption]);
+    }
+
+    private string TemplatePath(string template)
+    {
+        var path = _catalog.ResolveScript(_form.Module, template);
+        return ModuleFiles.Exists(path) ? path
+            : throw new ApiException(422, "print_template_missing", "Brakuje szablonu wydruku " + template + ".");
+    }
+
+    /// <summary>The PDFEditor layout beside a PDF template (same name, .xml); null without one.</summary>
+    private static byte[]? PdfLayout(string path)
+    {
+        var layout = Path.ChangeExtension(path, ".xml");
+        return ModuleFiles.Exists(layout) ? ModuleFiles.ReadBytes(layout, 1_000_000) : null;
+    }
+
+    private static LegacyTemplateSource ReadTemplate(string file, string name) =>
+        new(name, LegacyTemplateText.Decode(ModuleFiles.ReadBytes(file, 2_000_000)));
 
     /// <summary>
     /// Adds the user's print stylesheet to a system print; a stylesheet that cannot be read is
