@@ -106,6 +106,8 @@ public sealed partial class FormService
                         table, scope, effects, reply, connection, transaction, info, keepParentDraft, license, token);
                 }, true, ct, IsolationLevel.ReadCommitted);
             var relatedChildList = result.Saved.RelatedChildList;
+            // A save that also wrote the parent document commits it as an after-add parent save.
+            parentSave = relatedChildList?.SavedParent;
             var parentResult = parentSave is null ? null : CommitAfterAddParent(lease, parent, parentSave);
             if (parentSave is null)
                 lease.Commit(parent);
