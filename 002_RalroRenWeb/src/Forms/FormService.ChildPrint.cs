@@ -70,55 +70,69 @@ public sealed partial class FormService
             if (request.RecordId is not null) throw new ApiException(422, "child_print_selection", "Historia NBP udostępnia wydruk wybranego okresu.");
             if (rar is null) throw new ApiException(422, "child_license_context", "Brakuje kontekstu licencji.");
             var period = await (rav ?? NbpCurrencyHistory.Shared).PreviewAsync(rao, session, source, rar, rau,
-                limit: 5000, offset: 0, ct, fixedHistory: true, readGuard: ResourcePlannerReadGuard(this, session));
+                limit: 5000, offset: 0, ct, printing: true, authorizeParent: ResourcePlannerReadGuard(this, session));
             // A period over 5000 rates is refused rather than printed truncated, because the
             // preview reads at most 5000 rows from offset 0.
             if (period.Data.HasMore) throw new ApiException(422, "child_print_limit", "Wybierz krótszy okres historii NBP do wydruku.");
             if (period.Data.Rows.Count == 0) throw new ApiException(404, "child_print_empty", "Brak kursów w wybranym okresie.");
-            var names = period.Data.Columns.ToList();
-            var columns = period.PhysicalColumns.Where(column => column.Visible).ToArray();
-            var print = new SelectedListPrintRequest(
-                columns.Select(column => column.Caption).ToArray(),
-                period.Data.Rows.Select((row, index) => new SelectedListPrintRow(
-                    "nbp-" + index.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    Enumerable.Range(0, columns.Length).Select(position =>
-                    {
-                        var column = columns[position];
-                        // A row shorter than the physical column list yields null for the missing
-                        // cells instead of throwing.
-                        var value = position < row.Count ? row[position] : null;
-                        // Logical names are matched case-insensitively. When a column has no
-                        // logical name in the result, its raw value is printed without
-                        // list-specific formatting.
-                        var logical = Array.FindIndex(names.ToArray(), name =>
-                            string.Equals(name, column.LogicalName, StringComparison.OrdinalIgnoreCase));
-                        return RalroRen.Web.Navigation.NavigationRecordReader.MailValue(column.Kind,
-                            logical >= 0 ? SourceChildListCells.Value(module, source, names[logical], value) : value);
-                    }).ToArray())).ToArray());
-            var fields = columns.Select(session.NavigationField).ToArray();
-            return await rao.QueryAsync((connection, transaction, info, cancellation) =>
-                New(session, "child-print:" + source.SourceIdentity, module, key).PrintRuntimeList(
-                    connection, transaction, status,
-                    new RuntimeListPrintKind.NbpHistory(columns, period.PhysicalColumns, period.Data.Sql,
-                        period.Data.Parameters),
-                    fields, license, print, jobs, info, cancellation, readGuard: ResourcePlannerReadGuard(this, session)), ct);
+            return await PrintChildRowsAsync(module, key, parentId, scope, session, source, period, null, jobs, ct);
         }
-        return await rao.QueryAsync(async (connection, transaction, info, cancellation) =>
+        var snapshot = await rao.QueryAsync(async (connection, transaction, info, cancellation) =>
         {
             await rao.RequireApplicationExportAsync(connection, transaction, info, status, cancellation);
             var parent = await ChildParentAsync(session, source, connection, transaction, info, cancellation);
             // If the parent's own key is one of the draft's row keys, the parent exists only as a
             // draft. Printing is refused until the form is saved.
-            if (draft?.RowKeys is { } keys && long.TryParse(parent[session.Plan.Form.PrimaryKeyName],
+            if (draft?.RowKeys is { } keys && long.TryParse(parent["id"],
                     System.Globalization.NumberStyles.Integer,
                     System.Globalization.CultureInfo.InvariantCulture, out var parentKey) &&
                 keys.Contains(parentKey))
                 throw new ApiException(409, "source_list_parent_required", "Najpierw zapisz formularz.");
-            return await _legacy.PrintAsync(connection, transaction, info,
-                status, source, parent, session.Values, new RuntimeListPrintRequest(license, request.RecordId,
-                    SourceInvoiceProductRows.Authorize(module, source, request.RecordId, request.SourceRow)),
-                jobs, request.TemplateId, session.NavigationFieldsAsync, cancellation,
-                ResourcePlannerReadGuard(this, session), SourceNavigationFormIdentity.ParentValue(session.Context));
+            // Without a selected record up to 5000 rows are read from the start; with one, a page
+            // of 200 from the request offset that holds it.
+            return await rao.ReadLegacyChildrenAsync(connection, transaction, info, source, source.ParentLink,
+                long.Parse(parentId, System.Globalization.CultureInfo.InvariantCulture),
+                request.RecordId is null ? 5000 : 200, request.RecordId is null ? 0 : request.Offset, cancellation,
+                license: license, module: module, formKey: key, parentValues: parent, documentDraft: draft,
+                search: search, searchOptions: request.SearchOptions,
+                nativeParentId: SourceNavigationFormIdentity.ParentValue(session.Context));
         }, ct);
+        // A whole-list print that would be cut at 5000 rows is refused.
+        if (request.RecordId is null && snapshot.Data.HasMore)
+            throw new ApiException(422, "child_print_limit", "Lista przekracza limit 5000 rekordów wydruku. Zaznacz rekord.");
+        return await PrintChildRowsAsync(module, key, parentId, scope, session, source, snapshot, request.RecordId, jobs, ct);
+    }
+
+    /// <summary>
+    /// Prints the visible columns of a read child list as the standard list layout; with a record
+    /// id only the row whose id equals it.
+    /// </summary>
+    private async Task<object> PrintChildRowsAsync(string module, string key, string parentId,
+        FormSessionScope scope, FormSessions.Lease session, LegacyFormShowTable source, LegacyChildSnapshot snapshot,
+        string? recordId, PrintJobStore jobs, CancellationToken ct)
+    {
+        var data = SourceChildListCells.Present(source, snapshot.Data, snapshot.DisplayValues, DateTime.Now, ct);
+        var names = data.Columns.ToList();
+        var columns = snapshot.PhysicalColumns.Where(column => column.Visible && names.Contains(column.Name)).ToArray();
+        if (columns.Length == 0) throw new ApiException(422, "child_print_columns", "Brak widocznych kolumn do wydruku.");
+        var idIndex = names.IndexOf("id");
+        if (idIndex < 0 && recordId is not null)
+            throw new ApiException(422, "child_print_selection", "To zestawienie udostępnia wydruk całej listy.");
+        var rows = data.Rows.Where(row => recordId is null ||
+            Convert.ToString(row[idIndex], System.Globalization.CultureInfo.InvariantCulture) == recordId).ToArray();
+        if (rows.Length == 0) throw new ApiException(404, "child_print_empty", recordId is null
+            ? "Brak rekordów do wydruku w bieżącej tabeli. Sprawdź filtry i odśwież listę."
+            : "Zaznaczona pozycja nie jest już dostępna do wydruku. Odśwież tabelę i zaznacz ją ponownie.");
+        var print = new SelectedListPrintRequest(columns.Select(column => column.Caption).ToArray(),
+            rows.Select((row, index) => new SelectedListPrintRow(
+                (index + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                columns.Select(column => Convert.ToString(row[names.IndexOf(column.Name)],
+                    System.Globalization.CultureInfo.InvariantCulture) ?? "").ToArray())).ToArray());
+        // A column declared in the list prints with its own format; any other as plain text.
+        var fields = columns.Select(column => source.Columns.FirstOrDefault(field => field.Name == column.Name) is { } declared
+            ? SourceChildListCells.Field(declared)
+            : new NavigationField(column.Name, column.Caption, column.Type, true, false, column.Name)).ToArray();
+        return await CreateSourceListPrintAsync(module, key, parentId, scope, session, source, jobs, fields, print,
+            columns, ct);
     }
 }

@@ -52,20 +52,12 @@ public sealed partial class FormService
         {
             XmlForm current = ran.Get(module, key);
             RequireProgramAccess(current, license);
-            XElement source = ran.ReadFormConfig(current);
-            // The field must match exactly one layout entry that is an empty "r" area equal to the
-            // form's r_n package; with zero or two matches FieldSettingsMissing is thrown, so no
-            // editor button is opened for another layout.
+            XDocument source = ran.ReadFormConfig(current);
+            // The field must match exactly one visible layout entry; with zero or two matches
+            // FieldSettingsMissing is thrown, so no editor button is opened for another layout.
             LegacyFormLayoutField[] originalFields = [.. lease.Plan.Layout.Fields
             .Where(value =>
-                string.Equals(value.Name, request.Field, StringComparison.OrdinalIgnoreCase) &&
-                value.Design is LegacyDisplayArea { Element.Name.LocalName: "r", Source: XElement { HasElements: false } subtree } &&
-                LegacyFormLayoutBuilder.XmlEquivalent(
-                    subtree,
-                    new XElement(
-                        "r",
-                        source.Element("r_n") is XElement package
-                            ? new XElement("ch", package.Elements()) : null)))
+                string.Equals(value.Name, request.Field, StringComparison.OrdinalIgnoreCase) && !value.Hidden)
             .Take(2)];
             if (originalFields.Length != 1)
             {
@@ -77,7 +69,7 @@ public sealed partial class FormService
                 ? lease.Plan.Layout : LegacyFormLayoutCatalog.Parse(source, module, current.Table, current.Variant);
             NavigationCatalog menus = ras ?? new NavigationCatalog(rap, null, null);
             (NavigationItem? origin, string? targetId) = await rao.QueryAsync(
-                (c, tx, info, token) => menus.FieldSettingsTargetAsync(c, tx, info, module, key, currentLayout, request.Field, request.EditId, license, token),
+                (c, tx, info, token) => FieldSettingsTargetAsync(menus, lease, c, tx, info, module, key, currentLayout, request.Field, request.EditId, license, token),
                 ct);
             if (targetId == null)
             {
@@ -92,22 +84,18 @@ public sealed partial class FormService
                 : ran.Get("00_system", requestedKey);
             FormNavigationOrigin? originController = origin == null ? null : new FormNavigationOrigin(origin.Menu, origin.Name, origin.Module);
             FormSessionScope targetScope = scope with { Module = target.Module, FormKey = target.Key, RecordId = targetId };
-            FormRecord record = await _openingDialogs.Begin(async copy =>
+            FormRecord record = await _openingDialogs.Begin(async job =>
             {
                 // The license and program access are checked again inside the dialog continuation,
                 // because it opens a different form than the one checked above.
-                LicenseStatus targetLicense = await RequireLicense(copy) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
+                LicenseStatus targetLicense = await RequireLicense(job.Cancellation) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
                 RequireProgramAccess(target, targetLicense);
                 if (targetLicense.ReadOnly)
                 {
                     throw LicenseService.ReadOnlyFailure(targetLicense);
                 }
-                FormDetailContext childContext = new()
-                {
-                    FieldOrigin = "Kod: " + current.Module + "/" + current.Key + "; pole " + request.Field + " - Edytor numeracji lub pozycji słownikowej w formularzu.",
-                    NavigationOrigin = originController
-                };
-                return await OpenRecordCoreAsync(new FormOpenContext(target, children.Access(childContext), targetLicense), targetId, null, targetScope, copy);
+                return await LoadCoreAsync(target.Module, target.Key, targetId, originController, null,
+                    job.Cancellation, recordScope: targetScope, job: job);
             }, rao.SourceContinuationCancellation, ct);
             return new FieldSettingsResult(null, record);
         }
