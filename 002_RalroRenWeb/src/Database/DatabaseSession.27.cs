@@ -29,7 +29,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         {
             if (scope is null) throw new ApiException(401, "application_login_required", "Zaloguj się przed kopiowaniem załącznika.");
             token.ThrowIfCancellationRequested(); ct.ThrowIfCancellationRequested();
-            var download = await DownloadAttachmentInTransactionAsync(null, new AttachmentFtp(_errors), id, new AttachmentOperationRequest(scope), c, tx, info, ct, sourceAttachment: true);
+            var download = await DownloadAttachmentInTransactionAsync(null, new AttachmentFtp(_errors), id, new AttachmentOperationRequest(scope), c, tx, info, ct);
             return download;
         }, async (id, ct) =>
         {
@@ -154,6 +154,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         lock (_sourceBackupReceiptGate) return _sourceBackupReceipts.ToArray();
     }
 
+    // The form scope a BioSys import runs under: the system add-on over the entry table.
+    private const string BioSysModule = "00_system", BioSysForm = "dk_wejscia:default";
     private BioSysHostClient? _bioSysHost;
     // One BioSys import at a time; a manual run finding it taken reports busy, a cron tick skips.
     private readonly SemaphoreSlim _bioSysImport = new(1, 1);
@@ -226,75 +228,17 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
     private async Task<int?> ReadAndSaveBioSysAsync(FormSessionScope owner, BioSysProfile profile, IConfiguration configuration, bool sourceCron, bool resumeEmpty, CancellationToken ct)
     {
-        var preparation = await QueryAsync(async (c, tx, info, innerToken) =>
-        {
-            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.Module, owner.FormKey, owner.RecordId);
-            // Null means the duplicate-check intent for this scope is gone, so the run is
-            // abandoned before touching the reader.
-            if (!info.ReadOnly && ManualBioSysProfile(info) is not null && await LoadRawAsync(c, tx, configuration, FormBackendData.DuplicateCheckKey, scope, innerToken) is null) return (false, false, (BioSysCheckpoint?)null);
-            var identity = await LoadRawAsync(c, tx, configuration, BioSysPersistence.TransportIdentityKey, scope, innerToken);
-            // A saved checkpoint is reused only for non-xml transport whose role matches this
-            // connection's read-only state (slave) or writable state (master).
-            var checkpoint = identity is null ? null : (JsonSerializer.Deserialize<BioSysTransportIdentity>(identity) is { HostPrefix: not "xml", BioSysRole: var role, Checkpoint: { } previous } && role == (info.ReadOnly ? "slave" : "master") ? previous : null);
-            // A different scope/reader/serial invalidates old event-origin progress; identical sources reuse it.
-            if (identity is null || checkpoint?.Connection != BioSysPersistence.ConnectionIdentity(NormalizeBioSysSdkDirectory(profile.SdkDirectory), profile.Reader, profile.Serial))
-            {
-                await SaveRawAsync(c, tx, configuration, BioSysPersistence.TransportIdentityKey, BioSysIdentityText(info.ReadOnly, profile), scope, innerToken);
-                checkpoint = null;
-                if (configuration.GetValue("VegaSource:Enabled", false)) await SaveRawAsync(c, tx, configuration, BioSysPersistence.WorkspaceCheckpointKey, null, scope, innerToken);
-            }
-            return (true, true, checkpoint);
-        }, ct);
-        if (!preparation.Item1) return null;
+        var plan = new BioSysImportReadPlan { session = this, owner = owner, profile = profile, configuration = configuration, sourceCron = sourceCron, resumeEmpty = resumeEmpty };
+        plan.preparation = await QueryAsync(plan.PrepareAsync, ct);
+        // A profile that no longer matches this connection abandons the run before the reader.
+        if (!plan.preparation.Empty) return null;
+        // Missing import tables are created outside any transaction, since their DDL commits.
+        if (plan.preparation.Missing) await MutateAsync(configuration, plan.AssertSanitizedAsync, false, ct);
         // The device read runs outside any database transaction, so no transaction is held open
         // while the reader responds.
-        var snapshot = await _bioSysHost!.ReadAsync(profile.SdkDirectory, profile.Reader, profile.Serial, ct);
-        if (preparation.Item2) await MutateAsync(configuration, async (c, tx, info, innerToken) =>
-        {
-            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.Module, owner.FormKey, owner.RecordId);
-            var identity = JsonSerializer.Deserialize<BioSysTransportIdentity>(await LoadRawAsync(c, tx, configuration, BioSysPersistence.TransportIdentityKey, scope, innerToken)!);
-            return identity?.Connection == BioSysPersistence.ConnectionIdentity(NormalizeBioSysSdkDirectory(profile.SdkDirectory), profile.Reader, profile.Serial) && BioSysPersistence.ResumeAfter(identity, snapshot);
-        }, false, ct);
-        var count = await MutateAsync(configuration, async (c, tx, info, innerToken) =>
-        {
-            var scope = new FormSessionScope(info.ConnectedAt, owner.UserId, owner.BranchId, owner.LoggedInAt, owner.Module, owner.FormKey, owner.RecordId);
-            var ownerIntent = await LoadRawAsync(c, tx, configuration, FormBackendData.DuplicateCheckKey, owner, innerToken);
-            if (!info.ReadOnly && ManualBioSysProfile(info) is not null && ownerIntent is null) throw new ApiException(409, "biosys_owner_intent_changed", "Kontrolka źródłowa wygasła bez skutku w bazie.") { IsValidation = sourceCron is false };
-            var text = await LoadRawAsync(c, tx, configuration, FormBackendData.DuplicateCheckKey, scope, innerToken);
-            var identity = await LoadRawAsync(c, tx, configuration, BioSysPersistence.TransportIdentityKey, scope, innerToken);
-            var transport = JsonSerializer.Deserialize<BioSysTransportIdentity>(identity!)!;
-            var item = configuration.GetSection("SourceBioSys:NumberItem").Get<NumberDefinition>();
-            if (text is null || item is null || transport.Connection != BioSysPersistence.ConnectionIdentity(NormalizeBioSysSdkDirectory(profile.SdkDirectory), profile.Reader, profile.Serial)) throw new BioSysFrameworkUnavailableException("biosys_progress_changed");
-            var workspace = await LoadRawAsync(c, tx, configuration, BioSysPersistence.WorkspaceCheckpointKey, scope, innerToken);
-            var prepared = await PrepareBioSysAsync(c, tx, configuration, text, identity!, workspace, [item], transport with { IntentStillCurrent = ownerIntent is not null }, scope, innerToken, manual: sourceCron is false, sourceCron: sourceCron, resumeEmpty: resumeEmpty);
-            // A cron run with pending rows aborts once backups are closing, so nothing is written
-            // during shutdown.
-            if (sourceCron && prepared.Count > 0 && Volatile.Read(ref _sourceBackupDisposed) != 0) throw new ApiException(503, "source_backup_closing", "Zamknięcie źródła przerwało odczyt BioSys przed zapisem.");
-            foreach (var generated in prepared) { generated.BioSysTransport = transport; await StoreGeneratedNumberAsync(c, tx, configuration, generated, innerToken); }
-            // Only batches of 1–99 rows count as saved and clear the number reservation; empty or
-            // larger batches must find no reservation left, otherwise progress changed underneath.
-            var saved = prepared.Count is > 0 and < 100;
-            if (saved) await SaveRawAsync(c, tx, configuration, "dbnum:" + item.Id, null, scope, innerToken);
-            if (!saved && await LoadRawAsync(c, tx, configuration, "dbnum:" + item.Id, scope, innerToken) is not null) throw new BioSysFrameworkUnavailableException("biosys_progress_changed");
-            // The identity and workspace checkpoint are written back only after rows were stored
-            // and no number reservation remains.
-            if (await LoadRawAsync(c, tx, configuration, "dbnum:" + item.Id, scope, innerToken) is null && prepared.Count > 0 && identity is not null)
-            {
-                await SaveRawAsync(c, tx, configuration, BioSysPersistence.TransportIdentityKey, identity, scope, innerToken);
-                await SaveRawAsync(c, tx, configuration, BioSysPersistence.WorkspaceCheckpointKey, workspace, scope, innerToken);
-            }
-            if (prepared.Count > 0 && configuration.GetValue("VegaSource:Enabled", false)) await PersistSyncedFormAsync(c, tx, configuration, FormBackendData.DuplicateCheckKey, scope, innerToken);
-            return prepared.Count;
-        }, true, ct);
-        return count;
+        plan.snapshot = await _bioSysHost!.ReadAsync(profile.SdkDirectory, profile.Reader, profile.Serial, ct);
+        return await MutateAsync(configuration, plan.AppendWithCreationSchemaAsync, true, ct);
     }
 
-    internal Task<SourceCalendarPage> ReadSourceCalendarAsync(Func<SourceCalendarOrigin> current, SourceCalendarRead request, CancellationToken ct) => ReadAsync(async (connection, transaction, info, token) =>
-    {
-        var origin = current();
-        // The page is refused unless the database generation, resource and BioSys profile scope
-        // all still match what the client saw.
-        if (origin.DatabaseGeneration != info.ConnectedAt || origin.ResourceIdentity != info.ResourceIdentity || origin.BioSysProfileIdentity != (ConfiguredBioSys() is { } configured && configured.Matches(info) ? BioSysManualScope(info, configured) : null)) throw new ApiException(409, "source_calendar_origin_stale", "Zmieniła się baza lub sesja kalendarza. Ponów odpytanie.");
-        return await SourceWorkCalendarReader.ReadAsync(connection, transaction, info.Database, info.SupportsExtendedAttributes, origin, request, token);
-    }, ct);
+    internal Task<SourceCalendarPage> ReadSourceCalendarAsync(Func<SourceCalendarOrigin> current, SourceCalendarRead request, CancellationToken ct) => ReadAsync((connection, transaction, info, token) => SourceCalendarAsync(connection, transaction, info, current, request, token), ct);
 }

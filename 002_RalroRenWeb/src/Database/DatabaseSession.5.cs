@@ -245,8 +245,7 @@ public sealed partial class DatabaseSession
             // parsed, so it is part of the predicate that gets bound below.
             attributes = SourceBranchFilter.Apply(attributes, attributes.GetValueOrDefault("where") ?? "");
         }
-        var parsed = SourceJoinedRelation.Create(link.ParentTable, attributes,
-            includeChildFieldCount: true);
+        var parsed = SourceJoinedRelation.Create(link.ParentTable, attributes);
         var query = parsed.Query;
         // When specific columns are requested, the relation must link the child to its parent only
         // through id_dokumentu; any other parent mapping is refused.

@@ -17,13 +17,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// legacy layouts and a fingerprint. A non-null settings request swaps the plain read-access
     /// check for a utility-administrator check.
     /// </summary>
-    private async Task<T> WithTableContext<T>(DbConnection connection, DbTransaction? transaction, DatabaseConnectionInfo info, string table, ColumnSettingsRowsResult? settings, string? settingsKind, ColumnSettingsSourceMetadata? settingsMetadata, ColumnDefinitions definitions, ColumnSource? source, PreparedColumns? prepared, bool hasAdditionalFields, Func<ColumnContext, CancellationToken, Task<T>> operation, CancellationToken token)
+    private async Task<T> WithTableContext<T>(DbConnection connection, DbTransaction? transaction, ConnectionInfo info, string table, SettingsPreviewDefinition? settings, string? settingsKind, ColumnTableMetadata? settingsMetadata, ColumnCatalog definitions, ColumnCatalog.SourceView? source, ColumnCatalog.PreparedViews? prepared, bool hasAdditionalFields, Navigation.NavigationCondition[] conditions, string[] relatedTables, Func<ColumnContext, CancellationToken, Task<T>> operation, CancellationToken token)
     {
         if(settings is null)
             RequireTableReadAccess(table);
         await RequireTableAllowedAsync(table, token, true);
-        var conditions = _conditions;
-        var relatedTables = DatabaseSchema.RelatedLinkedTables(conditions, table);
         var schema = await ReadChildCatalogAsync(connection, transaction, info.Database, conditions, relatedTables, token);
         if(!schema.Any(t => t.Name == table))
             throw new ApiException(404, "columns_table_missing", "Tej tabeli nie ma w bieżącej bazie.");
@@ -79,24 +77,21 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         if(_applicationSession is not null && _licenses is not null)
         {
             license = await _licenses.StatusAsync(token);
-            permissions = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database, schema, _applicationSession.User.Id, token, conditions, table, updateVisitedPage: false);
+            permissions = await ReadNavigationPermissionContextAsync(connection, transaction, info.Database, schema, _applicationSession.User.Id, token, conditions, table);
+            // Columns whose licence or permission conditions reject this user are left out.
             views = views.Select(view => view with
             {
-                Column = view.Column with { IgnoreVisible = license.Value.TableWithoutConfigurationAvailable(view.Column.Name, permissions) },
+                Columns = view.Columns.Where(column => Navigation.NavigationConditions.Rejection(column.Conditions, license, permissions) is null).ToArray(),
             }).ToArray();
         }
         // Caption lookup runs only when the table has columns starting with "aifc" and some view
         // uses a legacy extra field, which avoids the query otherwise.
-        if(hasAdditionalFields && _applicationSession is not null && schema.Any(t => t.Name == "dk_addons") && names.Any(column => column.StartsWith("aifc", StringComparison.OrdinalIgnoreCase)) && views.Any(v => v.UsesLegacyAdditionalField))
+        if(hasAdditionalFields && _applicationSession is not null && schema.Any(t => t.Name == "dk_addons") && names.Any(column => column.StartsWith("aifc", StringComparison.OrdinalIgnoreCase)) && views.Any(v => v.TableMetadata?.AdditionalFields is not null))
         {
             var captions = await AdditionalFieldDefinitions.ReadColumnCaptionsAsync(connection, transaction, table, token);
-            if(captions.Count > 0) views = views.Select(view => view with
+            if(captions.Count > 0) views = views.Select(view => view.TableMetadata?.AdditionalFields is null ? view : view with
             {
-                Column = view.UsesLegacyAdditionalField && captions.TryGetValue(view.Column.Name, out var caption) && caption.Length > 1 ? view.Column with
-                {
-                    Name = caption[..1],
-                    Caption = caption[1..],
-                } : view.Column,
+                Columns = view.Columns.Select(column => captions.TryGetValue(column.Name, out var caption) ? column with { Caption = caption } : column).ToArray(),
             }).ToArray();
         }
         var legacy = new Dictionary<string, LegacyColumnValues>(StringComparer.Ordinal);

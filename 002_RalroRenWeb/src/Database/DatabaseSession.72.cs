@@ -117,7 +117,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // The request is refused unless the user is an administrator, the scope still matches, and
         // the profile id occurs exactly once among the configured profiles; zero or duplicate
         // matches are rejected alike.
-        if (applicationSession?.User?.Role != ApplicationUserRole.Administrator
+        if (applicationSession?.User?.Role != (int)ApplicationUserRole.Administrator
             || request.Scope != PrestaOrderScope(info, profiles)
             || request.ProfileId <= 0
             || profiles.Count(entry => PrestaProfileId(entry) == request.ProfileId) != 1)

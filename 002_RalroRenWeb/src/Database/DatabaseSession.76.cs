@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using System.Timers;
 using Microsoft.AspNetCore.StaticFiles;
+using RalroRen.Web.Database.Providers;
 using RalroRen.Web.Licensing;
 using RalroRen.Web.Navigation;
 using RalroRen.Web.Mail;
@@ -17,61 +18,6 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    internal async Task<SettingsCurrencyMenu> GetActiveCurrencyMenuAsync(SettingsXmlActions.Source source, LicenseStatus license, CancellationToken token = default)
-    {
-        var info = Connection();
-        SettingsXmlActions.ValidateLocalSource(source);
-        var binding = NavigationModuleBinding.Authorize(NavigationNativeModule.Exchange, null, license, Flight);
-        if (string.IsNullOrWhiteSpace(info.Database))
-        {
-            throw new ApiException(400, "database_required", "Wskaż bazę danych w ustawieniach połączenia.");
-        }
-
-        await using var connection = await OpenBusinessConnectionAsync(info, null, token);
-        return await RunInLimitedBusinessTransactionAsync(connection, null, token, async (c, tx, info, token) =>
-        {
-            var context = await GetNavigationPermissionContextAsync(c, tx, info, token);
-            // A read-only licence keeps the action visible but marks it unsupported with a reason,
-            // so the menu still renders.
-            Func<NavigationContextAction, NavigationContextAction> licensed = action => !license.ReadOnly
-                ? action
-                : action with
-                {
-                    Supported = false,
-                    UnsupportedReason = "Bieżąca licencja pozwala tylko na podgląd."
-                };
-            var action = licensed(binding.Action);
-            SettingsCurrencyMenu menu;
-            try
-            {
-                menu = await SettingsXmlActions.ReadActiveCurrencyMenuAsync(
-                    source,
-                    c,
-                    tx,
-                    info.Database,
-                    action,
-                    token,
-                    binding.Table);
-            }
-            catch (InvalidOperationException error)
-            {
-                throw new ApiException(409, "currency_menu_shape", error.Message);
-            }
-            // The codes are taken before filtering so visibility is judged against the full menu.
-            var codes = menu.Currencies.Select(currency => currency.Code).ToArray();
-            return menu with
-            {
-                Currencies = NavigationModuleVisibility.FilterVisibleItems(
-                    menu.Currencies,
-                    item => item.Code,
-                    codes,
-                    _programs?.VisibleBookmarks(NavigationNativeModule.Exchange, license),
-                    license,
-                    context,
-                    binding.Table)
-            };
-        });
-    }
     internal async Task<NavigationSearchRelationsResult> ListNavigationSearchRelationsAsync(
         NavigationCondition[] conditions,
         string table,
@@ -82,9 +28,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         string? query,
         CancellationToken token = default)
     {
-        var info = Connection();
-        await using var connection = await OpenGo2SearchConnectionAsync(info, token);
-        return await RunInGo2SearchTransactionAsync(connection, token, async (connection, transaction, info, token) =>
+        return await ReadAsync(async (connection, transaction, info, token) =>
         {
             var license = await (_licenses ?? throw new ApiException(403, "license_required", "Brakuje licencji."))
                 .StatusAsync(token);
@@ -208,6 +152,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             }
             // Fifty entries are returned, and the flag is true only when the 51st row was read.
             return new NavigationSearchRelationsResult(Array.Empty<NavigationSearchRelation>(), entries.Take(50).ToArray(), entries.Count > 50);
-        });
+        }, token);
     }
 }

@@ -15,7 +15,7 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    internal async Task<SourceCalendarPage> SourceCalendarAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, Func<NavigationItem> current, SourceCalendarRead request, CancellationToken token)
+    internal async Task<SourceCalendarPage> SourceCalendarAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, Func<SourceCalendarOrigin> current, SourceCalendarRead request, CancellationToken token)
         {
             // Page size is bounded to 1..200 before any database work.
             if (request.Limit is < 1 or > 200)
@@ -186,23 +186,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 results[index] = item with
                 {
                     StatusName = statuses.FirstOrDefault(option => option.Id == item.Status)?.Caption ?? item.Status,
-                    RuleValues = new(StringComparer.OrdinalIgnoreCase) { [statusField] = item.Status, [source.StartField] = item.Start, [source.EndField] = item.End }
+                    RuleValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [statusField] = item.Status, [source.StartField] = item.Start, [source.EndField] = item.End }
                 };
             }
             return new(origin.Revision, results, rows.Count > request.Limit, resourceChoices, resourcesTruncated) { Statuses = statuses, Rules = rules };
-        }
-    public async Task<SourceExportOptions> SourceExportOptionsAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
-        {
-            var principal = Principal();
-            var tables = await Raw().TablesAsync(c, tx, info, token);
-            var definitions = ExportDefinitions();
-            // root gets no captions, so every table falls back to its own name. Other users go
-            // through full authorization, and its table captions are used.
-            var captions = principal.Username == "root"
-                ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-                : (await AuthorizeAsync(c, tx, principal.Username, principal.SessionToken, principal.Form.Path, info, License, bool.TryParse(principal.Config["Platform:TestLicense"], out var test) && test, principal.DataRevision, token)).Permissions.TableCaptions;
-            return SourceExportOptions.Build(definitions,
-                tables.Select(t => new SourceExportChoice(t.Name, captions.GetValueOrDefault(t.Name, t.Name))),
-                License);
         }
 }

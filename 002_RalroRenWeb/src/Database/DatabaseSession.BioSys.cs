@@ -86,4 +86,198 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 token);
         }
     }
+
+    private sealed partial class BioSysImportReadPlan
+    {
+        public BioSysProfile profile = null!;
+        public bool resumeEmpty;
+        public IReadOnlyList<BioSysPunch> snapshot = [];
+        public (bool Empty, bool Missing, BioSysCheckpoint Checkpoint) preparation;
+        public bool sourceCron;
+        public DatabaseSession session = null!;
+        public FormSessionScope owner = null!;
+        public IConfiguration configuration = null!;
+
+        internal async Task<bool> AssertSanitizedAsync(
+            DbConnection c,
+            DbTransaction? tx,
+            ConnectionInfo info,
+            CancellationToken token)
+        {
+            // The activity check runs in its own read-only transaction that is always rolled back,
+            // so it can never commit anything before schema preparation.
+            var transaction = await BusinessDb.BeginTransactionAsync(
+                c,
+                IsolationLevel.ReadCommitted,
+                readOnly: true,
+                cancellationToken: token);
+            try
+            {
+                await RequireActiveAsync(c, transaction, info, token);
+                await transaction.RollbackAsync(token);
+            }
+            finally
+            {
+                await transaction.DisposeAsync();
+            }
+            // Schema preparation runs only after the session was found active; a failed check
+            // throws before any schema change.
+            await BioSysImportStore.PrepareSchemaAsync(c, info.Database, token);
+            return true;
+        }
+
+        internal async Task<int> AppendWithCreationSchemaAsync(
+            DbConnection c,
+            DbTransaction? tx,
+            ConnectionInfo info,
+            CancellationToken token)
+        {
+            // Rechecked inside the write transaction because the session or configuration may have
+            // changed since the snapshot was read.
+            await RequireActiveAsync(c, tx, info, token);
+            // The resume-empty path hands the snapshot and checkpoint to ResumeEmptyAsync and
+            // returns its count instead of appending.
+            if (resumeEmpty)
+            {
+                var retired = await BioSysImportStore.ResumeEmptyAsync(
+                    c,
+                    tx,
+                    info.Database,
+                    profile.Serial,
+                    snapshot,
+                    preparation.Item3,
+                    token);
+                return retired;
+            }
+
+            return await BioSysImportStore.AppendAsync(
+                c,
+                tx,
+                info.Database,
+                profile.Serial,
+                snapshot,
+                token,
+                sourceCron
+                    ? ct => RequireActiveAsync(c, tx, info, ct)
+                    : null,
+                preparation.Item3);
+        }
+
+        internal Task<(
+            bool Empty,
+            bool Missing,
+            BioSysCheckpoint Checkpoint
+        )> PrepareAsync(
+            DbConnection c,
+            DbTransaction? tx,
+            ConnectionInfo info,
+            CancellationToken token)
+        {
+            return PrepareCoreAsync();
+
+            async Task<(
+                bool Empty,
+                bool Missing,
+                BioSysCheckpoint Checkpoint
+            )> PrepareCoreAsync()
+            {
+                // A profile that does not match this connection reports Empty false with an empty
+                // checkpoint, without touching the database.
+                if (!profile.Matches(info))
+                    return (false, false, BioSysImportStore.EmptyCheckpoint);
+
+                await RequireActiveAsync(c, tx, info, token);
+                // Only the history_generation column of the checkpoint table is joined, so a
+                // non-null second column on any row means that column exists; other tables yield
+                // null there.
+                await using var objects = Command(c, tx, """
+                    SELECT t.TABLE_NAME,c.COLUMN_NAME FROM INFORMATION_SCHEMA.TABLES t
+                    LEFT JOIN INFORMATION_SCHEMA.COLUMNS c ON c.TABLE_SCHEMA=t.TABLE_SCHEMA AND c.TABLE_NAME=t.TABLE_NAME
+                        AND c.TABLE_NAME='dk_g5_biosys_checkpoint' AND c.COLUMN_NAME='history_generation'
+                    WHERE t.TABLE_SCHEMA=@db
+                        AND t.TABLE_NAME IN ('dk_g5_biosys_checkpoint','dk_g5_biosys_workcard','dk_g5_biosys_retired_history')
+                        AND t.TABLE_TYPE='BASE TABLE'
+                    """);
+                BusinessDb.AddWithValue(objects.Parameters, "@db", info.Database);
+                var tables = new HashSet<string>(StringComparer.Ordinal);
+                var hasGeneration = false;
+                await using (var reader = await objects.ExecuteReaderAsync(token))
+                {
+                    while (await reader.ReadAsync(token))
+                    {
+                        tables.Add(reader.GetString(0));
+                        hasGeneration |= !reader.IsDBNull(1);
+                    }
+                }
+                // Without the checkpoint table the empty checkpoint is used, so a fresh schema
+                // starts from nothing instead of failing.
+                var checkpoint = tables.Contains("dk_g5_biosys_checkpoint")
+                    ? await BioSysImportStore.ReadCheckpointAsync(
+                        c,
+                        tx,
+                        info.Database,
+                        profile.Serial,
+                        token,
+                        locked: false,
+                        hasGeneration: hasGeneration)
+                    : BioSysImportStore.EmptyCheckpoint;
+                // Missing is true unless all three base tables exist and the checkpoint table has
+                // history_generation; a partial schema counts as missing.
+                return (
+                    true,
+                    tables.Count != 3 || !hasGeneration,
+                    checkpoint);
+            }
+        }
+
+        internal void RequireActive(ConnectionInfo info)
+        {
+            // Any mismatch throws 409: the configured BioSys profile changed, the profile no
+            // longer matches this connection, the program is disabled, the login is not role 0, or
+            // the rebuilt scope differs from the captured owner (new connection time, user,
+            // branch, login time).
+            if (session.ConfiguredBioSys() != profile
+                || !profile.Matches(info)
+                || !session.BioSysProgramEnabled()
+                || session._applicationSession is not { User.Role: 0 } login
+                || new FormSessionScope(
+                    info.ConnectedAt,
+                    login.User.Id,
+                    login.Branch?.Id,
+                    login.LoggedInAt,
+                    BioSysModule,
+                    BioSysForm,
+                    "0") != owner)
+            {
+                throw new ApiException(
+                    409,
+                    "biosys_import_scope",
+                    "Zmieniła się baza, sesja lub konfiguracja BioSys. Odrzucono odczyt.");
+            }
+        }
+
+        /// <summary>
+        /// The in-memory check of RequireActive, then the owner is read again in the database: it
+        /// must still be an active role-0 user, or the run is refused with 403.
+        /// </summary>
+        internal async Task RequireActiveAsync(
+            DbConnection c,
+            DbTransaction? tx,
+            ConnectionInfo info,
+            CancellationToken token)
+        {
+            RequireActive(info);
+            if (await session.RequireCurrentApplicationUserAsync(c, tx, info.Database, owner.UserId, token) != 0)
+                throw new ApiException(403, "biosys_access", "Import BioSys wymaga uprawnienia administratora.") { IsValidation = true };
+        }
+
+        /// <summary>
+        /// Validates against the session's current connection and returns no scope object.
+        /// </summary>
+        internal IDisposable? BeginScope()
+        {
+            RequireActive(session._connectionInfo);
+            return null;
+        }
+    }
 }
