@@ -128,4 +128,24 @@ public sealed partial class FormService
                 allowSettled: true, allowClosed: true);
         return changed;
     }
+
+    /// <summary>
+    /// Binds the contract owner change of the contract list (its dk_zmiana_opiekun dialog, already
+    /// authorised for the selected contracts) to the dialog's save: its scripts may then write
+    /// only the contract rows table dk_umowy_pr.
+    /// </summary>
+    internal static Task BindContractOwnerWriteAsync(ListVirtualWrite write, PascalExecutionContext context,
+        PascalDatabaseHost database, DbConnection connection, DbTransaction? transaction, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (write.Selection is not { Length: > 0 })
+            throw new ApiException(422, "contract_owner_selection", "Wybierz umowy, którym chcesz zmienić opiekuna.");
+        database.AllowRestrictedWrites(sql =>
+        {
+            if (PascalDatabaseHost.ValidateStatement(sql, connection.Database, true)
+                .Any(table => !table.Equals("dk_umowy_pr", StringComparison.OrdinalIgnoreCase)))
+                throw new ApiException(422, "contract_owner_write_scope", "Zmiana opiekuna może zapisać wyłącznie umowy.");
+        });
+        return Task.CompletedTask;
+    }
 }
