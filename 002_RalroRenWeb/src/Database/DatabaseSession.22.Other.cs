@@ -6,6 +6,7 @@ using RalroRen.Web.Rag;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace RalroRen.Web.Database;
@@ -389,4 +390,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             return true;
         }, true, ct, IsolationLevel.ReadCommitted);
     }
+
+    // Lower-case hex SHA-256, the form the chunk id and content_hash columns hold.
+    private static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 }

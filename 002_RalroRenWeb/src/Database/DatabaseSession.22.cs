@@ -89,9 +89,6 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     // The extdb_scripts hook that imports one page of shop orders.
     private const string PrestaImport = "import_presta";
 
-    // Lower-case hex SHA-256, the form the chunk id and content_hash columns hold.
-    private static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-
     private static ApiException PrestaImportUnavailable() =>
         new(409, "source_extdb_presta_import_scope",
             "Zmieniono sesję lub zatwierdzony profil PrestaShop. Odśwież okno integracji.")
