@@ -90,26 +90,39 @@ public sealed partial class FormService
                 throw new ApiException(409, "source_list_parent_required", "Najpierw zapisz formularz.");
             // Without a selected record up to 5000 rows are read from the start; with one, a page
             // of 200 from the request offset that holds it.
-            return await rao.ReadLegacyChildrenAsync(connection, transaction, info, source, source.ParentLink,
+            var snapshot = await rao.ReadLegacyChildrenAsync(connection, transaction, info, source, source.ParentLink,
                 long.Parse(parentId, System.Globalization.CultureInfo.InvariantCulture),
                 request.RecordId is null ? 5000 : 200, request.RecordId is null ? 0 : request.Offset, cancellation,
                 license: license, module: module, formKey: key, parentValues: parent, documentDraft: draft,
                 search: search, searchOptions: request.SearchOptions,
                 nativeParentId: SourceNavigationFormIdentity.ParentValue(session.Context));
+            // A whole-list print that would be cut at 5000 rows is refused.
+            if (request.RecordId is null && snapshot.Data.HasMore)
+                throw new ApiException(422, "child_print_limit", "Lista przekracza limit 5000 rekordów wydruku. Zaznacz rekord.");
+            // The list's print hooks run on the rows to print: fonprintbefore may cancel the print,
+            // and a preview rendered by fonprint (for a chosen template) or fonlistprint replaces
+            // the standard list.
+            var template = request.TemplateId is null ? null : NavigationPrintTemplates.Select(
+                NavigationPrintTemplates.Resolve(SourceChildListCells.PrintTemplates(source), source.ParentLink.ChildTable,
+                    license ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji."),
+                    snapshot.SummaryPermissions), request.TemplateId);
+            var rows = ChildPrintRows(source, snapshot, request.RecordId, cancellation);
+            var hooks = RunChildPrintHooks(session, source, template, request.RecordId, rows.Data, rows.Indexes,
+                rows.Columns.Select(column => column.Name).ToArray(), rows.IdIndex, connection, transaction, info,
+                license!, cancellation);
+            object? printed = hooks.Cancelled ? new { cancelled = true } : hooks.SourcePrintHost?.Publish(jobs);
+            return (Snapshot: snapshot, Printed: printed);
         }, ct);
-        // A whole-list print that would be cut at 5000 rows is refused.
-        if (request.RecordId is null && snapshot.Data.HasMore)
-            throw new ApiException(422, "child_print_limit", "Lista przekracza limit 5000 rekordów wydruku. Zaznacz rekord.");
-        return await PrintChildRowsAsync(module, key, parentId, scope, session, source, snapshot, request.RecordId, jobs, ct);
+        return snapshot.Printed ?? await PrintChildRowsAsync(module, key, parentId, scope, session, source,
+            snapshot.Snapshot, request.RecordId, jobs, ct);
     }
 
     /// <summary>
-    /// Prints the visible columns of a read child list as the standard list layout; with a record
-    /// id only the row whose id equals it.
+    /// The presented rows of a child list that a print takes: its visible columns and, with a
+    /// record id, only the row whose id equals it.
     /// </summary>
-    private async Task<object> PrintChildRowsAsync(string module, string key, string parentId,
-        FormSessionScope scope, FormSessions.Lease session, LegacyFormShowTable source, LegacyChildSnapshot snapshot,
-        string? recordId, PrintJobStore jobs, CancellationToken ct)
+    private static (RowPreview Data, List<string> Names, LegacyChildPhysicalColumn[] Columns, int IdIndex, int[] Indexes)
+        ChildPrintRows(LegacyFormShowTable source, LegacyChildSnapshot snapshot, string? recordId, CancellationToken ct)
     {
         var data = SourceChildListCells.Present(source, snapshot.Data, snapshot.DisplayValues, DateTime.Now, ct);
         var names = data.Columns.ToList();
@@ -118,13 +131,22 @@ public sealed partial class FormService
         var idIndex = names.IndexOf("id");
         if (idIndex < 0 && recordId is not null)
             throw new ApiException(422, "child_print_selection", "To zestawienie udostępnia wydruk całej listy.");
-        var rows = data.Rows.Where(row => recordId is null ||
-            Convert.ToString(row[idIndex], System.Globalization.CultureInfo.InvariantCulture) == recordId).ToArray();
-        if (rows.Length == 0) throw new ApiException(404, "child_print_empty", recordId is null
+        var indexes = Enumerable.Range(0, data.Rows.Count).Where(index => recordId is null ||
+            Convert.ToString(data.Rows[index][idIndex], System.Globalization.CultureInfo.InvariantCulture) == recordId).ToArray();
+        if (indexes.Length == 0) throw new ApiException(404, "child_print_empty", recordId is null
             ? "Brak rekordów do wydruku w bieżącej tabeli. Sprawdź filtry i odśwież listę."
             : "Zaznaczona pozycja nie jest już dostępna do wydruku. Odśwież tabelę i zaznacz ją ponownie.");
+        return (data, names, columns, idIndex, indexes);
+    }
+
+    /// <summary>Prints the rows of a read child list (ChildPrintRows) as the standard list layout.</summary>
+    private async Task<object> PrintChildRowsAsync(string module, string key, string parentId,
+        FormSessionScope scope, FormSessions.Lease session, LegacyFormShowTable source, LegacyChildSnapshot snapshot,
+        string? recordId, PrintJobStore jobs, CancellationToken ct)
+    {
+        var (data, names, columns, _, indexes) = ChildPrintRows(source, snapshot, recordId, ct);
         var print = new SelectedListPrintRequest(columns.Select(column => column.Caption).ToArray(),
-            rows.Select((row, index) => new SelectedListPrintRow(
+            indexes.Select(row => data.Rows[row]).Select((row, index) => new SelectedListPrintRow(
                 (index + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 columns.Select(column => Convert.ToString(row[names.IndexOf(column.Name)],
                     System.Globalization.CultureInfo.InvariantCulture) ?? "").ToArray())).ToArray());
