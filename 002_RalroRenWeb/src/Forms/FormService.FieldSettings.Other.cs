@@ -1,0 +1,116 @@
+// Another version's FieldSettingsAsync (r_n layout areas, FormOpenContext), kept out of the build; this version's is in FormService.FieldSettings.cs.
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using FirebirdSql.Data.FirebirdClient;
+using MySqlConnector;
+using System.Data.Common;
+using Microsoft.AspNetCore.Mvc;
+using RalroRen.Web.Database;
+using RalroRen.Web.Database.Providers;
+using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Mail;
+using RalroRen.Web.Navigation;
+using RalroRen.Web.Programs;
+using RalroRen.Web.Pascal;
+using RalroRen.Web.Licensing;
+
+namespace RalroRen.Web.Forms;
+
+public sealed partial class FormService
+{
+    // Edytory 2.9 i 3.x są jednobiegunowym opcjonalnym dłuższym surowym poddrzewem r_n.
+    // Pole z innym layoutem albo zdjęciem nie dostaje fałszywego przycisku.
+    public async Task<FieldSettingsResult> FieldSettingsAsync(
+        string module,
+        string key,
+        string id,
+        FieldSettingsRequest request,
+        CancellationToken ct)
+    {
+        ValidateId(id);
+        string? editId = request.EditId;
+        if (editId is not null)
+        {
+            ValidateId(editId);
+        }
+        if (!FormCatalog.ValidIdentifier(request.Field))
+        {
+            throw FieldSettingsMissing();
+        }
+        LicenseStatus license = await RequireLicense(ct) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
+        if (license.ReadOnly)
+        {
+            throw LicenseService.ReadOnlyFailure(license);
+        }
+        FormSessionScope scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
+        using (lease)
+        {
+            XmlForm current = ran.Get(module, key);
+            RequireProgramAccess(current, license);
+            XElement source = ran.ReadFormConfig(current);
+            // The field must match exactly one layout entry that is an empty "r" area equal to the
+            // form's r_n package; with zero or two matches FieldSettingsMissing is thrown, so no
+            // editor button is opened for another layout.
+            LegacyFormLayoutField[] originalFields = [.. lease.Plan.Layout.Fields
+            .Where(value =>
+                string.Equals(value.Name, request.Field, StringComparison.OrdinalIgnoreCase) &&
+                value.Design is LegacyDisplayArea { Element.Name.LocalName: "r", Source: XElement { HasElements: false } subtree } &&
+                LegacyFormLayoutBuilder.XmlEquivalent(
+                    subtree,
+                    new XElement(
+                        "r",
+                        source.Element("r_n") is XElement package
+                            ? new XElement("ch", package.Elements()) : null)))
+            .Take(2)];
+            if (originalFields.Length != 1)
+            {
+                throw FieldSettingsMissing();
+            }
+            // The lease's layout is reused only while the stored form config is unchanged;
+            // otherwise the current config is parsed again.
+            LegacyFormLayout currentLayout = XNode.DeepEquals(source, lease.Plan.Source)
+                ? lease.Plan.Layout : LegacyFormLayoutCatalog.Parse(source, module, current.Table, current.Variant);
+            NavigationCatalog menus = ras ?? new NavigationCatalog(rap, null, null);
+            (NavigationItem? origin, string? targetId) = await rao.QueryAsync(
+                (c, tx, info, token) => menus.FieldSettingsTargetAsync(c, tx, info, module, key, currentLayout, request.Field, request.EditId, license, token),
+                ct);
+            if (targetId == null)
+            {
+                return new FieldSettingsResult(origin, null);
+            }
+            // Without a navigation origin the target falls back to the system numbering dictionary
+            // form.
+            string subject = origin?.Table ?? "dk_symbols";
+            string requestedKey = origin?.FormKey ?? subject + ":default";
+            XmlForm target = origin != null
+                ? ran.ResolveNavigationForm(origin.Module, subject, requestedKey, value => origin.Table.Equals(value.Table, StringComparison.OrdinalIgnoreCase) && (origin.FormKey == null || origin.FormKey.Equals(value.Key, StringComparison.OrdinalIgnoreCase))) ?? throw FieldSettingsMissing()
+                : ran.Get("00_system", requestedKey);
+            FormNavigationOrigin? originController = origin == null ? null : new FormNavigationOrigin(origin.Menu, origin.Name, origin.Module);
+            FormSessionScope targetScope = scope with { Module = target.Module, FormKey = target.Key, RecordId = targetId };
+            FormRecord record = await _openingDialogs.Begin(async copy =>
+            {
+                // The license and program access are checked again inside the dialog continuation,
+                // because it opens a different form than the one checked above.
+                LicenseStatus targetLicense = await RequireLicense(copy) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
+                RequireProgramAccess(target, targetLicense);
+                if (targetLicense.ReadOnly)
+                {
+                    throw LicenseService.ReadOnlyFailure(targetLicense);
+                }
+                FormDetailContext childContext = new()
+                {
+                    FieldOrigin = "Kod: " + current.Module + "/" + current.Key + "; pole " + request.Field + " - Edytor numeracji lub pozycji słownikowej w formularzu.",
+                    NavigationOrigin = originController
+                };
+                return await OpenRecordCoreAsync(new FormOpenContext(target, children.Access(childContext), targetLicense), targetId, null, targetScope, copy);
+            }, rao.SourceContinuationCancellation, ct);
+            return new FieldSettingsResult(null, record);
+        }
+    }
+}
