@@ -138,10 +138,16 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             _applicationSession = new ApplicationLoginResult(true, info.Database, identity, branch ?? new ApplicationIdentity("0", ""),
                 DateTimeOffset.UtcNow);
             AdvanceSchemaCatalogRevision(true);
+            // The modules' OpenDatabase event runs once the session stands; the module cron joins the
+            // loop only when it completed. The result carries its startup forms and the status.
+            var opened = await ExecuteLifecycleAsync(Modules.ModuleLifecycleEvent.OpenDatabase, _applicationSession, ct);
+            _lifecycleReady = opened.Completed;
+            _applicationSession = _applicationSession with { StartupForms = opened.StartupForms };
+            StartSourceCron(_applicationSession);
             if (request.RememberPassword && _rememberedCredentials is not null)
                 try { await _rememberedCredentials.SaveAsync(key, password, ct); }
                 catch (ApiException error) when (RememberedCredentials.IsUnavailable(error)) { }
-            return _applicationSession;
+            return _applicationSession with { Lifecycle = new(_lifecycleReady, _cronState, _lifecycleExecutions.ToArray()) };
         }
         finally { _gate.Release(); }
     }

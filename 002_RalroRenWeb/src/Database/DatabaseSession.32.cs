@@ -40,6 +40,16 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
+    /// <summary>The currency import that a thread's stages run between them; none without a host.</summary>
+    private ReferenceCurrencyImport? _lifecycleReferenceCurrencies => _referenceCurrencies?.Invoke();
+    /// <summary>The module whose background plan this session compiled last (ReserveSourceThreadCore).</summary>
+    private string? _sourceVariablesCompiledSource;
+    /// <summary>Raised after each committed thread stage: reference currencies read for sources before it are stale.</summary>
+    private long _sourceReferenceCurrenciesCacheEpoch;
+
+    /// <summary>The variable cache this session reads through, with its epoch (0 without a cache).</summary>
+    internal (SourceVariableCache? Cache, long Epoch) AsSourceVariableSnapshot() => (_sourceVariables, _sourceVariables?.Epoch ?? 0);
+
     /// <summary>
     /// Przepływ: DatabaseSession.RemoveSourceListWindow.
     /// Struktura: ograniczona kolekcja service-scoped usunięta przez kontrolowany cleanup.
@@ -231,6 +241,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             SourceThreadRequest snapshot = request.Snapshot();
             PascalBackgroundCall plan = runtime.PrepareBackgroundCall(snapshot.Reference);
             plan.Bind(snapshot.Arguments);
+            _sourceVariablesCompiledSource = collector.Module;
             SourceThreadWork work = new(collector, snapshot, runtime, plan, epoch);
             _sourceThreadQueue.Add(work);
             // Reservation is two-phase: the caller must invoke exactly one of publish or discard.
@@ -389,6 +400,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 _connectionString = _connectionString,
                 _sqlServerSettings = _sqlServerSettings,
                 _connectionInfo = _connectionInfo with { },
+                // The worker reads variables through the owning session's cache.
+                _sourceVariables = _sourceVariables ??= new(this),
                 _applicationSession = _applicationSession,
                 _applicationLease = _applicationLease,
                 _ownsApplicationLease = false,

@@ -39,7 +39,7 @@ using System.Drawing.Imaging;
 
 namespace RalroRen.Web.Database;
 
-public sealed partial class DatabaseSession(RememberedCredentials? rememberedCredentials = null, ApplicationLoginSelection? applicationLoginSelection = null, Microsoft.Extensions.Configuration.IConfiguration? schemaConfiguration = null, ProgramSelection? programs = null, LicenseService? licenses = null, ErrorJournal? errors = null, ModuleStartupRuntime? startup = null, SqlLiveTrace? sqlTrace = null, ThumbnailCache? thumbnails = null, TimeProvider? clock = null, ModuleAccessCatalog? moduleAccessCatalog = null) : IAsyncDisposable
+public sealed partial class DatabaseSession(RememberedCredentials? rememberedCredentials = null, ApplicationLoginSelection? applicationLoginSelection = null, Microsoft.Extensions.Configuration.IConfiguration? schemaConfiguration = null, ProgramSelection? programs = null, LicenseService? licenses = null, ErrorJournal? errors = null, ModuleStartupRuntime? startup = null, SqlLiveTrace? sqlTrace = null, ThumbnailCache? thumbnails = null, TimeProvider? clock = null, ModuleAccessCatalog? moduleAccessCatalog = null, Func<Tools.ReferenceCurrencyImport>? referenceCurrencies = null) : IAsyncDisposable
 {
     /// <summary>
     /// Upper bound on users and branches offered in the login window.
@@ -68,6 +68,8 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
     private readonly TimeProvider _variableCacheClock = clock ?? TimeProvider.System;
     /// <summary>Modules, menus and main tables that the access profiles hide; absent, no profile hides anything.</summary>
     private readonly ModuleAccessCatalog? _moduleAccessCatalog = moduleAccessCatalog;
+    /// <summary>The host's currency import, resolved on each call: the import is itself built over this session.</summary>
+    private readonly Func<Tools.ReferenceCurrencyImport>? _referenceCurrencies = referenceCurrencies;
     private DbConnectionRequest? _sqlServerSettings;
     private const int CommandTimeoutSeconds = 30;
 

@@ -19,6 +19,9 @@ internal sealed class SourceVariableCache(object owner)
     /// <summary>The session that owns the cache.</summary>
     internal object Owner { get; } = owner;
 
+    /// <summary>Moves each time the cached values are replaced.</summary>
+    internal long Epoch { get; private set; }
+
     internal static void Bind(ConnectionInfo info, SourceVariableCache? cache)
     {
         if (cache is not null) Connections.AddOrUpdate(info, cache);
@@ -43,6 +46,7 @@ internal sealed class SourceVariableCache(object owner)
             {
                 _values = new Dictionary<string, string>(load(), StringComparer.OrdinalIgnoreCase);
                 _changedIn = null;
+                Epoch++;
             }
             return _values;
         }
@@ -56,6 +60,7 @@ internal sealed class SourceVariableCache(object owner)
             var current = Read(transaction, load, false);
             _values = new Dictionary<string, string>(current, StringComparer.OrdinalIgnoreCase) { [name] = value };
             _changedIn = transaction;
+            Epoch++;
         }
     }
 
@@ -66,6 +71,7 @@ internal sealed class SourceVariableCache(object owner)
         {
             _values = null;
             _changedIn = null;
+            Epoch++;
         }
     }
 }

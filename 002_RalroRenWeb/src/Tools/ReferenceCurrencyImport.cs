@@ -85,21 +85,27 @@ public sealed class ReferenceCurrencyImport(
         string scope, CancellationToken ct = default) =>
         await RunOwnedAsync(scope, null, ct);
 
+    /// <summary>The import of a background thread: the same run through the thread's own session.</summary>
+    internal Task<ReferenceCurrencyImportResult> ImportActiveAsync(DatabaseSession session, string scope, CancellationToken ct) =>
+        RunOwnedAsync(scope, null, ct, null, session);
+
     internal async Task<ReferenceCurrencyImportResult> RunOwnedAsync(
         string scope, Func<bool>? sourceCurrent, CancellationToken ct,
-        Func<DbConnection, DbTransaction, ConnectionInfo, CancellationToken, Task>? authorizeOrigin = null)
+        Func<DbConnection, DbTransaction, ConnectionInfo, CancellationToken, Task>? authorizeOrigin = null,
+        DatabaseSession? session = null)
     {
+        var target = session ?? database;
         await _gate.WaitAsync(ct);
         try
         {
             // The plan is prepared before the opt-out check, so an unusable scope surfaces even
             // when updates are disabled.
-            var plan = await database.PrepareReferenceCurrenciesAsync(scope, ct);
+            var plan = await target.PrepareReferenceCurrenciesAsync(scope, ct);
             var setting = await preferences.GetAsync(ct);
             if (setting.ReferenceDataUpdates == false)
                 return new ReferenceCurrencyImportResult(true, false, null);
             var imported = await importer.RunAsync(enabled: true, ct);
-            var applied = await database.ApplyReferenceCurrenciesAsync(
+            var applied = await target.ApplyReferenceCurrenciesAsync(
                 configuration, plan, imported.Snapshot, ct, sourceCurrent, authorizeOrigin);
             return new ReferenceCurrencyImportResult(false, imported.Changed, applied);
         }
