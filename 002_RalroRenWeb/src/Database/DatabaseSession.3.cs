@@ -466,6 +466,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             await ReleaseApplicationLeaseAsync();
         }
         ClearReadSchemaCache();
+        _sourceVariables = null;
         AdvanceSchemaCatalogRevision(true);
         return signInAgain;
     }

@@ -64,6 +64,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         StopSourceCron();
         _lifecycleReady = false;
         _lifecycleValues.Clear();
+        _sourceVariables = null;
         await ReleaseApplicationLeaseAsync();
         await DisposeSessionPoolAsync();
         _connectionString = null;
