@@ -11,6 +11,7 @@ using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 using RalroRen.Web.Programs;
 using RalroRen.Web.Tools;
+using ConnectionInfo = RalroRen.Web.Database.ConnectionInfo;
 
 namespace RalroRen.Desktop;
 
