@@ -1,0 +1,123 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using RalroRen.Web;
+
+namespace RalroRen.Tests.Host;
+
+// The web app as src/Program.cs starts it (WebHostFactory.Create on a loopback port), over the
+// example module tree packed by 003_Modules and a private MariaDB of scripts/mariadb; every
+// folder the program writes or reads is under one temp folder. Shared by the "web host" tests.
+public sealed class WebHostFixture : IAsyncLifetime
+{
+    public const string User = "ralroren", Password = "ralroren";
+    private static readonly string[] Environment = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR"];
+    private readonly Dictionary<string, string?> _environment = new();
+    private WebApplication? _app;
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("webhost-").FullName;
+    public string Data => Path.Combine(Root, "data");
+    public string Package => Path.Combine(Root, "package");
+    public int MariaDbPort { get; private set; }
+    public HttpClient Client { get; private set; } = null!;
+
+    public static string Repository()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory!.FullName, "RalroRen.sln"))) directory = directory.Parent;
+        return directory.FullName;
+    }
+
+    private static string Run(string file, params string[] args)
+    {
+        var start = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0) throw new InvalidOperationException($"{file} {string.Join(' ', args)}: {output.Result}{error}");
+        return output.Result.Trim();
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public async Task InitializeAsync()
+    {
+        var repository = Repository();
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
+        var modules = Path.Combine(repository, "examples", "modules");
+        Run("dotnet", Path.Combine(repository, "003_Modules", "bin", configuration, "net10.0", "Modules.dll"),
+            "--ai", Path.Combine(modules, "ai.ini"), "--modules", modules, "--output", Package);
+        MariaDbPort = int.Parse(Run(Path.Combine(repository, "scripts", "mariadb"), "start", Path.Combine(Root, "mariadb")));
+
+        foreach (var name in Environment)
+        {
+            _environment[name] = System.Environment.GetEnvironmentVariable(name);
+            System.Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(Root, name.ToLowerInvariant())).FullName);
+        }
+        string In(string name) => Path.Combine(Data, name);
+        Directory.CreateDirectory(Data);
+        var port = FreePort();
+        _app = WebHostFactory.Create(
+        [
+            $"--Port={port}", $"--LocalSettingsPath={In("preferences.json")}", $"--DatabaseProfilesPath={In("profiles.json")}",
+            $"--LicenseStorePath={In("license.dat")}", $"--RememberedCredentialsPath={In("credentials.dat")}",
+            $"--ErrorDirectory={In("errors")}", $"--SlowLogDirectory={In("slowlogs")}", $"--PerformanceDirectory={In("slowlogs")}",
+            $"--DeveloperLogDirectory={In("logs")}", $"--LegacyDocumentsPath={In("documents")}", $"--LegacyCommonDataPath={In("common")}",
+            $"--WorkspaceSettingsPath={In("workspace.json")}", $"--FormDataTemplatesPath={In("templates.json")}",
+            $"--DatabaseBackupDirectory={In("backups")}", $"--AutomaticDatabaseBackupDirectory={In("auto-backups")}",
+            $"--SourceDatabaseDirectory={In("MariaDB")}", $"--SourceTempDirectory={In("tmp")}", $"--CsvTempDirectory={In("csv")}",
+            $"--LanShareStatePath={In("lan")}", $"--SourceThumbnailFilesPath={In("thumbnails")}", $"--DebugModeDirectory={In("debug")}",
+            $"--MergedModulesPath={Path.Combine(Package, "source")}", $"--ModulesManifestPath={Path.Combine(Package, "manifest.json")}",
+            $"--LegacyProgramIniPath={Path.Combine(modules, "ai.ini")}",
+        ], Root);
+        await _app.StartAsync();
+        Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+    }
+
+    public async Task DisposeAsync()
+    {
+        Client?.Dispose();
+        if (_app is not null)
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+        }
+        foreach (var (name, value) in _environment) System.Environment.SetEnvironmentVariable(name, value);
+        Run(Path.Combine(Repository(), "scripts", "mariadb"), "stop", Path.Combine(Root, "mariadb"));
+        Directory.Delete(Root, true);
+    }
+
+    // Posts a JSON body and returns the status with the answer's JSON (null when it has none).
+    public async Task<(HttpStatusCode Status, JsonElement Body)> PostAsync(string path, object? body = null)
+    {
+        using var response = await Client.PostAsJsonAsync(path, body ?? new { });
+        return (response.StatusCode, await ReadAsync(response));
+    }
+
+    public async Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(string path)
+    {
+        using var response = await Client.GetAsync(path);
+        return (response.StatusCode, await ReadAsync(response));
+    }
+
+    private static async Task<JsonElement> ReadAsync(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        if (text.Length == 0) return default;
+        try { return JsonDocument.Parse(text).RootElement.Clone(); }
+        catch (JsonException) { return JsonSerializer.SerializeToElement(text); }
+    }
+}
+
+[CollectionDefinition("web host")]
+public sealed class WebHostCollection : ICollectionFixture<WebHostFixture>;
