@@ -293,6 +293,29 @@ public static partial class WebHostFactory
                 context.Response.Headers.CacheControl = "no-store";
             return next(context);
         });
+        // API requests outside the licence-exempt routes need a usable licence, in read-only mode
+        // only the routes it allows; an ApiException becomes the JSON error reply of Error.
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                var path = context.Request.Path;
+                var licenses = context.RequestServices.GetRequiredService<LicenseService>();
+                if (path.StartsWithSegments("/api") && !LicenseExempt(path))
+                {
+                    var status = await licenses.StatusAsync(context.RequestAborted);
+                    if (!status.CanUse) throw new ApiException(StatusCodes.Status403Forbidden, "license_expired", status.Description);
+                    if (status.ReadOnly && !ReadOnlyLicenseRequests.Allows(context)) throw LicenseService.ReadOnlyFailure(status);
+                }
+                await next(context);
+            }
+            catch (ApiException error) when (!context.Response.HasStarted)
+            {
+                if (!MarkUserMessage(context, error))
+                    RecordHttpException(context, error, error.Code, error.StatusCode, context.RequestServices.GetRequiredService<DatabaseSession>().CaptureExceptionOwner());
+                await Error(context, error.StatusCode, error.Code, error.Message);
+            }
+        });
         // MCP requests pass the local token check before the SDK reads them.
         app.UseWhen(context => context.Request.Path.StartsWithSegments(McpSdkEndpoint.Route),
             branch => branch.Use((context, next) => context.RequestServices.GetRequiredService<McpSdkEndpoint>().InvokeAsync(context, next)));
@@ -507,8 +530,9 @@ public static partial class WebHostFactory
                 var license = await licenses.StatusAsync(ct);
                 if (!license.CanUse)
                     throw new InvalidInput("Najpierw zakończ zgodę MIT i aktywację licencji lub wersji próbnej.");
-                // The create call starts from a server-level connection, not from a database.
-                var resolved = await credentials.ResolveAsync(request.Connection, ct) with { Database = null };
+                // The connection's database is the name of the new database; the create call opens
+                // the server without it.
+                var resolved = await credentials.ResolveAsync(request.Connection, ct);
                 var result = await database.CreateLocalDatabaseAsync(request with { Connection = resolved }, ct);
                 return Results.Ok(new { created = result.Created, databaseName = result.Database });
             }
