@@ -120,7 +120,7 @@ internal static class DesktopMachineInstallation
 		var offset = current.SessionId % 4096;
 		var configuredHttpPort = args.Any(arg => arg == "--port" || arg.StartsWith("--port=", StringComparison.Ordinal));
 		var port = configuredHttpPort ? options.Port : 41_000 + offset;
-		var embeddedPort = args.Contains("--embedded-port", StringComparer.Ordinal)
+		var embeddedPort = args.Any(arg => arg == "--embedded-port" || arg.StartsWith("--embedded-port=", StringComparison.Ordinal))
 			? options.EmbeddedPort : 35_000 + offset;
 		var selected = options with { Port = port, EmbeddedPort = embeddedPort };
 		selected.WebArguments = [..options.WebArguments, "--port", port.ToString(CultureInfo.InvariantCulture),
