@@ -558,7 +558,12 @@ public static partial class WebHostFactory
             try
             {
                 printJobs.Clear();
-                return Results.Ok(await database.LoginApplicationAsync(request, ct));
+                var result = await database.LoginApplicationAsync(request, ct);
+                // The desktop hands in its usage statistics (none under --self-test); a sign-in is counted there.
+                if (result.Authenticated)
+                    context.RequestServices.GetService<DesktopUsageStatistics>()?.RecordLogin(database, result,
+                        context.RequestServices.GetRequiredService<LicenseService>(), context.RequestServices.GetRequiredService<ProgramSelection>().Current);
+                return Results.Ok(result);
             }
             catch (AuthenticationFailedException error)
             {
