@@ -6,7 +6,8 @@ namespace RalroRen.Tests.FormService;
 
 // Rules the record jobs of FormService rest on without a database: the stored version of a row
 // that a save compares against, the check of posted values before a save, the currency
-// conversion of a correction's catalogue prices, and the owner id of a list record dialog.
+// conversion of a correction's catalogue prices, the owner id of a list record dialog, and the
+// folders a list's directory import turns into records.
 public sealed class FormServiceRulesTests
 {
     private static FormField Field(string name, string type) =>
@@ -66,5 +67,27 @@ public sealed class FormServiceRulesTests
         Assert.Equal(7, FormRules.ParseOwnerId("7"));
         Assert.Equal("list_dialog_owner_invalid", Assert.Throws<ApiException>(() => FormRules.ParseOwnerId("007")).Code);
         Assert.Equal("list_dialog_owner_invalid", Assert.Throws<ApiException>(() => FormRules.ParseOwnerId("+7")).Code);
+    }
+
+    [Fact]
+    public void DirectoryImportSkipsHiddenFoldersAndTitlesEachFolderOnce()
+    {
+        var root = Directory.CreateTempSubdirectory("fs-import-").FullName;
+        try
+        {
+            foreach (var name in new[] { "b", "A %path%", ".git" }) Directory.CreateDirectory(Path.Combine(root, name));
+            var import = new SourceDirectoryImport("sciezka", "tytul", "%name%: %path%");
+
+            var rows = import.ReadChildren(root, CancellationToken.None);
+
+            Assert.Equal(
+            [
+                (Path.Combine(root, "A %path%"), "A %path%: " + Path.Combine(root, "A %path%")),
+                (Path.Combine(root, "b"), "b: " + Path.Combine(root, "b"))
+            ], rows);
+            var missing = Assert.Throws<ApiException>(() => import.ReadChildren(Path.Combine(root, "none"), CancellationToken.None));
+            Assert.Equal((422, "directory_import_read"), (missing.StatusCode, missing.Code));
+        }
+        finally { Directory.Delete(root, true); }
     }
 }
