@@ -290,7 +290,7 @@ public static class NavigationPredicate
                 // beyond long range becomes decimal. For example, "42" gives long 42 and "42.0"
                 // gives decimal 42.0.
                 value = _token.Value.Contains('.') || !long.TryParse(_token.Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var whole)
-                    ? number : whole;
+                    ? (object)number : whole;
             }
             else if (Word("NULL")) value = null;
             else if (Word("TRUE")) value = 1;
