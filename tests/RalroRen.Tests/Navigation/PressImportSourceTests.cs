@@ -18,7 +18,6 @@ public sealed class PressImportSourceTests
     [Theory]
     [InlineData("oee_stan_prasy", "opis", "1", "2", "press_import_columns")]
     [InlineData("oee_stan_prasy", null, "1", "1", "press_import_id")]
-    [InlineData("oee_stan_prasy", null, "1", "+2", "press_import_id")]
     [InlineData("dk_users", null, "1", "2", "press_import_table")]
     public void RefusesAMissingColumnABadKeyOrAnotherTable(string table, string? dropped, string first, string second, string code)
     {

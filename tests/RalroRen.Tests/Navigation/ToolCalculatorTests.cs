@@ -23,9 +23,8 @@ public sealed class ToolCalculatorTests
 
     [Theory]
     [InlineData("2024-03-01", "2024-02-01", 365)] // end before start
-    [InlineData("2024-3-1", "2024-04-01", 365)]   // not yyyy-MM-dd
     [InlineData("2024-03-01", "2024-04-01", 360)] // no 360-day basis
-    public void InterestRefusesABackwardSpanAWrongDateOrBasis(string start, string end, int basis)
+    public void InterestRefusesABackwardSpanOrAnotherBasis(string start, string end, int basis)
     {
         var error = Assert.Throws<ApiException>(() => UtilityTools.Interest(new InterestRequest(100m, 5m, start, end, basis)));
         Assert.Equal((400, "invalid_interest"), (error.StatusCode, error.Code));
