@@ -328,6 +328,9 @@ namespace RalroRen.Web.Diagnostics
                 foreach (Entry entry in entries) text.Append(entry.Text);
                 try
                 {
+                    // The folder may not exist yet on a fresh profile (the error journal makes it
+                    // only with its first incident), so it is created before the first append.
+                    System.IO.Directory.CreateDirectory(Directory);
                     // FileShare.ReadWrite lets other processes logging to the same directory, and
                     // log readers, open the file at the same time.
                     await using FileStream stream = new(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, 4096,
