@@ -159,11 +159,11 @@ internal static class AttachmentLocal
             && ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             // Falls back to the previous folder only when it differs from the current one after
-            // normalization; the relative name then gets a "-0" suffix.
+            // normalization; a file not copied yet lies there under the same name.
             if (previousRoot is not null
                 && !string.Equals(Root(root), Root(previousRoot), StringComparison.OrdinalIgnoreCase))
             {
-                return await ReadFile(previousRoot, relative + "-0",
+                return await ReadFile(previousRoot, relative,
                     fallback, expected, maximum, ct);
             }
             throw;
@@ -174,6 +174,8 @@ internal static class AttachmentLocal
         long expected, long maximum, CancellationToken ct)
     {
         var path = Resolve(root, relative);
+        // A file missing from the record's folder is read from its "-0" twin (the fallback).
+        if (fallback is not null && fallback != relative && CheckPath(path) is null) path = Resolve(root, fallback);
         await using var file = new FileStream(path, FileMode.Open,
             FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
         // A negative expected length means the current file size is used; either way the length
