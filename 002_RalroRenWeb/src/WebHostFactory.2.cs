@@ -437,7 +437,7 @@ public static partial class WebHostFactory
         app.MapPost("/api/profiles/repair", databaseRoutes.RepairProfiles);
         app.MapPost("/api/profiles/{id:int}/duplicate", databaseRoutes.DuplicateProfile);
         app.MapGet("/api/profiles/host-suggestions", databaseRoutes.GetHostSuggestions);
-        app.MapPost("/api/profiles/{id:int}/connect", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, DatabaseSession database, PrintJobStore printJobs, NavigationCatalog navigationCatalog, PascalRuntime runtime, CancellationToken ct) =>
+        app.MapPost("/api/profiles/{id:int}/connect", async (int id, LegacyProfileConnectRequest request, DatabaseProfiles profiles, DatabaseSession database, PrintJobStore printJobs, NavigationCatalog navigationCatalog, PascalRuntime runtime, FirstRunDatabase firstRun, CancellationToken ct) =>
         {
             _ = navigationCatalog.PrepareAsync();
             try
@@ -447,6 +447,9 @@ public static partial class WebHostFactory
                 // jobs stay as they are.
                 if (target is not null) return Results.Ok(new { target });
                 printJobs.Clear();
+                // An empty database this host created gets the program's starter structure and
+                // its first Administrator.
+                if (request.InitializeEmptyDatabase) await firstRun.InitializeAsync(ct, request.ProgressId);
                 return Results.Ok(connection);
             }
             catch (AuthenticationFailedException error)

@@ -78,7 +78,9 @@ public sealed class WebHostFixture : IAsyncLifetime
             $"--SourceDatabaseDirectory={In("MariaDB")}", $"--SourceTempDirectory={In("tmp")}", $"--CsvTempDirectory={In("csv")}",
             $"--LanShareStatePath={In("lan")}", $"--SourceThumbnailFilesPath={In("thumbnails")}", $"--DebugModeDirectory={In("debug")}",
             $"--MergedModulesPath={Path.Combine(Package, "source")}", $"--ModulesManifestPath={Path.Combine(Package, "manifest.json")}",
-            $"--LegacyProgramIniPath={Path.Combine(modules, "ai.ini")}",
+            $"--LegacyProgramIniPath={Path.Combine(modules, "ai.ini")}", $"--LegacyProgramDataPath={Path.Combine(modules, "data")}",
+            // The private MariaDB stands for the program's own local server.
+            $"--EmbeddedDatabasePort={MariaDbPort}",
         ], Root);
         await _app.StartAsync();
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
@@ -96,6 +98,31 @@ public sealed class WebHostFixture : IAsyncLifetime
         Run(Path.Combine(Repository(), "scripts", "mariadb"), "stop", Path.Combine(Root, "mariadb"));
         Directory.Delete(Root, true);
     }
+
+    // The program of the example selected, a new database created on the private MariaDB, saved as a
+    // profile, connected with the first run and logged in as its Administrator; returns the
+    // database's name and the connection id of the login.
+    public async Task<(string Database, string ConnectionId)> LoginAsync()
+    {
+        var database = "g5_" + Guid.NewGuid().ToString("N")[..12];
+        Require(await PostAsync("/api/programs/1"));
+        Require(await PostAsync("/api/databases/create", new { connection = Connection(database), testConfirmation = true }));
+        var profile = Require(await PostAsync("/api/profiles", new
+        {
+            caption = database, protocol = "MariaDB", host = "127.0.0.1", port = MariaDbPort, database, username = User,
+        }));
+        Require(await PostAsync($"/api/profiles/{profile.GetProperty("id").GetInt32()}/connect",
+            new { password = Password, initializeEmptyDatabase = true }));
+        var connectionId = (await GetAsync("/api/login/options")).Body.GetProperty("connectionId").GetString()!;
+        Require(await PostAsync("/api/login", new { userId = "1", password = "", branchId = "", connectionId }));
+        return (database, connectionId);
+    }
+
+    public object Connection(string database) =>
+        new { host = "127.0.0.1", port = MariaDbPort, database, username = User, password = Password };
+
+    private static JsonElement Require((HttpStatusCode Status, JsonElement Body) answer) =>
+        (int)answer.Status is >= 200 and < 300 ? answer.Body : throw new InvalidOperationException($"{answer.Status}: {answer.Body}");
 
     // Posts a JSON body and returns the status with the answer's JSON (null when it has none).
     public async Task<(HttpStatusCode Status, JsonElement Body)> PostAsync(string path, object? body = null)
