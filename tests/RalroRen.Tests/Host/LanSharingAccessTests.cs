@@ -1,10 +1,11 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using RalroRen.Web.Sharing;
 
 namespace RalroRen.Tests.Host;
 
-// Joining a shared database over the LAN: the pairing PIN with its lifetime and lockouts, and the
-// sharing login kept in a file beside the profiles.
+// Joining a shared database over the LAN: the pairing PIN with its lifetime and lockouts, the
+// sharing login kept in a file beside the profiles, and what a joined device may call.
 public sealed class LanSharingAccessTests : IDisposable
 {
     private sealed class Clock : TimeProvider
@@ -73,4 +74,16 @@ public sealed class LanSharingAccessTests : IDisposable
         Assert.NotNull(login.Warning);
         Assert.False(login.Verify("Biuro", "tajne-haslo"));
     }
+
+    [Theory]
+    [InlineData("GET", "/print-preview", true)] // pages outside /api
+    [InlineData("GET", "/api/desktop", true)]
+    [InlineData("POST", "/api/desktop", false)] // the desktop only to read
+    [InlineData("POST", "/api/license", false)] // the licence only to read
+    [InlineData("POST", "/api/sharing/connect", true)]
+    [InlineData("POST", "/api/forms/04_faktury/dk_faktury/records", true)] // everything under a listed part
+    [InlineData("GET", "/api/status/more", false)] // a whole-path entry admits nothing under it
+    [InlineData("POST", "/api/backup/run", false)] // the host's own tools
+    public void AJoinedDeviceReachesOnlyTheSharedParts(string method, string path, bool allowed) =>
+        Assert.Equal(allowed, LanSharingService.AllowsRemote(new PathString(path), method));
 }

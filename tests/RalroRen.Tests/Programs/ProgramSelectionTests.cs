@@ -69,4 +69,26 @@ public sealed class ProgramSelectionTests : IDisposable
         Assert.Equal(1, _selection.SelectedId);
         Assert.True(ProgramSelection.ConfiguredModule(_configuration, "m1"));
     }
+
+    [Fact]
+    public void AnEditionsRestrictionsCoverBookmarksVariantsAndLimits()
+    {
+        var path = Path.Combine(_root, "restrictions.xml");
+        File.WriteAllText(path, """
+            <restrictions>
+              <item type="bookmark" name="sprzedaz:faktury" license="pro"/>
+              <item type="change_idname" name="dk_faktury" license="start" from="default" to="prosta"/>
+              <item type="tablelimit" name="dk_faktury" license="start" limit="100" interval="month"/>
+            </restrictions>
+            """);
+        var restrictions = LegacyRestrictions.ForConfiguration(new ConfigurationBuilder().AddInMemoryCollection(
+            new Dictionary<string, string?> { ["LegacyRestrictionsPath"] = path }).Build(), 1);
+        var bookmark = new SourceBookmark(["Sprzedaz"], ["Faktury", "Korekty"]);
+
+        Assert.False(restrictions.AllowsBookmark(bookmark, Registered(1)));
+        Assert.True(restrictions.AllowsBookmark(bookmark, Registered(2)));
+        Assert.Equal(("prosta", "default"), (restrictions.ResolveVariant("dk_faktury", "default", Registered(1)), restrictions.ResolveVariant("dk_faktury", "default", Registered(2))));
+        Assert.Equal(100, Assert.Single(restrictions.Limits("DK_FAKTURY", Registered(1))).Limit);
+        Assert.Empty(restrictions.Limits("dk_faktury", Registered(2)));
+    }
 }
