@@ -253,6 +253,8 @@ internal sealed partial class DesktopWindow : Form
                     else if (IsAllowedApplicationUri(uri) || uri.AbsoluteUri == "about:blank")
                         _browser.Source = uri;
             };
+            // Voice typing opens /desktop/voice-typing as a new window; the handler above leaves it alone.
+            core.NewWindowRequested += OnNewWindowRequested;
             // The flag is set only on the application origin's root path. The origin is
             // JSON-serialized so it is a valid quoted string in the script.
             await core.AddScriptToExecuteOnDocumentCreatedAsync(
@@ -268,6 +270,7 @@ internal sealed partial class DesktopWindow : Form
                 {
                     Activate();
                     _browser.Focus();
+                    OnScreenshotAccelerator();
                 }));
             core.DownloadStarting += (_, download) => DesktopUserFiles.DownloadStarting(download, this);
             core.PermissionRequested += (_, permission) =>
