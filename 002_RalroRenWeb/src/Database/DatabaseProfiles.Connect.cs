@@ -9,9 +9,11 @@ public sealed partial class DatabaseProfiles
     private readonly IConfiguration _configuration = null!;
     private readonly DatabaseSession _session = null!;
     private readonly ConnectionCredentials _credentials = null!;
+    /// <summary>The connections shared with every user of the computer; a machine-wide desktop installation hands it in.</summary>
+    private readonly MachineDatabaseProfiles? _machine;
 
-    public DatabaseProfiles(IConfiguration configuration, DatabaseSession session, ConnectionCredentials credentials)
-        : this(configuration) => (_configuration, _session, _credentials) = (configuration, session, credentials);
+    public DatabaseProfiles(IConfiguration configuration, DatabaseSession session, ConnectionCredentials credentials, MachineDatabaseProfiles? machine = null)
+        : this(configuration) => (_configuration, _session, _credentials, _machine) = (configuration, session, credentials, machine);
 
     /// <summary>
     /// Opens the profile after its open script approves it. A profile whose target no longer

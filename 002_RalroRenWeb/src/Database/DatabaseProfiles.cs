@@ -33,7 +33,8 @@ public sealed partial class DatabaseProfiles(Microsoft.Extensions.Configuration.
     }
 
     public Task<IReadOnlyList<DatabaseProfile>> GetAsync(CancellationToken ct = default) =>
-        WithGateAsync(profiles => Task.FromResult<IReadOnlyList<DatabaseProfile>>(profiles.Where(profile => !profile.Hidden).ToArray()), false, ct);
+        WithGateAsync(profiles => Task.FromResult<IReadOnlyList<DatabaseProfile>>(profiles.Where(profile => !profile.Hidden)
+            .Concat(OperatingSystem.IsWindows() && _machine is not null ? _machine.Read() : []).ToArray()), false, ct);
 
     public async Task<DatabaseProfile?> FindAsync(int id, CancellationToken ct = default) =>
         (await GetAsync(ct)).FirstOrDefault(profile => profile.Id == id);
