@@ -81,8 +81,8 @@ internal static class SourceSqlValueTemplate
             else if (character == '`')
             {
                 int end = source.IndexOf('`', index + 1);
-                // A backtick span must contain a token and is copied unexpanded.
-                if (end < 0 || !Token.IsMatch(source[index..(end + 1)])) throw Failure("Dynamiczna nazwa obiektu SQL nie jest dozwolona.");
+                // A backtick span may not hold a token and is copied unexpanded.
+                if (end < 0 || Token.IsMatch(source[index..(end + 1)])) throw Failure("Dynamiczna nazwa obiektu SQL nie jest dozwolona.");
                 output.Append(source, index, end - index + 1); index = end + 1;
             }
             else
