@@ -170,7 +170,7 @@ public sealed record SourceReadTableQuery(
                 var command = BindTemplate("SELECT " + field + " FROM " + source, "1", null, true);
                 SourceSummarySql.Validate(
                     command.Sql,
-                    command.Parameters.Select(p => p.Name).ToHashSet());
+                    command.Parameters.Select(p => p.Name).ToHashSet(), tableQuery: true);
             }
             sql = "SELECT " + string.Join(',', projection) + " FROM " + source;
         }
@@ -193,7 +193,7 @@ public sealed record SourceReadTableQuery(
         // Validation uses placeholder id "1" with inspect mode, so no runtime context is needed
         // when the declaration is checked.
         var bound = BindTemplate(sql, "1", null, true);
-        var validated = SourceSummarySql.Validate(bound.Sql, bound.Parameters.Select(p => p.Name).ToHashSet());
+        var validated = SourceSummarySql.Validate(bound.Sql, bound.Parameters.Select(p => p.Name).ToHashSet(), tableQuery: true);
         // Every table named in the attribute must really be read by the SELECT, otherwise scoping
         // by those tables would be wrong.
         if (tables.Any(name => !validated.Tables.Contains(name))) throw Bad("SELECT nie zawiera wszystkich tabel wskazanych przez atrybut table.");
@@ -247,7 +247,7 @@ public sealed record SourceReadTableQuery(
             throw new ApiException(422, "list_identity_schema_required",
                 "Zapytanie UNION wymaga dopasowania kluczy do bieżącego schematu tabeli przed odczytem.");
         var command = BindTemplate(Sql, parentId, context, false, nullableNumericFields: nullableNumericFields, emptyNumericValues: emptyNumericValues);
-        var validated = SourceSummarySql.Validate(command.Sql, command.Parameters.Select(p => p.Name).ToHashSet());
+        var validated = SourceSummarySql.Validate(command.Sql, command.Parameters.Select(p => p.Name).ToHashSet(), tableQuery: true);
         // Comparing the table set after binding ensures parameter values cannot add or remove
         // tables from FROM or JOIN.
         if (!validated.Tables.Order().SequenceEqual(Tables.Order()))
