@@ -376,7 +376,7 @@ public static partial class WebHostFactory
                 });
             }
         });
-        app.MapPost("/api/connect", async (DbConnectionRequest request, DatabaseSession database, DatabaseProfiles profiles, ConnectionCredentials credentials, PrintJobStore printJobs, NavigationCatalog navigationCatalog, CancellationToken ct) =>
+        app.MapPost("/api/connect", async (DbConnectionRequest request, DatabaseSession database, DatabaseProfiles profiles, ConnectionCredentials credentials, PrintJobStore printJobs, NavigationCatalog navigationCatalog, FirstRunDatabase firstRun, CancellationToken ct) =>
         {
             // The navigation is prepared while the connection opens; print jobs of the previous
             // database are cleared first.
@@ -388,6 +388,7 @@ public static partial class WebHostFactory
                 var connection = await database.ConnectAsync(details, ct);
                 await credentials.RememberAcceptedAsync(details, connection, request.RememberPassword, ct);
                 await profiles.MarkOpenedAsync(connection, ct, details.Database);
+                if (request.InitializeEmptyDatabase) await firstRun.InitializeAsync(ct, request.ProgressId);
                 return Results.Ok(connection);
             }
             catch (AuthenticationFailedException)

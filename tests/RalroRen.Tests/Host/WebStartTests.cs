@@ -16,7 +16,7 @@ public sealed class WebStartTests(WebHostFixture host)
         Assert.Equal((HttpStatusCode.OK, "ok"), (health.Status, health.Body.GetProperty("status").GetString()));
         var status = await host.GetAsync("/api/status");
         Assert.Equal(HttpStatusCode.OK, status.Status);
-        Assert.True(status.Body.TryGetProperty("connected", out _) || status.Body.TryGetProperty("connection", out _));
+        Assert.Contains(status.Body.GetProperty("connected").ValueKind, new[] { JsonValueKind.True, JsonValueKind.False });
     }
 
     [Fact]
