@@ -14,7 +14,7 @@ namespace RalroRen.Tests.Host;
 public sealed class WebHostFixture : IAsyncLifetime
 {
     public const string User = "ralroren", Password = "ralroren";
-    private static readonly string[] Environment = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR"];
+    private static readonly string[] Environment = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME"];
     private readonly Dictionary<string, string?> _environment = new();
     private WebApplication? _app;
 
