@@ -81,7 +81,7 @@ public sealed partial class DatabaseBackups : IDisposable
         {
             job = request.Format == "xml"
                 ? await ExportXmlAsync(captured.settings, captured.info, captured.Item3, ct, report).ConfigureAwait(false)
-                : await ExportCoreAsync(captured.settings, captured.info, ct, captured.Item3, report).ConfigureAwait(false);
+                : await ExportCoreAsync(captured.settings, captured.info, ct, captured.Item3.Count == 0 ? null : captured.Item3, report).ConfigureAwait(false);
             // Runs the connection guard again after the file is written. If the connection changed
             // or was withdrawn during the export, this throws and the catch below drops the job
             // that was just registered.
