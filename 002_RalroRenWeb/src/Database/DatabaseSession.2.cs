@@ -397,7 +397,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         catch (ApiException) { throw RenewalNotice("password_renewal_invalid", "Niepoprawny użytkownik lub hasło."); }
         var hash = HashNewApplicationPassword(request.NewPassword);
         // Only the row whose password was just verified is changed; a concurrent change leaves it untouched.
-        var update = $"UPDATE {db.Table("dk_users")} SET {schema.User("haslo", "NULL")}={db.Parameter("new")} WHERE {schema.User("id", "NULL")}={db.Parameter("id")} AND {schema.User("haslo", "NULL")}={db.Parameter("old")} AND {ActiveUsers(schema)}";
+        // The passed term is cleared with it, or the renewed password would stay refused as expired.
+        var update = $"UPDATE {db.Table("dk_users")} SET {schema.User("haslo", "NULL")}={db.Parameter("new")}"
+            + (schema.UserColumns.ContainsKey("haslotermin") ? $", {schema.User("haslotermin")}=NULL" : "") + $" WHERE {schema.User("id", "NULL")}={db.Parameter("id")} AND {schema.User("haslo", "NULL")}={db.Parameter("old")} AND {ActiveUsers(schema)}";
         await using (var command = db.Command(update, ("id", (object?)request.UserId), ("new", hash), ("old", user.Password)))
         {
             if (await command.ExecuteNonQueryAsync(ct) != 1)
