@@ -401,15 +401,16 @@ public sealed class LegacyTemplateRenderer
 		{
 			int index = -1;
 			// Two-character operators are tried before their one-character prefixes; "<>" reduces
-			// to "!" because only the first character is kept as the comparison.
+			// to "!", and of the others only the first character is kept as the comparison.
 			foreach (string op in new[] { "!=", "<>", ">=", "<=", "=", "!", "<", ">" })
 			{
 				index = condition.IndexOf(op, StringComparison.Ordinal);
 				if (index >= 0) break;
 			}
 			if (index < 0) return (condition, "", "");
-			string comparison = condition[index..][..1];
-			string right = condition[(index + 1)..];
+			bool unequal = condition.AsSpan(index).StartsWith("<>");
+			string comparison = unequal ? "!" : condition[index..][..1];
+			string right = condition[(index + (unequal ? 2 : 1))..];
 			// A following "=" is consumed, so "a!=b" becomes "!" with right side "b" and "a<=b"
 			// becomes "<=".
 			if (right.StartsWith('=')) { if (comparison is "<" or ">") comparison += "="; right = right[1..]; }
