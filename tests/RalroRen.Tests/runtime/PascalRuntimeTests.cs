@@ -112,6 +112,16 @@ public sealed class PascalRuntimeTests : IDisposable
     }
 
     [Fact]
+    public void ASyntaxErrorIsReportedAtItsLineBeforeAnythingRuns()
+    {
+        var path = Unit("broken", "function OnSave: string;\nbegin\n  Result := 'a' +;\nend;");
+
+        var error = Assert.Throws<PascalRuntimeException>(() => Run(path, "OnSave"));
+
+        Assert.Equal(6, error.Diagnostics[0].Line);
+    }
+
+    [Fact]
     public void HashesWithSha224AcrossTwoBlocks()
     {
         // GetSHA hashes the UTF-16 code units; 30 characters are 60 bytes, so the padding opens a
