@@ -171,7 +171,7 @@ public sealed partial class ErrorJournal
                 // Once any exception in the chain marks the incident as XML or Pascal, it stays
                 // marked; XML wins over Pascal for the file prefix.
                 xml |= current is XmlException ||
-                    stack.Any(frame => frame.StartsWith("MeteorytDesktop.Web.Modules.ModuleXmlIncludes.", StringComparison.Ordinal));
+                    stack.Any(frame => frame.StartsWith(typeof(Modules.ModuleXmlIncludes).FullName + ".", StringComparison.Ordinal));
                 pascal |= current is PascalRuntimeException or PascalDatabaseAbortException or ApiException { PascalLocation: not null };
                 invocation ??= ErrorPascalInvocations.Get(current);
                 // Only application and Pascal exceptions keep (redacted) text. Provider and other

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using RalroRen.Web.Database;
 using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Modules;
 using RalroRen.Web.Pascal;
 
 namespace RalroRen.Tests.Runtime;
@@ -55,6 +56,17 @@ public sealed class DiagnosticsTests : IDisposable
         var incident = journal.Get(receipt.Id);
         Assert.Equal(("exception", "System.InvalidOperationException"), (incident.Code, incident.Exceptions[0].Type));
         Assert.DoesNotContain("85010112345", File.ReadAllText(incident.FilePath));
+    }
+
+    [Fact]
+    public void AFailedModuleXmlReadIsFiledAsAnXmlIncident()
+    {
+        var error = Assert.ThrowsAny<Exception>(() => ModuleXmlIncludes.Read(Path.Combine(_root, "brak", "faktury.xml")));
+        var journal = new ErrorJournal(Configuration());
+
+        var receipt = journal.RecordException(error, "forms", "GET /api/forms/open");
+
+        Assert.StartsWith("XML_", Path.GetFileName(journal.Get(receipt.Id).FilePath));
     }
 
     [Fact]
