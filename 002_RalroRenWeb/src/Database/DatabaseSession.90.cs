@@ -87,7 +87,7 @@ public async Task<CreatedLocalDatabase> CreateLocalDatabaseAsync(LocalDatabaseCr
             _createdLocalTargets.TryAdd(new(info.Host.ToLowerInvariant(),info.Port,selected,info.Username),0);
             return new(selected,true);
         }catch(MySqlException ex) when(ex.Number==1007)
-        {throw new ApiException(409,"database_exists","Baza o tej nazwie już istnieje. Wybierz inną nazwę.",ex);}
+        {throw new DatabaseAlreadyExists("Baza o tej nazwie już istnieje. Wybierz inną nazwę.");}
         catch(Exception ex) when(IsProviderFailure(ex)){throw TranslateFailure(ex,true);}
     }
 }

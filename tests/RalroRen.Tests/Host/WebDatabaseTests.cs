@@ -17,7 +17,7 @@ public sealed class WebDatabaseTests(WebHostFixture host)
         var created = await host.PostAsync("/api/databases/create", new { connection = host.Connection("g5_Nowa"), testConfirmation = true });
         Assert.Equal((HttpStatusCode.OK, "g5_nowa"), (created.Status, created.Body.GetProperty("databaseName").GetString()));
         var again = await host.PostAsync("/api/databases/create", new { connection = host.Connection("g5_nowa"), testConfirmation = true });
-        Assert.Equal((HttpStatusCode.BadRequest, "Baza o tej nazwie już istnieje. Wybierz inną nazwę."), (again.Status, again.Body.GetProperty("error").GetString()));
+        Assert.Equal((HttpStatusCode.Conflict, "Baza o tej nazwie już istnieje. Wybierz inną nazwę."), (again.Status, again.Body.GetProperty("error").GetString()));
         var other = await host.PostAsync("/api/databases/create", new { connection = host.Connection("nowa"), testConfirmation = true });
         Assert.StartsWith("Nazwa nowej bazy testowej musi zaczynać się od g5_", other.Body.GetProperty("error").GetString());
 
