@@ -6,7 +6,7 @@ namespace RalroRen.Tests.Navigation;
 
 // Column settings of a table (/api/columns/{table}, here the example's currency table): the layout
 // of the module XML, a user's saved layout merged over it (order, sort) and kept in the local
-// store, and a reset back to the XML layout.
+// store, a reset back to the XML layout, and a page of the table's rows.
 [Collection("web host")]
 public sealed class ColumnSettingsTests(WebHostFixture host)
 {
@@ -35,5 +35,19 @@ public sealed class ColumnSettingsTests(WebHostFixture host)
             read.GetProperty("sortDescending").GetBoolean(), read.GetProperty("columns").EnumerateArray().First(c => c.GetProperty("name").GetString() == "nazwa").GetProperty("position").GetInt32()));
         (status, var reset) = await host.PostAsync("/api/columns/dk_waluty/reset", save);
         Assert.Equal((HttpStatusCode.OK, "xml"), (status, reset.GetProperty("source").GetString()));
+    }
+
+    [Fact]
+    public async Task ReadsAPageOfTheTableAndRefusesAnOversizedOne()
+    {
+        await host.LoginAsync();
+        var (status, page) = await host.GetAsync("/api/columns/dk_waluty/rows?limit=1&offset=0&sortColumn=nazwa&descending=true");
+        Assert.True(status == HttpStatusCode.OK, page.ToString());
+        var name = page.GetProperty("columns").EnumerateArray().Select(c => c.GetString()).ToList().IndexOf("nazwa");
+        // The first run seeds the one currency PLN.
+        Assert.Equal(["PLN"], page.GetProperty("rows").EnumerateArray().Select(r => r[name].GetString()));
+        Assert.False(page.GetProperty("hasMore").GetBoolean());
+        (status, var error) = await host.GetAsync("/api/columns/dk_waluty/rows?limit=201");
+        Assert.Equal((HttpStatusCode.BadRequest, "columns_page_invalid"), (status, error.GetProperty("errorCode").GetString()));
     }
 }
