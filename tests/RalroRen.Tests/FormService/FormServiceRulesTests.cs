@@ -5,9 +5,9 @@ using FormRules = RalroRen.Web.Forms.FormService;
 namespace RalroRen.Tests.FormService;
 
 // Rules the record jobs of FormService rest on without a database: the stored version of a row
-// that a save compares against, the check of posted values before a save, the currency
-// conversion of a correction's catalogue prices, the owner id of a list record dialog, and the
-// folders a list's directory import turns into records.
+// that a save compares against, the time stamps a save writes, the check of posted values before
+// a save, the currency conversion of a correction's catalogue prices, the owner id of a list
+// record dialog, and the folders a list's directory import turns into records.
 public sealed class FormServiceRulesTests
 {
     private static FormField Field(string name, string type) =>
@@ -25,6 +25,15 @@ public sealed class FormServiceRulesTests
 
         Assert.Equal(FormRules.StoredVersion(first), FormRules.StoredVersion(reordered));
         Assert.NotEqual(FormRules.StoredVersion(first), FormRules.StoredVersion(emptied));
+    }
+
+    [Fact]
+    public void SaveStampsIntegerColumnsWithWallClockSecondsAndOthersWithText()
+    {
+        var now = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Local);
+
+        Assert.Equal(1767323045L, FormRules.RecordTimestamp("int(11)", now));
+        Assert.Equal("2026-01-02 03:04:05", FormRules.RecordTimestamp("datetime", now));
     }
 
     [Fact]
