@@ -51,7 +51,7 @@ public sealed class ModuleSchemaSynchronization(IConfiguration configuration) : 
     /// <summary>Module folders under the merged root that hold config.xml and that the program selection configures.</summary>
     private string[] Folders() => !Directory.Exists(Root) ? [] : Directory.EnumerateDirectories(Root)
         .Select(Path.GetFileName).OfType<string>()
-        .Where(name => File.Exists(Path.Combine(Root, name, "config.xml")) && Programs.ProgramSelection.ConfiguredModule(configuration, name))
+        .Where(name => Modules.ModuleFiles.Exists(Path.Combine(Root, name, "config.xml")) && Programs.ProgramSelection.ConfiguredModule(configuration, name))
         .Order(StringComparer.Ordinal).ToArray();
 
     internal string[] SelectedModules(LicenseStatus license, IReadOnlyDictionary<string, StoredVersion> versions) =>
