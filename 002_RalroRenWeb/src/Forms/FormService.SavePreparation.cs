@@ -155,6 +155,10 @@ public sealed partial class FormService
         var form = plan.Form;
         if (license?.ReadOnly == true || IsReadOnlyForm(context)) throw ReadOnlyFormFailure();
         ValidateRequest(form, request.Values!);
+        // The stored row must still be at the version the caller opened it with (the open
+        // session's version for a save from the form's own event).
+        if (stored is not null && request.Version != Version(stored))
+            throw new ApiException(409, "record_changed", "Rekord zmienił się od otwarcia formularza. Otwórz go ponownie przed zapisem.");
         var save = new SourceSaveScope
         {
             continuation = allowUnsafe, c = c, tx = tx, lease = lease, nativeParent = parentForm,
