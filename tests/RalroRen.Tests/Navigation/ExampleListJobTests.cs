@@ -43,7 +43,10 @@ public sealed class ExampleListJobTests(WebHostFixture host)
     {
         await host.LoginAsync();
         var menus = Ok(await host.GetAsync("/api/navigation"));
-        Assert.Contains(menus.EnumerateArray(), menu => menu.ToString().Contains("\"lista\""));
+        var menu = Assert.Single(menus.EnumerateArray(), m => m.GetProperty("module").GetString() == "01_przyklad");
+        var item = Assert.Single(menu.GetProperty("items").EnumerateArray());
+        Assert.Equal(("menu1", "lista", "dk_przyklad", true, true), (menu.GetProperty("name").GetString(), item.GetProperty("name").GetString(),
+            item.GetProperty("table").GetString(), item.GetProperty("supported").GetBoolean(), item.GetProperty("tableAvailable").GetBoolean()));
     }
 
     [Fact]
