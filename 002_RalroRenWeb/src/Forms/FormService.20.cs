@@ -351,7 +351,7 @@ public sealed partial class FormService
         // A layout save of an envelope writes, so it runs in a write transaction; every other
         // command only reads.
         Func<DbConnection, DbTransaction?, ConnectionInfo, CancellationToken, Task<FormObjectResult>> run =
-            (c, tx, info, token) => ObjectCommandAsync(handler, request, button, scope, plan, context, printVersion,
+            (c, tx, info, token) => RunObjectCommandAsync(handler, request, button, scope, plan, context, printVersion,
                 parentPrintVersion, module, ownerTable, license, browsers, c, tx, info, token);
         return request.SaveLayout ? await rao.MutateAsync(rap, run, true, ct) : await rao.QueryAsync(run, ct);
     }

@@ -2,26 +2,24 @@ using System.Data.Common;
 using System.Globalization;
 using RalroRen.Web.Database;
 using RalroRen.Web.Licensing;
+using RalroRen.Web.Pascal;
 using RalroRen.Web.Printing;
 
 namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private async Task<FormObjectResult> RunObjectCommandAsync(string handler, FormCommandRequest request,
-        LegacyFormLayoutAction button, FormSessionScope scope, FormPlan plan, FormContext context,
+    private async Task<FormObjectResult> RunObjectCommandAsync(string handler, FormObjectRequest request,
+        PascalButton button, FormSessionScope scope, FormLifecyclePlan plan, PascalExecutionContext context,
         string? printVersion, string? parentPrintVersion, string module, string ownerTable,
-        LicenseStatus license, SourceBrowserStore browsers, DbConnection connection,
-        DbTransaction? transaction, DatabaseConnectionInfo database, CancellationToken cancellation)
+        LicenseStatus? license, SourceBrowserStore browsers, DbConnection connection,
+        DbTransaction? transaction, ConnectionInfo info, CancellationToken cancellation)
     {
-        await _sessions.RequireFormScopeAsync(connection, transaction, database, scope.Module,
+        await rao.RequireFormScopeAsync(connection, transaction, info, scope.Module,
             scope.FormKey, scope.RecordId, scope, cancellation);
-        // Access is checked against the license read fresh here; the license parameter is used
-        // only for layout resolution and target-form access further down.
-        RequireProgramAccess(plan.Form, await RequireLicense(cancellation));
         var ownerRecord = scope.RecordId == "0"
             ? null
-            : await ReadRecord(connection, transaction, database.Database, ownerTable,
+            : await ReadRecord(connection, transaction, info.Database, ownerTable,
                 scope.RecordId, false, cancellation);
         if (scope.RecordId != "0" && ownerRecord == null)
             throw new ApiException(404, "record_missing", "Rekord już nie istnieje.");
@@ -38,16 +36,16 @@ public sealed partial class FormService
         // Without a condition evaluator the raw plan layout is used, so XML conditions that would
         // hide fields, tables or buttons are not applied.
         LegacyFormLayout layout;
-        if (_conditions == null)
+        if (rar == null)
         {
             layout = plan.Layout;
         }
         else
         {
-            var resolver = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_layouts),
-                _sessions, _conditions);
-            var permissions = await _sessions.GetNavigationPermissionContextAsync(connection,
-                transaction, database, cancellation,
+            var resolver = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran),
+                rao, rar);
+            var permissions = await rao.GetNavigationPermissionContextAsync(connection,
+                transaction, info, cancellation,
                 LegacyFormLayoutService.RequiredConditions(plan.Layout), plan.Form.Table, null);
             // Field values from the current form context feed the conditions, so availability
             // follows unsaved edits, not only stored data.
@@ -68,7 +66,7 @@ public sealed partial class FormService
         }
         if (parsed == "print")
         {
-            await _sessions.RequireApplicationPrintAsync(connection, transaction, database, cancellation);
+            await rao.RequireApplicationPrintAsync(connection, transaction, info, cancellation);
             // A record id of "0" means an unsaved record; the context id must also parse as a
             // positive integer with no sign, spaces or separators.
             if (scope.RecordId == "0" || printVersion is null
@@ -87,7 +85,7 @@ public sealed partial class FormService
                         "Dokument nadrzędny zmienił się od otwarcia. Wczytaj go ponownie.");
             }
             var candidates = await ResolvePrintCommandAsync(plan, context, null, license,
-                cancellation, connection, transaction, database, true);
+                cancellation, connection, transaction, info, true);
             var selectedCommand = candidates.Item1;
             // The built-in snapshot print is used only when the form has no print hooks and the
             // chosen command is the system marker, the standard marker or empty.
@@ -96,7 +94,7 @@ public sealed partial class FormService
             {
                 var defaults = await ReadDefaultPrintSnapshotAsync(plan.Form, layout,
                     plan.Form.Module, plan.Form.Key, context.RecordId, connection, transaction,
-                    database, license, FormHostEffects.Project(context, true),
+                    info, license, FormHostEffects.Project(context, true),
                     context.Values.ToDictionary(pair => pair.Key, pair => pair.Value),
                     printVersion, cancellation);
                 var printJob = _printJobs.Add(defaults.Rendered.Title,
@@ -134,7 +132,7 @@ public sealed partial class FormService
         }
         if (parsed == "envelope")
         {
-            await _sessions.RequireApplicationPrintAsync(connection, transaction, database, cancellation);
+            await rao.RequireApplicationPrintAsync(connection, transaction, info, cancellation);
             var envelope = SourceObjectCommands.Envelope(handler, source.Attributes,
                 context, request.Format, request.Country, request.Marking, request.Sender);
             // Address layouts are stored under the plan's own form and module even when the button
@@ -145,7 +143,7 @@ public sealed partial class FormService
                 FormKey = plan.Form.Key
             };
             var configuredLayout = await DatabaseSession.ReadAddressLayoutAsync(
-                connection, transaction, database, sourceScope,
+                connection, transaction, info, sourceScope,
                 "envelopes", request.Format, cancellation);
             // A layout sent in the request takes precedence over the stored one for preview,
             // design and saving.
@@ -160,7 +158,7 @@ public sealed partial class FormService
                 if (request.Layout is null)
                     throw new ApiException(400, "address_layout", "Brak układu do zapisu.");
                 var saved = await DatabaseSession.WriteAddressLayoutAsync(
-                    connection, transaction, database, sourceScope, "envelopes",
+                    connection, transaction, info, sourceScope, "envelopes",
                     request.Format, request.Layout, request.LayoutRevision, cancellation);
                 return new FormObjectResult(null, null, null, null, null, saved);
             }
@@ -179,7 +177,7 @@ public sealed partial class FormService
             var html = savedLayout == null
                 ? envelope.Item1
                 : RalroRen.Web.Printing.AddressPrintLayout.Render(
-                    savedLayout, row);
+                    savedLayout, [row]);
             var wrapper = _printJobs.Add(button.Caption, html, false, envelope.Item2, envelope.Item3);
             if (savedLayout is not null)
                 _printJobs.SetPreferredPrinter(wrapper.Id, savedLayout.PrinterName);
@@ -215,9 +213,9 @@ public sealed partial class FormService
         }
         if (parsed == "open")
         {
-            var (targetModule, targetTable, relation, parentIdentity) =
+            var (targetTable, targetVariant, relation, parentIdentity) =
                 SourceObjectCommands.Open(handler, context);
-            var owner = _layouts.ResolveTableForm(targetModule, targetTable, module, AllowsForm)
+            var owner = ran.ResolveTableForm(targetTable, targetVariant, module, form => ProgramAllows(form.Module, form.Table, license))
                 ?? throw new ApiException(422, "form_open_unsupported_target",
                     "Cel otwarcia nie ma formularza w module ani jednoznacznej definicji wspólnej.");
             RequireProgramAccess(owner, license);
@@ -229,19 +227,19 @@ public sealed partial class FormService
                 throw new ApiException(422, "object_open_parent_unsaved",
                     "Najpierw zapisz rekord, aby utworzyć z nim powiązany dokument.");
             }
-            await _sessions.RequireFormScopeAsync(connection, transaction, database, owner.Module,
+            await rao.RequireFormScopeAsync(connection, transaction, info, owner.Module,
                 owner.Key, relation, null, cancellation);
             if (relation != "0")
             {
                 var existing = await ReadRecord(connection, transaction,
-                    database.Database, owner.Table, relation, false, cancellation)
+                    info.Database, owner.Table, relation, false, cancellation)
                     ?? throw new ApiException(404, "record_missing",
                         "Powiązany rekord już nie istnieje.");
                 // Setup forms get extra checks on the existing row before it can be opened.
                 if (SourceSetupForms.Supports(owner))
                 {
                     await RequireSetupFormTargetAsync(owner, connection, transaction,
-                        database, cancellation);
+                        info, cancellation);
                     SourceSetupForms.ValidateRow(owner, relation, existing);
                 }
             }
@@ -274,7 +272,7 @@ public sealed partial class FormService
             // single part, so reading parts[1] further down throws.
             var parts = handler.Trim()[9..].Split('#', 2);
             var panel = layout.ShowTables.SingleOrDefault(table => !table.Hidden
-                && EqualTargets(table.SourceIdentity, parts[0]));
+                && string.Equals(table.SourceIdentity, parts[0], StringComparison.OrdinalIgnoreCase));
             if (panel is null)
                 throw new ApiException(422, "planner_panel_missing",
                     "Przycisk nie wskazuje dostępnego panelu zadań.");
@@ -285,10 +283,10 @@ public sealed partial class FormService
                     "table:" + panel.SourceIdentity + ":Enabled") is "false" or "0")
                 throw new ApiException(422, "planner_panel_disabled",
                     "Panel zadań został wyłączony.");
-            var target = SourcePlanner.Target(_layouts, panel, module,
-                "default", AllowsForm) ?? throw new ApiException(422,
+            var target = SourcePlanner.Target(ran, panel, module,
+                "default", form => ProgramAllows(form.Module, form.Table, license)) ?? throw new ApiException(422,
                 "planner_form_missing", "Brakuje dostępnego formularza zadania.");
-            await _sessions.RequireFormScopeAsync(connection, transaction, database, target.Module,
+            await rao.RequireFormScopeAsync(connection, transaction, info, target.Module,
                 target.Key, "0", null, cancellation);
             // The panel's own default query comes first, then the handler's extras after ';'.
             var defaults = SourceContextRelation.Defaults(panel.QueryAttributes.GetValueOrDefault(
