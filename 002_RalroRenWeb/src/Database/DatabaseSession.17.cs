@@ -159,6 +159,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             if(people.Count>=AttachmentRebuildLimit)throw AccessProfileInvalid();
             people.Add(new(LoginText(reader.GetValue(0)),LoginText(reader.GetValue(1))));
         }
+        await reader.DisposeAsync();
         if(!people.Any(p=>p.Id==user))throw AccessProfileInvalid();
         var profile=await ModuleConfigurationUser(c,tx,info.Database,user,ct);
         var baselineRows=await ModuleAccessRows(c,tx,info.Database,profile,ct);
