@@ -32,7 +32,9 @@ public static partial class WebHostFactory
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             Args = args,
-            ContentRootPath = contentRoot ?? Directory.GetCurrentDirectory()
+            ContentRootPath = contentRoot ?? Directory.GetCurrentDirectory(),
+            // The pages (wwwroot) ship beside the program, whatever the content root.
+            WebRootPath = Path.Combine(AppContext.BaseDirectory, "wwwroot")
         });
         var dailyExceptions = DailyExceptionLog.Start(new ErrorJournal(builder.Configuration).DirectoryPath);
         builder.Configuration["RagSettingsPath"] ??= ProductIdentity.LocalPath("rag-settings.dat");
