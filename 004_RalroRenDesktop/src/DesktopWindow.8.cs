@@ -15,6 +15,7 @@ internal sealed partial class DesktopWindow : Form
         var phases = new List<object>();
         string? stage = null;
         var phaseStarted = TimeSpan.Zero;
+        var splash = new MariaDbProgressReporter { owner = this, startup = startup };
         Action<MariaDbInstallProgress> reportProgress = progress =>
         {
             var now = clock.Elapsed;
@@ -58,6 +59,10 @@ internal sealed partial class DesktopWindow : Form
             System.Diagnostics.Debug.WriteLine(
                 $"[MariaDbInstallationUi] Progress: {current.Stage} {percent}% - {current.Message}");
             LogMariaDbInstall(current);
+            // The install at window start shows its progress on the splash (_loading and
+            // _installationProgress), on the UI thread, since reports arrive on any thread.
+            if (splash.startup && IsHandleCreated && !IsDisposed)
+                BeginInvoke(new Action(new MariaDbProgressUpdate { progress = current, reporter = splash }.Apply));
         };
         // Messages starting with "Ponowne otwieranie" count as verification so that reopening is
         // timed apart from the first start.
