@@ -52,6 +52,13 @@ internal sealed partial class DesktopWindow : Form
                     _mariaDbInstallTask = RunMariaDbInstallationAsync(deferRestart: true);
                     await _mariaDbInstallTask;
                 }
+                // Without an update at start, the runtime made above (the configured version when
+                // it is installed) is started as it is.
+                else if (runtimeReady && _embeddedDatabase.Available)
+                {
+                    try { await _embeddedDatabase.StartAsync(_lifetime.Token); }
+                    catch (Exception error) { LogWindowError(error, "mariadb_startup"); }
+                }
                 // If the runtime is still not ready, the fallback runtime replaces it. The old
                 // instance is disposed first so two instances never stay open. Any failure is
                 // logged and startup goes on without a running database.
