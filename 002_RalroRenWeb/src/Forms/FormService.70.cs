@@ -340,7 +340,15 @@ public sealed partial class FormService
                 .ToDictionary(field => field.Name, field => owner.output.connection.run.context.Values[field.Name], StringComparer.OrdinalIgnoreCase);
                 // The request carries the continuation's close flag, not the local closeAfter, so
                 // a direct save's own setting wins.
-                return owner.output.connection.run.service.RunSourceSaveAsync(owner.output.connection.run.flow, continuation, new PreparedForm(owner.output.connection.run.lease.Plan, SelectorDefinitions(owner.output.connection.run.lease.Plan)), new SaveFormRequest(values, owner.output.connection.run.eventVersion, owner.output.connection.run.lease.Id, continuation.CloseAfter), owner.CreateSourceSaveSql(), owner.storedBefore, columns, owner.output.materializedDraftIds.Count == 0 ? null : owner.output.materializedDraftIds, owner.output.connection.run.confirmation, owner.invoiceLineTimesBeforeClose);
+                var run = owner.output.connection.run;
+                return Saved(run.service.RunSourceSaveAsync(owner.output.connection.run.flow, continuation, new PreparedForm(owner.output.connection.run.lease.Plan, SelectorDefinitions(owner.output.connection.run.lease.Plan)), new SaveFormRequest(values, owner.output.connection.run.eventVersion, owner.output.connection.run.lease.Id, continuation.CloseAfter), owner.CreateSourceSaveSql(), owner.storedBefore, columns, owner.output.materializedDraftIds.Count == 0 ? null : owner.output.materializedDraftIds, owner.output.connection.run.confirmation, owner.invoiceLineTimesBeforeClose));
+            // As in SaveRecord, the rest of the event and its answer carry the saved row's version.
+            async ValueTask<object> Saved(ValueTask<object> save)
+            {
+                var id = await save;
+                run.eventVersion = Version(continuation.Result!.Stored);
+                return id;
+            }
         }
 
         internal ValueTask<object> DispatchInvoiceHostAsync(string name, IReadOnlyList<object> args)

@@ -206,6 +206,8 @@ public sealed partial class FormService
         await step.atnr(true);
         await step.atnr();
         ValidateFields(form with { Fields = form.Fields.Select(step.atom).ToArray() }, context.Values!);
+        FormRequiredFields.Validate(form, plan.Layout, context, Tools.LocalPreferenceFolders.RequiredFieldsDisabled(configuration),
+            configuration, stored);
         ValidateNativePolicy(form, context, context.Values!);
         await ValidateChecklists(plan, context, stored, c, tx, info, token);
         foreach (var field in form.Fields.Where(step.atny))

@@ -319,10 +319,18 @@ internal sealed partial class PascalEvaluator
                 _ => throw Error(binary.At, outer.Routine, "unsupported_set_operator", "Zbiór Pascal obsługuje sumę, różnicę oraz porównanie masek.")
             };
         }
-        if (capabilities?.UseOleVariantOperators == true)
+        // Without oleaut32 (off Windows) the variant operators are the evaluator's own, below, but
+        // for two variant rules: numeric text added to a number is a number, and a date moved by a
+        // number of days stays a date.
+        if (capabilities?.UseOleVariantOperators == true && !OperatingSystem.IsWindows() && binary.Operator is "+" or "-")
         {
-            if (!OperatingSystem.IsWindows()) throw Error(binary.At, outer.Routine,
-                "unsupported_platform", "Profil wariantów Pascal wymaga Windows.");
+            if (binary.Operator == "+" && (left is string && NumericScalar(right) || right is string && NumericScalar(left)))
+                return Number(left) + Number(right);
+            if (left is DateTime ^ right is DateTime)
+                return DateTime.FromOADate((double)(binary.Operator == "+" ? Number(left) + Number(right) : Number(left) - Number(right)));
+        }
+        if (capabilities?.UseOleVariantOperators == true && OperatingSystem.IsWindows())
+        {
             if (binary.Operator is "+" or "-" or "*" or "/" or "div" or "mod")
                 return PascalOleVariants.Arithmetic(binary.Operator, left, right);
             if (binary.Operator is "and" or "or" or "xor")

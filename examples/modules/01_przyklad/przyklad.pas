@@ -1,3 +1,14 @@
+unit przyklad;
+
+interface
+
+implementation
+
+// Przed zapisem formularza dk_przyklad: wartość = ilość * cena.
+function fonsavebefore: string;
 begin
-  ShowMessage('Przykład');
+  SetValue('wartosc', GetValue('ilosc') * GetValue('cena'));
+  Result := 'true';
+end;
+
 end.
