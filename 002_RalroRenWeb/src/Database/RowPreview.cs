@@ -41,7 +41,7 @@ public sealed record RowPreview(
     public IReadOnlyDictionary<string, string>? Summary { get; init; }
 
     /// <summary>Columns whose values came back as binary data and are not shown as text.</summary>
-    public IReadOnlySet<string>? BinaryColumns { get; init; }
+    public IReadOnlySet<string> BinaryColumns { get; init; } = new HashSet<string>();
 
     /// <summary>Column that holds the record id when it is not "id".</summary>
     public string? RecordIdColumn { get; init; }

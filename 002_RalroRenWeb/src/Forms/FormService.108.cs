@@ -15,7 +15,7 @@ public sealed partial class FormService
     {
         using var trace = OperationTrace.Measure("form.open-related");
         var parent = ran.Get(module, key); ValidateId(parentId);
-        ValidateId(request.RecordId);
+        ValidateId(request.RecordId, true);
         var layout = new LegacyFormLayoutCatalog(this.ran).Get(module, key);
         var source = layout.ShowTables.SingleOrDefault(row => SameSourceIdentity(row, request))
             ?? throw new ApiException(404, "child_table_missing", "Nie znaleziono źródłowej tabeli podrzędnej.");

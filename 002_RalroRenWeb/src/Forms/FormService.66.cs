@@ -94,8 +94,9 @@ public sealed partial class FormService
 							throw new ApiException(409, "form_variant_changed", "Typ rekordu zmienił się podczas otwierania. Otwórz rekord ponownie.");
 						}
 					}
+					// The opening reads in a read-only transaction, so the parent is read without row locks.
 					var nativeParent = await atia.PrepareRelatedParentAsync(
-						parentBinding, parentLease, form, id, c, tx, info, license, token);
+						parentBinding, parentLease, form, id, c, tx, info, license, token, false, false);
 					string? reportSourceField =
 						prepared.Plan.Layout.Actions.Any(action => action.Kind == "addons" && action.Supported)
 							? "dk_addons"
