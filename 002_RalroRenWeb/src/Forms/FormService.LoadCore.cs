@@ -78,6 +78,8 @@ public sealed partial class FormService
 		var state = new cix(this, ct)
 		{
 			module = module, key = key, id = id, origin = origin, originPhysicalId = id, license = license, form = form,
+			// The list the form is opened from, as the navigation catalogue holds it now.
+			originItem = origin is null ? null : (ras ?? new NavigationCatalog(rap)).GetCurrent(origin.Module ?? module, origin.Menu, origin.Item),
 			onlyModal = onlyModal, readOnly = readOnly, defaults = defaults, relatedDefaults = defaults,
 			repeatRelatedDefaults = sourceDefaults, parentBinding = parentBinding, parentLease = parentLease,
 			virtualDialog = virtualDialog, documentDraft = documentDraft, sourceCalendar = calendar,
