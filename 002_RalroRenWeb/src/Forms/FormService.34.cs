@@ -247,7 +247,8 @@ public sealed partial class FormService
             }
             // A stored date that is missing or does not parse never matches the expected one.
             DateTime? ReadDateTime(string field) =>
-                rcz(record.Values.GetValueOrDefault(field) ?? "", out var stored) ? stored : null;
+                DateTime.TryParseExact(record.Values.GetValueOrDefault(field) ?? "", "yyyy-MM-dd HH:mm:ss",
+                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var stored) ? stored : null;
             // Permission is checked again after loading, because it may have been revoked while
             // the record was being opened.
             var preferences = await rao.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
