@@ -219,6 +219,7 @@ public sealed partial class DatabaseBackups : IDisposable
         }
         await Read("SELECT TABLE_NAME,TABLE_TYPE FROM INFORMATION_SCHEMA.TABLES WHERE BINARY TABLE_SCHEMA=BINARY @database ORDER BY TABLE_NAME", row =>
         {
+            if (selected != null && !selected.Contains(row.GetString(0))) return;
             // Server table types containing SEQUENCE become their own kind. Any other non-view
             // type is dumped as a table.
             var type = row.GetString(1); objects.Add(new(row.GetString(0),
@@ -230,8 +231,9 @@ public sealed partial class DatabaseBackups : IDisposable
         if (selected != null && selected.Count != objects.Count) throw SchemaChanged();
         await Read("SELECT ROUTINE_NAME,ROUTINE_TYPE FROM INFORMATION_SCHEMA.ROUTINES WHERE BINARY ROUTINE_SCHEMA=BINARY @database ORDER BY ROUTINE_TYPE,ROUTINE_NAME", row => objects.Add(new(row.GetString(0),
             row.GetString(1) == "PROCEDURE" ? "PROCEDURE" : "FUNCTION")));
-        await Read("SELECT TRIGGER_NAME,EVENT_OBJECT_TABLE FROM INFORMATION_SCHEMA.TRIGGERS WHERE BINARY TRIGGER_SCHEMA=BINARY @database ORDER BY TRIGGER_NAME", row => objects.Add(new(row.GetString(0),
-            "TRIGGER", row.GetString(1))));
+        // A trigger follows its table into a backup of chosen tables.
+        await Read("SELECT TRIGGER_NAME,EVENT_OBJECT_TABLE FROM INFORMATION_SCHEMA.TRIGGERS WHERE BINARY TRIGGER_SCHEMA=BINARY @database ORDER BY TRIGGER_NAME", row =>
+        { if (selected == null || selected.Contains(row.GetString(1))) objects.Add(new(row.GetString(0), "TRIGGER", row.GetString(1))); });
         await Read("SELECT EVENT_NAME FROM INFORMATION_SCHEMA.EVENTS WHERE BINARY EVENT_SCHEMA=BINARY @database ORDER BY EVENT_NAME", row => objects.Add(new(row.GetString(0), "EVENT")));
         return objects;
     }
