@@ -260,12 +260,13 @@ public static partial class WebHostFactory
         app.Services.GetRequiredService<DatabaseBackups>();
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         var errorJournal = app.Services.GetRequiredService<ErrorJournal>();
-        (host.app, host.token, host.errorJournal, host.developerLogs, host.sourceCache) = (app, token, errorJournal, developerLogs, sourceCache);
+        (host.app, host.token, host.errorJournal, host.developerLogs, host.sourceCache, host.utilityRuntime) = (app, token, errorJournal, developerLogs, sourceCache, utilityRuntime);
         errorJournal.SetUiContextProvider(app.Services.GetRequiredService<DatabaseSession>().UiErrorContextSnapshot);
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourceThreadRuntime(app.Services.GetRequiredService<PascalRuntime>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterBioSysHost(app.Services.GetRequiredService<BioSysHostClient>());
         app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { errorJournal.RecordException(exception, "web", "Opróżnienie cache'u po logicznym wylogowaniu"); } };
+        app.Use(host.RecordRequest);
         app.Use((context, next) =>
         {
             var path = context.Request.Path.Value ?? "";

@@ -194,6 +194,17 @@ public static partial class WebHostFactory
             server.Limits.MaxRequestBodySize = 256 * 1024;
         }
 
+        /// <summary>
+        /// Enters each request in the runtime log with the status it ended with; one that throws
+        /// is entered as 500.
+        /// </summary>
+        internal async Task RecordRequest(HttpContext context, RequestDelegate next)
+        {
+            var status = StatusCodes.Status500InternalServerError;
+            try { await next(context); status = context.Response.StatusCode; }
+            finally { utilityRuntime.Record(context.Request.Method, context.Request.Path.Value ?? "", status); }
+        }
+
         internal void ApplyLocalPreferences(LocalPreferenceValue value) =>
             sourceCache.SetEnabled(value.BufferWindows);
 
