@@ -510,12 +510,16 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 // Each attempt has its own transaction and commit preparation, so a deadlock
                 // victim (nothing of it committed) runs again, up to 5 times, after 100, 200 ... ms.
                 DbTransaction? transaction = transactional ? await connection.BeginTransactionAsync(isolationLevel, ct) : null;
+                // The attempt is the mutation scope of its attachment and gallery uploads: the
+                // files they stored are kept once it commits and removed again otherwise.
+                using var attachments = transaction is null ? null : BindSourceAttachmentOperation(connection, transaction, info, ct);
                 try
                 {
                     using var precommit = transactional ? prepareCommit?.Invoke() : null;
                     var result = await operation(connection, transaction, info, ct);
                     bool save = commitWhen?.Invoke() ?? true;
                     if (transaction is not null) await transaction.CommitAsync(ct);
+                    attachments?.PreserveStagedFiles();
                     // afterCommit runs only when something was actually saved. afterSuccess runs
                     // even when commitWhen chose not to save.
                     if (save) afterCommit?.Invoke();
@@ -528,6 +532,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 }
                 finally
                 {
+                    if (attachments is not null) await attachments.DiscardStagedFilesAsync();
                     if (transaction is not null) await transaction.DisposeAsync();
                 }
             }
