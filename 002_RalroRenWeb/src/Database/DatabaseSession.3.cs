@@ -503,6 +503,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
             RequireWritePermission(configuration, info);
             if (operation is null) throw UninitializedCatalog();
+            using var trace = TraceSqlScope();
             await using var connection = SessionConnection();
             await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
             for (int attempt = 0; ; attempt++)
@@ -557,6 +558,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
+            using var trace = TraceSqlScope();
             await using var connection = SessionConnection();
             await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
             return await Run(connection, null, info, ct);

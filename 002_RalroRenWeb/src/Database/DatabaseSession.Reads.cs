@@ -39,6 +39,8 @@ public sealed partial class DatabaseSession
         try
         {
             var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
+            // The session's commands are what the SQL log and the developer logs record.
+            using var trace = TraceSqlScope();
             await using var connection = SessionConnection();
             await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
             await using var transaction = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, true, ct);
@@ -68,6 +70,7 @@ public sealed partial class DatabaseSession
         {
             var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
             RequireWritePermission(configuration, info);
+            using var trace = TraceSqlScope();
             await using var connection = SessionConnection();
             await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
             await using var transaction = await connection.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);

@@ -23,6 +23,9 @@ public sealed class WebHostFixture : IAsyncLifetime
     public string Package => Path.Combine(Root, "package");
     public int MariaDbPort { get; private set; }
     public HttpClient Client { get; private set; } = null!;
+    // The running host's services: the tests of jobs behind developer mode call the service that
+    // the endpoint calls.
+    public IServiceProvider Services => _app!.Services;
 
     public static string Repository()
     {

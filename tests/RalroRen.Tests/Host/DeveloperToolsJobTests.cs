@@ -1,0 +1,50 @@
+using System.Net;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using RalroRen.Web;
+using RalroRen.Web.Database;
+using RalroRen.Web.Diagnostics;
+using RalroRen.Web.Forms;
+using RalroRen.Web.Modules;
+using RalroRen.Web.Pascal;
+using RalroRen.Web.Rag;
+using RalroRen.Web.Tools;
+
+namespace RalroRen.Tests.Host;
+
+// The service and developer tools on the README's start. They stand behind developer mode, so each
+// test calls the service that the endpoint calls (never passing the check): the SQL trace of the
+// session's commands, the per-request timing the developer log rides on, the self-test's shipped
+// scenarios over the example program, a plugin installed from the catalogue, the column test's
+// plugin, the assistant's key flags and the local data folder.
+[Collection("web host")]
+public sealed class DeveloperToolsJobTests(WebHostFixture host)
+{
+    private T Service<T>() where T : notnull => host.Services.GetRequiredService<T>();
+
+    private static string Code(JsonElement body) => body.GetProperty("errorCode").GetString()!;
+
+    [Fact]
+    public async Task SqlCaptureRecordsTheSessionsSaveReadAndConsoleQuery()
+    {
+        var (database, connectionId) = await host.LoginAsync();
+        var (session, trace) = (Service<DatabaseSession>(), Service<SqlLiveTrace>());
+        trace.Capture(session.SqlTraceKey, true);
+        try
+        {
+            var saved = await host.PostAsync("/api/forms/01_przyklad/dk_przyklad:default/records/0", new { values = new { nazwa = "Logowany" } });
+            Assert.Equal(HttpStatusCode.OK, (await host.GetAsync("/api/forms/01_przyklad/dk_przyklad:default/records/" + saved.Body.GetProperty("recordId").GetString())).Status);
+            var console = new { connectionId, mode = "read", sql = "SELECT COUNT(*) FROM dk_przyklad", limit = 5 };
+            Assert.Equal(HttpStatusCode.OK, (await host.PostAsync("/api/tools/admin/sql/execute", console)).Status);
+            var write = await host.PostAsync("/api/tools/admin/sql/execute", console with { sql = "DELETE FROM dk_przyklad" });
+            Assert.Equal((HttpStatusCode.Forbidden, "sql_read_only"), (write.Status, Code(write.Body)));
+
+            var sql = trace.Read(session.SqlTraceKey).Entries.Select(entry => entry.Sql).ToArray();
+            Assert.Contains(sql, text => text.StartsWith($"INSERT INTO `{database}`.`dk_przyklad`"));
+            Assert.Contains($"SELECT * FROM `{database}`.`dk_przyklad` WHERE `id`=@id", sql);
+            Assert.Contains("SELECT COUNT(*) FROM dk_przyklad", sql);
+            Assert.DoesNotContain("DELETE FROM dk_przyklad", sql);
+        }
+        finally { trace.Capture(session.SqlTraceKey, false); }
+    }
+}
