@@ -77,6 +77,7 @@ public static partial class WebHostFactory
             builder.Services.AddSingleton<ApplicationLoginSelection>();
             builder.Services.AddSingleton<DeveloperLogCapture>();
             builder.Services.AddHostedService(services => services.GetRequiredService<DeveloperLogCapture>());
+            builder.Services.AddSingleton<ILoggerProvider>(services => services.GetRequiredService<DeveloperLogCapture>());
         }
         builder.Services.AddSingleton<DeveloperLogDelivery>();
         builder.Services.AddSingleton(services => new SqlLiveTrace(services.GetRequiredService<IConfiguration>(),
@@ -266,6 +267,14 @@ public static partial class WebHostFactory
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterBioSysHost(app.Services.GetRequiredService<BioSysHostClient>());
         app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { errorJournal.RecordException(exception, "web", "Opróżnienie cache'u po logicznym wylogowaniu"); } };
+        // Each request is timed, and a running developer log capture receives it as well.
+        var timings = app.Services.GetRequiredService<OperationTimings>();
+        app.Use(async (context, next) =>
+        {
+            using var trace = new OperationTrace(timings, context.Request.Method + " " + context.Request.Path, developerLogs?.ForRequest(context.Request.Path));
+            try { await next(context); }
+            finally { trace.SetOperation(HttpOperation(context)); trace.Status = context.Response.StatusCode; }
+        });
         app.Use((context, next) =>
         {
             var path = context.Request.Path.Value ?? "";

@@ -9,7 +9,7 @@ namespace RalroRen.Web.Diagnostics;
 
 internal sealed record DeveloperLogEntry(long Id, DateTimeOffset At, string Source, string Operation, string Detail);
 
-internal sealed class DeveloperLogCapture(DeveloperAccess access, IConfiguration configuration) : BackgroundService
+internal sealed class DeveloperLogCapture(DeveloperAccess access, IConfiguration configuration) : BackgroundService, ILoggerProvider
 {
     private const int Capacity = 600, LeaseMs = 15000, DetailLimit = 1000;
     private const long FileLimit = 4 * 1024 * 1024;
@@ -26,6 +26,26 @@ internal sealed class DeveloperLogCapture(DeveloperAccess access, IConfiguration
     internal Capture? Active => Volatile.Read(ref _active) is { } capture && Environment.TickCount64 < Volatile.Read(ref capture.Until) && ReferenceEquals(capture.Grant, access.Current) ? capture : null;
     internal Capture? ForRequest(PathString path) =>
         path.StartsWithSegments("/api") && !path.StartsWithSegments("/api/developer/logs") && !path.StartsWithSegments("/api/tools/service/monitor") ? Active : null;
+
+    /// <summary>
+    /// The host's own log lines reach the running capture under the "log" source, the logger's
+    /// category as the operation; with no capture nothing is formatted. ASP.NET Core's own lines
+    /// below Warning are left out: its request lines repeat the "http" entries of ForRequest, and
+    /// would repeat every read of the log itself.
+    /// </summary>
+    public ILogger CreateLogger(string categoryName) => new Logger(this, categoryName);
+
+    private sealed class Logger(DeveloperLogCapture owner, string category) : ILogger
+    {
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel level) => level != LogLevel.None && owner.Active is not null
+            && (level >= LogLevel.Warning || !category.StartsWith("Microsoft.", StringComparison.Ordinal));
+        public void Log<TState>(LogLevel level, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            if (IsEnabled(level) && owner.Active is { } capture)
+                owner.Record(capture, "log", category, formatter(state, exception) + (exception is null ? "" : " · " + exception.GetType().Name));
+        }
+    }
 
     internal void Set(Guid id, bool enabled, bool toDisk)
     {

@@ -47,4 +47,15 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
         }
         finally { trace.Capture(session.SqlTraceKey, false); }
     }
+
+    [Fact]
+    public async Task EachRequestIsTimedWhereTheDeveloperLogTakesItsHttpEntries()
+    {
+        long Logins() => JsonSerializer.SerializeToElement(Service<OperationTimings>().Status()).GetProperty("Latencies")
+            .GetProperty("login").GetProperty("Server").EnumerateArray().Sum(count => count.GetInt64());
+        var before = Logins();
+        await host.LoginAsync();
+        await host.GetAsync("/health"); // the next request on the connection starts once the login's has ended
+        Assert.Equal(before + 1, Logins());
+    }
 }
