@@ -17,7 +17,7 @@ public static class ApplicationTestEndpoints
         // Missing paging values default to offset 0 and limit 100; other filters pass through as
         // null.
         app.MapGet("/api/developer/application-test",
-            (int? offset, int? limit, string query, string status, string result, DateOnly? checkedFrom, DateOnly? checkedTo, ApplicationTestService test) =>
+            (int? offset, int? limit, string? query, string? status, string? result, DateOnly? checkedFrom, DateOnly? checkedTo, ApplicationTestService test) =>
                 Results.Json(test.Status(offset ?? 0, limit ?? 100, query, status, result, checkedFrom, checkedTo)));
         app.MapPost("/api/developer/application-test/start",
             (ApplicationTestService test) => Results.Json(test.Start()));
@@ -32,13 +32,13 @@ public static class ApplicationTestEndpoints
         app.MapPost("/api/developer/application-test/report-folder",
             (ApplicationTestService test) => { test.OpenReportDirectory(); return Results.NoContent(); });
         app.MapGet("/api/developer/application-test/issues",
-            (int? offset, int? limit, string query, string state, ApplicationTestService test) =>
+            (int? offset, int? limit, string? query, string? state, ApplicationTestService test) =>
                 Results.Json(test.Issues(offset ?? 0, limit ?? 100, query, state)));
         app.MapPost("/api/developer/application-test/issues/refresh",
             (ApplicationTestService test) => Results.Json(test.RefreshIssues()));
         // A missing format falls back to json; any value other than json or csv is rejected by the
         // store with 400.
         app.MapGet("/api/developer/application-test/issues/export",
-            (string format, ApplicationTestService test) => Results.Json(test.ExportIssues(format ?? "json")));
+            (string? format, ApplicationTestService test) => Results.Json(test.ExportIssues(format ?? "json")));
     }
 }

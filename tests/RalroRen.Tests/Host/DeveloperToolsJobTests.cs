@@ -58,4 +58,21 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
         await host.GetAsync("/health"); // the next request on the connection starts once the login's has ended
         Assert.Equal(before + 1, Logins());
     }
+
+    [Fact]
+    public async Task TheSelfTestsScenariosRunOverTheExampleProgramAndItsReadsTakeTheirDefaults()
+    {
+        var read = await host.GetAsync("/api/developer/application-test");
+        Assert.Equal((HttpStatusCode.Forbidden, "developer_required"), (read.Status, Code(read.Body)));
+
+        var root = Path.Combine(host.Package, "source");
+        var scenario = Assert.Single(ApplicationTestScenarios.Read());
+        var path = Path.Combine(root, scenario.Source);
+        Assert.True(ApplicationTestScenarios.Current(scenario, path));
+        var script = new PascalRuntime(new PascalRuntimeOptions { ModuleRoots = [root] }).Prepare(path, scenario.Routine);
+        Assert.Equal(2, scenario.Cases.Length);
+        foreach (var sample in scenario.Cases)
+            Assert.Equal(sample.Expected, script.Execute(scenario.Routine, new PascalExecutionContext(new(), "", "", "developer-test") { LocalNow = () => sample.LocalNow },
+                ApplicationTestScenarios.Arguments(sample)!).Result);
+    }
 }
