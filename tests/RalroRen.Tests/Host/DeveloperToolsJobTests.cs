@@ -75,4 +75,17 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
             Assert.Equal(sample.Expected, script.Execute(scenario.Routine, new PascalExecutionContext(new(), "", "", "developer-test") { LocalNow = () => sample.LocalNow },
                 ApplicationTestScenarios.Arguments(sample)!).Result);
     }
+
+    [Fact]
+    public async Task TheColumnTestsPluginGivesItsColumnsAndConfirmsOnlyOneOfThem()
+    {
+        Assert.True((await host.GetAsync("/api/plugins/availability")).Body.GetProperty("test").GetBoolean());
+        var (runtime, root) = (Service<PascalRuntime>(), Service<FormCatalog>().ScriptRoot);
+        var loaded = SourcePluginColumns.Load(runtime, root, ColumnPlugin.Test, "", new Dictionary<string, string>(), default);
+        Assert.Equal(["nazwa", "id"], loaded.First.Select(field => field.Value));
+        Assert.Null(loaded.Message);
+        Assert.Equal("Wybrano:id", SourcePluginColumns.Load(runtime, root, ColumnPlugin.Test, "", new Dictionary<string, string>(), default, "id").Message);
+        var refused = Assert.Throws<ApiException>(() => SourcePluginColumns.Load(runtime, root, ColumnPlugin.Test, "", new Dictionary<string, string>(), default, "cena"));
+        Assert.Equal("plugin_choice", refused.Code);
+    }
 }

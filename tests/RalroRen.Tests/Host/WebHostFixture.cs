@@ -82,6 +82,7 @@ public sealed class WebHostFixture : IAsyncLifetime
             $"--LanShareStatePath={In("lan")}", $"--SourceThumbnailFilesPath={In("thumbnails")}", $"--DebugModeDirectory={In("debug")}",
             $"--MergedModulesPath={Path.Combine(Package, "source")}", $"--ModulesManifestPath={Path.Combine(Package, "manifest.json")}",
             $"--LegacyProgramIniPath={Path.Combine(modules, "ai.ini")}", $"--LegacyProgramDataPath={Path.Combine(modules, "data")}",
+            $"--LegacyModulesPath={Path.Combine(repository, "examples", "legacy")}",
             // The private MariaDB stands for the program's own local server.
             $"--EmbeddedDatabasePort={MariaDbPort}",
         ], Root);
