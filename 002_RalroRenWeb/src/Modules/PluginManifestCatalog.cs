@@ -102,27 +102,6 @@ internal static class PluginManifestCatalog
                                 ? "plugin_manifest_missing"
                                 : exception.GetType().Name;
                         }
-                        string plugin = "";
-                        try
-                        {
-                            // The relative path uses forward slashes on every platform; a path
-                            // over 230 characters, or one that cannot be made relative, falls back
-                            // to "folder/plugin.xml" and is flagged.
-                            var path = Path.GetRelativePath(root, manifest).Replace(Path.DirectorySeparatorChar, '/');
-
-                            if (path.Length <= 230)
-                            {
-                                plugin = path;
-                            }
-                        }
-                        catch (ArgumentException exception)
-                        {
-                            journal?.RecordException(exception, "modules", "path", "module_path_failed");
-                        }
-                        if (plugin == "")
-                        {
-                            problem = problem == "" ? "plugin_path_too_long" : $"{problem};plugin_path_too_long"; plugin = $"{folder}/plugin.xml";
-                        }
                         string? hash = null;
                         // A fingerprint is taken only for manifests without problems, so a flagged
                         // entry never counts as installed.
@@ -130,25 +109,9 @@ internal static class PluginManifestCatalog
                         {
                             try
                             {
-                                var file = new FileInfo(manifest);
-                                using var stream = ModuleFiles.OpenRead(manifest, ModuleInstaller.ManifestLimit);
-                                var data = new byte[128];
-                                var filled = 0;
-                                // Reads until 128 bytes or end of file, since a single Read may
-                                // return fewer bytes than requested.
-                                while (filled < 128)
-                                {
-                                    var read = stream.Read(data, filled, 128 - filled);
-                                    if (read == 0)
-                                    {
-                                        break;
-                                    }
-                                    filled += read;
-                                }
-                                // The fingerprint combines write time in hex ticks, length, bytes
-                                // sampled and a hash of up to the first 128 bytes, so a change
-                                // past byte 128 at the same length and time goes unnoticed.
-                                hash = $"{file.LastWriteTimeUtc.Ticks:x16}:{file.Length}:{filled}:{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data.AsSpan(0, filled)))}";
+                                // The whole manifest's SHA-256, as the install checks it and
+                                // registers it.
+                                hash = PluginInstallationHooks.Fingerprint(manifest);
                             }
                             catch (OperationCanceledException) { throw; }
                             catch (Exception exception)
@@ -157,7 +120,7 @@ internal static class PluginManifestCatalog
                                 problem = exception is UnauthorizedAccessException or InvalidDataException ? exception.Message : "plugin_hash_failed";
                             }
                         }
-                        result.Add(new PluginManifestEntry(plugin, name == "" ? folder : name, version == "" ? "?" : version, author, copy, problem == "" ? null : problem)
+                        result.Add(new PluginManifestEntry(folder, name == "" ? folder : name, version == "" ? "?" : version, author, copy, problem == "" ? null : problem)
                         { ManifestHash = hash, Installed = registeredHash is not null && string.Equals(registeredHash, hash, StringComparison.OrdinalIgnoreCase) });
                     }
                 });

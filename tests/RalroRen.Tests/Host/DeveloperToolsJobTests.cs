@@ -77,6 +77,21 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
     }
 
     [Fact]
+    public void APluginOfferedByTheCatalogueInstallsAndIsThenShownInstalled()
+    {
+        var (root, plugins, runtime) = (Service<FormCatalog>().ScriptRoot, Service<PluginInstallations>(), Service<PascalRuntime>());
+        PluginManifestEntry Offered() => Assert.Single(PluginManifestCatalog.Read(root, 1, default, plugins.Sources(root, 1)), entry => entry.Folder == "Test");
+        var offered = Offered();
+        Assert.False(offered.Installed);
+
+        var changed = Assert.Throws<ApiException>(() => plugins.Install(root, 1, offered.Folder, new string('0', 64), runtime, default));
+        Assert.Equal("plugin_install_source_changed", changed.Code);
+        Assert.False(plugins.Install(root, 1, offered.Folder, offered.ManifestHash!, runtime, default).AlreadyInstalled);
+        Assert.True(plugins.Install(root, 1, offered.Folder, offered.ManifestHash!, runtime, default).AlreadyInstalled);
+        Assert.True(Offered().Installed);
+    }
+
+    [Fact]
     public async Task TheColumnTestsPluginGivesItsColumnsAndConfirmsOnlyOneOfThem()
     {
         Assert.True((await host.GetAsync("/api/plugins/availability")).Body.GetProperty("test").GetBoolean());

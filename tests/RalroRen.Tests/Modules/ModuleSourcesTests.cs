@@ -54,7 +54,7 @@ public sealed class ModuleSourcesTests : IDisposable
         var installed = new InstalledPluginSource(Path.Combine(_root, "plugins", "kasa"), first[0].ManifestHash!);
         var plugins = PluginManifestCatalog.Read(_root, 7, default, [installed]);
 
-        Assert.Equal(new[] { "plugins/kasa/plugin.xml", "plugins/raporty/plugin.xml", "7/plugins/sklep/plugin.xml" }, plugins.Select(p => p.Folder));
+        Assert.Equal(new[] { "kasa", "raporty", "sklep" }, plugins.Select(p => p.Folder));
         Assert.Equal(("Kasa", "1.2", null, true), (plugins[0].Name, plugins[0].Version, plugins[0].Problem, plugins[0].Installed));
         Assert.Equal(("raporty", "script_missing:raport.pas", false), (plugins[1].Name, plugins[1].Problem, plugins[1].Installed));
         Assert.Equal(("Sklep", "?", true), (plugins[2].Name, plugins[2].Version, plugins[2].ProgramCopy));
