@@ -576,16 +576,16 @@ public sealed partial class WorkspaceAssistant
             : value;
     }
 
-    private static object SettingsView(AssistantProfiles profile) => new
+    internal static object SettingsView(AssistantProfiles profile) => new
     {
         ollamaUrl = profile.OllamaUrl,
         ollamaModel = profile.OllamaModel,
-        ollamaTokenSaved = profile.OllamaToken is not null,
+        ollamaTokenSaved = !string.IsNullOrEmpty(profile.OllamaToken),
         av4Url = Av4Url,
         av4Model = profile.Av4Model,
-        av4SecretSaved = profile.Av4Secret is not null,
+        av4SecretSaved = !string.IsNullOrEmpty(profile.Av4Secret),
         openAiModel = profile.OpenAiModel,
-        openAiKeySaved = profile.OpenAiKey is not null,
+        openAiKeySaved = !string.IsNullOrEmpty(profile.OpenAiKey),
         allowRemote = profile.AllowRemoteProcessing,
         prompt = profile.Prompt,
         instruction = Instruction

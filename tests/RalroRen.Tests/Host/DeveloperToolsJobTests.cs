@@ -103,4 +103,16 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
         var refused = Assert.Throws<ApiException>(() => SourcePluginColumns.Load(runtime, root, ColumnPlugin.Test, "", new Dictionary<string, string>(), default, "cena"));
         Assert.Equal("plugin_choice", refused.Code);
     }
+
+    [Fact]
+    public void TheAssistantReportsOnlyTheKeysThatWereSaved()
+    {
+        static string Flags(AssistantProfiles profile)
+        {
+            var view = JsonSerializer.SerializeToElement(WorkspaceAssistant.SettingsView(profile));
+            return string.Join(",", new[] { "ollamaTokenSaved", "av4SecretSaved", "openAiKeySaved" }.Select(name => view.GetProperty(name).GetBoolean()));
+        }
+        Assert.Equal("False,False,False", Flags(new AssistantProfiles()));
+        Assert.Equal("False,False,True", Flags(new AssistantProfiles { OpenAiKey = "sk-proba" }));
+    }
 }
