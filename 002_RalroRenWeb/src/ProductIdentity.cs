@@ -91,7 +91,8 @@ public static class ProductIdentity
 
     private static string Under(Environment.SpecialFolder folder, string[] parts)
     {
-        var root = Environment.GetFolderPath(folder);
+        // The folder need not exist yet (~/.local/share on a fresh account); whoever writes creates it.
+        var root = Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify);
         // Some accounts have no such folder; the temporary folder still keeps the program running.
         if (string.IsNullOrWhiteSpace(root))
             root = Path.GetTempPath();

@@ -115,4 +115,14 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
         Assert.Equal("False,False,False", Flags(new AssistantProfiles()));
         Assert.Equal("False,False,True", Flags(new AssistantProfiles { OpenAiKey = "sk-proba" }));
     }
+
+    [Fact]
+    public void TheLocalDataFolderIsUnderTheUsersDataFolderEvenBeforeThatExists()
+    {
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var share = Path.Combine(host.Root, "fresh", ".local", "share");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", share);
+        try { Assert.Equal(Path.Combine(share, "RalroRen", "logs"), ProductIdentity.LocalPath("logs")); }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
+    }
 }
