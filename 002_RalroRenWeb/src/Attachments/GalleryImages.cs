@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.Versioning;
+using SkiaSharp;
 
 namespace RalroRen.Web.Attachments;
 
@@ -14,16 +14,9 @@ internal static class GalleryImages
 {
     internal static GalleryImageSet Prepare(byte[] bytes, LegacyMediaObject options, int maximumSide = 0)
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            // System.Drawing scaling only runs on Windows, so other platforms get a client error
-            // instead of PlatformNotSupportedException.
-            throw new Database.ApiException(422, "gallery_windows", "Skalowanie zdjęć wymaga systemu Windows.");
-        }
-
         try
         {
-            return PrepareWindows(bytes, options, maximumSide);
+            return PrepareImage(bytes, options, maximumSide);
         }
         catch (Database.ApiException)
         {
@@ -31,59 +24,35 @@ internal static class GalleryImages
             // their specific codes are kept.
             throw;
         }
-        catch (Exception ex) when (ex is ArgumentException or OutOfMemoryException or
-            System.Runtime.InteropServices.ExternalException)
+        catch (Exception ex) when (ex is ArgumentException or OutOfMemoryException)
         {
-            // GDI+ reports undecodable or corrupt data as ArgumentException, OutOfMemoryException
-            // or ExternalException, so all three mean the upload is not a usable image.
+            // Undecodable or corrupt data that the decoder reports this way is not a usable image.
             throw new Database.ApiException(
                 422, "gallery_image", "Plik nie jest poprawnym zdjęciem JPEG, PNG, BMP lub GIF.", ex);
         }
     }
 
-    [SupportedOSPlatform("windows")]
-    private static GalleryImageSet PrepareWindows(byte[] bytes, LegacyMediaObject options, int maximumSide)
+    private static GalleryImageSet PrepareImage(byte[] bytes, LegacyMediaObject options, int maximumSide)
     {
-        using var input = new MemoryStream(bytes, writable: false);
-        // Validation is requested on load, so a corrupt stream fails here before any drawing
-        // happens.
-        using var image = System.Drawing.Image.FromStream(input, false, true);
-        if (image.RawFormat.Guid != System.Drawing.Imaging.ImageFormat.Jpeg.Guid
-            && image.RawFormat.Guid != System.Drawing.Imaging.ImageFormat.Png.Guid
-            && image.RawFormat.Guid != System.Drawing.Imaging.ImageFormat.Bmp.Guid
-            && image.RawFormat.Guid != System.Drawing.Imaging.ImageFormat.Gif.Guid)
+        var unusable = new Database.ApiException(
+            422, "gallery_image", "Plik nie jest poprawnym zdjęciem JPEG, PNG, BMP lub GIF.");
+        using var codec = SKCodec.Create(new SKMemoryStream(bytes)) ?? throw unusable;
+        if (codec.EncodedFormat is not (SKEncodedImageFormat.Jpeg or SKEncodedImageFormat.Png
+            or SKEncodedImageFormat.Bmp or SKEncodedImageFormat.Gif))
         {
             throw new Database.ApiException(422, "gallery_image", "Wybierz zdjęcie JPEG, PNG, BMP lub GIF.");
         }
         // The product is widened to long so it cannot overflow. The pixel limit and the per-side
         // limit both apply: 16000x1500 passes, while 5000x5000 (25 million pixels) is rejected.
-        if ((long)image.Width * image.Height > 24000000L || image.Width > 16000 || image.Height > 16000)
+        if ((long)codec.Info.Width * codec.Info.Height > 24000000L || codec.Info.Width > 16000 || codec.Info.Height > 16000)
         {
             throw new Database.ApiException(413, "gallery_pixels", "Zdjęcie przekracza limit 24 milionów pikseli.");
         }
-        // 0x112 is the EXIF orientation tag. The bitmap is turned upright here so that the scaling
-        // and thumbnail aspect below use the displayed width and height.
-        if (image.PropertyIdList.Contains(0x112))
-        {
-            var orientation = image.GetPropertyItem(0x112)?.Value;
-            if (orientation is { Length: >= 2 })
-            {
-                var type = BitConverter.ToUInt16(orientation, 0) switch
-                {
-                    2 => System.Drawing.RotateFlipType.RotateNoneFlipX,
-                    3 => System.Drawing.RotateFlipType.Rotate180FlipNone,
-                    4 => System.Drawing.RotateFlipType.Rotate180FlipX,
-                    5 => System.Drawing.RotateFlipType.Rotate90FlipX,
-                    6 => System.Drawing.RotateFlipType.Rotate90FlipNone,
-                    7 => System.Drawing.RotateFlipType.Rotate270FlipX,
-                    8 => System.Drawing.RotateFlipType.Rotate270FlipNone,
-                    _ => System.Drawing.RotateFlipType.RotateNoneFlipNone
-                };
-                // RotateFlip swaps Width and Height for the 90/270 cases, which is why scaling
-                // reads them only after this step.
-                if (type != System.Drawing.RotateFlipType.RotateNoneFlipNone) image.RotateFlip(type);
-            }
-        }
+        // The whole image is decoded here, so a corrupt stream fails before any drawing happens.
+        using var decoded = SKBitmap.Decode(codec) ?? throw unusable;
+        // The EXIF orientation turns the bitmap upright here so that the scaling and thumbnail
+        // aspect below use the displayed width and height (5 to 8 swap them).
+        using var image = Upright(decoded, codec.EncodedOrigin);
         // Only downscales. For example, MaxWidth 1200 with a 3000-wide image gives scale 0.4,
         // while a narrower image keeps scale 1.
         var scale = options.MaxWidth > 0 && image.Width > options.MaxWidth
@@ -98,7 +67,7 @@ internal static class GalleryImages
         // throw.
         var fullWidth = Math.Max(1, (int)Math.Round(image.Width * scale));
         var fullHeight = Math.Max(1, (int)Math.Round(image.Height * scale));
-        var full = Draw(image, fullWidth, fullHeight, System.Drawing.Color.White);
+        var full = Draw(image, fullWidth, fullHeight, SKColors.White);
         var thumbnails = new System.Collections.Generic.Dictionary<string, byte[]>();
         foreach (var size in options.Sizes)
         {
@@ -118,56 +87,79 @@ internal static class GalleryImages
     /// Fits the image inside width x height keeping its aspect ratio, centred on a background fill.
     /// JPEG has no alpha, so transparent areas show the background colour.
     /// </summary>
-    [SupportedOSPlatform("windows")]
-    private static byte[] Draw(
-        System.Drawing.Image image, int width, int height, System.Drawing.Color background)
+    private static byte[] Draw(SKBitmap image, int width, int height, SKColor background)
     {
-        using var canvas = new System.Drawing.Bitmap(
-            width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-        using (var graphics = System.Drawing.Graphics.FromImage(canvas))
+        using var bitmap = new SKBitmap(width, height);
+        using (var graphics = new SKCanvas(bitmap))
         {
             graphics.Clear(background);
-            graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-            graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-            graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
             // Fit scale: for example, 400x300 into a 200x200 box gives 0.5, drawing 200x150 at y
             // offset 25.
             var scale = Math.Min((double)width / image.Width,
                 (double)height / image.Height);
             var targetWidth = Math.Max(1, (int)Math.Round(image.Width * scale));
             var targetHeight = Math.Max(1, (int)Math.Round(image.Height * scale));
-            graphics.DrawImage(image, (width - targetWidth) / 2,
-                (height - targetHeight) / 2, targetWidth, targetHeight);
+            using var source = SKImage.FromBitmap(image);
+            graphics.DrawImage(source, SKRect.Create((width - targetWidth) / 2,
+                (height - targetHeight) / 2, targetWidth, targetHeight),
+                new SKSamplingOptions(SKCubicResampler.Mitchell));
         }
         using var output = new MemoryStream();
-        canvas.Save(output, System.Drawing.Imaging.ImageFormat.Jpeg);
+        bitmap.Encode(output, SKEncodedImageFormat.Jpeg, 90);
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// The bitmap as the EXIF orientation shows it: each origin maps a pixel (x, y) of the stored
+    /// W x H image to its displayed place, e.g. RightTop (6, turned 90° clockwise) to (H - y, x).
+    /// </summary>
+    private static SKBitmap Upright(SKBitmap image, SKEncodedOrigin origin)
+    {
+        float w = image.Width, h = image.Height;
+        SKMatrix? matrix = origin switch
+        {
+            SKEncodedOrigin.TopRight => new SKMatrix(-1, 0, w, 0, 1, 0, 0, 0, 1),
+            SKEncodedOrigin.BottomRight => new SKMatrix(-1, 0, w, 0, -1, h, 0, 0, 1),
+            SKEncodedOrigin.BottomLeft => new SKMatrix(1, 0, 0, 0, -1, h, 0, 0, 1),
+            SKEncodedOrigin.LeftTop => new SKMatrix(0, 1, 0, 1, 0, 0, 0, 0, 1),
+            SKEncodedOrigin.RightTop => new SKMatrix(0, -1, h, 1, 0, 0, 0, 0, 1),
+            SKEncodedOrigin.RightBottom => new SKMatrix(0, -1, h, -1, 0, w, 0, 0, 1),
+            SKEncodedOrigin.LeftBottom => new SKMatrix(0, 1, 0, -1, 0, w, 0, 0, 1),
+            _ => null
+        };
+        if (matrix is null) return image.Copy();
+        var swap = origin >= SKEncodedOrigin.LeftTop;
+        var result = new SKBitmap(swap ? image.Height : image.Width, swap ? image.Width : image.Height);
+        using var canvas = new SKCanvas(result);
+        canvas.SetMatrix(matrix.Value);
+        canvas.DrawBitmap(image, 0, 0);
+        return result;
     }
 
     /// <summary>
     /// Accepts colour names, "$" hex in blue-green-red byte order, and "#RRGGBB". Anything else is
     /// rejected rather than guessed.
     /// </summary>
-    private static System.Drawing.Color Background(string value)
+    private static SKColor Background(string value)
     {
         if (value.Equals("clWhite", StringComparison.OrdinalIgnoreCase))
         {
-            return System.Drawing.Color.White;
+            return SKColors.White;
         }
         if (value.Equals("clBlack", StringComparison.OrdinalIgnoreCase))
         {
-            return System.Drawing.Color.Black;
+            return SKColors.Black;
         }
         if (value.StartsWith('$') && int.TryParse(
             value[1..], NumberStyles.HexNumber, null, out var bgr))
         {
             // The low byte is red and the high byte is blue, so "$0000FF" gives pure red.
-            return System.Drawing.Color.FromArgb(
-                bgr & 0xff, (bgr >> 8) & 0xff, (bgr >> 16) & 0xff);
+            return new SKColor(
+                (byte)(bgr & 0xff), (byte)((bgr >> 8) & 0xff), (byte)((bgr >> 16) & 0xff));
         }
-        if (value.StartsWith('#') && value.Length == 7)
+        if (value.StartsWith('#') && value.Length == 7 && SKColor.TryParse(value, out var color))
         {
-            return System.Drawing.ColorTranslator.FromHtml(value);
+            return color;
         }
         throw new Database.ApiException(
             422, "gallery_color", "Nieobsługiwany kolor tła miniatury w XML.");

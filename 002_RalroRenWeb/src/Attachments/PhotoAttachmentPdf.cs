@@ -52,16 +52,6 @@ internal static class PhotoAttachmentPdf
 
     internal static byte[] Create(byte[] bytes, int maximumSide)
     {
-        // Conversion runs only on Windows. Other platforms get a 422 and produce nothing.
-        if (!OperatingSystem.IsWindows())
-            throw new ApiException(422, "gallery_windows",
-                "Konwersja zdjęcia do PDF wymaga systemu Windows.");
-        return CreateWindows(bytes, maximumSide);
-    }
-
-    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-    private static byte[] CreateWindows(byte[] bytes, int maximumSide)
-    {
         // The empty media object carries no sizes, so only the main image is prepared, limited by
         // maximumSide.
         var image = GalleryImages.Prepare(bytes, new("", "0", false, false, null, 0,
@@ -69,7 +59,6 @@ internal static class PhotoAttachmentPdf
         return LegacyPdfTemplate.WithPdfium(() => Write(image));
     }
 
-    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static unsafe byte[] Write(GalleryImageSet image)
     {
         var document = PDFiumCore.fpdf_edit.FPDF_CreateNewDocument() ?? throw Invalid();

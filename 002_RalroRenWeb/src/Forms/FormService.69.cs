@@ -296,8 +296,13 @@ public sealed partial class FormService
                 SourcePrintHooks nativeHooks = new(form.eventPlan.Scripts, form.context, form.runs, form.lease.Plan.NativeHost);
                 // Native hosts print without a version. Other hosts pass the lease version.
                 string? printVersion = form.lease.Plan.NativeHost ? null : form.lease.Version;
+                // The print event names its template by id: a form with print templates prints the
+                // file that id resolves to.
+                string template = form.lease.Plan.Layout.PrintTemplates.Count == 0 ? (string)form.eventPlan.Arguments[0]!
+                    : (await service.ResolvePrintCommandAsync(form.lease.Plan, form.context,
+                        form.eventPlan.PrintTemplateId, form.license, run.token, run.c, run.tx, run.info)).FileName;
                 LegacyPrintPreparation printPreparation = await new LegacyPrintFlow(nativeHooks).PrepareAsync(
-                    (string)form.eventPlan.Arguments[0]!, form.flow?.ExecutionCancellation ?? run.token);
+                    template, form.flow?.ExecutionCancellation ?? run.token);
                 await form.printing.CompleteAsync(printPreparation, printVersion);
                 return;
             }

@@ -29,8 +29,9 @@ public sealed partial class FormService
             ?? throw new ApiException(422, "print_form_session", "Otwórz formularz przed wydrukiem.");
         using var lease = await _sessions.AcquireAsync(sessionId, scope, ct);
         RequireProgramAccess(lease.Plan.Form, license);
-        var selected = LegacyFormPrintTemplates.Select(lease.Plan.Layout, request.TemplateId);
-        if (lease.Plan.HasPrintHooks || selected?.File is not (null or "" or "#SYSTEM#" or "#standard#"))
+        // The template is chosen among those the licence and permissions leave (as the form shows them).
+        var (selected, _) = await ResolvePrintCommandAsync(lease.Plan, lease.Context, request.TemplateId, license, ct, checkButtons: false);
+        if (lease.Plan.HasPrintHooks || selected is not ("" or "#SYSTEM#" or "#standard#"))
         {
             return new FormObjectResult(null, null, null) { PrintRequested = true };
         }

@@ -1,10 +1,10 @@
 using System.Globalization;
-using System.Runtime.Versioning;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using RalroRen.Web.Database;
 using PDFiumCore;
+using SkiaSharp;
 
 namespace RalroRen.Web.Printing;
 
@@ -13,7 +13,6 @@ namespace RalroRen.Web.Printing;
 /// do obrazów, a następnie pola układu PDFEditor są nakładane
 /// w opisanych współrzędnych.
 /// </summary>
-[SupportedOSPlatform("windows")]
 internal static class LegacyPdfTemplate
 {
     internal sealed record Preview(string Html, decimal WidthMm, decimal HeightMm);
@@ -261,12 +260,12 @@ internal static class LegacyPdfTemplate
                     bitmap, page, 0, 0, pixelWidth, pixelHeight, 0, 0);
                 // The wrapper reads PDFium's buffer without copying it, so it must be disposed
                 // (and the JPEG saved) before FPDFBitmapDestroy in the finally.
-                using var wrapper = new System.Drawing.Bitmap(
-                    pixelWidth, pixelHeight, fpdfview.FPDFBitmapGetStride(bitmap),
-                    System.Drawing.Imaging.PixelFormat.Format32bppRgb,
-                    fpdfview.FPDFBitmapGetBuffer(bitmap));
+                using var wrapper = new SKBitmap();
+                wrapper.InstallPixels(
+                    new SKImageInfo(pixelWidth, pixelHeight, SKColorType.Bgra8888, SKAlphaType.Opaque),
+                    fpdfview.FPDFBitmapGetBuffer(bitmap), fpdfview.FPDFBitmapGetStride(bitmap));
                 using var image = new MemoryStream();
-                wrapper.Save(image, System.Drawing.Imaging.ImageFormat.Jpeg);
+                wrapper.Encode(image, SKEncodedImageFormat.Jpeg, 90);
                 // GetBuffer may be longer than the written data, so only the first Length bytes
                 // are encoded.
                 return Convert.ToBase64String(image.GetBuffer(), 0, (int)image.Length);
