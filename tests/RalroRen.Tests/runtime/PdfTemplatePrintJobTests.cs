@@ -40,10 +40,15 @@ public sealed class PdfTemplatePrintJobTests(WebHostFixture host)
         Assert.Contains(page.Pixels, pixel => pixel.Red < 100);
     }
 
+    // The template sample (the developer's preview) shows the layout's test values; a template
+    // file that is not a PDF is refused.
     [Fact]
-    public void AFileThatIsNotAPdfIsRefused()
+    public void TheSampleShowsTheTestValuesAndAFileThatIsNotAPdfIsRefused()
     {
-        var layout = Encoding.UTF8.GetBytes("<root type=\"PDFEditor\" />");
+        var folder = Path.Combine(WebHostFixture.Repository(), "examples", "modules", "01_przyklad");
+        var layout = File.ReadAllBytes(Path.Combine(folder, "karta.xml"));
+        Assert.Contains(">Nazwa przykładowa</span>", LegacyPdfTemplate.RenderSample(File.ReadAllBytes(Path.Combine(folder, "karta.pdf")), layout, "karta.pdf").Html);
+
         var refused = Assert.Throws<ApiException>(() => LegacyPdfTemplate.Render(
             Encoding.UTF8.GetBytes("To nie jest PDF."), layout, "karta.pdf", new Dictionary<string, string>()));
         Assert.Equal((422, "karta.pdf · Nie można otworzyć PDF."), (refused.StatusCode, refused.Message));
