@@ -5,8 +5,8 @@ using MySqlConnector;
 
 namespace RalroRen.Tests.Host;
 
-// The gallery of a saved record by HTTP. An upload runs in the save's mutation scope and, off
-// Windows, ends in the program's own refusal to scale photos, storing nothing; a photo kept in the
+// The gallery of a saved record by HTTP. An upload runs in the save's mutation scope, and one that
+// is no photo ends in the program's own refusal, storing nothing; a photo kept in the
 // gallery folder and row as the program keeps them is listed and downloaded with its bytes.
 [Collection("web host")]
 public sealed class GalleryTests(WebHostFixture host)
@@ -28,7 +28,7 @@ public sealed class GalleryTests(WebHostFixture host)
             { new ByteArrayContent(photo), "file", "nowe.jpg" },
         };
         using (var upload = await host.Client.PostAsync("/api/gallery/upload", form))
-            Assert.Contains(OperatingSystem.IsWindows() ? "gallery_image" : "gallery_windows", await upload.Content.ReadAsStringAsync());
+            Assert.Contains("gallery_image", await upload.Content.ReadAsStringAsync());
 
         var folder = Path.Combine(host.Data, "documents", "Meteoryt", "databases", $"@{database}#mysql#127.0.0.1", "gallery", $"dk_przyklad-{record}-0");
         File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(folder).FullName, "stare.jpg"), photo);
