@@ -147,8 +147,8 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<PrintJobStore>();
         builder.Services.AddSingleton(_ => SourceZplPrinter.Shared);
         builder.Services.AddSingleton<SourceBrowserStore>();
-        builder.Services.AddSingleton(_ => new SourceRegistryClient());
-        builder.Services.AddSingleton<SourceCepikClient>(_ => new SourceCepikClient());
+        builder.Services.AddSingleton(_ => new SourceRegistryClient(builder.Configuration));
+        builder.Services.AddSingleton<SourceCepikClient>(_ => new SourceCepikClient(builder.Configuration));
         builder.Services.AddSingleton<WorkspaceSettings>();
         var utilityRuntime = new UtilityRuntime();
         builder.Services.AddSingleton(utilityRuntime);
@@ -177,7 +177,7 @@ public static partial class WebHostFactory
         builder.Services.AddSingleton<InvoiceTemplateSettings>();
         builder.Services.AddSingleton<SourceTemplateEditor>();
         builder.Services.AddSingleton<LocalPreferences>();
-        builder.Services.AddSingleton(_ => new ReferenceDataClient(new HttpClient()));
+        builder.Services.AddSingleton(_ => new ReferenceDataClient(new HttpClient(), builder.Configuration));
         builder.Services.AddSingleton<ReferenceDataStore>();
         builder.Services.AddSingleton<ReferenceDataImport>();
         builder.Services.AddSingleton<ReferenceCurrencyImport>();

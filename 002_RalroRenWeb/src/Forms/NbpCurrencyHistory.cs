@@ -5,6 +5,7 @@ namespace RalroRen.Web.Forms;
 public sealed partial class NbpCurrencyHistory(HttpClient http, TimeProvider? clock = null):IDisposable{
  private readonly HttpClient _http=http;
  private readonly TimeProvider _clock=clock??TimeProvider.System;
+ private readonly string _api="https://api.nbp.pl/api/";
  private readonly MemoryCache _cache=new(new MemoryCacheOptions{SizeLimit=256});
  private const string CurrencyTable="bbindb#dk_waluty_ntpr";
  private const string CurrencyCondition="dk_waluty_ntpr.kod like '$:nazwa:%'";
@@ -59,7 +60,7 @@ public sealed partial class NbpCurrencyHistory(HttpClient http, TimeProvider? cl
   catch(JsonException error){throw new ApiException(502,"nbp_response","NBP zwrócił nieprawidłowe dane historii kursów.",error);}
  }
  private async Task<NbpHistoryRate[]?> FetchAsync(string table,string code,DateOnly start,DateOnly end,CancellationToken ct){
-  string address="https://api.nbp.pl/api/exchangerates/rates/"+table+"/"+code.ToLowerInvariant()+"/"+start.ToString("yyyy-MM-dd")+"/"+end.ToString("yyyy-MM-dd")+"/?format=json";
+  string address=_api+"exchangerates/rates/"+table+"/"+code.ToLowerInvariant()+"/"+start.ToString("yyyy-MM-dd")+"/"+end.ToString("yyyy-MM-dd")+"/?format=json";
   using HttpRequestMessage request=new(HttpMethod.Get,address);request.Headers.Accept.ParseAdd("application/json");
   using HttpResponseMessage response=await _http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct);
   // 404 is the only status that yields null, letting the caller fall through to the other table.
@@ -107,6 +108,7 @@ public sealed partial class NbpCurrencyHistory(HttpClient http, TimeProvider? cl
   return new LegacyChildSnapshot(physicalColumns,new RowPreview("nbp-history",logicalColumns,rows,limit,offset,page.HasMore),new Dictionary<string,IReadOnlyDictionary<string,string>>(),warnings){CanWrite=false,CanPrint=after.CanPrint};
  }
 	public NbpCurrencyHistory():this(new HttpClient{Timeout=TimeSpan.FromSeconds(20)}){}
+	public NbpCurrencyHistory(IConfiguration configuration):this(){_api=configuration["NbpApiEndpoint"]??_api;}
 	public static NbpCurrencyHistory Shared{get;}=new();public void Dispose(){_cache.Dispose();_http.Dispose();}
 }
 static class OrderProductionLabelQuery{

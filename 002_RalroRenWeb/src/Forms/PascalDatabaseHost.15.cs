@@ -71,7 +71,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     /// <summary>Runs a tax-number lookup through the source HTTP channel.</summary>
     private async ValueTask<object?> VatQuery(string name, IReadOnlyList<object?> args)
     {
-        var query = SourceVatQueries.Create(name, args, ProgramInfo.Program?.Series ?? _moduleLicense?.Series ?? 0);
+        var query = SourceVatQueries.Create(name, args, ProgramInfo.Program?.Series ?? _moduleLicense?.Series ?? 0, _sourceConfiguration);
         // The shared position counter is incremented per call so each lookup gets its own slot in
         // the HTTP effect sequence.
         return await SourceVatQueries.Read(Http, HttpEffects, context.SourceHttpPosition++, query, cancellationToken);

@@ -638,7 +638,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
     private async ValueTask<object?> ReadVatStatusAsync(IReadOnlyList<object?> args)
     {
-        var request = SourceVatStatus.Create(args);
+        var request = SourceVatStatus.Create(args, _sourceConfiguration);
         return await SourceVatStatus.Read(Http!, HttpEffects!,
             context.SourceHttpPosition++, request, cancellationToken);
     }

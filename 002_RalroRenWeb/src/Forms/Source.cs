@@ -294,9 +294,9 @@ internal static class SourceKsefPurchaseClient
         var section = configuration.GetSection("SourceKSeF:" + nip);
         var baseUrl = section["Environment"] switch
         {
-            "production" => "https://api.ksef.mf.gov.pl/v2/",
-            "demo" => "https://api-demo.ksef.mf.gov.pl/v2/",
-            "test" => "https://api-test.ksef.mf.gov.pl/v2/",
+            "production" => configuration["SourceKSeF:ProductionEndpoint"] ?? "https://api.ksef.mf.gov.pl/v2/",
+            "demo" => configuration["SourceKSeF:DemoEndpoint"] ?? "https://api-demo.ksef.mf.gov.pl/v2/",
+            "test" => configuration["SourceKSeF:TestEndpoint"] ?? "https://api-test.ksef.mf.gov.pl/v2/",
             _ => null
         };
         var token = section["AccessToken"];

@@ -58,7 +58,7 @@ internal static class SourceAiClient
             RagSettingsStore.Validate(shared);
             RagSettingsStore.RequireModelConsent(shared, model, cloud);
             protocol = cloud ? shared.SourceAiCloudProvider : shared.SourceAiLocalProvider;
-            string baseUrl = protocol == "openai" ? "https://api.openai.com" : shared.OllamaUrl;
+            string baseUrl = protocol == "openai" ? configuration?["Assistant:OpenAiUrl"] ?? "https://api.openai.com" : shared.OllamaUrl;
             string path = protocol == "openai" ? "/v1/responses" : "/api/generate";
             string key = protocol == "openai" ? shared.OpenAiKey : shared.OllamaKey;
             if (protocol == "openai" && string.IsNullOrWhiteSpace(key)) throw new ApiException(422, "source_ai_configuration", "Podaj klucz OpenAI we wspólnych ustawieniach AI.");

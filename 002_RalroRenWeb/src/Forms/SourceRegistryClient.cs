@@ -11,7 +11,9 @@ public sealed partial class SourceRegistryClient(HttpClient http)
 {
     public static SourceRegistryClient Shared { get; } = new();
     public SourceRegistryClient() : this(new HttpClient { Timeout = Timeout.InfiniteTimeSpan }) { }
-    private static readonly Uri Endpoint = new("https://registry-gateway.example/ceidg/index.php");
+    public SourceRegistryClient(IConfiguration configuration) : this() =>
+        Endpoint = new(configuration["CeidgEndpoint"] ?? Endpoint.OriginalString);
+    private Uri Endpoint { get; } = new("https://registry-gateway.example/ceidg/index.php");
     /// <summary>Matches one PHP deprecation notice that the gateway may put in front of its response.</summary>
     private static readonly System.Text.RegularExpressions.Regex PhpContextDeprecation = new(
         "\\A\\s*<br\\s*/?>\\s*<b>Deprecated</b>:\\s*" +

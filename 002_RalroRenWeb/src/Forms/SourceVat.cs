@@ -14,7 +14,7 @@ internal static class SourceVatQueries
     internal const string ViesNamespace = "urn:ec.europa.eu:taxud:vies:services:checkVat:types";
     private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
     internal sealed record Query(bool Vies, string Number, string Country, SourceHttpClient.Call Call);
-    internal static Query Create(string name, IReadOnlyList<object?> args, int series)
+    internal static Query Create(string name, IReadOnlyList<object?> args, int series, IConfiguration? configuration = null)
     {
         var vies = name.Equals("CheckVIES", StringComparison.OrdinalIgnoreCase);
         // CheckVIES takes one or two arguments, the number and an optional country. Every other
@@ -41,7 +41,8 @@ internal static class SourceVatQueries
             ? new XElement(ns + "checkVat", new XElement(ns + "countryCode", country), new XElement(ns + "vatNumber", number))
             : new XElement(ns + "NIP", number);
         var xml = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "s", Soap), new XElement(Soap + "Body", payload)).ToString(SaveOptions.DisableFormatting);
-        var url = new Uri(vies ? "https://ec.europa.eu/taxation_customs/vies/services/checkVatService" : "https://sprawdz-status-vat.mf.gov.pl/");
+        var url = new Uri(vies ? configuration?["ViesEndpoint"] ?? "https://ec.europa.eu/taxation_customs/vies/services/checkVatService"
+            : configuration?["VatCheckEndpoint"] ?? "https://sprawdz-status-vat.mf.gov.pl/");
         return new(vies, number, country, new SourceHttpClient.Call(true, url, xml, "text/xml; charset=utf-8", [
             new KeyValuePair<string, string>("SOAPAction", vies ? "\"\"" : "\"http://www.mf.gov.pl/uslugiBiznesowe/uslugiDomenowe/AP/WeryfikacjaVAT/2018/03/01/WeryfikacjaVAT/SprawdzNIP\"")]));
     }
@@ -100,13 +101,13 @@ internal static class SourceVatStatus
 {
     private static readonly string[] Fields = ["name", "nip", "statusVat", "regon", "pesel", "krs", "residenceAddress", "workingAddress", "registrationLegalDate", "registrationDenialBasis", "registrationDenialDate", "restorationBasis", "restorationDate", "removalBasis", "removalDate", "hasVirtualAccounts"];
     internal sealed record Query(string Nip, SourceHttpClient.Call Call);
-    internal static Query Create(IReadOnlyList<object?> args)
+    internal static Query Create(IReadOnlyList<object?> args, IConfiguration? configuration = null)
     {
         if (args.Count != 1) throw Failure(422, "arguments", "GetVatStatus wymaga jednego NIP-u.");
         var nip = PascalDatabaseHost.Text(args[0]).Trim().ToUpperInvariant(); if (nip.Length > 64) throw InvalidNip();
         nip = nip.Replace(" ", "").Replace("-", "").Replace(".", ""); if (nip.StartsWith("PL", StringComparison.Ordinal)) nip = nip[2..];
         if (nip.Length != 10 || !nip.All(char.IsAsciiDigit)) throw InvalidNip();
-        return new(nip, new SourceHttpClient.Call(true, new("https://api.vatstatus.example/vat/"), "nip=" + nip, "application/x-www-form-urlencoded", []));
+        return new(nip, new SourceHttpClient.Call(true, new(configuration?["VatStatusEndpoint"] ?? "https://api.vatstatus.example/vat/"), "nip=" + nip, "application/x-www-form-urlencoded", []));
     }
     private static ApiException InvalidNip() => Failure(422, "identifier", "GetVatStatus wymaga polskiego NIP-u (10 cyfr).");
     internal static async Task<PascalStringList> Read(SourceHttpClient client, SourceHttpEffects effects, int position, Query query, CancellationToken ct)

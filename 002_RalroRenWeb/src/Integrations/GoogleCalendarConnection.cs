@@ -12,7 +12,6 @@ public sealed class GoogleCalendarConnection : IDisposable
     internal const string CallbackPath = "/oauth/google-calendar/callback";
     private const string Authorization = "https://accounts.google.com/o/oauth2/v2/auth";
     private const string TokenEndpoint = "https://oauth2.googleapis.com/token";
-    private const string CalendarList = "https://www.googleapis.com/calendar/v3/users/me/calendarList";
     private const string CalendarScope = "https://www.googleapis.com/auth/calendar.calendarlist.readonly";
     private const string DeleteScope = "https://www.googleapis.com/auth/calendar.events.owned";
     private const string EventScope = "https://www.googleapis.com/auth/calendar.events.readonly";
@@ -26,6 +25,7 @@ public sealed class GoogleCalendarConnection : IDisposable
     private readonly bool contacts;
     private string RedirectPath => contacts ? "/oauth/google-contacts/callback" : CallbackPath;
     private string ServiceTitle => contacts ? "Kontakty Google" : "Kalendarz Google";
+    private string CalendarApi => configuration["GoogleCalendarEndpoint"] ?? "https://www.googleapis.com/calendar/v3/";
     private string Code(string suffix) => (contacts ? "google_contacts_" : "google_calendar_") + suffix;
 
     public GoogleCalendarConnection(Microsoft.Extensions.Configuration.IConfiguration configuration, Database.DatabaseSession database)
@@ -143,7 +143,7 @@ public sealed class GoogleCalendarConnection : IDisposable
             pending = new(owner, state, verifier, redirect, DateTimeOffset.UtcNow.AddMinutes(5), events || delete, delete, listLoginToken);
             outcome = null;
             listLogin = null;
-            return QueryHelpers.AddQueryString(Authorization, new Dictionary<string, string?>
+            return QueryHelpers.AddQueryString(configuration["GoogleAuthorizationEndpoint"] ?? Authorization, new Dictionary<string, string?>
             {
                 ["client_id"] = stored.ClientId, ["redirect_uri"] = redirect, ["response_type"] = "code",
                 ["scope"] = contacts
@@ -282,7 +282,7 @@ public sealed class GoogleCalendarConnection : IDisposable
             var retried = false;
             for (var pages = 0; pages < 10; pages++)
             {
-                var url = QueryHelpers.AddQueryString(CalendarList, new Dictionary<string, string?>
+                var url = QueryHelpers.AddQueryString(CalendarApi + "users/me/calendarList", new Dictionary<string, string?>
                 {
                     ["maxResults"] = "100", ["pageToken"] = page,
                     ["fields"] = "nextPageToken,items(id,summary,summaryOverride,primary,accessRole,timeZone)"
@@ -363,7 +363,7 @@ public sealed class GoogleCalendarConnection : IDisposable
     {
         data["client_id"] = stored.ClientId;
         data["client_secret"] = stored.ClientSecret;
-        using var request = new HttpRequestMessage(HttpMethod.Post, TokenEndpoint) { Content = new FormUrlEncodedContent(data) };
+        using var request = new HttpRequestMessage(HttpMethod.Post, configuration["GoogleTokenEndpoint"] ?? TokenEndpoint) { Content = new FormUrlEncodedContent(data) };
         using var response = await SendAsync(request, ct);
         var json = await ReadResponseAsync(response, ct);
         if (response.IsSuccessStatusCode) return json;
@@ -613,7 +613,7 @@ public sealed class GoogleCalendarConnection : IDisposable
             var stored = await ReadAsync(owner, ct);
             if (stored?.RefreshToken is null || !stored.DeleteAllowed || GrantKey(stored) != grant.Stamp) throw GrantChanged();
             var access = await AccessAsync(owner, stored, ct);
-            var url = "https://www.googleapis.com/calendar/v3/calendars/" + Uri.EscapeDataString(target.CalendarId) +
+            var url = CalendarApi + "calendars/" + Uri.EscapeDataString(target.CalendarId) +
                       "/events/" + Uri.EscapeDataString(target.EventId) + "?sendUpdates=none";
             for (var attempt = 0; attempt < 2; attempt++)
             {
@@ -686,7 +686,7 @@ public sealed class GoogleCalendarConnection : IDisposable
             var retried = false;
             var events = new Dictionary<string, GoogleCalendarEvent>(StringComparer.Ordinal);
             var pages = new HashSet<string>(StringComparer.Ordinal);
-            var endpoint = "https://www.googleapis.com/calendar/v3/calendars/" + Uri.EscapeDataString(calendarId) + "/events";
+            var endpoint = CalendarApi + "calendars/" + Uri.EscapeDataString(calendarId) + "/events";
             string? page = null;
             for (var remaining = PageLimit; remaining > 0; remaining--)
             {
@@ -832,7 +832,7 @@ public sealed class GoogleCalendarConnection : IDisposable
         if (scopes is not null &&
             (!scopes.Contains("https://www.googleapis.com/auth/contacts", StringComparer.Ordinal) ||
              !scopes.Contains("openid", StringComparer.Ordinal))) throw ProviderError("Google nie przyznał dostępu do kontaktów i identyfikatora konta.");
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://openidconnect.googleapis.com/v1/userinfo");
+        using var request = new HttpRequestMessage(HttpMethod.Get, configuration["GoogleUserInfoEndpoint"] ?? "https://openidconnect.googleapis.com/v1/userinfo");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         using var response = await SendAsync(request, ct);
         if (response.StatusCode != System.Net.HttpStatusCode.OK) throw ProviderError("Google nie potwierdził konta Kontaktów.");
@@ -861,7 +861,7 @@ public sealed class GoogleCalendarConnection : IDisposable
             {
                 await RequireCurrentAsync(owner, token);
                 var access = await AccessAsync(owner, stored, token);
-                var people = new GooglePeopleClient(client);
+                var people = new GooglePeopleClient(client, configuration["GooglePeopleEndpoint"] ?? GooglePeopleClient.Endpoint);
                 T result;
                 try { result = await operation(people, access.Token, key, token); }
                 catch (Database.ApiException error) when (retryUnauthorizedRead && error.Code == "google_people_grant" && error.StatusCode == 401)

@@ -11,9 +11,9 @@ namespace RalroRen.Web.Integrations;
 /// <summary>
 /// Bounded People API client.
 /// </summary>
-internal sealed class GooglePeopleClient(HttpClient client)
+internal sealed class GooglePeopleClient(HttpClient client, string endpoint = GooglePeopleClient.Endpoint)
 {
-	private const string Endpoint = "https://people.googleapis.com/v1/";
+	internal const string Endpoint = "https://people.googleapis.com/v1/";
 	private const string ContactSource = "READ_SOURCE_TYPE_CONTACT";
 	private const string Fields = "metadata,names,emailAddresses,phoneNumbers,addresses,urls,biographies,birthdays";
 	/// <summary>
@@ -65,7 +65,7 @@ internal sealed class GooglePeopleClient(HttpClient client)
 		string? pageToken = null;
 		for (var page = 0; page < PageLimit; page++)
 		{
-			var url = QueryHelpers.AddQueryString($"{Endpoint}people/me/connections", new Dictionary<string, string?>
+			var url = QueryHelpers.AddQueryString($"{endpoint}people/me/connections", new Dictionary<string, string?>
 			{
 				["personFields"] = Fields,
 				["sources"] = ContactSource,
@@ -117,7 +117,7 @@ internal sealed class GooglePeopleClient(HttpClient client)
 		if (!IsResourceName(resourceName) || resourceName == "people/me") throw InvalidResponse();
 		// Read the contact which will be overwritten. Requiring the same CONTACT
 		// source avoids accidentally storing/updating a profile or directory person.
-		var url = QueryHelpers.AddQueryString($"{Endpoint}{resourceName}", new Dictionary<string, string?>
+		var url = QueryHelpers.AddQueryString($"{endpoint}{resourceName}", new Dictionary<string, string?>
 		{
 			["personFields"] = Fields,
 			["sources"] = ContactSource
@@ -169,7 +169,7 @@ internal sealed class GooglePeopleClient(HttpClient client)
 		// The merged arrays are cloned so that adding them to this body does not detach them from
 		// the caller's dictionary, since a JsonNode can have only one parent.
 		foreach (var (field, value) in mergedFields) body.Add(field, value.DeepClone());
-		var url = QueryHelpers.AddQueryString($"{Endpoint}{expected.ResourceName}:updateContact", new Dictionary<string, string?>
+		var url = QueryHelpers.AddQueryString($"{endpoint}{expected.ResourceName}:updateContact", new Dictionary<string, string?>
 		{
 			["updatePersonFields"] = string.Join(",", mergedFields.Keys.Order(StringComparer.Ordinal)),
 			["personFields"] = Fields,

@@ -155,7 +155,7 @@ internal sealed class RagChatClient : IChatClient
  if (tools is not null && tools.Length > 0) { body["tools"] = tools.Select(tool => new { type = "function", tool.Name, tool.Description, parameters = tool.JsonSchema, strict = false }); body["include"] = new[] { "reasoning.encrypted_content" }; }
  JsonDocument document;
  if (managedChat is null)
- document = (await transport.Send(settings, "https://api.openai.com", "/v1/responses", body, settings.OpenAiKey, ct, null)).Item1;
+ document = (await transport.Send(settings, transport.OpenAiUrl, "/v1/responses", body, settings.OpenAiKey, ct, null)).Item1;
  else
  document = await managedChat(body, ct);
  using (document)

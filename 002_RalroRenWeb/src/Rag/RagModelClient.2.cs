@@ -14,6 +14,8 @@ public sealed class RagModelClient:IDisposable
     /// for consent and host.
     /// </summary>
     public RagModelClient():this(new HttpClientHandler{AllowAutoRedirect=false}){}
+    public RagModelClient(IConfiguration configuration):this(){OpenAiUrl=configuration["Assistant:OpenAiUrl"]??OpenAiUrl;}
+    internal string OpenAiUrl{get;}="https://api.openai.com";
     public RagModelClient(HttpMessageHandler handler):this(handler,TimeSpan.FromSeconds(120)){}
     public RagModelClient(HttpMessageHandler handler,TimeSpan requestTimeout)
     {

@@ -655,7 +655,7 @@ public sealed partial class WorkspaceAssistant
     /// Availability failures are returned as their message rather than thrown, so callers can show
     /// a notice.
     /// </summary>
-    private static string? ProviderNotice(string provider, RagSettings profile)
+    private string? ProviderNotice(string provider, RagSettings profile)
     {
         try
         {
@@ -676,7 +676,7 @@ public sealed partial class WorkspaceAssistant
     /// This is the throwing counterpart of ProviderNotice. It returns the profile unchanged when it
     /// is ready.
     /// </summary>
-    private static RagSettings RequireReady(string provider, RagSettings profile)
+    private RagSettings RequireReady(string provider, RagSettings profile)
     {
         if (!ProviderConfigured(provider, profile))
         {

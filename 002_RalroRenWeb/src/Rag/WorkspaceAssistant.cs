@@ -408,7 +408,7 @@ public sealed partial class WorkspaceAssistant
         return new { models };
     }
 
-    private static void RequireProviderAvailability(RagSettings profile)
+    private void RequireProviderAvailability(RagSettings profile)
     {
         // Local models require recorded consent before use. Both branches then resolve the
         // endpoint address, which is expected to throw when the address is not acceptable.
@@ -421,7 +421,7 @@ public sealed partial class WorkspaceAssistant
                 explicitCloud: false);
         }
         RagModelClient.Address(profile, openAi
-            ? "https://api.openai.com"
+            ? _model.OpenAiUrl
             : profile.OllamaUrl, "");
     }
 

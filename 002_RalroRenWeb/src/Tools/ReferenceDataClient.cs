@@ -8,7 +8,13 @@ public sealed class ReferenceDataClient : IDisposable
     internal const int MaximumResponseBytes = 4 * 1024 * 1024;
     internal static readonly Uri CurrenciesUri = new("https://api.nbp.pl/api/exchangerates/tables/a/last/14/?format=json");
     internal static readonly Uri InterestUri = new("https://rates-feed.example/odsetki.xml");
-    private readonly HttpClient _http; private readonly TimeProvider _clock; public ReferenceDataClient(HttpClient http, TimeProvider? clock = null) { _http = http; _clock = clock ?? TimeProvider.System; }
+    private readonly HttpClient _http; private readonly TimeProvider _clock; private readonly Uri _currencies = CurrenciesUri, _interest = InterestUri;
+    public ReferenceDataClient(HttpClient http, TimeProvider? clock = null) { _http = http; _clock = clock ?? TimeProvider.System; }
+    public ReferenceDataClient(HttpClient http, IConfiguration configuration) : this(http)
+    {
+        _currencies = new((configuration["NbpApiEndpoint"] ?? "https://api.nbp.pl/api/") + "exchangerates/tables/a/last/14/?format=json");
+        _interest = new(configuration["InterestRatesEndpoint"] ?? InterestUri.OriginalString);
+    }
     public async Task<ReferenceDataSnapshot> DownloadAsync(CancellationToken ct = default)
     {
         // One 25-second budget covers both downloads together; the caller's token still cancels
@@ -18,7 +24,7 @@ public sealed class ReferenceDataClient : IDisposable
         {
             // The caller's token is checked here so its cancellation surfaces as cancellation
             // rather than a timeout.
-            var currencies = await ReadAsync(CurrenciesUri, "NBP", timeout.Token); var interest = await ReadAsync(InterestUri, "odsetek", timeout.Token); ct.ThrowIfCancellationRequested();
+            var currencies = await ReadAsync(_currencies, "NBP", timeout.Token); var interest = await ReadAsync(_interest, "odsetek", timeout.Token); ct.ThrowIfCancellationRequested();
             return ReferenceDataParser.Parse(currencies, interest, _clock.GetUtcNow(), DateOnly.FromDateTime(_clock.GetLocalNow().DateTime));
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new ApiException(504, "reference_data_timeout", "Przekroczono czas pobierania kursów i odsetek. Zachowano poprzednie dane."); }

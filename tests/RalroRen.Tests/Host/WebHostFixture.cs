@@ -23,6 +23,7 @@ public sealed class WebHostFixture : IAsyncLifetime
     public string Package => Path.Combine(Root, "package");
     public int MariaDbPort { get; private set; }
     public HttpClient Client { get; private set; } = null!;
+    public IServiceProvider Services => _app!.Services;
 
     public static string Repository()
     {
