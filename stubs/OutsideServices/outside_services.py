@@ -134,7 +134,10 @@ class Handler(BaseHTTPRequestHandler):
             for pattern, handler in ROUTES:
                 match = re.fullmatch(pattern, method + " " + path)
                 if match:
-                    return handler(self, *match.groups())
+                    try:
+                        return handler(self, *match.groups())
+                    except (KeyError, ValueError, TypeError, AttributeError, ElementTree.ParseError) as error:
+                        return self.answer(400, {"error": f"{method} {path}: {error!r}"})
             self.answer(404, {"error": f"{method} {path}: no such service here"})
 
     # Google sign-in: the consent page gives a code at once for the client that asked for it.
@@ -159,7 +162,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.answer(400, {"error": "invalid_grant"})
             grant = secrets.token_urlsafe(32)
             subject = str(int(hashlib.sha256(asked["client_id"].encode()).hexdigest()[:15], 16))
-            refresh[grant] = {"client": asked["client_id"], "secret": f["client_secret"], "scope": asked["scope"], "sub": subject}
+            refresh[grant] = {"client": asked["client_id"], "secret": f["client_secret"], "scope": asked.get("scope", ""), "sub": subject}
         else:
             grant = f.get("refresh_token", "")
             if refresh.get(grant, {}).get("client") != f.get("client_id") or refresh[grant]["secret"] != f.get("client_secret"):
