@@ -1238,7 +1238,7 @@ public sealed class LocalMailboxClient : IDisposable
                         var row = item.Row;
                         return new LocalMailMessage(row.UniqueId.Id, row.Envelope?.Subject ?? "(bez tematu)",
                             row.Envelope?.From.ToString() ?? "", row.Envelope?.Date?.ToString("yyyy-MM-dd HH:mm") ?? "",
-                            (row.Flags ?? MessageFlags.None).HasFlag(MessageFlags.Seen) is false,
+                            (row.Flags ?? MessageFlags.None).HasFlag(MessageFlags.Seen),
                             row.Size ?? 0, (row.Flags ?? MessageFlags.None).HasFlag(MessageFlags.Flagged),
                             item.Attachments > 0)
                         {
