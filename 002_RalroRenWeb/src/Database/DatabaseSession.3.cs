@@ -513,6 +513,11 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 try
                 {
                     using var precommit = transactional ? prepareCommit?.Invoke() : null;
+                    // The scripts' permission checks (PascalPermissionScope) answer from this
+                    // session and transaction while the operation runs.
+                    using var permissions = PascalPermissionScope.Bind(
+                        (op, table, id) => CheckPascalPermissionAsync(connection, transaction, info, op, table, id, ct).GetAwaiter().GetResult(),
+                        (op, table, ids) => CheckPascalPermissionsAsync(connection, transaction, info, op, table, ids, ct).GetAwaiter().GetResult());
                     var result = await operation(connection, transaction, info, ct);
                     bool save = commitWhen?.Invoke() ?? true;
                     if (transaction is not null) await transaction.CommitAsync(ct);

@@ -497,7 +497,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         if (name.Equals("SendMail", StringComparison.OrdinalIgnoreCase))
         {
-            value = QueueSourceMail(args, false);
+            value = SendMail(args);
             return true;
         }
 

@@ -232,7 +232,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     }
     internal Action<DbConnection,DbTransaction?,ConnectionInfo,CancellationToken,string,
         IReadOnlyList<(string Name,object? Value)>>? WriteObserver{get;set;}
-    internal SourceOperationEffects? Effects{get;private set;}
+    internal SourceOperationEffects? Effects{get;private set;}=new();
     private void ObserveWrite(string sql,IReadOnlyList<(string Name,object? Value)> parameters)
     {
         // Effects must already be set, because any observed write would otherwise throw. The

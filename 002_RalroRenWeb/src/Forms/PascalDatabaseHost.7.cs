@@ -597,7 +597,8 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         IsQueuingPlannerReminder = true;
         try
         {
-            QueueSourceMail(
+            ValidateCronMail(subject, body);
+            SendMail(
             [
                 mailbox,
                 recipient,
