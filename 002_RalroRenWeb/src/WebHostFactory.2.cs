@@ -32,7 +32,9 @@ public static partial class WebHostFactory
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             Args = args,
-            ContentRootPath = contentRoot ?? Directory.GetCurrentDirectory()
+            ContentRootPath = contentRoot ?? Directory.GetCurrentDirectory(),
+            // The pages (wwwroot) ship beside the program, whatever the content root.
+            WebRootPath = Path.Combine(AppContext.BaseDirectory, "wwwroot")
         });
         var dailyExceptions = DailyExceptionLog.Start(new ErrorJournal(builder.Configuration).DirectoryPath);
         builder.Configuration["RagSettingsPath"] ??= ProductIdentity.LocalPath("rag-settings.dat");
@@ -77,6 +79,7 @@ public static partial class WebHostFactory
             builder.Services.AddSingleton<ApplicationLoginSelection>();
             builder.Services.AddSingleton<DeveloperLogCapture>();
             builder.Services.AddHostedService(services => services.GetRequiredService<DeveloperLogCapture>());
+            builder.Services.AddSingleton<ILoggerProvider>(services => services.GetRequiredService<DeveloperLogCapture>());
         }
         builder.Services.AddSingleton<DeveloperLogDelivery>();
         builder.Services.AddSingleton(services => new SqlLiveTrace(services.GetRequiredService<IConfiguration>(),
@@ -260,12 +263,21 @@ public static partial class WebHostFactory
         app.Services.GetRequiredService<DatabaseBackups>();
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         var errorJournal = app.Services.GetRequiredService<ErrorJournal>();
-        (host.app, host.token, host.errorJournal, host.developerLogs, host.sourceCache) = (app, token, errorJournal, developerLogs, sourceCache);
+        (host.app, host.token, host.errorJournal, host.developerLogs, host.sourceCache, host.utilityRuntime) = (app, token, errorJournal, developerLogs, sourceCache, utilityRuntime);
         errorJournal.SetUiContextProvider(app.Services.GetRequiredService<DatabaseSession>().UiErrorContextSnapshot);
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourceThreadRuntime(app.Services.GetRequiredService<PascalRuntime>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterBioSysHost(app.Services.GetRequiredService<BioSysHostClient>());
         app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { errorJournal.RecordException(exception, "web", "Opróżnienie cache'u po logicznym wylogowaniu"); } };
+        app.Use(host.RecordRequest);
+        // Each request is timed, and a running developer log capture receives it as well.
+        var timings = app.Services.GetRequiredService<OperationTimings>();
+        app.Use(async (context, next) =>
+        {
+            using var trace = new OperationTrace(timings, context.Request.Method + " " + context.Request.Path, developerLogs?.ForRequest(context.Request.Path));
+            try { await next(context); }
+            finally { trace.SetOperation(HttpOperation(context)); trace.Status = context.Response.StatusCode; }
+        });
         app.Use((context, next) =>
         {
             var path = context.Request.Path.Value ?? "";

@@ -503,6 +503,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
             RequireWritePermission(configuration, info);
             if (operation is null) throw UninitializedCatalog();
+            using var trace = TraceSqlScope();
             await using var connection = SessionConnection();
             await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
             for (int attempt = 0; ; attempt++)
@@ -510,6 +511,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 // Each attempt has its own transaction and commit preparation, so a deadlock
                 // victim (nothing of it committed) runs again, up to 5 times, after 100, 200 ... ms.
                 DbTransaction? transaction = transactional ? await connection.BeginTransactionAsync(isolationLevel, ct) : null;
+                // The attempt is the mutation scope of its attachment and gallery uploads: the
+                // files they stored are kept once it commits and removed again otherwise.
+                using var attachments = transaction is null ? null : BindSourceAttachmentOperation(connection, transaction, info, ct);
                 try
                 {
                     using var precommit = transactional ? prepareCommit?.Invoke() : null;
@@ -521,6 +525,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     var result = await operation(connection, transaction, info, ct);
                     bool save = commitWhen?.Invoke() ?? true;
                     if (transaction is not null) await transaction.CommitAsync(ct);
+                    attachments?.PreserveStagedFiles();
                     // afterCommit runs only when something was actually saved. afterSuccess runs
                     // even when commitWhen chose not to save.
                     if (save) afterCommit?.Invoke();
@@ -533,6 +538,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 }
                 finally
                 {
+                    if (attachments is not null) await attachments.DiscardStagedFilesAsync();
                     if (transaction is not null) await transaction.DisposeAsync();
                 }
             }
@@ -562,6 +568,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         try
         {
             var info = _connectionInfo ?? throw new ApiException(401, "config_required", "Najpierw skonfiguruj i przetestuj połączenie z bazą.", null);
+            using var trace = TraceSqlScope();
             await using var connection = SessionConnection();
             await SqlServerEndpoint.OpenBusinessAsync(connection, info, ct);
             return await Run(connection, null, info, ct);

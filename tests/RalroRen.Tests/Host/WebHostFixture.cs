@@ -23,6 +23,9 @@ public sealed class WebHostFixture : IAsyncLifetime
     public string Package => Path.Combine(Root, "package");
     public int MariaDbPort { get; private set; }
     public HttpClient Client { get; private set; } = null!;
+    // The running host's services: the tests of jobs behind developer mode call the service that
+    // the endpoint calls.
+    public IServiceProvider Services => _app!.Services;
 
     public static string Repository()
     {
@@ -79,6 +82,7 @@ public sealed class WebHostFixture : IAsyncLifetime
             $"--LanShareStatePath={In("lan")}", $"--SourceThumbnailFilesPath={In("thumbnails")}", $"--DebugModeDirectory={In("debug")}",
             $"--MergedModulesPath={Path.Combine(Package, "source")}", $"--ModulesManifestPath={Path.Combine(Package, "manifest.json")}",
             $"--LegacyProgramIniPath={Path.Combine(modules, "ai.ini")}", $"--LegacyProgramDataPath={Path.Combine(modules, "data")}",
+            $"--LegacyModulesPath={Path.Combine(repository, "examples", "legacy")}",
             // The private MariaDB stands for the program's own local server.
             $"--EmbeddedDatabasePort={MariaDbPort}",
         ], Root);
