@@ -15,7 +15,7 @@ public sealed partial class DatabaseSession
     private static readonly string[] GoogleContactsRecordFields =
     ["id_oddzial", "osobafirma", "nazwa", "ulica", "miejscowosc", "email", "telpracobecny", "telkomorkowybiu", "www", "uwagi", "fvatusertyp", "name", "surname", "y", "x", "data_urodzenia"];
     private static readonly string[] GoogleContactsStoreFields =
-    ["account_key", "contact_key", "id_oddzial", "record_id", "resource_name", "local_hash", "local_fields", "remote_hash", "removed", "prior_etag", "sync_cursor", "modyf_time", "modyf_id_users"];
+    ["account_key", "contact_key", "record_id", "resource_name", "local_hash", "local_fields", "remote_hash", "removed", "prior_etag", "sync_cursor"];
     internal Task<GoogleContactsCursor?> GoogleContactsCursorAsync(FormSessionScope scope, string account, CancellationToken ct) =>
         AdministrationQueryAsync<GoogleContactsCursor?>(null, async (c, tx, info, token) =>
         {

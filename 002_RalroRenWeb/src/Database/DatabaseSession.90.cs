@@ -39,8 +39,8 @@ static async Task<Dictionary<string,GoogleLink>> Links(DbConnection c,DbTransact
             if(!r.IsDBNull(8))
             {
                 // Columns 0–8 are the store fields and p.id, so projection field i sits at ordinal
-                // 9+i; a NULL field becomes an empty string.
-                current=GoogleContactProjection.Fields.Select((_,offset)=>r.IsDBNull(9+offset)?"":r.GetString(9+offset)).ToArray();
+                // 9+i; a NULL field becomes an empty string and the birth date its text.
+                current=GoogleContactProjection.Fields.Select((_,offset)=>NotificationDate(r.GetValue(9+offset))).ToArray();
                 // Opis zawsze jako zwykły tekst z ujednoliconymi końcami linii.
                 current[^2]=MailHtml.Plain(current[^2]).Replace("\r\n","\n",StringComparison.Ordinal);
                 // Zerowa data lub znacznik braku daty urodzenia nie wraca jako data.

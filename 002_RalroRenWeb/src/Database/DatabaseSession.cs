@@ -114,11 +114,11 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
     private const int GlobalSearchPerTable = 20;
     private const string GooglePlanner = "dk_planner";
 
-    /// <summary>Single Legacy use for planner/mail/record/contact synchronisation.</summary>
+    /// <summary>The task columns that the Google calendar import reads and writes.</summary>
     private static readonly string[] GooglePlannerFields =
     [
-        "id", "google_id", "add_id_users", "id_rel", "tab_rel", "google_type_id", "czas_od", "czas_do", "typ",
-        "temat", "google_sync"
+        "id", "gid", "gcid", "tytul", "opis", "caly_dzien", "termin_start", "termin_koniec", "add_time", "add_id_users",
+        "modyf_time", "modyf_id_users", "id_oddzial", "id_opiekun"
     ];
 
     private const string GoogleDeleteQueue = "g5_google_delete";

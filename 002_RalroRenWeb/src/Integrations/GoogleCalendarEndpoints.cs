@@ -21,12 +21,17 @@ internal static class GoogleCalendarEndpoints
             return Results.NoContent();
         });
         group.MapPost("/authorize", async (HttpContext http, GoogleCalendarConnection calendar,
-            DatabaseSession database, SourceBrowserStore browsers, CancellationToken ct) =>
+            DatabaseSession database, SourceBrowserStore browsers, Navigation.NavigationListActionService lists,
+            string? listLoginToken, CancellationToken ct) =>
         {
             // The consent belongs to the browser window that the scope names, as for contacts.
             var scope = FormSessionScope.From(await database.GetStatusAsync(ct),
                 "00_system", "google-calendar", "0");
-            var url = await calendar.BeginAsync(http.Connection.LocalPort, ct, expected: scope);
+            // A login that a list option asked for (its input token) also grants the events; the
+            // connect toggle's login expects no connection yet.
+            var toggle = listLoginToken is not null && await lists.RequireGoogleListLoginAsync(listLoginToken, ct);
+            var url = await calendar.BeginAsync(http.Connection.LocalPort, ct, events: listLoginToken is not null,
+                listLoginToken: listLoginToken, expectDisconnected: toggle, expected: scope);
             return browsers.AddExternal(url, scope) with { Caption = "Połącz Kalendarz Google" };
         });
         group.MapGet("/calendars", (GoogleCalendarConnection calendar, CancellationToken ct) =>

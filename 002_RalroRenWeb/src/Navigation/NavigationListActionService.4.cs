@@ -255,6 +255,7 @@ public sealed partial class NavigationListActionService
         FormSessionScope scope,
         Func<NavigationItem> current,
         SourceThreadListWindow? window,
+        Pending? confirmed,
         CancellationToken ct
     ) {
         if (googleContacts is null) throw new ApiException(500, "google_contacts_not_configured", "Import kontaktów Google nie jest skonfigurowany.");
@@ -270,11 +271,18 @@ public sealed partial class NavigationListActionService
         };
         var host = new GoogleContactsListHost();
         state.Host = host;
-        // The script only asks for the contacts sync; the client opens it when the host was asked.
+        // The script only asks for the contacts sync; the client opens it when the host was asked,
+        // and the sync runs once the window answers its run token with "6".
         if (!script.Execute(action.Handler, state, [""]).HookFound || !host.Requested) throw GoogleContactsListHost.Invalid();
         if (!NavigationCatalog.SameSource(list, current())) throw InvalidConfirmation();
         database.RequireCurrentSourceListWindow(list, window);
-        return new(true, false, state.Messages.ToArray()) { OpenGoogleContactsSync = true };
+        if (confirmed?.InputKind != GoogleContactsRun)
+            return new(false, false, state.Messages.ToArray(), null, IssueInput(new Pending(request, list, scope, script.SourceHashes, [],
+                DateTimeOffset.UtcNow.AddMinutes(10)) { InputKind = GoogleContactsRun, ThreadWindowBinding = window?.Token })) { OpenGoogleContactsSync = true };
+        RequireConfirmationSources(confirmed, script.SourceHashes);
+        var result = await googleContacts.RunAsync(scope, token);
+        return new(true, result.Added + result.Updated > 0, [.. state.Messages, new PascalMessage(result.Conflicts > 0 ? "warning" : "success",
+            $"Kontakty Google. Dodano {result.Added}, zaktualizowano lokalnie {result.Updated}, wysłano {result.Exported}, potwierdzono {result.Confirmed}, konflikty {result.Conflicts}, odłączono {result.Disconnected}.")]);
     }
 
     private async Task<SourcePhotoListCommand> BeginPhotoListAsync(NavigationItem definition, NavigationContextAction action, SourceThreadListWindow? window, CancellationToken ct)

@@ -52,9 +52,9 @@ public sealed partial class NavigationListActionService
         if (request.InputToken is { } token)
         {
             if (!_pending.TryGetValue(token, out pending)) throw InvalidConfirmation();
-            // A declared confirmation and the Google calendar connect question are answered
-            // with "6" or "7" and hand the confirmed entry to the option.
-            if (pending.InputKind is DeclaredConfirmation or GoogleListToggle)
+            // A declared confirmation, the Google calendar connect question and the Google contacts
+            // run are answered with "6" or "7" and hand the confirmed entry to the option.
+            if (pending.InputKind is DeclaredConfirmation or GoogleListToggle or GoogleContactsRun)
             {
                 pending = TakeActionConfirmation(token, pending, definition, request, scope, window?.Token);
                 // "7" and a closed box decline the option; nothing runs.
@@ -68,7 +68,10 @@ public sealed partial class NavigationListActionService
         else if (request.Answer is not null)
             throw new ApiException(400, "list_input_invalid", "Odpowiedź wymaga aktualnego pytania opcji.");
 
-        var confirmed = pending?.InputKind is DeclaredConfirmation or GoogleListToggle ? pending : null;
+        var confirmed = pending?.InputKind is DeclaredConfirmation or GoogleListToggle or GoogleContactsRun ? pending : null;
+        // After a Google login that the calendar option asked for, the option runs again with the
+        // login's token.
+        var googleLogin = pending?.InputKind is GoogleListLogin or GoogleListToggleLogin ? request.InputToken : null;
         if (confirmed is null && pending is null && action.Confirmation.Length != 0)
         {
             // A declared confirmation is asked first; "6" runs the option and "7" or closing the
@@ -85,7 +88,7 @@ public sealed partial class NavigationListActionService
         void RequireConfirmation() => RequireConfirmationSources(confirmed,
             PrepareScript(readCurrent(), action.Handler, license).SourceHashes);
 
-        if (pending is null || confirmed is not null)
+        if (pending is null || confirmed is not null || googleLogin is not null)
         {
             if (InvoiceAdvanceGroupAction(definition, action))
                 return await ChangeInvoiceAdvanceGroupAsync(definition, action, request, scope, readCurrent, window, confirmed, ct);
@@ -94,9 +97,9 @@ public sealed partial class NavigationListActionService
                     PrepareScript(definition, action.Handler, license), readCurrent, window, ct);
             if (SourceGoogleCalendarSyncHost.Matches(definition, action))
                 return await SyncGoogleCalendarListAsync(definition, action, request, scope, readCurrent, window,
-                    confirmed, RequireConfirmation, null, ct);
+                    confirmed, RequireConfirmation, googleLogin, ct);
             if (GoogleContactsListHost.Matches(definition, action))
-                return await GoogleContactsListAsync(definition, action, request, scope, readCurrent, window, ct);
+                return await GoogleContactsListAsync(definition, action, request, scope, readCurrent, window, confirmed, ct);
             if (SourceScenarioListEditor.Matches(definition, action))
                 return await OpenListScenarioEditorAsync(definition, action, request, scope,
                     window?.Collector.Cancellation ?? database.SourceContinuationCancellation, ct);

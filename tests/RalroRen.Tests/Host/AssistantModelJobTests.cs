@@ -11,16 +11,16 @@ namespace RalroRen.Tests.Host;
 // these tests call what they call, against the AI stand-in: the local model list and a chat with a
 // local model (Assistant:LocalOllamaUrl), an OpenAI chat (Assistant:OpenAiUrl), and the RAG
 // settings saved and tested through RagService against the stand-in's embeddings.
-[Collection("outside services")]
-public sealed class AssistantModelJobTests(OutsideServicesHost services)
+[Collection("web host")]
+public sealed class AssistantModelJobTests(WebHostFixture host)
 {
     [Fact]
     public async Task TheLocalModelsAreListedAndAnswerAndAnUnpulledModelIsRefused()
     {
-        Assert.Equal(HttpStatusCode.Forbidden, (await services.Web.GetAsync("/api/assistant/models")).Status);
-        await services.StubAsync("/api/pull", new { model = "bielik:7b" });
-        await services.StubAsync("/api/pull", new { model = "nomic-embed-text" });
-        var configuration = services.Web.Services.GetRequiredService<IConfiguration>();
+        Assert.Equal(HttpStatusCode.Forbidden, (await host.GetAsync("/api/assistant/models")).Status);
+        await host.StubAsync("/api/pull", new { model = "bielik:7b" });
+        await host.StubAsync("/api/pull", new { model = "nomic-embed-text" });
+        var configuration = host.Services.GetRequiredService<IConfiguration>();
         var client = new RagModelClient(configuration);
         var local = LocalOllamaModels.Profile(configuration);
 
@@ -39,16 +39,16 @@ public sealed class AssistantModelJobTests(OutsideServicesHost services)
     [Fact]
     public async Task TheRagSettingsAreSavedAndTestedAgainstTheEmbeddings()
     {
-        await services.Web.LoginAsync();
-        await services.StubAsync("/api/pull", new { model = "nomic-embed-text" });
-        var rag = services.Web.Services.GetRequiredService<RagService>();
+        await host.LoginAsync();
+        await host.StubAsync("/api/pull", new { model = "nomic-embed-text" });
+        var rag = host.Services.GetRequiredService<RagService>();
         var scope = (await rag.Status(default, false)).Scope;
 
-        await rag.Save(new(scope, new RagSettings { EmbeddingUrl = services.Url, EmbeddingModel = "nomic-embed-text", Dimensions = 64 }), default);
+        await rag.Save(new(scope, new RagSettings { EmbeddingUrl = host.StubUrl, EmbeddingModel = "nomic-embed-text", Dimensions = 64 }), default);
         var test = System.Text.Json.JsonSerializer.SerializeToElement(await rag.Test(scope, default));
         Assert.Equal((true, 64), (test.GetProperty("ok").GetBoolean(), test.GetProperty("dimensions").GetInt32()));
 
-        await rag.Save(new(scope, new RagSettings { EmbeddingUrl = services.Url, EmbeddingModel = "bge-m3", Dimensions = 64 }), default);
+        await rag.Save(new(scope, new RagSettings { EmbeddingUrl = host.StubUrl, EmbeddingModel = "bge-m3", Dimensions = 64 }), default);
         Assert.Equal("rag_service_http", (await Assert.ThrowsAsync<ApiException>(() => rag.Test(scope, default))).Code);
     }
 }

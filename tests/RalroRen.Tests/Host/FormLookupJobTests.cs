@@ -7,20 +7,20 @@ namespace RalroRen.Tests.Host;
 // company register (CEIDG gateway, after its session negotiation) and the form's fonget_ceidg
 // fills the name; leaving the field runs fonexit_donip, whose GetVatStatus reads the VAT white
 // list. A NIP with a wrong check digit is not found in the register and is not an active taxpayer.
-[Collection("outside services")]
-public sealed class FormLookupJobTests(OutsideServicesHost services)
+[Collection("web host")]
+public sealed class FormLookupJobTests(WebHostFixture host)
 {
     private const string Record = "/api/forms/01_przyklad/dk_przyklad:default/records/0";
 
     private async Task<(HttpStatusCode Status, JsonElement Body)> LookupAsync(string session, string nip, bool register) => register
-        ? await services.Web.PostAsync(Record + "/field-actions", new { sessionId = session, field = "nip", values = new { nip } })
-        : await services.Web.PostAsync(Record + "/events", new { sessionId = session, field = "nip", eventKind = "exit", values = new { nip } });
+        ? await host.PostAsync(Record + "/field-actions", new { sessionId = session, field = "nip", values = new { nip } })
+        : await host.PostAsync(Record + "/events", new { sessionId = session, field = "nip", eventKind = "exit", values = new { nip } });
 
     [Fact]
     public async Task TheRegisterFillsTheNameAndTheWhiteListTheVatStatus()
     {
-        await services.Web.LoginAsync();
-        var session = (await services.Web.GetAsync(Record)).Body.GetProperty("sessionId").GetString()!;
+        await host.LoginAsync();
+        var session = (await host.GetAsync(Record)).Body.GetProperty("sessionId").GetString()!;
 
         var found = await LookupAsync(session, "526-104-08-28", true);
         Assert.Equal(("registry", "PODMIOT 5261040828"), (found.Body.GetProperty("kind").GetString(),

@@ -9,20 +9,25 @@ using RalroRen.Web;
 namespace RalroRen.Tests.Host;
 
 // The web app as src/Program.cs starts it (WebHostFactory.Create on a loopback port), over the
-// example module tree packed by 003_Modules and a private MariaDB of scripts/mariadb; every
-// folder the program writes or reads is under one temp folder. Shared by the "web host" tests.
+// example module tree packed by 003_Modules and a private MariaDB of scripts/mariadb, with the
+// outside web services at the stand-in of stubs/OutsideServices; every folder the program writes
+// or reads is under one temp folder. Shared by the "web host" tests.
 public sealed class WebHostFixture : IAsyncLifetime
 {
     public const string User = "ralroren", Password = "ralroren";
     private static readonly string[] Environment = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME"];
     private readonly Dictionary<string, string?> _environment = new();
     private WebApplication? _app;
+    private Process? _stub;
 
     public string Root { get; } = Directory.CreateTempSubdirectory("webhost-").FullName;
     public string Data => Path.Combine(Root, "data");
     public string Package => Path.Combine(Root, "package");
     public int MariaDbPort { get; private set; }
     public HttpClient Client { get; private set; } = null!;
+    // The stand-in of the outside web services, on its own loopback port.
+    public string StubUrl { get; private set; } = "";
+    public HttpClient Stub { get; private set; } = null!;
     // The running host's services: the tests of jobs behind developer mode call the service that
     // the endpoint calls.
     public IServiceProvider Services => _app!.Services;
@@ -61,6 +66,11 @@ public sealed class WebHostFixture : IAsyncLifetime
         Run("dotnet", Path.Combine(repository, "003_Modules", "bin", configuration, "net10.0", "Modules.dll"),
             "--ai", Path.Combine(modules, "ai.ini"), "--modules", modules, "--output", Package);
         MariaDbPort = int.Parse(Run(Path.Combine(repository, "scripts", "mariadb"), "start", Path.Combine(Root, "mariadb")));
+        var stub = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
+        stub.ArgumentList.Add(Path.Combine(repository, "stubs", "OutsideServices", "outside_services.py"));
+        _stub = Process.Start(stub)!;
+        var s = StubUrl = $"http://127.0.0.1:{await _stub.StandardOutput.ReadLineAsync()}";
+        Stub = new HttpClient { BaseAddress = new Uri(s) };
 
         foreach (var name in Environment)
         {
@@ -85,6 +95,14 @@ public sealed class WebHostFixture : IAsyncLifetime
             $"--LegacyModulesPath={Path.Combine(repository, "examples", "legacy")}",
             // The private MariaDB stands for the program's own local server.
             $"--EmbeddedDatabasePort={MariaDbPort}",
+            // The outside web services at the stand-in, as the README's start gives them.
+            $"--GoogleAuthorizationEndpoint={s}/o/oauth2/v2/auth", $"--GoogleTokenEndpoint={s}/token",
+            $"--GoogleUserInfoEndpoint={s}/v1/userinfo", $"--GoogleCalendarEndpoint={s}/calendar/v3/", $"--GooglePeopleEndpoint={s}/v1/",
+            $"--Assistant:LocalOllamaUrl={s}", $"--Assistant:OpenAiUrl={s}", $"--NbpApiEndpoint={s}/api/", $"--InterestRatesEndpoint={s}/odsetki.xml",
+            $"--VatStatusEndpoint={s}/vat/", $"--VatCheckEndpoint={s}/", $"--ViesEndpoint={s}/taxation_customs/vies/services/checkVatService",
+            $"--CeidgEndpoint={s}/ceidg/index.php", $"--CepikEndpoint={s}/cepik/index.php", $"--ErrorSubmission:Endpoint={s}/api/desktop/errors.php",
+            $"--DeveloperLogEndpoint={s}/api/desktop/logs.php", $"--LegacySmsSendEndpoint={s}/smsmaxapi/smsmaxapi.php",
+            $"--LegacySmsCreditsEndpoint={s}/smsmaxapi/smsmaxapi.php",
         ], Root);
         await _app.StartAsync();
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
@@ -99,6 +117,8 @@ public sealed class WebHostFixture : IAsyncLifetime
             await _app.DisposeAsync();
         }
         foreach (var (name, value) in _environment) System.Environment.SetEnvironmentVariable(name, value);
+        _stub?.Kill();
+        Stub?.Dispose();
         Run(Path.Combine(Repository(), "scripts", "mariadb"), "stop", Path.Combine(Root, "mariadb"));
         Directory.Delete(Root, true);
     }
@@ -133,6 +153,15 @@ public sealed class WebHostFixture : IAsyncLifetime
     {
         using var response = await Client.PostAsJsonAsync(path, body ?? new { });
         return (response.StatusCode, await ReadAsync(response));
+    }
+
+    // Sends to the stand-in as the provider's own clients would (a rate table published, a model
+    // pulled), or reads what its receivers took (GET /_log).
+    public async Task<JsonElement> StubAsync(string path, object? body = null)
+    {
+        using var response = body is null ? await Stub.GetAsync(path) : await Stub.PostAsJsonAsync(path, body);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     public async Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(string path)
