@@ -10,7 +10,8 @@ namespace RalroRen.Tests.Mail;
 // (/api/local-mail): an account is added and tested, a wrong password is refused with the program's
 // message, the messages placed on the server are listed and read back, a message sent arrives at the
 // SMTP server. The company mailbox (dk_mailbox): the example form's "Wyślij e-mail" button queues a
-// message that the add-ons' queue (/api/addons/delivery/source-mail) sends; a campaign goes out from
+// message that the add-ons' queue (/api/addons/delivery/source-mail) sends, and the add-ons' delivery
+// (/api/addons/delivery/prepare, /send) sends a mailing from it; a campaign goes out from
 // the local account of the same mailbox; the workspace's mail (/api/workspace/mail*) reads them back.
 [Collection("web host")]
 public sealed class MailJobTests(WebHostFixture host, MailServers mail) : IClassFixture<MailServers>
@@ -109,6 +110,10 @@ public sealed class MailJobTests(WebHostFixture host, MailServers mail) : IClass
         Assert.Equal(("1", ""), (Text(queued, "accepted"), Text(queued, "notice")));
         var order = Assert.Single(mail.Received("Zamówienie 12"));
         Assert.Equal(("jan@example.com, anna@example.com", MailServers.Email), (order.Headers["X-RcptTo"], order.From.Mailboxes.Single().Address));
+        var delivery = new { scope = Text(queue, "scope"), kind = "mailing", mailboxId = 1, draft = new { sender = MailServers.Email, recipients = "jan@example.com\newa@example.com", subject = "Dostawa 5", body = "Paczka wysłana." } };
+        var sending = new { delivery.scope, delivery.kind, delivery.mailboxId, delivery.draft, token = Text(Ok(await host.PostAsync("/api/addons/delivery/prepare", delivery)), "token") };
+        Assert.Equal("2", Text(Ok(await host.PostAsync("/api/addons/delivery/send", sending)), "sent"));
+        Assert.Equal(["ewa@example.com", "jan@example.com"], mail.Received("Dostawa 5").Select(message => message.Headers["X-RcptTo"]).Order());
 
         var account = await AddAccountAsync();
         var draft = new
