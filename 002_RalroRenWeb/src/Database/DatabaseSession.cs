@@ -56,8 +56,9 @@ public sealed partial class DatabaseSession(RememberedCredentials? rememberedCre
     /// <summary>Accepted Legacy document attachment size in bytes.</summary>
     public const long AttachmentMaximumBytes = 20L * 1024 * 1024;
 
-    /// <summary>Media-library sources stored in the Legacy configuration table.</summary>
-    private static readonly string[] AttachmentConfigNames = ["np_url", "np_url_ext"];
+    /// <summary>The attachment settings stored in the Legacy configuration table (as SaveAttachmentSettingsAsync writes them).</summary>
+    private static readonly string[] AttachmentConfigNames = ["zalaczniki", "zalaczniki_ftp", "zalaczniki_port", "zalaczniki_uzytkownik",
+        "zalaczniki_haslo", "zalaczniki_katalogzdalny", "zalaczniki_katalogzdalny_zal", "zalaczniki_katalog", "weryfikuj_zalaczniki", "g5_zalaczniki_ftps"];
 
     private MySqlDataSource? _sessionDataSource;
 
