@@ -268,6 +268,9 @@ public static partial class WebHostFactory
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourceThreadRuntime(app.Services.GetRequiredService<PascalRuntime>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterSourcePlannerCronCatalog(app.Services.GetRequiredService<FormCatalog>());
         app.Services.GetRequiredService<DatabaseSession>().RegisterBioSysHost(app.Services.GetRequiredService<BioSysHostClient>());
+        // The list scripts' hosts fall back to the shared clients: these are the configured ones.
+        SourceCepikClient.Shared = app.Services.GetRequiredService<SourceCepikClient>();
+        SourceRegistryClient.Shared = app.Services.GetRequiredService<SourceRegistryClient>();
         app.Services.GetRequiredService<DatabaseSession>().SessionInvalidated += () => { try { app.Services.GetRequiredService<SourceArtifactCache>().Clear(); } catch (Exception exception) { errorJournal.RecordException(exception, "web", "Opróżnienie cache'u po logicznym wylogowaniu"); } };
         app.Use(host.RecordRequest);
         // Each request is timed, and a running developer log capture receives it as well.

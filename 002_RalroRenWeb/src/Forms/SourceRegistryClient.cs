@@ -9,7 +9,7 @@ namespace RalroRen.Web.Forms;
 public sealed partial class SourceRegistryClient(HttpClient http)
     : IDisposable
 {
-    public static SourceRegistryClient Shared { get; } = new();
+    public static SourceRegistryClient Shared { get; internal set; } = new();
     public SourceRegistryClient() : this(new HttpClient { Timeout = Timeout.InfiniteTimeSpan }) { }
     public SourceRegistryClient(IConfiguration configuration) : this() =>
         Endpoint = new(configuration["CeidgEndpoint"] ?? Endpoint.OriginalString);
