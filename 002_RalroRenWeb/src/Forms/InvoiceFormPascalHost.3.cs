@@ -306,6 +306,9 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                     arguments.Count > 2 && arguments[2].ToString().Length != 0
                         ? arguments[2].ToString() : "Informacja!", "red"));
                 return PascalNil.Instance;
+            case "showmessage":
+                _context.Messages.Add(new PascalMessage("info", arguments[0].ToString()));
+                return PascalNil.Instance;
             case "sm":
                 // This one message from extdb_scripts.sync_extdb in the system module is swallowed
                 // before any license check.

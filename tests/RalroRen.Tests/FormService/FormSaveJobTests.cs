@@ -7,8 +7,9 @@ namespace RalroRen.Tests.FormService;
 
 // The save jobs of the example form (01_przyklad, dk_przyklad) through the running host: an empty
 // required field is refused with the form's own message; the form's script (przyklad.pas) computes
-// wartosc = ilosc * cena before the row is written, and a new row carries its creation time and
-// user; an open form saved twice in a row keeps both saves (and refuses a third that empties nazwa).
+// wartosc = ilosc * cena before the row is written, its ShowMessage comes back in the save's
+// answer, and a new row carries its creation time and user; an open form saved twice in a row
+// keeps both saves (and refuses a third that empties nazwa).
 [Collection("web host")]
 public sealed class FormSaveJobTests(WebHostFixture host)
 {
@@ -39,7 +40,8 @@ public sealed class FormSaveJobTests(WebHostFixture host)
     {
         var (database, _) = await host.LoginAsync();
         var saved = Ok(await host.PostAsync(Record + "0", new { values = new { nazwa = "Wyliczony", ilosc = "3", cena = "2.5" } }));
-        Assert.Equal("7.500000", Text(saved.GetProperty("values"), "wartosc"));
+        var message = Assert.Single(saved.GetProperty("messages").EnumerateArray());
+        Assert.Equal(("7.500000", "info", "Wartość: 7.5"), (Text(saved.GetProperty("values"), "wartosc"), Text(message, "kind"), Text(message, "text")));
         var wrong = await host.PostAsync(Record + "0", new { values = new { nazwa = "Zły", ilosc = "trzy", cena = "2.5" } });
         Assert.Equal((HttpStatusCode.UnprocessableEntity, "number_format"), (wrong.Status, Text(wrong.Body, "errorCode")));
 
