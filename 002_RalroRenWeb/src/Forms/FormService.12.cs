@@ -75,9 +75,6 @@ public sealed partial class FormService
             writes[created.Name] = RecordTimestamp(created.Type, now);
             writes[createdBy.Name] = long.Parse(scope.UserId, CultureInfo.InvariantCulture);
         }
-        // Any other new record gets them too where the table has the columns and no field set them.
-        foreach (var column in columns.Where(c => insert && c.Name is "add_time" or "add_id_users" && !writes.ContainsKey(c.Name)))
-            writes[column.Name] = column.Name == "add_time" ? RecordTimestamp(column.Type, now) : long.Parse(scope.UserId, CultureInfo.InvariantCulture);
         // modyf_time, when the column exists, is always overwritten with the current time after
         // the field loop, on both insert and update.
         var modified = columns.FirstOrDefault(c => c.Name.Equals("modyf_time", StringComparison.OrdinalIgnoreCase));
