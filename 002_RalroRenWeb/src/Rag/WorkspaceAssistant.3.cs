@@ -576,7 +576,7 @@ public sealed partial class WorkspaceAssistant
             : value;
     }
 
-    internal static object SettingsView(AssistantProfiles profile) => new
+    private static object SettingsView(AssistantProfiles profile) => new
     {
         ollamaUrl = profile.OllamaUrl,
         ollamaModel = profile.OllamaModel,

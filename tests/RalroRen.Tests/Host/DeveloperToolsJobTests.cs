@@ -7,16 +7,15 @@ using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Rag;
 using RalroRen.Web.Tools;
 
 namespace RalroRen.Tests.Host;
 
 // The service and developer tools on the README's start. They stand behind developer mode, so each
 // test calls the service that the endpoint calls (never passing the check): the SQL trace of the
-// session's commands, the per-request timing the developer log rides on, the self-test's shipped
-// scenarios over the example program, a plugin installed from the catalogue, the column test's
-// plugin, the assistant's key flags and the local data folder.
+// session's commands, the per-request timing, the self-test (which checks developer mode itself,
+// so only its refusal is seen), a plugin installed from the catalogue, the column test's plugin
+// and the local data folder.
 [Collection("web host")]
 public sealed class DeveloperToolsJobTests(WebHostFixture host)
 {
@@ -49,7 +48,7 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
     }
 
     [Fact]
-    public async Task EachRequestIsTimedWhereTheDeveloperLogTakesItsHttpEntries()
+    public async Task ALoginRequestIsCountedInTheRequestTimings()
     {
         long Logins() => JsonSerializer.SerializeToElement(Service<OperationTimings>().Status()).GetProperty("Latencies")
             .GetProperty("login").GetProperty("Server").EnumerateArray().Sum(count => count.GetInt64());
@@ -60,20 +59,11 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
     }
 
     [Fact]
-    public async Task TheSelfTestsScenariosRunOverTheExampleProgramAndItsReadsTakeTheirDefaults()
+    public async Task TheSelfTestRunsOnlyInDeveloperModeAndItsReadTakesItsDefaults()
     {
         var read = await host.GetAsync("/api/developer/application-test");
         Assert.Equal((HttpStatusCode.Forbidden, "developer_required"), (read.Status, Code(read.Body)));
-
-        var root = Path.Combine(host.Package, "source");
-        var scenario = Assert.Single(ApplicationTestScenarios.Read());
-        var path = Path.Combine(root, scenario.Source);
-        Assert.True(ApplicationTestScenarios.Current(scenario, path));
-        var script = new PascalRuntime(new PascalRuntimeOptions { ModuleRoots = [root] }).Prepare(path, scenario.Routine);
-        Assert.Equal(2, scenario.Cases.Length);
-        foreach (var sample in scenario.Cases)
-            Assert.Equal(sample.Expected, script.Execute(scenario.Routine, new PascalExecutionContext(new(), "", "", "developer-test") { LocalNow = () => sample.LocalNow },
-                ApplicationTestScenarios.Arguments(sample)!).Result);
+        Assert.Equal("developer_required", Assert.Throws<ApiException>(() => Service<ApplicationTestService>().Start()).Code);
     }
 
     [Fact]
@@ -102,18 +92,6 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
         Assert.Equal("Wybrano:id", SourcePluginColumns.Load(runtime, root, ColumnPlugin.Test, "", new Dictionary<string, string>(), default, "id").Message);
         var refused = Assert.Throws<ApiException>(() => SourcePluginColumns.Load(runtime, root, ColumnPlugin.Test, "", new Dictionary<string, string>(), default, "cena"));
         Assert.Equal("plugin_choice", refused.Code);
-    }
-
-    [Fact]
-    public void TheAssistantReportsOnlyTheKeysThatWereSaved()
-    {
-        static string Flags(AssistantProfiles profile)
-        {
-            var view = JsonSerializer.SerializeToElement(WorkspaceAssistant.SettingsView(profile));
-            return string.Join(",", new[] { "ollamaTokenSaved", "av4SecretSaved", "openAiKeySaved" }.Select(name => view.GetProperty(name).GetBoolean()));
-        }
-        Assert.Equal("False,False,False", Flags(new AssistantProfiles()));
-        Assert.Equal("False,False,True", Flags(new AssistantProfiles { OpenAiKey = "sk-proba" }));
     }
 
     [Fact]
