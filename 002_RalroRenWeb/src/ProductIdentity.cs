@@ -93,7 +93,7 @@ public static class ProductIdentity
     {
         // The folder need not exist yet (~/.local/share on a fresh account); whoever writes creates it.
         var root = Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify);
-        // Some accounts have no such folder; the temporary folder still keeps the program running.
+        // Where the platform names no such folder (no home directory), the temporary folder keeps the program running.
         if (string.IsNullOrWhiteSpace(root))
             root = Path.GetTempPath();
         return Path.GetFullPath(Path.Combine([root, Brand.Name, .. parts]));

@@ -232,12 +232,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
     }
     internal Action<DbConnection,DbTransaction?,ConnectionInfo,CancellationToken,string,
         IReadOnlyList<(string Name,object? Value)>>? WriteObserver{get;set;}
-    internal SourceOperationEffects? Effects{get;private set;}=new();
+    internal SourceOperationEffects Effects{get;private set;}=new();
     private void ObserveWrite(string sql,IReadOnlyList<(string Name,object? Value)> parameters)
     {
-        // Effects must already be set, because any observed write would otherwise throw. The
-        // observer sees the final SQL before it executes.
-        Effects!.MarkWrite();
+        // The observer sees the final SQL before it executes.
+        Effects.MarkWrite();
         WriteObserver?.Invoke(connection,transaction,info,cancellationToken,sql,parameters);
     }
     internal Func<bool>? StagePaymentDefaultsDelete{get;set;}
