@@ -233,7 +233,9 @@ public static class fpdf_edit
 
 public static class fpdf_save
 {
-    [DllImport("pdfium", EntryPoint = "FPDF_SaveAsCopy")]
+    private const string Pdfium = "pdfium";
+
+    [DllImport(Pdfium, EntryPoint = "FPDF_SaveAsCopy")]
     private static extern int SaveAsCopy(IntPtr document, IntPtr fileWrite, uint flags);
     public static int FPDF_SaveAsCopy(FpdfDocumentT document, FPDF_FILEWRITE_ fileWrite, uint flags) =>
         SaveAsCopy(document.Handle, fileWrite.ToNative(), flags);

@@ -14,29 +14,8 @@ internal static class GalleryImages
 {
     internal static GalleryImageSet Prepare(byte[] bytes, LegacyMediaObject options, int maximumSide = 0)
     {
-        try
-        {
-            return PrepareImage(bytes, options, maximumSide);
-        }
-        catch (Database.ApiException)
-        {
-            // Our own rejections (format, pixel limit, output size) pass through unchanged so
-            // their specific codes are kept.
-            throw;
-        }
-        catch (Exception ex) when (ex is ArgumentException or OutOfMemoryException)
-        {
-            // Undecodable or corrupt data that the decoder reports this way is not a usable image.
-            throw new Database.ApiException(
-                422, "gallery_image", "Plik nie jest poprawnym zdjęciem JPEG, PNG, BMP lub GIF.", ex);
-        }
-    }
-
-    private static GalleryImageSet PrepareImage(byte[] bytes, LegacyMediaObject options, int maximumSide)
-    {
-        var unusable = new Database.ApiException(
-            422, "gallery_image", "Plik nie jest poprawnym zdjęciem JPEG, PNG, BMP lub GIF.");
-        using var codec = SKCodec.Create(new SKMemoryStream(bytes)) ?? throw unusable;
+        // The decoder answers null for data that is no usable image.
+        using var codec = SKCodec.Create(new SKMemoryStream(bytes)) ?? throw Unusable();
         if (codec.EncodedFormat is not (SKEncodedImageFormat.Jpeg or SKEncodedImageFormat.Png
             or SKEncodedImageFormat.Bmp or SKEncodedImageFormat.Gif))
         {
@@ -49,7 +28,7 @@ internal static class GalleryImages
             throw new Database.ApiException(413, "gallery_pixels", "Zdjęcie przekracza limit 24 milionów pikseli.");
         }
         // The whole image is decoded here, so a corrupt stream fails before any drawing happens.
-        using var decoded = SKBitmap.Decode(codec) ?? throw unusable;
+        using var decoded = SKBitmap.Decode(codec) ?? throw Unusable();
         // The EXIF orientation turns the bitmap upright here so that the scaling and thumbnail
         // aspect below use the displayed width and height (5 to 8 swap them).
         using var image = Upright(decoded, codec.EncodedOrigin);
@@ -83,6 +62,9 @@ internal static class GalleryImages
         return new GalleryImageSet(full, thumbnails, fullWidth, fullHeight);
     }
 
+    private static Database.ApiException Unusable() =>
+        new(422, "gallery_image", "Plik nie jest poprawnym zdjęciem JPEG, PNG, BMP lub GIF.");
+
     /// <summary>
     /// Fits the image inside width x height keeping its aspect ratio, centred on a background fill.
     /// JPEG has no alpha, so transparent areas show the background colour.
@@ -90,9 +72,9 @@ internal static class GalleryImages
     private static byte[] Draw(SKBitmap image, int width, int height, SKColor background)
     {
         using var bitmap = new SKBitmap(width, height);
-        using (var graphics = new SKCanvas(bitmap))
+        using (var canvas = new SKCanvas(bitmap))
         {
-            graphics.Clear(background);
+            canvas.Clear(background);
             // Fit scale: for example, 400x300 into a 200x200 box gives 0.5, drawing 200x150 at y
             // offset 25.
             var scale = Math.Min((double)width / image.Width,
@@ -100,7 +82,7 @@ internal static class GalleryImages
             var targetWidth = Math.Max(1, (int)Math.Round(image.Width * scale));
             var targetHeight = Math.Max(1, (int)Math.Round(image.Height * scale));
             using var source = SKImage.FromBitmap(image);
-            graphics.DrawImage(source, SKRect.Create((width - targetWidth) / 2,
+            canvas.DrawImage(source, SKRect.Create((width - targetWidth) / 2,
                 (height - targetHeight) / 2, targetWidth, targetHeight),
                 new SKSamplingOptions(SKCubicResampler.Mitchell));
         }
