@@ -2,7 +2,7 @@ unit globalsearch;
 interface
 implementation
 
-{ The global search window: a chosen hit opens its record's form; closing hides the window. }
+// Okno wyszukiwania globalnego: wybrany wynik otwiera formularz rekordu, zamknięcie ukrywa okno.
 procedure goToEvent(table: string; variant: string; id: string);
 begin
   OpenForm(table, variant, id, '');

@@ -2,7 +2,7 @@ unit notes;
 interface
 implementation
 
-{ Delete of a workspace note: asks first, then removes the row and its line in the list. }
+// Usunięcie notatki pulpitu: po potwierdzeniu usuwa rekord i jego wiersz z listy.
 procedure Delete(id: string);
 begin
   if MyMessageBox(Lang('Czy usunąć notatkę?', ''), Lang('Notatki', ''), MB_YESNO + MB_ICONQUESTION) = 6 then

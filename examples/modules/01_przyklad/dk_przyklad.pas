@@ -1,6 +1,6 @@
 unit dk_przyklad;
-{ The example form: the NIP button fills the name from the company register (CEIDG), and
-  leaving the NIP field reads the taxpayer's status from the VAT white list. }
+// Formularz przykładu: przycisk NIP wpisuje nazwę z rejestru firm (CEIDG), a wyjście z pola NIP
+// odczytuje status podatnika z białej listy VAT.
 
 interface
 
