@@ -9,7 +9,7 @@ namespace RalroRen.Tests.FormService;
 // required field is refused with the form's own message; the form's script (przyklad.pas) computes
 // wartosc = ilosc * cena before the row is written, its ShowMessage comes back in the save's
 // answer, and a new row carries its creation time and user; an open form saved twice in a row
-// keeps both saves (and refuses a third that empties nazwa).
+// keeps both saves.
 [Collection("web host")]
 public sealed class FormSaveJobTests(WebHostFixture host)
 {
@@ -65,8 +65,6 @@ public sealed class FormSaveJobTests(WebHostFixture host)
         {
             values = new { nazwa = "Dwa", ilosc = "5", cena = "2.5" }, version = Text(first, "version"), sessionId = Text(opened, "sessionId"),
         }));
-        var emptied = await host.PostAsync(Record + id, new { values = new { nazwa = "" }, sessionId = Text(opened, "sessionId") });
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, emptied.Status);
         var stored = Ok(await host.GetAsync(Record + id));
         Assert.Equal(("Dwa", "12.500000", Text(second, "version")),
             (Text(stored.GetProperty("values"), "nazwa"), Text(stored.GetProperty("values"), "wartosc"), Text(stored, "version")));

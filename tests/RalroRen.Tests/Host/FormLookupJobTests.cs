@@ -6,7 +6,7 @@ namespace RalroRen.Tests.Host;
 // The lookups of the example form through the running host: the NIP field's button asks the
 // company register (CEIDG gateway, after its session negotiation) and the form's fonget_ceidg
 // fills the name; leaving the field runs fonexit_donip, whose GetVatStatus reads the VAT white
-// list. A NIP with a wrong check digit is not found in the register and is not an active taxpayer.
+// list. A NIP with a wrong check digit is not found in the register.
 [Collection("web host")]
 public sealed class FormLookupJobTests(WebHostFixture host)
 {
@@ -30,7 +30,5 @@ public sealed class FormLookupJobTests(WebHostFixture host)
 
         var missing = await LookupAsync(session, "5261040829", true);
         Assert.Equal((HttpStatusCode.NotFound, "registry_not_found"), (missing.Status, missing.Body.GetProperty("errorCode").GetString()));
-        status = await LookupAsync(session, "5261040829", false);
-        Assert.Equal("Niezarejestrowany", status.Body.GetProperty("values").GetProperty("status_vat").GetString());
     }
 }

@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using RalroRen.Tests.Host;
 
-namespace RalroRen.Tests.runtime;
+namespace RalroRen.Tests.Runtime;
 
 // Printing through the running host: the example list's chosen rows as one print job, the invoice
 // template saved, read back and shown on the sample invoice, and barcodes printed from the tools
