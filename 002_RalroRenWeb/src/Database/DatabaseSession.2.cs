@@ -391,7 +391,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var schema = await ReadLoginSchemaAsync(db, info.Database, ct);
         if (schema.Diagnostic is not null) throw RenewalNotice("login_unsupported", schema.Diagnostic);
         var user = await ReadLoginUserAsync(schema, request.UserId, true, ct);
-        if (user is null || user.Status != 0 || string.IsNullOrWhiteSpace(user.Password))
+        if (user is null || user.Status is not (0 or 9) || string.IsNullOrWhiteSpace(user.Password))
             throw RenewalNotice("password_renewal_invalid", "Niepoprawny użytkownik lub hasło.");
         try { VerifyLegacyPassword(request.CurrentPassword, user.Password.Trim()); }
         catch (ApiException) { throw RenewalNotice("password_renewal_invalid", "Niepoprawny użytkownik lub hasło."); }

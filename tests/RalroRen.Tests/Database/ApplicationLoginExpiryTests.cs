@@ -42,4 +42,27 @@ public sealed class ApplicationLoginExpiryTests(WebHostFixture host)
         }
         finally { await host.PostAsync("/api/disconnect"); }
     }
+
+    // The password reset (behind developer mode) gives a user of group 0 or 9 a temporary password
+    // with a passed term (DatabaseSession.3.cs); a group-9 user set so renews it and logs in.
+    [Fact]
+    public async Task AGroupNineUserRenewsTheResetPasswordAndLogsIn()
+    {
+        var (database, _) = await host.LoginAsync();
+        await using var server = new MySqlConnection(
+            $"Server=127.0.0.1;Port={host.MariaDbPort};User ID={WebHostFixture.User};Password={WebHostFixture.Password};Database={database}");
+        await server.OpenAsync();
+        var id = Convert.ToString(await new MySqlCommand(
+            "INSERT INTO dk_users (login, haslo, status, haslotermin) VALUES ('Serwis', MD5('T7tymczasowe'), 9, '2001-01-01'); SELECT LAST_INSERT_ID()",
+            server).ExecuteScalarAsync());
+        // The Administrator logs out (freeing its licence seat) and the login screen connects again.
+        await host.PostAsync("/api/logout");
+        Assert.Equal(HttpStatusCode.OK, (await host.PostAsync("/api/connect", host.Connection(database))).Status);
+        var connectionId = (await host.GetAsync("/api/login/options")).Body.GetProperty("connectionId").GetString();
+
+        var renewed = await host.PostAsync("/api/login/password", new { userId = id, connectionId, currentPassword = "T7tymczasowe", newPassword = "nowe22", repeatPassword = "nowe22" });
+        Assert.Equal(HttpStatusCode.OK, renewed.Status);
+        var login = await host.PostAsync("/api/login", new { userId = id, password = "nowe22", branchId = "", connectionId });
+        Assert.Equal((HttpStatusCode.OK, 9), (login.Status, login.Body.GetProperty("user").GetProperty("role").GetInt32()));
+    }
 }
