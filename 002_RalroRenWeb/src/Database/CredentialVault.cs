@@ -268,6 +268,8 @@ namespace RalroRen.Web.Database
         private async Task<FileStream> AcquireFileLock(CancellationToken ct)
         {
             // Plik blokady szereguje dostęp między procesami; przejściowe konflikty są ponawiane przez 2 sekundy.
+            // The store's folder may not exist yet (a fresh account); the lock file is the first thing made in it.
+            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             var timer = System.Diagnostics.Stopwatch.StartNew();
             while (true)
             {

@@ -18,7 +18,8 @@ public sealed class DatabaseProfilesTests : IDisposable
         _configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["DatabaseProfilesPath"] = Path.Combine(_root, "profiles.json"),
-            ["RememberedCredentialsPath"] = Path.Combine(_root, "credentials.dat")
+            // The remembered passwords' folder is not made yet, as on a fresh account: the store makes it.
+            ["RememberedCredentialsPath"] = Path.Combine(_root, "local", "credentials.dat")
         }).Build();
     }
 
