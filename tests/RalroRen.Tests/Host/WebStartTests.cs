@@ -36,6 +36,6 @@ public sealed class WebStartTests(WebHostFixture host)
         var selected = await host.PostAsync("/api/programs/1");
         Assert.Equal((HttpStatusCode.OK, 1), (selected.Status, selected.Body.GetProperty("selectedId").GetInt32()));
         var modules = await host.GetAsync("/api/modules");
-        Assert.Equal(["00_system", "01_przyklad", "02_dane_kontaktowe", "02_zaplanowane_zadania", "02_zaplanowane_zadania_markpro", "03_magazyn", "04_sprzedaz", "99_creator"], modules.Body.EnumerateArray().Select(module => module.GetProperty("name").GetString()));
+        Assert.Equal(["00_system", "01_przyklad", "02_dane_kontaktowe", "02_zaplanowane_zadania", "02_zaplanowane_zadania_markpro", "03_magazyn", "04_sprzedaz", "05_kadry", "99_creator"], modules.Body.EnumerateArray().Select(module => module.GetProperty("name").GetString()));
     }
 }
