@@ -497,8 +497,18 @@ public sealed partial class FormService
 									var run = prepared.Plan.OpenAsync(id, wireStored, hooks,
 										loginIdentity: new PascalLoginIdentity(scope.UserId, scope.BranchId),
 										hostFactory: prepared.Plan.NativeHost
-											? hostContext => atia.AttachNativeHost(prepared.Plan, hostContext,
-												c, tx, info, id, token, license, nativeParent)
+											? hostContext =>
+											{
+												// A new native invoice reserves its private draft
+												// relation before its scripts run (as BindOpeningHost
+												// does); the draft is initialised with it below.
+												if (prepared.Plan.NativeInvoice && id == "0" && form.Table == "dk_faktury")
+												{
+													hostContext.DraftRelationId = allocatedRelation ??= atia._invoiceDrafts.AllocateRelationId();
+												}
+												return atia.AttachNativeHost(prepared.Plan, hostContext,
+													c, tx, info, id, token, license, nativeParent);
+											}
 											: null, contextualLayout: resolvedLayout, deferLoadAfter: true);
 									if (opening == null)
 									{
