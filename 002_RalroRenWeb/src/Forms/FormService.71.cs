@@ -361,6 +361,8 @@ public sealed partial class FormService
         
         public Dictionary<string, string> relatedAfter;
 
+        public MaterializedInvoiceSave? invoice;
+
         public Func<LegacyFieldOptionsDefinition, bool> atnb;
 
         /// <summary>

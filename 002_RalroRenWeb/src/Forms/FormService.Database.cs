@@ -113,10 +113,16 @@ public sealed partial class FormService
                 foreach (KeyValuePair<string, string> v in request.Values) context.Values[v.Key] = v.Value ?? "";
             });
             RequireRelatedChildValues(lease?.Parent, context);
+            // An open invoice hands its positions' draft on, for the save to write (a new one's
+            // was reserved at the open, a saved one's read from its stored positions).
+            if (lease is not null && plan.NativeInvoice && form.Table == "dk_faktury" &&
+                (lease.Context.DraftRelationId is not null || InvoiceChildService.SupportsSavedDocument(lease.Context)) &&
+                lease.Context.HostValues.GetValueOrDefault("invoice:saved:positionsUnavailable") != "true")
+                invoice = new(service._invoiceDrafts.Snapshot(lease.Id, lease.Scope), new Dictionary<long, long>());
             SaveTransactionResult result = await service.SaveInTransactionAsync(
                 prepared, context, request, formScope, lease, c, tx, info, license,
                 original, columns, token, parentContext, lease?.Parent, materializedIds: null,
-                confirmation, parentLease?.Plan, null, parentLease, null, null, null);
+                confirmation, parentLease?.Plan, null, parentLease, null, invoice, null);
             if (lease is not null && (result.CloseRequested || request.CloseAfterSave))
                 closedModalValues = service._modalFlows.PrepareClosedForm(
                     lease.Id, lease.Scope, form, result.Context);

@@ -87,7 +87,17 @@ public sealed partial class FormService
             var closing = lease is not null && (saved.CloseRequested || request.CloseAfterSave);
             if (lease is not null)
             {
+                var draftScope = lease.Scope;
                 lease.Commit(context, recordId, version);
+                // The invoice's draft starts again from the positions the save wrote.
+                if (state.invoice is not null)
+                {
+                    _invoiceDrafts.Clear(lease.Id, draftScope);
+                    _workspaceCartInvoices.TryRemove(lease.Id, out _);
+                    if (!closing)
+                        _invoiceDrafts.InitializeSaved(lease.Id, lease.Scope, saved.CorrectionRows,
+                            InvoiceChildService.CanAddSavedRows(context), !InvoiceChildService.SupportsSavedCorrection(context));
+                }
                 // A closed form tells its dialogs and modal flow before the session goes, and the
                 // ODT and file inputs held for it are released last.
                 if (closing)

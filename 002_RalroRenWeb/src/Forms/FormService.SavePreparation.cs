@@ -219,6 +219,12 @@ public sealed partial class FormService
         AddManagedValues(step.writes!, form, columns, context.Values!, scope, insert);
         if (insert)
             await LegacyTableLimits.RequireInsertAsync(c, tx, info.Database, form.Table, step.restrictions, license!, token, true);
+        // The invoice's positions are written with it: a saved invoice's draft row by row, a new
+        // one's under its draft relation (moved to the new id below); the lines of a child's save
+        // come written already.
+        if (invoice is { AttachmentIdentifiers.Count: 0 })
+            await InvoiceChildService.MaterializeSnapshotAsync(c, tx, info,
+                ran.Get(form.Module, InvoiceChildService.PositionFormKey(context)), invoice.Draft, scope, token, step.atnu);
         var audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, token);
         var table = DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(form.Table);
         var names = step.writes.Keys.ToArray();
@@ -244,6 +250,19 @@ public sealed partial class FormService
                 : Convert.ToString(await last.ExecuteScalarAsync(token), System.Globalization.CultureInfo.InvariantCulture);
         }
         else step.savedId = step.id;
+        if (insert && invoice is { Draft.ExistingDocument: false })
+        {
+            await using var lines = DatabaseSession.Command(c, tx,
+                $"UPDATE {DatabaseSession.Identifier(info.Database)}.`dk_faktury_pr` SET id_dokumentu=@id WHERE id_dokumentu=@draft");
+            BusinessDb.AddWithValue(lines.Parameters, "@id", step.savedId);
+            BusinessDb.AddWithValue(lines.Parameters, "@draft", invoice.Draft.RelationId);
+            await lines.ExecuteNonQueryAsync(token);
+            context.DraftRelationId = null;
+            // An invoice made from the workspace cart archives the cart it was made from.
+            if (lease is not null && _workspaceCartInvoices.TryGetValue(lease.Id, out var cart))
+                await rao.CommitWorkspaceCartAsync(c, tx, info, cart.Scope, cart.Version,
+                    long.Parse(step.savedId!, System.Globalization.CultureInfo.InvariantCulture), token);
+        }
         await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit,
             rao.AdministrationUser ?? throw ReadOnlyFormFailure(), scope.BranchId, form.Table,
             step.savedId!, form.Variant, insert, true, token);
@@ -264,7 +283,8 @@ public sealed partial class FormService
         var closeRequested = request.CloseAfterSave || SourceSaveClose.Requested(context);
         // A form that stays open shows the row as stored, with the load hooks run again.
         if (!closeRequested) await step.atoj();
-        return new SaveTransactionResult(context, step.storedAfter, step.runs, context.Messages.ToArray(), [],
+        return new SaveTransactionResult(context, step.storedAfter, step.runs, context.Messages.ToArray(),
+            invoice is null ? [] : await InvoiceChildService.ReadSavedRowsAsync(c, tx, info, step.savedId!, false, token),
             true, closeRequested, (context.Host as InvoiceFormPascalHost)?.Printing)
         {
             RelatedChildList = related,
