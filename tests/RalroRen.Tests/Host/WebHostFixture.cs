@@ -12,13 +12,21 @@ namespace RalroRen.Tests.Host;
 // example module tree packed by 003_Modules and a private MariaDB of scripts/mariadb, with the
 // outside web services at the stand-in of stubs/OutsideServices; every folder the program writes
 // or reads is under one temp folder. Shared by the "web host" tests.
-public sealed class WebHostFixture : IAsyncLifetime
+public class WebHostFixture : IAsyncLifetime
 {
     public const string User = "ralroren", Password = "ralroren";
     private static readonly string[] Environment = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME"];
     private readonly Dictionary<string, string?> _environment = new();
+    private readonly string? _module;
+    private readonly string[] _arguments;
     private WebApplication? _app;
     private Process? _stub;
+
+    public WebHostFixture() : this(null) { }
+
+    // A host over a copy of the example tree with one more module folder (added to the program's
+    // modules), started with more arguments.
+    protected WebHostFixture(string? module, params string[] arguments) => (_module, _arguments) = (module, arguments);
 
     public string Root { get; } = Directory.CreateTempSubdirectory("webhost-").FullName;
     public string Data => Path.Combine(Root, "data");
@@ -63,6 +71,14 @@ public sealed class WebHostFixture : IAsyncLifetime
         var repository = Repository();
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
         var modules = Path.Combine(repository, "examples", "modules");
+        if (_module is not null)
+        {
+            Run("cp", "-r", modules, modules = Path.Combine(Root, "modules"));
+            Run("cp", "-r", _module, modules);
+            var ini = Path.Combine(modules, "ai.ini");
+            File.WriteAllText(ini, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(ini), "^modules=.*$",
+                "$0," + Path.GetFileName(_module), System.Text.RegularExpressions.RegexOptions.Multiline));
+        }
         Run("dotnet", Path.Combine(repository, "003_Modules", "bin", configuration, "net10.0", "Modules.dll"),
             "--ai", Path.Combine(modules, "ai.ini"), "--modules", modules, "--output", Package);
         MariaDbPort = int.Parse(Run(Path.Combine(repository, "scripts", "mariadb"), "start", Path.Combine(Root, "mariadb")));
@@ -102,7 +118,7 @@ public sealed class WebHostFixture : IAsyncLifetime
             $"--VatStatusEndpoint={s}/vat/", $"--VatCheckEndpoint={s}/", $"--ViesEndpoint={s}/taxation_customs/vies/services/checkVatService",
             $"--CeidgEndpoint={s}/ceidg/index.php", $"--CepikEndpoint={s}/cepik/index.php", $"--ErrorSubmission:Endpoint={s}/api/desktop/errors.php",
             $"--DeveloperLogEndpoint={s}/api/desktop/logs.php", $"--LegacySmsSendEndpoint={s}/smsmaxapi/smsmaxapi.php",
-            $"--LegacySmsCreditsEndpoint={s}/smsmaxapi/smsmaxapi.php",
+            $"--LegacySmsCreditsEndpoint={s}/smsmaxapi/smsmaxapi.php", .. _arguments,
         ], Root);
         await _app.StartAsync();
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
@@ -129,23 +145,30 @@ public sealed class WebHostFixture : IAsyncLifetime
     public async Task<(string Database, string ConnectionId)> LoginAsync()
     {
         var database = "g5_" + Guid.NewGuid().ToString("N")[..12];
-        Require(await PostAsync("/api/programs/1"));
         Require(await PostAsync("/api/databases/create", new { connection = Connection(database), testConfirmation = true }));
+        return (database, await ConnectAsync(database, MariaDbPort, true));
+    }
+
+    // The program of the example selected, a database saved as a profile, connected with the first
+    // run or without it and logged in as its Administrator; returns the connection id of the login.
+    public async Task<string> ConnectAsync(string database, int port, bool initialize)
+    {
+        Require(await PostAsync("/api/programs/1"));
         var profile = Require(await PostAsync("/api/profiles", new
         {
-            caption = database, protocol = "MariaDB", host = "127.0.0.1", port = MariaDbPort, database, username = User,
+            caption = database, protocol = "MariaDB", host = "127.0.0.1", port, database, username = User,
         }));
         Require(await PostAsync($"/api/profiles/{profile.GetProperty("id").GetInt32()}/connect",
-            new { password = Password, initializeEmptyDatabase = true }));
+            new { password = Password, initializeEmptyDatabase = initialize }));
         var connectionId = (await GetAsync("/api/login/options")).Body.GetProperty("connectionId").GetString()!;
         Require(await PostAsync("/api/login", new { userId = "1", password = "", branchId = "", connectionId }));
-        return (database, connectionId);
+        return connectionId;
     }
 
     public object Connection(string database) =>
         new { host = "127.0.0.1", port = MariaDbPort, database, username = User, password = Password };
 
-    private static JsonElement Require((HttpStatusCode Status, JsonElement Body) answer) =>
+    public static JsonElement Require((HttpStatusCode Status, JsonElement Body) answer) =>
         (int)answer.Status is >= 200 and < 300 ? answer.Body : throw new InvalidOperationException($"{answer.Status}: {answer.Body}");
 
     // Posts a JSON body and returns the status with the answer's JSON (null when it has none).
