@@ -379,7 +379,9 @@ public static partial class WebHostFactory
         {
             try
             {
-                return Results.Ok(await database.GetStatusAsync(ct));
+                // The cron's toasts go out with the status; developer-only ones in developer mode only.
+                var status = await database.GetStatusAsync(ct);
+                return Results.Ok(status with { CronToasts = status.CronToasts.Where(toast => license.DeveloperEnabled || !toast.Message.DeveloperOnly).ToArray() });
             }
             catch (ApiException error)
             {

@@ -34,4 +34,4 @@ public sealed record DatabaseLifecycleStatus(bool Ready, string Cron,
 /// <summary>
 /// Pairs a message with a numeric Id.
 /// </summary>
-internal sealed record SourceCronToast(long Id, PascalMessage Message);
+public sealed record SourceCronToast(long Id, PascalMessage Message);

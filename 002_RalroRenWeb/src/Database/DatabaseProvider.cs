@@ -32,7 +32,7 @@ public sealed record DatabaseStatus(
     public string? LicenseSessionNotice { get; init; }
     public SourceNoModalRefreshCommand? LifecycleListRefresh { get; init; }
 
-    internal IReadOnlyList<SourceCronToast> CronToasts { get; init; } = [];
+    public IReadOnlyList<SourceCronToast> CronToasts { get; init; } = [];
 
     public string? SourceThreadScope => ThreadScopeFor(
         Connection,

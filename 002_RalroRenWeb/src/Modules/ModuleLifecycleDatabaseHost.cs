@@ -172,8 +172,8 @@ public sealed class ModuleLifecycleDatabaseHost : IPascalHost, IPascalAsyncHost
             functions["ClearBuffers"] = new("integer", 0, 0, true);
         }
         // BioSYS_IO is declared only for cron scripts and runs only when cron is enabled and
-        // called from fnc_cron.
-        if (cron) functions[BioSysCronMarker] = new("string", 0, 0, true);
+        // called from fnc_cron; a cron's BH is its toast, which the session publishes.
+        if (cron) { functions[BioSysCronMarker] = new("string", 0, 0, true); functions["BH"] = new("string", 1, 4, true); }
         if (maintenance)
         {
             functions["GetValue"] = new("string", 1, 3, true);
@@ -418,6 +418,7 @@ public sealed class ModuleLifecycleDatabaseHost : IPascalHost, IPascalAsyncHost
             case "bh" when ExceptionMessage is not null:
                 _progress?.Invoke(new(true, 0, 0, 50, arg(0), arg(1), "wait"));
                 return "";
+            case "bh": _context.Messages.Add(new("toast", (arg(0) + "\n" + arg(1)).Trim())); return "";
             case "toast" when ExceptionMessage is not null:
                 _progress?.Invoke(new(true, 0, 0, 50, arg(0), "", "wait"));
                 return "";
