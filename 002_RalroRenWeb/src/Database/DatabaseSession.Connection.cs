@@ -56,11 +56,13 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// Drops the connection; the caller holds the gate. Background work stops
-    /// before the lease and the connection fields go, as in a restore.
+    /// Drops the connection; the caller holds the gate. The signed-in session closes first, with
+    /// the modules' CloseDatabase event on the still open connection (DatabaseSession.16); then
+    /// background work stops before the lease and the connection fields go, as in a restore.
     /// </summary>
     private async Task CloseConnectionAsync()
     {
+        await CloseActiveSessionAsync();
         StopSourceCron();
         _lifecycleReady = false;
         _lifecycleValues.Clear();
