@@ -64,8 +64,8 @@ internal static class SourceMenuCounter
     private sealed class CounterHost(string key, string user, string? previousEpoch) : IPascalHost, IPascalHostObject
     {
         /// <summary>
-        /// The script must make exactly four host calls in this order: read check time, reset
-        /// counter, set the menu item to 0, then show counters. Any call out of order or with other
+        /// Besides LoginUserID, the script must make exactly four host calls in this order: read
+        /// check time, reset counter, set the menu item to 0, then show counters. Any call out of order or with other
         /// arguments throws, so a stage below 4 means the sequence stopped early.
         /// </summary>
         internal bool Completed => _stage == 4;
@@ -98,6 +98,8 @@ internal static class SourceMenuCounter
         }
         public object Invoke(string name, IReadOnlyList<object?> arguments)
         {
+            // LoginUserID gives the account of the context's LoginIdentity, for the owner filter.
+            if (name.Equals("LoginUserID", StringComparison.OrdinalIgnoreCase) && arguments.Count == 0) return user;
             // The first argument must be this list's key and the second must be the text "0", so
             // the script can only clear its own badge.
             if (_stage == 2 && name.Equals("fsetMenuItemJS", StringComparison.OrdinalIgnoreCase) &&

@@ -34,7 +34,7 @@ public sealed class McpJobTests(WebHostFixture host)
         var sources = (await CallAsync("list_module_sources", [])).GetProperty("sources").EnumerateArray()
             .Select(source => source.GetProperty("module").GetString() + "/" + source.GetProperty("name").GetString()).ToArray();
         Assert.Contains("01_przyklad/lista", sources);
-        Assert.Contains("03_magazyn/produkty", sources);
+        Assert.Contains("03_magazyn/item1", sources);
         var count = await CallAsync("query_module_source", new() { ["module"] = "01_przyklad", ["menu"] = "menu1", ["item"] = "lista", ["mode"] = "count" });
         Assert.Equal(3, count.GetProperty("rows")[0][0].GetInt32());
 
