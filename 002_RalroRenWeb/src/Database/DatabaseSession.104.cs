@@ -26,7 +26,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     /// parsed as a long and must be numeric or parsing throws.
     /// </summary>
     /// <summary>Cart-line columns read when the table has them; id, sztuk and s_cena_brutto always exist.</summary>
-    static readonly string[] CartFields=["id","id_produktu","nazwa","kodkreskowy","sztuk","s_cena_netto","s_cena_brutto","rabat","s_wartosc_netto","s_wartosc_brutto"];
+    static readonly string[] CartFields=["id","id_produktu","nazwa","kodkreskowy","sztuk","s_cena_netto","s_cena_brutto","stawka_vat","rabat","s_wartosc_netto","s_wartosc_brutto"];
     internal async Task<CartSnapshot> ReadWorkspaceCart(DbConnection c,DbTransaction? tx,ConnectionInfo info,string user,bool locked,CancellationToken ct)
     {
         var schema=await WorkspaceSchema(c,tx,info,"dk_sprzedaz_pr",new[]{"id","idr","add_id_users","nazwa","sztuk","s_cena_brutto"},ct,locked);

@@ -47,7 +47,7 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
 
     private static async Task<string[]> LinesAsync(MySqlConnection connection, string invoice)
     {
-        await using var command = new MySqlCommand("SELECT CONCAT(nazwa,' ',ROUND(sztuk)) FROM dk_faktury_pr WHERE id_dokumentu=@id ORDER BY nazwa", connection);
+        await using var command = new MySqlCommand("SELECT CONCAT_WS(' ',nazwa,ROUND(sztuk),stawka_vat) FROM dk_faktury_pr WHERE id_dokumentu=@id ORDER BY nazwa", connection);
         command.Parameters.AddWithValue("@id", invoice);
         var lines = new List<string>();
         await using var reader = await command.ExecuteReaderAsync();
@@ -67,7 +67,7 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
         var saved = WebHostFixture.Require(await host.PostAsync($"{Form}/records/0",
             new { sessionId = session, values = new { a_nazwa = "Nabywca", waluta_kod = "PLN" } }));
         var id = saved.GetProperty("recordId").GetString()!;
-        Assert.Equal(["Towar 3", "Usługa 2"], await LinesAsync(connection, id));
+        Assert.Equal(["Towar 3 8", "Usługa 2 23"], await LinesAsync(connection, id));
 
         // Reopened, the invoice lists its positions; one changed through its window lands with the next save.
         var reopened = WebHostFixture.Require(await host.GetAsync($"{Form}/records/{id}"));
@@ -81,7 +81,7 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
         {
             sessionId = session, version = reopened.GetProperty("version").GetString(), values = new { a_nazwa = "Nabywca" },
         }));
-        Assert.Equal(["Towar 3", "Usługa 1"], await LinesAsync(connection, id));
+        Assert.Equal(["Towar 3 8", "Usługa 1 23"], await LinesAsync(connection, id));
 
         var totals = WebHostFixture.Require(await host.PostAsync($"/api/print/invoices/{id}")).GetProperty("totals");
         Assert.Equal((125m, 17.5m, 142.5m), (totals.GetProperty("net").GetDecimal(), totals.GetProperty("vat").GetDecimal(),
@@ -110,7 +110,7 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
             host.PostAsync($"{Form}/records/0", new { sessionId = session, values = new { a_nazwa = "Klient", waluta_kod = "PLN" } });
 
         var saved = WebHostFixture.Require(await SaveAsync(await CheckoutAsync(1, 2)));
-        Assert.Equal(["Produkt 1 2", "Produkt 2 2"], await LinesAsync(connection, saved.GetProperty("recordId").GetString()!));
+        Assert.Equal(["Produkt 1 2 23", "Produkt 2 2 8"], await LinesAsync(connection, saved.GetProperty("recordId").GetString()!));
 
         // A product added to the cart after its checkout: a stale version is refused, and so is
         // the save of the invoice prepared before it.
