@@ -210,6 +210,18 @@ public sealed partial class FormService
             configuration, stored);
         ValidateNativePolicy(form, context, context.Values!);
         await ValidateChecklists(plan, context, stored, c, tx, info, token);
+        // A new record reserves the number its open previewed (numbering fields are not the
+        // user's to type), in this transaction, so the counter rolls back with a failed save.
+        if (insert && plan.NativeInvoice && form.Table == "dk_faktury")
+        {
+            var invoiceNumber = InvoiceNumberSource(plan, context, InvoiceFinalDraft.Read(context));
+            context.Values[invoiceNumber.Field] = (await InvoiceNumbering.ReserveAsync(c, tx, info, invoiceNumber, context,
+                ((InvoiceFormPascalHost)context.Host!).NumberIdentity(), token)).Number;
+        }
+        if (insert && plan.NativeRecord)
+            foreach (var numbered in SourceRecordNumbering.SelectSource(form, plan.SourceTable, context.Values))
+                context.Values[numbered.Field] = (await SourceRecordNumbering.ReserveAsync(c, tx, info, numbered, context,
+                    ((InvoiceFormPascalHost)context.Host!).NumberIdentity(), token)).Number;
         foreach (var field in form.Fields.Where(step.atny))
             step.writes[field.Name] = ConvertValue(field, context.Values[field.Name])!;
         // Unchanged values of an existing row are not written again.

@@ -68,6 +68,8 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
             new { sessionId = session, values = new { a_nazwa = "Nabywca", waluta_kod = "PLN" } }));
         var id = saved.GetProperty("recordId").GetString()!;
         Assert.Equal(["Towar 3 8", "Usługa 2 23"], await LinesAsync(connection, id));
+        // Its save reserved the number, so the next new invoice previews the one after it.
+        Assert.StartsWith("FV/2/", WebHostFixture.Require(await host.GetAsync($"{Form}/records/0")).GetProperty("values").GetProperty("nrdok").GetString());
 
         // Reopened, the invoice lists its positions; one changed through its window lands with the next save.
         var reopened = WebHostFixture.Require(await host.GetAsync($"{Form}/records/{id}"));
