@@ -500,8 +500,8 @@ public sealed partial class FormService
 											? hostContext =>
 											{
 												// A new native invoice reserves its private draft
-												// relation before its scripts run (as BindOpeningHost
-												// does); the draft is initialised with it below.
+												// relation before its scripts run; the draft is
+												// initialized with it below.
 												if (prepared.Plan.NativeInvoice && id == "0" && form.Table == "dk_faktury")
 												{
 													hostContext.DraftRelationId = allocatedRelation ??= atia._invoiceDrafts.AllocateRelationId();

@@ -11,8 +11,17 @@ namespace RalroRen.Tests.Host;
 // employee and day, the same file again adds nothing, a later punch widens its day's card, an earlier
 // punch rewritten is refused, and without the file the reader is unavailable.
 [Collection("web host")]
-public sealed class BioSysImportJobTests(WebHostFixture host)
+public sealed class BioSysImportJobTests(WebHostFixture host) : IDisposable
 {
+    private readonly List<(string Key, string? Value)> previous = [];
+
+    // The shared host's settings are given back as they were.
+    public void Dispose()
+    {
+        var configuration = host.Services.GetRequiredService<IConfiguration>();
+        foreach (var (key, value) in previous) configuration[key] = value;
+    }
+
     [Fact]
     public async Task ThePunchFileIsImportedIntoEntriesAndWorkCards()
     {
@@ -21,7 +30,10 @@ public sealed class BioSysImportJobTests(WebHostFixture host)
         var configuration = host.Services.GetRequiredService<IConfiguration>();
         foreach (var (name, value) in new[] { ("Enabled", "true"), ("DatabaseHost", "127.0.0.1"), ("DatabasePort", host.MariaDbPort.ToString()),
             ("Database", database), ("DatabaseUsername", WebHostFixture.User), ("Reader", "127.0.0.1"), ("Serial", "BS-1"), ("SdkDirectory", sdk) })
+        {
+            previous.Add(("SourceBioSys:" + name, configuration["SourceBioSys:" + name]));
             configuration["SourceBioSys:" + name] = value;
+        }
         Task<(HttpStatusCode Status, JsonElement Body)> Sql(string sql, string mode = "read") =>
             host.PostAsync("/api/tools/admin/sql/execute", new { connectionId, sql, mode, confirmed = mode == "write" });
         foreach (var (imie, karta) in new[] { ("Anna", "101"), ("Jan", "102") })

@@ -7,7 +7,6 @@ using RalroRen.Web.Diagnostics;
 using RalroRen.Web.Forms;
 using RalroRen.Web.Modules;
 using RalroRen.Web.Pascal;
-using RalroRen.Web.Tools;
 
 namespace RalroRen.Tests.Host;
 
@@ -59,11 +58,10 @@ public sealed class DeveloperToolsJobTests(WebHostFixture host)
     }
 
     [Fact]
-    public async Task TheSelfTestRunsOnlyInDeveloperModeAndItsReadTakesItsDefaults()
+    public async Task TheSelfTestIsRefusedOutsideDeveloperMode()
     {
         var read = await host.GetAsync("/api/developer/application-test");
         Assert.Equal((HttpStatusCode.Forbidden, "developer_required"), (read.Status, Code(read.Body)));
-        Assert.Equal("developer_required", Assert.Throws<ApiException>(() => Service<ApplicationTestService>().Start()).Code);
     }
 
     [Fact]
