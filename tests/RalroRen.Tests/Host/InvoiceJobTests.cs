@@ -62,8 +62,8 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
         var opened = WebHostFixture.Require(await host.GetAsync($"{Form}/records/0"));
         Assert.StartsWith("FV/1/", opened.GetProperty("values").GetProperty("nrdok").GetString());
         var session = opened.GetProperty("sessionId").GetString()!;
-        await PositionAsync(session, "0", new { nazwa = "Usługa", sztuk = "2", s_cena_netto = "50", stawka_vat = "23", s_stawka_vat_dec = "0.23" });
-        await PositionAsync(session, "0", new { nazwa = "Towar", sztuk = "3", s_cena_netto = "25", stawka_vat = "8", s_stawka_vat_dec = "0.08" });
+        await PositionAsync(session, "0", new { nazwa = "Usługa", sztuk = "2", s_cena_netto = "50", stawka_vat = "23" });
+        await PositionAsync(session, "0", new { nazwa = "Towar", sztuk = "3", s_cena_netto = "25", stawka_vat = "8" });
         var saved = WebHostFixture.Require(await host.PostAsync($"{Form}/records/0",
             new { sessionId = session, values = new { a_nazwa = "Nabywca", waluta_kod = "PLN" } }));
         var id = saved.GetProperty("recordId").GetString()!;
@@ -111,8 +111,11 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
         Task<(HttpStatusCode Status, JsonElement Body)> SaveAsync(string session) =>
             host.PostAsync($"{Form}/records/0", new { sessionId = session, values = new { a_nazwa = "Klient", waluta_kod = "PLN" } });
 
-        var saved = WebHostFixture.Require(await SaveAsync(await CheckoutAsync(1, 2)));
-        Assert.Equal(["Produkt 1 2 23", "Produkt 2 2 8"], await LinesAsync(connection, saved.GetProperty("recordId").GetString()!));
+        var saved = WebHostFixture.Require(await SaveAsync(await CheckoutAsync(1, 2))).GetProperty("recordId").GetString()!;
+        Assert.Equal(["Produkt 1 2 23", "Produkt 2 2 8"], await LinesAsync(connection, saved));
+        var vatRows = WebHostFixture.Require(await host.PostAsync($"/api/print/invoices/{saved}")).GetProperty("totals").GetProperty("vatRows");
+        Assert.Equal([("23", 80m, 18.4m), ("8", 20m, 1.6m)], vatRows.EnumerateArray().Select(row =>
+            (row.GetProperty("rate").GetString(), row.GetProperty("net").GetDecimal(), row.GetProperty("vat").GetDecimal())));
 
         // A product added to the cart after its checkout: a stale version is refused, and so is
         // the save of the invoice prepared before it.
