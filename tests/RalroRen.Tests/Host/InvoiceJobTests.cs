@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text.Json;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
 using MySqlConnector;
 
 namespace RalroRen.Tests.Host;
@@ -90,6 +92,19 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
             totals.GetProperty("gross").GetDecimal()));
         Assert.Equal([("23", 50m, 11.5m), ("8", 75m, 6m)], totals.GetProperty("vatRows").EnumerateArray().Select(row =>
             (row.GetProperty("rate").GetString(), row.GetProperty("net").GetDecimal(), row.GetProperty("vat").GetDecimal())));
+
+        // The MCP tool search_records reads the invoice list (menu1/item2) and finds the invoice by its buyer.
+        var scope = (await host.GetAsync("/api/mcp/status")).Body.GetProperty("scope");
+        var token = (await host.PostAsync("/api/mcp/settings", new { scope, enabled = true })).Body.GetProperty("token").GetString();
+        await using var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
+        {
+            Endpoint = new Uri(host.Client.BaseAddress!, "/mcp"),
+            AdditionalHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + token },
+        }));
+        var found = await client.CallToolAsync("search_records", new Dictionary<string, object?> { ["kind"] = "faktura", ["customer"] = "Nabywca" });
+        var record = JsonDocument.Parse(((TextContentBlock)found.Content.Single()).Text).RootElement.GetProperty("rows").EnumerateArray().Single();
+        Assert.Equal((id, "Nabywca"), (record[0].GetInt64().ToString(), record[3].GetString()));
+        Assert.StartsWith("FV/1/", record[2].GetString());
     }
 
     [Fact]
