@@ -163,12 +163,13 @@ public sealed class LegacyChildTableService(FormCatalog forms, LegacyFormLayoutC
         LegacyChildTablePreview preview;
         if (id == 0)
         {
-            // The private rows of the unsaved document: the draft of a multi-table form or the
-            // single-table document draft of this child table.
-            var draft = lease is null ? null : SourceFormDraft.Get(lease.Context)?.Table(definition)
+            // The private rows of the unsaved document: a new invoice's positions, the draft of a
+            // multi-table form or the single-table document draft of this child table.
+            var invoice = lease is null ? null : SourceChildReadOnly.Invoice(lease, definition, drafts);
+            var draft = lease is null || invoice is not null ? null : SourceFormDraft.Get(lease.Context)?.Table(definition)
                 ?? (SourceDocumentDraft.Get(lease.Context) is { } single && single.ChildTable == link.ChildTable ? single : null);
-            var rows = draft?.Rows ?? [];
-            var keys = draft?.RowKeys ?? rows.Select((_, index) => -(long)(index + 1)).ToArray();
+            var rows = invoice?.Rows.Select(row => new Dictionary<string, string>(row.Values)).ToArray() ?? draft?.Rows ?? [];
+            var keys = invoice?.Rows.Select(row => row.Id).ToArray() ?? draft?.RowKeys ?? rows.Select((_, index) => -(long)(index + 1)).ToArray();
             var columns = new[] { "id" }.Concat(rows.SelectMany(row => row.Keys)
                 .Where(name => !name.Equals("id", StringComparison.OrdinalIgnoreCase))
                 .Distinct(StringComparer.OrdinalIgnoreCase)).ToArray();

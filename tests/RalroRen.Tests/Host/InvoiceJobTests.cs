@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using MySqlConnector;
@@ -33,12 +34,12 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
         return connection;
     }
 
-    // A position put in through the invoice's position window (a new one, or the saved row rowId).
-    private async Task PositionAsync(string session, string invoice, object values, long rowId = 0)
+    // A position put in through the invoice's position window (a new one, or the saved row rowId); the save's answer.
+    private async Task<JsonElement> PositionAsync(string session, string invoice, object values, long rowId = 0)
     {
         var child = WebHostFixture.Require(await host.PostAsync($"{Form}/children/{invoice}/draft/open",
             new { sessionId = session, sourceIdentity = Positions, parentValues = new { }, rowId }));
-        WebHostFixture.Require(await host.PostAsync($"{Form}/children/{invoice}/draft/save", new
+        return WebHostFixture.Require(await host.PostAsync($"{Form}/children/{invoice}/draft/save", new
         {
             sessionId = session, childSessionId = child.GetProperty("childSessionId").GetString(), parentValues = new { },
             values, version = rowId == 0 ? null : child.GetProperty("version").GetString(),
@@ -62,8 +63,24 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
         var opened = WebHostFixture.Require(await host.GetAsync($"{Form}/records/0"));
         Assert.StartsWith("FV/1/", opened.GetProperty("values").GetProperty("nrdok").GetString());
         var session = opened.GetProperty("sessionId").GetString()!;
+        // The position list of the invoice open in the session: name, quantity and id, by name.
+        async Task<(string Name, decimal Quantity, long Id)[]> ListAsync(string invoice)
+        {
+            var data = WebHostFixture.Require(await host.GetAsync(
+                $"{Form}/children/{invoice}?sourceIdentity={Uri.EscapeDataString(Positions)}&sessionId={session}")).GetProperty("data");
+            var columns = data.GetProperty("columns").EnumerateArray().Select(column => column.GetString()).ToList();
+            string Cell(JsonElement row, string column) => row[columns.IndexOf(column)].ToString();
+            return [.. data.GetProperty("rows").EnumerateArray().Select(row => (Cell(row, "nazwa"),
+                decimal.Parse(Cell(row, "sztuk"), CultureInfo.InvariantCulture), long.Parse(Cell(row, "id")))).OrderBy(row => row.Item1)];
+        }
         await PositionAsync(session, "0", new { nazwa = "Usługa", sztuk = "2", s_cena_netto = "50", stawka_vat = "23", s_stawka_vat_dec = "0.23" });
         await PositionAsync(session, "0", new { nazwa = "Towar", sztuk = "3", s_cena_netto = "25", stawka_vat = "8", s_stawka_vat_dec = "0.08" });
+        // Before the save the list shows what the window put in, less a position taken out of it.
+        var extra = await PositionAsync(session, "0", new { nazwa = "Zbędna", sztuk = "1", stawka_vat = "23" });
+        using (var removed = await host.Client.DeleteAsync($"{Form}/children/0/draft/rows/{extra.GetProperty("rowId")}" +
+            $"?sessionId={session}&version={extra.GetProperty("version")}"))
+            Assert.Equal(HttpStatusCode.NoContent, removed.StatusCode);
+        Assert.Equal([("Towar", 3m), ("Usługa", 2m)], (await ListAsync("0")).Select(row => (row.Name, row.Quantity)));
         var saved = WebHostFixture.Require(await host.PostAsync($"{Form}/records/0",
             new { sessionId = session, values = new { a_nazwa = "Nabywca", waluta_kod = "PLN" } }));
         var id = saved.GetProperty("recordId").GetString()!;
@@ -74,11 +91,9 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
         // Reopened, the invoice lists its positions; one changed through its window lands with the next save.
         var reopened = WebHostFixture.Require(await host.GetAsync($"{Form}/records/{id}"));
         session = reopened.GetProperty("sessionId").GetString()!;
-        var data = WebHostFixture.Require(await host.GetAsync(
-            $"{Form}/children/{id}?sourceIdentity={Uri.EscapeDataString(Positions)}&sessionId={session}")).GetProperty("data");
-        var columns = data.GetProperty("columns").EnumerateArray().Select(column => column.GetString()).ToList();
-        var service = data.GetProperty("rows").EnumerateArray().Single(row => row[columns.IndexOf("nazwa")].GetString() == "Usługa");
-        await PositionAsync(session, id, new { sztuk = "1" }, service[columns.IndexOf("id")].GetInt64());
+        var listed = await ListAsync(id);
+        Assert.Equal([("Towar", 3m), ("Usługa", 2m)], listed.Select(row => (row.Name, row.Quantity)));
+        await PositionAsync(session, id, new { sztuk = "1" }, listed[1].Id);
         WebHostFixture.Require(await host.PostAsync($"{Form}/records/{id}", new
         {
             sessionId = session, version = reopened.GetProperty("version").GetString(), values = new { a_nazwa = "Nabywca" },

@@ -32,6 +32,8 @@ CREATE TABLE dk_faktury_pr (
   stawka_vat varchar(10) DEFAULT '23', s_stawka_vat_dec decimal(17,6) DEFAULT 0.23,
   KEY id_dokumentu (id_dokumentu)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+-- A position's removal from an invoice's window names it (by id only).
+CREATE TABLE dk_faktury_cen (id int(11) NOT NULL AUTO_INCREMENT PRIMARY KEY) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 CREATE TABLE dk_wydruk_opc (
   id int(11) NOT NULL AUTO_INCREMENT PRIMARY KEY, row_status int(11) DEFAULT 0,
   tabela varchar(64) DEFAULT NULL, ukryj_min_zdjecie int(11) DEFAULT 0
