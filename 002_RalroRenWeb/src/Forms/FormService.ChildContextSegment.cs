@@ -283,7 +283,7 @@ public sealed partial class FormService
         if(request.DialogToken!=null||request.InputToken!=null||request.Answer!=null)
             throw new ApiException(400,"child_xml_update_input","Ta akcja SQL nie przyjmuje odpowiedzi okna.");
         var statements=action.SqlStatements.Select(sql=>(sql,Native:SourceNativeXmlUpdate.ReadPhysical(sql))).ToArray();
-        // The statements run on the selected rows in one transaction (FormService.Child.3); any
+        // The statements run on the selected rows in one transaction (FormService.ChildXmlUpdate); any
         // failed check there rolls the whole update back.
         ChildXmlUpdateClosure update=new(){_this=this,_lease=lease,_source=source,_scope=scope,_request=request,
             _action=action,_statements=statements,_onlyHide=statements.All(statement=>statement.Native.GuardedHide),

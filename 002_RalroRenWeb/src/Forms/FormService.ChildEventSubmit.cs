@@ -241,7 +241,7 @@ public sealed partial class FormService
 
     /// <summary>
     /// The after-add natives of one selection: fafteradd's assignee writes are scoped to this
-    /// parent on the given host (SourceAssigneeScope of FormService.98).
+    /// parent on the given host (SourceAssigneeScope of FormService.SourceWriteScopes).
     /// </summary>
     private static void BindAfterAddNatives(FormSessions.Lease lease, LegacyFormShowTable source,
         SourceFormDraft? draft, PascalExecutionContext context, NativeConfirmationSessions.Reply? confirmation,

@@ -14,7 +14,7 @@ public sealed partial class FormService
     {
         /// <summary>
         /// The menu function of one child-table action, run in RunChildContextAsync's transaction
-        /// (FormService.101): the table script's handler gets the selected ids ("4;9") on a list
+        /// (FormService.ChildContextRun): the table script's handler gets the selected ids ("4;9") on a list
         /// host of the child table bound to the parent record, with the answers and record dialogs
         /// given so far replayed in order. A further question or record dialog is thrown to the
         /// caller; the list state, scanners and prints it leaves are kept for the caller to publish.

@@ -16,7 +16,7 @@ public sealed partial class FormService
 {
     private sealed partial class ChildLabelsPrint
     {
-        // The label print state: ChildLabelsAsync (FormService.7.cs) fills it and runs PrintAsync.
+        // The label print state: ChildLabelsAsync (FormService.ChildPrintHooks.cs) fills it and runs PrintAsync.
         internal FormService ataa = null!;
         internal FormSessions.Lease lease = null!;
         internal LegacyFormShowTable source = null!;

@@ -16,7 +16,7 @@ public sealed partial class FormService
 {
     private sealed partial class ChildTableImport
     {
-        // The import state: ChildImportAsync (FormService.6.cs) fills it and runs this import.
+        // The import state: ChildImportAsync (FormService.ChildImport.cs) fills it and runs this import.
         internal FormService owner = null!;
         internal FormSessions.Lease lease = null!;
         internal LegacyFormShowTable source = null!;

@@ -110,7 +110,7 @@ public sealed partial class FormService
         _modalFlows.RequireIdle(lease.Id);
         var form = lease.Plan.Form;
         RequireProgramAccess(form, license);
-        // The record is written as one XML file (FormService.89) in a read transaction.
+        // The record is written as one XML file (FormService.RecordXmlExport) in a read transaction.
         return await rao.QueryAsync<(byte[] Body, string FileName)>(async (c, tx, info, token) =>
             await SourceRecordXmlAsync(c, tx, info, module, key, id, scope, form, lease, parentLease, status, license, request, token), ct);
     }

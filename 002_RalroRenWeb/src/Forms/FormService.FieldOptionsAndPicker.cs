@@ -50,7 +50,7 @@ public sealed partial class FormService
         // A null value is stored as an empty string so that predicate compilation always sees a
         // string.
         foreach(var pair in request.Values)context.Values[pair.Key]=pair.Value??"";
-        // LoadFieldOptionsAsync (FormService.76.cs) reads and resolves the options in one query.
+        // LoadFieldOptionsAsync (FormService.FieldOptionsLoad.cs) reads and resolves the options in one query.
         return await rao.QueryAsync((c,tx,info,token)=>LoadFieldOptionsAsync(c,tx,info,lease,context,license!,request,options,
             module,key,id,scope,token),ct);
     }

@@ -20,7 +20,7 @@ public sealed partial class FormService
     {
         // Either the form policy or the caller's flag is enough to make the host read-only.
         bool allowWrite = !IsReadOnlyForm(context) && !readOnly;
-        // ckp (FormService.72.cs) wires buffers, printing and file inputs into the attached host.
+        // ckp (FormService.SaveStepsAndHostAttachment.cs) wires buffers, printing and file inputs into the attached host.
         var attachment = new ckp { atpj = this, plan = plan, context = context, allowWrite = allowWrite, c = c, tx = tx, info = info,
             license = license, token = token, id = id, previousPrinting = previousPrinting, virtualBuffers = virtualBuffers };
         IPascalHost Attach(IPascalHost host) => attachment.atpk(host)!;

@@ -238,7 +238,7 @@ public sealed partial class FormService
             null, null, request.InputAnswer, request.InputCancelled);
         var confirmation = _confirmations.Take(confirmationRequest, lease);
         var runs = new List<HookRun>();
-        // The choice is applied inside the transaction by FormService.73's HintChoice, which also
+        // The choice is applied inside the transaction by FormService.DefaultPrintAndHintScopes's HintChoice, which also
         // reprices the sales rows it changes.
         var hint = new HintChoice
         {

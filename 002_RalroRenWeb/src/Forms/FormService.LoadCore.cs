@@ -8,7 +8,7 @@ using RalroRen.Web.Printing;
 
 public sealed partial class FormService
 {
-	// The form-open state: LoadCoreAsync fills it and cix.atin (FormService.66.cs) runs the open.
+	// The form-open state: LoadCoreAsync fills it and cix.atin (FormService.FormOpening.cs) runs the open.
 	private sealed partial class cix(FormService atia, CancellationToken ct)
 	{
 		internal readonly FormService atia = atia;

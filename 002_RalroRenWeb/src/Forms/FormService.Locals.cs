@@ -6,7 +6,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    // Local state that the static helpers of FormService.36.cs and FormService.97.cs take by
+    // Local state that the static helpers of FormService.SettingsEditorAndHelpers.cs and FormService.UsersListAndDraftScopes.cs take by
     // reference: each holds only the values its helper reads or fills.
     private struct cow { public HashSet<string> columns; public DbDataReader reader; }
     private struct cph { public DbDataReader reader; }

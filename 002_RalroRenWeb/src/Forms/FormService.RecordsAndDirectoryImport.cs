@@ -210,7 +210,7 @@ public sealed partial class FormService
         using var lease = await _sessions.AcquireAsync(request.SessionId, FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id), ct);
         _modalFlows.RequireIdle(lease.Id);
         RequireProgramAccess(lease.Plan.Form, license);
-        // The templates live in the form template store (FormService.74), scoped to the user,
+        // The templates live in the form template store (FormService.DataTemplates), scoped to the user,
         // branch and form; the query only checks the form scope and the user's write rights.
         return await rao.QueryAsync((c, tx, info, token) => DataTemplate(
             c, tx, info, module, key, id, operation, request, lease, license, token), ct);

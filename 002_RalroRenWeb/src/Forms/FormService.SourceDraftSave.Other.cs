@@ -17,7 +17,7 @@ namespace RalroRen.Web.Forms;
 // Another version's source-draft child save: its MutateAsync body (ApplySourceAsync, SaveDatabaseAsync,
 // SaveTail, ExportedSourceDraftsAsync, SaveLinkedDraftsAsync ... exist nowhere) returns a lifecycle value
 // where the caller wants (Saved, Draft, RowId). Kept out of the build; this version saves the position
-// through FormService.95 SavePositionRelatedParentAsync.
+// through FormService.PositionParentSave SavePositionRelatedParentAsync.
 
 public sealed partial class FormService
 {

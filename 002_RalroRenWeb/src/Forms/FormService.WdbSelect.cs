@@ -18,7 +18,7 @@ public sealed partial class FormService
         Dictionary<string, string> Parent, Dictionary<string, Dictionary<string, string>> Before);
 
     /// <summary>
-    /// Writes the chosen rows of a wdb:show_table picker (SubmitChildEventAsync, FormService.120):
+    /// Writes the chosen rows of a wdb:show_table picker (SubmitChildEventAsync, FormService.ChildEventSubmit):
     /// add_record inserts one row per chosen key into the write table, update_record points the
     /// chosen rows at this parent. %selfid% is the owner (the draft's private relation for an
     /// unsaved parent), %clickid% the chosen key, %idu%/%idod% the user and branch, #now# the time

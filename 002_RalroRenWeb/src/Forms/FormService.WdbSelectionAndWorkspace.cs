@@ -430,7 +430,7 @@ public sealed partial class FormService
     }
     private void BindCartTableFocus(InvoiceFormPascalHost host, FormSessions.Lease lease, PascalExecutionContext context, FormTableFocusView view, System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction?transaction, ConnectionInfo info, Licensing.LicenseStatus license, CancellationToken ct)
     {
-        // The cart's table tree is read on the script's first call through FormService.99's
+        // The cart's table tree is read on the script's first call through FormService.WorkspaceRecords's
         // table focus provider and then kept.
         host.ActiveTableTree = TableFocusProvider(lease, connection, transaction!, info, license, context, view, ct);
     }
