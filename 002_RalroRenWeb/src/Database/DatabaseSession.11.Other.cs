@@ -17,7 +17,7 @@ namespace RalroRen.Web.Database;
 // The other version's shared-interface context, save and read (web document settings, UI
 // revisions) and its purchase-invoice XML restore: kept out of the build. This version saves the
 // shared interface in DatabaseSession.SharedInterface.cs and restores invoice XML in
-// DatabaseSession.109.
+// DatabaseSession.InvoiceXmlRestore.
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     internal async Task<T> WithInterfaceContextAsync<T>(IConfiguration configuration,

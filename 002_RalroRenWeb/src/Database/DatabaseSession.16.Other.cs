@@ -17,7 +17,7 @@ using RalroRen.Web.Tools;
 namespace RalroRen.Web.Database;
 
 // The other version's cron loop (database-held cron sources, module cron results, planner owner):
-// kept out of the build; this version's loop runs the Cron lifecycle event (DatabaseSession.16).
+// kept out of the build; this version's loop runs the Cron lifecycle event (DatabaseSession.SourceCron).
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
 	void StartSourceCron(ApplicationLoginResult identity)

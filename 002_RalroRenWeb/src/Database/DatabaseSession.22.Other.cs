@@ -12,11 +12,11 @@ using System.Text;
 namespace RalroRen.Web.Database;
 
 // Another version's Presta order inspection and import, RAG preparation, file listing, file read
-// and document save, moved whole from DatabaseSession.22.cs; kept out of the build (AddonVariant,
+// and document save, moved whole from DatabaseSession.RagAccess.cs; kept out of the build (AddonVariant,
 // AddonSyncService, ExtDbSecretStore, AttachmentStore, the RagSettingsStore table names and the
-// wider RagFile exist in none of the parts). This version's bodies: 111
-// InspectPrestaOrderImportAsync, 72 ApplyPrestaOrderPageAsync, 73 UpgradeRagAsync and
-// RagAttachmentAsync, 96 RagFilesAsync, RagSave.cs ClaimRagAsync.
+// wider RagFile exist in none of the parts). This version's bodies: AddressLayoutWrites
+// InspectPrestaOrderImportAsync, WarehouseAndPrestaApply ApplyPrestaOrderPageAsync, RagUpgrade UpgradeRagAsync and
+// RagAttachmentAsync, RagFileList RagFilesAsync, RagSave.cs ClaimRagAsync.
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private async Task<AddonSyncInspection> WithPrestaOrdersAsync(AddonSyncInspection inspection,

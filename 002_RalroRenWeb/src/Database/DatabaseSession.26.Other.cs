@@ -1,9 +1,9 @@
 namespace RalroRen.Web.Database;
 
-// Another version's relation search, moved whole from DatabaseSession.26.cs (its read runs on
+// Another version's relation search, moved whole from DatabaseSession.ReadSchemaCache.cs (its read runs on
 // MutationPolicies, NavigationManager, ApplicationIdentitySchema, LegacyReadMode and more, which
-// exist in none of the parts); kept out of the build. This version's SearchRelationsAsync in 26
-// runs DatabaseSession.76 ListNavigationSearchRelationsAsync.
+// exist in none of the parts); kept out of the build. This version's SearchRelationsAsync in ReadSchemaCache
+// runs DatabaseSession.NavigationSearchRelations ListNavigationSearchRelationsAsync.
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     internal Task<NavigationSearchRelationsResult> SearchRelationsAsync(NavigationItem item, IReadOnlyList<SourceRelationSearch> relations, string field, string? query, string? selected, CancellationToken ct)

@@ -6,10 +6,10 @@ using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Database;
 
-// Another version's BioSys import and calendar read, moved whole from DatabaseSession.27.cs; kept
+// Another version's BioSys import and calendar read, moved whole from DatabaseSession.SourceBackupsAndBioSys.cs; kept
 // out of the build (its storage and calendar reader exist in none of the parts). This version's
 // import runs BioSysImportReadPlan (DatabaseSession.BioSys.cs) and its calendar read
-// SourceCalendarAsync (DatabaseSession.80.cs).
+// SourceCalendarAsync (DatabaseSession.SourceCalendarRead.cs).
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private async Task<int?> ReadAndSaveBioSysAsync(FormSessionScope owner, BioSysProfile profile, IConfiguration configuration, bool sourceCron, bool resumeEmpty, CancellationToken ct)

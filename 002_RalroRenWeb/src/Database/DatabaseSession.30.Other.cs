@@ -9,7 +9,7 @@ namespace RalroRen.Web.Database;
 
 // The other version's cell binding of child and source lists (snapshot pages, submit state):
 // kept out of the build; this version binds them through the ChildCellScope and ThreadCellScope
-// closures of DatabaseSession.83.
+// closures of DatabaseSession.ChildAndThreadScopes.
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     /// <summary>

@@ -17,11 +17,11 @@ using Microsoft.Extensions.Configuration;
 
 namespace RalroRen.Web.Database;
 
-// Another version's column context read, moved whole from DatabaseSession.6.cs; kept out of the
+// Another version's column context read, moved whole from DatabaseSession.ColumnContext.cs; kept out of the
 // build (its ColumnContext takes 11 values, and TryResolveOwningModuleAsync, GoogleContactSchemaAsync,
 // ResolveAccessAsync and ColumnValue.Target exist in none of the parts), and its configured-table
 // preview (BusinessSchema, ValueExpression exist nowhere). This version's WithColumnContextAsync
-// in 6 runs DatabaseSession.57 WithTableContext, its PreviewConfiguredAsync 58 PreviewAsync.
+// in ColumnContext runs DatabaseSession.TableContext WithTableContext, its PreviewConfiguredAsync TablePreview PreviewAsync.
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     /// <summary>

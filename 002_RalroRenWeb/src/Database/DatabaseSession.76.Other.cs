@@ -15,7 +15,7 @@ using MySqlDataReader = MySqlConnector.MySqlDataReader;
 
 namespace RalroRen.Web.Database;
 
-// Another version's currency menu, moved whole from DatabaseSession.76.cs; kept out of the build
+// Another version's currency menu, moved whole from DatabaseSession.NavigationSearchRelations.cs; kept out of the build
 // (Connection, SettingsXmlActions.ValidateLocalSource, NavigationModuleBinding, Flight and the
 // business-connection helpers exist in none of the parts, and nothing calls it).
 public sealed partial class DatabaseSession : IAsyncDisposable

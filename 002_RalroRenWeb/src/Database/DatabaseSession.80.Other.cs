@@ -2,7 +2,7 @@ using System.Data.Common;
 
 namespace RalroRen.Web.Database;
 
-// Another version's export options, moved whole from DatabaseSession.80.cs; kept out of the build
+// Another version's export options, moved whole from DatabaseSession.SourceCalendarRead.cs; kept out of the build
 // (Principal, Raw, ExportDefinitions, AuthorizeAsync and License exist in none of the parts, and
 // nothing calls it).
 public sealed partial class DatabaseSession : IAsyncDisposable

@@ -57,7 +57,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
     /// <summary>
     /// Drops the connection; the caller holds the gate. The signed-in session closes first, with
-    /// the modules' CloseDatabase event on the still open connection (DatabaseSession.16); then
+    /// the modules' CloseDatabase event on the still open connection (DatabaseSession.SourceCron); then
     /// background work stops before the lease and the connection fields go, as in a restore.
     /// </summary>
     private async Task CloseConnectionAsync()

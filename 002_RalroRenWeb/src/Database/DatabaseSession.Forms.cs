@@ -30,7 +30,7 @@ public sealed partial class DatabaseSession
                     || grid.WorkhTo is < 0 or > 23
                     || grid.WorkhFrom >= grid.WorkhTo)))
             throw new ApiException(400, "calendar_config", "Sprawdź krok czasu (1–60 minut) i godziny pracy (0–23, od < do).");
-        // The save itself is .56 SaveCalendarPreferencesAsync, run in this write transaction: it
+        // The save itself is CalendarPreferencesSave's SaveCalendarPreferencesAsync, run in this write transaction: it
         // locks the calendar_ rows FOR UPDATE before its revision check, so concurrent saves of
         // the same workspace preferences do not interleave.
         return MutateAsync(configuration,

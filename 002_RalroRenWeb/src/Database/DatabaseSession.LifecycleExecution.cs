@@ -184,7 +184,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     {
         var identity = _applicationSession
             ?? throw new ApiException(401, "thread_login_required", "Zaloguj się do aplikacji, aby uruchomić zadanie.");
-        // Each stage runs one segment of the script (DatabaseSession.84, ModuleLifecycleRun).
+        // Each stage runs one segment of the script (DatabaseSession.ModuleLifecycleRun).
         var run = new ModuleLifecycleRun
         {
             Identity = identity, Observer = observer, Collector = collector, CurrentSources = currentSources,

@@ -9,7 +9,7 @@ public sealed partial class DatabaseSession
     /// <summary>
     /// Runs the module hook of one lifecycle event in its own write transaction on a new connection
     /// of the session (the callers already hold the session gate). LifecycleSettingsScope
-    /// (DatabaseSession.67) carries the run: its flow runs the hook and records the source hashes.
+    /// (DatabaseSession.LifecycleScopes) carries the run: its flow runs the hook and records the source hashes.
     /// The work commits when the hook ran, was absent or only vetoed; a failed run, a requested
     /// rollback or a transaction left open is rolled back and reported uncommitted. A question the
     /// hook asks stops the run, since no one can answer it during a lifecycle event.

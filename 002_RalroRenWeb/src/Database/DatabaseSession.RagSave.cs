@@ -6,8 +6,8 @@ using RalroRen.Web.Rag;
 
 namespace RalroRen.Web.Database;
 
-// Moved from DatabaseSession.Rag.2.cs: the document-index save of this version's RAG tables
-// (DatabaseSession.73 UpgradeRagAsync), which 22 RagSaveDocumentAsync runs.
+// Moved from DatabaseSession.RagChat.cs: the document-index save of this version's RAG tables
+// (DatabaseSession.RagUpgrade UpgradeRagAsync), which RagAccess RagSaveDocumentAsync runs.
 public sealed partial class DatabaseSession:IAsyncDisposable
 {
     public Task<bool> ClaimRagAsync(IConfiguration configuration,RagFile file,FormCatalog forms,IReadOnlyList<RagChunk> chunks,IReadOnlyList<float[]> vectors,string hash,RagSettings settings,string? error,RagScope scope,CancellationToken ct)

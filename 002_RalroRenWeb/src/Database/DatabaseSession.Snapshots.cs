@@ -315,7 +315,7 @@ public sealed partial class DatabaseSession
 
 	/// <summary>
 	/// Clears a menu counter: the entry's script runs and the user's counter is reset in one write
-	/// transaction (DatabaseSession.69).
+	/// transaction (DatabaseSession.MenuCounters).
 	/// </summary>
 	internal Task<NavigationCounterResult> ClearNavigationCounterAsync(
 		Microsoft.Extensions.Configuration.IConfiguration configuration,

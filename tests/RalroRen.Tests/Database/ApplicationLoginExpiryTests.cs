@@ -44,7 +44,7 @@ public sealed class ApplicationLoginExpiryTests(WebHostFixture host)
     }
 
     // The password reset (behind developer mode) gives a user of group 0 or 9 a temporary password
-    // with a passed term (DatabaseSession.3.cs); a group-9 user set so renews it and logs in.
+    // with a passed term (DatabaseSession.PasswordReset.cs); a group-9 user set so renews it and logs in.
     [Fact]
     public async Task AGroupNineUserRenewsTheResetPasswordAndLogsIn()
     {
