@@ -10,7 +10,7 @@ using RalroRen.Web.Pascal;
 
 namespace RalroRen.Web.Forms;
 
-// Other version's uncalled bodies moved whole from FormService.17.cs: they need AddSourceRecord,
+// Other version's uncalled bodies moved whole from FormService.AdvanceOrders.cs: they need AddSourceRecord,
 // FormatRecordId, CopyOrderRow and PersistInvoiceHeader, which exist nowhere here. Kept out of the build.
 public sealed partial class FormService
 {

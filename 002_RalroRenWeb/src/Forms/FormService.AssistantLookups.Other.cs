@@ -14,10 +14,10 @@ using MySqlConnector;
 
 namespace RalroRen.Web.Forms;
 
-// Another version's AssistantContactDefaults body moved whole from FormService.2.cs (it needs
+// Another version's AssistantContactDefaults body moved whole from FormService.AssistantLookups.cs (it needs
 // GlobalSearchTable.Resolve, DatabaseSession.ResolveQzzRecordScopeAsync, AssistantQzzScope and
-// AssistantContactFieldValues, which exist nowhere here); FormService.2 runs this version's
-// AssistantContactScope.ReadContactAsync (FormService.60). Kept out of the build.
+// AssistantContactFieldValues, which exist nowhere here); FormService.AssistantLookups runs this version's
+// AssistantContactScope.ReadContactAsync (FormService.ChildContextScopes). Kept out of the build.
 public sealed partial class FormService
 {
     internal Task<IReadOnlyDictionary<string, string>> AssistantContactDefaults(DatabaseStatus status,

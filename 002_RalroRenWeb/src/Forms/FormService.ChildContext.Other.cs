@@ -15,9 +15,9 @@ using RalroRen.Web.Pascal;
 namespace RalroRen.Web.Forms;
 
 /// <summary>
-/// Another version's bodies from FormService.8, kept whole and out of the build: OpenSmsContactAsync
+/// Another version's bodies from FormService.ChildContext, kept whole and out of the build: OpenSmsContactAsync
 /// ran the recipient script through types that exist nowhere in this program (this version opens
-/// the recipient's contact through SmsContactScope, FormService.60), and ChildReadOnlyContextAsync
+/// the recipient's contact through SmsContactScope, FormService.ChildContextScopes), and ChildReadOnlyContextAsync
 /// ran the cells through a resumable list execution that exists nowhere (this version runs the
 /// handler once a request and replays the answers, as list actions do).
 /// </summary>

@@ -23,9 +23,9 @@ using Microsoft.Extensions.Configuration;
 namespace RalroRen.Web.Forms;
 
 // Another version's child SQL update and data-module cell binding, moved whole from
-// FormService.9.cs: this version runs ChildXmlUpdateAsync over ChildXmlUpdateClosure
-// (FormService.Child.3.cs) and binds child cells with ApplyChildSourceOptionsAsync
-// (FormService.100.cs). It stays out of the build.
+// FormService.ChildContextSegment.cs: this version runs ChildXmlUpdateAsync over ChildXmlUpdateClosure
+// (FormService.ChildXmlUpdate.cs) and binds child cells with ApplyChildSourceOptionsAsync
+// (FormService.ChildSourceOptions.cs). It stays out of the build.
 public sealed partial class FormService
 {
     private async Task BindSpecializedChildCellsAsync(

@@ -18,8 +18,8 @@ using IO = System.IO;
 
 namespace RalroRen.Web.Forms;
 
-// Another version's ApplyChildSchemaAsync moved whole from FormService.7.cs (ReceiveSourceQueriesAsync exists
-// nowhere here); FormService.7 now authorises the repair as NavigationListActionService.8 does. Kept out of the build.
+// Another version's ApplyChildSchemaAsync moved whole from FormService.ChildPrintHooks.cs (ReceiveSourceQueriesAsync exists
+// nowhere here); FormService.ChildPrintHooks now authorises the repair as NavigationListActionService.NativeListAndDeleteChecks does. Kept out of the build.
 public sealed partial class FormService
 {
     private async Task ApplyChildSchemaAsync(SourceMenuSchemaWork work, CancellationToken ct)

@@ -27,8 +27,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 // Another version's bodies of ExportRecordXmlAsync (a ZIP of pointer files over a legacy field
 // catalog) and LoadRelatedCoreAsync (linked-child open over browser services), moved whole from
-// FormService.26.cs; this version's bodies are FormService.89 SourceRecordXmlAsync and
-// FormService.108 OpenRelatedAsync. Kept out of the build.
+// FormService.EventsAndRelatedValues.cs; this version's bodies are FormService.RecordXmlExport SourceRecordXmlAsync and
+// FormService.RelatedOpen OpenRelatedAsync. Kept out of the build.
 namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService

@@ -5,7 +5,7 @@ namespace RalroRen.Web.Forms;
 
 // Another version's settlement read (FinalCorrectionAdvanceGroup, ReadAdvanceCorrectionGroupAsync and
 // RequireFinalCorrectionGroupMembersDeclaredAsync exist nowhere); kept out of the build. This version
-// reads the settlement with FormService.116 GetFinalCorrectionSettlementAsync.
+// reads the settlement with FormService.FinalCorrectionSettlement GetFinalCorrectionSettlementAsync.
 public sealed partial class FormService
 {
     private static async Task<FinalCorrectionSettlement> ReadFinalCorrectionSettlementAsync(

@@ -7,9 +7,9 @@ namespace RalroRen.Web.Forms;
 
 // Another version's hint-context check (PreferenceRevision, SourceAutoHints.PreferenceKeys, the
 // context's preference revision and RelatedParentRevisionsMatch exist nowhere). Kept out of the build;
-// this version's RequireHintContext in FormService.3 compares the prompt. Below it, the hint choice's
+// this version's RequireHintContext in FormService.HintsAndBranchForms compares the prompt. Below it, the hint choice's
 // transaction body from SelectHintAsync (SourceConfirmationWrites, SourceAutoHints.SelectAsync,
-// RunEventHookAsync, InvoiceDraftRows.Repricing exist nowhere); this version runs FormService.73
+// RunEventHookAsync, InvoiceDraftRows.Repricing exist nowhere); this version runs FormService.DefaultPrintAndHintScopes
 // HintChoice.ApplyAsync.
 public sealed partial class FormService
 {

@@ -17,9 +17,9 @@ using MySqlConnector;
 
 namespace RalroRen.Web.Forms;
 
-// Another version's ObjectForContextAsync moved whole from FormService.20.cs (BrowserCapabilityPlanner,
+// Another version's ObjectForContextAsync moved whole from FormService.MenuSelectionAndNavigationForms.cs (BrowserCapabilityPlanner,
 // FormLayoutCommands, BrowserStateSnapshot, BrowserNotificationHandler and the layout-override store exist nowhere
-// here); FormService.20 now runs this version's object commands (FormService.ObjectCommands.cs). Kept out of the build.
+// here); FormService.MenuSelectionAndNavigationForms now runs this version's object commands (FormService.ObjectCommands.cs). Kept out of the build.
 public sealed partial class FormService
 {
     internal async Task<FormObjectResult> ObjectForContextAsync(

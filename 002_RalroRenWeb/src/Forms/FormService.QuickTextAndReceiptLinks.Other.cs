@@ -9,9 +9,9 @@ using System.Globalization;
 namespace RalroRen.Web.Forms;
 
 /// <summary>
-/// Another version's SaveQuickTextAsync (FormService.25), moved here whole: its save runs through
+/// Another version's SaveQuickTextAsync (FormService.QuickTextAndReceiptLinks), moved here whole: its save runs through
 /// draft sinks, run guards and result types that exist nowhere in this program. This version's
-/// quick text save runs through QuickTextEdit (FormService.86, FormService.25). Kept out of the
+/// quick text save runs through QuickTextEdit (FormService.ProductAndInvoiceScopes, FormService.QuickTextAndReceiptLinks). Kept out of the
 /// build.
 /// </summary>
 public sealed partial class FormService

@@ -12,9 +12,9 @@ using System.Xml.Linq;
 
 namespace RalroRen.Web.Forms;
 
-// Another version's OpenSourceDraftChildAsync moved whole from FormService.31.cs (its rollback body needs
+// Another version's OpenSourceDraftChildAsync moved whole from FormService.SourceDraftChildren.cs (its rollback body needs
 // SourceFormDraft.FindSourceRelation, RequireSourceLookupsAsync, FormRuntime and HostSessionState, which exist
-// nowhere here); FormService.31 now opens the row through FormService.94's SourceDraftChildOpen. Kept out
+// nowhere here); FormService.SourceDraftChildren now opens the row through FormService.SourceDraftChildScopes's SourceDraftChildOpen. Kept out
 // of the build.
 public sealed partial class FormService
 {

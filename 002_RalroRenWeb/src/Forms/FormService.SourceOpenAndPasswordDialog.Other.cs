@@ -7,8 +7,8 @@ using RalroRen.Web.Pascal;
 namespace RalroRen.Web.Forms;
 
 // Another version's CancelPasswordDialogAsync and PreparePdfTemplateSampleAsync moved whole from
-// FormService.21.cs (ClearSessionLocksAsync, ClearPasswordHeldLocksAsync, PrepareSelectionsAsync and a
-// sourcePrint renderer exist nowhere here); FormService.21 now runs FormService.84's PasswordDialogClose
+// FormService.SourceOpenAndPasswordDialog.cs (ClearSessionLocksAsync, ClearPasswordHeldLocksAsync, PrepareSelectionsAsync and a
+// sourcePrint renderer exist nowhere here); FormService.SourceOpenAndPasswordDialog now runs FormService.PasswordDialogScopes's PasswordDialogClose
 // and PdfTemplateSample. Kept out of the build.
 public sealed partial class FormService
 {

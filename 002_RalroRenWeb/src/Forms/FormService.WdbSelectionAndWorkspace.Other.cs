@@ -5,9 +5,9 @@ namespace RalroRen.Web.Forms;
 
 // Another version's workspace task and note openers (SourceWorkspaceWindows, WorkspaceWindowMembersAsync,
 // the runtime state's shared values, RequireWorkspaceNoteAsync and ProcessFormEventAsync exist nowhere).
-// Kept out of the build; this version opens the task with LoadCoreAsync in FormService.34 and the note
-// with FormService.99 LoadWorkspaceNoteAsync. Its cart table focus (Lease.LookupAsync, FormTableFocusView.Tree)
-// is another version's too; this version binds FormService.99 TableFocusProvider.
+// Kept out of the build; this version opens the task with LoadCoreAsync in FormService.WdbSelectionAndWorkspace and the note
+// with FormService.WorkspaceRecords LoadWorkspaceNoteAsync. Its cart table focus (Lease.LookupAsync, FormTableFocusView.Tree)
+// is another version's too; this version binds FormService.WorkspaceRecords TableFocusProvider.
 public sealed partial class FormService
 {
     internal Task<FormRecord> OpenWorkspaceExistingTaskAsync(
