@@ -84,7 +84,7 @@ internal static class LegacyAttachmentDirectory
                     // there to detect a duplicate entry.
                     command.CommandText =
                         $"SELECT value FROM {table}\n" +
-                        $"WHERE program=CASE WHEN EXISTS(SELECT 1 FROM {table} WHERE program=$product) THEN $product ELSE 0 END\n" +
+                        $"WHERE program=CASE WHEN EXISTS(SELECT 1 FROM {table} WHERE program=$product AND section='Ustawienia' COLLATE NOCASE AND name='KatalogBaz' COLLATE NOCASE) THEN $product ELSE 0 END\n" +
                         "  AND section='Ustawienia' COLLATE NOCASE AND name='KatalogBaz' COLLATE NOCASE\n" +
                         "LIMIT 2";
                     // The command is reused across tables, so the parameter is added only once.
