@@ -62,7 +62,7 @@ public static class CreatorMapping
             // Taking 51 detects more than 50 distinct values. In that case the field gets no
             // proposed option list.
             var options = cells.Select(v => v.Value).Distinct(StringComparer.Ordinal).Take(51).ToArray();
-            fields.Add(new CreatorField(Guid.NewGuid().ToString("N"), col, label, type, true, false, col - s.FirstColumn, true, false, null, "", options.Length <= 50 ? options : []));
+            fields.Add(new CreatorField(Guid.NewGuid().ToString("N"), col, label, type, true, false, col - s.FirstColumn, true, false, null, "", options.Length <= 50 && options.All(o => o.Length <= 255) ? options : []));
         }
         var plan = new CreatorPlan("", "", s, [.. fields], "Nowy moduł", "", "📋", 90);
         var validation = Validate(book, plan, limits).Validation;

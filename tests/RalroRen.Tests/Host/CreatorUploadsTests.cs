@@ -26,6 +26,19 @@ public sealed class CreatorUploadsTests
         Assert.Equal(409, Assert.Throws<ApiException>(() => uploads.Get("s2", upload.Id)).StatusCode);
     }
 
+    [Fact]
+    public void AColumnWithALongValueIsProposedWithoutAnOptionList()
+    {
+        var uploads = Uploads();
+        var upload = uploads.Add("s1", Csv("opis\n" + new string('x', 300) + "\nkrótki\n"), "opisy.csv", ';');
+        var workbook = uploads.Get("s1", upload.Id).Workbook;
+
+        var proposal = CreatorMapping.Propose(workbook, new CreatorSelection(Assert.Single(workbook.Sheets).Name, 1, 2, 3, 1, 1), uploads.Limits);
+
+        var field = Assert.Single(proposal.Fields);
+        Assert.Equal(("multiline", 0), (field.Type, field.Options?.Length ?? 0));
+    }
+
     [Theory]
     [InlineData("a;\"b\"c\n", "towary.csv")] // text after a closing quote
     [InlineData("a;\"b\n", "towary.csv")] // a quote never closed
