@@ -302,7 +302,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         // an allowed lifecycle target and administration write access. Any one missing gives a
         // 403.
         if (_licenses?.DeveloperEnabled != true || _schemaConfiguration == null || _moduleSchemaSynchronization == null
-            || !LifecycleTargetAllowed(info) || !AdministrationWriteAllowed(_schemaConfiguration, info)
+            || !LifecycleTargetAllowed(info, ModuleLifecycleEvent.QuickMaintenance) || !AdministrationWriteAllowed(_schemaConfiguration, info)
             || !_schemaConfiguration.GetValue("SchemaSynchronizationEnabled", true))
             throw new ApiException(403, "quick_maintenance_access", "Szybka konserwacja wymaga trybu developera i bazy dopuszczonej do odbudowy.");
     }
