@@ -302,12 +302,12 @@ namespace RalroRen.Web.Database
             return keys.All(key => bound.Contains(key.Name));
 
             // A column side binds only when it names a primary-key column of the joined alias
-            // itself (same schema instance) and the value side names an existing column of any
+            // itself (same alias name) and the value side names an existing column of any
             // known alias, so "j.id = o.x" counts but "o.id = j.x" does not.
             bool binds(string[] column, string[] value) => column.Length == 2 &&
                 aliases.TryGetValue(column[0], out var values) &&
                 values.TryGetValue(column[1].Trim('`'), out var boundKey) && boundKey.Key == "PRI" &&
-                ReferenceEquals(values, aliases[join.Alias]) &&
+                string.Equals(column[0], join.Alias, StringComparison.OrdinalIgnoreCase) &&
                 value.Length == 2 && aliases.TryGetValue(value[0], out var valueColumns) &&
                 valueColumns.ContainsKey(value[1].Trim('`'));
         }
