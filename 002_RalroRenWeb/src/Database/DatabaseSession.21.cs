@@ -122,7 +122,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             }
             catch (ApiException e) when (e.StatusCode is 403 or 404 or 422)
             {
-                foreach (string value in wanted)
+                foreach (string value in wanted.Where(value => !labels.ContainsKey(value)))
                 {
                     failures[value] = e;
                 }
