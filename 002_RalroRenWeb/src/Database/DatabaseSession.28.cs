@@ -273,10 +273,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 		{
 			var first = access.Physical(source.StartField);
 			var last = access.Physical(source.EndField);
-	 // Only a write that does not re-check the row takes a row lock, so the comparison below holds
-	 // until the transaction ends; with checkRow the record and binding were already compared
-	 // above.
-	 var sql = $"SELECT {Identifier(first)},{Identifier(last)} FROM {Qualified(info.Database, source.Table)} WHERE `id`=@id" + (checkRow ? "" : " FOR UPDATE");
+	 // Every write takes a row lock, so the comparison below holds
+	 // until the transaction ends.
+	 var sql = $"SELECT {Identifier(first)},{Identifier(last)} FROM {Qualified(info.Database, source.Table)} WHERE `id`=@id FOR UPDATE";
 			await using var command = CreateCommand(c, tx, sql);
 			Providers.BusinessDb.AddWithValue(command.Parameters, "@id", recordId);
 			await using var lease = await MySqlReadLease.OpenAsync(command, ct,
