@@ -138,7 +138,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         var choices = new List<SourceCalendarChoice>();
         while (await reader.ReadAsync(ct))
         {
-            string Text(string field) => reader.GetOrdinal(field) is var ordinal && !reader.IsDBNull(ordinal)
+            string Text(string field) => fields.Contains(field) && reader.GetOrdinal(field) is var ordinal && !reader.IsDBNull(ordinal)
                 ? SourceCalendarQuery.Text(reader.GetValue(ordinal)) : "";
             var login = Text("login");
             // The label is "first last (login)", falling back to the login alone when both name
