@@ -413,10 +413,10 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 worker._sourceThreadRuntime = runtime;
                 worker._sourceThreadParentAdmission = (target, child) =>
                 {
-                    // Child jobs may only be admitted while the parent's owner instance is still
-                    // the same reference captured at start. A re-login produces a new owner and
+                    // Child jobs may only be admitted while the parent's owner is still equal to
+                    // the owner captured at start. A re-login produces a new owner and
                     // blocks children.
-                    if (!ReferenceEquals(target.Owner, parentOwner)) throw new ApiException(409, "thread_owner_changed", "Sesja rodzicielska zadania zmieniła się przed rozpoczęciem potomnego.");
+                    if (target.Owner != parentOwner) throw new ApiException(409, "thread_owner_changed", "Sesja rodzicielska zadania zmieniła się przed rozpoczęciem potomnego.");
                     SourceThreadAdmission? admission = ReserveSourceThread(target, child, parentOwner!, runtime, parentEpoch);
                     if (admission is null) throw new ApiException(409, "thread_parent_stopped", "Zadanie rodzicielskie zakończyło działanie przed rejestracją potomnego.");
                     return admission;
