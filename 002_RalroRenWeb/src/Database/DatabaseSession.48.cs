@@ -142,7 +142,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             Match match2 = Regex.Match(input, "^\\s+(?:AS\\s+)?(?<name>[A-Za-z_][A-Za-z0-9_]*)", RegexOptions.IgnoreCase);
             // A following keyword is not an alias, so "FROM t WHERE" still gets " AS t" appended
             // and column references qualified by the table name keep resolving.
-            string[] reservedWords = new string[] { "WHERE", "LEFT", "RIGHT", "INNER", "JOIN", "ON", "GROUP", "ORDER" };
+            string[] reservedWords = new string[] { "WHERE", "LEFT", "RIGHT", "INNER", "JOIN", "ON", "GROUP", "ORDER", "LIMIT", "HAVING", "UNION" };
             bool flag3 = match2.Success && !MemoryExtensions.Contains<string>(new ReadOnlySpan<string>(reservedWords), match2.Groups["name"].Value, StringComparer.OrdinalIgnoreCase);
             bool flag4 = flag3;
             // The matched table becomes either the scoped subquery in parentheses or the private
