@@ -107,10 +107,10 @@ order by startTime, id_task
             var next = rows[Limits.MaxCalendarTasksPerResponse];
             nextOffset = offset + Limits.MaxCalendarTasksPerResponse;
             rows = rows.Take(Limits.MaxCalendarTasksPerResponse).ToList();
-            // Rows that share a day with the first row left out are dropped, so one day is never
-            // split across two pages. The next page then begins at that day, and nextOffset goes
-            // back by one for each dropped row.
-            while(rows.Count>0 && rows[^1].Day == next.Day) { rows.RemoveAt(rows.Count-1); nextOffset-=1; }
+            // Rows that share a day with the first row left out are dropped, so one day is split
+            // across two pages only when it fills the whole page. The next page then begins at that
+            // day, and nextOffset goes back by one for each dropped row.
+            while(rows.Count>0 && rows[0].Day != next.Day && rows[^1].Day == next.Day) { rows.RemoveAt(rows.Count-1); nextOffset-=1; }
         }
         // CachedUntil pairs today's date with the key from the last row. The month flag is true
         // only when the grid starts in the current month and year.
