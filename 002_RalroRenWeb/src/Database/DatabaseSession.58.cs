@@ -132,7 +132,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
             IReadOnlyList<string> primaryKeys = await ReadPrimaryKeyAsync(connection, transaction, info.Database, table, token);
             await using DbCommand command = CreateCommand(connection, transaction,
-                $"SELECT * FROM {Qualified(info.Database, table)} LIMIT @limit OFFSET @offset");
+                $"SELECT * FROM {Qualified(info.Database, table)}"
+                + (primaryKeys.Count == 0 ? "" : $" ORDER BY {string.Join(',', primaryKeys.Select(QuoteIdentifier))}")
+                + " LIMIT @limit OFFSET @offset");
             BusinessDb.AddWithValue(command.Parameters, "@limit", limit + 1);
             BusinessDb.AddWithValue(command.Parameters, "@offset", offset);
             // No separate read lease is taken here; the reader below runs in the read transaction.
