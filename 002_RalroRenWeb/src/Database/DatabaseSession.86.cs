@@ -93,7 +93,8 @@ private async Task<AttachmentItem> AddAttachmentInTransactionAsync(DbConnection 
                     var row = AttachmentRow(reader);
                     // A repeat returns the stored row only when name and description match.
                     // Different properties mean a different save, reported as 409.
-                    if (row.Name != request.Name || row.Description != request.Description)
+                    if (row.Name != (string.IsNullOrWhiteSpace(request.Name) ? fileName : request.Name)
+                        || row.Description != request.Description)
                         throw new ApiException(409, "attachment_photo_changed", "To zdjęcie zapisano już z innymi właściwościami. Sprawdź załączniki.");
                     return row;
                 }
