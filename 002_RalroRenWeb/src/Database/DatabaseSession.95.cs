@@ -139,7 +139,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                   AND ({dateCondition})
                   AND NOT EXISTS (SELECT 1 FROM {Qualified(info.Database, "dk_historia")} h
                     WHERE h.tabela='dk_planner' AND h.idr=p.id AND h.seria=@series AND h.typ IN ('autoemail','autoemailsms'))
-                ORDER BY p.id LIMIT 1
+                ORDER BY p.id
                 """);
             BusinessDb.AddWithValue(command.Parameters, "@series", stage.Id);
             // The same window is bound both as Unix seconds and as DateTime values, because the
@@ -148,52 +148,63 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             BusinessDb.AddWithValue(command.Parameters, "@oldest", new DateTimeOffset(oldest).ToUnixTimeSeconds());
             BusinessDb.AddWithValue(command.Parameters, "@dueDate", due);
             BusinessDb.AddWithValue(command.Parameters, "@oldestDate", oldest);
-            Dictionary<string, string>? values = null;
-            var recipient = "";
+            var candidates = new List<(Dictionary<string, string> Values, string Recipient)>();
             await using (var reader = await command.ExecuteReaderAsync(ct))
             {
-                if (await reader.ReadAsync(ct))
+                while (await reader.ReadAsync(ct))
                 {
-                    values = new(StringComparer.OrdinalIgnoreCase);
+                    var row = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     for (var index = 0; index < editableTaskFields.Length; index++)
                     {
-                        values[editableTaskFields[index]] = LoginText(reader[index]);
+                        row[editableTaskFields[index]] = LoginText(reader[index]);
                     }
-                    recipient = LoginText(reader[editableTaskFields.Length]).Trim();
+                    candidates.Add((row, LoginText(reader[editableTaskFields.Length]).Trim()));
                 }
+            }
+            Dictionary<string, string>? values = null;
+            var taskId = "";
+            MimeKit.MailboxAddress reminderMailbox = null!;
+            // The first due task that can be reminded is taken; skipped tasks before it do not
+            // hold back later ones.
+            foreach (var (candidateValues, candidateRecipient) in candidates)
+            {
+                var candidateId = candidateValues["id"];
+                // Tasks the current user is not permitted to remind are skipped without a message.
+                var canRemind = await CheckPascalPermissionAsync(
+                    connection, transaction, info, 6, GooglePlanner, candidateId, ct);
+                if (!canRemind)
+                {
+                    continue;
+                }
+
+                if (companyEmail is null)
+                {
+                    companyEmail = host.GetVariable(
+                        "powiadomienie_email", "", true).Trim();
+                }
+                // A configured notification address of four or more characters overrides the task's
+                // assigner for every reminder. Shorter values, including empty, keep the address taken
+                // from dk_users.
+                var recipient = candidateRecipient;
+                if (companyEmail.Length >= 4)
+                {
+                    recipient = companyEmail;
+                }
+                if (!MimeKit.MailboxAddress.TryParse(recipient, out var candidateMailbox) ||
+                    !candidateMailbox.Address.Contains('@'))
+                {
+                    context.Messages.Add(new PascalMessage("warning",
+                        $"Sprawdź adres e-mail do przypomnienia dla zadania ID {candidateId}."));
+                    continue;
+                }
+                values = candidateValues;
+                taskId = candidateId;
+                reminderMailbox = candidateMailbox;
+                break;
             }
             // Rules with no due task are skipped silently.
             if (values is null)
             {
-                continue;
-            }
-
-            var taskId = values["id"];
-            // Tasks the current user is not permitted to remind are skipped without a message.
-            var canRemind = await CheckPascalPermissionAsync(
-                connection, transaction, info, 6, GooglePlanner, taskId, ct);
-            if (!canRemind)
-            {
-                continue;
-            }
-
-            if (companyEmail is null)
-            {
-                companyEmail = host.GetVariable(
-                    "powiadomienie_email", "", true).Trim();
-            }
-            // A configured notification address of four or more characters overrides the task's
-            // assigner for every reminder. Shorter values, including empty, keep the address taken
-            // from dk_users.
-            if (companyEmail.Length >= 4)
-            {
-                recipient = companyEmail;
-            }
-            if (!MimeKit.MailboxAddress.TryParse(recipient, out var reminderMailbox) ||
-                !reminderMailbox.Address.Contains('@'))
-            {
-                context.Messages.Add(new PascalMessage("warning",
-                    $"Sprawdź adres e-mail do przypomnienia dla zadania ID {taskId}."));
                 continue;
             }
             // The mailbox, schema checks, history permission, template and company data are loaded
