@@ -163,7 +163,7 @@ public sealed partial class DatabaseSession
                 {
                     await RequireTableAllowedAsync("dk_gallery", ct, verified: true);
                     await using var command = Command(connection, transaction,
-                        $"SELECT id,idr,IFNULL(folder,0) FROM {Qualified(info.Database, "dk_gallery")} WHERE tabela=@table AND status=0 AND idr IN ({string.Join(',', owners.Select((_, i) => "@i" + i))}) ORDER BY id LIMIT 201");
+                        $"SELECT id,idr,IFNULL(folder,0) FROM {Qualified(info.Database, "dk_gallery")} WHERE id IN (SELECT MIN(id) FROM {Qualified(info.Database, "dk_gallery")} WHERE tabela=@table AND status=0 AND idr IN ({string.Join(',', owners.Select((_, i) => "@i" + i))}) GROUP BY idr) ORDER BY id LIMIT 201");
                     BusinessDb.AddWithValue(command.Parameters, "@table", group.Key);
                     for (var i = 0; i < owners.Length; i++) BusinessDb.AddWithValue(command.Parameters, "@i" + i, owners[i]);
                     await using var reader = await command.ExecuteReaderAsync(ct);
