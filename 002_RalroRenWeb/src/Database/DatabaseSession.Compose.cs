@@ -13,7 +13,7 @@ public sealed partial class DatabaseSession
         // The first query returns the row whose id matches @id. Other people are added only when
         // the configured program name matches the current project.
         await using var command = Command(connection, transaction,
-            $"SELECT id,login,imie,nazwisko,email FROM {Qualified(info.Database, GooglePlanner)} WHERE id=@id " +
+            "SELECT id,login,imie,nazwisko,email FROM dk_pracownicy WHERE id=@id " +
             "UNION ALL SELECT id,login,imie,nazwisko,email FROM dk_pracownicy WHERE id<>@id AND EXISTS(SELECT 1 FROM pdf_system_config WHERE nazwa_parametru='nazwa_programu' AND wartosc=@project) " +
             "ORDER BY login");
         BusinessDb.Bind(command, actor);
