@@ -373,7 +373,8 @@ selectedColumns = visible.Select(name => schema[name]);
 }
 var selected = selectedColumns
 .Select(column => column.Name)
-.Where(name => !denied.Contains(name))
+.Where(name => !denied.Contains(name) && !imageColumns.Contains(name))
+.Select(QuoteIdentifier)
 .Concat(projected.Where(column => !denied.Contains(column.Key))
 .Select(column => $"({column.Value}) AS {QuoteIdentifier(column.Key)}"))
 .Concat(imageColumns.Select(name => $"NULL AS {QuoteIdentifier(name)}"));
