@@ -79,6 +79,9 @@ public static class FirstRunSourceDefaults
             // numbering series are seeded.
             var selectedQueries = queries[0].Elements("query").Where(query => contract.SelectedQuery is null ||
                 (string?)query.Attribute("name") == contract.SelectedQuery).ToArray();
+            // A unique_field on the block keeps only the first query for each value of that field.
+            var uniqueField = (string?)queries[0].Attribute("unique_field");
+            if (uniqueField is not null) selectedQueries = selectedQueries.DistinctBy(query => (string?)query.Attribute(uniqueField)).ToArray();
             // An empty result means the expected query name is gone, which would otherwise
             // silently seed nothing.
             if (selectedQueries.Length == 0) throw Rejected(contract.OwnerTable);

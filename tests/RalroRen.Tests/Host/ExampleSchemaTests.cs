@@ -26,6 +26,12 @@ public sealed class ExampleSchemaTests(WebHostFixture host)
             "dk_harmonogram", "dk_mailbox", "dk_mails", "dk_maildata", "dk_blacklist", "dk_sms", "dk_extdb", "dk_wejscia",
             "gs_pliki", "gs_konta", "dk_planner", "dk_magazyn", "dk_sprzedaz", "dk_sprzedaz_pr", "dk_creator", "dk_creator_field"];
         Assert.Empty(expected.Except(tables));
+        // The VAT rates block is unique on idstawki, so of its three VAT_G queries only the first is seeded.
+        await using var rates = new MySqlCommand("SELECT CONCAT(idstawki,'=',nazwa) FROM dk_stawki_vat ORDER BY id", connection);
+        var seeded = new List<string>();
+        await using (var reader = await rates.ExecuteReaderAsync())
+            while (await reader.ReadAsync()) seeded.Add(reader.GetString(0));
+        Assert.Equal(["VAT_A=23", "VAT_B=8", "VAT_C=5", "VAT_D=0", "VAT_E=zw", "VAT_G=np"], seeded);
 
         var features = await host.GetAsync("/api/workspace/features");
         Assert.All(new[] { "cart", "messages", "calendar", "mail", "notifications", "notes", "schedule" },
