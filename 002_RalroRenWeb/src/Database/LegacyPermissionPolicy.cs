@@ -74,7 +74,7 @@ public static class LegacyPermissionPolicy
         // && binds tighter than ||. So dk_permisions is always denied, and the other four tables
         // allow only Print, View, PreviewOthers and RestrictBranch.
         if (table.Equals("dk_permisions", StringComparison.OrdinalIgnoreCase)
-            || table is "dk_users" or "dk_dbconfigs" or "dk_oddzialy" or "dk_etaty"
+            || table.ToLowerInvariant() is "dk_users" or "dk_dbconfigs" or "dk_oddzialy" or "dk_etaty"
                 && operation != LegacyPermissionOperation.Print
                 && operation is not (LegacyPermissionOperation.View or LegacyPermissionOperation.PreviewOthers
                     or LegacyPermissionOperation.RestrictBranch))
