@@ -74,7 +74,7 @@ internal static class MigrationTypes
             }
             // Values beyond 65 digits, a scale larger than the precision, or an MSSQL scale above
             // 38 are kept as text; "decimal(70,2)", for example, becomes text.
-            if (_precision > 65 || _scale > _precision || (_scale > 38 && target == "MSSQL"))
+            if (Storage == Kind.Decimal && (_precision > 65 || _scale > _precision || (_scale > 38 && target == "MSSQL")))
             {
                 Storage = Kind.Text;
                 warnings.Add($"Pole {source.Name}: typ liczbowy zachowany jako tekst, bez zaokrąglania.");
@@ -242,7 +242,10 @@ internal static class MigrationTypes
             }
             if (Storage is Kind.Date or Kind.DateTime)
             {
-                var instant = DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces);
+                var instant = DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.RoundtripKind);
+                // A value carrying an offset or UTC marker cannot be written without one, so the
+                // column keeps it as text.
+                if (instant.Kind != DateTimeKind.Unspecified) throw new FormatException();
                 // MariaDB/MySQL keep microseconds only; a tick count not divisible by 10 carries a
                 // seventh digit, and years below 1000 are out of range.
                 if (_target is "MariaDB" or "MySQL" && (instant.Year < 1000 || (instant.Ticks % 10) != 0))
