@@ -116,8 +116,8 @@ internal static class SqlServerSchemaDdl
         // The ASCII binary collation is mapped to a binary collation so comparisons stay
         // byte-ordered.
         string sqlType = mapped + (match.Groups["ascii"].Success ? " COLLATE Latin1_General_100_BIN2" : "");
-        // A missing NULL clause yields NULL explicitly, and string defaults get the N prefix so
-        // they stay Unicode literals.
-        string def = match.Groups["value"].Value; return Quote(match.Groups["name"].Value) + " " + sqlType + (match.Groups["identity"].Success ? " IDENTITY(1,1)" : "") + (match.Groups["null"].Value.Equals("NOT NULL", StringComparison.OrdinalIgnoreCase) ? " NOT NULL" : " NULL") + (match.Groups["pk"].Success ? " PRIMARY KEY" : "") + (def.Length == 0 ? "" : " DEFAULT " + (def.StartsWith('\'') ? "N" : "") + def);
+        // A missing NULL clause yields NULL explicitly, except on identity or primary-key columns,
+        // which get NOT NULL, and string defaults get the N prefix so they stay Unicode literals.
+        string def = match.Groups["value"].Value; return Quote(match.Groups["name"].Value) + " " + sqlType + (match.Groups["identity"].Success ? " IDENTITY(1,1)" : "") + (match.Groups["null"].Value.Equals("NOT NULL", StringComparison.OrdinalIgnoreCase) || (!match.Groups["null"].Success && (match.Groups["identity"].Success || match.Groups["pk"].Success)) ? " NOT NULL" : " NULL") + (match.Groups["pk"].Success ? " PRIMARY KEY" : "") + (def.Length == 0 ? "" : " DEFAULT " + (def.StartsWith('\'') ? "N" : "") + def);
     }
 }
