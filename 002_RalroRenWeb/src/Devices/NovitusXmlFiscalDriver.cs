@@ -536,20 +536,34 @@ internal sealed class NovitusXmlFiscalDriver :
         {
         await SendAsync(command, ct, diagnostic: false);
         // An "error get" query is queued right after the command. Its reply marks the end of the
-        // command's responses. Any intermediate error frame with a non-zero code throws in
-        // CheckError.
+        // command's responses. An intermediate error frame with a non-zero code is thrown once
+        // the "error get" reply has been read.
         await SendAsync(Command("error", "get", ("value", "")), ct, diagnostic: false);
         // At most four frames are read: the echoed command, error frames, and the final "error
         // get" reply. A frame that is neither an error nor an echo of the command ends the loop as
         // a bad response.
+        ApiException? rejected = null;
         for (var attempt = 0; attempt < 4; attempt++)
         {
             var response = await ReadPacketAsync(ct);
             if (response.Name == "error")
             {
-                CheckError(response);
+                try
+                {
+                    CheckError(response);
+                }
+                catch (ApiException exception) when ((string?)response.Attribute("action") != "get")
+                {
+                    rejected ??= exception;
+                    continue;
+                }
                 if ((string?)response.Attribute("action") == "get")
                 {
+                    if (rejected is not null)
+                    {
+                        throw rejected;
+                    }
+
                     return;
                 }
 
@@ -563,7 +577,7 @@ internal sealed class NovitusXmlFiscalDriver :
             }
         }
 
-        throw ResponseError();
+        throw rejected ?? ResponseError();
         }
         catch (OperationCanceledException)
         {
