@@ -61,6 +61,7 @@ internal sealed class ThermalFiscalDriver : IFiscalDriver, IAsyncDisposable, IFi
         var name = "Testowy produkt"[..Math.Min(15, settings.RowLength)];
         var quantity = 1m.ToString($"F{settings.QuantityDecimals}",
             System.Globalization.CultureInfo.InvariantCulture);
+        if (settings.QuantityDecimals == 0) quantity += ".";
         await WriteAndCheckAsync($"1$l{name}\r{quantity}\r{vat}/0.01/0.01/",
             checksum: true);
         var result = await WriteAndCheckAsync("1;0$e101\r0.01/0.01/",

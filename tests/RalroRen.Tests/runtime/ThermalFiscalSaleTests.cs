@@ -87,6 +87,18 @@ public sealed class ThermalFiscalSaleTests : IDisposable
         Assert.Equal("thermal_checksum", error.Code);
     }
 
+    [Fact]
+    public async Task ATestReceiptWithWholeQuantitiesSendsTheQuantityWithATrailingDot()
+    {
+        using var printer = new LoopbackPrinter("23/8/5/0/101/101/101");
+
+        var job = await Service().PrintTestAsync(new FiscalTestRequest(Guid.NewGuid(),
+            new DevicePreferenceValue { Protocol = "thermal", Endpoint = $"127.0.0.1:{printer.Port}", QuantityDecimals = 0 }), default);
+
+        Assert.Equal(("completed", "42"), (job.State, job.ReceiptNumber));
+        Assert.Contains(Checksummed("1$lTestowy produkt\r1.\rA/0.01/0.01/"), printer.Commands);
+    }
+
     // Answers the commands of a receipt: identity, registers, currency, date; tracks the open
     // receipt and the receipt counter for the ENQ status byte.
     private sealed class LoopbackPrinter : IDisposable
@@ -151,7 +163,7 @@ public sealed class ThermalFiscalSaleTests : IDisposable
             if (command.StartsWith("$D")) return Checksummed("$DPLN");
             if (command == "0#c") return "1#C25;3;5;12;0;0";
             if (command.StartsWith("0$h")) (_open, _committed) = (true, false);
-            if (command.StartsWith("1;0;1;0$e")) (_open, _committed, _number) = (false, true, _number + 1);
+            if (command.StartsWith("1;0;1;0$e") || command.StartsWith("1;0$e")) (_open, _committed, _number) = (false, true, _number + 1);
             return null;
         }
 
