@@ -56,8 +56,9 @@ var stock=DiscountStockPositions(await InvoiceChildService.ReadSavedRowsAsync(co
 var issueRows=await ReadDiscountIssuesAsync(connection,transaction,info,context.RecordId,ct);var issues=issueRows.Select(row=>row.Issue).Distinct().ToArray();var allocations=issueRows.Select(row=>row.Allocation).OfType<DiscountAllocation>().ToArray();
 var groups=issues.ToLookup(issue=>issue.InvoiceLine);var byIssue=allocations.ToLookup(allocation=>allocation.Issue);
 // Any of these blocks the discount: a non-positive rate, no stock positions, a count of distinct
-// issues that differs from the stock positions, or an issue with no matching group or allocation.
-if(warehouseCurrencyExchange<=0||stock.Count==0||issues.Length!=stock.Count||issues.Any(issue=>!groups.Contains(issue.Line)||!byIssue.Contains(issue.Line)))
+// issues that differs from the stock positions, a stock position with no issue, or an issue with
+// no allocation.
+if(warehouseCurrencyExchange<=0||stock.Count==0||issues.Length!=stock.Count||stock.Keys.Any(line=>!groups.Contains(line))||issues.Any(issue=>!byIssue.Contains(issue.Line)))
 throw SavedInvoiceDiscountBlocked("WZ lub przydział FIFO nie odpowiada zapisanym pozycjom faktury.");
 // Header and position values are captured in the order of their field lists.
 return new(DiscountWarehouseHeaderFields.Select(field=>stored.GetValueOrDefault(field)).ToArray(),
