@@ -97,9 +97,9 @@ public sealed partial class FormService
                     lifecycle.Host = new FormHostMemory(_database.Membership.RecordsPath(), c, tx!);
                     rt.Script(prepared.Runtime.Form.StartScript, token);
                     lifecycle.AddInlineRowErrors(form, rt);
-                    // A print may save the source record, so a form that does not allow new
-                    // records is refused. Collected edit errors are reported with the message.
-                    if (!form.NewRecordAllowed) throw new ApiException(422, "print_source_save_blocked", string.Join(" ", rt.EditErrors.Append("Źródło nie może być zapisane przez wydruk.")));
+                    // A print may save a changed source record, so a form that does not allow new
+                    // records is refused then. Collected edit errors are reported with the message.
+                    if (rt.RecordChanged && !form.NewRecordAllowed) throw new ApiException(422, "print_source_save_blocked", string.Join(" ", rt.EditErrors.Append("Źródło nie może być zapisane przez wydruk.")));
                     if (rt.RecordChanged && !form.EditAllowed) throw new ApiException(422, "print_source_readonly", "Źródło nie umożliwia zapisu.");
                     // Changes made by the start script are saved inside the same transaction
                     // before the print hooks run.
