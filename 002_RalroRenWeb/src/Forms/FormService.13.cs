@@ -352,6 +352,7 @@ public sealed partial class FormService
                         new { node }, token);
                     var terms = new Dictionary<string, object?> { ["node"] = node };
                     var clauses = new List<string>();
+                    var clauseTerms = new List<int>();
                     for (var i = 0; i < request.Terms.Count; i++)
                     {
                         var from = request.Terms[i].From?.Trim();
@@ -377,6 +378,7 @@ public sealed partial class FormService
                             : "greatest(cast(@from" + i + " as char), cast(@to" + i + " as char))";
                         terms["to" + i] = to is null ? from : to;
                         clauses.Add("(f.`nazwa`=@field" + i + " and " + expression + $" >= {MySqlSourceJson.JsonColumnSql("th", "from")} and " + expression + $" <= {MySqlSourceJson.JsonColumnSql("th", "to")})");
+                        clauseTerms.Add(i);
                     }
                     if (clauses.Count == 0 && (request.DefaultTemplateId is null or 0))
                         throw new ApiException(422, "document_template_default",
@@ -417,8 +419,8 @@ public sealed partial class FormService
                     for (var i = 0; i < clauses.Count; i++)
                     {
                         // A term without its own template id falls back to the default template.
-                        terms["template" + i] = request.Terms[i].TemplateId != default
-                            ? request.Terms[i].TemplateId
+                        terms["template" + i] = request.Terms[clauseTerms[i]].TemplateId != default
+                            ? request.Terms[clauseTerms[i]].TemplateId
                             : request.DefaultTemplateId;
                         condition += (i == 0 ? "" : " or ") + "(ident_szablonu=@template" + i + " and "
                             + clauses[i] + ")";
