@@ -133,7 +133,7 @@ public sealed partial class FormService
             {
                 registeredTarget = registeredList.Elements("query")
                     .Concat(registeredList.Elements("tab").Elements("query"))
-                    .FirstOrDefault(query => query.Attribute("idname")?.Value == resolved.Table)?
+                    .FirstOrDefault(query => (string?)query.Attribute("table") == resolved.Table)?
                     .Attribute("idname")?.Value;
             }
         }
