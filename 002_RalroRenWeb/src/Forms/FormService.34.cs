@@ -315,7 +315,7 @@ public sealed partial class FormService
         }
         // The same permission check is stored on the opening job so it can be repeated later, and
         // is run once more after loading.
-        Func<CancellationToken, Task> revalidate = async token => _ = await rao!.WorkspaceCalendarPreferencesAsync(request.Scope, token);
+        Func<CancellationToken, Task> revalidate = token => VerifyWorkspaceCalendarCreateAsync(request, token);
         job.Revalidate = revalidate;
         var record = await LoadCoreAsync(
             "02_zaplanowane_zadania",
