@@ -261,6 +261,8 @@ public sealed partial class FormService
             // The legacy filter may be wider than PascalScript permissions; re-check atomically.
             if (!PascalPermissionScope.CheckMany(6, table, selectedIds))
                 throw new ApiException(403, "child_relation_selection", "Nie można odczytać zaznaczonego rekordu.");
+            if (!PascalPermissionScope.CheckMany(2, table, selectedIds))
+                throw new ApiException(403, "child_relation_selection", "Brak uprawnień do edycji zaznaczonego rekordu.");
             long? watermark = await LegacyRecordAudit.CaptureAsync(connection, transaction, info.Database, token: token);
             await using var update = DatabaseSession.Command(connection, transaction,
                 $"UPDATE {DatabaseSession.Identifier(info.Database)}.{DatabaseSession.Identifier(table)} " +
