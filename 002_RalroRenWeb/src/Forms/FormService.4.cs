@@ -187,8 +187,8 @@ public sealed partial class FormService
         if (!reader.IsDBNull(4) && reader.GetInt64(4) > 240000L)
             throw new ApiException(422, "campaign_mail_signature_size", "Stopka użytkownika przekracza limit szkicu poczty.");
         string clientName = MailHeaderText.Clean(CampaignContactName(contact));
-        string sender = string.Join(" - ", new[] { MailHeaderText.Clean(reader.GetString(0) + " " + reader.GetString(1)), MailHeaderText.Clean(reader.GetString(2)) }.Where(value => value.Length > 0));
-        string signature = reader.GetString(3);
+        string sender = string.Join(" - ", new[] { MailHeaderText.Clean(SqlTextValue.Read(reader, 0) + " " + SqlTextValue.Read(reader, 1)), MailHeaderText.Clean(SqlTextValue.Read(reader, 2)) }.Where(value => value.Length > 0));
+        string signature = reader.IsDBNull(3) ? "" : reader.GetString(3);
         // A signature, when present, is preceded by an empty paragraph so the editor opens with a
         // blank line above it.
         return new("campaign-" + conversation, new MimeKit.MailboxAddress(clientName, email).ToString(false), sender,
