@@ -114,9 +114,8 @@ public sealed partial class FormService
             await using var reader = await relatedRead.ExecuteReaderAsync(token);
             while (await reader.ReadAsync(token)) related.Add(reader.GetInt64(0).ToString(CultureInfo.InvariantCulture));
         }
-        // A group is dropped when its first line, the one that would be kept, has rows in
-        // dk_sprzedaz_pr_pr. Later lines of a group are not checked here.
-        candidates = candidates.Where(group => !related.Contains(group[0]["id"]!.ToString()!)).ToArray();
+        // A group is dropped when any of its lines has rows in dk_sprzedaz_pr_pr.
+        candidates = candidates.Where(group => !group.Any(row => related.Contains(row["id"]!.ToString()!))).ToArray();
         var host = new PascalDatabaseHost(c, tx, info, new PascalExecutionContext(new(), scope.RecordId, CartPositionTable, "List")
         {
             LoginIdentity=new(scope.UserId,scope.BranchId),Cancellation=token},false,token);
