@@ -39,7 +39,7 @@ public sealed partial class FormService
         public IReadOnlyList<Column> columns=null!;
 
         internal bool HasColumn(string name)
-            => !columns.Any(column=>column.Name.Equals(name,StringComparison.OrdinalIgnoreCase));
+            => columns.Any(column=>column.Name.Equals(name,StringComparison.OrdinalIgnoreCase));
     }
 
     private sealed class RelatedDeleteStatementBuilder
