@@ -84,10 +84,10 @@ public sealed partial class FormService
         // of a template file.
         if(template!=null&&!string.IsNullOrEmpty(template.File)&&!template.File.Equals("#SYSTEM#",StringComparison.OrdinalIgnoreCase))
         {
-            // With an id column the ordinals index into the full presented row, otherwise into the
-            // visible columns. Template placeholders are numbered from 1 in visible-column order,
+            // The ordinals index into the visible columns held by the selected rows. Template
+            // placeholders are numbered from 1 in visible-column order,
             // so the first visible column becomes key "1".
-            var ordinals=columns.Select(column=>idIndex>=0?names.IndexOf(column.Name):columns.ToList().IndexOf(column)).ToArray();
+            var ordinals=columns.Select((column,index)=>index).ToArray();
             var sourceContext=selected.Rows.Select(row=>ordinals.Select((ordinal,index)=>new{ordinal,index}).ToDictionary(pair=>(pair.index+1).ToString(CultureInfo.InvariantCulture),pair=>pair.ordinal>=0&&pair.ordinal<row.Values.Count?Convert.ToString(row.Values[pair.ordinal],CultureInfo.InvariantCulture)??"":string.Empty)).ToArray();
             // The template host works on a clone of the session context, so values it sets do not
             // reach the live lease context.
