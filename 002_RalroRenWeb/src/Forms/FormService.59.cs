@@ -206,7 +206,7 @@ public sealed partial class FormService
                  .ConfigureAwait(false);
                 // When no list-command hook exists or it returns null, the result falls back to
                 // "zamknij".
-                return (hooks is null ? null : await hooks.ExecuteAsync(snapshot.PinAsync, token).ConfigureAwait(false)) ?? "zamknij";
+                return (hooks is null ? null : await hooks.ExecuteAsync(snapshot.PinAsync, context.Cancellation).ConfigureAwait(false)) ?? "zamknij";
             }));
             else
             {
