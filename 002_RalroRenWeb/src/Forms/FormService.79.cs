@@ -95,13 +95,17 @@ public sealed partial class FormService
 		foreach (var sql in new[]
 		{
 			$"SELECT a.autoid, {DatabaseSession.Quoted(tables.DivisionNumberColumn())}, a.idx_towar, a.ilosc, a.cena, a.wartosc, a.cena_brak_19, a.wartosc_netto_19, a.rabat, a.cena_brutto, a.vat_19, a.rabated_amount, a.data_last_update FROM {BusinessDb.Table(TableNames.InvoiceChildren)} a WHERE a.autoid=@id ORDER BY a.pozycja",
-			$"SELECT a.autoid, a.typ, a.idx_nagl, a.idx, a.wartosc, a.kwota_dol FROM {BusinessDb.Table(TableNames.Advances)} a WHERE a.autoid > @id ORDER BY a.idx",
-			$"SELECT a.autoid, a.idx, a.idx_partner, a.wartosc FROM {BusinessDb.Table(TableNames.InvoiceApportionments)} a WHERE a.autoid > @id ORDER BY a.idx"
+			$"SELECT a.autoid, a.typ, a.idx_nagl, a.idx, a.wartosc, a.kwota_dol FROM {BusinessDb.Table(TableNames.Advances)} a WHERE a.autoid=@id ORDER BY a.idx",
+			$"SELECT a.autoid, a.idx, a.idx_partner, a.wartosc FROM {BusinessDb.Table(TableNames.InvoiceApportionments)} a WHERE a.autoid=@id ORDER BY a.idx"
 		})
 		{
 			await DigestAsync(sql);
 		}
-		return await InvoicePackageIds.ControlFingerprintAsync(connection, transaction, invoiceId, ct);
+		var control = await InvoicePackageIds.ControlFingerprintAsync(connection, transaction, invoiceId, ct);
+		if (control == null) return null;
+		hash.AppendData([0]);
+		hash.AppendData(Encoding.UTF8.GetBytes(control));
+		return Convert.ToHexString(hash.GetHashAndReset());
 	}
 
 	public async Task<FormFieldPickerResult> FieldPickerAsync(DbConnection connection, DbTransaction? transaction,
@@ -209,7 +213,7 @@ public sealed partial class FormService
 
 		return new FormFieldPickerResult(module, key, title, string.Join("\n", columns.Select(c => c.field)),
 			columns.Select((c, i) => (c.field, form.Table == "ln" && i == 0 ? "Formatka"
-				: c.index == 0 ? rows[c.index].Id : rows[c.index].Id)).ToArray(),
+				: rows[i].Id)).ToArray(),
 			pickerValues.Select(v => v.Id).ToArray(), form.Variant,
 			ContinuationToken: pickerToken,
 			Complete: pickerComplete,
@@ -323,10 +327,10 @@ public sealed partial class FormService
 			!Printable(r.GetValue(7))
 				? null
 				: (origin, amount, used, new Dictionary<string, string> {
-					["typ"] = r.GetValue(3).ToString()!, ["idx"] = r.GetValue(4).ToString()!,
+					["typ"] = r.GetValue(2).ToString()!, ["idx"] = r.GetValue(3).ToString()!,
 					[origin == InvoiceAdvanceOrigin.CostInvoice ? "a_data_zaplaty" : "a_data_wystawienia"] =
-						BusinessArchive.FormatValue("date", null, r.GetValue(5)),
-					["a_partner"] = r.GetValue(6).ToString()!, ["a_powod"] = r.GetValue(7).ToString()!,
+						BusinessArchive.FormatValue("date", null, r.GetValue(4)),
+					["a_partner"] = r.GetValue(5).ToString()!, ["a_powod"] = r.GetValue(6).ToString()!,
 					["a_nr_dowodu_zapl"] = r.GetValue(8).ToString()! }, i.Archive.FingerprintAutoId(autoid));
 	}
 }
