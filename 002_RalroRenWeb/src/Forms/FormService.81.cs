@@ -249,7 +249,7 @@ namespace RalroRen.Web.Forms
                     }
                     // A payment row with no compensation rate falls back to a conversion rate of
                     // 1.
-                    var conversion = CompensationRate(reader.GetString(paymentColumn!.Value)) ?? 1m;
+                    var conversion = (reader[paymentColumn!.Value] is DBNull ? null : CompensationRate(reader.GetString(paymentColumn.Value))) ?? 1m;
                     // The invoice currency and rate are taken from the first bank row only; later
                     // rows do not overwrite them.
                     invoiceCurrency ??= CompensationText(reader[currencyColumn!.Value]);
