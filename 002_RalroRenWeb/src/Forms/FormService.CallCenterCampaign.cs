@@ -135,7 +135,7 @@ public sealed partial class FormService
                     ELSE (SELECT COALESCE(SUM(CASE WHEN COALESCE(f.typ_obliczen_sprzedaz,0)=0
                         THEN ROUND(CAST(p.s_cena_netto*p.sztuk AS DECIMAL(17,4)),2)*(1+COALESCE(p.s_stawka_vat_dec,0))
                         ELSE p.s_cena_brutto*p.sztuk END),0)
-                        FROM {schema}.dk_faktury_pr p WHERE p.id_dokumentu=f.id)
+                        FROM {schema}.dk_faktury_pr p WHERE p.id_dokumentu=f.id AND COALESCE(p.row_status,0)=0)
                     END AS DECIMAL(17,2)) AS gross
                 FROM {schema}.dk_faktury f WHERE f.a_id=@contact AND COALESCE(f.row_status,0)=0{filter}
             ) amounts GROUP BY currency ORDER BY currency LIMIT 201
