@@ -37,6 +37,7 @@ public sealed partial class FormService
         var where = predicate.Length == 0 ? "" : " WHERE " + predicate;
         var from = "(" + bound.Sql + ") AS g5_selection_source";
         var ownedRows = new List<string>();
+        var fetched = 0;
         var fromSourceInstanceRows = new Dictionary<string, object[]>();
         var idIndex = compiled.ReadColumns
             .ToList()
@@ -75,6 +76,10 @@ public sealed partial class FormService
             await using var reader = await key.ExecuteReaderAsync(ct);
             while (await reader.ReadAsync(ct))
             {
+                if (++fetched > 50)
+                {
+                    break;
+                }
                 // Null, non-numeric and non-positive identity values are skipped, so a page can
                 // hold fewer than fifty ids even when hasMore is true.
                 if (reader.IsDBNull(0))
@@ -90,8 +95,8 @@ public sealed partial class FormService
         }
         // One row past the page size is fetched (LIMIT 51) only to detect a further page; it is
         // dropped here so at most fifty ids are returned.
-        var hasMore = ownedRows.Count > 50;
-        if (hasMore)
+        var hasMore = ownedRows.Count > 50 || fetched > 50;
+        if (ownedRows.Count > 50)
         {
             if (joinedKeys)
             {
