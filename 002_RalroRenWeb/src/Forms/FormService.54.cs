@@ -29,7 +29,7 @@ public sealed partial class FormService
                 var target=match.Groups["table"].Value;
                 host.service.database.RequireTableAllowedAsync(target,token,true).GetAwaiter().GetResult();
                 RequireTransactionalTable(c,tx,info.Database,target,token).GetAwaiter().GetResult();
-                if(Regex.IsMatch(statement,@"\b(?:UPDATE\s+\S+\s+JOIN|DELETE\s+\S+\s+FROM)\b",RegexOptions.IgnoreCase))throw new ApiException(422,"child_hook_sql","Wielotabelowa mutacja wymaga osobnego adaptera.",null);
+                if(Regex.IsMatch(statement,@"\b(?:UPDATE\s+\S+(?:\s+(?!SET\b)\S+)*?\s+JOIN|DELETE\s+\S+\s+FROM)\b",RegexOptions.IgnoreCase))throw new ApiException(422,"child_hook_sql","Wielotabelowa mutacja wymaga osobnego adaptera.",null);
             }
         }
     }

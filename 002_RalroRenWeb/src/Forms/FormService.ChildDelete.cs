@@ -91,7 +91,7 @@ public sealed partial class FormService
                 foreach(var statement in Navigation.NavigationPascalHost.SplitStatements(sql))
                 {
                     var write=Regex.Match(statement,@"^\s*(?:UPDATE\s+|DELETE\s+FROM\s+|INSERT\s+INTO\s+)`?(?<table>[a-zA-Z0-9_]+)`?(?=\s|\()",RegexOptions.IgnoreCase);
-                    if(!write.Success || Regex.IsMatch(statement,@"\b(?:UPDATE\s+\S+\s+JOIN|DELETE\s+\S+\s+FROM)\b",RegexOptions.IgnoreCase))
+                    if(!write.Success || Regex.IsMatch(statement,@"\b(?:UPDATE\s+\S+(?:\s+(?!SET\b)\S+)*?\s+JOIN|DELETE\s+\S+\s+FROM)\b",RegexOptions.IgnoreCase))
                     {
                         throw new ApiException(422,"child_delete_sql","Hook usuwania pozycji wymaga transakcyjnej operacji na jednej tabeli.");
                     }

@@ -157,7 +157,7 @@ public sealed partial class FormService
                         // Multi-table forms such as UPDATE ... JOIN or DELETE x FROM are refused
                         // even when the leading pattern matched.
                         if (!write.Success || System.Text.RegularExpressions.Regex.IsMatch(statement,
-                            @"\b(?:UPDATE\s+\S+\s+JOIN|DELETE\s+\S+\s+FROM)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                            @"\b(?:UPDATE\s+\S+(?:\s+(?!SET\b)\S+)*?\s+JOIN|DELETE\s+\S+\s+FROM)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                             throw new ApiException(422, "attachment_delete_sql", "Hook usuwania załącznika wymaga transakcyjnej operacji na jednej tabeli.");
                         var table = write.Groups["table"].Value;
                         // This callback is synchronous, so the async checks are waited on in
