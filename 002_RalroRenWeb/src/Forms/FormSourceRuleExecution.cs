@@ -114,11 +114,9 @@ internal static partial class SourceImageDimensions
         var maxWidth = Dimension(configuredWidth) ?? 220;
         var maxHeight = Dimension(configuredHeight) ?? 100;
         if (width <= maxWidth && height <= maxHeight) return (width, height);
-        // The longer side decides the scale. For example, 400x800 with the 220x100 defaults gives
+        // The side that needs the smaller ratio decides the scale. For example, 400x800 with the 220x100 defaults gives
         // ratio 100/800 = 0.125, so the result is 50x100.
-        var ratio = width > height
-            ? (double)maxWidth / width
-            : (double)maxHeight / height;
+        var ratio = Math.Min((double)maxWidth / width, (double)maxHeight / height);
         // Each side is kept at least 1 pixel after rounding.
         var result = (Math.Max(1, (int)Math.Round(width * ratio)), Math.Max(1, (int)Math.Round(height * ratio)));
         if ((long)result.Item1 * result.Item2 > MaximumPixels) throw new ArgumentOutOfRangeException(nameof(width));
