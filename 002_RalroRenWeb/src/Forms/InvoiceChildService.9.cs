@@ -127,9 +127,9 @@ public sealed partial class InvoiceChildService
             SourceFieldPicker.Column[] columns = query.Columns.Where(column => SourceFieldPicker.Available(column.Source, license, live)
                 && SourceFieldPicker.PurchaseColumnAvailable(column.Source, live)).ToArray();
             if (columns.Length == 0) throw SourceFieldPicker.Unsupported();
-            // Rows are read only when the request is not cancelled; a cancelled request keeps the
-            // empty list.
-            if (!request.Cancelled) rows = await FormService.ReadFieldPickerRowsAsync(database, configuration, c, tx, info, query, columns,
+            // Rows are read when the request is not cancelled or carries a selection; a cancelled
+            // request without a selection keeps the empty list.
+            if (!request.Cancelled || request.SelectedId is not null) rows = await FormService.ReadFieldPickerRowsAsync(database, configuration, c, tx, info, query, columns,
                 context, state.RowId.ToString(System.Globalization.CultureInfo.InvariantCulture), scope, request, token);
             if (request.SelectedId is not null)
             {
