@@ -8,9 +8,10 @@ internal static readonly string[] DiscountColumns={"rabat","s_cena_netto","s_cen
 private readonly object _gate=new(); private readonly TimeSpan _ttl=ttl>TimeSpan.Zero?ttl:throw new ArgumentOutOfRangeException(nameof(ttl)); private readonly Func<DateTimeOffset> _clock=clock; private readonly Dictionary<string,Entry> _entries=new(StringComparer.Ordinal);
 private readonly HashSet<long> _allocated=[]; private sealed class Entry(FormSessionScope scope,long relationId,DateTimeOffset at){internal long LastRow;internal long ChangeOrder;internal bool AllowAdd;internal bool AllowRemove;
 internal DateTimeOffset LastUsed=at;internal FormSessionScope Scope=scope;internal long RelationId=relationId;internal Dictionary<long,InvoiceDraftRow> Rows=[];internal Dictionary<long,InvoiceDraftRow> Removed=[];}
+private readonly Dictionary<long,DateTimeOffset> _reservedAt=[];
 /// <summary>Rezerwuje ujemny identyfikator relacji dla nowego szkicu dokumentu.</summary>
-public long AllocateRelationId(){lock(_gate){Purge();if(_allocated.Count>=128)throw new ApiException(429,"invoice_draft_limit","Zamknij wcześniejsze formularze przed utworzeniem następnego dokumentu.");long id;do id=-RandomNumberGenerator.GetInt32(1_000_001,int.MaxValue);while(!_allocated.Add(id));return id;}}
-public void ClearAll(){lock(_gate) {_entries.Clear();_allocated.Clear();}}
+public long AllocateRelationId(){lock(_gate){Purge();if(_allocated.Count>=128)throw new ApiException(429,"invoice_draft_limit","Zamknij wcześniejsze formularze przed utworzeniem następnego dokumentu.");long id;do id=-RandomNumberGenerator.GetInt32(1_000_001,int.MaxValue);while(!_allocated.Add(id));_reservedAt[id]=_clock.Invoke();return id;}}
+public void ClearAll(){lock(_gate) {_entries.Clear();_allocated.Clear();_reservedAt.Clear();}}
 public void KeepAlive(string sessionId,FormSessionScope scope){lock(_gate){Purge();if(_entries.TryGetValue(sessionId,out var entry)&&entry.Scope==scope)entry.LastUsed=_clock.Invoke();}}
 /// <summary>
 /// A new-document draft needs record id "0" and a negative id reserved by AllocateRelationId.
@@ -116,7 +117,8 @@ private static void ValidateScope(string id,FormSessionScope scope){if(id.Length
 /// Idle drafts expire once the elapsed time reaches the TTL (&gt;=, not &gt;), and their relation
 /// id is released with them, so an expired negative id can be handed out again.
 /// </summary>
-private void Purge(){foreach(var key in _entries.Where(pair=>_clock.Invoke()-pair.Value.LastUsed>=_ttl).Select(pair=>pair.Key).ToArray()){_allocated.Remove(_entries[key].RelationId);_entries.Remove(key);}}
+private void Purge(){foreach(var key in _entries.Where(pair=>_clock.Invoke()-pair.Value.LastUsed>=_ttl).Select(pair=>pair.Key).ToArray()){_allocated.Remove(_entries[key].RelationId);_entries.Remove(key);}
+foreach(var reserved in _reservedAt.Where(pair=>_clock.Invoke()-pair.Value>=_ttl).ToArray()){_reservedAt.Remove(reserved.Key);if(!_entries.Values.Any(entry=>entry.RelationId==reserved.Key))_allocated.Remove(reserved.Key);}}
 /// <summary>
 /// Snapshots return copies so callers cannot change draft state outside the lock.
 /// </summary>

@@ -36,6 +36,18 @@ public sealed class InvoiceDraftRowsTests
     }
 
     [Fact]
+    public void AReservedIdThatNoFormTookExpiresWithTheDraftTimeout()
+    {
+        var now = DateTimeOffset.UnixEpoch;
+        var drafts = new InvoiceDraftRows(() => now, TimeSpan.FromMinutes(30));
+        for (var i = 0; i < 128; i++) drafts.AllocateRelationId();
+        Assert.Equal(429, Assert.Throws<ApiException>(() => drafts.AllocateRelationId()).StatusCode);
+
+        now = now.AddMinutes(30);
+        Assert.True(drafts.AllocateRelationId() < 0);
+    }
+
+    [Fact]
     public void ASavedInvoiceKeepsStoredLinksOnEditAndRemembersRemovedLines()
     {
         _drafts.InitializeSaved(Session, Scope("5"), [
