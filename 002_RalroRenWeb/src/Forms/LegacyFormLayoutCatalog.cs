@@ -738,7 +738,8 @@ public sealed class LegacyFormLayoutCatalog(FormCatalog catalog)
                          !e.Ancestors().TakeWhile(parent => !ReferenceEquals(parent, _table))
                              .Any(parent => parent.Name.LocalName is
                                      "showtable" or "query" or "list" or "print" or "export" ||
-                                 parent.Name == "buttons" && parent.Parent == _table) &&
+                                 parent.Name == "buttons" && parent.Parent == _table ||
+                                 parent.Name == "menu" && parent.Parent == _table) &&
                          !PickerMenuItem(e)))
             {
                 var placement = Placement(element);

@@ -35,4 +35,18 @@ public sealed class FormLayoutConditionsTests
         Assert.Equal(["nazwa"], Visible(true, "dk_zlecenia"));
         Assert.Equal(["nazwa", "cena_zakupu", "magazyn"], Visible(false, "dk_zlecenia", "dk_magazyny"));
     }
+
+    [Fact]
+    public void EachRecordMenuItemIsOneAction()
+    {
+        var layout = LegacyFormLayoutCatalog.Parse(XDocument.Parse("""
+            <module><tables><table name="dk_zlecenia"><form/>
+              <field name="nazwa" type="varchar"/>
+              <menu name="menu1"><item name="mn1" caption="Drukuj" onclick="##btnprint"/><item name="mn2" caption="Strona" onclick="#showie#https://example.com"/></menu>
+            </table></tables></module>
+            """), "01_zlecenia", "dk_zlecenia", "default");
+
+        Assert.Equal(["mn1", "mn2"], layout.Actions.Where(action => action.Kind == "xml-button-item").Select(action => action.Name));
+        Assert.Equal(3, layout.Actions.Count);
+    }
 }
