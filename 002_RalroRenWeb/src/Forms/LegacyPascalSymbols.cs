@@ -51,7 +51,7 @@ public static class LegacyPascalSymbols
         // Only the reset to the new period's starting value is stored, so the next Increment
         // counts from it. Example: a monthly counter at 57 last used in March previews 1 in April
         // and stores 0.
-        if(persistReset && reset) Update(database,symbol,start,now); return result;
+        if(persistReset && reset) Update(database,symbol,0,now); return result;
     }
     public static string Increment(PascalDatabaseHost database, PascalExecutionContext context, IReadOnlyList<object?> arguments, SourceRuntimeBuffers buffers)=>Change(database,context,arguments,buffers,false);
     public static string Decrement(PascalDatabaseHost database, PascalExecutionContext context, IReadOnlyList<object?> arguments, SourceRuntimeBuffers buffers)=>Change(database,context,arguments,buffers,true);
