@@ -42,6 +42,7 @@ internal static class NativeSelectEditLists
         if (text.Length == 0)
         {
             context.Values[field.Name] = "";
+            context.HostValues["field:" + field.Name + ":Items"] = "[]";
             return true;
         }
         if (text.Length > 1_000_000)
