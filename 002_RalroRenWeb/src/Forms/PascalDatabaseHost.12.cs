@@ -127,9 +127,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // write.
             users.InvokeMember("Free", []);
             try {
-                // The recordId text the script passed is stored as given, not reportedId. The text
+                // The report is stored under the resolved reportedId. The text
                 // is prefixed with "     ::".
-                LegacyChangeReports.AppendAsync(host._connection, host._transaction, host._server.Database, new ApplicationIdentity(userId.ToString(CultureInfo.InvariantCulture), userName), table, recordId, "     ::" + text, "", host._cancellationToken).GetAwaiter().GetResult();
+                LegacyChangeReports.AppendAsync(host._connection, host._transaction, host._server.Database, new ApplicationIdentity(userId.ToString(CultureInfo.InvariantCulture), userName), table, reportedId.ToString(CultureInfo.InvariantCulture), "     ::" + text, "", host._cancellationToken).GetAwaiter().GetResult();
             } catch (ApiException ex) {
                 // API errors are rethrown as script runtime errors that keep the code and message.
                 throw new PascalRuntimeException([new(ex.Code, ex.Message)], ex);
