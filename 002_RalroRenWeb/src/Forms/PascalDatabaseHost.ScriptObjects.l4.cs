@@ -54,7 +54,7 @@ public sealed partial class PascalDatabaseHost
     {
         var columns = Columns(Text(args[0]));
         var recipients = new[] { ("rmail", "rmail"), ("rmaildocs", "rmaildocs"), ("rmailproduction", "rmailproduction"), ("rmailcopy", "rmailcopy"), ("rmailname", "nazwa") }
-            .Where(field => field.Item1 != "nazwa" && columns.ContainsKey(field.Item1))
+            .Where(field => field.Item2 != "nazwa" && columns.ContainsKey(field.Item1))
             .Select(field => (field.Item1, Address: address.Named(field.Item2)))
             .Where(recipient => recipient.Address.Length > 0 && columns.ContainsKey(recipient.Item1))
             .ToArray();
