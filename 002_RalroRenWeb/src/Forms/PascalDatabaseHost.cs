@@ -121,9 +121,8 @@ public sealed partial class PascalDatabaseHost(DbConnection connection, DbTransa
             0,
             ("@from", PascalDates.NowText(first)),
             ("@to", PascalDates.NowText(second)));
-        // The loop stops one row short of RowCount, so the last returned schedule row is never
-        // counted.
-        for (var position = 0; position < Integer(table.GetMember("RowCount"), 0) - 1; position++)
+        // The loop visits every returned schedule row up to RowCount.
+        for (var position = 0; position < Integer(table.GetMember("RowCount"), 0); position++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             table.SetMember("Position", position);
