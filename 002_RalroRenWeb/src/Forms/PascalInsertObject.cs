@@ -188,6 +188,10 @@ public sealed class PascalInsertObject : IPascalHostObject
             else if (token == ")")
             {
                 depth--;
+                if (depth < 0)
+                {
+                    throw PascalDatabaseHost.Failure("Niepoprawny warunek aktualizacji TInsert.");
+                }
             }
             else if (depth == 0 && (token.Equals("SELECT", StringComparison.OrdinalIgnoreCase)
                 || token.Equals("UNION", StringComparison.OrdinalIgnoreCase)))
