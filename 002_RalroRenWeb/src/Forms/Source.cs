@@ -194,27 +194,41 @@ internal static class SourceJsonXml
                     writer.WriteString(Name(element, attribute.Name, attribute.IsNamespaceDeclaration), attribute.Value);
                     if (++nodes > NodeLimit) throw TooLarge();
                 }
-                foreach (var child in element.Elements())
+                // An element with attributes keeps its single text or CDATA node under "#text".
+                if (element.HasAttributes && !element.HasElements && element.Nodes().ToArray() is [XText own])
                 {
-                    writer.WritePropertyName(Name(child, child.Name));
-                    // Whitespace-only text is dropped only when the child also has elements, so
-                    // indentation between elements disappears but a leaf holding only spaces keeps
-                    // them.
-                    var content = child.Nodes().Where(n => n is not XText text
-                        || n is XCData || !string.IsNullOrWhiteSpace(text.Value)
-                        || !child.HasElements).ToArray();
-                    // A single CDATA section is written wrapped in single quotes with inner quotes
-                    // doubled, which keeps it apart from ordinary text in the JSON.
-                    if (content is [XCData data])
-                        writer.WriteStringValue("'" + data.Value.Replace("'", "''") + "'");
-                    else if (content is [XText text])
-                        WriteText(text.Value);
-                    else if (content.Length == 0 && !child.HasAttributes)
-                        writer.WriteStringValue("nil");
-                    else Write(child, depth + 1);
-                    // BytesPending is added because data still buffered in the writer is not yet
-                    // counted in the stream length.
-                    if (++nodes > NodeLimit || stream.Length + writer.BytesPending > OutputLimit) throw TooLarge();
+                    writer.WritePropertyName("#text");
+                    if (own is XCData) writer.WriteStringValue("'" + own.Value.Replace("'", "''") + "'");
+                    else WriteText(own.Value);
+                }
+                foreach (var group in element.Elements().GroupBy(c => c.Name))
+                {
+                    writer.WritePropertyName(Name(group.First(), group.Key));
+                    // Siblings sharing a name are written as one JSON array.
+                    var many = group.Skip(1).Any();
+                    if (many) writer.WriteStartArray();
+                    foreach (var child in group)
+                    {
+                        // Whitespace-only text is dropped only when the child also has elements, so
+                        // indentation between elements disappears but a leaf holding only spaces keeps
+                        // them.
+                        var content = child.Nodes().Where(n => n is not XText text
+                            || n is XCData || !string.IsNullOrWhiteSpace(text.Value)
+                            || !child.HasElements).ToArray();
+                        // A single CDATA section is written wrapped in single quotes with inner quotes
+                        // doubled, which keeps it apart from ordinary text in the JSON.
+                        if (content is [XCData data] && !child.HasAttributes)
+                            writer.WriteStringValue("'" + data.Value.Replace("'", "''") + "'");
+                        else if (content is [XText text] && !child.HasAttributes)
+                            WriteText(text.Value);
+                        else if (content.Length == 0 && !child.HasAttributes)
+                            writer.WriteStringValue("nil");
+                        else Write(child, depth + 1);
+                        // BytesPending is added because data still buffered in the writer is not yet
+                        // counted in the stream length.
+                        if (++nodes > NodeLimit || stream.Length + writer.BytesPending > OutputLimit) throw TooLarge();
+                    }
+                    if (many) writer.WriteEndArray();
                 }
                 writer.WriteEndObject();
             }
