@@ -102,7 +102,7 @@ internal sealed partial class SourceAccessDatabase(
         var query = PascalDatabaseHost.Text(args[0]).Trim();
         var offset = args.Count > 1 ? PascalDatabaseHost.Integer(args[1], -1) : 0;
         var limit = args.Count > 2 ? PascalDatabaseHost.Integer(args[2], -1) : 0;
-        if (limit == 0)
+        if (args.Count == 2)
         {
             // A single numeric argument is a row limit, not an offset. GetTable(q, 50) reads the
             // first 50 rows.
