@@ -122,7 +122,7 @@ internal sealed partial class SourceDbfDatabase(
         // (q, 100, 50) skips 100 and reads 50. A take of 0 means no page limit.
         var skip = args.Count > 1 ? PascalDatabaseHost.Integer(args[1], -1) : 0;
         var take = args.Count > 2 ? PascalDatabaseHost.Integer(args[2], -1) : 0;
-        if (take == 0)
+        if (args.Count == 2)
         {
             take = skip;
             skip = 0;

@@ -78,6 +78,8 @@ public sealed class SourceDbfDatabaseTests : IDisposable
             Rows(database.InvokeMember("GetTable", ["SELECT * FROM towary"])));
         // GetTable(query, skip, take): the deleted record counts for neither.
         Assert.Equal([["Śruba", "100", "0.05", "", "False"]], Rows(database.InvokeMember("GetTable", ["SELECT * FROM towary", 1, 1])));
+        // A take of 0 after a skip reads every row past the skip.
+        Assert.Equal(["Śruba", "Klej"], Rows(database.InvokeMember("GetTable", ["SELECT * FROM towary", 1, 0])).Select(row => row[0]));
         // GetTable(query, n) is the first n rows.
         Assert.Equal(["Młotek"], Rows(database.InvokeMember("GetTable", ["SELECT * FROM towary", 1])).Select(row => row[0]));
     }
