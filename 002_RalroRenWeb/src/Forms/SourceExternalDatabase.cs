@@ -915,9 +915,9 @@ internal sealed partial class SourceExternalDatabase(RelationalReadSource source
             if (cloud)
             {
                 // A cloud key longer than 11 characters is decoded as a protected cloud profile.
-                // Otherwise the saved fields are used, and either way SslMode is forced to "None".
+                // Otherwise the saved fields are used, and SslMode follows the same rules as Request.
                 string[]? cloudFields = key.Length > 11 ? CloudProfileFields(key) : fields;
-                return cloudFields is null ? null : Request(cloudFields, null) with { SslMode = "None" };
+                return cloudFields is null ? null : Request(cloudFields, null);
             }
             if (key.Length != 0)
             {
