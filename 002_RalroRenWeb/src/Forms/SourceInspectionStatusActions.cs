@@ -6,7 +6,7 @@ namespace RalroRen.Web.Forms;
 /// Granica akcji kontekstowych statusu przeglądu.
 internal static class SourceInspectionStatusActions
 {
-    internal const string Script = "datay_przegladow_list.pas";
+    internal const string Script = "dk_rm_daty_przegladow_list.pas";
 
     /// <summary>
     /// Accepts only the two menu handlers of the inspection-date list, and only when it is opened
