@@ -190,11 +190,13 @@ public sealed record SourceJoinedRelation(
             var earlier = tables.ToArray();
             tables.Add(names[^1]);
             aliases[names[^1]] = names[0];
+            var outputStart = output.Count;
             var joinPredicate = new SourceRelationPredicate(join.Predicate, tables, table, parameters, output, context);
             var sql = joinPredicate.Parse();
+            var joinOutput = output.Skip(outputStart).ToArray();
             // A join predicate may not compare against the parent, and it must link the new table
             // to an earlier one. Otherwise the join could widen rows beyond the parent.
-            if (joinPredicate.ParentSeen || !output.Any(r => r.Table == names[^1]) || !output.Any(r => earlier.Contains(r.Table)))
+            if (joinPredicate.ParentSeen || !joinOutput.Any(r => r.Table == names[^1]) || !joinOutput.Any(r => earlier.Contains(r.Table)))
                 // A new scope relation must join both earlier and new tables; XML value order does not govern SQL (bof.htm).
                 throw Unsupported();
             joins.Add(" LEFT JOIN " + Q(names[0]) + (names.Length == 2 ? " AS " + Q(names[1]) : "") + " ON " + sql.Sql);
