@@ -121,7 +121,7 @@ internal sealed class SourceRecordDocumentScratch : IDisposable {
   }
 
   internal int RequirePrivateInsert(IReadOnlyList<string> tokens, IReadOnlyList<(string Name, object? Value)> parameters) {
-    int index = 3;
+    int index = tokens.Count > 4 && tokens[3] == "." && tokens[4].Equals(ChildTable, StringComparison.OrdinalIgnoreCase) ? 5 : 3;
     // Each call consumes one token and fails on mismatch or on running out of tokens.
     void Need(string expected) { if (index >= tokens.Count || !tokens[index++].Equals(expected, StringComparison.OrdinalIgnoreCase)) throw Failure("Pozycje wymagają typowanego INSERT VALUES."); }
     Need("(");
