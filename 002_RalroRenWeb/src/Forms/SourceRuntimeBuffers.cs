@@ -254,6 +254,7 @@ public sealed class SourceRuntimeBuffers
         }
         // Only entries that differ between before and after are published, so concurrent writes to
         // other buffers survive.
+        after = (after._shared ?? after).Snapshot();
         var named = after._named.Where(pair =>
                 before._named.GetValueOrDefault(pair.Key, "") != pair.Value)
             .ToDictionary(pair => pair.Key, pair => pair.Value,
