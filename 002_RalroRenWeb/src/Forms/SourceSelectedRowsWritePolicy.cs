@@ -73,7 +73,7 @@ internal sealed class SourceSelectedRowsWritePolicy(string table, IReadOnlyList<
             assignments.Any(m => {
             var system = m.Groups["field"].Value.Equals("id", StringComparison.OrdinalIgnoreCase) ||
                          m.Groups["field"].Value.Equals(ownerColumn, StringComparison.OrdinalIgnoreCase);
-            return !system && !fields.Contains(m.Groups["field"].Value) &&
+            return system || !fields.Contains(m.Groups["field"].Value) &&
                 !(copiesOnly && m.Groups["field"].Value is "add_id_users" or "add_time" or "modyf_id_users" or "modyf_time");
         })) throw Rejected();
     }
