@@ -70,9 +70,9 @@ internal static class SourceStringListExports
         string legacyText = null;
         if (!utf8)
         {
-            // Decoding the written bytes back gives the text as saved, with unmappable characters
-            // already turned into "?", so the list matches the file.
-            legacyText = legacy.GetString(body);
+            // Decoding the ANSI bytes before any remapping gives the text as saved, with unmappable
+            // characters already turned into "?", so the list matches the file.
+            legacyText = legacy.GetString(legacy.GetBytes(value));
         }
         // GetPreamble is empty when the BOM flag is false, so plain UTF-8 gets no prefix.
         byte[] content = utf8 ? legacy.GetPreamble().Concat(body).ToArray() : body;
