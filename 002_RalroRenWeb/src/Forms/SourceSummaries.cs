@@ -127,7 +127,7 @@ public sealed record SourceSummarySql(
                 if (i + 1 < tokens.Count && tokens[i + 1] == "(" && char.IsAsciiLetter(t[0]) && !Calls.Contains(t) && !Syntax.Contains(t)
                     && (!tableQuery || (!TableCalls.Contains(t) && !TableSyntax.Contains(t)))
                     && (!dashboardMetric || !DashboardCalls.Contains(t))) throw Bad($"Brak adaptera funkcji SQL w tym profilu odczytu: {t}.");
-                if (unquoted && w is "FROM" or "JOIN" && i + 1 < tokens.Count && tokens[i + 1] == "(")
+                if (unquoted && (w is "FROM" or "JOIN" || w == "STRAIGHT_JOIN" && fromScope.GetValueOrDefault(depth)) && i + 1 < tokens.Count && tokens[i + 1] == "(")
                 {
                     int q = i + 2;
                     if (q >= tokens.Count || quoted.Contains(q) || !tokens[q].Equals("SELECT", StringComparison.OrdinalIgnoreCase))
@@ -135,7 +135,7 @@ public sealed record SourceSummarySql(
                 }
                 // This is a plain table name, and the qualifier check at the end relies on it
                 // being recorded here.
-                if (unquoted && w is "FROM" or "JOIN" && i + 1 < tokens.Count && tokens[i + 1] != "(")
+                if (unquoted && (w is "FROM" or "JOIN" || w == "STRAIGHT_JOIN" && fromScope.GetValueOrDefault(depth)) && i + 1 < tokens.Count && tokens[i + 1] != "(")
                 {
                     string table = tokens[i + 1];
                     if (!FormCatalog.ValidIdentifier(table)
