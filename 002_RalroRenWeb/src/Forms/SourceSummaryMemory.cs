@@ -206,7 +206,7 @@ public static class SourceSummaryMemory
                         // Nulls are dropped before aggregating, so COUNT(col) counts non-null
                         // values and COUNT(*) counts every row; SUM, AVG, MIN and MAX of no values
                         // give null, not zero.
-                        var values = frame.Rows.Select(row => Number(inner(frame with { Row = row }))).Where(value => value is not null).Select(value => value!.Value).ToArray();
+                        var values = frame.Rows.Select(row => inner(frame with { Row = row })).Where(value => value is not null).Select(value => function == "COUNT" ? 0m : Number(value)!.Value).ToArray();
                         return function switch
                         {
                             "COUNT" => (object)(decimal)values.Length,
