@@ -42,7 +42,7 @@ public static class SourceTemporalFields
             try
             {
                 var parsed = DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime;
-                return parsed.ToString(field.Editor == "date" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                return parsed.ToString(field.Editor is "date" or "datecheck" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
             catch (ArgumentOutOfRangeException) { throw Invalid(field); }
         }
