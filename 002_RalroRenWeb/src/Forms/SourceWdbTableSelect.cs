@@ -28,9 +28,9 @@ internal sealed record SourceWdbTableSelect(string Table, string List, string Ca
 
     internal static SourceWdbTableSelect Read(string code) {
         if (code == null || code.Length > 8000) return null;
-        // Leading '#' markers are stripped before matching, so a commented-out picker is still
+        // Leading '#' markers are not stripped before matching, so a commented-out picker is not
         // recognized.
-        var show = Show.Match(code.Trim().TrimStart('#'));
+        var show = Show.Match(code.Trim());
         if (!show.Success) return null;
         var write = Write.Match(show.Groups["command"].Value);
         if (!write.Success) return null;
