@@ -27,7 +27,7 @@ public sealed class SourceArtifactCache
     private readonly Func<byte[], byte[]> _protect;
     private readonly Func<byte[], byte[]> _unprotect;
     private readonly SharedPolicy _policy;
-    private readonly object _gate = new();
+    private readonly object _gate;
     private long _hits;
     private long _misses;
     private long _writes;
@@ -43,6 +43,8 @@ public sealed class SourceArtifactCache
         _protect = protect;
         _unprotect = unprotect;
         _policy = Policies.GetOrAdd(_directory, _ => new SharedPolicy());
+        // The gate is shared per directory so clears and writes from every instance serialize.
+        _gate = _policy;
     }
 
     public bool Enabled
