@@ -599,7 +599,7 @@ public sealed class NavigationCatalog
                     {
                         Conditions = option.Attributes()
                             .Where(attribute => attribute.Name.LocalName.StartsWith("if", StringComparison.Ordinal))
-                            .Select(attribute => new NavigationCondition(Guid.TryParseExact(attribute.Name.LocalName, "D", out _)
+                            .Select(attribute => new NavigationCondition(Guid.TryParseExact(attribute.Name.LocalName[2..], "D", out _)
                                 ? "group_id" : attribute.Name.LocalName, attribute.Value))
                             .ToArray()
                     })
