@@ -299,10 +299,25 @@ public sealed class LegacyInvoiceListPlan
             {
                 throw Unsupported();
             }
-            // A table named after FROM must be whitelisted and is recorded as a dependency, so
-            // RequiredTables also covers tables reached only through subqueries.
-            if (upper == "FROM" && i + 1 < tokens.Count && tokens[i + 1] != "(")
+            // A table named after FROM or JOIN must be whitelisted and is recorded as a dependency,
+            // so RequiredTables also covers tables reached only through subqueries.
+            if (upper is "FROM" or "JOIN" or "STRAIGHT_JOIN" && i + 1 < tokens.Count && tokens[i + 1] != "(")
             {
+                var after = i + 2;
+                if (after < tokens.Count && tokens[after].Equals("AS", StringComparison.OrdinalIgnoreCase))
+                {
+                    after++;
+                }
+                if (after < tokens.Count && (char.IsAsciiLetter(tokens[after][0]) || tokens[after][0] == '_')
+                    && !keywords.Contains(tokens[after]))
+                {
+                    after++;
+                }
+                // A table joined by a comma is checked as though it were named after FROM.
+                if (after < tokens.Count && tokens[after] == ",")
+                {
+                    tokens[after] = "FROM";
+                }
                 if (!TableName(tokens[i + 1], orders))
                 {
                     throw Unsupported();
