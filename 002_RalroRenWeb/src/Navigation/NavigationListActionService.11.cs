@@ -202,9 +202,8 @@ public sealed partial class NavigationListActionService
                     foreach (var joined in list.Fields.Where(field => field.Kind == "joined"))
                         host.NonPersistentSourceFields.Add(joined.Name);
                 // Write restrictions apply only when the resolved target is the training table;
-                // when both are null the comparison is also true, which is why trainingTarget is
-                // dereferenced with care below.
-                if (target == trainingTarget?.Table)
+                // a null target never matches, so trainingTarget is non-null below.
+                if (target != null && target == trainingTarget?.Table)
                 {
                     // Only a row actually displayed in the current grid
                     // view can source REESTR.DYP. A stale detached DataGrid is
@@ -237,7 +236,7 @@ public sealed partial class NavigationListActionService
                         action.Bridge != null && host.RunScriptMethod(action.Bridge.Methods[0].Name.TrimEnd('$'), log: false, parameters: action.Bridge.Methods[0].Parameters)
                         ? new PascalExecutionResult(operationContext.Diagnostics, true, false)
                         : new PascalBufferScriptRunner(
-                            sql => scope.NormalizedSql(operationContext, sql),
+                            sql => scope.NormalizedSql == null ? sql : scope.NormalizedSql(operationContext, sql),
                             islandNames: FormCatalog.ReferencedIslandNames(action.Script), virtualTableQuery: host.Database.VirtualTableQuery)
                             .Execute(action.Script!.RedirectedAlias(action.Handler), host, action.Handler, [.. action.Parameters], action.Handler.Length)
                         with
