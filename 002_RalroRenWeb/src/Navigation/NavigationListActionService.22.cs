@@ -71,7 +71,7 @@ public sealed partial class NavigationListActionService
             return NativeListResult.Success(new
             {
                 list = new { menu = load.Menu!.Name, item = load.Item!.Name, title = list.Title, capabilities = list.Capabilities, actions = list.Actions, fields = list.Fields.Select(f => new { name=f.Name, title=f.Title, type=f.Type, list=f.List, pk=f.Pk is true, columnKind=f.ColumnKind.ToString(), subtable=f.Subtable }) },
-                data = new { sort = sort.Field.Name, dir = sort.Direction == OrderingDirection.Descending ? "desc" : "asc", find = filters.FirstOrDefault(f => f.Field.Name == Find(Params.GetValueOrDefault("find") ?? "")?.Name)?.Candidate ?? "", page = pagination.PageNumber, rpp = pagination.RecordsPerPage, records = visible, rows },
+                data = new { sort = sort.Field.Name, dir = sort.Direction == OrderingDirection.Descending ? "desc" : "asc", find = Params.GetValueOrDefault("find")?.Trim() ?? "", page = pagination.PageNumber, rpp = pagination.RecordsPerPage, records = visible, rows },
                 totpage = totalPages
             });
         }
@@ -91,7 +91,7 @@ public sealed partial class NavigationListActionService
         GoogleCalendarDeleteGrant? grant = null;
         var markers = new List<string>();
         void CaptureWritableFields(NavigationItem resolved, IReadOnlySet<string> columns) =>
-            writableFields = resolved.Fields.Where(field => field.NativePresent && !field.ReadOnly && field.PhysicalColumn is not null && columns.Contains(field.PhysicalColumn)).Select(field => field.PhysicalColumn!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            writableFields = resolved.Fields.Where(field => field.NativePresent && !field.ReadOnly && field.PhysicalColumn is not null && columns.Contains(definition + "." + field.PhysicalColumn)).Select(field => field.PhysicalColumn!).ToHashSet(StringComparer.OrdinalIgnoreCase);
         void CaptureOwnerColumn(string column) => ownerColumn = column;
         async Task ClearUncommittedDeletionsAsync()
         {
