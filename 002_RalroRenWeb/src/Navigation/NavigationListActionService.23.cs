@@ -170,7 +170,7 @@ public sealed partial class NavigationListActionService
             BusinessDb.AddWithValue(exists.Parameters, "@db", info.Database);
             if (Convert.ToInt32(await exists.ExecuteScalarAsync(cancellation), CultureInfo.InvariantCulture) > 0)
             {
-                await using var command = DatabaseSession.Command(c, tx, "SELECT wartosc FROM dk_variables WHERE nazwa='opc_kosz' LIMIT 1");
+                await using var command = DatabaseSession.Command(c, tx, $"SELECT wartosc FROM {DatabaseSession.Identifier(info.Database)}.dk_variables WHERE nazwa='opc_kosz' LIMIT 1");
                 settlementDeletionTable = Convert.ToString(await command.ExecuteScalarAsync(cancellation), CultureInfo.InvariantCulture) ?? "";
             }
         }
