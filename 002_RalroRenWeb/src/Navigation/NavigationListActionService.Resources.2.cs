@@ -188,10 +188,8 @@ public sealed partial class NavigationListActionService
         try
         {
         last = origin.AddWriteContext(result, current, localRepository.LocalCurrentRepository());
-        // Input and PausedScriptHash are cleared right after the pause is captured. The finally
+        // Input and PausedScriptHash are cleared once the pause is stored. The finally
         // block tests these fields to decide whether the paused input still needs cancelling.
-        result.Input = null;
-        result.PausedScriptHash = null;
         var observed = observedPlans.Require();
         var observedQuestions = questions.Concat(
             StoredFormResult.PlanningInput(result) && result.Input is not null
@@ -322,6 +320,8 @@ public sealed partial class NavigationListActionService
                 _resourceReplies[request.InputToken] = answeredActor;
             }
             _resourcePending[id] = paused;
+            result.Input = null;
+            result.PausedScriptHash = null;
         }
         return last;
         }
@@ -329,8 +329,8 @@ public sealed partial class NavigationListActionService
         {
         // Any paused input left on the result is cancelled in its own planner transaction. This
         // covers exceptions thrown after the pause was captured but before it was stored.
-        if (result is not { Input: null } ||
-            string.IsNullOrWhiteSpace(result.PausedScriptHash))
+        if (result is not { Input: null } &&
+            !string.IsNullOrWhiteSpace(result.PausedScriptHash))
         {
             await WithPlannerTransactionAsync(
                 info,
