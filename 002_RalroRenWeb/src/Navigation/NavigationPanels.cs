@@ -405,7 +405,7 @@ public static class NavigationPanels
                 selected.Distinct(StringComparer.Ordinal).Count() != selected.Count) throw Invalid();
             if (field.Kind is "checkboxlist" or "checkedlist" or "tablecheck")
             {
-                string[] relations = field.Kind == "tablecheck" ? field.Relation.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) : [field.Relation];
+                string[] relations = field.Relation.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                 var terms = new List<string>();
                 foreach (string key in selected)
                 {
@@ -445,9 +445,9 @@ public static class NavigationPanels
                     {
                         string[] relations = field.Relation.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                         var terms = relations.Select(r => r + "=" + literal).ToList();
-                        // A userlist selection also matches rows whose relation is -1. Note that
-                        // this term uses the whole Relation string, not each split part.
-                        if (field.Kind == "userlist") terms.Add(field.Relation + "=-1");
+                        // A userlist selection also matches rows whose relation is -1. This term
+                        // is added for each split part of the Relation string.
+                        if (field.Kind == "userlist") terms.AddRange(relations.Select(r => r + "=-1"));
                         predicates.Add("(" + string.Join(" OR ", terms) + ")");
                     }
                 }
