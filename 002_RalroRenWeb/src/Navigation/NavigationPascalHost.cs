@@ -1010,7 +1010,7 @@ public sealed class NavigationPascalHost : IPascalHost, IPascalAsyncHost
         // Each assignment must be a plain field set to a bound @vN parameter, a quoted literal, a
         // bare number or NOW(). Expressions and subqueries do not match.
         var assignments = Regex.Matches(match.Groups["set"].Value,
-            @"(?:\A|,)\s*`?(?<field>[a-z0-9_]+)`?\s*=\s*(?:@v[0-9]+|'(?:[^'\\]|''|\\.)*'|[0-9-]+|NOW\(\))\s*(?=,|\z)",
+            @"(?:\A|,)\s*`?(?<field>[a-z0-9_]+)`?\s*=\s*(?:@v[0-9]+|'(?:[^'\\]|''|\\.)*'|-?[0-9]+|NOW\(\))\s*(?=,|\z)",
             RegexOptions.IgnoreCase);
         var selected = match.Groups["id"].Success
             ? new[] { match.Groups["id"].Value }
