@@ -44,6 +44,7 @@ internal sealed class SourceListCellPages
             foreach (var item in preserved)
             {
                 long size = item.Value.Snapshot?.Characters ?? 0;
+                if (size > 12_000_000) continue;
                 // Pinned pages obey their own caps of 1024 entries and 12,000,000 characters,
                 // evicting the least recently used pin first.
                 while (_pinned.Count >= 1024 || _pinnedCharacters + size > 12_000_000)
@@ -91,7 +92,7 @@ internal sealed class SourceListCellPages
             // 16 pages loses its own oldest page, not another user's.
             while (_pages.Count >= 64
                 || _pages.Values.Count(p => ReferenceEquals(p.Owner, owner)) >= 16
-                || _characters + size > 16_000_000)
+                || _pages.Count > 0 && _characters + size > 16_000_000)
             {
                 // Recomputed each pass because each removal may bring the owner back under its
                 // limit.
