@@ -487,7 +487,11 @@ internal class SourceRawNavigation
                 " FROM (" + currentSql + ") AS g5_raw_result";
             return Create("SELECT * FROM (" + raw + ") AS " + table);
         }
-        var declared = OutputNames.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var declared = OutputNames.Where(name =>
+            !name.Equals("id", StringComparison.OrdinalIgnoreCase) ||
+            explicitOutputs.Any(output => output.Name.Equals(name,
+                StringComparison.OrdinalIgnoreCase)))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Physical columns that are not declared outputs are read from the owner table, joined
         // back by id.
         var columns = names.Concat(OutputNames).Distinct(
@@ -500,7 +504,7 @@ internal class SourceRawNavigation
                 "g5_raw_result.__g5_native_row_key");
         projection = "SELECT " + string.Join(',', columns) +
             " FROM (" + currentSql + ") AS g5_raw_result JOIN " + table +
-            " AS g5_raw_owner ON g5_raw_owner.id=g5_raw_result.id";
+            " AS g5_raw_owner ON g5_raw_owner.id=g5_raw_result." + PhysicalOutput;
         return Create("SELECT * FROM (" + projection + ") AS " + table);
     }
 
