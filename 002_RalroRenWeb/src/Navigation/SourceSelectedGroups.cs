@@ -43,8 +43,9 @@ internal static class SourceSelectedGroups
         foreach (var group in groups) Branch(group);
         var chosen = selected.ToHashSet(StringComparer.Ordinal);
         var result = new StringBuilder();
+        var any = false;
         for (var index = 0; index < ordered.Count; index++)
-            if (chosen.Contains(ordered[index])) { result.Append(ordered[index]); if (index < ordered.Count - 1) result.Append(';'); }
+            if (chosen.Contains(ordered[index])) { if (any) result.Append(';'); result.Append(ordered[index]); any = true; }
         return result.ToString();
     }
 }
