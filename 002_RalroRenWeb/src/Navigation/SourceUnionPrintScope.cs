@@ -144,7 +144,7 @@ internal static class SourceUnionPrintScope
                 if (!groups.TryGetValue(expression, out var group)) groups.Add(expression, group = new());
                 group.Add(row);
             }
-        return "(" + string.Join(" OR ", groups.Select(group => SourceListPrintRows.PairPredicate(physical, QuotedExpression(group.Key), group.Value, numeric))) + ")";
+        return "(" + string.Join(" OR ", groups.Select(group => SourceListPrintRows.PairPredicate(physical, QuotedExpression(group.Key), group.Value, numeric, textKey))) + ")";
     }
     private static ApiException Mapping(string detail) => new(422, "list_print_identity_mapping", "Nie można przypisać zakresu kluczy UNION do funkcji wydruku. " + detail);
     private static ApiException Changed() => new(409, "list_print_identity_changed", "Pochodzenie zaznaczonych wierszy zmieniło się podczas przygotowania wydruku. Odśwież listę.");
