@@ -256,6 +256,15 @@ internal sealed partial class PascalEvaluator
             if (node.Combine)
             {
                 var right = (Binary)node.Expression;
+                // A gate marker for "and"/"or" sees only the left value; when it already decides
+                // the result, the right operand is never evaluated.
+                if (node.Comparison)
+                {
+                    if (values.Peek() is bool decided && decided == (right.Operator == "or")) continue;
+                    pending.Push((right, true, false));
+                    pending.Push((right.Right, false, false));
+                    continue;
+                }
                 // Right was pushed last, so it is popped first; reversing these two pops would
                 // swap the operands of "-", "/" and comparisons.
                 var rightValue = values.Pop();
@@ -283,6 +292,12 @@ internal sealed partial class PascalEvaluator
                 // reaches EvaluateIndexAsync so comparison indexes can return their comparison
                 // form.
                 var comparison = variant && child.Operator is "=" or "<>" or ">" or "<" or ">=" or "<=";
+                if (!variant && child.Operator is "and" or "or")
+                {
+                    pending.Push((child, true, true));
+                    pending.Push((child.Left, false, false));
+                    continue;
+                }
                 pending.Push((child, true, false));
                 // Delphi gives OleVariant expressions the OLE dispatch path.
                 pending.Push((child.Right, false, comparison));

@@ -66,6 +66,23 @@ public sealed class PascalRuntimeTests : IDisposable
     }
 
     [Fact]
+    public void AndAndOrLeaveTheRightOperandUnevaluatedOnceTheLeftDecides()
+    {
+        var path = Unit("gates", """
+            function OnCheck(text: string): string;
+            var n: integer;
+            begin
+              n := StrToInt(text);
+              if (n > 0) and (10 div n > 1) then Result := 'big' else Result := 'small';
+              if (n = 0) or (10 div n > 1) then Result := Result + '|ok';
+            end;
+            """);
+
+        Assert.Equal("small|ok", Run(path, "OnCheck", "0").Result);
+        Assert.Equal("big|ok", Run(path, "OnCheck", "2").Result);
+    }
+
+    [Fact]
     public void ReportsAHookTheUnitDoesNotDeclareAsNotFound()
     {
         var path = Unit("empty", "function Other: string;\nbegin\n  Result := 'x';\nend;");
