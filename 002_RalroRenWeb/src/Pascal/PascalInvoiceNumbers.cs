@@ -32,7 +32,7 @@ public static partial class PascalInvoiceNumbers
             _ => throw Failure("unsupported_number_type", "Kwota wymaga jawnej wartości liczbowej Double."),
         };
         ValidateMagnitude(number);
-        var corrected = Correct(FromDouble(number), places);
+        var corrected = Correct(RoundBinary(ParseDecimal(number.ToString("R", CultureInfo.InvariantCulture)), 64), places);
         return StableFixed(corrected, places);
     }
 
@@ -60,13 +60,13 @@ public static partial class PascalInvoiceNumbers
         // Scales to the target places and looks at the next digit; a value of 5 or more there adds
         // one unit at places+1 digits, which pushes a binary value just under a half (for example
         // 2.675 stored as 2.67499...) over it, giving round half up.
-        var fixedValue = RoundBinary(original * PowerOfTen(places), 64);
+        var fixedValue = RoundBinary(new Fraction(BigInteger.Abs(original.Numerator), original.Denominator) * PowerOfTen(places), 64);
         var fraction = RoundBinary(fixedValue - Fraction.Integer(fixedValue.Numerator / fixedValue.Denominator), 64);
         var tenth = RoundBinary(fraction * Fraction.Integer(10), 64);
         if (tenth.CompareTo(Fraction.Integer(5)) >= 0)
         {
             var smallest = RoundBinary(Fraction.One / PowerOfTen(places + 1), 64);
-            original = RoundBinary(original + smallest, 64);
+            original = RoundBinary(original.Numerator.Sign < 0 ? original - smallest : original + smallest, 64);
         }
         return original;
     }
