@@ -84,6 +84,12 @@ internal static class PascalLegacyScalars
                         : text.IndexOf(needle, start - 1, StringComparison.Ordinal) + 1;
                 }
 
+            case "str_replace":
+                {
+                    var search = arg(0); var replacement = arg(1); var subject = arg(2);
+                    return search.Length == 0 ? subject : subject.Replace(search, replacement, StringComparison.Ordinal);
+                }
+
             case "capitalize":
                 {
                     var text = arg(0);

@@ -149,6 +149,14 @@ public sealed class PascalRuntimeTests : IDisposable
     }
 
     [Fact]
+    public void StrReplaceReplacesEveryOccurrenceOfTheSearchText()
+    {
+        var path = Unit("replaces", "function OnSave: string;\nbegin\n  Result := str_replace('-', '/', '2024-01-31');\nend;");
+
+        Assert.Equal("2024/01/31", Run(path, "OnSave").Result);
+    }
+
+    [Fact]
     public void StopsAnEndlessLoopAtTheInstructionLimit()
     {
         var path = Unit("endless", "function OnSave: string;\nbegin\n  while true do Result := 'x';\nend;");
