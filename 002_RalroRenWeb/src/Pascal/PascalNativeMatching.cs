@@ -103,12 +103,11 @@ internal static class PascalNativeMatching
 		{
 			for (int secondIndex = Math.Max(firstIndex - matchRange, 0); secondIndex <= Math.Min(firstIndex + matchRange, second.Length - 1); secondIndex++)
 			{
-				if (first[firstIndex] == second[secondIndex])
+				if (!matchedSecondFlags[secondIndex] && first[firstIndex] == second[secondIndex])
 				{
-					// A matched character in second is not excluded from later matches, so one
-					// character can pair with several in first. The matched count can then exceed
-					// the number of flagged characters in second, which is why the length check
-					// below exists.
+					// A matched character in second is excluded from later matches, so each
+					// character pairs with at most one in first. The length check below guards
+					// that the matched counts agree.
 					matchedFirstFlags[firstIndex] = true;
 					matchedSecondFlags[secondIndex] = true;
 					matches++;
