@@ -43,6 +43,11 @@ internal static class PascalNativeText
             var decimalValue = decimal.Parse("0." + value[(separator + 1)..], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
             // If more than one dot is left in the text, decimal.Parse throws here.
             fraction = decimal.ToInt32(decimal.Round(decimalValue, 2, MidpointRounding.ToEven) * 100);
+            if (fraction == 100)
+            {
+                whole++;
+                fraction = 0;
+            }
         }
         return WordsFromParts(whole, fraction, currency);
     }
