@@ -144,6 +144,7 @@ public static class PascalPlainHtml
                     continue;
                 }
                 index = entityEnd;
+                afterSpace = false;
                 continue;
             }
             if (current is > ' ')
