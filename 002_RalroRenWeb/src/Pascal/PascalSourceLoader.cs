@@ -265,15 +265,18 @@ internal sealed class PascalSourceLoader
     private static bool Inside(string path, string root) => path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     internal static void CheckReparse(string path, HashSet<string>? checkedPaths = null)
     {
+        var walked = new List<string>();
         for (string? current = path; !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current))
         {
             // Each prefix is checked once per loader; once a prefix was already seen its ancestors
             // were too, so the walk stops there. A path that became a reparse point after its
-            // first check is not detected again.
-            if (checkedPaths is not null && !checkedPaths.Add(current)) break;
+            // first check is not detected again. Prefixes are recorded only when the whole walk passes.
+            if (checkedPaths is not null && checkedPaths.Contains(current)) break;
+            walked.Add(current);
             if (!File.Exists(current) && !Directory.Exists(current)) continue;
             if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new IOException("Niedozwolone przekierowanie ścieżki źródła Pascal.");
         }
+        checkedPaths?.UnionWith(walked);
     }
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetFileAttributesW", ExactSpelling = true, SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
