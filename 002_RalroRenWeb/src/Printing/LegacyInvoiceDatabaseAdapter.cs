@@ -41,7 +41,7 @@ internal static class LegacyInvoiceDatabaseAdapter {
         // links, still cannot pass as "no payments".
         if (tables.Contains("dk_bilingi") != tables.Contains("dk_bilingi_pr")) throw Unsupported("payment_schema", "Niepełne tabele wyciągów uniemożliwiają potwierdzenie braku powiązanych wpłat.");
         if (settlement != 0 || cashLinks != 0 || bankingLinks != 0) throw Unsupported("settlements", "Faktura ma rozliczenia, KP/KW lub przelewy. Wymagają pełnego adaptera ListaKPKW_bilingi/fwyliczPozostalo; nie podstawiam wartości brutto zamiast rozliczeń.");
-        var companyRows = await Read(connection, transaction, $$"""SELECT * FROM {{Afxt("dk_company")}} LIMIT 1""", new Dictionary<string, object?>(), 1, ct);
+        var companyRows = await Read(connection, transaction, $$"""SELECT * FROM {{Afxt("dk_company")}} LIMIT 1""", new Dictionary<string, object?>(), 2, ct);
         var companyValues = companyRows.FirstOrDefault() ?? throw Unsupported("company", "Brak źródłowego rekordu firmy; podgląd nie tworzy go automatycznie.");
         var company = Strings(companyValues);
         foreach (var field in new[] { "logo", "papier_firmowy" }) {

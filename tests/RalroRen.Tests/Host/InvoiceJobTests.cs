@@ -143,6 +143,14 @@ public sealed class InvoiceJobTests(WebHostFixture example, InvoiceHostFixture h
 
         var saved = WebHostFixture.Require(await SaveAsync(await CheckoutAsync(1, 2))).GetProperty("recordId").GetString()!;
         Assert.Equal(["Produkt 1 2 23", "Produkt 2 2 8"], await LinesAsync(connection, saved));
+        // The company's logo, a JPEG of 200 kB (the print takes one of up to 1 MB), does not stop the print.
+        var logo = new byte[200_000];
+        (logo[0], logo[1]) = ((byte)0xFF, (byte)0xD8);
+        await using (var company = new MySqlCommand("ALTER TABLE dk_company ADD logo LONGBLOB; UPDATE dk_company SET logo=@logo", connection))
+        {
+            company.Parameters.AddWithValue("@logo", logo);
+            await company.ExecuteNonQueryAsync();
+        }
         var vatRows = WebHostFixture.Require(await host.PostAsync($"/api/print/invoices/{saved}")).GetProperty("totals").GetProperty("vatRows");
         Assert.Equal([("23", 80m, 18.4m), ("8", 20m, 1.6m)], vatRows.EnumerateArray().Select(row =>
             (row.GetProperty("rate").GetString(), row.GetProperty("net").GetDecimal(), row.GetProperty("vat").GetDecimal())));
