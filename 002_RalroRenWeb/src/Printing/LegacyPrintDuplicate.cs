@@ -37,7 +37,7 @@ internal static class LegacyPrintDuplicate
         // when the template has no duplicate marker.
         bool nativeHeading = document.QuerySelector(HeadingSelector) is not null;
         if (document.QuerySelector(DateSelector) is null)
-            return (html, nativeHeading, nativeHeading);
+            return (html, false, nativeHeading);
 
         // The injected style is tagged with a data attribute so Render can find it again and
         // switch it from hidden to shown.
