@@ -24,7 +24,7 @@ public sealed class LegacyPrintFlow(ILegacyPrintHookHost host)
         if (host.FunctionExists("fonprintbefore"))
             await host.InvokeAsync("fonprintbefore", [template, ""], cancellationToken);
         string result = host.FunctionExists("fonprint")
-            ? await host.InvokeAsync("fonprint", [template], cancellationToken)
+            ? await host.InvokeAsync("fonprint", [template], cancellationToken) ?? ""
             : "";
 
         return InterpretResult(template, result);
