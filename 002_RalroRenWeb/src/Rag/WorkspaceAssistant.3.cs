@@ -233,7 +233,7 @@ public sealed partial class WorkspaceAssistant
             string? price = null;
             if (money is not null)
             {
-                var priceName = gross is null ? "cena_netto" : "cena_brutto";
+                var priceName = net is not null ? "cena_netto" : "cena_brutto";
                 price = kind.Name == "oferta"
                     ? priceName
                     : (inbound ? "k_" : "s_") + priceName;
