@@ -97,7 +97,7 @@ public static class LegacySettlementViewCompiler
         }
         catch (Exception exception)
             when (exception is IOException or UnauthorizedAccessException
-                or XmlException or InvalidOperationException)
+                or XmlException or InvalidOperationException or InvalidDataException)
         {
             // Only the listed exception types become an issue, returned with an empty list.
             // Require failures arrive as InvalidOperationException.
