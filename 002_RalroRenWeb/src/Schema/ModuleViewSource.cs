@@ -362,7 +362,7 @@ namespace RalroRen.Web.Schema
                 // Any identifier directly before ( must be a listed function, a cast type, or a
                 // keyword allowed before a parenthesis. A backquoted name can never be called.
                 if (i + 1 < tokens.Count && tokens[i + 1].Value == "(") Require(!token.Quoted && (Functions.Contains(token.Value) || Types.Contains(token.Value) || token.Is("in") || token.Is("exists") || token.Is("not") || token.Is("and") || token.Is("or") || token.Is("when") || token.Is("then") || token.Is("else") || token.Is("where") || token.Is("on") || token.Is("select") || token.Is("from") || token.Is("by") || token.Is("having") || token.Is("case") || token.Is("union") || token.Is("between") || token.Is("distinct")), "Nieobsługiwana funkcja SQL: " + token.Value + ".");
-                if (token.Is("from") || token.Is("join"))
+                if ((token.Is("from") && !InsideExtractOrTrim(tokens, i)) || token.Is("join"))
                 {
                     // FROM ( or JOIN ( opens a subquery; its own FROM is reached later in the
                     // scan.
@@ -395,6 +395,17 @@ namespace RalroRen.Web.Schema
                 }
             }
             return dependencies;
+        }
+        private static bool InsideExtractOrTrim(List<Token> tokens, int index)
+        {
+            int depth = 0;
+            for (int i = index - 1; i >= 0; i--)
+            {
+                if (tokens[i].Kind != TokenKind.Punctuation) continue;
+                if (tokens[i].Value == ")") depth++;
+                else if (tokens[i].Value == "(" && depth-- == 0) return i > 0 && (tokens[i - 1].Is("extract") || tokens[i - 1].Is("trim"));
+            }
+            return false;
         }
         private static string MariaDbDateDiff(string sql)
         {
