@@ -120,8 +120,10 @@ internal static class SchemaCheckpointExecutor
         // is returned if an entry exists, otherwise the plan's own.
         if (plan.Changes.Count == 0)
         {
-            var (_, savedSourceHash, _, _, _, _) = await ReadEntry(
-                connection, scope, plan.Fingerprint, plan.SourceHash, ct);
+            var savedSourceHash = plan.SourceHash;
+            if (await JournalExists(connection, ct))
+                (_, savedSourceHash, _, _, _, _) = await ReadEntry(
+                    connection, scope, plan.Fingerprint, plan.SourceHash, ct);
             return new(SchemaCheckpointIntent.Prepare(
                 plan.Fingerprint, savedSourceHash, 0, 0), true);
         }

@@ -19,12 +19,15 @@ public sealed class SchemaAndPasswordResetTests(WebHostFixture host)
     {
         var (database, _) = await host.LoginAsync();
         Assert.Equal(HttpStatusCode.Forbidden, (await host.PostAsync("/api/schema/01_przyklad/plan")).Status);
+        var schema = host.Services.GetRequiredService<SchemaCoordinator>();
+        // A plan with nothing to do applies before any migration has made the journal.
+        var unchanged = await schema.PlanAsync("01_przyklad", default);
+        Assert.Equal(0, JsonSerializer.SerializeToElement(await schema.ApplyAsync("01_przyklad", new(unchanged.Fingerprint), default)).GetProperty("applied").GetInt32());
         await using (var server = new MySqlConnection($"Server=127.0.0.1;Port={host.MariaDbPort};User ID={WebHostFixture.User};Password={WebHostFixture.Password};Database={database}"))
         {
             await server.OpenAsync();
             await new MySqlCommand("ALTER TABLE dk_przyklad DROP COLUMN modyfikowal_nazwa, DROP COLUMN modyfikowal_id", server).ExecuteNonQueryAsync();
         }
-        var schema = host.Services.GetRequiredService<SchemaCoordinator>();
 
         var plan = await schema.PlanAsync("01_przyklad", default);
         Assert.Equal(["add_column dk_przyklad.modyfikowal_id", "add_column dk_przyklad.modyfikowal_nazwa", "add_index dk_przyklad.modyfikowal_id"], plan.Changes.Select(c => $"{c.Kind} {c.Table}.{c.Column}").Order());
