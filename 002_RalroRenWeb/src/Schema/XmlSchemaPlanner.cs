@@ -355,7 +355,7 @@ public sealed class XmlSchemaPlanner
         "iftableexist" or "iftableexists" => Navigation.NavigationConditions.TableAlternatives(condition.Value) is { } alternatives
           ? alternatives.Any(existing.ContainsKey) : (bool?)null,
         "iftablenotexist" or "iftablenotexists" when FormCatalog.ValidIdentifier(condition.Value) => !existing.ContainsKey(condition.Value),
-        "ifcloud" when condition.Value is "true" or "false" or "1" or "0" => condition.Value is not "true",
+        "ifcloud" when condition.Value is "true" or "false" or "1" or "0" => condition.Value is "false" or "0",
         _ => (bool?)null
       };
       // The first condition that is not true skips the whole table. An unrecognised condition or

@@ -25,6 +25,7 @@ public sealed class XmlSchemaPlanTests : IDisposable
               </table>
               <table name="dk_robocza" maintable="virtual"/>
               <table name="dk_zlecenia_pr" iftableexists="dk_zlecenia"><field name="id_zlecenia" type="int"/></table>
+              <table name="dk_chmura" ifcloud="1"><field name="nazwa" type="varchar" size="50"/></table>
             </tables></config>
             """);
         _catalog = new FormCatalog(new ConfigurationBuilder()
@@ -58,6 +59,8 @@ public sealed class XmlSchemaPlanTests : IDisposable
         Assert.DoesNotContain("opis", sql);
         Assert.DoesNotContain("(`uwagi`)", sql);
         Assert.Contains(plan.Issues, issue => issue.Code == "virtual_tables_skipped");
+        // A cloud-only table (ifcloud="1", as "true") is not made on this database.
+        Assert.Contains(plan.Issues, issue => issue.Code == "table_condition_false" && issue.Table == "dk_chmura");
     }
 
     [Fact]
