@@ -36,6 +36,8 @@ public sealed partial class LanSharingLogin
             _document = null; _stamp = default; Warning = null;
             return;
         }
+        if (request.Password is null || request.Password.Length < 8 || request.Password.Length > 128)
+            throw new InvalidOperationException("Hasło musi mieć od 8 do 128 znaków.");
         var salt = RandomNumberGenerator.GetBytes(32);
         var hash = Hash(request.Password ?? "", salt);
         var next = new Document(1, username, Convert.ToBase64String(salt), Convert.ToBase64String(hash));
