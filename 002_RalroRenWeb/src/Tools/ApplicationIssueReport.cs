@@ -81,7 +81,7 @@ public static class ApplicationIssueReport
             issues.TryGetValue(id, out var existing);
             var current = existing ?? new ApplicationIssue(id, code, source, routine, host, line, ErrorRedaction.Text(message, 1200)) { FirstSeen = at, LastSeen = at };
             var added = !current.Observations.Contains(observation, StringComparer.Ordinal);
-            var observations = added ? current.Observations.Append(observation).ToArray() : current.Observations;
+            var observations = added ? current.Observations.Where(o => !(observation.StartsWith("run:", StringComparison.Ordinal) && target.Length > 0 && o.StartsWith("run:", StringComparison.Ordinal) && o.EndsWith("|" + target, StringComparison.Ordinal))).Append(observation).ToArray() : current.Observations;
             var state = current.State;
             var reason = current.Reason;
             // Only a new observation made after the last verification changes state; repeated or
