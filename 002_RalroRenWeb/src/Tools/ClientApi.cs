@@ -98,7 +98,7 @@ public sealed class SourceTaskReminderDelivery : BackgroundService
                 {
                     break;
                 }
-                catch (Exception exception) when (exception is ApiException or MySqlException)
+                catch (Exception exception) when (exception is ApiException or MySqlException or OperationCanceledException)
                 {
                     _logger.LogInformation("Wysyłkę przypomnień odłożono ({Code}).", exception is ApiException api ? api.Code : "database");
                     break;
