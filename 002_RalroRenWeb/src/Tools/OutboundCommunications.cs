@@ -110,6 +110,12 @@ sealed class OutboundJournal(Microsoft.Extensions.Configuration.IConfiguration c
     }
     internal async Task<OutboundReceipt> Send(string token, string scope, string fingerprint, Func<int, Func<Task>, CancellationToken, Task<string>> transmit, Func<int, string, CancellationToken, Task> record, CancellationToken ct, int maximumRecipients = int.MaxValue, int dailyLimit = 0)
     {
+        // One run per token at a time: the lock file is held exclusively for the whole run, and a
+        // second run of the same send is refused while it is held.
+        FileStream runLock;
+        try { runLock = new FileStream(PathFor(token, ".lock"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None); }
+        catch (IOException) { throw new ApiException(409, "delivery_running", "Ta wysyłka jest już w toku."); }
+        using var _ = runLock;
         // The journal stays open for reading, shared read-only, for the whole run.
         using var journal = new FileStream(PathFor(token, ".json"), FileMode.Open, FileAccess.Read, FileShare.Read,
             4096, FileOptions.Asynchronous | FileOptions.WriteThrough);
@@ -130,6 +136,7 @@ sealed class OutboundJournal(Microsoft.Extensions.Configuration.IConfiguration c
             // This check is repeated per recipient so sending stops once today's entries reach the
             // limit. Everything after that point stays "pending" for a later run.
             if (dailyLimit > 0 && (entry.SentDays ?? []).Count(d => d == today) >= dailyLimit) break;
+            ct.ThrowIfCancellationRequested();
             if (entry.States[i] is not ("pending" or "failed")) { i++; continue; }
             // Marking "sending" before the transmit means a crash mid-send leaves this state on
             // disk. The loop only retries "pending" or "failed", so a resumed batch never resends
@@ -141,11 +148,12 @@ sealed class OutboundJournal(Microsoft.Extensions.Configuration.IConfiguration c
                 // "sent" and its receipt are persisted before `record` runs, so a later failure in
                 // `record` cannot make the recipient eligible for a resend.
                 entry.States[i] = "sent"; entry.Receipts[i] = receipt; Write(token, entry);
-                await record(i, receipt, lockCancel.Token);
+                var recorded = false;
+                try { await record(i, receipt, lockCancel.Token); recorded = true; } catch (Exception) { }
                 // The `History` flag makes sure each recipient adds at most one entry to
                 // `SentDays`, even when the recipient is revisited.
                 if (!entry.History[i]) { entry = entry with { SentDays = [.. entry.SentDays ?? [], today] }; Write(token, entry); }
-                entry.History[i] = true;
+                entry.History[i] = recorded;
             }
             catch (ApiException ex) { entry.States[i] = "failed"; entry.Receipts[i] = "error:" + ex.Message; Write(token, entry); }
             catch (Exception ex) { entry.States[i] = "unknown"; entry.Receipts[i] = "error:" + ex.GetType().Name; Write(token, entry); }
@@ -158,6 +166,6 @@ sealed class OutboundJournal(Microsoft.Extensions.Configuration.IConfiguration c
         // Only "failed" and "pending" make the batch resumable. Recipients left in "unknown" or
         // "sending" do not count toward `CanContinue`.
         return new(token, entry.States.Length, sent, failed, unknown, pending, failed > 0 || pending > 0, "Wysyłka wykonana.")
-        { Errors = entry.Receipts.Where(r => r?.StartsWith("error:", StringComparison.Ordinal) == true).Select(r => r![6..]).ToArray(), DailyLimitReached = dailyLimit > 0 && sentToday + sent >= dailyLimit, HistoryPending = Enumerable.Range(0, entry.States.Length).Count(i => entry.States[i] == "sent" && !entry.History[i]) };
+        { Errors = entry.Receipts.Where(r => r?.StartsWith("error:", StringComparison.Ordinal) == true).Select(r => r![6..]).ToArray(), DailyLimitReached = dailyLimit > 0 && (entry.SentDays ?? []).Count(d => d == today) + entry.Receipts.Count(r => r?.EndsWith("\tmail_sent_copy", StringComparison.Ordinal) == true) >= dailyLimit, HistoryPending = Enumerable.Range(0, entry.States.Length).Count(i => entry.States[i] == "sent" && !entry.History[i]) };
     }
 }
