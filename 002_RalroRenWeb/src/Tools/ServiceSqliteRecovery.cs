@@ -121,7 +121,7 @@ public sealed class ServiceSqliteRecovery
         }
         catch(SqliteException ex){throw new ApiException(422,"service_sqlite_failed","SQLite odrzucił plan. Oryginalny plik nie został zastąpiony.",ex);}
         catch(IOException ex){throw new ApiException(409,"service_file_busy","Nie można zastąpić pliku. Zamknij inne programy korzystające z bazy i sprawdź uprawnienia do folderu. Oryginał pozostaje bez zmian.",ex){IsValidation=true};}
-        finally{if(pending is not null) foreach(var s in new[]{"","-journal","-wal","-shm"}) try{File.Delete(pending+s);}catch(IOException){} _gate.Release();}
+        finally{if(pending is not null) foreach(var s in new[]{"","-journal","-wal","-shm"}) try{File.Delete(pending+s);}catch(IOException){}catch(UnauthorizedAccessException){} _gate.Release();}
     }
     void CheckTarget(string id){ CheckGrant(); if(_target is null || _target.TargetId!=id) throw Invalid("Wybierz plik bazy w oknie serwisowym."); }
     /// <summary>
