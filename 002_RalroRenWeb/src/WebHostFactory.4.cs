@@ -221,15 +221,17 @@ public static partial class WebHostFactory
             // delivery learns of them even if the endpoint itself fails or ignores the form.
             if (request.Method == HttpMethods.Post && HasReminderAcknowledgement(request.Path.Value!))
                 Sources.Remember(delivery.Acknowledge(await request.ReadFormAsync()));
-            await next();
-            // The redirect runs after the endpoint has already executed, so it only changes the
-            // response the client sees, not whether the request was handled.
+            // The redirect runs before the endpoint, so a redirected request is not handled.
             if (externalSharedHost && request.Path.Value is "/data/transaction" or "/data/object" and not null
                 && RequestedConnection(request) == "local")
+            {
                 context.Response.Redirect("/");
-            else if (request.Method == HttpMethods.Get &&
+                return;
+            }
+            if (request.Method == HttpMethods.Get &&
                      request.Path.Value?.EndsWith(".html", StringComparison.OrdinalIgnoreCase) == true)
                 context.Response.Headers.CacheControl = "no-store";
+            await next();
         });
         app.MapPost("/api/diagnostics/trace", (DiagnosticTrace trace, IHttpContextAccessor http) =>
         {
@@ -245,7 +247,7 @@ public static partial class WebHostFactory
             return Results.Ok(new { ok = true });
         });
         app.MapGet("/trust/root-ca.pem", () => Results.File(
-            builder.Services.BuildServiceProvider().GetRequiredService<Hosting.ServerCertificateTrust>().RootPem,
+            app.Services.GetRequiredService<Hosting.ServerCertificateTrust>().RootPem,
             "application/x-pem-file", "selsalin-local-root-ca.pem"));
         app.MapGet("/api/diagnostics/browser", () => Results.Json(new { mode = "browser" }));
         app.MapGet("/api/sharing/status", async (LanSharingService sharing, CancellationToken ct) =>
