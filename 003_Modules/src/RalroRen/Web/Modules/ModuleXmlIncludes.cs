@@ -472,9 +472,9 @@ public static partial class ModuleXmlIncludes
                 // same element name and name attribute. Otherwise the child is added.
                 XElement? existing=string.IsNullOrEmpty(name) || ((string?)element.Attribute("merge")??"true").Trim()!="true"?null
                     :target.Elements(element.Name).FirstOrDefault(child=>(string?)child.Attribute("name")==name);
-                // An inherited editbox whose type differs from the target's is added as a new
+                // An inherited editbox whose type differs from the matching target child's is added as a new
                 // element instead of being merged.
-                if((string?)target.Attribute("type")!=(string?)element.Attribute("type") && (string?)element.Attribute("type")=="editbox")existing=null;
+                if(existing is not null && (string?)existing.Attribute("type")!=(string?)element.Attribute("type") && (string?)element.Attribute("type")=="editbox")existing=null;
                 if(existing is not null){MergeInherited(existing,element);continue;}
                 var added=new XElement(element.Name);
                 XmlSourceLocations.Copy(element,added,false);
