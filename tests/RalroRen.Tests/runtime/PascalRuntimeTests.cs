@@ -66,6 +66,23 @@ public sealed class PascalRuntimeTests : IDisposable
     }
 
     [Fact]
+    public void AndAndOrLeaveTheRightOperandUnevaluatedOnceTheLeftDecides()
+    {
+        var path = Unit("gates", """
+            function OnCheck(text: string): string;
+            var n: integer;
+            begin
+              n := StrToInt(text);
+              if (n > 0) and (10 div n > 1) then Result := 'big' else Result := 'small';
+              if (n = 0) or (10 div n > 1) then Result := Result + '|ok';
+            end;
+            """);
+
+        Assert.Equal("small|ok", Run(path, "OnCheck", "0").Result);
+        Assert.Equal("big|ok", Run(path, "OnCheck", "2").Result);
+    }
+
+    [Fact]
     public void ReportsAHookTheUnitDoesNotDeclareAsNotFound()
     {
         var path = Unit("empty", "function Other: string;\nbegin\n  Result := 'x';\nend;");
@@ -129,6 +146,14 @@ public sealed class PascalRuntimeTests : IDisposable
         var path = Unit("hashes", "function OnSave: string;\nbegin\n  Result := GetSHA('abcdefghijklmnopqrstuvwxyzabcd', '224');\nend;");
 
         Assert.Equal("ac5b8e09d73c8e4c60a43119ae48ebc89fc5dce25c26cfc6e662a657", Run(path, "OnSave").Result);
+    }
+
+    [Fact]
+    public void StrReplaceReplacesEveryOccurrenceOfTheSearchText()
+    {
+        var path = Unit("replaces", "function OnSave: string;\nbegin\n  Result := str_replace('-', '/', '2024-01-31');\nend;");
+
+        Assert.Equal("2024/01/31", Run(path, "OnSave").Result);
     }
 
     [Fact]
