@@ -13,9 +13,9 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsyncHostObject
 {
-    private sealed partial class dxz
+    private sealed partial class PrestaCustomerMatch
     {
-        internal string bcya(ValueTuple<string, string>[] fields, string separator)
+        internal string FindCustomer(ValueTuple<string, string>[] fields, string separator)
         {
             // With no fields there is nothing to match, so "0" is returned without querying.
             if (fields.Length == 0)
@@ -28,15 +28,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             IEnumerable<string> values = fields.Select((ValueTuple<string, string> field, int index) => PascalDatabaseHost.Identifier(field.Item1) + "=" + parameters[index].Item1);
             // LIMIT 2 is enough to tell zero, one and more than one match apart.
             string sql = "SELECT id FROM dk_firmy WHERE (" + string.Join(separator, values) + ")" + active + " ORDER BY id LIMIT 2";
-            bcxw.ValidateReadDependencies(sql);
-            PascalTableObject table = bcxw.QueryParameters(sql, 2, 0, parameters);
+            host.ValidateReadDependencies(sql);
+            PascalTableObject table = host.QueryParameters(sql, 2, 0, parameters);
             // Two matches make the buyer ambiguous; the error names both contact ids, read by
             // moving to the second row.
             if (table.RowCount > 1)
             {
                 string first = table.Cell(0);
                 table.InvokeMember("Next", Array.Empty<object?>());
-                throw bcxw.PrestaCustomerFailure(FormattableString.Invariant($"Nabywca zamówienia PrestaShop #{order.ExternalId} pasuje do co najmniej dwóch kontaktów lokalnych (#{first}, #{table.Cell(0)}). Sprawdź ich identyfikatory przed importem."));
+                throw host.PrestaCustomerFailure(FormattableString.Invariant($"Nabywca zamówienia PrestaShop #{order.ExternalId} pasuje do co najmniej dwóch kontaktów lokalnych (#{first}, #{table.Cell(0)}). Sprawdź ich identyfikatory przed importem."));
             }
             if (!table.End)
             {
@@ -46,70 +46,70 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
     }
 
-    private sealed class dyd
+    private sealed class CronRegistration
     {
         public IReadOnlyList<object?> args;
 
-        public PascalDatabaseHost bcyg;
+        public PascalDatabaseHost host;
 
-        internal object? bcyh()
+        internal object? Register()
         {
-            SourcePlannerCronJob job = SourcePlannerCronJob.Resolve("crnm" + bcyi(0), bcyi(3));
+            SourcePlannerCronJob job = SourcePlannerCronJob.Resolve("crnm" + Argument(0), Argument(3));
             // Only 5 to 7 arguments are accepted, the name plus the fourth argument must resolve
             // to a known job, and the third argument must be the cycle -11.
-            if (5 > args.Count || args.Count > 7 || job == null || bcyi(2) != (-11).ToString(CultureInfo.InvariantCulture))
+            if (5 > args.Count || args.Count > 7 || job == null || Argument(2) != (-11).ToString(CultureInfo.InvariantCulture))
             {
                 throw new RalroRen.Web.Database.ApiException(422, "source_cron_contract", "RegisterCron obsługuje zadania przypomnień Valvonia co 10 minut z dostarczonego cron.pas.");
             }
-            DateTime dueDate = PascalDatabaseHost.ParseSourceDeliveryDate(bcyi(1), DateTime.MinValue);
+            DateTime dueDate = PascalDatabaseHost.ParseSourceDeliveryDate(Argument(1), DateTime.MinValue);
             // The due date must parse, the fifth argument must be a flag, and the sixth and
             // seventh must be flags when given.
-            if (dueDate == DateTime.MinValue || !PascalDatabaseHost.TryCronFlag(bcyi(4), out var enabled) || (bcyi(5).Length != 0 && !PascalDatabaseHost.TryCronFlag(bcyi(5), out var _)) || (bcyi(6).Length != 0 && !PascalDatabaseHost.TryCronFlag(bcyi(6), out var _)))
+            if (dueDate == DateTime.MinValue || !PascalDatabaseHost.TryCronFlag(Argument(4), out var enabled) || (Argument(5).Length != 0 && !PascalDatabaseHost.TryCronFlag(Argument(5), out var _)) || (Argument(6).Length != 0 && !PascalDatabaseHost.TryCronFlag(Argument(6), out var _)))
             {
                 throw new RalroRen.Web.Database.ApiException(422, "source_cron_arguments", "RegisterCron wymaga poprawnego terminu i flag true albo false.");
             }
-            bcyg.RequireWrite();
+            host.RequireWrite();
             // A non-null tei or a missing login rejects the call before any schedule access.
-            if (bcyg.tei != null || bcyg.tef.LoginIdentity == null || !bcyg._permissionCheck(6, "dk_cron", "0"))
+            if (host.tei != null || host.tef.LoginIdentity == null || !host._permissionCheck(6, "dk_cron", "0"))
             {
                 throw new RalroRen.Web.Database.ApiException(403, "source_cron_access", "Brak dostępu do harmonogramu przypomnień.");
             }
             ModuleSqlAccess.Primary?.Invoke("dk_cron");
-            bcyg.TransactionalTable("dk_cron");
-            Dictionary<string, string> columns = bcyg.Columns("dk_cron");
+            host.TransactionalTable("dk_cron");
+            Dictionary<string, string> columns = host.Columns("dk_cron");
             // All nine columns are checked up front so the insert and update below cannot
             // reference a missing field.
             if (!new string[9] { "id", "idu", "nazwa", "typ", "typ_cyklu", "data_zadania", "query", "zalegle", "blokada" }.All(columns.ContainsKey))
             {
                 throw new RalroRen.Web.Database.ApiException(422, "source_cron_schema", "Tabela harmonogramu nie ma pól wymaganych przez RegisterCron.");
             }
-            if (!bcyg._plannerCronLockHeld)
+            if (!host._plannerCronLockHeld)
             {
                 // The lock name is derived from the database name, so two databases never contend,
                 // while every session on one database shares one guard; GET_LOCK waits at most 2
                 // seconds.
-                string databaseHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(bcyg.tee.Database)));
-                using DbCommand lockCommand = bcyg.Command("SELECT GET_LOCK(@guard,2)");
+                string databaseHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(host.tee.Database)));
+                using DbCommand lockCommand = host.Command("SELECT GET_LOCK(@guard,2)");
                 BusinessDb.AddWithValue(lockCommand.Parameters, "@guard", "g5-planner-cron-" + databaseHash[..48]);
-                if (Convert.ToInt32(lockCommand.ExecuteScalarAsync(bcyg.teh).GetAwaiter().GetResult()) != 1)
+                if (Convert.ToInt32(lockCommand.ExecuteScalarAsync(host.Cancellation).GetAwaiter().GetResult()) != 1)
                 {
                     throw new RalroRen.Web.Database.ApiException(409, "source_cron_busy", "Inna sesja zapisuje harmonogram. Ponów zapis zadania.");
                 }
                 // The flag keeps a second RegisterCron in the same host from asking for the lock
                 // again once it is held.
-                bcyg._plannerCronLockHeld = true;
+                host._plannerCronLockHeld = true;
             }
-            using DbCommand command = bcyg.Command("SELECT id,typ,idu,`query`,typ_cyklu,zalegle FROM dk_cron WHERE nazwa=@jobName LIMIT 2 FOR UPDATE");
+            using DbCommand command = host.Command("SELECT id,typ,idu,`query`,typ_cyklu,zalegle FROM dk_cron WHERE nazwa=@jobName LIMIT 2 FOR UPDATE");
             BusinessDb.AddWithValue(command.Parameters, "@jobName", job.Name);
             string? jobId = null;
             bool unchanged = false;
             // zalegle is 1 only when a sixth argument was given and the enabled flag is false;
             // otherwise it is 0.
-            int missed = ((bcyi(5).Length != 0 && !enabled) ? 1 : 0);
-            DbDataReader reader = command.ExecuteReaderAsync(bcyg.teh).GetAwaiter().GetResult();
+            int missed = ((Argument(5).Length != 0 && !enabled) ? 1 : 0);
+            DbDataReader reader = command.ExecuteReaderAsync(host.Cancellation).GetAwaiter().GetResult();
             try
             {
-                if (reader.ReadAsync(bcyg.teh).GetAwaiter().GetResult())
+                if (reader.ReadAsync(host.Cancellation).GetAwaiter().GetResult())
                 {
                     jobId = PascalDatabaseHost.Text(reader[0]);
                     // An existing row counts as this job only with typ 10, idu 0 and a query that
@@ -119,7 +119,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                     // When the stored cycle is -11 and zalegle already equals the requested value,
                     // nothing is written.
                     unchanged = PascalDatabaseHost.Integer(reader[4], 0) == -11 && PascalDatabaseHost.Integer(reader[5], 0) == missed;
-                    if (!ownJob || reader.ReadAsync(bcyg.teh).GetAwaiter().GetResult())
+                    if (!ownJob || reader.ReadAsync(host.Cancellation).GetAwaiter().GetResult())
                     {
                         throw new RalroRen.Web.Database.ApiException(409, "source_cron_name_conflict", "Nazwa przypomnienia jest już zajęta przez inną pozycję harmonogramu.");
                     }
@@ -131,7 +131,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             }
             // Returns without writing when the row is unchanged, or when a seventh argument was
             // given and the sixth parses as false.
-            if (jobId != null && (unchanged || (bcyi(6).Length != 0 && PascalDatabaseHost.TryCronFlag(bcyi(5), out var value) && !value)))
+            if (jobId != null && (unchanged || (Argument(6).Length != 0 && PascalDatabaseHost.TryCronFlag(Argument(5), out var value) && !value)))
             {
                 return RalroRen.Web.Pascal.PascalNil.Instance;
             }
@@ -142,24 +142,24 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             {
                 // Inserting a new job needs permission 1 on the table, while updating an existing
                 // one needs permission 2 on that row's id.
-                if (!bcyg._permissionCheck(1, "dk_cron", "0"))
+                if (!host._permissionCheck(1, "dk_cron", "0"))
                 {
                     throw PascalDatabaseHost.CronWriteDenied();
                 }
-                long id = bcyg.WriteParameters("INSERT INTO dk_cron(nazwa,typ,idu,typ_cyklu,zalegle,blokada,data_zadania,`query`)\nVALUES(@jobName,10,0,@cycle,@missed,0,@due,@callback)", ("@jobName", job.Name), ("@cycle", -11), ("@missed", missed), ("@due", due), ("@callback", job.Reference));
+                long id = host.WriteParameters("INSERT INTO dk_cron(nazwa,typ,idu,typ_cyklu,zalegle,blokada,data_zadania,`query`)\nVALUES(@jobName,10,0,@cycle,@missed,0,@due,@callback)", ("@jobName", job.Name), ("@cycle", -11), ("@missed", missed), ("@due", due), ("@callback", job.Reference));
                 if (id <= 0)
                 {
                     throw PascalDatabaseHost.Failure("RegisterCron: nie potwierdzono zapisu harmonogramu.");
                 }
-                bcyg.RememberWrittenRecord("dk_cron", id);
+                host.RememberWrittenRecord("dk_cron", id);
             }
             else
             {
-                if (!bcyg._permissionCheck(2, "dk_cron", jobId))
+                if (!host._permissionCheck(2, "dk_cron", jobId))
                 {
                     throw PascalDatabaseHost.CronWriteDenied();
                 }
-                bcyg.WriteParameters("UPDATE dk_cron SET typ_cyklu=@cycle,zalegle=@missed,data_zadania=@due WHERE id=@jobId", ("@cycle", -11), ("@missed", missed), ("@due", due), ("@jobId", jobId));
+                host.WriteParameters("UPDATE dk_cron SET typ_cyklu=@cycle,zalegle=@missed,data_zadania=@due WHERE id=@jobId", ("@cycle", -11), ("@missed", missed), ("@due", due), ("@jobId", jobId));
             }
             return RalroRen.Web.Pascal.PascalNil.Instance;
         }
@@ -168,7 +168,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         /// Returns an empty string for missing arguments so optional positions read as absent
         /// rather than failing.
         /// </summary>
-        internal string bcyi(int index)
+        internal string Argument(int index)
         {
             if (index >= args.Count)
             {
@@ -178,27 +178,27 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
     }
 
-    private sealed class dye
+    private sealed class RegistryRead
     {
-        public PascalDatabaseHost bcyj;
+        public PascalDatabaseHost host;
 
         public string nip;
 
         public int series;
 
-        internal async ValueTask<object?> bcyk()
+        internal async ValueTask<object?> RunAsync()
         {
-            return await bcyj.RegistryReads.Read(bcyj.Registry, nip, series, bcyj.RegistryCaptcha, bcyj.teh);
+            return await host.RegistryReads.Read(host.Registry, nip, series, host.RegistryCaptcha, host.Cancellation);
         }
     }
 
-    private sealed class dyk
+    private sealed class SmsSend
     {
         public IReadOnlyList<object?> args;
 
-        public PascalDatabaseHost bcys;
+        public PascalDatabaseHost host;
 
-        internal string bcyt()
+        internal string Send()
         {
             // Recipient and body are required; up to seven more positions cover sender, type,
             // notify flag, write date, table, record and planned date.
@@ -206,27 +206,27 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             {
                 throw PascalDatabaseHost.Failure("SendSMS wymaga odbiorcy i treści oraz do siedmiu parametrów dodatkowych.");
             }
-            bcys.RequireWrite();
-            if (bcys.tei != null || !long.TryParse(bcys.UserId, NumberStyles.None, CultureInfo.InvariantCulture, out var userId) || userId <= 0)
+            host.RequireWrite();
+            if (host.tei != null || !long.TryParse(host.UserId, NumberStyles.None, CultureInfo.InvariantCulture, out var userId) || userId <= 0)
             {
                 throw PascalDatabaseHost.Failure("SendSMS wymaga zalogowanego użytkownika i transakcji biznesowej.");
             }
-            string recipients = bcyu(0);
-            string body = bcyu(1);
-            string sender = bcyu(2);
+            string recipients = Argument(0);
+            string body = Argument(1);
+            string sender = Argument(2);
             if (recipients.Length > 16000 || recipients.Length == 0)
             {
                 // Validation failures return "false" and may add a message instead of throwing, so
                 // a script can test the result.
-                return bcyv("Podaj numery odbiorców SMS.");
+                return Fail("Podaj numery odbiorców SMS.");
             }
             if (body.Length > 8000 || body.Length == 0 || body.Any((char c) => char.IsControl(c) && c != '\t' && c != '\n' && c != '\r'))
             {
-                return bcyv("Podaj prawidłową treść SMS do 8000 znaków.");
+                return Fail("Podaj prawidłową treść SMS do 8000 znaków.");
             }
             if (sender.Length > 30 || sender.Any(char.IsControl))
             {
-                return bcyv("Nieprawidłowy nadawca SMS.");
+                return Fail("Nieprawidłowy nadawca SMS.");
             }
             // Separators and punctuation are stripped, leading zeros removed and duplicates
             // dropped, so "+48 600-100-200" and "0048600100200" both become "48600100200" and
@@ -239,26 +239,26 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // 200 of them.
             if (numbers.Length > 200 || numbers.Length == 0 || numbers.Any((string number) => number.Length < 3 || number.Length > 15 || !number.All(char.IsAsciiDigit)))
             {
-                return bcyv("Podaj od 1 do 200 prawidłowych numerów odbiorców SMS.");
+                return Fail("Podaj od 1 do 200 prawidłowych numerów odbiorców SMS.");
             }
-            string table = bcyu(6);
-            string record = bcyu(7);
+            string table = Argument(6);
+            string record = Argument(7);
             long recordId = 0L;
             // A record id above zero needs a table name, and a table name must be a valid
             // identifier of up to 50 characters.
             if (table.Length > 50 || (table.Length > 0 && !FormCatalog.ValidIdentifier(table)) || (record.Length > 0 && (!long.TryParse(record, NumberStyles.None, CultureInfo.InvariantCulture, out recordId) || recordId < 0 || (recordId > 0 && table.Length == 0))))
             {
-                return bcyv("Nieprawidłowe powiązanie SMS z rekordem.");
+                return Fail("Nieprawidłowe powiązanie SMS z rekordem.");
             }
-            DateTime now = bcys.Now;
-            DateTime written = PascalDatabaseHost.ParseSourceDeliveryDate(bcyu(5), now);
+            DateTime now = host.Now;
+            DateTime written = PascalDatabaseHost.ParseSourceDeliveryDate(Argument(5), now);
             // The planned send date defaults to the write date, which itself defaults to the
             // current time.
-            DateTime planned = PascalDatabaseHost.ParseSourceDeliveryDate(bcyu(8), written);
+            DateTime planned = PascalDatabaseHost.ParseSourceDeliveryDate(Argument(8), written);
             // Checks read access to dk_sms before any insert.
-            bcys.Check("SELECT id FROM dk_sms WHERE 1=0", write: false);
+            host.Check("SELECT id FROM dk_sms WHERE 1=0", write: false);
             dyl schema = default;
-            schema.columns = bcys.Columns("dk_sms");
+            schema.columns = host.Columns("dk_sms");
             if (!new string[14]
             {
                 "id", "add_id_users", "add_time", "modyf_id_users", "modyf_time", "data_w", "data_s", "typ", "status", "nadawca",
@@ -267,22 +267,22 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             {
                 throw PascalDatabaseHost.Failure("SendSMS: struktura tabeli dk_sms nie zawiera pól kolejki.");
             }
-            int type = PascalDatabaseHost.Integer(bcyu(3), -1);
+            int type = PascalDatabaseHost.Integer(Argument(3), -1);
             long id = 0L;
             // One queue row is written per number; the id returned is that of the last row.
             foreach (string number in numbers)
             {
-                id = bcys.WriteParameters("INSERT INTO dk_sms(add_id_users,add_time,modyf_id_users,modyf_time,data_w,data_s,typ,status,nadawca,telefon,tabela,idr,tresc)\nVALUES(@uid,@added,@uid,@modified,@date,@planned,@type,@status,@sender,@number,@table,@record,@body)", ("@uid", userId), ("@added", PascalDatabaseHost.tfa("add_time", now, ref schema)), ("@modified", PascalDatabaseHost.tfa("modyf_time", now, ref schema)), ("@date", PascalDatabaseHost.tfa("data_w", written, ref schema)), ("@planned", PascalDatabaseHost.tfa("data_s", planned, ref schema)), ("@type", type), ("@status", "md:queued"), ("@sender", sender), ("@number", number), ("@table", table), ("@record", recordId), ("@body", body));
+                id = host.WriteParameters("INSERT INTO dk_sms(add_id_users,add_time,modyf_id_users,modyf_time,data_w,data_s,typ,status,nadawca,telefon,tabela,idr,tresc)\nVALUES(@uid,@added,@uid,@modified,@date,@planned,@type,@status,@sender,@number,@table,@record,@body)", ("@uid", userId), ("@added", PascalDatabaseHost.tfa("add_time", now, ref schema)), ("@modified", PascalDatabaseHost.tfa("modyf_time", now, ref schema)), ("@date", PascalDatabaseHost.tfa("data_w", written, ref schema)), ("@planned", PascalDatabaseHost.tfa("data_s", planned, ref schema)), ("@type", type), ("@status", "md:queued"), ("@sender", sender), ("@number", number), ("@table", table), ("@record", recordId), ("@body", body));
                 if (id <= 0)
                 {
                     throw PascalDatabaseHost.Failure("SendSMS: nie potwierdzono zapisu do kolejki.");
                 }
-                bcys.RememberWrittenRecord("dk_sms", id);
+                host.RememberWrittenRecord("dk_sms", id);
             }
             return id.ToString(CultureInfo.InvariantCulture);
         }
 
-        internal string bcyu(int index)
+        internal string Argument(int index)
         {
             if (index >= args.Count)
             {
@@ -291,31 +291,31 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             return PascalDatabaseHost.Text(args[index]).Trim();
         }
 
-        internal string bcyv(string message)
+        internal string Fail(string message)
         {
-            string notify = bcyu(4);
+            string notify = Argument(4);
             // A notify argument that is missing, empty or true shows the error to the user; any
             // other value only returns "false".
             if (notify is "" or "true" or "True")
             {
-                bcys.tef.Messages.Add(new PascalMessage("error", message));
+                host.tef.Messages.Add(new PascalMessage("error", message));
             }
             return "false";
         }
     }
 
-    private sealed class dyn
+    private sealed class UserColumnSelect
     {
         public Dictionary<string, string> columns;
 
         public DbDataReader reader;
 
-        internal bool bcyy(string name)
+        internal bool Missing(string name)
         {
             return !columns.ContainsKey(name);
         }
 
-        internal string bcyz(string name)
+        internal string ColumnOrNull(string name)
         {
             if (!columns.ContainsKey(name))
             {
@@ -325,15 +325,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             return PascalDatabaseHost.Identifier(name);
         }
 
-        internal string bcza(int ordinal, string field)
+        internal string ReadText(int ordinal, string field)
         {
             return SqlTextValue.Value(reader.GetValue(ordinal), "dk_users." + field, "database_text_encoding");
         }
     }
 
-    private sealed class dyp
+    private sealed class HostInvocation
     {
-        public PascalDatabaseHost bczc;
+        public PascalDatabaseHost host;
 
         public IReadOnlyList<object?> args;
 
@@ -341,9 +341,9 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         public SourceCepikClient.Query query;
 
-        internal async ValueTask<object?> bczd()
+        internal async ValueTask<object?> ReadCepikAsync()
         {
-            string reply = await bczc.CepikReads.Read(bczc.Cepik, query, bczc.teh);
+            string reply = await host.CepikReads.Read(host.Cepik, query, host.Cancellation);
             // A reply with the "cepik error:" prefix is raised as a script exception instead of
             // being returned as data.
             if (reply.StartsWith("cepik error:", StringComparison.Ordinal))
@@ -354,7 +354,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
     }
 
-    private sealed class dyq
+    private sealed class AttachmentDeleteRequest
     {
         public long number;
 
@@ -362,23 +362,23 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
         public string id;
 
-        public dyp bcze;
+        public HostInvocation owner;
 
-        internal async ValueTask<object?> bczf()
+        internal async ValueTask<object?> RunAsync()
         {
-            dyy deletion = new dyy();
-            deletion.bczx = this;
-            bcze.bczc.teh.ThrowIfCancellationRequested();
+            AttachmentDelete deletion = new AttachmentDelete();
+            deletion.owner = this;
+            owner.host.Cancellation.ThrowIfCancellationRequested();
             // A negative number skips the deletion and returns an empty string.
             if (number < 0)
             {
                 return "";
             }
-            deletion.plan = await operation.ReadLocal(id, bcze.bczc.teh);
+            deletion.plan = await operation.ReadLocal(id, owner.host.Cancellation);
             operation.RequireDeleteActive();
             // When a local record exists, the account also needs permission 3 on its table and
             // owner.
-            if (deletion.plan != null && !bcze.bczc._permissionCheck(3, deletion.plan.Table, deletion.plan.Owner))
+            if (deletion.plan != null && !owner.host._permissionCheck(3, deletion.plan.Table, deletion.plan.Owner))
             {
                 throw new RalroRen.Web.Database.ApiException(403, "attachment_delete_owner_forbidden", "Bieżące konto nie ma prawa usuwania danych właściciela załącznika.");
             }
@@ -386,22 +386,22 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // position matches only the same deletion.
             string fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { id, deletion.plan }))));
             // Each external call takes the next position, keeping recorded effects in call order.
-            int position = bcze.bczc.tef.SourceHttpPosition++;
-            SourceHttpClient.Reply reply = await bcze.bczc.HttpEffects.SendExternal("attachment-delete", fingerprint, position, new Func<Task<SourceHttpClient.Reply>>(deletion.bczy), bcze.bczc.teh);
+            int position = owner.host.tef.SourceHttpPosition++;
+            SourceHttpClient.Reply reply = await owner.host.HttpEffects.SendExternal("attachment-delete", fingerprint, position, new Func<Task<SourceHttpClient.Reply>>(deletion.DeleteAsync), owner.host.Cancellation);
             string? warning = reply.Warning;
             if (warning != null)
             {
-                bcze.bczc.tef.Messages.Add(new PascalMessage("warning", warning));
+                owner.host.tef.Messages.Add(new PascalMessage("warning", warning));
             }
             return "";
         }
     }
 
-    private sealed class dyr
+    private sealed class ErrorReply
     {
         public RalroRen.Web.Database.ApiException error;
 
-        internal Task<SourceHttpClient.Reply> bczg()
+        internal Task<SourceHttpClient.Reply> SendAsync()
         {
             // Turns a known error into a "false" reply carrying its message, without an external
             // call.
@@ -409,12 +409,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
         }
     }
 
-    private sealed partial class dys
+    private sealed partial class FtpSendRequest
     {
         public SourceFtpClient.Call call;
 
         public int position;
 
-        public dyp bczh;
+        public HostInvocation owner;
     }
 }

@@ -6,11 +6,11 @@ using System.Security.Cryptography;
 namespace RalroRen.Web.Forms;
 
 public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsyncHostObject {
-   private sealed partial class dys {
+   private sealed partial class FtpSendRequest {
       internal async ValueTask<object?> SendToFtpAsync() {
          FtpUpload upload = new FtpUpload();
          upload.owner = this;
-         upload.input = SourceFtpClient.Input(this.bczh.bczc.tef, this.call.File, this.bczh.bczc.ReadInputFile, this.bczh.bczc.teh).Invoke();
+         upload.input = SourceFtpClient.Input(this.owner.host.tef, this.call.File, this.owner.host.ReadInputFile, this.owner.host.Cancellation).Invoke();
          using (upload.input) {
             // 268435456 bytes is 256 × 1024 × 1024, so a file of exactly 256 MB passes and one
             // byte more is rejected before any hashing or network work.
@@ -18,7 +18,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
                throw SourceFtpClient.Failure("size", "SendToFTP: plik przekracza limit 256 MB.");
             }
 
-            byte[] hash = await SHA256.HashDataAsync(upload.input, this.bczh.bczc.teh);
+            byte[] hash = await SHA256.HashDataAsync(upload.input, this.owner.host.Cancellation);
             string digest = Convert.ToHexString(hash);
             // The hash read consumed the stream; rewinding lets the upload delegate send the file
             // from its first byte rather than an empty tail.
@@ -26,7 +26,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             // The content digest is appended to the call fingerprint so the same call with
             // different file bytes yields a different fingerprint for SendExternal.
             string fingerprint = string.Concat(this.call.Fingerprint, ":", digest);
-            SourceHttpClient.Reply reply = await this.bczh.bczc.HttpEffects.SendExternal("ftp", fingerprint, this.position, upload.SendAsync, this.bczh.bczc.teh);
+            SourceHttpClient.Reply reply = await this.owner.host.HttpEffects.SendExternal("ftp", fingerprint, this.position, upload.SendAsync, this.owner.host.Cancellation);
             // Only the exact reply text "true" counts as success; any other text, including "True"
             // or an empty string, returns false.
             return reply.Text == "true";
@@ -36,11 +36,11 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
    private sealed class FtpUpload {
       public Stream input;
-      public PascalDatabaseHost.dys owner;
+      public PascalDatabaseHost.FtpSendRequest owner;
       public FtpUpload() {
       }
 
-      internal Task<SourceHttpClient.Reply> SendAsync() => this.owner.bczh.bczc.Ftp.Send(this.owner.call, this.ReadInput, this.owner.bczh.bczc.teh);
+      internal Task<SourceHttpClient.Reply> SendAsync() => this.owner.owner.host.Ftp.Send(this.owner.call, this.ReadInput, this.owner.owner.host.Cancellation);
       internal Stream ReadInput() => this.input;
 
    }
@@ -48,17 +48,17 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
    private sealed class DriverLicenseRequest {
       public SourceHttpClient.Call call;
       public int position;
-      public PascalDatabaseHost.dyp owner;
+      public PascalDatabaseHost.HostInvocation owner;
       public DriverLicenseRequest() {
       }
 
       internal async ValueTask<object?> RunAsync() {
-         SourceHttpClient.Reply reply = await this.owner.bczc.HttpEffects.SendExternal("driver-license", this.call.Fingerprint, this.position, this.SendAsync, this.owner.bczc.teh);
+         SourceHttpClient.Reply reply = await this.owner.host.HttpEffects.SendExternal("driver-license", this.call.Fingerprint, this.position, this.SendAsync, this.owner.host.Cancellation);
          return reply.Text;
       }
 
       internal async Task<SourceHttpClient.Reply> SendAsync() {
-         SourceHttpClient.Reply reply = await this.owner.bczc.Http.Send(this.call, this.owner.bczc.teh);
+         SourceHttpClient.Reply reply = await this.owner.host.Http.Send(this.call, this.owner.host.Cancellation);
          // The raw reply is parsed here, so the effect layer holds the parsed text, not the raw
          // body.
          return new SourceHttpClient.Reply(SourceDriverLicenseClient.Read(reply), (string?)null);
@@ -67,15 +67,15 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
    private sealed class AskAiRequest {
       public int position;
-      public PascalDatabaseHost.dyp owner;
+      public PascalDatabaseHost.HostInvocation owner;
       public AskAiRequest() {
       }
 
       internal async ValueTask<object?> RunAsync() {
          AskAiSend send = new AskAiSend();
          send.owner = this;
-         send.request = await SourceAiClient.PrepareAsync(this.owner.bczc._sourceConfiguration, this.owner.args, this.owner.bczc.teh);
-         SourceHttpClient.Reply reply = await this.owner.bczc.HttpEffects.SendExternal("ask-ai", send.request.Fingerprint, this.position, send.SendAsync, this.owner.bczc.teh);
+         send.request = await SourceAiClient.PrepareAsync(this.owner.host._sourceConfiguration, this.owner.args, this.owner.host.Cancellation);
+         SourceHttpClient.Reply reply = await this.owner.host.HttpEffects.SendExternal("ask-ai", send.request.Fingerprint, this.position, send.SendAsync, this.owner.host.Cancellation);
          return SourceAiClient.Read(reply, send.request.Streaming, send.request.Protocol);
       }
    }
@@ -89,18 +89,18 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
       /// <summary>
       /// AI requests get a 120-second timeout.
       /// </summary>
-      internal Task<SourceHttpClient.Reply> SendAsync() => this.owner.owner.bczc.Http.Send(this.request.Call, this.owner.owner.bczc.teh, TimeSpan.FromSeconds(120L));
+      internal Task<SourceHttpClient.Reply> SendAsync() => this.owner.owner.host.Http.Send(this.request.Call, this.owner.owner.host.Cancellation, TimeSpan.FromSeconds(120L));
    }
 
    private sealed class HttpCall {
       public SourceHttpClient.Call call;
       public int position;
-      public PascalDatabaseHost.dyp owner;
+      public PascalDatabaseHost.HostInvocation owner;
       public HttpCall() {
       }
 
       internal async Task NotifyAsync(CancellationToken token) {
-         SourceHttpClient.Reply reply = await this.owner.bczc.Http.Send(this.call, token);
+         SourceHttpClient.Reply reply = await this.owner.host.Http.Send(this.call, token);
          string? warning = reply.Warning;
          if (warning != null) {
             // A warning means the data reached the gateway but the request was not confirmed, so
@@ -120,12 +120,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
       }
 
       internal async ValueTask<object?> RunAsync() {
-         SourceHttpClient.Reply reply = await this.owner.bczc.HttpEffects.Send(this.owner.bczc.Http, this.call, this.position, this.owner.bczc.teh);
+         SourceHttpClient.Reply reply = await this.owner.host.HttpEffects.Send(this.owner.host.Http, this.call, this.position, this.owner.host.Cancellation);
          string? warning = reply.Warning;
          if (warning != null) {
             // Unlike NotifyAsync, a warning here does not fail the call; it is added to the script
             // messages, prefixed with the host name, and the reply text is still returned.
-            this.owner.bczc.tef.Messages.Add(new PascalMessage("warning", $"{this.owner.name}: {warning}", (string?)null, (string?)null));
+            this.owner.host.tef.Messages.Add(new PascalMessage("warning", $"{this.owner.name}: {warning}", (string?)null, (string?)null));
          }
 
          return reply.Text;
@@ -134,7 +134,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
    private sealed class AttachmentDelete {
       public SourceLocalAttachment plan;
-      public PascalDatabaseHost.dyq owner;
+      public PascalDatabaseHost.AttachmentDeleteRequest owner;
       public AttachmentDelete() {
       }
 
@@ -143,12 +143,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
          // Checked inside the delegate so an operation that became inactive before the effect runs
          // stops the delete.
          this.owner.operation.RequireDeleteActive();
-         this.owner.bcze.bczc.teh.ThrowIfCancellationRequested();
+         this.owner.owner.host.Cancellation.ThrowIfCancellationRequested();
          bool b;
          string? c = this.plan?.Path;
          // The warning is set only when a path exists and deletion fails; a null plan or a null
          // path produces a reply with no warning.
-         b = c != null && !AttachmentLocal.TryDeleteFile(c, this.owner.bcze.bczc.teh);
+         b = c != null && !AttachmentLocal.TryDeleteFile(c, this.owner.owner.host.Cancellation);
          return new SourceHttpClient.Reply("", b ? "Nie usunięto pliku załącznika. Sprawdź dostęp do katalogu, uprawnienia i blokadę pliku." : null);
       }
    }
@@ -156,26 +156,26 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
    private sealed class AttachmentCopyRequest {
       public (string Id, string Directory) call;
       public SourceAttachmentOperation operation;
-      public PascalDatabaseHost.dyp owner;
+      public PascalDatabaseHost.HostInvocation owner;
       public AttachmentCopyRequest() {
       }
 
       internal async ValueTask<object?> RunAsync() {
          AttachmentCopyWrite write = new AttachmentCopyWrite();
          write.owner = this;
-         this.owner.bczc.teh.ThrowIfCancellationRequested();
+         this.owner.host.Cancellation.ThrowIfCancellationRequested();
          // Ids starting with '-' or equal to "0" are treated as having no attachment: a warning is
          // added and 0 is returned without reading anything.
          if (this.call.Id.StartsWith('-') || this.call.Id == "0") {
-            this.owner.bczc.tef.Messages.Add(new PascalMessage("warning", "Brak załącznika o wskazanym identyfikatorze.", (string?)null, (string?)null));
+            this.owner.host.tef.Messages.Add(new PascalMessage("warning", "Brak załącznika o wskazanym identyfikatorze.", (string?)null, (string?)null));
             return 0.0m;
          }
 
          try {
-            write.file = await this.operation.Read(this.call.Id, this.owner.bczc.teh);
+            write.file = await this.operation.Read(this.call.Id, this.owner.host.Cancellation);
          }
          catch (ApiException error) when (error.Code == "attachment_missing") {
-            this.owner.bczc.tef.Messages.Add(new PascalMessage("warning", "Brak dostępnego załącznika o wskazanym identyfikatorze.", (string?)null, (string?)null));
+            this.owner.host.tef.Messages.Add(new PascalMessage("warning", "Brak dostępnego załącznika o wskazanym identyfikatorze.", (string?)null, (string?)null));
             return 0.0m;
          }
 
@@ -188,12 +188,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
             throw new ApiException(413, "attachment_size", "Załącznik przekracza limit 20 MB.");
          }
 
-         write.target = SourceAttachmentCopy.Destination(this.call.Directory, write.file.FileName, this.owner.bczc.teh);
+         write.target = SourceAttachmentCopy.Destination(this.call.Directory, write.file.FileName, this.owner.host.Cancellation);
          string fingerprint = SourceAttachmentCopy.Fingerprint(this.call.Id, write.target, write.file);
          // The position counter is taken and advanced here, so each copy gets its own slot even
          // when the fingerprint repeats.
-         int position = this.owner.bczc.tef.SourceHttpPosition++;
-         await this.owner.bczc.HttpEffects.SendExternal("attachment-copy", fingerprint, position, write.WriteAsync, this.owner.bczc.teh);
+         int position = this.owner.host.tef.SourceHttpPosition++;
+         await this.owner.host.HttpEffects.SendExternal("attachment-copy", fingerprint, position, write.WriteAsync, this.owner.host.Cancellation);
          return 0.0m;
       }
    }
@@ -209,7 +209,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
          await Task.CompletedTask;
          // RequireActive is passed in so the writer can stop mid-write; a false result becomes a
          // 422 error rather than a warning.
-         if (!SourceLocalFileCopy.WriteBytes(this.file.Bytes, this.target, this.owner.owner.bczc.teh, this.owner.operation.RequireActive)) {
+         if (!SourceLocalFileCopy.WriteBytes(this.file.Bytes, this.target, this.owner.owner.host.Cancellation, this.owner.operation.RequireActive)) {
             throw new ApiException(422, "attachment_copy_failed", "Nie można skopiować załącznika do wybranego katalogu. Sprawdź uprawnienia i blokadę pliku.");
          }
 
@@ -219,7 +219,7 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
    private sealed class EridaImportRequest {
       public int position;
-      public PascalDatabaseHost.dyp owner;
+      public PascalDatabaseHost.HostInvocation owner;
       public EridaImportRequest() {
       }
    }
@@ -233,12 +233,12 @@ public sealed partial class PascalDatabaseHost : IPascalHostObject, IPascalAsync
 
       internal Task<SourceHttpClient.Reply> ReceiveAsync() {
          // The stored received file is deleted before the new receive starts.
-         this.effects.ReceivedFiles.Delete(this.owner.owner.bczc.tef, this.call.File);
-         return this.owner.owner.bczc.EridaImport.Receive(this.call, this.owner.owner.bczc.teh);
+         this.effects.ReceivedFiles.Delete(this.owner.owner.host.tef, this.call.File);
+         return this.owner.owner.host.EridaImport.Receive(this.call, this.owner.owner.host.Cancellation);
       }
    }
 
-   private sealed partial class dzd {
+   private sealed partial class CapturedError {
       public ApiException error;
    }
 }
