@@ -8,26 +8,26 @@ public sealed partial class FormService
 {
     // Local state that the static helpers of FormService.SettingsEditorAndHelpers.cs and FormService.UsersListAndDraftScopes.cs take by
     // reference: each holds only the values its helper reads or fills.
-    private struct cow { public HashSet<string> columns; public DbDataReader reader; }
-    private struct cph { public DbDataReader reader; }
-    private struct crk { public DbDataReader reader; }
-    private struct ceq { public DbDataReader reader; }
-    private struct cer { public DbDataReader reader; }
-    private struct cxa { public DbDataReader reader; }
-    private struct crs { public string db; }
-    private struct ctl { public HashSet<string> sources; }
-    private struct ctm { public string schema; }
-    private struct cua { public IReadOnlyDictionary<string, string> contact; }
-    private struct cgb { public List<NavigationContextAction> result; }
-    private struct cgc { public bool enabled; public bool visible; }
-    private struct chn { public IReadOnlyList<object?> arguments; }
-    private struct ctg { public IReadOnlyList<object?> arguments; }
-    private struct cvx { public IReadOnlyList<object?> arguments; }
-    private struct clv { public Dictionary<string, string?> values; }
-    private struct coy { public Dictionary<string, List<string?>> data; }
-    private struct cro { public Func<string, string?> value; }
-    private struct cxx { public FormRecord record; }
-    private struct cwj { public IReadOnlyDictionary<long, StockCorrectionLine> expected; }
+    private struct ColumnReaderScope { public HashSet<string> columns; public DbDataReader reader; }
+    private struct SqlTextScope { public DbDataReader reader; }
+    private struct SqlTextScope2 { public DbDataReader reader; }
+    private struct SqlTextScope3 { public DbDataReader reader; }
+    private struct SqlTextScope4 { public DbDataReader reader; }
+    private struct UserTextScope { public DbDataReader reader; }
+    private struct QualifiedNameScope { public string db; }
+    private struct PaymentSourcesScope { public HashSet<string> sources; }
+    private struct PaymentSchemaScope { public string schema; }
+    private struct ContactValueScope { public IReadOnlyDictionary<string, string> contact; }
+    private struct ContextActionsScope { public List<NavigationContextAction> result; }
+    private struct ContextActionStateScope { public bool enabled; public bool visible; }
+    private struct ArgumentTextScope { public IReadOnlyList<object?> arguments; }
+    private struct ArgumentTextScope2 { public IReadOnlyList<object?> arguments; }
+    private struct ArgumentTextScope3 { public IReadOnlyList<object?> arguments; }
+    private struct TemplateValuesScope { public Dictionary<string, string?> values; }
+    private struct GsSelectionScope { public Dictionary<string, List<string?>> data; }
+    private struct ValueLookupScope { public Func<string, string?> value; }
+    private struct RecordDateScope { public FormRecord record; }
+    private struct ExpectedLinesScope { public IReadOnlyDictionary<long, StockCorrectionLine> expected; }
 
     /// <summary>
     /// The native database object of a form's script host; a context without a native form host

@@ -108,19 +108,19 @@ public sealed partial class FormService
     internal static bool HasSingleAddonsAction(LegacyFormLayout layout) =>
         layout.Actions.Count(a => a.Kind == "addons" && !a.Hidden && a.Supported) == 1;
 
-    private static string ColumnOrNull(string current, string legacy, ref cow a)
+    private static string ColumnOrNull(string current, string legacy, ref ColumnReaderScope a)
     {
         // The current column name wins when both exist; with neither, the literal NULL keeps the
         // generated SELECT valid.
         return a.columns.Contains(current) ? current : a.columns.Contains(legacy) ? legacy : "NULL";
     }
 
-    private static string SqlText(int index, ref cow a)
+    private static string SqlText(int index, ref ColumnReaderScope a)
     {
         return SqlTextValue.Value(a.reader.GetValue(index), "wartość tekstowa SQL", "database_text_encoding");
     }
 
-    private static string SqlText(int index, ref cph a)
+    private static string SqlText(int index, ref SqlTextScope a)
     {
         return SqlTextValue.Value(a.reader.GetValue(index), "wartość tekstowa SQL", "database_text_encoding");
     }
@@ -132,15 +132,15 @@ public sealed partial class FormService
     internal static string SanitizeText(string text) =>
         new string(text.Where(character => !char.IsControl(character)).Take(240).ToArray()).Trim();
 
-    private static string SqlText(int index, ref crk a)
+    private static string SqlText(int index, ref SqlTextScope2 a)
     {
         return SqlTextValue.Value(a.reader.GetValue(index), "wartość tekstowa SQL", "database_text_encoding");
     }
 
-    private static string QualifiedName(string name, ref crs a) => DatabaseSession.Identifier(a.db) + "." + DatabaseSession.Identifier(name);
+    private static string QualifiedName(string name, ref QualifiedNameScope a) => DatabaseSession.Identifier(a.db) + "." + DatabaseSession.Identifier(name);
 
     /// <summary>Returns an optional payment aggregate expression for a discovered local component.</summary>
-    private static string PaymentSum(string view, ref ctl a, ref ctm b)
+    private static string PaymentSum(string view, ref PaymentSourcesScope a, ref PaymentSchemaScope b)
     {
         // When the view was not discovered, the SQL literal NULL takes the place of the subquery
         // so the outer query still runs without it.
@@ -149,17 +149,17 @@ public sealed partial class FormService
             : "NULL";
     }
 
-    private static string ContactValue(string key, ref cua a)
+    private static string ContactValue(string key, ref ContactValueScope a)
     {
         return a.contact.GetValueOrDefault(key) ?? "";
     }
 
-    private static string SqlText(int index, ref ceq a)
+    private static string SqlText(int index, ref SqlTextScope3 a)
     {
         return SqlTextValue.Value(a.reader.GetValue(index), "wartość tekstowa SQL", "database_text_encoding");
     }
 
-    private static string SqlText(int index, ref cer a)
+    private static string SqlText(int index, ref SqlTextScope4 a)
     {
         return SqlTextValue.Value(a.reader.GetValue(index), "wartość tekstowa SQL", "database_text_encoding");
     }
@@ -167,7 +167,7 @@ public sealed partial class FormService
     internal static string SelectedRowId(Dictionary<string, object?> row) =>
         Convert.ToString(row["id"], CultureInfo.InvariantCulture)!;
 
-    private static void AddContextAction(string key, string caption, string handler, string? parent, ref cgb a, ref cgc b)
+    private static void AddContextAction(string key, string caption, string handler, string? parent, ref ContextActionsScope a, ref ContextActionStateScope b)
     {
         // Surrounding spaces and any leading '%' signs are stripped before validation, so " %Run"
         // is checked as "Run".
@@ -182,7 +182,7 @@ public sealed partial class FormService
     internal static bool IsPrintCallback(string? name) =>
         name?.StartsWith("onprint", StringComparison.OrdinalIgnoreCase) == true;
 
-    private static string ArgumentText(int index, ref chn a)
+    private static string ArgumentText(int index, ref ArgumentTextScope a)
     {
         return a.arguments.Count > index ? Convert.ToString(a.arguments[index], CultureInfo.InvariantCulture) ?? "" : "";
     }
@@ -209,7 +209,7 @@ public sealed partial class FormService
         operators = SetupTarget("dk_variables:default", false, null, false, reason)
     };
 
-    private static void CopyTemplateRow(PascalTableObject data, TemplateQuery? additional, ref clv a)
+    private static void CopyTemplateRow(PascalTableObject data, TemplateQuery? additional, ref TemplateValuesScope a)
     {
         try
         {
@@ -263,7 +263,7 @@ public sealed partial class FormService
         : SqlTextValue.Read(reader, index, nameof(FormService) + ".InvoiceDiscountCompensation.cs",
             "ReadDiscountCompensationAsync", 103);
 
-    private static string GsSelection(string key, ref coy a)
+    private static string GsSelection(string key, ref GsSelectionScope a)
     {
         // No selected value gives "", one value of at most 16 characters is returned, and anything
         // else, including a single null, throws.
@@ -280,7 +280,7 @@ public sealed partial class FormService
     internal static ApiException UnsupportedOpenOptions() => new(422, "form_open_unsupported_options",
         "Funkcja specjalna, zamknięcie rodzica lub plik formularza wymagają osobnego adaptera.");
 
-    private static bool IsEmptyOrZero(string key, ref cro a)
+    private static bool IsEmptyOrZero(string key, ref ValueLookupScope a)
     {
         return a.value(key) is null or "" or "0";
     }
@@ -295,7 +295,7 @@ public sealed partial class FormService
     internal static ApiException PlannerDraftClosed() => new(409, "resource_planner_draft_closed",
         "Otwarcie tego szkicu zostało przerwane. Zaznacz termin ponownie, aby otworzyć nowy formularz.");
 
-    private static string ArgumentText(int index, ref ctg a)
+    private static string ArgumentText(int index, ref ArgumentTextScope2 a)
     {
         return index < a.arguments.Count ? Convert.ToString(a.arguments[index], CultureInfo.InvariantCulture) ?? "" : "";
     }
@@ -312,12 +312,12 @@ public sealed partial class FormService
         internal string RecordId => Saved.SavedRecordId ?? Saved.ClosedStoredId ?? Saved.Context.RecordId!;
     }
 
-    private static string ArgumentText(int index, ref cvx a)
+    private static string ArgumentText(int index, ref ArgumentTextScope3 a)
     {
         return index < a.arguments.Count ? Convert.ToString(a.arguments[index], CultureInfo.InvariantCulture) ?? "" : "";
     }
 
-    private static string UserText(int column, ref cxa a)
+    private static string UserText(int column, ref UserTextScope a)
     {
         return a.reader.IsDBNull(column) ? "" : SqlTextValue.Read(a.reader, column,
             nameof(FormService) + ".UsersList.cs", nameof(UsersListAsync), 49);
@@ -352,7 +352,7 @@ public sealed partial class FormService
     internal static bool TryParseLocalTimestamp(string value, out DateTime result) =>
         DateTime.TryParseExact(value, "yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
 
-    private static DateTime RecordDate(string name, ref cxx a)
+    private static DateTime RecordDate(string name, ref RecordDateScope a)
     {
         if (!DateTime.TryParse(a.record.Values.GetValueOrDefault(name), CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out var date))

@@ -13,7 +13,7 @@ public sealed partial class FormService
     private sealed class StockCorrectionPairScope
     {
         public KeyValuePair<long, List<FormService.StockCorrectionMovement>> pair;
-        public cwj expectedScope;
+        public ExpectedLinesScope expectedScope;
 
         /// <summary>
         /// The key pairs the movement's physical id with the product expected for this pair's key;
