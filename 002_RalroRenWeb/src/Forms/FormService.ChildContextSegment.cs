@@ -214,13 +214,13 @@ public sealed partial class FormService
             if(pending.Xml!=xml||pending.ParentVersion!=lease.Version)
                 throw new ApiException(409,"child_context_changed","Rodzic lub źródło tabeli zmieniło się. Otwórz opcję ponownie.");
         }
-        // The participants' action runs in one transaction (chr); the rows it read, the script
+        // The participants' action runs in one transaction (TrainingParticipantsAction); the rows it read, the script
         // hashes and the dialog target stay on it for the dialog a script may ask for.
-        chr training=new(){atfa=new(){atev=this,module=module,request=request,parentId=parentId},
+        TrainingParticipantsAction training=new(){call=new(){service=this,module=module,request=request,parentId=parentId},
             lease=lease,scope=scope,source=source,action=action,pending=pending};
         try
         {
-            return await database.MutateAsync(configuration,training.atfg,true,ct);
+            return await database.MutateAsync(configuration,training.RunAsync,true,ct);
         }
         catch(NavigationOpenRequired ask)when(ask.Virtual&&request.DialogToken==null&&ask.Table==training.target&&training.before!=null&&training.hashes!=null)
         {

@@ -9,9 +9,9 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class chr
+    private sealed partial class TrainingParticipantsAction
     {
-        public chq atfa;
+        public TrainingParticipantsCall call;
 
         public FormSessions.Lease lease;
 
@@ -29,11 +29,11 @@ public sealed partial class FormService
 
         public string target;
 
-        internal async System.Threading.Tasks.Task<NavigationContextResult> atfg(DbConnection c, DbTransaction tx, ConnectionInfo info, System.Threading.CancellationToken token)
+        internal async System.Threading.Tasks.Task<NavigationContextResult> RunAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, System.Threading.CancellationToken token)
         {
             // Licence checks come first, so a read-only or unlicensed session never reaches the
             // database work.
-            LicenseStatus licenseStatus = await atfa.atev.RequireLicense(token);
+            LicenseStatus licenseStatus = await call.service.RequireLicense(token);
             if (licenseStatus == null)
             {
                 throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
@@ -44,16 +44,16 @@ public sealed partial class FormService
                 throw LicenseService.ReadOnlyFailure();
             }
 
-            atfa.atev.RequireProgramAccess(lease.Plan.Form, licenseStatus);
-            SourceFormProgramAccess.Require(atfa.atev.rap, atfa.atev.rau, licenseStatus, atfa.module, "dk_u_szkolenia");
+            call.service.RequireProgramAccess(lease.Plan.Form, licenseStatus);
+            SourceFormProgramAccess.Require(call.service.rap, call.service.rau, licenseStatus, call.module, "dk_u_szkolenia");
             // Both the form table and the training table must support transactions, since the
             // script writes within this transaction.
             await RequireTransactionalTable(c, tx, info.Database, lease.Plan.Form.Table, token);
             await RequireTransactionalTable(c, tx, info.Database, "dk_u_szkolenia", token);
-            await atfa.atev.ChildParentAsync(lease, source, c, tx, info, token, true);
-            before = await NavigationListActionService.TrainingRows(c, tx, info, atfa.request.SelectedIds, token, atfa.parentId);
+            await call.service.ChildParentAsync(lease, source, c, tx, info, token, true);
+            before = await NavigationListActionService.TrainingRows(c, tx, info, call.request.SelectedIds, token, call.parentId);
 
-            PascalPreparedScript script = atfa.atev.raq.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(atfa.atev.ran.ResolveScript(atfa.module, "uczestnicy_list.pas"), [action.Handler]);
+            PascalPreparedScript script = call.service.raq.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(call.service.ran.ResolveScript(call.module, "uczestnicy_list.pas"), [action.Handler]);
             // When the only diagnostics are missing sources, the action ends with an informational
             // message instead of failing.
             if (PascalMissingSource.OnlyMissing(script.Analysis.Diagnostics))
@@ -77,16 +77,16 @@ public sealed partial class FormService
             PascalExecutionContext context = new PascalExecutionContext(new Dictionary<string, string>(), "0", "dk_u_szkolenia", "List")
                 { LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId) };
             context.HostValues["list:developer"] = (licenseStatus.Developer ? "true" : "false");
-            NavigationTrainingDialog dialog = new NavigationTrainingDialog(context, atfa.request.SelectedIds, action.Handler);
+            NavigationTrainingDialog dialog = new NavigationTrainingDialog(context, call.request.SelectedIds, action.Handler);
             target = dialog.Target;
             FormService.ListVirtualResult virtualResult = null;
-            string dialogToken = atfa.request.DialogToken;
+            string dialogToken = call.request.DialogToken;
             if (dialogToken != null)
             {
-                virtualResult = atfa.atev.TakeListVirtualDialog(dialogToken, scope);
+                virtualResult = call.service.TakeListVirtualDialog(dialogToken, scope);
                 // The pending entry is dropped before the accepted check, so a declined dialog
                 // also cannot be replayed with the same token.
-                atfa.atev._childTrainingPending.TryRemove(dialogToken, out _);
+                call.service._childTrainingPending.TryRemove(dialogToken, out _);
                 if (!virtualResult.Accepted)
                 {
                     return new NavigationContextResult(true, false, Array.Empty<PascalMessage>());
@@ -101,9 +101,9 @@ public sealed partial class FormService
                 }
             }
 
-            NavigationPascalHost host = new NavigationPascalHost(context, c, tx, info, atfa.request.SelectedIds, true, token, null, dialog.ValidateWrite, atfa.atev.rap, licenseStatus);
+            NavigationPascalHost host = new NavigationPascalHost(context, c, tx, info, call.request.SelectedIds, true, token, null, dialog.ValidateWrite, call.service.rap, licenseStatus);
             host.Buffers = new SourceRuntimeBuffers();
-            await atfa.atev.ApplyChildSourceOptionsAsync(c, tx, info, atfa.request, source, lease, host, action, licenseStatus, token);
+            await call.service.ApplyChildSourceOptionsAsync(c, tx, info, call.request, source, lease, host, action, licenseStatus, token);
             dialog.Bind(host, virtualResult);
             context.Host = host;
 
@@ -117,7 +117,7 @@ public sealed partial class FormService
 
             // The script receives every selected id as one argument joined with ';', while change
             // reports below are still written per id.
-            script.ForHooks(action.Handler).Execute(action.Handler, context, [string.Join(';', atfa.request.SelectedIds)]);
+            script.ForHooks(action.Handler).Execute(action.Handler, context, [string.Join(';', call.request.SelectedIds)]);
             // The script must have consumed the participants dialog; returning without it breaks
             // the contract between the handler and the dialog flow.
             if (!dialog.OpenConsumed)
@@ -132,9 +132,9 @@ public sealed partial class FormService
                 throw PascalDatabaseHost.SourceAbortFailure(context);
             }
 
-            Dictionary<string, Dictionary<string, string>> after = await NavigationListActionService.TrainingRows(c, tx, info, atfa.request.SelectedIds, token, atfa.parentId);
-            XmlForm form = atfa.atev.ran.Get(atfa.module, "dk_u_szkolenia:uczestnicy");
-            foreach (string id in atfa.request.SelectedIds)
+            Dictionary<string, Dictionary<string, string>> after = await NavigationListActionService.TrainingRows(c, tx, info, call.request.SelectedIds, token, call.parentId);
+            XmlForm form = call.service.ran.Get(call.module, "dk_u_szkolenia:uczestnicy");
+            foreach (string id in call.request.SelectedIds)
             {
                 // Before and after are indexed by every selected id, so each id must be present in
                 // both row sets or the lookup throws.
@@ -146,19 +146,19 @@ public sealed partial class FormService
                     continue;
                 }
 
-                await LegacyChangeReports.AppendAsync(c, tx, info.Database, atfa.atev.rao.AdministrationUser, "dk_u_szkolenia", id, text, "uczestnicy", token);
-                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, auditId, atfa.atev.rao.AdministrationUser, scope.BranchId, "dk_u_szkolenia", id, "uczestnicy", false, true, token);
+                await LegacyChangeReports.AppendAsync(c, tx, info.Database, call.service.rao.AdministrationUser, "dk_u_szkolenia", id, text, "uczestnicy", token);
+                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, auditId, call.service.rao.AdministrationUser, scope.BranchId, "dk_u_szkolenia", id, "uczestnicy", false, true, token);
             }
 
             return new NavigationContextResult(true, host.Refresh, context.Messages.ToArray());
         }
     }
 
-    // The training participants' action as chr runs it: the service, the module, the request and
+    // The training participants' action as TrainingParticipantsAction runs it: the service, the module, the request and
     // the training the participants belong to.
-    private sealed class chq
+    private sealed class TrainingParticipantsCall
     {
-        public FormService atev;
+        public FormService service;
 
         public string module;
 
@@ -167,9 +167,9 @@ public sealed partial class FormService
         public string parentId;
     }
 
-    private sealed class chs
+    private sealed class ChildContextActionScope
     {
-        public FormService atfe;
+        public FormService service;
 
         public FormSessions.Lease lease;
 
@@ -182,9 +182,9 @@ public sealed partial class FormService
         public NavigationContextAction action;
     }
 
-    private sealed partial class cht
+    private sealed partial class ChildXmlUpdateRun
     {
-        public FormService atfg;
+        public FormService service;
 
         public FormSessions.Lease lease;
 
@@ -204,9 +204,9 @@ public sealed partial class FormService
 
         public IReadOnlyList<Dictionary<string, string>> refreshedRows;
 
-        public Func<NavigationContextAction, bool> atfh;
+        public Func<NavigationContextAction, bool> matchAction;
 
-        internal bool atfj(NavigationContextAction entry)
+        internal bool MatchesAction(NavigationContextAction entry)
         {
             return entry.Key == action.Key;
         }
