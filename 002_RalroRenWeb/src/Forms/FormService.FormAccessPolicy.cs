@@ -20,10 +20,10 @@ public sealed partial class FormService
     {
         // Either the form policy or the caller's flag is enough to make the host read-only.
         bool allowWrite = !IsReadOnlyForm(context) && !readOnly;
-        // ckp (FormService.SaveStepsAndHostAttachment.cs) wires buffers, printing and file inputs into the attached host.
-        var attachment = new ckp { atpj = this, plan = plan, context = context, allowWrite = allowWrite, c = c, tx = tx, info = info,
+        // HostAttachment (FormService.SaveStepsAndHostAttachment.cs) wires buffers, printing and file inputs into the attached host.
+        var attachment = new HostAttachment { service = this, plan = plan, context = context, allowWrite = allowWrite, c = c, tx = tx, info = info,
             license = license, token = token, id = id, previousPrinting = previousPrinting, virtualBuffers = virtualBuffers };
-        IPascalHost Attach(IPascalHost host) => attachment.atpk(host)!;
+        IPascalHost Attach(IPascalHost host) => attachment.Attach(host)!;
         // The virtual result dialog is checked before the record and setup plans, so it wins even
         // when those flags are also set.
         if (context.HostValues.ContainsKey("native:virtual-result-dialog")) return Attach(InvoiceFormPascalHost.AttachVirtualResult(context, c, tx, info, plan.Form, plan.Source, token, license, rap));

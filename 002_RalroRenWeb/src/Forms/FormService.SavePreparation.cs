@@ -183,29 +183,29 @@ public sealed partial class FormService
         // parent is then saved at most once, before or after the child's row.
         if (context.Host is InvoiceFormPascalHost host && parentLease is not null && parentFormSession is not null)
         {
-            host.RequestParentSave = step.atoa;
-            host.SaveParent = step.atob;
+            host.RequestParentSave = step.RequestParentSave;
+            host.SaveParent = step.SaveParentAsync;
         }
         await save.Run(context, async () =>
         {
-            await step.atnv();
-            if (plan.NativeHost) await step.atnx();
+            await step.RunSaveBeforeAsync();
+            if (plan.NativeHost) await step.RunXmlSaveBeforeAsync();
         });
         // A before-save script that answers "falseclose" closes the form without writing the row;
         // "trueclose" closes it once the save is done.
         var closedBefore = SourceSaveClose.Requested(context);
         if (closedBefore)
         {
-            await step.atnw();
+            await step.CloseBeforeSaveAsync();
             if (!SourceSaveClose.Accepted(context))
                 return new SaveTransactionResult(context, stored ?? [], step.runs, context.Messages.ToArray(), [],
                     false, true, (context.Host as InvoiceFormPascalHost)?.Printing, step.id);
         }
         // Loader fields are read first, then the other choice lists; the posted values must match
         // the lists as they stand after the before-save scripts.
-        await step.atnr(true);
-        await step.atnr();
-        ValidateFields(form with { Fields = form.Fields.Select(step.atom).ToArray() }, context.Values!);
+        await step.ReadChoicesAsync(true);
+        await step.ReadChoicesAsync();
+        ValidateFields(form with { Fields = form.Fields.Select(step.WithChoices).ToArray() }, context.Values!);
         FormRequiredFields.Validate(form, plan.Layout, context, Tools.LocalPreferenceFolders.RequiredFieldsDisabled(configuration),
             configuration, stored);
         ValidateNativePolicy(form, context, context.Values!);
@@ -222,11 +222,11 @@ public sealed partial class FormService
             foreach (var numbered in SourceRecordNumbering.SelectSource(form, plan.SourceTable, context.Values))
                 context.Values[numbered.Field] = (await SourceRecordNumbering.ReserveAsync(c, tx, info, numbered, context,
                     ((InvoiceFormPascalHost)context.Host!).NumberIdentity(), token)).Number;
-        foreach (var field in form.Fields.Where(step.atny))
+        foreach (var field in form.Fields.Where(step.PersistsField))
             step.writes[field.Name] = ConvertValue(field, context.Values[field.Name])!;
         // Unchanged values of an existing row are not written again.
         if (!insert)
-            foreach (var field in form.Fields.Where(f => step.writes.ContainsKey(f.Name) && !step.atnz(f)))
+            foreach (var field in form.Fields.Where(f => step.writes.ContainsKey(f.Name) && !step.WriteChanges(f)))
                 step.writes.Remove(field.Name);
         AddManagedValues(step.writes!, form, columns, context.Values!, scope, insert);
         if (insert)
@@ -236,7 +236,7 @@ public sealed partial class FormService
         // come written already.
         if (invoice is { AttachmentIdentifiers.Count: 0 })
             await InvoiceChildService.MaterializeSnapshotAsync(c, tx, info,
-                ran.Get(form.Module, InvoiceChildService.PositionFormKey(context)), invoice.Draft, scope, token, step.atnu);
+                ran.Get(form.Module, InvoiceChildService.PositionFormKey(context)), invoice.Draft, scope, token, step.DeleteSavedRowAsync);
         var audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, token);
         var table = DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(form.Table);
         var names = step.writes.Keys.ToArray();
@@ -281,9 +281,9 @@ public sealed partial class FormService
         context.RecordId = step.savedId!;
         await save.Run(context, async () =>
         {
-            await step.atoe();
-            if (plan.NativeHost) await step.atoh();
-            await step.atoc();
+            await step.RunSaveAfterAsync();
+            if (plan.NativeHost) await step.RunXmlSaveAfterAsync();
+            await step.RunRecordAfterSaveAsync();
         });
         var related = parentFormSession is null ? null : await RunRelatedAfterAddAsync(
             step.earlyParentSave, parentFormSession, step.savedId!, c, tx, info, step.restrictions,
@@ -291,10 +291,10 @@ public sealed partial class FormService
             parentPlan, step.requestedParentSave, relatedParentDraft, confirmation, materializedIds, context);
         step.storedAfter = await ReadRecord(c, tx, info.Database, form.Table, step.savedId!, false, token, step.physicalKey.Name)
             ?? throw new ApiException(409, "record_changed", "Zapisany rekord nie jest już dostępny.");
-        if (!closedBefore && SourceSaveClose.Requested(context)) await step.atoi();
+        if (!closedBefore && SourceSaveClose.Requested(context)) await step.CloseAfterSaveAsync();
         var closeRequested = request.CloseAfterSave || SourceSaveClose.Requested(context);
         // A form that stays open shows the row as stored, with the load hooks run again.
-        if (!closeRequested) await step.atoj();
+        if (!closeRequested) await step.ReloadSavedAsync();
         return new SaveTransactionResult(context, step.storedAfter, step.runs, context.Messages.ToArray(),
             invoice is null ? [] : await InvoiceChildService.ReadSavedRowsAsync(c, tx, info, step.savedId!, false, token),
             true, closeRequested, (context.Host as InvoiceFormPascalHost)?.Printing)

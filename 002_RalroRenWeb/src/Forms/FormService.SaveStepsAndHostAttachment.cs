@@ -22,7 +22,7 @@ public sealed partial class FormService
         /// call. Only the non-loader pass clears earlier choices, so a loader pass adds to the
         /// lists that are already read.
         /// </summary>
-        internal async Task atnr(bool loaderFields = false)
+        internal async Task ReadChoicesAsync(bool loaderFields = false)
         {
             using IDisposable _trace = OperationTrace.Measure("form.save-read-choices");
             if (!loaderFields)
@@ -42,24 +42,24 @@ public sealed partial class FormService
                 await LoadChoices(option, loaderFields, shareable.Contains(option) ? sharedCatalog : null);
         }
 
-        internal Task atnt()
+        internal Task RequirePositionInsertAsync()
         {
             return LegacyTableLimits.RequireInsertAsync(saveScope.c, saveScope.tx, saveScope.info.Database, documentPositions.ChildTable, restrictions, saveScope.license, saveScope.token, true);
         }
-        internal async Task atnu(InvoiceDraftRow row)
+        internal async Task DeleteSavedRowAsync(InvoiceDraftRow row)
         {
             IReadOnlyList<HookRun> deletionRuns = await InvoiceSavedDeletion.Run(saveScope.service.ran, saveScope.service.raq, saveScope.service.rao, plan, saveScope.context, saveScope.currentScope, saveScope.c, saveScope.tx, saveScope.info, row, saveScope.token);
             runs.AddRange(deletionRuns);
         }
-        internal Task atnv()
+        internal Task RunSaveBeforeAsync()
         {
             return FormLifecyclePlan.RunAsync(plan.Scripts, "fonsavebefore", saveScope.context, runs);
         }
-        internal Task atnw()
+        internal Task CloseBeforeSaveAsync()
         {
             return SourceSaveClose.CloseAsync(plan, saveScope.context, runs);
         }
-        internal Task atnx()
+        internal Task RunXmlSaveBeforeAsync()
         {
             return plan.RunXmlEventAsync("onsavebefore", saveScope.context, FormService.NativeDatabase(saveScope.context), runs).AsTask();
         }
@@ -70,7 +70,7 @@ public sealed partial class FormService
         /// still written when its value changed, or for every field when a native record is new (id
         /// "0").
         /// </summary>
-        internal bool atny(FormField f)
+        internal bool PersistsField(FormField f)
         {
             return f.Persist 
                 && (physicalKey.Name.Equals("id", StringComparison.OrdinalIgnoreCase) || !f.Name.Equals(physicalKey.Name, StringComparison.OrdinalIgnoreCase)) 
@@ -85,18 +85,18 @@ public sealed partial class FormService
         /// True when the prepared write differs from the stored value. A missing stored record or
         /// column compares as null.
         /// </summary>
-        internal bool atnz(FormField @field)
+        internal bool WriteChanges(FormField @field)
         {
             FormField f = @field;
             object? value = writes[@field.Name];
             Dictionary<string, string>? stored = saveScope.stored;
             return !FormService.StoredWriteEquals(f, value, stored?.GetValueOrDefault<string, string>(@field.Name));
         }
-        internal void atoa()
+        internal void RequestParentSave()
         {
             this.requestedParentSave = true;
         }
-        internal async ValueTask<string> atob()
+        internal async ValueTask<string> SaveParentAsync()
         {
             // A failure from an earlier attempt is rethrown with its original stack, so later
             // callers in the same save see the same error instead of retrying a half-done parent
@@ -159,43 +159,43 @@ public sealed partial class FormService
                 throw;
             }
         }
-        internal Task atoc()
+        internal Task RunRecordAfterSaveAsync()
         {
             return FormService.RunRecordPluginsAsync(recordAfterSave, after, runs, "RecordAfterSave");
         }
-        internal Task atod()
+        internal Task RunHeaderAfterSaveAsync()
         {
             return FormService.RunInvoiceHeaderAfterSaveAsync(plan, after, runs);
         }
-        internal Task atoe()
+        internal Task RunSaveAfterAsync()
         {
             return FormLifecyclePlan.RunAsync(plan.Scripts, "fonsaveafter", after, runs);
         }
-        internal Task atof()
+        internal Task CompletePurchaseStockAsync()
         {
             return FormService.CompletePurchaseDraftStockAsync(plan, after, formPositions, saveScope.c, saveScope.tx, saveScope.info, runs, saveScope.token);
         }
-        internal Task atog()
+        internal Task RunPrivatePurchaseAfterSaveAsync()
         {
             return FormService.RunAfterSaveWithPrivatePurchaseStockAsync(plan, after, saveScope.nativeParent, saveScope.relatedParentDraft, runs);
         }
-        internal Task atoh()
+        internal Task RunXmlSaveAfterAsync()
         {
             return plan.RunXmlEventAsync("onsaveafter", after, FormService.NativeDatabase(after), runs).AsTask();
         }
-        internal Task atoi()
+        internal Task CloseAfterSaveAsync()
         {
             return SourceSaveClose.CloseAsync(plan, after, runs);
         }
-        internal Task atoj()
+        internal Task ReloadSavedAsync()
         {
             return plan.ReloadAsync(after, savedId, FormService.WireValues(form, saveScope.columns, storedAfter), runs, true, false);
         }
-        internal Task atok()
+        internal Task CloseAfterReloadAsync()
         {
             return SourceSaveClose.CloseAsync(plan, after, runs);
         }
-        internal Task atol()
+        internal Task RunLoadAfterAsync()
         {
             return FormLifecyclePlan.RunAsync(plan.Scripts, "fonloadafter", after, runs);
         }
@@ -203,7 +203,7 @@ public sealed partial class FormService
         /// Returns the field unchanged when no choices were read for it. Otherwise returns a copy
         /// whose Options are rebuilt from the read choices.
         /// </summary>
-        internal FormField atom(FormField @field)
+        internal FormField WithChoices(FormField @field)
         {
             IReadOnlyList<LegacyFieldChoice> values;
             FormField result;
@@ -223,86 +223,86 @@ public sealed partial class FormService
         /// <summary>
         /// True when this header field changed between the stored record and the record after save.
         /// </summary>
-        internal bool aton(string @field)
+        internal bool DiscountHeaderChanged(string @field)
         {
             return !FormService.SameDiscountWarehouseHeader(@field, this.saveScope.stored.GetValueOrDefault<string, string>(@field), this.storedAfter.GetValueOrDefault<string, string>(@field));
         }
     }
 
-    private sealed class cke
+    private sealed class DraftTableScope
     {
         public SourceDocumentDraft table;
 
-        internal bool atoo(SourceStoredDraftRow row)
+        internal bool MatchesTable(SourceStoredDraftRow row)
         {
             return row.Table == this.table.ChildTable;
         }
     }
-    private sealed class ckg
+    private sealed class ColumnNameScope
     {
         public string name;
 
-        internal bool atoq(FormService.Column column)
+        internal bool MatchesColumn(FormService.Column column)
         {
             return column.Name.Equals(this.name, StringComparison.OrdinalIgnoreCase);
         }
     }
 
-    private sealed class ckh
+    private sealed class PostedValueLookup
     {
         public Func<string, string?> previous;
         public DateTime openedAt;
-        public FormService.SourceSaveStep ator;
+        public FormService.SourceSaveStep step;
 
         /// <summary>
         /// Posted values take precedence. Only names missing from them fall back to the previous
         /// lookup, adjusted for native pickers.
         /// </summary>
-        internal string atos(string @field)
+        internal string Value(string @field)
         {
             string value;
-            return this.ator.saveScope.context.Values.TryGetValue(@field, out value) ? value : this.atot(@field);
+            return this.step.saveScope.context.Values.TryGetValue(@field, out value) ? value : this.PreviousValue(@field);
         }
-        internal string? atot(string name)
+        internal string? PreviousValue(string name)
         {
-            FormField? field = this.ator.form.Fields.FirstOrDefault((FormField f) => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            FormField? field = this.step.form.Fields.FirstOrDefault((FormField f) => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             // For a matching form field, a null previous value is passed on as an empty string,
             // and the picker value is resolved against the time the form was opened.
             return field == null ? this.previous(name) : FormLifecyclePlan.NativePickerValue(field, this.previous(name) ?? "", this.openedAt, false);
         }
     }
-    private sealed class ckk
+    private sealed class ChildFormScope
     {
         public XmlForm childForm;
 
-        internal XmlForm atox()
+        internal XmlForm GetChildForm()
         {
             return this.childForm;
         }
     }
-    private sealed class ckl
+    private sealed class ChildRowsSave
     {
         public XmlForm childForm;
         public IReadOnlyDictionary<long, long> childIds;
         public bool applyDiscount;
-        public FormService.SourceSaveStep atoy;
-        public Func<InvoiceDraftRow, bool> atoz;
+        public FormService.SourceSaveStep step;
+        public Func<InvoiceDraftRow, bool> changedRow;
 
-        internal Task atpa()
+        internal Task RequireInsertAsync()
         {
-            return LegacyTableLimits.RequireInsertAsync(atoy.saveScope.c, atoy.saveScope.tx, atoy.saveScope.info.Database, childForm.Table, atoy.restrictions, atoy.saveScope.license, atoy.saveScope.token, true);
+            return LegacyTableLimits.RequireInsertAsync(step.saveScope.c, step.saveScope.tx, step.saveScope.info.Database, childForm.Table, step.restrictions, step.saveScope.license, step.saveScope.token, true);
         }
-        internal XmlForm atpb()
+        internal XmlForm GetChildForm()
         {
             return this.childForm;
         }
-        internal long atpc(InvoiceDraftRow row)
+        internal long ChildId(InvoiceDraftRow row)
         {
             // Throws when the row has no entry in childIds, so every row handled here must already
             // have a child id.
             return this.childIds[row.Id];
         }
-        internal bool atpd(InvoiceDraftRow row)
+        internal bool RowChanged(InvoiceDraftRow row)
         {
             // When a discount is applied, every row is treated as changed, not only the edited
             // ones.
@@ -310,44 +310,44 @@ public sealed partial class FormService
         }
     }
 
-    private sealed class ckm
+    private sealed class PurchaseStockRowsScope
     {
         public long[] added;
-        public FormService.ckl atpe;
+        public FormService.ChildRowsSave save;
 
-        internal Task atpf()
+        internal Task CompleteAsync()
         {
-            return FormService.CompletePurchaseStockRowsAsync(atpe.atoy.plan, atpe.atoy.saveScope.context, added, atpe.atoy.saveScope.c, atpe.atoy.saveScope.tx, atpe.atoy.saveScope.info, atpe.atoy.runs, atpe.atoy.saveScope.token);
+            return FormService.CompletePurchaseStockRowsAsync(save.step.plan, save.step.saveScope.context, added, save.step.saveScope.c, save.step.saveScope.tx, save.step.saveScope.info, save.step.runs, save.step.saveScope.token);
         }
     }
-    private sealed class ckn
+    private sealed class SaveQuestion
     {
         public NativeSourceQuestion question;
         public int? answer;
-        public FormService.SourceSaveStep atpg;
+        public FormService.SourceSaveStep step;
 
-        internal async Task atph()
+        internal async Task AskAsync()
         {
-            object? value = await atpg.saveScope.continuation.Ask(question);
+            object? value = await step.saveScope.continuation.Ask(question);
             // The answer is converted with the invariant culture; a null answer becomes 0.
             answer = new int?(Convert.ToInt32(value, CultureInfo.InvariantCulture));
         }
     }
-    private sealed class cko
+    private sealed class FieldChoiceScope
     {
         public KeyValuePair<string, IReadOnlyList<LegacyFieldChoice>> choice;
 
-        internal bool atpi(FormField @field)
+        internal bool MatchesChoice(FormField @field)
         {
             return @field.Name == choice.Key;
         }
     }
 
-    private sealed partial class ckp
+    private sealed partial class HostAttachment
     {
         public SourceRuntimeBuffers? virtualBuffers;
         public PascalExecutionContext context;
-        public FormService atpj;
+        public FormService service;
         public FormLifecyclePlan plan;
         public bool allowWrite;
         public DbTransaction? tx;
@@ -357,19 +357,19 @@ public sealed partial class FormService
         public CancellationToken token;
         public string? id;
         public SourcePrintHost? previousPrinting;
-        public ckp() { }
+        public HostAttachment() { }
 
-        internal IPascalHost? atpk(IPascalHost? host)
+        internal IPascalHost? Attach(IPascalHost? host)
         {
             // Buffers come from the first source found: explicit virtual buffers, then the virtual
             // dialog named in the host values, then the shared source buffers.
             SourceRuntimeBuffers buffers = this.virtualBuffers ?? (this.context.HostValues.TryGetValue("native:virtual-dialog", out string? details)
-                ? this.atpj._virtualDialogs.Buffers(details, this.plan.Form.Module, this.plan.Form.Key)
-                : this.atpj.rao.SourceBuffers);
+                ? this.service._virtualDialogs.Buffers(details, this.plan.Form.Module, this.plan.Form.Key)
+                : this.service.rao.SourceBuffers);
             if (host is SetupFormPascalHost setupHost)
             {
                 setupHost.Buffers = buffers;
-                setupHost.Database.Registry = this.atpj._registry ?? SourceRegistryClient.Shared;
+                setupHost.Database.Registry = this.service._registry ?? SourceRegistryClient.Shared;
             }
             if (host is InvoiceFormPascalHost invoiceHost)
             {
@@ -377,7 +377,7 @@ public sealed partial class FormService
                 // the delegate is never set.
                 if (this.allowWrite && this.tx != null && SourceCruWithdrawal.Matches(this.plan.Form))
                 {
-                    invoiceHost.StageCruWithdrawal = (agreement) => this.atpj.StageCruWithdrawalAsync(this.context, agreement, this.c, this.tx, this.info, this.license, this.token, false).GetAwaiter().GetResult();
+                    invoiceHost.StageCruWithdrawal = (agreement) => this.service.StageCruWithdrawalAsync(this.context, agreement, this.c, this.tx, this.info, this.license, this.token, false).GetAwaiter().GetResult();
                 }
                 if (this.allowWrite && this.tx != null && FormService.IsLegacyCreator(this.plan))
                 {
@@ -387,7 +387,7 @@ public sealed partial class FormService
                         // currently open.
                         if (@record != this.context.RecordId || module != this.context.Values.GetValueOrDefault("own_module_name"))
                             throw new ApiException(403, "creator_legacy_scope", "Skrypt nie może generować definicji innego projektu.");
-                        LegacyCreatorPages pages = this.atpj.rao.ReadLegacyCreatorFormPages(this.c, this.tx, this.info, @record, this.token, module).GetAwaiter().GetResult();
+                        LegacyCreatorPages pages = this.service.rao.ReadLegacyCreatorFormPages(this.c, this.tx, this.info, @record, this.token, module).GetAwaiter().GetResult();
                         FormService.ProjectLegacyCreatorPages(this.context, pages);
                         // The structure effect is cleared first, so it holds a page id only after
                         // a compile whose pages can be published.
@@ -397,17 +397,17 @@ public sealed partial class FormService
                     };
                 }
                 invoiceHost.Database.OwnRecordPrimaryKey = FormService.PhysicalKeyName(this.context);
-                invoiceHost.Database.Cepik = this.atpj._cepik ?? SourceCepikClient.Shared;
-                invoiceHost.Database.Registry = this.atpj._registry ?? SourceRegistryClient.Shared;
+                invoiceHost.Database.Cepik = this.service._cepik ?? SourceCepikClient.Shared;
+                invoiceHost.Database.Registry = this.service._registry ?? SourceRegistryClient.Shared;
                 invoiceHost.Buffers = buffers;
-                FormSessionScope inputScope = this.atpj.rao.SourceFileScope(this.plan.Form.Module, this.plan.Form.Key, this.id!);
+                FormSessionScope inputScope = this.service.rao.SourceFileScope(this.plan.Form.Module, this.plan.Form.Key, this.id!);
                 // An absent session id becomes an empty string, and both file delegates use this
                 // value captured now, not a later one.
                 string? inputSession = this.context.HostValues.GetValueOrDefault("native:fileInputSession", "");
-                invoiceHost.ReadInputFile = (file) => this.atpj._sourceFileInputs.Read(inputSession!, inputScope, file);
-                invoiceHost.InputFileExists = (file) => this.atpj._sourceFileInputs.Exists(inputSession!, inputScope, file);
+                invoiceHost.ReadInputFile = (file) => this.service._sourceFileInputs.Read(inputSession!, inputScope, file);
+                invoiceHost.InputFileExists = (file) => this.service._sourceFileInputs.Exists(inputSession!, inputScope, file);
                 if (SourceOdtInputs.Supports(this.plan.Form, "path"))
-                    invoiceHost.Database.ReadSourceOdt = (file) => this.atpj._sourceOdtInputs.Read(this.context.HostValues.GetValueOrDefault("source-input:odt", ""), file);
+                    invoiceHost.Database.ReadSourceOdt = (file) => this.service._sourceOdtInputs.Read(this.context.HostValues.GetValueOrDefault("source-input:odt", ""), file);
                 // This cache lives as long as this host and ignores case in names, so each list is
                 // read at most once per script run.
                 Dictionary<string, IReadOnlyList<LegacyFieldChoice>> comboChoices = new(StringComparer.OrdinalIgnoreCase);
@@ -419,7 +419,7 @@ public sealed partial class FormService
                     LegacyFieldOptionsDefinition? definition = this.plan.Options.SingleOrDefault((option) => option.Field.Equals(name, StringComparison.OrdinalIgnoreCase));
                     if (definition is null || !definition.Supported || definition.AllowsCustomValue)
                         throw new ApiException(422, "source_column_combo", "Kontrolka nie ma obsługi źródłowej listy wyboru.");
-                    LegacyFieldOptionSnapshot materialized = this.atpj.rao.MaterializeLegacyFieldOptionsAsync(
+                    LegacyFieldOptionSnapshot materialized = this.service.rao.MaterializeLegacyFieldOptionsAsync(
                         this.c,
                         this.tx ?? throw new ApiException(409, "source_column_combo", "Brakuje transakcji bieżącej operacji listy wyboru."),
                         this.info,
@@ -434,31 +434,31 @@ public sealed partial class FormService
                         throw new ApiException(422, "source_column_combo", "Lista wyboru wymaga pełnego zakresu i obsługi źródłowych warunków.");
                     return comboChoices[name] = materialized.Options;
                 };
-                invoiceHost.Printing = new SourcePrintHost(this.atpj.ran, this.plan.Form, invoiceHost.Database, this.context, this.atpj.rap, null);
+                invoiceHost.Printing = new SourcePrintHost(this.service.ran, this.plan.Form, invoiceHost.Database, this.context, this.service.rap, null);
                 // Print state carries over from the previous host so consecutive script runs keep
                 // one printing sequence.
                 invoiceHost.Printing.ContinueFrom(this.previousPrinting);
-                invoiceHost.Printing.RequirePrint = () => this.atpj.rao.RequireApplicationPrintAsync(this.c, this.tx, this.info, this.token).GetAwaiter().GetResult();
+                invoiceHost.Printing.RequirePrint = () => this.service.rao.RequireApplicationPrintAsync(this.c, this.tx, this.info, this.token).GetAwaiter().GetResult();
                 // The default print snapshot is read for this record through the general print
                 // request, against the version the script expects.
                 invoiceHost.Printing.PrepareDefaultSnapshot = async (expectedVersion) => await new DefaultPrintRequest
                 {
-                    service = this.atpj, id = this.id!, context = this.context, plan = this.plan, license = this.license,
+                    service = this.service, id = this.id!, context = this.context, plan = this.plan, license = this.license,
                     c = this.c, tx = this.tx, info = this.info, token = this.token
                 }.ReadAsync(expectedVersion?.ToString(CultureInfo.InvariantCulture)!);
                 invoiceHost.InvokeSourcePlugin = (name) =>
                 {
-                    string path = this.atpj.ran.ResolveScript("plugins", "00_fncpl/fncpl_functions.pas");
+                    string path = this.service.ran.ResolveScript("plugins", "00_fncpl/fncpl_functions.pas");
                     // Only this one plugin function degrades to an empty result when the plugin
                     // file is missing. The gap is recorded, and other names still go on to load
                     // the file.
                     if (name.Equals("fncpl_zadanie_to_historia", StringComparison.OrdinalIgnoreCase)
                         && !ModuleFiles.Exists(path))
                     {
-                        this.atpj.rat?.RecordMissingPlugin("plugins/00_fncpl/fncpl_functions.pas", plan.Form.Module + "/" + plan.Form.Key);
+                        this.service.rat?.RecordMissingPlugin("plugins/00_fncpl/fncpl_functions.pas", plan.Form.Module + "/" + plan.Form.Key);
                         return "";
                     }
-                    return InvoiceFormPascalHost.CreateRuntime(this.atpj.raq, null)
+                    return InvoiceFormPascalHost.CreateRuntime(this.service.raq, null)
                         .PrepareFragmentInContext(path, "fncpl_functions", plan.Form.Scripts, new[] { name })
                         .Execute(name, context).Result;
                 };
