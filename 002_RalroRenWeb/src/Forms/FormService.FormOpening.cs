@@ -13,22 +13,22 @@ using RalroRen.Web.Programs;
 
 public sealed partial class FormService
 {
-	private sealed partial class cix
+	private sealed partial class FormOpeningState
 	{
 		// The fingerprint of schema, record, layout and parent that a paused opening compares on
 		// resume.
-		internal Task<string> atim(DbConnection c, DbTransaction? tx, DatabaseInfo info, CancellationToken token) =>
-			atia.OpeningSnapshot(form, key, module, id, opening, parentBinding, parentLease, generated, originItem,
+		internal Task<string> SnapshotAsync(DbConnection c, DbTransaction? tx, DatabaseInfo info, CancellationToken token) =>
+			service.OpeningSnapshot(form, key, module, id, opening, parentBinding, parentLease, generated, originItem,
 				openingFormDraft, sourceCalendar, sourceGantt, sourceResourcePlanner, readOnly, c, tx!, info, token);
 
 		// A failed opening gives back the relation id it allocated for a new invoice.
-		internal void atij() => atia.ReleaseAllocatedRelation(ref allocatedRelation);
+		internal void ReleaseRelation() => service.ReleaseAllocatedRelation(ref allocatedRelation);
 
 		// The form, its scripts and the navigation item the opening started from are unchanged.
 		internal bool OpeningSourcesUnchanged() =>
-			atia.OpeningStillCurrent(opening, parentLease, generated, form, module, key, originItem);
+			service.OpeningStillCurrent(opening, parentLease, generated, form, module, key, originItem);
 
-		internal async Task<FormRecord?> atin(CancellationToken token, DbConnection c, DbTransaction? tx, DatabaseInfo info)
+		internal async Task<FormRecord?> RunOpeningAsync(CancellationToken token, DbConnection c, DbTransaction? tx, DatabaseInfo info)
 		{
 			IDisposable act = OperationTrace.Measure("form.database-and-lifecycle");
 			try
@@ -36,34 +36,34 @@ public sealed partial class FormService
 				IDisposable scopeSchemaRecord = OperationTrace.Measure("form.scope-schema-record");
 				try
 				{
-					FormSessionScope scope = await atia.rao.RequireFormScopeAsync(c, tx, info, module, key, id, expectedOpeningScope, token);
+					FormSessionScope scope = await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, expectedOpeningScope, token);
 					if (campaignHistoryContact != null)
 					{
-						await atia.RequireCampaignHistoryFormAsync(c, tx, info, form, id, campaignHistoryContact, token, false);
+						await service.RequireCampaignHistoryFormAsync(c, tx, info, form, id, campaignHistoryContact, token, false);
 					}
 					if (generated != null)
 					{
-						await atia.rao.RequireLegacyCreatorRecordAsync(c, tx, info, generated.Binding, token, false);
+						await service.rao.RequireLegacyCreatorRecordAsync(c, tx, info, generated.Binding, token, false);
 					}
 					// Branch-limited reads return early with a read-only record that holds only
 					// visible fields. No opening scripts run and no session is created for them.
-					bool branchScope = branchListEntry && atia.rao.IsBranchLimitedRead(tx);
+					bool branchScope = branchListEntry && service.rao.IsBranchLimitedRead(tx);
 					companyCreation?.RequireScope(scope);
 					if (navigationBinding != null)
 					{
-						await atia.rao.RequireNavigationFormIdentityAsync(c, tx, info, atia.CurrentNavigationForm(navigationBinding), navigationBinding, license, token, !readOnly);
+						await service.rao.RequireNavigationFormIdentityAsync(c, tx, info, service.CurrentNavigationForm(navigationBinding), navigationBinding, license, token, !readOnly);
 					}
 					if (sourceCalendar != null)
 					{
-						await atia.rao.RequireSourceCalendarFormAsync(c, tx, info, atir, sourceCalendar, form.Table, id, token, true, !readOnly);
+						await service.rao.RequireSourceCalendarFormAsync(c, tx, info, currentCalendar, sourceCalendar, form.Table, id, token, true, !readOnly);
 					}
 					if (sourceGantt != null)
 					{
-						await atia.rao.RequireSourceGanttFormAsync(c, tx, info, atis, sourceGantt, form.Table, id, token, true, !readOnly);
+						await service.rao.RequireSourceGanttFormAsync(c, tx, info, currentGantt, sourceGantt, form.Table, id, token, true, !readOnly);
 					}
 					if (sourceResourcePlanner != null)
 					{
-						await atia.rao.RequireResourcePlannerFormAsync(c, tx, info, atit, sourceResourcePlanner, form.Table, id, token, !readOnly, true);
+						await service.rao.RequireResourcePlannerFormAsync(c, tx, info, currentResourcePlanner, sourceResourcePlanner, form.Table, id, token, !readOnly, true);
 					}
 					if (originItem != null && originItem.VariantSelector == null && navigationBinding == null)
 					{
@@ -75,27 +75,27 @@ public sealed partial class FormService
 						// it no longer matches the one the form was opened from, the open fails
 						// with 409, so no record is shown under a changed list.
 						var current = branchScope
-							? (atia.ras ?? new NavigationCatalog(atia.rap)).GetCurrent(originItem.Module, originItem.Menu, originItem.Name)
+							? (service.ras ?? new NavigationCatalog(service.rap)).GetCurrent(originItem.Module, originItem.Menu, originItem.Name)
 							: originItem;
 						if (branchScope && !NavigationCatalog.SameSource(originItem, current))
 						{
 							throw new ApiException(409, "form_native_source_changed", "Definicja listy zmieniła się. Otwórz rekord ponownie.");
 						}
-						await atia.rao.RequireNavigationRecordAsync(c, tx, info, current, id, license, token);
+						await service.rao.RequireNavigationRecordAsync(c, tx, info, current, id, license, token);
 					}
 					if (originItem?.VariantSelector != null && license != null)
 					{
-						var actual = await atia.rao.NavigationVariantAsync(c, tx, info, originItem, originPhysicalId, license, token);
+						var actual = await service.rao.NavigationVariantAsync(c, tx, info, originItem, originPhysicalId, license, token);
 						// The variant is read again from the database. If the effective form key
 						// no longer matches the requested key, the record type changed while
 						// opening and the form is rejected.
-						if (atia.EffectiveFormKey($"{navigationEditor.Table}:{actual}", license) != key)
+						if (service.EffectiveFormKey($"{navigationEditor.Table}:{actual}", license) != key)
 						{
 							throw new ApiException(409, "form_variant_changed", "Typ rekordu zmienił się podczas otwierania. Otwórz rekord ponownie.");
 						}
 					}
 					// The opening reads in a read-only transaction, so the parent is read without row locks.
-					var nativeParent = await atia.PrepareRelatedParentAsync(
+					var nativeParent = await service.PrepareRelatedParentAsync(
 						parentBinding, parentLease, form, id, c, tx, info, license, token, false, false);
 					string? reportSourceField =
 						prepared.Plan.Layout.Actions.Any(action => action.Kind == "addons" && action.Supported)
@@ -147,8 +147,8 @@ public sealed partial class FormService
 					{
 						additionalFormDefinition = listVirtualResult
 							? form
-							: await SourceAdditionalFields.ExpandAsync(atia.ran,
-								form, c, tx, info, token, prepared.Plan.Source, atia.rat);
+							: await SourceAdditionalFields.ExpandAsync(service.ran,
+								form, c, tx, info, token, prepared.Plan.Source, service.rat);
 					}
 					// SourceAdditionalFields returns the same instance when it adds nothing. Any
 					// other instance means fields were added, so the plan is prepared again for
@@ -158,7 +158,7 @@ public sealed partial class FormService
 						using (OperationTrace.Measure("form.additional-reprepare"))
 						{
 							form = additionalFormDefinition;
-							prepared = atia.Prepare(form, defaults, prepared.Plan, defaultsFromSource: defaultsFromSource);
+							prepared = service.Prepare(form, defaults, prepared.Plan, defaultsFromSource: defaultsFromSource);
 						}
 					}
 					// Id "0" means a new record, so no row is read and stored stays null. Later
@@ -167,13 +167,13 @@ public sealed partial class FormService
 						? null
 						: await FormService.ReadRecord(c, tx, info.Database, form.Table, id, false, token,
 							physicalKey?.Name ?? "id");
-					atia.WarnColumnTypes(form, columns, info);
+					service.WarnColumnTypes(form, columns, info);
 					var wireStored = FormService.WireValues(form, columns, stored);
 					bool useNamedDraft = id == "0" && !listVirtualResult &&
 						!prepared.Plan.NativeInvoice && !SourceOperationalForms.UserCart(form);
 					LegacyFormLayout draftLayout = prepared.Plan.Layout;
 					IReadOnlySet<string>? unavailablePages = null;
-					if ((prepared.Plan.NativeHost || branchScope) && atia.rar != null)
+					if ((prepared.Plan.NativeHost || branchScope) && service.rar != null)
 					{
 						using var layoutMeasure = OperationTrace.Measure("form.layout-conditions");
 						// Child tables for layout conditions are collected only for a brand new
@@ -186,12 +186,12 @@ public sealed partial class FormService
 								.Select(table => table.ParentLink?.ChildTable).OfType<string>()
 								.Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
 							: [];
-						var permissions = await atia.rao.GetNavigationPermissionContextAsync(
+						var permissions = await service.rao.GetNavigationPermissionContextAsync(
 							c, tx, info, token,
 							LegacyFormLayoutService.RequiredConditions(prepared.Plan.Layout), form.Table,
 							conditionEntities);
 						resolvedLayout = new LegacyFormLayoutService(
-							new LegacyFormLayoutCatalog(atia.ran), atia.rao, atia.rar)
+							new LegacyFormLayoutCatalog(service.ran), service.rao, service.rar)
 							.Resolve(prepared.Plan.Layout, license, permissions with
 							{
 								FieldValues = (wireStored ?? form.Fields.ToDictionary(field => field.Name, field => field.Default))
@@ -248,7 +248,7 @@ public sealed partial class FormService
 							OnlyModal = onlyModal,
 							BranchOrigin = new BranchFormOrigin(
 								originItem.Module, originItem.Menu, originItem.Name, originItem.SourceFingerprint),
-							BranchPickerFields = atia.BranchPickerFields(branchLayout,
+							BranchPickerFields = service.BranchPickerFields(branchLayout,
 								prepared.Plan.SourceTable, branchNames),
 							ScriptButtons = [.. branchButtons.Select(action => new FormScriptButton(
 								action.Name, action.Caption, true, []) { ObjectAction = "branch-picker", Parent = action.Attributes.GetValueOrDefault("$parent", "") })],
@@ -267,7 +267,7 @@ public sealed partial class FormService
 					}
 					if (prepared.Plan.NativeSetup)
 					{
-						await atia.RequireSetupFormTargetAsync(form, c, tx, info, token, companyCreation);
+						await service.RequireSetupFormTargetAsync(form, c, tx, info, token, companyCreation);
 						SourceSetupForms.ValidateRow(form, id, stored, companyCreation);
 					}
 					List<string> diagnostics = prepared.Plan.Diagnostics.ToList();
@@ -338,7 +338,7 @@ public sealed partial class FormService
 							// when it has none, as the parent value.
 							string[]? filterParents = placed is [LegacyFormLayoutField parent] &&
 								SourceListLoader.IsField(parent) ? [optionContext.Values.GetValueOrDefault(definition.Field, "0")] : null;
-							var materialized = await atia.rao.MaterializeLegacyFieldOptionsAsync(
+							var materialized = await service.rao.MaterializeLegacyFieldOptionsAsync(
 								c, tx, info, definition,
 								CallCenterStepLimit, token, context: optionContext,
 								includeBlank: false,
@@ -366,7 +366,7 @@ public sealed partial class FormService
 						}
 						catch (ApiException error) when (error.StatusCode == 422)
 						{
-							atia.rat?.RecordException(error, "forms", "load/field-options", error.Code);
+							service.rat?.RecordException(error, "forms", "load/field-options", error.Code);
 							diagnostics.Add(error.Message);
 							options[definition.Field] = new LegacyFieldOptions(definition.Module,
 								definition.FormKey, definition.Field, definition.Editor, false, false, false,
@@ -378,13 +378,13 @@ public sealed partial class FormService
 					{
 						diagnostics.Add(license?.ReadOnly == true
 							? LicenseService.ReadOnlyFailure(license).Message
-							: atia.rao.ReadOnlyFormPreview
+							: service.rao.ReadOnlyFormPreview
 								? "Zalogowane konto ma dostęp tylko do podglądu. Aby edytować, użyj konta z uprawnieniami do zapisu."
 								: "Widok, z którego otwarto formularz, pozwala tylko na odczyt tego rekordu.");
 					}
 					else if (!listVirtualResult)
 					{
-						string? blocked = atia.WriteBlockReason(info);
+						string? blocked = service.WriteBlockReason(info);
 						if (blocked != null)
 						{
 							diagnostics.Add(blocked);
@@ -427,11 +427,11 @@ public sealed partial class FormService
 						{
 							if (!listVirtualResult)
 							{
-								if (atia.rba != null || openingDialog != null)
+								if (service.rba != null || openingDialog != null)
 								{
 									if (prepared.Plan.NativeHost && opening == null)
 									{
-										opening = new(prepared.Plan, scope, ct, atia.rao.SourceContinuationCancellation);
+										opening = new(prepared.Plan, scope, ct, service.rao.SourceContinuationCancellation);
 									}
 								}
 							}
@@ -441,11 +441,11 @@ public sealed partial class FormService
 								{
 									throw new ApiException(409, "form_open_reference_owner", "Zmieniono właściciela otwieranego formularza.");
 								}
-								opening.ReferenceScope = atia.rao.ReferenceImportScope(info);
+								opening.ReferenceScope = service.rao.ReferenceImportScope(info);
 								// Only a resumed opening carries a snapshot. On a first pass it is
 								// null and the comparison is skipped.
 								if (opening.Snapshot is { } snapshot &&
-									snapshot != await atim(c, tx, info, token))
+									snapshot != await SnapshotAsync(c, tx, info, token))
 								{
 									throw new ApiException(409, "form_open_reference_conflict",
 										"Zmieniono schemat, rekord, układ lub rodzica podczas importu. Otwórz formularz ponownie.");
@@ -454,9 +454,9 @@ public sealed partial class FormService
 								{
 									if (openingFormDraft != null)
 									{
-										await atia.RequireFormDraftAsync(openingFormDraft, prepared.Plan,
+										await service.RequireFormDraftAsync(openingFormDraft, prepared.Plan,
 											existing, c, tx, info, license, token);
-										var rows = await atia.MaterializeFormDraftAsync(openingFormDraft, c, tx,
+										var rows = await service.MaterializeFormDraftAsync(openingFormDraft, c, tx,
 											info, license, token, openingDraftIds);
 										openingDraftIds = rows;
 										if (openingLastInsertId != null)
@@ -469,7 +469,7 @@ public sealed partial class FormService
 											_ = await last.ExecuteScalarAsync(token);
 										}
 									}
-									var host = atia.AttachNativeHost(prepared.Plan, existing, c, tx, info, id,
+									var host = service.AttachNativeHost(prepared.Plan, existing, c, tx, info, id,
 										token, license, nativeParent,
 										(existing.Host as InvoiceFormPascalHost)?.Printing);
 									if (opening.Question != null)
@@ -487,7 +487,7 @@ public sealed partial class FormService
 										settingsDatabase.RequireSettingsAccess();
 									}
 									opening.Bind(existing, host, documentDraft == null,
-										openingDialog != null, atia.rba != null);
+										openingDialog != null, service.rba != null);
 								}
 							}
 							if (opening?.Opening == null)
@@ -504,9 +504,9 @@ public sealed partial class FormService
 												// initialized with it below.
 												if (prepared.Plan.NativeInvoice && id == "0" && form.Table == "dk_faktury")
 												{
-													hostContext.DraftRelationId = allocatedRelation ??= atia._invoiceDrafts.AllocateRelationId();
+													hostContext.DraftRelationId = allocatedRelation ??= service._invoiceDrafts.AllocateRelationId();
 												}
-												return atia.AttachNativeHost(prepared.Plan, hostContext,
+												return service.AttachNativeHost(prepared.Plan, hostContext,
 													c, tx, info, id, token, license, nativeParent);
 											}
 											: null, contextualLayout: resolvedLayout, deferLoadAfter: true);
@@ -533,7 +533,7 @@ public sealed partial class FormService
 									// the opening resumes. If the schema, record, layout or parent
 									// changed in between, the resumed open fails with
 									// form_open_reference_conflict.
-									opening.Snapshot = await atim(c, tx, info, token);
+									opening.Snapshot = await SnapshotAsync(c, tx, info, token);
 									return null;
 								}
 								context = await opening.Opening!;
@@ -552,8 +552,8 @@ public sealed partial class FormService
 							FormService.BindLegacyCreatorRecord(context, generated);
 							if (SourceLoadClose.Requested(context))
 							{
-								await atia.RequireNavigationFormOutcomeAsync(context, form, c, tx, info, token, !readOnly);
-								atia.RequireSourceViewRevision(context, form);
+								await service.RequireNavigationFormOutcomeAsync(context, form, c, tx, info, token, !readOnly);
+								service.RequireSourceViewRevision(context, form);
 								SourceSaveClose.Close(prepared.Plan, context, hooks);
 								FormService.RequireCompletedNativeDatabase(context);
 								SourcePrintHost? preview = (context.Host as InvoiceFormPascalHost)?.Printing;
@@ -645,7 +645,7 @@ public sealed partial class FormService
 								if (await bound.AtBoundary(bound.Completing))
 								{
 									await CaptureOpeningDraftAsync(c, tx, info, context, true, token);
-									opening.Snapshot = await atim(c, tx, info, token);
+									opening.Snapshot = await SnapshotAsync(c, tx, info, token);
 									return null;
 								}
 								opening.Detach();
@@ -658,7 +658,7 @@ public sealed partial class FormService
 							SourceSetupForms.ProtectControls(form, context);
 							if (resolvedLayout != null)
 							{
-								(form, resolvedLayout) = await atia.ResolveChecklists(
+								(form, resolvedLayout) = await service.ResolveChecklists(
 									prepared.Plan, form, resolvedLayout, context, c, tx, info, token);
 							}
 							eventBindings = prepared.Plan.Events(context);
@@ -757,7 +757,7 @@ public sealed partial class FormService
 							}
 							if (!readOnly && tx != null)
 							{
-								await atia.ShowCruWithdrawalButtonAsync(form, context, id, stored, c, tx, info, token);
+								await service.ShowCruWithdrawalButtonAsync(form, context, id, stored, c, tx, info, token);
 							}
 							if (origin != null)
 							{
@@ -806,14 +806,14 @@ public sealed partial class FormService
 								}
 							}
 							SourcePrintHost? openingPreview = (context.Host as InvoiceFormPascalHost)?.Printing;
-							await atia.RequireNavigationFormOutcomeAsync(context, form, c, tx, info, token, !readOnly);
+							await service.RequireNavigationFormOutcomeAsync(context, form, c, tx, info, token, !readOnly);
 							if (openingPreview?.HasPreview == true)
 							{
 								openingPreview.AuthorizeCurrentPreview();
 								openingPreview.PreparePreview();
 								openingPrint = openingPreview;
 							}
-							atia.RequireSourceViewRevision(context, form);
+							service.RequireSourceViewRevision(context, form);
 							SourceCompanyCreation.CaptureInitial(context);
 							if (openingFormDraft != null)
 							{
@@ -837,7 +837,7 @@ public sealed partial class FormService
 								stored?.GetValueOrDefault("add_id_users") == context.LoginIdentity?.UserId)
 							{
 								FormService.ProjectLegacyCreatorPages(context,
-									await atia.rao.ReadLegacyCreatorFormPages(
+									await service.rao.ReadLegacyCreatorFormPages(
 										c, tx, info, id, token, null));
 							}
 							if (!readOnly && parentBinding == null && !listVirtualResult)
@@ -855,12 +855,12 @@ public sealed partial class FormService
 										FormService.RestoreFinalCorrectionHandler);
 								}
 							}
-							openingSessionId = atia._sessions.Create(scope, prepared.Plan, context,
+							openingSessionId = service._sessions.Create(scope, prepared.Plan, context,
 								stored == null ? null : FormService.Version(stored), parentBinding);
 							if (form.NewRecordAfterAdd && sourceGantt == null && invoiceAdvance == null &&
 								invoiceFinal == null && sourceFormDraft?.PurchaseAdvanceCorrection == null)
 							{
-								atia._sessions.BindRepeatAdd(openingSessionId, scope,
+								service._sessions.BindRepeatAdd(openingSessionId, scope,
 									FormRepeatAddOpen.Capture(origin,
 										parentBinding == null ? relatedDefaults : repeatRelatedDefaults,
 										sourceCalendar, virtualDialog, sourceResourcePlanner));
@@ -873,18 +873,18 @@ public sealed partial class FormService
 							{
 								if (draftRows != null)
 								{
-									atia._invoiceDrafts.InitializeSource(
+									service._invoiceDrafts.InitializeSource(
 										openingSessionId, scope, allocated, draftRows);
 								}
 								else
 								{
-									atia._invoiceDrafts.Initialize(
+									service._invoiceDrafts.Initialize(
 										openingSessionId, scope, allocated);
 								}
 							}
 							else if (savedRows != null)
 							{
-								atia._invoiceDrafts.InitializeSaved(openingSessionId, scope,
+								service._invoiceDrafts.InitializeSaved(openingSessionId, scope,
 									savedRows, InvoiceChildService.CanAddSavedRows(context),
 									!InvoiceChildService.SupportsSavedCorrection(context));
 							}
@@ -896,17 +896,17 @@ public sealed partial class FormService
 							if (error is not ApiException expected ||
 								(!ApiUserMessages.IsExpected(expected) && !ApiUserMessages.IsValidation(expected)))
 							{
-								atia.rat?.RecordException(error, "forms", "load/lifecycle",
+								service.rat?.RecordException(error, "forms", "load/lifecycle",
 									"form_lifecycle_failed");
 							}
 							// A session created before the failure is closed so no orphaned
 							// session remains.
 							if (openingSessionId != null)
 							{
-								atia._sessions.Close(openingSessionId, scope);
+								service._sessions.Close(openingSessionId, scope);
 								openingSessionId = null;
 							}
-							atij();
+							ReleaseRelation();
 							// Native hosts depend on their scripts, so failures propagate. Other
 							// forms degrade to the pre-hook values, with no session and the error
 							// shown as a diagnostic.

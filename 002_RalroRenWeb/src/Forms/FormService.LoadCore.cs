@@ -8,10 +8,10 @@ using RalroRen.Web.Printing;
 
 public sealed partial class FormService
 {
-	// The form-open state: LoadCoreAsync fills it and cix.atin (FormService.FormOpening.cs) runs the open.
-	private sealed partial class cix(FormService atia, CancellationToken ct)
+	// The form-open state: LoadCoreAsync fills it and FormOpeningState.RunOpeningAsync (FormService.FormOpening.cs) runs the open.
+	private sealed partial class FormOpeningState(FormService service, CancellationToken ct)
 	{
-		internal readonly FormService atia = atia;
+		internal readonly FormService service = service;
 		readonly CancellationToken ct = ct;
 		internal string module = "", key = "", id = "";
 		internal string? originPhysicalId, campaignHistoryContact, virtualDialog, modalValuesIdName;
@@ -45,9 +45,9 @@ public sealed partial class FormService
 		internal long? allocatedRelation;
 		internal SourceOpeningDialogs.Job? openingDialog;
 		internal SourcePhotoListReview? photoCollector;
-		internal Func<SourceCalendarOrigin> atir = null!;
-		internal Func<SourceGanttOrigin> atis = null!;
-		internal Func<SourceResourcePlannerOrigin> atit = null!;
+		internal Func<SourceCalendarOrigin> currentCalendar = null!;
+		internal Func<SourceGanttOrigin> currentGantt = null!;
+		internal Func<SourceResourcePlannerOrigin> currentResourcePlanner = null!;
 	}
 
 	internal async Task<FormRecord> LoadCoreAsync(string module, string key, string id,
@@ -75,7 +75,7 @@ public sealed partial class FormService
 			foreach (FormField field in form.Fields.Where(field => field.Persist && !field.ReadOnly))
 				if (assistantDefaults.TryGetValue(field.Name, out string? value))
 					(defaults ??= new(StringComparer.OrdinalIgnoreCase))[field.Name] = PascalBinaryText.Encode(value);
-		var state = new cix(this, ct)
+		var state = new FormOpeningState(this, ct)
 		{
 			module = module, key = key, id = id, origin = origin, originPhysicalId = id, license = license, form = form,
 			// The list the form is opened from, as the navigation catalogue holds it now.
@@ -89,9 +89,9 @@ public sealed partial class FormService
 			campaignHistoryContact = campaignHistoryContact, sourceFormDraft = formDraft,
 			openingFormDraft = formDraft, assistantCreation = assistantCreation,
 			prepared = Prepare(form, defaults),
-			atir = () => CurrentSourceCalendar(calendar!), atis = () => CurrentSourceGantt(gantt!),
-			atit = () => CurrentResourcePlanner(resourcePlanner!),
+			currentCalendar = () => CurrentSourceCalendar(calendar!), currentGantt = () => CurrentSourceGantt(gantt!),
+			currentResourcePlanner = () => CurrentResourcePlanner(resourcePlanner!),
 		};
-		return (await rao.QueryAsync((c, tx, info, token) => state.atin(token, c, tx, info), ct))!;
+		return (await rao.QueryAsync((c, tx, info, token) => state.RunOpeningAsync(token, c, tx, info), ct))!;
 	}
 }

@@ -17,9 +17,9 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class cjc
+    private sealed partial class OpeningHostBinder
     {
-        public cix atjh;
+        public FormOpeningState openingState;
 
         public IReadOnlyList<Column> columns;
 
@@ -41,45 +41,45 @@ public sealed partial class FormService
 
         internal RalroRen.Web.Pascal.IPascalHost BindOpeningHost(RalroRen.Web.Pascal.PascalExecutionContext state)
         {
-            if (atjh.companyCreation is not null)
+            if (openingState.companyCreation is not null)
             {
-                SourceCompanyCreation.Bind(state, atjh.companyCreation);
+                SourceCompanyCreation.Bind(state, openingState.companyCreation);
             }
 
-            if (atjh.campaignHistoryContact != null)
+            if (openingState.campaignHistoryContact != null)
             {
-                state.HostValues[CampaignHistoryContactPolicy] = atjh.campaignHistoryContact;
+                state.HostValues[CampaignHistoryContactPolicy] = openingState.campaignHistoryContact;
             }
 
-            FormService.BindStorageTypes(atjh.form, columns, state);
-            FormService.BindSourceCalendar(state, atjh.sourceCalendar);
-            FormService.BindSourceGantt(state, atjh.sourceGantt);
-            FormService.BindResourcePlanner(state, atjh.sourceResourcePlanner);
-            FormService.BindLegacyCreatorRecord(state, atjh.generated);
-            if (atjh.virtualDialog != null)
+            FormService.BindStorageTypes(openingState.form, columns, state);
+            FormService.BindSourceCalendar(state, openingState.sourceCalendar);
+            FormService.BindSourceGantt(state, openingState.sourceGantt);
+            FormService.BindResourcePlanner(state, openingState.sourceResourcePlanner);
+            FormService.BindLegacyCreatorRecord(state, openingState.generated);
+            if (openingState.virtualDialog != null)
             {
-                state.HostValues["native:virtual-dialog"] = atjh.virtualDialog;
+                state.HostValues["native:virtual-dialog"] = openingState.virtualDialog;
             }
 
-            if (atjh.listVirtualResult)
+            if (openingState.listVirtualResult)
             {
                 // This stores the same virtualDialog object as the entry above, under the
                 // result-dialog key, and it is set even when virtualDialog is null.
-                state.HostValues["native:virtual-result-dialog"] = atjh.virtualDialog;
+                state.HostValues["native:virtual-result-dialog"] = openingState.virtualDialog;
             }
 
-            if (atjh.readOnly)
+            if (openingState.readOnly)
             {
                 state.HostValues["policy:read-only"] = "true";
             }
 
             RalroRen.Web.Pascal.IPascalHost a;
-            if (atjh.origin is not null)
+            if (openingState.origin is not null)
             {
                 // An explicit list selection wins; otherwise the record id is used, and the
                 // new-record id "0" becomes an empty selection rather than a selection of record
                 // 0.
-                string b = atjh.origin.SelectedIds ?? (atjh.id == "0" ? "" : atjh.id);
+                string b = openingState.origin.SelectedIds ?? (openingState.id == "0" ? "" : openingState.id);
                 // The raw string length is checked before splitting so an oversized selection is
                 // rejected without building a large array.
                 if (b.Length > MaximumRecordXmlRows)
@@ -103,10 +103,10 @@ public sealed partial class FormService
                 // stored as "4;9"; the count limit above applies before this, to the list with
                 // duplicates.
                 state.HostValues["native:list:Ids"] = b == "*" ? "*" : string.Join(';', d.Distinct(System.StringComparer.Ordinal));
-                state.HostValues["native:list:Table"] = atjh.originItem.Table;
+                state.HostValues["native:list:Table"] = openingState.originItem.Table;
             }
 
-            SourceNavigationFormIdentity.Bind(state, atjh.navigationBinding);
+            SourceNavigationFormIdentity.Bind(state, openingState.navigationBinding);
             if (physicalKey is not null)
             {
                 FormService.BindPhysicalKey(state, physicalKey);
@@ -114,54 +114,54 @@ public sealed partial class FormService
 
             // A relation id is allocated only for a new native invoice on dk_faktury, and it is
             // kept in allocatedRelation so the draft branch below can reuse the same value.
-            if (atjh.prepared.Plan.NativeInvoice && atjh.id == "0" && atjh.form.Table == "dk_faktury")
+            if (openingState.prepared.Plan.NativeInvoice && openingState.id == "0" && openingState.form.Table == "dk_faktury")
             {
-                state.DraftRelationId = atjh.allocatedRelation = new System.Nullable<long>(atjh.atia._invoiceDrafts.AllocateRelationId());
+                state.DraftRelationId = openingState.allocatedRelation = new System.Nullable<long>(openingState.service._invoiceDrafts.AllocateRelationId());
             }
 
-            if (atjh.documentDraft is not null)
+            if (openingState.documentDraft is not null)
             {
-                if (atjh.prepared.Plan.NativeInvoice && atjh.form.Table == "dk_faktury")
+                if (openingState.prepared.Plan.NativeInvoice && openingState.form.Table == "dk_faktury")
                 {
                     // Invoice line hand-over needs both the idsprzedazowa variant and a relation
                     // allocated above; for an existing invoice id no relation was allocated, so
                     // this always fails for it.
-                    if (atjh.form.Variant != "idsprzedazowa" || !atjh.allocatedRelation.HasValue)
+                    if (openingState.form.Variant != "idsprzedazowa" || !openingState.allocatedRelation.HasValue)
                     {
                         throw SourceDocumentDraft.Failure("Nieobsługiwany profil przekazania pozycji faktury.");
                     }
 
-                    atjh.documentDraft = atjh.documentDraft with { RelationId = atjh.allocatedRelation.Value };
+                    openingState.documentDraft = openingState.documentDraft with { RelationId = openingState.allocatedRelation.Value };
                 }
 
                 // Program access and table write permission for the child table are checked before
                 // the draft is bound or written, so a refused draft leaves no rows behind.
-                SourceFormProgramAccess.Require(atjh.atia.rap, atjh.atia.rau, atjh.license, atjh.module, atjh.form.Table, atjh.documentDraft.ChildTable);
-                atjh.atia.rao.RequireTableAllowedAsync(atjh.documentDraft.ChildTable, token, true).GetAwaiter().GetResult();
-                atjh.documentDraft.Bind(state);
-                atjh.documentDraft.MaterializeAsync(c, tx, info, token, null, null, null, null).GetAwaiter().GetResult();
+                SourceFormProgramAccess.Require(openingState.service.rap, openingState.service.rau, openingState.license, openingState.module, openingState.form.Table, openingState.documentDraft.ChildTable);
+                openingState.service.rao.RequireTableAllowedAsync(openingState.documentDraft.ChildTable, token, true).GetAwaiter().GetResult();
+                openingState.documentDraft.Bind(state);
+                openingState.documentDraft.MaterializeAsync(c, tx, info, token, null, null, null, null).GetAwaiter().GetResult();
             }
             else if (useNamedDraft)
             {
-                if (atjh.sourceFormDraft is not null || SourceFormDraft.Declared(draftLayout))
+                if (openingState.sourceFormDraft is not null || SourceFormDraft.Declared(draftLayout))
                 {
                     // A new named draft gets a negative key between -int.MaxValue+1 and -1000001,
                     // which cannot collide with positive stored record ids.
-                    atjh.openingFormDraft = atjh.sourceFormDraft ?? SourceFormDraft.Create(draftLayout, -System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000001, int.MaxValue), false);
+                    openingState.openingFormDraft = openingState.sourceFormDraft ?? SourceFormDraft.Create(draftLayout, -System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000001, int.MaxValue), false);
                     // Retaining rows returns a replacement draft, so the result must be reassigned
                     // before it is bound to the state.
-                    atjh.openingFormDraft = atjh.atia.RetainOpeningDraftRowsAsync(atjh.openingFormDraft, draftLayout, c, tx, info, atjh.license, token).GetAwaiter().GetResult();
-                    atjh.openingFormDraft.Bind(state);
-                    atjh.atia.RequireFormDraftAsync(atjh.openingFormDraft, atjh.prepared.Plan, state, c, tx, info, atjh.license, token).GetAwaiter().GetResult();
+                    openingState.openingFormDraft = openingState.service.RetainOpeningDraftRowsAsync(openingState.openingFormDraft, draftLayout, c, tx, info, openingState.license, token).GetAwaiter().GetResult();
+                    openingState.openingFormDraft.Bind(state);
+                    openingState.service.RequireFormDraftAsync(openingState.openingFormDraft, openingState.prepared.Plan, state, c, tx, info, openingState.license, token).GetAwaiter().GetResult();
                     // The draft is bound and required before it is materialized, so the
                     // requirement check sees the state the host scripts will see.
-                    atjh.openingDraftIds = atjh.atia.MaterializeFormDraftAsync(atjh.openingFormDraft, c, tx, info, atjh.license, token).GetAwaiter().GetResult();
+                    openingState.openingDraftIds = openingState.service.MaterializeFormDraftAsync(openingState.openingFormDraft, c, tx, info, openingState.license, token).GetAwaiter().GetResult();
                 }
             }
 
-            a = atjh.atia.AttachNativeHost(atjh.prepared.Plan, state, c, tx, info, atjh.id, token, atjh.license, nativeParent, null, false, null);
+            a = openingState.service.AttachNativeHost(openingState.prepared.Plan, state, c, tx, info, openingState.id, token, openingState.license, nativeParent, null, false, null);
             // Without an opening binder the native host is returned as attached.
-            return atjh.opening?.Bind(state, a, atjh.documentDraft == null, atjh.openingDialog != null, atjh.atia.rba != null) ?? a;
+            return openingState.opening?.Bind(state, a, openingState.documentDraft == null, openingState.openingDialog != null, openingState.service.rba != null) ?? a;
         }
     }
 
@@ -191,7 +191,7 @@ public sealed partial class FormService
 
         public LegacyFormLayout layout;
 
-        public FormService.cjc opening;
+        public FormService.OpeningHostBinder opening;
 
         internal bool IsExposedVisibleField(FormField field)
         {
@@ -199,7 +199,7 @@ public sealed partial class FormService
             {
                 // A field must be visible, listed as visible, and allowed by the private-field
                 // rules; failing any of the three hides it.
-                return SourcePrivateFields.Expose(opening.atjh.form, field.Name);
+                return SourcePrivateFields.Expose(opening.openingState.form, field.Name);
             }
 
             return false;
@@ -290,7 +290,7 @@ public sealed partial class FormService
     {
         public LegacyFormLayoutField field;
 
-        public FormService.cjc opening;
+        public FormService.OpeningHostBinder opening;
 
         internal bool HasFieldName(LegacyFormLayoutField f)
         {
@@ -328,7 +328,7 @@ public sealed partial class FormService
             {
                 // Only supported, non-hidden users-list actions are read, and the field matches
                 // when the users list targets this field's name.
-                return SourceUsersList.Read(opening.atjh.prepared.Plan.SourceTable, action.Attributes)?.Field == field.Name;
+                return SourceUsersList.Read(opening.openingState.prepared.Plan.SourceTable, action.Attributes)?.Field == field.Name;
             }
 
             return false;

@@ -15,19 +15,19 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class cix
+    private sealed partial class FormOpeningState
     {
-        internal SourceCalendarOrigin OpeningSourceCalendar() => atia.CurrentSourceCalendar(sourceCalendar);
+        internal SourceCalendarOrigin OpeningSourceCalendar() => service.CurrentSourceCalendar(sourceCalendar);
 
-        internal SourceGanttOrigin OpeningSourceGantt() => atia.CurrentSourceGantt(sourceGantt);
+        internal SourceGanttOrigin OpeningSourceGantt() => service.CurrentSourceGantt(sourceGantt);
 
-        internal SourceResourcePlannerOrigin OpeningResourcePlanner() => atia.CurrentResourcePlanner(sourceResourcePlanner);
+        internal SourceResourcePlannerOrigin OpeningResourcePlanner() => service.CurrentResourcePlanner(sourceResourcePlanner);
 
-        internal SourceCalendarOrigin RecordSourceCalendar() => atia.CurrentSourceCalendar(sourceCalendar);
+        internal SourceCalendarOrigin RecordSourceCalendar() => service.CurrentSourceCalendar(sourceCalendar);
 
-        internal SourceGanttOrigin RecordSourceGantt() => atia.CurrentSourceGantt(sourceGantt);
+        internal SourceGanttOrigin RecordSourceGantt() => service.CurrentSourceGantt(sourceGantt);
 
-        internal SourceResourcePlannerOrigin RecordResourcePlanner() => atia.CurrentResourcePlanner(sourceResourcePlanner);
+        internal SourceResourcePlannerOrigin RecordResourcePlanner() => service.CurrentResourcePlanner(sourceResourcePlanner);
 
         internal bool IsBlockedOption(LegacyFieldOptionsDefinition option)
             => !option.Supported && BlockedNativeOption(prepared.Plan, option);
@@ -58,10 +58,10 @@ public sealed partial class FormService
         }
 
         internal Task<FormRecord> CreateInTransaction(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
-            => atin(token, c, tx, info)!;
+            => RunOpeningAsync(token, c, tx, info)!;
 
         internal Task<FormRecord> CreateInNextTransaction(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
-            => atin(token, c, tx, info)!;
+            => RunOpeningAsync(token, c, tx, info)!;
 
         internal async Task CaptureOpeningDraftAsync(
             DbConnection c,
@@ -88,7 +88,7 @@ public sealed partial class FormService
             }
 
             var physicalIds = new List<long>();
-            openingFormDraft = await atia.CaptureFormDraftAsync(
+            openingFormDraft = await service.CaptureFormDraftAsync(
                 openingFormDraft,
                 c,
                 tx,
@@ -100,7 +100,7 @@ public sealed partial class FormService
             // The draft is bound to the execution state before RequireFormDraftAsync validates it,
             // so validation sees the bound draft.
             openingFormDraft.Bind(state);
-            await atia.RequireFormDraftAsync(openingFormDraft, prepared.Plan, state, c, tx, info, license, token);
+            await service.RequireFormDraftAsync(openingFormDraft, prepared.Plan, state, c, tx, info, license, token);
         }
     }
 }
