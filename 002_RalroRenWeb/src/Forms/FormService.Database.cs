@@ -11,10 +11,8 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    sealed partial class cjx
+    sealed partial class SaveTransaction
     {
-        private FormService service => atna;
-
         /// <summary>
         /// Runs the whole save on the caller's connection and transaction, so any exception thrown
         /// here rolls back the record, the related parent and the stored photos together.

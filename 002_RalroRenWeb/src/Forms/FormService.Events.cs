@@ -285,7 +285,7 @@ public sealed partial class FormService
             if (!resume)
             {
                 var output = new FormEventDocumentOutput { connection = connection, materializedDraftIds = [] };
-                var owner = new cjp { output = output };
+                var owner = new PreparedEventRun { output = output };
                 // A saved record is read as stored before the event, locked for the transaction.
                 if (id != "0" && (string?)lease.Plan.SourceTable.Attribute("maintable") != "virtual")
                     owner.storedBefore = (await ReadRecord(c, tx, info.Database, lease.Plan.Form.Table, id, !readOnly, token, PhysicalKeyName(context)))!;

@@ -249,7 +249,7 @@ public sealed partial class FormService
         /// <summary>
         /// This entry and the next pass the session context and invoice host with saving false.
         /// </summary>
-        internal ValueTask<object?> atmq(
+        internal ValueTask<object?> DispatchSessionAsync(
             string name,
             IReadOnlyList<object?> args) =>
             DispatchHostAsync(
@@ -259,7 +259,7 @@ public sealed partial class FormService
                 args,
                 false);
     
-        internal ValueTask<object?> atmr(
+        internal ValueTask<object?> DispatchSessionAsync2(
             string name,
             IReadOnlyList<object?> args) =>
             DispatchHostAsync(
@@ -269,57 +269,57 @@ public sealed partial class FormService
                 args,
                 false);
     }
-    private sealed class cjt
+    private sealed class TerminalSiteCheck
     {
         public PascalHostCallSite site;
         
-        public SourceHostCallbacks atms;
+        public SourceHostCallbacks callbacks;
 
         /// <summary>
         /// True only when the plan has exactly one hook and the site is the terminal host statement
         /// of that hook in this script.
         /// </summary>
-        internal bool atmt(FormPreparedScript script) =>
-            atms.owner.output.connection.run.eventPlan.Hooks.Count == 1
+        internal bool IsTerminalHookSite(FormPreparedScript script) =>
+            callbacks.owner.output.connection.run.eventPlan.Hooks.Count == 1
                     && script.Script.IsTerminalHostStatement(
                         site,
-                        atms.owner.output.connection.run.eventPlan.Hooks[0]);
+                        callbacks.owner.output.connection.run.eventPlan.Hooks[0]);
     }
-    private sealed class cju
+    private sealed class SaveHostDispatch
     {
         public PascalExecutionContext state;
         
-        public SourceHostCallbacks atmu;
+        public SourceHostCallbacks callbacks;
 
         /// <summary>
         /// Save-path entry: uses the given context, casts its host to InvoiceFormPascalHost and
         /// passes saving true.
         /// </summary>
-        internal ValueTask<object?> atmv(
+        internal ValueTask<object?> DispatchAsync(
             string name,
             IReadOnlyList<object?> args) =>
-            atmu.DispatchHostAsync(
+            callbacks.DispatchHostAsync(
                 state,
                 (InvoiceFormPascalHost)state.Host,
                 name,
                 args,
                 true);
     }
-    private sealed class cjv
+    private sealed class SaveTerminalSiteCheck
     {
         public PascalHostCallSite site;
         
-        public SourceHostCallbacks atmw;
+        public SourceHostCallbacks callbacks;
 
-        internal bool atmx(FormPreparedScript script) =>
-            atmw.owner.output.connection.run.eventPlan.Hooks.Count == 1
+        internal bool IsTerminalHookSite(FormPreparedScript script) =>
+            callbacks.owner.output.connection.run.eventPlan.Hooks.Count == 1
                     && script.Script.IsTerminalHostStatement(
                         site,
-                        atmw.owner.output.connection.run.eventPlan.Hooks[0]);
+                        callbacks.owner.output.connection.run.eventPlan.Hooks[0]);
     }
-    private sealed partial class cjx
+    private sealed partial class SaveTransaction
     {
-        public FormService atna;
+        public FormService service;
         
         public string module;
         
@@ -363,12 +363,12 @@ public sealed partial class FormService
 
         public MaterializedInvoiceSave? invoice;
 
-        public Func<LegacyFieldOptionsDefinition, bool> atnb;
+        public Func<LegacyFieldOptionsDefinition, bool> isUnsupportedOption;
 
         /// <summary>
         /// Selects options that are unsupported and not blocked for this plan.
         /// </summary>
-        internal bool atnc(LegacyFieldOptionsDefinition o) =>
+        internal bool IsUnsupportedOption(LegacyFieldOptionsDefinition o) =>
             !o.Supported && !FormService.BlockedNativeOption(plan, o);
     }
 }

@@ -779,7 +779,7 @@ public sealed partial class FormService
     {
         public string xmlAction;
 
-        public FormService.cjp parent;
+        public FormService.PreparedEventRun parent;
 
         internal bool MatchesAction(SourceSqlFormEvent e)
         {
@@ -824,7 +824,7 @@ public sealed partial class FormService
         }
     }
 
-    private sealed partial class cjp
+    private sealed partial class PreparedEventRun
     {
         public Dictionary<string, string> storedBefore;
 

@@ -15,7 +15,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class cjp
+    private sealed partial class PreparedEventRun
     {
         /// <summary>
         /// Dispatches one prepared form event. Branches are checked in a fixed priority order and

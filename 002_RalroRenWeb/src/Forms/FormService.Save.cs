@@ -12,7 +12,7 @@ public sealed partial class FormService
 
     /// <summary>
     /// A plain native record form saves through its open session's event pipeline; any other form,
-    /// and every photo-list save, runs in one transaction (cjx.SaveInTransaction), and the session
+    /// and every photo-list save, runs in one transaction (SaveTransaction.SaveInTransaction), and the session
     /// takes the saved state only after the commit. A question asked by the save scripts is
     /// returned as a confirmation request and the transaction is rolled back.
     /// </summary>
@@ -54,9 +54,9 @@ public sealed partial class FormService
                 request.CloseAfterSave ? "save-close" : "save", request.InputAnswer, request.InputCancelled,
                 request.SelectedTab) { DynamicValues = request.DynamicValues };
             var confirmation = lease is null ? null : _confirmations.Take(questionRequest, lease, parentLease);
-            var state = new cjx
+            var state = new SaveTransaction
             {
-                atna = this, module = module, key = key, id = id, photo = photo, request = request, lease = lease,
+                service = this, module = module, key = key, id = id, photo = photo, request = request, lease = lease,
                 license = license, parentLease = parentLease, confirmation = confirmation,
                 saveCepikReads = confirmation?.CepikReads ?? new(), saveRegistryReads = confirmation?.RegistryReads ?? new(),
                 saveHttpEffects = confirmation?.HttpEffects ?? new(), plan = prepared.Plan, scope = scope, form = form,

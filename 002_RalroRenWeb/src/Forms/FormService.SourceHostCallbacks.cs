@@ -54,7 +54,7 @@ public sealed partial class FormService
 
         public InvoiceFormPascalHost invoiceHost;
 
-        public cjp owner;
+        public PreparedEventRun owner;
 
         public SourceHostCallbacks()
         {
