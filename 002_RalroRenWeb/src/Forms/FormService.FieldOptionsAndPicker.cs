@@ -55,13 +55,13 @@ public sealed partial class FormService
             module,key,id,scope,token),ct);
     }
 
-    private sealed partial class cmd
+    private sealed partial class FieldPicking
     {
         // Owner configs read while resolving list loaders, and the form values before the pick.
         internal Dictionary<string,XDocument> listConfigs=null!;
         internal Dictionary<string,string> originalValues=null!;
         internal bool IsSourceTable(XElement table)=>IsFormTable(table,lease);
-        internal SourceFieldPicker.Definition Resolve(XElement table,LegacyFormLayout view)=>attk.ReadPicker(request,listConfigs,table,view);
+        internal SourceFieldPicker.Definition Resolve(XElement table,LegacyFormLayout view)=>service.ReadPicker(request,listConfigs,table,view);
         internal void ApplyValues()=>ApplyPickerValues(request,context);
         // The pick commits only while this picker is still the session's active one; after it
         // commits, the staged buffers replace the originals.
@@ -72,7 +72,7 @@ public sealed partial class FormService
     public async Task<FormFieldPickerResult> FieldPickerAsync(string module,string key,string id,
         FormFieldPickerRequest request,CancellationToken ct)
     {
-        var picking=new cmd{attk=this,request=request,module=module,key=key,id=id};
+        var picking=new FieldPicking{service=this,request=request,module=module,key=key,id=id};
         ValidateId(id,true);
         picking.license=await RequireLicense(ct);
         // Search up to 200 characters, offset 0 to 5000 and tab 0 to 31 are accepted; a cancel may
@@ -156,9 +156,9 @@ public sealed partial class FormService
         // Plain paging and searching read only; selecting, cancelling, or opening with a before
         // hook run inside a mutation that can be checked and restored.
         if(request.SelectedId is null&&!request.Cancelled&&!(picking.initial&&picking.hasBefore))
-            await rao.QueryAsync<bool>((c,tx,info,token)=>picking.ifa(c,tx!,info,token),ct);
+            await rao.QueryAsync<bool>((c,tx,info,token)=>picking.PickAsync(c,tx!,info,token),ct);
         else
-            await rao.MutateAsync<bool>(rap,(c,tx,info,token)=>picking.ifa(c,tx!,info,token),true,ct,IsolationLevel.ReadCommitted,
+            await rao.MutateAsync<bool>(rap,(c,tx,info,token)=>picking.PickAsync(c,tx!,info,token),true,ct,IsolationLevel.ReadCommitted,
                 picking.IsCurrent,null,picking.Restore,null);
         // The session is only committed on open, select or cancel, so paging never bumps its
         // version.

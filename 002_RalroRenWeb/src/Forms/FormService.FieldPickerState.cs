@@ -16,9 +16,9 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class cmd
+    private sealed partial class FieldPicking
     {
-        public FormService attk;
+        public FormService service;
 
         public string module, key, id, hookBase, beforeHook, afterHook;
 
@@ -62,7 +62,7 @@ public sealed partial class FormService
         /// query source are available; a tab that fails to compile carries the error as its
         /// diagnostic.
         /// </summary>
-        internal FormFieldPickerTab[] adh(NavigationPermissionContext permissions)
+        internal FormFieldPickerTab[] TabStates(NavigationPermissionContext permissions)
         {
             return tabs = picker.Tabs.Select((tab, index) =>
             {
@@ -89,7 +89,7 @@ public sealed partial class FormService
         }
 
         /// <summary>The form state after the picker's scripts ran, as an event result.</summary>
-        internal FormEventResult attp()
+        internal FormEventResult PickerEventResult()
         {
             return new FormEventResult(lease.Id, context.Values.Where(
                 pair => !string.Equals(pair.Key, "id", StringComparison.OrdinalIgnoreCase)).ToDictionary(
@@ -97,14 +97,14 @@ public sealed partial class FormService
                 lease.Plan.Buttons(context)) { Version = version, HostEffects = FormHostEffects.Project(context, true) };
         }
 
-        internal async Task<bool> ifa(DbConnection c, DbTransaction tx, DatabaseInfo info, CancellationToken token)
+        internal async Task<bool> PickAsync(DbConnection c, DbTransaction tx, DatabaseInfo info, CancellationToken token)
         {
-            await attk.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+            await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
             if (loader != null)
             {
-                await attk.RequireSourceViewContextAsync(context, lease.Plan.Form, c, tx, info, token, request.SelectedId != null);
+                await service.RequireSourceViewContextAsync(context, lease.Plan.Form, c, tx, info, token, request.SelectedId != null);
             }
-            else await attk.RequireResourcePlannerContextAsync(context, lease.Plan.Form, c, tx, info, token, true);
+            else await service.RequireResourcePlannerContextAsync(context, lease.Plan.Form, c, tx, info, token, true);
             var currentRecord = id == "0" ? null : await ReadRecord(c, tx, info.Database, lease.Plan.Form.Table, id, request.SelectedId != null, token);
             // The form lease carries the record version it was opened with. Any change or deletion
             // since then rejects the pick with 409 rather than applying picker values over another
@@ -119,11 +119,11 @@ public sealed partial class FormService
                 .Concat(loader?.Conditions ?? []).Concat(loader == null ? [] : SourceFieldPicker.Conditions(loader.OptionSource))
                 .Concat(picker.Object.Descendants().SelectMany(SourceFieldPicker.Conditions))
                 .Distinct().ToArray();
-            var basePermissions = await attk.rao.GetNavigationPermissionContextAsync(c, tx, info, token, required, lease.Plan.Form.Table);
+            var basePermissions = await service.rao.GetNavigationPermissionContextAsync(c, tx, info, token, required, lease.Plan.Form.Table);
             // Field-dependent conditions are evaluated against the live form values, not the
             // stored ones.
             var permissions = basePermissions with { FieldValues = context.Values };
-            var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(attk.ran), attk.rao, attk.rar).Resolve(layout, license, permissions);
+            var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service.ran), service.rao, service.rar).Resolve(layout, license, permissions);
             if (loader != null && (permissions.ModuleAccess.HiddenModules.Contains(loader.Module) ||
                 NavigationConditions.Rejection(loader.Conditions, license, permissions with { CurrentTable = loader.Table }) != null ||
                 !SourceFieldPicker.Available(loader.OptionSource, license, permissions)))
@@ -154,7 +154,7 @@ public sealed partial class FormService
                 context.HostValues.GetValueOrDefault("field:$form:Enabled") is "false" or "0" ||
                 !SourceFieldPicker.Available(picker.Object, license, permissions))
                 throw SourceFieldPicker.Unavailable();
-            var tabs = adh(permissions);
+            var tabs = TabStates(permissions);
             var tabIndex = request.Tab;
             // If the requested tab is unsupported, a plain browse falls back to the first
             // supported tab. A selection or SMS request is tied to a specific tab's rows, so it
@@ -169,9 +169,9 @@ public sealed partial class FormService
             {
                 var smsPage = picker.Tabs[tabIndex];
                 var smsQuery = SourceFieldPicker.Compile(smsPage);
-                if (attk.CandidatePickerSmsAction(lease, picker, smsPage, smsQuery, license, permissions, tx) == null)
+                if (service.CandidatePickerSmsAction(lease, picker, smsPage, smsQuery, license, permissions, tx) == null)
                     throw new ApiException(403, "picker_sms_unavailable", "Ta zakładka nie udostępnia przygotowania SMS.");
-                var smsDraft = await attk.ReadCandidatePickerSmsAsync(c, tx, info, request.SmsIds, token);
+                var smsDraft = await service.ReadCandidatePickerSmsAsync(c, tx, info, request.SmsIds, token);
                 // Preparing an SMS draft does not change the picker session; the current state is
                 // carried forward unchanged.
                 this.nextPicker = this.active;
@@ -183,13 +183,13 @@ public sealed partial class FormService
                 };
                 return true;
             }
-            var requestFlow = await attk.PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id, c, tx, info, license, token, false, true);
+            var requestFlow = await service.PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, id, c, tx, info, license, token, false, true);
             var relatedParent = requestFlow;
             // The native host is attached only when something will run against it: the
             // before-script on first open, applying a selected row, or the after-script on cancel.
             // On a plain page or tab request it stays null and no host scripts run.
             var snapshotFlow = initial && hasBefore || request.SelectedId != null || request.Cancelled && hasAfter ?
-                attk.AttachNativeHost(lease.Plan, context, c, tx, info, id, token, license, relatedParent, null, false, null) : null;
+                service.AttachNativeHost(lease.Plan, context, c, tx, info, id, token, license, relatedParent, null, false, null) : null;
             var snapshotFacade = snapshotFlow;
             // Invoice hosts get a forked copy of their buffers for the duration of the pick. The
             // originals are kept in originalBuffers so the staged copy can be told apart from
@@ -209,7 +209,7 @@ public sealed partial class FormService
             // rebuilt and checked again after they run, because permissions or tab state can
             // differ from the first check.
             tabIndex = pager.ActiveIndex;
-            var tabStates = adh(permissions);
+            var tabStates = TabStates(permissions);
             if (!tabStates[tabIndex].Supported)
                 throw new ApiException(422, "field_picker_tab", tabStates[tabIndex].Diagnostic);
             if (initial)
@@ -232,7 +232,7 @@ public sealed partial class FormService
                 RequireCompletedNativeDatabase(context);
                 RequireUnchangedRelatedParent(relatedParent, parentLease?.Context);
                 FormSessions.ValidateState(context);
-                result = new FormFieldPickerResult(picker.Caption, picker.Fingerprint, tabStates, null, attp())
+                result = new FormFieldPickerResult(picker.Caption, picker.Fingerprint, tabStates, null, PickerEventResult())
                 {
                     ActiveTab = pager.ActiveIndex,
                     Subtitle = picker.Subtitle,
@@ -250,24 +250,24 @@ public sealed partial class FormService
                 SourceFieldPicker.Available(c.Source, license, permissions)))
                 throw SourceFieldPicker.Unavailable();
             if (projected.Length == 0) throw SourceFieldPicker.Unsupported();
-            var rows = await ReadFieldPickerRowsAsync(attk.rao, attk.rap, c, tx, info,
+            var rows = await ReadFieldPickerRowsAsync(service.rao, service.rap, c, tx, info,
                 query, projected, context, id, scope, request, token);
             if (request.SelectedId == null)
             {
-                var packageSource = await FieldPickerPageAsync(attk.rao, c, tx, info, module,
+                var packageSource = await FieldPickerPageAsync(service.rao, c, tx, info, module,
                     picker, query, projected, rows, request.Offset, context, license,
                     permissions, token);
                 lease.Plan.ValidateFields(context);
                 RequireCompletedNativeDatabase(context);
                 RequireUnchangedRelatedParent(relatedParent, parentLease?.Context);
                 FormSessions.ValidateState(context);
-                result = new FormFieldPickerResult(picker.Caption, picker.Fingerprint, tabStates, packageSource, initial && hasBefore ? attp() : null)
+                result = new FormFieldPickerResult(picker.Caption, picker.Fingerprint, tabStates, packageSource, initial && hasBefore ? PickerEventResult() : null)
                 {
                     ActiveTab = tabIndex,
                     Subtitle = picker.Subtitle,
                     IconIndex = picker.IconIndex,
                     PickerToken = pickerToken,
-                    SmsAction = attk.CandidatePickerSmsAction(
+                    SmsAction = service.CandidatePickerSmsAction(
                         lease, picker, page, query, license, permissions, tx)
                 };
                 return true;
@@ -361,7 +361,7 @@ public sealed partial class FormService
             {
                 var field = lease.Plan.Form.Fields.Single(candidate => candidate.Name == loader.Field);
                 var lookup = SourceChildLookupPlans.ReadField(module, lease.Plan.Form.Table, loader.Field, field.Type, "select", loader.FieldSource, license, permissions);
-                var caption = (await attk.rao.PickerLabelsAsync(c, tx, info, loader.Field, lookup, [justSelectedLoader], context, token))
+                var caption = (await service.rao.PickerLabelsAsync(c, tx, info, loader.Field, lookup, [justSelectedLoader], context, token))
                     .GetValueOrDefault(justSelectedLoader, justSelectedLoader);
                 chosenPicker = new LegacyFieldChoice(justSelectedLoader, caption, false);
             }
