@@ -27,7 +27,7 @@ public sealed partial class FormService
         args.source = source;
         args.scope = scope;
         args.referenceReply = referenceReply;
-        chj state = new chj();
+        ChildActionRun state = new ChildActionRun();
         state.outer = args;
         // Tables without a single script and a physical parent relation are rejected before the
         // action list is built.

@@ -20,9 +20,9 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class cgu
+    private sealed partial class ChildActionHostCall
     {
-        public chj atbt;
+        public ChildActionRun run;
 
         public RalroRen.Web.Navigation.NavigationPascalHost host;
 
@@ -52,12 +52,12 @@ public sealed partial class FormService
             {
                 return host.Invoke(name, args);
             }
-            catch (RalroRen.Web.Navigation.NavigationInputRequired input) when (input.Input.Kind is "settings" or "reference-data" || atbt.flow.HasCommittedSegment)
+            catch (RalroRen.Web.Navigation.NavigationInputRequired input) when (input.Input.Kind is "settings" or "reference-data" || run.flow.HasCommittedSegment)
             {
                 // The call waits for the user's reply, stages it on the host and then reruns the
                 // whole call from the start. A second input request from that rerun is not caught
                 // here.
-                string reply = await atbt.flow.Wait(input.Input);
+                string reply = await run.flow.Wait(input.Input);
                 host.StageInputReply(input.Input, reply);
                 return host.Invoke(name, args);
             }
@@ -67,7 +67,7 @@ public sealed partial class FormService
         /// Selected ids are passed as one ';'-joined string followed by an empty second argument.
         /// For example, ids 4 and 9 become "4;9".
         /// </summary>
-        internal Task<string> ExecuteSelectionAsync() => RalroRen.Web.Navigation.SourceListInvocation.ExecuteAsync(atbt.prepared, atbt.action.Handler, context, [String.Join(';', atbt.outer.request.SelectedIds), ""]).AsTask();
+        internal Task<string> ExecuteSelectionAsync() => RalroRen.Web.Navigation.SourceListInvocation.ExecuteAsync(run.prepared, run.action.Handler, context, [String.Join(';', run.outer.request.SelectedIds), ""]).AsTask();
 
     }
 
@@ -109,13 +109,13 @@ public sealed partial class FormService
     {
         public Dictionary<string, string> parent;
 
-        public FormService.cgu outer;
+        public FormService.ChildActionHostCall outer;
 
         /// <summary>
         /// This blocks on the async check, so it must not run on a context that the awaited work
         /// needs in order to resume.
         /// </summary>
-        internal void RequireChildRow(string id) => outer.atbt.outer.service.RequireChildRowAsync(outer.atbt.outer.source, outer.atbt.outer.scope.RecordId, id, parent, outer.c, outer.tx, outer.info, outer.token, SourceNavigationFormIdentity.ParentValue(outer.atbt.outer.lease.Context)).GetAwaiter().GetResult();
+        internal void RequireChildRow(string id) => outer.run.outer.service.RequireChildRowAsync(outer.run.outer.source, outer.run.outer.scope.RecordId, id, parent, outer.c, outer.tx, outer.info, outer.token, SourceNavigationFormIdentity.ParentValue(outer.run.outer.lease.Context)).GetAwaiter().GetResult();
     }
 
     private sealed class ChildContextScope
@@ -337,7 +337,7 @@ public sealed partial class FormService
 
     }
 
-    private sealed partial class chj
+    private sealed partial class ChildActionRun
     {
         public NavigationContextAction action;
 

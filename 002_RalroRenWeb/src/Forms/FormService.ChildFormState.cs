@@ -18,7 +18,7 @@ public sealed partial class FormService
         public DbTransaction? Transaction;
         public ConnectionInfo info = null!;
         public CancellationToken token;
-        public chj ContextResult = null!;
+        public ChildActionRun ContextResult = null!;
         public Action? RequirePrintAction;
 
         internal void RequirePrint()

@@ -10,7 +10,7 @@ namespace RalroRen.Web.Forms;
 
 public sealed partial class FormService
 {
-    private sealed partial class chj
+    private sealed partial class ChildActionRun
     {
         /// <summary>
         /// The menu function of one child-table action, run in RunChildContextAsync's transaction
