@@ -29,25 +29,25 @@ namespace RalroRen.Web.Forms
             /// When linking, a document needs an update unless it already points at the target;
             /// when unlinking, only documents still pointing at the group's first advance need one.
             /// </summary>
-            internal bool NeedsUpdate(string id) => atyf.link
+            internal bool NeedsUpdate(string id) => linking.link
                 ? documents[id].GetValueOrDefault("id_faktury_zal") != target
                 : documents[id].GetValueOrDefault("id_faktury_zal") == first.Key;
 
             internal async Task VerifyStoredGroupAsync()
             {
-                var origin = await atyf.atyc.ReadAdvanceOrderAsync(order, atyf.connection, atyf.transaction, atyf.info, atyf.scope, atyf.license, atyf.ct, exclusive: true, link: atyf.link);
+                var origin = await linking.service.ReadAdvanceOrderAsync(order, linking.connection, linking.transaction, linking.info, linking.scope, linking.license, linking.ct, exclusive: true, link: linking.link);
                 // The stored origin must match this group's order, first advance, buyer and
                 // currency, and the stored final document must equal the only collected final or
                 // be null when none was collected; SingleOrDefault throws if more than one final
                 // was collected.
                 if (origin.Origin != new InvoiceAdvanceOrigin(order, first.Key, buyer, currency) ||
-                    origin.FinalDocumentId != finals.SingleOrDefault()) throw atyf.atye("Zapisana grupa rozliczenia jest niespójna. Zmiany wycofano.");
+                    origin.FinalDocumentId != finals.SingleOrDefault()) throw linking.Failure("Zapisana grupa rozliczenia jest niespójna. Zmiany wycofano.");
                 if (origin.FinalDocumentId is { } finalDocument)
                 {
                     // The final document's balance is checked only when one exists, after the
                     // origin has been read with exclusive access.
-                    var expected = await ExpectedFinalBalanceAsync(origin.Origin, atyf.connection, atyf.transaction, atyf.info, atyf.ct, finalDocument);
-                    await RequireFinalBalanceAsync(expected, false, finalDocument, atyf.connection, atyf.transaction, atyf.info, atyf.ct);
+                    var expected = await ExpectedFinalBalanceAsync(origin.Origin, linking.connection, linking.transaction, linking.info, linking.ct, finalDocument);
+                    await RequireFinalBalanceAsync(expected, false, finalDocument, linking.connection, linking.transaction, linking.info, linking.ct);
                 }
             }
 
@@ -56,7 +56,7 @@ namespace RalroRen.Web.Forms
                 // Each positive id above 1 is also matched as its negative, so corrections
                 // referencing either sign count; ids of 1 or less add only themselves. Example:
                 // ids "5","1" give basis 5, -5, 1.
-                var basis = atyf.ids.Select(id => long.Parse(id, CultureInfo.InvariantCulture))
+                var basis = linking.ids.Select(id => long.Parse(id, CultureInfo.InvariantCulture))
                     .SelectMany(id => id > 1 ? new[] { id, -id } : new[] { id }).ToArray();
                 // One named parameter per basis value keeps the IN list parameterised; the list is
                 // never empty while at least one id is given, since each id yields at least one
@@ -65,7 +65,7 @@ namespace RalroRen.Web.Forms
                 // FOR UPDATE locks the first dependent row found, so a final invoice, proforma or
                 // correction cannot appear between this check and the unlink in the same
                 // transaction.
-                await using var lock0 = DatabaseSession.Command(atyf.connection, atyf.transaction,
+                await using var lock0 = DatabaseSession.Command(linking.connection, linking.transaction,
                     $"""
                     SELECT CASE WHEN koncowa=1 THEN 1 WHEN COALESCE(proforma,0)<>0 THEN 2 ELSE 3 END
                     FROM {table} WHERE COALESCE(row_status,0)>=0
@@ -78,7 +78,7 @@ namespace RalroRen.Web.Forms
                 BusinessDb.AddWithValue(lock0.Parameters, "@first", first.Key);
                 for (var index = 0; index < parameters.Length; index++) BusinessDb.AddWithValue(lock0.Parameters, parameters[index], basis[index]);
                 // A null scalar means no active dependent row matched, so unlinking may proceed.
-                switch (await lock0.ExecuteScalarAsync(atyf.ct))
+                switch (await lock0.ExecuteScalarAsync(linking.ct))
                 {
                     case null:
                         return;

@@ -17,7 +17,7 @@ public sealed partial class FormService
     private sealed partial class ChildLabelsPrint
     {
         // The label print state: ChildLabelsAsync (FormService.ChildPrintHooks.cs) fills it and runs PrintAsync.
-        internal FormService ataa = null!;
+        internal FormService service = null!;
         internal FormSessions.Lease lease = null!;
         internal LegacyFormShowTable source = null!;
         internal NavigationContextAction action = null!;
@@ -39,24 +39,24 @@ public sealed partial class FormService
         internal async Task<(SourcePrintHost Host, bool Fallback, PascalMessage[] Messages)> PrintAsync(DbConnection c, DbTransaction tx, DatabaseConnectionInfo info, CancellationToken token)
         {
             var draft = SourceChildReadOnly.Draft(lease, source);
-            var invoice = SourceChildReadOnly.Invoice(lease, source, ataa._invoiceDrafts);
+            var invoice = SourceChildReadOnly.Invoice(lease, source, service._invoiceDrafts);
             if (draft != null)
             {
-                SourceFormDraft.Get(lease.Context)?.RequireCurrent(new LegacyFormLayoutCatalog(ataa.ran).Get(scope.Module, scope.FormKey));
+                SourceFormDraft.Get(lease.Context)?.RequireCurrent(new LegacyFormLayoutCatalog(service.ran).Get(scope.Module, scope.FormKey));
             }
 
             // Every path needs the parent key values. The flag is true when rows come from an
             // in-memory draft or invoice rather than only from the table.
-            var parentValues = await ataa.ChildParentAsync(lease, source, c, tx, info, token, false, null, draft != null || invoice != null, null);
-            await ataa.rao.RequireApplicationPrintAsync(c, tx, info, token);
+            var parentValues = await service.ChildParentAsync(lease, source, c, tx, info, token, false, null, draft != null || invoice != null, null);
+            await service.rao.RequireApplicationPrintAsync(c, tx, info, token);
             foreach (var dependency in dependencies)
             {
-                await ataa.rao.RequireTableAllowedAsync(dependency, token, true);
-                ataa.rao.RequireTableReadAccess(dependency);
+                await service.rao.RequireTableAllowedAsync(dependency, token, true);
+                service.rao.RequireTableReadAccess(dependency);
             }
 
             var actions = ChildActions(lease, source);
-            var permissions = await ataa.rao.GetNavigationPermissionContextAsync(c, tx, info, token, actions.SelectMany(a => a.Conditions).Distinct().ToArray(), table, null);
+            var permissions = await service.rao.GetNavigationPermissionContextAsync(c, tx, info, token, actions.SelectMany(a => a.Conditions).Distinct().ToArray(), table, null);
             // Single throws if the action's key is missing or appears more than once in the menu
             // context, so the action must resolve to exactly one entry.
             var current = NavigationContextMenus.Context(actions, license, permissions).Single(a => a.Key == action.Key);
@@ -71,14 +71,14 @@ public sealed partial class FormService
                 Cancellation = token,
                 EntryFailureObserver = ErrorPascalInvocations.Attach
             };
-            var host = new SourcePrintHost(ataa.ran, lease.Plan.Form, new PascalDatabaseHost(c, tx, info, context, false, token, null, null, null), context, ataa.rap, null);
+            var host = new SourcePrintHost(service.ran, lease.Plan.Form, new PascalDatabaseHost(c, tx, info, context, false, token, null, null, null), context, service.rap, null);
             var sections = new List<string>();
             var labels = new Dictionary<long, XElement>();
 
             RowPreview preview = null;
             if (draft != null || invoice != null)
             {
-                preview = (await ataa.rao.ReadChildCellScopeAsync(c, tx, info, lease, source, license, token, invoice, null)).Data;
+                preview = (await service.rao.ReadChildCellScopeAsync(c, tx, info, lease, source, license, token, invoice, null)).Data;
             }
 
             var idIndex = preview == null
@@ -129,7 +129,7 @@ public sealed partial class FormService
                     // read it.
                     foreach (var selectedId in request.SelectedIds)
                     {
-                        await ataa.RequireChildRowAsync(source, scope.RecordId, selectedId, parentValues, c, tx, info, token, SourceNavigationFormIdentity.ParentValue(lease.Context));
+                        await service.RequireChildRowAsync(source, scope.RecordId, selectedId, parentValues, c, tx, info, token, SourceNavigationFormIdentity.ParentValue(lease.Context));
                     }
                 }
 
@@ -138,7 +138,7 @@ public sealed partial class FormService
                 // dependencies.
                 AllowTable(allowed, "dk_company");
                 var selected = request.SelectedIds.ToHashSet(StringComparer.Ordinal);
-                var pascalHost = new NavigationPascalHost(context, c, tx, info, request.SelectedIds, false, token, null, null, ataa.rap, license, null, null, null, null, 200)
+                var pascalHost = new NavigationPascalHost(context, c, tx, info, request.SelectedIds, false, token, null, null, service.rap, license, null, null, null, null, 200)
                 {
                     Printing = host,
                     AllowsSourceFunction = SourceChildLabels.AllowsPreviewFunction,
@@ -210,7 +210,7 @@ public sealed partial class FormService
                 }
                 else
                 {
-                    await ataa.RequireChildRowAsync(source, scope.RecordId, id, parentValues, c, tx, info, token, SourceNavigationFormIdentity.ParentValue(lease.Context));
+                    await service.RequireChildRowAsync(source, scope.RecordId, id, parentValues, c, tx, info, token, SourceNavigationFormIdentity.ParentValue(lease.Context));
                     await using var command = DatabaseSession.Command(c, tx, "SELECT " + DatabaseSession.Identifier(envelope.FieldId) + " FROM " + DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(table) + " WHERE id=@id");
                     BusinessDb.AddWithValue(command.Parameters, "@id", id);
                     value = await command.ExecuteScalarAsync(token);

@@ -76,7 +76,7 @@ public sealed partial class FormService
         }
         var print = new ChildLabelsPrint
         {
-            ataa = this, lease = lease, source = source, action = action, request = request, license = license, scope = scope,
+            service = this, lease = lease, source = source, action = action, request = request, license = license, scope = scope,
             table = childTable, envelope = envelope, options = options, query = query, dependencies = dependencies, previewScript = printHook,
         };
         var (printHost, cancelled, messages) = await _database.QueryAsync((connection, transaction, info, token) =>

@@ -9,11 +9,11 @@ public sealed partial class FormService
 {
     private sealed partial record TemplateQuery
     {
-        private IReadOnlyDictionary<string, string> aqdi = Legend;
+        private IReadOnlyDictionary<string, string> _legend = Legend;
         public IReadOnlyDictionary<string, string> Legend
         {
-            get => aqdi;
-            init => aqdi = value;
+            get => _legend;
+            init => _legend = value;
         }
     }
 

@@ -17,7 +17,7 @@ public sealed partial class FormService
     async Task<FormOpenCommand> IssueInvoiceFromReceiptAsync(FormSessions.Lease lease, PascalExecutionContext context, IReadOnlyDictionary<string, string> receipt, NativeConfirmationSessions.Reply? confirmation, DbConnection c, DbTransaction? tx, ConnectionInfo info, LicenseStatus? license, CancellationToken ct)
     {
         string id = context.RecordId;
-        var query = new ReceiptInvoiceQuery { c = c, tx = tx!, ct = ct, id = id, augn = TableName };
+        var query = new ReceiptInvoiceQuery { c = c, tx = tx!, ct = ct, id = id, qualifiedTable = TableName };
         string branch = receipt.GetValueOrDefault("id_oddzial");
         XmlForm form = lease.Plan.Form;
         // Only a live, non-proforma PLN receipt from the session's own branch qualifies. Any other

@@ -18,14 +18,14 @@ public sealed partial class FormService
         public CancellationToken ct;
         public string id = null!;
         // The qualified name of a table of the business database.
-        public Func<string, string> augn = null!;
+        public Func<string, string> qualifiedTable = null!;
 
         internal async Task<string> LinkedLinesFingerprint(bool activeOnly, string documentId)
         {
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             // With activeOnly set, documents whose row_status is null count as active, as status 0
             // does.
-            await using var command = DatabaseSession.Command(c, tx, $"SELECT p.id,q.id,q.idp2,q.sztuk FROM {augn("dk_dokumenty_pr")} p JOIN {augn("dk_dokumenty")} d ON d.id=p.id_dokumentu\nJOIN {augn("dk_dokumenty_prp")} q ON q.idp1=p.id\nWHERE d.id_faktury=@source{(activeOnly ? " AND COALESCE(d.row_status,0)=0" : "")} ORDER BY p.id,q.id");
+            await using var command = DatabaseSession.Command(c, tx, $"SELECT p.id,q.id,q.idp2,q.sztuk FROM {qualifiedTable("dk_dokumenty_pr")} p JOIN {qualifiedTable("dk_dokumenty")} d ON d.id=p.id_dokumentu\nJOIN {qualifiedTable("dk_dokumenty_prp")} q ON q.idp1=p.id\nWHERE d.id_faktury=@source{(activeOnly ? " AND COALESCE(d.row_status,0)=0" : "")} ORDER BY p.id,q.id");
             BusinessDb.AddWithValue(command.Parameters, "@source", documentId);
             await using var reader = await command.ExecuteReaderAsync(ct);
             while (await reader.ReadAsync(ct)) hash.AppendData(JsonSerializer.SerializeToUtf8Bytes(Enumerable.Range(0, reader.FieldCount).Select(index => InvoiceChildService.ReadStoredValue(reader.GetValue(index))).ToArray()));

@@ -8,11 +8,11 @@ public sealed partial class FormService
 {
     internal sealed partial record ListVirtualWrite
     {
-        private CancellationToken aqlz = Lifetime;
+        private CancellationToken _lifetime = Lifetime;
         public CancellationToken Lifetime
         {
-            get => aqlz;
-            init => aqlz = value;
+            get => _lifetime;
+            init => _lifetime = value;
         }
     }
 
