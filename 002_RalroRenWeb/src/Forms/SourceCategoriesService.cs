@@ -16,13 +16,13 @@ using Programs;
 
 public sealed class SourceCategoriesService(DatabaseSession database, IConfiguration configuration, LicenseService licenses, ProgramSelection? programs = null)
 {
-    private DatabaseSession tjz = database;
+    private DatabaseSession _database = database;
 
-    private IConfiguration tka = configuration;
+    private IConfiguration _configuration = configuration;
 
-    private LicenseService tkb = licenses;
+    private LicenseService _licenses = licenses;
 
-    private ProgramSelection? tkc = programs;
+    private ProgramSelection? _programs = programs;
 
     // Field order and display metadata mirror the Delphi category edit dialog.
     private static readonly CategoryField[] Definitions =
@@ -43,27 +43,27 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
 
     public async Task<IReadOnlyList<CategoryScope>> ScopesAsync(CancellationToken ct)
     {
-        var license = await tkb.StatusAsync(ct).ConfigureAwait(false); RequireLicense(license);
-        DatabaseStatus status = await tjz.GetStatusAsync(ct).ConfigureAwait(false);
+        var license = await _licenses.StatusAsync(ct).ConfigureAwait(false); RequireLicense(license);
+        DatabaseStatus status = await _database.GetStatusAsync(ct).ConfigureAwait(false);
         if (status.ApplicationSession is null) { throw new ApiException(401, "form_login_required", "Zaloguj się do aplikacji."); }
-        IReadOnlyList<TableInfo> tables = await tjz.GetTablesAsync(ct).ConfigureAwait(false);
+        IReadOnlyList<TableInfo> tables = await _database.GetTablesAsync(ct).ConfigureAwait(false);
         // A table is listed when it is a valid base table other than the three category tables,
         // and it either passes the program selection filter or no selection is enabled.
-        return tables.Where(t => t.Kind == "BASE TABLE" && FormCatalog.ValidIdentifier(t.Name) && t.Name is not ("dk_groups" or "dk_groups_pr" or "dk_buffers") && tkc?.Enabled != true || (t.Kind == "BASE TABLE" && FormCatalog.ValidIdentifier(t.Name) && t.Name is not ("dk_groups" or "dk_groups_pr" or "dk_buffers") && tkc?.AllowsTable(t.Name, license) == true)).Select(t => new CategoryScope(t.Name, t.Name))
+        return tables.Where(t => t.Kind == "BASE TABLE" && FormCatalog.ValidIdentifier(t.Name) && t.Name is not ("dk_groups" or "dk_groups_pr" or "dk_buffers") && _programs?.Enabled != true || (t.Kind == "BASE TABLE" && FormCatalog.ValidIdentifier(t.Name) && t.Name is not ("dk_groups" or "dk_groups_pr" or "dk_buffers") && _programs?.AllowsTable(t.Name, license) == true)).Select(t => new CategoryScope(t.Name, t.Name))
             .OrderBy(t => t.Caption, StringComparer.CurrentCulture).ToArray();
     }
 
     public async Task<CategoryState> GetAsync(string table, string mode, CancellationToken ct, string? addons = null)
     {
-        RequireLicense(await tkb.StatusAsync(ct).ConfigureAwait(false)); ValidateScope(table, mode);
-        return await tjz.QueryAsync(async (c, tx, info, token) =>
+        RequireLicense(await _licenses.StatusAsync(ct).ConfigureAwait(false)); ValidateScope(table, mode);
+        return await _database.QueryAsync(async (c, tx, info, token) =>
         {
             await RequireScopeAsync(c, tx, info, table, token).ConfigureAwait(false);
-            var permission = await tjz.GetNavigationPermissionContextAsync(c, tx, info, token);
+            var permission = await _database.GetNavigationPermissionContextAsync(c, tx, info, token);
             // Writing requires both user status 0 and the write permission check; a failed check
             // only hides editing here instead of failing the read.
             var canWrite = permission.UserStatus == 0;
-            try { tjz.RequireWritePermission(tka, info); }
+            try { _database.RequireWritePermission(_configuration, info); }
             catch (ApiException) { canWrite = false; }
             var state = await ReadAsync(c, tx, info, table, mode, token).ConfigureAwait(false);
             return SourceCategoryPresentation.Apply(state, addons) with { CanWrite = canWrite };
@@ -72,14 +72,14 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
 
     public async Task<CategoryState> MutateAsync(string table, string mode, CategoryMutation request, CancellationToken ct, string? addons = null)
     {
-        RequireLicense(await tkb.StatusAsync(ct).ConfigureAwait(false)); ValidateScope(table, mode);
+        RequireLicense(await _licenses.StatusAsync(ct).ConfigureAwait(false)); ValidateScope(table, mode);
         // Ids are checked for shape before any database work, and "0" stands for the root as
         // parent or for a new group as id.
         if (request.Operation is not ("save" or "delete" or "rebuild") || (request.Id != "0" && !SourceGroups.ValidId(request.Id)) || (request.ParentId != "0" && !SourceGroups.ValidId(request.ParentId))) { throw Invalid(); }
-        return await tjz.MutateAsync(tka, async (c, tx, info, token) =>
+        return await _database.MutateAsync(_configuration, async (c, tx, info, token) =>
         {
             await RequireScopeAsync(c, tx, info, table, token).ConfigureAwait(false);
-            var permission = await tjz.GetNavigationPermissionContextAsync(c, tx, info, token);
+            var permission = await _database.GetNavigationPermissionContextAsync(c, tx, info, token);
             if (permission.UserStatus != 0) throw new ApiException(403, "application_write_role", "Bieżące konto nie ma prawa zarządzania kategoriami.");
             var before = await ReadAsync(c, tx, info, table, mode, token).ConfigureAwait(false);
             // Optimistic locking: the client must send back the digest it was shown, and since the
@@ -127,7 +127,7 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
                     cmd.CommandText = "UPDATE dk_groups SET idr=@parent," + string.Join(',', assignments) + " WHERE id=@id AND tabela=@category AND COALESCE(id_rec,0)=0";
                     await cmd.ExecuteNonQueryAsync(token).ConfigureAwait(false);
                 }
-                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, tjz.AdministrationUser, tjz.AdministrationBranchId, "dk_groups", id, "default", request.Id == "0", true, token).ConfigureAwait(false);
+                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, _database.AdministrationUser, _database.AdministrationBranchId, "dk_groups", id, "default", request.Id == "0", true, token).ConfigureAwait(false);
             }
             else if (request.Operation == "delete")
             {
@@ -149,7 +149,7 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
                 await cmd.ExecuteNonQueryAsync(token).ConfigureAwait(false);
                 cmd.CommandText = "DELETE FROM dk_groups WHERE id IN (" + list + ")";
                 await cmd.ExecuteNonQueryAsync(token).ConfigureAwait(false);
-                foreach (var groupId in deleted) { await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, tjz.AdministrationUser, tjz.AdministrationBranchId, "dk_groups", groupId, "default", false, true, token, 3).ConfigureAwait(false); }
+                foreach (var groupId in deleted) { await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, _database.AdministrationUser, _database.AdministrationBranchId, "dk_groups", groupId, "default", false, true, token, 3).ConfigureAwait(false); }
                 id = null;
             }
             // The tree is read again after the write so that the buffers and paths are rebuilt
@@ -204,7 +204,7 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
     {
         // The record table and all three category tables must pass the session's table allow-list
         // before they are queried.
-        foreach (var name in new[] { table, "dk_groups", "dk_groups_pr", "dk_buffers" }) await tjz.RequireTableAllowedAsync(name, ct).ConfigureAwait(false);
+        foreach (var name in new[] { table, "dk_groups", "dk_groups_pr", "dk_buffers" }) await _database.RequireTableAllowedAsync(name, ct).ConfigureAwait(false);
         await using var cmd = DatabaseSession.Command(c, tx, "SELECT TABLE_TYPE FROM information_schema.TABLES WHERE TABLE_SCHEMA=@db AND TABLE_NAME=@table");
         BusinessDb.AddWithValue(cmd.Parameters, "@db", info.Database); BusinessDb.AddWithValue(cmd.Parameters, "@table", table);
         if (Convert.ToString(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false)) != "BASE TABLE") throw new ApiException(422, "categories_scope", "Kategorie wymagają istniejącej tabeli rekordów.");
@@ -214,7 +214,7 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
     {
         var category = await SourceGroups.CategoryAsync(c, tx, info, mode, table, ct).ConfigureAwait(false);
 
-        await SourceGroups.RequireCategoryTableAsync(c, tx, info, tjz, category, table, ct).ConfigureAwait(false);
+        await SourceGroups.RequireCategoryTableAsync(c, tx, info, _database, category, table, ct).ConfigureAwait(false);
         var schema = await ColumnsAsync(c, tx, info, "dk_groups", ct).ConfigureAwait(false);
         if (new[] { "id", "idr", "tabela", "nazwa", "id_rec", "kolejnosc", "bufor" }.Any(k => !schema.ContainsKey(k))) throw Schema();
         // The length limit is the smaller of the dialog limit and the column's character length,
@@ -276,7 +276,7 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
         cmd2.CommandText = "DELETE FROM dk_buffers WHERE typ IN (5,6) AND param=@category";
         await cmd2.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         var values = new Dictionary<string, object?> { ["typ"] = 6, ["param"] = state.Category, ["nazwa"] = stamp.ToString(CultureInfo.InvariantCulture) };
-        if (bufferSchema.ContainsKey("add_id_users")) values["add_id_users"] = tjz.AdministrationUser.Id;
+        if (bufferSchema.ContainsKey("add_id_users")) values["add_id_users"] = _database.AdministrationUser.Id;
         if (bufferSchema.ContainsKey("add_time")) values["add_time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         cmd2.Parameters.Clear();
         var bufferNames = new List<string>();
@@ -292,7 +292,7 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
             if (queue.Count > 0)
             {
                 if (new[] { "dt", "cmd", "p1" }.Any(k => !queue.ContainsKey(k))) throw Schema();
-                await tjz.RequireTableAllowedAsync("dk_sklepy_crn", ct).ConfigureAwait(false);
+                await _database.RequireTableAllowedAsync("dk_sklepy_crn", ct).ConfigureAwait(false);
                 await SourceGroups.RequireTransactionalAsync(c, tx, info, "dk_sklepy_crn", ct).ConfigureAwait(false);
                 await using var cmd = DatabaseSession.Command(c, tx, "INSERT INTO dk_sklepy_crn(dt,cmd,p1) VALUES(0,'deletebuffer',@p)");
                 BusinessDb.AddWithValue(cmd.Parameters, "@p", state.Category == "dk_sklepy_cms" ? "topmenu" : "kategorie");
@@ -313,7 +313,7 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
 
     private void RequireLicense(LicenseStatus license)
     {
-        tkc?.RequireSelected();
+        _programs?.RequireSelected();
         if (!license.CanUse) throw new ApiException(403, "license_required", "Licencja nie zezwala na pracę.");
     }
 
