@@ -301,7 +301,7 @@ public sealed partial class InvoiceChildService
 		}
 	}
 
-	sealed partial class dpb<T>
+	sealed partial class ChildStateScope<T>
 	{
 		public InvoiceChildService service;
 
@@ -323,7 +323,7 @@ public sealed partial class InvoiceChildService
 
 		public Func<Action<bool>, Task<T>> action;
 
-		public dpb()
+		public ChildStateScope()
 		{
 		}
 
