@@ -19,15 +19,15 @@ public sealed partial class FormService
         LicenseStatus? license, long? audit, ApplicationIdentity? user, CancellationToken ct,
         IReadOnlyList<Dictionary<string, string>>? sourceRows = null, string? offer = null)
     {
-        SourceFormProgramAccess.Require(rap, rau, license, "05_zamowienia", "dk_zamowienia", "dk_zamowienia_pr");
-        await rao.RequireFormScopeAsync(connection, transaction, info, "05_zamowienia", "dk_zamowienia:default", "0", null, ct);
-        await rao.RequireTableAllowedAsync("dk_zamowienia_pr", ct, true);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, "05_zamowienia", "dk_zamowienia", "dk_zamowienia_pr");
+        await _database.RequireFormScopeAsync(connection, transaction, info, "05_zamowienia", "dk_zamowienia:default", "0", null, ct);
+        await _database.RequireTableAllowedAsync("dk_zamowienia_pr", ct, true);
         // Insert limits are checked only when a license is present, and they lock the tables for
         // the rest of the transaction.
         if (license is not null)
         {
-            var restrictions = rau?.Restrictions
-                ?? LegacyRestrictions.ForConfiguration(rap, license.Product);
+            var restrictions = _programs?.Restrictions
+                ?? LegacyRestrictions.ForConfiguration(_configuration, license.Product);
             await LegacyTableLimits.RequireInsertAsync(connection, transaction, info.Database, "dk_zamowienia",
                 restrictions, license, ct, lockForInsert: true);
             await LegacyTableLimits.RequireInsertAsync(connection, transaction, info.Database, "dk_zamowienia_pr",
@@ -89,10 +89,10 @@ public sealed partial class FormService
         InvoiceDocumentPolicy.RequireSalesWorkflow(context.Values, advance: false);
         var changed = InvoiceBuyerService.ChangedDraftDiscount(plan.Form, lease.Context, request.Values);
         var runs = new List<HookRun>();
-        SourceFormProgramAccess.Require(rap, rau, license, plan.Form.Module, "dk_faktury", "dk_faktury_pr");
+        SourceFormProgramAccess.Require(_configuration, _programs, license, plan.Form.Module, "dk_faktury", "dk_faktury_pr");
         // Persisting runs inside a rolled-back transaction, which recalculates the draft without
         // keeping database changes.
-        var repriced = await rao.RollbackInvoiceDraftAsync(rap, (connection, transaction, info, innerToken) =>
+        var repriced = await _database.RollbackInvoiceDraftAsync(_configuration, (connection, transaction, info, innerToken) =>
             PersistInvoiceHeader(context, plan.Form, null, null, false, runs, connection, transaction, info, innerToken), ct);
         // The host is detached before the context is committed to the lease.
         context.Host = null;

@@ -42,14 +42,14 @@ public sealed partial class FormService
         // same operation id. Both happen inside a single mutation, after write and capability
         // checks.
         if (request.SaveLayout)
-            return await rao.MutateAsync(rap, async (c, tx, info, token) =>
+            return await _database.MutateAsync(_configuration, async (c, tx, info, token) =>
             {
                 await ownerTable.ToLowerInvariant().AssertSafeObjectWriteAccess(module, c, tx, info, license, token);
                 var table = SourceXmlButtons.ObjectTable(handler, context, ownerTable);
                 foreach (var capability in BrowserCapabilityPlanner
                     .PlanPersistent(context.BrowserStates.Values, table))
-                    await rap.RequireCapability(capability, module, license, c, tx, info, token);
-                var transition = await rao.SaveLayoutOverrideAsync(c, tx, info, token);
+                    await _configuration.RequireCapability(capability, module, license, c, tx, info, token);
+                var transition = await _database.SaveLayoutOverrideAsync(c, tx, info, token);
                 browsers.SetPendingOperation(transition.OperationId, scope);
                 var result = FormLayoutCommands.ToResult(plan, transition, context);
                 var snapshot = BrowserStateSnapshot.FromContext(context);
@@ -59,7 +59,7 @@ public sealed partial class FormService
             }, true, ct);
         // Client notifications remain read-only. Any LayoutEditSave write is
         // reachable only through the validated Object pipeline branch above.
-        return await rao.QueryAsync((c, tx, info, token) => BrowserNotificationHandler.ProcessAsync(
+        return await _database.QueryAsync((c, tx, info, token) => BrowserNotificationHandler.ProcessAsync(
             plan, context, button, handler, scope, browsers, module, license, c, tx, info, token), ct);
     }
 }

@@ -21,16 +21,16 @@ public sealed partial class FormService
         async Task Load()
         {
             using FormSessions.Lease lease = await _sessions.AcquireAsync(pending.SessionId, pending.Scope, ct);
-            await rao.QueryAsync(async (c, t, info, cancel) =>
+            await _database.QueryAsync(async (c, t, info, cancel) =>
             {
-                await rao.RequireFormScopeAsync(c, t, info, pending.Scope.Module, pending.Scope.FormKey,
+                await _database.RequireFormScopeAsync(c, t, info, pending.Scope.Module, pending.Scope.FormKey,
                     pending.Scope.RecordId, pending.Scope, cancel);
-                await rao.RequireAdministrationIdentityAsync(c, t, info, cancel, false);
-                rao.RequireWritePermission(rap, info, false);
+                await _database.RequireAdministrationIdentityAsync(c, t, info, cancel, false);
+                _database.RequireWritePermission(_configuration, info, false);
                 // Locks held for the session are cleared before the dialog entry is dropped; if
                 // clearing fails, the token stays valid until it expires.
-                await rao.ClearSessionLocksAsync(info, xaOnly: true, token: cancel);
-                await rao.ClearPasswordHeldLocksAsync(info, token: cancel);
+                await _database.ClearSessionLocksAsync(info, xaOnly: true, token: cancel);
+                await _database.ClearPasswordHeldLocksAsync(info, token: cancel);
             }, ct);
             lock (_passwordGate) _passwordDialogs.Remove(token);
         }
@@ -46,7 +46,7 @@ public sealed partial class FormService
             if (request == null) throw new ApiException(400, "print_pdf_sample_request", "Brak żądania próbnego PDF.");
             LicenseStatus license = await RequireLicense(ct);
             ValidateId(id, false);
-            DatabaseStatus status = await rao.GetStatusAsync(ct);
+            DatabaseStatus status = await _database.GetStatusAsync(ct);
             FormSessionScope scope = FormSessionScope.From(status, module, key, id);
             using FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
             XmlForm form = lease.Plan.Form;
@@ -57,7 +57,7 @@ public sealed partial class FormService
                 || lease.Plan.Layout.PrintTemplates.SingleOrDefault(t => t.Id == request.TemplateId)
                     is not { IsPdf: true })
                 throw new ApiException(422, "print_pdf_sample_template", "Wybierz szablon PDF bieżącego formularza.");
-            Printing.SourcePrintDocument document = await rao.QueryAsync(async (c, t, info, cancel) =>
+            Printing.SourcePrintDocument document = await _database.QueryAsync(async (c, t, info, cancel) =>
             {
                 await PrepareSelectionsAsync(lease.Plan.Form, lease.Context, c, t, info, cancel);
                 // The sample is built from the leased plan and context and is never saved, so it

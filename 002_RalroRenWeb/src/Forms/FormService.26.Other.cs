@@ -37,14 +37,14 @@ public sealed partial class FormService
     {
         ValidateId(id, false);
         var license = await RequireLicense(ct);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
         _modalFlows.RequireIdle(lease.Id);
         var form = lease.Plan.Form;
         RequireProgramAccess(form, license);
-        return await rao.QueryAsync<(byte[] Body, string FileName)>(async (c, tx, info, ct) =>
+        return await _database.QueryAsync<(byte[] Body, string FileName)>(async (c, tx, info, ct) =>
         {
             await RequirePhysicalKeyCurrentAsync(lease.Context, form, c, tx, info, ct);
             var parent = await PrepareRelatedParentAsync(lease.Parent, lease, form, id, c, tx, info, license, ct);
@@ -61,7 +61,7 @@ public sealed partial class FormService
             }
             // Export pointers are parsed against the fields the form file actually lists, so a
             // pointer naming an unlisted field cannot reach the export.
-            var available = (await LegacyFormFieldCatalog.Read(ran.Paths, [form], null).ListFields(form.Path, ct)).Select(field => field.Name).ToArray();
+            var available = (await LegacyFormFieldCatalog.Read(_catalog.Paths, [form], null).ListFields(form.Path, ct)).Select(field => field.Name).ToArray();
             var exportPointers = LegacyFormFieldCatalog.Parse(LegacyFormFieldCatalog.Serialize(request.Pointers), available).ToArray();
             // Each pointer becomes one text file named after its field. The files-list pointer
             // always maps to "pliki.txt", so two files-list pointers count as a duplicate.
@@ -169,7 +169,7 @@ public sealed partial class FormService
         while (true)
         {
             license = await RequireLicense(ct);
-            status = await rao.GetStatusAsync(ct);
+            status = await _database.GetStatusAsync(ct);
             requestedScope = FormSessionScope.From(status, module, key, parentId);
             lease = await _sessions.AcquireAsync(request.SessionId, requestedScope, ct);
             var rejectedJob = _openingDialogs.Unwraps(job, lease.Id);
@@ -209,21 +209,21 @@ public sealed partial class FormService
                 // add.
                 var childDocumentOpenId = LegacyChildService.AddLinked(child, values) ? LegacyChildService.LinkedDocumentAwaitingProfit(child, values) : null;
                 var plan = lease.Plan;
-                var childEnvironment = FormSourceEnvironment.Create(plan.Form, status, license, rap, feesForCalculation: false);
+                var childEnvironment = FormSourceEnvironment.Create(plan.Form, status, license, _configuration, feesForCalculation: false);
                 async Task<string> LoadChild(IServiceProvider browserServices, CancellationToken cancellation)
                 {
-                    await using var sourceServices = rao.CreateScope();
+                    await using var sourceServices = _database.CreateScope();
                     return await LegacyChildService.LoadLinkedAsync(child, values, id => LoadRecord(sourceServices, child.Module, child.Key, id, null, license), status,
                         async (language, c, tx, info, lockCurrent, ownerTransaction) => await lease.Services.RequiredInCurrentAsync<ISqlParameterPreparation>(language).PrepareAsync(c, tx, info, lockCurrent, cancellation).ConfigureAwait(false),
                         c => c.ForScriptContextAsync(plan.Form.Module, plan.Form.Key),
                         credentials => credentials.UsePurpose(childEnvironment.Credentials, ServerCredentialPurpose.OnlineDocuments),
                         passwordState => InvoiceFormPascalHost.ApplyLivePasswordStateAsync(passwordState,
-                            () => UsersService.RequirePasswordCurrentAsync(rao, passwordState.Actor, cancellation)),
+                            () => UsersService.RequirePasswordCurrentAsync(_database, passwordState.Actor, cancellation)),
                         browserServices,
                         cancellation,
                         calculationSynchronizer: sourceServices.GetRequiredService<ISqlCalculationSynchronizer>());
                 }
-                var form = await LoadTargetForm(plan.Form, lease.Scope.RecordId, values, status, lease, null, LoadChild, () => AttachNativeHostForSourceForm(plan, lease.Context, lease.Scope.RecordId, ct, license), ran, new LegacyFormLayoutCatalog(ran), rao, ct);
+                var form = await LoadTargetForm(plan.Form, lease.Scope.RecordId, values, status, lease, null, LoadChild, () => AttachNativeHostForSourceForm(plan, lease.Context, lease.Scope.RecordId, ct, license), _catalog, new LegacyFormLayoutCatalog(_catalog), _database, ct);
                 LegacyChildService.ShowLinkedCalculationPicker(lease.Context, plan.Form, values);
                 var relatedBinding = LegacyChildService.BindRelated(lease, child, values, relatedParent, childDocumentOpenId);
                 // The profit question is asked only for a linked document. This expects the lease
@@ -242,7 +242,7 @@ public sealed partial class FormService
                     return new FormRecord(openingSessionId, cached.Values, relatedMessages, cached.HookRuns, cached.MenuItems, cached.PlanHash, cached.PhysicalKey, cached.PhysicalKeyName, cached.Content, cached.BackImageUrl, cached.WebScriptEvent, cached.WebScriptMethod, cached.CommandActions, cached.ReopenInitial, relatedBinding);
                 }
                 using var ownerMutex = lease.OwnerMutex;
-                await using var sourceScope = rao.CreateScope();
+                await using var sourceScope = _database.CreateScope();
                 var owner = new FormSourceEventOwner(sourceScope.GetRequiredService<ServiceSourceCookies>(), status, lease.Id);
                 await owner.RestoreIfApplicableAsync(ct);
                 // The reopen context is consumed only after the owner state is restored.

@@ -31,7 +31,7 @@ public sealed partial class FormService
     }
     // SelectHintAsync, MutateAsync body:
     /*
-            await rao.MutateAsync<bool>(rap, async (c, tx, info, token) =>
+            await _database.MutateAsync<bool>(_configuration, async (c, tx, info, token) =>
                 {
                     await RequireHintContext(lease, context, selection.Prompt, c, tx, info, license, token);
                     SourceConfirmationWrites.Require(lease.Plan.Form.Type,

@@ -24,11 +24,11 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	// negative for an existing draft row.
 	if (parentId != "0" || request.RowId > 0) throw SourceFormDraft.Failure("Podaj nowy formularz rodzica i logiczny numer pozycji szkicu.");
 	var license = await RequireLicense(ct);
-	var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, parentId);
+	var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, parentId);
 	using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
 	// The child work stops when the request, the lease's continuation or the service's
 	// continuation is cancelled.
-	using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, rao.SourceContinuationCancellation);
+	using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, _database.SourceContinuationCancellation);
 	ct = lifetime.Token;
 	ReceiveRelatedValues(lease, request.ParentValues);
 	var draft = SourceDraft(lease);
@@ -40,7 +40,7 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	// A variant keyed on a row field is resolved from the selected row's value, using the last
 	// dotted segment as the field name; a new row resolves with no value.
 	var selectedVariant = SourceFormVariant.Parse(variant); if (selectedVariant != null) variant = selectedVariant.Resolve(selectedIndex < 0 ? null : table.Rows[selectedIndex].GetValueOrDefault(selectedVariant.Field.Split('.').Last()), selectedIndex < 0);
-	var form = SourcePlanner.Target(ran, source, module, variant, form => form.Fields.Any(field => field.Name.Equals(table.RelationField, StringComparison.OrdinalIgnoreCase)), table.ChildTable) ?? throw new ApiException(422, "child_form_ambiguous", "Nie znaleziono jednoznacznego formularza pozycji.");
+	var form = SourcePlanner.Target(_catalog, source, module, variant, form => form.Fields.Any(field => field.Name.Equals(table.RelationField, StringComparison.OrdinalIgnoreCase)), table.ChildTable) ?? throw new ApiException(422, "child_form_ambiguous", "Nie znaleziono jednoznacznego formularza pozycji.");
 	RequireProgramAccess(form, license);
 	var parent = SourceContextRelation.Defaults(source.QueryAttributes.GetValueOrDefault("default", ""), RowId(draft.RelationId), lease.Context.Values.ToDictionary(pair => pair.Key, pair => pair.Value), false);
 	// Only parent defaults whose names match fields of the child form are kept, compared without
@@ -55,7 +55,7 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	var options = new Dictionary<string, LegacyFieldOptions>(StringComparer.OrdinalIgnoreCase);
 	// Checks and the form runtime run inside a transaction that is rolled back, so opening a draft
 	// row writes nothing to the database.
-	var context = await rao.RollbackInvoiceDraftAsync(rap, async (c, tx, info, token) => {
+	var context = await _database.RollbackInvoiceDraftAsync(_configuration, async (c, tx, info, token) => {
 		await RequireDraftSourceAsync(lease, draft, source, parentContext, c, tx, info, license, token);
 		var current = draft.FindSourceRelation(source, parentContext.RecordId); if (current == null) throw new ApiException(409, "source_draft_relation_changed", "Nie odnaleziono aktualnej relacji szkicu.");
 		await RequireSourceDraftRowAsync(source, RowId(request.RowId), parentContext, draft, c, tx, info, token);

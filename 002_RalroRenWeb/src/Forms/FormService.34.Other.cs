@@ -36,7 +36,7 @@ public sealed partial class FormService
                     null,
                     job.Cancellation, job: job);
                 var normalized = SourceWorkspaceWindows.Normalize(scope);
-                var members = await rao!.WorkspaceWindowMembersAsync(normalized, job.Cancellation);
+                var members = await _database!.WorkspaceWindowMembersAsync(normalized, job.Cancellation);
                 if (members.Count == 0)
                 {
                     throw new ApiException(409, "calendar_workspace_changed",
@@ -74,19 +74,19 @@ public sealed partial class FormService
                     opened.SessionId, "Task", recordId, job.Cancellation);
                 return opened;
             },
-            rao!.SourceContinuationCancellation,
+            _database!.SourceContinuationCancellation,
             ct);
     }
-    internal Task<FormRecord> OpenWorkspaceNoteAsync(string scope, string id, CancellationToken ct) => _openingDialogs.Begin(job => rao!.MutateAsync(rap!, async (c, tx, info, token) =>
+    internal Task<FormRecord> OpenWorkspaceNoteAsync(string scope, string id, CancellationToken ct) => _openingDialogs.Begin(job => _database!.MutateAsync(_configuration!, async (c, tx, info, token) =>
     {
         var normalized = SourceWorkspaceWindows.Normalize(scope);
-        await rao!.RequireWorkspaceNoteAsync(c, tx, info, normalized, id, token);
-        job.Revalidate = async t => await rao!.RequireWorkspaceNoteAsync(c, tx, info, normalized, id, t);
+        await _database!.RequireWorkspaceNoteAsync(c, tx, info, normalized, id, token);
+        job.Revalidate = async t => await _database!.RequireWorkspaceNoteAsync(c, tx, info, normalized, id, t);
         var form = "03_sprzedaz_faktury";
         var key = "dk_sprzedaz_faktury:default";
         var owner = await ProcessFormEventAsync(form, key, id, "Copy",
             new(), token, true,
-            null, null, null, false, null, rap, rao, null, null, null, false, job);
+            null, null, null, false, null, _configuration, _database, null, null, null, false, job);
         // Without a session the Copy result is returned as is, because there is no owner session
         // to load into.
         if (string.IsNullOrWhiteSpace(owner.SessionId))
@@ -114,7 +114,7 @@ public sealed partial class FormService
             await CloseAsync(form, key, id, owner.SessionId);
             throw;
         }
-    }), rao!.SourceContinuationCancellation, ct);
+    }), _database!.SourceContinuationCancellation, ct);
     private void BindCartTableFocus(InvoiceFormPascalHost host, FormSessions.Lease lease, PascalExecutionContext context, FormTableFocusView view, System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction?transaction, ConnectionInfo info, Licensing.LicenseStatus license, CancellationToken ct)
     {
         object?tree = null;

@@ -28,7 +28,7 @@ public sealed partial class FormService
         ChildContextRequest request, LicenseStatus license, string id, CancellationToken ct)
     {
         using var diagnostic = RalroRen.Web.Diagnostics.XmlDiagnosticContext.Bind(action.XmlSource);
-        return await rao.QueryAsync(async (connection, transaction, info, ct) =>
+        return await _database.QueryAsync(async (connection, transaction, info, ct) =>
         {
             var plan = lease.Plan;
             var scope = lease.Scope;
@@ -39,21 +39,21 @@ public sealed partial class FormService
             var dkMassmsContact = frozen.Single(f => f.Component == "dkMassmsContact");
             // Campaign fields come from the stored record when it can be read. Otherwise the
             // values already shown on the page are used.
-            var baseLoaded = await rao.SelectRecordFieldsAsync(connection, transaction, info,
+            var baseLoaded = await _database.SelectRecordFieldsAsync(connection, transaction, info,
                     plan.Form, scope.RecordId, [rbSMSEmail, eSMS, eEMAIL]) is { Success: true } row
                 ? row.Values : lease.PageContext.Values;
-            var campaignRow = await rao.ResolveReferenceAsync(connection, transaction, info,
+            var campaignRow = await _database.ResolveReferenceAsync(connection, transaction, info,
                 rbSMSEmail, baseLoaded, lease.PageContext.MeteorytSchemaVersion, ct);
             var campaign = DkMassmsRecipientForms.CampaignContext(
                 DkMassmsRecipientForms.Kind.SMS, campaignRow);
-            var childRows = await SourceChildRecordFields.SelectAsync(rao, connection,
+            var childRows = await SourceChildRecordFields.SelectAsync(_database, connection,
                 transaction, info, action, scope, id, [dkMassmsContact], ct);
             var values = DkMassmsRecipientForms.Values(childRows,
                 DkMassmsRecipientForms.Kind.SMS, campaign);
             // The request is refused unless the recipient values form a single one-off contact.
             DkMassmsRecipientForms.RequireOneOff(values);
             var agent = DkUserAgentContext.ForRelation(
-                await DkUserAgentContext.LoadAsync(rao, connection, transaction, info,
+                await DkUserAgentContext.LoadAsync(_database, connection, transaction, info,
                     lease.AuthenticatedUser, ct),
                 scope.Module, "dk_massms_pr", lease.AuthenticatedUser);
             var environment = new Dictionary<string, object?>(OrdinaryContactRecount.Environment(agent), StringComparer.OrdinalIgnoreCase);
@@ -67,14 +67,14 @@ public sealed partial class FormService
             // The script receives a one-element contact list: the recipient values paired with an
             // empty extra-value map.
             environment["contacts"] = new[] { (values, (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase)) };
-            environment["statusy"] = await SourceListExecution.ReadStatusesAsync(rao, connection,
+            environment["statusy"] = await SourceListExecution.ReadStatusesAsync(_database, connection,
                 transaction, info, ct);
             environment["PobierzDaneighoForm"] = new MeteorytHost.PobierzDaneighoFormFunction();
-            environment["OrdinaryContactRecount"] = new OrdinaryContactRecount(rao, connection, transaction, info, ct);
+            environment["OrdinaryContactRecount"] = new OrdinaryContactRecount(_database, connection, transaction, info, ct);
             var current = Value.Object(new("api", new RecordObject(new(values, StringComparer.OrdinalIgnoreCase),
                 scope.Module == "02_smsy" ? "dk_massms_pr" : "dk_massms_pr_email")));
-            var prepared = raq.WithHostCapabilities(NavigationPascalHost.Capabilities, environment)
-                .Prepare(ran.ResolveScript(scope.Module, "menu1/mn6-D4E64E794369.pas"), ["mnInfoKontrahent"])
+            var prepared = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities, environment)
+                .Prepare(_catalog.ResolveScript(scope.Module, "menu1/mn6-D4E64E794369.pas"), ["mnInfoKontrahent"])
                 .ForHooks(["mnInfoKontrahent"]);
             var result = await prepared.ExecuteHookAsync("mnInfoKontrahent", current, ct);
             // Script errors are rethrown unchanged so the caller reports them as they are.
@@ -101,8 +101,8 @@ public sealed partial class FormService
         // supplies them.
         if (scope.RecordId == "0" && draft == null && invoiceDraft == null)
             throw new ApiException(409, "child_parent_unsaved", "Najpierw zapisz rekord lub przygotuj pozycje prywatnego szkicu.");
-        var prepared = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-            .Prepare(ran.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)), [action.Handler])
+        var prepared = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+            .Prepare(_catalog.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)), [action.Handler])
             .ForHooks([action.Handler]);
         var actionPlan = SourceActionPlan.Analyze(prepared, action.Handler, NavigationPascalHost.Capabilities);
         // Only handlers that the static plan proves read-only may run here, because no write path
@@ -161,7 +161,7 @@ public sealed partial class FormService
         string issuedFlowToken = null;
         try
         {
-            var result = await rao.QueryAsync(async (connection, transaction, info, token) =>
+            var result = await _database.QueryAsync(async (connection, transaction, info, token) =>
             {
                 await AuthorizeChildReferenceAsync(lease, source, request, action, readOnly: true,
                     pending?.Fingerprint ?? fingerprint, connection, transaction, info, token);

@@ -34,7 +34,7 @@ public sealed partial class FormService
             if (license is null) throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             if (license.ReadOnly) throw ReadOnlyFormFailure();
             Service.RequireProgramAccess(lease.Plan.Form, license);
-            SourceFormProgramAccess.Require(Service.rap, Service.programSelection, license,
+            SourceFormProgramAccess.Require(Service._configuration, Service.programSelection, license,
                 scope.Module, [table]);
             IReadOnlyList<NavigationContextAction> actions = ChildActions(lease, source);
             NavigationPermissionContext permissions = await Service.database.GetNavigationPermissionContextAsync(

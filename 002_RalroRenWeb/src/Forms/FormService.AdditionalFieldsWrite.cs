@@ -23,7 +23,7 @@ public sealed partial class FormService
         var license = await RequireLicense(token);
         // The writes run on the session's own connection without an outer transaction, because
         // the definitions need their own read and write transactions around the ALTER TABLE.
-        return await rao.MutateAsync(rap, (connection, _, info, ct) =>
+        return await _database.MutateAsync(_configuration, (connection, _, info, ct) =>
             WriteAdditionalFieldsAsync(lease, request, license, connection, info, ct), false, token);
     }
 
@@ -215,9 +215,9 @@ public sealed partial class FormService
                 foreach (var field in expanded.Fields.Where(f =>
                     f.Type is not ("PAGE" or "TAB" or "GROUP" or "PANEL" or "SPLIT" or "CARDS")))
                     context.Values[field.Name] = arguments?.GetValueOrDefault(field.Name) ?? field.Default ?? "";
-                var layout = rar is null ? regeneratedPlan.Plan.Layout
+                var layout = _licenses is null ? regeneratedPlan.Plan.Layout
                     : new LegacyFormLayoutService(new LegacyFormLayoutCatalog(catalog),
-                        administration, rar).Resolve(regeneratedPlan.Plan.Layout, license,
+                        administration, _licenses).Resolve(regeneratedPlan.Plan.Layout, license,
                         await administration.GetNavigationPermissionContextAsync(connection, write, info, token,
                             LegacyFormLayoutService.RequiredConditions(regeneratedPlan.Plan.Layout),
                             lease.Plan.Form.Table) with { FieldValues = context.Values });

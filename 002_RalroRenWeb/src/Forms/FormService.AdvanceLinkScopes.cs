@@ -123,7 +123,7 @@ namespace RalroRen.Web.Forms
 
             internal async Task<InvoiceBuyerService.RepricedRows?> RunEventAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, CancellationToken token)
             {
-                await service.rao.RequireFormScopeAsync(connection, transaction, info, lease.Scope.Module, lease.Scope.FormKey, lease.Scope.RecordId, lease.Scope, token);
+                await service._database.RequireFormScopeAsync(connection, transaction, info, lease.Scope.Module, lease.Scope.FormKey, lease.Scope.RecordId, lease.Scope, token);
                 await service.RequireSourceViewContextAsync(context, plan.Form, connection, transaction, info, token, publish: true);
                 service.AttachNativeHost(plan, context, connection, transaction, info, lease.Scope.RecordId, token, license);
                 var invoice = service._invoiceDrafts.Snapshot(lease.Id, lease.Scope);
@@ -140,9 +140,9 @@ namespace RalroRen.Web.Forms
                     warehouse?.RequireDraftPositions(invoice.Rows);
                     await CaptureDiscountPaymentBaselineAsync(context, savedInvoice, connection, transaction, info, token);
                     selection = await InvoiceChildService.ApplySavedSnapshotAsync(
-                        connection, transaction, info, service.ran.Get(lease.Scope.Module, "dk_faktury_pr:sprzedaz"), invoice, lease.Scope, token,
+                        connection, transaction, info, service._catalog.Get(lease.Scope.Module, "dk_faktury_pr:sprzedaz"), invoice, lease.Scope, token,
                         deleteSelection: null,
-                        deleteRow: async row => await InvoiceSavedDeletion.Run(service.ran, service.raq, service.rao, plan, context, lease.Scope, connection, transaction, info, row, token));
+                        deleteRow: async row => await InvoiceSavedDeletion.Run(service._catalog, service._pascal, service._database, plan, context, lease.Scope, connection, transaction, info, row, token));
                     // Cleared so the saved record is not used after the snapshot has been applied.
                     savedInvoice = null;
                 }
@@ -157,7 +157,7 @@ namespace RalroRen.Web.Forms
                 if (xmlAction is not null && plan.XmlSaveEvents.Events.Any(entry => entry.Action == xmlAction))
                     plan.RunXmlEvent(xmlAction, context, NativeDatabase(context), runs);
                 var outcome = await InvoiceBuyerService.RepriceDraftAsync(lease, context, runs, service._invoiceDrafts,
-                    invoiceForm ??= () => service.ran.Get(lease.Scope.Module, "dk_faktury_pr:sprzedaz"), connection, transaction, info, token, invoice, selection);
+                    invoiceForm ??= () => service._catalog.Get(lease.Scope.Module, "dk_faktury_pr:sprzedaz"), connection, transaction, info, token, invoice, selection);
                 // The discount is staged only for existing documents, and only when something
                 // changed or the draft was repriced.
                 if (invoice.ExistingDocument && (changed || outcome is not null)) context.HostValues[StagedInvoiceDiscount] = "true";
@@ -169,7 +169,7 @@ namespace RalroRen.Web.Forms
                 return outcome;
             }
 
-            internal XmlForm GetInvoiceForm() => service.ran.Get(lease.Scope.Module, "dk_faktury_pr:sprzedaz");
+            internal XmlForm GetInvoiceForm() => service._catalog.Get(lease.Scope.Module, "dk_faktury_pr:sprzedaz");
         }
 
         private sealed class SavedDeletionScope
@@ -181,7 +181,7 @@ namespace RalroRen.Web.Forms
             public string? xmlAction;
             public FormService.InvoiceEventState state = null!;
 
-            internal Task DeleteSavedRow(InvoiceDraftRow row) => InvoiceSavedDeletion.Run(state.service.ran, state.service.raq, state.service.rao, state.plan, state.context, state.lease.Scope, connection, transaction, info, row, token);
+            internal Task DeleteSavedRow(InvoiceDraftRow row) => InvoiceSavedDeletion.Run(state.service._catalog, state.service._pascal, state.service._database, state.plan, state.context, state.lease.Scope, connection, transaction, info, row, token);
 
             internal bool MatchesXmlAction(SourceSqlFormEvent entry) => entry.Action == xmlAction;
         }

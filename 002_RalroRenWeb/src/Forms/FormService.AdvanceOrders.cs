@@ -17,10 +17,10 @@ public sealed partial class FormService
             FormSessionScope scope, LicenseStatus? license, CancellationToken ct, bool allowSettled = false,
             bool allowClosed = false)
     {
-        SourceFormProgramAccess.Require(rap, rau, license, "05_zamowienia", "dk_zamowienia", "dk_zamowienia_pr");
-        SourceFormProgramAccess.Require(rap, rau, license, "04_faktury", "dk_faktury", "dk_faktury_pr");
-        await rao.RequireFormScopeAsync(connection, transaction, info, "05_zamowienia", "dk_zamowienia:default", orderId, null, ct);
-        await rao.RequireTableAllowedAsync("dk_zamowienia_pr", ct, true);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, "05_zamowienia", "dk_zamowienia", "dk_zamowienia_pr");
+        SourceFormProgramAccess.Require(_configuration, _programs, license, "04_faktury", "dk_faktury", "dk_faktury_pr");
+        await _database.RequireFormScopeAsync(connection, transaction, info, "05_zamowienia", "dk_zamowienia:default", orderId, null, ct);
+        await _database.RequireTableAllowedAsync("dk_zamowienia_pr", ct, true);
         await RequireTransactionalTable(connection, transaction, info.Database, "dk_zamowienia", ct);
         var row = await ReadRecord(connection, transaction, info.Database, "dk_zamowienia", orderId, true, ct);
         // The order must belong to the session branch, be active (row_status empty, 0 or 1), have

@@ -258,7 +258,7 @@ public sealed partial class FormService
         using var parent = await _sessions.AcquireAsync(request.SessionId, owner, ct);
         // Editing is refused when the parent form is read-only or when the license reports
         // read-only status.
-        if (IsReadOnlyForm(parent.Context) || rar is not null && (await rar.StatusAsync(ct)).ReadOnly) throw ReadOnlyFormFailure();
+        if (IsReadOnlyForm(parent.Context) || _licenses is not null && (await _licenses.StatusAsync(ct)).ReadOnly) throw ReadOnlyFormFailure();
         var grant = _modalFlows.AttachmentEditor(request.Token, parent);
         // The action is cancelled when either the request or the parent session's source
         // continuation is cancelled.

@@ -22,7 +22,7 @@ public sealed partial class FormService
         // The audit version is captured before the DELETE, so the recorded change reflects the
         // state prior to removal.
         var recordVersion = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, ct);
-        var user = rao.AdministrationUser ?? throw CallCenterEditorDenied();
+        var user = _database.AdministrationUser ?? throw CallCenterEditorDenied();
         await using var command = DatabaseSession.Command(c, tx, $"DELETE FROM {table} WHERE id=@step");
         BusinessDb.AddWithValue(command.Parameters, "@step", step);
         var deleted = await command.ExecuteNonQueryAsync(ct);
@@ -77,8 +77,8 @@ public sealed partial class FormService
     private static ApiException CallCenterStepMissing() => new(404, "scenario_step_missing", "Krok nie należy do bieżącego scenariusza.");
     private XElement CampaignHistoryQuery(string module)
     {
-        var form = ran.FindVirtualForm(module, "dk_history:default");
-        var query = form is null ? null : ran.ReadFormConfig(form).Descendants("table").SingleOrDefault(table => (string?)table.Attribute("name") == "dk_history")?.Elements("showtable").SingleOrDefault(table => (string?)table.Attribute("name") == CampaignHistory)?.Element("query");
+        var form = _catalog.FindVirtualForm(module, "dk_history:default");
+        var query = form is null ? null : _catalog.ReadFormConfig(form).Descendants("table").SingleOrDefault(table => (string?)table.Attribute("name") == "dk_history")?.Elements("showtable").SingleOrDefault(table => (string?)table.Attribute("name") == CampaignHistory)?.Element("query");
         // The history list must still read exactly this table, filtered by d_id equal to the
         // contact. If the form definition has been edited, the entry is refused, not
         // reinterpreted.
@@ -97,9 +97,9 @@ public sealed partial class FormService
         if (!CampaignHistoryAction(query, action)) throw new ApiException(403, "campaign_history_action", "Źródłowa lista historii nie udostępnia tej akcji.");
         // "0" stands for a new entry in the scope and permission checks below.
         var id = entry ?? "0";
-        var target = ran.Get("07_historia", $"{CampaignHistory}:default"); RequireProgramAccess(target, license);
+        var target = _catalog.Get("07_historia", $"{CampaignHistory}:default"); RequireProgramAccess(target, license);
         if (!Prepare(target, null, null, null, false).Plan.NativeHost) throw new ApiException(422, "campaign_history_form", "Formularz historii wymaga dostępnego mechanizmu zapisu XML.");
-        await rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, id, null, ct);
+        await _database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, id, null, ct);
         await RequireCampaignHistoryFormAsync(c, tx, info, target, id, contact, ct, true);
         var defaults = new Dictionary<string, string>();
         if (entry is null) {
@@ -116,7 +116,7 @@ public sealed partial class FormService
         // Reading requires view rights on the contact and on the entry. Writing additionally needs
         // level 1 for a new entry or level 2 for an existing one. Branch-limited sessions are
         // always refused.
-        if (form.Module != "07_historia" || form.Table != CampaignHistory || rao.IsBranchLimitedRead(tx) || !PascalPermissionScope.Check(6, CampaignContact, contact) || !PascalPermissionScope.Check(6, CampaignHistory, id) || write && !PascalPermissionScope.Check(id=="0" ? 1 : 2,CampaignHistory,id)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie ma dostępu do formularza historii tego klienta.");
+        if (form.Module != "07_historia" || form.Table != CampaignHistory || _database.IsBranchLimitedRead(tx) || !PascalPermissionScope.Check(6, CampaignContact, contact) || !PascalPermissionScope.Check(6, CampaignHistory, id) || write && !PascalPermissionScope.Check(id=="0" ? 1 : 2,CampaignHistory,id)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie ma dostępu do formularza historii tego klienta.");
         if (id == "0") return;
         var database = DatabaseSession.Identifier(info.Database);
         // A negative row_status marks soft-deleted rows. NULL counts as live.
@@ -144,7 +144,7 @@ public sealed partial class FormService
         foreach (var script in form.Elements("script").Concat(form.Parent!.Elements("form").Elements("script"))) {
             var source = (string?)script.Attribute("src");
             if (string.IsNullOrEmpty(source)) throw new ApiException(422, "campaign_history_action", "Źródłowa akcja historii wymaga obsługi skryptu inline.");
-            var prepared = raq.Prepare(ran.ResolveScript(module, source), ordinaryEvents);
+            var prepared = _pascal.Prepare(_catalog.ResolveScript(module, source), ordinaryEvents);
             // Scripts are analysed only for the ordinary events. Any hook found means the action
             // has custom Pascal logic and is refused.
             if (!prepared.Analysis.IsSupported || prepared.HookSignatures.Count > 0) throw new ApiException(422, "campaign_history_action", "Źródłowa akcja historii wymaga obsługi własnego zdarzenia Pascala.");
@@ -185,11 +185,11 @@ public sealed partial class FormService
         // For a soft delete, reading the row back confirms that row_status really became -2. A
         // count of one changed row alone is not taken as proof.
         if (await remove.ExecuteNonQueryAsync(ct) != 1 || soft && (await ReadRecord(c, tx, info.Database, CampaignHistory, deletion.Entry, false, ct)).GetValueOrDefault("row_status") != "-2") throw CampaignHistoryChanged();
-        await LegacyRecordAudit.RecordAsync(c, tx, info.Database, recordVersion, rao.AdministrationUser, scope.BranchId, CampaignHistory, deletion.Entry, "default", false, true, ct, 3);
+        await LegacyRecordAudit.RecordAsync(c, tx, info.Database, recordVersion, _database.AdministrationUser, scope.BranchId, CampaignHistory, deletion.Entry, "default", false, true, ct, 3);
     }
     private async Task<Dictionary<string, string?>> ReadCampaignHistoryDeletionRow(DbConnection c, DbTransaction tx, ConnectionInfo info, string contact, string id, bool write, CancellationToken ct)
     {
-        if (rao.IsBranchLimitedRead(tx) || !PascalPermissionScope.Check(6, CampaignContact, contact) || !PascalPermissionScope.Check(3, CampaignHistory, id)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie może usunąć wpisu historii kontaktu.");
+        if (_database.IsBranchLimitedRead(tx) || !PascalPermissionScope.Check(6, CampaignContact, contact) || !PascalPermissionScope.Check(3, CampaignHistory, id)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie może usunąć wpisu historii kontaktu.");
         var row = await ReadRecord(c, tx, info.Database, CampaignHistory, id, write, ct);
         RequireCampaignHistoryRelation(row, contact);
         // Rows that record a call from a positive campaign id belong to that campaign's history
@@ -212,7 +212,7 @@ public sealed partial class FormService
             // Checking links requires read rights on each linked table. Otherwise a missing right
             // could hide a link and allow the delete.
             if (!PascalPermissionScope.Check(6, link.Item1, "0")) throw new ApiException(403, "campaign_history_link_scope", "Brak uprawnień do sprawdzenia powiązań wpisu.");
-            await rao.RequireTableAllowedAsync(link.Item1, ct, true);
+            await _database.RequireTableAllowedAsync(link.Item1, ct, true);
             await using var query = DatabaseSession.Command(c, tx, $"SELECT 1 FROM {schema}.{link.Item1} WHERE {link.Item2} LIMIT 1"); BusinessDb.AddWithValue(query.Parameters, "@id", id);
             if (await query.ExecuteScalarAsync(ct) is not null) throw new ApiException(409, "campaign_history_linked", "Wpis ma powiązane dokumenty lub załączniki. Najpierw usuń powiązanie.");
         }

@@ -250,7 +250,7 @@ public sealed partial class FormService
         {
             throw new ApiException(422, "scenario_step_value", "Podaj tytuł, poprawny krok nadrzędny i kolejność od 0 do 100 000.");
         }
-        if (license is not null) SourceFormProgramAccess.Require(configuration, rau, license, module, CallCenterSteps);
+        if (license is not null) SourceFormProgramAccess.Require(configuration, _programs, license, module, CallCenterSteps);
         // Writes run serializable so concurrent step edits against the same tree version cannot
         // both succeed.
         return write

@@ -26,7 +26,7 @@ public sealed partial class FormService
         CallCenterStepEdit? edit,
         CancellationToken token)
     {
-        FormSessionScope scope = await rao.RequireFormScopeAsync(
+        FormSessionScope scope = await _database.RequireFormScopeAsync(
             c,
             transaction,
             info,
@@ -45,11 +45,11 @@ public sealed partial class FormService
             info,
             token,
             write);
-        await rao.RequireTableAllowedAsync(CallCenterSteps, token, true);
-        rao.RequireTableReadAccess(CallCenterSteps);
+        await _database.RequireTableAllowedAsync(CallCenterSteps, token, true);
+        _database.RequireTableReadAccess(CallCenterSteps);
         if (license is not null)
         {
-            NavigationPermissionContext permissions = await rao
+            NavigationPermissionContext permissions = await _database
                 .GetNavigationPermissionContextAsync(
                     c,
                     transaction,
@@ -67,7 +67,7 @@ public sealed partial class FormService
                     license,
                     permissions with { FieldValues = lease.Context.Values }));
         }
-        XDocument file = ran.ReadFormConfig(lease.Plan.Form);
+        XDocument file = _catalog.ReadFormConfig(lease.Plan.Form);
         XElement? current = file.Descendants("tables").Elements("table").SingleOrDefault(
             table => (string?)table.Attribute("name") == lease.Plan.Form.Table
                 && ((string?)table.Attribute("idname") ?? "default") == lease.Plan.Form
@@ -267,7 +267,7 @@ public sealed partial class FormService
                     }
                     // Editing needs an administration user for the audit entry; without one the
                     // edit is refused.
-                    ApplicationIdentity user = rao.AdministrationUser
+                    ApplicationIdentity user = _database.AdministrationUser
                         ?? throw CallCenterEditorDenied();
                     await LegacyRecordAudit.RecordAsync(
                         c,
@@ -354,7 +354,7 @@ public sealed partial class FormService
     {
         // Staged buffers are committed before the open token is issued, so the token refers to
         // buffers already in place.
-        rao.SourceBuffers.CommitFrom(staged);
+        _database.SourceBuffers.CommitFrom(staged);
         return Task.FromResult(command with
         {
             OpenToken = _sourceOpens.Issue(

@@ -61,9 +61,9 @@ public sealed partial class FormService
         {
             var db = info.Database;
             string Db(string table) => $"`{db}`.`{table}`";
-            await owner.rao.RequireFormScopeAsync(connection, transaction, info, module, key, id, scope, token);
+            await owner._database.RequireFormScopeAsync(connection, transaction, info, module, key, id, scope, token);
             await owner.RequireSourceViewContextAsync(lease.Context, form, connection, transaction, info, token, write);
-            var liveTable = owner.ran.ReadFormConfig(form).Descendants("tables").Elements("table")
+            var liveTable = owner._catalog.ReadFormConfig(form).Descendants("tables").Elements("table")
                 .SingleOrDefault(table =>
                     (string?)table.Attribute("name") == form.Table &&
                     ((string?)table.Attribute("idname") ?? "default") == form.Variant);
@@ -75,7 +75,7 @@ public sealed partial class FormService
                     "Definicja kampanii zmieniła się. Otwórz formularz ponownie.");
             if (license is not null)
             {
-                var page = await owner.rao.GetNavigationPermissionContextAsync(
+                var page = await owner._database.GetNavigationPermissionContextAsync(
                     connection, transaction, info, token,
                     LegacyFormLayoutService.RequiredConditions(lease.Plan.Layout), form.Table, null);
                 SourceXmlButtons.RequireAvailable("button_glowna2", null,
@@ -89,8 +89,8 @@ public sealed partial class FormService
             };
             foreach (var campaignTable in campaignTables)
             {
-                await owner.rao.RequireTableAllowedAsync(campaignTable, token, true);
-                owner.rao.RequireTableReadAccess(campaignTable);
+                await owner._database.RequireTableAllowedAsync(campaignTable, token, true);
+                owner._database.RequireTableReadAccess(campaignTable);
             }
             // Writes lock the form table and every campaign table in the same order inside the
             // transaction, so the reads below see rows that cannot change before the state is

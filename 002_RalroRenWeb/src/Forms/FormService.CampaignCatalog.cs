@@ -20,10 +20,10 @@ namespace RalroRen.Web.Forms
 			// Licence, table permission, read access and product-index scope are all checked
 			// before any product row is queried. Branch-limited read sessions are refused
 			// outright.
-			SourceFormProgramAccess.Require(rap, rau, license, "03_magazyn", new[] { StockLabelTable });
-			await rao.RequireTableAllowedAsync(StockLabelTable, ct, true);
-			rao.RequireTableReadAccess(StockLabelTable);
-			if (!PascalPermissionScope.Check(6, StockLabelTable, request.Product ?? "0") || rao.IsBranchLimitedRead(tx))
+			SourceFormProgramAccess.Require(_configuration, _programs, license, "03_magazyn", new[] { StockLabelTable });
+			await _database.RequireTableAllowedAsync(StockLabelTable, ct, true);
+			_database.RequireTableReadAccess(StockLabelTable);
+			if (!PascalPermissionScope.Check(6, StockLabelTable, request.Product ?? "0") || _database.IsBranchLimitedRead(tx))
 				throw new ApiException(403, "campaign_products_scope", "Bieżące konto nie ma dostępu do indeksu produktów w tej rozmowie.");
 			var productsTable = DatabaseSession.Identifier(info.Database) + ".dk_magazyn";
 			if (request.Operation == "open-product") {
@@ -35,7 +35,7 @@ namespace RalroRen.Web.Forms
 					if (await find.ExecuteScalarAsync(ct) is null) throw MissingCampaignProduct();
 					var form = _forms.Get("03_magazyn", "dk_magazyn:default");
 					RequireProgramAccess(form, license);
-					await rao.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, product, null, ct);
+					await _database.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, product, null, ct);
 					return new CallCenterCampaignResult(title, null, null, null, null, null, null, null, null, null, null, new FormOpenCommand(form.Module, form.Key, product, form.Caption));
 				}
 			}

@@ -61,7 +61,7 @@ namespace RalroRen.Web.Forms;
         {
             // The access check runs before either branch, so neither a single entry nor the list
             // is read without view rights.
-            var definition = CampaignHistoryQuery(module); if (!PascalPermissionScope.Check(6, CampaignHistory, "0") || rao.IsBranchLimitedRead(tx)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie ma dostępu do historii tego kontaktu."); var database = DatabaseSession.Identifier(info.Database); var table = database + ".dk_historia";
+            var definition = CampaignHistoryQuery(module); if (!PascalPermissionScope.Check(6, CampaignHistory, "0") || _database.IsBranchLimitedRead(tx)) throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie ma dostępu do historii tego kontaktu."); var database = DatabaseSession.Identifier(info.Database); var table = database + ".dk_historia";
             var entry = request.HistoryEntry; if (entry is not null)
             {
                 // Edit and delete rights are checked against this particular entry, and also
@@ -80,7 +80,7 @@ namespace RalroRen.Web.Forms;
                 var history = SqlTextValue.Value(row.GetValue(0), "wartość tekstowa SQL", "database_text_encoding"); if (!row.IsDBNull(1) && row.GetInt64(1) > 240_000 || history.Length > 60_000) throw new ApiException(422, "campaign_history_size", "Opis historii kontaktu przekracza 60 000 znaków.");
                 return new CallCenterCampaignResult(title, null, null, null, null, null, null, null, MailHtml.ForEditor(history), null, null, null, null, null, false, null, false, canEdit, canDelete, false, null, null, null);
             }
-            var canCreate = CampaignHistoryAction(definition, "add") && PascalPermissionScope.Check(1, CampaignHistory, "0"); var canPrint = CampaignHistoryAction(definition, "print") && PascalPermissionScope.Check(6, CampaignHistory, "0"); await rao.RequireTableAllowedAsync("dk_users", ct);
+            var canCreate = CampaignHistoryAction(definition, "add") && PascalPermissionScope.Check(1, CampaignHistory, "0"); var canPrint = CampaignHistoryAction(definition, "print") && PascalPermissionScope.Check(6, CampaignHistory, "0"); await _database.RequireTableAllowedAsync("dk_users", ct);
             await using var cmd = DatabaseSession.Command(c, tx, "SELECT h.id,h.data_kontaktu, COALESCE(NULLIF(TRIM(CONCAT_WS(' ',u.imie,u.nazwisko)),''),u.login,CAST(h.add_id_users AS CHAR)),"
                 + $" LEFT(CONVERT(h.tytul USING utf8mb4),250) FROM {table} h LEFT JOIN {database}.dk_users u ON u.id=h.add_id_users"
                 + " WHERE h.d_id=@contact AND h.id>0 AND COALESCE(h.row_status,0)>=0" + (request.After is null ? "" : " AND h.id<@after") + $" ORDER BY h.id DESC LIMIT {31}");

@@ -30,14 +30,14 @@ public sealed partial class FormService
         IReadOnlyDictionary<string, string> contact, IReadOnlyList<CallCenterBasketLine> basket,
         CancellationToken ct)
     {
-        var target = ran.Get("04_faktury", "dk_faktury:idsprzedazowa");
+        var target = _catalog.Get("04_faktury", "dk_faktury:idsprzedazowa");
         RequireProgramAccess(target, license);
-        SourceFormProgramAccess.Require(rap, rau, license, target.Module, "dk_faktury_pr");
-        SourceFormProgramAccess.Require(rap, rau, license, "03_magazyn", StockLabelTable);
-        await rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, "0", null, ct);
-        await rao.RequireTableAllowedAsync(StockLabelTable, ct, true);
-        rao.RequireTableReadAccess(StockLabelTable);
-        if (rao.IsBranchLimitedRead(tx)
+        SourceFormProgramAccess.Require(_configuration, _programs, license, target.Module, "dk_faktury_pr");
+        SourceFormProgramAccess.Require(_configuration, _programs, license, "03_magazyn", StockLabelTable);
+        await _database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, "0", null, ct);
+        await _database.RequireTableAllowedAsync(StockLabelTable, ct, true);
+        _database.RequireTableReadAccess(StockLabelTable);
+        if (_database.IsBranchLimitedRead(tx)
             || !PascalPermissionScope.Check(1, "dk_faktury", "0")
             || !PascalPermissionScope.Check(1, "dk_faktury_pr", "0")
             || !PascalPermissionScope.Check(state.HistoryAnchor is null ? 1 : 6,
@@ -132,7 +132,7 @@ public sealed partial class FormService
         // candidate query the user may read.
         if (lease.Plan.Form is not { Module: "02_zaplanowane_zadania", Key: "dk_planner:default" } form
             || form.Module != "02_zaplanowane_zadania" || form.Key != "dk_planner:default" || license.ReadOnly
-            || permissions.UserStatus != 0 || IsReadOnlyForm(lease.Context) || rao.IsBranchLimitedRead(transaction)
+            || permissions.UserStatus != 0 || IsReadOnlyForm(lease.Context) || _database.IsBranchLimitedRead(transaction)
             || (string?)picker.Object.Attribute("id") != "d_szukajbtn" || (string?)tab.Attribute("name") != "t4"
             || query is not { Table: CandidatePickerTable, Id: "id", ImportIdField: "id", Joins: "",
                 ReadQuery: null } || !string.IsNullOrWhiteSpace((string?)query.Source.Attribute("where"))
@@ -157,7 +157,7 @@ public sealed partial class FormService
         if (ids.Count is < 1 or > 200 || ids.Any(id => !SourceListRow.ValidPhysical(id))
             || ids.Distinct(StringComparer.Ordinal).Count() != ids.Count)
             throw new ApiException(400, "picker_sms_selection", "Zaznacz od 1 do 200 kandydatów.");
-        await rao.RequireTableAllowedAsync(CandidatePickerTable, ct, true);
+        await _database.RequireTableAllowedAsync(CandidatePickerTable, ct, true);
         if (!PascalPermissionScope.Check(6, CandidatePickerTable, "0"))
             throw new ApiException(403, "picker_sms_unavailable", "Brak uprawnień do odczytu kandydatów.");
         var placeholders = ids.Select((_, index) => "@id" + index).ToArray();
@@ -244,7 +244,7 @@ public sealed partial class FormService
         else if (request.Answer is not null) throw CartGroupChanged();
         if (IsReadOnlyForm(lease.Context)) throw ReadOnlyFormFailure();
         // Grouping runs in a Serializable transaction.
-        return rao.MutateAsync(rap, (c, tx, info, tct) =>
+        return _database.MutateAsync(_configuration, (c, tx, info, tct) =>
             ApplySourceChildCartGroupAsync(c, tx, info, tct, lease, scope, source, request, action, xml, script, pending),
             true, ct, IsolationLevel.Serializable);
     }
@@ -306,10 +306,10 @@ public sealed partial class FormService
             || request.Offset is < 0 or > 1000000)
             throw new ApiException(400, "record_report_input", "Raport zmian wymaga zapisanego rekordu i poprawnej strony.");
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
-        return await rao.QueryAsync((c, tx, info, tct) =>
+        return await _database.QueryAsync((c, tx, info, tct) =>
             ReadChangeReportPageAsync(lease, parentLease, license!, module, key, id, scope, request, c, tx, info, tct), ct);
     }
 }

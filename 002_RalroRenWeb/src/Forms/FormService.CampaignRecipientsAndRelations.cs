@@ -31,8 +31,8 @@ public sealed partial class FormService
             throw new ApiException(400, "campaign_recipient_selection", "Najpierw zapisz kampanię, a następnie wybierz klientów.");
         }
         RequireOriginAction(lease.Plan.Form, lease.Context, "edit", license);
-        var handler = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-            .Prepare(ran.ResolveScript(scope.Module, "klienci_list.pas"), [action.Handler, "fdodaj_klientow"]);
+        var handler = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+            .Prepare(_catalog.ResolveScript(scope.Module, "klienci_list.pas"), [action.Handler, "fdodaj_klientow"]);
         // When the script defines its own hook, the script handles the action, and any selection
         // state sent with the request no longer matches the flow that issued it.
         if (handler.DescribeHookSearch(action.Handler).Status != "missing-in-uses")
@@ -73,15 +73,15 @@ public sealed partial class FormService
         if (selected is { Tab: > 0 }) target = SelectionTarget(selection, license, selected.Tab, false);
         RequirePhysicalSelectionIdentity(target, target.Table, false);
 
-        return await rao.MutateAsync<NavigationContextResult>(rap, async (connection, transaction, info, token) =>
+        return await _database.MutateAsync<NavigationContextResult>(_configuration, async (connection, transaction, info, token) =>
         {
             // License, read-only state and permissions are checked again inside the transaction
             // because they may have changed while the picker was open.
             var currentLicense = await RequireLicense(token) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             if (currentLicense.ReadOnly) throw ReadOnlyFormFailure();
             RequireProgramAccess(lease.Plan.Form, currentLicense);
-            SourceFormProgramAccess.Require(rap, rau, currentLicense, scope.Module, [CampaignClients]);
-            if (rao.IsBranchLimitedRead(transaction) ||
+            SourceFormProgramAccess.Require(_configuration, _programs, currentLicense, scope.Module, [CampaignClients]);
+            if (_database.IsBranchLimitedRead(transaction) ||
                 !PascalPermissionScope.Check(1, CampaignClients, "0"))
             {
                 throw new ApiException(403, "campaign_recipient_restricted", "Brak uprawnień do dodawania klientów kampanii.");
@@ -142,7 +142,7 @@ public sealed partial class FormService
             // The watermark is captured once before the writes, so every audit entry in this batch
             // is tied to the same starting point.
             long? watermark = await LegacyRecordAudit.CaptureAsync(connection, transaction, info.Database, token: token);
-            var restrictions = rau?.Restrictions ?? LegacyRestrictions.ForConfiguration(rap, currentLicense.Product);
+            var restrictions = _programs?.Restrictions ?? LegacyRestrictions.ForConfiguration(_configuration, currentLicense.Product);
             int count = 0;
             await using var exists = DatabaseSession.Command(connection, transaction,
                 "SELECT id FROM " + qualified +
@@ -176,7 +176,7 @@ public sealed partial class FormService
                     connection, transaction, info.Database, CampaignClients, restrictions, currentLicense, token);
                 await insert.ExecuteNonQueryAsync(token);
                 await LegacyRecordAudit.RecordAsync(
-                    connection, transaction, info.Database, watermark, rao.AdministrationUser,
+                    connection, transaction, info.Database, watermark, _database.AdministrationUser,
                     scope.BranchId, CampaignClients, RowId(BusinessDb.InsertedId(insert)),
                     LegacyChildActions.Variant(source, null),
                     added: true, false, token);
@@ -208,8 +208,8 @@ public sealed partial class FormService
         var link = source.ParentLink!;
         string table = link.ChildTable;
         string relation = profile.Relation;
-        var handler = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-            .Prepare(ran.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)),
+        var handler = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+            .Prepare(_catalog.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)),
                 [action.Handler, profile.AlternateHook ?? action.Handler]);
         if (handler.DescribeHookSearch(action.Handler).Status != "missing-in-uses")
         {
@@ -243,12 +243,12 @@ public sealed partial class FormService
         if (selected is { Tab: > 0 }) target = SelectionTarget(selection, license, selected.Tab, false);
         RequirePhysicalSelectionIdentity(target, table, false);
 
-        return await rao.MutateAsync<NavigationContextResult>(rap, async (connection, transaction, info, token) =>
+        return await _database.MutateAsync<NavigationContextResult>(_configuration, async (connection, transaction, info, token) =>
         {
             var currentLicense = await RequireLicense(token) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             if (currentLicense.ReadOnly) throw ReadOnlyFormFailure();
             RequireProgramAccess(lease.Plan.Form, currentLicense);
-            SourceFormProgramAccess.Require(rap, rau, currentLicense, scope.Module, [target.Table, table]);
+            SourceFormProgramAccess.Require(_configuration, _programs, currentLicense, scope.Module, [target.Table, table]);
             await ChildParentAsync(lease, source, connection, transaction, info, token);
             if (selectedRows is null)
             {
@@ -279,7 +279,7 @@ public sealed partial class FormService
                 if (await update.ExecuteNonQueryAsync(token) != 1)
                     throw new ApiException(409, "child_relation_changed", "Powiązany rekord zmienił się. Odśwież formularz.");
                 await LegacyRecordAudit.RecordAsync(
-                    connection, transaction, info.Database, watermark, rao.AdministrationUser,
+                    connection, transaction, info.Database, watermark, _database.AdministrationUser,
                     scope.BranchId, table, selectedId, LegacyChildActions.Variant(source, null), false, false, token);
             }
             return new(true, true, [new PascalMessage("success", profile.SuccessMessage)]);
@@ -322,7 +322,7 @@ public sealed partial class FormService
             if (current?.GetValueOrDefault(relation) != "0")
                 throw new ApiException(409, "child_relation_changed", "Nie udało się potwierdzić odpięcia pozycji. Zmiany wycofano.");
             await LegacyRecordAudit.RecordAsync(
-                connection, transaction, info.Database, watermark, rao.AdministrationUser,
+                connection, transaction, info.Database, watermark, _database.AdministrationUser,
                 scope.BranchId, table, id, LegacyChildActions.Variant(source, null),
                 false, true, ct);
         }
@@ -338,10 +338,10 @@ public sealed partial class FormService
         // rejected, because only links to the contact table can be refreshed.
         if (!SourceListRow.ValidPhysical(contact) || context.Values.GetValueOrDefault("d_tabela") is not null and not "" and not CampaignContact)
             throw new ApiException(422, "form_contact_refresh_link", "Wybierz kontrahenta z Danych kontaktowych.") { IsValidation = true };
-        SourceFormProgramAccess.Require(rap, rau, license, form.Module, [CampaignContact]);
-        await rao.RequireTableAllowedAsync(CampaignContact, ct, true);
-        rao.RequireTableReadAccess(CampaignContact);
-        if (!PascalPermissionScope.Check(6, CampaignContact, contact) || rao.IsBranchLimitedRead(transaction))
+        SourceFormProgramAccess.Require(_configuration, _programs, license, form.Module, [CampaignContact]);
+        await _database.RequireTableAllowedAsync(CampaignContact, ct, true);
+        _database.RequireTableReadAccess(CampaignContact);
+        if (!PascalPermissionScope.Check(6, CampaignContact, contact) || _database.IsBranchLimitedRead(transaction))
             throw new ApiException(403, "form_contact_refresh_access", "Bieżące konto nie może odczytać danych kontrahenta.");
         var row = await ReadRecord(connection, transaction, info.Database, CampaignContact, contact, false, ct);
         // A negative row_status counts as unavailable, the same as a missing row. A status that

@@ -16,7 +16,7 @@ public sealed partial class FormService {
         InvoiceChildService children,
         CancellationToken ct
     ) {
-        CartSnapshot cart = await rao.WorkspaceCartAsync(request.Scope, ct);
+        CartSnapshot cart = await _database.WorkspaceCartAsync(request.Scope, ct);
         // An empty cart is rejected with the same conflict as a stale version, so an invoice is
         // never drafted without positions.
         if (cart.Version != request.Version || cart.Lines.Count == 0)
@@ -76,10 +76,10 @@ public sealed partial class FormService {
             // The cart is read again after every line has been saved; a change made while
             // positions were being added rejects the whole invoice even though each child save
             // succeeded.
-            CartSnapshot finalCart = await rao.WorkspaceCartAsync(request.Scope, ct);
+            CartSnapshot finalCart = await _database.WorkspaceCartAsync(request.Scope, ct);
             if (finalCart.Version != request.Version)
                 throw new ApiException(409, "cart_changed", "Koszyk zmienił się podczas przygotowywania faktury.");
-            DatabaseStatus status = await rao.GetStatusAsync(ct);
+            DatabaseStatus status = await _database.GetStatusAsync(ct);
             FormSessionScope scope = FormSessionScope.From(status, form.Form.Module, form.Form.Key, "0");
             using FormSessions.Lease lease = await _sessions.AcquireAsync(form.SessionId, scope, ct);
             // The request is stored under the lease id so the session is tied to the cart and
@@ -111,12 +111,12 @@ public sealed partial class FormService {
         XElement action = RequireOrdinaryCampaignHistoryAction(module, "print");
         // Branch-limited reads are refused outright; when no single entry is requested, the entry
         // check runs against "0".
-        if (rao.IsBranchLimitedRead(tx) ||
+        if (_database.IsBranchLimitedRead(tx) ||
             !PascalPermissionScope.Check(6, CampaignContact, contact) ||
             !PascalPermissionScope.Check(6, CampaignHistory, request.HistoryEntry ?? "0"))
             throw new ApiException(403, "campaign_history_scope", "Bieżące konto nie może wydrukować historii kontaktu.");
-        await rao.RequireApplicationPrintAsync(c, tx, info, ct);
-        await rao.RequireTableAllowedAsync("dk_users", ct, true);
+        await _database.RequireApplicationPrintAsync(c, tx, info, ct);
+        await _database.RequireTableAllowedAsync("dk_users", ct, true);
         Dictionary<string, int> fields = new(StringComparer.OrdinalIgnoreCase) {
             ["data_kontaktu"] = 1, ["add_id_users"] = 2, ["opis"] = 3, ["tytul"] = 4
         };

@@ -18,7 +18,7 @@ public sealed partial class FormService
             throw new ApiException(400,"checklist_request","Nieprawidłowe żądanie listy zaznaczeń.");
         }
         ValidateId(id);var license=await RequireLicense(ct);
-        var status=await rao.GetStatusAsync(ct);var scope=FormSessionScope.From(status,module,key,id);
+        var status=await _database.GetStatusAsync(ct);var scope=FormSessionScope.From(status,module,key,id);
         using var lease=await _sessions.AcquireAsync(request.SessionId,scope,ct);
         using var parentLease=await AcquireRelatedParentAsync(lease.Parent,ct);
         _modalFlows.RequireIdle(lease.Id);
@@ -32,7 +32,7 @@ public sealed partial class FormService
         ValidateRequest(lease.Plan.Form,request.Values);
         FormLifecyclePlan.NormalizeSourceInput(lease.Plan.Form,request.Values);ValidateNativePolicy(lease.Plan.Form,lease.Context,request.Values);
         ValidateNativeInput(lease.Plan.Form,request.Values);
-        var document=ran.ReadFormConfig(lease.Plan.Form);
+        var document=_catalog.ReadFormConfig(lease.Plan.Form);
         var current=document.Descendants("tables").Elements("table").SingleOrDefault(table=>
             string.Equals((string?)table.Attribute("parent"),lease.Plan.Form.Table,StringComparison.Ordinal));
         // The source table XML read now must match the one captured when the session opened.
@@ -46,7 +46,7 @@ public sealed partial class FormService
         // Scripts run against a clone so that reading options never changes the session's live
         // context.
         var context=FormSessions.Clone(lease.Context);FormLifecyclePlan.ApplyBulk(context,()=>{});
-        return await rao.QueryAsync(async(connection,transaction,info,token)=>
+        return await _database.QueryAsync(async(connection,transaction,info,token)=>
             await ReadChecklist(lease.Plan,request.Field,context,connection,transaction,info,token),ct);
     }
 
@@ -58,7 +58,7 @@ public sealed partial class FormService
         {
             return new FormChecklist(false,"ids",Array.Empty<FormOption>(),string.Join(" ",definition.Diagnostics));
         }
-        var snapshot=await rao.MaterializeLegacyFieldOptionsAsync(
+        var snapshot=await _database.MaterializeLegacyFieldOptionsAsync(
             connection,transaction,info,definition,CallCenterStepLimit,ct,false,context);
         // A partial list is reported as unsupported rather than returned. Validation would
         // otherwise reject valid choices that lie past the step limit.
@@ -169,12 +169,12 @@ public sealed partial class FormService
     {
         // In developer mode the sources are reloaded from disk. This needs no modal flow open, and
         // it is skipped inside an event so a running script does not see its definitions change.
-        if(!insideEvent && rar?.DeveloperEnabled==true)
+        if(!insideEvent && _licenses?.DeveloperEnabled==true)
         {
             _modalFlows.RequireIdle(lease.Id);
             lease.ReloadSources();
         }
-        var layout=verifiedLayout??new LegacyFormLayoutCatalog(ran).Get(lease.Scope.Module,lease.Scope.FormKey);
+        var layout=verifiedLayout??new LegacyFormLayoutCatalog(_catalog).Get(lease.Scope.Module,lease.Scope.FormKey);
         var table=layout.ShowTables.SingleOrDefault(table=>table.SourceIdentity==identity)
             ?? throw new ApiException(404,"child_table_missing","Nie znaleziono tej tabeli w otwartym formularzu.");
         LegacyChildTableService.ValidateRelation(layout,table);
@@ -210,9 +210,9 @@ public sealed partial class FormService
         {
             SourceUnsavedChildren.Require(lease.Scope.RecordId,lease.Plan.Form,source);
         }
-        await rao.RequireFormScopeAsync(
+        await _database.RequireFormScopeAsync(
             c,tx,info,lease.Scope.Module,lease.Scope.FormKey,lease.Scope.RecordId,lease.Scope,ct);
-        await rao.RequireTableAllowedAsync(source.ParentLink.ChildTable,ct,true);
+        await _database.RequireTableAllowedAsync(source.ParentLink.ChildTable,ct,true);
         var stored=await ReadRelatedParentAsync(lease,c,tx,info,forUpdate,ct);
         storedObserver?.Invoke(stored);
         // Record id "0" is an unsaved document with no stored version to compare. Any other id
@@ -229,18 +229,18 @@ public sealed partial class FormService
             await RequireMutablePurchaseAdvancePositionsAsync(
                 lease.Scope.RecordId,stored,c,tx,info,ct);
         }
-        var layout=new LegacyFormLayoutCatalog(ran).Get(lease.Scope.Module,lease.Scope.FormKey);
+        var layout=new LegacyFormLayoutCatalog(_catalog).Get(lease.Scope.Module,lease.Scope.FormKey);
         var currentTable=layout.ShowTables.Single(t=>t.SourceIdentity==source.SourceIdentity);
         var conditions=currentTable.Conditions.Where(condition=>condition.Attribute.StartsWith("if",StringComparison.Ordinal))
             .Select(condition=>new Navigation.NavigationCondition(condition.Attribute,condition.Value)).Distinct().ToArray();
-        var baseContext=await rao.GetNavigationPermissionContextAsync(
+        var baseContext=await _database.GetNavigationPermissionContextAsync(
             c,tx,info,ct,conditions,lease.Plan.Form.Table);
-        // A missing license context fails here, before IsHidden needs rar.
-        _ = rar??throw new ApiException(422,"child_license_context","Brakuje kontekstu licencji.");
+        // A missing license context fails here, before IsHidden needs _licenses.
+        _ = _licenses??throw new ApiException(422,"child_license_context","Brakuje kontekstu licencji.");
         var permissionContext=LegacyFormLayoutService.LayoutPermissions(
             layout.Table,baseContext with{FieldValues=(currentContext??lease.Context).Values});
         if(LegacyFormLayoutService.IsHidden(currentTable.Hidden,currentTable.Conditions,
-            await rar.StatusAsync(ct,false),permissionContext))
+            await _licenses.StatusAsync(ct,false),permissionContext))
         {
             throw new ApiException(403,"child_table_hidden","Tabela jest ukryta dla bieżącej sesji.");
         }
@@ -256,13 +256,13 @@ public sealed partial class FormService
         // on the child table. The first matching path decides and returns.
         if(source.ParentLink.ReadQuery is not null)
         {
-            await rao.RequireReadChildAsync(c,tx,info,source,
+            await _database.RequireReadChildAsync(c,tx,info,source,
                 parentId,childId,parent,ct,nativeParentId);
             return;
         }
         if(source.ParentLink is { Query:SourceJoinedRelation joined } link)
         {
-            await rao.RequireJoinedChildAsync(
+            await _database.RequireJoinedChildAsync(
                 c,tx,info,joined,parentId,childId,ct,link.ParentTable,parent,nativeParentId);
             return;
         }

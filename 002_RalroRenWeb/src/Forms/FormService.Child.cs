@@ -13,18 +13,18 @@ public sealed partial class FormService
         return WithChildAttachmentSelectionAsync(module, key, parentId, request,
             source => source.DownloadAttachments,
             (connection, transaction, info, table, ids, token) =>
-                rao.ReadAttachmentArchiveAsync(connection, transaction, info, table, ids, ftp, token), ct);
+                _database.ReadAttachmentArchiveAsync(connection, transaction, info, table, ids, ftp, token), ct);
     }
 
     public Task<Mail.RecordAttachmentMailDraft> PrepareChildAttachmentMailAsync(string module, string key, string parentId,
         ChildAttachmentArchiveRequest request, Attachments.AttachmentFtp ftp, CancellationToken ct)
     {
         // Mail drafts are checked locally before any session or database work starts.
-        Mail.RecordAttachmentMailDraft.RequireLocal(rap);
+        Mail.RecordAttachmentMailDraft.RequireLocal(_configuration);
         return WithChildAttachmentSelectionAsync(module, key, parentId, request,
             source => source.MailAttachments,
             (connection, transaction, info, table, ids, token) =>
-                rao.ReadAttachmentMailAsync(connection, transaction, info, table, ids, ftp, token), ct);
+                _database.ReadAttachmentMailAsync(connection, transaction, info, table, ids, ftp, token), ct);
     }
 
     private async Task<T> WithChildAttachmentSelectionAsync<T>(string module, string key, string parentId,
@@ -40,15 +40,15 @@ public sealed partial class FormService
         // may print.
         if (license?.ReadOnly == true) throw new ApiException(403, "attachment_archive_forbidden",
             "Licencja udostępnia formularz wyłącznie do odczytu.");
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, parentId);
         using var session = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         RequireProgramAccess(session.Plan.Form, license);
         var source = ChildMenuSource(session, request.SourceIdentity);
         if (!allows(source)) throw new ApiException(422, "attachment_archive_list", "Ta tabela dokumentu nie udostępnia pobierania załączników.");
-        return await rao.QueryAsync(async (connection, transaction, info, cancellation) =>
+        return await _database.QueryAsync(async (connection, transaction, info, cancellation) =>
         {
-            await rao.RequireApplicationExportAsync(connection, transaction, info, status, cancellation);
+            await _database.RequireApplicationExportAsync(connection, transaction, info, status, cancellation);
             var parent = await ChildParentAsync(session, source, connection, transaction, info, cancellation);
             // Every selected id must belong to this parent before anything is read. One foreign id
             // aborts the whole request.
@@ -70,7 +70,7 @@ public sealed partial class FormService
             // Forms are resolved once per variant and reused for the other rows of the same
             // variant. Variant keys ignore case.
             if (variants.TryGetValue(variant, out var form)) return form;
-            form = ran.ResolveNavigationForm(module, table, table + ":" + variant,
+            form = _catalog.ResolveNavigationForm(module, table, table + ":" + variant,
                 candidate => ProgramAllows(candidate.Module, candidate.Table, license));
             variants.Add(variant, form);
             return form;

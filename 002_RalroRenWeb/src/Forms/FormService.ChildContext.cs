@@ -31,8 +31,8 @@ public sealed partial class FormService
         // supplies them.
         if (scope.RecordId == "0" && draft == null && invoiceDraft == null)
             throw new ApiException(409, "child_parent_unsaved", "Najpierw zapisz rekord lub przygotuj pozycje prywatnego szkicu.");
-        var prepared = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-            .Prepare(ran.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)), [action.Handler])
+        var prepared = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+            .Prepare(_catalog.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)), [action.Handler])
             .ForHooks([action.Handler]);
         var actionPlan = SourceActionPlan.Analyze(prepared, action.Handler, NavigationPascalHost.Capabilities);
         // Only handlers that the static plan proves read-only may run here, because no write path
@@ -91,7 +91,7 @@ public sealed partial class FormService
         string issuedFlowToken = null;
         try
         {
-            var result = await rao.QueryAsync(async (connection, transaction, info, token) =>
+            var result = await _database.QueryAsync(async (connection, transaction, info, token) =>
             {
                 await AuthorizeChildReferenceAsync(lease, source, request, action, readOnly: true,
                     pending?.Fingerprint ?? fingerprint, connection, transaction, info, token);
@@ -104,7 +104,7 @@ public sealed partial class FormService
                 };
                 // The handler runs once a request with the answers given so far replayed; a
                 // question surfaces as NavigationInputRequired and is issued below.
-                var license = await rar.StatusAsync(token, false);
+                var license = await _licenses.StatusAsync(token, false);
                 var context = new PascalExecutionContext(values, scope.RecordId ?? "0", source.ParentLink.ChildTable, "List")
                     { LoginIdentity = new PascalLoginIdentity(scope.UserId, scope.BranchId), Cancellation = token };
                 context.HostValues["list:developer"] = license.Developer ? "true" : "false";
@@ -201,7 +201,7 @@ public sealed partial class FormService
                 // lease, the flow's own context, or the source-continuation shutdown.
                 using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
                     ct, lease.SourceContinuationCancellation,
-                    work.Flow.Context.Cancellation, rao.SourceContinuationCancellation);
+                    work.Flow.Context.Cancellation, _database.SourceContinuationCancellation);
                 var token = cancellation.Token;
                 var source = ChildMenuSource(lease, request.SourceIdentity);
                 var action = ChildActions(lease, source)
@@ -229,8 +229,8 @@ public sealed partial class FormService
                         .SingleOrDefault(candidate => candidate.Key == request.Key);
                     return liveAction is not null
                         && ChildTrainingXml(liveSource) == expectedXml
-                        && raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-                            .Prepare(ran.ResolveScript(module, SourceChildMenuActions.Script(liveSource)), [liveAction.Handler])
+                        && _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+                            .Prepare(_catalog.ResolveScript(module, SourceChildMenuActions.Script(liveSource)), [liveAction.Handler])
                             .ForHooks([liveAction.Handler]).SourceHashes is var hashes
                         && hashes.Count == expectedScripts.Count
                         && expectedScripts.All(p => hashes.GetValueOrDefault(p.Key) == p.Value);
@@ -240,7 +240,7 @@ public sealed partial class FormService
                 Exception? failure = null;
                 try
                 {
-                    await rba.RunOwnedAsync(work.CurrencyScope, CurrentSources, token,
+                    await _currencyImport.RunOwnedAsync(work.CurrencyScope, CurrentSources, token,
                         async (connection, transaction, info, databaseToken) =>
                     {
                         var source = ChildMenuSource(lease, request.SourceIdentity);
@@ -327,22 +327,22 @@ public sealed partial class FormService
             ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
         RequireProgramAccess(lease.Plan.Form, license);
         var table = source.ParentLink.ChildTable;
-        SourceFormProgramAccess.Require(rap, rau, license, scope.Module, [table]);
-        await rao.RequireTableAllowedAsync(table, ct, true);
-        await rao.RequireFormScopeAsync(connection, transaction, info,
+        SourceFormProgramAccess.Require(_configuration, _programs, license, scope.Module, [table]);
+        await _database.RequireTableAllowedAsync(table, ct, true);
+        await _database.RequireFormScopeAsync(connection, transaction, info,
             scope.Module, scope.FormKey, scope.RecordId, scope, ct);
-        var layout = new LegacyFormLayoutCatalog(ran).Get(scope.Module, scope.FormKey);
-        var sessionPermissions = await rao.GetNavigationPermissionContextAsync(connection,
+        var layout = new LegacyFormLayoutCatalog(_catalog).Get(scope.Module, scope.FormKey);
+        var sessionPermissions = await _database.GetNavigationPermissionContextAsync(connection,
             transaction, info, ct, LegacyFormLayoutService.RequiredConditions(layout),
             lease.Plan.Form.Table);
-        var currentSource = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar)
+        var currentSource = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses)
             .Resolve(layout, license, sessionPermissions with
             {
                 CurrentTable = lease.Plan.Form.Table, FieldValues = lease.Context.Values,
             }).ShowTables.Single(s => s.SourceIdentity == source.SourceIdentity);
         if (currentSource.Hidden) throw new ApiException(403, "child_table_hidden", "Tabela jest ukryta dla bieżącej sesji.");
         var actions = ChildActions(lease, source);
-        var actionPermissions = await rao.GetNavigationPermissionContextAsync(connection,
+        var actionPermissions = await _database.GetNavigationPermissionContextAsync(connection,
             transaction, info, ct, SourceChildListCells.Requirements(source)
                 .Concat(actions.SelectMany(a => a.Conditions)).Distinct().ToArray(), table);
         var liveActions = NavigationContextMenus.Context(actions, license, actionPermissions);
@@ -356,7 +356,7 @@ public sealed partial class FormService
         // from the draft cell scope and matched by an "id" column, compared ordinally.
         if (readOnlyDraft != null || readOnlyInvoice != null)
         {
-            var cells = await rao.ReadChildCellScopeAsync(connection, transaction, info,
+            var cells = await _database.ReadChildCellScopeAsync(connection, transaction, info,
                 lease, source, license, ct, readOnlyInvoice);
             var idIndex = cells.Data.Columns.ToList().FindIndex(
                 n => n.Equals("id", StringComparison.OrdinalIgnoreCase));
@@ -376,8 +376,8 @@ public sealed partial class FormService
         else
         {
             var parent = await ChildParentAsync(lease, source, connection, transaction, info, ct);
-            var prepared = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-                .Prepare(ran.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)), [action.Handler])
+            var prepared = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+                .Prepare(_catalog.ResolveScript(scope.Module, SourceChildMenuActions.Script(source)), [action.Handler])
                 .ForHooks([action.Handler]);
             if (!readOnly && SourceDocumentQuantity.Matches(prepared, action.Handler, source))
                 rows = await ReadDocumentQuantityRows(connection, transaction, scope.RecordId, ct);
@@ -428,7 +428,7 @@ public sealed partial class FormService
         // Only one modal flow may run per session at a time.
         _modalFlows.RequireIdle(lease.Id);
         using var diagnostic = RalroRen.Web.Diagnostics.XmlDiagnosticContext.Bind(action.XmlSource);
-        return await rao.QueryAsync(new SmsContactScope { service = this, license = license, lease = lease,
+        return await _database.QueryAsync(new SmsContactScope { service = this, license = license, lease = lease,
             source = source, action = action, id = id }.OpenContactAsync, ct);
     }
 

@@ -167,12 +167,12 @@ public sealed partial class FormService
                 return false;
             // SingleOrDefault throws if two show tables share the same source identity. If none
             // has it, the source is treated as no longer current.
-            LegacyFormShowTable candidate = new LegacyFormLayoutCatalog(outer.service.ran).Get(outer.module, outer.key).ShowTables.SingleOrDefault(s => s.SourceIdentity == source.SourceIdentity);
+            LegacyFormShowTable candidate = new LegacyFormLayoutCatalog(outer.service._catalog).Get(outer.module, outer.key).ShowTables.SingleOrDefault(s => s.SourceIdentity == source.SourceIdentity);
             // Both configs are serialized without formatting, so a whitespace-only change still
             // counts as a difference.
-            if (candidate is null || ChildTrainingXml(candidate) != expectedXml || outer.service.ran.ReadFormConfig(outer.service.ran.Get(outer.module, outer.key)).ToString(SaveOptions.DisableFormatting) != lease.Plan.Source.ToString(SaveOptions.DisableFormatting))
+            if (candidate is null || ChildTrainingXml(candidate) != expectedXml || outer.service._catalog.ReadFormConfig(outer.service._catalog.Get(outer.module, outer.key)).ToString(SaveOptions.DisableFormatting) != lease.Plan.Source.ToString(SaveOptions.DisableFormatting))
                 return false;
-            PascalPreparedScript prepared = outer.service.raq.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(outer.service.ran.ResolveScript(outer.module, SourceChildMenuActions.Script(candidate)), [action.Handler]).ForHooks([action.Handler]);
+            PascalPreparedScript prepared = outer.service._pascal.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(outer.service._catalog.ResolveScript(outer.module, SourceChildMenuActions.Script(candidate)), [action.Handler]).ForHooks([action.Handler]);
             // The counts must be equal and every expected hash must match. Together these require
             // the same key set, so an added or removed script also makes the source stale.
             return expectedScripts.Count == prepared.SourceHashes.Count && expectedScripts.All(p => prepared.SourceHashes.GetValueOrDefault(p.Key) == p.Value);
@@ -212,15 +212,15 @@ public sealed partial class FormService
         /// </summary>
         internal async Task<NavigationContextResult> OpenContactAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
-            SourceFormProgramAccess.Require(service.rap, service.rau, license, lease.Scope.Module, "dk_massms_pr");
+            SourceFormProgramAccess.Require(service._configuration, service._programs, license, lease.Scope.Module, "dk_massms_pr");
             Dictionary<string, string> parent = await service.ChildParentAsync(lease, source, c, tx, info, token);
-            NavigationPermissionContext scope = await service.rao.GetNavigationPermissionContextAsync(c, tx, info, token, action.Conditions, "dk_massms_pr");
+            NavigationPermissionContext scope = await service._database.GetNavigationPermissionContextAsync(c, tx, info, token, action.Conditions, "dk_massms_pr");
             // The action is rebuilt from the current session's menu. A stale or forged key makes
             // Single throw instead of being trusted.
             NavigationContextAction current = NavigationContextMenus.Context(ChildActions(lease, source), license, scope).Single(item => item.Key == action.Key);
             if (!current.Visible || !current.Supported)
                 throw new RalroRen.Web.Database.ApiException(403, "sms_contact_access", "Bieżąca sesja nie może otworzyć kontaktu odbiorcy SMS.");
-            service.rao.RequireTableReadAccess("dk_massms_pr");
+            service._database.RequireTableReadAccess("dk_massms_pr");
             // This confirms that the recipient id belongs to this parent record before the row is
             // read.
             await service.RequireChildRowAsync(source, lease.Scope.RecordId, id, parent, c, tx, info, token);
@@ -230,8 +230,8 @@ public sealed partial class FormService
             // error.
             if (physical is null || !SourceListRow.ValidPhysical(physical))
                 return new NavigationContextResult(true, false, [new PascalMessage("info", "Odbiorca nie ma powiązanego kontaktu.")], null, null);
-            await service.rao.RequireTableAllowedAsync(CampaignContact, token);
-            service.rao.RequireTableReadAccess(CampaignContact);
+            await service._database.RequireTableAllowedAsync(CampaignContact, token);
+            service._database.RequireTableReadAccess(CampaignContact);
             // The row-level select check runs on the specific contact id, after the table-level
             // checks.
             if (!PascalPermissionScope.Check(6, CampaignContact, physical))
@@ -266,9 +266,9 @@ public sealed partial class FormService
             if (contact.Form.Table != AssistantCompany.Table)
                 throw new RalroRen.Web.Database.ApiException(422, "assistant_contact", "Wybierz kontrahenta z danych kontaktowych.") { IsUserNotice = true };
             FormSessionScope scope = FormSessionScope.From(status, contact.Form.Module, contact.Form.Key, contact.Id);
-            await service.rao.RequireFormScopeAsync(c, tx, info, contact.Form.Module, contact.Form.Key, contact.Id, scope, token);
-            service.rao.RequireTableReadAccess(contact.Form.Table);
-            await service.rao.RequireTableAllowedAsync(contact.Form.Table, token);
+            await service._database.RequireFormScopeAsync(c, tx, info, contact.Form.Module, contact.Form.Key, contact.Id, scope, token);
+            service._database.RequireTableReadAccess(contact.Form.Table);
+            await service._database.RequireTableAllowedAsync(contact.Form.Table, token);
             IReadOnlyList<Column> columns = await Columns(c, tx, info.Database, contact.Form.Table, token);
             // Only persisted fields that the form exposes are allowed. Names are compared
             // case-insensitively here, but the column match below is case-sensitive.

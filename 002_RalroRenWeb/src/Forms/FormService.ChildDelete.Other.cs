@@ -24,7 +24,7 @@ public sealed partial class FormService
             throw new ApiException(400,"child_version_required","Odśwież tabelę przed usunięciem rekordu.");
         }
         var license=await RequireLicense(ct);
-        var status=await rao.GetStatusAsync(ct);var scope=FormSessionScope.From(status,module,key,parentId);
+        var status=await _database.GetStatusAsync(ct);var scope=FormSessionScope.From(status,module,key,parentId);
         using var lease=await _sessions.AcquireAsync(request.SessionId,scope,ct);
         ReceiveRelatedValues(lease,request.Values);
         RequireProgramAccess(lease.Plan.Form,license);
@@ -50,7 +50,7 @@ public sealed partial class FormService
         var relatedDelete=SourceChildDeleteEvents.ReadRelatedDelete(source,xmlEvents);
         var sourceSoftDelete=SourceShowTableRelation.SoftDelete(source.QueryAttributes);
         var hooks=new List<HookRun>();var parentContext=FormSessions.Clone(lease.Context);
-        var messages=await rao.MutateAsync(rap,
+        var messages=await _database.MutateAsync(_configuration,
             async(c,tx,info,token)=>
         {
             // The parent is read for update, which locks it for the transaction and also rechecks
@@ -63,24 +63,24 @@ public sealed partial class FormService
                 throw new ApiException(403,"form_readonly","Formularz jest tylko do odczytu w bieżącym kontekście.");
             }
             await RequireChildRowAsync(source,parentId,request.RecordId,parent,c,tx,info,token);
-            var layout=new LegacyFormLayoutCatalog(ran).Get(module,key);
+            var layout=new LegacyFormLayoutCatalog(_catalog).Get(module,key);
             var parentTable=layout.Table with{Conditions=layout.Table.Conditions};
             var table=layout.ShowTables.Single(t=>t.SourceIdentity==source.SourceIdentity);
-            var parentPermissionContext=await rao.GetNavigationPermissionContextAsync(
+            var parentPermissionContext=await _database.GetNavigationPermissionContextAsync(
                 c,tx,info,token,null,null);
-            var childPermissionContext=await rao.GetNavigationPermissionContextAsync(
+            var childPermissionContext=await _database.GetNavigationPermissionContextAsync(
                 c,tx,info,token,
                 conditions:table.Conditions.Where(condition=>condition.Attribute.StartsWith("if",StringComparison.Ordinal))
                     .Select(condition=>new Navigation.NavigationCondition(condition.Attribute,condition.Value)).Distinct().ToArray(),
                 parentTable.Access.OwnershipTable);
             if(LegacyFormLayoutService.IsHidden(
                     parentTable.Hidden,parentTable.Conditions,
-                    await rar!.StatusAsync(token,true,c,tx,info),
+                    await _licenses!.StatusAsync(token,true,c,tx,info),
                     LegacyFormLayoutService.LayoutPermissions(parentTable,parentPermissionContext) with
                     {FieldValues=lease.Context.Values}) ||
                 LegacyFormLayoutService.IsHidden(
                     table.Hidden,table.Conditions,
-                    await rar.StatusAsync(token,true,c,tx,info),childPermissionContext) ||
+                    await _licenses.StatusAsync(token,true,c,tx,info),childPermissionContext) ||
                 lease.Context.HostValues.GetValueOrDefault("field:$form:Enabled") is "false" or "0" or null ||
                 lease.Context.HostValues.GetValueOrDefault("table:" + table.SourceIdentity + ":Enabled") is "false" or "0" or null)
             {
@@ -93,7 +93,7 @@ public sealed partial class FormService
             var rows=replacement?.Source.Presentation!.Rows;
             if(replacement!=null)
             {
-                await rao.ReplacementSourceBeforeWriteAsync(
+                await _database.ReplacementSourceBeforeWriteAsync(
                     parentId,await ValidReplacementCommandAsync(
                         replacement,rows!.Select(row=>row.Id),c,tx,info,token),module,key,
                     c.ConnectionTimeout,async(connection,transaction,commandToken)=>
@@ -125,21 +125,21 @@ public sealed partial class FormService
             // With no hook and a trivially true rule, no script is prepared. Every later use of
             // preparedEvent and childEvent is guarded by that.
             var preparedEvent=hook==null && rule.Sql=="true"?null:_pascal.Prepare(
-                rao.ReadScript("tables",table.SourceIdentity),
+                _database.ReadScript("tables",table.SourceIdentity),
                 new PascalScriptOptions(PascalDatabaseSource.FromStatus(status),module,key,parentId,
                     RequestIdentity(HttpContext,status.Login??"system"),null,DeleteEvents:xmlEvents.Where(name=>name=="delete").ToArray(),BeforeHookName:preparedName=>
                         PascalChildDeleteInputs.UsesOnBeforeInput(preparedName,xmlEvents)),
                 scriptIdentity);
-            var childRunner=new AtomicPascalExecution(c,tx,rap,ct,16);
+            var childRunner=new AtomicPascalExecution(c,tx,_configuration,ct,16);
             var orderedParent=await childRunner.Complete(token,async()=>
-                await rao.ReadOrderedParentAsync(c,tx,info,parentId,parent,token));
+                await _database.ReadOrderedParentAsync(c,tx,info,parentId,parent,token));
             var childEvent=preparedEvent==null?null:SourceChildDeleteEvents.Context(source,request.Values,
                 BulkArguments.CopyHostFieldSnapshots(parentContext,lease.Context),authority,default,null,
                 BulkArguments.AdaptSource(lease.Context.SourceInformation!,lease.Plan.Form)with{ChildEvent=true},
                 null,orderedParent);var deleted=0;
             // The ledger context is reset before related events run so replacement writes start
             // from a fresh native state.
-            if(replacement!=null)await ResetNativeLedgerContext(parentContext,c,tx,rao,rar!,token);
+            if(replacement!=null)await ResetNativeLedgerContext(parentContext,c,tx,_database,_licenses!,token);
             // Related deletes run twice, once before the DELETE hook and cascades and again after,
             // so each pass sees the rows as they stand at that point.
             foreach(var relatedContext in relatedDelete==null||childEvent==null?Array.Empty<PascalExecutionContext>():
@@ -169,7 +169,7 @@ public sealed partial class FormService
                     "on"+hook+"DELETE","",null,columns,"",parentId,authority));
             }
             foreach(var cascade in SourceChildDeleteCascade.List(
-                Path.GetDirectoryName(ran.FormPath(lease.Plan.Form)??"")))
+                Path.GetDirectoryName(_catalog.FormPath(lease.Plan.Form)??"")))
             {
                 // Cascades cannot be combined with replacement commands or table-matched deletes,
                 // so these are refused instead of partly applied.
@@ -177,17 +177,17 @@ public sealed partial class FormService
                 {
                     throw NativeCascadeRefused();
                 }
-                var cascadeColumns=await rao.ReadTableColumnsAsync(c,tx,cascade.Table,info.Database);
+                var cascadeColumns=await _database.ReadTableColumnsAsync(c,tx,cascade.Table,info.Database);
                 JoinedLegacyTable? cascadeJoin=null;
                 if(cascade.JoinedTable!=null)
                 {
-                    cascadeJoin=SourceJoinedRelation.LegacyTable(rao.Connection.Provider,cascade.Table,cascade.JoinedTable,
+                    cascadeJoin=SourceJoinedRelation.LegacyTable(_database.Connection.Provider,cascade.Table,cascade.JoinedTable,
                         SourceJoinedRelation.LegacyBindings(cascade.MatchColumn,cascade.JoinedMatchColumn,cascade.JoinedKeyColumn),0);
                 }
-                else if(await rao.RelatedParentRowExistsAsync(
+                else if(await _database.RelatedParentRowExistsAsync(
                     c,tx,cascade.Table,cascade.MatchColumn,cascade.ParentColumn,parentId,token))
                 {
-                    throw await rao.ChildDeletionBlockedAsync(c,tx,cascade.Table,parent,token);
+                    throw await _database.ChildDeletionBlockedAsync(c,tx,cascade.Table,parent,token);
                 }
                 var cascadePredicate=cascadeJoin is null
                     ?Navigation.NavigationPredicate.Compile(
@@ -197,7 +197,7 @@ public sealed partial class FormService
                         SourceJoinedRelation.PredicateColumns(cascade.Table,cascade.JoinedTable,"jn")!.Value.Table,
                         SourceJoinedRelation.ColumnNames(cascadeColumns),
                         SourceContextRelation.Values(parentId,parent),cascadeJoin.Source);
-                var cascadeAncestors=cascadeJoin is null ?null:await rao.ReadJoinedRelationAncestorsAsync(c,tx,
+                var cascadeAncestors=cascadeJoin is null ?null:await _database.ReadJoinedRelationAncestorsAsync(c,tx,
                     info.Database,cascadeJoin.Source,token,new[]{parentId});
                 if(cascadeAncestors is not null)
                 {
@@ -206,7 +206,7 @@ public sealed partial class FormService
                     object?[]?[] parameters(string identifier)=>cascadeAncestors
                         .Select(ancestor=>new object?[]{identifier,ancestor})
                         .Prepend(new object?[]{SourceJoinedRelation.ParameterPrefix+"parent",parentId}).ToArray();
-                    await rao.RequireJoinedMutationTargetAuthorizedAsync(c,tx,info,cascade.Table,
+                    await _database.RequireJoinedMutationTargetAuthorizedAsync(c,tx,info,cascade.Table,
                         SourceJoinedRelation.LegacyBindings(cascade.MatchColumn,cascade.JoinedMatchColumn,cascade.JoinedKeyColumn),
                         SourceJoinedRelation.LegacyTarget(cascadeJoin!.Source),0,parameters,
                         SourceJoinedRelation.BuildMutationDeleteSource(cascadeJoin.Source,0,
@@ -216,7 +216,7 @@ public sealed partial class FormService
                 }
                 // deleted is overwritten on each pass, so it holds the last cascade's row count
                 // only.
-                deleted=await rao.ExecuteAsync($"DELETE FROM {DatabaseSession.Identifier(info.Database)}.{
+                deleted=await _database.ExecuteAsync($"DELETE FROM {DatabaseSession.Identifier(info.Database)}.{
                     DatabaseSession.Identifier(cascade.Table)} WHERE ({cascadePredicate.Sql})",c,tx,
                     cascadePredicate.Parameters.Select(parameter=>
                         new KeyValuePair<string,object?>(parameter.Name,parameter.Value)),token,
@@ -247,7 +247,7 @@ public sealed partial class FormService
             // pel_numer is exactly "1".
             if(parent.TryGetValue("ds",out var documentSeries) && string.Equals(parent["pel_numer"],"1",StringComparison.Ordinal))
             {
-                await rao.NormalizeFirstDocumentNumberAsync(c,tx,info,parentId,documentSeries,token);
+                await _database.NormalizeFirstDocumentNumberAsync(c,tx,info,parentId,documentSeries,token);
             }
             // A zero count by itself is not a failure, since deleted only reflects the last
             // cascade table and stays 0 when no cascade exists. The record is treated as missing

@@ -20,7 +20,7 @@ public sealed partial class FormService
             throw new ApiException(400,"child_version_required","Odśwież tabelę przed usunięciem rekordu.");
         }
         var license=await RequireLicense(ct);
-        var status=await rao.GetStatusAsync(ct);var scope=FormSessionScope.From(status,module,key,parentId);
+        var status=await _database.GetStatusAsync(ct);var scope=FormSessionScope.From(status,module,key,parentId);
         using var lease=await _sessions.AcquireAsync(request.SessionId,scope,ct);
         ReceiveRelatedValues(lease,request.Values);
         RequireProgramAccess(lease.Plan.Form,license);
@@ -56,7 +56,7 @@ public sealed partial class FormService
                 _catalog.ResolveScript(module,scriptPath),["fondeletebefore","fondelete","fondeleteafter"])
             :null;
         var hooks=new List<HookRun>();var parentContext=FormSessions.Clone(lease.Context);
-        var messages=await rao.MutateAsync(rap,
+        var messages=await _database.MutateAsync(_configuration,
             async(c,tx,info,token)=>
         {
             // The parent is read for update, which locks it for the transaction and also rechecks
@@ -66,7 +66,7 @@ public sealed partial class FormService
             await RequireTransactionalTable(c,tx,info.Database,table,token);
             if(invoiceProducts)
             {
-                await rao.RequireJoinedChildAsync(c,tx!,info,source.ParentLink.Query!,parentId,request.RecordId,token,
+                await _database.RequireJoinedChildAsync(c,tx!,info,source.ParentLink.Query!,parentId,request.RecordId,token,
                     source.ParentLink.ParentTable,parent,invoicePosition:request.SourceRow!.NativeId);
             }
             else
@@ -95,10 +95,10 @@ public sealed partial class FormService
                     {
                         throw new ApiException(422,"child_delete_sql","Hook usuwania pozycji wymaga transakcyjnej operacji na jednej tabeli.");
                     }
-                    rao.RequireTableAllowedAsync(write.Groups["table"].Value,token).GetAwaiter().GetResult();
+                    _database.RequireTableAllowedAsync(write.Groups["table"].Value,token).GetAwaiter().GetResult();
                     RequireTransactionalTable(c,tx,info.Database,write.Groups["table"].Value,token).GetAwaiter().GetResult();
                 }
-            },rap,license,null,null,null,null,200){ Buffers=rao.SourceBuffers };
+            },_configuration,license,null,null,null,null,200){ Buffers=_database.SourceBuffers };
             var rowContent=SourceDeleteHookArguments.RowCsv(before);
             // The before hooks may refuse the delete; a "false" result rolls the transaction back.
             RunChildHooks(lease,parentContext,hooks,"fondeletebefore_"+source.Name);
@@ -148,7 +148,7 @@ public sealed partial class FormService
                 ChildHook(deleteScript,"fondeleteafter",deleteContext,hooks,request.RecordId);
             }
             RequireUnchangedRelatedParent(parentContext,lease.Context);
-            await LegacyRecordAudit.RecordAsync(c,tx,info.Database,audit,rao.AdministrationUser,scope.BranchId,table,
+            await LegacyRecordAudit.RecordAsync(c,tx,info.Database,audit,_database.AdministrationUser,scope.BranchId,table,
                 request.RecordId,LegacyChildActions.Variant(source,null,false),false,true,token,values==null?3:null);
             // Cancellation is checked last, so a request cancelled during the hooks rolls back
             // before commit.

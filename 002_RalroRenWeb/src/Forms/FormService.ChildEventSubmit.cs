@@ -88,7 +88,7 @@ public sealed partial class FormService
         }
 
         var current = SourceTableSelect.Source(
-            new LegacyFormLayoutCatalog(ran).Get(lease.Scope.Module, lease.Scope.FormKey),
+            new LegacyFormLayoutCatalog(_catalog).Get(lease.Scope.Module, lease.Scope.FormKey),
             request.Button);
         // The layout is reloaded and compared with the definition the session was opened with. Any
         // difference in the child XML forces the form to be reopened.
@@ -144,7 +144,7 @@ public sealed partial class FormService
         string? adapterState = null;
         try
         {
-            await rao.MutateAsync(rap, async (c, tx, info, mutateCt) =>
+            await _database.MutateAsync(_configuration, async (c, tx, info, mutateCt) =>
             {
                 var selected = await SelectWdbChildAsync(lease, source, command, request, context,
                     selection, target, chosen, storedOwnerId, junction, ownerRows, draft, license,
@@ -231,7 +231,7 @@ public sealed partial class FormService
         FormPreparedScript? child = null;
         if (SourceChildMenuActions.Script(source) is { Length: > 0 } file)
         {
-            var prepared = _childPascal.Prepare(ran.ResolveScript(lease.Plan.Form.Module, file), [name]);
+            var prepared = _childPascal.Prepare(_catalog.ResolveScript(lease.Plan.Form.Module, file), [name]);
             if (prepared.HookSignatures.ContainsKey(name)) child = new(file, prepared);
         }
         if (parents.Length == 0 && child is null)
@@ -332,7 +332,7 @@ public sealed partial class FormService
                         Cancellation = ct,
                     };
                 var childHost = new NavigationPascalHost(childContext,
-                    c, tx, info, [], true, ct, null, null, rap, license, null, null, null, null, 200)
+                    c, tx, info, [], true, ct, null, null, _configuration, license, null, null, null, null, 200)
                     { ParentControls = parentHost };
                 if (draft is not null) childHost.BindPrivateListDraft(
                     childTable, draft.Table(source).RelationField, draft.RelationId);
@@ -394,7 +394,7 @@ public sealed partial class FormService
             // or the stored parent.
             if (draft is not null && source.ParentLink.DraftRead is not null)
             {
-                await rao.RequireDraftReadChildrenAsync(c, tx, info, source, context,
+                await _database.RequireDraftReadChildrenAsync(c, tx, info, source, context,
                     draft.RelationId, before.Keys.ToArray(), ct);
             }
             else

@@ -27,8 +27,8 @@ public sealed partial class FormService
             var license = await service.RequireLicense(token)
                 ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             if (!action.ReadOnly && license.ReadOnly) throw LicenseService.ReadOnlyFailure();
-            prepared = service.raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-                .Prepare(service.ran.ResolveScript(open.scope.Module, SourceChildMenuActions.Script(open.source)), [action.Handler])
+            prepared = service._pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+                .Prepare(service._catalog.ResolveScript(open.scope.Module, SourceChildMenuActions.Script(open.source)), [action.Handler])
                 .ForHooks([action.Handler]);
             // An answered question replays only against the same scripts it was asked by.
             if (pending is not null && (pending.Scripts.Count != prepared.SourceHashes.Count
@@ -60,7 +60,7 @@ public sealed partial class FormService
             var context = form.CreateExecutionContext(token);
             SourceNavigationFormIdentity.BindParentValue(context, open.lease.Context);
             var host = new NavigationPascalHost(context, c, tx!, info, open.request.SelectedIds, !action.ReadOnly, token,
-                answers, null, service.rap, license)
+                answers, null, service._configuration, license)
             {
                 Buffers = buffers,
                 OpenRecordForm = form.OpenRecordDialog
@@ -68,7 +68,7 @@ public sealed partial class FormService
             form.context = context;
             form.host = host;
             form.nativeSelection = open.request.SelectedIds;
-            print = new SourcePrintHost(service.ran, open.lease.Plan.Form, host.Database, context, service.rap);
+            print = new SourcePrintHost(service._catalog, open.lease.Plan.Form, host.Database, context, service._configuration);
             host.Printing = print;
             context.Host = host;
             await form.RunListInvocation();

@@ -61,12 +61,12 @@ public sealed partial class FormService
         using var read = RalroRen.Web.Diagnostics.OperationTrace.Measure("form.child-initialize-source");
         // The form XML is read again and compared with the XML captured in the plan, so a script
         // is never run against a layout that changed on disk after the form was opened.
-        if (!XNode.DeepEquals(lease.Plan.Source, ran.ReadFormConfig(lease.Plan.Form)))
+        if (!XNode.DeepEquals(lease.Plan.Source, _catalog.ReadFormConfig(lease.Plan.Form)))
         {
             throw new ApiException(409, "child_initialize_changed",
                 "XML otwartego formularza zmienił się. Otwórz formularz ponownie.");
         }
-        var path = ran.ResolveScript(module, file);
+        var path = _catalog.ResolveScript(module, file);
         if (!ModuleFiles.Exists(path))
         {
             return NoSource($"Tabela {source.Name}: nie znaleziono skryptu „{file}” (moduł {module}). Sprawdź ścieżkę src w XML.");
@@ -135,7 +135,7 @@ public sealed partial class FormService
                     script = prepared, state = state
                 }
             };
-            await rao.MutateAsync(rap, run.InitializeAsync, true, ct,
+            await _database.MutateAsync(_configuration, run.InitializeAsync, true, ct,
                 warehouse ? IsolationLevel.Serializable : IsolationLevel.ReadCommitted);
             selectionParentContext = run.initialization.selectionParentContext;
         }

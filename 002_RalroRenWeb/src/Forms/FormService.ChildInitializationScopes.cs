@@ -159,7 +159,7 @@ public sealed partial class FormService
             // The child list is removed from the lease before reporting, so the missing script
             // leaves no list registered for this source.
             lease.RemoveChildList(source.SourceIdentity);
-            service.rat?.RecordMissingChildScript(module, key, source.Name, file, message);
+            service._errors?.RecordMissingChildScript(module, key, source.Name, file, message);
             // The missing-script notice is returned only to developer licenses. Other callers get
             // an empty result with no messages.
             return new(
@@ -213,7 +213,7 @@ public sealed partial class FormService
             }
             else
             {
-                await initialization.service.rao.RequireFormScopeAsync(
+                await initialization.service._database.RequireFormScopeAsync(
                     c,
                     tx,
                     info,
@@ -230,7 +230,7 @@ public sealed partial class FormService
                     info,
                     token,
                     !IsReadOnlyForm(initialization.lease.Context));
-                await initialization.service.rao.
+                await initialization.service._database.
                     RequireTableAllowedAsync(initialization.source.ParentLink.ChildTable, token, true);
                 writes.parent = initialization.lease.Context.Values.ToDictionary(p => p.Key, p => p.Value);
             }
@@ -253,7 +253,7 @@ public sealed partial class FormService
                 token,
                 null,
                 null,
-                initialization.service.rap,
+                initialization.service._configuration,
                 initialization.license);
             // Warehouse lists require access to the warehouse program and tables. The current menu
             // item must still carry warehouse maintenance, otherwise the script source is treated
@@ -261,14 +261,14 @@ public sealed partial class FormService
             if (warehouse)
             {
                 SourceFormProgramAccess.Require(
-                    initialization.service.rap,
-                    initialization.service.rau,
+                    initialization.service._configuration,
+                    initialization.service._programs,
                     initialization.license,
                     "03_magazyn",
                     "dk_dokumenty",
                     "dk_magazyn_lista",
                     "dk_magazyn_lista_kat_rel");
-                var warehouseItem = (initialization.service.ras ?? new NavigationCatalog(initialization.service.rap)).
+                var warehouseItem = (initialization.service._navigation ?? new NavigationCatalog(initialization.service._configuration)).
                     GetCurrent("03_magazyn", "menu1", "item2");
                 if (!NavigationListActionService.HasWarehouseMaintenance(warehouseItem))
                 {
@@ -278,7 +278,7 @@ public sealed partial class FormService
                         "Źródło listy dokumentów magazynowych zmieniło się. Sprawdź przypisanie skryptu inicjalizacji.");
                 }
 
-                await initialization.service.rao.
+                await initialization.service._database.
                     RequireWarehouseListAccessAsync(c, tx, info, warehouseItem, token);
             }
 
@@ -332,7 +332,7 @@ public sealed partial class FormService
             // The change-report form is resolved only when the script actually wrote rows; with no
             // writes xmlForm stays null. The allowsForm delegate is cached on first use.
             var xmlForm = writes.before.Count != 0
-                ? initialization.service.ran.ResolveNavigationForm(
+                ? initialization.service._catalog.ResolveNavigationForm(
                     initialization.module,
                     initialization.source.ParentLink.ChildTable,
                     $"{initialization.source.ParentLink.ChildTable}:{LegacyChildActions.Variant(
@@ -370,7 +370,7 @@ public sealed partial class FormService
                                 c,
                                 tx,
                                 info.Database,
-                                initialization.service.rao.AdministrationUser,
+                                initialization.service._database.AdministrationUser,
                                 xmlForm.Table,
                                 entry.Key,
                                 text2,
@@ -384,7 +384,7 @@ public sealed partial class FormService
                         tx,
                         info.Database,
                         audit,
-                        initialization.service.rao.AdministrationUser,
+                        initialization.service._database.AdministrationUser,
                         initialization.scope.BranchId,
                         initialization.source.ParentLink.ChildTable,
                         entry.Key,
@@ -427,8 +427,8 @@ public sealed partial class FormService
             if (WarehouseListWrites.UpdateMarker(run.initialization.context, sql))
             {
                 SourceFormProgramAccess.Require(
-                    run.initialization.service.rap,
-                    run.initialization.service.rau,
+                    run.initialization.service._configuration,
+                    run.initialization.service._programs,
                     run.initialization.license,
                     "00_system",
                     "dk_updates");

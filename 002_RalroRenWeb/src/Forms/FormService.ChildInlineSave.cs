@@ -32,8 +32,8 @@ public sealed partial class FormService
                 cell.parent[pair.Key] = pair.Value;
             }
             string childTable = source.ParentLink.ChildTable;
-            SourceFormProgramAccess.Require(service.rap, service.rau, license, module, new string[] { childTable });
-            NavigationPermissionContext permissions = await service.rao.GetNavigationPermissionContextAsync(connection, transaction, info, token, SourceChildListCells.Requirements(source), childTable, null);
+            SourceFormProgramAccess.Require(service._configuration, service._programs, license, module, new string[] { childTable });
+            NavigationPermissionContext permissions = await service._database.GetNavigationPermissionContextAsync(connection, transaction, info, token, SourceChildListCells.Requirements(source), childTable, null);
             // Any nonzero user status makes the whole form read-only, both for a plain read and
             // for a write.
             if (permissions.UserStatus != 0)
@@ -48,7 +48,7 @@ public sealed partial class FormService
                 throw SourceChildInline.Disabled();
             }
             cell.fieldName = SourceChildListCells.Name(source, cell.visible);
-            XmlForm? form = service.ran.ResolveNavigationForm(module, childTable, childTable + ":" + LegacyChildActions.Variant(source), allowsForm);
+            XmlForm? form = service._catalog.ResolveNavigationForm(module, childTable, childTable + ":" + LegacyChildActions.Variant(source), allowsForm);
             FormField? field = form?.Fields.SingleOrDefault(cell.MatchesField);
             // Only free-typed, persisted, enabled fields can be edited inline. Fields with fixed
             // options, unique rules or choice editors are refused, because a bare numeric cell
@@ -102,7 +102,7 @@ public sealed partial class FormService
                 }
                 // A null value is treated as an empty string before it is normalised.
                 string normalized = SourceFieldRules.NormalizeValue(editable, request.Value ?? "");
-                if (!SourceFieldRules.ExpressionValidationDisabled(service.rap))
+                if (!SourceFieldRules.ExpressionValidationDisabled(service._configuration))
                 {
                     if (!SourceFieldRules.Valid(cell.visible.Attributes.GetValueOrDefault("valid", ""), normalized) || !SourceFieldRules.Valid(editable.Rules.Validation, normalized))
                     {
@@ -174,7 +174,7 @@ public sealed partial class FormService
                         };
                     }
                     SourceNavigationFormIdentity.BindParentValue(context, parentContext);
-                    NavigationPascalHost host = new NavigationPascalHost(context, connection, transaction, info, [cell.id], true, token, null, writePolicy, service.rap, license, null, null, null, null, 200)
+                    NavigationPascalHost host = new NavigationPascalHost(context, connection, transaction, info, [cell.id], true, token, null, writePolicy, service._configuration, license, null, null, null, null, 200)
                     {
                         ParentControls = parentControls
                     };
@@ -216,8 +216,8 @@ public sealed partial class FormService
                         string changes = LegacyChangeReports.Changes(form!, before, after);
                         if (changes.Length != 0)
                         {
-                            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, service.rao.AdministrationUser, scope.BranchId, childTable, rowId, form!.Variant, false, true, token);
-                            await LegacyChangeReports.AppendAsync(connection, transaction, info.Database, service.rao.AdministrationUser, childTable, rowId, " (Modyfikacja inline)\r\n" + changes, form!.Variant, token);
+                            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, service._database.AdministrationUser, scope.BranchId, childTable, rowId, form!.Variant, false, true, token);
+                            await LegacyChangeReports.AppendAsync(connection, transaction, info.Database, service._database.AdministrationUser, childTable, rowId, " (Modyfikacja inline)\r\n" + changes, form!.Variant, token);
                         }
                     }
                     Dictionary<string, string> saved = await FormService.ReadRecord(connection, transaction, info.Database, childTable, cell.id, false, token);

@@ -42,21 +42,21 @@ public sealed partial class FormService
             var invoice = SourceChildReadOnly.Invoice(lease, source, service._invoiceDrafts);
             if (draft != null)
             {
-                SourceFormDraft.Get(lease.Context)?.RequireCurrent(new LegacyFormLayoutCatalog(service.ran).Get(scope.Module, scope.FormKey));
+                SourceFormDraft.Get(lease.Context)?.RequireCurrent(new LegacyFormLayoutCatalog(service._catalog).Get(scope.Module, scope.FormKey));
             }
 
             // Every path needs the parent key values. The flag is true when rows come from an
             // in-memory draft or invoice rather than only from the table.
             var parentValues = await service.ChildParentAsync(lease, source, c, tx, info, token, false, null, draft != null || invoice != null, null);
-            await service.rao.RequireApplicationPrintAsync(c, tx, info, token);
+            await service._database.RequireApplicationPrintAsync(c, tx, info, token);
             foreach (var dependency in dependencies)
             {
-                await service.rao.RequireTableAllowedAsync(dependency, token, true);
-                service.rao.RequireTableReadAccess(dependency);
+                await service._database.RequireTableAllowedAsync(dependency, token, true);
+                service._database.RequireTableReadAccess(dependency);
             }
 
             var actions = ChildActions(lease, source);
-            var permissions = await service.rao.GetNavigationPermissionContextAsync(c, tx, info, token, actions.SelectMany(a => a.Conditions).Distinct().ToArray(), table, null);
+            var permissions = await service._database.GetNavigationPermissionContextAsync(c, tx, info, token, actions.SelectMany(a => a.Conditions).Distinct().ToArray(), table, null);
             // Single throws if the action's key is missing or appears more than once in the menu
             // context, so the action must resolve to exactly one entry.
             var current = NavigationContextMenus.Context(actions, license, permissions).Single(a => a.Key == action.Key);
@@ -71,14 +71,14 @@ public sealed partial class FormService
                 Cancellation = token,
                 EntryFailureObserver = ErrorPascalInvocations.Attach
             };
-            var host = new SourcePrintHost(service.ran, lease.Plan.Form, new PascalDatabaseHost(c, tx, info, context, false, token, null, null, null), context, service.rap, null);
+            var host = new SourcePrintHost(service._catalog, lease.Plan.Form, new PascalDatabaseHost(c, tx, info, context, false, token, null, null, null), context, service._configuration, null);
             var sections = new List<string>();
             var labels = new Dictionary<long, XElement>();
 
             RowPreview preview = null;
             if (draft != null || invoice != null)
             {
-                preview = (await service.rao.ReadChildCellScopeAsync(c, tx, info, lease, source, license, token, invoice, null)).Data;
+                preview = (await service._database.ReadChildCellScopeAsync(c, tx, info, lease, source, license, token, invoice, null)).Data;
             }
 
             var idIndex = preview == null
@@ -138,7 +138,7 @@ public sealed partial class FormService
                 // dependencies.
                 AllowTable(allowed, "dk_company");
                 var selected = request.SelectedIds.ToHashSet(StringComparer.Ordinal);
-                var pascalHost = new NavigationPascalHost(context, c, tx, info, request.SelectedIds, false, token, null, null, service.rap, license, null, null, null, null, 200)
+                var pascalHost = new NavigationPascalHost(context, c, tx, info, request.SelectedIds, false, token, null, null, service._configuration, license, null, null, null, null, 200)
                 {
                     Printing = host,
                     AllowsSourceFunction = SourceChildLabels.AllowsPreviewFunction,

@@ -16,7 +16,7 @@ public sealed partial class FormService
         // Offsets outside 0 to 5000 are rejected before any licence or session work.
         if (request.Offset is < 0 or > 5000) throw new ApiException(400, "child_page_invalid", "Niepoprawna strona listy.");
         var license = await RequireLicense(ct);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, parentId);
         using var session = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         ReceiveRelatedValues(session, request.Values);
@@ -38,7 +38,7 @@ public sealed partial class FormService
         var named = parentId == "0" ? SourceFormDraft.Get(session.Context) : null;
         var draft = named?.Table(source);
         // The stored draft must match the current form layout before its rows can be printed.
-        if (draft is not null) named.RequireCurrent(new LegacyFormLayoutCatalog(ran).Get(module, key));
+        if (draft is not null) named.RequireCurrent(new LegacyFormLayoutCatalog(_catalog).Get(module, key));
         if (request.RecordId is not null)
         {
             // A private draft list accepts only negative keys that are already in the draft. The
@@ -68,8 +68,8 @@ public sealed partial class FormService
             // The exchange-rate history prints the whole chosen period, so template, search and
             // single-row selection are all refused.
             if (request.RecordId is not null) throw new ApiException(422, "child_print_selection", "Historia NBP udostępnia wydruk wybranego okresu.");
-            if (rar is null) throw new ApiException(422, "child_license_context", "Brakuje kontekstu licencji.");
-            var period = await (rav ?? NbpCurrencyHistory.Shared).PreviewAsync(rao, session, source, rar, rau,
+            if (_licenses is null) throw new ApiException(422, "child_license_context", "Brakuje kontekstu licencji.");
+            var period = await (_currencyHistory ?? NbpCurrencyHistory.Shared).PreviewAsync(_database, session, source, _licenses, _programs,
                 limit: 5000, offset: 0, ct, printing: true, authorizeParent: ResourcePlannerReadGuard(this, session));
             // A period over 5000 rates is refused rather than printed truncated, because the
             // preview reads at most 5000 rows from offset 0.
@@ -77,9 +77,9 @@ public sealed partial class FormService
             if (period.Data.Rows.Count == 0) throw new ApiException(404, "child_print_empty", "Brak kursów w wybranym okresie.");
             return await PrintChildRowsAsync(module, key, parentId, scope, session, source, period, null, jobs, ct);
         }
-        var snapshot = await rao.QueryAsync(async (connection, transaction, info, cancellation) =>
+        var snapshot = await _database.QueryAsync(async (connection, transaction, info, cancellation) =>
         {
-            await rao.RequireApplicationExportAsync(connection, transaction, info, status, cancellation);
+            await _database.RequireApplicationExportAsync(connection, transaction, info, status, cancellation);
             var parent = await ChildParentAsync(session, source, connection, transaction, info, cancellation);
             // If the parent's own key is one of the draft's row keys, the parent exists only as a
             // draft. Printing is refused until the form is saved.
@@ -90,7 +90,7 @@ public sealed partial class FormService
                 throw new ApiException(409, "source_list_parent_required", "Najpierw zapisz formularz.");
             // Without a selected record up to 5000 rows are read from the start; with one, a page
             // of 200 from the request offset that holds it.
-            var snapshot = await rao.ReadLegacyChildrenAsync(connection, transaction, info, source, source.ParentLink,
+            var snapshot = await _database.ReadLegacyChildrenAsync(connection, transaction, info, source, source.ParentLink,
                 long.Parse(parentId, System.Globalization.CultureInfo.InvariantCulture),
                 request.RecordId is null ? 5000 : 200, request.RecordId is null ? 0 : request.Offset, cancellation,
                 license: license, module: module, formKey: key, parentValues: parent, documentDraft: draft,

@@ -151,7 +151,7 @@ public sealed partial class FormService
                 // The child table is repaired only for the open form's scope and its selected programs.
                 await _database.RequireFormScopeAsync(connection, transaction, info, lease.Scope.Module, lease.Scope.FormKey,
                     lease.Scope.RecordId, lease.Scope, token);
-                SourceFormProgramAccess.Require(rap, rau, await RequireLicense(token), lease.Scope.Module ?? "", objectName);
+                SourceFormProgramAccess.Require(_configuration, _programs, await RequireLicense(token), lease.Scope.Module ?? "", objectName);
             }, cancellation.Token);
             return;
         }

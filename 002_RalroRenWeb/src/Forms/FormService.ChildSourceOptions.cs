@@ -15,7 +15,7 @@ if(request.CellPages==null)return;
 var table=source.ParentLink.ChildTable;
 // The action's conditions and the cells' requirements are merged without duplicates, so
 // permissions are checked once for the child table.
-var parent=await rao.GetNavigationPermissionContextAsync(c,tx,info,ct,action.Conditions.Concat(SourceChildListCells.Requirements(source)).Distinct().ToArray(),table);
+var parent=await _database.GetNavigationPermissionContextAsync(c,tx,info,ct,action.Conditions.Concat(SourceChildListCells.Requirements(source)).Distinct().ToArray(),table);
 // One action in yields exactly one menu entry; hidden or unsupported entries stop with 403.
 var selected=NavigationContextMenus.Context([action],license,parent).Single();if(!selected.Visible||!selected.Supported)throw new ApiException(403,"child_context_restricted",selected.UnsupportedReason??"Opcja nie jest dostępna dla bieżącej sesji.");
 var available=source.Columns.Select(column=>column.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -24,7 +24,7 @@ if(source.Columns.Count==0){
 var selectedRecord=await ReadRecord(c,tx,info.Database,table,request.SelectedIds[0],false,ct)??throw new ApiException(404,"child_record_missing","Wybrana pozycja nie istnieje.");
 available.UnionWith(selectedRecord.Keys);available.UnionWith(source.ParentLink.Query?.Projections.Select(p=>p.Item1)??Array.Empty<string>());
 }
-rao.BindChildSourceCells(host,lease,source,request.SelectedIds,request.CellPages,license,parent,available);
+_database.BindChildSourceCells(host,lease,source,request.SelectedIds,request.CellPages,license,parent,available);
 }
 private async Task<DiscountWarehouse> ReadDiscountWarehouseAsync(IReadOnlyDictionary<string,string> stored,RalroRen.Web.Pascal.PascalExecutionContext context,System.Data.Common.DbConnection connection,System.Data.Common.DbTransaction transaction,RalroRen.Web.Database.ConnectionInfo info,RalroRen.Web.Licensing.LicenseStatus license,CancellationToken ct){
 // The stock option must match between the stored and current values, so toggling it cannot ride
@@ -43,7 +43,7 @@ return null;
 // below matches what is stored.
 var changedHeaderField=DiscountWarehouseHeaderFields.FirstOrDefault(field=>field!=PurchaseStockOption&&stored.GetValueOrDefault(field)!=context.Values.GetValueOrDefault(field));
 if(changedHeaderField!=null)throw SavedInvoiceDiscountBlocked("Zapisz zmianę pola "+changedHeaderField+" oddzielnie od rabatu na fakturze z WZ.");
-SourceFormProgramAccess.Require(rap,rau,license,"04_faktury",["dk_dokumenty","dk_dokumenty_pr","dk_dokumenty_prp"]);if(!database.TableExists("dk_dokumenty")||!database.TableExists("dk_dokumenty_pr")||!database.TableExists("dk_dokumenty_prp"))throw SavedInvoiceDiscountBlocked("Brak tabel wymaganych do sprawdzenia WZ i FIFO.");
+SourceFormProgramAccess.Require(_configuration,_programs,license,"04_faktury",["dk_dokumenty","dk_dokumenty_pr","dk_dokumenty_prp"]);if(!database.TableExists("dk_dokumenty")||!database.TableExists("dk_dokumenty_pr")||!database.TableExists("dk_dokumenty_prp"))throw SavedInvoiceDiscountBlocked("Brak tabel wymaganych do sprawdzenia WZ i FIFO.");
 // All three tables must take part in the transaction before the issue and FIFO rows are read.
 foreach(var table in new[]{"dk_dokumenty","dk_dokumenty_pr","dk_dokumenty_prp"})
 await RequireTransactionalTable(connection,transaction,info.Database,table,ct);

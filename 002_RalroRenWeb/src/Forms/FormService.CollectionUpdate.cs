@@ -29,7 +29,7 @@ public sealed partial class FormService
     {
         FormSessionScope scope = lease.Scope;
         Dictionary<string, string> relation = await ChildParentAsync(lease, source, connection, transaction, info, token, true);
-        SourceFormProgramAccess.Require(rap, rau, license, scope.Module, ["dk_faktury_pr"]);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, scope.Module, ["dk_faktury_pr"]);
         await database.RequireTableAllowedAsync("dk_faktury_pr", token, true);
         await RequireTransactionalTable(
             connection,

@@ -15,7 +15,7 @@ public sealed partial class FormService
         LicenseStatus? license, SourceBrowserStore browsers, DbConnection connection,
         DbTransaction? transaction, ConnectionInfo info, CancellationToken cancellation)
     {
-        await rao.RequireFormScopeAsync(connection, transaction, info, scope.Module,
+        await _database.RequireFormScopeAsync(connection, transaction, info, scope.Module,
             scope.FormKey, scope.RecordId, scope, cancellation);
         var ownerRecord = scope.RecordId == "0"
             ? null
@@ -36,15 +36,15 @@ public sealed partial class FormService
         // Without a condition evaluator the raw plan layout is used, so XML conditions that would
         // hide fields, tables or buttons are not applied.
         LegacyFormLayout layout;
-        if (rar == null)
+        if (_licenses == null)
         {
             layout = plan.Layout;
         }
         else
         {
-            var resolver = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran),
-                rao, rar);
-            var permissions = await rao.GetNavigationPermissionContextAsync(connection,
+            var resolver = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog),
+                _database, _licenses);
+            var permissions = await _database.GetNavigationPermissionContextAsync(connection,
                 transaction, info, cancellation,
                 LegacyFormLayoutService.RequiredConditions(plan.Layout), plan.Form.Table, null);
             // Field values from the current form context feed the conditions, so availability
@@ -66,7 +66,7 @@ public sealed partial class FormService
         }
         if (parsed == "print")
         {
-            await rao.RequireApplicationPrintAsync(connection, transaction, info, cancellation);
+            await _database.RequireApplicationPrintAsync(connection, transaction, info, cancellation);
             // A record id of "0" means an unsaved record; the context id must also parse as a
             // positive integer with no sign, spaces or separators.
             if (scope.RecordId == "0" || printVersion is null
@@ -132,7 +132,7 @@ public sealed partial class FormService
         }
         if (parsed == "envelope")
         {
-            await rao.RequireApplicationPrintAsync(connection, transaction, info, cancellation);
+            await _database.RequireApplicationPrintAsync(connection, transaction, info, cancellation);
             var envelope = SourceObjectCommands.Envelope(handler, source.Attributes,
                 context, request.Format, request.Country, request.Marking, request.Sender);
             // Address layouts are stored under the plan's own form and module even when the button
@@ -215,7 +215,7 @@ public sealed partial class FormService
         {
             var (targetTable, targetVariant, relation, parentIdentity) =
                 SourceObjectCommands.Open(handler, context);
-            var owner = ran.ResolveTableForm(targetTable, targetVariant, module, form => ProgramAllows(form.Module, form.Table, license))
+            var owner = _catalog.ResolveTableForm(targetTable, targetVariant, module, form => ProgramAllows(form.Module, form.Table, license))
                 ?? throw new ApiException(422, "form_open_unsupported_target",
                     "Cel otwarcia nie ma formularza w module ani jednoznacznej definicji wspólnej.");
             RequireProgramAccess(owner, license);
@@ -227,7 +227,7 @@ public sealed partial class FormService
                 throw new ApiException(422, "object_open_parent_unsaved",
                     "Najpierw zapisz rekord, aby utworzyć z nim powiązany dokument.");
             }
-            await rao.RequireFormScopeAsync(connection, transaction, info, owner.Module,
+            await _database.RequireFormScopeAsync(connection, transaction, info, owner.Module,
                 owner.Key, relation, null, cancellation);
             if (relation != "0")
             {
@@ -283,10 +283,10 @@ public sealed partial class FormService
                     "table:" + panel.SourceIdentity + ":Enabled") is "false" or "0")
                 throw new ApiException(422, "planner_panel_disabled",
                     "Panel zadań został wyłączony.");
-            var target = SourcePlanner.Target(ran, panel, module,
+            var target = SourcePlanner.Target(_catalog, panel, module,
                 "default", form => ProgramAllows(form.Module, form.Table, license)) ?? throw new ApiException(422,
                 "planner_form_missing", "Brakuje dostępnego formularza zadania.");
-            await rao.RequireFormScopeAsync(connection, transaction, info, target.Module,
+            await _database.RequireFormScopeAsync(connection, transaction, info, target.Module,
                 target.Key, "0", null, cancellation);
             // The panel's own default query comes first, then the handler's extras after ';'.
             var defaults = SourceContextRelation.Defaults(panel.QueryAttributes.GetValueOrDefault(

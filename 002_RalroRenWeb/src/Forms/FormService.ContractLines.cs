@@ -56,12 +56,12 @@ public sealed partial class FormService
             throw new ApiException(422, "contract_copy_source", "Formularz nie udostępnia wymiany pozycji tej umowy.");
         }
         RequireOriginAction(lease.Plan.Form, context, "edit", license);
-        SourceFormProgramAccess.Require(configuration, rau, license, scope.Module, "dk_umowy_pr");
-        await rao.RequireTableAllowedAsync("dk_umowy_pr", ct, true);
-        rao.RequireTableReadAccess("dk_umowy_pr");
+        SourceFormProgramAccess.Require(configuration, _programs, license, scope.Module, "dk_umowy_pr");
+        await _database.RequireTableAllowedAsync("dk_umowy_pr", ct, true);
+        _database.RequireTableReadAccess("dk_umowy_pr");
         // A branch-limited reader could see only part of the items, so the copy would not be
         // complete.
-        if (rao.IsBranchLimitedRead(transaction) || !PascalPermissionScope.Check(1, "dk_umowy_pr", "0"))
+        if (_database.IsBranchLimitedRead(transaction) || !PascalPermissionScope.Check(1, "dk_umowy_pr", "0"))
         {
             throw new ApiException(403, "contract_copy_access", "Bieżące konto nie może wczytać pozycji tej umowy.");
         }
@@ -171,7 +171,7 @@ public sealed partial class FormService
         }
         foreach ((string RecordId, string Values) row in targetRows)
         {
-            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, rao.AdministrationUser, scope.BranchId, "dk_umowy_pr", row.RecordId, variant, false, true, ct, 3);
+            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, _database.AdministrationUser, scope.BranchId, "dk_umowy_pr", row.RecordId, variant, false, true, ct, 3);
         }
         // In the select list, id_dokumentu is replaced by @owner, so each copy points to the
         // current contract while every other column comes from the source row.
@@ -181,7 +181,7 @@ public sealed partial class FormService
         BusinessDb.AddWithValue(insert.Parameters, "@owner", scope.RecordId);
         BusinessDb.AddWithValue(insert.Parameters, "@source", selected);
         DbParameter id = BusinessDb.AddWithValue(insert.Parameters, "@id", "0");
-        LegacyRestrictions restrictions = rau?.Restrictions ?? LegacyRestrictions.ForConfiguration(configuration, license.Product);
+        LegacyRestrictions restrictions = _programs?.Restrictions ?? LegacyRestrictions.ForConfiguration(configuration, license.Product);
         foreach ((string RecordId, string Values) row in sourceRows)
         {
             id.Value = row.RecordId;
@@ -193,7 +193,7 @@ public sealed partial class FormService
             {
                 throw new ApiException(409, "contract_copy_changed", "Pozycja źródłowa zmieniła się. Wycofano wymianę pozycji.");
             }
-            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, rao.AdministrationUser, scope.BranchId, "dk_umowy_pr", RowId(BusinessDb.InsertedId(insert)), variant, true, false, ct);
+            await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, auditId, _database.AdministrationUser, scope.BranchId, "dk_umowy_pr", RowId(BusinessDb.InsertedId(insert)), variant, true, false, ct);
         }
         SourceNamedListRefresh.Emit(context, "dk_umowy_pr");
         context.Messages.Add(new PascalMessage("success", "Wczytano pozycje z wybranej umowy.", null, null, null));

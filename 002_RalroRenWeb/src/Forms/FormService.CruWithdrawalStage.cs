@@ -39,11 +39,11 @@ public sealed partial class FormService
             !SourceListRow.ValidPhysical(agreement) ||
             context.HostValues.ContainsKey("cru:withdrawal-marker"))
             throw CruWithdrawalScope();
-        SourceFormProgramAccess.Require(rap, rau, license,
+        SourceFormProgramAccess.Require(_configuration, _programs, license,
             "03_rejestr_umow",
             "dk_rejestr_umow", "dk_rejestr_umow_cru_zmiany", "dk_rejestr_umow_cru");
-        await rao.RequireTableAllowedAsync("dk_rejestr_umow", ct, true);
-        await rao.RequireTableAllowedAsync("dk_rejestr_umow_cru", ct, true);
+        await _database.RequireTableAllowedAsync("dk_rejestr_umow", ct, true);
+        await _database.RequireTableAllowedAsync("dk_rejestr_umow_cru", ct, true);
         await RequireTransactionalTable(c, tx, info.Database, "dk_rejestr_umow", ct);
         await RequireTransactionalTable(c, tx, info.Database, "dk_rejestr_umow_cru_zmiany", ct);
         await RequireTransactionalTable(c, tx, info.Database, "dk_rejestr_umow_cru", ct);
@@ -56,9 +56,9 @@ public sealed partial class FormService
             source.GetValueOrDefault("typ") != "1")
             throw CruWithdrawalScope();
         SourceCruWithdrawal.RequireReason(source.GetValueOrDefault("komentarz") ?? "");
-        SourceCruWithdrawal.Endpoint(rap);
+        SourceCruWithdrawal.Endpoint(_configuration);
         SourceCruWithdrawal.Credential(NativeDatabase(context).GetOptions("cru", ""),
-            identity.UserId, rao.AdministrationUser?.Role == 0);
+            identity.UserId, _database.AdministrationUser?.Role == 0);
         var target = await ReadRecord(c, tx, info.Database,
             "dk_rejestr_umow", agreement, true, ct);
         // The agreement must belong to the caller's branch and have an empty or "0" row_status.

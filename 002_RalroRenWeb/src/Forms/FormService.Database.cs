@@ -26,7 +26,7 @@ public sealed partial class FormService
             // The session scope is checked first because the lease scope takes precedence over the
             // request scope, and everything after it is attributed to the resulting user and
             // branch.
-            FormSessionScope formScope = await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, lease?.Scope ?? scope, token);
+            FormSessionScope formScope = await service._database.RequireFormScopeAsync(c, tx, info, module, key, id, lease?.Scope ?? scope, token);
             if (photo is not null)
                 await service.RequirePhotoListOwnerAsync(photo, plan, c, tx, info, license, token);
             PascalExecutionContext? parentContext = await service.PrepareRelatedParentAsync(
@@ -86,7 +86,7 @@ public sealed partial class FormService
                 // developer mode and the extra service present.
                 NativeDatabase(context).WarehouseForeignKeyEnabled =
                     lease is not null && parentLease is null && SourceWarehouseForeignKey.Form(form) &&
-                    service.rar?.DeveloperEnabled == true && service._administration is not null;
+                    service._licenses?.DeveloperEnabled == true && service._administration is not null;
                 NativeDatabase(context).CepikReads = saveCepikReads;
                 NativeDatabase(context).RegistryReads = saveRegistryReads;
                 NativeDatabase(context).HttpEffects = saveHttpEffects;
@@ -154,12 +154,12 @@ public sealed partial class FormService
                 // The destination selects the target: "attachment" stores attachments, and any
                 // other value stores a gallery batch limited by the maximum size.
                 if (photo.Review.Source.Plan.Destination == "attachment")
-                    photo.Attachments = await service.rao.AddPhotoAttachmentsInTransactionAsync(
-                        c, tx, info, service.ran, photo.Storage, attachmentScope, target,
+                    photo.Attachments = await service._database.AddPhotoAttachmentsInTransactionAsync(
+                        c, tx, info, service._catalog, photo.Storage, attachmentScope, target,
                         form, photo.Photos, token, true);
                 else
-                    photo.Saved = await service.rao.AddGalleryBatchInTransactionAsync(
-                        c, tx, info, service.ran, photo.Storage, attachmentScope, target,
+                    photo.Saved = await service._database.AddGalleryBatchInTransactionAsync(
+                        c, tx, info, service._catalog, photo.Storage, attachmentScope, target,
                         form, photo.Photos, token,
                         photo.Review.Source.MaximumSize);
             }

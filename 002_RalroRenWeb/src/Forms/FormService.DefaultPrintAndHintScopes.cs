@@ -158,7 +158,7 @@ public sealed partial class FormService
         {
             // Access to the sales invoice program is required before its form is loaded for
             // repricing.
-            SourceFormProgramAccess.Require(service.rap, service.rau, license, module, new[] { "dk_faktury_pr" });
+            SourceFormProgramAccess.Require(service._configuration, service._programs, license, module, new[] { "dk_faktury_pr" });
             return service._forms.Get(module, "dk_faktury_pr:sprzedaz");
         }
     }

@@ -201,7 +201,7 @@ public sealed partial class FormService
         // The draft is bound to an empty new-record context (id "0") before the target form is
         // resolved.
         draft.Bind(new PascalExecutionContext(new Dictionary<string, string>(), "0", draft.ParentTable, "new"));
-        var form = ran.ResolveTableForm(
+        var form = _catalog.ResolveTableForm(
             draft.ParentTable,
             draft.Variant,
             draft.OwnerModule,
@@ -210,7 +210,7 @@ public sealed partial class FormService
         RequireProgramAccess(form, license);
         // This waits synchronously because the method is synchronous and runs inside the caller's
         // connection and transaction.
-        rao.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, "0", null, ct)
+        _database.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, "0", null, ct)
             .GetAwaiter().GetResult();
         // The defaults are built for a new record, id "0".
         var values = SourceContextRelation.Defaults(defaults, "0", new Dictionary<string, string?>(), false);
@@ -298,7 +298,7 @@ public sealed partial class FormService
         var license = await RequireLicense(ct);
         using var lease = await _sessions.AcquireAsync(
             request.SessionId,
-            FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id),
+            FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id),
             ct);
         _modalFlows.RequireIdle(lease.Id);
         RequireProgramAccess(lease.Plan.Form, license);
@@ -306,13 +306,13 @@ public sealed partial class FormService
         // reads.
         var write = operation is "save" or "delete";
         return write
-            ? await rao.MutateAsync<object>(rap, async (c, tx, info, token) =>
+            ? await _database.MutateAsync<object>(_configuration, async (c, tx, info, token) =>
             {
-                await rao.RequireFormScopeAsync(
+                await _database.RequireFormScopeAsync(
                     c, tx, info, module, key, id, lease.Scope, token);
                 await RequireResourcePlannerContextAsync(
                     lease.Context, lease.Plan.Form, c, tx, info, token, true);
-                var source = ran.ReadFormConfig(lease.Plan.Form);
+                var source = _catalog.ReadFormConfig(lease.Plan.Form);
                 var sourceTable = source.Descendants("tables").Elements("table").Single(t =>
                     (string?)t.Attribute("name") == lease.Plan.Form.Table &&
                     ((string?)t.Attribute("idname") ?? "default") == lease.Plan.Form.Variant);
@@ -329,7 +329,7 @@ public sealed partial class FormService
                     if (Version(stored) != lease.Version)
                         throw new ApiException(409, "record_changed", "Rekord zmienił się. Otwórz formularz ponownie.");
                 }
-                var relationships = await rao.GetRelationshipsAsync(c, tx, info, true, token);
+                var relationships = await _database.GetRelationshipsAsync(c, tx, info, true, token);
                 var node = request.Node;
                 // Without an explicit node, the node is inferred only when exactly one distinct
                 // parent table references this form's table. Zero matches leave it empty. More
@@ -348,7 +348,7 @@ public sealed partial class FormService
                 node = nodeValue.ToString(CultureInfo.InvariantCulture);
                 if (operation == "save")
                 {
-                    await rao.ExecuteAsync(c, tx, info, "delete from `drukformularze` where node=@node",
+                    await _database.ExecuteAsync(c, tx, info, "delete from `drukformularze` where node=@node",
                         new { node }, token);
                     var terms = new Dictionary<string, object?> { ["node"] = node };
                     var clauses = new List<string>();
@@ -365,7 +365,7 @@ public sealed partial class FormService
                         }
                         // The field must be an existing column of the form's table before it is
                         // used in a rule.
-                        await rao.FindRequiredColumn(
+                        await _database.FindRequiredColumn(
                             c, tx, info, lease.Plan.Form.Table,
                             request.Terms[i].Field, token);
                         terms["field" + i] = request.Terms[i].Field;
@@ -383,30 +383,30 @@ public sealed partial class FormService
                             "Zakres bez warunku musi wskazywać szablon domyślny.");
                     // All defaults for the node are cleared first, so at most one template ends up
                     // marked as default here.
-                    await rao.ExecuteAsync(c, tx, info,
+                    await _database.ExecuteAsync(c, tx, info,
                         "update `drukformularze` set domyslny=0 where ident_wezla=@node",
                         new { node }, token);
                     if (request.DefaultTemplateId is { } defaultId)
                     {
                         // The default template must be a type-1 template of this same module and
                         // form.
-                        var exists = await rao.QueryAsync(c, tx, info,
+                        var exists = await _database.QueryAsync(c, tx, info,
                             $"select 1 from `szablony` where id=@id and {MySqlSourceJson.JsonColumnSql("nazwa", "module")}=@module and {MySqlSourceJson.JsonColumnSql("nazwa", "form")}=@form and `typ`=1",
                             new Dictionary<string, object?> { ["id"] = defaultId, ["module"] = module, ["form"] = key }, token);
                         if (exists.Count == 0) throw new ApiException(422, "document_template_not_found",
                             "Domyślny szablon nie należy do tego dokumentu.");
-                        var existing = await rao.QueryAsync(c, tx, info,
+                        var existing = await _database.QueryAsync(c, tx, info,
                             "select 1 from `drukformularze` where ident_wezla=@node and ident_szablonu=@id",
                             new Dictionary<string, object?> { ["node"] = node, ["id"] = defaultId }, token);
                         terms["default"] = defaultId;
                         // An existing node/template link is reused. Otherwise a new link is
                         // inserted as the default.
                         if (existing.Count > 0)
-                            await rao.ExecuteAsync(c, tx, info,
+                            await _database.ExecuteAsync(c, tx, info,
                                 "update `drukformularze` set domyslny=1 where ident_wezla=@node and ident_szablonu=@default",
                                 terms, token);
                         else
-                            await rao.ExecuteAsync(c, tx, info,
+                            await _database.ExecuteAsync(c, tx, info,
                                 "insert into `drukformularze` (`ident_wezla`,`ident_szablonu`,`domyslny`) values (@node,@default,1)",
                                 terms, token);
                     }
@@ -425,7 +425,7 @@ public sealed partial class FormService
                     }
                     // Links for the node that match none of the clauses lose their default flag.
                     if (clauses.Count > 0)
-                        await rao.ExecuteAsync(c, tx, info,
+                        await _database.ExecuteAsync(c, tx, info,
                             "update `drukformularze` set domyslny=0 where ident_wezla=@node and not (" + condition + ")",
                             terms, token);
                     return new { };
@@ -434,23 +434,23 @@ public sealed partial class FormService
                 {
                     // Detail rows are removed before their definitions, while the join to the
                     // definitions can still find them.
-                    await rao.ExecuteAsync(c, tx, info,
+                    await _database.ExecuteAsync(c, tx, info,
                         "delete ds from `drukformularzesc` ds inner join `drukformularze` d on d.id=ds.id_definicji where d.ident_wezla=@node and d.ident_szablonu=@page",
                         new Dictionary<string, object?> { ["node"] = node, ["page"] = request.TemplateId }, token);
-                    await rao.ExecuteAsync(c, tx, info,
+                    await _database.ExecuteAsync(c, tx, info,
                         "delete from `drukformularze` where ident_wezla=@node and ident_szablonu=@page",
                         new Dictionary<string, object?> { ["node"] = node, ["page"] = request.TemplateId }, token);
-                    var stillUsed = await rao.QueryAsync(c, tx, info,
+                    var stillUsed = await _database.QueryAsync(c, tx, info,
                         "select 1 from `drukformularze` where ident_szablonu=@page",
                         new Dictionary<string, object?> { ["page"] = request.TemplateId }, token);
                     // The template itself is deleted only when no node still uses it. Other
                     // templates that pointed at it have those references cleared.
                     if (stillUsed.Count == 0)
                     {
-                        await rao.ExecuteAsync(c, tx, info,
+                        await _database.ExecuteAsync(c, tx, info,
                             "delete from `szablony` where id=@id and `typ`=1",
                             new Dictionary<string, object?> { ["id"] = request.TemplateId }, token);
-                        await rao.ExecuteAsync(c, tx, info,
+                        await _database.ExecuteAsync(c, tx, info,
                             "update `szablony` set ident_wzor=null,ident_szablonu=null where ident_wzor=@id or ident_szablonu=@id",
                             new Dictionary<string, object?> { ["id"] = request.TemplateId }, token);
                     }
@@ -469,7 +469,7 @@ public sealed partial class FormService
                     lease.Context,
                     lease.Plan.Form.Table);
             }, true, ct, IsolationLevel.ReadCommitted)
-            : await rao.QueryAsync<object>(async (c, tx, info, token) => await ReadDocumentTemplatesAsync(
+            : await _database.QueryAsync<object>(async (c, tx, info, token) => await ReadDocumentTemplatesAsync(
                 c,
                 tx,
                 info,
@@ -493,11 +493,11 @@ public sealed partial class FormService
         CancellationToken token, string module, string key, string id, string operation,
         RecordDocumentTemplateRequest request, PascalExecutionContext context, string table)
     {
-        await rao.RequireTableAllowedAsync("dk_templates", token, true);
+        await _database.RequireTableAllowedAsync("dk_templates", token, true);
         var templates = DatabaseSession.Identifier(info.Database) + ".`dk_templates`";
         if (operation == "list")
         {
-            var rows = await rao.QueryAsync(c, tx, info,
+            var rows = await _database.QueryAsync(c, tx, info,
                 $"SELECT CAST(id AS CHAR),COALESCE(nazwa,''),COALESCE(kategoria,''),COALESCE(identyfikator,''),{TemplateRevision} " +
                 $"FROM {templates} WHERE tabela=@table AND (@search='' OR nazwa LIKE @pattern OR identyfikator LIKE @pattern) " +
                 "ORDER BY id DESC LIMIT 51 OFFSET @offset",
@@ -522,8 +522,8 @@ public sealed partial class FormService
         if (request.TemplateId is null)
             throw new ApiException(400, "document_template_id", "Wybierz szablon dokumentu.");
         ValidateId(request.TemplateId, false);
-        await rao.RequireApplicationPrintAsync(c, tx, info, token);
-        var found = await rao.QueryAsync(c, tx, info,
+        await _database.RequireApplicationPrintAsync(c, tx, info, token);
+        var found = await _database.QueryAsync(c, tx, info,
             $"SELECT COALESCE(nazwa,''),COALESCE(identyfikator,''),tresc,{TemplateRevision} FROM {templates} WHERE id=@id AND tabela=@table",
             new Dictionary<string, object?> { ["id"] = request.TemplateId, ["table"] = table }, token);
         if (found.Count == 0)
@@ -588,7 +588,7 @@ public sealed partial class FormService
             throw SourceFieldBindings.Unavailable();
         ValidateId(id, true);
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
         _modalFlows.RequireIdle(lease.Id);
@@ -613,11 +613,11 @@ public sealed partial class FormService
             // Null incoming values are stored as empty strings.
             foreach (var pair in request.Values!) context.Values[pair.Key] = pair.Value ?? "";
         });
-        await rao.MutateAsync(rap, async (c, tx, info, token) =>
+        await _database.MutateAsync(_configuration, async (c, tx, info, token) =>
         {
-            await rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+            await _database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
             await RequireResourcePlannerContextAsync(context, lease.Plan.Form, c, tx, info, token, true);
-            var source = ran.ReadFormConfig(lease.Plan.Form);
+            var source = _catalog.ReadFormConfig(lease.Plan.Form);
             var currentTable = source.Descendants("tables").Elements("table").Single(table =>
                 (string?)table.Attribute("name") == lease.Plan.Form.Table &&
                 ((string?)table.Attribute("idname") ?? "default") == lease.Plan.Form.Variant);
@@ -626,12 +626,12 @@ public sealed partial class FormService
             if (!XNode.DeepEquals(currentTable, lease.Plan.SourceTable))
                 throw new ApiException(409, "field_bindings_changed",
                     "Definicja powiązanych pól zmieniła się. Otwórz formularz ponownie.");
-            var navigation = await rao.GetNavigationPermissionContextAsync(
+            var navigation = await _database.GetNavigationPermissionContextAsync(
                 c, tx, info, token, LegacyFormLayoutService.RequiredConditions(lease.Plan.Layout),
                 lease.Plan.Form.Table);
             navigation = navigation with { FieldValues = context.Values };
             var layouts = new LegacyFormLayoutService(
-                new LegacyFormLayoutCatalog(ran), rao, rar);
+                new LegacyFormLayoutCatalog(_catalog), _database, _licenses);
             var resolved = layouts.Resolve(lease.Plan.Layout, license, navigation);
             var currentField = resolved.Fields.SingleOrDefault(field => field.Name == request.Field);
             // Clearing is refused if the field is missing, hidden, policy-blocked, read-only in

@@ -21,7 +21,7 @@ public sealed partial class FormService
     {
         var license = await RequireLicense(ct);
         ValidateId(id, true);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
@@ -52,16 +52,16 @@ public sealed partial class FormService
             // A quick receipt from the user cart is printed with the device settings read before
             // the event.
             if (IsCartReceiptAction(lease.Scope, run.eventPlan))
-                run.cartFiscalSettings = await new Devices.DeviceSettings(rap).GetAsync(ct);
+                run.cartFiscalSettings = await new Devices.DeviceSettings(_configuration).GetAsync(ct);
         }
         try
         {
             // Read-only forms run their events without a write transaction; every writing branch
             // of the event refuses them itself.
             if (run.readOnly)
-                await rao.QueryAsync((c, tx, info, token) => run.RunAsync(c, tx!, info, token), ct);
+                await _database.QueryAsync((c, tx, info, token) => run.RunAsync(c, tx!, info, token), ct);
             else
-                await rao.MutateAsync(rap, (c, tx, info, token) => run.RunAsync(c, tx!, info, token), true, ct);
+                await _database.MutateAsync(_configuration, (c, tx, info, token) => run.RunAsync(c, tx!, info, token), true, ct);
         }
         catch (Exception error) when (!run.flow.HasCommittedSegment && error is NativeFormConfirmation or NativeFormSelection)
         {
@@ -275,7 +275,7 @@ public sealed partial class FormService
         /// </summary>
         internal async Task<bool> RunAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
-            await service.rao.RequireFormScopeAsync(c, tx, info, module, key, lease.Scope.RecordId, lease.Scope, token);
+            await service._database.RequireFormScopeAsync(c, tx, info, module, key, lease.Scope.RecordId, lease.Scope, token);
             bool resume = connection is not null;
             connection ??= new FormEventConnection { run = this };
             connection.c = c;

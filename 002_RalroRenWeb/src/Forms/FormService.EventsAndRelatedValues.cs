@@ -52,18 +52,18 @@ public sealed partial class FormService
     /// </summary>
     internal IReadOnlyList<SourceRecordPlugin> PrepareRecordPlugins(XmlForm form, LicenseStatus? license, SourceHttpEffects? effects, string eventName = "RecordAfterSave")
     {
-        var product = rau?.SelectedId ?? license?.Product;
-        var scriptRoot = ran.ScriptRoot;
+        var product = _programs?.SelectedId ?? license?.Product;
+        var scriptRoot = _catalog.ScriptRoot;
         if (product is not > 0 || string.IsNullOrWhiteSpace(scriptRoot)) return [];
         var effectiveProduct = product.Value;
         var productRoot = Path.GetFullPath(Path.Combine(scriptRoot, effectiveProduct.ToString(CultureInfo.InvariantCulture)));
         var pluginDirectory = Path.Combine(productRoot, "plugins");
-        var installedPlugins = new PluginInstallations(rap).Sources(scriptRoot, product);
+        var installedPlugins = new PluginInstallations(_configuration).Sources(scriptRoot, product);
         // Plugins are read only when a plugins folder or an installed plugin exists. A "default"
         // variant is passed as the empty variant.
         var pluginPlan = Directory.Exists(pluginDirectory) || installedPlugins.Count > 0
             ? SourceRecordPlugins.ReadEvent(pluginDirectory, productRoot, form.Table, eventName, "record_plugin",
-                InvoiceFormPascalHost.CreateRuntime(raq), form.Variant == "default" ? "" : form.Variant, installedPlugins)
+                InvoiceFormPascalHost.CreateRuntime(_pascal), form.Variant == "default" ? "" : form.Variant, installedPlugins)
             : null;
         if (effects is not null)
         {
@@ -103,7 +103,7 @@ public sealed partial class FormService
     {
         ValidateId(id, false);
         var license = await RequireLicense(ct) ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
@@ -111,7 +111,7 @@ public sealed partial class FormService
         var form = lease.Plan.Form;
         RequireProgramAccess(form, license);
         // The record is written as one XML file (FormService.RecordXmlExport) in a read transaction.
-        return await rao.QueryAsync<(byte[] Body, string FileName)>(async (c, tx, info, token) =>
+        return await _database.QueryAsync<(byte[] Body, string FileName)>(async (c, tx, info, token) =>
             await SourceRecordXmlAsync(c, tx, info, module, key, id, scope, form, lease, parentLease, status, license, request, token), ct);
     }
     private static ApiException RecordXmlLimit() => new(422, "record_xml_export_limit", "Eksport rekordu przekracza limit 10 000 pozycji lub 8 MB danych XML.");
@@ -172,7 +172,7 @@ public sealed partial class FormService
                 active = work.Flow;
                 // The import stops on request cancellation, owner cancellation, flow cancellation
                 // or source continuation cancellation.
-                using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, work.Owner, work.Flow.ExecutionCancellation, rao.SourceContinuationCancellation);
+                using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, work.Owner, work.Flow.ExecutionCancellation, _database.SourceContinuationCancellation);
                 // The source is checked both before the import and inside the owned run, so a form
                 // edited mid-import is rejected.
                 if (!ReferenceSourceCurrent(work))
@@ -182,7 +182,7 @@ public sealed partial class FormService
                 Exception? failure = null;
                 try
                 {
-                    await rba!.RunOwnedAsync(work.Scope, () => ReferenceWorkCurrent(work), cancellation.Token, (c, tx, info, innerCancellation) =>
+                    await _currencyImport!.RunOwnedAsync(work.Scope, () => ReferenceWorkCurrent(work), cancellation.Token, (c, tx, info, innerCancellation) =>
                         RequireReferenceSourceAsync(work, work.Flow.Scope.Module, work.Flow.Scope.FormKey, c, tx, info, innerCancellation));
                 }
                 catch (ApiException exception) when (exception.Code.StartsWith("reference_data_", StringComparison.Ordinal))
@@ -214,8 +214,8 @@ public sealed partial class FormService
     private bool ReferenceSourceCurrent(SourceReferenceFormWork work)
     {
         var origin = work.Origin;
-        var form = ran.Get(origin.Form.Module, origin.Form.Key);
-        if (ran.ReadFormConfig(form).ToString(SaveOptions.DisableFormatting) != origin.OwnerSource.ToString(SaveOptions.DisableFormatting))
+        var form = _catalog.Get(origin.Form.Module, origin.Form.Key);
+        if (_catalog.ReadFormConfig(form).ToString(SaveOptions.DisableFormatting) != origin.OwnerSource.ToString(SaveOptions.DisableFormatting))
         {
             return false;
         }
@@ -233,7 +233,7 @@ public sealed partial class FormService
             && pair.First.Script.SourceHashes.All(item => pair.Second.Script.SourceHashes.GetValueOrDefault(item.Key) == item.Value));
     }
     public Task<FormRecord> LoadRelatedAsync(string module, string key, string parentId, RelatedFormRequest request, CancellationToken ct, IReadOnlyDictionary<string, string>? sourceDefaults = null) =>
-        _openingDialogs.Begin(job => LoadRelatedCoreAsync(module, key, parentId, request, job.Cancellation, sourceDefaults, job), rao.SourceContinuationCancellation, ct);
+        _openingDialogs.Begin(job => LoadRelatedCoreAsync(module, key, parentId, request, job.Cancellation, sourceDefaults, job), _database.SourceContinuationCancellation, ct);
     private Task<FormRecord> LoadRelatedCoreAsync(string module, string key, string parentId, RelatedFormRequest request, CancellationToken ct, IReadOnlyDictionary<string, string>? sourceDefaults, SourceOpeningDialogs.Job job)
         => OpenRelatedAsync(request, module, key, parentId, ct, job, sourceDefaults);
     /// <summary>
@@ -317,12 +317,12 @@ public sealed partial class FormService
         {
             throw new ApiException(409, "child_parent_changed", "Zmieniono typ lub tryb obliczeń zamówienia. Otwórz ponownie pozycję, aby przeliczyć ją w tym trybie.");
         }
-        await rao.RequireFormScopeAsync(c, tx, info, binding.Scope.Module, binding.Scope.FormKey, binding.Scope.RecordId, binding.Scope, ct);
+        await _database.RequireFormScopeAsync(c, tx, info, binding.Scope.Module, binding.Scope.FormKey, binding.Scope.RecordId, binding.Scope, ct);
         if (binding.RelationId != SourceNavigationFormIdentity.ParentValue(lease.Context))
         {
             throw new ApiException(409, "child_parent_changed", "Klucz relacji rodzica zmienił się. Otwórz pozycję ponownie.");
         }
-        var layout = new LegacyFormLayoutCatalog(ran).Get(binding.Scope.Module, binding.Scope.FormKey);
+        var layout = new LegacyFormLayoutCatalog(_catalog).Get(binding.Scope.Module, binding.Scope.FormKey);
         var source = layout.ShowTables.SingleOrDefault(table => table.SourceIdentity == binding.SourceIdentity)
             ?? throw new ApiException(409, "child_table_missing", "Tabela pozycji nie należy do tego zamówienia.");
         var link = LegacyChildTableService.ValidateRelation(layout, source);

@@ -34,7 +34,7 @@ public sealed partial class FormService
             };
             // The script works on a forked copy of the source buffers, so its SetBuffer calls land
             // in staged rather than in the shared buffers.
-            staged = owner.rao.SourceBuffers.Fork();
+            staged = owner._database.SourceBuffers.Fork();
             // Only these source functions are callable from an export script, and names match
             // without regard to case.
             HashSet<string> exportSource = new(new[]
@@ -45,7 +45,7 @@ public sealed partial class FormService
                 "LoginUserStatus"
             }, StringComparer.OrdinalIgnoreCase);
             NavigationPascalHost host = new(context, c, tx, info, Array.Empty<string>(),
-                false, token, null, null, owner.rap, license)
+                false, token, null, null, owner._configuration, license)
             {
                 Buffers = staged,
                 AllowsSourceFunction = exportSource.Contains
@@ -93,14 +93,14 @@ public sealed partial class FormService
                     layout = Raw(arguments, 1) == "" ? "default" : Raw(arguments, 1);
                 string record = SourceFormOpenArguments.NormalizeRecordId(Raw(arguments, 2));
                 ValidateId(record, true);
-                XmlForm target = owner.ran.ResolveTableForm(table, layout, "exports",
+                XmlForm target = owner._catalog.ResolveTableForm(table, layout, "exports",
                     form => form.Type != "ac") ??
                     throw new ApiException(422, "export_open_target",
                         "Brak formularza " + table + ":" + layout + " wskazanego przez " + definition.Script + ".");
                 owner.RequireProgramAccess(target, license);
                 // OpenForm is called synchronously from the script, so the async scope check is
                 // blocked on here rather than awaited.
-                owner.rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, record, null, token)
+                owner._database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, record, null, token)
                     .GetAwaiter().GetResult();
                 defaults = SourceContextRelation.Defaults(Raw(arguments, 3), "0", new Dictionary<string, string>(), false);
                 command = new(target.Module, target.Key, record, target.Caption);

@@ -23,7 +23,7 @@ public sealed partial class FormService
             request.Limit is<1 or>CallCenterStepLimit)
             throw new ApiException(400,"field_options_fields","Niepoprawna lista pól formularza.");
         var license=await RequireLicense(ct);ValidateId(id,true);
-        var scope=FormSessionScope.From(await rao.GetStatusAsync(ct),module,key,id);
+        var scope=FormSessionScope.From(await _database.GetStatusAsync(ct),module,key,id);
         using var lease=await _sessions.AcquireAsync(request.SessionId,scope,ct);
         RequireProgramAccess(lease.Plan.Form,license);
         // Duplicate field names are collapsed so the count check below compares distinct names
@@ -51,7 +51,7 @@ public sealed partial class FormService
         // string.
         foreach(var pair in request.Values)context.Values[pair.Key]=pair.Value??"";
         // LoadFieldOptionsAsync (FormService.FieldOptionsLoad.cs) reads and resolves the options in one query.
-        return await rao.QueryAsync((c,tx,info,token)=>LoadFieldOptionsAsync(c,tx,info,lease,context,license!,request,options,
+        return await _database.QueryAsync((c,tx,info,token)=>LoadFieldOptionsAsync(c,tx,info,lease,context,license!,request,options,
             module,key,id,scope,token),ct);
     }
 
@@ -80,7 +80,7 @@ public sealed partial class FormService
         if(request.Search is null||request.Search.Length>200||request.Offset is<0 or>5000||
             request.Tab is<0 or>31||request.Cancelled&&request.SelectedId is not null)
             throw SourceFieldPicker.Unsupported();
-        picking.scope=FormSessionScope.From(await rao.GetStatusAsync(ct),module,key,id);
+        picking.scope=FormSessionScope.From(await _database.GetStatusAsync(ct),module,key,id);
         using var lease=await _sessions.AcquireAsync(request.SessionId,picking.scope,ct);
         picking.lease=lease;
         using var parentLease=await AcquireRelatedParentAsync(lease.Parent,ct);
@@ -93,7 +93,7 @@ public sealed partial class FormService
         ValidateNativePolicy(lease.Plan.Form,lease.Context,request.Values,null,false);
         ValidateNativeInput(lease.Plan.Form,request.Values);
         SourceControlEnabled.RequireField(lease.Context,request.Field);
-        var config=ran.ReadFormConfig(lease.Plan.Form);
+        var config=_catalog.ReadFormConfig(lease.Plan.Form);
         picking.layout=LegacyFormLayoutCatalog.Parse(config,module,lease.Plan.Form.Table,lease.Plan.Form.Variant);
         var table=config.Descendants("tables").Elements("table").Single(picking.IsSourceTable);
         // A button-driven picker must arrive with an empty field name.
@@ -102,7 +102,7 @@ public sealed partial class FormService
         picking.picker=picking.Resolve(table,picking.layout);
         picking.loader=picking.picker.Loader;
         if(picking.loader is not null)
-            SourceFormProgramAccess.Require(rap,rau,picking.license,picking.loader.Module,new[]{picking.loader.Table});
+            SourceFormProgramAccess.Require(_configuration,_programs,picking.license,picking.loader.Module,new[]{picking.loader.Table});
         // The picker built from the current config must equal the one built from the session's
         // plan, so a form changed since it was opened is rejected.
         if(picking.picker.Fingerprint!=picking.Resolve(lease.Plan.SourceTable,lease.Plan.Layout).Fingerprint)
@@ -156,9 +156,9 @@ public sealed partial class FormService
         // Plain paging and searching read only; selecting, cancelling, or opening with a before
         // hook run inside a mutation that can be checked and restored.
         if(request.SelectedId is null&&!request.Cancelled&&!(picking.initial&&picking.hasBefore))
-            await rao.QueryAsync<bool>((c,tx,info,token)=>picking.PickAsync(c,tx!,info,token),ct);
+            await _database.QueryAsync<bool>((c,tx,info,token)=>picking.PickAsync(c,tx!,info,token),ct);
         else
-            await rao.MutateAsync<bool>(rap,(c,tx,info,token)=>picking.PickAsync(c,tx!,info,token),true,ct,IsolationLevel.ReadCommitted,
+            await _database.MutateAsync<bool>(_configuration,(c,tx,info,token)=>picking.PickAsync(c,tx!,info,token),true,ct,IsolationLevel.ReadCommitted,
                 picking.IsCurrent,null,picking.Restore,null);
         // The session is only committed on open, select or cancel, so paging never bumps its
         // version.

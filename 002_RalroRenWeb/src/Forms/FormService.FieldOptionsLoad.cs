@@ -54,11 +54,11 @@ public sealed partial class FormService
 		FormSessionScope scope,
 		CancellationToken token)
 	{
-		await rao.RequireFormScopeAsync(connection, tx, info, module, key, id, scope, token);
+		await _database.RequireFormScopeAsync(connection, tx, info, module, key, id, scope, token);
 		await RequireSourceViewContextAsync(context, lease.Plan.Form, connection, tx, info, token, false);
-		var config = ran.Get(module, key);
+		var config = _catalog.Get(module, key);
 		RequireProgramAccess(config, license);
-		XDocument form = ran.ReadFormConfig(config);
+		XDocument form = _catalog.ReadFormConfig(config);
 		// When the stored form definition still matches the one the lease was opened with, the
 		// cached layout is reused; otherwise every requested option must keep its source
 		// fingerprint or the whole request fails with 409.
@@ -80,8 +80,8 @@ public sealed partial class FormService
 			var latest = await ReadRecord(connection, tx, info.Database, lease.Plan.Form.Table, id, false, token, PhysicalKeyName(lease.Context));
 			if (latest is null || Version(latest) != lease.Version) throw new ApiException(409, "record_changed", "Rekord zmienił się od otwarcia. Otwórz go ponownie.");
 		}
-		var navigation = await rao.GetNavigationPermissionContextAsync(connection, tx, info, token, LegacyFormLayoutService.RequiredConditions(layout), config.Table, null);
-		var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar).Resolve(layout, license, navigation with { FieldValues = context.Values });
+		var navigation = await _database.GetNavigationPermissionContextAsync(connection, tx, info, token, LegacyFormLayoutService.RequiredConditions(layout), config.Table, null);
+		var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses).Resolve(layout, license, navigation with { FieldValues = context.Values });
 		// Only fields whose submitted value differs from the value held in the lease context are
 		// checked; a null value counts as empty, and an unchanged value is accepted even if the
 		// field is read-only or hidden.
@@ -107,7 +107,7 @@ public sealed partial class FormService
 					// Field-backed source lists get the current value, defaulting to "0", as the
 					// selected entry.
 					string[]? selected = SourceListLoader.IsField(fields[0]) ? [context.Values.GetValueOrDefault(option.Field, "0")] : null;
-					var snapshot = await rao.MaterializeLegacyFieldOptionsAsync(connection, tx, info, option, request.Limit, token, false, context, selected, navigation, null);
+					var snapshot = await _database.MaterializeLegacyFieldOptionsAsync(connection, tx, info, option, request.Limit, token, false, context, selected, navigation, null);
 					choices = snapshot.Options;
 					hasMore = snapshot.HasMore;
 				}
@@ -147,7 +147,7 @@ public sealed partial class FormService
 	XDocument ReadListConfig(Dictionary<string, XDocument> listConfigs, string owner)
 	{
 		if (!listConfigs.TryGetValue(owner, out var config))
-			listConfigs[owner] = config = ran.ReadConfig(owner);
+			listConfigs[owner] = config = _catalog.ReadConfig(owner);
 		return config;
 	}
 

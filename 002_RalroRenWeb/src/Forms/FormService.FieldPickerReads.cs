@@ -21,7 +21,7 @@ public sealed partial class FormService
         SourceFieldPicker.Definition picker = request.Button == null
             ? !parent.Form.Fields.Any(field => field.Name == fieldName && field.Visible && SourcePrivateFields.Expose(parent.Form, field.Name))
                 ? throw SourceFieldPicker.Unavailable()
-                : SourceFieldPicker.Read(table, parent.Layout, fieldName, ran.ReadConfig)
+                : SourceFieldPicker.Read(table, parent.Layout, fieldName, _catalog.ReadConfig)
             : action != null
                 ? SourceFieldPicker.ReadButton(table, parent.Layout, request.Button)
                 : throw SourceFieldPicker.Unavailable();
@@ -29,7 +29,7 @@ public sealed partial class FormService
         // so an out-of-range tab fails as unavailable instead of throwing when it is indexed
         // below.
         if (request.Tab >= picker.Tabs.Count) throw SourceFieldPicker.Unavailable();
-        if (picker.Loader != null) SourceFormProgramAccess.Require(rap, rau, license, picker.Loader.Module, [picker.Loader.Table]);
+        if (picker.Loader != null) SourceFormProgramAccess.Require(_configuration, _programs, license, picker.Loader.Module, [picker.Loader.Table]);
         // Conditions from the picker, from every element of every tab and from the loader are
         // gathered and deduplicated, so the permission context is built once for all of them.
         NavigationCondition[] conditions = SourceFieldPicker.Conditions(picker.Object)
@@ -37,7 +37,7 @@ public sealed partial class FormService
             .Concat(picker.Loader?.Conditions ?? [])
             .Distinct()
             .ToArray();
-        NavigationPermissionContext permissions = await rao.GetNavigationPermissionContextAsync(connection,
+        NavigationPermissionContext permissions = await _database.GetNavigationPermissionContextAsync(connection,
             transaction, info, token, conditions, formTable) with { FieldValues = parent.Values };
         // The loader is checked separately from the picker itself: a hidden module, a rejected
         // condition on the loader's own table or an unavailable option source each make the picker
@@ -67,8 +67,8 @@ public sealed partial class FormService
 
         // A branch column filter applies only when the table restricts the current branch and
         // really has a branch column.
-        bool restrictedBranch = rao.RestrictsCurrentBranch(transaction, selectedTable);
-        bool scopedBranch = restrictedBranch && await rao.HasBranchColumnAsync(connection, transaction,
+        bool restrictedBranch = _database.RestrictsCurrentBranch(transaction, selectedTable);
+        bool scopedBranch = restrictedBranch && await _database.HasBranchColumnAsync(connection, transaction,
             info, selectedTable, token);
         SourceFieldPicker.Query query = SourceFieldPicker.CompileBranchPreview(selectedTabElement, restrictedBranch,
             scopedBranch);
@@ -76,8 +76,8 @@ public sealed partial class FormService
         // whether the table is a primary table of the query.
         foreach (string accessedTable in query.Tables)
         {
-            rao.RequireTableReadAccess(accessedTable);
-            await rao.RequireTableAllowedAsync(accessedTable, token, query.ReadQuery.PrimaryTables.Contains(accessedTable));
+            _database.RequireTableReadAccess(accessedTable);
+            await _database.RequireTableAllowedAsync(accessedTable, token, query.ReadQuery.PrimaryTables.Contains(accessedTable));
         }
         // A column is kept only when its source is licensed and permitted for the selected table,
         // and its editor is not one of md5, image, b64image or attachment.
@@ -127,8 +127,8 @@ public sealed partial class FormService
         // to the default tab's fingerprint.
         if (request.Tab != 0) selectedTab = SelectionTarget(native with { TargetFingerprint = selectedTab.Fingerprint }, license, request.Tab, false);
         using var predicateDiagnostics = XmlDiagnosticContext.Bind(selectedTab.PredicateSource);
-        rao.RequireTableReadAccess(selectedTab.Table);
-        await rao.RequireTableAllowedAsync(selectedTab.Table, token, true);
+        _database.RequireTableReadAccess(selectedTab.Table);
+        await _database.RequireTableAllowedAsync(selectedTab.Table, token, true);
         await RequireSelectionConditions(connection, transaction, info, selectedTab, token);
         PascalExecutionContext context = new(parent.Values, id, parent.Form.Table, "BranchSelection")
         { LoginIdentity = new(parent.Scope.UserId, parent.Scope.BranchId) };

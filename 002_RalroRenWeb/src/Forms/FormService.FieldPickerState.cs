@@ -99,7 +99,7 @@ public sealed partial class FormService
 
         internal async Task<bool> PickAsync(DbConnection c, DbTransaction tx, DatabaseInfo info, CancellationToken token)
         {
-            await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+            await service._database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
             if (loader != null)
             {
                 await service.RequireSourceViewContextAsync(context, lease.Plan.Form, c, tx, info, token, request.SelectedId != null);
@@ -119,11 +119,11 @@ public sealed partial class FormService
                 .Concat(loader?.Conditions ?? []).Concat(loader == null ? [] : SourceFieldPicker.Conditions(loader.OptionSource))
                 .Concat(picker.Object.Descendants().SelectMany(SourceFieldPicker.Conditions))
                 .Distinct().ToArray();
-            var basePermissions = await service.rao.GetNavigationPermissionContextAsync(c, tx, info, token, required, lease.Plan.Form.Table);
+            var basePermissions = await service._database.GetNavigationPermissionContextAsync(c, tx, info, token, required, lease.Plan.Form.Table);
             // Field-dependent conditions are evaluated against the live form values, not the
             // stored ones.
             var permissions = basePermissions with { FieldValues = context.Values };
-            var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service.ran), service.rao, service.rar).Resolve(layout, license, permissions);
+            var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service._catalog), service._database, service._licenses).Resolve(layout, license, permissions);
             if (loader != null && (permissions.ModuleAccess.HiddenModules.Contains(loader.Module) ||
                 NavigationConditions.Rejection(loader.Conditions, license, permissions with { CurrentTable = loader.Table }) != null ||
                 !SourceFieldPicker.Available(loader.OptionSource, license, permissions)))
@@ -250,11 +250,11 @@ public sealed partial class FormService
                 SourceFieldPicker.Available(c.Source, license, permissions)))
                 throw SourceFieldPicker.Unavailable();
             if (projected.Length == 0) throw SourceFieldPicker.Unsupported();
-            var rows = await ReadFieldPickerRowsAsync(service.rao, service.rap, c, tx, info,
+            var rows = await ReadFieldPickerRowsAsync(service._database, service._configuration, c, tx, info,
                 query, projected, context, id, scope, request, token);
             if (request.SelectedId == null)
             {
-                var packageSource = await FieldPickerPageAsync(service.rao, c, tx, info, module,
+                var packageSource = await FieldPickerPageAsync(service._database, c, tx, info, module,
                     picker, query, projected, rows, request.Offset, context, license,
                     permissions, token);
                 lease.Plan.ValidateFields(context);
@@ -361,7 +361,7 @@ public sealed partial class FormService
             {
                 var field = lease.Plan.Form.Fields.Single(candidate => candidate.Name == loader.Field);
                 var lookup = SourceChildLookupPlans.ReadField(module, lease.Plan.Form.Table, loader.Field, field.Type, "select", loader.FieldSource, license, permissions);
-                var caption = (await service.rao.PickerLabelsAsync(c, tx, info, loader.Field, lookup, [justSelectedLoader], context, token))
+                var caption = (await service._database.PickerLabelsAsync(c, tx, info, loader.Field, lookup, [justSelectedLoader], context, token))
                     .GetValueOrDefault(justSelectedLoader, justSelectedLoader);
                 chosenPicker = new LegacyFieldChoice(justSelectedLoader, caption, false);
             }

@@ -47,13 +47,13 @@ public sealed partial class FormService
         {
             throw LicenseService.ReadOnlyFailure(license);
         }
-        FormSessionScope scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        FormSessionScope scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using (lease)
         {
-            XmlForm current = ran.Get(module, key);
+            XmlForm current = _catalog.Get(module, key);
             RequireProgramAccess(current, license);
-            XElement source = ran.ReadFormConfig(current);
+            XElement source = _catalog.ReadFormConfig(current);
             // The field must match exactly one layout entry that is an empty "r" area equal to the
             // form's r_n package; with zero or two matches FieldSettingsMissing is thrown, so no
             // editor button is opened for another layout.
@@ -76,8 +76,8 @@ public sealed partial class FormService
             // otherwise the current config is parsed again.
             LegacyFormLayout currentLayout = XNode.DeepEquals(source, lease.Plan.Source)
                 ? lease.Plan.Layout : LegacyFormLayoutCatalog.Parse(source, module, current.Table, current.Variant);
-            NavigationCatalog menus = ras ?? new NavigationCatalog(rap, null, null);
-            (NavigationItem? origin, string? targetId) = await rao.QueryAsync(
+            NavigationCatalog menus = _navigation ?? new NavigationCatalog(_configuration, null, null);
+            (NavigationItem? origin, string? targetId) = await _database.QueryAsync(
                 (c, tx, info, token) => menus.FieldSettingsTargetAsync(c, tx, info, module, key, currentLayout, request.Field, request.EditId, license, token),
                 ct);
             if (targetId == null)
@@ -89,8 +89,8 @@ public sealed partial class FormService
             string subject = origin?.Table ?? "dk_symbols";
             string requestedKey = origin?.FormKey ?? subject + ":default";
             XmlForm target = origin != null
-                ? ran.ResolveNavigationForm(origin.Module, subject, requestedKey, value => origin.Table.Equals(value.Table, StringComparison.OrdinalIgnoreCase) && (origin.FormKey == null || origin.FormKey.Equals(value.Key, StringComparison.OrdinalIgnoreCase))) ?? throw FieldSettingsMissing()
-                : ran.Get("00_system", requestedKey);
+                ? _catalog.ResolveNavigationForm(origin.Module, subject, requestedKey, value => origin.Table.Equals(value.Table, StringComparison.OrdinalIgnoreCase) && (origin.FormKey == null || origin.FormKey.Equals(value.Key, StringComparison.OrdinalIgnoreCase))) ?? throw FieldSettingsMissing()
+                : _catalog.Get("00_system", requestedKey);
             FormNavigationOrigin? originController = origin == null ? null : new FormNavigationOrigin(origin.Menu, origin.Name, origin.Module);
             FormSessionScope targetScope = scope with { Module = target.Module, FormKey = target.Key, RecordId = targetId };
             FormRecord record = await _openingDialogs.Begin(async copy =>
@@ -109,7 +109,7 @@ public sealed partial class FormService
                     NavigationOrigin = originController
                 };
                 return await OpenRecordCoreAsync(new FormOpenContext(target, children.Access(childContext), targetLicense), targetId, null, targetScope, copy);
-            }, rao.SourceContinuationCancellation, ct);
+            }, _database.SourceContinuationCancellation, ct);
             return new FieldSettingsResult(null, record);
         }
     }

@@ -22,15 +22,15 @@ public sealed partial class FormService
         IReadOnlyList<LegacyFormLayoutField> currentLayout, IReadOnlyList<LegacyFormLayoutField> originalFields,
         string source, LicenseStatus license, NavigationCatalog menus, FormSessions.Lease lease, CancellationToken token)
     {
-        await rao.RequireFormScopeAsync(c, tx, info, module, request.Key, request.Id,
+        await _database.RequireFormScopeAsync(c, tx, info, module, request.Key, request.Id,
             lease.Scope, token);
-        await rao.RequireAdministrationIdentityAsync(c, tx, info, token, true);
+        await _database.RequireAdministrationIdentityAsync(c, tx, info, token, true);
         await RequireSourceViewContextAsync(lease.Context, request.Form, c, tx, info, token, false);
         // Read-only sessions are refused before any dictionary or series lookup.
         if (WriteBlockReason(info) is { } reason) throw new ApiException(403, "field_settings_read_only", reason) { IsUserNotice = true };
-        var authorization = await rao.GetNavigationPermissionContextAsync(c, tx, info, token,
+        var authorization = await _database.GetNavigationPermissionContextAsync(c, tx, info, token,
             LegacyFormLayoutService.RequiredConditions(currentLayout), request.Form.Table);
-        LegacyFormLayout layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar).Resolve(
+        LegacyFormLayout layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses).Resolve(
             currentLayout, license, authorization with { FieldValues = lease.Context.Values });
         // Taking two is enough to prove the field occurs exactly once among the visible fields.
         // Zero or duplicate matches are refused, as is a field the host marked invisible.
@@ -49,7 +49,7 @@ public sealed partial class FormService
             string invoiceSeries = valueSource[9..].Split('#', 2)[0];
             // A series has no record to edit, so any edit id is refused here.
             if (!InvoiceNumbering.ValidSeries(invoiceSeries) || request.EditId != null) throw FieldSettingsMissing();
-            await rao.RequireTableAllowedAsync("dk_symbols", token, true);
+            await _database.RequireTableAllowedAsync("dk_symbols", token, true);
             string numbering = DatabaseSession.Identifier(info.Database) + ".`dk_symbols`";
             // LIMIT 2 is just enough to tell a single active series from a duplicated one. No row
             // gives 404, and a second row gives 409.
@@ -78,7 +78,7 @@ public sealed partial class FormService
         // If they disagree, the request is refused.
         if (!target.Supported || target.Sources.LastOrDefault(entry => entry.Table != null)?.Table != table)
             throw FieldSettingsMissing();
-        await rao.RequireTableAllowedAsync(table, token, true);
+        await _database.RequireTableAllowedAsync(table, token, true);
         IEnumerable<NavigationItem> exactCandidates = menus.Menus()
             .Where(menu => menu.Caption.Equals("Słowniki", StringComparison.OrdinalIgnoreCase))
             .SelectMany(menu => NavigationCatalog.Descendants(menu.Items))
@@ -92,9 +92,9 @@ public sealed partial class FormService
         resolved = menus.GetCurrent(resolved.Module, resolved.Menu, resolved.Name);
         if (resolved.Table != table || resolved.NavigateOnly || !resolved.Supported || resolved.FormKey == null)
             throw FieldSettingsMissing();
-        SourceFormProgramAccess.Require(rap, sourceSigner, license, resolved.Module, [resolved.Table]);
+        SourceFormProgramAccess.Require(_configuration, sourceSigner, license, resolved.Module, [resolved.Table]);
         sourceSigner?.RequireBookmark(resolved.Bookmark, license);
-        string? denial = NavigationConditions.Rejection(resolved.Conditions, license, await rao.GetNavigationPermissionContextAsync(c, tx, info, token,
+        string? denial = NavigationConditions.Rejection(resolved.Conditions, license, await _database.GetNavigationPermissionContextAsync(c, tx, info, token,
             NavigationReadRequirements.Conditions(resolved), table));
         if (denial != null) throw new ApiException(403, "field_settings_dictionary_denied", denial) { IsUserNotice = true };
         // An edit id of "0" means a new record and needs the "add" action. Any other id needs

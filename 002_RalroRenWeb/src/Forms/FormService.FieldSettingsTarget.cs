@@ -19,12 +19,12 @@ public sealed partial class FormService
         string module, string key, LegacyFormLayout layout, string field, string? editId, LicenseStatus license,
         CancellationToken token)
     {
-        await rao.RequireFormScopeAsync(c, tx, info, module, key, lease.Scope.RecordId, lease.Scope, token);
-        await rao.RequireAdministrationIdentityAsync(c, tx, info, token, true);
+        await _database.RequireFormScopeAsync(c, tx, info, module, key, lease.Scope.RecordId, lease.Scope, token);
+        await _database.RequireAdministrationIdentityAsync(c, tx, info, token, true);
         var form = lease.Plan.Form;
-        var authorization = await rao.GetNavigationPermissionContextAsync(c, tx, info, token,
+        var authorization = await _database.GetNavigationPermissionContextAsync(c, tx, info, token,
             LegacyFormLayoutService.RequiredConditions(layout), form.Table);
-        var resolvedLayout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar).Resolve(
+        var resolvedLayout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses).Resolve(
             layout, license, authorization with { FieldValues = lease.Context.Values });
         // The field must be visible exactly once, and a field the host hid is refused.
         var targets = resolvedLayout.Fields.Where(value => value.Name == field && !value.Hidden).Take(2).ToArray();
@@ -40,7 +40,7 @@ public sealed partial class FormService
             // to edit.
             var series = valueSource[9..].Split('#', 2)[0];
             if (!InvoiceNumbering.ValidSeries(series) || editId != null) throw FieldSettingsMissing();
-            await rao.RequireTableAllowedAsync("dk_symbols", token, true);
+            await _database.RequireTableAllowedAsync("dk_symbols", token, true);
             await using var command = DatabaseSession.Command(c, tx,
                 "SELECT id FROM " + DatabaseSession.Identifier(info.Database) + ".`dk_symbols` WHERE id>0 AND nazwa=@name " +
                 "AND COALESCE(row_status,0)=0 AND COALESCE(idm,0)=0 ORDER BY id LIMIT 2");
@@ -53,10 +53,10 @@ public sealed partial class FormService
                 $"Seria „{series}” występuje w numeracji więcej niż raz.") { IsUserNotice = true };
             return (null, symbolId);
         }
-        var options = LegacyFieldOptionsService.Parse(ran.ReadFormConfig(form), module, form.Table, form.Variant, field);
+        var options = LegacyFieldOptionsService.Parse(_catalog.ReadFormConfig(form), module, form.Table, form.Variant, field);
         var table = options.Supported ? options.Sources.LastOrDefault(entry => entry.Table != null)?.Table : null;
         if (table == null) throw FieldSettingsMissing();
-        await rao.RequireTableAllowedAsync(table, token, true);
+        await _database.RequireTableAllowedAsync(table, token, true);
         // Dictionaries of the requesting module come first, then the first in menu order.
         var resolved = menus.Menus()
             .Where(menu => menu.Caption.Equals("Słowniki", StringComparison.OrdinalIgnoreCase))
@@ -66,9 +66,9 @@ public sealed partial class FormService
         resolved = menus.GetCurrent(resolved.Module, resolved.Menu, resolved.Name);
         if (resolved.Table != table || resolved.NavigateOnly || !resolved.Supported || resolved.FormKey == null)
             throw FieldSettingsMissing();
-        SourceFormProgramAccess.Require(rap, rau, license, resolved.Module, resolved.Table);
-        rau?.RequireBookmark(resolved.Bookmark, license);
-        var denial = NavigationConditions.Rejection(resolved.Conditions, license, await rao.GetNavigationPermissionContextAsync(
+        SourceFormProgramAccess.Require(_configuration, _programs, license, resolved.Module, resolved.Table);
+        _programs?.RequireBookmark(resolved.Bookmark, license);
+        var denial = NavigationConditions.Rejection(resolved.Conditions, license, await _database.GetNavigationPermissionContextAsync(
             c, tx, info, token, NavigationReadRequirements.Conditions(resolved), table));
         if (denial != null) throw new ApiException(403, "field_settings_dictionary_denied", denial) { IsUserNotice = true };
         // Edit id "0" is a new record and needs "add"; any other id needs "edit".

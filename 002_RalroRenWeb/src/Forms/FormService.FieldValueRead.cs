@@ -31,7 +31,7 @@ public sealed partial class FormService
         // Access is checked in order: program, form scope, source view, then the related parent,
         // all before the record is read.
         RequireProgramAccess(form, license);
-        await rao.RequireFormScopeAsync(
+        await _database.RequireFormScopeAsync(
             connection, transaction, info, module, key,
             id, scope, ct);
         await RequireSourceViewContextAsync(
@@ -54,7 +54,7 @@ public sealed partial class FormService
         // parent's record under this relation before it is read.
         if (related is not null && related.EditTarget is null)
         {
-            var relatedLayout = new LegacyFormLayoutCatalog(ran)
+            var relatedLayout = new LegacyFormLayoutCatalog(_catalog)
                 .Get(related.Scope.Module, related.Scope.FormKey);
             var show = relatedLayout.ShowTables.SingleOrDefault(
                 table => table.SourceIdentity == related.SourceIdentity)
@@ -86,11 +86,11 @@ public sealed partial class FormService
         // the two cases apart.
         if (row is null) throw SourceDirectoryPreview.Unavailable();
         var layout = LegacyFormLayoutCatalog.Parse(
-            ran.ReadFormConfig(form),
+            _catalog.ReadFormConfig(form),
             module,
             form.Table,
             form.Variant);
-        var permission = await rao.GetNavigationPermissionContextAsync(
+        var permission = await _database.GetNavigationPermissionContextAsync(
                 connection, transaction, info, ct,
                 LegacyFormLayoutService.RequiredConditions(layout),
                 form.Table)

@@ -15,7 +15,7 @@ public sealed partial class FormService
     {
         ValidateId(id, allowNew: true);
         var license = await RequireLicense(ct);
-        var d = await rao.GetStatusAsync(ct);
+        var d = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(d, module, key, id);
         var lease = await _sessions.AcquireAsync(sessionId, scope, ct);
         try
@@ -40,9 +40,9 @@ public sealed partial class FormService
             }
             // The scope is checked again against the database inside the query, because the lease
             // was taken before the upload was read.
-            return await rao.QueryAsync(async (c, tx, info, token) =>
+            return await _database.QueryAsync(async (c, tx, info, token) =>
             {
-                await rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+                await _database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
                 // ToArray copies the bytes out, because the MemoryStream is disposed when this
                 // method returns.
                 return new { draftToken = _sourceFileInputs.Stage(lease.Id, scope, file!.FileName, memory.ToArray()) };

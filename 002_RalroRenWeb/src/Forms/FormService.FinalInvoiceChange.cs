@@ -47,7 +47,7 @@ public sealed partial class FormService
         // instead of an opened form.
         if (!final && advance is null) return null!;
 
-        var xmlForm = ran.Get("04_faktury", "dk_faktury:idsprzedazowa");
+        var xmlForm = _catalog.Get("04_faktury", "dk_faktury:idsprzedazowa");
         RequireProgramAccess(xmlForm, license);
         await database.RequireFormScopeAsync(connection, transaction, info,
             xmlForm.Module, xmlForm.Key, "0", null, ct).ConfigureAwait(false);

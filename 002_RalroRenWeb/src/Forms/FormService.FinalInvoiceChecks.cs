@@ -112,8 +112,8 @@ WHERE f.id_dokumentu=@invoice AND COALESCE(f.typ,0) IN (0,2,9)
  }
  async Task<SavedFinalFingerprint>PrepareSavedFinalAsync(InvoiceAdvanceOrigin origin,string invoiceId,bool warehouse,bool proforma,DbConnection connection,DbTransaction transaction,ConnectionInfo info,FormSessionScope scope,LicenseStatus license,CancellationToken ct)
  {
-  SourceFormProgramAccess.Require(rap,rau,license,"05_zamowienia",["dk_zamowienia"]);
-  await rao.RequireFormScopeAsync(connection,transaction,info,"05_zamowienia","dk_zamowienia:default",origin.OrderId,null,ct);
+  SourceFormProgramAccess.Require(_configuration,_programs,license,"05_zamowienia",["dk_zamowienia"]);
+  await _database.RequireFormScopeAsync(connection,transaction,info,"05_zamowienia","dk_zamowienia:default",origin.OrderId,null,ct);
   var db=DatabaseSession.Identifier(info.Database);
   // FOR UPDATE locks the order and its first advance row until the transaction ends. The
   // conditions require the first advance to be its own group head, to be active and not a
@@ -128,7 +128,7 @@ WHERE z.id=@order AND z.id_oddzial=@branch AND a.id=@first AND a.id_faktury_zal=
   if(await source.ExecuteScalarAsync(ct) is null)throw InvoiceFinalDraft.Invalid();
   if(proforma){var expected=await ExpectedFinalBalanceAsync(origin,connection,transaction,info,ct,invoiceId);await RequireFinalBalanceAsync(expected,true,invoiceId,connection,transaction,info,ct);}
   // The warehouse program access is checked before any warehouse table is read.
-  if(warehouse){SourceFormProgramAccess.Require(rap,rau,license,"03_magazyn",["dk_dokumenty","dk_dokumenty_pr","dk_dokumenty_prp"]);await RequireFinalWarehouseAsync(invoiceId,connection,transaction,info,ct);}
+  if(warehouse){SourceFormProgramAccess.Require(_configuration,_programs,license,"03_magazyn",["dk_dokumenty","dk_dokumenty_pr","dk_dokumenty_prp"]);await RequireFinalWarehouseAsync(invoiceId,connection,transaction,info,ct);}
   return await SavedFinalFingerprintAsync(invoiceId,warehouse,connection,transaction,info,ct);
  }
  /// <summary>

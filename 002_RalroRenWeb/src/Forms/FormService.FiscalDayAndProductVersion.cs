@@ -20,8 +20,8 @@ public sealed partial class FormService
         {
             // Missing read rights on dk_reports yield no day instead of an error, so the caller
             // still works for users without history access.
-            rao.RequireTableReadAccess("dk_reports");
-            await rao.RequireTableAllowedAsync("dk_reports", ct, true);
+            _database.RequireTableReadAccess("dk_reports");
+            await _database.RequireTableAllowedAsync("dk_reports", ct, true);
         }
         catch (ApiException ex) when (ex.Code is "table_read_forbidden"
             or "module_access_denied" or "program_table_restricted")
@@ -108,11 +108,11 @@ public sealed partial class FormService
     {
         // Scope and record version are rechecked before the layout, so a record moved or changed
         // since the session opened is rejected first.
-        await rao.RequireFormScopeAsync(c, tx, info,
+        await _database.RequireFormScopeAsync(c, tx, info,
             lease.Scope.Module, lease.Scope.FormKey, lease.Scope.RecordId, lease.Scope, ct);
         await RequireProductRecordVersion(c, tx, info.Database, lease, ct);
         await SourceAdditionalFields.VerifyAsync(lease.Plan.Form, c, tx, info, ct);
-        var form = ran.ReadFormConfig(lease.Plan.Form);
+        var form = _catalog.ReadFormConfig(lease.Plan.Form);
         var latest = LegacyFormLayoutCatalog.Parse(
             form, lease.Plan.Form.Module, lease.Plan.Form.Table, lease.Plan.Form.Variant);
         // Single throws if the current config has no table with this key or more than one, and any
@@ -128,7 +128,7 @@ public sealed partial class FormService
         // field-value conditions.
         if (license is not null)
         {
-            var navigation = await rao.GetNavigationPermissionContextAsync(c, tx, info, ct,
+            var navigation = await _database.GetNavigationPermissionContextAsync(c, tx, info, ct,
                 LegacyFormLayoutService.RequiredConditions(latest),
                 lease.Plan.Form.Table);
             latest = LegacyFormLayoutService.ResolveContext(latest, license,
@@ -142,7 +142,7 @@ public sealed partial class FormService
             SourceAutoHints.RequireControl(lease.Plan.Form, latest, context, one.Key);
         // An empty prompt table means no program table access is required.
         if (prompt.Table.Length > 0)
-            SourceFormProgramAccess.Require(rap, rau, license, lease.Plan.Form.Module,
+            SourceFormProgramAccess.Require(_configuration, _programs, license, lease.Plan.Form.Module,
                 new[] { prompt.Table });
     }
 }

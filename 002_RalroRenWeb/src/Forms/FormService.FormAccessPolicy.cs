@@ -26,9 +26,9 @@ public sealed partial class FormService
         IPascalHost Attach(IPascalHost host) => attachment.Attach(host)!;
         // The virtual result dialog is checked before the record and setup plans, so it wins even
         // when those flags are also set.
-        if (context.HostValues.ContainsKey("native:virtual-result-dialog")) return Attach(InvoiceFormPascalHost.AttachVirtualResult(context, c, tx, info, plan.Form, plan.Source, token, license, rap));
-        if (plan.NativeRecord) return Attach(InvoiceFormPascalHost.AttachSource(context, c, tx, info, plan.Form, plan.Source, allowWrite, token, parent, license, rap));
-        if (!plan.NativeSetup) return Attach(InvoiceFormPascalHost.Attach(context, c, tx, info, plan.Form, plan.Source, allowWrite, token, null, license, rap));
+        if (context.HostValues.ContainsKey("native:virtual-result-dialog")) return Attach(InvoiceFormPascalHost.AttachVirtualResult(context, c, tx, info, plan.Form, plan.Source, token, license, _configuration));
+        if (plan.NativeRecord) return Attach(InvoiceFormPascalHost.AttachSource(context, c, tx, info, plan.Form, plan.Source, allowWrite, token, parent, license, _configuration));
+        if (!plan.NativeSetup) return Attach(InvoiceFormPascalHost.Attach(context, c, tx, info, plan.Form, plan.Source, allowWrite, token, null, license, _configuration));
         // The company form runs under shared-server company authorization only when the target is
         // not the private local database. Every other setup form must target that private
         // database, or RequirePrivateSetupTarget throws 403.
@@ -37,8 +37,8 @@ public sealed partial class FormService
         var creation = SourceCompanyCreation.Get(context);
         // Company creation takes precedence over the company-settings path. Any other setup form
         // falls back to a plain authorization scoped to "company" or "ceidg" by form type.
-        var authorization = creation is not null ? SetupDatabaseAuthorization.ForCompanyCreation(rao, rap, info, context, creation) : companySettings ? SetupDatabaseAuthorization.ForCompanySettings(rao, rap, info, context.LoginIdentity.UserId, id) : new SetupDatabaseAuthorization(rao, rap, info, SourceSetupForms.IsCompany(plan.Form) ? "company" : "ceidg", context.LoginIdentity.UserId, id);
-        return Attach(SetupFormPascalHost.Attach(context, c, tx, info, plan.Form, plan.Source, allowWrite, token, license, rap, authorization));
+        var authorization = creation is not null ? SetupDatabaseAuthorization.ForCompanyCreation(_database, _configuration, info, context, creation) : companySettings ? SetupDatabaseAuthorization.ForCompanySettings(_database, _configuration, info, context.LoginIdentity.UserId, id) : new SetupDatabaseAuthorization(_database, _configuration, info, SourceSetupForms.IsCompany(plan.Form) ? "company" : "ceidg", context.LoginIdentity.UserId, id);
+        return Attach(SetupFormPascalHost.Attach(context, c, tx, info, plan.Form, plan.Source, allowWrite, token, license, _configuration, authorization));
     }
 
     private static bool IsReadOnlyForm(PascalExecutionContext context) => context.HostValues.GetValueOrDefault("policy:read-only") == "true";
@@ -89,12 +89,12 @@ public sealed partial class FormService
     {
         // Company creation checks its own target and then requires an administrator identity. The
         // false argument is passed the same way on the company-settings path below.
-        if (creation is not null) { creation.RequireTarget(rao, rap, info); await rao.RequireAdministrationIdentityAsync(c, tx, info, ct, false); return; }
+        if (creation is not null) { creation.RequireTarget(_database, _configuration, info); await _database.RequireAdministrationIdentityAsync(c, tx, info, ct, false); return; }
         // Non-company forms, and company forms on the private database, only need the
         // private-target check.
         if (!SourceSetupForms.IsCompany(form) || PrivateSetupAllowed(info)) { RequirePrivateSetupTarget(info); return; }
-        rao.RequireWritePermission(rap, info, true);
-        await rao.RequireAdministrationIdentityAsync(c, tx, info, ct, false);
+        _database.RequireWritePermission(_configuration, info, true);
+        await _database.RequireAdministrationIdentityAsync(c, tx, info, ct, false);
     }
 
     /// <summary>
@@ -102,12 +102,12 @@ public sealed partial class FormService
     /// default), and a target this program created itself. Another database on the same port does
     /// not qualify.
     /// </summary>
-    private bool PrivateSetupAllowed(ConnectionInfo info) => info.Host == "127.0.0.1" && info.Port == rap.GetValue<int>("EmbeddedDatabasePort", 3377) && rao.IsCreatedLocalTarget(info.Host, info.Port, info.Database, info.Username);
+    private bool PrivateSetupAllowed(ConnectionInfo info) => info.Host == "127.0.0.1" && info.Port == _configuration.GetValue<int>("EmbeddedDatabasePort", 3377) && _database.IsCreatedLocalTarget(info.Host, info.Port, info.Database, info.Username);
 
     public async Task<object> SourceSetupEditorsAsync(CancellationToken ct)
     {
         var licenseStatus = await RequireLicense(ct);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         if (!ProgramAllows("00_system", "dk_company", licenseStatus) || !ProgramAllows("00_system", "dk_variables", licenseStatus)) return Result("Wybrany program nie udostępnia tych ustawień modułu System.");
         var connection = status.Connection;
         if (connection is null || status.ApplicationSession is null) return Result("Połącz się z bazą i zaloguj jako Administrator aplikacji, aby edytować te ustawienia.");
@@ -120,12 +120,12 @@ public sealed partial class FormService
             company = SetupEditor("dk_company:default", false, null, false, "Otwórz Ustawienia → Dane o firmie, aby edytować rekord firmy na tym serwerze."),
             ceidg = SetupEditor("dk_variables:default", false, null, false, "Ustawienie aktualizacji CEIDG można edytować tylko w lokalnej bazie utworzonej przez Meteoryt Desktop.")
         };
-        return await rao.QueryAsync<object>(async (c, tx, info, token) =>
+        return await _database.QueryAsync<object>(async (c, tx, info, token) =>
         {
             RequirePrivateSetupTarget(info);
             // Form scope is checked against company record id "1", the only company record these
             // editors handle.
-            await rao.RequireFormScopeAsync(c, tx, info, "00_system", "dk_company:default", "1", null, token);
+            await _database.RequireFormScopeAsync(c, tx, info, "00_system", "dk_company:default", "1", null, token);
             IReadOnlyList<Column> companyColumns = await Columns(c, tx, info.Database, "dk_company", token);
             IReadOnlyList<Column> variableColumns = await Columns(c, tx, info.Database, "dk_variables", token);
             // A missing id column makes the record lookup meaningless, so the company counts as
@@ -142,7 +142,7 @@ public sealed partial class FormService
                 await using var reader = await command.ExecuteReaderAsync(token);
                 while (await reader.ReadAsync(token)) rows.Add((PascalDatabaseHost.Text(reader.GetValue(0)), PascalDatabaseHost.Text(reader.GetValue(1)), reader.IsDBNull(2) ? null : PascalDatabaseHost.Text(reader.GetValue(2))));
             }
-            XmlForm company = ran.Get("00_system", "dk_company:default"), variables = ran.Get("00_system", "dk_variables:default");
+            XmlForm company = _catalog.Get("00_system", "dk_company:default"), variables = _catalog.Get("00_system", "dk_variables:default");
             var variableDiagnostics = Diagnostics(variables);
             bool variableValid = variableDiagnostics.Count == 0;
             // Accepts only a single row whose value is null, empty or "0" and whose id is a
@@ -188,7 +188,7 @@ public sealed partial class FormService
 
     private async Task<Licensing.LicenseStatus?> RequireLicense(CancellationToken ct)
     {
-        Licensing.LicenseStatus? state = rar is null ? null : await rar.StatusAsync(ct, false);
+        Licensing.LicenseStatus? state = _licenses is null ? null : await _licenses.StatusAsync(ct, false);
         if (state?.CanUse == false) throw new ApiException(403, "license_required", "Licencja nie zezwala na pracę.");
         return state;
     }
@@ -197,11 +197,11 @@ public sealed partial class FormService
     /// license is also needed and must allow both the module and the table. A null license then
     /// always fails.
     /// </summary>
-    private bool ProgramAllows(string module, string table, Licensing.LicenseStatus? license) => Programs.ProgramSelection.ConfiguredModule(rap, module) && (rau?.Enabled != true || (license is not null && rau.AllowsModule(module, license, false) && rau.AllowsTable(table, license)));
+    private bool ProgramAllows(string module, string table, Licensing.LicenseStatus? license) => Programs.ProgramSelection.ConfiguredModule(_configuration, module) && (_programs?.Enabled != true || (license is not null && _programs.AllowsModule(module, license, false) && _programs.AllowsTable(table, license)));
 
     private void RequireProgramAccess(XmlForm form, Licensing.LicenseStatus? license)
     {
-        rau?.RequireSelected();
+        _programs?.RequireSelected();
         if (!ProgramAllows(form.Module, form.Table, license)) throw new ApiException(403, "form_program_restriction", "Wybrany program lub jego licencja nie udostępnia tego modułu i tabeli.");
         if (form.Hidden) throw new ApiException(404, "form_hidden", "Ten formularz jest obecnie ukryty.");
     }
@@ -287,7 +287,7 @@ public sealed partial class FormService
             // Unsupported-feature ApiExceptions are expected outcomes and are not recorded. All
             // other caught failures are recorded before being turned into a single diagnostic
             // line.
-            if (exception is not ApiException api || !api.Code.Contains("unsupported", StringComparison.Ordinal)) rat?.RecordException(exception, "forms", "prepare/source", "form_prepare_failed");
+            if (exception is not ApiException api || !api.Code.Contains("unsupported", StringComparison.Ordinal)) _errors?.RecordException(exception, "forms", "prepare/source", "form_prepare_failed");
             return ["Nie można przygotować źródłowego formularza: " + SafeHookError(exception)];
         }
     }
@@ -298,7 +298,7 @@ public sealed partial class FormService
             diagnostics.Add("Sprzedaż detaliczna wymaga adaptera numeracji i dokumentów fiskalnych; formularz jest tylko do odczytu.");
     }
 
-    private string[] Hooks(XmlForm form) => form.Scripts.Where(Modules.ModuleFiles.Exists).SelectMany(s => raq.Analyze(s, "fonsavebefore", "fonsaveafter").AvailableHooks).Where(s => s.Equals("fonsavebefore", StringComparison.OrdinalIgnoreCase) || s.Equals("fonsaveafter", StringComparison.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+    private string[] Hooks(XmlForm form) => form.Scripts.Where(Modules.ModuleFiles.Exists).SelectMany(s => _pascal.Analyze(s, "fonsavebefore", "fonsaveafter").AvailableHooks).Where(s => s.Equals("fonsavebefore", StringComparison.OrdinalIgnoreCase) || s.Equals("fonsaveafter", StringComparison.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     /// <summary>
     /// Only read-only fields, select editors and supported checklists skip the option check. For
     /// the rest, an empty value is allowed, and any other value must match an option exactly.
@@ -310,7 +310,7 @@ public sealed partial class FormService
     {
         try
         {
-            rao.RequireWritePermission(rap, info, true);
+            _database.RequireWritePermission(_configuration, info, true);
             return null;
         }
         catch (ApiException exception) { return exception.Message; }

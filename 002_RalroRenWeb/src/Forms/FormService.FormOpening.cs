@@ -36,34 +36,34 @@ public sealed partial class FormService
 				IDisposable scopeSchemaRecord = OperationTrace.Measure("form.scope-schema-record");
 				try
 				{
-					FormSessionScope scope = await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, expectedOpeningScope, token);
+					FormSessionScope scope = await service._database.RequireFormScopeAsync(c, tx, info, module, key, id, expectedOpeningScope, token);
 					if (campaignHistoryContact != null)
 					{
 						await service.RequireCampaignHistoryFormAsync(c, tx, info, form, id, campaignHistoryContact, token, false);
 					}
 					if (generated != null)
 					{
-						await service.rao.RequireLegacyCreatorRecordAsync(c, tx, info, generated.Binding, token, false);
+						await service._database.RequireLegacyCreatorRecordAsync(c, tx, info, generated.Binding, token, false);
 					}
 					// Branch-limited reads return early with a read-only record that holds only
 					// visible fields. No opening scripts run and no session is created for them.
-					bool branchScope = branchListEntry && service.rao.IsBranchLimitedRead(tx);
+					bool branchScope = branchListEntry && service._database.IsBranchLimitedRead(tx);
 					companyCreation?.RequireScope(scope);
 					if (navigationBinding != null)
 					{
-						await service.rao.RequireNavigationFormIdentityAsync(c, tx, info, service.CurrentNavigationForm(navigationBinding), navigationBinding, license, token, !readOnly);
+						await service._database.RequireNavigationFormIdentityAsync(c, tx, info, service.CurrentNavigationForm(navigationBinding), navigationBinding, license, token, !readOnly);
 					}
 					if (sourceCalendar != null)
 					{
-						await service.rao.RequireSourceCalendarFormAsync(c, tx, info, currentCalendar, sourceCalendar, form.Table, id, token, true, !readOnly);
+						await service._database.RequireSourceCalendarFormAsync(c, tx, info, currentCalendar, sourceCalendar, form.Table, id, token, true, !readOnly);
 					}
 					if (sourceGantt != null)
 					{
-						await service.rao.RequireSourceGanttFormAsync(c, tx, info, currentGantt, sourceGantt, form.Table, id, token, true, !readOnly);
+						await service._database.RequireSourceGanttFormAsync(c, tx, info, currentGantt, sourceGantt, form.Table, id, token, true, !readOnly);
 					}
 					if (sourceResourcePlanner != null)
 					{
-						await service.rao.RequireResourcePlannerFormAsync(c, tx, info, currentResourcePlanner, sourceResourcePlanner, form.Table, id, token, !readOnly, true);
+						await service._database.RequireResourcePlannerFormAsync(c, tx, info, currentResourcePlanner, sourceResourcePlanner, form.Table, id, token, !readOnly, true);
 					}
 					if (originItem != null && originItem.VariantSelector == null && navigationBinding == null)
 					{
@@ -75,17 +75,17 @@ public sealed partial class FormService
 						// it no longer matches the one the form was opened from, the open fails
 						// with 409, so no record is shown under a changed list.
 						var current = branchScope
-							? (service.ras ?? new NavigationCatalog(service.rap)).GetCurrent(originItem.Module, originItem.Menu, originItem.Name)
+							? (service._navigation ?? new NavigationCatalog(service._configuration)).GetCurrent(originItem.Module, originItem.Menu, originItem.Name)
 							: originItem;
 						if (branchScope && !NavigationCatalog.SameSource(originItem, current))
 						{
 							throw new ApiException(409, "form_native_source_changed", "Definicja listy zmieniła się. Otwórz rekord ponownie.");
 						}
-						await service.rao.RequireNavigationRecordAsync(c, tx, info, current, id, license, token);
+						await service._database.RequireNavigationRecordAsync(c, tx, info, current, id, license, token);
 					}
 					if (originItem?.VariantSelector != null && license != null)
 					{
-						var actual = await service.rao.NavigationVariantAsync(c, tx, info, originItem, originPhysicalId, license, token);
+						var actual = await service._database.NavigationVariantAsync(c, tx, info, originItem, originPhysicalId, license, token);
 						// The variant is read again from the database. If the effective form key
 						// no longer matches the requested key, the record type changed while
 						// opening and the form is rejected.
@@ -147,8 +147,8 @@ public sealed partial class FormService
 					{
 						additionalFormDefinition = listVirtualResult
 							? form
-							: await SourceAdditionalFields.ExpandAsync(service.ran,
-								form, c, tx, info, token, prepared.Plan.Source, service.rat);
+							: await SourceAdditionalFields.ExpandAsync(service._catalog,
+								form, c, tx, info, token, prepared.Plan.Source, service._errors);
 					}
 					// SourceAdditionalFields returns the same instance when it adds nothing. Any
 					// other instance means fields were added, so the plan is prepared again for
@@ -173,7 +173,7 @@ public sealed partial class FormService
 						!prepared.Plan.NativeInvoice && !SourceOperationalForms.UserCart(form);
 					LegacyFormLayout draftLayout = prepared.Plan.Layout;
 					IReadOnlySet<string>? unavailablePages = null;
-					if ((prepared.Plan.NativeHost || branchScope) && service.rar != null)
+					if ((prepared.Plan.NativeHost || branchScope) && service._licenses != null)
 					{
 						using var layoutMeasure = OperationTrace.Measure("form.layout-conditions");
 						// Child tables for layout conditions are collected only for a brand new
@@ -186,12 +186,12 @@ public sealed partial class FormService
 								.Select(table => table.ParentLink?.ChildTable).OfType<string>()
 								.Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
 							: [];
-						var permissions = await service.rao.GetNavigationPermissionContextAsync(
+						var permissions = await service._database.GetNavigationPermissionContextAsync(
 							c, tx, info, token,
 							LegacyFormLayoutService.RequiredConditions(prepared.Plan.Layout), form.Table,
 							conditionEntities);
 						resolvedLayout = new LegacyFormLayoutService(
-							new LegacyFormLayoutCatalog(service.ran), service.rao, service.rar)
+							new LegacyFormLayoutCatalog(service._catalog), service._database, service._licenses)
 							.Resolve(prepared.Plan.Layout, license, permissions with
 							{
 								FieldValues = (wireStored ?? form.Fields.ToDictionary(field => field.Name, field => field.Default))
@@ -338,7 +338,7 @@ public sealed partial class FormService
 							// when it has none, as the parent value.
 							string[]? filterParents = placed is [LegacyFormLayoutField parent] &&
 								SourceListLoader.IsField(parent) ? [optionContext.Values.GetValueOrDefault(definition.Field, "0")] : null;
-							var materialized = await service.rao.MaterializeLegacyFieldOptionsAsync(
+							var materialized = await service._database.MaterializeLegacyFieldOptionsAsync(
 								c, tx, info, definition,
 								CallCenterStepLimit, token, context: optionContext,
 								includeBlank: false,
@@ -366,7 +366,7 @@ public sealed partial class FormService
 						}
 						catch (ApiException error) when (error.StatusCode == 422)
 						{
-							service.rat?.RecordException(error, "forms", "load/field-options", error.Code);
+							service._errors?.RecordException(error, "forms", "load/field-options", error.Code);
 							diagnostics.Add(error.Message);
 							options[definition.Field] = new LegacyFieldOptions(definition.Module,
 								definition.FormKey, definition.Field, definition.Editor, false, false, false,
@@ -378,7 +378,7 @@ public sealed partial class FormService
 					{
 						diagnostics.Add(license?.ReadOnly == true
 							? LicenseService.ReadOnlyFailure(license).Message
-							: service.rao.ReadOnlyFormPreview
+							: service._database.ReadOnlyFormPreview
 								? "Zalogowane konto ma dostęp tylko do podglądu. Aby edytować, użyj konta z uprawnieniami do zapisu."
 								: "Widok, z którego otwarto formularz, pozwala tylko na odczyt tego rekordu.");
 					}
@@ -427,11 +427,11 @@ public sealed partial class FormService
 						{
 							if (!listVirtualResult)
 							{
-								if (service.rba != null || openingDialog != null)
+								if (service._currencyImport != null || openingDialog != null)
 								{
 									if (prepared.Plan.NativeHost && opening == null)
 									{
-										opening = new(prepared.Plan, scope, ct, service.rao.SourceContinuationCancellation);
+										opening = new(prepared.Plan, scope, ct, service._database.SourceContinuationCancellation);
 									}
 								}
 							}
@@ -441,7 +441,7 @@ public sealed partial class FormService
 								{
 									throw new ApiException(409, "form_open_reference_owner", "Zmieniono właściciela otwieranego formularza.");
 								}
-								opening.ReferenceScope = service.rao.ReferenceImportScope(info);
+								opening.ReferenceScope = service._database.ReferenceImportScope(info);
 								// Only a resumed opening carries a snapshot. On a first pass it is
 								// null and the comparison is skipped.
 								if (opening.Snapshot is { } snapshot &&
@@ -487,7 +487,7 @@ public sealed partial class FormService
 										settingsDatabase.RequireSettingsAccess();
 									}
 									opening.Bind(existing, host, documentDraft == null,
-										openingDialog != null, service.rba != null);
+										openingDialog != null, service._currencyImport != null);
 								}
 							}
 							if (opening?.Opening == null)
@@ -837,7 +837,7 @@ public sealed partial class FormService
 								stored?.GetValueOrDefault("add_id_users") == context.LoginIdentity?.UserId)
 							{
 								FormService.ProjectLegacyCreatorPages(context,
-									await service.rao.ReadLegacyCreatorFormPages(
+									await service._database.ReadLegacyCreatorFormPages(
 										c, tx, info, id, token, null));
 							}
 							if (!readOnly && parentBinding == null && !listVirtualResult)
@@ -896,7 +896,7 @@ public sealed partial class FormService
 							if (error is not ApiException expected ||
 								(!ApiUserMessages.IsExpected(expected) && !ApiUserMessages.IsValidation(expected)))
 							{
-								service.rat?.RecordException(error, "forms", "load/lifecycle",
+								service._errors?.RecordException(error, "forms", "load/lifecycle",
 									"form_lifecycle_failed");
 							}
 							// A session created before the failure is closed so no orphaned

@@ -18,9 +18,9 @@ public sealed partial class FormService
     internal async Task<GlobalSearchWindow> OpenGlobalSearchAsync(CancellationToken ct)
     {
         // Remote LAN sessions never get a search window.
-        if (rap.GetValue<bool>("LanRemoteSession")) throw GlobalSearchExpired();
+        if (_configuration.GetValue<bool>("LanRemoteSession")) throw GlobalSearchExpired();
         await RequireLicense(ct);
-        var owner = SearchOwner(await rao.GetStatusAsync(ct));
+        var owner = SearchOwner(await _database.GetStatusAsync(ct));
         var token = Guid.NewGuid().ToString("N");
         lock (_globalSearchGate)
         {
@@ -42,7 +42,7 @@ public sealed partial class FormService
         // The length is taken after trimming, so "  ab  " counts as 2 characters and is rejected.
         if (query.Length is < 3 or > 100 || query.Any(char.IsControl))
             throw new ApiException(400, "global_search_text", "Wpisz od 3 do 100 znaków wyszukiwania.");
-        var owner = SearchOwner(await rao.GetStatusAsync(ct));
+        var owner = SearchOwner(await _database.GetStatusAsync(ct));
         int revision;
         SearchWindow window;
         lock (_globalSearchGate)
@@ -56,7 +56,7 @@ public sealed partial class FormService
             window.Rows = new Dictionary<string, GlobalSearchRow>();
         }
         var license = await RequireLicense(ct);
-        var batch = await rao.SearchGlobalRecordsAsync(
+        var batch = await _database.SearchGlobalRecordsAsync(
             owner,
             query,
             (source, variant) => ResolveGlobalSearchForm(source, variant, license),
@@ -64,7 +64,7 @@ public sealed partial class FormService
         // Hit keys are fresh random values per search, so a key from one search never opens a row
         // from another search or window.
         var rows = batch.Rows.ToDictionary(_ => Guid.NewGuid().ToString("N"), StringComparer.Ordinal);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         // The session can change while the database call is awaited; results are dropped if the
         // search owner is no longer the one that started the search.
         if (SearchOwner(status) != owner) throw GlobalSearchExpired();
@@ -90,7 +90,7 @@ public sealed partial class FormService
     internal async Task<FormOpenCommand> OpenGlobalSearchResultAsync(
         GlobalSearchResultRequest request, CancellationToken ct)
     {
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var owner = SearchOwner(status);
         GlobalSearchRow row;
         string query;
@@ -107,7 +107,7 @@ public sealed partial class FormService
         var license = await RequireLicense(ct);
         // The chosen row is looked up again with the stored query, so a record that no longer
         // matches or is no longer allowed gives no open command.
-        var batch = await rao.SearchGlobalRecordsAsync(owner, query,
+        var batch = await _database.SearchGlobalRecordsAsync(owner, query,
             (source, variant) => ResolveGlobalSearchForm(source, variant, license), ct, expected: row);
         // Exactly one row must come back for the selected hit; zero means it vanished, and more is
         // not accepted either.
@@ -119,7 +119,7 @@ public sealed partial class FormService
         var command = host.Open;
         // The script must have set an open command on the host; without it, or after an owner
         // change during the hook, nothing is opened.
-        if (command is null || SearchOwner(await rao.GetStatusAsync(ct)) != owner) throw GlobalSearchExpired();
+        if (command is null || SearchOwner(await _database.GetStatusAsync(ct)) != owner) throw GlobalSearchExpired();
         lock (_globalSearchGate)
         {
             // A search that ran while the hook executed makes this hit stale, so no open token is
@@ -134,7 +134,7 @@ public sealed partial class FormService
 
     internal async Task CloseGlobalSearchAsync(GlobalSearchWindow request, CancellationToken ct)
     {
-        var owner = SearchOwner(await rao.GetStatusAsync(ct));
+        var owner = SearchOwner(await _database.GetStatusAsync(ct));
         // The window is only checked and renewed here; it stays registered while the close hook
         // runs.
         lock (_globalSearchGate) RequireSearchWindow(request.Token, owner);
@@ -142,7 +142,7 @@ public sealed partial class FormService
         RunGlobalSearchHook("Close", host, ct);
         // The close hook must ask for the window to be hidden; otherwise the window stays open and
         // the caller gets the expired error.
-        if (!host.Hide || SearchOwner(await rao.GetStatusAsync(ct)) != owner) throw GlobalSearchExpired();
+        if (!host.Hide || SearchOwner(await _database.GetStatusAsync(ct)) != owner) throw GlobalSearchExpired();
         lock (_globalSearchGate)
         {
             RequireSearchWindow(request.Token, owner);
@@ -150,15 +150,15 @@ public sealed partial class FormService
         }
     }
 
-    private XmlForm ResolveGlobalSearchForm(GlobalSearchTable source, string variant, LicenseStatus? license) => ran.ResolveTableForm(
+    private XmlForm ResolveGlobalSearchForm(GlobalSearchTable source, string variant, LicenseStatus? license) => _catalog.ResolveTableForm(
         source.Table, variant, source.Module, form => !form.Hidden
             && ProgramAllows(form.Module, form.Table, license)
-            && (license is null || (rau?.AllowsModule(form.Module, license, true) ?? true)));
+            && (license is null || (_programs?.AllowsModule(form.Module, license, true) ?? true)));
 
     private void RunGlobalSearchHook(string routine, GlobalSearchHost host, CancellationToken ct, params string[] arguments)
     {
-        var script = raq.WithHostCapabilities(GlobalSearchHost.Capabilities)
-            .Prepare(ran.ResolveScript("00_system", "globalsearch.pas"), [routine]).ForHooks([routine]);
+        var script = _pascal.WithHostCapabilities(GlobalSearchHost.Capabilities)
+            .Prepare(_catalog.ResolveScript("00_system", "globalsearch.pas"), [routine]).ForHooks([routine]);
         var context = new PascalExecutionContext(new Dictionary<string, string>(), "0", "", "GlobalSearch")
         {
             Host = host, Cancellation = ct
@@ -245,7 +245,7 @@ public sealed partial class FormService
     {
         var configuration = new Microsoft.Extensions.Configuration.ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
-            ["FormDataTemplatesPath"] = rap["ImportSchemesPath"] ?? ProductIdentity.LocalPath("import-schemes.json")
+            ["FormDataTemplatesPath"] = _configuration["ImportSchemesPath"] ?? ProductIdentity.LocalPath("import-schemes.json")
         }).Build();
         return new FormDataTemplateStore(configuration);
     }
@@ -260,8 +260,8 @@ public sealed partial class FormService
         if (request.Id?.StartsWith("legacy:", StringComparison.Ordinal) == true)
         {
             if (!request.Delete) throw new ApiException(422, "import_scheme_legacy", "Starszy schemat można zapisać jako nowy schemat po sprawdzeniu mapowania.");
-            await rao.DeleteLegacyImportSchemeAsync(request.Scope, request.Id["legacy:".Length..], request.Revision ?? "",
-                rap, ct);
+            await _database.DeleteLegacyImportSchemeAsync(request.Scope, request.Id["legacy:".Length..], request.Revision ?? "",
+                _configuration, ct);
             return new { ok = true };
         }
         // Settings are only required and checked when saving; a delete goes ahead without them.
@@ -270,7 +270,7 @@ public sealed partial class FormService
             if (request.Settings is null) throw new ApiException(400, "import_scheme_values", "Wybierz mapowanie pól.");
             ImportWizardSchemes.Validate(request.Settings);
         }
-        return await rao.ImportWizardOperationAsync(request.Scope, async (connection, transaction, info, scope, token) =>
+        return await _database.ImportWizardOperationAsync(request.Scope, async (connection, transaction, info, scope, token) =>
         {
             var saved = await ImportSchemeStore().SaveAsync(ImportWizardSchemes.Scope(info, scope.UserId),
                 request.Id, request.Revision, request.Name, request.Settings!, request.Delete, token);
@@ -284,15 +284,15 @@ public sealed partial class FormService
     {
         var license = await RequireLicense(ct);
         await RequireImportAccessAsync(license, ct);
-        var definition = SourceImportCatalog.Read(rap).SingleOrDefault(d => d.Id == request.Id)
+        var definition = SourceImportCatalog.Read(_configuration).SingleOrDefault(d => d.Id == request.Id)
             ?? throw new ApiException(404, "import_definition", "Brak wybranego importera w modules/imports.");
         // The fingerprint must match the one the client saw, so a catalog entry that changed since
         // it was listed is refused.
         if (definition.Fingerprint != request.Fingerprint)
             throw new ApiException(409, "import_source_changed", $"Zmieniono {definition.XmlFile}. Otwórz katalog ponownie.");
-        return await rao.ImportWizardOperationAsync<object>(request.Scope, async (connection, transaction, info, scope, token) =>
+        return await _database.ImportWizardOperationAsync<object>(request.Scope, async (connection, transaction, info, scope, token) =>
         {
-            var context = await rao.GetNavigationPermissionContextAsync(connection, transaction, info,
+            var context = await _database.GetNavigationPermissionContextAsync(connection, transaction, info,
                 token, definition.Conditions, definition.Table);
             if (license is not null)
             {
@@ -303,9 +303,9 @@ public sealed partial class FormService
             // runnable before any table or script check.
             if (definition.Status is "source-error" or "source-missing" or "condition-review-required")
                 return new { canRun = false, message = definition.Detail + " XML: " + definition.XmlFile, definition };
-            await rao.RequireTableAllowedAsync(definition.Table, token, true);
-            var script = raq.WithHostCapabilities(NavigationPascalHost.Capabilities)
-                .Prepare(ran.ResolveScript("imports", definition.Script), ["frun"]);
+            await _database.RequireTableAllowedAsync(definition.Table, token, true);
+            var script = _pascal.WithHostCapabilities(NavigationPascalHost.Capabilities)
+                .Prepare(_catalog.ResolveScript("imports", definition.Script), ["frun"]);
             var signature = script.ForHooks(["frun"]).HookSignatures.GetValueOrDefault("frun");
             var diagnostics = script.Analysis.Diagnostics.Concat(script.InspectHostRequirements(["frun"])).Distinct().ToArray();
             var requirements = script.InspectNativeCalls(["frun"]);

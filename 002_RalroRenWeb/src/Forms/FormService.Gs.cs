@@ -19,7 +19,7 @@ public sealed partial class FormService {
  }
  internal async Task<object> ApplyGsAsync(HttpRequest request, CancellationToken ct) {
   var read = await ReadGsFilesAsync(request, true, ct);
-  var result = await db.ApplyGsImportAsync(rap, read.Files, read.Review!, read.Program, ct);
+  var result = await db.ApplyGsImportAsync(_configuration, read.Files, read.Review!, read.Program, ct);
   return result;
  }
  internal static GsFilePreview GsPreview(LegacyGsFile file, int existing = 0, string status = "preview")=>new(file.Name,file.Table,file.Rows.Count,[..file.Rows.Take(3)],existing,status);
@@ -77,7 +77,7 @@ public sealed partial class FormService {
   // A program field must hold one non-blank value.
   string Required(string name)=>form[name] is { Count:1 } value && !string.IsNullOrWhiteSpace(value[0]) ? value[0]! : throw new ApiException(400,"gs_program","Podaj wtyczkę, tryb, rok i miesiąc importu GS.");
   // Sending any one of the program fields makes all four required.
-  if(form.ContainsKey("plugin") || form.ContainsKey("mode") || form.ContainsKey("year") || form.ContainsKey("month")) program=await SourceGsImport.CheckAsync(raq,catalog,files,Required("plugin"),Required("mode"),Required("year"),Required("month"),ct);
+  if(form.ContainsKey("plugin") || form.ContainsKey("mode") || form.ContainsKey("year") || form.ContainsKey("month")) program=await SourceGsImport.CheckAsync(_pascal,catalog,files,Required("plugin"),Required("mode"),Required("year"),Required("month"),ct);
   return (files,review.Count==1?review[0]:null,program);
  }
  public async Task<ListImportDefinition> ListImportAsync(string module, string menu, string item, CancellationToken ct, bool allFields=false) {
@@ -94,7 +94,7 @@ public sealed partial class FormService {
  }
  public async Task<IReadOnlyList<SourceImportDefinition>> ImportCatalogAsync(CancellationToken ct) {
   var license = await RequireLicense(ct); await RequireImportAccessAsync(license, ct);
-  return SourceImportCatalog.Read(rap);
+  return SourceImportCatalog.Read(_configuration);
  }
  public async Task<ImportWorkbook> ImportWorkbookAsync(string module,string menu,string item,IFormFile file,int sheet,CancellationToken ct) {
   await ListImportAsync(module,menu,item,ct);

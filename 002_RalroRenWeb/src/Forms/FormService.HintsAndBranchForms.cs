@@ -95,20 +95,20 @@ public sealed partial class FormService
                     // metadata-only edit when no bytes were sent, otherwise a full replacement
                     // carrying the same metadata.
                     return grant.Editor.AttachmentId == "0"
-                        ? (await rao.AddAttachmentAsync(rap, ran, ftp, new AttachmentUploadRequest(
+                        ? (await _database.AddAttachmentAsync(_configuration, _catalog, ftp, new AttachmentUploadRequest(
                                 request.Scope, target, request.Name ?? "", request.Category ?? "", request.Description ?? "")
                             { Public = request.Public }, fileName!, bytes!, token)).Id
                         : (bytes is null
-                            ? await rao.EditAttachmentMetadataAsync(rap, ran, grant.Editor.AttachmentId,
+                            ? await _database.EditAttachmentMetadataAsync(_configuration, _catalog, grant.Editor.AttachmentId,
                                 new AttachmentMetadataEditRequest(request.Scope, target, request.Revision,
                                     request.Name, request.Category, request.Description, request.Public), token)
-                            : await rao.ReplaceAttachmentAsync(rap, ran, ftp, grant.Editor.AttachmentId,
+                            : await _database.ReplaceAttachmentAsync(_configuration, _catalog, ftp, grant.Editor.AttachmentId,
                                 new AttachmentMetadataEditRequest(request.Scope, target, request.Revision,
                                     request.Name, request.Category, request.Description, request.Public),
                                 fileName!, bytes, token)).Item.Id;
                 });
                 // The returned snapshot is read after the write, so it reflects the saved state.
-                return await rao.ReadNativeAttachmentEditorAsync(ran, grant, token);
+                return await _database.ReadNativeAttachmentEditorAsync(_catalog, grant, token);
             },
             ct);
     }
@@ -129,7 +129,7 @@ public sealed partial class FormService
                 "Podaj pole formularza i od 1 do 100 znaków wyszukiwania.");
         ValidateId(id, true);
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
         _modalFlows.RequireIdle(lease.Id);
@@ -148,7 +148,7 @@ public sealed partial class FormService
         // The identity of the values is captured before the search so SelectHintAsync can detect
         // any later edit to the form.
         var identity = SourceAutoHints.ValuesIdentity(context);
-        var rows = await rao.MutateAsync<IReadOnlyList<SourceAutoHints.Row>>(rap,
+        var rows = await _database.MutateAsync<IReadOnlyList<SourceAutoHints.Row>>(_configuration,
             async (c, tx, info, token) =>
             {
                 await RequireHintContext(lease, context, prompt, c, tx, info,
@@ -206,7 +206,7 @@ public sealed partial class FormService
             throw HintChanged();
         ValidateId(id, true);
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
         _modalFlows.RequireIdle(lease.Id);
@@ -250,7 +250,7 @@ public sealed partial class FormService
         {
             // Choosing a hint repeats the context checks inside the transaction before the
             // selection is applied and the field event hook runs.
-            await rao.MutateAsync<bool>(rap, hint.ApplyAsync,
+            await _database.MutateAsync<bool>(_configuration, hint.ApplyAsync,
                 true, ct, IsolationLevel.ReadCommitted, () => false);
         }
         catch (NativeFormConfirmation requested)
@@ -337,10 +337,10 @@ public sealed partial class FormService
     {
         // Branch reads need a saved record (id other than "0") within a branch-limited read
         // transaction.
-        if (id == "0" || !rao.IsBranchLimitedRead(transaction))
+        if (id == "0" || !_database.IsBranchLimitedRead(transaction))
             throw new ApiException(403, "child_branch_scope",
                 "Odczyt wymaga podglądu zapisanego rekordu z listy oddziału.");
-        var item = (ras ?? new NavigationCatalog(rap)).GetCurrent(
+        var item = (_navigation ?? new NavigationCatalog(_configuration)).GetCurrent(
             origin.Module, origin.Menu, origin.Item);
         // The list definition must match the fingerprint the client opened it with; anything other
         // than 64 characters is refused as changed.
@@ -355,7 +355,7 @@ public sealed partial class FormService
                 "Wybrana lista nie udostępnia tego podglądu rekordu.");
         // The form resolved from the list must be the same module and key that was requested, so a
         // branch user cannot reach another form through this list.
-        var form = ran.ResolveNavigationForm(
+        var form = _catalog.ResolveNavigationForm(
             item.Module, item.Table,
             EffectiveFormKey(item.Table + ":" + item.Variant, license),
             candidate => ProgramAllows(candidate.Module, candidate.Table, license));
@@ -363,9 +363,9 @@ public sealed partial class FormService
             throw new ApiException(403, "child_branch_scope",
                 "Formularz nie odpowiada źródłowej liście oddziału.");
         RequireProgramAccess(form, license);
-        var scope = await rao.RequireFormScopeAsync(
+        var scope = await _database.RequireFormScopeAsync(
             connection, transaction, info, module, key, id, null, ct);
-        await rao.RequireNavigationRecordAsync(
+        await _database.RequireNavigationRecordAsync(
             connection, transaction, info, item, id, license, ct);
         var columns = await Columns(connection, transaction, info.Database, form.Table, ct);
         var sourceRecord = await ReadRecord(connection, transaction, info.Database,
@@ -377,7 +377,7 @@ public sealed partial class FormService
             pair => pair.Key,
             pair => pair.Value ?? "",
             StringComparer.OrdinalIgnoreCase);
-        var context = await rao.GetNavigationPermissionContextAsync(
+        var context = await _database.GetNavigationPermissionContextAsync(
             connection, transaction, info, ct,
             LegacyFormLayoutService.RequiredConditions(layout), form.Table) with
         {
@@ -468,13 +468,13 @@ public sealed partial class FormService
         // Branch pickers and selections require a confirmed license; a null license is refused.
         var license = await RequireLicense(ct) ??
             throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
-        var form = ran.Get(module, key);
-        var config = ran.ReadFormConfig(form);
+        var form = _catalog.Get(module, key);
+        var config = _catalog.ReadFormConfig(form);
         var layout = LegacyFormLayoutCatalog.Parse(config, module, form.Table, form.Variant);
         var table = config.Descendants("tables").Elements("table")
             .Single(element => (string?)element.Attribute("name") == form.Table
                 && ((string?)element.Attribute("idname") ?? "default") == form.Variant);
-        return await rao.QueryNavigationFormAsync(
+        return await _database.QueryNavigationFormAsync(
             (connection, transaction, info, token) => ReadFormFieldPickerAsync(
                 connection, transaction!, info, module, key, id, table, fieldName, form.Table, request,
                 layout, license, token), ct);
@@ -494,8 +494,8 @@ public sealed partial class FormService
                 "Niepoprawne wyszukiwanie lub strona wyboru.");
         var license = await RequireLicense(ct) ??
             throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
-        var layout = new LegacyFormLayoutCatalog(ran).Get(module, key);
-        return await rao.QueryNavigationFormAsync(
+        var layout = new LegacyFormLayoutCatalog(_catalog).Get(module, key);
+        return await _database.QueryNavigationFormAsync(
             (connection, transaction, info, token) => ReadChildSelectionAsync(
                 connection, transaction!, info, module, key, id, request,
                 license, token, layout), ct);

@@ -112,7 +112,7 @@ public sealed partial class FormService
 
             // Rate import is handled here only when a reference source is configured; otherwise
             // the name falls through to the other handlers.
-            if (owner.output.connection.run.service.rba is not null
+            if (owner.output.connection.run.service._currencyImport is not null
                 && name.Equals(
                     "ImportujKursy",
                     StringComparison.OrdinalIgnoreCase))
@@ -142,7 +142,7 @@ public sealed partial class FormService
                 // The scope is stored on the session before waiting, so the reference import that
                 // resumes the script can read it.
                 owner.output.connection.run.referenceScope =
-                    owner.output.connection.run.service.rao.ReferenceImportScope(
+                    owner.output.connection.run.service._database.ReferenceImportScope(
                         owner.output.connection.info);
                 return owner.output.connection.run.flow.WaitReference();
             }

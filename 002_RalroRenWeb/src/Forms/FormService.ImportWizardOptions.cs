@@ -19,16 +19,16 @@ public sealed partial class FormService
     {
         var license = await RequireLicense(ct);
         await RequireImportAccessAsync(license, ct);
-        var owner = FormSessionScope.From(await rao.GetStatusAsync(ct), "imports", "import:default", "0");
-        var tables = await rao.GetTablesAsync(ct);
-        var definitions = SourceImportCatalog.Read(rap);
-        return await rao.ImportWizardOperationAsync(owner, async (connection, transaction, info, scope, token) =>
+        var owner = FormSessionScope.From(await _database.GetStatusAsync(ct), "imports", "import:default", "0");
+        var tables = await _database.GetTablesAsync(ct);
+        var definitions = SourceImportCatalog.Read(_configuration);
+        return await _database.ImportWizardOperationAsync(owner, async (connection, transaction, info, scope, token) =>
         {
             var store = ImportSchemeStore();
             // Saved schemes are kept per connection and user.
             var schemes = (await store.ReadAsync(ImportWizardSchemes.Scope(info, scope.UserId), token))
                 .Select(saved => new ImportWizardScheme(saved.Id, saved.Name, saved.Revision, saved.Values));
-            var legacy = await rao.ReadLegacyImportSchemesAsync(connection, transaction, info, token);
+            var legacy = await _database.ReadLegacyImportSchemesAsync(connection, transaction, info, token);
             return new
             {
                 legacy,

@@ -39,7 +39,7 @@ public sealed partial class FormService
         // With no confirmation yet, throwing NativeFormConfirmation asks the question and ends
         // this call. Any answer other than 6 stops here, before any row is locked or written.
         if ((confirmation ?? throw new NativeFormConfirmation(question)).Answer(question) != 6) return null!;
-        SourceFormProgramAccess.Require(_configuration, rau, license, form.Module, ["dk_faktury_pr"]);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, form.Module, ["dk_faktury_pr"]);
         await _access.RequireTableAllowedAsync("dk_faktury_pr", ct, true);
         await RequireTransactionalTable(c, tx, info.Database, "dk_faktury_pr", ct);
         string[] linesColumns = ["id", "id_produktu", "id_magazynu", "typ", "sztuk", "s_cena_netto", "s_cena_brutto", "stawka_vat", "s_stawka_vat_dec", "k_cena_netto", "k_cena_brutto"];
@@ -55,7 +55,7 @@ public sealed partial class FormService
         var documentAttachments = new List<string[]>();
         if (sourceRows.Count > 0)
         {
-            SourceFormProgramAccess.Require(_configuration, rau, license, "03_magazyn", ["dk_dokumenty", "dk_dokumenty_pr"]);
+            SourceFormProgramAccess.Require(_configuration, _programs, license, "03_magazyn", ["dk_dokumenty", "dk_dokumenty_pr"]);
             await _access.RequireTableAllowedAsync("dk_dokumenty_pr", ct, true);
             await RequireTransactionalTable(c, tx, info.Database, "dk_dokumenty_pr", ct);
             documentAttachments = await ReadDocumentLines(id, true);
@@ -81,7 +81,7 @@ public sealed partial class FormService
         InvoiceSymbolReservation reservation = await InvoiceNumbering.ReserveAsync(c, tx, info, selection, source, ((InvoiceFormPascalHost)context.Host).NumberIdentity(), ct);
         var values = await Columns(c, tx, info.Database, "dk_faktury", ct);
         var lineColumns = await Columns(c, tx, info.Database, "dk_faktury_pr", ct);
-        LegacyRestrictions? restrictions = license is null ? null : rau?.Restrictions ?? LegacyRestrictions.ForConfiguration(_configuration, license.Product);
+        LegacyRestrictions? restrictions = license is null ? null : _programs?.Restrictions ?? LegacyRestrictions.ForConfiguration(_configuration, license.Product);
         // The header copies the listed columns plus any column with a one-letter prefix and an
         // underscore, such as a_..., b_..., o_... or w_.... The overrides below reset the state
         // and link the copy back to the receipt.

@@ -85,11 +85,11 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
         if (request.SelectedIds.Count != 1 || request.InputToken is not null || request.DialogToken is not null || request.Answer is not null || request.SourceRows is not null)
             throw new ApiException(422,"invoice_list_draft_selection","Wybierz jeden dokument do otwarcia szkicu."){IsValidation=true};
         var id=request.SelectedIds[0]; var record=await LoadAsync(list.Module,"dk_faktury:idsprzedazowa",id,ct);
-        try { var status=await rao.GetStatusAsync(ct); var scope=FormSessionScope.From(status,list.Module,"dk_faktury:idsprzedazowa",id); using var lease=await _sessions.AcquireAsync(record.SessionId,scope,ct);
-            var opened=await rao.ListScriptOperationAsync(rap,list,action,request.SelectedIds,request.Panels,caller,async (c,tx,info,identity,token)=>
+        try { var status=await _database.GetStatusAsync(ct); var scope=FormSessionScope.From(status,list.Module,"dk_faktury:idsprzedazowa",id); using var lease=await _sessions.AcquireAsync(record.SessionId,scope,ct);
+            var opened=await _database.ListScriptOperationAsync(_configuration,list,action,request.SelectedIds,request.Panels,caller,async (c,tx,info,identity,token)=>
             { if (!NavigationCatalog.SameSource(list,current())) throw new ApiException(409,"list_source_changed","Źródło listy zmieniło się. Otwórz opcję ponownie.");
                 var license=await RequireLicense(token); RequireProgramAccess(lease.Plan.Form, license); if (!(lease.Plan.NativeHost && lease.Plan.Form.StandardButtons.Any(button => button is { Name: "ok", Hidden: false, Enabled: true }))) throw ReadOnlyFormFailure();
-                await rao.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa",id,scope,token);
+                await _database.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa",id,scope,token);
                 var source=await ReadRecord(c,tx,info.Database,"dk_faktury",id,true,token);
                 // A saved pro-forma turned into an invoice or receipt takes the separate pro-forma
                 // path. That path works on a cloned context, so the leased session context stays
@@ -108,12 +108,12 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
                     throw InvoiceListDraftFailure();
                 // Scope is checked a second time for the new record ("0"), because the draft is
                 // created as a new invoice and not as an edit of the source.
-                await rao.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa","0",null,token);
+                await _database.RequireFormScopeAsync(c,tx,info,list.Module,"dk_faktury:idsprzedazowa","0",null,token);
                 if(!PascalPermissionScope.Check(1,"dk_faktury","0")
                     || !PascalPermissionScope.Check(1,"dk_faktury_pr","0"))
                     throw ReadOnlyFormFailure();
-                SourceFormProgramAccess.Require(rap,rau,license,list.Module,["dk_faktury_pr"]);
-                await rao.RequireTableAllowedAsync("dk_faktury_pr",token,true);
+                SourceFormProgramAccess.Require(_configuration,_programs,license,list.Module,["dk_faktury_pr"]);
+                await _database.RequireTableAllowedAsync("dk_faktury_pr",token,true);
                 var rows=await InvoiceChildService.ReadSavedRowsAsync(c,tx,info,id,true,token);
                 // An invoice with no lines is rejected, as is one where any single line fails
                 // permission check 6.
@@ -161,11 +161,11 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
         DbTransaction tx, ConnectionInfo info, LicenseStatus license,
         CancellationToken ct)
     {
-        var form = ran.Get("04_faktury", "dk_faktury:" + variant);
+        var form = _catalog.Get("04_faktury", "dk_faktury:" + variant);
         RequireProgramAccess(form, license);
-        await rao.RequireFormScopeAsync(c, tx, info, form.Module,
+        await _database.RequireFormScopeAsync(c, tx, info, form.Module,
             form.Key, id, null, ct);
-        await rao.RequireApplicationPrintAsync(c, tx, info, ct);
+        await _database.RequireApplicationPrintAsync(c, tx, info, ct);
         // Only the three reminder handlers map to templates. mndrukujdokument gives null and uses
         // the layout's default print.
         var template = handler.ToLowerInvariant() switch
@@ -175,15 +175,15 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
             "mnwezwanieprzedsadowe" => "p6",
             _ => null,
         };
-        var layout = new LegacyFormLayoutCatalog(ran).Get(form.Module, form.Key);
-        var permissions = await rao.GetNavigationPermissionContextAsync(
+        var layout = new LegacyFormLayoutCatalog(_catalog).Get(form.Module, form.Key);
+        var permissions = await _database.GetNavigationPermissionContextAsync(
             c, tx, info, ct, LegacyFormLayoutService.RequiredConditions(layout),
             form.Table);
         var values = await ReadRecord(c, tx, info.Database, form.Table,
             id, false, ct);
         // The layout is resolved against the stored record values, so print availability reflects
         // this record's data.
-        layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar)
+        layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses)
             .Resolve(layout, license, permissions with
             {
                 FieldValues = values.ToDictionary(pair => pair.Key,
@@ -225,7 +225,7 @@ ORDER BY d.id,p.id,q.id LIMIT 10001 FOR UPDATE
             || !LegacyChildActions.Allows(source, "edit"))
             throw ReadOnlyFormFailure();
         ReceiveRelatedValues(lease, request.Values);
-        return rao.MutateAsync(rap, async (c, tx, info, token) =>
+        return _database.MutateAsync(_configuration, async (c, tx, info, token) =>
         {
             return await UpdateCollectionAsync(lease, source, action, rows,
                 c, tx, info, token, license, change);

@@ -36,10 +36,10 @@ public sealed partial class FormService
         // All database work, including the DBConnect script and key lookup, finishes inside this
         // query; both probes run after it returns, so no MySQL or Firebird connection stays open
         // during network waits.
-        var preparation = await rao.QueryAsync(async (c, tx, info, token) =>
+        var preparation = await _database.QueryAsync(async (c, tx, info, token) =>
         {
             var form = lease.Plan.Form;
-            await rao.RequireFormScopeAsync(c, tx, info, scope.Module, scope.FormKey, scope.RecordId, scope, token);
+            await _database.RequireFormScopeAsync(c, tx, info, scope.Module, scope.FormKey, scope.RecordId, scope, token);
             await RequireSourceViewContextAsync(lease.Context, form, c, tx, info, token);
             // Exactly one lifecycle script is accepted, and its DBConnect hook must come from the
             // functions_connect unit; any other shape is treated as a missing source function.
@@ -174,7 +174,7 @@ public sealed partial class FormService
 
         // The session and connection are re-read after the awaits; if the user or connection
         // changed meanwhile, the result is discarded rather than written into a foreign session.
-        var latest = await rao.GetStatusSnapshotAsync(ct);
+        var latest = await _database.GetStatusSnapshotAsync(ct);
         if (latest.ApplicationSession is null || latest.Connection is null
             || FormSessionScope.From(latest, scope.Module, scope.FormKey, scope.RecordId) != scope)
         {

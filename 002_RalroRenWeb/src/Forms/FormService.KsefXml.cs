@@ -28,7 +28,7 @@ public sealed partial class FormService
                 422,
                 "source_ksef_context",
                 "Brak bieżącej akcji importu KSeF.");
-        await rao.RequireAdministrationIdentityAsync(c, tx, info, ct);
+        await _database.RequireAdministrationIdentityAsync(c, tx, info, ct);
         // All three add rights are checked up front because the import inserts an invoice, a KSeF
         // metadata row and an attachment.
         if (!PascalPermissionScope.Check(context, 1, "dk_faktury", "0")
@@ -58,7 +58,7 @@ public sealed partial class FormService
         var nip = await ReadKsefCompanyNipAsync(c, tx, false, ct);
         await PrepareKsefPurchaseTablesAsync(host, c, tx, ct);
 
-        var call = SourceKsefPurchaseClient.Request(rap, nip, number);
+        var call = SourceKsefPurchaseClient.Request(_configuration, nip, number);
         // The HTTP call goes through the effect journal, keyed by fingerprint and an increasing
         // position, so a replayed run reuses the recorded reply.
         var reply = await host.Database.HttpEffects.SendExternal("ksef-read", call.Fingerprint, context.SourceHttpPosition++,
@@ -83,8 +83,8 @@ public sealed partial class FormService
         // transactional above.
         await PrepareKsefPurchaseTablesAsync(host, c, tx, ct);
 
-        var formScript = ran.ResolveScript("modules", "functions.pas");
-        var prepared = InvoiceFormPascalHost.CreateRuntime(raq, plan.Form)
+        var formScript = _catalog.ResolveScript("modules", "functions.pas");
+        var prepared = InvoiceFormPascalHost.CreateRuntime(_pascal, plan.Form)
             .Prepare(formScript, ["importInvoiceKSEF"]);
         var importContext = new PascalExecutionContext(new Dictionary<string, string>(), "0", plan.Form.Table, "Add")
             { LoginIdentity = context.LoginIdentity };
@@ -99,7 +99,7 @@ public sealed partial class FormService
             ct,
             null,
             null,
-            rap);
+            _configuration);
         var result = await prepared.ExecuteAsync("importInvoiceKSEF", importContext, [xml]);
         // Only a plain positive integer counts as a created invoice; signs, whitespace and zero
         // are rejected.
@@ -153,12 +153,12 @@ public sealed partial class FormService
             await metadata.ExecuteNonQueryAsync(ct);
         }
 
-        await rao.AddKsefXmlAsync(
+        await _database.AddKsefXmlAsync(
             c,
             tx,
             info,
-            ran,
-            new AttachmentFtp(rat),
+            _catalog,
+            new AttachmentFtp(_errors),
             new AttachmentScope(scope.ConnectedAt, scope.UserId, scope.LoggedInAt),
             plan.Form,
             result.Result,
@@ -183,7 +183,7 @@ public sealed partial class FormService
     {
         foreach (var table in new[] { "dk_faktury", "dk_faktury_pr", "dk_faktury_ksef", "dk_attachments" })
         {
-            await rao.RequireTableAllowedAsync(table, ct, true);
+            await _database.RequireTableAllowedAsync(table, ct, true);
             host.Database.TransactionalTable(table);
         }
     }
@@ -302,19 +302,19 @@ public sealed partial class FormService
         }
 
         var nip = await ReadKsefCompanyNipAsync(c, tx, false, ct);
-        var call = SourceKsefPurchaseClient.Request(rap, nip, number);
+        var call = SourceKsefPurchaseClient.Request(_configuration, nip, number);
         reply = await host.HttpEffects.SendExternal("ksef-read", call.Fingerprint, context.SourceHttpPosition++,
             () => host.Http.Send(call, ct), ct);
         SourceKsefPurchaseClient.Read(reply, nip, number, documentNumber, purchase);
         bytes = reply.ReceivedBytes;
         var updatedDigest = SourceKsefPurchaseClient.Digest(bytes);
         // The last argument tells the attachment save whether the content is unchanged.
-        await rao.SaveExistingKsefXmlAsync(
+        await _database.SaveExistingKsefXmlAsync(
             c,
             tx,
             info,
-            ran,
-            new AttachmentFtp(rat),
+            _catalog,
+            new AttachmentFtp(_errors),
             new AttachmentScope(scope.ConnectedAt, scope.UserId, scope.LoggedInAt),
             form,
             invoiceId,

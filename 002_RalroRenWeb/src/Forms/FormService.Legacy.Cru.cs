@@ -16,19 +16,19 @@ public sealed partial class FormService
         response.HostValues.Remove("cru:withdrawal-marker");
         try
         {
-            var endpoint = SourceCruWithdrawal.Endpoint(rap);
-            var delivery = await rao.MutateAsync(rap, async (conn, tx, info, token) =>
+            var endpoint = SourceCruWithdrawal.Endpoint(_configuration);
+            var delivery = await _database.MutateAsync(_configuration, async (conn, tx, info, token) =>
             {
                 // Every step here relies on one transaction; without one the withdrawal is refused
                 // instead of being written in parts.
                 if (tx == null) throw CruWithdrawalTransaction;
                 var audit = await Database.LegacyRecordAudit.CaptureAsync(conn, tx, info.Database, false, token);
-                await rao.EnterFormAsync(conn, tx, info, "03_rejestr_umow",
+                await _database.EnterFormAsync(conn, tx, info, "03_rejestr_umow",
                     "dk_rejestr_umow:default", changeId, scope, token);
-                var agreement = rao.CoreSchema switch
+                var agreement = _database.CoreSchema switch
                 {
                     CoreSchemaState.HasNamespaceRecordData => marker,
-                    CoreSchemaState.HasRegistryFields => (await ran.ExecuteScalarAsync(
+                    CoreSchemaState.HasRegistryFields => (await _catalog.ExecuteScalarAsync(
                         "SELECT cru_agreement FROM {0} WHERE agreement_id=@id AND id_oddzial=@dept AND marker<>''",
                         table: "dk_rejestr_umow",
                         connection: conn,
@@ -36,7 +36,7 @@ public sealed partial class FormService
                         parameters: [("@id", changeId)],
                         cancellationToken: token,
                         info: info)) ?? "",
-                    CoreSchemaState.Original => (await ran.ExecuteScalarAsync(
+                    CoreSchemaState.Original => (await _catalog.ExecuteScalarAsync(
                         "SELECT cru_umowy_id FROM {0} WHERE Id=@id AND id_oddzialu=@dept AND marker<>''",
                         table: "Rejestr_Umow",
                         connection: conn,
@@ -49,7 +49,7 @@ public sealed partial class FormService
                 // The reason is the Base64 text after the last colon of the marker. A marker with
                 // no colon is decoded as a whole.
                 var reason = InvoiceMail.Base64DecodeUtf8(marker[(marker.LastIndexOf(':') + 1)..]);
-                var lookup = rao.CoreSchema switch
+                var lookup = _database.CoreSchema switch
                 {
                     CoreSchemaState.HasNamespaceRecordData => "SELECT cru_id cru,typ type,bledy errors FROM " + BusinessTable(info.Database, "dk_rejestr_umow_cru_zmiany")
                         + " WHERE id_rec=@id AND kod=@k AND odz=@b AND u=@u AND status=closed AND bledy LIKE @marker COLLATE utf8mb4_bin LIMIT 1",
@@ -59,17 +59,17 @@ public sealed partial class FormService
                         + " WHERE id_rec=@id AND kod=@k AND odz=@b AND u=@u AND status='' AND bledy LIKE @marker COLLATE utf8mb4_bin LIMIT 1",
                     _ => throw new InvalidOperationException()
                 };
-                await using var selected = rao.Provider.CreateCommand(lookup, conn, tx);
+                await using var selected = _database.Provider.CreateCommand(lookup, conn, tx);
                 selected.AddWithValue("@id", changeId);
-                selected.AddWithValue("@k", rao.AdministrationUser!.Code);
+                selected.AddWithValue("@k", _database.AdministrationUser!.Code);
                 selected.AddWithValue("@b", scope.BranchId);
-                selected.AddWithValue("@u", rao.AdministrationUser.Id);
+                selected.AddWithValue("@u", _database.AdministrationUser.Id);
                 // The prefix starts with a NUL character and is compared in binary collation, so
                 // only entries written with this exact prefix and reason match.
                 selected.AddWithValue("@marker", "\0PEOPLE-WITHDRAW:" + reason + "%");
                 await using var reader = await selected.ExecuteReaderAsync(token);
                 if (!await reader.ReadAsync(token)) throw CruWithdrawalScope();
-                var id = rao.CoreSchema == CoreSchemaState.HasNamespaceRecordData
+                var id = _database.CoreSchema == CoreSchemaState.HasNamespaceRecordData
                     ? SourceCruWithdrawal.IdentityDigest(reader.GetInt64("cru"), reason)
                     : reader.GetString("cru");
                 var previous = reader.IsDBNull(reader.GetOrdinal("errors")) ? "" : reader.GetString("errors");
@@ -88,7 +88,7 @@ public sealed partial class FormService
                     || InvoiceMail.Base64DecodeUtf8(previous) != reason
                     || !record.IsValid())
                     throw CruWithdrawalScope();
-            var select = rao.CoreSchema switch
+            var select = _database.CoreSchema switch
             {
                 CoreSchemaState.HasNamespaceRecordData => "SELECT bledy errors FROM "
                     + CruTable(info, "dk_rejestr_umow_cru_zmiany") + " WHERE id=@id",
@@ -111,18 +111,18 @@ public sealed partial class FormService
                 conn,
                 tx,
                 info,
-                ran.Get("03_rejestr_umow", "dk_rejestr_umow:default"),
+                _catalog.Get("03_rejestr_umow", "dk_rejestr_umow:default"),
                 audit,
                 scope,
-                rao.AdministrationUser!,
+                _database.AdministrationUser!,
                 token);
             // The status moves to sending inside the same transaction that assembles the delivery,
             // so the external call is made only after that state is committed.
-            await SetCruStatusAsync(conn, tx, info, changeId, marker, rao.CoreSchema == CoreSchemaState.HasNamespaceRecordData
+            await SetCruStatusAsync(conn, tx, info, changeId, marker, _database.CoreSchema == CoreSchemaState.HasNamespaceRecordData
                 ? "WITHDRAW_SENDING" : "1", token);
             return new CruDelivery(agreement, record.Id, record.Reason, upload);
             }, true, ct, System.Data.IsolationLevel.ReadCommitted);
-            var client = rap.GetValue<bool>("SourceHttpLoopbackOnly")
+            var client = _configuration.GetValue<bool>("SourceHttpLoopbackOnly")
                 ? SourceHttpClient.LoopbackOnly : SourceHttpClient.Shared;
             var outcome = await SourceCruWithdrawal.SendAsync(
                 client, endpoint, delivery.Credential, delivery.RemoteId, delivery.Agreement, delivery.Reason, ct);
@@ -133,18 +133,18 @@ public sealed partial class FormService
             // An unknown outcome leaves the status at sending and writes nothing further, so the
             // agreement cannot be offered again before someone checks the registry by hand.
             if (outcome != SourceCruWithdrawal.Outcome.Unknown)
-            await rao.MutateAsync(rap, async (conn, tx, info, token) =>
+            await _database.MutateAsync(_configuration, async (conn, tx, info, token) =>
             {
                 if (tx == null) throw CruWithdrawalTransaction;
                 await SetCruStatusAsync(conn, tx, info, changeId,
-                    rao.CoreSchema == CoreSchemaState.HasNamespaceRecordData ? "WITHDRAW_SENDING" : "1",
+                    _database.CoreSchema == CoreSchemaState.HasNamespaceRecordData ? "WITHDRAW_SENDING" : "1",
                     outcome switch
                     {
-                        SourceCruWithdrawal.Outcome.Confirmed => rao.CoreSchema == CoreSchemaState.HasNamespaceRecordData ? "WITHDRAW_CONFIRMED" : "2",
-                        SourceCruWithdrawal.Outcome.Rejected => rao.CoreSchema == CoreSchemaState.HasNamespaceRecordData ? "WITHDRAW_REJECTED" : "3",
+                        SourceCruWithdrawal.Outcome.Confirmed => _database.CoreSchema == CoreSchemaState.HasNamespaceRecordData ? "WITHDRAW_CONFIRMED" : "2",
+                        SourceCruWithdrawal.Outcome.Rejected => _database.CoreSchema == CoreSchemaState.HasNamespaceRecordData ? "WITHDRAW_REJECTED" : "3",
                         _ => throw new InvalidOperationException()
                     }, token);
-                if (rao.CoreSchema == CoreSchemaState.Original && outcome == SourceCruWithdrawal.Outcome.Confirmed)
+                if (_database.CoreSchema == CoreSchemaState.Original && outcome == SourceCruWithdrawal.Outcome.Confirmed)
                     await using (var result = Database.DatabaseSession.Command(conn, tx, "UPDATE "
                         + CruTable(info, "dk_Rejestr_Umow") + " SET PK3156=@value WHERE Id=@agreement AND id_oddzialu=(SELECT id_oddzialu FROM "
                         + CruTable(info, "dk_Rejestr_Umow_CRU") + " WHERE id=@change)"))
@@ -175,12 +175,12 @@ public sealed partial class FormService
     {
         try
         {
-            await rao.MutateAsync(rap, async (conn, tx, info, token) =>
+            await _database.MutateAsync(_configuration, async (conn, tx, info, token) =>
             {
                 if (tx == null) throw CruWithdrawalScope();
                 var key = "dk_rejestr_umow:default";
                 var agreementScope = scope with { FormKey = key, RecordId = delivery.Agreement };
-                await rao.RequireFormScopeAsync(
+                await _database.RequireFormScopeAsync(
                     conn,
                     tx,
                     info,
@@ -189,16 +189,16 @@ public sealed partial class FormService
                     delivery.Agreement,
                     agreementScope,
                     token);
-                var form = ran.Get("03_rejestr_umow", key);
+                var form = _catalog.Get("03_rejestr_umow", key);
                 // The file name uses local server time to the second, so two archives for the same
                 // agreement in one second get the same name.
                 var name = $"cru-{delivery.Agreement}-wycofanie-{DateTime.Now:yyyyMMdd-HHmmss}.json";
-                return await rao.AddCruWithdrawalJsonAsync(
+                return await _database.AddCruWithdrawalJsonAsync(
                     conn,
                     tx,
                     info,
-                    ran,
-                    new Attachments.AttachmentFtp(rat),
+                    _catalog,
+                    new Attachments.AttachmentFtp(_errors),
                     new Attachments.AttachmentScope(scope.ConnectedAt, scope.UserId, scope.LoggedInAt),
                     form,
                     delivery.Agreement,

@@ -27,7 +27,7 @@ public sealed partial class FormService
         if (correction.ContainsKey("a_nip") || Empty(basis.GetValueOrDefault("a_id"))
             && new[] { "a_nazwa", "a_imie", "a_nazwisko" }.Any(correction.ContainsKey))
             throw DetachedCorrectionFailure(purchase);
-        await rao.RequireTableAllowedAsync("dk_faktury_pr", ct, true);
+        await _database.RequireTableAllowedAsync("dk_faktury_pr", ct, true);
         await RequireTransactionalTable(connection, transaction, info.Database, "dk_faktury", ct);
         await RequireTransactionalTable(connection, transaction, info.Database, "dk_faktury_pr", ct);
         var originalRows = await InvoiceChildService.ReadSavedRowsAsync(
@@ -71,7 +71,7 @@ public sealed partial class FormService
                 "dk_faktury_pr",
                 correctionRows.Select(row => row["id"]).ToArray()))
             throw ReadOnlyFormFailure();
-        var user = rao.AdministrationUser ?? throw ReadOnlyFormFailure();
+        var user = _database.AdministrationUser ?? throw ReadOnlyFormFailure();
         // The audit snapshot is taken before the update so the recorded change covers only this
         // link.
         var audit = await Database.LegacyRecordAudit.CaptureAsync(
@@ -202,12 +202,12 @@ public sealed partial class FormService
         // documents keep their rows unchanged.
         if (parent.Values.GetValueOrDefault("id_dt") != "0"
             || parent.Values.GetValueOrDefault("id_dl") != "3") return;
-        var source = ran.Get("04_faktury", InvoiceChildService.PositionFormKey(parent));
-        var config = ran.ReadFormConfig(source);
+        var source = _catalog.Get("04_faktury", InvoiceChildService.PositionFormKey(parent));
+        var config = _catalog.ReadFormConfig(source);
         var plan = new FormLifecyclePlan(
             source,
             config,
-            InvoiceFormPascalHost.CreateRuntime(raq),
+            InvoiceFormPascalHost.CreateRuntime(_pascal),
             null,
             null,
             null);
@@ -235,7 +235,7 @@ public sealed partial class FormService
                 ct,
                 native,
                 license,
-                rap);
+                _configuration);
             InvoiceChildService.NormalizeMarginProduct(plan, native, logic, []);
             RequireCompletedNativeDatabase(logic);
             foreach (var field in new[]
@@ -272,7 +272,7 @@ public sealed partial class FormService
         // error.
         if (form == null || form.Module != "03_rejestr_umow"
             || form.Key != "dk_rejestr_umow:default"
-            || rap["SourceCruWithdrawal:Origin"] == null
+            || _configuration["SourceCruWithdrawal:Origin"] == null
             || !Navigation.SourceListRow.ValidPhysical(id)
             || context.Host is not InvoiceFormPascalHost native
             || context.LoginIdentity == null

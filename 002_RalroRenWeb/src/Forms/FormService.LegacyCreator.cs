@@ -60,7 +60,7 @@ public sealed partial class FormService
         }
         var sql = save.Sql();
         var projectId = context.RecordId;
-        var before = await rao.ReadLegacyCreatorFormPages(sql.Connection, sql.Transaction, sql.Info, projectId, sql.Cancellation);
+        var before = await _database.ReadLegacyCreatorFormPages(sql.Connection, sql.Transaction, sql.Info, projectId, sql.Cancellation);
         var question = new NativeSourceQuestion("Wprowadź nazwę zakładki", "Nowa zakładka", site)
         {
             InputType = "creator-page",
@@ -74,7 +74,7 @@ public sealed partial class FormService
         sql = save.Sql();
         // The revision read before the prompt goes with the write, so the page is written against
         // the state the suggested caption came from.
-        var after = await rao.WriteLegacyCreatorPage(sql.Connection, sql.Transaction, sql.Info, projectId, before.Revision, caption, sql.Cancellation);
+        var after = await _database.WriteLegacyCreatorPage(sql.Connection, sql.Transaction, sql.Info, projectId, before.Revision, caption, sql.Cancellation);
         ProjectLegacyCreatorPages(context, after);
         return after.Pages.Count > 0;
     }

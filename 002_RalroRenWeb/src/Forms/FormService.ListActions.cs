@@ -63,7 +63,7 @@ public sealed partial class FormService
         DbConnection connection, DbTransaction transaction, ConnectionInfo info, FormSessionScope scope,
         LicenseStatus license, CancellationToken ct)
     {
-        SourceFormProgramAccess.Require(rap, rau, license, "04_faktury", "dk_faktury", "dk_faktury_pr");
+        SourceFormProgramAccess.Require(_configuration, _programs, license, "04_faktury", "dk_faktury", "dk_faktury_pr");
         await RequireTransactionalTable(connection, transaction, info.Database, "dk_faktury", ct);
         var code = link ? "invoice_advance_link" : "invoice_advance_unlink";
         var documents = new List<Dictionary<string, string?>>();

@@ -22,7 +22,7 @@ public sealed partial class FormService
         string table = arguments.Count > 0 ? arguments[0] : "";
         string variant = arguments.Count > 1 && arguments[1].Length > 0 ? arguments[1] : "default";
         string id = arguments.Count > 2 && arguments[2].Length > 0 ? arguments[2] : "0";
-        XmlForm form = ran.ResolveTableForm(table, variant, caller.Module)
+        XmlForm form = _catalog.ResolveTableForm(table, variant, caller.Module)
             ?? throw new ApiException(422, "list_dialog_target", "Nieobsługiwane źródłowe okno listy.");
         if (id != "0" && !SourceListRow.ValidPhysical(id))
             throw new ApiException(422, "list_dialog_target", "Nieobsługiwane źródłowe okno listy.");
@@ -30,7 +30,7 @@ public sealed partial class FormService
         // A new record needs the add permission (1) on the table, an existing one the edit
         // permission (2) on that record.
         if (!PascalPermissionScope.Check(context, id == "0" ? 1 : 2, form.Table, id)) throw ReadOnlyFormFailure();
-        await rao.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, id, null, ct);
+        await _database.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, id, null, ct);
         if (id != "0" && await ReadRecord(c, tx!, info.Database, form.Table, id, false, ct) is null)
             throw new ApiException(404, "list_dialog_record", "Otwierany rekord nie istnieje.");
     }

@@ -9,7 +9,7 @@ public sealed partial class FormService
     public Task<FormRecord> LoadAsync(string module, string key, string id, FormNavigationOrigin? origin,
         CancellationToken ct) =>
         _openingDialogs.Begin(job => LoadCoreAsync(module, key, id, origin, null, job.Cancellation, job: job),
-            rao.SourceContinuationCancellation, ct);
+            _database.SourceContinuationCancellation, ct);
 
     public Task<FormRecord> LoadAsync(string module, string key, string id, CancellationToken ct) =>
         LoadAsync(module, key, id, null, ct);

@@ -66,10 +66,10 @@ public sealed partial class FormService
 	{
 		var license = await RequireLicense(ct);
 		ValidateId(id, true);
-		var form = SourceSetupForms.Constrain(ran.Get(module, key));
+		var form = SourceSetupForms.Constrain(_catalog.Get(module, key));
 		RequireProgramAccess(form, license);
 		bool onlyModal = parentBinding?.OnlyModal == true;
-		bool readOnly = rao.ReadOnlyFormPreview || license?.ReadOnly == true || calendar?.ReadOnly == true
+		bool readOnly = _database.ReadOnlyFormPreview || license?.ReadOnly == true || calendar?.ReadOnly == true
 			|| gantt?.ReadOnly == true || resourcePlanner?.ReadOnly == true;
 		if (assistantDefaults != null)
 			foreach (FormField field in form.Fields.Where(field => field.Persist && !field.ReadOnly))
@@ -79,7 +79,7 @@ public sealed partial class FormService
 		{
 			module = module, key = key, id = id, origin = origin, originPhysicalId = id, license = license, form = form,
 			// The list the form is opened from, as the navigation catalogue holds it now.
-			originItem = origin is null ? null : (ras ?? new NavigationCatalog(rap)).GetCurrent(origin.Module ?? module, origin.Menu, origin.Item),
+			originItem = origin is null ? null : (_navigation ?? new NavigationCatalog(_configuration)).GetCurrent(origin.Module ?? module, origin.Menu, origin.Item),
 			onlyModal = onlyModal, readOnly = readOnly, defaults = defaults, relatedDefaults = defaults,
 			repeatRelatedDefaults = sourceDefaults, parentBinding = parentBinding, parentLease = parentLease,
 			virtualDialog = virtualDialog, documentDraft = documentDraft, sourceCalendar = calendar,
@@ -92,6 +92,6 @@ public sealed partial class FormService
 			currentCalendar = () => CurrentSourceCalendar(calendar!), currentGantt = () => CurrentSourceGantt(gantt!),
 			currentResourcePlanner = () => CurrentResourcePlanner(resourcePlanner!),
 		};
-		return (await rao.QueryAsync((c, tx, info, token) => state.RunOpeningAsync(token, c, tx, info), ct))!;
+		return (await _database.QueryAsync((c, tx, info, token) => state.RunOpeningAsync(token, c, tx, info), ct))!;
 	}
 }

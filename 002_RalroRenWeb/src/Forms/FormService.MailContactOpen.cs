@@ -17,14 +17,14 @@ public sealed partial class FormService
         var form = MailContactForm();
         var license = await RequireLicense(ct);
         RequireProgramAccess(form, license);
-        var status = await this.rao.GetStatusAsync(ct);
+        var status = await this._database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, form.Module, form.Key, "0");
         // Rejects the request if the database or user changed since the search that produced
         // request.Scope.
         if (scope != request.Scope)
             throw new ApiException(409, "mail_contact_scope",
                 "Baza lub użytkownik zmieniły się. Wyszukaj kontakt ponownie.");
-        var matches = await this.rao.FindMailContactsAsync(
+        var matches = await this._database.FindMailContactsAsync(
             form, scope, email, ct, request.Id);
         // "0" opens the form for a new record. An existing id is checked against the matches
         // below.
@@ -34,7 +34,7 @@ public sealed partial class FormService
         {
             // Status is read again here for the write check only. The scope above was built from
             // the earlier read.
-            var writeStatus = await this.rao.GetStatusAsync(ct);
+            var writeStatus = await this._database.GetStatusAsync(ct);
             if (((license?.ReadOnly ?? false) ||
                     writeStatus.ApplicationSession?.User.Role != 0 ||
                     writeStatus.Connection is not { } database ||
@@ -109,11 +109,11 @@ public sealed partial class FormService
         if ((confirmation ?? throw new NativeFormConfirmation(question)).Answer(question) != 6)
             return null;
         var form = lease.Plan.Form;
-        var scope = await rao.RequireFormScopeAsync(connection, transaction, info,
+        var scope = await _database.RequireFormScopeAsync(connection, transaction, info,
             form.Module, form.Key, "0", null, ct);
-        SourceFormProgramAccess.Require(rap, rau, license, form.Module,
+        SourceFormProgramAccess.Require(_configuration, _programs, license, form.Module,
             ["dk_faktury", "dk_faktury_pr"]);
-        await rao.RequireTableAllowedAsync(
+        await _database.RequireTableAllowedAsync(
             "dk_faktury_pr", ct, true);
         var rows = await InvoiceChildService.ReadSavedRowsAsync(connection,
             transaction, info, basis.Id, true, ct);

@@ -48,7 +48,7 @@ public sealed partial class FormService
         // 24 random bytes give a 48-character hex token, which is the exact length the answer
         // check below requires.
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-        var fingerprint = MenuFingerprint(ran.ReadConfig(origin.Module));
+        var fingerprint = MenuFingerprint(_catalog.ReadConfig(origin.Module));
         // The execution context is cloned at registration, so later changes to the live context do
         // not alter what the answer is validated against. Entries live for five minutes.
         _menuSelections[token] = new(owner, invocation, request,
@@ -122,18 +122,18 @@ public sealed partial class FormService
             || request.Tab is < 0 or > 31
             || !_menuSelections.TryGetValue(token, out var entry) || entry.Expires < DateTimeOffset.UtcNow
             || entry.Lifetime.IsCancellationRequested) throw MenuSelectionChanged();
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         // Each page request checks that the caller still holds the same session scope and module
         // configuration, and that every source file hashes to the SHA-256 recorded when the
         // selection began. Editing a source during the dialog invalidates it.
         if (FormSessionScope.From(status, entry.Owner.Module, entry.Owner.FormKey, entry.Owner.RecordId)
-                != entry.Owner || MenuFingerprint(ran.ReadConfig(entry.Owner.Module)) != entry.OriginFingerprint
+                != entry.Owner || MenuFingerprint(_catalog.ReadConfig(entry.Owner.Module)) != entry.OriginFingerprint
             || entry.Sources.Any(source => !ModuleFiles.Exists(source.Key)
                 || Convert.ToHexString(SHA256.HashData(ModuleFiles.ReadBytes(source.Key))) != source.Value))
             throw MenuSelectionChanged();
         var license = await RequireLicense(ct);
         var target = SelectionTarget(entry.Choice, license, request.Tab);
-        var page = await rao.QueryAsync(async (c, tx, info, current) =>
+        var page = await _database.QueryAsync(async (c, tx, info, current) =>
         {
             await RequireSelectionAccess(c, tx, info, target, current);
             // Rows are projected with the cloned context and its record id, not the owner's
@@ -151,7 +151,7 @@ public sealed partial class FormService
         new(409, "source_selection_changed", "Wybór wygasł, zmieniło się źródło lub uprawnienia. Otwórz opcję ponownie.");
     private NavigationItem CurrentNavigationForm(SourceNavigationFormBinding binding)
     {
-        var catalog = ras ?? new NavigationCatalog(rap);
+        var catalog = _navigation ?? new NavigationCatalog(_configuration);
         return catalog.GetCurrent(binding.Module, binding.Menu, binding.Item);
     }
 
@@ -181,7 +181,7 @@ public sealed partial class FormService
         var item = CurrentNavigationForm(binding);
         var license = await RequireLicense(ct)
             ?? throw new ApiException(403, "license_required", "Nie można potwierdzić uprawnień formularza.");
-        await rao.RequireNavigationFormIdentityAsync(c, tx, info, item, binding,
+        await _database.RequireNavigationFormIdentityAsync(c, tx, info, item, binding,
             license, ct, write);
         // Variant checks apply only to existing, bound records that have a variant selector.
         // Drafts and just-created rows skip them.
@@ -189,7 +189,7 @@ public sealed partial class FormService
         if (variation)
         {
             var declaredTable = binding.Plan.Table;
-            var rawVariant = await rao.NavigationVariantAsync(c, tx, info, item, binding.Row.PhysicalId, license, ct);
+            var rawVariant = await _database.NavigationVariantAsync(c, tx, info, item, binding.Row.PhysicalId, license, ct);
             // The record's stored variant is resolved to a form key the same way opening does. If
             // it no longer yields this form, the record changed type after opening.
             variation = EffectiveFormKey(declaredTable + ":" + rawVariant, license) != form.Key;
@@ -208,7 +208,7 @@ public sealed partial class FormService
         RequireNavigationFormRevision(context, form);
         // Drafts have no target row yet, so only revision checks apply.
         if (binding.Draft) return;
-        await rao.RequireNavigationFormTargetAsync(c, tx, info, binding, ct, write);
+        await _database.RequireNavigationFormTargetAsync(c, tx, info, binding, ct, write);
         // Once the target is confirmed, the key column is locked as read-only for the rest of the
         // session.
         context.HostValues[$"field:{binding.Plan.Column}:ReadOnly"] = "true";
@@ -236,7 +236,7 @@ public sealed partial class FormService
         // native key. The target check then runs with write access before the binding is replaced.
         var promoted = binding with { Draft = false, Created = true, RecordId = context.RecordId,
             Row = new(context.RecordId, native) };
-        await rao.RequireNavigationFormTargetAsync(c, tx, info, promoted, ct, true);
+        await _database.RequireNavigationFormTargetAsync(c, tx, info, promoted, ct, true);
         if (context.Values.ContainsKey(binding.Plan.Column)) context.Values[binding.Plan.Column] = native;
         SourceNavigationFormIdentity.Bind(context, promoted);
     }
@@ -244,7 +244,7 @@ public sealed partial class FormService
     internal async Task<object?> AvailableNavigationAsync(string module, string menu,
         string item, CancellationToken ct)
     {
-        var current = (ras ?? new NavigationCatalog(rap)).GetCurrent(module, menu, item);
+        var current = (_navigation ?? new NavigationCatalog(_configuration)).GetCurrent(module, menu, item);
         var binding = SourceNavigationFormIdentity.Read(current);
         return await AvailableAsync(binding.Table, ct, module, binding.Table + ":" + current.Variant);
     }
@@ -256,13 +256,13 @@ public sealed partial class FormService
         var license = await RequireLicense(ct);
         var binding = SourceNavigationFormIdentity.Read(source);
         var key = EffectiveFormKey(binding.Table + ":" + source.Variant, license);
-        var form = ran.ResolveNavigationForm(source.Module, binding.Table, key,
+        var form = _catalog.ResolveNavigationForm(source.Module, binding.Table, key,
             item => ProgramAllows(item.Module, item.Table, license));
         if (form is null || form.Hidden)
             throw new ApiException(422, "assistant_form_unavailable",
                 "Lista XML nie udostępnia formularza tego dokumentu.");
         var origin = new FormNavigationOrigin(source.Menu, source.Name, source.Module);
-        var status = expected ?? await rao.GetStatusAsync(ct);
+        var status = expected ?? await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, form.Module, form.Key, id);
         // Opening runs as a cancellable dialog job. A record is new when id is "0".
         return await _openingDialogs.Begin(job => LoadCoreAsync(
@@ -270,7 +270,7 @@ public sealed partial class FormService
             null, null, false, false, null, null, null, null, scope, null, null, null,
             job, null, false, null, null, null, null, null,
             assistantDefaults is null ? null : new(assistantDefaults), id == "0"),
-            rao.SourceContinuationCancellation, ct);
+            _database.SourceContinuationCancellation, ct);
     }
 
     internal async Task<object?> DescribeAssistantRecordAsync(NavigationItem source, CancellationToken ct)
@@ -279,7 +279,7 @@ public sealed partial class FormService
         var license = await RequireLicense(ct);
         var binding = SourceNavigationFormIdentity.Read(source);
         var key = EffectiveFormKey(binding.Table + ":" + source.Variant, license);
-        var form = ran.ResolveNavigationForm(source.Module, binding.Table, key,
+        var form = _catalog.ResolveNavigationForm(source.Module, binding.Table, key,
             item => ProgramAllows(item.Module, item.Table, license));
         if (form is null || form.Hidden) return null;
         RequireProgramAccess(form, license);
@@ -299,12 +299,12 @@ public sealed partial class FormService
     {
         var license = await RequireLicense(ct);
         ValidateId(id, true);
-        var owner = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var owner = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         // The session lease is held for the whole call, and a pending modal flow blocks object
         // buttons.
         using var lease = await _sessions.AcquireAsync(request.SessionId, owner, ct);
         _modalFlows.RequireIdle(request.SessionId);
-        if (rar?.DeveloperEnabled ?? false) lease.ReloadSources();
+        if (_licenses?.DeveloperEnabled ?? false) lease.ReloadSources();
         RequireProgramAccess(lease.Plan.Form, license);
         var definition = SourceXmlButtons.ObjectButton(
             request.Button, request.ButtonItem, lease.Context, lease.Plan.Layout);
@@ -353,7 +353,7 @@ public sealed partial class FormService
         Func<DbConnection, DbTransaction?, ConnectionInfo, CancellationToken, Task<FormObjectResult>> run =
             (c, tx, info, token) => RunObjectCommandAsync(handler, request, button, scope, plan, context, printVersion,
                 parentPrintVersion, module, ownerTable, license, browsers, c, tx, info, token);
-        return request.SaveLayout ? await rao.MutateAsync(rap, run, true, ct) : await rao.QueryAsync(run, ct);
+        return request.SaveLayout ? await _database.MutateAsync(_configuration, run, true, ct) : await _database.QueryAsync(run, ct);
     }
 
     public async Task<FormRecord> ResumeOpeningAsync(string module, string key, string id,
@@ -361,7 +361,7 @@ public sealed partial class FormService
     {
         ValidateId(id, true);
         await RequireLicense(ct);
-        var owner = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var owner = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         // The reply is matched against the pending opening dialog of this exact session scope.
         return await _openingDialogs.Reply(owner, request, ct);
     }
@@ -370,7 +370,7 @@ public sealed partial class FormService
         CancellationToken ct)
     {
         ValidateId(id, true);
-        var owner = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var owner = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         await _openingDialogs.Cancel(owner, token);
     }
 }

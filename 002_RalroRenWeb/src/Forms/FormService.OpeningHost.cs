@@ -136,8 +136,8 @@ public sealed partial class FormService
 
                 // Program access and table write permission for the child table are checked before
                 // the draft is bound or written, so a refused draft leaves no rows behind.
-                SourceFormProgramAccess.Require(openingState.service.rap, openingState.service.rau, openingState.license, openingState.module, openingState.form.Table, openingState.documentDraft.ChildTable);
-                openingState.service.rao.RequireTableAllowedAsync(openingState.documentDraft.ChildTable, token, true).GetAwaiter().GetResult();
+                SourceFormProgramAccess.Require(openingState.service._configuration, openingState.service._programs, openingState.license, openingState.module, openingState.form.Table, openingState.documentDraft.ChildTable);
+                openingState.service._database.RequireTableAllowedAsync(openingState.documentDraft.ChildTable, token, true).GetAwaiter().GetResult();
                 openingState.documentDraft.Bind(state);
                 openingState.documentDraft.MaterializeAsync(c, tx, info, token, null, null, null, null).GetAwaiter().GetResult();
             }
@@ -161,7 +161,7 @@ public sealed partial class FormService
 
             a = openingState.service.AttachNativeHost(openingState.prepared.Plan, state, c, tx, info, openingState.id, token, openingState.license, nativeParent, null, false, null);
             // Without an opening binder the native host is returned as attached.
-            return openingState.opening?.Bind(state, a, openingState.documentDraft == null, openingState.openingDialog != null, openingState.service.rba != null) ?? a;
+            return openingState.opening?.Bind(state, a, openingState.documentDraft == null, openingState.openingDialog != null, openingState.service._currencyImport != null) ?? a;
         }
     }
 
@@ -769,9 +769,9 @@ public sealed partial class FormService
         {
             // Device settings are read first so the ELZAB confirmation can run before the receipt
             // is sent to the printer.
-            RalroRen.Web.Devices.DevicePreferenceValue settings = new RalroRen.Web.Devices.DeviceSettings(run.service.rap).GetAsync(token).GetAwaiter().GetResult();
+            RalroRen.Web.Devices.DevicePreferenceValue settings = new RalroRen.Web.Devices.DeviceSettings(run.service._configuration).GetAsync(token).GetAwaiter().GetResult();
             bool automaticJournalPrint = run.ConfirmElzabSale(settings);
-            return run.service.rao.PrintFiscalSaleAsync(c, tx, info, run.context.RecordId, documentId, settings, run.service.raz, token, 0, automaticJournalPrint).GetAwaiter().GetResult();
+            return run.service._database.PrintFiscalSaleAsync(c, tx, info, run.context.RecordId, documentId, settings, run.service._fiscal, token, 0, automaticJournalPrint).GetAwaiter().GetResult();
         }
     }
 

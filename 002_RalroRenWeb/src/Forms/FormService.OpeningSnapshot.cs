@@ -48,7 +48,7 @@ public sealed partial class FormService
         // resolution.
         LicenseStatus license = await RequireLicense(token);
         RequireProgramAccess(opening.Plan.Form, license);
-        await rao.RequireFormScopeAsync(
+        await _database.RequireFormScopeAsync(
             connection,
             transaction,
             info,
@@ -62,7 +62,7 @@ public sealed partial class FormService
         // source; a read-only open requires an existing event or record, while an editable open
         // may create one.
         if (sourceCalendar is not null)
-            await rao.RequireSourceCalendarFormAsync(
+            await _database.RequireSourceCalendarFormAsync(
                 connection,
                 transaction,
                 info,
@@ -75,7 +75,7 @@ public sealed partial class FormService
                 !readOnly
             );
         if (sourceGantt is not null)
-            await rao.RequireSourceGanttFormAsync(
+            await _database.RequireSourceGanttFormAsync(
                 connection,
                 transaction,
                 info,
@@ -88,7 +88,7 @@ public sealed partial class FormService
                 !readOnly
             );
         if (sourceResourcePlanner is not null)
-            await rao.RequireResourcePlannerFormAsync(
+            await _database.RequireResourcePlannerFormAsync(
                 connection,
                 transaction,
                 info,
@@ -174,12 +174,12 @@ public sealed partial class FormService
             true
         );
         LegacyFormLayout source = opening.Plan.Layout;
-        // Layout resolution by navigation permissions happens only when rar is set; otherwise the
+        // Layout resolution by navigation permissions happens only when _licenses is set; otherwise the
         // plan's layout is used as it stands and feeds the fingerprint unchanged.
-        if (rar is not null)
+        if (_licenses is not null)
         {
             NavigationPermissionContext contextNavigation =
-                await rao.GetNavigationPermissionContextAsync(
+                await _database.GetNavigationPermissionContextAsync(
                     connection,
                     transaction,
                     info,
@@ -187,7 +187,7 @@ public sealed partial class FormService
                     LegacyFormLayoutService.RequiredConditions(source),
                     form.Table
                 );
-            LegacyFormLayoutService layouts = new(new LegacyFormLayoutCatalog(ran), rao, rar);
+            LegacyFormLayoutService layouts = new(new LegacyFormLayoutCatalog(_catalog), _database, _licenses);
             // Layout rules are evaluated against the current field values: the stored row's wire
             // values, or each field's default for a new record, with nulls mapped to empty strings
             // and names matched case-insensitively.

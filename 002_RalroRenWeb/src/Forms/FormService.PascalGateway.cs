@@ -29,10 +29,10 @@ public sealed partial class FormService
         // created for.
         if (context.RecordId != "0" || context.DraftRelationId != draft.RelationId)
             throw SourceFormDraft.Failure("Bufor nie odpowiada bieżącej sesji formularza.");
-        if (rar is null || license is null) throw SourceFormDraft.Failure("Brak bieżącego kontekstu licencji.");
+        if (_licenses is null || license is null) throw SourceFormDraft.Failure("Brak bieżącego kontekstu licencji.");
         var conditions = await database.GetNavigationPermissionContextAsync(c, tx, info, ct,
             LegacyFormLayoutService.RequiredConditions(layout), plan.Form.Table);
-        var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(catalog), database, rar).Resolve(layout,
+        var resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(catalog), database, _licenses).Resolve(layout,
             license, conditions with {CurrentTable = plan.Form.Table, FieldValues = context.Values});
         foreach (var binding in draft.Bindings)
         {
@@ -258,7 +258,7 @@ public sealed partial class FormService
             var values = new Dictionary<string, string?>(lease.Context.Values,
                 StringComparer.OrdinalIgnoreCase);
             foreach (var (key, value) in request.Values) values[key] = value ?? "";
-            if (rar is not null)
+            if (_licenses is not null)
             {
                 var conditions = await database.GetNavigationPermissionContextAsync(
                     connection, transaction, info, token,

@@ -84,7 +84,7 @@ public sealed partial class FormService
             null, job.Cancellation, null, null, false, false,
             null, null, null, null, null, null, null, null,
             job, null, false, null, null, review, null, null, null, false),
-            rao.SourceContinuationCancellation,
+            _database.SourceContinuationCancellation,
             ct);
     internal async Task<SourcePhotoMethods.Result> RunPhotoListMethodAsync(
         SourcePhotoListReview opening,
@@ -101,7 +101,7 @@ public sealed partial class FormService
         // becomes a 409 asking for a fresh check.
         var license = await RequireLicense(ct) ?? throw new ApiException(403,
             "license_required", "Nie można potwierdzić licencji.");
-        var listSnapshot = ras?.GetCurrent(opening.List.Module,
+        var listSnapshot = _navigation?.GetCurrent(opening.List.Module,
             opening.List.Menu, opening.List.Name);
         if (listSnapshot is null)
             throw PhotoListChanged();
@@ -109,17 +109,17 @@ public sealed partial class FormService
         if (!NavigationCatalog.SameSource(list, opening.List))
             throw PhotoListChanged();
         var action = PhotoListAction(list, opening.Action);
-        var result = await rao.MutateAsync<SourcePhotoMethods.Result>(rap, (c, tx, info, token) =>
-            rao.AuthorizedListScriptAsync<SourcePhotoMethods.Result>(c, tx, info,
+        var result = await _database.MutateAsync<SourcePhotoMethods.Result>(_configuration, (c, tx, info, token) =>
+            _database.AuthorizedListScriptAsync<SourcePhotoMethods.Result>(c, tx, info,
                 list, action, [], null, opening.ListScope,
                 (connection, transaction, current, scope, cancellation) =>
                 {
                     // The window check and the form hash comparison run inside the authorized
                     // transaction. This way the script runs against the same definition that was
                     // reviewed.
-                    rao.RequireCurrentSourceListWindow(list, opening.Window);
+                    _database.RequireCurrentSourceListWindow(list, opening.Window);
                     var form = PhotoListForm(list, license);
-                    var source = ran.ReadFormConfig(form);
+                    var source = _catalog.ReadFormConfig(form);
                     if (form.Module != opening.Form.Module || form.Key != opening.Form.Key ||
                         PhotoFormHash(source) != opening.FormHash)
                         throw PhotoListChanged();
@@ -144,13 +144,13 @@ public sealed partial class FormService
                         LocalNow = () => opening.Source.ReferenceTime
                     };
                     InvoiceFormPascalHost.AttachSource(context, connection, transaction,
-                        current, form, source, false, cancellation, null, license, rap);
-                    return Task.FromResult(SourcePhotoMethods.Run(raq, scriptPath,
+                        current, form, source, false, cancellation, null, license, _configuration);
+                    return Task.FromResult(SourcePhotoMethods.Run(_pascal, scriptPath,
                         options.Plan, context, field, kind, keyCode, table => {
                             // An empty table name needs no program access check. Every other table
                             // named by the script must be accessible for the form's module.
                             if (table.Length != 0) SourceFormProgramAccess.Require(
-                                rap, rau, license, form.Module, [table]);
+                                _configuration, _programs, license, form.Module, [table]);
                         }, selected, options.Sources));
                 }, token, false, false, null, null, false, null, null),
             true, ct, IsolationLevel.ReadCommitted, () => false, null, null, null);
@@ -164,27 +164,27 @@ public sealed partial class FormService
     {
         var license = await RequireLicense(ct) ?? throw new ApiException(403,
             "license_required", "Nie można potwierdzić licencji.");
-        var listSnapshot = ras?.GetCurrent(module, menu, item);
+        var listSnapshot = _navigation?.GetCurrent(module, menu, item);
         if (listSnapshot is null)
             throw PhotoListChanged();
         var list = listSnapshot;
         var action = PhotoListAction(list, actionKey);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, menu + "/" + item, "List");
         // Submitted values are copied with ordinal comparison. A null fields argument means no
         // owner lookup and no add/edit permission check.
         var submitted = fields is null ? new Dictionary<string, string>(StringComparer.Ordinal) :
             new Dictionary<string, string>(fields, StringComparer.Ordinal);
-        var review = await rao.ListScriptOperationAsync<SourcePhotoListReview>(rap, list, action, [],
+        var review = await _database.ListScriptOperationAsync<SourcePhotoListReview>(_configuration, list, action, [],
             null, scope, async (connection, transaction, info, currentScope, token) =>
             {
-                rao.RequireCurrentSourceListWindow(list, window);
+                _database.RequireCurrentSourceListWindow(list, window);
                 var form = PhotoListForm(list, license);
                 var source = await ReadPhotoListSource(list, action, form, currentScope,
                     license, connection, transaction, info, token, referenceTime);
                 var bound = source.Plan.BindValues(form, submitted, owned);
                 var foundOwner = fields is null ? "" :
-                    await rao.ResolvePhotoListOwnerAsync(connection, transaction,
+                    await _database.ResolvePhotoListOwnerAsync(connection, transaction,
                         info, list, source.Plan, bound, license, token);
                 // Owner "0" means a new record, so the list must offer "add". Any other owner
                 // requires "edit".
@@ -192,7 +192,7 @@ public sealed partial class FormService
                     RequirePhotoListAction(list, foundOwner);
                 return new SourcePhotoListReview(list, actionKey, currentScope, form,
                     PhotoMedia(form, source.Plan.Destination), foundOwner, source, submitted,
-                    bound.Fields, PhotoFormHash(ran.ReadFormConfig(form)), owned)
+                    bound.Fields, PhotoFormHash(_catalog.ReadFormConfig(form)), owned)
                 { Window = window };
             }, ct, false, false, IsolationLevel.Serializable, null, null, null, false, null, null, null);
         return review;
@@ -236,12 +236,12 @@ public sealed partial class FormService
             throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
         var review = write.Review;
         var form = plan.Form;
-        var listSnapshot = ras?.GetCurrent(review.List.Module,
+        var listSnapshot = _navigation?.GetCurrent(review.List.Module,
             review.List.Menu, review.List.Name);
         if (listSnapshot is null)
             throw PhotoListChanged();
         var list = listSnapshot;
-        rao.RequireCurrentSourceListWindow(list, review.Window);
+        _database.RequireCurrentSourceListWindow(list, review.Window);
         if (!NavigationCatalog.SameSource(review.List, list))
             throw PhotoListChanged("Zmieniła się definicja listy.");
         var ownerForm = PhotoListForm(list, license);
@@ -249,7 +249,7 @@ public sealed partial class FormService
         // the form. Either one differing from the review rejects the write.
         if (ownerForm.Module != form.Module || ownerForm.Key != form.Key ||
             PhotoFormHash(plan.OwnerSource) != review.FormHash ||
-            PhotoFormHash(ran.ReadFormConfig(ownerForm)) != review.FormHash)
+            PhotoFormHash(_catalog.ReadFormConfig(ownerForm)) != review.FormHash)
             throw PhotoListChanged($"Zmieniła się definicja formularza {form.Key}.");
         // The media target and the script snapshot must still match the review. Otherwise photos
         // could go to a different place than the one the user approved.
@@ -259,7 +259,7 @@ public sealed partial class FormService
         var action = PhotoListAction(list, review.Action);
         // The callback does nothing. The call only re-runs list authorization inside the current
         // transaction.
-        await rao.AuthorizedListScriptAsync<bool>(connection, transaction, info, list, action,
+        await _database.AuthorizedListScriptAsync<bool>(connection, transaction, info, list, action,
             [], null, review.ListScope, (_, _, _, _, _) => Task.FromResult(true), ct,
             false, false, null, null, false, null, null);
     }
@@ -268,7 +268,7 @@ public sealed partial class FormService
         DbTransaction? transaction, ConnectionInfo info, LicenseStatus license,
         CancellationToken ct)
     {
-        var navigation = await rao.GetNavigationPermissionContextAsync(connection,
+        var navigation = await _database.GetNavigationPermissionContextAsync(connection,
             transaction, info, ct, LegacyFormLayoutService.RequiredConditions(plan.Layout),
             plan.Form.Table, null);
         // Layout conditions are evaluated against the current field values, not the stored ones.
@@ -299,7 +299,7 @@ public sealed partial class FormService
         var identity = new PascalLoginIdentity(scope.UserId, scope.BranchId);
         PascalDatabaseHost? numberReader = null;
         PascalLoginIdentity? numberIdentity = null;
-        var options = await SourcePhotoCollector.ResolveListAsync(raq, scriptPath,
+        var options = await SourcePhotoCollector.ResolveListAsync(_pascal, scriptPath,
             action.Handler, form, identity, ct, referenceTime, (context, arguments) => {
                 // The number reader is built lazily and rebuilt only when the login identity
                 // changes. The list only previews the next symbol: nothing is locked or stored.
@@ -310,7 +310,7 @@ public sealed partial class FormService
                 }
                 var reader = numberReader;
                 return LegacyPascalSymbols.Peek(reader, context,
-                    () => InvoiceFormPascalHost.ReadNumberIdentity(reader, context.LoginIdentity!), arguments, rao.SourceBuffers);
+                    () => InvoiceFormPascalHost.ReadNumberIdentity(reader, context.LoginIdentity!), arguments, _database.SourceBuffers);
             });
         // The gallery destination allows no output format. A non-empty Output is valid only for
         // attachments.
@@ -327,12 +327,12 @@ public sealed partial class FormService
         if (list.ListScripts is not { Count: 1 } scripts ||
             !ProgramAllows(scripts[0].Module, form.Table, license))
             throw SourcePhotoPlan.Invalid("Lista wymaga jednego dostępnego skryptu kolektora.");
-        return ran.ResolveScript(scripts[0].Module, scripts[0].File);
+        return _catalog.ResolveScript(scripts[0].Module, scripts[0].File);
     }
     private XmlForm PhotoListForm(NavigationItem list, LicenseStatus license)
     {
         // With no explicit form key, the key defaults to "table:variant".
-        var form = ran.ResolveNavigationForm(list.Module, list.Table,
+        var form = _catalog.ResolveNavigationForm(list.Module, list.Table,
             list.FormKey ?? list.Table + ":" + list.Variant, candidate =>
                 ProgramAllows(candidate.Module, candidate.Table, license)) ??
             throw SourcePhotoPlan.Invalid("Brak formularza źródłowej listy dla kolektora.");
@@ -341,7 +341,7 @@ public sealed partial class FormService
     }
     private string PhotoMedia(XmlForm form, string kind)
     {
-        var layout = new LegacyFormLayoutCatalog(ran).Get(form.Module, form.Key);
+        var layout = new LegacyFormLayoutCatalog(_catalog).Get(form.Module, form.Key);
         var media = layout.Actions.Where(action => action.Kind == kind &&
             action.Supported && !action.Hidden).ToArray();
         // Zero matches and several matches are both rejected. The destination has to be

@@ -175,7 +175,7 @@ public sealed partial class FormService
             await Task.Run(() =>
             {
                 ct.ThrowIfCancellationRequested();
-                var form = ran.Get(module, key);
+                var form = _catalog.Get(module, key);
                 RequireProgramAccess(form, license);
                 // Only buffer-window forms are prepared here, with no defaults and no prior plan.
                 if (form.BufferWindow)
@@ -185,7 +185,7 @@ public sealed partial class FormService
                         ct);
                 }
                 ct.ThrowIfCancellationRequested();
-                ran.WarmPreviewEditorIndex();
+                _catalog.WarmPreviewEditorIndex();
             }, ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -242,7 +242,7 @@ public sealed partial class FormService
         FormSessions.Lease? parent, bool continuingFlow)
     {
         var owner = entry.Owner;
-        var form = ran.Get(lease.Scope.Module, lease.Scope.FormKey);
+        var form = _catalog.Get(lease.Scope.Module, lease.Scope.FormKey);
         // A continuing flow may have moved to another record id, and its revisions are not
         // compared. A fresh click must match the session, scope and both revisions exactly.
         var requestScope = continuingFlow
@@ -253,7 +253,7 @@ public sealed partial class FormService
         if (owner.SessionId != lease.Id || requestScope != lease.Scope
             || (!continuingFlow && (owner.Revision != lease.Revision
             || owner.ParentRevision != parent?.Revision))
-            || ran.ReadFormConfig(form).ToString(SaveOptions.DisableFormatting)
+            || _catalog.ReadFormConfig(form).ToString(SaveOptions.DisableFormatting)
             != owner.Plan.OwnerSource.ToString(SaveOptions.DisableFormatting)
             || !owner.Plan.SameScriptSnapshot(lease.Plan.ReloadSources()))
         {
@@ -294,7 +294,7 @@ public sealed partial class FormService
         string module, string key, string id,
         SourceFormPreviewRequest request, CancellationToken ct = default)
     {
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         var job = _printJobs.Get(request.JobId);
         var actions = job.FormActions
@@ -317,7 +317,7 @@ public sealed partial class FormService
         string module, string key, string id,
         SourceFormPreviewRequest request, CancellationToken ct)
     {
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         var job = _printJobs.Get(request.JobId);
         var actions = job.ChildActions
@@ -366,13 +366,13 @@ public sealed partial class FormService
         ChildPreviewEntry entry, FormSessions.Lease lease, string xml)
     {
         var owner = entry.Owner;
-        var form = ran.Get(lease.Scope.Module, lease.Scope.FormKey);
+        var form = _catalog.Get(lease.Scope.Module, lease.Scope.FormKey);
         if (owner.Scope != lease.Scope
             || owner.SessionId != lease.Id
             || owner.Revision != lease.Revision
             || owner.Lifetime.IsCancellationRequested
             || owner.Xml != xml
-            || ran.ReadFormConfig(form).ToString(SaveOptions.DisableFormatting)
+            || _catalog.ReadFormConfig(form).ToString(SaveOptions.DisableFormatting)
                 != owner.Plan.OwnerSource.ToString(SaveOptions.DisableFormatting)
             || !owner.Plan.SameScriptSnapshot(lease.Plan.ReloadSources()))
         {
@@ -448,9 +448,9 @@ public sealed partial class FormService
             // If a connection is given, the caller's transaction and info are used and must both
             // be non-null.
             var context_ = connection is null
-                ? await rao.GetNavigationPermissionContextAsync(
+                ? await _database.GetNavigationPermissionContextAsync(
                     ct, predicates, layout.Table)
-                : await rao.GetNavigationPermissionContextAsync(
+                : await _database.GetNavigationPermissionContextAsync(
                     connection, transaction!, info!, ct, predicates,
                     layout.Table);
             if (readRecipient)

@@ -46,7 +46,7 @@ public sealed partial class FormService
             FormKey = state.Plan.Form.Key,
             RecordId = RowId(logicalId)
         };
-        await rao.RequireFormScopeAsync(
+        await _database.RequireFormScopeAsync(
             c, tx, info, state.Plan.Form.Module, state.Plan.Form.Key,
             RowId(logicalId), childScope, token);
         await SourceAdditionalFields.VerifyAsync(

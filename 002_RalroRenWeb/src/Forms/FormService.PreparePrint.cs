@@ -18,13 +18,13 @@ public sealed partial class FormService
         ValidateId(id);
         if (module == "04_faktury" && key == "dk_faktury:idsprzedazowa")
         {
-            RequireProgramAccess(ran.Get(module, key), license);
+            RequireProgramAccess(_catalog.Get(module, key), license);
             var template = request.TemplateId is null ? null
-                : LegacyFormPrintTemplates.Select(new LegacyFormLayoutCatalog(ran).Get(module, key), request.TemplateId);
+                : LegacyFormPrintTemplates.Select(new LegacyFormLayoutCatalog(_catalog).Get(module, key), request.TemplateId);
             return await invoices.PrepareAsync(id, ct, null, request.Version,
                 template?.File is (null or "" or "#SYSTEM#" or "#standard#") ? null : template.File, template?.Caption);
         }
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         var sessionId = request.SessionId ?? (await LoadAsync(module, key, id, ct)).SessionId
             ?? throw new ApiException(422, "print_form_session", "Otwórz formularz przed wydrukiem.");
         using var lease = await _sessions.AcquireAsync(sessionId, scope, ct);
@@ -35,7 +35,7 @@ public sealed partial class FormService
         {
             return new FormObjectResult(null, null, null) { PrintRequested = true };
         }
-        return await rao.QueryAsync<object>(async (c, tx, info, token) =>
+        return await _database.QueryAsync<object>(async (c, tx, info, token) =>
         {
             var snapshot = await new DefaultPrintRequest
             {

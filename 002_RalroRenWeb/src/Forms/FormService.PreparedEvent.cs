@@ -98,9 +98,9 @@ public sealed partial class FormService
                     throw new ApiException(403, "form_reminder_identity", "Dodanie przypomnienia wymaga zalogowanego użytkownika.");
                 // The reminder form is opened only after both program access and form scope checks
                 // pass for a new record "0".
-                XmlForm reminderForm = service.ran.Get("00_system", "dk_cron:default");
+                XmlForm reminderForm = service._catalog.Get("00_system", "dk_cron:default");
                 service.RequireProgramAccess(reminderForm, form.license);
-                await service.rao.RequireFormScopeAsync(run.c, run.tx, run.info, reminderForm.Module, reminderForm.Key, "0", null, run.token);
+                await service._database.RequireFormScopeAsync(run.c, run.tx, run.info, reminderForm.Module, reminderForm.Key, "0", null, run.token);
                 Dictionary<string, string> reminderDefaults = SourceFormReminders.Defaults(reminder, form.context, form.lease.Scope.UserId,
                     form.context.OperationNow?.Invoke() ?? form.context.LocalNow());
                 FormOpenCommand reminderCommand = new(reminderForm.Module, reminderForm.Key, "0", reminderForm.Caption);
@@ -184,7 +184,7 @@ public sealed partial class FormService
                     // The add permission on the form's table is checked only after the user
                     // confirms.
                     if (!PascalPermissionScope.Check(1, generatedCopyForm.Table, "0")) throw new ApiException(403, "document_template_copy_access", "Bieżące konto nie może dodawać dokumentów tego typu.");
-                    await service.rao.RequireFormScopeAsync(run.c, run.tx, run.info, generatedCopyForm.Module, generatedCopyForm.Key, "0", null, run.token);
+                    await service._database.RequireFormScopeAsync(run.c, run.tx, run.info, generatedCopyForm.Module, generatedCopyForm.Key, "0", null, run.token);
                     Dictionary<string, string> generatedCopyDefaults = SourceGeneratedDocumentCopy.Defaults(generatedCopyForm, form.context);
                     FormOpenCommand generatedCopyCommand = new(generatedCopyForm.Module, generatedCopyForm.Key, "0", generatedCopyForm.Caption);
                     form.openRequested = generatedCopyCommand with { OpenToken = service._sourceOpens.Issue(form.lease.Scope, generatedCopyCommand, generatedCopyDefaults, null, null, null, form.lease.SourceContinuationCancellation, null, null, null, null) };
@@ -265,7 +265,7 @@ public sealed partial class FormService
                 if (form.context.AsyncInvoke is null) throw new ApiException(422, "form_native_context", "Ten host nie udostępnia adaptera wywołania natywnego.");
                 // Importing rates needs the import adapter, so it fails before invocation when
                 // that adapter is absent.
-                if (nativeHandler.Equals("ImportujKursy", StringComparison.OrdinalIgnoreCase) && service.rba is null) throw new ApiException(422, "reference_import_context", "Ten host nie udostępnia adaptera importu kursów.");
+                if (nativeHandler.Equals("ImportujKursy", StringComparison.OrdinalIgnoreCase) && service._currencyImport is null) throw new ApiException(422, "reference_import_context", "Ten host nie udostępnia adaptera importu kursów.");
                 // The outer call site is saved and then restored in the finally block. That way a
                 // nested or failing invocation never leaves this button's site as the active one.
                 PascalHostCallSite outer = form.context.ActiveHostCallSite;
@@ -365,7 +365,7 @@ public sealed partial class FormService
                             long parentId = form.context.DraftRelationId!.Value;
                             await FormLifecyclePlan.RunAsync([script with { Script = script.Script.ForHooks("fUstawPolaFak") }],
                                 "fUstawPolaFak", form.context, form.runs, new object?[] { "" });
-                            XmlForm sales = service.ran.Get(form.module, "dk_faktury_pr:sprzedaz");
+                            XmlForm sales = service._catalog.Get(form.module, "dk_faktury_pr:sprzedaz");
                             long created = await InvoiceChildService.MaterializeAsync(run.c, run.tx, run.info, sales,
                                 prepared.Position(parentId, false), form.lease.Scope, run.token);
                             form.selectedDraftRows = await InvoiceChildService.ReadDraftRowsAsync(run.c, run.tx, run.info, parentId, run.token);

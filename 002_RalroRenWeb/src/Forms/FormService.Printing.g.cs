@@ -20,10 +20,10 @@ public sealed partial class FormService
         LegacyChildPhysicalColumn[] columns,
         CancellationToken cancellationToken)
     {
-        return rao.QueryAsync(
+        return _database.QueryAsync(
             async (c, tx, info, token) =>
             {
-                await rao.RequireFormScopeAsync(
+                await _database.RequireFormScopeAsync(
                     c,
                     tx,
                     info,
@@ -40,7 +40,7 @@ public sealed partial class FormService
                     info,
                     token,
                     false);
-                await rao.RequireApplicationPrintAsync(
+                await _database.RequireApplicationPrintAsync(
                     c,
                     tx,
                     info,

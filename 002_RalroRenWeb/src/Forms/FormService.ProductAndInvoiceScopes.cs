@@ -91,7 +91,7 @@ public sealed partial class FormService
                 throw new ApiException(409, "cart_transaction", "Brak transakcji wyboru produktu.");
             }
 
-            await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+            await service._database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
             await FormService.RequireProductRecordVersion(c, tx, info.Database, lease, token);
             PascalExecutionContext parent = await service.PrepareRelatedParentAsync(lease.Parent, parentLease, lease.Plan.Form, lease.Scope.RecordId, c, tx, info, license, token, false, true);
             FormService.RequireRelatedChildValues(lease.Parent, context);
@@ -397,7 +397,7 @@ public sealed partial class FormService
         {
             // Both the XML form config and the script snapshot are reloaded and compared; a change
             // to either means the quick edit was built against an outdated definition.
-            if (!XNode.DeepEquals(service.ran.ReadFormConfig(service.ran.Get(module, key)), plan.OwnerSource) || !plan.SameScriptSnapshot(plan.ReloadSources()))
+            if (!XNode.DeepEquals(service._catalog.ReadFormConfig(service._catalog.Get(module, key)), plan.OwnerSource) || !plan.SameScriptSnapshot(plan.ReloadSources()))
             {
                 throw new ApiException(409, "quick_text_source_changed", "Definicja formularza zmieniła się. Otwórz go ponownie.");
             }

@@ -20,18 +20,18 @@ public sealed partial class FormService
     {
         using var phase = OperationTrace.Measure("form.prepare-list-print");
         var license = await RequireLicense(ct);
-        var form = ran.Get(module, key);
+        var form = _catalog.Get(module, key);
         RequireProgramAccess(form, license);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, "0");
-        var baseLayout = new LegacyFormLayoutCatalog(ran).Get(module, key);
-        // Without rar the catalogue layout is used unchanged; otherwise the layout service may
+        var baseLayout = new LegacyFormLayoutCatalog(_catalog).Get(module, key);
+        // Without _licenses the catalogue layout is used unchanged; otherwise the layout service may
         // adjust it, and the hidden or disabled state of the print button is checked on that
         // adjusted layout.
-        var layout = rar is null
+        var layout = _licenses is null
             ? baseLayout
-            : await new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran),
-                rao, rar).GetAsync(module, key, ct, baseLayout);
+            : await new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog),
+                _database, _licenses).GetAsync(module, key, ct, baseLayout);
         // Single throws if the layout has no print button or has more than one.
         var print = layout.StandardButtons.Single(button => button.Name == "print");
         if (print.Hidden || !print.Enabled)
@@ -41,11 +41,11 @@ public sealed partial class FormService
         // print styling is applied inside the query, where the scope and print permission are
         // checked again.
         var rendered = SelectedListPrint.Render(form.Caption, request);
-        return await rao.QueryAsync(async (connection, transaction, info, token) =>
+        return await _database.QueryAsync(async (connection, transaction, info, token) =>
         {
-            await rao.RequireFormScopeAsync(connection, transaction, info,
+            await _database.RequireFormScopeAsync(connection, transaction, info,
                 module, key, "0", scope, token);
-            await rao.RequireApplicationPrintAsync(connection, transaction, info, token);
+            await _database.RequireApplicationPrintAsync(connection, transaction, info, token);
             var snapshot = StyleSystemPrint(form, rendered, connection, transaction, info, token);
             var layout = PrintListLayout.ForList(info, scope.UserId, request.Columns,
                 ["form-list", module, key]);
@@ -71,8 +71,8 @@ public sealed partial class FormService
             "0", form.Table, "Print");
         var host = new PascalDatabaseHost(connection, transaction, info, parent,
             false, token);
-        return new SourcePrintHost(ran, form, host, parent,
-            rap).StyleSystemPrint(rendered);
+        return new SourcePrintHost(_catalog, form, host, parent,
+            _configuration).StyleSystemPrint(rendered);
     }
 
     private async Task<bool> RunProductBarcodeAfterAddAsync(FormSessions.Lease lease,
@@ -184,13 +184,13 @@ public sealed partial class FormService
                 "Wpisz od 1 do 100 znaków nazwy lub symbolu produktu.");
         var license = await RequireLicense(ct);
         ValidateId(id, true);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
         RequireProductSource(lease, request.Field);
         RequireProgramAccess(lease.Plan.Form, license);
-        SourceFormProgramAccess.Require(rap, rau, license, module, [StockLabelTable, "dk_magazyn_lista"]);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, module, [StockLabelTable, "dk_magazyn_lista"]);
         var context = ProductContext(lease, request.Values);
         var query = request.Query.Trim();
         // Suggestions are produced only for the text currently in the field; if the submitted form
@@ -201,10 +201,10 @@ public sealed partial class FormService
                 "Podpowiedzi muszą odpowiadać aktualnej wartości pola.");
         // The product search runs inside a draft transaction that is rolled back, so script side
         // effects during the search are never kept.
-        var rows = await rao.RollbackInvoiceDraftAsync(rap,
+        var rows = await _database.RollbackInvoiceDraftAsync(_configuration,
             async (connection, transaction, info, token) =>
             {
-                await rao.RequireFormScopeAsync(connection, transaction, info,
+                await _database.RequireFormScopeAsync(connection, transaction, info,
                     module, key, id, scope, token);
                 await RequireProductRecordVersion(connection, transaction, info.Database,
                     lease, token);
@@ -245,7 +245,7 @@ public sealed partial class FormService
         using var timing = OperationTrace.Measure("orders.product-select");
         var license = await RequireLicense(ct);
         ValidateId(id, true);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
@@ -257,7 +257,7 @@ public sealed partial class FormService
                 "Odśwież podpowiedzi i wybierz produkt ponownie.");
         RequireProductSource(lease, selection.Field);
         RequireProgramAccess(lease.Plan.Form, license);
-        SourceFormProgramAccess.Require(rap, rau, license, module, [StockLabelTable, "dk_magazyn_lista"]);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, module, [StockLabelTable, "dk_magazyn_lista"]);
         var choice = selection.Rows.SingleOrDefault(row => row.Public.Id == request.ChoiceId) ??
             throw new ApiException(409, "record_product_choice", "Produkt nie należy do podpowiedzi tego okna.");
         var context = ProductContext(lease, request.Values);
@@ -283,10 +283,10 @@ public sealed partial class FormService
         try
         {
             if (cart)
-                await rao.MutateAsync(rap, async (connection, transaction,
+                await _database.MutateAsync(_configuration, async (connection, transaction,
                     info, token) =>
                 {
-                    await rao.RequireFormScopeAsync(connection, transaction, info,
+                    await _database.RequireFormScopeAsync(connection, transaction, info,
                         module, key, id, scope, token);
                     await RequireProductRecordVersion(connection, transaction,
                         info.Database, lease, token);
@@ -295,16 +295,16 @@ public sealed partial class FormService
                         transaction, info, license, token);
                     RequireRelatedChildValues(lease.Parent, context);
                     await InvoiceChildService.SelectSourceProductAsync(lease.Plan, context,
-                        choice, connection, transaction, info, license, rar,
-                        rap, lease.Scope, rau, token);
+                        choice, connection, transaction, info, license, _licenses,
+                        _configuration, lease.Scope, _programs, token);
                     RequireUnchangedRelatedParent(currentContext, parentLease?.Context);
                     return true;
                 }, true, ct, IsolationLevel.Serializable);
             else
-                await rao.RollbackInvoiceDraftAsync(rap,
+                await _database.RollbackInvoiceDraftAsync(_configuration,
                     async (connection, transaction, info, token) =>
                 {
-                    await rao.RequireFormScopeAsync(connection, transaction, info,
+                    await _database.RequireFormScopeAsync(connection, transaction, info,
                         module, key, id, scope, token);
                     await RequireProductRecordVersion(connection, transaction,
                         info.Database, lease, token);
@@ -313,8 +313,8 @@ public sealed partial class FormService
                         transaction, info, license, token);
                     RequireRelatedChildValues(lease.Parent, context);
                     await InvoiceChildService.SelectSourceProductAsync(lease.Plan, context,
-                        choice, connection, transaction, info, license, rar,
-                        rap, lease.Scope, rau, token);
+                        choice, connection, transaction, info, license, _licenses,
+                        _configuration, lease.Scope, _programs, token);
                     RequireUnchangedRelatedParent(currentContext, parentLease?.Context);
                     return true;
                 }, ct);

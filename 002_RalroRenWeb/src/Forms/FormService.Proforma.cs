@@ -47,11 +47,11 @@ public sealed partial class FormService
         // The same check runs again when the new document is saved: it locks the pro-forma, and
         // refuses one that already has a document or whose offer is no longer live.
         lines = await RequireProformaIssueAsync(origin, lease.Scope, c, tx, info, ct);
-        await rao.RequireFormScopeAsync(c, tx, info, form.Module, "dk_faktury:idsprzedazowa", "0", null, ct);
+        await _database.RequireFormScopeAsync(c, tx, info, form.Module, "dk_faktury:idsprzedazowa", "0", null, ct);
         if (!PascalPermissionScope.Check(1, "dk_faktury", "0") || !PascalPermissionScope.Check(1, "dk_faktury_pr", "0"))
             throw ReadOnlyFormFailure();
-        SourceFormProgramAccess.Require(rap, rau, license, form.Module, ["dk_faktury_pr"]);
-        await rao.RequireTableAllowedAsync("dk_faktury_pr", ct, true);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, form.Module, ["dk_faktury_pr"]);
+        await _database.RequireTableAllowedAsync("dk_faktury_pr", ct, true);
         // The header takes the persisted form fields of the pro-forma that a copy keeps, as the
         // list's invoice draft does; dates, payment state and people come from the new form.
         var header = form.Fields.Where(field => field.Persist && source.ContainsKey(field.Name)

@@ -160,7 +160,7 @@ public sealed partial class FormService
                 // from fixed values rather than from further lookups.
                 if (branchPreview) steps = steps.Where(step => step.Constant is not null).ToArray();
                 IReadOnlyDictionary<string, string> options = steps.Count == 0 ? new Dictionary<string, string>() :
-                    await rao.PickerLabelsAsync(c, tx, info, column.column.SourceName, steps,
+                    await _database.PickerLabelsAsync(c, tx, info, column.column.SourceName, steps,
                         fromSourceInstanceRows.Values.Select(row =>
                             Convert.ToString(row[column.index], CultureInfo.InvariantCulture) ?? "").ToArray(),
                         context, ct);

@@ -73,7 +73,7 @@ public sealed partial class FormService
         {
             throw SourceFormDraft.Failure("Zapisz kod promocyjny przed powieleniem.");
         }
-        await rao.RequireFormScopeAsync(
+        await _database.RequireFormScopeAsync(
             c, tx, info, form.Module, form.Key, "0", null, ct);
         Dictionary<string, string> stored = await ReadRecord(
             c, tx, info.Database, form.Table, context.RecordId, false, ct);
@@ -94,10 +94,10 @@ public sealed partial class FormService
         if (promotionDuplicate || SourceFormDraft.Declared(layout))
         {
             SourceFormProgramAccess.Require(
-                rap, rau, license, form.Module,
+                _configuration, _programs, license, form.Module,
                 [form.Table, "dk_sklepy_cod_pr"]);
-            await rao.RequireTableAllowedAsync("dk_sklepy_cod_pr", ct);
-            rao.RequireTableReadAccess("dk_sklepy_cod_pr");
+            await _database.RequireTableAllowedAsync("dk_sklepy_cod_pr", ct);
+            _database.RequireTableReadAccess("dk_sklepy_cod_pr");
             // A negative random id from -1000001 to -(int.MaxValue - 1) stands for the unsaved
             // draft and cannot collide with positive physical ids.
             draft = SourceFormDraft.Create(layout,
@@ -166,7 +166,7 @@ public sealed partial class FormService
             };
         }
         RequireOriginAction(lease.Plan.Form, context, "edit", license);
-        LegacyFormLayout layout = new LegacyFormLayoutCatalog(ran)
+        LegacyFormLayout layout = new LegacyFormLayoutCatalog(_catalog)
             .Get(lease.Scope.Module, lease.Scope.FormKey);
         LegacyFormShowTable child = layout.ShowTables.SingleOrDefault(
             ConsignmentBarcodeMarks.Child) ?? throw new ApiException(
@@ -174,7 +174,7 @@ public sealed partial class FormService
                 "Zmieniono definicję pozycji komisu. Otwórz rezerwację ponownie.");
         LegacyFormShowTable show = ChildMenuSource(lease, child.SourceIdentity, false);
         SourceFormProgramAccess.Require(
-            rap, rau, license, lease.Scope.Module,
+            _configuration, _programs, license, lease.Scope.Module,
             ["dk_rezer_poz_pr"]);
         await ChildParentAsync(lease, show, connection, transaction, info,
             ct, forUpdate: true, context);
@@ -259,7 +259,7 @@ public sealed partial class FormService
                     "Zmieniono pozycję komisu. Odśwież rezerwację.");
             }
             await LegacyRecordAudit.RecordAsync(connection, transaction,
-                info.Database, audit, rao.AdministrationUser,
+                info.Database, audit, _database.AdministrationUser,
                 lease.Scope.BranchId, "dk_rezer_poz_pr", id, "default", false,
                 true, ct);
         }
@@ -485,7 +485,7 @@ public sealed partial class FormService
         foreach (string child in new[]
             { "dk_dokumenty", "dk_dokumenty_pr", "dk_dokumenty_prp" })
         {
-            await rao.RequireTableAllowedAsync(child, ct);
+            await _database.RequireTableAllowedAsync(child, ct);
             await RequireTransactionalTable(
                 connection, transaction, info.Database, child, ct);
         }

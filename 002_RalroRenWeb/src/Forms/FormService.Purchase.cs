@@ -30,7 +30,7 @@ public sealed partial class FormService
     private async Task<IReadOnlyList<Dictionary<string,string>>> RequireProformaIssueAsync(SourceProformaIssue origin,FormSessionScope scope,DbConnection connection,DbTransaction transaction,ConnectionInfo info,CancellationToken ct)
     {
         await RequireTransactionalTable(connection,transaction,info.Database,"dk_faktury",ct);
-        await rao.RequireFormScopeAsync(connection,transaction,info,scope.Module,scope.FormKey,
+        await _database.RequireFormScopeAsync(connection,transaction,info,scope.Module,scope.FormKey,
             origin.Id,null,ct);
         Dictionary<string,string>? source=await ReadRecord(connection,transaction,info.Database,"dk_faktury",origin.Id,true,ct);
         IReadOnlyList<Dictionary<string,string>> rows=await InvoiceChildService.ReadSavedRowsAsync(connection,transaction,info,origin.Id,true,ct);
@@ -47,7 +47,7 @@ public sealed partial class FormService
         // "0" means no linked offer, so the offer checks are skipped.
         if(origin.Offer=="0")return rows;
         if(!SourceListRow.ValidPhysical(origin.Offer)||!PascalPermissionScope.Check(2,"dk_oferty",origin.Offer))throw ReadOnlyFormFailure();
-        await rao.RequireFormScopeAsync(connection,transaction,info,"03_oferty","dk_oferty:wychodzaca",
+        await _database.RequireFormScopeAsync(connection,transaction,info,"03_oferty","dk_oferty:wychodzaca",
             origin.Offer,null,ct);
         await RequireTransactionalTable(connection,transaction,info.Database,"dk_oferty",ct);
         Dictionary<string,string>? offer=await ReadRecord(connection,transaction,info.Database,"dk_oferty",origin.Offer,true,ct);

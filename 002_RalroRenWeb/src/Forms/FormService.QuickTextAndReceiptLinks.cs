@@ -138,7 +138,7 @@ public sealed partial class FormService
 		internal async Task<QuickTextResult> SaveAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
 		{
 			RequireUnchangedSource();
-			await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+			await service._database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
 			await RequireTransactionalTable(c, tx!, info.Database, form.Table, token);
 			var columns = await Columns(c, tx!, info.Database, form.Table, token);
 			var primaryKey = FormPhysicalKey(form, columns, id).Name;
@@ -175,7 +175,7 @@ public sealed partial class FormService
 			}
 			// The row is read again so the result carries what the database stored.
 			var saved = await ReadRecord(c, tx!, info.Database, form.Table, id!, false, token, primaryKey);
-			await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, service.rao.AdministrationUser, scope.BranchId, form.Table, id!, form.Variant, false, true, token);
+			await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit, service._database.AdministrationUser, scope.BranchId, form.Table, id!, form.Variant, false, true, token);
 			var text = SourceBinaryFields.WireValue(field, column.Type, saved[field.Name]) ?? "";
 			context.Values[field.Name] = text;
 			return new(text, Version(saved));

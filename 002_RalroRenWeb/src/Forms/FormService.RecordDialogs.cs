@@ -19,12 +19,12 @@ public sealed partial class FormService
         string id = arguments.Count > 2 && arguments[2].Length > 0 ? arguments[2] : "0";
         if (id != "0" && !SourceListRow.ValidPhysical(id))
             throw new ApiException(422, "list_dialog_target", "Nieobsługiwane źródłowe okno listy.");
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         // The caller scope must still match the current status; a changed session invalidates the
         // dialog request.
         if (FormSessionScope.From(status, caller.Module, caller.FormKey, caller.RecordId) != caller)
             throw new ApiException(409, "list_dialog_scope", "Zmieniono sesję listy. Otwórz opcję ponownie.");
-        var form = ran.ResolveTableForm(table, variant, caller.Module)
+        var form = _catalog.ResolveTableForm(table, variant, caller.Module)
             ?? throw new ApiException(422, "list_dialog_target", "Nieobsługiwane źródłowe okno listy.");
         RequireProgramAccess(form, await RequireLicense(ct));
         var command = new FormOpenCommand(form.Module, form.Key, id, form.Caption);

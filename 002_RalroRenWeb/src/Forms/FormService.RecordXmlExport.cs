@@ -22,11 +22,11 @@ public sealed partial class FormService
     /// </summary>
     private async Task<(byte[] Bytes, string FileName)> SourceRecordXmlAsync(DbConnection connection, DbTransaction? tx, ConnectionInfo info, string module, string key, string id, FormSessionScope scope, XmlForm form, FormSessions.Lease lease, FormSessions.Lease? parentLease, DatabaseStatus status, LicenseStatus license, RecordXmlExportRequest request, CancellationToken token)
     {
-        await rao.RequireFormScopeAsync(connection, tx, info, module, key, id, scope, token);
+        await _database.RequireFormScopeAsync(connection, tx, info, module, key, id, scope, token);
         await RequireSourceViewContextAsync(lease.Context, form, connection, tx, info, token, false);
         await PrepareRelatedParentAsync(lease.Parent, parentLease, form, id, connection, tx, info, license, token, false, false);
-        await rao.RequireApplicationExportAsync(connection, tx, info, status, token);
-        var plan = Prepare(ran.Get(module, key)).Plan;
+        await _database.RequireApplicationExportAsync(connection, tx, info, status, token);
+        var plan = Prepare(_catalog.Get(module, key)).Plan;
         if (!SourceRecordXmlExport.Allowed(plan.SourceTable))
         {
             throw new ApiException(404, "record_xml_export_missing", "Eksport rekordu został wyłączony w definicji formularza.");
@@ -34,7 +34,7 @@ public sealed partial class FormService
         var sourceRecordXmlExport = SourceRecordXmlExport.Declared(plan.SourceTable) ? SourceRecordXmlExport.Read(plan.SourceTable, form.Table) : null;
         foreach (var table in (sourceRecordXmlExport?.Query.Tables.AsEnumerable() ?? Array.Empty<string>()).Append(form.Table).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            await rao.RequireTableAllowedAsync(table, token, true);
+            await _database.RequireTableAllowedAsync(table, token, true);
         }
         var columns = await Columns(connection, tx, info.Database, form.Table, token);
         var physicalKey = FormPhysicalKey(form, columns);
@@ -55,7 +55,7 @@ public sealed partial class FormService
         {
             throw new ApiException(409, "record_changed", "Rekord zmienił się od otwarcia. Odśwież go przed eksportem.");
         }
-        record.permissions = await rao.GetNavigationPermissionContextAsync(connection, tx, info, token, [new NavigationCondition("ifczk", "true")], form.Table);
+        record.permissions = await _database.GetNavigationPermissionContextAsync(connection, tx, info, token, [new NavigationCondition("ifczk", "true")], form.Table);
         var dictionary = columns.ToDictionary(column => column.Name, StringComparer.OrdinalIgnoreCase);
         record.output = new MemoryStream();
         // Both the writer and the stream are disposed on every exit, including the limit

@@ -88,7 +88,7 @@ public sealed partial class FormService
         // from the database.
         var license = await RequireLicense(cancel);
         RequireProgramAccess(work.Origin.Form, license);
-        await rao.RequireFormScopeAsync(c, tx, info, module, key, work.Flow.Scope.RecordId, work.Flow.Scope, cancel);
+        await _database.RequireFormScopeAsync(c, tx, info, module, key, work.Flow.Scope.RecordId, work.Flow.Scope, cancel);
         if (work.Origin.NativeSetup)
         {
             var creation = SourceCompanyCreation.Get(work.Flow.Context);

@@ -207,18 +207,18 @@ public sealed partial class FormService
         var license = await RequireLicense(ct);
         // The session lease is held for the whole query, and the modal-flow check runs against
         // that lease's id.
-        using var lease = await _sessions.AcquireAsync(request.SessionId, FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id), ct);
+        using var lease = await _sessions.AcquireAsync(request.SessionId, FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id), ct);
         _modalFlows.RequireIdle(lease.Id);
         RequireProgramAccess(lease.Plan.Form, license);
         // The templates live in the form template store (FormService.DataTemplates), scoped to the user,
         // branch and form; the query only checks the form scope and the user's write rights.
-        return await rao.QueryAsync((c, tx, info, token) => DataTemplate(
+        return await _database.QueryAsync((c, tx, info, token) => DataTemplate(
             c, tx, info, module, key, id, operation, request, lease, license, token), ct);
     }
 
     private void RequireDataTemplateDeveloperAccess()
     {
-        if (rar?.DeveloperEnabled != true)
+        if (_licenses?.DeveloperEnabled != true)
             throw new ApiException(403, "data_templates_developer_only", "Szablony 2 (dev) są dostępne tylko w trybie developera.");
     }
 
@@ -227,22 +227,22 @@ public sealed partial class FormService
     {
         var license = await DirectoryImportLicense(ct);
         await RequireImportAccessAsync(license, ct);
-        var list = ras?.GetCurrent(module, menu, item) ?? throw MissingDirectoryImport();
+        var list = _navigation?.GetCurrent(module, menu, item) ?? throw MissingDirectoryImport();
         var definition = SourceDirectoryImport.Read(list) ?? throw MissingDirectoryImport();
-        rau?.RequireBookmark(list.Bookmark, license);
+        _programs?.RequireBookmark(list.Bookmark, license);
         var table = list.Table;
-        SourceFormProgramAccess.Require(rap, rau, license, module, [table]);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, module, [table]);
         var key = menu + "/" + item;
-        var expected = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, "List");
+        var expected = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, "List");
         // The directory is picked before the transaction opens, and a cancelled pick returns
         // without touching the database.
         var directory = await pickDirectory(ct);
         if (directory is null) return new(true, 0);
         var rows = definition.ReadChildren(directory, ct);
-        return await rao.MutateAsync(rap, async (connection, tx, info, token) =>
+        return await _database.MutateAsync(_configuration, async (connection, tx, info, token) =>
         {
-            var scope = await rao.RequireFormScopeAsync(connection, tx, info, module, key, "List", expected, token);
-            var current = ras.GetCurrent(module, menu, item)
+            var scope = await _database.RequireFormScopeAsync(connection, tx, info, module, key, "List", expected, token);
+            var current = _navigation.GetCurrent(module, menu, item)
                 ?? throw new ApiException(409, "directory_import_changed", "Definicja importu zmieniła się. Otwórz listę ponownie.");
             // Inside the transaction, the list definition, table and licence are checked again. A
             // change between the first read and this point aborts with 409.
@@ -250,14 +250,14 @@ public sealed partial class FormService
                 || SourceDirectoryImport.Read(current) is not { } currentDefinition || currentDefinition != definition)
                 throw new ApiException(409, "directory_import_changed", "Definicja importu zmieniła się. Otwórz listę ponownie.");
             var liveLicense = await DirectoryImportLicense(token);
-            rau?.RequireBookmark(current.Bookmark, liveLicense);
-            SourceFormProgramAccess.Require(rap, rau, liveLicense, module, [table]);
-            var context = await rao.GetNavigationPermissionContextAsync(
+            _programs?.RequireBookmark(current.Bookmark, liveLicense);
+            SourceFormProgramAccess.Require(_configuration, _programs, liveLicense, module, [table]);
+            var context = await _database.GetNavigationPermissionContextAsync(
                 connection, tx, info, token, current.Conditions, table);
             var rejection = NavigationConditions.Rejection(current.Conditions, liveLicense, context);
             if (rejection is not null) throw new ApiException(403, "directory_import_access", rejection);
-            await rao.RequireTableAllowedAsync(table, token, true);
-            var actor = rao.AdministrationUser
+            await _database.RequireTableAllowedAsync(table, token, true);
+            var actor = _database.AdministrationUser
                 ?? throw new ApiException(403, "directory_import_access", "Import katalogów wymaga administratora.");
             var fields = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
             // Both path and title columns must be text columns in an InnoDB table with an
@@ -309,7 +309,7 @@ public sealed partial class FormService
             // Row-count limits are checked only after something was inserted, and inside the same
             // serializable transaction, so going over the limit rolls back the whole import.
             if (count > 0) await LegacyTableLimits.RequireStoredCountAsync(connection, tx, info.Database,
-                table, rau?.Restrictions ?? LegacyRestrictions.ForConfiguration(rap, liveLicense.Product, null), liveLicense, token);
+                table, _programs?.Restrictions ?? LegacyRestrictions.ForConfiguration(_configuration, liveLicense.Product, null), liveLicense, token);
             return new DirectoryImportResult(false, count);
         }, true, ct, IsolationLevel.Serializable);
     }
@@ -327,7 +327,7 @@ public sealed partial class FormService
     {
         ValidateId(id, false);
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         // The modal check uses the request's session id, which may differ from the lease id used
         // in DataTemplateAsync.
@@ -335,11 +335,11 @@ public sealed partial class FormService
         using var parentLease = await AcquireRelatedParentAsync(lease.Parent, ct);
         // The folder path comes from the record's explorator action; the folder itself is read
         // after the transaction.
-        var payload = await rao.QueryAsync((connection, tx, info, token) => ReadFormFieldValueAsync(
+        var payload = await _database.QueryAsync((connection, tx, info, token) => ReadFormFieldValueAsync(
             connection, tx, lease, license, module, key, id, scope, request.SourceIdentity,
             name => lease.Context.HostValues.GetValueOrDefault(name) is "false" or "0", info, token, parentLease), ct);
         var pageResult = SourceDirectoryPreview.Read(payload, request, ct);
-        if (FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id) != scope)
+        if (FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id) != scope)
             throw SourceDirectoryPreview.Unavailable();
         return pageResult;
     }

@@ -24,7 +24,7 @@ public sealed partial class FormService
         // Invoice product rows resolve their child form from the invoice module whatever module
         // the session scope names.
         string source_module = SourceInvoiceProductRows.List(lease.Scope.Module,source) ? "04_faktury" : lease.Scope.Module;
-        XmlForm? child = ran.ResolveNavigationForm(source_module, table, table + ":" + LegacyChildActions.Variant(source,null,false), f =>
+        XmlForm? child = _catalog.ResolveNavigationForm(source_module, table, table + ":" + LegacyChildActions.Variant(source,null,false), f =>
         {
             var po=FormTableAttribute(f,"parent_other_table"); return string.Equals(f.Table,source.ParentLink.ChildTable,StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(po)||string.Equals(po,source.ParentLink.ParentTable,StringComparison.OrdinalIgnoreCase));
         });
@@ -135,7 +135,7 @@ public sealed partial class FormService
 
     // An attribute of the form's own table element in its XML definition.
     private string? FormTableAttribute(XmlForm form, string name) =>
-        (string?)ran.ReadFormConfig(form).Descendants("tables").Elements("table").FirstOrDefault(table =>
+        (string?)_catalog.ReadFormConfig(form).Descendants("tables").Elements("table").FirstOrDefault(table =>
             (string?)table.Attribute("name") == form.Table && ((string?)table.Attribute("idname") ?? "default") == form.Variant)
             ?.Attribute(name);
 }

@@ -14,9 +14,9 @@ public sealed partial class FormService
         IReadOnlyDictionary<string, string>? sourceDefaults = null)
     {
         using var trace = OperationTrace.Measure("form.open-related");
-        var parent = ran.Get(module, key); ValidateId(parentId);
+        var parent = _catalog.Get(module, key); ValidateId(parentId);
         ValidateId(request.RecordId, true);
-        var layout = new LegacyFormLayoutCatalog(this.ran).Get(module, key);
+        var layout = new LegacyFormLayoutCatalog(this._catalog).Get(module, key);
         var source = layout.ShowTables.SingleOrDefault(row => SameSourceIdentity(row, request))
             ?? throw new ApiException(404, "child_table_missing", "Nie znaleziono źródłowej tabeli podrzędnej.");
         var link = LegacyChildTableService.ValidateRelation(layout, source);
@@ -41,9 +41,9 @@ public sealed partial class FormService
             throw new ApiException(422, "child_form_unsupported",
                 "Ten typ pozycji używa osobnego formularza szkicu.");
         var license = await RequireLicense(ct); RequireProgramAccess(parent, license);
-        if (rar == null) throw new ApiException(422, "child_form_unsupported",
+        if (_licenses == null) throw new ApiException(422, "child_form_unsupported",
             "Brakuje kontekstu licencji.");
-        var effectiveLayout = await new LegacyFormLayoutService(new LegacyFormLayoutCatalog(this.ran), rao, rar)
+        var effectiveLayout = await new LegacyFormLayoutService(new LegacyFormLayoutCatalog(this._catalog), _database, _licenses)
             .GetAsync(module, key, ct, layout);
         // The layout is reloaded with licence and session context, which can hide a table that the
         // raw layout still lists.
@@ -59,7 +59,7 @@ public sealed partial class FormService
         var variant = invoiceChild ? "#if#id_dt#idsprzedazowa|0?idsprzedazowa|1?idzakupowa"
             : editTarget?.Variant ?? LegacyChildActions.Variant(source, null, false);
         var selector = SourceFormVariant.Parse(variant);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, parentId);
         // The lease pins the parent form's session for the whole open; the finally block releases
         // it on every path, including each throw below.
@@ -99,7 +99,7 @@ public sealed partial class FormService
                 variant = variant, parentId = parent.Module == lease.Scope.Module
                     && parent.Key == lease.Scope.FormKey ? parentId : null!
             };
-            var values = await rao.QueryAsync(open.ResolveShowOpenContextAsync, ct);
+            var values = await _database.QueryAsync(open.ResolveShowOpenContextAsync, ct);
             (targetId, variant) = (open.targetId, open.variant);
             // Session context values overwrite database values with the same key, so unsaved edits
             // in the parent form win over the stored row.
@@ -107,12 +107,12 @@ public sealed partial class FormService
             // The effective key has the form "table:group", so the second segment is the form
             // group used to pick the target.
             var targetGroup = EffectiveFormKey(targetTable + ":" + variant, license).Split(':')[1];
-            var target = SourcePlanner.Target(ran, source, invoiceChild ? "04_faktury" : module,
+            var target = SourcePlanner.Target(_catalog, source, invoiceChild ? "04_faktury" : module,
                 targetGroup,
                 form => ProgramAllowsForm(form, license!),
                 targetTable, false, license)
                 ?? throw new ApiException(422, "child_form_ambiguous",
-                    targetId == "0" ? LegacyChildActions.MissingEditorReason(source, ran)
+                    targetId == "0" ? LegacyChildActions.MissingEditorReason(source, _catalog)
                         ?? "Nie znaleziono formularza wskazanego przez XML w module ani wspólnej definicji systemowej."
                         : "Nie znaleziono formularza wskazanego przez XML w module ani wspólnej definicji systemowej.");
             // Promise lookup assigns main values by form-field label.

@@ -80,7 +80,7 @@ public sealed partial class FormService
     public Task<FormRecord> NewAfterSaveAsync(string module, string key, string id, FormKeepAliveRequest request,
         CancellationToken ct) =>
         _openingDialogs.Begin(job => OpenRepeatAddAsync(module, key, id, request, job.Cancellation, job),
-            rao.SourceContinuationCancellation, ct);
+            _database.SourceContinuationCancellation, ct);
 
     private async Task<NavigationContextResult> OpenReservationDocumentAsync(
         FormSessions.Lease lease, LegacyFormShowTable source, NavigationContextAction action,
@@ -95,7 +95,7 @@ public sealed partial class FormService
                 "Zaznacz jedną pozycję rezerwacji zapisanego produktu.");
         var id = request.SelectedIds[0];
         var destination = SourceReservationDocument.Target(request.SourceRow, id);
-        return await rao.QueryAsync(new ReservationDocumentOpening { service = this, lease = lease, source = source,
+        return await _database.QueryAsync(new ReservationDocumentOpening { service = this, lease = lease, source = source,
             action = action, license = license, id = id, destination = destination }.OpenDocumentAsync, ct);
     }
 
@@ -125,12 +125,12 @@ public sealed partial class FormService
             // The script only signals through the redirect host. If it did not ask for a print,
             // the save finishes without a preview.
             if (!host.Requested) return null;
-            return await rao.QueryAsync(async (c, tx, info, token) =>
+            return await _database.QueryAsync(async (c, tx, info, token) =>
             {
-                await rao.RequireFormScopeAsync(c, tx, info, form.Module, form.Key,
+                await _database.RequireFormScopeAsync(c, tx, info, form.Module, form.Key,
                     saved.SavedRecordId, scope with { RecordId = saved.SavedRecordId }, token);
                 await RequireSourceViewContextAsync(context, form, c, tx, info, token);
-                await rao.RequireApplicationPrintAsync(c, tx, info, token);
+                await _database.RequireApplicationPrintAsync(c, tx, info, token);
                 var current = await ReadRecord(c, tx, info.Database, form.Table, saved.SavedRecordId, false, token,
                     PhysicalKeyName(context));
                 // The record is read again inside the print transaction. The confirmation must
@@ -163,7 +163,7 @@ public sealed partial class FormService
             // A missing print permission is expected, so it is not recorded as a failure. The user
             // still gets the warning.
             if (exception is not ApiException { Code: "application_print_forbidden" })
-                rat?.RecordException(exception, "forms", "save/after-commit/reservation-print", "reservation_print_failed");
+                _errors?.RecordException(exception, "forms", "save/after-commit/reservation-print", "reservation_print_failed");
             // Database errors are reported with a generic message instead of the driver text.
             var detail = exception is MySqlException ? "Odczyt danych wydruku zakończył się błędem bazy." : SafeHookError(exception);
             // The record is already committed at this point, so a print failure becomes a warning
@@ -203,7 +203,7 @@ public sealed partial class FormService
     }
 
     private SourceResourcePlannerOrigin CurrentResourcePlanner(SourceResourcePlannerFormBinding binding) =>
-        SourceResourcePlannerOrigin.Current(ras ?? new(rap, null, null),
+        SourceResourcePlannerOrigin.Current(_navigation ?? new(_configuration, null, null),
             binding.Module, binding.Menu, binding.Planner);
 
     private static void BindResourcePlanner(PascalExecutionContext context, SourceResourcePlannerFormBinding? binding)
@@ -219,7 +219,7 @@ public sealed partial class FormService
         if (!context.HostValues.TryGetValue(ResourcePlannerPolicy, out var value)) return;
         var binding = JsonSerializer.Deserialize<SourceResourcePlannerFormBinding>(value)
             ?? throw SourceResourcePlannerDefinition.Bad("Brakuje kontekstu formularza planera.");
-        await rao.RequireResourcePlannerFormAsync(c, tx, info,
+        await _database.RequireResourcePlannerFormAsync(c, tx, info,
             () => CurrentResourcePlanner(binding), binding, form.Table, context.RecordId, ct, write);
     }
 
@@ -270,13 +270,13 @@ public sealed partial class FormService
             throw SourceResourcePlannerDefinition.Bad("Nowy formularz nie ma poprzedniej wersji rekordu.");
         var provisional = new SourceResourcePlannerFormBinding(module, menu, planner,
             request.Scope, request.Fingerprint, request.Day, request.Id, false, request.OperationToken);
-        var target = await rao.PrepareResourcePlannerFormAsync(() => CurrentResourcePlanner(provisional),
+        var target = await _database.PrepareResourcePlannerFormAsync(() => CurrentResourcePlanner(provisional),
             provisional, request.ExpectedVersion, ct);
         var definition = target.Origin.Definition;
         var license = await RequireLicense(ct);
         // An empty planner variant maps to the "default" form source.
         var source = definition.Variant.Length == 0 ? "default" : definition.Variant;
-        var form = ran.ResolveNavigationForm(module, definition.Table,
+        var form = _catalog.ResolveNavigationForm(module, definition.Table,
             EffectiveFormKey(definition.Table + ":" + source, license), f => f.Module == module && f.Variant == source)
             ?? throw SourceResourcePlannerDefinition.Bad("Brak formularza " + definition.Table + ":" + source +
                                                          " dla zdarzenia planera.");
@@ -288,11 +288,11 @@ public sealed partial class FormService
             binding = binding, ct = ct
         };
         if (request.Id != "0")
-            return await _openingDialogs.Begin(opening.LoadExisting, rao.SourceContinuationCancellation, ct);
+            return await _openingDialogs.Begin(opening.LoadExisting, _database.SourceContinuationCancellation, ct);
 
         // One scope-bound client operation has exactly one resumable draft.
         var cacheKey = opening.cacheKey = request.Scope + "/" + request.OperationToken;
-        var status = await rao.GetStatusSnapshotAsync(ct);
+        var status = await _database.GetStatusSnapshotAsync(ct);
         var owner = opening.owner = FormSessionScope.From(status, form.Module, form.Key, "0");
         Task<FormRecord> result;
         // The gate covers only the draft table. The opening task is awaited after the gate is
@@ -338,7 +338,7 @@ public sealed partial class FormService
                 _resourceDrafts.Add(cacheKey, draft);
                 result = _openingDialogs.Begin(
                     new ResourcePlannerDraftOpening { draft = draft, defaults = defaults, opening = opening }.OpenDraft,
-                    rao.SourceContinuationCancellation, ct);
+                    _database.SourceContinuationCancellation, ct);
             }
         } finally
         {

@@ -25,17 +25,17 @@ public sealed partial class FormService
         internal async Task<NavigationContextResult> OpenDocumentAsync(DbConnection connection, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
         {
             await service.ChildParentAsync(lease, source, connection, tx, info, token, false, null, false, null);
-            SourceFormProgramAccess.Require(service.rap, service.rau, license, lease.Scope.Module, new[] { "view_tmp_rezerwacje" });
-            var permissions = await service.rao.GetNavigationPermissionContextAsync(connection, tx, info, token, action.Conditions, "view_tmp_rezerwacje", (IReadOnlyList<string>?)null);
+            SourceFormProgramAccess.Require(service._configuration, service._programs, license, lease.Scope.Module, new[] { "view_tmp_rezerwacje" });
+            var permissions = await service._database.GetNavigationPermissionContextAsync(connection, tx, info, token, action.Conditions, "view_tmp_rezerwacje", (IReadOnlyList<string>?)null);
             var actions = NavigationContextMenus.Context(FormService.ChildActions(lease, source), license, permissions);
             // Single throws if the action key is absent or duplicated among the context actions,
             // so a request for an action the menu does not offer fails before any data is read.
             var selected = actions.Single(item => item.Key == action.Key);
             // Branch-limited reads are refused outright, even when the action itself is visible
             // and supported.
-            if (!selected.Visible || !selected.Supported || service.rao.IsBranchLimitedRead(tx)) throw new ApiException(403, "reservation_document_access", "Bieżąca sesja nie udostępnia dokumentów tej listy rezerwacji.");
-            service.rao.RequireTableReadAccess("view_tmp_rezerwacje");
-            await service.rao.RequireJoinedSchemaAsync(connection, tx, info, source.ParentLink!.Query, token);
+            if (!selected.Visible || !selected.Supported || service._database.IsBranchLimitedRead(tx)) throw new ApiException(403, "reservation_document_access", "Bieżąca sesja nie udostępnia dokumentów tej listy rezerwacji.");
+            service._database.RequireTableReadAccess("view_tmp_rezerwacje");
+            await service._database.RequireJoinedSchemaAsync(connection, tx, info, source.ParentLink!.Query, token);
             // The row is re-selected by every value the user saw (product, document table,
             // document id, warehouse), so any change since the list was shown returns no row and
             // yields the 404 below.
@@ -49,9 +49,9 @@ public sealed partial class FormService
             var found = await command.ExecuteScalarAsync(token); if (found is null) throw new ApiException(404, "reservation_document_changed", "Ta pozycja rezerwacji uległa zmianie. Odśwież listę.");
             // The document always opens in its default variant, whatever variant the reservation
             // list came from.
-            var target = service.ran.Get(destination.Module, destination.Parent + ":default"); service.RequireProgramAccess(target, license);
-            await service.rao.RequireFormScopeAsync(connection, tx, info, target.Module, target.Key, destination.Value, null, token);
-            await service.rao.RequireTableAllowedAsync(target.Table, token, true); service.rao.RequireTableReadAccess(target.Table);
+            var target = service._catalog.Get(destination.Module, destination.Parent + ":default"); service.RequireProgramAccess(target, license);
+            await service._database.RequireFormScopeAsync(connection, tx, info, target.Module, target.Key, destination.Value, null, token);
+            await service._database.RequireTableAllowedAsync(target.Table, token, true); service._database.RequireTableReadAccess(target.Table);
             if (!PascalPermissionScope.Check(6, target.Table, destination.Value)) throw new ApiException(403, "reservation_document_access", "Bieżące konto nie może odczytać wskazanego dokumentu.");
             // The read only confirms the document still exists; its content is discarded.
             _ = await FormService.ReadRecord(connection, tx, info.Database, target.Table, destination.Value, false, token) ?? throw new ApiException(404, "record_missing", "Dokument rezerwacji już nie istnieje.");
@@ -171,7 +171,7 @@ public sealed partial class FormService
         internal (XmlForm Form, XElement[] Lists)ResolveGroup(IGrouping<string,XmlForm>group)
         {
             var mainVariant=new MainVariantFilter();
-            var doc=service.ran.ReadConfig(group.Key);var lists=NamedSelectionLists(doc,selection.List);
+            var doc=service._catalog.ReadConfig(group.Key);var lists=NamedSelectionLists(doc,selection.List);
             // The variant filter is created once and reused across groups.
             var candidates=group.Where(variantFilter??(variantFilter=MatchesVariant)).ToArray();
             // Falls back to the main-table variant only when nothing matched, no list module was

@@ -23,7 +23,7 @@ public sealed partial class FormService
             throw new ApiException(400, "form_save_request", "Nieprawidłowe żądanie zapisu formularza.");
         ValidateId(id, true);
         var license = await RequireLicense(ct);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         var lease = request.SessionId is null ? null : await _sessions.AcquireAsync(request.SessionId, scope, ct);
         bool direct;
@@ -39,7 +39,7 @@ public sealed partial class FormService
         {
             using var parentLease = await AcquireRelatedParentAsync(lease?.Parent, ct);
             if (lease is not null) _modalFlows.RequireIdle(lease.Id);
-            var form = lease?.Plan.Form ?? SourceSetupForms.Constrain(ran.Get(module, key));
+            var form = lease?.Plan.Form ?? SourceSetupForms.Constrain(_catalog.Get(module, key));
             RequireProgramAccess(form, license);
             if (license?.ReadOnly == true || lease is not null && IsReadOnlyForm(lease.Context))
                 throw ReadOnlyFormFailure();
@@ -65,7 +65,7 @@ public sealed partial class FormService
             SaveTransactionResult saved;
             try
             {
-                saved = await rao.MutateAsync(rap, state.SaveInTransaction, true, ct, IsolationLevel.ReadCommitted);
+                saved = await _database.MutateAsync(_configuration, state.SaveInTransaction, true, ct, IsolationLevel.ReadCommitted);
             }
             catch (NativeFormConfirmation question) when (lease is not null)
             {

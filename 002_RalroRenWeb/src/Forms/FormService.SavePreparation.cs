@@ -75,7 +75,7 @@ public sealed partial class FormService
             string[]? selected = loaderField
                 ? [saveScope.context.Values.GetValueOrDefault(option.Field, "0").Trim()]
                 : null;
-            LegacyFieldOptionSnapshot snapshot = await saveScope.service.rao.MaterializeLegacyFieldOptionsAsync(
+            LegacyFieldOptionSnapshot snapshot = await saveScope.service._database.MaterializeLegacyFieldOptionsAsync(
                 saveScope.c, saveScope.tx, saveScope.info, option, CallCenterStepLimit, saveScope.token,
                 option.AllowsCustomValue, saveScope.context, selected, null);
             // A fixed list that exceeds the step limit cannot be checked fully, so the save is
@@ -102,7 +102,7 @@ public sealed partial class FormService
         LegacyRestrictions? restrictions, LicenseStatus license, CancellationToken ct,
         PascalExecutionContext parentContext)
     {
-        var source = new LegacyFormLayoutCatalog(ran).Get(binding.Scope.Module, binding.Scope.FormKey)
+        var source = new LegacyFormLayoutCatalog(_catalog).Get(binding.Scope.Module, binding.Scope.FormKey)
             .ShowTables.SingleOrDefault(table => table.SourceIdentity == binding.SourceIdentity);
         if (source is null) return null;
         await RequireChildRowAsync(source, binding.Scope.RecordId, childId,
@@ -236,7 +236,7 @@ public sealed partial class FormService
         // come written already.
         if (invoice is { AttachmentIdentifiers.Count: 0 })
             await InvoiceChildService.MaterializeSnapshotAsync(c, tx, info,
-                ran.Get(form.Module, InvoiceChildService.PositionFormKey(context)), invoice.Draft, scope, token, step.DeleteSavedRowAsync);
+                _catalog.Get(form.Module, InvoiceChildService.PositionFormKey(context)), invoice.Draft, scope, token, step.DeleteSavedRowAsync);
         var audit = await LegacyRecordAudit.CaptureAsync(c, tx, info.Database, false, token);
         var table = DatabaseSession.Identifier(info.Database) + "." + DatabaseSession.Identifier(form.Table);
         var names = step.writes.Keys.ToArray();
@@ -272,11 +272,11 @@ public sealed partial class FormService
             context.DraftRelationId = null;
             // An invoice made from the workspace cart archives the cart it was made from.
             if (lease is not null && _workspaceCartInvoices.TryGetValue(lease.Id, out var cart))
-                await rao.CommitWorkspaceCartAsync(c, tx, info, cart.Scope, cart.Version,
+                await _database.CommitWorkspaceCartAsync(c, tx, info, cart.Scope, cart.Version,
                     long.Parse(step.savedId!, System.Globalization.CultureInfo.InvariantCulture), token);
         }
         await LegacyRecordAudit.RecordAsync(c, tx, info.Database, audit,
-            rao.AdministrationUser ?? throw ReadOnlyFormFailure(), scope.BranchId, form.Table,
+            _database.AdministrationUser ?? throw ReadOnlyFormFailure(), scope.BranchId, form.Table,
             step.savedId!, form.Variant, insert, true, token);
         context.RecordId = step.savedId!;
         await save.Run(context, async () =>

@@ -48,7 +48,7 @@ public sealed partial class FormService
         }
         internal async Task DeleteSavedRowAsync(InvoiceDraftRow row)
         {
-            IReadOnlyList<HookRun> deletionRuns = await InvoiceSavedDeletion.Run(saveScope.service.ran, saveScope.service.raq, saveScope.service.rao, plan, saveScope.context, saveScope.currentScope, saveScope.c, saveScope.tx, saveScope.info, row, saveScope.token);
+            IReadOnlyList<HookRun> deletionRuns = await InvoiceSavedDeletion.Run(saveScope.service._catalog, saveScope.service._pascal, saveScope.service._database, plan, saveScope.context, saveScope.currentScope, saveScope.c, saveScope.tx, saveScope.info, row, saveScope.token);
             runs.AddRange(deletionRuns);
         }
         internal Task RunSaveBeforeAsync()
@@ -365,7 +365,7 @@ public sealed partial class FormService
             // dialog named in the host values, then the shared source buffers.
             SourceRuntimeBuffers buffers = this.virtualBuffers ?? (this.context.HostValues.TryGetValue("native:virtual-dialog", out string? details)
                 ? this.service._virtualDialogs.Buffers(details, this.plan.Form.Module, this.plan.Form.Key)
-                : this.service.rao.SourceBuffers);
+                : this.service._database.SourceBuffers);
             if (host is SetupFormPascalHost setupHost)
             {
                 setupHost.Buffers = buffers;
@@ -387,7 +387,7 @@ public sealed partial class FormService
                         // currently open.
                         if (@record != this.context.RecordId || module != this.context.Values.GetValueOrDefault("own_module_name"))
                             throw new ApiException(403, "creator_legacy_scope", "Skrypt nie może generować definicji innego projektu.");
-                        LegacyCreatorPages pages = this.service.rao.ReadLegacyCreatorFormPages(this.c, this.tx, this.info, @record, this.token, module).GetAwaiter().GetResult();
+                        LegacyCreatorPages pages = this.service._database.ReadLegacyCreatorFormPages(this.c, this.tx, this.info, @record, this.token, module).GetAwaiter().GetResult();
                         FormService.ProjectLegacyCreatorPages(this.context, pages);
                         // The structure effect is cleared first, so it holds a page id only after
                         // a compile whose pages can be published.
@@ -400,7 +400,7 @@ public sealed partial class FormService
                 invoiceHost.Database.Cepik = this.service._cepik ?? SourceCepikClient.Shared;
                 invoiceHost.Database.Registry = this.service._registry ?? SourceRegistryClient.Shared;
                 invoiceHost.Buffers = buffers;
-                FormSessionScope inputScope = this.service.rao.SourceFileScope(this.plan.Form.Module, this.plan.Form.Key, this.id!);
+                FormSessionScope inputScope = this.service._database.SourceFileScope(this.plan.Form.Module, this.plan.Form.Key, this.id!);
                 // An absent session id becomes an empty string, and both file delegates use this
                 // value captured now, not a later one.
                 string? inputSession = this.context.HostValues.GetValueOrDefault("native:fileInputSession", "");
@@ -419,7 +419,7 @@ public sealed partial class FormService
                     LegacyFieldOptionsDefinition? definition = this.plan.Options.SingleOrDefault((option) => option.Field.Equals(name, StringComparison.OrdinalIgnoreCase));
                     if (definition is null || !definition.Supported || definition.AllowsCustomValue)
                         throw new ApiException(422, "source_column_combo", "Kontrolka nie ma obsługi źródłowej listy wyboru.");
-                    LegacyFieldOptionSnapshot materialized = this.service.rao.MaterializeLegacyFieldOptionsAsync(
+                    LegacyFieldOptionSnapshot materialized = this.service._database.MaterializeLegacyFieldOptionsAsync(
                         this.c,
                         this.tx ?? throw new ApiException(409, "source_column_combo", "Brakuje transakcji bieżącej operacji listy wyboru."),
                         this.info,
@@ -434,11 +434,11 @@ public sealed partial class FormService
                         throw new ApiException(422, "source_column_combo", "Lista wyboru wymaga pełnego zakresu i obsługi źródłowych warunków.");
                     return comboChoices[name] = materialized.Options;
                 };
-                invoiceHost.Printing = new SourcePrintHost(this.service.ran, this.plan.Form, invoiceHost.Database, this.context, this.service.rap, null);
+                invoiceHost.Printing = new SourcePrintHost(this.service._catalog, this.plan.Form, invoiceHost.Database, this.context, this.service._configuration, null);
                 // Print state carries over from the previous host so consecutive script runs keep
                 // one printing sequence.
                 invoiceHost.Printing.ContinueFrom(this.previousPrinting);
-                invoiceHost.Printing.RequirePrint = () => this.service.rao.RequireApplicationPrintAsync(this.c, this.tx, this.info, this.token).GetAwaiter().GetResult();
+                invoiceHost.Printing.RequirePrint = () => this.service._database.RequireApplicationPrintAsync(this.c, this.tx, this.info, this.token).GetAwaiter().GetResult();
                 // The default print snapshot is read for this record through the general print
                 // request, against the version the script expects.
                 invoiceHost.Printing.PrepareDefaultSnapshot = async (expectedVersion) => await new DefaultPrintRequest
@@ -448,17 +448,17 @@ public sealed partial class FormService
                 }.ReadAsync(expectedVersion?.ToString(CultureInfo.InvariantCulture)!);
                 invoiceHost.InvokeSourcePlugin = (name) =>
                 {
-                    string path = this.service.ran.ResolveScript("plugins", "00_fncpl/fncpl_functions.pas");
+                    string path = this.service._catalog.ResolveScript("plugins", "00_fncpl/fncpl_functions.pas");
                     // Only this one plugin function degrades to an empty result when the plugin
                     // file is missing. The gap is recorded, and other names still go on to load
                     // the file.
                     if (name.Equals("fncpl_zadanie_to_historia", StringComparison.OrdinalIgnoreCase)
                         && !ModuleFiles.Exists(path))
                     {
-                        this.service.rat?.RecordMissingPlugin("plugins/00_fncpl/fncpl_functions.pas", plan.Form.Module + "/" + plan.Form.Key);
+                        this.service._errors?.RecordMissingPlugin("plugins/00_fncpl/fncpl_functions.pas", plan.Form.Module + "/" + plan.Form.Key);
                         return "";
                     }
-                    return InvoiceFormPascalHost.CreateRuntime(this.service.raq, null)
+                    return InvoiceFormPascalHost.CreateRuntime(this.service._pascal, null)
                         .PrepareFragmentInContext(path, "fncpl_functions", plan.Form.Scripts, new[] { name })
                         .Execute(name, context).Result;
                 };

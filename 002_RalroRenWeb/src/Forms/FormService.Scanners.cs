@@ -41,12 +41,12 @@ public sealed partial class FormService
             // Access is checked for both the form's table and the child table before the child
             // table is read.
             SourceFormProgramAccess.Require(
-                rap,
-                rau,
+                _configuration,
+                _programs,
                 license,
                 layout.Module,
                 [layout.Table, link.ChildTable]);
-            await rao.RequireTableAllowedAsync(link.ChildTable, ct, true);
+            await _database.RequireTableAllowedAsync(link.ChildTable, ct, true);
             // Single throws if the draft has no binding, or more than one, for this source
             // identity.
             var binding = draft.Bindings.Single(item => item.Identity == retainedTable.SourceIdentity);
@@ -139,7 +139,7 @@ public sealed partial class FormService
     /// </summary>
     private long RequireRetainedDraftUser()
     {
-        if (!long.TryParse(rao.AdministrationUser?.Id,
+        if (!long.TryParse(_database.AdministrationUser?.Id,
                 System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var user)
@@ -318,10 +318,10 @@ public sealed partial class FormService
                 "source_scanner_changed",
                 "Formularz skanera zmienił się. Otwórz skaner ponownie.");
         }
-        var owner = ran.Get(
+        var owner = _catalog.Get(
             lease.Plan.Form.Module,
             lease.Plan.Form.Key);
-        var currentXml = ran.ReadFormConfig(owner).ToString(SaveOptions.DisableFormatting);
+        var currentXml = _catalog.ReadFormConfig(owner).ToString(SaveOptions.DisableFormatting);
         // The owner configuration and script sources are compared to the snapshot taken when the
         // scanner was issued, so edits since then invalidate it.
         if (currentXml != scanner.Plan.OwnerSource.ToString(SaveOptions.DisableFormatting)
@@ -363,10 +363,10 @@ public sealed partial class FormService
                     409,
                     "source_scanner_changed",
                     "Źródłowa opcja podtabeli skanera zmieniła się.");
-            var childPrepared = raq
+            var childPrepared = _pascal
                 .WithHostCapabilities(NavigationPascalHost.Capabilities)
                 .Prepare(
-                    ran.ResolveScript(lease.Scope.Module, childSource),
+                    _catalog.ResolveScript(lease.Scope.Module, childSource),
                     [action.Handler]);
             SourceScannerCalls.RequireSameSources(
                 origin.Sources,
@@ -425,10 +425,10 @@ public sealed partial class FormService
             return null;
         }
         var scope = lease.Scope;
-        var prepared = raq
+        var prepared = _pascal
             .WithHostCapabilities(NavigationPascalHost.Capabilities)
             .Prepare(
-                ran.ResolveScript(scope.Module, childSource),
+                _catalog.ResolveScript(scope.Module, childSource),
                 [action.Handler])
             .ForHooks([action.Handler]);
         if (!SourceScannerCalls.IsDraftOpener(prepared, action.Handler))
@@ -453,7 +453,7 @@ public sealed partial class FormService
             request.SelectedIds,
             prepared.SourceHashes,
             authoritativeDraft.RelationId);
-        var opened = await rao.QueryAsync(
+        var opened = await _database.QueryAsync(
             async (connection, transaction, info, token) =>
             {
                 var license = await RequireLicense(token)
@@ -500,7 +500,7 @@ public sealed partial class FormService
                     token,
                     [],
                     null,
-                    rap,
+                    _configuration,
                     license)
                 {
                     AllowsSourceFunction =
@@ -571,11 +571,11 @@ public sealed partial class FormService
         var scope = lease.Scope;
         if (license.ReadOnly
             || IsReadOnlyForm(context)
-            || rao.ReadOnlyFormPreview)
+            || _database.ReadOnlyFormPreview)
         {
             throw ReadOnlyFormFailure();
         }
-        var layout = new LegacyFormLayoutCatalog(ran).Get(
+        var layout = new LegacyFormLayoutCatalog(_catalog).Get(
             scope.Module,
             scope.FormKey);
         var draft = SourceFormDraft.Get(context);
@@ -596,12 +596,12 @@ public sealed partial class FormService
         var table = source.ParentLink.ChildTable;
         RequireProgramAccess(lease.Plan.Form, license);
         SourceFormProgramAccess.Require(
-            rap,
-            rau,
+            _configuration,
+            _programs,
             license,
             scope.Module,
             [table]);
-        await rao.RequireFormScopeAsync(
+        await _database.RequireFormScopeAsync(
             connection,
             transaction,
             info,
@@ -610,8 +610,8 @@ public sealed partial class FormService
             scope.RecordId,
             scope,
             ct);
-        await rao.RequireTableAllowedAsync(table, ct, true);
-        var permission = await rao.GetNavigationPermissionContextAsync(
+        await _database.RequireTableAllowedAsync(table, ct, true);
+        var permission = await _database.GetNavigationPermissionContextAsync(
             connection,
             transaction,
             info,
@@ -619,9 +619,9 @@ public sealed partial class FormService
             LegacyFormLayoutService.RequiredConditions(layout),
             lease.Plan.Form.Table);
         var resolved = new LegacyFormLayoutService(
-                new LegacyFormLayoutCatalog(ran),
-                rao,
-                rar)
+                new LegacyFormLayoutCatalog(_catalog),
+                _database,
+                _licenses)
             .Resolve(
                 layout,
                 license,
@@ -652,7 +652,7 @@ public sealed partial class FormService
             ct);
         if (origin.Ids.Count != 0)
         {
-            var snapshot = await rao.ReadChildCellScopeAsync(
+            var snapshot = await _database.ReadChildCellScopeAsync(
                 connection,
                 transaction,
                 info,
@@ -727,8 +727,8 @@ public sealed partial class FormService
                 "Podtabela skanera utraciła powiązanie.");
         }
         SourceFormProgramAccess.Require(
-            rap,
-            rau,
+            _configuration,
+            _programs,
             license,
             lease.Scope.Module,
             [table]);

@@ -20,7 +20,7 @@ public sealed partial class FormService
         bool join = selection.WdbOwnerKeys && !PhysicalSelectionIdentity(target);
         var compiled = await SelectionProjection(c,tx,info,target,ct,false,selection.WdbRowKeys,join,false);
         foreach(string table in compiled.Read.Tables)
-            rao.RequireTableReadAccess(table);
+            _database.RequireTableReadAccess(table);
         var keys = compiled.JoinedKeys.Prepend(SelectionIdentity)
             .Select(DatabaseSession.Identifier).ToArray();
         var bound = compiled.Read.Bind(lease.Scope.RecordId, lease.Context);
@@ -186,7 +186,7 @@ public sealed partial class FormService
     }
     private RalroRen.Web.Database.SourceCalendarOrigin CurrentSourceCalendar(
         RalroRen.Web.Database.SourceCalendarFormBinding binding)
-        =>Navigation.SourceCalendarNavigation.Current(ras??new NavigationCatalog(rap,null,null),
+        =>Navigation.SourceCalendarNavigation.Current(_navigation??new NavigationCatalog(_configuration,null,null),
             binding.Module,binding.Menu,binding.Item,binding.Calendar);
     private static void BindSourceCalendar(PascalExecutionContext context,
         RalroRen.Web.Database.SourceCalendarFormBinding binding)
@@ -199,7 +199,7 @@ public sealed partial class FormService
             JsonSerializer.Deserialize<RalroRen.Web.Database.SourceCalendarFormBinding>(text)??
             throw RalroRen.Web.Navigation.SourceCalendarDefinition.Bad(
                 "Brakuje kontekstu źródłowego kalendarza.");
-        await rao.RequireSourceCalendarFormAsync(c,tx,info,()=>CurrentSourceCalendar(binding),
+        await _database.RequireSourceCalendarFormAsync(c,tx,info,()=>CurrentSourceCalendar(binding),
             binding,form.Table,context.RecordId,ct,false,write);
     }
     private void RequireSourceCalendarRevision(PascalExecutionContext context,XmlForm form)
@@ -271,7 +271,7 @@ public sealed partial class FormService
     internal Task<FormRecord> OpenSourceCalendarAsync(string module,string menu,string item,
         SourceCalendarFormRequest request,CancellationToken ct,string calendar=null)
         => _openingDialogs.Begin(job=>OpenSourceCalendarCoreAsync(module,menu,item,request,
-            job.Cancellation,calendar,job),rao.SourceContinuationCancellation,ct);
+            job.Cancellation,calendar,job),_database.SourceContinuationCancellation,ct);
     private async Task<FormRecord> OpenSourceCalendarCoreAsync(string module,string menu,
         string item,SourceCalendarFormRequest request,CancellationToken ct,
         string calendar,SourceOpeningDialogs.Job job)
@@ -284,7 +284,7 @@ public sealed partial class FormService
         if(moving&&(request.Id is "0"||request.ExpectedStart is null||request.ExpectedEnd is null))
             throw RalroRen.Web.Navigation.SourceCalendarDefinition.Bad(
                 "Przesunięcie wymaga poprzednich dat i istniejącej pozycji.");
-        var target=await rao.PrepareSourceCalendarFormAsync(()=>CurrentSourceCalendar(provisional),
+        var target=await _database.PrepareSourceCalendarFormAsync(()=>CurrentSourceCalendar(provisional),
             request.Scope,request.Fingerprint,request.Id,moving,ct);
         var source=target.Origin.Calendar;
         var license=await RequireLicense(ct);
@@ -293,7 +293,7 @@ public sealed partial class FormService
         string variant=request.Id=="0"&&source.Variant.Length>0?source.Variant:"default";
         if(!FormCatalog.ValidIdentifier(variant))throw RalroRen.Web.Navigation.SourceCalendarDefinition.Bad(
             "Wariant formularza kalendarza wymaga obsługi źródłowego idname: "+variant+".");
-        var form=ran.ResolveNavigationForm(module,source.Table,
+        var form=_catalog.ResolveNavigationForm(module,source.Table,
             EffectiveFormKey(source.Table+":"+variant,license),candidate=>ProgramAllows(candidate.Module,candidate.Table,license))??
             throw RalroRen.Web.Navigation.SourceCalendarDefinition.Bad(
             "Nie znaleziono formularza tabeli kalendarza "+source.Table+":"+variant+".");

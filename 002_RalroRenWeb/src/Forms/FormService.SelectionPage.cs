@@ -14,13 +14,13 @@ public sealed partial class FormService
     private async Task<FormSelectionPage> SelectionPageAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, FormSelectionRequest request, Licensing.LicenseStatus? license, FormSessions.Lease lease, NativeSourceSelection selection, SelectionDefinition target, CancellationToken token)
     {
         var (module, key, id, scope) = (lease.Scope.Module, lease.Scope.FormKey, lease.Scope.RecordId, lease.Scope);
-        await rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+        await _database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
         var baseline = id == "0" ? null : await ReadRelatedParentAsync(lease, c, tx, info, false, token);
         // An open record (id other than "0") must still exist and carry the version leased when it
         // was opened; otherwise the list is refused with 409.
         if (id != "0" && (baseline == null || Version(baseline) != lease.Version))
             throw new ApiException(409, "record_changed", "Rekord zmienił się od otwarcia. Otwórz go ponownie.", null);
-        await rao.RequireTableAllowedAsync(target.Table, token, true);
+        await _database.RequireTableAllowedAsync(target.Table, token, true);
         await RequireSelectionConditions(c, tx, info, target, token);
         if (target.Projected)
         {
@@ -31,7 +31,7 @@ public sealed partial class FormService
             // Attachment-delete versions are added only for supported lists on writable forms
             // under a license that is not read-only.
             return SourceSelectionAttachmentDelete.Supported(target.List, target.Query) && !IsReadOnlyForm(lease.Context) && license?.ReadOnly != true
-                ? page with { AttachmentDeleteVersions = await rao.AttachmentDeleteVersionsAsync(c, tx, info, page.Rows.Select(row => row.Id).ToArray(), token) }
+                ? page with { AttachmentDeleteVersions = await _database.AttachmentDeleteVersionsAsync(c, tx, info, page.Rows.Select(row => row.Id).ToArray(), token) }
                 : page;
         }
 
@@ -106,7 +106,7 @@ public sealed partial class FormService
         var more = rows.Count > 50;
         if (more) rows.RemoveAt(rows.Count - 1);
         var deleteVersions = SourceSelectionAttachmentDelete.Supported(target.List, target.Query) && !IsReadOnlyForm(lease.Context) && license?.ReadOnly != true
-            ? await rao.AttachmentDeleteVersionsAsync(c, tx, info, rows.Select(row => row.Id).ToArray(), token) : null;
+            ? await _database.AttachmentDeleteVersionsAsync(c, tx, info, rows.Select(row => row.Id).ToArray(), token) : null;
         return new FormSelectionPage(columns.Select(field => field.Caption).ToArray(), rows, request.Offset, more) {
             AttachmentDeleteVersions = deleteVersions,
             SearchEnabled = searchable.Length != 0,

@@ -25,7 +25,7 @@ public sealed partial class FormService
             ?? throw new ApiException(403, "license_required", "Nie można potwierdzić licencji wyboru.");
         var table = target.Table ?? throw SelectionUnsupported();
         var fields = target.List.Elements("field").ToArray();
-        var permissions = await rao.GetNavigationPermissionContextAsync(c, tx!, info, ct,
+        var permissions = await _database.GetNavigationPermissionContextAsync(c, tx!, info, ct,
             [.. target.Conditions.Concat(fields.SelectMany(SourceFieldPicker.Conditions)).Distinct()], table)
             with { CurrentTable = table };
         var attributes = target.Query.Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value);

@@ -21,7 +21,7 @@ public sealed partial class FormService
         ConnectionInfo info, LicenseStatus license, CancellationToken ct)
     {
         var actions = ChildActions(lease, source);
-        var permissions = await rao.GetNavigationPermissionContextAsync(c, tx, info, ct,
+        var permissions = await _database.GetNavigationPermissionContextAsync(c, tx, info, ct,
             [.. actions.SelectMany(action => action.Conditions)
                 .Concat(SourceChildListCells.Requirements(source)).Distinct()], table);
         // The action is re-evaluated against current licence and permissions, so a scanner opened
@@ -37,7 +37,7 @@ public sealed partial class FormService
         string module, string key, string id, SourceFormScannerReply reply,
         CancellationToken ct = default)
     {
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         // The token is consumed only when scope and session match, so a reply cannot be used from
         // another record or session.
@@ -76,12 +76,12 @@ public sealed partial class FormService
 
     private string? RegisteredSelectionOwner(string list, LicenseStatus? license)
     {
-        var programScoped = rau?.Enabled == true && license != null;
+        var programScoped = _programs?.Enabled == true && license != null;
         var schemaModules = programScoped
-            ? rau!.SchemaModules(license!)
-            : [.. ran.Modules().Select(module => module.Name)];
-        var owners = ran.SelectionListModules(list,
-            [.. schemaModules.Where(name => ProgramSelection.ConfiguredModule(rap, name))]);
+            ? _programs!.SchemaModules(license!)
+            : [.. _catalog.Modules().Select(module => module.Name)];
+        var owners = _catalog.SelectionListModules(list,
+            [.. schemaModules.Where(name => ProgramSelection.ConfiguredModule(_configuration, name))]);
         if (owners.Count == 0) return null;
         // Outside program scoping an ambiguous owner is rejected; inside it the last owner in the
         // returned order is used.
@@ -105,7 +105,7 @@ public sealed partial class FormService
         var physicalModule = resolved.ListModule ?? resolved.OriginModule;
         if (physicalModule.Length > 0)
         {
-            var physicalConfig = ran.ReadConfig(physicalModule);
+            var physicalConfig = _catalog.ReadConfig(physicalModule);
             var physicalList = NamedSelectionLists(physicalConfig, resolved.List);
             if (physicalList is [var listElement])
             {
@@ -124,7 +124,7 @@ public sealed partial class FormService
         XDocument? selectionConfig = null;
         string? registeredTarget = null;
         var registeredVariant = resolved.ListModule is { } selectedModule
-            ? ran.ReadConfig(selectedModule, out definitionBytes)
+            ? _catalog.ReadConfig(selectedModule, out definitionBytes)
             : null;
         if (registeredVariant is not null)
         {
@@ -145,8 +145,8 @@ public sealed partial class FormService
         // The campaign contact table without a list module always resolves to the fixed company
         // form, skipping the program filter used for other tables.
         var fastForeign = resolved.Table == CampaignContact && resolved.ListModule == null
-            ? ran.Get("02_dane_kontaktowe", "dk_firmy:idfirma")
-            : ran.ResolveTableForm(resolved.Table, variant,
+            ? _catalog.Get("02_dane_kontaktowe", "dk_firmy:idfirma")
+            : _catalog.ResolveTableForm(resolved.Table, variant,
                 resolved.ListModule ?? resolved.OriginModule,
                 form => ProgramAllows(form.Module, form.Table ?? "", license));
         if (fastForeign is null && resolved.ListModule is { } registeredModule &&
@@ -156,7 +156,7 @@ public sealed partial class FormService
             // an update gets a bare placeholder form with no fields.
             if (SelectionMainTableVariant(selectionConfig!, resolved.Table) is { } mainVariant)
             {
-                fastForeign = ran.Get(registeredModule, resolved.Table + ":" + mainVariant);
+                fastForeign = _catalog.Get(registeredModule, resolved.Table + ":" + mainVariant);
             }
             else if (NamedSelectionLists(selectionConfig!, resolved.List) is [var registeredList]
                 && registeredList.Elements("query").Any(query =>
@@ -170,12 +170,12 @@ public sealed partial class FormService
         {
             // Per module, forms with no table sort first, then by id ordinally, and a module
             // counts only when its config defines exactly one form of this name.
-            var fastForeignCandidates = ran.ForTable(resolved.Table)
+            var fastForeignCandidates = _catalog.ForTable(resolved.Table)
                 .Where(form => form.Module != "galeon")
                 .GroupBy(form => form.Module, StringComparer.Ordinal)
                 .Select(group => (Form: group.OrderBy(f => f.Table is null ? 0 : 1)
                     .ThenBy(f => f.Key, StringComparer.Ordinal).First(),
-                    Variants: ran.ReadConfig(group.Key)
+                    Variants: _catalog.ReadConfig(group.Key)
                         .Descendants("form").Where(item => (string?)item.Attribute("name") == resolved.Table).ToArray()))
                 .Where(entry => entry.Form is not null && entry.Variants is [_])
                 .Select(entry => (Form: entry.Form!, entry.Variants))
@@ -211,7 +211,7 @@ public sealed partial class FormService
             throw new ApiException(403, "form_selection_restricted",
                 "Bieżący program nie udostępnia modułu listy „" + resolved.List + "”.")
             { IsUserNotice = true };
-        var config = selectionConfig ?? ran.ReadConfig(selectionModule, out definitionBytes);
+        var config = selectionConfig ?? _catalog.ReadConfig(selectionModule, out definitionBytes);
         var matches = NamedSelectionLists(config, resolved.List);
         // With the named fallback enabled, a missing list reports "unavailable" instead of
         // "unsupported"; several matches are always unsupported.
@@ -336,7 +336,7 @@ public sealed partial class FormService
                 "Niepoprawne wyszukiwanie lub strona wyboru.");
         ValidateId(id, true);
         var license = await RequireLicense(ct);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         RequireProgramAccess(lease.Plan.Form, license);
@@ -345,7 +345,7 @@ public sealed partial class FormService
         // The predicate's source stays bound during the query so that predicate errors can name
         // the definition they came from.
         using var xml = XmlDiagnosticContext.Bind(target.PredicateSource);
-        var page = await rao.QueryAsync<FormSelectionPage>((c, tx, info, token) =>
+        var page = await _database.QueryAsync<FormSelectionPage>((c, tx, info, token) =>
             SelectionPageAsync(c, tx, info, request, license, lease, selection, target, token), ct);
         return page with
         {

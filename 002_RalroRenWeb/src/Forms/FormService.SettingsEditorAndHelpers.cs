@@ -41,8 +41,8 @@ public sealed partial class FormService
             throw new ApiException(422, "settings_create_unavailable",
                 "Ta pozycja ma własną obsługę i nie pozwala dodawać zwykłego rekordu.");
         }
-        var table = await rao!.SettingsRecordTableAsync(kind, id, ct);
-        var form = SourceSettingsEditors.Resolve(ran!, kind, table);
+        var table = await _database!.SettingsRecordTableAsync(kind, id, ct);
+        var form = SourceSettingsEditors.Resolve(_catalog!, kind, table);
         if (form is null)
         {
             // A settings table without a resolved editor form is shown read-only rather than
@@ -53,7 +53,7 @@ public sealed partial class FormService
         // access to the form's program gets that failure even when the database is also closed or
         // read-only.
         RequireProgramAccess(form, license);
-        var status = await rao!.GetStatusAsync(ct);
+        var status = await _database!.GetStatusAsync(ct);
         // A read-only licence still returns an editor, but a limited one that carries the licence
         // message.
         if (license?.ReadOnly == true)
@@ -79,9 +79,9 @@ public sealed partial class FormService
             }
             // For setup forms the administration identity is required inside a database query, so
             // a non-administrator fails here before the editor is returned.
-            await rao!.QueryAsync(async (c, tx, info, token) =>
+            await _database!.QueryAsync(async (c, tx, info, token) =>
             {
-                await rao.RequireAdministrationIdentityAsync(c, tx, info, token, true);
+                await _database.RequireAdministrationIdentityAsync(c, tx, info, token, true);
                 return true;
             }, ct);
         }
@@ -272,7 +272,7 @@ public sealed partial class FormService
 
     private async Task<bool> RequireAdministration(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
     {
-        await rao!.RequireAdministrationIdentityAsync(c, tx, info, token,
+        await _database!.RequireAdministrationIdentityAsync(c, tx, info, token,
                 true);
         return true;
     }

@@ -51,7 +51,7 @@ public sealed partial class FormService
         /// </summary>
         public async Task<Dictionary<string, string>> ResolveShowOpenContextAsync(DbConnection connection, DbTransaction? transaction, ConnectionInfo info, CancellationToken token)
         {
-            await service.rao.RequireFormScopeAsync(connection, transaction, info, module, key, parentId, scope, token);
+            await service._database.RequireFormScopeAsync(connection, transaction, info, module, key, parentId, scope, token);
             var context = await service.ReadRelatedParentAsync(lease, connection, transaction, info, false, token);
             // Lease context values overwrite related-parent values that have the same key.
             foreach (var item in lease.Context.Values)
@@ -60,11 +60,11 @@ public sealed partial class FormService
             {
                 if (editTarget is not null)
                 {
-                    targetId = await service.rao.ResolveChildEditTargetAsync(connection, transaction, info, TableEditQuery(source), editTarget, parent.Table, parentId, request.RecordId, context, token, nativeParentId: nativeParentId);
+                    targetId = await service._database.ResolveChildEditTargetAsync(connection, transaction, info, TableEditQuery(source), editTarget, parent.Table, parentId, request.RecordId, context, token, nativeParentId: nativeParentId);
                 }
                 else if (link.Query is { } joined)
                 {
-                    await service.rao.RequireJoinedChildAsync(connection, transaction, info, joined, parentId, request.RecordId, token, parent.Table, lease.Context.Values.ToDictionary(p => p.Key, p => p.Value), nativeParentId,
+                    await service._database.RequireJoinedChildAsync(connection, transaction, info, joined, parentId, request.RecordId, token, parent.Table, lease.Context.Values.ToDictionary(p => p.Key, p => p.Value), nativeParentId,
                         null, request.SourceRow?.NativeId);
                 }
                 else
@@ -90,7 +90,7 @@ public sealed partial class FormService
                 var variantTrigger = null as string;
                 if (request.RecordId != "0")
                 {
-                    await service.rao.RequireTableAllowedAsync(targetTable, token, true);
+                    await service._database.RequireTableAllowedAsync(targetTable, token, true);
                     var parts = policy.Field.Split('.');
                     // A dotted selector qualifies the master or linked form table; keep this before key lookup.
                     var columns = await Columns(connection, transaction, info.Database, targetTable, token);

@@ -24,9 +24,9 @@ public sealed partial class FormService
         CancellationToken ct)
     {
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, parentId);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, parentId);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
-        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, rao.SourceContinuationCancellation);
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, _database.SourceContinuationCancellation);
         ct = lifetime.Token;
         var draft = SourceDraft(lease);
         var state = SourceDraftState(request.ChildSessionId, lease);
@@ -86,7 +86,7 @@ public sealed partial class FormService
         {
             // The hooks run with database access through RollbackInvoiceDraftAsync; afterwards
             // only the in-memory child and parent are kept via lease.Commit.
-            await rao.RollbackInvoiceDraftAsync(rap, async (connection, transaction, info, token) =>
+            await _database.RollbackInvoiceDraftAsync(_configuration, async (connection, transaction, info, token) =>
             {
                 await RequireDraftSourceAsync(lease, draft, source, parent, connection, transaction, info, license, token);
                 RequireProgramAccess(state.Plan.Form, license);
@@ -97,17 +97,17 @@ public sealed partial class FormService
                 var columns = await Columns(connection, transaction, info.Database, state.Plan.Form.Table, token);
                 BindPhysicalKey(child, FormPhysicalKey(state.Plan.Form, columns));
                 BindStorageTypes(state.Plan.Form, columns, child);
-                await rao.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native),
+                await _database.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native),
                     scope with { Module = state.Plan.Form.Module, FormKey = state.Plan.Form.Key, RecordId = RowId(native) }, token);
                 AttachNativeHost(lease.Plan, parent, connection, transaction, info, "0", token, license);
                 AttachNativeHost(state.Plan, child, connection, transaction, info, RowId(native), token, license, parent);
                 NativeDatabase(child).HttpEffects = effects;
                 BindSaveQuestions(child, reply);
-                if (request.Button is { } sourceButton && license is not null && rar is not null)
+                if (request.Button is { } sourceButton && license is not null && _licenses is not null)
                 {
-                    var context = await rao.GetNavigationPermissionContextAsync(connection, transaction, info, token,
+                    var context = await _database.GetNavigationPermissionContextAsync(connection, transaction, info, token,
                         LegacyFormLayoutService.RequiredConditions(state.Plan.Layout), state.Plan.Form.Table);
-                    var layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar)
+                    var layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses)
                         .Resolve(state.Plan.Layout, license, context with { CurrentTable = state.Plan.Form.Table, FieldValues = child.Values });
                     SourceXmlButtons.RequireAvailable(sourceButton, request.ButtonItem, layout);
                 }

@@ -48,10 +48,10 @@ public sealed partial class FormService
             Dictionary<string, string>? record = nativeId == 0
                 ? null
                 : await ReadRecord(c, tx, info.Database, form.Table, RowId(nativeId), false, token);
-            if (service.rar is not null && license is not null)
+            if (service._licenses is not null && license is not null)
             {
-                LegacyFormLayoutService layoutService = new(new LegacyFormLayoutCatalog(service.ran),
-                    service.database, service.rar);
+                LegacyFormLayoutService layoutService = new(new LegacyFormLayoutCatalog(service._catalog),
+                    service.database, service._licenses);
                 NavigationPermissionContext permissionContext = await service.database.GetNavigationPermissionContextAsync(
                     c, tx, info, token, LegacyFormLayoutService.RequiredConditions(layout), form.Table,
                     (IReadOnlyList<string>?)null);

@@ -32,7 +32,7 @@ internal async Task<SourceCalendarMoveResult> MoveSourceCalendarAsync(string mod
 			var provisional = new SourceCalendarFormBinding(module, menu, item, request.Scope, request.Fingerprint, request.Id, record.RecordId, null, null, false, null, calendar);
 			// The binding is provisional: the record id is known but the form target is not yet
 			// resolved.
-			var target = await rao.PrepareSourceCalendarFormAsync(() => CurrentSourceCalendar(provisional), request.Scope, request.Fingerprint, request.Id, true, ct);
+			var target = await _database.PrepareSourceCalendarFormAsync(() => CurrentSourceCalendar(provisional), request.Scope, request.Fingerprint, request.Id, true, ct);
 			var values = SourceCalendarDefaults(target, record.Form, start, end, null, false);
 			var saved = await SaveAsync(record.Form.Module, record.Form.Key, record.RecordId, new SaveFormRequest(new()
 			{
@@ -66,7 +66,7 @@ internal async Task<SourceCalendarMoveResult> MoveSourceCalendarAsync(string mod
 		// Even a live token is refused when the owner form's config or the script sources differ
 		// from the snapshot taken when the window opened, so a child never runs against changed
 		// sources.
-		if (!XNode.DeepEquals(state.Plan.OwnerSource, ran.ReadFormConfig(state.Plan.Form)) || !state.Plan.SameScriptSnapshot(state.Plan.ReloadSources())) throw new ApiException(409, "source_draft_child_changed", "Źródła formularza pozycji zmieniły się. Otwórz pozycję ponownie.");
+		if (!XNode.DeepEquals(state.Plan.OwnerSource, _catalog.ReadFormConfig(state.Plan.Form)) || !state.Plan.SameScriptSnapshot(state.Plan.ReloadSources())) throw new ApiException(409, "source_draft_child_changed", "Źródła formularza pozycji zmieniły się. Otwórz pozycję ponownie.");
 		state.Used = DateTimeOffset.UtcNow;
 		return state;
 	}
@@ -75,7 +75,7 @@ internal async Task<SourceCalendarMoveResult> MoveSourceCalendarAsync(string mod
 	{
 		_modalFlows.RequireIdle(lease.Id);
 		var source = ChildSource(lease, identity, action);
-		draft.RequireCurrent(new LegacyFormLayoutCatalog(ran).Get(lease.Scope.Module, lease.Scope.FormKey));
+		draft.RequireCurrent(new LegacyFormLayoutCatalog(_catalog).Get(lease.Scope.Module, lease.Scope.FormKey));
 		if (draft.Table(source) == null || SourceTableEdit.Read(source, false, action != "edit") != null) throw SourceFormDraft.Failure("Tabela nie udostępnia tego formularza pozycji roboczej.");
 		return source;
 	}
@@ -103,12 +103,12 @@ internal async Task<SourceCalendarMoveResult> MoveSourceCalendarAsync(string mod
 	}
 	private async Task RequireDraftSourceAsync(FormSessions.Lease lease, SourceFormDraft draft, LegacyFormShowTable source, PascalExecutionContext parent, DbConnection c, DbTransaction tx, ConnectionInfo info, LicenseStatus license, CancellationToken ct)
 	{
-		await rao.RequireFormScopeAsync(c, tx, info, lease.Scope.Module, lease.Scope.FormKey, "0", lease.Scope, ct);
+		await _database.RequireFormScopeAsync(c, tx, info, lease.Scope.Module, lease.Scope.FormKey, "0", lease.Scope, ct);
 		await RequireFormDraftAsync(draft, lease.Plan, parent, c, tx, info, license, ct);
-		if (rar == null || license == null) throw SourceFormDraft.Failure("Brak kontekstu licencji.");
-		var layout = new LegacyFormLayoutCatalog(ran).Get(lease.Scope.Module, lease.Scope.FormKey);
-		var context = await rao.GetNavigationPermissionContextAsync(c, tx, info, ct, LegacyFormLayoutService.RequiredConditions(layout), lease.Plan.Form.Table);
-		var layouts = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar).Resolve(layout, license,
+		if (_licenses == null || license == null) throw SourceFormDraft.Failure("Brak kontekstu licencji.");
+		var layout = new LegacyFormLayoutCatalog(_catalog).Get(lease.Scope.Module, lease.Scope.FormKey);
+		var context = await _database.GetNavigationPermissionContextAsync(c, tx, info, ct, LegacyFormLayoutService.RequiredConditions(layout), lease.Plan.Form.Table);
+		var layouts = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses).Resolve(layout, license,
 			context with { CurrentTable = lease.Plan.Form.Table, FieldValues = parent.Values });
 		if (layouts.ShowTables.Single(table => table.SourceIdentity == source.SourceIdentity).Hidden) throw new ApiException(403, "child_table_hidden", "Tabela pozycji jest niedostępna.");
 	}
@@ -120,11 +120,11 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	// negative for an existing draft row.
 	if (parentId != "0" || request.RowId > 0) throw SourceFormDraft.Failure("Podaj nowy formularz rodzica i logiczny numer pozycji szkicu.");
 	var license = await RequireLicense(ct);
-	var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, parentId);
+	var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, parentId);
 	using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
 	// The child work stops when the request, the lease's continuation or the service's
 	// continuation is cancelled.
-	using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, rao.SourceContinuationCancellation);
+	using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, _database.SourceContinuationCancellation);
 	ct = lifetime.Token;
 	ReceiveRelatedValues(lease, request.ParentValues);
 	var draft = SourceDraft(lease);
@@ -136,7 +136,7 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	// A variant keyed on a row field is resolved from the selected row's value, using the last
 	// dotted segment as the field name; a new row resolves with no value.
 	var selectedVariant = SourceFormVariant.Parse(variant); if (selectedVariant != null) variant = selectedVariant.Resolve(selectedIndex < 0 ? null : table.Rows[selectedIndex].GetValueOrDefault(selectedVariant.Field.Split('.').Last()), selectedIndex < 0);
-	var form = SourcePlanner.Target(ran, source, module, variant, form => form.Fields.Any(field => field.Name.Equals(table.RelationField, StringComparison.OrdinalIgnoreCase)), table.ChildTable) ?? throw new ApiException(422, "child_form_ambiguous", "Nie znaleziono jednoznacznego formularza pozycji.");
+	var form = SourcePlanner.Target(_catalog, source, module, variant, form => form.Fields.Any(field => field.Name.Equals(table.RelationField, StringComparison.OrdinalIgnoreCase)), table.ChildTable) ?? throw new ApiException(422, "child_form_ambiguous", "Nie znaleziono jednoznacznego formularza pozycji.");
 	RequireProgramAccess(form, license);
 	var parent = SourceContextRelation.Defaults(source.QueryAttributes.GetValueOrDefault("default", ""), RowId(draft.RelationId), lease.Context.Values.ToDictionary(pair => pair.Key, pair => pair.Value), false);
 	// Only parent defaults whose names match fields of the child form are kept, compared without
@@ -152,7 +152,7 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 	// Checks and the form runtime run inside a transaction that is rolled back, so opening a draft
 	// row writes nothing to the database.
 	var open = new SourceDraftChildOpen { service = this, lease = lease, draft = draft, source = source, parent = parentContext, license = license, table = table, request = request, form = form, scope = scope, layout = layout, prepared = prepared, runs = runs, options = options };
-	var context = await rao.RollbackInvoiceDraftAsync(rap, open.OpenAsync, ct);
+	var context = await _database.RollbackInvoiceDraftAsync(_configuration, open.OpenAsync, ct);
 	layout = open.layout;
 	context.Host = null; context.RecordId = RowId(request.RowId);
 	// At most 128 child windows stay open after stale ones are purged; beyond that the caller must
@@ -172,8 +172,8 @@ internal async Task<InvoiceChildRecord> OpenSourceDraftChildAsync(string module,
 		var parentValues = parent.Values.ToDictionary(pair => pair.Key, pair => pair.Value);
 		// Draft read links take precedence over a joined query, which takes precedence over the
 		// plain child row check.
-		if (source.ParentLink.DraftRead != null) { await rao.RequireDraftReadChildAsync(c, tx, info, source, parent, draft.RelationId, id, ct); return; }
-		if (source.ParentLink.Query is { } query) { await rao.RequireJoinedChildAsync(c, tx, info, query, "0", id, ct, source.ParentLink.ParentTable, parentValues, null, draft.RelationId); return; }
+		if (source.ParentLink.DraftRead != null) { await _database.RequireDraftReadChildAsync(c, tx, info, source, parent, draft.RelationId, id, ct); return; }
+		if (source.ParentLink.Query is { } query) { await _database.RequireJoinedChildAsync(c, tx, info, query, "0", id, ct, source.ParentLink.ParentTable, parentValues, null, draft.RelationId); return; }
 		await RequireChildRowAsync(source, RowId(draft.RelationId), id, parentValues, c, tx, info, ct);
 	}
 public Task<InvoiceChildResult> SaveSourceDraftChildAsync(string module, string key, string parentId, InvoiceChildSaveRequest request, CancellationToken ct) => SaveSourceDraftChildAsync(module, key, parentId, request, ct, false);

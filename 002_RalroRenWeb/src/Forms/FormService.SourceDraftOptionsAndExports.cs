@@ -37,7 +37,7 @@ public sealed partial class FormService
             || request.Limit is < 1 or > CallCenterStepLimit) throw new ApiException(400, "field_options_invalid", "Podaj od 1 do 64 pól i poprawny limit słownika.");
         LicenseStatus? license = await RequireLicense(ct);
         FormSessionScope scope = FormSessionScope.From(
-            await rao.GetStatusAsync(ct), module, key, parentId);
+            await _database.GetStatusAsync(ct), module, key, parentId);
         using var lease = await _sessions.AcquireAsync(
             request.SessionId, scope, ct);
         // Links the caller's token with both source-continuation tokens. Reassigning ct means
@@ -45,7 +45,7 @@ public sealed partial class FormService
         CancellationToken[] tokens =
         [
             ct, lease.SourceContinuationCancellation,
-            rao.SourceContinuationCancellation
+            _database.SourceContinuationCancellation
         ];
         using var lifetime = CancellationTokenSource
             .CreateLinkedTokenSource(tokens);
@@ -68,8 +68,8 @@ public sealed partial class FormService
             child.Values[value.Key] = value.Value ?? "";
         // Draft materialization, access checks and option queries all run in this one callback, on
         // the connection and transaction it is given.
-        return await rao.RollbackInvoiceDraftAsync(
-            rap, async (connection, transaction, info, token) =>
+        return await _database.RollbackInvoiceDraftAsync(
+            _configuration, async (connection, transaction, info, token) =>
         {
             await RequireDraftSourceAsync(
                 lease, draft, source, parent, connection, transaction,
@@ -81,18 +81,18 @@ public sealed partial class FormService
             child.RecordId = RowId(SourceDraftNativeId(draft, table,
                 state.RowId, ids));
             RequireProgramAccess(state.Plan.Form, license);
-            // Option resolution needs both a license and rar; without either, the call fails after
+            // Option resolution needs both a license and _licenses; without either, the call fails after
             // the draft was materialized inside the callback.
-            if (license is null || rar is null)
+            if (license is null || _licenses is null)
                 throw SourceFormDraft.Failure("Brak kontekstu licencji.");
-            var navigation = await rao.GetNavigationPermissionContextAsync(
+            var navigation = await _database.GetNavigationPermissionContextAsync(
                 connection, transaction, info, token,
                 LegacyFormLayoutService.RequiredConditions(state.Plan.Layout),
                 state.Plan.Form.Table);
             // The layout is resolved against the child's current values, so field visibility
             // reflects what the user has typed, not the stored row.
             LegacyFormLayout layout = new LegacyFormLayoutService(
-                new LegacyFormLayoutCatalog(ran), rao, rar).Resolve(
+                new LegacyFormLayoutCatalog(_catalog), _database, _licenses).Resolve(
                 state.Plan.Layout, license, navigation with
                 {
                     CurrentTable = state.Plan.Form.Table,
@@ -118,7 +118,7 @@ public sealed partial class FormService
                         "Słownik pola nie jest dostępny w tym formularzu.");
                 // Only the snapshot's options and HasMore are used. Sources and diagnostics come
                 // from the static definition.
-                var snapshot = await rao.MaterializeLegacyFieldOptionsAsync(
+                var snapshot = await _database.MaterializeLegacyFieldOptionsAsync(
                     connection, transaction, info, option, request.Limit, token,
                     context: child);
                 result[field] = new LegacyFieldOptions(
@@ -134,7 +134,7 @@ public sealed partial class FormService
         string parentId, string sessionId, string childSessionId, CancellationToken ct)
     {
         FormSessionScope scope = FormSessionScope.From(
-            await rao.GetStatusSnapshotAsync(ct), module, key, parentId);
+            await _database.GetStatusSnapshotAsync(ct), module, key, parentId);
         // Malformed or unknown child ids return without error. A repeated close of an already
         // removed child therefore succeeds.
         if (childSessionId is null || childSessionId.Length != 48
@@ -173,12 +173,12 @@ public sealed partial class FormService
                 "Brakuje wartości formularza dokumentu lub pozycji.");
         LicenseStatus? license = await RequireLicense(ct);
         FormSessionScope scope = FormSessionScope.From(
-            await rao.GetStatusAsync(ct), module, key, parentId);
+            await _database.GetStatusAsync(ct), module, key, parentId);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         CancellationToken[] tokens =
         [
             ct, lease.SourceContinuationCancellation,
-            rao.SourceContinuationCancellation
+            _database.SourceContinuationCancellation
         ];
         using var lifetime = CancellationTokenSource
             .CreateLinkedTokenSource(tokens);
@@ -209,7 +209,7 @@ public sealed partial class FormService
         // the client submitted.
         context.Values[table.RelationField] = RowId(draft.RelationId);
         // The query only checks the draft source; its true result is discarded.
-        await rao.QueryAsync(async (connection, transaction, info, token) =>
+        await _database.QueryAsync(async (connection, transaction, info, token) =>
         {
             await RequireDraftSourceAsync(
                 lease, draft, source, parent, connection, transaction,
@@ -243,10 +243,10 @@ public sealed partial class FormService
     public async Task<SourceExportOptions> SourceExportsAsync(
         IReadOnlyDictionary<string, string> captions, CancellationToken ct)
     {
-        // When rau is present, a selected program is required before exports are listed.
-        rau?.RequireSelected();
-        return await rao.SourceExportsAsync(
-            SourceExportCatalog.Read(rap),
+        // When _programs is present, a selected program is required before exports are listed.
+        _programs?.RequireSelected();
+        return await _database.SourceExportsAsync(
+            SourceExportCatalog.Read(_configuration),
             await RequireLicense(ct), captions, ct);
     }
     private SourceExportDefinition ExportDefinition(SourceExportRequest request)
@@ -256,7 +256,7 @@ public sealed partial class FormService
         if (request.Id is null || request.Id.Length > 150
             || request.Fingerprint is null || request.Scope is null)
             throw new ApiException(400, "export_definition", "Wybierz rodzaj eksportu.");
-        var definition = SourceExportCatalog.Read(rap)
+        var definition = SourceExportCatalog.Read(_configuration)
             .SingleOrDefault(d => d.Id == request.Id)
             ?? throw new ApiException(404, "export_definition",
                 "Definicja eksportu nie jest już dostępna. Otwórz kreator ponownie.");
@@ -271,7 +271,7 @@ public sealed partial class FormService
         SourceExportRequest request, CancellationToken ct)
     {
         var definition = ExportDefinition(request);
-        return await rao.SourceExportColumnsAsync(definition, request,
+        return await _database.SourceExportColumnsAsync(definition, request,
             await RequireLicense(ct), ct);
     }
     public async Task<NavigationCsvFile> PrepareSourceExportAsync(
@@ -285,8 +285,8 @@ public sealed partial class FormService
         // name before the export starts.
         if (definition.ContactForm is not null)
             SourceContactExport.FileName(request.ContactFileName);
-        return await rao.PrepareSourceExportAsync(definition, request,
-            await RequireLicense(ct), rap, raq, ct);
+        return await _database.PrepareSourceExportAsync(definition, request,
+            await RequireLicense(ct), _configuration, _pascal, ct);
     }
     public async Task<IReadOnlyList<SourceContactExportOwner>> ContactExportOwnersAsync(
         SourceExportRequest request, CancellationToken ct)
@@ -295,12 +295,12 @@ public sealed partial class FormService
         SourceExportRequest request, CancellationToken ct)
     {
         SourceExportDefinition definition = ContactExportDefinition(request);
-        return await rao.SourceExportOperationAsync(definition, request,
+        return await _database.SourceExportOperationAsync(definition, request,
             await RequireLicense(ct), async (connection, transaction, info, token) =>
         {
-            var probe = raq;
+            var probe = _pascal;
             string plugin = Path.Combine(definition.Directory, "plugin.pas");
-            var users = await rao.ContactExportUsersAsync(
+            var users = await _database.ContactExportUsersAsync(
                 connection, transaction, info, token);
             return SourcePluginExportOptions.Load(probe, plugin, users, token);
         }, ct);
@@ -309,10 +309,10 @@ public sealed partial class FormService
         CancellationToken ct)
     {
         SourceExportDefinition definition = ContactExportDefinition(request);
-        return await rao.SourceExportOperationAsync(definition, request,
+        return await _database.SourceExportOperationAsync(definition, request,
             await RequireLicense(ct),
             (connection, transaction, info, token)
-                => rao.CountContactExportAsync(connection, transaction, info,
+                => _database.CountContactExportAsync(connection, transaction, info,
                     request, token), ct);
     }
     /// <summary>
@@ -332,11 +332,11 @@ public sealed partial class FormService
         SourceExportDefinition definition = ExportDefinition(request);
         if (definition.SmsForm is null)
             throw new ApiException(422, "sms_export_form", "Wybierz formularz eksportu SMS.");
-        SmsExportOptions options = await rao.SourceExportOperationAsync(
+        SmsExportOptions options = await _database.SourceExportOperationAsync(
             definition, request, await RequireLicense(ct),
             (connection, transaction, info, token)
-                => rao.ReadSmsExportOptionsAsync(connection, transaction, info,
-                    raq, definition, token), ct);
+                => _database.ReadSmsExportOptionsAsync(connection, transaction, info,
+                    _pascal, definition, token), ct);
         // Filter validation is opt-in, so callers that only list options are not rejected for an
         // incomplete filter.
         if (validateFilter) SourceSmsExport.Validate(options, request.SmsFilter);
@@ -361,16 +361,16 @@ public sealed partial class FormService
         if (definition.Standard || definition.Script is null)
             throw new ApiException(400, "export_configuration",
                 "Ten format zapisuje się bezpośrednio w kreatorze.");
-        PascalPreparedScript prepared = raq
+        PascalPreparedScript prepared = _pascal
             .WithHostCapabilities(NavigationPascalHost.Capabilities)
-            .Prepare(ran.ResolveScript("exports", definition.Script), ["fbeforerun", "frun"]);
+            .Prepare(_catalog.ResolveScript("exports", definition.Script), ["fbeforerun", "frun"]);
         // The script runs on a fork of the source buffers (96 ExportRun); the configuration form it
         // opens gets the staged buffers and its defaults only once the run has passed.
         var run = new ExportRun
         {
             owner = this, request = request, definition = definition, prepared = prepared, license = license
         };
-        await rao.SourceExportOperationAsync(definition, request, license, run.RunAsync, ct);
+        await _database.SourceExportOperationAsync(definition, request, license, run.RunAsync, ct);
         return await CommitSourceOpenAsync(request, run.staged, run.command!,
             run.defaults ?? new Dictionary<string, string>());
     }
@@ -389,7 +389,7 @@ partial class FormService
             {
                 IsValidation = true
             };
-        PascalMessage copy = await rao.QueryAsync((connection, transaction, info, token) =>
+        PascalMessage copy = await _database.QueryAsync((connection, transaction, info, token) =>
             ReadSourceFiscalCopy(lease, scope, connection, transaction, info, token), ct);
         // The result keeps the session id, version and record id, and carries only the information
         // message.
@@ -403,10 +403,10 @@ partial class FormService
         IReadOnlyList<long>? reservedIds = null)
     {
         await RequireMixedDraftSchemasAsync(draft, c, tx, info, ct);
-        // Without a license, no restrictions are computed. Otherwise rau's restrictions are
+        // Without a license, no restrictions are computed. Otherwise _programs's restrictions are
         // preferred over ones built from configuration.
         LegacyRestrictions? restrictions = license is null ? null
-            : rau?.Restrictions ?? LegacyRestrictions.ForConfiguration(rap,
+            : _programs?.Restrictions ?? LegacyRestrictions.ForConfiguration(_configuration,
                 license.Product);
         // Stored selections are checked only when no prepared ids exist for this draft and
         // transaction.
@@ -417,7 +417,7 @@ partial class FormService
             license is null ? null : table => LegacyTableLimits.RequireInsertAsync(
                 c, tx, info.Database, table.ChildTable,
                 restrictions!, license, ct),
-            reservedIds, () => rao.RequireTableAllowedAsync(SourceDraftRelations.Table, ct, true));
+            reservedIds, () => _database.RequireTableAllowedAsync(SourceDraftRelations.Table, ct, true));
     }
     /// <summary>
     /// Stored rows of a draft are written only for the form they were taken from: a licence is
@@ -431,9 +431,9 @@ partial class FormService
         if (draft.StoredRows.Count == 0) return;
         if (license is null)
             throw SourceFormDraft.Failure("Brak bieżącej licencji powiązania istniejących rekordów.");
-        draft.RequireCurrent(new LegacyFormLayoutCatalog(ran).Get(draft.Module, draft.FormKey));
+        draft.RequireCurrent(new LegacyFormLayoutCatalog(_catalog).Get(draft.Module, draft.FormKey));
         foreach (var table in draft.StoredRows.Select(row => row.Table).Distinct(StringComparer.OrdinalIgnoreCase))
-            await rao.RequireTableAllowedAsync(table, ct, true);
+            await _database.RequireTableAllowedAsync(table, ct, true);
     }
     /// <summary>
     /// Capture shares the relation check with materialization, so both validate draft relations in
@@ -443,5 +443,5 @@ partial class FormService
         DbConnection c, DbTransaction tx, ConnectionInfo info,
         CancellationToken ct, IReadOnlyList<long>? ids = null,
         Action<string, long, long>? capturedRow = null) => draft.CaptureAsync(
-            c, tx, info, ct, ids, capturedRow, () => rao.RequireTableAllowedAsync(SourceDraftRelations.Table, ct, true));
+            c, tx, info, ct, ids, capturedRow, () => _database.RequireTableAllowedAsync(SourceDraftRelations.Table, ct, true));
 }

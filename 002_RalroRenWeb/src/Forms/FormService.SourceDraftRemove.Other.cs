@@ -28,9 +28,9 @@ public sealed partial class FormService
         CancellationToken ct)
     {
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, parentId);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, parentId);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
-        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, rao.SourceContinuationCancellation);
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, _database.SourceContinuationCancellation);
         ct = lifetime.Token;
         ReceiveRelatedValues(lease, request.ParentValues);
         var draft = SourceDraft(lease);
@@ -44,7 +44,7 @@ public sealed partial class FormService
         RequireDraftRow(table, request.RowId, request.Version);
         var parent = FormSessions.Clone(lease.Context, cancellation: default);
         var runs = new List<HookRun>();
-        await rao.RollbackInvoiceDraftAsync(rap, async (connection, transaction, info, token) =>
+        await _database.RollbackInvoiceDraftAsync(_configuration, async (connection, transaction, info, token) =>
         {
             await RequireDraftSourceAsync(lease, draft, source, parent, connection, transaction, info, license, token);
             // The version column is built here so the draft state can carry the client's version
@@ -61,8 +61,8 @@ public sealed partial class FormService
                     draft.ParentPolicy == SourceDraftPolicy.DeclaredAuto ? SourceDraftPolicy.None : draft.ParentPolicy,
                     SourceDraftState(request.ChildSessionId, lease).Identity))
             ];
-            var sourceResult = await rao.ExportDatabaseAsync(table.ChildTable ?? "", table.Where(parent), parent,
-                new XmlDocument(source.Source.Document!), connection, transaction, info, rap, token, drafts);
+            var sourceResult = await _database.ExportDatabaseAsync(table.ChildTable ?? "", table.Where(parent), parent,
+                new XmlDocument(source.Source.Document!), connection, transaction, info, _configuration, token, drafts);
             // Single throws unless exactly one run belongs to this source.
             runs.Add(sourceResult.Runs.Single(run => run.Module == source.SourceIdentity));
             return true;

@@ -24,9 +24,9 @@ public sealed partial class FormService
         CancellationToken ct)
     {
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, parentId);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, parentId);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
-        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, rao.SourceContinuationCancellation);
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, _database.SourceContinuationCancellation);
         ct = lifetime.Token;
         ReceiveRelatedValues(lease, request.ParentValues);
         var draft = SourceDraft(lease);
@@ -41,7 +41,7 @@ public sealed partial class FormService
         var parent = FormSessions.Clone(lease.Context, cancellation: default);
         // The private rows are materialized in a transaction that is always rolled back: the row
         // is deleted there and the draft is captured back without it, so only the session changes.
-        var remaining = await rao.RollbackInvoiceDraftAsync(rap, async (connection, transaction, info, token) =>
+        var remaining = await _database.RollbackInvoiceDraftAsync(_configuration, async (connection, transaction, info, token) =>
         {
             await RequireDraftSourceAsync(lease, draft, source, parent, connection, transaction, info, license, token);
             var ids = await MaterializeFormDraftAsync(draft, connection, transaction, info, license, token);

@@ -30,11 +30,11 @@ public sealed partial class FormService
         bool keepParentDraft)
     {
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, parentId);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, parentId);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         // Linking both continuation tokens lets the lease or the service cancel this save while it
         // runs; every later await uses the linked token.
-        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, rao.SourceContinuationCancellation);
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, _database.SourceContinuationCancellation);
         ct = lifetime.Token;
         var draft = SourceDraft(lease);
         var state = SourceDraftState(request.ChildSessionId, lease);
@@ -91,8 +91,8 @@ public sealed partial class FormService
         AfterAddParentSave? parentSave = null;
         try
         {
-            var result = await rao.MutateAsync<(SaveTransactionResult Saved, SourceFormDraft? Draft, long RowId)>(
-                rap,
+            var result = await _database.MutateAsync<(SaveTransactionResult Saved, SourceFormDraft? Draft, long RowId)>(
+                _configuration,
                 async (connection, transaction, info, token) =>
                 {
                     string? question = null;
@@ -108,7 +108,7 @@ public sealed partial class FormService
                     var columns = await Columns(connection, transaction, info.Database, state.Plan.Form.Table, token);
                     BindPhysicalKey(child, FormPhysicalKey(state.Plan.Form, columns));
                     BindStorageTypes(state.Plan.Form, columns, child);
-                    await rao.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope with
+                    await _database.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope with
                     {
                         Module = state.Plan.Form.Module,
                         FormKey = state.Plan.Form.Key,
@@ -120,13 +120,13 @@ public sealed partial class FormService
                     AttachNativeHost(state.Plan, child, connection, transaction, info, RowId(native), token, license, parent);
                     NativeDatabase(child).HttpEffects = effects;
                     BindSaveQuestions(child, reply);
-                    // Button availability is only checked when a licence and rar are both present;
+                    // Button availability is only checked when a licence and _licenses are both present;
                     // without them the button is not resolved against the layout.
-                    if (request.Button is { } sourceButton && license is not null && rar is not null)
+                    if (request.Button is { } sourceButton && license is not null && _licenses is not null)
                     {
-                        var context = await rao.GetNavigationPermissionContextAsync(connection, transaction, info, token,
+                        var context = await _database.GetNavigationPermissionContextAsync(connection, transaction, info, token,
                             LegacyFormLayoutService.RequiredConditions(state.Plan.Layout), state.Plan.Form.Table);
-                        var layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar)
+                        var layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses)
                             .Resolve(state.Plan.Layout, license, context with { CurrentTable = state.Plan.Form.Table, FieldValues = child.Values });
                         SourceXmlButtons.RequireAvailable(sourceButton, request.ButtonItem, layout);
                     }
@@ -164,9 +164,9 @@ public sealed partial class FormService
                             // the draft row, not the native one.
                             child.Host = null;
                             child.RecordId = RowId(state.RowId);
-                            (child.Host, _) = await rao.KeepHostTransactionAfterSuccessAsync(
+                            (child.Host, _) = await _database.KeepHostTransactionAfterSuccessAsync(
                                 connection, transaction, info, child.Host, token, null);
-                            await rao.RequireFormScopeAsync(connection, transaction, info,
+                            await _database.RequireFormScopeAsync(connection, transaction, info,
                                 state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope, token);
                         }
                         // An answer that was not consumed means the hooks no longer asked the same
@@ -193,7 +193,7 @@ public sealed partial class FormService
                         {
                             await FormLifecyclePlan.RunAsync(state.Plan.Scripts, "AfterPost", child, []);
                             state.Plan.ValidateFields(child);
-                            await rao.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope, token);
+                            await _database.RequireFormScopeAsync(connection, transaction, info, state.Plan.Form.Module, state.Plan.Form.Key, RowId(native), scope, token);
                             question = await SaveTail(
                                 Tail(lease.Plan, parent, "ArchiveParent", license, table.ParentPolicy),
                                 Tail(state.Plan, child, "ArchiveChild", license, table.ChildPolicy),
@@ -205,7 +205,7 @@ public sealed partial class FormService
                             NativeDatabase(child).AnsweredSaveQuestions.Add(question);
                         }
                     }
-                    var runs = await rao.ExportedSourceDraftsAsync(connection, transaction, info, new XmlDocument(source.Source.Document!), rap, token);
+                    var runs = await _database.ExportedSourceDraftsAsync(connection, transaction, info, new XmlDocument(source.Source.Document!), _configuration, token);
                     // Single throws unless exactly one exported run belongs to this source.
                     var sourceResult = runs.Single(run => run.Module == source.SourceIdentity);
                     if (keepParentDraft)

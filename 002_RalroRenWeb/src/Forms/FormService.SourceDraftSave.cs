@@ -25,11 +25,11 @@ public sealed partial class FormService
         bool keepParentDraft)
     {
         var license = await RequireLicense(ct);
-        var scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, parentId);
+        var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, parentId);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         // Linking both continuation tokens lets the lease or the service cancel this save while it
         // runs; every later await uses the linked token.
-        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, rao.SourceContinuationCancellation);
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, lease.SourceContinuationCancellation, _database.SourceContinuationCancellation);
         ct = lifetime.Token;
         var draft = SourceDraft(lease);
         var state = SourceDraftState(request.ChildSessionId, lease);
@@ -86,17 +86,17 @@ public sealed partial class FormService
         AfterAddParentSave? parentSave = null;
         try
         {
-            var result = await rao.MutateAsync<(SaveTransactionResult Saved, SourceFormDraft? Draft, long RowId)>(
-                rap,
+            var result = await _database.MutateAsync<(SaveTransactionResult Saved, SourceFormDraft? Draft, long RowId)>(
+                _configuration,
                 async (connection, transaction, info, token) =>
                 {
-                    // Button availability is only checked when a licence and rar are both present;
+                    // Button availability is only checked when a licence and _licenses are both present;
                     // without them the button is not resolved against the layout.
-                    if (request.Button is { } sourceButton && license is not null && rar is not null)
+                    if (request.Button is { } sourceButton && license is not null && _licenses is not null)
                     {
-                        var context = await rao.GetNavigationPermissionContextAsync(connection, transaction, info, token,
+                        var context = await _database.GetNavigationPermissionContextAsync(connection, transaction, info, token,
                             LegacyFormLayoutService.RequiredConditions(state.Plan.Layout), state.Plan.Form.Table);
-                        var layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(ran), rao, rar)
+                        var layout = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(_catalog), _database, _licenses)
                             .Resolve(state.Plan.Layout, license, context with { CurrentTable = state.Plan.Form.Table, FieldValues = child.Values });
                         SourceXmlButtons.RequireAvailable(sourceButton, request.ButtonItem, layout);
                     }

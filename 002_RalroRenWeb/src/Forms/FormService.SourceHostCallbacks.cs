@@ -77,7 +77,7 @@ public sealed partial class FormService
                     return owner.output.connection.run.flow.Wait(owner.output.connection.run.service.ResolveSourceOpen(owner.output.connection.run.lease.Plan.Form, owner.output.connection.run.lease.Scope with { RecordId = owner.output.connection.run.context.RecordId }, owner.output.connection.run.context, owner.output.connection.run.eventPlan, SourceFormOpenArguments.NoParent(arguments), owner.output.connection.c, owner.output.connection.tx, owner.output.connection.info, owner.output.connection.run.license, owner.output.connection.token, owner.output.connection.run.flow.Token, owner.output.connection.run.lease.Id, false));
             }
 
-            if (owner.output.connection.run.service.rba != null
+            if (owner.output.connection.run.service._currencyImport != null
                 && name.Equals("ImportujKursy", StringComparison.OrdinalIgnoreCase))
             {
                 // ImportujKursy takes no arguments. Any argument gives a 422 before the settings
@@ -85,7 +85,7 @@ public sealed partial class FormService
                 if (arguments.Count != 0)
                     throw new ApiException(422, "reference_import_arguments", "ImportujKursy nie przyjmuje argumentów.");
                 setupHost.Database.SettingsQuestion(Array.Empty<object>());
-                owner.output.connection.run.referenceScope = owner.output.connection.run.service.rao.ReferenceImportScope(owner.output.connection.info);
+                owner.output.connection.run.referenceScope = owner.output.connection.run.service._database.ReferenceImportScope(owner.output.connection.info);
                 return owner.output.connection.run.flow.WaitReference();
             }
 
@@ -108,10 +108,10 @@ public sealed partial class FormService
         {
             // Without the shared fiscal host, the drawer cannot be queued, so the call fails with
             // 422 before the device settings are read.
-            if (owner.output.connection.run.service.raz == null)
+            if (owner.output.connection.run.service._fiscal == null)
                 throw new ApiException(422, "fiscal_drawer_context", "Brak wspólnego hosta drukarki fiskalnej.");
 
-            var settings = new DeviceSettings(owner.output.connection.run.service.rap).GetAsync(owner.output.connection.token).GetAwaiter().GetResult();
+            var settings = new DeviceSettings(owner.output.connection.run.service._configuration).GetAsync(owner.output.connection.token).GetAwaiter().GetResult();
             settings.Validate(true);
             // Only the ELZAB protocol asks this question. Only a result of 6 counts as consent,
             // and every other protocol passes straight through.
@@ -137,7 +137,7 @@ public sealed partial class FormService
             var selection = NativeSourceSelection.Read(owner.output.connection.run.lease.Plan.Form, arguments, owner.output.connection.run.context.ActiveHostCallSite, owner.output.connection.run.eventPlan.IsPrint) with { ReturnsList = resultList };
             var resolved = owner.output.connection.run.service.SelectionTarget(selection, owner.output.connection.run.license);
             selection = selection with { TargetFingerprint = resolved.Fingerprint, PageName = resolved.PageName, Tabbed = resolved.Tabs.Count > 1 };
-            owner.output.connection.run.service.rao.RequireTableAllowedAsync(resolved.Form.Table, owner.output.connection.token).GetAwaiter().GetResult();
+            owner.output.connection.run.service._database.RequireTableAllowedAsync(resolved.Form.Table, owner.output.connection.token).GetAwaiter().GetResult();
             // On the first pass there is no selection answer, or part of the flow is already
             // committed. Throwing NativeFormSelection hands the choice to the client, and the
             // answer is read only when the callback runs again with a selection present.
@@ -188,7 +188,7 @@ public sealed partial class FormService
 
             var id = Convert.ToString(arguments[0], CultureInfo.InvariantCulture) ?? "";
             ValidateId(id, allowNew: true);
-            owner.output.connection.run.service.rao.RequireFormScopeAsync(owner.output.connection.c, owner.output.connection.tx, owner.output.connection.info, owner.output.connection.run.module, owner.output.connection.run.key, id, null, owner.output.connection.token).GetAwaiter().GetResult();
+            owner.output.connection.run.service._database.RequireFormScopeAsync(owner.output.connection.c, owner.output.connection.tx, owner.output.connection.info, owner.output.connection.run.module, owner.output.connection.run.key, id, null, owner.output.connection.token).GetAwaiter().GetResult();
             // Id "0" reloads an empty row without reading the table, and the event version below
             // is cleared for it. For any other id, a missing row gives a 404.
             var row = id == "0"

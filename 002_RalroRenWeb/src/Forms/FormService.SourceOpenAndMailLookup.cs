@@ -15,7 +15,7 @@ namespace RalroRen.Web.Forms;
 public sealed partial class FormService {
     /// <summary>Opens the form that an issued open token names, as a cancellable opening job.</summary>
     internal Task<FormRecord> LoadSourceOpenAsync(SourceOpenRequest request, CancellationToken ct) =>
-        _openingDialogs.Begin(job => OpenSourceAsync(request, job.Cancellation, job), rao.SourceContinuationCancellation, ct);
+        _openingDialogs.Begin(job => OpenSourceAsync(request, job.Cancellation, job), _database.SourceContinuationCancellation, ct);
 
     internal async Task<FormRecord> OpenSourceAsync(SourceOpenRequest request, CancellationToken ct, SourceOpeningDialogs.Job job) {
         // The pending request is taken by token, and cancellation by its owner cancels the job for

@@ -36,7 +36,7 @@ public sealed partial class FormService
         string recordId = SourceFormOpenArguments.NormalizeRecordId(Argument(2));
         ValidateId(recordId, true);
         SourceRecordDocumentScratch? scratch = documentOutput?.Matches(target, requestedVariant, recordId) == true ? documentOutput : null;
-        var candidates = ran.ForTable(target).Where(f => f.Variant == requestedVariant).ToArray();
+        var candidates = _catalog.ForTable(target).Where(f => f.Variant == requestedVariant).ToArray();
         // Special case for the order form's OtworzIndeks routine opening the stock label of the
         // current product: only the 03_magazyn definition is kept, so the shared lookup below is
         // skipped.
@@ -48,18 +48,18 @@ public sealed partial class FormService
         // A single warehouse candidate wins outright; otherwise resolution prefers the scratch
         // document's owner module, then the origin module, and skips forms outside the selected programs.
         XmlForm? form = candidates.Length == 1 && candidates[0].Module == "03_magazyn" ? candidates[0]
-            : ran.ResolveTableForm(target, requestedVariant.Length == 0 ? "default" : requestedVariant,
+            : _catalog.ResolveTableForm(target, requestedVariant.Length == 0 ? "default" : requestedVariant,
                 scratch?.OwnerModule ?? origin.Module, file => ProgramAllows(file.Module, file.Table, license));
         if (form == null) throw new ApiException(422, "form_open_unsupported_target", $"Źródłowy cel otwarcia nie ma formularza w module ani jednoznacznej definicji wspólnej: {target}:{requestedVariant}.");
         RequireProgramAccess(form, license);
-        rao.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, null, token).GetAwaiter().GetResult();
+        _database.RequireFormScopeAsync(connection, transaction, info, form.Module, form.Key, recordId, null, token).GetAwaiter().GetResult();
         SourceCompanyCreation? creation = null;
         // Record id "0" on a company setup form means creating a new company, which needs write
         // permission and an administrative identity before anything is read.
         if (recordId == "0" && SourceSetupForms.IsCompany(form))
         {
-            rao.RequireWritePermission(rap, info, true);
-            rao.RequireAdministrationIdentityAsync(connection, transaction, info, token, false).GetAwaiter().GetResult();
+            _database.RequireWritePermission(_configuration, info, true);
+            _database.RequireAdministrationIdentityAsync(connection, transaction, info, token, false).GetAwaiter().GetResult();
             creation = new SourceCompanyCreation(info, scope with
             {
                 Module = form.Module,
@@ -137,8 +137,8 @@ public sealed partial class FormService
 
     (XmlForm Form, PascalPreparedScript Script, string Fingerprint) PasswordSource()
     {
-        XmlForm form = ran.VirtualForm("00_system", "dk_password:password");
-        var document = ran.ReadFormConfig(form);
+        XmlForm form = _catalog.VirtualForm("00_system", "dk_password:password");
+        var document = _catalog.ReadFormConfig(form);
         var table = document.Descendants("table").Single(t => (string?)t.Attribute("name") == form.Table
             && (string?)t.Attribute("idname") == form.Variant);
         // The password form must be virtual, carry exactly one script and define the five fields
@@ -147,7 +147,7 @@ public sealed partial class FormService
             || !new[] { "stare", "nowe", "nowep", "data_wazn", "data_wazn_sel" }
                 .All(name => form.Fields.Any(f => f.Name == name && !f.Persist)))
             throw SourcePasswordScript.Refused();
-        var script = raq.WithHostCapabilities(SourcePasswordScript.Capabilities)
+        var script = _pascal.WithHostCapabilities(SourcePasswordScript.Capabilities)
             .Prepare(form.Scripts[0], ["fonsavebefore", "fonchange_dodata_wazn_sel"]);
         if (!script.Analysis.IsSupported) throw new ApiException(422, "password_source_invalid",
             "Nie można przygotować źródłowej walidacji hasła: " + form.ScriptNames[0] + " / fonsavebefore. " +
@@ -174,8 +174,8 @@ public sealed partial class FormService
         // The parameters must resolve to exactly one relation, id equal to the user being edited,
         // so the dialog cannot target another account.
         if (relation.Count != 1 || relation.GetValueOrDefault("id") != scope.RecordId) throw SourcePasswordScript.Refused();
-        rao.RequireAdministrationIdentityAsync(c, tx, info, ct, false).GetAwaiter().GetResult();
-        rao.RequireTableAllowedAsync("dk_users", ct, true).GetAwaiter().GetResult();
+        _database.RequireAdministrationIdentityAsync(c, tx, info, ct, false).GetAwaiter().GetResult();
+        _database.RequireTableAllowedAsync("dk_users", ct, true).GetAwaiter().GetResult();
         var row = ReadRecord(c, tx, info.Database, "dk_users", scope.RecordId, token: ct)
             .GetAwaiter().GetResult();
         var source = PasswordSource();
@@ -209,11 +209,11 @@ public sealed partial class FormService
         if (source.Fingerprint != pending.Fingerprint) throw new ApiException(409, "password_source_changed",
             "Źródło zmiany hasła zmieniło się. Otwórz okno ponownie.");
         RequireProgramAccess(source.Form, license);
-        return await rao.QueryAsync(async (c, t, info, cancel) =>
+        return await _database.QueryAsync(async (c, t, info, cancel) =>
         {
-            await rao.RequireFormScopeAsync(c, t, info, pending.Scope.Module, pending.Scope.FormKey, pending.Scope.RecordId, pending.Scope, cancel);
-            await rao.RequireAdministrationIdentityAsync(c, t, info, cancel, false);
-            await rao.RequireTableAllowedAsync("dk_users", cancel, true);
+            await _database.RequireFormScopeAsync(c, t, info, pending.Scope.Module, pending.Scope.FormKey, pending.Scope.RecordId, pending.Scope, cancel);
+            await _database.RequireAdministrationIdentityAsync(c, t, info, cancel, false);
+            await _database.RequireTableAllowedAsync("dk_users", cancel, true);
             var row = await ReadRecord(c, t, info.Database, "dk_users", pending.AccountId, token: cancel);
             // Falls back to the account id when the row has no login value.
             return new PasswordDialogView(source.Form.Caption, row.GetValueOrDefault("login") ?? pending.AccountId,
@@ -224,7 +224,7 @@ public sealed partial class FormService
 
     IReadOnlyList<LegacyFieldChoice> PasswordPeriods(XmlForm form)
     {
-        var field = ran.ReadFormConfig(form).Descendants("table")
+        var field = _catalog.ReadFormConfig(form).Descendants("table")
             .Single(t => (string?)t.Attribute("name") == form.Table && (string?)t.Attribute("idname") == form.Variant)
             .Descendants("field").Single(f => (string?)f.Attribute("name") == "data_wazn_sel");
         return field.Elements("option").Select(o => new LegacyFieldChoice((string?)o.Attribute("id") ?? "", o.Value, false)).ToArray();
@@ -293,7 +293,7 @@ public sealed partial class FormService
         sample.RequireDeveloperMode();
         sample.license = await RequireLicense(ct);
         ValidateId(id, false);
-        sample.scope = FormSessionScope.From(await rao.GetStatusAsync(ct), module, key, id);
+        sample.scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using FormSessions.Lease lease = await _sessions.AcquireAsync(request.SessionId, sample.scope, ct);
         sample.lease = lease;
         sample.form = lease.Plan.Form;
@@ -304,6 +304,6 @@ public sealed partial class FormService
             && lease.Plan.Layout.PrintTemplates.SingleOrDefault(sample.IsRequestedTemplate) is { IsPdf: true } template
             ? template
             : throw new ApiException(422, "print_pdf_sample_template", "Wybierz szablon PDF bieżącego formularza.");
-        return await rao.QueryAsync(sample.RenderAsync, ct);
+        return await _database.QueryAsync(sample.RenderAsync, ct);
     }
 }

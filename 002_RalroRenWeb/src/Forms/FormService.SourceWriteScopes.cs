@@ -55,7 +55,7 @@ public Dictionary<string,string> parent = default!;
 internal void RequireSourceUpdate(string sql)
 {
 foreach(string tableName in PascalDatabaseHost.ValidateStatement(sql,info.Database,true))
-service.rao.RequireTableAllowedAsync(tableName,ct,true).GetAwaiter().GetResult();
+service._database.RequireTableAllowedAsync(tableName,ct,true).GetAwaiter().GetResult();
 // Attachment writes on correspondence are checked by their own rule and skip the field and row
 // checks below.
 if(correspondenceAttachments)
@@ -116,7 +116,7 @@ foreach(NavigationParameter parameter in scopePredicate.Parameters)sameScope.Par
 if(sameScope.ExecuteScalar()is not null)throw new ApiException(422,code+"scope","Źródłowy "+eventName+" próbuje zmienić rekord innego dokumentu lub bufora. Tabela: "+table+". "+rollback+" Zawęź WHERE w funkcji źródłowej.");
 }
 else if(draft is not null&&source.ParentLink.DraftRead is not null)
-service.rao.RequireDraftReadChildrenAsync(c!,tx!,info,source,draftContext,draft.RelationId,rows.Keys.ToArray(),ct).GetAwaiter().GetResult();
+service._database.RequireDraftReadChildrenAsync(c!,tx!,info,source,draftContext,draft.RelationId,rows.Keys.ToArray(),ct).GetAwaiter().GetResult();
 else foreach(string id in rows.Keys)
 {if(draft is not null)service.RequireSourceDraftRowAsync(source,id,draftContext,draft,c!,tx!,info,ct).GetAwaiter().GetResult();
 else service.RequireChildRowAsync(source,importDraftRelation??lease!.Scope.RecordId,id,parent,c!,tx!,info,ct,SourceNavigationFormIdentity.ParentValue(lease!.Context)).GetAwaiter().GetResult();}

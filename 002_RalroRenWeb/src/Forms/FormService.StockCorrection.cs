@@ -17,7 +17,7 @@ public sealed partial class FormService
     private async Task<bool> CanNormalizeStockCatalogCurrencyAsync(DbConnection connection, DbTransaction? transaction, ConnectionInfo info,
         IEnumerable<StockCorrectionLine> lines, string currency, CancellationToken ct)
     {
-        await rao.RequireTableAllowedAsync(StockLabelTable, ct, true); rao.RequireTableReadAccess(StockLabelTable);
+        await _database.RequireTableAllowedAsync(StockLabelTable, ct, true); _database.RequireTableReadAccess(StockLabelTable);
         var products = lines.Select(line => line.Product).Distinct().ToArray();
         await using var command = DatabaseSession.Command(connection, transaction,
             $"SELECT id FROM {CorrectionTable(info, StockLabelTable)} WHERE id IN ({MovementIds(products)}) AND BINARY waluta_kod IN ('PLN',@currency) FOR UPDATE");

@@ -45,7 +45,7 @@ public sealed partial class FormService
             }
 
             call.service.RequireProgramAccess(lease.Plan.Form, licenseStatus);
-            SourceFormProgramAccess.Require(call.service.rap, call.service.rau, licenseStatus, call.module, "dk_u_szkolenia");
+            SourceFormProgramAccess.Require(call.service._configuration, call.service._programs, licenseStatus, call.module, "dk_u_szkolenia");
             // Both the form table and the training table must support transactions, since the
             // script writes within this transaction.
             await RequireTransactionalTable(c, tx, info.Database, lease.Plan.Form.Table, token);
@@ -53,7 +53,7 @@ public sealed partial class FormService
             await call.service.ChildParentAsync(lease, source, c, tx, info, token, true);
             before = await NavigationListActionService.TrainingRows(c, tx, info, call.request.SelectedIds, token, call.parentId);
 
-            PascalPreparedScript script = call.service.raq.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(call.service.ran.ResolveScript(call.module, "uczestnicy_list.pas"), [action.Handler]);
+            PascalPreparedScript script = call.service._pascal.WithHostCapabilities(NavigationPascalHost.Capabilities).Prepare(call.service._catalog.ResolveScript(call.module, "uczestnicy_list.pas"), [action.Handler]);
             // When the only diagnostics are missing sources, the action ends with an informational
             // message instead of failing.
             if (PascalMissingSource.OnlyMissing(script.Analysis.Diagnostics))
@@ -101,7 +101,7 @@ public sealed partial class FormService
                 }
             }
 
-            NavigationPascalHost host = new NavigationPascalHost(context, c, tx, info, call.request.SelectedIds, true, token, null, dialog.ValidateWrite, call.service.rap, licenseStatus);
+            NavigationPascalHost host = new NavigationPascalHost(context, c, tx, info, call.request.SelectedIds, true, token, null, dialog.ValidateWrite, call.service._configuration, licenseStatus);
             host.Buffers = new SourceRuntimeBuffers();
             await call.service.ApplyChildSourceOptionsAsync(c, tx, info, call.request, source, lease, host, action, licenseStatus, token);
             dialog.Bind(host, virtualResult);
@@ -133,7 +133,7 @@ public sealed partial class FormService
             }
 
             Dictionary<string, Dictionary<string, string>> after = await NavigationListActionService.TrainingRows(c, tx, info, call.request.SelectedIds, token, call.parentId);
-            XmlForm form = call.service.ran.Get(call.module, "dk_u_szkolenia:uczestnicy");
+            XmlForm form = call.service._catalog.Get(call.module, "dk_u_szkolenia:uczestnicy");
             foreach (string id in call.request.SelectedIds)
             {
                 // Before and after are indexed by every selected id, so each id must be present in
@@ -146,8 +146,8 @@ public sealed partial class FormService
                     continue;
                 }
 
-                await LegacyChangeReports.AppendAsync(c, tx, info.Database, call.service.rao.AdministrationUser, "dk_u_szkolenia", id, text, "uczestnicy", token);
-                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, auditId, call.service.rao.AdministrationUser, scope.BranchId, "dk_u_szkolenia", id, "uczestnicy", false, true, token);
+                await LegacyChangeReports.AppendAsync(c, tx, info.Database, call.service._database.AdministrationUser, "dk_u_szkolenia", id, text, "uczestnicy", token);
+                await LegacyRecordAudit.RecordAsync(c, tx, info.Database, auditId, call.service._database.AdministrationUser, scope.BranchId, "dk_u_szkolenia", id, "uczestnicy", false, true, token);
             }
 
             return new NavigationContextResult(true, host.Refresh, context.Messages.ToArray());

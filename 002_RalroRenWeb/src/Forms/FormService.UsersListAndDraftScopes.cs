@@ -70,7 +70,7 @@ public sealed partial class FormService
 
         internal async Task<FormUsersListState> RunUsersListAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
         {
-            await service.rao.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
+            await service._database.RequireFormScopeAsync(c, tx, info, module, key, id, scope, token);
             // A new record ("0") has no stored row, so owner and branch fall back to the values
             // currently held in the form context.
             Dictionary<string, string>? stored = id == "0" ? null : await ReadRecord(c, tx, info.Database, lease.Plan.Form.Table, id, false, token);
@@ -79,9 +79,9 @@ public sealed partial class FormService
             if (stored is not null && Version(stored) != lease.Version)
                 throw new ApiException(409, "record_changed", "Rekord zmienił się. Otwórz formularz ponownie.", null);
             LegacyFormLayout layout = LegacyFormLayoutCatalog.Parse(current, module, lease.Plan.Form.Table, lease.Plan.Form.Variant);
-            NavigationPermissionContext navigation = await service.rao.GetNavigationPermissionContextAsync(
+            NavigationPermissionContext navigation = await service._database.GetNavigationPermissionContextAsync(
                 c, tx, info, token, LegacyFormLayoutService.RequiredConditions(layout), lease.Plan.Form.Table) with { FieldValues = context.Values };
-            LegacyFormLayout resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service.ran), service.rao, service.rar)
+            LegacyFormLayout resolved = new LegacyFormLayoutService(new LegacyFormLayoutCatalog(service._catalog), service._database, service._licenses)
                 .Resolve(layout, license, navigation);
             LegacyFormLayoutAction source = resolved.Actions.SingleOrDefault(action =>
                 action.SourceIdentity == request.SourceIdentity && action.Kind == "userslist" && !action.Hidden && action.Supported)
@@ -111,7 +111,7 @@ public sealed partial class FormService
                     (!context.HostValues.ContainsKey($"policy:blocked:{definition.Field}") ||
                         context.HostValues.GetValueOrDefault($"userslist:storage:{definition.Field}") == "true") &&
                     context.HostValues.GetValueOrDefault($"field:{definition.Field}:ReadOnly") is not ("true" or "1");
-            await service.rao.RequireTableAllowedAsync("dk_users", token, true);
+            await service._database.RequireTableAllowedAsync("dk_users", token, true);
             List<FormOption> users = [];
             await using DbCommand command = DatabaseSession.Command(c, tx,
                 $"SELECT id,login,imie,nazwisko FROM {DatabaseSession.Identifier(info.Database)}.dk_users WHERE visdel=0 AND status>-1 AND status<10 ORDER BY login,nazwisko,imie LIMIT 501");
@@ -203,7 +203,7 @@ public sealed partial class FormService
             // The dialog result is bound to this lease's id and scope before anything else runs.
             service._virtualDialogs.ResultChild(dialogToken, lease.Id, lease.Scope);
             service.RequireVirtualDialogFingerprint(pending);
-            await service.rao.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, "0", lease.Scope, token);
+            await service._database.RequireFormScopeAsync(c, tx, info, form.Module, form.Key, "0", lease.Scope, token);
             await service.RequireSourceViewContextAsync(context, form, c, tx, info, token, false);
             InvoiceFormPascalHost host = (InvoiceFormPascalHost)service.AttachNativeHost(plan, context, c, tx, info, "0", token, license, null, null, false, staged);
             // Request values are applied in one bulk step; null values are stored as empty

@@ -37,7 +37,7 @@ public sealed partial class FormService
             var variant = draft.Tables
                 .Single(table => table.ChildTable == group.Key)
                 .Variant;
-            var form = ran.ResolveNavigationForm(
+            var form = _catalog.ResolveNavigationForm(
                 draft.Module,
                 group.Key,
                 group.Key + ":" + variant,
@@ -103,7 +103,7 @@ public sealed partial class FormService
         // The child is resolved again from the parent record and source row inside the
         // transaction, so a relation repointed since opening is caught even when the ids above
         // match.
-        var resolved = await rao.ResolveChildEditTargetAsync(c, tx, info, TableEditQuery(source),
+        var resolved = await _database.ResolveChildEditTargetAsync(c, tx, info, TableEditQuery(source),
             table, source.ParentLink!.ParentTable, binding.Scope.RecordId, target.SourceRecordId,
             values, ct, locked, binding.RelationId);
         if (resolved != childId)
@@ -117,11 +117,11 @@ public sealed partial class FormService
     {
         ValidateId(id, allowNew: false);
         var key = EffectiveFormKey("dk_firmy:idfirma", license);
-        var target = ran.ForModule("02_dane_kontaktowe").SingleOrDefault(form => form.Key == key) ??
+        var target = _catalog.ForModule("02_dane_kontaktowe").SingleOrDefault(form => form.Key == key) ??
             throw new ApiException(422, "form_open_unsupported_target",
                 "Program nie udostępnia formularza kontaktu.");
         RequireProgramAccess(target, license);
-        await rao.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, id,
+        await _database.RequireFormScopeAsync(c, tx, info, target.Module, target.Key, id,
             (FormSessionScope?)null, ct);
         if (await ReadRecord(c, tx, info.Database, target.Table, id, false, ct) == null)
             throw new ApiException(404, "record_missing", "Powiązany kontakt już nie istnieje.");
@@ -145,7 +145,7 @@ public sealed partial class FormService
             throw new ApiException(400, "training_finance_selection",
                 "Zapisz szkolenie i zaznacz jego uczestników.");
         RequireOriginAction(lease.Plan.Form, lease.Context, "edit", license);
-        return await rao.MutateAsync(rap, async (connection, transaction, info, token) =>
+        return await _database.MutateAsync(_configuration, async (connection, transaction, info, token) =>
         {
             // Licence and access are rechecked inside the mutation because the state may have
             // changed after the lease was taken.
@@ -153,7 +153,7 @@ public sealed partial class FormService
                 throw new ApiException(403, "license_required", "Nie można potwierdzić licencji.");
             if (current.ReadOnly) throw ReadOnlyFormFailure();
             RequireProgramAccess(lease.Plan.Form, current);
-            SourceFormProgramAccess.Require(rap, rau, current, scope.Module, ["dk_u_szkolenia"]);
+            SourceFormProgramAccess.Require(_configuration, _programs, current, scope.Module, ["dk_u_szkolenia"]);
             if (!PascalPermissionScope.CheckMany(2, "dk_u_szkolenia", request.SelectedIds))
                 throw new ApiException(403, "training_finance_restricted",
                     "Brak uprawnień do zmiany zaznaczonych uczestników.");
@@ -207,7 +207,7 @@ public sealed partial class FormService
             await update.ExecuteNonQueryAsync(token);
             var after = await NavigationListActionService.TrainingRows(connection, transaction,
                 info, request.SelectedIds, token, scope.RecordId, finance: true);
-            var form = ran.Get(scope.Module, "dk_u_szkolenia:uczestnicy");
+            var form = _catalog.Get(scope.Module, "dk_u_szkolenia:uczestnicy");
             foreach (var id in request.SelectedIds)
             {
                 // Indexing before and after by id throws if TrainingRows did not return a selected
@@ -215,10 +215,10 @@ public sealed partial class FormService
                 var changed = LegacyChangeReports.Changes(form, before[id], after[id]);
                 if (changed.Length == 0) continue;
                 await LegacyChangeReports.AppendAsync(connection, transaction, info.Database,
-                    rao.AdministrationUser, "dk_u_szkolenia", id, changed,
+                    _database.AdministrationUser, "dk_u_szkolenia", id, changed,
                     "uczestnicy", token);
                 await LegacyRecordAudit.RecordAsync(connection, transaction, info.Database, watermark,
-                    rao.AdministrationUser, scope.BranchId, "dk_u_szkolenia", id, "uczestnicy",
+                    _database.AdministrationUser, scope.BranchId, "dk_u_szkolenia", id, "uczestnicy",
                     false, true, token);
             }
             return new NavigationContextResult(true, true,
@@ -246,7 +246,7 @@ public sealed partial class FormService
         {
             var column = columns.FirstOrDefault(item => item.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));
             if (column != null && PhysicalTypeName(field.Type) != PhysicalTypeName(column.Type))
-                rat?.RecordColumnTypeWarning(info.Database, form.Module, form.Key, form.Table, field.Name,
+                _errors?.RecordColumnTypeWarning(info.Database, form.Module, form.Key, form.Table, field.Name,
                     field.Caption, field.Type, column.Type);
         }
     }
@@ -258,7 +258,7 @@ public sealed partial class FormService
         if (request.Values == null || request.Action is not ("read" or "add" or "remove"))
             throw new ApiException(400, "userslist_request", "Nieprawidłowa operacja listy wykonawców.");
         var license = await RequireLicense(ct);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         using var lease = await _sessions.AcquireAsync(request.SessionId, scope, ct);
         _modalFlows.RequireIdle(lease.Id);
@@ -267,7 +267,7 @@ public sealed partial class FormService
         FormLifecyclePlan.NormalizeSourceInput(lease.Plan.Form, request.Values);
         ValidateNativePolicy(lease.Plan.Form, lease.Context, request.Values);
         ValidateNativeInput(lease.Plan.Form, request.Values);
-        var current = ran.ReadFormConfig(lease.Plan.Form);
+        var current = _catalog.ReadFormConfig(lease.Plan.Form);
         // The table node is reread from the current config and must equal the one snapshotted when
         // the session was planned; any edit to the definition invalidates the session.
         var table = current.Descendants("tables").Elements("table").Single(node =>
@@ -286,7 +286,7 @@ public sealed partial class FormService
             lease = lease, service = this, module = module, key = key, id = id, scope = scope,
             current = current, context = context, license = license, request = request, table = table,
         };
-        var state = await rao.QueryAsync(run.RunUsersListAsync, ct);
+        var state = await _database.QueryAsync(run.RunUsersListAsync, ct);
         // A read never commits, so it cannot alter the session state.
         if (request.Action != "read")
             lease.Commit(context, null);
@@ -311,12 +311,12 @@ public sealed partial class FormService
     {
         if (caller.Module != "01_szkolenia" || table is not ("dk_trener" or "dk_ocena"))
             throw new ApiException(422, "list_dialog_target", "Nieobsługiwane źródłowe okno listy.");
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         // The caller scope must still match the current status; a changed session invalidates the
         // dialog request.
         if (FormSessionScope.From(status, caller.Module, caller.FormKey, caller.RecordId) != caller)
             throw new ApiException(409, "list_dialog_scope", "Zmieniono sesję listy. Otwórz opcję ponownie.");
-        var form = ran.Get(caller.Module, table + ":default");
+        var form = _catalog.Get(caller.Module, table + ":default");
         var license = await RequireLicense(ct);
         RequireProgramAccess(form, license);
         var command = new FormOpenCommand(form.Module, form.Key, "0", form.Caption);
@@ -360,7 +360,7 @@ public sealed partial class FormService
         // Dialogs opened with initial buffers may resolve to a virtual form, so the fingerprint
         // must be rebuilt against the same form kind.
         var form = pending.InitialBuffers == null
-            ? ran.Get(pending.Command.Module, pending.Command.FormKey)
+            ? _catalog.Get(pending.Command.Module, pending.Command.FormKey)
             : ListResultForm(pending.Command.Module, pending.Command.FormKey);
         if (pending.Fingerprint != VirtualDialogFingerprint(form, pending.Physical))
             throw new ApiException(409, "list_dialog_source_changed",
@@ -368,7 +368,7 @@ public sealed partial class FormService
     }
     private string VirtualDialogFingerprint(XmlForm form, bool physical = false)
     {
-        var xml = ran.ReadFormConfig(form);
+        var xml = _catalog.ReadFormConfig(form);
         var table = xml.Descendants("tables").Elements("table").Single(t =>
             (string?)t.Attribute("name") == form.Table &&
             ((string?)t.Attribute("idname") ?? "default") == form.Variant);
@@ -394,6 +394,6 @@ public sealed partial class FormService
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString())));
     }
     private XmlForm ListResultForm(string module, string key) =>
-        ran.FindVirtualForm(module, key) ?? ran.Get(module, key);
+        _catalog.FindVirtualForm(module, key) ?? _catalog.Get(module, key);
     private static bool IsVirtualListTable(XElement node) => ModuleXmlIncludes.IsVirtualTable(node);
 }

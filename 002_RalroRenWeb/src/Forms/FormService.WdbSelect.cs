@@ -39,8 +39,8 @@ public sealed partial class FormService
             return new(chosen, null, [], parent, before);
         }
         await RequireSelectionRow(c, tx, info, target, chosen, ct);
-        SourceFormProgramAccess.Require(rap, rau, license, lease.Scope.Module, [target.Table, command.WriteTable]);
-        await rao.RequireTableAllowedAsync(command.WriteTable, ct, true);
+        SourceFormProgramAccess.Require(_configuration, _programs, license, lease.Scope.Module, [target.Table, command.WriteTable]);
+        await _database.RequireTableAllowedAsync(command.WriteTable, ct, true);
         // Joined keys ("j12_0_7:...") carry the owner row first; the row check above verified them.
         var keys = chosen.Split(';').Select(key => key.StartsWith('j') ? key[1..].Split('_', ':')[0] : key).ToArray();
         IReadOnlyList<long> materialized = [];
@@ -79,7 +79,7 @@ public sealed partial class FormService
             if (await write.ExecuteNonQueryAsync(ct) != 1)
                 throw new ApiException(409, "child_select_changed", "Wybrany rekord zmienił się. Odśwież listę.");
             var id = command.Insert ? write.InsertedId().ToString(CultureInfo.InvariantCulture) : key;
-            await LegacyRecordAudit.RecordAsync(c, tx!, info.Database, watermark, rao.AdministrationUser,
+            await LegacyRecordAudit.RecordAsync(c, tx!, info.Database, watermark, _database.AdministrationUser,
                 lease.Scope.BranchId, command.WriteTable, id, LegacyChildActions.Variant(source, null), command.Insert,
                 !command.Insert, ct);
             var row = await ReadRecord(c, tx!, info.Database, command.WriteTable, id, false, ct)

@@ -135,7 +135,7 @@ public sealed partial class FormService
     {
         var selection = new NativeSourceSelection(command.Table, command.List, command.Caption, "",
             new PascalHostCallSite("XML", source.SourceIdentity, 0, 0)) { Multiple = true, Where = command.Where, OriginModule = module };
-        var config = ran!.ReadConfig(module);
+        var config = _catalog!.ReadConfig(module);
         var named = NamedSelectionLists(config, command.List);
         // Named lists in the caller's module take priority; the generic target lookup and the
         // other-module fallback are tried only when none exist.
@@ -154,7 +154,7 @@ public sealed partial class FormService
             {
                 throw;
             }
-            return SelectionOwner(selection, command.List, command.Table, NamedSelectionLists(ran!.ReadConfig(otherModule), command.List), false, license, otherModule);
+            return SelectionOwner(selection, command.List, command.Table, NamedSelectionLists(_catalog!.ReadConfig(otherModule), command.List), false, license, otherModule);
         }
     }
     /// <summary>
@@ -190,7 +190,7 @@ public sealed partial class FormService
             {
                 // As when a new task opens, the calendar of the scope is read before the record
                 // loads, and the same check is kept on the job so it can be repeated.
-                Func<CancellationToken, Task> revalidate = async token => _ = await rao!.WorkspaceCalendarPreferencesAsync(scope, token);
+                Func<CancellationToken, Task> revalidate = async token => _ = await _database!.WorkspaceCalendarPreferencesAsync(scope, token);
                 await revalidate(job.Cancellation);
                 job.Revalidate = revalidate;
                 return await LoadCoreAsync(
@@ -201,7 +201,7 @@ public sealed partial class FormService
                     null,
                     job.Cancellation, job: job);
             },
-            rao!.SourceContinuationCancellation,
+            _database!.SourceContinuationCancellation,
             ct);
     }
     public async Task<object> MoveWorkspaceTaskAsync(
@@ -211,10 +211,10 @@ public sealed partial class FormService
         // Start equal to end is allowed when moving, unlike opening a new task where end must be
         // strictly after start; spans over 366 days and years outside 1970-2099 are rejected.
         if (request.Id <= 0
-            || !rcz(request.Start, out var start)
-            || !rcz(request.End, out var end)
-            || !rcz(request.ExpectedStart, out var expectedStart)
-            || !rcz(request.ExpectedEnd, out var expectedEnd)
+            || !TryParseLocalTimestamp(request.Start, out var start)
+            || !TryParseLocalTimestamp(request.End, out var end)
+            || !TryParseLocalTimestamp(request.ExpectedStart, out var expectedStart)
+            || !TryParseLocalTimestamp(request.ExpectedEnd, out var expectedEnd)
             || start.Year is < 1970 or > 2099
             || end.Year is < 1970 or > 2099
             || end < start
@@ -224,7 +224,7 @@ public sealed partial class FormService
         }
         // Permission is checked before the record is loaded, so a user without rights never opens
         // an editing session.
-        var repeated = await rao!.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
+        var repeated = await _database!.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
         if (!repeated.CanCreate)
         {
             throw new ApiException(403, "calendar_readonly", "Brak prawa zmiany terminu zadania.");
@@ -251,7 +251,7 @@ public sealed partial class FormService
                     System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var stored) ? stored : null;
             // Permission is checked again after loading, because it may have been revoked while
             // the record was being opened.
-            var preferences = await rao.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
+            var preferences = await _database.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
             if (!preferences.CanCreate)
             {
                 throw new ApiException(403, "calendar_readonly", "Brak prawa zmiany terminu zadania.");
@@ -290,7 +290,7 @@ public sealed partial class FormService
     }
     public Task<FormRecord> OpenWorkspaceTaskAsync(CalendarOpenRequest request, CancellationToken ct)
     {
-        return _openingDialogs.Begin(job => OpenWorkspaceTaskCoreAsync(request, job.Cancellation, job), rao!.SourceContinuationCancellation, ct);
+        return _openingDialogs.Begin(job => OpenWorkspaceTaskCoreAsync(request, job.Cancellation, job), _database!.SourceContinuationCancellation, ct);
     }
 
     private async Task<FormRecord> OpenWorkspaceTaskCoreAsync(CalendarOpenRequest request, CancellationToken ct, SourceOpeningDialogs.Job job)
@@ -308,14 +308,14 @@ public sealed partial class FormService
         {
             throw new ApiException(400, "calendar_dates", "Wybierz poprawny początek i koniec zadania.");
         }
-        var preferences = await rao!.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
+        var preferences = await _database!.WorkspaceCalendarPreferencesAsync(request.Scope, ct);
         if (!preferences.CanCreate)
         {
             throw new ApiException(403, "calendar_readonly", "Brak prawa dodawania zadań.");
         }
         // The same permission check is stored on the opening job so it can be repeated later, and
         // is run once more after loading.
-        Func<CancellationToken, Task> revalidate = async token => _ = await rao!.WorkspaceCalendarPreferencesAsync(request.Scope, token);
+        Func<CancellationToken, Task> revalidate = async token => _ = await _database!.WorkspaceCalendarPreferencesAsync(request.Scope, token);
         job.Revalidate = revalidate;
         var record = await LoadCoreAsync(
             "02_zaplanowane_zadania",
@@ -344,7 +344,7 @@ public sealed partial class FormService
     public void ClearWorkspaceCartInvoices() => _workspaceCartInvoices.Clear();
     public async Task<FormRecord> OpenWorkspaceCartAsync(WorkspaceAction request, CancellationToken ct)
     {
-        await rao!.RequireWorkspaceCartAsync(request.Scope, ct);
+        await _database!.RequireWorkspaceCartAsync(request.Scope, ct);
         return await LoadAsync("04_sprzedaz", "dk_sprzedaz:default", "0", ct);
     }
 
@@ -359,7 +359,7 @@ public sealed partial class FormService
             throw Devices.FiscalService.UnsupportedSaleProtocol(
                 settings,
                 "Pozycje pozostają w koszyku.");
-        if (raz == null) throw new ApiException(422, "source_fiscal_settings", "Usługa drukarki fiskalnej jest niedostępna. Polecenie wydruku nie zostało wysłane. Pozycje pozostają w koszyku.");
+        if (_fiscal == null) throw new ApiException(422, "source_fiscal_settings", "Usługa drukarki fiskalnej jest niedostępna. Polecenie wydruku nie zostało wysłane. Pozycje pozostają w koszyku.");
         settings.Validate(true);
         host.Database.ActiveCartLinesOnly = true;
         var owner = long.Parse(scope.UserId, System.Globalization.CultureInfo.InvariantCulture);
@@ -398,19 +398,19 @@ public sealed partial class FormService
         var id = receipt.ToString(System.Globalization.CultureInfo.InvariantCulture);
         try
         {
-            var settings = await new Devices.DeviceSettings(rap!).GetAsync(ct);
+            var settings = await new Devices.DeviceSettings(_configuration!).GetAsync(ct);
             // Printing is refused if printer settings differ from those validated when the receipt
             // was prepared.
             if (settings != preparedSettings)
             {
                 throw new ApiException(409, "source_fiscal_printer_changed", "Ustawienia drukarki zmieniły się podczas przygotowania paragonu.");
             }
-            var number = await rao!.MutateAsync(rap!, async (c, tx, info, token) =>
+            var number = await _database!.MutateAsync(_configuration!, async (c, tx, info, token) =>
             {
-                await rao!.RequireFormScopeAsync(c, tx, info, scope.Module, scope.FormKey, scope.RecordId, scope, token);
-                await rao.RequireTableAllowedAsync("dk_faktury", token);
-                await rao.RequireTableAllowedAsync("dk_faktury_pr", token);
-                return await rao.PrintFiscalSaleAsync(c, tx, info, id, id, settings, raz!, token, 1, confirmElzabIdle);
+                await _database!.RequireFormScopeAsync(c, tx, info, scope.Module, scope.FormKey, scope.RecordId, scope, token);
+                await _database.RequireTableAllowedAsync("dk_faktury", token);
+                await _database.RequireTableAllowedAsync("dk_faktury_pr", token);
+                return await _database.PrintFiscalSaleAsync(c, tx, info, id, id, settings, _fiscal!, token, 1, confirmElzabIdle);
             }, true, ct, System.Data.IsolationLevel.ReadCommitted);
             context.Messages.Add(new("success", "Wydrukowano paragon fiskalny " + number + "."));
         }
@@ -424,7 +424,7 @@ public sealed partial class FormService
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            rat?.RecordException(exception, "forms", "cart/fiscal-receipt", "source_fiscal_unconfirmed");
+            _errors?.RecordException(exception, "forms", "cart/fiscal-receipt", "source_fiscal_unconfirmed");
             context.Messages.Add(new("warning", "Paragon zapisano w Sprzedaż i zakup → Paragony (ID " + id + "). Sprawdź wydruk i wynik fiskalizacji w tym dokumencie."));
         }
     }
@@ -435,5 +435,5 @@ public sealed partial class FormService
         host.ActiveTableTree = TableFocusProvider(lease, connection, transaction!, info, license, context, view, ct);
     }
     internal Task<FormRecord> OpenWorkspaceNoteAsync(string scope, string id, CancellationToken ct) =>
-        _openingDialogs.Begin(job => LoadWorkspaceNoteAsync(scope, id, job), rao!.SourceContinuationCancellation, ct);
+        _openingDialogs.Begin(job => LoadWorkspaceNoteAsync(scope, id, job), _database!.SourceContinuationCancellation, ct);
 }

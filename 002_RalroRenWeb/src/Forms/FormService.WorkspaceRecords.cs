@@ -89,7 +89,7 @@ public sealed partial class FormService
         SourceOpeningDialogs.Job job)
     {
         Task Revalidate(CancellationToken token) =>
-            rao.RequireWorkspaceCalendarTaskAsync(scope, number, token);
+            _database.RequireWorkspaceCalendarTaskAsync(scope, number, token);
 
         await Revalidate(job.Cancellation);
         await SourceWorkspaceCalendarTask.VerifyAsync(runtime, modules, recordId, job.Cancellation);
@@ -123,7 +123,7 @@ public sealed partial class FormService
     private async Task VerifyWorkspaceCalendarCreateAsync(
         CalendarOpenRequest request, CancellationToken token)
     {
-        CalendarPreferences preferences = await rao.WorkspaceCalendarPreferencesAsync(request.Scope, token);
+        CalendarPreferences preferences = await _database.WorkspaceCalendarPreferencesAsync(request.Scope, token);
         if (!preferences.CanCreate)
         {
             throw new ApiException(403, "calendar_readonly", "Brak prawa dodawania zadań.", null);
@@ -146,7 +146,7 @@ public sealed partial class FormService
         LicenseStatus license, PascalExecutionContext context, FormTableFocusView view, CancellationToken ct)
     {
         LegacyFormLayout layout = lease.Plan.Layout;
-        NavigationPermissionContext permissions = await rao.GetNavigationPermissionContextAsync(
+        NavigationPermissionContext permissions = await _database.GetNavigationPermissionContextAsync(
             connection, transaction, info, ct, LegacyFormLayoutService.RequiredConditions(layout), layout.Table, null);
         LegacyFormLayout resolved = LegacyFormLayoutService.ResolveContext(
             layout, license, permissions with { FieldValues = context.Values });
@@ -168,8 +168,8 @@ public sealed partial class FormService
             throw SourceFormTableFocus.Unavailable();
         }
         // table cannot be null here, because a null table already threw above.
-        await rao.RequireTableAllowedAsync(table!.ParentLink.ChildTable, ct, true);
-        string? firstRow = rao.ReadCartFocusFirstRow(lease, table, view.FirstCellPage);
+        await _database.RequireTableAllowedAsync(table!.ParentLink.ChildTable, ct, true);
+        string? firstRow = _database.ReadCartFocusFirstRow(lease, table, view.FirstCellPage);
         // When the page has no first row, the focus has no row and no child check is made.
         if (firstRow is not null)
         {
@@ -202,7 +202,7 @@ public sealed partial class FormService
     {
         async Task VerifyAsync(CancellationToken token)
         {
-            if (!await rao.WorkspaceNoteAccessAsync(scope, id, token))
+            if (!await _database.WorkspaceNoteAccessAsync(scope, id, token))
             {
                 throw new ApiException(403, "note_read_only", "To konto może tylko przeglądać notatki.", null);
             }

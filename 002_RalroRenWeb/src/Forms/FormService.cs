@@ -88,24 +88,11 @@ public sealed partial class FormService
     private SourceZplPrinter _zplPrinter = new();
     private LocalMailboxClient _mailbox = mailbox;
     private AdministrationTools _administration = administration;
-    // Short names under which the pieces of this class read the same services.
-    private FormCatalog ran => _catalog;
-    private DatabaseSession rao => _database;
-    private IConfiguration rap => _configuration;
-    private PascalRuntime raq => _pascal;
-    private LicenseService rar => _licenses;
-    private NavigationCatalog ras => _navigation;
-    private ErrorJournal? rat => _errors;
-    private ProgramSelection? rau => _programs;
-    private NbpCurrencyHistory? rav => _currencyHistory;
-    private FiscalService? raz => _fiscal;
-    private ReferenceCurrencyImport? rba => _currencyImport;
     private FormCatalog _forms => _catalog;
     private DatabaseSession _access => _database;
     private DatabaseSession database => _database;
     private ProgramSelection? programSelection => _programs;
     private PascalRuntime pascalRuntime => _pascal;
-    private static bool rcz(string value, out DateTime result) => TryParseLocalTimestamp(value, out result);
     private readonly InvoiceDraftRows _invoiceDrafts = invoiceDrafts;
     private readonly NativeConfirmationSessions _confirmations = new();
     private readonly SourceOpenSessions _sourceOpens = new();
