@@ -76,7 +76,7 @@ public sealed partial class FormService
         }
         var print = new ChildLabelsPrint
         {
-            ataa = this, lease = lease, source = source, action = action, request = request, license = license, scope = scope,
+            service = this, lease = lease, source = source, action = action, request = request, license = license, scope = scope,
             table = childTable, envelope = envelope, options = options, query = query, dependencies = dependencies, previewScript = printHook,
         };
         var (printHost, cancelled, messages) = await _database.QueryAsync((connection, transaction, info, token) =>
@@ -151,7 +151,7 @@ public sealed partial class FormService
                 // The child table is repaired only for the open form's scope and its selected programs.
                 await _database.RequireFormScopeAsync(connection, transaction, info, lease.Scope.Module, lease.Scope.FormKey,
                     lease.Scope.RecordId, lease.Scope, token);
-                SourceFormProgramAccess.Require(rap, rau, await RequireLicense(token), lease.Scope.Module ?? "", objectName);
+                SourceFormProgramAccess.Require(_configuration, _programs, await RequireLicense(token), lease.Scope.Module ?? "", objectName);
             }, cancellation.Token);
             return;
         }

@@ -12,7 +12,7 @@ public sealed partial class FormService
 
     /// <summary>
     /// A plain native record form saves through its open session's event pipeline; any other form,
-    /// and every photo-list save, runs in one transaction (cjx.SaveInTransaction), and the session
+    /// and every photo-list save, runs in one transaction (SaveTransaction.SaveInTransaction), and the session
     /// takes the saved state only after the commit. A question asked by the save scripts is
     /// returned as a confirmation request and the transaction is rolled back.
     /// </summary>
@@ -23,7 +23,7 @@ public sealed partial class FormService
             throw new ApiException(400, "form_save_request", "Nieprawidłowe żądanie zapisu formularza.");
         ValidateId(id, true);
         var license = await RequireLicense(ct);
-        var status = await rao.GetStatusAsync(ct);
+        var status = await _database.GetStatusAsync(ct);
         var scope = FormSessionScope.From(status, module, key, id);
         var lease = request.SessionId is null ? null : await _sessions.AcquireAsync(request.SessionId, scope, ct);
         bool direct;
@@ -39,7 +39,7 @@ public sealed partial class FormService
         {
             using var parentLease = await AcquireRelatedParentAsync(lease?.Parent, ct);
             if (lease is not null) _modalFlows.RequireIdle(lease.Id);
-            var form = lease?.Plan.Form ?? SourceSetupForms.Constrain(ran.Get(module, key));
+            var form = lease?.Plan.Form ?? SourceSetupForms.Constrain(_catalog.Get(module, key));
             RequireProgramAccess(form, license);
             if (license?.ReadOnly == true || lease is not null && IsReadOnlyForm(lease.Context))
                 throw ReadOnlyFormFailure();
@@ -54,9 +54,9 @@ public sealed partial class FormService
                 request.CloseAfterSave ? "save-close" : "save", request.InputAnswer, request.InputCancelled,
                 request.SelectedTab) { DynamicValues = request.DynamicValues };
             var confirmation = lease is null ? null : _confirmations.Take(questionRequest, lease, parentLease);
-            var state = new cjx
+            var state = new SaveTransaction
             {
-                atna = this, module = module, key = key, id = id, photo = photo, request = request, lease = lease,
+                service = this, module = module, key = key, id = id, photo = photo, request = request, lease = lease,
                 license = license, parentLease = parentLease, confirmation = confirmation,
                 saveCepikReads = confirmation?.CepikReads ?? new(), saveRegistryReads = confirmation?.RegistryReads ?? new(),
                 saveHttpEffects = confirmation?.HttpEffects ?? new(), plan = prepared.Plan, scope = scope, form = form,
@@ -65,7 +65,7 @@ public sealed partial class FormService
             SaveTransactionResult saved;
             try
             {
-                saved = await rao.MutateAsync(rap, state.SaveInTransaction, true, ct, IsolationLevel.ReadCommitted);
+                saved = await _database.MutateAsync(_configuration, state.SaveInTransaction, true, ct, IsolationLevel.ReadCommitted);
             }
             catch (NativeFormConfirmation question) when (lease is not null)
             {
