@@ -339,7 +339,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     internal Task<SourceMailClaim?> ClaimSourceMailAsync(
         IConfiguration configuration, string scope, long id, CancellationToken ct,
         bool plannerOnly = false) => MutateAsync(configuration,
-        new fjg { bmif = this, configuration = configuration, scope = scope, id = id, plannerOnly = plannerOnly }.ClaimSourceMailAsync,
+        new SourceMailClaimer { session = this, configuration = configuration, scope = scope, id = id, plannerOnly = plannerOnly }.ClaimSourceMailAsync,
         true, ct);
 
     internal static MimeKit.MimeMessage LoadSourceMime(Stream stream, CancellationToken ct)

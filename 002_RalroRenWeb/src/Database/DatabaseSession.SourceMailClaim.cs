@@ -8,9 +8,9 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private sealed partial class fjg
+    private sealed partial class SourceMailClaimer
     {
-        public DatabaseSession bmif = null!;
+        public DatabaseSession session = null!;
         public IConfiguration? configuration;
         public string? scope;
         public long id;
@@ -18,13 +18,13 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
         internal async Task<SourceMailClaim?> ClaimSourceMailAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
-            await bmif.RequireSourceMailDeliveryAsync(c, tx, info, configuration, scope, token, false);
-            Dictionary<string, UtilityColumn> columns = await bmif.WorkspaceSchema(c, tx, info, "dk_mails", SourceMailFields, token, true);
-            await bmif.WorkspaceSchema(c, tx, info, "dk_maildata", new string[] { "idmsg", "rawbody" }, token, false);
+            await session.RequireSourceMailDeliveryAsync(c, tx, info, configuration, scope, token, false);
+            Dictionary<string, UtilityColumn> columns = await session.WorkspaceSchema(c, tx, info, "dk_mails", SourceMailFields, token, true);
+            await session.WorkspaceSchema(c, tx, info, "dk_maildata", new string[] { "idmsg", "rawbody" }, token, false);
 
             string mails = Qualified(info.Database, "dk_mails");
             await using DbCommand select = Command(c, tx, $"SELECT idm,msgid,od_email FROM {mails} WHERE id=@id AND {SourceMailOwned} AND {SourceMailDue} FOR UPDATE");
-            bmif.BindSourceMailQueue(select, columns);
+            session.BindSourceMailQueue(select, columns);
             BusinessDb.AddWithValue(select.Parameters, "@id", id);
 
             long accountId;
@@ -49,7 +49,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 return null;
             }
 
-            OutboundAccount account = await bmif.ReadOutboundMailAccountAsync(c, tx, info, accountId, sender, token, plannerReminder);
+            OutboundAccount account = await session.ReadOutboundMailAccountAsync(c, tx, info, accountId, sender, token, plannerReminder);
             string addr = Qualified(info.Database, "dk_maildata");
             // LIMIT 2 lets a second row for the same message be detected; the CASE yields NULL for
             // bodies over the size cap, so those are rejected without being read.
@@ -117,7 +117,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // id_folder guard means only one caller can succeed.
             await using DbCommand update = Command(c, tx, $"UPDATE {mails} SET id_folder=@sending WHERE id=@id AND {SourceMailOwned} AND id_folder=@pending");
             BusinessDb.AddWithValue(update.Parameters, "@id", id);
-            BusinessDb.AddWithValue(update.Parameters, "@uid", bmif._applicationSession.User.Id);
+            BusinessDb.AddWithValue(update.Parameters, "@uid", session._applicationSession.User.Id);
             BusinessDb.AddWithValue(update.Parameters, "@pending", -95);
             BusinessDb.AddWithValue(update.Parameters, "@sending", -96);
             int updated = await update.ExecuteNonQueryAsync(token);
@@ -127,9 +127,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         }
     }
 
-    private sealed partial class fjl
+    private sealed partial class SourceMailClaimArguments
     {
-        public DatabaseSession bmin;
+        public DatabaseSession session;
         public IConfiguration? configuration;
         public string? scope;
         public long id;
