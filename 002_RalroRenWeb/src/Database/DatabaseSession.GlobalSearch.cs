@@ -17,16 +17,16 @@ public sealed partial class DatabaseSession : IAsyncDisposable
     private Task<GlobalSearchBatch> SearchGlobalCoreAsync(DbConnection c, DbTransaction? tx, ConnectionInfo info,
         string owner, string query, Func<GlobalSearchTable, string, XmlForm> resolve, CancellationToken token,
         GlobalSearchRow? expected, GlobalSearchTable? only, string? selectedId, NavigationItem? origin) =>
-        new fox
+        new GlobalSearchRun
         {
-            bmtd = this, owner = owner, query = query, resolve = resolve, expected = expected, only = only,
-            selectedId = selectedId, origin = origin, bmtf = module => !_moduleAccess.HiddenModules.Contains(module)
+            session = this, owner = owner, query = query, resolve = resolve, expected = expected, only = only,
+            selectedId = selectedId, origin = origin, moduleVisible = module => !_moduleAccess.HiddenModules.Contains(module)
         }.SearchAsync(c, tx!, info, token);
 
-    private sealed partial class fox
+    private sealed partial class GlobalSearchRun
     {
-        public DatabaseSession bmtd;
-        public Func<string, bool> bmtf;
+        public DatabaseSession session;
+        public Func<string, bool> moduleVisible;
         public string owner;
         public string query;
         public Func<GlobalSearchTable, string, XmlForm> resolve;
@@ -37,7 +37,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
         internal async Task<GlobalSearchBatch> SearchAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken token)
         {
-            ApplicationLoginResult login = bmtd._applicationSession;
+            ApplicationLoginResult login = session._applicationSession;
             // The scope is recomputed from the current connection and login; if either changed
             // since the search was opened, results would belong to another database or user, so
             // the request fails with 409.
@@ -56,8 +56,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 token.ThrowIfCancellationRequested();
                 try
                 {
-                    bmtd.RequireTableReadAccess(candidate.Table);
-                    await bmtd.RequireTableAllowedAsync(candidate.Table, token, true);
+                    session.RequireTableReadAccess(candidate.Table);
+                    await session.RequireTableAllowedAsync(candidate.Table, token, true);
                 }
                 catch (ApiException denied) when (SearchTableDenied(denied))
                 {
@@ -119,7 +119,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
                 // Tables without an integer id are skipped, as is every table when reads are
                 // branch-limited.
-                if (schema == null || !schema.TryGetValue("id", out UtilityColumn idColumn) || !IntegerType(idColumn.Type) || bmtd.IsBranchLimitedRead(tx))
+                if (schema == null || !schema.TryGetValue("id", out UtilityColumn idColumn) || !IntegerType(idColumn.Type) || session.IsBranchLimitedRead(tx))
                 {
                     continue;
                 }
@@ -131,13 +131,13 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 {
                     continue;
                 }
-                // A form whose module bmtf rejects is dropped, so only the other invoice kind may
+                // A form whose module moduleVisible rejects is dropped, so only the other invoice kind may
                 // still be searched.
-                if (sales != null && !bmtf(sales.Module))
+                if (sales != null && !moduleVisible(sales.Module))
                 {
                     sales = null;
                 }
-                if (purchase != null && !bmtf(purchase.Module))
+                if (purchase != null && !moduleVisible(purchase.Module))
                 {
                     purchase = null;
                 }
@@ -300,7 +300,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             return SqlTextValue.Value(rows.GetValue(i + 9), "dk_firmy." + field, "database_text_encoding");
         }
     }
-    private sealed partial class fpq
+    private sealed partial class GlobalInterfaceContext
     {
         public GlobalInterfaceRequest request;
         public DatabaseSession session;
