@@ -8,16 +8,16 @@ namespace RalroRen.Web.Database;
 
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
-    private sealed partial class fvx
+    private sealed partial class ApplicationUserCheck
     {
         internal async Task<int> VerifyApplicationUserAsync(ReadAuthorization? authorization)
         {
-            var role = await bnkk.RequireCurrentApplicationUserAsync(c, tx, db, userId, ct, lockForCommit);
+            var role = await owner.RequireCurrentApplicationUserAsync(c, tx, db, userId, ct, lockForCommit);
             // External users and this operator role must still match the role cached in the
             // signed-in session for the same user id; any mismatch forces a new sign-in with 403
             // rather than running under the old role.
             if ((role == (int)ApplicationUserRole.External || role == (int)ApplicationUserRole.ReadOnlyOperator) &&
-                (bnkk._applicationSession is not { } session || session.User.Id != userId ||
+                (owner._applicationSession is not { } session || session.User.Id != userId ||
                  session.User.Role is not { } expected || expected != role))
                 throw new ApiException(403, "application_role_changed",
                     "Grupa bieżącego użytkownika zmieniła się. Zaloguj się ponownie.");
@@ -33,7 +33,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             }
             // Module access is refreshed only after the role and branch checks pass, so a rejected
             // user never reaches it.
-            await bnkk.RefreshModuleAccess(c, tx, db, userId, ct);
+            await owner.RefreshModuleAccess(c, tx, db, userId, ct);
             return role;
         }
     }

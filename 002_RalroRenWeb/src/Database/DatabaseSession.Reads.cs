@@ -14,9 +14,9 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession
 {
     /// <summary>One role check of the signed-in user, run on the caller's connection.</summary>
-    private sealed partial class fvx
+    private sealed partial class ApplicationUserCheck
     {
-        internal DatabaseSession bnkk = null!;
+        internal DatabaseSession owner = null!;
         internal DbConnection c = null!;
         internal DbTransaction? tx;
         internal string db = null!;
@@ -88,7 +88,7 @@ public sealed partial class DatabaseSession
     internal Task<int> RequireBusinessReadIdentityAsync(DbConnection c, DbTransaction? tx, string db,
         string userId, CancellationToken ct, bool lockForCommit = false)
     {
-        var check = new fvx { bnkk = this, c = c, tx = tx, db = db, userId = userId, ct = ct, lockForCommit = lockForCommit };
+        var check = new ApplicationUserCheck { owner = this, c = c, tx = tx, db = db, userId = userId, ct = ct, lockForCommit = lockForCommit };
         if (lockForCommit || tx is null || !ReadAuthorizations.TryGetValue(tx, out var read)
             || read.Database != db || read.User != userId)
             return check.VerifyApplicationUserAsync(null);
