@@ -88,7 +88,7 @@ internal Task<AttachmentCompatibilityPage> CopyAttachmentCompatibilityAsync(ICon
 AttachmentExpected(request.Scope);if(!long.TryParse(request.AfterId,NumberStyles.None,CultureInfo.InvariantCulture,out var after))throw new ApiException(400,"attachment_compatibility_page","Nieprawidłowy numer strony wykazu plików.");
 // One page of the listing (DatabaseSession.AttachmentRebuildScopes CompatibilityPageLoader): a preview reads it, a copy
 // imports its files in the write transaction.
-var loader=new CompatibilityPageLoader{bmlt=this,request=request,copy=copy,after=after,ftp=ftp};
+var loader=new CompatibilityPageLoader{session=this,request=request,copy=copy,after=after,ftp=ftp};
 return copy?MutateAsync(configuration,loader.LoadAsync,true,ct):QueryAsync(loader.LoadAsync,ct);
 }
 

@@ -9,7 +9,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private sealed partial class CompatibilityPageLoader
     {
-        public DatabaseSession bmlt = null!;
+        public DatabaseSession session = null!;
         public RalroRen.Web.Attachments.AttachmentCompatibilityRequest request = null!;
         public bool copy;
         public long after;
@@ -18,9 +18,9 @@ public sealed partial class DatabaseSession : IAsyncDisposable
         internal async Task<RalroRen.Web.Attachments.AttachmentCompatibilityPage> LoadAsync(
             DbConnection c, DbTransaction? tx, ConnectionInfo info, CancellationToken token)
         {
-            await bmlt.AttachmentContext(c, tx, info, request.Scope, token);
-            var settings = await bmlt.AttachmentConfigs(c, tx, info, copy, token);
-            var configuration = bmlt.AttachmentConfiguration(settings, info);
+            await session.AttachmentContext(c, tx, info, request.Scope, token);
+            var settings = await session.AttachmentConfigs(c, tx, info, copy, token);
+            var configuration = session.AttachmentConfiguration(settings, info);
             // The revision is recomputed from the current settings and compared with the one the
             // client saw; a missing or different value means storage moved, and copying would
             // target the wrong place.
@@ -37,7 +37,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // Attachment rows exclude soft-deleted records, while gallery rows have no such
             // filter.
             var table = request.Gallery ? "dk_gallery" : GalvenoAttachmentTable;
-            if (request.Gallery) await bmlt.GalleryContext(c, tx, info, request.Scope, token);
+            if (request.Gallery) await session.GalleryContext(c, tx, info, request.Scope, token);
             var columns = request.Gallery ? "LEFT(tabela,260),idr,LEFT(nazwa,964),IFNULL(folder,0)" : "LEFT(rel_type,260),CASE WHEN IFNULL(idrec,0)>0 THEN idrec ELSE id_rel END,LEFT(adres,964),wielkosc";
             // Fetches one row more than a page holds (13 for a page of 12), so the extra row only
             // signals that another page exists.
@@ -77,7 +77,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException or ApiException)
                 {
                     results.Add(new(file.Id, file.File?.Relative, "error"));
-                    bmlt._errors?.RecordException(error, "attachments", "compatibility-copy", "attachment_compatibility_file");
+                    session._errors?.RecordException(error, "attachments", "compatibility-copy", "attachment_compatibility_file");
                 }
             }
             return new(results, hasMore ? files[^1].Id : null);

@@ -19,13 +19,13 @@ namespace RalroRen.Web.Database;
 public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private sealed partial class StatisticsContext {
-        public DatabaseSession bmgb = null!;
+        public DatabaseSession session = null!;
         public RalroRen.Web.Navigation.NavigationMenu menu = null!;
         public string kind = "";
         public string? search;
 
         internal async Task<StatisticsChoices> LoadChoicesAsync(System.Data.Common.DbConnection c, System.Data.Common.DbTransaction tx, ConnectionInfo info, System.Threading.CancellationToken token) {
-            IReadOnlyList<RalroRen.Web.Navigation.SourceStatistic> statistics = await this.bmgb.CurrentStatisticsAsync(c, tx, info, this.menu, token);
+            IReadOnlyList<RalroRen.Web.Navigation.SourceStatistic> statistics = await this.session.CurrentStatisticsAsync(c, tx, info, this.menu, token);
             // The filter kind must be a visible field of at least one supported statistic in the
             // current menu, otherwise access is refused before any table is touched.
             if (!statistics.Any((RalroRen.Web.Navigation.SourceStatistic r) => r.Supported && Enumerable.Contains<string>(r.VisibleFields, this.kind)))
@@ -41,8 +41,8 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 "magazyn" => "dk_magazyny",
                 _ => throw new ApiException(400, "statistics_filter", "Nieprawidłowy rodzaj filtra.", null)
             };
-            await this.bmgb.RequireTableAllowedAsync(table, token, false);
-            Dictionary<string, string> columns = await this.bmgb.NativeListColumnsAsync(c, tx, info, table, token);
+            await this.session.RequireTableAllowedAsync(table, token, false);
+            Dictionary<string, string> columns = await this.session.NativeListColumnsAsync(c, tx, info, table, token);
             // Only name columns that exist in the table are kept, in this order; they are quoted
             // as identifiers before being spliced into SQL.
             string[] names = ((this.kind == "users") ? new string[] { "imie", "nazwisko", "login" } : new string[] { "nazwa" })

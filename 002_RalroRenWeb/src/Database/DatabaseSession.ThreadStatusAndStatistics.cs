@@ -370,7 +370,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 
     internal Task<StatisticsChoices> StatisticsChoicesAsync(NavigationMenu menu,
         string kind, string? search, CancellationToken ct) => QueryAsync((connection, transaction, info, token) =>
-            new StatisticsContext { bmgb = this, menu = menu, kind = kind, search = search }
+            new StatisticsContext { session = this, menu = menu, kind = kind, search = search }
                 .LoadChoicesAsync(connection, transaction!, info, token), ct);
 
     /// <summary>
