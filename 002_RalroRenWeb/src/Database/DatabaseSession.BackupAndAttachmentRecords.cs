@@ -10,26 +10,26 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     internal sealed partial record RestoredBackupTarget
     {
-        private string bkgc = Database;
-        private int bkgd = Tables;
-        private int bkge = Views;
+        private string _database = Database;
+        private int _tables = Tables;
+        private int _views = Views;
 
         public string Database
         {
-            get => bkgc;
-            init => bkgc = value;
+            get => _database;
+            init => _database = value;
         }
 
         public int Tables
         {
-            get => bkgd;
-            init => bkgd = value;
+            get => _tables;
+            init => _tables = value;
         }
 
         public int Views
         {
-            get => bkge;
-            init => bkge = value;
+            get => _views;
+            init => _views = value;
         }
 
         /// <summary>
