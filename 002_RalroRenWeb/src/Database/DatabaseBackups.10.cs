@@ -53,7 +53,7 @@ public sealed partial class DatabaseBackups : IDisposable
 
             string temporary = scratch + "_old";
             bool scratchCreated = false;
-            bool tembo = false;
+            bool temporaryCreated = false;
             bool exchanging = false;
             var migrationWarnings = plan?.Warnings ?? [];
             var warnings = migrationWarnings.ToList();
@@ -92,7 +92,7 @@ public sealed partial class DatabaseBackups : IDisposable
                 foreach (var view in objects.Values.Where(o => o.Kind == "VIEW"))
                     views.Add(await ReadStagedViewAsync(root, scratch, target, view.Name, ct));
                 await ExecuteAsync(root, $"CREATE DATABASE {DatabaseSession.Identifier(temporary)}", ct);
-                tembo = true;
+                temporaryCreated = true;
                 await ExecuteAsync(root, "SET SESSION lock_wait_timeout=20", ct);
                 var rename = new List<(string Source, string Temporary)>();
                 // Current tables move to the _old schema. Current views move to numbered names
@@ -174,7 +174,7 @@ public sealed partial class DatabaseBackups : IDisposable
                 if (!exchanging)
                 try
                 {
-                    if (tembo) await ExecuteAsync(root, "DROP DATABASE " + DatabaseSession.Identifier(temporary));
+                    if (temporaryCreated) await ExecuteAsync(root, "DROP DATABASE " + DatabaseSession.Identifier(temporary));
                     if (scratchCreated) await ExecuteAsync(root, "DROP DATABASE " + DatabaseSession.Identifier(scratch));
                 }
                 catch (MySqlException) { warnings.Add($"Nie udało się usunąć schematów roboczych {scratch} lub {temporary}."); }
