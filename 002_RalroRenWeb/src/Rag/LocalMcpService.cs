@@ -17,8 +17,8 @@ namespace RalroRen.Web.Rag;
 public sealed class LocalMcpService
 {
     public LocalMcpService(DatabaseSession db, FormCatalog forms, RagSettingsStore settings, RagModelClient model, IConfiguration configuration, NavigationCatalog? navigation = null, AssistantRecordRead? records = null)
-    { mst=db; msu=forms; msv=settings; msw=model; msx=configuration; msy=navigation; msz=records; _path=msx["McpSettingsPath"] ?? ProductIdentity.LocalPath("mcp-settings.dat"); }
-    readonly DatabaseSession mst; readonly FormCatalog msu; readonly RagSettingsStore msv; readonly RagModelClient msw; readonly IConfiguration msx; readonly NavigationCatalog? msy; readonly AssistantRecordRead? msz;
+    { _db=db; _forms=forms; _settings=settings; _model=model; _configuration=configuration; _navigation=navigation; _records=records; _path=_configuration["McpSettingsPath"] ?? ProductIdentity.LocalPath("mcp-settings.dat"); }
+    readonly DatabaseSession _db; readonly FormCatalog _forms; readonly RagSettingsStore _settings; readonly RagModelClient _model; readonly IConfiguration _configuration; readonly NavigationCatalog? _navigation; readonly AssistantRecordRead? _records;
     /// <summary>
     /// At most two tool calls run at once.
     /// </summary>
@@ -36,20 +36,20 @@ public sealed class LocalMcpService
     /// </summary>
     async Task<FileStream> LockSettings(CancellationToken ct){Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);for(int attempt=0;;attempt++){ct.ThrowIfCancellationRequested();try{return new FileStream(_path+".lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException error) when((error.HResult&0xffff) is 32 or 33 && attempt<100){await Task.Delay(50,ct);}}}
     public async Task<object> Status(CancellationToken ct,bool developer)
-    {var login=await mst.GetApplicationLoginStatusAsync(ct);if(!login.Authenticated||login.User is null||login.ConnectionId is null||login.LoggedInAt is null)throw new ApiException(403,"mcp_login","Zaloguj się do bazy, aby używać MCP."){IsUserNotice=true};
+    {var login=await _db.GetApplicationLoginStatusAsync(ct);if(!login.Authenticated||login.User is null||login.ConnectionId is null||login.LoggedInAt is null)throw new ApiException(403,"mcp_login","Zaloguj się do bazy, aby używać MCP."){IsUserNotice=true};
         // Runs the MCP authorization check against the signed-in session before any status is
         // returned.
-        var scope=new RagScope(login.ConnectionId,login.User.Id,login.LoggedInAt.Value);await mst.WithMcpAuthorizationAsync(scope,_=>Task.FromResult(true),ct);
+        var scope=new RagScope(login.ConnectionId,login.User.Id,login.LoggedInAt.Value);await _db.WithMcpAuthorizationAsync(scope,_=>Task.FromResult(true),ct);
         var tools=developer?McpCatalog.Names:McpCatalog.StandardNames;
         // Only calls from the current session and for tools visible at this level are listed.
         var state=Read();lock(_calls)return new{Enabled=state.Active&&state.Scope==scope,Protocol,Endpoint="/mcp",Tools=tools,Calls=_calls.Where(call=>call.Scope==scope&&tools.Contains(call.Tool)).Select(call=>(object)new{call.Tool,call.At}).ToArray(),Scope=scope};
-    }internal AssistantDocuments.Draft PrepareDocument(RagScope scope,JsonElement arguments){var d=AssistantDocuments.Bind(arguments);AssistantDocuments.Source(msy??new NavigationCatalog(msx),AssistantDocuments.Get(d.Kind),"add",d.Fields);RecordCall(scope,"prepare_document");return d;} internal async Task<object> ReadRecords(string name,RagScope scope,JsonElement arguments,CancellationToken ct){if(msz is null)throw new ApiException(422,"assistant_record_read","Odczyt rekordów jest niedostępny."){IsUserNotice=true};var value=await msz.Execute(name,scope,arguments,ct);RecordCall(scope,name);return value;}
+    }internal AssistantDocuments.Draft PrepareDocument(RagScope scope,JsonElement arguments){var d=AssistantDocuments.Bind(arguments);AssistantDocuments.Source(_navigation??new NavigationCatalog(_configuration),AssistantDocuments.Get(d.Kind),"add",d.Fields);RecordCall(scope,"prepare_document");return d;} internal async Task<object> ReadRecords(string name,RagScope scope,JsonElement arguments,CancellationToken ct){if(_records is null)throw new ApiException(422,"assistant_record_read","Odczyt rekordów jest niedostępny."){IsUserNotice=true};var value=await _records.Execute(name,scope,arguments,ct);RecordCall(scope,name);return value;}
     /// <summary>
     /// Keeps only the 20 most recent calls across all scopes.
     /// </summary>
     void RecordCall(RagScope scope,string tool){lock(_calls){_calls.Enqueue((scope,tool,DateTimeOffset.UtcNow));while(_calls.Count>20)_calls.Dequeue();}}
     public async Task<object> Configure(McpSettingsRequest request,CancellationToken ct)
-    {CancellationTokenSource? revoked=null;await _gate.WaitAsync(ct);try{await using var lease=await LockSettings(ct);return await mst.WithMcpAuthorizationAsync(request.Scope,async token=>{var current=Read();
+    {CancellationTokenSource? revoked=null;await _gate.WaitAsync(ct);try{await using var lease=await LockSettings(ct);return await _db.WithMcpAuthorizationAsync(request.Scope,async token=>{var current=Read();
         // The token is kept only when access stays on for the same session and no rotation is
         // asked for; any other change yields a fresh 32-byte token, written as 64 lowercase hex
         // characters.
@@ -77,7 +77,7 @@ public sealed class LocalMcpService
             // Subject is a hash of scope and token, so it changes when either changes and never
             // exposes the token itself.
             var fingerprint=Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{scope,token=current.Token})));authorization=new(scope,fingerprint,_credentialLifetime.Token);
-        }finally{_gate.Release();}await mst.WithMcpAuthorizationAsync(authorization.Scope,_=>Task.FromResult(true),ct);return authorization;
+        }finally{_gate.Release();}await _db.WithMcpAuthorizationAsync(authorization.Scope,_=>Task.FromResult(true),ct);return authorization;
     }
     static readonly JsonSerializerOptions ToolJson=new(JsonSerializerDefaults.Web);
     /// <summary>
@@ -92,14 +92,14 @@ public sealed class LocalMcpService
     /// </summary>
     sealed record State(bool Enabled,string Token,RagScope? Scope=null,int Version=0){[System.Text.Json.Serialization.JsonIgnore]public bool Active=>Enabled&&Version==CredentialVersion&&Scope is not null&&Token is {Length:64};}
     async Task<object> RunRagToolAsync(McpCatalog.Contract contract,RagScope scope,JsonElement arguments,CancellationToken ct)
-    {var (target,query)=contract.Bind(arguments);await mst.RagAuthorizeAsync(scope,ct);
+    {var (target,query)=contract.Bind(arguments);await _db.RagAuthorizeAsync(scope,ct);
         switch(contract.Type)
-        {case McpCatalog.Kind.Modules:var s=await mst.RagStatusAsync(msu,await msv.ReadAsync(ct),ct);return new{s.Modules,s.SchemaReady,s.ServerVersion};
-            case McpCatalog.Kind.JobStatus:var profile=RagSettingsStore.Profile(await msv.ReadAsync(ct));var run=await mst.RagLoadRunAsync(scope,profile,ct,false);return (object?)run?.Job ?? new{State="empty"};
-            case McpCatalog.Kind.Attachments:{var files=await mst.RagFilesAsync(msu,scope,target,ct);return files.Select(file=>new{file.Id,file.Name,file.Size}).ToArray();}
+        {case McpCatalog.Kind.Modules:var s=await _db.RagStatusAsync(_forms,await _settings.ReadAsync(ct),ct);return new{s.Modules,s.SchemaReady,s.ServerVersion};
+            case McpCatalog.Kind.JobStatus:var profile=RagSettingsStore.Profile(await _settings.ReadAsync(ct));var run=await _db.RagLoadRunAsync(scope,profile,ct,false);return (object?)run?.Job ?? new{State="empty"};
+            case McpCatalog.Kind.Attachments:{var files=await _db.RagFilesAsync(_forms,scope,target,ct);return files.Select(file=>new{file.Id,file.Name,file.Size}).ToArray();}
             // With no files for the target, the search returns empty without calling the embedding
             // model.
-            case McpCatalog.Kind.Search:{var files=await mst.RagFilesAsync(msu,scope,target,ct);if(files.Count==0)return Array.Empty<RagHit>();var settings=await msv.ReadAsync(ct);var embeddings=await msw.EmbedAsync(settings,[query],true,ct);return await mst.RagSearchAsync(msu,scope,target,settings,embeddings[0],ct);}
+            case McpCatalog.Kind.Search:{var files=await _db.RagFilesAsync(_forms,scope,target,ct);if(files.Count==0)return Array.Empty<RagHit>();var settings=await _settings.ReadAsync(ct);var embeddings=await _model.EmbedAsync(settings,[query],true,ct);return await _db.RagSearchAsync(_forms,scope,target,settings,embeddings[0],ct);}
             default:throw new ArgumentOutOfRangeException(nameof(contract));}
     }
     static CallToolResult Failure(string message)=>new(){Content=[new TextContentBlock{Text=message}],IsError=true};
@@ -124,7 +124,7 @@ public sealed class LocalMcpService
             var assistant=context.RequestServices.GetRequiredService<WorkspaceAssistant>();
             object? value;
             if(McpCatalog.Find(name) is {} contract){value=await RunRagToolAsync(contract,scope,arguments,token);RecordCall(scope,name);}
-            else if(name==McpCatalog.PrepareDocument.Name){await mst.WithMcpAuthorizationAsync(scope,_=>Task.FromResult(true),token);value=PrepareDocument(scope,arguments);}
+            else if(name==McpCatalog.PrepareDocument.Name){await _db.WithMcpAuthorizationAsync(scope,_=>Task.FromResult(true),token);value=PrepareDocument(scope,arguments);}
             else if(AssistantRecordRead.IsTool(name))value=await ReadRecords(name,scope,arguments,token);
             else if(name==McpCatalog.SaveProductionOrder.Name){value=await assistant.SaveProductionFromMcpAsync(scope,arguments,token,owner);RecordCall(scope,name);}
             else if(name==McpCatalog.ReplyToForm){var reply=ReadFormArguments<FormReplyArguments>(arguments);value=await assistant.ReplyForm(new AssistantFormReply(scope,reply.Token,reply.Choice,reply.Text,reply.Confirm==false?true:null,reply.Text),owner,token);RecordCall(scope,name);}
