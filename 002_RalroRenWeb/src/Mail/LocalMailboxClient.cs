@@ -50,7 +50,7 @@ public sealed class LocalMailboxClient : IDisposable
     readonly ConcurrentDictionary<Guid, Connection> connections = new();
     readonly MailMemory mimeCache = new();
     bool disposed;
-    LocalMailboxStore pvs;
+    LocalMailboxStore mailboxStore;
     readonly Func<ImapClient> imapFactory;
     readonly Func<SmtpClient> smtpFactory;
     readonly SemaphoreSlim sending = new(1, 1);
@@ -92,7 +92,7 @@ public sealed class LocalMailboxClient : IDisposable
             request.Action is not ("read" or "star" or "move" or "unread" or "unstar" or
                                "delete" or "trash" or "label" or "archive" or "unlabel"))
                                    throw new ApiException(400, "mail_selection", "Wybierz od 1 do 500 wiadomości i poprawną operację.");
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         if (request.Revision != account.Revision) throw new ApiException(409, "mail_account_changed", "Ustawienia konta zmieniły się. Odśwież konto przed operacją.");
         if (request.Action == "move")
         {
@@ -102,7 +102,7 @@ public sealed class LocalMailboxClient : IDisposable
         MailLabel? label = null;
         if (request.Action is "label" or "unlabel")
         {
-            var labels = await pvs.LabelsAsync(id, ct);
+            var labels = await mailboxStore.LabelsAsync(id, ct);
             label = labels.SingleOrDefault(value => value.Id.ToString().Equals(request.Target, StringComparison.OrdinalIgnoreCase))
                 ?? throw new ApiException(422, "mail_label", "Wybierz etykietę tego konta.");
         }
@@ -148,7 +148,7 @@ public sealed class LocalMailboxClient : IDisposable
             {
                 // The labels are read again inside the connection gate, because a label deleted
                 // after validation would otherwise still be written.
-                var current = await pvs.LabelsAsync(id, token);
+                var current = await mailboxStore.LabelsAsync(id, token);
                 if (!current.Any(value => value.Id == label.Id))
                     throw new ApiException(409, "mail_label_changed", "Etykieta została usunięta. Odśwież etykiety.");
                 // The keyword can be stored if the folder accepts arbitrary keywords or already
@@ -188,7 +188,7 @@ public sealed class LocalMailboxClient : IDisposable
             var phase = ConnectionPhase.Operation;
             try
             {
-                var current = await pvs.GetAsync(account.Id, deadline.Token);
+                var current = await mailboxStore.GetAsync(account.Id, deadline.Token);
                 if (current.Revision != account.Revision)
                     throw new ApiException(409, "mail_account_changed", "Ustawienia konta zmieniły się. Odśwież pocztę.");
                 // A client from an older settings revision, or one that has lost its connection or
@@ -505,7 +505,7 @@ public sealed class LocalMailboxClient : IDisposable
 
     public LocalMailboxClient(LocalMailboxStore store)
     {
-        pvs = store;
+        mailboxStore = store;
         imapFactory = () => new ImapClient { Timeout = 30_000 };
         smtpFactory = () => new SmtpClient { Timeout = 30_000 };
     }
@@ -591,7 +591,7 @@ public sealed class LocalMailboxClient : IDisposable
     public async Task<IReadOnlyList<LocalMailFolder>> FoldersAsync(Guid id, CancellationToken ct)
     {
         
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         return await Imap(account, async (client, token) =>
         {
             List<IMailFolder> folders = [client.Inbox];
@@ -645,7 +645,7 @@ public sealed class LocalMailboxClient : IDisposable
     public async Task<LocalMailBody> BodyAsync(Guid id, string name, uint uid, uint validity, CancellationToken ct)
     {
         
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         return await Imap(account, async (client, token) =>
         {
             var folder = await Open(client, name, validity, false, token);
@@ -657,7 +657,7 @@ public sealed class LocalMailboxClient : IDisposable
     public async Task FlagAsync(Guid id, string name, uint uid, uint validity, bool seen, CancellationToken ct)
     {
         // Kept separate from body fetch so opening a message can remain tolerant of servers rejecting STORE.
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         await Imap(account, async (client, token) =>
         {
             var folder = await Open(client, name, validity, true, token);
@@ -675,7 +675,7 @@ public sealed class LocalMailboxClient : IDisposable
     public async Task<(byte[] Content, string Name)> AttachmentAsync(Guid id, string name, uint uid, uint validity, int index, CancellationToken ct)
     {
         
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         return await Imap(account, async (client, token) =>
         {
             var folder = await Open(client, name, validity, false, token);
@@ -703,19 +703,19 @@ public sealed class LocalMailboxClient : IDisposable
 
     public async Task TestAsync(Guid id, CancellationToken ct)
     {
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         await TestSettingsAsync(account.Settings, ct);
     }
 
     public async Task TestDraftAsync(Guid id, long revision, MailAccountInput input, CancellationToken ct)
     {
-        var effective = await pvs.TestSettingsAsync(id, revision, input, ct);
+        var effective = await mailboxStore.TestSettingsAsync(id, revision, input, ct);
         await TestSettingsAsync(effective, ct);
     }
 
     internal async Task TestByEmailAsync(string email, CancellationToken ct)
     {
-        var account = await pvs.GetByEmailAsync(email, ct);
+        var account = await mailboxStore.GetByEmailAsync(email, ct);
         await TestSettingsAsync(account.Settings, ct);
     }
 
@@ -790,14 +790,14 @@ public sealed class LocalMailboxClient : IDisposable
         Func<Task>? beforeTransmit)
     {
 
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         if (draft.Revision != account.Revision)
             throw new ApiException(409, "mail_account_changed", "Konto zmieniło się. Otwórz nową wiadomość ponownie.");
         using var message = await BuildMessage(account, draft, false, ct);
         // The hash covers the whole draft request. The same RequestId with different content is
         // refused instead of being treated as a retry.
         var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(draft)));
-        var path = Path.Combine(pvs.JournalPath, draft.RequestId.ToString("N") + ".dat");
+        var path = Path.Combine(mailboxStore.JournalPath, draft.RequestId.ToString("N") + ".dat");
         async Task Status(string status, string warning = "")
         {
             
@@ -812,7 +812,7 @@ public sealed class LocalMailboxClient : IDisposable
         {
             // The revision is checked again after waiting for the gate, because settings may have
             // changed while this send was queued.
-            var current = await pvs.GetAsync(id, ct);
+            var current = await mailboxStore.GetAsync(id, ct);
             if (current.Revision != account.Revision) throw new ApiException(409, "mail_account_changed",
                 "Konto zmieniło się przed wysyłką. Otwórz nową wiadomość ponownie.");
             DeliveryClaim? existing = null;
@@ -903,7 +903,7 @@ public sealed class LocalMailboxClient : IDisposable
         if (request.DraftId == Guid.Empty || request.SaveId == Guid.Empty || request.Message is null)
             throw new ApiException(400, "mail_draft_identity", "Nieprawidłowy identyfikator szkicu.");
 
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         if (account.Revision != request.Message.Revision)
             throw new ApiException(409, "mail_account_changed", "Ustawienia konta zmieniły się. Otwórz szkic ponownie.");
 
@@ -990,7 +990,7 @@ public sealed class LocalMailboxClient : IDisposable
     public async Task RemoveDraftAsync(Guid id, Guid draftId, CancellationToken ct, uint expectedUid = 0, uint expectedValidity = 0, long? revision = null)
     {
         if (draftId == Guid.Empty) throw new ApiException(400, "mail_draft_identity", "Nieprawidłowy identyfikator szkicu.");
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         // Delivery supplies the immutable account revision that was transmitted. Do not remove the new
         // draft if the account changed while SMTP/SENT-copy work was still running.
         if (revision is not null && account.Revision != revision.Value)
@@ -1027,7 +1027,7 @@ public sealed class LocalMailboxClient : IDisposable
             request.Name is "." or ".." || request.Name.Any(character => char.IsControl(character) || "/\\*%".Contains(character)))
             throw new ApiException(422, "mail_folder_name", "Nazwa folderu: 1–80 znaków, bez ukośników, * i %.");
 
-        var account = await pvs.GetAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
         if (account.Revision != request.Revision)
             throw new ApiException(409, "mail_account_changed", "Odśwież konto przed zmianą folderów.");
 
@@ -1115,8 +1115,8 @@ public sealed class LocalMailboxClient : IDisposable
         // The query text and the serialized filters together form the snapshot identity. Any
         // change to a filter invalidates older cursors.
         var identity = rawQuery + "\n" + System.Text.Json.JsonSerializer.Serialize(filter);
-        var account = await pvs.GetAsync(id, ct);
-        var labels = await pvs.LabelsAsync(id, ct);
+        var account = await mailboxStore.GetAsync(id, ct);
+        var labels = await mailboxStore.LabelsAsync(id, ct);
         // The label filter must name a label of this account. The search then uses that label's
         // IMAP keyword.
         if (filter.Label.Length > 0) search = search.And(SearchQuery.HasKeyword((labels.SingleOrDefault(value => value.Id.ToString().Equals(filter.Label, StringComparison.OrdinalIgnoreCase))
