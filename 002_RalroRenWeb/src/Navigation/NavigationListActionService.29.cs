@@ -13,13 +13,13 @@ namespace RalroRen.Web.Navigation;
 
 public sealed partial class NavigationListActionService
 {
-    private sealed partial class bbj
+    private sealed partial class TaskListReminderQueue
     {
-        internal async Task aire() => reminderScope = await aira.aiqx.database.QueueTaskListRemindersAsync(connection, transaction, info, application, host.Database, context, aira.aiqx.configuration, token);
+        internal async Task QueueRemindersAsync() => reminderScope = await aira.aiqx.database.QueueTaskListRemindersAsync(connection, transaction, info, application, host.Database, context, aira.aiqx.configuration, token);
     }
-    private sealed class bbk
+    private sealed class ListRefreshRun
     {
-        public NavigationListActionService airf = null!;
+        public NavigationListActionService service = null!;
         public List<NavigationListScriptWarning> warnings = null!;
         public List<ModuleLifecycleResult> reports = null!;
         public LicenseStatus? license;
@@ -37,24 +37,24 @@ public sealed partial class NavigationListActionService
         public NavigationItem sourceDefinition = null!;
         public ModuleLifecycleResult? initialization;
         public PascalPreparedScript scriptPlan = null!;
-        internal void airg(ModuleLifecycleResult report)
+        internal void AddReport(ModuleLifecycleResult report)
         {
             // Script errors in unsupported or missing reports are persisted with status 422 and
             // the stored id is attached to the report; diagnostics whose first code ends in
             // "_refresh_write_required" are not recorded.
-            if (report.Diagnostics.Count > 0 && report.Status is "unsupported" or "missing" && !report.Diagnostics[0].Code.EndsWith("_refresh_write_required", StringComparison.Ordinal) && airf.diagnostics?.RecordException(new PascalRuntimeException(report.Diagnostics), "modules", report.Source + "/" + report.Hook, report.Diagnostics[0].Code, 422) is { Persisted: true } receipt) report = report with { ErrorId = receipt.Id };
+            if (report.Diagnostics.Count > 0 && report.Status is "unsupported" or "missing" && !report.Diagnostics[0].Code.EndsWith("_refresh_write_required", StringComparison.Ordinal) && service.diagnostics?.RecordException(new PascalRuntimeException(report.Diagnostics), "modules", report.Source + "/" + report.Hook, report.Diagnostics[0].Code, 422) is { Persisted: true } receipt) report = report with { ErrorId = receipt.Id };
             // Only non-notice unsupported or missing reports become user warnings; every report is
             // still kept in reports.
             if (report.Status is "unsupported" or "missing" && !report.Notice) warnings.Add(DescribeScriptWarning(report));
             reports.Add(report);
         }
-        internal async Task<bool> airh(DbConnection connection, DbTransaction transaction, ConnectionInfo info, ApplicationLoginResult application, CancellationToken token)
+        internal async Task<bool> RunRefreshHooksAsync(DbConnection connection, DbTransaction transaction, ConnectionInfo info, ApplicationLoginResult application, CancellationToken token)
         {
-            var selection = new bbl(connection, transaction, info, token, this);
-            LicenseStatus license = await airf.licenses.StatusAsync(selection.token, false);
+            var selection = new ListRefreshConnection(connection, transaction, info, token, this);
+            LicenseStatus license = await service.licenses.StatusAsync(selection.token, false);
             this.license = license;
-            SourceFormProgramAccess.Require(airf.configuration, airf.product, license, module, [definition!.Table]);
-            if (airf.product?.AllowsModule(module, license, true) == false)
+            SourceFormProgramAccess.Require(service.configuration, service.product, license, module, [definition!.Table]);
+            if (service.product?.AllowsModule(module, license, true) == false)
                 throw new ApiException(422, "navigation_item_unsupported", "Wybrana wersja programu nie udostępnia tej listy.");
             // An initialization taken under another connection, user, branch, login time or list
             // cannot be reused, so opening the list must start again.
@@ -67,13 +67,13 @@ public sealed partial class NavigationListActionService
             {
                 LoginIdentity = new PascalLoginIdentity(application.User.Id, application.Branch?.Id)
             };
-            airf.database.BindSourceListWindow(context, definition, threadWindow);
-            var host = new NavigationPascalHost(context, selection.connection, selection.transaction, selection.info, Array.Empty<string>(), false, selection.token, null, null, airf.configuration, license, null, null, null, null, 200)
+            service.database.BindSourceListWindow(context, definition, threadWindow);
+            var host = new NavigationPascalHost(context, selection.connection, selection.transaction, selection.info, Array.Empty<string>(), false, selection.token, null, null, service.configuration, license, null, null, null, null, 200)
             {
-                Buffers = airf.database.SourceBuffers,
+                Buffers = service.database.SourceBuffers,
                 ListBannerAvailable = true
             };
-            host.ReadSelectedGroups = selection.airq;
+            host.ReadSelectedGroups = selection.ReadSelectedGroups;
             if (context.Host is NavigationPascalHost existing) existing.Rebind(host);
             else context.Host = host;
             context.HostValues["list:developer"] = license.Developer ? "true" : "false";
@@ -81,50 +81,50 @@ public sealed partial class NavigationListActionService
             // hooks are not run again.
             if (rereadingAfterRefresh) return true;
             if (refreshPolicy.HasValue) refreshSession = RefreshSession(sourceDefinition, selection.info, application);
-            if (initialization is not null) airg(initialization);
+            if (initialization is not null) AddReport(initialization);
             // Lifecycle diagnostics on the definition stop the refresh before any script is
             // prepared, and the list still opens.
             if (definition.ListLifecycleDiagnostics.Count != 0)
             {
-                airg(new("unsupported", module + "/" + item, "onrefresh", "", definition.ListLifecycleDiagnostics.Select(message => new PascalDiagnostic("list_lifecycle_unsupported", message, 0, 0)).ToArray(), Array.Empty<PascalMessage>()));
+                AddReport(new("unsupported", module + "/" + item, "onrefresh", "", definition.ListLifecycleDiagnostics.Select(message => new PascalDiagnostic("list_lifecycle_unsupported", message, 0, 0)).ToArray(), Array.Empty<PascalMessage>()));
                 return true;
             }
             if (definition.ListScripts.Count == 0)
             {
-                airg(new("hook_absent", module + "/" + item, "fonrefresh", "", Array.Empty<PascalDiagnostic>(), Array.Empty<PascalMessage>()));
+                AddReport(new("hook_absent", module + "/" + item, "fonrefresh", "", Array.Empty<PascalDiagnostic>(), Array.Empty<PascalMessage>()));
                 return true;
             }
             NavigationScriptReference source = definition.ListScripts[0];
-            if (!ProgramSelection.ConfiguredModule(airf.configuration, source.Module)
-                || airf.product?.AllowsModule(source.Module, license, false) == false)
+            if (!ProgramSelection.ConfiguredModule(service.configuration, source.Module)
+                || service.product?.AllowsModule(source.Module, license, false) == false)
             {
-                airg(new("unsupported", source.Module + "/" + source.File, "fonrefresh", "", new[] { new PascalDiagnostic("list_script_program_restriction", "Wybrany program nie udostępnia źródłowego modułu skryptu listy.", 0, 0) }, Array.Empty<PascalMessage>()));
+                AddReport(new("unsupported", source.Module + "/" + source.File, "fonrefresh", "", new[] { new PascalDiagnostic("list_script_program_restriction", "Wybrany program nie udostępnia źródłowego modułu skryptu listy.", 0, 0) }, Array.Empty<PascalMessage>()));
                 return true;
             }
             try
             {
-                scriptPlan = airf.PrepareScript(definition, "fonrefresh", license, null);
+                scriptPlan = service.PrepareScript(definition, "fonrefresh", license, null);
                 // foninitialize runs only when the request asks for it, no earlier initialization
                 // report exists and the script declares the hook.
-                if (request.Initialize && initialization is null && scriptPlan.ForHooks(["foninitialize"]).HookSignatures.ContainsKey("foninitialize")) airi("foninitialize");
+                if (request.Initialize && initialization is null && scriptPlan.ForHooks(["foninitialize"]).HookSignatures.ContainsKey("foninitialize")) RunListHook("foninitialize");
                 if (request.Action == "read") return true;
                 // The list is reloaded unless fonrefresh returns exactly "false"; an absent or
                 // failing hook returns "", which counts as a reload.
-                return airi("fonrefresh", "false") != "false";
+                return RunListHook("fonrefresh", "false") != "false";
             }
             catch (PascalRuntimeException exception)
             {
                 string status = exception.Diagnostics.Any(diagnostic => diagnostic.Code == "source_missing") ? "missing" : "unsupported";
-                airg(new(status, source.Module + "/" + source.File, "prepare", "", exception.Diagnostics, Array.Empty<PascalMessage>()));
+                AddReport(new(status, source.Module + "/" + source.File, "prepare", "", exception.Diagnostics, Array.Empty<PascalMessage>()));
                 return true;
             }
         }
-        internal string airi(string hook, params string[] args)
+        internal string RunListHook(string hook, params string[] args)
         {
             NavigationScriptReference source = definition!.ListScripts[0];
             if (!scriptPlan.ForHooks([hook]).HookSignatures.ContainsKey(hook))
             {
-                airg(new("hook_absent", source.Module + "/" + source.File, hook, "", Array.Empty<PascalDiagnostic>(), Array.Empty<PascalMessage>()));
+                AddReport(new("hook_absent", source.Module + "/" + source.File, hook, "", Array.Empty<PascalDiagnostic>(), Array.Empty<PascalMessage>()));
                 return "";
             }
             // Only messages added by this hook call are attached to its report.
@@ -132,16 +132,16 @@ public sealed partial class NavigationListActionService
             try
             {
                 string value = NavigationListActionService.ExecuteHook(scriptPlan, hook, context, args);
-                airg(new("executed", source.Module + "/" + source.File, hook, value, Array.Empty<PascalDiagnostic>(), context.Messages.Skip(messageStart).ToArray()));
+                AddReport(new("executed", source.Module + "/" + source.File, hook, value, Array.Empty<PascalDiagnostic>(), context.Messages.Skip(messageStart).ToArray()));
                 return value;
             }
             catch (PascalRuntimeException exception)
             {
-                airg(new("unsupported", source.Module + "/" + source.File, hook, "", exception.Diagnostics, Array.Empty<PascalMessage>()));
+                AddReport(new("unsupported", source.Module + "/" + source.File, hook, "", exception.Diagnostics, Array.Empty<PascalMessage>()));
                 return "";
             }
         }
-        internal Task<RowPreview> airj(RowPreview data, CancellationToken token)
+        internal Task<RowPreview> PresentCellsAsync(RowPreview data, CancellationToken token)
         {
             // With no rows, or before a script is prepared, the data passes through unchanged.
             if (data.Rows.Count == 0 || scriptPlan is null || context is null) return Task.FromResult(data);
@@ -193,7 +193,7 @@ public sealed partial class NavigationListActionService
                     {
                         unavailable.Add(hook);
                         NavigationScriptReference source = definition.ListScripts[0];
-                        airg(new("unsupported", source.Module + "/" + source.File, hook, "", exception.Diagnostics, Array.Empty<PascalMessage>()));
+                        AddReport(new("unsupported", source.Module + "/" + source.File, hook, "", exception.Diagnostics, Array.Empty<PascalMessage>()));
                     }
                 }
             }
@@ -202,54 +202,54 @@ public sealed partial class NavigationListActionService
 
         internal bool DeclaresAvailable(string hook) => scriptPlan.ContainsHookDeclaration(hook) && scriptPlan.ForHooks([hook]).HookSignatures.ContainsKey(hook);
 
-        internal async Task airl(ConnectionInfo info, ApplicationLoginResult application, CancellationToken token)
+        internal async Task RunButtonRefreshAsync(ConnectionInfo info, ApplicationLoginResult application, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            var status = await airf.licenses.StatusAsync(token, false);
+            var status = await service.licenses.StatusAsync(token, false);
             license = status;
-            if (!status.CanUse || !ProgramSelection.ConfiguredModule(airf.configuration, "modules")
-                || airf.product?.AllowsModule("modules", status, false) == false)
+            if (!status.CanUse || !ProgramSelection.ConfiguredModule(service.configuration, "modules")
+                || service.product?.AllowsModule("modules", status, false) == false)
             {
-                airg(new("unsupported", "modules/refresh.pas", "buttonrefresh", "", new[] { new PascalDiagnostic("list_script_program_restriction", "Wybrany program lub jego licencja nie udostępnia globalnego skryptu odświeżania.", 0, 0) }, Array.Empty<PascalMessage>()));
+                AddReport(new("unsupported", "modules/refresh.pas", "buttonrefresh", "", new[] { new PascalDiagnostic("list_script_program_restriction", "Wybrany program lub jego licencja nie udostępnia globalnego skryptu odświeżania.", 0, 0) }, Array.Empty<PascalMessage>()));
                 return;
             }
             var task = SourceThreadOperation.Current;
             var taskCheckpoint = task?.Checkpoint() ?? 0;
-            var report = airf.scripts.Execute(ModuleLifecycleEvent.ButtonRefresh, context, ModuleLifecycleReadOnlyHost.Capabilities, [definition!.Table]);
+            var report = service.scripts.Execute(ModuleLifecycleEvent.ButtonRefresh, context, ModuleLifecycleReadOnlyHost.Capabilities, [definition!.Table]);
             // Work queued on the current thread operation by a script that did not run is dropped
             // back to the checkpoint taken before it.
             if (!report.Executed) task?.DiscardFrom(taskCheckpoint);
-            airg(report);
+            AddReport(report);
         }
-        internal void airm(NavigationItem resolved) => definition = resolved;
-        internal void airn(NavigationItem resolved) => definition = resolved;
-        internal NavigationContextAction airo(NavigationContextAction action)
+        internal void SetDefinition(NavigationItem resolved) => definition = resolved;
+        internal void ReplaceDefinition(NavigationItem resolved) => definition = resolved;
+        internal NavigationContextAction MarkSelectionOptional(NavigationContextAction action)
         {
             if (SourceGoogleCalendarSyncHost.SelectionOptional(sourceDefinition, action)
                 || GoogleContactsListHost.Matches(sourceDefinition, action)) return action with { SelectionOptional = true };
             if (!action.Handler.Equals("ImportujKursy", StringComparison.OrdinalIgnoreCase)) return action;
-            try { return action with { SelectionOptional = SourceReferenceListEntry.Resolve(sourceDefinition, action, airf.scripts) is not null }; }
+            try { return action with { SelectionOptional = SourceReferenceListEntry.Resolve(sourceDefinition, action, service.scripts) is not null }; }
             catch (PascalRuntimeException) { return action; }
         }
     }
-    private sealed class bbl(System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction transaction, RalroRen.Web.Database.ConnectionInfo info, System.Threading.CancellationToken token, bbk airp)
+    private sealed class ListRefreshConnection(System.Data.Common.DbConnection connection, System.Data.Common.DbTransaction transaction, RalroRen.Web.Database.ConnectionInfo info, System.Threading.CancellationToken token, ListRefreshRun run)
     {
         public System.Data.Common.DbConnection connection = connection;
         public System.Data.Common.DbTransaction transaction = transaction;
         public RalroRen.Web.Database.ConnectionInfo info = info;
         public System.Threading.CancellationToken token = token;
-        public bbk airp = airp;
+        public ListRefreshRun run = run;
         /// <summary>
         /// Selected groups are read synchronously because the Pascal host calls this delegate as a
         /// plain function.
         /// </summary>
-        internal string airq() => SourceSelectedGroups.ReadAsync(connection, transaction, info, airp.airf.database, airp.definition!, airp.request.Panels, token).GetAwaiter().GetResult();
+        internal string ReadSelectedGroups() => SourceSelectedGroups.ReadAsync(connection, transaction, info, run.service.database, run.definition!, run.request.Panels, token).GetAwaiter().GetResult();
     }
-    private sealed partial class bbp
+    private sealed partial class GoogleCalendarImportRun
     {
         public NavigationItem list = null!;
         public Func<NavigationItem> current = null!;
-        public NavigationListActionService airx = null!;
+        public NavigationListActionService service = null!;
         public NavigationScriptReference source = null!;
         public PascalHostCapabilities capabilities;
         public NavigationContextAction? action;
@@ -261,39 +261,39 @@ public sealed partial class NavigationListActionService
         public LicenseStatus license = null!;
         public bool toggle;
         public Integrations.GoogleCalendarEventBatch? batch;
-        public Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<bool>>? airy;
-        public Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<GoogleCalendarImportCount>>? airz;
-        internal void aisa()
+        public Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<bool>>? checkImport;
+        public Func<DbConnection, DbTransaction, ConnectionInfo, FormSessionScope, CancellationToken, Task<GoogleCalendarImportCount>>? importEvents;
+        internal void RequireUnchangedSource()
         {
             if (!NavigationCatalog.SameSource(list, current())) throw SourceGoogleCalendarSyncHost.Invalid();
-            var refreshed = airx.scripts.PrepareList(source.Module, source.File, capabilities, [action!.Handler]);
+            var refreshed = service.scripts.PrepareList(source.Module, source.File, capabilities, [action!.Handler]);
             // The script is prepared again and its source hashes compared key by key; a changed,
             // added or removed source file invalidates the import started from the button.
             if (refreshed.SourceHashes.Count != script.SourceHashes.Count || script.SourceHashes.Any(item => refreshed.SourceHashes.GetValueOrDefault(item.Key) != item.Value)) throw SourceGoogleCalendarSyncHost.Invalid();
             requireConfirmation?.Invoke();
-            airx.database.RequireCurrentSourceListWindow(list, window);
+            service.database.RequireCurrentSourceListWindow(list, window);
         }
-        internal Task<bool> aisb(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken cancel) => airx.database.AuthorizedListScriptAsync(c, tx, info, list, action!, Array.Empty<string>(), request.Panels, scope,
-            airy ??= aisc, cancel);
-        internal async Task<bool> aisc(DbConnection conn, DbTransaction transaction, ConnectionInfo target, FormSessionScope session, CancellationToken op)
+        internal Task<bool> AuthorizeImportAsync(DbConnection c, DbTransaction tx, ConnectionInfo info, CancellationToken cancel) => service.database.AuthorizedListScriptAsync(c, tx, info, list, action!, Array.Empty<string>(), request.Panels, scope,
+            checkImport ??= CheckImportAsync, cancel);
+        internal async Task<bool> CheckImportAsync(DbConnection conn, DbTransaction transaction, ConnectionInfo target, FormSessionScope session, CancellationToken op)
         {
             // The source check runs inside the authorized transaction, so a list or script changed
             // since the button was shown is rejected before the import is checked.
-            aisa();
-            await airx.database.RequireGoogleCalendarImportAsync(conn, transaction, target, license, op);
+            RequireUnchangedSource();
+            await service.database.RequireGoogleCalendarImportAsync(conn, transaction, target, license, op);
             return true;
         }
-        internal string aisd(string kind, string? stamp = null)
+        internal string IssueImportInput(string kind, string? stamp = null)
         {
             // The panels and their selected arrays are copied, so later edits to the request do
             // not change the issued input.
             var value = request with { Panels = request.Panels?.ToDictionary(pair => pair.Key, pair => pair.Value with { Selected = pair.Value.Selected?.ToArray() }, StringComparer.Ordinal) };
             // The issued input expires ten minutes after it is created and is bound to the list,
             // session scope, script hashes and thread window.
-            return airx.IssueInput(new(value, list, scope, script.SourceHashes, Array.Empty<string>(), DateTimeOffset.UtcNow.AddMinutes(10)) { InputKind = kind, ThreadWindowBinding = window?.Token, GoogleConnectionStamp = stamp });
+            return service.IssueInput(new(value, list, scope, script.SourceHashes, Array.Empty<string>(), DateTimeOffset.UtcNow.AddMinutes(10)) { InputKind = kind, ThreadWindowBinding = window?.Token, GoogleConnectionStamp = stamp });
         }
-        internal NavigationContextResult aise(string kind) => new(false, false, Array.Empty<PascalMessage>(), null, aisd(kind)) { OpenGoogleCalendarSync = true, ConnectGoogleCalendarOnly = toggle };
-        internal Task<GoogleCalendarImportCount> aisf(CancellationToken op) => airx.database.ListScriptOperationAsync(airx.configuration, list, action!, Array.Empty<string>(), request.Panels, scope,
-            airz ??= aisg, op);
+        internal NavigationContextResult OpenSyncResult(string kind) => new(false, false, Array.Empty<PascalMessage>(), null, IssueImportInput(kind)) { OpenGoogleCalendarSync = true, ConnectGoogleCalendarOnly = toggle };
+        internal Task<GoogleCalendarImportCount> RunImportAsync(CancellationToken op) => service.database.ListScriptOperationAsync(service.configuration, list, action!, Array.Empty<string>(), request.Panels, scope,
+            importEvents ??= ImportEventsAsync, op);
     }
 }
