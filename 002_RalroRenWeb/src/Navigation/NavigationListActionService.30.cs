@@ -15,26 +15,26 @@ namespace RalroRen.Web.Navigation;
 
 public sealed partial class NavigationListActionService
 {
-    private sealed partial class bbp
+    private sealed partial class GoogleCalendarImportRun
     {
-        internal async Task<GoogleCalendarImportCount> aisg(System.Data.Common.DbConnection c, System.Data.Common.DbTransaction tx, ConnectionInfo info, FormSessionScope actor, System.Threading.CancellationToken cancel)
+        internal async Task<GoogleCalendarImportCount> ImportEventsAsync(System.Data.Common.DbConnection c, System.Data.Common.DbTransaction tx, ConnectionInfo info, FormSessionScope actor, System.Threading.CancellationToken cancel)
         {
-            aisa();
+            RequireUnchangedSource();
             LicenseStatus license;
             GoogleCalendarImportCount imported;
             // The licence is read before program access is checked, because Require needs the
             // current licence to decide whether the list's module and table may be used.
-            LicenseStatus status = await airx.ocu.StatusAsync(cancel, false);
+            LicenseStatus status = await service.ocu.StatusAsync(cancel, false);
             license = status;
-            SourceFormProgramAccess.Require(airx.oct, airx.ocw, license, list.Module, new string[]
+            SourceFormProgramAccess.Require(service.oct, service.ocw, license, list.Module, new string[]
             {
                 list.Table
             });
             // The import runs inside the caller's connection and transaction, so the rows it
             // writes commit or roll back with the rest of the list operation.
-            GoogleCalendarImportCount result = await airx.ocs.ImportGoogleCalendarAsync(c, tx, info, actor, license, batch.Events, cancel);
+            GoogleCalendarImportCount result = await service.ocs.ImportGoogleCalendarAsync(c, tx, info, actor, license, batch.Events, cancel);
             imported = result;
-            aisa();
+            RequireUnchangedSource();
             return imported;
         }
     }
@@ -304,12 +304,12 @@ public sealed partial class NavigationListActionService
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private partial struct bcl : IAsyncStateMachine
+    private partial struct ContextSegmentStateMachine : IAsyncStateMachine
     {
-        public int aivu;
-        public AsyncTaskMethodBuilder<NavigationContextResult> aivv;
+        public int state;
+        public AsyncTaskMethodBuilder<NavigationContextResult> builder;
         public Func<NavigationItem> readCurrent;
-        public NavigationListActionService aivw;
+        public NavigationListActionService service;
         public NavigationContextRequest request;
         public string module;
         public bool scannerTransport;
@@ -317,7 +317,7 @@ public sealed partial class NavigationListActionService
         public string menu;
         public string item;
         public CancellationToken ct;
-        private axp aivx;
+        private axp list;
         private axq aivy;
         private axu aivz;
         private axs aiwa;
@@ -326,27 +326,27 @@ public sealed partial class NavigationListActionService
         private bool aiwd;
         private bool aiwe;
         private bool aiwf;
-        private SourceListRow[] aiwg;
+        private SourceListRow[] rows;
         private string aiwh;
-        private Pending aiwi;
+        private Pending pending;
         private string aiwj;
-        private TaskAwaiter<DatabaseStatus> aiwk;
-        private TaskAwaiter<SourceThreadListWindow> aiwl;
-        private TaskAwaiter<NavigationContextResult> aiwm;
-        private TaskAwaiter aiwn;
-        private TaskAwaiter<List<SourceRecordPrintCommand>> aiwo;
-        private NavigationItem aiwp;
+        private TaskAwaiter<DatabaseStatus> statusAwaiter;
+        private TaskAwaiter<SourceThreadListWindow> windowAwaiter;
+        private TaskAwaiter<NavigationContextResult> resultAwaiter;
+        private TaskAwaiter awaiter;
+        private TaskAwaiter<List<SourceRecordPrintCommand>> printCommandsAwaiter;
+        private NavigationItem definition;
         private string aiwq;
-        private TaskAwaiter<LicenseStatus> aiwr;
-        private PascalMessage[] aiws;
-        private TaskAwaiter<PascalMessage[]> aiwt;
-        private CancellationTokenSource aiwu;
-        private TaskAwaiter<string> aiwv;
-        private TaskAwaiter<ReferenceCurrencyImportResult> aiww;
-        private NavigationContextAction aiwx;
+        private TaskAwaiter<LicenseStatus> licenseAwaiter;
+        private PascalMessage[] messages;
+        private TaskAwaiter<PascalMessage[]> messagesAwaiter;
+        private CancellationTokenSource cancellation;
+        private TaskAwaiter<string> textAwaiter;
+        private TaskAwaiter<ReferenceCurrencyImportResult> currencyImportAwaiter;
+        private NavigationContextAction action;
         private NavigationContextResult aiwy;
         private NavigationContextResult aiwz;
-        private TaskAwaiter<SourcePhotoListCommand> aixa;
-        private NavigationOpenRequired aixb;
+        private TaskAwaiter<SourcePhotoListCommand> photoListAwaiter;
+        private NavigationOpenRequired openRequired;
     }
 }
