@@ -810,7 +810,7 @@ public sealed partial class NavigationListActionService
         }
     }
 
-    sealed partial class ayi
+    sealed partial class ListPrintClosure
     {
         public NavigationListActionService service;
         public string module;
