@@ -112,16 +112,16 @@ public static class DatabaseProfileScripts
             // Anything from a line starting with "FTP" onward is cut off. The returned flag
             // reports that such a section was present.
             var remoteMatch = Regex.Match(text, @"(?im)^[ \t]*FTP\b");
-            var text8 = remoteMatch.Success ? text[..remoteMatch.Index] : text;
-            text8 = text8.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+            var paste = remoteMatch.Success ? text[..remoteMatch.Index] : text;
+            paste = paste.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
             // The script expects a header line followed by CRLF-separated lines with leading
             // whitespace removed.
-            text8 = "Dane do bazy danych\r\n"
-                + string.Join("\r\n", text8.Split('\n').Select(line => line.TrimStart()));
+            paste = "Dane do bazy danych\r\n"
+                + string.Join("\r\n", paste.Split('\n').Select(line => line.TrimStart()));
             var sourceValues = new Dictionary<string, string>
             {
                 ["name"] = caption,
-                ["key"] = text8,
+                ["key"] = paste,
                 ["protocol"] = "MariaDB",
                 ["host"] = "",
                 ["port"] = "",

@@ -145,66 +145,66 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 {
                     continue;
                 }
-                List<string> list = target.Search.Split(' ').Where(IsSearchable)
+                List<string> searchColumns = target.Search.Split(' ').Where(IsSearchable)
                     .Select(Identifier).ToList();
                 if (target.SearchFullName && IsSearchable("imie") && IsSearchable("nazwisko"))
                 {
                     // Matches "first last" across both name columns; NULLIF and CONCAT_WS skip
                     // empty parts, so no doubled space appears.
-                    list.Add("CONCAT_WS(' ',NULLIF(TRIM(imie),''),NULLIF(TRIM(nazwisko),''))");
+                    searchColumns.Add("CONCAT_WS(' ',NULLIF(TRIM(imie),''),NULLIF(TRIM(nazwisko),''))");
                 }
-                if (list.Count == 0)
+                if (searchColumns.Count == 0)
                 {
                     continue;
                 }
-                string[] array = target.Detail.Split(' ').Where(IsSearchable).Select(DetailColumn).ToArray();
+                string[] detailColumns = target.Detail.Split(' ').Where(IsSearchable).Select(DetailColumn).ToArray();
                 // The select list is id, title, detail, add_time or NULL, then the kind flag, so
                 // reader indexes 0 to 4 follow this order.
-                string arg = DetailColumn(target.Title) + "," + ((array.Length == 0) ? "''" : ("CONCAT_WS(' ',"
-                       + string.Join(',', array) + ")")) + ","
+                string selectList = DetailColumn(target.Title) + "," + ((detailColumns.Length == 0) ? "''" : ("CONCAT_WS(' ',"
+                       + string.Join(',', detailColumns) + ")")) + ","
                        + (schema.ContainsKey("add_time") ? "add_time" : "NULL");
-                List<string> list2 = new List<string>
+                List<string> conditions = new List<string>
                 {
                     "id>0",
-                    "(" + string.Join(" OR ", list.Select(MatchCondition)) + ")"
+                    "(" + string.Join(" OR ", searchColumns.Select(MatchCondition)) + ")"
                 };
                 // Soft-deleted rows (nonzero visdel) are hidden; a NULL counts as not deleted.
                 if (schema.ContainsKey("visdel"))
                 {
-                    list2.Add("COALESCE(visdel,0)=0");
+                    conditions.Add("COALESCE(visdel,0)=0");
                 }
                 if (schema.ContainsKey("row_status"))
                 {
                     // ActiveOnly keeps only status 0; otherwise negative statuses are still
                     // excluded.
-                    list2.Add(target.ActiveOnly ? "COALESCE(row_status,0)=0" : "COALESCE(row_status,0)>=0");
+                    conditions.Add(target.ActiveOnly ? "COALESCE(row_status,0)=0" : "COALESCE(row_status,0)>=0");
                 }
                 NavigationPredicatePlan n = ((origin == null) ? null : NavigationSourceParameters.Compile(origin, login.User.Id, DateTime.Now, schema.Keys.ToArray()));
                 if (n != null && n.Sql.Length != 0)
                 {
-                    list2.Add("(" + n.Sql + ")");
+                    conditions.Add("(" + n.Sql + ")");
                 }
-                bool flag = target.Table == "dk_faktury" && schema.ContainsKey("id_dt");
+                bool hasInvoiceKinds = target.Table == "dk_faktury" && schema.ContainsKey("id_dt");
                 // The id_dt filter limits results to the invoice kinds whose form survived the
                 // module check.
-                if (flag && purchase == null)
+                if (hasInvoiceKinds && purchase == null)
                 {
-                    list2.Add("COALESCE(id_dt,0)=0");
+                    conditions.Add("COALESCE(id_dt,0)=0");
                 }
-                if (flag && sales == null)
+                if (hasInvoiceKinds && sales == null)
                 {
-                    list2.Add("COALESCE(id_dt,0)<>0");
+                    conditions.Add("COALESCE(id_dt,0)<>0");
                 }
                 // A known id pins the query to that single row, together with the phrase match.
                 string p = expected?.Id ?? selectedId;
                 if (p != null)
                 {
-                    list2.Add("id=@id");
+                    conditions.Add("id=@id");
                 }
-                string arg2 = ((!flag) ? "0" : "CASE WHEN COALESCE(id_dt,0)=0 THEN 0 ELSE 1 END");
+                string kindColumn = ((!hasInvoiceKinds) ? "0" : "CASE WHEN COALESCE(id_dt,0)=0 THEN 0 ELSE 1 END");
                 // A lookup of one expected row fetches 2 rows; the normal search fetches 21.
-                int num3 = ((expected != null) ? 2 : 21);
-                await using DbCommand command = Command(c, tx, $"SELECT id,{arg},{arg2} FROM {Qualified(info.Database, target.Table)}" + " WHERE " + string.Join(" AND ", list2) + $" ORDER BY id DESC LIMIT {num3}");
+                int limit = ((expected != null) ? 2 : 21);
+                await using DbCommand command = Command(c, tx, $"SELECT id,{selectList},{kindColumn} FROM {Qualified(info.Database, target.Table)}" + " WHERE " + string.Join(" AND ", conditions) + $" ORDER BY id DESC LIMIT {limit}");
                 BusinessDb.AddWithValue(command.Parameters, "@phrase", query);
                 if (p != null)
                 {
@@ -236,13 +236,13 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     {
                         if (expected == null || (form.Key == expected.Form.Key && form.Module == expected.Form.Module))
                         {
-                            string str = Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture);
+                            string id = Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture);
                             // Only DateTime values of add_time are shown, as yyyy-MM-dd; NULL
                             // gives an empty string.
-                            string str2 = (reader.GetValue(3) is DateTime dateTime)
+                            string added = (reader.GetValue(3) is DateTime dateTime)
                                 ? dateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                                 : "";
-                            rows.Add(new GlobalSearchRow(target, form, str, SqlTextValue.Value(reader.GetValue(1), "wartość tekstowa SQL", "database_text_encoding"), SqlTextValue.Value(reader.GetValue(2), "wartość tekstowa SQL", "database_text_encoding"), str2));
+                            rows.Add(new GlobalSearchRow(target, form, id, SqlTextValue.Value(reader.GetValue(1), "wartość tekstowa SQL", "database_text_encoding"), SqlTextValue.Value(reader.GetValue(2), "wartość tekstowa SQL", "database_text_encoding"), added));
                         }
                     }
                 }
