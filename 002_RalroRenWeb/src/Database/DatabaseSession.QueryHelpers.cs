@@ -125,13 +125,12 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 return match.Value;
             }
             string value = match.Groups["table"].Value;
-            bool flag = value.Equals(this.table, StringComparison.OrdinalIgnoreCase);
-            if (!flag)
+            bool isTable = value.Equals(this.table, StringComparison.OrdinalIgnoreCase);
+            if (!isTable)
             {
                 // The parent table is replaced only when a private header is set; any other table
                 // reference is left exactly as matched.
-                bool flag2 = this.privateHeader == null || !value.Equals(this.link.ParentTable, StringComparison.OrdinalIgnoreCase);
-                if (flag2)
+                if (this.privateHeader == null || !value.Equals(this.link.ParentTable, StringComparison.OrdinalIgnoreCase))
                 {
                     return match.Value;
                 }
@@ -139,19 +138,18 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // Looks at the text right after the matched table to see whether the query already
             // gives it an alias.
             string input = this.raw.Substring(match.Index + match.Length);
-            Match match2 = Regex.Match(input, "^\\s+(?:AS\\s+)?(?<name>[A-Za-z_][A-Za-z0-9_]*)", RegexOptions.IgnoreCase);
+            Match aliasMatch = Regex.Match(input, "^\\s+(?:AS\\s+)?(?<name>[A-Za-z_][A-Za-z0-9_]*)", RegexOptions.IgnoreCase);
             // A following keyword is not an alias, so "FROM t WHERE" still gets " AS t" appended
             // and column references qualified by the table name keep resolving.
             string[] reservedWords = new string[] { "WHERE", "LEFT", "RIGHT", "INNER", "JOIN", "ON", "GROUP", "ORDER", "LIMIT", "HAVING", "UNION" };
-            bool flag3 = match2.Success && !MemoryExtensions.Contains<string>(new ReadOnlySpan<string>(reservedWords), match2.Groups["name"].Value, StringComparer.OrdinalIgnoreCase);
-            bool flag4 = flag3;
+            bool hasAlias = aliasMatch.Success && !reservedWords.Contains(aliasMatch.Groups["name"].Value, StringComparer.OrdinalIgnoreCase);
             // The matched table becomes either the scoped subquery in parentheses or the private
             // header, keeping the leading text captured in "lead".
             return string.Concat(new string[]
             {
                 match.Groups["lead"].Value,
-                flag ? ("(" + this.@scoped + ")") : this.privateHeader,
-                flag4 ? "" : (" AS " + DatabaseSession.Identifier(value))
+                isTable ? ("(" + this.@scoped + ")") : this.privateHeader,
+                hasAlias ? "" : (" AS " + DatabaseSession.Identifier(value))
             });
         }
 
