@@ -10,7 +10,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
 {
     private async Task MaterializeNavigationProgressColumnsAsync(
         DbConnection c, DbTransaction tx, ConnectionInfo info,
-        NavigationItem item, SourceListRow item2, RowPreview data, CancellationToken token)
+        NavigationItem item, SourceListRow sourceRow, RowPreview data, CancellationToken token)
     {
         if (item.SourceProjection == null || item.SourceProjection.DateProgress.Count == 0) return;
         var source = item.SourceProjection;

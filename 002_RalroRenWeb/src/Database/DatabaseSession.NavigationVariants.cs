@@ -190,7 +190,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
             " WHERE " + Identifier(table) + ".`id`=@originId" + (preparedParameters.Sql.Length == 0 ? "" : " AND (" + preparedParameters.Sql + ")") + " LIMIT 1";
         await using var command = Command(c, tx, sql);
         BusinessDb.AddWithValue(command.Parameters, "@originId", id);
-        foreach (var item2 in preparedParameters.Parameters) { BusinessDb.AddWithValue(command.Parameters, item2.Name, item2.Value ?? DBNull.Value); }
+        foreach (var parameter in preparedParameters.Parameters) { BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value ?? DBNull.Value); }
         if (await command.ExecuteScalarAsync(ct) is null) { throw new ApiException(404, "form_navigation_record", "Rekord nie istnieje lub nie należy do wybranej źródłowej listy."); }
     }
     internal Task<string> NavigationVariantAsync(
@@ -259,7 +259,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable {
             (preparedParameters.Sql.Length == 0 ? "" : " AND (" + preparedParameters.Sql + ")") + " LIMIT 2";
         await using var command = Command(c, tx, sql);
         BusinessDb.AddWithValue(command.Parameters, "@variantId", id);
-        foreach (var item2 in preparedParameters.Parameters) { BusinessDb.AddWithValue(command.Parameters, item2.Name, item2.Value ?? DBNull.Value); }
+        foreach (var parameter in preparedParameters.Parameters) { BusinessDb.AddWithValue(command.Parameters, parameter.Name, parameter.Value ?? DBNull.Value); }
         await using var complete = await MySqlReadLease.OpenAsync(command, token, "MariaDB/MySQL");
         var reader = complete.Reader;
         if (!await reader.ReadAsync(token)) { throw new ApiException(404, "form_variant_record", "Rekord nie istnieje lub nie należy do źródłowej listy."); }
