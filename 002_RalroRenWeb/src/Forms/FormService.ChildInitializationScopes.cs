@@ -358,13 +358,13 @@ public sealed partial class FormService
                         "Pozycja zniknęła podczas inicjalizacji.");
                 if (xmlForm is not null)
                 {
-                    string text2 = LegacyChangeReports.Changes(
+                    string changes = LegacyChangeReports.Changes(
                         xmlForm,
                         entry.Value,
                         current);
                     // A change report is appended only when the field diff is non-empty. The audit
                     // record below is written for every touched row regardless.
-                    if (text2.Length > 0)
+                    if (changes.Length > 0)
                     {
                         await LegacyChangeReports.AppendAsync(
                                 c,
@@ -373,7 +373,7 @@ public sealed partial class FormService
                                 initialization.service._database.AdministrationUser,
                                 xmlForm.Table,
                                 entry.Key,
-                                text2,
+                                changes,
                                 xmlForm.Variant,
                                 token);
                     }

@@ -243,20 +243,20 @@ public sealed partial class FormService
                     SourceSetupForms.ValidateRow(owner, relation, existing);
                 }
             }
-            var defaults2 = SourceContextRelation.Defaults(parentIdentity,
+            var defaults = SourceContextRelation.Defaults(parentIdentity,
                 context.RecordId, context.Values.ToDictionary(p => p.Key, p => p.Value), true);
-            var prepared2 = Prepare(owner, defaults2);
-            if (!prepared2.Plan.Supported)
+            var prepared = Prepare(owner, defaults);
+            if (!prepared.Plan.Supported)
                 throw new ApiException(422, "form_open_defaults",
                     "Parametry docelowego formularza wymagają dalszej obsługi źródłowego hosta.");
-            var command2 = new FormOpenCommand(owner.Module, owner.Key, relation, owner.Caption);
+            var command = new FormOpenCommand(owner.Module, owner.Key, relation, owner.Caption);
             // An open token is issued only when defaults must be carried or a new record is
             // opened; an existing record with no defaults opens from the plain command.
-            return new FormObjectResult(null, relation != "0" && defaults2.Count <= 0
-                ? command2
-                : command2 with
+            return new FormObjectResult(null, relation != "0" && defaults.Count <= 0
+                ? command
+                : command with
                 {
-                    OpenToken = _sourceOpens.Issue(scope, command2, defaults2)
+                    OpenToken = _sourceOpens.Issue(scope, command, defaults)
                 });
         }
         if (parsed == "planner")

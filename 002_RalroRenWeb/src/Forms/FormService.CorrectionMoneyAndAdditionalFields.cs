@@ -112,14 +112,14 @@ public sealed partial class FormService
             var parsedFields = prepared.Fields;
             var changedDefinitions = definitions.Where(f => parsedFields.ContainsKey(f.Id)).ToArray();
             var fieldValues = parsedFields;
-            var id2 = id?.Trim();
+            var trimmedId = id?.Trim();
             var exists = false;
-            if (id2 != null)
+            if (trimmedId != null)
             {
                 var key=layout.Fields.FirstOrDefault(field=>string.Equals(field.Name,layout.IdentifierField,StringComparison.OrdinalIgnoreCase));
                 var select=BusinessDb.SelectExpression(key,"f." + BusinessDb.Identifier(layout.IdentifierField));
                 var rows=await BusinessDb.QueryAsync(c,a,null!, layout.DataBase.SqlOrEmpty,
-                    select + " = @id",p=>BusinessDb.AddWithValue(p,"@id",id2),token:token);
+                    select + " = @id",p=>BusinessDb.AddWithValue(p,"@id",trimmedId),token:token);
                 if (rows.Count > 1) throw new InvalidDataException("Select one row only");
                 exists = rows.Count == 1;
             }
@@ -127,7 +127,7 @@ public sealed partial class FormService
             {
                 if (changedDefinitions.Length > 0 || fieldValues.Count > 0)
                     throw new InvalidOperationException("Additional fields could not be saved. The selected form record no longer exists.");
-                return new AdditionalFieldsApplied(id2 ?? "", new Dictionary<string, string>(), false, false);
+                return new AdditionalFieldsApplied(trimmedId ?? "", new Dictionary<string, string>(), false, false);
             }
             var reservedSourceColumns = layout.Fields.Select(f => f.Name).ToHashSet(StringComparer.Ordinal);
             var reusable = changedDefinitions.Where(f => f.EffectiveStorage == AdditionalFieldDefinition.ColumnStorage
@@ -153,7 +153,7 @@ public sealed partial class FormService
                     foreach (var field in panel.Fields.Where(field=>field.Definition.EffectiveStorage==AdditionalFieldDefinition.PanelStorageForPayment))
                     {
                         var column = effectiveColumns.GetValueOrDefault(field.Definition.Id) ?? AdditionalFieldPanelAssignments.WriteColumn(panel.Id, definitions);
-                        var stored = await GetAdditionalFieldText(c, a, id2!, column, token);
+                        var stored = await GetAdditionalFieldText(c, a, trimmedId!, column, token);
                         if (request.PanelFields.TryGetValue(panel.Id, out var fields) && fields.TryGetValue(field.Definition.FieldName, out var v))
                             stored = FormAdditionalFieldStorage.PreserveStoredWhitespace(info.DatabaseProvider, "Text", v, "");
                         if (fieldValues.TryAdd(column, stored)) continue;
@@ -189,37 +189,37 @@ public sealed partial class FormService
                             field.Definition.LogicalName = claimed;
                     }
                 definitions = definitions.Select(field => field with {
-                    Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(id2!, field.Id),
+                    Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(trimmedId!, field.Id),
                     LogicalName = field.LogicalName }).ToArray();
                 panels = panels.Select(panel => panel with {
-                    Id = AdditionalFieldsSessionState.ObfuscatePanelId(id2!, panel),
+                    Id = AdditionalFieldsSessionState.ObfuscatePanelId(trimmedId!, panel),
                     Fields = panel.Fields.Select(field => field with { Definition = field.Definition with {
-                        Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(id2!, field.Definition.Id),
+                        Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(trimmedId!, field.Definition.Id),
                         LogicalName = field.Definition.LogicalName }}).ToArray(),
                     HiddenFields = panel.HiddenFields.Select(field => field with { Definition = field.Definition with {
-                        Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(id2!, field.Definition.Id),
+                        Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(trimmedId!, field.Definition.Id),
                         LogicalName = field.Definition.LogicalName }}).ToArray(),
                     CheckItems = panel.CheckItems.Select(item => item with {
                         Field = item.Field == null ? null : item.Field with { Definition = item.Field.Definition with {
-                            Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(id2!, item.Field.Definition.Id),
+                            Id = AdditionalFieldsSessionState.ObfuscateDefinitionId(trimmedId!, item.Field.Definition.Id),
                             LogicalName = item.Field.Definition.LogicalName }}}).ToArray()
                 }).ToArray();
                 legacyPanelValues = legacyPanelValues.ToDictionary(
-                    pair => AdditionalFieldsSessionState.ObfuscatePanelId(id2!, pair.Key), pair => pair.Value, StringComparer.Ordinal);
+                    pair => AdditionalFieldsSessionState.ObfuscatePanelId(trimmedId!, pair.Key), pair => pair.Value, StringComparer.Ordinal);
                 fieldValues = fieldValues.ToDictionary(
-                    pair => AdditionalFieldsSessionState.ObfuscateDefinitionColumn(id2!, pair.Key), pair => pair.Value,
+                    pair => AdditionalFieldsSessionState.ObfuscateDefinitionColumn(trimmedId!, pair.Key), pair => pair.Value,
                     AdditionalFieldPanelAssignments.KeyComparer(info.DatabaseProvider));
             }
             var existing = new Dictionary<string, string>(AdditionalFieldPanelAssignments.KeyComparer(info.DatabaseProvider));
             foreach (var column in fieldValues.Keys)
-                existing[column] = await GetAdditionalFieldText(c, a, id2!, column, token);
+                existing[column] = await GetAdditionalFieldText(c, a, trimmedId!, column, token);
             fieldValues = fieldValues.ToDictionary(pair => pair.Key,
                 pair => existing.TryGetValue(pair.Key, out var stored)
                     ? FormAdditionalFieldStorage.PreserveStoredWhitespace(info.DatabaseProvider, FormAdditionalFieldStorage.InferKind(stored), pair.Value, "")
                     : pair.Value,
                 AdditionalFieldPanelAssignments.KeyComparer(info.DatabaseProvider));
-            await AdditionalFieldDefinitions.UpdateValuesAsync(c, info.DatabaseProvider, layout.IdentifierField, id2!, fieldValues, token);
-            return new AdditionalFieldsApplied(id2, legacyPanelValues, true, changedDefinitions.Length > 0);
+            await AdditionalFieldDefinitions.UpdateValuesAsync(c, info.DatabaseProvider, layout.IdentifierField, trimmedId!, fieldValues, token);
+            return new AdditionalFieldsApplied(trimmedId, legacyPanelValues, true, changedDefinitions.Length > 0);
         });
     }
 

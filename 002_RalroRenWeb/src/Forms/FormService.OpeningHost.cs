@@ -726,9 +726,9 @@ public sealed partial class FormService
                 // request sent a different value, with null taken as empty.
                 if (previous.TryGetValue(v.Key, out var value) && !(value != v.Value))
                 {
-                    if (request.Values.TryGetValue(v.Key, out var value2))
+                    if (request.Values.TryGetValue(v.Key, out var requested))
                     {
-                        return (value2 ?? "") != v.Value;
+                        return (requested ?? "") != v.Value;
                     }
 
                     return false;

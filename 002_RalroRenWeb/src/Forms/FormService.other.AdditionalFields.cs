@@ -34,10 +34,10 @@ public sealed partial class FormService
         var license = await RequireLicense(ct);
         var scope = FormSessionScope.From(await _database.GetStatusAsync(ct), module, key, id);
         using var lease = await _sessions.AcquireAsync(sessionId, scope, ct);
-        return await _database.QueryAsync(async (c, tx, info, c2) =>
+        return await _database.QueryAsync(async (c, tx, info, token) =>
         {
             var form = lease.Plan.Form;
-            var layout = await RequireAdditionalFieldsAsync(lease, license, c, tx, info, c2);
+            var layout = await RequireAdditionalFieldsAsync(lease, license, c, tx, info, token);
             var limit = AdditionalFieldsLimit(license);
             FormService.PhysicalKey key;
             // The AdministrationAdditionalFields module edits arbitrary tables, so its target
@@ -45,19 +45,19 @@ public sealed partial class FormService
             // read their own table directly.
             if (form.Module == Programs.AdministrationAdditionalFields.Module)
             {
-                await _database.RequireTableAllowedAsync(form.Table, c2, true);
-                var columns = await Columns(c, tx, info.Database, form.Table, c2);
+                await _database.RequireTableAllowedAsync(form.Table, token, true);
+                var columns = await Columns(c, tx, info.Database, form.Table, token);
                 key = FormPhysicalKey(form, columns, null);
             }
             else
             {
-                var columns = await Columns(c, tx, info.Database, form.Table, c2);
+                var columns = await Columns(c, tx, info.Database, form.Table, token);
                 key = FormPhysicalKey(form, columns, null);
             }
             var identifier = AdditionalFieldDefinition.Atom(form.Key);
             var values = lease.Context.Values;
             var primaryValue = values.GetValueOrDefault(key.Name);
-            var fields = await AdditionalFieldsService.ListAsync(c, tx, info.Database, identifier, layout.Fields, c2);
+            var fields = await AdditionalFieldsService.ListAsync(c, tx, info.Database, identifier, layout.Fields, token);
             var resolved = primaryValue == null ? AdditionalFieldDefinition.NewResolved() : AdditionalFieldDefinition.Resolve(primaryValue, key.Name);
             // When the record is unsaved but already holds non-default values, the warning tells
             // the user to save first instead of using the set's own warning, because choosing
@@ -86,9 +86,9 @@ public sealed partial class FormService
             throw new ApiException(403, "additional_fields_readonly", "Zarządzanie polami wymaga samodzielnego formularza otwartego do edycji przez Administratora.");
         }
         var table = lease.Plan.Form.Table;
-        return await _database.MutateAsync(_configuration, async (c, tx, info, c2) =>
+        return await _database.MutateAsync(_configuration, async (c, tx, info, token) =>
         {
-            var layout = await RequireAdditionalFieldsAsync(lease, license, c, tx, info, c2);
+            var layout = await RequireAdditionalFieldsAsync(lease, license, c, tx, info, token);
             var context = lease.Context;
             const PhysicalKeyPlacement cataloguePlacement =
                 PhysicalKeyPlacement.RegisterAssignedColumn;
@@ -96,25 +96,25 @@ public sealed partial class FormService
                 TableMutationLeases.Physical(
                     form.Table,
                     cataloguePlacement == PhysicalKeyPlacement.RegisterAssignedColumn));
-            await manager.EnsureCatalogAsync(c, tx, info.Database, c2);
+            await manager.EnsureCatalogAsync(c, tx, info.Database, token);
             var storage = lease.Plan.Form.Table;
-            var storageKey = FormPhysicalKey(lease.Plan.Form, await Columns(c, tx, info.Database, storage, c2), null);
+            var storageKey = FormPhysicalKey(lease.Plan.Form, await Columns(c, tx, info.Database, storage, token), null);
             var identifier = AdditionalFieldDefinition.Atom(lease.Plan.Form.Key);
-            var fields = await AdditionalFieldsService.ListAsync(c, tx, info.Database, identifier, layout.Fields, c2);
+            var fields = await AdditionalFieldsService.ListAsync(c, tx, info.Database, identifier, layout.Fields, token);
             var operation = new NativeAdditionalFieldsOperation(request.Operation,
                 AdditionalFieldsLimit(license), AdditionalFieldDefinition.Atom(lease.Plan.Form.Key),
                 AdditionalFieldDefinition.Atom(table), storageKey.Name, request.Expected,
                 request.Field, request.Label, _dataTemplates.SecurePassword, request.PopulateFromForm);
-            var sizes = await manager.NativeSizesAsync(operation.Operation, fields, c2);
+            var sizes = await manager.NativeSizesAsync(operation.Operation, fields, token);
             // Before and Confirm bracket the mutation with the same size snapshot, so a change to
             // the catalogue between them can be detected inside the transaction.
-            await NativeTransaction.BeforeAdditionalFieldsAsync(lease.Plan.Form.Key, request.SessionId, sizes, c, tx, c2);
+            await NativeTransaction.BeforeAdditionalFieldsAsync(lease.Plan.Form.Key, request.SessionId, sizes, c, tx, token);
             // List, Active and Context only read the catalogue. Every other operation persists,
             // which takes the table and row mutation leases and triggers the default, orphan and
             // copy-back steps below.
             var persist = operation.Operation is not (NativeAdditionalFieldsKind.List or NativeAdditionalFieldsKind.Active or NativeAdditionalFieldsKind.Context);
             var revision = persist ? lease.Scope.Revision : lease.Scope.Revision;
-            await _database.RequireCurrentFormScopeAsync(c, tx, info, lease.Scope with { Revision = revision }, c2,
+            await _database.RequireCurrentFormScopeAsync(c, tx, info, lease.Scope with { Revision = revision }, token,
                 persist ? TableMutationLeases.Physical(table, true) : TableMutationLeases.None,
                 persist && !string.IsNullOrWhiteSpace(id) ? TableMutationLeases.Row(table, storageKey.Name, id) : TableMutationLeases.None);
             // A record that has no id yet cannot own a field set. The values the user has already
@@ -127,7 +127,7 @@ public sealed partial class FormService
             try
             {
                 result = await manager.ApplyAsync(c, tx, info, identifier,
-                    operation, layout.Fields, id ?? "", c2, c2, context.SourceHttpEffects);
+                    operation, layout.Fields, id ?? "", token, token, context.SourceHttpEffects);
             }
             catch (AdditionalFieldsException error)
             {
@@ -145,7 +145,7 @@ public sealed partial class FormService
                 if (orphan != null)
                 {
                     await manager.MigrateOrphanAsync(c, tx, info, identifier, operation,
-                        layout.Fields, result.SetId, orphan, c2, c2);
+                        layout.Fields, result.SetId, orphan, token, token);
                 }
                 else if (!string.IsNullOrWhiteSpace(id) && operation.Operation == NativeAdditionalFieldsKind.Save &&
                     context.Values.TryGetValue(storageKey.Name, out var value) &&
@@ -164,10 +164,10 @@ public sealed partial class FormService
                         $"UPDATE {DatabaseSession.Identifier(storage)} SET ({read})=(SELECT {write} FROM {DatabaseSession.Identifier(AdditionalFieldDefinition.Table)} n WHERE n.id=@id) WHERE {DatabaseSession.Identifier(storageKey.Name)}=@token");
                     update.Parameters.AddWithValue("@id", result.SetId);
                     update.Parameters.AddWithValue("@token", value);
-                    await update.ExecuteNonQueryAsync(c2);
+                    await update.ExecuteNonQueryAsync(token);
                 }
             }
-            await NativeTransaction.ConfirmAdditionalFieldsAsync(lease.Plan.Form.Key, request.SessionId, sizes, c, tx, c2);
+            await NativeTransaction.ConfirmAdditionalFieldsAsync(lease.Plan.Form.Key, request.SessionId, sizes, c, tx, token);
             return result;
         }, false, ct);
     }
