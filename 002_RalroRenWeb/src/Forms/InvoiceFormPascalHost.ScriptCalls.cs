@@ -126,11 +126,11 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
             }
             case "setfocus":
             {
-                var name0 = arguments[0].ToString();
+                var fieldName = arguments[0].ToString();
                 // When no field has the given name and the name starts with "do", the same name
                 // with the "fp" prefix is tried. Example: "doData" falls back to "fpData".
-                var field = _form.Fields.FirstOrDefault(x => x.Name == name0)
-                    ?? (name0.StartsWith("do", StringComparison.OrdinalIgnoreCase) ? _form.Fields.FirstOrDefault(x => x.Name == "fp" + name0[2..]) : null);
+                var field = _form.Fields.FirstOrDefault(x => x.Name == fieldName)
+                    ?? (fieldName.StartsWith("do", StringComparison.OrdinalIgnoreCase) ? _form.Fields.FirstOrDefault(x => x.Name == "fp" + fieldName[2..]) : null);
                 ((field == null ? FindComponent(arguments[0].ToString()) : Control(field.Name)) as IPascalHostObject)?.InvokeMember("SetFocus", []);
                 return PascalNil.Instance;
             }
@@ -198,20 +198,20 @@ public sealed partial class InvoiceFormPascalHost : IPascalHost, IPascalAsyncHos
                 return PascalNil.Instance;
             case "getvalue":
             {
-                var name0 = arguments[0].ToString();
-                var value = NativeControlValue(name0, _context.Values.GetValueOrDefault(name0, ""));
+                var fieldName = arguments[0].ToString();
+                var value = NativeControlValue(fieldName, _context.Values.GetValueOrDefault(fieldName, ""));
                 // Date-check fields report validity through a ":Checked" host value. The
                 // 1900-12-30 sentinel means unchecked and is also returned when the date is
                 // invalid.
-                if (DateCheck(name0))
+                if (DateCheck(fieldName))
                 {
-                    var field = _form.Fields.Single(x => x.Name == name0);
+                    var field = _form.Fields.Single(x => x.Name == fieldName);
                     value = FormLifecyclePlan.NativeTemporalValue(field, value);
                     var valid = FormLifecyclePlan.NativeDateCheckValue(value) != "1900-12-30";
-                    _context.HostValues["field:" + name0 + ":Checked"] = valid ? "true" : "false";
+                    _context.HostValues["field:" + fieldName + ":Checked"] = valid ? "true" : "false";
                     return valid ? value : "1900-12-30";
                 }
-                var source = _form.Fields.FirstOrDefault(x => x.Name == name0);
+                var source = _form.Fields.FirstOrDefault(x => x.Name == fieldName);
                 return source == null ? value : SourceBinaryFields.NativeRead(source, value);
             }
             case "setvalue":

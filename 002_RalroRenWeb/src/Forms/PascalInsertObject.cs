@@ -434,28 +434,28 @@ public sealed class PascalInsertObject : IPascalHostObject
                 // An update returns the numeric id from the script, or 0 for a WHERE text. An
                 // insert prefers a nonzero explicit key in the row over the id reported by the
                 // write.
-                long id2 = update
+                long writtenId = update
                     ? long.TryParse(id, out var whereId) ? whereId : 0
                     : row.TryGetValue(_primaryKey, out var primaryValue)
                     && long.TryParse(primaryValue.Value, out var rowKey) && rowKey != 0
                     ? rowKey : result;
-                lastId = id2;
+                lastId = writtenId;
                 if (_primaryKey.Equals("id", StringComparison.OrdinalIgnoreCase))
                 {
-                    _database.RememberWrittenRecord(_table, id2);
+                    _database.RememberWrittenRecord(_table, writtenId);
                 }
                 if (!update)
                 {
-                    _database.RecordInserted?.Invoke(_table, id2);
-                    _database.ImageImport?.Inserted(_table, id2);
+                    _database.RecordInserted?.Invoke(_table, writtenId);
+                    _database.ImageImport?.Inserted(_table, writtenId);
                 }
                 if (prestaOrder is not null)
                 {
-                    _database.RecordPrestaOrder(prestaOrder, id2);
+                    _database.RecordPrestaOrder(prestaOrder, writtenId);
                 }
                 if (!update && returnsPrimaryKey && firstId is null)
                 {
-                    firstId = id2;
+                    firstId = writtenId;
                 }
             }
             finally

@@ -264,25 +264,25 @@ public sealed class SourceCategoriesService(DatabaseSession database, IConfigura
             // and the path update covers every relationship of the group regardless of category.
             cmd.CommandText = "UPDATE dk_groups_pr SET sciezka=@path WHERE idg=@id"; BusinessDb.AddWithValue(cmd.Parameters, "@path", group.Path); await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
-        await using var cmd2 = DatabaseSession.Command(c, tx, "SELECT MAX(CAST(nazwa AS UNSIGNED)) FROM dk_buffers WHERE typ=6 AND param=@category");
-        BusinessDb.AddWithValue(cmd2.Parameters, "@category", state.Category);
-        var max = await cmd2.ExecuteScalarAsync(ct).ConfigureAwait(false);
+        await using var bufferCommand = DatabaseSession.Command(c, tx, "SELECT MAX(CAST(nazwa AS UNSIGNED)) FROM dk_buffers WHERE typ=6 AND param=@category");
+        BusinessDb.AddWithValue(bufferCommand.Parameters, "@category", state.Category);
+        var max = await bufferCommand.ExecuteScalarAsync(ct).ConfigureAwait(false);
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // A monotonic fallback keeps a fast update distinct from the other legacy notification stamps.
         var stamp = Math.Max(now, max is null || max is DBNull ? 0 : checked(Convert.ToInt64(max) + 1));
         // Types 5 and 6 for this category are removed before the single new type-6 row is
         // inserted, so after the rebuild exactly one type-6 marker exists per category and its
         // parameter.
-        cmd2.CommandText = "DELETE FROM dk_buffers WHERE typ IN (5,6) AND param=@category";
-        await cmd2.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        bufferCommand.CommandText = "DELETE FROM dk_buffers WHERE typ IN (5,6) AND param=@category";
+        await bufferCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         var values = new Dictionary<string, object?> { ["typ"] = 6, ["param"] = state.Category, ["nazwa"] = stamp.ToString(CultureInfo.InvariantCulture) };
         if (bufferSchema.ContainsKey("add_id_users")) values["add_id_users"] = _database.AdministrationUser.Id;
         if (bufferSchema.ContainsKey("add_time")) values["add_time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        cmd2.Parameters.Clear();
+        bufferCommand.Parameters.Clear();
         var bufferNames = new List<string>();
-        foreach (var value in values.Values) { var p = "@v" + bufferNames.Count; bufferNames.Add(p); BusinessDb.AddWithValue(cmd2.Parameters, p, value); }
-        cmd2.CommandText = "INSERT INTO dk_buffers (" + string.Join(',', values.Keys.Select(DatabaseSession.Identifier)) + ") VALUES (" + string.Join(',', bufferNames) + ")";
-        await cmd2.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        foreach (var value in values.Values) { var p = "@v" + bufferNames.Count; bufferNames.Add(p); BusinessDb.AddWithValue(bufferCommand.Parameters, p, value); }
+        bufferCommand.CommandText = "INSERT INTO dk_buffers (" + string.Join(',', values.Keys.Select(DatabaseSession.Identifier)) + ") VALUES (" + string.Join(',', bufferNames) + ")";
+        await bufferCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
 
         // Only these three categories queue a cache purge; the queue table is optional, and an
         // empty column list means it is absent and is skipped.

@@ -18,9 +18,9 @@ internal sealed record SourceListLoader(string Module, string Field, string Tabl
             throw Unavailable();
         }
         string module = parts.Length == 2 ? parts[0] : layout.Module, name = parts[^1];
-        XElement field0 = FormCatalog.PhysicalFields(table).SingleOrDefault(node => (string?)node.Attribute("name") == field.Name) ?? throw Unavailable();
+        XElement physicalField = FormCatalog.PhysicalFields(table).SingleOrDefault(node => (string?)node.Attribute("name") == field.Name) ?? throw Unavailable();
         // Exactly one option with a table attribute must exist; none or several is rejected.
-        XElement option = field0.Elements("option").Where(option => option.Attribute("table") is not null).Take(2).ToArray() is [var only] ? only : throw Unavailable();
+        XElement option = physicalField.Elements("option").Where(option => option.Attribute("table") is not null).Take(2).ToArray() is [var only] ? only : throw Unavailable();
         string targetTable = (string?)option.Attribute("table") ?? "";
         if (!FormCatalog.ValidIdentifier(targetTable)) {
             throw Unavailable();
@@ -54,7 +54,7 @@ internal sealed record SourceListLoader(string Module, string Field, string Tabl
         // The identity hashes the table XML, module and original list, so a change to any of them
         // gives a new value.
         string identity = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(table.ToString(SaveOptions.DisableFormatting) + "\n" + module + "\n" + list.ToString(SaveOptions.DisableFormatting))));
-        return new(field.Attributes.GetValueOrDefault("caption", "Wybierz rekord"), identity, selected, tabs) { Loader = new(module, field.Name, targetTable, key, field0, option, SourceFieldPicker.Conditions(list)) };
+        return new(field.Attributes.GetValueOrDefault("caption", "Wybierz rekord"), identity, selected, tabs) { Loader = new(module, field.Name, targetTable, key, physicalField, option, SourceFieldPicker.Conditions(list)) };
     }
     internal int KeyIndex(SourceFieldPicker.Query query, IReadOnlyList<SourceFieldPicker.Column> columns) {
         // The query must target the bound table and key, and exactly one real, non-display,

@@ -70,11 +70,11 @@ internal sealed record SourceTableEdit(string Table, string Variant,
 			throw Bad("tableedit wymaga nazwy tabeli i opcjonalnego #wariantu formularza.");
 		selected = target[0];
 		if (target.Length == 2) variant = target[1];
-		var match2 = Identity.Match(identity);
-		if (!match2.Success)
+		var identityMatch = Identity.Match(identity);
+		if (!identityMatch.Success)
 			throw Bad("fieldid edycji wymaga nazwy pola lub kwalifikowanej nazwy tabela.pole.");
-		var scope = match2.Groups["scope"].Value;
-		var field = match2.Groups["field"].Value;
+		var scope = identityMatch.Groups["scope"].Value;
+		var field = identityMatch.Groups["field"].Value;
 		// Editing the list's own child table, same variant, by its id needs no redirect, so null
 		// keeps default list editing.
 		if (handler.Length == 0 && selected == source.ParentLink?.ChildTable &&
