@@ -374,7 +374,7 @@ public sealed partial class FormService
                             // another draft, and this fails with 409.
                             if (form.selectedDraftRows.Count != 1 || form.selectedDraftRows[0].GetValueOrDefault("id") != created.ToString(CultureInfo.InvariantCulture))
                                 throw new ApiException(409, "invoice_draft_scope", "Relacja szkicu zaliczki jest zajęta.");
-                            ((InvoiceFormPascalHost)(object)form.context.Host).Invoke("RefreshAllTables", []);
+                            ((InvoiceFormPascalHost)form.context.Host).Invoke("RefreshAllTables", []);
                             continue;
                         }
                         // For native invoices whose stored id_dl is "6", a correction hook

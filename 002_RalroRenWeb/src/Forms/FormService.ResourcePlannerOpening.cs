@@ -206,7 +206,7 @@ public sealed partial class FormService
             // or "cloud_leftjoin", so only plain attributes are exposed. Attachment-delete
             // metadata is dropped only when attachmentDelete is set, and "query" only for flat
             // reads.
-            return (object)attribute!=predicate&&!attribute.Name.LocalName.StartsWith('_')&&attribute.Name.LocalName is not("table"or"width"or"name"or"idname"or"height"or"search"or"getfields"or"buttons"or"default"or"fieldid"or"groupssupport"or"pominoddzialy"or"fieldid_visible"or"queryautogroups"or"search_scanbarcode"or"bufferfields"or"fieldoddzial"or"tableoddzial"or"bufferfieldsid"or"groupsshowaddons"or"noonlyowner"or"uniquename")
+            return attribute!=predicate&&!attribute.Name.LocalName.StartsWith('_')&&attribute.Name.LocalName is not("table"or"width"or"name"or"idname"or"height"or"search"or"getfields"or"buttons"or"default"or"fieldid"or"groupssupport"or"pominoddzialy"or"fieldid_visible"or"queryautogroups"or"search_scanbarcode"or"bufferfields"or"fieldoddzial"or"tableoddzial"or"bufferfieldsid"or"groupsshowaddons"or"noonlyowner"or"uniquename")
                 &&(!attachmentDelete||!SourceSelectionAttachmentDelete.Metadata(attribute.Name.LocalName))&&(!flatRead||attribute.Name.LocalName!="query")&&!attribute.Name.LocalName.StartsWith("if",StringComparison.Ordinal)&&!Regex.IsMatch(attribute.Name.LocalName,"^(?:cloud_|dynamic)?leftjoin[0-9]*$");
         }
 

@@ -207,7 +207,7 @@ public sealed partial class NavigationListActionService
             }
             // A native reference carries its own sources and skips script preparation. An
             // "xml-update" action has no script, so it returns an empty map.
-            if ((object)nativeReference != null)
+            if (nativeReference != null)
             {
                 return nativeReference.Sources;
             }
@@ -251,7 +251,7 @@ public sealed partial class NavigationListActionService
                 null,
                 null,
                 null,
-                (object)sources.nativeReference != null,
+                sources.nativeReference != null,
                 null,
                 null,
                 null
