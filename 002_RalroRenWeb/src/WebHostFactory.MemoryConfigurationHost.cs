@@ -187,9 +187,9 @@ public static partial class WebHostFactory
         builder.WebHost.UseKestrelHttpsConfiguration();
         if (shared)
         {
-            // Shared mode listens on every interface on port 8910 over plain HTTP so other
+            // Shared mode listens on every interface on port 8910 over HTTPS so other
             // machines on the network can reach it.
-            builder.WebHost.UseUrls("http://*:8910");
+            builder.WebHost.UseUrls("https://*:8910");
             // The selector is called for each TLS handshake, so the certificate can change at
             // runtime without a restart.
             builder.WebHost.ConfigureKestrel(options => options.ConfigureHttpsDefaults(https => https
