@@ -313,7 +313,7 @@ public sealed partial class FormService
     /// Re-runs the complete gate inside the caller's transaction: licence, program access, table
     /// and form scope, whether the child table is visible, whether the action is visible, and
     /// finally that the selected rows still hash to the value captured when the question was
-    /// issued.
+    /// issued. A first call, with no question issued yet, has no captured value to compare.
     /// </summary>
     private async Task AuthorizeChildReferenceAsync(
         FormSessions.Lease lease, LegacyFormShowTable source,
@@ -397,7 +397,7 @@ public sealed partial class FormService
                 rows, draft = readOnlyDraft, invoice = SourceChildReadOnly.InvoiceVersion(readOnlyInvoice), values = lease.Context.Values,
             })
             : ChildReferenceHash(rows);
-        if (actualRows != expectedRows)
+        if (expectedRows is not null && actualRows != expectedRows)
             throw new ApiException(409, "child_reference_rows_changed", "Zmieniono wybrane pozycje podczas pobierania. Kursów nie zapisano.");
     }
 
