@@ -93,7 +93,7 @@ public sealed partial class FormService
         {
             var result = await _database.QueryAsync(async (connection, transaction, info, token) =>
             {
-                await AuthorizeChildReferenceAsync(lease, source, request, action, readOnly: true,
+                fingerprint = await AuthorizeChildReferenceAsync(lease, source, request, action, readOnly: true,
                     pending?.Fingerprint ?? fingerprint, connection, transaction, info, token);
                 // The menu token and selected-id variables are blanked so that values from an
                 // earlier menu run never leak into this one.
@@ -117,7 +117,6 @@ public sealed partial class FormService
                 };
                 await ApplyChildSourceOptionsAsync(connection, transaction, info, request, source, lease, host, action, license, token);
                 context.Host = host;
-                fingerprint = ChildScriptFingerprint(source, prepared);
                 SourceListInvocation.Execute(prepared, action.Handler, context, string.Join(';', request.SelectedIds), "");
                 return new NavigationContextResult(true, host.Refresh, context.Messages.ToArray());
             }, ct);
@@ -313,9 +312,10 @@ public sealed partial class FormService
     /// Re-runs the complete gate inside the caller's transaction: licence, program access, table
     /// and form scope, whether the child table is visible, whether the action is visible, and
     /// finally that the selected rows still hash to the value captured when the question was
-    /// issued. A first call, with no question issued yet, has no captured value to compare.
+    /// issued. A first call, with no question issued yet, has no captured value to compare. The
+    /// rows' hash is returned, for a question that the call issues to keep.
     /// </summary>
-    private async Task AuthorizeChildReferenceAsync(
+    private async Task<string> AuthorizeChildReferenceAsync(
         FormSessions.Lease lease, LegacyFormShowTable source,
         ChildContextRequest request, NavigationContextAction action,
         bool readOnly, string expectedRows,
@@ -399,6 +399,7 @@ public sealed partial class FormService
             : ChildReferenceHash(rows);
         if (expectedRows is not null && actualRows != expectedRows)
             throw new ApiException(409, "child_reference_rows_changed", "Zmieniono wybrane pozycje podczas pobierania. Kursów nie zapisano.");
+        return actualRows;
     }
 
     /// <summary>
