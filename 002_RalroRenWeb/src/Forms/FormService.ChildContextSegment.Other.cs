@@ -151,7 +151,7 @@ public sealed partial class FormService
                     percent=value;
                 foreach(string productTable in new[]{"dk_dokumenty_por","dk_dokumenty_pr","dk_mag_souvenir"})
                 {
-                    Dictionary<string,Dictionary<string,string?>> rows=await ReadDocumentQuantityRows(c,tx,scope.RecordId,ct);
+                    Dictionary<string,Dictionary<string,string?>> rows=await ReadDocumentQuantityRows(c,tx,scope.RecordId,ct,productTable);
                     Dictionary<string,(string Difference,string NetGain,string GrossGain)> changes=new(StringComparer.Ordinal);
                     foreach(KeyValuePair<string,Dictionary<string,string?>> row in rows)
                     {

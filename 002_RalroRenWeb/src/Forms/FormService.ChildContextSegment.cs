@@ -45,12 +45,12 @@ public sealed partial class FormService
     }
 
     private static async Task<Dictionary<string,Dictionary<string,string?>>> ReadDocumentQuantityRows(
-        DbConnection c,DbTransaction tx,string parent,CancellationToken ct)
+        DbConnection c,DbTransaction tx,string parent,CancellationToken ct,string table="dk_dokumenty_pr")
     {
         Dictionary<string,Dictionary<string,string?>> result=new();
         long characters=0;
         await using DbCommand command=BusinessDb.Command(
-            "SELECT * FROM dk_dokumenty_pr WHERE id_dokumentu=@parent ORDER BY id LIMIT 1001 FOR UPDATE",c,tx);
+            "SELECT * FROM "+table+" WHERE id_dokumentu=@parent ORDER BY id LIMIT 1001 FOR UPDATE",c,tx);
         BusinessDb.AddWithValue(command.Parameters,"@parent",parent);
         await using DbDataReader reader=await command.ExecuteReaderAsync(ct);
         while(await reader.ReadAsync(ct))
