@@ -277,7 +277,8 @@ public sealed partial class FormService
 			throw new ApiException(422, "receipt_invoice_correction_header",
 				"Faktura korygująca paragon musi posiadać pusty typ 9, brak kontrahenta i dokładnie powiązany paragon źródłowy.")
 			{ IsValidation = true };
-		return await ReadReceiptCorrectionBasisAsync(correction["id_korektyref"], correction,
+		return await ReadReceiptCorrectionBasisAsync(correction["id_korektyref"],
+				await ReadRecord(c, tx, info.Database, "dk_faktury", correction["id_korektyref"], true, ct),
 				correctionId, c, tx, info, ct);
 	}
 
