@@ -18,7 +18,7 @@ internal static class SourceChildSearch {
         && field.Editor is not "image" and not "b64image" and not "attachment"
         && SourceDateProgress.Parse(field) is null && Scalar(field.Type);
     internal static IEnumerable<Column> Columns(LegacyFormShowTable source,Func<LegacyFormShowTableColumn,Column> owner,Func<string,string,Column> dependency) {
-        foreach (var field in source.Columns) yield return owner(field);
+        foreach (var field in source.Columns) if (owner(field) is {} column) yield return column;
         var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string view=source.ParentLink?.ChildTable??"";
         string Logical(string name)=>name.StartsWith(view+".",StringComparison.OrdinalIgnoreCase)?name[(view.Length+1)..]:name;

@@ -36,4 +36,14 @@ public sealed class ReadTableQueryTests
         Assert.Contains("`nazwa`", bound.Sql);
         Assert.DoesNotContain(":magazyn:", bound.Sql);
     }
+
+    [Fact]
+    public void ASearchOverAQueryThatLeavesOutAColumnSearchesTheProjectedOnes()
+    {
+        var source = new LegacyFormShowTable("s", "p", "P", 0, "", "", "", "", "", false, new Dictionary<string, string>(), [],
+            new Dictionary<string, string>(), new("dk_x", "id", "dk_pozycje", "", ":read:"), "source-read", [Column("nazwa", 0), Column("kod", 1)]);
+        var read = SourceChildSearch.ApplyRead("SELECT dk_pozycje.nazwa FROM dk_pozycje", source, "abc", "dk_pozycje");
+        Assert.Contains("`g5_child_search`.`nazwa`", read.Sql);
+        Assert.DoesNotContain("`kod`", read.Sql);
+    }
 }
