@@ -33,4 +33,14 @@ public sealed class PascalHostCapabilitiesTests
     {
         Assert.Throws<ArgumentException>(() => new PascalHostCapabilities { InstructionLimit = 0 }.Snapshot());
     }
+
+    [Fact]
+    public void XmlBufferGetAttrDecodesEscapedBrackets()
+    {
+        PascalXmlObjects.TryCreate(new PascalExecutionContext(new Dictionary<string, string>(), null, "", "test"), "TXMLBuffers.Create", [PascalNil.Instance], out var created);
+        var buffers = (IPascalHostObject)created;
+        var root = ((IPascalHostObject)buffers.InvokeMember("ParseXMLCode", ["<a v=\"1 &lt; 2 &gt; 0\"/>"])).GetMember("DocumentElement");
+
+        Assert.Equal("1 < 2 > 0", buffers.InvokeMember("GetAttr", [root, "v", ""]));
+    }
 }
