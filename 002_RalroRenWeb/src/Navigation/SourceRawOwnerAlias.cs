@@ -169,7 +169,7 @@ internal static class SourceRawOwnerAlias
             if (relation is null || !relation.Alias.Equals(alias, StringComparison.OrdinalIgnoreCase)) continue;
             var start = index;
             while (start > 0 && parts[start - 1].Text is "LEFT" or "RIGHT" or "INNER" or "OUTER" or "CROSS") start--;
-            var join = string.Join(' ', parts.Skip(start).Take(index - start).Select(part => part.Text));
+            var join = string.Join(' ', parts.Skip(start).Take(index - start + 1).Select(part => part.Text));
             var end = sql.Length;
             for (int later = index + 1; later < parts.Count; later++) if (parts[later].Text is "JOIN" or "WHERE" or "GROUP" or "HAVING" or "ORDER" or "LIMIT")
                 {

@@ -46,4 +46,13 @@ public sealed class NavigationPredicateTests
         Assert.Equal(bound, plan.ContextBound);
         Assert.Equal(7, plan.Parameters[0].Value);
     }
+
+    [Fact]
+    public void AJoinedAliasReportsItsWholeJoinWordsAndCondition()
+    {
+        const string sql = "SELECT f.id FROM dk_faktury f LEFT JOIN dk_firmy k ON k.id = f.id_firmy JOIN dk_waluty w ON w.id = f.waluta";
+
+        Assert.Equal(("LEFT JOIN", "k.id = f.id_firmy"), SourceRawOwnerAlias.JoinBinding(sql, "k"));
+        Assert.Equal(("JOIN", "w.id = f.waluta"), SourceRawOwnerAlias.JoinBinding(sql, "w"));
+    }
 }
