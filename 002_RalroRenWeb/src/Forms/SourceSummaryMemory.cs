@@ -75,7 +75,7 @@ public static class SourceSummaryMemory
             // Trailing tokens after the FROM clause are rejected rather than ignored.
             if (_index != _tokens.Count) throw SourceSummarySql.Bad();
             // Each selected expression re-filters the rows on every evaluation, and aggregates see
-            // only rows passing FROM's join and WHERE; Row is the first surviving row, or null
+            // only rows passing FROM's WHERE; Row is the first surviving row, or null
             // when none survive.
             return selected.Select(pair => (pair.Item1, (Value)(frame =>
             {
@@ -101,7 +101,8 @@ public static class SourceSummaryMemory
                 join = Expression();
             }
             Value where = Take("WHERE") ? Expression() : _ => true;
-            return frame => True(join(frame)) && True(where(frame));
+            // A LEFT JOIN keeps unmatched child rows; WHERE reads their parent columns as null.
+            return frame => True(where(True(join(frame)) ? frame : frame with { Header = new Dictionary<string, string>() }));
         }
 
         private Value Expression(int minimum = 0)

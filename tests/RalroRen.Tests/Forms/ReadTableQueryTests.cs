@@ -46,4 +46,14 @@ public sealed class ReadTableQueryTests
         Assert.Contains("`g5_child_search`.`nazwa`", read.Sql);
         Assert.DoesNotContain("`kod`", read.Sql);
     }
+
+    [Fact]
+    public void AnInMemorySummaryKeepsChildRowsALeftJoinDoesNotMatch()
+    {
+        var rows = new[] { new Dictionary<string, string> { ["x"] = "1", ["k"] = "1" }, new Dictionary<string, string> { ["x"] = "2", ["k"] = "0" } };
+
+        var result = SourceSummaryMemory.Evaluate("SELECT SUM(x) AS s, COUNT(*) AS n FROM dk_pozycje LEFT JOIN dk_faktury ON k = 1", "dk_pozycje", "dk_faktury", 7, new Dictionary<string, string>(), rows);
+
+        Assert.Equal(("3", "2"), (result["s"], result["n"]));
+    }
 }
