@@ -57,6 +57,7 @@ public sealed partial class NavigationListActionService
                     .Concat([.. list.Fields.Where(field => field.EditorSource != null).Select(field => field.EditorSource!.Table)])
                     .Distinct(StringComparer.Ordinal).ToArray();
                 SourceFormProgramAccess.Require(configuration, programs, licenseFeatures, list.Module, tables);
+                before = await TrainingRows(c, tx, info, request.SelectedIds, ct);
                 var operationContext = new PascalExecutionContext([], "0", list.Table, "List")
                 {
                     HostValues = { ["list:developer"] = licenseFeatures.Developer ? "true" : "false" }
