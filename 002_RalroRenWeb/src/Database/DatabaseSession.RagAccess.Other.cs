@@ -200,7 +200,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             rows.Add(new(reader.GetInt64(0).ToString(CultureInfo.InvariantCulture),
                 target, target.RecordId, reader.GetInt64(2), reader.GetDateTime(3), "Sprawy", info.Database,
                 form.Table, GalvenoAttachmentTable, "Załącznik" + (ext == "" ? "" : "." + ext.TrimStart('.')),
-                reader.GetString(0), reader.IsDBNull(7) ? 0 : reader.GetInt64(7),
+                reader.GetInt64(0).ToString(CultureInfo.InvariantCulture), reader.IsDBNull(7) ? 0 : reader.GetInt64(7),
                 ext.TrimStart('.').ToLowerInvariant(), reader.GetInt64(0) > 0, state, deleted));
         }
         return rows;
