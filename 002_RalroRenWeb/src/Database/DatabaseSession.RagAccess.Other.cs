@@ -265,7 +265,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // rows per call.
             await using (var delete = Command(c, tx,
                 "DELETE FROM " + Qualified(info.Database, RagSettingsStore.VectorTable(settings)) +
-                " WHERE profile(127)=@profile AND module_key=@module AND owner_id=@owner AND owner_table=@ownerTable AND source_table=@sourceTable AND source_id=@source AND source_revision<@revision LIMIT 128"))
+                " WHERE module_key=@module AND owner_id=@owner AND owner_table=@ownerTable AND source_table=@sourceTable AND source_id=@source AND source_revision<@revision LIMIT 128"))
             {
                 RagParameters(delete, settings, file.Target);
                 RagLineage(delete);
@@ -336,7 +336,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                     if (vectors[i].Length != settings.Dimensions)
                     {
                         await using var reject = Command(c, tx,
-                            "DELETE FROM " + Qualified(info.Database, vectorTable) + " WHERE profile=@profile AND module_key=@module AND owner_id=@owner AND owner_table=@ownerTable AND source_table=@sourceTable AND source_id=@source AND source_revision=@revision LIMIT 128");
+                            "DELETE FROM " + Qualified(info.Database, vectorTable) + " WHERE module_key=@module AND owner_id=@owner AND owner_table=@ownerTable AND source_table=@sourceTable AND source_id=@source AND source_revision=@revision LIMIT 128");
                         RagParameters(reject, settings, file.Target);
                         RagLineage(reject);
                         reject.Parameters.AddWithValue("@source", file.Id);
