@@ -62,7 +62,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
                 columns.TryAdd(relation.Field, await ReadUtilityColumnAsync(tx, info.Database, table, relation.Field, ct));
                 var relationTables = relation.Items.Select(item => item.Item.Table);
                 foreach (var condition in sourceConditions)
-                    columns.TryAdd(condition.Field, await ReadUtilityColumnAsync(tx, info.Database, table, condition.Field, ct));
+                    columns.TryAdd(condition.Field, await ReadUtilityColumnAsync(tx, info.Database, source, condition.Field, ct));
 
                 var catalog = NavigationManager.ReadCatalog(await ReadUtilityColumnsAsync(tx, info.Database,
                     ItemSelection.CatalogTable, ct));
