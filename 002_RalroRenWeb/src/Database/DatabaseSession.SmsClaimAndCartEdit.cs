@@ -33,7 +33,7 @@ namespace RalroRen.Web.Database
             // This check runs before the status change, so a rejected record stays queued. The
             // number must be 3 to 15 ASCII digits and the text 1 to 8000 characters, with no
             // control characters except tab, newline and carriage return.
-            if (telephone.Length is < 3 or > 15 || !telephone.All(char.IsAsciiDigit) || message.Length is < 1 or > 8000 || message.Any(c => char.IsControl(c) && c is not '\t' and not '\n' and not '\r') || sender.Length > CommandTimeoutSeconds || sender.Any(char.IsControl))
+            if (telephone.Length is < 3 or > 15 || !telephone.All(char.IsAsciiDigit) || message.Length is < 1 or > 8000 || message.Any(c => char.IsControl(c) && c is not '\t' and not '\n' and not '\r') || sender.Length > 30 || sender.Any(char.IsControl))
             {
                 throw new ApiException(422, "sms_queue_record", "W kolejce jest nieprawidłowy SMS. Sprawdź numer, nadawcę i treść w historii.");
             }
