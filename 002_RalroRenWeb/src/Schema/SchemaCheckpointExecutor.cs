@@ -138,6 +138,11 @@ internal static class SchemaCheckpointExecutor
         await ValidateJournal(connection, database, ct);
         var existingEntry = await ReadEntry(
             connection, scope, plan.Fingerprint, plan.SourceHash, ct);
+        // An unfinished row of the earlier compiler is kept under that compiler's own fingerprint.
+        if (existingEntry.RawPlan.Length == 0 && plan.Compiler2Plan is { } earlier
+            && await ReadEntry(connection, scope, earlier.Fingerprint, plan.SourceHash, ct) is
+                { RawPlan.Length: > 0, Plan.CompilerRevision: 0, Status: "prepared" or "executing" } unfinished)
+            existingEntry = unfinished;
 
         // ReadEntry returns an empty raw plan when no row exists, so an empty RawPlan means no
         // entry.
