@@ -134,7 +134,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             var missingLineage = Qualified(info.Database, RagSettingsStore.DocumentTable(settings));
             await using (var legacy = Command(c, null, "SELECT COUNT(*) FROM " + missingLineage +
                 " WHERE profile=@profile AND owner_table IS NULL UNION ALL SELECT COUNT(*) FROM " + table +
-                " WHERE owner_table IS NULL AND profile(125) LIKE @legacyDocument"))
+                " WHERE owner_table IS NULL AND id LIKE @legacyDocument"))
             {
                 legacy.Parameters.AddWithValue("@profile", profile);
                 legacy.Parameters.AddWithValue("@legacyDocument", "legacy-sprawy\0%");
