@@ -149,7 +149,7 @@ public sealed partial class DatabaseSession : IAsyncDisposable
             // Distinct avoids updating the same table twice when settings map two roles to one
             // name.
             var migrations = new[] { RagSettingsStore.DocumentTable(settings), RagSettingsStore.JobTable(settings),
-                RagSettingsStore.JobFileTable(settings), RagSettingsStore.VectorTable(settings),
+                RagSettingsStore.JobFileTable(settings),
                 RagSettingsStore.ConversationTable(settings), RagSettingsStore.MessageTable(settings),
                 "ami_admins" }.Distinct(StringComparer.Ordinal);
             foreach (var name in migrations)
