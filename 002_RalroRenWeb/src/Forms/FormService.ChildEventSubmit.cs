@@ -156,6 +156,13 @@ public sealed partial class FormService
                     selected.Parent, selected.Before, workCardInput, runs, mutateCt);
                 if (outcome?.State is not null) changedChildState = outcome.State;
                 parentSave = outcome?.SavedParent;
+                // A confirmation answer that the rerun never consumed means the save path differs from
+                // the one that was confirmed, so the request is refused and nothing is applied.
+                if (confirmation is not null && !confirmation.Used)
+                {
+                    throw new ApiException(409, "form_confirmation_changed",
+                        "Przebieg zapisu rodzica zmienił się.");
+                }
                 // The transaction runs at ReadCommitted, and both the selection and the after-add
                 // scripts share one connection and transaction, so a throw from either leaves
                 // neither applied. The closing lambda passed to MutateAsync reports whether any
@@ -174,13 +181,6 @@ public sealed partial class FormService
                     confirmation, database?.CepikReads, database?.RegistryReads, database?.HttpEffects,
                     reply, null, adapterState),
             };
-        }
-        // A confirmation answer that the rerun never consumed means the save path differs from the
-        // one that was confirmed, so the request is refused rather than applied.
-        if (confirmation is not null && !confirmation.Used)
-        {
-            throw new ApiException(409, "form_confirmation_changed",
-                "Przebieg zapisu rodzica zmienił się.");
         }
         RelatedParentVersion? saved = null;
         if (parentSave is not null)
