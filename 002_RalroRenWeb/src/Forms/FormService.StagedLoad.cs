@@ -420,10 +420,7 @@ public sealed partial class FormService
                                 prepared.Plan,
                                 allocateDraftId:() => key ??=
                                     prepared.SupportsDraftAllocation
-                                        ? allocatedRelation ?? throw new ApiException(
-                                            409,
-                                            "form_open_reference_state",
-                                            "Brakuje przydzielonego identyfikatora doczytań.")
+                                        ? allocatedRelation ??= _invoiceDrafts.AllocateRelationId()
                                         : throw new ApiException(
                                             409,
                                             "form_open_draft_unsupported",
@@ -610,11 +607,14 @@ public sealed partial class FormService
         }
         finally
         {
-            // The session is always disposed. Unpublished artifacts are removed only when no
-            // record was returned.
+            // The session is always disposed. Unpublished artifacts and an allocated draft
+            // relation are released only when no record was returned.
             opening?.Dispose();
             if (!success)
+            {
                 CleanupUnpublishedOpeningArtifacts();
+                ReleaseAllocatedRelation(ref allocatedRelation);
+            }
         }
     }
 }
