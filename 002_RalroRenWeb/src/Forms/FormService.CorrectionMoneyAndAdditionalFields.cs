@@ -153,7 +153,7 @@ public sealed partial class FormService
                     foreach (var field in panel.Fields.Where(field=>field.Definition.EffectiveStorage==AdditionalFieldDefinition.PanelStorageForPayment))
                     {
                         var column = effectiveColumns.GetValueOrDefault(field.Definition.Id) ?? AdditionalFieldPanelAssignments.WriteColumn(panel.Id, definitions);
-                        var stored = await GetAdditionalFieldText(c, a, trimmedId!, column, token);
+                        var stored = await GetAdditionalFieldText(c, a, table, layout.IdentifierField, trimmedId!, column, token);
                         if (request.PanelFields.TryGetValue(panel.Id, out var fields) && fields.TryGetValue(field.Definition.FieldName, out var v))
                             stored = FormAdditionalFieldStorage.PreserveStoredWhitespace(info.DatabaseProvider, "Text", v, "");
                         if (fieldValues.TryAdd(column, stored)) continue;
@@ -212,7 +212,7 @@ public sealed partial class FormService
             }
             var existing = new Dictionary<string, string>(AdditionalFieldPanelAssignments.KeyComparer(info.DatabaseProvider));
             foreach (var column in fieldValues.Keys)
-                existing[column] = await GetAdditionalFieldText(c, a, trimmedId!, column, token);
+                existing[column] = await GetAdditionalFieldText(c, a, table, layout.IdentifierField, trimmedId!, column, token);
             fieldValues = fieldValues.ToDictionary(pair => pair.Key,
                 pair => existing.TryGetValue(pair.Key, out var stored)
                     ? FormAdditionalFieldStorage.PreserveStoredWhitespace(info.DatabaseProvider, FormAdditionalFieldStorage.InferKind(stored), pair.Value, "")
@@ -223,11 +223,11 @@ public sealed partial class FormService
         });
     }
 
-    private async Task<string> GetAdditionalFieldText(DbConnection connection, DbTransaction? transaction, string id, string column, CancellationToken ct)
+    private async Task<string> GetAdditionalFieldText(DbConnection connection, DbTransaction? transaction, string table, string identifierField, string id, string column, CancellationToken ct)
     {
         var identifier = BusinessDb.Identifier(column);
         return await BusinessDb.ScalarTextAsync(connection, transaction,
-            $"SELECT IFNULL({identifier},'') FROM dbabc WHERE {BusinessDb.Identifier("id")} = " + "@id",
+            $"SELECT IFNULL({identifier},'') FROM {BusinessDb.Identifier(table)} WHERE {BusinessDb.Identifier(identifierField)} = " + "@id",
             p=>BusinessDb.AddWithValue(p,"@id",id),token:ct) ?? "";
     }
 
