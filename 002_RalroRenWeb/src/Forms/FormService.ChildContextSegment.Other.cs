@@ -127,7 +127,7 @@ public sealed partial class FormService
             throw new ApiException(400,"child_xml_update_input","Ta akcja SQL nie przyjmuje odpowiedzi okna.");
         var statements=action.SqlStatements.Select(sql=>(sql,Native:SourceNativeXmlUpdate.ReadPhysical(sql))).ToArray();
         bool onlyHide=statements.All(statement=>statement.Native.GuardedHide);
-        List<IReadOnlyDictionary<string,NavigationField>>? refreshedRows=null;
+        IReadOnlyList<Dictionary<string,string>>? refreshedRows=null;
         InvoiceRowDraft? invoiceDraft=null;
         NavigationContextResult result=await database.MutateAsync(configuration,async(c,tx,info,ct)=>
         {
@@ -247,8 +247,11 @@ public sealed partial class FormService
                     changedLink.OriginalDocument,changedLink.OriginalTable,changedLink.RetailRune);
                 // A draft is rebuilt only when rebalancing repaired identities and left no links.
                 if(loaded.Links.Count==0&&loaded.IdentityHygieneRepaired)
+                {
                     invoiceDraft=InvoiceRowDraft.From(lease.Plan.Form.Table,InvoiceRowDraft.Parent.None)
                         .InitializeFromRows(SourceInvoiceProductRows.Rows(loaded,null,false));
+                    refreshedRows=await InvoiceChildService.ReadSavedRowsAsync(c,tx,info,scope.RecordId,true,ct);
+                }
                 native=native with{Source=SourceInvoiceProductRows.WithDraftPresentation(
                     SourceInvoiceProductRows.WithMetadata(loaded,native.Source.SourceIdentity,native.Source.Handle,
                         native.Source.Signature,native.Source.CellPageSize,native.Source.Flow,native.Source.Target,
