@@ -213,11 +213,11 @@ internal static class SourceChildSearch {
         var advanced=new List<List<Clause>>();
         foreach (var rule in options.Advanced??Array.Empty<SourceChildSearchRule>()) {
             if (rule is null||rule.Field is null||rule.Value is null||!byName.TryGetValue(rule.Field,out var column)||rule.Join is not("and"or"or")||rule.Operator is not("contains"or"notContains"or"eq"or"ne"or"ge"or"gt"or"le"or"lt"or"empty"or"notEmpty")) throw Bad("Niepoprawny warunek zaawansowany wyszukiwania.");
-            Normalize(rule.Value); bool blank=rule.Value.Length==0;
+            var value=Normalize(rule.Value); bool blank=value.Length==0;
             if (blank && rule.Operator is not("empty"or"notEmpty"or"ne")) continue;
             // The literal value `''` means an empty value. For "ne", a blank value also means not
             // empty.
-            bool empty=rule.Operator=="empty"||(rule.Value=="''"&&rule.Operator=="eq"); bool notEmpty=rule.Operator=="notEmpty"||((rule.Value=="''"||rule.Value=="")&&rule.Operator=="ne");
+            bool empty=rule.Operator=="empty"||(value=="''"&&rule.Operator=="eq"); bool notEmpty=rule.Operator=="notEmpty"||((value=="''"||value=="")&&rule.Operator=="ne");
             Clause clause;
             if (empty||notEmpty) {
                 // In SQL, empty means NULL or an empty string. In memory, a missing key and an
@@ -225,7 +225,7 @@ internal static class SourceChildSearch {
                 clause=new($"({column.Sql}{(empty?" IS NULL OR ":" IS NOT NULL AND ")}{TextFolded(column.Sql)}{(empty?"=''":"<>''")})",
                     row=>notEmpty ? !string.IsNullOrEmpty(TextValue(row,column)) : string.IsNullOrEmpty(TextValue(row,column)));
             }
-            else if (rule.Operator is "contains" or "notContains") clause=Pattern(column,"%"+TextPattern(rule.Value)+"%",rule.Operator=="notContains");
+            else if (rule.Operator is "contains" or "notContains") clause=Pattern(column,"%"+TextPattern(value)+"%",rule.Operator=="notContains");
             else {
                 bool numeric=Regex.IsMatch(column.Type,"int|decimal|double|float|number|quantity|price|currency|numeric|real",RegexOptions.IgnoreCase);
                 bool date=!numeric && Regex.IsMatch(column.Type,"date|time",RegexOptions.IgnoreCase);
@@ -245,7 +245,7 @@ internal static class SourceChildSearch {
                     }
                     return value;
                 }
-                var right=Typed(rule.Value);
+                var right=Typed(value);
                 string comparison=rule.Operator switch {"eq"=>"=","ne"=>"<>","ge"=>">=","le"=>"<=","gt"=>">",_=>"<"};
                 // If the value does not parse as the column's type, for example `abc` on a numeric
                 // column, the rule matches no row instead of comparing as text.

@@ -48,6 +48,16 @@ public sealed class ReadTableQueryTests
     }
 
     [Fact]
+    public void AnAdvancedRuleValueIsTrimmedAndABlankOneIsSkipped()
+    {
+        var source = new LegacyFormShowTable("s", "p", "P", 0, "", "", "", "", "", false, new Dictionary<string, string>(), [],
+            new Dictionary<string, string>(), new("dk_x", "id", "dk_pozycje", "", ":read:"), "source-read", [Column("nazwa", 0)]);
+        var row = new Dictionary<string, string> { ["nazwa"] = "abc" };
+        Assert.True(SourceChildSearch.Memory(source, "", new(Advanced: [new("nazwa", "eq", " abc ")]))(row));
+        Assert.True(SourceChildSearch.Memory(source, "", new(Advanced: [new("nazwa", "contains", "   ")]))(row));
+    }
+
+    [Fact]
     public void AnInMemorySummaryKeepsChildRowsALeftJoinDoesNotMatch()
     {
         var rows = new[] { new Dictionary<string, string> { ["x"] = "1", ["k"] = "1" }, new Dictionary<string, string> { ["x"] = "2", ["k"] = "0" } };
