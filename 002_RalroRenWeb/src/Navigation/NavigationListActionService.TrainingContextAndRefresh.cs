@@ -197,11 +197,16 @@ public sealed partial class NavigationListActionService
                         list.Fields.FirstOrDefault(field => field.Role == "memo" && string.Equals(field.Name, "notatka", StringComparison.OrdinalIgnoreCase))?.Exclusions.Add("list:" + action.Key);
                 }
                 else if (readOnlyImport && action.Handler?.Equals("UpdTime", StringComparison.Ordinal) == true)
+                {
+                    // Its target-less writes below are keyed by the selected rows, located as above.
+                    sourceHashes = await SourceNativeDataGridUpdate.PrepareRows(c, tx, info.Database, host.FixedDestinationRows,
+                        list.Field("numerwew").PhysicalColumn ?? "numerwew", list.Field("strona").PhysicalColumn ?? "strona", ct);
                     // Inner joined columns are source state for this import
                     // action. The WWW bridge must reject a Save of them
                     // before SourceBuffer persists a write specification.
                     foreach (var joined in list.Fields.Where(field => field.Kind == "joined"))
                         host.NonPersistentSourceFields.Add(joined.Name);
+                }
                 // Write restrictions apply only when the resolved target is the training table;
                 // a null target never matches, so trainingTarget is non-null below.
                 if (target != null && target == trainingTarget?.Table)
